@@ -1,0 +1,21 @@
+using P = Dradetor.EProfile;
+
+namespace Dradetor
+{
+    /// <summary>
+    /// Content record holding raw bytes; the array is stored and returned as given, with no copy.
+    /// </summary>
+    [Internal.Table((P)10001)]
+    public class Blob : Content
+    {
+        public override P ProfileID => EProfile.Blob;
+
+        public byte[] Data
+        {
+            get => mData;
+            set { mData = value; }
+        }
+
+        private byte[] mData;
+    }
+}

@@ -1,0 +1,33 @@
+namespace Dradetor
+{
+    /// <summary>
+    /// Numbering is implicit from None = 0. Inserting a member shifts all later values.
+    /// </summary>
+    public enum ESetupError
+    {
+        None,
+
+        UknownError,
+        NotInstalled,
+        NotReady,
+        PXConfigError,
+        PXConfigErrorDev,
+        
+
+        DBNotInstalled,
+        DBNotReady,
+
+        FXNotInstalled,
+        FXNotReady,
+
+        MCAMNotInstalled,
+        MCAMNotReady,
+        MCAMConfigError,
+        ConnectionError,
+        ApplicationOutOfDate,
+        LicenseNotAvailable,
+        LicenseNotValid,
+        CannotUpdateSchema,
+        SchemaIsNewer,
+    };
+}

@@ -1,0 +1,5 @@
+using Flux.API;
+
+namespace Dradetor.Nesting
+{
+}

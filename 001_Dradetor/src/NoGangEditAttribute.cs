@@ -1,0 +1,10 @@
+namespace Dradetor
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class NoGangEditAttribute : Attribute
+    {
+        public NoGangEditAttribute()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dradetor
+{
+    public sealed class SkipAttribute : Attribute
+    {
+        public SkipAttribute()
+      {
+      }
+    }
+}

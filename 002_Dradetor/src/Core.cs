@@ -1,0 +1,241 @@
+using System;
+
+namespace Dradetor
+{
+    /// <summary>
+    /// Only Nil (0) is named, so any other id exists only as a cast value.
+    /// </summary>
+    public enum Id
+    {
+        Nil = 0
+    }
+
+    /// <summary>
+    /// Codes are grouped in blocks that start at multiples of 1000, and the members after each
+    /// block start count up implicitly. Add new codes at the end of a block so existing values stay
+    /// put.
+    /// </summary>
+    public enum E : short
+    {
+        Any = -2,
+        Undef = -1,
+        OK = 0,
+        PartDamaged,
+
+        // import and load route errors
+        MaterialNotAssigned = 1000,
+        DisjointModel,
+        NoGeometryFound,
+        SmallSegmentsFound,
+        OpenPlinesFound,
+        ManyOuterPlinesFound,
+        GeometryError,
+        InvalidQuantity,
+        InvalidMaterial,
+        ObsoleteDuedate,
+        MaterialMismatch,
+        BlankPart,
+        DuplicatePO,
+        MultibodyPartOrAssembly,
+        NonSheetMetalPart,
+
+        OutOfMachineStroke = 2000,
+        PartOverlapError,
+        ToolMountError,
+        InvalidShearSequence,
+        InsufficientClamps,
+        CodeGenerationError,
+
+        // tooling validation
+        ToolingMissing = 3000,
+        ToolingOK,
+        ToolingNeedsReview,
+        BadTooling,
+        OperationAbortedByUser,
+        BendSkipped,
+        CollisionDetected,
+        ToolSpanShort,
+        Overload,
+        BendToolMissing,
+        BendingError,
+        NarrowFlangeOrHoleTooClose,
+        PoorBackguage,
+        SensorOnEdgeOrTooClose,
+        ExcessPunchDie,
+        OverbendCollision,
+        GripperError,
+        GaugingError,
+
+        MissingCondition = 4000,
+        UntooledPlines,
+        SlugsFound,
+        PartTooThick,
+        PartHasFormings,
+        CAMMaterialMismatch,
+        UntooledForms,
+        InsufficientWirejoints,
+        TinyContours,
+        PoorCommonline,
+
+        PartTooBig = 5000,
+        ToolingSuppressedByRoute,
+        NoBendline,
+        Warning,
+        ToolingSuppressedByUser,
+
+        Custom = 25000,
+    }
+
+    /// <summary>
+    /// Each queue spans from its start value up to its matching Last value. Each Last equals the
+    /// next queue's start, so MQueueLast and EQueue are both 2000. Negative values lie outside
+    /// every range.
+    /// </summary>
+    public enum S : short
+    {
+        Any = -1,
+        Prev = -2,
+        PrevPrev = -3,
+
+        Nascent = 0,
+
+        MQueue = 1000,
+        // 'move-towards' ingress states
+        ReadyToImport,
+        ReadyToBend,
+        ReadyToCut,
+        ReadyToPlan,
+        ReadyToNest,
+        Ready,
+
+        MQueueLast = 2000,
+        // egress error states
+        EQueue = 2000,
+        PartDamaged,
+        MaterialMissing,
+        GeometryNeedsReview,
+        FlatError,
+        ToolingError,
+        BadLayout,
+        ToolingSuppressed,
+        BendInfeasible,
+        CutInfeasible,
+        SheetMissing,
+        NonSheetMetal,
+
+        // non-error egress states ('move-on' states)
+        EQueueLast = 3000,
+        UQueue = 3000,
+        ReviewLayout,
+        Waiting,
+        WaitingForUnload,
+        OpenJob,
+
+        // processing related states. 'hold' states
+        UQueueLast = 3999,
+        /// <summary>
+        /// UQueueLast is 3999, one below OK, unlike the other Last values.
+        /// </summary>
+        OK = 4000,
+        // entered when item is released from a processing state
+        PartOK,
+        ToolingOK,
+        LayoutOK,
+
+        OKLast = 5000,
+        WQueue = 5000,
+        ImportingPart,
+        BendingPart,
+        CuttingPart,
+        NestingJob,
+        Preparing,
+        Processing,
+        Unloading,
+
+
+        WQueueLast = 6000,
+        Custom = 25000,
+        /// <summary>
+        /// Completed is 32767, the largest short, above every range.
+        /// </summary>
+        Completed = Int16.MaxValue,
+    }
+
+    /// <summary>
+    /// Values count up from NA = 0, so Warn (3) has the same bits as OK | Err (1 | 2). Compare with
+    /// ==, not with a bit test.
+    /// </summary>
+    [Flags]
+    public enum St : short
+    {
+        Undef = -1,
+        NA,
+        OK,
+        Err,
+        Warn,
+    }
+
+    public enum EToolingGroup
+    {
+        None,
+        Tech,
+        Brand,
+    }
+
+    public enum EProduct
+    {
+        MetaCAM = 100,
+        RA = 200,
+        Enterprise = 300,
+        Flux = 500,
+        /// <summary>
+        /// FluxPost is 501 and MCAMPost is 1001, one past the member before each.
+        /// </summary>
+        FluxPost,
+        Fennoza = 1000,
+        MCAMPost,
+        Vulcan = 2100,
+    }
+
+    /// <summary>
+    /// ELog starts Chatter at 1 while EOut starts it at 0, so a direct cast between them shifts by
+    /// one level.
+    /// </summary>
+    public enum ELog
+    {
+        None = 0,
+        Chatter = 1,
+        Info,
+        Warning,
+        Error
+    }
+
+    public enum EOut
+    {
+        Chatter,
+        Info,
+        Warning,
+        Error,
+    }
+
+    // map to standard Windows SW_* showwindow constants
+    public enum EShowWin : uint
+    {
+        Hide = 0,
+        ShowNormal = 1,
+        ShowMinimized = 2,
+        ShowMaximized = 3,
+        /// <summary>
+        /// Alias of ShowMaximized; both are 3.
+        /// </summary>
+        Maximize = 3,
+        ShowNormalNoActivate = 4,
+        Show = 5,
+        Minimize = 6,
+        ShowMinNoActivate = 7,
+        ShowNoActivate = 8,
+        Restore = 9,
+        ShowDefault = 10,
+        ForceMinimized = 11,
+    }
+}

@@ -1,0 +1,14 @@
+namespace Lst.Model
+{
+    public enum TeMeasuringSystem
+    {
+        METRIC,
+        IMPERIAL
+    }
+    public enum TeValueType
+    {
+        TEXT,
+        NUMBER
+    }
+    
+}

@@ -1,0 +1,25 @@
+using Flux.Base;
+using Flux.Hula64;
+using System.Collections.Generic;
+
+namespace Flux
+{
+    internal class BToolPieceDescending : IComparer<BTool.Piece>
+    {
+        public static readonly BToolPieceDescending It = new BToolPieceDescending();
+        public int Compare(BTool.Piece x, BTool.Piece y)
+        {
+            // Longest piece first.
+            return y.Length.CompareTo(x.Length);
+        }
+    }
+
+    public static class BToolExtensions
+    {
+        public static bool CanFlip(this BTool tool, BendMachine mac)
+        {
+            // An upper tool may flip only if the machine can auto-flip tools.
+            return (!tool.IsUpper || mac.CanAutoFlipTool) && tool.CanFlip;
+        }
+    }
+}

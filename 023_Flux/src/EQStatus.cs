@@ -1,0 +1,13 @@
+namespace Flux
+{
+    /// <summary>
+    /// Unknown is zero, so an unset status reads as Unknown rather than OK.
+    /// </summary>
+    public enum EQStatus
+    {
+        Unknown,
+        OK,
+        Warning,
+        Error
+    }
+}

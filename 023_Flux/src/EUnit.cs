@@ -1,0 +1,9 @@
+namespace Flux
+{
+    public enum EUnit
+    {
+        // units of distance
+        MM,						// metric
+        Inch,
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+
+namespace Flux
+{
+	/// <summary>
+	/// Sorts HemBlock punches by front-to-back position, then by half width, then by name.
+	/// </summary>
+	internal class HemBlockComparer : IComparer<BDie> {		
+		public HemBlockComparer(BendTech tech) {
+            mTech = tech;
+        }
+        private BendTech mTech;
+
+        public int Compare(BDie x, BDie y) {
+			double num = x.SplParams[0] - y.SplParams[0];
+			// IsZero treats nearly equal positions as a tie, so those punches fall through to the
+			// half-width test.
+			if (!num.IsZero()) { // descending order
+                int sgn = Math.Sign(num);
+                // With Rear hem position the sign is flipped, which reverses the position order.
+                int result = mTech.Settings.HemPosition == Sheaf.EHemPosition.Rear ? -sgn : sgn;
+				
+				return result;
+			}
+			num = x.SafetyHalfWidth - y.SafetyHalfWidth;
+			if (!num.IsZero()) {
+				return Math.Sign(num);
+			}
+			// Names are the final tie-breaker, and x.Name must not be null.
+			return x.Name.CompareTo(y.Name);
+		}
+	}
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace Flux;
+
+/// <summary>
+/// Contract for a document editor; HandleEditCmd defaults to reporting the command as not handled.
+/// </summary>
+public interface IFluxDocEditor : INotifyPropChanged
+    {
+        bool Diagnostic { get; }
+        string DocName { get; set; }
+        string DocDescription { get; }
+        string DocIcon { get; }
+        IList<string> DocSkins { get; }
+        string DocSkin { get; set; }
+        object Doc { get; }
+        /// <summary>
+        /// With execute false the call asks whether the command is available; the default answer is
+        /// always no.
+        /// </summary>
+        bool HandleEditCmd(EEditCmd cmd, bool execute) => false;
+        void Activate(bool active);
+        void Closed();
+        void EditProps(int idx);
+        bool Modified { get; }
+        bool Closing();
+        bool Save();
+        string SaveAs();
+        void StopDiagnostic();
+        void Switch(int n);
+        EUnit Unit { get; }
+    }

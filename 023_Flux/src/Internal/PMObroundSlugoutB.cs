@@ -1,0 +1,9 @@
+namespace Flux.Internal;
+
+internal class PMObroundSlugoutB : PatternMaker
+{
+    /// <summary>
+    /// Adds no processing of its own and only sets the hole slugout flag.
+    /// </summary>
+    protected override EFlags Flags => EFlags.HoleSlugout;
+}

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using Flux.API;
+
+namespace Flux {
+	class PunchStepVM: CutStepVM {
+		PunchStep mPunch;
+
+		public PunchStepVM(PunchStep step) : base(step) {
+			mPunch = step;
+		}
+
+		public override void Draw() {
+			var plexos = mPunch.Outline;
+			// Runs in reverse so that the first outline is drawn last, on the outer and cut
+			// layers.
+			for(int ii = plexos.Count-1; ii>=0; --ii) {
+				bool innr = ii==0;
+				Lux.Layer = innr ? ELayer.PunchOuter : ELayer.PunchInner;
+				Lux.FillPline(plexos[ii]);
+
+				Lux.Layer = innr ? ELayer.Cut : ELayer.Mark;
+				Lux.DrawPline(plexos[ii]);
+			}
+
+			Lux.Layer = ELayer.ToolInner;
+			List<Point2> ptsStack = new List<Point2>();
+			var geometry = mPunch.Tool.Geometry;
+			foreach(var ht in mPunch.RawHits) {
+				Point2 ptC = ht.Pos;
+				foreach(var pl in geometry) {
+					var p = pl.Clone().Rotate(mPunch.ToolAngle).Move(ptC.X, ptC.Y);
+					Lux.DrawPline(p);
+					// Adds one entry per tool polyline, so a hit can appear more than once.
+					ptsStack.Add(ptC);
+				}
+			}
+			// Drops the first hit because it is drawn separately on the Stitch1 layer. This throws
+			// if there are no hits.
+			ptsStack.RemoveAt(0);
+			Lux.Layer = ELayer.ToolHits;
+			Lux.Draw(EDraw.Default, ptsStack);
+
+			Lux.Layer = ELayer.Stitch1;
+			Lux.Draw(EDraw.Default, new[] { mPunch.Start });
+		}
+	}
+
+	class LinePunchVM:PunchStepVM {
+		public LinePunchVM(LinePunch lp):base(lp) { }
+	}
+
+}

@@ -1,0 +1,8 @@
+namespace Flux.API {
+  static class Extensions {
+    /// <summary>
+    /// Thin forwarder to Array.IndexOf; returns -1 when the item is not found.
+    /// </summary>
+    public static int IndexOf<T>(T[] array, T obj) => Array.IndexOf(array, obj);
+  }
+}

@@ -1,0 +1,10 @@
+namespace Flux {
+
+   public enum EAuConsTag {
+      /// <summary>
+      /// A single tag value.
+      /// </summary>
+      Tag
+      }//enum
+
+   }//namespace

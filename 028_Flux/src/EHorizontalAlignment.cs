@@ -1,0 +1,10 @@
+namespace Flux {
+
+   public enum EHorizontalAlignment : byte {
+      /// <summary>
+      /// Center is the default zero value.
+      /// </summary>
+      Center,Left,Right
+      }//enum
+
+   }//namespace

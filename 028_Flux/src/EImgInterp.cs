@@ -1,0 +1,10 @@
+namespace Flux {
+
+   public enum EImgInterp {
+      /// <summary>
+      /// The image sampling mode.
+      /// </summary>
+      Smooth,Pixelated
+      }//enum
+
+   }//namespace

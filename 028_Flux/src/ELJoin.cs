@@ -1,0 +1,8 @@
+namespace Flux {
+
+   /// <summary>
+   /// The line corner join style.
+   /// </summary>
+   public enum ELJoin { Miter, Round, Bevel }//enum
+
+   }//namespace

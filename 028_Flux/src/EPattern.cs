@@ -1,0 +1,8 @@
+namespace Flux {
+
+   /// <summary>
+   /// Pattern kinds.
+   /// </summary>
+   public enum EPattern { SINGLE, LAA, GRD, BHC, ARC }//enum
+
+   }//namespace

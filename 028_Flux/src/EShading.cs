@@ -1,0 +1,8 @@
+namespace Flux {
+  public enum EShading : int {
+    /// <summary>
+    /// True aliases Solid and False aliases Off, so boolean-style values map onto shading modes.
+    /// </summary>
+    True = 0, Solid = 0, Wireframe = 1, Glass = 2, Off = 3, False = 3
+  } // EShading
+}

@@ -1,0 +1,8 @@
+namespace Flux {
+  public enum ETypeKind {
+    /// <summary>
+    /// Unknown is the zero default.
+    /// </summary>
+    Unknown, Class, Struct, Primitive, List, Dict, Enum, ByteArray, IArray
+  } // ETypeKind
+}

@@ -1,0 +1,8 @@
+namespace Flux {
+  public enum EWinding : int {
+    /// <summary>
+    /// CW is 0 so a default value reads as clockwise, not Unknown.
+    /// </summary>
+    CCW = 1, CW = 0, Unknown = 2
+  } // EWinding
+}

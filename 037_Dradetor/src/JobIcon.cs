@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
+
+namespace Dradetor;
+
+internal class JobIcon : Canvas
+{
+	private static readonly Duration sAnimationDuration;
+
+	private Rect mTopRect;
+
+	private int mnAnimate;
+
+	private BitmapSource mLastImg;
+
+	private int mn;
+
+	private readonly JobVM mJob;
+
+	private readonly HashSet<PartVM> mWatchList = new HashSet<PartVM>();
+
+	private readonly IList<JobItem> mParts;
+
+	private static readonly Brush mBrush;
+
+	private static readonly Pen mPen;
+
+	private const double RectWidth = 120.0;
+
+	private const double RectHeight = 120.0;
+
+	public JobIcon(JobVM job)
+	{
+		mJob = job;
+		mParts = job.Item.Items;
+		base.Width = 150.0;
+		base.Height = 150.0;
+		base.Background = Brushes.Transparent;
+		base.Loaded += delegate
+		{
+			mJob.PropertyChanged += OnJobPartSelected;
+		};
+		base.Unloaded += delegate
+		{
+			mJob.PropertyChanged -= OnJobPartSelected;
+			mWatchList.ForEach(delegate(PartVM x)
+			{
+				x.PropertyChanged -= OnPartUpdate;
+			});
+		};
+	}
+
+	protected override void OnRender(DrawingContext dc)
+	{
+		base.OnRender(dc);
+		mWatchList.ForEach(delegate(PartVM x)
+		{
+			x.PropertyChanged -= OnPartUpdate;
+		});
+		double num = 25.0;
+		double num2 = 25.0;
+		int num3 = Math.Min(12, mParts.Count);
+		if (num3 != 0)
+		{
+			int num4 = mParts.Count + num3 - 1;
+			// Step size in pixels is integer division: 50 / 12 = 4, 50 / 5 = 10.
+			num = (num2 = 50 / num3);
+			// Only the last three layers get a thumbnail and label; deeper cards are drawn as
+			// plain rectangles.
+			int num5 = num3 - 3;
+			int num6 = num3 - 1;
+			BitmapSource bitmapSource = null;
+			Transform transform = null;
+			for (int i = 0; i < num3; i++)
+			{
+				// Offsets grow with the square of the layer index, so the back cards bunch
+				// together and the front cards spread apart. With 4 parts, layer 3 sits 9*0.5/4 =
+				// 1.125 steps in.
+				double num7 = (double)i * (double)i * 0.5 / num3;
+				Rect rect = new Rect(num7 * num, num7 * num2, 120.0 + num7 * num, 120.0 + num7 * num2);
+				num7 = (double)(i + mnAnimate) * (double)(i + mnAnimate) * 0.5 / num3;
+				Rect rect2 = new Rect(num7 * num, num7 * num2, 120.0 + num7 * num, 120.0 + num7 * num2);
+				// Index of the part drawn at layer i, counted from the back so the front layer
+				// shows part (Count - mn) % Count; adding num3 - 1 keeps the value non-negative.
+				// With 5 parts and mn 0, the front layer (i 4) gives (8 - 4) % 5 = 4.
+				int num8 = (num4 - (i + mn)) % mParts.Count;
+				transform = null;
+				if (i > 0 && mnAnimate != 0)
+				{
+					Point bottomRight = rect.BottomRight;
+					Point bottomRight2 = rect2.BottomRight;
+					transform = new TranslateTransform();
+					dc.PushTransform(transform);
+					// The layer starts half of its move toward its next position and slides back
+					// to rest. FillBehavior.Stop drops the offset when the animation ends.
+					transform.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation((bottomRight2.X - bottomRight.X) / 2.0, 0.0, sAnimationDuration, FillBehavior.Stop));
+					transform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation((bottomRight2.Y - bottomRight.Y) / 2.0, 0.0, sAnimationDuration, FillBehavior.Stop));
+				}
+				// When scrolling forward, the front card is not drawn in place but grows out of
+				// the bottom edge. The render returns early, so mnAnimate and mLastImg are not
+				// reset on this path.
+				if (i > 0 && i == num6 && mnAnimate == 1)
+				{
+					dc.Pop();
+					AnimateLastPart(dc, rect, num8, sAnimationDuration);
+					return;
+				}
+				dc.DrawRectangle(mBrush, mPen, rect);
+				if (i > num5)
+				{
+					bitmapSource = GetImage(mParts[num8].PartID, mParts[num8].PartRevision);
+					if (bitmapSource != null)
+					{
+						Rect imageRect = GetImageRect(bitmapSource, rect);
+						dc.DrawImage(bitmapSource, imageRect);
+					}
+					DrawPartNumber(dc, rect, num8);
+				}
+				if (transform != null)
+				{
+					dc.Pop();
+				}
+				if (i == num6)
+				{
+					mTopRect = rect;
+					if (i > 0 && mnAnimate < 0)
+					{
+						AnimateLastPart(dc, rect, num8, sAnimationDuration);
+					}
+				}
+			}
+			mnAnimate = 0;
+			// The last thumbnail drawn is kept so the next backward scroll can shrink it away.
+			mLastImg = bitmapSource;
+		}
+	}
+
+	private Rect GetImageRect(BitmapSource img, Rect rc)
+	{
+		Size2 size = new Size2(img.PixelWidth, img.PixelHeight);
+		size = Geo.Clamp(size, rc.Width - 10.0, true);
+		Point point = DwgUtils.Center(rc);
+		return new Rect((double)point.X - (double)size.X / 2.0, (double)point.Y - (double)size.Y / 2.0, size.X, size.Y);
+	}
+
+	private void AnimateLastPart(DrawingContext dc, Rect rc, int idx, Duration tm)
+	{
+		BitmapSource bitmapSource = mLastImg;
+		mTopRect = rc;
+		Rect rect = new Rect(rc.Left, rc.Bottom, rc.Width, 0.0);
+		JobItem jobItem = mParts[idx];
+		if (mnAnimate == 1)
+		{
+			rect = rc;
+			rc = new Rect(rc.Left, rc.Bottom, rc.Width, 0.0);
+			bitmapSource = (mLastImg = GetImage(jobItem.PartID, jobItem.PartRevision));
+		}
+		AnimationClock animationClock = new RectAnimation(rect, tm, FillBehavior.HoldEnd).CreateClock();
+		dc.DrawRectangle(mBrush, mPen, rc, animationClock);
+		if (bitmapSource != null)
+		{
+			Rect imageRect = GetImageRect(bitmapSource, (mnAnimate == 1) ? rect : rc);
+			if (mnAnimate == 1)
+			{
+				animationClock = new RectAnimation(imageRect, tm, FillBehavior.HoldEnd).CreateClock();
+				dc.DrawImage(bitmapSource, rc, animationClock);
+			}
+			else
+			{
+				dc.DrawImage(bitmapSource, imageRect, animationClock);
+			}
+		}
+		DrawPartNumber(dc, rc, idx);
+	}
+
+	private void DrawPartNumber(DrawingContext dc, Rect rc, int n)
+	{
+		JobItem jobItem = mParts[n];
+		FormattedText formattedText = UI.MakeFormattedText(jobItem.PartName + " : " + jobItem.Qty.ToString(), Theme.EFont.Small, null, 0.0);
+		// A label wider than the 120 px card is rebuilt with the name cut to 16 characters.
+		if (formattedText.Width > 120.0)
+		{
+			formattedText = UI.MakeFormattedText(jobItem.PartName.Limit(16, true) + "... : " + jobItem.Qty.ToString(), Theme.EFont.Small, null, 0.0);
+		}
+		Point topLeft = rc.BottomRight;
+		topLeft.Offset(0.0 - formattedText.Width - 2.0, 0.0 - formattedText.Height - 2.0);
+		if (jobItem != null)
+		{
+			Color32 color = jobItem.Priority.ToColor();
+			if (color != Color32.Transparent)
+			{
+				Rect rc2 = new Rect(topLeft, rc.BottomRight);
+				rc2.Offset(-1.0, -1.0);
+				dc.DrawRectangle(color.ToBrush(true), null, rc2);
+			}
+		}
+		dc.DrawText(formattedText, topLeft);
+	}
+
+	public BitmapSource GetImage(Id docid, short revision)
+	{
+		byte[] array = null;
+		for (int i = 0; i < 10; i++)
+		{
+			try
+			{
+				ulong tm = 0uL;
+				array = Local.GetDocThumbnail(docid, revision, ref tm)?.Item2;
+				// A blank thumbnail returns the placeholder at once without retrying. A thrown
+				// error waits 50 ms and retries, up to 10 attempts.
+				if (array.IsBlank())
+				{
+					return PartTile.MissingImage;
+				}
+			}
+			catch
+			{
+				Thread.Sleep(50);
+				continue;
+			}
+			break;
+		}
+		return UI.LoadBitmapFromStream(new MemoryStream(array), false);
+	}
+
+	protected override void OnMouseEnter(MouseEventArgs e)
+	{
+		base.OnMouseEnter(e);
+		PX.After(Notify);
+	}
+
+	protected override void OnMouseLeave(MouseEventArgs e)
+	{
+		base.OnMouseLeave(e);
+		base.Children.Clear();
+	}
+
+	protected override void OnMouseWheel(MouseWheelEventArgs e)
+	{
+		base.OnMouseWheel(e);
+		if (mParts.Count == 0)
+		{
+			return;
+		}
+		int num = ((e.Delta > 0) ? 1 : (-1));
+		mn += num;
+		// Keeps mn in 0..Count-1 when the wheel moves it below zero.
+		mn = (mn + mParts.Count) % mParts.Count;
+		mnAnimate = num;
+		InvalidateVisual();
+		e.Handled = true;
+		PX.After(Notify);
+	}
+
+	private void OnJobPartSelected(object sender, PropertyChangedEventArgs e)
+	{
+		if (!(e.PropertyName == "Selection") || !(mJob.Selection is PartVM pv))
+		{
+			return;
+		}
+		int num = mParts.IndexOf((JobItem x) => x.ID.Equals(pv.JobItemID));
+		if (num >= 0)
+		{
+			// Turns the selected part index back into the mn value that brings it to the front:
+			// index 2 of 5 gives mn 3.
+			int num2 = (mParts.Count - num) % mParts.Count;
+			if (mn != num2)
+			{
+				int num3 = (mParts.Count - mn) % mParts.Count;
+				// The scroll direction depends on whether the selected part comes after the part
+				// now in front.
+				mnAnimate = ((num > num3) ? (-1) : 1);
+				mn = num2;
+				InvalidateVisual();
+			}
+		}
+	}
+
+	private void Notify()
+	{
+		if (mParts.Count == 0)
+		{
+			return;
+		}
+		int num = (mParts.Count - mn) % mParts.Count;
+		PartVM pv = mJob.Parts[num];
+		mJob.Highlight(pv);
+		((Canvas)this).Children.Clear();
+		WPFExtensions.Add((Canvas)this, (UIElement)UI.MakeStatusQ(pv), mTopRect.Left + 3.0, mTopRect.Top + 2.0);
+		// The status overlay is removed after 3 s and this check repeats while the mouse stays
+		// over the icon.
+		PX.After(3000, ClearAll);
+	}
+
+	private void ClearAll()
+	{
+		if (base.Children.Count != 0)
+		{
+			if (base.IsMouseOver)
+			{
+				PX.After(3000, ClearAll);
+			}
+			else
+			{
+				base.Children.Clear();
+			}
+		}
+	}
+
+	private void OnPartUpdate(object sender, PropertyChangedEventArgs e)
+	{
+		if (e.PropertyName == "Item")
+		{
+			InvalidateVisual();
+		}
+	}
+
+	static JobIcon()
+	{
+		sAnimationDuration = new Duration(TimeSpan.FromMilliseconds(250.0));
+		mBrush = new SolidColorBrush(Color.FromArgb(220, 200, 200, 200));
+		mBrush.Freeze();
+		mPen = new Pen(PX.Gray(80).ToBrush(true), 0.5);
+		mPen.Freeze();
+	}
+}
