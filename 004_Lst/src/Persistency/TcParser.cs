@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using static Lst.TcConstants;
+using static Lst.Persistency.TcConstants;
 
 namespace Lst.Persistency {
 	/// <summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static Lst.TcConstants;
+using static Lst.Persistency.TcConstants;
 
 namespace Lst.Persistency {
 	/// <summary>
