@@ -131,7 +131,7 @@ namespace CF
                     ValdanoTDC();
                     break;
                 case 7:
-                    cftrumpf_pauclean();
+                    cftrumpf_pauclean2();
                     break;
                 case 8:
                     cfNisshinbo();

@@ -11,7 +11,7 @@ namespace MultiCF
         static string ActivePath;
         static void Main(string[] args)
         {
-            string ExecutableName = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+            string ExecutableName = System.Reflection.Assembly.GetEntryAssembly().Location;
             ExecutableName = Path.GetFileNameWithoutExtension(ExecutableName);
             ActivePath = AppDomain.CurrentDomain.BaseDirectory;
             try

@@ -193,7 +193,7 @@ namespace cftrumpl_clr
         /// </summary>
         private static bool IsInsideFolder(string baseDir, string fullPath)
         {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(baseDir).TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -79,9 +79,8 @@ namespace Flux.BendCode {
                 if (nSetups > 1) {
                     nBends = 0;
                     // With several setups each file gets a 1-based number, such as job1.dat and
-                    // job2.dat. The file name loses its directory here, so the file is written
-                    // relative to the working directory.
-                    filename = Path.GetFileNameWithoutExtension(filename) + (iSetup + 1) + ".dat";
+                    // job2.dat, in the output file's folder.
+                    filename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename) + (iSetup + 1) + ".dat");
                     for (int iBend = 0; iBend < BendCount; ++iBend) {
                         Ini.SetSection("Bend"+iBend);
                         if (Ini.GetN("SetupNo") == iSetup) nBends++;
