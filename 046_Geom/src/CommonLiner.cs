@@ -141,7 +141,7 @@ namespace Geom {
                     if (upcoming.Enter) {
                         bool match = false;
                         foreach (Edge old in mActive)
-                            if (match = Check(old, upcoming.E))
+                            if (match = CheckQuick(old, upcoming.E))
                                 break;
                         if (!match) mActive.Add(upcoming.E);
                     } else {

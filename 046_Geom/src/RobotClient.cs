@@ -22,8 +22,10 @@ namespace Geom
 
         public void Init()
         {
-            // The host and port are fixed.
-            TcpClient cl = new TcpClient("192.168.1.222", 10);
+            // The robot controller's address; the settings GEOM_ROBOT_HOST and GEOM_ROBOT_PORT (environment)
+            // point it elsewhere.
+            TcpClient cl = new TcpClient(Environment.GetEnvironmentVariable("GEOM_ROBOT_HOST") ?? "192.168.1.222",
+                int.TryParse(Environment.GetEnvironmentVariable("GEOM_ROBOT_PORT"), out int port) ? port : 10);
             mStm = cl.GetStream();
 
             // Start the listener
@@ -38,10 +40,9 @@ namespace Geom
 
             while (true)
             {
-                // ReadByte returns -1 at end of stream, which is not handled and is added as a
-                // byte. Byte 27 stops the listener and a newline ends a record.
+                // Byte 27 or the end of the stream (-1) stops the listener and a newline ends a record.
                 int n = mStm.ReadByte();
-                if (n == 27)
+                if (n == 27 || n == -1)
                     return;
 
                 if (n == 10)
