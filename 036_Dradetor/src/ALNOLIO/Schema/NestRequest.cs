@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Flux.API;
 
 namespace ALNOLIO.Schema
 {
@@ -193,5 +192,15 @@ namespace ALNOLIO.Schema
             };
             return JsonSerializer.Serialize<T>(data, options: opt);
         }
+    }
+
+    public enum ERotationConstraints
+    {
+        Free = 0,
+        D90 = 90,
+        D180 = 180,
+        D180Offset = 181,
+        D360 = 360,
+        D360Offset = 361
     }
 }
