@@ -24,7 +24,8 @@ namespace Valdano.Analytics.Service
         {
             try
             {
-                mAnalytics.Start(false);
+                // The service argument --useSelnonoMock sends to the mocked collector instead of the real one.
+                mAnalytics.Start(Array.IndexOf(args, "--useSelnonoMock") >= 0);
             }
             catch (Exception e)
             {

@@ -86,7 +86,7 @@ namespace Valdano.Analytics.MessageStorage
                 using (var database = new LiteDatabase(mStorageFilePath, mBsonMapper))
                 {
                     var collection = database.GetCollection<TcAnalyticsMessage>(DB_COLLECTION);
-                    var x = collection.Delete(predicate);
+                    var x = collection.DeleteMany(predicate);
                     return x;
                 }
             }
@@ -103,7 +103,7 @@ namespace Valdano.Analytics.MessageStorage
                 using (var database = new LiteDatabase(mStorageFilePath, mBsonMapper))
                 {
                     var collection = database.GetCollection<TcAnalyticsMessage>(DB_COLLECTION);
-                    var deletedCount = collection.Delete(Query.In(DB_FIELD_ID, ids));
+                    var deletedCount = collection.DeleteMany(Query.In(DB_FIELD_ID, ids));
                     return deletedCount;
                 }
             }

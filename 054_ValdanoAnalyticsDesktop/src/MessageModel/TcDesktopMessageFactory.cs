@@ -24,7 +24,7 @@ namespace Valdano.Analytics.Desktop.MessageModel
 				ApplicationInstance = productMessage.ApplicationInstance,
 				ApplicationVersion = productMessage.ApplicationVersion,
 				MessageType = productMessage.MessageType,
-				MessageContent = productMessage.MessageContent,
+				MessageContent = productMessage.MessageContent as Newtonsoft.Json.Linq.JObject,
 				NetworkIdentifier = NetworkIdentifier,
 				AnalyticsClientVersion = TcAnalyticsMessageFactory.AnalyticsClientVersion,
 				AnalyticsClientId = TcAnalyticsMessageFactory.AnalyticsClientId,

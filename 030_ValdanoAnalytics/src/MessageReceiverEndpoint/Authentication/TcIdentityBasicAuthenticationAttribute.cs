@@ -16,7 +16,7 @@ namespace Valdano.Analytics.MessageReceiverEndpoint.Authentication
             cancellationToken.ThrowIfCancellationRequested();
 
             // check username and password
-            if (!((userName == "<USERNAME>") && (password == "<PASSWORD>")))
+            if (!((userName == "<analytics-user>") && (password == "<analytics-password>")))
             {
                 // Returning null leaves the request unauthenticated, so Authorize answers 401.
                 return null;
