@@ -176,11 +176,13 @@ namespace PriveTia
                 // message box appears only in the interactive case.
                 if (!Engine)
                 {
-                    MessageBox.Show(ex.Message);
+                    ShowError(ex.Message);
                 }
                 Environment.Exit(-1);
             }
         }
+        // Kept out of Run, so Run itself needs no WPF assembly until an error is shown.
+        private static void ShowError(string message) => MessageBox.Show(message);
         private static string GetLocalFile(string name)
         {
             string assemblyFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -193,18 +195,20 @@ namespace PriveTia
             {
                 // A session ID given in MetaCAMAppID is tried first. On failure the macro falls
                 // back to the registered program ID.
+                // A MetaCAM object in this process (where COM is absent) is found under the same
+                // name in the AppDomain data.
                 var appID = Environment.GetEnvironmentVariable("MetaCAMAppID");
                 if (!String.IsNullOrEmpty(appID))
                 {
                     try
                     {
-                        mc = (IaMetaCAM)Marshal.GetActiveObject(appID);
+                        mc = (IaMetaCAM)(AppDomain.CurrentDomain.GetData(appID) ?? Marshal.GetActiveObject(appID));
                     }
                     catch { }
                 }
                 if (mc == null)
                 {
-                    mc = (IaMetaCAM)Marshal.GetActiveObject(app);
+                    mc = (IaMetaCAM)(AppDomain.CurrentDomain.GetData(app) ?? Marshal.GetActiveObject(app));
                     Engine = false;
                 }
             }
