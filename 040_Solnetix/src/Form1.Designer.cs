@@ -585,7 +585,7 @@ namespace Solnetix {
                 }
                 catch (System.Exception ex2) {
                     try {
-                        gMCAM = Interaction.GetObject(null, "MetaCAM5.Application.5");
+                        gMCAM = AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Interaction.GetObject(null, "MetaCAM5.Application.5"); // a MetaCAM running in this process (no COM) is found first
                         if (gMCAM == null) {
                             MessageBox.Show("Couldn't invoke MetaCAM, please try launching MetaCAM manually. Register MetaCAM running Solnetix.", "SolneTix Object Error");
                             Close();
@@ -628,7 +628,7 @@ namespace Solnetix {
                     gfFromMM = 1;
                     gfToMM = 1;
                 }
-                gMCAM = Interaction.GetObject(null, "MetaCAM5.Application.5");
+                gMCAM = AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Interaction.GetObject(null, "MetaCAM5.Application.5"); // a MetaCAM running in this process (no COM) is found first
                 if (Conversion.Val(Setting.ReadINI("JobHeader", "Invisible", gszInput, "")) != 0) {
                     NewLateBinding.LateCall(gMCAM, null, "Show", new object[] { 0 }, null, null, null, true);
                 }

@@ -21,7 +21,7 @@ namespace Solnetix
 		public MetaCAMNesting()
 		{
 			// Attaches to a running MetaCAM instance rather than starting one.
-			gMCAM = Interaction.GetObject(null, "MetaCAM5.Application.5");
+			gMCAM = System.AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Interaction.GetObject(null, "MetaCAM5.Application.5"); // a MetaCAM running in this process (no COM) is found first
 		}
 		
 		public void MetaAutoTooler(string DXFPath, int MachineId, string Mat, double thk)

@@ -1000,9 +1000,7 @@ namespace cftrumpl_clr
                         SeqNo += StepSeqNo;
                         aSegment = Strings.Mid(tmpLine, 1, 9);
                         bSegment = Strings.Mid(tmpLine, 10);
-                        // Strings.Format gets the pattern "%d" as the value and the number as the
-                        // format string; this differs from printf order.
-                        cSegment = "N" + Strings.Format("%d", Conversions.ToString(SeqNo));
+                        cSegment = "N" + Conversions.ToString(SeqNo);
                         MainLine[i] = aSegment + cSegment + bSegment;
                     }
                 }
