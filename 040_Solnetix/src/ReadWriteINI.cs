@@ -19,27 +19,16 @@ namespace Solnetix
         /// set before any of them are called.
         /// </summary>
         public string gszOutput;
-        // The INI profile functions and DeleteFile go to kernel32 on Windows and to managed code elsewhere (Mono has no kernel32).
-        static readonly bool sWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-        static int DeleteFile(ref string Filename)
-            => sWindows ? DeleteFileW32(ref Filename) : (System.IO.File.Exists(Filename) ? DeleteManaged(Filename) : 0);
-        static int DeleteManaged(string Filename) { System.IO.File.Delete(Filename); return 1; }
-        public static bool WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFileName)
-            => sWindows ? WritePrivateProfileStringW32(lpAppName, lpKeyName, lpString, lpFileName)
-                        : Kernel32.Profile.WritePrivateProfileString(lpAppName, lpKeyName, lpString, lpFileName);
-        static int GetPrivateProfileString(ref string lpAppName, ref string lpKeyName, ref string lpDefault, StringBuilder lpReturnedString, int nSize, ref string lpFileName)
-            => sWindows ? GetPrivateProfileStringW32(ref lpAppName, ref lpKeyName, ref lpDefault, lpReturnedString, nSize, ref lpFileName)
-                        : (int)Kernel32.Profile.GetPrivateProfileString(lpAppName, lpKeyName, lpDefault, lpReturnedString, (uint)nSize, lpFileName);
         [DllImport("kernel32", EntryPoint = "DeleteFileA", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        static extern int DeleteFileW32([MarshalAs(UnmanagedType.VBByRefStr)]ref string Filename);
+        static extern int DeleteFile([MarshalAs(UnmanagedType.VBByRefStr)]ref string Filename);
         [DllImport("kernel32", EntryPoint = "GetModuleFileNameA", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
         static extern long GetModuleFileName(long instance, [MarshalAs(UnmanagedType.VBByRefStr)]ref string retval, long size);
         [DllImport("kernel32", EntryPoint = "Sleep", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
         static extern void Sleep(long dwMilliseconds);
         [DllImport("kernel32.dll", EntryPoint = "WritePrivateProfileString", SetLastError = true)]
-        static extern bool WritePrivateProfileStringW32(string lpAppName, string lpKeyName, string lpString, string lpFileName);
+        public static extern bool WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFileName);
         [DllImport("kernel32", EntryPoint = "GetPrivateProfileString", CharSet = CharSet.Auto, SetLastError = true)]
-        static extern int GetPrivateProfileStringW32([MarshalAs(UnmanagedType.VBByRefStr)]ref string lpAppName, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpKeyName, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpDefault, StringBuilder lpReturnedString, int nSize, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpFileName);
+        static extern int GetPrivateProfileString([MarshalAs(UnmanagedType.VBByRefStr)]ref string lpAppName, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpKeyName, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpDefault, StringBuilder lpReturnedString, int nSize, [MarshalAs(UnmanagedType.VBByRefStr)]ref string lpFileName);
         public string StripTerminator(string strString)
         {
             // InStr is 1-based, so a NUL at position 5 keeps the first 4 characters.

@@ -17,7 +17,7 @@ namespace Solnetix.Tests
             outDir = Path.Combine(dir, "out") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(outDir);
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string name in new[] { "MetaCAMHost.exe", "MetaCAMHost.exe.config", "Solnetix.exe", "MetaCAMLib.dll", "Kernel32Profile.dll", "NetFrameworkWrappers.dll", "ICSharpCode.SharpZipLib.dll" })
+            foreach (string name in new[] { "MetaCAMHost.exe", "MetaCAMHost.exe.config", "Solnetix.exe", "Solnetix.exe.config", "libkernel32.so", "MetaCAMLib.dll", "NetFrameworkWrappers.dll", "ICSharpCode.SharpZipLib.dll" })
                 File.Copy(Path.Combine(bin, name), Path.Combine(dir, name));
             File.WriteAllText(Path.Combine(dir, "SolneTix_Nest_Info.ini"), "[OPTIONS]\r\nNest#=4711\r\n");
         }
