@@ -648,7 +648,7 @@ namespace Locking
 				var lid = Environment.GetEnvironmentVariable("AegisLockInstance") ?? "";
 				// Cache name derived from the URL, the entry assembly and AegisLockInstance, so
 				// separate apps or instances keep separate explicit sessions.
-				var key = Tuple.Create ( mUrl.GetHashCode(),asm.FullName,asm.CodeBase,lid ).GetHashCode() ;
+				var key = Tuple.Create ( mUrl.GetHashCode(),asm?.FullName,asm?.CodeBase,lid ).GetHashCode() ;
 				StoreName = "Cache" + key.ToString() ;
 				if ( session == ELockSession.Explicit )
 					LoadFromCache() ;

@@ -33,7 +33,8 @@ namespace Locking
         IncorrectSystemtime,
         RequestExpired,
         InvalidLeaseToken,
-        SerialReleasedOrDeactivated
+        SerialReleasedOrDeactivated,
+        Busy = ServerBusy,
     }
 
     /// <summary>
@@ -44,6 +45,7 @@ namespace Locking
     {
         #region V2 API
         GetVersion = 0,
+        Ping = GetVersion,
         TSNow = 1,
         TSLastSchemaUpdate = 2,
 

@@ -173,7 +173,7 @@ namespace Locking
       /// The stored lease is replaced only by a later expiry, or always when onlyset is true.
       /// Otherwise both ref arguments come back holding the stored lease and expiry.
       /// </summary>
-      public static void UpdateLease(string serial, ref string lease, ref int expiry, bool onlyset)
+      public static void UpdateLease(string serial, ref string lease, ref int expiry, bool onlyset = false)
       {
          var expiryKey = "LeaseExpiryKey";
          var leaseKey = "Lease";

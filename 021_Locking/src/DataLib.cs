@@ -15,7 +15,7 @@ namespace Locking
 	/// <summary>
 	/// Byte, string and wire-format helpers shared by the client API.
 	/// </summary>
-	internal static class DataLib
+	internal static partial class DataLib
 	{
 		/// <summary>
 		/// Returns a new array holding b1 followed by b2, and neither input is changed. For example
@@ -60,6 +60,7 @@ namespace Locking
 
 			try
 			{
+				if (typeof(T).IsEnum) return (T)Enum.ToObject(typeof(T), obj);
 				obj = Convert.ChangeType(obj, typeof(T));
 				return (T)obj;
 			}
@@ -301,16 +302,28 @@ namespace Locking
 			}
 		}
 		
+		/// <summary>
+		/// Gives plain values: an object becomes a Dictionary&lt;string, object&gt;, an array a List&lt;object&gt;, and
+		/// numbers long (or double), so Cast can convert them back.
+		/// </summary>
 		public static object Deserialize(this byte[] data, bool compressed = false)
 		{
-			using (var stream = new MemoryStream())
-			{ 
-				var b = compressed ? data.Decompress() : data;
-				stream.Write(b, 0, b.Length);
-				stream.Seek(0, SeekOrigin.Begin);
+			var b = compressed ? data.Decompress() : data;
+			using (var doc = JsonDocument.Parse(b))
+				return ToValue(doc.RootElement);
+		}
 
-				// Deserializing to object yields a JsonElement rather than a typed object.
-				return JsonSerializer.Deserialize<object>(stream);
+		static object ToValue(JsonElement e)
+		{
+			switch (e.ValueKind)
+			{
+				case JsonValueKind.Object: return e.EnumerateObject().ToDictionary(p => p.Name, p => ToValue(p.Value));
+				case JsonValueKind.Array: return e.EnumerateArray().Select(ToValue).ToList();
+				case JsonValueKind.String: return e.GetString();
+				case JsonValueKind.Number: return e.TryGetInt64(out var l) ? (object)l : e.GetDouble();
+				case JsonValueKind.True: return true;
+				case JsonValueKind.False: return false;
+				default: return null;
 			}
 		}
 

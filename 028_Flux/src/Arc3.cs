@@ -4,6 +4,8 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Flux;
 
+using Angle = Geo;
+
 /// <summary>
 /// A circular arc in a local frame: the angle t is measured in the frame's XY plane, and the radius
 /// is applied by the arc.

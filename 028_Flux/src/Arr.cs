@@ -188,18 +188,15 @@ namespace Flux
 
 		public void Sort(IComparer<T> comparer) => Array.Sort(_, 0, mcUsed, comparer);
 
-		public T this[int index]
+		public ref T this[int index]
 		{
 			get
 			{
 				if (index < 0 || index >= mcUsed) Except.ArgOutOfRange();
-				return _[index];
-			}
-			set
-			{
-				if (index < 0 || index >= mcUsed) Except.ArgOutOfRange();
-				_[index] = value;
+				return ref _[index];
 			}
 		}
+
+		T IList<T>.this[int index] { get => this[index]; set => this[index] = value; }
 	}
 }

@@ -60,8 +60,16 @@ namespace Flux
 		public static readonly CMesh[] NoCMeshes = Array.Empty<CMesh>();
 		public static readonly string[] NoStrings = Array.Empty<string>();
 
-		public static readonly DependencyProperty NeedsEnterProperty = DependencyProperty.RegisterAttached(
-			"NeedsEnter", typeof(bool), typeof(BA), new FrameworkPropertyMetadata(false));
+		// The WPF-typed statics live in WpfStatics, so BA itself loads where WPF is absent.
+		static class WpfStatics
+		{
+			public static readonly DependencyProperty NeedsEnterProperty = DependencyProperty.RegisterAttached(
+				"NeedsEnter", typeof(bool), typeof(BA), new FrameworkPropertyMetadata(false));
+			public static Stack<Window> ModalDlgs = new Stack<Window>();
+			public static Window mMainWin;
+		}
+
+		public static DependencyProperty NeedsEnterProperty => WpfStatics.NeedsEnterProperty;
 
 		private static IniFile mIni;
 
@@ -69,8 +77,7 @@ namespace Flux
 		private static CultureInfo sInvariantCulture;
 
 		public static bool IsModalDlgOpen;
-		public static Stack<Window> ModalDlgs = new Stack<Window>();
-		private static Window mMainWin;
+		public static Stack<Window> ModalDlgs => WpfStatics.ModalDlgs;
 		public static Bound2 RCMain;
 		public static bool ReverseMouseWheel;
 		public static bool RightAngle, Fennoza;
@@ -161,11 +168,11 @@ namespace Flux
 
 		public static Window MainWin
 		{
-			get { return mMainWin; }
+			get { return WpfStatics.mMainWin; }
 			set
 			{
 				mDPIScale = 0;
-				mMainWin = value;
+				WpfStatics.mMainWin = value;
 				// The thread and sync context that set the main window are taken as the UI thread
 				// and its context.
 				mUIThread = Thread.CurrentThread.ManagedThreadId;
@@ -733,7 +740,7 @@ namespace Flux
 		public static T[] MakeArray<T>(T value, int count)
 		{
 			T[] arr = new T[count];
-			Array.Fill(arr, value);
+			arr.AsSpan().Fill(value);
 			return arr;
 		}
 

@@ -44,7 +44,7 @@ namespace Flux
 
             MarkInOut(sanitized);
 
-            output.AddRange(Boolean.Union(sanitized));
+            output.AddRange(PlineBoolean.DoOperation(PlineBoolean.EOp.Union, sanitized));
         }
 
         public IEnumerable<Plane> Planes
@@ -131,7 +131,7 @@ namespace Flux
                 }
                 if (unioned.Count > 1)
                 {
-                    var un = Boolean.Union(unioned).ToList();
+                    var un = PlineBoolean.DoOperation(PlineBoolean.EOp.Union, unioned).ToList();
                     // If the union returns nothing, the discretized contours are kept rather than
                     // dropping the face.
                     if (un.Count > 0)

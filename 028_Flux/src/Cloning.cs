@@ -541,6 +541,6 @@ class AuClonerWriter {
     static void CloneElemsOfVector(IList list)  { if(list == null) return;
                                                     for(int q=0; q<list.Count; ++q) list[q] = CloneImp(list[q]); }
     static void Push(object cloning)            { Cloning.Add(cloning); }        
-    static void Pop()                           { Cloning.Pop(); }        
+    static void Pop()                           { Cloning.Pop(-1); }        
 }
 }

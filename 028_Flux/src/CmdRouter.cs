@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 

@@ -3,7 +3,7 @@ using System.IO;
 namespace Flux;
 
 [Serializable]
-public class CodingError : FluxException
+public partial class CodingError : FluxException
 {
     static Dictionary<int, string> sMessages;
 

@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace Flux;
 
+using Angle = Geo;
+
 public class Contour3 {
   [Flags] enum EFlags { CylinderOutline = 1 << 0, CylinderOutlineChecked = 1 << 1,
     Simplified = 1 << 2, Polygon = 1 << 3, PolygonChecked = 1 << 4, ConeOutline = 1 << 5, UVCurve = 1 << 6,
@@ -299,10 +301,10 @@ public class Contour3 {
           if (Math.Abs(aAxis.CosineTo(aTest0)) < .9999 || Math.Abs(aAxis.CosineTo(aTest1)) < .9999) return false;
 
           var a3 = new[] { a0.Center, a1.Center, a0.Start, a1.End};
-          if (!a3.ArePlanar(tolerance)) return false;
+          if (!Geo.ArePlanar(a3, tolerance)) return false;
           a3[2] = a1.Start;
           a3[3] = a0.End;
-          if (!a3.ArePlanar(tolerance)) return false;
+          if (!Geo.ArePlanar(a3, tolerance)) return false;
 
           // Equal radii give a cylinder; different radii give a cone.
           if (a0.Radius.EQ(a1.Radius, tolerance)) mFlags |= EFlags.CylinderOutline;

@@ -47,7 +47,7 @@ public class Coverage {
 	public List<Pline> GetCoveredShape() {
 		List<Pline> result = new List<Pline>();
 		if (IsComplete) result.Add(Poly.Clone());
-		else result.AddRange(mFrags.Select(f => Poly.Slice(f.Start, f.End, closed: false, connect: true)));
+		else result.AddRange(mFrags.Select(f => Poly.Slice(f.Start, f.End, iNeverClose: true)));
 
 		// If result is closed in a loop, join the last piece with the first.
 		// The loop will likely be in two parts, since start is at the "seam" of the Pline.

@@ -91,7 +91,8 @@ namespace Flux {
       /// <summary>
       /// Marks the count of layers and must stay last.
       /// </summary>
-      _Final_
+      _Final_,
+      Unspecified
       }//enum
 
    }//namespace

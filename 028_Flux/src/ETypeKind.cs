@@ -3,6 +3,6 @@ namespace Flux {
     /// <summary>
     /// Unknown is the zero default.
     /// </summary>
-    Unknown, Class, Struct, Primitive, List, Dict, Enum, ByteArray, IArray
+    Unknown, Class, Struct, Primitive, List, Dict, Enum, ByteArray, IArray, Special
   } // ETypeKind
 }

@@ -66,9 +66,7 @@ namespace Flux {
             if (pts.Count <= 3) return true;
             GetBasisPoints (pts, out var i0, out var i1, out var i2);
             PlaneDef pd = new PlaneDef (pts[i0], pts[i1], pts[i2]);
-            // The result is true as soon as pd.Valid holds, so the distance test runs only when
-            // the plane is not valid.
-            return (pd.Valid || pts.All (pt => pd.Dist (pt) <= fThreshold));
+            return (pd.Valid && pts.All (pt => pd.Dist (pt) <= fThreshold));
         }
 
         /// <summary>

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Input;
 using System.Windows.Interop;
 
 using KeyHandler = System.Func<System.Windows.Input.Key, bool>;

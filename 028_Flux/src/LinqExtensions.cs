@@ -1284,7 +1284,7 @@ namespace Flux
             Bound2 res = Bound2.Empty;
 
             foreach (var pline in plines)
-                res = res.Union(pline.Bound);
+                res.Union(pline.Bound);
             return res;
         }
     }

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace Flux;
 
+using Dir = EWinding;
+
 public partial class Mesh3
 {
     

@@ -226,7 +226,7 @@ namespace Flux
 				for ( int i = Rows - 1 ; i >= 0 ; i-- )
 				{
 					var part  = Cols.Generate().Select( a => mCtrl[a * rows + i] ).ToList();
-					if ( !Geo.AreLinear( part ) )
+					if ( !Geo.AreLinear( part, 1E-6 ) )
 					{
 						isLinearV = false;
 						break;
@@ -244,7 +244,7 @@ namespace Flux
 				for ( int i = Cols - 1 ; i >= 0 ; i-- )
 				{
 					var part  = Rows.Generate().Select( a => mCtrl[i * rows + a] ).ToList();
-					if ( !Geo.AreLinear( part ) )
+					if ( !Geo.AreLinear( part, 1E-6 ) )
 					{
 						isLinearU = false;
 						break;

@@ -66,7 +66,7 @@ namespace Flux
                     continue;
                 }
 
-                Add(new(seg, p, nSeg));
+                Add(new OEdge(seg, p, nSeg));
             }
         }
 

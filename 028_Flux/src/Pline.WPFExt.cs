@@ -3,7 +3,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 #region global using Ambiguities
-using GlobalAmbiguities;
 using Brush = System.Windows.Media.Brush;
 using Path = System.Windows.Shapes.Path;
 using Pen = System.Windows.Media.Pen;
@@ -225,7 +224,7 @@ public static class PlineExtensions
         double overlap = 0.0;
         Point2 start = new Point2(range.Min, dY);
         Point2 end = new Point2(range.Max, dY);
-        var xs = plines.SelectMany(b => b.GetIntersections(start, end)).Select(a=>a.Item1.X).ToList();
+        var xs = plines.SelectMany(b => b.GetIntersections(start, end, false)).Select(a=>a.Item1.X).ToList();
         // When includeEndPoints is set, a range end that lies inside a pline is added as an extra
         // crossing so the pairing stays balanced.
         if(includeEndPoints && plines.Any(a=>a.Contains(start)==1))

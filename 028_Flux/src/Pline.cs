@@ -2,6 +2,7 @@ namespace Flux;
 
 using System.Text;
 using static Painting;
+using static CodingError;
 
 [AuPrimitive]
 public class Pline
@@ -449,7 +450,7 @@ public class Pline
 
 	public IEnumerable<Pline> CleanupLoops()
 	{
-		return PlineBoolean.DoOperation(PlineBoolean.EOp.LoopClean, this);
+		return PlineBoolean.DoOperation(PlineBoolean.EOp.LoopClean, new[] { this });
 	}
 
 	public bool Crossing(Bound2 rect)

@@ -77,7 +77,7 @@ namespace Flux
                             cb = GetP();
                         // The value is in quarter turns: 1 gives 90 degrees, so the bulge is
                         // tan(22.5 degrees), about 0.414.
-                        var ang = GetD() * double.Pi / 2;
+                        var ang = GetD() * Math.PI / 2;
                         p.AddB(cp, cb, Math.Tan(ang / 4));
                         cp = cb;
                         break;
@@ -100,7 +100,7 @@ namespace Flux
                         var ang1 = Geo.Asin(cp.DistTo(cb) / (2 * radius)) * 2;
                         // The large-arc flag takes the complementary sweep, so the bulge exceeds
                         // 1.
-                        if (big) ang1 = 2 * double.Pi - ang1;
+                        if (big) ang1 = 2 * Math.PI - ang1;
                         var bulge = Math.Tan(ang1 / 4);
                         // A positive bulge is counter-clockwise, so a clockwise flag flips the
                         // sign.

@@ -5,6 +5,7 @@ using static MiscExtensions1;
 using static Geo;
 using static DoubleExtensions;
 using static BA;
+using static System.Math;
 
 
 /// <summary>

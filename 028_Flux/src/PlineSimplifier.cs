@@ -1,5 +1,9 @@
 namespace Flux;
 
+using static System.Math;
+using static Geo;
+using static Painting;
+
 /// <summary>
 /// Discretizes and simplifies a pline
 /// </summary>

@@ -30,7 +30,7 @@ namespace Flux
                 foreach (var pl in (i == 0 ? ground : body))
                 {
                     // Curved segments are rejected; only straight edges are handled.
-                    if (pl.HasCurves) Except.CodingError();
+                    if (pl.HasCurves) Except.CodingError(CodingError.E.NotSupported);
                     foreach (var s in pl.Segs)
                     {
                         var a = s.A;

@@ -45,7 +45,7 @@ public struct Point2f
     }
 
     public static explicit operator Point2f(Point3 pt) => new Point2f(pt.X, pt.Y);
-    public static explicit operator Point2f(Point2 pt) => new Point2f(pt.X, pt.Y);
+    public static implicit operator Point2f(Point2 pt) => new Point2f(pt.X, pt.Y);
     public static implicit operator Point2(Point2f pt) => new Point2((double)pt.X, (double)pt.Y);
     /// <summary>
     /// The result carries the float differences widened to double.

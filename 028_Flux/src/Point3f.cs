@@ -100,7 +100,7 @@ public struct Point3f
 	public readonly string ToS(int n) => $"{X.ToS(n)},{Y.ToS(n)},{Z.ToS(n)}";
 
 	public static implicit operator Point3(Point3f pt) => Geo.P3(pt.X, pt.Y, pt.Z);
-	public static explicit operator Point3f(Point3 pt) => new(pt.X, pt.Y, pt.Z);
+	public static implicit operator Point3f(Point3 pt) => new(pt.X, pt.Y, pt.Z);
 
 	public static explicit operator Point2(Point3f p) => new(p.X, p.Y);
 	public static Point3f operator+(Point3f p, Vector3f v)=> new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);

@@ -1,5 +1,7 @@
 namespace Flux;
 
+using static System.Math;
+
 /// <summary>
 /// A fast point-in-pline test, for many queries against an outline that doesn't change.
 ///

@@ -1,4 +1,3 @@
-using TalneVo.Cadlib;
 
 namespace Flux;
 

@@ -512,7 +512,7 @@ public struct Segment
     {
         get {
             // A full circle sweeps a whole turn even though its start and end angles coincide.
-            if (IsCircle) return Math.Tau;
+            if (IsCircle) return Geo.TwoPI;
             GetStartAndEndAngles(out double ang1,out double ang2);
             return Math.Abs(ang2-ang1);
         }
@@ -670,13 +670,13 @@ public struct Segment
     {
         if (seg.IsCurved)
         {
-            var s = new Segment(seg.A*xfm,seg.Midpoint*xfm,seg.B*xfm);
+            var s = new Segment((Point2)(seg.A*xfm),(Point2)(seg.Midpoint*xfm),(Point2)(seg.B*xfm));
             // The three-point constructor recomputes center, direction and circle flags from the
             // transformed points, so only the marking flags are copied.
             s.mFlags |= seg.mFlags&(EFlags.Tagged|EFlags.Continuation|EFlags.Covered|EFlags.Overlap); // The new segment has its own center / circle flags.
             return s;
         }
-        return new Segment(seg.A*xfm,seg.B*xfm) { mFlags = seg.mFlags };
+        return new Segment((Point2)(seg.A*xfm),(Point2)(seg.B*xfm)) { mFlags = seg.mFlags };
     }
 
     public static Segment operator -(Segment seg)
@@ -706,11 +706,11 @@ public struct Segment
             var xqa = qn*Math.PI/2.0;
             if (IsCCW)
             {
-                if (xqa < a1) xqa += Math.Tau;
+                if (xqa < a1) xqa += Geo.TwoPI;
             }
             else
             {
-                if (xqa > a1) xqa -= Math.Tau;
+                if (xqa > a1) xqa -= Geo.TwoPI;
             }
             var lie = (xqa-a1)/dif;
             if (lie > lieFudge && lie < 1.0-lieFudge)
@@ -825,16 +825,16 @@ public struct Segment
             // A full circle has A equal to B, so both angles match and the sweep must be forced to
             // a whole turn.
             if (IsCircle)
-                a2 = a1+Math.Tau;
+                a2 = a1+Geo.TwoPI;
             else if (a2 < a1)
-                a2 += Math.Tau;
+                a2 += Geo.TwoPI;
         }
         else
         {
             if (IsCircle)
-                a2 = a1-Math.Tau;
+                a2 = a1-Geo.TwoPI;
             else if (a2 > a1)
-                a2 -= Math.Tau;
+                a2 -= Geo.TwoPI;
         }
     }
 

@@ -16,6 +16,7 @@ namespace Flux {
     /// shapes.
     /// </summary>
     Form3, Form4, Form5, Form8, Form11, Form14, Form15, Form17, Form19, Form20, Form22, Form23, Form24, Form27, Form28,
-    Form29, Form31, Form35, Form37, Form38, Form39, Form40
+    Form29, Form31, Form35, Form37, Form38, Form39, Form40,
+    Freeform, IsoscelesTrapezoid, Diamagraph, Erehwon, Form43, Form50, Form51
   } // ShapeId
 }

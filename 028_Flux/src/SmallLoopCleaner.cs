@@ -1,5 +1,7 @@
 namespace Flux;
 
+using static System.Math;
+
 public class SmallLoopCleaner
 {
 	static List<Segment> mSegs = new();

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using static MiscExtensions1;
+using static Flux.MiscExtensions1;
 
 namespace Flux {
 	/// <summary>

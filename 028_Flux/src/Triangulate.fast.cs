@@ -71,7 +71,7 @@ public class FastTriangulator
     {
       poly.IsOuter = true;
       poly.Cleanup();
-      if (poly.Winding == Winding.Clockwise) poly.Reverse();
+      if (poly.Winding == EWinding.CW) poly.Reverse();
     }
 
     // O(n^2) containment test. Any loop whose first point lies inside, or on, another loop's
@@ -394,8 +394,8 @@ public class FastTriangulator
               double pa = B.AngleTo(A);
               // Angles are shifted into [0, 2pi) so the turn between the two edges compares
               // without wrapping.
-              if (na < 0) na += Constants.TWOPI;
-              if (pa < 0) pa += Constants.TWOPI;
+              if (na < 0) na += Geo.TwoPI;
+              if (pa < 0) pa += Geo.TwoPI;
               vertex.Kind = pa > na ? EKind.Start : EKind.Split;
             }break;
           case 10: 
@@ -404,8 +404,8 @@ public class FastTriangulator
               double pa = B.AngleTo(C);
               // Same comparison as above, but shifted into (-2pi, 0) for the opposite sweep
               // direction.
-              if (na >= 0) na -= Constants.TWOPI;
-              if (pa >= 0) pa -= Constants.TWOPI;
+              if (na >= 0) na -= Geo.TwoPI;
+              if (pa >= 0) pa -= Geo.TwoPI;
               vertex.Kind = pa > na ? EKind.Merge : EKind.End;
             }break;
         }

@@ -1,4 +1,4 @@
-using static BA;
+using static Flux.BA;
 
 namespace Flux;
 public class UILayer {

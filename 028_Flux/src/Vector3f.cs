@@ -76,7 +76,7 @@ public struct Vector3f
 		return new Vector3f(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 	}
 
-	public static explicit operator Vector3f(Vector3 pt)
+	public static implicit operator Vector3f(Vector3 pt)
 	{
 		return new Vector3f(pt.X, pt.Y, pt.Z);
 	}

@@ -54,7 +54,7 @@ public struct Vector3h
 		return ToString();
 	}
 
-	public static explicit operator Vector3h(Vector3f pt)
+	public static implicit operator Vector3h(Vector3f pt)
 	{
 		return new Vector3h(pt.X, pt.Y, pt.Z);
 	}

@@ -2,7 +2,7 @@ using System;
 
 namespace Flux.Hula;
 
-public class Hoops
+public partial class Hoops
 {
     /// <summary>
     ///   Aborts the load process (Set from the LoadCb callback)

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Flux.Hula
 {
-	public struct TessFace
+	public partial struct TessFace
 	{
 		public EUsed	Used;
 		/// <summary>
@@ -49,7 +49,7 @@ namespace Flux.Hula
 		public double	V1;
 	}
 
-	public struct Transform
+	public partial struct Transform
 	{
 		public byte		Behavior;
 		public Vec3		Org; 
@@ -80,6 +80,10 @@ namespace Flux.Hula
 		Parabola = 24,
 		Polyline = 25,
 		Transform = 26,
+		// Names of the upper-case API
+		LINE = Line, CIRCLE = Circle, NURB = Nurb, ELLIPSE = Ellipse, HYPERBOLA = Hyperbola,
+		PARABOLA = Parabola, POLYLINE = Polyline, UNMANAGED = Unknown,
+		POLYNURB = 101, POLYCIRCLE = 102, DEFINED = 103,
 	}
 
 	public enum ESurface
@@ -104,6 +108,11 @@ namespace Flux.Hula
 		Torus = 92,
 		Transform = 93,
 		Blend04 = 94,
+		// Names of the upper-case API
+		PLANE = Plane, CONE = Cone, CYLINDER = Cylinder, TORUS = Torus, NURB = Nurb, SPHERE = Sphere,
+		REVOLVED = Revolution, TRANSLATIONAL = Extrusion, RULED = Ruled, UNMANAGED = Unknown,
+		OFFSET = Offset, BLENDED_EDGE = Blend02, BLEND01 = Blend01, PIPE = Pipe,
+		NUBUS = 101, QUILT = 102, SWUNG = 103,
 	}
 
 	public enum ETess
@@ -126,5 +135,7 @@ namespace Flux.Hula
 		Medium = 2,
 		High = 3,
 		ExtraHigh = 4,
+		/// <summary>The level suited to display.</summary>
+		OGL = 5,
 	}
 }

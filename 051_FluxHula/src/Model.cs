@@ -216,7 +216,10 @@ public class Model
         /// <summary>
         ///   Unused modeler
         /// </summary>
-        XML = 44
+        XML = 44,
+
+        // Names of the upper-case API
+        ACIS = Acis, STEP = Step, InventorIPT = Inventor, NXJT = Jt, ACIS_SAB = 45,
     }
 
     /// <summary>

@@ -27,7 +27,10 @@ public class RepItem
         PolyWire = 238,
         Set = 239,
         CoordSystem = 240,
-        CoordSystemItem = 241
+        CoordSystemItem = 241,
+        // Names of the upper-case API
+        BREP = BRepModel, BREP_MODEL = BRepModel, SET = Set, REP_ITEM_SET = Set, TSET = PolyBRepModel,
+        CURVE = Curve, TESS = PolyWire, GRID = PointSet,
     }
 
     /// <summary>

@@ -38,7 +38,7 @@ public class Tess3D
 ///   TessFace Container object
 /// </summary>
 /// <seealso cref="Hoops.GetTess3D" />
-public class TessFace
+public class TessFaceStarts
 {
     /// <summary>
     /// Start offsets of this face's data in the parent Tess3D index arrays. A face's triangles run

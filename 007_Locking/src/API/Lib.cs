@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Locking.API;
 using Locking.Net;
-using LUtil;
-using LUtil.Net;
 using Locking.UI;
-using ELockError = LUtil.ELockError;
 
 namespace Locking.API
 {
@@ -20,7 +17,7 @@ namespace Locking.API
         public static ILockSrc InitSession(this ILockSrc src)                                                  => Lock.InitSession(src);
         public static ILockSrc InitSession(this ILockSrc src, ELockSession session)                            => Lock.InitSession(src, session);
 
-        public static ELockError FetchLicenseRevision(this Lock L, out int rv)                                => LUtil.LUtil.GetLicenseRevision(L.Serial, out rv);
+        public static ELockError FetchLicenseRevision(this Lock L, out int rv)                                => LUtil.GetLicenseRevision(L.Serial, out rv);
 
         public static Lock?       Register(this Product product)                                               => Lock.Register(product);
         public static Lock?       Register(this Product product, string serial, string username, string email, LockFile file) => Lock.Register(product, serial, username, email, file);
@@ -40,6 +37,12 @@ namespace Locking.API
         }
 
         public static bool        OK(this ELockError err) => err == ELockError.OK;
+
+        /// <summary> Registration input: a serial must be given for a product. </summary>
+        internal static bool      CheckSerial(this string serial, Product product)                           => !serial.IsBlank() && product.ProductID != 0;
+        /// <summary> Registration input: a user name and an e-mail address of the form name@domain.tld. </summary>
+        internal static bool      CheckUser(this string user, string email)                                  => !user.IsBlank() && !email.IsBlank()
+                                                                                                                 && System.Text.RegularExpressions.Regex.IsMatch(email.Trim(), @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
 
         public static readonly bool Developer = false;
 

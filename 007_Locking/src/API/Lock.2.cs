@@ -49,6 +49,9 @@ namespace Locking.API
         LicenseUpdated,                         // Floating license details updated (by BLM/VFA/Token manager)
         SerialDeactivated,                      // used serial revoked
         LicenseLeaseExpired,                    // Floating license lease expired
+        LicenseExpired,                         // license file expired (by network time) while in use
+        LicenseCorrupted,                       // license file no longer readable while in use
+        NOLICENSE = MissingLicenseFile,
         /// <summary>
         /// Set explicitly to -1 so it stays outside the ordered range of real results.
         /// </summary>
@@ -62,5 +65,9 @@ namespace Locking.API
         Auto,
         Explicit, // From checkin/out API
         Metalock, // From checkin/out API with metalock lease session
+        // Names used by applications and servers; they run as Auto sessions.
+        Silent = Auto,
+        DefaultUI = Auto,
+        Fennoza = Auto,
     }
 }

@@ -6,8 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Locking.Net;
-using LUtil;
-using LUtil.Net;
+using static Locking.LUtil;
 using Locking.UI;
 using AppDomain = System.AppDomain;
 
@@ -98,6 +97,8 @@ namespace Locking.API
         public bool      Release(int feature, int product = 0) => License.Release(PID(product), feature);
 
         public static bool IsFloating    => LockSource is LockUrl;
+        /// <summary> True when the licence last used in this process is valid. </summary>
+        public static bool IsAegisLicensed() => Current.IsOK();
         bool CanValidateSession          => LockSession != ELockSession.Explicit;
 
         /// <summary>
@@ -245,14 +246,14 @@ namespace Locking.API
                     IPC.SetLocalUrl(url);
                     // The floating path also clears mEnsureLocal, since a floating licence is
                     // expected here.
-                    mLicense = LUtil.LUtil.GetLicense(url, LockSession);
+                    mLicense = LUtil.GetLicense(url, LockSession);
                     mEnsureLocal = false;
                 }
                 else
                 {
                     var file = LockSource as LockFile;
                     IPC.ResetUrl();
-                    mLicense = LUtil.LUtil.GetLicense(file, false);
+                    mLicense = LUtil.GetLicense(file, false);
                     // A floating licence read from a local file is rejected when a local licence
                     // was required.
                     if (mEnsureLocal && mLicense.Flags.HasFlag(EFlags.Floating))
@@ -298,7 +299,7 @@ namespace Locking.API
             return src;
         }
 
-        public static bool       Ping(LockUrl? url = null) => LUtil.LUtil.Ping();
+        public static bool       Ping(LockUrl? url = null) => LUtil.Ping();
 
         public static Lock? Register(Product product)
         {
@@ -331,8 +332,8 @@ namespace Locking.API
 
             try
             {
-                request = LUtil.LUtil.MakeLicenseRequest(product.ProductID, username, email, serial);
-                if (LUtil.LUtil.Activate(request, file))
+                request = LUtil.MakeLicenseRequest(product.ProductID, username, email, serial);
+                if (LUtil.Activate(request, file))
                 {
                     // Cleared on success so nothing is saved.
                     request = null;
@@ -359,9 +360,9 @@ namespace Locking.API
 
             try
             {
-                var request = LUtil.LUtil.MakeLicenseRequest(product.ProductID, username, email, serial);
+                var request = LUtil.MakeLicenseRequest(product.ProductID, username, email, serial);
                 // This async path never saves the request on failure.
-                return await LUtil.LUtil.ActivateAsync(request, file) ? new Lock(product) : null;
+                return await LUtil.ActivateAsync(request, file) ? new Lock(product) : null;
             }
             catch (LockException ex) { throw ex; }
             catch (Exception ex) { throw new LockException(ELockError.Unknown, ex.Message); }
@@ -372,7 +373,7 @@ namespace Locking.API
             try
             {
                 // iRenew false releases the serial instead of renewing it.
-                return iRenew ? await LUtil.LUtil.RenewAsync(serial, file) : await LUtil.LUtil.ReleaseAsync(serial, file);
+                return iRenew ? await LUtil.RenewAsync(serial, file) : await LUtil.ReleaseAsync(serial, file);
             }
             catch (LockException ex) { throw ex; }
             catch (Exception ex) { throw new LockException(ELockError.Unknown, ex.Message); }
@@ -381,7 +382,7 @@ namespace Locking.API
         {
             try
             {
-                return iRenew ? LUtil.LUtil.Renew(serial, file) : LUtil.LUtil.Release(serial, file);
+                return iRenew ? LUtil.Renew(serial, file) : LUtil.Release(serial, file);
             }
             catch (LockException ex) { throw ex; }
             catch (Exception ex) { throw new LockException(ELockError.Unknown, ex.Message); }

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Locking.Net;
-using LUtil;
-using LUtil.Net;
 using Log = Locking.Net.Log;
 
 namespace Locking.API

@@ -55,7 +55,8 @@ namespace Locking.API
         {
             Any,
             Tcp,
-            Http
+            Http,
+            AE200 = Tcp,
         }
     }
 

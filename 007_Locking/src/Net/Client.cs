@@ -70,7 +70,7 @@ namespace Locking.Net
             {
                lock (_Sync)
                {
-                  if ((sIt != null) && (sIt.ConnectedOn != IPC.Url.Type))
+                  if ((sIt != null) && (sIt.ConnectedOn != IPC.Url.Type || sIt.Endpoint.Address.Uri != IPC.GetAddress(null)))
                   {
                      DoShutdown(null);
                      sIt = null;

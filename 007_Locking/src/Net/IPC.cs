@@ -15,7 +15,8 @@ namespace Locking.Net
          get { lock (_Sync) return sUrl; }
          private set { lock (_Sync) sUrl = value; }
       }
-      public static readonly LockUrl CloudDefault = new LockUrl(Lib.Developer ? "localhost" : "licensing.example", 7567, LockUrl.EType.Any);
+      // The licensing host may be set in the environment variable AegisLicensingHost (e.g. 127.0.0.1).
+      public static readonly LockUrl CloudDefault = new LockUrl(Lib.Developer ? "localhost" : Environment.GetEnvironmentVariable("AegisLicensingHost") ?? "licensing.example", 7567, LockUrl.EType.Any);
 
 
       private static LockUrl sUrl = CloudDefault;
@@ -78,7 +79,7 @@ namespace Locking.Net
          };
          binding.MaxReceivedMessageSize = binding.MaxBufferPoolSize = binding.MaxBufferSize = int.MaxValue;
          binding.MaxConnections = 100;
-         binding.ReliableSession.Enabled = false;
+         binding.ReliableSession?.Enabled = false;
          binding.ReaderQuotas.MaxArrayLength = binding.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
          binding.ReaderQuotas.MaxDepth = 64;
          binding.ReaderQuotas.MaxNameTableCharCount = 16384;

@@ -140,7 +140,7 @@ namespace Locking.Net
                 return f && n > 0;
             }
 
-            internal void Log(bool exit, bool aborted = false)
+            internal void Log(bool exit = false, bool aborted = false)
             {
                 try {
                     if (Application.IsBlank()) return;
@@ -163,8 +163,8 @@ namespace Locking.Net
         public LocalService() {
             var ctx = OperationContext.Current;
             var p = ctx.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
-            mSessionID = (p.Address + '[' + ctx.SessionId + ']').Replace(" ", "");
-            mClientIP = p.Address;
+            mSessionID = (p?.Address + '[' + ctx.SessionId + ']').Replace(" ", "");
+            mClientIP = p?.Address;
         }
         #endregion
 
@@ -274,7 +274,7 @@ namespace Locking.Net
                     session.Log(false);
                     StringBuilder sb = new StringBuilder();
                     sb.AppendLine("1");
-                    LR res = Lic.CheckProduct(pid, ver);
+                    LE res = Lic.CheckProduct(pid, ver);
                     sb.AppendLine(Lic.ProductID.ToString() ?? "");
                     sb.AppendLine(Lic.ProductName);
                     sb.AppendLine(Lic.Serial);
@@ -282,7 +282,7 @@ namespace Locking.Net
                     sb.AppendLine(Lic.Email);
                     sb.AppendLine($"{(int)Lic.Flags}");
                     sb.AppendLine(Lic.Expiry.ToString("yyyyMMdd"));
-                    if (res == LR.OK) res = Lic.Status;
+                    if (res == LE.OK) res = Lic.Status;
                     sb.AppendLine(((int)res).ToString() ?? "");
                     sb.AppendLine(Lic.ProductVersion.ToString());
                     return Pack(ERR.OK, sb.ToString());
@@ -359,8 +359,8 @@ namespace Locking.Net
         internal static bool Start(LockFile file)
         {
             GetLicense(file);
-            if (L != null && L.Status != LR.OK && Environment.UserInteractive)
-                RegisterDlg.Run(file);
+            if (L != null && L.Status != LE.OK && Environment.UserInteractive)
+                ShowRegisterDlg();
             Log.Trace += x => { lock(sLog) { sLog.Add(x); if (sLog.Count > 300) { var a = sLog.Skip(50).ToArray(); sLog.Clear(); sLog.AddRange(a); } } };
             Console.WriteLine("Starting service...");
             string type = "Locking.Net.ILocking";
@@ -389,6 +389,9 @@ namespace Locking.Net
                 return true;
             }
             return false;
+
+            // The dialog (WPF) is in its own method, so the service also starts where WPF is not installed.
+            void ShowRegisterDlg() => RegisterDlg.Run(file);
         }
         #endregion
 
@@ -612,7 +615,7 @@ namespace Locking.Net
         }
 
         private static DateTime LastTime {
-            get => (sLastTime ??= Stg.Get(TimeKey, DateTime.MaxValue)).Value;
+            get => (sLastTime ??= Stg.Get(TimeKey, DateTime.MaxValue));
             set {
                 sLastTime = value;
                 sLocalLast = DateTime.Now;

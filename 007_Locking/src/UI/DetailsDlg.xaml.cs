@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Locking.API;
-using static Locking.API.LicenseManager;
 
 namespace Locking.UI
 {

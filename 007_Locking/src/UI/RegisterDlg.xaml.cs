@@ -421,11 +421,21 @@ namespace Locking.UI
             {
                 // Without a dispatcher, a thread-pool timer is used and the action runs off the UI
                 // thread.
-                disp = disp ?? System.Windows.Application.Current?.Dispatcher;
+                disp = disp ?? AppDispatcher();
                 st = disp == null ? (SlidingTimer)new ThreadTimer(act, ms) : new WPFTimer(act, ms, disp);
                 lock (sActive)
                     sActive[act] = st;
             }
+        }
+
+        /// <summary>
+        /// The WPF application's dispatcher, or null where there is none or WPF is not installed.
+        /// </summary>
+        static System.Windows.Threading.Dispatcher AppDispatcher()
+        {
+            try { return Current(); }
+            catch (FileNotFoundException) { return null; }
+            static System.Windows.Threading.Dispatcher Current() => System.Windows.Application.Current?.Dispatcher;
         }
 
         public static void Cancel(Action act)

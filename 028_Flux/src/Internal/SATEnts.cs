@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System;
-using static Flux.TD;
 using static System.Math;
 using static System.FormattableString;
 

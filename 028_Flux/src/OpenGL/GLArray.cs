@@ -94,22 +94,22 @@ namespace Flux.OpenGL
 
         public void AddIdx(uint idx) => mIndex.Add(idx);
 
-        public unsafe void AddPos(Point2f pt, bool addIdx)
+        public unsafe void AddPos(Point2f pt, bool addIdx = false)
         {
             uint idx = Add((byte*)&pt, 8);
             if (addIdx) mIndex.Add(idx);
         }
 
-        public void AddPos(Point2 pt, bool addIdx) => AddPos((Point2f)pt, addIdx);
+        public void AddPos(Point2 pt, bool addIdx = false) => AddPos((Point2f)pt, addIdx);
 
-        public unsafe uint AddPos(Point3f pt, bool addIdx) 
+        public unsafe uint AddPos(Point3f pt, bool addIdx = false) 
         {
             uint idx = Add((byte*)&pt, 12);
             if(addIdx) mIndex.Add(idx);
             return idx;
         }
 
-        public void AddPos(Point3 pt, bool addIdx) => AddPos((Point3f)pt, addIdx);
+        public void AddPos(Point3 pt, bool addIdx = false) => AddPos((Point3f)pt, addIdx);
         public unsafe uint AddPosNormal(Point3f position, Vector3h normal)
         {
             uint idx = Add((byte*)&position, 12);

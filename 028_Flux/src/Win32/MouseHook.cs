@@ -135,7 +135,7 @@ namespace Flux.Win32
 			/// </summary>
 			public MouseStruct ToMouseStruct() => new MouseStruct
 			{
-				Point = this.Point,
+				Point = new Point(this.Point.X, this.Point.Y),
 				MouseData = IntPtr.Size == 4 ? MouseData_x86 : MouseData_x64,
 				Timestamp = Environment.TickCount
 			};

@@ -7,8 +7,7 @@ using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using LUtil;
-using LUtil.Net;
+using Locking.UI;
 using Locking.Net;
 
 namespace Locking.API.MetaCAM

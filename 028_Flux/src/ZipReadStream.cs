@@ -1,0 +1,48 @@
+namespace Flux;
+
+/// <summary>
+/// Read-only stream over a zip entry that knows the entry's length. Each Read fills the buffer
+/// as far as the entry allows.
+/// </summary>
+public sealed class ZipReadStream : Stream
+{
+    readonly Stream mInner;
+    readonly long mLength;
+    long mPos;
+
+    public ZipReadStream(Stream inner, long length)
+    {
+        mInner = inner;
+        mLength = length;
+    }
+
+    public override bool CanRead => true;
+    public override bool CanSeek => false;
+    public override bool CanWrite => false;
+    public override long Length => mLength;
+    public override long Position { get => mPos; set => throw new NotSupportedException(); }
+
+    public override int Read(byte[] buffer, int offset, int count)
+    {
+        int total = 0;
+        while (total < count)
+        {
+            int n = mInner.Read(buffer, offset + total, count - total);
+            if (n <= 0) break;
+            total += n;
+        }
+        mPos += total;
+        return total;
+    }
+
+    public override void Flush() { }
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+    public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) mInner.Dispose();
+        base.Dispose(disposing);
+    }
+}
