@@ -21,8 +21,8 @@ class Program
         List<string> actualArgs;
         try
         {
-            _logger = SimpleLog.Log.Initialize(SharedData.It.LogFilename, LogLevel.Info);
-            _logger.Log($"App execution started with arguments: '{String.Join(", ", args)}'", LogLevel.Info);
+            _logger = SimpleLog.Log.Initialize(SharedData.It.LogFilename, LogLevel.Information);
+            _logger.Log($"App execution started with arguments: '{String.Join(", ", args)}'", LogLevel.Information);
         }
         catch (Exception ex)
         {
@@ -54,7 +54,7 @@ class Program
         var tmpExePath = Path.Combine(OrbiterEndpoints.TempPath, OrbiterEndpoints.LiteExeName);
 
         var currentExe = Process.GetCurrentProcess();
-        var _destPath = currentExe.MainModule.FileName;
+        var _destPath = System.Reflection.Assembly.GetEntryAssembly().Location;
         var args = $"SELF_UPDATE {currentExe.Id} \"{_destPath}\"";
 
         Process.Start(tmpExePath, args);
@@ -97,12 +97,28 @@ class Program
             }
         }
 
-        var srcPath = Process.GetCurrentProcess().MainModule?.FileName ?? "";
+        var srcPath = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? "";
         var destPath = args.Skip(2).First();
 
         // Overwrites the old executable with the running one. This only succeeds once the old
         // process has released the file.
         File.Copy(srcPath, destPath, true);
+    }
+
+    /// <summary>
+    /// Other copies of this tool. Under Mono they are named after the runtime, not the tool, so
+    /// there they are found by the program file their command line runs.
+    /// </summary>
+    static IEnumerable<Process> ProcessesOfThisProgram(Process currentProcess)
+    {
+        if (Type.GetType("Mono.Runtime") == null)
+            return Process.GetProcessesByName(currentProcess.ProcessName);
+        var exeName = Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location);
+        return Process.GetProcesses().Where(p =>
+        {
+            try { return Path.GetFileName(File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-"))) == exeName; }
+            catch { return false; }
+        });
     }
 
     /// <summary>
@@ -176,7 +192,7 @@ class Program
         {
             // A true result means a newer build was downloaded. LaunchUpdate then hands over to it
             // and this process exits before running the command.
-            if (await orbiterClient.DownloadOrbiterLatestAsync(OrbiterBuildType.alpha))
+            if (await orbiterClient.DownloadOrbiterLatestAsync(OrbiterBuildType.EXE))
                 LaunchUpdate();
         }
 
@@ -188,7 +204,7 @@ class Program
         }
         else if (operation == OrbiterOperations.SelfUpdate)
         {
-            ApplyUpdate(args);
+            ApplyUpdate(actualArgs);
         }
         else if (operation == OrbiterOperations.Ping)
         {
@@ -285,7 +301,7 @@ class Program
             {
                 var currentProcess = Process.GetCurrentProcess();
                 // Matches every process with the same name, excluding this one.
-                foreach (var otherProcess in Process.GetProcessesByName(currentProcess.ProcessName))
+                foreach (var otherProcess in ProcessesOfThisProgram(currentProcess))
                 {
                     if (otherProcess != null && !otherProcess.HasExited && otherProcess.Id != currentProcess.Id)
                     {
@@ -333,7 +349,7 @@ class Program
 
                 try
                 {
-                    build = await orbiterClient.GetProductVersionAsync(productName, internalBuild: internalBuild, isRecommended: isRecommended);
+                    build = await orbiterClient.GetProductVersionAsync(productName, isInternal: internalBuild, latestRecommended: isRecommended);
                     if (build == null)
                     {
                         Environment.Exit(5);

@@ -17,6 +17,18 @@ public enum OrbiterOperations
     DELETE,
     SELF_UPDATE,
     KILL_ALL,
+    // The same operations under the names Orbiter.Lite uses ('kill' closes its other copies).
+    Version = VERSION,
+    Ping = PING,
+    Check = CHECK,
+    Download = DOWNLOAD,
+    ApiKeyLogin = APIKEY_LOGIN,
+    AuthPing = AUTH_PING,
+    Upload = UPLOAD,
+    Update = UPDATE,
+    Delete = DELETE,
+    SelfUpdate = SELF_UPDATE,
+    Kill = KILL_ALL,
 }
 
 /// <summary>
