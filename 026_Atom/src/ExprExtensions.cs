@@ -14,7 +14,7 @@ namespace Atom
             ExpressionEvaluator.teResult evalResult = evaluator.Evaluate(expression, ref result);
 
             // Returns null unless evaluation succeeded and left exactly one root node.
-            if (evalResult != ExpressionEvaluator.teResult.eResult_Valid || evaluator.ExpressionOperands.Count != 1) //Single Node
+            if (evalResult != ExpressionEvaluator.teResult.eOK || evaluator.ExpressionOperands.Count != 1) //Single Node
             {
                 evaluator.ExpressionOperands = null;
                 return null;

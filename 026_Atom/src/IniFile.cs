@@ -340,6 +340,7 @@ namespace Atom
 
                     // Reassigning Section after Clear recomputes the header index for the reloaded
                     // lines.
+                    mSection = null;
                     Section = sec;
                 }
             }

@@ -121,6 +121,10 @@ namespace Atom
 			mIDType.Add(null);
 		}
 
+		// Type ids and names go out through the stream extensions, not through Write(Stream, Object).
+		static void Write(Stream stm, ushort v) { Extensions.Write(stm, v); }
+		static void Write(Stream stm, string s) { Extensions.Write(stm, s); }
+
 		public object DeepClone(object obj)
 		{
 			var mem = new System.IO.MemoryStream();

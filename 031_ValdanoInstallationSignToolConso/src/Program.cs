@@ -169,13 +169,15 @@ namespace Valdano.Installation.SignTool.Console
             }
 
 
-            var certificate = new X509Certificate2();
+            // The certificate is created by its constructor: Mono keeps X509Certificate2 immutable
+            // and throws on Import.
+            X509Certificate2 certificate;
             try
             {
                 // The first import tries an empty password so unprotected pfx files need no
                 // prompt; only a CryptographicException falls through to asking the user, and a
                 // wrong typed password throws out of the second import uncaught.
-                certificate.Import(options.PrivateKeyPath, "", X509KeyStorageFlags.Exportable);
+                certificate = new X509Certificate2(options.PrivateKeyPath, "", X509KeyStorageFlags.Exportable);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {
@@ -183,7 +185,7 @@ namespace Valdano.Installation.SignTool.Console
                 // not outlive this block.
                 using (var password = GetPassword())
                 {
-                    certificate.Import(options.PrivateKeyPath, password, X509KeyStorageFlags.Exportable);
+                    certificate = new X509Certificate2(options.PrivateKeyPath, password, X509KeyStorageFlags.Exportable);
                 }
             }
 

@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using SystemWrapper.IO;
+using Valdano.Annotations;
 using Valdano.Annotations.Code;
 using Valdano.Installation.Configuration;
 using Valdano.Installation.Interfaces.Services.Inventory;

@@ -8,6 +8,7 @@ namespace Valdano.Installation.Component
 
    using Valdano.Annotations.Code;
    using Valdano.Installation.Component.Interface;
+   using Valdano.Installation.Component.Services;
    using Valdano.Installation.Interfaces.XmlHelpers;
    using Valdano.Installation.Log;
 

@@ -7,6 +7,7 @@ namespace Valdano.Installation.Component
 
    using Valdano.Annotations.Code;
    using Valdano.Installation.Component.Interface;
+   using Valdano.Installation.Component.Services;
    using Valdano.Installation.Interfaces.XmlHelpers;
 
 
@@ -47,7 +48,7 @@ namespace Valdano.Installation.Component
             // the condition in the attribute
             var attributeCondition = attribute.AsBoolean();
 
-            var existingCondition = target.Attribute("Condition").AsBoolean();
+            var existingCondition = target.Attribute("Condition").AsBoolean(true);
 
             target.SetAttributeValue(
                "Condition", (existingCondition && attributeCondition).ToString(CultureInfo.InvariantCulture));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Valdano.Installation.Component.Interface;
+using Valdano.Installation.Component.Services;
 using TiLogger = Valdano.Installation.Log.TiLogger;
 
 namespace Valdano.Installation.Component

@@ -9,7 +9,6 @@ using Valdano.Installation.Component.Interface.Actions;
 using Valdano.Installation.Component.Interface.Services;
 using Valdano.Installation.Component.Services;
 using Valdano.Installation.Interfaces;
-using Valdano.Installation.Interfaces.Annotations;
 using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Interfaces.Services.Inventory;
 using Valdano.Installation.Interfaces.XmlHelpers;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using Valdano.Annotations;
 using Valdano.Annotations.Code;
 using Microsoft.Win32;
 using Valdano.Installation.Component.Interface;

@@ -7,7 +7,6 @@ using System.Xml.XPath;
 using Valdano.Installation.Component.Interface;
 using Valdano.Installation.Component.Interface.Actions;
 using Valdano.Installation.Component.Interface.Services;
-using Valdano.Installation.Interfaces.Constants;
 using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Log;
 

@@ -8,8 +8,6 @@ using Valdano.Installation.Component.Interface;
 using Valdano.Installation.Component.Interface.Actions;
 using Valdano.Installation.Component.Interface.Services;
 using Valdano.Installation.Component.Services;
-using Valdano.Installation.Interfaces.CommittableActionsSupport;
-using Valdano.Installation.Interfaces.Constants;
 using Valdano.Installation.Interfaces.Exceptions;
 using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Interfaces.XmlHelpers;

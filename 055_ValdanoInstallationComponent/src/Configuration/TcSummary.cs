@@ -2,6 +2,7 @@ namespace Valdano.Installation.Component.Configuration
 {
     using System;
     using CompatibilityHelpers;
+    using Valdano.Annotations;
     using Valdano.Annotations.Code;
     using Valdano.Installation.Component.Configuration;
     using Valdano.Installation.Component.Interface;

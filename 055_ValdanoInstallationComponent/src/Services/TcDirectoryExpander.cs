@@ -93,6 +93,12 @@ namespace Valdano.Installation.Component.Services
 					: name)
 				.ToList();
 
+			// On Unix the root "/" is the first segment, as "C:\" is on Windows.
+			if (Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal) && splitPath.Count > 0)
+			{
+				splitPath[0] = "/" + splitPath[0];
+			}
+
 			if (isUncPath)
 			{
 				if (splitPath.Count > 1)
