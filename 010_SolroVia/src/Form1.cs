@@ -25,7 +25,7 @@ namespace SolroVia
 
             try
             {
-                metaCam = Marshal.GetActiveObject("MetaCAM5.Application.5");
+                metaCam = AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Marshal.GetActiveObject("MetaCAM5.Application.5");
             }
             catch (Exception)
             {

@@ -26,10 +26,10 @@ namespace SolroVia
 				{
 					var arr = Environment.GetCommandLineArgs();
 
-					// Element 0 of the command line arguments is the program path, so the copy
-					// below uses that path.
-					if (arr.Length > 0)
-						CFIN = arr[0];
+					// Element 1 of the command line arguments is the cf_in file, which the copy
+					// below keeps.
+					if (arr.Length > 1)
+						CFIN = arr[1];
 
 					var dt = DateTime.Now;
 					var newDTfmt = dt.ToString(" yyyy-MMMM-dd  hh-mm-ss.ff");

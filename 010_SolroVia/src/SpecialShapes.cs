@@ -1,4 +1,3 @@
-using AtomHi;
 using System.Collections.Generic;
 
 namespace SolroVia

@@ -158,7 +158,7 @@ namespace SolroVia
             }
             catch (Exception e)
             {
-                LogMessage("RegEx Error: " + e.Message, showmessage: true);
+                LogMessage("RegEx Error: " + e.Message, CreateCFINCopy: true);
             }
         }
     }

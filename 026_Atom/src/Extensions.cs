@@ -7,7 +7,7 @@ namespace Atom {
 	/// <summary>
 	/// Extension methods of the library: binary stream reading and writing (little-endian
 	/// primitives; strings as an int byte count, -1 for null, then UTF-8 bytes), primitive kinds,
-	/// flat indexing of multi-dimensional arrays, and a few collection helpers.
+	/// flat indexing of multi-dimensional arrays, and a few collection methods.
 	/// </summary>
 	public static class Extensions {
 

@@ -69,7 +69,7 @@ namespace XMigrate
             {
                 try
                 {
-                    object mcType = Marshal.GetActiveObject("MetaCAM5.Application.5");
+                    object mcType = AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Marshal.GetActiveObject("MetaCAM5.Application.5");
                     // Setting visible on the DLL's window
                     mcType.GetType().InvokeMember("Show", System.Reflection.BindingFlags.InvokeMethod, null, mcType, new object[] { 1 });
                     return mcType;
@@ -94,7 +94,7 @@ namespace XMigrate
         {
             try
             {
-                object mcType = Marshal.GetActiveObject("MetaCAM5.Application.5");
+                object mcType = AppDomain.CurrentDomain.GetData("MetaCAM5.Application.5") ?? Marshal.GetActiveObject("MetaCAM5.Application.5");
                 mcType.GetType().InvokeMember("Close", System.Reflection.BindingFlags.InvokeMethod, null, mcType, new object[] { });
             }
             catch (Exception)
@@ -108,7 +108,7 @@ namespace XMigrate
         /// </summary>
         int GetID(string file)
         {
-            int  a = file.LastIndexOf('\\');
+            int  a = file.LastIndexOfAny(new[] { '\\', '/' });
             if (a != -1)
                 file = file.Substring(a + 1);
             string s = new string(file.Where(c => Char.IsNumber(c)).ToArray());
