@@ -10,9 +10,11 @@ namespace Locking
     internal interface ILocking
     {
 
-        [System.ServiceModel.OperationContractAttribute(Action = "IMM/ILocking/Perform", ReplyAction="IMM/ILocking/PerformResponse")]
-        System.Threading.Tasks.Task<System.Tuple<int, byte[]>> PerformAsync(int operation, 
-                                                                                    byte[] data);
+        // Begin/End form: Mono's WCF client does not complete Task-based operations; the message is the same.
+        [System.ServiceModel.OperationContractAttribute(Action = "IMM/ILocking/Perform", ReplyAction="IMM/ILocking/PerformResponse", AsyncPattern = true)]
+        System.IAsyncResult BeginPerform(int operation, byte[] data, System.AsyncCallback callback, object asyncState);
+
+        System.Tuple<int, byte[]> EndPerform(System.IAsyncResult result);
     }
 
 }

@@ -43,8 +43,12 @@ namespace Locking
         
         public System.Threading.Tasks.Task<System.Tuple<int, byte[]>> PerformAsync(int operation, byte[] data)
         {
-            return base.Channel.PerformAsync(operation, data);
+            return System.Threading.Tasks.Task<System.Tuple<int, byte[]>>.Factory.FromAsync(base.Channel.BeginPerform, base.Channel.EndPerform, operation, data, null);
         }
+
+        System.IAsyncResult Locking.ILocking.BeginPerform(int operation, byte[] data, System.AsyncCallback callback, object asyncState) => base.Channel.BeginPerform(operation, data, callback, asyncState);
+
+        System.Tuple<int, byte[]> Locking.ILocking.EndPerform(System.IAsyncResult result) => base.Channel.EndPerform(result);
 
 
 		public virtual System.Threading.Tasks.Task OpenAsync()

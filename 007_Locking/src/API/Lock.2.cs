@@ -37,7 +37,8 @@ namespace Locking.API
         InvalidSerial,
         InvalidUserDetails,
         LibraryNotInitialized,                  // API not initialized
-        MissingLicenseFile,
+        NOLICENSE,                              // name used by applications; the same code as MissingLicenseFile
+        MissingLicenseFile = NOLICENSE,
         InvalidLicenseOperation,
         ActivationError,                        // AKA server error, or any otherwise unmapped
         AuthorizationError,                     // user not authorized operation
@@ -51,7 +52,6 @@ namespace Locking.API
         LicenseLeaseExpired,                    // Floating license lease expired
         LicenseExpired,                         // license file expired (by network time) while in use
         LicenseCorrupted,                       // license file no longer readable while in use
-        NOLICENSE = MissingLicenseFile,
         /// <summary>
         /// Set explicitly to -1 so it stays outside the ordered range of real results.
         /// </summary>

@@ -262,7 +262,8 @@ namespace Locking.Net
                             return Tuple.Create((int)ERR.OK, DataLib.ToB(""));
                         }
                     }
-                    return Tuple.Create((int)ERR.InvalidSession, DataLib.ToB("Invalid session id"));
+                    // An unknown target is a refusal: InvalidSession would tell the caller that its own session is gone.
+                    return Tuple.Create((int)ERR.False, DataLib.ToB("Invalid session id"));
                 #endregion
                 #region CheckProduct
                 case OP.CheckProduct:

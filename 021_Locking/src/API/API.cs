@@ -65,7 +65,8 @@ namespace Locking.API
 			if (s.IsNullOrEmpty() || s.Length < 5)
 				return null;
 
-			var expiry = DateTime.ParseExact(s[1], "yyyyMMdd", null);
+			// "0" is the server's "no date": it gives DateTime.MinValue.
+			DateTime.TryParseExact(s[1], "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var expiry);
 			// Both flags come from substring tests on the same field, so both can be true.
 			var floating = s[2].Contains("floating");
 			var leased = s[2].Contains("leased");
