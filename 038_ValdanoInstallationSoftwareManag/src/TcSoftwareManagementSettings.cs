@@ -50,7 +50,7 @@ namespace Valdano.Installation.SoftwareManagement.Module
             set => this.Set(value);
         }
 
-        private Configuration CurrentConfiguration { get; set; }
+        private System.Configuration.Configuration CurrentConfiguration { get; set; }
 
         #endregion
 

@@ -32,7 +32,8 @@ namespace Valdano.Installation.Component
                     && t.GetCustomAttributes(typeof(TcActionAttribute), false).OfType<TcActionAttribute>().Any(a => a.Name == name));
             if (type == null)
                 throw new TcConfigurationError(string.Format("Unknown action {0} (line {1})", name, ((System.Xml.IXmlLineInfo)self).LineNumber));
-            return (T)container.Create(type, installationController, self);
+            // The installer's own system properties and properties are the ones of its scope.
+            return (T)container.Create(type, installationController, self, installationController.SystemProperties, installationController.Properties);
         }
 
         public TiPreparableAction CreatePreparableAction(string name, TiPackageInstaller installationController, XElement self)
@@ -58,7 +59,7 @@ namespace Valdano.Installation.Component
 
         public TiCustomAction CreateCustomAction(Type customActionType, TiPackageInstaller installationController, XElement self)
         {
-            return (TiCustomAction)container.Create(customActionType, installationController, self);
+            return (TiCustomAction)container.Create(customActionType, installationController, self, installationController.SystemProperties, installationController.Properties);
         }
     }
 

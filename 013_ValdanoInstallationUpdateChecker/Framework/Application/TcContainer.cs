@@ -93,7 +93,7 @@ namespace Valdano.Installation.Application
 				value = Get(type);
 				return true;
 			}
-			if (type.IsGenericType && typeof(Lazy<>).IsAssignableFrom(type.GetGenericTypeDefinition()) || IsLazy(type))
+			if (IsLazy(type))
 			{
 				var target = type.GetGenericArguments()[0];
 				var make = typeof(TcContainer).GetMethod(nameof(MakeLazy), BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(target);

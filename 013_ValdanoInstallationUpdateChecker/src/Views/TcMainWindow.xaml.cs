@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using Microsoft.Windows.Shell;
+using System.Windows.Shell;
 using Valdano.Installation.UpdateChecker.ViewInterfaces;
 using Valdano.Utilities.MVVM;
 
@@ -380,7 +380,7 @@ namespace Valdano.Installation.UpdateChecker.Views
             {
                 point = new Point(Left + 5d, Top + 21);
             }
-            Microsoft.Windows.Shell.SystemCommands.ShowSystemMenu(this, point);
+            SystemCommands.ShowSystemMenu(this, point);
         }
 
         private void ShellWindowStateChanged(object sender, EventArgs e)

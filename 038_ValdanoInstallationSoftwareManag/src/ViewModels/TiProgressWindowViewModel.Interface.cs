@@ -1,6 +1,4 @@
-using Valdano.Installation.SoftwareManagement.Module.Logic;
 using Valdano.Installation.SoftwareManagement.Module.Properties;
-using Valdano.Installation.SoftwareManagement.Module.Services;
 using Valdano.Installation.SoftwareManagement.Module.Views;
 using Valdano.Utilities.MVVM;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using Valdano.Installation.SoftwareManagement.Module.Services;
 using Valdano.Installation.SoftwareManagement.Module.ViewModels;
 using Valdano.Utilities.MVVM;
 

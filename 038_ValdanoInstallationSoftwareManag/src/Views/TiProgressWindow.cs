@@ -1,6 +1,4 @@
 using System.Windows;
-using Valdano.Installation.SoftwareManagement.Module.Logic;
-using Valdano.Installation.SoftwareManagement.Module.Services;
 using Valdano.Installation.SoftwareManagement.Module.ViewModels;
 using Valdano.Utilities.MVVM;
 

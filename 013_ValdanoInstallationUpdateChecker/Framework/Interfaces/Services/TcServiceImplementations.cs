@@ -237,7 +237,7 @@ namespace Valdano.Installation.Interfaces.Services
 		public TeUserInteractionResult MessageBox(string title, string message, string details, TeUserInteractionChoices choices, TeMessageBoxIcons icon = TeMessageBoxIcons.None)
 		{
 			if (handler != null)
-				return handler.Show(title, message, details, choices, icon);
+				return handler.MessageBox(title, message, details, choices, icon);
 
 			TeUserInteractionResult answer;
 			if (choices == TeUserInteractionChoices.Ok)

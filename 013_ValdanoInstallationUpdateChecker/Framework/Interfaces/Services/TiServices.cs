@@ -59,7 +59,7 @@ namespace Valdano.Installation.Interfaces.Services
 	/// <summary>Shows a message box (the user interface registers one with the mediator).</summary>
 	public interface TiMessageBoxHandler
 	{
-		TeUserInteractionResult Show(string title, string message, string details, TeUserInteractionChoices choices, TeMessageBoxIcons icon);
+		TeUserInteractionResult MessageBox(string title, string message, string details, TeUserInteractionChoices choices, TeMessageBoxIcons icon);
 	}
 
 	/// <summary>Keeps data across a reboot.</summary>

@@ -1,0 +1,109 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Valdano.Installation.Interfaces;
+using Valdano.Installation.Interfaces.Services.Inventory;
+using Xunit;
+
+[Collection("machine")]
+public class ComponentInstallTests
+{
+	private static XElement Property(string name, string value) => new XElement("Property", new XAttribute("Name", name), new XAttribute("Value", value));
+
+	[Fact]
+	public void InstallsAndUninstallsTheFilesOfAComponentPackage()
+	{
+		using (var m = new Machine())
+		{
+			var target = Path.Combine(m.Target, "app");
+			var package = m.Package("app", Machine.Component("App", "1.0.0",
+				new XElement("Properties", Property("TARGET", target)),
+				new XElement("Directories",
+					new XElement("Directory", new XAttribute("Name", "[TARGET]"),
+						new XElement("File", new XAttribute("Name", "app.exe"), new XAttribute("Source", "files/app.exe")),
+						new XElement("Directory", new XAttribute("Name", "lib"), new XAttribute("Source", "files/lib")))),
+				new XElement("Execute", new XElement("InstallFiles"))),
+				("files/app.exe", "binary"), ("files/lib/a.dll", "a"), ("files/lib/sub/b.dll", "b"));
+
+			var result = m.Install(package);
+
+			Assert.True(result == TeExitCode.Success, result + "\n" + m.Log);
+			Assert.True(File.Exists(Path.Combine(target, "app.exe")), m.Log);
+			Assert.Equal("binary", File.ReadAllText(Path.Combine(target, "app.exe")));
+			Assert.Equal("b", File.ReadAllText(Path.Combine(target, "lib", "sub", "b.dll")));
+			Assert.Equal(TeInventoryItemStatus.Uninstallable, m.Inventory.GetInstalledVersion("App").Status);
+
+			Assert.Equal(TeExitCode.Success, m.Uninstall("App"));
+			Assert.False(File.Exists(Path.Combine(target, "app.exe")), m.Log);
+			Assert.False(File.Exists(Path.Combine(target, "lib", "sub", "b.dll")));
+			Assert.Null(m.Inventory.GetInstalledVersion("App"));
+		}
+	}
+
+	[Fact]
+	public void PreparedPropertiesReachTheExecutedActions()
+	{
+		using (var m = new Machine())
+		{
+			var target = Path.Combine(m.Target, "cfg");
+			var package = m.Package("cfg", Machine.Component("Cfg", "1.0.0",
+				new XElement("Properties", Property("TARGET", target)),
+				new XElement("Prepare",
+					new XElement("Set", new XAttribute("Property", "GREETING"), new XAttribute("Value", "hello [ID]")),
+					new XElement("CheckFile", new XAttribute("Source", "[PackageRoot]/files/app.cfg"), new XAttribute("Property", "HAS_CFG"))),
+				new XElement("Execute",
+					new XElement("Copy", new XAttribute("Source", "[PackageRoot]/files/app.cfg"), new XAttribute("Destination", "[TARGET]/app.cfg")),
+					new XElement("ReplaceString", new XAttribute("Destination", "[TARGET]/app.cfg"),
+						new XElement("Replace", new XAttribute("PlaceHolder", "NAME"), "[GREETING] [HAS_CFG]")))),
+				("files/app.cfg", "greeting=NAME"));
+
+			Assert.Equal(TeExitCode.Success, m.Install(package));
+			Assert.Equal("greeting=hello Cfg True", File.ReadAllText(Path.Combine(target, "app.cfg")));
+		}
+	}
+
+	[Fact]
+	public void FailingActionRollsBackTheActionsBefore()
+	{
+		using (var m = new Machine())
+		{
+			var target = Path.Combine(m.Target, "bad");
+			var package = m.Package("bad", Machine.Component("Bad", "1.0.0",
+				new XElement("Properties", Property("TARGET", target)),
+				new XElement("Directories",
+					new XElement("Directory", new XAttribute("Name", "[TARGET]"),
+						new XElement("File", new XAttribute("Name", "app.exe"), new XAttribute("Source", "files/app.exe")))),
+				new XElement("Execute",
+					new XElement("InstallFiles"),
+					new XElement("Error", new XElement("Message", "stop here")))),
+				("files/app.exe", "binary"));
+
+			var result = m.Install(package);
+
+			Assert.True(result.HasFlag(TeExitCode.Error), result.ToString());
+			Assert.False(File.Exists(Path.Combine(target, "app.exe")), m.Log);
+			Assert.Null(m.Inventory.GetInstalledVersion("Bad"));
+		}
+	}
+
+	[Fact]
+	public void ExecRunsACommandAndJudgesItsExitCode()
+	{
+		using (var m = new Machine())
+		{
+			var marker = Path.Combine(m.Target, "ran.txt");
+			var package = m.Package("exec", Machine.Component("Exec", "1.0.0",
+				new XElement("Properties", Property("MARKER", marker)),
+				new XElement("Execute",
+					new XElement("Exec", new XAttribute("Type", "Install"), new XAttribute("Command", "/bin/sh"),
+						new XAttribute("Arguments", "-c \"echo [ID] > [MARKER]; exit 3\""),
+						new XElement("ExitCode", new XAttribute("Value", "3"), new XAttribute("IsError", "False"))),
+					new XElement("Exec", new XAttribute("Type", "Install"), new XAttribute("Command", "/bin/sh"), new XAttribute("Arguments", "-c \"exit 4\"")))));
+
+			var result = m.Install(package);
+
+			Assert.Equal("Exec", File.ReadAllText(marker).Trim());
+			Assert.True(result.HasFlag(TeExitCode.Error), m.Log);
+		}
+	}
+}

@@ -1,0 +1,134 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+using Valdano.Installation.Component;
+using Valdano.Installation.Interfaces;
+using Valdano.Installation.Interfaces.Services.Inventory;
+using Xunit;
+
+[Collection("machine")]
+public class PlanTests
+{
+	private static XElement Property(string name, string value) => new XElement("Property", new XAttribute("Name", name), new XAttribute("Value", value));
+
+	private static XElement Files(string target, string file) =>
+		new XElement("Directories", new XElement("Directory", new XAttribute("Name", target),
+			new XElement("File", new XAttribute("Name", file), new XAttribute("Source", file))));
+
+	[Fact]
+	public void ZippedPackageIsInstalledAndItsFilesHaveAnOwner()
+	{
+		using (var m = new Machine())
+		{
+			var folder = m.Package("zip", Machine.Component("Zipped", "2.1.0",
+				new XElement("Properties", Property("TARGET", m.Target)),
+				Files("[TARGET]", "tool.txt"),
+				new XElement("Execute", new XElement("InstallFiles"))),
+				("tool.txt", "tool"));
+			var zip = Path.Combine(m.Root, "zipped.tciz");
+			ZipFile.CreateFromDirectory(folder, zip);
+			Directory.Delete(folder, true);
+
+			Assert.Equal(TeExitCode.Success, m.Install(zip));
+
+			var file = Path.Combine(m.Target, "tool.txt");
+			Assert.Equal("tool", File.ReadAllText(file));
+			Assert.Equal("Zipped 2.1.0", m.Container.Get<TiFileOwnerService>().GetOwnerOfFile(file).ToString());
+			Assert.Contains("Zipped", File.ReadAllText(Path.Combine(m.Root, "data", "history.xml")));
+		}
+	}
+
+	[Fact]
+	public void RequiredPackageIsInstalledFirst()
+	{
+		using (var m = new Machine())
+		{
+			var lib = m.Package("lib", Machine.Component("Lib", "1.0.0",
+				new XElement("Properties", Property("TARGET", m.Target)), Files("[TARGET]", "lib.txt"),
+				new XElement("Execute", new XElement("InstallFiles"))), ("lib.txt", "lib"));
+			m.Inventory.Add(new TcInventoryItem(m.ItemOf(lib), TeInventoryItemStatus.UpdateAvailable));
+			var app = m.Package("app", Machine.Component("App", "1.0.0",
+				new XElement("Properties", Property("TARGET", m.Target)),
+				new XElement("Execute")));
+			var appItem = m.ItemOf(app);
+			appItem.Dependencies.Add(new TcDependency(TeDependencyKind.Requires, "Lib", ">=1.0", null));
+
+			var result = m.Installer.Execute(new[] { new TcInventoryPlanItem(TeInventoryAction.Install, appItem) },
+				Valdano.Installation.Component.Interface.TeDependencyHandling.AutoResolve, false);
+
+			Assert.True(result == TeExitCode.Success, m.Log);
+			Assert.True(File.Exists(Path.Combine(m.Target, "lib.txt")));
+			Assert.True(m.Inventory.GetInstalledVersion("Lib").Status.HasFlag(TeInventoryItemStatus.Forced));
+			Assert.NotNull(m.Inventory.GetInstalledVersion("App"));
+		}
+	}
+
+	[Fact]
+	public void BrokenDependencyIsRefusedWithoutAsking()
+	{
+		using (var m = new Machine())
+		{
+			var app = m.Package("app", Machine.Component("App", "1.0.0", new XElement("Execute")));
+			var appItem = m.ItemOf(app);
+			appItem.Dependencies.Add(new TcDependency(TeDependencyKind.Requires, "Missing", "", null));
+
+			var result = m.Installer.Execute(new[] { new TcInventoryPlanItem(TeInventoryAction.Install, appItem) },
+				Valdano.Installation.Component.Interface.TeDependencyHandling.AutoSolve, false);
+
+			Assert.Equal(TeExitCode.DependenciesNotFulfilled, result);
+			Assert.Null(m.Inventory.GetInstalledVersion("App"));
+		}
+	}
+
+	[Fact]
+	public void PatchXmlChangesAFile()
+	{
+		using (var m = new Machine())
+		{
+			var config = Path.Combine(m.Target, "settings.xml");
+			File.WriteAllText(config, "<settings><port>80</port></settings>");
+			var package = m.Package("xml", Machine.Component("Xml", "1.0.0",
+				new XElement("Properties", Property("CONFIG", config)),
+				new XElement("Execute",
+					new XElement("PatchXml", new XAttribute("Destination", "[CONFIG]"),
+						new XElement("Replace", new XAttribute("Path", "/settings/port/text()"), "8080"),
+						new XElement("Add", new XAttribute("Path", "/settings"), new XAttribute("Type", "Element"), new XAttribute("Position", "LastChild"),
+							new XElement("host", "[ID]"))))));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+
+			var document = XDocument.Load(config);
+			Assert.Equal("8080", document.Root.Element("port").Value);
+			Assert.Equal("Xml", document.Root.Element("host")?.Value);
+		}
+	}
+
+	[Fact]
+	public void ExportedPropertyIsImportedByTheNextPackageOfThePlan()
+	{
+		using (var m = new Machine())
+		{
+			var first = m.Package("first", Machine.Component("First", "1.0.0",
+				new XElement("Prepare",
+					new XElement("Set", new XAttribute("Property", "SHARED"), new XAttribute("Value", "from [ID]")),
+					new XElement("Export", new XAttribute("Property", "SHARED")))));
+			var target = Path.Combine(m.Target, "second.txt");
+			var second = m.Package("second", Machine.Component("Second", "1.0.0",
+				new XElement("Prepare", new XElement("Import", new XAttribute("Property", "SHARED"))),
+				new XElement("Execute",
+					new XElement("Copy", new XAttribute("Source", "[PackageRoot]/second.txt"), new XAttribute("Destination", target)),
+					new XElement("ReplaceString", new XAttribute("Destination", target), new XElement("Replace", new XAttribute("PlaceHolder", "X"), "[SHARED]")))),
+				("second.txt", "X"));
+
+			var result = m.Installer.Execute(new[]
+			{
+				new TcInventoryPlanItem(TeInventoryAction.Install, m.ItemOf(first)),
+				new TcInventoryPlanItem(TeInventoryAction.Install, m.ItemOf(second)),
+			}, Valdano.Installation.Component.Interface.TeDependencyHandling.Ignore, false);
+
+			Assert.True(result == TeExitCode.Success, m.Log);
+			Assert.Equal("from First", File.ReadAllText(target));
+		}
+	}
+}
