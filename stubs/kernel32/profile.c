@@ -4,6 +4,7 @@
  * writes beside them. Same arguments and results as the Windows functions; files are UTF-8 text, names match without
  * regard to case, and backslashes in paths stand for slashes. */
 #include <ctype.h>
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -159,6 +160,7 @@ unsigned GetPrivateProfileStringA(const char *section, const char *key, const ch
 		for (i = 0; i < count; i++) free(items[i]);
 	} else if (sec >= 0 && find_key(&ini, sec, key, value, sizeof value) >= 0) {
 		size_t len = strlen(value);
+		errno = 0;
 		if (len >= 2 && (value[0] == '"' || value[0] == '\'') && value[len - 1] == value[0]) {
 			value[len - 1] = 0;
 			n = put(ret, size, value + 1);
@@ -169,6 +171,7 @@ unsigned GetPrivateProfileStringA(const char *section, const char *key, const ch
 		char d[8192];
 		snprintf(d, sizeof d, "%s", def ? def : "");
 		n = put(ret, size, trim(d));
+		errno = ENOENT; /* the last error is ERROR_FILE_NOT_FOUND when the file, section or key is missing */
 	}
 	release(&ini);
 	return n;
@@ -192,7 +195,8 @@ unsigned GetPrivateProfileSectionA(const char *section, char *ret, unsigned size
 	return n;
 }
 
-int WritePrivateProfileStringA(const char *section, const char *key, const char *value, const char *file) {
+/* Returned as a 64-bit value, so that callers that declare BOOL, int or long all read 1 or 0. */
+long WritePrivateProfileStringA(const char *section, const char *key, const char *value, const char *file) {
 	Ini ini = load(file);
 	int sec, k, ok, i;
 	char line[8192];
@@ -234,6 +238,7 @@ int WritePrivateProfileStringA(const char *section, const char *key, const char 
 		}
 	}
 	ok = save(&ini, file);
+	if (ok) errno = 0;
 	release(&ini);
 	return ok;
 }
@@ -291,9 +296,9 @@ unsigned GetPrivateProfileSectionW(const uint16_t *section, uint16_t *ret, unsig
 	return units;
 }
 
-int WritePrivateProfileStringW(const uint16_t *section, const uint16_t *key, const uint16_t *value, const uint16_t *file) {
+long WritePrivateProfileStringW(const uint16_t *section, const uint16_t *key, const uint16_t *value, const uint16_t *file) {
 	char *s = narrow(section), *k = narrow(key), *v = narrow(value), *f = narrow(file);
-	int ok = WritePrivateProfileStringA(s, k, v, f);
+	long ok = WritePrivateProfileStringA(s, k, v, f);
 	free(s); free(k); free(v); free(f);
 	return ok;
 }

@@ -105,6 +105,31 @@ public class PlanTests
 	}
 
 	[Fact]
+	public void ReadIniAndPatchIniWorkOnAnIniFile()
+	{
+		using (var m = new Machine())
+		{
+			var config = Path.Combine(m.Target, "settings.ini");
+			File.WriteAllText(config, "[Main]\r\nPort=80\r\n");
+			var package = m.Package("ini", Machine.Component("Ini", "1.0.0",
+				new XElement("Properties", Property("CONFIG", config)),
+				new XElement("Prepare",
+					new XElement("ReadIni", new XAttribute("Property", "PORT"), new XAttribute("Source", "[CONFIG]"),
+						new XAttribute("Section", "Main"), new XAttribute("Key", "Port"))),
+				new XElement("Execute",
+					new XElement("PatchIni", new XAttribute("Destination", "[CONFIG]"),
+						new XElement("Write", new XAttribute("Section", "Main"), new XAttribute("Key", "Port"), new XAttribute("Value", "8080")),
+						new XElement("Write", new XAttribute("Section", "Old"), new XAttribute("Key", "Port"), new XAttribute("Value", "[PORT]"))))));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+
+			var lines = File.ReadAllLines(config);
+			Assert.Contains("Port=8080", lines);
+			Assert.Equal(new[] { "[Old]", "Port=80" }, lines.SkipWhile(l => l != "[Old]"));
+		}
+	}
+
+	[Fact]
 	public void ExportedPropertyIsImportedByTheNextPackageOfThePlan()
 	{
 		using (var m = new Machine())
