@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Valdano.Annotations;
+using Valdano.Installation.Configuration;
 using Valdano.Installation.Interfaces.XmlHelpers;
 using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Interfaces.Services.Inventory;
@@ -42,7 +43,9 @@ namespace Valdano.Installation.Component {
 
       // The Reboot folder under the common application data folder is created up front, so a later
       // write to the save file does not fail on a missing directory.
-      string fileFolder = Path.Combine(defaultDataFolder, cacheFolderName);
+      // The data folder named by VALDANO_INSTALLATION_DATA holds it instead, where that is set.
+      string dataFolder = Environment.GetEnvironmentVariable(TcDataDirectoryPathService.EnvironmentVariable);
+      string fileFolder = Path.Combine(string.IsNullOrEmpty(dataFolder) ? defaultDataFolder : dataFolder, cacheFolderName);
       if (!Directory.Exists(fileFolder)) {
         Directory.CreateDirectory(fileFolder);
       }

@@ -1,5 +1,5 @@
 // Stands in for the Windows Firewall COM type library: the interfaces and constants the
-// installer uses. The COM classes themselves exist only on Windows (created by ProgID there).
+// installer uses. Its classes, which Windows creates by ProgID, stand in FwPolicy2.cs.
 using System.Collections;
 
 namespace NetFwTypeLib

@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using Valdano.Installation.Interfaces;
 using Valdano.Installation.Interfaces.Services.Inventory;
 using Xunit;
@@ -104,6 +106,45 @@ public class ComponentInstallTests
 
 			Assert.Equal("Exec", File.ReadAllText(marker).Trim());
 			Assert.True(result.HasFlag(TeExitCode.Error), m.Log);
+		}
+	}
+	[Fact]
+	public void RegistryValueIsWrittenAndRemovedAgain()
+	{
+		using (var m = new Machine())
+		{
+			var package = m.Package("reg", Machine.Component("Reg", "1.0.0",
+				new XElement("Properties", Property("TARGET", m.Target)),
+				new XElement("Registry", new XElement("Root", new XAttribute("Hive", "HKLM"),
+					new XElement("Key", new XAttribute("Path", "SOFTWARE"), new XElement("Key", new XAttribute("Path", "Viewer"),
+						new XElement("Value", new XAttribute("Name", "InstallDir"), new XAttribute("Type", "String"), new XAttribute("Value", "[TARGET]")))))),
+				new XElement("Execute", new XElement("InstallRegistry"))));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+			using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Viewer"))
+				Assert.Equal(m.Target, key?.GetValue("InstallDir"));
+
+			Assert.True(m.Uninstall("Reg") == TeExitCode.Success, m.Log);
+			Assert.Null(Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Viewer"));
+		}
+	}
+
+	[Fact]
+	public void EnvironmentVariableIsSetAndRemovedAgain()
+	{
+		using (var m = new Machine())
+		{
+			var package = m.Package("env", Machine.Component("Env", "1.0.0",
+				new XElement("Properties", Property("TARGET", m.Target)),
+				new XElement("EnvironmentVariables", new XElement("EnvironmentVariable", new XAttribute("Name", "VIEWER_HOME"),
+					new XAttribute("Value", "[TARGET]"), new XAttribute("Target", "Process"), new XAttribute("Type", "Set"))),
+				new XElement("Execute", new XElement("InstallEnvironmentVariables"))));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+			Assert.Equal(m.Target, Environment.GetEnvironmentVariable("VIEWER_HOME"));
+
+			Assert.True(m.Uninstall("Env") == TeExitCode.Success, m.Log);
+			Assert.Null(Environment.GetEnvironmentVariable("VIEWER_HOME"));
 		}
 	}
 }

@@ -16,17 +16,36 @@ using Valdano.Installation.Log;
 public sealed class Machine : IDisposable
 {
 	public readonly string Root = Path.Combine(Path.GetTempPath(), "uif-" + Guid.NewGuid().ToString("N"));
-	public readonly TcContainer Container = new TcContainer();
+	public TcContainer Container { get; private set; }
+
+	/// <summary>Under Mono the registry's LocalMachine hive is a folder: one in the temp directory, emptied for each run.</summary>
+	static Machine()
+	{
+		var registry = Path.Combine(Path.GetTempPath(), "uif-registry");
+		if (Directory.Exists(registry))
+			Directory.Delete(registry, true);
+		Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
+	}
+
 	public string Target => Path.Combine(Root, "target");
 
 	public Machine()
 	{
 		Directory.CreateDirectory(Target);
 		Environment.SetEnvironmentVariable(TcDataDirectoryPathService.EnvironmentVariable, Path.Combine(Root, "data"));
+		Start();
+	}
+
+	/// <summary>Starts the installer's services afresh on this machine, as after a reboot.</summary>
+	public void Start()
+	{
+		Container = new TcContainer();
 		Container.BindInstance<TiLogger>(new TcLogger(Path.Combine(Root, "log", "install.log")));
 		TcComponentModule.Register(Container);
 		Environment.SetEnvironmentVariable("SCM_STANDIN_DIR", Path.Combine(Root, "scm"));
 		ServiceControlManager.TcServiceControlManager.Bind(Container);
+		Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", Path.Combine(Root, "sql"));
+		SqlServer.TcSqlServer.Bind(Container);
 	}
 
 	public TiMultiPackageInstaller4 Installer => Container.Get<TiMultiPackageInstaller4>();
@@ -67,6 +86,7 @@ public sealed class Machine : IDisposable
 	{
 		Environment.SetEnvironmentVariable(TcDataDirectoryPathService.EnvironmentVariable, null);
 		Environment.SetEnvironmentVariable("SCM_STANDIN_DIR", null);
+		Environment.SetEnvironmentVariable("SQLSERVER_STANDIN_DIR", null);
 		try { Directory.Delete(Root, true); } catch (IOException) { }
 	}
 }

@@ -1,9 +1,12 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 using Valdano.Installation.Component;
+using Valdano.Installation.Component.Interface;
 using Valdano.Installation.Interfaces;
+using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Interfaces.Services.Inventory;
 using Xunit;
 
@@ -154,6 +157,37 @@ public class PlanTests
 
 			Assert.True(result == TeExitCode.Success, m.Log);
 			Assert.Equal("from First", File.ReadAllText(target));
+		}
+	}
+	[Fact]
+	public void PlanStoppedByARebootResumesWithItsNextPackage()
+	{
+		Environment.SetEnvironmentVariable("Feature_RebootSupport", "true");
+		try
+		{
+			using (var m = new Machine())
+			{
+				var driver = m.Package("driver", Machine.Component("Driver", "1.0.0", new XElement("Execute", new XElement("Reboot"))));
+				var app = m.Package("app", Machine.Component("App", "1.0.0",
+					new XElement("Properties", Property("TARGET", m.Target)), Files("[TARGET]", "app.txt"),
+					new XElement("Execute", new XElement("InstallFiles"))), ("app.txt", "app"));
+				var plan = new[] { driver, app }.Select(p => new TcInventoryPlanItem(TeInventoryAction.Install, m.ItemOf(p))).ToArray();
+
+				var result = m.Installer.Execute(plan, TeDependencyHandling.Ignore, false);
+				Assert.True(result.HasFlag(TeExitCode.Rebooting), result + "\n" + m.Log);
+				Assert.False(File.Exists(Path.Combine(m.Target, "app.txt")));
+				m.Container.Get<TiPersistenceManager>().Persist();
+				m.Start();
+
+				Assert.True(m.Installer.ResumeExecute() == TeExitCode.Success, m.Log);
+				Assert.Equal("app", File.ReadAllText(Path.Combine(m.Target, "app.txt")));
+				Assert.NotNull(m.Inventory.GetInstalledVersion("Driver"));
+				Assert.NotNull(m.Inventory.GetInstalledVersion("App"));
+			}
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("Feature_RebootSupport", null);
 		}
 	}
 }

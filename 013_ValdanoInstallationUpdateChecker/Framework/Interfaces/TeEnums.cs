@@ -11,11 +11,12 @@ namespace Valdano.Installation.Interfaces
 		Error = 1,
 		failed = Error,
 		RebootRequired = 2,
-		Reboot = RebootRequired,
 		rebootPending = RebootRequired,
 		DelayReboot = 4 | RebootRequired,
 		rebootPendingDelayed = DelayReboot,
 		Rebooting = 8,
+		/// <summary>A package must restart the machine now: the plan stops and resumes after the restart.</summary>
+		Reboot = Rebooting,
 		Suspended = 16,
 		InstallationAborted = 32 | Error,
 		Aborted = InstallationAborted,

@@ -20,7 +20,7 @@ namespace Valdano.Installation.Component.Services
                 return;
             }
             logger.Info("Creating firewall rule '{0}' for ports '{1}'", name, numbers);
-            var open = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+            var open = (INetFwRule)Activator.CreateInstance(GetTypeFromProgID("HNetCfg.FWRule"));
 
             open.Name = name;
             // Protocol 6 is TCP in the IANA protocol numbers, so only TCP ports are opened.
@@ -46,7 +46,7 @@ namespace Valdano.Installation.Component.Services
                 return;
             }
             logger.Info("Creating firewall rule '{0}' for application '{1}'", name, path);
-            var authorize = (INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+            var authorize = (INetFwRule)Activator.CreateInstance(GetTypeFromProgID("HNetCfg.FWRule"));
 
             authorize.Name = name;
             authorize.ApplicationName = path;
@@ -148,7 +148,11 @@ namespace Valdano.Installation.Component.Services
 
         private INetFwPolicy2 CreateINetPolicyInstance()
         {
-            return (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+            return (INetFwPolicy2)Activator.CreateInstance(GetTypeFromProgID("HNetCfg.FwPolicy2"));
         }
+
+        // Only Windows creates COM classes by ProgID; elsewhere the type library's stand-in holds a class of that name.
+        private static Type GetTypeFromProgID(string progID) =>
+            Environment.OSVersion.Platform == PlatformID.Win32NT ? Type.GetTypeFromProgID(progID) : Type.GetType(progID + ", Interop.NetFwTypeLib", true);
     }
 }
