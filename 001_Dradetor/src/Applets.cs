@@ -27,6 +27,10 @@ namespace Dradetor
             public double Version { get { Init(); return mVersion; } }
 
             private Dictionary<CmdOp, string[]> mOps;
+
+            /// <summary>Whether the tool does the operation on the file (by its extension).</summary>
+            public bool CanDo(CmdOp op, string file)
+                => Ops.TryGetValue(op, out var exts) && exts != null && exts.Any(e => file?.EndsWith(e.Trim(), StringComparison.OrdinalIgnoreCase) == true);
             private double mVersion;
             private readonly Dictionary<string, string> mExtra = new();
             private readonly Dictionary<string, string> mContext = new();
@@ -310,7 +314,7 @@ namespace Dradetor
                 c.Exec(CmdOp.Version);
                 // Get output from last cmd
                 var (code, output) = Cmd.GetStatus();
-                if (code != CmdCode.OK)
+                if (code != CmdCode.Success)
                 {
                     continue;
                 }

@@ -115,7 +115,7 @@ namespace Dradetor
             }
         }
 
-        public void SetByGuid(object target, Guid guid, List<object> stack) {
+        public void SetByGuid(object target, Guid guid, List<object> stack = null) {
             // The "<Name>Guid" property is looked up once and cached; the same holds for the Id
             // and Name setters below.
             if (mGuidSetter == null) {
@@ -131,14 +131,14 @@ namespace Dradetor
             }
             if (mGuidSetterNeedsStack) {
                 // With an empty stack there is no context to pass, so nothing is set.
-                if (stack.Count > 0)
+                if (stack?.Count > 0)
                     mGuidSetter.SetValue(target, Tuple.Create(guid, stack));
             } else {
                 mGuidSetter.SetValue(target, guid);
             }
         }
 
-        public void SetById(object target, int id, List<object> stack) {
+        public void SetById(object target, int id, List<object> stack = null) {
             if (mIdSetter == null) {
                 // "<Name>Id" is preferred, with "<Name>UID" as the fallback.
                 mIdSetter = Owner.Type.GetProperty((AltName ?? Name) + "Id", BindFlags) ?? Owner.Type.GetProperty((AltName ?? Name) + "UID", BindFlags);
@@ -149,7 +149,7 @@ namespace Dradetor
                     mIdSetterNeedsStack = true;
             }
             if (mIdSetterNeedsStack) {
-                if (stack.Count > 0)
+                if (stack?.Count > 0)
                     mIdSetter.SetValue(target, Tuple.Create(id, stack));
             } else {
                 mIdSetter.SetValue(target, id);

@@ -1,4 +1,4 @@
-using PX = Dradetor.Cfg;
+using PX = Dradetor.PX;
 
 namespace Dradetor
 {

@@ -3,7 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using PX = Dradetor.Cfg;
+using PX = Dradetor.PX;
 using IO = System.IO.File;
 
 namespace Dradetor

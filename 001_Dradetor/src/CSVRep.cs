@@ -1,6 +1,5 @@
 namespace Dradetor;
 
-using static BitTwiddling;
 
 /// <summary>
 /// Writes selected fields as CSV: a header row, then data rows, optionally grouped by one field.

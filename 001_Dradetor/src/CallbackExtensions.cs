@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Windows.Input;
 using static System.Windows.Input.Cursors;
 using static System.Windows.Input.Mouse;
-using T = Aegis.TId;
+using T = Aegis.T;
 
 namespace Dradetor;
 public static class CallbackExtensions {

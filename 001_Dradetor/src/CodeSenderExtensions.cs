@@ -216,7 +216,7 @@ public static class CodeSenderExtensions {
             SetLytData(inic, lyts, doDelete, db);
             var cccs = Applets.ByName(cutmac.CodeSender + ".Cmd.CS.exe")?.Exe;
             if(!cccs.IsFile()) return;
-            var cop = doDelete ? Tools.CmdOp.PreDelete : Tools.CmdOp.CodeSend;
+            var cop = doDelete ? Tools.CmdOp.DeleteOutputs : Tools.CmdOp.CodeSend;
             List<object> fNames = [];
             if(cutmac.CSArgs.TryGetValue(ESemantics.NCOut.ToString() ?? "", out var val)) fNames.Add(val);
             if(cutmac.CSArgs.TryGetValue(ESemantics.RepOut.ToString() ?? "", out var val1)) fNames.Add(val1);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Immutable;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -13,7 +12,7 @@ namespace Dradetor
 	//
 	[StructLayout(LayoutKind.Explicit, Size = 4)]
 	[AuPrimitive]
-	public struct Color32 : IComparable<Color32>
+	public partial struct Color32 : IComparable<Color32>
 	{
 		// many predefined color values
 		public static readonly Color32 Black = new Color32(0xff000000);

@@ -401,9 +401,10 @@ public class ILWriter
         return mi;
     }
 
-    public void Is( Type t )
+    public ILWriter Is( Type t )
     {
         G.Emit( OpCodes.Isinst, t );
+        return this;
     }
     private Label GetLabel( string name )
     {
@@ -512,7 +513,7 @@ public class ILWriter
         }
     }
 
-    public void LoadLen()
+    public ILWriter LoadLen()
     {
         G.Emit( OpCodes.Ldlen );
         // Ldlen yields a native unsigned int, which is narrowed here to int32 for ordinary
@@ -523,6 +524,7 @@ public class ILWriter
             TPush( TPop() + ".Len" );
             Txt( "Ldlen {0}", TStack );
         }
+        return this;
     }
 
     private void TxtBinaryOp( string op, string opcode )

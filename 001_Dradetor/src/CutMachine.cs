@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PX = Dradetor.Cfg;
+using PX = Dradetor.PX;
 
 namespace Dradetor
 {

@@ -8,8 +8,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Aegis;
-using Dradetor.API;
-using Dradetor.Imex;
 using Dradetor.Internal;
 using Dradetor.Net;
 using P = System.Int16;
@@ -216,9 +214,9 @@ namespace Dradetor
             Int64 rv0 = default;
             // For profile 1000 tables that are not themselves profile 1000, the lookup is also
             // filtered by ProfileID.
-            if (root.Profile == 1000)
+            if (root.Profile == P.Document)
             {
-                if (aut.Table.Profile == 1000)
+                if (aut.Table.Profile == P.Document)
                     rv0 = Query<Int64>($"SELECT CAST (RV AS bigint) AS RV FROM {root.Name} WHERE {root.IDColumn.Name}={{0}}", id);
                 else
                     rv0 = Query<Int64>($"SELECT CAST (RV AS bigint) AS RV FROM {root.Name} WHERE {root.IDColumn.Name}={{0}} AND ProfileID={{1}}", id, aut.Table.Profile);
@@ -239,9 +237,9 @@ namespace Dradetor
                 return rvs;
 
             var root = aut.Table.Root;
-            if (root.Profile == 1000)
+            if (root.Profile == P.Document)
             {
-                if (aut.Table.Profile == 1000)
+                if (aut.Table.Profile == P.Document)
                     tbl = Query($"SELECT {root.IDColumn.Name} AS ID, CAST (RV AS bigint) AS RV FROM {root.Name} WHERE {root.IDColumn.Name} IN ({{0}})", ids);
                 else
                     tbl = Query($"SELECT {root.IDColumn.Name} AS ID, CAST (RV AS bigint) AS RV FROM {root.Name} WHERE {root.IDColumn.Name} IN ({{0}}) AND ProfileID={{1}}", ids, aut.Table.Profile);
@@ -494,14 +492,14 @@ namespace Dradetor
             var ret = Server.ExecInsert(new QueryData(s, args));
             // Inserts always clear the cache, whatever the result.
             QCache.Flush();
-            return (Int64)ret;
+            return (Id)ret;
         }
 
         static Id ExecInsert(QueryBuilder script)
         {
             var ret = Server.BatchExecInsert(new BatchQuery(script.Cmds));
             QCache.Flush();
-            return (Int64)ret;
+            return (Id)ret;
         }
 
         public static T Query<T>(string s, params object[] args)
@@ -1159,7 +1157,7 @@ namespace Dradetor
             return false;
         }
 
-        public static bool Checkout(this IWorkItem item, string reason)
+        public static bool Checkout(this IWorkItem item, string reason = null)
         {
             var root = AuType.Get(item.GetType()).Table.Root;
             // The row changes only if it is still checked in, so only one of two competing
@@ -1776,7 +1774,7 @@ namespace Dradetor
             {
                 // A missing counter starts at 1 without any compare.
                 DB.Ints[key] = 1;
-                return 1;
+                return (Id)1;
             }
             // This is a compare-and-set retry loop, tried up to 1000 times; it returns 0 if every
             // attempt loses to a concurrent writer.

@@ -1,5 +1,3 @@
-using Gui;
-using Gui.Persist;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;

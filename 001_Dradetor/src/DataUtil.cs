@@ -100,7 +100,7 @@ namespace Dradetor
                 // Each entry becomes a public property backed by a private field named with a
                 // leading underscore; a duplicate name within one field list makes DefineProperty
                 // or DefineField collide.
-                var pb = tb.DefineProperty(fieldname, PropertyAttributes.None, f.Value, null);
+                var pb = tb.DefineProperty(fieldname, System.Reflection.PropertyAttributes.None, f.Value, null);
                 var fb = tb.DefineField(f_name, f.Value, FieldAttributes.Private);
 
                 var mattr = MethodAttributes.Public | MethodAttributes.SpecialName | MethodAttributes.HideBySig;

@@ -4,8 +4,8 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using Dradetor.Net;
-using static Dradetor.DelayedExecutor;
 
+using EOp = Dradetor.Net.EventOp;
 namespace Dradetor
 {
 /// <summary>
@@ -137,6 +137,7 @@ public class Documents<U, V> : VCollection<V>, IObservableItems where U : Docume
   private          bool               mWired;
   protected        bool               mFetchContentRevs;
   protected        QueryBuilder<U>    mQuery;
+  protected        QueryBuilder<U>    Q => mQuery;
   private void OnVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
   {
     if (!(sender is UIElement u))

@@ -71,7 +71,8 @@ namespace Dradetor
         /// 0x00000803 = SameErrorCode (0x800) | SameMachine (0x2) | SameState (0x1). Editing those
         /// members changes this mask silently.
         /// </summary>
-        SimilarToolings = 0x00000803,  // machine, state, error code
+        SimilarToolings = 0x00000803,  // machine, state, error code,
+        None = Nil,
     };
 
     /// <summary>

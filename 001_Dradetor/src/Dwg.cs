@@ -1,8 +1,4 @@
-using EmitMapper.MappingConfiguration;
 using Flux.API;
-using Newtonsoft.Json;
-using DradetorCore;
-using Dradetor.API.Data;
 using Dradetor;
 using System;
 using System.Collections;
@@ -16,7 +12,6 @@ using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using CyleTor.Utils;
 using ComponentPoint = Flux.API.ComponentPoint;
 using Geo = Dradetor.Geo;
 

@@ -29,5 +29,7 @@ namespace Dradetor
         LicenseNotValid,
         CannotUpdateSchema,
         SchemaIsNewer,
+        DevLockMissing,
+        DataSourceMissing,
     };
 }

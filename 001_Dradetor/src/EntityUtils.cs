@@ -1,3 +1,4 @@
+using EGrain = Flux.EGrain;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,12 +7,8 @@ using MetaCAMLib;
 
 namespace Dradetor
 {
-  using App    = DradetorXP.M;
-  using static App;
-  using PP     = DradetorProps;
-  using Str    = DradetorEnum;
 
-  public static class EntityUtils
+  public static partial class EntityUtils
   {
     const int Alpha = 150;
 

@@ -2,7 +2,7 @@ namespace Dradetor;
 
 using System;
 
-public static class EnumExtensions {
+public static partial class EnumExtensions {
 	/// <summary>
 	/// EDir9 is laid out as a 3x3 grid in row-major order, so the remainder by 3 gives the column:
 	/// 0 is west, 2 is east, and the middle column has no horizontal part.

@@ -301,7 +301,16 @@ public enum Str // to create more resx, just select this enum, do a replace and 
     /// Members added after this one take the next numbers in sequence. Appending here is the only
     /// change that leaves every existing value as it is.
     /// </summary>
-    PartTooSmall
+    PartTooSmall,
+    Display,
+    Dradetor,
+    Env,
+    Metric,
+    StationID,
+    TabIllegal,
+    ThicknessOnly,
+    IndexingHits,
+    NonIndexingHits,
 }
 /// <summary>
 /// Predefined unicode characters used in the app.

@@ -7,7 +7,8 @@ namespace Dradetor
     /// <summary>
     /// None is zero, so a default-initialized field reads as None rather than CanEdit or ReadOnly.
     /// </summary>
-    public enum EditOption : int { None = 0, CanEdit, ReadOnly };
+    public enum EditOption : int { None = 0, CanEdit, ReadOnly,
+    View, };
 
     /// <summary>
     /// Members are single bits combined by OR. 0x0002 and 0x0008 are unused, so new single-bit
@@ -140,6 +141,7 @@ namespace Dradetor
         ById,
         ByGuid,
         Ambient,
+        Undef = Unset,
     }
 
     public enum ESurface : int
@@ -171,6 +173,8 @@ namespace Dradetor
         Bend = 16,
         Plasma = 32,
         Custom = 256,
+        Cuts = Laser | Punch | Waterjet | Plasma,
+        Bends = Fold | Bend,
     }
 
     /// <summary>
@@ -207,6 +211,12 @@ namespace Dradetor
         Enum,
         ByteArray,
         Nullable,
+        Zero = Unknown,
+        Void = 100,
+        Type,
+        Interface,
+        IntPtr,
+        Func,
     }
 
     public enum EUpdate : int

@@ -21,7 +21,8 @@ public class FSM
             mTransitions = new List<Transition>();
             // Builds the list once from the members of T and caches it; later calls return the
             // same list. The lock is static, so every FSM instance shares it.
-            foreach (T tid in Enum.GetValues(typeof(T)))
+            // Distinct: a name that stands for another member's value gives no second transition.
+            foreach (T tid in Enum.GetValues(typeof(T)).Cast<T>().Distinct())
             {
                MemberInfo member = typeof(T).GetMember(tid.ToString()).FirstOrDefault();
                // Members marked with SkipAttribute get no transition at all, so GetTransition
@@ -63,6 +64,9 @@ public class FSM
    private static object    _sync = new object();
    
    public Transition GetTransition(T tid) => Transitions.FirstOrDefault((x) => x.ID == tid);
+
+   /// <summary>The transitions whose profile fits the item (profile 0 fits every item).</summary>
+   public IEnumerable<Transition> GetTransitions(IWorkItem item) => Transitions.Where(x => x.Profile == 0 || item.Is(x.Profile));
    
 #region Apply
 

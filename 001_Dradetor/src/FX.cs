@@ -181,7 +181,7 @@ namespace Dradetor
 			return rv;
 		}
 
-		public static bool SyncConfig(bool iOnlyLocal)
+		public static bool SyncConfig(bool iOnlyLocal = false)
 		{
 			try
 			{

@@ -183,7 +183,7 @@ namespace Dradetor {
 			if ("<>=!".IndexOf(Text.FirstOrDefault()) >= 0)
 				joiner = " ";
 			int on = AllChoices.Count(x => x.IsReallyOn);
-			string col = Column.FName;
+			var col = Column.FName;
 			// Shows the single choice's title, a count of items when several are checked, or the
 			// search text when none are.
 			string value = (on > 0) ? (on > 1) ? XLator.XL(Str.Items, on) : Choices.First().Title : Text;

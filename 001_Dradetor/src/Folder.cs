@@ -33,6 +33,9 @@ namespace Dradetor
 
         public P ProfileID => P.Folder;
 
+        /// <summary>The folder holding this one (null for the root).</summary>
+        public Folder Parent => _Parent ??= (FolderID == 0 || FolderID == ID ? null : DB.GetFolder(FolderID));
+
         [Column(ECol.Name, MaxLen = 64)]
         public string Name
         {
@@ -90,6 +93,7 @@ namespace Dradetor
         [Column(ECol.Descendant, Link = typeof(Settings), LinkType = ERelation.OneOne)]
         public FolderSettings Settings
         {
+	        get => mSettings ??= (mSettingsID == 0 ? null : DB.FetchOne<FolderSettings>(mSettingsID));
 	        set
 	        {
 		        // Clearing settings also deletes the stored settings record; assigning a new one

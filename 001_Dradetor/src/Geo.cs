@@ -7,7 +7,7 @@ namespace Dradetor
 {
 	// Some geometry helper functions
 	//
-	public static class Geo
+	public static partial class Geo
 	{
 		/// <summary>
 		/// An out-of-range line type falls back to the first pattern, which is solid.

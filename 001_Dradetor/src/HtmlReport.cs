@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Aegis.API;
 using Flux.API;
-using Dradetor.Core;
 using static Dradetor.BConverters;
 using FontWeight = System.Windows.FontWeight;
 using FontWeights = System.Windows.FontWeights;

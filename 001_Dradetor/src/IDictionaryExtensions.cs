@@ -102,7 +102,7 @@ public static class IDictionaryExtensions {
 		val = default(T);
 		if (!bag.TryGetValue(key, out var s)) 
 			return false;
-		return BA.TryParse(s, ref val);
+		return BA.TryParse(s, out val);
 		}
 
 	}

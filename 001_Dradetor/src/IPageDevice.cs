@@ -14,6 +14,7 @@ namespace Dradetor
         MidLeft, MidCenter, MidRight,
         BotLeft, BotCenter, BotRight,
         BaseLeft, BaseCenter, BaseRight,
+        MidWrap,
     }
 
     /// <summary>

@@ -5,9 +5,6 @@ using System.Linq;
 
 namespace Dradetor {
   using Aegis;
-  using Flux.CL;
-  using Flux.Mill;
-  using Win32;
 
   public class LaserBook {
 
@@ -136,7 +133,7 @@ namespace Dradetor {
 
     public IEnumerable<int> EnumMachines() => ((IEnumerable<int>)Chapters?.Keys) ?? [];
 
-    public IEnumerable<(int, string, float)> EnumMaterials(int mcid = 0) {
+    public IEnumerable<(int ID, string Material, float Thickness)> EnumMaterials(int mcid = 0) {
       if (mcid == 0)
         mcid = MachineID;
       if (Chapters is null || !Chapters.TryGetValue(mcid, out var pages))

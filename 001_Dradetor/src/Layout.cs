@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using Flux.API;
-using Workflow;
 using Dradetor.Internal;
 
 namespace Dradetor
 {
   [Table(P.Layout)]
-  public class Layout : Document
+  public partial class Layout : Document
   {
     [Nom(Str.Machine), Machine] public int MachineID;
   [Nom(Str.RawMaterial)] public string RM;
@@ -146,7 +145,7 @@ namespace Dradetor
     public string FileName { get => mFileName; set => mFileName = value; }
     string mFileName = "";
 
-    public string GetPartName(string extn)
+    public string GetPartName(string extn = "")
     {
       // With no stored file name, the name is built from the job item, part and revision ids.
       if (mFileName.IsBlank())
@@ -163,7 +162,7 @@ namespace Dradetor
     [Column(ECol.UID | ECol.SetOnCreate)] public System.Guid UID { get => mUID; set => mUID = value; }
     System.Guid mUID;
 
-    public static string GetPartName(Id jobitem, Id part, int partrev, string extn)
+    public static string GetPartName(Id jobitem, Id part, int partrev, string extn = "")
     {
       // Job item 12, part 345 and revision 2 give "12-345-2" with the given extension applied.
       return $"{jobitem}-{part}-{partrev}".ChangePathExtn(extn);
@@ -183,7 +182,7 @@ namespace Dradetor
         int.TryParse(split[1], out partid);
         short.TryParse(split[2], out partrev);
       }
-      return (jobitemid, partid, partrev);
+      return ((Id)jobitemid, (Id)partid, partrev);
     }
   }
 

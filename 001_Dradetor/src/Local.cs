@@ -35,7 +35,7 @@ namespace Dradetor
             }
         }
 
-        public static string GetFile(Document doc, string url = null, string dir = null)
+        public static string GetFile(this Document doc, string url = null, string dir = null)
         {
             if (doc == null) return null;
             // A blank url means the document's main file and is normalised to "_" so the content
@@ -405,7 +405,7 @@ namespace Dradetor
             var c = strid.Split('-');
             // Only the id is parsed from the text; the revision is always reported as 1 and a
             // non-numeric id throws.
-            return ( int.Parse(c[0].Split('.')[0]), 1, extn, c.Length > 1 ? c[1] : null)!;
+            return ( (Id)int.Parse(c[0].Split('.')[0]), 1, extn, c.Length > 1 ? c[1] : null)!;
         }
 
 		public static string UrlToFilename(string url) => UrlToFilename(url, out _);

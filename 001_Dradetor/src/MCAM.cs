@@ -1,9 +1,6 @@
 using Flux.API;
 using MetaCAMLib;
-using Dradetor.Geometry;
-using Dradetor.Geometry.Algorithms;
 using Dradetor.Nesting;
-using Dradetor.UI;
 using System.Collections;
 using System.Data;
 using System.Data.Common;
@@ -17,7 +14,7 @@ using System.Security.AccessControl;
 
 namespace Dradetor
 {
-	public static class MCAM
+	public static partial class MCAM
 	{
 		private class MConfig : Config
 		{
@@ -142,7 +139,7 @@ namespace Dradetor
 					{
 						var mid = m.ID;
 						var pagepath = $"Machine/{mid}/pages.txt";
-						(var pages, var _) = LaserBook.ExtractPageSummary(mid);
+						LaserBook.ExtractPageSummary(mid);
 						Config.Save(pagepath);
 					}
 					///
@@ -206,7 +203,7 @@ namespace Dradetor
 				else
 					base.SetTimestamp(file, dt);
 			}
-			protected override IEnumerable<(string file, string alias, int timestamp)> GetFiles(params String[] targets)
+			protected override IEnumerable<(string, string, int)> GetFiles(params String[] targets)
 			{
 				var dir = Dir;
 				if (targets.IsBlank())

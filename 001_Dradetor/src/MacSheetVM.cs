@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Linq;
 
 namespace Dradetor
@@ -42,5 +42,14 @@ namespace Dradetor
         }
 
         public override string Title => $"{CutMac}";
+
+        public override Id ID => Sheet?.ID ?? 0;
+
+        public override Bag Obj => Sheet;
+
+        public override void Refresh(bool silent)
+        {
+            CutMac = CutMachine.Get(Item.MachineID);
+        }
     }
 }

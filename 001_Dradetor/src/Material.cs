@@ -305,7 +305,7 @@ namespace Dradetor
     {
       // Candidates are only those EqThk accepts, nearest thickness first, so FirstOrDefault yields
       // the closest match among them.
-      var min = RawMaterials
+      IEnumerable<RawMaterial> min = RawMaterials
         .Where(x => x.Thickness.EqThk(thk))
         .OrderBy(x => Math.Abs(thk - x.Thickness))
         ;

@@ -1,4 +1,4 @@
-using P = Dradetor.EProfile;
+using P = Dradetor.P;
 
 namespace Dradetor
 {

@@ -2,7 +2,7 @@ using System.ComponentModel;
 using System.Dynamic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using PX_ = PX;
+using PX_ = Dradetor.PX;
 
 namespace Dradetor
 {

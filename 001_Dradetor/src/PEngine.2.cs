@@ -15,9 +15,7 @@ using System.Windows.Threading;
 using MetaCAMLib;
 using Flux.API;
 using Aegis.API;
-using Dradetor.Beckhoff;
 using Dradetor.Net;
-using Dradetor.UW;
 
 namespace Dradetor
 {
@@ -95,7 +93,7 @@ namespace Dradetor
 			return (St.NotChecked, S.NotAvailable, E.Success);
 		}
 
-		static (St, S, E) GetBendingStatus( Part P, Flux.API.Part part )
+		static (St, S, E) GetBendingStatus( this Part P, Flux.API.Part part )
 		{
 			var tech = part.BendTech;
 			bool Check( BendOp op, EBStatus status )

@@ -1,5 +1,4 @@
 using Flux.API;
-using Kerr;
 using MetaCAMLib;
 using System;
 using System.Collections.Generic;

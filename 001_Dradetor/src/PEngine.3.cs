@@ -7,15 +7,9 @@ using System.Windows;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using MetaCAMLib;
-using Dradetor.Backend;
-using Dradetor.Core.Report;
 using Dradetor.Nesting;
-using Dradetor.Nesting.UI;
 using Dradetor.Net;
-using Dradetor.UI;
-using Xcelerator;
 using TrueForward = Flux.API.CutTech;
-using R = Dradetor.Resources;
 
 namespace Dradetor
 {

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using Flux.API;
 using System.Linq;
-using Dradetor.Threading;
-using Kerr;
 
 namespace Dradetor;
 

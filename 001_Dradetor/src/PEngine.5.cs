@@ -314,7 +314,7 @@ namespace Dradetor
 
         static string? ComputeHash(Stream? stm)
         {
-            byte[] ba = stm!.ComputeHash();
+            byte[] ba = stm!.ComputeHash().ToByteArray();
             // Zeros are trimmed from both ends of the hex text, so the hash is not the full-length
             // digest string.
             string? s = ba.ToS().Trim('0');
@@ -443,7 +443,7 @@ namespace Dradetor
                     cb.SetSection($"Result {result.ID}");
 
                     var cmc = result.Machine;
-                    var rstat = cmc.IsMCAM ? part.GetCuttingStatus(result.Ini ?? cb, cmc, result.Material, 0) : part.GetCuttingStatus(result);
+                    var rstat = cmc.IsMCAM ? part.GetCuttingStatus(result.Ini ?? cb, cmc, result.Material, 0) : GetCuttingStatus(result);
 
                     // Checking stops at the first result whose status differs from the stored
                     // tooling; bend results are then skipped and the part is refreshed.
@@ -683,7 +683,7 @@ SELECT DISTINCT LytID FROM LytParts,Layouts WHERE LytParts.LytID=Layouts.ID AND 
             return notes.Count > 0;
         }
 
-        public static void RefreshLayout(Layout L, TmpDir tmpDir, DBSet db)
+        public static void RefreshLayout(this Layout L, TmpDir tmpDir, DBSet db)
         {
             var partIds = L.Parts.Select(x => x.PartID);
             db.Parts.Load(partIds);

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Aegis.API;
 using Flux.API;
-using MetaCam;
 using Dradetor.Net;
 using Dradetor.Nesting;
 using Dradetor.Tools;

@@ -1,3 +1,5 @@
+using EResult = Flux.API.EResult;
+using EProgOutput = Flux.API.EProgOutput;
 using System.Runtime.CompilerServices;
 using System.Text;
 

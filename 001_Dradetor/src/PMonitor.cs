@@ -2,7 +2,6 @@ namespace Dradetor
 {
 	using System.Diagnostics;
   using Dradetor.Net;
-  using Dradetor.Utils;
 
 	public class PMonitor
 	{

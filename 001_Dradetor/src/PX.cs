@@ -783,7 +783,7 @@ namespace Dradetor
 		}
 
 		/// <summary>Replaces the $ variables in a path</summary>
-		public static string ExpandPath(string path, int machineID)
+		public static string ExpandPath(string path, int machineID = 0)
 		{
 			if (path.IsBlank())
 				return path;

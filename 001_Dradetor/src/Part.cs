@@ -1,6 +1,6 @@
+using EGrain = Flux.EGrain;
 namespace Dradetor
 {
-    using Intern;
 
     #region has attributes
 

@@ -10,8 +10,6 @@ using St  = System.Int16;   // Should be sbyte corresponding to ToolingStatus
 
 namespace Dradetor
 {
-  using PP  = DradetorProps;
-  using static App;
 
   public static partial class PartUtils
   {
@@ -139,7 +137,7 @@ namespace Dradetor
         return;
       // Positive statuses are OR-ed in, masked to this machine's two bits. For example, status 2
       // with StatusBit 3 gives 2 << 6 = 0x80. Zero or negative clears the field.
-      long macflag = status;
+      long macflag = (long)status;
       if (macflag > 0)
         part.ToolingStatus |= ((macflag << (mac.StatusBit << 1)) & mac.StatusMask);
       else
@@ -216,11 +214,11 @@ namespace Dradetor
       if (items.Length == 3)
       {
         if (St.TryParse(items[0], out short status))
-          st.S = status;
+          st.S = (St)status;
         if (S.TryParse(items[1], out short state))
-          st.State = state;
+          st.State = (S)state;
         if (E.TryParse(items[2], out short error))
-          st.Error = error;
+          st.Error = (E)error;
       }
       return st;
     }

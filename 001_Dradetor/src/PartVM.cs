@@ -125,6 +125,8 @@ namespace Dradetor;
         public JobItem JobItem { get; set; }
 
         public virtual Id JobItemID => JobItem?.ID ?? 0;
+        /// <summary>The name the part has in drawings of layouts: job item, part and revision.</summary>
+        public virtual string DwgTag => LytPart.GetPartName(JobItemID, ID, Item.RevisionID);
 
         public virtual ItemStatus JobItemStatus
         {

@@ -121,7 +121,13 @@ namespace Dradetor
         SheetMargin,
         NoSheetSlice,
         SheetClamps,
-        MachineID
+        MachineID,
+        SheafSettings,
+        RawMaterial,
+        RMCustomization,
+        BendCorrection,
+        BendCalculation,
+        Invalid = ushort.MaxValue,
     }
 
     /// <summary>

@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace Dradetor
 {
-    public class Sheaf
+    public partial class Sheaf
     {
 		/// <summary>
 		/// DeclaredOnly limits reflection to properties declared on the concrete subclass, so

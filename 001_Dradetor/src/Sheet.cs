@@ -1,3 +1,4 @@
+using EGrain = Flux.API.EGrain;
 using Dradetor.Internal;
 
 namespace Dradetor;
@@ -34,6 +35,8 @@ public class Sheet : Bag, IComparable<Sheet>, ISyncable, IEntity, ISheafSite {
     }
 
     [Column(ECol.ID)] public Id ID { get => mID; set => mID = value; }
+    /// <summary>The ID layouts name the sheet by (Layout.SheetID).</summary>
+    public Id SheetID => ID;
     public P ProfileID => P.Sheet;
 
     static readonly ConfigDb<SheetDB> Cfg = new(EFactoryData.Sheets, true);
@@ -71,7 +74,7 @@ public class Sheet : Bag, IComparable<Sheet>, ISyncable, IEntity, ISheafSite {
     public static bool StartEditing() => Vault.CheckPermissions(EFactoryData.Sheets, false)
       && Vault.CheckPermissions(EFactoryData.RemnantSheets, false);
 
-    public static void StopEditing(bool changed) {
+    public static void StopEditing(bool changed = true) {
         if (changed) Save();
     }
 

@@ -2,7 +2,6 @@ using Flux.API;
 
 namespace Dradetor;
 
-using static BitTwiddling;
 
 public class SplShape {
   [Flags]

@@ -48,7 +48,7 @@ namespace Dradetor {
         public static bool DoOpen(TArgs args) {
             if (args.Items.FirstOrDefault() == null) return false;
             // The view model is preferred over the item as the edit target when both are present.
-            bool ok = true; object targ = args.VM ?? args.Item; IReportMaker[] all = null;
+            bool ok = true; object targ = (object)args.VM ?? args.Item; IReportMaker[] all = null;
             if (args.TId == T.ViewReport) {
                 all = Hub.GetReportMakers(args.Item)?.ToArray();
                 ok = !all.IsBlank();
@@ -117,7 +117,7 @@ namespace Dradetor {
                 var (status, state, error) = (tooling.Status, tooling.StateID, tooling.ErrorCode);
                 // Ignoring errors keeps the current status triple and skips the error check.
                 if (!ignoreerrors) (status, state, error) = PEngine.CheckForErrors(part, args.GetCAMPart(part, mac), mac);
-                PartUtils.SetToolingStatus(part, mac, (status, state, error), ignoreerrors, true);
+                PartUtils.SetToolingStatus(part, mac as NCMachine, (status, state, error), ignoreerrors, true);
                 // A sketched part needs its flat correction applied when errors are ignored.
                 if (part.StateID == S.Sketched && ignoreerrors) PEngine.ApplyFlatCorrection(part, part.GetFPart(mac), tooling); //Corrections must be applied
             });
@@ -153,7 +153,7 @@ namespace Dradetor {
                     if (StringExtensions.IsBlank(tooling.OrgStatus)) tooling.OrgStatus = PartUtils.ToS((status, state, error));
                     (status, state, error) = (St.Unknown, S.Suppressed, E.Suppressed);
                 }
-                PartUtils.SetToolingStatus(part, mac, (status, state, error), false, true, true);
+                PartUtils.SetToolingStatus(part, mac as NCMachine, (status, state, error), false, true, true);
             });
         }
         #endregion

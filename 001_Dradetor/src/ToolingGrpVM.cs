@@ -7,7 +7,7 @@ namespace Dradetor
     /// Groups the toolings of several machines that share a technology, and a brand when brand
     /// grouping is on.
     /// </summary>
-    public class ToolingGrpVM : ItemVM
+    public partial class ToolingGrpVM : ItemVM
     {
         public ETech Tech;
         public readonly List<Machine> Machines;

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Linq;
 
 namespace Dradetor
@@ -6,7 +6,7 @@ namespace Dradetor
     /// <summary>
     /// Shows one part's tooling for a single machine; equality and hash use the tooling ID only.
     /// </summary>
-    public class ToolingVM : ItemVM, IEquatable<ToolingVM>, ITechItem
+    public partial class ToolingVM : ItemVM, IEquatable<ToolingVM>, ITechItem
     {
         //======================================================================
         public readonly PartVM Part;
@@ -35,6 +35,8 @@ namespace Dradetor
         //======================================================================
 
         public override Bag Obj => Item;
+
+        public bool Open(bool iReadOnly = false) => PartUtils.Open(Part.Item, Machine);
 
         public St Status
         {

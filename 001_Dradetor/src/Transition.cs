@@ -131,7 +131,7 @@ namespace Dradetor
     /// <summary>
     /// Transition to move between work item states
     /// </summary>
-    public class Transition
+    public partial class Transition
     {
         public T ID;
         public string Name;
@@ -344,6 +344,9 @@ namespace Dradetor
     public class State : IEquatable<State>
     {
         static private Dictionary<S, State> sByID = new Dictionary<S, State>();
+
+        /// <summary>A state compares with its S value.</summary>
+        public static implicit operator S(State state) => state?.ID ?? S.Any;
 
         public static IEnumerable<State> All => sByID.Values;
 

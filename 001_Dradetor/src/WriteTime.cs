@@ -1,5 +1,5 @@
 using Flux.API;
-using PX_ = PX;
+using PX_ = Dradetor.PX;
 
 namespace Dradetor
 {
@@ -163,7 +163,7 @@ namespace Dradetor
 		#endregion
 	}
 
-	public class DwgShader : Fennoza.IDwgShader
+	public class DwgShader : IDwgShader
 	{
 		private static bool DrawColored = true;
 		private static readonly DwgShader mIt = new DwgShader();

@@ -194,7 +194,7 @@ public static partial class XLator {
 		if (t.IsVector(out var elType))				return NiceName(elType) + "[]";
 		// Multi-dimensional arrays get one comma per extra rank, for example int[,] for rank 2.
 		if (t.IsArray)								return NiceName(t.GetElementType()!) + "["+new string( ',', t.GetArrayRank()-1)+"]";
-		if (t.IsDictionary(ref kType, ref vType))	return "Dict<"+NiceName(kType)+","+NiceName(vType)+">";
+		if (t.IsDictionary(out kType, out vType))	return "Dict<"+NiceName(kType)+","+NiceName(vType)+">";
 		// For nested types, '+' separates the outer and inner names. The text after the last dot
 		// is kept, so the result reads "Outer+Inner".
 		if (t.FullName!.Contains('+')) 				return t.FullName.Substring(t.FullName.LastIndexOf('.')+1);

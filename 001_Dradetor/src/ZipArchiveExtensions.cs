@@ -4,7 +4,7 @@ namespace Dradetor;
 using System.IO.Compression;
 using static StreamExtensions;
 
-public static class ZipArchiveExtensions {
+public static partial class ZipArchiveExtensions {
 	/// <summary>
 	/// A marker written before each object so a reader can recognise the stream. It is followed by
 	/// the length and then the bytes.

@@ -36,7 +36,7 @@ public class DradetorEnvironment {
     public static int AgentID = 0;
 
     static DradetorEnvironment() {
-        Dradetor.Internal.ResBinder.Bind(typeof(DradetorEnvironment));
+        ResBinder.Bind(typeof(DradetorEnvironment));
     }
 
     /// <summary>
@@ -295,7 +295,7 @@ public class DradetorEnvironment {
     }
 
     public static bool IsServerSystem(string host) {
-        return Dradetor.Net.Network.IsLocalComputer(host);
+        return Dradetor.Network.IsLocalComputer(host);
     }
     static string? mBuild;
 

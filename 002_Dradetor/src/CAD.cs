@@ -4,6 +4,14 @@ namespace Dradetor
     {
         MM,
         Inch,
+        mm = MM,
+        Metric = MM,
+        inch = Inch,
+        IN = Inch,
+        Imperial = Inch,
+        Native,
+        IPM,
+        Unknown = -1,
     }
 
     public enum EDbg
@@ -19,5 +27,7 @@ namespace Dradetor
         InchTest,
 
         Last,
+        StringTable,
+        TrackWatches,
     }
 }

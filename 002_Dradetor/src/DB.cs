@@ -36,7 +36,14 @@ namespace Dradetor
         OPERATOR = RunMachine | (1 << 8) | (1 << 9) | (1 << 10),
         SALESREP = DoQuote | EditJob,
         PLANNER = DoQuote | Schedule | EditSheetDb | EditJob,
-        EDIT_CADCAM = EditCAD | EditCAM
+        EDIT_CADCAM = EditCAD | EditCAM,
+        Admin = ADMIN,
+        Edit = EDIT,
+        DB_Admin = EditSite,
+        Installs = EditSite,
+        DB_Write = EditDoc,
+        Rename = EditDoc,
+        DradetorSettings = EditFactoryData,
     }
     
     /// <summary>
@@ -90,12 +97,26 @@ namespace Dradetor
         Work,
         WorkLog,
         Remnant,
+        Setting = Settings,
+        HashReference = ContentHash,
+        Lyt = Layout,
+        B = BendTooling,
+        C = CutTooling,
+
+        // Kinds of events only (no table): a job's items changed, in a static-nest job, and the
+        // cut toolings' view of the LTT pages.
+        Common = 20_000,
+        SNCommon,
+        Topsolid,
     }
 
     public enum ETableKind
     {
         Default = 0,
         ShardedList = 1,
+        View = 2,
+        System = 3,
+        Done = 4,
     }
 
     public enum ECodeLabel
@@ -103,6 +124,7 @@ namespace Dradetor
         None = 0,
         PartName = 1,
         PONumber = 2,
+        OrderNumber = 3,
     }
 
     /// <summary>
@@ -119,7 +141,14 @@ namespace Dradetor
         Programmer = 1 << 8,	        // maintains factory data
         Planner = 1 << 9,		        // prepares jobs
         SalesRep = 1 << 10,	        // import, estimate & submit jobs
-        Operator = 1 << 11,	        // run machines
+        Operator = 1 << 11,	        // run machines,
+        None = Nil,
+        SysAdmin = SiteAdmin,
+        Supervisor = 1 << 12,
+        User = 1 << 13,
+        Inspection = 1 << 14,
+        Config = 1 << 15,
+        Display = 1 << 16,
     }
 
     [Flags]
@@ -147,5 +176,15 @@ namespace Dradetor
         /// ALL leaves out Core and AllFeatures. Its value is 0xBFE (bits 1 to 9 and 11).
         /// </summary>
         ALL = Cutting | Bending | Watch | Jobs | Kitting | Demo | JobPro | SheetPro | CAMPro | Orders,
+        Cut = Cutting,
+        Bend = Bending,
+        Kit = Kitting,
+        JobManage = Jobs,
+        Inventory = SheetPro,
+        Nesting = 1 << 12,
+        Unfolding = 1 << 13,
+        Workflow = 1 << 14,
+        EMails = 1 << 15,
+        SpreadsheetImports = 1 << 16,
     }
 }

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace Dradetor;
 
-public static class DoubleExtensions
+public static partial class DoubleExtensions
 {
 	/// <summary>
 	/// Linear interpolation: 0.25.Along(10, 20) gives 12.5. Values outside 0..1 extrapolate.

@@ -15,5 +15,7 @@ namespace Dradetor
         MetaCAM = 5001,
         Monitor = 10_000,
         Server = 10_001,
+        Agents = 68,
+        PFirstNet = 69,
     }
 }

@@ -17,5 +17,7 @@ namespace Dradetor
         /// RetryLast is 1001 + 999 = 2000, so the retry range runs from 1000 to 2000.
         /// </summary>
         RetryLast = RowLockTimedOut + 999,
+        RetrialStart = RetryFirst,
+        RetrialEnd = RetryLast,
     }
 }

@@ -2,7 +2,7 @@ using System;
 
 namespace Dradetor;
 
-public static class EnumExtensions // There are many more, plus System.Enum.TryParse<T>
+public static partial class EnumExtensions // There are many more, plus System.Enum.TryParse<T>
 {
 	public static bool IsNil(this Id id)
 	{

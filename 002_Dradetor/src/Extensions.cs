@@ -338,7 +338,7 @@ namespace Dradetor
 	}
 
 
-	public static class UnitExtensions {
+	public static partial class UnitExtensions {
 		/// <summary>
 		/// Inch maps to the inch mark, and every other unit maps to mm.
 		/// </summary>

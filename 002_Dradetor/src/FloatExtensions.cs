@@ -50,7 +50,7 @@ public static class FloatExtensions
 		return Math.Round(a, 6).ToString(BA.InvariantCulture);
 	}
 
-	public static float Round(this float f, int decimals)
+	public static float Round(this float f, int decimals = 0)
 	{
 		return (float)Math.Round(f, decimals);
 	}

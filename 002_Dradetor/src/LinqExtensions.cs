@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Dradetor
 {
-    public static class LinqExtensions
+    public static partial class LinqExtensions
     {
         #region Generic Extension Methods
 

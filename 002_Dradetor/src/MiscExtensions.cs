@@ -17,10 +17,7 @@ namespace Dradetor
 {
     internal static class MiscExtensions
     {
-        public static void ForEach<T>(this IEnumerable<T> collection, Action<T> pred)
-        {
-            foreach (var e in collection) pred(e);
-        }
+        // ForEach: LinqExtensions.ForEach (the same method) is the one that builds.
         static public string XL(this Enum e)
         {
             // Falls back to the enum name split at its capitals when no translation exists.

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Dradetor;
 
-public static class ZipArchiveExtensions
+public static partial class ZipArchiveExtensions
 {
 	// Open streams on an archive.
 	public static ZipArchive OpenZip(this Stream stm, bool leaveopen = false)

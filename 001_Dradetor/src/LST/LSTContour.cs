@@ -325,7 +325,7 @@ namespace Dradetor.LST
             // A full circle has equal start and end points, so the angle difference would be 0; it
             // is given as 2π instead.
             if (IsCircle)
-               return Math.Tau;
+               return 2 * Math.PI;
 
             GetStartAndEndAngles(out var aStart, out var aEnd);
             return Math.Abs(aEnd - aStart);

@@ -1,5 +1,4 @@
 using Flux.API;
-using Dradetor.Base;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

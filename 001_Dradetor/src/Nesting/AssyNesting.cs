@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Dradetor.Net;
 
 namespace Dradetor.Nesting;
 

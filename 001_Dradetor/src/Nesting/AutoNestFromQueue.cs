@@ -34,7 +34,7 @@ class AutoNestFromQueue : NestActivity
       if (!mMacDatas.TryGetValue(lyt.MachineID, out var md))
          mMacDatas[lyt.MachineID] = md = new();
 
-      var numNestsOut = EntityUtils.GetOutDirs(run.Mac, Settings).FirstOrDefault().n;
+      var numNestsOut = EntityUtils.GetOutDirs(run.Mac, Settings).FirstOrDefault().QCount;
       if (numNestsOut == NestSet.NestsPerMachine)
          {
          if (lyt.StateID == S.Failed)

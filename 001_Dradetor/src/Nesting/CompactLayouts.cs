@@ -28,7 +28,7 @@ public class CompactLayouts : NestActivity
       var plannables = mParts;
 
       if (plannables.IsBlank())
-         plannables = Planning.GetReplannables(mLyts, mMac.ID);
+         plannables = Planning.GetReplannables(mLyts, new[] { mMac.ID });
 
       // One nest run per raw material; the source layouts are offered for reuse so the parts can
       // be packed onto fewer sheets.

@@ -15,7 +15,7 @@ namespace Dradetor.Nesting
     /// The fundamental nesting class that represents a layout. Everything is based on this class --
     /// MetaCAM Layout, MFlow Layout, Flux generic layout, LightBox Nest or Nest+.
     /// </summary>
-    public class Nest
+    public partial class Nest
     {
         private string mLytKey;
         private Sign mSign;
@@ -397,7 +397,7 @@ namespace Dradetor.Nesting
         /// tells you which one was the first to be created (ie) this nest is just one iteration
         /// of nesting several. This can help when you want to see which parts were involved etc..
         /// </summary>
-        public Nest L0 { get => mL0; }
+        public Nest L0 { get => mL0; set => mL0 = value; }
         #endregion
 
         #region Setup

@@ -1,5 +1,4 @@
 using MetaCAMLib;
-using Dradetor.Common;
 using Dradetor.Net;
 using System;
 using System.Collections;

@@ -1,6 +1,5 @@
 using Aegis.API;
 using Flux.API;
-using Dradetor.API.Printing;
 namespace Dradetor.Nesting
 {
     internal static partial class NestExtenstions

@@ -1,8 +1,6 @@
 using System.IO;
 using Aegis.API;
 using MetaCAMLib;
-using DradetorInterface;
-using WebEntities.Nest;
 
 namespace Dradetor.Nesting;
 

@@ -710,7 +710,7 @@ namespace Dradetor.Net {
 
 		public QueryData() { }
 
-		public QueryData(string s, List<KeyValuePair<string, object>> args) {
+		public QueryData(string s, List<KeyValuePair<string, object>> args = null) {
 			S = s;
 			Args = args;
 		}

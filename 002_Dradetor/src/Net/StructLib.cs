@@ -174,7 +174,7 @@ namespace Dradetor.Net
         /// so new EDo members need no contract change.
         /// </summary>
         [OperationContract(Action = "IMM/IPXserver/Do", ReplyAction = "IMM/IPXserver/Out/Do")]
-        (ERes result, byte[] payload) Do(EDo op, byte[] data);
+        (ERes result, byte[] payload) Do(EDo op, byte[] data = null);
 
     }
     #endregion interfaces
@@ -199,13 +199,16 @@ namespace Dradetor.Net
         ShowWindow,
         HideWindow,
         QueryWork,
-        TestIPC
+        TestIPC,
+        GenCuttingPath = 10,
     }
 
     public enum EWorkResult
     {
         OK,
-        InternalError
+        InternalError,
+        Done = OK,
+        ParseFailed,
     }
 
     /// <summary>
@@ -234,6 +237,13 @@ namespace Dradetor.Net
 
         // db 'tools' ops
         [EnumMember] RestoreTestBackup,
+        [EnumMember] AppSignOn = BeginSession,
+        [EnumMember] TaskGet = AcquireTaskLock,
+        [EnumMember] TaskCheck = CheckTaskLock,
+        [EnumMember] TimeGetStamp = GetTimestamp,
+        [EnumMember] GetAllowedMachines = 100,
+        [EnumMember] GetInstalledApps,
+        [EnumMember] RestoreDB,
 
     }
 
@@ -333,6 +343,12 @@ namespace Dradetor.Net
         [EnumMember] LicenseNotAvailableOrExpired,
         [EnumMember] InvalidTaskId,
         [EnumMember] TaskLockInUse,
+        [EnumMember] Ok = OK,
+        [EnumMember] Success = OK,
+        [EnumMember] NotConnected = 1000,
+        [EnumMember] Cut,
+        [EnumMember] Need_Network,
+        [EnumMember] Need_Single_App,
     }
     #endregion remote API enums
 
@@ -351,6 +367,12 @@ namespace Dradetor.Net
         [EnumMember] DBReset, 
         [EnumMember] ServerMsg,
         [EnumMember] MachineQueueChanged,
+        [EnumMember] DataChanged = TableChanged,
+        [EnumMember] DataReset = DBReset,
+        [EnumMember] MachineQ = MachineQueueChanged,
+        [EnumMember] File = 100,
+        [EnumMember] Refreshed,
+        [EnumMember] FolderConfigChanged,
     }
 
     /// <summary>
@@ -380,7 +402,23 @@ namespace Dradetor.Net
 
         // multi events
         [EnumMember] ObjChanged = 1 << 1|1<<2,
-        [EnumMember] ConfigReset = 1 << 0 | 1 << 1 | 1 << 2
+        [EnumMember] ConfigReset = 1 << 0 | 1 << 1 | 1 << 2,
+        [EnumMember] Create = Created,
+        [EnumMember] Delete = Deleted,
+        [EnumMember] Update = Updated,
+        [EnumMember] Edited = Updated,
+        [EnumMember] Reset = ConfigReset,
+        [EnumMember] Ready = 1 << 3,
+        [EnumMember] Ping = 1 << 4,
+        [EnumMember] Group = 1 << 5,
+        [EnumMember] UpdateMaster = 1 << 6,
+        [EnumMember] ASM_Nested = 1 << 7,
+        [EnumMember] Add = Created,
+        [EnumMember] Modify = Updated,
+        [EnumMember] Modified = Updated,
+        [EnumMember] Edit = Updated,
+        [EnumMember] OnComplete = 1 << 8,
+        [EnumMember] Insert = Created,
     }
     #endregion channel API enums
 }

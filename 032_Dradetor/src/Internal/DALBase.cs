@@ -1,7 +1,6 @@
 using System;
 using System.Data.Common;
 using System.Linq;
-using System.StringEx;
 using Microsoft.SqlServer.Management.Smo;
 using System.Data;
 using System.Data.SqlClient;

@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Threading;
-using System.StringEx;
 
 namespace Dradetor.Internal;
 

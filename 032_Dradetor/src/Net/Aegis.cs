@@ -67,7 +67,7 @@ internal static class Aegis
 
       // The first two lines of the Features data are skipped, and rows with fewer than seven CSV
       // fields are dropped; a missing Features entry yields an empty list.
-      var caps = (from x
+      List<(int ID, string Name, EProduct Product, int Netwk, int Nech, int Code, int Order)> caps = (from x
                   in L.GetData("Features", "" /* no default */).Split('\n').Skip(2)
                   select StringExtensions.SplitCSV(x)
                   into y
@@ -118,7 +118,7 @@ internal static class Aegis
       // **Everything** needs to be a feature.
       session.Features = EFeature.None;
 
-      session.Status = LockServer.Register(session, out var inuse);
+      session.Status = (ERes)LockServer.Register(session, out var inuse);
 
       // Only a session that registered the lock itself owns it, and Session.Release does nothing
       // for one that does not.
@@ -129,7 +129,7 @@ internal static class Aegis
          return session.Status;
       }
 
-      session.Status = session.Take(Fennoza.ProductID, (int)ea);
+      session.Status = (ERes)session.Take(Fennoza.ProductID, (int)ea);
 
       // A plain False from Take is turned into a specific reason: apps below PFirstNet need a
       // single-app license, the rest a network license.

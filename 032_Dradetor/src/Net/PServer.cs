@@ -43,7 +43,7 @@ namespace Dradetor.Net
                 }
                 return ERes.OK;
             }
-            catch (LockException err) { return err.Error; }
+            catch (LockException err) { return (ERes)err.Error; }
             catch { return ERes.Fail; }
         }
 
@@ -151,7 +151,7 @@ namespace Dradetor.Net
             {
                 return DoUnsafe(op, data);
             }
-            catch (LockException err) { return (err.Error, BA.NoBytes); }
+            catch (LockException err) { return ((ERes)err.Error, BA.NoBytes); }
             catch (Exception err)
             {
                 throw new FaultException(err.Message);

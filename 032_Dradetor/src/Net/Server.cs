@@ -1,5 +1,5 @@
-using HMan;
 using Locking.API;
+using Lock = Locking.API.Lock;
 using Dradetor.Internal;
 using System;
 using System.Collections.Generic;
@@ -40,7 +40,7 @@ namespace Dradetor.Net
 
 		public static (string, string) CreateSQLAccount()
 		{
-			return Internal.SMO.CreateFennozaAccount(PServer.GetDbInfo().DBServer);
+			return Internal.SMO.CreateFennozaAccount(PServer.GetDbInfo().DBServer, PServer.GetDbInfo().DBName);
 		}
 
 		/// <summary>
@@ -63,7 +63,7 @@ namespace Dradetor.Net
 				if (Lib.IsOK(l))
 					return true;
 
-				var res = l.Status;
+				var res = (ERes)l.Status;
 				if (!BA.IsInWindowsAdminRole())
 				{
 					if (!lk.Exists)
@@ -437,13 +437,13 @@ namespace Dradetor.Net
 		private static void Out(DataTable dt)
 		{
 			Console.WriteLine();
-			BA.Out(EOut.Warning, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToCSV(delimiter: "\""));
+			BA.Out(EOut.Warning, dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToCSV(quote: "\""));
 
 			int count = 0;
 			foreach (DataRow row in dt.Rows)
 			{
 				++count;
-				BA.Out(EOut.Info, row.ItemArray.ToCSV(delimiter: "\""));
+				BA.Out(EOut.Info, row.ItemArray.ToCSV(quote: "\""));
 			}
 			Console.WriteLine($"\nTotal: {count} rows");
 		}

@@ -1,0 +1,12 @@
+namespace Dradetor
+{
+	public static partial class Geo
+	{
+		/// <summary>The size scaled down, keeping its proportions, so neither side is above max.</summary>
+		public static Size2 Clamp(Size2 size, double max)
+		{
+			var big = Math.Max(size.X, size.Y);
+			return big > max ? size * (max / big) : size;
+		}
+	}
+}

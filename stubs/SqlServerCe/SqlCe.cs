@@ -1,0 +1,328 @@
+// Stands in for SQL Server Compact 4 (System.Data.SqlServerCe), which only runs on Windows.
+// The database file named by "Data Source=" is kept by SQLite (Microsoft.Data.Sqlite); statements
+// are passed on after the few SQL Server forms SQLite reads differently are rewritten
+// (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, GETDATE(), ISNULL, LEN, N'..').
+using System.Collections.Generic;
+using System.Data.Common;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+
+namespace System.Data.SqlServerCe
+{
+    /// <summary>
+    /// An error of the database engine; NativeError carries the SQL Server Compact error number
+    /// (25016 duplicate key, 25090 lock timeout) or the SQLite code when there is none.
+    /// </summary>
+    [Serializable]
+    public class SqlCeException : DbException
+    {
+        public SqlCeException(string message, int nativeError, Exception inner = null) : base(message, inner)
+        {
+            NativeError = nativeError;
+        }
+
+        public int NativeError { get; }
+
+        internal static Exception From(Exception ex)
+        {
+            if (ex is SqliteException se)
+            {
+                int native = se.SqliteExtendedErrorCode switch
+                {
+                    2067 or 1555 => 25016, // SQLITE_CONSTRAINT_UNIQUE / PRIMARYKEY
+                    _ => se.SqliteErrorCode switch
+                    {
+                        5 or 6 => 25090, // SQLITE_BUSY / SQLITE_LOCKED
+                        _ => se.SqliteErrorCode,
+                    },
+                };
+                return new SqlCeException(se.Message, native, se);
+            }
+            return ex;
+        }
+    }
+
+    internal static class CeConnectionString
+    {
+        /// <summary>The file named by "Data Source=" in a SQL Server Compact connection string.</summary>
+        public static string DataSource(string connstr)
+        {
+            foreach (var part in (connstr ?? "").Split(';'))
+            {
+                var kv = part.Split(new[] { '=' }, 2);
+                if (kv.Length == 2 && kv[0].Trim().Equals("Data Source", StringComparison.OrdinalIgnoreCase))
+                    return kv[1].Trim();
+            }
+            return "";
+        }
+
+        /// <summary>An SQLite connection string to the same file, which must exist.</summary>
+        public static string ToSqlite(string connstr)
+            => new SqliteConnectionStringBuilder { DataSource = DataSource(connstr), Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString();
+    }
+
+    /// <summary>
+    /// Creates and compacts database files.
+    /// </summary>
+    public sealed class SqlCeEngine : IDisposable
+    {
+        public SqlCeEngine(string connectionString)
+        {
+            LocalConnectionString = connectionString;
+        }
+
+        public string LocalConnectionString { get; set; }
+
+        /// <summary>Creates the database file; an existing file is an error.</summary>
+        public void CreateDatabase()
+        {
+            var file = CeConnectionString.DataSource(LocalConnectionString);
+            if (File.Exists(file))
+                throw new SqlCeException($"The database file already exists: {file}", 25114);
+            var dir = Path.GetDirectoryName(Path.GetFullPath(file));
+            if (!string.IsNullOrEmpty(dir))
+                Directory.CreateDirectory(dir);
+            var cs = new SqliteConnectionStringBuilder { DataSource = file, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString();
+            using var c = new SqliteConnection(cs);
+            c.Open();
+            using var cmd = c.CreateCommand();
+            cmd.CommandText = "PRAGMA user_version = 1";
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Writes a compacted copy of the database to the file of the given connection string.</summary>
+        public void Compact(string destConnectionString)
+        {
+            var src = CeConnectionString.DataSource(LocalConnectionString);
+            var dest = CeConnectionString.DataSource(destConnectionString);
+            using var c = new SqliteConnection(CeConnectionString.ToSqlite(LocalConnectionString));
+            c.Open();
+            using var cmd = c.CreateCommand();
+            if (string.IsNullOrEmpty(dest) || Path.GetFullPath(dest) == Path.GetFullPath(src))
+                cmd.CommandText = "VACUUM";
+            else
+            {
+                if (File.Exists(dest))
+                    File.Delete(dest);
+                cmd.CommandText = "VACUUM INTO $dest";
+                cmd.Parameters.AddWithValue("$dest", dest);
+            }
+            cmd.ExecuteNonQuery();
+        }
+
+        public void Dispose() { }
+    }
+
+    /// <summary>
+    /// A connection to a database file.
+    /// </summary>
+    public sealed class SqlCeConnection : DbConnection
+    {
+        private readonly SqliteConnection mConn;
+        private string mConnectionString;
+
+        public SqlCeConnection(string connectionString)
+        {
+            mConnectionString = connectionString;
+            mConn = new SqliteConnection(CeConnectionString.ToSqlite(connectionString));
+        }
+
+        internal SqliteConnection Inner => mConn;
+
+        public override string ConnectionString
+        {
+            get => mConnectionString;
+            set { mConnectionString = value; mConn.ConnectionString = CeConnectionString.ToSqlite(value); }
+        }
+
+        public override string Database => Path.GetFileNameWithoutExtension(DataSource);
+        public override string DataSource => CeConnectionString.DataSource(mConnectionString);
+        public override string ServerVersion => "4.0 (SQLite " + mConn.ServerVersion + ")";
+        public override ConnectionState State => mConn.State;
+
+        public override void ChangeDatabase(string databaseName) => throw new NotSupportedException();
+
+        public override void Open()
+        {
+            try
+            {
+                mConn.Open();
+            }
+            catch (Exception ex)
+            {
+                throw SqlCeException.From(ex);
+            }
+        }
+
+        public override void Close() => mConn.Close();
+
+        public new SqlCeTransaction BeginTransaction() => (SqlCeTransaction)BeginDbTransaction(IsolationLevel.Unspecified);
+
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+            => new SqlCeTransaction(this, mConn.BeginTransaction());
+
+        public new SqlCeCommand CreateCommand() => new SqlCeCommand { Connection = this };
+
+        protected override DbCommand CreateDbCommand() => CreateCommand();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                mConn.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    public sealed class SqlCeTransaction : DbTransaction
+    {
+        private readonly SqlCeConnection mConn;
+
+        internal SqlCeTransaction(SqlCeConnection conn, SqliteTransaction inner)
+        {
+            mConn = conn;
+            Inner = inner;
+        }
+
+        internal SqliteTransaction Inner { get; }
+        public override IsolationLevel IsolationLevel => Inner.IsolationLevel;
+        protected override DbConnection DbConnection => mConn;
+        public override void Commit() => Inner.Commit();
+        public override void Rollback() => Inner.Rollback();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Inner.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// A statement; its text is rewritten for SQLite when it runs.
+    /// </summary>
+    public sealed class SqlCeCommand : DbCommand
+    {
+        private readonly SqliteCommand mCmd = new SqliteCommand();
+        private SqlCeConnection mConn;
+        private SqlCeTransaction mTrans;
+
+        public override string CommandText { get; set; } = "";
+        public override int CommandTimeout { get => mCmd.CommandTimeout; set => mCmd.CommandTimeout = value; }
+        public override CommandType CommandType { get; set; } = CommandType.Text;
+        public override bool DesignTimeVisible { get; set; }
+        public override UpdateRowSource UpdatedRowSource { get; set; }
+
+        protected override DbConnection DbConnection
+        {
+            get => mConn;
+            set => mConn = (SqlCeConnection)value;
+        }
+
+        protected override DbParameterCollection DbParameterCollection => mCmd.Parameters;
+
+        protected override DbTransaction DbTransaction
+        {
+            get => mTrans;
+            set => mTrans = (SqlCeTransaction)value;
+        }
+
+        public override void Cancel() => mCmd.Cancel();
+        public override void Prepare() { }
+        protected override DbParameter CreateDbParameter() => mCmd.CreateParameter();
+
+        private bool Prepare(out bool identity)
+        {
+            mCmd.Connection = mConn?.Inner;
+            mCmd.Transaction = mTrans?.Inner;
+            mCmd.CommandText = SqlDialect.ToSqlite(CommandText, out identity);
+            return true;
+        }
+
+        public override int ExecuteNonQuery()
+        {
+            Prepare(out _);
+            try { return mCmd.ExecuteNonQuery(); }
+            catch (Exception ex) { throw SqlCeException.From(ex); }
+        }
+
+        public override object ExecuteScalar()
+        {
+            Prepare(out bool identity);
+            try
+            {
+                var o = mCmd.ExecuteScalar();
+                // SQL Server returns identities as numeric (decimal)
+                if (identity && o is long l)
+                    return (decimal)l;
+                return o;
+            }
+            catch (Exception ex) { throw SqlCeException.From(ex); }
+        }
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            Prepare(out _);
+            try { return mCmd.ExecuteReader(behavior & ~CommandBehavior.SingleRow); }
+            catch (Exception ex) { throw SqlCeException.From(ex); }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                mCmd.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// Fills DataSets and DataTables from a query.
+    /// </summary>
+    public sealed class SqlCeDataAdapter : DbDataAdapter
+    {
+        public SqlCeDataAdapter(string selectCommandText, SqlCeConnection connection)
+        {
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = selectCommandText;
+            SelectCommand = cmd;
+        }
+    }
+
+    /// <summary>
+    /// Rewrites the SQL Server forms SQLite reads differently.
+    /// </summary>
+    internal static class SqlDialect
+    {
+        static readonly Regex sTop = new Regex(@"^\s*SELECT\s+(DISTINCT\s+)?TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
+        static readonly Regex sIdentityQuery = new Regex(@"@@IDENTITY|SCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase);
+        static readonly Regex sIdentityCol = new Regex(@"\s+identity(\s*\(\s*\d+\s*,\s*\d+\s*\))?", RegexOptions.IgnoreCase);
+
+        public static string ToSqlite(string sql, out bool identity)
+        {
+            identity = false;
+            if (string.IsNullOrEmpty(sql))
+                return sql;
+            var s = sql;
+            if (sIdentityQuery.IsMatch(s))
+            {
+                identity = true;
+                s = sIdentityQuery.Replace(s, "last_insert_rowid()");
+            }
+            var m = sTop.Match(s);
+            if (m.Success)
+            {
+                s = "SELECT " + m.Groups[1].Value + s.Substring(m.Length);
+                s = s.TrimEnd().TrimEnd(';') + " LIMIT " + m.Groups[2].Value;
+            }
+            if (Regex.IsMatch(s, @"^\s*create\s+table", RegexOptions.IgnoreCase))
+                s = sIdentityCol.Replace(s, "");
+            s = Regex.Replace(s, @"\bGETDATE\s*\(\s*\)", "CURRENT_TIMESTAMP", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"\bLEN\s*\(", "LENGTH(", RegexOptions.IgnoreCase);
+            s = Regex.Replace(s, @"(?<![\w'])N'", "'");
+            return s;
+        }
+    }
+}
