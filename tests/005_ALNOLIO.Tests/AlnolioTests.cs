@@ -1,6 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace ALNOLIO.Tests {
@@ -23,17 +23,8 @@ namespace ALNOLIO.Tests {
 		}
 
 		static (int Code, string Output) Run(params string[] args) {
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ALNOLIO.Cmd.exe");
-			var line = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
-			var unix = Environment.OSVersion.Platform == PlatformID.Unix;
-			var psi = new ProcessStartInfo(unix ? "mono" : exe, unix ? "\"" + exe + "\" " + line : line) {
-				UseShellExecute = false, RedirectStandardOutput = true
-			};
-			using (var p = Process.Start(psi)) {
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000));
-				return (p.ExitCode, output);
-			}
+			var (code, output, _) = ExeRunner.Run("ALNOLIO.Cmd.exe", args, timeoutMs: 60000);
+			return (code, output);
 		}
 
 		[Fact]

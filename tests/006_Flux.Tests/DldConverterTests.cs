@@ -1,8 +1,9 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Flux.Bendcode.Tests
@@ -26,26 +27,8 @@ namespace Flux.Bendcode.Tests
 			}
 		}
 
-		string Run(params string[] args)
-		{
-			var exe = Path.Combine(app, "zalsazo-dld.exe");
-			var line = string.Join(" ", args.Select(a => "\"" + a + "\""));
-			var win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(win ? exe : "mono", win ? line : "\"" + exe + "\" " + line)
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				CreateNoWindow = true,
-				WorkingDirectory = work,
-			};
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			using (var p = Process.Start(psi))
-			{
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				return output;
-			}
-		}
+		string Run(params string[] args) =>
+			ExeRunner.Run(Path.Combine(app, "zalsazo-dld.exe"), args, work, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }).Output;
 
 		static string Bend(int n, double angle, double y) => $@"
 [Bend{n}]

@@ -1,6 +1,5 @@
-using System;
-using System.Diagnostics;
-using System.IO;
+using System.Collections.Generic;
+using Tests.Common;
 using Xunit;
 
 namespace Locking.Tests
@@ -9,22 +8,9 @@ namespace Locking.Tests
 	{
 		static (int exit, string output) Run(string salt, params string[] args)
 		{
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MCAMLock.exe");
-			var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(onWindows ? exe : "mono", (onWindows ? "" : $"\"{exe}\" ") + string.Join(" ", args))
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				CreateNoWindow = true,
-			};
-			psi.EnvironmentVariables["FLockingSalt"] = salt;
-			psi.EnvironmentVariables["LicDBFile"] = TestEnv.TempFile("metacam.lock");
-			using (var p = Process.Start(psi))
-			{
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				return (p.ExitCode, output);
-			}
+			var env = new Dictionary<string, string> { ["FLockingSalt"] = salt, ["LicDBFile"] = TestEnv.TempFile("metacam.lock") };
+			var (exit, output, _) = ExeRunner.Run("MCAMLock.exe", args, env: env);
+			return (exit, output);
 		}
 
 		[Fact]

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace XMigrateTests
@@ -27,23 +29,11 @@ namespace XMigrateTests
 			return home;
 		}
 
-		static string Run(string home, string args)
+		static string Run(string home, params string[] args)
 		{
-			var psi = new ProcessStartInfo(Win ? Path.Combine(home, "XMigrate.exe") : "mono")
-			{
-				Arguments = (Win ? "" : "\"" + Path.Combine(home, "XMigrate.exe") + "\" ") + args,
-				WorkingDirectory = home,
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-			};
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			using (var p = Process.Start(psi))
-			{
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				Assert.Equal(0, p.ExitCode);
-				return output;
-			}
+			var (code, output, _) = ExeRunner.Run(Path.Combine(home, "XMigrate.exe"), args, home, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" });
+			Assert.Equal(0, code);
+			return output;
 		}
 
 		static XElement Machine(string home, int id) => XDocument.Load(Path.Combine(home, "machines", id.ToString(), "machine.xml")).Root;
@@ -52,7 +42,7 @@ namespace XMigrateTests
 		public void Migrate_WritesMachineXmlFromIniSettings()
 		{
 			string home = MakeHome();
-			Run(home, "");
+			Run(home);
 			var m = Machine(home, 12);
 			Assert.Equal("12", (string)m.Attribute("ID"));
 			Assert.Equal(new[] { "5", "7" }, m.Element("ToolingDFields").Elements("DField").Select(e => (string)e.Attribute("ID")));

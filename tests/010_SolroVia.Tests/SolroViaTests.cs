@@ -1,14 +1,13 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace SolroViaTests
 {
 	public class SolroViaTests
 	{
-		static readonly bool Win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-
 		// Runs SolroVia.exe <cf_in> <cf_out> as MetaCAM does after posting (under Xvfb off Windows).
 		static string RunFinisher(params string[] codeLines)
 		{
@@ -17,20 +16,8 @@ namespace SolroViaTests
 			Directory.CreateDirectory(dir);
 			string cfin = Path.Combine(dir, "cf_in.txt"), cfout = Path.Combine(dir, "cf_out.txt");
 			File.WriteAllLines(cfin, codeLines);
-			string exe = Path.Combine(bin, "SolroVia.exe");
-			string args = "\"" + cfin + "\" \"" + cfout + "\"";
-			var psi = Win ? new ProcessStartInfo(exe, args) : new ProcessStartInfo("xvfb-run", "-a mono \"" + exe + "\" " + args);
-			psi.UseShellExecute = false;
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			using (var p = Process.Start(psi))
-			{
-				if (!p.WaitForExit(60000))
-				{
-					p.Kill();
-					throw new TimeoutException("SolroVia did not finish");
-				}
-				Assert.Equal(0, p.ExitCode);
-			}
+			var run = ExeRunner.Run(Path.Combine(bin, "SolroVia.exe"), new[] { cfin, cfout }, env: new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, timeoutMs: 60000, display: true);
+			Assert.Equal(0, run.ExitCode);
 			return File.Exists(cfout) ? File.ReadAllText(cfout) : null;
 		}
 

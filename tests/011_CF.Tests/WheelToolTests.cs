@@ -1,6 +1,7 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace CF.Tests
@@ -25,19 +26,8 @@ namespace CF.Tests
         private string[] Finish(params string[] input)
         {
             File.WriteAllLines(Path.Combine(dir, "cf_in.tmp"), input);
-            string exe = Path.Combine(dir, "CF.exe");
-            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-            var psi = new ProcessStartInfo(windows ? exe : "xvfb-run", windows ? "" : "-a mono \"" + exe + "\"")
-            {
-                UseShellExecute = false,
-                WorkingDirectory = dir,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                Assert.True(p.WaitForExit(60000), "CF did not exit");
-                Assert.Equal(0, p.ExitCode);
-            }
+            var run = ExeRunner.Run(Path.Combine(dir, "CF.exe"), null, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, timeoutMs: 60000, display: true);
+            Assert.Equal(0, run.ExitCode);
             return File.ReadAllLines(Path.Combine(dir, "cf_out.tmp"));
         }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using iTextSharp.text.pdf;
+using Tests.Common;
 using Xunit;
 
 namespace ConvertPNGToPDF.Tests
@@ -56,12 +57,7 @@ namespace ConvertPNGToPDF.Tests
             {
                 try
                 {
-                    var psi = new ProcessStartInfo("xvfb-run", "-a mono \"" + exe + "\" \"" + pdf + "\" \"" + a + "\" \"" + b + "\"") { UseShellExecute = false };
-                    using (var p = Process.Start(psi))
-                    {
-                        Assert.True(p.WaitForExit(60000), "converter did not exit");
-                        Assert.Equal(0, p.ExitCode);
-                    }
+                    Assert.Equal(0, ExeRunner.Run(exe, new[] { pdf, a, b }, timeoutMs: 60000, display: true).ExitCode);
                 }
                 finally
                 {

@@ -1,6 +1,7 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace MultiCF.Tests
@@ -18,23 +19,8 @@ namespace MultiCF.Tests
 				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe), Path.Combine(dir, exe));
 		}
 
-		void Run()
-		{
-			var exe = Path.Combine(dir, "MultiCF.exe");
-			var win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(win ? exe : "mono", win ? "" : "\"" + exe + "\"")
-			{
-				UseShellExecute = false,
-				CreateNoWindow = true,
-				WorkingDirectory = Path.GetTempPath(),
-			};
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			using (var p = Process.Start(psi))
-			{
-				Assert.True(p.WaitForExit(30000));
-				Assert.Equal(0, p.ExitCode);
-			}
-		}
+		void Run() =>
+			Assert.Equal(0, ExeRunner.Run(Path.Combine(dir, "MultiCF.exe"), null, Path.GetTempPath(), new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }).ExitCode);
 
 		string FileIn(string name) => Path.Combine(dir, name);
 

@@ -1,7 +1,8 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using Tests.Common;
 using Xunit;
 
 namespace cftrumpflabel.Tests
@@ -22,22 +23,8 @@ namespace cftrumpflabel.Tests
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
 
-        private void Run(string args)
-        {
-            string exe = Path.Combine(dir, "cftrumpflabel.exe");
-            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-            var psi = new ProcessStartInfo(windows ? exe : "mono", windows ? args : "\"" + exe + "\" " + args)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = dir,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                Assert.True(p.WaitForExit(30000), "finisher did not exit");
-                Assert.Equal(0, p.ExitCode);
-            }
-        }
+        private void Run(params string[] args) =>
+            Assert.Equal(0, ExeRunner.Run(Path.Combine(dir, "cftrumpflabel.exe"), args, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }).ExitCode);
 
         [Fact]
         public void Finisher_RewritesLabelCommandsOfCfInBesideExe()
@@ -56,7 +43,7 @@ namespace cftrumpflabel.Tests
                 "00000000 CONT",
                 "00000000 ;COUNT *@@LABEL_DA_Count@@*" }, ShiftJis);
 
-            Run("");
+            Run();
 
             Assert.Equal(new[] {
                 "00000000 ;ラベル",
@@ -87,7 +74,7 @@ namespace cftrumpflabel.Tests
                 "00000000 DA,3,0,1,x,y,*Base64Conv*I66,1,z,0",
                 "00000000 ;COUNT *@@LABEL_DA_Count@@*" }, ShiftJis);
 
-            Run("\"" + input + "\" \"" + output + "\"");
+            Run(input, output);
 
             Assert.Equal(new[] {
                 "00000000 * '7',7,b,3,d",

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -11,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SelnonoMock;
+using Tests.Common;
 using Valdano.Analytics;
 using Valdano.Analytics.AnalyticsSettings;
 using Valdano.Analytics.Desktop.MessageModel;
@@ -108,22 +108,8 @@ namespace Valdano.Analytics.Tests
 					File.WriteAllText(lst, "BD\nSET_METRIC\nBEGIN_PARTS\nZA,MM,2\nMM,AT,1,10,1,1,,'Name',,'',T\nMM,AT,1,20,1,1,,'Count',,'',Z\nZA,DA,1\nDA,'Bracket',5\nENDE_PARTS\nED\n");
 					var selector = Path.Combine(mDir, "sel.json");
 					File.WriteAllText(selector, "{\"tables\":[{\"name\":\"PARTS\",\"columns\":[{\"id\":20}]}]}");
-					var iris = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Iris.exe");
-					var arguments = $"--analyticsUri={receiverUrl.TrimEnd('/')} --applicationName=Flux --applicationVersion=2.1 --applicationInstance=run7 \"{lst}\" \"{selector}\"";
-					var mono = Environment.OSVersion.Platform == PlatformID.Unix;
-					var psi = new ProcessStartInfo(mono ? "mono" : iris, mono ? $"\"{iris}\" {arguments}" : arguments)
-					{
-						UseShellExecute = false,
-						RedirectStandardOutput = true,
-						RedirectStandardError = true,
-					};
-					using (var process = Process.Start(psi))
-					{
-						var error = process.StandardError.ReadToEndAsync();
-						process.StandardOutput.ReadToEnd();
-						Assert.True(process.WaitForExit(20000));
-						Assert.Equal("", error.Result);
-					}
+					var arguments = new[] { "--analyticsUri=" + receiverUrl.TrimEnd('/'), "--applicationName=Flux", "--applicationVersion=2.1", "--applicationInstance=run7", lst, selector };
+					Assert.Equal("", ExeRunner.Run("Iris.exe", arguments, timeoutMs: 20000).Error);
 
 					WaitFor(() => Received(collector).Any(line => line.Contains("lst_content")));
 					var message = Received(collector).Select(JObject.Parse).First(m => (string)m["message_type"] == "lst_content");

@@ -1,6 +1,7 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace Creo.Cmd.Tests {
@@ -13,18 +14,9 @@ namespace Creo.Cmd.Tests {
 
 		// Runs Creo.Cmd.exe as the Dradetor host does; the host sets Emulation=1 when it is testing.
 		static (int Code, string Output) Run(bool emulation, params string[] args) {
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Creo.Cmd.exe");
-			var line = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
-			var unix = Environment.OSVersion.Platform == PlatformID.Unix;
-			var psi = new ProcessStartInfo(unix ? "mono" : exe, unix ? "\"" + exe + "\" " + line : line) {
-				UseShellExecute = false, RedirectStandardOutput = true
-			};
-			psi.EnvironmentVariables["Emulation"] = emulation ? "1" : "0";
-			using (var p = Process.Start(psi)) {
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000));
-				return (p.ExitCode, output);
-			}
+			var env = new Dictionary<string, string> { ["Emulation"] = emulation ? "1" : "0" };
+			var (code, output, _) = ExeRunner.Run("Creo.Cmd.exe", args, env: env, timeoutMs: 60000);
+			return (code, output);
 		}
 
 		[Fact]

@@ -1,8 +1,9 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
+using Tests.Common;
 using Xunit;
 
 namespace Solnetix.Tests
@@ -52,21 +53,8 @@ namespace Solnetix.Tests
         private string[] Run(string input, string autoset)
         {
             File.WriteAllText(Path.Combine(dir, "autoset.ini"), autoset);
-            var psi = new ProcessStartInfo("xvfb-run", "-a mono \"" + Path.Combine(dir, "MetaCAMHost.exe") + "\" " + input)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = dir,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                if (!p.WaitForExit(60000))
-                {
-                    p.Kill();
-                    Assert.True(false, "Solnetix did not exit");
-                }
-                Assert.Equal(0, p.ExitCode);
-            }
+            var run = ExeRunner.Run(Path.Combine(dir, "MetaCAMHost.exe"), new[] { input }, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, timeoutMs: 60000, display: true);
+            Assert.Equal(0, run.ExitCode);
             return File.ReadAllLines(outDir + "SolneTix_Nest_Output.ini");
         }
 

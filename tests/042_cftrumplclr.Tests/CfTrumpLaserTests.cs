@@ -1,6 +1,7 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace cftrumpl_clr.Tests
@@ -23,24 +24,8 @@ namespace cftrumpl_clr.Tests
         // Application.DoEvents, called once a helper ran, needs a display: under Mono the run goes through xvfb-run.
         internal static void Run(string exe, string workDir, bool display = false)
         {
-            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
-            string file = windows ? exe : "mono", args = windows ? "" : "\"" + exe + "\"";
-            if (!windows && display && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-            {
-                args = "-a mono " + args;
-                file = "xvfb-run";
-            }
-            var psi = new ProcessStartInfo(file, args)
-            {
-                UseShellExecute = false,
-                WorkingDirectory = workDir,
-            };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (var p = Process.Start(psi))
-            {
-                Assert.True(p.WaitForExit(30000), "finisher did not exit");
-                Assert.Equal(0, p.ExitCode);
-            }
+            display = display && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+            Assert.Equal(0, ExeRunner.Run(exe, null, workDir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, display: display).ExitCode);
         }
 
         private string[] Finish(params string[] input)

@@ -13,6 +13,7 @@ using Orbiter.API.Base;
 using Orbiter.API.Utils;
 using OrbiterServer;
 using OrbiterServer.Utils;
+using Tests.Common;
 using Xunit;
 
 // The tool keeps its credentials in one file per machine and 'kill' stops every copy of it: one test at a time.
@@ -328,15 +329,9 @@ namespace OrbiterLite.Tests
 
         (int code, string output) RunWith(string serverUrl, string exe, params string[] args)
         {
-            var process = Start(serverUrl, args, exe);
-            var output = process.StandardOutput.ReadToEndAsync();
-            if (!process.WaitForExit(60000))
-            {
-                process.Kill();
-                throw new TimeoutException(string.Join(" ", args));
-            }
-            process.WaitForExit();
-            return (process.ExitCode, output.Result);
+            var env = new Dictionary<string, string> { ["x-orbiter-debug"] = "1", ["x-orbiter-testing-server"] = serverUrl };
+            var (code, output, _) = ExeRunner.Run(exe, args, _work, env, stdin: "", timeoutMs: 60000);
+            return (code, output);
         }
 
         Process Start(string serverUrl, params string[] args) => Start(serverUrl, args, Exe);

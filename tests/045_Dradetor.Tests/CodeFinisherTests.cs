@@ -1,28 +1,17 @@
 using System;
-using System.Diagnostics;
 using System.IO;
+using Tests.Common;
 using Xunit;
 
 namespace VSeriesCF.Tests
 {
 	public class CodeFinisherTests
 	{
-		static int Run(string args, out string output)
+		static int Run(out string output, params string[] args)
 		{
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VSeriesCF.Cmd.CF.exe");
-			var win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(win ? exe : "mono", win ? args : "\"" + exe + "\" " + args)
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				CreateNoWindow = true,
-			};
-			using (var p = Process.Start(psi))
-			{
-				output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				return p.ExitCode;
-			}
+			int code;
+			(code, output, _) = ExeRunner.Run("VSeriesCF.Cmd.CF.exe", args);
+			return code;
 		}
 
 		static string TempDir()
@@ -40,7 +29,7 @@ namespace VSeriesCF.Tests
 			var outFile = Path.Combine(dir, "p.nc.out");
 			File.WriteAllLines(inFile, new[] { "%", "N1 G27 X10 G72 H1 Y5", "N2 G27 X1", "N3 G72 Y2", "M30" });
 
-			var rc = Run($"CodeFinish -IAxis=2:0:1 \"{inFile}\" \"{outFile}\"", out _);
+			var rc = Run(out _, "CodeFinish", "-IAxis=2:0:1", inFile, outFile);
 
 			Assert.Equal(0, rc);
 			Assert.Equal(new[] { "%", "N1 G27 X10 G72 H0 Y5", "N2 G27 X1 G72 H2", "N3 G72 H2 Y2", "M30" }, File.ReadAllLines(outFile));
@@ -54,35 +43,35 @@ namespace VSeriesCF.Tests
 			var outFile = Path.Combine(dir, "p.nc.out");
 			File.WriteAllLines(inFile, new[] { "N1 G27 X10 G72 H1 Y5" });
 
-			Assert.Equal(0, Run($"codefinish \"{inFile}\" \"{outFile}\"", out _));
+			Assert.Equal(0, Run(out _, "codefinish", inFile, outFile));
 			Assert.Equal(File.ReadAllLines(inFile), File.ReadAllLines(outFile));
 		}
 
 		[Fact]
 		public void Version_PrintsProtocolVersionAndKind()
 		{
-			Assert.Equal(0, Run("Version", out var output));
+			Assert.Equal(0, Run(out var output, "Version"));
 			Assert.Equal(new[] { "2", "CodeFinish=Bend" }, output.Trim().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
 		}
 
 		[Fact]
 		public void Ping_DescribesIAxisOption()
 		{
-			Assert.Equal(0, Run("Ping", out var output));
+			Assert.Equal(0, Run(out var output, "Ping"));
 			Assert.Equal("IAxis,I-Axis (0:1:2),string,=0:1:2", output.Trim());
 		}
 
 		[Fact]
 		public void UnknownCommand_ExitsWithUnsupportedCommand()
 		{
-			Assert.Equal(3, Run("Finish", out _));
+			Assert.Equal(3, Run(out _, "Finish"));
 		}
 
 		[Fact]
 		public void MissingInput_ExitsWithUnknownError()
 		{
 			var dir = TempDir();
-			Assert.Equal(4, Run($"CodeFinish -IAxis=0:1:2 \"{Path.Combine(dir, "none.nc")}\" \"{Path.Combine(dir, "o.nc")}\"", out var output));
+			Assert.Equal(4, Run(out var output, "CodeFinish", "-IAxis=0:1:2", Path.Combine(dir, "none.nc"), Path.Combine(dir, "o.nc")));
 			Assert.StartsWith("Error: ", output);
 		}
 	}

@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace PUpdate.Tests {
@@ -30,21 +32,11 @@ namespace PUpdate.Tests {
 
 		// The Dradetor app hands its location over in the environment, as 002's App.UpdateApp does.
 		static (int Code, string Output) PUpdate(string cwd, string fennozaLocation, params string[] args) {
-			var exe = Path.Combine(Bin, "PUpdate.exe");
-			var line = string.Join(" ", args.Select(a => "\"" + a + "\""));
-			var unix = Environment.OSVersion.Platform == PlatformID.Unix;
-			var psi = new ProcessStartInfo(unix ? "mono" : exe, unix ? "\"" + exe + "\" " + line : line) {
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = cwd
+			var env = new Dictionary<string, string> {
+				["PATH"] = Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"), ["MONO_IOMAP"] = "all", ["FennozaLocation"] = fennozaLocation
 			};
-			psi.EnvironmentVariables["PATH"] = Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			psi.EnvironmentVariables["FennozaLocation"] = fennozaLocation;
-			using (var p = Process.Start(psi)) {
-				var err = p.StandardError.ReadToEndAsync();
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000));
-				return (p.ExitCode, output + err.Result);
-			}
+			var (code, output, error) = ExeRunner.Run(Path.Combine(Bin, "PUpdate.exe"), args, cwd, env, timeoutMs: 60000);
+			return (code, output + error);
 		}
 
 		[Fact]

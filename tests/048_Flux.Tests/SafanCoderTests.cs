@@ -1,7 +1,8 @@
 using System;
-using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Flux.BendCode.Tests
@@ -17,26 +18,8 @@ namespace Flux.BendCode.Tests
 		}
 
 		// Runs the exe from the build folder, where etc\safan.ini (the shipped example) lies beside it.
-		string Run(params string[] args)
-		{
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zalsazo-safan.exe");
-			var line = string.Join(" ", args.Select(a => "\"" + a + "\""));
-			var win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(win ? exe : "mono", win ? line : "\"" + exe + "\" " + line)
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				CreateNoWindow = true,
-				WorkingDirectory = dir,
-			};
-			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-			using (var p = Process.Start(psi))
-			{
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				return output;
-			}
-		}
+		string Run(params string[] args) =>
+			ExeRunner.Run("zalsazo-safan.exe", args, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }).Output;
 
 		static string Bend(int n, int setup, double angle) => $@"
 [Bend{n}]

@@ -1,31 +1,20 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using Tests.Common;
 using Xunit;
 
 namespace JalnoVel.Cmd.CF.Tests
 {
 	public class CodeFinisherTests
 	{
-		static int Run(string args, out string output)
+		static int Run(out string output, params string[] args)
 		{
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JalnoVel.Cmd.CF.exe");
-			var win = Environment.OSVersion.Platform == PlatformID.Win32NT;
-			var psi = new ProcessStartInfo(win ? exe : "mono", win ? args : "\"" + exe + "\" " + args)
-			{
-				UseShellExecute = false,
-				RedirectStandardOutput = true,
-				CreateNoWindow = true,
-			};
-			using (var p = Process.Start(psi))
-			{
-				output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(30000));
-				return p.ExitCode;
-			}
+			int code;
+			(code, output, _) = ExeRunner.Run("JalnoVel.Cmd.CF.exe", args);
+			return code;
 		}
 
 		readonly string dir, att, rep, package, outFile;
@@ -64,7 +53,7 @@ namespace JalnoVel.Cmd.CF.Tests
 		[Fact]
 		public void CodeFinish_AddsAttachmentsReportAndMetaData()
 		{
-			var rc = Run($"CodeFinish \"-BeldavexAttachment={att}\" -DoAttachNCReport=true \"-PDFReportDir={rep}\" \"{package}\" \"{outFile}\"", out _);
+			var rc = Run(out _, "CodeFinish", "-BeldavexAttachment=" + att, "-DoAttachNCReport=true", "-PDFReportDir=" + rep, package, outFile);
 
 			Assert.Equal(0, rc);
 			Assert.Equal(new[] { "program.xml", "Attachments/P1.png", "Attachments/P1.pdf", "AttachmentsMetaData.json" }, Entries(outFile));
@@ -78,7 +67,7 @@ namespace JalnoVel.Cmd.CF.Tests
 		[Fact]
 		public void CodeFinish_WithoutReportFlagLeavesPdfOut()
 		{
-			Assert.Equal(0, Run($"CodeFinish \"-BeldavexAttachment={att}\" -DoAttachNCReport=false \"-PDFReportDir={rep}\" \"{package}\" \"{outFile}\"", out _));
+			Assert.Equal(0, Run(out _, "CodeFinish", "-BeldavexAttachment=" + att, "-DoAttachNCReport=false", "-PDFReportDir=" + rep, package, outFile));
 			Assert.Equal(new[] { "program.xml", "Attachments/P1.png", "AttachmentsMetaData.json" }, Entries(outFile));
 		}
 
@@ -87,14 +76,14 @@ namespace JalnoVel.Cmd.CF.Tests
 		{
 			var empty = Path.Combine(dir, "empty");
 			Directory.CreateDirectory(empty);
-			Assert.Equal(0, Run($"CodeFinish \"-BeldavexAttachment={empty}\" -DoAttachNCReport=true \"-PDFReportDir={empty}\" \"{package}\" \"{outFile}\"", out _));
+			Assert.Equal(0, Run(out _, "CodeFinish", "-BeldavexAttachment=" + empty, "-DoAttachNCReport=true", "-PDFReportDir=" + empty, package, outFile));
 			Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(outFile));
 		}
 
 		[Fact]
 		public void CodeFinish_MissingOptionExitsWithUnknownError()
 		{
-			Assert.Equal(4, Run($"CodeFinish \"-BeldavexAttachment={att}\" \"{package}\" \"{outFile}\"", out var output));
+			Assert.Equal(4, Run(out var output, "CodeFinish", "-BeldavexAttachment=" + att, package, outFile));
 			Assert.StartsWith("Error: ", output);
 			Assert.False(File.Exists(outFile));
 		}
@@ -102,7 +91,7 @@ namespace JalnoVel.Cmd.CF.Tests
 		[Fact]
 		public void GetArgs_ListsTheThreeOptions()
 		{
-			Assert.Equal(0, Run("GetArgs", out var output));
+			Assert.Equal(0, Run(out var output, "GetArgs"));
 			Assert.Equal(new[] { "BeldavexAttachment,Beldavex Attachment,string,=", "DoAttachNCReport,Attach NC Report,bool,=false", "PDFReportDir,PDF Location,string,hidden=$OutDir" },
 				output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries));
 		}
@@ -110,7 +99,7 @@ namespace JalnoVel.Cmd.CF.Tests
 		[Fact]
 		public void UnknownCommand_ExitsWithUnsupportedCommand()
 		{
-			Assert.Equal(3, Run("Attach", out _));
+			Assert.Equal(3, Run(out _, "Attach"));
 		}
 	}
 }

@@ -1,10 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Tests.Common;
 using Xunit;
 
 namespace Valdano.DradaRio.Cut.Iris.Tests {
@@ -20,18 +20,8 @@ namespace Valdano.DradaRio.Cut.Iris.Tests {
 		}
 
 		static string Iris(params string[] args) {
-			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Iris.exe");
-			var line = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
-			var mono = Environment.OSVersion.Platform == PlatformID.Unix;
-			var psi = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" " + line : line) {
-				UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-			};
-			using (var p = Process.Start(psi)) {
-				var err = p.StandardError.ReadToEndAsync();
-				var output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000));
-				return output + err.Result;
-			}
+			var (_, output, error) = ExeRunner.Run("Iris.exe", args, timeoutMs: 60000);
+			return output + error;
 		}
 
 		static string Selector(string method) =>
