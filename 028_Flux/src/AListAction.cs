@@ -2,6 +2,8 @@ namespace Flux {
    /// <summary>
    /// The kind of change made to a list.
    /// </summary>
-   public enum AListAction { Add, Remove }//enum
+   public enum AListAction { Add, Remove,
+      // Other names of the same two changes
+      Added = Add, Insert = Add, Inserted = Add, INSERTED = Add, Removed = Remove, REMOVED = Remove, Del = Remove }//enum
 
    }//namespace

@@ -3,7 +3,7 @@ namespace Flux {
 	/// Application-wide hub: the current selection (one object, or a list when several are
 	/// picked), the view model it was picked in, and the data repository plug-in.
 	/// </summary>
-	public static class BHub {
+	public class BHub {
 		/// <summary>The data repository registered by Fennoza, or null.</summary>
 		public static IDataRepository Repo;
 

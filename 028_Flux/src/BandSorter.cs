@@ -14,7 +14,11 @@ public class BandSorter
         YFirst = 1 << 1,
         EndCorner = 1 << 2,
         ShortestDist = 1 << 3,
-        Staggered = 1 << 4
+        Staggered = 1 << 4,
+        // Names the belt sorters use
+        Nil = Default, none = Default,
+        sortinXFirst = XFirst, sortinYFirst = YFirst, staggeredSortin = Staggered,
+        BeltXFirst = XFirst, BeltYFirst = YFirst, BeltStaggered = Staggered
     }
 
     #region Member vars

@@ -6,6 +6,8 @@ namespace Flux {
    public enum ECSpace {
       C3D, //default
       CUV,
+      WCS = C3D, // world coordinates
+      UV = CUV,
       }//enum
 
    }//namespace

@@ -35,7 +35,30 @@ namespace Flux {
       NoDirtyPrompt,
       ForceBoostFilter,
       DontUseProgNoForDLC,
+      // Members the engine uses (added)
+      StrID,
+      ForceNoFormingCollider,
+      BendSeqVM,
+      TranslatePhases,
+      ToolerMaxOps,
+      ToolWub,
+      Skip6,
+      RenumberUIDs,
+      OpMapNoRule,
+      OpMapBadProjection,
+      NoReckoning,
+      NoAutoSheetMetalize,
+      HoopsTessOnly,
+      HoopsCADGeomOnly,
+      GenesisLike,
+      Folder,
+      FluxDBG,
+      DupeIDs,
+      DevMCWorksLikeRealMC,
+      CrashMeshes,
+      ABOP,
       Last,
+
       }//enum
 
    }//namespace

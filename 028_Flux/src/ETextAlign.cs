@@ -5,5 +5,10 @@ namespace Flux {
 		MidLeft, MidCenter, MidRight,
 		BotLeft, BotCenter, BotRight,
 		BaseLeft, BaseCenter, BaseRight,
+		// Longer names of the same anchors
+		MiddleLeft = MidLeft, MiddleCenter = MidCenter, MiddleRight = MidRight,
+		CenterLeft = MidLeft, CenterCenter = MidCenter, CenterMiddle = MidCenter, CenterRight = MidRight, Centered = MidCenter,
+		BottomLeft = BotLeft, BottomCenter = BotCenter, BottomRight = BotRight,
+		BaselineLeft = BaseLeft, BaselineCenter = BaseCenter, BaselineRight = BaseRight,
 	}
 }

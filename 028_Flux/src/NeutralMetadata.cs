@@ -153,7 +153,7 @@ namespace Flux
         /// <summary>
         /// Stored as given; min &lt;= max and a positive step are not enforced here.
         /// </summary>
-        public RangeAttribute(double min, double max, double step)
+        public RangeAttribute(double min, double max, double step = 0)
         {
             // store values
             Min = min;

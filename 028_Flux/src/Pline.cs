@@ -1128,7 +1128,7 @@ public class Pline
 		return interFound;
 	}
 
-	public List<Tuple<Point2, int>> GetIntersections(Point2 a, Point2 b, bool iExtrapolate)
+	public List<Tuple<Point2, int>> GetIntersections(Point2 a, Point2 b, bool iExtrapolate = false)
 	{
 		var intPoints = new List<Point2>();
 		var ret = new List<Tuple<Point2, int>>();

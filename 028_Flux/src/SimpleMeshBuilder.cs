@@ -16,7 +16,7 @@ public class SimpleMeshBuilder
     /// Only the last 10 positions are searched for a shared vertex, which keeps each add constant
     /// time. Matches further back are duplicated.
     /// </summary>
-    public void AddVertex(Point3 pos, Vector3 vec, bool edge)
+    public void AddVertex(Point3 pos, Vector3 vec, bool edge = false)
     {
         Point3f tpos = (Point3f)(pos * mXfm);
         Vector3h tvec = (Vector3h)(vec * mXfm);

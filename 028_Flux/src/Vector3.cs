@@ -20,7 +20,7 @@ public struct Vector3 : IEquatable<Vector3>
 	private const int cSize = 24; // 3 x Double
 
 	//--------------------------
-	public Vector3(double x, double y, double z)
+	public Vector3(double x, double y, double z = 0)
 	{
 		X = x;
 		Y = y;
