@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Valdano.Aegis.Hardware;
 
 namespace Flux
 {

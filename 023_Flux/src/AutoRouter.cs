@@ -1,7 +1,5 @@
 namespace Flux;
 
-using Point2 = Geo.Point2;
-using Vector2 = Geo.Vector2;
 
 /// <summary>
 /// Automatic waypoint calculation of cut steps

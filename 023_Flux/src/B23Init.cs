@@ -221,7 +221,7 @@ namespace Flux {
                     
                     if (key == "UNITSYSTEM") {
                         string unit = node.Value.Trim().ToUpper();
-                        Hub.SetUIUnit( unit == "METRIC" ? EUnit.mm : EUnit.Inch);
+                        Hub.SetUIUnit( unit == "METRIC" ? EUnit.MM : EUnit.Inch);
 
                     } else if (key == "CULTURE") {
                         string culture = node.Value.Trim().ToUpper();

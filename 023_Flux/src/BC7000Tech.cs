@@ -137,6 +137,51 @@ internal class BC7000Tech : BCellTech
 
     public override BRobotPose GetOverarmPose(BRobotPose refP, bool towardsBrake, bool unloading = false) => refP.Clone();
 
+    ImmutableArray<DRange> _axisLimits;
+
+    /// <summary>
+    /// Joint limits of the simulation axes; the rail (axis 0) gets a fixed range, as in the Fanuc
+    /// cell.
+    /// </summary>
+    public override ImmutableArray<DRange> AxisLimits
+    {
+        get
+        {
+            if (_axisLimits.IsDefault)
+            {
+                _ = SimMech;
+                var limits = new DRange[NAxes];
+                for (var i = 1; i < NAxes; i++)
+                {
+                    limits[i] = new(_simAxes[i].JMin, _simAxes[i].JMax);
+                    _solver.SetLimits(i, _simAxes[i].JMin, _simAxes[i].JMax);
+                }
+                limits[0] = new(-5000, 5000);
+                _axisLimits = limits.ToIArray();
+            }
+            return _axisLimits;
+        }
+    }
+
+    /// <summary>
+    /// Solves the arm joints for a wrist frame as the Fanuc cell does: the first valid stance of
+    /// the solver, else its first stance; with none the axes stay as they were.
+    /// </summary>
+    public override void InverseK(Matrix3 wrist, double xSeed, double[] axes, bool[] overtravel)
+    {
+        var wcs  = wrist.ToCS();
+        var sols = _solver.ComputeStances(wcs.Org, -wcs.VecZ, wcs.VecX);
+        var sol  = sols.Where((i, n) => _solver.IsValid(n)).FirstOrDefault();
+        if (sol == null && sols.Count > 0)
+            sol = sols[0];
+        if (sol != null)
+        {
+            for (var i = 0; i < 6; i++)
+                axes[i + 1] = R2D(sol[i]);
+        }
+        CheckOvertravel(axes, overtravel);
+    }
+
     readonly IKSolver _solver;
     string?           _robotCode;
     Mechanism?        _simMech;

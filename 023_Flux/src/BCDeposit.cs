@@ -10,6 +10,10 @@ using System.Collections.Generic;
 
 namespace Flux {
 	public class BCDeposit : BCStage, IBSimStage, DorlaNiaStage, INotifyPropChanged, IAListItem {
+		// DorlaNiaStage defaults (moved here from the interface)
+		public string LeftIcon => "";
+		public string RightIcon => "";
+
 		Bound3				_depositBound = Bound3.Empty;
 		Matrix3				_gripperHoldXfm;
 		E3Plane				_gripperPlane;

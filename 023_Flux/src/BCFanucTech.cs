@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Flux;
-using Flux.Sheaf;
+using static Flux.Sheaf;
 using static Flux.DoubleExtensions;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Flux.NPU;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -7,6 +6,10 @@ namespace Flux
 {
 	public class BCPickup : BCStage, IBSimStage, DorlaNiaStage, INotifyPropChanged, IGripSource, IImageRecogSrc
 	{
+		// DorlaNiaStage defaults (moved here from the interface)
+		public string LeftIcon => "";
+		public string RightIcon => "";
+
 		#region Constructor
 
 		/// <summary>

@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Windows.Media.Media3D;
 using Flux.BNC;
-using ProtBase;
 
 namespace Flux
 {

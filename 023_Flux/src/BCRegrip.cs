@@ -10,6 +10,9 @@ namespace Flux
 {
     public partial class BCRegrip : BCStage, IBSimStage, DorlaNiaStage, INotifyPropChanged, IGripSource, IComparable<BCRegrip>
     {
+        // DorlaNiaStage defaults (moved here from the interface)
+        public string LeftIcon => "";
+
         public enum EFlavor
         {
             Unknown,

@@ -1,5 +1,3 @@
-using Aegis;
-using Flux.HulaComp;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Flux.NC;
-using static Flux.NC.CNC;
 
 namespace Flux
 {

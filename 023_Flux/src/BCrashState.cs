@@ -1,4 +1,3 @@
-using Valdano.Tru2D;
 
 namespace Flux;
 

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Geo = Flux.BGeo;
-using static Flux.FUI;
-using Flux.API;
-using Point2 = Flux.BPoint2;
-using Point3 = Flux.BPoint3;
 
 namespace Flux
 {

@@ -1,4 +1,3 @@
-using Flux.API.Hydra;
 #nullable enable
 
 namespace Flux

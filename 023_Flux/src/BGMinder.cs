@@ -1,5 +1,4 @@
 using System.Linq;
-using Flux.Base;
 
 namespace Flux
 {

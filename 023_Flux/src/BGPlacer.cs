@@ -1,7 +1,6 @@
-using Aegis;
 using Flux.Internal;
-using Sheaf;
 using System.Collections.Immutable;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -1,10 +1,8 @@
-using Flux.Base;
-using Flux.Hula64;
 using System;
+using Flux.Hula;
 using System.Collections.Generic;
 using System.Linq;
 using static Flux.FX;
-using Geo = Flux.Base.Geo;
 
 namespace Flux
 {
@@ -489,7 +487,7 @@ namespace Flux
             }
         }
 
-        [FX.PostLoad]
+        [PostLoad]
         void PostLoad(Dictionary<string, object> dict)
         {
             // Older saved data held one Pullback value, which is loaded as the first retraction

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Collections.Concurrent;
-using Flux.API.Hydra;
 #nullable enable
 
 namespace Flux
@@ -32,6 +31,24 @@ namespace Flux
         List<Mechanism>? _mechs;
         MassProps[]? _mp;
         static BJawGrip[]? _all;
+
+        /// <summary>
+        /// Mass properties of the prototype meshes with the gripper weight, shifted so the centre
+        /// of mass is at the origin; computed once, as for the finger gripper.
+        /// </summary>
+        public override MassProps GetMassProps(IReadOnlyList<double> args)
+        {
+            if (_mp == null)
+            {
+                var meshes = new List<CMesh>(ProtoMech.Meshes);
+                var fx = new List<Matrix3>();
+                while (fx.Count < meshes.Count)
+                    fx.Add(Matrix3.Identity);
+                var mp = new MassProps(meshes, fx) { Mass = Weight };
+                _mp = new[] { mp.Shifted(Geo.V3(-mp.CM.X, -mp.CM.Y, -mp.CM.Z)) };
+            }
+            return _mp[0];
+        }
 
         #region Properties āāāāāāāāāāāāāāāāāāāāāāā IBJawGrip āāāāāāāāāāāāāāāāāāā
 

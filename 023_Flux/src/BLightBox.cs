@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Collections.Concurrent;
-using Flux.API.Hydra;
 #nullable enable
 
 namespace Flux

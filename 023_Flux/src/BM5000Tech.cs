@@ -5,11 +5,8 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using Flux.API;
-using Flux.BNC;
-using static Flux.API.CIGlobals;
 using static System.Math;
-using static Flux.F;
+using Flux.BNC;
 
 namespace Flux
    {
@@ -184,6 +181,21 @@ namespace Flux
 
       List<CoordSys>? _csList;
       const int BMBasis = 2;
+      /// <summary>
+      /// The 1-based number of the gripper coordinate system whose offset is the given tool
+      /// centre point; the first gripper system when none matches.
+      /// </summary>
+      public override int GetTCSCoordSys(Point3 tcp)
+         {
+         var list = CoordSystems;
+         for (int i = CSGripper - 1; i >= 0 && i < list.Count; i++)
+            {
+            var p = list[i].Pos;
+            if (p.X.EQ(tcp.X, 0.01) && p.Y.EQ(tcp.Y, 0.01) && p.Z.EQ(tcp.Z, 0.01))
+               return i + 1;
+            }
+         return CSGripper;
+         }
       public List<CoordSys> CoordSystems
          {
          get

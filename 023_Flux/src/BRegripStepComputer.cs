@@ -1,6 +1,3 @@
-using Aegis.API;
-using Geometry;
-using PostDB;
 using System;
 using System.Collections.Generic;
 using System.Linq;

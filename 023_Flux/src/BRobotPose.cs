@@ -427,7 +427,7 @@ namespace Flux
             return p;
         }
 
-        public BRobotPose Moved(double dx, double dy, double dz)
+        public BRobotPose Moved(double dx, double dy, double dz = 0)
         {
             BRobotPose b = this.Clone();
             b.WristXfm = this.WristXfm * Matrix3.Translation(dx, dy, dz);

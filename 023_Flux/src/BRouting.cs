@@ -1,9 +1,6 @@
-using Aegis;
-using Geom;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FTools;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Flux {

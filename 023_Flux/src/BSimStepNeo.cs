@@ -1054,6 +1054,30 @@ public class BSimStepNeo : IBSimStep
 	/// <returns></returns>
 	public override string ToString() => $"{mStage}[{Phase}]";
 
+    /// <summary>
+    /// Regrip station positions for this step: the next op's while the station moves, the
+    /// clamp-station choice of ckl while a regrip at a clamp station is under way, else the stage's.
+    /// </summary>
+    public ImmutableArray<float> RegripStnPos
+    {
+        get
+        {
+            if (mStage is BendOp op)
+            {
+                if (Phase == EBPhase.RegripStnMove)
+                    return op.RegripStnNextPos;
+                if (op.RegripAtClamp && op.PrevStage is BCRegrip regrip && regrip.Flavor is BCRegrip.EFlavor.ClampStation or BCRegrip.EFlavor.PickupClampStation)
+                {
+                    var pos = ckl(op, regrip, Phase);
+                    if (!pos.IsDefault)
+                        return pos;
+                }
+                return op.RegripStnPos;
+            }
+            return mStage.RegripStnPos;
+        }
+    }
+
 	internal static ImmutableArray<float> ckl(BendOp op, BCRegrip regrip, EBPhase phase)
     {
         if (phase.BeforePartInsert(op)) return op.PrevOp.RegripStnPos;

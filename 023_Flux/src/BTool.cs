@@ -1,6 +1,5 @@
-using Flux.Base;
-using Flux.Hula64;
 using System.Collections.Generic;
+using Flux.Hula;
 
 namespace Flux
 {

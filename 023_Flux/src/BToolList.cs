@@ -4,9 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Text;
-using Flux.UI;
-using Sheaf;
-using Sheaf.ControlsWpf;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Controls;
-using Sheaf;
-using Sheaf.ControlsWpf;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -3,7 +3,6 @@
 using System;
 using System.Linq;
 
-using VectorGraphics.Elements;
 
 #endregion
 

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Windows;
 using System.Xml.Linq;
 using System.Runtime.CompilerServices;
-using static BendMachine;
-using static BTool;
+using static Flux.BendMachine;
+using static Flux.BTool;
 
 namespace Flux {
 public static class BendExtensions {

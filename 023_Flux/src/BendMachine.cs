@@ -1076,7 +1076,7 @@ namespace Flux
 					}
 					return vars;
 			}
-			return ISheafEditFilter.GetValuesImp(sh);
+			return SheafEditFilter.GetValuesImp(sh);
 		}
 
 		#endregion

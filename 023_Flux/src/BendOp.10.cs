@@ -1,13 +1,10 @@
-using Aegis.API;
-using Flux.API;
-using Flux.Hula64;
 using System;
 using System.Collections.Generic;
+using Flux.Hula;
 using System.Linq;
 using static Flux.BendOp;
 using static Flux.DoubleExtensions;
 using static Flux.IntExtensions;
-using static Flux.Settings;
 using static System.Linq.ImmutableArrayExtensions;
 using System.Collections.Immutable;
 

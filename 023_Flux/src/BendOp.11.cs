@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Material=Aegis.Library.Material;
 #nullable disable
 namespace Flux
 {

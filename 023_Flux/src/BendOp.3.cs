@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Windows.Media.Animation;
 using System.Windows;
-using Flux.General;
 
 namespace Flux;
 

@@ -1,5 +1,4 @@
 #nullable enable
-using Flux.API;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using System.Linq;
-using Flux.API;
-using Valdano.Licensing;
 using Path = System.IO.Path;
 using Rect = System.Windows.Rect;
 
@@ -34,7 +32,7 @@ namespace Flux{
 
 		public bool FlipLocked{get=>Get(EFlags.FlipLocked); set=>Set(EFlags.FlipLocked,value);}
 
-		public Draw2.Drawing2 Footprint{get=>_footprint??=new PoseSheet(Tech.Model,PoseSheet.ETech.Model) {XfmToMC=Tech.Model.FromHandleCS,Lies=OnePoseSheet.Lies}
+		public Drawing2 Footprint{get=>_footprint??=new PoseSheet(Tech.Model,PoseSheet.ETech.Model) {XfmToMC=Tech.Model.FromHandleCS,Lies=OnePoseSheet.Lies}
 				.GetFootprint(0);}
 
 		public bool GripperSTurn{get=>Get(EFlags.GripperSTurn);set{if(Set(EFlags.GripperSTurn,value)){

@@ -2,7 +2,6 @@
 
 using System;
 
-using Flux.API;
 using static System.Math;
 
 #endregion

@@ -4,7 +4,7 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text;
-using Sheaf;
+using static Flux.Sheaf;
 
 namespace Flux;
 

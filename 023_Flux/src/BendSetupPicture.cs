@@ -1,4 +1,3 @@
-using Flux.API;
 using static Flux.RIPicture;
 
 namespace Flux {

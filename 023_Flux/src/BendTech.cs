@@ -1,11 +1,15 @@
 using System.Collections.Immutable;
 using System.Diagnostics;
+using JetBrains.Annotations;
 
 namespace Flux;
 
 /// <summary> <see cref="Part"/> "Bending" tech. </summary>
 public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INotifyPropChanged
 {
+	// ISheafEditFilter defaults (moved here from the interface)
+	public string? GetName(SH sh) { return null; }
+
     private object? _apiObj;
     private object? _agentState;
     private BendTechVM? _APIVM;

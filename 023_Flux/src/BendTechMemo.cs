@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Flux.API;
-using Flux.App;
-using Flux.Graphics;
-using Flux.Trump;
 
 namespace Flux
 {

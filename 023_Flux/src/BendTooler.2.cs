@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows;
-using Aegis;
 using Flux.Internal;
-using Geometry;
-using static Flux.BMachine;
 
 namespace Flux;
 

@@ -1,10 +1,9 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Sheaf;
-using static Sheaf.Util;
 using static System.Math;
 using static Flux.Debug;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Windows;
 
 using Flux.Internal;
-using BA = Flux.Base;
-using Flux.Aegis;
 
 namespace Flux
 {

@@ -3,9 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using QuataLin;
-using Quatevel.Drawings;
-using static Quatevel.Geo;
+using static Flux.Geo;
 
 namespace Flux
 {

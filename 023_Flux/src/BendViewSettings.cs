@@ -1,7 +1,6 @@
 #region Using directives
 
 
-using VectorGraphics;
 
 #endregion
 

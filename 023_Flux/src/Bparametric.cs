@@ -1,10 +1,7 @@
-using Hard.Geometry;
-using Hard;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Hard.Drawings;
 
 namespace Flux
 {

@@ -1,13 +1,10 @@
 #nullable enable
-using Flux.Database;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Numerics;
 using System.Windows;
-using AuType = Aegis.API.Utility.Types;
-using MU = MathUtils;
 
 namespace Flux;
 
@@ -1549,7 +1546,7 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
                         // A partial cut is joined back to the cut that starts where it ends, by
                         // taking that cut's end and removing it.
                         var dummy = GetAllStepsOf(pc.Entity).OfType<PlineCut>()
-                                                            .FirstOrDefault(a => MU.EQ(a.StartLie, pc.EndLie));
+                                                            .FirstOrDefault(a => a.StartLie.EQ(pc.EndLie));
                         
                         if (dummy != null)
                         {

@@ -556,7 +556,7 @@ namespace Flux {
 			return Path.GetBound(xfm);
 		}
 
-		public override IEnumerable<(Pline profile, EContourType toolType)> GetToolingPlines() {
+		public override IEnumerable<(Pline, EContourType)> GetToolingPlines() {
 			var profile = Trace;
 			if (App != null) {
 				// Approach is sliced off first; the escape is then sliced from what remains, so

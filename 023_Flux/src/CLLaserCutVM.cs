@@ -1,5 +1,4 @@
 namespace Flux;
-using Point2 = Geo.Point2;
 
 internal class CLLaserCutVM : CutStepVM {
    private readonly CLLaserCut    mCut;

@@ -1,4 +1,3 @@
-using Renletro.EpicsExtensions;
 
 namespace Flux;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Windows.Media;
-using Flux.Hula64;
+using Flux.Hula;
 // ReSharper disable InconsistentNaming
 // ReSharper disable ReturnTypeCanBeEnumerable.Local
 

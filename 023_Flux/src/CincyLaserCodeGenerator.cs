@@ -1,4 +1,3 @@
-using Flux.Products.JalnovikLib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Flux.API;
 
 namespace Flux {
 	internal class ClusterPunch : PunchStep {

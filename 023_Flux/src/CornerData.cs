@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System;
-using Flux.API;
-using static Flux.API.Hdr;
 using static System.Math;
+using static Flux.MathUtil;
 
 namespace Flux
 {

@@ -1,12 +1,8 @@
 using System;
 using System.Linq;
 using static System.Math;
-using static Flux.API.Hdr;
-using Flux.API;
-using static Flux.XmlHelper;
 using System.Collections.Immutable;
 using Microsoft.Win32;
-using static Flux.CAM.Finishing.BevelHelper;
 
 namespace Flux
 {

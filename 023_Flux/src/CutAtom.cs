@@ -1,10 +1,9 @@
-using Flux.API;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
-using static Aegis.FX;
+using static Flux.FX;
 
 namespace Flux
 {

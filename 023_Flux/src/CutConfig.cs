@@ -1,17 +1,18 @@
-using Aegis.API;
-using Flux.API;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Sheaf = Aegis.Sheaf;
 
 namespace Flux
 {
   /// <summary> Cut configuration intersection of machine, material film, surface treatment and laser page properties</summary>
   public class CutConfig : ISheafSite, ISheafEditFilter, INotifyPropChanged
   {
+      // ISheafEditFilter defaults (moved here from the interface)
+      public string? GetName(SH sh) { return null; }
+      public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+
     string   mLaserPageName;
     string   mMatlName;
     double   mThickness;

@@ -1,10 +1,7 @@
-using Flux.API;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.CommandWpf;
 using System.Linq;
-using static Flux.CutListBuilder;
 
 namespace Flux
 {

@@ -1,4 +1,4 @@
-using Flux.Hula64;
+using Flux.Hula;
 using System.Collections.Immutable;
 using static Flux.ModFTech;
 

@@ -1,7 +1,5 @@
 namespace Flux
 {
-	using BaseLib;
-	using MathLib;
 	using System;
 	using System.Collections.Generic;
 	using System.Text;

@@ -1,4 +1,3 @@
-using Flux.Lib;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -438,7 +437,7 @@ namespace Flux
 			mDwg.CurrentLayer = mDwg.Entities[0].Layer;
 
 		if( mRotateHorizontal )
-			mDwg.RotateHorizontal(restart:true);
+			mDwg.RotateHorizontal(afterImport:true);
 
 		// The streams are released here as well, so the later Dispose from the using block in the
 		// static Load finds nothing left to close.
@@ -1451,14 +1450,14 @@ namespace Flux
 				case "$MEASUREMENT":
 					if( BA.Fennoza || Experimental.ForceDXFImportUnit || bHadInsunits )
 						break;
-					mKeys["PartUnit"] = mDXFUnit = mnValue == 0 ? EUnit.Inch : EUnit.Mm;
+					mKeys["PartUnit"] = mDXFUnit = mnValue == 0 ? EUnit.Inch : EUnit.MM;
 					break;
 				case "$INSUNITS":
 				{	if( BA.Fennoza || Experimental.ForceDXFImportUnit )
 						break;
 					int	nVal = mnValue;
 					if( nVal == 1 || nVal == 4 )
-					{	mKeys["PartUnit"] = mDXFUnit = (mnValue == 1 ? EUnit.Inch : EUnit.Mm);
+					{	mKeys["PartUnit"] = mDXFUnit = (mnValue == 1 ? EUnit.Inch : EUnit.MM);
 						bHadInsunits = true;
 					}
 				}

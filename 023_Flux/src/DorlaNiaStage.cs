@@ -6,10 +6,10 @@ namespace Flux
 	{
 		void OnClick();
 		/// <summary>
-		/// Default implementations return an empty string, so implementers may omit these.
+		/// Implementers without icons return an empty string.
 		/// </summary>
-		string LeftIcon => "";
-		string RightIcon => "";
+		string LeftIcon { get; }
+		string RightIcon { get; }
 
 		string Name { get; }
 		string NavTag { get; }

@@ -103,7 +103,14 @@ namespace Flux
          CutTooling,
          Evaporate,
          DotMarking,
-         Info
+         Info,
+	// Members the engine uses (added)
+	Punch,
+	None,
+	Ignored,
+	Hole,
+	Annotation,
+
       }
 
       private Color32 mColor;

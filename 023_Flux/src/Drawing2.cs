@@ -4,11 +4,17 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using JetBrains.Annotations;
 
 namespace Flux
 {
    public sealed class Drawing2 : INotifyPropChanged , ISheafSite, ISheafEditFilter
    {
+       // ISheafEditFilter defaults (moved here from the interface)
+       public string? GetName(SH sh) { return null; }
+       public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+       public List<object>? GetValues(SH sh) { return SheafEditFilter.GetValuesImp(sh); }
+
       private double mArea;
       private object _agentState;
       private Bound2 mBound;
@@ -1141,7 +1147,7 @@ namespace Flux
          return result;
       }
 
-      public Layer2 GetLayer( string name, Color32 color, Layer2.EUse use )
+      public Layer2 GetLayer( string name, Color32 color, Layer2.EUse use = Layer2.EUse.Unknown )
       {
          var result = Layers.FirstOrDefault(a => a.Name.EqualsIC( name ) && a.Use == use && (color.IsNil || a.Color == color ));
          if (result == null)

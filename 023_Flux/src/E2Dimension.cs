@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Flux.Sheaf;
+using static Flux.Sheaf;
 
 namespace Flux {
     public class E2Dimension : Entity2, ISheafSite {

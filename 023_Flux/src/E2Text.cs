@@ -11,7 +11,7 @@ namespace Flux
     /// </summary>
     public sealed class E2Text : Entity2
     {
-        public E2Text(string text, Point2 pt, double fHeight, string font, double fAngle, bool iFromDXF)
+        public E2Text(string text, Point2 pt, double fHeight, string font, double fAngle = 0, bool iFromDXF = false)
         {
             Pt = pt;
             // Height is stored unsigned, so a negative input never mirrors the glyphs.
@@ -29,7 +29,7 @@ namespace Flux
         /// Yields one array per input line: the main text, plus up to two stacked pieces split off
         /// by '|' placed to its right.
         /// </summary>
-        public static IEnumerable<E2Text[]> GetMTexts(string text, Point2 pt, ETextAlign align, double fHeight, string font, bool iFromDXF)
+        public static IEnumerable<E2Text[]> GetMTexts(string text, Point2 pt, ETextAlign align, double fHeight, string font, bool iFromDXF = false)
         {
             if (iFromDXF)
             {

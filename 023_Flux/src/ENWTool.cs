@@ -1,14 +1,10 @@
 #region Using directives
-using okTK;
-using okUI.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.IO.Compression;
 using System.Reflection.PortableExecutable;
-using static okUI.Internals.SimpleServices;
-using static Flux.FoldError;
 #endregion
 namespace Flux;
 

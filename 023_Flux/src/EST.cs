@@ -39,5 +39,20 @@ namespace Flux
         /// Last is one past VaporizeLength, making it a usable array length.
         /// </summary>
         Last,
+	// Members the engine uses (added)
+	Pierces,
+	MarkPierces,
+	MarkPierceTime,
+	MarkLength,
+	VizionPierces,
+	VizionPierceTime,
+	VaporLength,
+	OuterLength,
+	MarkTime,
+	InnerLength,
+	EngravingPierces,
+	EngravingPierceTime,
+	EngravingLength,
+
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Flux.Hex;
-using Valdano.Licensing;
 
 namespace Flux
 {

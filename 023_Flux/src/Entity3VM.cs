@@ -1,4 +1,3 @@
-using Flux.SheetMetalComp.Processing; using Flux.Tessellator; using Flux.Unfolder;
 using G=Flux.Garnish; using L=Flux.Lux;
 using System; using System.Collections.Generic; using System.Linq; using System.Linq.Expressions; using System.Text; using System.Threading; using System.Threading.Tasks;
 

@@ -14,7 +14,7 @@ namespace Flux
       // Only millimetres get a named suffix; every other unit falls through to the inch mark.
       switch (unit)
       {
-        case EUnit.mm:
+        case EUnit.MM:
           return "mm";
         default:
           return "\"";

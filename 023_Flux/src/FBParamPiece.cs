@@ -1,5 +1,3 @@
-using Hard.Geometry;
-using Hard;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using Flux.Geom3;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO.Compression;

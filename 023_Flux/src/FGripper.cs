@@ -1,14 +1,11 @@
 #region Using directives
-using okTK;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.Compression;
-using static Flux.FoldError;
 using System.Text.Json;
 using static System.Math;
 using System.IO;
-using static okUI.Internals.SimpleServices;
 #endregion
 namespace Flux;
 

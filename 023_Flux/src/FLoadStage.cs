@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aegis;
-using Elements;
-using TCD;
-using Aegis.API;
-using Valdano;
 using Flux.Internal;
 
 namespace Flux;
-using static FG;
 
 /// <summary>
 /// Load stage of a fold job: chooses front, back or KB40 load, gauges, rear pliers or vacuum

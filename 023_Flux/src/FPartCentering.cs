@@ -1,9 +1,7 @@
 using Flux.Hula;
-using Flux.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using fb = Flux.Base;
 
 namespace Flux;
 

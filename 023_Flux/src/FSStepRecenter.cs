@@ -1,6 +1,6 @@
-using Flux.Hardware;
 using System;
 using System.Linq;
+using Flux.Internal;
 
 namespace Flux
 {
@@ -170,7 +170,7 @@ namespace Flux
 			// height + 0.5, outside loading.
 			return (lie * 1.5).Clamp().Along( mJawPos, mStage.Tech.Thickness + mOp.ENWHeight + 0.5 );
 		}
-		public override (float l, float r) HornPos( double lie )
+		public override (float, float) HornPos( double lie )
 		{
 			if( mOp.UsesENWTool )
 				return sZHorn;

@@ -1,6 +1,5 @@
 namespace Flux;
 
-using Flux.Base;
 using Flux.Internal;
 
 internal class FSimCell(FSimStage stage, ESRow row)

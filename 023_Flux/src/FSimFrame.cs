@@ -1,9 +1,7 @@
 #region Using directives
-using okTK;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using static okUI.Internals.SimpleServices;
 #endregion
 namespace Flux;
 

@@ -10,6 +10,11 @@ namespace Flux;
 /// </summary>
 public abstract class FSimStage : DorlaNiaStage, INotifyPropChanged
 {
+	public ImmutableArray<DorlaNiaStep> ISteps => Steps.Cast<DorlaNiaStep>().ToImmutableArray();
+
+	// DorlaNiaStage defaults (moved here from the interface)
+	public string LeftIcon => "";
+
 	protected readonly FoldTech						mTech;
 	public EFStatus                      			mSuppressed;
 	protected readonly List<Internal.FoldStep>		_steps = new();

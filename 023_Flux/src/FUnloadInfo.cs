@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using ElteZa.Core;
-using Flux.API;
-using Flux.Code;
 
 namespace Flux;
 

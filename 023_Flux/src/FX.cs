@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using Flux.Hula;
 
 namespace Flux {
 	public class FX : BA {
@@ -755,7 +756,7 @@ namespace Flux {
 						var bits = d[key];
 						var nBits = n | bits;
 						if (bits != nBits) {
-							if (!d.TryGetValue(nKey, out bits) || BitCount(nBits) < BitCount(bits))
+							if (!d.TryGetValue(nKey, out bits) || nBits.BitCount() < bits.BitCount())
 								d[nKey] = nBits;
 						}
 					}
@@ -1439,7 +1440,7 @@ namespace Flux {
 				return null;
 
 			var ext = Path.GetExtension(file).ToLower();
-			if (HoopsReader.CanReadFile(file) && file.ExistsRead()) {
+			if (HoopsReader.CanReadFile(file) && BA.ExistsRead(file)) {
 				if (Permit.Hoops) {
 					var hr = new HoopsReader(file, keys);
 					if (keys != null && keys.ContainsKey("LOD") && Enum.TryParse(keys["LOD"].ToString(), out Flux.Hula.ETessLOD lod)) {
@@ -1547,7 +1548,7 @@ namespace Flux {
 		}
 
 		public static Part LoadPart(string file, Part.EFXLoadFlags fxFlags = Part.EFXLoadFlags.Full, Dictionary<string, object> keys = null) {
-			if (!file.ExistsRead())
+			if (!BA.ExistsRead(file))
 				return null;
 
 			if (Permit.Flavor == EFlavor.Taldelor)
@@ -1993,7 +1994,7 @@ namespace Flux {
 				onchange();
 		}
 
-		public static void SetLanguage(ELanguage language, bool saveSettings) {
+		public static void SetLanguage(ELanguage language, bool saveSettings = false) {
 			if (language == Env.Language)
 				return;
 			BHub.ClearSelection();

@@ -1,6 +1,4 @@
 #region Using directives
-using okTK;
-using static okUI.Internals.SimpleServices;
 #endregion
 namespace Flux;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Flux.Internal;
-using Flux.Wpf;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using static Flux.Internal.SafeNativeMethods;
 

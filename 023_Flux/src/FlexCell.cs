@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Flux.Cam;
 using static System.Math;
 namespace Flux
 {
-    using static CMath;
     using static FX;
     public class FCUtil
     {

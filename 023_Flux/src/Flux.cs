@@ -1,5 +1,3 @@
-using Flux.API.Hardware;
-using Flux.Forms;
 
 namespace Flux
 {

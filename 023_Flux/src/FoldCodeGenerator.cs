@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using System.IO;
 using System.Windows;
 using Flux.Internal;
-using Sheaf;
+using static Flux.Sheaf;
 
 namespace Flux
 {

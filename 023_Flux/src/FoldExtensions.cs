@@ -1,8 +1,6 @@
 using Flux.Internal;
-using Flux.Internal.MSG;
-using Sheaf;
 using static Flux.FZCode;
-using static Flux.GlobalAccessors;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -1,12 +1,8 @@
 #region Using directives
-using okTK;
 using System.Linq;
 using System.Collections.Generic;
-using static okUI.Internals.SimpleServices;
-using static Flux.FoldError;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using okUI.Internals;
 #endregion
 namespace Flux;
 

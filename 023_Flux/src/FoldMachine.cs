@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Flux.EN;
 using ValueTuple = System.ValueTuple;
 
 
@@ -630,7 +629,7 @@ namespace Flux
 				}
 
 				default:
-					return ISheafEditFilter.GetValuesImp(sh);
+					return SheafEditFilter.GetValuesImp(sh);
 			}
 		}
 

@@ -2,8 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Elements;
-using Valdano;
 
 namespace Flux;
 

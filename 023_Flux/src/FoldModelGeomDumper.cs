@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static okUI.Internals.SimpleServices;
 using System.Xml.Linq;
-using okTK;
 
 namespace Flux
 {

@@ -1,16 +1,14 @@
 using System;
 using System.Linq;
-using Aegis.API;
 
 using static Flux.FoldTech;
 using static Flux.FZCode;
-using static Flux.DebugSupport;
 using Flux.Internal;
 using System.Collections.Immutable;
 
 namespace Flux
 {
-    public sealed class FoldOp : FSimStage, ISheafSite
+    public sealed partial class FoldOp : FSimStage, ISheafSite
     {
         /// <summary>
         /// Builds the ordered step list for this op. The order of Add calls is the order of machine

@@ -4,15 +4,9 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static Aegis.Util;
 using static Flux.ESRow;
-using static Flux.App;
-using static Flux.EBend;
-using static Flux.Internal.NoEqualsStructHack;
 using static System.Math;
-using static Flux.FGeom;
 using static Flux.FZCode;
-using static Flux.Internal.FoldData;
 
 namespace Flux
 {
@@ -24,17 +18,17 @@ namespace Flux
         /// left out of a mask becomes stale. Adding a new status flag means deciding, for every
         /// mask here, whether that input leaves it intact.
         /// </summary>
-        public void Dirty(FStatus.EFStatus flags, EFDirty dirty) {
+        public void Dirty(EFStatus flags, EFDirty dirty) {
             mTech.ResetAllOutputs();
             // A gripper crash or a change to the process coordinate system invalidates everything
             // outside this list.
-            if ((flags & FStatus.EFStatus.GripperCrash) != 0 || (dirty & EFDirty.ProcessCS) != 0)
-                mValid &= FStatus.EFStatus.PartPartCrash | FStatus.EFStatus.UJawCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BladeCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ENWCrash | FStatus.EFStatus.ENWPlateCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.HornCrash | FStatus.EFStatus.RotorWeak | FStatus.EFStatus.RotorSlip | FStatus.EFStatus.RotateOverflow | FStatus.EFStatus.ReverseMove | FStatus.EFStatus.ZBWOverrun | FStatus.EFStatus.ENWCrashOverbend | FStatus.EFStatus.ENWPlateCrashOverbend | FStatus.EFStatus.UJawCrashOverbend | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripperCrash | FStatus.EFStatus.GripLJCrash | FStatus.EFStatus.GripUJCrash | FStatus.EFStatus.GripENWCrash | FStatus.EFStatus.GripENWCrash2 | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.WeakPlier | FStatus.EFStatus.NoPlier | FStatus.EFStatus.WeakErgoPlier | FStatus.EFStatus.NoErgoPlier | FStatus.EFStatus.NoGripper | FStatus.EFStatus.WeakGripper | FStatus.EFStatus.ManualExtract | FStatus.EFStatus.PartOverturn | FStatus.EFStatus.BGMissing | FStatus.EFStatus.GripperOverrun | FStatus.EFStatus.BGDisengaged | FStatus.EFStatus.FGDisengaged | FStatus.EFStatus.AirHemming | FStatus.EFStatus.MCOverload | FStatus.EFStatus.BladeOverload | FStatus.EFStatus.JawOverload | FStatus.EFStatus.WarnOffCenter | FStatus.EFStatus.ErrOffCenter | FStatus.EFStatus.BGStroke | FStatus.EFStatus.KB40Load | FStatus.EFStatus.KB40OtherSide | FStatus.EFStatus.BGUnnecessary | FStatus.EFStatus.ZBWExcess | FStatus.EFStatus.CustomAirGap | FStatus.EFStatus.Use3Rotations | FStatus.EFStatus.Use2Rotations | FStatus.EFStatus.FrontGrip | FStatus.EFStatus.BottomGrip | FStatus.EFStatus.RotorGrip | FStatus.EFStatus.StepList | FStatus.EFStatus.ZBWShort | FStatus.EFStatus.ZBWTooShort;
+            if ((flags & EFStatus.GripperCrash) != 0 || (dirty & EFDirty.ProcessCS) != 0)
+                mValid &= EFStatus.PartPartCrash | EFStatus.UJawCrash | EFStatus.LJawCrash | EFStatus.BladeCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ENWCrash | EFStatus.ENWPlateCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.HornCrash | EFStatus.RotorWeak | EFStatus.RotorSlip | EFStatus.RotateOverflow | EFStatus.ReverseMove | EFStatus.ZBWOverrun | EFStatus.ENWCrashOverbend | EFStatus.ENWPlateCrashOverbend | EFStatus.UJawCrashOverbend | EFStatus.LJawCrashOverbend | EFStatus.GripperCrash | EFStatus.GripLJCrash | EFStatus.GripUJCrash | EFStatus.GripENWCrash | EFStatus.GripENWCrash2 | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.WeakPlier | EFStatus.NoPlier | EFStatus.WeakErgoPlier | EFStatus.NoErgoPlier | EFStatus.NoGripper | EFStatus.WeakGripper | EFStatus.ManualExtract | EFStatus.PartOverturn | EFStatus.BGMissing | EFStatus.GripperOverrun | EFStatus.BGDisengaged | EFStatus.FGDisengaged | EFStatus.AirHemming | EFStatus.MCOverload | EFStatus.BladeOverload | EFStatus.JawOverload | EFStatus.WarnOffCenter | EFStatus.ErrOffCenter | EFStatus.BGStroke | EFStatus.KB40Load | EFStatus.KB40OtherSide | EFStatus.BGUnnecessary | EFStatus.ZBWExcess | EFStatus.CustomAirGap | EFStatus.Use3Rotations | EFStatus.Use2Rotations | EFStatus.FrontGrip | EFStatus.BottomGrip | EFStatus.RotorGrip | EFStatus.StepList | EFStatus.ZBWShort | EFStatus.ZBWTooShort;
             if ((dirty & EFDirty.ENWToolName) != 0) {
                 _enwToolCollider = null;
                 // The ENW tool name changes the ENW tool collider and the phase list, so every
                 // result not listed must be recomputed.
-                mValid &= FStatus.EFStatus.PartPartCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.RotorWeak | FStatus.EFStatus.RotorSlip | FStatus.EFStatus.RotateOverflow | FStatus.EFStatus.ReverseMove | FStatus.EFStatus.ZBWOverrun | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripENWCrash2 | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.WeakPlier | FStatus.EFStatus.NoPlier | FStatus.EFStatus.WeakErgoPlier | FStatus.EFStatus.NoErgoPlier | FStatus.EFStatus.ManualExtract | FStatus.EFStatus.PartOverturn | FStatus.EFStatus.BGMissing | FStatus.EFStatus.BGDisengaged | FStatus.EFStatus.FGDisengaged | FStatus.EFStatus.MCOverload | FStatus.EFStatus.BladeOverload | FStatus.EFStatus.JawOverload | FStatus.EFStatus.WarnOffCenter | FStatus.EFStatus.ErrOffCenter | FStatus.EFStatus.BGStroke | FStatus.EFStatus.KB40Load | FStatus.EFStatus.KB40OtherSide | FStatus.EFStatus.BGUnnecessary | FStatus.EFStatus.ZBWExcess | FStatus.EFStatus.CustomAirGap | FStatus.EFStatus.Use3Rotations | FStatus.EFStatus.Use2Rotations | FStatus.EFStatus.FrontGrip | FStatus.EFStatus.BottomGrip | FStatus.EFStatus.RotorGrip | FStatus.EFStatus.ZBWShort | FStatus.EFStatus.ZBWTooShort;
+                mValid &= EFStatus.PartPartCrash | EFStatus.LJawCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.RotorWeak | EFStatus.RotorSlip | EFStatus.RotateOverflow | EFStatus.ReverseMove | EFStatus.ZBWOverrun | EFStatus.LJawCrashOverbend | EFStatus.GripENWCrash2 | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.WeakPlier | EFStatus.NoPlier | EFStatus.WeakErgoPlier | EFStatus.NoErgoPlier | EFStatus.ManualExtract | EFStatus.PartOverturn | EFStatus.BGMissing | EFStatus.BGDisengaged | EFStatus.FGDisengaged | EFStatus.MCOverload | EFStatus.BladeOverload | EFStatus.JawOverload | EFStatus.WarnOffCenter | EFStatus.ErrOffCenter | EFStatus.BGStroke | EFStatus.KB40Load | EFStatus.KB40OtherSide | EFStatus.BGUnnecessary | EFStatus.ZBWExcess | EFStatus.CustomAirGap | EFStatus.Use3Rotations | EFStatus.Use2Rotations | EFStatus.FrontGrip | EFStatus.BottomGrip | EFStatus.RotorGrip | EFStatus.ZBWShort | EFStatus.ZBWTooShort;
                 _cPhasesValid = false;
                 _hemData = null;
             }
@@ -45,13 +39,13 @@ namespace Flux
                 _enwToolCollider = null;
                 _offCenter = -1;
                 _hemData = null;
-                mValid &= FStatus.EFStatus.PartPartCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BladeCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.RotorWeak | FStatus.EFStatus.RotorSlip | FStatus.EFStatus.RotateOverflow | FStatus.EFStatus.ReverseMove | FStatus.EFStatus.ZBWOverrun | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripperCrash | FStatus.EFStatus.GripLJCrash | FStatus.EFStatus.GripUJCrash | FStatus.EFStatus.GripENWCrash | FStatus.EFStatus.GripENWCrash2 | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.WeakPlier | FStatus.EFStatus.NoPlier | FStatus.EFStatus.WeakErgoPlier | FStatus.EFStatus.NoErgoPlier | FStatus.EFStatus.NoGripper | FStatus.EFStatus.WeakGripper | FStatus.EFStatus.ManualExtract | FStatus.EFStatus.PartOverturn | FStatus.EFStatus.BGMissing | FStatus.EFStatus.GripperOverrun | FStatus.EFStatus.BGDisengaged | FStatus.EFStatus.FGDisengaged | FStatus.EFStatus.AirHemming | FStatus.EFStatus.MCOverload | FStatus.EFStatus.BladeOverload | FStatus.EFStatus.JawOverload | FStatus.EFStatus.WarnOffCenter | FStatus.EFStatus.ErrOffCenter | FStatus.EFStatus.BGStroke | FStatus.EFStatus.KB40Load | FStatus.EFStatus.KB40OtherSide | FStatus.EFStatus.BGUnnecessary | FStatus.EFStatus.ZBWExcess | FStatus.EFStatus.CustomAirGap | FStatus.EFStatus.Use3Rotations | FStatus.EFStatus.Use2Rotations | FStatus.EFStatus.FrontGrip | FStatus.EFStatus.BottomGrip | FStatus.EFStatus.RotorGrip | FStatus.EFStatus.ZBWShort | FStatus.EFStatus.ZBWTooShort;
+                mValid &= EFStatus.PartPartCrash | EFStatus.LJawCrash | EFStatus.BladeCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.RotorWeak | EFStatus.RotorSlip | EFStatus.RotateOverflow | EFStatus.ReverseMove | EFStatus.ZBWOverrun | EFStatus.LJawCrashOverbend | EFStatus.GripperCrash | EFStatus.GripLJCrash | EFStatus.GripUJCrash | EFStatus.GripENWCrash | EFStatus.GripENWCrash2 | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.WeakPlier | EFStatus.NoPlier | EFStatus.WeakErgoPlier | EFStatus.NoErgoPlier | EFStatus.NoGripper | EFStatus.WeakGripper | EFStatus.ManualExtract | EFStatus.PartOverturn | EFStatus.BGMissing | EFStatus.GripperOverrun | EFStatus.BGDisengaged | EFStatus.FGDisengaged | EFStatus.AirHemming | EFStatus.MCOverload | EFStatus.BladeOverload | EFStatus.JawOverload | EFStatus.WarnOffCenter | EFStatus.ErrOffCenter | EFStatus.BGStroke | EFStatus.KB40Load | EFStatus.KB40OtherSide | EFStatus.BGUnnecessary | EFStatus.ZBWExcess | EFStatus.CustomAirGap | EFStatus.Use3Rotations | EFStatus.Use2Rotations | EFStatus.FrontGrip | EFStatus.BottomGrip | EFStatus.RotorGrip | EFStatus.ZBWShort | EFStatus.ZBWTooShort;
             }
             // The X spans feed the off-centre value, so it is reset together with the spans.
             if ((dirty & EFDirty.XSpan) != 0) {
                 mXSpans = null;
                 _offCenter = -1;
-                mValid &= FStatus.EFStatus.PartPartCrash | FStatus.EFStatus.UJawCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BladeCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ENWCrash | FStatus.EFStatus.ENWPlateCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.HornCrash | FStatus.EFStatus.RotorWeak | FStatus.EFStatus.RotorSlip | FStatus.EFStatus.RotateOverflow | FStatus.EFStatus.ReverseMove | FStatus.EFStatus.ZBWOverrun | FStatus.EFStatus.ENWCrashOverbend | FStatus.EFStatus.ENWPlateCrashOverbend | FStatus.EFStatus.UJawCrashOverbend | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripperCrash | FStatus.EFStatus.GripLJCrash | FStatus.EFStatus.GripUJCrash | FStatus.EFStatus.GripENWCrash | FStatus.EFStatus.GripENWCrash2 | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.WeakPlier | FStatus.EFStatus.NoPlier | FStatus.EFStatus.WeakErgoPlier | FStatus.EFStatus.NoErgoPlier | FStatus.EFStatus.NoGripper | FStatus.EFStatus.WeakGripper | FStatus.EFStatus.ManualExtract | FStatus.EFStatus.PartOverturn | FStatus.EFStatus.BGMissing | FStatus.EFStatus.GripperOverrun | FStatus.EFStatus.BGDisengaged | FStatus.EFStatus.FGDisengaged | FStatus.EFStatus.AirHemming | FStatus.EFStatus.MCOverload | FStatus.EFStatus.BladeOverload | FStatus.EFStatus.JawOverload | FStatus.EFStatus.WarnOffCenter | FStatus.EFStatus.ErrOffCenter | FStatus.EFStatus.BGStroke | FStatus.EFStatus.KB40Load | FStatus.EFStatus.KB40OtherSide | FStatus.EFStatus.BGUnnecessary | FStatus.EFStatus.ZBWExcess | FStatus.EFStatus.CustomAirGap | FStatus.EFStatus.Use3Rotations | FStatus.EFStatus.Use2Rotations | FStatus.EFStatus.FrontGrip | FStatus.EFStatus.BottomGrip | FStatus.EFStatus.RotorGrip | FStatus.EFStatus.StepList | FStatus.EFStatus.ZBWShort | FStatus.EFStatus.ZBWTooShort;
+                mValid &= EFStatus.PartPartCrash | EFStatus.UJawCrash | EFStatus.LJawCrash | EFStatus.BladeCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ENWCrash | EFStatus.ENWPlateCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.HornCrash | EFStatus.RotorWeak | EFStatus.RotorSlip | EFStatus.RotateOverflow | EFStatus.ReverseMove | EFStatus.ZBWOverrun | EFStatus.ENWCrashOverbend | EFStatus.ENWPlateCrashOverbend | EFStatus.UJawCrashOverbend | EFStatus.LJawCrashOverbend | EFStatus.GripperCrash | EFStatus.GripLJCrash | EFStatus.GripUJCrash | EFStatus.GripENWCrash | EFStatus.GripENWCrash2 | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.WeakPlier | EFStatus.NoPlier | EFStatus.WeakErgoPlier | EFStatus.NoErgoPlier | EFStatus.NoGripper | EFStatus.WeakGripper | EFStatus.ManualExtract | EFStatus.PartOverturn | EFStatus.BGMissing | EFStatus.GripperOverrun | EFStatus.BGDisengaged | EFStatus.FGDisengaged | EFStatus.AirHemming | EFStatus.MCOverload | EFStatus.BladeOverload | EFStatus.JawOverload | EFStatus.WarnOffCenter | EFStatus.ErrOffCenter | EFStatus.BGStroke | EFStatus.KB40Load | EFStatus.KB40OtherSide | EFStatus.BGUnnecessary | EFStatus.ZBWExcess | EFStatus.CustomAirGap | EFStatus.Use3Rotations | EFStatus.Use2Rotations | EFStatus.FrontGrip | EFStatus.BottomGrip | EFStatus.RotorGrip | EFStatus.StepList | EFStatus.ZBWShort | EFStatus.ZBWTooShort;
             }
             // Both pose sheets, the poses and the hub positions at 0 and 1 are cleared together,
             // so a later rebuild never mixes old and new poses.
@@ -62,17 +56,17 @@ namespace Flux
             }
             // The hem data depends on the phase list, so it is dropped whenever the phases are
             // rebuilt.
-            if ((flags & FStatus.EFStatus.StepList) != 0 || (dirty & EFDirty.PhaseList) != 0) {
+            if ((flags & EFStatus.StepList) != 0 || (dirty & EFDirty.PhaseList) != 0) {
                 _cPhasesValid = false;
                 _hemData = null;
             }
             // The BG colliders and the engaged state belong to the BG crash test, so they are
             // cleared only when that result goes stale.
-            if ((flags & FStatus.EFStatus.BGCrash) != 0) {
+            if ((flags & EFStatus.BGCrash) != 0) {
                 _bgEngaged = null;
                 _bgColliders.Clear();
             }
-            if ((flags & FStatus.EFStatus.FGCrash) != 0) {
+            if ((flags & EFStatus.FGCrash) != 0) {
                 _fgColliders.Clear();
             }
             if ((dirty & EFDirty.ProcessCS) != 0) { //this can be slow, even if geometry is not dirty
@@ -92,7 +86,7 @@ namespace Flux
                 // Everything derived from the coordinate system is cleared above, before this call
                 // marks the geometry crash results and the step list stale through the flag-only
                 // overload.
-                Dirty(FStatus.EFStatus.UJawCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BladeCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ENWCrash | FStatus.EFStatus.ENWPlateCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.HornCrash | FStatus.EFStatus.ENWCrashOverbend | FStatus.EFStatus.ENWPlateCrashOverbend | FStatus.EFStatus.UJawCrashOverbend | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripperCrash | FStatus.EFStatus.GripLJCrash | FStatus.EFStatus.GripUJCrash | FStatus.EFStatus.GripENWCrash | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.StepList);
+                Dirty(EFStatus.UJawCrash | EFStatus.LJawCrash | EFStatus.BladeCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ENWCrash | EFStatus.ENWPlateCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.HornCrash | EFStatus.ENWCrashOverbend | EFStatus.ENWPlateCrashOverbend | EFStatus.UJawCrashOverbend | EFStatus.LJawCrashOverbend | EFStatus.GripperCrash | EFStatus.GripLJCrash | EFStatus.GripUJCrash | EFStatus.GripENWCrash | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.StepList);
             }
             if ((dirty & EFDirty.MiscCache) != 0) {
                 // UsesZBW is a cached flag, so clearing it forces a re-evaluation.
@@ -101,7 +95,7 @@ namespace Flux
                 mFlangeHeight = Double.NaN;
             }
             if ((dirty & EFDirty.AirGap) != 0) {
-                Dirty(FStatus.EFStatus.UJawCrash | FStatus.EFStatus.LJawCrash | FStatus.EFStatus.BladeCrash | FStatus.EFStatus.BGCrash | FStatus.EFStatus.FGCrash | FStatus.EFStatus.ENWCrash | FStatus.EFStatus.ENWPlateCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.TableCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.HornCrash | FStatus.EFStatus.ENWCrashOverbend | FStatus.EFStatus.ENWPlateCrashOverbend | FStatus.EFStatus.UJawCrashOverbend | FStatus.EFStatus.LJawCrashOverbend | FStatus.EFStatus.GripperCrash | FStatus.EFStatus.GripLJCrash | FStatus.EFStatus.GripUJCrash | FStatus.EFStatus.GripENWCrash | FStatus.EFStatus.RotorCrash | FStatus.EFStatus.RFrameCrash | FStatus.EFStatus.StepList);
+                Dirty(EFStatus.UJawCrash | EFStatus.LJawCrash | EFStatus.BladeCrash | EFStatus.BGCrash | EFStatus.FGCrash | EFStatus.ENWCrash | EFStatus.ENWPlateCrash | EFStatus.ZBWBladeCrash | EFStatus.TableCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.HornCrash | EFStatus.ENWCrashOverbend | EFStatus.ENWPlateCrashOverbend | EFStatus.UJawCrashOverbend | EFStatus.LJawCrashOverbend | EFStatus.GripperCrash | EFStatus.GripLJCrash | EFStatus.GripUJCrash | EFStatus.GripENWCrash | EFStatus.RotorCrash | EFStatus.RFrameCrash | EFStatus.StepList);
                 _bladeCollider = null;
                 // Force values use NaN to mean "not computed", so NaN must never be taken as a
                 // real result.
@@ -112,19 +106,19 @@ namespace Flux
                 _zbwHeight = Single.NaN;
                 _bladeCollider = _otherZBWCollider = null;
                 _zbwBladeColliders = _zbwFrameColliders = null;
-                Dirty(FStatus.EFStatus.BladeCrash | FStatus.EFStatus.ZBWBladeCrash | FStatus.EFStatus.CFrameCrash | FStatus.EFStatus.ZBWFrameCrash | FStatus.EFStatus.ZBWGaugingCrash | FStatus.EFStatus.ZBWOverrun | FStatus.EFStatus.StepList | FStatus.EFStatus.ZBWShort | FStatus.EFStatus.ZBWTooShort);
+                Dirty(EFStatus.BladeCrash | EFStatus.ZBWBladeCrash | EFStatus.CFrameCrash | EFStatus.ZBWFrameCrash | EFStatus.ZBWGaugingCrash | EFStatus.ZBWOverrun | EFStatus.StepList | EFStatus.ZBWShort | EFStatus.ZBWTooShort);
                 mFlags &= ~EFlags.UsesZBW;
                 // A neighbouring bend that also uses the ZBW tool has its step list marked stale
                 // too, because this bend's ZBW state changed.
                 if (PrevOp != null && PrevOp.UsesZBWTool)
-                    PrevOp.Dirty(FStatus.EFStatus.StepList);
+                    PrevOp.Dirty(EFStatus.StepList);
                 if (NextOp != null && NextOp.UsesZBWTool)
-                    NextOp.Dirty(FStatus.EFStatus.StepList);
+                    NextOp.Dirty(EFStatus.StepList);
                 // Listeners are told about ZBWHeight even when only other ZBW inputs changed.
                 PFire(EProp.ZBWHeight);
             }
             if ((dirty & EFDirty.UseHornTools) != 0) {
-                Dirty(FStatus.EFStatus.UJawCrash | FStatus.EFStatus.HornCrash | FStatus.EFStatus.StepList);
+                Dirty(EFStatus.UJawCrash | EFStatus.HornCrash | EFStatus.StepList);
                 PFire(EProp.UseHornTools);
             }
 
@@ -132,7 +126,7 @@ namespace Flux
             mTech.CodeDirty = true;
             // The explicitly named flags are cleared last, after the masks above.
             mValid &= ~flags;
-            if ((mValid & FStatus.EFStatus.StepList) == 0) //can't do that until we're sure about validity.
+            if ((mValid & EFStatus.StepList) == 0) //can't do that until we're sure about validity.
                 _isteps = default;
         }
 
@@ -175,7 +169,7 @@ namespace Flux
         /// A skipped bend reports false and never runs the updater. Otherwise the updater runs only
         /// while the flag is stale, and then the stored flag is read.
         /// </summary>
-        private bool Get(FStatus.EFStatus flag, Action updater) {
+        private bool Get(EFStatus flag, Action updater) {
             if (IsSkipped)
                 return false;
             if (!IsValid(flag))
@@ -186,7 +180,7 @@ namespace Flux
         /// <summary>
         /// Same rule as the updater form, but it runs the given crash tests.
         /// </summary>
-        private bool Get(FStatus.EFStatus flag, ECrashTest tests) {
+        private bool Get(EFStatus flag, ECrashTest tests) {
             if (IsSkipped)
                 return false;
             if(!IsValid(flag))
@@ -460,16 +454,16 @@ namespace Flux
                     // Changing the axis, the fold lie or the shift alters the geometry, so the
                     // crash results and the step list are marked stale.
                     mAxis = value;
-                    Op.Dirty(FSimStage.FStatus.EFStatus.UJawCrash |
-                                FSimStage.FStatus.EFStatus.LJawCrash |
-                                FSimStage.FStatus.EFStatus.BladeCrash |
-                                FSimStage.FStatus.EFStatus.ENWCrash |
-                                FSimStage.FStatus.EFStatus.ZBWBladeCrash |
-                                FSimStage.FStatus.EFStatus.TableCrash |
-                                FSimStage.FStatus.EFStatus.CFrameCrash |
-                                FSimStage.FStatus.EFStatus.GripLJCrash |
-                                FSimStage.FStatus.EFStatus.RotorCrash |
-                                FSimStage.FStatus.EFStatus.StepList);
+                    Op.Dirty(EFStatus.UJawCrash |
+                                EFStatus.LJawCrash |
+                                EFStatus.BladeCrash |
+                                EFStatus.ENWCrash |
+                                EFStatus.ZBWBladeCrash |
+                                EFStatus.TableCrash |
+                                EFStatus.CFrameCrash |
+                                EFStatus.GripLJCrash |
+                                EFStatus.RotorCrash |
+                                EFStatus.StepList);
                 }
             }
 
@@ -477,16 +471,16 @@ namespace Flux
                 get => mFoldLie;
                 set {
                     mFoldLie = value;
-                    Op.Dirty(FSimStage.FStatus.EFStatus.UJawCrash |
-                                FSimStage.FStatus.EFStatus.LJawCrash |
-                                FSimStage.FStatus.EFStatus.BladeCrash |
-                                FSimStage.FStatus.EFStatus.ENWCrash |
-                                FSimStage.FStatus.EFStatus.ZBWBladeCrash |
-                                FSimStage.FStatus.EFStatus.TableCrash |
-                                FSimStage.FStatus.EFStatus.CFrameCrash |
-                                FSimStage.FStatus.EFStatus.GripLJCrash |
-                                FSimStage.FStatus.EFStatus.RotorCrash |
-                                FSimStage.FStatus.EFStatus.StepList);
+                    Op.Dirty(EFStatus.UJawCrash |
+                                EFStatus.LJawCrash |
+                                EFStatus.BladeCrash |
+                                EFStatus.ENWCrash |
+                                EFStatus.ZBWBladeCrash |
+                                EFStatus.TableCrash |
+                                EFStatus.CFrameCrash |
+                                EFStatus.GripLJCrash |
+                                EFStatus.RotorCrash |
+                                EFStatus.StepList);
                     // On a rotary machine, the rotation that follows this section is marked stale
                     // as well.
                     if (Op.mTech.Rotary)
@@ -498,16 +492,16 @@ namespace Flux
                 get => mShift;
                 set {
                     mShift = value;
-                    Op.Dirty(FSimStage.FStatus.EFStatus.UJawCrash |
-                                FSimStage.FStatus.EFStatus.LJawCrash |
-                                FSimStage.FStatus.EFStatus.BladeCrash |
-                                FSimStage.FStatus.EFStatus.ENWCrash |
-                                FSimStage.FStatus.EFStatus.ZBWBladeCrash |
-                                FSimStage.FStatus.EFStatus.TableCrash |
-                                FSimStage.FStatus.EFStatus.CFrameCrash |
-                                FSimStage.FStatus.EFStatus.GripLJCrash |
-                                FSimStage.FStatus.EFStatus.RotorCrash |
-                                FSimStage.FStatus.EFStatus.StepList);
+                    Op.Dirty(EFStatus.UJawCrash |
+                                EFStatus.LJawCrash |
+                                EFStatus.BladeCrash |
+                                EFStatus.ENWCrash |
+                                EFStatus.ZBWBladeCrash |
+                                EFStatus.TableCrash |
+                                EFStatus.CFrameCrash |
+                                EFStatus.GripLJCrash |
+                                EFStatus.RotorCrash |
+                                EFStatus.StepList);
                 }
             }
 

@@ -1,8 +1,6 @@
 #nullable disable
 
 using System;
-using Aegis;
-using Aegis.Structures;
 
 namespace Flux;
 

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Flux;
-using Flux.API;
 using Flux.Internal;
-using Valdano.ConExpert;
 using static System.Math;
 using static Flux.FoldExtensions;
 

@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Flux.Internal;
-using Flux.Internal.AnimExport;
-using Flux.Outline;
-using Flux.Outline.GL;
-using Flux.SimExport;
-using Flux.Sym;
-using Hula;
+using static Flux.Outline;
 
 namespace Flux
 {

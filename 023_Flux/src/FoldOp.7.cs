@@ -1,6 +1,4 @@
-using Aegis;
 using System.Collections.Immutable;
-using static Flux.FSimData;
 using static Flux.FSimStage;
 namespace Flux
 {

@@ -1,9 +1,8 @@
-using Aegis.API;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Flux.Hula64;
 
+using Flux.Hula;
 namespace Flux;
 
 public sealed partial class FoldOp : FSimStage, ISheafSite

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using Aegis.API;
 
 namespace Flux;
 
@@ -811,7 +810,6 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
   Single mZHeelHem;
   Single mZHeelHemENW;
   Point3 mMappingPt;
-  PoseSheet _onePoseSheet;
   FoldSection mSection;
   ESkipReason mSkipReason;
   Int32 mSeqNo;

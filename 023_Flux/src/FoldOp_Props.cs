@@ -4,12 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
-using Aegis;
-using Aegis.Collections;
-using Aegis.Annotations;
 
-using Nist.Triple;
-using Nist.Triple.Bound;
 
 using Size2     = System.Drawing.Size;
 using DashStyle = System.Drawing.Drawing2D.DashStyle;

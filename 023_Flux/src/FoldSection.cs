@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
-using Aegis.API;
-using Flux.API;
 using Flux.Internal;
 
 namespace Flux

@@ -1,7 +1,7 @@
 using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Xml.Linq;
-using Flux.Hula64;
+using Flux.Hula;
 
 namespace Flux;
 
@@ -13,6 +13,11 @@ public sealed partial class FoldTech :
 	ISheafEditFilter,
 	ISheafEditListener
 {
+	// ISheafEditFilter defaults (moved here from the interface)
+	public string? GetName(SH sh) { return null; }
+	public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+	public List<object>? GetValues(SH sh) { return SheafEditFilter.GetValuesImp(sh); }
+
 	private bool _active;
 	private object? _agentState;
 	private bool _applyingSolution;

@@ -1,4 +1,3 @@
-using Base;
 using System;
 
 namespace Flux

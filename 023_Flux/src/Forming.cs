@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using Flux.API;
-using Flux.Win;
 #nullable enable
 
 namespace Flux;

@@ -1,4 +1,3 @@
-using System.Collections.Immutable; using Flux.Tessellator;
 using System.IO.Compression;
 namespace Flux;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Flux.API;
 
 namespace Flux {
 	public class GridPunch: PunchStep {

@@ -1,5 +1,6 @@
 using System.Dynamic;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Diagnostics;

@@ -77,7 +77,7 @@ namespace Flux {
         public abstract void MoveAlong(Segment seg, ESegmentPurpose purpose, ESegmentFlags flags = ESegmentFlags.None, Vector3? headOrientation = null);                 // move to the end of a line or arc - like G1 or G2 or G3 codes
         public abstract void TurnLaserOn(LaserCondition pierceCond, LaserCondition cutCond, EKerfCorrection kerfCorr, Vector3? headOrientation,
             ELaserOnFlags flags = ELaserOnFlags.Default, Sheaf.ELevel acceleration = Sheaf.ELevel.Normal);
-        public abstract void TurnLaserOff(ELaserOffType flags, Double headZOvertravel, Boolean suppressPingPong);
+        public abstract void TurnLaserOff(ELaserOffType flags, Double headZOvertravel, Boolean suppressPingPong = false);
         public abstract void Dwell(float time, bool cool);
         public abstract void MeasureSheetThickness();
 

@@ -14,11 +14,6 @@ public interface IFluxDocEditor : INotifyPropChanged
         IList<string> DocSkins { get; }
         string DocSkin { get; set; }
         object Doc { get; }
-        /// <summary>
-        /// With execute false the call asks whether the command is available; the default answer is
-        /// always no.
-        /// </summary>
-        bool HandleEditCmd(EEditCmd cmd, bool execute) => false;
         void Activate(bool active);
         void Closed();
         void EditProps(int idx);
@@ -30,3 +25,15 @@ public interface IFluxDocEditor : INotifyPropChanged
         void Switch(int n);
         EUnit Unit { get; }
     }
+
+/// <summary>
+/// The edit commands of an <see cref="IFluxDocEditor"/>.
+/// </summary>
+public static class FluxDocEditor
+{
+        /// <summary>
+        /// With execute false the call asks whether the command is available; the default answer is
+        /// always no.
+        /// </summary>
+        public static bool HandleEditCmd(this IFluxDocEditor editor, EEditCmd cmd, bool execute) => false;
+}

@@ -10,13 +10,19 @@ public interface ISheafEditFilter
   /// Filters decide per key and path what the editor shows; the default members allow everything.
   /// </summary>
   Sheaf.EState GetState(SH sh, string path);
-  string? GetName(SH sh) { return null; }
+  string? GetName(SH sh);
 
-  bool GetRange(SH sh, ref double min, ref double max) { return false; }
-  bool IsSubtreeValid(string path) { return true; }
-  List<object>? GetValues(SH sh) { return GetValuesImp(sh); }
+  bool GetRange(SH sh, ref double min, ref double max);
+  bool IsSubtreeValid(string path);
+  List<object>? GetValues(SH sh);
+}
 
-  protected static List<object>? GetValuesImp(SH sh)
+/// <summary>
+/// The value choices every <see cref="ISheafEditFilter"/> starts from.
+/// </summary>
+public static class SheafEditFilter
+{
+  public static List<object>? GetValuesImp(SH sh)
   {
     // In a Boost session, every key numbered from NestPrep to BendPrecision is offered only these
     // three strategies, so that key order matters.

@@ -1,6 +1,3 @@
-using Aegis.API;
-using Geo;
-using Geo.Algos;
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -9,9 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using System.Global.ExtensionMethods;
-using System.Global;
-using LaserPartSupport.CAM;
 using System.Collections.Concurrent;
 
 namespace Flux

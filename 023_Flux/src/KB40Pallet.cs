@@ -1,12 +1,9 @@
-using Flux.IO;
-using IncrYaml;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
-using HULA3U;
 
 namespace Flux {
    public class KB40Pallet : INotifyPropChanged {

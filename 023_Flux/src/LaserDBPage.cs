@@ -1,5 +1,3 @@
-using Aegis.Tools.DTF;
-using Flux.API;
 using System.IO;
 using System.Text.RegularExpressions;
 using static Flux.LaserDBField.EFields;

@@ -1,5 +1,4 @@
-using Flux.Geo;
-using Flux.Gra.Render;
+using static Flux.Geo;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
-using Flux.API;
-using Flux.Hula64;
 
+using Flux.Hula;
 using System;
 using System.Collections.Generic;
 using System.IO;

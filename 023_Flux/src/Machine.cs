@@ -1,4 +1,3 @@
-using Flux.API;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -8,6 +7,10 @@ using System.Linq;
 
 namespace Flux {
 	public class Machine : ISheafSite, ISheafEditFilter {
+		// ISheafEditFilter defaults (moved here from the interface)
+		public string? GetName(SH sh) { return null; }
+		public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+
 		public static string[] LocalFiles = new[] { "settings.curl", "options.ini", "cellconfig.curl", "cutdbuser.curl", "unloader.curl", "inventory.curl" };
 
 		public string Id;
@@ -404,7 +407,7 @@ namespace Flux {
 
 		public virtual bool IsSubtreeValid(string path) => true;
 
-        public virtual List<object> GetValues(SH sh) => ISheafEditFilter.GetValuesImp(sh);
+        public virtual List<object> GetValues(SH sh) => SheafEditFilter.GetValuesImp(sh);
         #endregion
         #region ISheafSite
         string ISheafSite.SHName => MiscExtensions.XL(6420, Name);

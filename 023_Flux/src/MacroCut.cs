@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Flux.API;
-using static Flux.API.Hdr;
 using static Flux.ShapeMaker;
 using static System.Math;
+using static Flux.MathUtil;
 
 namespace Flux
 {

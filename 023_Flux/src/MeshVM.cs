@@ -1,4 +1,4 @@
-using Flux.Unfolder;
+using static Flux.Unfolder;
 using L=Flux.Lux;
 
 namespace Flux;

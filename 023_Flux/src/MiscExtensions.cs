@@ -1,4 +1,4 @@
-using Flux.Hula64;
+using Flux.Hula;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using System.Linq;
-using Flux.SheetMetalComp.Processing;
 using L=Flux.Lux;
 
 namespace Flux;

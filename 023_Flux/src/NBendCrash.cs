@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using Aegis;
-using Flux.Geom;
 using static Flux.LinqExtensions;
 using static Flux.DoubleExtensions;
-using static BA;
+using static Flux.BA;
 
 namespace Flux
 {

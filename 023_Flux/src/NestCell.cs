@@ -1,4 +1,3 @@
-using Flux.UI;
 using System;
 using System.Linq;
 using System.Text;

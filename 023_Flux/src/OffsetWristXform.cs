@@ -1,4 +1,3 @@
-using static Flux.MathG;
 using static System.Math;
 
 namespace Flux;

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
 
-using ShapeId	= Flux.Geo.ShapeId;
 using static System.Math;
 
 

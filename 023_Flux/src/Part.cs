@@ -11,8 +11,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Media;
-using Flux.API;
-using static Flux.HotMetal;
 using static System.Byte;
 using static System.Char;
 using static System.Convert;
@@ -23,19 +21,12 @@ using static System.Net.Mime.MediaTypeNames;
 using static System.StringComparer;
 using static System.StringSplitOptions;
 using static System.Threading.Thread;
-using static Flux.API.Hub;
-using static Flux.API.FluxRoutines;
-using static Flux.API.FX;
-using static Flux.API.Env;
-using static Flux.API.EOut;
-using static Flux.API.EVarType;
-using static Flux.API.EKey;
-using static Flux.API.EOrtho;
-using static Flux.API.EDbg;
-using static Flux.API.ETrigger;
-using static Flux.API.Input;
 using static Flux.Sheaf;
-using static Flux.Laser;
+using static Flux.Hub;
+using static Flux.FX;
+using static Flux.EOut;
+using static Flux.EDbg;
+using static Flux.ETrigger;
 
 namespace Flux
 {
@@ -1922,6 +1913,13 @@ namespace Flux
 			/// has been chosen yet.
 			/// </summary>
 			GAPFlags       = GAPHonorFlat | GAPHonor3D | GAPNoAdjust,
+	// Members the engine uses (added)
+	NoCrash = 1uL << 11,
+	NoCollision = 1uL << 12,
+	AutotoolInProgress = 1uL << 13,
+	/// <summary>No flag set (no strategy chosen).</summary>
+	Clear = 0,
+
 		}
 		[Flags] private enum EDirty
 		{

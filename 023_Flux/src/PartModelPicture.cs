@@ -1,5 +1,4 @@
 using System.Linq;
-using Flux.API;
 using static Flux.RIPicture;
 
 namespace Flux {

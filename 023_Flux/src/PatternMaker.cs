@@ -5,7 +5,6 @@ using System.Linq;
 using Hash = System.Collections.Generic.Dictionary<string, object>;
 using static System.Math;
 
-using EStation	= Flux.CutMachine.SStation;
 using PATData	= Flux.Internal.PATData;
 using PToolUsable	= Flux.Internal.PToolUsable;
 using static Flux.Geo;

@@ -328,7 +328,7 @@ namespace Flux
         public bool HasBevelChangePts => BevelChangePoints?.Any() == true;
         public bool IsAppLieFixed => !float.IsNaN(mFixedApproachLie);
 
-        public override (Point2 Pt, Point2 Around) MicrojointPiece
+        public override (Point2 P1, Point2 P2) MicrojointPiece
         {
             get {
                 if (EndJoint && !HardMicrojoint) {
@@ -811,7 +811,7 @@ namespace Flux
             }
         }
 
-        public override IEnumerable<(Pline Pl, EContourType Type)> GetToolingPlines()
+        public override IEnumerable<(Pline, EContourType)> GetToolingPlines()
         {
             foreach (var p in base.GetToolingPlines()) {
                 yield return p;
@@ -3040,7 +3040,7 @@ namespace Flux
             double lenRet = 1;
             foreach (var aeSeg in ae.Segs) {
                 var aeBound = aeSeg.Bound;
-                foreach (var pl in mScrapCut.GetToolingPlines().Select(a=>a.Pl)) {
+                foreach (var pl in mScrapCut.GetToolingPlines().Select(a=>a.Item1)) {
                     foreach (var subSeg in pl.Segs) {
                         if (aeBound.Intersects(subSeg.Bound)) {
                             var cints = aeSeg.GetIntersections(subSeg, true, false, false);

@@ -1,6 +1,5 @@
 namespace Flux;
 
-using Point2 = Geo.Point2;
 
 /// <summary>
 /// Draws a polyline cut plus its corner treatment markers, and keeps a child view for its scrap cut

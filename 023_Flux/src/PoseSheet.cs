@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using static System.Linq.Enumerable;
+using static Flux.BA;
 
 namespace Flux;
 

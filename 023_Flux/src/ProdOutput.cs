@@ -1,4 +1,3 @@
-using Aegis.API;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace Flux {
-  using EStation	= CutMachine.SStation;
   using PATData		= Internal.PATData;
   using PToolUsable	= Internal.PToolUsable;
 

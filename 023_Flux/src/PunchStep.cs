@@ -5,10 +5,6 @@ using static System.Math;
 using U = System.Runtime.CompilerServices.CallerFilePathAttribute;
 
 namespace Flux {
-  using PhysPt		= PhysicalPoint;
-  using PhysVect	= PhysicalVector;
-  using PhysBound	= PhysicalBound;
-  using PhysDim		= PhysicalDimension;
 
 public abstract class PunchStep : CutStep {
 	protected List<Pline>	mOutline;

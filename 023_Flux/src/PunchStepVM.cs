@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Flux.API;
 
 namespace Flux {
 	class PunchStepVM: CutStepVM {

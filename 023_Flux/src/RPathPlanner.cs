@@ -1,4 +1,3 @@
-using Aegis.API;
 
 namespace Flux;
 

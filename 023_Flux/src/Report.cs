@@ -1,4 +1,4 @@
-using Flux.AuStream;
+using static Flux.AuStream;
 using System;
 using System.Collections.Generic;
 using System.Linq;

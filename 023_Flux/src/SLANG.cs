@@ -365,7 +365,13 @@ namespace Flux
 		 Horizontal,	// Regular Pelican Gripper
 		 Vertical,		// For Trident Laser Cutting
 		 VacuumTBF_2573651, // Regular arms with vacuum grip and gripper fingers ONLY on all 3 sides - TOP, BOTTOM & FRONT
-		 VacuumTF_2688528,	// Regular arms with vacuum grip and gripper fingers ONLY on all 3 sides - TOP, FRONT but no bottom grip
+		 VacuumTF_2688528,	// Regular arms with vacuum grip and gripper fingers ONLY on all 3 sides - TOP, FRONT but no bottom grip,
+	// Members the engine uses (added)
+	_3XK4XK,
+	_3XK3XK,
+	MagnetFRH,
+	None,
+
 	}
 	/// <summary>
 	/// Values serve as phase identifiers, and most are written out explicitly. Keep every existing
@@ -543,7 +549,19 @@ namespace Flux
 		/// <summary>
 		/// Sentinel, 137. It stays after every real phase, so new phases go before it.
 		/// </summary>
-		Last
+		Last,
+	// Members the engine uses (added)
+	Unpack,
+	Pack,
+	ScanningToExtract,
+	RotateU,
+	RotateL,
+	ROBOReturnFromEnd,
+	Move5,
+	ExtractToPull,
+	ExtractRouteMove,
+	DoneFold,
+
 	};
 
 	/// <summary>
@@ -595,7 +613,13 @@ namespace Flux
 		Regrip = 800,
 		RegripVacuum = 801,
 		RegripPlier = 802,
-		ChangeHold = 803
+		ChangeHold = 803,
+	// Members the engine uses (added)
+	UptoolUse,
+	UphemSetback,
+	UphemNoSetback,
+	DowntoolUse,
+
 	}
 
 	//! EEntityCoverage is utilizied in sheetmetal.cs 
@@ -640,7 +664,15 @@ namespace Flux
                         // to how the payload yet ZBW zigzag occurs.. which is largely ambiguous amongst AirBend or Hem..
         OpenHemPrebend=13,
         ClosedHemPrebend=14,
-		FormBend = 15
+		FormBend = 15,
+		PneumaticHem = 16,
+		SpringHem = 17,
+		// Older names of the kinds above
+		Normal = AirBend,
+		Hem = ClosedHem,
+		Prebend = OpenHemPrebend,
+		PrebendClosed = ClosedHemPrebend,
+
    };
 
 	/// <summary>
@@ -675,7 +707,14 @@ namespace Flux
 	/// Both, Both2 and All are plain values, not flag combinations of Front and Rear.
 	/// </summary>
 	public enum ELCBWhich : int { Front, Rear, Front2, Rear2, Both, Both2, All };
-	public enum ELCBPhase : byte { Insert, Measure1, Measure2, Measure3, Release, PreMeasure };
+	public enum ELCBPhase : byte { Insert, Measure1, Measure2, Measure3, Release, PreMeasure,
+	// Members the engine uses (added)
+	Stroke,
+	Shutdown,
+	Return,
+	PreInsert,
+	Advance,
+ };
 
 	public enum EOut : int
 	{

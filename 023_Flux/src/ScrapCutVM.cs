@@ -1,5 +1,4 @@
 namespace Flux;
-using Point2 = Geo.Point2;
 
 internal class ScrapCutVM : CutStepVM {
 

@@ -1,4 +1,3 @@
-using Flux.API;
 
 namespace Flux
 {

@@ -143,7 +143,14 @@ namespace Flux
 		public enum EKB40Type { V1=1, V2 };
 		public enum EBGClampStrategy { Default, StopStop, ClampStop, ClampClamp };
 		public enum EChooseCCBy { Maximum, Average, Area };
-		public enum EBendSafety { AutoCompute, Normal, Box, NormalStop, BoxStop, None, NoneStop, Gauge, GaugeStop, BoxGauge, BoxGaugeStop };
+		public enum EBendSafety { AutoCompute, Normal, Box, NormalStop, BoxStop, None, NoneStop, Gauge, GaugeStop, BoxGauge, BoxGaugeStop,
+	// Members the engine uses (added)
+	NearNormalStop,
+	NearNormal,
+	DeltaB,
+	Curtain,
+	BendGuard,
+ };
 		public enum ECornerDetours { None,Round,Loop,RoundLoop,LoopRound };
 		public enum ECornerSlugout { Never, Always, IfSheared };
 		public enum EFoldFGStrategy { Notch, Corner };
@@ -173,7 +180,7 @@ namespace Flux
 		public enum EFlatFormat { None, GEO, DXF, [SkipValdano] PDG };
 		public enum EZBWPosition { Backward, Forward, Custom };
 		public enum ESplineConvert { Off,Lines,Arcs };
-		public enum ESplineDecurveStyle { Pitch,Deviation };
+		public enum ESplineDecurveStyle { Pitch,Deviation, Fine = Pitch };
 		public enum EAddFrames { Never,DontDivideTooling,DontDividePart };
 		public enum ETreatment { None, ElectroGalv, HotDipGalv, Galv, Primered, Scaled };
 		public enum EShowComponents { None, Unidentified, All };

@@ -10,6 +10,11 @@ namespace Flux;
 /// </summary>
 public sealed class SheafHolder : ISheafSite, INotifyPropChanged, ISheafEditFilter
 {
+	// ISheafEditFilter defaults (moved here from the interface)
+	public string? GetName(SH sh) { return null; }
+	public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+	public List<object>? GetValues(SH sh) { return SheafEditFilter.GetValuesImp(sh); }
+
   private readonly string mName;
   Dictionary<SH, object?>? mSHDict;
   ISheafSite mParent;

@@ -2,7 +2,6 @@
 
 using System;
 
-using Flux.API;
 
 #endregion
 

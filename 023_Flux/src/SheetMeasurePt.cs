@@ -12,7 +12,7 @@ namespace Flux {
         private float mParam2;
         private EType mType;
 
-        public SheetMeasurePt(Point2 pt, double xLength, double yLength, bool insideCorner) {
+        public SheetMeasurePt(Point2 pt, double xLength, double yLength, bool insideCorner = false) {
             mType = insideCorner ? EType.InsideCorner : EType.OutsideCorner;
             // Point and dimensions are rounded to 5 decimals before narrowing to float, so equal
             // inputs store identical values.

@@ -2,10 +2,8 @@ using Flux.Internal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Sheaf;
 using System.Diagnostics;
-using static Flux.GlobalAccessors;
-using Aegis;
+using static Flux.Sheaf;
 
 namespace Flux
 {

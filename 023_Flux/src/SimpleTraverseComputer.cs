@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Avx;
 
 namespace Flux {
   class SimpleTraverseComputer  {

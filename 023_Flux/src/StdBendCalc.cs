@@ -1,4 +1,3 @@
-using Flux.Base;
 using System;
 using static Flux.FX;
 

@@ -1,4 +1,3 @@
-using Flux.Aegis;
 using static System.Math;
 
 namespace Flux;

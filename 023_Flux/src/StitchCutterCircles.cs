@@ -1,4 +1,3 @@
-using Flux.Base.Exceptions;
 using Range = System.Range;
 
 namespace Flux

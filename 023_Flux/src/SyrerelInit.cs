@@ -9,15 +9,8 @@ using System.Net.NetworkInformation;
 using System.Collections.Immutable;
 using System.Collections.Concurrent;
 using System.Reflection;
+using static Flux.Sheaf;
 
-using Flux.API;
-using Flux.Bend;
-using Flux.CAM;
-using Flux.Raws;
-using Flux.Marking;
-using Flux.Banana;
-using Flux.Graph;
-using Sheaf;
 
 namespace Flux
 {

@@ -1,4 +1,3 @@
-using Lxrt;
 using System.Runtime.InteropServices;
 using System.Text;
 using static Flux.TBS;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Flux.Extensions;
 using Flux.Hex;
 using System.Linq;
 using System.IO.Compression;

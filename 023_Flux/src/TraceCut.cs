@@ -1,12 +1,8 @@
-using Flux.Forms.Controls;
-using Flux.UI;
-using NeoLib;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static NeoLib.Geo;
 using static System.Math;
 
 namespace Flux

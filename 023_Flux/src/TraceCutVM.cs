@@ -1,6 +1,5 @@
 namespace Flux;
 
-using Point2 = Geo.Point2;
 
 /// <summary>
 /// Draws a trace cut's profiles, bevel overlays, pierce marks, direction arrows, joints and a

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Flux.Geom;
-using Flux.Kern;
-using Flux.UX;
 
 #nullable enable
 namespace Flux

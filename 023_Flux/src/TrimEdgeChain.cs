@@ -1,8 +1,7 @@
 using TFace = System.Int32;
-using Flux.Hula64;
+using Flux.Hula;
 using System.Collections.Generic;
 using System.Linq;
-using Avx;
 
 namespace Flux {
   class TrimEdgeChain  {

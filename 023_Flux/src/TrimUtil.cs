@@ -1,16 +1,8 @@
 using System.Collections.Immutable;
-using Valdano.Licensing;
 using System.Windows;
 using System.Windows.Media;
-using Flux.Base;
-using Flux_NC.Code;
-using Flux.Fixture;
-using static Flux.Base.FX;
-using static Flux.FxFile;
-using static Flux.FxIpc;
-using static Flux.FxProcess;
-using static Flux.TL3;
-using static Flux.TPL;
+using static Flux.Fixture;
+using static Flux.FX;
 
 namespace Flux {
 	internal static class TrimUtil {

@@ -5,7 +5,6 @@ using System.Net;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
-using Geom2D;
 using static Flux.JSObject;
 
 namespace Flux

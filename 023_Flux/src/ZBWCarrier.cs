@@ -1,8 +1,7 @@
 using Flux.Internal;
-using Sheaf;
 using System.Reflection.Metadata;
 using static Flux.FZCode;
-using static Flux.GlobalAccessors;
+using static Flux.Sheaf;
 
 namespace Flux
 {

@@ -17,7 +17,7 @@ namespace Flux
     /// </summary>
     const int OBJSTREAM = 0x4BCC11E1;
 
-    public static IniFile GetIni(this ZipArchive zar, string name, string section)
+    public static IniFile GetIni(this ZipArchive zar, string name, string section = "")
     {
       byte[] b = zar.GetData(name);
       // Line endings are normalized by dropping the '\r' left over from CRLF.

@@ -1,4 +1,3 @@
-using Flux.API;
 using System;
 namespace Flux {
 	public abstract class FlexSpine {

@@ -1,6 +1,5 @@
 namespace Flux;
 
-using Point2 = Geo.Point2;
 
 internal class StitchCutVM (StitchCut sc) : CutStepVM(sc) {
    

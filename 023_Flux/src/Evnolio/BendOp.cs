@@ -5,9 +5,8 @@ using System.Data;
 using System.Linq;
 
 using static System.Math;
-using static Evnolio.MiscImports;
 
-namespace Evnolio
+namespace Flux
 {
 	public sealed partial class BendOp : ISheafSite, IBSimStage, DorlaNiaStage, INotifyPropChanged
 	{
@@ -56,7 +55,6 @@ namespace Evnolio
 		private int[] _flexUIDs;
 		private float _radiusAt0 = float.NaN;
 		private BGPos[] mGauges;
-		private static readonly Vector3[] sVecs;
 		private float _suggestedVWidth = float.NaN;
 		private Matrix3 _gripperHoldXfm;
 		private E3Plane _gripperPlane;
@@ -116,11 +114,9 @@ namespace Evnolio
 		private int _BGModelHint;
 		private int _flexBGHint;
 		private int _BGFlexHint;
-		private static double[] sSelfTestLies;
 		private CrashPhase _CPhase;
 		private double _bendLie;
 		private double _zBendTarget;
-		private double _modelSink;
 		private double _ramPosition;
 		private double _simIAxisPosition;
 		private Point3[] _simGaugePos;
@@ -143,13 +139,9 @@ namespace Evnolio
 		private PoseSheet _simPoseSheet;
 		private uint _simPoseSheetRung;
 		private bool[] _userSidePlanes;
-		private static CrashPhase[] sPhases;
-		private static Dictionary<EBPhase, int> sPhaseOrder;
 		private Stack<BOpState> _savedState;
 		private int[] mShadowedMeasurements;
 		private bool? _oneClampBG;
-		private static readonly EBendKind[] sToolOverloadChecks;
-		private static readonly Dictionary<EBInput, EBInvalid> InvalidateMap;
 		private EBStatus mStat, mValid, mSuppress;
 		private EBCStatus mCState, mCValid, mCSuppress;
 		private DorlaNiaCell[] _cells;

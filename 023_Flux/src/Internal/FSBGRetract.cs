@@ -24,7 +24,7 @@ internal class FSBGRetract : FoldStep
 		return mJawPos;
 	}
 
-	public override (float Left, float Right) BGJaw
+	public override (float, float) BGJaw
 	{
 		get
 		{

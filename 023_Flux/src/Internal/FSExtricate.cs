@@ -22,7 +22,7 @@ internal class FSExtricate : FoldStep
 		GripperTracksHub = true;
 	}
 
-	public override (float Left, float Right) HornPos(double lie)
+	public override (float, float) HornPos(double lie)
 	{
 		var stroke = mOp.Tech.FMachine.HornStroke;
 		// After DoneFold the horns are held fully out, whatever the step fraction.

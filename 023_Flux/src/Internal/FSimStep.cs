@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using static Flux.Internal.FoldUtil7K;
+using static Flux.FoldUtil7K;
 
 namespace Flux.Internal
 {

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Valdano.Licensing;
 using BA = Flux.BA; // (cf. FXAide)
-using Flux.Base;
 
 namespace Flux.Internal
 {

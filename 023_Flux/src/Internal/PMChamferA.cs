@@ -1,4 +1,3 @@
-using static Flux.PunchAPI;
 
 namespace Flux.Internal;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Flux.Hula64;
+using Flux.Hula;
 
 namespace Flux.Internal;
 

@@ -1,4 +1,3 @@
-using Flux.Main;
 
 namespace Flux.Internal;
 

@@ -1,4 +1,3 @@
-using Flux.Main;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml.Linq;

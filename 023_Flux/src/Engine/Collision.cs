@@ -1,0 +1,8 @@
+namespace Flux;
+
+/// <summary>
+/// Collision tests between collider sets.
+/// </summary>
+public class Collision
+{
+}

@@ -1,0 +1,23 @@
+namespace Flux.BNC;
+
+/// <summary>
+/// A numbered coordinate system of a robot bending cell: its kind, the 1-based number of the
+/// system it is placed in (0 for none), its offset there, and its number within its kind.
+/// </summary>
+public class CoordSys
+{
+	public readonly ECoordSys Kind;
+	public readonly int Basis;
+	public readonly Vector3 Pos;
+	public readonly int Number;
+
+	public CoordSys(ECoordSys kind, int basis, Vector3 pos, int number)
+	{
+		Kind = kind;
+		Basis = basis;
+		Pos = pos;
+		Number = number;
+	}
+
+	public override string ToString() => $"{Kind}{Number} in {Basis}: {Pos}";
+}

@@ -1,0 +1,5 @@
+using System;
+
+namespace Flux;
+
+public enum EACBSystem { None, Disk, Laser, Classic, Wireless, Unknown = 10 }

@@ -1,0 +1,15 @@
+using System;
+
+namespace Flux;
+
+public enum EBATIssue
+{
+	OK,
+	DieProcess,
+	BendRadiusFixed,
+	DieAngle,
+	DieVWidth,
+	PunchProcess,
+	PunchRadius,
+	PunchAngle,
+}

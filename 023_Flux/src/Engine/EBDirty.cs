@@ -1,0 +1,48 @@
+using System;
+
+namespace Flux;
+
+[Flags]
+public enum EBDirty : ulong
+{
+	Gripper = 1uL << 0,
+	Components = 1uL << 1,
+	Steps = 1uL << 2,
+	Crashes = 1uL << 3,
+	DepositReset = 1uL << 4,
+	GripperXfm = 1uL << 5,
+	SeparatorSheet = 1uL << 6,
+	ACBLaser = 1uL << 7,
+	GripperConfig = 1uL << 8,
+	RegripType = 1uL << 9,
+	Die = 1uL << 10,
+	RegripCupHeight = 1uL << 11,
+	Kind = 1uL << 12,
+	UsedMounts = 1uL << 13,
+	OpenStroke = 1uL << 14,
+	DiskACBReset = 1uL << 15,
+	LaserACBReset = 1uL << 16,
+	SeqNoChanged = 1uL << 17,
+	XSpan = 1uL << 18,
+	BGReset = 1uL << 19,
+	ToolVetoReset = 1uL << 20,
+	Cells = 1uL << 21,
+	RightIcon = 1uL << 22,
+	LeftIcon = 1uL << 23,
+	TableVariant = 1uL << 24,
+	ToolWideOB = 1uL << 25,
+	PartFlip = 1uL << 26,
+	Bound = 1uL << 27,
+	PoseSheet = 1uL << 28,
+	Y0Shadow = 1uL << 29,
+	ProcessCS = 1uL << 30,
+	RobotChanged = 1uL << 31,
+	Zero = 1uL << 32,
+	PrebendChanged = 1uL << 33,
+	IsBumping = 1uL << 34,
+	IsFlippedChanged = 1uL << 35,
+	IsSkippedChanged = 1uL << 36,
+	MappingPtChanged = 1uL << 37,
+	BGAdjusted = 1uL << 38,
+	SetupChanged = 1uL << 39,
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Flux;
+
+public enum EBGVariant
+{
+	Default,
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Flux;
+
+/// <summary>
+/// Switches for experimental features, read once from home:System/experimental.ini as
+/// <c>Name=1</c> lines. A missing file or key leaves the feature off.
+/// </summary>
+public static class Experimental
+{
+	static IniFile sIni;
+
+	static bool Get(string key)
+	{
+		if (sIni == null)
+		{
+			var lines = new List<string>();
+			try
+			{
+				using (var stm = BA.OpenRead("home:System/experimental.ini"))
+				using (var sr = new StreamReader(stm))
+				{
+					string line;
+					while ((line = sr.ReadLine()) != null)
+						lines.Add(line);
+				}
+			}
+			catch (Exception)
+			{
+			}
+			sIni = new IniFile(lines);
+		}
+		return sIni.GetB(key, false);
+	}
+
+	public static bool ACBLaser => Get(nameof(ACBLaser));
+	public static bool AllowPingPongOff => Get(nameof(AllowPingPongOff));
+	public static bool BeldavexOutput => Get(nameof(BeldavexOutput));
+	public static bool BendAid => Get(nameof(BendAid));
+	public static bool BendFormsinGeo => Get(nameof(BendFormsinGeo));
+	public static bool BoostForms => Get(nameof(BoostForms));
+	public static bool CheckFoldOffCenter => Get(nameof(CheckFoldOffCenter));
+	public static bool DiffPartGap => Get(nameof(DiffPartGap));
+	public static bool FitArcOrLine => Get(nameof(FitArcOrLine));
+	public static bool FlexCellMC => Get(nameof(FlexCellMC));
+	public static bool ForceDXFImportUnit => Get(nameof(ForceDXFImportUnit));
+	public static bool MCAnalysis => Get(nameof(MCAnalysis));
+	public static bool MagicCut => Get(nameof(MagicCut));
+	public static bool NestingHook => Get(nameof(NestingHook));
+	public static bool TangentialRouting => Get(nameof(TangentialRouting));
+	public static bool WindowMode => Get(nameof(WindowMode));
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Flux;
+
+/// <summary>
+/// A bend chart: a sheet material with its strength, density and the K-factors that set where the
+/// neutral fibre lies in a bend. The list is read once from btool:Material.curl.
+/// </summary>
+public class Material
+{
+	public int Id;
+	public string Name;
+	public string DisplayName;
+	public string[] AltNames;
+	public string TechName;
+	public string Standard;
+	public float Density;
+	public float Tensile;
+	public float EModulus;
+	public float SModulus;
+	public float SpringbackFactor;
+	public float FoldTensile;
+	public float FoldSpringback;
+	public float FoldKFactor = 0.5f;
+	/// <summary>Id of the material whose bend data this one uses; 0 for none.</summary>
+	public int BendAlias;
+	public bool Magnetic;
+	public BKFactor[] BendKFactor;
+	/// <summary>The stock sheets of this material.</summary>
+	public List<RawMaterial> RawMaterials = new();
+
+	/// <summary>One row of the K-factor table: the K-factor at a radius/thickness ratio.</summary>
+	public struct BKFactor
+	{
+		public float RTRatio;
+		public float KFactor;
+	}
+
+	public const string File = "btool:Material.curl";
+	static List<Material> sAll;
+
+	public static IReadOnlyList<Material> All => sAll ??= Load();
+
+	static List<Material> Load()
+	{
+		try
+		{
+			if (AuCurl.Load(File) is IEnumerable<Material> list)
+			{
+				var all = list.ToList();
+				foreach (var m in all)
+					foreach (var rm in m.RawMaterials)
+						rm.Matl = m;
+				return all;
+			}
+		}
+		catch (Exception e)
+		{
+			FX.Out(EOut.Warning, $"{File}: {e.Message}");
+		}
+		return new List<Material>();
+	}
+
+	/// <summary>Forgets the loaded list; the next use reads it again.</summary>
+	public static void Flush() => sAll = null;
+
+	/// <summary>
+	/// The material of that name (or alternative name), ignoring case. With fallback, an unknown
+	/// name gives the first material of the list.
+	/// </summary>
+	public static Material Find(string name, bool fallback = false)
+	{
+		var all = All;
+		var m = name.IsBlank() ? null : all.FirstOrDefault(a => a.Name.EqualsIC(name) || (a.AltNames?.Any(b => b.EqualsIC(name)) ?? false));
+		return m ?? (fallback ? all.FirstOrDefault() : null);
+	}
+
+	public static Material FindById(int id) => All.FirstOrDefault(a => a.Id == id);
+
+	/// <summary>
+	/// The K-factor for a bend of this radius in this thickness, interpolated linearly in the
+	/// radius/thickness ratio; outside the table the nearest row is used, and with no table 0.5.
+	/// </summary>
+	public double GetKFactor(double thickness, double radius)
+	{
+		var tab = BendKFactor;
+		if (tab == null || tab.Length == 0 || thickness <= 0) return 0.5;
+		var r = radius / thickness;
+		var rows = tab.OrderBy(a => a.RTRatio).ToArray();
+		if (r <= rows[0].RTRatio) return rows[0].KFactor;
+		for (int i = 1; i < rows.Length; i++)
+		{
+			if (r <= rows[i].RTRatio)
+			{
+				var a = rows[i - 1];
+				var b = rows[i];
+				var t = (r - a.RTRatio) / (b.RTRatio - a.RTRatio);
+				return a.KFactor + t * (b.KFactor - a.KFactor);
+			}
+		}
+		return rows[rows.Length - 1].KFactor;
+	}
+
+	/// <summary>The K-factor used for panel-bender (fold) flats.</summary>
+	public double GetFoldKFactor(double thickness) => FoldKFactor;
+
+	public override string ToString() => Name;
+}

@@ -1,0 +1,8 @@
+namespace Flux;
+
+/// <summary>
+/// The punching head definition of a cut machine.
+/// </summary>
+public class PunchDef
+{
+}
