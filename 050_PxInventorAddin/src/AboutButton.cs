@@ -20,7 +20,7 @@ public class AboutButton : Button
     /// Description and tooltip reuse the display name. InternalName is the class name, so each
     /// button class gives a distinct command name.
     /// </summary>
-    protected override IconButtonDescriptorContainer GetButtonDescription()
+    protected override ButtonDescriptionContainer GetButtonDescription()
     {
         // Throws KeyNotFoundException if ABOUT_BTN has no entry in the icon dictionary.
         PxIcon pxIcon = SharedData.It.PxIconDict[IconType.ABOUT_BTN];

@@ -9,12 +9,11 @@ public abstract partial class Button
     protected abstract ButtonDescriptionContainer GetButtonDescription();
     protected abstract void ButtonDefinition_OnExecute(NameValueMap context);
 
-    public ButtonDefinition ButtonDefinition => buttonDefinition;
-
     /// <summary>
-    /// Initialize runs before any derived constructor body, so derived fields are still unset while
-    /// it runs.
+    /// Made on first use, once the derived constructor has set the fields its description reads.
     /// </summary>
+    public ButtonDefinition ButtonDefinition => buttonDefinition ??= CreateButtonDefinition();
+
     protected Button(Application application)
     {
         Initialize(application);

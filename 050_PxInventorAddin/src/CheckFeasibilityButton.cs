@@ -20,7 +20,7 @@ public class CheckFeasibilityButton : Button
     /// Same descriptor shape as the other buttons, with only the icon key and feature name
     /// differing.
     /// </summary>
-    protected override IconButtonDescriptorContainer GetButtonDescription()
+    protected override ButtonDescriptionContainer GetButtonDescription()
     {
         // Throws KeyNotFoundException if CHECK_FEASIBILITY_BTN has no icon entry.
         PxIcon pxIcon = SharedData.It.PxIconDict[IconType.CHECK_FEASIBILITY_BTN];

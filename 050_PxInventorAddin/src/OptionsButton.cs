@@ -18,7 +18,7 @@ public class OptionsButton : Button
         mFeatureName = "Options";
     }
 
-    protected override IconButtonDescriptorContainer GetButtonDescription()
+    protected override ButtonDescriptionContainer GetButtonDescription()
     {
         PxIcon pxIcon = SharedData.It.PxIconDict[IconType.OPTIONS_BTN];
 

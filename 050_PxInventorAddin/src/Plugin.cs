@@ -128,7 +128,8 @@ public class Plugin : Dradetor.API.CAD.Addin, ApplicationAddInServer
     {
         // Releases the COM reference to the application. The collect-and-wait pair then runs
         // pending finalizers before returning.
-        Marshal.ReleaseComObject(mAddinApplication);
+        if (Marshal.IsComObject(mAddinApplication))
+            Marshal.ReleaseComObject(mAddinApplication);
         mAddinApplication = null;
 
         GC.Collect();

@@ -26,7 +26,7 @@ public class SaveAssemblyButton : Button
         mFeatureName = "Save to Fennoza";
     }
 
-    protected override IconButtonDescriptorContainer GetButtonDescription()
+    protected override ButtonDescriptionContainer GetButtonDescription()
     {
         PxIcon pxIcon = SharedData.It.PxIconDict[IconType.SAVE_PARTS_BTN];
 

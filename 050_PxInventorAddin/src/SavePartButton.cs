@@ -20,7 +20,7 @@ public class SavePartButton : Button
         mFeatureName = "Save to Fennoza";
     }
 
-    protected override IconButtonDescriptorContainer GetButtonDescription()
+    protected override ButtonDescriptionContainer GetButtonDescription()
     {
         PxIcon pxIcon = SharedData.It.PxIconDict[IconType.SAVE_PARTS_BTN];
 
