@@ -23,7 +23,7 @@ using static Dradetor.API.WPF.XLExtensions;
 using static Dradetor.API.WPF.AddinOptionsDlg;
 using static Dradetor.API.WPF.AddinAboutWin;
 using Dradetor.API.WPF;
-using EvmeTec.UI;
+using static EvmeTec.UI;
 using static Dradetor.API.WPF.AddinFeasibilityDlg;
 using System.Reflection.Emit;
 using static Dradetor.API.Factory;
@@ -622,7 +622,7 @@ namespace EvmeTec
                     model.SaveAsSilent(part.FileName, true);
                     SavePPI(part);
 
-                    Dradetor.API.Repo.AddParts(part.FileName);
+                    Dradetor.API.Repo.AddParts(new[] { part.FileName });
                 }
             }
             finally
@@ -950,7 +950,7 @@ namespace EvmeTec
 
                     modelDoc.SaveAsSilent(part.FileName, true);
 
-                    Dradetor.API.Repo.AddParts(part.FileName);
+                    Dradetor.API.Repo.AddParts(new[] { part.FileName });
 
                     part.FileName = part.FileName.Replace(newpart, partName);
                     part.PPIName = part.PPIName.Replace(newpart, partName);

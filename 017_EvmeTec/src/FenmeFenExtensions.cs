@@ -7,7 +7,6 @@ using SolidWorks.Interop.sldworks;
 using SolidWorks.Interop.swconst;
 using SolidWorks.Interop.swpublished;
 using Dradetor.API.WPF;
-using Dradetor.API.Enums;
 using Dradetor.API;
 
 namespace EvmeTec

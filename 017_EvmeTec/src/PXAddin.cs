@@ -10,7 +10,6 @@ using SolidWorks.Interop.swpublished;
 
 using Microsoft.Win32;
 
-using Dradetor.API.Enums;
 using Dradetor.API.WPF;
 
 namespace EvmeTec

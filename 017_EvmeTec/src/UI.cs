@@ -1,8 +1,6 @@
 using Dradetor.API.CAD;
-using Dradetor.API.Remote;
-using Dradetor.API.SQLDB;
 using Dradetor.API.WPF;
-using FenmeFen;
+using static EvmeTec.FenmeFen;
 using SldWorks;
 using System;
 using System.Collections.Generic;

@@ -197,6 +197,10 @@ namespace SldWorks
 			DocumentFile.Read(doc, path);
 			mDocs.Add(doc);
 			DocumentLoadNotify2?.Invoke(Path.GetFileName(path), doc.PathName);
+			// An assembly opens with its components loaded, as SolidWorks resolves them.
+			if (doc is SwAssembly asm)
+				foreach (var c in asm.Components.Where(c => !c.Suppressed))
+					Reference(c.Path);
 			return doc;
 		}
 	}
