@@ -5,11 +5,8 @@ using System.Windows;
 using Dradetor;
 using Flux.API;
 
-using static Dradetor.ConfigKeys;
 using static Dradetor.EOut;
-using static Dradetor.MachineKeys;
 using static Dradetor.PX;
-using static Dradetor.Res;
 
 namespace Dradetor.API {
 /// <summary>Per-application configuration with a local and a roaming directory</summary>
@@ -31,7 +28,7 @@ class ConfigImp : Dradetor.Config {
 
   public override string Name => mName;
 
-  protected override IEnumerable<(string FullPath, string RelPath, int Timestamp)> GetFiles(params string[] targets) {
+  protected override IEnumerable<(string, string, int)> GetFiles(params string[] targets) {
     string dir = Roaming; if(!dir.IsDir()) yield break;
     foreach(var j in base.GetFiles(dir, "*")) {
       if(mDeleted.Contains(j)) continue;

@@ -19,7 +19,7 @@ namespace Dradetor.API
 			{
 				// Outside a known host application, the add-in name is used as the application
 				// name, if one is set.
-				if (BA.AppID == EApp.Other && CAD.Addin.AppName.NotBlank())
+				if (BA.AppID == EApp.None && CAD.Addin.AppName.NotBlank())
 					BA.AppName = CAD.Addin.AppName;
 
 				if (username.IsBlank())

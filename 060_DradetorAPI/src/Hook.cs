@@ -5,12 +5,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 
-using static Flux.API.WinSys; using static Dradetor.PX; using static Dradetor.WException;
+using static Dradetor.PX;
 
 #pragma warning disable SYSLIB1054
 using DllImportAttribute = System.Runtime.InteropServices.DllImportAttribute;
@@ -19,29 +18,7 @@ namespace Dradetor.API{
 /// <summary>The main API class for initializing and starting the GUI.</summary>
 public class Lib {
 
-/// <summary>
-/// Resolves dependencies, managed or native, from the deps file next to the given path, and returns
-/// null or zero when none is found so the default lookup runs.
-/// </summary>
-class AssemblyLoader : AssemblyLoadContext {
-  AssemblyDependencyResolver mResolver;
-  public AssemblyLoader(string pluginPath) => mResolver = new AssemblyDependencyResolver(pluginPath);
-  protected override Assembly Load(AssemblyName assemblyName) {
-    string assemblyPath = mResolver.ResolveAssemblyToPath(assemblyName);
-    if(assemblyPath is not null)
-      return LoadFromAssemblyPath(assemblyPath);
-    return null;
-  }
-  protected override nint LoadUnmanagedDll(string unmanagedDllName) {
-    string libraryPath = mResolver.ResolveUnmanagedDllToPath(unmanagedDllName);
-    if(libraryPath is not null)
-      return LoadUnmanagedDllFromPath(libraryPath);
-    return nint.Zero;
-  }
-} // AssemblyLoader
-
 static Application sApp;
-static AssemblyLoader ASMLoader;
 static readonly string RootDir;
 
 static Lib() {
@@ -58,19 +35,12 @@ static Assembly OnAssemblyResolve(object sender, ResolveEventArgs args) {
   string dllPath = Path.Combine(RootDir, args.Name.Split(',', System.StringSplitOptions.None).FirstOrDefault() + ".dll");
   if(!File.Exists(dllPath)) return null;
   try {
-    // The loader is created once, from the first path resolved, and reused for every later name.
-    ASMLoader ??= new AssemblyLoader(dllPath);
-    return ASMLoader.LoadFromAssemblyName(new AssemblyName(args.Name));
-  } catch {
-    try {
-      // Unhooked during the fallback load so that a nested resolve does not call back into this
-      // handler; it is always hooked back in the finally block.
-      AppDomain.CurrentDomain.AssemblyResolve -= OnAssemblyResolve;
-      var asm = AssemblyLoadContext.Default.LoadFromAssemblyPath(dllPath);
-      return asm;
+    // Unhooked during the load so that a nested resolve does not call back into this handler;
+    // it is always hooked back in the finally block.
+    AppDomain.CurrentDomain.AssemblyResolve -= OnAssemblyResolve;
+    return Assembly.LoadFrom(dllPath);
   } catch { } finally {
-      AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
-    }
+    AppDomain.CurrentDomain.AssemblyResolve += OnAssemblyResolve;
   }
   return null;
 }

@@ -14,7 +14,8 @@ namespace Dradetor.API
       }
 
       /// <summary>Import successful if OK.</summary>
-      public bool OK => Q.OK;
+      /// <remarks>An import that failed with an exception leaves an empty result, which has no ID.</remarks>
+      public bool OK => Q.OK && ID>0;
 
       /// <summary>The Job ID.</summary>
       public Id ID => Q.ID;

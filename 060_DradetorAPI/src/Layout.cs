@@ -42,7 +42,7 @@ namespace Dradetor.API
 				if (!mIsLoaded)
 				{
 					mIsLoaded = true;
-					DBSet.Lyts.Load(new b <Id>(Q.ID));
+					DBSet.Lyts.Load(new[] { Q.ID });
 					Q = mDBSet.Lyts.FirstOrDefault();
 				}
 
@@ -91,7 +91,7 @@ namespace Dradetor.API
 
          try
          {
-			   var rm = Hub.GetReportMakers(Q, false).FirstOrDefault();
+			   var rm = Hub.GetReportMakers(Q).FirstOrDefault();
 			   // When there is no report maker, nothing is written, and the finally block still
 			   // restores the page.
 			   if (rm.IsNull())
@@ -117,7 +117,7 @@ namespace Dradetor.API
             else
                csvFile = Path.Combine(csvDirectory, Path.GetFileName (ncFile.ChangePathExtn("csv")));
 
-            new LytVM[] { lyt }.ExportCSV(csvFile);
+            new LytVM[] { lyt }.ExportCSV(csvFile, DBSet);
          }
          finally
          {

@@ -12,6 +12,6 @@ public class RectPlacer {
   /// The flag values are cast by number, so both EFlag enums must keep the same values.
   /// </summary>
   public (double Width, double Height) FindPlacement(Bound2 rect, EFlag flags = EFlag.None) =>
-    Q.FindPlacement(new(rect), (Dradetor.RectPlacer.EFlag)flags);
+    Q.FindPlacement(rect, (Dradetor.RectPlacer.EFlag)flags);
 } // RectPlacer
 } // Dradetor.API

@@ -10,7 +10,7 @@ namespace Dradetor.API
 		public static JobImportResult ImportJob(string file, EImportJob flags = EImportJob.None)
 		{
 			// Failures inside the import are handled by Act.Try. The result reports OK and the ID.
-			return new JobImportResult (Act.Try(() => NewJob.ImportJob(file, flags)));
+			return new JobImportResult (Act.Try(() => NewJob.ImportJob(file, (ENewJob)flags)));
 		}
 
 		/// <summary>Imports a collection of parts given the set of files.</summary>

@@ -35,7 +35,7 @@ public Job PlanOneJob() {
         // A job already planned on a machine is kept there when that machine can still take these
         // items, and the rotation is then left unchanged.
         if(mJobMachine.TryGetValue(job.ID, out var job_mac)) {
-          var sp = Planning.GetPlannables(jg.Select(x => x.JobItem), new[] { job_mac });
+          var sp = Planning.GetPlannables(jg.Select(x => x.JobItem), new[] { job_mac }, null);
           if(!sp.IsBlank()) { pls = sp; macid = job_mac.ID; doadv = false; }
         }
         if(Planning.PlanCut(pls, macid) != 0) {

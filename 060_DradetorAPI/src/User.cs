@@ -25,7 +25,7 @@ public class User {
 
   /// <summary>Returns true if this user has Administrator role</summary>
   /// <returns>True if this user has Administrator role</returns>
-  public bool IsUserAdmin() { try { return Vault.IsInRole(PXUser, Administrator); } catch { return false; }}
+  public bool IsUserAdmin() { try { return Vault.IsInRole(PXUser, Admin); } catch { return false; }}
 
   /// <summary>
   /// Filled once when the type is first used, so users added later are not listed.

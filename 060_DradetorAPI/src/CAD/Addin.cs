@@ -3,8 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using Dradetor.Core;
-using Dradetor.UI;
+using Dradetor;
+using static Dradetor.UI;
 
 namespace Dradetor.API.CAD;
 

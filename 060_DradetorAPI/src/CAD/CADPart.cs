@@ -1,6 +1,6 @@
-using Dradetor.Core;
+using Dradetor;
 using System.Collections.Generic;
-using Dradetor.UI;
+using static Dradetor.UI;
 
 namespace Dradetor.API.CAD;
 

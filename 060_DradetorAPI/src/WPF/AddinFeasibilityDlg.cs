@@ -16,6 +16,10 @@ namespace Dradetor.API.WPF
 	using static StringExtensions;
 	using static UI;
 	using static UIExtensions;
+	// The check reports on the core's part, machines and toolings.
+	using Part = Dradetor.Part;
+	using Machine = Dradetor.Machine;
+	using Tooling = Dradetor.Tooling;
 
 	public class AddinFeasibilityDlg : PXWindow
 	{
@@ -40,17 +44,17 @@ namespace Dradetor.API.WPF
 
 		public AddinFeasibilityDlg(CAD.CADPart part)
 		{
-			Init(XL(Str.FeasibilityTitle), IHelpID : PXWindow.EFlag.HelpFeasibility);
+			Init(XLator.XL(Str.FeasibilityTitle), 0);
 			mPart = part;
 
 			StackPanel outerPanel = new();
 			StackPanel sp = new();
 			StackPanel spInfo = new StackPanel {MinWidth = 250, HorizontalAlignment = HLeft };
 
-			spInfo.AddRow(XL(Str.Part), Path.GetFileName(part.FileName) ?? "");
-			spInfo.AddRowEx(XL(Str.Material), part.MaterialName ?? "", out _, out MaterialText);
-			spInfo.AddRow(XL(Str.ActiveConfig), part.ActiveConfiguration ?? "");
-			spInfo.AddRowEx(XL(Str.FileStatus), "-", out _, out PartFeasbileText);
+			spInfo.AddRow(XLator.XL(Str.Part), Path.GetFileName(part.FileName) ?? "");
+			spInfo.AddRowEx(XLator.XL(Str.Material), part.MaterialName ?? "", out _, out MaterialText);
+			spInfo.AddRow(XLator.XL(Str.ActiveConfig), part.ActiveConfiguration ?? "");
+			spInfo.AddRowEx(XLator.XL(Str.FileStatus), "-", out _, out PartFeasbileText);
 			PartFeasbileText.Foreground = Brushes.Red;
 
 			ContentPanel = new StackPanel { MinWidth = 270, MinHeight = 150};
@@ -73,7 +77,7 @@ namespace Dradetor.API.WPF
 		{
 			mPart = part;
 			FX.Init();
-			string fxFile = ChangePathExtn(mPart.FileName, "fx");
+			string fxFile = mPart.FileName.ChangePathExtn("fx");
 			// The engine writes the .fx file next to the part. CheckPartFeasibility below reads
 			// that path, so conversion must finish first.
 			BA.RunHiddenCommandLineApp(BA.GetLocalFile("PEngine.exe"), $"-SaveFX \"{mPart.FileName}\"", out int _);
@@ -94,9 +98,9 @@ namespace Dradetor.API.WPF
 			{
 				using (var hrg = Hourglass.Here)
 				{
-					AppendStatus(XL(S.CStat_Converting));
+					AppendStatus(XLator.XL(S.CStat_Converting));
 
-					string fxFile = ChangePathExtn(mPart.FileName, "fx");
+					string fxFile = mPart.FileName.ChangePathExtn("fx");
 
 					BA.RunHiddenCommandLineApp(BA.GetLocalFile("PEngine.exe"), $"-SaveFX \"{mPart.FileName}\"", out int _);
 					PEngine.CheckPartFeasibility(fxFile, OnPartUpdated);
@@ -115,7 +119,7 @@ namespace Dradetor.API.WPF
 
 			ContentPanel.Children.Clear();
 			E ec = part.ErrorCode;
-			string ets = XL(ec);
+			string ets = XLator.XL(ec);
 			PartFeasbileText.ToolTip = ets;
 			// Feasible shows a tick. Otherwise a cross is shown when there is no error code, and
 			// the translated error text when there is one.
@@ -138,11 +142,11 @@ namespace Dradetor.API.WPF
 			if (part.StateID.IsWorking())
 			{
 				PartFeasbileText.Text = @"-";
-				AppendStatus(XL(part.StateID));
+				AppendStatus(XLator.XL(part.StateID));
 			}
 			else if (part.StateID.IsError())
 			{
-				PartFeasbileText.ToolTip = part.ErrorCode == E.None ? XL(part.StateID) : XL(part.ErrorCode);
+				PartFeasbileText.ToolTip = part.ErrorCode == E.None ? XLator.XL(part.StateID) : XLator.XL(part.ErrorCode);
 			}
 
 			ContentPanel.Add(MakeToolingPanel(pf));
@@ -189,7 +193,7 @@ namespace Dradetor.API.WPF
 			var groups = part.Toolings.Select(x => (Machine: Machine.Get(x.MachineID), Tooling: x));
 
 			// Group header width is 300 when any tooling failed, otherwise 250.
-			int w = groups.Any(x => x.Tooling.StateID != St.Success) ? 300 : 250;
+			int w = groups.Any(x => x.Tooling.Status != St.OK) ? 300 : 250;
 			foreach (var g in groups.GroupBy(x => x.Machine.Tech))
 			{
 				StackPanel spGroup = new StackPanel();
@@ -206,7 +210,7 @@ namespace Dradetor.API.WPF
 						VerticalAlignment = VCenter,
 						HorizontalContentAlignment = HorizontalAlignment.Right
 					};
-					string tip = XL(tooling.ErrorCode);
+					string tip = XLator.XL(tooling.ErrorCode);
 					Button btIcon = new Button
 					{
 						ToolTip = tip,
@@ -230,7 +234,7 @@ namespace Dradetor.API.WPF
 						TextTrimming = TextTrimming.None,
 					}.Set(HLeft).Set(VCenter).SetMargin(5, 2);
 
-					if (tooling.StateID == St.Success)
+					if (tooling.Status == St.OK)
 					{
 						icon.Text = @"✔";
 						icon.Foreground = Brushes.Green;
@@ -243,7 +247,7 @@ namespace Dradetor.API.WPF
 					spGroup.Add(spMatGrp);
 				}
 
-				spInfo.AddRowHeader(XL(g.Key), out var txtPair1);
+				spInfo.AddRowHeader(XLator.XL(g.Key), out var txtPair1);
 				spInfo.Add(spGroup);
 				txtPair1.Width = w;
 			}
@@ -271,7 +275,7 @@ namespace Dradetor.API.WPF
 
 			var groups = part.Toolings.Select(x => (Machine: Machine.Get(x.MachineID), Tooling: x));
 
-			int w = groups.Any(x => x.Tooling.StateID != St.Success) ? 300 : 250;
+			int w = groups.Any(x => x.Tooling.Status != St.OK) ? 300 : 250;
 			// One header per machine technology. Machines appear under it in tooling order.
 			foreach (var g in groups.GroupBy(x => x.Machine.Tech))
 			{
@@ -289,7 +293,7 @@ namespace Dradetor.API.WPF
 						VerticalAlignment = VCenter,
 						HorizontalContentAlignment = HorizontalAlignment.Right
 					};
-					string tip = XL(tooling.ErrorCode);
+					string tip = XLator.XL(tooling.ErrorCode);
 					Button btIcon = new Button
 					{
 						ToolTip = tip,
@@ -313,7 +317,7 @@ namespace Dradetor.API.WPF
 						TextTrimming = TextTrimming.None,
 					}.Set(HLeft).Set(VCenter).SetMargin(5, 2);
 
-					if (tooling.StateID == St.Success)
+					if (tooling.Status == St.OK)
 					{
 						icon.Text = @"✔";
 						icon.Foreground = Brushes.Green;
@@ -326,7 +330,7 @@ namespace Dradetor.API.WPF
 					spGroup.Add(spMatGrp);
 				}
 
-				spInfo.AddRowHeader(XL(g.Key), out var txtPair1);
+				spInfo.AddRowHeader(XLator.XL(g.Key), out var txtPair1);
 				spInfo.Add(spGroup);
 				txtPair1.Width = w;
 			}
@@ -347,12 +351,11 @@ namespace Dradetor.API.WPF
 		private static readonly Dictionary<ets, string> sIconID = new ()
 		{
 			[ets.Waterjet] = "laser",
-			[ets.Drill] = "punch",
-			[ets.PunchPress] = "punch",
+			[ets.Punch] = "punch",
 			[ets.Laser] = "laser",
-			[ets.PlasmaCutter] = "laser",
-			[ets.PressBrake] = "fold", 
-			[ets.Roller] = "bend",
+			[ets.Plasma] = "laser",
+			[ets.Fold] = "fold", 
+			[ets.Bend] = "bend",
 		};
 
 		static Image GetIcon(ets tech, St status)
@@ -362,7 +365,7 @@ namespace Dradetor.API.WPF
 				id = "laser";
 
 			int i = (int)status;
-			// For example, a PressBrake with status index 2 gives "folderror", loaded from
+			// For example, a Fold machine with status index 2 gives "folderror", loaded from
 			// icons/state/folderror.png.
 			id += sStates[i];
 

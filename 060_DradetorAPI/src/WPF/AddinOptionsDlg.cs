@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Dradetor.API.CAD;
-using Dradetor.API.CAD.Addin;
+using static Dradetor.API.CAD.Addin;
 using Dradetor.Controls;
 
 namespace Dradetor.API.WPF

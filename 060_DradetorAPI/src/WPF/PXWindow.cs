@@ -43,7 +43,14 @@ public class PXWindow : Window
     NoCloseBtn       = 1 << 17,
     OKDefault        = 1 << 18,
     DefaultWin       = CloseOnEnter | CloseOnEsc | Menu | PosMemo,
-    DefaultDlg       = CloseOnEnter | CloseOnEsc | PosMemo
+    DefaultDlg       = CloseOnEnter | CloseOnEsc | PosMemo,
+    // Names the dialogs use: the same flags, or (0) what a window does unless told otherwise.
+    OK = OKButton, Cancel = CancelButton, Resizable = Resizeable, SaveSize = SizeMemo,
+    FixedSize = 0, ShowTitle = 0, ShowClose = 0,
+    // A window with an owner is centred on it, and the content is always docked in Panel.
+    CenterOwner = 0, DockContent = 0,
+    // No Apply buttons: the options pages save when the dialog closes with OK.
+    Apply = 0, ApplyAll = 0
   }
 
   protected bool   Cancelled;
@@ -209,7 +216,7 @@ public class PXWindow : Window
       }
       else
       {
-        KeyNotify.Listen(KeyNotify.EClient.PopUp, KeyWatch);
+        KeyNotify.Listen(KeyNotify.EClient.PXWindow, KeyWatch);
         Unloaded += (e, l) =>
           KeyNotify.StopListening(KeyWatch);
       }

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Dradetor.Core;
+using Dradetor;
 
 namespace Dradetor.API.WPF;
 
