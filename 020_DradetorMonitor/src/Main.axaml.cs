@@ -1,9 +1,5 @@
-using PMonitor;
-using PMonitor.Properties;
 using Dradetor;
 using Dradetor.Engine;
-using Dradetor.FluxAPI;
-using Dradetor.Mechcad;
 using Dradetor.Net;
 using System.Drawing;
 using System.IO;
@@ -133,7 +129,7 @@ internal partial class MainWindow : Window
 
     void ShowEngines()
     {
-        if (BA.DeveloperMC) Program.ShowAll();
+        if (BA.DeveloperMC) Engine.Program.ShowAll();
         else AgentMonitor.Run();
     }
 
@@ -156,7 +152,7 @@ internal partial class MainWindow : Window
             InitFlux();
             AgentService.InitHoops();         
             // Engines start only when this client may run them and none is already running.
-            Program.Run($"chunks=1 agents={PX.AgentCount}".Split(' '));
+            Engine.Program.Run($"chunks=1 agents={PX.AgentCount}".Split(' '));
             if (Lic.Watch) FolderWatcher.Start();
             AgentMonitor.Run();
         }
@@ -190,7 +186,7 @@ internal partial class MainWindow : Window
                 Hook.AskFunc = null;
                 var mi = new MenuItem { Header = XLator.XL("Show engine monitor", "ID_120400_Show_engine_monitor"), Command = new RelayCommand(ShowEngines) };
                 Tray.ContextMenu.Items.Add(mi);
-                mi = new MenuItem { Header = XLator.XL("Restart Service", "ID_120410_Restart_Service"), Command = new RelayCommand(Program.RestartAgents) };
+                mi = new MenuItem { Header = XLator.XL("Restart Service", "ID_120410_Restart_Service"), Command = new RelayCommand(Engine.Program.RestartAgents) };
                 Tray.ContextMenu.Items.Add(mi);
             }
             if (App.SyncStation)

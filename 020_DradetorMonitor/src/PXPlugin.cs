@@ -42,7 +42,7 @@ namespace Dradetor.Monitor {
 
     public override int? Checkin(string url,object obj,int flags) => G.Checkin(url,obj,flags);
 
-    public override (int Result,object Object) Do(string op,params object[] args) => G.Do(op,args);
+    public override (int,object) Do(string op,params object[] args) => G.Do(op,args);
 
     public override IEnumerable<string> EnumFiles(string spec) => G.EnumFiles(spec);
 
@@ -60,7 +60,7 @@ namespace Dradetor.Monitor {
       }
 
       try {
-        return System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromAssemblyPath(file);
+        return Assembly.LoadFrom(file);
       } catch {
         // After a failed load the handler removes itself, so a bad dll is not tried again on every
         // resolve.
@@ -188,7 +188,7 @@ namespace Dradetor.Monitor {
         return base.EnumFiles(spec);
       }
 
-      public override (int Result,object Object) Do(string op,params object[] args) {
+      public override (int,object) Do(string op,params object[] args) {
         if(args.IsBlank()) {
           return (0,null);
         }
@@ -712,7 +712,8 @@ namespace Dradetor.Monitor {
 
         if(!name.StartsWith(Prefix)) {
           return null;
-        } else if(!mPrograms.TryGetValue(name,out var program)) {
+        }
+        if(!mPrograms.TryGetValue(name,out var program)) {
           return null;
         }
 
@@ -749,7 +750,7 @@ namespace Dradetor.Monitor {
         }
         return 0;
       }
-      public override (int Result,object Object) Do(string op,params object[] args) {
+      public override (int,object) Do(string op,params object[] args) {
         switch(op.ToUpper()) {
         case "OPTIMIZESETUPS": // Args = drop optimization
           if(args.Length<1) {
@@ -788,7 +789,8 @@ namespace Dradetor.Monitor {
 
           if(!name.StartsWith(Prefix)) {
             return (0,Path.GetFileName(name));
-          } else if(mPrograms.TryGetValue(name,out var program)) {
+          }
+          if(mPrograms.TryGetValue(name,out var program)) {
             return (0,program.P.Name);
           }
           break;
@@ -986,7 +988,8 @@ namespace Dradetor.Monitor {
 
         if(!name.StartsWith(Prefix)) {
           return null;
-        } else if(!mPrograms.TryGetValue(name,out var program)) {
+        }
+        if(!mPrograms.TryGetValue(name,out var program)) {
           return null;
         }
 
@@ -1317,7 +1320,8 @@ namespace Dradetor.Monitor {
 
         if(!name.StartsWith(Prefix)) {
           return null;
-        } else if(!mPrograms.TryGetValue(name,out var program)) {
+        }
+        if(!mPrograms.TryGetValue(name,out var program)) {
           return null;
         }
 
@@ -1348,7 +1352,7 @@ namespace Dradetor.Monitor {
         }
         return 0;
       }
-      public override (int Result,object Object) Do(string op,params object[] args) {
+      public override (int,object) Do(string op,params object[] args) {
         switch(op.ToUpper()) {
         case "SETFLUXDIR":
           var dir=args.FirstOrDefault()?.ToString()??"";
@@ -1372,7 +1376,8 @@ namespace Dradetor.Monitor {
 
           if(!name.StartsWith(Prefix)) {
             return (0,Path.GetFileName(name));
-          } else if(mPrograms.TryGetValue(name,out var program)) {
+          }
+          if(mPrograms.TryGetValue(name,out var program)) {
             if(op.ToUpper()=="GETNAMEFROMURL") {
               return (0,program.Lyt.Name);
             } else {
@@ -1547,7 +1552,8 @@ namespace Dradetor.Monitor {
 
         if(!name.StartsWith(Prefix)) {
           return null;
-        } else if(!mPrograms.TryGetValue(name,out var program)) {
+        }
+        if(!mPrograms.TryGetValue(name,out var program)) {
           return null;
         }
 

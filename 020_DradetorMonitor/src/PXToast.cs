@@ -89,10 +89,10 @@ namespace Dradetor.Monitor
             Shortcut sc = new Shortcut();
 
             // The shortcut is rewritten only when the existing one does not match these values.
-            if( !sc.CheckShortcut( shortcutPath, exePath, "", "Fennoza Monitor", "", ShortcutWindowState.Min, "", aumid,
+            if( !sc.CheckShortcut( shortcutPath, exePath, "", "Fennoza Monitor", "", ShortcutWindowState.Minimized, "", aumid,
                                    Guid.Empty ) )
             {
-                sc.InstallShortcut( shortcutPath, exePath, "", "Fennoza Monitor", "", ShortcutWindowState.Min, "", aumid, Guid.Empty );
+                sc.InstallShortcut( shortcutPath, exePath, "", "Fennoza Monitor", "", ShortcutWindowState.Minimized, "", aumid, Guid.Empty );
             }
         }
     }

@@ -13,11 +13,10 @@ using System.IO;
 using Microsoft.Win32;
 
 using Dradetor.Monitor;
-using Dradetor.Base;
-using Dradetor.UI;
 using Dradetor.API;
 
-using PX = Dradetor.Base.App;
+using PX = Dradetor.PX;
+using EProfileID = Dradetor.P;
 
 namespace Dradetor
 {
@@ -272,8 +271,8 @@ namespace Dradetor
             {
                 if (mActiveList.IsBlank())
                 {
-                    mhWin.ShowWindow(EShowWin.SHOWMINNOACTIVE);
-                    Process.GetCurrentProcess().MainWindowHandle.ShowWindow(EShowWin.SHOWMINNOACTIVE);
+                    mhWin.ShowWindow(EShowWin.ShowMinNoActivate);
+                    Process.GetCurrentProcess().MainWindowHandle.ShowWindow(EShowWin.ShowMinNoActivate);
                 }
             }
             catch { }
