@@ -1105,7 +1105,7 @@ namespace Dradetor
             FireSessionChanged();
         }
 
-        static void Login()
+        internal static void Login()
         {
             var user = Environment.GetEnvironmentVariable("pxuserkey", EnvironmentVariableTarget.Process);
             var pass = Environment.GetEnvironmentVariable("pxpasskey", EnvironmentVariableTarget.Process) ?? "";

@@ -64,6 +64,9 @@ public static class DBUtils
 		return str;
 	}
 
+	/// <summary>The name of the document, or null when there is none with the id.</summary>
+	public static string GetDocumentName(Id id) => DB.Query<string>("SELECT Name FROM Documents WHERE ID={0}", id);
+
 	public static string CleanupFilename(this string name)
 	{
 		// Trims invalid characters only at the ends; characters inside the name stay.

@@ -311,6 +311,10 @@ public enum Str // to create more resx, just select this enum, do a replace and 
     ThicknessOnly,
     IndexingHits,
     NonIndexingHits,
+    Thk,
+    Bends,
+    Dim,
+    Extended,
 }
 /// <summary>
 /// Predefined unicode characters used in the app.

@@ -175,6 +175,7 @@ namespace Dradetor
         Custom = 256,
         Cuts = Laser | Punch | Waterjet | Plasma,
         Bends = Fold | Bend,
+        NC3 = Bend,
     }
 
     /// <summary>

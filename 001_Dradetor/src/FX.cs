@@ -116,11 +116,11 @@ namespace Dradetor
 
 		public static bool HasRemnants(this Flux.API.Layout lay) => !lay.RemnantParts.IsBlank() && Lic.SheetPro;
 
-		public static Part OpenPart(string file)
+		public static Flux.API.Part OpenPart(string file)
 		{
 			Init();
 			if (!SuppressHoops)
-				return Part.Load(file);
+				return Flux.API.Part.Load(file);
 			var ext = Path.GetExtension(file);
 			// Formats outside the native list are first converted to a temporary .fx by PEngine.
 			// The result is null if conversion fails.
@@ -135,7 +135,7 @@ namespace Dradetor
 						out _);
 
 					if (fxfile.IsFile())
-						return Part.Load(fxfile);
+						return Flux.API.Part.Load(fxfile);
 				}
 				catch
 				{ }
@@ -143,7 +143,7 @@ namespace Dradetor
 				return null;
 			}
 
-			return Part.Load(file);
+			return Flux.API.Part.Load(file);
 		}
 
 		public static bool SuppressHoops { get; set; } = false;

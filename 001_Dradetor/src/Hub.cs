@@ -138,6 +138,10 @@ namespace Dradetor
         public static Figure RenderToFigure(object obj, NPoint2 size, object args = null, bool smaller = false)
             => ContentRenderer?.Invoke(obj, size, ERender.Figure | (smaller ? ERender.SmallerSize : 0), args) as Figure;
 
+        /// <summary>The object drawn by the UI as the flags ask (a figure, or a list of figures for an animation), or null.</summary>
+        public static object Render(object obj, NPoint2 size, ERender flags, object args = null)
+            => ContentRenderer?.Invoke(obj, size, flags, args);
+
         /// <summary>The frames of the object's animation (bending or cutting on the machine), or null.</summary>
         public static IList<Figure> RenderAnimationFigures(object obj, NPoint2 size, Machine mac, bool lastFrameOnly = false)
             => ContentRenderer?.Invoke(obj, size, ERender.AnimationFigure | (lastFrameOnly ? ERender.LastFrame : 0), mac) as IList<Figure>;

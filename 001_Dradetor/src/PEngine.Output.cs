@@ -14,5 +14,6 @@ public static partial class PEngine
         OnlyReport = 1 << 2,
         Regenerate = 1 << 3,
         SaveToRepo = 1 << 4,
+        All = NoSave | OnlyDelete | OnlyReport | Regenerate | SaveToRepo,
     }
 }

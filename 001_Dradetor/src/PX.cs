@@ -379,6 +379,7 @@ namespace Dradetor
 		public static Window MainWin
 		{
 			get { return mMainWin; }
+			set { mMainWin = value; }
 		}
 
 		/// <summary>The topmost live window, or the main window</summary>

@@ -29,6 +29,8 @@ namespace Dradetor
     public static partial class UnitExtensions
     {
         public static double ToUnit(this double a, EUnit? unit, int decimals = -1) => ((float)a).ToUnit(unit, decimals);
+        /// <summary>The length in the current unit, with the unit.</summary>
+        public static string ToSWithUnit(this float a) => ((double)a).ToSWithUnit();
     }
 
     public static partial class DoubleExtensions

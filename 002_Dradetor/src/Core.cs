@@ -87,6 +87,7 @@ namespace Dradetor
         Custom = 25000,
         // errors of the newer engines, each in the range of its kind,
         None = OK,
+        NONE = None,
         Null = OK,
         Success = OK,
         ManuallyEdited = 100,
@@ -275,6 +276,9 @@ namespace Dradetor
         _Working_Max = WQueueLast,
         Last = Completed,
         Part = PartOK,
+        Imported = ReadyToImport,
+        BendTooling = ReadyToBend,
+        CutTooling = ReadyToCut,
     }
 
     /// <summary>
@@ -363,6 +367,8 @@ namespace Dradetor
         Red,
         Error3,
         _Short,
+        Ok,
+        Status,
     }
 
     // map to standard Windows SW_* showwindow constants

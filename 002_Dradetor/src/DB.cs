@@ -98,6 +98,7 @@ namespace Dradetor
         WorkLog,
         Remnant,
         Setting = Settings,
+        Default = Part,
         HashReference = ContentHash,
         Lyt = Layout,
         B = BendTooling,

@@ -1,9 +1,7 @@
-using System.DoubleNumerics;
 using System.Threading;
 using System.Windows;
 namespace Dradetor.Engine;
 
-using System.Toolbox;
 using static PEngine;
 using static Program;
 
@@ -196,7 +194,7 @@ using static Program;
                     wr.Out = wr.In; break; }
                 }
               } catch (Flux.API.APIException e) {  // ImportPart/DoBending
-                wr.Result = e.Code;
+                wr.Result = (EWorkResult)e.Code;
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.Write(e.Message); Console.ResetColor();
               } // try

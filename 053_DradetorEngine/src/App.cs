@@ -1,10 +1,9 @@
 global using System; global using System.Collections.Generic; 
 global using System.Linq;
 global using Dradetor; global using Dradetor.Net; global using Dradetor.API;
-global using static Dradetor.core; global using static Dradetor.PX;
+global using static Dradetor.PX;
 using System.Threading;
 using System.Globalization;
-using Dradetor.Models.Internal;
 
 namespace Dradetor.Engine;
 

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Dradetor;
 using Dradetor.Net;
+using Status = Dradetor.Net.Status;
 namespace Dradetor.Engine;
 static class Program {
    internal enum ELog { Info, Warning, Error }

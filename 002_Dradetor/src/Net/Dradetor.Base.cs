@@ -73,6 +73,7 @@ namespace Dradetor.Net {
 		public enum EFlags : int {
 			None = 0,
 			Last = 1,
+			InProc = 2,
 		}
 	} //WorkChunk
 

@@ -201,6 +201,27 @@ namespace Dradetor.Net
         QueryWork,
         TestIPC,
         GenCuttingPath = 10,
+
+        // The engine's names for the same kinds: its dispatcher chains a stage to Action + 1 and
+        // takes everything after Stop as a control message.
+        Nil = Nothing,
+        Convert = Import,
+        Optimize = Bend,
+        CostRollup = Cut,
+        Breps = MiscQ,
+        APToolPart = Import,
+        APToolTooling = Bend,
+        Cutting = Cut,
+        APNesting = Nest,
+        APMisc = MiscQ,
+        Stop = LastAction,
+        ShutDown = Shutdown,
+        Show = ShowWindow,
+        WindowShow = ShowWindow,
+        Hide = HideWindow,
+        WindowHide = HideWindow,
+        Query = QueryWork,
+        Custom = TestIPC,
     }
 
     public enum EWorkResult
@@ -209,6 +230,8 @@ namespace Dradetor.Net
         InternalError,
         Done = OK,
         ParseFailed,
+        Success = OK,
+        Failed = InternalError,
     }
 
     /// <summary>
@@ -370,6 +393,7 @@ namespace Dradetor.Net
         [EnumMember] DataChanged = TableChanged,
         [EnumMember] DataReset = DBReset,
         [EnumMember] MachineQ = MachineQueueChanged,
+        [EnumMember] Works = MachineQueueChanged,
         [EnumMember] File = 100,
         [EnumMember] Refreshed,
         [EnumMember] FolderConfigChanged,
@@ -419,6 +443,7 @@ namespace Dradetor.Net
         [EnumMember] Edit = Updated,
         [EnumMember] OnComplete = 1 << 8,
         [EnumMember] Insert = Created,
+        [EnumMember] Thumbnail = 1 << 9,
     }
     #endregion channel API enums
 }

@@ -39,9 +39,10 @@ namespace Dradetor.Server
             BA.OutPrinter = Out;
 
             // The service control manager starts the process non-interactively; a console launch
-            // runs the command switches and prompt instead.
-            if (Environment.UserInteractive) RunConsole(args);
-            else ServiceBase.Run(new PServer.FennozaService());
+            // runs the command switches and prompt instead. Mono reports no process as interactive:
+            // there the service is the run that mono-service hosts, in an app domain of its own.
+            if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && AppDomain.CurrentDomain.IsDefaultAppDomain())) RunConsole(args);
+            else System.ServiceProcess.ServiceBase.Run(new PServer.FennozaService());
         }
 
         private static void RunConsole(string[] args)
