@@ -57,6 +57,8 @@ namespace Flux {
       DevMCWorksLikeRealMC,
       CrashMeshes,
       ABOP,
+      SKIP_MATL_CHECK,
+      ALTERNATE_RULE_SHAPES,
       Last,
 
       }//enum

@@ -4,7 +4,9 @@ namespace Flux {
       /// <summary>
       /// The image sampling mode.
       /// </summary>
-      Smooth,Pixelated
+      Smooth,Pixelated,
+      // Other names of the modes above
+      Linear = Smooth, Nearest = Pixelated
       }//enum
 
    }//namespace

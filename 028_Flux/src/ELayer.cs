@@ -92,7 +92,30 @@ namespace Flux {
       /// Marks the count of layers and must stay last.
       /// </summary>
       _Final_,
-      Unspecified
+      Unspecified,
+      // Other names of the layers above (aliases share the value, so the drawing order stays)
+      Default = Generic, Visual = Generic, Midground = Generic, Heart = Generic,
+      Temp = Dynamic, Work0 = Dynamic, Work1 = Dynamic, Work2 = Dynamic, Work3 = Dynamic,
+      FeasibilitySupport = ColliderChalk, FeasibilityBad = ErrorBox,
+      SpecialFill1 = DwgFill, RedrawCutEntityFill = DwgFill,
+      Part = Entity2, Detail = Entity2, RedrawCutEntityOutline = Entity2,
+      Mark = DwgMarker, Markers = DwgMarker, PotentialMarkers = DwgMarker,
+      BendPos = BendlineUp, BendNeg = BendlineDown,
+      Bubble3 = E3Billboard,
+      Overlay = UIOverlay, TempMarkup = UIOverlay, HelperYellow = UIOverlay, Misc2 = UIOverlay, UI_15 = UIOverlay, UI_16 = UIOverlay, CutPathUIIndicators = UIOverlay,
+      Dev2 = UIDebug, Text = BlackText, Label3 = BillboardText, CutPathUILabelText = BillboardText,
+      Select = HighQuality, MachineEvents = HeadSlowDown, SupportPts = SheetMeasurePoint,
+      Label0 = SeqLabel, CutPathUILabel = SeqLabel,
+      CCAngleA = SeqPath, CutPathMainHint = SeqPath, CutPathsOffHint = SeqPath,
+      DonePiercingPoint = Pierce,
+      Mask = SheetBgrd, Underlay = SheetBgrd, CutSheetOutline = SheetOutline, SheetMargin = SheetMargins,
+      SheetClampZone = ClampDeadzone, SheetDeadzone = ClampDeadzoneFill, SheetClampOutline = ClampOutline, SheetClampArms = ClampFill,
+      PunchInner = PunchFill, ToolInner = PunchFill, PunchOuter = PunchOutline, ToolHits = RawPunchHits,
+      Cut = LaserCut, SheetCut = LaserCut, OutermostCut = LaserCut, CutPathsOffMain = LaserCut, SheetInsideCut = SliceCut,
+      CutPathsTravelLTT = FastTraverse, CutPathsTravelHTNoPingPong = SlowTraverse, CutPathsTravelHTPingPong = SlowTraversePP,
+      Stitch1 = StitchMove, Scrap = Cutout, OffcutHilit = Cutout, Microjoints = Wirejoint, CCDisabled = DisabledPierce,
+      Profiles = Profile, EditTool5 = Widget, Xform = Widget,
+      Highlight = MeasureHighlight, NoteHilit = MeasureHighlight, Ruler = Measure, Nozzle = HeadBound,
       }//enum
 
    }//namespace

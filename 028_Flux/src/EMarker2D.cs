@@ -8,7 +8,9 @@ namespace Flux {
       /// <summary>
       /// Marks the count of markers.
       /// </summary>
-      _Last
+      _Last,
+      // Other names of the markers above
+      X = Cross, Cross122 = Cross, Axis = CSMarker, Origin122 = CSMarker, Flower122 = TreFoil, Circle1 = Circle, Dimple = Circle, UDimple = TwoCircles
       }//enum
 
    }//namespace

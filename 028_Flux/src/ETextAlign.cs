@@ -10,5 +10,6 @@ namespace Flux {
 		CenterLeft = MidLeft, CenterCenter = MidCenter, CenterMiddle = MidCenter, CenterRight = MidRight, Centered = MidCenter,
 		BottomLeft = BotLeft, BottomCenter = BotCenter, BottomRight = BotRight,
 		BaselineLeft = BaseLeft, BaselineCenter = BaseCenter, BaselineRight = BaseRight,
+		Left = MidLeft, Center = MidCenter, Middle = MidCenter, Bottom = BotCenter, Default = BaseLeft,
 	}
 }

@@ -27,7 +27,9 @@ namespace Flux
       /// <summary>Array of arrays of NPoint2</summary>
       PlineArrayCurl,
       /// <summary> 1bpp mono bitmap, horizontal line order is bottom to top</summary>
-      PixelMono
+      PixelMono,
+      // Other names of the 1bpp mono format
+      Mono1bpp = PixelMono, MONO = PixelMono, gray = PixelMono
     }
 
     /// <summary>
@@ -139,6 +141,37 @@ namespace Flux
         return Data[p]*16777216U+ Data[p+1]*65536U+ Data[p+2]*256U+ Data[p+3]; }
 
     /// <summary>Set a color in the image.</summary>
+    /// <summary>
+    /// The pixel as 0xAARRGGBB (mono: a set bit is opaque black, a clear bit opaque white); 0 outside the image.
+    /// </summary>
+    public uint GetPixel(int x, int y)
+    {
+      if (x<0||x>=Width || y<0||y>=Height)
+        return 0;
+      switch(Fmt) {
+      case EFmt.PixelRGB:
+        { int p=y*Stride+x*3;
+          return 0xff000000u | (uint)Data[p+2]<<16 | (uint)Data[p+1]<<8 | Data[p]; }
+      case EFmt.PixelRGBA:
+        { int p=y*Stride+x*4;
+          return (uint)Data[p+3]<<24 | (uint)Data[p+2]<<16 | (uint)Data[p+1]<<8 | Data[p]; }
+      case EFmt.PixelMono:
+        return IsOnMono(x, y) ? 0xff000000u : 0xffffffffu;
+      }
+      return 0;
+    }
+
+    /// <summary>
+    /// True when the bit of a 1bpp mono image at (x, y) is set (leftmost pixel in the high bit); false
+    /// outside the image.
+    /// </summary>
+    public bool IsOnMono(int x, int y)
+    {
+      if (x<0||x>=Width || y<0||y>=Height)
+        return false;
+      return (Data[y*Stride + (x>>3)] & (0x80 >> (x&7))) != 0;
+    }
+
     public void SetPixel(int x, int y, Color32 rgb)
     {                    
       // Coordinates outside the image are ignored without error.

@@ -217,7 +217,7 @@ namespace Flux {
         public static Object TestPickObject;
 
         static bool mRendering;
-        public static Figure RenderToFigure(Scene scene,NPoint2 size,bool adaptiveScale) {
+        public static Figure RenderToFigure(Scene scene,NPoint2 size,bool adaptiveScale=false) {
             if(LuxPanel.It==null || mBadOpenGL)
                 return Figure.Blank(size);
             // Waits for any in-progress render and for GL readiness by pumping messages, so this
@@ -685,7 +685,7 @@ namespace Flux {
             EndDraw();
         }
 
-        public static void DrawPointMarker(Point2 pt,float radius,float space,EPointMarker2D marker) {
+        public static void DrawPointMarker(Point2 pt,float radius,float space,EPointMarker2D marker=EPointMarker2D.Circle) {
             GLArray gla=GetDrawBlock(ShaderLib.PointMarker);
             radius*=BA.DPIScale;
             BeginDraw(gla);
@@ -721,7 +721,7 @@ namespace Flux {
             EndDraw();
         }
 
-        public static void DrawCosmeticArrows(IList<Point2> pts,bool strip) {
+        public static void DrawCosmeticArrows(IList<Point2> pts,bool strip=true) {
             GLArray gla=GetDrawBlock(ShaderLib.ArrowHead2DOnLine);
             BeginDraw(gla);
             int inc=strip ? 1 : 2;
@@ -749,7 +749,7 @@ namespace Flux {
             EndDraw();
         }
 
-        public static void DrawBillboardText(string text,Point3 pt,float size) {
+        public static void DrawBillboardText(string text,Point3 pt,float size=16) {
             DrawBillboardText(text,pt,new NPoint2(0,0),size);
         }
 

@@ -1,7 +1,7 @@
 namespace Flux {
 	/// <summary>Angle constants.</summary>
 	public static class MathUtil {
-		public const double PI = Math.PI, HALF_PI = Math.PI / 2, TWO_PI = 2 * Math.PI, D2R = Math.PI / 180;
+		public const double PI = Math.PI, HALF_PI = Math.PI / 2, QUARTER_PI = Math.PI / 4, TWO_PI = 2 * Math.PI, D2R = Math.PI / 180;
 	}
 
 	public static class MathExt {

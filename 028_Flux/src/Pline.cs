@@ -323,6 +323,9 @@ public class Pline
 		return this;
 	}
 
+	/// <summary>Adds the points in order.</summary>
+	public Pline AddM(params Point2[] pts) => AddM((IEnumerable<Point2>)pts);
+
 	#endregion
 
 

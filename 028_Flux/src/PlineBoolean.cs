@@ -90,7 +90,9 @@ namespace Flux
             Union,
             Intersect,
             Subtract,
-            LoopClean
+            LoopClean,
+            Intersection = Intersect,
+            Difference = Subtract
         }
 
         private bool IsVisible(CEdge e)

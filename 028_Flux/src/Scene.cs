@@ -12,6 +12,9 @@ namespace Flux
     /// </summary>
     public class Scene
     {
+        /// <summary>Renders this scene off screen into a figure of the given size (see Lux.RenderToFigure).</summary>
+        public Figure RenderToFigure(NPoint2 size, bool adaptiveScale = false) => Lux.RenderToFigure(this, size, adaptiveScale);
+
         public Scene(VModel root, Bound3 bound)
         {
             mRoot = root;

@@ -17,6 +17,13 @@ namespace Flux {
     /// </summary>
     Form3, Form4, Form5, Form8, Form11, Form14, Form15, Form17, Form19, Form20, Form22, Form23, Form24, Form27, Form28,
     Form29, Form31, Form35, Form37, Form38, Form39, Form40,
-    Freeform, IsoscelesTrapezoid, Diamagraph, Erehwon, Form43, Form50, Form51
+    Freeform, IsoscelesTrapezoid, Diamagraph, Erehwon, Form43, Form50, Form51,
+    // Shapes of the laser macros, the recognizer and the cut/punch/fold code, each its own value
+    K_LINE, K_POINT, K_TRIANGLE, K_STAR_PENT, K_STAR_HEX, K_STAR_7, K_BIPOINT_DEL, K_BIPOINT_ADD, K_BIPOINT_COPY, K_RHOMBUS, K_CROSS, K_ARROW, K_ANCHOR,
+    Slot, Box, Arc, Line, Hole, Hem, HalfRound, CornerRoundSemi, CornerRoundFull, SquareRot, Punched, TablerDie, Extrusion, Donut,
+    // Other names of the shapes above
+    Round = Circle, Disk = Circle, C = Circle, Rect = Rectangle, R = Rectangle, O = Obround, ObRound = Obround,
+    RoundRect = RoundRectangle, RoundedRectangle = RoundRectangle, Countersink = CounterSink, Trapezium = Trapezoid,
+    Unknown = None, Undefined = None, Custom = Freeform
   } // ShapeId
 }

@@ -11,6 +11,8 @@ namespace Flux
    [AuPrimitive]
    public struct Size2 {
       public static Size2 Zero = new Size2(0,0);
+      /// <summary>Another name of Zero.</summary>
+      public static Size2 Empty => Zero;
 
       [FieldOffset(0)]
       public float X;

@@ -9,6 +9,9 @@ namespace Flux;
 public struct Vector3 : IEquatable<Vector3>
 {
 	public static Vector3 Zero = Geo.V3(0, 0, 0);
+
+	/// <summary>The X and Y parts (Z dropped).</summary>
+	public Vector2 ToVector2() => new Vector2(X, Y);
 	public static Vector3 XAxis = Geo.V3(1, 0, 0);
 	public static Vector3 YAxis = Geo.V3(0, 1, 0);
 	public static Vector3 ZAxis = Geo.V3(0, 0, 1);

@@ -9,6 +9,8 @@ namespace Flux.Internal {
 		public enum EKind {
 			EndOfFile, Keyword, Classname, Key, BareString, String, B64String,
 			OpenCurly, CloseCurly, OpenSquare, CloseSquare, OpenAngle, CloseAngle, Equals,
+			// Short names of the kinds above
+			OCurl = OpenCurly, CCurl = CloseCurly, Id = Key,
 		}
 		public EKind Kind;
 		public object Data;
