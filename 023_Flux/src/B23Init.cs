@@ -1,3 +1,4 @@
+using Auswerfen = Flux;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
@@ -567,7 +568,7 @@ namespace Flux {
                 return found?.CatalogSet.Any( p => p.WZGArt == 19 ) == true ? ( short ) 19L : ( short ) 21L ;
             }
 
-            return new BTool.Piece( tool[ "Length" ].D, type, BTool.EFinish.None, 0 );
+            return new BTool.Piece( (float)tool[ "Length" ].D, type, BTool.EFinish.None );
         }
 
         private void SaveToolInventory()

@@ -129,7 +129,7 @@ public class BAPlacer
 		mOp = op;
 		mTech = mOp.Owner;
 		mMC = mTech.BMachine;
-		mBADef = mMC.BendAids.First(a => a.Kind != BendAidKind.None);
+		mBADef = mMC.BendAids.First(a => a.Kind != BendAidDef.EKind.NIL);
 		// Width is twice the larger half-extent, so it stays symmetric about the support position.
 		// For an extent of -60..80 the width is 160.
 		mBAWidth = 2 * Math.Max(-mBADef.XExtent.Min, mBADef.XExtent.Max);
@@ -312,13 +312,13 @@ public class BAPlacer
 				// reach gap on the open side. The body may overhang past the table there.
 				if (lowHardLimit)
 				{
-					span.Min += StrokeLimit;
+					span.Min += (float)StrokeLimit;
 					span.Max += mExtendTableGap;
 				}
 				else if (highHardLimit)
 				{
 					span.Min -= mExtendTableGap;
-					span.Max -= StrokeLimit;
+					span.Max -= (float)StrokeLimit;
 				}
 				else
 				{
@@ -439,7 +439,7 @@ public class BAPlacer
 	{
 		// Forces the outline pass so mVolumeOfLifting is filled before use.
 		_ = Flats;
-		if (mMC.BendAids.Count(a => a.Kind != BendAidKind.None) == 1) return 1;
+		if (mMC.BendAids.Count(a => a.Kind != BendAidDef.EKind.NIL) == 1) return 1;
 		var density = mTech.Owner.Info.Material.Density;
 		// m³ × 1000 gives litres. Times a density in kg/L gives kg. For example 0.002 m³ is 2 L,
 		// and at 7.85 kg/L that is 15.7 kg.
@@ -488,7 +488,7 @@ public class BAPlacer
 			PlaceTwoBA(zLevel, spans, leftIdx, rightIdx);
 	}
 
-	bool HasBendAid(int idx) => idx != -1 && mMC.BAKind[idx] != BendAidKind.None;
+	bool HasBendAid(int idx) => idx != -1 && mMC.BAKind[idx] != BendAidDef.EKind.NIL;
 
 	/// <summary>
 	/// One support is unstable if it lies outside the span extent. It is also unstable if it is
@@ -855,7 +855,7 @@ public class BAPlacer
 			a.X = float.NaN;
 			a.Z = 0;
 		});
-		if (mMC.BendAids.Count(a => a.Kind != BendAidKind.None) == 3)
+		if (mMC.BendAids.Count(a => a.Kind != BendAidDef.EKind.NIL) == 3)
 		{
 			Place3BA();
 			return;
@@ -864,8 +864,8 @@ public class BAPlacer
 		var rightBAIdx = 1;
 		if (mMC.BACount == 3)
 		{
-			leftBAIdx = mMC.BendAids.IndexOf(a => a.Kind != BendAidKind.None);
-			rightBAIdx = mMC.BendAids.LastIndexOf(a => a.Kind != BendAidKind.None);
+			leftBAIdx = mMC.BendAids.IndexOf(a => a.Kind != BendAidDef.EKind.NIL);
+			rightBAIdx = mMC.BendAids.LastIndexOf(a => a.Kind != BendAidDef.EKind.NIL);
 		}
 
 		// The tandem stroke is split at X = 0. Each half gets its own spans, with supports 0-1 and
@@ -874,11 +874,11 @@ public class BAPlacer
 		{
 			var spanx = new Span(mMC.BAXStroke.Min, 0, false, true);
 			var (zPos, spans) = GetSpanData(spanx);
-			var cnt = mMC.BendAids.Take(2).Count(a => a.Kind != BendAidKind.None);
+			var cnt = mMC.BendAids.Take(2).Count(a => a.Kind != BendAidDef.EKind.NIL);
 			PlaceBAImp(Math.Min(NOptimal, cnt), zPos, spans, 0, 1, spanx);
 			spanx = new Span(0, mMC.BAXStroke.Max, true, false);
 			(zPos, spans) = GetSpanData(spanx);
-			cnt = mMC.BendAids.Skip(2).Take(2).Count(a => a.Kind != BendAidKind.None);
+			cnt = mMC.BendAids.Skip(2).Take(2).Count(a => a.Kind != BendAidDef.EKind.NIL);
 			PlaceBAImp(Math.Min(NOptimal, cnt), zPos, spans, 2, 3, spanx);
 		}
 		else

@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -88,7 +88,7 @@ internal class BCComputer {
 					// Pull both ends of the cut line 12 back toward the plate centre, so the clip
 					// also takes a 12-wide strip next to each outward flange's bend.
 					b = b.RadialMove(-12, ang);
-					var clipper = new Pline(a, b, E, d).Close().EnsureCCW();
+					var clipper = new Pline(new[] { a, b, E, d }).Close().EnsureCCW();
 					var plines = Boolean.Subtract(bpShape, clipper);
 					if (plines.Count == 1) bpShape = plines[0];
 				}
@@ -200,7 +200,7 @@ internal class BCComputer {
 			}
 			xfm = op.GripperHoldXfm;
 			gp = op.GripperPlane;
-			var saveflags = list2.ToList(a => (a.GripperHoldXfm, a.GripperPlane));
+			var saveflags = list2.Select(a => (a.GripperHoldXfm, a.GripperPlane)).ToList();
 			list2.ForEach(a => a.SetGripperHoldXfm(xfm, gp));
 			if (list2.None(a => a.CheckOrAdjustGripper(true)))
 				list2.Add(op);
@@ -482,7 +482,7 @@ internal class BCComputer {
 		foreach (var subg in subGrippers) {
 			if (QuickPlace(subg)) {
 				mSubGripper = subg;
-				var cp = new BCComponent(mCell, subg.Gripper, new(Geo.P3(0, -1500, 0)));
+				var cp = new BCComponent(mCell, subg.Gripper, new CoordSystem(Geo.P3(0, -1500, 0)));
 				mCell.Components.Add(cp);
 				return true;
 			}
@@ -560,7 +560,7 @@ internal class BCComputer {
 			if (match == null) return false;
 		}
 		else mCell.GripperLocked = true;
-		var cp = new BCComponent(mCell, match, new(Geo.P3(0, -1500, 0), Vector3.XAxis, Vector3.YAxis));
+		var cp = new BCComponent(mCell, match, new CoordSystem(Geo.P3(0, -1500, 0), Vector3.XAxis, Vector3.YAxis));
 		if (match is BCupGrip && match.DefaultArgs.Count > 0)
 			cp.Args = match.DefaultArgs.ToArray();
 		if (bgc != null) cp.Config = cfg;

@@ -26,6 +26,11 @@ namespace Flux
             Deposit,
             DepositPostBend,
             DuringBend,
+            /// <summary>Asked for by AddRegrip: chosen there from the cell's gripper and stations.</summary>
+            Any,
+            JawGrip,
+            RegripStn,
+            Auto,
         }
 
         public enum EKind
@@ -850,7 +855,7 @@ namespace Flux
                                 if (!wp.X.IsZero(300))
                                     left = wp.X > 0;
                             }
-                            Set(left ? EFlags.SwivelLeft : EFlags.SwivelRight);
+                            Set(left ? EFlags.SwivelLeft : EFlags.SwivelRight, true);
                         }
                     }
 
@@ -1202,7 +1207,7 @@ namespace Flux
                 // A manually set center keeps its X and Y, but Z is always reset to the station
                 // top, so a change in station height is picked up.
                 mPartOnStnCenter = mPartOnStnCenter.WithZ(rgst1.GetZTop(comp));
-                pose.XfmToMC *= Matrix3.Translation(mPartOnStnCenter);
+                pose.XfmToMC *= Matrix3.Translation((Vector3)mPartOnStnCenter);
             }
 
             return pose.XfmToMC;

@@ -223,7 +223,7 @@ namespace Flux
 		//==============================================================================
 		//														AddRegrip
 
-		public BCRegrip AddRegrip(BendOp op, BCRegrip.EFlavor flavor, bool refine)
+		public BCRegrip AddRegrip(BendOp op, BCRegrip.EFlavor flavor = BCRegrip.EFlavor.Any, bool refine = false)
 		{
 			if(flavor == BCRegrip.EFlavor.Any)
 			{
@@ -539,7 +539,7 @@ namespace Flux
 				// The message is deferred by 100 ms. The return value is just anyFlipped.
 				BA.After(100, 
 					delegate {
-						FX.Out(onlyWarn? EOut.Warn: EOut.Err, 4759.XL());
+						FX.Out(onlyWarn? EOut.Warning: EOut.Error, 4759.XL());
 					});
 			}
 
@@ -1171,7 +1171,7 @@ namespace Flux
 		//==============================================================================
 
 		public ImmutableArray<BNC.Recog> Recogs
-		{ set { _recogs = value; } }
+		{ get { return _recogs; } set { _recogs = value; } }
 		ImmutableArray<BNC.Recog> _recogs;
 
 		//==============================================================================
@@ -1304,7 +1304,7 @@ namespace Flux
 			{
 				_recogs = default;
 			}
-			if(prop.IsOneOf(EProp.Arg0, EProp.Arg1, EProp.Rot))
+			if(prop.In(EProp.Arg0, EProp.Arg1, EProp.Rot))
 			{
 				foreach(var stage in mTech.Stages)
 					stage.Dirty(EBDirty.Components);

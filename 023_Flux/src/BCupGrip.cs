@@ -296,10 +296,10 @@ namespace Flux
 				if ((cup.active && !Magnetic))
 				{
                     double sq = cup.cupRad * cup.cupRad;
-                    bool isLeaky = outers.None(a => a.QContains(cup.cupPos)) ||
+                    bool cupLeaks = outers.None(a => a.QContains(cup.cupPos)) ||
                                     inners.Any(a => a.QContains(cup.cupPos)) ||
                                     inners.Any(a => a.P1.DistToSq(cup.cupPos) < sq);
-                    if (isLeaky)
+                    if (cupLeaks)
                     {
                         cup.leaky = true;
                         cups[ii] = cup;
@@ -630,7 +630,7 @@ namespace Flux
         }
 
 		private static BCupGripConfig sConfig = null;
-		public static void UpdateCups(CellComponent comp, Mechanism root, BGripConfig gconfig, int selCup)
+		public static void UpdateCups(CellComponent comp, Mechanism root, BGripConfig gconfig, int selCup = -1)
 		{
             if (!(gconfig is BCupGripConfig config))
                 return;

@@ -369,7 +369,7 @@ namespace Flux
       var    bounds = new Collider(mColl, xfm).GetBound();
       // Bisection over a range of part height plus 1 each way; a crash moves the lower bound up,
       // so the result is the lowest offset without contact, within 0.01 or after 20 steps.
-      var    begm   = -bounds.Size.Z - 1;
+      double begm   = -bounds.Size.Z - 1;
       var    endm   = -begm;
       var    l      = 0d;
       for (int i = 0; i != 20; ++i)
@@ -412,10 +412,10 @@ namespace Flux
       var     collBot   = new Collider(mColl, xfmBot) ;
       var     bndBot    = collBot.GetBound()   ;
       var     bndTop    = new Collider(mColl, xfmTop).GetBound() ;
-      var     loErr     = bndBot.ZMin - bndTop.ZMin ;
+      double  loErr     = bndBot.ZMin - bndTop.ZMin ;
       // The upper bound starts one unit above the lower part's top, so the first probe always
       // starts clear of it.
-      var     hiErr     = bndBot.ZMax - bndTop.ZMin + 1 ;
+      double  hiErr     = bndBot.ZMax - bndTop.ZMin + 1 ;
       var     result    = 0d ;
       var     ptCrashes = bndBot.ZMin.RoundN() < 0 ;
       var     floorRests= !floor.IsZero();

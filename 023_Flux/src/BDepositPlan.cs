@@ -96,7 +96,7 @@ public partial class BDepositPlan
 			if (IsBasket || IsConveyor || IsInclined || _oldPattern == EBDeposit.Conveyor)
 				mStackShift = Vector2.Nil;
 
-			mCell.DepositExpert.Initialize();
+			mCell.DepositExpert.Initialize(false);
 		}
 	}
 

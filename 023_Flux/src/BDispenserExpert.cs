@@ -1,3 +1,5 @@
+using static Flux.MathNames;
+using static System.Math;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -114,7 +114,7 @@ namespace Flux
             BStorage.Flush();
             FBoost.SetDeleted("CellComponents/" + Path.GetFileName(ourfile), false);
             Hub.ConfigChanged.Invoke();
-            return All.FirstOrDefault(a => a.Name.EqualsIC(_name)) ??
+            return (BCellItem)All.FirstOrDefault(a => a.Name.EqualsIC(_name)) ??
                 BStorage.All.FirstOrDefault(a => a.Name.EqualsIC(_name));
         }
     }

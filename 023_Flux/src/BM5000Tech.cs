@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 #nullable enable
 using System;
 using System.Collections.Generic;
@@ -211,7 +212,7 @@ namespace Flux
                new (ECoordSys.BendMachine,       1, Vector3.Zero,     1),
                new (ECoordSys.BendMaster,        2, master,           1),
                new (ECoordSys.FlangeTCP,         3, Geo.V3(0,0,FlangeZ), 1),
-               new (ECoordSys.Camera,            2, CameraPos,        1),
+               new (ECoordSys.Camera,            2, (Vector3)CameraPos,        1),
                new (ECoordSys.RegrippingStation, 2, Geo.V3(0,s.YRegripStn,0),1),
                new (ECoordSys.BendPart,          1, Vector3.Zero,     1),
                };

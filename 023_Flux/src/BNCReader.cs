@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Flux;
 
 /// <summary>
@@ -220,7 +222,7 @@ public class BNCReader {
                for (int r = 0; r < table.Rows.Count; r++) {
                   var row = table.Rows[r];
                   string text = row[c];
-                  if (trimZeroes && text.TryParse(out double d))
+                  if (trimZeroes && BA.TryParse(text, out double d))
                      text = d.ToS();
                   text = Enum(table.German, col.German, text);
                   // A column whose English name ends in "*" is shown from the next column's list,

@@ -74,10 +74,10 @@ namespace Flux
                     int nseg;
                     if (mFootprint == null)
                     {
-                        nseg = Geo.GetArcSteps(mRadius, Angle.PI * 2, 2, 18, true, 6);
+                        nseg = Geo.GetArcSteps(mRadius, Math.PI * 2, 2, 18, true, 6);
                         // A circular cup with no footprint is approximated by a polygon of nseg
                         // points on the radius.
-                        vt.AddRange(nseg.Generate(a => Point2.Zero.RadialMove(mRadius, a * Angle.PI * 2 / nseg)));
+                        vt.AddRange(nseg.Generate(a => Point2.Zero.RadialMove(mRadius, a * Math.PI * 2 / nseg)));
                     }
                     else
                     {

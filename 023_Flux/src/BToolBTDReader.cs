@@ -38,7 +38,7 @@ public class BToolBTDReader
         var pairs = new List< BSensorPair >();
 
         // Split
-        var splitted = result.Split('~',StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var splitted = result.Split('~').Select(a => a.Trim()).Where(a => a.Length > 0).ToArray();
             
         // Each record overwrites the tool and vector, so only the last record's tool and vector
         // are returned, while the sensors of all records are collected.

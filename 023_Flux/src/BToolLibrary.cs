@@ -70,7 +70,7 @@ public class BToolLibrary {
 			// exists 0.1 is stored so the scan is not repeated.
 			if (sMaxCoinRadius == 0)
 			{
-				var max = sAll.Values.NonNull().SelectMany(a => a.Tools).OfType<BPunch>().Where(a => a.IsCoining).Select(a => a.Radius).MaxOrDefault();
+				var max = sAll.Values.NonNull().SelectMany(a => a.Tools).OfType<BPunch>().Where(a => a.IsCoining).MaxOrDefault(a => a.Radius);
 				sMaxCoinRadius = max == 0 ? 0.1 : max;
 			}
 			return sMaxCoinRadius;

@@ -306,12 +306,12 @@ public class BToolList {
 		set { mSurfaces = value; Dirty = true; }
 	}
 
-	public ETreatment[] Treatments {
+	public Sheaf.ETreatment[] Treatments {
 		get => mTreatments;
 		set { mTreatments = value; Dirty = true; }
 	}
 
-	public EFilm[] Films {
+	public Sheaf.EFilm[] Films {
 		get => mFilms;
 		set { mFilms = value; Dirty = true; }
 	}

@@ -98,7 +98,7 @@ public class BWaypoint {
     [PostLoad]
     void PostLoad(Dictionary<string, object>? dict) {
         if (dict?.TryGetValue("Interp", out var o) == true)
-            Kinematic = ((int) o == (int) BRobotPose.IMode.Axes).eq(EKinematic.Joint, EKinematic.Cartesian);
+            Kinematic = ((int) o == (int) BRobotPose.IMode.Axes).eq(EKinematic.Forward, EKinematic.Inverse);
     }
 
 }

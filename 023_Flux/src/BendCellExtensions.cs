@@ -108,7 +108,7 @@ public static class BendCellExtensions {
     /// Returns the left and right regrip station positions interpolated by lie between the incoming
     /// step (or the previous stage's last step) and this step.
     /// </summary>
-    public static ImmutableArray<float> RegripStnPos(this IBSimStep step, IBSimStage stage, double lie) {
+    public static ImmutableArray<float> RegripStnPos(this IBSimStep step, IBSimStage stage, double lie = 1) {
         (float l, float r) GetRGStnPos(BWaypoint wp, IBSimStep st) {
             var fl = float.NaN;
             var fr = float.NaN;
@@ -505,7 +505,7 @@ public static class BendCellExtensions {
     }
 
     public static bool IsBumping(this BRouting routing) {
-        return routing.Out is BRouting.EOut.ForeBump or BRouting.EOut.AftBump or BRouting.EOut.HugBump;
+        return routing.Out is BRouting.EOut.BumpForward or BRouting.EOut.BumpBackward or BRouting.EOut.HugBump;
     }
 
     /// <summary>

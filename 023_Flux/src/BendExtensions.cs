@@ -22,9 +22,9 @@ public static bool IsH308 (this EBValency val) => val == EBValency.H308N || val 
 	/// <summary> Returns true if the laser is on (either in teach or run mode). </summary>
 public static bool IsLaserOn (this EACBMode mode) => mode == EACBMode.LaserOnRun || mode == EACBMode.LaserOnTeach;
 /// <summary>
-/// Every value from XYZ4Fuchs onward counts as tandem, so this depends on the enum order.
+/// Every value from T5AxisTandem onward counts as tandem, so this depends on the enum order.
 /// </summary>
-public static bool IsTandem (this EBGSystem ebg) => ebg == EBGSystem.TwoFuchsTandem || ebg >= EBGSystem.XYZ4Fuchs;
+public static bool IsTandem (this BendMachine.EBGSystem ebg) => ebg == BendMachine.EBGSystem.T2AxisTandem || ebg >= BendMachine.EBGSystem.T5AxisTandem;
 
 /// <summary>
 /// Check rule:
@@ -80,7 +80,7 @@ public static string GetBGRetractStr (this BendOp op, int nbg, int nvec) {
 	var v = op.Gauges[nbg].Retract[nvec]*(1/(unit == EUnit.Inch ? 1.0 : 25.4));
 	// The displayed vector is (Y, Z, X) of the stored one, or (Y, Z) on a T2Axis system, where X
 	// is not shown. Inch shows 2 decimals, other units 3.
-	if (op.Owner.BMachine.BGSystem == EBGSystem.T2Axis) {
+	if (op.Owner.BMachine.BGSystem == BendMachine.EBGSystem.T2Axis) {
 		var v2 = new Vector2(v.Y, v.Z);
 		return v2.ToS(unit == EUnit.Inch ? 2 : 3);
 	} else {
@@ -92,9 +92,9 @@ public static bool SetBGRetractStr (this BendOp op, int nbg, int nvec, string s)
 	try {
 		var unit = op.Owner.Owner.Info.Unit;
 		Vector3 v;
-		if (op.Owner.BMachine.BGSystem == EBGSystem.T2Axis) {
+		if (op.Owner.BMachine.BGSystem == BendMachine.EBGSystem.T2Axis) {
 			var v2 = new Vector2(s)*(unit == EUnit.Inch ? 1.0 : 25.4);
-			v = v2;
+			v = (Vector3)v2;
 		} else {
 			v = new Vector3(s)*(unit == EUnit.Inch ? 1.0 : 25.4);
 		}

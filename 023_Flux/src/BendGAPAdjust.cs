@@ -21,7 +21,7 @@ internal class BendGAPAdjust
   bool          mSilent = true;
 
 
-  public BendGAPAdjust (Part part, EDoFlags flags)
+  public BendGAPAdjust (Part part, EDoFlags flags = 0)
   {
     mPart  = part;
     mTech  = part.BendTech;

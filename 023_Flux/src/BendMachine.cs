@@ -859,7 +859,7 @@ namespace Flux
 			get
 			{
 				if (!base.IsInstallable) return false;
-				if (ECell == Sheaf.EBendCell.NIL) return true;
+				if (ECell == Sheaf.EBendCell.None) return true;
 				return Permit.BendCell;
 			}
 		}
@@ -988,7 +988,7 @@ namespace Flux
 				case SH.RamVOpen:
 				case SH.RamPinchCorrect: show = !IsSyrerel; break;
 				case SH.BendNCPictures: show = NCExtension != "dlc"; break;
-				case SH.PickupGEOSide: show = ECell != Sheaf.EBendCell.NIL; break;
+				case SH.PickupGEOSide: show = ECell != Sheaf.EBendCell.None; break;
 				case SH.BG1Variant:
 				case SH.BG2Variant: show = HasBGVariants; break;
 				case SH.ACBLParkPosition: show = HasACBLaser; break;
@@ -1044,7 +1044,7 @@ namespace Flux
 
 		public bool IsSubtreeValid(string path)
 		{
-			if (path.EndsWith(".Cell") && (ECell == Sheaf.EBendCell.NIL)) return false;
+			if (path.EndsWith(".Cell") && (ECell == Sheaf.EBendCell.None)) return false;
 			return true;
 		}
 

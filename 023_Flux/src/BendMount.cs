@@ -57,7 +57,7 @@ namespace Flux
 
         public BendMount Clone( BendSetup owner, double dx = 0, bool withoutACB = false )
         {
-            var mount = new BendMount( owner, mTool, mPieces, mMountPt.Move( dx ), IsFlipped )
+            var mount = new BendMount( owner, mTool, mPieces, mMountPt.Move( dx, 0, 0 ), IsFlipped )
             { mSensorName = mSensorName, _sensorXPos = _sensorXPos?.ToArray() };
             if( withoutACB && mount.HasGauging )
             {
@@ -938,7 +938,7 @@ namespace Flux
             return mount;
         }
 
-        public static BendMount Compose( BTool tool, BendSetup setup, BendMount replacing, double flength, EMountFlags flags )
+        public static BendMount Compose( BTool tool, BendSetup setup, BendMount replacing, double flength, EMountFlags flags = 0 )
         {
             var mount = ComposeImp( tool, setup, replacing, flength, flags );
             // With infinite inventory, an unacceptable first result is retried from a test
@@ -1284,8 +1284,8 @@ namespace Flux
             }
             // The mount is moved so that both insert spans share a centre.
             var delta = GetInsertSpan( other ).Mid - GetInsertSpan( this ).Mid;
-            if( !delta.IsZero( 0.001 ) )
-                MountPt = MountPt.Move( delta );
+            if( !((double)delta).IsZero( 0.001 ) )
+                MountPt = MountPt.Move( delta, 0, 0 );
 
             // this fix mount point for tiny piece where we can't just copy insert spans
             // validate against OverTakeLengthTests.B3()
@@ -1404,7 +1404,7 @@ namespace Flux
                     var range = pair.GetRange( material );
                     if( strict && !( thickness > range.Thickness.Min - 0.1 && thickness < range.Thickness.Max + 0.1 ) )
                         continue;
-                    if( strict && !angles.Any( a => range.Angle.Contains( ( a.IntAngle ).R2D().Round() ) ) )
+                    if( strict && !angles.Any( a => range.Angle.Contains( ( a.IntAngle ).R2D().Round( 0 ) ) ) )
                         continue;
                     sensors.Add( pair );
                 }
@@ -1443,7 +1443,7 @@ namespace Flux
                 {
                     var len = pieces.Sum( a => a.Length );
                     // A segment's flip is the mount's flip combined with its pieces' flip.
-                    var mount = new BendMount( Setup, Tool, pieces, mp.Move( len / 2 ), IsFlipped ^ bmp.IsFlipped );
+                    var mount = new BendMount( Setup, Tool, pieces, mp.Move( len / 2, 0, 0 ), IsFlipped ^ bmp.IsFlipped );
                     if( pieces.Any( a => a.Kind == BTool.EPiece.Gauging ) )
                         mount.SensorPair = SensorPair;
                     ret.Add( mount );

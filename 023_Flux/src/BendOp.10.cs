@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 using System;
 using System.Collections.Generic;
 using Flux.Hula;
@@ -304,7 +305,7 @@ namespace Flux
                 {
                     // Uncovered die length up to the larger of BendToolShorterBy and 2.5 is
                     // tolerated; e.g. BendToolShorterBy 1 leaves gaps of 2.5 allowed.
-                    double overhang = Math.Max(BendToolShorterBy, 2.5) + 1e-6;
+                    double overhang = Math.Max(Settings.BendToolShorterBy, 2.5) + 1e-6;
                     List<DRange> spans = UnmergedXSpans.Select(a => a.Translated(MappingPt.X)).ToList();
                     foreach (BendMount mount in DieMounts) DRange.Subtract(spans, mount.XSpan);
                     // Half-tandem setups never report die span errors.
@@ -916,12 +917,12 @@ namespace Flux
                     }
                     // Each punch mount is widened by the tolerance plus 1; robotic setups whose
                     // first punch has both ears get 3.5 instead.
-                    bool err = Uncovered(Math.Max(BendToolShorterBy, 2.5) + 1);
+                    bool err = Uncovered(Math.Max(Settings.BendToolShorterBy, 2.5) + 1);
                     if (err&&Owner.Robotic&&PunchMounts.Length!=0)
                     {
                         if (PunchMounts[0].HasLeftEar && PunchMounts[0].HasRightEar)
                         {
-                            err = Uncovered(Math.Max(BendToolShorterBy, 2.5) + 3.5);
+                            err = Uncovered(Math.Max(Settings.BendToolShorterBy, 2.5) + 3.5);
                         }
                     }
                     Set(EBStatus.PunchSpan, err && !Owner.IsHalfTandem);

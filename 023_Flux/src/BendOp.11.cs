@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 #nullable disable
 namespace Flux
@@ -291,10 +292,10 @@ namespace Flux
                 // Only sheets that already exist are refreshed. Missing ones are built later with
                 // the new process frame.
                 if (_zeroPoseSheet != null)
-                    Owner.ApplyToPoseSheet(SeqNo, 0, _zeroPoseSheet, adjustedPartFlip: true);
+                    Owner.ApplyToPoseSheet(SeqNo, 0, _zeroPoseSheet, iDontRecomputeLies: true);
 
                 if (_onePoseSheet != null)
-                    Owner.ApplyToPoseSheet(SeqNo, 1, _onePoseSheet, adjustedPartFlip: true);
+                    Owner.ApplyToPoseSheet(SeqNo, 1, _onePoseSheet, iDontRecomputeLies: true);
 
                 // Pose sheets are recomputed in place, not discarded. The loop runs from 0 to 100
                 // inclusive, so _centPoses needs 101 slots. Slot i is at fraction i/100, so slot
@@ -302,7 +303,7 @@ namespace Flux
                 for (int i = 0; i <= 100; ++i)
                 {
                     if (_centPoses[i] != null)
-                        Owner.ApplyToPoseSheet(SeqNo, i / 100d, _centPoses[i], adjustedPartFlip: true);
+                        Owner.ApplyToPoseSheet(SeqNo, i / 100d, _centPoses[i], iDontRecomputeLies: true);
                 }
 
                 if (_flexColliders0 != null)

@@ -19,6 +19,7 @@ namespace Flux
         [Flags]
         private enum ECrashTest : ulong
         {
+            None = 0,
             /// <summary>
             /// Bit 9 is used while bits 0 to 8 stay free.
             /// </summary>
@@ -74,6 +75,7 @@ namespace Flux
         [Flags]
         private enum EntFlag : byte
         {
+            None      = 0,
             Fixed     = 1 << 0,
             Deforming = 1 << 1,
             Ground    = 1 << 2,

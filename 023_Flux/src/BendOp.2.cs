@@ -117,7 +117,7 @@
         // Heights below twice the thickness count as zero. For example, with thickness 2, a height
         // of 3.5 becomes 0.
         if(hei<2*Owner.Thickness) hei=0;
-        return(hei+.5).Round();
+        return(hei+.5).Round(0);
       }
 
       public bool CanFlip => !IsZBend && !(IsHem && Owner.BMachine.ECell.IsBM5000());
@@ -305,13 +305,13 @@
         (BRobotPose bWP0,BRobotPose bWP1) GetPoses() => (new BRobotPose(this,EGripStage.Bending,0) { PartXfm=ZeroPoseSheet.XfmToMC}, new BRobotPose(this,EGripStage.Bending,1) { PartXfm=OnePoseSheet.XfmToMC });
       }
 
-      public bool CheckOrAdjustGripper(bool justCheck) {
+      public bool CheckOrAdjustGripper(bool justCheck = false) {
         // Grippers other than cup grippers are handled by the jaw check, which itself returns
         // false for any other kind.
         if(!(Owner.Cell.Gripper is BCupGrip bCupGrip)) return CheckOrAdjustJawGripper(justCheck);
         var res=false;
 
-        (var cs0,var cs1)=cmv();
+        (var cs0,var cs1)=GetBendingWristCSs();
         // guard against flipped grip, can happen after a flip before non-ground or due to autocheckor
         var badFlipped=(cs0.VecZ+cs1.VecZ).Normalized().Y<-0.05;
         if(badFlipped) {
@@ -320,7 +320,7 @@
           // Clearing mGripperArgs forces the arguments to be derived again from the new hold
           // transform.
           _gripperHoldXfm=GripperHoldXfmFlipped; mGripperArgs=null;
-          cs0=cmv().cs0;
+          cs0=GetBendingWristCSs().Item1;
         }
 
         // For BGripperS only the flip correction is applied.
@@ -347,11 +347,11 @@
               if(cs0.Org.Y<y) { angle=-1; break; }
               if(justCheck) return true;
               res=true;
-              cmw(i,cs,xyDelta);
-              cs0=cmv().cs0;
+              SetRotatedGripperHold(i,cs,xyDelta);
+              cs0=GetBendingWristCSs().Item1;
               if(minY>cs0.Org.Y) { minY=cs0.Org.Y; angle=i; }
             }
-            if(angle!=-1) cmw(angle,cs,xyDelta);
+            if(angle!=-1) SetRotatedGripperHold(angle,cs,xyDelta);
           }
           // do rest where cup is below wrist
           if(cs0.Org.Y>y && Math.Abs(cs0.VecZ.Z)>0.5 && !bProfileGrip) {
@@ -361,7 +361,7 @@
             Matrix3 hlnXfm;
             if(GripperPlane==(E3Thick)Owner.Model.Baseplane) hlnXfm=Owner.Model.ToHandleCS*bWP0.PartXfm;
             else hlnXfm=GripperPlane.ToHandleCS* ZeroPoseSheet[GripperPlane].Xfm*bWP0.PartXfm;
-            var gripDir=cmx(bWP0.TipToWrist,_gripperHoldXfm,hlnXfm,-Vector3.YAxis);
+            var gripDir=PickClosestAxis(bWP0.TipToWrist,_gripperHoldXfm,hlnXfm,-Vector3.YAxis);
             // The shift is the overshoot plus 1. For example, a wrist Y of 12 against a limit of
             // 10 moves the hold by 3 along gripDir.
             var cadj=gripDir*(cs0.Org.Y-y+1);

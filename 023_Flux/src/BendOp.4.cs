@@ -319,7 +319,7 @@ namespace Flux
       ycs0.Xform(xfm0); // Model global
       ycs1.Xform(xfm1);
       Matrix3 toOrg = default, fromOrg = default;
-      Matrix3.ToAndFrom(ycs0, ref toOrg, ref fromOrg);
+      Matrix3.ToAndFrom(ycs0, out toOrg, out fromOrg);
       ycs0 *= fromOrg;  // Model global on origin
       ycs1 *= fromOrg;
 
@@ -436,7 +436,7 @@ namespace Flux
           pt.Y = ht.HemPoint.Y - RadiusAt0 - th;
         }
       }
-      if (Owner.BMachine.ECell != EBCell.None) pt.Y -= 2;
+      if (Owner.BMachine.ECell != Sheaf.EBendCell.None) pt.Y -= 2;
       sheet.MappingPt = pt;
     }
 

@@ -413,7 +413,7 @@ namespace Flux
             // 0.01 is only reported and does not stop the projection.
             if (!MiscExtensions1.EQ(org.Z, org2.Z, 0.01))
             {
-                Debug.Suspicious(EDbg.OpMapBadProjection);
+                Debug.Suspicious((int)EDbg.OpMapBadProjection);
             }
 
             pa = (Point2)org;

@@ -121,7 +121,7 @@ namespace Flux {
 
          var ySpan = 100.0;
 
-         if (UsingSwivelHem && Geo.LineXLine(b, bullsEye, Geo.P2(22.0, 0), Geo.P2(22.0, ySpan), ref p_intersect)) {
+         if (UsingSwivelHem && Geo.LineXLine(b, bullsEye, Geo.P2(22.0, 0), Geo.P2(22.0, ySpan), out p_intersect)) {
             return p_intersect.Y - DieHeight + 195 - PunchHeight;
          }
 
@@ -136,7 +136,7 @@ namespace Flux {
                }
                : refMount.Tool.SplParams;
 
-            if (Geo.LineXLine(b, bullsEye, Geo.P2(refPt[1], 0), Geo.P2(refPt[1], ySpan), ref p_intersect)) {
+            if (Geo.LineXLine(b, bullsEye, Geo.P2(refPt[1], 0), Geo.P2(refPt[1], ySpan), out p_intersect)) {
                return (p_intersect.Y - refPt[2]) - DieHeight;
             }
          }
@@ -407,7 +407,7 @@ namespace Flux {
          // gauges cGauge is 1.5, giving offsets -1.5, -0.5, 0.5 and 1.5 times gWidth.
          var gWidth = Owner.BMachine.Gauges.Max(a => a.GapToNext) * 2;
          var cGauge = (Gauges.Length - 1) / 2.0;
-         var yDesired = Bound.YMax + 25;
+         double yDesired = Bound.YMax + 25;
          if (IsHem) {
             if (Setup != null) {
                yDesired = Math.Max(yDesired, Setup.DieYMax + 52);
@@ -477,7 +477,7 @@ namespace Flux {
          BGAdjusted = true;
 
          // test crash
-         var stg = new SFrame(this, EBPhase.GaugeRetract);
+         var stg = new SFrame(this, EBPhase.GaugeRetract, 0);
          // A step of -1 means the op has no gauge-retract frame, so the crash test falls back to
          // the first down-pinch frame.
          if (stg.Step == -1) {
@@ -536,7 +536,7 @@ namespace Flux {
 
          // With nStation of -1 every mount of the setup is considered; otherwise only that station
          // group. newSetup must be non-null here, either passed in or taken from Setup.
-         var mounts = nStation == -1 ? newSetup!.Mounts : newSetup!.StationGroups[nStation];
+         var mounts = nStation == -1 ? (IEnumerable<BendMount>)newSetup!.Mounts : newSetup!.StationGroups[nStation];
 
          var punches = mounts.Where(a => a.Tool is BPunch).Where(a => IsPunchAcceptable((BPunch)a.Tool) == EBATIssue.OK).ToList();
          var dies = mounts.Where(a => a.Tool is BDie).Where(a => IsDieAcceptable((BDie)a.Tool) == EBATIssue.OK).ToList();
@@ -617,8 +617,8 @@ namespace Flux {
                var itemPoint1 = itemCS.Org + itemCS.VecX;
                for (var i = 0; i < spans.Count; i++) {
                   var range = spans[i];
-                  var zPoint0 = range.Min.Along(itemPoint0, itemPoint1);
-                  var zPoint1 = range.Max.Along(itemPoint0, itemPoint1);
+                  var zPoint0 = ((double)range.Min).Along(itemPoint0, itemPoint1);
+                  var zPoint1 = ((double)range.Max).Along(itemPoint0, itemPoint1);
                   spans[i] = new(zPoint0.SnappedLieOn(socketPt0, socketPt1), zPoint1.SnappedLieOn(socketPt0, socketPt1));
                }
             }

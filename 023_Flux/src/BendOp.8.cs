@@ -346,7 +346,7 @@ namespace Flux
             return ret;
         }
 
-        public (EBPhase, double) GetCrashPhase(EBStatus crash)
+        public (EBPhase Phase, double Percent) GetCrashPhase(EBStatus crash)
         {
             var test = (ECrashTest)((ulong)crash & (ulong)ECrashTest.BG);
             // The phase order is built once and shared, since sOrderedPhases is static.

@@ -1,3 +1,5 @@
+using static Flux.MathNames;
+using static System.Double;
 using System;
 using System.Collections.Immutable;
 using System.Linq;
@@ -309,7 +311,7 @@ namespace Flux{
 							var desired=Owner.BendCalc.SuggestDieWidth(Owner.Thickness,Radius,IntAngle);
 							// d1 is the narrower V; the one whose width is closer to the suggested
 							// width is picked, and ties go to 2.
-							BDie d1=die, d2=die.Twin??die; if(d1.VWidth>d2.VWidth)Swap(ref d1,ref d2);
+							BDie d1=die, d2=die.Twin??die; if(d1.VWidth>d2.VWidth)BA.Swap(ref d1,ref d2);
 							mVNumber=Math.Abs(desired-d1.VWidth)<Math.Abs(desired-d2.VWidth)?1:2;
 				}}}return mVNumber;
 			}set{if(mVNumber==value)return;mVNumber=value;if(value!=0)Dirty(EBStatus.DieCrash|EBStatus.DieSpan|EBStatus.BGPunchCrash|EBStatus.BGDieCrash|EBStatus.BGDieWingCrash,EBDirty.UsedMounts);}}

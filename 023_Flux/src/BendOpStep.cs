@@ -1066,7 +1066,7 @@ internal class BendOpStep : BendSimStep, IBSimStep
       var hit = new Point2();
       // Meet the flange's outer face with the vertical line at Y 0 and give its height above the
       // die.
-      if (Geo.LineXLine(Geo.P2(0, dieHeight), Geo.P2(0, dieHeight + 1), p1, p2, ref hit))
+      if (Geo.LineXLine(Geo.P2(0, dieHeight), Geo.P2(0, dieHeight + 1), p1, p2, out hit))
         return hit.Y - dieHeight;
     }
 

@@ -629,7 +629,7 @@ internal class BendOpStepComputer : BStepComputer
 		pose.Tolerance=tolerance;
 
 		// Steps belong to the regrip when there is one, otherwise to this op.
-		mSteps.Add(BendOpStep.Make(mForRegrip??mOp,mOp,phase,mWaypoints,pose,mCSMount));
+		mSteps.Add(BendOpStep.Make((IBSimStage)mForRegrip??mOp,mOp,phase,mWaypoints,pose,mCSMount));
 	}
 
 	/// <summary>

@@ -250,7 +250,7 @@ public class BendSetup : INotifyPropChanged
 				double plen = tools[rowStep, 80].ToDouble();
 				string sequence = tools[rowStep, 120];
 				string mntBackTool = tools[rowStep, 130];
-				pieces.Add(new BTool.Piece(plen, (short)etype));
+				pieces.Add(new BTool.Piece((float)plen, (BTool.EPiece)etype));
 				len += plen;
 				rowStep++;
 			}
@@ -450,7 +450,7 @@ public class BendSetup : INotifyPropChanged
 							newadapter.MountPt = Geo.P3(newm.MountPt.X, 0, 0);
 					}
 
-					if (adapterFirst.CanFlip(mBMachine))
+					if (BToolExtensions.CanFlip(adapterFirst, mBMachine))
 						// set flip state to whatever mounted tool is
 						newadapter.IsFlipped = mount.IsFlipped;
 
@@ -503,7 +503,7 @@ public class BendSetup : INotifyPropChanged
 				var holder2 = BendMount.Compose(adapter2, this, null, (int)(tool1.Length + 0.5), EMountFlags.TryFullInventory);
 				holder2.IsPreview = isPreview;
 				holder2.MountPt = Geo.P3(tool1.MountPt.X, 0, 0);
-				if (adapter2.CanFlip(mBMachine))
+				if (BToolExtensions.CanFlip(adapter2, mBMachine))
 					holder2.IsFlipped = tool1.IsFlipped;
 
 				foreach (var newm in newMounts)
@@ -838,7 +838,7 @@ public class BendSetup : INotifyPropChanged
 					var xf = Geo.V3(m.MountPt.X + ch - 0.5, 0, m.MountPt.Z - m.Tool.Height);
 					var mat = Matrix3.Identity;
 					if (m.IsFlipped)
-						mat = Matrix3.Rotation(EAxis.Z, Util.Rad180);
+						mat = Matrix3.Rotation(EAxis.Z, Math.PI);
 					mat *= Matrix3.Translation(xf);
 
 					for (int i = 0; i < 2; i++)
@@ -1826,7 +1826,7 @@ public class BendSetup : INotifyPropChanged
 		{
 			var trackDie = bm.LockedMount;
 			if (trackDie != null)
-				if (trackDie.Tool.CanFlip(mBMachine))
+				if (BToolExtensions.CanFlip(trackDie.Tool, mBMachine))
 					if (trackDie.IsFlipped != bm.MountPt.Y < trackDie.MountPt.Y)
 						trackDie.IsFlipped = !trackDie.IsFlipped;
 		}
@@ -2040,7 +2040,7 @@ public class BendSetup : INotifyPropChanged
 		// this will take effect at the ISDBG
 		foreach (var bm in group)
 		{
-			if (bm.Tool.CanFlip(mBMachine) && bm.IsFlipped != ops[0].IsFlipped)
+			if (BToolExtensions.CanFlip(bm.Tool, mBMachine) && bm.IsFlipped != ops[0].IsFlipped)
 			{
 				bm.IsFlipped = !bm.IsFlipped;
 				// also flip y position of punch

@@ -10,7 +10,7 @@ namespace Flux
 
         private double mNumberSize;
 
-        public BendSetupThumbnailVM(BendSetup setup, double numberSize) : base(null)
+        public BendSetupThumbnailVM(BendSetup setup, double numberSize = 0) : base(null)
         {
             mSetup = setup;
             mNumberSize = numberSize;

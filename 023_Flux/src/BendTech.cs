@@ -498,9 +498,9 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
     }
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    public string BG1SAT => BMachine.GetSATModel(BG1Variant == EBGVariant.Default ? BendMachine.ESATModel.BG1Front : BendMachine.ESATModel.ExtBG1);
+    public string BG1SAT => BMachine.GetSATModel(BG1Variant == EBGVariant.Default ? BendMachine.ESATModel.BG1 : BendMachine.ESATModel.BG1_V1);
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    public string BG2SAT => BMachine.GetSATModel(BG2Variant == EBGVariant.Default ? BendMachine.ESATModel.BG2Rear : BendMachine.ESATModel.ExtBG2);
+    public string BG2SAT => BMachine.GetSATModel(BG2Variant == EBGVariant.Default ? BendMachine.ESATModel.BG2 : BendMachine.ESATModel.BG2_V1);
 
     /// <summary> Our bending cell. If you need the Xrefs, then use BMachine.CellTid. </summary>
     public BCellTech? Cell
@@ -2803,7 +2803,7 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
                         
                         if(ac.System == EACBSystem.Laser)
                         {
-                            if (ac.PrepSchedule != BPrepSchedule.Default)
+                            if (ac.PrepSchedule != default(ACBSettings.EPrepSchedule))
                             {
                                 w.Write("  Prep:{0}", ac.PrepSchedule);
                             }
@@ -2817,7 +2817,7 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
                                 }
                             }
 
-                            if (ac.RmvStrategy != ACBSettings.ERmvStrategy.Cold)
+                            if (ac.RmvStrategy != default(ACBSettings.ERmvStrategy))
                             {
                                 w.Write($"  Rmv:{ac.RmvStrategy}");
                             }
@@ -2894,7 +2894,7 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
                     w.WriteLine("  Status={0}", status);
                 }
 
-                if (op.CState != EBStatus.OK)
+                if (op.CState != EBCStatus.OK)
                 {
                     status = op.CState.ToString();
                     if (status != "OK")

@@ -470,7 +470,7 @@ namespace Flux
       if (!mMC0.DieValency.EQ(mc.DieValency))
         return false;
 
-      if (mUsesIAxis && mc.IAxisType == EBIAxisType.None)
+      if (mUsesIAxis && !mc.HasIAxis)
         return false;
 
       if (!tech.Inventory.Name.EqualsIC(mTL0))

@@ -216,7 +216,7 @@ namespace Flux {
       foreach (var entVM in mModel.Children.OfType<Entity3VM>()) 
         entVM.Shading = shading;
 
-      if (mTech.BMachine.IsCell7000 && mTech.BMachine.ECell==ECell._7000)
+      if (mTech.BMachine.IsCell7000 && mTech.BMachine.ECell==Sheaf.EBendCell.CELL7000)
         mChildren.Add(mTestVM = new BC7000TestVM(mTech));
 
       Update(iForce: true);
@@ -321,7 +321,7 @@ namespace Flux {
 
     void IModifySink.Modified(object obj) {
       // An out-of-range stage after an edit falls back to the default frame before redrawing.
-      if (!mTech.Frame.Stage.Between(0, mTech.Stages.Length-1))
+      if (!((double)mTech.Frame.Stage).Between(0, mTech.Stages.Length-1))
         mTech.Frame = default;
 
       Update();

@@ -235,9 +235,9 @@ namespace Flux
 					if (pm.Tool is BPunch &&
 					    !(pm.Length < 84.99) &&
 					    pm.GetPossibleSensorPairs(true, 1).Length != 0 &&
-					    !(from a in pm.Pieces
+					    !((from a in pm.Pieces
 						 where a.Kind != BTool.EPiece.LeftEar && a.Kind != BTool.EPiece.RightEar
-						 select a).Sum(delegate(BTool.Piece a) { return a.Length; }) < 25f)
+						 select a).Sum(delegate(BTool.Piece a) { return a.Length; }) < 25f))
 					{
 						var list2 = new List<BendOp>();
 						foreach (var op2 in mTech.Ops)

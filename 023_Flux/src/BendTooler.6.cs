@@ -282,7 +282,7 @@ namespace Flux
 
         private void ApplyUProfileRules()
         {
-            if (mTech.BMachine.ECell != BendMachine.EBCell.PressBrake)
+            if (mTech.BMachine.ECell != Sheaf.EBendCell.None)
             {
                 return;
             }

@@ -20,7 +20,7 @@ public partial class BendTooler
         // A null penalty list falls back to the default order. An empty array leaves every penalty
         // cost at zero.
         penalty ??= DefaultPenalty;
-        mRobotic = mTech.BMachine.ECell != ECell.None;
+        mRobotic = mTech.BMachine.ECell != Sheaf.EBendCell.None;
         // The first penalty in the list gets the highest cost, so the order of the array sets the
         // priority. A penalty missing from the array keeps a cost of zero.
         int cost = 256;

@@ -369,7 +369,7 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
         else if (ComputeTIO(mMirrored, UseTIOIfNoIslands ? 1 : 0)
                || !UseTIOIfNoIslands
                || mOuters.SelectMany(a => a.Steps.OfType<CLLaserCut>())
-                         .Any(a => a.Warnings != CLError.None))
+                         .Any(a => a.Warnings != CLLaserCut.EWarnings.None))
         {
             // Only the last outer entity is kept as the host for the partwise cuts, and the open
             // plines added earlier are removed from the drawing.
@@ -412,7 +412,7 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
                 {
                     if (clc.Type == CLLaserCut.EType.CommonLine || clc.Type == CLLaserCut.EType.Island)
                     {
-                        if (clc.Warnings == CLError.None)
+                        if (clc.Warnings == CLLaserCut.EWarnings.None)
                         {
                             // Whole-loop CLLaserCuts are swapped for PlineCuts on the path's
                             // entity, so that later steps refer to a stable pline.
@@ -1097,7 +1097,7 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
                     foreach (var a in steps)
                         base.Add(a);
 
-                    var cutEnt = new CutEntity(this, steps);
+                    var cutEnt = new CutEntity(this, steps, false);
 
                     if (cutEnt.IsClosedPline && cutEnt.IsCut)
                     {
@@ -1637,7 +1637,7 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
 					mat *= Matrix2.Mirror(center, center + Vector2.XAxis);
 				}
 
-				return mat * Matrix2.Rotation(Angle) * Matrix2.Translation(Pt);
+				return mat * Matrix2.Rotation(Angle) * Matrix2.Translation((Vector2)Pt);
 			}
 		}
 

@@ -10,7 +10,7 @@ namespace Flux {
 	/// A laser cut for commonline
 	/// </summary>
 	public class CLLaserCut : LaserPathCut {
-		public enum EType { Outer, Island, CommonLine, PartwiseStart, Partwise, ContinueAfterPrecut }
+		public enum EType { Outer, Island, CommonLine, PartwiseStart, Partwise, ContinueAfterPrecut, PartIslandWithGap, Free }
 
 		/// <summary>
 		/// path(0) and path(-1) are cutting segments.  StdApp(null) means there is no app or esc

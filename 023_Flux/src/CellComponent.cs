@@ -77,6 +77,7 @@ public class CellComponent : INotifyPropChanged
 		}
 
 	public ImmutableArray<string> CupTypes {
+		get => mCupTypes;
 		set {
 			if (!mCupTypes.SequenceEqual (value)) {
 				var cups = mCupTypes;
@@ -122,7 +123,7 @@ public class CellComponent : INotifyPropChanged
 
 	public bool HasSeparatorSheet {
 		get => Get (EFlags.SeparatorSheet);
-		init {
+		set {
 			if (Set (EFlags.SeparatorSheet, value))
 				RedoShading  ();
 			}
@@ -331,7 +332,7 @@ public class CellComponent : INotifyPropChanged
 			if (_item is BCupGrip cg and not BProfileGrip) {
 				var parts = new List<Mesh3> { cg.ProtoMech.Collider.ToMesh () };
 				foreach (var kv in cg.ProtoMech.Sockets)
-					parts.Add (new Collider (cg.Cup.Collider, Matrix3.Translation (kv.Value)).ToMesh ());
+					parts.Add (new Collider (cg.Cup.Collider, Matrix3.Translation ((Vector3)kv.Value)).ToMesh ());
 				_collider = [new Collider (parts)];
 				}
 			else if (_item is BDispenser)

@@ -83,7 +83,7 @@ namespace Flux {
     /**
      * Resolves it down to two PairedLoops (which are guarenteed to have equal number of full edges).
      */
-    public static (PairedLoop, PairedLoop, IReadOnlyList<ClosedLoop>)? ResolveConnectedLoopSet(IList<ClosedLoop> connectedLoopSet, IReadOnlyList<PairedLoop> loopLinks, SurfacesInfo sinfo){
+    public static (PairedLoop pairA, PairedLoop pairB, IReadOnlyList<ClosedLoop> enCov)? ResolveConnectedLoopSet(IList<ClosedLoop> connectedLoopSet, IReadOnlyList<PairedLoop> loopLinks, SurfacesInfo sinfo){
       (PairedLoop, PairedLoop, IReadOnlyList<ClosedLoop>)? result,resultRare;
       result = null;
       resultRare = null;

@@ -294,6 +294,10 @@ namespace Flux
     public C Xformed(double x, double y, double z)
       => Xformed(new Vector3(x, y, z));
 
+    /// <summary>Moved by a point taken as the offset from the origin.</summary>
+    public C Xformed(Point3 offset)
+      => Xformed((Vector3)offset);
+
     public C Xformed(Matrix3 xform)
     {
       C c = null;

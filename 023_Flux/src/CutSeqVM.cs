@@ -210,14 +210,14 @@ namespace Flux
                     {
                         Lux.Layer = ELayer.CutPathsOffHint;
                         Lux.DrawPline(ci.TD0.AppProfile.Xformed(atom.Xfm));
-                        TraceCutVM.DrawPiercePt(atom.Start, ci.Pierce, 10.0, withAutojointMarker: true);
+                        TraceCutVM.DrawPiercePt(atom.Start, ci.Pierce, 10.0, disabled: true);
                     }
                     else if (!atom.Flags.HasFlag(CutAtom.EFlags.SuppressApproachNano))
                     {
                         Lux.Layer = ELayer.CutPathsOffMain;
                         Lux.Color = ci.CC.GetUIColor();
                         Lux.DrawPline(ci.TD0.AppProfile.Xformed(atom.Xfm));
-                        TraceCutVM.DrawPiercePt(atom.Start, ci.Pierce, 10.0, withAutojointMarker: false);
+                        TraceCutVM.DrawPiercePt(atom.Start, ci.Pierce, 10.0, disabled: false);
                     }
                 }
             }
@@ -305,7 +305,7 @@ namespace Flux
                     Lux.Layer = ELayer.CutPathsTravelHTPingPong;
                 }
                 Lux.Draw(EDraw.StripLines, _routingPoints);
-                Lux.DrawCosmeticArrows(_routingPoints, includeEnds: true);
+                Lux.DrawCosmeticArrows(_routingPoints, strip: true);
             }
         }
 

@@ -154,7 +154,7 @@ namespace Flux
                 }
 
             // Write out blocks for dimensions
-            var dims = dwg.Entities.OfType<E2Dimension>().Where(d => d.DimType != E2Dimension.EType.NullDim);
+            var dims = dwg.Entities.OfType<E2Dimension>().Where(d => d.DimType != E2Dimension.EKind.Default);
             foreach (var ed in dims)
             {
                 // The name *D{UID} matches the fallback name used in Save(E2Dimension) when the
@@ -231,7 +231,7 @@ namespace Flux
             // Picks the nearest of the 256 indexed colors by squared RGB distance. Black is
             // handled above so that it maps to 250 rather than to the nearest match.
             cidx = Enumerable.Range(0, 256)
-                .Select(a => DXFReader.ConvertACADColor(a))
+                .Select(a => DXFReader.ConvertACADColor(a, false, false))
                 .Select(a => Geo.P3((double)a.R, (double)a.G, (double)a.B).DistToSq(Geo.P3((double)r, (double)g, (double)b)))
                 .ToArray().ClosestIndex(0.0);
 
@@ -358,7 +358,7 @@ namespace Flux
                     {
                         double ang1 = seg.Center.AngleTo(seg.A);
                         double ang2 = seg.Center.AngleTo(seg.B);
-                        if (seg.IsCCW) { while (ang2 < ang1) ang2 += Math.Tau; } else { while (ang2 > ang1) ang2 -= Math.Tau; }
+                        if (seg.IsCCW) { while (ang2 < ang1) ang2 += (2 * Math.PI); } else { while (ang2 > ang1) ang2 -= (2 * Math.PI); }
                         // The DXF bulge is tan(sweep/4), signed by direction. A CCW quarter arc
                         // sweeps π/2, so the bulge is tan(π/8) ≈ 0.414214. The loops above unwrap
                         // ang2 so that the sweep has the arc's own sign and stays under one full
@@ -437,7 +437,7 @@ namespace Flux
                 bname = $"*D{ed.UID}";
             Out("0|DIMENSION|8|" + ed.Layer.Name + "|2|" + bname);
 
-            if (ed.DimType == E2Dimension.EType.NullDim)
+            if (ed.DimType == E2Dimension.EKind.Default)
                 return;
 
             // Annotation text

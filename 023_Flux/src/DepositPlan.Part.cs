@@ -34,7 +34,7 @@ public partial class BDepositPlan
 
 		internal Part( // Used when loading for real
 			BDepositPlan plan, in CoordSystem dropCS, in CoordSystem restCS, double height,
-			Vector2 stagger, bool useRegrip, bool separator)
+			Vector2 stagger, bool useRegrip, bool separator = false)
 		{
 			mPlan = plan;
 			mDropCS = dropCS;

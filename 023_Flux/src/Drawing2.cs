@@ -1,3 +1,5 @@
+using static Flux.MathNames;
+using static Flux.MiscExtensions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,6 +16,14 @@ namespace Flux
        public string? GetName(SH sh) { return null; }
        public bool GetRange(SH sh, ref double min, ref double max) { return false; }
        public List<object>? GetValues(SH sh) { return SheafEditFilter.GetValuesImp(sh); }
+
+      /// <summary>Record codes of a part drawing in the binary MPDG format (see MPDGReader.LoadPart).</summary>
+      public enum ECodeType
+      {
+         CODEEnd, CODESheetData, CODEPartInfo, CODELayer2, CODEPunchTurretMounting, CODEPoint2E, CODEPartEstimates,
+         CODEPartOrgInfo, CODEPline2E, CODEBendLine2E, CODECirclePunch, CODELinePunch, CODEArcPunch, CODEGridPunch,
+         CODEPlineCut,
+      }
 
       private double mArea;
       private object _agentState;
@@ -627,7 +637,7 @@ namespace Flux
                   return false;
                var eq = ea switch
                {
-                  E2Pline aa when eb is E2Pline ba => aa.Pline.SimilarTo(ba.Pline, false) != null,
+                  E2Pline aa when eb is E2Pline ba => aa.Pline.SimilarTo(ba.Pline, false, 1e-6) != null,
                   E2Bendline aa when eb is E2Bendline ba => EQ(aa.Radius, ba.Radius) && EQ(aa.Angle, ba.Angle),
                   E2Text aa when eb is E2Text ba => aa.Text == ba.Text,
                   _ => true

@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 namespace Flux
 {
     public class E3Flex : E3Thick
@@ -1285,7 +1286,7 @@ namespace Flux
             return cs;
         }
 
-        public CoordSystem GetTailCS(double lie)
+        public CoordSystem GetTailCS(double lie = 1)
         {
             // hot look ups
             if (_tailCS0Valid && lie.IsZero())
@@ -1555,10 +1556,10 @@ namespace Flux
                 var p0      = new Point2(0, y);
                 // The second point only sets the direction of a horizontal line at height y.
                 var p1      = new Point2(10, y);
-                if (!Geo.LineXLine(p0, p1, p00, p10, ref x0))
+                if (!Geo.LineXLine(p0, p1, p00, p10, out x0))
                     return null;
 
-                if (!Geo.LineXLine(p0, p1, p01, p11, ref x1))
+                if (!Geo.LineXLine(p0, p1, p01, p11, out x1))
                     return null;
                 
                 pts.Add(x0);

@@ -6,6 +6,8 @@ namespace Flux
 		/// Free is zero, the default for an unset field; the numbered models start at 1.
 		/// </summary>
 		Free,
+		/// <summary>Another name of Free, the unset value.</summary>
+		UNDEFINED = Free,
 
 		TBC5030_B27 = 1,
 		TBC5030_B33, 

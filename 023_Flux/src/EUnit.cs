@@ -5,5 +5,6 @@ namespace Flux
         // units of distance
         MM,						// metric
         Inch,
+        Metric = MM, Imperial = Inch,
     }
 }

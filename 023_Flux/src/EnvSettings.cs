@@ -12,19 +12,19 @@ namespace Flux
             : base(site)
         { }
 
-        [Skip]public ELanguage Language { get => Get(SH.Language); set => Set(SH.Language, value); }
-        [GroupNom(RU.UnitGroup)]public EUnit Unit { get => Get(SH.Unit); set => Set(SH.Unit, value); }
+        [Skip]public ELanguage Language { get => Get<ELanguage>(SH.Language); set => Set(SH.Language, value); }
+        [GroupNom(RU.UnitGroup)]public EUnit Unit { get => Get<EUnit>(SH.Unit); set => Set(SH.Unit, value); }
         /// <summary>
         /// Range attributes give minimum, maximum and an optional step. Here 1 to 6 decimals are
         /// allowed, with no step given.
         /// </summary>
         [Range(1,6)] public short UIDecimals { get => GetSH(SH.UIDecimals); set => Set(SH.UIDecimals, value); }
-        public short PickBox { get => Get(SH.PickBox); set => Set(SH.PickBox, value); }
+        public short PickBox { get => Get<short>(SH.PickBox); set => Set(SH.PickBox, value); }
         public bool CmdBarCaption { get => GetB(SH.CmdBarCaption); set => Set(SH.CmdBarCaption, value); }
         public bool UseExteriorAngle { get => GetB(SH.UseExteriorAngle); set => Set(SH.UseExteriorAngle, value); }
         [Skip]public string RecentMatl { get => GetS(SH.RecentMatl); set => Set(SH.RecentMatl, value); }
-        [Skip]public string[] MatlNames { get => Get(SH.MatlNames); set => Set(SH.MatlNames, value); }
-        [Skip]public double RecentThickness { get => Get(SH.RecentThickness); set => Set(SH.RecentThickness, value); }
+        [Skip]public string[] MatlNames { get => Get<string[]>(SH.MatlNames); set => Set(SH.MatlNames, value); }
+        [Skip]public double RecentThickness { get => Get<double>(SH.RecentThickness); set => Set(SH.RecentThickness, value); }
         [GroupNom(RU.Mochords)]public bool ReverseMouseWheel { get => GetB(SH.ReverseMouseWheel); set => Set(SH.ReverseMouseWheel, value); }
         /// <summary>
         /// A stored true is ignored on shop-floor permits; the setter still stores what it is
@@ -67,30 +67,30 @@ namespace Flux
         /// getter call can change stored settings. Callers always get at least one entry and never
         /// need a null check.
         /// </summary>
-        [Ordered] public EAppType[] ApproachTypes { get { var e = Get(SH.ApproachTypes); if(e == null || e.Length == 0) { e = new EAppType[] { EAppType.Zero }; Set(SH.ApproachTypes, e); } return e; } set => Set(SH.ApproachTypes, value); }
+        [Ordered] public EAppType[] ApproachTypes { get { var e = Get<EAppType[]>(SH.ApproachTypes); if(e == null || e.Length == 0) { e = new EAppType[] { EAppType.Zero }; Set(SH.ApproachTypes, e); } return e; } set => Set(SH.ApproachTypes, value); }
         public bool DwellAfterApproach { get => GetB(SH.DwellAfterApproach); set => Set(SH.DwellAfterApproach, value); }
         [Length][Range(0, 20, 0.5)] public float PreCutLength { get => GetF(SH.PreCutLength); set => Set(SH.PreCutLength, value); }
 
         [GroupNom(RU.ConstantCurrent)]
-        public EChooseCCBy ChooseCCBy { get => Get(SH.ChooseCCBy); set => Set(SH.ChooseCCBy, value); }
+        public EChooseCCBy ChooseCCBy { get => Get<EChooseCCBy>(SH.ChooseCCBy); set => Set(SH.ChooseCCBy, value); }
         public bool SlowerCCForConstrainedApproach { get => GetB(SH.SlowerCCForConstrainedApproach); set => Set(SH.SlowerCCForConstrainedApproach, value); }
 
-        public EOpenPlineProcess OpenPlineProcess { get => Get(SH.OpenPlineProcess); set => Set(SH.OpenPlineProcess, value); }
+        public EOpenPlineProcess OpenPlineProcess { get => Get<EOpenPlineProcess>(SH.OpenPlineProcess); set => Set(SH.OpenPlineProcess, value); }
         public bool BackCutOpenPlines { get => GetB(SH.BackCutOpenPlines); set => Set(SH.BackCutOpenPlines, value); }
         public bool MarkFormingFootprint { get => GetB(SH.MarkFormingFootprint); set => Set(SH.MarkFormingFootprint, value); }
         /// <summary>
         /// Carries no Range attribute, so the attributes put no limits on its length or values.
         /// </summary>
-        [Skip]public short[] PierceOrient { get => Get(SH.PierceOrient); set => Set(SH.PierceOrient, value); }
+        [Skip]public short[] PierceOrient { get => Get<short[]>(SH.PierceOrient); set => Set(SH.PierceOrient, value); }
 
         [Length][Info(9016)][Range(0, 200, 1)]public float StitchCutDist { get => GetF(SH.StitchCutDist); set => Set(SH.StitchCutDist, value); }
-        public ELevel Dynamics { get => Get(SH.Dynamics); set => Set(SH.Dynamics, value); }
+        public ELevel Dynamics { get => Get<ELevel>(SH.Dynamics); set => Set(SH.Dynamics, value); }
         public bool InnerCCW { get => GetB(SH.InnerCCW); set => Set(SH.InnerCCW, value); }
         public bool OuterCCW { get => GetB(SH.OuterCCW); set => Set(SH.OuterCCW, value); }
         [GroupNom(RU.CornerLooping)]
         [Info(9017)] public bool ApproachOverCenter { get => GetB(SH.ApproachOverCenter); set => Set(SH.ApproachOverCenter, value); }
-        public EPierce Pierce { get => Get(SH.Pierce); set => Set(SH.Pierce, value); }
-        public EPierce OpenContourPierce { get => Get(SH.OpenContourPierce); set => Set(SH.OpenContourPierce, value); }
+        public EPierce Pierce { get => Get<EPierce>(SH.Pierce); set => Set(SH.Pierce, value); }
+        public EPierce OpenContourPierce { get => Get<EPierce>(SH.OpenContourPierce); set => Set(SH.OpenContourPierce, value); }
         /// <summary>
         /// The Info argument is either an image name or a numeric help id; both forms occur in this
         /// file.
@@ -105,22 +105,22 @@ namespace Flux
         [Salient] public bool CornerDwell { get => GetB(SH.CornerDwell); set => Set(SH.CornerDwell, value); }
         [Salient][Time][Range(0, 100, 0.1)] public float CornerDwellTime { get => GetF(SH.CornerDwellTime); set => Set(SH.CornerDwellTime, value); }
         [Degree][Range(0, 180, 1)] public float NoCornerProcAngle { get => GetF(SH.NoCornerProcAngle); set => Set(SH.NoCornerProcAngle, value); }
-        public ECornerDetours CornerDetours { get => Get(SH.CornerDetours); set => Set(SH.CornerDetours, value); }
+        public ECornerDetours CornerDetours { get => Get<ECornerDetours>(SH.CornerDetours); set => Set(SH.CornerDetours, value); }
         /// <summary>
         /// DRange holds a pair of values; the single Range attribute gives the limits for it.
         /// </summary>
-        [Length][Range(0, 25, 0.1)] public DRange CornerRoundingRadius { get => Get(SH.CornerRoundingRadius); set => Set(SH.CornerRoundingRadius, value); }
-        [Length][Range(0, 25, 0.1)] public DRange CornerLoopingRadius { get => Get(SH.CornerLoopingRadius); set => Set(SH.CornerLoopingRadius, value); }
+        [Length][Range(0, 25, 0.1)] public DRange CornerRoundingRadius { get => Get<DRange>(SH.CornerRoundingRadius); set => Set(SH.CornerRoundingRadius, value); }
+        [Length][Range(0, 25, 0.1)] public DRange CornerLoopingRadius { get => Get<DRange>(SH.CornerLoopingRadius); set => Set(SH.CornerLoopingRadius, value); }
         /// <summary>
         /// Has no Range attribute, unlike its neighbours, so the attributes place no limit on the
         /// tolerance.
         /// </summary>
         [GroupNom(RU.SpecialProcessing), Length][Info("RoundingTolerance.png")] public float CornerRoundingTolerance { get => GetF(SH.CornerRoundingTolerance); set => Set(SH.CornerRoundingTolerance, value); }
         [Info("LoopDistance.png")][Length][Range(0,100, 1)] public float MaxLoopingExtension { get => GetF(SH.MaxLoopingExtension); set => Set(SH.MaxLoopingExtension, value); }
-        [Skip][GroupNom(RU.LaserMacros)] public ELaserMacro UseLaserMacros { get => Get(SH.UseLaserMacros); set => Set(SH.UseLaserMacros, value); }
+        [Skip][GroupNom(RU.LaserMacros)] public ELaserMacro UseLaserMacros { get => Get<ELaserMacro>(SH.UseLaserMacros); set => Set(SH.UseLaserMacros, value); }
         [Skip] public bool BreakThinMacro { get => GetB(SH.BreakThinMacro); set => Set(SH.BreakThinMacro, value); }
         [Skip] public float ThinMacroFactor { get => GetF(SH.ThinMacroFactor); set => Set(SH.ThinMacroFactor, value); }
-        [GroupNom(RU.CLCCont)] public ECLCStrategy CLCStrategy { get => Get(SH.CLCStrategy); set => Set(SH.CLCStrategy, value); }
+        [GroupNom(RU.CLCCont)] public ECLCStrategy CLCStrategy { get => Get<ECLCStrategy>(SH.CLCStrategy); set => Set(SH.CLCStrategy, value); }
         public bool UseTIOWhenNoIslands { get => GetB(SH.UseTIOWhenNoIslands); set => Set(SH.UseTIOWhenNoIslands, value); }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Flux
         [Length][Range(0, 25, .5)][Info(9019)] public float ScrapGridAppLength { get => GetF(SH.ScrapGridAppLength); set => Set(SH.ScrapGridAppLength, value); }
 
         public bool UsePieStrategy { get => GetB(SH.UsePieStrategy); set => Set(SH.UsePieStrategy, value); }
-        [Length][Range(0, 200, 1)] public DRange PieStrategyRange { get => Get(SH.PieStrategyRange); set => Set(SH.PieStrategyRange, value); }
+        [Length][Range(0, 200, 1)] public DRange PieStrategyRange { get => Get<DRange>(SH.PieStrategyRange); set => Set(SH.PieStrategyRange, value); }
         /// <summary>
         /// Given in degrees, not length; 3 to 180 degrees, so one slice can be up to half a turn.
         /// </summary>
@@ -139,11 +139,11 @@ namespace Flux
         [Time][Range(0, 10, 0.1)] public float PieWaitTime { get => GetF(SH.PieWaitTime); set => Set(SH.PieWaitTime, value); }
         [Length][Range(0, 50, 0.5)] public float PieRampDownLength { get => GetF(SH.PieRampDownLength); set => Set(SH.PieRampDownLength, value); }
 
-        [GroupNom(RU.Vaporization)] public EVaporization Vaporize { get => Get(SH.Vaporize); set => Set(SH.Vaporize, value); }
+        [GroupNom(RU.Vaporization)] public EVaporization Vaporize { get => Get<EVaporization>(SH.Vaporize); set => Set(SH.Vaporize, value); }
         [Length][Range(0, 25, 1)] public float VaporizePtRadius { get => GetF(SH.VaporizePtRadius); set => Set(SH.VaporizePtRadius, value); }
         [Info(9020)] public bool VaporizeMarking { get => GetB(SH.VaporizeMarking); set => Set(SH.VaporizeMarking, value); }
 
-        [GroupNom(RU.VaporizedSubpartMarking)] public TextMarkRule[] MarkingRules { get => Get(SH.MarkingRules); set => Set(SH.MarkingRules, value); }
+        [GroupNom(RU.VaporizedSubpartMarking)] public TextMarkRule[] MarkingRules { get => Get<TextMarkRule[]>(SH.MarkingRules); set => Set(SH.MarkingRules, value); }
         [GroupNom(RU.Forming)][Skip] public bool DivideOuterCutForForming { get => GetB(SH.DivideOuterCutForForming); set => Set(SH.DivideOuterCutForForming, value); }
         [Skip] public bool CutNotchesOutFirst { get => GetB(SH.CutNotchesOutFirst); set => Set(SH.CutNotchesOutFirst, value); }
 
@@ -164,8 +164,8 @@ namespace Flux
         { }
 
         [GroupNom(RU.PartProcessing)]
-        public ELaserProcessSeq LaserProcessSeq { get => Get(SH.LaserProcessSeq); set => Set(SH.LaserProcessSeq, value); }
-        public ELaserSeq LaserSeq { get => Get(SH.LaserSeq); set => Set(SH.LaserSeq, value); }
+        public ELaserProcessSeq LaserProcessSeq { get => Get<ELaserProcessSeq>(SH.LaserProcessSeq); set => Set(SH.LaserProcessSeq, value); }
+        public ELaserSeq LaserSeq { get => Get<ELaserSeq>(SH.LaserSeq); set => Set(SH.LaserSeq, value); }
         [Info(9021)] public bool PrePiercePartwise { get => GetB(SH.PrePiercePartwise); set => Set(SH.PrePiercePartwise, value); }
         [Skip] public bool FinalToolingTogether { get => GetB(SH.FinalToolingTogether); set => Set(SH.FinalToolingTogether, value); }
 
@@ -196,7 +196,7 @@ namespace Flux
         [Info(2659)] public bool HeadUpAtEndOfPartProg { get => GetB(SH.HeadUpAtEndOfPartProg); set => Set(SH.HeadUpAtEndOfPartProg, value); }
 
         [Skip] public bool BridgeCut { get => GetB(SH.BridgeCut); set => Set(SH.BridgeCut, value); }
-        [Skip][Length] public Size2 BridgeCutBlock { get => Get(SH.BridgeCutBlock); set => Set(SH.BridgeCutBlock, value); }
+        [Skip][Length] public Size2 BridgeCutBlock { get => Get<Size2>(SH.BridgeCutBlock); set => Set(SH.BridgeCutBlock, value); }
         [Skip][Length] public float BridgeWidth { get => GetF(SH.BridgeWidth); set => Set(SH.BridgeWidth, value); }
         [Skip][Length] public float MaxBridgeLength { get => GetF(SH.MaxBridgeLength); set => Set(SH.MaxBridgeLength, value); }
         [Skip] [Length] public float BridgeMinDistFromCorner { get => GetF(SH.BridgeMinDistFromCorner); set => Set(SH.BridgeMinDistFromCorner, value); }
@@ -222,15 +222,15 @@ namespace Flux
         [GroupNom(RU.ConstantCurrent)]
         public bool InnerCCW { get => GetB(SH.InnerCCW); set => Set(SH.InnerCCW, value); }
         public bool OuterCCW { get => GetB(SH.OuterCCW); set => Set(SH.OuterCCW, value); }
-        public EChooseCCBy ChooseCCBy { get => Get(SH.ChooseCCBy); set => Set(SH.ChooseCCBy, value); }
-        public ELaserProcessSeq LaserProcessSeq { get => Get(SH.LaserProcessSeq); set => Set(SH.LaserProcessSeq, value); }
+        public EChooseCCBy ChooseCCBy { get => Get<EChooseCCBy>(SH.ChooseCCBy); set => Set(SH.ChooseCCBy, value); }
+        public ELaserProcessSeq LaserProcessSeq { get => Get<ELaserProcessSeq>(SH.LaserProcessSeq); set => Set(SH.LaserProcessSeq, value); }
         /// <summary>
         /// Same key and range as the sheet-level StitchCutDist; the help id is not repeated here.
         /// </summary>
         [Length][Range(0, 200, 1)] public float StitchCutDist { get => GetF(SH.StitchCutDist); set => Set(SH.StitchCutDist, value); }
         [GroupNom(RU.CornerLooping)]
         public bool ApproachOverCenter { get => GetB(SH.ApproachOverCenter); set => Set(SH.ApproachOverCenter, value); }
-        public EPierce OpenContourPierce { get => Get(SH.OpenContourPierce); set => Set(SH.OpenContourPierce, value); }
+        public EPierce OpenContourPierce { get => Get<EPierce>(SH.OpenContourPierce); set => Set(SH.OpenContourPierce, value); }
         [GroupNom(RU.SpecialProcessing)]
         public bool CornerDwell { get => GetB(SH.CornerDwell); set => Set(SH.CornerDwell, value); }
         [Time][Range(0, 100, 0.1)] public float CornerDwellTime { get => GetF(SH.CornerDwellTime); set => Set(SH.CornerDwellTime, value); }
@@ -258,7 +258,7 @@ namespace Flux
         private LaserCondition mCond;
 
         [GroupNom(RU.Approach)]
-        [Ordered] public EAppType[] ApproachTypes { get { var e = Get(SH.ApproachTypes); if(e == null || e.Length == 0) { e = new EAppType[] { EAppType.Zero }; Set(SH.ApproachTypes, e); } return e; } set => Set(SH.ApproachTypes, value); }
+        [Ordered] public EAppType[] ApproachTypes { get { var e = Get<EAppType[]>(SH.ApproachTypes); if(e == null || e.Length == 0) { e = new EAppType[] { EAppType.Zero }; Set(SH.ApproachTypes, e); } return e; } set => Set(SH.ApproachTypes, value); }
         [Length][Range(0, 100, 0.1)][Info("ApproachLen.vdwg")] public float AppLength { get => GetF(SH.AppLength); set => Set(SH.AppLength, value); }
         [Length][Range(0, 25, 0.1)] public float AppRadius { get => GetF(SH.AppRadius); set => Set(SH.AppRadius, value); }
         [Degree][Range(-90, 90, 1)][Info("ApproachAng.vdwg")] public float AppAngle { get => GetF(SH.AppAngle); set => Set(SH.AppAngle, value); }
@@ -271,7 +271,7 @@ namespace Flux
         [Degree][Range(-90, 90, 1)][Info("EscAng.vdwg")] public float EscAngle { get => GetF(SH.EscAngle); set => Set(SH.EscAngle, value); }
 
         [GroupNom(RU.CornerLooping)]
-        public EPierce Pierce { get => Get(SH.Pierce); set => Set(SH.Pierce, value); }
+        public EPierce Pierce { get => Get<EPierce>(SH.Pierce); set => Set(SH.Pierce, value); }
         /// <summary>
         /// Has no Range attribute here, while the sheet-level copy limits it to 0 to 100.
         /// </summary>
@@ -280,13 +280,13 @@ namespace Flux
 
         [GroupNom(RU.SpecialProcessing)]
         [Degree][Range(0, 180, 1)] public float NoCornerProcAngle { get => GetF(SH.NoCornerProcAngle); set => Set(SH.NoCornerProcAngle, value); }
-        public ECornerDetours CornerDetours { get => Get(SH.CornerDetours); set => Set(SH.CornerDetours, value); }
+        public ECornerDetours CornerDetours { get => Get<ECornerDetours>(SH.CornerDetours); set => Set(SH.CornerDetours, value); }
 
         /// <summary>
         /// Has no Length or Range attributes, unlike the sheet-level copy, so these values get no
         /// unit or limits in this class.
         /// </summary>
-        public DRange CornerRoundingRadius { get => Get(SH.CornerRoundingRadius); set => Set(SH.CornerRoundingRadius, value); }
-        public DRange CornerLoopingRadius { get => Get(SH.CornerLoopingRadius); set => Set(SH.CornerLoopingRadius, value); }
+        public DRange CornerRoundingRadius { get => Get<DRange>(SH.CornerRoundingRadius); set => Set(SH.CornerRoundingRadius, value); }
+        public DRange CornerLoopingRadius { get => Get<DRange>(SH.CornerLoopingRadius); set => Set(SH.CornerLoopingRadius, value); }
     }
 }

@@ -15,6 +15,55 @@ public class ExportBendMC
     Dir = "";
   }
 
+  /// <summary>
+  /// Writes the machine as a folder that ImportBendMC reads back: bmachine.ini plus the model files
+  /// of each mechanism. resetJAsDrawn folds the drawn joint offsets into the geometry shifts first.
+  /// </summary>
+  public void ExportTo(string folder, bool resetJAsDrawn)
+  {
+    Dir = folder;
+    Directory.CreateDirectory(Dir);
+    using (var s = OpenRead($"mc:{BM.IdN}/mechanism.curl"))
+      M = Mechanism.LoadFrom(s, $"mc:{BM.IdN}/");
+    if (resetJAsDrawn)
+      ResetJAsDrawn();
+    string iniFile = Combine(Dir, "bmachine.ini");
+    if (File.Exists(iniFile))
+      File.Delete(iniFile);
+    Ini = new IniFile(iniFile, "MacData");
+    OutputMacData();
+    OutputNCCode();
+    OutputMechanism("Frame", false, Color32.White.ToString());
+    OutputMechanism("Frame2", true, Color32.White.ToString());
+    OutputMechanism("Frame3", true, Color32.White.ToString());
+    OutputMechanism("DieBed", false, Color32.White.ToString());
+    OutputMechanism("DieRail", false);
+    OutputMechanism("HemTable", true);
+    OutputMechanism("DieBed2", true, Color32.White.ToString());
+    OutputMechanism("DieRail2", true);
+    OutputMechanism("Beam", false);
+    OutputMechanism("Beam2", true);
+    OutputBGSystem();
+    OutputClamps();
+    OutputBendGuard();
+    OutputMechanism("BendGuardCover", true);
+    OutputACBDisk();
+    OutputACBLaser();
+    if (BM.HasACBLaser)
+    {
+      OutputMechanism("ACBLaserF", true);
+      OutputMechanism("ACBLaserR", true);
+      OutputMechanism("ACBLaserRail", true, Color32.White.ToString());
+    }
+    OutputMechanism("SSRail", true, Color32.White.ToString());
+    OutputMechanism("SSWagon", true, Color32.White.ToString());
+    OutputMechanism("SSTable", true);
+    OutputMaterials();
+    OutputToolMap();
+    OutputSATFiles();
+    RemoveDuplicates();
+  }
+
   const int Version = 1;
   readonly BendMachine BM;
   Mechanism M;

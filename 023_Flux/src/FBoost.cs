@@ -608,7 +608,7 @@ public class FBoost {
 			if (!t.AltToolGroup.IsBlank()) mOut.Set("Group", t.AltToolGroup);
 			if (!t.ToolGroup.IsBlank()) mOut.Set("LegacyGroup", t.ToolGroup); //Data Management & whiteboard might need this, too
 			mOut.Set("MaxLoad", t.MaxLoad).Set("CanFlip", t.CanFlip).Set("ShortName", t.ShortName);
-			if(t.SplFlavor != ELookUp.ProgNorm) { mOut.Set("SplFlavor", t.SplFlavor); mOut.Set("SplParams", t.SplParams.ToCSV()); }
+			if(t.SplFlavor != BTool.ESplFlavor.None) { mOut.Set("SplFlavor", t.SplFlavor); mOut.Set("SplParams", t.SplParams.ToCSV()); }
 			if (t is BPunch P) {
 				mOut.Set("Radius", P.Radius).Set("Angle", P.Angle).Set("TopValency", P.TopValency);
 				if (P.IsCoining) mOut.Set("Coining", 1);
@@ -927,7 +927,7 @@ public class FBoost {
 			for (int i = 0; i < MAXINSTANCES; i++) {
 				Instance inst = GetInstance(access, i);
 				if (inst.PID == 0) {
-					inst.PID = pid; inst.JobId = jobid; inst.Interactive = interactive.B2I();
+					inst.PID = pid; inst.JobId = jobid; inst.Interactive = interactive ? 1 : 0;
 					string mx = $"Flux-Boost-Mutex-{pid}"; if (!Mutex.TryOpenExisting(mx, out mMutex)) mMutex = new Mutex(false, mx);
 					SetInstance(access, inst, i); return;
 				}
@@ -1128,7 +1128,7 @@ public class FBoost {
 	private List<Msg> mMsgs = new List<Msg>();
 
 	private ELanguage GetLanguage(string str) => 
-		Enum.TryParse<ELanguage>(str, true, out ELanguage lang) ? lang : str.ToUpper() == "JA" ? ELanguage.JP : BA.DeveloperMC ? ELanguage.EN : ELanguage.XC;
+		Enum.TryParse<ELanguage>(str, true, out ELanguage lang) ? lang : str.ToUpper() == "JA" ? ELanguage.JP : BA.DeveloperMC ? ELanguage.EN : ELanguage.Unk;
 	private EUnit GetUnit(string str) => str.ToUpper() == "INCH" ? EUnit.Inch : EUnit.MM;
 	private Part.EFlags GetGAPFlags(string str) => str.ToUpper() switch {
 		"KEEP2D" => Part.EFlags.GAPHonorFlat,

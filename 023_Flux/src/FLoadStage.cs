@@ -1,3 +1,4 @@
+using static Flux.BA;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -343,9 +344,12 @@ public class FLoadStage : FSimStage
         get
         {
             var pal = mTech.QPalletPart;
-            return pal != null && pal.State != KB40Pallet.EError.None;
+            return pal != null && pal.State != KB40Pallet.EState.OK;
         }
     }
+
+    /// <summary>The pallet's state lines for the loaded part; empty without a pallet part.</summary>
+    public string ErrKB40LoadString => mTech.QPalletPart?.Error ?? "";
 
     public bool ErrNoPlier => RearPlierScore == 0;
     public double FirstSideTheta => Tech.FirstSide.Centering.Theta;
@@ -359,7 +363,7 @@ public class FLoadStage : FSimStage
         // change.
         get =>
             mFrontGauge ?? (mFrontGauge = new(this, 0, true, new(-3000, 0, 0), new(3000, 0, 0),
-                FoldGaugePos.EKind.Missing, 0));
+                FoldGaugePos.EKind.Missing, 0, 0));
         set
         {
             // Only a new angle or replacing a placeholder triggers the heavy invalidation; other
@@ -423,7 +427,7 @@ public class FLoadStage : FSimStage
             mBackGauge = sz.Gauges;
         else
             mBackGauge = new(this, theta, false, new(-1000, 0, 0), new(1000, 0, 0),
-                FoldGaugePos.EKind.Missing, 0);
+                FoldGaugePos.EKind.Missing, 0, 0);
         // Ergo centering depends on the back gauge, so it is cleared for rebuilding.
         mTech.ErgoCentering = null;
         Dirty();

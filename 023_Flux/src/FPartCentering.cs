@@ -714,7 +714,7 @@ public class FPartCentering {
 		Point2 crossPoint = default;
 		// This is where the gauger line through this shift crosses the rotated back line of the
 		// previous section; parallel lines give no cross point.
-		if (Geo.LineXLine(sectionShiftPt, gaugerLine1, backLine0, backLine1, ref crossPoint)) {
+		if (Geo.LineXLine(sectionShiftPt, gaugerLine1, backLine0, backLine1, out crossPoint)) {
 			double drift = section.Centering.GetRotorFraction(crossPoint.Rotate(-calcb));
 			// The cross point is taken only when its rotor fraction exceeds 0.8.
 			if (drift > 0.8)

@@ -159,7 +159,7 @@ namespace Flux
 			var prevCenter = center;
 
 			if (ps != null) prevCenter -= ps.CenterShift;
-			else prevCenter -= tech.Centering.ROffset;
+			else prevCenter -= (Vector2)tech.Centering.ROffset;
 
 			var startPos = prevCenter + s.CenterShift.Rotated(ptheta - theta);
 
@@ -178,7 +178,7 @@ namespace Flux
 			// The 0.1 rad slack favours the +Y candidate when both costs are nearly equal.
 			var pick1 = ang1Total < ang2Total + 0.1;
 
-			var c = ps?.CenterShift ?? tech.Centering.ROffset;
+			var c = ps?.CenterShift ?? (Vector2)tech.Centering.ROffset;
 			var d = s.CenterShift;
 
 			// A large shift (over 500, and 1.5 times the other) overrides the angle cost: its Y
@@ -206,7 +206,7 @@ namespace Flux
 			}
 
 			// Maps -PI to +PI so a half turn always comes out with one sign.
-			if (rotAngle1.EQ(-Math.PI, eps: 0.001)) rotAngle1 += Math.PI * 2;
+			if (rotAngle1.EQ(-Math.PI, 0.001)) rotAngle1 += Math.PI * 2;
 		}
 
 		public Vector2 CenterShift{

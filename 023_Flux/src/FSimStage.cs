@@ -333,10 +333,10 @@ public abstract class FSimStage : DorlaNiaStage, INotifyPropChanged
 	}
 
 	protected bool	Get( EFStatus flag )					=> (mStat & flag) != 0;
-	protected void	Set( EFStatus flag, bool error )
+	protected void	Set( EFStatus flag, bool value )
 	{
 		mValid |= flag;
-		if( error )
+		if( value )
 			mStat |= flag;
 		else
 			mStat &= ~flag;

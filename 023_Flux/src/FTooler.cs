@@ -202,6 +202,35 @@ namespace Flux {
 			mBases=mBases.Prioritized(a => !a.NeedsOverturn).ToList();
 		}
 
+		/// <summary>
+		/// For a model whose bends carry a user sequence (every flex numbered), keeps only the
+		/// sequencing variants that fold the flexes in the order of their numbers; false when
+		/// there is no such sequence or no variant follows it.
+		/// </summary>
+		private bool MakeUserDefinedSequence(Flux.Internal.FoldSeqRequest? request) {
+			if (mDoFlags.Has(EDoFlags.Ignore2DSeq)) return false;
+			if (mModel.Flexes.Any(a => a.SeqNo==0 && !a.IsPreOrPostBent)) return false;
+			List<E3Plane> vetoBasePlanes=new();
+			List<FTSolution> variants=mBases.SelectMany(a => a.MakeSequencingVariants(vetoBasePlanes)).ToList();
+			variants.RemoveIf(a => vetoBasePlanes.Contains(a.Base) || !FollowsSeqNos(a));
+			if (variants.Count==0) return false;
+			mBases=variants;
+			return true;
+		}
+
+		/// <summary>True when the valid ops, section by section, never go back to a lower sequence number.</summary>
+		private static bool FollowsSeqNos(FTSolution solution) {
+			int last=int.MinValue;
+			foreach (FTSection sec in solution.Sections) {
+				foreach (FTOp op in sec.ValidOps) {
+					int seq=op.Flexes.Min(a => (int)a.SeqNo);
+					if (seq<last) return false;
+					last=op.Flexes.Max(a => (int)a.SeqNo);
+				}
+			}
+			return true;
+		}
+
 		public E3Flex? GetMasterFlex(E3Flex flex) {
 			if (!mMasterFlexes.TryGetValue(flex,out E3Flex? ret)) {
 				foreach (E3Flex a in mModel.Flexes) {

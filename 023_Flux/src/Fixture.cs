@@ -98,7 +98,7 @@ namespace Flux
                     // Each crossing gets both plate ids. The X plate id is rotated a quarter turn
                     // and set beside the slot arm, so with a size of 10 and a lock length of 16 it
                     // sits at x + 3.3, y + 13.
-                    foreach (var c in Transform(xt, x + sz * 0.33, y + (sz + slotSz) / 2, Angle.PiOver2))
+                    foreach (var c in Transform(xt, x + sz * 0.33, y + (sz + slotSz) / 2, Constants.PiOver2))
                         yield return c;
 
                     var yt = yp.GetIdTextPlines(mMountBound, MountOffset);

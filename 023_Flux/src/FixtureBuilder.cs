@@ -16,7 +16,7 @@ namespace Flux
             this.Tech = tech;
             // Each shell is mapped into the mounted frame, so every section and bound below is in
             // mount coordinates.
-            mSections = tech.GetShells().Select((a) => new AlignedMeshSection(a.shells, a.xfm * tech.PartMountXfm))
+            mSections = tech.GetShells().Select((a) => new AlignedMeshSection(a.Surfaces, a.AssemblyXfm * tech.PartMountXfm))
                             .ToList();
         }
 
@@ -317,7 +317,7 @@ try {
             }
 
             // SUBTRACT
-            var plates = PlineBoolean.DoOperation(PlineBoolean.EOp.Difference, rects.ToArray()).ToList();
+            var plates = PlineBoolean.DoOperation(PlineBoolean.EOp.Subtract, rects.ToArray()).ToList();
             // A slot that splits the plate into pieces yields null.
             if (plates.Count != 1)
                 return null;
@@ -369,7 +369,7 @@ try {
                 plates.Add(Pline.MakeRectangle(new Bound2((ind), (uax))));
             }
 
-            return PlineBoolean.DoOperation(PlineBoolean.EOp.Difference, plates.ToArray()).First();
+            return PlineBoolean.DoOperation(PlineBoolean.EOp.Subtract, plates.ToArray()).First();
         }
 
         private static double ComputeSlotDepth(Bound2 mountBound, float mountOffset) {
@@ -421,7 +421,7 @@ try {
             };
             // The 4.5 radius matches the debug circles drawn in Build.
             plates.AddRange(avoidancePoss.Select((a) => Pline.MakeCircle(a, 4.5)));
-            return PlineBoolean.DoOperation(PlineBoolean.EOp.Difference, plates.ToArray()).First();
+            return PlineBoolean.DoOperation(PlineBoolean.EOp.Subtract, plates.ToArray()).First();
         }
     }
 }

@@ -444,7 +444,7 @@ public partial class FlatArranger : FlatTech, ICompositeFlatTech
         // back into the original gather order so callers see the same sequence each time.
         if (_entityMap.TryGetValue(tech, out var list))
         {
-            var list2 = list.Select(a => new CutEntity(a, deepRef: false)).ToList();
+            var list2 = list.Select(a => new CutEntity(a, retainRouting: false)).ToList();
 
             foreach (var ent in list2.SelectMany(a => a.AllInners).Concat(list2).OrderBy(a => a._gatherIndex))
                 yield return ent;
@@ -822,11 +822,11 @@ public partial class FlatArranger : FlatTech, ICompositeFlatTech
                 // part stays in place before rotation and translation.
                 if (mFlags.HasFlag(EFlags.MirroredHorizontally))
                 {
-                    var cen = Tech.Bound.Center;
+                    var cen = (Point2)Tech.Bound.Center;
                     mat *= Matrix2.Mirror(cen, cen + Vector2.XAxis);
                 }
 
-                return mat * Matrix2.Rotation(Angle) * Matrix2.Translation(Pt);
+                return mat * Matrix2.Rotation(Angle) * Matrix2.Translation((Vector2)Pt);
             }
         }
 
@@ -839,7 +839,7 @@ public partial class FlatArranger : FlatTech, ICompositeFlatTech
                 var mat = Matrix2.Translation(new Vector2(-Pt.X, -Pt.Y)) * Matrix2.Rotation(-Angle);
                 if (mFlags.HasFlag(EFlags.MirroredHorizontally))
                 {
-                    var cen = Tech.Bound.Center;
+                    var cen = (Point2)Tech.Bound.Center;
                     mat *= Matrix2.Mirror(cen, cen + Vector2.XAxis).GetInverse();
                 }
 

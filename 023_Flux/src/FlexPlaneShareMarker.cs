@@ -133,7 +133,7 @@ public class FlexPlaneShareMarker(Model3 model)
 			if (flex.IsShimFlex)
 				continue;
 			double flatLength = flex.FlatLength;
-			Matrix3 xflxToMC = flex.Socket * mPose[flex].XfmToMC;
+			Matrix3 xflxToMC = Matrix3.To(flex.Socket) * mPose[flex].XfmToMC;
 			foreach (Segment seg in flex.OuterTrims.SelectMany(a => a.Segs))
 			{
 				if (seg.IsCurved)
@@ -149,14 +149,14 @@ public class FlexPlaneShareMarker(Model3 model)
 						// Y is snapped to the exact socket line so small deviations do not carry
 						// into model coordinates.
 						Point2 a = seg.A.WithY(0), b = seg.B.WithY(0);
-						lwShared.Add(a * xflxToMC);
-						lwShared.Add(b * xflxToMC);
+						lwShared.Add((Point2)(a * xflxToMC));
+						lwShared.Add((Point2)(b * xflxToMC));
 					}
 					else if (seg.A.Y.EQ(flatLength, 0.001))
 					{
 						Point2 a = seg.A.WithY(flatLength), b = seg.B.WithY(flatLength);
-						wwShared.Add(a * xflxToMC);
-						wwShared.Add(b * xflxToMC);
+						wwShared.Add((Point2)(a * xflxToMC));
+						wwShared.Add((Point2)(b * xflxToMC));
 					}
 				}
 			}
@@ -164,8 +164,8 @@ public class FlexPlaneShareMarker(Model3 model)
 			int nContour = 0; // contour number where flange in a hole is *not* allowed
 			// The leeward result decides the flange-in-hole flag for both the windward planes and
 			// the flex.
-			bool isLwNoFiH = Mark(flex.Leeward, lwShared, ref nContour);
-			foreach (E3Plane plane in [.. flex.Windward.OfType<E3Plane>()])
+			bool isLwNoFiH = Mark((E3Plane)flex.Leeward, lwShared, ref nContour);
+			foreach (E3Plane plane in flex.Windward.OfType<E3Plane>().ToArray())
 			{
 				Mark(plane, wwShared, ref nContour);
 				if (!isLwNoFiH)

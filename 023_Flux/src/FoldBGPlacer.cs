@@ -72,7 +72,7 @@ namespace Flux
                if (site.TooDeep && site.AdjustGripYForGauging > 0)
                {
                   var last = sec.Ops.LastOrDefault (a => !a.IsSkipped);
-                  if (last != null && sec.GripType is FZCode.EGrip.Top or FZCode.EGrip.Bottom)
+                  if (last != null && sec.GripType is FZCode.EGrip.Std or FZCode.EGrip.Bottom)
                   {
                      // The inverse transform is worked out once and used again for every later
                      // TooDeep candidate in this call.
@@ -143,7 +143,7 @@ namespace Flux
 
          var op0 = sec.Ops[0];
          double gy = op0.GripperPos.Y + gdy;
-         if (sec.GripType == FZCode.EGrip.Top)
+         if (sec.GripType == FZCode.EGrip.Std)
          {
             float ymax = mMC.Grip.YMaxNoLift;
             // If the gripper would go past its no-lift Y limit, the grip is pulled back in machine
@@ -166,6 +166,31 @@ namespace Flux
          FoldSection side = mTech.FindSection (load.BackGauge.Theta) ?? mTech.FirstSide;
          bool ok = Place (side, index, forLoad: true);
          return ok;
+      }
+
+      /// <summary>
+      /// Collects the gauging sites of the section as posed at opState and ranks their pairs,
+      /// starting afresh each time.
+      /// </summary>
+      void Prepare (FoldSection sec, FoldOp opState)
+      {
+         mCEdge.Clear();
+         mFoul.Clear();
+         mSites.Clear();
+         mPairs.Clear();
+         mWalls.Clear();
+         mFloors.Clear();
+         mBG1Stroke = mBG.XStrokeL;
+         mBG2Stroke = mBG.XStrokeR;
+         GatherTopView (sec, opState);
+         GatherCornerSites();
+         GatherEdgeSites();
+         GatherFaceSites (sec);
+         GatherFingerSites();
+         GatherNotchSites();
+         GatherWallSites();
+         RemoveOutOfStrokeSites();
+         GatherSitePairs (sec);
       }
 
       public bool AutoPlace (FoldSection sec)

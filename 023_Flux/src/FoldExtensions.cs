@@ -20,6 +20,9 @@ namespace Flux
         /// </summary>
         public static bool NonStd(this EGrip grip) => grip != EGrip.Std && grip != EGrip.Rotor;
 
+        /// <summary>The status bits as a signed number, for bit arithmetic with long masks.</summary>
+        public static long Lower(this EFStatus status) => unchecked((long)status);
+
         public static bool IsTop(this EZBW zbw)
             => zbw is (EZBW.TopLeft or EZBW.TopRight or EZBW.TopBoth or EZBW.ExtTopRight or EZBW.ExtTopLeft);
 

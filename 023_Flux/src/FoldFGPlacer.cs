@@ -146,7 +146,7 @@ internal class FoldFGPlacer {
         loader.FrontGauge = new (loader,theta,true,
           new(-3000, 0,0),
           new( 3000, 0,0),
-          FoldGaugePos.EKind.Missing);
+          FoldGaugePos.EKind.Missing, 0, 0);
     }
   }
 
@@ -377,7 +377,7 @@ internal class FoldFGPlacer {
     // same site and kept.
     for ( var i = mSites.Count - 1; i >= 0; i-- ) {
       var s0       = mSites[i];
-      if ( s0.LowPriority && mSites.Any (s=> s0.Pt.Dist(s.Pt) is < 1.5 and > 0.01) ) {
+      if ( s0.LowPriority && mSites.Any (s=> s0.Pt.DistTo(s.Pt) is < 1.5 and > 0.01) ) {
         mSites.RemoveAt (i);
       }
     }
@@ -385,7 +385,7 @@ internal class FoldFGPlacer {
     for ( var i = mSites.Count - 1; i >= 0; i-- ) {
       var s0       = mSites[i];
       if ( s0.LowPriority || s0.Notch ) continue;
-      if ( mSites.Any( s=> s0.Pt.Dist(s.Pt) is < 1 and > 0.01) ) {
+      if ( mSites.Any( s=> s0.Pt.DistTo(s.Pt) is < 1 and > 0.01) ) {
         mSites.RemoveAt (i);
       }
     }

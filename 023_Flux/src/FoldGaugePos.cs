@@ -45,7 +45,7 @@ public partial class FoldGaugePos
 	/// Load-stage gauging is always front gauging at Z 0 with no retract, and takes its slack from
 	/// the tech's default operation settings.
 	/// </summary>
-	public		FoldGaugePos( FLoadStage load, double theta, Point2 left, Point2 right, bool notch ) : this(load, theta, true, left, right, notch ? EKind.Notch : EKind.Corner, 0, load.Tech.Settings.OpDefault.FGXSlack ) { }
+	public		FoldGaugePos( FLoadStage load, double theta, Point2 left, Point2 right, bool notch ) : this(load, theta, true, Geo.P3(left.X, left.Y, 0), Geo.P3(right.X, right.Y, 0), notch ? EKind.Notch : EKind.Corner, 0, load.Tech.Settings.OpDefault.FGXSlack ) { }
 	public		FoldGaugePos WithPos( Point3 left, Point3 right )		 => new(Stage,Theta,Front,left,right,Kind,Retract,Slack);
 
 	/// <summary>
@@ -257,5 +257,7 @@ public partial class FoldGaugePos
 		Notch,		// Notcher moves back to notch
 		Finger,
 		Missing = 99,
+		// Other names of the kinds above
+		Default = Corner, BGFingerB = Finger,
 	}
 }

@@ -704,7 +704,7 @@ namespace Flux
 		/// every right piece. For example, length 500 on a non-centred machine with no horns gives
 		/// [-160, 20, 160, 160]: the lengths add up to 500 while the signs record the side.
 		/// </summary>
-		public List<int> GetJawComposition(double length, bool leftHorn, bool rightHorn, bool enw = false)
+		public List<int> GetJawComposition(double length, bool leftHorn = false, bool rightHorn = false, bool enw = false)
 		{
 			List<int> left = new List<int>(), right = new List<int>();
 

@@ -95,7 +95,7 @@ public class FoldMachine7K : FoldMachine
         // 0 = no plier span in, 1 = one plier side in, 2 = both plier sides in
         var spans = RearPlierSpans;
         // Starts at the lowest Y and raises it to the highest edge crossing the plier span ends.
-        var py = pline.Bound.YMin;
+        double py = pline.Bound.YMin;
         foreach (var x in spans.SelectMany(a => new[] { a.Min, a.Max }))
         {
             // Vertical probe from -100 to 100 at each span end.

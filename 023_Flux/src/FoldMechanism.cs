@@ -299,7 +299,7 @@ namespace Flux
 		}
 
 		public static CMesh GetXExtrudedMesh(Pline[] plines,double length,double xmid = 0)
-		{	var m3 = Mesh3.MakeExtrusion(plines, length, true); //z min = 0 z max = length
+		{	var m3 = Mesh3.MakeExtrusion(plines, length, true, true); //z min = 0 z max = length
 			//rotate y+ by 90 so that z corresponding axis becomes x+, then rotate x+ by 90 so that y+ is facing front
 			//shift from 0..length to -l/2..l/2 and shift by xmid if non-zero
 			var xfm = Matrix3.Rotation(EAxis.YAxis, Math.PI / 2) * Matrix3.Rotation(EAxis.XAxis, Math.PI / 2) * Matrix3.Translation(xmid - length / 2, 0, 0);

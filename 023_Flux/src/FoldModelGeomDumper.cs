@@ -134,7 +134,7 @@ namespace Flux
 			int formId = form.ElemValueN("Id");
 			if (!mForms.TryGetValue(formId, out var mesh))
 			{
-				var builder = new SmoothMeshBuilder(mesh = new Mesh3());
+				var builder = new SmoothMeshBuilder(mesh = new Mesh3(), Matrix3.Identity);
 				var pts = form.Element("Vertices").Elements("string")
 					.Select(a => a.Value.SplitCSV(','))
 					.SelectMany(a => a)

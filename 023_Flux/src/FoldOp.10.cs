@@ -75,28 +75,28 @@ namespace Flux
 
                     switch (ms.Axis)
                     {
-                        case EAxis.X:
-                        case EAxis.X2:
+                        case FZCode.EAxis.X:
+                        case FZCode.EAxis.X2:
                             // X and X2 both shift the hub along negative Y, so a positive shift
                             // moves the hub back by that amount.
                             op.Hub1 = hub * Matrix3.Translation(0, -ms.Shift, 0);
                             break;
 
-                        case EAxis.R:
+                        case FZCode.EAxis.R:
                             op.Hub1 = hub * Matrix3.Translation(0, 0, ms.Shift);
                             break;
 
-                        case EAxis.Y:
+                        case FZCode.EAxis.Y:
                             // Y moves the jaw by the shift from its start height, not the hub or
                             // blade.
                             op.Jaw1 = org + ms.Shift;
                             break;
 
-                        case EAxis.BY:
+                        case FZCode.EAxis.BY:
                             op.Blade1 = bp.Move(0, 0, ms.Shift);
                             break;
 
-                        case EAxis.BX:
+                        case FZCode.EAxis.BX:
                             op.Blade1 = bp.Move(0, ms.Shift, 0);
                             break;
                     }

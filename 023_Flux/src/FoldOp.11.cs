@@ -230,7 +230,7 @@ namespace Flux
                 {
                     // The full crash test runs only when some crash flag is invalid. It refills
                     // mStat, and the filters below read mStat.
-                    CrashTest(ECrashTest.All, logView: false);
+                    CrashTest(ECrashTest.All);
                 }
                 // Only crash-type flags are copied from the cached mStat. The remaining flags
                 // below are recomputed on every read, so they cannot go stale in the cache.
@@ -384,7 +384,7 @@ namespace Flux
                 }
                 if (!IsValid(EFStatus.UJawCrash | EFStatus.LJawCrash | EFStatus.ENWCrash | EFStatus.ENWPlateCrash))
                 {
-                    CrashTest(ECrashTest.UJawPart | ECrashTest.LJawPart | ECrashTest.ENWPart | ECrashTest.ENWPlatePart, logView: false);
+                    CrashTest(ECrashTest.UJawPart | ECrashTest.LJawPart | ECrashTest.ENWPart | ECrashTest.ENWPlatePart);
                 }
                 // The overbend sub-flags are read through this aggregate IconExplosion2 bit, which
                 // CrashTest is expected to set together with them.
@@ -619,6 +619,36 @@ namespace Flux
             }
             base.Set(EFStatus.SpanTooShort, isTooShort);
             base.Set(EFStatus.SpanShort, isShort);
+        }
+
+        /// <summary>
+        /// The left and right ZBW carriers run on one beam, so the right mount may not reach more
+        /// than 1 past the left one (the limit the tooling places them with).
+        /// </summary>
+        private void CheckZBWOverrun()
+        {
+            var overrun = !FloatExtensions.IsNaN(ZBWLeft) && !FloatExtensions.IsNaN(ZBWRight) && ZBWRight < ZBWLeft - 1 - 0.01;
+            base.Set(EFStatus.ZBWOverrun, overrun);
+        }
+
+        /// <summary>
+        /// The left and right back gauges must stay inside their X strokes at both ends of every step.
+        /// </summary>
+        private void CheckBGStroke()
+        {
+            var bg = mTech.FMachine.BGData;
+            var bad = false;
+            foreach (FoldStep step in Steps)
+            {
+                for (int end = 0; end <= 1 && !bad; end++)
+                {
+                    Point2[] pos = step.BGaugePos(end);
+                    if (pos == null || pos.Length < 2)
+                        continue;
+                    bad = !bg.XStrokeL.Contains(pos[0].X) || !bg.XStrokeR.Contains(pos[1].X);
+                }
+            }
+            base.Set(EFStatus.BGStroke, bad);
         }
 
         private void CheckZBWSpans()

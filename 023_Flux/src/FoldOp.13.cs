@@ -97,7 +97,8 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
 		/// 1u &lt;&lt; 31 is written unsigned so the bit converts to the ulong value 2147483648
 		/// without becoming a negative int.
 		/// </summary>
-		RecenterAfter = 1u << 31 // To place when Haws out, should recentering be postponed to Haws retract among AssumedPhantomShape calints
+		RecenterAfter = 1u << 31, // To place when Haws out, should recentering be postponed to Haws retract among AssumedPhantomShape calints
+		UsesZBW = 1ul << 32	// cached: the op uses the ZBW tool
 	}
 
 	public enum ESkipReason
@@ -117,7 +118,10 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
 		BendInHole,
 		TooMuchTurn,
 		CantLift,
-		PartWouldFlip
+		PartWouldFlip,
+		Inapplicable,
+		Unnecessary,
+		Unavailable
 	}
 
 	/// <summary>

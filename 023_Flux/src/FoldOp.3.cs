@@ -231,7 +231,7 @@ namespace Flux
             if (!UsesZBWTool || !ErrZBWFrameCrash || FoldedBoundNearMC.ZMin < -.1)
                 return;
             // Try phases. If none crashes, then try no return
-            var phases = GetCrashPhase(ECrashTest.ZBWOrFrame, skipPre: true);
+            var phases = GetCrashPhase(ECrashTest.ZBWOrFrame, nullOK: true);
             if (phases is null)
                 return;
             if (phases.Item1 == EFPhase.ZBWBladeSlideEngage)
@@ -257,7 +257,7 @@ namespace Flux
                 }
                 // Crashes are tested again after the engage fix, because the remaining crash may
                 // now be in the disengage phase.
-                phases = GetCrashPhase(ECrashTest.ZBWOrFrame, skipPre: true);
+                phases = GetCrashPhase(ECrashTest.ZBWOrFrame, nullOK: true);
             }
             if (phases is not null && phases.Item1 == EFPhase.ZBWBladeSlideDisengage)
             {

@@ -7,7 +7,7 @@ namespace Flux;
 
 public sealed partial class FoldOp : FSimStage, ISheafSite
 {
-  public Tuple<EFPhase, double> GetCrashPhase(ECrashTest crash, bool nullOK) {
+  public Tuple<EFPhase, double> GetCrashPhase(ECrashTest crash, bool nullOK = false) {
     // Bits outside ECrashTest.All are dropped before testing, so the flags passed in can't ask for
     // tests CrashTest does not know.
     ECrashTest mask = crash & ECrashTest.All;
@@ -519,7 +519,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
         FoldMachine m = mTech.FMachine;
         FoldMachine.BladeData dm = IsDownFold ? m.LowerBlade : m.UpperBlade;
         Flux.Internal.FoldStep fs = _cPhase.Step;
-        Vector3 v = fs.BladePos(_cPhase.Lie);
+        Vector3 v = (Vector3)fs.BladePos(_cPhase.Lie);
         if (IsDownFold) {
           // The other blade is moved 0.5 away from the part in Z and 0.5 back in Y. This keeps
           // plain contact with the part from counting as a crash.
@@ -593,7 +593,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
         FoldMachine m = mTech.FMachine;
         FoldMachine.BladeData dm = IsDownFold ? m.UpperBlade : m.LowerBlade;
         Flux.Internal.FoldStep fs = _cPhase.Step;
-        Vector3 v = fs.BladePos(_cPhase.Lie);
+        Vector3 v = (Vector3)fs.BladePos(_cPhase.Lie);
         if (IsDownFold) {
           v.Z += m.BladeGapZ + 0.1;
         } else {

@@ -853,7 +853,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
   DorlaNiaCell[] _cells;
 
   double mAirGap = Double.NaN, mCustomAirGap = Double.NaN, _deduction = Double.NaN;
-  Single mENWPrebendAngle = Single.Pi / 4, _force = Single.NaN;
+  Single mENWPrebendAngle = (float)Math.PI / 4, _force = Single.NaN;
 
   Bound3 _flatBoundNearMC = Bound3.Empty, _flatBoundAboveBP = Bound3.Empty, _foldedBoundNearMC = Bound3.Empty, _foldedBoundAboveBP = Bound3.Empty;
 

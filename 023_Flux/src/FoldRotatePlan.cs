@@ -96,8 +96,7 @@ namespace Flux
             {
                 sh0 = (Vector2)tech.Centering.KB40Offset;
             }
-            return new FoldRotatePlan(tech, 0, a0, a1, sh0, sh1, hold0, hold1, Vector2.Nil)
-                .Self(zz => zz.mLoad = load);
+            return new FoldRotatePlan(tech, 0, a0, a1, sh0, sh1, hold0, hold1, Vector2.Nil) { mLoad = load };
         }
         
         public static FoldRotatePlan Make(FoldSection s0)
@@ -286,6 +285,11 @@ namespace Flux
         public double RotorY => FX.Cached(ref mRotorY, ComputeRotorY);
         
         public double RotorFinal => RotorY + mCen2Cen + mCen2Cen2;
+        /// <summary>
+        /// The share of the part length the rotor has to go through at the section start this plan
+        /// rotates into (the first op itself for a load plan); 1 without a rotor.
+        /// </summary>
+        public double RotorFraction => (mLoad != null ? mOp : mTech.Ops.Skip(mOp.SeqNo + 1).FirstOrDefault(a => !a.IsSkipped) ?? mOp).GetRotorFraction();
 
 
         void ComputeSingleRotation()

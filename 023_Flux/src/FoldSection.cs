@@ -1664,7 +1664,7 @@ namespace Flux
 			Point2 glif2 = glif.RadialMove(500, Constants.PIOver2 - old.Theta);
 
 			Point2 x = default;
-			if (!Geo.LineXLine(glif, glif2, gu, gu2, ref x)) return false;
+			if (!Geo.LineXLine(glif, glif2, gu, gu2, out x)) return false;
 
 			x = x.Move(-center.X, -center.Y).Rotate(cur.Theta);
 
@@ -1679,7 +1679,7 @@ namespace Flux
 				// the revert.
 				long curBefore = Ops[0].State.Lower() & (~(long)EFStatus.RotorWeak);
 				long prevBefore = (PrevSide.Ops.Final().State & EFStatus.AllErrors).Lower();
-				CenterShift = x;
+				CenterShift = (Vector2)x;
 				long curAfter = Ops[0].State.Lower() & (~(long)EFStatus.RotorWeak);
 				long prevAfter = (PrevSide.Ops.Final().State & EFStatus.AllErrors).Lower();
 				// The centre shift is reverted if it adds any error bit to this side's first op or
@@ -1825,7 +1825,7 @@ namespace Flux
 		internal static double YAtXZero(Segment seg)
 		{
 			Point2 x = default;
-			if (Geo.LineXLine(seg.A, seg.B, Point2.Zero, new Point2(0, 1), ref x)) return x.Y;
+			if (Geo.LineXLine(seg.A, seg.B, Point2.Zero, new Point2(0, 1), out x)) return x.Y;
 			return 0;
 		}
 
@@ -2383,6 +2383,8 @@ namespace Flux
 			}
 		}
 
+		public void ResetGripPosition() => ResetGripPosition(Point3.Nil);
+
 		public void ResetGripPosition(Point3 force, bool dontAdjust = false)
 		{
 			FoldOp fnOp = mOps.Last();
@@ -2717,9 +2719,9 @@ namespace Flux
 			{
 				if (data0.Vertical) continue;
 
-				double y = GetGripperYMax(new(data0.Bound.YMin - gd.Height, data0.Bound.YMin), data0.Bound.XMax);
+				double yMax = GetGripperYMax(new(data0.Bound.YMin - gd.Height, data0.Bound.YMin), data0.Bound.XMax);
 
-				Point2 t0 = Geo.P2(y, data0.Bound.YMin);
+				Point2 t0 = Geo.P2(yMax, data0.Bound.YMin);
 
 				if (!force.IsNil)
 				{

@@ -160,7 +160,7 @@ public sealed partial class FoldTech :
 
 		// The model may not have been unfolded yet, so we unfold it just to exclude any EModelErrors.
 		// Scratch and staples are likely to trigger, but they're no big deal for us.
-		if (fmc.Rotary && part.DoUnfold(EDoFlags.Default).IsOK)
+		if (fmc.Rotary && part.DoUnfold(EDoFlags.Default) == EResult.OK)
 		{
 			var d = part.Model.FoldedMesh.Bound.Diagonal;
 			if (fmc.Kind == FoldMachine.EKind.T7020 && d > 2640)
@@ -1562,7 +1562,7 @@ public sealed partial class FoldTech :
 	{
 		var prevError = int.MaxValue;
 		var r = new FTooler(this).DoTooling(flags, null);
-		if (r.IsOK)
+		if (r == EResult.OK)
 			prevError = ErrorCount;
 		return r;
 	}
@@ -1856,7 +1856,7 @@ public sealed partial class FoldTech :
 	private string MakeGEOX(string folder, string geoxname, string geoname, string mcname, bool blank, byte[] geoData, Matrix3 xfm, Point3 pos, Point2 corner)
 	{
 		// positions of the part in the machine for certain special cases
-		var ini = new IniFile(default, "");
+		var ini = new IniFile((string)null, "");
 		void PSet(string name, double value) =>
 			ini.Set("Position" + name, value.ToS(6));
 
@@ -2649,7 +2649,7 @@ public sealed partial class FoldTech :
 		set
 		{
 			var stage = value.Stage;
-			var step = Math.Max(value.Step, 0);
+			var step = Math.Max((int)value.Step, 0);
 			SimFrame = new FSimFrame((Internal.FoldStep)Stages[stage].ISteps[step], value.Lie);
 		}
 	}

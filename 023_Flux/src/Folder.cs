@@ -1307,7 +1307,7 @@ public class Folder
 				var xpt = default(Point2);
 				// Swaps when the two new edges would cross, so the polygon does not twist on
 				// itself.
-				if (Geo.LineSegXLineSeg(node2, node1, pt, node3, ref xpt))
+				if (Geo.LineSegXLineSeg(node2, node1, pt, node3, out xpt))
 					BA.Swap(ref node1, ref pt);
 
 				slice.Add(node1);
@@ -1618,7 +1618,7 @@ public class Folder
 													tPt0B.Pt.RadialMove(+0.05, ang0),
 													tPt1A.Pt.RadialMove(-0.05, ang1),
 													tPt1B.Pt.RadialMove(+0.05, ang1),
-													ref ptX))
+													out ptX))
 							{
 								// trim the other points to have some space!
 								if (ptX.DistTo(tPt0A.Pt) < ptX.DistTo(tPt0B.Pt))

@@ -9,7 +9,7 @@ namespace Flux
 	public abstract class GeometrySource
 	{
 		protected GeometrySource() { }
-		public abstract CMesh[] GetMeshes(string rootdir, bool crash);
+		public abstract CMesh[] GetMeshes(string rootdir = null, bool crash = false);
 		/// <summary>
 		/// Returns null when there is no separate collision geometry for this source.
 		/// </summary>
@@ -38,7 +38,7 @@ namespace Flux
 			var hz = mSize.Z/2;
 			// The extrusion starts at z=0 and rises by 2*hz, so the box is built around the origin
 			// in XY and then lifted to cz-hz to centre it in Z.
-			var m1 = Mesh3.MakeExtrusion(new[] {Pline.MakeRectangle(-hx, -hy, hx, hy)}, 2*hz, true);
+			var m1 = Mesh3.MakeExtrusion(new[] {Pline.MakeRectangle(-hx, -hy, hx, hy)}, 2*hz, true, true);
 			m1.Xform(Matrix3.Translation(cx, cy, cz-hz));
 			return new[] {m1.ToCMesh()};
 		}
@@ -51,6 +51,7 @@ namespace Flux
 
 		[Used]
 		FileGeometry() { }
+		public FileGeometry(string file)                                       : this(file, Vector3.Zero) { }
 		public FileGeometry(string file, Vector3 shift)                        : this(file, shift, Quaternion4.Identity) { }
 		public FileGeometry(string file, Vector3 shift, Quaternion4 rotate) {
 			mFile = file;
@@ -220,7 +221,7 @@ namespace Flux
 			});
 			// Turns the profile so the extrusion direction, local Z, runs along the machine X
 			// axis.
-			var rot = Matrix3.Rotation(EAxis.Y, DMath.HALFPI)*Matrix3.Rotation(EAxis.X, DMath.HALFPI);
+			var rot = Matrix3.Rotation(EAxis.Y, Math.PI / 2)*Matrix3.Rotation(EAxis.X, Math.PI / 2);
 			foreach(var span in mSpans) {
 				// Each span becomes its own solid, starting at span.Min and extruded for
 				// span.Length.

@@ -616,7 +616,7 @@ public class HoopsReader
       CAttributes eCreator = H.InheritCAttributes(father, pPart);
       if(eCreator.Show && !eCreator.Removed)
          {
-         Part part = H.GetPart(pPart);
+         Hula.Part part = H.GetPart(pPart);
          // Parts are shared by id, so a part referenced several times is built into one block and
          // then inserted again with each placement's transform.
          if(!mBlockMap.TryGetValue(part.PId, out Block3? blk))
@@ -899,7 +899,7 @@ public class HoopsReader
       // 1000 via the unit factor.
       xfm = Matrix3.Scaling(mTessScale) * xfm;
       var meshes = new List<HMesh>();
-      Tess3D tess = H.GetTess3D(pTessBase);
+      Hula.Tess3D tess = H.GetTess3D(pTessBase);
       var coord = tess.Coord;
       var norml = tess.Normal;
 

@@ -33,7 +33,7 @@ public interface IBSimStep : DorlaNiaStep
 	/// </summary>
 	ImmutableArray<float> RegripStnPos { get; }             // this is the same for all steps in a bend
 	double DispenserLift(double lie);            // where's the Z on the dispenser servo?
-	BRobotPose RobotPose(double lie);            // joint angles & gripper pos
+	BRobotPose RobotPose(double lie = 1);            // joint angles & gripper pos
 	Point3 SSTablePos(double lie);
 	ImmutableArray<bool> LeakyCups { get; }
 	/// <summary>

@@ -17,6 +17,8 @@ namespace Flux
   public sealed class IGESReader
   {
     static readonly Encoding sASCII = Encoding.ASCII;
+    /// <summary>Distance within which four points count as lying in one plane.</summary>
+    const double PlanarTol = 1e-3;
 
     private CancellationToken mCancel;
     private readonly Model3 Model;
@@ -699,7 +701,7 @@ namespace Flux
             var v = ((IGSPoint)Data[cyl.Vertex]).Pt;
             var d = ((IGSVector)Data[cyl.Direction]).Vec;
             Vector3 v2 = default, v3 = default;
-            Geo.GetBasisVectors(d, ref v2, ref v3);
+            Geo.GetBasisVectors(d, out v2, out v3);
             return new Cylinder(v, v + d, v + v2 * cyl.Radius, cl);
           }
           Warning("Unsupported Cylinder in MakeTrimmedSurface");
@@ -726,7 +728,7 @@ namespace Flux
           if (gn != null && gn.IsLine)
           {
             var line = new Point3[] { ln.Start, ln.End, gn.Start, gn.End };
-            if (Geo.ArePlanar(line))
+            if (Geo.ArePlanar(line, PlanarTol))
             {
               var v = MakeContours(curv, ECSpace.WCS);
               var vc = TryMakeCylinderOrCone(v);
@@ -754,7 +756,7 @@ namespace Flux
           ss.Scale(this);
           if (ss.Nurb.IsPlanar)
           {
-            var uu = -Geo.GetNormal(ss.Nurb.GetCorners());
+            var uu = -Geo.GetNormal(ss.Nurb.GetCorners(false));
             var nu = MakeFlatSurface(MakeContours(curv, ECSpace.WCS), uu);
             if (nu != null) return nu;
             return new Plane(new Contour3[] { ss.Nurb.GetEdgeCurves() }, uu);
@@ -782,7 +784,7 @@ namespace Flux
           var c1 = MakeCurve(rs.Curve1, ECSpace.WCS).Wrap();
           var c2 = MakeCurve(rs.Curve2, ECSpace.WCS).Wrap();
           var strl = new Point3[] { c1.Start, c1.End, c2.End, c2.Start };
-          if (c1.IsLine && c2.IsLine && Geo.ArePlanar(strl))
+          if (c1.IsLine && c2.IsLine && Geo.ArePlanar(strl, PlanarTol))
           {
             var v1 = MakeContours(curv, ECSpace.WCS);
             return MakeFlatSurface(v1, Geo.GetNormal(strl));
@@ -793,7 +795,7 @@ namespace Flux
             var lv = TryMakeCylinderOrCone(ll);
             if (lv != null) return lv;
           }
-          var lx = new RepaSurface(new RuledSurface(c1, c2));
+          var lx = new RepaSurface(new RuledSurface(c1, c2), false, 1, 0, 1, 0);
           AddTrims(lx, curv);
           return lx;
         case Toroid:
@@ -804,7 +806,7 @@ namespace Flux
           // A RefDir of zero or less means none was given, so an arbitrary basis perpendicular to
           // the axis is used.
           if (tor.RefDir <= 0)
-            Geo.GetBasisVectors(a3, ref a1, ref a2);
+            Geo.GetBasisVectors(a3, out a1, out a2);
           else
             a1 = ((IGSVector)Data[tor.RefDir]).Vec;
           a1 = a1.Normalized();

@@ -566,7 +566,7 @@ namespace Flux
                 // Ordinary holes inside the part are not.
                 if (ep.Pline.IsOuter || ep.Layer.Use == Layer2.EUse.CutTooling || !outerBound.Contains(ep.Pline.Bound))
                 {
-                    ls.Add(new NestContour(ep.Pline, ep.Layer.Use == Layer2.EUse.CutTooling ? NestContour.EType.ForbidLower : NestContour.EType.Standard, offset, offsetAppPath, kerfWidth));
+                    ls.Add(new NestContour(ep.Pline, ep.Layer.Use == Layer2.EUse.CutTooling ? NestContour.EType.Tooling : NestContour.EType.PartOutline, offset, offsetAppPath, kerfWidth));
                     if (includeTooling)
                     {
                         foreach (var del in GetNestingPlines(ep))

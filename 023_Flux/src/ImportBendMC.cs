@@ -1159,11 +1159,11 @@ namespace Flux
                         // These display keys go only into the shading dictionary. They do not set
                         // saveSettings, so on their own they never write settings.curl.
                         if (BA.Convert<bool>(pair.Value))
-                            dic[AG.Sh.BDIERAIL] = EShading.Normal;
+                            dic[SH.ShowBDieRail] = EShading.Normal;
                         continue;
                     case "ShowBRam":
                         if (BA.Convert<bool>(pair.Value))
-                            dic[AG.Sh.BRAM] = EShading.Normal;
+                            dic[SH.ShowBRam] = EShading.Normal;
                         continue;
                 }
 

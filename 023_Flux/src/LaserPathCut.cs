@@ -9,6 +9,8 @@ namespace Flux
   {
     private BevelData mBD;
     private int mCCId = -1;
+    /// <summary>Per-step values stored as decal entries (pierce and escape dwells ...).</summary>
+    protected byte[] mDecalStore;
     private LaserCondition _CC;
 
     public LaserPathCut(E2Pline e2P, CutConfig config)

@@ -208,7 +208,7 @@ public sealed class Layout : FlatArranger
 		if( !Adapters.OfType<SheetSliceAdapter>().Any() )
 			new SheetSliceAdapter( this );
 		if( !Adapters.OfType<CLAdapter>().Any() )
-			new CLAdapter( this );
+			new CLAdapter( this, false );
 		if( mSheetMeasurePts.IsDefault )
 			mSheetMeasurePts= ImmutableArray.Create<SheetMeasurePt>();
 		_SheetSliceAdaptor= Adapters.OfType<SheetSliceAdapter>().FirstOrDefault();
@@ -676,7 +676,7 @@ public sealed class Layout : FlatArranger
 		if( parts == null )
 			return;
 		var gap= Settings.Nest.PartGap;
-		var x= Math.Max( SheetMargin.Left, ContentBound.XMax + gap );
+		double x= Math.Max( SheetMargin.Left, ContentBound.XMax + gap );
 		var y= SheetMargin.Bottom;
 		var width= 0.0;
 		foreach( var pt in parts )
@@ -698,7 +698,7 @@ public sealed class Layout : FlatArranger
 				x+= width;
 				width= 0;
 			}
-			Children.Add( new Placement( pt.CutTech, new Point2( x-b.XMin, y-b.YMin ) ) );
+			Children.Add( new Placement( pt.CutTech, new Point2( x-b.XMin, y-b.YMin ), 0 ) );
 			width= Math.Max( width, b.Width );
 			y+= b.Height + gap;
 		}
@@ -1323,7 +1323,7 @@ public sealed class Layout : FlatArranger
 					};
 					foreach( var pline in sheetSlice1 )
 					{
-						var pointInPlineTester= new PointInPlineTester( pline );
+						var pointInPlineTester= new PointInPlineTester( pline, 0.1 );
 						if( !PartPlacements.SelectMany( a => a.PartOutlines ).SelectMany( a => a.Discretize(0.5) ).Any( pointInPlineTester.Contains ) )
 							yield return pline;
 					}
@@ -1335,7 +1335,7 @@ public sealed class Layout : FlatArranger
 	{
 		var file= newFilePath??part.Info.FileName;
 		var tempJob= new NestJob( "", Config );
-		var np= tempJob.CheckAndAddPart( part: file ).Item1;
+		var np= tempJob.CheckAndAddPart( file, false ).Item1;
 		if( np.Part != null && (int)np.State >= 255 )
 		{
 			np.PrepTooling();
@@ -1354,7 +1354,7 @@ public sealed class Layout : FlatArranger
 		foreach( var (part,newFilePath) in parts )
 		{
 			var file= newFilePath??part.Info.FileName;
-			var np= tempJob.CheckAndAddPart( part: file ).Item1;
+			var np= tempJob.CheckAndAddPart( file, false ).Item1;
 			if( np.Part != null && (int)np.State >= 255 )
 			{
 				np.PrepTooling();
@@ -1877,7 +1877,7 @@ public sealed class Layout : FlatArranger
 		if( machine.Cut != null && lpp.HasPrePierce() )
 			keys.Add( CutAtom.ESort.Pierce );
 		if( AllSteps.OfType<SliceCut>().Any() )
-			keys.Add( cfg.Settings.Layout.Skeleton.SliceAtEnd ? CutAtom.ESort.SliceAtEnd : CutAtom.ESort.SliceBeforeSec );
+			keys.Add( cfg.Settings.Layout.Skeleton.SliceAtEnd ? CutAtom.ESort.SheetSlicingAtEnd : CutAtom.ESort.SheetSlicingAtStart );
 		if( lpp.HasPreMark() )
 		{
 			// put marking second to last because sec and slice could get proximity infinity below
@@ -2335,7 +2335,7 @@ public sealed class Layout : FlatArranger
 		{
 			// Index 0 of the problem is the start point and parts occupy 1..n. The start is
 			// skipped and indices are shifted back by one.
-			return new TSPSolver( this ).Sort( useWaypoints: true, mBeltFlags ).Skip( 1 ).Select( a => mParts[a-1] );
+			return new TSPSolver( this ).Sort( true, mBeltFlags ).Skip( 1 ).Select( a => mParts[a-1] );
 		}
 		public double DistBetween( int a, int b)
 		{

@@ -66,8 +66,8 @@ namespace Flux
       Lux.Layer = ELayer.OffcutHilit;
       foreach (var pt in Lay.MeasurePts) {
         switch (pt.Type) {
-          case SheetMeasurePt.EType.SqCornerOutside:
-          case SheetMeasurePt.EType.SqCornerInside:
+          case SheetMeasurePt.EType.OutsideCorner:
+          case SheetMeasurePt.EType.InsideCorner:
             var d1 = pt.GetCornerData().Item1;
             Lux.DrawPointMarker(d1, 16, 128, EPointMarker2D.Crosshairs);
             break;
@@ -182,7 +182,7 @@ namespace Flux
 
     internal static void DrawSlats(Layout lay) {
       Lux.Layer = ELayer.SupportPts;
-      Lux.DrawPointMarkers(CutLib.GetSupportingPins(lay.Bound, lay.Settings.Support), 3);
+      Lux.DrawPointMarkers(CutLib.GetSupportingPins(lay.Bound, lay.Settings.Support), 3, 24, EPointMarker2D.Circle);
     }
 
     /// <summary>

@@ -54,7 +54,7 @@ namespace Flux {
 			return c.TotalTime;
 		}
 
-		public double ComputeTraverseTime(Point2 start, Point2 end, bool headDown)
+		public double ComputeTraverseTime(Point2 start, Point2 end, bool headDown = false)
 		{
 			// With the head up, velocity and acceleration are left unlimited here, so only the
 			// axis limits apply. With the head down, the distance-regulation limits are used

@@ -6,7 +6,7 @@ using System.Linq;
 
 
 namespace Flux {
-	public class Machine : ISheafSite, ISheafEditFilter {
+	public partial class Machine : ISheafSite, ISheafEditFilter {
 		// ISheafEditFilter defaults (moved here from the interface)
 		public string? GetName(SH sh) { return null; }
 		public bool GetRange(SH sh, ref double min, ref double max) { return false; }

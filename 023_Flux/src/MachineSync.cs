@@ -1,3 +1,4 @@
+using Auswerfen = Flux;
 using System;
 using System.Collections.Generic;
 using System.IO;

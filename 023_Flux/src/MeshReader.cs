@@ -88,7 +88,7 @@ public class MeshReader {
 
 	//------------------------------------------------------------------------
 
-	public static (Model3,Model3) LoadMesh2(Stream stm, bool iShowSrc = false) {
+	public static (Model3 nocrash, Model3 crash) LoadMesh2(Stream stm, bool iShowSrc = false) {
 		Model3 model = null, crash = null;
 		try {
 			if (stm != null) {
@@ -116,7 +116,7 @@ public class MeshReader {
 
 	//------------------------------------------------------------------------
 
-	public static (Model3, Model3) LoadMesh2(string filename, bool iShowSrc = false) {
+	public static (Model3 nocrash, Model3 crash) LoadMesh2(string filename, bool iShowSrc = false) {
 		using (Stream stm = BA.OpenRead(filename)) {
 			return LoadMesh2(stm, iShowSrc);
 		}

@@ -9,6 +9,12 @@ namespace Flux
 {
   public static class MiscExtensions
   {
+    /// <summary>Tolerance of one millionth used by the size and overlap tests.</summary>
+    public const double eps1M = 1e-6, TOL = 1e-6;
+
+    public static bool EQ(double a, double b) => MiscExtensions1.EQ(a, b);
+    public static bool EQ(double a, double b, double tolerance) => MiscExtensions1.EQ(a, b, tolerance);
+
     /// <summary>
     /// Gets the english string for a given numeric String ID
     /// </summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Flux;

@@ -495,7 +495,7 @@ namespace Flux
         /// Caches the machine and cell geometry that does not change per frame. tech.Ents.Length
         /// sizes mDeforming, and Stage resizes it again if the entity count changes.
         /// </summary>
-        public NBendCrash(BendTech tech, bool robotic)
+        public NBendCrash(BendTech tech, bool robotic = false)
         {
             mMC = tech.BMachine;
             mDeforming = new bool[mcEnts = tech.Ents.Length];
@@ -672,7 +672,7 @@ namespace Flux
         /// Returns the phase and lie of the first crash matching the masks. EBPhase.Last means no
         /// crash.
         /// </summary>
-        public (EBPhase, double) GetCrashPhase(IBSimStage stage, EBStatus crash, EBCStatus ccrash)
+        public (EBPhase Phase, double Percent) GetCrashPhase(IBSimStage stage, EBStatus crash, EBCStatus ccrash = EBCStatus.OK)
         {
             var (_, _, ph, lie) = TestStageImp(stage, crash, ccrash, true);
             if (ph == EBPhase.Last)

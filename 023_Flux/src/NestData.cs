@@ -62,7 +62,7 @@ namespace Flux
             mKerfWidth = kerfWidth;
             // The half-bridge width is kept strictly positive (at least 1e-6) so the nest outline
             // is always offset by a nonzero amount.
-            mNOutline = mOwner.GetNestOutline(Math.Max(mHalfBridge * 2, 1e-6), mKerfWidth);
+            mNOutline = mOwner.GetNestOutline(Math.Max(mHalfBridge * 2, 1e-6), mKerfWidth, true, true);
             miNoPairedCells = iNoPairsReq;
 
             // With an empty outline the payloads, bias, discriminator and long-part setting are
@@ -74,7 +74,7 @@ namespace Flux
             mAccuratePayload = mOwner.Dwg.Area;
 
             var a = mNOutline.OriginalOutline.Bound;
-            if (roc == NestPart.ERotationConstraints.Full)
+            if (roc == NestPart.ERotationConstraints.Free)
                 mFuzzyPayload = mNOutline.OriginalOutline.OBBSize.Area;  // this is good default, with other options we might need to increase or decrease this amt
             else
                 mFuzzyPayload = a.Area;
@@ -467,8 +467,8 @@ namespace Flux
 
         IEnumerable<(NestCell cell, bool consider180)> GetPairCells(bool kw)
         {
-            // For constraints up to D181, the second part of a pair is the 180 degree copy.
-            var oneIsRotated = (int)mRoc <= (int)NestPart.ERotationConstraints.D181;
+            // For constraints up to D180Offset (181), the second part of a pair is the 180 degree copy.
+            var oneIsRotated = (int)mRoc <= (int)NestPart.ERotationConstraints.D180Offset;
             var extraBound = mNOutline.HalfBridgeOutline.Bound.Diagonal * 0.1;
             var outlineOne = oneIsRotated ? RotNOutline.HalfBridgeOutline : mNOutline.HalfBridgeOutline;
             var ptsOne = mNOutline.HalfBridgeOutline.RawPts.ToArray();
@@ -772,7 +772,7 @@ namespace Flux
         {
             // With Full rotation, every oriented bounding box is tried. Otherwise the axis box is
             // used, plus its quarter-turned form for D90, with the origin at the bottom-right.
-            if (Ang == (int)NestPart.ERotationConstraints.Full)
+            if (Ang == (int)NestPart.ERotationConstraints.Free)
                 return new OBBComputer(pts).Boxes;
             var bound = new Bound2(pts);
             var ret = new List<OBBox> { 

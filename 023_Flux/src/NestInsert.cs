@@ -11,7 +11,8 @@ namespace Flux
             Default,
             Single,
             Pair,
-            Filler
+            Filler,
+            RectArray
         }
 
         private NestPart mPart;

@@ -382,7 +382,7 @@ public partial class NestJob {
 			{
 				if (_insert == null)
 				{
-					_insert = new NestInsert(Part, Geo.P2(Pt.X, Pt.Y) + Map.Shift, Map.Angle, NestInsert.EKind.Filler, iCL: false);
+					_insert = new NestInsert(Part, Geo.P2(Pt.X, Pt.Y) + Map.Shift, Map.Angle, NestInsert.EKind.Filler, false);
 				}
 
 				return _insert;
@@ -966,7 +966,7 @@ public partial class NestJob {
 
 			// Only parts that are not components and that sheet-metalize and unfold cleanly are
 			// added.
-			if (model2 != null && model2.Category != Model3.ECategory.Component && item.DoSheetMetalize() == EDoFlags.Default && item.DoUnfold() == EDoFlags.Default)
+			if (model2 != null && model2.Category != Model3.ECategory.Component && item.DoSheetMetalize() == EResult.OK && item.DoUnfold() == EResult.OK)
 			{
 				NestPart nestPart = AddPart(item, item.Info.QtyInAssy);
 				item.Info.NestID = nestPart.UID;
@@ -1123,7 +1123,7 @@ public partial class NestJob {
 			}
 
 			ProgOutput progOutput = layout.Outputs.FirstOrDefault((ProgOutput a) => a.Kind == ProgOutput.EKind.LayoutCode);
-			if (progOutput != null && progOutput.Status == ProgOutput.EStatus.Ok)
+			if (progOutput != null && progOutput.Status == ProgOutput.EStatus.OK)
 			{
 				list.Add((layout, progOutput));
 			}
@@ -1287,14 +1287,14 @@ public partial class NestJob {
 			// Renests only patterns under 60% full, when a remnant width is set, with more than
 			// one part type and fewer than 100 parts; a renest result is kept only if it is 10%
 			// shorter and leaves at least the remnant width.
-			if (!(np.AccuratePayload / np.Sheet.UsableArea < 0.6) || !(minRemnantSheetWidth < float.MaxValue) || mParts.Count <= 1 || np.PartsOnSheet >= 100 || !np.Layout.Renest(batchMode: false, (NestPattern pattern) => pattern.LengthUsed < np.LengthUsed * 0.9 && Math.Max(pattern.Sheet.Size.X, pattern.Sheet.Size.Y) - pattern.LengthUsed > (double)minRemnantSheetWidth - 1E-06))
+			if (!(np.AccuratePayload / np.Sheet.UsableArea < 0.6) || !(minRemnantSheetWidth < float.MaxValue) || mParts.Count <= 1 || np.PartsOnSheet >= 100 || !np.Layout.Renest(spreadOut: false, (NestPattern pattern) => pattern.LengthUsed < np.LengthUsed * 0.9 && Math.Max(pattern.Sheet.Size.X, pattern.Sheet.Size.Y) - pattern.LengthUsed > (double)minRemnantSheetWidth - 1E-06))
 			{
 				// When no renest happened, parts are spread out only on patterns that leave less
 				// than a usable remnant strip.
 				if (spreadOutPartsOnLayout && !np.HasBevelContours && np.LengthUtilization < 0.98 && Math.Max(np.Sheet.Size.X, np.Sheet.Size.Y) - np.LengthUsed < (double)minRemnantSheetWidth - 1E-06 && !np.HasTwinline)
 				{
 					using LayoutSpacer layoutSpacer = new LayoutSpacer(np.Layout);
-					layoutSpacer.SpaceOutParts();
+					layoutSpacer.SpaceOutParts(true, true);
 				}
 
 				num += finishing / (double)patternsAdded;
@@ -1519,7 +1519,7 @@ public partial class NestJob {
 		{
 			// The Name attribute is written from the job name, not from the part.
 			XElement xElement2 = new XElement("Part", new XAttribute("Name", mName), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
-			foreach (Pline item in from a in mPart.Part.GetNestOutline().Contours
+			foreach (Pline item in from a in mPart.Part.GetNestOutline(0, 0, false, true).Contours
 				select a.Pline)
 			{
 				xElement2.Add(new XElement("Contour", new XAttribute("Data", item.ToString(6)), new XAttribute("IsOuter", (item.IsOuter != false) ? 1 : 0)));
@@ -1575,7 +1575,7 @@ public partial class NestJob {
 		nestPart.Quantity.Min = (nestPart.Quantity.Max = quantity);
 		nestPart.AutoSetRotationAndGrain();
 		mParts.Add(nestPart);
-		nestPart.FixPartMaterial(iDoAccureNoMatlCheck: true);
+		nestPart.FixPartMaterial(force: true);
 		return nestPart;
 	}
 
@@ -1732,7 +1732,7 @@ public partial class NestJob {
 			layers.Add(a.Layer);
 		});
 		drawing.Layers.AddRange(layers);
-		drawing.StitchEntities(iIncludeText: false);
+		drawing.StitchEntities(recursing: false);
 		Part part = new Part
 		{
 			Dwg = drawing
@@ -1869,14 +1869,14 @@ public partial class NestJob {
 		double val = Math.Min(Smallest.X, Smallest.Y);
 		foreach (NestInsert element in np.Elements)
 		{
-			List<Pline> list2 = element.Part.GetRotatedPlines(element.Angle, includeBevel: true, NestInHoles, val).ToList();
+			List<Pline> list2 = element.Part.GetRotatedPlines(element.Angle, iTooling: true, NestInHoles, val).ToList();
 			foreach (Vector2 pt in element.Pts)
 			{
 				list.AddRange(list2.Select((Pline a) => a.Clone().Move(pt)));
 			}
 		}
 
-		new PixelMap(list, Bridge / 2.0, Config.ReqSpaceAroundAppPath / 2.0, mOutside: true).Dump(path);
+		new PixelMap(list, Bridge / 2.0, Config.ReqSpaceAroundAppPath / 2.0, true, 2).Dump(path);
 	}
 
 	private bool GetPossibleInserts(NestPattern pattern, PixelMap sheetMap, NestPart part, List<FillerInsert> fis, ECorner startCorner, Bound2 bevelMachiningBound, bool iHasBevelMacBound, bool yFirstAlso = false)
@@ -2033,7 +2033,7 @@ public partial class NestJob {
 	public void LoadParts(bool doTooling = false)
 	{
 		// Layers are ignored while part files load.
-		using (new PropMemo(FX.IO, "IgnoreLayers", val: true))
+		using (new PropMemo(FX.IO, "IgnoreLayers", true))
 		{
 			for (int i = 0; i < mParts.Count; i++)
 			{
@@ -2653,7 +2653,7 @@ public partial class NestJob {
 				{
 					// From the 4 step on, freely rotating parts are limited to 90° so spreading
 					// stays orderly.
-					if (num3 == 4 && item.Rotate == NestPart.ERotationConstraints.None)
+					if (num3 == 4 && item.Rotate == NestPart.ERotationConstraints.Free)
 					{
 						item.Rotate = NestPart.ERotationConstraints.D90;
 					}

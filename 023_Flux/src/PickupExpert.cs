@@ -306,7 +306,7 @@ namespace Flux
 			return flag5;
 		}
 
-		public void PlaceGripperOnBlank(BCupGripConfig subg)
+		public void PlaceGripperOnBlank(BCupGripConfig subg = null)
 		{
 			if (subg != null)
 			{

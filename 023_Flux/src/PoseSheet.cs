@@ -83,7 +83,7 @@ public class PoseSheet
             // every call.
             mCollider ??= Collider.Empty;
          }
-         return new(mCollider, xfm: Xfm * suffix);
+         return new(mCollider, Xfm * suffix);
       }
       public Mesh3 Mesh
       {
@@ -110,10 +110,10 @@ public class PoseSheet
 
       public void 
       PWatch(PropChangedHandler handler, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) 
-         => this.BasicPWatch(ref mPCHandler, handler, file, line);
+         => BA.PWatch(ref mPCHandler, handler, file, line);
       public void 
       PUnwatch(PropChangedHandler handler) 
-         => this.BasicPUnwatch(ref mPCHandler, handler);
+         => BA.PUnwatch(ref mPCHandler, handler);
       public void PFire(EProp prop) => mPCHandler.Fire(this, prop);
 
       internal int	FlexID = -1;
@@ -141,7 +141,7 @@ public class PoseSheet
       /// </summary>
       public Matrix3				Xfm = Matrix3.Identity;
    }
-   public PoseSheet(Model3 model, ETech tech, bool flat = false)
+   public PoseSheet(Model3 model, ETech tech = ETech.Model, bool flat = false)
    {
       Model = model;
       Tech = tech;
@@ -188,7 +188,7 @@ public class PoseSheet
       ProcessCS = CoordSystem.World * gripPlane.Xfm;
    }
 
-   public MassProps GetMassProps(Matrix3 xfmPost, double weight)
+   public MassProps GetMassProps(Matrix3 xfmPost, double weight = 1)
    {
       return new MassProps(GetPointsAndTris(xfmPost), 1) { Mass = (float)weight };
       IEnumerable<Point3f> GetPointsAndTris(Matrix3 xfmPost)
@@ -231,7 +231,7 @@ public class PoseSheet
    {
       var centerf = (Point3f)center;
       var distSq = EnumOuter(xfmPost).Max(a => a.DistToSq(centerf));
-      return Sqrt(distSq);
+      return Math.Sqrt(distSq);
    }
 
    public PoseSheet WithLies (IList<double> lies)

@@ -11,6 +11,8 @@ public abstract class PunchStep : CutStep {
 	private PTool			mTool;
 	private double			mToolAngle;
   public short			NSeg;
+  /// <summary>Height of the punch head over the sheet for this step, as the file gives it.</summary>
+  public float			ZLevel;
   
   /// <summary>
   /// The tool is set before the angle; subclasses may pass NaN as the angle when the tool rotates

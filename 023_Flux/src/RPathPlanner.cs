@@ -175,12 +175,12 @@ public class RPathPlanner {
         if (rp1.WristUp && rp2.WristUp && regrip.GripperPlane == regrip.GripperPlaneBefore) {
             var start = rp1.Released().LocalZMoved(-5);
             Add1(EBPhase.RegripRetract, start);
-            var s0 = start.XMoved(rp2.WristPt.X - rp1.WristPt.X).AvoidD180Rotate(start);
+            var s0 = start.XMoved(rp2.WristPt.X - rp1.WristPt.X).AvoidD180Rotate(start, null);
             Add1(EBPhase.Bending, s0);
             // Set after s0 is added, so the part is placed in its final position from this pose
             // on.
             s0.PartXfm = rp2.PartXfm;
-            var s1 = rp2.Released().GripperSane();
+            var s1 = rp2.Released().GripperSane(true);
             var s2 = s1.LocalZMoved(-mr2);
             Add1(EBPhase.RegripSwivel1, s2);
             Add1(EBPhase.RegripGrip, s1);
@@ -207,9 +207,9 @@ public class RPathPlanner {
             Add1(EBPhase.RegripWait + list1.Count - 1, t0);
             var t1 = ApproachAvoidingDie(rp2.Released(), mr2)[0]
                 .Moved(q * mg2)
-                .AvoidD180Rotate(t0);
+                .AvoidD180Rotate(t0, null);
             Add1(EBPhase.Bending, t1);
-            var t2 = rp2.Released().GripperSane();
+            var t2 = rp2.Released().GripperSane(true);
             var list2 = ApproachAvoidingDie(t2, mr2);
             // Rebuilt only for its count, so the approach phases follow on after the retract
             // phases.
@@ -221,7 +221,7 @@ public class RPathPlanner {
             #endregion
         }
 
-        list.AddRange(new BendOpStepComputer(op).BendToFinish(regrip, rp2.GripperSane()));
+        list.AddRange(new BendOpStepComputer(op).BendToFinish(regrip, rp2.GripperSane(true)));
 
         return list;
     }

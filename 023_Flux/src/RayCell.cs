@@ -127,6 +127,8 @@ namespace Flux
             TB8000_3000N_B36,
             TB8000_2000N_B36,
             TB8000_2000NT,
+            B23_5170_Long,
+            Table,
             _Last,
         }
 

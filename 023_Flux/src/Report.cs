@@ -16,7 +16,7 @@ namespace Flux;
 [HubModify] public sealed class Report : INotifyPropChanged, ISheafSite
 {
     object            _ambient;
-    public enum EView { Design, LiveDesign, Render }
+    public enum EView { Design, LiveDesign, Render, Designing = Design }
     EView             mView;
     string            mFilename;
     RISubreport       _subReport;

@@ -106,7 +106,8 @@ namespace Flux
 	{
 		None,
 		Horizontal,
-		Vertical
+		Vertical,
+		Nil = None
 	}
 
 
@@ -349,7 +350,9 @@ namespace Flux
 	 	LaserTooling,		//! The scrap geometry .. Use the scrap geometry to detect if its good for the laser tooling
 	 	Approach,
 	 	Escape,
-		PunchTooling
+		PunchTooling,
+		OuterCut,
+		InnerCut
    }
 
 	public enum EFGripper : int 
@@ -755,7 +758,7 @@ namespace Flux
 	/// </summary>
 	[Flags]
 	public enum EFeature : ulong {
-		Core = 1ul, Fold = 2ul, Bend = 4ul, Hoops = 8ul,
+		None = 0ul, Core = 1ul, Fold = 2ul, Bend = 4ul, Hoops = 8ul,
 		Laser = 16ul, Punch = 32ul, BendTSO = 64ul, BendCell = 128ul, Trial = 256ul,
 		Report = 512ul, CAD2D = 1024ul, Internal = 2048ul, Valdano = 4096ul, Batch = 8192ul,
 		UI = 16384ul, Developer = 32768ul,MachineDB = 131072ul, ForeignBTools = 524288ul, 
@@ -766,6 +769,8 @@ namespace Flux
 		GripperTool = 16777216ul,
 		ValdanoDemo = 33554432ul,
 	    API = 67108864ul,
+		/// <summary>The automation engine's own bit, which is the API bit.</summary>
+		Engine = API,
 		/// <summary>
 		/// All 64 bits, so it includes every feature and every bit not yet assigned.
 		/// </summary>
@@ -784,7 +789,8 @@ namespace Flux
 		FLAVOR_BENDVIEWER	 = Core | Bend | UI,
 		FLAVOR_TALDELOR		 = Report | CAD2D | UI | MachineDB | ForeignBTools | MaterialDB | FormDB,
 		FLAVOR_MIMERO		 = Core | Hoops | Laser | Report | CAD2D | Valdano | UI | MachineDB | MaterialDB | FormDB,
-		FLAVOR_SFSyrerel		 = Core | Bend | Hoops | Report | CAD2D | Valdano | Batch | UI | FormDB
+		FLAVOR_SFSyrerel		 = Core | Bend | Hoops | Report | CAD2D | Valdano | Batch | UI | FormDB,
+		FLAVOR_EASYPRO		 = Core | Hoops | Laser | Report | CAD2D | UI
 	};
 
 	/// <summary>
@@ -793,7 +799,7 @@ namespace Flux
 	/// </summary>
 	public enum EFlavor : int 
 	{
-		Dev, Flux, Valdano, Boost, Engine, ShopFloor, Taldelor, MimeRo, Viewer, SDK, OneCore
+		Dev, Flux, Valdano, Boost, Engine, ShopFloor, Taldelor, MimeRo, Viewer, SDK, OneCore, EasyPro
 	}
 
 

@@ -11,6 +11,7 @@ namespace Flux
 	{
 		public readonly ISheafSite Site;
 		protected Sheaf(ISheafSite site) { Site = site; }
+		protected Sheaf() { }
 		
 		/// <summary>
 		/// True when neither this level nor any nested sheaf stores a declared property directly in
@@ -100,7 +101,7 @@ namespace Flux
 
 				if(tok.Kind!=AuToken.EKind.Id)
 					throw new IOException("Expecting key");
-				string key=tok.Data;
+				string key=(string)tok.Data;
 				
 				// Peeks one token to tell a nested block from a value.
 				tok=au.Next();
@@ -129,7 +130,7 @@ namespace Flux
 		/// Reduced is -1, so default(ELevel) is Normal.
 		/// </summary>
 		public enum ELevel { Reduced=-1, Normal, High, };
-		public enum ELaserSeq { Partwise, PartwiseNative, InnerFirst, SortByCC };
+		public enum ELaserSeq { Partwise, PartwiseNative, InnerFirst, SortByCC, Any = Partwise };
 		public enum EErgoSide { Left, Right };
 		public enum EDeburrDir { CW, CCW, Skip };
 		public enum EHemPosition { Front, Rear, Center };
@@ -150,11 +151,14 @@ namespace Flux
 	DeltaB,
 	Curtain,
 	BendGuard,
+	DeltaT,
+	Guard = Box,
+	GuardStop = BoxStop,
  };
 		public enum ECornerDetours { None,Round,Loop,RoundLoop,LoopRound };
 		public enum ECornerSlugout { Never, Always, IfSheared };
 		public enum EFoldFGStrategy { Notch, Corner };
-		public enum EOpenPlineProcess { None, Mark, Cut, ByLayer };
+		public enum EOpenPlineProcess { None, Mark, Cut, ByLayer, NotProcessed = None };
 		public enum ETextProcess { ByLayer, Mark, Cut, None };
 		public enum EPtEntityImport { ImportAll, SkipPtOnPlines, SkipAll };
 		public enum EPtEntityToSkip { None, OnPlines, All };
@@ -168,8 +172,8 @@ namespace Flux
 		public enum ESheetLoad { Manual, WithPalletChanger, WithLiftMaster, WithLiftMasterSinglePallet, WithLiftMasterSort, WithLiftMasterSortExt };
 		public enum ESheetMeasure { DontMeasure, WithHeightRegulation };
 		public enum EAppType { Tangent, Normal, NormalRadius, [Skip] Dimple, Corner, Zero };
-		public enum EBendCalc { Default, KFactor };
-		public enum EBAMethod { Default,ReturnInUDP,ProductTilt,StaticAngle };
+		public enum EBendCalc { Default, KFactor, Automatic = Default, Standard = KFactor };
+		public enum EBAMethod { Default,ReturnInUDP,ProductTilt,StaticAngle,AirInValley };
 		public enum EBATPenalty { TipBack, BGStable, PartRotate, PartFlip, Overbend, RareTools, _Max };
 		public enum EVaporization { None, Pierce, PierceAndApproach, FullPath };
 		/// <summary>
@@ -183,14 +187,14 @@ namespace Flux
 		public enum ESplineDecurveStyle { Pitch,Deviation, Fine = Pitch };
 		public enum EAddFrames { Never,DontDivideTooling,DontDividePart };
 		public enum ETreatment { None, ElectroGalv, HotDipGalv, Galv, Primered, Scaled };
-		public enum EShowComponents { None, Unidentified, All };
+		public enum EShowComponents { None, Unidentified, All, Never = None };
 		public enum ESurface { Std, Matte, Ground, FineGround, Polished, HotRolled, ColdRolled, Annealed, Hardened, Anodized }
 		public enum EBGTransition { Decompression,MutePoint,TDC,TDCStop,DownButton,TDCExternal,_Unknown };
 		public enum EBTablePosition { Removed, Down, Up };
 		public enum EBGMovePath { ASV, ZthenX, ASW }
 		public enum EFilm { None, OneSide, TwoSides };
 		public enum ERegripSwivelSide { Left, Right };
-		public enum ELaserMacro { None, Inner, InnerOuter };
+		public enum ELaserMacro { None, Inner, InnerOuter, Off = None };
 		public enum ELaserProcessSeq { Standard, MarkCut, PierceCut, MarkPierceCut, PierceMarkCut };
 		public enum EFanucType { LR10iA_10, M20iD_25,M710iD_50M, FanucX };
 

@@ -363,7 +363,7 @@ namespace Flux
 				if (j != 0)
 				{
 					cg.LinearMoveTo(ap.Pt, lsOn
-						? ICodeGenerator.ESegmentPurpose.CutPath
+						? ICodeGenerator.ESegmentPurpose.SheetSliceCut
 						: ICodeGenerator.ESegmentPurpose.Traverse, flags);
 				}
 
@@ -385,7 +385,7 @@ namespace Flux
 						break;
 
 					case EAction.TurnLaserOnWithDistRegulation:
-						cg.TurnLaserOn(pc, cc);
+						cg.TurnLaserOn(pc, cc, ICodeGenerator.EKerfCorrection.None);
 						lsOn = true;
 						turnsLSonReducedUI = true;
 						break;
@@ -496,11 +496,11 @@ namespace Flux
 			// When the slice is too small then we have already lost. But we will end up with a better user experience by reducing the measurement distance, avoiding all those possible needle errors that may occur.
 
 			if (dist < sMeas + 0.1)
-				sMeas = dist/2;
+				sMeas = (float)(dist/2);
 			// Limits each part joint gap to half the slice so the start and end gaps cannot
 			// overlap.
 			if (dist < 2*sPartMj)
-				sPartMj = dist/2;
+				sPartMj = (float)(dist/2);
 
 			// Laser distance and laser perpendicular are adjusted after rough cutting, so we will not see the effect.
 			// The first, single piercing will be affected.

@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 namespace Flux
 {
     internal class SorMeshBuilder

@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 using static System.Math;
 
 namespace Flux;

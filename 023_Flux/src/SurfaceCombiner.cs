@@ -120,7 +120,7 @@ internal class SurfaceCombiner
 				return null;
 		// A strict tolerance is tried first, and the looser 1e-6 only when that fails.
 		Contour3 ctC = ctA.Stitch(ctB, 1e-12) ?? ctA.Stitch(ctB, 1e-6);
-        return ctC is null ? null : new Cylinder(a0, a1,ctC.Curves[0].Start,ctC);
+        return ctC is null ? null : new Cylinder(a0, a1,ctC.Curves[0].Start, new[] { ctC });
     }
 
     /// <summary>

@@ -511,7 +511,7 @@ public class SurfacesInfo
     private HashSet<Surface> GetConnected(Surface s)
     {
         var set = new HashSet<Surface> { s };
-        var bfq = new Queue<Surface>().Add(s);
+        var bfq = new Queue<Surface>(new[] { s });
         while (bfq.Count > 0)
         {
             var cur = bfq.Dequeue();

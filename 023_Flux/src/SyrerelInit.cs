@@ -557,7 +557,7 @@ namespace Flux
                 kind = 18;
             double length = GetS(element, "SegmentLength", "value").ToDouble();
 
-            return new BTool.Piece(length, kind, BTool.EFinish.None, 0);
+            return new BTool.Piece((float)length, kind, BTool.EFinish.None);
         }
 
         /// <summary>

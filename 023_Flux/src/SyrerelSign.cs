@@ -28,7 +28,7 @@ namespace Flux
             byte[] keyData = GetKeyData();
             // The key bytes are recovered from mKey at run time, and the first and last recovered
             // bytes are trimmed before the result is used as Base64 PKCS#8 text.
-            string signature = SignDataString(xmlContentToSign, Encoding.ASCII.GetString(keyData[1..^1]));
+            string signature = SignDataString(xmlContentToSign, Encoding.ASCII.GetString(keyData, 1, keyData.Length - 2));
             AppendSignatureNode(doc, xmlNode, signature);
 
             // A StringWriter reports UTF-16 by default. Overriding its encoding makes the XML

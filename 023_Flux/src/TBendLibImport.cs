@@ -557,7 +557,7 @@ public class TBendLibImport
                     continue;
 
                 Point2 isect = default;
-                if (!Geo.LineXLine(seg2.A, seg2.B, seg3.A, seg3.B, ref isect))
+                if (!Geo.LineXLine(seg2.A, seg2.B, seg3.A, seg3.B, out isect))
                     continue;
 
                 var p2 = p.Detoured(new Pline(new[] { seg2.B, isect, seg3.A }), seg1.Midpoint);
@@ -2364,7 +2364,7 @@ public class TBendLibImport
 
                 if (wt != null)
                     tl.AddPiece(wt,
-                        new BTool.Piece(piece.Length, piece.WZGArt),
+                        new BTool.Piece(piece.Length, BTool.EPiece.Std, piece.WZGArt),
                         piece.Qty
                     );
             }
@@ -2408,7 +2408,7 @@ public class TBendLibImport
 
                 if (wt != null)
                     tl.AddPiece(wt,
-                        new BTool.Piece(piece.Length, piece.WZGArt),
+                        new BTool.Piece(piece.Length, BTool.EPiece.Std, piece.WZGArt),
                         piece.Qty
                     );
             }

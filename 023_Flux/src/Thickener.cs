@@ -1,3 +1,4 @@
+using static Flux.MathNames;
 using System.Collections.Immutable;
 using System.Xml.Linq;
 using Flux.Internal;

@@ -45,7 +45,7 @@ internal class TraceCutVM (TraceCut la, bool iDrawWirejoints) : CutStepVM(la) {
          if (mCut.StartsOnSheetEdge) {
             Point2 a = mCut.Start, b = td.Profile.P1;
             Lux.Layer = ELayer.TempMarkup;
-            Lux.Draw(EDraw.Lines, a, b);
+            Lux.Draw(EDraw.Lines, new[] { a, b });
             float len = (float)a.DistTo(b) / 3f;
             Lux.DrawCosmeticArrow(a.Midpoint(b), a.AngleTo(b), 10, len);
             Lux.DrawPointMarker(a, 10, len*2, EPointMarker2D.X);
@@ -72,7 +72,7 @@ internal class TraceCutVM (TraceCut la, bool iDrawWirejoints) : CutStepVM(la) {
          // Soft microjoints on a PlineCut show in yellow; hard ones and other trace cuts show in
          // white.
          Lux.Color = (mCut is PlineCut pc && !pc.HardMicrojoint) ? Color32.Yellow : Color32.White;
-         Lux.Draw(EDraw.Lines, pt1, pt2);
+         Lux.Draw(EDraw.Lines, new[] { pt1, pt2 });
       }
 
       // Bevel joint markers

@@ -166,8 +166,8 @@ namespace Flux
             {
                 Debug.Assert(twinLoop.IsFullyPaired, "Dev check: FormPairedTrimLoops");
 
-                var a = new TrimLoop(twinLoop.A.Curves);
-                var b = new TrimLoop(twinLoop.B.Curves);
+                var a = new TrimLoop(twinLoop.A.Curves.ToList());
+                var b = new TrimLoop(twinLoop.B.Curves.ToList());
 
                 // Both loops are linked to each other at once, so Pair is never one-sided.
                 a.SetAsPair(b);

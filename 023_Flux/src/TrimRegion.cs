@@ -94,6 +94,6 @@ namespace Flux
             return mLoops.Sum(a => QuickLoopPerimeter(a));
         }
 
-        private double QuickLoopPerimeter(TrimLoop l) => l.GCurves.Sum(a => a.ApproxGCurveLength());
+        private double QuickLoopPerimeter(TrimLoop l) => l.GCurves.Sum(a => TrimUtil.ApproxGCurveLength(a));
     }
 }

@@ -164,7 +164,7 @@ namespace Flux
                 _ncOrigin = value;
                 // Dropping the outputs makes GenAllOutputs regenerate the NC code relative to the
                 // new origin.
-                Outputs = null;
+                _outputs = null;
             }
         }
 
@@ -324,7 +324,7 @@ namespace Flux
             if (Outputs.None())
             {
                 var output = OffsetWristToolpath.GenTrimCode();
-                if (output != null) Outputs = new List<ProgOutput> { output };
+                if (output != null) _outputs = new List<ProgOutput> { output };
             }
         }
 
@@ -536,7 +536,7 @@ namespace Flux
 
         public void ContourSkipped()
         {
-            Outputs = null;
+            _outputs = null;
             InvokeTechUpdateTask();
         }
 

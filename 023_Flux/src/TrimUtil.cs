@@ -45,7 +45,7 @@ namespace Flux {
 			pp.AddPlineGraph("Swing", swingPline, Color32.Magenta);
 			pp.AddPlineGraph("Swivel", swivelPline, Color32.Cyan);
 			double[] angleLines = { 10, 20, 30, 45, 60, 90, -10, -20, -30, -45, -60, -90 };
-			pp.EmitDwg(angleLines, solarAngularExtrema: null);
+			pp.EmitDwg(angleLines);
 		}
 
 		public static List<Point2> ComputeAttitudeChangeRatePlot(IEnumerable<Stance> stances) {
@@ -287,7 +287,7 @@ namespace Flux {
 			return new PlaneDef(p0, p1, p2);
 		}
 
-		public static CoordSystem CreateArbitraryCS(Point3 pt, Vector3 v, EAxis vAxis) {
+		public static CoordSystem CreateArbitraryCS(Point3 pt, Vector3 v, EAxis vAxis = EAxis.Z) {
 			Vector3 arbOrthogonal = ComputeArbitraryOrthogonalVector(v);
 			switch (vAxis) {
 			case EAxis.X: return new CoordSystem(pt, v, arbOrthogonal);
@@ -428,7 +428,7 @@ namespace Flux {
 
 		public static Mesh3 CreateBeamMesh(double radius, double length) {
 			var pl = Pline.MakeCircle(Point2.Zero, radius);
-			return Mesh3.MakeExtrusion(new[] { pl }, length, capped: true, directional: true);
+			return Mesh3.MakeExtrusion(new[] { pl }, length, true, true);
 		}
 
 		public static Matrix3 CreateArbitraryMatrix(Point3 pt, Vector3 vec) {
@@ -537,6 +537,14 @@ namespace Flux {
 			double length = 0;
 			c.Discretize(1e-6).ForEachPair((a, b) => length += a.DistTo(b));
 			return length;
+		}
+
+		/// <summary>The distances between successive points.</summary>
+		static List<double> Lengths(this IList<Point3> pts) {
+			var lens = new List<double>();
+			for (int i = 1; i < pts.Count; i++)
+				lens.Add(pts[i - 1].DistTo(pts[i]));
+			return lens;
 		}
 
 		public static IEnumerable<(Point3, double)> GCurveDiscretizationInfos(Curve3 curve, double fTolerance) {

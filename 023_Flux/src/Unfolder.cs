@@ -243,7 +243,7 @@ public class Unfolder
 					continue;
 				}
 
-				var xf = Matrix2.Rotation(ssd.Angle) * Matrix2.Translation(ssd.Cen);
+				var xf = Matrix2.Rotation(ssd.Angle) * Matrix2.Translation((Vector2)ssd.Cen);
 				foreach (var hit in pd.Entities.OfType<E2Point>())
 					mFormHits.Add((hit.Pt * xf, hit.Layer.Name));
 

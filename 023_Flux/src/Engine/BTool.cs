@@ -7,7 +7,7 @@ namespace Flux;
 /// A press-brake tool of a tool library: punch (BPunch), die (BDie) or holder/adapter (BAdapter),
 /// with its profile, valencies and the pieces (segment lengths) it comes in.
 /// </summary>
-public abstract class BTool
+public abstract partial class BTool
 {
 	public string Name;
 	public string ShortName;
@@ -54,7 +54,11 @@ public abstract class BTool
 
 	public bool IsUpper => Kind == EKind.Punch || Kind == EKind.PunchHolder;
 
-	public bool IsCoining => (Flags & EFlags.Coining) != 0;
+	public bool IsCoining
+	{
+		get => (Flags & EFlags.Coining) != 0;
+		set => Flags = value ? Flags | EFlags.Coining : Flags & ~EFlags.Coining;
+	}
 
 	public bool FlipTogether
 	{
@@ -100,7 +104,8 @@ public abstract class BTool
 	public enum EFinish { None, Gunmetal, Nickel, Hardening, Lacquered, Plasma, Gas, HardenZn, HardenFe, HardenVa, HardenAl, HardenZnD, PTFE }
 	[Flags] public enum EFlags { SwingFolding = 0x0001, Coining = 0x0002, FlipTogether = 0x0008 }
 	public enum EKind { Punch, Die, PunchHolder, DieHolder }
-	public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved }
+	/// <summary>Rib: the standard sections of a sectional (blade) set.</summary>
+	public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved, Rib = Std }
 	public enum ESplFlavor { None, HemPunch = 2, HemBlock = 10, ZBendDie = 11, ZBendPunch = 12, RShaft = 13, RHolder = 14, I0HemDie = 15, I0HemPunch = 16, WingDie = 17, DVHolder = 18, FlatPunch = 19, FlatDie = 20, SelfHemDie = 21, DoubleV = 22, SpringHem = 23, SwivelHem = 24, SwivelUnit = 25, FormPunch = 26, FormDie = 27, FoldPunch = 28, FoldDie = 29, ProfilePunch = 30, ProfileDie = 31, PneumaticHemHolder = 32 }
 
 	/// <summary>One segment of a tool: its length and kind (standard piece, ear, gauging ...).</summary>
@@ -115,14 +120,45 @@ public abstract class BTool
 		/// <summary>Taken beyond what the inventory holds.</summary>
 		public bool IsExcess;
 
-		public Piece Flipped => this with { IsFlipped = !IsFlipped };
+		public Piece Flipped() => this with { IsFlipped = !IsFlipped };
+
+		/// <summary>The piece seen from the other end: left and right ears swap.</summary>
+		public Piece Mirrored() => this with { Kind = Kind.Mirror() };
+
+		/// <summary>The front view (X along the mount, Z up) of the piece placed from x = start: its outline over the tool's height.</summary>
+		public IEnumerable<Pline> GetFrontView(BTool tool, double start)
+		{
+			var b = new Bound2(tool.Shape);
+			yield return Pline.MakeRectangle(start, b.YMin, start + Length, b.YMax);
+		}
 
 		public Piece WithWZGArt(short wzgArt) => this with { WZGArt = wzgArt };
+
+		/// <summary>Same kind, length and finish.</summary>
+		public bool EQ(Piece other) => Kind == other.Kind && Length.EQ(other.Length) && Finish == other.Finish;
+
+		/// <summary>Same kind, length and finish as a catalogue piece.</summary>
+		public bool EQ(CatalogPiece other) => Kind == other.Kind && Length.EQ(other.Length) && Finish == other.Finish;
 
 		public Piece(float length, EPiece kind = EPiece.Std, short wzgArt = 0)
 		{
 			Length = length;
 			Kind = kind;
+			WZGArt = wzgArt;
+		}
+
+		public Piece(float length, short wzgArt, EFinish finish)
+		{
+			Length = length;
+			WZGArt = wzgArt;
+			Finish = finish;
+		}
+
+		public Piece(float length, EPiece kind, EFinish finish, short wzgArt)
+		{
+			Length = length;
+			Kind = kind;
+			Finish = finish;
 			WZGArt = wzgArt;
 		}
 
@@ -135,6 +171,18 @@ public abstract class BTool
 		}
 
 		public override string ToString() => Kind == EPiece.Std ? Length.ToString() : $"{Length} {Kind}";
+
+		/// <summary>The text form an inventory is saved in: "length" or "length kind".</summary>
+		public string ToCurl() => Kind == EPiece.Std ? Length.ToString(System.Globalization.CultureInfo.InvariantCulture) : $"{Length.ToString(System.Globalization.CultureInfo.InvariantCulture)} {Kind}";
+
+		/// <summary>A piece from its saved text form (see <see cref="ToCurl"/>).</summary>
+		public Piece(string text)
+		{
+			var parts = (text ?? "").Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			float.TryParse(parts.Length > 0 ? parts[0] : "0", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Length);
+			if (parts.Length > 1)
+				Enum.TryParse(parts[1], true, out Kind);
+		}
 	}
 
 	/// <summary>A piece as the tool catalogue lists it.</summary>
@@ -149,5 +197,19 @@ public abstract class BTool
 		public short WZGArt;
 		public EFinish Finish;
 		public int CustomCounter;
+
+		/// <summary>A piece from its text form, as <see cref="ToString"/> writes it: "length" or "length kind".</summary>
+		public CatalogPiece(string text)
+		{
+			var parts = (text ?? "").Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			float.TryParse(parts.Length > 0 ? parts[0] : "0", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Length);
+			if (parts.Length > 1)
+				Enum.TryParse(parts[1], true, out Kind);
+		}
+
+		/// <summary>Same kind, length and finish.</summary>
+		public bool EQ(CatalogPiece other) => Kind == other.Kind && Length.EQ(other.Length) && Finish == other.Finish;
+
+		public override string ToString() => Kind == EPiece.Std ? Length.ToString(System.Globalization.CultureInfo.InvariantCulture) : $"{Length.ToString(System.Globalization.CultureInfo.InvariantCulture)} {Kind}";
 	}
 }

@@ -37,4 +37,28 @@ public sealed partial class BendTech
 			return _stages;
 		}
 	}
+
+	/// <summary>The position of a bend among the simulation stages (-1 when it is not one).</summary>
+	public int GetSimIndex(BendOp op) => Stages.IndexOf(op);
+
+	/// <summary>
+	/// The ops the last resequencing moved: the run from the first to the last position where the
+	/// new order differs from <see cref="OldSequence"/>; empty when nothing moved.
+	/// </summary>
+	public List<BendOp> GetResequenceRange()
+	{
+		var old = OldSequence;
+		if (old.IsDefault)
+			return new List<BendOp>();
+		int first = -1, last = -1;
+		for (int i = 0; i < mOps.Count; i++)
+		{
+			if (i >= old.Length || !ReferenceEquals(old[i], mOps[i]))
+			{
+				if (first < 0) first = i;
+				last = i;
+			}
+		}
+		return first < 0 ? new List<BendOp>() : mOps.GetRange(first, last - first + 1);
+	}
 }

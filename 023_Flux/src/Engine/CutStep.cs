@@ -20,6 +20,29 @@ public abstract class CutStep : ISheafSite, ISheafEditListener, INotifyPropChang
 	public Entity2 Entity;
 	public CutConfig Config;
 
+	/// <summary>The next step on the same entity (the chain a step collection keeps per entity).</summary>
+	public CutStep Next;
+
+	/// <summary>This step and the ones chained after it through Next.</summary>
+	public IEnumerable<CutStep> Ns
+	{
+		get
+		{
+			for (var s = this; s != null; s = s.Next)
+				yield return s;
+		}
+	}
+
+	/// <summary>
+	/// A setting of a configuration changed: a step under that configuration which does not
+	/// override the setting itself is made dirty.
+	/// </summary>
+	public virtual void SettingModified(SH sh, CutConfig config)
+	{
+		if (config == Config && (mSHDict == null || !mSHDict.ContainsKey(sh)))
+			Dirty();
+	}
+
 	protected CutStep(Entity2 ent, CutConfig config)
 	{
 		Entity = ent;
@@ -80,6 +103,9 @@ public abstract class CutStep : ISheafSite, ISheafEditListener, INotifyPropChang
 		c.mFlags &= ~ESFlags.Selected;
 		return c;
 	}
+
+	/// <summary>A copy of this step on the same entity under another configuration.</summary>
+	public CutStep Clone(CutConfig config) => Clone(Entity, config);
 
 	public virtual bool IsMarking => false;
 	public virtual bool IsWirejointed => false;
@@ -165,5 +191,5 @@ public abstract class CutStep : ISheafSite, ISheafEditListener, INotifyPropChang
 	#endregion
 }
 
-/// <summary>Raised when steps are added to or removed from a step collection.</summary>
-public delegate void ChildrenChanged<T>(object sender, IReadOnlyList<T> added, IReadOnlyList<T> removed);
+/// <summary>Raised when a step is added to (removed false) or removed from a step collection.</summary>
+public delegate void ChildrenChanged<T>(IStepCollection sender, T child, bool removed);

@@ -15,6 +15,9 @@ public class CutStepVM : VModel
 	/// <summary>The placement of the tech the step was picked in (one view model serves all placements).</summary>
 	public FlatArranger.Placement TechPcmt;
 
+	/// <summary>The step collection the view model was picked in, kept for a later edit.</summary>
+	public IStepCollection Tech;
+
 	public static CutStepVM Make(CutStep step, bool iDrawWirejoints = true, bool dontDrawApproachIfAutojoint = false) => step switch
 	{
 		ScrapCut sc => new ScrapCutVM(sc),

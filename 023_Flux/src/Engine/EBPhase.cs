@@ -200,4 +200,23 @@ public enum EBPhase
 	ApproachSlide,
 	ApproachDrop,
 
+	/// <summary>
+	/// Phases the range tests of EBPhaseExtensions name. Their values keep those ranges: ACBStart
+	/// is the ram's mute descent, so ACBStart..AcbRetract spans the bend from the descent to the
+	/// angle-measuring retract (DownPinch inside it) and Wait follows; the other pairs take unused
+	/// values inside their blocks.
+	/// </summary>
+	BendingHold            = PressHold,
+	ACBStart               = DownMute,
+	Settle                 = 16,	// ACB measuring discs settle on the bent flanges
+	AcbRetract             = 17,	// ACB measuring discs retract
+	Wait                   = 18,
+	ImRightRetract         = 38,	// imaging: right unit retracts
+	ImLeftRetract          = 39,	// imaging: left unit retracts
+	SepSheetRetract        = 220,
+	SepSheetDryClamp       = 221,
+	St7LeftRetract         = 222,
+	St7RightRetract        = 223,
+	InsertLocked           = 309,
+	RegripWing7LockDown    = 330,
     }

@@ -141,4 +141,11 @@ namespace Flux;
         /// </summary>
         NewCrash = AllCrashes & ~OldCrash,
         OldCrash = BGCrash | BGCrashTransition,
+
+        All = ulong.MaxValue,
+        /// <summary>The errors a tooling change must not introduce (warnings excluded).</summary>
+        AllActuallyBad = AllErrors,
+        /// <summary>Deposit-stage crash checks clear the op crash results they rest on.</summary>
+        DepositCrash = AllCrashes,
+        EdgeCrash = AllCrashes,
     }

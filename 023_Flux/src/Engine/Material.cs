@@ -15,7 +15,10 @@ public class Material
 	public string DisplayName;
 	public string[] AltNames;
 	public string TechName;
-	public string Standard;
+	/// <summary>Name the machine controls know the material by.</summary>
+	public string NCName;
+	/// <summary>True for the materials of the standard list (not added by the user).</summary>
+	public bool Standard;
 	public float Density;
 	public float Tensile;
 	public float EModulus;
@@ -41,7 +44,8 @@ public class Material
 	public const string File = "btool:Material.curl";
 	static List<Material> sAll;
 
-	public static IReadOnlyList<Material> All => sAll ??= Load();
+	/// <summary>The loaded list; setting null makes the next use read it again.</summary>
+	public static IReadOnlyList<Material> All { get => sAll ??= Load(); set => sAll = value?.ToList(); }
 
 	static List<Material> Load()
 	{
@@ -107,4 +111,10 @@ public class Material
 	public double GetFoldKFactor(double thickness) => FoldKFactor;
 
 	public override string ToString() => Name;
+}
+
+/// <summary>A material list as stored in a curl file.</summary>
+public class Materials
+{
+	public List<Material> All = new();
 }

@@ -9,7 +9,7 @@ namespace Flux;
 /// A tree of 3D models with markers, hooks and kinematic joints: machines, tools, robots and
 /// grippers are mechanisms. A child moves along or about its joint axis by JValue.
 /// </summary>
-public class Mechanism : INotifyPropChanged
+public partial class Mechanism : INotifyPropChanged
 {
 	PropChangedHandler mPCHandler;
 	bool mIsVisible = true, mIsColliding, mIsSelected;
@@ -19,13 +19,10 @@ public class Mechanism : INotifyPropChanged
 	public string Name;
 	/// <summary>Axis of the joint: the direction it slides along, or turns about.</summary>
 	public Vector3 JVector = Vector3.ZAxis;
-	public CMesh[] Meshes = Array.Empty<CMesh>();
 	/// <summary>Frozen mechanisms are shared prototypes; they are cloned before use.</summary>
 	public bool IsFrozen;
 	/// <summary>What a pick on this mechanism selects instead of the mechanism itself.</summary>
 	public object SelectionProxy;
-	/// <summary>Meshes used for crash tests (often simpler than the drawn ones).</summary>
-	public CMesh[] CrashMeshes = Array.Empty<CMesh>();
 	/// <summary>Named points where other mechanisms attach (see ConnectTo).</summary>
 	public Dictionary<string, Point3> Sockets;
 	/// <summary>Name of the socket of an ancestor this mechanism is attached at.</summary>
@@ -53,7 +50,8 @@ public class Mechanism : INotifyPropChanged
 	public double JValue;
 	public double JMin = double.NegativeInfinity;
 	public double JMax = double.PositiveInfinity;
-	public Matrix3 RootXfm = Matrix3.Identity;
+	/// <summary>Explicit placement relative to the parent; when null the joint motion places the mechanism.</summary>
+	public Matrix3 RootXfm;
 	public bool SelectSubtree;
 
 	public enum EJoint { None, Translate, Rotate }
@@ -68,19 +66,14 @@ public class Mechanism : INotifyPropChanged
 	public EShading Shading { get => mShading; set { if (BA.Set(ref mShading, value)) PFire(EProp.Visual); } }
 
 	/// <summary>
-	/// Placement in world space: the joint motion (JValue along or about JVector; turns in
-	/// degrees), then RootXfm, then the parent's placement (row-vector order).
+	/// Placement in world space: RootXfm, or when that is null the joint motion (IncrementalXfm),
+	/// then the parent's placement (row-vector order).
 	/// </summary>
 	public Matrix3 Xfm
 	{
 		get
 		{
-			var local = Joint switch
-			{
-				EJoint.Translate => Matrix3.Translation(JVector * JValue) * RootXfm,
-				EJoint.Rotate => Matrix3.Rotation(JVector, JValue.D2R()) * RootXfm,
-				_ => RootXfm,
-			};
+			var local = RootXfm ?? IncrementalXfm;
 			return Parent == null ? local : local * Parent.Xfm;
 		}
 	}
@@ -170,7 +163,11 @@ public class Mechanism : INotifyPropChanged
 		m.RootXfm = RootXfm;
 		m.SelectSubtree = SelectSubtree;
 		m.JVector = JVector;
-		m.CrashMeshes = CrashMeshes;
+		m._crashMeshes = _crashMeshes;
+		m.Geometry = Geometry;
+		m.CrashGeometry = CrashGeometry;
+		m.ChildsCollider = ChildsCollider;
+		m.ParentsCollider = ParentsCollider;
 		m.Sockets = Sockets == null ? null : new Dictionary<string, Point3>(Sockets);
 		m.ConnectTo = ConnectTo;
 		m.Variants = Variants;
@@ -182,7 +179,7 @@ public class Mechanism : INotifyPropChanged
 		m.Decal = Decal;
 		m.Decal2 = Decal2;
 		m.Decal3 = Decal3;
-		m.Meshes = Meshes;
+		m._meshes = _meshes;
 		m.mColor = mColor;
 		m.mShading = mShading;
 		m.mIsVisible = mIsVisible;

@@ -22,7 +22,8 @@ public class TableDef
 	public class ClampSet
 	{
 		public double SheetSize;
-		public ClampDef[] Clamps;
+		/// <summary>Clamp positions along the clamped sheet edge for this sheet size.</summary>
+		public float[] Clamps;
 	}
 
 	/// <summary>Motion limits of one axis.</summary>

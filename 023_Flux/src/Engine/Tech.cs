@@ -37,6 +37,9 @@ public abstract class Tech : INotifyPropChanged
 
 	public IReadOnlyList<ProgOutput> Outputs => _outputs ?? (IReadOnlyList<ProgOutput>)Array.Empty<ProgOutput>();
 
+	/// <summary>The machine this process is made for.</summary>
+	public Machine Machine { get; set; }
+
 	/// <summary>The sheet thickness of the owning part.</summary>
 	public double Thickness => mOwner?.Thickness ?? double.NaN;
 

@@ -98,7 +98,7 @@ namespace Flux.Internal
 			case "DistblockHinten":
 				return 0.0;
 			case "GWOhneRadius":
-				return D is { VWidthType: BDie.EVWidthType.Normal } ? 4 : 5;
+				return D is { VWidthType: BDie.EVWidthType.Sharp } ? 4 : 5;
 			case "Falzspalte":
 				return 5;
 			case "TypAlt":

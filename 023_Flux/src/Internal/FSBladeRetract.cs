@@ -17,7 +17,7 @@ internal class FSBladeRetract : FoldStep
 		if (mOp.IsRadiusBend) mAirGap = mOp.Tech.StdAirGapForBumping;
 		GripperFixed = true;
 	}
-	public override Point3 BladePos(double lie)
+	public override Point3 BladePos(double lie = 1)
 	{
 		Point3 final, mid;
 		switch (mPhase)

@@ -5,7 +5,7 @@ namespace Flux.Internal;
 //(Blade Touch) BladeTouch, OtherBladeTouch, BladeTouchResetAirgap and BladeTouchXFeed.
 internal class FSBladeTouch : FoldStep
 {
-	public FSBladeTouch(FoldOp op, EFPhase phase)
+	public FSBladeTouch(FoldOp op, EFPhase phase = EFPhase.BladeTouch)
 	 : base(op,phase)
 	{
 		GripperTracksHub = true;

@@ -43,7 +43,7 @@ sealed class FSENWMove : FoldStep
 			}
 			Point2 p2 = default;
 			// The line is met at X 1.5; when it is parallel, Y -1 is used.
-			if (!Geo.LineXLine(Geo.P2(1.5,0),Geo.P2(1.5,1),p0,p1,ref p2))
+			if (!Geo.LineXLine(Geo.P2(1.5,0),Geo.P2(1.5,1),p0,p1,out p2))
 				p2 = Geo.P2(1.5,-1); //parallel
 			var ang = p0.AngleTo(p1);
 			p2 = p2.MoveY(ENWHeightBeyondZero * Math.Tan(ang));

@@ -10,7 +10,7 @@ internal class FSFold : FoldStep
 	//has ACB: FoldAfterACB mFoldLie: range 1 to 2, end of FoldAfterACB is 180deg bend Angle.
 	//mFoldLie: FoldResetAirgap and FoldSecondHalf FoldSecondHalfXFeed range 90deg (or TwoBladeFoldAngle) to 135 deg (or .5 * opAngle)
 
-	public FSFold(FoldOp op, EFPhase phase) : base(op,phase)
+	public FSFold(FoldOp op, EFPhase phase = EFPhase.Fold) : base(op,phase)
 	{
 	}
 	public override Point3 BladePos(double lie)

@@ -41,8 +41,8 @@ namespace Flux.Internal
     			var ec = mTech.ErgoCentering;
 				double dxPart = ec.DXPart;
 
-				Point2 gl = bg[0]; gl.X += dxPart;
-				Point2 gr = bg[1]; gr.X += dxPart;
+				Point2 gl = bg[0].MoveX(dxPart);
+				Point2 gr = bg[1].MoveX(dxPart);
 
                 if ( ec.Plier != FErgoCentering.EPlier.Right ) gl = new Point2 (  ec.PCenterX+ec.GripL.X, ( mBG.IsFinger ? 0 : gl.Y+ec.GripL.Y - mBG.Left .Y ));
                 if ( ec.Plier != FErgoCentering.EPlier.Left  ) gr = new Point2 (  ec.PCenterX+ec.GripR.X, ( mBG.IsFinger ? 0 : gr.Y+ec.GripR.Y - mBG.Right.Y ));

@@ -117,7 +117,7 @@ public class FoldStep:IFSimStep, DorlaNiaStep
 			xp.Mesh				= xh.Mesh;
 		}
 
-		CoordSystem	hub0		= HubAtPose( mTech, partSheet );
+		CoordSystem	hub0		= mTech.HubAtPose( partSheet );
 		CoordSystem	hub1		= HubPosition( lie );
 
 		// Move the pose so its hub lands on this step's hub before bounding.
@@ -179,7 +179,7 @@ public class FoldStep:IFSimStep, DorlaNiaStep
 	}
 
 
-    public virtual Point3 BladePos(double lie) => mBladePos;
+    public virtual Point3 BladePos(double lie = 1) => mBladePos;
 
 	public virtual (float,float) BGJaw							=> (0,0);
 
@@ -192,7 +192,7 @@ public class FoldStep:IFSimStep, DorlaNiaStep
 
 	public virtual Point2 [] FGaugePos( double lie )			=> null;
 
-	public virtual Point3 GripperPos( double lie )				=> mGripperPos;
+	public virtual Point3 GripperPos( double lie = 1 )				=> mGripperPos;
 
 	public virtual Point3 GripperPosEx( double lie )
     {
@@ -203,7 +203,7 @@ public class FoldStep:IFSimStep, DorlaNiaStep
     }
 
 
-	public virtual double JawPos( double lie )					=> mJawPos;
+	public virtual double JawPos( double lie = 1 )					=> mJawPos;
 
 	public virtual void JawSplit2( out int [] split1, out int [] split2 )
 	{
@@ -213,7 +213,7 @@ public class FoldStep:IFSimStep, DorlaNiaStep
 
 	public virtual (float,float) HornPos( double lie )			=> mHornPos;
 
-	public virtual CoordSystem HubPosition( double lie )		=> mHubPosition0;
+	public virtual CoordSystem HubPosition( double lie = 1 )		=> mHubPosition0;
 
 	public virtual	EMover	Mover							=> mMover;
 
@@ -229,10 +229,10 @@ public class FoldStep:IFSimStep, DorlaNiaStep
 		return Matrix3.Translation( 0, dl.Y,dl.Z );
 	}
 
-	public Matrix3 PartShiftEx( double lie )				{ return Matrix3.Between( Op.HubAt1, HubPosition(lie) ); }
+	public Matrix3 PartShiftEx( double lie = 1 )				{ return Matrix3.Between( Op.HubAt1, HubPosition(lie) ); }
 
 
-	public virtual Point3		Rotor( double lie )
+	public virtual Point3		Rotor( double lie = 1 )
 	{
 		// Rotor-held parts keep the rotor under the hub, offset by the section's centre shift, at
 		// sheet thickness.

@@ -100,7 +100,7 @@ namespace Flux.Internal
 			}
 		}
 
-		public void Add(EIssue issue, int index)
+		public void Add(EIssue issue, int index = 0)
 		{
 			mIssues.Add(issue);
 			mIndex.Add(index);

@@ -61,7 +61,7 @@ namespace Flux.Internal {
             // the wrap below.
             Heading = Math.Atan2(dir.Y, dir.X);
             if (Heading < -1E-6)
-                Heading += Constant.TwoPI;
+                Heading += Geo.TwoPI;
             // Each op's XShift first brings the grip plane centre to x = 0 in that op's machine
             // frame; the pass after the loop then subtracts the midpoint of the combined fold
             // span, so the section as a whole is centred.
@@ -394,7 +394,7 @@ namespace Flux.Internal {
                     var codes = new List<int>();
                     foreach (var ent in op.Flexes[0].ParallelEnts) {
                         var data = mTooler.EntData[ent];
-                        var profile = data.GetCrossSection(normal);
+                        var profile = data.GetCrossSection(normal, 1);
                         if (profile == null) {
                             var slice = op.GetFloorPlaneSlice(ent, op.Pose1);
                             if (slice != null) {
@@ -555,7 +555,7 @@ namespace Flux.Internal {
             var ops = ValidOps.Select(a => a.BakeOp()).ToList();
             if (ops.Count == 0)
                 return null;
-            if (mTech.FMachine.HasCTypeRotor && mGripType == FZCode.EGrip.None) {
+            if (mTech.FMachine.HasCTypeRotor && mGripType == FZCode.EGrip.Std) {
                 mGripType = FZCode.EGrip.Rotor;
             }
             var result = new FoldSection(mTech, ops, Grip, IsFlipped) {
@@ -757,7 +757,7 @@ namespace Flux.Internal {
                     if (op != null) {
                         var maximalSpan = FoldSpan.InflatedL(-5);
                         var topSpan = Bound3.Empty;
-                        foreach (var ent in op.Pose1.Entries.Where(a => a.Bound.ZMax.EQ(mTech.Thickness)).Select(a => a.Ent)) {
+                        foreach (var ent in op.Pose1.Entries.Where(a => ((double)a.Bound.ZMax).EQ(mTech.Thickness)).Select(a => a.Ent)) {
                             topSpan.Union(op.Pose1[ent].Bound);
                         }
                         foreach (var ent in mTech.Ents) {
@@ -768,7 +768,7 @@ namespace Flux.Internal {
                             var iny1 = -bound.YMin;
                             if (!topSpan.IsEmpty && bound.YMin <= topSpan.YMin && bound.YMax <= topSpan.YMin)
                                 continue;
-                            if (bound.ZMax.EQ(mTech.Thickness))
+                            if (((double)bound.ZMax).EQ(mTech.Thickness))
                                 continue;
                             if (!(bound.XMin > maximalSpan.Max + 1 || bound.XMax < maximalSpan.Min - 1))
                                 mFullPushInAtEnd = Math.Max(iny1, mFullPushInAtEnd);
@@ -883,7 +883,7 @@ namespace Flux.Internal {
                     mErrGripping = !IsGrippingOK();
                     if (mWeakGrip) {
                         // A weak bottom grip or missing grip disables the final push-in.
-                        if (mGripType == FZCode.EGrip.Bottom || mGripType == FZCode.EGrip.None) //avoid feet out of the jig
+                        if (mGripType == FZCode.EGrip.Bottom || mGripType == FZCode.EGrip.Std) //avoid feet out of the jig
                             mNoPushinAtEnd = true;
                     }
                 }
@@ -976,7 +976,7 @@ namespace Flux.Internal {
                 }
                 var res = new List<Vector2>();
                 if (NoBackwall && StartingFlat) {
-                    if (mGripType != FZCode.EGrip.None) {
+                    if (mGripType != FZCode.EGrip.Std) {
                         var ydepth = -mGripPt.X - jawYDepth;
                         // Tries clearances of 5, then 1, then 0.1 beyond the push-in and takes the
                         // first that fits before the jaw.
@@ -1038,7 +1038,7 @@ namespace Flux.Internal {
                     }
                 }
                 if (res.Count > 0) {
-                    if (mGripType != FZCode.EGrip.None) {
+                    if (mGripType != FZCode.EGrip.Std) {
                         var rMax = res.MaxOrDefault(a => a.X);
                         // The route must not push the grip point past the jaw footprint.
                         if (mGripPt.X + rMax > -jawYDepth) {
@@ -1245,9 +1245,9 @@ namespace Flux.Internal {
             for (double p = 0.9; p >= 0.09; p -= 0.1) {
                 var ps = op.MakePoseSheet(p);
                 foreach (var plane in movingPlanes) {
-                    var col = ps[plane].GetCollider();
+                    var col = ps[plane].GetCollider(Matrix3.Identity);
                     foreach (var ent in otherPlanes) {
-                        var col0 = ps[ent].GetCollider();
+                        var col0 = ps[ent].GetCollider(Matrix3.Identity);
                         if (Collider.Crash(col, col0, false))
                             return false;
                     }

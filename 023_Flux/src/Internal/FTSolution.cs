@@ -739,6 +739,30 @@ internal class FTSolution
         ctl.SwitchToKB40StackTheta(memo.StackTheta, memo.Mode, memo.Flipped);
     }
 
+    /// <summary>
+    /// For an op whose ZBW blades crash, both mounts are moved together sideways, 5 to 20 either
+    /// way; the first place without crash or too-short error is kept, else the old one.
+    /// </summary>
+    void ShiftZBWMounts()
+    {
+        using var memo = new PropMemo(mTech.SimMechanism, "Active", true);
+        foreach (var op in mTech.Ops)
+        {
+            if (!op.UsesZBWTool || !op.ErrZBWCrash) continue;
+            var leftInit = op.ZBWLeft;
+            var rightInit = op.ZBWRight;
+            foreach (var delta in new[] { 5f, -5f, 10f, -10f, 15f, -15f, 20f, -20f })
+            {
+                op.ZBWLeft = leftInit + delta;
+                op.ZBWRight = rightInit + delta;
+                if (!op.ErrZBWCrash && !op.ErrZBWTooShort) break;
+            }
+            if (!op.ErrZBWCrash && !op.ErrZBWTooShort) continue;
+            op.ZBWLeft = leftInit;
+            op.ZBWRight = rightInit;
+        }
+    }
+
     /*
      * Tries shifting short ZBW mounts either way to clear ZBW collisions.
      */
@@ -1186,7 +1210,7 @@ internal class FTSolution
                 ok = last == 160 || last == 199;
             }
 
-            if (ok) return jaw[1..^1];
+            if (ok) return jaw.Skip(1).Take(jaw.Length - 2).ToArray();
             return null;
         }
 
@@ -1446,7 +1470,7 @@ internal class FTSolution
         {
             if (overhang.Contains(old))
             {
-                var parts = old.SplitLastBendOut();
+                var parts = old.SplitLastBendOut(old.Prev);
                 if (parts != null)
                 {
                     todo.Add(parts[0]);
@@ -1454,7 +1478,7 @@ internal class FTSolution
                     continue;
                 }
             }
-            todo.Add(old.Clone(false));
+            todo.Add(old.Clone(false, old.Prev));
         }
 
         if (overbend.Count == 0) return null;
@@ -2877,7 +2901,7 @@ internal class FTSolution
                     var testStart = -1;
                     for (var ix = 0; ix < sec.JawComposition.Length - lJaw.Count; ix++)
                     {
-                        if (sec.JawComposition[ix..(ix + lJaw.Count)].SequenceEqual(lJaw))
+                        if (sec.JawComposition.Skip(ix).Take(lJaw.Count).SequenceEqual(lJaw))
                         {
                             testStart = ix;
                             break;

@@ -27,8 +27,8 @@ internal abstract class PMCornerL : PatternMaker
         var settings = data.Settings;
         Data p = new();
         mSlugoutWithRectTool = settings.SlugoutWithRectTool;
-        var maxSlug = settings.MaxSlugoutSize;
-        var maxArea = settings.MaxSlugoutArea;
+        double maxSlug = settings.MaxSlugoutSize;
+        double maxArea = settings.MaxSlugoutArea;
         // In single-punch mode the size limits are lifted, so corners of any size are tried one
         // hit per side.
         if ((Flags & EFlags.SinglePunch) != 0) maxSlug = maxArea = double.MaxValue; // Increases punch count, punch one segment at a time

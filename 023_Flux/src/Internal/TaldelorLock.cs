@@ -56,7 +56,7 @@ public class TaldelorLock
         {
             // Reads the serial straight from the key object, so the value depends on whether
             // GetMask has opened the key.
-            return mKey.SerialNumber;
+            return mKey.SerialNumber.ToInt();
         }
     }
 
