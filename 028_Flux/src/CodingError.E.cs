@@ -14,6 +14,12 @@ public partial class CodingError
     }
 }
 
+/// <summary>Numbers of the coding-error messages of the nesting code (wad:core/codingerror.txt).</summary>
+public static class CodingErrors
+{
+    public const int NFP_Different_Binding_Conditions = 7;
+}
+
 /// <summary>Numbers of the coding-error messages of the viewer.</summary>
 public static class Err
 {

@@ -7,10 +7,10 @@ namespace Flux
       public static CoordSystem World = new CoordSystem(Point3.Zero);
       public static CoordSystem Nil   = new CoordSystem(Point3.Nil);
 
-      public CoordSystem(Point3 org, Vector3 vecx, Vector3 vecy) {
+      public CoordSystem(Point3 org, Vector3 xdir, Vector3 ydir) {
          Org  = org;
-         VecX = vecx;
-         VecY = vecy;
+         VecX = xdir;
+         VecY = ydir;
       }
 
       public CoordSystem(Point3 org) {
@@ -87,6 +87,11 @@ namespace Flux
 
       public static CoordSystem operator *(CoordSystem cs, Matrix3 xfm) => 
          new CoordSystem(cs.Org * xfm, cs.VecX * xfm, cs.VecY * xfm);
+
+      /// <summary>The transform that carries the world origin and axes onto this frame.</summary>
+      public static implicit operator Matrix3(CoordSystem cs) => Matrix3.To(cs);
+
+      public static Vector3 operator *(Vector2 v, CoordSystem cs) => v * Matrix3.To(cs);
 
       public static CoordSystem operator +(CoordSystem cs, Vector3 vec) => 
          new CoordSystem(cs.Org + vec, cs.VecX, cs.VecY);

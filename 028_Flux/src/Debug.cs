@@ -118,7 +118,7 @@ public static class Debug {
 
     static int[] sAllayForTests = [9, 19, 24, 25, 26, 27, 30, 36, 48];
 
-    public static void Suspicious(int n) {
+    public static void Suspicious(int n = 0) {
         if (BA.DeveloperMC) Suspicious(n, BA.NoObjs);
     }
 

@@ -143,7 +143,7 @@ public static class DoubleExtensions
     public static float Round(this float a, double leastcount) => (float)(leastcount * Math.Round(a / leastcount));
 
     /// <summary>Like Math.Round except returns double with at most <paramref name="decimals"/> internal decimals; y!=-0</summary>
-    public static double Round(this double a, int decimals)
+    public static double Round(this double a, int decimals = 0)
     {
         a = Math.Round(a, decimals);
         // Turns a -0.0 result into 0.0, so it prints without a minus sign.

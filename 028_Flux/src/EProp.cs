@@ -288,5 +288,10 @@ public enum EProp { Nil, EditorSkin, DocProps, RepaintFlag, ManualSeqStage, Sele
 	AllowUnstableSpans,
 	ACBDisks,
 	ACBColliding,
+	// Bend view settings and setup members
+	TableVariant, CurrentView, ShowMachine, ShowFrame, ShowRam, ShowTable, ShowThumb, ShowACBLaser, ShowACBChain,
+	ShowBackgauge, ShowGuard, ShowClamps, ShowSSTable, ShowPunch, ShowToolmaster, ShowMachineGauge, ShowMachineKeyGauge,
+	ShowThumbGauge, ShowThumbKeyGauge, ShowMachineBendAid, ShowThumbBendAid, ShowBendSwivel, DynamicACBSize, ShowACB,
+	RobotToolDepth, Count,
 
 } // EProp

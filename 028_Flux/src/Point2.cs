@@ -273,7 +273,7 @@ namespace Flux
         }
 
         /// <summary>   Round the x,y values to the specified number of decimal places. </summary>
-        public readonly Point2 Round(int decimals)
+        public readonly Point2 Round(int decimals = 0)
         {
             return new Point2(X.Round(decimals), Y.Round(decimals));
         }

@@ -236,7 +236,7 @@ public struct Point3 : IEquatable<Point3>
     }
 
     /// <summary>   Round the x,y,z values to the specified number of decimal places. </summary>
-    public readonly Point3 Round(int decimals) => new Point3(X.Round(decimals), Y.Round(decimals), Z.Round(decimals));
+    public readonly Point3 Round(int precision) => new Point3(X.Round(precision), Y.Round(precision), Z.Round(precision));
 
     /// <summary> Snaps this point to the closest point on the line</summary>
     public readonly Point3 SnapToLine(Point3 a, Point3 b)

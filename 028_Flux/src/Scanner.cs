@@ -236,7 +236,7 @@ public abstract class Scanner<T> where T : Scanner<T>.Edge {
 	readonly bool miOrderedAEL;
 
 	/// <summary>Initialize a scanner</summary>
-	protected Scanner(bool iOrderedAEL, double yFuzz) {
+	protected Scanner(bool iOrderedAEL, double yFuzz = 0) {
 		// With an unordered AEL, edges are pushed to the front with no X order and no intersection
 		// checks; derived classes then just walk Active.
 		miOrderedAEL = iOrderedAEL;
@@ -246,6 +246,7 @@ public abstract class Scanner<T> where T : Scanner<T>.Edge {
 	/// <summary>Reset this scanner</summary>
 	protected void Reset() { Events.Clear(); Active.Clear(); Quit = false; }
 	/// <summary>Add a segment</summary>
+	[System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
 	protected void Add(T se) {
 		if (!BiasAngle.EQ(0) && YFuzz.EQ(0) && se.A.Y > se.B.Y)
 			Debug.Suspicious(38);      // This will happen if BiasAngle != 0 and YFuzz == 0

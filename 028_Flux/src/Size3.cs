@@ -41,6 +41,7 @@ namespace Flux
       public void Deconstruct(out float x, out float y, out float z) => (x, y, z) = (X, Y, Z);
 
       static public Size3 operator*(Size3 s, double f) => new Size3(s.X * f, s.Y * f, s.Z * f);
+      static public Size3 operator/(Size3 s, double f) => new Size3(s.X / f, s.Y / f, s.Z / f);
 
       public override string ToString() => ToS(2);
       public Size3 Round(int decimals) => new Size3(X.Round(decimals), Y.Round(decimals), Z.Round(decimals));

@@ -93,7 +93,7 @@ namespace Flux.Hex
 
 		public JDoc PushList(string name) => Push(name, EState.List);
 
-		public JDoc PushDict(string name) => Push(name, EState.Dict);
+		public JDoc PushDict(string name = "") => Push(name, EState.Dict);
 
 		private JDoc Push(string name, EState state)
 		{
