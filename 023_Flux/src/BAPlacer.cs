@@ -200,7 +200,7 @@ public class BAPlacer
 	/// </summary>
 	Figure ComputeFlatFigure(Pline[] outlines)
 	{
-		var mesh = new Mesh2(outlines, closedForm: true);
+		var mesh = new Mesh2(outlines, true);
 		var flat = new SimpleVM(() => { Lux.Color = Color32.White; Lux.FillMesh(mesh); });
 		var bnd = new Bound2(outlines);
 		var scene = new Scene(flat, bnd) { Antialias = true, BgrdColor = Color32.Black };

@@ -11,7 +11,7 @@ namespace Flux;
 public class BCComponent : CellComponent {
 	private BCComponent () { }
 
-	public BCComponent(BCellTech owner, BCellItem item, CoordSystem cs) : this (owner, item, (Matrix3)cs) { }
+	public BCComponent(BCellTech owner, BCellItem item, CoordSystem cs) : this (owner, item, Matrix3.From(cs)) { }
 
 	public BCComponent (BCellTech owner, BCellItem item, Matrix3 xfm) : base (item, xfm) {
 		mOwner = owner;
@@ -104,7 +104,7 @@ public class BCComponent : CellComponent {
 			var cs = Xfm.ToCS ();
 			var vecX = cs.VecX * width;
 			var vecY = cs.VecY * height;
-			var bound = new Bound3 (cs.Org, cs.Org + vecX, cs.Org + vecY, cs.Org + vecX + vecY);
+			var bound = new Bound3 (new[] { cs.Org, cs.Org + vecX, cs.Org + vecY, cs.Org + vecX + vecY });
 			return bound.Min - Owner.CellOrigin;
 			}
 		set {
@@ -164,7 +164,7 @@ public class BCComponent : CellComponent {
 			var oldCenter = Bound.Midpoint;
 			var cs = Xfm.ToCS ();
 			cs *= Matrix3.ZRotation (cs.Org, (value - NHeading).D2R ());
-			Xfm = (Matrix3)cs;
+			Xfm = Matrix3.From(cs);
 			var newCenter = Bound.Midpoint;
 			// Rotates about the origin, then moves back so the bound's midpoint stays where it
 			// was.
@@ -211,7 +211,7 @@ public class BCComponent : CellComponent {
 		_item = pal2;
 		var amtMove = CoordSystem.World * Xfm;
 		amtMove.Org += c1 - c2;
-		Xfm = (Matrix3)amtMove;
+		Xfm = Matrix3.From(amtMove);
 		new PickupExpert (mOwner).PlaceBlankOnPallet ();
 		mOwner.Tech.CodeDirty = true;
 		}

@@ -610,7 +610,7 @@ internal class BCComputer {
 			if (op.ForeBoundAt0.ZMin < op.MappingPt.Z - 1)
 				op.SetInsertBeforeBG(true, true);
 			if (op.ErrPunchSpan || op.ErrDieSpan)
-				op.DoAssignSetup(op.Setup, force:true);
+				op.DoAssignSetup(op.Setup, iForceFit: true);
 			//Candidate for flipping
 			var pt = mModel.HandleCS.Org * op.ZeroPoseSheet[bp].XfmToMC;
 			if (pt.Y > 10 && !op.IsHem && !op.IsZBend && !op.FlipLocked)
@@ -649,10 +649,10 @@ internal class BCComputer {
 		var ushi = hi.SelectMany(a => mTech.Ops.Where(op => op.UsesMount(a))
 			).ToHashSet();
 		if (uslo.Intersects(ushi)) return;
-		var diet = (mTech.BMachine.ECell == EBendCell.BM150? 700: 600) / 2;
-		lo.ForEach(a => a.MountPt = a.MountPt.Move(-diet, 0));
+		var diet = (mTech.BMachine.ECell == Sheaf.EBendCell.BM150? 700: 600) / 2;
+		lo.ForEach(a => a.MountPt = a.MountPt.Move(-diet, 0, 0));
 		uslo.ForEach(a => a.SetMappingX(a.MappingPt.X - diet));
-		hi.ForEach(a => a.MountPt = a.MountPt.Move(diet, 0));
+		hi.ForEach(a => a.MountPt = a.MountPt.Move(diet, 0, 0));
 		ushi.ForEach(a => a.SetMappingX(a.MappingPt.X + diet));
 
 	}

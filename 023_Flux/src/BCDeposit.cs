@@ -761,7 +761,7 @@ namespace Flux {
 			else {
 				// The retreat is at least 50 along the wrist, and further when the part's bound
 				// reaches below it.
-				rpr = rpd.Moved(rpd.WristVec * (pb.ZMin.RoundN() - 10).Min(-50));
+				rpr = rpd.Moved(rpd.WristVec * Math.Min(pb.ZMin.RoundN() - 10, -50));
 				if (plan.ByPile && plan.Qty.Z > 1)										//for by pile legacy deposit, called stacks
 					rpr = rpr.ZMoved(plan.Pitch.Z * (plan.Qty.Z - 1));
 			}

@@ -1006,7 +1006,7 @@ namespace Flux
 		public void SimulateToImage(int index)
 		{
 			// Image phases are consecutive from PickImage1, so image n maps to PickImage1 plus n.
-			mCell.Tech.SimulateTo(this, (EBPhase)((int)EBPhase.PickImage1 + index));
+			mCell.Tech.SimulateTo(this, (EBPhase)((int)EBPhase.PickImage1 + index), 1);
 		}
 
 		#endregion

@@ -49,7 +49,8 @@ namespace Flux
             Left,
             Right,
             NotFront,
-            Unknown    // To force recomputation
+            Unknown,    // To force recomputation
+            None
         }
 
         public enum EStations
@@ -989,7 +990,7 @@ namespace Flux
                 for (int i = 0; i < suckers.Count; i++)
                 {
                     var sucker = suckers[i];
-                    if (!sucker.Leaking && PlinesCrasher.Crashing(plines, Vector2.Zero, Seq.One(sucker.Footprint), Vector2.Zero))
+                    if (!sucker.Leaking && PlinesCrasher.Crashing(plines, Vector2.Zero, new[] { sucker.Footprint }, Vector2.Zero))
                     {
                         sucker.Leaking = true;
                         suckers[i] = sucker;

@@ -195,7 +195,7 @@ public static class BCellUtil
                         }
 
                         var pt = (Point2)(nd * xfm.GetInverse()); // in original cell cs
-                        return pt.Round();
+                        return pt.Round(0);
                     }
                 }
             }

@@ -118,7 +118,7 @@ namespace Flux
                     foreach (int n in Active)
                     {
                         var cup = BSuctionCup.SafeGet(CupType[(n).Clamp(0, CupType.Length - 1)]);
-                        _footprint.Union(cup.Footprint.Bound.Translated(Gripper.CupPos[n]));
+                        _footprint.Union(cup.Footprint.Bound.Translated((Vector2)Gripper.CupPos[n]));
                     }
                 return _footprint;
             }

@@ -117,7 +117,7 @@ namespace Flux
 
 					// Required for cell machines, as we may end up setting the front surface
 					// projection behind the die, causing crash detection to ignore it
-					if (mMC.ECell != BendMachine.ECell.None)
+					if (mMC.ECell != Sheaf.EBendCell.None)
 					{
 						// The 5 added here shifts the safety line and every site test that depends
 						// on it. AddBGSite rejects clamp and support sites whose Y is below
@@ -661,10 +661,10 @@ namespace Flux
 					int surface = mMC.BGYTogether ? -2 : -1;
 					if (site1.NBG == 0)
 					{
-						mOp.Gauges[1].Set(mOp.Gauges[0].Vec + Geo.V3(gap, yTogetherCompensation, 0), surface, pullback, false, false);
+						mOp.Gauges[1].Set(mOp.Gauges[0].Vec + Geo.V3(gap, yTogetherCompensation, 0), surface, pullback, false, false, 0);
 						return;
 					}
-					mOp.Gauges[0].Set(mOp.Gauges[1].Vec + Geo.V3(-gap, yTogetherCompensation, 0), surface, pullback, false, false);
+					mOp.Gauges[0].Set(mOp.Gauges[1].Vec + Geo.V3(-gap, yTogetherCompensation, 0), surface, pullback, false, false, 0);
 				}
 			}
 		}

@@ -41,7 +41,7 @@ internal class BGPlacer2X
                 // Positions are absolute, so they are moved into the bend's own frame through
                 // MappingPt.X.
                 bg.Set(Geo.V3(pos[index] - BendOp.MappingPt.X, bg.Vec.Y, bg.Vec.Z), -2, pb,
-                    bg.IsEngaged, bg.IsTangent, bg.Poorness, snap: false);
+                    bg.IsEngaged, bg.IsTangent, bg.Poorness);
             }
         }
     }
@@ -145,7 +145,7 @@ internal class BGPlacer2X
 
     void SplitIntoLanes()
     {
-        mPlacer = new BGPlacer(mTech, preflex: false);
+        mPlacer = new BGPlacer(mTech);
         List<BendOp> renamedOps = mTech.Ops.OrderByDescending(a => a.XFullSpan.Length).ToList();
         mData = renamedOps.Where(a => a.NeedsGauges).Select(a => new Data(a, mPlacer)).ToList();
         mData.RemoveIf(a => a.Lines.Count == 0);

@@ -101,7 +101,7 @@ namespace Flux
 						if (earPline.P2.Y < bound2.YMax)
 							earPline.Add(new Point2(earPline.P2.X, bound2.YMax));
 						earPline.Add(Geo.P2(piece.Length, bound2.YMax));
-						earPline.Cleanup(useMaxEdgeDevB: 0);
+						earPline.Cleanup(true, 0);
 						// Reversed so the returned outline runs from the top back down to the
 						// bottom corner.
 						earPline.Reverse();
@@ -217,6 +217,8 @@ namespace Flux
             }
             return _earCollider[n];
         }
+        // The side outline for colliders: the convex hull of the first profile line.
+        Pline[] ColliderShape => new[] { Shape[0].GetConvexHull(0.1) };
         public List<short> RecommendGaugingArt(BendTech tech, Piece[] pieces = null)
         {
             var machine = tech.BMachine;

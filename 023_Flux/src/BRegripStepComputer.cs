@@ -605,8 +605,8 @@ namespace Flux
 
             // The start is tilted forward by TILT and the end by -TILT. Y only moves toward -Y,
             // because Math.Min(0, ...) never moves it forward.
-            var p6 = p1.MovedXRotated(deltaX: xPos - p1.WristPt.X, deltaY: Math.Min(0, yPos - p1.WristPt.Y), deltaZ: 0, rdeltaDeg: TILT);
-            var p7 = p5.MovedXRotated(deltaX: xPos - p5.WristPt.X, deltaY: Math.Min(0, yPos - p5.WristPt.Y), 0, -TILT);
+            var p6 = p1.MovedXRotated(xPos - p1.WristPt.X, Math.Min(0, yPos - p1.WristPt.Y), 0, TILT);
+            var p7 = p5.MovedXRotated(xPos - p5.WristPt.X, Math.Min(0, yPos - p5.WristPt.Y), 0, -TILT);
 
             poses.Add(p6.WristCS);
             // A front swivel needs only the two tilted poses, and the split index is that of the

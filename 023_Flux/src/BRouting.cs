@@ -222,7 +222,7 @@ namespace Flux {
 				mBumpTurnAngle = -mBumpTurnAngle;
 				mOut = EOut.BumpBackward;
 				// A backward bump makes the next op insert before the back gauge.
-				mOp.NextOp.SetInsertBeforeBG(true);
+				mOp.NextOp.SetInsertBeforeBG(true, mOp.NextOp.BGSideThenFront);
 				return true;
 			} else {
 				if (Computer.NeedsHugBump) {
@@ -610,12 +610,18 @@ namespace Flux {
 			Normal,
 			NoVacuum,
 			NoSupport,
+			Simple,
+			DoubleDown,
+			Auto,
+			TouchNoVacuum,
 		}
 
 		public enum EIn {
 			Normal,
 			Left,
 			Right,
+			Outside,
+			Inside,
 			Unknown = 99,
 		}
 

@@ -51,7 +51,7 @@ class BRoutingComputer
 			// gives false.
 			if (!(mCell.Gripper is BJawGrip gj) || mOp.Setup == null) return false;
 			BRobotPose pose = new BRobotPose(mOp,EGripStage.Bending,0) { PartXfm = mOp.OnePoseSheet.XfmToMC };
-			var gripperWorldSpace = gj.GetCollider(mOp.GripperArgs).Select(a=>a.Xformed(pose.WristXfm));
+			var gripperWorldSpace = gj.GetCollider(mOp.GripperArgs, mCell.Pickup.GripConfig).Select(a=>a.Xformed(pose.WristXfm));
 			List<Collider> crashDaDie = new(), crashPunches = new();
 			// Z lifts every mount from its setup height to the bending height: bend target plus
 			// punch height plus die height.

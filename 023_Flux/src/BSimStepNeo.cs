@@ -912,7 +912,7 @@ public class BSimStepNeo : IBSimStep
             var openZ = prev.OpenStroke;
             var preinZ = op.MutePosition + thick;
 
-            if (op.IsHem) preinZ = openZ = op.GetRamPosForHemInsert();
+            if (op.IsHem) preinZ = openZ = (float)op.GetRamPosForHemInsert();
 
             double result = Phase switch
             {
@@ -1131,7 +1131,7 @@ public class BSimStepNeo : IBSimStep
             pt3 = pt3.RadialMove(thick / 2, angle);
             pt4 = pt4.RadialMove(thick / 2, angle);
             var dieZ = op.DieHeight;
-            if (Geo.LineXLine(Geo.P2(0, dieZ), Geo.P2(0, dieZ + 1), pt3, pt4, ref p2))
+            if (Geo.LineXLine(Geo.P2(0, dieZ), Geo.P2(0, dieZ + 1), pt3, pt4, out p2))
             {
                 // The tilt is the height above the die where the offset flex line crosses the die
                 // centre line, Y = 0.

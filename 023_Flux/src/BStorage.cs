@@ -32,7 +32,7 @@ namespace Flux
         {
             // Read from the ini on first access, keyed by Name. Writes only reach the ini when the
             // value changes.
-            get => _FABContainer.Cached(() => _mapping.GetS(Name));
+            get => FX.Cached(ref _FABContainer, () => _mapping.GetS(Name));
             set
             {
                 if (_FABContainer.Set(value))

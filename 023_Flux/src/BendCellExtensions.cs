@@ -373,7 +373,7 @@ public static class BendCellExtensions {
         Lux.Color = Color32.Blue;
         if( !forReport ) {
             Lux.DrawMarker(EMarker2D.Cross122, cs, 20);
-            Lux.Draw(EDraw.Polyline, cs.Org, lensPoint.Org, highRecPoint.Org);
+            Lux.Draw(EDraw.Polyline, new[] { cs.Org, lensPoint.Org, highRecPoint.Org });
         }
 
         Lux.Color = Color32.Blue;
@@ -390,10 +390,10 @@ public static class BendCellExtensions {
         Lux.Draw(EDraw.Loop, box);
 
         // Corners
-        Lux.Draw(EDraw.Polyline, box[0].Move(10, -20, 0), box[0].Move(-20, -20, 0), box[0].Move(-20, 10, 0));
-        Lux.Draw(EDraw.Polyline, box[1].Move(-10, -20, 0), box[1].Move(20, -20, 0), box[1].Move(20, 10, 0));
-        Lux.Draw(EDraw.Polyline, box[2].Move(-10, 20, 0), box[2].Move(20, 20, 0), box[2].Move(20, -10, 0));
-        Lux.Draw(EDraw.Polyline, box[3].Move(10, 20, 0), box[3].Move(-20, 20, 0), box[3].Move(-20, -10, 0));
+        Lux.Draw(EDraw.Polyline, new[] { box[0].Move(10, -20, 0), box[0].Move(-20, -20, 0), box[0].Move(-20, 10, 0) });
+        Lux.Draw(EDraw.Polyline, new[] { box[1].Move(-10, -20, 0), box[1].Move(20, -20, 0), box[1].Move(20, 10, 0) });
+        Lux.Draw(EDraw.Polyline, new[] { box[2].Move(-10, 20, 0), box[2].Move(20, 20, 0), box[2].Move(20, -10, 0) });
+        Lux.Draw(EDraw.Polyline, new[] { box[3].Move(10, 20, 0), box[3].Move(-20, 20, 0), box[3].Move(-20, -10, 0) });
 
         // High rec position
         var hrPos = highRecPoint.Org;

@@ -909,6 +909,8 @@ namespace Flux
             return amount;
         }
 
+        public BDie PossibleHemBlock => mSetup.Owner.PossibleHemBlocks.FirstOrDefault();
+
         public BendMount AddHemBlock( BDie block = null )
         {
             block ??= PossibleHemBlock;
@@ -1372,7 +1374,7 @@ namespace Flux
                 }
                 else
                 {
-                    var p = ( IsFlipped ? Tool.FlippedShape : Tool.Shape ).Convert( a => a.Clone().Move( MountPt.Y, MountPt.Z ) ).ToList();
+                    var p = ( IsFlipped ? Tool.FlippedShape : Tool.Shape ).Select( a => a.Clone().Move( MountPt.Y, MountPt.Z ) ).ToList();
                     var c = FrontView.Select( a => a.Clone().Move( MountPt.X, MountPt.Z ) ).ToList();
                     surfs.AddRange( new CMeshTwoViews( p, 0.05, c, 0.25 ).Planes );
                 }

@@ -281,7 +281,7 @@ namespace Flux
 								if (method is Sheaf.EBAMethod.ProductTilt) l.Insert(l.IndexOf(EBPhase.UpOpen), EBPhase.BATilt);
 							}
 						}
-						_steps = l.Select(a => BendOpStep.Make1(this, a, 0)).ToIArray();
+						_steps = l.Select(a => (IBSimStep)BendOpStep.Make1(this, a, 0)).ToIArray();
 					}
 					else {
 						var res = new BendOpStepComputer(this).Compute();

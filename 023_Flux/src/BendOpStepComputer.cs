@@ -267,7 +267,7 @@ internal class BendOpStepComputer : BStepComputer
 			// The first op will always have a position that can be the -A
 			// position so long as there's no problem with part collision.
 
-			RPCBInsert=RPZBG.AtHome();
+			RPCBInsert=RPZBG.AtHome(false);
 		}
 		else
 		{

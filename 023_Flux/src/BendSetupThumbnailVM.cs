@@ -18,9 +18,9 @@ namespace Flux
             // Create punches
             Matrix3 punchesMx = Matrix3.Identity;
             Matrix3 diesMx = Matrix3.Translation(0, 0, setup.PunchHeight + setup.DieTop + 50);
-            mDies = new(Name: "D",
-                Mx: Matrix3.Identity,
-                new GroupVModel(Name: "D", ChildVMs: setup.Mounts.Where(m => !m.IsUpper).Select(m => new BendMountVM(m)))
+            mDies = new("D",
+                Matrix3.Identity,
+                new GroupVModel("D", setup.Mounts.Where(m => !m.IsUpper).Select(m => new BendMountVM(m)))
             );
             // The punch group uses diesMx and the die group uses the identity, so the upper tools
             // are the ones lifted by PunchHeight + DieTop + 50 above the dies.

@@ -894,6 +894,13 @@ namespace Flux
 					}
 				}
 			}
+
+			// Sets each gauge's pullback from the list, in gauge order.
+			static void csg(List<Vector3f> pulls, ref BendOp op)
+			{
+				for (int i = 0; i < pulls.Count; i++)
+					op.Gauges[i].SetPullback(pulls[i]);
+			}
 		}
 
 		private void ACBLaserLateralShift()

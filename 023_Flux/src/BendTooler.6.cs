@@ -557,7 +557,7 @@ namespace Flux
 
                         // Place BGs as BGPlacer would standalone.
                         BGPlacer bgPlacer = new(op.Tech) { IgnoreDieSafetyY = true };
-                        bgPlacer.AutoPlaceOne(op);
+                        bgPlacer.AutoPlace(op);
 
                         // If a gauge still lands on a nonzero surface, table support is dropped
                         // for this op and the table sits at its minimum Z.

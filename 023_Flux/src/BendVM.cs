@@ -472,6 +472,28 @@ public partial class BendMountVM : VModel, INotifyPropChanged
         ChildAdded();
     }
 
+    void RegenPneumaticHems()
+    {
+        if (!mMount.Tool.IsPneumaticHemHolder)
+        {
+            return;
+        }
+        if (mPneumaticHemVM != null)
+        {
+            mPneumaticHemVM.Removed(this);
+        }
+        // The holder's second outline is its moving part, moved by UpdateHemHolder.
+        var shape = mMount.Tool.Shape[1];
+        var holder = Mesh3.MakeXTube(new Pline[] { shape }, mMount.Length, true);
+        var mvm = new MeshVM(holder)
+        {
+            Layer = (ELayer)15, Proxy = this, Shading = mShading
+        };
+        var xfmVM = new XfmVModel("PneumaticHem", Matrix3.Identity, mvm);
+        mPneumaticHemVM = new GroupVModel("PneumaticHem", new[] { xfmVM });
+        ChildAdded();
+    }
+
     void RegenWings()
     {
         if (!mMount.Tool.IsWingDie)

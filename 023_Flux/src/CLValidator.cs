@@ -89,14 +89,14 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 								{
 									a += aIncr;
 									var pt = seg.Center.RadialMove(r, a);
-									Add(new(new(a11, pt), nest, (short)mArcs.Count));
+									Add(new PEdge(new(a11, pt), nest, (short)mArcs.Count));
 									a11 = pt;
 								}
 								mArcs.Add(seg);
 								#endregion Discretizing arcs
 							}
 							else
-								Add(new(seg, nest, -1));
+								Add(new PEdge(seg, nest, -1));
 						}
 					}
 					++nest;
@@ -159,7 +159,7 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 				double d = tuple.dist;
 				var pt = tuple.pt;
 				// First, a lazy condition, if valid common line was found, no more check is needed
-				if (pt.IsNotNil && mCommonlineNodes.Contains(pt.Round(3))) continue;
+				if (!pt.IsNil && mCommonlineNodes.Contains(pt.Round(3))) continue;
 				// Parts are too close
 				// Making it small to avoid complications of near-Commonline situations
 				// Considering -1e-6 as /too close/ is to match very small CL/gap cases
@@ -243,7 +243,7 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 		public bool GetOverlap(PEdge other, out Point2 ptA, out Point2 ptB)
 		{
 			ptA = ptB = Point2.Nil;
-			if (Slope.EQ(other.Slope, Delta) || (Slope - other.Slope).Abs().EQ(MathF.PI, Delta))
+			if (Slope.EQ(other.Slope, Delta) || (Slope - other.Slope).Abs().EQ((float)Math.PI, Delta))
 			{
 				var d1 = other.A.DistToLine(A, B);
 				// The tolerance is scaled by length to become a fraction of the parameter u along
@@ -282,7 +282,7 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 			}
 
 			#region Coincides with LineXLine except DIM_TOL and 0.0 returns to pt2/pt2_out
-			if (Slope.EQ(other.Slope, Delta) || (Slope - other.Slope).Abs().EQ(MathF.PI, Delta))
+			if (Slope.EQ(other.Slope, Delta) || (Slope - other.Slope).Abs().EQ((float)Math.PI, Delta))
 			{
 				var d1 = other.A.DistToLine(A, B);
 				var dl11 = Delta / A.DistTo(B);
@@ -318,7 +318,7 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 					return (GetDistanceBetweenLines(), Point2.Nil);
 			}
 			Point2 pt = new();
-			if (Geo.LineXLine(A, B, other.A, other.B, ref pt))
+			if (Geo.LineXLine(A, B, other.A, other.B, out pt))
 			{
 				var u1 = pt.LieOn(A, B);
 				var dl11 = Delta / A.DistTo(B);

@@ -91,7 +91,7 @@ namespace Flux
 		public IEnumerable<Pline> ToPlines(IReadOnlyList<FanCmdIntentBase> cmdIntents)
 		{
 			Vector3 pathX = default, pathY = default;
-			Geo.GetBasisVectors(PathPlane.Normal, ref pathX, ref pathY);
+			Geo.GetBasisVectors(PathPlane.Normal, out pathX, out pathY);
 			// Maps the path plane onto world XY so points flatten to 2D.
 			CoordSystem pathCs = new(PathPlane.Snap(Point3.Zero), pathX, pathY);
 			Matrix3 xfm = pathCs.SlerpMatrix(CoordSystem.World, 1);
@@ -136,7 +136,7 @@ namespace Flux
 		private static Pline ToPline(PlaneDef fromPlane, IEnumerable<FanCmdIntentBase> cmdIntents)
 		{
 			Vector3 pathX = default, pathY = default;
-			Geo.GetBasisVectors(fromPlane.Normal, ref pathX, ref pathY);
+			Geo.GetBasisVectors(fromPlane.Normal, out pathX, out pathY);
 			CoordSystem pathCs = new(fromPlane.Snap(Point3.Zero), pathX, pathY);
 			Matrix3 xfm = pathCs.SlerpMatrix(CoordSystem.World, 1);
 

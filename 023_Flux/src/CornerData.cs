@@ -83,7 +83,7 @@ namespace Flux
 				return null;
 
 			// Half of the interior angle C = PI - ABS(turnangle)
-			var angleC = (PI - Abs(turnAngle)) / 2;
+			var angleC = (Math.PI - Abs(turnAngle)) / 2;
 
 			double sinC = Sin(angleC);
 			double tanC = Tan(angleC); // used to compute how short the seg has to be to accommodate a given radius
@@ -137,7 +137,7 @@ namespace Flux
 				var outsideFlag = outsideLoop ? -1 : 1;
 				Point2 tp0 = s1.GetPointAt(1 - outsideFlag * len / s1.Length);
 				Point2 cc = s2.A.RadialMove(outsideFlag * radius / sin,
-					s2.Slope + ((PI - Abs(turnAngle)) / 2 * Sign(turnAngle)));
+					s2.Slope + ((Math.PI - Abs(turnAngle)) / 2 * Sign(turnAngle)));
 				Point2 tp2 = s2.GetPointAt(outsideFlag * len / s2.Length);
 				// In case the segments are FuBar
 				if (tp0.EQ(tp2) || (radius > 0
@@ -168,7 +168,7 @@ namespace Flux
 					// The tangent point on the arc segment is where the rounding circle touches it
 					// nearest the corner.
 					if (Geo.CircleXCircleClosest(s1.B, s2.Center, s2.Radius, target, radius,
-						ref tp2) && s2.GetLie(tp2).Between(lieMin2, lieMax2))
+						out tp2) && s2.GetLie(tp2).Between(lieMin2, lieMax2))
 					{
 						Point2 tp1 = target.SnapToLine(s1.A, s1.B);
 
@@ -198,7 +198,7 @@ namespace Flux
 
 					Point2 tp1 = default;
 					if (Geo.CircleXCircleClosest(s1.B, s1.Center, s1.Radius, target, radius,
-						ref tp1) && s1.GetLie(tp1).Between(lieMin1, lieMax1))
+						out tp1) && s1.GetLie(tp1).Between(lieMin1, lieMax1))
 					{
 						Point2 tp2 = target.SnapToLine(s2.A, s2.B);
 
@@ -230,9 +230,9 @@ namespace Flux
 					Point2 target = points.MinBy(x => x.DistToSq(s1.B));
 
 					Point2 tp1 = default, tp2 = default;
-					if (Geo.CircleXCircleClosest(s1.B, s1.Center, s1.Radius, target, radius, ref tp1)
+					if (Geo.CircleXCircleClosest(s1.B, s1.Center, s1.Radius, target, radius, out tp1)
 						&& s1.GetLie(tp1).Between(lieMin1, lieMax1) &&
-						Geo.CircleXCircleClosest(s1.B, s2.Center, s2.Radius, target, radius, ref tp2)
+						Geo.CircleXCircleClosest(s1.B, s2.Center, s2.Radius, target, radius, out tp2)
 						&& s2.GetLie(tp2).Between(lieMin2, lieMax2) && !tp1.EQ(tp2))
 					{
 						return new Segment(tp1, target, tp2, !tp1.LeftOf(target, tp2) ^ outsideLoop);

@@ -64,11 +64,11 @@ namespace Flux
               { mPage = b.GetBestPage(Material, mThickness, mFilm, mSurfaceTreatment);
                 if (Material.Name == mPage?.Material)
                 { if (!((double)mPage.Thickness).EQ(mThickness))
-                    6051.Out(EOut.Warning, $"{mThickness.ToS(2)}mm", $"{mPage.Thickness.ToS(2)}mm");
+                    FX.Out(EOut.Warning, 6051, $"{mThickness.ToS(2)}mm", $"{mPage.Thickness.ToS(2)}mm");
                   else if (mPage.SurfaceTreatment != mSurfaceTreatment)
-                    6129.Out(EOut.Warning, mSurfaceTreatment.XL(), mPage.SurfaceTreatment.XL());
+                    FX.Out(EOut.Warning, 6129, mSurfaceTreatment.XL(), mPage.SurfaceTreatment.XL());
                   else if (mPage.Film != mFilm)
-                    6130.Out(EOut.Warning, mFilm.XL(), mPage.Film.XL()); } } }
+                    FX.Out(EOut.Warning, 6130, mFilm.XL(), mPage.Film.XL()); } } }
             return mPage; }
       // A null clears the cache so the next read looks the page up again. A page of a different
       // material is ignored without notice. Every real change also drops the cached tipping
@@ -145,7 +145,7 @@ namespace Flux
             { float rsaap = 0f;
               // Takes the largest of kerf width and no-pierce zone over all perimeter cut
               // conditions. With no such condition the result is 0.
-              foreach (var lc in LaserPage.Conds.Where(a => a.Kind == CutKind.Perimeter && a.LaserOp == ELaserOperation.Cut))
+              foreach (var lc in LaserPage.Conds.Where(a => a.Kind == LaserCondition.EKind.Path && a.LaserOp == (short)ECut.Cut))
               { var sc = new LaserCAMSettings(new SheafHolder("", lc.SHDict, this));
                 rsaap = Math.Max(lc.KerfWidth, Math.Max(rsaap, sc.NoPierceZone)); }
               return rsaap; }
@@ -196,22 +196,22 @@ namespace Flux
     {
       if (Machine == null && !Flux.Machine.Missing.IsBlank())
       { if (outputMessages)
-          100.After(() => 6150.Out(EOut.Warning, Flux.Machine.Missing)); //  Machine "{0}" in part was not found
+          BA.After(100, () => FX.Out(EOut.Warning, 6150, Flux.Machine.Missing)); //  Machine "{0}" in part was not found
         return true; }
       // A missing laser page only warns; unlike a missing machine or material it does not make the
       // result true.
       if (MissingLaserPageId > 0)
       { if (outputMessages)
-          100.After(() => 6360.Out(EOut.Warning, MissingLaserPageId, mLaserPageName ?? "")); } //  library id {0} "{1}" not found
+          BA.After(100, () => FX.Out(EOut.Warning, 6360, MissingLaserPageId, mLaserPageName ?? "")); } //  library id {0} "{1}" not found
       var m = Material.Find(mMatlName, true);
       if (m == null)
       { if (outputMessages)
         { var toggle = mPage == null ? null : Material.Find(mPage.Material, true);
           if (toggle == null)
-            100.After(() => 6363.Out(EOut.Warning, mMatlName, (Action)(() => 
+            BA.After(100, () => FX.Out(EOut.Warning, 6363, mMatlName, (Action)(() => 
                                           Hub.RunDialog(EDlg.MaterialDB, toggle)))); //  Material "{0}" in part was not found (toggle to show database)
           else
-            100.After(() => 6364.Out(EOut.Warning, mMatlName, toggle.Name, (Action)(() => 
+            BA.After(100, () => FX.Out(EOut.Warning, 6364, mMatlName, toggle.Name, (Action)(() => 
                                           Hub.RunDialog(EDlg.MaterialDB, toggle)))); //  Material "{0}" in part was not found, LaserDB page suggest Material "{1}" (toggle to show database)
           // The material name is copied to the clipboard for the user. Clipboard failures, such as
           // a busy clipboard, are swallowed on purpose.

@@ -393,7 +393,7 @@ namespace Flux
 		{
 			get
 			{
-				var pt=(Entity as IEntity2).GetOuterPoints().First();
+				var pt=Entity.GetOuterPoints().First();
 				pt*=Xfm;
 				return pt;
 			}
@@ -588,7 +588,7 @@ namespace Flux
 			}
 			// In the default test, the first two outer points of the other entity must both lie
 			// inside.
-			foreach (var pt in (other.Entity as IEntity2).GetOuterPoints().Take(2))
+			foreach (var pt in other.Entity.GetOuterPoints().Take(2))
 			{
 				if(!Contains(pt*other.Xfm))
 					return false;
@@ -606,7 +606,7 @@ namespace Flux
 			{
 				if (_hull == null)
 					_hull = ap.Pline.GetConvexHull(0.1).QuickOffset(1);
-				foreach (var pt in (other.Entity as IEntity2).GetOuterPoints().Take(6))
+				foreach (var pt in other.Entity.GetOuterPoints().Take(6))
 				{
 					if (_hull.Contains(pt*other.Xfm*InvXfm, 0)==1)
 						return true;

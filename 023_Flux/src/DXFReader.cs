@@ -1569,7 +1569,7 @@ namespace Flux
 			var	bdl = new E2Bendline(new Point2[]{seg.A,seg.B}, Math.PI,
 				mThickness, double.NaN, double.NaN);
 			var	strs = ann.Text.Split('/');
-			if( BA.TryParse(strs[0].Trim(), ref bendAngle) )
+			if( BA.TryParse(strs[0].Trim(), out bendAngle) )
 			{	bdl.Angle = (Math.PI - Math.Abs(bendAngle.D2R())) * Geo.Sign(bendAngle);
 				foreach( var str in strs )
 				{	var	toks = str.Split('=');

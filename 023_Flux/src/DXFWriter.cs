@@ -594,6 +594,6 @@ namespace Flux
         /// Drawing units are millimetres, so inch output multiplies by 1/25.4. For example, 50.8
         /// becomes 2.
         /// </summary>
-        private double Scale => mUnit == API.EUnit.Inch ? 0.03937007874015748 : 1.0;
+        private double Scale => mUnit == EUnit.Inch ? 0.03937007874015748 : 1.0;
     }
 }

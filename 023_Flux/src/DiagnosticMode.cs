@@ -207,7 +207,7 @@ public static class DiagnosticMode
         Append(zip, "recent:", "notes.ini", "pstatic.curl"); // Recent settings
 
         // Tooling
-        if (part.BendTech != null && part.BendTech.BMachine.ECell != EJobCell.None)
+        if (part.BendTech != null && part.BendTech.BMachine.ECell != Sheaf.EBendCell.None)
         {
             Append(zip, "bgrip:std.curl");
             Append(zip, "bgrip:custom.curl");

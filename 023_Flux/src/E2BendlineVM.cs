@@ -79,7 +79,7 @@ namespace Flux
                if (seqDisplay == null)
                {
                   Lux.Layer = ELayer.Label0;
-                  Lux.DrawBillboardText(angs, pa.Midpoint(pb), 16);
+                  Lux.DrawBillboardText(angs, (Point3)pa.Midpoint(pb), 16);
                }
                else
                {

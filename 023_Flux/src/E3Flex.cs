@@ -4,7 +4,7 @@ namespace Flux
     public class E3Flex : E3Thick
     {
         #region Construction
-        public E3Flex(FlexSpine spine, IEnumerable<Pline> trims, int uidBendline, short seqNo)
+        public E3Flex(FlexSpine spine, IEnumerable<Pline> trims, int uidBendline = 0, short seqNo = 0)
         {
             mSpine       = spine;
             mBendlineUID = uidBendline;
@@ -1714,7 +1714,7 @@ namespace Flux
         #endregion
         #region Enumerations
 
-        public enum EKind { AirBend, BumpBend, ZBend, FlatBend }
+        public enum EKind { AirBend, BumpBend, ZBend, FlatBend, PreBend }
         #endregion
     }
 }

@@ -13,4 +13,6 @@ public enum EXferFn                  // transfer function for a segment of robot
 	Dec,                        // decelerating
 	StartGroup,                 // first segment of a group
 	EndGroup,                   // last segment of a group
+	SecondHalf,
+	Reverse,
 }

@@ -117,7 +117,7 @@ namespace Flux
 						// and by span minus 33.
 						if (distFromRegrip > DIST_FROM_CORNER)
 						{
-							distFromBW = Math.Min(DIST_FROM_CORNER, gripSpan.Length - 33);
+							distFromBW = (float)Math.Min(DIST_FROM_CORNER, gripSpan.Length - 33);
 						}
 
 						if (distFromBW > 0)
@@ -143,7 +143,7 @@ namespace Flux
 							var avail = blocker.Max - bwMove;
 							if (avail > 0)
 							{
-								distFromBW = Math.Min(avail, distFromBW);
+								distFromBW = (float)Math.Min(avail, distFromBW);
 							}
 						}
 
@@ -203,7 +203,7 @@ namespace Flux
 
 						if (distFromRegrip > DIST_FROM_CORNER)
 						{
-							distFromBW = Math.Min(DIST_FROM_CORNER, gripSpan.Length - 33);
+							distFromBW = (float)Math.Min(DIST_FROM_CORNER, gripSpan.Length - 33);
 						}
 
 						if (distFromBW > 0)
@@ -227,7 +227,7 @@ namespace Flux
 							var avail = bwMove - blocker.Max;
 							if (avail > 0)
 							{
-								distFromBW = Math.Min(avail, distFromBW);
+								distFromBW = (float)Math.Min(avail, distFromBW);
 							}
 						}
 

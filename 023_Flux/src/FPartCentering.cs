@@ -10,6 +10,8 @@ public class FPartCentering {
 		Manual
 	,	KB40Front
 	,	KB40Back
+	,	KB40Right
+	,	KB40Bottom
 	}
 	private CoordSystem mCenter;
 	private Pline _gaugingOutline;
@@ -145,7 +147,7 @@ public class FPartCentering {
 	/// <summary>
 	/// Always gives the KB40Offset as 'as-if-mounted'! In structure, this should be a property of FLoadStage.
 	/// </summary>
-	public Point2 KB40Offset => _kb40Offset.Cached(() => {
+	public Point2 KB40Offset => FX.Cached(ref _kb40Offset, () => {
 		FoldSection side0 = Owner.Sections.First();
 		switch (KB40LoadMode) {
 		case ELoadMode.KB40Front: {
@@ -199,7 +201,7 @@ public class FPartCentering {
 	public Point2 Right => (Point2)Owner.Loading.FrontGauge.Right;
 	public bool Notch => Owner.Loading.FrontGauge.Kind == FoldGaugePos.EKind.Notch;
 	public bool FlipFlat =>
-		_flipFlat.Cached(() => {
+		FX.Cached(ref _flipFlat, () => {
 			Model3 model = Owner.Model;
 			E3Plane baseplane = model.Baseplane;
 			PoseSheet flatPose = new PoseSheet(model, PoseSheet.ETech.Model);
@@ -251,7 +253,7 @@ public class FPartCentering {
 		set => mROffset = value;
 	}
 	public double RotorZMax {
-		get => _rotorZMax.Cached(() => {
+		get => FX.Cached(ref _rotorZMax, () => {
 			FoldMachine7K machine = (FoldMachine7K) Owner.FMachine;
 			FoldOp op = Owner.LastValidOp;
 			// A Z span of 40 gives 55; a minimum below -2 adds 15 more, giving 70. The result is
@@ -300,7 +302,7 @@ public class FPartCentering {
 		}
 	}
 	public bool SkipInitialRotate =>
-		_skipInitialRotate.Cached(() => {
+		FX.Cached(ref _skipInitialRotate, () => {
 			// A back KB40 load was intended to help us skip the regrip.
 			if (KB40LoadMode == ELoadMode.KB40Back && BA.AngleEQ(KB40StackTheta, BackGaugingTheta))
 				return true;
@@ -405,7 +407,7 @@ public class FPartCentering {
 				if (match.FGPos != null)
 					load.FrontGauge = new(load, angle, match.FGPos[0], match.FGPos[1], match.FGNotch);
 				else
-					_ = new FoldFGPlacer(Owner).Apply(angle);
+					new FoldFGPlacer(Owner).Apply(angle);
 			}
 			load.KB40StackTheta = angle;
 			load.KB40Flipped = match.Flipped;
@@ -732,9 +734,9 @@ public class FPartCentering {
 		bool shareHold = true;
 		if (secs.Count > 1) {
 			FoldSection	section1 = secs[1];
-			// XOR with S gives the opposite cardinal direction. Front and back sides can share one
+			// XOR with 2 (S) gives the opposite cardinal direction. Front and back sides can share one
 			// plier hold.
-			if (section0.CardinalDir != (section1.CardinalDir ^ EDir.S))
+			if (section0.CardinalDir != (section1.CardinalDir ^ 2))
 				shareHold = false;
 			// Any nonzero X shift already present is kept as it is.
 			if (!section0.CenterShift.X.IsZero() || !section1.CenterShift.X.IsZero())	// If they're both already non-zero the solution has to be okay as-is.

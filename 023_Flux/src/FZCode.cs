@@ -18,7 +18,8 @@ public class FZCode
 		V1 = 0x0D,
 		V2 = 0x0E,
 		ENW = 0x0A,
-		X2 = 0x16
+		X2 = 0x16,
+		Xcorr = 0x05
 	}
 
 	public enum EZBW
@@ -26,7 +27,7 @@ public class FZCode
 		None = 0, BotLeft, TopLeft, BotRight, TopRight, BotBoth, TopBoth,
 		ExtBotLeft, ExtTopLeft, ExtBotRight, ExtTopRight
 	}
-	public enum ETMGapType { Parameter = 0, Maximal = 1, Partial = 2 }
+	public enum ETMGapType { Parameter = 0, Maximal = 1, Partial = 2, SpreadCenter = 3, AsymSafeFirst = 4 }
 
 	public enum ETMTool {	Horn = 0, Std1, Std2, Std3, Std4, Std5, Std6, Std7, Std8 }
 
@@ -51,7 +52,8 @@ public class FZCode
 
 	public enum EAcute
 	{
-		None = 0, OtherBlade, GripperIn, AirGap
+		None = 0, OtherBlade, GripperIn, AirGap,
+		TwoBlades = OtherBlade
 	}
 
 	public enum EHem
@@ -65,5 +67,6 @@ public class FZCode
 	public enum EGrip
 	{
 		Std = 0, Front = 1, Bottom = 2, Horizontal = 3, Vertical = 4, Rotor = 5,
+		VerticalTilt = 6, SuperTilt = 7, VerticalSuperTilt = 8,
 	}
 }

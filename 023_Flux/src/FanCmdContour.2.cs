@@ -56,8 +56,8 @@ namespace Flux
 			mFanCmds = mountedFanCmdIntentSeq.Select(a => new FanCmd(tech, a, null)).ToList();
 
 			mVerticalPlanarCmdRanges = intent.GetCoplanarInfo(mountXfm)
-											 .Where(a => a.cosAngle == 0)
-											 .Select(a => a.dRange)
+											 .Where(a => a.angle == 0)
+											 .Select(a => a.offsets)
 											 .ToList();
 			// Re-infer poses (with two neighborhood knowledge)
 			{

@@ -130,7 +130,7 @@ namespace Flux {
     private static IEnumerable<FanCmdIntentBase> GetFanCmdIntents(CmdIntentContour ownerIntentContour, SurfacePath surfPath) {
       foreach (var (curve, offsets, segIndex) in surfPath.SegInfos) {
         if (curve.IsArc && !curve.IsLine) {
-          var arc    = (Arc3)curve.GetSimplified();
+          var arc    = (Arc3)curve.GetSimplified(1e-6);
           var center = arc.Center * surfPath.AssemblyXfm;
 
           // A closed arc has equal start and end, so it cannot carry one start/end stance pair. It
@@ -160,7 +160,7 @@ namespace Flux {
         else {
           // A curve that is neither line nor arc becomes a polyline sampled at tolerance 1e-6.
           // Only the first and last sample attitudes are kept, and positions define the path.
-          var stances = surfPath.GetSegStanceSamples(segIndex, 1e-6).Select(a => a.stance).ToList();
+          var stances = surfPath.GetSegStanceSamples(segIndex, 1e-6, Matrix3.Identity).Select(a => a.Item1).ToList();
           yield return new FanPwlCmdIntent(ownerIntentContour, offsets, stances.First().Attitude, stances.Last().Attitude,
                                            new SamplablePwl3(stances.Select(a => a.Position)));
         }

@@ -28,6 +28,7 @@ abstract class FanCmdIntentBase {       // Stored offsets + flow & orientation
 
   public abstract FanCmdIntentBase Transformed(Matrix3 xfm);
   public abstract IEnumerable<Stance> GetStrideStances(double stride);
+  public abstract Vector3 GetPathTangent(double lie);
   public abstract Stance GetLieStance(double lie);
   public FanCmdIntentBase StartAttitudeUpdated(Vector3 newAttitude) => EndAttitudeFixed(newAttitude, false);
   public FanCmdIntentBase EndAttitudeUpdated(Vector3 newAttitude) => EndAttitudeFixed(newAttitude, true);
@@ -102,7 +103,7 @@ class FanLineCmdIntent : FanCmdIntentBase {
   /// <summary>
   /// lie is not used, because a straight segment has the same tangent everywhere.
   /// </summary>
-  public Vector3 GetPathTangent(double lie) => (mB.Position - mA.Position).Normalized();
+  public override Vector3 GetPathTangent(double lie) => (mB.Position - mA.Position).Normalized();
 
   public override IEnumerable<Stance> GetFencePegs() {
     yield return mA;
@@ -201,7 +202,7 @@ class FanArcCmdIntent : FanCmdIntentBase {
     yield return mB.Attitude;
   }
   public override FanCmdIntentBase AttitudeFanSnapped(PlaneDef plane) => new FanArcCmdIntent(mOwner, Offsets, mA.AttitudeSnapped(plane), mB.AttitudeSnapped(plane), ThruPt, mCenter);
-  public Vector3 GetPathTangent(double lie) {
+  public override Vector3 GetPathTangent(double lie) {
     var posVector = (GetLieStance(lie).Position - mCenter).Normalized();
     // The cross product of the start and through-point radii gives the arc plane normal. Its sign,
     // and so the tangent direction, follows the order of those two points.
@@ -234,8 +235,8 @@ class FanArcCmdIntent : FanCmdIntentBase {
 
     // Both halves keep the original center. Each half's through point is taken from the sliced arc
     // parameters.
-    var s1 = new FanArcCmdIntent(mOwner, firstInterval, mA, cpt, arc1params.p, mCenter);
-    var s2 = new FanArcCmdIntent(mOwner, secondInterval, cpt, mB, arc2params.p, mCenter);
+    var s1 = new FanArcCmdIntent(mOwner, firstInterval, mA, cpt, arc1params.thru, mCenter);
+    var s2 = new FanArcCmdIntent(mOwner, secondInterval, cpt, mB, arc2params.thru, mCenter);
 
     return (s1, s2);
   }
@@ -268,6 +269,13 @@ class FanPwlCmdIntent : FanCmdIntentBase {
     mB = b;
     mPwlPath = pwlPath;
   }
+  /// <summary>Direction of the polyline over a short stretch at lie, kept inside the path at the ends.</summary>
+  public override Vector3 GetPathTangent(double lie) {
+    double length = mPwlPath.Length, d = Math.Min(1e-3, length);
+    double a = Math.Min(Math.Max(0, lie * length - d / 2), length - d);
+    return (mPwlPath.GetOffsetSample(a + d) - mPwlPath.GetOffsetSample(a)).Normalized();
+  }
+
   public override IEnumerable<Stance> GetStrideStances(double stride) {
     double length = mPwlPath.Length;
 

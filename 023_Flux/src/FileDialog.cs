@@ -98,8 +98,8 @@ namespace Flux
         BA.IsModalDlgOpen = true;
         if (owner == null) owner = BA.MainWin;
         mOwner = owner;
-        if (mMode == Mode.Save) mNative = new FileSaveDialogRCW();
-        else mNative = new FileOpenDialogRCW();
+        if (mMode == Mode.Save) mNative = (IFileDialog)new FileSaveDialogRCW();
+        else mNative = (IFileDialog)new FileOpenDialogRCW();
         // The owner HWND must exist before Show; a null owner falls back to the main window above.
         nint owner1 = new System.Windows.Interop.WindowInteropHelper(owner).Handle;
         var opt = FileOpenOptions.ForceFilesystem | FileOpenOptions.NoTestFileCreate;

@@ -295,7 +295,7 @@ namespace Flux
 				{
 					var ydy = op.DYBeforeENWInsert;
 					if (op.ENWDownRadius)
-						ydy += 9.5;
+						ydy += 9.5f;
 					// The B27 control backs the blade axis off with a separate move; other
 					// controls take the back-off as parameters of the engage FZ itself.
 					if (mMC.ControlType == "B27")
@@ -1150,7 +1150,7 @@ namespace Flux
 			Add("MachineTypeName", $"TruBend Center {machinetype}");
 			Add("MachineVersion", $"V{mc.MCVersion}");
 
-			if (BA.BoostFlavor && info.Dict.TryGetValue("NCMaterialName", out var cms))
+			if (BA.BoostFlavor && pinfo.Dict.TryGetValue("NCMaterialName", out var cms))
 			{
 				Add("Materiale", cms);
 			}

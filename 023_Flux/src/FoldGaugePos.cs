@@ -256,6 +256,7 @@ public partial class FoldGaugePos
 		Corner,		// Notcher moves back to corner inset
 		Notch,		// Notcher moves back to notch
 		Finger,
+		SideEdge,
 		Missing = 99,
 		// Other names of the kinds above
 		Default = Corner, BGFingerB = Finger,

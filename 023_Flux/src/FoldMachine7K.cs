@@ -106,7 +106,7 @@ public class FoldMachine7K : FoldMachine
         // Below -9999 means the outline had no usable bound, so the top edge is used.
         if (py < -9999) py = pline.Bound.YMax; // no edge at all
         // Offset 0.1 checks the pushed plier just above the found edge.
-        if (PlinesCrasher.Crashing(pline.DiscretizeP(), Vector2.Zero, new[] { RearPlierPushedOutline }, new(0, py + 0.1)))
+        if (PlinesCrasher.Crashing(pline.DiscretizeP(Geo.TessErr), Vector2.Zero, new[] { RearPlierPushedOutline }, new(0, py + 0.1)))
             py = pline.Bound.YMax; // overlaps pushed plier: pliers would free due to initial drop
         var app = 0;
         foreach (var seg in pline.Segs)

@@ -50,7 +50,7 @@ namespace Flux
          //
          var m0 = FX.LoadMeshes($"{mFolder}Table.mesh");
          var table = new MeshVM(m0) { Color = RGBSupportTable };
-         mSupportTable.CustomVM = new GroupVModel(null, table);
+         mSupportTable.CustomVM = new GroupVModel(null, new VModel[] { table });
 
          //
          // Data:

@@ -62,7 +62,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
 				if (!IsDownFold && TwoStepUsingXFeed) KnockoutR = 0d; 
 
 				var ThisSh = OnePoseSheet;
-				FSheetEntry FEnt;
+				PoseSheet.Entry FEnt;
 				var HemGap = 2d * Thickness + this.HemGap;
 				// For a non-hem fold the gap becomes the Z extent of the moving entries, starting
 				// from a box spanning the sheet thickness.

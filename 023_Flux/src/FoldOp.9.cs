@@ -28,7 +28,7 @@ namespace Flux
           // On a rotary machine the frames count only while ZBWVisible is nonzero. On other
           // machines they count whenever the X is defined.
           if (!vector3.X.IsNaN() && (!this.mTech.Rotary || num != 0))
-            this._zbwFrameColliders[index] = this.mTech.ZBWFrameColliders[index].Xformed(vector3);
+            this._zbwFrameColliders[index] = this.mTech.FMachine.ZBWFrameColliders[index].Xformed(vector3);
         }
         return this._zbwFrameColliders;
       }

@@ -951,7 +951,7 @@ namespace Flux
 					mOps[i].IsSectionEnd = i == mOps.Count - 1;
 				}
 
-				mTech.SetSequence(ss0);
+				mTech.SetSequence(ss0, true, false);
 			}
 		}
 

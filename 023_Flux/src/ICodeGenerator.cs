@@ -31,7 +31,7 @@ namespace Flux {
             /// flags take the lowest bits.
             /// </summary>
             None = 0x00, SupressAutoMJ = 0x04, SoftMJ = 0x08, NanoMJ = 0x10, RampDownToPieCenter = 0x20,
-            FromSlowdownJunction = 0x01, ToSlowdownJunction = 0x02,
+            FromSlowdownJunction = 0x01, ToSlowdownJunction = 0x02, Last = 0x40, PreLopsidedJunction = 0x80,
             // feel free to add new ones
         }
 

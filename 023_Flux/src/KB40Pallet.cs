@@ -680,7 +680,8 @@ namespace Flux {
          GaugeError = 0x2000,
          TooLongForTX1Centering = 0x4000,
          CentralModuleOut = 0x8000,
-         Last = 0x10000
+         KB40NoGaugingSupport = 0x10000,
+         Last = 0x20000
       }
 
       public class Data : INotifyPropChanged {
@@ -1570,6 +1571,9 @@ namespace Flux {
             CentralM1 = 16384,
             CentralM2 = 32768,
             CentralM3 = 65536,
+            NoUpperCentering = 131072,
+            GeoUnvalidated = 262144,
+            NoUpper = 524288,
          }
 
          public enum EPage {

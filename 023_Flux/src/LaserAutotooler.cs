@@ -72,10 +72,10 @@ namespace Flux {
 					double apprLie	= GetLockedApproachLie(e2pl);
 					// A locked approach prevents macro tooling, since macros set their own entry.
 					if ((apprLie.IsNaN() && ToolStdShape(e2pl)) || flags.HasFlag(EDoFlags.OnlySplShapes) || 
-					    e2pl.Pline.IsOpen && Set.OpenPlineProcess == ELaserOpenPlineProcess.Off)						//have to mark the plines..but some settings dictate not doing that
+					    e2pl.Pline.IsOpen && Set.OpenPlineProcess == Sheaf.EOpenPlineProcess.None)						//have to mark the plines..but some settings dictate not doing that
 						continue;							   															//tooled by other method (special shape cutting)
 					var cut		= new PlineCut(e2pl, config);
-					bool xlat	= cut.CC.LaserOp == ELaserOperation.Cut;
+					bool xlat	= cut.CC.LaserOp == (short)ECut.Cut;
 					if (!xlat)
 						cut.Pierce	= EPierce.None;
 
@@ -149,7 +149,7 @@ namespace Flux {
 				return double.NaN;
 
 			foreach (var am in mApproachMarker)
-				if (!ep.Bound.FarFrom(am)) {
+				if (!ep.Bound.FarFrom(am, 0.001)) {
 					Point2 pt	= ep.Pline.GetClosestPoint(am, out int apprIx);
 					if (pt.DistTo(am) <= 0.001) {
 						// Vertex index plus the fraction along that segment; a lie at or past the

@@ -340,7 +340,7 @@ namespace Flux
                     Layer = LayerName,
                     Owner = owner,
                     GeomSize = Type == ECut.Cut ? (float)MinArea : 0,
-                    LaserOp = (int)Type,
+                    LaserOp = (short)Type,
                     Val = new float[] { Type == ECut.Cut ? (float)KerfWidth : 0, (float)Speed, (float)NozzleDistance, (float)GasPressure },
                     UVal = UVal?.ToArray()
                 };
@@ -468,7 +468,7 @@ namespace Flux
                     Name = this.Name,
                     Kind = LaserCondition.EKind.Point,
                     Owner = owner,
-                    LaserOp = (int)Type,
+                    LaserOp = (short)Type,
                     Val = new float[] { (float)GasPressure, (float)OpTime },
                     UVal = UVal?.ToArray()
                 };
@@ -621,6 +621,14 @@ namespace Flux
                 return this;
             }
 
+            // Enum.TryParse(Type, string, bool, out object) is not in net48.
+            private static bool EnumTryParse(Type type, string s, bool ignoreCase, out object res)
+            {
+                try { res = Enum.Parse(type, s, ignoreCase); return true; }
+                catch (ArgumentException) { res = null; return false; }
+                catch (OverflowException) { res = null; return false; }
+            }
+
             /// <summary>
             /// Function that handles enum attributes
             /// </summary>
@@ -637,7 +645,7 @@ namespace Flux
                         // Parsing ignores case, so "cut" and "Cut" both map to the same member.
                         // Enum.TryParse also accepts numeric text, so a number outside the
                         // declared members can still be read.
-                        if (!Enum.TryParse(typeof(T), attribute.Value, true, out object res))
+                        if (!EnumTryParse(typeof(T), attribute.Value, true, out object res))
                             throw new XMLAttributeException(Node.Name.LocalName, attName, XMLAttributeException.ErrorTypes.Invalid);
                         value = (T)res;
                     }
@@ -690,7 +698,7 @@ namespace Flux
                     {
                         value = new float[str.Length];
                         for (int i = 0; i < value.Length; i++)
-                            BA.TryParse(str[i], ref value[i]);
+                            BA.TryParse(str[i], out value[i]);
                         // Returning here skips the null assignment below; that assignment only
                         // runs when the attribute is absent.
                         return this;
@@ -841,7 +849,7 @@ namespace Flux
             XAttribute attribute = node.Attribute(attrName);
             if (attribute != null)
             {
-                if (!BA.TryParse(attribute.Value, ref f))
+                if (!BA.TryParse(attribute.Value, out f))
                     throw new XMLAttributeException(node.Name.LocalName, attrName, XMLAttributeException.ErrorTypes.Invalid);
             }
             else

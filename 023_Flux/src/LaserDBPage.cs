@@ -574,7 +574,7 @@ namespace Flux
 					// Each line has the form name=diameter. Lines that do not split into exactly
 					// two parts, or whose value does not parse, are skipped.
 					var cols = line.Split('=');
-					if(cols.Length == 2 && BA.TryParse(cols[1], ref diaValue))
+					if(cols.Length == 2 && BA.TryParse(cols[1], out diaValue))
 					{
 						sNozzleDiaMap[cols[0]] = diaValue;
 					}

@@ -55,7 +55,7 @@ namespace Flux
           LaserCondition forLayer;
           // A Normal condition whose layer matches the entity layer, ignoring case, wins over the
           // size and use rules below.
-          if (closedOrByLayer && !string.IsNullOrWhiteSpace(e2p.Layer.Name) && (forLayer = Enumerable.FirstOrDefault<LaserCondition>(this.Config.LaserPage.Conds, (Func<LaserCondition, bool>) (a => a.Kind == ELaserKind.Normal && BStringExtensions.EqualsIC(a.Layer, e2p.Layer.Name)))) != null)
+          if (closedOrByLayer && !string.IsNullOrWhiteSpace(e2p.Layer.Name) && (forLayer = Enumerable.FirstOrDefault<LaserCondition>(this.Config.LaserPage.Conds, (Func<LaserCondition, bool>) (a => a.Kind == LaserCondition.EKind.Path && BStringExtensions.EqualsIC(a.Layer, e2p.Layer.Name)))) != null)
           {
             this.mCCId = forLayer.Id;
             return this.mCCId;
@@ -106,7 +106,7 @@ namespace Flux
             site.SHDict = new Dictionary<SH, object>();
           site.SHDict[SH.OpenPlineProcess] = (object) (this.Config.LaserPage.GetCC(this.mCCId).IsMarking ? Sheaf.EOpenPlineProcess.Mark : Sheaf.EOpenPlineProcess.Cut);
         }
-        this.mFlags &= ~ESFlags.hideIS;
+        this.mFlags &= ~ESFlags.OffsetIssuesChecked;
         this.Dirty();
       }
     }

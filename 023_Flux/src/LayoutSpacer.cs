@@ -18,7 +18,7 @@ public class LayoutSpacer : IDisposable
         // A layout with no pattern gets a temporary job here, and Dispose detaches that pattern
         // again; always dispose this spacer when the constructor created one.
         if (lay.Pattern is null)
-            J = new NewLayJob(lay);
+            J = new NewLayJob(lay, true);
         Pattern = lay.Pattern;
         Job = Pattern.Job;
     }
@@ -215,7 +215,7 @@ public class LayoutSpacer : IDisposable
             yShift ? size.X - margin.Right : size.X - margin.Right + extend,
             yShift ? size.Y - margin.Top + extend : size.Y - margin.Top)));
 
-        mLayoutMap = new PixelMap(obv, extend, appForce / 2, true);
+        mLayoutMap = new PixelMap(obv, extend, appForce / 2, true, 2);
     }
 
     public class Item

@@ -115,7 +115,7 @@ namespace Flux
 		/// </summary>
 		private FlatTech LoadSheetData()
 		{
-			var s = new FlatTech( mPart.Dwg, new CutConfig( mPart.MatlName, mPart.Thickness, Machine.Get( N.ToString() ), Sheaf.EFilm.None, Sheaf.ETreatment.None ) );
+			var s = new FlatTech( mPart.Dwg, new CutConfig( mPart.MatlName, mPart.Thickness, Machine.Get( N.ToString() ) as CutMachine, Sheaf.EFilm.None, Sheaf.ETreatment.None ) );
 			_ = N;
 			mPart.MatlName = SW;
 			mPart.Thickness = D;

@@ -90,7 +90,7 @@ namespace Flux
                 SubProgStartNCLines(purpose == ESegmentPurpose.Vaporize);
 
                 // A traverse held from the previous call is written now as a plain G0.
-                if (!mTraverseMove.IsNullOrEmpty())
+                if (!string.IsNullOrEmpty(mTraverseMove))
                 {
                     mCurCodeBlock.NewLine("G0" + mTraverseMove);
                 }
@@ -250,7 +250,7 @@ namespace Flux
                     OutputVaporSetupCmds = true;
                 }
 
-                if (!mTraverseMove.IsNullOrEmpty())
+                if (!string.IsNullOrEmpty(mTraverseMove))
                 {
                     mCurCodeBlock.NewLine("G0G40" + GetLaserOnStr(isVaporizeCut) + mTraverseMove);
                 }

@@ -442,7 +442,7 @@ namespace Flux{
 		internal IEnumerable<Pline> GetRotatedPlines(FlatArranger.Placement pcmt, bool iTooling, bool iInnerHolesAlso, double minHoleSize = 75){
 			var no = mPart.GetNestOutline(0, 0, iTooling, iInnerHolesAlso, minHoleSize);
 			if (pcmt.Mirrored){
-				var ptX = mPart.CutTech != null ? mPart.CutTech.Bound.Center : mPart.Dwg.Bound.Center;
+				Point2 ptX = mPart.CutTech != null ? mPart.CutTech.Bound.Center : mPart.Dwg.Bound.Center;
 				no = no.Xformed(Matrix2.Mirror(ptX, ptX + Vector2.XAxis));
 			}
 			return no.Rotated(pcmt.Angle).NestingPlines;

@@ -149,7 +149,7 @@ namespace Flux
                 // direction.
                 angleStepDeg = Math.Max(180, angle / 10 * 10);
                 startAngleDeg = Grain == part.Grain ? 0 : 90;
-                if (part.Rotate > ERotate.R90)
+                if (part.Rotate > NestPart.ERotationConstraints.D90)
                 {
                     NestPart.GetAngles(part.Rotate, out var ss, out var _);
                     // 360 is used when the grain start angle and the part's own start angle

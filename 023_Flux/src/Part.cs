@@ -674,7 +674,7 @@ namespace Flux
 					var surfaces = SurfaceModel.Entities.Cast<E3Surface>().Select(u => u.Surface).ToList();
 					var trimModels = new List<TrimModel>();
 					TrimJob = new TrimJob(this);
-					foreach (var set in surfaces.GetConnectedSurfaceSets())
+					foreach (var set in SurfacesInfo.GetConnectedSurfaceSets(surfaces))
 					{
 						trimModels.Add(TrimModelBuilder.Build(TrimJob, set.ToList(), Matrix3.Identity));
 					}
@@ -692,7 +692,7 @@ namespace Flux
 					foreach (var insert in SurfaceModel.Entities.Cast<E3Insert>())
 					{
 						var surfaces = insert.Block.Ents.Cast<E3Surface>().Select(w => w.Surface).ToList();
-						foreach (var set in surfaces.GetConnectedSurfaceSets())
+						foreach (var set in SurfacesInfo.GetConnectedSurfaceSets(surfaces))
 						{
 							// Each insert's placement transform is carried into its trim models.
 							trimModels.Add(TrimModelBuilder.Build(TrimJob, set.ToList(), insert.Xfm));
@@ -994,7 +994,7 @@ namespace Flux
 		public EResult DoSwitchToTrimming(EDoFlags a = EDoFlags.Default)
 		{
 			var tm = TrimMachine.GetDefault();
-			return TrimTech.Make(this, tm);
+			return TrimTech.Make(this, tm, a);
 		}
 		/// <summary>
 		/// Refolds the model from the drawing when the drawing changed after the model was built. A
@@ -1666,7 +1666,7 @@ namespace Flux
 			else if (!Info.Name.IsBlank())
 				fd.FileName = FX.SanitizeFilename(Info.Name + ".fx");
 
-			if (!fd.Run())
+			if (!fd.Run(null))
 				return null;
 			Info.FileName = fd.FileName;
 			if (!Save())
@@ -1682,7 +1682,7 @@ namespace Flux
 			if (Info.FileName.IsBlank())
 				return SaveAs() != null;
 			if (SaveFX(Info.FileName))
-				Info.NotifyPartSaved();
+				Info.NotifyPartSaved(false, false);
 			return true;
 		}
 		/// <summary>

@@ -377,7 +377,7 @@ namespace Flux
                 // Shift the part's bevel region to this position, rounding the offset to the
                 // nearest pixel, and reject the spot unless the whole region lies inside the
                 // sheet's beveling bound.
-                var min = new NPoint2(x, y) + new NPoint2((int)(bevelOffset.X + 0.5), (int)(bevelOffset.Y + 0.5));
+                var min = new NPoint2(x + (int)(bevelOffset.X + 0.5), y + (int)(bevelOffset.Y + 0.5));
 
                 var bevelBound = new Bound2(min.X, min.Y, min.X + partSize.X, min.Y + partSize.Y);
 
@@ -438,7 +438,7 @@ namespace Flux
 
             NestInsert i = insert.Insert;
 
-            Lay.Children.Add(new FlatArranger.Placement(i.Part.Part.CutTech, i.Pts.First(), i.Angle));
+            Lay.Children.Add(new FlatArranger.Placement(i.Part.Part.CutTech, (Point2)i.Pts.First(), i.Angle));
         }
         //========================================================================================
         public void Insert(NestPart np)
@@ -586,7 +586,7 @@ namespace Flux
                                       true, 
                                       2);
 
-            var (_, machiningBound, _) = Job.Config.Machine.GetSheetMachiningBounds(sheetSize);
+            var (_, machiningBound) = Job.Config.Machine.GetSheetMachiningBounds(sheetSize);
 
             mBevelMachingBound = machiningBound;
 

@@ -88,7 +88,7 @@ namespace Flux
             set {
                 if (value != mBeamOffset) {
                     if (mBeamOffset == EBeamOffset.None || value == EBeamOffset.None) {
-                        mFlags &= ~ESFlags.HasBeamOffsetIssues;
+                        mFlags &= ~ESFlags.OffsetIssues;
                     }
                     // when either is BySoftware, we need to recompute the pline (the TDs)
                     // otherwise, it is a controller parameter and doesn't affect the TDs
@@ -368,7 +368,7 @@ namespace Flux
             set {
                 if (mPinSupport == null && value == null) {
                     return;
-                } else if (mPinSupport != null && value != null && mPinSupport.IdenticalTo(value)) {
+                } else if (mPinSupport != null && value != null && mPinSupport.IdenticalTo(value, true)) {
                     return;
                 }
                 mPinSupport = value;
@@ -519,6 +519,22 @@ namespace Flux
 
         public void ClearBeveljoints() => BevelJointLies = BevelJointLies.Clear();
 
+        /// <summary>
+        /// Condition in force at a node: the last cutting-condition change at or before it, else
+        /// the cut's own condition.
+        /// </summary>
+        private int GetCCAtNode(int node)
+        {
+            int ccId = CCId;
+            if (HasCCChanges) {
+                foreach (var ccc in mCCChanges.OrderBy(a => a)) {
+                    if (ccc.Lie > node + 1e-6) break;
+                    ccId = ccc.CCId;
+                }
+            }
+            return ccId;
+        }
+
         public override CutStep Clone(Entity2 ent, CutConfig config)
         {
             var r = (PlineCut)base.Clone(ent, config);
@@ -617,7 +633,7 @@ namespace Flux
         public override bool Flip(bool really)
         {
             if (really && !float.IsNaN(mFixedEndLie) && !float.IsNaN(mFixedApproachLie)) {
-                KMath.Swap(ref mFixedApproachLie, ref mFixedEndLie);
+                BA.Swap(ref mFixedApproachLie, ref mFixedEndLie);
             }
             if (really && !mCCChanges.IsDefaultOrEmpty) {
                 ImmutableArray<CCChange>.Builder bldr = ImmutableArray.CreateBuilder<CCChange>();
@@ -2172,7 +2188,7 @@ namespace Flux
                     var geoFix = (int)(fLie + 1e-6);
                     var pathBearing = clockwise ? host[geoFix].GetSlopeAt(0) + Math.PI :
                         host[((geoFix - 1) + host.Count) % host.Count].GetSlopeAt(1);
-                    coAngle = Math.Abs(Geo.NormalizeAngle(catBearing - pathBearing).R2D());
+                    coAngle = (float)Math.Abs(Geo.NormalizeAngle(catBearing - pathBearing).R2D());
                     if (coAngle < 45 + 1e-6) {
                         coAngle = 0;
                     }

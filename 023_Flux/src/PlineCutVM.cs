@@ -37,7 +37,7 @@ internal class PlineCutVM : TraceCutVM {
          Lux.DrawPline(path.Slice(0,3,true));
          Lux.DrawPline(path.Slice(5,path.Count,true));
          Lux.Layer = ELayer.TempMarkup;
-         Lux.Draw(EDraw.LineStrip, path.GetNode(3), path.GetNode(4), path.GetNode(5));
+         Lux.Draw(EDraw.LineStrip, new[] { path.GetNode(3), path.GetNode(4), path.GetNode(5) });
 
          DrawOthers(td, false);
       }

@@ -110,7 +110,7 @@ namespace Flux
     {
       // Vaporizing is skipped for no pierce and tool pierce, and for mark pierces unless marking
       // vaporization is on.
-      if (this.Config.Vaporize != EStepVaporize.None)
+      if (this.Config.Vaporize != Sheaf.EVaporization.None)
       {
         EPierce pierce = this.Pierce;
         if (pierce != EPierce.None && pierce != EPierce.Tool && (this.Settings.VaporizeMarking || this.Pierce != EPierce.Mark))

@@ -296,7 +296,7 @@ public class RPathPlanner {
         // and there is always at least 1.
         var divs = Math.Max((deg + 10) / 20, 1);
         for (var i = 1; i <= divs; i++) {
-            var p = p1.Interpolate(p2, i.D() / divs, ref pose);
+            var p = p1.Interpolate(p2, (double)i / divs, ref pose);
             bound.Union(p.GetGripperBound());
             if (sheet != null) {
                 bound.Union(p.GetPartBound(sheet));
@@ -598,7 +598,7 @@ public class RPathPlanner {
         // About one overtravel check per 6 degrees, with at least 2 samples.
         var divs = Math.Max((deg + 3) / 6, 2);
         for (var i = 1; i <= divs; i++) {
-            var p = p1.Interpolate(p2, i.D() / divs, ref pose);
+            var p = p1.Interpolate(p2, (double)i / divs, ref pose);
             if (p.AnyOvertravel) return true;
         }
         return false;

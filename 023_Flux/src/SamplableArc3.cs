@@ -33,7 +33,7 @@ namespace Flux
         /// Yields strideCount + 1 samples with their arc-length offsets, first at a; the last lands
         /// on b only if actualStride times strideCount equals Length.
         /// </summary>
-        public IEnumerable<(Point3, double)> GetStrideSamples(double stride)
+        public IEnumerable<(Point3 pos, double lieOffset)> GetStrideSamples(double stride)
         {
             var v1 = (mA - mCenter).Normalized();
             // The cross product of the start direction and the thru direction is the rotation

@@ -46,7 +46,7 @@ namespace Flux
             return Point3.Along(p1, p2, lieOffset);
         }
 
-        public IEnumerable<(Point3, double)> GetStrideSamples(double stride) => 
+        public IEnumerable<(Point3 pos, double pathLenOffset)> GetStrideSamples(double stride) => 
           TrimUtil.ComputeStrideOffsets(Length, stride)
             .Select(offset => (GetOffsetSample(offset), offset));
 

@@ -14,12 +14,12 @@ internal class ScrapCutVM : CutStepVM {
       Lux.Layer = ELayer.Profiles;
       Lux.Color = mCut.CC.GetUIColor();
       foreach (var path in mCut.Paths) {
-         Lux.Draw(EDraw.LineStrip, path.Pts);
+         Lux.DrawPline(path);
       }
 
       foreach (var path in mCut.Paths) {
          // A fixed approach length of 6 gives each scrap pierce marker a length of 14.
-         TraceCutVM.DrawPiercePt(path.PiercePt, mCut.Settings.Pierce,6);
+         TraceCutVM.DrawPiercePt(path.P1, mCut.Settings.Pierce,6);
       }
 
       Lux.Layer = ELayer.TempMarkup;

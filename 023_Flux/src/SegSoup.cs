@@ -79,7 +79,7 @@ namespace Flux
 
 		public PwlContour2(Point2 a, Point2 b)
 		{
-			mPts = new () { mFirst = a, mLast = b };
+			mPts = new () { (mFirst = a), (mLast = b) };
 		}
 		
 		public Bound2 Bound

@@ -113,7 +113,7 @@ namespace Flux
                 if (!l2.EQ(v4.Length, 0.001) || !v3.AlignedTo(v4))
                     return false;
 
-                if (!v1.AngleTo(v3).EQ(Num.HPiDbl, 0.1 * Num.DEG_TO_RAD))
+                if (!v1.AngleTo(v3).EQ(MathUtil.HALF_PI, 0.1 * MathUtil.D2R))
                     return false;
 
                 // Test passed

@@ -12,7 +12,7 @@ namespace Flux
             mPts = EnsureMonotonicY(profilePts, .1).ToArray();
         }
 
-        public static Mesh3 CreateFunnelProximityMesh(TrimTech tech, double tilt, int slices, int slicePanels,
+        public static Mesh3 CreateFunnelProximityMesh(TrimTech tech, double tilt, int slices = 8, int slicePanels = 4,
             Matrix3 xfm = null)
         {
             var profile = tech.TrimMachine.GetSwingSorProfile(tilt);
@@ -81,16 +81,16 @@ namespace Flux
             var rot = Matrix3.Rotation(EAxis.Z, TAU / samples);
             for (int _i = 0; _i < samples; _i++)
             {
-                var pts2 = new List<Point3>();
+                var line = new List<Point3>();
                 for (var j = 0; j < pts.Count; ++j)
                 {
                     var a = pts[j];
-                    pts2.Add(a);
+                    line.Add(a);
                     a *= rot;
-                    pts2.Add(a);
+                    line.Add(a);
                     pts[j] = a;
                 }
-                yield return pts2;
+                yield return line;
             }
         }
 

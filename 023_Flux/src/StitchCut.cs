@@ -106,7 +106,7 @@ namespace Flux {
 						if(wsc1.mEnts[ii] != mEnts[ii])
 							return false;
 
-					if(!mTrace.IdenticalTo(wsc1.mTrace))
+					if(!mTrace.IdenticalTo(wsc1.mTrace, true))
 						return false;
 
 					return true;
@@ -200,7 +200,7 @@ namespace Flux {
 				var sf		= (ii == cc - 1) ? ICodeGenerator.ESegmentFlags.Last : 0;
 				if(tsg.Length.IsZero())
 					continue;
-				if(ii%2 == 0)	cg.MoveAlong(tsg, ICodeGenerator.ESegmentPurpose.Cut,		sf);	//cut
+				if(ii%2 == 0)	cg.MoveAlong(tsg, ICodeGenerator.ESegmentPurpose.StitchCut,		sf);	//cut
 				else			cg.MoveAlong(tsg, ICodeGenerator.ESegmentPurpose.Traverse,	sf);	//move
 			}
 		}

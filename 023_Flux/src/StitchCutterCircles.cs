@@ -89,7 +89,7 @@ namespace Flux
       var ccw = Tech.Config.SettingsLaserCAM.InnerCCW;
       // The sign makes the in and out points lie on the sides that match the configured cutting
       // direction.
-      var angle90 = ccw ? -Angle.HalfPI : Angle.HalfPI;
+      var angle90 = ccw ? -MathNames.HPI : MathNames.HPI;
 
       // Rows are reversed, then every odd row is flipped, so consecutive rows run in opposite
       // directions and the head zigzags without long return moves.
@@ -162,7 +162,7 @@ namespace Flux
 
             // complete current contour (up to current item and ...)
             Tech.Add(new Flux.StitchCut(pl, Tech.Config
-              , arr[new Range(startI, iArr + 1)].Select(a => a.E2P)));
+              , arr.Skip(startI).Take(iArr + 1 - startI).Select(a => a.E2P)));
 
             // start right here with a new contour
             LastOut = Point2.Nil;
@@ -187,7 +187,7 @@ namespace Flux
       // complete last contour (...of remaining items)
       pl.Add(LastOut);
       Tech.Add(new Flux.StitchCut(pl, Tech.Config,
-        arr[new Range(startI, arr.Length)].Select(a => a.E2P)));
+        arr.Skip(startI).Select(a => a.E2P)));
 
     }
   }

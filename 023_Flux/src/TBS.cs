@@ -105,6 +105,13 @@ namespace Flux
             Coin,
         }
 
+        /// <summary>Return codes of the native calls: 0 is success, NOT_EXISTING ends an iteration.</summary>
+        public enum EError
+        {
+            SUCCESS = 0,
+            NOT_EXISTING = 1,
+        }
+
         public enum EHemMethod
         {
             WithGap = 0,

@@ -163,7 +163,7 @@ namespace Flux {
           case EBendKind.ClosedHem:
           case EBendKind.OpenHem: {
             sVars[1] = ETBSVar.BendDeductionEdge;
-            TBS.EHemMethod hemMethod = (kind == EBendKind.OpenHem) ? TBS.EHemMethod.FORMING : TBS.EHemMethod.FLATTENING;
+            TBS.EHemMethod hemMethod = (kind == EBendKind.OpenHem) ? TBS.EHemMethod.WithGap : TBS.EHemMethod.WithoutGap;
             Check(FoldingInit(ref handle, wp, tools, matlP, ModuleType.CUSTOM, hemMethod));
             // Hem and coining ask for only the first three outputs, so sOutput[3] and sOutput[4]
             // keep stale values from an earlier call and are not read in these branches.
@@ -194,7 +194,7 @@ namespace Flux {
               sVars[1] = ETBSVar.BendDeductionEdge;
             }
             Check(kind is EBendKind.OpenHemPrebend or EBendKind.ClosedHemPrebend
-              ? AirBendCalcFoldingPreBend(handle, ETBSVar.IInsideBendAngleUnloaded, bendAngleDeg, sVars, (uint)sVars.Length, kind == EBendKind.OpenHemPrebend ? TBS.EHemMethod.FORMING : TBS.EHemMethod.FLATTENING)
+              ? AirBendCalcFoldingPreBend(handle, ETBSVar.IInsideBendAngleUnloaded, bendAngleDeg, sVars, (uint)sVars.Length, kind == EBendKind.OpenHemPrebend ? TBS.EHemMethod.WithGap : TBS.EHemMethod.WithoutGap)
               : AirBendCalc(handle, ETBSVar.IInsideBendAngleUnloaded, bendAngleDeg, sVars, (uint)sVars.Length));
             Check(GetData(handle, sOutput, 1, (uint)sVars.Length));
             Check(GetInfo(handle, sSource, (uint)sVars.Length));
@@ -608,8 +608,8 @@ namespace Flux {
       }
       // An extra "Unknown" entry is added only when more than one unmatched material name was
       // found.
-      if (unknown.Count > 1 && !unknown.Contains(XL.T("Unknown"))) {
-        unknown.Add(XL.T("Unknown"));
+      if (unknown.Count > 1 && !unknown.Contains("Unknown".XL())) {
+        unknown.Add("Unknown".XL());
       }
       return Tuple.Create(result, unknown);
     }

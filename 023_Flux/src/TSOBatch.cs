@@ -373,7 +373,7 @@ namespace Flux {
 								using (var stream = File.OpenRead (py)) {
 									using (ZipArchive zip = new ZipArchive (stream)) {
 										var ur = new BeldavexReader (Part.BendTech, zip);
-										if (ur.Update () == EResult.Success)
+										if (ur.Update () == BeldavexReader.EStatus.OK)
 											_corrected = true;
 									}
 								}

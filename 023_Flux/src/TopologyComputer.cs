@@ -86,7 +86,7 @@ public partial class FlatArranger
                     var otherEnt = mEnts[actEdge.EntIndex];
                     // Only top-level closed cut entities can take inners.
                     if (otherEnt.Outer == null && otherEnt.IsClosedPline && otherEnt.IsCut &&
-                        otherEnt.CheckAndAddInner(ent))
+                        otherEnt.CheckAndAddInner(ent, mEnts.Count > 100))
                         return;
                 }
             }

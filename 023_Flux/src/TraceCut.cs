@@ -466,12 +466,12 @@ namespace Flux
                      return null;
                   }
                }
-               else if (pline.Contains(ptCenter) != ECon.Inside)
+               else if (pline.Contains(ptCenter) != 1)
                {
                   return null;
                }
             }
-            else if (pline.Contains(ptCenter) == ECon.Inside)
+            else if (pline.Contains(ptCenter) == 1)
             {
                return null;
             }
@@ -956,8 +956,8 @@ namespace Flux
 
       public short EscapeDwell
       {
-         get => Decal.Get<short>(mDecalStore, DE.LPC_EscDwell);
-         set => Decal.Set(ref mDecalStore, DE.LPC_EscDwell, value);
+         get => Decal.Get<short>(mDecalStore, DE.EscapeDwell);
+         set => Decal.Set(ref mDecalStore, DE.EscapeDwell, value);
       }
       public override Point2 End => TracesReal.Last().P2;
       public float EndLie => TD(0).EndLie;
@@ -1027,8 +1027,8 @@ namespace Flux
 
       public short PierceDwell
       {
-         get => Decal.Get<short>(mDecalStore, DE.LPC_PierceDwell);
-         set => Decal.Set(ref mDecalStore, DE.LPC_PierceDwell, value);
+         get => Decal.Get<short>(mDecalStore, DE.PierceDwell);
+         set => Decal.Set(ref mDecalStore, DE.PierceDwell, value);
       }
 
       public bool PieSlugout => TD(0).PieSlugout;
@@ -1208,7 +1208,7 @@ namespace Flux
          {
             mTraces = MakeTrace();
             mFlags &= ~ESFlags.TinyContour;
-            if (CC != null && CC.LaserOp == ELaserOp.Cut && IsTinyContour)
+            if (CC != null && CC.LaserOp == (short)ECut.Cut && IsTinyContour)
                mFlags |= ESFlags.TinyContour;
          }
          else if (mTraces.Any(a => a.CDs == null))

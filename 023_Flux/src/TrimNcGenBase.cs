@@ -73,25 +73,25 @@ internal abstract class TrimNcGenBase
       // Returns false when the controller lacks the capability so the caller can fall back to line
       // interpolation; unlisted shape IDs throw.
       switch (ssd.Id) {
-         case StdShapeDesc.ShapeId.Circle:
+         case ShapeId.Circle:
             if (mCaps.HasFlag(NcCaps.Circle)) {
                InterpCircle(ssd, startLie);
                return true;
             }
             return false;
-         case StdShapeDesc.ShapeId.Rect:
+         case ShapeId.Rectangle:
             if (mCaps.HasFlag(NcCaps.Rect)) {
                InterpRect(ssd, startLie);
                return true;
             }
             return false;
-         case StdShapeDesc.ShapeId.RoundRect:
+         case ShapeId.RoundRectangle:
             if (mCaps.HasFlag(NcCaps.RRect)) {
                InterpRoundRect(ssd, startLie);
                return true;
             }
             return false;
-         case StdShapeDesc.ShapeId.Obround:
+         case ShapeId.Obround:
             if (mCaps.HasFlag(NcCaps.Obround)) {
                InterpObround(ssd, startLie);
                return true;

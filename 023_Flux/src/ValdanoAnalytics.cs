@@ -118,7 +118,7 @@ namespace Flux
         {
             if (File.Exists(mPath))
             {
-                foreach (string kvp in mPath.ReadAllLines())
+                foreach (string kvp in File.ReadAllLines(mPath))
                 {
                     // Only lines that split into exactly three fields and start with the expected
                     // tag are used. If several lines match, the last one wins.

@@ -493,7 +493,7 @@ namespace Flux
                 foreach (var ruleNameRef in ruleNameRefs)
                 {
                     var _r = _ltt[ruleNameRef];
-                    if (_r.Kind == EKind.Nil) continue;
+                    if (_r.Kind == EKind.Null) continue;
 
                     var _ruleId = _r.S;
                     if (_ruleId.IsBlank() || _ruleId == "null") continue;

@@ -10,6 +10,17 @@ public class Recog
 	SeparatorSheet,
 	PartFineImage,
  }
+	public EType Type;
+	/// <summary>The target point in image coordinates, the drawing recognised, the rotation origin and angle (degrees).</summary>
+	public Point2 Pos;
+	public Drawing2 Dwg;
+	public Point2 Origin;
+	public double Angle;
+
+	public Recog(Point2 pos, Drawing2 dwg, Point2 origin, double angle, EType type)
+	{
+		Pos = pos; Dwg = dwg; Origin = origin; Angle = angle; Type = type;
+	}
 }
 
 /// <summary>A gripper frame of a robot bending cell job.</summary>

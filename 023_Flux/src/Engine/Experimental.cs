@@ -44,7 +44,8 @@ public static class Experimental
 	public static bool CheckFoldOffCenter => Get(nameof(CheckFoldOffCenter));
 	public static bool DiffPartGap => Get(nameof(DiffPartGap));
 	public static bool FitArcOrLine => Get(nameof(FitArcOrLine));
-	public static bool FlexCellMC => Get(nameof(FlexCellMC));
+	/// <summary>The machine id of the flex cell (<c>FlexCellMC=id</c>); null when not set.</summary>
+	public static string FlexCellMC { get { Get(nameof(FlexCellMC)); return sIni.GetS(nameof(FlexCellMC), null); } }
 	public static bool ForceDXFImportUnit => Get(nameof(ForceDXFImportUnit));
 	public static bool MCAnalysis => Get(nameof(MCAnalysis));
 	public static bool MagicCut => Get(nameof(MagicCut));

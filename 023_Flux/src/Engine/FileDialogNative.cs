@@ -12,13 +12,6 @@ public class SafeNativeMethods
 {
 	public const int S_OK = 0;
 
-	public enum HResult : uint
-	{
-		Ok = 0,
-		False = 1,
-		Cancelled = 0x800704C7,
-	}
-
 	[Flags]
 	public enum FileOpenOptions : uint
 	{
@@ -63,12 +56,6 @@ public class SafeNativeMethods
 	{
 		[MarshalAs(UnmanagedType.LPWStr)] public string Name;
 		[MarshalAs(UnmanagedType.LPWStr)] public string Spec;
-	}
-
-	[StructLayout(LayoutKind.Sequential)]
-	public struct RECT
-	{
-		public int Left, Top, Right, Bottom;
 	}
 
 	[Flags]

@@ -25,7 +25,8 @@ public class Material
 	public float SModulus;
 	public float SpringbackFactor;
 	public float FoldTensile;
-	public float FoldSpringback;
+	/// <summary>Fold springback angles (degrees) at two thicknesses; between them the angle is interpolated.</summary>
+	public FoldSpringbackPoint[] FoldSpringback;
 	public float FoldKFactor = 0.5f;
 	/// <summary>Id of the material whose bend data this one uses; 0 for none.</summary>
 	public int BendAlias;
@@ -33,6 +34,13 @@ public class Material
 	public BKFactor[] BendKFactor;
 	/// <summary>The stock sheets of this material.</summary>
 	public List<RawMaterial> RawMaterials = new();
+
+	/// <summary>Fold springback angle (degrees) at a sheet thickness.</summary>
+	public struct FoldSpringbackPoint
+	{
+		public float Thickness;
+		public float Angle;
+	}
 
 	/// <summary>One row of the K-factor table: the K-factor at a radius/thickness ratio.</summary>
 	public struct BKFactor

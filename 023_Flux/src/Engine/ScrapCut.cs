@@ -29,6 +29,16 @@ public class ScrapCut : LaserPathCut
 
 	public IReadOnlyList<Pline> Paths => mPaths ??= MakePaths();
 
+	/// <summary>Pairs of points for the moves from the end of each path to the start of the next.</summary>
+	public IEnumerable<Point2> TraversePts {
+		get {
+			for (int i = 1; i < Paths.Count; i++) {
+				yield return Paths[i - 1].P2;
+				yield return Paths[i].P1;
+			}
+		}
+	}
+
 	List<Pline> MakePaths()
 	{
 		var list = new List<Pline>();

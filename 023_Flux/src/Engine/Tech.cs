@@ -61,5 +61,13 @@ public abstract class Tech : INotifyPropChanged
 		BA.PUnwatch(ref mPCHandler, handler);
 	}
 
-	public void PFire(EProp prop) => mPCHandler.Fire(this, prop);
+	public void PFire(EProp prop)
+	{
+		if (DeferDepth > 0) { if (!Deferred.Contains(prop)) Deferred.Add(prop); }
+		else mPCHandler.Fire(this, prop);
+	}
+
+	/// <summary>Open DeferTechNotify scopes and the notifications they hold back.</summary>
+	internal int DeferDepth;
+	internal readonly List<EProp> Deferred = new();
 }
