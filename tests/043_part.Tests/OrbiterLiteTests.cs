@@ -124,7 +124,7 @@ namespace OrbiterLite.Tests
         {
             if (OnWindows) return; // the console is given here by a pseudo-terminal (script)
             var (code, output) = RunOnTerminal("apikey_login", ("Email:", Email), ("API KEY:", ApiKey));
-            Assert.Equal(0, code);
+            Assert.True(code == 0, output);
             Assert.Contains("Logged in successfully!", output);
             Assert.DoesNotContain(ApiKey, output);
 
@@ -356,6 +356,8 @@ namespace OrbiterLite.Tests
         }
 
         /// <summary>Runs the tool on a pseudo-terminal and types each answer after its prompt appears.</summary>
+        const string CursorQuery = "\u001b[6n";
+
         (int code, string output) RunOnTerminal(string operation, params (string prompt, string answer)[] answers)
         {
             var psi = new ProcessStartInfo("script", $"-qec \"mono '{Exe}' {operation}\" /dev/null")
@@ -374,8 +376,16 @@ namespace OrbiterLite.Tests
             {
                 var buffer = new char[256];
                 int n;
+                var replied = 0;
                 while ((n = process.StandardOutput.Read(buffer, 0, buffer.Length)) > 0)
-                    lock (output) output.Append(buffer, 0, n);
+                    lock (output)
+                    {
+                        output.Append(buffer, 0, n);
+                        // Mono's console asks the terminal where the cursor is; answer as a terminal does
+                        for (var asked = output.ToString().Split(new[] { CursorQuery }, StringSplitOptions.None).Length - 1; replied < asked; replied++)
+                            process.StandardInput.Write("\u001b[1;1R");
+                        process.StandardInput.Flush();
+                    }
             }) { IsBackground = true };
             reader.Start();
             try
@@ -394,9 +404,14 @@ namespace OrbiterLite.Tests
                         if (DateTime.Now > deadline) throw new TimeoutException(prompt);
                         Thread.Sleep(50);
                     }
+                    for (var until = DateTime.Now.AddSeconds(3); DateTime.Now < until; Thread.Sleep(50))
+                        lock (output) if (output.ToString().IndexOf(CursorQuery, seen, StringComparison.Ordinal) >= 0) break;
                     Thread.Sleep(500);
-                    process.StandardInput.Write(answer + "\r");
-                    process.StandardInput.Flush();
+                    lock (output)
+                    {
+                        process.StandardInput.Write(answer + "\r");
+                        process.StandardInput.Flush();
+                    }
                 }
                 Assert.True(process.WaitForExit(30000));
                 reader.Join(5000);
