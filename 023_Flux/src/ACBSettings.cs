@@ -11,7 +11,7 @@ namespace Flux
 		public ACBSettings(BendOp owner)
 		{
 			mOp = owner;
-			mSpringbackD = mOp.Springback.R2D().Round(2);
+			mSpringbackD = (float)mOp.Springback.R2D().Round(2);
 		}
 
 		[Used] private ACBSettings() { } //For COPY via reflection!
@@ -497,7 +497,7 @@ namespace Flux
 			{
 				var pos = mPoses[n];
 				var which = pos.Which;
-				var x = pos.X;
+				double x = pos.X;
 				//rename entries
 				if (which == ELCBWhich.Front2) which = ELCBWhich.Front;
 				if (which == ELCBWhich.Rear2) which = ELCBWhich.Rear;

@@ -284,7 +284,7 @@ namespace Flux
 		{
 			// Each catalogue piece gets its own entry; its drawing is attached only when it has
 			// shapes.
-			List<BTool.CatalogPiece> cplist = tool.GetCatalogPieces(tool.Owner.Inventory);
+			BTool.CatalogPiece[] cplist = tool.GetCatalogPieces(tool.Owner.Inventory);
 			foreach (var cp in cplist)
 			{
 				ToolARVPieceFields tpi = new ToolARVPieceFields(tool, cp);

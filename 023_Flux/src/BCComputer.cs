@@ -123,7 +123,7 @@ internal class BCComputer {
 				// farthest one, the flanges are all on one side, and the largest plane is kept as
 				// the grip plane.
 				if (pts.All(a => heading.CosineTo(a - bpCenter) > .7)) return mGripPlane;
-                if (pose.PlaneEntries.Where(a => a.Bound.Contains(center)).
+                if (pose.PlaneEntries.Where(a => ((Bound2)a.Bound).Contains(center)).
 						OrderByDescending(a => ((E3Plane)a.Ent).Area).
 						FirstOrDefault()?.Ent is not E3Plane plane || plane == mGripPlane)
 					return mGripPlane;
@@ -470,8 +470,8 @@ internal class BCComputer {
 				(a.Flags & flag) != 0 from sub in a.Subsets
 				where sub.GetPayload(mCell.Settings) >= mCell.PartWeight
 				let sz = sub.FPBound.Size
-				where sz.Length + (regripStation? 120: 20) <= mBaseSize.X &&
-				sz.Width + 20 <= mBaseSize.Y
+				where Math.Max(sz.X, sz.Y) + (regripStation? 120: 20) <= mBaseSize.X &&
+				Math.Min(sz.X, sz.Y) + 20 <= mBaseSize.Y
 				orderby sub.Priority, sub.Fraction descending,
 				sub.FPBound.Area descending select sub));
 		}

@@ -915,7 +915,7 @@ namespace Flux
 					cg.TurnLeakyCupsOff(mCell.Tech.Ops[0], this);
 				if(mCell.Gripper is BGripperS)
 				{
-					mCell.Computer.AddRegrips(mCell.Tech.Ops, resetMarks: false);
+					mCell.Computer.AddRegrips(mCell.Tech.Ops, assignGripperXfm: false);
 					new BCellRefiner(mCell).RotateGripperS();
 				}
 			}
@@ -1328,7 +1328,7 @@ namespace Flux
 			var narrow = new double[] { BCellTech.JawOpenAngle };
 			var wide = new double[] { mCell.JawCloseAngle };
 
-			var p012 = op.GetRobotPoseAtLie(0d, null, inInt: false);
+			var p012 = op.GetRobotPoseAtLie(0d, null, adjustArgs: false);
 
 			var modelCS = csFlat;
 

@@ -324,6 +324,24 @@ namespace Flux
         public bool AtPostBend => Flavor == EFlavor.PostBend;
         public bool AtStation => Flavor is EFlavor.Station or EFlavor.Pickup or EFlavor.Deposit;
 
+        /// <summary>
+        /// The wrist X where the gripper swivels: beside the part on the swivel side, clear of it
+        /// by the gripper radius plus 100, or the part's middle for a front swivel. Reading it
+        /// marks AvoidStation when a station in use stands on the swivel side.
+        /// </summary>
+        public double SwivelXPos
+        {
+            get
+            {
+                var side = SwivelSide;
+                var bound = new BRobotPose(Op0, EGripStage.Last, 0) { PartXfm = PartXfmAtRelease }.GetPartBound(Op0.OnePoseSheet);
+                var clear = mCell.GripperRadius + 100;
+                Set(EFlags.AvoidStation, side == ESwivel.Left ? Stations is EStations.Both or EStations.Left
+                    : side == ESwivel.Right && Stations is EStations.Both or EStations.Right);
+                return side == ESwivel.Left ? bound.XMin - clear : side == ESwivel.Right ? bound.XMax + clear : (bound.XMin + bound.XMax) / 2;
+            }
+        }
+
         public bool AvoidStationAtSwivel
         {
             get

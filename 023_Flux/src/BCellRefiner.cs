@@ -664,7 +664,7 @@ internal class BCellRefiner
     public void NudgeToSettleDeposit()
     {
         var plan = mCell.DPlan;
-        if (plan.Pattern != EDepositPattern.Basket || plan.Stable)
+        if (plan.Pattern != EBDeposit.Basket || plan.Stable)
             return;
 
         var part = plan.Parts[0];

@@ -466,6 +466,13 @@ namespace Flux
 			Redraw();
 		}
 
+		/// <summary>A mount left the setup: the robot program built with its tool is stale.</summary>
+		public void UnloadRobotTool(BendMount bm) => CodeDirty();
+		/// <summary>The back gauge lost its gauging die: the robot program is stale.</summary>
+		public void UnloadBG() => CodeDirty();
+		/// <summary>A gauge (by index) left the setup: the robot program is stale.</summary>
+		public void UnloadGauge(int n = 0) => CodeDirty();
+
 		public virtual void PrepareForCode()
 		{			
 		}

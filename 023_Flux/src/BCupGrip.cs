@@ -112,6 +112,28 @@ namespace Flux
 		}
 		public int NCups { get { return CupPos.Length; } }
 		/// <summary>
+		/// The sub-grippers: one config for each combination of cup groups short of all of them.
+		/// A gripper without groups has none.
+		/// </summary>
+		public ImmutableArray<BCupGripConfig> Subsets
+		{
+			get
+			{
+				if (_subsets.IsDefault)
+				{
+					var list = new List<BCupGripConfig>();
+					if (HasCupGroups)
+					{
+						var groups = GetActiveGroups(null);
+						for (int mask = 1; mask < (1 << groups.Length) - 1; mask++)
+							list.Add(new BCupGripConfig(this, CupGroup.Select(g => (mask >> Array.IndexOf(groups, g)) & 1).ToArray()));
+					}
+					_subsets = list.ToImmutableArray();
+				}
+				return _subsets;
+			}
+		}
+		/// <summary>
 		/// The midpoint is the centre of the cup-position bound and is cached until the object is
 		/// discarded.
 		/// </summary>

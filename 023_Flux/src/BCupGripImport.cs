@@ -105,7 +105,7 @@ namespace Flux
       // Stores the radius: a diameter of 50 gives 25.
       mRCup[name] = A.GetF("Durchmesser") / 2;
       mHCup[name] = A.GetF("HoeheAngesaugt");
-      Cups.Add(new BSuctionCup(name, A.GetF("Durchmesser") / 2, A.GetF("HoeheAngesaugt"), A.GetF("Hoehe")));
+      Cups.Add(new BSuctionCup(name, A.GetF("Durchmesser") / 2, A.GetF("HoeheAngesaugt"), A.GetF("Hoehe"), 0));
     }
 
     /// <summary>

@@ -462,7 +462,7 @@ namespace Flux
 
       double  yaw ;
       Vector3 shif2 ;
-      if (deposit.SeparatorInfo.Mode == EBSepMode.OutsideSquare)
+      if (deposit.SeparatorInfo.Mode == BSeparatorInfo.EMode.ByLayer)
       {
         var   fsize = ((BPallet)deposit.Shelf.Item).Floor.Size ;
         // Outside-square separators line up with the longer side of the pallet floor, taking the
@@ -505,7 +505,7 @@ namespace Flux
 
       double  yaw ;
       Vector3 shif2 ;
-      if (deposit.SeparatorInfo.Mode == EBSepMode.OutsideSquare)
+      if (deposit.SeparatorInfo.Mode == BSeparatorInfo.EMode.ByLayer)
       {
         var   fsize = ((BPallet)deposit.Shelf.Item).Floor.Size ;
         yaw         = deposit.Shelf.IsTurned90 ^ fsize.Y > fsize.X ? 90 : 0 ;

@@ -12,6 +12,8 @@ namespace Flux
 	public class BDie : BTool
 	{
 		public float Angle;
+		/// <summary>A die that comes with gauging pieces.</summary>
+		public bool IsGauge => CatalogSet?.Any(a => a.Kind == EPiece.Gauging) == true;
 		BDie _twin;
 		public float VWidth;
 		float _vDepth;

@@ -107,8 +107,8 @@ namespace Flux
 
 			var xfm = (ep.Xfm * pose[ep].Xfm * robPose.PartXfm).GetInverse();
 
-			Point2 cen = ep.TrueShape[0].Bound.Midpoint.ToP2();
-			Vector2 dir = (robPose.TipCS.VecY * xfm).ToVector2().Negate();
+			Point2 cen = ep.TrueShape[0].Bound.Midpoint;
+			Vector2 dir = -(robPose.TipCS.VecY * xfm).ToVector2();
 			Point2 p1 = ep.TrueShape[0].GetIntersections(cen, cen + dir * 1000, false).OrderBy(a => a.Item1.DistTo(cen)).FirstOrDefault()?.Item1 ?? cen;
 			Point2 p2 = cen.RadialMove(cen.DistTo(p1) - 6, cen.AngleTo(p1));
 			Point2 p3 = (robPose.TipCS.Org * xfm).ToPoint2();
@@ -588,7 +588,7 @@ namespace Flux
 			Point2 x = default;
 			for (int i = 1; i < 4; ++i)
 			{
-				if (Geo.LineSegXLineSeg(outerCorners[i], pins[i], outerCorners[i - 1], pins[i - 1], ref x))
+				if (Geo.LineSegXLineSeg(outerCorners[i], pins[i], outerCorners[i - 1], pins[i - 1], out x))
 					BA.Swap(ref outerCorners[i], ref outerCorners[i - 1]);
 			}
 

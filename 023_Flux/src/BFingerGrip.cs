@@ -87,7 +87,7 @@ namespace Flux
                     fx.Add(Matrix3.Identity);
 
                 // Center the mass props at the center of mass.
-                var mp = new MassProps(meshes, fx)
+                var mp = new MassProps(meshes, fx, 1.0)
                 {
                     Mass = Weight,
                 };

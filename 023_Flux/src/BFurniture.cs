@@ -62,7 +62,7 @@ namespace Flux
             foreach (var ext in new[] { "mesh", "mesh2", "ini" })
             {
                 // The deleted mark is set only when the file was actually removed.
-                if (("CellComponents/" + Name + "." + ext).AsReadPath().DeleteFile())
+                if (BA.DeleteFile(UserDir + "/" + Name + "." + ext))
                     FBoost.SetDeleted("CellComponents/" + Name + "." + ext, true);
             }
 

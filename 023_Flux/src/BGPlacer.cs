@@ -1249,6 +1249,35 @@ namespace Flux
 		}
 
 		/// <summary>
+		/// Adds a site on each upright wall that faces the gauges (a plane whose thickness runs
+		/// along Y only, which GatherSharpSites skips). The gauge touches the wall's rear face at
+		/// the height nearest the die height within the wall, across the wall's X span.
+		/// </summary>
+		private void GatherWallSites()
+		{
+			PoseSheet zeroPS = mOp.ZeroPoseSheet;
+			foreach (E3Plane plane in mTech.Ents.OfType<E3Plane>())
+			{
+				if (plane.IsFlangeInHole) continue;
+				Matrix3 xfm = zeroPS[plane].XfmToMC;
+				Vector3 thickVector = plane.ThickVector * xfm;
+				if (!thickVector.X.IsZero() || !thickVector.Z.IsZero() || thickVector.Y.IsZero()) continue;
+				xfm = plane.Xfm * xfm;
+				var pts = new List<Point3>();
+				foreach (Segment seg in plane.TrueShape[0].Segs) { pts.Add(seg.A * xfm); pts.Add(seg.Midpoint * xfm); }
+				var b = new Bound3(pts);
+				double y = b.YMax + Math.Max(thickVector.Y, 0);
+				if (y < 0) continue;
+				double z = mDieHeight.Clamp(b.ZMin, b.ZMax);
+				double xspan = b.XMax - b.XMin;
+				if (mXManual && y > 3) mXSpan.Add(new XLine(b.XMin, b.XMax, y, z, mMC));
+				int pen = Penalty(plane, z);
+				foreach (BendTech.BGAndSurf bgs in mTech.EnumBGSurf(mOp, true, true))
+					AddBGSite(new Internal.BGSite(bgs, xspan, Geo.P3((b.XMin + b.XMax) / 2, y, z), pen));
+			}
+		}
+
+		/// <summary>
 		/// Makes sites for one edge level: flat tops, peaks, arc crests, finger clamps and
 		/// tangents. It then flags down-swing sites and merges short neighbouring sites at the top
 		/// Y.

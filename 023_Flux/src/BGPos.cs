@@ -17,7 +17,7 @@ namespace Flux
 
         private BGPos() { }
 
-        private BGPos(BGPos other) { FX.CopyFields(other, this); }
+        private BGPos(BGPos other) { FX.CopyFields(other, this, FCFlags.Shallow); }
 
         public BGPos Clone() { var it = new BGPos(); CopyTo(it); return it; }
 
@@ -253,7 +253,7 @@ namespace Flux
         {
             get
             {
-                if (mOwner.Owner.BMachine.ECell == EBCellKind.MachineTools)
+                if (mOwner.Owner.BMachine.ECell == Sheaf.EBendCell.MachineTools)
                     return DRange.Zero;
                 // Allows 5 units of backward spring, except on MachineTools cells, or when the
                 // part is inserted before the gauges and would crash on the lower die.

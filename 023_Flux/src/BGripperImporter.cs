@@ -22,12 +22,12 @@ public class BGripperImporter
                 if (path.EndsWithIC(".arv"))
                 {
                     BCupGripImport imp = new();
-                    cuplists = imp.Load(path);
+                    cuplists = imp.Load(path, false);
                     // A file with missing cups is rejected as a whole, so none of its grips are
                     // imported.
                     if (imp.MissingCups.Count > 0)
                     {
-                        _failed.Add((path, "Cups missing: " + imp.MissingCups.ToCSV(sep: ",", quote: "'")));
+                        _failed.Add((path, "Cups missing: " + imp.MissingCups.ToCSV(",", "'")));
                         cuplists = null;
                     }
                 }

@@ -44,7 +44,7 @@ namespace Flux
                 var fx = new List<Matrix3>();
                 while (fx.Count < meshes.Count)
                     fx.Add(Matrix3.Identity);
-                var mp = new MassProps(meshes, fx) { Mass = Weight };
+                var mp = new MassProps(meshes, fx, 1.0) { Mass = Weight };
                 _mp = new[] { mp.Shifted(Geo.V3(-mp.CM.X, -mp.CM.Y, -mp.CM.Z)) };
             }
             return _mp[0];

@@ -301,7 +301,7 @@ namespace Flux
                case BDispenser dis:
                   var cup = BSuctionCup.Get( area.CupTypes.SafeGet(0) );
                   var liftCup = BSuctionCup.Get( "FSGA16" );
-                  palBnd = new( 0, 0, dis.Size.X,dis.Size.Y ) * area.Xfm;
+                  palBnd = new Bound2( 0, 0, dis.Size.X,dis.Size.Y ) * area.Xfm;
                   Vector3 v1 = new( ( palBnd.XMin + y0 ).Round( 1 ), palBnd.YMin.Round( 1 ), 
                      s.RobotPosZ-ZAxisA + dis.FloorHeight);
                   Bound2 bin = dis.PartBin;

@@ -14,7 +14,7 @@ namespace Flux
 
         // By default unextended.
         public override IReadOnlyList<double> DefaultArgs =>
-            new[] { YSlide.Min };
+            new double[] { YSlide.Min };
 
         // Tool flange transform given arguments (WIP)
         public override Matrix3 WristToTip(BCComponent comp, IReadOnlyList<double> args)

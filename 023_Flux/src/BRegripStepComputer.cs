@@ -807,7 +807,7 @@ namespace Flux
                 if (R.UsesStation)
                 {
                     var stn = PRetake.Clone();
-                    if (R.Op.Routing.Bend == BM5000Tech.EBend.VacuumDown)
+                    if (R.Op.Routing.Bend == BRouting.EBend.DoubleDown)
                         stn.Holding = true;
                     Add(EBPhase.RegripStnOut, stn, false, 5, 0);
                 }

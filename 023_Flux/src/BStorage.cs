@@ -35,7 +35,7 @@ namespace Flux
             get => FX.Cached(ref _FABContainer, () => _mapping.GetS(Name));
             set
             {
-                if (_FABContainer.Set(value))
+                if (BA.Set(ref _FABContainer, value))
                     _mapping.Set(Name, value!);
             }
         }

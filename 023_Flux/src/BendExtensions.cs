@@ -41,7 +41,7 @@ public static bool IsValidOrder (this IList<BendOp> ops, int start = 0, int end 
 				return false;
 	}
 	//now check that sidewaves are aligned and fuchses are mated
-	var pose = new PoseSheet(ops[0].Tech.Model, PoseSheet.ETech.Bend, strict:true);
+	var pose = new PoseSheet(ops[0].Tech.Model, PoseSheet.ETech.Bend, flat:true);
 	bool Aligned (E3Flex f1, E3Flex f2) {
 		var cs1 = f1.Socket * pose[f1].Xfm;
 		// The second flex may align by its socket or by its tail frame. The origins must lie

@@ -752,6 +752,8 @@ namespace Flux
 			(Clamp == null) ? (float)(-TableLength / 2) :
 			(float)(-(Clamp.Pitch * (Clamp.Count - 1) + Clamp.MinPitch) / 2);
 
+		public ImmutableArray<float> RegripStnHome { get { var (l, r) = GetRegripPos(); return ImmutableArray.Create((float)(l - NCXCenter), (float)(r - NCXCenter)); } }
+		public ImmutableArray<DRange> RegripLimits => ImmutableArray.Create(GetExtraRange("RobotAxis6").Translated(-NCXCenter), GetExtraRange("RobotAxis7").Translated(-NCXCenter));
 		private (float, float) GetRegripPos() => (GetF("RegripStnLPos", -300), GetF("RegripStnRPos", TableLength + 300));
 
 		private float GetF(string key, double fallback) => Extra.SafeGet(key, fallback.ToString()).ToFloat();
@@ -1629,7 +1631,7 @@ namespace Flux
 				if (!IsValdano) return 0;
 				return EPost switch
 				{
-					>= EPost.TRUBEND_B26 and <= EPost.TRUBEND_7000 => 2,
+					(>= EPost.TRUBEND_3066_B26 and <= EPost.TRUBEND_3000_B38) or EPost.TRUBEND_7018 or EPost.TRUBEND_7036 => 2,
 					>= EPost.VARIOPRESS_130 and <= EPost.VARIOPRESS_300 => 1,
 					EPost.TRUBEND_7050_B28 => 2,
 					>= EPost.TRUBEND_8230 and < EPost.TRUBEND_81250_TANDEM => 2,

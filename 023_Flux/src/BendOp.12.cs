@@ -69,6 +69,17 @@ namespace Flux
 			return (null, null);
 		}
 
+		/// <summary>
+		/// A tool was added over the bend: the bend kind follows it (a coining tool makes an air bend
+		/// a coining bend, a plain tool turns a coining bend whose flex is not coined back into an
+		/// air bend) and the radius at the opening is computed again.
+		/// </summary>
+		void ApplyVOpening(bool coining) {
+			if (coining && (mKind == EBendKind.Normal || mKind == EBendKind.AirBend)) mKind = EBendKind.Coining;
+			else if (!coining && mKind == EBendKind.Coining && !_flexes[0].IsCoining) mKind = EBendKind.AirBend;
+			_radiusAt0 = float.NaN;
+		}
+
 		private void OnSetupMountsChanged(object sender, AListEventArgs e) {
 			// The mount is read at the event index before anything else; any action other than Add
 			// or Del is reported as unexpected.
@@ -128,7 +139,7 @@ namespace Flux
 					var die = bm.Tool as BDie;
 					if (die?.IsGauge ?? false) {
 						Tech.Cell?.UnloadBG();
-						(Tech.Cell as ACell)?.UnloadGauge();
+						Tech.Cell?.UnloadGauge();
 					}
 				});
 				// When the simulation uses the mount right after removal, but before this

@@ -166,6 +166,22 @@
         foreach(var e in ZeroPoseSheet.Entries) { if(e.Ent is E3Flex || e.Bound.YMax<0) continue; _foreBoundAt0.Union(e.OuterPoints.Where(a => a.Y>5)); } // 5mm clearance above 0, for weird objects like e.g. bendlines
       } return _foreBoundAt0;}}
 
+      /// <summary>
+      /// The Z the secondary support table rises to with its wagon at y: the lowest point of the
+      /// fore part (flat and bent) over the table, kept within the table's Z stroke; the stroke
+      /// minimum when no part of the sheet is over the table.
+      /// </summary>
+      public double GetSSTableZ(double y) {
+        var cfg = Owner.BMachine.SSConfig;
+        double ylo = cfg.TBound.YMin + y, yhi = cfg.TBound.YMax + y, z = double.MaxValue;
+        foreach (var ps in new[] { ZeroPoseSheet, OnePoseSheet })
+          foreach (var e in ps.Entries) {
+            if (e.Ent is E3Flex) continue;
+            foreach (var p in e.OuterPoints) if (p.Y >= ylo && p.Y <= yhi && p.Z < z) z = p.Z;
+          }
+        return z == double.MaxValue ? cfg.ZStroke.Min : Math.Min(Math.Max(z, cfg.ZStroke.Min), cfg.ZStroke.Max);
+      }
+
       public Bound3 ForeBoundAt1 {get {if(_foreBoundAt1.IsEmpty) {
         _foreBoundAt1=new Bound3(0,0,DieHeight,0,0,DieHeight);
         foreach(var e in OnePoseSheet.Entries) { if(e.Ent is E3Flex || e.Bound.YMax<0) continue; _foreBoundAt1.Union(e.OuterPoints.Where(a => a.Y>5)); }

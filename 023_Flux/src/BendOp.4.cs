@@ -55,7 +55,7 @@ namespace Flux
         _radiusAt0 = (float)Owner.Thickness;
         if (_flexes[0].Spine is AirBendSpine abs)
         {
-          var spine = abs.GetSpine(_flexes[0].GetOverallLie(mPhases[0]));
+          var spine = abs.GetSpine(_flexes[0].GetOverallLie(mPhases[0], 1));
           if (spine[0].IsCurved)
             _radiusAt0 = (float)(spine[0].Radius - Owner.Thickness / 2);
         }

@@ -576,7 +576,7 @@ namespace Flux {
             // An abort, frame crash or replay flag counts only when it is not masked by mSuppress;
             // a back-gauge stroke error always rejects the candidate, so any unsuppressed fault
             // moves on to the next X value.
-            if (ErrBGStroke || ((ulong)(mStat & (EStat.ErrToolingCrash | EStat.ErrFrameCrash | EStat.IsReplay)) & ~(ulong)mSuppress) != 0) {
+            if (ErrBGStroke || ((ulong)(mStat & (EBStatus.PunchCrash | EBStatus.DieCrash | EBStatus.RamCrash | EBStatus.BedCrash | EBStatus.FrameCrash)) & ~(ulong)mSuppress) != 0) {
                continue;
             }
 

@@ -737,6 +737,32 @@ namespace Flux
             return false;
         }
 
+        /// <summary>
+        /// The part posed at an overbend lie (beyond 1) crashing with itself: every pair of
+        /// entities the self-crash grid marks is tested; crashing entities are flagged in
+        /// modelColors when given.
+        /// </summary>
+        private bool CrashTestOverbend(double lie, bool[] modelColors = null)
+        {
+            var sx = SelfCrashGrid;
+            var num = Owner.Ents.Length;
+            var ps = GetPoseSheet(lie);
+            bool crash = false;
+            for (int i = 1; i < num; i++)
+            {
+                for (int j = 0; j < i; j++)
+                {
+                    if (sx[i, j] == 0) continue;
+                    var a = ps.Entries[i].GetCollider(Matrix3.Identity);
+                    var b = ps.Entries[j].GetCollider(Matrix3.Identity);
+                    if (!Collider.Crash(a, b)) continue;
+                    if (modelColors == null) return true;
+                    crash = modelColors[i] = modelColors[j] = true;
+                }
+            }
+            return crash;
+        }
+
         double _modelSink;
         CrashPhase CPhase
         {

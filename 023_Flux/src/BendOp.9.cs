@@ -379,7 +379,7 @@ namespace Flux
                                     }
                                     else if (Owner.Ents[iB] is E3Plane planeB)
                                         if (xSpanTop[iA].Overlaps(xSpanTop[iB]) && ySpanLwd[iA].Overlaps(ySpanLwd[iB])
-                                            && !(planeA as E3Thick).SeparatedByOneFlexFrom(planeB))
+                                            && !planeA.SeparatedByOneFlexFrom(planeB))
                                         {
                                             Matrix3 xfmZeroB  = zero.Entries[iB].Xfm, xfmOneB = one.Entries[iB].Xfm
                                                   , xfmMidB = mid.Entries[iB].Xfm;

@@ -1224,6 +1224,14 @@ public class BendSetup : INotifyPropChanged
 	}
 
 	public AList<BendMount> Mounts => mMounts;
+	/// <summary>Takes a mount out of the setup (when still in it) and re-centres and snaps the stations.</summary>
+	public void RemoveBendMount(BendMount bm)
+	{
+		Mounts.Remove(bm);
+		DoCenterAndSnap();
+	}
+	/// <summary>The ops of the steps before this setup is used (reset by an incremental tooling run).</summary>
+	public List<BendOp> StepsBefore { get; set; } = new();
 
 	#region Implementation
 

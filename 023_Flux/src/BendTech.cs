@@ -903,7 +903,7 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
         var mechs = new Mechanism[nNums, 3];
         for(var n = 0;n < nNums;n++)
         {
-            if(Experimental.BendAid && BMachine.BAKind[n] != BendMachine.EBAKind.Classic)
+            if(Experimental.BendAid && BMachine.BAKind[n] != BendAidDef.EKind.NIL)
             {
                 for(var j = 0;j < 3;j++)
                 {

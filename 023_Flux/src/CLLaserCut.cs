@@ -542,7 +542,7 @@ namespace Flux {
 				}
 				cg.MoveAlong(seg, ICodeGenerator.ESegmentPurpose.CommonlineCut, sflags);
 				if (dwell) {
-					cg.Dwell(preJointGap, adjustFollowers: true);
+					cg.Dwell(preJointGap, false);
 				}
 			}
 			if (mEsc != null) {
@@ -561,11 +561,11 @@ namespace Flux {
 			if (App != null) {
 				// Approach is sliced off first; the escape is then sliced from what remains, so
 				// its count is taken from the end.
-				profile = profile.Slice(App.Count, profile.Count, startCut: false, endCut: true);
+				profile = profile.Slice(App.Count, profile.Count, false, true);
 				yield return (App, EContourType.Approach);
 			}
 			if (mEsc != null) {
-				profile = profile.Slice(0, profile.Count - mEsc.Count, startCut: false, endCut: true);
+				profile = profile.Slice(0, profile.Count - mEsc.Count, false, true);
 				yield return (mEsc, EContourType.Escape);
 			}
 			yield return (profile, EContourType.LaserTooling);

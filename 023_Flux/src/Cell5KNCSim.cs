@@ -252,7 +252,7 @@ public class Cell5KNCSim {
 		part.DoFoldTo3D();
 		var bm = BendMachine.Get(idBendMC);
 		bm.Settings.Cell.EBCell = cell;
-		part.DoSwitchToBending(null, bm);
+		part.DoSwitchToBending(EDoFlags.Default, bm);
 		return part;
 	}
 

@@ -581,13 +581,13 @@ public class DLDUnfolder
                             // End points within 1e-3 of the bend line's own ends are skipped.
                             // Points at parameter 0 or 1 are also dropped below, so the segment's
                             // own vertices are not duplicated.
-                            if (posP1.Between() && dist > 1e-3)
+                            if (posP1.Between(0, 1) && dist > 1e-3)
                             {
                                 lieOnPos.Add(posP1);
                             }
 
                             dist = line1 * (1f - posP2);
-                            if (posP2.Between() && dist > 1e-3)
+                            if (posP2.Between(0, 1) && dist > 1e-3)
                             {
                                 lieOnPos.Add(posP2);
                             }
@@ -980,7 +980,7 @@ public class DLDUnfolder
         var rangeEx = new DRange(first4.X, first5.X);
         // This returns the bend region's left X in model space and its offset from the trim's left
         // X, rounded to 3 places.
-        return Tuple.Create(rangeBend.Min, ((rangeBend.Min - rangeEx.Min).Round(3)));
+        return Tuple.Create((double)rangeBend.Min, ((rangeBend.Min - rangeEx.Min).Round(3)));
     }
 
     Tuple<Pline, Pline, Pline, Pline> GetLines(Bound2 b, Matrix3 xfm)

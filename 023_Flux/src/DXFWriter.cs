@@ -465,7 +465,7 @@ namespace Flux
                     Out("70|0|100|AcDbRotatedDimension");
                     Out("13|~{0}|23|~{1}|14|~{2}|24|~{3}", ed2.P1.X, ed2.P1.Y, ed2.P2.X, ed2.P2.Y);
                     Out("50|{0}", ed2.Angle.R2D().Round(6));
-                    if (ed2.TxtPos == E2Dim2P.EPos.Outside)
+                    if (ed2.TxtPos == Sheaf.EDimTextPos.Horizontal)
                         Out("53|{0}", (-ed2.Angle.R2D()).Round(6));
                     Out("100|AcDbFluxDim");
                     break;

@@ -166,8 +166,8 @@ namespace Flux
                   continue;
 
                var ppl = a.Pline;
-               Lux.DrawBillboardCircle(ppl.P1, 9);
-               Lux.DrawBillboardCircle(ppl.P2, 9);
+               Lux.DrawBillboardCircle(ppl.P1.ToPoint3(), 9);
+               Lux.DrawBillboardCircle(ppl.P2.ToPoint3(), 9);
             }
             Lux.Layer = ELayer.Default;
          }

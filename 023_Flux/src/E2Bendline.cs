@@ -83,7 +83,7 @@ namespace Flux {
          set {
             BA.Set( ref mThickness, value, Dirty );
             // A zero radius follows the new thickness unless the radius is fixed.
-            if( !IsRadiusFixed && mRadius.IsZero( Epsilon.High ) ) mRadius = mThickness;
+            if( !IsRadiusFixed && mRadius.IsZero( Geo.Epsilon ) ) mRadius = mThickness;
          }
       }
       public Point2[] Pts {
@@ -295,7 +295,7 @@ namespace Flux {
       public override void SetDwg( Drawing2 dwg ) { base.SetDwg( dwg ); if( dwg != null && dwg.Owner != null ) Thickness=dwg.Owner.Thickness; }
       public override void XForm( Matrix2 m ) { m.Transform( Pts ); Redraw(); }
 
-      public enum EKind { Std, ZBendHalf, ZBend, DoubleSheetBendHalf, OpenHem, Coining, ClosedHem, FlatBend };
+      public enum EKind { Std, ZBendHalf, ZBend, DoubleSheetBendHalf, OpenHem, Coining, ClosedHem, FlatBend, Popout, Pushdown };
       public class SeqDisplayInfo { public int SeqNo; public char Suffix; public bool Done; }
       SeqDisplayInfo          _seqDisplay;
       [AuDefault( float.NaN )] private float  mAirgap				= float.NaN;

@@ -28,7 +28,7 @@ namespace Flux
          {
             // Drawing itself adds nothing; it drops the old block child and marks the view for
             // regeneration, so the children are fetched again from the current block.
-            State = State.SetFlag(EVMState.Regen);
+            State |= EVMState.GatherChild;
             mBlock.Removed(this);
             mBlock = new Block2VM(mDim.Block);
          }

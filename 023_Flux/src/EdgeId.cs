@@ -6,6 +6,8 @@ namespace Flux;
 /// </summary>
 public readonly struct EdgeId {
 	public static EdgeId Null = new EdgeId(-1, -1, -1);
+	/// <summary>Number of the coding-error message for a point that lies on no edge.</summary>
+	static class CE { public const int Failed = 39; }
 
 	public EdgeId(Model3 model, int ent, int contour, Point3 on) {
 		mNEnt = (short)ent;

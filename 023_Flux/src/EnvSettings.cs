@@ -256,6 +256,7 @@ namespace Flux
     public class LaserConditionSettings : Sheaf
     {
         private LaserCondition mCond;
+        public LaserConditionSettings(LaserCondition cond, LaserDBPage page) : base(page) { mCond = cond; }
 
         [GroupNom(RU.Approach)]
         [Ordered] public EAppType[] ApproachTypes { get { var e = Get<EAppType[]>(SH.ApproachTypes); if(e == null || e.Length == 0) { e = new EAppType[] { EAppType.Zero }; Set(SH.ApproachTypes, e); } return e; } set => Set(SH.ApproachTypes, value); }

@@ -747,7 +747,7 @@ internal class FSimCell(FSimStage stage, ESRow row)
                 case ESRow.FGauge:
                     // The back-gauge proxy flag is set only for the first op of a rotary tech.
                     var nr0 = op.Tech.Ops[0] == op && uses2Rotations;
-                    var fGaugeClickInfo = new FoldBGSelectProxy(null, tech, nr0);
+                    var fGaugeClickInfo = new FoldBGSelectProxy(null, tech, nr0, 0);
                     var fGaugeEndFrame = op[EFPhase.Recenter] ?? op[EFPhase.Insert];
                     if (fGaugeEndFrame == null)
                     {

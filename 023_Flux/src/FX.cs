@@ -805,6 +805,7 @@ namespace Flux {
 				value = compute();
 			return value;
 		}
+		public static void CopyFields(object src, object dst, FCFlags flags, bool echo = false) => CopyFields(src, dst, AuType.Get(src.GetType()).Version, echo);
 		public static void CopyFields(object src, object dst, int nVersion, bool echo = false) {
 			var found = src.GetType();
 			if (AuType.Get(found).Version != nVersion)
@@ -2223,4 +2224,6 @@ namespace Flux {
 		public static string[] mBoostExts = [".sat", ".sldprt", ".ipt", ".igs", ".iges", ".stp", ".step", ".x_t", ".par", ".prt"];
 		static readonly string[] m3DExts = [".mesh", ".iges", ".igs", ".stl", ".obj"];
 	}
+	/// <summary>How FX.CopyFields copies: Shallow copies every field without checking the stored version.</summary>
+	public enum FCFlags { Shallow }
 }

@@ -251,6 +251,23 @@ public partial class FoldGaugePos
 	/// </summary>
 	public (Point3, Point3)	NCPos	=> _ncLeft.IsNil ? ((_ncLeft,_ncRight) = ComputeNCPos(), (_ncLeft,_ncRight)).Item2 : (_ncLeft,_ncRight);
 
+	/// <summary>
+	/// The gauge points as the NC takes them: finger gauges get the machine's finger shift (Y moves,
+	/// and the two fingers spread apart in X by the same amount), as FoldSection.BGPosNC does.
+	/// </summary>
+	(Point3, Point3) ComputeNCPos()
+	{
+		Point3 left = Left, right = Right;
+		if( IsFinger && Stage.Tech.FMachine.FingerBG is { } finger )
+		{
+			left.Y  += finger.NCYShift;
+			right.Y += finger.NCYShift;
+			left.X  -= finger.NCXShift;
+			right.X += finger.NCXShift;
+		}
+		return (left, right);
+	}
+
 	public enum EKind
 	{
 		Corner,		// Notcher moves back to corner inset

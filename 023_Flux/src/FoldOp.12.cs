@@ -262,6 +262,11 @@ namespace Flux
                 Bound = bound;
                 Flexes = [flex];
             }
+            /// <summary>The group of one flex, bounded where the pose sheet puts it (machine coordinates).</summary>
+            public FGroup(FoldOp op, E3Flex flex, PoseSheet ps) : this(ps[flex].Bound, flex) { }
+            /// <summary>The X where the group starts and ends.</summary>
+            public double Start => Bound.XMin;
+            public double End => Bound.XMax;
         }
         
         /// <summary>

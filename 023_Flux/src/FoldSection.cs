@@ -377,6 +377,9 @@ namespace Flux
 			}
 		}
 
+		/// <summary>Length of the X span the section's ops cover (machine coordinates).</summary>
+		public float Span => new DRange(Ops.Select(a => a.XSpanMC)).Length;
+
 		public Vector2 CenterShift
 		{
 			get => Centering.CenterShift;

@@ -945,6 +945,8 @@ public sealed partial class FoldTech :
 
 	/// <summary>Whether the current setup uses a rotor, or not.</summary>
 	public bool Rotary => FMachine.Rotary;
+	/// <summary>The blade comes from the reverse side for the second half of a two-blade fold, which then runs with no air gap.</summary>
+	public bool ReverseBladeApproach { get; set; }
 
 	/// <summary>Code generation settings pertaining to the machine type.</summary>
 	public FoldCAMSettings Settings => new(this);

@@ -896,7 +896,7 @@ public class Folder
 			if (tile.Bendline == null)
 			{
 				// make a contour-based E3 plane
-				var e3 = new E3Plane(polys) { DontCheckOverlaps = true};
+				var e3 = new E3Plane(polys, Matrix3.Identity) { DontCheckOverlaps = true};
 				model.Entities.Add(e3);
 
 				if (tile == firsttile)
@@ -1464,7 +1464,7 @@ public class Folder
 					{
 						var t0 = bd.Pts[i];
 						var t1 = bd.Pts[i + 1];
-						var be = bl.WithPts(t0.Pt, t1.Pt);
+						var be = bl.WithPts([t0.Pt, t1.Pt]);
 						mDwg.Entities.Add(be);
 						var nbd1 = new BData(be);
 						nbd1.Pts.AddM(t0, t1);

@@ -85,7 +85,7 @@ namespace Flux
 				// With a left or right horn in use, 50 is trimmed from that end. The box is
 				// rebuilt only when the trimmed span changes.
 				var bound = new Bound3(dr.Min, -145, 5, dr.Max, 0, 100);
-				_hornCollider = new Collider(new CuboidGeometry(bound).GetMeshes(), null).Freeze();
+				_hornCollider = new Collider(new CuboidGeometry(bound).GetMeshes(null, false), null).Freeze();
 			}
 			return _hornCollider;
 		}
@@ -228,7 +228,7 @@ namespace Flux
 				splitPackAdjR = step.Op.RightGap1;
 			} else if (lastOp != null && (step.Op.Steps.After(step).Any(a => a is Internal.FSSplitPack) &&
 				!step.Op.Steps.Where(a => a is Internal.FSSplitPack).Any(a => a.Phase != EFPhase.PackForHem)
-				|| step is Internal.FSDummy || step.Phase == EFPhase.JawOpenForPack)) {
+				|| step is FSDummy || step.Phase == EFPhase.JawOpenForPack)) {
 				packAdjIndexL = lastOp.LeftGapIdx;
 				packAdjIndexR = lastOp.RightGapIdx;
 				splitIndexL = lastOp.LeftGapIdx;

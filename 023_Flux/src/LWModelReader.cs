@@ -102,7 +102,7 @@ public class LWModelReader {
 			int Norm = -1;
 			if (mOptimize) {
 				Pos = mMesh.Position.IndexOf(pos);
-				Norm = mMesh.Normal.IndexOf(vec);
+				Norm = mMesh.Normal.IndexOf((Vector3h)vec);
 			}
 
 			if (Pos == -1)

@@ -291,6 +291,13 @@ namespace Flux
 			return true;
 		}
 
+		/// <summary>Only entities that lie flat within the slab at the bend height take part.</summary>
+		private bool IncludeEntity(E3Thick ent)
+		{
+			var bd = mPose0[ent].Bound;
+			return mSlab.Contains(bd.ZMin) && mSlab.Contains(bd.ZMax);
+		}
+
 		private void GetUnfolding(E3Thick ent, List<Pline> plines, DRange xspan)
 		{
 			plines.Clear();

@@ -319,6 +319,16 @@ namespace Flux
 			return null;
 		}
 
+		/// <summary>
+		/// A pline cut record carries no fields of its own: it cuts the most recently added entity,
+		/// as the punch records do.
+		/// </summary>
+		private void LoadPlineCut()
+		{
+			if( LastE2 is E2Pline pl )
+				mPart.CutTech.Add( new PlineCut( pl, mPart.CutTech.Config ) );
+		}
+
 		PTool LoadTool()
 		{
 			// Returns null when the tool system is unknown, the id is not a GUID, or no tool

@@ -335,7 +335,7 @@ namespace Flux {
 					Install(bx.Extra["LeftID"] + bx.InstanceSuffix, EInstallMachine.None);
 					Install(bx.Extra["RightID"] + bx.InstanceSuffix, EInstallMachine.None);
 				}
-				if (machine is BendMachine b && b.ECell != EBen.Cell) {
+				if (machine is BendMachine b && b.ECell != Sheaf.EBendCell.None) {
 					if (BTLIndex.Installed.All(a => a.Id != 1))
 						BToolLibrary.Install(1);                 // needs tools 1 and all sheafs subscribed to eg ToolID = 1 (General)
 				}

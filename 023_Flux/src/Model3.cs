@@ -279,7 +279,7 @@ public sealed class Model3
         set
         {
             if (mBaseplane != null && value != null)
-                Except.CodingError();
+                Except.CodingError(0);
 
             mBaseplane = value;
             _handleCS  = null;
@@ -1152,7 +1152,7 @@ public sealed class Model3
 
         var dei = new ModelVM(this, false);
         var sce = new Scene(dei, Bound)  {BgrdColor = color, Viewpoint = new (xrot, zrot)};
-        var fig = Lux.RenderToFigure(sce, Geo.P2N(cx,cy), userResizable: true);
+        var fig = Lux.RenderToFigure(sce, Geo.P2N(cx,cy), true);
 
         RestoreAfterThumbnail(masks);
 

@@ -3221,6 +3221,7 @@ namespace Flux
                 return sGamut;
             }
         }
+        public static EBCStatus CInvalRobot => CGamut;
         public static EBCStatus CGamut
         {
             get

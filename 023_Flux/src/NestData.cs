@@ -746,6 +746,33 @@ namespace Flux
             return pts;
         }
 
+        /// <summary>
+        /// Shifts of the moving outline that lay one of its straight edges end to end against an
+        /// opposite straight edge of the stationary one and that lie on the no-fit outline, so the
+        /// two parts touch there and can share a common cut line.
+        /// </summary>
+        static List<(Point2 pt, bool consider180)> GetPointsOn_KW(Pline nfp, Outline stationary, Outline moving, Point2 org, int ang, double extraBound)
+        {
+            var pts = new List<(Point2 pt, bool consider180)>();
+            var movingSegs = moving.Plines.SelectMany(a => a.Segs).Where(a => !a.IsCurved && a.Length > 1e-3).ToList();
+            foreach (var s in stationary.Plines.SelectMany(a => a.Segs).Where(a => !a.IsCurved && a.Length > 1e-3))
+            {
+                var dir = (s.B - s.A).Normalized();
+                foreach (var m in movingSegs)
+                {
+                    if (((m.B - m.A).Normalized() + dir).Length > 1e-6)
+                        continue;
+                    foreach (var shift in new[] { s.A - m.B, s.B - m.A })
+                    {
+                        var pt = (Point2)shift;
+                        if (nfp.DistTo(pt) < 1e-2 && !pts.Any(a => a.pt.EQ(pt)))
+                            pts.Add((pt, false));
+                    }
+                }
+            }
+            return pts;
+        }
+
         #endregion
 
         #region singletons

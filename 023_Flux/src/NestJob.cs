@@ -1879,6 +1879,82 @@ public partial class NestJob {
 		new PixelMap(list, Bridge / 2.0, Config.ReqSpaceAroundAppPath / 2.0, true, 2).Dump(path);
 	}
 
+	/// <summary>
+	/// Fills the free space of the pattern one part at a time on a pixel map of the sheet: each
+	/// part that may still go on offers the first free spot of each rotation, the best of all
+	/// (FillerInsert.IsBetterThan, scored by payload less the free space lost when checkOct) is
+	/// placed, and this repeats until nothing fits or maxParts (0 = no limit) are placed. The
+	/// search runs in each of rects, else in the packed area (fillOnlyInPackedArea) or the whole
+	/// start rectangle. On the last sheet only required quantities are placed, otherwise up to
+	/// the allowed ones. Returns true when a part was placed.
+	/// </summary>
+	private bool PackFiller(NestPattern pattern, bool lastSheet, int maxParts, bool checkOct, bool fillOnlyInPackedArea, List<Bound2> rects, bool iIsFirstPack)
+	{
+		WorkNotes notes = pattern.Notes;
+		Bound2 limit = (fillOnlyInPackedArea && pattern.Elements.Any()) ? pattern.PayloadBound : notes.StartRect;
+		double smallest = Math.Min(Smallest.X, Smallest.Y);
+		PixelMap octMini = (checkOct && Smallest.X < double.MaxValue && Smallest.Y < double.MaxValue)
+			? new PixelMap(new[] { Pline.MakeRectangle(0, 0, Smallest.X, Smallest.Y) }, Bridge / 2.0, Config.ReqSpaceAroundAppPath / 2.0, false, 2).Mini
+			: null;
+		int placed = 0;
+		foreach (Bound2 rect in rects?.ToList() ?? new List<Bound2> { limit })
+		{
+			List<Pline> plines = pattern.Sheet.GetPlinesForFillerAlgo(rect, Bridge, Config);
+			foreach (NestInsert element in pattern.Elements)
+			{
+				List<Pline> shapes = element.Part.GetRotatedPlines(element.Angle, iTooling: true, NestInHoles, smallest).ToList();
+				foreach (Vector2 pt in element.Pts)
+				{
+					plines.AddRange(shapes.Select((Pline a) => a.Clone().Move(pt)));
+				}
+			}
+
+			PixelMap sheetMap = new PixelMap(plines, Bridge / 2.0, Config.ReqSpaceAroundAppPath / 2.0, true, 2);
+			while (maxParts == 0 || placed < maxParts)
+			{
+				FillerInsert best = null;
+				foreach (NestPart part in mSorted)
+				{
+					PartQty qty = notes.Remain[part.Index];
+					if ((lastSheet ? qty.Required : qty.Allowed) <= 0 || !pattern.CanInsert(part))
+					{
+						continue;
+					}
+
+					List<FillerInsert> fis = new List<FillerInsert>();
+					GetPossibleInserts(pattern, sheetMap, part, fis, StartCorner, pattern.SecBound, !pattern.SecBound.IsEmpty && part.HasBevelContours);
+					foreach (FillerInsert fi in fis)
+					{
+						if (octMini != null && sheetMap.Mini != null)
+						{
+							fi.OctDecrement = ComputeOctDecrement(sheetMap.Mini, octMini, fi);
+						}
+
+						fi.Product = part.Payload - fi.OctDecrement;
+						if (best == null || fi.IsBetterThan(best, StartCorner))
+						{
+							best = fi;
+						}
+					}
+				}
+
+				if (best == null)
+				{
+					break;
+				}
+
+				pattern.AddParts(best.Insert);
+				sheetMap.Merge(best.Map, best.Pt.X, best.Pt.Y);
+				placed++;
+				Progress();
+			}
+
+			FlushPartsPixMapIters();
+		}
+
+		return placed > 0;
+	}
+
 	private bool GetPossibleInserts(NestPattern pattern, PixelMap sheetMap, NestPart part, List<FillerInsert> fis, ECorner startCorner, Bound2 bevelMachiningBound, bool iHasBevelMacBound, bool yFirstAlso = false)
 	{
 		bool iAdded = false;

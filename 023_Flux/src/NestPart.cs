@@ -10,7 +10,7 @@ using System.Windows.Threading;
 namespace Flux{
 	public class NestPart{
 		public enum ERotationConstraints{ Free=  0, D90 = 90, D180 = 180, [Eccentric]D180Offset = 181, D360 = 360, [Eccentric]D360Offset = 361 }
-		public enum EStatus {Unknown = 0x00, FileNotFound = 0x01, CorruptFile = 0x02, DrawingMissing = 0x03, OutlineMissing = 0x04, MaterialMismatch = 0x05, PartOK = 0xff, BadNestData = 0xfff, Ready = 0xffff}
+		public enum EStatus {Unknown = 0x00, FileNotFound = 0x01, CorruptFile = 0x02, DrawingMissing = 0x03, OutlineMissing = 0x04, MaterialMismatch = 0x05, ThicknessMismatch = 0x06, GradeMismatch = 0x07, PartOK = 0xff, BadNestData = 0xfff, Ready = 0xffff}
 		private bool mCommonline;
 		private string mCSVPath;
 		private NestData mData;

@@ -1917,6 +1917,7 @@ namespace Flux
 	NoCrash = 1uL << 11,
 	NoCollision = 1uL << 12,
 	AutotoolInProgress = 1uL << 13,
+	PropertiesMask = NoCrash | NoCollision,
 	/// <summary>No flag set (no strategy chosen).</summary>
 	Clear = 0,
 

@@ -251,7 +251,7 @@ public class PartInfo
          {
             mOwner.Dwg?.Bendlines.ForEach(a => a.Thickness = value);
             mOwner.Dwg?.ThicknessChanged();
-            mOwner.Model?.UpdateThickness(oldThk, value);
+            mOwner.Model?.UpdateThickness(oldThk, value, true);
          }
       }
    }

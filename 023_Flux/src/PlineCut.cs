@@ -523,6 +523,19 @@ namespace Flux
         /// Condition in force at a node: the last cutting-condition change at or before it, else
         /// the cut's own condition.
         /// </summary>
+        /// <summary>Condition in force at a lie: the last change at or before it, else the cut's own condition.</summary>
+        public int GetCCAt(double lie)
+        {
+            int ccId = CCId;
+            if (HasCCChanges) {
+                foreach (var ccc in mCCChanges.OrderBy(a => a)) {
+                    if (ccc.Lie > lie + 1e-6) break;
+                    ccId = ccc.CCId;
+                }
+            }
+            return ccId;
+        }
+
         private int GetCCAtNode(int node)
         {
             int ccId = CCId;

@@ -640,7 +640,7 @@ namespace Flux
                         DXFWriter.Save(part.Dwg, flatfile, part.Info.Unit, po);
                         break;
                     case Sheaf.EFlatFormat.PDG:
-                        FX.SaveToPDG(part, flatfile, po, addTranslations: true);
+                        FX.SaveToPDG(part, flatfile, po);
                         break;
                 }
             }

@@ -67,7 +67,7 @@ namespace Flux
 			var tf = MakeTypeface();
 
 			double fontSz = Settings.FontSize;
-			float hit = (float) (new FormattedText("Ay", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, tf, fontSz, Brushes.Black, BA.DPIScale).Height);
+			float hit = (float) (new FormattedText("Ay", System.Globalization.CultureInfo.CurrentCulture, System.Windows.FlowDirection.LeftToRight, tf, fontSz, Brushes.Black, BA.DPIScale).Height);
 
 			Bound2 bound = Bound;
 

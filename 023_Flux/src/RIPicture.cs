@@ -13,7 +13,8 @@ namespace Flux
 			Default			= 0,
 			GLRender		= 1,
 			FixedViewpoint	= 2,
-			EditViewpoint	= 4
+			EditViewpoint	= 4,
+			Auto			= 8, Reset = 16, Continue = 32
 			}
 
 		#endregion

@@ -59,7 +59,8 @@ namespace Flux
 		SuppressFinishingRules	= 0x00000000_08000000,  // i.e. SheetModel's properties are left as they are
 		ShearedSheet				= 0x00000000_10000000,  // Sheets are Sheared up front, not sheared since we dont know the thickness until the cutting with the help of sensors/scanners
 																			// Hard to work out the cutting gap exactly before cutting and set the machine up.
-		Default = 0
+		DepthEnableOnly = 0x1_00000000, BumpCheckOnly = 0x2_00000000, DepthClamping = 0x4_00000000, AdaptKeep2D = 0x8_00000000, AdaptKeep3D = 0x10_00000000, AdaptAuto = 0x20_00000000, AutoBatchBendSetup = 0x40_00000000,
+		None = 0, Default = 0
    }
 
    /// <summary>
@@ -100,6 +101,7 @@ namespace Flux
 		RotateR,
 		Rotate180,
 		Flip,		
+		TiltAndSlideRight, TiltAndSlideLeft, TiltRight,
 	}
 
 	public enum EGrain : int
@@ -640,7 +642,8 @@ namespace Flux
     public enum EJawGripUsage : int {
 		No, 
 		Yes,
-		Manual
+		Manual,
+		Bigger = Manual
 	}
 
    public enum EJawKind : int {
@@ -952,7 +955,8 @@ namespace Flux
 		/// Lets the same tool fill two mounting spots at once, so the inventory count isn't used
 		/// up.
 		/// </summary>
-		InfiniteTools = 2048 //!< Same tool may be used for two different mounting spots - used for Virtual Tool PunchHinge
+		InfiniteTools = 2048, //!< Same tool may be used for two different mounting spots - used for Virtual Tool PunchHinge
+		LeftBefore = ForceLeftEar, LeftAfter = NoLeftEar, RightBefore = ForceRightEar, RightAfter = NoRightEar, KeepConnections = 4096
 
 	}
 

@@ -88,7 +88,7 @@ namespace Flux
 
             // Non-arc curves are simplified and cast to arcs; the cast throws if simplifying does
             // not give an arc.
-            var arcCurves = mEdges.Select(a => a is Arc3? a : a.GetSimplified()).Cast<Arc3>().ToList();
+            var arcCurves = mEdges.Select(a => a is Arc3? a : a.GetSimplified(1)).Cast<Arc3>().ToList();
             return deh(arcCurves, ref mSD);
         }
         private bool IsRectangle()

@@ -164,8 +164,8 @@ namespace Flux
 		public enum EPtEntityToSkip { None, OnPlines, All };
 		public enum EMicrojointType { Hard, Soft, Nano };
 		public enum EState { Show, Hide, Disable, Unknown };
-		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX };
-		public enum EGAPStrategy { Ask, Keep3D, Keep2D, NoAdjust };
+		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX, MachineTools };
+		public enum EGAPStrategy { Ask, Keep3D, Keep2D, NoAdjust, UseSteel };
 		public enum ERepFormat { HTML, PDF };
 		public enum EElementSort { Optimized, CustomGrid, AutoBelt, ManualBelt, Staggered };
 		public enum EBeltSortDir { Auto, XFirst, YFirst, Staggered };
@@ -191,7 +191,7 @@ namespace Flux
 		public enum ESurface { Std, Matte, Ground, FineGround, Polished, HotRolled, ColdRolled, Annealed, Hardened, Anodized }
 		public enum EBGTransition { Decompression,MutePoint,TDC,TDCStop,DownButton,TDCExternal,_Unknown };
 		public enum EBTablePosition { Removed, Down, Up };
-		public enum EBGMovePath { ASV, ZthenX, ASW }
+		public enum EBGMovePath { ASV, ZthenX, ASW, XthenZ, Medium, Fastest }
 		public enum EFilm { None, OneSide, TwoSides };
 		public enum ERegripSwivelSide { Left, Right };
 		public enum ELaserMacro { None, Inner, InnerOuter, Off = None };

@@ -943,7 +943,7 @@ namespace Flux
 			var steps = mLay.AllSteps.OfType<SliceCut>().Where(a => a.Owner.IsFinalCut).OrderBy(b => b.Owner.FinalCutIndex).ToArray();
 			void SetPos(LaserText mark, ESide side, Point2 pos)
 			{
-				var bnd = mark.GetBoxPline().Bound;
+				var bnd = mark.GetBoxPline(0).Bound;
 				var mid = bnd.Midpoint;
 				int localOffset = 2;
 				var hLen = bnd.Height / 2 + localOffset;

@@ -180,6 +180,9 @@ namespace Flux
     /// </summary>
     public static string XL(this string s) => s;
 
+    /// <summary>A text key with arguments, looked up and formatted as int.XL(args) does.</summary>
+    public static string XL(this string s, params object[] args) => string.Format(s.EnglishName() ?? s, args);
+
     /// <summary>
     /// 'Measure|m' -> 'Measure'
     /// </summary>

@@ -152,7 +152,7 @@ internal class SurfaceCombiner
         // Use any contour of big
         foreach (Contour3 ctBg in big.XYZTrims.Except(big.OuterContour))
         {
-            Contour3 ctStitched = ctSmOc.Stitch(ctBg, 1e-12, dblMaxArc:16) ?? ctSmOc.Stitch(ctBg, 1e-6, dblMaxArc: 16);
+            Contour3 ctStitched = ctSmOc.Stitch(ctBg, 1e-12, 16) ?? ctSmOc.Stitch(ctBg, 1e-6, 16);
             if (ctStitched is not null && !ctStitched.HasSlits)
             {
                 List<Contour3> trims = [.. big.XYZTrims.Except(ctBg)];

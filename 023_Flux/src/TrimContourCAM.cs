@@ -534,6 +534,27 @@ namespace Flux
     public double Length => OffsetRange.Length;
 
     public TrimIssue ResolvedRangesUpdated(IEnumerable<DRange> resolvedRanges) => new(Trimcut, OffsetRange, resolvedRanges);
+
+    /// <summary>Fence wall over the resolved ranges; null when none are resolved.</summary>
+    public Mesh3? CreateResolvedFenceMesh() => CreateFenceMesh(mResolvedRanges);
+
+    /// <summary>Fence wall over the parts of the offset range not yet resolved; null when none are left.</summary>
+    public Mesh3? CreatePendingFenceMesh()
+    {
+      var pending = new List<DRange> { OffsetRange };
+      foreach (var r in mResolvedRanges)
+        DRange.Subtract(pending, r);
+      return CreateFenceMesh(pending);
+    }
+
+    Mesh3? CreateFenceMesh(List<DRange> ranges)
+    {
+      if (ranges.Count == 0)
+        return null;
+      var (startHeight, height) = StackedFenceInfo.GetLayerInfo(StackedFenceInfo.Layers.ProximityStatus);
+      var fences = CmdSeqStanceAndPostureSampler.GetRangedFenceStances(Trimcut.Tech, Trimcut.Contour.CmdContour.GetFanCmds(), ranges);
+      return Mesh3.MakeFenceWall(fences.Select(s => (IReadOnlyList<Point3>)FanCmd.ToLines(s, startHeight, height).ToList()).ToList());
+    }
   }
 
   public class TrimSim : INotifyPropChanged

@@ -393,7 +393,7 @@ namespace Flux {
 			Lux.Draw(EDraw.Lines, new[] { cs.Org, cs.Org + cs.VecY * length });
 		}
 
-		public static Mesh3 CreateOctahedronMesh(Point3 pt, double w, double h) {
+		public static Mesh3 CreateOctahedronMesh(Point3 pt, double w = 6, double h = 12) {
 			var hw = w / 2;
 			var lb = Geo.P3(pt.X - hw, pt.Y - hw, pt.Z);
 			var ur = Geo.P3(pt.X + hw, pt.Y + hw, pt.Z);

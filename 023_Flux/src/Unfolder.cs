@@ -382,7 +382,7 @@ public class Unfolder
 		foreach (var p0 in stitcher.Output)
 		{
 			// Tests use a larger minimum length for short segments: 0.025 against 0.005.
-			var p = p0.Cleanup(doLinters: true, lenThresh: BA.Testing ? 0.025 : 0.005);
+			var p = p0.Cleanup(removeCollinear: true, threshold: BA.Testing ? 0.025 : 0.005);
 			// A single segment with a perimeter under 0.05, or a closed two-segment loop with no
 			// arcs, is too small to cut and is dropped.
 			if (p.Count == 1 && p.Perimeter < 0.050 ||

@@ -305,7 +305,7 @@ namespace Flux
                             {
                                 if (_ro && _lo)
                                     //- Round and Loop 
-                                    _c.SHDict[SH.CornerFilter] = _isRound ? Sheaf.ECornerDetours.Fix : Sheaf.ECornerDetours.Both;
+                                    _c.SHDict[SH.CornerFilter] = _isRound ? Sheaf.ECornerDetours.RoundLoop : Sheaf.ECornerDetours.LoopRound;
                                 else if (_ro)
                                     //- Just Round
                                     _c.SHDict[SH.CornerFilter] = Sheaf.ECornerDetours.Round;

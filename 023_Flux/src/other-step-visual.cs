@@ -56,7 +56,7 @@ internal class StitchCutVM (StitchCut sc) : CutStepVM(sc) {
       }
 
       Lux.Layer = ELayer.PotentialMarkers;
-      Lux.Draw(EDraw.Points, mCut.Start);
+      Lux.Draw(EDraw.Points, new[] { mCut.Start });
    }
 }
 
@@ -93,7 +93,7 @@ internal class LaserTextVM (LaserText lt) : CutStepVM(lt) {
       }
       Lux.Layer = ELayer.Profiles;
       Lux.Color = Color32.Gray(60);
-      Lux.Draw(EDraw.Lines, mCut.Start, mCut.End);
+      Lux.Draw(EDraw.Lines, new[] { mCut.Start, mCut.End });
       Lux.DrawPointMarker(mCut.Start, 4, 8);
 
       Lux.Color = Color32.Gray(180);

@@ -116,6 +116,7 @@ namespace Flux {
       Stitch1 = StitchMove, Scrap = Cutout, OffcutHilit = Cutout, Microjoints = Wirejoint, CCDisabled = DisabledPierce,
       Profiles = Profile, EditTool5 = Widget, Xform = Widget,
       Highlight = MeasureHighlight, NoteHilit = MeasureHighlight, Ruler = Measure, Nozzle = HeadBound,
+      Art = Entity2, Draw = API, DrawLast = APIDash,
       }//enum
 
    }//namespace

@@ -20,7 +20,7 @@ namespace Flux {
     Freeform, IsoscelesTrapezoid, Diamagraph, Erehwon, Form43, Form50, Form51,
     // Shapes of the laser macros, the recognizer and the cut/punch/fold code, each its own value
     K_LINE, K_POINT, K_TRIANGLE, K_STAR_PENT, K_STAR_HEX, K_STAR_7, K_BIPOINT_DEL, K_BIPOINT_ADD, K_BIPOINT_COPY, K_RHOMBUS, K_CROSS, K_ARROW, K_ANCHOR,
-    Slot, Box, Arc, Line, Hole, Hem, HalfRound, CornerRoundSemi, CornerRoundFull, SquareRot, Punched, TablerDie, Extrusion, Donut,
+    Slot, Box, Arc, Line, Hole, Hem, HalfRound, CornerRoundSemi, CornerRoundFull, SquareRot, Punched, TablerDie, Extrusion, Donut, LineCircle, LineLine,
     // Other names of the shapes above
     Round = Circle, Disk = Circle, C = Circle, Rect = Rectangle, R = Rectangle, O = Obround, ObRound = Obround,
     RoundRect = RoundRectangle, RoundedRectangle = RoundRectangle, Countersink = CounterSink, Trapezium = Trapezoid,

@@ -88,7 +88,7 @@ public abstract partial class BTool
 	/// The catalogue pieces of the tool; a tool without a catalogue lists the distinct pieces the
 	/// inventory holds of it, with their counts.
 	/// </summary>
-	public IEnumerable<CatalogPiece> GetCatalogPieces(BToolList inventory)
+	public CatalogPiece[] GetCatalogPieces(BToolList inventory)
 	{
 		if (CatalogSet != null && CatalogSet.Length > 0)
 			return CatalogSet;
@@ -173,5 +173,75 @@ public abstract partial class BTool
 		if (t == null)
 			return NameMatch(name);
 		return t.Kind == Kind && GetVWidth().EQ(t.GetVWidth()) && GetRadius().EQ(t.GetRadius()) && GetAngle().EQ(t.GetAngle());
+	}
+
+	/// <summary>The parametric definition the tool was built from (tool creator); null for a drawn tool.</summary>
+	[AuIgnoreDefault] public BParametric ParametricInfo;
+
+	/// <summary>Where labels and markers sit on the side profile: mid-height on its front (min X) and back (max X) face.</summary>
+	public Point2[] LabelPts
+	{
+		get
+		{
+			var b = new Bound2(Shape);
+			double y = (b.YMin + b.YMax) / 2;
+			return new[] { new Point2(b.XMin, y), new Point2(b.XMax, y) };
+		}
+	}
+
+	/// <summary>
+	/// Readies the tool for saving to a library: a tool without a Guid gets one, the catalogue is
+	/// put in order (kind, then length) and the cached flipped shape is dropped.
+	/// </summary>
+	public void PreSave(bool custom)
+	{
+		if (Guid == Guid.Empty)
+			Guid = Guid.NewGuid();
+		if (CatalogSet != null)
+			CatalogSet = CatalogSet.OrderBy(a => a.Kind).ThenBy(a => a.Length).ToArray();
+		_flippedShape = null;
+	}
+
+	/// <summary>
+	/// The two wings of a wing die (Shape[1] and Shape[2]) over a length from 0 along X, each turned
+	/// by the angle about its pivot (-+SplParams[0], SplParams[1]), the first wing the other way.
+	/// </summary>
+	public Collider[] GetWingCollider(int length, double angle)
+	{
+		var wings = new Collider[2];
+		for (int i = 0; i < 2; i++)
+		{
+			int sign = i == 0 ? -1 : 1;
+			var pivot = new Point2(SplParams[0] * sign, SplParams[1]);
+			var wing = Shape[i + 1].Xformed(Matrix2.Rotation(pivot, angle * sign));
+			var b = new Bound2(new[] { wing });
+			var front = Pline.MakeRectangle(0, b.YMin, length, b.YMax);
+			wings[i] = new Collider(new CMeshTwoViews(new[] { wing }, 0.05, new[] { front }, 0.25).Mesh);
+		}
+		return wings;
+	}
+
+	/// <summary>The Z-bend data of a Z-bend tool, from its parameters; null for other tools.</summary>
+	public ZBendData GetZBendData() => SplFlavor is ESplFlavor.ZBendDie or ESplFlavor.ZBendPunch ? new ZBendData(SplParams) : null;
+
+	/// <summary>
+	/// The Z-bend parameters (SplParams: offset sum, lower offset, upper angle, lower angle, slope,
+	/// die radius, Z height).
+	/// </summary>
+	public class ZBendData
+	{
+		public readonly float IdealGap, AngleAbove, AngleBelow, SlopeAtMid;
+		public ZBendData(float[] p)
+		{
+			IdealGap = p.SafeGet(0);
+			AngleAbove = p.SafeGet(2);
+			AngleBelow = p.SafeGet(3);
+			SlopeAtMid = p.SafeGet(4);
+		}
+		public bool IsSymmetric => AngleAbove.EQ(AngleBelow);
+		public float AngDiff => Math.Abs(AngleAbove - AngleBelow);
+		/// <summary>The tool forms the two angles (either way round), within half a degree.</summary>
+		public bool AngleMatch(double a, double b) =>
+			(a.EQ(AngleAbove, 0.5) && b.EQ(AngleBelow, 0.5)) || (a.EQ(AngleBelow, 0.5) && b.EQ(AngleAbove, 0.5));
 	}
 }

@@ -25,6 +25,8 @@ namespace Flux {
 
    /// <summary>Small string, number and bool helpers the engine calls as extension methods.</summary>
    public static class CoreExtensions {
+      /// <summary>The transform that takes the coordinate system's local coordinates to its frame (Matrix3.To).</summary>
+      public static Matrix3 ToInvertible(this CoordSystem cs) => Matrix3.To(cs);
       /// <summary>A sequence holding just this one item.</summary>
       public static IEnumerable<T> Yield<T>(this T item) { yield return item; }
 

@@ -12,4 +12,5 @@ public enum EACBMode
 	LaserOnRun,
 	LaserOnTeach,
 	Off,
+	CalcRefBend,
 }

@@ -218,4 +218,6 @@ public enum EBValency
 	Unknown,
 	SValdano2Die,
 	DValdanoC7K,
+	PerStdHem,
+	RShaftCyl,
 }

@@ -14,6 +14,9 @@ public static class FoldRangeExtensions
 		return u;
 	}
 
+	/// <summary>Distance of a machine X from the machine centre (X 0).</summary>
+	public static double AnDist(this double x) => System.Math.Abs(x);
+
 	/// <summary>The ranges in ascending order, with neighbours closer than gap merged into one.</summary>
 	public static List<DRange> GetJoined(this IEnumerable<DRange> ranges, double gap)
 	{

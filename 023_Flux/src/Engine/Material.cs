@@ -91,6 +91,24 @@ public class Material
 
 	public static Material FindById(int id) => All.FirstOrDefault(a => a.Id == id);
 
+	/// <summary>A new empty material, numbered after the highest id of the list; Add puts it in the list.</summary>
+	public static Material New() => new Material { Id = All.Count == 0 ? 1 : All.Max(a => a.Id) + 1, RawMaterials = new() };
+
+	/// <summary>Adds a material to the loaded list; null is ignored.</summary>
+	public static void Add(Material m)
+	{
+		if (m == null) return;
+		_ = All;
+		sAll.Add(m);
+	}
+
+	/// <summary>Takes a material out of the loaded list.</summary>
+	public static void Remove(Material m)
+	{
+		_ = All;
+		sAll.Remove(m);
+	}
+
 	/// <summary>
 	/// The K-factor for a bend of this radius in this thickness, interpolated linearly in the
 	/// radius/thickness ratio; outside the table the nearest row is used, and with no table 0.5.

@@ -249,6 +249,14 @@ namespace Flux.Internal
 				return false;
 			return mTech.Ents[e.NEnt].IsFlangeInHole;
 		}
+		/// <summary>A two-gauge contact whose gauges stand on either side of the middle of the op's span.</summary>
+		bool OffCenter( BGSitePair s1 )
+		{
+			if( s1.N2 < 0 )
+				return false;
+			double mid = mOpSpan.Mid;
+			return ( mSites[s1.N1].Pt.X - mid ) * ( mSites[s1.N2].Pt.X - mid ) < 0;
+		}
 		int ClampCount( BGSitePair s1 )
 		{
 			var cc = 0;

@@ -38,6 +38,9 @@ namespace Flux.Internal
     public BTool Tool;
     int mHeightCode;
 
+    /// <summary>How well two tuples match: ranked upward (a higher code is the better match).</summary>
+    public enum EMatchCode { None, Block, TopTool }
+
     public int MatchCode(BToolTuple other)
     {
       // Heights within 1 count as equal; a different tool at the same height is a Block match, and
