@@ -375,7 +375,7 @@ public class BSeparatorInfo : INotifyPropChanged
 		set { if(BA.Set(ref _isSelected, value)) PFire(EProp.Selected); }
 	}
 
-	public enum EMode { ByLayer, ByPart }
+	public enum EMode { ByLayer, ByPart, XY, AsDensity = ByPart }
 	EMode mMode;
 
 	public EMode Mode

@@ -12,6 +12,9 @@ public class Recog
 	Target,
 	SeparatorSheet,
 	PartFineImage,
+	// Names the cell program writer uses
+	Pickup = Workpiece,
+	Separator = SeparatorSheet,
  }
 	public EType Type;
 	/// <summary>The target point in image coordinates, the drawing recognised, the rotation origin and angle (degrees).</summary>
@@ -19,6 +22,17 @@ public class Recog
 	public Drawing2 Dwg;
 	public Point2 Origin;
 	public double Angle;
+
+	/// <summary>The recognised drawing as DXF text in millimetres.</summary>
+	public string DXFData
+	{
+		get
+		{
+			var file = Path.GetTempFileName();
+			try { DXFWriter.Save(Dwg, file, EUnit.MM); return File.ReadAllText(file); }
+			finally { File.Delete(file); }
+		}
+	}
 
 	public Recog(Point2 pos, Drawing2 dwg, Point2 origin, double angle, EType type)
 	{

@@ -22,5 +22,10 @@ public class CoordSys
 		Number = number;
 	}
 
+	/// <summary>The kind, its number as the cell program writes it, and the number within the kind.</summary>
+	public ECoordSys EKind => Kind;
+	public int NKind => (int)Kind;
+	public int Seq => Number;
+
 	public override string ToString() => $"{Kind}{Number} in {Basis}: {Pos}";
 }

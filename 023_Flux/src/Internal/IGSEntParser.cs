@@ -6,10 +6,11 @@ using System.Linq;
 namespace Flux.Internal
 {
 	/// <summary>
-	/// Builds one IGES entity from its directory entry (the two 72-column directory lines joined,
-	/// twenty 8-column fields) and its parameter data (the parameter lines joined: the entity type,
-	/// then the parameters separated by ',' and ended by ';'). Pointers are directory sequence
-	/// numbers, which IGESReader uses as indices into its entity table.
+	/// Builds one IGES entity from its directory entry (the two 72-column directory lines joined:
+	/// all the 8-column fields but the two sequence numbers) and its parameter data (the parameter
+	/// lines joined: the entity type, then the parameters separated by ',' and ended by ';').
+	/// Pointers are directory sequence numbers, which IGESReader uses as indices into its entity
+	/// table.
 	/// </summary>
 	internal class IGSEntParser
 	{
@@ -25,10 +26,14 @@ namespace Flux.Internal
 			mParams = Split(par);
 		}
 
-		/// <summary>The integer in 8-column field n (1-based) of a directory entry; a blank field is 0.</summary>
+		/// <summary>
+		/// The integer in field n (1-20, as IGES numbers them) of a directory entry; a blank field is
+		/// 0. Fields 10 and 20 are the sequence numbers in columns 73-80, which the joined lines do
+		/// not hold, so fields 11-19 start the second line.
+		/// </summary>
 		public static int Col(string dir, int n)
 		{
-			var start = (n - 1) * 8;
+			var start = (n <= 9 ? n - 1 : n - 2) * 8;
 			if (start >= dir.Length) return 0;
 			return dir.Substring(start, Math.Min(8, dir.Length - start)).Trim().ToInt(0);
 		}

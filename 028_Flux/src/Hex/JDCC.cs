@@ -319,7 +319,7 @@ namespace Flux.Hex
 			mDoc.Push();
 		}
 
-		public enum E { Dict, List }
+		public enum E { Dict, List, None }
 
 		public JBlock(JDoc j,E type, string name)
 		{
@@ -327,6 +327,7 @@ namespace Flux.Hex
 			{
 				case E.Dict: mDoc = j; mDoc.PushDict(name); break;
 				case E.List: mDoc = j; mDoc.PushList(name); break;
+				case E.None: mDoc = j; mDoc.PushDict(name); break;
 			}
 				
 		}
