@@ -87,7 +87,7 @@ namespace FNester {
 			int ns= ini.GetN("Sheets");
 			int np= ini.GetN("Parts");
 			ECorner sc= (ECorner)ini.GetN("StartCorner", 0);
-			CutConfig cut= new CutConfig("1.0038", 1.5, new CutMachine());
+			CutConfig cut= new CutConfig("1.0038", 1.5, new CutMachine(), Sheaf.EFilm.None, Sheaf.ETreatment.None);
 			NestJob job= new NestJob("", cut) {Filename= infile, StartCorner= sc };
 
 			for (int i= 1; i<=ns; i++) {
@@ -104,7 +104,7 @@ namespace FNester {
 			bool blink= false;
 			for (int i= 1; i<=np; i++) {
 				ini.Section= "Part"+i;
-				NestPart np2= job.CheckAndAddPart(ini.GetS("Filename"), ref blink);
+				NestPart np2= job.CheckAndAddPart(ini.GetS("Filename"), blink).part;
 				np2.FromMetaCAM=    true;
 				np2.Rotate=         GetRotate(ini.GetN("Rotate"));
 				np2.Name=           ini.GetS("Name");
@@ -124,7 +124,7 @@ namespace FNester {
 
 				//hide any tooling layers - essentially as chain or line use only...
 				foreach (Layer2 lay in np2.Part.Dwg.Layers) {
-					if (lay.Name=="Tooling") lay.Use= Layer2.EUse.ChainOrLineOnly;
+					if (lay.Name=="Tooling") lay.Use= Layer2.EUse.Tooling;
 				}
 
 				// Only the first part's Bridge value is used for the whole job, doubled before it
@@ -160,12 +160,12 @@ namespace FNester {
 
 		//-------------------------------------
 		static NestPart.ERotationConstraints GetRotate(int nMetaCAMRotation) {
-			// Rotation steps map by threshold, e.g. 45 gives any, 90 gives r90, 270 gives r180,
-			// and 360 or more gives none.
-			if (nMetaCAMRotation<90) return NestPart.ERotationConstraints.any;
-			if (nMetaCAMRotation<180) return NestPart.ERotationConstraints.r90;
-			if (nMetaCAMRotation<360) return NestPart.ERotationConstraints.r180;
-			return NestPart.ERotationConstraints.none;
+			// Rotation steps map by threshold, e.g. 45 gives Free, 90 gives D90, 270 gives D180,
+			// and 360 or more gives D360 (no rotation).
+			if (nMetaCAMRotation<90) return NestPart.ERotationConstraints.Free;
+			if (nMetaCAMRotation<180) return NestPart.ERotationConstraints.D90;
+			if (nMetaCAMRotation<360) return NestPart.ERotationConstraints.D180;
+			return NestPart.ERotationConstraints.D360;
 		}
 
 		//-------------------------------------

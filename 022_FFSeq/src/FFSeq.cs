@@ -17,11 +17,11 @@ namespace FFSeq {
 		}
 
 		public void Process(double dist) {
-			mPart.CutTech = new CutTech(mPart, (CutMachine)Machine.Get(EMachine.Connex500));
-			mPart.CutTech.Settings.Laser.StitchCutDist = (float)dist;
+			mPart.CutTech = new FlatTech(mPart, (CutMachine)Machine.Get(((int)EMachine.Connex500).ToString()));
+			mPart.CutTech.Config.SettingsLaserCAM.StitchCutDist = (float)dist;
 
 			LaserAutotooler tl = new LaserAutotooler(mPart);
-			tl.DoTooling(ECutAuto.Stitch);
+			tl.DoTooling();
 		}
 
 		public void Save(string outfile) {
@@ -29,13 +29,15 @@ namespace FFSeq {
 				File.Delete(outfile);
 			} catch {} // Ignore file in use error
 			AList<Entity2> ents = mPart.Dwg.Entities;
+			// An entity is covered when a stitch cut takes it in.
+			var covered = new HashSet<Entity2>(mPart.CutTech.AllSteps.OfType<StitchCut>().SelectMany(a=>a.E2Plines));
 			using(new BlockTimer("Saving stitch cuts")) 
 			using(StreamWriter writer = new StreamWriter(outfile)) {
 				writer.WriteLine(1);
-				writer.WriteLine(ents.Where(a=>a.IsCovered).Count());
+				writer.WriteLine(ents.Where(a=>covered.Contains(a)).Count());
 				// Covered entities are written as their indices in Dwg.Entities.
 				for(int i=0;i<ents.Count;i++)
-					if(ents[i].IsCovered)
+					if(covered.Contains(ents[i]))
 						writer.WriteLine(i);
 				StitchCut[] cuts = mPart.CutTech.AllSteps.OfType<StitchCut>().ToArray();
 				writer.WriteLine(cuts.Length);
@@ -104,6 +106,21 @@ namespace FFSeq {
 
 		public IList<string> Enum(string spec) {
 			return new List<string>();
+		}
+
+		public string Prefix {
+			get { return ""; }
+		}
+
+		public IEnumerable<string> EnumFiles(string spec) {
+			return Enum(spec);
+		}
+
+		public IList<string> EnumFolders(string spec) {
+			return new List<string>();
+		}
+
+		public void Dispose() {
 		}
 
 		public DateTime? GetTime(string name) {

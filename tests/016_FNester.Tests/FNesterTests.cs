@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Flux;
+using Tests.Common;
+using Xunit;
+
+namespace FNester.Tests
+{
+	public class FNesterTests
+	{
+		static string TempDir()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "fnester-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		// A 100 x 50 plate with a 20 mm hole, and a request nesting six of them on one 500 x 300 sheet.
+		static string WriteRequest(string dir)
+		{
+			File.WriteAllText(Path.Combine(dir, "plate.dxf"), string.Join("\r\n",
+				"0", "SECTION", "2", "ENTITIES",
+				"0", "LINE", "8", "0", "10", "0", "20", "0", "11", "100", "21", "0",
+				"0", "LINE", "8", "0", "10", "100", "20", "0", "11", "100", "21", "50",
+				"0", "LINE", "8", "0", "10", "100", "20", "50", "11", "0", "21", "50",
+				"0", "LINE", "8", "0", "10", "0", "20", "50", "11", "0", "21", "0",
+				"0", "CIRCLE", "8", "0", "10", "30", "20", "25", "40", "10",
+				"0", "ENDSEC", "0", "EOF") + "\r\n");
+			var ini = Path.Combine(dir, "request.ini");
+			File.WriteAllLines(ini, new[] {
+				"[Header]", "Sheets=1", "Parts=1", "StartCorner=0",
+				"[Sheet1]", "Size=500x300", "Margin=10,10,10,10", "Quantity=1", "Priority=1",
+				"[Part1]", "Filename=" + Path.Combine(dir, "plate.dxf"), "Rotate=90", "Name=Plate", "Quantity=6",
+				"Filler=0", "KerfWidth=0.2", "Bridge=5" });
+			return ini;
+		}
+
+		[Fact]
+		public void MetacamNest_WithoutLicence_StopsAtTheLicenceCheck()
+		{
+			var dir = TempDir();
+			var ini = WriteRequest(dir);
+
+			var (code, output, error) = ExeRunner.Run("FNester.exe", new[] { "metacam", ini }, workDir: dir);
+
+			// No licence here: the engine's Permit refuses before any part is loaded, and nothing is written.
+			Assert.NotEqual(0, code);
+			Assert.Contains("Flux.Permit", output + error);
+			Assert.False(File.Exists(Path.Combine(dir, "output.ini")));
+		}
+
+		[Fact]
+		public void RotateStep_MapsByThresholdToTheEngineRotationConstraint()
+		{
+			var nester = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FNester.exe")).GetType("FNester.FluxNester");
+			var getRotate = nester.GetMethod("GetRotate", BindingFlags.NonPublic | BindingFlags.Static);
+			Func<int, object> rotate = step => getRotate.Invoke(null, new object[] { step });
+
+			Assert.Equal(NestPart.ERotationConstraints.Free, rotate(89));
+			Assert.Equal(NestPart.ERotationConstraints.D90, rotate(90));
+			Assert.Equal(NestPart.ERotationConstraints.D180, rotate(180));
+			Assert.Equal(NestPart.ERotationConstraints.D180, rotate(359));
+			Assert.Equal(NestPart.ERotationConstraints.D360, rotate(360));
+		}
+	}
+}
