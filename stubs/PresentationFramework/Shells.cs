@@ -1,8 +1,8 @@
 // Stand-in for WPF's PresentationFramework, for Mono only, which has no WPF. It holds empty shells of the window
 // classes and members that the programs' own classes derive from, keep in fields or name in a method beside their
 // windowless paths (such as PUpdate -Silent), so that Mono can load and compile those paths. No window can be shown
-// with it: Run and Show do nothing. On Windows the real assembly in the GAC is loaded instead; no project compiles
-// against this one.
+// with it: Run and Show do nothing, except that Show(text) writes the text to standard error. On Windows the real
+// assembly in the GAC is loaded instead; no project compiles against this one.
 namespace System.Windows {
 	public class Application {
 		public ShutdownMode ShutdownMode { get; set; }
@@ -16,6 +16,7 @@ namespace System.Windows {
 	public enum MessageBoxImage { None, Error = 16, Question = 32, Warning = 48, Information = 64 }
 	public enum MessageBoxResult { None, OK, Cancel, Yes = 6, No }
 	public static class MessageBox {
+		public static MessageBoxResult Show(string text) { Console.Error.WriteLine(text); return MessageBoxResult.OK; }
 		public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) =>
 			MessageBoxResult.None;
 	}
