@@ -96,5 +96,8 @@ namespace Flux
         // trump3d
         NeedSolidShell = 801,       // no solid model for machining
         NotTrimModel = 802,
+
+        // unattended bend jobs
+        NoMCLicense = 901,          // no licence for the machine
     }
 }

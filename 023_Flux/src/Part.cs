@@ -1893,7 +1893,8 @@ namespace Flux
 			/// Full covers all seven sections. Thumbnail reads drawing, model and misc data. Nest
 			/// reads drawing, misc data and cut data.
 			/// </summary>
-			Full = 0x7F, Thumbnail = 0xB, Nest = 0x49
+			Full = 0x7F, Thumbnail = 0xB, Nest = 0x49,
+			LoadDrawing = Dwg, LoadModel = Model, LoadFoldTech = FoldTech, LoadBendTech = BendTech, LoadPattern = Misc
 		}
 
 		[Flags] public enum EFlags : ulong
@@ -1917,6 +1918,7 @@ namespace Flux
 	NoCrash = 1uL << 11,
 	NoCollision = 1uL << 12,
 	AutotoolInProgress = 1uL << 13,
+	AdaptKeep2D = GAPHonorFlat, AdaptKeep3D = GAPHonor3D, AdaptAuto = 1uL << 14,
 	PropertiesMask = NoCrash | NoCollision,
 	/// <summary>No flag set (no strategy chosen).</summary>
 	Clear = 0,

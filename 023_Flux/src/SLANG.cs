@@ -191,8 +191,12 @@ namespace Flux
 	 /// Like Stack, but a lift in [0, wogSpan] can stand in for 0. The frame it is based on is
 	 /// BendMaster, not BendPart.
 	 /// </summary>
-	 StackSecure  = 200	//	StackSecure is similar to Stack, but additionally allows specifying lift € [0, wogSpan] substituting in for 0
+	 StackSecure  = 200,	//	StackSecure is similar to Stack, but additionally allows specifying lift € [0, wogSpan] substituting in for 0
 											//	StackSecure is based upon BendMaster.
+	 // Robot-platform frames of the sequence-control writer; Carrier1 stays below Robot2.
+	 Carrier1     = 160,
+	 Robot1       = 210,
+	 Robot2       = 220
    }
 
    /// <summary>
@@ -727,7 +731,8 @@ namespace Flux
 		Chatter = 0,
 		Info,
 		Warning,
-		Error 
+		Error,
+		Highlite
     }
 
 	[Flags]

@@ -164,7 +164,7 @@ namespace Flux
 		public enum EPtEntityToSkip { None, OnPlines, All };
 		public enum EMicrojointType { Hard, Soft, Nano };
 		public enum EState { Show, Hide, Disable, Unknown };
-		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX, MachineTools };
+		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX, MachineTools, Proma_ECell, Proma_ECell_IR };
 		public enum EGAPStrategy { Ask, Keep3D, Keep2D, NoAdjust, UseSteel };
 		public enum ERepFormat { HTML, PDF };
 		public enum EElementSort { Optimized, CustomGrid, AutoBelt, ManualBelt, Staggered };

@@ -44,8 +44,8 @@ namespace Flux.API
 
         public float GetPosition(int type, bool front)
         {
-            // When front is true both sides are read; otherwise only the right side is.
-            return Q.GetPosition((ELCBPhase)type, front?ELCBWhich.Both : ELCBWhich.Right);
+            // When front is true both sides are read; otherwise only the rear one is.
+            return Q.GetPosition((ELCBPhase)type, front?ELCBWhich.Both : ELCBWhich.Rear);
         }
 
 

@@ -22,8 +22,8 @@ namespace Flux.API
 
         public AccurpressWriter(Flux.Part part)
         {
-            mTech = part.BendTech;
-            mInfo = part.Info;
+            mTech = BendTech.Wrap(part.BendTech);
+            mInfo = PartInfo.Wrap(part.Info);
             mMC = mTech.Machine;
             mSetup = mTech.Setup;
             // A machine extra of 1 selects inches; any other value, including a missing one, keeps

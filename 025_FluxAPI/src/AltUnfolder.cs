@@ -18,7 +18,7 @@ namespace Flux.API
         public override bool    Equals(object obj) => obj is AltUnfolder q && q.Q.Equals(Q);
         public double               Discretize => Q.Discretize;
         public bool                 Recenter => Q.Recenter;
-        public EResult              Process() => Q.Process();
+        public EResult              Process() => (Flux.API.EResult)Q.Process();
 
         /// <summary>
         /// Both public constructors fix the first kernel argument at 0.01; this one also uses zero

@@ -1,9 +1,10 @@
 using System.Collections.Immutable;
 using Flux.BNC;
 
-namespace Flux.API
+// The cell writer works on the engine's cell types, so it lives beside the cell model in Flux.BNC.
+namespace Flux.BNC
 {
-    internal partial class BCellWriter(BendTech bt)
+    internal partial class BCellWriter(Flux.API.BendTech bt)
     {
         public void PrepareForCode() => mCell.PrepareForCode();
 
@@ -389,7 +390,7 @@ namespace Flux.API
                 int atyp1 = dp.IsBasket ? 2 : 3;
                 ret.Add(new(false, atyp1, bm.CSArea2 + 1, sz, qty, 1));
 
-                sz = SeparatorInfo.RSize.Q;
+                sz = SeparatorInfo.RSize;
                 // A zero X size means there is no separator, so no separator stack is added.
                 if (!sz.X.IsZero())
                     ret.Add(new(true, 3, bm.CSAreaSep + 1, sz, 1, 2));
@@ -464,7 +465,7 @@ namespace Flux.API
         }
 
         BCellTech mCell = bt.Q.Cell;
-        BendTech mTech = bt;
+        Flux.API.BendTech mTech = bt;
         ImmutableArray<BSuctionCup> mCups;
 
         public float TSeparation =>

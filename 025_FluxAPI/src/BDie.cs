@@ -21,7 +21,7 @@ public class BDie : BTool {
 	[Rep(EGTag.BendTooling_Radius)] public float Radius => Q2.Radius;
 	public float TBSAngle => Q2.TBSAngle;
 	[Rep(EGTag.BendTooling_VWidth)] public float VWidth => Q2.VWidth;
-	public EVWidthType VWidthType => Q2.VWidthType;
+	public EVWidthType VWidthType => (Flux.API.BDie.EVWidthType)Q2.VWidthType;
 	public float YShift => Q2.YShift;
 
 	public double VWidthBase => Q2.VWidthBase;

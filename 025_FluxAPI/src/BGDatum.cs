@@ -75,14 +75,14 @@ namespace Flux.API
                 var sBM=mOp.Owner.BMachine;
                 // Sums the op mapping point, this gauge's vector and the machine NC X centre, with
                 // DY as a Y offset, so the value is in NC coordinates.
-                return new Point3(mOp.MappingPt + mOp.Gauges[N].Vec + Geo.V3(sBM.NCXCenter,DY,0));
+                return new Point3(mOp.MappingPt + mOp.Gauges[N].Vec + Flux.Geo.V3(sBM.NCXCenter,DY,0));
 
             }
             set
             {
                 // The setter takes away the DY offset and the Y/NC-centre shift the getter added,
                 // so reading Position and writing it back leaves the gauge where it was.
-                var vec=Geo.V3(0,-DY,0);
+                var vec=Flux.Geo.V3(0,-DY,0);
                 mOp.SetBGPos(N, value.Q+vec);
                 // Any position change marks the owner's code dirty so the NC output is made again.
                 mOp.Owner.CodeDirty=true;
@@ -125,7 +125,7 @@ namespace Flux.API
         [RepAttribute(692)]
         double Retract
         {
-            get { return Retraction.Length; }
+            get { return Retraction.Q.Length; }
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace Flux.API
       int nWZGArt = 0;
       // Only machine-lock pieces get sensor data. A blade-bottomed mount without its own sensor
       // pair borrows the pair and base channel of its locked mount.
-      if (p.Kind == BTool.EPiece.MachLck)
+      if (p.Kind == Flux.BTool.EPiece.MachLck)
       {
         var sensorPair = bm.SensorPair;
         int chInc = B.ACBChannel0;
@@ -84,7 +84,7 @@ namespace Flux.API
           //if three sensor pairs in a Punch point: AKG1 = middle touchpairs, AKG2 = outer 2 touchpairs, AKG3 = inner 2 touchpairs
           List<int> pieceIndex = new();
           for (int npc = 0; npc < bm.Pieces.Count; npc++)
-            if (bm.Pieces[npc].Kind == BTool.EPiece.MachLck)
+            if (bm.Pieces[npc].Kind == Flux.BTool.EPiece.MachLck)
               pieceIndex.Add(npc);
           mACBChannel = 0;
           // Channel offset by machine-lock count: with two, the first gets 0 and the second 1.
@@ -106,10 +106,10 @@ namespace Flux.API
 			var catalog = bm.Tool.CatalogSet;
 			if (catalog != null)
       {
-        BTool.CatalogPiece ok;
+        Flux.BTool.CatalogPiece ok;
         // When the sensor pair supplies no WZGArt, the piece's own WZGArt is preferred but not
         // required.
-        if (p.Kind == BTool.EPiece.MachLck && nWZGArt == 0 && p.WZGArt != 0)
+        if (p.Kind == Flux.BTool.EPiece.MachLck && nWZGArt == 0 && p.WZGArt != 0)
           ok = ln(p.Length, p.Kind, p.Finish, p.WZGArt, true);
         else
           ok = ln(p.Length, p.Kind, p.Finish, nWZGArt);
@@ -129,9 +129,9 @@ namespace Flux.API
 
       return;
 
-      BTool.CatalogPiece ln(float length, BTool.EPiece kind, BTool.EFinish finish, int nWZGArt, bool onlyPreferWZGArt = false)
+      Flux.BTool.CatalogPiece ln(float length, Flux.BTool.EPiece kind, Flux.BTool.EFinish finish, int nWZGArt, bool onlyPreferWZGArt = false)
       {
-        BTool.CatalogPiece match = default;
+        Flux.BTool.CatalogPiece match = default;
         foreach (var act in catalog)
         {
           if (act.Kind == kind && act.Length.EQ(length) && act.Finish == finish)
@@ -169,7 +169,7 @@ namespace Flux.API
 		{
 			get
 			{
-				BTool.EPiece k = B.Pieces[N].Kind;
+				BTool.EPiece k = (Flux.API.BTool.EPiece)B.Pieces[N].Kind;
 				if (B.IsFlipped)
 				{
 					if (k == BTool.EPiece.MachLckLeft) k = BTool.EPiece.MachLckRight;

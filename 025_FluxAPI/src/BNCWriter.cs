@@ -529,12 +529,12 @@ namespace Flux.API
 		{
 			StartTable("AUFNEHMERABLAUFDATEN", "TOOL");
 			
-			BCupGrip? grip=null;
+			Flux.BCupGrip? grip=null;
 			string tool;
 	
 			var tech=(BM5000Tech)mTech.Q.Cell;
 			tool="Grip003";
-			grip=tech.Gripper as BCupGrip;
+			grip=tech.Gripper as Flux.BCupGrip;
 				
 			if (grip?.HasCupGroups==true)
 			{
@@ -922,7 +922,7 @@ namespace Flux.API
 				voff=g0.Retraction;
 				// The retraction uses the left finger's X and Z but the larger Y of both fingers,
 				// so both move back by the same vector.
-				voff=new Vector3(Geo.V3(voff.X, Math.Max(voff.Y, g1.Retraction.Y), voff.Z));
+				voff=new Vector3(Flux.Geo.V3(voff.X, Math.Max(voff.Y, g1.Retraction.Y), voff.Z));
 						
 					
 				// Each op writes two backgauge rows, j=1 at the stop position and j=2 retracted by
@@ -1008,7 +1008,7 @@ namespace Flux.API
 
 					Add(E.F2, l.X, l.Y, l.Z-op.DieHeight+op.SpringHemDZ, r.X, r.Y, r.Z-op.DieHeight+op.SpringHemDZ);
 					Add(0, 0, E.G, s.BGXSpeed, s.BGY1Speed, s.BGY1Speed, E.NL);
-					Add(s.BGZ1Speed, bgu, bgu, s.BGZ2Speed, s.BGTransitionDelay, E.F1, voff.Length, flags);
+					Add(s.BGZ1Speed, bgu, bgu, s.BGZ2Speed, s.BGTransitionDelay, E.F1, voff.Q.Length, flags);
 					Add(surfL, surfR, j==1? (int)op.Settings.BGMovePath: 0, 0, E.G, y1inc, 0, 0, y2inc, 0);
 					Add(op.Settings.BGParallelRetract? 1: 0, wayz, E.ROW);
 				}
@@ -1071,7 +1071,7 @@ namespace Flux.API
 				
 				var ang=s.AngleCorrection;
 				if (op.Method.EndsWith("Corrected"))
-					ang=-(op.ACBSpringback);
+					ang=(float)-(op.ACBSpringback);
 				
 				// Form bends where the part stays still get an angle 0.1 smaller.
 				Add(E.F3, op.IntAngle-(op.IsFormBend && !op.PartMovesDuringForming? 0.1: 0), ang, op.ACBRefBend, mode, ch1, ch2, ch3);
@@ -1162,7 +1162,7 @@ namespace Flux.API
 					posChange=5;
 				}
 				
-				Add(i, i, 0, op.BumpSteps, bendType, posChange, E.F2, op.XSpan.Length, op.XSpan.Min);
+				Add(i, i, 0, op.BumpSteps, bendType, posChange, E.F2, op.XSpan.Q.Length, op.XSpan.Min);
 
 				// Station names are 1-based; the first and last punch mounts give the station
 				// range used by this step.

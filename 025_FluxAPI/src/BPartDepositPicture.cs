@@ -44,10 +44,10 @@ class BPartDepositPicture : IPictureSource
 
     if (mCell.Components.FirstOrDefault(a => a.HasSeparatorSheet) != null)
     {
-      lChildren.AddRange(mCell.GetSepSheetVMs(BSeparatorInfo.EKind.Unloading));
+      lChildren.AddRange(mCell.GetSepSheetVMs(BSeparatorInfo.EKind.Deposit));
       // This sets the shared technology frame to the separator-on-deposit phase, which stays set
       // after this render.
-      mCell.Tech.Frame = new SFrame(mCell.Pickup, Flux.EBPhase.BSeparatorOnDeposit);
+      mCell.Tech.Frame = new SFrame(mCell.Pickup, Flux.EBPhase.SepTouchPart, 0);
     }
     
     // Scene.

@@ -38,7 +38,7 @@ class BPartSeparatorPicture : IPictureSource
     lChildren.Add(lCellVM);
     // Loading-side separator sheets are shown here, while the deposit picture shows the unloading
     // ones.
-    lChildren.AddRange(mCell.GetSepSheetVMs(BSeparatorInfo.EKind.Loading));
+    lChildren.AddRange(mCell.GetSepSheetVMs(BSeparatorInfo.EKind.Static | BSeparatorInfo.EKind.Active));
 
     // Scene.
 

@@ -15,5 +15,5 @@ internal class BRouting {
 	public override int GetHashCode() => Q.GetHashCode();
 	public override bool Equals(object obj) => obj is BRouting p && p.Q.Equals(this.Q);
 
-	public EBend Bend { get => Q.Bend; set => Q.Bend = value; }
+	public EBend Bend { get => (Flux.API.EBend)Q.Bend; set => Q.Bend = (Flux.BRouting.EBend)value; }
 }

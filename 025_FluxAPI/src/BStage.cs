@@ -13,8 +13,8 @@ namespace Flux.API
 
     public BSimStep[] Steps => Q0.Steps.Select(a => new BSimStep(this, a)).ToArray();
 
-    public EBStatus State => Q0.State;
-    public EBCStatus CState => Q0.CState;
+    public EBStatus State => (Flux.API.EBStatus)Q0.State;
+    public EBCStatus CState => (Flux.API.EBCStatus)Q0.CState;
 
     public int Index => Q0.Index;
     public BendTech Tech => BendTech.Wrap(Q0.Tech);
@@ -42,12 +42,12 @@ namespace Flux.API
       Q = step;
     }
 
-    public EBPhase Phase => Q.Phase;
+    public EBPhase Phase => (Flux.API.EBPhase)Q.Phase;
     public float Duration => Q.Duration;
     /// <summary>
     /// Falls back to Inverse when there is no pose at lie 1.
     /// </summary>
-    public EKinematic Kinematic => Q.RobotPose(1)?.Kinematic ?? EKinematic.Inverse;
+    public EKinematic Kinematic => (EKinematic)(Q.RobotPose(1)?.Kinematic ?? Flux.EKinematic.Inverse);
 
     /// <summary>
     /// A missing pose gives the world coordinate system.

@@ -52,7 +52,7 @@ namespace Flux.API
 					// A 180 degree punch is marked FlatPunch after wrapping; this check runs last
 					// in this branch, so its flavor is the one that stays.
 					if (180d.EQ(angle))
-						ret.Q.SplFlavor = ESplFlavor.FlatPunch;
+						ret.Q.SplFlavor = (Flux.BTool.ESplFlavor)ESplFlavor.FlatPunch;
 					break;
 				case EKind.Die:
 					EBValency botval;
@@ -65,13 +65,13 @@ namespace Flux.API
 					// and the list becomes SplParams.
 					if (type == BParametric.EType.HemDie)
 					{
-						ret.Q.SplFlavor = ESplFlavor.SpringHem;
+						ret.Q.SplFlavor = (Flux.BTool.ESplFlavor)ESplFlavor.SpringHem;
 						ret.Q.SplParams = args["Params"].Split(',').Select(BA.ParseF).ToArray();
 					}
 					// This runs after the hem die block, so a 180 degree hem die ends up FlatDie
 					// while keeping its SplParams.
 					if (180d.EQ(angle))
-						ret.Q.SplFlavor = ESplFlavor.FlatDie;
+						ret.Q.SplFlavor = (Flux.BTool.ESplFlavor)ESplFlavor.FlatDie;
 					break;
 				case EKind.PunchHolder:
 				case EKind.DieHolder:
@@ -85,7 +85,7 @@ namespace Flux.API
 			}
 			// Every Kind value takes one of the branches above, so ret is set here; the parametric
 			// info is attached to the core tool that was just built.
-			ret.Q.ParametricInfo = new Flux.BParametric(ret.Q) { Type = type };
+			ret.Q.ParametricInfo = new Flux.BParametric(ret.Q) { Type = (Flux.BParametric.EType)type };
 			ret.Q.Name = args["Name"];
 			ret.Q.MaxLoad = GetF("MaxLoad");
 			ret.Q.Group = args.SafeGet("Group", "Custom");
@@ -93,7 +93,7 @@ namespace Flux.API
 			// one, e.g. Priority 3 gives NPenalty 2.
 			ret.Q.NPenalty = GetI("Priority") - 1;
 			if (GetI("Robust") == 1)
-				ret.Q.Flags |= EFlags.Coining;
+				ret.Q.Flags |= (Flux.BTool.EFlags)EFlags.Coining;
 			// In testing mode every built tool gets Guid.Empty, so their Guids do not tell built
 			// tools apart.
 			ret.Q.Guid = BA.Testing ? Guid.Empty : Guid.NewGuid();
@@ -118,7 +118,7 @@ namespace Flux.API
 					tmp[i] = tmp[i].ToUpper();
 					// Entries that BA.TryParse accepts are kept; all others are dropped. For
 					// example, "500,abc,835" keeps the 500 and 835 pieces.
-					if (BA.TryParse(tmp[i], ref parsed))
+					if (BA.TryParse(tmp[i], out parsed))
 						continue;
 					tmp.RemoveAt(i);
 				}
@@ -147,9 +147,9 @@ namespace Flux.API
 					return Q.Height;
 				// R holders and R shafts report their first special parameter as their height
 				// instead of the stored Height.
-				if (Q.Kind == EKind.PunchHolder && Q.SplFlavor == ESplFlavor.RHolder && Q.SplParams != null)
+				if (Kind == EKind.PunchHolder && SplFlavor == ESplFlavor.RHolder && Q.SplParams != null)
 					return Q.SplParams[0];
-				if (Q.Kind == EKind.Punch && Q.SplFlavor == ESplFlavor.RShaft && Q.SplParams != null)
+				if (Kind == EKind.Punch && SplFlavor == ESplFlavor.RShaft && Q.SplParams != null)
 					return Q.SplParams[0];
 				// For a spring hem die, the third special parameter is taken off the height; this
 				// needs SplParams to hold at least three values.
@@ -167,7 +167,7 @@ namespace Flux.API
 			} }
 		public int NPenalty { get { return Q.NPenalty; } set { Q.NPenalty = value; } }
 		public BToolLibrary Owner { get { return BToolLibrary.Wrap(Q.Owner); } }
-		public EFlags Flags { get { return Q.Flags; } }
+		public EFlags Flags { get { return (Flux.API.BTool.EFlags)Q.Flags; } }
 		#endregion
 
 		public void ExportDXF(string fileName) {
@@ -175,7 +175,9 @@ namespace Flux.API
 			writer.Export(fileName);
 		}
 		public void ExportARV(string filename) {
-			Q.ExportARV(filename);
+			var writer = new ToolARVWriter();
+			writer.Add(Q);
+			writer.Save(filename);
 		}
 
 		public void Save(string filename) {
@@ -212,7 +214,7 @@ namespace Flux.API
 		public float	MaxLoad				{ get { return Q.MaxLoad; } }
 		public string	Name				{ get { return Q.Name; } }
 		public string	OrderNo				{ get { return Q.OrderNo; } }
-		public ESplFlavor	SplFlavor			{ get { return Q.SplFlavor; } }
+		public ESplFlavor	SplFlavor			{ get { return (Flux.API.BTool.ESplFlavor)Q.SplFlavor; } }
 		public float[]	SplParams			{ get { return Q.SplParams; } }
 		public string		ToolGroup			{ get { return Q.ToolGroup; } }
 		public string		AltToolGroup		{ get { return Q.AltToolGroup; } }
@@ -221,7 +223,7 @@ namespace Flux.API
 		public bool		IsCoining			{ get { return Q.IsCoining; } }
 		public bool		IsExtender			{ get { return Q.IsExtender; } }
 		public bool		IsUpper				{ get { return Q.IsUpper; } }
-		public EKind	Kind				{ get { return Q.Kind; } }
+		public EKind	Kind				{ get { return (Flux.API.BTool.EKind)Q.Kind; } }
 		public string	ShortName			{ get { return Q.ShortName; } }
 		public EBValency	TopValency		{ get { return Q.TopValency; } }
 		public short	WZGTyp				{ get { return Q.WZGTyp; } }
@@ -234,7 +236,7 @@ namespace Flux.API
 		public enum EFinish { None, Gunmetal, Nickel, Hardening, Lacquered, Plasma, Gas, HardenZn, HardenFe, HardenVa, HardenAl, HardenZnD, PTFE }
 		[Flags] public enum EFlags { SwingFolding = 0x0001, Coining = 0x0002, FlipTogether = 0x0008 }
 		public enum EKind { Punch, Die, PunchHolder, DieHolder }
-		public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved }
+		public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved, MachLck, MachLckLeft, MachLckRight }
 		/// <summary>
 		/// GetTool turns a priority into NPenalty as the value minus one, so High gives 3 and
 		/// Manual gives 0.
@@ -248,11 +250,11 @@ namespace Flux.API
 			[Rep(EGTag.R3)] public readonly float Length;
 
 			public Piece(float length, EPiece kind = EPiece.Std, short wzgArt = 0) { Kind = kind; Length = length; WZGArt = wzgArt; }
-			internal Piece(Flux.BTool.Piece piece) { Kind = piece.Kind; Length = piece.Length; WZGArt = piece.WZGArt; }
+			internal Piece(Flux.BTool.Piece piece) { Kind = (Flux.API.BTool.EPiece)piece.Kind; Length = piece.Length; WZGArt = piece.WZGArt; }
 
 			internal Flux.BTool.Piece P {
 				get {
-					return new Flux.BTool.Piece { Kind = Kind, Length = Length, WZGArt = WZGArt };
+					return new Flux.BTool.Piece { Kind = (Flux.BTool.EPiece)Kind, Length = Length, WZGArt = WZGArt };
 				} }
 			public override bool Equals(object obj) {
 				// Equality uses the core piece comparison, while the hash below uses only Length
@@ -285,11 +287,11 @@ namespace Flux.API
 			internal CatalogPiece(Flux.BTool.CatalogPiece piece) {
 				// Only the first core shape is kept, and Shapes, Finish and CustomCounter are not
 				// copied, so a round trip through CreateFCatalogPiece loses the other shapes.
-				Kind = piece.Kind; Length = piece.Length; InsertLength = piece.InsertLength; Qty = piece.Qty; Shape = piece.Shapes == null ? null : new Pline(piece.Shapes[0]); OrderNo = piece.OrderNo; WZGArt = piece.WZGArt;
+				Kind = (Flux.API.BTool.EPiece)piece.Kind; Length = piece.Length; InsertLength = piece.InsertLength; Qty = piece.Qty; Shape = piece.Shapes == null ? null : new Pline(piece.Shapes[0]); OrderNo = piece.OrderNo; WZGArt = piece.WZGArt;
 			}
 			internal static Flux.BTool.CatalogPiece CreateFCatalogPiece(CatalogPiece piece) {
 				return new Flux.BTool.CatalogPiece {
-					Kind = piece.Kind, Length = piece.Length, InsertLength = piece.InsertLength, Qty = piece.Qty, Shapes = piece.Shapes.IsBlank() ? null : new Flux.Pline[] { new Flux.Pline(piece.Shapes[0].Q.Segs) }, OrderNo = piece.OrderNo, WZGArt = piece.WZGArt
+					Kind = (Flux.BTool.EPiece)piece.Kind, Length = piece.Length, InsertLength = piece.InsertLength, Qty = piece.Qty, Shapes = piece.Shapes.IsBlank() ? null : new Flux.Pline[] { new Flux.Pline(piece.Shapes[0].Q.Segs) }, OrderNo = piece.OrderNo, WZGArt = piece.WZGArt
 				};
 			}
 			public CatalogPiece(float length, EPiece kind, short wzgart) : this(length) {
@@ -303,7 +305,7 @@ namespace Flux.API
 		internal Flux.BParametric		P;
 
 		public BParametric(BTool tool, EType type) {
-			P = new Flux.BParametric(tool.Q) { Type = type };
+			P = new Flux.BParametric(tool.Q) { Type = (Flux.BParametric.EType)type };
 		}
 		internal BParametric(Flux.BParametric p, BTool tool) {
 			P = p;
@@ -319,7 +321,7 @@ namespace Flux.API
 			} }
 		public EType Type {
 			get {
-				return P.Type;
+				return (Flux.API.BParametric.EType)P.Type;
 			} }
 
 		public static Pline[] GetValencyPline(EBValency valency) { return Flux.BParametric.GetValencyPline(valency).Select(a => new Pline(a)).ToArray(); }
@@ -337,7 +339,7 @@ namespace Flux.API
 		internal FBParamPiece P;
 
 		public BParamPiece(BTool.EPiece kind) {
-			P = new FBParamPiece(kind);
+			P = new FBParamPiece((Flux.BTool.EPiece)kind);
 		}
 		internal BParamPiece(FBParamPiece piece) {
 			P = piece;
@@ -468,7 +470,7 @@ namespace Flux.API
 		internal readonly	Flux.BGPathData	Q;
 
 		public BGPathData(double safetyY, double safetySpeedY, double safetyZPos, double smallRDelta, EBGSystem bgSystem) {
-			Q = new Flux.BGPathData(safetyY, safetySpeedY, safetyZPos, smallRDelta, bgSystem);
+			Q = new Flux.BGPathData(safetyY, safetySpeedY, safetyZPos, smallRDelta, (Flux.BendMachine.EBGSystem)bgSystem);
 		}
 	}
 }

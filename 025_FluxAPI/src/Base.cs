@@ -64,24 +64,24 @@ public class BendOpSettings {
    public float AngleCorrection { get => Q.AngleCorrection; set => Q.AngleCorrection = value; }
    public float BADecompression { get => Q.BADecompression; set => Q.BADecompression = value; }
    public float BADownSpeed { get => Q.BADownSpeed; set => Q.BADownSpeed = value; }
-   public EBAMethod BAMethod { get => Q.BAMethod; set => Q.BAMethod = value; }
+   public EBAMethod BAMethod { get => (Flux.API.EBAMethod)Q.BAMethod; set => Q.BAMethod = (Flux.Sheaf.EBAMethod)value; }
    public float BAStaticAngle { get => Q.BAStaticAngle; set => Q.BAStaticAngle = value; }
    public float BAStaticSpeed { get => Q.BAStaticSpeed; set => Q.BAStaticSpeed = value; }
    public float BATiltAngle { get => Q.BATiltAngle; set => Q.BATiltAngle = value; }
    public float BATiltSpeed { get => Q.BATiltSpeed; set => Q.BATiltSpeed = value; }
    public float BAUpSpeed { get => Q.BAUpSpeed; set => Q.BAUpSpeed = value; }
-   public EBendSafety BendSafetyMethod { get => Q.BendSafetyMethod; set => Q.BendSafetyMethod = value; }
+   public EBendSafety BendSafetyMethod { get => (Flux.API.EBendSafety)Q.BendSafetyMethod; set => Q.BendSafetyMethod = (Flux.Sheaf.EBendSafety)value; }
    public float BendToolShorterBy { get => Q.BendToolShorterBy; set => Q.BendToolShorterBy = value; }
-   public EBGMovePath BGMovePath { get => Q.BGMovePath; set => Q.BGMovePath = value; }
+   public EBGMovePath BGMovePath { get => (Flux.API.EBGMovePath)Q.BGMovePath; set => Q.BGMovePath = (Flux.Sheaf.EBGMovePath)value; }
    public bool BGParallelRetract { get => Q.BGParallelRetract; set => Q.BGParallelRetract = value; }
-   public EBGTransition BGTransition { get => Q.BGTransition; set => Q.BGTransition = value; }
+   public EBGTransition BGTransition { get => (Flux.API.EBGTransition)Q.BGTransition; set => Q.BGTransition = (Flux.Sheaf.EBGTransition)value; }
    public float BGTransitionDelay { get => Q.BGTransitionDelay; set => Q.BGTransitionDelay = value; }
    public float BGXSpeed { get => Q.BGXSpeed; set => Q.BGXSpeed = value; }
    public float BGY1Speed { get => Q.BGY1Speed; set => Q.BGY1Speed = value; }
    public float BGY2Speed { get => Q.BGY2Speed; set => Q.BGY2Speed = value; }
    public float BGZ1Speed { get => Q.BGZ1Speed; set => Q.BGZ1Speed = value; }
    public float BGZ2Speed { get => Q.BGZ2Speed; set => Q.BGZ2Speed = value; }
-   public EFootSwitch FootSwitch { get => Q.FootSwitch; set => Q.FootSwitch = value; }
+   public EFootSwitch FootSwitch { get => (Flux.API.EFootSwitch)Q.FootSwitch; set => Q.FootSwitch = (Flux.Sheaf.EFootSwitch)value; }
    public float HemMutePoint { get => Q.HemMutePoint; set => Q.HemMutePoint = value; }
    public float MinAirgap { get => Q.MinAirgap; set => Q.MinAirgap = value; }
    public bool RamAutoDecompress { get => Q.RamAutoDecompress; set => Q.RamAutoDecompress = value; }
@@ -117,12 +117,12 @@ public class BendCAMSettings {
    public float ACBErrorTolerance { get => Q.ACBErrorTolerance; set => Q.ACBErrorTolerance = value; }
    public float ACBLParkPosition { get => Q.ACBLParkPosition; set => Q.ACBLParkPosition = value; }
    public float ACBWarnTolerance { get => Q.ACBWarnTolerance; set => Q.ACBWarnTolerance = value; }
-   public EBendCalc BendCalc { get => Q.BendCalc; set => Q.BendCalc = value; }
-   public EGAPStrategy BendGAP2D { get => Q.BendGAP2D; set => Q.BendGAP2D = value; }
-   public EGAPStrategy BendGAP3D { get => Q.BendGAP3D; set => Q.BendGAP3D = value; }
+   public EBendCalc BendCalc { get => (Flux.API.EBendCalc)Q.BendCalc; set => Q.BendCalc = (Flux.Sheaf.EBendCalc)value; }
+   public EGAPStrategy BendGAP2D { get => (Flux.API.EGAPStrategy)Q.BendGAP2D; set => Q.BendGAP2D = (Flux.Sheaf.EGAPStrategy)value; }
+   public EGAPStrategy BendGAP3D { get => (Flux.API.EGAPStrategy)Q.BendGAP3D; set => Q.BendGAP3D = (Flux.Sheaf.EGAPStrategy)value; }
    public float BGAlwaysPullbackThickness { get => Q.BGAlwaysPullbackThickness; set => Q.BGAlwaysPullbackThickness = value; }
-   public EBGClampStrategy BGClampStrategy { get => Q.BGClampStrategy; set => Q.BGClampStrategy = value; }
-   public EBendSafety BGModeOverride { get => Q.BGModeOverride; set => Q.BGModeOverride = value; }
+   public EBGClampStrategy BGClampStrategy { get => (Flux.API.EBGClampStrategy)Q.BGClampStrategy; set => Q.BGClampStrategy = (Flux.Sheaf.EBGClampStrategy)value; }
+   public EBendSafety BGModeOverride { get => (Flux.API.EBendSafety)Q.BGModeOverride; set => Q.BGModeOverride = (Flux.Sheaf.EBendSafety)value; }
    /// <summary>
    /// A new wrapper is created on each read, so compare results with Equals, not ==. The result is
    /// null when the underlying cell is null.
@@ -239,7 +239,7 @@ public class SheetSettings {
    public override bool Equals(object obj)
       => (obj is SheetSettings x) && x.Q.Equals(Q);
 
-   public EGrain Grain { get => Q.Grain; set => Q.Grain = value; }
+   public EGrain Grain { get => (Flux.API.EGrain)Q.Grain; set => Q.Grain = (Flux.EGrain)value; }
    /// <summary>
    /// Each read builds a new Margin2 from the stored value. To change the margin, assign it back
    /// through the setter, because a change to the returned value alone does not reach the settings.
@@ -282,8 +282,8 @@ public class SheetHandlingSettings {
    public override bool Equals(object obj)
       => (obj is SheetHandlingSettings x) && x.Q.Equals(Q);
 
-   public ECorner LoadingCorner { get => Q.LoadingCorner; set => Q.LoadingCorner = value; }
-   public ECorner MeasureCorner { get => Q.MeasureCorner; set => Q.MeasureCorner = value; }
+   public ECorner LoadingCorner { get => (Flux.API.ECorner)Q.LoadingCorner; set => Q.LoadingCorner = (Flux.ECorner)value; }
+   public ECorner MeasureCorner { get => (Flux.API.ECorner)Q.MeasureCorner; set => Q.MeasureCorner = (Flux.ECorner)value; }
    public float SheetOffsetX { get => Q.SheetOffsetX; set => Q.SheetOffsetX = value; }
    public float SheetOffsetY { get => Q.SheetOffsetY; set => Q.SheetOffsetY = value; }
    public float ShtLoadErrorAng { get => Q.ShtLoadErrorAng; set => Q.ShtLoadErrorAng = value; }
@@ -305,7 +305,7 @@ public class NestSettings {
    public bool LessNestPatterns { get => Q.LessNestPatterns; set => Q.LessNestPatterns = value; }
    public bool LongPartsAcrossSlats { get => Q.LongPartsAcrossSlats; set => Q.LongPartsAcrossSlats = value; }
    public bool NestInsideHoles { get => Q.NestInsideHoles; set => Q.NestInsideHoles = value; }
-   public ECorner NestStartCorner { get => Q.NestStartCorner; set => Q.NestStartCorner = value; }
+   public ECorner NestStartCorner { get => (Flux.API.ECorner)Q.NestStartCorner; set => Q.NestStartCorner = (Flux.ECorner)value; }
    public float PartGap { get => Q.PartGap; set => Q.PartGap = value; }
    public bool SpreadOutLastLayout { get => Q.SpreadOutLastLayout; set => Q.SpreadOutLastLayout = value; }
    public bool SpreadOutPartsOnLayout { get => Q.SpreadOutPartsOnLayout; set => Q.SpreadOutPartsOnLayout = value; }
@@ -398,8 +398,8 @@ public class LaserSeqSettings {
 
    public bool CutWithSingleHead { get => Q.CutWithSingleHead; set => Q.CutWithSingleHead = value; }
    public bool HeadUpAtEndOfPartProg { get => Q.HeadUpAtEndOfPartProg; set => Q.HeadUpAtEndOfPartProg = value; }
-   public ELaserProcessSeq LaserProcessSeq { get => Q.LaserProcessSeq; set => Q.LaserProcessSeq = value; }
-   public ELaserSeq LaserSeq { get => Q.LaserSeq; set => Q.LaserSeq = value; }
+   public ELaserProcessSeq LaserProcessSeq { get => (Flux.API.ELaserProcessSeq)Q.LaserProcessSeq; set => Q.LaserProcessSeq = (Flux.Sheaf.ELaserProcessSeq)value; }
+   public ELaserSeq LaserSeq { get => (Flux.API.ELaserSeq)Q.LaserSeq; set => Q.LaserSeq = (Flux.Sheaf.ELaserSeq)value; }
    public float MaxHeadDownTraverseDist { get => Q.MaxHeadDownTraverseDist; set => Q.MaxHeadDownTraverseDist = value; }
    public bool MicrojointNestedHoles { get => Q.MicrojointNestedHoles; set => Q.MicrojointNestedHoles = value; }
    public bool MovePiercePts { get => Q.MovePiercePts; set => Q.MovePiercePts = value; }

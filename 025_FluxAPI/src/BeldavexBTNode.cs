@@ -588,7 +588,7 @@ internal class BeldavexBTNode
 
     private bool IsBladeTool => PlugMount.Tool.Q.TopValency.IsBlade();
 
-    private bool IsZDieWithHolder => PlugMount.Tool.Q.BottomValency == BendValencies.ZDieWithHolder;
+    private bool IsZDieWithHolder => PlugMount.Tool.Q.BottomValency == EBValency.SZB;
 
     /// <summary>
     /// The first special parameter selects hem block side: 0 is front, 1 is rear. Other values
@@ -603,7 +603,7 @@ internal class BeldavexBTNode
     /// <summary>
     /// Matches by substring of the display text, including the spelling "FZW".
     /// </summary>
-    private bool IsFWZRear => PlugMount.Tool.Q.DisplayText.Contains("FZW");
+    private bool IsFWZRear => PlugMount.Tool.Q.Name.Contains("FZW");
 
     private void PopulateValues()
     {

@@ -77,7 +77,7 @@ namespace Flux.API
             }
             mZip.AddFile($"FlexCellHack.ini", sb);
 
-            CoordSystem GetCSs(BendOp op) => op.Q.FlexCellGripCS;
+            Flux.CoordSystem GetCSs(BendOp op) => op.Q.FlexCellGripCS;
         }
 
         void WriteBendingSTL()
@@ -557,8 +557,8 @@ namespace Flux.API
                 int clamp = 0;
                 if (op.IsHem)
                 {
-                    var ecell = mMC.ECell;
-                    bool isPromaECell = ecell is EBendCell.Proma_ECell or EBendCell.Proma_ECell_IR;
+                    var ecell = mTech.Q.BMachine.ECell;
+                    bool isPromaECell = ecell is Flux.Sheaf.EBendCell.Proma_ECell or Flux.Sheaf.EBendCell.Proma_ECell_IR;
                     clamp = isPromaECell ? 1 : 2;
                 }
                 Set("ClampingPointMode", clamp);
@@ -625,7 +625,7 @@ namespace Flux.API
             int preFront = 0, preRear = 0, postFront = 0, postRear = 0;
             string bg = op.Method;
 
-            var cam = new BendCAMSettings(op.Q);
+            var cam = new Flux.BendCAMSettings(op.Q);
             double warnTol = cam.ACBWarnTolerance;
             // The error tolerance is never allowed to fall below the warning tolerance.
             double errorTol = Math.Max(warnTol, cam.ACBErrorTolerance);
@@ -817,7 +817,7 @@ namespace Flux.API
                                         using (new JBlock(J, JBlock.E.None, ""))
                                         {
                                             double yShift = 0;
-                                            if (mount.Tool.Q is BDie bdq)
+                                            if (mount.Tool.Q is Flux.BDie bdq)
                                                 yShift = -bdq.YShift;
                                             Set("Id", $"({side})("
                                                 + $"{yShift.ToS(3)},{mount.Tool.Height.ToS(3)},0)(0,0,0)"
@@ -881,9 +881,9 @@ namespace Flux.API
                         // the minimum for finger 0 and the maximum for finger 1. The finger's
                         // contact geometry is then added.
                         double xPos = datum.Position.X - (i == 1 ? op.XSpan.Max : op.XSpan.Min);
-                        if (surf is FlatBGSurfDef fsd)
+                        if (surf is Flux.FlatBGSurfDef fsd)
                             xPos += i == 0 ? fsd.Cen.X - fsd.DX / 2 : fsd.Cen.X + fsd.DX / 2;
-                        if (surf is FingerBGSurfDef ffsd)
+                        if (surf is Flux.FingerBGSurfDef ffsd)
                             xPos += i == 0 ? ffsd.Cen2.X + ffsd.Rad2 : ffsd.Cen2.X - ffsd.Rad2;
                         double zPos = datum.Position.Z - op.DieHeight
                             + op.SpringHemDZ + surf.GetZPosition();
@@ -996,10 +996,10 @@ namespace Flux.API
 
         public List<BeldavexBTNode> GetBTNodes(bool upper)
         {
-            var kind = upper ? Flux.BTool.EKind.Upr : Flux.BTool.EKind.Lwr;
+            var kind = upper;
             var setup = mTech.Setup;
-            var mounts = setup.Mounts.Where(a => a.Q.Tool.Kind == kind).ToList();
-            var blocks = mounts.Where(a => a.Tool.SplFlavor == Flux.BTool.ESplFlavor.HemBlock).ToList();
+            var mounts = setup.Mounts.Where(a => a.Q.IsUpper == kind).ToList();
+            var blocks = mounts.Where(a => a.Tool.Q.SplFlavor == Flux.BTool.ESplFlavor.HemBlock).ToList();
 
             // Grows an X range from mount n, each span shrunk by 0.1, until no further overlapping
             // mount widens it. The result is every mount chained to n by overlap. Shrinking by 0.1
@@ -1025,7 +1025,7 @@ namespace Flux.API
             // set.
             foreach (var block in blocks)
             {
-                var neighbours = mounts.Where(a => a.XSpan.Overlaps(block.XSpan) && a.Tool.SplFlavor != Flux.BTool.ESplFlavor.HemBlock).ToArray();
+                var neighbours = mounts.Where(a => a.XSpan.Overlaps(block.XSpan) && a.Tool.Q.SplFlavor != Flux.BTool.ESplFlavor.HemBlock).ToArray();
                 mounts.RemoveRange(neighbours);
             }
 

@@ -18,7 +18,7 @@ namespace Flux.API {
 		}
 
 		public EKind Kind {
-			get { return Q.Kind; }
+			get { return (Flux.API.BendAidDef.EKind)Q.Kind; }
 		}
 		
 		readonly internal Flux.BendAidDef Q;

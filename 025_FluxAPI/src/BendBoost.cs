@@ -106,8 +106,8 @@ public class BendBoost {
         var mainUnit = FX.Env.Language;
         var uiunit = Hub.GetUIUnit();
         try {
-            FX.SetLanguage(this.SetupPlanLanguage, false);
-            Hub.SetUIUnit(this.UIUnit);
+            FX.SetLanguage((B::Flux.ELanguage)this.SetupPlanLanguage, false);
+            Hub.SetUIUnit((B::Flux.EUnit)this.UIUnit);
 
             if (console)
                 LuxPanel.Create(true);
@@ -187,7 +187,7 @@ public class BendBoost {
             // finish.
             for (int i = 1; i < 25; i++) {
                 var lang = (ELanguage)i;
-                FX.SetLanguage(lang, false);
+                FX.SetLanguage((B::Flux.ELanguage)lang, false);
                 // The stage name is read again in each language because it is translated as well.
                 string stage = ((B::Flux.IBSimStage)m.Args[0]).Name;
                 string msg = null;
@@ -207,7 +207,7 @@ public class BendBoost {
         else {
             for (int i = 1; i < 25; i++) {
                 var lang = (ELanguage)i;
-                FX.SetLanguage(lang, false);
+                FX.SetLanguage((B::Flux.ELanguage)lang, false);
                 ret.Msg.Add(lang.ToString(), m.E.XL());
             }
             foreach (var arg in m.Args)
@@ -220,8 +220,8 @@ public class BendBoost {
     public class Msg {
         public bool Error;
         public FBoost.E E;
-        public EBStatus EB;
-        public EBCStatus EC;
+        public B::Flux.EBStatus EB;
+        public B::Flux.EBCStatus EC;
         public object[] Args;
     }
 
@@ -255,7 +255,7 @@ public class BendBoost {
             return null;
         }
 
-        Dictionary<string, B::Flux.Mesh3> meshes = null;
+        Dictionary<string, Flux.Mesh3> meshes = null;
         if (!MeshesFile.IsBlank()) {
             if (!MeshesFile.IsFile()) {
                 Error(FBoost.E.FileMissing, [MeshesFile]);
@@ -320,7 +320,7 @@ public class BendBoost {
             // This conditional chain yields one comparison. Once Workplace is set, only the
             // machine id is compared. When the result is true, the bend solution is not
             // recalculated.
-            sameToollist = !Workplace.IsNullOrEmpty() ? part.BendTech.BMachine.Id == Workplace : AreToollistsEqual(GetToolList(part.BendTech.BMachine)) && !ToolList.IsNullOrEmpty() ? part.Settings.Bend.BendCalc == GetBendCalcFlag(BendDeductionCalculation) : !Name.IsBlank() ? part.MatlName == Material : TensilStrength > 0.01 ? part.Info.Material.Tensile == TensilStrength : Density > 0.01 ? part.Info.Material.Density == Density : !BendMaterial.IsBlank() ? part.Info.Dict["BendMaterial"] == BendMaterial : true;
+            sameToollist = !string.IsNullOrEmpty(Workplace) ? part.BendTech.BMachine.Id == Workplace : AreToollistsEqual(GetToolList(part.BendTech.BMachine)) && !string.IsNullOrEmpty(ToolList) ? part.Settings.Bend.BendCalc == GetBendCalcFlag(BendDeductionCalculation) : !Name.IsBlank() ? part.MatlName == Material : TensilStrength > 0.01 ? part.Info.Material.Tensile == TensilStrength : Density > 0.01 ? part.Info.Material.Density == Density : !BendMaterial.IsBlank() ? part.Info.Dict["BendMaterial"] == BendMaterial : true;
         }
 
         if (DlcNumber > -1) part.Info.ProgNo = this.DlcNumber;
@@ -339,9 +339,9 @@ public class BendBoost {
         // The unit is reset to the default before the language change, then set to UIUnit
         // afterwards. This order may not be swapped.
         Hub.SetUIUnit(B::Flux.FX.DefaultUnit);
-        FX.SetLanguage(this.UILanguage, false);
-        Hub.SetUIUnit(this.UIUnit);
-        part.Info.Unit = this.SetupPlanUnit;
+        FX.SetLanguage((B::Flux.ELanguage)this.UILanguage, false);
+        Hub.SetUIUnit((B::Flux.EUnit)this.UIUnit);
+        part.Info.Unit = (B::Flux.EUnit)this.SetupPlanUnit;
 
         if (!sameToollist)
             part = CalculateBendSolution(part);
@@ -355,20 +355,20 @@ public class BendBoost {
         // The adaptation flags are added to the part's existing flags and translated into do-flags
         // for the fold switch.
         part.Flags |= GetGAPFlags(this.GeometryAdapt);
-        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptKeep2D)) flags |= EDoFlags.AdaptKeep2D;
-        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptKeep3D)) flags |= EDoFlags.AdaptKeep3D;
-        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptAuto)) flags |= EDoFlags.AdaptAuto;
+        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptKeep2D)) flags |= B::Flux.EDoFlags.AdaptKeep2D;
+        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptKeep3D)) flags |= B::Flux.EDoFlags.AdaptKeep3D;
+        if (part.Flags.HasFlag(B::Flux.Part.EFlags.AdaptAuto)) flags |= B::Flux.EDoFlags.AdaptAuto;
         var result = part.DoSwitchToFolding(flags, fmc);
-        if (result != B::Flux.EResult.Ok) {
+        if (result != B::Flux.EResult.OK) {
             // Any failure result that is not listed below is reported as CantSwitchToBending.
             var err = FBoost.E.CantSwitchToBending;
             switch (result) {
-            case B::Flux.EResult.CantDoNoLicense: err = FBoost.E.NoLicense; break;
-            case B::Flux.EResult.CantDoNoMCLicense: err = FBoost.E.NoMCLicense; break;
-            case B::Flux.EResult.CantDoSheetTooThin: err = FBoost.E.PartTooThin; break;
-            case B::Flux.EResult.CantDoSheetTooThick: err = FBoost.E.PartTooThick; break;
-            case B::Flux.EResult.CantDoSheetTooSmall: err = FBoost.E.PartTooSmall; break;
-            case B::Flux.EResult.CantDoSheetTooBig: err = FBoost.E.PartTooBig; break;
+            case B::Flux.EResult.NoLicense: err = FBoost.E.NoLicense; break;
+            case B::Flux.EResult.NoMCLicense: err = FBoost.E.NoMCLicense; break;
+            case B::Flux.EResult.PartTooThin: err = FBoost.E.PartTooThin; break;
+            case B::Flux.EResult.PartTooThick: err = FBoost.E.PartTooThick; break;
+            case B::Flux.EResult.PartTooSmall: err = FBoost.E.PartTooSmall; break;
+            case B::Flux.EResult.PartTooBig: err = FBoost.E.PartTooBig; break;
             }
             Error(err, [GeometryFile]);
             return null;
@@ -392,18 +392,18 @@ public class BendBoost {
         }
     }
 
-    private B::Sheaf.EBendCalc GetBendCalcFlag(EBendCalc bdc) {
+    private B::Flux.Sheaf.EBendCalc GetBendCalcFlag(EBendCalc bdc) {
         switch (bdc)
         {
-            case EBendCalc.Default: return B::Sheaf.EBendCalc.Default;
-            case EBendCalc.KFactor: return B::Sheaf.EBendCalc.Kfac;
-            default: return B::Sheaf.EBendCalc.Default;
+            case EBendCalc.Default: return B::Flux.Sheaf.EBendCalc.Default;
+            case EBendCalc.KFactor: return B::Flux.Sheaf.EBendCalc.KFactor;
+            default: return B::Flux.Sheaf.EBendCalc.Default;
         }
     }
 
-    private BToolList GetToolList(BendMachine bmc) {
-        BToolList ret = null;
-        if (!ToolList.IsNullOrEmpty()) {
+    private B::Flux.BToolList GetToolList(B::Flux.BendMachine bmc) {
+        B::Flux.BToolList ret = null;
+        if (!string.IsNullOrEmpty(ToolList)) {
             switch (ToolList) {
             // The "<Default>" and "<Inventory>" names both pick the machine's inventory. A blank
             // ToolList returns null.
@@ -415,7 +415,7 @@ public class BendBoost {
                 ret = bmc.Catalog;
                 break;
             default:
-                if (BToolLists.Find(this.ToolList) is not { } tl) {
+                if (B::Flux.BToolLists.Find(this.ToolList) is not { } tl) {
                     Error(FBoost.E.BadToolList, this.ToolList);
                     return null;
                 }
@@ -427,7 +427,7 @@ public class BendBoost {
         return ret;
     }
 
-    private bool AreToollistsEqual(BToolList toollist) {
+    private bool AreToollistsEqual(B::Flux.BToolList toollist) {
         bool equal = false;
         if (toollist != null) {
             // The special names are taken as equal to any list that holds all tools. Named lists
@@ -470,28 +470,28 @@ public class BendBoost {
 
         if (part.Model == null) {
             var result = part.DoSwitchTo3D(0);
-            if (result != B::Flux.EResult.Ok) {
-                Error(result == B::Flux.EResult.CantDoModelNeeded ? FBoost.E.UnfoldSurfaceNotFound : FBoost.E.Cant3DForm, [GeometryFile]);
+            if (result != B::Flux.EResult.OK) {
+                Error(result == B::Flux.EResult.NeedModel ? FBoost.E.NoBendLines : FBoost.E.CantConvertTo3D, [GeometryFile]);
                 return null;
             }
         }
 
-        BendMachine bmc = null;
-        MCIndex mci = null;
-        if (part.BendTech is not null && Workplace.IsNullOrEmpty()) {
+        B::Flux.BendMachine bmc = null;
+        B::Flux.MCIndex mci = null;
+        if (part.BendTech is not null && string.IsNullOrEmpty(Workplace)) {
             // With no Workplace given, the machine already on the part is kept.
             bmc = part.BendTech.BMachine; // Match: use part's existing machine
         }
         else {
-            mci = MCIndex.Installed.FirstOrDefault(a => a.Matches(this.Workplace));
-            if (mci is not null) bmc = BendMachine.Get(mci.Id);
+            mci = B::Flux.MCIndex.Installed.FirstOrDefault(a => a.Matches(this.Workplace));
+            if (mci is not null) bmc = B::Flux.BendMachine.Get(mci.Id);
         }
         // When no bending machine matches, the same id is tried as a folding machine before
         // BadWorkplace is reported.
         if (bmc == null) {
             var bmcId = this.Workplace;
             if (mci is not null) bmcId = mci.Id;
-            var fmc = FoldMachine.Get(bmcId);
+            var fmc = B::Flux.FoldMachine.Get(bmcId);
             if (fmc is not null) return ToolUpForFold(fmc, part);
         }
 
@@ -503,7 +503,7 @@ public class BendBoost {
         part.Settings.Bend.BendCalc = GetBendCalcFlag(BendDeductionCalculation);
 
         var result2 = B::Flux.BendTech.Make(part, bmc, 0);
-        if (result2 != B::Flux.EResult.Ok) {
+        if (result2 != B::Flux.EResult.OK) {
             Error(FBoost.E.CantSwitchToBending, [GeometryFile]);
             return null;
         }
@@ -524,12 +524,12 @@ public class BendBoost {
         if (part.BendTech is not null) {
             var tech = part.BendTech;
             foreach (var stage in tech.Stages) {
-                var op = stage as BendOp;
+                var op = stage as B::Flux.BendOp;
                 // Every bit of the 64-bit status is tested, so a stage can emit several messages.
                 // Any flag without a matching E name is reported as Other.
                 for (int f = 0; f < 64; f++) {
-                    var flag = (EBStatus)(1L << f);
-                    if ((stage.State & flag) != EBStatus.None) {
+                    var flag = (B::Flux.EBStatus)(1uL << f);
+                    if ((stage.State & flag) != 0) {
                         if (!Enum.TryParse(flag.ToString(), out FBoost.E e))
                             e = FBoost.E.Other;
                         object arg;
@@ -542,29 +542,17 @@ public class BendBoost {
                         case 0x200000000L: arg = (100 * op.MCLoadFactor).ToS(1); break;
                         default: arg = null; break;
                         }
-                        if ((flag & (EBStatus.EvaluationOK
-                                | EBStatus.NoToolChecked
-                                | EBStatus.WarningsSolved
-                                | EBStatus.WarningsDetected
-                                | EBStatus.CollisionsAccepted)) != 0)
+                        if ((flag & B::Flux.EBStatus.AllWarnings) != 0)
                             Message(e, flag, default, stage, true, arg);
 
-                        if ((flag & (EBStatus.PerformedOK
-                                | EBStatus.NotYetDone
-                                | EBStatus.Warnings
-                                | EBStatus.AggregateFailed
-                                | EBStatus.NumericalError
-                                | EBStatus.Incomplete
-                                | EBStatus.RangeValuesExceeded
-                                | EBStatus.InvalidSettings
-                                | EBStatus.TooSimple)) != 0)
+                        if ((flag & B::Flux.EBStatus.AllErrors) != 0)
                             Message(e, flag, default, stage, false, arg);
                     }
                 }
 
                 for (int f = 0; f < 64; f++) {
-                    var cFlag = (EBCStatus)(1L << f);
-                    if ((stage.CState & cFlag) != EBCStatus.None) {
+                    var cFlag = (B::Flux.EBCStatus)(1uL << f);
+                    if ((stage.CState & cFlag) != 0) {
                         if (!Enum.TryParse(cFlag.ToString(), out FBoost.E e))
                             e = FBoost.E.Other;
                         object arg;
@@ -577,40 +565,10 @@ public class BendBoost {
                                 break;
                             default: arg = null; break;
                         }
-                        if ((cFlag & (EBCStatus.CerrAX01
-                                    | EBCStatus.CerrAX02
-                                    | EBCStatus.CerrAX03
-                                    | EBCStatus.CerrAX04
-                                    | EBCStatus.CerrAX05
-                                    | EBCStatus.CerrAXL01
-                                    | EBCStatus.CerrAXL02
-                                    | EBCStatus.CerrAXL03
-                                    | EBCStatus.CerrAXL04
-                                    | EBCStatus.CerrFG01
-                                    | EBCStatus.CerrFG02
-                                    | EBCStatus.CerrFG03
-                                    | EBCStatus.CerrBP02
-                                    | EBCStatus.CerrPERM01
-                                    | EBCStatus.CerrPARTCROSS01
-                                    | EBCStatus.CerrPROC01
-                                    | EBCStatus.CerrPROC02
-                                    | EBCStatus.CerrPROC03
-                                    | EBCStatus.CerrPROC05
-                                    | EBCStatus.CerrPROC06
-                                    | EBCStatus.CerrPROC07)) != 0)
+                        if ((cFlag & B::Flux.EBCStatus.AllErrors) != 0)
                             Message(e, default, cFlag, stage, false, arg);
 
-                        if ((cFlag & (EBCStatus.OK
-                                    | EBCStatus.NOK12
-                                    | EBCStatus.NOK123
-                                    | EBCStatus.NOK34
-                                    | EBCStatus.NOK341
-                                    | EBCStatus.NOK3412
-                                    | EBCStatus.DealtWith
-                                    | EBCStatus.WerrAlt03
-                                    | EBCStatus.WerrAlt04
-                                    | EBCStatus.WerrGAP01
-                                    | EBCStatus.WerrBP01)) != 0)
+                        if ((cFlag & B::Flux.EBCStatus.AllWarnings) != 0)
                             Message(e, default, cFlag, stage, true, arg);
                     }
                 }
@@ -626,31 +584,13 @@ public class BendBoost {
                 if (op.IsSkipped) Warning(FBoost.E.BendSkipped, op.SeqNo + 1);
                 else {
                     for (int f = 0; f < 64; f++) {
-                        var flag = (EFStatus)(1L << f);
-                        if ((op.State & flag) != EFStatus.None) {
+                        var flag = (B::Flux.EFStatus)(1uL << f);
+                        if ((op.State & flag) != 0) {
                             if (!Enum.TryParse(flag.ToString(), out FBoost.E e))
                                 e = FBoost.E.Other;
-                            if ((flag & (EFStatus.MCWarnAX01
-                                    | EFStatus.MCWarnAX04
-                                    | EFStatus.MCWarnAX05
-                                    | EFStatus.MCWarnAX06
-                                    | EFStatus.MCWarnAXL01
-                                    | EFStatus.MCWarnAXL02
-                                    | EFStatus.MCWarnAXL03
-                                    | EFStatus.MCWarnAXL04
-                                    | EFStatus.MCWarnAXP01
-                                    | EFStatus.MCWarnAXP02
-                                    | EFStatus.MCWarnAXP03
-                                    | EFStatus.MCWarnAXP04
-                                    | EFStatus.MCWarnBPREP01)) != 0)
+                            if ((flag & B::Flux.EFStatus.AllWarnings) != 0)
                                 Warning(e, op.SeqNo + 1);
-                            else if ((flag & (EFStatus.MCDataSetLinSizeExceeded
-                                    | EFStatus.MCDataSetLinSizeNOK
-                                    | EFStatus.MCDataSetNOK
-                                    | EFStatus.MCLogicAmbiguos
-                                    | EFStatus.MCLogicNOK
-                                    | EFStatus.MCPreCalcNOK
-                                    | EFStatus.MCTableRankExceeded)) != 0)
+                            else if ((flag & B::Flux.EFStatus.AllErrors) != 0)
                                 Error(e, op.SeqNo + 1);
                         }
                     }
@@ -666,15 +606,15 @@ public class BendBoost {
         var mainLanguage = FX.Env.Language;
         var uiunit = Hub.GetUIUnit();
         try {
-            FX.SetLanguage(SetupPlanLanguage, false);
-            Hub.SetUIUnit(SetupPlanUnit);
+            FX.SetLanguage((B::Flux.ELanguage)SetupPlanLanguage, false);
+            Hub.SetUIUnit((B::Flux.EUnit)SetupPlanUnit);
 
             if (console)
                 LuxPanel.Create(true);
 
             var parts = new List<B::Flux.Part>();
             if (!outfolder.IsBlank()) Directory.CreateDirectory(outfolder);
-            BendMachine bmc0 = null;
+            B::Flux.BendMachine bmc0 = null;
             foreach (var fxFile in bendSolutionPaths) {
                 var part = FX.TryLoadPart(fxFile);
                 if (part == null || part.BendTech == null) {
@@ -701,8 +641,8 @@ public class BendBoost {
                     tech.Settings.Outputs.BendRepDestination = outfolder;
                 }
 
-                part.Info.BoostLanguage = this.SetupPlanLanguage;
-                part.Info.BoostUnit = this.SetupPlanUnit;
+                part.Info.BoostLanguage = (B::Flux.ELanguage)this.SetupPlanLanguage;
+                part.Info.BoostUnit = (B::Flux.EUnit)this.SetupPlanUnit;
 
                 // Tensile strength and bend material are applied again from the stored values,
                 // because CalculateBendSolution saved them into Info.Dict.
@@ -723,7 +663,7 @@ public class BendBoost {
             if (parts.Count == 0)
                 return false;
 
-            var tso = new TSOBatch();
+            var tso = new B::Flux.TSOBatch();
             tso.Settings.CopyPartsToInput = false;
             // The backslash path is built even when outfolder is blank, which gives a path at the
             // root.
@@ -752,10 +692,10 @@ public class BendBoost {
 
     private OutputFile GetOutputFileFromProgOutput(ProgOutput progOutput) {
         return progOutput.Kind switch {
-            B::Flux.ProgOutput.EKind.FLexDataNC or B::Flux.ProgOutput.EKind.GColSwingMather or B::Flux.ProgOutput.EKind.NGC16i or B::Flux.ProgOutput.EKind.Sigmanest or B::Flux.ProgOutput.EKind.BK91x => new OutputFile(progOutput.OutputFile, EOutputKind.NC),
-            B::Flux.ProgOutput.EKind.RichtBendRep => new OutputFile(progOutput.OutputFile, EOutputKind.Report),
-            B::Flux.ProgOutput.EKind.FLexBridged => new OutputFile(progOutput.OutputFile, EOutputKind.FX),
-            B::Flux.ProgOutput.EKind.Fold => new OutputFile(progOutput.OutputFile, EOutputKind.OUT),
+            B::Flux.ProgOutput.EKind.BendCode or B::Flux.ProgOutput.EKind.AnyNCCode => new OutputFile(progOutput.OutputFile, EOutputKind.NC),
+            B::Flux.ProgOutput.EKind.Report => new OutputFile(progOutput.OutputFile, EOutputKind.Report),
+            B::Flux.ProgOutput.EKind.FXPart => new OutputFile(progOutput.OutputFile, EOutputKind.FX),
+            B::Flux.ProgOutput.EKind.FoldCode => new OutputFile(progOutput.OutputFile, EOutputKind.OUT),
             _ => null
         };
     }

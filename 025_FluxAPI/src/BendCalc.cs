@@ -25,11 +25,11 @@ namespace Flux.API {
 		/// </summary>
 		[Obsolete("Use overload with parameter 'Material' instead of 'Part'")]
 		public BendStaples GetBendStaples(Part part, double thickness, double bendLen, double bendAngle, double punchR, double punchA, double dieV, double dieR, double dieA, EBendKind kind) {
-			return new BendStaples(Q.GetBendStaples(part.Q.Info.Material, part.Info.MatlName, part.Info.Guid, thickness, bendLen, bendAngle, punchR, punchA, dieV, dieR, dieA, kind));
+			return new BendStaples(Q.GetBendStaples(part.Q.Info.Material, part.Info.MatlName, part.Info.Guid, thickness, bendLen, bendAngle, punchR, punchA, dieV, dieR, dieA, (Flux.EBendKind)kind));
 		}
 		
 		public BendStaples GetBendStaples(Material material, string matlName, Guid partGuid, double thickness, double bendLen, double bendAngle, double punchR, double punchA, double dieV, double dieR, double dieA, EBendKind kind) {
-			return new BendStaples(Q.GetBendStaples(material.Q, matlName, partGuid, thickness, bendLen, bendAngle, punchR, punchA, dieV, dieR, dieA, kind));
+			return new BendStaples(Q.GetBendStaples(material.Q, matlName, partGuid, thickness, bendLen, bendAngle, punchR, punchA, dieV, dieR, dieA, (Flux.EBendKind)kind));
 		}
 		
 		/// <summary>

@@ -88,7 +88,7 @@ namespace Flux.API {
 					foreach (var (k, v) in m) {
 						var s = k;
 						if (s.Contains('+')) {
-							s = string.Join('+', s.Split('+', StringSplitOptions.TrimEntries).OrderBy(a => a));
+							s = string.Join('+', s.Split('+').Select(a => a.Trim()).OrderBy(a => a));
 						}
 						// Keys that normalize to the same string collapse to one entry, and the
 						// last value read is kept.
@@ -174,6 +174,9 @@ namespace Flux.API {
 			get { return Q2.NCXCenter; }
 		}
 
+		/// <summary>Shortest segment the controller takes (machine key MinSegLen, default 0.01).</summary>
+		public double MinSegLen => Extra.SafeGet("MinSegLen", "0.01").ToDouble();
+
 		[Rep(EGTag.OpenHeight)]
 		public double OpenHeight {
 			get { return Q2.OpenHeight; }
@@ -225,7 +228,7 @@ namespace Flux.API {
 		}
 		
 		public EBendCell ECell {
-			get { return Q2.ECell; }
+			get { return (Flux.API.EBendCell)Q2.ECell; }
 		}
 		
 		public bool HasACBClassic {

@@ -208,8 +208,8 @@ namespace Flux.API
         string name = Tool.Name;
         // When an adapter of the PerStdHem bottom valency carries a downstream OW390 tool, the
         // name shows OW390 instead of OW391.
-        if (Q.Tool.Kind == Flux.BTool.EKind.Adapter && Q.Tool is Flux.BAdapter aAdapter &&
-          aAdapter.BottomValency == BVEnd.PerStdHem && 
+        if (Q.Tool.Kind is Flux.BTool.EKind.PunchHolder or Flux.BTool.EKind.DieHolder && Q.Tool is Flux.BAdapter aAdapter &&
+          aAdapter.BottomValency == EBValency.PerStdHem && 
           Q.Setup.GetDownstreamMounts(Q).Any(a => a.Tool.Name.StartsWith("OW390")))
           name = name.Replace("OW391", "OW390");
 
@@ -537,7 +537,7 @@ namespace Flux.API
       return 0;
     }
 
-    internal bool IsZDieHolder => Tool.Q.TopValency == BVEnd.RShaftCyl;
+    internal bool IsZDieHolder => Tool.Q.TopValency == EBValency.RShaftCyl;
 
     public int CompareTo(BendMount other) => Q.CompareTo(other.Q);
 

@@ -106,12 +106,12 @@ namespace Flux.API {
 				foreach(var a in Q.Flexes) co.AddRange(from op in Q.Owner.Ops where op.Flexes.Contains(a) select op);
 				co.ForEach(op => op.PrebendFraction = prebendFraction);
 				// A prebend changes setup, depth and force for the whole sequence, so every op in
-				// the tech is marked dirty and not only this one.
-				Q.Owner.Ops.ForEach(op => op.Dirty(EBStatus.BendSetup | EBStatus.BendDepth | EBStatus.BendForce, EBDirty.TechProcessing | EBDirty.BGData | EBDirty.BAData));
+				// the tech is marked dirty (as a prebend change) and not only this one.
+				Q.Owner.Ops.ForEach(op => op.Dirty(Flux.EBStatus.PrebendChanged, Flux.EBDirty.PrebendChanged));
 				Owner.CodeDirty = true;
 			}
 		}
-		public EHandlingFlip PartFlip { get { return Q.PartFlip; } }
+		public EHandlingFlip PartFlip { get { return (Flux.API.EHandlingFlip)Q.PartFlip; } }
 		public bool Prebending {
 			get { return Q.Flexes[0].PhaseCount > 1; }
 			set {
@@ -123,7 +123,7 @@ namespace Flux.API {
 				// Tooling is redone with the sequence locked, so adding or removing the prebend
 				// does not reorder the bends.
 				tech.IsSequenceLocked = true;
-				tech.Owner.DoBendTooling(EDoFlags.DepthEnableOnly);
+				tech.Owner.DoBendTooling(Flux.EDoFlags.DepthEnableOnly);
 			}
 		}
 		///<summary>Perform bumping on this bend?</summary>
@@ -134,7 +134,7 @@ namespace Flux.API {
 				Q.IsBumping = value;
 				Q.IsBumpingLocked = true;
 				Q.Tech.IsSequenceLocked = true;
-				Q.Tech.Owner.DoBendTooling(EDoFlags.BumpCheckOnly);
+				Q.Tech.Owner.DoBendTooling(Flux.EDoFlags.BumpCheckOnly);
 				Q.Tech.CodeDirty = true;
 			}
 		}
@@ -159,7 +159,7 @@ namespace Flux.API {
 		///<summary>The exclusive angle of the finished part around this op. Output in degrees.</summary>
 		[RepAttribute(EGTag.ExtAngle)] public double ExtAngle { get { var a = Q.EndTurnAngle; if(BumpIndex == 0 || BumpIndex == Q.BumpSteps) a /= Q.BumpSteps * 2; else if(BumpIndex != -1) a /= Q.BumpSteps; return a.R2D().Round(3); } }
 		///<summary>Bend length measured all the way across the machine</summary>
-		[RepAttribute(EGTag.BendLength, AutoInclude = true)] public double BendLength { get { if(Owner.Q.IsHalfTandem) { var t = BendMachine.Get(Owner.Machine.Extra["TandemID"]); var span = new DRange(0, Owner.Machine.TableLength); var overlap = XSpans.Sum(a => a.OverlapDist(span)); return overlap.IsZero() ? Q.DeformingLength : overlap; } return Q.DeformingLength; } }
+		[RepAttribute(EGTag.BendLength, AutoInclude = true)] public double BendLength { get { if(Owner.Q.IsHalfTandem) { var t = BendMachine.Get(Owner.Machine.Extra["TandemID"]); var span = new DRange(0, Owner.Machine.TableLength); var overlap = XSpans.Sum(a => a.Q.OverlapDist(span.Q)); return overlap.IsZero() ? Q.DeformingLength : overlap; } return Q.DeformingLength; } }
 		/// <summary>
 		/// Channels are reported only for the two ACB methods. Every other method, and a null
 		/// channel list, gives the shared empty array.
@@ -276,16 +276,16 @@ namespace Flux.API {
 			// Only disk and laser ACB systems are split into identify, corrected or learned names,
 			// with an LCB prefix when the laser is in use. Learning with a reference error falls
 			// back to the plain kind name.
-			if(k == Flux.EBendKind.ACB) {
+			if(Q.ACBSystem != Flux.EACBSystem.None) {
 				if(Q.ACBSystem == Flux.EACBSystem.Disk || Q.ACBSystem == Flux.EACBSystem.Laser) {
 					var laser = Q.UsingACBLaser;
 					switch(Q.ACBMode) {
 						case EACBMode.Identify: return laser ? "LCBIdentify" : "ACBIdentify";
 						case EACBMode.Corrected: return laser ? "LCBCorrected" : "ACBCorrected";
-						case EACBMode.Learning: if(!Q.ErrACBReference) return laser ? "LCBLearned" : "ACBLearned"; break; } } }
+						case EACBMode.Learned: if(!Q.ErrACBReference) return laser ? "LCBLearned" : "ACBLearned"; break; } } }
 			return r; } }
 		///<summary>Returns the ACB system installed with this machine</summary>
-		public EACBSystem ACBSystem { get { return Q.ACBSystem; } }
+		public EACBSystem ACBSystem { get { return (Flux.API.EACBSystem)Q.ACBSystem; } }
 		///<summary>Miscellaneous data field</summary>
 		public Dictionary<string, object> MiscData { get { if(Q.MiscData == null) Q.MiscData = new Dictionary<string, object>(); return Q.MiscData; } }
 		///<summary>Formatted description of method for the reports module. Takes the form of Method e.g., "ACB-Identify"</summary>
@@ -334,7 +334,7 @@ namespace Flux.API {
 				if(m.IsUpper && xSpans.Any(a => a.Overlaps(m.XSpan))) {
 					// If several punches overlap, the last one found is the one named.
 					if(m.Tool.Kind == Flux.BTool.EKind.Punch) punch = m.Tool;
-					if(m.Tool.Kind == Flux.BTool.EKind.Adapter) stacked.Add(m);
+					if(m.Tool.Kind is Flux.BTool.EKind.PunchHolder or Flux.BTool.EKind.DieHolder) stacked.Add(m);
 				}
 			if(punch == null) return "";
 			var name = punch.ShortName;
@@ -419,7 +419,7 @@ namespace Flux.API {
 			// Only the flat Beldavex pose on a spring-hem die uses the spring-down phase.
 			var phase = EBPhase.Bending; if(forBeldavex && t.EQ(0)) /// Beldavex programming . the 2-hit Del-Head
 				if(Q.UsedDie?.IsSpringHemDie??false) phase = EBPhase.SpringDown; /// springdown so program sees a 'bend'
-			xfm *= Flux.Matrix3.Translation(Q.GetSimPartShift(phase, t, bendTarget));
+			xfm *= Flux.Matrix3.Translation(Q.GetSimPartShift((Flux.EBPhase)phase, t, bendTarget));
 			//SPECIAL CASE: bumping must translate, then rotate at the last moment
 			if(IsBumping && !t.EQ(0) && !t.EQ(1)) {
 				if(folded) {
@@ -500,8 +500,8 @@ namespace Flux.API {
 			using(new PropMemo(tech, "Thumbnailing", true)) {
 				SFrame frame;
 				var n = Tech.Q.Stages.IndexOf(Q);
-				if(lie.IsZero()) frame = new SFrame(Q, EBPhase.FlatPosed, 0);
-				else frame = new SFrame(Q, EBPhase.Bending, lie);
+				if(lie.IsZero()) frame = new SFrame(Q, Flux.EBPhase.PartInsert, 0);
+				else frame = new SFrame(Q, Flux.EBPhase.Bending, lie);
 				tech.Frame = frame;
 				//update mask-relevant visibilities
 				var s = Tech.Q.Settings.View;
@@ -511,7 +511,7 @@ namespace Flux.API {
 				s.ShowBPallets = (mask & BendTech.EView.Pallets) != 0;
 				var v = Tech.Q.APIVModel;
 				var w = v.GetChildVM(0); //don't actually need it
-				var z = new BendViewSettings(new SheafHolder()){ ShowBACBLaser = EShading.Color, ShowBendAid = EShading.Color };
+				var z = new BendViewSettings(new SheafHolder()){ ShowBACBLaser = EShading.Solid, ShowBendAid = EShading.Solid };
 				BendTech.ApplyView(z, mask);
 				var b = v.SetVisibility(z);
 				var q = new Flux.Scene(v, b) { BgrdColor = bgrd.Q, Viewpoint = new Flux.Viewpoint(xRot, zRot), Antialias = false };
@@ -523,7 +523,7 @@ namespace Flux.API {
 				return new Figure(output); } }
 
 		///<summary>Returns false if the ops are not sequential or do not take part in a Z-Bend</summary>
-		public bool MakesZBendWith(BendOp other) { return Q.MakesZBendWith(other.Q, Q.Owner.MaxZBendGap); }
+		public bool MakesZBendWith(BendOp other) { return Q.MakesZBendWith(other.Q, Q.Owner.MaxZBendGap, 0.6108, false); }
 		#endregion
 		#region /// PRIVATE IMPLEMENTATIONS
 		static readonly object _locker = new object();
@@ -624,7 +624,7 @@ namespace Flux.API {
 			// produced ops. Each new op keeps the original setup.
 			if(u.Count>0) {
 				u.ForEach(a => a.Setup = setup);
-				tech.Owner.DoBendTooling(EDoFlags.DepthClamping);
+				tech.Owner.DoBendTooling(Flux.EDoFlags.DepthClamping);
 				tech.SimOp = u[0];
 			}
 		}
@@ -647,7 +647,7 @@ namespace Flux.API {
 		public BendAidPos[] BAPos { get { return Q.BAPos.Select(BendAidPos.Wrap).ToArray(); } }
 		public float BendSpeed { get { return Q.BendSpeed; } set { Q.BendSpeed = value; } }
 		public bool BGSideThenFront { get { return Q.BGSideThenFront; } }
-		public EBGTransition BGTransition { get { return Q.BGTransition; } set { Q.BGTransition = value; } }
+		public EBGTransition BGTransition { get { return (Flux.API.EBGTransition)Q.BGTransition; } set { Q.BGTransition = (Flux.Sheaf.EBGTransition)value; } }
 		[RepAttribute(EGTag.BoxHeight)] public double BoxHeight { get { return Q.BoxHeight; } set { Q.BoxHeight = value; } }
 		[RepAttribute(EGTag.Comments)] public string Comments { get { return Q.Comments; } set { Q.Comments = value; } }
 		public bool CustomDeduction { get { return Q.CustomDeduction; } }
@@ -677,7 +677,7 @@ namespace Flux.API {
 		public bool IsZBendCoining { get { return Q.IsZBendCoining; } }
 		public bool IsZBendRotated { get { return Q.IsZBendRotated; } }
 		public bool IsZBendTagged { get { return Q.IsZBendTagged; } }
-		public EBendKind Kind { get { return Q.Kind; } }
+		public EBendKind Kind { get { return (Flux.API.EBendKind)Q.Kind; } }
 		public double MutePosition { get { return Q.MutePosition; } set { Q.MutePosition = value; } }
 		public int NStation { get { return Q.NStation; } set { Q.NStation = value; } }
 		public float OpenStroke { get { return Q.OpenStroke; } set { Q.OpenStroke = value; } }

@@ -87,7 +87,7 @@ namespace Flux.API
                             var BM1=B;
                             var BM2=new Flux.BendMount(B.Setup,Twin,B.Pieces,B.MountPt,B.IsFlipped);
                             if((B.Tool as Flux.BDie).VWidth>Twin.VWidth)           //need in width order
-                                Swap.These(ref BM1,ref BM2);
+                                (BM1, BM2) = (BM2, BM1);
                             var NewM=new BendMount[] {new BendMount(BM1,i),new BendMount(BM2,i){IsSecondV=true}};
                             mMountMap[B]=NewM;
                             LMounts.AddRange(NewM);
@@ -181,7 +181,7 @@ namespace Flux.API
                                     var M=Q.Mounts[i];
                                     if(M0.IsUpper==M.IsUpper)
                                     {
-                                        DRange R=M0.XSpan;
+                                        Flux.DRange R=M0.XSpan;
                                         // Both spans are shrunk by 1 before testing overlap, so
                                         // tools that only touch at an edge do not share a station.
                                         R=R.InflatedL(-1);
@@ -274,7 +274,7 @@ namespace Flux.API
         public BendMount AddMount(BTool.EKind kind, BendOp op)
         {
             int Dummy;
-            var BM=Q.AddMount(kind,op.Q,out Dummy);
+            var BM=Q.AddMount((Flux.BTool.EKind)kind,op.Q,out Dummy);
             // Index -1 means the mount has no place in the exploded list yet.
             return BM==null ? null : new BendMount(BM,-1);
         }
@@ -332,7 +332,7 @@ namespace Flux.API
             {
                 // Only tools with an Ok status are kept, so entries that are not Ok leave no slot
                 // in the list.
-                if(M.Item2==EBATIssue.Ok)
+                if(M.Item2==EBATIssue.OK)
                     LTools.Add(BTool.Wrap(M.Item1));
             }
             return LTools;

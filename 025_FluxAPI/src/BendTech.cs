@@ -105,8 +105,8 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 	public string BendTechState =>
 		Q.QStatus switch
 		{
-			Flux.EQStatus.Valid => ES.Valid.XL(),
-			Flux.EQStatus.Invalid => ES.Invalid.XL(),
+			Flux.EQStatus.OK => Flux.EQStatus.OK.XL(),
+			Flux.EQStatus.Error => Flux.EQStatus.Error.XL(),
 			_ => 4293.XL(),
 		};
 	public double BendToolShorterBy => Q.Settings.OpDefault.BendToolShorterBy;
@@ -118,7 +118,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 	/// <summary>
 	/// Created on first read and reused afterwards.
 	/// </summary>
-	public SimBit RootSimBit => mRootSimBit ?? (mRootSimBit = new SimBit(SimBit.E.BendTech, Q));
+	public SimBit RootSimBit => mRootSimBit ?? (mRootSimBit = new SimBit(SimBit.E.BendTech, Q, null));
 	public BSimStage[] Stages
 	{
 		get
@@ -222,7 +222,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 			IBSimStage obj = Q.Stages[frame.Stage];
 			// Reports the phase number rather than the step index, so the setter converts it back
 			// with IndexOf.
-			return Tuple.Create(frame.Stage, (int)obj.Steps[frame.Step].Phase, frame.Lie);
+			return Tuple.Create((int)frame.Stage, (int)obj.Steps[frame.Step].Phase, (double)frame.Lie);
 		}
 		set
 		{
@@ -309,7 +309,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 	public BendTechVM SimVM => BendTechVM.Wrap(Q.SimVM);
 	public void DoBendTooling(EDoFlags flags, BendSetup[]? auxSetups = null)
 	{
-		BendTooler.Process(Q, flags, null, auxSetups?.Select(a => a.Q).ToArray());
+		BendTooler.Process(Q, (Flux.EDoFlags)flags, null, auxSetups?.Select(a => a.Q).ToArray());
 	}
 	public EBGSurface[] GetBGSurfaces(int nbg)
 	{
@@ -515,7 +515,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 				// Past halfway through step 9 moves on to the next stage, wrapping after the last.
 				if (frame.Step == 9 && frame.Lie > 0.5)
 				{
-					Q.Frame = frame = new SFrame(frame.Stage.Wrap(Q.Ops.Count), 0, 0.0);
+					Q.Frame = frame = new SFrame(((int)frame.Stage).Wrap(Q.Ops.Count, 1), 0, 0.0);
 				}
 				mStopNotify = stopNotify;
 				mSimClock = (mSimClockMax = 0.0);
@@ -559,7 +559,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 			{
 				return EShading.Off;
 			}
-			return EShading.Bright;
+			return EShading.Solid;
 		}
 		set.ShowBMachineFrame = Get(EView.MachineFrame);
 		set.ShowBGMechanism = Get(EView.BGMechanism);
@@ -568,11 +568,11 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 		set.ShowBClamps = Get(EView.Clamps);
 		set.ShowBendGuard = Get(EView.BendGuard);
 		set.ShowBFloor = view.HasFlag(EView.Floor);
-		set.ShowBendBG = (view.HasFlag(EView.NoBG) ? EShading.Off : EShading.Bright);
-		set.ShowBPunch = (view.HasFlag(EView.NoPunch) ? EShading.Off : EShading.Bright);
+		set.ShowBendBG = (view.HasFlag(EView.NoBG) ? EShading.Off : EShading.Solid);
+		set.ShowBPunch = (view.HasFlag(EView.NoPunch) ? EShading.Off : EShading.Solid);
 		// Assigned from the NoDie flag as is, not negated like the neighbouring settings.
 		set.ShowBDie = view.HasFlag(EView.NoDie);
-		set.ShowBWorkpiece = (view.HasFlag(EView.NoPart) ? EShading.Off : EShading.Bright);
+		set.ShowBWorkpiece = (view.HasFlag(EView.NoPart) ? EShading.Off : EShading.Solid);
 		// Robot flag drives both robot and its rail.
 		set.ShowBRobot = (set.ShowBRobotRail = Get(EView.Robot));
 		set.ShowBRegripStn = Get(EView.RegripStns);

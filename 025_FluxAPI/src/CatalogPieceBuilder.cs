@@ -28,9 +28,9 @@ public class CatalogPieceBuilder
     // internal piece, which is then wrapped.
     var q = new Flux.BTool.CatalogPiece()
     {
-      Finish = Finish,
+      Finish = (Flux.BTool.EFinish)Finish,
       InsertLength = InsertLength,
-      Kind = Kind,
+      Kind = (Flux.BTool.EPiece)Kind,
       Length = Length,
       OrderNo = OrderNo,
       Shapes = Shapes?.Select(a => a.Q).ToArray(),

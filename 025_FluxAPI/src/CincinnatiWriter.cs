@@ -71,8 +71,8 @@ internal class CincinnatiWriter
             using (new XBlock(D, punchDieTag))
             using (new XBlock(D, "ToolList"))
             {
-                // The count leaves out BAdapter mounts, but the loop below skips by Kind Adapter
-                // or Base. Count and the number of ToolSetup entries agree only while these two
+                // The count leaves out BAdapter mounts, but the loop below skips by Kind PunchHolder
+                // or DieHolder. Count and the number of ToolSetup entries agree only while these two
                 // tests pick out the same mounts.
                 int count = mounts.Count(a => a.IsUpper == isUpper && a.Tool is not BAdapter);
                 D.Set("Count", count);
@@ -80,7 +80,7 @@ internal class CincinnatiWriter
                 foreach (var mount in mounts)
                 {
                     bool bad = mount.IsUpper != isUpper
-                               || mount.Tool.Kind is BTool.EKind.Adapter or BTool.EKind.Base;
+                               || mount.Tool.Kind is BTool.EKind.PunchHolder or BTool.EKind.DieHolder;
                     if (bad)
                         continue;
                     // Each shown tool mount gets a 1-based ID, numbered separately for the upper
@@ -150,7 +150,7 @@ internal class CincinnatiWriter
                     D.Set("UpperID", uid)
                      .Set("LowerID", lid);
 
-                    var stroke = op.OpenStroke;
+                    double stroke = op.OpenStroke;
                     // A zero open stroke falls back to the machine's open height, so StrokeLen is
                     // never zero from this value alone.
                     if(stroke.EQ(0))
@@ -342,8 +342,8 @@ internal class CincinnatiWriter
 
     void OutGraphics()
     {
-    	var unfolder = new AltUnfolder(mTech.Q.Model, mTech.Machine.MinSegLen, 0, false);
-    	var res = unfolder.Process();
+    	var unfolder = new Flux.AltUnfolder(mTech.Q.Model, mTech.Machine.MinSegLen, 0, false);
+    	var res = (EResult)unfolder.Process();
         if (res != EResult.OK)
             throw new APIException(res);
 
@@ -366,12 +366,12 @@ internal class CincinnatiWriter
             var baseSeg = plist.First().Segs.First();
             if (parentOver is not null)
                 baseSeg = plist[parentOver.Contour2][parentOver.Edge2];
-            Point2 mid = baseSeg.A.Midpoint(baseSeg.B);
-            var matrix = Matrix2.Translation(-mid.X, -mid.Y);
+            Flux.Point2 mid = baseSeg.A.Midpoint(baseSeg.B);
+            var matrix = Flux.Matrix2.Translation(-mid.X, -mid.Y);
             // This rotates the chosen edge so that it points along -90°, after first moving its
             // midpoint to the origin. Every flange is then drawn in the same orientation.
             Double rot = -0.5 * Math.PI - baseSeg.A.AngleTo(baseSeg.B);
-            matrix *= Matrix2.Rotation(rot);
+            matrix *= Flux.Matrix2.Rotation(rot);
             // This changes the unfolder's planes in place, so the bend points and outlines below
             // are read in the new frame.
             plist.ForEach(a => a.Xform(matrix));

@@ -12,6 +12,11 @@ public readonly struct Color32
 
 	public byte A => Q.A;
 
+	/// <summary>
+	/// True for the colour with alpha 0, which stands for "no colour set".
+	/// </summary>
+	public bool IsNil => Q.IsNil;
+
 	public byte B => Q.B;
 
 	public static Color32 Black => new Color32(Flux.Color32.Black);

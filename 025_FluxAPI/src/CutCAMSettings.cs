@@ -59,19 +59,19 @@ namespace Flux.API {
 
 		public EBeltSortDir ElemSortDirection {
 			get {
-				return Q.ElemSortDirection;
+				return (Flux.API.EBeltSortDir)Q.ElemSortDirection;
 			}
 			set {
-				Q.ElemSortDirection = value;
+				Q.ElemSortDirection = (Flux.Sheaf.EBeltSortDir)value;
 			}
 		}
 
 		public ECorner ElemSortStart {
 			get {
-				return Q.ElemSortStart;
+				return (Flux.API.ECorner)Q.ElemSortStart;
 			}
 			set {
-				Q.ElemSortStart = value;
+				Q.ElemSortStart = (Flux.ECorner)value;
 			}
 		}
 
@@ -103,10 +103,10 @@ namespace Flux.API {
 
 		public EMicrojointType MicrojointType {
 			get {
-				return Q.MicrojointType;
+				return (Flux.API.EMicrojointType)Q.MicrojointType;
 			}
 			set {
-				Q.MicrojointType = value;
+				Q.MicrojointType = (Flux.Sheaf.EMicrojointType)value;
 			}
 		}
 

@@ -8,7 +8,7 @@ namespace Flux.API
     /// Material, thickness, film and treatment come from the page; the page itself is then linked
     /// only when it wraps a real engine page.
     /// </summary>
-    public CutConfig(CutMachine machine, LaserDBPage page) : this(new Flux.CutConfig(page.MatrlName, page.Thickness, machine.Q2, page.Film, page.SurfaceTreatment))
+    public CutConfig(CutMachine machine, LaserDBPage page) : this(new Flux.CutConfig(page.MatrlName, page.Thickness, machine.Q2, (Flux.Sheaf.EFilm)page.Film, (Flux.Sheaf.ETreatment)page.SurfaceTreatment))
     {
       if (page.Q != null)
         Q.LaserPage = page.Q;
@@ -37,12 +37,12 @@ namespace Flux.API
     /// machine may be null, leaving the configuration without a machine.
     /// </summary>
     public CutConfig(string matlName, double thickness, CutMachine machine, EFilm surfaceFilm, ETreatment surfaceTreatment) =>
-      Q = new Flux.CutConfig(matlName, thickness, machine?.Q2, surfaceFilm, surfaceTreatment);
+      Q = new Flux.CutConfig(matlName, thickness, machine?.Q2, (Flux.Sheaf.EFilm)surfaceFilm, (Flux.Sheaf.ETreatment)surfaceTreatment);
 
     public EFilm Film
     {
-      get => Q.Film;
-      set => Q.Film = value;
+      get => (Flux.API.EFilm)Q.Film;
+      set => Q.Film = (Flux.Sheaf.EFilm)value;
     }
     public string FullMatrlDescription => Q.FullMatrlDescription;
     public CutMachine Machine
@@ -57,7 +57,7 @@ namespace Flux.API
       get => Q.MaterialName;
       set => Q.MaterialName = value;
     }
-    public EMicrojointType MicrojointType => Q.MicrojointType;
+    public EMicrojointType MicrojointType => (Flux.API.EMicrojointType)Q.MicrojointType;
     /// <summary>
     /// An id of a page the configuration refers to but cannot find, as reported by the engine.
     /// </summary>
@@ -67,15 +67,15 @@ namespace Flux.API
     public float StdAppLength => Q.StdAppLength;
     public ETreatment SurfaceTreatment
     {
-      get => Q.SurfaceTreatment;
-      set => Q.SurfaceTreatment = value;
+      get => (Flux.API.ETreatment)Q.SurfaceTreatment;
+      set => Q.SurfaceTreatment = (Flux.Sheaf.ETreatment)value;
     }
     public double Thickness
     {
       get => Q.Thickness;
       set => Q.Thickness = value;
     }
-    public EVaporization Vaporize => Q.Vaporize;
+    public EVaporization Vaporize => (Flux.API.EVaporization)Q.Vaporize;
 
     /// <summary>
     /// Returns a wrapper over a separate engine copy, so edits do not reach this configuration.

@@ -27,7 +27,7 @@ namespace Flux.API
     }
 
     public Part Part => Part.Wrap(mPart);
-    public ECutStatus Status => new Flux.Layout(mPart, true).GetWarnings();
+    public ECutStatus Status => (ECutStatus)new Flux.Layout(mPart, true).GetWarnings();
 
     public NestJob CreateJob() => NestJob.Wrap(new Flux.NestJob(mPart));
 
@@ -42,13 +42,13 @@ namespace Flux.API
         var settings = Q2.Config.Settings.QNest;
         settings.SheetSize = sheet.Size.Q;
         settings.SheetMargin = sheet.Margin.Q;
-        settings.SheetGrain = sheet.Grain;
+        settings.SheetGrain = (Flux.EGrain)sheet.Grain;
       }
 
       return new Layout(new Flux.Layout(mPart, true));
     }
 
-    public EResult DoCutTooling(EDoFlags flags) => mPart.DoCutTooling(flags);
+    public EResult DoCutTooling(EDoFlags flags) => (EResult)mPart.DoCutTooling((Flux.EDoFlags)flags);
 
     // For debug, to inspect technology if it produce unwanted result or a crash.
     public void SaveFx(Stream stm)

@@ -20,7 +20,7 @@ namespace Flux.API {
       var text = GenerateText();
       string far = mInfo.CodeFileName;
       string far_cxf = Path.ChangeExtension(far, ".cxf");
-      string local = BA.GetLocalFile();
+      string local = BA.GetLocalFile("");
       string com = FX.DataDir + @"\System";
 
       // Under test, the text is returned without writing the file or running annotate-c.
@@ -33,7 +33,7 @@ namespace Flux.API {
       // The helper reads the .cxf file and writes its output beside the base file, using com as
       // the system data folder.
       FX.RunHiddenCommandLineApp(BA.GetLocalFile("annotate-c.exe"),
-        $"\"{far_cxf}\" \"{far}\" \"{com}\"", out exitcode, workingDir: local);
+        $"\"{far_cxf}\" \"{far}\" \"{com}\"", out exitcode, workingdir: local);
       if (exitcode != 0) {
         // Exit codes -2 and -1 map to translated messages. Any other code is reported as its
         // number.
@@ -229,7 +229,7 @@ namespace Flux.API {
           // Intermediate bump steps open only to thickness + 6 so the sheet is not released. The
           // last step uses the op's own stroke.
           if (steps > 1 && i < steps - 1)
-            opening = mInfo.Thickness + 6.0;
+            opening = (float)(mInfo.Thickness + 6.0);
 
           Out($"{{    Opening[  {pos}]=}}  {opening};");
 
@@ -323,7 +323,7 @@ namespace Flux.API {
 
           // render isn't particularly good quality but it is what it is
           // also ignores mouse angles
-          var fig = bend.GetImage(816, 528, 0, Color32.White, -60, -45);
+          var fig = bend.GetImage(816, 528, 0, Color32.White, -60, -45, BendTech.EView.Default);
 
           fig.Save(farjpg);
           totalBytes += new FileInfo(farjpg).Length;

@@ -9,8 +9,8 @@ internal class DLCWriter {
 	readonly int mProgNo;
 	readonly string mPartName;
 	readonly string mMatl;
-	List<List<Pline>> mPlanes;
-	List<AltUnfolder.Overlap> mOverlaps;
+	List<List<Flux.Pline>> mPlanes;
+	List<Flux.AltUnfolder.Overlap> mOverlaps;
 	readonly StringWriter mSW = new();
 
 	public DLCWriter(Part part) {
@@ -43,15 +43,15 @@ internal class DLCWriter {
 	public Drawing2 DumpDrawing () {
 		if (mPlanes == null)
 			GetNCGraphics();
-		DwgBuilder db = new();
+		Flux.DwgBuilder db = new();
 		// Outlines are cloned so the closing point removal does not alter mPlanes.
 		mPlanes.SelectMany(a => a).Select(a => a.Clone()).ForEach(p => {
 			p.IsClosed = false;
 			p.RemoveLast();
 			db.Add(p);
-			db.AddText(p.P1, "1", 10, Color32.Blue, ETextAlign.TopLeft, 0);
+			db.AddText(p.P1, "1", 10, Flux.Color32.Blue, Flux.ETextAlign.TopLeft, 0);
 		});
-		return db.Dwg;
+		return Drawing2.Wrap(db.Dwg);
 	}
 
 	/// <summary>
@@ -59,10 +59,10 @@ internal class DLCWriter {
 	/// </summary>
 	string GetNCGraphics () {
 		StringBuilder sb = new();
-		AltUnfolder unfolder = new(mTech.Q.Model, 0.01, 0, false);
+		Flux.AltUnfolder unfolder = new(mTech.Q.Model, 0.01, 0, false);
 		unfolder.Process();
 		Gather(unfolder);
-		List<BendOp> opsSeen = new();
+		List<Flux.BendOp> opsSeen = new();
 		int nContours = mPlanes.Count;
 		List<(int layer, int contour, int transform, bool reversed, bool seen)> planeProcessed = new();
 		for (int i = 0; i < nContours; i++) {
@@ -76,7 +76,7 @@ internal class DLCWriter {
 				sb.AppendLine(" S0 L0 G92 H0. G93 H0. D0 B0 A0 O0. P0 Q0. R0 T0. U0 X0. Z0.");
 				planeProcessed.Add((i, 0, 0, false, true));
 			} else {
-				BendOp? op = mTech.Q.Ops.FirstOrDefault(a => a.Flexes.Contains(ol.Flex));
+				Flux.BendOp? op = mTech.Q.Ops.FirstOrDefault(a => a.Flexes.Contains(ol.Flex));
 				if (op == null)
 					continue;
 				edgeOffset = ol.Contour2;
@@ -85,14 +85,14 @@ internal class DLCWriter {
 				var info = planeProcessed.FirstOrDefault(a => a.layer == ol.Plane1 && a.contour == ol.Contour1);
 				if (!info.seen)
 					info = (ol.Plane1, ol.Contour1, 0, false, true);
-				Pline p1Master = mPlanes[ol.Plane1][ol.Contour1];
-				Pline p2Master = mPlanes[ol.Plane2][ol.Contour2];
-				Pline p1 = p1Master.Clone();
+				Flux.Pline p1Master = mPlanes[ol.Plane1][ol.Contour1];
+				Flux.Pline p2Master = mPlanes[ol.Plane2][ol.Contour2];
+				Flux.Pline p1 = p1Master.Clone();
 				if (info.reversed)
 					p1.Reverse();
 				p1.Roll(info.transform);
 				int edge1 = GetSegNo(p1, p1Master[ol.Edge1], info.reversed);
-				Segment s1 = p1[edge1];
+				Flux.Segment s1 = p1[edge1];
 				// If the leeward edge start differs from the windward edge start, the two contours
 				// run in opposite directions, so edge2 is renumbered on the reversed copy and the
 				// contour is reversed before output.
@@ -407,10 +407,10 @@ internal class DLCWriter {
 		file = file[1..]; //strip off 'P'
 		var path = Path.Combine(dir, "Z" + file);
 		File.WriteAllText(path, sb.ToString());
-		FX.Out(EOut.Highlite, $"Part graphics saved to {path}");
+		FX.Out(Flux.EOut.Highlite, $"Part graphics saved to {path}");
 	}
 
-	int GetLeewardEdgeOffset (AltUnfolder.Overlap ol) {
+	int GetLeewardEdgeOffset (Flux.AltUnfolder.Overlap ol) {
 		var planes = mPlanes[ol.Plane1];
 		int n = 0;
 		for (int i = 0; i < planes.Count; i++) {
@@ -422,10 +422,10 @@ internal class DLCWriter {
 		return n;
 	}
 
-	static void OutContour (StringBuilder sb, List<Pline> plines) {
+	static void OutContour (StringBuilder sb, List<Flux.Pline> plines) {
 		int n = 0;
 		for (int i = 0; i < plines.Count; i++) {
-			List<Segment> segs = plines[i].Segs.ToList();
+			List<Flux.Segment> segs = plines[i].Segs.ToList();
 			for (int j = 0; j < segs.Count; j++) {
 				var p = segs[j].A;
 				sb.AppendLine($"C{n++} X{p.X.ToS(2)} Y{p.Y.ToS(3)}{(j == 0 ? $" I{i}" : "")}");
@@ -433,18 +433,18 @@ internal class DLCWriter {
 		}
 	}
 
-	void Gather (AltUnfolder uf) {
+	void Gather (Flux.AltUnfolder uf) {
 		mPlanes = uf.Planes.Select(a => a.Select(b => b.DiscretizeP(0.01)).ToList()).ToList();
 		// Inner contours (all but the first of each plane) are reversed so they wind opposite to
 		// the outer outline; GetSegNo is therefore called with reverse=true for contours above 0.
 		mPlanes.ForEach(a => a.Skip(1).ForEach(b => b.Reverse()));
-		mOverlaps = uf.Overlaps.Select(a => new AltUnfolder.Overlap {
+		mOverlaps = uf.Overlaps.Select(a => new Flux.AltUnfolder.Overlap {
 			Plane1 = a.Plane1, Plane2 = a.Plane2,
 			Contour1 = a.Contour1, Contour2 = a.Contour2,
 			Edge1 = a.Edge1, Edge2 = a.Edge2, Flex = a.Flex
 		}).ToList();
 
-		void UpdateEdgeNo (AltUnfolder.Overlap ol, bool leeward) {
+		void UpdateEdgeNo (Flux.AltUnfolder.Overlap ol, bool leeward) {
 			int lyr = ol.Plane1, cnt = ol.Contour1, edge = ol.Edge1;
 			if (!leeward) {
 				lyr = ol.Plane2;
@@ -474,13 +474,13 @@ internal class DLCWriter {
 		}
 	}
 
-	static int GetSegNo (Pline p, Segment seg, bool reverse) {
+	static int GetSegNo (Flux.Pline p, Flux.Segment seg, bool reverse) {
 		var (a, b) = (seg.A, seg.B);
 		if (reverse) (a, b) = (seg.B, seg.A);
 		// Searched from the end, so a duplicated segment resolves to its last occurrence; -1 means
 		// no match.
 		for (int i = p.Count - 1; i >= 0; i--) {
-			Segment s = p[i];
+			Flux.Segment s = p[i];
 			if (s.A.EQ(a) && s.B.EQ(b))
 				return i;
 		}

@@ -13,13 +13,13 @@ namespace Flux.API
         /// Counts as a 2D drawing only when extruded and every plane is a single rectangular
         /// contour.
         /// </summary>
-        public bool Is2DDrawing =>  IsExtruded && !mTech.Model.Entities.OfType<E3Plane>().Any(a => a.Contours.Length > 1 || !(new ShapeRecognizer(a.Contours[0]).IsRectangle));
+        public bool Is2DDrawing =>  IsExtruded && !mTech.Model.Entities.OfType<Flux.E3Plane>().Any(a => a.Contours.Length > 1 || !(new ShapeRecognizer(a.Contours[0]).IsRectangle));
         public DLDWriter(BendTech tech)
         {
             mTech = tech.Q;
             mAPITech = tech;
         }
-        private readonly Dictionary<int, (string, string, DLDUnfolder.DLDFlex)> mStaticName = new Dictionary<int, (string, string, DLDUnfolder.DLDFlex)>();
+        private readonly Dictionary<int, (string, string, Flux.DLDUnfolder.DLDFlex)> mStaticName = new Dictionary<int, (string, string, Flux.DLDUnfolder.DLDFlex)>();
 
         /// <summary>
         /// Every op must bend a single flex (or be a Z-bend) and have exactly one windward plane on
@@ -33,7 +33,7 @@ namespace Flux.API
             // instead of per flex.
             if (mFlexMap is not null && mFlexMap.TryGetValue(op.Q.UID, out var ids))
             {
-                ids.ForEach(uid => PushPop(doc, "Deformation", DLDExporter.EUnit.None, GetFlexName(hasprebend, uid)));
+                ids.ForEach(uid => PushPop(doc, "Deformation", DLDExporter.EUnit.Text, GetFlexName(hasprebend, uid)));
                 return;
             }
             foreach (var (uid, flex) in op.Q.Flexes.Select(a => (a.UID, a)))
@@ -43,9 +43,9 @@ namespace Flux.API
                 {
                     // When flipped, bump steps run from the other end, so the index is mirrored.
                     var bpidx = op.IsFlipped ? op.Q.BumpSteps - op.BumpIndex : op.BumpIndex;
-                    id = DLDUnfolder.GetBumpID(flex.UID, bpidx);
+                    id = Flux.DLDUnfolder.GetBumpID(flex.UID, bpidx);
                 }
-                PushPop(doc, "Deformation", DLDExporter.EUnit.None, GetFlexName(hasprebend, id));
+                PushPop(doc, "Deformation", DLDExporter.EUnit.Text, GetFlexName(hasprebend, id));
             }
         }
         public bool HasBumpNodes => mTech.Ops.Any(a => a.IsBumping && a.Flexes.Length is 1);
@@ -63,21 +63,21 @@ namespace Flux.API
                     // Mountain bump angles are given as the supplement of the inner angle.
                     angle1 = Math.PI - angle1;
                 }
-                ou.AddNode("BumpingAngle", DLDExporter.EUnit.Angle, angle1.R2D().ToS());
-                ou.AddNode("BumpingInnerRadius", DLDExporter.EUnit.Length, (op.Radius).ToS());
-                ou.AddNode("BumpingEqualSizedSegments", DLDExporter.EUnit.Bool, "Enabled");
-                ou.AddNode("BumpingAngleDefinition", DLDExporter.EUnit.Bool, "Default");
+                ou.AddNode("BumpingAngle", DLDExporter.EUnit.Degrees, angle1.R2D().ToS());
+                ou.AddNode("BumpingInnerRadius", DLDExporter.EUnit.MilliMeter, (op.Radius).ToS());
+                ou.AddNode("BumpingEqualSizedSegments", DLDExporter.EUnit.Boolean, "Enabled");
+                ou.AddNode("BumpingAngleDefinition", DLDExporter.EUnit.Boolean, "Default");
                 foreach (var flex in op.Flexes)
                 {
                     // Each flex gets BumpSteps static names and BumpSteps + 1 deformable names,
                     // since deformable zones sit on both ends of every static strip.
                     for (var idx = 0; idx < op.BumpSteps; idx++)
                     {
-                        ou.AddNode("StaticComponentName", DLDExporter.EUnit.None, string.Format("SC{0}", DLDUnfolder.GetBumpID(flex.UID, idx)));
+                        ou.AddNode("StaticComponentName", DLDExporter.EUnit.Text, string.Format("SC{0}", Flux.DLDUnfolder.GetBumpID(flex.UID, idx)));
                     }
                     for (var idx = 0; idx <= op.BumpSteps; idx++)
                     {
-                        ou.AddNode("VDeformableComponentName", DLDExporter.EUnit.None, $"DC{DLDUnfolder.GetBumpID(flex.UID, idx)}");
+                        ou.AddNode("VDeformableComponentName", DLDExporter.EUnit.Text, $"DC{Flux.DLDUnfolder.GetBumpID(flex.UID, idx)}");
                     }
                 }
                 ou.Pop();
@@ -89,35 +89,35 @@ namespace Flux.API
         {
             // The tolerance in model units is passed to the unfolder.
             const double EPS = 1.0 / 100.0;
-            var dur = new DLDUnfolder(mTech.Model, EPS, mTech.Settings.Outputs.BendNCPictureNoHoles);
+            var dur = new Flux.DLDUnfolder(mTech.Model, EPS, mTech.Settings.Outputs.BendNCPictureNoHoles);
 
             dur.Process();
             var ou = new DLDExporter();
             ou.Push("WorkpieceMap");
             ou.Push("MainPlaneName");
-            ou.Set(DLDExporter.EUnit.None, "MainPlane");
+            ou.Set(DLDExporter.EUnit.Text, "MainPlane");
             ou.Pop();
             foreach (var plane in dur.Planes)
             {
                 var name = GetPlaneName(plane);
                 ou.Push("StaticComponent");
-                ou.AddNode("WorkpieceComponentName", DLDExporter.EUnit.None, name);
+                ou.AddNode("WorkpieceComponentName", DLDExporter.EUnit.Text, name);
                 foreach (var pk in plane.Planes)
                 {
                     ou.Push("StaticComponentPart");
-                    ou.AddNode("StaticComponentHull", DLDExporter.EUnit.POutline, DLDExporter.GetOutline(pk[0]));
-                    ou.AddNode("StaticComponentHoles", DLDExporter.EUnit.POutlines, DLDExporter.GetOutlines(pk.Skip(1).ToArray(), 4));
+                    ou.AddNode("StaticComponentHull", DLDExporter.EUnit.Outline, DLDExporter.GetOutline(pk[0]));
+                    ou.AddNode("StaticComponentHoles", DLDExporter.EUnit.Outlines, DLDExporter.GetOutlines(pk.Skip(1).ToArray(), 4));
                     ou.Pop();
                 }
                 ou.Pop();
             }
-            List<List<DLDUnfolder.DLDFlex>> sidx = new List<List<DLDUnfolder.DLDFlex>>();
+            List<List<Flux.DLDUnfolder.DLDFlex>> sidx = new List<List<Flux.DLDUnfolder.DLDFlex>>();
             HashSet<long> done = new HashSet<long>();
             foreach (var flex in dur.Flexes)
             {
                 if (done.Add(mm(flex.UID, flex.Step)))
                 {
-                    List<DLDUnfolder.DLDFlex> fs = new List<DLDUnfolder.DLDFlex>();
+                    List<Flux.DLDUnfolder.DLDFlex> fs = new List<Flux.DLDUnfolder.DLDFlex>();
                     var op = mTech.Ops.First(a => a.Flexes.Any(f => f.UID == flex.UID));
                     // Flexes are merged only when every flex of the op has a windward side and all
                     // share the same leeward and windward planes.
@@ -216,17 +216,17 @@ namespace Flux.API
 
                 if (nextOp.IsBumping)
                 {
-                    orig = DLDUnfolder.GetBumpID(flex.UID, first.Step);
+                    orig = Flux.DLDUnfolder.GetBumpID(flex.UID, first.Step);
                     if (first.Step != nextOp.BumpSteps)
                     {
-                        next = DLDUnfolder.GetBumpID(nextOp.UID, first.Step);
+                        next = Flux.DLDUnfolder.GetBumpID(nextOp.UID, first.Step);
                     }
                 }
                 if (mainOp.IsBumping)
                 {
                     if (first.Step != mainOp.BumpSteps)
                     {
-                        main = DLDUnfolder.GetBumpID(mainOp.UID, first.Step);
+                        main = Flux.DLDUnfolder.GetBumpID(mainOp.UID, first.Step);
                     }
                 }
                 var pid = $"DC{orig}";
@@ -253,10 +253,10 @@ namespace Flux.API
                 // a fixed axis. The shift below then puts the regions' bounding box at (0, 0).
                 var cura = -curv.P2.AngleTo(curv.P1) + Math.PI / 2 + Math.PI;
                 var midp = curv.P1.Midpoint(curv.P2);
-                var xfm = Matrix2.Translation(-midp.X, -midp.Y) * Matrix2.Rotation(cura);
-                var bnd = new Bound2((flexes.SelectMany(a => a.BendRegions)).Select(a => a.Clone().Xform(xfm)));
-                xfm *= Matrix2.Translation(-bnd.XMin, -bnd.YMin);
-                ou.AddNode("WorkpieceComponentName", DLDExporter.EUnit.None, pid);
+                var xfm = Flux.Matrix2.Translation(-midp.X, -midp.Y) * Flux.Matrix2.Rotation(cura);
+                var bnd = new Flux.Bound2((flexes.SelectMany(a => a.BendRegions)).Select(a => a.Clone().Xform(xfm)));
+                xfm *= Flux.Matrix2.Translation(-bnd.XMin, -bnd.YMin);
+                ou.AddNode("WorkpieceComponentName", DLDExporter.EUnit.Text, pid);
                 ou.AddNode($"{hemorv}DeformableComponentBendLine", DLDExporter.EUnit.Outlines, DLDExporter.GetLines((flexes.SelectMany(a => a.BendLines)).Select(a =>
                 {
                     a.Xform(xfm);
@@ -274,21 +274,21 @@ namespace Flux.API
                     // Bumping uses the punch radius, or 1 when no punch is set.
                     ec = nextOp.UsedPunch?.Radius ?? 1;
                 }
-                ou.AddNode(isHem is true ? "PreBendAngle" : $"{hemorv}DeformableComponentAngle", DLDExporter.EUnit.Angle, mainIntAngle.R2D().ToS(3));
-                ou.AddNode("PreferredInnerRadius", DLDExporter.EUnit.Length, ec.ToS());
-                ou.AddNode("ActualInnerRadius", DLDExporter.EUnit.Length, ec.ToS());
+                ou.AddNode(isHem is true ? "PreBendAngle" : $"{hemorv}DeformableComponentAngle", DLDExporter.EUnit.Degrees, mainIntAngle.R2D().ToS(3));
+                ou.AddNode("PreferredInnerRadius", DLDExporter.EUnit.MilliMeter, ec.ToS());
+                ou.AddNode("ActualInnerRadius", DLDExporter.EUnit.MilliMeter, ec.ToS());
                 if (isHem is true)
                 {
                     // The hem opening is written as twice the inner radius.
-                    ou.AddNode("HemOpening", DLDExporter.EUnit.Length, (ec * 2).ToS());
+                    ou.AddNode("HemOpening", DLDExporter.EUnit.MilliMeter, (ec * 2).ToS());
                 }
-                ou.AddNode($"{hemorv}DeformableComponentHulls", DLDExporter.EUnit.POutlines, DLDExporter.GetOutlines((flexes.SelectMany(a => a.BendRegions)).Select(a =>
+                ou.AddNode($"{hemorv}DeformableComponentHulls", DLDExporter.EUnit.Outlines, DLDExporter.GetOutlines((flexes.SelectMany(a => a.BendRegions)).Select(a =>
                 {
                     a.Xform(xfm);
                     // Hulls are made counter-clockwise and then rolled to start at the bottom-left
                     // vertex. The 0.001 tolerance absorbs transform rounding. If no vertex
                     // matches, the hull starts at index 0.
-                    if (a.Winding != EWinding.CCW)
+                    if (a.Winding != Flux.EWinding.CCW)
                     {
                         a.Reverse();
                     }
@@ -308,7 +308,7 @@ namespace Flux.API
 
                 ou.Push("LeftStaticComponent");
                 var name = GetPlaneName(first.Leeward);
-                ou.AddNode("StaticComponentName", DLDExporter.EUnit.None, name);
+                ou.AddNode("StaticComponentName", DLDExporter.EUnit.Text, name);
                 foreach (var line in (flexes.SelectMany(a => a.LeewardLines)))
                 {
                     ou.AddNode("SideReference", DLDExporter.EUnit.Line, DLDExporter.GetLine(line.P1, line.P2));
@@ -316,7 +316,7 @@ namespace Flux.API
                 ou.Pop();
                 ou.Push("RightStaticComponent");
                 var xname = GetPlaneName((flexes.First(a => !(a.Windward is null))).Windward);
-                ou.AddNode("StaticComponentName", DLDExporter.EUnit.None, xname);
+                ou.AddNode("StaticComponentName", DLDExporter.EUnit.Text, xname);
                 if (isHemPre is true)
                 {
                     // A hem or pre-bend records its sides under the main op's id too, so a later
@@ -356,10 +356,10 @@ namespace Flux.API
                 {
                     ou.Push("VBendDeformation");
                     var dname = GetFlexName(false, orig);
-                    ou.AddNode("DeformationName", DLDExporter.EUnit.None, dname);
-                    ou.AddNode("AngleAfter", DLDExporter.EUnit.Angle, mainIntAngle.R2D().ToS(4));
-                    ou.AddNode("AngleBefore", DLDExporter.EUnit.Angle, mainLocAngle.R2D().ToS(4));
-                    ou.AddNode("BendAllowance", DLDExporter.EUnit.Length, bendAllowance.ToS(4));
+                    ou.AddNode("DeformationName", DLDExporter.EUnit.Text, dname);
+                    ou.AddNode("AngleAfter", DLDExporter.EUnit.Degrees, mainIntAngle.R2D().ToS(4));
+                    ou.AddNode("AngleBefore", DLDExporter.EUnit.Degrees, mainLocAngle.R2D().ToS(4));
+                    ou.AddNode("BendAllowance", DLDExporter.EUnit.MilliMeter, bendAllowance.ToS(4));
                     ou.Pop();
                 }
                 // A pre-bend whose next op is skipped gets only the pre-bend deformation written
@@ -370,23 +370,23 @@ namespace Flux.API
                     {
                         ou.Push("HemBendDeformation");
                         var dname = GetFlexName(true, orig);
-                        ou.AddNode("DeformationName", DLDExporter.EUnit.None, dname);
-                        ou.AddNode("AngleAfter", DLDExporter.EUnit.Angle, "0");
-                        ou.AddNode("AngleBefore", DLDExporter.EUnit.Angle, mainOp.IntAngle.R2D().ToS(4));
+                        ou.AddNode("DeformationName", DLDExporter.EUnit.Text, dname);
+                        ou.AddNode("AngleAfter", DLDExporter.EUnit.Degrees, "0");
+                        ou.AddNode("AngleBefore", DLDExporter.EUnit.Degrees, mainOp.IntAngle.R2D().ToS(4));
                         // The hem's share is the full 180° allowance minus what the pre-bend
                         // already took. With the numbers above, -0.6283 - (-0.3142) = -0.3142.
                         bendAllowance = (flex.KFactor - 0.5) * mTech.Thickness * Math.PI - bendAllowance;
-                        ou.AddNode("BendAllowance", DLDExporter.EUnit.Length, bendAllowance.ToS(4));
+                        ou.AddNode("BendAllowance", DLDExporter.EUnit.MilliMeter, bendAllowance.ToS(4));
                         ou.Pop();
                     }
                     else
                     {
                         ou.Push("VBendDeformation");
                         var dname = GetFlexName(isHemPre, orig);
-                        ou.AddNode("DeformationName", DLDExporter.EUnit.None, dname);
-                        ou.AddNode("AngleAfter", DLDExporter.EUnit.Angle, nextIntAngle.R2D().ToS(4));
-                        ou.AddNode("AngleBefore", DLDExporter.EUnit.Angle, nextLocAngle.R2D().ToS(4));
-                        ou.AddNode("BendAllowance", DLDExporter.EUnit.Length, bendAllowance.ToS(4));
+                        ou.AddNode("DeformationName", DLDExporter.EUnit.Text, dname);
+                        ou.AddNode("AngleAfter", DLDExporter.EUnit.Degrees, nextIntAngle.R2D().ToS(4));
+                        ou.AddNode("AngleBefore", DLDExporter.EUnit.Degrees, nextLocAngle.R2D().ToS(4));
+                        ou.AddNode("BendAllowance", DLDExporter.EUnit.MilliMeter, bendAllowance.ToS(4));
                         ou.Pop();
                     }
                 }
@@ -422,7 +422,7 @@ namespace Flux.API
                 // equals BumpSteps.
                 if (bumpidx != op.ActualBumpSteps)
                 {
-                    id = DLDUnfolder.GetBumpID(op.Q.UID, bumpidx);
+                    id = Flux.DLDUnfolder.GetBumpID(op.Q.UID, bumpidx);
                 }
             }
             return id;
@@ -433,7 +433,7 @@ namespace Flux.API
         /// The plane holding the model's base plane is always named MainPlane. Other planes are
         /// named "SC" plus their name.
         /// </summary>
-        private string GetPlaneName(DLDUnfolder.DLDPlane plane) => (plane.UIDs.Contains(mTech.Model.Baseplane.UID) ? "MainPlane" : "SC" + plane.Name);
+        private string GetPlaneName(Flux.DLDUnfolder.DLDPlane plane) => (plane.UIDs.Contains(mTech.Model.Baseplane.UID) ? "MainPlane" : "SC" + plane.Name);
         private void SetLeftShiftBendPos(int bendId, double leftXMin, double leftShiftInBendPos)
         {
             if (mLeftShiftInBendPos.ContainsKey(bendId))

@@ -20,6 +20,19 @@ namespace Flux.API
 
 		public float Min => Q.Min;
 
+		public float Length => Q.Length;
+
+		public float Mid => Q.Mid;
+
+		public bool IsEmpty => Q.IsEmpty;
+
+		public bool Overlaps(DRange other) => Q.Overlaps(other.Q);
+
+		/// <summary>
+		/// The range grown by dist at both ends (shrunk for a negative dist).
+		/// </summary>
+		public DRange InflatedL(double dist) => new DRange(Q.InflatedL(dist));
+
 		public static DRange Empty => new DRange(Flux.DRange.Empty);
 
 		public static DRange Zero => new DRange(Flux.DRange.Zero);

@@ -10,7 +10,7 @@ namespace Flux.API
 		/// </summary>
 		public static void Save(Drawing2 dwg, string file, EUnit unit, Dictionary<string, object> keys = null)
 		{
-			Flux.DXFWriter.Save(dwg.Q, file, unit, keys);
+			Flux.DXFWriter.Save(dwg.Q, file, (Flux.EUnit)unit, keys);
 		}
 	}
 }

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Flux.Options;
-using Flux.Geo;
+using static Flux.Geo;
 using System.IO;
 
 namespace Flux.API
@@ -35,7 +35,7 @@ namespace Flux.API
             // Pads the bound by one twentieth of its diagonal on each side, so the geometry does
             // not touch the image edges.
             var bnd = Q.Bound.InflatedL(Q.Bound.Diagonal / 20);
-            var scene = new Flux.Scene(new DrawingVM(Q, false) { Skin = EPartView.Final }, bnd)
+            var scene = new Flux.Scene(new DrawingVM(Q, false) { Skin = EPartView.DrawingThumbnail }, bnd)
             { BgrdColor = bgrd.Q };
             var fig = Flux.Lux.RenderToFigure(scene, new Flux.NPoint2(cx, cy), false);
             return new Figure(fig);
@@ -58,7 +58,7 @@ namespace Flux.API
             if (Q.Owner is not null) Q.Owner.GetInfo(out info);
             else info = FX.MakeIOKeys;
             // The DXF is always written in millimetres, whatever unit the layout uses.
-            Flux.DXFWriter.Save(Q, file, EUnit.Mm, info);
+            Flux.DXFWriter.Save(Q, file, Flux.EUnit.MM, info);
         }
 
         public void SaveGEO(string file)

@@ -37,7 +37,7 @@ namespace Flux.API
 								  ETextAlign align =  ETextAlign.BaseCenter,
 								  double     angle =0.0)
 		{
-			return Wrap(Q.AddText(pt.Q, text, size, color.Q,align,angle));
+			return Wrap(Q.AddText(pt.Q, text, size, color.Q,(Flux.ETextAlign)align,angle));
 		}
 
 		public void Save(string file, bool openForEditing = false) { Q.Save(file, openForEditing); }

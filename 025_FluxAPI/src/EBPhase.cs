@@ -175,6 +175,9 @@ namespace Flux.API
         User19                 = 419,
         User20                 = 420,
 
+        TurnYAroundWait        = 40,
+        TurnYAroundStart       = 41,
+
         /// <summary>
         /// Nil and Last sit outside every phase block, so they cannot collide with a real step.
         /// </summary>

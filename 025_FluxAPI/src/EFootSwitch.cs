@@ -9,5 +9,7 @@ namespace Flux.API
         /// 3 is FSwitch1 | FSwitch2, so it can be treated as a bit combination.
         /// </summary>
         FSwitch1And2 = 3,
+        Hold = 4,
+        FullTime = 5,
     }
 }

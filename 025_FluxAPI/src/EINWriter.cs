@@ -11,7 +11,7 @@ public partial class EINWriter
 
    private BendMachine mMC;
 
-   private BCellTech mCell;
+   private Flux.BCellTech mCell;
 
    private PartInfo mInfo;
 
@@ -150,7 +150,7 @@ public partial class EINWriter
       var name = mCell.Gripper.Name.Trim(21);
       // The gripper is listed as used from step 0 through one past the last bend.
       string text = $"0-{mTech.Ops.Length + 1}";
-      if (mCell.Gripper is BCupGrip item) {
+      if (mCell.Gripper is Flux.BCupGrip item) {
          BGripConfig gripConfig = mCell.Pickup.GripConfig;
          if (!gripConfig.Name.IsBlank())
             name = gripConfig.Name.Trim(21);
@@ -180,7 +180,7 @@ public partial class EINWriter
    private string GetPallet(bool pickup) {
       List<string> list = new ();
       var shelf = pickup ? mCell.Pickup.Shelf : mCell.Deposits[0].Shelf;
-      Point3 corner = shelf.Corner;
+      Flux.Point3 corner = shelf.Corner;
       // Pickup always reports one part; deposit reports the plan's total parts, and only the first
       // deposit pallet is shown.
       var value = pickup ? 1 : mCell.DPlan.CTotalParts;

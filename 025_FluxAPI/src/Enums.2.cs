@@ -55,7 +55,8 @@ namespace Flux.API {
 		Chatter					= 0,
 		Info					= 1,
 		Warning					= 2,
-		Error					= 3
+		Error					= 3,
+		Highlite				= 4
 	}
 
 	[Flags]

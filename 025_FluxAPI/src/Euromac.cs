@@ -307,23 +307,23 @@ namespace Flux.API {
          // The drawing options returned here are changed below and handed to the DXF writer, so
          // colours and bend information are written out.
          mInfo.P.GetInfo(out Dictionary<string, object> opts);
-         var pointsLayer = new Layer2(
+         var pointsLayer = new Flux.Layer2(
          mDxfLayerNames[0],
-         Color32.White,
+         Flux.Color32.White,
          Flux.ELType.Solid);
-         var lineLayer = new Layer2(
+         var lineLayer = new Flux.Layer2(
             mDxfLayerNames[1],
-            Color32.Red,
+            Flux.Color32.Red,
             Flux.ELType.Solid
             );
-         var annotationsLayer = new Layer2(
+         var annotationsLayer = new Flux.Layer2(
             mDxfLayerNames[2],
-            Color32.White,
+            Flux.Color32.White,
             Flux.ELType.Solid
             );
-         var euroDwg = new Drawing2();
+         var euroDwg = new Flux.Drawing2();
          foreach (var plineEnt in dwg.E2Plines) {
-            euroDwg.Entities.Add(new E2Pline(plineEnt.Pline) { Layer = pointsLayer });
+            euroDwg.Entities.Add(new Flux.E2Pline(plineEnt.Pline) { Layer = pointsLayer });
          }
 
          foreach (var bendLine in dwg.Bendlines) {
@@ -334,8 +334,8 @@ namespace Flux.API {
                for (int bendPtIter = 0; bendPtIter < bendLine.Pts.Length; bendPtIter += 2) {
                   var start = bendLine.Pts[bendPtIter];
                   var end = bendLine.Pts[bendPtIter + 1];
-                  euroDwg.Entities.Add(new E2Text($"{iangle}", start.Midpoint(end), 5, "simplex", 0, false) { Layer = annotationsLayer });
-                  euroDwg.Entities.Add(new E2Pline(Pline.MakeLine(start, end)) { Layer = lineLayer });
+                  euroDwg.Entities.Add(new Flux.E2Text($"{iangle}", start.Midpoint(end), 5, "simplex", 0, false) { Layer = annotationsLayer });
+                  euroDwg.Entities.Add(new Flux.E2Pline(Flux.Pline.MakeLine(start, end)) { Layer = lineLayer });
                }
             }
          }
@@ -343,7 +343,7 @@ namespace Flux.API {
          string filenameExtless = Path.GetFileNameWithoutExtension(mInfo.CodeFileName);
          opts["OutEntColor"] = true;
          opts["OutBendInfo"] = true;
-         DXFWriter.Save(euroDwg, path + "\\" + filenameExtless + ".dxf", EUnit.MM, opts);
+         Flux.DXFWriter.Save(euroDwg, path + "\\" + filenameExtless + ".dxf", Flux.EUnit.MM, opts);
       }
 
       void GenerateEuromacFile() {
@@ -359,7 +359,7 @@ namespace Flux.API {
          EuroOut("");
          // A layer is picked out by name here, so these names must match those given to the DXF
          // layers.
-         List<E2Bendline> bendLines = mInfo.P.Dwg.Bendlines.ToList();
+         List<Flux.E2Bendline> bendLines = mInfo.P.Dwg.Bendlines.ToList();
 
          HashSet<int> entUids = new HashSet<int>();
          int bendDefIndex = 0;
@@ -400,7 +400,7 @@ namespace Flux.API {
          File.WriteAllLines(path + "\\" + filenameExtless + ".euromac", mEuroLines.SkipLast(1));
       }
 
-      void WriteBendDef(Point2[] bendPoint, BendOp op, int bendDefNum, int groupNum) {
+      void WriteBendDef(Flux.Point2[] bendPoint, BendOp op, int bendDefNum, int groupNum) {
          EuroOut($"[PIEGA_{bendDefNum}_{groupNum}]");
          EuroOut("PIEGA_INDEX_NORMALE", "-01");
          EuroOut("PIEGA_INDEX_RIBATTUTA", "-01");

@@ -8,19 +8,19 @@ namespace Flux.API {
 
 		public EAfterCut Action {
 			get {
-				return Q.Action;
+				return (Flux.API.EAfterCut)Q.Action;
 			}
 			set {
-				Q.Action = value;
+				Q.Action = (Flux.EAfterCut)value;
 			}
 		}
 
 		public EContourFlags ContFlags {
 			get {
-				return Q.ContFlags;
+				return (Flux.API.EContourFlags)Q.ContFlags;
 			}
 			set {
-				Q.ContFlags = value;
+				Q.ContFlags = (Flux.FinishRule.EContourFlags)value;
 			}
 		}
 
@@ -48,7 +48,7 @@ namespace Flux.API {
 		/// </summary>
 		public FinishRule(EAfterCut action) {
 			Q = new Flux.FinishRule {
-				Action = action,
+				Action = (Flux.EAfterCut)action,
 				Size = new Flux.Size2(9999.0, 9999.0)
 			};
 		}

@@ -22,13 +22,13 @@ namespace Flux.API {
     public override bool Equals(object obj) =>
       obj is LaserDBPageSettings a && a.Q.Equals(Q);
     public bool ApproachOverCenter { get => Q.ApproachOverCenter; set => Q.ApproachOverCenter = value; }
-    public EChooseCCBy ChooseCCBy { get => Q.ChooseCCBy; set => Q.ChooseCCBy = value; }
+    public EChooseCCBy ChooseCCBy { get => (Flux.API.EChooseCCBy)Q.ChooseCCBy; set => Q.ChooseCCBy = (Flux.Sheaf.EChooseCCBy)value; }
     public bool CornerDwell { get => Q.CornerDwell;  set => Q.CornerDwell = value; }
     public float CornerDwellTime { get => Q.CornerDwellTime;  set => Q.CornerDwellTime = value; }
     public bool InnerCCW { get => Q.InnerCCW; set => Q.InnerCCW = value; }
-    public ELaserProcessSeq LaserProcessSeq { get => Q.LaserProcessSeq; set => Q.LaserProcessSeq = value;}
+    public ELaserProcessSeq LaserProcessSeq { get => (Flux.API.ELaserProcessSeq)Q.LaserProcessSeq; set => Q.LaserProcessSeq = (Flux.Sheaf.ELaserProcessSeq)value;}
     public float MaxHeadDownTraverseDist { get => Q.MaxHeadDownTraverseDist;  set => Q.MaxHeadDownTraverseDist = value; }
-    public EPierce OpenContourPierce { get => Q.OpenContourPierce;  set => Q.OpenContourPierce = value; }
+    public EPierce OpenContourPierce { get => (Flux.API.EPierce)Q.OpenContourPierce;  set => Q.OpenContourPierce = (Flux.EPierce)value; }
     public bool OuterCCW { get => Q.OuterCCW; set => Q.OuterCCW = value; }
     public float PartGap { get => Q.PartGap;  set => Q.PartGap = value; }
     public float ScrapGridAppLength { get => Q.ScrapGridAppLength;  set => Q.ScrapGridAppLength = value; }
@@ -57,7 +57,7 @@ namespace Flux.API {
       // touched.
       set => Q.ApproachTypes = value.Select(a=>(Sheaf.EAppType)a).ToArray(); 
     }
-    public ECornerDetours CornerDetours { get => Q.CornerDetours;  set => Q.CornerDetours = value; }
+    public ECornerDetours CornerDetours { get => (Flux.API.ECornerDetours)Q.CornerDetours;  set => Q.CornerDetours = (Flux.Sheaf.ECornerDetours)value; }
     /// <summary>
     /// The getter returns a new DRange each time. To change the range, change a copy and assign it
     /// back, or the edit is lost.
@@ -71,7 +71,7 @@ namespace Flux.API {
     public float MinDistFromAppBaseToCorner { get => Q.MinDistFromAppBaseToCorner;  set => Q.MinDistFromAppBaseToCorner = value; }
     public float NoCornerProcAngle { get => Q.NoCornerProcAngle;  set => Q.NoCornerProcAngle = value; }
     public float NoPierceZone { get => Q.NoPierceZone;  set => Q.NoPierceZone = value; }
-    public EPierce Pierce { get => Q.Pierce;  set => Q.Pierce = value; }
+    public EPierce Pierce { get => (Flux.API.EPierce)Q.Pierce;  set => Q.Pierce = (Flux.EPierce)value; }
     public float PreCutLength { get => Q.PreCutLength; set  => Q.PreCutLength = value; }
     public float ReducedApp { get => Q.ReducedApp; set  => Q.ReducedApp = value; }
   }
@@ -189,8 +189,8 @@ namespace Flux.API {
     public override bool Equals(object obj) =>
       obj is PointCut a && a.Q.Equals(Q);
     public EPierce Pierce {
-      get => Q3.Pierce; 
-      set => Q3.Pierce = value;
+      get => (Flux.API.EPierce)Q3.Pierce; 
+      set => Q3.Pierce = (Flux.EPierce)value;
     }
   }
 
@@ -267,7 +267,7 @@ namespace Flux.API {
     public EResult Process() {
       // Flexes and Planes reflect the results only after this call. Check the EResult it returns
       // before reading them.
-      return Q.Process();
+      return (Flux.API.EResult)Q.Process();
     }
   }
 
@@ -317,9 +317,9 @@ namespace Flux.API {
     public bool GripperTracksHub { get => Q.GripperTracksHub; }
     public float Duration { get => Q.Duration; }
     public EFPhase Phase { 
-      get => Q.Phase; 
+      get => (Flux.API.EFPhase)Q.Phase; 
       // This writes straight to the engine step that this wrapper shares with its FoldOp.
-      set =>  Q.Phase = value;
+      set =>  Q.Phase = (Flux.EFPhase)value;
     }
   }
 
@@ -365,7 +365,7 @@ namespace Flux.API {
     /// <summary> Stack rotation applied to this boost.  Defaults to SM.AngleTheta </summary>
     public double StackTheta { get => Q.StackTheta; }
     /// <summary> Aggregate solution state </summary>
-    public EState State { get => Q.State; }
+    public EState State { get => (Flux.API.EState)Q.State; }
     /// <summary> Diagnostics save head geometry as .geo file </summary>
     public void SaveHeadGEO(string filename) => Q.SaveHeadGEO(filename);
     /// <summary> Diagnostics save part geometry as .geo file </summary>

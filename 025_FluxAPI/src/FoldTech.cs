@@ -81,7 +81,7 @@ public class FoldTech
 		return foldOp;
 	}).ToArray();
 
-	public EFStatus[] OpState => Q.Ops.Select((Flux.FoldOp a) => a.State).ToArray();
+	public EFStatus[] OpState => Q.Ops.Select((Flux.FoldOp a) => (EFStatus)a.State).ToArray();
 
 	[Rep(4536)]
 	public int SkippedBends => Q.Ops.Count((Flux.FoldOp a) => a.IsSkipped);

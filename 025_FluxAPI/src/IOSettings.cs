@@ -14,12 +14,12 @@ namespace Flux.API {
 		/// </summary>
 		public string[] AuxilaryLayerNames {
 			get {
-				return Q.LayerUses.Where((LayerUse a) => a.Use == Flux.Layer2.EUse.Auxiliary).Select((LayerUse a) => a.Name)
+				return Q.LayerUses.Where((LayerUse a) => a.Use == Flux.Layer2.EUse.Aux).Select((LayerUse a) => a.Name)
 					.ToArray();
 			}
 			// Replaces every Auxiliary entry and leaves uses of other kinds as they were.
 			set {
-				SetLayerNames(value, Flux.Layer2.EUse.Auxiliary);
+				SetLayerNames(value, Flux.Layer2.EUse.Aux);
 			}
 		}
 
@@ -62,10 +62,10 @@ namespace Flux.API {
 
 		public EUnit DXFUnit {
 			get {
-				return Q.DXFUnit;
+				return (Flux.API.EUnit)Q.DXFUnit;
 			}
 			set {
-				Q.DXFUnit = value;
+				Q.DXFUnit = (Flux.EUnit)value;
 			}
 		}
 
@@ -188,10 +188,10 @@ namespace Flux.API {
 
 		public ESplineConvert SplineConvert {
 			get {
-				return Q.SplineConvert;
+				return (Flux.API.ESplineConvert)Q.SplineConvert;
 			}
 			set {
-				Q.SplineConvert = value;
+				Q.SplineConvert = (Flux.Sheaf.ESplineConvert)value;
 			}
 		}
 

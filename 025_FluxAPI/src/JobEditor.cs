@@ -37,7 +37,7 @@ namespace Flux.API
 
 		public void SetCurrentTab(ETab tab)
 		{
-			Q.SetCurrentTab(tab);
+			Q.SetCurrentTab((int)tab);
 		}
 	}
 

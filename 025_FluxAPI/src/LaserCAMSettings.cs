@@ -78,19 +78,19 @@ namespace Flux.API {
 
 		public EChooseCCBy ChooseCCBy {
 			get {
-				return Q.ChooseCCBy;
+				return (Flux.API.EChooseCCBy)Q.ChooseCCBy;
 			}
 			set {
-				Q.ChooseCCBy = value;
+				Q.ChooseCCBy = (Flux.Sheaf.EChooseCCBy)value;
 			}
 		}
 
 		public ECornerDetours CornerDetours {
 			get {
-				return Q.CornerDetours;
+				return (Flux.API.ECornerDetours)Q.CornerDetours;
 			}
 			set {
-				Q.CornerDetours = value;
+				Q.CornerDetours = (Flux.Sheaf.ECornerDetours)value;
 			}
 		}
 
@@ -244,19 +244,19 @@ namespace Flux.API {
 
 		public EPierce OpenContourPierce {
 			get {
-				return Q.OpenContourPierce;
+				return (Flux.API.EPierce)Q.OpenContourPierce;
 			}
 			set {
-				Q.OpenContourPierce = value;
+				Q.OpenContourPierce = (Flux.EPierce)value;
 			}
 		}
 
 		public EOpenPlineProcess OpenPlineProcess {
 			get {
-				return Q.OpenPlineProcess;
+				return (Flux.API.EOpenPlineProcess)Q.OpenPlineProcess;
 			}
 			set {
-				Q.OpenPlineProcess = value;
+				Q.OpenPlineProcess = (Flux.Sheaf.EOpenPlineProcess)value;
 			}
 		}
 
@@ -289,10 +289,10 @@ namespace Flux.API {
 
 		public EPierce Pierce {
 			get {
-				return Q.Pierce;
+				return (Flux.API.EPierce)Q.Pierce;
 			}
 			set {
-				Q.Pierce = value;
+				Q.Pierce = (Flux.EPierce)value;
 			}
 		}
 
@@ -393,10 +393,10 @@ namespace Flux.API {
 
 		public EVaporization Vaporize {
 			get {
-				return Q.Vaporize;
+				return (Flux.API.EVaporization)Q.Vaporize;
 			}
 			set {
-				Q.Vaporize = value;
+				Q.Vaporize = (Flux.Sheaf.EVaporization)value;
 			}
 		}
 

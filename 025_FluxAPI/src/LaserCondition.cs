@@ -23,7 +23,7 @@ namespace Flux.API
 
     public int Id => Q.Id;
     public string Name => Q.Name;
-    public LaserCondition.EKind Kind => Q.Kind;
+    public LaserCondition.EKind Kind => (LaserCondition.EKind)Q.Kind;
     public short LaserOp => Q.LaserOp;
     public bool IsMarking => Q.IsMarking;
     /// <summary>

@@ -18,22 +18,22 @@ namespace Flux.API
     public LaserCondition[] Conds => Q.Conds.Select(LaserCondition.Wrap).ToArray();
     public int ID => Q.Id;
 
-    [Rep(EGTag.Film)] public EFilm Film => Q.Film;
+    [Rep(EGTag.Film)] public EFilm Film => (Flux.API.EFilm)Q.Film;
     [Rep(EGTag.FocalLength)] public float FocalLength => Q.FocalLength;
     /// <summary>
     /// The numeric tags are passed on as they stand to the Rep attribute.
     /// </summary>
-    [Rep(6206)] public EGasTypes Gas => Q.GasType;
+    [Rep(6206)] public EGasTypes Gas => (Flux.API.EGasTypes)Q.GasType;
     /// <summary>
     /// Uses the first path cut condition; a page with none reports a kerf width of 0.
     /// </summary>
-    [Rep(EGTag.KerfWidth)] public float KerfWidth => Q.GetCCs(ECut.Path).FirstOrDefault()?.KerfWidth ?? 0;
+    [Rep(EGTag.KerfWidth)] public float KerfWidth => Q.GetCCs(Flux.ECut.Cut).FirstOrDefault()?.KerfWidth ?? 0;
     [Rep(651)] public string MatrlName => Q.Material;
     [Rep(6207)] public string Name => Q.PageName;
     [Rep(6208)] public string Nozzle => Q.Lense;
-    [Rep(6209)] public ELaserProcessTypes ProcessType => Q.ProcType;
+    [Rep(6209)] public ELaserProcessTypes ProcessType => (Flux.API.ELaserProcessTypes)Q.ProcType;
     [Rep(6210)] public string Remarks => Q.Remarks;
-    [Rep(EGTag.SurfaceTreatment)] public ETreatment SurfaceTreatment => Q.SurfaceTreatment;
+    [Rep(EGTag.SurfaceTreatment)] public ETreatment SurfaceTreatment => (Flux.API.ETreatment)Q.SurfaceTreatment;
     [Rep(EGTag.Thickness)] public float Thickness => Q.Thickness;
     /// <summary>
     /// Each access builds a new settings view over this page.
@@ -44,8 +44,8 @@ namespace Flux.API
     /// Only path conditions; pierce and edge conditions are left out.
     /// </summary>
     public IEnumerable<LaserCondition> GetCCs() => Q.Conds.Where(a => a.Kind == Flux.LaserCondition.EKind.Path).Select(a => LaserCondition.Wrap(a));
-    public IEnumerable<LaserCondition> GetCCs(ECut type) => Q.GetCCs(type).Select(a => LaserCondition.Wrap(a));
-    public LaserCondition GetPC(EPierce pierce) => LaserCondition.Wrap(Q.GetPC(pierce));
+    public IEnumerable<LaserCondition> GetCCs(ECut type) => Q.GetCCs((Flux.ECut)type).Select(a => LaserCondition.Wrap(a));
+    public LaserCondition GetPC(EPierce pierce) => LaserCondition.Wrap(Q.GetPC((Flux.EPierce)pierce));
     /// <summary>
     /// cc must not be null.
     /// </summary>

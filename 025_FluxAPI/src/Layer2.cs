@@ -49,11 +49,11 @@ public class Layer2
 	{
 		get
 		{
-			return Q.LineType;
+			return (Flux.API.ELType)Q.LineType;
 		}
 		set
 		{
-			Q.LineType = value;
+			Q.LineType = (Flux.ELType)value;
 		}
 	}
 
@@ -73,11 +73,11 @@ public class Layer2
 	{
 		get
 		{
-			return Q.Use;
+			return (Flux.API.Layer2.EUse)Q.Use;
 		}
 		set
 		{
-			Q.Use = value;
+			Q.Use = (Flux.Layer2.EUse)value;
 		}
 	}
 
@@ -97,7 +97,7 @@ public class Layer2
 	{
 		// The public use value is converted by its integer value, so both enums must keep the same
 		// member order.
-		Q = new Flux.Layer2(name, color.Q, ltype, (Flux.Layer2.EUse)Enum.ToObject(typeof(Flux.Layer2.EUse), (int)use));
+		Q = new Flux.Layer2(name, color.Q, (Flux.ELType)ltype, (Flux.Layer2.EUse)Enum.ToObject(typeof(Flux.Layer2.EUse), (int)use));
 	}
 
 	protected internal Layer2(Flux.Layer2 q)

@@ -49,7 +49,7 @@ namespace Flux.API
         public string Filename { get => Lay.Filename; set => Lay.Filename = value; }
 
         [Rep(EGTag.Film)]
-        public EFilm Film => Lay.Config.Film;
+        public EFilm Film => (EFilm)Lay.Config.Film;
 
         public bool IsInEditToolingMode => Lay.EditToolingMode is not null;
 
@@ -110,10 +110,10 @@ namespace Flux.API
 
         public Margin2 SheetMargin { get => new Margin2(Lay.SheetMargin); set => Lay.SheetMargin = value.Q; }
 
-        public EGrain SheetGrain { get => Lay.SheetGrain; set => Lay.SheetGrain = value; }
+        public EGrain SheetGrain { get => (EGrain)Lay.SheetGrain; set => Lay.SheetGrain = (Flux.EGrain)value; }
 
         [Rep(EGTag.SurfaceTreatment)]
-        public ETreatment SurfaceTreatment => Lay.Config.SurfaceTreatment;
+        public ETreatment SurfaceTreatment => (ETreatment)Lay.Config.SurfaceTreatment;
 
 		[Rep(EGTag.Thickness)]
         public double Thickness => Lay.Config.Thickness;
@@ -134,13 +134,13 @@ namespace Flux.API
 		[Rep(EGTag.TimeStudy)]
         public LayoutTimeStudy TimeStudy => new LayoutTimeStudy(Lay.Estimate);
         
-        public EUnit Unit => Lay.Unit;
+        public EUnit Unit => (EUnit)Lay.Unit;
         
         [Rep(EGTag.UnitName)]
-        internal string UnitName => Unit == EUnit.Mm ? "mm" : "in.";
+        internal string UnitName => Unit == EUnit.MM ? "mm" : "in.";
 
 		[Rep(EGTag.WeightUnitName)]
-        internal string WeightUnitName => Unit == EUnit.Mm ? "kg" : "lbs";
+        internal string WeightUnitName => Unit == EUnit.MM ? "kg" : "lbs";
 
         [Rep(EGTag.NCFilePath)]
         public string NCFilePath { get => Lay.CodeFilePath; set => Lay.CodeFilePath = value; }
@@ -165,19 +165,16 @@ namespace Flux.API
                 var parts = new List<Flux.Part>();
                 partFiles?.ForEach(file =>
                 {
-                    // The & binds tighter than the |, so the LoadTech mask applies only to
-                    // LoadInfo.
+                    // Only the drawing and the part's misc data are loaded, no technology.
                     var part = FX.LoadPart(file,
-                        Flux.Part.EFXLoadFlags.LoadDwg |
-                        Flux.Part.EFXLoadFlags.LoadFlags |
-                        Flux.Part.EFXLoadFlags.LoadInfo &
-                        ~Flux.Part.EFXLoadFlags.LoadTech, null);
+                        Flux.Part.EFXLoadFlags.Dwg |
+                        Flux.Part.EFXLoadFlags.Misc, null);
 
                     // A part is accepted only if it loads, has a drawing, and that drawing has at
                     // least one outer profile; otherwise the file is reported with the reason.
-                    var result = (part is null) ? EResult.Fail :
-                        (part.Dwg is null) ? EResult.MissingFeature :
-                        (!part.Dwg.OuterPlinesStd.Any()) ? EResult.InvalidContent : EResult.OK;
+                    var result = (part is null) ? EResult.InvalidFile :
+                        (part.Dwg is null) ? EResult.NeedDrawing :
+                        (!part.Dwg.OuterPlinesStd.Any()) ? EResult.NeedOneOuterContour : EResult.OK;
 
                     if (result == EResult.OK)
                     {
@@ -225,7 +222,7 @@ namespace Flux.API
             Lay.GenAllOutputs(true);
             // Only outputs whose status is Ok are listed; failed outputs are left out without any
             // report.
-            return Lay.Outputs.Where(x => x.Status == ProgOutput.EStatus.Ok).Select(x => x.OutputFile);
+            return Lay.Outputs.Where(x => x.Status == ProgOutput.EStatus.OK).Select(x => x.OutputFile);
         }
 
         public Figure GetThumbnail(int cx, int cy, Color32 bgrd, bool noTooling)
@@ -235,7 +232,7 @@ namespace Flux.API
             return new Figure(Lay.MakeThumbnail(new NPoint2(cx, cy), bgrd.Q, noTooling));
         }
 
-        public ECutStatus GetWarnings() => Lay.GetWarnings();
+        public ECutStatus GetWarnings() => (ECutStatus)Lay.GetWarnings();
 
         public static Layout Load(Stream stm)
         {
@@ -287,9 +284,9 @@ namespace Flux.API
             return Lay.ReloadParts(partsToReload.Select(a => (a.Item1.Q.Part, a.Item2)));
         }
 
-        public bool Save() => Lay.SaveFX(ESaveFX.Default);
+        public bool Save() => Lay.SaveFX(Flux.ESaveFX.Default);
         
-        public bool Save(Stream stm, ESaveFX flag = ESaveFX.Default) => Lay.SaveFX(stm, flag);
+        public bool Save(Stream stm, ESaveFX flag = ESaveFX.Default) => Lay.SaveFX(stm, (Flux.ESaveFX)flag);
 
         public override string ToString() => Lay.ToString();
         
@@ -318,34 +315,34 @@ namespace Flux.API
         public override bool Equals(object obj) => obj is LayoutTimeStudy a && a.mEst.Equals(mEst);
         
         [Rep(EGTag.CutLength)]
-        public double CutLength => mEst[EST.CutLen] / 1000.0;
+        public double CutLength => mEst[EST.CutLength] / 1000.0;
         
         [Rep(EGTag.CutTime)]
         public TimeSpan CuttingTime => TimeSpan.FromSeconds(mEst[EST.CutTime] / 1000.0);
         
         [Rep(EGTag.DwellTime)]
-        public TimeSpan DwellTime => TimeSpan.FromSeconds(mEst[EST.Dwell] / 1000.0);
+        public TimeSpan DwellTime => TimeSpan.FromSeconds(mEst[EST.DwellTime] / 1000.0);
         
         [Rep(EGTag.InnerCutLength)]
-        public double InnerCutLength => mEst[EST.InnerCutLen] / 1000.0;
+        public double InnerCutLength => mEst[EST.InnerCutLength] / 1000.0;
         
         [Rep(EGTag.MarkingLength)]
-        public double MarkingLength => mEst[EST.MarkingLen] / 1000.0;
+        public double MarkingLength => mEst[EST.MarkingLength] / 1000.0;
         
         [Rep(EGTag.VaporizeLength)]
-        public double VaporizeLength => mEst[EST.VaporizeLen] / 1000.0;
+        public double VaporizeLength => mEst[EST.VaporizeLength] / 1000.0;
         
         /// <summary>
         /// Returned without scaling, unlike the lengths and times.
         /// </summary>
         [Rep(EGTag.MarkPierceCount)]
-        public double MarkPierceCount => mEst[EST.PierceM];
+        public double MarkPierceCount => mEst[EST.MarkPierceCount];
         
         [Rep(EGTag.OuterCutLength)]
-        public double OuterCutLength => mEst[EST.OuterCutLen] / 1000.0;
+        public double OuterCutLength => mEst[EST.OuterCutLength] / 1000.0;
         
         [Rep(EGTag.PierceCount)]
-        public int PierceCount => mEst[EST.Pierce];
+        public int PierceCount => mEst[EST.PierceCount];
         
         [Rep(EGTag.TotalPierceTime)]
         public TimeSpan PierceTime => TimeSpan.FromSeconds(mEst[EST.PierceTime] / 1000.0);
@@ -354,12 +351,12 @@ namespace Flux.API
         public TimeSpan TotalTime => TimeSpan.FromSeconds(mEst[EST.TotalTime] / 1000.0);
        
         [Rep(EGTag.TraverseLength)]
-        public double TraverseLength => mEst[EST.TravLen] / 1000.0;
+        public double TraverseLength => mEst[EST.TraverseLength] / 1000.0;
        
         [Rep(EGTag.VaporizeTime)]
         public TimeSpan VaporizeTime => TimeSpan.FromSeconds(mEst[EST.VaporizeTime] / 1000.0);
         
         [Rep(EGTag.TraverseTime)]
-        public TimeSpan TraverseTime => TimeSpan.FromSeconds(mEst[EST.TravTime] / 1000.0);
+        public TimeSpan TraverseTime => TimeSpan.FromSeconds(mEst[EST.TraverseTime] / 1000.0);
     }
 }

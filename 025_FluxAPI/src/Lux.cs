@@ -137,8 +137,8 @@ namespace Flux.API
        { 
        // Line style is kept on the Draw layer, not on the view, so only shapes drawn on that layer
        // pick it up.
-       get { return UILayers.Get(ELayer.Draw).LineType; }
-       set { UILayers.Get(ELayer.Draw).LineType= value; }
+       get { return (Flux.API.ELType)UILayers.Get(ELayer.Draw).LineType; }
+       set { UILayers.Get(ELayer.Draw).LineType= (Flux.ELType)value; }
        }
    
     /// <summary>
@@ -196,7 +196,7 @@ namespace Flux.API
       {
       if(Flux.Lux.Layer != ELayer.Draw) Flux.Lux.Layer= ELayer.Draw;
       // Points are narrowed to single-precision floats, so very large coordinates lose precision.
-      Flux.Lux.Draw(draw, pts.Select(pt => new Flux.Point3f(pt.X, pt.Y, pt.Z)));
+      Flux.Lux.Draw((Flux.EDraw)draw, pts.Select(pt => new Flux.Point3f(pt.X, pt.Y, pt.Z)));
       }
 
     /// <summary>
@@ -209,7 +209,7 @@ namespace Flux.API
       Flux.Lux.Layer= ELayer.Draw;
       // The points are copied into a list here, so changes the caller makes to pts later do not
       // affect what is drawn.
-      Flux.Lux.Draw(draw, pts.Select( pt => pt.Q).ToList());
+      Flux.Lux.Draw((Flux.EDraw)draw, pts.Select( pt => pt.Q).ToList());
       }
 
     /// <summary>
@@ -246,7 +246,7 @@ namespace Flux.API
     public static void DrawPointMarker(Point2 pt, Single radius, Single space, EPointMarker2D marker)
       {
       if(Flux.Lux.Layer != ELayer.Draw) Flux.Lux.Layer= ELayer.Draw;
-      Flux.Lux.DrawPointMarker(pt.Q, radius, space, marker);
+      Flux.Lux.DrawPointMarker(pt.Q, radius, space, (Flux.EPointMarker2D)marker);
       }
 
 
@@ -261,7 +261,7 @@ namespace Flux.API
       {
       Flux.Lux.Layer= ELayer.Draw;
       // The selection is lazy, so pts is enumerated only when the host reads it.
-      Flux.Lux.DrawPointMarkers(pts.Select(pt => pt.Q), radius, space, marker);
+      Flux.Lux.DrawPointMarkers(pts.Select(pt => pt.Q), radius, space, (Flux.EPointMarker2D)marker);
       }
 
     

@@ -8,7 +8,7 @@ using System.Text;
 
 using Flux;
 
-namespace Flux.API
+namespace Flux
 {
 	//-----------------------------------------------------------------------------------------------------------------------------------
 	// This file is a formatted copy of the data structures in the MCB file and code for reading and writing and dumping the

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Flux.API;
+namespace Flux;
 /// <summary>
 /// Reads a press-brake job file once and exposes a flat-pattern drawing, a finished-part model and
 /// one model per bending step.

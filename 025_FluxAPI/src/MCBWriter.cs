@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Flux.API;
-using static Flux.API.MCBData;
+using static Flux.MCBData;
 
-namespace Flux.API;
+namespace Flux;
 
 internal class MCBWriter {
 	static Dictionary<string, Pline[]> mToolsCurl;
@@ -14,7 +14,7 @@ internal class MCBWriter {
 	private readonly BendTech mTech;
 	private readonly BendSetup mSetup;
 	private readonly List<BendOp> mOps = new List<BendOp>();
-	private readonly PartInfo mPartInfo;
+	private readonly Flux.API.PartInfo mPartInfo;
 	private readonly AltUnfolder mAU;
 	private Bound2 mBound;
 
@@ -24,12 +24,12 @@ internal class MCBWriter {
 	private string mPunchHolder;
 	private readonly MCBData mMCB = new MCBData();
 
-	public MCBWriter(Part part) {
+	public MCBWriter(Flux.API.Part part) {
 		this.mTech = part.BendTech.Q;
 		this.mPartInfo = part.Info;
 		mAU = new AltUnfolder(mTech.Model, 0.01, 0.5);
 		EResult eResult = mAU.Process();
-		if(eResult != EResult.OK) throw new APIException(eResult);
+		if(eResult != EResult.OK) throw new APIException((Flux.API.EResult)eResult);
 		mBound = mAU.Bound;
 
 		mSetup =  mTech.Setups[mTech.NCIndex];
@@ -108,7 +108,7 @@ internal class MCBWriter {
 			string name = StringExtensions.TrimAtNul(new string(td.Name));
 			if(i>0 && !name.IsBlank()) {
 				td.Id = mTech.BMachine.ToolMap.SafeGet(name).ToInt();
-				if(td.Id==0) Sys.Out(EOut.Error, $"Id missing for tool {name}");
+				if(td.Id==0) Sys.Out(Flux.API.EOut.Error, $"Id missing for tool {name}");
 			}
 
 			//Extra tool profile
@@ -287,10 +287,10 @@ internal class MCBWriter {
 		var tools = mSetup.Mounts.Select(a => a.Tool).Distinct(); 
 		BendMount punchMount = mSetup.Mounts.FirstOrDefault(a => a.Tool.Kind == BTool.EKind.Die);
 		string machine = "Machine" + mTech.BMachine.Id;
-		string mat = new BendTech(mTech).Material;
+		string mat = new Flux.API.BendTech(mTech).Material;
 		Copy(head.MatlName, mat);
 		head.MatlID = mTech.BMachine.MaterialMap.SafeGet(mat).ToInt();
-		if(head.MatlID==0) Sys.Out(EOut.Warning,$"MaterialID for {mat} entry missing");
+		if(head.MatlID==0) Sys.Out(Flux.API.EOut.Warning,$"MaterialID for {mat} entry missing");
 		// Tensile is stored divided by 10 and truncated; for example, 455 is stored as 45.
 		head.MatlTensile = (int)(mPartInfo.Tensile / 10);
 
@@ -314,14 +314,14 @@ internal class MCBWriter {
 		head.BGDepth = (float)dd.SafeGet("BackStopDepth").ToDouble();
 
 		mMCName = dd.SafeGet("MachineName");
-		if(string.IsNullOrEmpty(mMCName)) Sys.Out(EOut.Warning, $"{machine}/MachineName entry missing");
+		if(string.IsNullOrEmpty(mMCName)) Sys.Out(Flux.API.EOut.Warning, $"{machine}/MachineName entry missing");
 		mPunchHolder = dd.SafeGet("PunchHolder");
-		if(string.IsNullOrEmpty(mPunchHolder)) Sys.Out(EOut.Warning, $"{machine}/PunchHolder entry missing");
+		if(string.IsNullOrEmpty(mPunchHolder)) Sys.Out(Flux.API.EOut.Warning, $"{machine}/PunchHolder entry missing");
 
 		bool error = (tools.Where(a => a.Kind == BTool.EKind.Punch).Count()) > 1;
 		if(!error) error = (tools.Where(a => a.Kind == BTool.EKind.Die).Count()) > 1;
 		if(!error) error = (tools.Where(a => a.Kind == BTool.EKind.PunchHolder).Count()) > 1;
-		if(error) Sys.Out(EOut.Error, "Can handle only one type of punch/die/punch-holder");
+		if(error) Sys.Out(Flux.API.EOut.Error, "Can handle only one type of punch/die/punch-holder");
 		var punch = tools.FirstOrDefault(a => a.Kind == BTool.EKind.Punch);
 		var holder = tools.FirstOrDefault(a => a.Kind == BTool.EKind.PunchHolder);
 
@@ -439,7 +439,7 @@ internal class MCBWriter {
 				// XOR of fixed and flipped: the flag is 1 when the two states agree and 0 when
 				// they differ.
 				head.Flip = op.IsFixed(plane) ^ op.IsFlipped ? 0 : 1;
-				head.FaceSense = ii<=0 ? 0 : op.PartFlip== EHandlingFlip.RightFlip ? 1 : 0;
+				head.FaceSense = ii<=0 ? 0 : op.PartFlip== EHandlingFlip.RotateR ? 1 : 0;
 			}
 
 			DRange fullSpan = op.XFullSpan.Translated(op.MappingPt.X);
@@ -506,7 +506,7 @@ internal class MCBWriter {
 				head.HolderDir = 1;
 				// The punch-holder tool number is fixed at 6, so the following check never fires.
 				var d = new ProcessToolData() {Type = 1, ToolNo = 6};
-				if(d.ToolNo == 0) Sys.Out(EOut.Error, $"[ToolID]/{mPunchHolder} entry missing");
+				if(d.ToolNo == 0) Sys.Out(Flux.API.EOut.Error, $"[ToolID]/{mPunchHolder} entry missing");
 				proc.ToolData.Add(d);
 			}
 

@@ -134,12 +134,12 @@ namespace Flux.API
 
     public EBGSystem BGSystem
       {
-      get { return Q2.BGSystem; }
+      get { return (EBGSystem)Q2.BGSystem; }
       }
 
     public EBendCell Cell
       {
-      get { return Q2.Cell; }
+      get { return (EBendCell)Q2.Cell; }
       }
 
     public Double ClosedHeight

@@ -80,7 +80,7 @@ namespace Flux.API
         public Point2                                         Flatten(Point3 p3) => new Point2(Q.Flatten(p3.Q));
         public static Matrix3       From(CoordSystem cs) => Wrap(Flux.Matrix3.From(cs.Q));
         public Matrix3          GetInverse() => Wrap(Q.GetInverse());
-        public static Matrix3   Rotation(EAxis a, double angle) => Wrap(Flux.Matrix3.Rotation(a, angle));
+        public static Matrix3   Rotation(EAxis a, double angle) => Wrap(Flux.Matrix3.Rotation((Flux.EAxis)a, angle));
         public static Matrix3   Rotation(Vector3 axis, double angle) => Wrap(Flux.Matrix3.Rotation(axis.Q, angle));
         public static Matrix3   Rotation(Point3 a, Point3 b, double angle) => Wrap(Flux.Matrix3.Rotation(a.Q, b.Q, angle));
         public static Matrix3    Scaling(double f) => Wrap(Flux.Matrix3.Scaling(f));

@@ -101,7 +101,8 @@ namespace Flux.API
 
     public Boolean ShiftModel(Vector3 shiftVec)
       {
-      return Q.ShiftModel(shiftVec.Q);
+      Q.ShiftModel(shiftVec.Q);
+      return true;
       }
 
     public void UpdateVisibility(String childMech, Boolean visible)

@@ -33,7 +33,7 @@ namespace Flux.API {
         }
 
         internal class Builder {
-            public void Add(Mesh3 m) {
+            public void Add(Flux.Mesh3 m) {
                 // Incoming indices are local to m, so each is shifted by the node count already
                 // held; for example, after 8 nodes index 2 becomes 10.
                 int off = mNodes.Count;
@@ -58,7 +58,7 @@ namespace Flux.API {
 				m.UnpackForRender(nodes,inds,sils,mNodes.Count);
                 foreach(var n in nodes) {
                     var pt = new Point3f(n.Pos*xfm);
-                    var faceNrml = new Vector3h((Vector3f)n.Normal*xfm);
+                    var faceNrml = new Vector3h((Flux.Vector3f)n.Normal*xfm);
                     mNodes.Add((pt,faceNrml));
                 }
                 mFaces.AddRange(inds);

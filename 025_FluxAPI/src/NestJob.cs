@@ -23,7 +23,7 @@ namespace Flux.API
 			{
 				switch (eventArgs)
 				{
-					case ETrigger.NestJobSaved:
+					case Flux.ETrigger.JobSaved:
 						// The sender is cast to Flux.NestJob, so only that type may raise this
 						// trigger; each handler gets a new wrapper, compared by Q through Equals.
 						NestJobSaved?.Invoke(NestJob.Wrap((Flux.NestJob)sender), new EventArgs());
@@ -38,7 +38,7 @@ namespace Flux.API
 		/// <summary>Constructor</summary>
 		public NestJob(string name, string materialName, double thickness, CutMachine machine, EFilm surfaceFilm, ETreatment surfaceTreatment)
 		{
-			Q = new Flux.NestJob(name, new Flux.CutConfig(materialName, thickness, machine.Q2, surfaceFilm, surfaceTreatment));
+			Q = new Flux.NestJob(name, new Flux.CutConfig(materialName, thickness, machine.Q2, (Sheaf.EFilm)surfaceFilm, (Sheaf.ETreatment)surfaceTreatment));
 		}
 
 		/// <summary>Constructor</summary>
@@ -66,7 +66,7 @@ namespace Flux.API
 
 		[Rep(6264)] public string FileName => Q.Filename;
 
-		[Rep(EGTag.Film)] public EFilm Film { get => Q.Config.Film; set => Q.Config.Film = value; }
+		[Rep(EGTag.Film)] public EFilm Film { get => (EFilm)Q.Config.Film; set => Q.Config.Film = (Sheaf.EFilm)value; }
 
 		[Rep(6211)] private LaserDBPage LaserPage { get => new LaserDBPage(Q.Config.LaserPage); set => Q.Config.LaserPage = value.Q; }
 
@@ -110,7 +110,7 @@ namespace Flux.API
 
 		[Rep(6279)] public int SheetCount => Q.Patterns.Sum(a => a.Qty);
 
-		[Rep(EGTag.SurfaceTreatment)] public ETreatment SurfaceTreatment { get => Q.Config.SurfaceTreatment; set => Q.Config.SurfaceTreatment = value; }
+		[Rep(EGTag.SurfaceTreatment)] public ETreatment SurfaceTreatment { get => (ETreatment)Q.Config.SurfaceTreatment; set => Q.Config.SurfaceTreatment = (Sheaf.ETreatment)value; }
 
 		[Rep(EGTag.Thickness)] public double Thickness { get => Q.Config.Thickness; set => Q.Config.Thickness = value; }
 
@@ -153,14 +153,14 @@ namespace Flux.API
 		internal Sheaf.EVaporization Vaporize => Q.Config.SettingsLaserCAM.Vaporize;
 
 		[Rep(927)]
-		internal string UnitName => FX.DefaultUnit == EUnit.Metric ? "mm" : "in.";
+		internal string UnitName => FX.DefaultUnit == Flux.EUnit.MM ? "mm" : "in.";
 
 		[Rep(1135)]
 		internal string WeightUnitName
 		{
 			get
 			{
-				if (FX.DefaultUnit != EUnit.Metric)
+				if (FX.DefaultUnit != Flux.EUnit.MM)
 				{
 					return "lbs";
 				}
@@ -224,7 +224,7 @@ namespace Flux.API
 				part.Quantity.Min = minQty;
 				part.Quantity.Max = maxQty;
 				part.Priority = priority;
-				part.Rotate = rotationConstraints;
+				part.Rotate = (Flux.NestPart.ERotationConstraints)rotationConstraints;
 
 				// Tooling is prepared only when the mismatch is not ignored; an ignored mismatch
 				// skips PrepTooling.
@@ -262,7 +262,7 @@ namespace Flux.API
 				part.Quantity.Min = minQty;
 				part.Quantity.Max = maxQty;
 				part.Priority = priority;
-				part.Rotate = rotationConstraints;
+				part.Rotate = (Flux.NestPart.ERotationConstraints)rotationConstraints;
 				part.Commonline = nestingFlags.HasFlag(EAddNestPart.CommonLineAllowed);
 
 				if (part.State == Flux.NestPart.EStatus.MaterialMismatch && nestingFlags.HasFlag(EAddNestPart.IgnoreMaterialMismatch))
@@ -437,7 +437,7 @@ namespace Flux.API
 		{
 			// The file name is set first because SaveFX takes no path and writes to Q.Filename.
 			Q.Filename = file;
-			Q.SaveFX(flags);
+			Q.SaveFX((Flux.ESaveFX)flags);
 		}
 
 		public class SheetUsage

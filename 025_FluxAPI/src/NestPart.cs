@@ -41,7 +41,7 @@ namespace Flux.API
 		[Rep(6269)] public string FileName => Q.Filename;
 
         #region public
-        public EGrain Grain { get => Q.Grain; set => Q.Grain = value; }
+        public EGrain Grain { get => (EGrain)Q.Grain; set => Q.Grain = (Flux.EGrain)value; }
 
         [Rep(6270)] public int Group { get => Q.Group; set => Q.Group = value; }
 
@@ -64,7 +64,7 @@ namespace Flux.API
 
         [Rep(6273, AutoInclude = true, Width = 90)] public string RequiredQty => Q.PartQtyDisplayTxt;
 
-        [Rep(6275)] public ERotationConstraint Rotate { get { return Q.Rotate; } set { Q.Rotate = value; } }
+        [Rep(6275)] public ERotationConstraint Rotate { get { return (ERotationConstraint)Q.Rotate; } set { Q.Rotate = (Flux.NestPart.ERotationConstraints)value; } }
 
         [Rep(EGTag.Size)] public Size2 Size => new Size2(Q.Part.Dwg.Size);
 
@@ -74,7 +74,7 @@ namespace Flux.API
 
 		[Rep(EGTag.Weight, AutoInclude = true, Width = 90)] public double Weight => Q.Part.Info.Weight;
 
-		[Rep(1135)] internal string WeightUnitName => UI.Unit == Flux.EUnit.Metric ? "kg" : "lbs";
+		[Rep(1135)] internal string WeightUnitName => FX.DefaultUnit == Flux.EUnit.MM ? "kg" : "lbs";
 		#endregion
 
 		[Rep(6284, Width = 90)]
@@ -138,7 +138,7 @@ namespace Flux.API
 				case Flux.NestPart.EStatus.GradeMismatch:
 					return EStatus.MaterialMismatch;
 
-				case Flux.NestPart.EStatus.OK:
+				case Flux.NestPart.EStatus.PartOK:
 					return EStatus.OK;
 
 				default:

@@ -10,7 +10,7 @@ namespace Flux.API
 
 		internal static NestSheet Wrap(Flux.NestSheet q) => q == null ? null : new NestSheet(q);
 
-		[Rep(EGTag.Grain)] public EGrain Grain { get => Q.Grain; set => Q.Grain = value; }
+		[Rep(EGTag.Grain)] public EGrain Grain { get => (EGrain)Q.Grain; set => Q.Grain = (Flux.EGrain)value; }
 
 		/// <summary>
 		/// Returns a new wrapper; changes to it are not written back to the sheet.

@@ -284,7 +284,7 @@ namespace Flux.API
                 // measurements give 2, and 1 gives 0.
                 Output("Meas_NumActvPts", (acb.Measurements - 1).Clamp(0, 2));
 
-                v = acb.GetPosition(0) + NCCenter;
+                v = acb.GetPosition(0, true) + NCCenter;
                 Output("PreBnd_PosW1", v);
                 Output("PreBnd_PosW2", acb.GetPosition(0, false) + NCCenter);
                 Output("PreBnd_StratLcbSt1", method == "1" ? "2.0" : "0.0");
@@ -295,11 +295,11 @@ namespace Flux.API
                     // single measurement is always "m".
                     if ((acb.Measurements == 3 && m == 2) || acb.Measurements == 1) s = "m";
                     if (m == 3) s = "2";
-                    Output("Meas_Y" + s + "PosW1", acb.GetPosition(m) + NCCenter);
+                    Output("Meas_Y" + s + "PosW1", acb.GetPosition(m, true) + NCCenter);
                     Output("Meas_Y" + s + "PosW2", acb.GetPosition(m, false) + NCCenter);
                     Output("Meas_Y" + s + "Corr",  0);
                 }
-                v = acb.GetPosition(4) + NCCenter;
+                v = acb.GetPosition(4, true) + NCCenter;
                 Output("AftBnd_PosW1", v);
                 Output("AftBnd_PosW2", acb.GetPosition(4, false) + NCCenter);
                 Output("AftBnd_StratLcbSt1", "0.0");
@@ -479,8 +479,8 @@ namespace Flux.API
                 var boundfixedangle = mPart.Dwg.Q.OuterPline; // If it's ninety deg, we can take if off the current bbox
                 // A vertical bend line uses the unfolded outline width; a horizontal one uses its
                 // height.
-                if (angle.EQ(PI/2) || angle.EQ(-PI/2)) return boundfixedangle.Bound.Width;
-                if (angle.EQ(0)    || angle.EQ(PI))    return boundfixedangle.Bound.Height;
+                if (angle.EQ(Math.PI/2) || angle.EQ(-Math.PI/2)) return boundfixedangle.Bound.Width;
+                if (angle.EQ(0)    || angle.EQ(Math.PI))    return boundfixedangle.Bound.Height;
                 // Other angles rotate a copy of the outline so the bend line lies horizontal, then
                 // take its height.
                 return boundfixedangle.Clone().Rotate(-angle).Bound.Height;

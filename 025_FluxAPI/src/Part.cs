@@ -145,12 +145,12 @@ public class Part
 
 	public bool SaveFX(string? file, ESaveFX flags = ESaveFX.Default)
 	{
-		return Q.SaveFX(file, flags);
+		return Q.SaveFX(file, (Flux.ESaveFX)flags);
 	}
 
 	public void SaveFX(Stream stm, ESaveFX flags)
 	{
-		Q.SaveFX(stm, flags);
+		Q.SaveFX(stm, (Flux.ESaveFX)flags);
 	}
 
 	public Part()
@@ -165,7 +165,7 @@ public class Part
 		Hub.TriggerExternal
 			+= (sender, eventArgs) =>
 			{
-				if (eventArgs == ETrigger.PartSaved)
+				if (eventArgs == Flux.ETrigger.PartSaved)
 				{
 					PartSaved?.Invoke(Wrap((Flux.Part)sender), new EventArgs());
 				}
@@ -186,7 +186,7 @@ public class Part
 		Exception? ex = null;
 		try
 		{
-			Flux.Part? part = FX.LoadPart(filename, Flux.Part.EFXLoadFlags.AllAttachments, null);
+			Flux.Part? part = FX.LoadPart(filename, Flux.Part.EFXLoadFlags.Full, null);
 			if (part != null)
 			{
 				return new Part(part);
@@ -441,7 +441,7 @@ public class Part
 				Check(Flux.BendTech.Make(Q, bmc.Q2, Flux.EDoFlags.None));
 				if (doTooling)
 				{
-					BendTooler.Process(Q.BendTech, Flux.EDoFlags.DimsOnly);
+					BendTooler.Process(Q.BendTech, Flux.EDoFlags.Default);
 				}
 			}
 			// Bending needs a flat drawing, so the part is unfolded if it has none.
@@ -481,7 +481,7 @@ public class Part
 	{
 		if (overwrite || Q.Model == null)
 		{
-			Check(Q.DoSheetMetalize(Flux.EDoFlags.Sheetmetalize));
+			Check(Q.DoSheetMetalize(Flux.EDoFlags.Default));
 		}
 	}
 
@@ -510,7 +510,7 @@ public class Part
 	{
 		if (res != 0)
 		{
-			throw new APIException(res);
+			throw new APIException((EResult)res);
 		}
 	}
 }

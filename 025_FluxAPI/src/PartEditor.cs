@@ -33,11 +33,11 @@ namespace Flux.API
 		{
 			get
 			{
-				return Q.Skin;
+				return (ESkin)Q.Skin;
 			}
 			set
 			{
-				Q.Skin = value;
+				Q.Skin = (EPartView)value;
 			}
 		}
 
@@ -51,7 +51,7 @@ namespace Flux.API
 			// Auto leaves whatever skin the engine editor chose.
 			if (skin != ESkin.Auto)
 			{
-				Q.Skin = (Flux.PartEditor.ESkin)skin;
+				Q.Skin = (EPartView)skin;
 			}
 			Q.Activate(active: true);
 		}

@@ -94,7 +94,7 @@ public class PartInfo
 
 	public string SrcFilename => Q.SrcFilename;
 
-	public EUnit Unit => Q.Unit;
+	public EUnit Unit => (Flux.API.EUnit)Q.Unit;
 
 	public string DisplayName
 	{
@@ -141,7 +141,7 @@ public class PartInfo
 		get
 		{
 			// Called before reading the list so that Attachments is populated.
-			Q.LoadAttachments(load: false);
+			Q.LoadAttachments(false);
 			return Q.Attachments.Select((Flux.Attachment a) => Attachment.Wrap(a)).ToArray();
 		}
 	}
@@ -249,11 +249,11 @@ public class PartInfo
 	{
 		get
 		{
-			return P.Settings.Info.Grain;
+			return (Flux.API.EGrain)P.Settings.Info.Grain;
 		}
 		set
 		{
-			P.Settings.Info.Grain = value;
+			P.Settings.Info.Grain = (Flux.EGrain)value;
 		}
 	}
 
@@ -288,11 +288,11 @@ public class PartInfo
 	{
 		get
 		{
-			return Q.Owner.Settings.Info.Film;
+			return (Flux.API.EFilm)Q.Owner.Settings.Info.Film;
 		}
 		set
 		{
-			Q.Owner.Settings.Info.Film = value;
+			Q.Owner.Settings.Info.Film = (Flux.Sheaf.EFilm)value;
 		}
 	}
 
@@ -323,7 +323,7 @@ public class PartInfo
 			// down to 230x150.
 			int num = 230;
 			int cy = 150;
-			Flux.Figure figure = P.MakeThumbnail(Flux.Geo.P2N(2 * num, 2 * cy), Flux.Color32.White, doColor: false);
+			Flux.Figure figure = P.MakeThumbnail(Flux.Geo.P2N(2 * num, 2 * cy), Flux.Color32.White, dwgView: false);
 			byte[] array = figure.Bitmap.Resize(num, cy).ToBMP();
 			StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
 			byte[] array2 = array;
@@ -455,11 +455,11 @@ public class PartInfo
 	{
 		get
 		{
-			return Q.Owner.Settings.Info.Treatment;
+			return (Flux.API.ETreatment)Q.Owner.Settings.Info.Treatment;
 		}
 		set
 		{
-			Q.Owner.Settings.Info.Treatment = value;
+			Q.Owner.Settings.Info.Treatment = (Flux.Sheaf.ETreatment)value;
 		}
 	}
 }

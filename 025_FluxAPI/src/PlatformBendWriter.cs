@@ -11,7 +11,7 @@ internal class PlatformBendWriter
 
 	private readonly Part mPart;
 	private readonly BendTech mTech;
-	private readonly BCellTech mBCellTech;
+	private readonly Flux.BCellTech mBCellTech;
 	private readonly double mXCenter;
 
 	/// <summary>
@@ -94,21 +94,21 @@ internal class PlatformBendWriter
 		var cell = mTech.Q.Settings.Cell;
 		// The first robot frame is the negated offset to the track start, so that positions are
 		// measured from the left robot.
-		var leftRobotTF = -Geo.V3(cell.TrackMinX, cell.RobotPosY, cell.RobotPosZ - cell.AxisAPosZ);
-		var gripperCenter = Geo.V3(100, 0, -675);
+		var leftRobotTF = -Flux.Geo.V3(cell.TrackMinX, cell.RobotPosY, cell.RobotPosZ - cell.AxisAPosZ);
+		var gripperCenter = Flux.Geo.V3(100, 0, -675);
         coordSystems.RemoveAt(1);
         coordSystems.Insert(1, new CoordSys(ECoordSys.Robot1, 1, leftRobotTF, 1));
-		var rightRobotTF = Geo.V3(0, 0, cell.AxisAPosZ);
+		var rightRobotTF = Flux.Geo.V3(0, 0, cell.AxisAPosZ);
 		coordSystems.RemoveAt(2);
         coordSystems.Insert(2, new CoordSys(ECoordSys.Robot2, 1, rightRobotTF, 1));
         coordSystems.RemoveAt(4);
-		coordSystems.Insert(4, new CoordSys(ECoordSys.Gripper, 4, gripperCenter, 1, Geo.V3(0, 0, 180)));
+		coordSystems.Insert(4, new CoordSys(ECoordSys.Gripper, 4, gripperCenter, 1, Flux.Geo.V3(0, 0, 180)));
 		((BM5000Tech) mBCellTech).CoordSystems.Where(c => c.EKind > ECoordSys.Robot2).ForEach(c =>
 		{
 			int idx = coordSystems.IndexOf(c);
             // Adds up the offsets along the basis chain so that each position becomes absolute
             // with respect to basis 2.
-            Vector3 newPos = c.Pos + GetBasisVec(coordSystems, c.Basis);
+            Flux.Vector3 newPos = c.Pos + GetBasisVec(coordSystems, c.Basis);
             coordSystems.RemoveAt(idx);
 			coordSystems.Insert(idx, new CoordSys(c.EKind, 2, newPos, c.Seq));
 		});
@@ -116,7 +116,7 @@ internal class PlatformBendWriter
 		{
 			int idx = coordSystems.IndexOf(c);
 			// Carrier1 is raised by 100 in Z. Its basis and sequence are kept.
-			Vector3 newPos = Geo.V3(c.Pos.X, c.Pos.Y, c.Pos.Z + 100);
+			Flux.Vector3 newPos = Flux.Geo.V3(c.Pos.X, c.Pos.Y, c.Pos.Z + 100);
             coordSystems.RemoveAt(idx);
 			coordSystems.Insert(idx, new CoordSys(ECoordSys.Carrier1, c.Basis, newPos, c.Seq));
 		});
@@ -127,7 +127,7 @@ internal class PlatformBendWriter
 	/// Basis numbers are 1-based indexes into coordSystems. The recursion stops at the first system
 	/// whose own basis is 2, so every chain must end there or it never terminates.
 	/// </summary>
-	private Vector3 GetBasisVec(IList<CoordSys> coordSystems, int nBasis)
+	private Flux.Vector3 GetBasisVec(IList<CoordSys> coordSystems, int nBasis)
 	{
 		var cs = coordSystems[nBasis - 1];
 		if (cs.Basis == 2) return cs.Pos;
@@ -394,10 +394,10 @@ internal class PlatformBendWriter
 
 	private void WriteCartPos(BCPoint waypoint)
 	{
-        Point3 pos = waypoint.TopsPt;
+        Flux.Point3 pos = waypoint.TopsPt;
         // A 90 degree offset is added to each angle. The output axes are rotated: X takes Y, Y
         // takes Z, and Z takes X plus the machine's NC X centre.
-        Point3 rot = waypoint.TopsRot + new Point3(90, 90, 90);
+        Flux.Point3 rot = waypoint.TopsRot + new Flux.Point3(90, 90, 90);
         BeginSection("cartpos");
 		AddLineComment($"IWB:{waypoint.IWBPt}; Tops:{waypoint.TopsPt}");
         AddLine($"X = {pos.Y:F2}");
@@ -415,8 +415,8 @@ internal class PlatformBendWriter
 	{
 		// NBasis and NTCP are 1-based indexes into the adapted CoordSystems.
 		CoordSys csys = CoordSystems[pt.NBasis - 1];
-        Vector3 pos = csys.Pos;
-        Vector3 rot = csys.Rot;
+        Flux.Vector3 pos = csys.Pos;
+        Flux.Vector3 rot = csys.Rot;
 		BeginSection("refsys");
 		AddLineComment($"CS {csys.EKind} ({pt.NBasis})");
         // The reference frame maps axes Y, Z, X; the tool frame below uses Y, X, Z.
@@ -432,8 +432,8 @@ internal class PlatformBendWriter
 	private void WriteToolCoordSys(BCPoint pt)
 	{
 		CoordSys csys = CoordSystems[pt.NTCP - 1];
-        Vector3 pos = csys.Pos;
-        Vector3 rot = csys.Rot;
+        Flux.Vector3 pos = csys.Pos;
+        Flux.Vector3 rot = csys.Rot;
 		MassProps gripperCG = pt.GripperCG;
 		MassProps partCG = pt.PartCG;
         double mass = gripperCG.Mass + partCG.Mass;

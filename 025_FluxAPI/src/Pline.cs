@@ -22,7 +22,7 @@ namespace Flux.API {
     public Point2 P1 => new Point2(Q.P1);
     public Point2 P2 => new Point2(Q.P2);
     public double Perimeter => Q.Perimeter;
-    public EWinding Winding => Q.Winding;
+    public EWinding Winding => (EWinding)Q.Winding;
 
     public Pline() => Q = new Flux.Pline();
     /// <summary>

@@ -90,7 +90,7 @@ namespace Flux.API
 
       internal CornerData(PlineCut pc, Flux.CornerData cd)
       {
-        Treatment = cd.Treatment;
+        Treatment = (ECornerTreatment)cd.Treatment;
         Param = cd.Param;
         Node = cd.Node;
         // TraceNode is shifted by the approach segment count to match the public lie numbering;
@@ -99,7 +99,7 @@ namespace Flux.API
       }
 
       public override string ToString() => $"Node:{Node} Treatment:{Treatment} Param:{Param.ToS(2)}";
-      internal Flux.CornerData ToFx(PlineCut pc) => new Flux.CornerData { Node = Node, Param = Param, Treatment = Treatment, TraceNode = (short)(TraceNode - pc.AppSegmentCount) };
+      internal Flux.CornerData ToFx(PlineCut pc) => new Flux.CornerData { Node = Node, Param = Param, Treatment = (Flux.ECornerTreatment)Treatment, TraceNode = (short)(TraceNode - pc.AppSegmentCount) };
     }
   }
 }

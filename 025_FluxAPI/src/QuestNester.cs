@@ -2,6 +2,7 @@ using Flux;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace Flux.API
 {

@@ -302,7 +302,7 @@ namespace Flux.API
               // One image per step, named by solution and step number so steps in different setups
               // do not collide.
               if (mTech.NCPictures) {
-                var b = op.GetImage(1280, 630, 0, Color32.White, -60, 45);
+                var b = op.GetImage(1280, 630, 0, Color32.White, -60, 45, BendTech.EView.Default);
                 mZip.AddFile($"PBSolution{idx + 1}/Simulation/Step{i + 1}/Step{i + 1}.jpg", b.ToBytes("jpg"));
               }
             }

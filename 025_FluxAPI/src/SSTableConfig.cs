@@ -22,5 +22,5 @@ public class SSTableConfig {
 	public Bound2 TBound => new(Q.TBound);
 	public DRange YStroke => new(Q.YStroke);
 	public DRange ZStroke => new(Q.ZStroke);
-	public bool CanMoveinY => Q.CanMoveinY;
+	public bool CanMoveinY => Q.YStroke.Length > 0;
 }

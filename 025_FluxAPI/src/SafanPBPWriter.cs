@@ -38,6 +38,25 @@ namespace Flux.API
             D.SetDeclaration("1.0", "utf-8", "no");
         }
 
+        /// <summary>
+        /// Writes the program as one XML document, rooted like template.pbp, packed in a zip.
+        /// Tool info is written before the bend parameters, which name the tools it chose.
+        /// </summary>
+        public byte[] Generate()
+        {
+            mZip = new ZDoc(mStm);
+            using (new XBlock(D, mTemplate.Root.Name.LocalName))
+            {
+                GenerateSheetInfo();
+                GenerateToolSetupInfo();
+                GenerateProgramInfo();
+                GenerateBendParamList();
+            }
+            mZip.AddFile(Path.GetFileNameWithoutExtension(mInfo.CodeFileName) + ".xml", D.ToStringWithDeclaration());
+            mZip.Close();
+            return mStm.ToArray();
+        }
+
         void GenerateSheetInfo()
         {
             using (new XBlock(D, "SheetProduct"))
@@ -200,9 +219,7 @@ namespace Flux.API
                         mBendNum.Add(op.No - 1);
                         if (mTech.NCPictures)
                         {
-                            // mZip is never assigned in this class, so NCPictures must stay off
-                            // unless it is set elsewhere, or this line throws.
-                            mZip.AddFile($"Bend{x + 1}.jpg", op.GetImage(256, 256, 0, Color32.White, -60, -90).ToBytes("jpg"));
+                            mZip.AddFile($"Bend{x + 1}.jpg", op.GetImage(256, 256, 0, Color32.White, -60, -90, BendTech.EView.Default).ToBytes("jpg"));
                         }
                     }
                 }
@@ -279,7 +296,7 @@ namespace Flux.API
                             {
                                 if (     mount.IsUpper == isUpper
                                     // only extension entries when extension
-                                    && isExtensions == (mount.Tool.Kind == BTool.EKind.U_Extension || mount.Tool.Kind == BTool.EKind.L_Extension)
+                                    && isExtensions == (mount.Tool.Kind == BTool.EKind.PunchHolder || mount.Tool.Kind == BTool.EKind.DieHolder)
                                     )
                                 {
                                     using (new XBlock(D, isExtensions ? "PressBrakeToolExtension" : "PressBrakeTool"))
@@ -483,23 +500,23 @@ namespace Flux.API
         }
 
         // Generate UBH Drawing from Part
-        Drawing2? GenerateDwg()
+        Flux.Drawing2? GenerateDwg()
         {
             // Returns null when the part has no drawing, so callers must handle null.
-            Drawing2? dwg = mInfo.P.Dwg;
+            Flux.Drawing2? dwg = mInfo.P.Dwg;
             if (dwg is null) return null;
 
-            var layer0 = new Layer2("Contour", Color32.White, ELType.Continuous);
-            var layer1 = new Layer2("Text", Color32.White, ELType.Continuous);
-            var layerB = new Layer2("Bend", Color32.Red, ELType.Continuous);
-            var layerMB = new Layer2("MBend", Color32.Red, ELType.Dashed);
+            var layer0 = new Flux.Layer2("Contour", Flux.Color32.White, Flux.ELType.Continuous);
+            var layer1 = new Flux.Layer2("Text", Flux.Color32.White, Flux.ELType.Continuous);
+            var layerB = new Flux.Layer2("Bend", Flux.Color32.Red, Flux.ELType.Continuous);
+            var layerMB = new Flux.Layer2("MBend", Flux.Color32.Red, Flux.ELType.Dashed);
 
             // =========================================================
             //  変換処理
             // =========================================================
 
             // 出力dwg用意
-            var dwgU = new Drawing2();
+            var dwgU = new Flux.Drawing2();
             // The contour and text layers are never added to Layers, though entities refer to
             // them.
             dwgU.Layers.Add(layerB);
@@ -508,7 +525,7 @@ namespace Flux.API
             foreach (var src in dwg.E2Plines)
             {
                 // クローンに置き換え
-                var dst = new E2Pline(src.Pline);
+                var dst = new Flux.E2Pline(src.Pline);
                 dst.Layer = layer0;
                 dwgU.Entities.Add(dst);
             }
@@ -524,10 +541,10 @@ namespace Flux.API
                 // goes out of range.
                 for (int i = 0; i < src.Pts.Length; i += 2)
                 {
-                    Point2 p = src.Pts[i].Midpoint(src.Pts[i + 1]);
+                    Flux.Point2 p = src.Pts[i].Midpoint(src.Pts[i + 1]);
                     // The label is the bend angle in degrees to one decimal place. A bend of π/2
                     // radians reads 90.0.
-                    var dst = new E2Text($"{angle:F1}", p, 5 /*ht*/, "simplex");
+                    var dst = new Flux.E2Text($"{angle:F1}", p, 5 /*ht*/, "simplex");
                     dst.Layer = layer1;
                     dwgU.Entities.Add(dst);
                 }

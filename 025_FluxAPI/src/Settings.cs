@@ -6,25 +6,25 @@ namespace Flux.API {
   public static class Settings {
 
     public static EUnit DXFUnit {
-      get => FX.IO.DXFUnit;
-      set => FX.IO.DXFUnit = value;
+      get => (Flux.API.EUnit)FX.IO.DXFUnit;
+      set => FX.IO.DXFUnit = (Flux.EUnit)value;
     }
 
     public static ELanguage Language {
-      get => FX.Env.Language;
+      get => (Flux.API.ELanguage)FX.Env.Language;
       set {
         // The event fires only on a real change, so setting the same language twice raises
         // nothing.
-        if (FX.Env.Language != value) {
-          FX.Env.Language = value;
+        if (FX.Env.Language != (Flux.ELanguage)value) {
+          FX.Env.Language = (Flux.ELanguage)value;
           FX.FireLanguageChanged();
         }
       }
     }
 
     public static EUnit Unit {
-      get => UI.Unit;
-      set => UI.Unit = value;
+      get => (EUnit)Hub.GetUIUnit();
+      set => Hub.SetUIUnit((Flux.EUnit)value);
     }
 
     public static string UserName {

@@ -1,4 +1,5 @@
-namespace Flux.API {
+using Flux.API;
+namespace Flux {
     /// <summary>
     /// One node of the simulation tree, wrapping a source object by kind; children, mesh, colour
     /// and bound are built lazily on first access and then cached.
@@ -29,11 +30,11 @@ namespace Flux.API {
             if(kind==E.BendTech) UpdateXfm();
         }
 
-        public Bound3 Bound {
+        public Flux.API.Bound3 Bound {
             get {
                 // The bound is taken over node positions of the mesh in this node's own frame and
                 // is cached, so a later change to Xfm does not move it.
-                if(mBound.IsEmpty) mBound = new Bound3(Mesh.Nodes.Select(a => a.Item1));
+                if(mBound.IsEmpty) mBound = new Flux.API.Bound3(Mesh.Nodes.Select(a => a.Item1));
                 return mBound;
             }
         }
@@ -41,7 +42,7 @@ namespace Flux.API {
         public int Index => mIndex;
         public object Obj => mObj;
         public Mesh Mesh => mMesh ??= GetMesh();
-        public Matrix3 Xfm {
+        public Flux.API.Matrix3 Xfm {
             get => mXfm;
             set {
                 mXfm = value;
@@ -54,7 +55,7 @@ namespace Flux.API {
         /// Nil marks a colour not yet computed; GetColor must never return Nil or it would run on
         /// every read.
         /// </summary>
-        public Color32 Color => mColor.IsNil ? mColor = GetColor() : mColor;
+        public Flux.API.Color32 Color => mColor.IsNil ? mColor = GetColor() : mColor;
         public IEnumerable<SimBit> Children => mChildren ?? (mChildren = GetChildren());
         public SimBit Parent => mParent;
 
@@ -171,11 +172,11 @@ namespace Flux.API {
             return set;
         }
 
-        Color32 GetColor() {
+        Flux.API.Color32 GetColor() {
             switch(mKind) {
                 case E.Plane:
                 case E.Flex:
-                    return Color32.White;
+                    return Flux.API.Color32.White;
                 case E.Punch:
                 case E.Die:
                     return new(0xFF,0xA5,0x00);
@@ -191,7 +192,7 @@ namespace Flux.API {
                     // Machine parts take their colour from the mechanism; an empty mesh falls back
                     // to white, and any other kind throws.
                     if(Obj is Mechanism mech) return new(mech.Color);
-                    if(Mesh.IsEmpty) return Color32.White;
+                    if(Mesh.IsEmpty) return Flux.API.Color32.White;
                     throw new NotImplementedException();
             }
         }
@@ -348,29 +349,29 @@ namespace Flux.API {
 				    var v = ((BRegripStn)comp.Item).InstallPt;
 				    // Only the X travel comes from the simulation; Y and Z stay at the station's
 				    // installation point.
-				    Xfm = Matrix3.Translation(all[Index],v.Y,v.Z);
+				    Xfm = Flux.API.Matrix3.Translation(all[Index],v.Y,v.Z);
 				    break;
 				}
 			    case E.BG: {
                     var pts = sim.GaugePos(lie);
-                    Xfm = Matrix3.Translation(new Vector3(pts[Index]));
+                    Xfm = Flux.API.Matrix3.Translation(new Flux.API.Vector3((Flux.Vector3)pts[Index]));
                     break;
                 }
 				case E.Punch: {
                     var it = (BendMount)mObj;
                     // Punches ride with the ram, so the ram height is added to the mount's Z.
-                    Xfm = Matrix3.Translation(it.MountPt.X,it.MountPt.Y,sim.RamPos(lie)+it.MountPt.Z);
+                    Xfm = Flux.API.Matrix3.Translation(it.MountPt.X,it.MountPt.Y,sim.RamPos(lie)+it.MountPt.Z);
                     break;
                 }
                 case E.Die: {
                     var it = (BendMount)mObj;
                     // Dies follow the rail axis, which moves them along Y.
-                    Xfm = Matrix3.Translation(it.MountPt.X,sim.IAxisPos(lie) + it.MountPt.Y,it.MountPt.Z);
+                    Xfm = Flux.API.Matrix3.Translation(it.MountPt.X,sim.IAxisPos(lie) + it.MountPt.Y,it.MountPt.Z);
                     break;
                 }
                 case E.BendAid: {
                     var pts = sim.BendAidPos(lie);
-                    Xfm = Matrix3.Translation(new Vector3(pts[Index]));
+                    Xfm = Flux.API.Matrix3.Translation(new Flux.API.Vector3((Flux.Vector3)pts[Index]));
                     break;
                 }
 				case E.Gripper: {
@@ -398,8 +399,8 @@ namespace Flux.API {
         Mesh mMesh;
         List<SimBit> mChildren;
         SimBit mParent;
-        Bound3 mBound = Bound3.Empty;
-        Matrix3 mXfm = Matrix3.Identity;
-        Color32 mColor = Color32.Nil;
+        Flux.API.Bound3 mBound = Flux.API.Bound3.Empty;
+        Flux.API.Matrix3 mXfm = Flux.API.Matrix3.Identity;
+        Flux.API.Color32 mColor = Flux.API.Color32.Nil;
     }
 }

@@ -98,10 +98,10 @@ namespace Flux.API {
 
 		public EPierce Pierce {
 			get {
-				return Q4.Pierce;
+				return (EPierce)Q4.Pierce;
 			}
 			set {
-				Q4.Pierce = value;
+				Q4.Pierce = (Flux.EPierce)value;
 			}
 		}
 	}

@@ -66,16 +66,30 @@ public class Sys
 	{
 		// Does nothing until a host window has been assigned; reuses the existing panel so
 		// repeated calls never create a second one.
-		if(sWin is not null) sWin.Content = (UI.LuxPanel.It ?? UI.LuxPanel.Create());
+		if(sWin is not null) sWin.Content = (Flux.LuxPanel.It ?? Flux.LuxPanel.Create());
+	}
+
+	/// <summary>
+	/// Called once by Library.Init after its hooks are in place: keeps the host window, routes the
+	/// engine's messages to OutPrinter and its workflow triggers to WorkFlowChanged, starts the
+	/// engine and puts the GL panel into the window.
+	/// </summary>
+	internal static void Init(Window win,ELib flags,string datapath)
+	{
+		sWin = win;
+		FX.OutPrinter = (eo,fmt,args) => OutPrint((EOut)(int)eo,fmt,args);
+		Hub.TriggerExternal += (o,trigger) => TriggerExternal(o,(ETrigger)(int)trigger);
+		FX.Init();
+		InitLibrary();
 	}
 
 	/// <summary>
 	/// The message is passed as an argument to a fixed "{0}" format, so braces in it are printed as
 	/// they are.
 	/// </summary>
-	public static void Out(EOut severity,string message) => FX.Out(severity,"{0}",message);
+	public static void Out(EOut severity,string message) => FX.Out((Flux.EOut)severity,"{0}",message);
 
-	public static void Out(EOut severity,int idFormat,string args) => FX.Out(severity,idFormat,args);
+	public static void Out(EOut severity,int idFormat,string args) => FX.Out((Flux.EOut)severity,idFormat.XL(),args);
 
 	// io:
 
@@ -149,7 +163,7 @@ public class Sys
 		set => FX.UseSingleThreadInNesting = value;
 	}
 
-	public static void SetPrimaryScreen() => FX.IssueCmd(ECmd.SetPrimaryScreen);
+	public static void SetPrimaryScreen() => FX.IssueCmd(ECmd.PrimaryScreen);
 
 	// editors:
 
@@ -166,9 +180,9 @@ public class Sys
 	public static event EventHandler EditorActivated;
 
 	public static void OpenEditor(NestJob job) => Hub.Edit(job.Q);
-	public static void CloseEditor(NestJob job) => FX.IssueCmd(ECmd.EditEnd,job.Q);
+	public static void CloseEditor(NestJob job) => FX.IssueCmd(ECmd.Close,job.Q);
 	public static void OpenEditor(Part part) => Hub.Edit(part.Q);
-	public static void CloseEditor(Part part) => FX.IssueCmd(ECmd.EditEnd,part.Q);
+	public static void CloseEditor(Part part) => FX.IssueCmd(ECmd.Close,part.Q);
 
 	public static bool RunAppSettings() => SheafEdit.Run(SheafEdit.EPreset.AppConfig);
 

@@ -65,7 +65,7 @@ internal class TSOSummary
 
 	[Rep(1099)] public TSOPart[] Parts => mJob.Data.Numbered().Select(a => new TSOPart(a.Item1,a.Item2)).ToArray();
 	[Rep(1111)] public TSOBendSetup[] Setups => mJob.Setups.Select(a => new TSOBendSetup(mJob,a)).ToArray();
-	[Rep(1113)] public TSOTool[] Tools => mJob.GetTools().Numbered().Select(a => new TSOTool(a.Item1,a.Item2)).ToArray();
+	[Rep(1113)] public TSOTool[] Tools => mJob.GetTools(-1).Numbered().Select(a => new TSOTool(a.Item1,a.Item2)).ToArray();
 
 	public TSOSummary(Flux.TSOBatch job)
 		=> mJob = job;

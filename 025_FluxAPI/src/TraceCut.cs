@@ -63,8 +63,8 @@ namespace Flux.API
     // Link to pierce definition - part of the laser database.
     public EPierce Pierce
     {
-      get => Q4.Pierce;
-      set => Q4.Pierce = value;
+      get => (EPierce)Q4.Pierce;
+      set => Q4.Pierce = (Flux.EPierce)value;
     }
     public short PierceDwell
     {

@@ -596,7 +596,7 @@ namespace Flux.API {
                 int idx = mLeftMC ? i : (i + 2);
                 // The counter advances only for configured aids, so the first configured aid is
                 // "PST" and later ones "PST1", "PST2".
-                if (BendAidsDef[idx].Kind != BendAidDef.EKind.None) j++;
+                if (BendAidsDef[idx].Kind != BendAidDef.EKind.NIL) j++;
                 // Case 7579 16.06.16: "auto configure attached tool"
                 var bap = op.BAPos[idx];
                 if (bap.Enabled) { // VB 18.01.15
@@ -609,7 +609,7 @@ namespace Flux.API {
             int j2 = 4;
             for (int i = 0; i < mMC.BendAids.Length; i++) {
                 int k = mLeftMC ? i : i + 2;
-                if (BendAidsDef[k].Kind != BendAidDef.EKind.None) j2++;
+                if (BendAidsDef[k].Kind != BendAidDef.EKind.NIL) j2++;
                 BendAidPos bap = op.BAPos[k];
                 var name = "PST" + j2;
                 if (bap.Enabled) { // VB 18.01.15
@@ -668,7 +668,7 @@ namespace Flux.API {
                 foreach (BendOp op in mTech.Ops) {
                     using (new XBlock(D, "PhotoNote")) {
                         Text("PhotoID", $"bend{op.Index}");
-                        Attr("Image", "BinaryData", Convert.ToBase64String(op.GetImage(816, 528).Bitmap.ToPNG()));
+                        Attr("Image", "BinaryData", Convert.ToBase64String(op.GetImage(816, 528, 0, Color32.White, -60, -45, BendTech.EView.Default).Bitmap.ToPNG()));
                     }
                 }
             }
@@ -680,13 +680,13 @@ namespace Flux.API {
                 // a side effect.
                 if (!mPart.Model.Q.IsExtrudedF) return 0;
                 mPart.UnfoldTo2D(false);
-                Point2[] pts = mPart.Dwg.Q.Bendlines.First().Pts;
+                Flux.Point2[] pts = mPart.Dwg.Q.Bendlines.First().Pts;
                 double x = pts.First().AngleTo(pts.Last());
-                Pline ol = mPart.Dwg.Q.OuterPline;
+                Flux.Pline ol = mPart.Dwg.Q.OuterPline;
                 // The length is measured across the first bendline: a vertical line gives the
                 // outline width, a horizontal one its height, else the outline rotated to
                 // horizontal.
-                if (x.EQ(0.5.PI()) || x.EQ(-0.5.PI())) return ol.Bound.Width;
+                if (x.EQ(0.5 * Math.PI) || x.EQ(-0.5 * Math.PI)) return ol.Bound.Width;
                 if (x.EQ(0) || x.EQ(Math.PI)) return ol.Bound.Height;
                 return ol.Clone().Rotate(-x).Bound.Height;
             }
@@ -729,8 +729,8 @@ namespace Flux.API {
         #region Bend Aid props
         int IndexL => mLeftMC ? 0 : 2;
         int IndexR => mLeftMC ? 1 : 3;
-        bool HasBendAidLeft => BendAidsDef[IndexL].Kind != BendAidDef.EKind.None;
-        bool HasBendAidRight => BendAidsDef[IndexR].Kind != BendAidDef.EKind.None;
+        bool HasBendAidLeft => BendAidsDef[IndexL].Kind != BendAidDef.EKind.NIL;
+        bool HasBendAidRight => BendAidsDef[IndexR].Kind != BendAidDef.EKind.NIL;
         double LBALiftPos(BendOp op) => op.BAPos[IndexL].Z;
         double RBALiftPos(BendOp op) => op.BAPos[IndexR].Z;
         /// <summary>

@@ -46,7 +46,7 @@ namespace Flux
 		public static double BigFontSize => 18;
 		public static string MonoFont => "Consolas";
 
-		public enum EFont { Std, Small, Big, Mono, Regular = Std }
+		public enum EFont { Std, Small, Big, Mono, Header, SubHeader, Heading1, Title, TextTitle, BigBold, Dlg, Regular = Std }
 
 		/// <summary>
 		/// The index wraps modulo the table length, so any n is valid. With ten entries, n = 13

@@ -5,4 +5,6 @@ namespace Flux;
 public enum EBGVariant
 {
 	Default,
+	Duplex,
+	Triplex,
 }

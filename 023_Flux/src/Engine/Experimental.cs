@@ -43,6 +43,7 @@ public static class Experimental
 	public static bool BoostForms => Get(nameof(BoostForms));
 	public static bool CheckFoldOffCenter => Get(nameof(CheckFoldOffCenter));
 	public static bool DiffPartGap => Get(nameof(DiffPartGap));
+	public static bool DLCGraphics => Get(nameof(DLCGraphics));
 	public static bool FitArcOrLine => Get(nameof(FitArcOrLine));
 	/// <summary>The machine id of the flex cell (<c>FlexCellMC=id</c>); null when not set.</summary>
 	public static string FlexCellMC { get { Get(nameof(FlexCellMC)); return sIni.GetS(nameof(FlexCellMC), null); } }

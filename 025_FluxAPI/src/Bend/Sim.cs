@@ -43,7 +43,7 @@ namespace Flux.API.Bend {
     }
 
     static class BendOpPlbAddOn {
-        internal static double GetValdanoUncorrectedClampPoint(BendOp op)
+        internal static double GetValdanoUncorrectedClampPoint(this BendOp op)
             => op.Q.Tech.BMachine.OpenHeight-op.Q.Tech.Owner.Info.Thickness-op.Q.PunchHeight-op.Q.DieHeight;
 
         internal static double GetValdanoCorrectedClampPoint(this BendOp op)

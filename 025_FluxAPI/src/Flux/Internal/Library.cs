@@ -288,7 +288,7 @@ namespace Flux.API
 			// existing setting or an application or test host is never overridden.
 			if ( (flags & (ELib.FluxApp|ELib.FluxTest)) == 0 && !FX.IsApi && Environment.GetEnvironmentVariable("FLUXAPI_FLAVOR").IsBlank() )
 			{
-				var flavor = Flux.BA.DeveloperMC ? EFlavor.Normal : EFlavor.Flux;
+				var flavor = Flux.BA.DeveloperMC ? EFlavor.Dev : EFlavor.Flux;
 
 				if ( !datapath.IsBlank() )
 					Environment.SetEnvironmentVariable("FLUXSDK_DATA", datapath);
@@ -334,7 +334,7 @@ namespace Flux.API
 			// than throwing. "cell5k" and "trumpfb23" share one writer.
 			return post.ToLower() switch
 			{
-				"accurpress" => new AccurpressWriter(obj).Generate(),
+				"accurpress" => new AccurpressWriter(obj.Q).Generate(),
 				"telnevel" => new Telnevel(obj).Generate(),
 				"cell5k" => new BNCWriter(obj).Generate(),
 				"cincinnati" => new CincinnatiWriter(obj).Generate(),
@@ -365,13 +365,13 @@ namespace Flux.API
 		/// </summary>
 		private static string GetPrintable ( object data, int decimals )
 		{
-			if ( data is Size3 size3 )
+			if ( data is Flux.Size3 size3 )
 				return size3.ToS(decimals);
 			
-			if ( data is Size2 size2 )
+			if ( data is Flux.Size2 size2 )
 				return size2.ToS(decimals);
 			
-			if ( data is Margin2 margin2 )
+			if ( data is Flux.Margin2 margin2 )
 				return margin2.ToS(decimals);
 
 			return null;
