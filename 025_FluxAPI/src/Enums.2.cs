@@ -48,6 +48,7 @@ namespace Flux.API {
         SDK				        = 0x00_00_00_40,
 		MouseHook				= 0x00_00_00_80,
         Fennoza                  = 0x00_00_01_00,
+		Nest					= 0x00_00_02_00,
 	}
 	
 	public enum EOut : int

@@ -11,7 +11,7 @@ namespace System.Windows {
 	}
 	public class StartupEventArgs { }
 	public enum ShutdownMode { OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown }
-	public class Window { }
+	public class Window : Controls.ContentControl { }
 	public enum MessageBoxButton { OK, OKCancel, YesNoCancel = 3, YesNo }
 	public enum MessageBoxImage { None, Error = 16, Question = 32, Warning = 48, Information = 64 }
 	public enum MessageBoxResult { None, OK, Cancel, Yes = 6, No }
@@ -23,8 +23,19 @@ namespace System.Windows {
 }
 
 namespace System.Windows.Controls {
-	public class UserControl { }
+	public class ContentControl { public object Content { get; set; } }
+	public class UserControl : ContentControl { }
 	public class TextBlock { }
 	public class ProgressBar { }
 	public class Button { }
+	public class Label { }
+	public class Menu { }
+	public class MenuItem { }
+	public class StackPanel { }
+	public class TextBox { }
+}
+
+namespace System.Windows.Documents {
+	public class Hyperlink { }
+	public class Run { }
 }

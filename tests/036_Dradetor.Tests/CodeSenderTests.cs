@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using Tests.Common;
+using Xunit;
+
+namespace TS247PoC.Tests
+{
+	public class CodeSenderTests
+	{
+		const string Exe = "TS247PoC.Cmd.CS.exe";
+
+		static string TempDir()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "ts247poc-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		// A job of one program P1 (layout and report in <dir>/src/P1) whose nest request asks for a TruLaser 3030
+		// at 2 mm with two strategies, as the Dradetor desktop writes it.
+		static string WriteJob(string dir)
+		{
+			Directory.CreateDirectory(Path.Combine(dir, "src", "P1"));
+			File.WriteAllText(Path.Combine(dir, "src", "P1", "P1.fxlyt"), "layout");
+			File.WriteAllText(Path.Combine(dir, "src", "P1", "P1.html"), "<html/>");
+			var json = Path.Combine(dir, "req1.json");
+			File.WriteAllText(json, "{ \"Id\": \"REQ-1\", \"Machines\": { \"MachineConfigurations\": [ " +
+				"{ \"Machine\": \"TruLaser 3030\", \"Thickness\": \"2\", \"Strategies\": [ \"Fast\", \"Quality/Fine\" ] } ] } }");
+			var ini = Path.Combine(dir, "CodeSend-7.ini");
+			File.WriteAllLines(ini, new[] {
+				"[Header]", "DradetorDataDir=" + Path.Combine(dir, "data"), "OutputDir=" + Path.Combine(dir, "out"),
+				"ProgramCount=1", "NCExt=lst", "Path=" + Path.Combine(dir, "src"), "ReportExt=html", "PkgName=Pkg_1",
+				"[Program1]", "Name=P1", "JobNumber=1", "JobCount=1", "Job1Src=" + json, "BendMaterial=St37" });
+			return ini;
+		}
+
+		// The engine starts in its Engine flavor and finds no installed TruLaser machine (no Flux machine
+		// definitions are installed here): the package folders are made, and no NC is written.
+		[Fact]
+		public void CodeSend_WithoutTruLaserMachine_MakesThePackageFoldersOnly()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+
+			var (code, _, _) = ExeRunner.Run(Exe, new[] { "CodeSend", "-NCOut=x", ini });
+
+			Assert.Equal(0, code);
+			Assert.True(Directory.Exists(Path.Combine(dir, "out", "Pkg_1", "Nests")));
+			Assert.True(Directory.Exists(Path.Combine(dir, "data", "Apps", "TS247PoC", "Local")));
+			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "out"), "*", SearchOption.AllDirectories));
+		}
+
+		[Fact]
+		public void CodeSend_OutputPathOptionReplacesOutputDir()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			var other = Path.Combine(dir, "elsewhere");
+
+			Assert.Equal(0, ExeRunner.Run(Exe, new[] { "CodeSend", "-OutputPath=" + other, ini }).ExitCode);
+
+			Assert.True(Directory.Exists(Path.Combine(other, "Pkg_1", "Nests")));
+			Assert.False(Directory.Exists(Path.Combine(dir, "out")));
+		}
+
+		[Fact]
+		public void DeleteOutputs_RemovesTheProgramsFilesAndTheEmptyPackage()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			var pkg = Path.Combine(dir, "out", "Pkg_1");
+			var strategy = Path.Combine(pkg, "TruLaser 3030", "Quality Fine");
+			Directory.CreateDirectory(Path.Combine(pkg, "Nests"));
+			Directory.CreateDirectory(strategy);
+			File.WriteAllText(Path.Combine(pkg, "Nests", "P1.fxlyt"), "");
+			File.WriteAllText(Path.Combine(pkg, "P1.html"), "");
+			File.WriteAllText(Path.Combine(strategy, "P1.lst"), "");
+
+			Assert.Equal(0, ExeRunner.Run(Exe, new[] { "DeleteOutputs", ini }).ExitCode);
+
+			Assert.False(Directory.Exists(pkg));
+		}
+
+		// Another program's file stays, and so does the package folder holding it.
+		[Fact]
+		public void DeleteOutputs_KeepsThePackageWhileOtherFilesRemain()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			var pkg = Path.Combine(dir, "out", "Pkg_1");
+			Directory.CreateDirectory(Path.Combine(pkg, "Nests"));
+			File.WriteAllText(Path.Combine(pkg, "Nests", "P1.fxlyt"), "");
+			File.WriteAllText(Path.Combine(pkg, "Nests", "P10.fxlyt"), "");
+
+			Assert.Equal(0, ExeRunner.Run(Exe, new[] { "DeleteOutputs", ini }).ExitCode);
+
+			Assert.Equal(new[] { "P10.fxlyt" }, Directory.GetFiles(pkg, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+		}
+
+		[Fact]
+		public void Version_PrintsVersionAndCuttingKind()
+		{
+			var (code, output, _) = ExeRunner.Run(Exe, new[] { "Version" });
+			Assert.Equal(0, code);
+			Assert.Equal(new[] { "1", "CodeSend=Cutting" }, output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+		}
+
+		// Exit codes are the standard CmdCode values the desktop reads.
+		[Fact]
+		public void WrongCalls_GiveTheirExitCodes()
+		{
+			var missing = Path.Combine(TempDir(), "missing.ini");
+			Assert.Equal(3, ExeRunner.Run(Exe, new string[0]).ExitCode);              // UnsupportedCommand
+			Assert.Equal(3, ExeRunner.Run(Exe, new[] { "codesend", "x" }).ExitCode);   // op names are case-sensitive
+			Assert.Equal(3, ExeRunner.Run(Exe, new[] { "CodeSend" }).ExitCode);        // no job INI
+			Assert.Equal(1, ExeRunner.Run(Exe, new[] { "CodeSend", missing }).ExitCode); // FileDoesNotExist
+		}
+
+		// A nest request may give numbers as strings; both forms bind to the machine configuration.
+		[Fact]
+		public void NestRequest_ReadsThicknessGivenAsText()
+		{
+			var req = ALNOLIO.Schema.Ext.ParseJson<ALNOLIO.Schema.NestRequest>(
+				"{ \"Machines\": { \"MachineConfigurations\": [ { \"Machine\": \"M\", \"Thickness\": \"2.5\", \"Strategies\": [\"A/B\"] }, { \"Machine\": \"N\", \"Thickness\": 3 } ] } }");
+			Assert.Equal(new[] { 2.5, 3.0 }, req.Machines.MachineConfigurations.Select(m => m.Thickness));
+			Assert.Equal("A/B", req.Machines.MachineConfigurations[0].Strategies.Single());
+		}
+	}
+}
