@@ -18,7 +18,8 @@ namespace Flux
         internal int mUID;
         internal Bound2 SecBound = Bound2.Empty;
         Layout? mLayout;
-        BitmapSource? _thumbnail;
+        // Held as object so the class also loads where no imaging library is present (Mono).
+        object? _thumbnail;
         Bound2 _sheetRect = Bound2.Zero;
         Bound2 _payloadBound = Bound2.Zero;
         NestJob.WorkNotes? mNotes;
@@ -266,7 +267,7 @@ namespace Flux
                     // Rendered at one pixel per 8 drawing units of the inflated bound.
                     _thumbnail = Lux.RenderToFigure(new Scene(new LayoutVM(Layout, true, true), bound) { BgrdColor = Color32.Transparent }, new NPoint2((int)(bound.Width / 8), (int)(bound.Height / 8))).Bitmap;
                 }
-                return _thumbnail;
+                return (BitmapSource)_thumbnail;
             }
         }
 

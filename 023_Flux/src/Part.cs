@@ -1744,11 +1744,7 @@ namespace Flux
 					zip.AddEntry("Summary", Encoding.UTF8.GetBytes(text.ToString()));
 				}
 				if ((flags & ESaveFX.NoThumbnail) == 0)
-				{
-					// writing the thumbnail last might look a little better at first glance, but would lose the thumbnail in a crash
-					if (MakeThumbnail(Geo.P2N(512, 512),Color32.Transparent) is { } fig)
-						zip.AddEntry("Thumbnail", fig.Bitmap.Resize(256, 256).ToPNG());
-				}
+					AddThumbnail(zip);
 				if ((flags & ESaveFX.MMF) != 0 && Dwg != null)
 				{
 					MemoryStream ms = new MemoryStream();
@@ -1792,6 +1788,13 @@ namespace Flux
 			}
 			IsDirty = false;
 			Hub.TriggerExternal?.Invoke(this, PartSaved);
+		}
+		/// <summary>Kept apart from SaveFX so that a save without thumbnail needs no imaging library.</summary>
+		void AddThumbnail(ZipArchive zip)
+		{
+			// writing the thumbnail last might look a little better at first glance, but would lose the thumbnail in a crash
+			if (MakeThumbnail(Geo.P2N(512, 512),Color32.Transparent) is { } fig)
+				zip.AddEntry("Thumbnail", fig.Bitmap.Resize(256, 256).ToPNG());
 		}
 		private void SaveSummary(TextWriter tw)
 		{

@@ -37,9 +37,8 @@ namespace Flux
             throw new IOException("Stream " + name + " does not contain a Flux object");
 
           byte[] bytes = new byte[stm.ReadInt32()];
-          // A single Read may return fewer bytes than requested, and the return value is not
-          // checked.
-          stm.Read(bytes, 0, bytes.Length);
+          // A compressed entry hands out its bytes in pieces, so reading goes on until all are in.
+          stm.ReadExactly(bytes, 0, bytes.Length);
           ByteStm byts = new ByteStm(bytes);
 
           AuReader aur = new AuReader(byts);
