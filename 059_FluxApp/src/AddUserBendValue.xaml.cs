@@ -79,8 +79,8 @@ namespace Flux.App {
 			Validate();
 		}
 
-		internal static void Run(TBSDatum datum, TBSScenario scenario, Action<TBSDatum> adder, int caption, double[] usedAngle = null, IEnumerable<TBS.EHemMethod> hemMethods = null) {
-			var dlg = new AddUserBendValue(datum, scenario, adder, caption, usedAngle, hemMethods);
+		internal static void Run(TBSDatum datum, TBSScenario scenario, Action<TBSDatum> adder, int title, double[] used = null, IEnumerable<TBS.EHemMethod> hemMethod = null) {
+			var dlg = new AddUserBendValue(datum, scenario, adder, title, used, hemMethod);
 			BA.RunDialog(dlg);
 		}
 

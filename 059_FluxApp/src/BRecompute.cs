@@ -1,6 +1,10 @@
 namespace Flux.App;
 
-using Sheaf;
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using static Flux.Sheaf;
 
 public partial class BRecomputeDlg:Window
 {

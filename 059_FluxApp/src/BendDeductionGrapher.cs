@@ -5,6 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using static Flux.FX;
+using static Flux.Geo;
+using static Flux.BA;
 using Flux;
 
 namespace Flux.App;

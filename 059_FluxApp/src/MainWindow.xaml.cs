@@ -776,6 +776,10 @@ namespace Flux.App
                 e.Handled = true;
         }
 
+        // ISheafEditFilter defaults (moved here from the interface)
+        public string GetName(SH sh) { return null; }
+        public bool GetRange(SH sh, ref double min, ref double max) { return false; }
+
         public Sheaf.EState GetState(SH sh, string path)
         {
             switch (sh)

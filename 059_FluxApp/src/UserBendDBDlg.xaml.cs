@@ -6,7 +6,7 @@ using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Flux.API;
-using static Flux.API.TBS;
+using static Flux.TBS;
 using System.IO;
 using System.Windows.Data;
 

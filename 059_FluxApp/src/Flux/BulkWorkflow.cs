@@ -32,8 +32,8 @@ public sealed class BulkWorkflow : INotifyPropChanged
     }
 
 #region Public
-    private readonly ConcurrentDictionary<PartEditor, ModelC.Figure> mThumbnails = new();
-    public ModelC.Figure? GetThumbnail(PartEditor pe) => mThumbnails.TryGetValue(pe, out var dwg) ? dwg : null;
+    private readonly ConcurrentDictionary<PartEditor, Figure> mThumbnails = new();
+    public Figure? GetThumbnail(PartEditor pe) => mThumbnails.TryGetValue(pe, out var dwg) ? dwg : null;
 
     public void Apply(Part refpart, EWFHistory flags)
     {

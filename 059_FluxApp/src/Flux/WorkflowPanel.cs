@@ -61,7 +61,7 @@ namespace Flux
             Width  = 550;
             Height = 650;
 
-            double obstacle = UI.AvoidRectBottom;          
+            double obstacle = UI.UI.AvoidRectBottom;          
             if (obstacle > 100 && obstacle < 300)
                    Top = obstacle + 20; // tweak  
 
@@ -81,7 +81,7 @@ namespace Flux
             mOtherEditors.Remove(pe);
             
             var titleband = new DockPanel();
-            var closebtn  = UI.Icon("cancel").SetMargin(0,6,6,0).Set(VerticalAlignment.Top).SetTooltip(1);
+            var closebtn  = UI.UI.Icon("cancel").SetMargin(0,6,6,0).Set(VerticalAlignment.Top).SetTooltip(1);
                 closebtn.MouseDown += (s,e) => Close();
                 closebtn.Name = "cCloseBtn";
             titleband.Add(closebtn, Dock.Right);
@@ -105,7 +105,7 @@ namespace Flux
                 if (!Permit.Viewer)
                     titleband.Add(mRepeatBtn, Dock.Right);
                 mRepeatBtn.MouseDown += (s,e) => DoBulkWorkflow();
-            var hdr = UI.MakeTextBlock(MiscExtensions.XL(62),Theme.EFont.Heading1);
+            var hdr = UI.UI.MakeTextBlock(MiscExtensions.XL(62),Theme.EFont.Heading1);
                 hdr.Padding = Geo.Thk(16, 12, 16, 12);
                 titleband.Children.Add(hdr);
             panel.Add(titleband, Dock.Top);
@@ -122,10 +122,17 @@ namespace Flux
             Refresh();
         }
 
+        // Holding Shift dims the panel to show the part behind it; OnKeyUp restores it.
+        void OnKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key == Key.LeftShift || e.Key == Key.RightShift)
+                UI.UI.AnimateProps(this, 0.2, null, Window.OpacityProperty, 0.25);
+        }
+
         void OnKeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.LeftShift || e.Key == Key.RightShift)
-                UI.AnimateProps(this, 0.2, null, Window.OpacityProperty, 1.0);
+                UI.UI.AnimateProps(this, 0.2, null, Window.OpacityProperty, 1.0);
         }
 
         WFNode mRoot;
@@ -458,7 +465,7 @@ namespace Flux
             // one other open part editor, and the batch permit.
             EnableRepeat = mNeedsOutputs && mOtherEditors.Count > 0 && Permit.Batch;
             
-            var sz = UI.MeasureCanvas(mCanvas);
+            var sz = UI.UI.MeasureCanvas(mCanvas);
             mCanvas.Width  = sz.Width;
             mCanvas.Height = sz.Height;
             // The pending flag is cleared only at the end. If the rebuild throws, later Refresh
@@ -534,7 +541,7 @@ namespace Flux
                     var f = Part.FoldTech.Outputs.FirstOrDefault(a => a.Kind == ProgOutput.EKind.CodeXML);
                     // Holding Ctrl on a developer machine writes a readable dump of the fold code
                     // to a fixed scratch file and opens that file instead of the output.
-                    if (BA.DeveloperMC && UI.CtrlPressed && f != null)
+                    if (BA.DeveloperMC && UI.UI.CtrlPressed && f != null)
                     {
                         var codedoc = XDocument.Load(f.OutputFile);
                         using (var wtr = new StreamWriter("u:\\bin\\tmp_fold.txt")) // CodeXML => UniversalCode
@@ -606,7 +613,7 @@ namespace Flux
                 return;
 
             var oldMC = BMachine;
-            var newMC = UI.PickMC(BMachine) as BendMachine;
+            var newMC = UI.UI.PickMC(BMachine) as BendMachine;
             
             if (newMC != oldMC)
             {
@@ -631,7 +638,7 @@ namespace Flux
         void DoChangeCutMC()
         {
             var oldMC = CutMachine;
-            var newMC = UI.PickMC(CutMachine) as CutMachine;
+            var newMC = UI.UI.PickMC(CutMachine) as CutMachine;
             if (newMC != oldMC)
             {
                 if (Part.CutTech != null)
@@ -667,7 +674,7 @@ namespace Flux
         void DoChangeFoldMC()
         {
             var oldMC = FMachine;
-            var newMC = UI.PickMC(FMachine);
+            var newMC = UI.UI.PickMC(FMachine);
             if (newMC != oldMC)
             {
                 if (Part.FoldTech != null)
@@ -761,7 +768,7 @@ namespace Flux
                 if (tech.ErrorCount==0 || MsgBox.Display(MsgBox.EStyle.YesNoWarn, MiscExtensions.XL(622), MiscExtensions.XL(623)) == MsgBox.EResult.Yes)
                 { 
                     if (Part.Info.BoostResp.IsBlank())
-                        tech.GenAllOutputs(UI.AskBeforeOverwrite);
+                        tech.GenAllOutputs(UI.UI.AskBeforeOverwrite);
                     else
                     {
                         Part.SaveFX(Part.Info.FileName, ESaveFX.KeepHistory);
@@ -831,7 +838,7 @@ namespace Flux
             {
                 // Ctrl-click on a missing bend tech opens the machine picker instead of creating
                 // the tech, except in a boost session.
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     if (!FX.BoostSession)
                         DoAction4(EWF.AuxChangeBendMachine, false);
@@ -868,7 +875,7 @@ namespace Flux
             {
                 // Ctrl-click on an existing bend tech deletes it together with its memo, after
                 // confirmation. A plain click opens its settings.
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     if (FX.BoostSession)
                         return;
@@ -900,7 +907,7 @@ namespace Flux
         {
             if (Part.FoldTech == null)
             {
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                     DoAction4(EWF.AuxChangeFoldMachine, false);
 
                 else
@@ -922,7 +929,7 @@ namespace Flux
             }
             else
             {
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     using (new Blurrer(this, 5))
                     {
@@ -961,7 +968,7 @@ namespace Flux
         {
             if (Part.CutTech == null)
             {
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     if (!FX.BoostSession)
                         DoAction4(EWF.AuxChangeCutMachine, false);
@@ -973,7 +980,7 @@ namespace Flux
             else
             {
                 var mc = Part.CutTech.Config.Machine;
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     using (new Blurrer(this, 5))
                     {
@@ -1017,7 +1024,7 @@ namespace Flux
                     FX.Out(EOut.Warn, 6062);
                     return;
                 }
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     using (new Blurrer(this, 5))
                     {
@@ -1032,14 +1039,14 @@ namespace Flux
 
                 // Holding Shift changes how the layout is built; the flag is passed straight to
                 // the Layout constructor.
-                Part.Layout = new Layout(Part, UI.ShiftPressed);
+                Part.Layout = new Layout(Part, UI.UI.ShiftPressed);
                 SetSkin(EPartView.Layout);
                 Undo.Mark(MiscExtensions.XL(6483), EPartView.Layout);
                 Refresh();
             }
             else
             {
-                if (UI.CtrlPressed)
+                if (UI.UI.CtrlPressed)
                 {
                     using (new Blurrer(this, 5))
                     { 
@@ -1100,6 +1107,19 @@ namespace Flux
                 SetSkin(EPartView.TripJob);
         }
 
+        // The inverse of DoUnfold: folds the drawing into a 3D model when the part has none.
+        void DoFoldTo3D()
+        {
+            if (Part.Model == null)
+            {
+                var res = Part.DoFoldTo3D();
+                if (res.IsBad())
+                    MsgBox.Display(MsgBox.EStyle.OK, MiscExtensions.XL(155), res.XL(), null);
+            }
+            if (Part.Model != null)
+                SetSkin(EPartView.Folded);
+        }
+
         void DoUnfold()
         {
             if (Part.Dwg == null)
@@ -1134,13 +1154,13 @@ namespace Flux
                    Width = 32, Height = 32,
                    ClipToBounds = false, 
                 };
-                Image img = UI.GetUIIcon(name, 32, UI.EIconStyle.InverseSubtle).ToImage();
+                Image img = UI.UI.GetUIIcon(name, 32, UI.UI.EIconStyle.InverseSubtle).ToImage();
                 img.Effect  = new BlurEffect { Radius = Theme.IconGlowRadius };
                 canvas.Children.Add(img);
-                canvas.Children.Add(UI.GetUIIcon(name, 32, UI.EIconStyle.Normal).ToImage());
+                canvas.Children.Add(UI.UI.GetUIIcon(name, 32, UI.UI.EIconStyle.Normal).ToImage());
                 return canvas;
             }
-            var src = UI.GetUIIcon(name, 32, disabled ? UI.EIconStyle.Annotated : UI.EIconStyle.Normal);
+            var src = UI.UI.GetUIIcon(name, 32, disabled ? UI.UI.EIconStyle.Annotated : UI.UI.EIconStyle.Normal);
             return src.ToImage().SetMargin(0,2,0,2);
         }
 
@@ -1162,7 +1182,7 @@ namespace Flux
 
         static TextBlock MakeTextBlock(string text)
         {
-            var res = UI.MakeTextBlock(text);
+            var res = UI.UI.MakeTextBlock(text);
                 res.Foreground = Theme.TabBgrd.ToBrush();
                 res.VerticalAlignment = VerticalAlignment.Center;
                 res.MaxWidth = 110;
@@ -1171,7 +1191,7 @@ namespace Flux
 
         static Image MakeTinyImage(WFNode.AuxAction act, int margin)
         {
-            var res = UI.Icon(act.Icon).SetTooltip(act.ToolTip).SetMargin(margin,0,0,0);
+            var res = UI.UI.Icon(act.Icon).SetTooltip(act.ToolTip).SetMargin(margin,0,0,0);
             // The Tag is what DoAction uses to tell an aux action from a main node button.
             res.Tag = act;
             return res;
