@@ -52,7 +52,7 @@ namespace Dradetor
                 // advance x.
                 if (i % 2 == 0)
                 {
-                    Data.Add(Pline.MakeRectangle(new Bound2(new Point2(x, 0), new Point2(x + width, Height))));
+                    Data.Add(Pline.MakeRectangle(new Flux.API.Bound2(new Point2(x, 0), new Point2(x + width, Height))));
                 }
                 x += width;
             }

@@ -753,6 +753,12 @@ namespace Dradetor
             Dradetor.ResetSync();
         }
 
+        /// <summary>The files of this configuration: (full path, key under the data folder, timestamp).</summary>
+        internal IEnumerable<(string, string, int)> Files => GetFiles();
+
+        /// <summary>The files of the Dradetor configuration.</summary>
+        internal static IEnumerable<(string, string, int)> DradetorFiles => Dradetor.Files;
+
         private static Config Dradetor
         {
             get { return sConfig ?? (sConfig = new Config("/Etc/Config/Dradetor", PX.DataDir)); }

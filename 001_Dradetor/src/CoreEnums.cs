@@ -327,6 +327,10 @@ public enum EQueue {
     Overshoot,
     SheetMissing,
     Total,
+    BadSheet = SheetMissing, Cold = 15, Default = 16, Done = 17, Err = Error, External = 18,
+    InBendQ = InBendQueue, InCutQ = 19, InMiscQ = InMiscQueue, NestError = 20, Nesting = InNestQueue, Otray = 21,
+    Parts = 22, Planned = Ready, PrevNext = 23, Run = 24, RunDim = 25, RunDimmer = 26, Slow = 27, Trash = 28,
+    VSlow = 29, Wait = 30, Warm = 31, Wrn = 32,
 }
 
 /// <summary>
@@ -521,6 +525,7 @@ public enum EFlag {
     CutSuppressed = 0x08,
     ImportFXNext = 0x10,
     EnableTwinlineNesting = 0x20,
+    IsTwinline = 0x40,
 }
 
 /// <summary>

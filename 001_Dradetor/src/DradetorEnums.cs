@@ -13,14 +13,15 @@ namespace Dradetor
         D180 = 180,         // mirrorable
         D180Offset = 181,   // not mirrorable
         D360 = 360,
-        D360Offset = 361
+        D360Offset = 361,
+        Any = Free,
     }
 
     /// <summary>
     /// Function selector. Group flags together in the same enum to allow list split.
     /// </summary>
     [Flags]
-    public enum ESelect
+    public enum ESelect : long
     {
         /// <summary>
         /// Nil is zero, so it is the default argument meaning no selector flags are set.
@@ -73,6 +74,25 @@ namespace Dradetor
         /// </summary>
         SimilarToolings = 0x00000803,  // machine, state, error code,
         None = Nil,
+        Bends = SameBendCount, BySameCustomer = SameCustomer, BySameJobItemCustomer = SameJobItemCustomer,
+        BySameOrderID = 1L<<30, BySameState = SameState, BySideCount = 1L<<31, BySize = 1L<<32,
+        Customer = SameCustomer, Doc = 1L<<33, DueDate = SameJobItemDueDate, Edited = 1L<<34,
+        ErrorCode = SameErrorCode, Grain = SamePartGrain, HasFoil = 1L<<35, JobCustomer = SameJobItemCustomer,
+        JobID = SameJobID, JobItemDueDate = SameJobItemDueDate, JobItemPriority = SameJobItemPriority,
+        JobPart = SameJobPart, JobRef = SameJobItemRef, LTTPage = SameLayoutLTTPage, Layout = 1L<<36,
+        LayoutDirty = 1L<<37, LayoutGrain = SameLayoutGrain, LayoutHasTwinline = 1L<<38,
+        LayoutLTTPage = SameLayoutLTTPage, LayoutPart = SameLayoutPart, LayoutRemnantState = SameRemnantState,
+        Machine = SameMachine, MachineNot = 1L<<39, ManualFix = 1L<<40, Material = SameMaterial,
+        OutOfDateLayouts = OutOfDate, Part = 1L<<41, PartBendCount = SameBendCount, PartCanTwinline = 1L<<42,
+        PartCustomer = SamePartCustomer, PartGrain = SamePartGrain, PartJob = SameJobPart,
+        PartJobCustomer = SameJobItemCustomer, PartJobRef = SameJobItemRef, PartMaterial = SameMaterial,
+        PartMaterial2 = 1L<<43, PartState = SameState, PartUserEdited = SamePartUserEdited, Phase = 1L<<44,
+        Priority = SameLayoutPriority, RM = SameJobItemRM, RMNot = 1L<<45, RawMaterial = SameJobItemRM,
+        Remnant = 1L<<46, SameDueDate = SameJobItemDueDate, SameJobRef = SameJobItemRef,
+        SamePriority = SameJobItemPriority, Sheet = SameLayoutSheet, State = SameState, StateNot = 1L<<47,
+        ThisParent = 1L<<48, Toggle = 1L<<49, ToolingError = SameErrorCode, ToolingStatus = 1L<<50,
+        ToolingStatus2 = 1L<<51, ToolingUserEdited = SameToolingUserEdited, Twinline = TwinlineLayouts,
+        Twinlined = SamePartTwinlined, WithGrain = 1L<<52,
     };
 
     /// <summary>
@@ -81,5 +101,6 @@ namespace Dradetor
     /// </summary>
     public enum SortOrder { Desc = -1, None = 0, Asc = +1 }
 
-    public enum EUserOp { Login, NewUser, EditUser, ChangePassword }
+    public enum EUserOp { Login, NewUser, EditUser, ChangePassword, ShowInformation,
+        LOGIN = Login, NEW = NewUser, EDIT = EditUser, CHPASSWD = ChangePassword, Add = NewUser, Modify = EditUser, Password = ChangePassword }
 }

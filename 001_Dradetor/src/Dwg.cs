@@ -12,7 +12,6 @@ using System.Linq.Expressions;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using ComponentPoint = Flux.API.ComponentPoint;
 using Geo = Dradetor.Geo;
 
 namespace Dradetor

@@ -31,5 +31,6 @@ namespace Dradetor
         SchemaIsNewer,
         DevLockMissing,
         DataSourceMissing,
+        Initial_Payment_Required = 21, Metacam_Settings_Wrong = MCAMConfigError,
     };
 }

@@ -193,7 +193,7 @@ namespace Dradetor
                             try
                             {
                                 var firstMat = mat0;
-                                var shapecol = new Color32(Color32.DarkRed.R, Color32.DarkRed.G, Color32.DarkRed.B);
+                                var shapecol = new Flux.API.Color32(Color32.DarkRed.R, Color32.DarkRed.G, Color32.DarkRed.B);
                                 var appLayer = spl.Item1.RetainLyrs;
                                 for (var i = 0; i < matches.Count; i++)
                                 {

@@ -29,6 +29,7 @@ namespace Dradetor
         /// </summary>
         AnimationImage = Animation + Image,
         AnimationFigure = Animation + Figure,
+        Animate = Animation, Final = LastFrame, Thumb = SmallerSize,
     }
 
 
@@ -60,6 +61,7 @@ namespace Dradetor
         Orders = 26,
         FlatParts = 99999,
         Turrets = 100000,
+        DesignFiles = 0, Job = Jobs, JobFiles = Jobs, FlatFile = FlatParts, Turret = Turrets, AssignCAD, LaserShapes, TXT = 0x200000, CSV = 0x400000,
     }
 
     /// <summary>
@@ -116,6 +118,13 @@ namespace Dradetor
         HeatNumber,
         CSVOut,
         ErrorCode,
+        AnyString = 48, Auto = 49, Bound = 50, Checkmark = 51, Clamp = 52, DateTime = 53, Dropdown = 54, Due = 55,
+        EditableAC = 56, EditableDate = 57, EditableText = 58, ExeFile = 59, Fault = 60, Highlight = 0x10000,
+        Highlighted = 0x20000, InputFile = 63, Integer = 64, Level = 65, Margin2 = 66, Misc = 67, MiscField = 68,
+        Model = 69, Name = 70, NestDur = 71, Nip_Speed = 72, Number = 73, NumberList = 74, OutputFile = 75,
+        Panel = 76, Pick = 77, Picklist = 78, PrinterItemW = 79, Quantity = 80, RunTime = 81, Scope = 82, Size = 83,
+        Slope = 84, StockItem = 85, String = 86, Toggle = 87, Tool = 88, Unassigned = 89, W_per_m = 90, flat = 91,
+        obj = 92,
     }
 
     /// <summary>
@@ -129,6 +138,7 @@ namespace Dradetor
         Irregular = 2,
         Layout = 4,
         CutSheet = 9,
+        Wizard = 16,
     }
 
     public enum EStreamTactic : int
@@ -176,6 +186,7 @@ namespace Dradetor
         Cuts = Laser | Punch | Waterjet | Plasma,
         Bends = Fold | Bend,
         NC3 = Bend,
+        Abw = Bend, Bending = Bend, Folding = Fold, Hydraulic = Bend, SST = 512, _Undefined = None,
     }
 
     /// <summary>
@@ -189,6 +200,7 @@ namespace Dradetor
         NoDeleteToolingOutputs = 0x0002,
         PartnameResolved = 0x0004,
         NoDBSave = 0x0008,
+        CutPartOnScrap = 0x0010,
     }
 
     public enum ETreatment : int

@@ -336,7 +336,7 @@ namespace Dradetor
 				var dirty = false;
 
 				if (IsDirty("Forming"))
-					Garnish.Flush();
+					Flux.API.Garnish.Flush();
 
 				HashSet<Guid> syms = new HashSet<Guid>();
 				var lfeed = GetConfig().ToArray();
@@ -380,7 +380,7 @@ namespace Dradetor
 						var isComp = ext == ".comp" || ext == ".form";
 						var isNew = false;
 						byte[] thumb = null;
-						Garnish garn = null;
+						Flux.API.Garnish garn = null;
 						if (doc is null)
 						{
 							var (fx, rf) = DBPath.GetNameAndParent(rem);
@@ -395,7 +395,7 @@ namespace Dradetor
 
 						if (isComp)
 						{
-							garn = Garnish.All.FirstOrDefault(x => System.IO.Path.GetFileName(x.Filename) == doc.Name);
+							garn = Flux.API.Garnish.All.FirstOrDefault(x => System.IO.Path.GetFileName(x.Filename) == doc.Name);
 							if (garn is not null && doc.UID != garn.GUID)
 							{
 								doc.UID = garn.GUID;
@@ -426,8 +426,8 @@ namespace Dradetor
 						{
 							try
 							{
-								if (garn is null && doc.ID > (I)0)
-									garn = Garnish.All.FirstOrDefault(x => x.GUID == doc.UID);
+								if (garn is null && doc.ID > (Id)0)
+									garn = Flux.API.Garnish.All.FirstOrDefault(x => x.GUID == doc.UID);
 								if (garn is not null)
 								{
 									if (ext == ".form" && garn.IsIdentified && !garn.Layer.IsBlank())
@@ -550,7 +550,7 @@ namespace Dradetor
 					// GL counts as present unless the version string starts with a digit below
 					// '3'. A blank or non-numeric string, or a throw, leaves it true, and the
 					// result is cached for the process.
-					var glv = GL.GetVersion();
+					var glv = Flux.OpenGL.GL.GetString(Flux.OpenGL.EStringName.Version);
 					if (!glv.IsBlank() && char.IsNumber(glv[0]))
 						mHasGL = glv[0] >= '3';
 				}
@@ -996,9 +996,9 @@ namespace Dradetor
                 return null;
 		}
 
-		public static byte[] MakeThumbnail(this Part P) => P.MakeThumbnail(PX.StdThumbSize, Color32.Transparent);
+		public static byte[] MakeThumbnail(this Flux.API.Part P) => P.MakeThumbnail(PX.StdThumbSize, Color32.Transparent);
 
-		public static byte[] MakeThumbnail(this Part P, Size2 size, Color32 bgrd, bool iFlat = false)
+		public static byte[] MakeThumbnail(this Flux.API.Part P, Size2 size, Color32 bgrd, bool iFlat = false)
 		{
 			if (P is null)
 				return null;
@@ -1055,10 +1055,10 @@ namespace Dradetor
 				return null;
 			try
 			{
-                Part part = null;
+                Flux.API.Part part = null;
                 if (file.IsFluxFile())
                     using (var str = PX.OpenRead(file))
-                        part = Part.LoadFX(str);
+                        part = Flux.API.Part.LoadFX(str);
                 else
                     part = FX.OpenPart(file);
 
@@ -1079,7 +1079,7 @@ namespace Dradetor
             return null;
 		}
 
-		public static byte[] MakeDwgThumbnail(this Part part, NPoint2 nsize, Color32 bg, bool usemmf)
+		public static byte[] MakeDwgThumbnail(this Flux.API.Part part, NPoint2 nsize, Color32 bg, bool usemmf)
 		{
 			// A part with no flat drawing yields null; the callers that need one try UnfoldTo2D
 			// first.
@@ -1108,7 +1108,7 @@ namespace Dradetor
 		/// <param name="angle"></param>
 		/// <param name="size"></param>
 		/// <returns></returns>
-		public static byte[] LoadThumbnail(this Garnish G, double angle, int size)
+		public static byte[] LoadThumbnail(this Flux.API.Garnish G, double angle, int size)
 		{
 			// Grab existing image
 			byte[] ans = null;
@@ -1144,7 +1144,7 @@ namespace Dradetor
 			return ans;
 		}
 
-		public static byte[] MakeThumbnail(this Garnish G, double angle, int size)
+		public static byte[] MakeThumbnail(this Flux.API.Garnish G, double angle, int size)
 		{
 			var fig = G.GetThumbnail(angle, size);
 
@@ -1226,13 +1226,13 @@ namespace Dradetor
 
 		public static void SyncUnit(ImportSettings set = null)
 		{
-			Flux.API.EUnit u = PX.Unit;
+			Flux.API.EUnit u = (Flux.API.EUnit)PX.Unit;
 			if (Flux.API.Settings.Unit != u)
 				Flux.API.Settings.Unit = u;
 			SetFXDefaultUnit(PX.Unit);
 			if (set != null)
 			{
-				var d = set.DXFUnit;
+				var d = (Flux.API.EUnit)set.DXFUnit;
 				if (d != Flux.API.Settings.DXFUnit)
 					Flux.API.Settings.DXFUnit = d;
 			}

@@ -27,7 +27,8 @@ namespace Dradetor
       /// <summary>Array of arrays of NPoint2</summary>
       PlineArrayCurl,
       /// <summary> 1bpp mono bitmap, horizontal line order is bottom to top</summary>
-      PixelMono
+      PixelMono,
+      BGRA = PixelRGBA, Gray = PixelMono,
     }
 
     /// <summary>

@@ -189,6 +189,8 @@ namespace Dradetor
           // write a local color table.
           ImageDescriptor[9]|=0x80;
         }
+        else
+          ImageDescriptor[9]&=0x7F; // no local table follows: the frame uses the fixed (global) one
 
         ReadImageData();
       }

@@ -315,7 +315,7 @@ namespace Dradetor
                         if (!L.LTTPage.IsBlank())
                             H3(L.LTTPage);
                         var s = L.GetSheetSize();
-                        if (L.Grain != ERotation.Auto)
+                        if (L.Grain != EGrain.None)
                             s += " (" + L.Grain.XL() + ")";
                         H3(s);
                         H3(((double)L.RunTime).ToS(ESemantics.Duration));
@@ -475,7 +475,7 @@ namespace Dradetor
                                 }
                                 else
                                     KV(Str.Quantity, part.Qty.ToString() ?? "");
-                                if (part.Item.Grain != ERotation.Auto)
+                                if (part.Item.Grain != Flux.EGrain.None)
                                     KV(Str.Grain, part.Item.Grain.XL());
 
                                 AddRunTime(Str.RunTime, part.EstimatedTime);

@@ -1,6 +1,6 @@
 namespace Dradetor
 {
-    public enum EReportKind { Default, Label }
+    public enum EReportKind { Default, Label, Build, Nest }
 
     /// <summary>
     /// Check CanMakeReport before calling MakeReport. The kind defaults to Default.

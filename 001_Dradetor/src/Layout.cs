@@ -56,11 +56,11 @@ namespace Dradetor
     [Nom(Str.SubProgNum)]
     [Column(ECol.Skip)] public int SubProgNum;
 
-    [Nom(Str.SheetKind)] public Flux.API.ESheetFlag SheetKind;
+    [Nom(Str.SheetKind)] public ESheetFlag SheetKind;
     [Column(ECol.Skip)] public byte[] SheetData;
     public UsedTool[] UsedTools;
 
-    public enum ERemnantState : byte { None = 0, Exists = 1, Added = 2 }
+    public enum ERemnantState : byte { None = 0, Exists = 1, Added = 2, Remainder = 3 }
     [Nom(Str.Remnant)]
     public ERemnantState RemnantState;
 

@@ -603,7 +603,7 @@ namespace Dradetor
 			var lyt = GetActiveLayout();
 			if (lyt.IsNull())
 				return null;
-			var pnests = new Dictionary<string, NestPart>();
+			var pnests = new Dictionary<string, Dradetor.Nesting.NestPart>();
 			using var tmpdir = TmpDir.New();
 			var nest = MCAMNesting.ReadLytDef(lyt, pnests, mac, tmpdir, false);
 			nest.MCAMLyt = lyt;

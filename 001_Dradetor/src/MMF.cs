@@ -399,7 +399,7 @@ namespace Dradetor {
     LoadFXLayout(string file, bool throwerr = false) {
       Matrix X(Flux.API.Matrix2 y) => new Matrix(y.M11, y.M12, y.M21, y.M22, y.DX, y.DY);
       var dwgs = new List<Tuple<string, Geometry>>();
-      var partGeo = new Dictionary<Part, PathGeometry>();
+      var partGeo = new Dictionary<Flux.API.Part, PathGeometry>();
       var name = Path.GetFileNameWithoutExtension(file);
       // Nested groups are walked recursively. Each part's transform is combined with the transform
       // of the top-level insert only, not with the intermediate group's.
@@ -415,7 +415,7 @@ namespace Dradetor {
           }
         }
       }
-      void AddPart(Part part, Matrix2 mat) {
+      void AddPart(Flux.API.Part part, Matrix2 mat) {
         // Geometry is built once per part and cloned for each placement.
         if (!partGeo.TryGetValue(part, out var geo)) {
           geo = GetMMFGeometry(part);
@@ -427,7 +427,7 @@ namespace Dradetor {
         dwgs.Add(Tuple.Create(fileName, (Geometry)geo2));
       }
       try {
-        var L = Layout.Load(file);
+        var L = Flux.API.Layout.Load(file);
         var rect = new Rect(0, 0, L.SheetSize.X, L.SheetSize.Y);
         var rg = new RectangleGeometry(rect);
         dwgs.Add(Tuple.Create(name, (Geometry)rg));
@@ -459,7 +459,7 @@ namespace Dradetor {
       ApplyXform(part, 0, 0, rot, mirror, true);
     }
 
-    internal static PathGeometry GetMMFGeometry(Part part) {
+    internal static PathGeometry GetMMFGeometry(Flux.API.Part part) {
       using (var m = new MemoryStream()) {
         part.Dwg.SaveMMF(m);
         m.Position = 0;

@@ -189,7 +189,7 @@ namespace Dradetor
     public static void SaveAll()
     {
       Vault.AssertPermissions(EFactoryData.Material);
-      Cfg.Save(noRandoms: true);
+      Cfg.Save(true);
     }
 
     /// <summary>Clear all Materials</summary>

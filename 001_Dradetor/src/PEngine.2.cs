@@ -76,7 +76,7 @@ namespace Dradetor
 				{
 					try
 					{
-						part.FoldTo3D( std: true );
+						part.FoldTo3D( true );
 					}
 					catch( Flux.API.APIException fex )
 					{
@@ -274,7 +274,7 @@ namespace Dradetor
 					var bt = BTool.Get( bm.Tool.Guid );
 					if( bt == null )
 					{
-						bt = new BTool( bm.Tool.Kind, bm.Tool.Owner.Id )
+						bt = new BTool( (BTool.EKind)bm.Tool.Kind, bm.Tool.Owner.Id )
 						{
 							Library = bm.Tool.Owner.Id,
 							Name = bm.Tool.Name,
@@ -301,7 +301,7 @@ namespace Dradetor
 		{
 			var w = new WorkChunk( EWork.GenCuttingPath );
 			w.Items.Add( partid );
-			return DoBulkCutting( w ).All.FirstOrDefault()?.Result ?? Flux.API.EResult.UnKnown;
+			return (Flux.API.EResult?)DoBulkCutting( w ).All.FirstOrDefault()?.Result ?? Flux.API.EResult.UnKnown;
 		}
 
 		public static Results DoBulkCutting( WorkChunk w, List<Part> parts = null )
@@ -318,7 +318,7 @@ namespace Dradetor
 				try
 				{
 					res.Out = id; 
-					res.Result = DoCutTooling( Checkout<Part>( id, S.GeneratingToolPaths ) );
+					res.Result = (EWorkResult)DoCutTooling( Checkout<Part>( id, S.GeneratingToolPaths ) );
 					r.All.Add( res );
 				}
 				catch { }
@@ -395,9 +395,9 @@ namespace Dradetor
 					}
 					sw.WriteLine( $"Command=DXFtoPDG\nInput={dxf}\nName={P.Name}\nMaterial={P.Material}\nThickness={P.Thickness}" );
 					if( pdf ) sw.WriteLine( $"\nDXFUnit={dxfunit}");
-					if( P.Grain != EGrain.Any )
+					if( P.Grain != Flux.EGrain.None )
 					{
-						var grain = P.Grain == EGrain.Horizontal ? "H" : "V";
+						var grain = P.Grain == Flux.EGrain.Horizontal ? "H" : "V";
 						sw.WriteLine( $"\nGrain={grain}" );
 					}
 					var pdg = $"{tmpDir}\\{num}.pdg"; sw.WriteLine( $"Output={pdg}\nNoDelete=0\n" );
@@ -575,7 +575,7 @@ namespace Dradetor
 				status = part.GetFlag( EFlag.CutSuppressed ) ? S.PickingSheets : part.GetFeasibility( false );
 				part.Feasible = status == S.PickingSheets;
 
-				if( status == S.FormSplitErrorInCut ) part.DeleteOuputs( force: true );
+				if( status == S.FormSplitErrorInCut ) part.DeleteOuputs( onlyCut: true );
 				if( part.Flags.HasFlag( EFlag.Dirty ) )
 				{
 					if( stg?.AutoRefreshDirtyLayouts == true )
@@ -613,7 +613,7 @@ namespace Dradetor
 					try
 					{
 						var app = GetMCAMEngine();
-						UpdateCutTooling( res, app.OpenPart( res.MCFile ), false, app, tmpDir, initMarkUp: true );
+						UpdateCutTooling( res, app.OpenPart( res.MCFile ), false, app, tmpDir, true, false );
 					}
 					catch( Exception ex )
 					{

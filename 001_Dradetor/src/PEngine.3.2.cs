@@ -114,7 +114,7 @@ public static partial class PEngine
 		{
 			DB.FireEvent(EntityID.Job, jid, Dradetor.Net.EventOp.Edit);
 			DB.FireEvent(EntityID.Lyt, L.ID, Dradetor.Net.EventOp.Edit);
-			DB.FireEvent(EntityID.Part, L.Machine);
+			DB.FireEvent(EntityID.Part, Dradetor.Net.EventOp.Edit);
 		}
 	}
 

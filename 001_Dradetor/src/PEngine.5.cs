@@ -227,7 +227,7 @@ namespace Dradetor
 
             // The sheet bound is inflated by 0.1 so inserts lying exactly on the edge are not
             // flagged as out of sheet.
-            Bound2 Bnd = lay.Bound.InflatedL(0.1);
+            Flux.API.Bound2 Bnd = lay.Bound.InflatedL(0.1);
 
             // Stops at the first insert that is out of the sheet or colliding, so only one layout
             // error is reported.
@@ -327,7 +327,7 @@ namespace Dradetor
 
             // The grain is set on the part and on its Flux geometry in one step, so the two stay
             // the same before saving.
-            FP.Info.Grain = (P.Grain = grain).ToFX();
+            FP.Info.Grain = (P.Grain = (Flux.EGrain)grain).ToFX();
             P.SaveFX(FP);
 
             // A part still uploading is only saved; its cutting and bending results are not

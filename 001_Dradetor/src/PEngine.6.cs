@@ -226,7 +226,7 @@ public static partial class PEngine
             Sheet.StopEditing();
         }
 
-        nest.Sheet = new NestSheet(sheet);
+        nest.Sheet = new Dradetor.Nesting.NestSheet(sheet);
         nest.Path = dest;
         Dictionary<Guid, PTool> m = null;
         nest.Save(ref m, PX.Settings.Job);
@@ -367,13 +367,13 @@ public static partial class PEngine
         var set = new DBSet();
         // Only PDG rows are loaded. A nest part is linked only when its part is found by name and
         // its BOM row matches both the ID and the revision; any others are left out of the result.
-        set.Parts.Load(assy.BOM.Where(x => (int)x.ProfileID == (int)E.DocPDG).Select(x => x.ItemID));
+        set.Parts.Load(assy.BOM.Where(x => (int)x.ProfileID == (int)P.Part).Select(x => x.ItemID));
         foreach (var nestpart in nestparts)
         {
             var part = set.Parts[nestpart.Name];
             if (part != null)
             {
-                var item = assy.BOM.FirstOrDefault(x => (int)x.ProfileID == (int)E.DocPDG && x.ItemID == part.ID && x.Revision == part.RevisionID);
+                var item = assy.BOM.FirstOrDefault(x => (int)x.ProfileID == (int)P.Part && x.ItemID == part.ID && x.Revision == part.RevisionID);
                 if (item != null)
                 {
                     nestpart.Set((item.ID, part.ID, part.RevisionID));

@@ -15,5 +15,6 @@ public static partial class PEngine
         Regenerate = 1 << 3,
         SaveToRepo = 1 << 4,
         All = NoSave | OnlyDelete | OnlyReport | Regenerate | SaveToRepo,
+        Skip = NoSave,
     }
 }

@@ -441,7 +441,7 @@ public static partial class PEngine
     {
         // When tooling arguments exist, the method proceeds only if one of them is for this
         // machine and has no diagram.
-        if (P.ToolingArguments.Count > 0 && !P.ToolingArguments.Any(bdt => bdt.MachineID == bmc.ID && bdt.Diagram.None())) return false;
+        if (P.ToolingArguments.Count > 0 && !P.ToolingArguments.Any(bdt => bdt.MachineID == bmc.ID && bdt.Diagram.IsBlank())) return false;
         var tooling = (BendTooling?)P.Toolings.FirstOrDefault(bdu => bdu.MachineID == bmc.ID && bdu is BendTooling);
         if (tooling == null) P.Toolings.Add((tooling = new BendTooling { MachineID = bmc.ID, PartID = P.ID }));
         // Suppression is read before Reset so that it can be reapplied to the new status.
@@ -452,7 +452,7 @@ public static partial class PEngine
         {
             var cbm = PX.Settings.Bend;
             UpdatePartSizes(part, tooling);
-            if (P.BendLength == 0) P.BendLength = part.BendTech.Ops.Sum(x => x.Length);
+            if (P.BendLength == 0) P.BendLength = (float)part.BendTech.Ops.Sum(x => x.Length);
             tooling.Setups = part.BendTech.Setups.Length;
             tooling.Mounts = GatherBendMounts(part.BendTech, bmc);
             var lvle = GetBendingStatus(P, part);

@@ -24,7 +24,7 @@ namespace Dradetor
 		public static bool IsModalDlgOpen;
 		private static string sMCAMExe;
 		private static string sTrekExe;
-		private static Window mMainWin;
+		private static object mMainWin; // object and List<object> below: PX then loads where WPF is missing (Mono)
 		private static string mNetVersion;
 		public static SynchronizationContext SyncContext;
 		private static int mUIThread;
@@ -79,7 +79,7 @@ namespace Dradetor
 		private static List<Action> sPosted = new List<Action>();
 		private static Timer sPostTimer = new Timer(Poster, null, -1, -1);
 		private static readonly Action sNothing = () => { };
-		private static List<Window> sWindows = new List<Window>();
+		private static List<object> sWindows = new List<object>();
 		private static List<IStmLocator> sStmLocators = new List<IStmLocator>();
 		private static List<PTrackData> sTrackData = new List<PTrackData>();
 
@@ -378,7 +378,7 @@ namespace Dradetor
 
 		public static Window MainWin
 		{
-			get { return mMainWin; }
+			get { return (Window)mMainWin; }
 			set { mMainWin = value; }
 		}
 
@@ -389,7 +389,7 @@ namespace Dradetor
 			// longer live are removed from the stack until a live one is found.
 			get
 			{
-				Window win = sWindows.LastOrDefault();
+				Window win = (Window)sWindows.LastOrDefault();
 				if (win?.IsVisible == true)
 					return win;
 				// A window that is hidden but still live is returned too, so the result is not
@@ -399,9 +399,9 @@ namespace Dradetor
 					if (IsWindowLive(win))
 						return win;
 					sWindows.RemoveLast();
-					win = sWindows.LastOrDefault();
+					win = (Window)sWindows.LastOrDefault();
 				}
-				return mMainWin;
+				return (Window)mMainWin;
 			}
 		}
 

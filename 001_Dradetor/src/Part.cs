@@ -350,6 +350,8 @@ namespace Dradetor
         public ToolingArg(int id) => MachineID = id;
         public int MachineID { get => mMachineID; private set => mMachineID = value; }
         private int mMachineID;
+        /// <summary>The bend diagram (bend sequence) given for the machine; empty when none is.</summary>
+        public string Diagram;
     }
     #endregion
 }

@@ -189,7 +189,7 @@ namespace Dradetor
           var fe = GetFeasibility(part, false);
 
           // The feasibility code is also stored as the part's state with error 0.
-          part.Feasible = fe == 4001;
+          part.Feasible = fe == S.PartOK;
           part.SetState((S)fe, 0);
         }
 

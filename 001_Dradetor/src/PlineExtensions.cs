@@ -16,7 +16,7 @@ public static class PlineExtensions {
 		using (var context = sg.Open()) {
 			foreach( Pline pline in plines) {
 				// Each pline starts its own figure at P1, and fill is always requested.
-				context.BeginFigure( Geo.ToPt( pline.P1), fill: true, pline.IsClosed);
+				context.BeginFigure( Geo.ToPt( pline.P1), isFilled: true, pline.IsClosed);
 
 				foreach( Segment seg in pline.Segs) {
 					if ( seg.IsCurved) {

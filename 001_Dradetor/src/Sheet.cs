@@ -71,12 +71,21 @@ public class Sheet : Bag, IComparable<Sheet>, ISyncable, IEntity, ISheafSite {
     /// Editing needs write permission on both sheets and remnants, because deleting or updating can
     /// touch either list.
     /// </summary>
-    public static bool StartEditing() => Vault.CheckPermissions(EFactoryData.Sheets, false)
-      && Vault.CheckPermissions(EFactoryData.RemnantSheets, false);
+    public static bool StartEditing() {
+        var ok = Vault.CheckPermissions(EFactoryData.Sheets, false)
+          && Vault.CheckPermissions(EFactoryData.RemnantSheets, false);
+        if (ok) sEditing++;
+        return ok;
+    }
 
     public static void StopEditing(bool changed = true) {
+        sEditing = 0;
         if (changed) Save();
     }
+
+    static int sEditing;
+    /// <summary>The edits of the sheet stock started and not yet stopped.</summary>
+    public int Editing => sEditing;
 
     static readonly string[] Materials = new[] { "Steel", "Stainless", "Aluminum" };
     /// <summary>

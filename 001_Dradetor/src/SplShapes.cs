@@ -44,19 +44,19 @@ public class SplShape {
   public double Delta;
   EFlag Flags;
 
-  Part _mFPart;
+  Flux.API.Part _mFPart;
   string _FileName;
 
   /// <summary>
   /// Loaded on first access and cached until Refresh clears it.
   /// </summary>
-  public Part FPart {
+  public Flux.API.Part FPart {
     get {
       if(_mFPart != null)
         return _mFPart;
 
       var p = FileName;
-      return _mFPart =  Part.Load(p);
+      return _mFPart =  Flux.API.Part.Load(p);
     }
   }
 

@@ -102,7 +102,7 @@ namespace Dradetor
             {
                 // An unloaded part is refreshed only if it has a status or is past Programmed with
                 // no toolings.
-                if (Status > 0 || (Part.Item.StateID > (Id)JobState.Programmed && Part.Item.Toolings.IsBlank()))
+                if (Status > 0 || (Part.Item.StateID > S.PartOK && Part.Item.Toolings.IsBlank()))
                     Part.Refresh(silent);
             }
             else DB.Read(Item);

@@ -88,6 +88,10 @@ namespace Aegis
         // The names some pages use for Delete and Edit.
         [Transition(Flags = TFlag.Prompt, To = S.Deleted)] DELETE = Delete,
         [Transition(Flags = TFlag.Auto)] EDIT = Edit,
+        [Transition(Flags = TFlag.HasCallback)] Queue4Nest = 71,
+        [Transition(Flags = TFlag.Auto)] AssignMaterial = 72,
+        [Transition(Flags = TFlag.Auto)] AssignCustomer = 73,
+        [Transition(Flags = TFlag.Auto)] Modified = 74,
     }
 
     /// <summary>

@@ -145,6 +145,10 @@ namespace Dradetor
 			Strong = 2,
 			Big = 3,
 			Mono = 4,
+			// The names the UI library uses for these five fonts.
+			Default = Std, Label = Std, Label0 = Std, Para = Std, Base = Std, UI = Std, UI10 = Std, Dlg = Std, FORM = Std, Data = Std,
+			ControlFont = Std, Shape = Std, Tiny = Small, Tooltip = Small, Proportional8 = Small, CodeSmall = Mono, Heading = Big,
+			Bigger = Big, Heading3 = Strong, Subhead = Strong, SemiBold = Strong, Emphasized = Strong, UI10_Bold = Strong,
 		}
 
 		/// <summary>

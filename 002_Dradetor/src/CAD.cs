@@ -12,6 +12,7 @@ namespace Dradetor
         Native,
         IPM,
         Unknown = -1,
+        Inches = Inch,
     }
 
     public enum EDbg
@@ -29,5 +30,6 @@ namespace Dradetor
         Last,
         StringTable,
         TrackWatches,
+        ShowInches = InchTest,
     }
 }

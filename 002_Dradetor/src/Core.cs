@@ -134,6 +134,10 @@ namespace Dradetor
         Dimension = GeometryError,
         Thickness = InvalidMaterial,
         Tooling = ToolingMissing,
+        OKAsIs = 25001, PONumberExist = 25002, PartFileNotFound = 25003, PastDueDate = 25004, QtyBelowZero = 25005,
+        RMNotFound = 25006, RecalcNeeded = 25007, Ok = OK, Undefined = None, ____ = None,
+        NoRM = RMNotFound, NoRMBlank = RMNotFound, WrongRawMat = RecalcNeeded, PastDue = PastDueDate,
+        ZeroQty = QtyBelowZero, BadPO = PONumberExist,
     }
 
     /// <summary>
@@ -279,6 +283,10 @@ namespace Dradetor
         Imported = ReadyToImport,
         BendTooling = ReadyToBend,
         CutTooling = ReadyToCut,
+        All = Any, Archive = Archived, BOBeg = 25001, CADReqd = 25002, Claimed = 25003, Create = 25004,
+        DoneRun = 25005, DoneWork = 25006, Finished = Completed, InWork = InProcess, New = Nascent, NoBends = 25007,
+        NoErrorCode = 25008, Parsed_Err = 25009, Pending = 25010, PendingDesign = 25011, PendingDevelopment = 25012,
+        Processed = 25013, Produce = 25014, Queued = 25015, Removed = Deleted, Run = 25016, Text = 25017,
     }
 
     /// <summary>
@@ -308,6 +316,7 @@ namespace Dradetor
         Unknown = Undef,
         Processing = 8,
         Queued = 16,
+        Bad = Invalid, Empty = 17, GotFocus = 18, error = Error, failed = Failed,
     }
 
     public enum EToolingGroup
@@ -318,6 +327,7 @@ namespace Dradetor
         NONE = None,
         TECH = Tech,
         BRAND = Brand,
+        VB = 3, ByMachine = 4,
     }
 
     public enum EProduct
@@ -369,6 +379,9 @@ namespace Dradetor
         _Short,
         Ok,
         Status,
+        Alert = Prompt, Dev = Verbose, EMsgBox = Error, Everything = Verbose, Flash = StatusBar, General = Info,
+        Inform = Info, Msg = Info, MsgBox = Prompt, PopUp = Prompt, Problem = Error, Warn = Warning, Wrong = Err,
+        eErr = Err, eOut = Info,
     }
 
     // map to standard Windows SW_* showwindow constants

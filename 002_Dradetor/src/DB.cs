@@ -44,6 +44,7 @@ namespace Dradetor
         DB_Write = EditDoc,
         Rename = EditDoc,
         DradetorSettings = EditFactoryData,
+        EditParts = EditDoc, Editing = EDIT, Security = EditSite, USER_ADMIN = EditSite,
     }
     
     /// <summary>
@@ -109,6 +110,7 @@ namespace Dradetor
         Common = 20_000,
         SNCommon,
         Topsolid,
+        ASSEMBLY_METAL = 20003, IoT = 20004, Module = 20005,
     }
 
     public enum ETableKind
@@ -150,6 +152,8 @@ namespace Dradetor
         Inspection = 1 << 14,
         Config = 1 << 15,
         Display = 1 << 16,
+        ADMIN = Admin, GUEST = 1L<<17, LICENSE = 1L<<18, NONE = None, ORBITER_ALPHA = 1L<<19, SALES = SalesRep,
+        STAFF = User,
     }
 
     [Flags]

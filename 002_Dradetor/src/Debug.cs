@@ -86,6 +86,13 @@ public static class Except {
 
     /// <summary>Code that does not handle this case yet; raised on developer machines only.</summary>
     public static void Incomplete(string msg, params object[] args) { if (BA.DeveloperMC) throw new NotImplementedException(args.Length == 0 ? msg : string.Format(msg, args)); }
+    public static void Incomplete() => Incomplete("");
+
+    /// <summary>Reports the exception to the user.</summary>
+    public static void OutE(Exception e) => BA.Out(EOut.Error, e.Message);
+
+    /// <summary>Whether SQL Server refused a row for a duplicate key (errors 2601, 2627).</summary>
+    public static bool IsDucplicateItemError(Exception e) => e is System.Data.SqlClient.SqlException s && (s.Number == 2601 || s.Number == 2627);
 
     public static void InvalidOp(string message) => throw new InvalidOperationException(message);
 

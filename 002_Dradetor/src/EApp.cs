@@ -17,5 +17,6 @@ namespace Dradetor
         Server = 10_001,
         Agents = 68,
         PFirstNet = 69,
+        MONITOR = Monitor,
     }
 }

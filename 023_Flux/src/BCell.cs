@@ -37,6 +37,9 @@ namespace Flux {
             GripperTool   = 0x00_04_0000,
             Cell7000      = 0x00_08_0000,
             LoadMaster    = 0x00_10_0000,
+            CanOpenClose  = 0x00_20_0000,
+            BendMachine60 = BM60,
+            BendMachine150= BM150,
         }
 
         #endregion
@@ -358,7 +361,7 @@ namespace Flux {
 
         protected static Dictionary<string, (bool isEnabled, int priority)> sPriority;
 
-        public static List<BGripper> GetAll(bool includeHidden)
+        public static List<BGripper> GetAll(bool includeHidden = false)
         {
             List<BGripper> grippers = [];
             grippers.AddRange(includeHidden ? BCupGrip.All : BCupGrip.Visible);
@@ -472,7 +475,7 @@ namespace Flux {
         protected bool IsStandard { get => _isStandard; set => _isStandard = value; }
         public int Priority { get => mPriority; set => mPriority = value; }
         public abstract Matrix3 WristToTip(BCComponent comp, IReadOnlyList<double> args);
-        public abstract float GetPayload(BendCellSettings settings, BGripConfig cfg);
+        public abstract float GetPayload(BendCellSettings settings, BGripConfig cfg = null);
         public abstract IEnumerable<Collider> GetCollider(IReadOnlyList<double> args, BGripConfig config);
         public abstract MassProps GetMassProps(IReadOnlyList<double> args);
 

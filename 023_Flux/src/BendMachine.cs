@@ -117,6 +117,7 @@ namespace Flux
 			ConfigLocked = 0x4000000000,
 			RegripRLocked = 0x8000000000,
 			TandemR = 0x10000000000,
+			IsROF = 0x20000000000,
 		}
 
 		public IBendCalc BendCalc => Settings.BendCalc switch

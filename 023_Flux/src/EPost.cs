@@ -108,6 +108,7 @@ namespace Flux
 		L15,L52,L56,L68,L76_5030,
 		L53,L57,L69,L76_5040,
 		L54,L76_5060,
+		BySafety, BySafety2,
 		/// <summary>
 		/// MAX follows the last model, so it equals the number of entries including Free and can
 		/// serve as an array size or loop bound.

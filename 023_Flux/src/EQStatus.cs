@@ -5,8 +5,8 @@ namespace Flux
     /// </summary>
     public enum EQStatus
     {
-        Unknown,
-        OK,
+        Unknown, Pending = Unknown,
+        OK, Done = OK,
         Warning,
         Error
     }

@@ -23,6 +23,7 @@ namespace Flux
         IOError = 10,               // file w/ invalid file name, or read/write error
         BadFilename = 11,           // invalid file name
         Cancelled = 12,             // user cancelled the operation
+        Cancel = Cancelled,
         NoMachines = 13,            // no machine table is accepted
 
         // prerequisites for operations

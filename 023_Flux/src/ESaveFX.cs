@@ -10,4 +10,6 @@ namespace Flux;
 	MMF             = 2,
 	Diagnostic      = 4,
 	Tandem          = 8,
+	TestData        = 16,
+	KeepHistory     = 32,
 }

@@ -15,6 +15,11 @@ namespace Flux
         /// <summary>
         /// When a job is saved.
         /// </summary>
-        JobSaved
+        JobSaved,
+
+        /// <summary>
+        /// When a part's toolpath is computed.
+        /// </summary>
+        ToolpathComplete
     }
 }

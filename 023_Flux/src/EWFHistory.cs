@@ -34,5 +34,23 @@ namespace Flux
         /// above, which is 16383.
         /// </summary>
         Last                = 16384,
+
+        // Names the workflow panel and the bulk workflow use for the steps above
+        Nothing                 = 0,
+        Modeling                = FoldTo3D,         Geometry              = FoldTo3D,
+        DoingModeling           = SheetMetalize,    Material              = SheetMetalize,
+        DefiningBendJob         = MakeBendTech,     BendProcessStarted    = MakeBendTech,   BendTech = MakeBendTech,
+        GeneratingBendOutputs   = GenBendOutputs,   FlatGen               = GenBendOutputs, BendUnfolded = GenBendOutputs, BendOutput = GenBendOutputs,
+        DefiningFoldJob         = MakeFoldTech,     FoldingProcessStarted = MakeFoldTech,   FoldTech = MakeFoldTech,
+        GeneratingFoldOutputs   = GenFoldOutputs,
+        DefiningCutJob          = MakeCutTech,      FlatProcessStarted    = MakeCutTech,
+        DefiningCutLayout       = DoQuickNest,      NestingProcessStarted = DoQuickNest,
+        GeneratingLayoutOutputs = GenNestOutputs,   NestOutput            = GenNestOutputs,
+        JoineryProcessStarted   = MakeWeldTech,     JoineryOutput         = GenWeldOutputs,
+        DefiningTrimJob         = PrepareForTrimming,
+        DefiningTrimMachinery   = MakeTrimTech,
+        GeneratingTrimOutputs   = GenTrimOutputs,
+        GapProcessStarted       = 32768,
+        GapOutput               = 65536,
 	}
 }

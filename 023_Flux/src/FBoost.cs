@@ -290,7 +290,7 @@ public class FBoost {
 	}
 	static HashSet<string> _deleted = null;
 	public static bool OwnsThisSession = false; //a higher second layer is instantiating Flux and will delete files from different disk location later on; for Flux-Cloud Batch Data Management
-	public static void SetDeleted(string file, bool value) {
+	public static void SetDeleted(string file, bool value = true) {
 		if (BA.Testing) return;
 		if (value) { if (File.Exists(FX.DataDir + "/" + file) && !Deleted.Add(file)) return; } else if (!Deleted.Remove(file)) return;
 		try { File.WriteAllLines(FX.DataDir + "/Recent/deleted.txt", Deleted); } catch { }

@@ -23,7 +23,9 @@ namespace Flux
     {
       Default, FXOpen, FXSave, BSetup, Export, TData, Report, PDF, HTML, BTools, BToolArv, FoldNC, BendNC, BendSetupSheet, 
       BendCSV, TSO, Attachments, CellCFG, FoldXML, KB40Pallet, FXDiag, FXLyt, FXJob, BGripper, NestJobCSV, BGripperIn, SheetContourIn,
-      SheetContourOut, Furniture, BCup, NestedDXF, BSeparator, FSetup
+      SheetContourOut, Furniture, BCup, NestedDXF, BSeparator, FSetup,
+      Models, Data, Assemblies, BuildPlans, Script, BendTools, BToolLists, Cell, Bends,
+      Sample, FlatFile
     }
 
     //-----------
@@ -37,7 +39,8 @@ namespace Flux
     {
       Open,
       Save,
-      PickFolder
+      PickFolder,
+      SaveAs = Save, SaveFile = Save, SelectToLoad = Open, OpenFile = Open
     }
 
     private const int GWL_WNDPROC = (-4);

@@ -67,6 +67,9 @@ namespace Flux
 
         static bool Any(string type) { return Installed.Any(a => a.Type == type); }
 
+        /// <summary>True for a machine that holds press-brake tools (a bend machine).</summary>
+        public bool UsesTools { get { return Type == "Bend"; } }
+
         public bool Matches(Machine mc)
         {
             return Id == mc.Id;

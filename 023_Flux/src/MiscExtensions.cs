@@ -55,6 +55,9 @@ namespace Flux
 
     public static string[] XLSplit(this int n, int take) => n.XLSplit().Take(take).ToArray();
 
+    /// <summary>Splits a ';'-separated list of English terms and translates each one.</summary>
+    public static string[] XLSplit(this string s) => s.Split(';').Select(a => a.XL()).ToArray();
+
     public static string XL(this Type t)
     {
       string term = t.Name.EnglishName();

@@ -362,7 +362,7 @@ public sealed class Model3
 
     public bool CanExplode => Category is ECategory.Assembly or ECategory.MultiBody or ECategory.MCAMAssembly;
 
-    public enum ECategory { Unknown, Assembly, MultiBody, MCAMAssembly, Surface, SheetMetal, Laser, Tube, Component, Scrap }
+    public enum ECategory { Unknown, Undefined = Unknown, Assembly, MultiBody, MCAMAssembly, Surface, SheetMetal, Laser, Tube, Component, Scrap, Header, Water, Leak, Material }
     public ECategory Category { get => mCategory is ECategory.Unknown ? mCategory = IdentifyCategory() : mCategory; set => mCategory = value; }
 
     public IList<Bound3> CrashBoxes 

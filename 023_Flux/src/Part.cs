@@ -1561,7 +1561,7 @@ namespace Flux
 					return null;
 				if (Dwg == null || !Dwg.HasBevelCut)
 					return null;
-				g = File.ReadAllBytes(Info.SrcFilename);
+				g = System.IO.File.ReadAllBytes(Info.SrcFilename);
 			}
 			return g;
 		}
@@ -1923,6 +1923,9 @@ namespace Flux
 	AutotoolInProgress = 1uL << 13,
 	AdaptKeep2D = GAPHonorFlat, AdaptKeep3D = GAPHonor3D, AdaptAuto = 1uL << 14,
 	PropertiesMask = NoCrash | NoCollision,
+	// Names the bulk workflow uses for the GAP strategy bits
+	Fold = GAPHonorFlat, Cage = GAPHonor3D, Print = GAPNoAdjust,
+	JoineryEventOptA = GAPHonorFlat, JoineryEventOptB = GAPHonor3D, JoineryEventOptC = GAPNoAdjust,
 	/// <summary>No flag set (no strategy chosen).</summary>
 	Clear = 0,
 

@@ -24,6 +24,8 @@ namespace Flux
         public enum EKind
         {
             DummyNCCode, BendCode, LayoutCode, FoldCode, TrimCode, Report, Timestudy, AnyNCCode, FXPart, BendAdapt,
+            // Names the workflow panel uses for the kinds above
+            Code = LayoutCode, CodeXML = FoldCode, LayoutReport = Report, BendReport = Report, FoldReport = Report, Times = Timestudy,
         }
 
         public readonly EKind Kind;                 // What kind of program/report is this?

@@ -129,7 +129,9 @@ namespace Flux
             TB8000_2000NT,
             B23_5170_Long,
             Table,
+            XYPinBleed, XYZRotate, ZYundercut, ZYundercutBleed,
             _Last,
+            None = NIL,
         }
 
         public readonly EKind Kind;

@@ -60,6 +60,10 @@ namespace Flux
 		ShearedSheet				= 0x00000000_10000000,  // Sheets are Sheared up front, not sheared since we dont know the thickness until the cutting with the help of sensors/scanners
 																			// Hard to work out the cutting gap exactly before cutting and set the machine up.
 		DepthEnableOnly = 0x1_00000000, BumpCheckOnly = 0x2_00000000, DepthClamping = 0x4_00000000, AdaptKeep2D = 0x8_00000000, AdaptKeep3D = 0x10_00000000, AdaptAuto = 0x20_00000000, AutoBatchBendSetup = 0x40_00000000,
+		DoKeepDwg = 0x80_00000000, DiscardLineData = 0x100_00000000, PropsDataLost = 0x200_00000000,
+		// Names the application's dialogs use for the flags above
+		Keep = KeepSequence, LockSequence = KeepSequence, KeepExisting = KeepSetups, NoAuto = NoACB, NoToolHints = IgnoreToolHints, NoGEOSeq = Ignore2DSeq,
+		FtRam = HonorFlatSize, FtAttach = Honor3DSize, FtAnnot = NoGAPAdjust, EEAsk1 = Interactive,
 		None = 0, Default = 0
    }
 
@@ -164,7 +168,8 @@ namespace Flux
 	 Sequence,
 	 CellEdit,
 	 Nesting,
-	 AddBend
+	 AddBend,
+	 CBoost
    }
 
    /// <summary>
@@ -331,6 +336,7 @@ namespace Flux
 		/// so the two groups can be masked apart with 0xFFFFFFFF.
 		/// </summary>
 		OK						= 0,
+		Nominal				= OK,
 		PartOverlap			= 0x01, 
 		OutOfMachineStroke= 0x02,
 		UntooledPlines		= 0x04,
@@ -677,8 +683,13 @@ namespace Flux
 		FormBend = 15,
 		PneumaticHem = 16,
 		SpringHem = 17,
+		// Kinds of a user bend entry's method
+		DINLike = 18,
+		ThreeD = 19,
 		// Older names of the kinds above
 		Normal = AirBend,
+		Bend = AirBend,
+		Coin = Coining,
 		Hem = ClosedHem,
 		Prebend = OpenHemPrebend,
 		PrebendClosed = ClosedHemPrebend,
@@ -728,11 +739,13 @@ namespace Flux
 
 	public enum EOut : int
 	{
-		Chatter = 0,
-		Info,
-		Warning,
+		Chatter = 0, Disp = Chatter,
+		Info, Show = Info,
+		Warning, Warn = Warning,
 		Error,
-		Highlite
+		Highlite,
+		File, MsgBoxError, pOk, pError, Table, Ok, iText, iWarning,
+		Debug, Normal, Diag
     }
 
 	[Flags]
@@ -759,6 +772,16 @@ namespace Flux
 		TrimCAM = 11,
 		KB40Pallet = 12,
 
+		// Names the application's windows use for the views above
+		Contours = Drawing, PlanView = Drawing, Flatten = Drawing, View2D = Drawing, Geo = Drawing, ProgSource = Drawing,
+		Folded = Model, WireFrame = Model, Both = Model, Projection = Model,
+		Stock = SurfaceModel,
+		TripJob = TrimModel, TrimModelView = TrimModel,
+		Flat = CutCAM, CutView = CutCAM, MachineFrom = CutCAM,
+		Bend = BendCAM, BendView = BendCAM, Surface = BendCAM,
+		Fold = FoldCAM, FoldView = FoldCAM, FoldModel = FoldCAM,
+		LayoutView = Layout,
+		Trim = TrimCAM, TrimView = TrimCAM,
 	}
 
 	/// <summary>
@@ -807,7 +830,8 @@ namespace Flux
 	/// </summary>
 	public enum EFlavor : int 
 	{
-		Dev, Flux, Valdano, Boost, Engine, ShopFloor, Taldelor, MimeRo, Viewer, SDK, OneCore, EasyPro
+		Dev, Flux, Valdano, Boost, Engine, ShopFloor, Taldelor, MimeRo, Viewer, SDK, OneCore, EasyPro,
+		TaldelorWindows, TaldelorFM, ValdanoOEM, Trial
 	}
 
 

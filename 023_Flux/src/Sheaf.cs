@@ -162,9 +162,9 @@ namespace Flux
 		public enum ETextProcess { ByLayer, Mark, Cut, None };
 		public enum EPtEntityImport { ImportAll, SkipPtOnPlines, SkipAll };
 		public enum EPtEntityToSkip { None, OnPlines, All };
-		public enum EMicrojointType { Hard, Soft, Nano };
-		public enum EState { Show, Hide, Disable, Unknown };
-		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX, MachineTools, Proma_ECell, Proma_ECell_IR };
+		public enum EMicrojointType { Hard, Soft, Nano, Completely, Partially };
+		public enum EState { Show, Hide, Disable, Unknown, Hidden = Hide, Normal = Show, MissingType = Unknown };
+		public enum EBendCell { None, BM150, BM60, CELL7000, FanucX, MachineTools, Proma_ECell, Proma_ECell_IR, Corrugate, ROF3, Robot120, Robot160 };
 		public enum EGAPStrategy { Ask, Keep3D, Keep2D, NoAdjust, UseSteel };
 		public enum ERepFormat { HTML, PDF };
 		public enum EElementSort { Optimized, CustomGrid, AutoBelt, ManualBelt, Staggered };
@@ -188,7 +188,7 @@ namespace Flux
 		public enum EAddFrames { Never,DontDivideTooling,DontDividePart };
 		public enum ETreatment { None, ElectroGalv, HotDipGalv, Galv, Primered, Scaled };
 		public enum EShowComponents { None, Unidentified, All, Never = None };
-		public enum ESurface { Std, Matte, Ground, FineGround, Polished, HotRolled, ColdRolled, Annealed, Hardened, Anodized }
+		public enum ESurface { Std, Matte, Ground, FineGround, Polished, HotRolled, ColdRolled, Annealed, Hardened, Anodized, All }
 		public enum EBGTransition { Decompression,MutePoint,TDC,TDCStop,DownButton,TDCExternal,_Unknown };
 		public enum EBTablePosition { Removed, Down, Up };
 		public enum EBGMovePath { ASV, ZthenX, ASW, XthenZ, Medium, Fastest }

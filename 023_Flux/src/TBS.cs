@@ -116,6 +116,8 @@ namespace Flux
         {
             WithGap = 0,
             WithoutGap = 1,
+            Tear = 2,
+            Open = 3,
         }
 
         /// <summary>

@@ -294,18 +294,18 @@ namespace Flux {
     public static extern int ResetCustom();
 
     [DllImport(@"tbs_x64.dll", EntryPoint = "customdb_import", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-    public static extern int ImportCustom(string path, char delimiter, char separator, bool append);
+    public static extern int ImportCustom(string path, char delimiter = ',', char separator = '.', bool append = true);
 
     [DllImport(@"tbs_x64.dll", EntryPoint = "customdb_export", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int ExportCustom(
 #pragma warning disable CA1068
-      string folder, char delimiter, char separator);
+      string folder, char delimiter = ',', char separator = '.');
 #pragma warning restore CA1068
 
     [DllImport(@"tbs_x64.dll", EntryPoint = "customdb_export_single_material", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
     public static extern int ExportMatlCustom(
 #pragma warning disable CA1068
-      string material, string folder, char delimiter, char separator);
+      string material, string folder, char delimiter = ',', char separator = '.');
 #pragma warning restore CA1068
 
     [DllImport(@"tbs_x64.dll", EntryPoint = "release", CallingConvention = CallingConvention.Cdecl)]

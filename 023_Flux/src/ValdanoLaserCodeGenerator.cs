@@ -26,5 +26,18 @@ namespace Flux
 				sb.Append(System.IO.Path.GetFileName(po.OutputFile)).Append(';').Append(lay.Name).Append(';').Append(lay.Copies).Append("\r\n");
 			return sb.ToString();
 		}
+
+		/// <summary>
+		/// The program number shown for a job name: its letters and digits, upper case, at most
+		/// eight of them.
+		/// </summary>
+		public static string ToProgramNo(string name)
+		{
+			var sb = new StringBuilder();
+			foreach (char c in name ?? "")
+				if (char.IsLetterOrDigit(c) && sb.Length < 8)
+					sb.Append(char.ToUpperInvariant(c));
+			return sb.ToString();
+		}
 	}
 }

@@ -24,7 +24,7 @@ namespace Flux.API
 			};
 		}
 
-		public static BTool GetTool(BParametric.EType type, Dictionary<string, string> args, List<BParamPiece> profiles)
+		public static BTool GetTool(BParametric.EType type, Dictionary<string, string> args, List<BParamPiece> profiles = null)
 		{
 			BTool ret = null;
 			// Reads a numeric setting; a missing key and unparsable text both come out as 0, so
@@ -235,7 +235,7 @@ namespace Flux.API
 
 		public enum EFinish { None, Gunmetal, Nickel, Hardening, Lacquered, Plasma, Gas, HardenZn, HardenFe, HardenVa, HardenAl, HardenZnD, PTFE }
 		[Flags] public enum EFlags { SwingFolding = 0x0001, Coining = 0x0002, FlipTogether = 0x0008 }
-		public enum EKind { Punch, Die, PunchHolder, DieHolder }
+		public enum EKind { Punch, Die, PunchHolder, DieHolder, PushDown = DieHolder, DownPush = PunchHolder }
 		public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved, MachLck, MachLckLeft, MachLckRight }
 		/// <summary>
 		/// GetTool turns a priority into NPenalty as the value minus one, so High gives 3 and
@@ -331,7 +331,7 @@ namespace Flux.API
 			return P.Build().Select(a => new Pline(a)).ToArray();
 		}
 
-		public enum EType { Punch0, Punch1, Punch2, Die, HemDie, PunchHolder, DieHolder }
+		public enum EType { Punch0, Punch1, Punch2, Die, HemDie, PunchHolder, DieHolder, DownLap = Die, UpLap = Punch0, Force = Punch1, SlideMove = Punch2 }
 	}
 
 	public class BParamPiece

@@ -171,6 +171,7 @@ namespace Flux.API {
 		/// On a half tandem only the share of the bend on this machine is kept. Example: 500 of
 		/// 1000 deforming length halves the force.
 		/// </summary>
+		public double Length => BendLength;
 		public double BendingForce { get { return Owner.Q.IsHalfTandem ? Q.BendingForce * (BendLength / Q.DeformingLength) /*get just the partial force*/: Q.BendingForce; } }
 		///<summary>How many bumps there are</summary>
 		public int BumpSteps { get { return Repeat; } }

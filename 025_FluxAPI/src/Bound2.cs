@@ -38,6 +38,10 @@ namespace Flux.API
         /// Limits are floats, so coordinates passed as doubles are narrowed on read.
         /// </summary>
         public float   XMax              => Q.XMax;
+        public float   Width             => Q.Width;
+        public float   Height            => Q.Height;
+        public Bound2  InflatedL(double dist) => new Bound2(Q.InflatedL(dist));
+        public bool    Contains(Bound2 other) => Q.Contains(other.Q);
         public float   XMin              => Q.XMin;
         public float   YMax              => Q.YMax;
         public float   YMin              => Q.YMin;

@@ -141,5 +141,8 @@ namespace Flux.API
         /// </summary>
         NewCrash = AllCrashes & ~OldCrash,
         OldCrash = BGCrash | BGCrashTransition,
+
+        // Statuses of other bending machines that this engine never reports; all 64 bits are taken, so they carry none.
+        PartHitsBackGauge = 0, FoldHitsAbateSensor = 0, BendHeightTooHigh = 0, PartHitsZStop = 0, RearHoldDownColumnsIntersectPart = 0, PartFlangeHasLabel = 0, PartHitsRIGF = 0, AxisNotFront = 0, NotEnoughClearance = 0, FrontPusher = 0, BackPusher = 0, PushersSWHasPartCollision = 0, FirstFoldFLangFreeOfRGripnFwd = 0, FirstFoldBLangFreeOfRGripnFwd = 0, SecondFoldFLangFreeOfRGripnFwd = 0, SecondFoldBLangFreeOfRGripnFwd = 0, SplitProcessInOneSetup = 0, NotEnoughGroundingPoint = 0, FlangeTooShort = 0, FlangeLengthSmallerThanMachineMinimum = 0, PlateTooLong = 0, TookTooLong = 0, PunchUnderAbateSensors = 0, MoreThanOneStringer = 0,
     }
 }

@@ -6,7 +6,7 @@ namespace Flux.API
     public enum ECutStatus : ulong
     {
         /// <summary>
-        /// Bits 5 to 31 are unused; the later flags start at bit 32.
+        /// Bits 10 to 31 are unused; the later flags start at bit 32.
         /// </summary>
         OK = 0,
         PartOverlap = (1uL << 0),
@@ -14,6 +14,12 @@ namespace Flux.API
         UntooledPlines = (1uL << 2),
         OuterBeforeInner = (1uL << 3),
         GrainMismatch = (1uL << 4),
+        // Results of other cutting engines, which this one never reports.
+        Overthick = (1uL << 5),
+        Optimized = (1uL << 6),
+        Missing = (1uL << 7),
+        TGridFault = (1uL << 8),
+        HMMFault = (1uL << 9),
         PartFallingUnder = (1uL << 32),
         BadLTT = (1uL << 33),
         BadCLTooling = (1uL << 34),

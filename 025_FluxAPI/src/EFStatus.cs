@@ -145,5 +145,8 @@ namespace Flux.API
 
         AllGrippers = NoGripper | GripperOverrun | WeakGripper
                      | GripperCrash | GripLJCrash | GripUJCrash | GripENWCrash,
+    
+        // Statuses of other folding machines that this engine never reports; all 64 bits are taken, so they carry none.
+        AbateSensorLengthNotEnough = 0, ExceedFoldHeight = 0, FBlankMisSideHitDwg = 0, FTableStopperCollision = 0, FoldOutof2DLocation = 0, HoldsToolLengthNotEnough = 0, NotEnoughFlangeLength = 0, TableHoldsMutuallyCollisionExist = 0, TableLengthNotEnough = 0, TooManyFolds = 0, TurningBlocked = 0, UpperToolStrikeWithCounterInsert = 0,
     }
 }

@@ -49,6 +49,13 @@ namespace Flux.API {
 		MouseHook				= 0x00_00_00_80,
         Fennoza                  = 0x00_00_01_00,
 		Nest					= 0x00_00_02_00,
+		Gui						= GUI,
+		Toolpath				= 0x00_00_04_00,
+		IO						= 0x00_00_08_00,
+		Flux					= 0x00_00_10_00,
+		LocalEngine				= 0x00_00_20_00,
+		SynchronousUpdate		= 0x00_00_40_00,
+		TimerControl			= 0x00_00_80_00,
 	}
 	
 	public enum EOut : int
@@ -65,6 +72,9 @@ namespace Flux.API {
 	{
 		Code					= 0x00_00_00_01,
 		Report					= 0x00_00_00_02,
+		ProgramFile				= Code,
+		BendReport				= Report,
+		Drawings				= 0x00_00_00_04,
 		/// <summary>
 		/// All is Code | Report (0x1 | 0x2 = 0x3), so a new output flag must be added to All by
 		/// hand.
@@ -86,7 +96,13 @@ namespace Flux.API {
 		NoThumbnail				= 0x00_00_00_01,
 		MMF						= 0x00_00_00_02,
 		Diagnostic				= 0x00_00_00_04,
-		Tandem					= 0x00_00_00_08
+		Tandem					= 0x00_00_00_08,
+		// Save modes the callers name; the engine saves these the default way.
+		Normal					= Default,
+		Auto					= Default,
+		SaveLast				= Default,
+		OccFile					= Default,
+		Geometry				= NoThumbnail
 	}
 
 	public enum ESplineConvert : int
@@ -222,6 +238,8 @@ namespace Flux.API {
         BadFilename						= 11,
         Cancelled						= 12,
         NoMachines						= 13,
+        UnKnown							= 14,
+        VOIDItem						= 15,
         #endregion        
 
         #region sheetmetal
@@ -235,6 +253,7 @@ namespace Flux.API {
         NeedCutTech						= 103,
         NeedDrawing						= 104,
         IsAssembly                      = 105,
+        FatalMatrixErrs                 = 106,
 
         NeedOneOuterContour             = 201,
         InvalidBendline					= 202,
@@ -244,6 +263,8 @@ namespace Flux.API {
         BendsOverlapping				= 206,
         MatlNotAssigned				    = 207,
         ThicknessNotSet			        = 208,
+        MultiplePerimeters              = 209,
+        DisjointPerimeters              = 210,
         NoBaseplane                     = 301,
         ModelHasLoops                   = 302,
         ModelDisjoint                   = 303,

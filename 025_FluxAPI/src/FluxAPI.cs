@@ -409,6 +409,8 @@ namespace Flux.API {
 
     // ---------------- Class Methods  ------------------------
     public bool IsNil { get {return Q.IsNil;}}
+    public bool IsValid() => !Q.IsNil;
+    public bool EQ(Point2 b) => Q.EQ(b.Q);
     public override int GetHashCode() => Q.GetHashCode();
 
     // ---------------- Operators ------------------------

@@ -148,7 +148,7 @@ public class Part
 		return Q.SaveFX(file, (Flux.ESaveFX)flags);
 	}
 
-	public void SaveFX(Stream stm, ESaveFX flags)
+	public void SaveFX(Stream stm, ESaveFX flags = ESaveFX.Default)
 	{
 		Q.SaveFX(stm, (Flux.ESaveFX)flags);
 	}

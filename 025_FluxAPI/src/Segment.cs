@@ -11,6 +11,10 @@ namespace Flux.API {
     public Point2 B => new Point2(Q.B);
     public Point2 Center => new Point2(Q.Center);
     public Bound2 Bound => new Bound2(Q.Bound);
+    public bool IsCurved => Q.IsCurved;
+    public bool IsCircle => Q.IsCircle;
+    public bool IsMajorArc => Q.IsMajorArc;
+    public bool IsCCW => Q.IsCCW;
     public double Length => Q.Length;
 
     public Pline ToPline() => Pline.Wrap(Q.ToPline());

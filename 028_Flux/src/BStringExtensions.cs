@@ -26,6 +26,8 @@ public static class BStringExtensions
     public static bool EndsWithIC(this string s, string sub) => s.EndsWith(sub, StringComparison.OrdinalIgnoreCase);
 
     public static bool EqualsIC(this string s, string other) => s != null && s.Equals(other, StringComparison.OrdinalIgnoreCase);
+    /// <summary>True when the string equals one of the given values (ordinal).</summary>
+    public static bool OneOf(this string s, params string[] values) => Array.IndexOf(values, s) >= 0;
 
     public static int Index(this string s, string other) => s.IndexOf(other, StringComparison.Ordinal);
 

@@ -59,6 +59,9 @@ namespace Flux {
       ABOP,
       SKIP_MATL_CHECK,
       ALTERNATE_RULE_SHAPES,
+      DebugCrumbs,
+      OutputDisabled,
+      BulkFoldThreads,
       Last,
 
       }//enum

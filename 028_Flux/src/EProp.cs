@@ -292,6 +292,6 @@ public enum EProp { Nil, EditorSkin, DocProps, RepaintFlag, ManualSeqStage, Sele
 	TableVariant, CurrentView, ShowMachine, ShowFrame, ShowRam, ShowTable, ShowThumb, ShowACBLaser, ShowACBChain,
 	ShowBackgauge, ShowGuard, ShowClamps, ShowSSTable, ShowPunch, ShowToolmaster, ShowMachineGauge, ShowMachineKeyGauge,
 	ShowThumbGauge, ShowThumbKeyGauge, ShowMachineBendAid, ShowThumbBendAid, ShowBendSwivel, DynamicACBSize, ShowACB,
-	RobotToolDepth, CurrentBend, Count,
+	RobotToolDepth, CurrentBend, BendTech, Xqty, Xpenalty, Xselection, Count,
 
 } // EProp

@@ -11,5 +11,6 @@ namespace Flux {
 		BottomLeft = BotLeft, BottomCenter = BotCenter, BottomRight = BotRight,
 		BaselineLeft = BaseLeft, BaselineCenter = BaseCenter, BaselineRight = BaseRight,
 		Left = MidLeft, Center = MidCenter, Middle = MidCenter, Bottom = BotCenter, Default = BaseLeft,
+		RCM = MidRight, BCM = BotCenter,
 	}
 }

@@ -21,7 +21,9 @@ namespace Flux {
 			GlobPanel,
 			CmdBar,
 			FluxDocEditor,
-			MainWindow
+			MainWindow,
+			Flux,
+			FXMainWin
 		}
 
 		static InputManager mIM;

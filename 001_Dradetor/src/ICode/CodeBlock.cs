@@ -1017,7 +1017,8 @@ namespace Dradetor.ICode
             VLastToolingInPart,
             VElemNo,                             // 330
             VStitchCut,
-            VLastVariable                           // 332
+            VLastVariable,                           // 332
+            Dx = 333, Dy = 334,
         };
 
         /// <summary>

@@ -66,6 +66,9 @@ namespace Dradetor.Internal
         /// <summary>The fields being loaded, innermost on top.</summary>
         public Stack<AuField> Fields { get; } = new Stack<AuField>();
 
+        /// <summary>Class names are handed on as text, without looking up their types.</summary>
+        public bool AnyClass { get; set; }
+
         /// <summary>Namespaces the class names are looked up in.</summary>
         public List<string> Namespaces { get; } = new List<string>(PX.DefaultNamespaces);
 
@@ -110,6 +113,8 @@ namespace Dradetor.Internal
                         Error("Expecting )");
                     var name = mText.Substring(mPos + 1, end - mPos - 1).Trim();
                     Advance(end + 1 - mPos);
+                    if (AnyClass)
+                        return new AuToken(AuToken.EKind.Classname, name);
                     var type = FindType(name);
                     if (type == null)
                         Error("Unknown class {0}", name);

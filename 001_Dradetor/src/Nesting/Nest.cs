@@ -407,7 +407,7 @@ namespace Dradetor.Nesting
         /// Sets up all the properties that are necessary for Nest class (pricipal/static propertie
         /// and ones that require calcs.
         /// </summary>
-        internal void Set(Flux.API.Layout lay, IReadOnlyList<NestPart> parts)
+        internal void Set(Flux.API.Layout lay, IReadOnlyList<NestPart> parts = null)
         {
             mLay = lay;
             // These locals hide the Width and Height properties. The properties are assigned from

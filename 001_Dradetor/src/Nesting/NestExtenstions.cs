@@ -109,7 +109,7 @@ namespace Dradetor.Nesting
             }
         }
 
-        public static async Task DoQuestNesting(this NestJob njob, IProgressMeter meter = null)
+        public static async Task DoQuestNesting(this Flux.API.NestJob njob, IProgressMeter meter = null)
         {
             #region QuestNesting
             try
@@ -274,8 +274,8 @@ namespace Dradetor.Nesting
                     {
                         // The state is set first so the release transition starts from Released
                         // and runs without prompts.
-                        nest.L.SetState((int)ENestState.Released, (int)ENestEvent.None, (int)ENestState.None);
-                    FSM.ApplyTransition(new TArgs((int)ENestTransition.Release, nest.L) { Silent=true});
+                        nest.L.SetState(S.LayoutOK);
+                    FSM.ApplyTransition(new TArgs(T.Approve, nest.L) { Silent=true});
 
                     }
                     if (lyt.Parts.Any(x => x.Dirty))

@@ -180,7 +180,7 @@ public static class Email
          elms.Credentials = new NetworkCredential(user, pass);
          }
       else
-         elms.UseDefaultCredentials = true;
+         try { elms.UseDefaultCredentials = true; } catch (NotImplementedException) { } // Mono has no default (Windows) credentials
 
       if (string.IsNullOrEmpty(from))
          from = "noreply";

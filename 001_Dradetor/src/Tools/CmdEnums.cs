@@ -39,4 +39,5 @@ public enum CmdCode
 	DriverConnectionFailure = 12,
 	SessionExpired = 13,
 	MetaCAMConnectionFailed = 14,
+	Succeeded = Success,
 }

@@ -444,6 +444,7 @@ namespace Dradetor.Net
         [EnumMember] OnComplete = 1 << 8,
         [EnumMember] Insert = Created,
         [EnumMember] Thumbnail = 1 << 9,
+        Refresh = 513, Changed = ObjChanged,
     }
     #endregion channel API enums
 }

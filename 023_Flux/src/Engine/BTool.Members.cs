@@ -50,6 +50,21 @@ public abstract partial class BTool
 
 	public static string TrimOrderNo(string name) => TrimOrderNo(name, out _);
 
+	/// <summary>Writes the tool to an ARV archive file.</summary>
+	public void ExportARV(string filename)
+	{
+		var writer = new ToolARVWriter();
+		writer.Add(this);
+		writer.Save(filename);
+	}
+
+	/// <summary>Writes the tool in DLD format into the folder dir; false when the tool cannot be written.</summary>
+	public bool ExportDLD(string dir) => new ToolDLDExporter().Save(this, dir);
+
+	/// <summary>True when a search term occurs in the name, short name or order number (case ignored).</summary>
+	public bool Matches(string term) =>
+		new[] { Name, ShortName, OrderNo }.Any(s => s != null && s.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0);
+
 	/// <summary>
 	/// Splits a trailing order number (a last word made of digits and dashes) off a tool name;
 	/// orderNo gets its digits, 0 when the name has none.

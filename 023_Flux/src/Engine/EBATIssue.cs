@@ -12,4 +12,5 @@ public enum EBATIssue
 	PunchProcess,
 	PunchRadius,
 	PunchAngle,
+	NeverLoaded,
 }

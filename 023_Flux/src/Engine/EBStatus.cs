@@ -148,4 +148,9 @@ namespace Flux;
         /// <summary>Deposit-stage crash checks clear the op crash results they rest on.</summary>
         DepositCrash = AllCrashes,
         EdgeCrash = AllCrashes,
+        /// <summary>States a gauge, tool-structure, tool-section or bend-reference change can alter (tool replacement).</summary>
+        Gauging = BGMissing | BGCrash | BGCrashAtPinch | BGSingle | BGPunchCrash | BGDieCrash | BGDieWingCrash | BGStroke | BGPoor | BGVeryPoor | BGCrashTransition,
+        Structure = RamCrash | BedCrash | BendGuardCrash | FloorCrash | FrameCrash,
+        Section = ToolSpan | ToolTooShort,
+        Bref = ACBReference,
     }

@@ -220,4 +220,6 @@ public enum EBValency
 	DValdanoC7K,
 	PerStdHem,
 	RShaftCyl,
+	PC_0S,
+	DV,
 }

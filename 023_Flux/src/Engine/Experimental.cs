@@ -41,6 +41,9 @@ public static class Experimental
 	public static bool BendAid => Get(nameof(BendAid));
 	public static bool BendFormsinGeo => Get(nameof(BendFormsinGeo));
 	public static bool BoostForms => Get(nameof(BoostForms));
+	public static bool BtdImportExport => Get(nameof(BtdImportExport));
+	public static bool BendToolCreator => Get(nameof(BendToolCreator));
+	public static bool BToolExportDLD => Get(nameof(BToolExportDLD));
 	public static bool CheckFoldOffCenter => Get(nameof(CheckFoldOffCenter));
 	public static bool DiffPartGap => Get(nameof(DiffPartGap));
 	public static bool DLCGraphics => Get(nameof(DLCGraphics));
@@ -53,4 +56,25 @@ public static class Experimental
 	public static bool NestingHook => Get(nameof(NestingHook));
 	public static bool TangentialRouting => Get(nameof(TangentialRouting));
 	public static bool WindowMode => Get(nameof(WindowMode));
+
+	/// <summary>Drops the values read so far; the next use reads the file again.</summary>
+	public static void Load() => sIni = null;
+
+	/// <summary>Writes the current value of every switch back to the file.</summary>
+	public static void Save()
+	{
+		var lines = new List<string>();
+		foreach (var pi in typeof(Experimental).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+		{
+			object v = pi.GetValue(null);
+			if (v is bool b)
+				lines.Add($"{pi.Name}={(b ? 1 : 0)}");
+			else if (v != null)
+				lines.Add($"{pi.Name}={v}");
+		}
+		using (var stm = BA.OpenWrite("home:System/experimental.ini"))
+		using (var sw = new StreamWriter(stm))
+			foreach (var line in lines)
+				sw.WriteLine(line);
+	}
 }

@@ -6,4 +6,6 @@ namespace Flux;
 public class Glob
 {
 	public static Glob Current { get; set; }
+	/// <summary>The option panel shown as a tooltip; null while none is shown.</summary>
+	public static Glob ToolTipSrc { get; set; }
 }

@@ -94,19 +94,41 @@ public class Material
 	/// <summary>A new empty material, numbered after the highest id of the list; Add puts it in the list.</summary>
 	public static Material New() => new Material { Id = All.Count == 0 ? 1 : All.Max(a => a.Id) + 1, RawMaterials = new() };
 
-	/// <summary>Adds a material to the loaded list; null is ignored.</summary>
-	public static void Add(Material m)
+	/// <summary>Adds a material to the loaded list; null is ignored (false).</summary>
+	public static bool Add(Material m)
 	{
-		if (m == null) return;
+		if (m == null) return false;
 		_ = All;
 		sAll.Add(m);
+		return true;
 	}
 
-	/// <summary>Takes a material out of the loaded list.</summary>
-	public static void Remove(Material m)
+	/// <summary>Takes a material out of the loaded list; false when it was not in it.</summary>
+	public static bool Remove(Material m)
 	{
 		_ = All;
-		sAll.Remove(m);
+		return sAll.Remove(m);
+	}
+
+	/// <summary>Tidies the alternative names after an edit: trimmed, blanks and repeats (ignoring case) dropped.</summary>
+	public void UpdateAltNames()
+	{
+		AltNames = AltNames?.Select(a => a?.Trim()).Where(a => !a.IsBlank()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+	}
+
+	/// <summary>Takes over the strength, springback and K-factor data of another material; names, id and stock stay.</summary>
+	public void CopyFrom(Material m)
+	{
+		Density = m.Density;
+		Tensile = m.Tensile;
+		EModulus = m.EModulus;
+		SModulus = m.SModulus;
+		SpringbackFactor = m.SpringbackFactor;
+		FoldTensile = m.FoldTensile;
+		FoldSpringback = m.FoldSpringback?.ToArray();
+		FoldKFactor = m.FoldKFactor;
+		Magnetic = m.Magnetic;
+		BendKFactor = m.BendKFactor?.ToArray();
 	}
 
 	/// <summary>
@@ -143,4 +165,7 @@ public class Material
 public class Materials
 {
 	public List<Material> All = new();
+
+	/// <summary>Writes the list to a curl file.</summary>
+	public void Save(string filename) => AuCurl.Save(All, filename);
 }

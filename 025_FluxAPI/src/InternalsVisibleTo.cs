@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The desktop application (Flux.exe) uses the API's internal members.
+[assembly: InternalsVisibleTo("Flux")]

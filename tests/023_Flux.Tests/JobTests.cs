@@ -1,0 +1,237 @@
+using Flux;
+using Xunit;
+
+namespace Flux.Tests
+{
+	public class JobTests
+	{
+		public JobTests() => Engine.Start();
+
+		[Fact]
+		public void DxfImport_ReadsOutlineHoleAndBendline()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
+
+			Assert.Equal("plate", part.Info.Name);
+			var b = part.Dwg.Bound;
+			Assert.Equal(100, b.Width, 6);
+			Assert.Equal(60, b.Height, 6);
+			var bend = Assert.Single(part.Dwg.Bendlines);
+			Assert.Equal(Math.PI / 2, bend.Angle, 6);
+			Assert.Contains(part.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle);
+		}
+
+		[Fact]
+		public void Bending_StaysBehindTheLicence()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
+
+			Assert.False(Permit.Valid);
+			Assert.False(Permit.Bend);
+			Assert.Equal(EResult.NoLicense, part.DoSwitchToBending());
+		}
+
+		[Fact]
+		public void CommandFile_WithoutFluxHeader_IsRejected()
+		{
+			var file = Path.Combine(Engine.Dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=SOMETHINGELSE", "[Command]", "Type=DUMPBNC" });
+
+			Assert.False(CmdProcessor.Process(file, out var interactive, out var dontStart));
+			Assert.False(interactive);
+			Assert.False(dontStart);
+		}
+
+		[Fact]
+		public void CommandFile_CloseInteractive_IsLeftToTheRunningSession()
+		{
+			var file = Path.Combine(Engine.Dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "[Command]", "Type=CloseInteractive" });
+
+			Assert.False(CmdProcessor.Process(file, out var interactive, out var dontStart));
+			Assert.True(interactive);
+			Assert.True(dontStart);
+		}
+
+		[Fact]
+		public void CommandFile_BoostCommand_AnswersNoLicence()
+		{
+			var dir = Engine.Dir;
+			var file = Path.Combine(dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "[Command]", "Type=LISTALLMACHINES", "JobId=J1" });
+
+			Assert.True(CmdProcessor.Process(file, out _, out _));
+
+			var resp = new IniFile(Path.Combine(dir, "J1.fxresp"), "Header");
+			Assert.Equal("FluxResponseFile", resp.GetS("Type"));
+			Assert.Equal(1, resp.GetN("Completed"));
+			Assert.Equal("LISTALLMACHINES", resp["Response"].GetS("Command"));
+			Assert.Contains("ErrorID=" + (int)FBoost.E.NoLicense, File.ReadAllText(resp.Filename));
+		}
+
+		[Fact]
+		public void CommandFile_BncTranslate_ReportsMissingInput()
+		{
+			var dir = Engine.Dir;
+			var file = Path.Combine(dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "Count=0", "[Command]", "Type=BNCTRANSLATE",
+				"Input=" + Path.Combine(dir, "missing.bnc"), "Output=" + Path.Combine(dir, "out.txt") });
+
+			Assert.False(CmdProcessor.Process(file, out _, out _));
+			Assert.Contains("Status=1, Input file not found", File.ReadAllText(file));
+		}
+	
+		[Fact]
+		public void GeoImport_ReadsWhatTheGeoWriterWrote()
+		{
+			var dir = Engine.Dir;
+			var geo = Path.Combine(dir, "plate.geo");
+			GEOWriter.Save(FX.LoadPart(Engine.Dxf(dir, false)).Dwg, geo);
+
+			var part = FX.LoadPart(geo);
+
+			Assert.Equal(100, part.Dwg.Bound.Width, 6);
+			Assert.Equal(60, part.Dwg.Bound.Height, 6);
+			Assert.Equal(2, part.Dwg.Entities.OfType<E2Pline>().Count(e => e.Pline.IsClosed));
+		}
+
+		[Fact]
+		public void FxSaveAndLoad_KeepsDrawingAndMaterial()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(Engine.Dxf(dir));
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 2;
+			var fx = Path.Combine(dir, "plate.fx");
+
+			using (var stm = File.Create(fx))
+				part.SaveFX(stm, ESaveFX.NoThumbnail);
+			var back = FX.LoadPart(fx);
+
+			Assert.Equal(("plate", "Steel", 2.0), (back.Info.Name, back.Info.MatlName, back.Info.Thickness));
+			Assert.Equal(100, back.Dwg.Bound.Width, 6);
+			Assert.Equal(60, back.Dwg.Bound.Height, 6);
+			Assert.Contains(back.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle && p.Pline.Bound.Width == 10);
+			Assert.Equal(Math.PI / 2, Assert.Single(back.Dwg.Bendlines).Angle, 6);
+		}
+
+		[Fact]
+		public void Unfold_OfTheFoldedPlate_GivesBackTheFlat()
+		{
+			var bent = FX.LoadPart(Engine.Dxf(Engine.Dir));
+			bent.Info.MatlName = "Steel";
+			bent.Info.Thickness = 2;
+			Assert.Equal(EResult.OK, bent.DoFoldTo3D());
+
+			var part = new Part { Model = bent.Model };
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 2;
+			Assert.Equal(EResult.OK, part.DoUnfold());
+
+			Assert.Equal(100, part.Dwg.Bound.Width, 3);
+			Assert.Equal(60, part.Dwg.Bound.Height, 3);
+			Assert.Contains(part.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle);
+		}
+
+		[Fact]
+		public void FlatExport_DxfFromSaveFlat_ImportsBack()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(Engine.Dxf(dir));
+
+			ProgOutput.SaveFlat(part, Sheaf.EFlatFormat.DXF, "", dir, "flat");
+
+			var back = FX.LoadPart(Path.Combine(dir, "flat.dxf"));
+			Assert.Equal(100, back.Dwg.Bound.Width, 6);
+			Assert.Equal(60, back.Dwg.Bound.Height, 6);
+			Assert.Contains(back.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle);
+		}
+
+		[Fact]
+		public void ToolLibrary_DxfImport_ReadsPunch()
+		{
+			var file = Engine.PunchDxf(Engine.Dir, "ISUPPERTOOL=1", "RADIUS=1", "ANGLE=88", "HEIGHT=95");
+
+			var (tool, error) = new BToolDXFReader(file).Import();
+
+			// The labels win over what the profile shows (it is 100 high).
+			Assert.Null(error);
+			var punch = Assert.IsType<BPunch>(tool);
+			Assert.Equal((1f, 88f, 95f), ((float)punch.Radius, (float)punch.Angle, (float)punch.Height));
+		}
+
+		[Fact]
+		public void ToolLibrary_DxfImport_TakesAMissingHeightFromTheProfile()
+		{
+			var file = Engine.PunchDxf(Engine.Dir, "ISUPPERTOOL=1", "RADIUS=1", "ANGLE=88");
+
+			var (tool, error) = new BToolDXFReader(file).Import();
+
+			Assert.Null(error);
+			Assert.Equal(100, ((BPunch)tool).Height, 3);
+		}
+
+		[Fact]
+		public void MeshImport_StlBecomesTheSurfaceModel()
+		{
+			// A binary STL of a tetrahedron with corners at the origin and on the three axes (10 mm).
+			var corners = new[] { (0f, 0f, 0f), (10f, 0f, 0f), (0f, 10f, 0f), (0f, 0f, 10f) };
+			var faces = new[] { (0, 2, 1), (0, 1, 3), (0, 3, 2), (1, 2, 3) };
+			var stl = Path.Combine(Engine.Dir, "tetra.stl");
+			using (var w = new BinaryWriter(File.Create(stl)))
+			{
+				w.Write(new byte[80]);
+				w.Write(faces.Length);
+				foreach (var (a, b, c) in faces)
+				{
+					w.Write(new byte[12]);
+					foreach (var i in new[] { a, b, c })
+					{
+						w.Write(corners[i].Item1); w.Write(corners[i].Item2); w.Write(corners[i].Item3);
+					}
+					w.Write((short)0);
+				}
+			}
+
+			var part = FX.LoadPart(stl);
+
+			var mesh = Assert.IsType<E3Mesh>(Assert.Single(part.SurfaceModel.Entities)).Mesh;
+			Assert.Equal(4, mesh.TriangleCount);
+			Assert.Equal((0f, 10f, 10f), (mesh.Bound.XMin, mesh.Bound.XMax, mesh.Bound.ZMax));
+		}
+
+		[Fact]
+		public void CadImport_Step_NeedsTheHoopsLicence()
+		{
+			var step = Path.Combine(Engine.Dir, "part.stp");
+			File.WriteAllText(step, "ISO-10303-21;\nEND-ISO-10303-21;\n");
+
+			Assert.False(Permit.Hoops);
+			Assert.Null(FX.LoadPart(step));
+		}
+
+		[Fact]
+		public void CamJobs_StayBehindTheLicence()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 2;
+
+			Assert.False(Permit.Laser);
+			Assert.Equal(EResult.NoLicense, part.DoCutTooling());
+			Assert.Equal(EResult.NoLicense, part.DoSwitchToFolding());
+		}
+
+		[Fact]
+		public void CommandFile_ImportBendMachine_NeedsBMachineIni()
+		{
+			var dir = Engine.Dir;
+			var file = Path.Combine(dir, "job.cmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "Count=1", "[Command 1]", "Type=IMPORTBENDMC",
+				"InputFolder=" + dir, "OutputRoot=" + Path.Combine(dir, "Machine") });
+
+			Assert.False(CmdProcessor.Process(file, out _, out _));
+			Assert.Contains("Status=1, No bmachine.ini found in input folder", File.ReadAllText(file));
+		}
+	}
+}
