@@ -38,8 +38,6 @@ namespace Flux {
             Cell7000      = 0x00_08_0000,
             LoadMaster    = 0x00_10_0000,
             CanOpenClose  = 0x00_20_0000,
-            BendMachine60 = BM60,
-            BendMachine150= BM150,
         }
 
         #endregion

@@ -131,7 +131,6 @@ namespace Flux
             Table,
             XYPinBleed, XYZRotate, ZYundercut, ZYundercutBleed,
             _Last,
-            None = NIL,
         }
 
         public readonly EKind Kind;

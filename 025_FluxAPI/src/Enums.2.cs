@@ -56,6 +56,12 @@ namespace Flux.API {
 		LocalEngine				= 0x00_00_20_00,
 		SynchronousUpdate		= 0x00_00_40_00,
 		TimerControl			= 0x00_00_80_00,
+		// Requested by the command-line code senders (cutting: engine|req|utilities; DrateTo: Engine; CinCodeMerger: Totang|Engine).
+		Engine					= 0x00_01_00_00,
+		Totang					= 0x00_02_00_00,
+		engine					= Engine,
+		req						= 0x00_04_00_00,
+		utilities				= 0x00_08_00_00,
 	}
 	
 	public enum EOut : int

@@ -194,6 +194,9 @@ namespace Flux.UI
 	{
 		public static JobBar It { get; private set; }
 
+		/// <summary>The job whose parts the bar shows.</summary>
+		public NestJob Job { get; set; }
+
 		readonly ListBox mParts = new ListBox();
 
 		public JobBar()

@@ -58,8 +58,9 @@ namespace Flux.UI
 		/// <summary>A length in millimetres, shown in the display unit with its name.</summary>
 		public static string WithUnit(double mm) => (mm * UnitScale).ToString("F" + UnitPrecision) + " " + UnitName;
 
-		/// <summary>Ask before a file is overwritten by a save.</summary>
-		public static bool AskBeforeOverwrite = true;
+		/// <summary>Asks whether an existing file (written by another program) may be overwritten.</summary>
+		public static bool AskBeforeOverwrite(string file) =>
+			MsgBox.Display(MsgBox.EStyle.YesNo, Path.GetFileName(file), file + "\n\nOverwrite?") == MsgBox.EResult.Yes;
 
 		/// <summary>Screen area (device-independent pixels from the bottom) that floating windows keep clear.</summary>
 		public static double AvoidRectBottom;

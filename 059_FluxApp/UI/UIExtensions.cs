@@ -40,6 +40,7 @@ namespace Flux.UI
 		public static object GetField(this object obj, string name) =>
 			obj.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj)
 			?? (obj as FrameworkElement)?.FindName(name);
+		public static T GetField<T>(this object obj, string name) => (T)GetField(obj, name);
 
 		/// <summary>Put a control in the value column (1) of a label/value grid row.</summary>
 		public static System.Windows.Controls.Grid Add(this System.Windows.Controls.Grid grid, UIElement elem, int row) => grid.Add(elem, row, 1);

@@ -33,15 +33,15 @@ class AboutBox : FXWindow
             w.ShowDialog();
         };
         // Called silently first only to decide whether the licence button is shown.
-        if(Permit.ShowAegisLicense(silent:true))
+        if(Permit.ShowAegisLicense(check:true))
         {   var btn = new Button {Content="License...", Width=100, Height=23,
                         Margin=new Thickness(28,10,14,14), HorizontalAlignment=HorizontalAlignment.Left };
             Panel.Add(btn, Dock.Bottom);
             btn.Click += (sender,e) => {
                 // Failures from the licence dialog are logged instead of escaping the click
                 // handler.
-                try{ Permit.ShowAegisLicense(silent:false); }
-                catch(Exception ex) { FX.Out(EOut.err, ex.Message); }
+                try{ Permit.ShowAegisLicense(check:false); }
+                catch(Exception ex) { FX.Out(EOut.Error, ex.Message); }
             };
         }
         //assembly

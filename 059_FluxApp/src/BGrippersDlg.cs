@@ -96,8 +96,8 @@ public partial class BGrippersDlg : Window
 
 		switch (sMCFilter)
 		{
-		case 1: list.RemoveIf(a => !a.Flags.HasFlag(BCellItem.EFlags.BendMachine60)); break;
-		case 2: list.RemoveIf(a => !a.Flags.HasFlag(BCellItem.EFlags.BendMachine150)); break;
+		case 1: list.RemoveIf(a => !a.Flags.HasFlag(BCellItem.EFlags.BM60)); break;
+		case 2: list.RemoveIf(a => !a.Flags.HasFlag(BCellItem.EFlags.BM150)); break;
 		}
 
 		// Index 3 (BBOX_Area) sorts by footprint X and 4 (BBOX_Length) by Y; index 5 (Capacity)

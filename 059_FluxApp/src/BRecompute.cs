@@ -526,7 +526,7 @@ public class	PenaltyItem
 
 	void OnPickSetup(object sender,RoutedEventArgs e)
 		{
-		if(FX.GetOpenFilename(this,FileDialog.EPath.Setup,out string filename,OpenFileThumbnails.Render))
+		if(FX.GetOpenFilename(this,FileDialog.EPath.BSetup,out string filename,OpenFileThumbnails.Render))
 			{
 			SetupFiles.Insert(0,filename);
 			cSetupFiles.SelectedIndex = 0;
@@ -542,7 +542,7 @@ public class	PenaltyItem
 
 	void OnPickToolList(object sender,RoutedEventArgs e)
 		{
-		if(FX.GetOpenFilename(this,FileDialog.EPath.ToolList,out string filename,null))
+		if(FX.GetOpenFilename(this,FileDialog.EPath.BTools,out string filename,null))
 			{
 			ToolLists.Insert(0,filename);
 			cToolLists.SelectedIndex = 0;

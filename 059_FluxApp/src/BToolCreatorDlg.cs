@@ -8,6 +8,10 @@ using System.Windows.Shapes;
 using Flux.API;
 using Flux.Controls;
 namespace Flux.App {
+using BTool = Flux.API.BTool;
+using BPunch = Flux.API.BPunch;
+using BDie = Flux.API.BDie;
+using BParametric = Flux.API.BParametric;
 public partial class BToolCreatorDlg : Window
 {
     public static void Run() { BA.RunDialog(new BToolCreatorDlg()); }
@@ -156,7 +160,7 @@ public partial class BToolCreatorDlg : Window
         // Every created tool gets the same standard catalogue: ten piece lengths from 25 to 500,
         // one of each.
         string[] lengths = { "25", "30", "35", "40", "45", "50", "100", "200", "300", "500" };
-        mTool!.Q.CatalogSet = lengths.Select(a => new BTool.CatalogPiece { Length = a.ToFloat(), Kind = BTool.EPiece.Standard, Qty = 1 }).ToArray();
+        mTool!.Q.CatalogSet = lengths.Select(a => new Flux.BTool.CatalogPiece { Length = a.ToFloat(), Kind = Flux.BTool.EPiece.Std, Qty = 1 }).ToArray();
 
         // Keys arrive lower-cased. Die and punch keys return before the generic switch, so on a
         // die "radius" goes to Q2.Radius and never reaches the shared fields.
@@ -167,7 +171,7 @@ public partial class BToolCreatorDlg : Window
                 switch (key)
                 {
                     case "yshift": iDie.Q2.YShift = value.ToFloat(0); return;
-                    case "vwidthtype": iDie.Q2.VWidthType = Enum.Parse<BDie.EVWidthType>(value); return;
+                    case "vwidthtype": iDie.Q2.VWidthType = Enum.Parse<Flux.BDie.EVWidthType>(value); return;
                     case "vwidth": iDie.Q2.VWidth = value.ToFloat(); return;
                     case "hemblockpos": iDie.Q2.HemBlockMountPos = value.ToFloat(); return;
                     case "radius": iDie.Q2.Radius = value.ToFloat(); return;
@@ -762,8 +766,8 @@ public partial class BToolCreatorDlg : Window
         switch (GetToolType())
         {
             // Holder and adapter kinds both use a BAdapter.
-            case BTool.EKind.Punch: mTool = BPunch.Wrap(new BPunch()); break;
-            case BTool.EKind.Die: mTool = BTool.Wrap(new BDie()); break;
+            case BTool.EKind.Punch: mTool = BPunch.Wrap(new Flux.BPunch()); break;
+            case BTool.EKind.Die: mTool = BTool.Wrap(new Flux.BDie()); break;
             case BTool.EKind.DownPush or BTool.EKind.PushDown: mTool = BTool.Wrap(new BAdapter()); break;
         }
     }

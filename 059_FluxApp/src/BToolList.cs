@@ -1,5 +1,8 @@
 using Flux.API;
 namespace Flux.App;
+using ESurface = Flux.Sheaf.ESurface;
+using EFilm = Flux.Sheaf.EFilm;
+using ETreatment = Flux.Sheaf.ETreatment;
 class BToolSearchFilter {
 	public BToolSearchFilter(string filter) {
 		filter = filter.ToUpper().Trim();

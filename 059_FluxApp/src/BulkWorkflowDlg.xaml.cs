@@ -145,7 +145,7 @@ public sealed partial class BulkWorkflowDlg : Window
 		Background = FBrush.DlgBgrd;
 		Owner = BA.MainWin;
 		// The window position is stored under this key between sessions.
-		this.RememberPos("BulkWorkflowDlg").Resizeable();
+		this.RememberPos("BulkWorkflowDlg", true).Resizeable();
 
 		// Close button
 		mCloseBtn.Source = UI.GetUIIcon("cancel", 16);
@@ -298,7 +298,7 @@ public sealed partial class BulkWorkflowDlg : Window
 					outFmt = FX.Settings.Bend.Outputs.BendFlatFormat;
 				// DXF is the last fallback, so a format is always chosen.
 				if (outFmt == Sheaf.EFlatFormat.None)
-					outFmt = Sheaf.EFlatFormat.Dxf;
+					outFmt = Sheaf.EFlatFormat.DXF;
 				// With no destination from the exemplar or the settings, the whole pass stops
 				// here, including for parts not yet visited.
 				if (outDest.IsBlank())
@@ -560,11 +560,11 @@ public sealed partial class BulkWorkflowDlg : Window
 				var s = "(" + 342.XL() + ": ";
 				// When several options are set, A wins over B, and B over C.
 				if (flags.HasFlag(Part.EFlags.JoineryEventOptA))
-					s += Sheaf.EGAPStrategy.DistProrate.XL();
+					s += Sheaf.EGAPStrategy.Keep2D.XL();
 				else if (flags.HasFlag(Part.EFlags.JoineryEventOptB))
-					s += Sheaf.EGAPStrategy.PhantomWeld.XL();
+					s += Sheaf.EGAPStrategy.Keep3D.XL();
 				else if (flags.HasFlag(Part.EFlags.JoineryEventOptC))
-					s += Sheaf.EGAPStrategy.ErrorLimbo.XL();
+					s += Sheaf.EGAPStrategy.NoAdjust.XL();
 				main.Add(UI.MakeTextBlock(s + ")").SetMargin(24, 0, 0, 0));
 			}
 		}

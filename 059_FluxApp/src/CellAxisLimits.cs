@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using Flux.API;
 using Flux.UI;
 namespace Flux.App;
+using EBendCell = Flux.Sheaf.EBendCell;
 /// <summary>
 /// Interaction logic for CellAxisLimits.xaml
 /// </summary>

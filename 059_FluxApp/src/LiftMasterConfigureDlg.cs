@@ -110,7 +110,7 @@ public partial class LiftMasterConfigureDlg : Window
         var descs = LiftMaster.Cups.Select(a => a.Description).OrderBy(a => a).ToArray();
         var match = descs.IndexOf(msc.Cup.Description);
         // Picker column count grows with the list, one per 12 entries, at least 1.
-        var ix = UI.PickOne(descs, match, true, (uint)(descs.Length / 12).Max(1));
+        var ix = UI.PickOne(descs, match, true, (uint)Math.Max(descs.Length / 12, 1));
         if (ix >= 0) {
           // Parsing throws if the chosen description does not start with digits.
           msc.CupId = int.Parse(Regex.Match(descs[ix], @"^\d+").Value);

@@ -202,7 +202,7 @@ namespace Flux.App
 		{
 			TreeViewItem tvi = (TreeViewItem)cAvailable.SelectedItem;
 			string idMC = (string)tvi.Tag;
-			if(Machine.Install(idMC, install: true)) {
+			if(Machine.Install(idMC, setAsDefault: true)) {
 				Machine.LocalFiles.ForEach(file => FBoost.SetDeleted($"Machine/{idMC}/{file}", false));
 
 				FillInstalled(idMC);
@@ -564,7 +564,7 @@ namespace Flux.App
 
 					Button btn = MakeButton(831);
 					mToolMap0 = bmc0.ToolMap;
-					mToolMap = mcUnlocked.ToolMap;
+					mToolMap = bmc.ToolMap;
 					btn.Click += (_, _) => EditToolMap(831.XL(), mToolMap, mToolMap0);
 					sp.Add(btn);
 
@@ -573,7 +573,7 @@ namespace Flux.App
 					if(bmc0.MaterialMap?.Count >= 0) {
 						btn = MakeButton(832);
 						mMaterialMap0 = bmc0.MaterialMap;
-						mMaterialMap = mcUnlocked.MaterialMap;
+						mMaterialMap = bmc.MaterialMap;
 						btn.Click += (_, _) => EditToolMap(832.XL(), mMaterialMap, mMaterialMap0);
 						sp.Add(btn);
 					}
@@ -721,7 +721,7 @@ namespace Flux.App
 					// ZY undercut). Their own SelectionChanged then saves them in turn.
 					BendAidDef.EKind kind = mBMC.AllBAKinds[index];
 					mOptions[option] = kind;
-					if (kind != BendAidDef.EKind.None) {
+					if (kind != BendAidDef.EKind.NIL) {
 						var fb = mBendAidFrame.Children.OfType<ComboBox>().Where(a => a != combo && a.SelectedIndex != 0 && a.Tag is string s && s.StartsWith("BendAid"));
 						switch(kind) {
 							case BendAidDef.EKind.XYPinBleed:

@@ -598,7 +598,7 @@ namespace Flux.App
 			switch (cmd)
 			{
 				case EGTag.BTools: // Bend tools
-					Hub.RunDialog(EDlg.BToolDB);
+					Hub.RunDialog(EDlg.BTools, null);
 					break;
 
 				case EGTag.BendMachine: // Bend machines
@@ -606,7 +606,7 @@ namespace Flux.App
 					break;
 
 				case EGTag.Material: // Materials
-					Hub.RunDialog(EDlg.MaterialDB);
+					Hub.RunDialog(EDlg.MaterialDB, null);
 					break;
 
 				case EGTag.BGripper: // BGripper
@@ -818,11 +818,11 @@ namespace Flux.App
             var io = FX.IO;
             // Spline sub-options are shown only when they apply. The tolerance is shown only when
             // the N conversion style is Off, and the minimum N only when it is not.
-            bool bDecurve = io.SplineConvert == Sheaf.ESplineConvert.None;
-            bool bDecurveN = io.SplineConvertN == Sheaf.ESplineDecurveStyle.Off;
+            bool bDecurve = io.SplineConvert == Sheaf.ESplineConvert.Off;
+            bool bDecurveN = io.SplineConvertN == Sheaf.ESplineDecurveStyle.Deviation;
             switch (sh)
             {
-                case SH.IO_SplineConvertN:
+                case SH.SplineConvertN:
                     if (bDecurve) return Sheaf.EState.Hidden;
                     break;
                 case SH.IO_SplineConvertTol:
@@ -854,11 +854,11 @@ namespace Flux.App
                 case SH.BToolSetup_Holder:
                     BendMachine.BendToolsChanged();
                     break;
-                case SH.IO_SplineConvert:
-                case SH.IO_SplineConvertN:
+                case SH.SplineConvert:
+                case SH.SplineConvertN:
                     Hub.RefreshSheafUI();
                     break;
-                case SH.Env_ReverseMouseWheel:
+                case SH.ReverseMouseWheel:
                     BA.ReverseMouseWheel = FX.Env.ReverseMouseWheel;
                     break;
             }
@@ -943,7 +943,7 @@ namespace Flux.App
                 case Key.F9:
                     if (BA.DeveloperMC)
                     {
-                        UI.Unit = UI.Inch ? EUnit.mm : EUnit.Inches;
+                        UI.Unit = UI.Inch ? EUnit.MM : EUnit.Inch;
                         return true;
                     }
                     break;
@@ -972,12 +972,12 @@ namespace Flux.App
         {
             switch (cmd)
             {
-                case ECmd.Options:
+                case ECmd.Settings:
                 using (new PropMemo(CmdBar.It, "SelectedCmd", cmd))
-                    Hub.RunDialog(EDlg.SheafRoot);
+                    Hub.RunDialog(EDlg.AppSettings, null);
                     break;
 
-                case ECmd.CloseDocument:
+                case ECmd.Close:
                     if (args.Length == 0)
                         CloseEditor(null, false);
                     else
@@ -1011,7 +1011,7 @@ namespace Flux.App
                     }
                     break;
 
-                case ECmd.FileOpen:
+                case ECmd.Open:
                     using (new CmdBarMode(cmd))
                     {
                         mRouter.IssueCmd("cmd:FileOpen");
@@ -1029,18 +1029,18 @@ namespace Flux.App
                     WindowState = System.Windows.WindowState.Minimized;
                     break;
 
-                case ECmd.NextScreen2:
+                case ECmd.PrimaryScreen:
                     SetScreen(Screen.AllScreens.IndexOf(Screen.PrimaryScreen));
                     break;
 
-                case ECmd.HelpAbout:
+                case ECmd.Info:
                     using (new CmdBarMode(cmd))
                     {
                         mRouter.IssueCmd("cmd:HelpAbout");
                     }
                     break;
 
-                case ECmd.Language_Set:
+                case ECmd.Language:
                     using (new CmdBarMode(cmd))
                     {
                         var list = FX.Languages;
@@ -1253,7 +1253,7 @@ namespace Flux.App
                         "TSO Batch files|*.tso");
                 }
 
-                var fd = new FileDialog(FileDialog.Mode.Load, FileDialog.EPath.Sample)
+                var fd = new FileDialog(FileDialog.Mode.Open, FileDialog.EPath.Sample)
                 {
                     RenderThumbnail = OpenFileThumbnails.Render,
                     Filters = filters.ToArray(),
@@ -1412,14 +1412,14 @@ namespace Flux.App
                     new NewJobDlg(null).Run();
             else
             {
-                FX.Out(EOut.Diag, 6416.XL(), new Action(() => Hub.RunDialog(EDlg.CMachine2DDB)));
+                FX.Out(EOut.Diag, 6416.XL(), new Action(() => Hub.RunDialog(EDlg.MachineDB, null)));
             }
         }
 
 		[CmdSink("cmd:NewReport")]
 		static void CmdNewReport()
 		{
-			ALib.OpenForEditing(new Report());
+			ALib.OpenForEditing(new Report(new Dictionary<string, object>()));
 		}
 
 
@@ -1438,7 +1438,7 @@ namespace Flux.App
         [CmdSink("cmd:ImportBSeparator")]
         void ImportBSeparator()
         {
-            var (sep, err) = BSeparator.ImportFromDWG();
+            var (sep, err) = BSeparator.ImportFromDWG(null);
             if (err != null)
             {
                 FX.Out(EOut.Error, err);
@@ -1524,7 +1524,7 @@ namespace Flux.App
             if (execute)
             {
                 var machine = tech.BMachine;
-                var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.KB40)
+                var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.KB40Pallet)
                 {
                     FileName = "mc" + machine.Id + ".fxmcconfig",
                     Filters = new string[] { "Machine Configuration|*.fxmcconfig" },
@@ -1549,7 +1549,7 @@ namespace Flux.App
 			if(part.Info.CannotSave)  
 				return false;
 
-			if (FX.GetSaveFilename(this, FileDialog.EPath.TestData, out var name, part.Info.Name))
+			if (FX.GetSaveFilename(this, FileDialog.EPath.TData, out var name, part.Info.Name))
 			{
 				using (var stm = new FileStream(name, FileMode.Create))
 					part.SaveFX(stm, ESaveFX.TestData);			// Need subset to load setup only.
@@ -1586,7 +1586,7 @@ namespace Flux.App
 				return false;
 			}
 
-			var ePath = fold ? FileDialog.EPath.ExportFOLD : FileDialog.EPath.ExportBEND;
+			var ePath = fold ? FileDialog.EPath.FoldNC : FileDialog.EPath.BendNC;
 			string strNCExt = fold ? "xml" : part.BendTech.BMachine.NCExtension;
 			string filename = part.Info.RootFileName + "." + strNCExt;
 			// The NC file name is built from the part root plus the machine's extension; the DLD
@@ -1632,7 +1632,7 @@ namespace Flux.App
 				return false;
 
 			bool pdfOn = settings.BendRepFormat == Sheaf.ERepFormat.PDF;
-			var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.BendRep) { FileName = part.Info.RootFileName + (pdfOn ? ".pdf" : ".html") };
+			var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.BendSetupSheet) { FileName = part.Info.RootFileName + (pdfOn ? ".pdf" : ".html") };
 			var filters = new List<string>();
 			filters.Add("HTML setup sheet|*.html", !Permit.ShopFloor);
 			filters.Add("PDF setup sheet|*.pdf");
@@ -1669,7 +1669,7 @@ namespace Flux.App
 			if(part.Info.CannotSave)  
 				return false;
 
-			if(FX.GetSaveFilename(this, FileDialog.EPath.TestData, out var name, part.Info.Name))
+			if(FX.GetSaveFilename(this, FileDialog.EPath.TData, out var name, part.Info.Name))
 			{
 				using (var stm = new FileStream(name, FileMode.Create))     
 					part.SaveFX(stm, ESaveFX.TestData);
@@ -1746,14 +1746,14 @@ namespace Flux.App
         {
             // Parts that have a model but no drawing are unfolded while this filter is evaluated,
             // so checking whether the command is enabled can itself unfold parts.
-            var editors = PartEditors.Where(a => a.Part.Dwg != null || a.Part.Model != null && a.Part.DoUnfold(EDoFlags.None) == EResult.Success);
+            var editors = PartEditors.Where(a => a.Part.Dwg != null || a.Part.Model != null && a.Part.DoUnfold(EDoFlags.None) == EResult.OK);
             if (editors.Count() == 0)
                 return false;
             if (execute)
             {
                 if (MCIndex.AnyCut)			// Don't allow when there is no cut machine.
                 {
-                    var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.FXJobFile)
+                    var fd = new FileDialog(FileDialog.Mode.Save, FileDialog.EPath.FXJob)
                     {
                         Filters = new string[] { "Flux nest job|*.fxjob" },
                     };
@@ -1794,12 +1794,12 @@ namespace Flux.App
                         JobBar.It.AddParts(files, true);
 
                         job.Filename = fd.FileName;
-                        job.SaveFX();
+                        job.SaveFX(ESaveFX.Default);
                     });
                 }
                 else
                 {
-                    FX.Out(EOut.Diag, 6416.XL(), new Action(() => Hub.RunDialog(EDlg.CMachine2DDB)));
+                    FX.Out(EOut.Diag, 6416.XL(), new Action(() => Hub.RunDialog(EDlg.MachineDB, null)));
                 }
             }
 
@@ -1826,8 +1826,8 @@ namespace Flux.App
         void OnUpdateEditMenu(object sender, DependencyPropertyChangedEventArgs e)
         {
             OnMenuVisible(sender, e);
-            menuUndo.Header = 825.XL() + " " + Undo.UndoDescription.TrimWithEllipsis();
-            menuRedo.Header = 826.XL() + " " + Undo.RedoDescription.TrimWithEllipsis();
+            menuUndo.Header = 825.XL() + " " + Undo.UndoDescription.TrimWithEllipsis(40);
+            menuRedo.Header = 826.XL() + " " + Undo.RedoDescription.TrimWithEllipsis(40);
         }
 
         [CmdSink("cmd:Undo")]
@@ -1990,7 +1990,7 @@ namespace Flux.App
             if (partEd != null)
             {
                 if (execute)
-                    partEd.Agent.ZoomExtents();
+                    partEd.Agent.ZoomExtents(0.2);
                 return true;
             }
             var kbEd = KB40Editor.Current;
@@ -2004,7 +2004,7 @@ namespace Flux.App
             if (jEd != null)
             {
                 if (execute)
-                    Lux.UIScene?.ZoomExtents();
+                    Lux.UIScene?.ZoomExtents(0.2);
                 return true;
             }
             return false;
@@ -2021,7 +2021,7 @@ namespace Flux.App
         {
             if (Permit.ValdanoTZLaser)
             {
-                if (FX.Env.Language == ELanguage.Deutsch)
+                if (FX.Env.Language == ELanguage.DE)
                     FX.EditDoc("http://laser-tutorials.example/DE/Tutorials.html");
                 else FX.EditDoc("https://easy-programming.example/course/flux-cut-introduction");
             }
@@ -2043,7 +2043,7 @@ namespace Flux.App
         static void CmdAboutAnalytics()
         {
             // Set file name
-            string strLocale = FX.Env.Language == ELanguage.Deutsch ? "DE" : "EN";
+            string strLocale = FX.Env.Language == ELanguage.DE ? "DE" : "EN";
             string strFName = BA.GetLocalFile($@"..\Documents\{strLocale}_ValdanoAnalytics.pdf");
 
             // Open pdf file
@@ -2091,7 +2091,7 @@ namespace Flux.App
             var geo = PartEditor.Current?.Part.Dwg;
             if (geo != null)
             {
-				DXFWriter.Save(geo, FX.TmpDXFFile, EUnit.mm, null);
+				DXFWriter.Save(geo, FX.TmpDXFFile, EUnit.MM, null);
                 Process.Start("garrilio.exe", FX.TmpDXFFile);
             }
         }

@@ -287,8 +287,8 @@ public partial class MatlEditor : Window
     }
 
     Material FindMaterial(string name)
-    {   var m = Material.Find(name,fuzzy:true);
-        var m2 = Material.All.Find(a => a.Name.EqualsIC(name) || a.DisplayName.EqualsIC(name)
+    {   var m = Material.Find(name,fallback:true);
+        var m2 = Material.All.FirstOrDefault(a => a.Name.EqualsIC(name) || a.DisplayName.EqualsIC(name)
         || a.NCName.EqualsIC(name) || a.AltNames.Any(b => b.EqualsIC(name)));
         if(m?.Id != m2?.Id)
             return m2;

@@ -143,7 +143,7 @@ namespace Flux.App {
 				if (cfg.LaserPage.Id != page.Id) { cfg.LaserPage = page; }
 
 				foreach (var a in mJob.Parts) {
-					a.FixPartMaterial();
+					a.FixPartMaterial(false);
 				}
 
 				DialogResult = true;
@@ -198,7 +198,7 @@ namespace Flux.App {
 		}
 		void SetTreatmentCombo() {
 			cTreatment.ItemsSource = FX.GetEnumNames(typeof(Sheaf.ETreatment));
-			cTreatment.SelectedItem = (mJob?.Config.SurfaceTreatment ?? Sheaf.ETreatment.UnSet).XL();
+			cTreatment.SelectedItem = (mJob?.Config.SurfaceTreatment ?? Sheaf.ETreatment.None).XL();
 		}
 		void SetLaserPageCombo() {
 			cLaserPage.Items.Clear();
@@ -266,12 +266,12 @@ namespace Flux.App {
 			get { return Material.Find(CurrentMaterialName); }
 		}
 		Sheaf.EFilm CurrentFilm {
-			get { return cFilm.IsChecked == true ? Sheaf.EFilm.DoubleCoat : Sheaf.EFilm.None; }
+			get { return cFilm.IsChecked == true ? Sheaf.EFilm.TwoSides : Sheaf.EFilm.None; }
 		}
 		Sheaf.ETreatment CurrentTreatment {
 			get {
 				if (cTreatment.SelectedItem == null) {
-					return Sheaf.ETreatment.UnSet;
+					return Sheaf.ETreatment.None;
 				}
 
 				var a = Enum.GetValues(typeof(Sheaf.ETreatment)).Cast<Sheaf.ETreatment>();

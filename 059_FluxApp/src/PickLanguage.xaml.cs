@@ -43,7 +43,7 @@ public partial class PickLanguage : Window
             if (i >= 0)
             {
                 ELanguage lang = FX.Languages[i].Item1;
-                FX.SetLanguage(lang, log: true);
+                FX.SetLanguage(lang, saveSettings: true);
             }
 
             Close();

@@ -627,7 +627,7 @@ namespace Flux.App
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value.TryConvert<float>(out float data))
+            if (Converter.TryConvert<float>(value, out float data))
             {                
                 // Stored lengths are in base units, so the value is multiplied by the UI scale.
                 // With a scale of 25.4, for example, 0.5 is shown as 12.7.

@@ -105,7 +105,7 @@ public abstract partial class BTool
 	[Flags] public enum EFlags { SwingFolding = 0x0001, Coining = 0x0002, FlipTogether = 0x0008 }
 	public enum EKind { Punch, Die, PunchHolder, DieHolder, Hem, SpringHem }
 	/// <summary>Rib: the standard sections of a sectional (blade) set.</summary>
-	public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved, MachLck, MachLckLeft, MachLckRight, Rib = Std, Standard = Std }
+	public enum EPiece : short { Std, LeftEar, RightEar, Gauging, Custom, Grooved, MachLck, MachLckLeft, MachLckRight, Rib = Std }
 	public enum ESplFlavor { None, HemPunch = 2, HemBlock = 10, ZBendDie = 11, ZBendPunch = 12, RShaft = 13, RHolder = 14, I0HemDie = 15, I0HemPunch = 16, WingDie = 17, DVHolder = 18, FlatPunch = 19, FlatDie = 20, SelfHemDie = 21, DoubleV = 22, SpringHem = 23, SwivelHem = 24, SwivelUnit = 25, FormPunch = 26, FormDie = 27, FoldPunch = 28, FoldDie = 29, ProfilePunch = 30, ProfileDie = 31, PneumaticHemHolder = 32, Parallel = 33, PermCollapse = 34, Spring = SpringHem, RollBend = 35 }
 
 	/// <summary>One segment of a tool: its length and kind (standard piece, ear, gauging ...).</summary>

@@ -152,5 +152,5 @@ namespace Flux;
         Gauging = BGMissing | BGCrash | BGCrashAtPinch | BGSingle | BGPunchCrash | BGDieCrash | BGDieWingCrash | BGStroke | BGPoor | BGVeryPoor | BGCrashTransition,
         Structure = RamCrash | BedCrash | BendGuardCrash | FloorCrash | FrameCrash,
         Section = ToolSpan | ToolTooShort,
-        Bref = ACBReference,
+        Bref = ACBReference | ACBFlange | ACBOffRange | ACBHole,
     }

@@ -144,7 +144,7 @@ public sealed class BulkWorkflow : INotifyPropChanged
                             else
                             {
                                 if (part.FoldTech.WarningCount > 0 || part.FoldTech.Ops.Any(a => a.IsSkipped)) qs = EQStatus.Warning;
-                                part.FoldTech.GenAllOutputs();
+                                part.FoldTech.GenAllOutputs(null);
                             }
                             part.FoldTech.QStatus = qs;
                         }

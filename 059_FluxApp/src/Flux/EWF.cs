@@ -87,7 +87,10 @@ namespace Flux
         AuxViewFoldReport,
         AuxViewFoldTimestudy,
 
-        AuxViewTrimCode
+        AuxViewTrimCode,
+
+        AuxViewOperBMap1P,
+        AuxViewOperBMap2P
     }
 
     

@@ -803,7 +803,7 @@ namespace Flux
             // Cut outputs are generated only when none exist yet. Existing files are not
             // overwritten.
             if (!tech.Outputs.Any())
-                tech.GenAllOutputs(overwriteOK:false);
+                tech.GenAllOutputs(forceRegenerate:false);
             Refresh();
         }
 
@@ -823,7 +823,7 @@ namespace Flux
                 // A nominal layout generates at once; any warning asks the user first.
                 if (worry == ECutStatus.Nominal || MsgBox.Display(MsgBox.EStyle.YesNoWarn, MiscExtensions.XL(6291), MiscExtensions.XL(6292, worry.ToS()))==MsgBox.EResult.Yes)
                 {
-                    layout.GenAllOutputs(overwriteOK: false);
+                    layout.GenAllOutputs(forceRegenerate: false);
                     Refresh();
                 }
             }
@@ -852,7 +852,7 @@ namespace Flux
                     {
                         Cursor = Cursors.Wait;
                         using (new Blurrer(this, 5))
-                            res = Part.DoBendTooling(consent: EDoFlags.PropsDataLost);
+                            res = Part.DoBendTooling(flags: EDoFlags.PropsDataLost);
                         Cursor = Cursors.Arrow;
                     }
                     if (res == EResult.OK)
@@ -914,7 +914,7 @@ namespace Flux
                 {
                     EResult res;
                     using (new Blurrer(this, 5))
-                        res = Part.DoSwitchToFolding(consent: EDoFlags.PropsDataLost); 
+                        res = Part.DoSwitchToFolding(flags: EDoFlags.PropsDataLost); 
             
                     if (res == EResult.Cancel) 
                         return;

@@ -138,7 +138,7 @@ namespace Flux.Internal
 				return;
 			}
 
-			Permit.Enforce();
+			Permit.Enforce( true );
 			var lastDate = DateTime.Now.Date;
 			// Compares whole days only, so the licence still works on the day that equals
 			// Permit.LastDate and fails from the next day.
@@ -153,15 +153,15 @@ namespace Flux.Internal
 
 
 			// If language isn't defined, ask user - this is a pragmatic approach to internationalization
-			if ( FX.Env.Language == ELanguage.Unknown && !FX.BatchRun )
+			if ( FX.Env.Language == ELanguage.Unk && !FX.BatchRun )
 			{
 				if ( Permit.ShopFloor )
 				{
-					FX.Env.Language = ELanguage.TaldelorSpanish;
+					FX.Env.Language = ELanguage.ES;
 				}
 				else if ( args.Any( a => a.EndsWithIC( ".fxcmd" ) ) )
 				{
-					FX.Env.Language = ELanguage.English;
+					FX.Env.Language = ELanguage.EN;
 				}
 				else
 					PickLanguage();
@@ -393,7 +393,7 @@ namespace Flux.Internal
 				foreach ( string msg in FX.RunHiddenCommandLineApp( info.ExeName, cmdLineArgs, out exit ) )
 				{
 					var (sev, message) = GetSeverityAndMessage( msg );
-					FX.Out( sev, () => message );
+					FX.Out( sev, "{0}", message );
 				}
 			}
 		}
