@@ -42,7 +42,7 @@ public class PartJobTests
 
 	// Load a drawing, save it as .fx and load the .fx back: the drawing comes back the same size.
 	// (The thumbnail is a WPF rendering, which Mono cannot do, so it is left out.)
-	[Fact(Skip = "The engine reads a saved .fx back with an empty drawing and no part name: its object stream (Data\\Dwg, Data\\Info) deserializes to default objects")]
+	[Fact]
 	public void DrawingSavedAsFxLoadsBack()
 	{
 		var dir = NewDir();
