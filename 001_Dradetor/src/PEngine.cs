@@ -169,6 +169,21 @@ public static partial class PEngine
 			}
 		}
 	}
+	/// <summary>
+	/// True when the revision in the CAD file's misc fields (the revision keys) is no newer than the
+	/// stored part of that name. updates gets the file's misc fields and its path (PXCADPATH).
+	/// </summary>
+	public static bool IsRevisionLessOrEqual(ref Part P, ImportSettings set, Dictionary<string, Part> parts, DBSet dics, ref Dictionary<string, string>? updates)
+	{
+		updates ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		var props = LoadMiscProps(P.CADPath);
+		if (props != null) updates.Add(props);
+		updates["PXCADPATH"] = P.CADPath;
+		var h = dics.Parts.LoadByName(parts.Keys);
+		var stored = h.TryGetValue(P.Name, out var id) ? dics.Parts[id] : null;
+		if (stored == null) return false;
+		return !(TryGetMisc(updates, set.GetRevisionKeysOrDefault(), out _, out var rev) && short.TryParse(rev, out var r)) || r <= stored.RevisionID;
+	}
 	/// <summary>Resolve MTL-name, Thickness, RM-name from PartMiscFields. Requires file related info.</summary>
 	public static RawMaterial? ResolveMaterial(Part P, ImportSettings set, Dictionary<string, string>? ppi)
 	{
@@ -314,10 +329,10 @@ public static partial class PEngine
 	private static Dictionary<string, string>? GetPPIProps(string? ppifile)
 	{
 		if (!ppifile.IsFile() || !ppifile.EndsWithIC(".ppi")) return null;
-		// PPI property lines start with "(+", and their key and value are separated by "$".
+		// PPI property lines read "(+key value+)": the key ends at the first space.
 		return File.ReadAllLines(ppifile)
 			.Where(z => z.StartsWith("(+"))
-			.Select(x => x.Trim('(', ')', '+', ' ').SafeSplit("$").ToArray())
+			.Select(x => x.Trim('(', ')', '+', ' ').Split(new[] { ' ' }, 2))
 			.Where(x => x.Length > 1)
 			.ToDict(w => w[0], w => w.Final());
 	}
@@ -589,7 +604,7 @@ public static partial class PEngine
         if (bmc.CodeFinisher.IsBlank()) return;
         var cfapp = BA.GetLocalFile($@"Apps\{bmc.CodeFinisher}.Cmd.CF.exe");
         if (!cfapp.IsFile()) return;
-        var opay = $"{Tools.CmdOp.CodeFinish} " + string.Join(" ", bmc.CFArgs.Select(x => x.Key + ":" + x.Value));
+        var opay = $"{Tools.CmdOp.CodeFinish} " + string.Join(" ", bmc.CFArgs.Select(x => "-" + x.Key + "=" + x.Value));
         foreach (var file in Directory.GetFiles(indir))
         {
             var name = Path.GetFileName(file);

@@ -29,6 +29,19 @@ namespace Dradetor.Tests
 			Assert.Equal("", db.GetS("Port"));
 		}
 
+		/// <summary>Part import: the properties a CAD add-in writes beside the part (.ppi) are read with it.</summary>
+		[Fact]
+		public void PartImport_ReadsTheAddinPropertiesBesideThePart()
+		{
+			var dir = NewDir();
+			var part = Path.Combine(dir, "Bracket.dxf");
+			File.WriteAllText(part, "0\nEOF\n");
+			File.WriteAllText(Path.ChangeExtension(part, "ppi"), "(+PARTNO Bracket+)\n(+pxRawMaterial S235 Sheet+)\n(+pxThickness 2+)\n");
+			var props = PEngine.LoadMiscProps(part);
+			Assert.Equal("S235 Sheet", props["pxRawMaterial"]);
+			Assert.Equal("2", props["pxThickness"]);
+		}
+
 		/// <summary>Notifications: a message goes over SMTP to the mail server named in the settings.</summary>
 		[Fact]
 		public void Email_SendsToTheSmtpServer()
