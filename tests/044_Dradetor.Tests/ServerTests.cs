@@ -29,13 +29,13 @@ namespace Dradetor.Server.Tests
 		}
 
 		[Fact]
-		public void ServerWithoutLicenceExitsMinusOne()
+		public void ServerWithoutLicenceServesNothing()
 		{
 			// -Testing starts the server like a plain start; with no licence the start ends the
-			// process with -1 before anything is served.
-			var (code, output) = Run("-Testing");
+			// process with -1 before the console takes a command.
+			var (code, output, _) = ExeRunner.Run("PServer.exe", new[] { "-Testing" }, stdin: "HELP\nSTOP\n", timeoutMs: 60000);
 			Assert.Equal(255, code & 0xFF);
-			Assert.DoesNotContain("Error:", output);
+			Assert.DoesNotContain("Available commands", output);
 		}
 	}
 }
