@@ -1341,7 +1341,7 @@ namespace Flux
             {
                 mUID = mUID,
                 mColor = mColor,
-                mFlags = (mFlags ^ E3Flags.MountainBend) & ~E3Flags.DoubleSheet,
+                mFlags = (mFlags ^ E3Flags.MountainBend) & ~(E3Flags.DoubleSheet | E3Flags.BoundValid),
                 mPhaseSplits = PhaseSplits.ToArray(),
                 mSocketContour = mSocketContour,
                 mSocket = newSocket,

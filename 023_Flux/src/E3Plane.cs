@@ -593,7 +593,7 @@ namespace Flux
             // winding.
             var pp = TrueShape.Select(p => p.Clone().Xform(m).Reverse()).ToArray();
             var plane = new E3Plane(pp, Matrix3.To(cs), IsFlipped) {
-                mUID = mUID, mColor = mColor, mFlags = mFlags & ~E3Flags.RemoveMirrored
+                mUID = mUID, mColor = mColor, mFlags = mFlags & ~(E3Flags.RemoveMirrored | E3Flags.BoundValid)
             };
             return plane;
         }

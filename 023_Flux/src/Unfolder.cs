@@ -140,7 +140,7 @@ public class Unfolder
 		var y = ef.FlatLength / 2;
 		// The probe is a horizontal line through y, given by the points (0, y) and (10, y); the
 		// crossings are sorted by X.
-		var pts = ef.Trims.SelectMany(a => a.GetIntersections(new Point2(0, y), new Point2(10, y))).Select(a => a.Item1).OrderBy(a => a.X).ToList();
+		var pts = ef.Trims.SelectMany(a => a.GetIntersections(new Point2(0, y), new Point2(10, y), true)).Select(a => a.Item1).OrderBy(a => a.X).ToList();
 		// Strip out (co-linear) overlaps
 		for (var i = pts.Count - 1; i >= 1; i--)
 			if (pts[i].X.EQ(pts[i - 1].X)) pts.RemoveAt(i - 1);

@@ -131,6 +131,9 @@ namespace Flux.Tests
 			Assert.Equal(100, part.Dwg.Bound.Width, 3);
 			Assert.Equal(60, part.Dwg.Bound.Height, 3);
 			Assert.Contains(part.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle);
+			var bl = Assert.Single(part.Dwg.Bendlines);
+			Assert.Equal(Math.PI / 2, bl.Angle, 6);
+			Assert.All(bl.Pts, pt => Assert.Equal(30, pt.Y, 3));
 		}
 
 		[Fact]
@@ -139,12 +142,16 @@ namespace Flux.Tests
 			var dir = Engine.Dir;
 			var part = FX.LoadPart(Engine.Dxf(dir));
 
-			ProgOutput.SaveFlat(part, Sheaf.EFlatFormat.DXF, "", dir, "flat");
+			// Bendlines go into the DXF only when the OutBendInfo setting is on (off by default).
+			FX.IO.OutBendinfo = true;
+			try { ProgOutput.SaveFlat(part, Sheaf.EFlatFormat.DXF, "", dir, "flat"); }
+			finally { FX.IO.OutBendinfo = false; }
 
 			var back = FX.LoadPart(Path.Combine(dir, "flat.dxf"));
 			Assert.Equal(100, back.Dwg.Bound.Width, 6);
 			Assert.Equal(60, back.Dwg.Bound.Height, 6);
 			Assert.Contains(back.Dwg.Entities, e => e is E2Pline p && p.Pline.IsCircle);
+			Assert.Equal(Math.PI / 2, Assert.Single(back.Dwg.Bendlines).Angle, 6);
 		}
 
 		[Fact]

@@ -79,5 +79,8 @@ public class MenuCommandTests
 		Assert.Null(mirrored.Dwg);
 		Assert.Equal("plate-M", mirrored.Info.Name);
 		Assert.Equal(part.Model.Entities.Count, mirrored.Model.Entities.Count);
+		var (b, mb) = (part.Model.Bound, mirrored.Model.Bound);
+		Assert.Equal(-b.XMax, mb.XMin, 3);
+		Assert.Equal(b.Size.ToString(), mb.Size.ToString());
 	}
 }
