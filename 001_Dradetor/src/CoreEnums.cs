@@ -526,6 +526,8 @@ public enum EFlag {
     ImportFXNext = 0x10,
     EnableTwinlineNesting = 0x20,
     IsTwinline = 0x40,
+    // The stored part changed under its view model, which reloads it.
+    Expired = 0x80,
 }
 
 /// <summary>

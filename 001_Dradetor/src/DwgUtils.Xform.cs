@@ -2,6 +2,9 @@ namespace Dradetor {
   using System.Windows.Media;
 
   public static partial class DwgUtils {
+    /// <summary>The matrix's scale: the square root of the area scale (|determinant|).</summary>
+    public static double GetScale(ref Matrix M) => System.Math.Sqrt(System.Math.Abs(M.Determinant));
+
     /// <summary>
     /// A copy of pg with its Transform worked into the points, and no Transform of its own.
     /// </summary>

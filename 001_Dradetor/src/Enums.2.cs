@@ -353,6 +353,9 @@ public enum Str // to create more resx, just select this enum, do a replace and 
     NewLayout, SplitLayoutDialogNote, _Code, _HasActiveLayouts, _InvalidFilePathChars, _MustBeAbsolutePath, _Tech,
     _inbox, _outbox,
     SelectMachine,
+    ActiveConfig, AdditionalSettings, CustomField, CustomFieldMapping, CustomFields, CustomParameter, CustomProperty,
+    DemoMsg, FeasibilityTitle, FileStatus, InvalidFileName, KExpireOn, KFennozaCopyright, KVersionInfo,
+    MultiConfigExport, PXField, PXMaterial, PXMaterialMapping, ThicknessTolerance,
     None = Nil,
 }
 /// <summary>

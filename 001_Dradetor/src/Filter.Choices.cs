@@ -2,7 +2,7 @@ namespace Dradetor
 {
 	public partial class Filter {
 		/// <summary>Fills the choices of the column: the ranges of its semantics, or the values in use.</summary>
-		void EnumerateChoices(bool iRetainSelected) {
+		internal void EnumerateChoices(bool iRetainSelected) {
 			var list = new List<Choice>();
 			var sem = Column.Semantics;
 			if (sem == ESemantics.TStamp || sem == ESemantics.DueDate || sRangesSemantics.Contains(sem))

@@ -11,3 +11,6 @@ global using EPlanX = Dradetor.P;
 global using LS = Dradetor.S;
 // The engine names the transitions it fires triggers.
 global using Trigger = Aegis.T;
+// The UI library and the API use the core's internal members.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Dradetor.UI")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Dradetor.API")]

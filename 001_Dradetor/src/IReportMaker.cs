@@ -1,6 +1,6 @@
 namespace Dradetor
 {
-    public enum EReportKind { Default, Label, Build, Nest }
+    public enum EReportKind { Default, Label, Build, Nest, CreateNC }
 
     /// <summary>
     /// Check CanMakeReport before calling MakeReport. The kind defaults to Default.

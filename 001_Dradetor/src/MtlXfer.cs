@@ -71,5 +71,50 @@ namespace Dradetor
             Sheet.StopEditing(true);
             return true;
         }
+
+        /// <summary>
+        /// Writes the CAM settings of every raw material as CSV: RawMaterial, then one column per CAM
+        /// setting the editor shows (the Skip ones stay out).
+        /// </summary>
+        public static bool ExportCAMSettings(string file)
+        {
+            var props = CAMProps();
+            var sb = new StringBuilder();
+            sb.AppendLine(new[] { "RawMaterial" }.Concat(props.Select(x => x.Name)).ToCSV());
+            foreach (var rm in Material.All.SelectMany(x => x.RawMaterials))
+                sb.AppendLine(new[] { rm.Name }.Concat(props.Select(p => p.GetValue(rm.Settings.CAM)?.ToString() ?? "")).ToCSV());
+            File.WriteAllText(file, sb.ToString());
+            return true;
+        }
+
+        /// <summary>
+        /// Sets the CAM settings of the raw materials named in a CSV written by ExportCAMSettings;
+        /// blank cells and unknown columns are left alone. An unknown raw material stops the import.
+        /// </summary>
+        public static bool ImportCAMSettings(string file)
+        {
+            var lines = File.ReadAllLines(file).Where(x => !x.IsBlank()).ToList();
+            if (lines.Count == 0) return false;
+            var head = lines[0].SplitCSV();
+            var props = CAMProps().ToDictionary(x => x.Name, StringComparer.OrdinalIgnoreCase);
+            bool any = false;
+            foreach (var ln in lines.Skip(1))
+            {
+                var cells = ln.SplitCSV();
+                var rm = RawMaterial.Find(cells[0].Trim()) ?? throw new DradetorException($"{file}: unknown raw material {cells[0]}");
+                var cam = rm.Settings.CAM;
+                for (int i = 1; i < head.Length && i < cells.Length; i++)
+                    if (props.TryGetValue(head[i].Trim(), out var p) && !cells[i].IsBlank())
+                    {
+                        p.SetValue(cam, Converter.Convert(cells[i].Trim(), p.PropertyType));
+                        any = true;
+                    }
+            }
+            return any;
+        }
+
+        static System.Reflection.PropertyInfo[] CAMProps() => typeof(CAMSettings)
+            .GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)
+            .Where(x => x.CanWrite && !Attribute.IsDefined(x, typeof(SkipAttribute))).ToArray();
     }
 }

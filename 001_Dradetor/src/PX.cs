@@ -545,6 +545,8 @@ namespace Dradetor
 		}
 
 		public static Rect RCMain { get; set; }
+		/// <summary>RCMain in device-independent units (divided by the DPI scale).</summary>
+		public static Rect RCMainScaled => RCMain.IsEmpty ? RCMain : new Rect(RCMain.X / DPIScale, RCMain.Y / DPIScale, RCMain.Width / DPIScale, RCMain.Height / DPIScale);
 
 		public static double ScreenWidth
 		{

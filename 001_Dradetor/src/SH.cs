@@ -127,6 +127,8 @@ namespace Dradetor
         RMCustomization,
         BendCorrection,
         BendCalculation,
+        // The folders the factory settings editor picks for model analysis (MCAMFolderPickerDlg).
+        ModelAnalysisDirs,
         Invalid = ushort.MaxValue,
     }
 

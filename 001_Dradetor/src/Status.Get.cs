@@ -22,6 +22,13 @@ public partial class JobStatus
 		}
 	}
 
+	/// <summary>
+	/// The status of one item of the job; an item the job's status does not hold yet (being added)
+	/// shows qAdd ordered and to do.
+	/// </summary>
+	public static ItemStatus Get(Id jobid, bool assy, bool reload, Id itemid, int qAdd)
+		=> Get(jobid, assy, reload).Items.TryGetValue(itemid, out var item) ? item : new ItemStatus { ID = itemid, Ordered = qAdd, Todo = qAdd };
+
 	/// <summary>Forgets the job's status, so the next Get reads it again.</summary>
 	public static void Reset(Id jobid)
 	{

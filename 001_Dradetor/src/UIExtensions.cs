@@ -42,13 +42,15 @@ namespace Dradetor
     public static class WeightExtensions
     {
         /// <summary>The weight (kg) in the current unit, with the unit.</summary>
-        public static string ToWtUnitS(this double kg) => $"{kg.ToWtUnit()} {(PX.Env.Unit == EUnit.Imperial ? "lb" : "kg")}";
+        public static string ToWtUnitS(this double kg, int decimals = -1) => $"{kg.ToWtUnit(decimals)} {(PX.Env.Unit == EUnit.Imperial ? "lb" : "kg")}";
     }
 
     public static class RemnantExtensions
     {
         /// <summary>A remnant (left over from a cut sheet) rather than a full stock sheet.</summary>
         public static bool IsRemnant(this Sheet s) => s != null && s.Flags.HasFlag(EMtlFlag.Remnant);
+        /// <summary>The name of the layout the remnant was cut from.</summary>
+        public static string GetLayoutName(this Remnant r) => r.LayoutID.IsNil() ? "" : DB.FetchOne<Layout>(r.LayoutID)?.Name;
     }
 
     public static partial class Local

@@ -88,6 +88,13 @@ namespace Dradetor {
         u.Login.EqualsIC( user ) );
     }
 
+    public static User Get( Id id )
+    {
+      if( Cfg.DB.All.IsBlank() )
+        return null;
+      return All.FirstOrDefault( u => u.ID == id );
+    }
+
     internal static void ClearAll(bool logout)
     {
       if( Cfg.DB.All.IsBlank() )

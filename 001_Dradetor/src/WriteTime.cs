@@ -148,7 +148,7 @@ namespace Dradetor
 			// The names the UI library uses for these five fonts.
 			Default = Std, Label = Std, Label0 = Std, Para = Std, Base = Std, UI = Std, UI10 = Std, Dlg = Std, FORM = Std, Data = Std,
 			ControlFont = Std, Shape = Std, Tiny = Small, Tooltip = Small, Proportional8 = Small, CodeSmall = Mono, Heading = Big,
-			Bigger = Big, Heading3 = Strong, Subhead = Strong, SemiBold = Strong, Emphasized = Strong, UI10_Bold = Strong,
+			Bigger = Big, Heading3 = Strong, Subhead = Strong, PropHeaderFont = Strong, SemiBold = Strong, Emphasized = Strong, UI10_Bold = Strong,
 		}
 
 		/// <summary>

@@ -66,6 +66,7 @@ namespace Dradetor
         OverbendCollision,
         GripperError,
         GaugingError,
+        ToolGenerationFailedRemovedBend,
 
         MissingCondition = 4000,
         UntooledPlines,
@@ -287,6 +288,7 @@ namespace Dradetor
         DoneRun = 25005, DoneWork = 25006, Finished = Completed, InWork = InProcess, New = Nascent, NoBends = 25007,
         NoErrorCode = 25008, Parsed_Err = 25009, Pending = 25010, PendingDesign = 25011, PendingDevelopment = 25012,
         Processed = 25013, Produce = 25014, Queued = 25015, Removed = Deleted, Run = 25016, Text = 25017,
+        CStat_Converting = 25018, Decommissioned = 25019, Designed = 25020,
     }
 
     /// <summary>

@@ -274,7 +274,7 @@ internal class JobItemData : NewJobData
 			max = part.Qty;
 			// When a status exists the upper limit is the nestable qty rather than the current
 			// qty.
-			part.JobItemStatus?.With(status => max = status.NestableQty);
+			if (part.JobItemStatus is { } status) max = status.NestableQty;
 		}
 		else
 		{

@@ -59,12 +59,12 @@ class AssyNestingWizard : InteractiveNestingWizard
 
 				PartsList ??= ItemTemplates.MakeList<JobItem>().SetWrapPanel().GroupBy("RM");
 				PartsList.ItemsSource = mParts;
-				Push(PartsList, E.PartsToNest, mParts.Count);
+				Push(PartsList, Str.PartsToNest, mParts.Count);
 				// Lets the list render before focusing its selected item.
 				System.Windows.Forms.Application.DoEvents();
 
 				if (PartsList.SelectedItem != null)
-					PartsList.FocusItem(PartsList.SelectedItem, highlight: false);
+					PartsList.FocusItem(PartsList.SelectedItem, false);
 
 				mMachines.Clear();
 				// Throws if mParts is empty, since Max has no value for an empty sequence.
@@ -105,7 +105,7 @@ class AssyNestingWizard : InteractiveNestingWizard
 
 				var ed = new BOMItemData(mPartsTodo) { NestingPage = true };
 				var pxt = new PXTable(ed);
-				Push(pxt, E.QtyToNest, mPartsTodo.Count);
+				Push(pxt, Str.QtyToNest, mPartsTodo.Count);
 
 				mActiveParts = mPartsTodo; // for the filters
 				Show(MachineList);

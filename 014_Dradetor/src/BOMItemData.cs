@@ -16,21 +16,21 @@ class BOMItemData : NewJobData
 		// A null read mode still lets rows be picked.
 		CanPickRows = mReadMode != true;
 
-		adn(E.Note);
-		adn(E.Part);
-		adn(E.Length);
-		adn(E.Mass);
-		adn(E.Profile);
+		adn(Str.Note);
+		adn(Str.Part);
+		adn(Str.Length);
+		adn(Str.Mass);
+		adn(Str.Profile);
 
 		if (importing)
-			mColumns.Add(E.ErrorDesc);
+			mColumns.Add(Str.ErrorDesc);
 		ShowErrorDesc = importing;
 	}
 
 
 	public override bool SetData(object row, int col, object data)
 	{
-		if (row is BOMPart job && mColumns[col] == E.Qty)
+		if (row is BOMPart job && mColumns[col] == Str.Qty)
 		{
 			if (job.IsNull())
 				return base.SetData(row, col, data);
@@ -42,7 +42,7 @@ class BOMItemData : NewJobData
 				return false;
 
 			job.Qty = qty;
-			InvokePropChanged(E.Qty);
+			InvokePropChanged(Str.Qty);
 			return true;
 		}
 
@@ -54,19 +54,19 @@ class BOMItemData : NewJobData
 	{
 		var job = row as BOMPart;
 		var se = mColumns[col];
-		if (se == E.Qty)
+		if (se == Str.Qty)
 		{
 			if (!job.IsNull())
 				return job.BOM.Qty;
 			return base.GetData(row, col);
 		}
-		else if (se == E.JobStatus)
+		else if (se == Str.JobStatus)
 		{
 			if (!job.IsNull())
 			{
-				var js = JobStatus.Get(job.BOM.ParentID, buffers:true, material:true, job.BOM.ID,
+				var js = JobStatus.Get(job.BOM.ParentID, true, true, job.BOM.ID,
 					NestingPage ? job.BOM.Qty + job.JobItemStatus.InQueueQty : job.BOM.Qty);
-				return new PXWorkQ(PXWorkQ.EFlag.None) { Width = 80, Height = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center }.SetMargin(bottom: 2).SetStatus(js);
+				return new PXWorkQ(PXWorkQ.EFlag.None) { Width = 80, Height = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center }.SetMargin(0, 0, 0, 2).SetStatus(js);
 			}
 
 			return null;
@@ -84,7 +84,7 @@ class BOMItemData : NewJobData
 
 	public override bool IsReadOnly(object row, int col)
 	{
-		return mReadMode == true || mColumns[col] != E.Qty;
+		return mReadMode == true || mColumns[col] != Str.Qty;
 	}
 
 
@@ -92,7 +92,7 @@ class BOMItemData : NewJobData
 	{
 		// Limits the quantity to at most the part quantity, or to the nestable quantity when an
 		// item status exists, unless the table is explicitly in edit mode (readmode false).
-		if (mReadMode != false && mColumns[col] == E.Qty && row is PartVM bv)
+		if (mReadMode != false && mColumns[col] == Str.Qty && row is PartVM bv)
 		{
 			min = 0;
 			max = bv.Qty;

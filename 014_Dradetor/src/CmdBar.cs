@@ -43,7 +43,7 @@ namespace Dradetor
         public bool NeedLabels {set { mPanel.NeedLabels = value; }}
         public static void SetCmds(params ECmd[] cmds) {
             // Does nothing before a CmdBar exists.
-            if (It!=null) It.mPanel.SetCmds(cmds, supressSelect:true);
+            if (It!=null) It.mPanel.SetCmds(cmds, true);
         }
         public static void SetDefaultCmds() { SetCmds(ECmd.Edit, ECmd.Pan, ECmd.Zoom, ECmd.Select, ECmd.Create); }
         /// <summary>

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Text;
 using System.Windows.Media.TextFormatting;
 using System.Data;
-using static Flux.Core;
 using NC;
 
 namespace Dradetor
@@ -580,7 +579,7 @@ namespace Dradetor
       string s = value?.ToString() ?? "";
       // A numeric string is looked up by user ID, anything else by name.
       if (int.TryParse(s, out int mid))
-        m = User.Get( mid);
+        m = User.Get( (Id)mid);
       else
         m = User.Get( s);
 

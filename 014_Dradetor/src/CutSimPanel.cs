@@ -10,7 +10,7 @@ using Dradetor.QDL;
 using Dradetor.ICode;
 using Dradetor;
 using System.Windows.Input;
-using Machine = Dradetor.BMDObjI<Dradetor.ClassId.Machine>;
+using Machine = Dradetor.Machine;
 using VarId = Dradetor.ICode.ICInternals.VarId;
 using System.Windows.Media.Animation;
 

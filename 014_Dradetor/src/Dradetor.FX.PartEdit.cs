@@ -81,12 +81,12 @@ namespace Dradetor
       // Without simulation, the skin is Part if there is a model, Blanking if there is only a
       // drawing, and otherwise Unspecified.
       Flux.API.PartEditor.ESkin skin = SimulationSkin switch {
-        true => mac switch { var m when m?.Process == EProcess.Roll => Flux.API.PartEditor.ESkin.Form,
+        true => mac switch { var m when m?.Process == EProcess.Roll => Flux.API.PartEditor.ESkin.Bend,
                              var m when m?.Tech == ETech.Folding => Flux.API.PartEditor.ESkin.Fold,
                              _ => Flux.API.PartEditor.ESkin.Bend
         },
-        false => fp.Model is not null ? Flux.API.PartEditor.ESkin.Part :
-                 fp.Dwg is not null ? Flux.API.PartEditor.ESkin.Blanking : Flux.API.PartEditor.ESkin.Unspecified
+        false => fp.Model is not null ? Flux.API.PartEditor.ESkin.Model :
+                 fp.Dwg is not null ? Flux.API.PartEditor.ESkin.Drawing : Flux.API.PartEditor.ESkin.Auto
       };
       try
       {
@@ -119,7 +119,7 @@ namespace Dradetor
         {
           if (n == 0)
           {
-            Local.ClearCaches(lyt, LytExtensions.FXUrl(lyt.ID), pfile);
+            Local.ClearCaches(lyt, lyt.FXUrl(), pfile);
             continue;
           }
           throw;
@@ -132,7 +132,7 @@ namespace Dradetor
       {
         if (this.mEditor is null)
           this.Content = Flux.API.Lux.CreatePanel();
-        this.mEditor = new Flux.API.LayoutEditor(fp).Plugin();
+        var ed = new Flux.API.LayoutEditor(fp); ed.Plugin(); this.mEditor = ed;
       }
       catch
       {
@@ -170,7 +170,7 @@ namespace Dradetor
         var bt = this.mBendTech;
         if (bt is not null)
         {
-          var transport = mSimulating ? Flux.API.BendTech.ESimTransport.Park  : Flux.API.BendTech.ESimTransport.Run;
+          var transport = mSimulating ? Flux.API.BendTech.ESimTransport.Stop  : Flux.API.BendTech.ESimTransport.Play;
           mSimulating = !mSimulating;
           bt.SimTransport(transport, 1.0, () => mSimulating = false);
         }
@@ -180,7 +180,7 @@ namespace Dradetor
         var ft = this.mFoldTech;
         if (ft is not null)
         {
-          var transport = mSimulating ? Flux.API.FoldTech.ESimTransport.Park : Flux.API.FoldTech.ESimTransport.Run;
+          var transport = mSimulating ? Flux.API.FoldTech.ESimTransport.Stop : Flux.API.FoldTech.ESimTransport.Play;
           mSimulating = !mSimulating;
           ft.SimTransport(transport, 1.0, () => mSimulating = false);
         }
@@ -191,7 +191,7 @@ namespace Dradetor
     void ZoomExtents()
     {
       if(this.mEditor is not null)
-        Lux.UIScene.ZoomExtents(topmargin: 0.2);
+        Lux.UIScene.ZoomExtents(0);
     }
     [Shortcut(EModifiers.Ctrl, Key.OemPlus)]
     void ZoomIn()

@@ -71,7 +71,7 @@ namespace Dradetor
       if (!mLayers.TryGetValue(tag!, out lyr))
       {
         var col32 = DwgShader.GetColor(tag!);
-        lyr = mLayers[tag!] = Scene.GetLayer(tag!, col32, Theme.PartBorderColor, highlight: mDwgLyr);
+        lyr = mLayers[tag!] = Scene.GetLayer(tag!, col32, Theme.PartBorderColor, mDwgLyr);
       }
       return lyr;
     }
@@ -149,7 +149,7 @@ namespace Dradetor
       {
         // With no transform yet, the fit uses the requested image size and a fixed margin of 2.0.
         mXform = new MatrixTransform(DwgUtils.ComputeViewMatrix(mBounds, new Size2(cx, cy), 2.0));
-        Scene.SetTransform(mXform, initial: false);
+        Scene.SetTransform(mXform, false);
       }
       mArrangeValid = true;
     }

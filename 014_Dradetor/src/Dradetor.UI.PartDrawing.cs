@@ -74,7 +74,7 @@ namespace Dradetor
       string file = GetFile();
       try
       {
-        mGeos = Dwg.GetPartGeometry(file,local:true);
+        mGeos = Dwg.GetPartGeometry(file);
         if (mGeos.IsBlank())
           return;
         mGeos.ForEach(x => x.Freeze());

@@ -2,6 +2,8 @@ using System.IO;
 using System.Windows.Controls;
 using Flux.API;
 
+using M = Dradetor.Str;
+
 namespace Dradetor;
 
 /// <summary>
@@ -92,12 +94,12 @@ internal class FolderPickerDlg : EditFilesDlg
       mControls = new StackPanel( ).SetMargin( 2 );
 
       mPrioritizeUp = UI.MakeButton( EGTag.Up, false )
-         .SetMargin( top: 4 )
+         .SetMargin( 0, 4, 0, 0 )
          .SetWidth( 80 );
       mPrioritizeUp.IsEnabled = false;
 
       mPrioritizeDown = UI.MakeButton( EGTag.Down, false )
-         .SetMargin( top: 4 )
+         .SetMargin( 0, 4, 0, 0 )
          .SetWidth( 80 );
       mPrioritizeDown.IsEnabled = false;
 

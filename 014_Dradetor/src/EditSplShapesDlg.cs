@@ -6,6 +6,8 @@ using System.Windows.Media;
 using Dradetor.Controls;
 using Dradetor.Internal;
 
+using M = Dradetor.Str;
+
 namespace Dradetor;
 
 internal class EditSplShapesDlg : EditFilesDlg
@@ -128,7 +130,7 @@ internal class EditSplShapesDlg : EditFilesDlg
       // The origin marker takes the layer colour of a polyline that starts or ends at the origin,
       // else the origin layer.
       var o2d = pls.FirstOrDefault( x => x.Pline.P1.EQ( pt0 ) || x.Pline.P2.EQ( pt0 ) );
-      var center = new EllipseGeometry { Center = matrix.Transform( new(0, 0) ), RadiusX = 1, RadiusY = 1 };
+      var center = new EllipseGeometry { Center = matrix.Transform( new Point(0, 0) ), RadiusX = 1, RadiusY = 1 };
 
       if( o2d != null )
       {

@@ -5,6 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
+using M = Dradetor.Str;
+
 namespace Dradetor;
 
 internal class EditTurretDlg : EditFilesDlg

@@ -523,7 +523,7 @@ namespace Dradetor
         [PStatic] static Dictionary<string, bool> sMaximized = new();
         Window mWindow;
         string mKey;
-        public WindowPosMemo(Window win, string key, bool iSizeToo)
+        public WindowPosMemo(Window win, string key, bool iSizeToo = true)
         {
             PStaticAttribute.AddAssembly(GetType().Assembly);
 

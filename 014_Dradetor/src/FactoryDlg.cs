@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using static IconFonts.DradetorIconHelper;
-using static UI.SheafPanel;
+using static Dradetor.SheafPanel;
+using EGrain = Flux.API.EGrain;
 
 #nullable disable
 #pragma warning disable CS0162 // Unreachable code detected
@@ -22,7 +22,7 @@ namespace Dradetor {
       public FactoryDlg() {
          if (PX.TopWindow?.Title == "DradetorAddin") Topmost = true;
 
-         Init(XLator.XL(Str.FACTORY), Flag.Help | Flag.LegacyFont | Flag.Trim | Flag.AtMouse);
+         Init(XLator.XL(Str.FACTORY), EFlag.Help | EFlag.LegacyFont | EFlag.Trim | EFlag.AtMouse);
 
          CmdPanel.SetCmds([ECmd.Routing, ECmd.SheetMat]);
          Loaded += (a, b) => {
@@ -653,7 +653,7 @@ namespace Dradetor {
       private PXSpinBox MakeNumeric(bool locked, double scale = 1.0D, bool instantUpdate = false) {
          // The step is one displayed unit. For example, scale 25.4 gives a step of 1/25.4 in
          // stored units.
-         var el = new PXSpinBox(precto: 0, max: 1000000, step: 1 / scale, scale: scale, instantUpdate: instantUpdate) {
+         var el = new PXSpinBox(value: 0, min: 0, max: 1000000, step: 1 / scale, scale: scale, instantUpdate: instantUpdate) {
             Width = 120,
             Margin = Geo.Thk(0, 0, 0, 4),
             IsReadOnly = locked,
@@ -1391,7 +1391,7 @@ namespace Dradetor {
 
          // The table is editable only with material permission. The multi-record checkbox and the
          // table share the static sEditPickedCAMRows, so the choice survives reopening the dialog.
-         var table = mCAMTable = new(new MacSheetTableData(mMacSheetVMs.OrderBy(x => x.CutMac.Tech).ToList())) { IsEnabled = Vault.CheckPermissions(EFactoryData.Mtl), EditPickedRows = mEditAllCAMRowsCb.IsChecked = sEditPickedCAMRows };
+         var table = mCAMTable = new(new MacSheetTableData(mMacSheetVMs.OrderBy(x => x.CutMac.Tech).ToList(), false)) { IsEnabled = Vault.CheckPermissions(EFactoryData.Mtl), EditPickedRows = mEditAllCAMRowsCb.IsChecked = sEditPickedCAMRows };
          holder.Add(mEditAllCAMRowsCb);
          holder.Add(table);
          mSheetCAMExpander.Panel.Children.Add(holder);

@@ -12,6 +12,9 @@ using System.Windows.Interop;
 using Microsoft.Win32;
 
 using Dradetor.Internal;
+using static Flux.Internal.SafeNativeMethods;
+using HResult = Flux.HResult;
+using RECT = Flux.RECT;
 
 /*
  * This module supports both a basic common dialog and a 
@@ -30,13 +33,14 @@ namespace Dradetor
    /// dialog created with the same memo reopens where the previous one finished.
    /// </summary>
    [PStatic]
-   public class FileDialog : SafeNativeMethods
+   public class FileDialog : Flux.Internal.SafeNativeMethods
    {
       public enum Mode
       {
          Open,
          Save,
-         PickFolder
+         PickFolder,
+         OpenExisting = Open
       }
 
       private Action<Border, string> mRenderThumbnail;
@@ -301,7 +305,7 @@ namespace Dradetor
          IntPtr pathPtr;
          // Asks for the full parsing path; null is returned when that fails or gives no string.
          if ( item.GetDisplayName( ShellItemDesignNameOptions.DesktopAbsoluteParsing,
-                                       out pathPtr ) == HResult.OK && pathPtr != IntPtr.Zero )
+                                       out pathPtr ) == HResult.Ok && pathPtr != IntPtr.Zero )
          {
             file = Marshal.PtrToStringAuto( pathPtr ); 
             // The shell allocates the string with the COM task allocator, so it has to be released
@@ -329,7 +333,7 @@ namespace Dradetor
          if ( IntPtr.Size == 8 )
             mOldWndProc = SetWindowLongPtr( win, GWL_WNDPROC, mNewWndProc );
          else
-            mOldWndProc = SetWindowLong( win, GWL_WNDPROC, mNewWndProc );
+            mOldWndProc = (IntPtr)SetWindowLong( win, GWL_WNDPROC, mNewWndProc );
       }
 
       /* 

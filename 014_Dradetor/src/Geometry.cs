@@ -341,7 +341,7 @@ namespace Dradetor
                             // 2, and the loops run just that cell.
                             nMax = row = hit / nCols;
                             nMax++;
-                            nMayx = col = hit % nCols;
+                            nMayx = (short)(col = hit % nCols);
                             nMayx++;
                         }
                         for (int j = row; j < nMax; j++)

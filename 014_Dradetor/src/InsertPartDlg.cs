@@ -9,7 +9,6 @@ using StdGardatia;
 using StdUI;
 using XLat;
 using PerfKit;
-using Query = Flux.Query;
 using Dradetor.Controls;
 using CtrlLib = System.Windows.Controls;
 using DockPanel = System.Windows.Controls.DockPanel;
@@ -23,6 +22,7 @@ using System.Windows.Data;
 using StdUI.Dialog;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using StockStr = Dradetor.Str;
 
 namespace Dradetor
 {
@@ -307,7 +307,7 @@ namespace Dradetor
 				var sel = new QueryBuilder<JobItem>();
 				sel.AppendWhere("JobItems.ID IN ({0})", ids);
 				// query for item
-				var t = AuType.Get(1001).Table;
+				var t = AuType.Get(P.Part).Table;
 				sel.Join(t, t.IDColumn, AuColumn.Get("JobItems.PartID"));
 				// item.ID is not necessary anyway, since we search by JobItemIDs
 				sel.AppendOrderBy(AuColumn.Get("JobItems.Priority"), true)
@@ -365,7 +365,7 @@ namespace Dradetor
 			var aid = DBSet.Assy[asmid];
 			DBSet.Parts.Load(
 				aid.BOM
-				.Where(x => x.ProfileID == Profile.Plate)
+				.Where(x => x.ProfileID == P.Part)
 				.Select(x => x.ItemID)
 				.Distinct()
 				);

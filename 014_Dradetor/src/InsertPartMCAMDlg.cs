@@ -69,7 +69,7 @@ namespace Dradetor
                 }
                 if (!mActiveLyt.IsNull())
                 {
-                    MCAM.BringToFront(mActiveLyt);
+                    MCAM.Activate();
                 }
             };
 
@@ -118,7 +118,7 @@ namespace Dradetor
             try
             {
                 //step 1 - update any parts that decreased/deleted:
-                foreach (KeyValuePair<NestPart,int> activePart in lytObj.Parts)
+                foreach (KeyValuePair<Dradetor.Nesting.NestPart,int> activePart in lytObj.Parts)
                 {
                     // Counts already in the layout when the dialog opened are the baseline, so
                     // only copies added since then count as nested here.

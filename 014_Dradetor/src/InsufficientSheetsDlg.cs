@@ -1,5 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
 using System.Collections.Generic;
 using Dradetor.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using static Dradetor.Theme;
 using Brushes = System.Windows.Media.Brushes;
@@ -105,7 +108,7 @@ namespace Dradetor;
 
 			baseBorder.Child = scrollViewer;
 
-			var nestinfoGrid = new Grid().AddColumn(new(30, GridUnitType.Star)).AddColumn(new(70, GridUnitType.Star)); // nest info content
+			var nestinfoGrid = new Grid().AddColumn(new GridLength(30, GridUnitType.Star)).AddColumn(new GridLength(70, GridUnitType.Star)); // nest info content
 
 			scrollViewer.Content = nestinfoGrid;
 

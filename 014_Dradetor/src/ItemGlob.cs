@@ -70,7 +70,7 @@ namespace Dradetor
 
 		protected void OnItemRefreshed(object sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName != nameof(ItemVM.Item))
+			if (e.PropertyName != "Item")
 				return;
 			if (mVM.IsSelected && GlobHost.IsOpen)
 			{

@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Dradetor.Controls;
 using AuMath;
-using static Flux.XLator;
+using static Dradetor.XLator;
 
 namespace Dradetor {
    using VisualTree = System.Windows.FrameworkElementFactory;

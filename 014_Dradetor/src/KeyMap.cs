@@ -21,6 +21,8 @@ namespace Dradetor
 			PXWindow,
 			GlobPanel,
 			CmdPanel,
+			CmdPanel1,
+			CmdPanel2,
 			CmdBar,
 			EditorWindow,
 			MainWindow

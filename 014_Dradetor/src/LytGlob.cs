@@ -1,3 +1,4 @@
+using EGrain = Flux.API.EGrain;
 namespace Dradetor;
 
 /// <summary>
@@ -35,7 +36,7 @@ internal class LytGlob(LytVM vm) : DocGlob<LytVM>(vm)
             set.AddSelection(EGTag.SelectSameLayoutSheet,       () => SelectOptions(ESelect.Sheet));
             set.AddSelection(EGTag.SelectSamePart,              () => SelectOptions(ESelect.Part));
             set.AddSelection(EGTag.SelectSameRemnant,           () => SelectOptions(ESelect.Remnant));
-            if (mVM.Item.Grain != EGrain.UNK)
+            if (mVM.Item.Grain != EGrain.None)
             {
                 set.AddSelection(EGTag.SelectSameGrain,         () => SelectOptions(ESelect.Grain));
             }

@@ -90,12 +90,12 @@ namespace Dradetor {
       var rc                = PX.RCMain;
       int cy                = 20;
       var wintopleft        = PX.MainWin?.Tag as WindowInteropHelper;
-      SafeNativeMethods.RECT r = default;
+      Flux.RECT r = default;
       // With a native owner handle, place against that window's rectangle instead of RCMain and
       // drop the 20-pixel bottom gap.
       if (wintopleft != null && wintopleft.Owner != IntPtr.Zero) {
         cy                    = 0;
-        if (SafeNativeMethods.GetWindowRect (wintopleft.Owner, ref r)) {
+        if (Flux.Internal.SafeNativeMethods.GetWindowRect (wintopleft.Owner, out r)) {
           // GetWindowRect gives device pixels; dividing by the DPI scale gives WPF units, e.g.
           // 1500 px at scale 1.5 is 1000.
           double scale      = PX.DPIScale;

@@ -39,7 +39,7 @@ namespace Dradetor
             var rm = RawMaterial.Find(RM);
             // page0 comes back as the default page and is used to preselect the matching parameter
             // page.
-            var pages = rm.GetCompatiblePages(vm.Mac.ID, ref page0);
+            var pages = rm.GetCompatiblePages(vm.Mac.ID, out page0);
 
             LTTs.AddRange(pages.Select(x => new LTTNode(this, x, false)
             {
@@ -70,6 +70,18 @@ namespace Dradetor
       private readonly List<MtlNode> RMs;
       private readonly Dictionary<int, bool> mHasPages = [];
 
+      // A machine tile with one material row per raw material of its plannables.
+      public MacVM(Machine mac, IEnumerable<Plannable> plans) : base(null, mac.Name)
+      {
+         Mac = mac;
+         All = plans;
+         CanPick = true;
+         IsExpanded = true;
+         bool pages = HasNamedPages(mac);
+         RMs = plans.GroupBy(x => x.RM ?? "").Select(g => new MtlNode(this, g.Key, g.ToArray(), g.Key, pages)).ToList();
+         mLabel = XLator.XL(Str.TRunQLabel, $"{RMs.Count}/{Todo}");
+      }
+
       public string Title => Mac.Name;
       public int Todo => RMs.Sum(x => x.Todo);
 
@@ -91,7 +103,7 @@ namespace Dradetor
       }
 
       /// <returns> (name,todo) </returns>
-      public IEnumerable<(string, int)> RawMaterials => RMs.Select(x => (x.RM, x.Todo));
+      public IEnumerable<(string Name, int Qty)> RawMaterials => RMs.Select(x => (x.RM, x.Todo));
 
       public ItemStatus Runtime => mRuntime ?? (mRuntime = GetStatus(Mac));
 
@@ -218,12 +230,12 @@ namespace Dradetor
             }
          }
 
-         if (sStatus.TryGetValue(mac.ID, out var ret))
+         if (sStatus.TryGetValue((Id)mac.ID, out var ret))
             return ret;
 
          // Machines with no queued rows get one empty 8-hour block: nothing in the cut queue, the
          // whole block still to do.
-         return new ItemStatus { ID = mac.ID, Ordered = t, Todo = t };
+         return new ItemStatus { ID = (Id)mac.ID, Ordered = t, Todo = t };
       }
 
       internal bool GetLTTPage(string rm, ref Dictionary<string, PageRef> ltts)

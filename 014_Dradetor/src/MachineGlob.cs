@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Dradetor.AUI;
+using static Dradetor.UI;
+using static Dradetor.Str;
 
 namespace Dradetor
 {
@@ -70,7 +71,7 @@ namespace Dradetor
       // Config is synced once when the panel detaches, not on every edit; it is forced when the
       // user lacks native layout rights.
       if (mFXConfigUpdated)
-        FX.SyncConfig(force: !Vault.CheckPermissions(EFactoryData.NativeLayouts, true));
+        FX.SyncConfig(!Vault.CheckPermissions(EFactoryData.NativeLayouts, true));
       mFXConfigUpdated = false;
       base.OnDetach();
     }
@@ -84,7 +85,7 @@ namespace Dradetor
         return null;
       //0. good bet for path
       const Str rel = _MustBeAbsolutePath;
-      if (!Path.IsPathFullyQualified(value))
+      if (!Path.IsPathRooted(value))
         return rel;
       //1. valid chars only
       const Str invalid = _InvalidFilePathChars;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using static System.Linq.Enumerable;
 
 namespace Dradetor {
 	public class MachineInstallerDlg : PXWindow {
@@ -166,7 +167,7 @@ namespace Dradetor {
 						return 1;
 					// When the summed count changes, a Label change is raised so the group caption
 					// updates.
-					var cnt = OfType<MacNode>(Children).Sum(x => x.MacCount);
+					var cnt = Children.OfType<MacNode>().Sum(x => x.MacCount);
 					if (cnt != mCount) {
 						mCount = cnt;
 						Changed("Label");
@@ -188,7 +189,7 @@ namespace Dradetor {
 				bool isDev = Lic.Developer || Lic.Demo;
 				if (Lic.Cutting) {
 					var root = new MacNode(EProcess.Cutting.XL(), this);
-					var macs = machs.Where(x => x.proc == EProcess.Cutting).Select(x => (x.macId, x.name1, x.name2, ETech.SST.XL() + "/" + x.name, x.tableLen.ToString(), ETech.SST, 0)).ToList();
+					var macs = machs.Where(x => x.proc == EProcess.Cutting).Select(x => (x.id, x.name, x.nickname, ETech.SST.XL() + "/" + x.family, x.len.ToString(), ETech.SST, 0)).ToList();
 					int n = macs.Count, i = 0;
 					macs.AddRange(MCAM.GetMachines().Where(x => Lic.IsAllowed(x.Item1)));
 					var mc = Machine.All.Where(x => Lic.IsAllowed(x)).OfType<CutMachine>().Select(x => x.ID).ToList();
@@ -243,10 +244,10 @@ namespace Dradetor {
 					var macs = machs.Where(x => x.proc == EProcess.Bending).ToList();
 					var mcs = Machine.All.Where(x => Lic.IsAllowed(x)).OfType<BendMachine>().Select(x => FX.GetMacID(x.ID, true)).ToList();
 					foreach (var m in macs) {
-						int id = m.macId;
-						var fam = m.name;
-						string name = m.name2;
-						var strokeSize = m.tableLen;
+						int id = m.id;
+						var fam = m.family;
+						string name = m.nickname;
+						var strokeSize = m.len;
 						var tech = m.tech;
 						if (fam.ContainsIC("/Testing") && !isDev)
 							continue;
@@ -257,20 +258,20 @@ namespace Dradetor {
 						}
 						var dis = name;
 						if (name.IsBlank())
-							dis = NickName(m.name1, prn.Brand);
+							dis = NickName(m.name, prn.Brand);
 						var path = $"Flux/{fam}";
 						MacNode mac = new($"{id} {'•'} {dis}", prn) {
 							ID = id,
 							CanPick = true,
 							All = all,
 							Brand = prn.Brand,
-							FullName = m.name1,
+							FullName = m.name,
 							Tech = tech,
 							Name = dis,
 							TableLength = strokeSize.ToString(),
-							mSearchTag = $"{id}:{path}/{m.name1},{dis}",
+							mSearchTag = $"{id}:{path}/{m.name},{dis}",
 							mSortId = ++srtId,
-							Tip = m.name1,
+							Tip = m.name,
 						};
 						var size = TableSize(strokeSize);
 						mac.mSearchTag += $",{size},{ mac.Tech}";

@@ -92,8 +92,8 @@ namespace Dradetor {
 
 		public static int[] Pick(out bool retainoutputs) {
 			retainoutputs = false;
-			var win = new MachinePickerDlg(EGTag.SelectMachine);
-			win.RunDialog();
+			var win = new MachinePickerDlg(Str.SelectMachine);
+			PX.RunDialog(win);
 			// On cancel, neither static field changes from the picked result, and null is
 			// returned.
 			if (win.Cancelled)

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
-using XL;
 
 namespace Dradetor
 {
@@ -43,7 +42,7 @@ namespace Dradetor
             mUser.ToolTipOpening += (a,b) => UpdateUserTip();
             // On sign-out the tooltip returns to "?" so the next hover rebuilds it.
             DB.UserSessionChanged+= (userid) => {
-                if (userid.IsNil)
+                if (userid.IsNil())
                     mUser.ToolTip = "?"; 
             };
             mUser.MouseDown += OnUserCmd;

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using static Dradetor.Theme;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -214,7 +216,7 @@ public class MaterialEditorDlg : PXWindow
                     MaxHeight = 400,
                     AcceptsReturn = true,
                     VerticalScrollBarVisibility = ScrollBarVisibility.Visible
-                }.DataBind(TextBox.TextProperty, nameof(node.Aliases), updateSourceTrigger: UpdateSourceTrigger.PropertyChanged);
+                }.DataBind(TextBox.TextProperty, nameof(node.Aliases), UpdateSourceTrigger.PropertyChanged);
         AddRow(mGrid!, ((Str)334).XL(), aliases);
         // The DataContext is set last, so every binding created above resolves against the
         // selected node.

@@ -1,3 +1,4 @@
+using EGrain = Flux.API.EGrain;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -296,9 +297,9 @@ namespace Dradetor {
             var prec = PX.Env.UIDecimals;
             var str = new Size2(sh.Width, sh.Height).ToUnitS(prec);
             str += $"|*{sh.Qty}*";
-            if (sh.Grain != EGrain.NONE) {
+            if (sh.Grain != EGrain.None) {
                 str += " ";
-                    str += sh.Grain == EGrain.VERTICAL ? '↑' : '→';
+                    str += sh.Grain == EGrain.Vertical ? '↑' : '→';
             }
             return str;
         }

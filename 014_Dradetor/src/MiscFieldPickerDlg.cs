@@ -152,7 +152,7 @@ public class MiscFieldPickerDlg : PXWindow
 	/// the user choose one, then return it.
 	/// </summary>
 	/// <returns>Misc field name</returns>
-	public static string Pick(Str fname = Str.kNull)
+	public static string Pick(Str fname = Str.Nil)
 	{
 		var dlg = new MiscFieldPickerDlg(fname);
 		PX.RunDialog(dlg);

@@ -975,7 +975,7 @@ namespace Dradetor
 				HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
 				Background = sBGcolors[State];
 				this.SetMargin(2, 2, 5, 2);
-				BorderThickness = Geo.Unit(1);
+				BorderThickness = Geo.Thk(1);
 				BorderBrush = FBrush.CtrlBorder;
 			}
 

@@ -189,7 +189,7 @@ namespace Dradetor {
 			object val = null;
 			// Saved values replace the tool's defaults only for names the tool still reports, so
 			// arguments it no longer lists are dropped.
-			if (appArgs!=null) foreach (var name in dict.Keys.ToArray()) if (appArgs.TryGet(name, ref val)) dict[name] = val;
+			if (appArgs!=null) foreach (var name in dict.Keys.ToArray()) if (appArgs.TryGet(appArgs.GetProp(name), out val)) dict[name] = val;
 			// Semantic entries map the semantics name to the argument name, so the bag can be
 			// searched by role.
 			browsable.Where(x => x.Semantics!=default).ForEach(x => dict[x.Semantics.ToString()] = x.Name);
@@ -199,7 +199,7 @@ namespace Dradetor {
 			//Add UI elements that match value types in browsable list.
 			foreach (var (Name, Label, Type, Tag, Value, Semantics, Choices) in browsable) switch (Value) {
 				case bool: set.AddCheckBox(Label, Tag, appArgs, Name); break;
-				case int: set.AddTextBox(Label, Tag, appArgs, Name, 0, 10000); break;
+				case int: set.AddTextBox(Label, Tag, appArgs, Name, 0, 10000, 1); break;
 				case float:
 				case double: set.AddTextBox(Label, Tag, appArgs, Name, 0, 10000, 0.1); break;
 				default:

@@ -253,6 +253,15 @@ namespace Dradetor
             mMeter = null;
         }
 
+        // Fills the machine list of the SelectMachineAndMaterial step; a raw material can be
+        // picked on one machine only.
+        protected void LoadMachines()
+        {
+            AddAvailableMachines();
+            MacVM.EnableUniqueOptionPicking(mMachines);
+            UpdateMachineWorkStatus();
+        }
+
         protected virtual void AddAvailableMachines()
         {
             mMachines.Clear();

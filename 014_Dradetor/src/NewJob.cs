@@ -82,7 +82,7 @@ namespace Dradetor
         private NewJob(bool readmode = false)
         {
             // UI: Window for Job.
-            EFlag flags = UI.StdDialogButtons | EFlag.SizeToContent | EFlag.NoMinimize;
+            EFlag flags = EFlag.CancelButton | EFlag.SizeToContent | EFlag.NoMinimize;
             if (!readmode)
                 flags |= EFlag.OKButton;
             Init(XLator.XL(Str.NewJob), flags); // Determine X, Ok, cancel buttons.
@@ -139,6 +139,37 @@ namespace Dradetor
 
             panel.SetMargin(8);
             Panel.Add(panel, Dock.Left);
+        }
+
+        // The parts table of a job, order or assembly with its job ref, comments, customer and
+        // twinline fields. ReadBom opens it read-only.
+        private NewJob(List<PartVM> parts, ItemVM item, ENewJob flag) : this(flag.HasFlag(ENewJob.ReadBom))
+        {
+            bool readmode = flag.HasFlag(ENewJob.ReadBom);
+            Parts.AddRange(parts);
+            mJobData = new NewJobData(Parts, readmode ? flag | ENewJob.ReadOnly : flag);
+            mJobData.PropChanged += OnNewJobDataUpdated;
+            mTable = new PXTable(mJobData) { EditPickedRows = sEditPickedRows };
+            var g = new Grid();
+            g.AddCells(2, 2);
+            AddField(g, Str.JobRef, mJobRefTextBox = new TextBox() { IsReadOnly = readmode }, 0, 0);
+            AddField(g, Str.Comments, mJobCommentsTextBox = new TextBox() { IsReadOnly = readmode }, 1, 0);
+            AddField(g, Str.Customer, mCustomerCombo = new ComboBox() { IsEditable = true, IsEnabled = !readmode }, 0, 1);
+            mCustomerCombo.Loaded += CustomerComboLoaded;
+            var checks = new StackPanel { Orientation = Orientation.Horizontal };
+            checks.Children.Add(TwinlineCheck = new PXCheckBox(XLator.XL(Str.Twinline), false) { IsEnabled = !readmode });
+            checks.Children.Add(ShowErrorCheck = new PXCheckBox(XLator.XL(Str.ShowErrors), sShowErrors));
+            ShowErrorCheck.IsCheckedChanged += (a, b) => sShowErrors = ShowErrorCheck.IsChecked;
+            g.Add(checks, 1, 1);
+            SearchBox = new PXSearchBox();
+            SearchBox.SearchTextKeyDown += (a, b) => Dispatcher.BeginInvoke(new Action(() => mJobData.SearchText = SearchBox.Text));
+            var top = new DockPanel();
+            DockPanel.SetDock(SearchBox, Dock.Right);
+            top.Children.Add(SearchBox);
+            top.Children.Add(g);
+            Panel.Add(top, Dock.Top);
+            Panel.Children.Add(mTable);
+            UpdateCaption(Parts);
         }
 
         // Event handler: mJobData update
@@ -287,7 +318,7 @@ namespace Dradetor
             if (i < 0)
                 return false;
 
-            var makers = Hub.GetReportMakers(args.Item, false)?.ToArray();
+            var makers = Hub.GetReportMakers(args.Item)?.ToArray();
             if (makers.IsBlank())
                 return false;
 
@@ -330,7 +361,7 @@ namespace Dradetor
                     // A new JobItem is made for each distinct part.
                     vm.Qty = n;
                     var job = new JobItem() { PartID = p.ID, PartRevision = p.RevisionID, PartName = p.Name, Qty = n };
-                    unique[(p.ID, p.RevisionID)] = new PartVM(p, job);
+                    unique[(p.ID, p.RevisionID)] = new PartVM(p, job, null);
                 }
             });
             parts = unique.Values.ToList();
@@ -437,7 +468,7 @@ namespace Dradetor
                         if (ji.PONumber.IsBlank())
                             ji.PONumber = isorder ? "" : po;
                     }
-                    unique[(p.ID, p.RevisionID, vm.JobItemID)] = new PartVM(p, ji);
+                    unique[(p.ID, p.RevisionID, vm.JobItemID)] = new PartVM(p, ji, null);
                 });
                 parts = unique.Values.ToList();
 
@@ -591,7 +622,7 @@ namespace Dradetor
 
             #region Looking for part directories and a part.
             // Check pre-import setting.
-            var lookupdirs = PX.CADLookupDirs;
+            var lookupdirs = BA.Ini.SetSection("Options").GetS("CADLookupDirs").SplitCSV();
 
             // Read and parse the csv.
             var dicPart2PartVM = new Dictionary<(string, string), PartVM>();
@@ -1178,7 +1209,7 @@ namespace Dradetor
                 Hub.Selection = null;
                 // Changes are applied only if the check-in succeeds. A failed check-in falls
                 // through and returns 0.
-                if (DB.Checkin(data))
+                if (DB.Checkin(data, ""))
                 {
                     data.Title = d.mJobRefTextBox.Text;
                     data.Comments = d.mJobCommentsTextBox.Text;
@@ -1242,7 +1273,7 @@ namespace Dradetor
                 }
                 Hub.Selection = null;
                 // An unsaved job (nil ID) is accepted without a check-in.
-                if (DB.Checkin(jobData) || jobData.ID.IsNil())
+                if (DB.Checkin(jobData, "") || jobData.ID.IsNil())
                 {
                     // Handle jobref, job comment
                     jobData.JobRef = d.mJobRefTextBox.Text;

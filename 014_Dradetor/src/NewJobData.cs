@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Dradetor.Viewers;
 using Dradetor.Controls;
+using EJobReq = Dradetor.E;
+using F = Dradetor.Str;
 
 namespace Dradetor
 {
@@ -368,7 +370,7 @@ namespace Dradetor
           var partdid = vm.Item.ID;
           if (!partdid.IsNil())
           {
-            var savedpart = partdid.Load<Part>();
+            var savedpart = DB.FetchOne<Part>(partdid);
             // The row warns when its RM differs from the one stored on the saved part.
             vm.JobItem.UpdateError(EJobReq.WrongRawMat, savedpart.RM != vm.Item.RM);
           }

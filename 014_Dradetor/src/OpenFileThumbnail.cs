@@ -72,11 +72,11 @@ namespace Dradetor
       }
       private static IntPtr WndProc( IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled )
       {
-         if ( msg == SafeNativeMethods.WM_MOUSEACTIVATE )
+         if ( msg == 0x0021 /* WM_MOUSEACTIVATE */ )
          {
             handled = true;
             // Clicking the thumbnail would otherwise activate it and take focus from the dialog.
-            return new IntPtr( SafeNativeMethods.MA_NOACTIVATE );
+            return new IntPtr( 3 /* MA_NOACTIVATE */ );
          }
          return IntPtr.Zero;
       }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Flux.API;
+using PID = Dradetor.P;
 namespace Dradetor {
 	[TCallback]
 	public class PXCallbacks : TCallbacks
@@ -69,7 +70,7 @@ namespace Dradetor {
 								PEngine.DeleteOutputs( part );
 							var lyt = item as Layout;
 							if( lyt != null )
-								PEngine.DeleteCutSheets( lyt );
+								PEngine.DeleteOutputs( lyt );
 							ret = DB.Delete( doc );
 						}
 					}
@@ -501,7 +502,7 @@ namespace Dradetor {
 				break;
 			case T.ForceRerun:
 				var lyts = jobvms.SelectMany( x => x.Lyts.Where( a => ! a.IsNull() ).Select( y => y.Item ) ).Distinct();
-				Planning.DoResetPlan( jobvms.SelectMany( x => x.Items ).Select( x => x.ID ), UI.CtrlPressed );
+				Planning.DoResetPlan( jobvms.SelectMany( x => x.Parts ).Select( x => x.JobItemID ), UI.CtrlPressed );
 				FSM.ApplyTransition( new TArgs( T.ResetJob, jobvms.Select( x => x.Item ).ToArray(), null ) { Silent = true } );
 				lyts.CheckAndDeleteLayoutOutputs();
 				break;
@@ -790,7 +791,7 @@ namespace Dradetor {
 			var isBegin = args.TId == T.BeginBending || args.TId == T.BeginItem;
 			if( isBegin ) {    // check parts can really begin
 				var parts = ( args.TId == T.BeginBending
-								? args.Items
+								? (IEnumerable<IWorkItem>)args.Items
 								: args.VMs.OfType<ToolingVM>().Select( x => x.Part ).Select( x => x.Item ) );
 				// Begin needs every part to be in the Last, Archived or Archive state.
 				if( ! parts.All( x => x.StateID == S.Last || x.StateID == S.Archived || x.StateID == S.Archive ) )
@@ -916,11 +917,11 @@ namespace Dradetor {
 						PEngine.ImportPart(part.ID);
 					} catch( APIException e ) {
 						Str errstr = e.Code switch { 
-						  EResult.Forbidden => (Str)654,
-						  EResult.NotFound => (Str)655,
-						  EResult.MethodNotAllowed => (Str)656,
-						  EResult.NotAcceptable => (Str)657,
-						  EResult.Unauthorized => (Str)653,
+						  (EResult)403 => (Str)654,
+						  (EResult)404 => (Str)655,
+						  (EResult)405 => (Str)656,
+						  (EResult)406 => (Str)657,
+						  (EResult)401 => (Str)653,
 						  _ => (Str)10,
 						};
 						BA.Out( EOut.Alert, part?.Name + ": " + XLator.XL( errstr ) );
@@ -972,7 +973,7 @@ namespace Dradetor {
 					File.Copy( fullname, nfn.Last(), true );
 				}
 				var importrule = PX.Settings.Import;
-				return DB.AddParts( nfn, importrule, progress ).COk > 0;
+				return DB.AddParts( nfn, importrule, progress ).Item1 > 0;
 			}
 		}
 		[TCallback(T.CreateNestJob)]
@@ -983,7 +984,7 @@ namespace Dradetor {
 				if( args.Items.Count != 1 ) return false;
 				if( assyvms.Any( x => x.Lyts.Count > 0 ) ) {
 					var machs = Machine.Available.Where( x => x.Process == EProcess.Bend );
-					if( 0 == Planning.GetAssyPlannables( assyvms.SelectMany( x=> x.Item.BOM.Where( a => a.ProfileID == PID.Part ).Select( b => b.ID ) ), machs ).Count )
+					if( 0 == Planning.GetAssyPlannables( assyvms.SelectMany( x=> x.Item.BOM.Where( a => a.ProfileID == PID.Part ).Select( b => b.ID ) ), machs, null ).Count )
 						return false;
 				} 
 			}

@@ -353,12 +353,12 @@ public class PXTable : UserControl
         return bg ;
     }
     // access to the underlying PXRow
-    private static bool GetRowPicked(object row) => PX.GetField<bool>(row, nameof(Layout.IsPicked)) ;
+    private static bool GetRowPicked(object row) => PX.GetField<bool>(row, "IsPicked") ;
     /// <summary>
     /// Picking is read and written by field name on the row object, so a row type without an
     /// IsPicked field cannot be picked.
     /// </summary>
-    private static bool SetRowPicked(object row, bool value) => PX.SetField(row, nameof(Layout.IsPicked), value) ;
+    private static bool SetRowPicked(object row, bool value) => PX.SetField(row, "IsPicked", value) ;
 
     public void Refresh(object row, int col)
     {
@@ -788,7 +788,7 @@ public class PXTable : UserControl
                 if (!BA.TryParse(mBox.Text,out double number))
                 {
                     var evalr = new DEval() { Degrees = true };
-                    if (evalr.Evaluate(mBox.Text, ref number) != DEval.EStatus.OK)
+                    if (evalr.Evaluate(mBox.Text, out number) != DEval.EStatus.OK)
                         return false;
                 }
 
@@ -1050,7 +1050,7 @@ public class PXTable : UserControl
                     case ESemantics.StockItem:
 
                         var mtlist = Sheet.RawMaterials.Select(x => x.FName).ToList() ;
-                        var oldMT = mCB.GetData(mERow, mECol).ToS() ;
+                        var oldMT = mCB.GetData(mERow, mECol).ToS(ESemantics.None) ;
                         int mtindex = mtlist.IndexOf(oldMT) ;
 
                         int mtpicked = UI.PickOne(mtlist, mtindex, false) ;
@@ -1069,7 +1069,7 @@ public class PXTable : UserControl
                         var layout = (Layout) row ;
                         var quants = EntityUtils.GetHeatNumbersWithQty(layout).ToList() ;
 
-                        string oldHeat = mCB.GetData(mERow,mECol).ToS() ?? "";
+                        string oldHeat = mCB.GetData(mERow,mECol).ToS(ESemantics.None) ?? "";
 
                         int heatindex = quants.IndexOf(x => x.Item1 == oldHeat);
 

@@ -17,7 +17,7 @@ namespace Dradetor
 	/// </summary>
 	public class PXWindow : Window
 	{
-		protected enum EFlag
+		protected enum EFlag : long
 		{
 			PosMemo						= 1 << 0,
 			SizeMemo					= 1 << 1,
@@ -48,7 +48,19 @@ namespace Dradetor
 			/// already included would carry into the next bit.
 			/// </summary>
 			DefaultWin		= PosMemo + SizeMemo + Resizeable + Translucent + CloseOnEsc,
-			DefaultDlg		= PosMemo + SizeMemo + Resizeable + CloseOnEsc + Modal
+			DefaultDlg		= PosMemo + SizeMemo + Resizeable + CloseOnEsc + Modal,
+			// The names other windows use for these flags, and the flags only they use.
+			AutoSavePosition = PosMemo, Button1 = OKButton, ButtonOk = OKButton, Button2 = CancelButton,
+			ButtonCancel = CancelButton, Default = DefaultWin, Dialog = DefaultDlg, DialogMode = Modal,
+			ModalWindow = Modal, EnterKeyClose = CloseOnEnter, EscapeKeyClose = CloseOnEsc,
+			FixedToContent = SizeToContent, ResizeWidth = Resizeable, Modeless = Floating, Transo = Translucent,
+			NoSave = DoNotSaveSettings, CenterOwner = Center, AutoClose = 1L << 19, Center = 1L << 20,
+			CenterOnScreen = 1L << 21, Checkin = 1L << 22, Closable = 1L << 23, CloseButton = 1L << 24,
+			CreateTitle = 1L << 25, DoNotSaveSettings = 1L << 26, FixedSize = 1L << 27, HasWidth = 1L << 28,
+			LinksDisabled = 1L << 29, MinimizeBox = 1L << 30, MoveDisabled = 1L << 31, NoControlPanel = 1L << 32,
+			NoMaxButton = 1L << 33, NoMinimize = 1L << 34, NoVScroll = 1L << 35, Rounded = 1L << 36,
+			TaskbarNoVis = 1L << 37, Topmost = 1L << 38, Help = 1L << 39, LegacyFont = 1L << 40, Trim = 1L << 41,
+			AtMouse = PositionToMouse,
 		}
 
 		/// <summary>
@@ -56,6 +68,36 @@ namespace Dradetor
 		/// reads it after the window has closed.
 		/// </summary>
 		protected bool Cancelled;
+
+		/// <summary>The flags of a plain dialog and of a plain window.</summary>
+		protected const EFlag DefaultFlags = EFlag.DefaultDlg;
+		protected const EFlag WinFlags = EFlag.DefaultWin;
+
+		readonly Dictionary<Control, (Brush border, object tip)> mErrors = new Dictionary<Control, (Brush, object)>();
+
+		/// <summary>
+		/// Marks an input as wrong: a red border and the message as its tooltip, until ClearError.
+		/// </summary>
+		protected void SetError(Control ctl, Str msg)
+		{
+			if (ctl == null) return;
+			if (!mErrors.ContainsKey(ctl))
+				mErrors[ctl] = (ctl.BorderBrush, ctl.ToolTip);
+			ctl.BorderBrush = Brushes.Red;
+			ctl.ToolTip = XLator.XL(msg);
+		}
+
+		protected void ClearError()
+		{
+			foreach (var kv in mErrors)
+			{
+				kv.Key.BorderBrush = kv.Value.border;
+				kv.Key.ToolTip = kv.Value.tip;
+			}
+			mErrors.Clear();
+		}
+
+		protected bool HasErrors() => mErrors.Count > 0;
 
 		Border mCaption;
 		EFlag mFlags;
@@ -84,7 +126,7 @@ namespace Dradetor
 
 		/*****/
 
-		protected void Init(string caption, EFlag flags, EPermit permission = EPermit.None, Window owner = null)
+		protected void Init(string caption, EFlag flags = EFlag.DefaultWin, EPermit permit = EPermit.None, Window owner = null)
 		{
 			mFlags = flags;
 			var indent	= flags.HasFlag(EFlag.NoMargin);
@@ -300,7 +342,7 @@ namespace Dradetor
 
 					// The OK button stays disabled when the permission check fails, so the dialog
 					// can then only be left through the cancel paths.
-					okBtn.IsEnabled	= Vault.CheckPermissions(permission);
+					okBtn.IsEnabled	= Vault.CheckPermissions(permit);
 				}
 
 				if (cancelbtn)
@@ -360,6 +402,8 @@ namespace Dradetor
 				Padding			= Geo.Thk(4,2,4,2)
 			};
 		}
+
+		protected static Label MakeLabel() => new Label() { Padding = Geo.Thk(0,0,4,0), VerticalAlignment = VerticalAlignment.Center };
 
 		protected static Label MakeLabel(int n)
 		{	return new Label()

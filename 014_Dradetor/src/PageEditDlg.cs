@@ -1,10 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using Flux.PXSharp;
+using Dradetor.Controls;
 using PanelXpress.Laser;
 using Microsoft.WindowsAPICodePack.DirectX.Controls;
 using static Dradetor.Geo;
-using static Dradetor.Unit;
 using System.Linq;
 
 namespace Dradetor;

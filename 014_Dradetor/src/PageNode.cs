@@ -1,9 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using Flux.PXSharp;
+using static Dradetor.Controls.PXTree;
 using PanelXpress.Laser;
 using static Dradetor.Geo;
-using static Dradetor.Unit;
 
 namespace Dradetor;
 

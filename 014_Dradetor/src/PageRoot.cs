@@ -1,4 +1,4 @@
-using Flux.PXSharp;
+using static Dradetor.Controls.PXTree;
 using PanelXpress.Laser;
 using System.Collections.Generic;  
 using System.Windows;

@@ -121,7 +121,7 @@ namespace Dradetor
 				dp.Children.Add(mPickedPartsListView);
 				var bp = UI.MakeGridWithSplitter(mThumbnail, bt, GetType().Name + ".ThumbnailPartDetails", 0.4);
 				bp.Children.Add(mPartLbl);
-				var cp = UI.MakeGridWithSplitter(sp, bp, GetType().Name + ".PartsListviewDetails", 0.7, isHor: true);
+				var cp = UI.MakeGridWithSplitter(sp, bp, GetType().Name + ".PartsListviewDetails", 0.7, true);
 
 				Panel.Add(cp, Dock.Top);
 				Panel.Add(m, Dock.Top);

@@ -1,4 +1,5 @@
 using PxPrint;
+using EGrain = Flux.EGrain;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,11 +23,11 @@ namespace Dradetor {
 					return;
 				if(mVM.Item.StateID != S.New)
 					using(set.Expander(EGTag.Settings)) {
-						if(FSM.CanApply(EvtID.AssignMateral, mVM.Item, mVM)) {
+						if(T.AssignMaterial.CanApply(mVM.Item, mVM)) {
 							mMaterial = RawMaterial.Find(mVM.Item.RM);
 							set.Add(new GButton(EGTag.AssignMaterial, ChangeRawMaterial) { SetValuePredicate = CanChangeRawMaterial });
 						}
-						if(FSM.CanApply(EvtID.AssignCustomer, mVM.Item, mVM)) {
+						if(T.AssignCustomer.CanApply(mVM.Item, mVM)) {
 							set.Add(new GButton(EGTag.AssignCustomer, ChangeCustomer) { SetValuePredicate = CanChangeCustomer });
 						}
 
@@ -172,7 +173,7 @@ namespace Dradetor {
 				return;
 			DB.Save(ji);
 			// After saving, a Jobs change event is raised so that other views reload the job item.
-			DB.FireEvent(D.R_Jobs, mVM.ID, Dradetor.Net.EventOp.Changed);
+			DB.FireEvent(P.Job, mVM.ID, Dradetor.Net.EventOp.Changed);
 		}
 
 		static (EPriority, string)[]? mPriorities;
@@ -238,7 +239,7 @@ namespace Dradetor {
 				EGrain g = (EGrain)(byte)gr;
 				if(g == mVM.Item.Grain)
 					return;
-				PEngine.SetGrain(mVM.Item, g);
+				PEngine.SetGrain(mVM.Item, (Flux.API.EGrain)g);
 				mVM.Refresh();
 			}
 		}
@@ -258,7 +259,7 @@ namespace Dradetor {
 				return;
 			// Silent is set so that marking the part modified after a material change does not
 			// raise prompts.
-			FSM.Apply(new TArgs(EvtID.Modified, mVM.Item, mVM) { Silent = true });
+			new TArgs(T.Modified, mVM.Item, mVM) { Silent = true }.Apply();
 		}
 
 		void OpenTooling() => SetSelection(PX.Env.ToolingGroup == EToolingGroup.VB ? mVM.Toolings.FirstOrDefault() : mVM.ToolingsGrp.FirstOrDefault());

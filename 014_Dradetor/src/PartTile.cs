@@ -135,7 +135,7 @@ namespace Dradetor {
 			var material = mP.RM;
 			if (material.IsBlank()) material = mP.Material;
 			if (material.IsBlank()) material = "-";
-			this.AddRowText("{0}, {1}".Fmt(material, mP.Thickness.ToSWithUnit(null, decimals)), x, ref y);
+			this.AddRowText("{0}, {1}".Fmt(material, ((double)mP.Thickness).ToSWithUnit(PX.Env.Unit, decimals)), x, ref y);
 
 			if (mVM.Qty > 0) {
 				if (mVM.EditQty) {
@@ -176,9 +176,9 @@ namespace Dradetor {
 				this.AddRowText(stateText, x, ref y);
 			}
 			else
-				this.AddRowText(UnitExtensions.ToWtUnitS(mP.Weight, decimals), x, ref y);
+				this.AddRowText(((double)mP.Weight).ToWtUnitS(decimals), x, ref y);
 
-			Background = UI.ToBrush(mP.Grain);
+			Background = UI.ToBrush((Flux.API.EGrain)mP.Grain);
 
 			var tooling = mVM.Toolings;
 			var toolingsGrp = mVM.ToolingsGrp;

@@ -1,6 +1,4 @@
 using Microsoft.WindowsAPICodePack.DirectX.Controls;
-using Dradetor.UI.ViewModel.BOM;
-using Dradetor.UI.ViewModel.Lyt;
 
 namespace Dradetor;
 public class PartTileX : PartTile

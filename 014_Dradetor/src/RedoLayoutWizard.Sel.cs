@@ -30,7 +30,7 @@ abstract class RedoLayoutsWizard : NestingWizard
 				}
 
 				LytList.ItemsSource = mSrcLayouts;
-				Push(LytList, E.NestsToRepack, mSrcLayouts.Count);
+				Push(LytList, Str.NestsToRepack, mSrcLayouts.Count);
 
 				SetEditMode(mSrcLayouts, DeleteSourceLayout);
 				LoadParts();
@@ -63,7 +63,7 @@ abstract class RedoLayoutsWizard : NestingWizard
 					RepackList.LostFocus += (s, e) => RepackList.SelectedItem = null;
 				}
 				mResGrid = UI.MakeGridWithSplitter(srcList, dstList, "RepackLayoutsDlg.Results");
-				Push(mResGrid, E.OKToNest);
+				Push(mResGrid, Str.OKToNest);
 
 				// Shows the results panel before nesting blocks the UI.
 				PX.PumpMessages();
@@ -144,7 +144,7 @@ abstract class RedoLayoutsWizard : NestingWizard
 			return;
 
 		mSrcLayouts.Remove(lyt);
-		UpdateTitle(LytList, E.NestsToRepack, $"{mSrcLayouts.Count}");
+		UpdateTitle(LytList, Str.NestsToRepack, $"{mSrcLayouts.Count}");
 		// Removing a layout rebuilds the parts list so it holds only parts of the remaining
 		// layouts.
 		LoadParts();
@@ -180,7 +180,7 @@ abstract class RedoLayoutsWizard : NestingWizard
 			PartsList.ItemsSource = mParts;
 			PartsList.SelectionMode = System.Windows.Controls.SelectionMode.Extended;
 		}
-		Push(PartsList, E.PartsToNest, mParts.Count);
+		Push(PartsList, Str.PartsToNest, mParts.Count);
 
 		// Selects the first part, or none when no layouts remain.
 		PartsList.SelectedItem = mParts.FirstOrDefault();

@@ -2,12 +2,13 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
+using static Dradetor.WPFExtensions;
 using Dradetor.Core.Shared;
 using Dradetor.Core.DB;
-using static Dradetor.WW;
 
 namespace Dradetor
 {
@@ -17,7 +18,7 @@ namespace Dradetor
   /// </summary>
   public class RoutingUI : Canvas, IVElement
   {
-    public enum EEvent { StnTipOpening, StnClicked, StnDoubleClicked }
+    public enum EEvent { StnTipOpening, StnClicked, StnDoubleClicked, StnHover }
     /// <summary>
     /// Handlers get the event kind and the station ID; returning true from StnTipOpening suppresses
     /// the default tooltip.
@@ -155,12 +156,12 @@ namespace Dradetor
         panel.Children.Add(txt);
         sz = panel.Measure(false);
         cx = p.X - sz.Width / 2;
-        Add(this, panel, cx, cy);
+        this.Add(panel, cx, cy);
         var click = new MouseClick(panel, OnSingleClick, OnDoubleClick);
         panel.ToolTip = stn.Name;
         // Inbox and Outbox get a fixed translated tip and raise no StnTipOpening event.
         if (stn.ID == "Inbox" || stn.ID == "Outbox")
-          panel.ToolTip = XLator.XL(stn.ID == "Inbox" ? (Str)_inbox : (Str)_outbox);
+          panel.ToolTip = XLator.XL(stn.ID == "Inbox" ? Str._inbox : Str._outbox);
         else
          panel.ToolTipOpening += OnStnToolTipOpening;
         if (ymax < cy)

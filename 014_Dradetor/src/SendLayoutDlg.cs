@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using static Dradetor.Theme;
 using System.Collections;
 using Dradetor.Controls;

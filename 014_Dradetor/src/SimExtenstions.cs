@@ -29,7 +29,7 @@ public static class SimExtenstions
         else if (!(sim is FXSim))
         {
             if (!FX.HasGL)
-                BA.Out(EOut.Warn, XLator.XL(Str.NoOpenGL, GL.GetVersion()));
+                BA.Out(EOut.Warn, XLator.XL(Str.NoOpenGL, Flux.OpenGL.GL.GetString(Flux.OpenGL.EStringName.Version)));
             else sim = new FXSim();
         }
         // Without GL and no existing simulator, this returns false and only a warning is shown.

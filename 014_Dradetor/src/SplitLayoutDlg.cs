@@ -1,3 +1,6 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using static Dradetor.Theme;
 
 using Dradetor.Controls;
@@ -20,7 +23,7 @@ internal class SplitLayoutDlg : PXWindow {
 		}.SetMargin(5);
 		var control_children = grid.Children;
 
-		var titleLayol = UI.MakeTextBlock(Part).SetWeight(FontWeights.SemiBold).Set(HorizontalAlignment.Left);
+		var titleLayol = UI.MakeTextBlock(Str.Part).SetWeight(FontWeights.SemiBold).Set(HorizontalAlignment.Left);
 
 		var titleOri = UI.MakeTextBlock(Quantity).Set(TextAlignment.Center).SetWeight(FontWeights.SemiBold).Set(HorizontalAlignment.Center);
 		var titleNew = UI.MakeTextBlock(NewLayout).SetWeight(FontWeights.SemiBold).Set(HorizontalAlignment.Center);
@@ -44,7 +47,7 @@ internal class SplitLayoutDlg : PXWindow {
 
 			// At least one copy always stays on the original layout, e.g. 5 copies allow 0 to 4 to
 			// move.
-			var newLyt = new PXSpinBox(1, 0, lyt.Copies - 1).SetMargin(0,5).SetWidth(30).Set(HorizontalAlignment.Center);
+			var newLyt = new PXSpinBox(1, 0, lyt.Copies - 1, 1).SetMargin(0,5).SetWidth(30).Set(HorizontalAlignment.Center);
 			control_children.Add(newLyt);
 			// Seeded to 1 so layouts whose spin box is never touched still split off one copy.
 			NewLayouts[lyt.ID] = 1;

@@ -358,9 +358,9 @@ namespace Dradetor
 		/// </summary>
 		public static Point	GetMousePos(Visual relativeTo = null)
 		{
-			SafeNativeMethods.Win32Point	pt = default;
+			Flux.SafeNativeMethods.POINT	pt = default;
 
-			SafeNativeMethods.GetCursorPos(ref pt);
+			Flux.SafeNativeMethods.GetCursorPos(ref pt);
 			var	result = new Point(pt.X, pt.Y);
 
 			if (relativeTo == null)
@@ -383,6 +383,7 @@ namespace Dradetor
 			Normal,
 			AlphaMask,
 			Disabled,
+			Transparent = Disabled,
 		};
 
 		/// <summary>
@@ -390,7 +391,7 @@ namespace Dradetor
 		/// case-insensitively. A missing image is cached as null, so it is not looked up again.
 		/// Derived styles are built from the cached Normal icon.
 		/// </summary>
-		public static BitmapSource GetUIIcon(string name, int size, EIconStyle style = EIconStyle.Normal)
+		public static BitmapSource GetUIIcon(string name, int size = 16, EIconStyle style = EIconStyle.Normal)
 		{
 			string fname = name + size + style;
 
@@ -1152,7 +1153,7 @@ namespace Dradetor
 
 			// Grain textures tile at their native pixel size because the viewport is absolute and
 			// equals the image size.
-			var	imgbrsh = MakeTexBrush(grain == EGrain.Horz ? "h-grain" : "v-grain");
+			var	imgbrsh = MakeTexBrush(grain == EGrain.Horizontal ? "h-grain" : "v-grain");
 				imgbrsh.Opacity = .7;
 			return imgbrsh;
 		}
@@ -1375,7 +1376,7 @@ namespace Dradetor
 		/// <summary>
 		/// Returns -1 when Escape closed the picker.
 		/// </summary>
-		public static int		PickOne(IEnumerable<string> choices, int nDefault, bool enumerate = false, Window owner = null)
+		public static int		PickOne(IEnumerable<string> choices, int nDefault = 0, bool enumerate = false, Window owner = null)
 		{
 			if (owner == null)
 				owner = PX.TopWindow;

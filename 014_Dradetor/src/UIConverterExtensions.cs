@@ -1,7 +1,6 @@
 using System.Windows.Data;
 using System.Globalization;
 using System;
-using static Flux.Core;
 using System.Windows;
 
 namespace Dradetor

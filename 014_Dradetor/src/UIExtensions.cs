@@ -15,7 +15,7 @@ using System.Windows.Media.Imaging;
 using Dradetor.Controls;
 
 using Theme = Dradetor.Theme;
-using static Flux.XLator;
+using static Dradetor.XLator;
 using AuMath;
 
 namespace Dradetor {
@@ -36,7 +36,7 @@ namespace Dradetor {
       /// Only the first state gets no "_s" suffix; every later state name ends in "_s". These
       /// strings are appended to the tool name to form the icon file name.
       /// </summary>
-      private static readonly string[] sStates = St.All.Select((x,i) => "_" + x.ToString()
+      private static readonly string[] sStates = Enum.GetValues(typeof(St)).Cast<St>().Select((x,i) => "_" + x.ToString()
                                                                          + (i > 0 ? "_s" : "")).ToArray();
 
       //--------------------------------------------------------------------------------------------------------------

@@ -234,7 +234,7 @@ namespace Dradetor
                 {
                     mDownloadInProgress = true;
                     mIni = mIni.SetSection("CHECK");
-                    var arr = (mIni.GetS("TempFileNameAndSize") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    var arr = (mIni.GetS("TempFileNameAndSize") ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
                     mTmpFilePaths.Clear();
                     for(int i = 0; i < arr.Length; i++)
                     {

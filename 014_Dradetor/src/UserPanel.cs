@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Flux;
-using static Dradetor.Theme.Styles;
+using static Dradetor.Theme;
 
 namespace Dradetor
 {
@@ -67,7 +67,7 @@ namespace Dradetor
 			// Rebuilds every tile on each call; mList is kept so GoTo can index the same tiles the
 			// ListBox shows.
 			ItemList.ItemsSource = (mList =  User.All.Where(x => !x.IsEngine())
-				.Select(x => new UserTile(x){List = this})).ToList();
+				.Select(x => new UserTile(x){List = this}).ToList());
 		}
 
 		#endregion

@@ -26,13 +26,27 @@ public static class WPFExtensions {
         return panel;
     }
 
+    public static DockPanel Add(this DockPanel panel, UIElement elem) {
+        if (elem != null)
+            panel.Children.Add(elem);
+        return panel;
+    }
+
+    /// <summary>
+    /// Runs the setup on the element and returns it, so a new element can be set up inline.
+    /// </summary>
+    public static T Set<T>(this T elem, Action<T> setup) where T : UIElement {
+        setup(elem);
+        return elem;
+    }
+
     public static StackPanel Add(this StackPanel sp, UIElement elem) {
         if (elem != null)
             sp.Children.Add(elem);
         return sp;
     }
 
-    public static Grid Add(this Grid grid, UIElement elem, int row, int column) {
+    public static Grid Add(this Grid grid, UIElement elem, int row, int column = 0) {
         if (elem != null) {
             Grid.SetColumn(elem, column);
             Grid.SetRow(elem, row);
@@ -426,7 +440,7 @@ public static class WPFExtensions {
         return text;
     }
 
-    public static T SetBorder<T>(this T control, double value) where T: Control {
+    public static T SetBorder<T>(this T control, double value = 1) where T: Control {
         return control.SetBorder(value, value, value, value);
     }
 
@@ -435,7 +449,7 @@ public static class WPFExtensions {
         return control;
     }
 
-    public static T SetMargin<T>(this T elem, double val) where T : FrameworkElement {
+    public static T SetMargin<T>(this T elem, double val = 2) where T : FrameworkElement {
         return elem.SetMargin(val, val, val, val);
     }
 
@@ -454,7 +468,7 @@ public static class WPFExtensions {
         return SetBorder(elem, val, val, val, val);
     }
 
-    public static Border SetBorder(this Border elem, double val) {
+    public static Border SetBorder(this Border elem, double val = 1) {
         return SetBorder(elem, val, val, val, val);
     }
 
@@ -481,6 +495,11 @@ public static class WPFExtensions {
 
     public static Border SetCorner(this Border elem, double tl, double tr, double br, double bl) {
         elem.CornerRadius = new CornerRadius(tl, tr, br, bl);
+        return elem;
+    }
+
+    public static TextBlock SetPadding(this TextBlock elem, double lr, double tb) {
+        elem.Padding = new Thickness(lr, tb, lr, tb);
         return elem;
     }
 

@@ -13,7 +13,7 @@ public static class WorkflowExtensions {
    }
 
    public static bool PlanItems(this IEnumerable<PartVM> parts) {
-      var plannables = parts.Where(x => x.JobItem is not null).Select(x => x.JobItem!.ID).ToArray().GetPlannables();
+      var plannables = Planning.GetPlannables(parts.Where(x => x.JobItem is not null).Select(x => x.JobItem!.ID).ToArray());
 
       if (plannables.IsBlank()) {
          return false;
@@ -96,16 +96,16 @@ public static class WorkflowExtensions {
 
       foreach (var (h, heats) in heatless) {
          if (heats.Length == 1) {
-            var shts = h.GetCompatibleSheets(x => x.HeatNumber == heats[0].heat).OrderByDescending(x => x.Qty);
+            var shts = h.GetCompatibleSheets(x => x.HeatNumber == heats[0].HeatNumber).OrderByDescending(x => x.Qty);
 
             var heatsh = shts.FirstOrDefault();
 
             // With inventory update on, a layout needing more copies than that heat's quantity is
             // only flagged, not assigned.
-            if (updateSheetInventory && h.Copies > heats[0].qty)
+            if (updateSheetInventory && h.Copies > heats[0].Qty)
                insuffSheets.Add(h);
-            else if (h.HeatNumber != heats[0].heat) {
-               h.HeatNumber = heats[0].heat;
+            else if (h.HeatNumber != heats[0].HeatNumber) {
+               h.HeatNumber = heats[0].HeatNumber;
                // Assumes a compatible sheet exists for the heat; with none, heatsh is null here.
                h.SheetID = heatsh!.ID;
                updatedLyts.Add(h.ID);
@@ -155,7 +155,7 @@ public static class WorkflowExtensions {
          foreach (var pair in pairs) {
             meter.ReportOne();
             lyts.FirstOrDefault(x => x.ID == pair.Key)!.SplitLayout(pair.Value);
-            if (meter.IsCancelled)
+            if (meter.IsCancelled())
                break;
          }
 

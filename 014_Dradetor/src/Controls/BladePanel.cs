@@ -1,4 +1,4 @@
-using Dradetor.UI;
+using static Dradetor.UI;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

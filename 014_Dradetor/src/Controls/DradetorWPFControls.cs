@@ -206,7 +206,7 @@ namespace Dradetor.Controls
 				Value = val / mScale;
 				return;
 			}
-			if (new DEval { Degrees = true }.Evaluate(mTBox.Text, ref val) == DEval.EStatus.Ok) {
+			if (new DEval { Degrees = true }.Evaluate(mTBox.Text, out val) == DEval.EStatus.OK) {
 				Value = val / mScale;
 			} else {
 				Value = double.NaN;

@@ -7,12 +7,12 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using static Dradetor.FUGlobals;
+using static Dradetor.Theme;
 using static Dradetor.XLator;
 using static Dradetor.Theme;
 using static Dradetor.WPFExtensions;
 using static Dradetor.StringExtensions;
-using static Dradetor.Controls.UI;
+using static Dradetor.UI;
 using System.Windows.Input;
 
 namespace Dradetor.Controls
@@ -170,7 +170,7 @@ namespace Dradetor.Controls
 
         public void Add(Enum key, object? value, string? desc = null)
         {
-            Add(XL(key), value, desc);
+            Add(XLator.XL(key), value, desc);
         }
 
         public void Add(string key, object? value, int maxwidth = -1)
@@ -185,7 +185,7 @@ namespace Dradetor.Controls
 
         public void AddHeader(Enum key)
         {
-            AddHeader(XL(key));
+            AddHeader(XLator.XL(key));
         }
 
         public void AddHeader(string key)
@@ -302,7 +302,7 @@ namespace Dradetor.Controls
         /// </summary>
         public void BeginGroup(Enum key)
         {
-            BeginGroup(XL(key));
+            BeginGroup(XLator.XL(key));
         }
 
         public void BeginGroup(string title)

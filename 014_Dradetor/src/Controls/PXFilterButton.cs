@@ -24,7 +24,7 @@ namespace Dradetor.Controls {
          sp.Add( MakeCloseBtn() );
          // The "?" text only makes a tooltip exist so OnToolTipOpening fires; the real tip
          // replaces it then.
-         SetTooltip( "?" ).StdTipDuration();
+         this.SetTooltip( "?" ).StdTipDuration();
          }
 
       public PXFilterButton( SortField field ) : this() {

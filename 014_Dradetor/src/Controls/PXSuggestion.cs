@@ -2,7 +2,7 @@ using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -57,7 +57,7 @@ namespace Dradetor.Controls
             this.AllowsTransparency = true;
             this.Name = "PXSuggesion";
 
-            Border bd = new()
+            Border bd = new System.Windows.Controls.Border()
             {
                 Padding = new Thickness(5),
                 SnapsToDevicePixels = true,
@@ -403,7 +403,7 @@ namespace Dradetor.Controls
         {
             var filter = new Filter(auColumn);
             // The count argument is ignored here; the filter's full choice list is returned.
-            Attach(tb, (term, count) => { filter.Text = term; return filter.EnumerateChoices(true); });
+            Attach(tb, (term, count) => { filter.Text = term; filter.EnumerateChoices(true); return filter.AllChoices; });
         }
 
         /// <summary>

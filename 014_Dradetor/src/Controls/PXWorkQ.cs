@@ -217,7 +217,7 @@ namespace Dradetor.Controls
                 tip = Markdown.Render(XLator.XL(Str.Standby));
             else 
             {
-                var grid = new Grid().AddCells(3);
+                var grid = new Grid().AddCells(3, 1);
                 int total = 0;
 
                 Data.ForEach(x => {

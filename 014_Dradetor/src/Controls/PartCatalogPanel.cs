@@ -1,4 +1,4 @@
-using Dradetor.PartCatalog;
+using static Dradetor.PartCatalog;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -71,6 +71,9 @@ namespace Dradetor.D2D
          }
       }
 
+      /// <summary>A new empty drawing of the given size for this scene's factory.</summary>
+      public Drawing NewDrawing(int width, int height) => new Drawing(Factory) { Width = width, Height = height };
+
       public void Render(Drawing dwg)
       {
          Drawing = dwg;
