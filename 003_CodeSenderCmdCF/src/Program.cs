@@ -316,7 +316,7 @@ namespace CodeSender.Cmd.CF
             { return; }
             foreach (var lLytID in lytids)
             {
-                var lLayout = Dradetor.API.Layout.ByID((Dradetor.API.Id)lLytID);
+                var lLayout = Dradetor.API.Layout.ByID((Dradetor.Id)lLytID);
 
                 if (lLayout != null)
                 {
@@ -888,7 +888,8 @@ namespace CodeSender.Cmd.CF
                             }
                             else
                             {
-                                lVals[lItemIdx] = "\'" + shelf + "\'";
+                                // On the DA line itself the first field is the "DA" marker.
+                                lVals[lLine[0] != '*' ? lItemIdx + 1 : lItemIdx] = "\'" + shelf + "\'";
 
                                 lLines[i] = string.Join(",", lVals);
 

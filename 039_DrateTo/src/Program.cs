@@ -10,6 +10,7 @@ using static Dradetor.Tools.CmdCode;
 using static Dradetor.Tools.CmdExtensions;
 using File = System.IO.File;
 using Path = System.IO.Path;
+using Id = Dradetor.Id;
 
 class Program
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using Inventor;
 using Dradetor.API;
 using Path = System.IO.Path;
+using Document = Inventor.Document;
 
 namespace PxInventor.Addin;
 

@@ -422,7 +422,8 @@ static class Program {
    }
    static void SubmitWork(EWork action, IList<Id> items = null, int chunks = -1, String taskKey = "") {
       if (!UsingAgents) {
-         Process(action, items);
+         // As with agents, control actions and empty chunks are not run as work.
+         if (action < EWork.Stop && !items.IsBlank()) Process(action, items);
          return;
       }
       // Stop and later actions carry no items. A Query is not added when the tail of the queue is

@@ -5,6 +5,7 @@ using System.Linq;
 using MetaCAMLib;
 using Dradetor.API;
 using Dradetor.Tools;
+using Id = Dradetor.Id;
 
 #nullable enable
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using T = Aegis.T;
 
 namespace Dradetor.API
 {

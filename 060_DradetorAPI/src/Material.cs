@@ -22,11 +22,11 @@ namespace Dradetor.API
 	      get { return Q.AltNames; }
 	      set
 	      {
-		      var	bits = value.CleanupKeys();
+		      var	bits = value.CleanupKeys()?.ToArray();
 			      if (bits != null)
 			      {
 				      if (bits.Except (Q.AltNames ?? Array.Empty<string>()).Any(x => Dradetor.Material.Find (x) != null))
-					      throw new APIException (Str._ExistingMaterial);
+					      throw new APIException (Str.MaterialAlreadyExists);
 			      }
 			      // An empty cleaned list is stored as null.
 			      Q.AltNames = bits.IsBlank () ? null : bits;
@@ -69,7 +69,7 @@ namespace Dradetor.API
 			_ = mat ?? throw new ArgumentNullException(nameof(mat));
 
 			if (Dradetor.Material.Find(mat.Q.Name) != null)
-				throw new APIException (Str._ExistingMaterial);
+				throw new APIException (Str.MaterialAlreadyExists);
 
 			Dradetor.Material.Add(mat.Q);
 		}
@@ -80,13 +80,13 @@ namespace Dradetor.API
 		{
 			// Raw material names and alt names must be unique across all materials.
 			if (Dradetor.RawMaterial.Find(name)!=null)
-				throw new APIException (Str._ExistingRawMaterial);
+				throw new APIException (Str.RawMaterialAlreadyExists);
 
-			var bits = altnames.CleanupKeys();
+			var bits = altnames.CleanupKeys()?.ToArray();
 			if (bits != null)
 			{
 				if (bits.Any(x => Dradetor.RawMaterial.Find(x) != null))
-					throw new APIException (Str._ExistingRawMaterial);
+					throw new APIException (Str.RawMaterialAlreadyExists);
 			}
 
 			if (bits.IsBlank ())
@@ -106,13 +106,13 @@ namespace Dradetor.API
 			// The raw material must belong to this material, compared case-insensitively, before
 			// it is removed.
 			if (!Name.EqualsIC(rm.Material))
-				throw new APIException(Str._MaterialMismatch);
+				throw new APIException(Str.MaterialMismatch);
 
 			var m = Dradetor.Material.Find(rm.Material);
 			if (m == null)
-				throw new APIException(Str._NoMaterial);
+				throw new APIException(Str.MissingMaterial);
 
-			var r = Dradetor.RawMaterial.Find(rm.Name) ?? throw new APIException(Str._NoRawMaterial);
+			var r = Dradetor.RawMaterial.Find(rm.Name) ?? throw new APIException(Str.MissingRawMaterial);
 
 			return m.Remove(r);
 		}

@@ -31,12 +31,12 @@ namespace Dradetor.API
 	      get { return Q.AltNames; }
 	      set
 	      {
-		      var	bits = value.CleanupKeys();
+		      var	bits = value.CleanupKeys()?.ToArray();
 			      // New alt names that already belong to another raw material are rejected.
 			      if (bits != null)
 			      {
 				      if (bits.Except (Q.AltNames ?? Array.Empty<string>()).Any(x => Dradetor.RawMaterial.Find (x) != null))
-					      throw new APIException (Str._ExistingRawMaterial);
+					      throw new APIException (Str.RawMaterialAlreadyExists);
 			      }
 			      Q.AltNames = bits.IsBlank () ? null : bits;
 	      }
@@ -120,7 +120,7 @@ namespace Dradetor.API
 		/// </summary>
 		static internal Dradetor.RawMaterial Construct (Material material, string rmName, float thickness)
 		{
-			return new Dradetor.RawMaterial (Dradetor.Material.All.FirstOrDefault (m => m.Name.EqualsIC (material.Name)) ?? throw new APIException (Str._NoMaterial),
+			return new Dradetor.RawMaterial (Dradetor.Material.All.FirstOrDefault (m => m.Name.EqualsIC (material.Name)) ?? throw new APIException (Str.MissingMaterial),
 				rmName, thickness);
 		}
 		#endregion

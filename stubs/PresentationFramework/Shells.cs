@@ -39,3 +39,7 @@ namespace System.Windows.Documents {
 	public class Hyperlink { }
 	public class Run { }
 }
+
+namespace System.Windows.Data {
+	public interface IValueConverter { }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Dradetor.Net;
 using Tests.Common;
 using Xunit;
@@ -61,6 +62,20 @@ namespace Dradetor.Engine.Tests
 			Assert.Equal(6, stat.Total);
 			Assert.Equal(new[] { 6, 2, 1, 1, 1, 1 }, stat.Counts);
 			Assert.Equal(1, stat.Errors);
+		}
+
+		[Fact]
+		public void InProcessAFinishedBrepsStageEndsItsChain()
+		{
+			// Breps is the last stage before Stop: without agents its results must not go on to
+			// Stop (and beyond) as work.
+			Program.UsingAgents = false;
+			Program.sAgents = new Agent[1];
+			var done = new Results();
+			done.All.Add(new WorkResult { In = (Id)7, Out = (Id)7, Result = EWorkResult.Success });
+			typeof(Program).GetMethod("PostResult", BindingFlags.NonPublic | BindingFlags.Static)
+				.Invoke(null, new object[] { (new WorkChunk(EWork.Breps, new[] { (Id)7 }), done) });
+			Assert.Null(Program.sAgents[0]);
 		}
 
 		static string SquareDxf(double size)

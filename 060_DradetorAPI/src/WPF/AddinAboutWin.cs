@@ -19,10 +19,10 @@ AddinAboutWin() {
   string c = XLator.XL(KFennozaCopyright, DateTime.Now.Year);
   // Expiry 0 means never, 1 means tomorrow, and up to 9999 is a number of days; larger values use
   // the expiry-on or developer text.
-  string l = Lic.Expiry == 0 ? XLator.XL(KNeverExpire) :
-    Lic.Expiry == 1 ? XLator.XL(KExpireTomorrow) :
-      Lic.Expiry <= 9999 ? XLator.XL(KExpireDays, Lic.Expiry) :
-        Lic.Expiry > 0 ? XLator.XL(Lic.Developer ? KExpireDev : KExpireOn) : XLator.XL(KLicExp);
+  string l = Lic.Expiry == 0 ? XLator.XL(PermanentLicense) :
+    Lic.Expiry == 1 ? XLator.XL(ExpiresTomorrow) :
+      Lic.Expiry <= 9999 ? XLator.XL(ExpiresInDays, Lic.Expiry) :
+        Lic.Expiry > 0 ? XLator.XL(Lic.Developer ? DevLicense : KExpireOn) : XLator.XL(LicenseExpired);
   c = c + "\n\n" + l;
   if(Lic.Demo) c = c + "\n\n" + XLator.XL(DemoMsg);
   c += "\n"; var appName = Dradetor.API.CAD.Addin.AppName;
@@ -35,7 +35,7 @@ AddinAboutWin() {
     if(avals is not null) avals = " " + avals;
     c += $"\n{appName.XL()}{avals} • {arch} • {desc}";
   }
-  c += $"\n{XLator.XL(KUser)}: {DB.User.FullName} • {DB.User.Roles.XL()}";
+  c += $"\n{XLator.XL(Str.User)}: {DB.User.FullName} • {DB.User.Roles.XL()}";
   Panel.Children.Add(MakeRLabel(c));
 }
 

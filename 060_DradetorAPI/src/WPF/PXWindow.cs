@@ -50,7 +50,8 @@ public class PXWindow : Window
     // A window with an owner is centred on it, and the content is always docked in Panel.
     CenterOwner = 0, DockContent = 0,
     // No Apply buttons: the options pages save when the dialog closes with OK.
-    Apply = 0, ApplyAll = 0
+    Apply = 0, ApplyAll = 0,
+    OkCancel = OKButton | CancelButton
   }
 
   protected bool   Cancelled;

@@ -110,7 +110,7 @@ namespace Dradetor.API.WPF
 			StackPanel spGroup = new StackPanel { Orientation = Orientation.Horizontal };
 
 			txtKey = new TextBlock { Text = $"{key}  ", TextAlignment = TextAlignment.Right };
-			txtVal = new PXSpinBox
+			txtVal = new PXSpinBox(0, 0, 9999, 0.1)
 			{
 				Width = 40, Height = 23
 			};

@@ -14,6 +14,10 @@ namespace DrateTo.Cmd.CS
 		/// <summary>Helps get the active object.</summary>
 		public static object GetActiveObject(string progId)
 		{
+			// A MetaCAM object made in this process enters itself in the AppDomain data under its ProgID.
+			if (AppDomain.CurrentDomain.GetData(progId) is object running)
+				return running;
+
 			// get a Guid from the progid that we're using
 			CLSIDFromProgID(progId, out Guid clsId);
 

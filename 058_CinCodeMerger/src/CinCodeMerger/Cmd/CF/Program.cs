@@ -659,7 +659,7 @@ namespace CinCodeMerger.Cmd.CF
                     {
                         for (int i = 0; i < fileContents.Length; i++)
                         {
-                            if (fileContents[i].StartsWith(':') | fileContents[i].StartsWith("M98 P"))
+                            if ((fileContents[i].StartsWith(':') && fileContents[i].Trim() != ":100") | fileContents[i].StartsWith("M98 P"))
                             {
                                 // Walks the subs from last to first so that a longer label is
                                 // replaced before a shorter one it starts with; for example ":12"

@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.Linq;
+using Tests.Common;
+using Xunit;
+
+namespace CodeSender.Cmd.CF.Tests
+{
+	public class CodeSenderTests
+	{
+		const string Exe = "ReportSender.Cmd.CS.exe";
+		// The copy and package jobs first start the Dradetor library (Dradetor.API.Lib.Init), which loads the Dradetor
+		// metadata from its data store wad:core/metadata.curl; no such store ships, so the program ends there (exit -1).
+		const string NoData = "no Dradetor data store (wad:core/metadata.curl) to start the Dradetor library with";
+
+		static string TempDir()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "reportsender-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+
+		// A job of two programs P1 and P2 whose NC, report and CSV files sit in <dir>/src/<name>, as the Dradetor
+		// desktop writes it.
+		static string WriteJob(string dir, string sheet1 = "S1|3000x1500")
+		{
+			foreach (var name in new[] { "P1", "P2" })
+			{
+				Directory.CreateDirectory(Path.Combine(dir, "src", name));
+				// The NC file's plan block has the shelf as its second attribute (200).
+				File.WriteAllLines(Path.Combine(dir, "src", name, name + ".lst"), new[] { "NC " + name, "BEGIN_EINRICHTEPLAN_INFO",
+					"MM,AT,1, 10,1,1,,'Program',,'',T", "MM,AT,1,200,1,1,,'Shelf',,'',T", "DA,'" + name + "',''", "ENDE_EINRICHTEPLAN_INFO" });
+				File.WriteAllText(Path.Combine(dir, "src", name, name + ".html"), "<html/>");
+				File.WriteAllText(Path.Combine(dir, "src", name, name + ".csv"), "a,b");
+			}
+			var ini = Path.Combine(dir, "CodeSend-7.ini");
+			File.WriteAllLines(ini, new[] {
+				"[Header]", "ProgramCount=2", "NCExt=lst", "ReportExt=html", "PkgName=Pkg_1", "Path=" + Path.Combine(dir, "src"),
+				"[Program1]", "Name=P1", "ID=11", "JobNumber=J1", "Copies=2", "Shelf=A1", "SheetSize=" + sheet1,
+				"[Program2]", "Name=P2", "ID=12", "JobNumber=J2", "Copies=1", "SheetSize=S1|2000x1000" });
+			return ini;
+		}
+
+		static string[] Args(string dir, string op, string ini, params string[] more) =>
+			new[] { op, "-NCPath=" + Path.Combine(dir, "nc"), "-ReportPath=" + Path.Combine(dir, "rep"), "-CSVPath=" + Path.Combine(dir, "csv") }
+				.Concat(more).Concat(new[] { ini }).ToArray();
+
+		[Fact(Skip = NoData)]
+		public void CodeSend_CopiesTheProgramsAndWritesThePackage()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+
+			var (code, output, _) = ExeRunner.Run(Exe, Args(dir, "CodeSend", ini, "-CreatePkg=true", "-SortPrgms=Sheet"));
+
+			Assert.True(code == 0, output);
+			Assert.Contains("DA,'P1','A1'", File.ReadAllLines(Path.Combine(dir, "nc", "P1.lst")));
+			Assert.True(File.Exists(Path.Combine(dir, "rep", "P2.html")));
+			Assert.True(File.Exists(Path.Combine(dir, "csv", "P2.csv")));
+			var pkg = File.ReadAllLines(Path.Combine(dir, "nc", "Pkg_1.lst"));
+			Assert.Equal("BD", pkg[0]);
+			// Sorted by sheet size: the 2000x1000 sheet of P2 comes first.
+			Assert.Equal(new[] { "DA,'J2','P2','0','P2','1',''", "DA,'J1','P1','0','P1','2','A1'" }, pkg.Where(l => l.StartsWith("DA,'J")));
+			Assert.Equal(new[] { "NC P2", "NC P1" }, pkg.Where(l => l.StartsWith("NC ")));
+		}
+
+		[Fact(Skip = NoData)]
+		public void DeleteOutputs_RemovesTheProgramsFiles()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			Directory.CreateDirectory(Path.Combine(dir, "nc"));
+			File.WriteAllText(Path.Combine(dir, "nc", "P1.lst"), "");
+			File.WriteAllText(Path.Combine(dir, "nc", "P3.lst"), "");
+
+			var (code, output, _) = ExeRunner.Run(Exe, Args(dir, "DeleteOutputs", ini));
+
+			Assert.True(code == 0, output);
+			Assert.Equal(new[] { "P3.lst" }, Directory.GetFiles(Path.Combine(dir, "nc")).Select(Path.GetFileName));
+		}
+
+		// A job without programs only makes the export folders.
+		[Fact]
+		public void CodeSend_WithoutProgramsMakesTheExportFolders()
+		{
+			var dir = TempDir();
+			var ini = Path.Combine(dir, "CodeSend-7.ini");
+			File.WriteAllLines(ini, new[] { "[Header]", "ProgramCount=0" });
+
+			Assert.Equal(0, ExeRunner.Run(Exe, Args(dir, "CodeSend", ini)).ExitCode);
+
+			Assert.True(Directory.Exists(Path.Combine(dir, "nc")) && Directory.Exists(Path.Combine(dir, "rep")) && Directory.Exists(Path.Combine(dir, "csv")));
+		}
+
+		[Fact]
+		public void Version_PrintsVersionAndCuttingKind()
+		{
+			var (code, output, _) = ExeRunner.Run(Exe, new[] { "Version" });
+			Assert.Equal(0, code);
+			Assert.Equal(new[] { "5", "CodeSend=Cutting" }, output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+		}
+
+		// A sheet size without its "label|" part fails the package build: the message and FailedWithUnknownError.
+		[Fact(Skip = NoData)]
+		public void CodeSend_SheetSizeWithoutLabelFails()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir, "3000x1500");
+			Assert.Equal(4, ExeRunner.Run(Exe, Args(dir, "CodeSend", ini, "-CreatePkg=true")).ExitCode);
+		}
+
+		[Fact]
+		public void WrongCalls_GiveTheirExitCodes()
+		{
+			Assert.Equal(0, ExeRunner.Run(Exe, new string[0]).ExitCode);
+			Assert.Equal(3, ExeRunner.Run(Exe, new[] { "PreDelete", "x.ini" }).ExitCode);   // UnsupportedCommand
+		}
+	}
+}
