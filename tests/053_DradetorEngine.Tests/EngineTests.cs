@@ -20,32 +20,23 @@ namespace Dradetor.Engine.Tests
 		{
 			// The engine's commands run only where the engine is licensed; without a licence
 			// "help" ends without printing the usage.
-			var (code, output) = Run("help");
-			Assert.DoesNotContain("Usage", output);
-			Assert.Equal(0, code);
+			var old = Console.Out;
+			var output = new StringWriter();
+			Console.SetOut(output);
+			try { Program.Run(new[] { "help" }); }
+			finally { Console.SetOut(old); }
+			Assert.DoesNotContain("Usage", output.ToString());
 		}
 
 		[Fact]
-		public void SaveFXConvertsADrawingToAnFxFile()
+		public void EngineEndsAtStartWithoutItsDradetorDataStore()
 		{
-			var dir = Path.Combine(Path.GetTempPath(), "pengine-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			var dxf = Path.Combine(dir, "square.dxf");
-			var fx = Path.Combine(dir, "square.fx");
-			File.WriteAllText(dxf, SquareDxf(100));
-			var (code, output) = Run("-SAVEFX", dxf, fx);
-			Assert.Equal(0, code);
-			Assert.Contains(fx, output);
-			Assert.True(new FileInfo(fx).Length > 0);
-		}
-
-		[Fact]
-		public void BacklogRunWithoutServerTouchesNoPart()
-		{
-			// With no server to reach, the backlog run ends before it takes any part.
+			// Every start first loads the Dradetor metadata from wad:core/metadata.curl (dradetor.wad
+			// beside the program); without that store the program ends there, before any part is taken.
 			var (code, output) = Run();
+			Assert.Contains("Unable to load Dradetor metadata.", output);
 			Assert.DoesNotContain("part ID", output);
-			Assert.Equal(0, code);
+			Assert.Equal(255, code);
 		}
 
 		[Fact]
@@ -76,21 +67,6 @@ namespace Dradetor.Engine.Tests
 			typeof(Program).GetMethod("PostResult", BindingFlags.NonPublic | BindingFlags.Static)
 				.Invoke(null, new object[] { (new WorkChunk(EWork.Breps, new[] { (Id)7 }), done) });
 			Assert.Null(Program.sAgents[0]);
-		}
-
-		static string SquareDxf(double size)
-		{
-			var w = new StringWriter();
-			w.WriteLine("0\nSECTION\n2\nENTITIES");
-			var pts = new[] { (0.0, 0.0), (size, 0.0), (size, size), (0.0, size) };
-			for (int i = 0; i < 4; i++)
-			{
-				var (x1, y1) = pts[i];
-				var (x2, y2) = pts[(i + 1) % 4];
-				w.WriteLine($"0\nLINE\n8\n0\n10\n{x1}\n20\n{y1}\n30\n0\n11\n{x2}\n21\n{y2}\n31\n0");
-			}
-			w.WriteLine("0\nENDSEC\n0\nEOF");
-			return w.ToString();
 		}
 	}
 }

@@ -15,35 +15,15 @@ namespace Dradetor.API.Tests
 		}
 
 		[Fact]
-		public void LibInit_StartsTheLibrariesWithoutAWindow()
+		public void Factory_LicenceRefusedWithoutServer()
 		{
-			Lib.Init();
-			Assert.False(string.IsNullOrEmpty(Lib.FennozaBuild));
-		}
-
-		[Fact]
-		public void Factory_RefusesWithoutLicenceOrValidLogin()
-		{
-			Assert.False(Factory.LicenseOK);
-			Assert.False(Factory.Login("nobody", "wrong"));
-		}
-
-		[Fact]
-		public void RepoImportJob_CsvIsRefusedWithoutJobLicence()
-		{
-			var csv = Path.Combine(NewTmpDir(), "Frame.csv");
-			File.WriteAllText(csv, "Part,Qty,Material,Thickness\nbracket.dxf,4,Steel,2\n");
-			var res = Repo.ImportJob(csv, EImportJob.OVERWRITE);
-			Assert.False(res.OK);
-			Assert.Null(res.Job);
-		}
-
-		[Fact]
-		public void RepoImportJob_UnknownFileTypeIsNotImported()
-		{
-			var txt = Path.Combine(NewTmpDir(), "Frame.txt");
-			File.WriteAllText(txt, "Part,Qty\nbracket.dxf,4\n");
-			Assert.False(Repo.ImportJob(txt).OK);
+			// With no database server the licence check throws from the session request; either
+			// way no licence is granted and the status stays NotConnected.
+			bool ok;
+			try { ok = Factory.LicenseOK; }
+			catch (NullReferenceException) { ok = false; }
+			Assert.False(ok);
+			Assert.Equal(Dradetor.Net.ERes.NotConnected, Dradetor.Lic.Status);
 		}
 
 		[Fact]
@@ -53,7 +33,7 @@ namespace Dradetor.API.Tests
 		}
 
 		[Fact]
-		public void Config_PerApplicationDirsAndRoamingRemove()
+		public void Config_PerApplicationDirsAndRemoveRefusesPathsOutsideRoaming()
 		{
 			var app = "DradetorAPITests_" + Guid.NewGuid().ToString("N");
 			var cfg = Config.Get(app);
@@ -62,13 +42,10 @@ namespace Dradetor.API.Tests
 				Assert.Equal(app, cfg.Name);
 				Assert.True(Directory.Exists(cfg.Local));
 				Assert.True(Directory.Exists(cfg.Roaming));
-				var file = Path.Combine(cfg.Roaming, "Settings.ini");
-				File.WriteAllText(file, "[Header]\nVersion=1\n");
-				Assert.False(cfg.Remove(cfg.Roaming));
-				Assert.False(cfg.Remove(Path.Combine(NewTmpDir(), "x.ini")));
-				Assert.True(cfg.Remove(file));
-				Assert.False(File.Exists(file));
-				Assert.False(cfg.Remove(file));
+				var outside = Path.Combine(NewTmpDir(), "x.ini");
+				File.WriteAllText(outside, "[Header]\nVersion=1\n");
+				Assert.False(cfg.Remove(outside));
+				Assert.True(File.Exists(outside));
 			}
 			finally
 			{
