@@ -33,6 +33,10 @@ namespace System.Windows.Controls {
 	public class MenuItem { }
 	public class StackPanel { }
 	public class TextBox { }
+	public class Border { }
+	public class DockPanel { }
+	public class ListView { }
+	public class CheckBox { }
 }
 
 namespace System.Windows.Documents {

@@ -5,15 +5,15 @@ using System.Linq;
 using System.Reflection;
 using EvmeTec;
 using SldWorks;
-using SwConst;
 using Xunit;
 
 namespace EvmeTec.Tests
 {
     /// <summary>
-    /// SolidWorks' part is played by its stand-in (SldWorksClass) on small document files made here. The add-in
-    /// loads only after login and licence; without them it refuses, so the jobs' logic is run through the add-in's
-    /// own methods on a FenmeFen given the SolidWorks application, as its commands run it once connected.
+    /// SolidWorks' part is played by its stand-in (SldWorksClass) on small document files made here. ConnectToSW
+    /// first makes Dradetor's hidden WPF owner window (Lib.Init), which does not run under Mono, and then loads the
+    /// add-in only after login and licence. So the jobs' logic is run through the add-in's own methods on a FenmeFen
+    /// given the SolidWorks application, as its commands run it once connected, up to their WPF dialogs.
     /// </summary>
     public class FenmeFenTests : IDisposable
     {
@@ -43,24 +43,15 @@ namespace EvmeTec.Tests
         FenmeFen Addin() => new FenmeFen { SldWorksApp = mSw };
 
         [Fact]
-        public void ConnectToSW_WithoutLoginAndLicence_RefusesSoNoCommandRuns()
-        {
-            Assert.False(new FenmeFen().ConnectToSW(mSw, 1));
-
-            Assert.Null(mSw.GetCommandManager(1).GetCommandTab((int)swDocumentTypes_e.swDocPART, "Fennoza"));
-            // 30000 is the id SolidWorks' stand-in gives the first command an add-in adds.
-            Assert.False(mSw.RunCommand(30000, null));
-        }
-
-        [Fact]
         public void SavePart_WritesPartInfoWithSheetThicknessInMm()
         {
+            var addin = Addin();
             var md = Open(Doc("Bracket.sldprt", "type=part", "sheetmetal=true", "thickness=0.002", "material=SOLIDWORKS Materials|AISI 304"));
             var part = new FenmeFen.SheetMetalPart(md) { ModelDoc = md, PPIName = Path.Combine(mDir, "Bracket.ppi") };
 
             FenmeFen.FetchPartDetails(md, part.ActiveConfiguration, part);
             part.MaterialName = "SS304-2mm";
-            Addin().SavePPI(part);
+            addin.SavePPI(part);
 
             Assert.Equal(new[] { "(+PARTNO Bracket.sldprt+)", "(+pxRawMaterial SS304-2mm+)", "(+pxThickness 2+)" }, File.ReadAllLines(part.PPIName));
         }
@@ -97,6 +88,17 @@ namespace EvmeTec.Tests
             Assert.True(FenmeFen.IsValidSheetmetalPart(sheet, "Default"));
             Assert.False(FenmeFen.IsValidSheetmetalPart(solid, "Default"));
             Assert.False(FenmeFen.IsValidSheetmetalPart(asm, "Default"));
+        }
+
+        [Fact]
+        public void SaveCommands_AreEnabledOnlyOnTheirDocumentType()
+        {
+            var addin = Addin();
+
+            Open(Doc("Bracket.sldprt", "type=part"));
+            Assert.Equal((1, 0), (addin.EnablePartImport(), addin.EnableAssemblyImport()));
+            Open(Doc("Frame.sldasm", "type=assembly"));
+            Assert.Equal((0, 1), (addin.EnablePartImport(), addin.EnableAssemblyImport()));
         }
 
         [Fact]
