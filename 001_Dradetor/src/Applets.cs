@@ -191,10 +191,10 @@ namespace Dradetor
             }
 
             /// <summary>
-            /// Runs the tool hidden as "Op" or 'Op "arg"', with quotes inside arg escaped by a
-            /// backslash. The stored context, the parent window handle and the emulation flag are
-            /// passed through this process's environment, so they stay set for later runs of other
-            /// tools too.
+            /// Runs the tool hidden as "Op" or 'Op "arg"'; callers join several arguments with '" "'
+            /// inside arg, so the tool receives them apart. The stored context, the parent window
+            /// handle and the emulation flag are passed through this process's environment, so they
+            /// stay set for later runs of other tools too.
             /// </summary>
             public CmdCode Exec(CmdOp op, string args = null, string workdir = null)
             {
@@ -218,7 +218,7 @@ namespace Dradetor
                 {
                     Environment.SetEnvironmentVariable("Emulation", "1");
                 }
-                args = args == null ? $"{op}" : $"{op} \"{args.Replace("\"", "\\\"")}\"";
+                args = args == null ? $"{op}" : $"{op} \"{args}\"";
                 int exitCode;
                 mOut = BA.RunHiddenCommandLineApp(Exe, args, out exitCode, null, workdir);
                 var code = (CmdCode)exitCode;

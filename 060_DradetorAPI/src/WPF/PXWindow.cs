@@ -51,7 +51,9 @@ public class PXWindow : Window
     CenterOwner = 0, DockContent = 0,
     // No Apply buttons: the options pages save when the dialog closes with OK.
     Apply = 0, ApplyAll = 0,
-    OkCancel = OKButton | CancelButton
+    OkCancel = OKButton | CancelButton,
+    // Names the command-line tools' windows use, for what a window does unless told otherwise.
+    WtrMark = 0, AllowsLTOrTrueBlack = 0, Closed = 0, NoTool = 0, NoPane = 0
   }
 
   protected bool   Cancelled;
@@ -369,6 +371,9 @@ public class PXWindow : Window
       Padding           = Geo.Thk(0, 0, 4, 0),
       VerticalAlignment = VerticalAlignment.Center
     };
+
+  protected static Label MakeLabel() =>
+    new() { Padding = Geo.Thk(0, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center };
 
   protected static Label MakeRLabel(string text) =>
     new()

@@ -21,7 +21,7 @@ public static class DataTableExtensions
 	/// </summary>
 	/// <returns>The name.</returns> 
 	/// <param name="table">Database table.</param>
-	public static string GetSheetName(DataTable table)
+	public static string GetSheetName(this DataTable table)
 	{
 		foreach (DataRow row in table.Rows) 
 		{

@@ -1,7 +1,4 @@
-using Dradetor.PXL.Lxschema.Dto;
 using Dradetor.API.WPF;
-using Dradetor.IO;
-using Dradetor.PXL.Lxwindow.Dto;
 using Dradetor.Tools;
 using System.Buffers;
 using System.Data;

@@ -51,7 +51,7 @@ namespace Excel.Cmd {
         };
 
         public static readonly int MapVersion = 1;
-        public static CmdCode AppCmdCode = CmdCode.Unknown;
+        public static CmdCode AppCmdCode = CmdCode._;
         static bool IsSilent = false;
 
         static IEnumerable<string> sSchemas;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 namespace Excel.Cmd;
 
 using Dradetor.API.WPF;
-using E = Dradetor.API.WPF.PXWindow.EFlag;
 
 /// <summary>
 /// Only one box can be open at a time; the static field holds it until it closes.
@@ -15,7 +14,7 @@ public class MsgBox : PXWindow
 
 	MsgBox(string header, string message, Window owner = null):base()
 	{
-		Init(header, E.Closed|E.NoTool|E.NoPane, null);
+		Init(header, EFlag.Closed|EFlag.NoTool|EFlag.NoPane, null);
 	
 		var label = MakeLabel();
 		label.Content = message;
