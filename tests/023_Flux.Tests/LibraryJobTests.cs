@@ -1,0 +1,35 @@
+using Flux;
+using Xunit;
+
+namespace Flux.Tests
+{
+	/// <summary>The machine library jobs on the press brake 400001 of the data store (Machines.wad).</summary>
+	public class LibraryJobTests
+	{
+		public LibraryJobTests() => Engine.Start();
+
+		[Fact]
+		public void CommandFile_ExportBendMachine_WritesTheStoredDefinition()
+		{
+			var dir = Engine.Dir;
+			var file = Path.Combine(dir, "job.fxcmd");
+			var output = Path.Combine(dir, "out");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "[Command]", "Type=EXPORTBENDMC",
+				"Machine=400001", "OutputFolder=" + output });
+
+			Assert.True(CmdProcessor.Process(file, out _, out _));
+
+			var ini = new IniFile(Path.Combine(output, "bmachine.ini"), "MacData");
+			Assert.Equal((400001, "Press brake"), (ini.GetN("ID"), ini.GetS("Name")));
+			Assert.Equal((1, "X1.Z1.Y1"), (ini["BGSystem"].GetN("Count"), ini.GetS("Kinematic")));
+		}
+
+		[Fact]
+		public void MachineLibrary_BendMachine_StaysBehindTheLicence()
+		{
+			Assert.False(Permit.Bend);
+			Assert.Null(BendMachine.Get("400001"));
+			Assert.Equal("Machine 400001", Machine.Missing);
+		}
+	}
+}
