@@ -44,7 +44,8 @@ namespace FNester.Tests
 
 			var (code, output, error) = ExeRunner.Run("FNester.exe", new[] { "metacam", ini }, workDir: dir);
 
-			// No licence here: the engine's Permit refuses before any part is loaded, and nothing is written.
+			// No licence here: the engine's Permit asks for a registration in its WPF window, which cannot load on
+			// Mono, so the program ends in Permit's start before any part is loaded, and nothing is written.
 			Assert.NotEqual(0, code);
 			Assert.Contains("Flux.Permit", output + error);
 			Assert.False(File.Exists(Path.Combine(dir, "output.ini")));
