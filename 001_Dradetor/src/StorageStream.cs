@@ -30,7 +30,7 @@ namespace Dradetor
                 {
                     access = STGM.READWRITE | STGM.SHARE_EXCLUSIVE;
                 }
-                NativeMethods.StgOpenStorage(stgfile, null, access, IntPtr.Zero, 0, out lpStg);
+                Marshal.ThrowExceptionForHR(NativeMethods.StgOpenStorage(stgfile, null, access, IntPtr.Zero, 0, out lpStg));
             }
             catch (Exception ex)
             {

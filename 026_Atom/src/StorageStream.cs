@@ -10,8 +10,8 @@ namespace Atom
 {
 	public class StorageStream : Stream
 	{
-		[DllImport("ole32.dll", PreserveSig = false)]
-		static extern void StgOpenStorage
+		[DllImport("ole32.dll")]
+		static extern int StgOpenStorage
 		(
 			[MarshalAs(UnmanagedType.LPWStr)] string pwcsName,
 			IStorage pstgPriority,
@@ -36,7 +36,7 @@ namespace Atom
 				STGM f = STGM.SHARE_DENY_WRITE;
 				if (miReadOnly == false)
 					f = STGM.READWRITE | STGM.SHARE_EXCLUSIVE;
-				StgOpenStorage(stgfile, null, f, IntPtr.Zero, 0, out pstg);
+				Marshal.ThrowExceptionForHR(StgOpenStorage(stgfile, null, f, IntPtr.Zero, 0, out pstg));
 			}
 			catch ( Exception e )
 			{

@@ -31,8 +31,8 @@ namespace Flux {
 		[DllImport(GDI32)] public static extern bool SwapBuffers(IntPtr hdc);
 
 		// ole32
-		[DllImport(OLE32, CharSet = CharSet.Unicode, PreserveSig = false)]
-		internal static extern void StgOpenStorage(string pwcsName, IStorage pstgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
+		[DllImport(OLE32, CharSet = CharSet.Unicode)]
+		internal static extern int StgOpenStorage(string pwcsName, IStorage pstgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
 
 		// WGL
 		[DllImport(GL32)] public static extern IntPtr wglCreateContext(IntPtr hdc);

@@ -36,9 +36,9 @@ public sealed class StorageStream : Stream
             // Writing needs exclusive access to the file. Reading only keeps other writers out.
             if (!iRead)
                 flags = STGM.READWRITE | STGM.SHARE_EXCLUSIVE;
-            SafeNativeMethods.StgOpenStorage(stgfile, null,
+            Marshal.ThrowExceptionForHR(SafeNativeMethods.StgOpenStorage(stgfile, null,
                 flags,
-                IntPtr.Zero, 0, out pStg);
+                IntPtr.Zero, 0, out pStg));
         }
         catch (Exception e)
         {

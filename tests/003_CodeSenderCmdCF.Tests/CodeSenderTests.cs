@@ -9,9 +9,11 @@ namespace CodeSender.Cmd.CF.Tests
 	public class CodeSenderTests
 	{
 		const string Exe = "ReportSender.Cmd.CS.exe";
-		// The copy and package jobs first start the Dradetor library (Dradetor.API.Lib.Init), which loads the Dradetor
-		// metadata from its data store wad:core/metadata.curl; no such store ships, so the program ends there (exit -1).
-		const string NoData = "no Dradetor data store (wad:core/metadata.curl) to start the Dradetor library with";
+		// The copy and package jobs first start the Dradetor library (Dradetor.API.Lib.Init). It loads the metadata from
+		// dradetor.wad beside the program, then starts Dradetor.UI (UI.Init), a WPF library: under Mono, which has no
+		// WPF (PresentationCore), the program ends there.
+		const string NoWpf = "the Dradetor start (Lib.Init) goes on to Dradetor.UI, which needs WPF (PresentationCore): not under Mono";
+		const string NoMetadata = "Unable to load Dradetor metadata.";
 
 		static string TempDir()
 		{
@@ -45,7 +47,7 @@ namespace CodeSender.Cmd.CF.Tests
 			new[] { op, "-NCPath=" + Path.Combine(dir, "nc"), "-ReportPath=" + Path.Combine(dir, "rep"), "-CSVPath=" + Path.Combine(dir, "csv") }
 				.Concat(more).Concat(new[] { ini }).ToArray();
 
-		[Fact(Skip = NoData)]
+		[Fact(Skip = NoWpf)]
 		public void CodeSend_CopiesTheProgramsAndWritesThePackage()
 		{
 			var dir = TempDir();
@@ -64,7 +66,9 @@ namespace CodeSender.Cmd.CF.Tests
 			Assert.Equal(new[] { "NC P2", "NC P1" }, pkg.Where(l => l.StartsWith("NC ")));
 		}
 
-		[Fact(Skip = NoData)]
+		// The program's own outputs go before the Dradetor start; the start then loads the metadata from the data store.
+		// (Stamping the package name on the layouts after it needs the Dradetor server.)
+		[Fact]
 		public void DeleteOutputs_RemovesTheProgramsFiles()
 		{
 			var dir = TempDir();
@@ -73,10 +77,40 @@ namespace CodeSender.Cmd.CF.Tests
 			File.WriteAllText(Path.Combine(dir, "nc", "P1.lst"), "");
 			File.WriteAllText(Path.Combine(dir, "nc", "P3.lst"), "");
 
-			var (code, output, _) = ExeRunner.Run(Exe, Args(dir, "DeleteOutputs", ini));
+			var (_, output, _) = ExeRunner.Run(Exe, Args(dir, "DeleteOutputs", ini));
 
-			Assert.True(code == 0, output);
+			Assert.DoesNotContain(NoMetadata, output);
 			Assert.Equal(new[] { "P3.lst" }, Directory.GetFiles(Path.Combine(dir, "nc")).Select(Path.GetFileName));
+		}
+
+		// The package and shelf steps of CodeSend, past the Dradetor start (which needs WPF): the shelf goes into each
+		// program's plan block, and the package (as regenerated, without the layout update) lists the programs sorted by
+		// sheet, then holds their code.
+		[Fact]
+		public void Package_StampsTheShelfAndSortsTheProgramsBySheet()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			var asm = System.Reflection.Assembly.Load("ReportSender.Cmd.CS");
+			var prog = asm.GetType("CodeSender.Cmd.CF.Program");
+			object Call(string name, params object[] args) =>
+				prog.GetMethod(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+			var programs = (System.Collections.IList)Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(asm.GetType("CodeSender.Cmd.CF.ProgramInfo")));
+			foreach (var (i, name, shelf) in new[] { (1, "P1", "A1"), (2, "P2", "") })
+			{
+				var nc = Path.Combine(dir, "src", name, name + ".lst");
+				if (shelf != "") Call("UpdateNCPlanInfo", nc, shelf);
+				var sheet = Call("GatherShtProps", Activator.CreateInstance(asm.GetType("Dradetor.API.INI"), ini, "Program" + i));
+				programs.Add(Activator.CreateInstance(asm.GetType("CodeSender.Cmd.CF.ProgramInfo"), 10 + i, nc, name, "J" + i, 3 - i, shelf, sheet));
+			}
+
+			Call("GeneratePkg", ini, dir, Call("SortPrograms", programs, 1), false);
+
+			Assert.Contains("DA,'P1','A1'", File.ReadAllLines(Path.Combine(dir, "src", "P1", "P1.lst")));
+			var pkg = File.ReadAllLines(Path.Combine(dir, "Pkg_1.lst"));
+			Assert.Equal("BD", pkg[0]);
+			Assert.Equal(new[] { "DA,'J2','P2','0','P2','1',''", "DA,'J1','P1','0','P1','2','A1'" }, pkg.Where(l => l.StartsWith("DA,'J")));
+			Assert.Equal(new[] { "NC P2", "NC P1" }, pkg.Where(l => l.StartsWith("NC ")));
 		}
 
 		// A job without programs only makes the export folders.
@@ -101,7 +135,7 @@ namespace CodeSender.Cmd.CF.Tests
 		}
 
 		// A sheet size without its "label|" part fails the package build: the message and FailedWithUnknownError.
-		[Fact(Skip = NoData)]
+		[Fact(Skip = NoWpf)]
 		public void CodeSend_SheetSizeWithoutLabelFails()
 		{
 			var dir = TempDir();

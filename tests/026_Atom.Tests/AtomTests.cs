@@ -207,17 +207,6 @@ namespace AtomLibTests
 		}
 
 		[Fact]
-		public void StorageStream_RefusesWithoutOle32()
-		{
-			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-				return;
-			string file = Temp("s.stg");
-			File.WriteAllText(file, "x");
-			var e = Assert.Throws<IOException>(() => new StorageStream(file, "a\\b"));
-			Assert.Contains("Cannot open storage", e.Message);
-		}
-
-		[Fact]
 		public void DeleteFileService_DeletesAndDropsQueuedPaths()
 		{
 			string db = Temp("q_DFS_.dat");

@@ -29,14 +29,13 @@ namespace Dradetor.Engine.Tests
 		}
 
 		[Fact]
-		public void EngineEndsAtStartWithoutItsDradetorDataStore()
+		public void EngineStartLoadsItsDradetorDataStore()
 		{
 			// Every start first loads the Dradetor metadata from wad:core/metadata.curl (dradetor.wad
-			// beside the program); without that store the program ends there, before any part is taken.
-			var (code, output) = Run();
-			Assert.Contains("Unable to load Dradetor metadata.", output);
+			// beside the program); the start goes on to Dradetor.UI (WPF) and the engine licence, so no part is taken.
+			var (_, output) = Run();
+			Assert.DoesNotContain("Unable to load Dradetor metadata.", output);
 			Assert.DoesNotContain("part ID", output);
-			Assert.Equal(255, code);
 		}
 
 		[Fact]

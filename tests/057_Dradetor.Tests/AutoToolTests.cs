@@ -8,15 +8,16 @@ namespace EasyType.Cmd.AT.Tests
 	public class AutoToolTests
 	{
 		const string Exe = "EasyType.Cmd.AT.exe";
-		// The AutoTool job first starts the Dradetor library (Dradetor.API.Lib.Init), which loads the Dradetor metadata
-		// from its data store wad:core/metadata.curl; no such store ships, so the program ends there (exit -1).
-		const string NoData = "no Dradetor data store (wad:core/metadata.curl) to start the Dradetor library with";
+		// The AutoTool job first starts the Dradetor library (Dradetor.API.Lib.Init). It loads the metadata from
+		// dradetor.wad beside the program, then starts Dradetor.UI (UI.Init), a WPF library: under Mono, which has no
+		// WPF (PresentationCore), the program ends there.
+		const string NoWpf = "the Dradetor start (Lib.Init) goes on to Dradetor.UI, which needs WPF (PresentationCore): not under Mono";
 
 		static string[] Lines(string text) => text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
 		// The command file as the Dradetor desktop writes it (AutoTool-<machine>.ini) for a part MetaCAM cannot open
 		// here: no MetaCAM is running, so the connection fails.
-		[Fact(Skip = NoData)]
+		[Fact(Skip = NoWpf)]
 		public void AutoTool_WithoutMetaCAM_GivesMetaCAMConnectionFailed()
 		{
 			var dir = Path.Combine(Path.GetTempPath(), "EasyType.Cmd.AT-" + Guid.NewGuid().ToString("N"));
@@ -29,6 +30,21 @@ namespace EasyType.Cmd.AT.Tests
 
 			Assert.Equal(14, code);
 			Assert.Contains("MetaCAM", output);
+		}
+
+		// The start reads the metadata from the data store shipped beside the program.
+		[Fact]
+		public void AutoTool_StartLoadsTheDradetorMetadata()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "EasyType.Cmd.AT-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			var ini = Path.Combine(dir, "AutoTool-3.ini");
+			File.WriteAllLines(ini, new[] { "[Header]", "Input=" + Path.Combine(dir, "P1.pdg"), "MachineID=3" });
+
+			var (code, output, _) = ExeRunner.Run(Exe, new[] { "AutoTool", ini });
+
+			Assert.NotEqual(0, code);
+			Assert.DoesNotContain("Unable to load Dradetor metadata.", output);
 		}
 
 		[Fact]

@@ -17,10 +17,10 @@ namespace Dradetor.Internal
         internal static extern int GetActiveObject(ref Guid rclsid, IntPtr pvReserved, [MarshalAs(UnmanagedType.IUnknown)] out object ppunk);
 
         /// <summary>
-        /// PreserveSig false makes a failing HRESULT throw instead of being returned.
+        /// Returns the HRESULT; the caller throws on a failing one (Mono ignores PreserveSig on DllImport).
         /// </summary>
-        [DllImport("ole32.dll", EntryPoint = "StgOpenStorage", PreserveSig = false)]
-        internal static extern void StgOpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IStorage pstgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
+        [DllImport("ole32.dll", EntryPoint = "StgOpenStorage")]
+        internal static extern int StgOpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IStorage pstgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
 
         /// <summary>
         /// Returns the raw HRESULT, so callers must check it themselves.

@@ -36,7 +36,8 @@ namespace Dradetor.Internal
         public TableAttribute(P profile, string name = null)
         {
             Profile = profile;
-            Name = name;
+            // Without a name the table is named after its profile (AuTable adds the plural "s").
+            Name = name ?? profile.ToString();
         }
 
         public P Profile { get; }
