@@ -156,6 +156,7 @@ public enum ECmd {
     WizPrev,
     WizReset,
     Zoom,
+    FILTER,
 }
 
 /// <summary>
@@ -528,6 +529,7 @@ public enum EFlag {
     IsTwinline = 0x40,
     // The stored part changed under its view model, which reloads it.
     Expired = 0x80,
+    Locked = 0x100,
 }
 
 /// <summary>

@@ -356,6 +356,21 @@ public enum Str // to create more resx, just select this enum, do a replace and 
     ActiveConfig, AdditionalSettings, CustomField, CustomFieldMapping, CustomFields, CustomParameter, CustomProperty,
     DemoMsg, FeasibilityTitle, FileStatus, InvalidFileName, KExpireOn, KFennozaCopyright, KVersionInfo,
     MultiConfigExport, PXField, PXMaterial, PXMaterialMapping, ThicknessTolerance,
+    In, Action, Item, Duration, TasksQ, Since, WatchRestart, WatchCreated, WatchRestored, MsgWatchChanged, MsgWatchStarted,
+    // The main program's page, details and admin texts.
+    ANYTEXT, Area, BBox, Client, ClientRef, Copy, CopyCount, CustomerID, Derived, Derived0, DerivedTrue, Dirty, Error,
+    ErrorDetail, EstCutTime, General, HitCount, IsUserEdited, JobReference, KindOfParts, LTT, LastEdited, Leads,
+    LytState, MachName, MaxBend, MiscFields, Mounts, NEWNAME, NestSize, NestStatus, Nestings, PartArea, PartCount,
+    PartList, Pierces, ProgID, RMaterial, RemnantArea, Remnants, Rmtl, S_PartsPerMachinePass, Setups, SheetID,
+    SheetMargins, Size2D, Size3D, SlugArea, Tool, Tools, UI_ItemDetails_Job, UI_ItemDetails_Lyts,
+    UI_ItemDetails_Parts, UI_ItemDetails_Pcs, UI_ItemProps_Author, UI_ItemProps_Comments, UI_ItemProps_Created,
+    UI_ItemProps_Customer, UI_ItemProps_Date, UI_ItemProps_FromDate, UI_ItemProps_JobNr, UI_ItemProps_JobRef,
+    UI_ItemProps_NrItems, UI_ItemProps_NrPackages, UI_ItemProps_NrParts, UI_ItemProps_NrPcs, UI_ItemProps_Parts,
+    UI_ItemProps_ProcessTime, UI_ItemProps_ToDate, UI_Job_NrGrpQty, UI_Job_NrSheets, UI_Job_PartGrpQty, UI_Locked,
+    UI_PartQty, UI_Sheets, UniqueCmpSheets, UniqueJobs, UniqueNotCmpSheets, Unknown, UserEdit, Workpiece,
+    strAreYouSure, strAskReplace, strAskReplacePart, strAskReplaceParts, strBackingUp, strFennozaSetup, strLicense,
+    strRestartReq, strRestoreDBQ, strRestoreStarted, strRestoringDB, SheetName, Program, Process, MachineID, Active,
+    TOTAL_AVAILABLE, TOTAL_TO_PREPARE, TOTAL_TO_END, CLOSE, JOBS, QTY, PKG_Name,
     None = Nil,
 }
 /// <summary>

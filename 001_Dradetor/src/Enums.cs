@@ -8,7 +8,7 @@ namespace Dradetor
     /// None is zero, so a default-initialized field reads as None rather than CanEdit or ReadOnly.
     /// </summary>
     public enum EditOption : int { None = 0, CanEdit, ReadOnly,
-    View, };
+    View, FromDocVM, NewVersion, };
 
     /// <summary>
     /// Members are single bits combined by OR. 0x0002 and 0x0008 are unused, so new single-bit

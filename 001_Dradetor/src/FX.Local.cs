@@ -12,7 +12,7 @@ namespace Dradetor
 		/// ids, key, 0), then each file of Flux's configuration archive (file, key under the data
 		/// folder, timestamp or revision).
 		/// </summary>
-		static IEnumerable<(string path, string name, int ts)> GetConfig()
+		public static IEnumerable<(string path, string name, int ts)> GetConfig()
 		{
 			Sys.InitLibrary();
 			var mcs = Flux.API.Machine.Installed.Select(x => x.Id).OrderBy(x => x).ToList();

@@ -174,6 +174,8 @@ namespace Dradetor {
 		}
 
 		Filter() { }  // for serialization
+		/// <summary>A copy on the same column with the same text, match mode and chosen keys.</summary>
+		public Filter Clone() => new Filter { ColumnName = ColumnName, Text = Text, mMatchAll = mMatchAll, _Keys = FilterKeys?.ToArray() };
 		public Filter(AuColumn col) { ColumnName = col.FullName; }
 
 		public override string ToString() {

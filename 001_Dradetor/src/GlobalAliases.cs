@@ -14,3 +14,4 @@ global using Trigger = Aegis.T;
 // The UI library and the API use the core's internal members.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Dradetor.UI")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Dradetor.API")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Dradetor")]

@@ -29,6 +29,17 @@ public partial class JobStatus
 	public static ItemStatus Get(Id jobid, bool assy, bool reload, Id itemid, int qAdd)
 		=> Get(jobid, assy, reload).Items.TryGetValue(itemid, out var item) ? item : new ItemStatus { ID = itemid, Ordered = qAdd, Todo = qAdd };
 
+	/// <summary>Forgets every job's status, so the next Get reads them again.</summary>
+	public static void Reset()
+	{
+		lock (_syncobject)
+		{
+			sStatus.Clear();
+			sCachedIds.Clear();
+			sCached.Clear();
+		}
+	}
+
 	/// <summary>Forgets the job's status, so the next Get reads it again.</summary>
 	public static void Reset(Id jobid)
 	{

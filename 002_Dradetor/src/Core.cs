@@ -139,6 +139,7 @@ namespace Dradetor
         RMNotFound = 25006, RecalcNeeded = 25007, Ok = OK, Undefined = None, ____ = None,
         NoRM = RMNotFound, NoRMBlank = RMNotFound, WrongRawMat = RecalcNeeded, PastDue = PastDueDate,
         ZeroQty = QtyBelowZero, BadPO = PONumberExist,
+        NOT_LICENSED = 25008,
     }
 
     /// <summary>

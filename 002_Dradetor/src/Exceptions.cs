@@ -76,6 +76,13 @@ public class CodingError : Exception {
 }
 
 /// <summary>
+/// A program that needs a signed-in user was started without one.
+/// </summary>
+public class AuthenticationError : DradetorException {
+    public AuthenticationError(string message) : base(message) { }
+}
+
+/// <summary>
 /// An internal error with a formatted message.
 /// </summary>
 public class PXDebugError : Exception {

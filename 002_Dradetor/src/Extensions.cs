@@ -23,6 +23,12 @@ namespace Dradetor
 			return result;
 		}
 
+		/// <summary>The MD5 hash of a file's content; Guid.Empty when the file is missing.</summary>
+		public static Guid GetFileHash(this string file) {
+			using var stm = File.Exists(file) ? File.OpenRead(file) : null;
+			return stm.ComputeHash();
+		}
+
 		/// <summary>
 		/// This is a per-thread scratch buffer shared by Read, Write and ReadString. Its 16 bytes
 		/// cover the largest primitive, a Guid, so no call may ask for more than 16 bytes from it.

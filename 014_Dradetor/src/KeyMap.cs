@@ -25,7 +25,8 @@ namespace Dradetor
 			CmdPanel2,
 			CmdBar,
 			EditorWindow,
-			MainWindow
+			MainWindow,
+			AssyTree
 		}
 
 		private struct Entry : IComparable<Entry>

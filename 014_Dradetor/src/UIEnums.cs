@@ -22,6 +22,8 @@ namespace Dradetor
 		DiscardChanges_CheckinChanges = DoSave | 8,
 		DiscardChanges = 16,
 		ContinueEditing = 32,
+		Silent = 64,
+		AllowOptimize = 128,
 	}
 
 	/// <summary>

@@ -98,10 +98,10 @@ namespace Dradetor.Monitor
                             if( set.AbortJobImportOnError )
                                 import |= ENewJob.AbortOnMissing;
 
-                            if( set.SpreadsheetImportOption == EImportOption.Parts )
+                            if( set.SpreadsheetImportOption == EImportOption.Orders )
                                 import |= ENewJob.ForceParts | ENewJob.AddRequest;
 
-                            if( set.SpreadsheetImportOption == EImportOption.Job )
+                            if( set.SpreadsheetImportOption == EImportOption.Jobs )
                                 import |= ENewJob.ForceJob | ENewJob.EditParts;
 
                             NewJob.CSVResult res = NewJob.ImportJob( file, import );
@@ -112,7 +112,7 @@ namespace Dradetor.Monitor
                                 // sheet.
                                 string dir = System.IO.Path.GetDirectoryName( file );
 
-                                using( DBSet dbs = new DBSet( dontModify: true ) )
+                                DBSet dbs = new DBSet();
                                 {
                                     Job j = dbs.Jobs[ res.ID ];
 
@@ -287,12 +287,12 @@ namespace Dradetor.Monitor
         static FolderWatcher()
         {
             Net.DBEvents.DBChanged += DBEvents_DBChanged;
-            Net.DBEvents.Watch( Net.EventID.WatchModChanged );
+            Net.DBEvents.Watch( Net.EventID.WatchSettingsChanged );
         }
 
         private static void DBEvents_DBChanged( Net.EventData[] obj )
         {
-            if( obj.Any( x => x.Event == Net.EventID.WatchModChanged ) )
+            if( obj.Any( x => x.Event == Net.EventID.WatchSettingsChanged ) )
             {
                 FolderWatcher.Start();
             }

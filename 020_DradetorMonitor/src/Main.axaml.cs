@@ -74,7 +74,7 @@ internal partial class MainWindow : Window
         InitializeComponent();
         PXToast.CheckAndInstall();
         PX.MainWin = this;
-        Hub.MessagePump = DoPump;
+        global::Flux.Hub.MessagePump = DoPump;
         Tray.TrayMouseDoubleClick += OnTrayDoubleClick;
         BA.OutPrinter = Out;
         Loaded += OnStart;
@@ -88,7 +88,7 @@ internal partial class MainWindow : Window
         // Only the first ServerMsg event in a batch is shown, and an event without an item is
         // ignored.
         var data = obj.FirstOrDefault(x => x.Event == EventID.ServerMsg);
-        if (data != null && data.Item != null) BA.Out(data.Op, XLator.EnglishName(data.Item.ToString() ?? "").Fmt(data.Args));
+        if (data != null && data.Item != null) BA.Out(data.Op == EventOp.ErrorMsg ? EOut.Error : EOut.Info, XLator.EnglishName(data.Item.ToString() ?? "").Fmt(data.Args));
     }
 
     class Svc : ServiceBase, IMonitor
@@ -124,7 +124,7 @@ internal partial class MainWindow : Window
             msg += s;
         }
         msg += $"\n{XLator.XL(DB.StaticS.ConnectedAs)}: {DB.User.FullName}, {DB.User.Roles.XL()}";
-        MsgBox.Display(MsgBox.EStyle.Info, XLator.XL(DB.StaticS.AboutSyncTitle)+" "+PX.BuildNo.ToString(), msg);
+        MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(DB.StaticS.AboutSyncTitle)+" "+PX.BuildNo.ToString(), msg);
     }
 
     void ShowEngines()
@@ -184,9 +184,9 @@ internal partial class MainWindow : Window
             if (App.CanRunEngine)
             {
                 Hook.AskFunc = null;
-                var mi = new MenuItem { Header = XLator.XL("Show engine monitor", "ID_120400_Show_engine_monitor"), Command = new RelayCommand(ShowEngines) };
+                var mi = new MenuItem { Header = XLator.EnglishName("ID_120400_Show_engine_monitor") ?? "Show engine monitor", Command = new RelayCommand(ShowEngines) };
                 Tray.ContextMenu.Items.Add(mi);
-                mi = new MenuItem { Header = XLator.XL("Restart Service", "ID_120410_Restart_Service"), Command = new RelayCommand(Engine.Program.RestartAgents) };
+                mi = new MenuItem { Header = XLator.EnglishName("ID_120410_Restart_Service") ?? "Restart Service", Command = new RelayCommand(Engine.Program.RestartAgents) };
                 Tray.ContextMenu.Items.Add(mi);
             }
             if (App.SyncStation)

@@ -117,7 +117,7 @@ namespace Dradetor.Monitor {
 
         var valid=mLicValid=Lic.Valid;
         if(valid==false) {
-          MsgBox.Display(MsgBox.EStyle.Error,XLator.XL("Corrupt\nLicense"),XLator.XL("Thank you for choosing Flux integration"),null);
+          MsgBox.Display(MsgBox.EStyle.OK,XLator.XL("Corrupt\nLicense"),XLator.XL("Thank you for choosing Flux integration"),null);
           return false;
         }
 
@@ -243,7 +243,7 @@ namespace Dradetor.Monitor {
           if(wi==null) {
             return null;
           }
-          if(wi.CheckedOut&&DB.CanReadWrite(wi,false,"")) {
+          if(wi.CheckedOut&&DB.CanReadWrite(wi,false)) {
             sActive.Add(name);
           }
         }
@@ -291,7 +291,7 @@ namespace Dradetor.Monitor {
             return 0;
           }
 
-          var tfs=new TArgs(TArgs.OpSave,wi,null) { Silent=mSilentCheckin };
+          var tfs=new TArgs(T.CheckinChanges,wi,null) { Silent=mSilentCheckin };
           if(mSilentCheckin) {
             tfs.Set(ECheckinOption.Silent);
           }
@@ -348,7 +348,7 @@ namespace Dradetor.Monitor {
             if(wi!=null&&wi.CheckedOut) {
               // Any checkout still held is cancelled after a finished or skipped check-in, so the
               // file does not stay locked.
-              FSMExtensions.Apply(TArgs.OpCancel,wi,null,true);
+              FSMExtensions.Apply(T.CancelCheckout,wi,null,true);
             }
             sActive.Remove(name);
             if(mLytParts.IsBlank()==false) {
@@ -409,7 +409,7 @@ namespace Dradetor.Monitor {
           if(wi!=null&&wi.CheckedOut) {
             try {
               CancelActive(file);
-              FSMExtensions.Apply(TArgs.OpCancel,wi,null,true);
+              FSMExtensions.Apply(T.CancelCheckout,wi,null,true);
             } catch {
             }
           }
@@ -511,7 +511,7 @@ namespace Dradetor.Monitor {
         }
 
         public S WorkState => I.Get<S>("WorkState");
-        public bool IsInQueue => WorkState == S.InQueue;
+        public bool IsInQueue => WorkState == S.Queued;
         public bool ReloadSetupData { get; internal set; }
 
         public Program(Bag bag) {
@@ -664,16 +664,16 @@ namespace Dradetor.Monitor {
 
       static readonly EventID[] sWatchList=[
         // changes q'ty of jobitem
-        EventID.DB.ToBendSetups,
-        EventID.DB.UpdateWorkState,
+        EventID.ToBendSetups,
+        EventID.UpdateWorkState,
 
-        EventID.DB.UpdateQtyComplete, // updates q'ty remaining for part
-        EventID.DB.DownloadParts, // downloading part
+        EventID.UpdateQtyComplete, // updates q'ty remaining for part
+        EventID.DownloadParts, // downloading part
       ];
       public RAPlugin() {
-        DBEvents.Watch(EventID.DB.ToBendSetups);
-        DBEvents.Watch(EventID.DB.UpdateWorkState);
-        DBEvents.Watch(EventID.DB.UpdateQtyComplete);
+        DBEvents.Watch(EventID.ToBendSetups);
+        DBEvents.Watch(EventID.UpdateWorkState);
+        DBEvents.Watch(EventID.UpdateQtyComplete);
 
         DBEvents.DBChanged+=OnServerEvent;
 
@@ -692,7 +692,7 @@ namespace Dradetor.Monitor {
           // Programs sharing the same setup CSV are grouped into one solution, and titles are
           // numbered from 1 in sorted CSV order, so three programs with setups "1,2","1,2" and "3"
           // give two entries, "Optimized #1" and "Optimized #2".
-          var result=mPrograms.Values.Where(x => x.SetupData!=null).Select(x => x.BendSetups).Distinct().OrderBy(x => x).Select((x,n) => (Title: XLator.XL("Optimized #{0:D}",n+1),Solutions: x)).ToList();
+          var result=mPrograms.Values.Where(x => x.SetupData!=null).Select(x => x.BendSetups).Distinct().OrderBy(x => x).Select((x,n) => (Title: "Optimized #{0:D}".FmtXL(n+1),Solutions: x)).ToList();
           if(result.Count>0) {
             // "Not Optimized" is added only when at least one optimized group exists; its marker
             // "-" is turned back into an empty setup string when filtering the enumeration.
@@ -722,7 +722,7 @@ namespace Dradetor.Monitor {
         if(obj==null) {
           var (work,_)=GetWorkItem(name); // with just machine
           if(work!=null) {
-            FSMExtensions.Apply(TArgs.OpCancel,work,null,false);
+            FSMExtensions.Apply(T.CancelCheckout,work,null,false);
             UnloadProgram(program);
             return 1;
           }
@@ -735,7 +735,7 @@ namespace Dradetor.Monitor {
           if(program.SetupData!=null) { // opt. saving/editing
             var (work,_)=GetWorkItem(name);
             if(work!=null) {
-              FSMExtensions.Apply(TArgs.OpCancel,work,null,false);
+              FSMExtensions.Apply(T.CancelCheckout,work,null,false);
             }
             program.SaveOptimizedPart(part);
           } else {
@@ -811,12 +811,12 @@ namespace Dradetor.Monitor {
 
           var (wiobj,_)=GetWorkItem(name);
           bool runprogram=task=="RUNPROGRAM";
-          var caption=XLator.XL(runprogram?"Load To {0}":"Unload From {0}",program.P.Name+" ("+XLator.XL((object)mMac)+")"); // computer to load to.
+          var caption=(runprogram?"Load To {0}":"Unload From {0}").FmtXL(program.P.Name+" ("+XLator.XL((object)mMac)+")"); // computer to load to.
 
-          if(FSMExtensions.Apply(new TArgs(TArgs.OpCheckout,wiobj,null) { Silent=true }
-            .Set(TArgs.OpCheckout,caption)
+          if(FSMExtensions.Apply(new TArgs(T.Checkout,wiobj,null) { Silent=true }
+            .Set(T.Checkout,caption)
             .Set(program.P)
-            .Set(EProduct.WorkList))) {
+            .Set(EProduct.RA))) {
             if(runprogram) {
               LoadProgram(program);
             }
@@ -845,7 +845,7 @@ namespace Dradetor.Monitor {
             // A finished work item is completed and its whole cache directory removed; the job is
             // completed only when the engine reports every item done.
             if(w.Todo==0) {
-              w.SetState(S.Complete,0);
+              w.SetState(S.Completed,0);
               program.DeleteCache(true);
             }
             DB.Save(w);
@@ -853,9 +853,9 @@ namespace Dradetor.Monitor {
             DB.Exec("UPDATE JobItems SET QtyDone=QtyDone+{1} WHERE ID={0}",w.JobItem,finished);
             program.I.Set("Todo",w.Todo);
             if(w.Todo==0&&PEngine.IsJobCompleted(program.J.ID)) {
-              program.J.SetState(S.Complete,0);
+              program.J.SetState(S.Completed,0);
             }
-            DB.FireEvent(EventID.DB.UpdateDocumentState,program.J.ID,EventOp.Update);
+            DB.FireEvent(EventID.UpdateDocumentState,program.J.ID,EventOp.Update);
           }
           break;
         }
@@ -908,9 +908,9 @@ namespace Dradetor.Monitor {
                 lines.RemoveAt(lines.Count-2);
 
                 query=string.Join("\n",lines);
-                bjpid=DB.Query(query,mcid,S.InQueue,S.InProcess,S.Ready).ToBags();
+                bjpid=DB.Query(query,mcid,S.Queued,S.InProcess,S.Ready).ToBags();
               } else {
-                bjpid=DB.Query(query,mcid,S.InQueue,S.InProcess,S.Ready,AuSQLExtensions.ToSqlText("%"+filter+"%")).ToBags();
+                bjpid=DB.Query(query,mcid,S.Queued,S.InProcess,S.Ready,AuSQLExtensions.ToSqlText("%"+filter+"%")).ToBags();
               }
 
               if(bjpid.IsBlank()) {
@@ -953,7 +953,7 @@ namespace Dradetor.Monitor {
               dsp=mPrograms.Values;
             } else {
               if(!filter.IsBlank()) {
-                var itemids=DB.Query(query,mMac?.ID,S.InQueue,S.InProcess,S.Ready,AuSQLExtensions.ToSqlText("%"+filter+"%"))
+                var itemids=DB.Query(query,mMac?.ID,S.Queued,S.InProcess,S.Ready,AuSQLExtensions.ToSqlText("%"+filter+"%"))
                   .ToBags()
                   .Select(x => x.GetID("JobItem"))
                   .ToList();
@@ -1016,14 +1016,14 @@ namespace Dradetor.Monitor {
           return false;
         }
 
-        if(pgm.P.CheckedOut&&DB.CanReadWrite(pgm.P,false,"")) {
+        if(pgm.P.CheckedOut&&DB.CanReadWrite(pgm.P,false)) {
           sActive.Add(pgm.Url);
         }
 
         work.TSLast=(long)DB.TSNow;
         work.SetState(S.InProcess,0);
         DB.Save(work);
-        DB.FireEvent(EventID.DB.UpdateDocumentState,pgm.J.ID,EventOp.Update);
+        DB.FireEvent(EventID.UpdateDocumentState,pgm.J.ID,EventOp.Update);
 
         return true;
       }
@@ -1038,9 +1038,9 @@ namespace Dradetor.Monitor {
         }
 
         work.TSLast=(long)DB.TSNow;
-        work.SetState(S.InQueue,0);
+        work.SetState(S.Queued,0);
         DB.Save(work);
-        DB.FireEvent(EventID.DB.UpdateDocumentState,pgm.J.ID,EventOp.Update);
+        DB.FireEvent(EventID.UpdateDocumentState,pgm.J.ID,EventOp.Update);
         return true;
       }
 
@@ -1056,7 +1056,7 @@ namespace Dradetor.Monitor {
 
         // build affected items pool, and mark to cancel current opened item
         foreach(var d in data.Where(x => x.IsDocumentEvent() || sWatchList.Contains(x.Event))) {
-          if(d.Event==EventID.DB.ToBendSetups) { // << Bend Setup changed
+          if(d.Event==EventID.ToBendSetups) { // << Bend Setup changed
             if(!(d.Item is int mcid)) {
               continue;
             }
@@ -1068,7 +1068,7 @@ namespace Dradetor.Monitor {
               // events in one batch queue it only once.
               QEvent(1); // refresh all items (ex.let host app re-enumerate file. QEvent=queue event)
             }
-          } else if(d.Event==EventID.DB.UpdateWorkState) { // << job q'ty, job status changed
+          } else if(d.Event==EventID.UpdateWorkState) { // << job q'ty, job status changed
             invalidate=(d.Item?.ToString()??"").EndsWith(((EFactoryData)ClientApps.RABendManager).ToString());
             if(invalidate) {
               QEvent(2);
@@ -1126,7 +1126,7 @@ namespace Dradetor.Monitor {
           return;
         }
 
-        jobs.ForEach(x => DB.FireEvent(EventID.DB.UpdateDocumentState,x,EventOp.Update));
+        jobs.ForEach(x => DB.FireEvent(EventID.UpdateDocumentState,x,EventOp.Update));
       }
 
       void BendOptimize(IEnumerable<Program> list,BendMachine mac,bool iDropOptimization) {
@@ -1163,7 +1163,7 @@ namespace Dradetor.Monitor {
 
         // Optimization runs over all loaded parts together so setups can be shared across them;
         // any result other than OK leaves SetupData cleared for every participating program.
-        if(Flux.API.BendTech.Optimize(fluxparts.Select(p => p.FPart),Flux.API.BendTech.EOptimize.Normal)!=Flux.API.EResult.OK) {
+        if(Flux.API.BendTech.Optimize(fluxparts.Select(p => p.FPart),Flux.API.BendTech.EOptimize.Default)!=Flux.API.EResult.OK) {
           return; // cancelled.
         }
 
@@ -1206,7 +1206,7 @@ namespace Dradetor.Monitor {
         public IniFile Summary => mSummary??=new IniFile(Path.Combine(Path.GetDirectoryName(mFilename),"Summary.ini"),"");
 
         public S WorkState => I.Get<S>("WorkState");
-        public bool IsInQueue => WorkState == S.InQueue;
+        public bool IsInQueue => WorkState == S.Queued;
 
         public Program(Bag bag) {
           Url=$"px:WI{bag.GetID("ID")}.fxlyt";
@@ -1289,11 +1289,11 @@ namespace Dradetor.Monitor {
 
       static readonly EventID[] sWatchList=new EventID[] {
         // changes q'ty of jobitem
-        EventID.DB.ToBendSetups,
-        EventID.DB.UpdateWorkState,
+        EventID.ToBendSetups,
+        EventID.UpdateWorkState,
 
-        EventID.DB.UpdateQtyComplete, // updates q'ty remaining for part
-        EventID.DB.DownloadParts, // downloading part
+        EventID.UpdateQtyComplete, // updates q'ty remaining for part
+        EventID.DownloadParts, // downloading part
       };
       Dictionary<string,Program> mPrograms=new Dictionary<string,Program>(StringComparer.OrdinalIgnoreCase);
       readonly List<int> mSvrEvents=new List<int>();
@@ -1304,9 +1304,9 @@ namespace Dradetor.Monitor {
       static DBSet Db;
 
       public VLPlugin() {
-        DBEvents.Watch(EventID.DB.ToBendSetups);
-        DBEvents.Watch(EventID.DB.UpdateWorkState);
-        DBEvents.Watch(EventID.DB.UpdateQtyComplete);
+        DBEvents.Watch(EventID.ToBendSetups);
+        DBEvents.Watch(EventID.UpdateWorkState);
+        DBEvents.Watch(EventID.UpdateQtyComplete);
 
         DBEvents.DBChanged+=OnServerEvent;
         mMinimizeWindowAterCheckin=false;
@@ -1343,8 +1343,8 @@ namespace Dradetor.Monitor {
             // optimized output.
             if(((Document)program.Lyt).StateID==S.Nested) {
               // Checkout again, then checkin.
-              var checkout=new TArgs(TArgs.OpRecheckin,program.Lyt,null) { Silent=true };
-              checkout.Set(PEngine.ESaveOutput.Optimize);
+              var checkout=new TArgs(T.Checkin,program.Lyt,null) { Silent=true };
+              checkout.Set(PEngine.ESaveOutput.Regenerate);
               checkout.Apply(); // Checkin 
             }
             return 1;
@@ -1408,11 +1408,11 @@ namespace Dradetor.Monitor {
 
           var (wiobj,_)=GetWorkItem(name);
           bool runprogram=task=="RUNPROGRAM";
-          var caption=XLator.XL(runprogram?"Load To {0}":"Unload From {0}",((Document)program.Lyt).Name+" ("+XLator.XL((object)mMac)+")"); // computer to load to.
+          var caption=(runprogram?"Load To {0}":"Unload From {0}").FmtXL(((Document)program.Lyt).Name+" ("+XLator.XL((object)mMac)+")"); // computer to load to.
 
-          if(FSMExtensions.Apply(new TArgs(TArgs.OpCheckout,wiobj,null) { Silent=true }
-            .Set(TArgs.OpCheckout,caption)
-            .Set(EProduct.QueMgr))) {
+          if(FSMExtensions.Apply(new TArgs(T.Checkout,wiobj,null) { Silent=true }
+            .Set(T.Checkout,caption)
+            .Set(EProduct.Vulcan))) {
             if(runprogram) {
               LoadProgram(program);
             }
@@ -1425,14 +1425,14 @@ namespace Dradetor.Monitor {
           if(mPrograms.TryGetValue(name,out program)) {
             var work=FetchWork(program);
             // Progress on work that is already complete is refused with result 1.
-            if(work.StateID==S.Complete) {
+            if(work.StateID==S.Completed) {
               return (1,null);
             }
 
             // When no sheets are left, the layout is completed, the program detached, and the
             // cache removed.
             if(work.Todo==0) {
-              FSMExtensions.Apply(TArgs.OpComplete,program.Lyt,null,true); // program's work complete.
+              FSMExtensions.Apply(T.CompleteLayout,program.Lyt,null,true); // program's work complete.
               RefreshProgram(program); // must destroy memory binding first.. they're display-only links.
               CancelActive(name);
               program.DeleteCache();
@@ -1454,7 +1454,7 @@ namespace Dradetor.Monitor {
               program.I.Set("Todo",work.Todo);
               program.Summary["Basic"].Set("pxQtyDone",work.Total-work.Todo);
 
-              program.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.DB.UpdateDocumentState,x,EventOp.Update));
+              program.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.UpdateDocumentState,x,EventOp.Update));
             }
 
           }
@@ -1506,9 +1506,9 @@ namespace Dradetor.Monitor {
               // Unlike the bend query, the search condition here is the last line of the query.
               lines.RemoveAt(lines.Count-1);
               query=string.Join("\n",lines);
-              bjpid=DB.Query(query,mcid,S.Complete,S.QueMgr).ToBags();
+              bjpid=DB.Query(query,mcid,S.Completed,S.Queued).ToBags();
             } else {
-              bjpid=DB.Query(query,mcid,S.Complete,S.QueMgr,AuSQLExtensions.ToSqlText("%"+filter+"%")).ToBags();
+              bjpid=DB.Query(query,mcid,S.Completed,S.Queued,AuSQLExtensions.ToSqlText("%"+filter+"%")).ToBags();
             }
 
             if(bjpid.IsBlank()) {
@@ -1590,14 +1590,14 @@ namespace Dradetor.Monitor {
           return false;
         }
 
-        if(pgm.Lyt.CheckedOut&&DB.CanReadWrite(pgm.Lyt,false,"")) {
+        if(pgm.Lyt.CheckedOut&&DB.CanReadWrite(pgm.Lyt,false)) {
           sActive.Add(pgm.Url);
         }
 
         work.TSStart=(long)DB.TSNow;
         work.SetState(S.InProcess,0);
         DB.Save(work);
-        pgm.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.DB.UpdateDocumentState,x,EventOp.Update));
+        pgm.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.UpdateDocumentState,x,EventOp.Update));
 
         return true;
       }
@@ -1610,7 +1610,7 @@ namespace Dradetor.Monitor {
         bool fired=false;
         if(work!=null&&work.StateID==S.InProcess) {
           work.TSLast=(long)DB.TSNow;
-          work.SetState(S.InQueue,0);
+          work.SetState(S.Queued,0);
           DB.Save(work);
           fired=true;
         }
@@ -1618,11 +1618,11 @@ namespace Dradetor.Monitor {
         if(pgm.Lyt!=null&&pgm.Lyt.CheckedOut) {
           // fired is true when either the work state changed or the layout checkout was cancelled;
           // only then are the jobs notified.
-          fired|=FSMExtensions.Apply(TArgs.OpCancel,pgm.Lyt,null,false);
+          fired|=FSMExtensions.Apply(T.CancelCheckout,pgm.Lyt,null,false);
         }
 
         if(fired) {
-          pgm.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.DB.UpdateDocumentState,x,EventOp.Update));
+          pgm.Lyt.GetJobs().ForEach(x => DB.FireEvent(EventID.UpdateDocumentState,x,EventOp.Update));
         }
 
         return fired;
@@ -1640,7 +1640,7 @@ namespace Dradetor.Monitor {
 
         // build affected items pool, and mark to cancel current opened item
         foreach(var d in data.Where(x => x.IsDocumentEvent() || sWatchList.Contains(x.Event))) {
-          if(d.Event==EventID.DB.ToBendSetups) {
+          if(d.Event==EventID.ToBendSetups) {
             if(!(d.Item is int mcid)) {
               continue;
             }
@@ -1649,7 +1649,7 @@ namespace Dradetor.Monitor {
               invalidate=true;
               QEvent(1);
             }
-          } else if(d.Event==EventID.DB.UpdateWorkState) {
+          } else if(d.Event==EventID.UpdateWorkState) {
             invalidate=(d.Item?.ToString()??"").EndsWith(((EFactoryData)ClientApps.RABendManager).ToString());
             if(invalidate) {
               QEvent(2);
@@ -1699,7 +1699,7 @@ namespace Dradetor.Monitor {
           return;
         }
 
-        jobs.ForEach(x => DB.FireEvent(EventID.DB.UpdateDocumentState,x,EventOp.Update));
+        jobs.ForEach(x => DB.FireEvent(EventID.UpdateDocumentState,x,EventOp.Update));
       }
     } // VLPlugin
   } // PXPlugin

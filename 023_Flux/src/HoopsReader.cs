@@ -152,7 +152,7 @@ public class HoopsReader
       // Only one load runs at a time across all readers; a later caller keeps pumping messages
       // until the static flag clears.
       while(gLoading)
-         BA.PumpMessages();
+         Hub.MessagePump();
       try
          {
          gLoading = true;

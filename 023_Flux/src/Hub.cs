@@ -19,6 +19,8 @@ public class Hub : BHub
         public static Func<EUnit> GetUIUnit { get; set; }
         public static bool PickingForTooltip { get; set; }
         public static Func<IDisposable> CreateHourGlass { get; set; }
+        /// <summary>Lets the host's UI thread run while Flux waits; a host without BA.MainWin sets its own.</summary>
+        public static Action MessagePump { get; set; } = BA.PumpMessages;
 
         public static void Edit(object obj)
         {

@@ -1,8 +1,6 @@
 using Flux.API;
 using Dradetor.API;
-using Dradetor.Base;
 using Dradetor.Net;
-using Dradetor.UI;
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -30,7 +28,7 @@ namespace Dradetor
             Activated += OnActivated;
             Deactivated += OnDeactivated;
             DBEvents.DBChanged += DBEvents_DBChanged;
-            Hub.RegisterEditor(EditorFactory);
+            Hub.RegisterEditor(o => o is Tuple<object, EditOption> t ? EditorFactory(t.Item1, t.Item2) : EditorFactory(o, EditOption.None));
 
             Hook.AskFunc = (caption, text) =>
                 UI.UIExec(() => MsgBox.Ask(caption, text));
@@ -42,13 +40,13 @@ namespace Dradetor
             {
                 // A modal request, or a main window that is missing or not ready, gets a
                 // standalone dialog; otherwise progress is shown inline in the main window.
-                if (modal || MainWindow.It?.Ready != true)
+                if (modal || Dradetor.MainWindow.It?.Ready != true)
                     return p as ProgressDlg ?? new ProgressDlg(p);
 
                 // A null meter means the caller wants a fresh one; the same object is handed back
                 // so the caller can drive it.
                 p ??= new ProgressMeter();
-                MainWindow.It?.SetProgress(p);
+                Dradetor.MainWindow.It?.SetProgress(p);
                 return p;
             };
         }
@@ -70,7 +68,7 @@ namespace Dradetor
                 // Any nonzero setup result ends the app with exit code -1 after telling the user.
                 if (Fennoza.CheckAndUpdate() is ESetupError setup && setup != 0)
                 {
-                    MsgBox.Display(MsgBox.EStyle.OkCancel, XLator.XL(Str.strFennozaSetup), XLator.XL(setup));
+                    MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(Str.strFennozaSetup), XLator.XL(setup));
                     Shutdown(-1);
                 }
             }
@@ -79,18 +77,18 @@ namespace Dradetor
         private void DBEvents_DBChanged(EventData[] obj)
         {
             // Only the first Written event is logged; later ones in the same batch are ignored.
-            if (obj.FirstOrDefault(x => x.Event == EventID.Written) is { Item: { } item } written)
+            if (obj.FirstOrDefault(x => x.Event == EventID.ServerMsg) is { Item: { } item } written)
             {
                 var itemStr = item.ToString() ?? "";
                 if (itemStr == "Str.LicenseExpiresInDays")
                     _ = Lic.Valid;
-                BA.Out(written.Op, XLator.EnglishName(itemStr).Fmt(written.Args));
+                BA.Out((EOut)written.Op, XLator.EnglishName(itemStr).Fmt(written.Args));
             }
 
             // A database reset forces this client to exit, but a server system keeps running.
-            if (obj.Any(x => x.Event == EventID.Rebooted) && !BA.IsServerSystem())
+            if (obj.Any(x => x.Event == EventID.DBReset) && !BA.IsServerSystem())
             {
-                MsgBox.Display(MsgBox.EStyle.OkCancel, "Database Reset", "Fennoza database has been reset. Please restart.");
+                MsgBox.Display(MsgBox.EStyle.OK, "Database Reset", "Fennoza database has been reset. Please restart.");
                 PMonitor.Stop();
                 System.Environment.Exit(0);
             }
@@ -109,7 +107,7 @@ namespace Dradetor
             var style = cnt > 1 ? MsgBox.EStyle.YesNoCancel : MsgBox.EStyle.YesNo;
             // With several parts the prompt shows the count and allows Cancel; with one it names
             // the part and offers only Yes or No.
-            return MsgBox.Display(style, XLator.XL(Str.strAskReplace), XLator.XL(resourceID, cnt > 1 ? cnt : part1));
+            return (EReplace)MsgBox.Display(style, XLator.XL(Str.strAskReplace), XLator.XL(resourceID, cnt > 1 ? cnt : part1));
         }
 
         private bool EditorFactory(object arg, EditOption option)
@@ -223,7 +221,7 @@ namespace Dradetor
                 // example, "-monitor=2" selects screen 2.
                 if (arg.StartsWith("-monitor=") && int.TryParse(arg[9..], out var monitor))
                 {
-                    MainWindow.It.SetScreen(monitor);
+                    Dradetor.MainWindow.It.SetScreen(monitor);
                     return;
                 }
             }
@@ -253,7 +251,7 @@ namespace Dradetor
 
             if (ex is LicenseException lexc)
             {
-                MsgBox.Display(MsgBox.EStyle.OkCancel, XLator.XL(Str.strLicense), lexc.Message);
+                MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(Str.strLicense), lexc.Message);
                 System.Environment.Exit(-1);
             }
 
@@ -265,7 +263,7 @@ namespace Dradetor
                 return;
 
             if (CanDisplay(ex))
-                BA.Out(EOut.Fatal, ex.Message);
+                BA.Out(EOut.Error, ex.Message);
 
             ex.LogToFile();
 

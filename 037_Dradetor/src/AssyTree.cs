@@ -97,7 +97,7 @@ namespace Dradetor
             layout.Add(searchbox, Dock.Top);
             layout.Add(mTree, Dock.Top);
 
-            Child =  UI.MakeGridWithSplitter(layout, MakeComponentList(), prop:"AssemblyTree.Components", ratio:0.6);
+            Child =  UI.MakeGridWithSplitter(layout, MakeComponentList(), tag:"AssemblyTree.Components", ratio:0.6);
 
             Refresh();
 
@@ -225,6 +225,15 @@ namespace Dradetor
             mAssys[i].IsSelected = true;
             DoApplySelection();
             return true;
+        }
+
+        public void Select(IVModel vm, ESelect flags = ESelect.Nil)
+        {
+            // An assembly is selected in the tree as GoTo selects it.
+            if (vm is not AssyVM assy)
+                return;
+            assy.IsSelected = true;
+            DoApplySelection();
         }
 
         #endregion

@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Windows;
-using Dradetor.Base;
 using Dradetor.Net;
-using Dradetor.UI;
-using static Dradetor.UI.UI;
+using static Dradetor.UI;
 
 namespace Dradetor
 {
@@ -45,7 +43,7 @@ namespace Dradetor
                         if (!Lic.Demo)
                             return false;
 
-                        if (!Vault.CheckPermissions(EPermit.AdminGroups))
+                        if (!Vault.CheckPermissions(EPermit.USER_ADMIN))
                             return false;
 
                         // A restart check that throws counts as not allowed.
@@ -82,7 +80,7 @@ namespace Dradetor
                                     Turret.Save();
                                 }
                                 Fennoza.CheckAndInstall();
-                                PX.Out(EOut.Statistic, Str.strRestartReq);
+                                PX.Out(EOut.Status, Str.strRestartReq);
                                 PX.IssueCmd(ECmd.ShutdownRestart);
                             });
                         }
@@ -91,7 +89,7 @@ namespace Dradetor
             }
             catch (Exception exc)
             {
-                MsgBox.Display(MsgBox.EStyle.OkCancel, "Reset failed", exc.Message);
+                MsgBox.Display(MsgBox.EStyle.OK, "Reset failed", exc.Message);
             }
             // Failures are shown to the user but still report true, so the command counts as
             // handled.
@@ -117,7 +115,7 @@ namespace Dradetor
             BA.KillProc("PServer");
             Dradetor.Net.Server.Kill();
 
-            DB.ResetDatabase();
+            DB.ResetDatabase(true);
 
             var restart = new List<string>();
             // The sync process is only stopped, and later restarted, when flat saving is enabled;
@@ -180,7 +178,7 @@ namespace Dradetor
                     {
                         if (export)
                             break;
-                        if (!Vault.CheckPermissions(EPermit.AdminGroups))
+                        if (!Vault.CheckPermissions(EPermit.USER_ADMIN))
                             return false;
                         // Import is allowed only against a database with no parts.
                         if (DB.Fetch<Part>().Count > 0)
@@ -210,7 +208,7 @@ namespace Dradetor
                             return true;
                         // Restore additionally needs super-user rights and a server that can
                         // restart; backup needs only the server check.
-                        if (restore && (!Vault.CheckPermissions(EPermit.SuperUser) || !Dradetor.Net.Server.CanRestart()))
+                        if (restore && (!Vault.CheckPermissions(EPermit.ADMIN) || !Dradetor.Net.Server.CanRestart()))
                             return false;
                         break;
                     }
@@ -250,7 +248,7 @@ namespace Dradetor
                             {
                                 if (Dradetor.Net.Server.RestoreDatabase(fd2.FileName))
                                 {
-                                    BA.Out(EOut.Statistic, XLator.XL(Str.strRestoreStarted));
+                                    BA.Out(EOut.Status, XLator.XL(Str.strRestoreStarted));
                                     logout = true;
                                 }
                             }
@@ -258,7 +256,7 @@ namespace Dradetor
                             {
                                 Dradetor.Net.Server.BackupDatabase(fd2.FileName);
                                 if (fd2.FileName.IsFile())
-                                    BA.Out(EOut.Result, XLator.XL(Str.strBackupSaved, fd2.FileName));
+                                    BA.Out(EOut.Ok, XLator.XL(Str.BackupSaved, fd2.FileName));
                             }
                         },
                         progress);
@@ -272,7 +270,7 @@ namespace Dradetor
                         // resumed as decided above.
                         if (logout)
                         {
-                            DB.FireEvent(EventID.UserAccount, EventOp.Rebooted);
+                            DB.FireEvent(EventID.DBReset, EventOp.Reset);
                             DB.Relogin();
                         }
                         if (restore && resume)
@@ -286,7 +284,7 @@ namespace Dradetor
 
         internal static bool MakeRandomJob(bool exec)
         {
-            if (!Vault.CheckPermissions(EPermit.NewJobGroups))
+            if (!Vault.CheckPermissions(EPermit.EditJob))
                 return false;
 
             var parts = DB.Fetch<Part>();
@@ -304,7 +302,7 @@ namespace Dradetor
             var job = new Job
             {
                 FolderID = DB.Root.ID,
-                StateID = S.Job_OnHold,
+                StateID = S.Paused,
                 JobNumber = num,
                 Name = num.ToString() + ".job",
                 JobRef = $"Job-{num}",
@@ -330,10 +328,10 @@ namespace Dradetor
             }
 
             // A zero result from the new-job dialog means nothing was created.
-            if (NewJob.Run(new JobVM(job)) == 0)
+            if (NewJob.Run(new JobVM(job), false) == 0)
                 return false;
 
-            BA.Out(EOut.Query, "Added job: {0}", job.Name);
+            BA.Out(EOut.Info, "Added job: {0}", job.Name);
 
             PX.IssueCmd(ECmd.MyJobs);
 
@@ -359,7 +357,7 @@ namespace Dradetor
                 parts.ForEach(p => Local.GetFile(p, mac, false).DeletePath());
                 job.Items.ForEach(x => x.BendSetups = null);
                 DB.Save(job);
-                BA.Out(EOut.Statistic, "Dropped optimized setups");
+                BA.Out(EOut.Status, "Dropped optimized setups");
             }
             else
             {
@@ -384,18 +382,18 @@ namespace Dradetor
                 // Counted before optimizing, since Optimize merges the setups in place.
                 int setupsBefore = prts.Sum(prt => prt.FPart.BendTech.Setups.Length);
                 // On any result other than OK, nothing is saved and the job is left unchanged.
-                if (Flux.API.BendTech.Optimize(prts.Select(p => p.FPart), Flux.API.BendTech.EOptimize.Merge) != Flux.API.EResult.OK)
+                if (Flux.API.BendTech.Optimize(prts.Select(p => p.FPart), Flux.API.BendTech.EOptimize.Default) != Flux.API.EResult.OK)
                     return;
 
                 foreach (var prt in prts)   // save and update plan ids
                 {
-                    prt.FPart.SaveFX(prt.File, Flux.API.ESaveFX.Fast);
+                    prt.FPart.SaveFX(prt.File, Flux.API.ESaveFX.Default);
                     prt.JobItem.BendSetups = prt.FPart.BendTech.Setups.Select(a => a.OptimizeID).ToArray();
                 }
 
                 // The reported figure is the highest distinct optimize id across items, not a
                 // count of setups.
-                BA.Out(EOut.Result, $"Merged {setupsBefore} setups into {job.Items.Where(x => x.BendSetups != null).SelectMany(x => x.BendSetups!).Distinct().Max()}");
+                BA.Out(EOut.Ok, $"Merged {setupsBefore} setups into {job.Items.Where(x => x.BendSetups != null).SelectMany(x => x.BendSetups!).Distinct().Max()}");
                 DB.Save(job);   // and save Fennoza setups in job
             }
         }

@@ -214,7 +214,7 @@ namespace Dradetor
 			PX.AddCmdHandler(OnCommand);
 			Loaded+=(a,c) =>
 				{
-				Net.DBEvents.Watch(P.Undefined);
+				Net.DBEvents.Watch(P.Any);
 				UI.PushStack(VS);
 				};
 			Unloaded+=(a,c) =>
@@ -269,7 +269,7 @@ namespace Dradetor
 					{
 					AuType at = AuType.Get(mAType);
 					List<AuColumn> cols = at.GetAllPrintableColumns().ToList();
-					if(at.Table.Profile==P.OrderPart)                        // if operating for Part order - append compatible Part and Job columns
+					if(at.Table.Profile==P.JobItem)                        // if operating for Part order - append compatible Part and Job columns
 						{
 						IEnumerable<AuColumn> partCols = AuType.Get(P.Part).GetAllPrintableColumns();
 						cols.AddRange(partCols.Where(x => x.Table.Profile==P.Document)
@@ -947,7 +947,7 @@ namespace Dradetor
 
 		protected AuColumn SearchField			 => mSearch.Filter?.Column;
 
-		[Shortcut(EModifiers.Control, Key.F)]
+		[Shortcut(EModifiers.Ctrl, Key.F)]
 		protected void OnSeachTrigger()
 			{
 			mSearch.TextBox.Focus();
@@ -984,7 +984,7 @@ namespace Dradetor
 					mSearch.Filter.AddChoices(choices);
 				if(lDropList)
 					{
-					if(choices.IsBlank() && mSearch.Filter?.EnumerateChoices(true).IsBlank()!=false)
+					if(choices.IsBlank() && mSearch.Filter?.EnumeratedChoices(true).IsBlank()!=false)
 						KillFilterOptions();
 					else
 						RunFilterChoices();
@@ -1307,12 +1307,12 @@ namespace Dradetor
 				}
 			}
 
-		protected static AuColumn sJobPartsColumn = new AuColumn("Part", "string", AuType.Get(typeof(Job)).Table, Str.Parts, ESemantics.Undefined);
-		protected static AuColumn sJobLytColumn = new AuColumn("Layout", "string", AuType.Get(typeof(Job)).Table, Str.Layout, ESemantics.Undefined);
-		protected static AuColumn sJobRMColumn = new AuColumn("RM", "string", AuType.Get(typeof(Job)).Table, Str.RMaterial, ESemantics.Undefined);
+		protected static AuColumn sJobPartsColumn = new AuColumn("Part", "string", AuType.Get(typeof(Job)).Table, Str.Parts, ESemantics.None);
+		protected static AuColumn sJobLytColumn = new AuColumn("Layout", "string", AuType.Get(typeof(Job)).Table, Str.Layout, ESemantics.None);
+		protected static AuColumn sJobRMColumn = new AuColumn("RM", "string", AuType.Get(typeof(Job)).Table, Str.RMaterial, ESemantics.None);
 		protected static AuColumn sJobMCColumn = new AuColumn("MachineID", "int", AuType.Get(typeof(Job)).Table, Str.MachName, ESemantics.Machine);
 		protected static AuColumn sJobPriorityColumn = new AuColumn("Priority", "int", AuType.Get(typeof(Job)).Table, Str.Priority, ESemantics.Priority);
-		protected static AuColumn sJobDuedateColumn = new AuColumn("DueDate", "int", AuType.Get(typeof(Job)).Table, Str.DueDate, ESemantics.Duedate);
+		protected static AuColumn sJobDuedateColumn = new AuColumn("DueDate", "int", AuType.Get(typeof(Job)).Table, Str.DueDate, ESemantics.DueDate);
 		protected static AuColumn sJobPartState = new AuColumn("PartState", "string", AuType.Get(typeof(Job)).Table, Str.PartState, ESemantics.State);
 		protected static AuColumn sJobLytState = new AuColumn("LayoutState", "string", AuType.Get(typeof(Job)).Table, Str.LytState, ESemantics.State);
 		protected static AuColumn sJobUniqueSheetsColumn = new AuColumn("UniqueSheets", "int", AuType.Get(typeof(Job)).Table, Str.UniqueSheets, ESemantics.Number);
@@ -1320,26 +1320,26 @@ namespace Dradetor
 		protected static AuColumn sJobCompletedSheetsColumn = new AuColumn("SheetsCompleted", "int", AuType.Get(typeof(Job)).Table, Str.UniqueCmpSheets, ESemantics.Number);
 		protected static AuColumn sJobUniquePartsColumn = new AuColumn("UniqueParts", "int", AuType.Get(typeof(Job)).Table, Str.KindOfParts, ESemantics.Number);
 		protected static AuColumn sJobTotalPartsColumn = new AuColumn("TotalParts", "int", AuType.Get(typeof(Job)).Table, Str.TotalParts, ESemantics.Number);
-		protected static AuColumn sJobItemPONumberColumn = new AuColumn("PartOrder", "string", AuType.Get(typeof(JobItem)).Table, Str.PONumber, ESemantics.Undefined);
-		protected static AuColumn sJobItemRMColumn = new AuColumn("RM", "string", AuType.Get(typeof(JobItem)).Table, Str.RMaterial, ESemantics.Undefined);
-		protected static AuColumn sJobItemMaterialColumn = new AuColumn("Material", "string", AuType.Get(typeof(JobItem)).Table, Str.Material, ESemantics.Undefined);
-		protected static AuColumn sJobItemNestStatusColumn = new AuColumn("NestStatus", "string", AuType.Get(typeof(JobItem)).Table, Str.NestStatus, ESemantics.NestingState);
-		protected static AuColumn sPartUsedTools = new AuColumn("UsedTools", "string", AuType.Get(typeof(Part)).Table, Str.Tools, ESemantics.Undefined);
-		protected static AuColumn sPartBendMounts = new AuColumn("BendMounts", "string", AuType.Get(typeof(Part)).Table, Str.Mounts, ESemantics.Undefined);
+		protected static AuColumn sJobItemPONumberColumn = new AuColumn("PartOrder", "string", AuType.Get(typeof(JobItem)).Table, Str.PONumber, ESemantics.None);
+		protected static AuColumn sJobItemRMColumn = new AuColumn("RM", "string", AuType.Get(typeof(JobItem)).Table, Str.RMaterial, ESemantics.None);
+		protected static AuColumn sJobItemMaterialColumn = new AuColumn("Material", "string", AuType.Get(typeof(JobItem)).Table, Str.Material, ESemantics.None);
+		protected static AuColumn sJobItemNestStatusColumn = new AuColumn("NestStatus", "string", AuType.Get(typeof(JobItem)).Table, Str.NestStatus, ESemantics.JobItemStatus);
+		protected static AuColumn sPartUsedTools = new AuColumn("UsedTools", "string", AuType.Get(typeof(Part)).Table, Str.Tools, ESemantics.None);
+		protected static AuColumn sPartBendMounts = new AuColumn("BendMounts", "string", AuType.Get(typeof(Part)).Table, Str.Mounts, ESemantics.None);
 		protected static AuColumn sToolingStatus = new AuColumn("ToolingStatus", "string", AuType.Get(typeof(Part)).Table, Str.ToolingStatus, ESemantics.ToolingStatus);
-		protected static AuColumn sPartAssemblies = new AuColumn("Assemblies", "string", AuType.Get(typeof(Part)).Table, Str.Assemblies, ESemantics.Undefined);
-		protected static AuColumn sPartFormings = new AuColumn("Formings", "string", AuType.Get(typeof(Part)).Table, Str.Formings, ESemantics.Undefined);
+		protected static AuColumn sPartAssemblies = new AuColumn("Assemblies", "string", AuType.Get(typeof(Part)).Table, Str.Assemblies, ESemantics.None);
+		protected static AuColumn sPartFormings = new AuColumn("Formings", "string", AuType.Get(typeof(Part)).Table, Str.Formings, ESemantics.None);
 		protected static AuColumn sPartErrorCode = new AuColumn("ErrorNumber", "", AuType.Get(P.Part).Table, Str.ErrorDetail, ESemantics.ErrorCode);
-		protected static AuColumn sLytUsedTools = new AuColumn("UsedTools", "string", AuType.Get(typeof(Layout)).Table, Str.Tools, ESemantics.Undefined);
-		protected static AuColumn sLytPartsColumn = new AuColumn("Part", "string", AuType.Get(typeof(Layout)).Table, Str.Parts, ESemantics.Undefined);
-		protected static AuColumn sLytJobIDColumn = new AuColumn("JobNumber", "string", AuType.Get(typeof(Layout)).Table, Str.OrderID, ESemantics.Undefined);
-		protected static AuColumn sLytJobRefColumn = new AuColumn("JobRef", "string", AuType.Get(typeof(Layout)).Table, Str.JobReference, ESemantics.Undefined);
-		protected static AuColumn sLytCustomerColumn = new AuColumn("Customer", "string", AuType.Get(typeof(Layout)).Table, Str.CustomerID, ESemantics.PersonName);
+		protected static AuColumn sLytUsedTools = new AuColumn("UsedTools", "string", AuType.Get(typeof(Layout)).Table, Str.Tools, ESemantics.None);
+		protected static AuColumn sLytPartsColumn = new AuColumn("Part", "string", AuType.Get(typeof(Layout)).Table, Str.Parts, ESemantics.None);
+		protected static AuColumn sLytJobIDColumn = new AuColumn("JobNumber", "string", AuType.Get(typeof(Layout)).Table, Str.OrderID, ESemantics.None);
+		protected static AuColumn sLytJobRefColumn = new AuColumn("JobRef", "string", AuType.Get(typeof(Layout)).Table, Str.JobReference, ESemantics.None);
+		protected static AuColumn sLytCustomerColumn = new AuColumn("Customer", "string", AuType.Get(typeof(Layout)).Table, Str.CustomerID, ESemantics.Customer);
 		protected static AuColumn sLytPriorityColumn = new AuColumn("Priority", "int", AuType.Get(typeof(Layout)).Table, Str.Priority, ESemantics.Priority);
-		protected static AuColumn sLytDuedateColumn = new AuColumn("DueDate", "int", AuType.Get(typeof(Layout)).Table, Str.DueDate, ESemantics.Duedate);
+		protected static AuColumn sLytDuedateColumn = new AuColumn("DueDate", "int", AuType.Get(typeof(Layout)).Table, Str.DueDate, ESemantics.DueDate);
 		protected static AuColumn sLytUniquePartsColumn = new AuColumn("UniqueParts", "int", AuType.Get(typeof(Layout)).Table, Str.KindOfParts, ESemantics.Number);
 		protected static AuColumn sLytUniqueJobsColumn = new AuColumn("UniqueJobs", "int", AuType.Get(typeof(Layout)).Table, Str.UniqueJobs, ESemantics.Number);
-		protected static AuColumn sLytSheetID = new AuColumn("SheetID", "int", AuType.Get(typeof(Layout)).Table, Str.SheetID, ESemantics.Undefined);
+		protected static AuColumn sLytSheetID = new AuColumn("SheetID", "int", AuType.Get(typeof(Layout)).Table, Str.SheetID, ESemantics.None);
 
 		[PStatic]
 		private static bool siMultiSort = true;

@@ -1,5 +1,7 @@
 using PaxCore.UI.Machines;
-using Machine = PaxCore.Data.Machine;
+using Machine = Dradetor.Machine;
+using I = Dradetor.Str;
+using ST = Dradetor.Str;
 
 namespace Dradetor; 
 
@@ -136,9 +138,9 @@ internal class JobsPage : ItemsPanel {
         try {
             mLoadPending = true;
             var builder = new QueryBuilder<JobItem>();
-            builder.Join(AuType.Get((P)Part.PROF).Table, AuColumn.Get("JobItems.PartID"));
-            builder.Join(AuType.Get((P)PartSide.PROF).Table, AuColumn.Get("JobItems.PartID"));
-            builder.Join(AuType.Get((P)Job.PROF).Table, AuColumn.Get("JobItems.JobID"));
+            builder.Join(AuType.Get(P.Part).Table, AuColumn.Get("JobItems.PartID"));
+            builder.Join(AuType.Get(P.Document).Table, AuColumn.Get("JobItems.PartID"));
+            builder.Join(AuType.Get(P.Job).Table, AuColumn.Get("JobItems.JobID"));
             // Only parts with quantity still open are listed, and the job with the order ID is
             // left out.
             builder.AppendWhere($"JobItems.Qty > JobItems.QtyDone AND JobItems.JobID != {Job.OrderID}");
@@ -168,13 +170,13 @@ internal class JobsPage : ItemsPanel {
         if (Mode == ECmd.JobsPage_Layouts) {
             // With a non-empty fetched set the summary sums its open layouts; otherwise it falls
             // back to whatever the list shows. Closed layouts are always left out.
-            var fetched = !mFetched.IsBlank() ? mFetched?.OfType<LytVM>().Where(x => x.WorkState != EWorkState.Closed) : ItemList?.ItemsSource.OfType<LytVM>().Where(x => x.WorkState != EWorkState.Closed);
+            var fetched = !mFetched.IsBlank() ? mFetched?.OfType<LytVM>().Where(x => x.WorkState != S.Completed) : ItemList?.ItemsSource.OfType<LytVM>().Where(x => x.WorkState != S.Completed);
             if (fetched.IsBlank()) return;
             var panel = new StackPanel { Orientation = Orientation.Horizontal }.SetMargin(1);
             // The query returns one row; its cells are matched by position to the four labels in
             // AddToPanel, so the column order of the stored query must stay in step with that
             // label list.
-            var items = DB.QueryRow(Queries.Get("ActiveLayouts.ProductionSummary"), fetched!.Select(x => x.ID), (P)Layout.PROF);
+            var items = DB.QueryRow(Queries.Get("ActiveLayouts.ProductionSummary"), fetched!.Select(x => x.ID), P.Layout);
             for (int idx = 0; idx < items.Count; idx++) {
                 var val = items[idx];
                 AddToPanel(panel, val, idx);
@@ -188,15 +190,15 @@ internal class JobsPage : ItemsPanel {
             // null cells are skipped before this so they leave no gap in the panel.
             var tag = new List<Str> { I.TOTAL_AVAILABLE, I.TOTAL_TO_PREPARE, I.TOTAL_TO_END, ST.CLOSE }[idx];
             // The last label gets a wider right margin so the summary ends with space after it.
-            panel.Children.Add(Markdown.Render(XLator.XL(tag, tag.Semantic() != ESemantics.None ? GetValueBySemantics(tag.Semantic(), val) : val), Theme.EFont.Bold).Set(HorizontalAlignment.Left).SetFont(Theme.EFont.Code).SetMargin(20, 1, idx == 3 ? 20 : 2, 1));
+            panel.Children.Add(Markdown.Render(XLator.XL(tag, tag.Semantic() != ESemantics.None ? GetValueBySemantics(tag.Semantic(), val) : val), Theme.EFont.Strong).Set(HorizontalAlignment.Left).SetFont(Theme.EFont.Mono).SetMargin(20, 1, idx == 3 ? 20 : 2, 1));
         }
 
         static object? GetValueBySemantics(ESemantics semantics, object? val)
         {
             if (val.IsNull()) return "";
             switch (semantics) {
-                case ESemantics.Date:
-                    return UI.GetConverter(ESemantics.Date).Convert(val, null, null);
+                case ESemantics.DStamp:
+                    return UI.GetConverter(ESemantics.DStamp).Convert(val, null, null);
                 case ESemantics.Time:
                     return UI.GetConverter(ESemantics.Time).Convert(val, null, null);
                 default:
@@ -219,11 +221,11 @@ internal class JobsPage : ItemsPanel {
         try {
             mLoadPending = true;
             var builder = new QueryBuilder<Layout>();
-            builder.AppendWhere("Layouts.ID IN (SELECT ItemID FROM Works WHERE BatchID=0 AND ItemType={0} AND Process={1})", (P)Layout.PROF, EProcess.Prepare);
+            builder.AppendWhere("Layouts.ID IN (SELECT ItemID FROM Works WHERE BatchID=0 AND ItemType={0} AND Process={1})", P.Layout, EProcess.Prepare);
             // Closed layouts are hidden by default, unless the user filters on the state column,
             // either as the active filter or among the view's filters.
             if (Filter!.ColumnName != "Documents.StateID") {
-                if (!View.FilterBy.Any(x => x.ColumnName == "Documents.StateID")) builder.AppendWhere("Documents.StateID != {0}", EState.Closed);
+                if (!View.FilterBy.Any(x => x.ColumnName == "Documents.StateID")) builder.AppendWhere("Documents.StateID != {0}", S.Completed);
             }
             ApplyFilters(builder);
             if (UseBatchLoad) builder.FetchItemsCB = ItemsPanel.LoadItems<Layout>;
@@ -323,13 +325,13 @@ internal class JobsPage : ItemsPanel {
     /// Batch loading is used for the jobs page and for search fields that look into the parts or
     /// jobs inside each layout.
     /// </summary>
-    bool UseBatchLoad => Mode == ECmd.JobsPage_Jobs || SearchField == sLytPartsColumn || SearchField == sLytPriorityColumn || SearchField == sLytDuedateColumn || SearchField == sLytJobIDColumn || SearchField == sLytJobRefColumn || SearchField.FName == (int)Name.ORD_Number;
+    bool UseBatchLoad => Mode == ECmd.JobsPage_Jobs || SearchField == sLytPartsColumn || SearchField == sLytPriorityColumn || SearchField == sLytDuedateColumn || SearchField == sLytJobIDColumn || SearchField == sLytJobRefColumn || SearchField.FName == Str.OrderID;
     
     public override IEnumerable<Filter.Choice> ApplyContext(IEnumerable<Filter.Choice> choices)
     {
         if (SearchField.Name == "StateID") {
             var type = AuType.Get(mAType!).Table.Profile;
-            var states = type == (P)Order.PROF ? GetOrderPartStates() : GetStates(type);
+            var states = type == P.JobItem ? GetOrderPartStates() : GetStates(type);
             // Choices the user already switched on stay included even when their state does not
             // apply to this item type.
             choices.ForEach(x => x.Included = x.IsOn || states.Contains((S)x.Obj));
@@ -343,7 +345,7 @@ internal class JobsPage : ItemsPanel {
             choices.ForEach(x => x.Included = x.IsOn || states.Contains((S)x.Obj));
         }
         if (SearchField.Name == "LayoutState") {
-            var states = GetStates((P)Layout.PROF);
+            var states = GetStates(P.Layout);
             choices.ForEach(x => x.Included = x.IsOn || states.Contains((S)x.Obj));
         }
 
@@ -431,7 +433,7 @@ internal class JobsPage : ItemsPanel {
             lyts.ForEach(lyt => lyt.Highlight(tags!));
         }
         if (Filter!.Column == sLytDuedateColumn) {
-            var dues = Filter.AllChoices.Where(x => x.IsOn || x.IsHighlighted).Select(x => x.Tag).Where(x => x != EChoice.None).GetDateRanges().Select(x => new NRange(x.from, x.to)).ToList();
+            var dues = Filter.AllChoices.Where(x => x.IsOn || x.IsHighlighted).Select(x => x.Tag).Where(x => x != EChoice.None).GetDateRanges().Select(x => new NRange(x.Item1, x.Item2)).ToList();
             if (dues.IsBlank()) return;
             var lyts = mFetched!.OfType<LytVM>();
             if (lyts.IsBlank()) return;
@@ -447,7 +449,7 @@ internal class JobsPage : ItemsPanel {
                 mLytDetails.HighlightItems(items?.OfType<Guid>().ToHashSet()!, this);
             }
         }
-        if (Filter.Column.FName == (int)Name.ORD_Number) {
+        if (Filter.Column.FName == Str.OrderID) {
             var pos = Filter.AllChoices.Where(x => x.IsOn || x.IsHighlighted).Select(x=> (Id)x.Obj).ToList();
             if (pos.IsBlank()) return;
             if (Mode == ECmd.JobsPage_Layouts) {
@@ -467,7 +469,7 @@ internal class JobsPage : ItemsPanel {
                 });
             }
         }
-        if (Filter.Column.FName == (int)Name.PKG_Name) {
+        if (Filter.Column.FName == Str.PKG_Name) {
             var pkgs = Filter.AllChoices.Where(x => x.IsOn || x.IsHighlighted).Select(x => (string)x.Obj).ToList();
             if (pkgs.IsBlank()) return;
             var lyts = mFetched!.OfType<LytVM>().ToList();
@@ -488,7 +490,7 @@ internal class JobsPage : ItemsPanel {
         if (Filter?.Column == null) return null;
         // Only these columns give suggestions. Setting an empty list tells the reload handlers to
         // collect matches into it.
-        if (Filter.Column == sJobPartsColumn || Filter.Column == sJobLytColumn || Filter.Column == sLytPartsColumn || Filter.Column.FName == (int)Name.ORD_Number || Filter.Column == sLytJobIDColumn || Filter.Column == sLytJobRefColumn) mFilterSuggestions = [];
+        if (Filter.Column == sJobPartsColumn || Filter.Column == sJobLytColumn || Filter.Column == sLytPartsColumn || Filter.Column.FName == Str.OrderID || Filter.Column == sLytJobIDColumn || Filter.Column == sLytJobRefColumn) mFilterSuggestions = [];
         if (mFilterSuggestions == null) return null;
         if (Mode == ECmd.JobsPage_Jobs) ReloadJobs(forSuggestion: true);
         else if (Mode == ECmd.JobsPage_Layouts) ReloadLayouts(forSuggestion: true);
@@ -567,7 +569,7 @@ internal class JobsPage : ItemsPanel {
                 var id = jobs[0].ID;
                 // Only the first selected job is optimized; an explicit false as first argument
                 // asks for a collapsed result.
-                Dbg.BendOptimize(id, collapse: (bool?)args.FirstOrDefault() == false);
+                Dbg.BendOptimize(id, Machine.Available.OfType<BendMachine>().FirstOrDefault(), (bool?)args.FirstOrDefault() == false);
                 return true;
             }
             case ECmd.ShowSimulation:

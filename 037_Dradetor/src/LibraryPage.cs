@@ -65,6 +65,19 @@ namespace Dradetor {
                 RefreshCmds();
         }
 
+        // The command bar of the page's mode: parts or assemblies (assemblies with the kitting
+        // licence only), the list commands, and Rename while fetched parts have edited names.
+        void RefreshCmds() {
+            mCurrentCmd = Mode;
+            var cmds = new List<ECmd> { ECmd.ShowParts };
+            if (Lic.Kitting)
+                cmds.Add(ECmd.ShowAssemblies);
+            cmds.AddRange([ECmd.SearchToggle, ECmd.ListFilter, ECmd.RefreshList, ECmd.ExportCSV, ECmd.EditSelected, ECmd.Properties, ECmd.ListSelectionAction]);
+            if (mParts?.Fetched.Any(x => x.EditName) == true)
+                cmds.Add(ECmd.Rename);
+            MountCmds(cmds.ToArray(), Mode);
+        }
+
         internal void ResetView() {
             if (mPartDetails?.IsVisible == true) {
                 VS.Pop(mPartDetails);
@@ -81,7 +94,7 @@ namespace Dradetor {
                 var states = GetStates(P.Part);
                 choices.ForEach(x => x.Included = x.IsOn || states.Contains((S)x.Obj));
             }
-            if (SearchField.Name == _.ErrorCode) {
+            if (SearchField.Name == _.ErrorCode.ToString()) {
                 var errs = GetErrorCodes(AuType.Get(mAType).Table.Profile);
                 if (errs.Any())
                     choices.ForEach(x => x.Included = !x.IsOn && x.Obj is E e ? errs.Contains(e) : true);
@@ -304,7 +317,7 @@ namespace Dradetor {
                     mParts.ItemsLoaded -= OnPartsLoaded;
                 var parts = fetchitems ? new Parts(x => new FullPartVM(x), query) : new Parts(query);
                 parts.ItemsLoaded += OnPartsLoaded;
-                SetItemsSource(Label.Active, mParts = parts);
+                SetItemsSource(Str.Active, mParts = parts);
                 parts.Watch(this);
                 if (mAssyTree?.SelectedAssembly != null) {
                     mAssyTree.SelectedAssembly.Parts = mParts;

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using _S = Str;
+using EGrain = Flux.API.EGrain;
 
 /// <summary>Layout details view.</summary>
 internal class LytDetails : ItemDetails
@@ -191,7 +192,7 @@ internal class LytDetails : ItemDetails
 		// Fill is nest area over sheet area as a percentage, e.g. a 500 x 400 nest on a 1000 x 800
 		// sheet gives 25%. A zero-sized sheet divides by zero here.
 		var fill = (assySize.X * assySize.Y * 100 / (sheetSize.X * sheetSize.Y)).ToS(PX.PercentageDecimals);
-		mKVP.Add(_S.NestSize, $"{UI.GetConverter(ESemantics.Dim)?.Convert(assySize, null, null)}", $"{fill}%");
+		mKVP.Add(_S.NestSize, $"{UI.GetConverter(ESemantics.Size)?.Convert(assySize, null, null)}", $"{fill}%");
 
 		mKVP.Add(_S.SheetMargins, UI.GetConverter(ESemantics.Margin)?.Convert(L.SheetMargin, null, null));
 
@@ -200,7 +201,7 @@ internal class LytDetails : ItemDetails
 		if (!L.Clamps.IsNull()) {
 			mKVP.Add(_S.Clamps,
 				!CutMachine.Get(L.MachineID).ClampIsIndex
-					? UI.GetConverter(ESemantics.List)?.Convert(L.Clamps, null, null)
+					? UI.GetConverter(ESemantics.Clamps)?.Convert(L.Clamps, null, null)
 					: L.Clamps.ToCSV(","));
 		}
 
@@ -266,7 +267,7 @@ internal class LytDetails : ItemDetails
 			mKVP.CurFgrd = p.IsSelected ? FBrush.DarkSelectionBrush : null;
 
 			mKVP.AddHeader(p.Title);
-			if (p.Item.Grain != EGrain.None)
+			if (p.Item.Grain != Flux.EGrain.None)
 				mKVP.Add(_S.Grain, XLator.XL(p.Item.Grain));
 			AddTime(_S.EstimatedTime, p.EstimatedTime);
 			AddArea(_S.PartArea, p.Area);

@@ -28,8 +28,8 @@ namespace Dradetor
 			}
 			catch (Exception e)
 			{
-				if (e is PXException<Str> x && x.TMessage == Str.SHeetName || Except.IsDucplicateItemError(e))
-					BA.Out(EOut.Popup, XLator.XL(Str.SHeetName));
+				if (e is PXException<Str> x && x.TMessage == Str.SheetName || Except.IsDucplicateItemError(e))
+					BA.Out(EOut.PopUp, XLator.XL(Str.SheetName));
 				else throw;
 			}
 		}
@@ -125,7 +125,7 @@ namespace Dradetor
 					img.Loaded += (a, c) => img.Freeze();
 				}
 				else mAsyncLoad = false;
-				if (VM.WorkState == S.Done)
+				if (VM.WorkState == S.DoneWork)
 				{
 					img.DwgShader = null;
 					Opacity = 0.6;
@@ -138,16 +138,16 @@ namespace Dradetor
 					if (panel != this) panel.Children.Remove(img);
 					else img = null;
 				}
-				if (Lyt.Dirty || Lyt.StateID == StateID.Error)
+				if (Lyt.Dirty || Lyt.StateID == S.Error)
 				{
 					var border = new Border
 					{
 						Width = Width,
 						Height = Height,
-						Opacity = Lyt.StateID == StateID.Error ? 0.2 : 0.25,
-						Background = Lyt.StateID == StateID.Error ? FBrush.ErrorCell : FBrush.WarnCell,
+						Opacity = Lyt.StateID == S.Error ? 0.2 : 0.25,
+						Background = Lyt.StateID == S.Error ? FBrush.ErrorCell : FBrush.WarnCell,
 					};
-					WPFExtensions.Add(this, border);
+					Children.Add(border);
 				}
 				TextBlock txtTitle = null;
 				if (VM.EditName)
@@ -171,7 +171,7 @@ namespace Dradetor
 				UIExtensions.AddRowText(this, Lyt.GetSheetSize(), xo, ref y);
 				// Packing is capped at 1 before scaling, so 1.2 shows as 100% and 0.853 as 85%.
 				double pack = Lyt.Packing; if (pack > 1) pack = 1; pack *= 100;
-				if (Lyt.StateID == StateID.Error) UIExtensions.AddRowText(this, XLator.XL(Lyt.ErrorCode), xo, ref y);
+				if (Lyt.StateID == S.Error) UIExtensions.AddRowText(this, XLator.XL(Lyt.ErrorCode), xo, ref y);
 				else
 				{
 					Background = Lyt.Grain.ToBrush();
@@ -194,7 +194,7 @@ namespace Dradetor
 
 				if (delegCB != null)
 				{
-					var bm = ImgTrash.ToImage().SetTooltip(XLator.XL(Str.S_DeleteItem, P.Layout)).SetHighlightOnMouseOver();
+					var bm = ImgTrash.ToImage().SetTooltip(XLator.XL(Str.DeleteItem, P.Layout)).SetHighlightOnMouseOver();
 					Children.Add(bm);
 					SetBottom(bm, 6);
 					SetRight(bm, 6);
@@ -269,13 +269,13 @@ namespace Dradetor
 		{
 			switch (state)
 			{
-				case S.QDone:
-				case S.Done: return $"✔ {(EntityUtils.IsRemnantAdded(VM.Item) ? '◨' : "")}";
-				case S.Queue: return $"⌛";
+				case S.DoneRun:
+				case S.DoneWork: return $"✔ {(EntityUtils.IsRemnantAdded(VM.Item) ? '◨' : "")}";
+				case S.Queued: return $"⌛";
 			}
 			return "";
 		}
-		Color32 StatusFg => VM.WorkState != S.Done ? Theme.DarkSelectionColor : Color32.DarkGreen;
+		Color32 StatusFg => VM.WorkState != S.DoneWork ? Theme.DarkSelectionColor : Color32.DarkGreen;
 		/// <summary>
 		/// Earliest due date and highest priority. Min and Max throw on an empty sequence, so
 		/// callers pass at least one job item.

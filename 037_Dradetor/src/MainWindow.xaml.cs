@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using static Flux.API.VBIcons;
 using System.Windows.Media.Animation;
 
 namespace Dradetor;
@@ -38,8 +37,8 @@ partial class MainWindow : IVElement // MainWin
       InitializeComponent();
       PX.MainWin = It = this;
 
-      this.SetFont(EFont.Draw);
-      mMainMenu.SetFont(EFont.Draw);
+      this.SetFont(Theme.EFont.UI);
+      mMainMenu.SetFont(Theme.EFont.UI);
       mClosePanel.Child = Chrome = new MainWinChrome();
 
       UpdateMenusAndToolbars(true);
@@ -59,12 +58,12 @@ partial class MainWindow : IVElement // MainWin
       DB.UserSessionChanged += x => {
          menuAdmin.Visibility = Visibility.Collapsed;
 
-         if (x.IsNil)
+         if (x.IsNil())
          {
             UI.KillInspectors(null);
             mLoggedIn = false;
             mWorkspace.Child = null;
-            BA.Out(EOut.Interaction, XLator.XL(366, "User Logged Out"));
+            BA.Out(EOut.Info, XLator.XL(366, "User Logged Out"));
             ResetCmds();
          }
          else
@@ -84,7 +83,7 @@ partial class MainWindow : IVElement // MainWin
 
             menuAdmin.Visibility =  i ? Visibility.Visible : Visibility.Collapsed;
 
-            BA.Out(EOut.Interaction, XLator.XL(365, "{0} Logged In", who));
+            BA.Out(EOut.Info, XLator.XL(365, "{0} Logged In", who));
 
             // Deferred so the workspace is rebuilt after the session switch completes, reopening
             // the last page the user viewed; anything other than jobs or orders falls back to
@@ -107,7 +106,7 @@ partial class MainWindow : IVElement // MainWin
 
          // Dropping files is allowed only while the current user may edit parts; this is
          // re-evaluated on every session change.
-         AllowDrop = Vault.CheckPermissions(EPermit.PartEdit);
+         AllowDrop = Vault.CheckPermissions(EPermit.EditParts);
       };
 
       Loaded             += (s, e) => MakeCmdBar();
@@ -119,7 +118,7 @@ partial class MainWindow : IVElement // MainWin
                        // Publishes the window bounds for other components; Bound2 takes two
                        // corners rather than a size.
                        PX.RCMain      = new Rect(Left, Top, Width, Height);
-                       Sys.RCMain     = new Bound2(Left, Top, Left + Width, Top + Height);
+                       Flux.API.Sys.RCMain     = new Flux.API.Bound2(Left, Top, Left + Width, Top + Height);
                     };
    }
 
@@ -184,7 +183,7 @@ partial class MainWindow : IVElement // MainWin
 
       if(!Lic.Valid)
       {
-         MsgBox.Display(MsgBox.EStyle.Info, XLator.XL(446, "Licensing error"), XLator.XL(451, "No valid license found for Fennoza on this machine."));
+         MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(446, "Licensing error"), XLator.XL(451, "No valid license found for Fennoza on this machine."));
          Environment.Exit(-1);
       }
 
@@ -219,7 +218,7 @@ partial class MainWindow : IVElement // MainWin
 
       FX.Init(this);
       Ready = true;
-      Dradetor.Net.DBEvents.Watch(Dradetor.Net.EventID.ProjectorConfigChange);
+      Dradetor.Net.DBEvents.Watch(Dradetor.Net.EventID.ConfigChanged);
    }
 
    /// <summary>
@@ -369,7 +368,7 @@ partial class MainWindow : IVElement // MainWin
       var v2 = $"{v1}\n\n{msg}";
       if (Lic.Demo)
          v2 += "\n\n" + XLator.XL(37, "DEMO MODE");
-      MsgBox.Display(MsgBox.EStyle.Info, XLator.XL(36, @"About Fennoza [{0}]", BA.FennozaBuild), v2);
+      MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(36, @"About Fennoza [{0}]", BA.FennozaBuild), v2);
    }
 
    [CmdSink("cmd:" + nameof(ECmd.HelpCheckForUpdate))]
@@ -411,7 +410,7 @@ partial class MainWindow : IVElement // MainWin
          if(!exec)
             return true;
 
-         MCAM.Exec().Activate();
+         MCAM.Exec("").Activate();
       }
       else
       {
@@ -421,7 +420,7 @@ partial class MainWindow : IVElement // MainWin
          if(!exec)
             return true;
 
-         FX.Exec().Activate();
+         FX.Exec("").Activate();
       }
 
       return true;
@@ -445,7 +444,7 @@ partial class MainWindow : IVElement // MainWin
    [CmdSink("cmd:ReplaceMaterials")]
    bool ReplaceMaterials(bool exec)
    {
-      if(!Vault.CheckPermissions(EPermit.FactorySettings))
+      if(!Vault.CheckPermissions(EPermit.DradetorSettings))
          return false;
 
       // Replacing materials or reusing a configuration is only offered while the part library is
@@ -463,13 +462,13 @@ partial class MainWindow : IVElement // MainWin
       if(!fd.Run(this))
          return false;
 
-      return MtlXfer.ReplaceMaterials(fd.FileName);
+      return MtlXfer.ImportSheets(fd.FileName);
    }
 
    [CmdSink("cmd:ReuseMetaCAMConfig")]
    bool ReuseMetaCAMConfig(bool exec)
    {
-      if(!Vault.CheckPermissions(EPermit.FactorySettings))
+      if(!Vault.CheckPermissions(EPermit.DradetorSettings))
          return false;
 
       if(!DB.PartLibraryEmpty)
@@ -536,7 +535,7 @@ partial class MainWindow : IVElement // MainWin
             Focus();
             if (n == -1)
                break; // continue
-            PX.SetLanguage(langs[n].Item2);
+            PX.SetLanguage(langs[n].Item2, true);
             break;  
          }
 
@@ -620,7 +619,7 @@ partial class MainWindow : IVElement // MainWin
    void OpenParts(ECmd mode)
    {
       var mo = mode == ECmd.None ? Mode : mode;
-      var list = UI.SelectFiles(mo, true);
+      var list = UI.SelectFiles((ESelectFile)mo, true);
       if (list.IsBlank())
          return;
 
@@ -634,7 +633,7 @@ partial class MainWindow : IVElement // MainWin
 
    void LoadFiles(IList<string> files, ECmd cmd)
    {
-		Vault.AssertPermissions(EPermit.PartEdit);
+		Vault.AssertPermissions(EPermit.EditParts);
       try
       {
          var nj = cmd == ECmd.Orders  ? ENewJob.NewOrder
@@ -654,7 +653,7 @@ partial class MainWindow : IVElement // MainWin
                 SetProgress(cm);
                 var added = DB.AddParts(files, PX.Settings.Import, cm, nj).Item1;
 				if(added > 0)
-				   BA.Out(EOut.All, XLator.XL(560, @"{0} new/updated items", added));
+				   BA.Out(EOut.Info, XLator.XL(560, @"{0} new/updated items", added));
 			}
 		}
 		catch (DradetorException e)

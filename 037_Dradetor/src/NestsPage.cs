@@ -47,9 +47,9 @@ internal class NestsPage : DockPanel
 		((Layouts)assy.Lyts).Watch(this);
 
 		var header = new Border().SetPadding(1);
-		header.Child = Markdown.Render($"*{_S.Nestings}* ` {count}`", Theme.EFont.Header2);
-		Add(header, Dock.Top);
-		Add(LytList, Dock.Top);
+		header.Child = Markdown.Render($"*{_S.Nestings}* ` {count}`", Theme.EFont.Heading);
+		this.Add(header, Dock.Top);
+		this.Add(LytList, Dock.Top);
 
 		LytList.SelectionChanged += OnLytSelected;
 

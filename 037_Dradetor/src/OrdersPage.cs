@@ -54,7 +54,7 @@ internal class OrdersPage : ItemsPanel
         if(SearchField.Name == "StateID")
         {
             P table = AuType.Get(mAType).Table.Profile;
-            List<S> states = table == Joblist.Profile ? GetOrdersPagePartStates() : GetStates(table);
+            List<S> states = table == P.JobItem ? GetOrdersPagePartStates() : GetStates(table);
             // Choices already switched on stay included even when their state is not valid for the
             // table.
             choices.ForEach(x => x.Included = x.IsOn || states.Contains((S)x.Obj));
@@ -104,9 +104,9 @@ internal class OrdersPage : ItemsPanel
         {
             mLoadPending = true;
             var builder = new QueryBuilder<JobItem>();
-            builder.Join(AuType.Get(Qry.UsedInJobsTbl).Table, AuColumn.Get("JobItems.PartID"));
-            builder.Join(AuType.Get(Dwgblob.Profile).Table, AuColumn.Get("JobItems.PartID"));
-            builder.Join(AuType.Get(Jobs.Profile).Table, AuColumn.Get("JobItems.JobID"));
+            builder.Join(AuType.Get(P.Part).Table, AuColumn.Get("JobItems.PartID"));
+            builder.Join(AuType.Get(P.Document).Table, AuColumn.Get("JobItems.PartID"));
+            builder.Join(AuType.Get(P.Job).Table, AuColumn.Get("JobItems.JobID"));
             // Only items with quantity still outstanding are listed; fully produced items drop
             // out.
             builder.AppendWhere("JobItems.Qty > JobItems.QtyDone");

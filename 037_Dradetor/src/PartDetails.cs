@@ -1,7 +1,8 @@
 using Dradetor.Controls;
 using PX = Dradetor.PX;
-using FBrush = Dradetor.Forms.FBrush;
+using FBrush = Dradetor.FBrush;
 using C = Dradetor.ECmd;
+using EToolError = Dradetor.E;
 
 namespace Dradetor;
 
@@ -112,7 +113,7 @@ internal class PartDetails : ItemDetails
         void ShowThumbnail()
         {
             // Only checked-in parts have a stored thumbnail; other parts are drawn live.
-            if (mPart.StateID == EDocState.CheckedIn)
+            if (mPart.StateID == (S)EDocState.CheckedIn)
             {
                 byte[] bytes = DB.GetThumbnail(mPart);
                 if (bytes.IsNull())
@@ -205,7 +206,7 @@ internal class PartDetails : ItemDetails
             mKVP.Add(Str.Grain, mPart.Grain.XL());
         if (!mPart.DwgMaterial.IsBlank())
             mKVP.Add(Str.DwgMaterial, mPart.DwgMaterial);
-        mKVP.Add(Str.Feasible, UI.GetConverter(ESemantics.Bool).Convert(mPart.Feasible));
+        mKVP.Add(Str.Feasible, UI.GetConverter(ESemantics.YesNo).Convert(mPart.Feasible));
         if (mPart.LegacyPart)
             mKVP.Add(Str.Derived, (mPart.LegacyPart ? Str.DerivedTrue : Str.Derived0).XL());
         if (mPart.CanTwinline)
@@ -239,7 +240,7 @@ internal class PartDetails : ItemDetails
             mKVP.Add(Str.FormCount, fc);
         }
 
-        mKVP.Add(Str.Weight, mPart.Weight.ToWtUnitS(prec));
+        mKVP.Add(Str.Weight, ((double)mPart.Weight).ToWtUnitS(prec));
 
         if (!mPart.MiscFields.IsBlank())
         {
@@ -291,11 +292,11 @@ internal class PartDetails : ItemDetails
                         mKVP.Add(Str.ProgID, t.ProgNo);
                     // Bend toolings are assumed to be BendTooling; the continue skips the cutting
                     // fields.
-                    if (gTech is ETech.Break or ETech.BreakPress)
+                    if (gTech is ETech.Fold or ETech.Bend)
                     {
                         BendTooling bt = t as BendTooling;
                         mKVP.Add(Str.Bends, bt.Ops);
-                        if (gTech == ETech.BreakPress)
+                        if (gTech == ETech.Bend)
                             mKVP.Add(Str.Setups, bt.Setups);
                         if (bt.Size2D != null)
                             mKVP.Add(Str.Size2D, bt.Size2D?.ToUnitS(prec));
@@ -311,7 +312,7 @@ internal class PartDetails : ItemDetails
                             if (!ct.Turret.IsBlank())
                                 mKVP.Add(EGTag.Turret, ct.Turret);
                         }
-                        if (gTech.HasFlag(ETech.LaserCut))
+                        if (gTech.HasFlag(ETech.Laser))
                         {
                             // Cut length is formatted with precision -1 instead of the UI
                             // precision.
@@ -436,7 +437,7 @@ internal class PartDetails : ItemDetails
 
         sMachine = mac;
 
-        if (ev == RoutingUI.EEvent.Activated)
+        if (ev == RoutingUI.EEvent.StnDoubleClicked)
         {
             switch (Mode)
             {
@@ -450,7 +451,7 @@ internal class PartDetails : ItemDetails
             return true;
         }
 
-        if(ev == RoutingUI.EEvent.Selected && SimPart != null)
+        if(ev == RoutingUI.EEvent.StnClicked && SimPart != null)
         {
             Hub.SetSelection(SimPart.Toolings.FirstOrDefault(x => x.Machine == mac));
             return true;

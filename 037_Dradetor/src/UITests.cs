@@ -1,12 +1,13 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Dradetor.Nesting;
 
 namespace Dradetor {
 	internal static class UITests {
 		public static void RunTableDemo() {
 			var win = new System.Windows.Window { Title = "Table Demo", SizeToContent = System.Windows.SizeToContent.WidthAndHeight };
-			win.Content = new PXTable(new TableData { AutoResizeColumn = false }) { Width = 400, Height = 500 }.SetMargin(5);
+			win.Content = new PXTable(new TableData()) { Width = 400, Height = 500 }.SetMargin(5);
 
 			win.ShowDialog();
 		}
@@ -43,6 +44,7 @@ namespace Dradetor {
 					return new User(id, login, BA.Random(1, 100), BA.Random() % 2 == 0 ? "F" : "M", login.ToLower() + "@firm.com");
 				}).ToList();
 				CanPickRows = false;
+				AutoResizeColumn = false;
 			}
 
 			/// <summary>Must return the number of columns in this table.</summary>
@@ -52,7 +54,7 @@ namespace Dradetor {
 
 			public override IList Groups => mGroups;
 			public override object GetData(object row, int col) => PX.GetField(row, mColumns[col]);
-			public override (St, E) GetStatus(object row, int col) => (St.Disable, E.None);
+			public override (St, E) GetStatus(object row, int col) => (St.NA, E.None);
 			/// <summary>
 			/// ID and Gender are read-only. Age and Email can be edited.
 			/// </summary>
@@ -91,7 +93,7 @@ namespace Dradetor {
 					StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
 					StrokeEndLineCap = System.Windows.Media.PenLineCap.Round
 				};
-				canv2.Add(poly2);
+				canv2.Children.Add(poly2);
 				// Z-index 1 keeps the packer outline drawn above the rectangles added later.
 				System.Windows.Controls.Panel.SetZIndex(poly2, 1);
 
@@ -101,7 +103,7 @@ namespace Dradetor {
 					StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
 					StrokeEndLineCap = System.Windows.Media.PenLineCap.Round
 				};
-				canv.Add(poly);
+				canv.Children.Add(poly);
 				System.Windows.Controls.Panel.SetZIndex(poly, 1);
 
 				while (true) {

@@ -55,7 +55,7 @@ namespace Dradetor
         {
             if (!(mLicValid = Lic.Valid))
             {
-                MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(Str.Warning), XLator.XL(Str.InvalidLicense), null);
+                MsgBox.Display(MsgBox.EStyle.OK, XLator.XL(Str.Warning), XLator.XL(Str.LicenseError), null);
                 return;
             }
         }

@@ -1,3 +1,4 @@
+using System;
 using Dradetor;
 using Xunit;
 
@@ -6,11 +7,21 @@ namespace Dradetor.Tests
     /// <summary>
     /// MetaCAM's side of the add-in: it creates PXShim and calls it. Init (without a licence it shows a
     /// warning box), SetMainWindow and RunDialog (windows) and Shutdown (ends the process) need MetaCAM's
-    /// window on Windows; the calls below run without one.
+    /// window on Windows; the calls below run without one. PXShim starts the Fennoza libraries
+    /// (Dradetor.API.Lib.Init) with their WPF UI library, which Mono lacks: there they are skipped.
     /// </summary>
     public class PXShimTests
     {
-        [Fact]
+        class WindowsFactAttribute : FactAttribute
+        {
+            public WindowsFactAttribute()
+            {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    Skip = "PXShim loads WPF (PresentationCore), which Mono does not have";
+            }
+        }
+
+        [WindowsFact]
         public void DocumentCalls_WithoutValidLicence_AreRefused()
         {
             var shim = new PXShim();   // Init has not accepted a licence
@@ -22,7 +33,7 @@ namespace Dradetor.Tests
             Assert.Equal(0, mode);
         }
 
-        [Fact]
+        [WindowsFact]
         public void GetN_GetS_AnswerErrorAndStateNames()
         {
             var shim = new PXShim();

@@ -13,9 +13,29 @@ namespace Dradetor.Nesting
 
         public static NRectPacker Create(int width, int height) => new NRectPacker(width, height);
 
+        /// <summary>A packer that takes the first free area a rectangle fits in, not the tightest.</summary>
+        public static NRectPacker CreateFastPacker(int width, int height) => new NRectPacker(width, height) { mFirstFit = true };
+
+        bool mFirstFit;
+
         /// <summary>Places a w by h rectangle; false when no free area holds it.</summary>
-        public bool TryPack(int w, int h)
+        public bool TryPack(int w, int h) => TryPack(w, h, out _, out _);
+
+        /// <summary>Places a w by h rectangle and gives its corner; false when no free area holds it.</summary>
+        public bool TryPack(int w, int h, ref System.Windows.Point at)
         {
+            if (!TryPack(w, h, out int x, out int y))
+                return false;
+            at = new System.Windows.Point(x, y);
+            return true;
+        }
+
+        /// <summary>The outlines of the free areas, each closed, one after the other.</summary>
+        public List<(int X, int Y)> GetPts() => mFree.SelectMany(f => new[] { (f.X, f.Y), (f.X + f.W, f.Y), (f.X + f.W, f.Y + f.H), (f.X, f.Y + f.H), (f.X, f.Y) }).ToList();
+
+        bool TryPack(int w, int h, out int x, out int y)
+        {
+            x = y = 0;
             if (w <= 0 || h <= 0)
                 return false;
             int best = -1, bestFit = int.MaxValue;
@@ -26,11 +46,14 @@ namespace Dradetor.Nesting
                 {
                     bestFit = Math.Min(f.W - w, f.H - h);
                     best = i;
+                    if (mFirstFit)
+                        break;
                 }
             }
             if (best < 0)
                 return false;
             var r = mFree[best];
+            (x, y) = (r.X, r.Y);
             mFree.RemoveAt(best);
             // The cut runs along the shorter leftover, so the larger leftover stays whole.
             if (r.W - w < r.H - h)

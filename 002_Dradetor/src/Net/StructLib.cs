@@ -397,6 +397,9 @@ namespace Dradetor.Net
         [EnumMember] File = 100,
         [EnumMember] Refreshed,
         [EnumMember] FolderConfigChanged,
+        // Events of the production clients (bend and cut program lists).
+        [EnumMember] ToBendSetups = 200, [EnumMember] UpdateWorkState, [EnumMember] UpdateQtyComplete,
+        [EnumMember] DownloadParts, [EnumMember] UpdateDocumentState,
     }
 
     /// <summary>

@@ -21,24 +21,23 @@ class AgentMonitor : PXWindow
   static AgentMonitor It;
   DispatcherTimer mTimer = new() { Interval = TimeSpan.FromSeconds(5) };
   List<Graph> mGraphs = new();
-  readonly string[] sTasks = [ XLator.XL(Str.All), XLator.XL(Dradetor.Net.EWork.Load), XLator.XL(Dradetor.Net.EWork.Export),
-    XLator.XL(Dradetor.Net.EWork.Script), XLator.XL(Dradetor.Net.EWork.Other) ];
+  readonly string[] sTasks = [ XLator.XL(Str.All), XLator.XL(Dradetor.Net.EWork.Import), XLator.XL(Dradetor.Net.EWork.Bend),
+    XLator.XL(Dradetor.Net.EWork.Cut), XLator.XL(Dradetor.Net.EWork.Nest) ];
   static int mnFilter = 0;
   static int mDuration = 5;
 
   static readonly Pen Dark = Brushes.Gray.ToPen(0.7), Light = Brushes.DarkGray.ToPen(0.5), Stroke = Brushes.Blue.ToPen(1);
   static readonly Dictionary<Dradetor.Net.EWork, Brush> Colors = new() {
-    [Dradetor.Net.EWork.Load] = Brushes.Gray,
-    [Dradetor.Net.EWork.Export] = Brushes.DarkGoldenrod,
-    [Dradetor.Net.EWork.Script] = Brushes.Yellow, [Dradetor.Net.EWork.Other] = Brushes.Orchid
+    [Dradetor.Net.EWork.Import] = Brushes.Gray,
+    [Dradetor.Net.EWork.Bend] = Brushes.DarkGoldenrod,
+    [Dradetor.Net.EWork.Cut] = Brushes.Yellow, [Dradetor.Net.EWork.Nest] = Brushes.Orchid
   };
  
   public AgentMonitor()
   {
     It = this;
-    // XOR flips these two flags from the defaults, so closing really closes and Run must create a
-    // new instance.
-    Init(null, Flags ^ EFlag.AskDontAsk ^ EFlag.CloseDontHide);
+    // With the plain window flags closing really closes, so Run must create a new instance.
+    Init(null, WinFlags);
     MinWidth = 300; MinHeight = 100;
 
     var prog = mProgress = new TaskQ().SetMargin(5, 10);
@@ -332,7 +331,7 @@ class AgentMonitor : PXWindow
 
       var proc = DataUtil.ToBags(DB.Query("SELECT StateID, Count(*) AS Cnt FROM Works WHERE StateID IN ({0},{1}) AND EXISTS " +
         "(SELECT TOP 1 JobID FROM JobItems WHERE Works.JobItem=JobItems.ID) GROUP BY StateID ORDER BY StateID DESC",
-        S.Loaded, S.ExportReady));
+        S.Ready, S.Queued));
 
       var lst = DataUtil.ToBags(DB.Query("SELECT StateID, Count(*) AS Cnt FROM Documents WHERE StateID IN ({0}) AND " +
             "TSModified>{1} GROUP BY StateID ORDER BY StateID DESC", Qs, last));
@@ -364,10 +363,10 @@ class AgentMonitor : PXWindow
     Brush GetBrush(S s)
     {
       if (s.IsWorking()) return Working;
-      // Queue states are mapped to work kinds by offset from 1001; Loaded is forced to Other, and
+      // Queue states are mapped to work kinds by offset from 1001; Ready is forced to Nest, and
       // unmapped kinds fall back to gray.
       var w = (Dradetor.Net.EWork)((short)s - 1001);
-      if (s == S.Loaded) w = Dradetor.Net.EWork.Other;
+      if (s == S.Ready) w = Dradetor.Net.EWork.Nest;
       return Colors.GetValueOrDefault(w) ?? Brushes.Gray;
     }
     protected override void OnRender(DrawingContext dc)
@@ -418,7 +417,7 @@ class AgentMonitor : PXWindow
       else
       {
         var g = new Grid();
-        g.AddCells(3);
+        g.AddCells(3, 0);
         int sum = 0;
         Data.ForEach(x =>
         {
