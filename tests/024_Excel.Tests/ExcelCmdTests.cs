@@ -113,20 +113,16 @@ namespace Excel.Cmd.Tests {
 		[Fact]
 		public void PreImportStopsWhereTheDradetorLibraryStarts() {
 			// Every PreImport first starts the Dradetor API (Lib.Init): it loads the Dradetor metadata from the data
-			// store beside the tool (without it the tool ends there, exit -1), then starts the WPF UI, which Mono
-			// cannot load (the tool reports the failure, exit 4). Either way no output is written.
+			// store beside the tool, then starts the WPF UI, which Mono cannot load: the tool reports the failure
+			// (exit 4) and writes nothing.
 			var dir = NewDir();
 			var src = Path.Combine(dir, "order.csv");
 			File.WriteAllText(src, "Part,Count,Metal,Thk\nA1,5,Steel,2\n");
 			var outCsv = Path.Combine(dir, "out.csv");
 			var (code, output) = Run("PreImport", src, outCsv, "false", "true");
-			if (File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dradetor.wad"))) {
-				Assert.Contains("PresentationCore", output);
-				Assert.Equal(4, code);
-			} else {
-				Assert.Contains("Unable to load Dradetor metadata.", output);
-				Assert.Equal(255, code);
-			}
+			Assert.DoesNotContain("Unable to load Dradetor metadata.", output);
+			Assert.Contains("PresentationCore", output);
+			Assert.Equal(4, code);
 			Assert.False(File.Exists(outCsv));
 		}
 
