@@ -114,7 +114,7 @@ namespace Dradetor.Net
                 }
 
                 string dbDir = Info.Location;
-                if (dbDir.StartsWithIC(Path.GetDirectoryName(Environment.SystemDirectory)))
+                if (!Environment.SystemDirectory.IsBlank() && dbDir.StartsWithIC(Path.GetDirectoryName(Environment.SystemDirectory)))
                 {
                     Except.PX("Invalid data folder '" + dbDir + "'");
                     return;
