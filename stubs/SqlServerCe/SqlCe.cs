@@ -1,7 +1,8 @@
 // Stands in for SQL Server Compact 4 (System.Data.SqlServerCe), which only runs on Windows.
 // The database file named by "Data Source=" is kept by SQLite (Microsoft.Data.Sqlite); statements
 // are passed on after the few SQL Server forms SQLite reads differently are rewritten
-// (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, GETDATE(), ISNULL, LEN, N'..').
+// (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, GETDATE(), ISNULL, LEN, N'..'). Read values
+// come back in the CLR type of the column's declared SQL type, as SQL Server Compact gives them.
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
@@ -265,7 +266,7 @@ namespace System.Data.SqlServerCe
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
             Prepare(out _);
-            try { return mCmd.ExecuteReader(behavior & ~CommandBehavior.SingleRow); }
+            try { return new SqlCeDataReader(mCmd.ExecuteReader(behavior & ~CommandBehavior.SingleRow)); }
             catch (Exception ex) { throw SqlCeException.From(ex); }
         }
 
@@ -273,6 +274,94 @@ namespace System.Data.SqlServerCe
         {
             if (disposing)
                 mCmd.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+
+    /// <summary>
+    /// Rows of a query. SQLite keeps every integer as a 64-bit value and dates and GUIDs as text;
+    /// values are handed out in the type of the column's declared SQL type (int, smallint, bit,
+    /// datetime, uniqueidentifier, ...), as SQL Server Compact returns them.
+    /// </summary>
+    public sealed class SqlCeDataReader : DbDataReader
+    {
+        private readonly SqliteDataReader mR;
+        internal SqlCeDataReader(SqliteDataReader r) { mR = r; }
+
+        static Type TypeOf(string declared)
+        {
+            var t = (declared ?? "").ToLowerInvariant();
+            int paren = t.IndexOf('(');
+            if (paren >= 0) t = t.Substring(0, paren);
+            switch (t.Trim())
+            {
+                case "int": case "integer": return typeof(int);
+                case "smallint": return typeof(short);
+                case "tinyint": return typeof(byte);
+                case "bigint": return typeof(long);
+                case "bit": return typeof(bool);
+                case "real": return typeof(float);
+                case "float": return typeof(double);
+                case "numeric": case "decimal": case "money": return typeof(decimal);
+                case "datetime": return typeof(DateTime);
+                case "uniqueidentifier": return typeof(Guid);
+                default: return null;
+            }
+        }
+
+        public override Type GetFieldType(int i) => TypeOf(mR.GetDataTypeName(i)) ?? mR.GetFieldType(i);
+
+        public override object GetValue(int i)
+        {
+            var v = mR.GetValue(i);
+            var t = TypeOf(mR.GetDataTypeName(i));
+            if (v is DBNull || t == null || t.IsInstanceOfType(v)) return v;
+            if (t == typeof(Guid)) return v is byte[] b ? new Guid(b) : new Guid(v.ToString());
+            if (t == typeof(DateTime) && v is string d) return DateTime.Parse(d, CultureInfo.InvariantCulture);
+            return Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
+        }
+
+        public override int GetValues(object[] values)
+        {
+            int n = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < n; i++) values[i] = GetValue(i);
+            return n;
+        }
+
+        public override object this[int i] => GetValue(i);
+        public override object this[string name] => GetValue(GetOrdinal(name));
+        public override bool GetBoolean(int i) => Convert.ToBoolean(GetValue(i));
+        public override byte GetByte(int i) => Convert.ToByte(GetValue(i));
+        public override short GetInt16(int i) => Convert.ToInt16(GetValue(i));
+        public override int GetInt32(int i) => Convert.ToInt32(GetValue(i));
+        public override long GetInt64(int i) => Convert.ToInt64(GetValue(i));
+        public override float GetFloat(int i) => Convert.ToSingle(GetValue(i));
+        public override double GetDouble(int i) => Convert.ToDouble(GetValue(i));
+        public override decimal GetDecimal(int i) => Convert.ToDecimal(GetValue(i));
+        public override DateTime GetDateTime(int i) => (DateTime)GetValue(i);
+        public override Guid GetGuid(int i) => (Guid)GetValue(i);
+        public override string GetString(int i) => mR.GetString(i);
+        public override char GetChar(int i) => mR.GetChar(i);
+        public override long GetBytes(int i, long o, byte[] buf, int bo, int len) => mR.GetBytes(i, o, buf, bo, len);
+        public override long GetChars(int i, long o, char[] buf, int bo, int len) => mR.GetChars(i, o, buf, bo, len);
+        public override string GetDataTypeName(int i) => mR.GetDataTypeName(i);
+        public override string GetName(int i) => mR.GetName(i);
+        public override int GetOrdinal(string name) => mR.GetOrdinal(name);
+        public override bool IsDBNull(int i) => mR.IsDBNull(i);
+        public override DataTable GetSchemaTable() => mR.GetSchemaTable();
+        public override Collections.IEnumerator GetEnumerator() => new DbEnumerator(this);
+        public override int Depth => mR.Depth;
+        public override int FieldCount => mR.FieldCount;
+        public override bool HasRows => mR.HasRows;
+        public override bool IsClosed => mR.IsClosed;
+        public override int RecordsAffected => mR.RecordsAffected;
+        public override bool NextResult() => mR.NextResult();
+        public override bool Read() => mR.Read();
+        public override void Close() => mR.Close();
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) mR.Dispose();
             base.Dispose(disposing);
         }
     }

@@ -93,11 +93,30 @@ namespace Dradetor.Server.Tests
 		}
 
 		[Fact]
-		public void Console_MkAdminUnknownLogin()
+		public void Console_MkAdmin()
 		{
-			Svc().Exec(new QueryData("CREATE TABLE Users (ID integer, Login nvarchar(32), Roles bigint)"));
+			var svc = Svc();
+			svc.Exec(new QueryData("CREATE TABLE Users (ID integer, Login nvarchar(32), Roles bigint)"));
+			svc.Exec(new QueryData("INSERT INTO Users (ID, Login, Roles) VALUES (7, 'jo', 0)"));
 			var e = Assert.ThrowsAny<Exception>(() => Net.Server.MakeAdmin("nobody"));
 			Assert.Equal("'nobody' is not a valid Fennoza user", e.Message);
+			Assert.True(Net.Server.MakeAdmin("jo"));
+			var t = svc.Query(new QueryMsg(new QueryData("SELECT Roles FROM Users WHERE ID=7"))).Deserialize();
+			Assert.Equal((long)ERole.SiteAdmin, Convert.ToInt64(t.Rows[0][0]));
+		}
+
+		[Fact]
+		public void Service_DocumentStore()
+		{
+			var svc = Svc();
+			svc.Exec(new QueryData("CREATE TABLE Contents (ID integer not null primary key identity, DocID integer, Url nvarchar(64), " +
+				"Revision smallint, Version smallint, UserID integer, TStamp integer, Bytes integer, RV bigint, UID uniqueidentifier)"));
+			svc.Exec(new QueryData("CREATE TABLE ContentHashes (ID integer, Hash nvarchar(64))"));
+			svc.Exec(new QueryData("CREATE TABLE Blobs (ID integer, Data image)"));
+			var data = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("bend 90; ", 50)));
+			((Internal.IVFSCallback)svc).SetContent((Id)5, 1, "_.pdg", data.Length, "h1", data);
+			Assert.Equal(data, ((Internal.IVFSCallback)svc).GetContent((Id)5, 1, "_.pdg"));
+			Assert.Null(((Internal.IVFSCallback)svc).GetContent((Id)5, 2, "_.pdg"));
 		}
 
 		[Fact]
