@@ -23,6 +23,9 @@ namespace Dradetor
 		/// </summary>
 		public static object GetActiveObject(string progId)
 		{
+			// An instance running in this process (no COM there) is found first.
+			if (AppDomain.CurrentDomain.GetData(progId) is { } inproc)
+				return inproc;
 			CLSIDFromProgID(progId, out Guid clsid);
 			GetActiveObject(ref clsid, IntPtr.Zero, out object retval);
 			return retval;
