@@ -208,6 +208,16 @@ public class DocVM<T> : DocVM, IEquatable<DocVM<T>>
 
 #endregion
 #region Methods
+
+   /// <summary>Renames the document and saves it; a name in use fails in the save (duplicate item).</summary>
+   public void SetName(string name)
+   {
+      if (name == Item.Name || !Trigger.Rename.CanApply(Item, this)) return;
+      var old = Item.Name;
+      Item.Name = name;
+      try { DB.Save(Item); }
+      catch { Item.Name = old; throw; }
+   }
     
    public override void Refresh( bool silent )
    {

@@ -23,16 +23,6 @@ namespace Dradetor;
         bool mHighlighted;
         IFlatDrawing mDwg;
 
-        /// <summary>Renames the part and saves it; a name in use fails in the save (duplicate item).</summary>
-        public void SetName(string name)
-        {
-            if (name == Item.Name || !T.Rename.CanApply(Item, this)) return;
-            var old = Item.Name;
-            Item.Name = name;
-            try { DB.Save(Item); }
-            catch { Item.Name = old; throw; }
-        }
-
         //======================================================================
         List<ToolingVM> mToolings;
         public IList<Machine> SelectedMachines;

@@ -33,17 +33,5 @@ namespace Dradetor
 			copy.FilterBy.AddRange(set.FilterBy.Select(x => x.Clone()));
 			return copy;
 		}
-
-		/// <summary>Renames the layout and saves it; a name in use fails in the save (duplicate item).</summary>
-		public static void SetName(this LytVM vm, string name)
-		{
-			var lyt = vm.Item;
-			if (name == lyt.Name || !T.Rename.CanApply(lyt, vm))
-				return;
-			var old = lyt.Name;
-			lyt.Name = name;
-			try { DB.Save(lyt); }
-			catch { lyt.Name = old; throw; }
-		}
 	}
 }
