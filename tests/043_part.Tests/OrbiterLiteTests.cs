@@ -370,6 +370,7 @@ namespace OrbiterLite.Tests
             psi.EnvironmentVariables["x-orbiter-debug"] = "1";
             psi.EnvironmentVariables["x-orbiter-testing-server"] = _server.Url;
             psi.EnvironmentVariables["TERM"] = "xterm";
+            psi.EnvironmentVariables["SHELL"] = "/bin/bash"; // script runs the command in $SHELL; dash drops dashed variable names
             var output = new StringBuilder();
             var process = Process.Start(psi);
             var reader = new Thread(() =>
