@@ -93,9 +93,8 @@ namespace Valdano.Installation.UpdateChecker
                         continue;
                     }
 
-                    if (inventory.Any(i => i.IsSamePackage(item)))
-                        continue;
-                    inventoryService.Add(new TcInventoryItem(item, TeInventoryItemStatus.UpdateAvailable));
+                    if (!inventory.Any(i => i.IsSamePackage(item)))
+                        inventoryService.Add(new TcInventoryItem(item, TeInventoryItemStatus.UpdateAvailable));
 
                     var installed = inventoryService.GetInstalledVersion(item.Id);
                     if (installed != null && installed.SemanticVersion < item.SemanticVersion)

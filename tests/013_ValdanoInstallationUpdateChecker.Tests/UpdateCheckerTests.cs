@@ -36,51 +36,69 @@ public class UpdateCheckerTests : IDisposable
 
 	private string Target => Path.Combine(root, "target");
 
-	/// <summary>A package folder in the folder given, installing app.txt with the version as its text.</summary>
-	private string Package(string folder, string version)
+	/// <summary>
+	/// A package folder (or, zipped, a .tciz) in the folder given, installing &lt;id&gt;.txt with the version as its
+	/// text and requiring the packages given (Package, Version).
+	/// </summary>
+	private string Package(string folder, string id, string version, bool zipped = false, params (string package, string spec)[] requires)
 	{
-		var path = Path.Combine(root, folder, "App-" + version);
+		var path = Path.Combine(root, folder, id + "-" + version);
 		Directory.CreateDirectory(path);
-		File.WriteAllText(Path.Combine(path, "app.txt"), version);
+		File.WriteAllText(Path.Combine(path, id + ".txt"), version);
 		new XElement("Component",
-			new XElement("Summary", new XElement("Id", "App"), new XElement("Version", version), new XElement("DisplayName", "App")),
+			new XElement("Summary", new XElement("Id", id), new XElement("Version", version), new XElement("DisplayName", id),
+				new XElement("Dependencies", requires.Select(r => new XElement("Dependency",
+					new XAttribute("Kind", "Requires"), new XAttribute("Package", r.package), new XAttribute("Version", r.spec))))),
 			new XElement("Directories", new XElement("Directory", new XAttribute("Name", Target),
-				new XElement("File", new XAttribute("Name", "app.txt"), new XAttribute("Source", "app.txt")))),
+				new XElement("File", new XAttribute("Name", id + ".txt"), new XAttribute("Source", id + ".txt")))),
 			new XElement("Execute", new XElement("InstallFiles"))).Save(Path.Combine(path, "component.tcix"));
-		return path;
+		if (!zipped)
+			return path;
+		System.IO.Compression.ZipFile.CreateFromDirectory(path, path + ".tciz");
+		Directory.Delete(path, true);
+		return path + ".tciz";
 	}
 
-	private void InstallVersion1()
+	private void Install(string id, string version)
 	{
-		var item = container.Get<TiInventoryService>().GetMetadata(container.Get<TiPackageFactory>().OpenPackage(Package("installed", "1.0.0")));
+		var item = container.Get<TiInventoryService>().GetMetadata(container.Get<TiPackageFactory>().OpenPackage(Package("installed", id, version)));
 		Assert.Equal(TeExitCode.Success, container.Get<TiMultiPackageInstaller4>().Execute(
 			new[] { new TcInventoryPlanItem(TeInventoryAction.Install, item) }, TeDependencyHandling.AutoResolve, false));
 	}
 
 	[Fact]
-	public void NewerVersionInASourceIsPlannedAndInstalled()
+	public void FoundUpdatesArePlannedAndStillInstalledAtALaterCheck()
 	{
-		InstallVersion1();
-		Package("updates", "1.2.0");
-		Package("updates", "1.1.0");
-		var checker = container.Create<TcUpdateChecker>();
-		var options = checker.GetOptions(new[] { "--source", Path.Combine(root, "updates") });
+		Install("Gear", "1.0.0");
+		Install("Press", "1.0.0");
+		Package("updates", "Gear", "1.5.0");
+		Package("updates", "Gear", "2.0.0", true);
+		Package("updates", "Press", "1.3.0", false, ("Gear", ">=2.0"));
+		var source = Path.Combine(root, "updates");
 
-		Assert.True(checker.CheckUpdateSources(checker.CollectUpdateSources(options)));
-		var plan = checker.GetInstallationPlan().ToList();
-		Assert.Equal("Install App 1.2.0", string.Join("; ", plan.Select(p => p.ToString())));
-		Assert.Equal("1.0.0", checker.GetInstalledVersion(plan[0].Item).ToString());
+		// The first check offers the updates; the user closes without updating.
+		var first = container.Create<TcUpdateChecker>();
+		Assert.True(first.CheckUpdateSources(first.CollectUpdateSources(first.GetOptions(new[] { "--source", source }))));
+		var plan = first.GetInstallationPlan().ToList();
+		Assert.Equal("Install Gear 2.0.0; Install Press 1.3.0", string.Join("; ", plan.Select(p => p.ToString())));
+		Assert.Equal("1.0.0", first.GetInstalledVersion(plan[0].Item).ToString());
 
-		Assert.True(checker.DoUpdate() == TeUpdateState.Successful, File.ReadAllText(Path.Combine(root, "update.log")));
-		Assert.Equal("1.2.0", File.ReadAllText(Path.Combine(Target, "app.txt")));
-		Assert.Equal("1.2.0", checker.GetInstalledVersion(plan[0].Item).ToString());
+		// A later check (--continue starts the update at once) finds the same updates and installs them.
+		var second = container.Create<TcUpdateChecker>();
+		var options = second.GetOptions(new[] { "--source", source, "--continue" });
+		Assert.True(options.ContinueUpdate);
+		Assert.True(second.CheckUpdateSources(second.CollectUpdateSources(options)));
+		Assert.True(second.DoUpdate() == TeUpdateState.Successful, File.ReadAllText(Path.Combine(root, "update.log")));
+		Assert.Equal("2.0.0", File.ReadAllText(Path.Combine(Target, "Gear.txt")));
+		Assert.Equal("1.3.0", File.ReadAllText(Path.Combine(Target, "Press.txt")));
+		Assert.Equal("2.0.0", second.GetInstalledVersion(plan[0].Item).ToString());
 	}
 
 	[Fact]
 	public void NoNewerVersionMeansNoUpdate()
 	{
-		InstallVersion1();
-		Package("updates", "0.9.0");
+		Install("App", "1.0.0");
+		Package("updates", "App", "0.9.0");
 		var checker = container.Create<TcUpdateChecker>();
 
 		Assert.False(checker.CheckUpdateSources(new[] { Path.Combine(root, "updates"), Path.Combine(root, "missing") }));
