@@ -1,10 +1,12 @@
 // Stand-in for WPF's PresentationFramework, for Mono only, which has no WPF. It holds empty shells of the window
 // classes and members that the programs' own classes derive from, keep in fields or name in a method beside their
 // windowless paths (such as PUpdate -Silent), so that Mono can load and compile those paths. No window can be shown
-// with it: Run and Show do nothing, except that Show(text) writes the text to standard error. On Windows the real
-// assembly in the GAC is loaded instead; no project compiles against this one.
+// with it: Run and Show do nothing, except that Show(text) writes the text to standard error; no application runs, so
+// Application.Current is null. On Windows the real assembly in the GAC is loaded instead; no project compiles against
+// this one.
 namespace System.Windows {
 	public class Application {
+		public static Application Current { get; }
 		public ShutdownMode ShutdownMode { get; set; }
 		protected virtual void OnStartup(StartupEventArgs e) { }
 		public int Run() => 0;

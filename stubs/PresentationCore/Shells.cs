@@ -1,0 +1,8 @@
+// Stand-in for WPF's PresentationCore, for Mono only, which has no WPF. It holds empty shells of the event types that
+// the installation's view models and their views' interfaces name (a view's Loaded event), so that Mono can load the
+// view models behind a window that is not shown. Nothing raises the events. On Windows the real assembly in the GAC
+// is loaded instead; no project compiles against this one.
+namespace System.Windows {
+	public class RoutedEventArgs : EventArgs { }
+	public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+}
