@@ -163,6 +163,19 @@ Height=60
 		}
 
 		[Fact]
+		public void Convert_TwoSetupsReadEachBendFromItsOwnSection()
+		{
+			var job = Job(1, "Steel", "P88-R08", Bend(0, 90, 30) + Bend(1, 120, 80));
+			File.WriteAllText(job, File.ReadAllText(job).Replace("Setups=1", "Setups=2"));
+
+			Run(job, Path.Combine(work, "job.bracket.dld"));
+
+			var steps = XDocument.Load(Path.Combine(work, "job.bracket.dld")).Descendants("BendStep").ToList();
+			Assert.All(steps, s => Assert.NotNull(El(s, "ToolConfiguration")));
+			Assert.Equal(new[] { "90", "120" }, steps.Select(s => Val(s, "BendAngle")));
+		}
+
+		[Fact]
 		public void Convert_Missing3DDataIsReported()
 		{
 			File.Delete(Path.Combine(app, "temp3D.dld"));

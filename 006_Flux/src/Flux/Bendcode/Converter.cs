@@ -264,6 +264,7 @@ namespace Flux.Bendcode
 		void AddBendSetup(XElement parent, int nSetup)
 		{
 			var mounts = new List<Mount>();
+			var section = mZALSAZO.Section;
 			var nMounts = mZALSAZO.SetSection("Setup" + nSetup).GetN("Mounts");
 			for (int m = 0; m < nMounts; m++)
 			{
@@ -307,8 +308,8 @@ namespace Flux.Bendcode
 			// punches go on the upper rail.
 			AddToolGroup(toolconf, mounts.Where(a => a.Kind == 3).ToList(), mounts.Where(a => a.Kind == 2).ToList(), false);
 			AddToolGroup(toolconf, mounts.Where(a => a.Kind == 1).ToList(), mounts.Where(a => a.Kind == 0).ToList(), true);
-			// The Header section is restored because callers keep reading from mZALSAZO after this.
-			mZALSAZO.Section = "Header";
+			// The caller's section is restored because callers keep reading from mZALSAZO after this.
+			mZALSAZO.Section = section;
 		}
 
 		void AddYAxisData(XElement bendinfo)
