@@ -83,6 +83,22 @@ namespace CinCodeMerger.Cmd.CF.Tests
 		}
 
 		[Fact]
+		public void CodeSend_TwoSubprogramsInOneProgramAreEachRenumberedOnce()
+		{
+			var dir = TempDir();
+			var nc = Path.Combine(dir, "nc");
+			var ini = WriteJob(dir);
+			File.WriteAllText(Path.Combine(dir, "src", "P1", "P1.nc"), string.Join("\n",
+				"%", "(MATERIAL=CRS-10)", "G89 P CRS-10.lib", ":100", "M98 P1", "M98 P2", "M30", ":1", "M99", ":2", "M99", "%"));
+
+			Assert.Equal(0, Run("CodeSend", "-NCPath=" + nc, "-CreatePkg=true", ini).Item1);
+
+			var pkg = File.ReadAllLines(Path.Combine(nc, "Pkg_1.CNC"));
+			Assert.Equal(new[] { ":100", ":1000", ":1001", ":101", ":1002 (CONTOUR)" }, pkg.Where(l => l.StartsWith(":")));
+			Assert.Equal(new[] { "M98 P1000", "M98 P1001", "M98 P1002" }, pkg.Where(l => l.StartsWith("M98 ")));
+		}
+
+		[Fact]
 		public void DeleteOutputs_RemovesTheProgramsFiles()
 		{
 			var dir = TempDir();

@@ -661,13 +661,16 @@ namespace CinCodeMerger.Cmd.CF
                         {
                             if ((fileContents[i].StartsWith(':') && fileContents[i].Trim() != ":100") | fileContents[i].StartsWith("M98 P"))
                             {
-                                // Walks the subs from last to first so that a longer label is
-                                // replaced before a shorter one it starts with; for example ":12"
+                                // Walks the subs from last to first and stops at the first that
+                                // matches, so a new number is not renumbered again and a longer label
+                                // is replaced before a shorter one it starts with; for example ":12"
                                 // is handled before ":1" when ":1" was found first.
                                 for (int n = subs.Count - 1; n >= 0; --n)
                                 {
                                     var item = subs.Cast<DictionaryEntry>().ElementAt(n);
+                                    var before = fileContents[i];
                                     fileContents[i] = fileContents[i].StartsWith(':') ? fileContents[i].Replace($":{item.Key}", $":{item.Value}") : fileContents[i].Replace($"M98 P{item.Key}", $"M98 P{item.Value}");
+                                    if (fileContents[i] != before) break;
                                 }
                             }
                         }
