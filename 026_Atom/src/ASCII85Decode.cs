@@ -57,8 +57,9 @@ namespace Atom {
 			// see how many were real characters at the end
 			int nRealChars = mInput.Count - 1;
 
+			// a partial last group is padded with the highest digit, u
 			while( mInput.Count < 5 )
-				mInput.Add(0);
+				mInput.Add('u' - '!');
 
 			// process the tuple
 			uint tuple = (uint)(

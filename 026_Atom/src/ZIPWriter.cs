@@ -105,6 +105,8 @@ namespace Atom
 				strm.Write(data, 0, data.Length);
 			}
 			byte[] output = ms.ToArray();
+			// Empty data deflates to nothing here; an entry needs at least an empty final block.
+			if (output.Length == 0) output = new byte[] { 3, 0 };
 
 			h.CompressedSize = (uint)output.Length;
 			h.Compression = 8;

@@ -186,6 +186,16 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void Decoders_ReadPartialLastGroupAndToTheEndMarker()
+		{
+			var a85 = new ASCII85Decode(new MemoryStream(Encoding.ASCII.GetBytes("6ZmJnF(f,rF<EAVD'2b41Go~>")));
+			Assert.Equal("Cut sheet 3mm S235", Encoding.ASCII.GetString(a85.ReadAll()));
+			// literal "abc", 'z' four times, then the end marker 128
+			var rl = new RunLengthDecode(new MemoryStream(new byte[] { 2, (byte)'a', (byte)'b', (byte)'c', 253, (byte)'z', 128 }));
+			Assert.Equal("abczzzz", new StreamReader(rl).ReadToEnd());
+		}
+
+		[Fact]
 		public void Zip_WritesAndReadsEntries()
 		{
 			string file = Temp("t.zip");
@@ -204,6 +214,19 @@ namespace AtomLibTests
 			using (var za = new ZipArchive(File.OpenRead(file)))
 			using (var sr = new StreamReader(za.GetEntry("b.txt").Open()))
 				Assert.Equal("beta", sr.ReadToEnd());
+		}
+
+		[Fact]
+		public void Zip_EmptyFileReadsBackEmpty()
+		{
+			string file = Temp("e.zip");
+			using (var fs = File.Create(file))
+			using (var zw = new ZIPWriter(fs))
+				zw.AddFile("empty.txt", new byte[0]);
+			using (var zr = new ZIPReader(file))
+				Assert.Empty(zr.GetStream("empty.txt").ReadAll());
+			using (var za = new ZipArchive(File.OpenRead(file)))
+				Assert.Equal(-1, za.GetEntry("empty.txt").Open().ReadByte());
 		}
 
 		[Fact]
