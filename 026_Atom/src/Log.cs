@@ -41,7 +41,9 @@ namespace Atom
                 }
                 catch (Exception)
                 {
-                    ChannelServices.UnregisterChannel(mChannel);
+                    if (mChannel != null)
+                        ChannelServices.UnregisterChannel(mChannel);
+                    mChannel = null;
                     mRemote = null;
                     continue;
                 }

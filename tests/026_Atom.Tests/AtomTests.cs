@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Atom;
 using Xunit;
 using Assert = Xunit.Assert;
@@ -244,10 +243,10 @@ namespace AtomLibTests
 		}
 
 		[Fact]
-		public void Log_SendsLinesToLogger()
+		public void Log_SendsLinesToLoggerFromItsFolder()
 		{
 			string dir = Path.GetDirectoryName(new Uri(typeof(AtomTests).Assembly.CodeBase).LocalPath);
-			string logfile = Temp("log.txt");
+			string logfile = Temp("log.txt"), cwd = Environment.CurrentDirectory;
 			bool win = Environment.OSVersion.Platform == PlatformID.Win32NT;
 			var psi = new ProcessStartInfo(win ? Path.Combine(dir, "logger.exe") : "mono")
 			{
@@ -260,16 +259,23 @@ namespace AtomLibTests
 				try
 				{
 					Assert.Equal("logger: listening on tcp://localhost:8080/LogRemoting", p.StandardOutput.ReadLine());
-					// the running logger owns the "LogRemoting" mutex, so Log connects without starting one
-					using (new Mutex(false, "LogRemoting"))
-					{
-						Log.Appname = "AtomTests";
-						Log.Write("part {0} cut", 12);
-					}
+					// Mono shares no named mutex between processes, so Log starts logger.exe from the
+					// working folder, then connects to the running logger; elsewhere the start fails and
+					// the line is dropped.
+					Log.Appname = "AtomTests";
+					Environment.CurrentDirectory = Path.GetDirectoryName(logfile);
+					Log.Write("part {0} lost", 11);
+					Environment.CurrentDirectory = dir;
+					Log.Write("part {0} cut", 12);
 					Assert.Contains("[AtomTests] part 12 cut", File.ReadAllText(logfile));
 				}
 				finally
 				{
+					Environment.CurrentDirectory = cwd;
+					// Log's own logger.exe (a child of this process) exits when it finds the port taken:
+					// wait for that before stopping the logger above.
+					if (!win)
+						Process.Start("bash", $"-c \"while pgrep -P {Process.GetCurrentProcess().Id} -f 'logger\\.exe$' >/dev/null; do sleep 0.1; done\"").WaitForExit(10000);
 					if (!p.HasExited)
 						p.Kill();
 				}
