@@ -107,7 +107,7 @@ class Program
 
     /// <summary>
     /// Other copies of this tool. Under Mono they are named after the runtime, not the tool, so
-    /// there they are found by the program file their command line runs.
+    /// there they are found among the processes Mono runs, by the program file their command line runs.
     /// </summary>
     static IEnumerable<Process> ProcessesOfThisProgram(Process currentProcess)
     {
@@ -116,7 +116,11 @@ class Program
         var exeName = Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location);
         return Process.GetProcesses().Where(p =>
         {
-            try { return Path.GetFileName(File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-"))) == exeName; }
+            try
+            {
+                var cmdline = File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0');
+                return Path.GetFileName(cmdline[0]).StartsWith("mono") && Path.GetFileName(cmdline.Skip(1).FirstOrDefault(a => !a.StartsWith("-"))) == exeName;
+            }
             catch { return false; }
         });
     }

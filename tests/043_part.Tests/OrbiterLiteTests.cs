@@ -237,6 +237,20 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void Kill_LeavesProgramsOtherThanMonoOnTheToolFileRunning()
+        {
+            using (var tail = Process.Start(new ProcessStartInfo("tail", $"-f \"{Exe}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                try
+                {
+                    Assert.Equal(0, Run("kill").code);
+                    Assert.False(tail.WaitForExit(500));
+                }
+                finally { if (!tail.HasExited) tail.Kill(); }
+            }
+        }
+
+        [Fact]
         public void NewerToolOnServer_IsDownloaded_AndSelfUpdateReplacesTheExe()
         {
             var app = Path.Combine(_root, "app");
