@@ -48,7 +48,7 @@ namespace Locking.Tests
 		}
 
 		[Fact]
-		public void RegisterOnCommunicationFailureSavesOfflineRequest()
+		public void RegisterWithoutWmiStopsAtMachineFingerprintAndSavesNoRequest()
 		{
 			var lic = TestEnv.TempFile("Flux.lock");
 			var file = new LockFile(lic);
