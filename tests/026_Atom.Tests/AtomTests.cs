@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Atom;
 using Xunit;
 using Assert = Xunit.Assert;
@@ -186,6 +185,16 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void Decoders_ReadPartialLastGroupAndToTheEndMarker()
+		{
+			var a85 = new ASCII85Decode(new MemoryStream(Encoding.ASCII.GetBytes("6ZmJnF(f,rF<EAVD'2b41Go~>")));
+			Assert.Equal("Cut sheet 3mm S235", Encoding.ASCII.GetString(a85.ReadAll()));
+			// literal "abc", 'z' four times, then the end marker 128
+			var rl = new RunLengthDecode(new MemoryStream(new byte[] { 2, (byte)'a', (byte)'b', (byte)'c', 253, (byte)'z', 128 }));
+			Assert.Equal("abczzzz", new StreamReader(rl).ReadToEnd());
+		}
+
+		[Fact]
 		public void Zip_WritesAndReadsEntries()
 		{
 			string file = Temp("t.zip");
@@ -207,6 +216,19 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void Zip_EmptyFileReadsBackEmpty()
+		{
+			string file = Temp("e.zip");
+			using (var fs = File.Create(file))
+			using (var zw = new ZIPWriter(fs))
+				zw.AddFile("empty.txt", new byte[0]);
+			using (var zr = new ZIPReader(file))
+				Assert.Empty(zr.GetStream("empty.txt").ReadAll());
+			using (var za = new ZipArchive(File.OpenRead(file)))
+				Assert.Equal(-1, za.GetEntry("empty.txt").Open().ReadByte());
+		}
+
+		[Fact]
 		public void DeleteFileService_DeletesAndDropsQueuedPaths()
 		{
 			string db = Temp("q_DFS_.dat");
@@ -221,10 +243,10 @@ namespace AtomLibTests
 		}
 
 		[Fact]
-		public void Log_SendsLinesToLogger()
+		public void Log_SendsLinesToLoggerFromItsFolder()
 		{
 			string dir = Path.GetDirectoryName(new Uri(typeof(AtomTests).Assembly.CodeBase).LocalPath);
-			string logfile = Temp("log.txt");
+			string logfile = Temp("log.txt"), cwd = Environment.CurrentDirectory;
 			bool win = Environment.OSVersion.Platform == PlatformID.Win32NT;
 			var psi = new ProcessStartInfo(win ? Path.Combine(dir, "logger.exe") : "mono")
 			{
@@ -237,16 +259,23 @@ namespace AtomLibTests
 				try
 				{
 					Assert.Equal("logger: listening on tcp://localhost:8080/LogRemoting", p.StandardOutput.ReadLine());
-					// the running logger owns the "LogRemoting" mutex, so Log connects without starting one
-					using (new Mutex(false, "LogRemoting"))
-					{
-						Log.Appname = "AtomTests";
-						Log.Write("part {0} cut", 12);
-					}
+					// Mono shares no named mutex between processes, so Log starts logger.exe from the
+					// working folder, then connects to the running logger; elsewhere the start fails and
+					// the line is dropped.
+					Log.Appname = "AtomTests";
+					Environment.CurrentDirectory = Path.GetDirectoryName(logfile);
+					Log.Write("part {0} lost", 11);
+					Environment.CurrentDirectory = dir;
+					Log.Write("part {0} cut", 12);
 					Assert.Contains("[AtomTests] part 12 cut", File.ReadAllText(logfile));
 				}
 				finally
 				{
+					Environment.CurrentDirectory = cwd;
+					// Log's own logger.exe (a child of this process) exits when it finds the port taken:
+					// wait for that before stopping the logger above.
+					if (!win)
+						Process.Start("bash", $"-c \"while pgrep -P {Process.GetCurrentProcess().Id} -f 'logger\\.exe$' >/dev/null; do sleep 0.1; done\"").WaitForExit(10000);
 					if (!p.HasExited)
 						p.Kill();
 				}
