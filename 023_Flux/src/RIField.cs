@@ -253,9 +253,10 @@ namespace Flux
 
 		/// <summary>
 		/// Wraps one line to width wMax at spaces, or inside a word if there is no space. Any
-		/// failure returns the line unsplit.
+		/// failure returns the line unsplit. Static like its helpers: loading a template reads the
+		/// attributes of this type's instance methods, and without WPF one naming Typeface can't be read.
 		/// </summary>
-		private string[] SplitText(string txt, double wMax, Typeface tf, double fontSz)
+		private static string[] SplitText(string txt, double wMax, Typeface tf, double fontSz)
 			{
 			try
 				{
