@@ -80,14 +80,8 @@ namespace Flux {
          return true;
       }
 
-      /// <summary>Reads the field or property of that name from the object (public or not).</summary>
-      public static object GetField(this object obj, string name) {
-         const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-         var type = obj.GetType();
-         var field = type.GetField(name, flags);
-         if (field != null) return field.GetValue(obj);
-         return type.GetProperty(name, flags)?.GetValue(obj);
-      }
+      /// <summary>Reads the field or property of that name from the object (public or not); a path such as "Info.Unit" is followed member by member.</summary>
+      public static object GetField(this object obj, string name) => BA.GetField(obj, name);
 
       // Float forms of the double helpers (an extension receiver is not widened from float to double)
       public static bool IsZero(this float a, double delta) => Math.Abs(a) < delta;
