@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Resources;
 using MetaCAMLib;
 using Xunit;
 
@@ -77,6 +79,14 @@ namespace PriveTia.Tests
 		public void LeavesPartOfOtherMacroAlone()
 		{
 			Assert.DoesNotContain(RunOn(MakePart(1234)), l => l.StartsWith("T"));
+		}
+
+		[Fact]
+		public void MainWindowBamlLiesAtApplicationRootWhereStartupUriFindsIt()
+		{
+			// App.xaml's StartupUri="MainWindow.xaml" is resolved from the application root.
+			using var reader = new ResourceReader(Macro.GetManifestResourceStream("PriveTia.g.resources"));
+			Assert.Contains("mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key));
 		}
 	}
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Resources;
 using Dradetor;
 using Xunit;
 
@@ -43,6 +46,14 @@ namespace DradetorApp.Tests
 			Assert.NotEqual(0, code);
 			Assert.DoesNotContain("Unable to load Dradetor metadata.", output);
 			Assert.Contains("PresentationCore", output);
+		}
+
+		[Fact]
+		public void MainWindowBamlLiesAtApplicationRootWhereStartupUriFindsIt()
+		{
+			// App.xaml's StartupUri="MainWindow.xaml" is resolved from the application root.
+			using var reader = new ResourceReader(Assembly.Load("Dradetor").GetManifestResourceStream("Dradetor.g.resources"));
+			Assert.Contains("mainwindow.baml", reader.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key));
 		}
 
 		[Fact]
