@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 using Tests.Common;
 using Xunit;
@@ -100,16 +99,9 @@ namespace XMigrateTests
 				"wrist_elements {", "triangle { <0,0,0>", "<10,0,0> <0,10,0> 1 3 }", "}" });
 			File.WriteAllLines(Path.Combine(home, "13.mxd"), new[] { "type \"Q\"" });
 
-			var mc = new MetaCAMLib.MetaCAM();	// the running MetaCAM
-			try
-			{
-				var asm = Assembly.LoadFrom(Path.Combine(home, "XMigrate.exe"));
-				asm.EntryPoint.Invoke(null, new object[] { new string[0] });
-			}
-			finally
-			{
-				mc.Close();
-			}
+			// MetaCAM running beside XMigrate: the host stand-in runs XMigrate's start in its process.
+			var (code, _, _) = ExeRunner.Run("MetaCAMHost.exe", new[] { Path.Combine(home, "XMigrate.exe") }, home, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" });
+			Assert.Equal(0, code);
 
 			var cam = Machine(home, 12).Element("CAM3D");
 			Assert.Equal("Offset", (string)cam.Attribute("GeomType"));

@@ -42,6 +42,19 @@ namespace DrateTo.Cmd.CS.Tests
 			Assert.False(Directory.Exists(Path.Combine(dir, "out")));
 		}
 
+		// Beside MetaCAM (the host stand-in runs the code sender's start in its process) the CAM connection is made;
+		// the start then goes on to the Dradetor library, whose UI needs WPF's PresentationCore, not on Mono.
+		[Fact]
+		public void CodeSend_BesideMetaCAM_ConnectsAndGoesOnToTheDradetorLibrary()
+		{
+			var dir = TempDir();
+			var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Exe);
+			var (code, output, _) = ExeRunner.Run("MetaCAMHost.exe", new[] { exe, "CodeSend", WriteJob(dir) });
+			Assert.Equal(4, code);
+			Assert.DoesNotContain("CAM connection failure", output);
+			Assert.Contains("PresentationCore", output);
+		}
+
 		[Fact]
 		public void DeleteOutputs_RemovesTheProgramFolders()
 		{

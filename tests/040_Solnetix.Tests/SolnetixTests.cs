@@ -18,7 +18,7 @@ namespace Solnetix.Tests
             outDir = Path.Combine(dir, "out") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(outDir);
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string name in new[] { "MetaCAMHost.exe", "MetaCAMHost.exe.config", "Solnetix.exe", "Solnetix.exe.config", "libkernel32.so", "MetaCAMLib.dll", "NetFrameworkWrappers.dll", "ICSharpCode.SharpZipLib.dll" })
+            foreach (string name in new[] { "Solnetix.exe", "Solnetix.exe.config", "libkernel32.so", "NetFrameworkWrappers.dll", "ICSharpCode.SharpZipLib.dll" })
                 File.Copy(Path.Combine(bin, name), Path.Combine(dir, name));
             File.WriteAllText(Path.Combine(dir, "SolneTix_Nest_Info.ini"), "[OPTIONS]\r\nNest#=4711\r\n");
         }
@@ -48,12 +48,12 @@ namespace Solnetix.Tests
             return ini;
         }
 
-        // Solnetix is a (hidden) WinForms program driving a running MetaCAM: MetaCAMHost runs it beside the MetaCAM
-        // stand-in, under xvfb-run on Mono.
+        // Solnetix is a (hidden) WinForms program driving a running MetaCAM: MetaCAMHost runs its start beside the
+        // MetaCAM stand-in, under xvfb-run on Mono.
         private string[] Run(string input, string autoset)
         {
             File.WriteAllText(Path.Combine(dir, "autoset.ini"), autoset);
-            var run = ExeRunner.Run(Path.Combine(dir, "MetaCAMHost.exe"), new[] { input }, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, timeoutMs: 60000, display: true);
+            var run = ExeRunner.Run("MetaCAMHost.exe", new[] { Path.Combine(dir, "Solnetix.exe"), input }, dir, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }, timeoutMs: 60000, display: true);
             Assert.Equal(0, run.ExitCode);
             return File.ReadAllLines(outDir + "SolneTix_Nest_Output.ini");
         }
