@@ -1,7 +1,8 @@
 // Stands in for SQL Server Compact 4 (System.Data.SqlServerCe), which only runs on Windows.
 // The database file named by "Data Source=" is kept by SQLite (Microsoft.Data.Sqlite); statements
 // are passed on after the few SQL Server forms SQLite reads differently are rewritten
-// (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, GETDATE(), ISNULL, LEN, N'..'). Read values
+// (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, ALTER TABLE .. ADD CONSTRAINT .. UNIQUE as a
+// unique index, GETDATE(), ISNULL, LEN, N'..'). Read values
 // come back in the CLR type of the column's declared SQL type, as SQL Server Compact gives them.
 using System.Collections.Generic;
 using System.Data.Common;
@@ -387,6 +388,7 @@ namespace System.Data.SqlServerCe
         static readonly Regex sTop = new Regex(@"^\s*SELECT\s+(DISTINCT\s+)?TOP\s*\(?\s*(\d+)\s*\)?\s+", RegexOptions.IgnoreCase);
         static readonly Regex sIdentityQuery = new Regex(@"@@IDENTITY|SCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase);
         static readonly Regex sIdentityCol = new Regex(@"\s+identity(\s*\(\s*\d+\s*,\s*\d+\s*\))?", RegexOptions.IgnoreCase);
+        static readonly Regex sAddUnique = new Regex(@"^\s*ALTER\s+TABLE\s+(\S+)\s+ADD\s+CONSTRAINT\s+(\S+)\s+UNIQUE\s*(\(.*\))", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
         public static string ToSqlite(string sql, out bool identity)
         {
@@ -407,6 +409,7 @@ namespace System.Data.SqlServerCe
             }
             if (Regex.IsMatch(s, @"^\s*create\s+table", RegexOptions.IgnoreCase))
                 s = sIdentityCol.Replace(s, "");
+            s = sAddUnique.Replace(s, "CREATE UNIQUE INDEX $2 ON $1 $3");
             s = Regex.Replace(s, @"\bGETDATE\s*\(\s*\)", "CURRENT_TIMESTAMP", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"\bLEN\s*\(", "LENGTH(", RegexOptions.IgnoreCase);

@@ -183,9 +183,7 @@ create table [JobItems] (
   [PONumber] nvarchar(64) not null default '',
   [RV] ROWVERSION,
   [UID] uniqueidentifier not null,
-  [OrderID] integer,
-  [Settings] jobitemsettings,
-  [SHDict] dictionary<sh,object>
+  [OrderID] integer
 )
 --x----x--
 CREATE INDEX idx_JobItems_UID ON JobItems ([UID])
@@ -360,8 +358,7 @@ create table [Sheets] (
   [Cost] float not null,
   [RV] ROWVERSION,
   [UID] uniqueidentifier not null,
-  [Material] nvarchar(64),
-  [SHDict] dictionary<sh,object>
+  [Material] nvarchar(64)
 )
 --x----x--
 CREATE INDEX idx_Sheets_UID ON Sheets ([UID])
