@@ -235,7 +235,7 @@ public partial class QueryBuilder
 	}
 
 	/// <summary>
-	/// Lists tables comma-separated; join conditions are not added here and must appear in Wheres.
+	/// Lists tables comma-separated; their join conditions are in CONDITIONS.
 	/// </summary>
 	public string TABLES => string.Join(",", Tables.Select(x => x.Name).Union(Joins.Select(x => x.Key.Name)));
 
@@ -357,7 +357,8 @@ public partial class QueryBuilder
 			if (col.IsDescendant()) continue;
 			if (col.IsID()) iIDAdded = true;
 			columns.Add(col);
-			tables.Add(col.Table);
+			// Each table of the hierarchy joins the root table on the item's ID.
+			if (tables.Add(col.Table) && col.Table != root) qb.Joins[col.Table] = (root.IDColumn, col.Table.IDColumn);
 		}
 	}
 
