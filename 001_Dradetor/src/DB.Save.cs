@@ -62,10 +62,12 @@ namespace Dradetor
                 }
 
                 var args = vals.Select(v => v switch { Enum e => Convert.ChangeType(e, Enum.GetUnderlyingType(e.GetType())), _ => v }).ToArray();
+                // An empty value is written as NULL: a parameter needs a value.
+                string Mark(int i) => args[i] == null ? "NULL" : $"{{{i}}}";
                 if (isNew)
                 {
                     var names = string.Join(",", cols.Select(c => $"[{c.Name}]"));
-                    var marks = string.Join(",", cols.Select((c, i) => $"{{{i}}}"));
+                    var marks = string.Join(",", cols.Select((c, i) => Mark(i)));
                     var sql = $"INSERT INTO [{tab.Name}] ({names}) VALUES ({marks})";
                     if (tab == tables[0])
                     {
@@ -77,7 +79,7 @@ namespace Dradetor
                 }
                 else if (cols.Count > 0)
                 {
-                    var sets = string.Join(",", cols.Select((c, i) => $"[{c.Name}]={{{i}}}"));
+                    var sets = string.Join(",", cols.Select((c, i) => $"[{c.Name}]={Mark(i)}"));
                     Exec($"UPDATE [{tab.Name}] SET {sets} WHERE [ID]={{{cols.Count}}}", args.Concat(new object[] { (int)item.ID }).ToArray());
                 }
             }

@@ -779,7 +779,7 @@ namespace Dradetor
 
         public static (EFeature, ERes, int) AcquireSession()
         {
-            var buffer = (mUser == null ? (Id)0 : mUser.ID).ToB().Add(((Int32)BA.AppID).ToB());
+            var buffer = (mUser == null ? (Id)0 : mUser.ID).ToB().Add(BA.AppID.ToB());
             var cmd = EDo.AppSignOn;
 
             var sid = SessionID;

@@ -220,16 +220,17 @@ internal static class Aegis
    {
       var context = OperationContext.Current;
 
+      // Mono's net.tcp channel brings no remote endpoint property: the address is then left blank.
       var rmep = context.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
 
       // Without a given ID, the ID is built from the remote address, the client app and the WCF
       // session ID, with spaces removed, so one client connection maps to one entry.
       if (sessionid.IsBlank())
       {
-         sessionid = ($"{rmep.Address}:{client}[{context.SessionId}]").Replace(" ", "");
+         sessionid = ($"{rmep?.Address}:{client}[{context.SessionId}]").Replace(" ", "");
       }
 
-      string ip = rmep.Address;
+      string ip = rmep?.Address;
 
       var session = new Session
       {

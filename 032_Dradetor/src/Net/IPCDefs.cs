@@ -366,7 +366,8 @@ namespace Dradetor.Net
 			try
 			{
 				sHost = new ServiceHost(typeof(PServer));
-				sHost.AddServiceEndpoint(svcname, GetBinding(sHost), new System.Uri("net.tcp://localhost:7371/Lanmetec/PXService"));
+				var port = BA.Ini.SetSection("Service").GetN("Port", DefaultWire.Port);
+				sHost.AddServiceEndpoint(svcname, GetBinding(sHost), new System.Uri($"net.tcp://localhost:{port}/Lanmetec/PXService"));
 				sHost.Open();
 				Console.WriteLine("Done.");
 				if (!InServiceMode)
@@ -446,15 +447,15 @@ namespace Dradetor.Net
 			return bc;
 		}
 
-		internal static Binding GetTcpBinding() =>
-			new NetTcpBinding
+		internal static Binding GetTcpBinding()
+		{
+			var binding = new NetTcpBinding
 			{
 				Security = { Mode = SecurityMode.None },
 				MaxBufferSize = int.MaxValue,
 				MaxBufferPoolSize = int.MaxValue,
 				MaxReceivedMessageSize = int.MaxValue,
 				MaxConnections = 100,
-				ReliableSession = { Enabled = false }, // Cause short-lived connections per IPC call and session is useless
 				ReaderQuotas =
 				{
 					MaxArrayLength = int.MaxValue,
@@ -464,6 +465,9 @@ namespace Dradetor.Net
 					MaxStringContentLength = int.MaxValue,
 				},
 			};
+			binding.ReliableSession?.Enabled = false; // Cause short-lived connections per IPC call and session is useless
+			return binding;
+		}
 
 		public static void ResetConnection()
 		{
