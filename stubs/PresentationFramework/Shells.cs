@@ -6,6 +6,7 @@
 namespace System.Windows {
 	public class Application {
 		public ShutdownMode ShutdownMode { get; set; }
+		public static Application Current => null;
 		protected virtual void OnStartup(StartupEventArgs e) { }
 		public int Run() => 0;
 	}

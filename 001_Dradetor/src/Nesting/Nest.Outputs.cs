@@ -7,7 +7,8 @@ namespace Dradetor.Nesting
         /// (SaveSheetNC) and its layout file (SaveLayoutFile); with a report maker set, the report
         /// of obj (the layout when none) goes to RepFile, kept unless Regenerate asks for a new one.
         /// OnlyDelete removes the files written before (unless the settings keep them), OnlyReport
-        /// writes the report alone. A layout without a known cut machine has no outputs.
+        /// writes the report alone. A layout without a known cut machine, or without job settings (they need
+        /// the job licence), has no outputs.
         /// </summary>
         public bool ExportOutputs(JobWorkflowSettings set, PEngine.ESaveOutput option = PEngine.ESaveOutput.None, object obj = null)
         {
@@ -25,7 +26,7 @@ namespace Dradetor.Nesting
                     return true;
             }
             var mac = CutMachine.Get(L.MachineID);
-            if (mac == null)
+            if (mac == null || set == null)
                 return false;
             var ext = mac.NCExtension.IsBlank() ? "nc" : mac.NCExtension.TrimStart('.');
             var dir = L.ExpandPath(mac.GetOutDirs(PX.Settings, option).FirstOrDefault().Directory ?? "", PX.Env);
