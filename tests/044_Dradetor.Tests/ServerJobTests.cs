@@ -18,6 +18,22 @@ namespace Dradetor.Server.Tests
 		static readonly object sLock = new object();
 		static bool sReady;
 
+		/// <summary>
+		/// The settings of the tests' server, one for the process (it reads its data folder once): a blank
+		/// DBServer picks the local (Compact) database; the server system is this computer, its service on
+		/// a port of its own.
+		/// </summary>
+		internal static readonly string Ini = NewIni();
+
+		static string NewIni()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "PServerJobs", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			var ini = Path.Combine(dir, "Dradetor.ini");
+			File.WriteAllText(ini, "[Database]\nDataDir=" + Path.Combine(dir, "DB") + "\nDBServer=\n[Service]\nAutoStart=1\nHost=localhost\nPort=7381\n");
+			return ini;
+		}
+
 		/// <summary>A server instance, as the service host makes one per client session.</summary>
 		static IPXService Svc()
 		{
@@ -25,12 +41,7 @@ namespace Dradetor.Server.Tests
 			{
 				if (!sReady)
 				{
-					var dir = Path.Combine(Path.GetTempPath(), "PServerJobs", Guid.NewGuid().ToString("N"));
-					Directory.CreateDirectory(dir);
-					var ini = Path.Combine(dir, "Dradetor.ini");
-					// A blank DBServer picks the local (Compact) database; the server system is this computer.
-					File.WriteAllText(ini, "[Database]\nDataDir=" + Path.Combine(dir, "DB") + "\nDBServer=\n[Service]\nAutoStart=1\nHost=localhost\n");
-					BA.Ini.Filename = ini;
+					BA.Ini.Filename = Ini;
 					// The console's printer, as Main installs it.
 					var print = Type.GetType("Dradetor.Server.Program, PServer").GetMethod("Out");
 					BA.OutPrinter = (Action<EOut, string, object[]>)Delegate.CreateDelegate(typeof(Action<EOut, string, object[]>), print);
