@@ -8,7 +8,6 @@ namespace System.Windows {
 	public class Application {
 		public static Application Current { get; }
 		public ShutdownMode ShutdownMode { get; set; }
-		public static Application Current => null;
 		protected virtual void OnStartup(StartupEventArgs e) { }
 		public int Run() => 0;
 	}
