@@ -57,7 +57,7 @@ namespace Flux
                                         + (Film == Sheaf.EFilm.None ? "" : "." + 6128.XL(Film.XL()));
 
     public LaserDBPage LaserPage
-    { get { if (mPage == null)
+    { get { if (mPage == null && mMachine.Cut != null)
             { var b = LaserDBBook.Get(mMachine.Id);
               mPage = b.GetDefaultPage(Material, mThickness, mFilm, mSurfaceTreatment);
               if (mPage == null)

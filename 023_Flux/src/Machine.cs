@@ -682,6 +682,8 @@ namespace Flux {
 
 
 		internal bool WillSheetFitInMachiningBound(Size2 sheetSize) {
+			// A machine without table data (the nester's blank machine) limits no sheet.
+			if (Table == null) return true;
 			// The intersection of the primary and secondary stroke areas is where both strokes
 			// reach.
 			var fullMachiningBound = Table.PrimaryStrokeBound * Table.SecondaryStrokeBound;

@@ -95,7 +95,9 @@ public static class PlineExtensions
             }
         }
         sg.FillRule = rule;
-        sg.Freeze();
+        // Mono's WindowsBase does not implement Freeze; there the geometry (stubs/PresentationCore) cannot freeze.
+        if (sg.CanFreeze)
+            sg.Freeze();
         return sg;
     }
 

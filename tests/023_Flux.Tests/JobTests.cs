@@ -230,6 +230,25 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void Nesting_TwoParts_AreNestedInTheirQuantitiesOntoSheetLayouts()
+		{
+			// As FNester nests: the machine left blank, two parts 5 and 4 off, 400 x 300 sheets.
+			var job = new NestJob("", new CutConfig("1.0038", 1.5, new CutMachine(), Sheaf.EFilm.None, Sheaf.ETreatment.None));
+			job.Sheets.Add(new NestSheet { Size = new Size2(400, 300), Margin = new Margin2("10,10,10,10"), Qty = 10 });
+			var plate = job.CheckAndAddPart(Engine.Dxf(Engine.Dir, false), false).part;
+			var profile = job.CheckAndAddPart(Engine.PunchDxf(Engine.Dir), false).part;
+			plate.Quantity.Min = plate.Quantity.Max = 5;
+			profile.Quantity.Min = profile.Quantity.Max = 4;
+
+			job.DoNesting();
+
+			Assert.NotEmpty(job.Patterns);
+			Assert.All(job.Patterns, p => Assert.Same(job.Sheets[0], p.Sheet));
+			int Nested(NestPart part) => job.Patterns.Sum(p => p.Qty * p.Elements.Where(e => e.Part == part).Sum(e => e.Qty));
+			Assert.Equal((5, 4), (Nested(plate), Nested(profile)));
+		}
+
+		[Fact]
 		public void CommandFile_ImportBendMachine_NeedsBMachineIni()
 		{
 			var dir = Engine.Dir;
