@@ -51,6 +51,49 @@ namespace FNester.Tests
 			Assert.False(File.Exists(Path.Combine(dir, "output.ini")));
 		}
 
+		static void WriteRect(string file, int w, int h) => File.WriteAllText(file, string.Join("\r\n",
+			"0", "SECTION", "2", "ENTITIES",
+			"0", "LWPOLYLINE", "8", "0", "90", "4", "70", "1", "10", "0", "20", "0", "10", w.ToString(), "20", "0",
+			"10", w.ToString(), "20", h.ToString(), "10", "0", "20", h.ToString(),
+			"0", "ENDSEC", "0", "EOF") + "\r\n");
+
+		// Behind the licence: the engine is started as FNester starts it, with its own locator and resources, while
+		// the licence dialog (the host's) is closed unanswered; the licence stays refused. Then Main's next call.
+		[Fact]
+		public void MetacamNest_BehindTheLicence_WritesThePatternsOfBothParts()
+		{
+			var dir = TempDir();
+			WriteRect(Path.Combine(dir, "a.dxf"), 100, 60);
+			WriteRect(Path.Combine(dir, "b.dxf"), 80, 50);
+			var ini = Path.Combine(dir, "request.ini");
+			File.WriteAllLines(ini, new[] {
+				"[Header]", "Sheets=1", "Parts=2",
+				"[Sheet1]", "Size=400x300", "Margin=10,10,10,10", "Quantity=5",
+				"[Part1]", "Filename=" + Path.Combine(dir, "a.dxf"), "Rotate=90", "Name=A", "Quantity=5", "KerfWidth=0.2", "Bridge=5",
+				"[Part2]", "Filename=" + Path.Combine(dir, "b.dxf"), "Rotate=90", "Name=B", "Quantity=4", "KerfWidth=0.2" });
+			Hub.RunAegisDlg = _ => { };
+			var type = Assembly.Load("FNester").GetType("FNester.FluxNester");
+			type.GetMethod("Init").Invoke(null, null);
+
+			type.GetMethod("Process").Invoke(null, new object[] { new[] { "metacam", ini } });
+
+			Assert.False(Permit.Valid);
+			var output = new IniFile(Path.Combine(dir, "output.ini"), "Header");
+			var nested = new int[2];
+			for (int i = 1; i <= output.GetN("Patterns"); i++)
+			{
+				output.Section = "Pattern" + i;
+				Assert.Equal(0, output.GetN("Sheet"));
+				for (int j = 1; j <= output.GetN("Cells"); j++)
+				{
+					// part index, x, y, angle, columns, rows, column pitch, row pitch
+					var cell = output.GetS("Cell" + j).Split(',');
+					nested[int.Parse(cell[0])] += output.GetN("Quantity") * int.Parse(cell[4]) * int.Parse(cell[5]);
+				}
+			}
+			Assert.Equal(new[] { 5, 4 }, nested);
+		}
+
 		[Fact]
 		public void RotateStep_MapsByThresholdToTheEngineRotationConstraint()
 		{
