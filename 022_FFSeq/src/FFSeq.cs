@@ -21,7 +21,7 @@ namespace FFSeq {
 			mPart.CutTech.Config.SettingsLaserCAM.StitchCutDist = (float)dist;
 
 			LaserAutotooler tl = new LaserAutotooler(mPart);
-			tl.DoTooling();
+			tl.DoTooling(ECutAuto.Stitch);
 		}
 
 		public void Save(string outfile) {

@@ -21,6 +21,19 @@ namespace Flux {
 
 		//.....................................................
 		/// <summary>
+		/// Tools only what is asked for: ECutAuto.Stitch makes the stitch cuts, as the full tooling does first for
+		/// pages with fly-line cutting.
+		/// </summary>
+		public EResult DoTooling(ECutAuto what) {
+			if (Tech.Config.LaserPage == null)
+				return EResult.NoLaserPage;
+			new StitchCutterCircles (P.CutTech).DoTooling();
+			new StitchCutter (P.CutTech).DoTooling ();
+			return EResult.OK;
+		}
+
+		//.....................................................
+		/// <summary>
 		/// Called to recreate the Cut Table from the Dwg.
 		/// </summary>
 		public EResult DoTooling(EDoFlags flags = EDoFlags.Default) {
