@@ -17,45 +17,50 @@ namespace TS247PoC.Tests
 			return dir;
 		}
 
-		// A job of one program P1 (layout and report in <dir>/src/P1) whose nest request asks for a TruLaser 3030
-		// at 2 mm with two strategies, as the Dradetor desktop writes it.
-		static string WriteJob(string dir)
+		// A job of one program P1 (layout and report in <dir>/src/P1) as the Dradetor desktop writes it; its nest request
+		// asks for a TruLaser 3030 at 2 mm with two strategies, or for no machine.
+		static string WriteJob(string dir, bool machines = true)
 		{
 			Directory.CreateDirectory(Path.Combine(dir, "src", "P1"));
 			File.WriteAllText(Path.Combine(dir, "src", "P1", "P1.fxlyt"), "layout");
 			File.WriteAllText(Path.Combine(dir, "src", "P1", "P1.html"), "<html/>");
 			var json = Path.Combine(dir, "req1.json");
-			File.WriteAllText(json, "{ \"Id\": \"REQ-1\", \"Machines\": { \"MachineConfigurations\": [ " +
+			File.WriteAllText(json, !machines ? "{ \"Id\": \"REQ-1\" }" : "{ \"Id\": \"REQ-1\", \"Machines\": { \"MachineConfigurations\": [ " +
 				"{ \"Machine\": \"TruLaser 3030\", \"Thickness\": \"2\", \"Strategies\": [ \"Fast\", \"Quality/Fine\" ] } ] } }");
 			var ini = Path.Combine(dir, "CodeSend-7.ini");
 			File.WriteAllLines(ini, new[] {
 				"[Header]", "DradetorDataDir=" + Path.Combine(dir, "data"), "OutputDir=" + Path.Combine(dir, "out"),
 				"ProgramCount=1", "NCExt=lst", "Path=" + Path.Combine(dir, "src"), "ReportExt=html", "PkgName=Pkg_1",
-				"[Program1]", "Name=P1", "JobNumber=1", "JobCount=1", "Job1Src=" + json, "BendMaterial=St37" });
+				"[Program1]", "Name=P1", "JobNumber=1", "JobCount=1", "Job1Src=" + json, "BendMaterial=Steel" });
 			return ini;
 		}
 
-		// The engine starts in its Engine flavor and finds no installed TruLaser machine (no Flux machine
-		// definitions are installed here): the package folders are made, and no NC is written.
+		// -Testing installs the TruLaser machines that the engine's data stores ship (130001, 130016, 130073). The
+		// request's machine is mapped to one of them and its strategy to that machine's 2 mm Steel page, and both
+		// choices are kept in mappings.ini. The layout here is a placeholder text, not a layout the engine loads: the
+		// program stops there (FailedWithUnknownError) before its NC.
 		[Fact]
-		public void CodeSend_WithoutTruLaserMachine_MakesThePackageFoldersOnly()
+		public void CodeSend_Testing_InstallsTheMachinesAndMapsTheRequestToALaserPage()
 		{
 			var dir = TempDir();
 			var ini = WriteJob(dir);
 
-			var (code, _, _) = ExeRunner.Run(Exe, new[] { "CodeSend", "-NCOut=x", ini });
+			var (code, _, _) = ExeRunner.Run(Exe, new[] { "CodeSend", "-Testing", ini });
 
-			Assert.Equal(0, code);
-			Assert.True(Directory.Exists(Path.Combine(dir, "out", "Pkg_1", "Nests")));
-			Assert.True(Directory.Exists(Path.Combine(dir, "data", "Apps", "TS247PoC", "Local")));
-			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "out"), "*", SearchOption.AllDirectories));
+			Assert.Equal(4, code);
+			var mappings = Path.Combine(dir, "data", "Apps", "TS247PoC", "Local", "mappings.ini");
+			var lines = File.ReadAllLines(mappings);
+			var machine = lines.Single(l => l.StartsWith("TruLaser 3030=")).Split('=')[1];
+			Assert.Contains(machine, new[] { "130001", "130016", "130073" });
+			Assert.Equal("Steel,2,Fast=Steel-2", lines[Array.IndexOf(lines, "[" + machine + "]") + 1]);
+			Assert.True(File.Exists(Path.Combine(dir, "out", "Pkg_1", "Nests", "P1.fxlyt")));
 		}
 
 		[Fact]
 		public void CodeSend_OutputPathOptionReplacesOutputDir()
 		{
 			var dir = TempDir();
-			var ini = WriteJob(dir);
+			var ini = WriteJob(dir, machines: false);
 			var other = Path.Combine(dir, "elsewhere");
 
 			Assert.Equal(0, ExeRunner.Run(Exe, new[] { "CodeSend", "-OutputPath=" + other, ini }).ExitCode);
