@@ -918,7 +918,7 @@ namespace Flux
 			}
 
 			//	For any sets that have gotten entirely pruned away (like swingup edges), we chuck 'em.
-			edgeSets.RemoveIf(a => !a.Stitcher.IsEmpty);
+			edgeSets.RemoveIf(a => a.Stitcher.IsEmpty);
 
 			return edgeSets;
 		}

@@ -36,9 +36,10 @@ namespace Flux
 						}
 					}
 				}
-				// By convention every closed contour is stored clockwise, outer and holes alike.
+				// By convention every closed contour is stored counter-clockwise, outer and holes
+				// alike (EnumEdges and the back-gauge placer take the left side as inside).
 				// Consumers pick hole orientation by index, not by winding.
-				if (pline.IsClosed && pline.Winding == EWinding.CCW)
+				if (pline.IsClosed && pline.Winding == EWinding.CW)
 				{
 					pline.Reverse();
 				}

@@ -107,7 +107,7 @@ public partial class Mechanism
 		foreach (var (ms, rel) in ColliderParts(Matrix3.Identity, ChildsCollider))
 			meshes.AddRange(rel.IsIdentity ? ms : ms.Select(a => a * rel));
 		var c = meshes.Count == 0 ? Collider.Empty : new Collider(meshes);
-		return biased && !CollideBias.IsZero ? c.Xformed(CollideBias) : c;
+		return biased && !CollideBias.IsZero && !c.IsEmpty ? c.Xformed(CollideBias) : c;
 	}
 
 	/// <summary>The crash collider of this mechanism in world space, shifted by CollideBias.</summary>
