@@ -12,6 +12,7 @@ namespace System.Windows {
 	public class StartupEventArgs { }
 	public enum ShutdownMode { OnLastWindowClose, OnMainWindowClose, OnExplicitShutdown }
 	public class Window : Controls.ContentControl { }
+	public class FrameworkPropertyMetadata : PropertyMetadata { public FrameworkPropertyMetadata(object defaultValue) : base(defaultValue) { } }
 	public enum MessageBoxButton { OK, OKCancel, YesNoCancel = 3, YesNo }
 	public enum MessageBoxImage { None, Error = 16, Question = 32, Warning = 48, Information = 64 }
 	public enum MessageBoxResult { None, OK, Cancel, Yes = 6, No }
@@ -37,6 +38,10 @@ namespace System.Windows.Controls {
 	public class DockPanel { }
 	public class ListView { }
 	public class CheckBox { }
+}
+
+namespace System.Windows.Controls.Primitives {
+	public class UniformGrid { }
 }
 
 namespace System.Windows.Documents {
