@@ -1245,6 +1245,8 @@ namespace Flux {
 						var args = Environment.GetCommandLineArgs();
 						if (args.Length < 2 || !VerifyAppTicket(args [1]))
 							Environment.Exit(-1);
+						// Run from MetaCAM with its ticket: the caller serves the machine data, without install markers.
+						MetaCAMSession = true;
 					}
 				}
 			}
