@@ -30,8 +30,8 @@ namespace Flux.Tests
 			}
 		}
 
-		/// <summary>A 100 x 60 plate with a hole of radius 5 and, if asked, a 90° bend across it at y = 30.</summary>
-		public static string Dxf(string dir, bool bend = true)
+		/// <summary>A 100 x 60 plate with a hole of radius 5, if asked a 90° bend across it at y = 30, and a note (TEXT, height 5) if given.</summary>
+		public static string Dxf(string dir, bool bend = true, string note = null)
 		{
 			var sb = new StringBuilder();
 			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
@@ -47,6 +47,10 @@ namespace Flux.Tests
 			{
 				Line(0, 30, 100, 30);
 				G(0, "TEXT"); G(8, "0"); G(10, 50); G(20, 31); G(30, 0); G(40, 2); G(1, "A90 R1 K0.5");
+			}
+			if (note != null)
+			{
+				G(0, "TEXT"); G(8, "0"); G(10, 40); G(20, 40); G(30, 0); G(40, 5); G(1, note);
 			}
 			G(0, "ENDSEC"); G(0, "EOF");
 			var file = Path.Combine(dir, "plate.dxf");

@@ -22,6 +22,17 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void DxfImport_MeasuresANoteWithTheStrokeFont()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir, false, "RM:Steel"));
+
+			var note = Assert.Single(part.Dwg.Entities.OfType<E2Text>());
+			Assert.Equal("RM:Steel", note.Text);
+			Assert.InRange(note.Bound.Height, 4.5, 5.5);
+			Assert.InRange(note.Width, 20, 60);
+		}
+
+		[Fact]
 		public void Bending_StaysBehindTheLicence()
 		{
 			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
