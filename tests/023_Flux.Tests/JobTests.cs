@@ -33,6 +33,23 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void GeoImport_MeasuresTextsWithTheFntFonts()
+		{
+			// Three notes (height 5, bottom left) in the fonts the colour lines "1", "1 130" and "1 131" name.
+			var geo = new List<string> { "#~31", "P", "1", "10 10 0", "|~", "##~~", "#~32" };
+			foreach (var clr in new[] { "1", "1 130", "1 131" })
+				geo.AddRange(new[] { "TXT", clr, "1", "5 1", "0 0", "9 0 1", "RM:Steel", "|~" });
+			geo.AddRange(new[] { "##~~", "#~EOF" });
+			var file = Path.Combine(Engine.Dir, "notes.geo");
+			File.WriteAllText(file, string.Join("\r\n", geo) + "\r\n");
+
+			var notes = FX.LoadPart(file).Dwg.Entities.OfType<E2Text>().ToList();
+
+			Assert.Equal(new[] { "iso", "isoprop", "bold" }, notes.Select(t => t.Fontname));
+			Assert.All(notes, t => Assert.InRange(t.Bound.Height, 4.5, 5.5));
+		}
+
+		[Fact]
 		public void Bending_StaysBehindTheLicence()
 		{
 			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
@@ -96,7 +113,7 @@ namespace Flux.Tests
 		public void GeoImport_ReadsWhatTheGeoWriterWrote()
 		{
 			var dir = Engine.Dir;
-			var geo = Path.Combine(dir, "plate.geo");
+			var geo = Path.Combine(dir, "notes.geo");
 			GEOWriter.Save(FX.LoadPart(Engine.Dxf(dir, false)).Dwg, geo);
 
 			var part = FX.LoadPart(geo);
