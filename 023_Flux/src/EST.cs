@@ -40,19 +40,20 @@ namespace Flux
         /// </summary>
         Last,
 	// Members the engine uses (added)
-	Pierces,
-	MarkPierces,
 	MarkPierceTime,
-	MarkLength,
 	VizionPierces,
 	VizionPierceTime,
-	VaporLength,
-	OuterLength,
 	MarkTime,
-	InnerLength,
 	EngravingPierces,
 	EngravingPierceTime,
 	EngravingLength,
+	// Names the cuts use for counts and lengths kept above: the same stored indices
+	Pierces = PierceCount,
+	MarkPierces = MarkPierceCount,
+	MarkLength = MarkingLength,
+	VaporLength = VaporizeLength,
+	OuterLength = OuterCutLength,
+	InnerLength = InnerCutLength,
 
     }
 }

@@ -643,6 +643,12 @@ namespace Flux
             return Math.Min(base.DistTo(pt), mScrapCut.DistTo(pt));
         }
 
+        /// <summary>A profile the controller offsets (a closed one) has the part on its left when an outer contour
+        /// runs counter-clockwise or a hole clockwise: the beam then goes to the right.</summary>
+        protected override ICodeGenerator.EKerfCorrection KerfCorrection =>
+            mBeamOffset != EBeamOffset.ByController || EntityPline.Pline.IsOpen ? ICodeGenerator.EKerfCorrection.None :
+            EntityPline.Pline.IsOuter != ClockwiseCut ? ICodeGenerator.EKerfCorrection.ToRight : ICodeGenerator.EKerfCorrection.ToLeft;
+
         public override bool Flip(bool really)
         {
             if (really && !float.IsNaN(mFixedEndLie) && !float.IsNaN(mFixedApproachLie)) {

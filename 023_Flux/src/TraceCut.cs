@@ -1132,6 +1132,31 @@ namespace Flux
       public override Bound2 GetBound(Matrix2 xfm)
          => mTraces != null ? mTraces.Select(a => a.Profile).GetBound(xfm) :
             IsFullCut ? EntityPline.Pline.GetBound(xfm) : Traces.GetBound(xfm);
+
+      /// <summary>The side to which the controller moves the beam by half a kerf; none where the profile is offset.</summary>
+      protected virtual ICodeGenerator.EKerfCorrection KerfCorrection => ICodeGenerator.EKerfCorrection.None;
+
+      /// <summary>Each real trace in turn: the laser goes on with the pierce and cut conditions and the head travels
+      /// the profile, its approach nodes first and its escape nodes last; between traces the laser goes off and the
+      /// head moves to the next one. The generator turns the laser off after the last.</summary>
+      public override void GenCode(ICodeGenerator cg)
+      {
+         var first = true;
+         foreach (var td in TDsReal)
+         {
+            if (!first)
+            {
+               cg.TurnLaserOff(ICodeGenerator.ELaserOffType.HeadUp, 0);
+               cg.LinearMoveTo(td.Profile.P1, ICodeGenerator.ESegmentPurpose.Traverse);
+            }
+            first = false;
+            cg.TurnLaserOn(PierceCondition, CC, KerfCorrection);
+            int nApp = td.AppProfile?.Count ?? 0, nCut = td.Profile.Count - (td.EscProfile?.Count ?? 0);
+            for (int i = 0; i < td.Profile.Count; i++)
+               cg.MoveAlong(td.Profile[i], i < nApp ? ICodeGenerator.ESegmentPurpose.Approach :
+                  i < nCut ? ICodeGenerator.ESegmentPurpose.PartContour : ICodeGenerator.ESegmentPurpose.Escape);
+         }
+      }
       #endregion
 
       /// <summary>Could two traceCuts be rearranged or mirrored to look similar. This checks some
