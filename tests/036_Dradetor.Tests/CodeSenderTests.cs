@@ -37,23 +37,32 @@ namespace TS247PoC.Tests
 
 		// -Testing installs the TruLaser machines that the engine's data stores ship (130001, 130016, 130073). The
 		// request's machine is mapped to one of them and its strategy to that machine's 2 mm Steel page, and both
-		// choices are kept in mappings.ini. The layout here is a placeholder text, not a layout the engine loads: the
-		// program stops there (FailedWithUnknownError) before its NC.
+		// choices are kept in mappings.ini. The program's layout is one the engine nested and tooled on 130001 (three
+		// plates, five contours): each strategy gets the layout's NC on the mapped machine and page.
 		[Fact]
-		public void CodeSend_Testing_InstallsTheMachinesAndMapsTheRequestToALaserPage()
+		public void CodeSend_Testing_MapsTheRequestToALaserPageAndWritesTheLayoutsNC()
 		{
 			var dir = TempDir();
 			var ini = WriteJob(dir);
+			using (var lyt = File.Create(Path.Combine(dir, "src", "P1", "P1.fxlyt")))
+				Assert.True(Engine.Layout(dir, "130001").SaveFX(lyt, Flux.ESaveFX.NoThumbnail));
 
 			var (code, _, _) = ExeRunner.Run(Exe, new[] { "CodeSend", "-Testing", ini });
 
-			Assert.Equal(4, code);
+			Assert.Equal(0, code);
 			var mappings = Path.Combine(dir, "data", "Apps", "TS247PoC", "Local", "mappings.ini");
 			var lines = File.ReadAllLines(mappings);
 			var machine = lines.Single(l => l.StartsWith("TruLaser 3030=")).Split('=')[1];
 			Assert.Contains(machine, new[] { "130001", "130016", "130073" });
 			Assert.Equal("Steel,2,Fast=Steel-2", lines[Array.IndexOf(lines, "[" + machine + "]") + 1]);
 			Assert.True(File.Exists(Path.Combine(dir, "out", "Pkg_1", "Nests", "P1.fxlyt")));
+			foreach (var strategy in new[] { "Fast", "Quality Fine" })
+			{
+				var nc = File.ReadAllLines(Path.Combine(dir, "out", "Pkg_1", "TruLaser 3030", strategy, "P1.lst"));
+				Assert.Contains("(MACHINE: Laser " + machine + ")", nc);
+				Assert.Contains("G253 F=\"TT:Steel-2\" E0", nc);
+				Assert.Equal(5, nc.Count(l => l == "M14"));
+			}
 		}
 
 		[Fact]
