@@ -80,10 +80,10 @@ namespace Flux
 			return a;
 		}
 
-		/// <summary>Range moved by v.</summary>
-		public static DRange operator +(DRange a, double v) => a.Translated(v);
+		/// <summary>Range widened to hold v (from Empty: v alone), as the engine gathers spans.</summary>
+		public static DRange operator +(DRange a, double v) { a.Union(v); return a; }
 
-		public static DRange operator +(DRange a, float v) => a.Translated(v);
+		public static DRange operator +(DRange a, float v) { a.Union(v); return a; }
 
 		/// <summary>Common part of both (Empty when they do not meet).</summary>
 		public static DRange operator *(DRange a, DRange b)

@@ -122,7 +122,8 @@ namespace Flux
         // Get string by key
         public string GetS(string key, string def)
         {
-            if (mnSecStart != -1)
+            // No section ("") reads the keys above the first header, as GetSectionText does.
+            if (mnSecStart != -1 || mSection.Length == 0)
             {
                 // Keys match case-insensitively and may have one space before '='; a key that is a
                 // prefix of a longer key does not match, because '=' must follow.
