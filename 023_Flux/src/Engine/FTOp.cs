@@ -294,7 +294,8 @@ public class FTOp
 		var tools = mTooler.GetENWToolSet(nENW);
 		var part = prebend ? MovingSliceAt1 : MCSideSliceAt1.Concat(MovingSliceAt1).ToArray();
 		foreach (var tool in tools) {
-			var tb = tool.Bound;
+			// The jaw clamps the sheet: its profiles stand on the sheet's top face.
+			var tb = tool.Clone().Move(0, mTech.Thickness).Bound;
 			foreach (var pl in part) {
 				var pb = pl.Bound;
 				if (pb.XMin < tb.XMax - 0.01 && pb.XMax > tb.XMin + 0.01 && pb.YMin < tb.YMax - 0.01 && pb.YMax > tb.YMin + 0.01)
