@@ -3,6 +3,7 @@
 // StreamGeometry of lines and circular arcs, a DrawingVisual that records DrawGeometry calls, and a RenderTargetBitmap
 // that rasterizes them. A pixel is painted when its centre lies inside the filled figure (even-odd or non-zero rule) or
 // within half the pen's thickness of the outline; joins and caps are therefore round, and there is no anti-aliasing.
+// Images drawn into it (Flux.Base's Resize) are scaled by nearest pixel; Imaging.cs holds the bitmaps and the PNG writer.
 // On Windows the real assembly in the GAC is loaded instead; no project compiles against this one.
 using System.Collections.Generic;
 
@@ -81,14 +82,23 @@ namespace System.Windows.Media {
 	}
 
 	public struct PixelFormat { internal int Bits; }
-	public static class PixelFormats { public static PixelFormat Pbgra32 => new PixelFormat { Bits = 32 }; }
+	public static class PixelFormats {
+		public static PixelFormat Pbgra32 => new PixelFormat { Bits = 32 };
+		public static PixelFormat Bgra32 => new PixelFormat { Bits = 32 };
+		public static PixelFormat Bgr24 => new PixelFormat { Bits = 24 };
+		public static PixelFormat Default => new PixelFormat { Bits = 32 };
+	}
 
-	public abstract class Visual { internal readonly List<(Brush Brush, Pen Pen, Geometry Geo)> Drawing = new List<(Brush, Pen, Geometry)>(); }
+	public abstract class Visual {
+		internal readonly List<(Brush Brush, Pen Pen, Geometry Geo)> Drawing = new List<(Brush, Pen, Geometry)>();
+		internal readonly List<ImageDrawing> Images = new List<ImageDrawing>();
+	}
 	public class ContainerVisual : Visual { }
 	public class DrawingVisual : ContainerVisual {
 		/// <summary>Opens the visual's content anew, as WPF does.</summary>
 		public DrawingContext RenderOpen() {
 			Drawing.Clear();
+			Images.Clear();
 			return new DrawingContext(this);
 		}
 	}
@@ -97,15 +107,26 @@ namespace System.Windows.Media {
 		readonly Visual mVisual;
 		internal DrawingContext(Visual visual) { mVisual = visual; }
 		public void DrawGeometry(Brush brush, Pen pen, Geometry geometry) => mVisual.Drawing.Add((brush, pen, geometry));
+		/// <summary>Keeps the images of the drawing (a group's in its order); they are painted under the geometries.</summary>
+		public void DrawDrawing(Drawing drawing) {
+			if (drawing is ImageDrawing image)
+				mVisual.Images.Add(image);
+			else if (drawing is DrawingGroup group)
+				foreach (var child in group.Children)
+					DrawDrawing(child);
+		}
 		public void Close() { }
 		public void Dispose() { }
 	}
 }
 
 namespace System.Windows.Media.Imaging {
-	public abstract class BitmapSource {
+	public abstract class BitmapSource : ImageSource {
 		internal uint[] Pixels;
 		internal int Width, Height;
+
+		public int PixelWidth => Width;
+		public int PixelHeight => Height;
 
 		/// <summary>Copies the pixels row by row (32 bits each) into pixels, stride bytes apart, from offset on.</summary>
 		public void CopyPixels(Array pixels, int stride, int offset) {
@@ -127,6 +148,19 @@ namespace System.Windows.Media.Imaging {
 		/// <summary>Draws the visual's geometries over what is there: the fill with the brush, then the outline
 		/// with the pen.</summary>
 		public void Render(Visual visual) {
+			// Images first, each scaled to its rectangle by taking the nearest source pixel.
+			foreach (var image in visual.Images) {
+				var src = image.Source;
+				var r = image.Rect;
+				int x0 = Math.Max(0, (int)Math.Round(r.X * mScale)), y0 = Math.Max(0, (int)Math.Round(r.Y * mScale));
+				int x1 = Math.Min(Width, (int)Math.Round(r.Right * mScale)), y1 = Math.Min(Height, (int)Math.Round(r.Bottom * mScale));
+				for (int y = y0; y < y1; y++)
+					for (int x = x0; x < x1; x++) {
+						int sx = Math.Min(src.Width - 1, (int)((x - x0 + 0.5) * src.Width / (x1 - x0)));
+						int sy = Math.Min(src.Height - 1, (int)((y - y0 + 0.5) * src.Height / (y1 - y0)));
+						Pixels[y * Width + x] = src.Pixels[sy * src.Width + sx];
+					}
+			}
 			foreach (var (brush, pen, geo) in visual.Drawing) {
 				var figs = new List<(Point[] Pts, bool Filled, bool Closed)>();
 				foreach (var f in geo.Figures)
