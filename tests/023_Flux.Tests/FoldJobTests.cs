@@ -1,0 +1,80 @@
+using Flux;
+using System.Globalization;
+using System.Text;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Flux.Tests
+{
+	/// <summary>
+	/// Folding on panel bender 110001 of the data stores, behind the Fold licence: the test begins where
+	/// Part.DoSwitchToFolding goes on once its Permit.Fold check let it, and writes the program as the
+	/// FOLDNCCODE command does (ProgOutput.GenFoldCode).
+	/// </summary>
+	public class FoldJobTests
+	{
+		public FoldJobTests() => Engine.Start();
+
+		/// <summary>A box of Steel 1 mm: a 300 x 200 base (between its bendlines) with a 20 mm flange on each side,
+		/// bent up "A90 R1 K0.5", its corners notched 25 x 25.</summary>
+		static string BoxDxf(string dir)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			var outline = new[] { (25, 0), (315, 0), (315, 25), (340, 25), (340, 215), (315, 215), (315, 240), (25, 240), (25, 215), (0, 215), (0, 25), (25, 25) };
+			G(0, "SECTION"); G(2, "ENTITIES");
+			G(0, "LWPOLYLINE"); G(8, "0"); G(90, outline.Length); G(70, 1);
+			foreach (var (x, y) in outline) { G(10, x); G(20, y); }
+			foreach (var (x1, y1, x2, y2) in new[] { (25, 20, 315, 20), (25, 220, 315, 220), (20, 25, 20, 215), (320, 25, 320, 215) })
+			{
+				G(0, "LINE"); G(8, "0"); G(10, x1); G(20, y1); G(30, 0); G(11, x2); G(21, y2); G(31, 0);
+				G(0, "TEXT"); G(8, "0"); G(10, (x1 + x2) / 2); G(20, (y1 + y2) / 2); G(30, 0); G(40, 2); G(1, "A90 R1 K0.5");
+			}
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(dir, "box.dxf");
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
+		// Each side gets one fold up to 90°, gauged 10 inside its flange, with no fault; the program holds the
+		// box's finished size and, per side, the flange height (20 - 1.18 + R + t) and the angle.
+		[Fact]
+		public void Folding_ToolsEachSideAndProgramHoldsItsFold()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(BoxDxf(dir));
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 1;
+			// The machine as Machine.Get reads it, before its own licence check.
+			FoldMachine fmc;
+			using (var s = BA.OpenRead("mc:110001/machine.curl"))
+				fmc = (FoldMachine)AuCurl.Load(s);
+			fmc.Id = "110001";
+
+			var flags = EDoFlags.Default | EDoFlags.PrepareForFold;
+			Assert.Equal(EResult.OK, part.DoSwitchTo3D(flags));
+			Assert.Equal(EResult.OK, FoldTech.PreBuildCheck(part, fmc));
+			part.FoldTech = new FoldTech(part, fmc);
+			Assert.Equal(EResult.OK, new FTooler(part.FoldTech).DoTooling(flags));
+
+			var ops = part.FoldTech.Ops;
+			Assert.Equal(4, ops.Select(a => a.Section).Distinct().Count());
+			Assert.All(ops, op =>
+			{
+				Assert.Equal(EFStatus.OK, op.State);
+				Assert.False(op.IsDownFold);
+			});
+
+			var sides = XDocument.Load(ProgOutput.GenFoldCode(part, dir, null).OutputFile).Root;
+			Assert.Equal(("Steel", "1"), ((string)sides.Element("Materiale"), (string)sides.Element("Spessore")));
+			Assert.Equal(("301.64", "201.64"), ((string)sides.Element("LunghezzaFinito"), (string)sides.Element("LarghezzaFinito")));
+			var lati = sides.Element("Lati").Elements("Lato").ToList();
+			Assert.Equal(new[] { "85", "85", "135", "135" }, lati.Select(a => (string)a.Element("XSx")));
+			Assert.All(lati, lato =>
+			{
+				var fold = Assert.Single(lato.Descendants("FZ"), a => (int)a.Element("NumeroFz") == 1);
+				Assert.Equal(("20.82", "90"), ((string)fold.Element("Par1"), (string)fold.Element("Par3")));
+			});
+		}
+	}
+}
