@@ -119,4 +119,16 @@ public class PressBrakeJobTests
 			Assert.Contains($"{{      BG1.Y[  {n}]=}}  20;", text);
 		}
 	}
+
+	// Bend report: GenBendReport renders the shipped template that the settings name to HTML beside the part.
+	[Fact]
+	public void Report_RendersTheShippedBendTemplate()
+	{
+		var part = Tooled(out var dir);
+
+		var po = Flux.ProgOutput.GenBendReport(part, -1, Path.Combine(dir, "plate-report"), Flux.Sheaf.ERepFormat.HTML);
+
+		Assert.Equal(Flux.ProgOutput.EStatus.OK, po.Status);
+		Assert.Contains("Bend report</p>", File.ReadAllText(po.OutputFile));
+	}
 }
