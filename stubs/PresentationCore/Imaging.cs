@@ -1,10 +1,9 @@
 // Stand-in for WPF's PresentationCore, for Mono only (see Media.cs): the bitmap members the engine calls to turn its
 // pictures (Flux.Base's Figure) into PNG data, as the fold program embeds them: a WriteableBitmap filled through its
-// back buffer, image drawings a RenderTargetBitmap scales, and a PngBitmapEncoder that writes 8-bit RGBA PNG files
-// (one IDAT chunk, zlib-wrapped deflate, no row filter).
+// back buffer, image drawings a RenderTargetBitmap scales, and a PngBitmapEncoder that writes PNG files through
+// System.Drawing.
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Runtime.InteropServices;
 
 namespace System.Windows.Media {
@@ -88,56 +87,19 @@ namespace System.Windows.Media.Imaging {
 	}
 
 	public sealed class PngBitmapEncoder : BitmapEncoder {
-		/// <summary>Writes the first frame.</summary>
+		/// <summary>Writes the first frame, through System.Drawing's PNG encoder.</summary>
 		public override void Save(Stream stream) {
 			var frame = Frames[0];
-			var raw = new MemoryStream();
-			for (int y = 0; y < frame.Height; y++) {
-				raw.WriteByte(0);
-				for (int x = 0; x < frame.Width; x++) {
-					uint p = frame.Pixels[y * frame.Width + x];
-					raw.Write(new[] { (byte)(p >> 16), (byte)(p >> 8), (byte)p, (byte)(p >> 24) }, 0, 4);
+			using (var bmp = new System.Drawing.Bitmap(frame.Width, frame.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb)) {
+				var bits = bmp.LockBits(new System.Drawing.Rectangle(0, 0, frame.Width, frame.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bmp.PixelFormat);
+				var row = new int[frame.Width];
+				for (int y = 0; y < frame.Height; y++) {
+					Buffer.BlockCopy(frame.Pixels, y * frame.Width * 4, row, 0, frame.Width * 4);
+					Marshal.Copy(row, 0, IntPtr.Add(bits.Scan0, y * bits.Stride), frame.Width);
 				}
+				bmp.UnlockBits(bits);
+				bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 			}
-			var data = raw.ToArray();
-			var z = new MemoryStream();
-			z.WriteByte(0x78);
-			z.WriteByte(0x01);
-			using (var d = new DeflateStream(z, CompressionMode.Compress, true))
-				d.Write(data, 0, data.Length);
-			uint s1 = 1, s2 = 0;
-			foreach (var b in data) {
-				s1 = (s1 + b) % 65521;
-				s2 = (s2 + s1) % 65521;
-			}
-			WriteBE(z, s2 << 16 | s1);
-
-			stream.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-			var head = new MemoryStream();
-			WriteBE(head, (uint)frame.Width);
-			WriteBE(head, (uint)frame.Height);
-			head.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
-			Chunk(stream, "IHDR", head.ToArray());
-			Chunk(stream, "IDAT", z.ToArray());
-			Chunk(stream, "IEND", new byte[0]);
 		}
-
-		static void Chunk(Stream stream, string type, byte[] data) {
-			var body = new byte[4 + data.Length];
-			for (int i = 0; i < 4; i++)
-				body[i] = (byte)type[i];
-			Buffer.BlockCopy(data, 0, body, 4, data.Length);
-			WriteBE(stream, (uint)data.Length);
-			stream.Write(body, 0, body.Length);
-			uint crc = 0xFFFFFFFF;
-			foreach (var b in body) {
-				crc ^= b;
-				for (int k = 0; k < 8; k++)
-					crc = (crc & 1) != 0 ? 0xEDB88320 ^ crc >> 1 : crc >> 1;
-			}
-			WriteBE(stream, ~crc);
-		}
-
-		static void WriteBE(Stream stream, uint v) => stream.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }, 0, 4);
 	}
 }
