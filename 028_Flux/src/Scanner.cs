@@ -95,8 +95,9 @@ public abstract class Scanner<T> where T : Scanner<T>.Edge {
 				double ym = (y + Math.Min(B.Y, newEdge.B.Y)) / 2; // Middle of overlap region...
 				xNew = newEdge.GetX(ym); xCur = GetX(ym);
 				if (xCur.EQ(xNew)) {    // Tie, they're the same
-					// An edge that ends at this y sorts to the right of the new edge.
-					if (B.Y.EQ(y)) return true; // I end here, go right
+					// An edge that ends at this y sorts to the left of the new edge, so the new edge is
+					// still ordered against the edges after it that go on past y.
+					if (B.Y.EQ(y)) return false; // I end here, go left
 					// Infinitesimal bias to the side that is changing most rapidly
 					if ((Flags & EdgeFlags.BiasRight) != 0) xCur += 0.001; else xCur -= 0.001;
 					if ((newEdge.Flags & EdgeFlags.BiasRight) != 0) xNew += 0.001; else xNew -= 0.001;

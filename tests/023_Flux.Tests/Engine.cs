@@ -58,6 +58,21 @@ namespace Flux.Tests
 			return file;
 		}
 	
+		/// <summary>A part of the name given: a closed outline through the points, and a hole of radius 6 at each centre.</summary>
+		public static string OutlineDxf(string dir, string name, (int X, int Y)[] pts, params (int X, int Y)[] holes)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			G(0, "LWPOLYLINE"); G(8, "0"); G(90, pts.Length); G(70, 1);
+			foreach (var (x, y) in pts) { G(10, x); G(20, y); }
+			foreach (var (x, y) in holes) { G(0, "CIRCLE"); G(8, "0"); G(10, x); G(20, y); G(30, 0); G(40, 6); }
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(dir, name + ".dxf");
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
 		/// <summary>A punch drawn for the tool library: its profile, the origin point and the labels given.</summary>
 		public static string PunchDxf(string dir, params string[] labels)
 		{

@@ -276,6 +276,42 @@ namespace Flux.Tests
 			Assert.Equal((5, 4), (Nested(plate), Nested(profile)));
 		}
 
+		// A 110 x 70 flange with two holes (5 off) and a 90 x 90 right-angled gusset (4 off), Steel 2 mm, on 500 x 250
+		// sheets with 8 mm margins on cut machine 97 (read as Machine.Get reads it, before its licence check). No spot
+		// of the sheet (sampled each mm) lies inside two placed parts' outlines: a gusset pair shares one bounding box.
+		[Fact]
+		public void Nesting_FlangesAndGussets_PlacesNoTwoPartsOnEachOther()
+		{
+			var dir = Engine.Dir;
+			CutMachine mc;
+			using (var s = BA.OpenRead("mc:97/machine.curl"))
+				mc = (CutMachine)AuCurl.Load(s);
+			mc.Id = "97";
+			var config = new CutConfig("Steel", 2, mc, Sheaf.EFilm.None, Sheaf.ETreatment.None);
+			using (var s = BA.OpenRead("mc:97/cutdbFactory.curl"))
+				config.LaserPage = ((LaserDBBook)AuCurl.Load(s)).Pages.First(a => a.Material == "Steel");
+			var job = new NestJob("", config);
+			job.Sheets.Add(new NestSheet { Size = new Size2(500, 250), Margin = new Margin2("8,8,8,8"), Qty = 10 });
+			var flange = job.CheckAndAddPart(Engine.OutlineDxf(dir, "flange", new[] { (0, 0), (110, 0), (110, 70), (0, 70) }, (20, 35), (90, 35)), false).part;
+			var gusset = job.CheckAndAddPart(Engine.OutlineDxf(dir, "gusset", new[] { (0, 0), (90, 0), (0, 90) }), false).part;
+			flange.Quantity.Min = flange.Quantity.Max = 5;
+			gusset.Quantity.Min = gusset.Quantity.Max = 4;
+
+			job.DoNesting();
+
+			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
+			foreach (var lay in job.Patterns.Select(p => p.Layout))
+			{
+				var parts = lay.Children.Select(p => p.Tech.Dwg.OuterPline.Xformed(p.Xfm)).ToList();
+				for (double x = 0.5; x < 500; x++)
+					for (double y = 0.5; y < 250; y++)
+					{
+						var pt = new Point2(x, y);
+						Assert.True(parts.Count(a => a.Bound.Contains(pt) && a.Contains(pt) > 0) < 2, $"two parts cover ({x}, {y})");
+					}
+			}
+		}
+
 		[Fact]
 		public void CommandFile_ImportBendMachine_NeedsBMachineIni()
 		{
