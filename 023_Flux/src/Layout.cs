@@ -292,13 +292,13 @@ public sealed class Layout : FlatArranger
 	{
 		var sz= SheetSize;
 		var table= Config.Machine.Table;
-		if( table.ClampsBySize != null && table.ClampsBySize.Length != 0 )
+		if( table?.ClampsBySize != null && table.ClampsBySize.Length != 0 )
 		{
 			// The clamp set whose sheet width is nearest to this sheet's X is chosen.
 			var closest= table.ClampsBySize.MinBy( a => Math.Abs(sz.X - a.SheetSize) );
 			Clamps= closest.Clamps;
 		}
-		if( Clamps == null && !table.Clamps.IsBlank() )
+		if( Clamps == null && !(table?.Clamps).IsBlank() )
 		{
 			// The first clamp's side decides the axis. The two end clamps sit one clamp width in,
 			// and the rest are spaced evenly. For 4 clamps, width 3000 and size 100: 100, 1033.3,
@@ -330,7 +330,7 @@ public sealed class Layout : FlatArranger
 	}
 	private void SetDetectLine()
 	{
-		if( !Config.Machine.Cut.DetectLine )
+		if( Config.Machine.Cut?.DetectLine != true )
 			ClearMeasurePts();
 		else if( mSheetMeasurePts.IsBlank() )
 		{

@@ -72,7 +72,7 @@ namespace Flux{
 							}
 						}
 						miHasBevelContours = Part.CutTech != null && 
-										Part.CutTech.Config.Machine.Cut.BevelCutting &&
+										Part.CutTech.Config.Machine.Cut?.BevelCutting == true &&
 										Part.CutTech.AllSteps.Any(a=> a is PlineCut pcut && pcut.HasBevel);
 						// Grain needs orthogonal placement, so a grained part with Free rotation
 						// is nested in 90 degree steps. The half gap uses the part's own gap only

@@ -1142,7 +1142,7 @@ namespace Flux
 							if (iTooling)
 							{
 								steps = CutTech.GetAllStepsOf(ent);
-								addOuterPline = CutTech.Config.Machine.Cut.BevelCutting && steps.OfType<PlineCut>().Any(a => a.HasBevel);
+								addOuterPline = CutTech.Config.Machine.Cut?.BevelCutting == true && steps.OfType<PlineCut>().Any(a => a.HasBevel);
 							}
 							if (addOuterPline || (box.Width >= minHoleSize && box.Height >= minHoleSize))
 							{

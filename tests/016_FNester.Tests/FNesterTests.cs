@@ -94,6 +94,47 @@ namespace FNester.Tests
 			Assert.Equal(new[] { 5, 4 }, nested);
 		}
 
+		// An L of 120 x 90 (6 off) and a disc with a hole (3 off) on two sheet sizes: patterns under 60% full are
+		// laid out again while the job holds both parts, on FNester's machine, which has no table and no cut definition.
+		[Fact]
+		public void MetacamNest_TwoSheetSizes_WritesTheQuantitiesOfBothParts()
+		{
+			var dir = TempDir();
+			File.WriteAllText(Path.Combine(dir, "l.dxf"), string.Join("\r\n",
+				"0", "SECTION", "2", "ENTITIES", "0", "LWPOLYLINE", "8", "0", "90", "6", "70", "1",
+				"10", "0", "20", "0", "10", "120", "20", "0", "10", "120", "20", "30",
+				"10", "30", "20", "30", "10", "30", "20", "90", "10", "0", "20", "90",
+				"0", "ENDSEC", "0", "EOF") + "\r\n");
+			File.WriteAllText(Path.Combine(dir, "disc.dxf"), string.Join("\r\n",
+				"0", "SECTION", "2", "ENTITIES", "0", "CIRCLE", "8", "0", "10", "40", "20", "40", "40", "40",
+				"0", "CIRCLE", "8", "0", "10", "40", "20", "40", "40", "15", "0", "ENDSEC", "0", "EOF") + "\r\n");
+			var ini = Path.Combine(dir, "request.ini");
+			File.WriteAllLines(ini, new[] {
+				"[Header]", "Sheets=2", "Parts=2",
+				"[Sheet1]", "Size=300x200", "Margin=10,10,10,10", "Quantity=3",
+				"[Sheet2]", "Size=250x250", "Margin=10,10,10,10", "Quantity=2",
+				"[Part1]", "Filename=" + Path.Combine(dir, "l.dxf"), "Rotate=90", "Name=L", "Quantity=6", "KerfWidth=0.2", "Bridge=5",
+				"[Part2]", "Filename=" + Path.Combine(dir, "disc.dxf"), "Rotate=90", "Name=Disc", "Quantity=3", "KerfWidth=0.2" });
+			Hub.RunAegisDlg = _ => { };
+			var type = Assembly.Load("FNester").GetType("FNester.FluxNester");
+			type.GetMethod("Init").Invoke(null, null);
+
+			type.GetMethod("Process").Invoke(null, new object[] { new[] { "metacam", ini } });
+
+			var output = new IniFile(Path.Combine(dir, "output.ini"), "Header");
+			var nested = new int[2];
+			for (int i = 1, n = output.GetN("Patterns"); i <= n; i++)
+			{
+				output.Section = "Pattern" + i;
+				for (int j = 1; j <= output.GetN("Cells"); j++)
+				{
+					var cell = output.GetS("Cell" + j).Split(',');
+					nested[int.Parse(cell[0])] += output.GetN("Quantity") * int.Parse(cell[4]) * int.Parse(cell[5]);
+				}
+			}
+			Assert.Equal(new[] { 6, 3 }, nested);
+		}
+
 		[Fact]
 		public void RotateStep_MapsByThresholdToTheEngineRotationConstraint()
 		{
