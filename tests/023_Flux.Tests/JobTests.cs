@@ -276,6 +276,23 @@ namespace Flux.Tests
 			Assert.Equal((5, 4), (Nested(plate), Nested(profile)));
 		}
 
+		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
+		[Fact]
+		public void QuickNest_WithFactorySettings_PlacesThePartWithinTheSheetMargin()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir, false));
+			// Past DoCutTooling's licence check, on a machine without a laser book (a laser's is behind the licence),
+			// so the settings fall through the machine to the factory's.
+			part.Dwg.PrepareForCAM();
+			part.CutTech = new FlatTech(part, new CutMachine());
+
+			var lay = new Layout(part);
+
+			Assert.NotEmpty(lay.PartPlacements);
+			var m = lay.SheetMargin;
+			Assert.True(new Bound2(m.Left, m.Bottom, lay.SheetSize.X - m.Right, lay.SheetSize.Y - m.Top).Contains(lay.ContentBound));
+		}
+
 		[Fact]
 		public void CommandFile_ImportBendMachine_NeedsBMachineIni()
 		{
