@@ -67,7 +67,7 @@ public static partial class AuCurl
                     // Values equal to the field's default are left out; loading sets the default first.
                     if (af.Default != null && PX.Equal(val, af.Default))
                         continue;
-                    S.Write(af.Name + ": ");
+                    S.Write((af.AltName ?? af.Name) + ": ");
                     switch (af.CurlTactic)
                     {
                         case ECurlTactic.ByName:

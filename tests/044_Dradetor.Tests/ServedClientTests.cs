@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using Aegis;
 using Dradetor.Net;
+using Tests.Common;
 using Xunit;
 
 // The server's service and the client's settings are one per process.
@@ -68,6 +69,17 @@ namespace Dradetor.Server.Tests
 			var job = DB.Save(new Job { Name = "JW", JobNumber = 7, JobRef = "RW", Customer = "CW", AuthorName = "op" });
 			Assert.True(T.CompleteJob.Apply(job, silent: true));
 			Assert.Equal(S.MarkedCompleted, DB.FetchOne<Job>(job.ID).StateID);
+		}
+
+		[Fact]
+		public void AddedUser_LogsInFromASecondClientProcess()
+		{
+			Assert.True(User.Add(new User { Login = "insp", Password = "pw2", FullName = "Insp", Roles = ERole.Inspection }));
+			// The users' catalog is in the data folder (home:, beside the settings' Flux data folder).
+			Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(ServerJobTests.Ini), "Fennoza", "system", "users.curl")));
+			// Another client on the same settings, in a process of its own.
+			var (code, output, error) = ExeRunner.Run("LoginClient.exe", new[] { ServerJobTests.Ini, "insp", "pw2" }, timeoutMs: 60000);
+			Assert.True(code == 0, output + error);
 		}
 
 		[Fact]

@@ -28,9 +28,9 @@ namespace Dradetor.Server.Tests
 		static string NewIni()
 		{
 			var dir = Path.Combine(Path.GetTempPath(), "PServerJobs", Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
+			Directory.CreateDirectory(Path.Combine(dir, "Flux"));
 			var ini = Path.Combine(dir, "Dradetor.ini");
-			File.WriteAllText(ini, "[Database]\nDataDir=" + Path.Combine(dir, "DB") + "\nDBServer=\n[Service]\nAutoStart=1\nHost=localhost\nPort=7381\n");
+			File.WriteAllText(ini, "[Database]\nDataDir=" + Path.Combine(dir, "DB") + "\nDBServer=\n[Flux]\nDataDir=" + Path.Combine(dir, "Flux") + "\n[Service]\nAutoStart=1\nHost=localhost\nPort=7381\n");
 			return ini;
 		}
 
