@@ -1260,9 +1260,10 @@ namespace Dradetor
                     return null;
 
                 folder = new Folder { Name = name, Lineage = path, FolderID = parent.ID, AuthorName = UserName };
-                // The folder is registered before saving so a lookup during the save finds it.
+                // The folder is registered before saving so a lookup during the save finds it; a
+                // failed save takes it out again, so no later lookup gets a folder the database lacks.
                 sFolders[path] = folder;
-                Save(folder);
+                try { Save(folder); } catch { sFolders.Remove(path); throw; }
             }
             return folder;
         }

@@ -81,7 +81,9 @@ namespace Dradetor
 
         public void SetContentRV(string path, ulong rv)
         {
-            if (!path.IsFile())
+            // Mono on Linux keeps no creation time, and refuses one before 1970 (a version is a small
+            // number): there the file is not stamped, and its content is read again from the database.
+            if (!path.IsFile() || Environment.OSVersion.Platform == PlatformID.Unix)
                 return;
 
             File.SetCreationTimeUtc(path, DateTime.FromFileTime(Convert.ToInt64(rv)));

@@ -2,7 +2,7 @@
 // The database file named by "Data Source=" is kept by SQLite (Microsoft.Data.Sqlite); statements
 // are passed on after the few SQL Server forms SQLite reads differently are rewritten
 // (TOP n, @@IDENTITY/SCOPE_IDENTITY(), identity columns, ALTER TABLE .. ADD CONSTRAINT .. UNIQUE as a
-// unique index, GETDATE(), ISNULL, LEN, N'..'). Read values
+// unique index, GETDATE(), ISNULL, LEN, N'..', ROWVERSION filled by triggers). Read values
 // come back in the CLR type of the column's declared SQL type, as SQL Server Compact gives them.
 using System.Collections.Generic;
 using System.Data.Common;
@@ -409,6 +409,17 @@ namespace System.Data.SqlServerCe
             }
             if (Regex.IsMatch(s, @"^\s*create\s+table", RegexOptions.IgnoreCase))
                 s = sIdentityCol.Replace(s, "");
+            // A ROWVERSION column takes the next value of one counter of the database on each insert and update.
+            var rv = Regex.Match(s, @"^\s*create\s+table\s+\[?(\w+)\]?.*?\[?(\w+)\]?\s+rowversion", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            if (rv.Success)
+            {
+                s += ";CREATE TABLE IF NOT EXISTS RowVersion (RV bigint);INSERT INTO RowVersion SELECT 0 WHERE NOT EXISTS (SELECT * FROM RowVersion)";
+                foreach (var op in new[] { "INSERT", "UPDATE" })
+                    s += $";CREATE TRIGGER {rv.Groups[1]}_RV_{op} AFTER {op} ON {rv.Groups[1]} BEGIN UPDATE RowVersion SET RV=RV+1; UPDATE {rv.Groups[1]} SET {rv.Groups[2]}=(SELECT RV FROM RowVersion) WHERE rowid=NEW.rowid; END";
+            }
+            // CAST (RV AS bigint) reads the column itself: SQLite gives a cast no declared type (it would come back as int),
+            // and the counter is already a 64-bit integer.
+            s = Regex.Replace(s, @"\bCAST\s*\(\s*([\w.\[\]]+)\s+AS\s+bigint\s*\)", "$1", RegexOptions.IgnoreCase);
             s = sAddUnique.Replace(s, "CREATE UNIQUE INDEX $2 ON $1 $3");
             s = Regex.Replace(s, @"\bGETDATE\s*\(\s*\)", "CURRENT_TIMESTAMP", RegexOptions.IgnoreCase);
             s = Regex.Replace(s, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);

@@ -83,6 +83,22 @@ namespace Dradetor.Server.Tests
 		}
 
 		[Fact]
+		public void AddedUser_LogsInAtAnotherWorkstation()
+		{
+			// Users are added from the factory settings, by a user logged in (the first one with nobody logged in).
+			User.Add(new User { Login = "adm", Password = "pw0", FullName = "Adm", Roles = ERole.Admin });
+			Assert.True(DB.Login("adm", "pw0"));
+			Assert.True(User.Add(new User { Login = "sup", Password = "pw3", FullName = "Sup", Roles = ERole.Supervisor }));
+			// Another workstation: settings and data folder of its own (an empty home:), the same server.
+			var dir = Path.Combine(Path.GetTempPath(), "PServerJobs", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(dir, "Flux"));
+			var ini = Path.Combine(dir, "Dradetor.ini");
+			File.WriteAllText(ini, File.ReadAllText(ServerJobTests.Ini).Replace(Path.Combine(Path.GetDirectoryName(ServerJobTests.Ini), "Flux"), Path.Combine(dir, "Flux")));
+			var (code, output, error) = ExeRunner.Run("LoginClient.exe", new[] { ini, "sup", "pw3" }, timeoutMs: 60000);
+			Assert.True(code == 0, output + error);
+		}
+
+		[Fact]
 		public void NCDelivery_RefusedAtTheCutLicence()
 		{
 			var nc = Path.Combine(Path.GetTempPath(), "PServerClient", Guid.NewGuid().ToString("N"));

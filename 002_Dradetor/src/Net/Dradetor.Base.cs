@@ -647,15 +647,16 @@ namespace Dradetor.Net {
 	public class ContentMsg {
 		public ContentMsg() {}
 		public ContentMsg(Stream stm, object id, short revision, string url) {
-			Id = id;
+			Id = (int)id;
 			Revision = revision;
 			Url = url;
 			Data = stm;
 		}
 		
 		/// ID
+		// An int, not an object: Mono's WCF cannot read back an object header (an xsi:typed value).
 		[MessageHeader]
-		public object Id { get; set; }
+		public int Id { get; set; }
 		/// Revision
 		[MessageHeader]
 		public short Revision { get; set; }
