@@ -58,7 +58,33 @@ namespace FNester.Tests
 			"0", "ENDSEC", "0", "EOF") + "\r\n");
 
 		// Behind the licence: the engine is started as FNester starts it, with its own locator and resources, while
-		// the licence dialog (the host's) is closed unanswered; the licence stays refused. Then Main's next call.
+		// the licence dialog (the host's) is closed unanswered; the licence stays refused. Then Main's next call, and
+		// what output.ini holds: the quantity nested of each part, and the sheet of each pattern.
+		static (int[] Nested, int[] Sheets) NestBehindTheLicence(string ini, int parts)
+		{
+			Hub.RunAegisDlg = _ => { };
+			var type = Assembly.Load("FNester").GetType("FNester.FluxNester");
+			type.GetMethod("Init").Invoke(null, null);
+
+			type.GetMethod("Process").Invoke(null, new object[] { new[] { "metacam", ini } });
+
+			var output = new IniFile(Path.Combine(Path.GetDirectoryName(ini), "output.ini"), "Header");
+			var nested = new int[parts];
+			var sheets = new int[output.GetN("Patterns")];
+			for (int i = 1; i <= sheets.Length; i++)
+			{
+				output.Section = "Pattern" + i;
+				sheets[i - 1] = output.GetN("Sheet");
+				for (int j = 1; j <= output.GetN("Cells"); j++)
+				{
+					// part index, x, y, angle, columns, rows, column pitch, row pitch
+					var cell = output.GetS("Cell" + j).Split(',');
+					nested[int.Parse(cell[0])] += output.GetN("Quantity") * int.Parse(cell[4]) * int.Parse(cell[5]);
+				}
+			}
+			return (nested, sheets);
+		}
+
 		[Fact]
 		public void MetacamNest_BehindTheLicence_WritesThePatternsOfBothParts()
 		{
@@ -71,26 +97,11 @@ namespace FNester.Tests
 				"[Sheet1]", "Size=400x300", "Margin=10,10,10,10", "Quantity=5",
 				"[Part1]", "Filename=" + Path.Combine(dir, "a.dxf"), "Rotate=90", "Name=A", "Quantity=5", "KerfWidth=0.2", "Bridge=5",
 				"[Part2]", "Filename=" + Path.Combine(dir, "b.dxf"), "Rotate=90", "Name=B", "Quantity=4", "KerfWidth=0.2" });
-			Hub.RunAegisDlg = _ => { };
-			var type = Assembly.Load("FNester").GetType("FNester.FluxNester");
-			type.GetMethod("Init").Invoke(null, null);
 
-			type.GetMethod("Process").Invoke(null, new object[] { new[] { "metacam", ini } });
+			var (nested, sheets) = NestBehindTheLicence(ini, 2);
 
 			Assert.False(Permit.Valid);
-			var output = new IniFile(Path.Combine(dir, "output.ini"), "Header");
-			var nested = new int[2];
-			for (int i = 1, n = output.GetN("Patterns"); i <= n; i++)
-			{
-				output.Section = "Pattern" + i;
-				Assert.Equal(0, output.GetN("Sheet"));
-				for (int j = 1; j <= output.GetN("Cells"); j++)
-				{
-					// part index, x, y, angle, columns, rows, column pitch, row pitch
-					var cell = output.GetS("Cell" + j).Split(',');
-					nested[int.Parse(cell[0])] += output.GetN("Quantity") * int.Parse(cell[4]) * int.Parse(cell[5]);
-				}
-			}
+			Assert.All(sheets, sheet => Assert.Equal(0, sheet));
 			Assert.Equal(new[] { 5, 4 }, nested);
 		}
 
@@ -115,23 +126,9 @@ namespace FNester.Tests
 				"[Sheet2]", "Size=250x250", "Margin=10,10,10,10", "Quantity=2",
 				"[Part1]", "Filename=" + Path.Combine(dir, "l.dxf"), "Rotate=90", "Name=L", "Quantity=6", "KerfWidth=0.2", "Bridge=5",
 				"[Part2]", "Filename=" + Path.Combine(dir, "disc.dxf"), "Rotate=90", "Name=Disc", "Quantity=3", "KerfWidth=0.2" });
-			Hub.RunAegisDlg = _ => { };
-			var type = Assembly.Load("FNester").GetType("FNester.FluxNester");
-			type.GetMethod("Init").Invoke(null, null);
 
-			type.GetMethod("Process").Invoke(null, new object[] { new[] { "metacam", ini } });
+			var (nested, _) = NestBehindTheLicence(ini, 2);
 
-			var output = new IniFile(Path.Combine(dir, "output.ini"), "Header");
-			var nested = new int[2];
-			for (int i = 1, n = output.GetN("Patterns"); i <= n; i++)
-			{
-				output.Section = "Pattern" + i;
-				for (int j = 1; j <= output.GetN("Cells"); j++)
-				{
-					var cell = output.GetS("Cell" + j).Split(',');
-					nested[int.Parse(cell[0])] += output.GetN("Quantity") * int.Parse(cell[4]) * int.Parse(cell[5]);
-				}
-			}
 			Assert.Equal(new[] { 6, 3 }, nested);
 		}
 
