@@ -1884,8 +1884,8 @@ public partial class NestJob {
 	/// part that may still go on offers the first free spot of each rotation, the best of all
 	/// (FillerInsert.IsBetterThan, scored by payload less the free space lost when checkOct) is
 	/// placed, and this repeats until nothing fits or maxParts (0 = no limit) are placed. The
-	/// search runs in each of rects, else in the packed area (fillOnlyInPackedArea) or the whole
-	/// start rectangle. On the last sheet only required quantities are placed, otherwise up to
+	/// search runs in each of rects, each one it places parts in taken out of rects, else in the
+	/// packed area (fillOnlyInPackedArea) or the whole start rectangle. On the last sheet only required quantities are placed, otherwise up to
 	/// the allowed ones. Returns true when a part was placed.
 	/// </summary>
 	private bool PackFiller(NestPattern pattern, bool lastSheet, int maxParts, bool checkOct, bool fillOnlyInPackedArea, List<Bound2> rects, bool iIsFirstPack)
@@ -1899,13 +1899,16 @@ public partial class NestJob {
 		int placed = 0;
 		foreach (Bound2 rect in rects?.ToList() ?? new List<Bound2> { limit })
 		{
+			int placedBefore = placed;
 			List<Pline> plines = pattern.Sheet.GetPlinesForFillerAlgo(rect, Bridge, Config);
 			foreach (NestInsert element in pattern.Elements)
 			{
 				List<Pline> shapes = element.Part.GetRotatedPlines(element.Angle, iTooling: true, NestInHoles, smallest).ToList();
+				// The map is filled even-odd: a part outside the rectangle, already blocked by the frame around it,
+				// would be freed again, so only the parts that meet the rectangle are drawn.
 				foreach (Vector2 pt in element.Pts)
 				{
-					plines.AddRange(shapes.Select((Pline a) => a.Clone().Move(pt)));
+					plines.AddRange(shapes.Select((Pline a) => a.Clone().Move(pt)).Where((Pline a) => a.Bound.Intersects(rect)));
 				}
 			}
 
@@ -1950,6 +1953,10 @@ public partial class NestJob {
 			}
 
 			FlushPartsPixMapIters();
+			if (placed > placedBefore)
+			{
+				rects?.Remove(rect);
+			}
 		}
 
 		return placed > 0;

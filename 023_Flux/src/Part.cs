@@ -1169,7 +1169,7 @@ namespace Flux
 					if (!outlines.Contains(ent.Pline.Bound))
 						contours.Add(new NestContour(ent.Pline, NestContour.EType.PartOutline, partGap, noPierceZone, kerfWidth));
 
-					if (iTooling && CutTech.Config.Machine.Cut.BevelCutting)
+					if (iTooling && CutTech.Config.Machine.Cut?.BevelCutting == true)
 					{
 						if (CutTech.GetAllStepsOf(ent).OfType<PlineCut>().Any(a => a.HasBevel))
 						{

@@ -105,8 +105,9 @@ namespace FNester.Tests
 			Assert.Equal(new[] { 5, 4 }, nested);
 		}
 
-		// An L of 120 x 90 (6 off) and a disc with a hole (3 off) on two sheet sizes: patterns under 60% full are
-		// laid out again while the job holds both parts, on FNester's machine, which has no table and no cut definition.
+		// An L of 120 x 90 holding a 50 mm slit, an open line (6 off), and a disc with a hole (3 off) on two sheet sizes:
+		// patterns under 60% full are laid out again while the job holds both parts, on FNester's machine, which has no
+		// table and no cut definition.
 		[Fact]
 		public void MetacamNest_TwoSheetSizes_WritesTheQuantitiesOfBothParts()
 		{
@@ -115,6 +116,7 @@ namespace FNester.Tests
 				"0", "SECTION", "2", "ENTITIES", "0", "LWPOLYLINE", "8", "0", "90", "6", "70", "1",
 				"10", "0", "20", "0", "10", "120", "20", "0", "10", "120", "20", "30",
 				"10", "30", "20", "30", "10", "30", "20", "90", "10", "0", "20", "90",
+				"0", "LINE", "8", "0", "10", "10", "20", "15", "11", "60", "21", "15",
 				"0", "ENDSEC", "0", "EOF") + "\r\n");
 			File.WriteAllText(Path.Combine(dir, "disc.dxf"), string.Join("\r\n",
 				"0", "SECTION", "2", "ENTITIES", "0", "CIRCLE", "8", "0", "10", "40", "20", "40", "40", "40",

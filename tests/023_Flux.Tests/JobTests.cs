@@ -277,20 +277,12 @@ namespace Flux.Tests
 		}
 
 		// A 110 x 70 flange with two holes (5 off) and a 90 x 90 right-angled gusset (4 off), Steel 2 mm, on 500 x 250
-		// sheets with 8 mm margins on cut machine 97 (read as Machine.Get reads it, before its licence check). No spot
-		// of the sheet (sampled each mm) lies inside two placed parts' outlines: a gusset pair shares one bounding box.
+		// sheets with 8 mm margins on cut machine 97: no two placed outlines overlap (a gusset pair shares one bounding box).
 		[Fact]
 		public void Nesting_FlangesAndGussets_PlacesNoTwoPartsOnEachOther()
 		{
 			var dir = Engine.Dir;
-			CutMachine mc;
-			using (var s = BA.OpenRead("mc:97/machine.curl"))
-				mc = (CutMachine)AuCurl.Load(s);
-			mc.Id = "97";
-			var config = new CutConfig("Steel", 2, mc, Sheaf.EFilm.None, Sheaf.ETreatment.None);
-			using (var s = BA.OpenRead("mc:97/cutdbFactory.curl"))
-				config.LaserPage = ((LaserDBBook)AuCurl.Load(s)).Pages.First(a => a.Material == "Steel");
-			var job = new NestJob("", config);
+			var job = new NestJob("", SteelConfig(true));
 			job.Sheets.Add(new NestSheet { Size = new Size2(500, 250), Margin = new Margin2("8,8,8,8"), Qty = 10 });
 			var flange = job.CheckAndAddPart(Engine.OutlineDxf(dir, "flange", new[] { (0, 0), (110, 0), (110, 70), (0, 70) }, (20, 35), (90, 35)), false).part;
 			var gusset = job.CheckAndAddPart(Engine.OutlineDxf(dir, "gusset", new[] { (0, 0), (90, 0), (0, 90) }), false).part;
@@ -300,16 +292,62 @@ namespace Flux.Tests
 			job.DoNesting();
 
 			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
-			foreach (var lay in job.Patterns.Select(p => p.Layout))
+			AssertNoSpotInTwoParts(job);
+		}
+
+		// Steel 2 mm on cut machine 97 (read as Machine.Get reads it, before its licence check), or on FNester's blank machine.
+		static CutConfig SteelConfig(bool machine97)
+		{
+			if (!machine97)
+				return new CutConfig("Steel", 2, new CutMachine(), Sheaf.EFilm.None, Sheaf.ETreatment.None);
+			CutMachine mc;
+			using (var s = BA.OpenRead("mc:97/machine.curl"))
+				mc = (CutMachine)AuCurl.Load(s);
+			mc.Id = "97";
+			var config = new CutConfig("Steel", 2, mc, Sheaf.EFilm.None, Sheaf.ETreatment.None);
+			using (var s = BA.OpenRead("mc:97/cutdbFactory.curl"))
+				config.LaserPage = ((LaserDBBook)AuCurl.Load(s)).Pages.First(a => a.Material == "Steel");
+			return config;
+		}
+
+		// No spot of the sheet (sampled each mm) lies inside two placed parts' outlines.
+		static void AssertNoSpotInTwoParts(NestJob job)
+		{
+			foreach (var p in job.Patterns)
 			{
-				var parts = lay.Children.Select(p => p.Tech.Dwg.OuterPline.Xformed(p.Xfm)).ToList();
-				for (double x = 0.5; x < 500; x++)
-					for (double y = 0.5; y < 250; y++)
+				var parts = p.Layout.Children.Select(c => c.Tech.Dwg.OuterPline.Xformed(c.Xfm)).ToList();
+				for (double x = 0.5; x < p.Sheet.Size.X; x++)
+					for (double y = 0.5; y < p.Sheet.Size.Y; y++)
 					{
 						var pt = new Point2(x, y);
 						Assert.True(parts.Count(a => a.Bound.Contains(pt) && a.Contains(pt) > 0) < 2, $"two parts cover ({x}, {y})");
 					}
 			}
+		}
+
+		// A 200 x 100 rectangle (1 off) and a disc of radius 35 (9 off, not turned), Steel 2 mm, on 300 x 200 sheets with
+		// 5 mm margins and a bridge of 4, so that the filler fills the rectangles left beside the parts placed first: no
+		// two placed outlines overlap.
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void Nesting_DiscsBesideARectangle_PlacesNoTwoPartsOnEachOther(bool machine97)
+		{
+			var dir = Engine.Dir;
+			var job = new NestJob("", SteelConfig(machine97)) { Bridge = 4 };
+			job.Sheets.Add(new NestSheet { Size = new Size2(300, 200), Margin = new Margin2("5,5,5,5"), Qty = 10 });
+			var rect = job.CheckAndAddPart(Engine.OutlineDxf(dir, "rect", new[] { (0, 0), (200, 0), (200, 100), (0, 100) }), false).part;
+			var discDxf = Path.Combine(dir, "disc.dxf");
+			File.WriteAllText(discDxf, "0\nSECTION\n2\nENTITIES\n0\nCIRCLE\n8\n0\n10\n35\n20\n35\n40\n35\n0\nENDSEC\n0\nEOF\n");
+			var disc = job.CheckAndAddPart(discDxf, false).part;
+			rect.Quantity.Min = rect.Quantity.Max = 1;
+			disc.Quantity.Min = disc.Quantity.Max = 9;
+			disc.Rotate = NestPart.ERotationConstraints.D360;
+
+			job.DoNesting();
+
+			Assert.Equal(10, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
+			AssertNoSpotInTwoParts(job);
 		}
 
 		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
