@@ -1885,8 +1885,9 @@ public partial class NestJob {
 	/// (FillerInsert.IsBetterThan, scored by payload less the free space lost when checkOct) is
 	/// placed, and this repeats until nothing fits or maxParts (0 = no limit) are placed. The
 	/// search runs in each of rects, each one it places parts in taken out of rects, else in the
-	/// packed area (fillOnlyInPackedArea) or the whole start rectangle. On the last sheet only required quantities are placed, otherwise up to
-	/// the allowed ones. Returns true when a part was placed.
+	/// packed area (fillOnlyInPackedArea) or the whole start rectangle. On the last sheet only
+	/// required quantities are placed, otherwise up to the allowed ones. Returns true when a part
+	/// was placed.
 	/// </summary>
 	private bool PackFiller(NestPattern pattern, bool lastSheet, int maxParts, bool checkOct, bool fillOnlyInPackedArea, List<Bound2> rects, bool iIsFirstPack)
 	{
