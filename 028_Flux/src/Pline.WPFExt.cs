@@ -62,6 +62,7 @@ public static class PlineExtensions
                     if (seg.IsCurved)
                     {
                         double r = seg.Center.DistTo(seg.A); // start point.
+                        // IsCCW turns the positive-angle way, which WPF (its y axis downwards) calls Clockwise.
                         // When a full-circle segment starts and ends at the same point, one ArcTo
                         // cannot draw it. It is split into a half-arc to the diametrically
                         // opposite point and then a second arc back to B.
@@ -73,7 +74,7 @@ public static class PlineExtensions
                                 new Size(r, r),
                                 0, // rotationAngle is ignored since arc is a circle.
                                 seg.IsMajorArc,
-                                seg.IsCCW ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
+                                seg.IsCCW ? SweepDirection.Clockwise : SweepDirection.Counterclockwise,
                                 true,
                                 true);
                         }
@@ -83,7 +84,7 @@ public static class PlineExtensions
                             new Size(r, r),
                             0, // rotationAngle is ignored since arc is a circle.
                             seg.IsMajorArc,
-                            seg.IsCCW ? SweepDirection.Counterclockwise : SweepDirection.Clockwise,
+                            seg.IsCCW ? SweepDirection.Clockwise : SweepDirection.Counterclockwise,
                             true,
                             true);
                     }

@@ -350,6 +350,31 @@ namespace Flux.Tests
 			AssertNoSpotInTwoParts(job);
 		}
 
+		// The same rectangle and an obround of 100 x 40 (8 off, not turned): two 60 mm lines joined by half-circle arcs,
+		// whose pixel maps must hold the arcs added to the straight middle, not bitten out of it.
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void Nesting_ObroundsBesideARectangle_PlacesNoTwoPartsOnEachOther(bool machine97)
+		{
+			var dir = Engine.Dir;
+			var job = new NestJob("", SteelConfig(machine97)) { Bridge = 4 };
+			job.Sheets.Add(new NestSheet { Size = new Size2(300, 200), Margin = new Margin2("5,5,5,5"), Qty = 10 });
+			var rect = job.CheckAndAddPart(Engine.OutlineDxf(dir, "rect", new[] { (0, 0), (200, 0), (200, 100), (0, 100) }), false).part;
+			var obroundDxf = Path.Combine(dir, "obround.dxf");
+			File.WriteAllText(obroundDxf, "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
+				"10\n20\n20\n0\n10\n80\n20\n0\n42\n1\n10\n80\n20\n40\n10\n20\n20\n40\n42\n1\n0\nENDSEC\n0\nEOF\n");
+			var obround = job.CheckAndAddPart(obroundDxf, false).part;
+			rect.Quantity.Min = rect.Quantity.Max = 1;
+			obround.Quantity.Min = obround.Quantity.Max = 8;
+			obround.Rotate = NestPart.ERotationConstraints.D360;
+
+			job.DoNesting();
+
+			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
+			AssertNoSpotInTwoParts(job);
+		}
+
 		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
 		[Fact]
 		public void QuickNest_WithFactorySettings_PlacesThePartWithinTheSheetMargin()
