@@ -21,15 +21,16 @@ public static class PlineExtensions {
 				foreach( Segment seg in pline.Segs) {
 					if ( seg.IsCurved) {
 						double radius = seg.Center.DistTo( seg.A);
+						// IsCCW turns the positive-angle way, which WPF (its y axis downwards) calls Clockwise.
 						Vector2 r;
 						// A full circle cannot be drawn as a single arc because its start and end
 						// points match. It is drawn as two half arcs, first to the point opposite
 						// A and then back to B.
 						if ( seg.IsCircle) {
 							r = seg.Center-seg.A; 
-							context.ArcTo( Geo.ToPt(seg.Center+r), new Size( radius, radius), 0.0, seg.IsMajorArc, seg.IsCCW ? SweepDirection.Counterclockwise : SweepDirection.Clockwise, isStroked: true, isSmoothJoin: true);
+							context.ArcTo( Geo.ToPt(seg.Center+r), new Size( radius, radius), 0.0, seg.IsMajorArc, seg.IsCCW ? SweepDirection.Clockwise : SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: true);
 							}
-						context.ArcTo( Geo.ToPt(seg.B), new Size( radius, radius), 0.0, seg.IsMajorArc, seg.IsCCW ? SweepDirection.Counterclockwise : SweepDirection.Clockwise, isStroked: true, isSmoothJoin: true);
+						context.ArcTo( Geo.ToPt(seg.B), new Size( radius, radius), 0.0, seg.IsMajorArc, seg.IsCCW ? SweepDirection.Clockwise : SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: true);
 						}
 					else
 						context.LineTo( Geo.ToPt(seg.B), isStroked: true, isSmoothJoin: true);
