@@ -60,9 +60,11 @@ namespace Dradetor.Server.Tests
 		{
 			var old = Console.Out;
 			var sw = new StringWriter();
-			Console.SetOut(sw);
+			// The server's own threads may still be writing to the console: read it under their lock.
+			var sync = TextWriter.Synchronized(sw);
+			Console.SetOut(sync);
 			try { a(); } finally { Console.SetOut(old); }
-			return sw.ToString();
+			lock (sync) return sw.ToString();
 		}
 
 		[Fact]
