@@ -333,21 +333,28 @@ namespace Flux.Tests
 		[InlineData(false)]
 		public void Nesting_DiscsBesideARectangle_PlacesNoTwoPartsOnEachOther(bool machine97)
 		{
+			var job = NestBesideARectangle(machine97, "disc", "0\nCIRCLE\n8\n0\n10\n35\n20\n35\n40\n35\n", 9);
+
+			Assert.Equal(10, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
+			AssertNoSpotInTwoParts(job);
+		}
+
+		// Nests the 200 x 100 rectangle (1 off) beside qty of the part the DXF entities draw (not turned), as above.
+		static NestJob NestBesideARectangle(bool machine97, string name, string entities, int qty)
+		{
 			var dir = Engine.Dir;
 			var job = new NestJob("", SteelConfig(machine97)) { Bridge = 4 };
 			job.Sheets.Add(new NestSheet { Size = new Size2(300, 200), Margin = new Margin2("5,5,5,5"), Qty = 10 });
 			var rect = job.CheckAndAddPart(Engine.OutlineDxf(dir, "rect", new[] { (0, 0), (200, 0), (200, 100), (0, 100) }), false).part;
-			var discDxf = Path.Combine(dir, "disc.dxf");
-			File.WriteAllText(discDxf, "0\nSECTION\n2\nENTITIES\n0\nCIRCLE\n8\n0\n10\n35\n20\n35\n40\n35\n0\nENDSEC\n0\nEOF\n");
-			var disc = job.CheckAndAddPart(discDxf, false).part;
+			var dxf = Path.Combine(dir, name + ".dxf");
+			File.WriteAllText(dxf, "0\nSECTION\n2\nENTITIES\n" + entities + "0\nENDSEC\n0\nEOF\n");
+			var part = job.CheckAndAddPart(dxf, false).part;
 			rect.Quantity.Min = rect.Quantity.Max = 1;
-			disc.Quantity.Min = disc.Quantity.Max = 9;
-			disc.Rotate = NestPart.ERotationConstraints.D360;
+			part.Quantity.Min = part.Quantity.Max = qty;
+			part.Rotate = NestPart.ERotationConstraints.D360;
 
 			job.DoNesting();
-
-			Assert.Equal(10, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
-			AssertNoSpotInTwoParts(job);
+			return job;
 		}
 
 		// The same rectangle and an obround of 100 x 40 (8 off, not turned): two 60 mm lines joined by half-circle arcs,
@@ -357,19 +364,8 @@ namespace Flux.Tests
 		[InlineData(false)]
 		public void Nesting_ObroundsBesideARectangle_PlacesNoTwoPartsOnEachOther(bool machine97)
 		{
-			var dir = Engine.Dir;
-			var job = new NestJob("", SteelConfig(machine97)) { Bridge = 4 };
-			job.Sheets.Add(new NestSheet { Size = new Size2(300, 200), Margin = new Margin2("5,5,5,5"), Qty = 10 });
-			var rect = job.CheckAndAddPart(Engine.OutlineDxf(dir, "rect", new[] { (0, 0), (200, 0), (200, 100), (0, 100) }), false).part;
-			var obroundDxf = Path.Combine(dir, "obround.dxf");
-			File.WriteAllText(obroundDxf, "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
-				"10\n20\n20\n0\n10\n80\n20\n0\n42\n1\n10\n80\n20\n40\n10\n20\n20\n40\n42\n1\n0\nENDSEC\n0\nEOF\n");
-			var obround = job.CheckAndAddPart(obroundDxf, false).part;
-			rect.Quantity.Min = rect.Quantity.Max = 1;
-			obround.Quantity.Min = obround.Quantity.Max = 8;
-			obround.Rotate = NestPart.ERotationConstraints.D360;
-
-			job.DoNesting();
+			var job = NestBesideARectangle(machine97, "obround", "0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
+				"10\n20\n20\n0\n10\n80\n20\n0\n42\n1\n10\n80\n20\n40\n10\n20\n20\n40\n42\n1\n", 8);
 
 			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
 			AssertNoSpotInTwoParts(job);
