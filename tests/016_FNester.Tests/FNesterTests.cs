@@ -105,6 +105,17 @@ namespace FNester.Tests
 			Assert.Equal(new[] { 5, 4 }, nested);
 		}
 
+		// The plate is drawn as four LINEs and a CIRCLE: the import stitches the lines into its outline.
+		[Fact]
+		public void MetacamNest_PlateDrawnAsLines_NestsAllSix()
+		{
+			var ini = WriteRequest(TempDir());
+
+			var (nested, _) = NestBehindTheLicence(ini, 1);
+
+			Assert.Equal(new[] { 6 }, nested);
+		}
+
 		// An L of 120 x 90 holding a 50 mm slit, an open line (6 off), and a disc with a hole (3 off) on two sheet sizes:
 		// patterns under 60% full are laid out again while the job holds both parts, on FNester's machine, which has no
 		// table and no cut definition.
