@@ -36,6 +36,29 @@ namespace Flux.Tests
 			Assert.InRange(v, min, max);
 		}
 
+		// The 3D readers join a face's edges end to start and turn round those that run the other way: each kind of
+		// curve they make (IGES 110, 100, 126, 106, 104 and 112), flipped, runs back over the same points.
+		[Fact]
+		public void Curves_Flipped_RunFromTheOldEndToTheOldStartThroughTheSameMidpoint()
+		{
+			var curves = new Curve3[]
+			{
+				new Line3(Geo.P3(100, 0, 0), Geo.P3(0, 0, 0)),
+				new Arc3(Matrix3.Translation(96, 0, 4), 4, Math.PI / 2),
+				new NurbCurve3(new[] { Geo.P3(0, 0, 0), Geo.P3(10, 0, 0), Geo.P3(10, 10, 0) }, new double[] { 0, 0, 0, 1, 1, 1 }, new[] { 1, Math.Sqrt(0.5), 1 }),
+				new NurbCurve3(new[] { Geo.P3(0, 0, 0), Geo.P3(10, 0, 0), Geo.P3(10, 5, 3) }, new double[] { 0, 0, 1, 2, 2 }),
+				new ConicCurve3(new double[] { 1, 0, 4, 0, 0, -400, 0, 20, 0, 0, 10 }, 1),
+				new PiecewiseCubic3(new double[] { 0, 1, 2 }, new double[] { 0, 10, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 10, 10, 0, 0, 1, 2, 1, 0, 0, 0, 0, 0 }),
+			};
+
+			foreach (var c in curves)
+			{
+				var f = c.Flipped();
+				Assert.True(f.Start.DistTo(c.End) < 1e-9 && f.End.DistTo(c.Start) < 1e-9 && f.Midpoint.DistTo(c.Midpoint) < 1e-9,
+					$"{c.GetType().Name} from {c.Start} via {c.Midpoint} to {c.End}, flipped from {f.Start} via {f.Midpoint} to {f.End}");
+			}
+		}
+
 		[Fact]
 		public void Analytics_WithoutCredentials_SendsNothing()
 		{
