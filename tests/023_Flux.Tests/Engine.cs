@@ -92,5 +92,109 @@ namespace Flux.Tests
 			File.WriteAllText(file, sb.ToString());
 			return file;
 		}
+
+		/// <summary>
+		/// An L bracket in IGES as a manifold solid B-rep (186): 2 thick, 60 wide (y), base 100 and flange 40 outside,
+		/// bent 90° with an inner radius of 2 about x = 96, z = 4. Ten faces: six plane strips, the R4 and R2 bend
+		/// cylinders and the two L-shaped sides; each edge is in one shared edge list, and its second face uses it
+		/// reversed.
+		/// </summary>
+		public static string LBracketIges(string dir)
+		{
+			var ents = new List<(int Type, int Xfm, string Pars)>();
+			string N(double v) => v.ToString("R", CultureInfo.InvariantCulture);
+			int Add(int type, string pars, int xfm = 0)
+			{
+				ents.Add((type, xfm, type + "," + pars + ";"));
+				return ents.Count * 2 - 1;
+			}
+			string P3((double X, double Y, double Z) p) => $"{N(p.X)},{N(p.Y)},{N(p.Z)}";
+
+			// The profile in x, z, run counter-clockwise seen from y < 0; edges 1 (outer) and 5 (inner) are the bends.
+			var prof = new (double X, double Z)[] { (0, 0), (96, 0), (100, 4), (100, 40), (98, 40), (98, 4), (96, 2), (0, 2) };
+			var normals = new (double, double, double)[] { (0, 0, -1), (0, 0, 0), (1, 0, 0), (0, 0, 1), (-1, 0, 0), (0, 0, 0), (0, 0, 1), (-1, 0, 0) };
+			(double, double, double) At(int i, int side) => (prof[i % 8].X, side * 60, prof[i % 8].Z);
+
+			// Edges 1-16: the profile at y = 0 and y = 60; 17-24: along y at each profile point. The inner bend's arc
+			// (counter-clockwise about its own z) runs from point 6 to point 5.
+			var curves = new List<int>();
+			var ends = new List<(int, int)>();
+			for (int side = 0; side < 2; side++)
+				for (int i = 0; i < 8; i++)
+				{
+					int v0 = side * 8 + i + 1, v1 = side * 8 + (i + 1) % 8 + 1;
+					if (i == 1 || i == 5)
+					{
+						// Local x, y, z are x, z, -y.
+						var xfm = Add(124, $"1,0,0,0,0,0,-1,{side * 60},0,1,0,0");
+						var (s, e) = i == 1 ? (prof[1], prof[2]) : (prof[6], prof[5]);
+						curves.Add(Add(100, $"0,96,4,{N(s.X)},{N(s.Z)},{N(e.X)},{N(e.Z)}", xfm));
+						ends.Add(i == 1 ? (v0, v1) : (v1, v0));
+					}
+					else
+					{
+						curves.Add(Add(110, P3(At(i, side)) + "," + P3(At(i + 1, side))));
+						ends.Add((v0, v1));
+					}
+				}
+			for (int i = 0; i < 8; i++)
+			{
+				curves.Add(Add(110, P3(At(i, 0)) + "," + P3(At(i, 1))));
+				ends.Add((i + 1, i + 9));
+			}
+			var verts = Add(502, "16," + string.Join(",", Enumerable.Range(0, 16).Select(k => P3(At(k % 8, k / 8)))));
+			var edges = Add(504, "24," + string.Join(",", curves.Select((c, k) => $"{c},{verts},{ends[k].Item1},{verts},{ends[k].Item2}")));
+
+			// A loop of (edge, run from its start vertex to its end vertex) pairs.
+			int Loop(params (int Edge, bool Along)[] run) =>
+				Add(508, run.Length + "," + string.Join(",", run.Select(r => $"0,{edges},{r.Edge},{(r.Along ? 1 : 0)},0")));
+			var faces = new List<int>();
+			void Face(int surface, int loop) => faces.Add(Add(510, $"{surface},1,1,{loop}"));
+			int Plane((double, double, double) pt, (double, double, double) normal) => Add(190, $"{Add(116, P3(pt))},{Add(123, P3(normal))}");
+
+			// The sides: y = 0 along the profile, y = 60 against it (the inner bend's arc runs against the profile).
+			Face(Plane(At(0, 0), (0, -1, 0)), Loop(Enumerable.Range(0, 8).Select(i => (i + 1, i != 5)).ToArray()));
+			Face(Plane(At(0, 1), (0, 1, 0)), Loop(Enumerable.Range(0, 8).Reverse().Select(i => (i + 9, i == 5)).ToArray()));
+			// Each strip between profile points i and i + 1: along y at i, the profile edge at y = 60, back along y at i + 1.
+			for (int i = 0; i < 8; i++)
+			{
+				var bend = i == 1 || i == 5;
+				var surface = bend
+					? Add(192, $"{Add(116, "96,0,4")},{Add(123, "0,1,0")},{(i == 1 ? 4 : 2)}")
+					: Plane(At(i, 0), normals[i]);
+				Face(surface, Loop((17 + i, true), (i + 9, !bend || i == 1), (17 + (i + 1) % 8, false), (i + 1, bend && i == 5)));
+			}
+			var shell = Add(514, faces.Count + "," + string.Join(",", faces.Select(f => f + ",1")));
+			Add(186, shell + ",1,0");
+
+			// The sections: start, global (mm), directory (two lines an entity), parameters (64 columns and the
+			// entity's pointer), terminate.
+			var lines = new List<string>();
+			void Line(string text, char section, int seq) => lines.Add(text.PadRight(72) + section + seq.ToString().PadLeft(7));
+			Line("L bracket", 'S', 1);
+			var global = "1H,,1H;,1HL,5HL.igs,4HTest,3H1.0,32,38,6,308,15,1HL,1.0,2,2HMM,1,0.1,15H20240101.000000,1E-06,1000.0,1HA,1HA,11,0,15H20240101.000000;";
+			var g = 0;
+			for (int k = 0; k < global.Length; k += 72)
+				Line(global.Substring(k, Math.Min(72, global.Length - k)), 'G', ++g);
+			string F(object v) => v.ToString().PadLeft(8);
+			var pars = new List<string>();
+			var d = 0;
+			foreach (var (type, xfm, p) in ents)
+			{
+				var de = d + 1;
+				var chunks = Enumerable.Range(0, (p.Length + 63) / 64).Select(k => p.Substring(k * 64, Math.Min(64, p.Length - k * 64))).ToList();
+				var status = type == 186 ? "00000000" : "00010000";
+				Line(F(type) + F(pars.Count + 1) + F(0) + F(0) + F(0) + F(0) + F(xfm) + F(0) + status, 'D', ++d);
+				Line(F(type) + F(0) + F(0) + F(chunks.Count) + F(0) + F("") + F("") + F("") + F(0), 'D', ++d);
+				foreach (var c in chunks)
+					pars.Add(c.PadRight(64) + F(de));
+			}
+			for (int k = 0; k < pars.Count; k++)
+				Line(pars[k], 'P', k + 1);
+			Line($"S{1,7}G{g,7}D{d,7}P{pars.Count,7}", 'T', 1);
+			var file = Path.Combine(dir, "bracket.igs");
+			File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
+			return file;
+		}
 	}
 }

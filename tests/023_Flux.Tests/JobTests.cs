@@ -245,6 +245,21 @@ namespace Flux.Tests
 			Assert.Null(FX.LoadPart(step));
 		}
 
+		// IGES is read by the engine's own reader, with no licence: the faces of a 186 solid are joined edge to edge (some
+		// edges turned round), and sheet-metalizing pairs each plate face with the one a sheet's thickness from it.
+		[Fact]
+		public void IgesImport_BRepLBracket_SheetMetalizesAndUnfoldsToItsFlat()
+		{
+			var part = FX.LoadPart(Engine.LBracketIges(Engine.Dir));
+			part.Info.MatlName = "Steel";
+
+			Assert.Equal(EResult.OK, part.DoSheetMetalize());
+			Assert.Equal(2, part.Info.Thickness, 6);
+			Assert.Equal(EResult.OK, part.DoUnfold());
+			var b = part.Dwg.Bound;
+			Assert.Equal((60.0, 136.4), (Math.Round(Math.Min(b.Width, b.Height), 1), Math.Round(Math.Max(b.Width, b.Height), 1)));
+		}
+
 		[Fact]
 		public void CamJobs_StayBehindTheLicence()
 		{
