@@ -364,11 +364,37 @@ namespace Flux.Tests
 		[InlineData(false)]
 		public void Nesting_ObroundsBesideARectangle_PlacesNoTwoPartsOnEachOther(bool machine97)
 		{
-			var job = NestBesideARectangle(machine97, "obround", "0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
-				"10\n20\n20\n0\n10\n80\n20\n0\n42\n1\n10\n80\n20\n40\n10\n20\n20\n40\n42\n1\n", 8);
+			var job = NestBesideARectangle(machine97, "obround", Obround, 8);
 
 			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
 			AssertNoSpotInTwoParts(job);
+		}
+
+		const string Obround = "0\nLWPOLYLINE\n8\n0\n90\n4\n70\n1\n" +
+			"10\n20\n20\n0\n10\n80\n20\n0\n42\n1\n10\n80\n20\n40\n10\n20\n20\n40\n42\n1\n";
+
+		// The obround job above on FNester's blank machine (behind the licence, a job on machine 97 opens without its
+		// machine and is refused), saved as Flux.exe saves a nest job and opened as it opens one.
+		[Fact]
+		public void SavedNestJob_OpensWithItsMaterialPartsSheetsAndPatterns()
+		{
+			var job = NestBesideARectangle(false, "obround", Obround, 8);
+			job.Filename = Path.Combine(Engine.Dir, "obrounds.fxjob");
+			Assert.True(job.SaveFX(ESaveFX.NoThumbnail));
+			// The job names no machine; the name another test's refused machine left here would refuse it as missing.
+			Machine.Missing = null;
+
+			var back = NestJob.LoadFX(job.Filename);
+
+			Assert.Equal(("Steel", 2.0), (back.Config.MaterialName, back.Config.Thickness));
+			Assert.Equal(new[] { ("rect", 1, 1), ("obround", 8, 8) }, back.Parts.Select(p => (p.Name, p.Quantity.Min, p.Quantity.Max)));
+			Assert.Equal((300.0, 200.0, 10), (back.Sheets.Single().Size.X, back.Sheets.Single().Size.Y, back.Sheets.Single().Qty));
+			Assert.Equal(2, back.Patterns.Count);
+			Assert.All(back.Patterns, p => Assert.Same(back.Sheets[0], p.Sheet));
+			Assert.All(back.Patterns.SelectMany(p => p.Elements), e => Assert.Contains(e.Part, back.Parts));
+			IEnumerable<(int, string, double, double, double, int)> Placements(NestJob j) => j.Patterns.SelectMany(p =>
+				p.Elements.Select(e => (p.Qty, e.Part.Name, e.Pt0.X, e.Pt0.Y, e.Angle, e.Qty)));
+			Assert.Equal(Placements(job), Placements(back));
 		}
 
 		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
