@@ -76,5 +76,41 @@ namespace Flux.Tests
 				Assert.Equal(("20.82", "90"), ((string)fold.Element("Par1"), (string)fold.Element("Par3")));
 			});
 		}
+
+		// Saved as .fx and opened again: the folded model comes back, and the folding read from the file as
+		// Part.LoadFX reads it keeps each fold step (side, order, direction, flexes); given the machine of the job
+		// (the file names none for the folding as a whole), it writes the same program.
+		[Fact]
+		public void SavedFoldedBox_LoadsBackWithItsFoldSteps()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(BoxDxf(dir));
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 1;
+			FoldMachine fmc;
+			using (var s = BA.OpenRead("mc:110001/machine.curl"))
+				fmc = (FoldMachine)AuCurl.Load(s);
+			fmc.Id = "110001";
+			var flags = EDoFlags.Default | EDoFlags.PrepareForFold;
+			Assert.Equal(EResult.OK, part.DoSwitchTo3D(flags));
+			part.FoldTech = new FoldTech(part, fmc);
+			Assert.Equal(EResult.OK, new FTooler(part.FoldTech).DoTooling(flags));
+			var program = File.ReadAllText(ProgOutput.GenFoldCode(part, dir, null).OutputFile);
+			var fx = Path.Combine(dir, "box.fx");
+			using (var stm = File.Create(fx))
+				part.SaveFX(stm, ESaveFX.NoThumbnail);
+
+			var back = FX.LoadPart(fx);
+			Assert.Equal(part.Model.Entities.Count, back.Model.Entities.Count);
+			FoldTech tech;
+			using (var zip = System.IO.Compression.ZipFile.OpenRead(fx))
+				tech = (FoldTech)zip.GetObject("Data\\FoldTech", back);
+			tech.FMachine = fmc;
+			back.FoldTech = tech;
+
+			string Step(FoldOp op) => $"{op.Section.Name} {op.SeqNo} {op.IsDownFold} {string.Join(",", op.Flexes.Select(a => a.UID))}";
+			Assert.Equal(part.FoldTech.Ops.Select(Step), tech.Ops.Select(Step));
+			Assert.Equal(program, File.ReadAllText(ProgOutput.GenFoldCode(back, Engine.Dir, null).OutputFile));
+		}
 	}
 }

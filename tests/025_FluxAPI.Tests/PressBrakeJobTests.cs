@@ -120,6 +120,31 @@ public class PressBrakeJobTests
 		}
 	}
 
+	// Saved as .fx and opened again: the folded model comes back whole, and the bending read from the file as
+	// Part.LoadFX reads it keeps both ops with their punch, die and gauge; given the machine of the job (the file
+	// names none for the bending as a whole), it writes the same ESA NC as the part that was saved.
+	[Fact]
+	public void SavedTooledPart_LoadsBackWithItsOpsToolsGaugesAndNC()
+	{
+		var part = Tooled(out var dir);
+		var nc = (string)Flux.Hub.GenerateNC(part, "esa");
+		var fx = Path.Combine(dir, "plate.fx");
+		Assert.True(part.SaveFX(fx, Flux.ESaveFX.NoThumbnail));
+
+		var back = Flux.FX.LoadPart(fx);
+		Assert.Equal(part.Model.Entities.Select(a => a.GetType()), back.Model.Entities.Select(a => a.GetType()));
+		Flux.BendTech tech;
+		using (var zip = System.IO.Compression.ZipFile.OpenRead(fx))
+			tech = (Flux.BendTech)Flux.ZipArchiveExtensions.GetObject(zip, "Data\\BendTech", back);
+		tech.BMachine = part.BendTech.BMachine;
+		back.BendTech = tech;
+
+		Assert.Equal(part.BendTech.Ops.Select(a => (a.SeqNo, a.UsedPunch.Name, a.UsedDie.Name, a.Gauges[0].Vec)),
+			tech.Ops.Select(a => (a.SeqNo, a.UsedPunch.Name, a.UsedDie.Name, a.Gauges[0].Vec)));
+		Assert.Single(tech.Setups);
+		Assert.Equal(nc, (string)Flux.Hub.GenerateNC(back, "esa"));
+	}
+
 	// Bend report: GenBendReport renders the shipped template that the settings name to HTML beside the part.
 	[Fact]
 	public void Report_RendersTheShippedBendTemplate()
