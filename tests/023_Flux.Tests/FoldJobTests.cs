@@ -77,9 +77,9 @@ namespace Flux.Tests
 			});
 		}
 
-		// Saved as .fx and opened again: the folded model comes back, and the folding read from the file as
-		// Part.LoadFX reads it keeps each fold step (side, order, direction, flexes); given the machine of the job
-		// (the file names none for the folding as a whole), it writes the same program.
+		// Saved as .fx and opened again: the folded model comes back, and the folding names its machine, which the
+		// licence refuses here. Read from the file as Part.LoadFX reads it, and given the machine as a licensed caller
+		// gets it, the folding keeps each fold step (side, order, direction, flexes) and writes the same program.
 		[Fact]
 		public void SavedFoldedBox_LoadsBackWithItsFoldSteps()
 		{
@@ -100,8 +100,11 @@ namespace Flux.Tests
 			using (var stm = File.Create(fx))
 				part.SaveFX(stm, ESaveFX.NoThumbnail);
 
+			Machine.Missing = null;
 			var back = FX.LoadPart(fx);
 			Assert.Equal(part.Model.Entities.Count, back.Model.Entities.Count);
+			Assert.Null(back.FoldTech);
+			Assert.Contains("110001", Machine.Missing);
 			FoldTech tech;
 			using (var zip = System.IO.Compression.ZipFile.OpenRead(fx))
 				tech = (FoldTech)zip.GetObject("Data\\FoldTech", back);

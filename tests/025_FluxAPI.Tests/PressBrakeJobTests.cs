@@ -121,8 +121,8 @@ public class PressBrakeJobTests
 	}
 
 	// Saved as .fx and opened again: the folded model comes back whole, and the bending read from the file as
-	// Part.LoadFX reads it keeps both ops with their punch, die and gauge; given the machine of the job (the file
-	// names none for the bending as a whole), it writes the same ESA NC as the part that was saved.
+	// Part.LoadFX reads it keeps both ops with their punch, die and gauge; given its machine as a licensed caller
+	// gets it (the licence refuses it here), it writes the same ESA NC as the part that was saved.
 	[Fact]
 	public void SavedTooledPart_LoadsBackWithItsOpsToolsGaugesAndNC()
 	{

@@ -40,6 +40,9 @@ public abstract class Tech : INotifyPropChanged
 	/// <summary>The machine this process is made for.</summary>
 	public Machine Machine { get; set; }
 
+	/// <summary>For loading: the machine is saved by its id.</summary>
+	string MachineIdStr { set => Machine = Machine.Get(value); }
+
 	/// <summary>The sheet thickness of the owning part.</summary>
 	public double Thickness => mOwner?.Thickness ?? double.NaN;
 
