@@ -38,15 +38,13 @@ namespace Flux.Tests
 
 		// Each side gets one fold up to 90°, gauged 10 inside its flange, with no fault; the program holds the
 		// box's finished size and, per side, the flange height (20 - 1.18 + R + t) and the angle.
-		[Fact]
-		public void Folding_ToolsEachSideAndProgramHoldsItsFold()
+		/// <summary>The box switched to 3D and tooled for folding on 110001.</summary>
+		static Part FoldedBox(string dir, out FoldMachine fmc)
 		{
-			var dir = Engine.Dir;
 			var part = FX.LoadPart(BoxDxf(dir));
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 1;
 			// The machine as Machine.Get reads it, before its own licence check.
-			FoldMachine fmc;
 			using (var s = BA.OpenRead("mc:110001/machine.curl"))
 				fmc = (FoldMachine)AuCurl.Load(s);
 			fmc.Id = "110001";
@@ -56,6 +54,14 @@ namespace Flux.Tests
 			Assert.Equal(EResult.OK, FoldTech.PreBuildCheck(part, fmc));
 			part.FoldTech = new FoldTech(part, fmc);
 			Assert.Equal(EResult.OK, new FTooler(part.FoldTech).DoTooling(flags));
+			return part;
+		}
+
+		[Fact]
+		public void Folding_ToolsEachSideAndProgramHoldsItsFold()
+		{
+			var dir = Engine.Dir;
+			var part = FoldedBox(dir, out _);
 
 			var ops = part.FoldTech.Ops;
 			Assert.Equal(4, ops.Select(a => a.Section).Distinct().Count());
@@ -84,17 +90,7 @@ namespace Flux.Tests
 		public void SavedFoldedBox_LoadsBackWithItsFoldSteps()
 		{
 			var dir = Engine.Dir;
-			var part = FX.LoadPart(BoxDxf(dir));
-			part.Info.MatlName = "Steel";
-			part.Info.Thickness = 1;
-			FoldMachine fmc;
-			using (var s = BA.OpenRead("mc:110001/machine.curl"))
-				fmc = (FoldMachine)AuCurl.Load(s);
-			fmc.Id = "110001";
-			var flags = EDoFlags.Default | EDoFlags.PrepareForFold;
-			Assert.Equal(EResult.OK, part.DoSwitchTo3D(flags));
-			part.FoldTech = new FoldTech(part, fmc);
-			Assert.Equal(EResult.OK, new FTooler(part.FoldTech).DoTooling(flags));
+			var part = FoldedBox(dir, out var fmc);
 			var program = File.ReadAllText(ProgOutput.GenFoldCode(part, dir, null).OutputFile);
 			var fx = Path.Combine(dir, "box.fx");
 			using (var stm = File.Create(fx))
@@ -113,7 +109,7 @@ namespace Flux.Tests
 
 			string Step(FoldOp op) => $"{op.Section.Name} {op.SeqNo} {op.IsDownFold} {string.Join(",", op.Flexes.Select(a => a.UID))}";
 			Assert.Equal(part.FoldTech.Ops.Select(Step), tech.Ops.Select(Step));
-			Assert.Equal(program, File.ReadAllText(ProgOutput.GenFoldCode(back, Engine.Dir, null).OutputFile));
+			Assert.Equal(program, File.ReadAllText(ProgOutput.GenFoldCode(back, dir, null).OutputFile));
 		}
 	}
 }
