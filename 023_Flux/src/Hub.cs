@@ -15,8 +15,10 @@ public class Hub : BHub
 
         public static Action<Flux.Internal.AegisLockCB> RunAegisDlg { get; set; }
         public static Func<object, object> MakeTooltip { get; set; }
-        public static Action<EUnit> SetUIUnit { get; set; }
-        public static Func<EUnit> GetUIUnit { get; set; }
+        /// <summary>The unit values are shown in: the engine's default unit until a host with a unit of its own sets both.</summary>
+        public static Action<EUnit> SetUIUnit { get; set; } = u => sUIUnit = u;
+        public static Func<EUnit> GetUIUnit { get; set; } = () => sUIUnit ?? FX.DefaultUnit;
+        static EUnit? sUIUnit;
         public static bool PickingForTooltip { get; set; }
         public static Func<IDisposable> CreateHourGlass { get; set; }
         /// <summary>Lets the host's UI thread run while Flux waits; a host without BA.MainWin sets its own.</summary>
