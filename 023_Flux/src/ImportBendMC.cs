@@ -188,8 +188,8 @@ namespace Flux
             this.LoadSSTable();
 
             this.LoadMaterials();
-            this.LoadToolMap();
             this.LoadToolMap2();
+            this.LoadToolMap();
             this.LoadFXSettings();
             this.LoadOptions();
             this.LoadExtraFiles();
