@@ -20,9 +20,9 @@ namespace Flux
       /// <summary>Record codes of a part drawing in the binary MPDG format (see MPDGReader.LoadPart).</summary>
       public enum ECodeType
       {
-         CODEEnd, CODESheetData, CODEPartInfo, CODELayer2, CODEPunchTurretMounting, CODEPoint2E, CODEPartEstimates,
-         CODEPartOrgInfo, CODEPline2E, CODEBendLine2E, CODECirclePunch, CODELinePunch, CODEArcPunch, CODEGridPunch,
-         CODEPlineCut,
+         CODEEnd = 2, CODESheetData = 31, CODEPartInfo = 33, CODELayer2 = 3, CODEPunchTurretMounting = 29, CODEPoint2E = 5,
+         CODEPartEstimates = 35, CODEPartOrgInfo = 34, CODEPline2E = 4, CODEBendLine2E = 42, CODECirclePunch = 21,
+         CODELinePunch = 22, CODEArcPunch = 23, CODEGridPunch = 24, CODEPlineCut = 25,
       }
 
       private double mArea;
