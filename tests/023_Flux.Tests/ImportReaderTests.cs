@@ -1,10 +1,11 @@
 using Flux;
+using System.Globalization;
 using System.Text;
 using Xunit;
 
 namespace Flux.Tests
 {
-	/// <summary>MetaCAM's converted part files (.3dfx, .pdgfx).</summary>
+	/// <summary>MetaCAM's converted part files (.3dfx, .pdgfx) and the colours of DXF layers.</summary>
 	public class ImportReaderTests
 	{
 		public ImportReaderTests() => Engine.Start();
@@ -108,6 +109,46 @@ namespace Flux.Tests
 			var bend = Assert.Single(dwg.Bendlines);
 			Assert.Equal(Math.PI / 2, bend.Angle, 6);
 			Assert.Equal(new[] { Geo.P2(0, 30), Geo.P2(100, 30) }, bend.Pts);
+		}
+
+		[Fact]
+		public void DxfLayerColours_ReadAsTheirIndexColoursAndRedWritesIndex1()
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "TABLES"); G(0, "TABLE"); G(2, "LAYER");
+			foreach (var (name, aci) in new[] { ("R", 1), ("G", 3), ("B", 5) })
+			{
+				G(0, "LAYER"); G(2, name); G(70, 0); G(62, aci); G(6, "CONTINUOUS");
+			}
+			G(0, "ENDTAB"); G(0, "ENDSEC");
+			G(0, "SECTION"); G(2, "ENTITIES");
+			foreach (var (name, x) in new[] { ("R", 0), ("G", 20), ("B", 40) })
+			{
+				G(0, "CIRCLE"); G(8, name); G(10, x); G(20, 0); G(30, 0); G(40, 5);
+			}
+			G(0, "ENDSEC"); G(0, "EOF");
+			var dir = Engine.Dir;
+			var dxf = Path.Combine(dir, "layers.dxf");
+			File.WriteAllText(dxf, sb.ToString());
+
+			var layers = FX.LoadPart(dxf).Dwg.Layers;
+			Assert.Equal(Color32.Red, layers.Single(l => l.Name == "R").Color);
+			Assert.Equal(Color32.Green, layers.Single(l => l.Name == "G").Color);
+			Assert.Equal(Color32.Blue, layers.Single(l => l.Name == "B").Color);
+
+			var dwg = new Drawing2();
+			dwg.Layers.Clear();
+			var cut = new Layer2("CUT", Color32.Red);
+			dwg.Layers.Add(cut);
+			dwg.Entities.Add(new E2Pline(Pline.MakeCircle(Geo.P2(0, 0), 5)) { Layer = cut });
+			var saved = Path.Combine(dir, "red.dxf");
+			DXFWriter.Save(dwg, saved, EUnit.MM);
+
+			var lines = File.ReadAllLines(saved).Select(l => l.Trim()).ToList();
+			var layer = Enumerable.Range(1, lines.Count - 1).First(n => lines[n - 1] == "2" && lines[n] == "CUT");
+			Assert.Equal("1", lines[lines.IndexOf("62", layer) + 1]);
+			Assert.Equal(Color32.Red, FX.LoadPart(saved).Dwg.Layers.Single(l => l.Name == "CUT").Color);
 		}
 	}
 }
