@@ -1,0 +1,154 @@
+using Flux;
+using System.Globalization;
+using System.Text;
+using Xunit;
+
+namespace Flux.Tests
+{
+	/// <summary>MetaCAM's converted part files (.3dfx, .pdgfx) and the colours of DXF layers.</summary>
+	public class ImportReaderTests
+	{
+		public ImportReaderTests() => Engine.Start();
+
+		const uint Sign = 0xC3A019F3;
+
+		/// <summary>Writes a MetaCAM part file as the readers read it (MReader): signature, version 3, the record kind, then the body.</summary>
+		static string FxFile(string dir, string name, int kind, Action<BinaryWriter> body)
+		{
+			var file = Path.Combine(dir, name);
+			using (var w = new BinaryWriter(File.Create(file)))
+			{
+				w.Write(Sign); w.Write(3); w.Write(kind);
+				body(w);
+			}
+			return file;
+		}
+
+		/// <summary>A string as MReader.SW reads it: its length field, the UTF-16 text and a closing null.</summary>
+		static void Str(BinaryWriter w, string s)
+		{
+			w.Write(2 * s.Length + 1); w.Write(Encoding.Unicode.GetBytes(s)); w.Write((short)0);
+		}
+
+		static void P3(BinaryWriter w, double x, double y, double z, int n = 0)
+		{
+			w.Write(x); w.Write(y); w.Write(z); w.Write(n);
+		}
+
+		static void Plane(BinaryWriter w, int uid, (double, double, double) dir, params (double X, double Y, double Z)[] loop)
+		{
+			w.Write(9); w.Write(0); w.Write(0u);			// FX_PLANE on layer 0, its colour
+			w.Write(uid); P3(w, dir.Item1, dir.Item2, dir.Item3); w.Write((byte)0); w.Write((byte)0);
+			P3(w, loop[0].X, loop[0].Y, loop[0].Z);
+			w.Write(1); w.Write((byte)0); w.Write(loop.Length);	// one closed loop
+			foreach (var p in loop) P3(w, p.X, p.Y, p.Z);
+		}
+
+		/// <summary>
+		/// A 100 x 40 plate, thickness 2, of MetaCAM metal 7, with a 40 high flange bent up 90° at y = 40, inner radius 2
+		/// (axis at y = 40, z = 4).
+		/// </summary>
+		static string BentPlate3dfx(string dir) => FxFile(dir, "bent.3dfx", 7, w =>
+		{
+			Str(w, "");
+			w.Write(8); Str(w, "0"); w.Write(0xFF0000u); w.Write(0u); w.Write(7); w.Write(2.0);	// FX_LAYER3, metal 7
+			Plane(w, 1, (0, 0, 1), (0, 0, 0), (100, 0, 0), (100, 40, 0), (0, 40, 0));
+			Plane(w, 2, (0, -1, 0), (0, 44, 4), (100, 44, 4), (100, 44, 40), (0, 44, 40));
+			w.Write(36); w.Write(1); w.Write(2);		// FX_NOVERLAP between planes 1 and 2
+			P3(w, 0, 40, 4); P3(w, 100, 40, 4); P3(w, 0, 40, 4); P3(w, 100, 40, 4);
+			P3(w, 0, 0, -1); P3(w, 0, 1, 0);			// from the axis to each plane
+			w.Write(2.0); w.Write(4.0);				// inner and outer radius
+			P3(w, 0, -1, 0);						// back across the bend, into plate 1
+			w.Write(8 - 1.5 * Math.PI);				// bend deduction at k 0.5
+			w.Write(2);								// FX_EOF
+		});
+
+		/// <summary>The config.dat that Flux copies from MetaCAM beside trek: its material list.</summary>
+		static void MetaCamMetals() => File.WriteAllLines(Path.Combine(FX.TrekPath, "config.dat"), new[] {
+			"[Metal 1]", "Name=Steel", "Data=1,5,0", "[Metal 7]", "Name=Stainless", "Data=1,5,0" });
+
+		[Fact]
+		public void MetaCam3dfx_BentPlateLoadsWithItsPlanesBendThicknessAndMetal()
+		{
+			MetaCamMetals();
+
+			var part = FX.LoadPart(BentPlate3dfx(Engine.Dir));
+
+			Assert.Equal(2, part.Model.Planes);
+			var spine = Assert.IsType<AirBendSpine>(Assert.Single(part.Model.Flexes).Spine);
+			Assert.Equal(Math.PI / 2, spine.Angle, 6);
+			Assert.Equal(2, spine.Radius, 6);
+			Assert.Equal(2, part.Thickness, 6);
+			Assert.Equal("STAINLESS", part.Info.MatlName);
+		}
+
+		[Fact]
+		public void MetaCamPdgfx_PlateLoadsWithItsOutlineAndBendLine()
+		{
+			var file = FxFile(Engine.Dir, "plate.pdgfx", 6, w =>
+			{
+				w.Write(3); Str(w, "CUT"); w.Write(0xFF0000u); w.Write(0); w.Write((byte)1); w.Write((byte)0);	// layer
+				w.Write(4); w.Write(0); w.Write((byte)0); w.Write(4);	// closed outline on layer 0
+				foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 60), (0, 60) })
+				{
+					w.Write((double)x); w.Write((double)y); w.Write(0.0); w.Write(0.0); w.Write(0);
+				}
+				w.Write(42);						// bend line across at y = 30: 90° (included angle 90°), k 0.5
+				w.Write(0.0); w.Write(30.0); w.Write(100.0); w.Write(30.0);
+				w.Write(2.0); w.Write(0.0); w.Write(Math.PI / 2); w.Write(0.5);
+				w.Write((short)0); w.Write((short)0); w.Write((short)1);
+				w.Write(2);							// end
+			});
+
+			var dwg = FX.LoadPart(file).Dwg;
+
+			var outline = Assert.Single(dwg.ClosedPlines);
+			Assert.Equal("CUT", outline.Layer.Name);
+			Assert.Equal(100, outline.Bound.Width, 6);
+			Assert.Equal(60, outline.Bound.Height, 6);
+			var bend = Assert.Single(dwg.Bendlines);
+			Assert.Equal(Math.PI / 2, bend.Angle, 6);
+			Assert.Equal(new[] { Geo.P2(0, 30), Geo.P2(100, 30) }, bend.Pts);
+		}
+
+		[Fact]
+		public void DxfLayerColours_ReadAsTheirIndexColoursAndRedWritesIndex1()
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "TABLES"); G(0, "TABLE"); G(2, "LAYER");
+			foreach (var (name, aci) in new[] { ("R", 1), ("G", 3), ("B", 5) })
+			{
+				G(0, "LAYER"); G(2, name); G(70, 0); G(62, aci); G(6, "CONTINUOUS");
+			}
+			G(0, "ENDTAB"); G(0, "ENDSEC");
+			G(0, "SECTION"); G(2, "ENTITIES");
+			foreach (var (name, x) in new[] { ("R", 0), ("G", 20), ("B", 40) })
+			{
+				G(0, "CIRCLE"); G(8, name); G(10, x); G(20, 0); G(30, 0); G(40, 5);
+			}
+			G(0, "ENDSEC"); G(0, "EOF");
+			var dir = Engine.Dir;
+			var dxf = Path.Combine(dir, "layers.dxf");
+			File.WriteAllText(dxf, sb.ToString());
+
+			var layers = FX.LoadPart(dxf).Dwg.Layers;
+			Assert.Equal(Color32.Red, layers.Single(l => l.Name == "R").Color);
+			Assert.Equal(Color32.Green, layers.Single(l => l.Name == "G").Color);
+			Assert.Equal(Color32.Blue, layers.Single(l => l.Name == "B").Color);
+
+			var dwg = new Drawing2();
+			dwg.Layers.Clear();
+			var cut = new Layer2("CUT", Color32.Red);
+			dwg.Layers.Add(cut);
+			dwg.Entities.Add(new E2Pline(Pline.MakeCircle(Geo.P2(0, 0), 5)) { Layer = cut });
+			var saved = Path.Combine(dir, "red.dxf");
+			DXFWriter.Save(dwg, saved, EUnit.MM);
+
+			var lines = File.ReadAllLines(saved).Select(l => l.Trim()).ToList();
+			var layer = Enumerable.Range(1, lines.Count - 1).First(n => lines[n - 1] == "2" && lines[n] == "CUT");
+			Assert.Equal("1", lines[lines.IndexOf("62", layer) + 1]);
+			Assert.Equal(Color32.Red, FX.LoadPart(saved).Dwg.Layers.Single(l => l.Name == "CUT").Color);
+		}
+	}
+}
