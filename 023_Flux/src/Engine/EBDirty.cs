@@ -44,5 +44,5 @@ public enum EBDirty : ulong
 	IsSkippedChanged = 1uL << 36,
 	MappingPtChanged = 1uL << 37,
 	BGAdjusted = 1uL << 38,
-	SetupChanged = 1uL << 39,
+	SetupChanged = UsedMounts | OpenStroke,
 }
