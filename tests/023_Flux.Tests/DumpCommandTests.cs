@@ -1,0 +1,79 @@
+using Flux;
+using System.Reflection;
+using Xunit;
+
+namespace Flux.Tests
+{
+	/// <summary>The command-file dumps of a bend program (DUMPBNC) and of a part's bending (DUMPBENDTECH).</summary>
+	public class DumpCommandTests
+	{
+		public DumpCommandTests() => Engine.Start();
+
+		/// <summary>Runs a command file of one command with the lines given and returns its status line.</summary>
+		static string Run(string dir, params string[] lines)
+		{
+			var file = Path.Combine(dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "[Command]" }.Concat(lines));
+			CmdProcessor.Process(file, out _, out _);
+			return new IniFile(file, "Command").GetS("Status");
+		}
+
+		/// <summary>The plate (Engine.Dxf) of Steel 2 mm bent on press brake 400001 with tool library 1: the machine is
+		/// read from its store as Machine.Get reads it before its own licence check, and the library installed as
+		/// Machine.Install installs it; then the steps that Part.DoSwitchToBending runs once its Permit.Bend check let it.</summary>
+		static Part Tooled(string dir)
+		{
+			var part = FX.LoadPart(Engine.Dxf(dir));
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 2;
+			BendMachine bmc;
+			using (var s = BA.OpenRead("mc:400001/machine.curl"))
+				bmc = (BendMachine)AuCurl.Load(s);
+			bmc.Id = "400001";
+			if (BTLIndex.Installed.All(a => a.Id != 1))
+				BToolLibrary.Install(1);
+
+			Assert.Equal(EResult.OK, part.DoSyncCheck(EDoFlags.Default));
+			Assert.Equal(EResult.OK, part.DoSwitchTo3D());
+			Assert.Equal(EResult.OK, BendTech.Make(part, bmc));
+			Assert.Equal(EResult.OK, part.DoBendTooling());
+			return part;
+		}
+
+		static string Dump(BendTech tech)
+		{
+			using (var w = new StringWriter())
+			{
+				tech.Dump(w);
+				return w.ToString();
+			}
+		}
+
+		// The bending of a tooled part saved as .fx and opened again dumps as it did before saving: its mounts hold the
+		// library's tools, so none counts as more than the library has. Behind the licence the command opens the part
+		// without its bending and answers an error; the bending is read from the file as Part.LoadFX reads it and
+		// given its machine as a licensed caller gets it.
+		[Fact]
+		public void DumpBendTech_OfAPartReopenedFromFx_EqualsTheDumpBeforeSaving()
+		{
+			var dir = Engine.Dir;
+			var part = Tooled(dir);
+			var before = Dump(part.BendTech);
+			var fx = Path.Combine(dir, "plate.fx");
+			using (var stm = File.Create(fx))
+				part.SaveFX(stm, ESaveFX.NoThumbnail);
+
+			Assert.Equal("1, Error", Run(dir, "Type=DUMPBENDTECH", "Input=" + fx, "Output=" + Path.Combine(dir, "plate.txt")));
+
+			var back = FX.LoadPart(fx);
+			using (var zip = System.IO.Compression.ZipFile.OpenRead(fx))
+				back.BendTech = (BendTech)zip.GetObject("Data\\BendTech", back);
+			back.BendTech.BMachine = part.BendTech.BMachine;
+			// The setup names its machine too (BendSetup.BMachineIdStr, which Machine.Get refuses here).
+			foreach (var setup in back.BendTech.Setups)
+				typeof(BendSetup).GetField("mBMachine", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(setup, part.BendTech.BMachine);
+			Assert.Contains("[Setup 1]\n", before.Replace("\r", ""));
+			Assert.Equal(before, Dump(back.BendTech));
+		}
+	}
+}
