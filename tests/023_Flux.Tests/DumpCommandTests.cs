@@ -18,6 +18,30 @@ namespace Flux.Tests
 			return new IniFile(file, "Command").GetS("Status");
 		}
 
+		// A bend program with the tool table WERKZEUGSTAMM as the BNC writer writes it, its columns taken from the
+		// shipped table definitions: the dump lists each column by id and name with the tool's value.
+		[Fact]
+		public void DumpBnc_OfAShippedTable_ListsItsColumns()
+		{
+			var dir = Engine.Dir;
+			List<string> defs;
+			using (var s = BA.OpenRead("wad:core/bend/bnctables.txt"))
+				defs = s.ReadAllLines();
+			var cols = defs.SkipWhile(a => a != "WERKZEUGSTAMM").Skip(1).TakeWhile(a => a != "").ToList();
+			var bnc = Path.Combine(dir, "plate.bnc");
+			File.WriteAllLines(bnc, new[] { "BD", "BEGIN_WERKZEUGSTAMM", "ZA,MM," + cols.Count }.Concat(cols).Concat(new[] {
+				"ZA,DA,1", "DA,'Wzg001','P88',0,0,88,1.0,100.0,100.0,-15.0,15.0,0.0,'','',0,''", "ENDE_WERKZEUGSTAMM", "ED" }));
+			var dump = Path.Combine(dir, "plate.txt");
+
+			Assert.Equal("0, OK", Run(dir, "Type=DUMPBNC", "Input=" + bnc, "Output=" + dump));
+
+			var rows = File.ReadAllLines(dump).Where(a => a.Contains('|')).Select(a => a.Split('|')).ToList();
+			Assert.Equal(15, rows.Count);
+			Assert.Equal(new[] { ("10 Item", "Wzg001"), ("20 Tool", "P88"), ("50 Angle", "88"), ("80 Length", "100"), ("110 VWidth", "0") },
+				rows.Where(a => new[] { 10, 20, 50, 80, 110 }.Contains(int.Parse(a[0].Trim().Split(' ')[0])))
+					.Select(a => (string.Join(" ", a[0].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), a[1].Trim())));
+		}
+
 		/// <summary>The plate (Engine.Dxf) of Steel 2 mm bent on press brake 400001 with tool library 1: the machine is
 		/// read from its store as Machine.Get reads it before its own licence check, and the library installed as
 		/// Machine.Install installs it; then the steps that Part.DoSwitchToBending runs once its Permit.Bend check let it.</summary>
