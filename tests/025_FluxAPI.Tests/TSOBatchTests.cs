@@ -27,7 +27,9 @@ public class TSOBatchTests
 		Assert.True(b.SaveFX(files[1], Flux.ESaveFX.NoThumbnail));
 
 		outdir = Path.Combine(dir, "tso");
-		Assert.False(new BendBoost().BatchTSO(false, files.ToList(), outdir));
+		var boost = new BendBoost();
+		Assert.False(boost.BatchTSO(false, files.ToList(), outdir));
+		Assert.Equal((FBoost.E.CantLoadPart, files[0]), (Assert.Single(boost.Messages).E, (string)boost.Messages[0].Args[0]));
 
 		var tso = new Flux.TSOBatch();
 		tso.Settings.CopyPartsToInput = false;
