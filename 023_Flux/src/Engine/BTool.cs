@@ -185,8 +185,8 @@ public abstract partial class BTool
 		}
 	}
 
-	/// <summary>A piece as the tool catalogue lists it.</summary>
-	public struct CatalogPiece
+	/// <summary>A piece as the tool catalogue lists it; catalogues are in order of kind, then length.</summary>
+	public struct CatalogPiece : IComparable<CatalogPiece>
 	{
 		public EPiece Kind;
 		public float Length;
@@ -205,6 +205,13 @@ public abstract partial class BTool
 			float.TryParse(parts.Length > 0 ? parts[0] : "0", System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Length);
 			if (parts.Length > 1)
 				Enum.TryParse(parts[1], true, out Kind);
+		}
+
+		public int CompareTo(CatalogPiece other)
+		{
+			var n = Kind.CompareTo(other.Kind);
+			if (n == 0) n = Length.CompareTo(other.Length);
+			return n;
 		}
 
 		/// <summary>Same kind, length and finish.</summary>

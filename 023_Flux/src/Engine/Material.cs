@@ -6,7 +6,8 @@ namespace Flux;
 
 /// <summary>
 /// A bend chart: a sheet material with its strength, density and the K-factors that set where the
-/// neutral fibre lies in a bend. The list is read once from btool:Material.curl.
+/// neutral fibre lies in a bend. The list is read once from the user's list (home:System/material.curl), or from
+/// btool:Material.curl when that is missing or empty.
 /// </summary>
 public class Material
 {
@@ -50,6 +51,8 @@ public class Material
 	}
 
 	public const string File = "btool:Material.curl";
+	/// <summary>The user's list, kept as a Materials object.</summary>
+	public const string UserFile = "home:System/material.curl";
 	static List<Material> sAll;
 
 	/// <summary>The loaded list; setting null makes the next use read it again.</summary>
@@ -59,7 +62,8 @@ public class Material
 	{
 		try
 		{
-			if (AuCurl.Load(File) is IEnumerable<Material> list)
+			var user = (AuCurl.Load(UserFile) as Materials)?.All;
+			if ((user.IsBlank() ? AuCurl.Load(File) : user) is IEnumerable<Material> list)
 			{
 				var all = list.ToList();
 				foreach (var m in all)
@@ -167,5 +171,5 @@ public class Materials
 	public List<Material> All = new();
 
 	/// <summary>Writes the list to a curl file.</summary>
-	public void Save(string filename) => AuCurl.Save(All, filename);
+	public void Save(string filename) => AuCurl.Save(this, filename);
 }
