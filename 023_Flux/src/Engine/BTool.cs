@@ -10,7 +10,9 @@ namespace Flux;
 public abstract partial class BTool
 {
 	public string Name;
-	public string ShortName;
+	/// <summary>The tool's short name: its name where the library keeps none (stored null when the two are equal).</summary>
+	public string ShortName { get => mShortName ?? Name; set => mShortName = value; }
+	string mShortName;
 	public string OrderNo;
 	public string Group;
 	public string ToolGroup;
