@@ -20,7 +20,7 @@ public class PressBrakeJobTests
 	/// <summary>A 160 x 110 Steel 2 mm plate with a hole and two bendlines "A90 R2 K0.4" at y = 20 and y = 90, tooled
 	/// on 400001. The machine is read from its store as Machine.Get reads it before its own licence check, and tool
 	/// library 1 is installed as Machine.Install installs it.</summary>
-	static Flux.Part Tooled(out string dir)
+	internal static Flux.Part Tooled(out string dir)
 	{
 		dir = Path.Combine(Path.GetTempPath(), "fluxapi-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);

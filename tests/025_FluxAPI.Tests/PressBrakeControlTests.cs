@@ -1,0 +1,72 @@
+using System.IO.Compression;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>
+/// NC for the other press-brake controls, behind the Bend licence as PressBrakeJobTests: the plate of
+/// PressBrakeJobTests.Tooled, tooled the same way on press brake 400002 (two back gauges, clamps, tool numbers, the
+/// control keys and program templates), and written as ProgOutput.GenBendCode writes the program of its one setup.
+/// </summary>
+public class PressBrakeControlTests
+{
+	// Each control writes both bends of the plate with their angle (90) and length (160) and the tools P88 and D12,
+	// by name or by the tool number 400002 gives them (P88 1, D12 2). Cincinnati writes inches (160 mm = 6.299").
+	[Theory]
+	[InlineData("accurpress", "<bend_angle>90</bend_angle>", "<bend_length>160</bend_length>", "<id>P88</id>", "<id>D12</id>")]
+	[InlineData("beldavex", "\"BendingAngle\": 90.0", "\"BendingLength\": 160.0", "\"BendingToolUniqueId\": \"1 ()\"", "\"BendingToolUniqueId\": \"2 ()\"")]
+	[InlineData("cincinnati", "RevAngle=\"90\"", "BendLen=\"6.299\"", "<ToolSetup Name=\"1\"", "<ToolSetup Name=\"2\"")]
+	[InlineData("trumpfdlc", " A90.00 ", " K160.0 ", " T1 ", " W2 ")]
+	[InlineData("trumpfdld", "<BendAngle unit=\"Degrees\" value=\"90\" />", "<BendLength unit=\"MilliMeter\" value=\"160\" />", "<ToolName unit=\"Text\" value=\"1\" />", "<ToolName unit=\"Text\" value=\"2\" />")]
+	[InlineData("delemdld", "<BendAngle unit=\"Degrees\" value=\"90\" />", "<BendLength unit=\"MilliMeter\" value=\"160\" />", "<ToolName unit=\"Text\" value=\"1\" />", "<ToolName unit=\"Text\" value=\"2\" />")]
+	[InlineData("komatsu", "Angle:90 ", "Length:160 ", "Tool = 1:'P88'  Type:2", "Tool = 2:'D12'  Type:3")]
+	[InlineData("muratec", "<BendingAngle>90</BendingAngle>", "<Width>160</Width>", "<Punch>P88</Punch>", "<Die>D12</Die>")]
+	[InlineData("safanpbp", "<Alfa>90</Alfa>", "<BendLength>160</BendLength>", "<PunchTypeName>1</PunchTypeName>", "<DieTypeName>2</DieTypeName>")]
+	[InlineData("telnevel", " ANGLE 90 ", " LENGTH 160 ", " PUNCH P88 ", " DIE D12")]
+	public void NC_OtherControls_WriteBothBendsWithTheirTools(string post, string angle, string length, string punch, string die)
+	{
+		PressBrakeJobTests.Tooled(out var dir);
+		var part = Flux.FX.LoadPart(Path.Combine(dir, "plate.dxf"));
+		part.Info.MatlName = "Steel";
+		part.Info.Thickness = 2;
+		Flux.BendMachine bmc;
+		using (var s = Flux.BA.OpenRead("mc:400002/machine.curl"))
+			bmc = (Flux.BendMachine)Flux.AuCurl.Load(s);
+		bmc.Id = "400002";
+		Assert.Equal(Flux.EResult.OK, part.DoSyncCheck(Flux.EDoFlags.Default));
+		Assert.Equal(Flux.EResult.OK, part.DoSwitchTo3D());
+		Assert.Equal(Flux.EResult.OK, Flux.BendTech.Make(part, bmc));
+		Assert.Equal(Flux.EResult.OK, part.DoBendTooling());
+		part.Info.Dict["CodeFileName"] = Path.Combine(dir, "plate.nc");
+		// GenBendCode asks a machine with a program per setup for each setup's program: here the first.
+		part.BendTech.NCIndex = 0;
+
+		var text = Text(Flux.Hub.GenerateNC(part, post), dir);
+
+		Assert.Equal(2, Regex.Matches(text, Regex.Escape(angle)).Count);
+		Assert.Equal(2, Regex.Matches(text, Regex.Escape(length)).Count);
+		Assert.Contains(punch, text);
+		Assert.Contains(die, text);
+	}
+
+	// The program as text: Beldavex and Safan PBP programs are zips (their entries), Komatsu's is binary (as the
+	// engine's MCB dump shows it).
+	static string Text(object nc, string dir)
+	{
+		if (nc is string s)
+			return s;
+		var bytes = (byte[])nc;
+		if (bytes[0] != 'P' || bytes[1] != 'K')
+		{
+			var file = Path.Combine(dir, "plate.mcb");
+			File.WriteAllBytes(file, bytes);
+			return Flux.Hub.MCBtoTXT(file);
+		}
+		var sb = new StringBuilder();
+		using (var zip = new ZipArchive(new MemoryStream(bytes)))
+			foreach (var entry in zip.Entries)
+				using (var r = new StreamReader(entry.Open()))
+					sb.Append(r.ReadToEnd());
+		return sb.ToString();
+	}
+}
