@@ -182,6 +182,7 @@ namespace Flux.UI
 				case EDlg.BReplaceTool: App.BReplaceToolDlg.Run(arg as Part); break;
 				case EDlg.MachineDB: App.MachineDBDlg.Run(arg as string); break;
 				case EDlg.MaterialDB: App.MatlEditor.Run(arg as Material); break;
+				case EDlg.GarnishDB: App.FormsDlg.Run(arg); break;
 				case EDlg.CustomBendDB: App.UserBendDBDlg.Run(); break;
 				case EDlg.BTools: App.BToolsDlg.Run(arg as BendMount); break;
 				case EDlg.GripperDB: App.BGrippersDlg.Run(arg as BGripper); break;

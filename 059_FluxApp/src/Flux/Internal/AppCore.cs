@@ -38,6 +38,9 @@ namespace Flux.Internal
 			Hub.RegisterEditor( EditorFactory );
 			Hub.RegisterEditor( ExistingEditors );
 			Hub.RunDialog = (EDlg e, object p) => ALib.RunDialog( e, p );
+			Hub.SetUIUnit = u => UI.Unit = u;
+			Hub.GetUIUnit = () => UI.Unit;
+			Hub.DisplayMessage = s => MsgBox.Display( MsgBox.EStyle.Info, FX.AppName, s );
 			Hub.ClosePartByJobID = DoClosePartByJobID;
 			Hub.ConfigureMachine = DoConfigureMachine;
 			Hub.TriggerExternal = DoTriggerExternal;
