@@ -125,7 +125,7 @@ namespace Flux
                                 var index = avail.FirstOrDefault(s => s.Id == id.ToString());
                                 if (index == null)
                                 {
-                                    var machine = AuCurl.Load(folder + "/machine.curl");
+                                    var machine = AuCurl.Load($"mc:{name}/machine.curl");
                                     // Machine types other than bend and cut leave index null, so
                                     // the folder is dropped.
                                     switch (machine)
@@ -201,7 +201,7 @@ namespace Flux
                         var index = avail.FirstOrDefault(a => a.Id == id.ToString());
                         if (index == null)
                         {
-                            var machine = AuCurl.Load(folder + "/machine.curl");
+                            var machine = AuCurl.Load($"mc:{name}/machine.curl");
                             switch (machine)
                             {
                                 case BendMachine m: index = new BMCIndex(name, m.Name, m.NCName, m.NCExtension, "Bend", m.EPost, m.PunchValency[0], m.DieValency[0], m.TableLength, m.OpenHeight, m.ClosedHeight, m.Tonnage, m.HasACBClassic, m.HasACBLaser, m.HasACBWireless, m.ControlType, m.BGSystem, m.ECell); break;

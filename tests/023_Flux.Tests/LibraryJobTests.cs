@@ -29,7 +29,7 @@ namespace Flux.Tests
 		{
 			Assert.False(Permit.Bend);
 			Assert.Null(BendMachine.Get("400001"));
-			Assert.Equal("Machine 400001", Machine.Missing);
+			Assert.Equal("400001 (Press brake)", Machine.Missing);
 		}
 	}
 }
