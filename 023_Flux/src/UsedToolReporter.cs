@@ -205,12 +205,12 @@ namespace Flux
                         {
                             // SeqNo is zero-based, and the text is given the one-based bend
                             // number.
-                            xDoc.Push("Warning").Set("Code", result.ToString()).Set("Text", result.XL(op.SeqNo + 1))
+                            xDoc.Push("Warning").Set("Code", result.ToString()).Set("Text", result.XL((object)(op.SeqNo + 1)))
                                 .Pop();
                         }
                         else
                         {
-                            xDoc.Push("Error").Set("Code", result.ToString()).Set("Text", result.XL(op.SeqNo + 1))
+                            xDoc.Push("Error").Set("Code", result.ToString()).Set("Text", result.XL((object)(op.SeqNo + 1)))
                                 .Pop();
                         }
                     }
