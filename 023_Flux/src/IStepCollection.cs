@@ -2609,7 +2609,7 @@ namespace Flux
                 }
                 // The kerf is floored at 0.001 so the discretising step below can never be zero.
                 var kerf = Math.Max(1E-3, tipParams.KerfWidth);
-                var intersections = ce.Pline.GetIntersections(tippingAxis.A, tippingAxis.B);
+                var intersections = ce.Pline.GetIntersections(tippingAxis.A, tippingAxis.B, true);
                 var st1 = intersections.MinBy(a => tipParams.SlatsAlongX ? a.Item1.X : a.Item1.Y);
                 var en1 = intersections.MaxBy(a => tipParams.SlatsAlongX ? a.Item1.X : a.Item1.Y);
                 var sted = st1.Item2 + ce.Pline[st1.Item2].GetLie(st1.Item1);

@@ -405,12 +405,13 @@ public class Estimates
    private int[] mVals;
    public int this[EST et]
    {
-      get => mVals?[(int)et] ?? 0;
+      get => (int)et < (mVals?.Length ?? 0) ? mVals[(int)et] : 0;
       set
       {
-         // Storage is created on first write. Reads before that return 0. The size of 25 limits
-         // EST values to 0..24.
-         mVals ??= new int[25];
+         // Storage is created, or grown to hold every EST value (some lie past Last), on the first
+         // write that needs it. Reads before that return 0.
+         if ((int)et >= (mVals?.Length ?? 0))
+            Array.Resize(ref mVals, (int)EST.EngravingLength + 1);
          mVals[(int)et] = value;
       }
    }
