@@ -4,8 +4,11 @@
 // that rasterizes them. A pixel is painted when its centre lies inside the filled figure (even-odd or non-zero rule) or
 // within half the pen's thickness of the outline; joins and caps are therefore round, and there is no anti-aliasing.
 // Images drawn into it (Flux.Base's Resize) are scaled by nearest pixel; Imaging.cs holds the bitmaps and the PNG writer.
+// A geometry widens (the band a pen strokes along its figures: Flux.Base's GetWidenedPline, which nesting uses around
+// cut paths), outlines and flattens into a PathGeometry of polylines, through Clipper2's offsetting and union.
 // On Windows the real assembly in the GAC is loaded instead; no project compiles against this one.
 using System.Collections.Generic;
+using Clipper2Lib;
 
 namespace System.Windows.Media {
 	public abstract class Brush { internal uint Argb; }
@@ -16,7 +19,11 @@ namespace System.Windows.Media {
 	public enum FillRule { EvenOdd, Nonzero }
 	public enum SweepDirection { Counterclockwise, Clockwise }
 
+	public enum ToleranceType { Absolute, Relative }
+
 	public sealed class Pen {
+		public Pen() { }
+		public Pen(Brush brush, double thickness) { Brush = brush; Thickness = thickness; }
 		public Brush Brush { get; set; }
 		public double Thickness { get; set; } = 1;
 		public PenLineCap StartLineCap { get; set; }
@@ -35,6 +42,89 @@ namespace System.Windows.Media {
 		protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType());
 		/// <summary>Mono's Freezable.Freeze is not implemented: a geometry here stays unfrozen.</summary>
 		protected override bool FreezeCore(bool isChecking) => false;
+
+		// Clipper2 rounds to this many decimals.
+		const int Precision = 6;
+
+		static PathD Path(Figure f) => new PathD(f.Pts.ConvertAll(p => new PointD(p.X, p.Y)));
+
+		/// <summary>The band the pen strokes along each figure (a closed one all round, an open one with the start cap at
+		/// both ends), joins mitred as WPF's default pen's (limit 10); arcs keep within the tolerance, taken as absolute.</summary>
+		public PathGeometry GetWidenedPathGeometry(Pen pen, double tolerance, ToleranceType type) {
+			var caps = pen.StartLineCap == PenLineCap.Round ? EndType.Round : pen.StartLineCap == PenLineCap.Flat ? EndType.Butt : EndType.Square;
+			var band = new PathsD();
+			foreach (var f in Figures) {
+				var stroke = Clipper.InflatePaths(new PathsD { Path(f) }, pen.Thickness / 2,
+					JoinType.Miter, f.Closed ? EndType.Joined : caps, 10, Precision, tolerance);
+				band = Clipper.Union(band, stroke, Clipper2Lib.FillRule.NonZero, Precision);
+			}
+			return new PathGeometry(band);
+		}
+
+		/// <summary>The outline of the area the figures fill (by the geometry's fill rule), overlaps merged.</summary>
+		public PathGeometry GetOutlinedPathGeometry(double tolerance, ToleranceType type) =>
+			new PathGeometry(Clipper.Union(new PathsD(Figures.ConvertAll(Path)), new PathsD(), Rule == FillRule.EvenOdd ? Clipper2Lib.FillRule.EvenOdd : Clipper2Lib.FillRule.NonZero, Precision));
+
+		/// <summary>The same figures as polylines (arcs are already chords here).</summary>
+		public PathGeometry GetFlattenedPathGeometry(double tolerance, ToleranceType type) {
+			var flat = new PathGeometry(new PathsD()) { Rule = Rule };
+			((Geometry)flat).Figures.AddRange(Figures);
+			return flat;
+		}
+	}
+
+	/// <summary>Closed polylines, each a figure of one PolyLineSegment.</summary>
+	public sealed class PathGeometry : Geometry {
+		internal PathGeometry(PathsD paths) {
+			Rule = FillRule.Nonzero;
+			foreach (var path in paths) {
+				var fig = new Figure { Filled = true, Closed = true };
+				fig.Pts.AddRange(path.ConvertAll(p => new Point(p.x, p.y)));
+				base.Figures.Add(fig);
+			}
+		}
+
+		public new PathFigureCollection Figures {
+			get {
+				var figs = new PathFigureCollection();
+				foreach (var f in base.Figures) {
+					var fig = new PathFigure { StartPoint = f.Pts[0], IsClosed = f.Closed };
+					var line = new PolyLineSegment();
+					line.Points.AddRange(f.Pts.GetRange(1, f.Pts.Count - 1));
+					fig.Segments.Add(line);
+					figs.Add(fig);
+				}
+				return figs;
+			}
+		}
+	}
+
+	public sealed class PathFigureCollection : List<PathFigure> { }
+
+	public sealed class PathFigure {
+		public Point StartPoint { get; set; }
+		public bool IsClosed { get; set; }
+		public PathSegmentCollection Segments { get; } = new PathSegmentCollection();
+	}
+
+	public abstract class PathSegment { }
+	public sealed class LineSegment : PathSegment { public Point Point { get; set; } }
+	public sealed class PolyLineSegment : PathSegment { public PointCollection Points { get; } = new PointCollection(); }
+	public sealed class PointCollection : List<Point> { }
+
+	public sealed class PathSegmentCollection {
+		readonly List<PathSegment> mItems = new List<PathSegment>();
+		public int Count => mItems.Count;
+		public void Add(PathSegment segment) => mItems.Add(segment);
+		public Enumerator GetEnumerator() => new Enumerator(mItems.GetEnumerator());
+
+		public struct Enumerator : IDisposable {
+			List<PathSegment>.Enumerator mItr;
+			internal Enumerator(List<PathSegment>.Enumerator itr) { mItr = itr; }
+			public PathSegment Current => mItr.Current;
+			public bool MoveNext() => mItr.MoveNext();
+			public void Dispose() => mItr.Dispose();
+		}
 	}
 
 	public sealed class StreamGeometry : Geometry {
