@@ -289,25 +289,49 @@ namespace Flux.Tests
 			Assert.All(job.Patterns, p => Assert.Same(job.Sheets[0], p.Sheet));
 			int Nested(NestPart part) => job.Patterns.Sum(p => p.Qty * p.Elements.Where(e => e.Part == part).Sum(e => e.Qty));
 			Assert.Equal((5, 4), (Nested(plate), Nested(profile)));
+			// The factory part gap (5) lies between the placed parts, and no placement collides.
+			Assert.Equal(5, job.Bridge);
+			foreach (var p in job.Patterns)
+			{
+				Assert.All(p.Layout.Children, c => Assert.False(c.IsColliding));
+				var parts = p.Layout.Children.Select(c => c.Tech.Dwg.OuterPline.Xformed(c.Xfm)).ToList();
+				for (int i = 0; i < parts.Count; i++)
+					for (int j = i + 1; j < parts.Count; j++)
+						Assert.True(parts[j].Discretize(0.5).Min(pt => parts[i].DistTo(pt)) > 4.9, $"parts {i} and {j} lie closer than the gap");
+			}
 		}
 
 		// A 110 x 70 flange with two holes (5 off) and a 90 x 90 right-angled gusset (4 off), Steel 2 mm, on 500 x 250
 		// sheets with 8 mm margins on cut machine 97: no two placed outlines overlap (a gusset pair shares one bounding box).
+		// Tooled for laser cutting with normal lead-ins (the machine and its laser page with its settings, past the
+		// licence, as in LaserLayoutTests), each hole's lead-in pierces inside the hole (the factory approach angle), and
+		// the layout over the machine's support grid warns of no part falling under, no overlap and no outer cut first.
 		[Fact]
 		public void Nesting_FlangesAndGussets_PlacesNoTwoPartsOnEachOther()
 		{
 			var dir = Engine.Dir;
-			var job = new NestJob("", SteelConfig(true));
-			job.Sheets.Add(new NestSheet { Size = new Size2(500, 250), Margin = new Margin2("8,8,8,8"), Qty = 10 });
-			var flange = job.CheckAndAddPart(Engine.OutlineDxf(dir, "flange", new[] { (0, 0), (110, 0), (110, 70), (0, 70) }, (20, 35), (90, 35)), false).part;
-			var gusset = job.CheckAndAddPart(Engine.OutlineDxf(dir, "gusset", new[] { (0, 0), (90, 0), (0, 90) }), false).part;
-			flange.Quantity.Min = flange.Quantity.Max = 5;
-			gusset.Quantity.Min = gusset.Quantity.Max = 4;
+			var job = new NestJob("", LaserLayoutTests.WithLeadIns(LaserLayoutTests.Config("97")));
+			try
+			{
+				job.Sheets.Add(new NestSheet { Size = new Size2(500, 250), Margin = new Margin2("8,8,8,8"), Qty = 10 });
+				var flange = job.CheckAndAddPart(Engine.OutlineDxf(dir, "flange", new[] { (0, 0), (110, 0), (110, 70), (0, 70) }, (20, 35), (90, 35)), false).part;
+				var gusset = job.CheckAndAddPart(Engine.OutlineDxf(dir, "gusset", new[] { (0, 0), (90, 0), (0, 90) }), false).part;
+				flange.Quantity.Min = flange.Quantity.Max = 5;
+				gusset.Quantity.Min = gusset.Quantity.Max = 4;
 
-			job.DoNesting();
+				job.DoNesting();
 
-			Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
-			AssertNoSpotInTwoParts(job);
+				Assert.Equal(9, job.Patterns.Sum(p => p.Qty * p.Layout.Children.Count()));
+				AssertNoSpotInTwoParts(job);
+				var lay = job.Patterns[0].Layout;
+				foreach (var part in lay.PartsOnLayout)
+					Assert.Equal(EResult.OK, new LaserAutotooler(part).DoTooling());
+				var holes = lay.PartsOnLayout.SelectMany(a => a.CutTech.AllSteps.OfType<PlineCut>()).Where(a => ((E2Pline)a.Entity).Pline.IsCircle).ToList();
+				Assert.NotEmpty(holes);
+				Assert.All(holes, a => Assert.True(((E2Pline)a.Entity).Pline[0].Center.DistTo(a.Start) < 6, $"pierce at {a.Start}"));
+				Assert.Equal(ECutStatus.OK, lay.GetWarnings() & (ECutStatus.PartFallingUnder | ECutStatus.PartOverlap | ECutStatus.OuterBeforeInner));
+			}
+			finally { Machine.Reload("97"); }
 		}
 
 		// Steel 2 mm on cut machine 97 (read as Machine.Get reads it, before its licence check), or on FNester's blank machine.
