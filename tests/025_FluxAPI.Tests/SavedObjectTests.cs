@@ -142,7 +142,16 @@ public class SavedObjectTests
 			inv.SetInventory(BToolLibrary.FindTool(name), new[] { new BTool.Piece(100), new BTool.Piece(50) });
 		lib.Inventory = inv;
 		Flux.BToolLibrary.Unload(1);
-		Assert.Equal(new[] { "D12", "P88" }, BToolLibrary.Get(1).Inventory.Tools.Select(a => a.Name).OrderBy(a => a));
+		try
+		{
+			Assert.Equal(new[] { "D12", "P88" }, BToolLibrary.Get(1).Inventory.Tools.Select(a => a.Name).OrderBy(a => a));
+		}
+		finally
+		{
+			// The bending tests tool with the pieces library 1 has without an inventory: this one goes again.
+			File.Delete(Path.Combine(Flux.FX.DataDir, "BendTools", "1", "inventory.curl"));
+			Flux.BToolLibrary.Unload(1);
+		}
 
 		var list = new Flux.BToolList();
 		foreach (var name in new[] { "P88", "D12" })
