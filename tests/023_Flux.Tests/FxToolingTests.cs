@@ -1,0 +1,103 @@
+using Flux;
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
+using Xunit;
+
+namespace Flux.Tests
+{
+	/// <summary>What a part's .fx file keeps of its cutting and of its bend lines.</summary>
+	public class FxToolingTests
+	{
+		public FxToolingTests() => Engine.Start();
+
+		// A 160 x 100 Steel 2 mm plate with a row of four 8 x 8 holes (stitch cut 20 apart), a 40 x 30 hole (scrap-cut
+		// by a finishing rule) and a point at 110,30 (marked), marked "P-1" by a marking rule, laser-tooled on the
+		// machine given (read as Machine.Get reads it, before its licence check) as DoCutTooling tools past its check.
+		static Part LaserTooled(string dir, string id, out CutMachine mc, out LaserDBPage page)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			void Rect(int x0, int y0, int x1, int y1)
+			{
+				G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
+				G(10, x0); G(20, y0); G(10, x1); G(20, y0); G(10, x1); G(20, y1); G(10, x0); G(20, y1);
+			}
+			G(0, "SECTION"); G(2, "ENTITIES");
+			Rect(0, 0, 160, 100);
+			for (int i = 0; i < 4; i++)
+				Rect(20 + 20 * i, 66, 28 + 20 * i, 74);
+			Rect(20, 10, 60, 40);
+			G(0, "POINT"); G(8, "0"); G(10, 110); G(20, 30); G(30, 0);
+			G(0, "ENDSEC"); G(0, "EOF");
+			var dxf = Path.Combine(dir, "plate.dxf");
+			File.WriteAllText(dxf, sb.ToString());
+
+			var part = FX.LoadPart(dxf);
+			part.Info.MatlName = "Steel";
+			part.Info.Thickness = 2;
+			using (var s = BA.OpenRead($"mc:{id}/machine.curl"))
+				mc = (CutMachine)AuCurl.Load(s);
+			mc.Id = id;
+			using (var s = BA.OpenRead($"mc:{id}/cutdbFactory.curl"))
+				page = ((LaserDBBook)AuCurl.Load(s)).Pages.First(a => a.Material == "Steel");
+			part.Dwg.PrepareForCAM();
+			part.CutTech = new FlatTech(part, mc);
+			var config = part.CutTech.Config;
+			config.LaserPage = page;
+			config.SettingsLaserCAM.StitchCutDist = 20;
+			config.SettingsLaserCAM.MarkingRules = new[] { new TextMarkRule { TextExp = "$Comments" } };
+			new CutCAMSettings(config).FinishRules = new[] { new FinishRule { ContFlags = FinishRule.EContourFlags.Inner, Size = new Size2(50, 50), Action = EAfterCut.ScrapCut } };
+			// The page cuts no fly lines, so the stitch pass runs on its own first, as the tooling runs it for such pages.
+			Assert.Equal(EResult.OK, new LaserAutotooler(part).DoTooling(ECutAuto.Stitch));
+			Assert.Equal(EResult.OK, new LaserAutotooler(part).DoTooling());
+			return part;
+		}
+
+		// Each step of the sequence in order: its kind, where it starts and ends, and what it holds.
+		static IEnumerable<string> Steps(IStepCollection tech) => tech.Sequence.Select(a => a.Step switch
+		{
+			StitchCut sc => $"stitch {sc.Start} {sc.End} {sc.ContourCount} {sc.Trace.Count}",
+			PlineCut pc => $"cut {pc.Start} {pc.End} {pc.CutLength:F3} {(tech.IsScrapped((E2Pline)pc.Entity) ? "scrapped" : "")}",
+			PointCut pt => $"point {pt.Start} {pt.Pierce}",
+			LaserText lt => $"text {lt.Position} {lt.Text} {lt.FontHeight}",
+			var s => $"{s.GetType().Name} {s.Start} {s.End}",
+		});
+
+		// Saved as .fx and opened again: the cutting names its machine, which the licence refuses here. Read from the
+		// file as Part.LoadFX reads it, and given its machine and page as a licensed caller gets them, the cutting has
+		// the same steps at the same places and writes the same NC as the part that was saved.
+		[Theory]
+		[InlineData("97")]
+		[InlineData("130001")]
+		public void SavedLaserTooledPart_OpensWithTheSameStepsAndNC(string id)
+		{
+			var dir = Engine.Dir;
+			var part = LaserTooled(dir, id, out var mc, out var page);
+			var steps = Steps(part.CutTech).ToList();
+			var nc = new Layout(part).GenerateCode(Path.Combine(dir, "plate.nc"));
+			var fx = Path.Combine(dir, "plate.fx");
+			using (var stm = File.Create(fx))
+				part.SaveFX(stm, ESaveFX.NoThumbnail);
+
+			Machine.Missing = null;
+			var back = FX.LoadPart(fx);
+			Assert.Null(back.CutTech);
+			Assert.Contains(id, Machine.Missing);
+			FlatTech[] techs;
+			using (var zip = ZipFile.OpenRead(fx))
+				techs = (FlatTech[])zip.GetObject("Data\\CutTech", back);
+			var cut = techs[0];
+			cut.Config.Machine = mc;
+			cut.Config.LaserPage = page;
+			back.CutTech = cut.RelinkDwg(back.Dwg);
+
+			Assert.Contains(steps, a => a.StartsWith("point 110,30 Mark"));
+			Assert.Contains(steps, a => a.StartsWith("stitch"));
+			Assert.Contains(steps, a => a.StartsWith("cut") && a.EndsWith("scrapped"));
+			Assert.Contains(steps, a => a.StartsWith("text"));
+			Assert.Equal(steps, Steps(back.CutTech));
+			Assert.Equal(nc, new Layout(back).GenerateCode(Path.Combine(dir, "plate.nc")));
+		}
+	}
+}
