@@ -54,28 +54,29 @@ namespace Flux.Tests
 			return part;
 		}
 
-		// Each step of the sequence in order: its kind, where it starts and ends, and what it holds.
-		static IEnumerable<string> Steps(IStepCollection tech) => tech.Sequence.Select(a => a.Step switch
+		// Each step of the sequence in order: its kind, where it starts and ends, what it holds, and where its atom starts.
+		static IEnumerable<string> Steps(IStepCollection tech) => tech.Sequence.Select(a => (a.Step switch
 		{
 			StitchCut sc => $"stitch {sc.Start} {sc.End} {sc.ContourCount} {sc.Trace.Count}",
-			PlineCut pc => $"cut {pc.Start} {pc.End} {pc.CutLength:F3} {(tech.IsScrapped((E2Pline)pc.Entity) ? "scrapped" : "")}",
+			PlineCut pc => $"cut {pc.Start} {pc.End} {pc.CutLength:F3} {(tech.IsScrapped((E2Pline)pc.Entity) ? "scrapped" : "-")}",
 			PointCut pt => $"point {pt.Start} {pt.Pierce}",
 			LaserText lt => $"text {lt.Position} {lt.Text} {lt.FontHeight}",
 			var s => $"{s.GetType().Name} {s.Start} {s.End}",
-		});
+		}) + $" @{a.Start}");
 
 		// Saved as .fx and opened again: the cutting names its machine, which the licence refuses here. Read from the
 		// file as Part.LoadFX reads it, and given its machine and page as a licensed caller gets them, the cutting has
-		// the same steps at the same places and writes the same NC as the part that was saved.
+		// the same steps at the same places as the part that was saved; so have the part's layout saved as .fxlyt and
+		// a nest job of it saved as .fxjob. (Their NC is not written here: its machining time asks the laser book for
+		// its machine, which Machine.Get refuses without the licence.)
 		[Theory]
 		[InlineData("97")]
 		[InlineData("130001")]
-		public void SavedLaserTooledPart_OpensWithTheSameStepsAndNC(string id)
+		public void SavedLaserTooledPart_LayoutAndJob_OpenWithTheSameSteps(string id)
 		{
 			var dir = Engine.Dir;
 			var part = LaserTooled(dir, id, out var mc, out var page);
 			var steps = Steps(part.CutTech).ToList();
-			var nc = new Layout(part).GenerateCode(Path.Combine(dir, "plate.nc"));
 			var fx = Path.Combine(dir, "plate.fx");
 			using (var stm = File.Create(fx))
 				part.SaveFX(stm, ESaveFX.NoThumbnail);
@@ -94,10 +95,70 @@ namespace Flux.Tests
 
 			Assert.Contains(steps, a => a.StartsWith("point 110,30 Mark"));
 			Assert.Contains(steps, a => a.StartsWith("stitch"));
-			Assert.Contains(steps, a => a.StartsWith("cut") && a.EndsWith("scrapped"));
+			Assert.Contains(steps, a => a.StartsWith("cut") && a.Contains("scrapped"));
 			Assert.Contains(steps, a => a.StartsWith("text"));
 			Assert.Equal(steps, Steps(back.CutTech));
-			Assert.Equal(nc, new Layout(back).GenerateCode(Path.Combine(dir, "plate.nc")));
+
+			// The part's own layout saved as .fxlyt, refused here for its machine, read as Layout.Load reads it.
+			var lay = new Layout(part, true) { Filename = Path.Combine(dir, "plate.fxlyt") };
+			Assert.True(lay.SaveFX(ESaveFX.NoThumbnail));
+			Assert.Null(Layout.LoadFX(lay.Filename, true));
+			LayPackage pack;
+			using (var zip = ZipFile.OpenRead(lay.Filename))
+				pack = (LayPackage)zip.GetObject("Layout");
+			Licensed(pack.Lay, mc, page);
+			Assert.Equal(Steps(lay), Steps(pack.Lay));
+			Assert.Contains(Steps(pack.Lay), a => a.StartsWith("point 110,30 Mark"));
+
+			// A nest job made of that layout, as the engine makes one of a layout, saved as .fxjob, refused here for its
+			// machine, read as NestJob.LoadFX reads it (its PostLoad run as LoadFX runs it past the machine check).
+			var job = new NestJob(lay, true, false) { Filename = Path.Combine(dir, "plate.fxjob") };
+			var jobSteps = job.Patterns.SelectMany(a => Steps(a.Layout)).ToList();
+			Assert.True(job.SaveFX(ESaveFX.NoThumbnail));
+			Assert.Null(NestJob.LoadFX(job.Filename, true));
+			NestJob backJob;
+			using (var zip = ZipFile.OpenRead(job.Filename))
+				backJob = (NestJob)zip.GetObject("Job");
+			backJob.Config.Machine = mc;
+			backJob.Config.LaserPage = page;
+			typeof(NestJob).GetMethod("PostLoad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(backJob, null);
+			foreach (var p in backJob.Patterns)
+				Licensed(p.Layout, mc, page);
+			Assert.Contains(jobSteps, a => a.StartsWith("point 110,30 Mark"));
+			Assert.Equal(jobSteps, backJob.Patterns.SelectMany(a => Steps(a.Layout)));
+		}
+
+		// Gives the layout's cut configs the machine and page as a licensed caller gets them.
+		static void Licensed(Layout lay, CutMachine mc, LaserDBPage page)
+		{
+			foreach (var config in lay.Children.Select(a => a.Tech.Config).Append(lay.Config).Distinct())
+			{
+				config.Machine = mc;
+				config.LaserPage = page;
+			}
+		}
+
+		// The plate's bend line made a Z bend with a prebend, a lateral shift, its place in the sequence and its tools:
+		// saved as .fx and opened again, and copied as the engine copies an entity, it keeps them all.
+		[Fact]
+		public void BendLine_KeepsKindPrebendShiftSequenceAndTools_ThroughFxAndClone()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(Engine.Dxf(dir));
+			var bl = Assert.Single(part.Dwg.Bendlines);
+			bl.Kind = E2Bendline.EKind.ZBend;
+			bl.PrebendAngle = Math.PI / 4;
+			bl.LateralShift = 1.5;
+			bl.SeqNo = 3;
+			bl.PunchName = "P-88";
+			bl.DieName = "D-V12";
+			string Bend(E2Bendline b) => $"{b.Kind} {b.PrebendAngle:F6} {b.LateralShift} {b.SeqNo} {b.PunchName} {b.DieName}";
+			var fx = Path.Combine(dir, "plate.fx");
+			using (var stm = File.Create(fx))
+				part.SaveFX(stm, ESaveFX.NoThumbnail);
+
+			Assert.Equal(Bend(bl), Bend(Assert.Single(FX.LoadPart(fx).Dwg.Bendlines)));
+			Assert.Equal(Bend(bl), Bend(BA.Clone(bl)));
 		}
 	}
 }
