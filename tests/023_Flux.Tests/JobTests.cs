@@ -130,11 +130,22 @@ namespace Flux.Tests
 			var part = FX.LoadPart(Engine.Dxf(dir));
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 2;
-			var fx = Path.Combine(dir, "plate.fx");
+			part.Info.Comments = "deburr both sides";
+			part.Info.Guid = Guid.NewGuid();
+			part.Info.Dict["Customer"] = "ACME";
+			part.Info.ProgNo = 42;
+			part.Dwg.Layers[0].Color = BA.Clr(200, 40, 40);
+			part.Dwg.Layers[0].LineType = ELType.Dash;
+			part.Dwg.Entities.OfType<E2Pline>().First(e => e.Pline.IsCircle).Color = BA.Clr(10, 120, 200);
+			var fx = part.Info.FileName = Path.Combine(dir, "plate.fx");
 
 			using (var stm = File.Create(fx))
 				part.SaveFX(stm, ESaveFX.NoThumbnail);
 			var back = FX.LoadPart(fx);
+			Assert.Equal((part.Info.Comments, part.Info.Guid, "ACME", 42, part.Info.FileName, part.Info.SrcFilename),
+				(back.Info.Comments, back.Info.Guid, back.Info.Dict["Customer"], back.Info.ProgNo, back.Info.FileName, back.Info.SrcFilename));
+			Assert.Equal((BA.Clr(200, 40, 40), ELType.Dash), (back.Dwg.Layers[0].Color, back.Dwg.Layers[0].LineType));
+			Assert.Equal(BA.Clr(10, 120, 200), back.Dwg.Entities.OfType<E2Pline>().First(e => e.Pline.IsCircle).Color);
 
 			Assert.Equal(("plate", "Steel", 2.0), (back.Info.Name, back.Info.MatlName, back.Info.Thickness));
 			Assert.Equal(100, back.Dwg.Bound.Width, 6);
