@@ -12,8 +12,9 @@ namespace Flux.Tests
 		public FxToolingTests() => Engine.Start();
 
 		// A 160 x 100 Steel 2 mm plate with a row of four 8 x 8 holes (stitch cut 20 apart), a 40 x 30 hole (scrap-cut
-		// by a finishing rule) and a point at 110,30 (marked), marked "P-1" by a marking rule, laser-tooled on the
-		// machine given (read as Machine.Get reads it, before its licence check) as DoCutTooling tools past its check.
+		// by a finishing rule) and a point at 110,30 (marked), with a marking text placed by a marking rule, laser-tooled
+		// on the machine given (read as Machine.Get reads it, before its licence check) as DoCutTooling tools past its
+		// check. The rule marks the part's comments, here blank: the data holds no character widths to size other text.
 		static Part LaserTooled(string dir, string id, out CutMachine mc, out LaserDBPage page)
 		{
 			var sb = new StringBuilder();
@@ -62,12 +63,12 @@ namespace Flux.Tests
 			PointCut pt => $"point {pt.Start} {pt.Pierce}",
 			LaserText lt => $"text {lt.Position} {lt.Text} {lt.FontHeight}",
 			var s => $"{s.GetType().Name} {s.Start} {s.End}",
-		}) + $" @{a.Start}");
+		}) + $" @{a.Start}{(a.IsGrouped ? " grouped" : "")}");
 
 		// Saved as .fx and opened again: the cutting names its machine, which the licence refuses here. Read from the
 		// file as Part.LoadFX reads it, and given its machine and page as a licensed caller gets them, the cutting has
-		// the same steps at the same places as the part that was saved; so have the part's layout saved as .fxlyt and
-		// a nest job of it saved as .fxjob. (Their NC is not written here: its machining time asks the laser book for
+		// the same steps at the same places as the part that was saved; so have a layout of two of it (a common-line
+		// group) saved as .fxlyt and a nest job of that layout saved as .fxjob. (Their NC is not written here: its machining time asks the laser book for
 		// its machine, which Machine.Get refuses without the licence.)
 		[Theory]
 		[InlineData("97")]
@@ -99,16 +100,20 @@ namespace Flux.Tests
 			Assert.Contains(steps, a => a.StartsWith("text"));
 			Assert.Equal(steps, Steps(back.CutTech));
 
-			// The part's own layout saved as .fxlyt, refused here for its machine, read as Layout.Load reads it.
+			// The part's own layout with a second one placed a kerf beside it, so that the two make a common-line group,
+			// saved as .fxlyt, refused here for its machine, read as Layout.Load reads it.
 			var lay = new Layout(part, true) { Filename = Path.Combine(dir, "plate.fxlyt") };
+			var first = lay.Children.Single();
+			lay.Children.Add(new FlatArranger.Placement(part.CutTech, new Point2(first.Pt.X + 160 + page.StdKerfWidth, first.Pt.Y), 0));
+			Assert.Contains(Steps(lay), a => a.StartsWith("CLLaserCut") && a.EndsWith("grouped"));
 			Assert.True(lay.SaveFX(ESaveFX.NoThumbnail));
 			Assert.Null(Layout.LoadFX(lay.Filename, true));
 			LayPackage pack;
 			using (var zip = ZipFile.OpenRead(lay.Filename))
 				pack = (LayPackage)zip.GetObject("Layout");
 			Licensed(pack.Lay, mc, page);
+			Assert.IsType<CLGroup>(pack.Lay.Children.Single().Tech);
 			Assert.Equal(Steps(lay), Steps(pack.Lay));
-			Assert.Contains(Steps(pack.Lay), a => a.StartsWith("point 110,30 Mark"));
 
 			// A nest job made of that layout, as the engine makes one of a layout, saved as .fxjob, refused here for its
 			// machine, read as NestJob.LoadFX reads it (its PostLoad run as LoadFX runs it past the machine check).
@@ -124,7 +129,7 @@ namespace Flux.Tests
 			typeof(NestJob).GetMethod("PostLoad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(backJob, null);
 			foreach (var p in backJob.Patterns)
 				Licensed(p.Layout, mc, page);
-			Assert.Contains(jobSteps, a => a.StartsWith("point 110,30 Mark"));
+			Assert.Equal(2, jobSteps.Count(a => a.StartsWith("point 110,30 Mark")));
 			Assert.Equal(jobSteps, backJob.Patterns.SelectMany(a => Steps(a.Layout)));
 		}
 
