@@ -7,14 +7,19 @@ using Xunit;
 namespace Flux.Tests
 {
 	/// <summary>What a part's .fx file keeps of its cutting and of its bend lines.</summary>
-	public class FxToolingTests
+	public class FxToolingTests : IDisposable
 	{
 		public FxToolingTests() => Engine.Start();
 
+		public void Dispose()
+		{
+			Machine.Reload("97");
+			Machine.Reload("130001");
+		}
+
 		// A 160 x 100 Steel 2 mm plate with a row of four 8 x 8 holes (stitch cut 20 apart), a 40 x 30 hole (scrap-cut
-		// by a finishing rule) and a point at 110,30 (marked), with a marking text placed by a marking rule, laser-tooled
-		// on the machine given (read as Machine.Get reads it, before its licence check) as DoCutTooling tools past its
-		// check. The rule marks the part's comments, here blank: the data holds no character widths to size other text.
+		// by a finishing rule) and a point at 110,30 (marked), with the part's name marked by a marking rule, laser-tooled
+		// on the machine given (got and kept as a licensed caller gets it) as DoCutTooling tools past its check.
 		static Part LaserTooled(string dir, string id, out CutMachine mc, out LaserDBPage page)
 		{
 			var sb = new StringBuilder();
@@ -37,17 +42,13 @@ namespace Flux.Tests
 			var part = FX.LoadPart(dxf);
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 2;
-			using (var s = BA.OpenRead($"mc:{id}/machine.curl"))
-				mc = (CutMachine)AuCurl.Load(s);
-			mc.Id = id;
-			using (var s = BA.OpenRead($"mc:{id}/cutdbFactory.curl"))
-				page = ((LaserDBBook)AuCurl.Load(s)).Pages.First(a => a.Material == "Steel");
+			var config = LaserLayoutTests.Config(id);
+			mc = (CutMachine)config.Machine;
+			page = config.LaserPage;
 			part.Dwg.PrepareForCAM();
-			part.CutTech = new FlatTech(part, mc);
-			var config = part.CutTech.Config;
-			config.LaserPage = page;
+			part.CutTech = new FlatTech(part.Dwg, config);
 			config.SettingsLaserCAM.StitchCutDist = 20;
-			config.SettingsLaserCAM.MarkingRules = new[] { new TextMarkRule { TextExp = "$Comments" } };
+			config.SettingsLaserCAM.MarkingRules = new[] { new TextMarkRule { TextExp = "$partname" } };
 			new CutCAMSettings(config).FinishRules = new[] { new FinishRule { ContFlags = FinishRule.EContourFlags.Inner, Size = new Size2(50, 50), Action = EAfterCut.ScrapCut } };
 			// The page cuts no fly lines, so the stitch pass runs on its own first, as the tooling runs it for such pages.
 			Assert.Equal(EResult.OK, new LaserAutotooler(part).DoTooling(ECutAuto.Stitch));
@@ -67,9 +68,8 @@ namespace Flux.Tests
 
 		// Saved as .fx and opened again: the cutting names its machine, which the licence refuses here. Read from the
 		// file as Part.LoadFX reads it, and given its machine and page as a licensed caller gets them, the cutting has
-		// the same steps at the same places as the part that was saved; so have a layout of two of it (a common-line
-		// group) saved as .fxlyt and a nest job of that layout saved as .fxjob. (Their NC is not written here: its machining time asks the laser book for
-		// its machine, which Machine.Get refuses without the licence.)
+		// the same steps at the same places and writes the same NC as the part that was saved; so have a layout of two
+		// of it (a common-line group) saved as .fxlyt and a nest job of that layout saved as .fxjob.
 		[Theory]
 		[InlineData("97")]
 		[InlineData("130001")]
@@ -78,10 +78,15 @@ namespace Flux.Tests
 			var dir = Engine.Dir;
 			var part = LaserTooled(dir, id, out var mc, out var page);
 			var steps = Steps(part.CutTech).ToList();
+			string Nc(Layout lay) => lay.GenerateCode(Path.Combine(dir, "plate.nc"));
+			var nc = Nc(new Layout(part, true));
 			var fx = Path.Combine(dir, "plate.fx");
 			using (var stm = File.Create(fx))
 				part.SaveFX(stm, ESaveFX.NoThumbnail);
 
+			// Each file is opened with the machine dropped from Machine.Get's store, as a caller without the licence
+			// opens it, and the machine is kept there again to write the NC.
+			Machine.Reload(id);
 			Machine.Missing = null;
 			var back = FX.LoadPart(fx);
 			Assert.Null(back.CutTech);
@@ -93,12 +98,14 @@ namespace Flux.Tests
 			cut.Config.Machine = mc;
 			cut.Config.LaserPage = page;
 			back.CutTech = cut.RelinkDwg(back.Dwg);
+			LaserLayoutTests.Kept.Keep(mc);
 
 			Assert.Contains(steps, a => a.StartsWith("point 110,30 Mark"));
 			Assert.Contains(steps, a => a.StartsWith("stitch"));
 			Assert.Contains(steps, a => a.StartsWith("cut") && a.Contains("scrapped"));
-			Assert.Contains(steps, a => a.StartsWith("text"));
+			Assert.Contains(steps, a => a.StartsWith("text") && a.Contains(" plate "));
 			Assert.Equal(steps, Steps(back.CutTech));
+			Assert.Equal(nc, Nc(new Layout(back, true)));
 
 			// The part's own layout with a second one placed a kerf beside it, so that the two make a common-line group,
 			// saved as .fxlyt, refused here for its machine, read as Layout.Load reads it.
@@ -106,20 +113,26 @@ namespace Flux.Tests
 			var first = lay.Children.Single();
 			lay.Children.Add(new FlatArranger.Placement(part.CutTech, new Point2(first.Pt.X + 160 + page.StdKerfWidth, first.Pt.Y), 0));
 			Assert.Contains(Steps(lay), a => a.StartsWith("CLLaserCut") && a.EndsWith("grouped"));
+			var layNc = Nc(lay);
 			Assert.True(lay.SaveFX(ESaveFX.NoThumbnail));
+			Machine.Reload(id);
 			Assert.Null(Layout.LoadFX(lay.Filename, true));
 			LayPackage pack;
 			using (var zip = ZipFile.OpenRead(lay.Filename))
 				pack = (LayPackage)zip.GetObject("Layout");
 			Licensed(pack.Lay, mc, page);
+			LaserLayoutTests.Kept.Keep(mc);
 			Assert.IsType<CLGroup>(pack.Lay.Children.Single().Tech);
 			Assert.Equal(Steps(lay), Steps(pack.Lay));
+			Assert.Equal(layNc, Nc(pack.Lay));
 
 			// A nest job made of that layout, as the engine makes one of a layout, saved as .fxjob, refused here for its
 			// machine, read as NestJob.LoadFX reads it (its PostLoad run as LoadFX runs it past the machine check).
 			var job = new NestJob(lay, true, false) { Filename = Path.Combine(dir, "plate.fxjob") };
 			var jobSteps = job.Patterns.SelectMany(a => Steps(a.Layout)).ToList();
+			var jobNc = job.Patterns.Select(a => Nc(a.Layout)).ToList();
 			Assert.True(job.SaveFX(ESaveFX.NoThumbnail));
+			Machine.Reload(id);
 			Assert.Null(NestJob.LoadFX(job.Filename, true));
 			NestJob backJob;
 			using (var zip = ZipFile.OpenRead(job.Filename))
@@ -129,8 +142,10 @@ namespace Flux.Tests
 			typeof(NestJob).GetMethod("PostLoad", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(backJob, null);
 			foreach (var p in backJob.Patterns)
 				Licensed(p.Layout, mc, page);
+			LaserLayoutTests.Kept.Keep(mc);
 			Assert.Equal(2, jobSteps.Count(a => a.StartsWith("point 110,30 Mark")));
 			Assert.Equal(jobSteps, backJob.Patterns.SelectMany(a => Steps(a.Layout)));
+			Assert.Equal(jobNc, backJob.Patterns.Select(a => Nc(a.Layout)));
 		}
 
 		// Gives the layout's cut configs the machine and page as a licensed caller gets them.

@@ -43,7 +43,7 @@ namespace Flux.Tests
 		}
 
 		/// <summary>Machine.Get's store of the machines it has read.</summary>
-		class Kept : CutMachine
+		internal class Kept : CutMachine
 		{
 			public static void Keep(Machine mc) => All[mc.Id] = mc;
 		}
