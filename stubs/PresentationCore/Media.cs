@@ -179,6 +179,7 @@ namespace System.Windows.Media {
 		public static PixelFormat Default => new PixelFormat { Bits = 32 };
 	}
 
+	public abstract class CompositionTarget { public abstract Matrix TransformToDevice { get; } }
 	public abstract class Visual {
 		internal readonly List<(Brush Brush, Pen Pen, Geometry Geo)> Drawing = new List<(Brush, Pen, Geometry)>();
 		internal readonly List<ImageDrawing> Images = new List<ImageDrawing>();

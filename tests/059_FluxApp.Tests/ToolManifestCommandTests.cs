@@ -1,0 +1,87 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text;
+using System.Xml.Linq;
+using Flux;
+using Xunit;
+
+/// <summary>
+/// BULKTOOLMANIFEST as the program's command processor runs it: first its hidden rendering window, whose GL surface
+/// draws the part and tool pictures, then each part loaded from its .fx.
+/// </summary>
+public class ToolManifestCommandTests
+{
+	// The GL surface is a Windows Forms control, which needs a display off Windows: without one, an X server of its own
+	// (with its access key), which ends with the test run (xvfb-run stops it when its command, reading this process's
+	// pipe, ends).
+	static Process sDisplay;
+
+	static void Display()
+	{
+		if (Environment.OSVersion.Platform == PlatformID.Win32NT || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")) || sDisplay != null)
+			return;
+		sDisplay = Process.Start(new ProcessStartInfo("xvfb-run", "-a sh -c \"echo $DISPLAY; echo $XAUTHORITY; exec cat\"")
+		{
+			UseShellExecute = false,
+			RedirectStandardInput = true,
+			RedirectStandardOutput = true,
+		});
+		Environment.SetEnvironmentVariable("DISPLAY", sDisplay.StandardOutput.ReadLine());
+		Environment.SetEnvironmentVariable("XAUTHORITY", sDisplay.StandardOutput.ReadLine());
+	}
+
+	// A bent plate tooled on press brake 400001 (read from its store as Machine.Get reads it before its licence check)
+	// and saved as .fx. The command opens its hidden rendering window, whose GL surface gets its OpenGL context, then
+	// loads the .fx without its bending, since the licence refuses the press brake the bending names, and answers that
+	// the part has no bend-tech.
+	[Fact]
+	public void BulkToolManifestCommandFile_OpensItsRenderingWindowThenMeetsTheLicenceOnThePartsBending()
+	{
+		Display();
+		var dir = Path.Combine(Path.GetTempPath(), "fluxapp-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		Hub.RunAegisDlg = _ => { };
+		FX.Init();
+		var part = FX.LoadPart(PlateDxf(dir));
+		part.Info.MatlName = "Steel";
+		part.Info.Thickness = 2;
+		Assert.Equal(EResult.OK, part.DoSwitchTo3D(EDoFlags.Default));
+		BendMachine bmc;
+		using (var s = BA.OpenRead("mc:400001/machine.curl"))
+			bmc = (BendMachine)AuCurl.Load(s);
+		bmc.Id = "400001";
+		if (BTLIndex.Installed.All(a => a.Id != 1))
+			BToolLibrary.Install(1);
+		Assert.Equal(EResult.OK, BendTech.Make(part, bmc, EDoFlags.Default));
+		part.BendTech.Inventory = bmc.Inventory;
+		BendTooler.Process(part.BendTech, EDoFlags.FirstCut);
+		Assert.NotNull(part.BendTech.Ops.Single().UsedPunch);
+		var fx = Path.Combine(dir, "plate.fx");
+		Assert.True(part.SaveFX(fx, ESaveFX.NoThumbnail));
+		var file = Path.Combine(dir, "job.fxcmd");
+		File.WriteAllText(file, $"[Header]\nType=FLUXCOMMANDFILE\n[Command]\nType=BULKTOOLMANIFEST\nOutputFolder={Path.Combine(dir, "manifest")}\nPartCount=1\nPart1={fx}\n");
+
+		Assert.False(CmdProcessor.Process(file, out _, out _));
+
+		Assert.Contains($"Status=2, Part has no bend-tech ({fx})", File.ReadAllLines(file));
+		Assert.True(Lux.Ready);
+		Assert.NotNull(LuxPanel.It);
+		Assert.False(bmc.IsInstallable);
+	}
+
+	/// <summary>A 100 x 60 plate with a 90° bend across it at y = 30.</summary>
+	static string PlateDxf(string dir)
+	{
+		var sb = new StringBuilder();
+		void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+		G(0, "SECTION"); G(2, "ENTITIES");
+		G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
+		foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 60), (0, 60) }) { G(10, x); G(20, y); }
+		G(0, "LINE"); G(8, "0"); G(10, 0); G(20, 30); G(30, 0); G(11, 100); G(21, 30); G(31, 0);
+		G(0, "TEXT"); G(8, "0"); G(10, 50); G(20, 31); G(30, 0); G(40, 2); G(1, "A90 R1 K0.5");
+		G(0, "ENDSEC"); G(0, "EOF");
+		var file = Path.Combine(dir, "plate.dxf");
+		File.WriteAllText(file, sb.ToString());
+		return file;
+	}
+}
