@@ -1,16 +1,14 @@
 // Stands in for trek.exe, MetaCAM's converter (MetaCAM is not available here), which Flux runs as
 // trek <command> <arguments> from its trek folder, where it has copied MetaCAM's config.dat.
 // LISTMETAL <file> is done for real: it reads MetaCAM's material list from config.dat beside the exe,
-// kept as INI-style text as the expmetal stand-in reads it:
-//   [Metal <id>]         one section per material, in order
-//   Name=<name>          the material name
-//   Data=<a>,<b>,<type>  the material's other fields (type 10000 and up: imported from Flux)
-// and writes [Header] Count=<n> and, for each material i, [Metal <i>] Name, ID and Type.
+// as the expmetal stand-in reads it (../expmetal/Metals.cs; the third Data field is the type, 10000 and up
+// imported from Flux), and writes [Header] Count=<n> and, for each material i, [Metal <i>] Name, ID and Type.
 // The conversions of MetaCAM's own formats (3DtoFX, PDGtoFX, 3DtoL3D, DXFtoPDG ...) need MetaCAM
 // itself: the stand-in refuses them with exit code 2.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using ExpMetal;
 
 namespace Trek
 {
@@ -33,43 +31,16 @@ namespace Trek
 				Console.Error.WriteLine("trek: config.dat not found");
 				return 1;
 			}
-			var metals = new List<string[]>();	// id, name, type
-			string[] cur = null;
-			foreach (string raw in File.ReadAllLines(config))
-			{
-				string line = raw.Trim();
-				if (line.StartsWith("[") && line.EndsWith("]"))
-				{
-					cur = null;
-					string section = line.Substring(1, line.Length - 2).Trim();
-					if (section.StartsWith("Metal ", StringComparison.OrdinalIgnoreCase))
-						metals.Add(cur = new[] { section.Substring(6).Trim(), "", "0" });
-				}
-				else if (cur != null)
-				{
-					int eq = line.IndexOf('=');
-					if (eq < 0)
-						continue;
-					string key = line.Substring(0, eq).Trim();
-					string value = line.Substring(eq + 1).Trim();
-					if (key.Equals("Name", StringComparison.OrdinalIgnoreCase))
-						cur[1] = value;
-					else if (key.Equals("Data", StringComparison.OrdinalIgnoreCase))
-					{
-						string[] data = value.Split(',');
-						if (data.Length >= 3)
-							cur[2] = data[2].Trim();
-					}
-				}
-			}
+			var metals = Metals.Read(config);
 
 			var lines = new List<string> { "[Header]", "Count=" + metals.Count };
 			for (int i = 0; i < metals.Count; i++)
 			{
 				lines.Add(string.Format("[Metal {0}]", i + 1));
+				string[] data = metals[i][2].Split(',');
 				lines.Add("Name=" + metals[i][1]);
 				lines.Add("ID=" + metals[i][0]);
-				lines.Add("Type=" + metals[i][2]);
+				lines.Add("Type=" + (data.Length >= 3 ? data[2].Trim() : "0"));
 			}
 			File.WriteAllLines(output, lines);
 			return 0;
