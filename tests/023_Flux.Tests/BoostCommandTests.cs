@@ -29,19 +29,6 @@ namespace Flux.Tests
 			return File.ReadAllText(Path.Combine(dir, "J1.fxresp"));
 		}
 
-		/// <summary>Press brake 400001 as Machine.Get reads it before its licence check; tool library 1 installed as
-		/// Machine.Install installs it.</summary>
-		static BendMachine PressBrake()
-		{
-			BendMachine bmc;
-			using (var s = BA.OpenRead("mc:400001/machine.curl"))
-				bmc = (BendMachine)AuCurl.Load(s);
-			bmc.Id = "400001";
-			if (BTLIndex.Installed.All(a => a.Id != 1))
-				BToolLibrary.Install(1);
-			return bmc;
-		}
-
 		/// <summary>The bracket (Engine.Dxf: a 90° bend across a plate), Steel 2 mm, saved as bracket.fx in dir.</summary>
 		static string BracketFx(string dir)
 		{
@@ -102,7 +89,7 @@ namespace Flux.Tests
 			var dir = Engine.Dir;
 			var bent = FX.LoadPart(BracketFx(dir));
 			Assert.Equal(EResult.OK, bent.DoSwitchTo3D(EDoFlags.Default));
-			ToolUp(bent, PressBrake());
+			ToolUp(bent, Engine.PressBrake());
 			var fx = Path.Combine(dir, "bent.fx");
 			Assert.True(bent.SaveFX(fx, ESaveFX.NoThumbnail));
 			Assert.Contains("ErrorID=10", Command(dir, "Type=CHANGEMACHINE", "PartFile=" + fx, "Workplace=400001",
@@ -111,7 +98,7 @@ namespace Flux.Tests
 			Hub.SetUIUnit(EUnit.MM);
 			var part = FX.TryLoadPart(fx);
 			Assert.Null(part.BendTech);
-			ToolUp(part, PressBrake());
+			ToolUp(part, Engine.PressBrake());
 
 			Assert.Equal("400001", part.BendTech.BMachine.Id);
 			var op = Assert.Single(part.BendTech.Ops);
@@ -131,7 +118,7 @@ namespace Flux.Tests
 
 			var part = FX.LoadPart(fx, Part.EFXLoadFlags.Full);
 			Assert.Equal(EResult.OK, part.DoSwitchTo3D(EDoFlags.Default));
-			ToolUp(part, PressBrake());
+			ToolUp(part, Engine.PressBrake());
 			var outputs = ProgOutput.GenBendCode(part, "400001", output);
 
 			var prn = Path.Combine(output, "bracket.prn");
@@ -150,7 +137,7 @@ namespace Flux.Tests
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 2;
 			Assert.Equal(EResult.OK, part.DoSwitchTo3D(EDoFlags.Default));
-			ToolUp(part, PressBrake());
+			ToolUp(part, Engine.PressBrake());
 			Assert.True(part.BendTech.Ops[0].State.HasFlag(EBStatus.FlangeTooNarrow));
 
 			new UsedToolReporter().Run(new[] { part }, false, dir);

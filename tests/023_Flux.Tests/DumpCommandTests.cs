@@ -42,24 +42,16 @@ namespace Flux.Tests
 					.Select(a => (string.Join(" ", a[0].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)), a[1].Trim())));
 		}
 
-		/// <summary>The plate (Engine.Dxf) of Steel 2 mm bent on press brake 400001 with tool library 1: the machine is
-		/// read from its store as Machine.Get reads it before its own licence check, and the library installed as
-		/// Machine.Install installs it; then the steps that Part.DoSwitchToBending runs once its Permit.Bend check let it.</summary>
+		/// <summary>The plate (Engine.Dxf) of Steel 2 mm bent on press brake 400001 with tool library 1 (Engine.PressBrake):
+		/// the steps that Part.DoSwitchToBending runs once its Permit.Bend check let it.</summary>
 		static Part Tooled(string dir)
 		{
 			var part = FX.LoadPart(Engine.Dxf(dir));
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 2;
-			BendMachine bmc;
-			using (var s = BA.OpenRead("mc:400001/machine.curl"))
-				bmc = (BendMachine)AuCurl.Load(s);
-			bmc.Id = "400001";
-			if (BTLIndex.Installed.All(a => a.Id != 1))
-				BToolLibrary.Install(1);
-
 			Assert.Equal(EResult.OK, part.DoSyncCheck(EDoFlags.Default));
 			Assert.Equal(EResult.OK, part.DoSwitchTo3D());
-			Assert.Equal(EResult.OK, BendTech.Make(part, bmc));
+			Assert.Equal(EResult.OK, BendTech.Make(part, Engine.PressBrake()));
 			Assert.Equal(EResult.OK, part.DoBendTooling());
 			return part;
 		}

@@ -20,6 +20,19 @@ namespace Flux.Tests
 
 		public static void Start() { }
 
+		/// <summary>Press brake 400001 as Machine.Get reads it before its licence check; tool library 1 installed as
+		/// Machine.Install installs it.</summary>
+		public static BendMachine PressBrake()
+		{
+			BendMachine bmc;
+			using (var s = BA.OpenRead("mc:400001/machine.curl"))
+				bmc = (BendMachine)AuCurl.Load(s);
+			bmc.Id = "400001";
+			if (BTLIndex.Installed.All(a => a.Id != 1))
+				BToolLibrary.Install(1);
+			return bmc;
+		}
+
 		public static string Dir
 		{
 			get

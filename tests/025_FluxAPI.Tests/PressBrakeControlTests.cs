@@ -25,19 +25,7 @@ public class PressBrakeControlTests
 	[InlineData("telnevel", " ANGLE 90 ", " LENGTH 160 ", " PUNCH P88 ", " DIE D12")]
 	public void NC_OtherControls_WriteBothBendsWithTheirTools(string post, string angle, string length, string punch, string die)
 	{
-		PressBrakeJobTests.Tooled(out var dir);
-		var part = Flux.FX.LoadPart(Path.Combine(dir, "plate.dxf"));
-		part.Info.MatlName = "Steel";
-		part.Info.Thickness = 2;
-		Flux.BendMachine bmc;
-		using (var s = Flux.BA.OpenRead("mc:400002/machine.curl"))
-			bmc = (Flux.BendMachine)Flux.AuCurl.Load(s);
-		bmc.Id = "400002";
-		Assert.Equal(Flux.EResult.OK, part.DoSyncCheck(Flux.EDoFlags.Default));
-		Assert.Equal(Flux.EResult.OK, part.DoSwitchTo3D());
-		Assert.Equal(Flux.EResult.OK, Flux.BendTech.Make(part, bmc));
-		Assert.Equal(Flux.EResult.OK, part.DoBendTooling());
-		part.Info.Dict["CodeFileName"] = Path.Combine(dir, "plate.nc");
+		var part = PressBrakeJobTests.Tooled(out var dir, "400002");
 		// GenBendCode asks a machine with a program per setup for each setup's program: here the first.
 		part.BendTech.NCIndex = 0;
 

@@ -18,9 +18,9 @@ public class PressBrakeJobTests
 	}
 
 	/// <summary>A 160 x 110 Steel 2 mm plate with a hole and two bendlines "A90 R2 K0.4" at y = 20 and y = 90, tooled
-	/// on 400001. The machine is read from its store as Machine.Get reads it before its own licence check, and tool
-	/// library 1 is installed as Machine.Install installs it.</summary>
-	internal static Flux.Part Tooled(out string dir)
+	/// on the press brake given (400001 unless named). The machine is read from its store as Machine.Get reads it before
+	/// its own licence check, and tool library 1 is installed as Machine.Install installs it.</summary>
+	internal static Flux.Part Tooled(out string dir, string machine = "400001")
 	{
 		dir = Path.Combine(Path.GetTempPath(), "fluxapi-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
@@ -42,9 +42,9 @@ public class PressBrakeJobTests
 		part.Info.MatlName = "Steel";
 		part.Info.Thickness = 2;
 		Flux.BendMachine bmc;
-		using (var s = Flux.BA.OpenRead("mc:400001/machine.curl"))
+		using (var s = Flux.BA.OpenRead($"mc:{machine}/machine.curl"))
 			bmc = (Flux.BendMachine)Flux.AuCurl.Load(s);
-		bmc.Id = "400001";
+		bmc.Id = machine;
 		if (Flux.BTLIndex.Installed.All(a => a.Id != 1))
 			Flux.BToolLibrary.Install(1);
 
