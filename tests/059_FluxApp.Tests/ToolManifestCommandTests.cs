@@ -30,16 +30,12 @@ public class ToolManifestCommandTests
 		Environment.SetEnvironmentVariable("XAUTHORITY", sDisplay.StandardOutput.ReadLine());
 	}
 
-	// A bent plate tooled on press brake 400001 (read from its store as Machine.Get reads it before its licence check)
-	// and saved as .fx. The command opens its hidden rendering window, whose GL surface gets its OpenGL context, then
-	// loads the .fx without its bending, since the licence refuses the press brake the bending names, and answers that
-	// the part has no bend-tech.
-	[Fact]
-	public void BulkToolManifestCommandFile_OpensItsRenderingWindowThenMeetsTheLicenceOnThePartsBending()
+	// A bent plate tooled on press brake 400001 (read from its store as Machine.Get reads it before its licence check),
+	// keeping its flat size as a caller without prompts does, and saved as .fx; and a command file that asks for its
+	// tool manifest.
+	static (string fx, string cmd, BendMachine bmc) ManifestOfTooledPlate(string dir)
 	{
 		Display();
-		var dir = Path.Combine(Path.GetTempPath(), "fluxapp-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(dir);
 		Hub.RunAegisDlg = _ => { };
 		FX.Init();
 		var part = FX.LoadPart(PlateDxf(dir));
@@ -54,12 +50,29 @@ public class ToolManifestCommandTests
 			BToolLibrary.Install(1);
 		Assert.Equal(EResult.OK, BendTech.Make(part, bmc, EDoFlags.Default));
 		part.BendTech.Inventory = bmc.Inventory;
-		BendTooler.Process(part.BendTech, EDoFlags.FirstCut);
+		BendTooler.Process(part.BendTech, EDoFlags.FirstCut | EDoFlags.HonorFlatSize);
 		Assert.NotNull(part.BendTech.Ops.Single().UsedPunch);
 		var fx = Path.Combine(dir, "plate.fx");
 		Assert.True(part.SaveFX(fx, ESaveFX.NoThumbnail));
 		var file = Path.Combine(dir, "job.fxcmd");
 		File.WriteAllText(file, $"[Header]\nType=FLUXCOMMANDFILE\n[Command]\nType=BULKTOOLMANIFEST\nOutputFolder={Path.Combine(dir, "manifest")}\nPartCount=1\nPart1={fx}\n");
+		return (fx, file, bmc);
+	}
+
+	static string NewDir()
+	{
+		var dir = Path.Combine(Path.GetTempPath(), "fluxapp-" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		return dir;
+	}
+
+	// The command opens its hidden rendering window, whose GL surface gets its OpenGL context, then loads the .fx
+	// without its bending, since the licence refuses the press brake the bending names, and answers that the part has
+	// no bend-tech.
+	[Fact]
+	public void BulkToolManifestCommandFile_OpensItsRenderingWindowThenMeetsTheLicenceOnThePartsBending()
+	{
+		var (fx, file, bmc) = ManifestOfTooledPlate(NewDir());
 
 		Assert.False(CmdProcessor.Process(file, out _, out _));
 
@@ -67,6 +80,51 @@ public class ToolManifestCommandTests
 		Assert.True(Lux.Ready);
 		Assert.NotNull(LuxPanel.It);
 		Assert.False(bmc.IsInstallable);
+	}
+
+	// Past the licence, with the press brake kept as Machine.Get keeps it right after its check: the .fx opens with its
+	// bending, and the manifest holds the part, its bend's tools and the pictures drawn through the GL surface.
+	[Fact]
+	public void BulkToolManifestCommandFile_PastTheLicence_WritesPartsToolsAndTheirPictures()
+	{
+		var dir = NewDir();
+		var (_, file, bmc) = ManifestOfTooledPlate(dir);
+		Kept.Keep(bmc);
+		try
+		{
+			Assert.True(CmdProcessor.Process(file, out _, out _), File.ReadAllText(file));
+		}
+		finally
+		{
+			Machine.Reload(bmc.Id);
+		}
+
+		var manifest = Path.Combine(dir, "manifest");
+		var bend = XDocument.Load(Path.Combine(manifest, "part", "parts.xml")).Descendants("Bend").Single();
+		Assert.Equal(("P88", "D12"), ((string)bend.Attribute("Punch"), (string)bend.Attribute("Die")));
+		var tools = XDocument.Load(Path.Combine(manifest, "tool", "tools.xml")).Descendants("Tool").Select(a => (string)a.Attribute("Name"));
+		Assert.Equal(new[] { "P88", "D12" }, tools);
+		// The part's picture shows its shaded faces and edges; the tools' one (named by their empty order number) the
+		// last tool's outline.
+		Assert.True(Drawn(Path.Combine(manifest, "part", "plate.png")) > 1000);
+		Assert.True(Drawn(Path.Combine(manifest, "tool", ".png")) > 100);
+	}
+
+	/// <summary>The count of pixels the picture draws on its transparent background.</summary>
+	static int Drawn(string png)
+	{
+		using var bmp = new System.Drawing.Bitmap(png);
+		var n = 0;
+		for (var y = 0; y < bmp.Height; ++y)
+			for (var x = 0; x < bmp.Width; ++x)
+				if (bmp.GetPixel(x, y).A != 0)
+					++n;
+		return n;
+	}
+
+	class Kept : CutMachine
+	{
+		public static void Keep(Machine mc) => All[mc.Id] = mc;
 	}
 
 	/// <summary>A 100 x 60 plate with a 90° bend across it at y = 30.</summary>

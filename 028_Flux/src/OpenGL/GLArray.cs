@@ -100,16 +100,16 @@ namespace Flux.OpenGL
             if (addIdx) mIndex.Add(idx);
         }
 
-        public void AddPos(Point2 pt, bool addIdx = false) => AddPos((Point2f)pt, addIdx);
+        public void AddPos(Point2 pt, bool addIdx = true) => AddPos((Point2f)pt, addIdx);
 
-        public unsafe uint AddPos(Point3f pt, bool addIdx = false) 
+        public unsafe uint AddPos(Point3f pt, bool addIdx = true) 
         {
             uint idx = Add((byte*)&pt, 12);
             if(addIdx) mIndex.Add(idx);
             return idx;
         }
 
-        public void AddPos(Point3 pt, bool addIdx = false) => AddPos((Point3f)pt, addIdx);
+        public void AddPos(Point3 pt, bool addIdx = true) => AddPos((Point3f)pt, addIdx);
         public unsafe uint AddPosNormal(Point3f position, Vector3h normal)
         {
             uint idx = Add((byte*)&position, 12);
@@ -169,7 +169,8 @@ namespace Flux.OpenGL
                     Debug.Suspicious(14/*GLArray.Release called from a foreign thread*/);
                     try
                     {
-                        GL.Dispatcher.Invoke(Release);
+                        // Send is the priority of Invoke(Action), which Mono's WindowsBase lacks.
+                        GL.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, (Action)Release);
                     }
                     catch(Exception)
                     {
