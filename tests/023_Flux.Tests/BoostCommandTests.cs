@@ -127,8 +127,10 @@ namespace Flux.Tests
 		}
 
 		// BULKTOOLMANIFEST of a tooled part with a short flange: parts.xml lists its bend with its tools and the flag
-		// on it (a text with the one-based bend number), tools.xml the tools used. The steps after LuxPanel.Create, whose
-		// hidden GL window Mono cannot give; a saved bending would name the press brake, which the licence refuses on load.
+		// on it (a text with the one-based bend number), tools.xml the tools used. The reporter's steps after
+		// LuxPanel.Create, with no hidden GL window here, so its pictures are blank (the whole command, pictures included,
+		// runs in 059's ToolManifestCommandTests); a saved bending would name the press brake, which the licence refuses
+		// on load.
 		[Fact]
 		public void BulkToolManifest_WritesPartsAndToolsOfATooledPart()
 		{
