@@ -52,11 +52,13 @@ namespace Flux
         }
 
         /// <summary>
-        /// delManifest is not read here; only the cache is cleared and bend machines are notified.
+        /// Clears the cache and notifies bend machines; delManifest also deletes manifest.ini, so the next read rescans
+        /// the folders' markers even when the folder names (the manifest's hash) are unchanged.
         /// </summary>
         public static void Flush(bool delManifest = true)
         {
             sInstalled = null;
+            if (delManifest) BA.DeleteFile(FX.DataDir + "/BendTools/manifest.ini");
             BendMachine.BendToolsChanged();
         }
 

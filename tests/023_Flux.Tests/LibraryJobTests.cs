@@ -24,6 +24,28 @@ namespace Flux.Tests
 			Assert.Equal((1, "X1.Z1.Y1"), (ini["BGSystem"].GetN("Count"), ini.GetS("Kinematic")));
 		}
 
+		// A library whose folder stays (its saved inventory) is listed as installed again when it is installed again, and
+		// not while it is uninstalled: the folder names alone, which the manifest's hash covers, do not change.
+		[Fact]
+		public void ToolLibrary_UninstalledAndInstalledInItsKeptFolder_IsListedAccordingly()
+		{
+			Engine.PressBrake();
+			var lib = BToolLibrary.Get(1);
+			lib.Inventory = lib.MakeTestInventory(2);
+			try
+			{
+				BToolLibrary.Uninstall(1, false);
+				Assert.DoesNotContain(BTLIndex.Installed, a => a.Id == 1);
+				BToolLibrary.Install(1);
+				Assert.Contains(BTLIndex.Installed, a => a.Id == 1);
+			}
+			finally
+			{
+				File.Delete(Path.Combine(FX.DataDir, "BendTools", "1", "inventory.curl"));
+				BToolLibrary.Install(1);
+			}
+		}
+
 		[Fact]
 		public void MachineLibrary_BendMachine_StaysBehindTheLicence()
 		{
