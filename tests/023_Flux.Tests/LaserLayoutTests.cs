@@ -141,6 +141,22 @@ namespace Flux.Tests
 				Assert.Contains("PM=30.000", new Layout(part, true).GenerateCode(Path.Combine(Engine.Dir, "plate.DIN")).Split('\n').Select(a => a.Trim()));
 		}
 
+		// The layout's machining time, Leto's estimate within the table's axis dynamics: three pierces of 0.5 s, the cut
+		// (lengths in µm, times in ms) at the page's 3 m/min (50 µm/ms) slowed only by the axes' ramps, the traverses
+		// and the point's mark; the DIN header gives it in minutes.
+		[Fact]
+		public void MachiningTime_HoldsPiercesCutAtThePagesSpeedAndTraverses_InTheDinHeader()
+		{
+			var lay = new Layout(Tooled(PlateDxf(Engine.Dir), Config("97")), true);
+			var header = lay.GenerateCode(Path.Combine(Engine.Dir, "plate.DIN")).Split('\n').Single(a => a.StartsWith("MachiningTime = "));
+
+			var est = lay.Estimate;
+			Assert.Equal(1500, est[EST.PierceTime]);
+			Assert.InRange(est[EST.CutTime], est[EST.CutLength] / 50, est[EST.CutLength] / 50 * 1.05);
+			Assert.InRange(est[EST.TraverseTime], 1, est[EST.CutTime]);
+			Assert.Equal(lay.MachiningTime / 60, double.Parse(header.Substring(16), CultureInfo.InvariantCulture), 3);
+		}
+
 		// Renest nests the layout's tooled part anew: its lead-ins (normal ones, 6 mm, longer than the part gap) are
 		// widened by the part gap (with the PresentationCore stand-in under Mono) into the part's nest outline, and the
 		// placement keeps the part's cuts.
