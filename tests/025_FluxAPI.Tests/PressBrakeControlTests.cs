@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 /// <summary>
@@ -35,6 +36,26 @@ public class PressBrakeControlTests
 		Assert.Equal(2, Regex.Matches(text, Regex.Escape(length)).Count);
 		Assert.Contains(punch, text);
 		Assert.Contains(die, text);
+	}
+
+	// The DLD controls write each gauge axis's speed as its share (percent) of the machine's own speed for the axis, the
+	// shipped one (500 mm/s): the part's X speed set to 250 writes 50 for both X axes (which the DLD names Z), each other
+	// axis 100, in both bends.
+	[Theory]
+	[InlineData("trumpfdld")]
+	[InlineData("delemdld")]
+	public void NC_Dld_WritesEachGaugeAxisSpeedAsItsShareOfTheMachines(string post)
+	{
+		var part = PressBrakeJobTests.Tooled(out _, "400002");
+		part.BendTech.NCIndex = 0;
+		part.BendTech.Settings.OpDefault.BGXSpeed = 250;
+
+		var axes = XDocument.Parse((string)Flux.Hub.GenerateNC(part, post)).Descendants("GaugeSystemState").Elements()
+			.Where(a => a.Element("AxisSpeed") != null)
+			.Select(a => ((string)a.Element("AxisName").Attribute("value"), (string)a.Element("AxisSpeed").Attribute("value"))).ToList();
+
+		Assert.Equal(12, axes.Count);
+		Assert.All(axes, a => Assert.Equal(a.Item1.StartsWith("Z") ? "50" : "100", a.Item2));
 	}
 
 	// The program as text: Beldavex and Safan PBP programs are zips (their entries), Komatsu's is binary (as the
