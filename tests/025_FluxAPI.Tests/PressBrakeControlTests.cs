@@ -12,10 +12,11 @@ using Xunit;
 public class PressBrakeControlTests
 {
 	// Each control writes both bends of the plate with their angle (90) and length (160) and the tools P88 and D12,
-	// by name or by the tool number 400002 gives them (P88 1, D12 2). Cincinnati writes inches (160 mm = 6.299").
+	// by name or by the tool number 400002 gives them (P88 1, D12 2; Beldavex adds the order number, 1001 and 1002).
+	// Cincinnati writes inches (160 mm = 6.299").
 	[Theory]
 	[InlineData("accurpress", "<bend_angle>90</bend_angle>", "<bend_length>160</bend_length>", "<id>P88</id>", "<id>D12</id>")]
-	[InlineData("beldavex", "\"BendingAngle\": 90.0", "\"BendingLength\": 160.0", "\"BendingToolUniqueId\": \"1 ()\"", "\"BendingToolUniqueId\": \"2 ()\"")]
+	[InlineData("beldavex", "\"BendingAngle\": 90.0", "\"BendingLength\": 160.0", "\"BendingToolUniqueId\": \"1 (1001)\"", "\"BendingToolUniqueId\": \"2 (1002)\"")]
 	[InlineData("cincinnati", "RevAngle=\"90\"", "BendLen=\"6.299\"", "<ToolSetup Name=\"1\"", "<ToolSetup Name=\"2\"")]
 	[InlineData("trumpfdlc", " A90.00 ", " K160.0 ", " T1 ", " W2 ")]
 	[InlineData("trumpfdld", "<BendAngle unit=\"Degrees\" value=\"90\" />", "<BendLength unit=\"MilliMeter\" value=\"160\" />", "<ToolName unit=\"Text\" value=\"1\" />", "<ToolName unit=\"Text\" value=\"2\" />")]

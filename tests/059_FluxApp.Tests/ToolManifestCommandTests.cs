@@ -104,10 +104,10 @@ public class ToolManifestCommandTests
 		Assert.Equal(("P88", "D12"), ((string)bend.Attribute("Punch"), (string)bend.Attribute("Die")));
 		var tools = XDocument.Load(Path.Combine(manifest, "tool", "tools.xml")).Descendants("Tool").Select(a => (string)a.Attribute("Name"));
 		Assert.Equal(new[] { "P88", "D12" }, tools);
-		// The part's picture shows its shaded faces and edges; the tools' one (named by their empty order number) the
-		// last tool's outline.
+		// The part's picture shows its shaded faces and edges; each tool's, named by its order number, its outline.
 		Assert.True(Drawn(Path.Combine(manifest, "part", "plate.png")) > 1000);
-		Assert.True(Drawn(Path.Combine(manifest, "tool", ".png")) > 100);
+		Assert.Equal(new[] { "1001.png", "1002.png" }, Directory.GetFiles(Path.Combine(manifest, "tool"), "*.png").Select(Path.GetFileName).OrderBy(a => a));
+		Assert.All(new[] { "1001.png", "1002.png" }, a => Assert.True(Drawn(Path.Combine(manifest, "tool", a)) > 100));
 	}
 
 	/// <summary>The count of pixels the picture draws on its transparent background.</summary>
