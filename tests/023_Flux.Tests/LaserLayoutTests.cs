@@ -21,8 +21,9 @@ namespace Flux.Tests
 			Machine.Reload("130001");
 		}
 
-		/// <summary>Steel 2 mm on the cut machine given, its laser page in a book that names the machine.</summary>
-		public static CutConfig Config(string machine)
+		/// <summary>The cut machine read from its store as Machine.Get reads it, with its options, and kept where
+		/// Machine.Get keeps it once its licence check has passed.</summary>
+		public static CutMachine KeptMachine(string machine)
 		{
 			CutMachine mc;
 			using (var s = BA.OpenRead($"mc:{machine}/machine.curl"))
@@ -30,6 +31,13 @@ namespace Flux.Tests
 			mc.Id = machine;
 			mc.LoadOptions();
 			Kept.Keep(mc);
+			return mc;
+		}
+
+		/// <summary>Steel 2 mm on the cut machine given, its laser page in a book that names the machine.</summary>
+		public static CutConfig Config(string machine)
+		{
+			var mc = KeptMachine(machine);
 			LaserDBBook loaded;
 			using (var s = BA.OpenRead($"mc:{machine}/cutdbFactory.curl"))
 				loaded = (LaserDBBook)AuCurl.Load(s);

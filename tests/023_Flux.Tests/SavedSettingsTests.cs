@@ -1,4 +1,3 @@
-using System.Reflection;
 using Flux;
 using Xunit;
 
@@ -26,15 +25,8 @@ namespace Flux.Tests
 		[Fact]
 		public void LaserBook_EditSaved_ReadsBackAfterUnload()
 		{
-			// The machine is read from its store as Machine.Get reads it before its licence check; right after the check
-			// Machine.Get loads its options and keeps it for later Get calls.
-			CutMachine mc;
-			using (var s = BA.OpenRead("mc:130001/machine.curl"))
-				mc = (CutMachine)AuCurl.Load(s);
-			mc.Id = "130001";
-			mc.LoadOptions();
-			var kept = (Dictionary<string, Machine>)typeof(Machine).GetProperty("All", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-			kept[mc.Id] = mc;
+			// The machine as Machine.Get has it once its licence check has passed.
+			LaserLayoutTests.KeptMachine("130001");
 			try
 			{
 				var book = LaserDBBook.Get("130001");
