@@ -36,6 +36,9 @@ namespace Dradetor {
       var v2 = g[vE];
       if (v == null || v2 == null)
         return routes;
+      foreach (var x in g.Vs.Values)
+        x.IsVisted = false;
+      v.IsVisted = true;
       // Setup and find paths
       var stack = new List<Graph.E>();
       int time = 1;
@@ -46,17 +49,21 @@ namespace Dradetor {
           stack.Clear();
           time = 1;
           stack.Add(e);
-          if (FindRoutes(g, g[e.V2], v2, ref time, stack, routes))
+          if (e.V2 == v2.ID) {
+            routes.Add(new[] { e.ID });
+            e.IsVisited = true;
+          }
+          else if (FindRoutes(g, g[e.V2], v2, ref time, stack, routes))
             e.IsVisited = true;
         }
       }
       return routes;
     }
     private static bool FindRoutes(Graph g, Graph.V v, Graph.V vSearch, ref int time, List<Graph.E> stack, List<int[]> routes) {
-      // The flags are not reset here, so an earlier search on the same graph leaves IsVisted set
-      // and can hide routes.
+      // The flags are not reset here; the public FindRoutes clears them before each search.
       if (v.IsVisted) // Don't allow graph to have loops
         return false;
+      v.IsVisted = true;
       bool bVisited = false;
       foreach(var id in v.Edges) {
         var e = g.Es[id];
@@ -79,10 +86,9 @@ namespace Dradetor {
         if (bVisited2) // If the node followed Edge resulted in a found goal then 
           e.IsVisited = true; // the edge is added to the found path by setting this
       }
-      // Only dead-end vertices are marked, so vertices on a successful route can be reached again
+      // Only dead-end vertices stay marked, so vertices on a successful route can be reached again
       // along other routes.
-      if (!bVisited)
-        v.IsVisted = true;
+      v.IsVisted = !bVisited;
       // Data records the order in which vertices finish, counting up from 1.
       v.Data = time++;
       // Return true if this vertex (or any of its kids) lead to the goal
