@@ -253,6 +253,7 @@ public static partial class AuCurl
                 t = L.Next();
                 Assert(L, t, AuToken.EKind.OpenSquare);
                 var elem_au = au.ElemType[0];
+                L.Fields.Push(null);
                 for (; ; )
                 {
                     t = L.Next();
@@ -264,6 +265,7 @@ public static partial class AuCurl
                     var o = Load(L, elem_au);
                     objects.Add(o);
                 }
+                L.Fields.Pop();
 
                 if (au.Type.BaseType == typeof(Array))
                 {
@@ -284,9 +286,9 @@ public static partial class AuCurl
 
                 // An existing collection on the parent field is cleared and filled in place, so
                 // objects holding that instance stay linked to it. A new one is created only when
-                // the field is null or there is no parent.
+                // the field is null or there is no parent field.
                 IList la = null;
-                if (L.Objects.Count > 0)
+                if (L.Objects.Count > 0 && L.Fields.Peek() != null)
                 {
                     la = (IList)L.Fields.Peek().GetValue(L.Objects.Last());
                 }
@@ -304,7 +306,7 @@ public static partial class AuCurl
 
             case ETypeKind.Dict:
                 IDictionary d = null;
-                if (L.Objects.Count > 0)
+                if (L.Objects.Count > 0 && L.Fields.Peek() != null)
                     d = (IDictionary)L.Fields.Peek().GetValue(L.Objects.Last());
 
                 d ??= (IDictionary)Activator.CreateInstance(au.Type);
@@ -313,6 +315,7 @@ public static partial class AuCurl
                 Assert(L, t, AuToken.EKind.OpenAngle);
                 var keyt = au.ElemType[0];
                 var valt = au.ElemType[1];
+                L.Fields.Push(null);
                 for (; ; )
                 {
                     t = L.Next();
@@ -332,6 +335,7 @@ public static partial class AuCurl
 
                     d[key] = val;
                 }
+                L.Fields.Pop();
                 return d;
 
             default:
