@@ -58,6 +58,7 @@ public sealed class AuReader : AuStream
 	private byte mVersion;
 	private List<object> mObjList = new();
 	private List<AuType> mTypes = new();
+	private readonly HashSet<AuType> mPartial = new();
 	private ByteStm mStm;
 	private int mNest;
 	private int mRead;
@@ -204,7 +205,11 @@ public sealed class AuReader : AuStream
 		{
 		int count = mStm.ReadIntV();
 		if (count == -1)
+			{
+			mPartial.Add(au);
 			return;
+			}
+		mPartial.Remove(au);
 		au.Fields.Clear();
 		AuType native = AuType.Get(au.Type);
 		for (int i = 0; i<count; i++)
@@ -235,6 +240,8 @@ public sealed class AuReader : AuStream
 			switch (ReadToken())
 				{
 				case EToken.NominalType:
+					if (mPartial.Remove(nominal))
+						ReadFieldList(nominal);
 					break;
 				case EToken.Null:
 					return null;
