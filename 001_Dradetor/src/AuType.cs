@@ -184,7 +184,7 @@ public class AuType
             // When ElemType has been set on an enum, the first element type chooses the read
             // method in place of the enum's underlying type, while rdIsLG still reflects the
             // enum's real size.
-            if (mElemType != null) {
+            if (mElemType != null && mElemType.Length > 0) {
                 conty = mElemType[0].Type;
                 rdNameIsLG = Marshal.SizeOf(conty) <= 4;
             }
