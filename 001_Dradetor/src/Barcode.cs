@@ -124,7 +124,7 @@ namespace Dradetor
                     // A single non-alphanumeric character is coded with a one-character shift
                     // instead of a full switch, and prevType is then kept so the old set stays
                     // current.
-                    wasShift = len == 1 && !char.IsLetterOrDigit(subCode[0]);
+                    wasShift = prevType != EBarType.Code128C && len == 1 && !char.IsLetterOrDigit(subCode[0]);
                     var switcher = SwitchCode(prevType, curType, wasShift);
                     vals.Add(switcher);
                     Dump(curType, mDump, wasShift, switcher);
@@ -165,15 +165,15 @@ namespace Dradetor
                             // that is just coming (if available) or we create a new otherwise.
                             var single = subCode.Substring(len - 1, subCode.Length - (len - 1));
                             // The leftover digit is removed here and later coded in the next
-                            // block, or in a new block added at the end.
+                            // block, or in a new block added after this one.
                             codeBlocks[i] = codeBlocks[i].Remove(len - 1);
-                            if (i + 1 < blockLenth)
+                            if (i + 1 < blockLenth && !codeBlocks[i + 1].All(char.IsControl))
                             {
                                 codeBlocks[i + 1] = codeBlocks[i + 1].Insert(0, single);
                             }
                             else
                             {
-                                codeBlocks.Add(single);
+                                codeBlocks.Insert(i + 1, single);
                                 blockLenth++;
                             }
                         }
@@ -299,9 +299,9 @@ namespace Dradetor
             112133, 112331, 132131, 113123, 113321, 133121, 313121,
             211331, 231131, 213113, 213311, 213131, 311123, 311321,
             331121, 312113, 312311, 332111, 314111, 221411, 431111,
-            111224, 111422, 121124, 121431, 141122, 141221, 112214,
+            111224, 111422, 121124, 121421, 141122, 141221, 112214,
             112412, 122114, 122411, 142112, 142211, 241211, 221114,
-            413111, 231112, 134111, 111242, 121142, 121241, 114212,
+            413111, 241112, 134111, 111242, 121142, 121241, 114212,
             124112, 124211, 411212, 421112, 421211, 212141, 214121,
             412121, 111143, 111341, 131141, 114113, 114311, 411113,
             411311, 113141, 114131, 311141, 411131, 211412, 211214,
