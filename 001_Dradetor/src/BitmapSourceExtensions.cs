@@ -143,6 +143,8 @@ namespace Dradetor
 		public static unsafe BitmapSource ToGrayScale(this BitmapSource input) {
 			if (input == null)
 				return null;
+			if (input.Format != PixelFormats.Bgra32)
+				input = new FormatConvertedBitmap(input, PixelFormats.Bgra32, null, 0.5);
 			var writable = new WriteableBitmap(input);
 			writable.Lock();
 			int width = writable.PixelWidth;
