@@ -145,7 +145,7 @@ namespace Dradetor
 		public static bool Export(string file)
 		{
 			var bigpic = Machine.Available.StdOrderBy().ToList();
-			var routes = GetAll();
+			var routes = GetAll().ToList();
 			var defroutes = CreateDefault(bigpic);
 			if (routes.IsBlank()) routes = defroutes;
 			else
@@ -158,7 +158,6 @@ namespace Dradetor
 				foreach (var item in defroutes)
 					if (dictio.Remove(item.Matl))
 						dictdef.Remove(item.Matl);
-				dictio.Values.ForEach(x => routes.Remove(x));
 				routes.AddRange(dictdef.Values);
 			}
 
@@ -359,6 +358,7 @@ namespace Dradetor
 					}
 				}
 			}
+			if (idx[0] < 0) return false;
 			var target = GetAll();
 			// The stored rules are replaced as a whole, sorted by material, then saved.
 			target.Clear();
