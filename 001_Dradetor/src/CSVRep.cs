@@ -31,7 +31,7 @@ public class CSVRep {
 
     //data rows
     var gfld = arr.Where(x => XLator.XL(x.FName) == groupby).FirstOrDefault();
-    foreach(var yy in objects.GroupBy(x => gfld?.Convert(DataUtil.Get(x, gfld?.Name))).ToList()) {
+    foreach(var yy in objects.GroupBy(x => gfld == null ? null : ConvertsWholeRow(gfld) ? gfld.Convert(x) : gfld.Convert(DataUtil.Get(x, gfld.Name))).ToList()) {
 
       //group header if required
       if(!gfld.IsNull()) {
