@@ -57,9 +57,10 @@ public static class CodeSenderExtensions {
                     // TempPath is set before export so the machine writes its outputs into this
                     // machine's temp folder; it is cleared again after the sender runs.
                     cutmac.TempPath = tmpDir.FullPath;
-                    ExportLayoutOutputs(grp);
-                    InvokeCodeSender(grp, cutmac, false, tmpDir, db);
-                    cutmac.TempPath = null;
+                    try {
+                        ExportLayoutOutputs(grp);
+                        InvokeCodeSender(grp, cutmac, false, tmpDir, db);
+                    } finally { cutmac.TempPath = null; }
                 } else {
                     ExportLayoutOutputs(grp);
                 }
