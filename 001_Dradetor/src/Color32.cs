@@ -206,7 +206,7 @@ namespace Dradetor
 				return result;
 			// The "#FF" prefix is removed only when the hex string is a full 8 digits, so opaque
 			// colours print as "#RRGGBB" and can be parsed back into the same value.
-			result = "#" + Value.ToString("X");
+			result = "#" + Value.ToString("X8");
 			if (result.Length == 9 && result.StartsWith("#FF"))
 				result = "#"+result.Substring(3);	// Get canonical 6-character web color string.
 			return result;
