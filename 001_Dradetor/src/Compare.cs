@@ -16,19 +16,19 @@ namespace Dradetor {
   public static class Compare {
     private class DoubleComparer : Comparer<double> {
       /// <summary>
-      /// Equals is the exact base comparison. Math.Sign of a NaN difference throws.
+      /// Equals is the exact base comparison. Other cases, NaN included, follow CompareTo ordering.
       /// </summary>
       public override int Compare(double x, double y) {
         if(Equals(x,y))
           return 0;
-        return Math.Sign(x - y);
+        return x.CompareTo(y);
       }
     }
     private class SingleComparer : Comparer<float> {
       public override int Compare(float x, float y) {
         if(Equals(x,y))
           return 0;
-        return Math.Sign(x - y);
+        return x.CompareTo(y);
       }
       /// <summary>
       /// Uses the EQ tolerance. Hashing after Round(6) aims to keep near-equal values in the same
