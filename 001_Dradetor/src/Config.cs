@@ -420,7 +420,9 @@ namespace Dradetor
                     {
                         try
                         {
-                            if (ApplyUpdates(updated, deleted) != 0) BA.Out(EOut.Verbose, "Local {0} config updated.", Name);
+                            var applied = ApplyUpdates(updated, deleted);
+                            rci |= applied;
+                            if (applied != 0) BA.Out(EOut.Verbose, "Local {0} config updated.", Name);
                         }
                         catch
                         {
@@ -485,7 +487,7 @@ namespace Dradetor
                             doc.TSModified = DB.TSNow;
                             // The local write time is set to the stored TSModified, so the next
                             // scan matches the manifest.
-                            SetTimestamp(dr.File, BConverters.TSToDT(doc.TSModified));
+                            if (dr.File.IsFile()) SetTimestamp(dr.File, BConverters.TSToDT(doc.TSModified));
                             Save(doc, stm, hash);
 
                             // The manifest entry is stored as (key, hash, timestamp).
@@ -638,7 +640,8 @@ namespace Dradetor
         {
             if (mManifest == null) return false;
             if (manifest > 0 && manifest == mManifest.TSModified) return false;
-            if (!ReadManifest(Local.GetPath(mManifest)).TryGetValue(url, out var data)) return false;
+            var entries = ReadManifest(Local.GetPath(mManifest));
+            if (entries == null || !entries.TryGetValue(url, out var data)) return false;
             var res = DoSyncWorkingCopy(data);
             manifest = mManifest.TSModified;
             return res;
