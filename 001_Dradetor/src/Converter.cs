@@ -20,9 +20,11 @@ public static class Converter
 
         var tcode = Type.GetTypeCode( targetType );
         // Standard conversions are tried before the cache, on every call, for any non-enum target
-        // whose TypeCode lies from Boolean to String and whose source implements IConvertible.
+        // whose TypeCode lies from Boolean to String and whose source implements IConvertible,
+        // except DateTime to string, which takes the sortable form below.
         // Enums are excluded because their TypeCode is that of the underlying integer.
-        if( !targetType.IsEnum && tcode >= TypeCode.Boolean && tcode <= TypeCode.String && value is IConvertible )
+        if( !targetType.IsEnum && tcode >= TypeCode.Boolean && tcode <= TypeCode.String && value is IConvertible
+            && !( value is DateTime && tcode == TypeCode.String ) )
         {
             try
             {
@@ -207,8 +209,8 @@ public static class Converter
     private static Func<IConvertible, object>[] Std =
     [
         // Boolean = 3,  Char = 4,  SByte = 5, Byte = 6, Int16 = 7,  UInt16 = 8, Int32 = 9, UInt32 = 10, Int64 = 11, UInt64 = 12, Single = 13, Double = 14, Decimal = 15, DateTime = 16, (17 unused), String = 18
-        x=>x.ToBoolean(null), x=>x.ToChar(null), x=>x.ToSByte(null), x=>x.ToByte(null), x=>x.ToInt16(null), x=>x.ToUInt16(null), x=>x.ToInt32(null), x=>x.ToUInt32(null), 
-            x=>x.ToInt64(null), x=>x.ToUInt64(null), x=>x.ToSingle(null), x=>x.ToDouble(null), x=>x.ToDecimal(null), x=>x.ToDateTime(null), null, x=>x.ToString(null)
+        x=>x.ToBoolean(BA.InvariantCulture), x=>x.ToChar(BA.InvariantCulture), x=>x.ToSByte(BA.InvariantCulture), x=>x.ToByte(BA.InvariantCulture), x=>x.ToInt16(BA.InvariantCulture), x=>x.ToUInt16(BA.InvariantCulture), x=>x.ToInt32(BA.InvariantCulture), x=>x.ToUInt32(BA.InvariantCulture), 
+            x=>x.ToInt64(BA.InvariantCulture), x=>x.ToUInt64(BA.InvariantCulture), x=>x.ToSingle(BA.InvariantCulture), x=>x.ToDouble(BA.InvariantCulture), x=>x.ToDecimal(BA.InvariantCulture), x=>x.ToDateTime(BA.InvariantCulture), null, x=>x.ToString(BA.InvariantCulture)
     ];
 
     /// <summary>
