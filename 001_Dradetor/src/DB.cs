@@ -322,6 +322,8 @@ namespace Dradetor
 
         public static void ReadItems<T>(T[] items) where T : IEntity
         {
+            if (items.Length == 0)
+                return;
             ReadItems(AuType.TryGet(items[0].GetType()), items);
         }
         
@@ -685,7 +687,7 @@ namespace Dradetor
                 var set = idarr.Skip(s).Take(1000).ToArray();
                 var tbl = DoQuery(fmt, set, args);
                 if (s == 0)
-                    dt = tbl;
+                    dt = tbl.Copy();
                 else
                 {
                     foreach (DataRow row in tbl.Rows)
@@ -1188,8 +1190,8 @@ namespace Dradetor
             if (items == null)
                 return false;
 
-            // First() throws when the sequence is empty.
-            var first = items.First();
+            // FirstOrDefault() gives null when the sequence is empty.
+            var first = items.FirstOrDefault();
             if (first == null)
                 return false;
 
@@ -1555,26 +1557,37 @@ namespace Dradetor
 
             var stm = Act.Try(() => Server.LoadBatch(docrefs));
             if (stm == null)
-                return null;
-            using (stm)
             {
-                using (var zip = new ZipArchive(stm, ZipArchiveMode.Read))
+                items.Dispose();
+                return null;
+            }
+            try
+            {
+                using (stm)
                 {
-                    foreach( var en in zip.Entries)
+                    using (var zip = new ZipArchive(stm, ZipArchiveMode.Read))
                     {
-                        // Empty entries whose names end in a backslash are directory markers and
-                        // hold no document.
-                        if (en.Length == 0 && en.FullName.EndsWith("\\"))
-                            continue;
-                        using (var entrm = en.Open())
+                        foreach( var en in zip.Entries)
                         {
-                            var doc = LoadPX<T>(entrm);
-                            if (doc == null)
+                            // Empty entries whose names end in a backslash are directory markers and
+                            // hold no document.
+                            if (en.Length == 0 && en.FullName.EndsWith("\\"))
                                 continue;
-                            items.Add(doc);
+                            using (var entrm = en.Open())
+                            {
+                                var doc = LoadPX<T>(entrm);
+                                if (doc == null)
+                                    continue;
+                                items.Add(doc);
+                            }
                         }
                     }
                 }
+            }
+            catch
+            {
+                items.Dispose();
+                throw;
             }
 
             // Documents loaded from the archive are then refreshed from their database rows.
