@@ -47,11 +47,11 @@ namespace Dradetor
 					// Every DocSet built by one DBSet shares its DocumentsCache and NameIDMap, so
 					// a document cached through Parts is also seen through Documents, Jobs and the
 					// rest.
-					mImp = new EntityCache<Id, Document>(d => d.ID, owner.DocumentsCache, LoadOne, LoadAll);
+					mImp = new EntityCache<Id, Document>(d => d.ID, owner.DocumentsCache, id => LoadOne(id) ?? DocSet<Document>.LoadOne(id), LoadAll);
 				}
 				else
 				{
-					mImp = new EntityCache<Id, Document>(d => d.ID, owner.DocumentsCache, FetchOne, FetchAll);
+					mImp = new EntityCache<Id, Document>(d => d.ID, owner.DocumentsCache, id => FetchOne(id) ?? DocSet<Document>.FetchOne(id), FetchAll);
 				}
 
 				mNameID = owner.NameIDMap;
@@ -95,19 +95,19 @@ namespace Dradetor
 					switch (row.Key)
 					{
 						case P.Assy:
-							items.AddRange(DB.Fetch<Assy>(guids).Cast<T>());
+							items.AddRange(DB.Fetch<Assy>(guids).OfType<T>());
 							break;
 						case P.Part:
-							items.AddRange(DB.Fetch<Part>(guids).Cast<T>());
+							items.AddRange(DB.Fetch<Part>(guids).OfType<T>());
 							break;
 						case P.Lyt:
-							items.AddRange(DB.Fetch<Layout>(guids).Cast<T>());
+							items.AddRange(DB.Fetch<Layout>(guids).OfType<T>());
 							break;
 						case P.Job:
-							items.AddRange(DB.Fetch<Job>(guids).Cast<T>());
+							items.AddRange(DB.Fetch<Job>(guids).OfType<T>());
 							break;
 						case P.Component:
-							items.AddRange(DB.Fetch<Component>(guids).Cast<T>());
+							items.AddRange(DB.Fetch<Component>(guids).OfType<T>());
 							break;
 						default:
 							items.AddRange(DB.Fetch<T>(guids));
