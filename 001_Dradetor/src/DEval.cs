@@ -184,7 +184,7 @@ namespace Dradetor
 			/// This matches either digits with an optional fraction, or a leading '.' followed by
 			/// optional digits.
 			/// </summary>
-			static string sDecimal = @"(\d+(\.\d+)?)|(\.(\d+)?)";
+			static string sDecimal = @"((\d+(\.\d+)?)|(\.(\d+)?))";
 			static Regex sNumber = new Regex(@"(\+|-)?" + sDecimal + "([eE](\\+|-)?\\d+)?",
 				RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
