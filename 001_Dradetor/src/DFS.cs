@@ -160,6 +160,7 @@ namespace Dradetor
         {
             if (paths == null || paths.Length == 0)
                 return;
+            Start();
             DoSafe(() =>
             {
                 try
@@ -187,7 +188,7 @@ namespace Dradetor
             }
             catch (AbandonedMutexException)
             {
-                isrelease = false;
+                act();
             }
             catch (WaitHandleCannotBeOpenedException)
             {
