@@ -525,6 +525,7 @@ namespace Dradetor
             gen.Emit(OpCodes.Ldarg_0);
             gen.Emit(OpCodes.Castclass, dtype);
             gen.Emit(OpCodes.Ldarg_1);
+            object dflt = null;
             if (ptype.IsValueType)
             {
                 if (ptype.IsEnum)
@@ -533,6 +534,7 @@ namespace Dradetor
                 Tuple<OpCode, string> convinfo;
                 if (sLoader.TryGetValue(ptype, out convinfo))
                 {
+                    dflt = Activator.CreateInstance(ptype);
                     var interfaceType = typeof(IConvertible);
                     var convertMethod = interfaceType.GetMethod(convinfo.Item2);
                     gen.Emit(OpCodes.Castclass, interfaceType);
@@ -554,7 +556,10 @@ namespace Dradetor
             dyn.DefineParameter(1, ParameterAttributes.In, "obj");
             dyn.DefineParameter(2, ParameterAttributes.In, "value");
 
-            return (Action<object, object>)dyn.CreateDelegate(typeof(Action<object, object>));
+            var set = (Action<object, object>)dyn.CreateDelegate(typeof(Action<object, object>));
+            if (dflt == null)
+                return set;
+            return (obj, value) => set(obj, value ?? dflt);
         }
 
         /// <summary>
