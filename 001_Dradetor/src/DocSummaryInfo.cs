@@ -127,11 +127,15 @@ namespace Dradetor
 			}
 			else
 			{
-				// A new name gets an id derived from its hash. Since + binds tighter than ^, pid =
-				// lo ^ ((hi << 5) + hi).
+				// A new name gets an id derived from its hash. Since + binds tighter than ^, the id
+				// starts as lo ^ ((hi << 5) + hi), then avoids the reserved ids 0, 1 and top-bit-set.
 				long hsh = StringExtensions.GetLongHash(name);
 				uint lo = (uint)((hsh << 5) + hsh), hi = (uint)(hsh >> 32);
-				pid = lo ^ (hi << 5) + hi;
+				pid = (lo ^ (hi << 5) + hi) & 0x7FFFFFFF;
+				if (pid < 2)
+				{
+					pid += 2;
+				}
 			}
 			var spec = new PropSpec();
 			spec.kind = PROPSPEC.PropId;
