@@ -366,6 +366,7 @@ namespace Dradetor
             }
 
             // These arcs run between the unrotated circle end points, not the rotated bar points.
+            ctx.BeginFigure(ptBeg, iFill, true);
             ctx.ArcTo(ptEnd, size, rotationAngle: 180, isLargeArc: false, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: true);
             ctx.ArcTo(ptBeg, size, rotationAngle: 180, isLargeArc: false, SweepDirection.Counterclockwise, isStroked: true, isSmoothJoin: true);
         }
