@@ -352,7 +352,7 @@ namespace Dradetor
             {
                 Enum.TryParse<PTool.EShape>(part.GetUsedToolProp(i, 11000), out PTool.EShape shape);
 
-                string[] paramStrs = part.GetUsedToolProp(i, 11001).Split(',');
+                string[] paramStrs = ((string)part.GetUsedToolProp(i, 11001)).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 var Params = paramStrs.Select(s => float.Parse(s)).ToArray();
 
                 var tool = new PTool()
