@@ -112,6 +112,8 @@ namespace Dradetor
         pattern = "*.nc";
       else if (pattern[0] != '.')
         pattern = "*." + pattern;
+      else
+        pattern = "*" + pattern;
 
       // Cancel folders are skipped under either their enum name or their localized name.
       foreach (var di in allDirs)
