@@ -774,9 +774,9 @@ namespace Dradetor
 				Machine.All.Remove(elt.Value);
 				changes = true;
 
-				if (elt.Value is CutMachine)
+				if (elt.Value is CutMachine rcm && rcm.IsMCAM)
 				{
-					mcamAdds[elt.Value.ID] = false;
+					mcamAdds[rcm.MachineID] = false;
 				}
 			}
 
