@@ -522,8 +522,10 @@ namespace Dradetor {
 			}
 			/// <summary>Picks either text filter (if no choices) or all expressions corresponding to the chosen filters (as if there were no OR expressions)</summary>
 			public static IEnumerable<Expression> GetAll(Filter filter) {
-				if (filter.Choices.IsBlank())
+				if (filter.Choices.IsBlank()) {
 					yield return FromText(filter);
+					yield break;
+				}
 				var fromC = FromChoices(filter);
 				if (fromC is MultiExpression multi) {
 					foreach (var expr in multi.Expressions)
