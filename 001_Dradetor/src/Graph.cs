@@ -156,6 +156,17 @@ namespace Dradetor {
           }
         }
       }
+      if (miDir) {
+        foreach (var e2 in Es) {
+          if (!e2.IsDeleted && e2.V2 == v2.ID) {
+            e2.V2 = v1.ID;
+            if (e2.V1 == e2.V2) {
+              e2.IsDeleted = true;
+              v1.Edges.Remove(e2.ID);
+            }
+          }
+        }
+      }
       e.IsDeleted = true;
       v1.Edges.Remove(e.ID);
       // The Es entry survives with IsDeleted set, so indexes for other edges do not shift.
