@@ -16,7 +16,7 @@ namespace Dradetor
     public HTMLWriter(StringBuilder sb=null)
       {
       mSB=sb ?? new StringBuilder();
-      mStm=new StringWriter(mSB) { NewLine="\n" };
+      mStm=new StringWriter(mSB,System.Globalization.CultureInfo.InvariantCulture) { NewLine="\n" };
       }
 
     /// <summary>Disposes output devices.</summary>
@@ -112,7 +112,7 @@ namespace Dradetor
         Out("<div class=\"avoid-break\" style=\"{0}",GetAbsolutePos(rectD));
         }
       else
-        Out("<div class=\"avoid-break\" style=\"{0}",GetRelativePos(rect,withBorder:true));
+        Out("<div class=\"avoid-break\" style=\"{0}",GetRelativePos(rect,withBorder:!FloatExtensions.IsZero(width) && !mStroke.IsNil));
 
       if(!FloatExtensions.IsZero(width) && !mStroke.IsNil)
         Out(" border-width:{0}pt; border-color:{1};",width,Encode(mStroke));
@@ -194,7 +194,7 @@ namespace Dradetor
       // start attributes
       if(!mRefStarted)
         {
-        // The defs element opens only once per writer, because mRefStarted is never reset.
+        // The defs element opens only once per block; EndShapeRef resets mRefStarted.
         OutL("<defs>");
         mRefStarted=true;
         }
@@ -204,6 +204,10 @@ namespace Dradetor
 
     public void EndShapeRef()
       {
+      if(mRefStarted && !mDefsClosed)
+        OutL("</defs>");
+      mRefStarted=false;
+      mDefsClosed=false;
       OutL("</svg>");
       }
 
@@ -451,11 +455,11 @@ namespace Dradetor
       mLast=rect;
       miLastBorder=withBorder;
 
-      var ret=$"margin-left:{rect.XMin}pt; margin-top:{yfromlast}pt;";
+      var ret=FormattableString.Invariant($"margin-left:{rect.XMin}pt; margin-top:{yfromlast}pt;");
       if(rect.Width>0)
-        ret+=$" width:{rect.Width}pt;";
+        ret+=FormattableString.Invariant($" width:{rect.Width}pt;");
       if(rect.Height>0)
-        ret+=$" height:{rect.Height}pt;";
+        ret+=FormattableString.Invariant($" height:{rect.Height}pt;");
       return ret;
       }
 
@@ -468,11 +472,11 @@ namespace Dradetor
       {
       // Absolute placement leaves mLast untouched, so the relative chain carries on after the
       // details block.
-      var ret=$"position:absolute; margin-left:{rect.XMin}pt; top:{rect.YMin}pt;";
+      var ret=FormattableString.Invariant($"position:absolute; margin-left:{rect.XMin}pt; top:{rect.YMin}pt;");
       if(rect.Width>0)
-        ret+=$" width:{rect.Width}pt;";
+        ret+=FormattableString.Invariant($" width:{rect.Width}pt;");
       if(rect.Height>0)
-        ret+=$" height:{rect.Height}pt;";
+        ret+=FormattableString.Invariant($" height:{rect.Height}pt;");
       return ret;
       }
 
