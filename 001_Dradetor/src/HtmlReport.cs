@@ -594,7 +594,8 @@ namespace Dradetor
                     {
                         // The queue counts are listed in EQueue order; zero counts are hidden.
                         // Overshoot is shown but kept out of the total, and Nested counts both
-                        // parts queued for cutting and parts being cut.
+                        // parts queued for cutting and parts being cut, so Cutting is shown but
+                        // also kept out of the total.
                         var status = JobStatus.Get(J.ID);
                         int iTotal = 0;
                         var queues = new[]
@@ -618,7 +619,7 @@ namespace Dradetor
                         {
                             if (def.Item2 != 0)
                             {
-                                if (def.Item1 != EQueue.Overshoot)
+                                if (def.Item1 != EQueue.Overshoot && def.Item1 != EQueue.Cutting)
                                     iTotal += def.Item2;
                                 KV(def.Item1, def.Item2.ToString());
                             }
