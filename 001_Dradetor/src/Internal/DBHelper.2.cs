@@ -99,6 +99,7 @@ public static partial class DBHelper {
 
             S.Write($"create table [{table.Name}]");
             S.Indent(" (");
+            var anyWritten = false;
             for (int jx = 0; jx < table.Columns.Count; jx++) {
                 AuColumn col = table.Columns[jx];
                 // Descendant columns produce no SQL; a one-to-one child relies on a sibling column
@@ -111,10 +112,10 @@ public static partial class DBHelper {
                     }
                     continue;
                 }
-                // Assumes a column that is neither first nor descendant follows an already written
-                // one; a descendant at index 0 leaves a leading comma.
-                if (jx > 0) S.Writeln(",");
+                // A comma goes before every written column except the first one written.
+                if (anyWritten) S.Writeln(",");
                 WriteColumn(col, table, S);
+                anyWritten = true;
                 if (col.HasFlags(ECol.Unique)) {
                     miscSQL.Add($"ALTER TABLE [{table.Name}] ADD CONSTRAINT [UNQ_{table.Name}_{col.Name}] UNIQUE ([{col.Name}])");
                 }
