@@ -136,7 +136,7 @@ namespace Dradetor.Internal
             return false;
         }
         public static bool IsDescendant(this AuColumn col) => col.HasFlags(ECol.Descendant);
-        public static bool IsDescendingChildren(this AuColumn col) => col.HasFlags(ECol.Descendant | ECol.Collection);
+        public static bool IsDescendingChildren(this AuColumn col) => col.HasFlags(ECol.Descendant) && col.HasFlags(ECol.Collection);
         public static bool IsDescendingChild(this AuColumn col) => col.HasFlags(ECol.Descendant) && col.References?.Kind == ERelation.OneOne;
         public static bool IsRequired(this AuColumn col) {
             return col != null &&
