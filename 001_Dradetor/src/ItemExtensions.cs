@@ -14,7 +14,7 @@ public static class ItemExtensions
 
 		List<string> row = new();
 		// The output is grouped by machine then work state, with a blank line after each layout.
-		foreach (var view in lyts.OrderBy(x => x.Machine.ID).ThenBy(x => x.WorkState))
+		foreach (var view in lyts.OrderBy(x => x.Machine?.ID).ThenBy(x => x.WorkState))
 		{
 			var lyt = view.Item;
 			var machine = view.Machine;
@@ -93,7 +93,7 @@ public static class ItemExtensions
 				JobItem jItem = t.Item1.JobItem;
 				Job job = t.Item2;
 				if (machine.IsNull() || !machine.IsEnabled) continue;
-				list.Add(new string[] { "\"{0}\"".Fmt(lyt.Name.GetNameWOExtn()), "=\"{0}\"".Fmt(job.JobRef), "=\"{0}\"".Fmt(jItem.PartName), jItem.PONumber, "{0}".Fmt(machine.Name), sheet.XL(), "{0}".Fmt(lyt.Copies), sheet.HeatNumber, "{0}".Fmt(jItem.Qty), "{0}".Fmt(t.Item1.Qty) });
+				list.Add(new string[] { "\"{0}\"".Fmt(lyt.Name.GetNameWOExtn()), "=\"{0}\"".Fmt(job.JobRef), "=\"{0}\"".Fmt(jItem.PartName), jItem.PONumber, "{0}".Fmt(machine.Name), sheet?.XL(), "{0}".Fmt(lyt.Copies), sheet?.HeatNumber, "{0}".Fmt(jItem.Qty), "{0}".Fmt(t.Item1.Qty) });
 			}
 		}
 		File.WriteAllLines(Path.Combine(dir, filename + ".csv"), list.Select(x => string.Join(",", x)));
