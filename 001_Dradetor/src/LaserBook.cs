@@ -153,8 +153,8 @@ namespace Dradetor {
     public bool HasPage(int mtl, float thick) {
       if (Chapters is null || !Chapters.TryGetValue(MachineID, out var pages))
         return false;
-      // Truncates rather than rounds, so 0.0711f times 10000 can give 710, not 711.
-      var thk = (int)(ThkScale * thick);
+      // Rounds to the nearest unit, so 0.0711f times 10000 gives 711.
+      var thk = (int)Math.Round(ThkScale * thick);
       return pages.Any(x => x.Material == mtl && x.Thickness == thk);
     }
 
@@ -171,7 +171,7 @@ namespace Dradetor {
       // Falls back to the alternate name only when no direct match is found; returns 0 when
       // neither matches.
       if (mtl < 0 && sAltNames.TryGetValue(name, out var alt))
-        mtl = MtlID(alt);
+        return MtlID(alt);
       return mtl + 1;
     }
 
@@ -259,6 +259,7 @@ namespace Dradetor {
           copy.For(i => copy[i].Material = mtl2);
           pages.AddRange(copy);
         }
+        mModified.Add(MachineID);
       }
     }
 
@@ -270,7 +271,7 @@ namespace Dradetor {
       var pref0 = pages.FirstOrDefault(x => x.ID == from.ID);
       if (pref0 is null) {
         //Can happen when previously remapped from can find the original id again
-        var thk = (int)(from.Thickness * ThkScale);
+        var thk = (int)Math.Round(from.Thickness * ThkScale);
         pref0 = pages.FirstOrDefault(x => x.Material == from.Material && x.Thickness == thk && x.Desc.EqualsIC(from.Desc));
       }
       if (pref0 is null)
@@ -332,7 +333,7 @@ namespace Dradetor {
       } else if (iMove) {
         //Move the data as given, if different d-book, offload our
         pref0.Material   = mtl2;
-        pref0.Thickness  = (int)(to.Item3 * ThkScale);
+        pref0.Thickness  = (int)Math.Round(to.Item3 * ThkScale);
         pref0.Desc       = to.Item4;
         if (pages != pgFrom) {
           pages.Remove(pref0);
@@ -343,7 +344,7 @@ namespace Dradetor {
       }else {
         var pref1 = pref0.Copy();
         pref1.Material = mtl2;
-        pref1.Thickness = (int)(to.Item3 * ThkScale);
+        pref1.Thickness = (int)Math.Round(to.Item3 * ThkScale);
         pref1.Desc = to.Item4;
         pref1.ID = ++nextid;
         list.Add(pref1);
@@ -351,10 +352,13 @@ namespace Dradetor {
       }
       if (list.Count > 0) 
         pgFrom.AddRange(list);
-      // Only the target chapter is marked modified, even when pages were removed from the source
-      // chapter.
-      if (ret.Count > 0)
+      // The target chapter is marked modified, and the source chapter too when pages were moved
+      // out of it.
+      if (ret.Count > 0) {
         mModified.Add(to.Item1);
+        if (iMove)
+          mModified.Add(MachineID);
+      }
       return ret;
     }
     
@@ -393,6 +397,8 @@ namespace Dradetor {
           continue;
         var base1 = 0;
         var target = MtlID(parts[0]);
+        if (target == 0)
+          continue;
         var obj = 0;
         if (pages.Any(x => x.Material == target))
           base1 = target;
@@ -407,7 +413,7 @@ namespace Dradetor {
         if (float.TryParse(parts[1], out var thk)) {
           //We are either matching base, thickness exactly (paste into)
           //or pasting into base, with thickness converted/matched
-          var thkAdj = (int)(thk * ThkScale);
+          var thkAdj = (int)Math.Round(thk * ThkScale);
           //Get a page at the same material, that is closest to our thickness
           var idx = int.MaxValue;
           var page = -1;
@@ -434,6 +440,8 @@ namespace Dradetor {
         }
       }
       pages.AddRange(sel);
+      if (sel.Count > 0)
+        mModified.Add(MachineID);
       return sel.Count;
     }
 
