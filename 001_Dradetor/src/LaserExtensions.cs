@@ -5,12 +5,12 @@ public static class LaserExtensions
     /// <summary>Test if a mc has at least one page for each matl (and any thk)</summary>
     public static bool HasAllPages(this LaserBook db, int idMC, IEnumerable<(string Name, float Thickness)> mtls)
     {
-        // Entries are grouped by ID and thickness, and the ID is used as a 1-based index into
-        // db.Materials.
+        // Entries are grouped by Material and thickness, and the Material is used as a 1-based
+        // index into db.Materials.
         var pages = PageRef.GetPages(idMC)
-            .Select(x => (x.ID, x.Thickness))
+            .Select(x => (x.Material, x.Thickness))
             .Distinct()
-            .Select(pair => (Mtl: db.Materials[pair.ID - 1], pair.Thickness));
+            .Select(pair => (Mtl: db.Materials[pair.Material - 1], pair.Thickness));
         
         // Returns true for an empty material list, and each entry needs a matching name (case
         // ignored) and an equal thickness.
