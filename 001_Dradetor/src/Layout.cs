@@ -180,7 +180,7 @@ namespace Dradetor
       {
         int.TryParse(split[0], out jobitemid);
         int.TryParse(split[1], out partid);
-        short.TryParse(split[2], out partrev);
+        short.TryParse(split[2].Split('.')[0], out partrev);
       }
       return ((Id)jobitemid, (Id)partid, partrev);
     }
