@@ -817,7 +817,7 @@ namespace Dradetor
 				// When machines.txt has no numeric lines, every manifest machine is accepted.
 				if (m != null || _machinesMap.Length == 0)
 				{
-					var desc = m == null ? fields[2] : m[1];
+					var desc = m == null ? fields[2] : m.ElementAtOrDefault(8);
 					if (desc.IsBlank())
 						desc = fields[2];
 					// A machine line needs at least 5 fields; field 4 is the pierce type.
