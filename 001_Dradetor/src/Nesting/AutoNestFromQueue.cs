@@ -152,6 +152,7 @@ class AutoNestFromQueue : NestActivity
          foreach (var grp in wiPartsAndMCPages.GroupBy(x => x.Item2))
             {
             PEngine.Log($"{PEngine.NestingTasks++}. Nesting: {mac.Name}/{grp.Key.Item1},{grp.Key.Item2}...");
+            cPasses = 1;
 
             for (int pass = 0; pass < cPasses; ++pass)
                {
