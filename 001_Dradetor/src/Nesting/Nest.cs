@@ -92,13 +92,13 @@ namespace Dradetor.Nesting
                     for (int j = 0; j < Parts.Length; j++)
                         if (other.Parts[i].Item1 == Parts[j].Item1)
                         {
-                            // Each shared part adds 1000 + (c0 + c1) * 10 + (c0 - c1) * 100, where
+                            // Each shared part adds 1000 + (c0 + c1) * 10 - |c0 - c1| * 100, where
                             // c0 is this nest's count and c1 the candidate's. For 7 wanted and 4
-                            // offered: 1000 + 110 + 300 = 1410; for 7 and 5: 1000 + 120 + 200 =
-                            // 1320.
+                            // offered: 1000 + 110 - 300 = 810; for 7 and 5: 1000 + 120 - 200 =
+                            // 920.
                             int prtscore = 1000;
                             int c0 = Parts[j].Item2, c1 = other.Parts[i].Item2;
-                            prtscore += (c0 + c1) * 10 + ((c0 - c1) * 100);
+                            prtscore += (c0 + c1) * 10 - (Math.Abs(c0 - c1) * 100);
                             arr.Add(prtscore);
                         }
 
@@ -126,7 +126,7 @@ namespace Dradetor.Nesting
         }
         public Nest(Layout l, IaLayout a) : this(l)
         {
-
+            mLay = a;
         }
 
         public string LytKey
