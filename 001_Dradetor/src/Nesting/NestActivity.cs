@@ -162,9 +162,18 @@ namespace Dradetor.Nesting
         public virtual IEnumerable<string> SaveNestJobs(string dir)
         {
             // The temporary directory is replaced with the given one, so the job files are written
-            // there. The run stops once the job file is saved.
+            // there. The run stops once the job file is saved; the temporary directory is then put
+            // back, so Dispose removes it and never the given one.
+            var tmp = TmpDir;
             TmpDir = Dradetor.TmpDir.New(dir);
-            Do(ENestFlag.SaveNestJobAndStop);
+            try
+            {
+                Do(ENestFlag.SaveNestJobAndStop);
+            }
+            finally
+            {
+                TmpDir = tmp;
+            }
             foreach(NestRun run in mRuns)
             {
                 if(!run.Solution.JobFile.IsBlank())
@@ -613,7 +622,7 @@ namespace Dradetor.Nesting
 
             public bool RemoveResult(Nest lyt)
             {
-                return mResult.Nests.Remove(lyt);
+                return mResult?.Nests.Remove(lyt) == true;
             }
 
             private void GatherPartsToRepack()
