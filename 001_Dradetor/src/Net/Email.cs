@@ -45,10 +45,14 @@ public static class Email
             {
             // The loop exits only when the queue is empty, and it clears sMailer so the next call
             // starts a new task.
-            if (!sMessages.TryDequeue(out var msg) && sMessages.Count == 0)
+            Msg msg;
+            lock (sMessages)
                {
-               sMailer = null;
-               return;
+               if (!sMessages.TryDequeue(out msg))
+                  {
+                  sMailer = null;
+                  return;
+                  }
                }
             // A failure on one message is swallowed so the rest of the queue is still sent; under
             // BA.Testing it is rethrown instead.
@@ -125,7 +129,7 @@ public static class Email
                {
                var tag = ImgTags[j];
                var imgIx = content.IndexOf(tag, pos);
-               if (imgIx < 0)
+               if (imgIx < 0 || imgIx > content.IndexOf('>', pos))
                   continue;
 
                // Assumes the tag ends with "\" />"; the data starts after the "<img " plus the
