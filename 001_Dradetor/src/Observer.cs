@@ -37,7 +37,7 @@ namespace Dradetor
 			try { return (T)value; }
 			catch
 			{
-				if (!Converter.TryConvert(value, out T result)) result = (T)Convert.ChangeType(result, typeof(T));
+				if (!Converter.TryConvert(value, out T result)) result = (T)Convert.ChangeType(value, typeof(T));
 				return result;
 			}
 		}
