@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using System.Windows;
@@ -238,7 +239,7 @@ public sealed class PDFWriter : IPageDevice
 		mImgXObjects[name] = id;
 		// The image space is a unit square scaled to dest. The y origin is FY(YMax) because PDF y
 		// grows upward, which puts the image's lower-left corner there.
-		WStr("q {0} 0 0 {1} {2} {3} cm /{4} Do Q\n", dest.Width, dest.Height, F(dest.XMin), FY(dest.YMax), name);
+		WStr("q {0} 0 0 {1} {2} {3} cm /{4} Do Q\n", F(dest.Width), F(dest.Height), F(dest.XMin), FY(dest.YMax), name);
 	}
 
 	public void Dispose()
@@ -405,7 +406,7 @@ public sealed class PDFWriter : IPageDevice
 		WStr("q ");
 		OutputPath(new RectangleGeometry(ToRect(rect0)).GetPathGeometry());
 		WStr("W n ");
-		WStr("BT /F{0} {1} Tf {2} {3} Td {4} Tj ET\n", imfont, fsize, F(left), FY(baseln), mFonts[imfont].Encode(text));
+		WStr("BT /F{0} {1} Tf {2} {3} Td {4} Tj ET\n", imfont, F(fsize), F(left), FY(baseln), mFonts[imfont].Encode(text));
 		WStr("Q ");
 	}
 
@@ -489,6 +490,18 @@ public sealed class PDFWriter : IPageDevice
 		// The page's compressed content stream stays current until EndPage.
 		BeginStream(new Dictionary<string, object>(), true);
 		WStr("% PAGE {0} CONTENTS\n", mPages.Count);
+		// Each content stream starts with the default graphics state, so the cached line state
+		// is written again and the fill colour cache returns to the default.
+		WStr("{0} J {1} j {2} w\n", (int)mLineCap, (int)mLineJoin, F(mStrokeWidth));
+		if (!mStrokeColor.IsNil)
+		{
+			WStr("{0} RG\n", Clr(mStrokeColor));
+		}
+		mOutFillColor = Color32.Black;
+		if (mLType != ELType.Continuous)
+		{
+			miOutputDashArray = true;
+		}
 		FirePageChanged();
 	}
 
@@ -568,6 +581,7 @@ public sealed class PDFWriter : IPageDevice
 		WStr("stream\n");
 		mStm.Write(content, 0, content.Length);
 		WStr("\nendstream\n");
+		EndObj();
 		(mStm, mStreamDict) = mStmStack.Pop();
 		return id;
 	}
@@ -576,7 +590,7 @@ public sealed class PDFWriter : IPageDevice
 	{
 		// F6 is followed by trimming trailing zeros and the dot. For example, 1.500000 becomes
 		// "1.5" and 2.000000 becomes "2".
-		string s = f.ToString("F6");
+		string s = f.ToString("F6", CultureInfo.InvariantCulture);
 		if (s.Contains('.'))
 		{
 			s = s.TrimEnd('0');
@@ -700,7 +714,7 @@ public sealed class PDFWriter : IPageDevice
 			// scale by pen width
 			dash[i] *= mStrokeWidth;
 		}
-		WStr("[{0}] 0 d\n", string.Join(" ", dash));
+		WStr("[{0}] 0 d\n", string.Join(" ", dash.Select(F)));
 	}
 
 	internal static string R(int n)
@@ -731,7 +745,7 @@ public sealed class PDFWriter : IPageDevice
 		foreach (var page in mPages)
 		{
 			dict = NewDict("Type", "/Page", "Parent", R(pid),
-				"Contents", R(page.Content), "MediaBox", $"[0 0 {page.DXPage} {page.DYPage}]");
+				"Contents", R(page.Content), "MediaBox", $"[0 0 {F(page.DXPage)} {F(page.DYPage)}]");
 			var sbAnnots = new StringBuilder();
 			foreach (var adict in page.Annots)
 			{
