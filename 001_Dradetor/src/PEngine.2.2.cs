@@ -270,9 +270,9 @@ public static partial class PEngine
 		if (w == null) {
 			return;
 		}
-		// When the whole remaining run is confirmed, the layout goes through the full completion
-		// path instead.
-		if (w.Todo == done) {
+		// When the whole remaining run is confirmed without rejects, the layout goes through the
+		// full completion path instead.
+		if (w.Todo == done && rejected == 0) {
 			Trigger.Complete.Apply(lyt);
 			return;
 		}
@@ -281,6 +281,7 @@ public static partial class PEngine
 
 		Work FetchWork(Id workId) {
 			var wk =  DB.FetchOne<Work>(workId);
+			if (wk == null) return null;
 			wk.SubTasks.AddRange(DB.Fetch<Work>("BatchID={0}", wk.ID));
 			return wk;
 		}
