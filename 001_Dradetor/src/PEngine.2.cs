@@ -58,10 +58,11 @@ namespace Dradetor
 			{
 				if( DB.Ints.SetFrom( name, prog, id + delta ) )
 				{
-					tooling.ProgNo = part.Info.ProgNo = delta = prog.Value;
+					tooling.ProgNo = part.Info.ProgNo = delta = id.Value;
 					return;
 				}
-				prog = id;
+				prog = DB.Ints[name];
+				id = prog ?? (int) rng.Min; if( !id.Value.Between( (int) rng.Min, (int) rng.Max ) ) id = (int) rng.Min;
 			}
 		}
 
@@ -364,10 +365,12 @@ namespace Dradetor
 			{
 				sw.NewLine = "\n";
 				var ntStg = PX.Settings.Notification;
+				var allMachines = machines;
 				foreach( var P in parts )
 				{
 					P.SetFlag( EFlag.CutSuppressed, false );
 					bool? cutSuppressed = null;
+					machines = allMachines;
 					if( P.ToolingArguments.Count > 0 )
 					{
 						machines = machines.
