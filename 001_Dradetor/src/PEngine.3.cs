@@ -139,11 +139,12 @@ namespace Dradetor
       // Bit 512 is masked out here so it alone never routes into the error branches below; it is
       // re-checked only when no other error was identified, where it yields LightObstacle with a
       // Warning.
-      var ts = ini.GetN("ToolingStatus") & ~512;
+      var tsRaw = ini.GetN("ToolingStatus");
+      var ts = tsRaw & ~512;
 
       string sts = ini.GetS("ToolingStatusS");
 
-      if (ts != 0 || sts.Contains("ToolingProblem"))
+      if (ts != 0 || (tsRaw & 512) > 0 || sts.Contains("ToolingProblem"))
       {
         if (ts != 0)
         {
@@ -188,7 +189,7 @@ namespace Dradetor
           e = E.Mismatch;
         }
 
-        if (e == E.None && (ts & 512) > 0)
+        if (e == E.None && (tsRaw & 512) > 0)
         {
           s  = S.ErrorDuringRun;
           e = E.LightObstacle;
