@@ -569,6 +569,7 @@ namespace Dradetor
                     }
 
                     LogF("Done.");
+                    return true;
                 }
                 catch (Exception Exc)
                 {
@@ -581,8 +582,8 @@ namespace Dradetor
                     MiscQ.Remove(Ev.ID);
                 }
 
-                // Process always returns false, so every item is reported as ParseFailed. Only
-                // items that throw are left out of the results.
+                // A task that fails is reported as ParseFailed. Only items that throw are left out
+                // of the results.
                 return false;
             }
 
