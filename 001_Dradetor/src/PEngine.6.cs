@@ -18,8 +18,8 @@ public static partial class PEngine
 {
     /// <summary>
     /// Reads the job through MAKEJOBINGEST, saves the assembly, then attaches each pattern. Returns
-    /// (null, null) when cancelled before the assembly exists; a cancel during patterns keeps the
-    /// assembly with the patterns already attached.
+    /// (null, null) when cancelled before the assembly exists or when the job's raw material is not
+    /// found; a cancel during patterns keeps the assembly with the patterns already attached.
     /// </summary>
     public static (Assy, List<(Document, int)>) ImportNestJob(string jobfile, TmpDir tmpDir, IProgressMeter progress = null)
     {
@@ -50,6 +50,8 @@ public static partial class PEngine
 
         progress.ReportOne();
         var (assy, parts, docs) = SaveAssembly(jobName, iniFile, tmpDir, progress);
+        if (assy == null)
+            return (null, null);
         for (int i = 1; i <= patternCount; i++)
         {
             if (progress.IsCancelled())
@@ -134,6 +136,11 @@ public static partial class PEngine
             {
                 var rptIni = new IniFile(result.GetS("Report"), "Result 1");
                 rm = LocateRawMaterial(CutMachine.Get(rptIni.GetN("MachineID")), rptIni.GetS("Material"), rptIni.GetF("Thickness"), "");
+                if (rm == null)
+                {
+                    BA.Out(EOut.Err, $"Raw material not found: {rptIni.GetS("Material")} {rptIni.GetF("Thickness")}");
+                    return (null, null, null);
+                }
             }
 
             // An existing file of the same name in the temp folder is kept, so a part name
