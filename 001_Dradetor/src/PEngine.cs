@@ -584,7 +584,7 @@ public static partial class PEngine
                                 // The RM name replaces the material name only while the report and
                                 // program are generated, and finally restores it.
                                 var oname = part.Info.MatlName; if (P.RM.IsNotBlank()) part.Info.MatlName = P.RM;
-                                try { bdt.GenerateOutputs(odir, EProgOutput.BendReport | EProgOutput.ProgramFile); }
+                                try { bdt.GenerateOutputs(ndir, EProgOutput.BendReport | EProgOutput.ProgramFile); }
                                 finally { part.Info.MatlName = oname; }
                             }
                             else bdt.GenerateOutputs(ndir, EProgOutput.All);
