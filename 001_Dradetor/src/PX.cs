@@ -684,7 +684,7 @@ namespace Dradetor
 					if (P != null)
 						Post(P.Dispose);
 				}
-			}, P.CT);
+			}, P?.CT ?? CancellationToken.None);
 			if (P != null)
 			{
 				P.IsOpen = true;
@@ -715,9 +715,9 @@ namespace Dradetor
 			if (auType != null)
 				return (T)auType.CloneFunc(obj);
 			// Without a registered type, only fields declared on the runtime type itself are
-			// copied, as a shallow copy into a new T; inherited fields keep their defaults.
+			// copied, as a shallow copy into a new object of that type; inherited fields keep their defaults.
 			FieldInfo[] fields = type.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			T copy = Activator.CreateInstance<T>();
+			T copy = (T)Activator.CreateInstance(type);
 			foreach (FieldInfo field in fields)
 				field.SetValue(copy, field.GetValue(obj));
 			return copy;
@@ -949,8 +949,8 @@ namespace Dradetor
 				return false;
 			if (!isFullPath && sInvalidFileChars.Any(filename.Contains))
 				return false;
-			// The path character set is filled on first use here, so SanitizeFilename and
-			// GetInvalidChars depend on this call having run.
+			// The path character set is filled on first use here, so GetInvalidChars depends
+			// on this call having run.
 			if (sInvalidPathChars == null)
 				sInvalidPathChars = Path.GetInvalidPathChars();
 			if (sInvalidPathChars.Any(filename.Contains))
@@ -1001,6 +1001,8 @@ namespace Dradetor
 			if (IsFilenameValid(filename, false))
 				return filename;
 			StringBuilder sb = new StringBuilder();
+			if (sInvalidPathChars == null)
+				sInvalidPathChars = Path.GetInvalidPathChars();
 			foreach (char ch in filename)
 			{
 				bool invalid = sInvalidFileChars.Contains(ch) || sInvalidPathChars.Contains(ch);
