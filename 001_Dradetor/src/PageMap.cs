@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace Dradetor {
@@ -109,7 +110,7 @@ namespace Dradetor {
           var dref = new PageRef(int.Parse(data[0]), float.Parse(data[1]), data[2], int.Parse(data[3]));
           child1.Children.Add(new() {
             Material    = child1.Material,
-            Thickness   = float.Parse(mtls[0]),
+            Thickness   = float.Parse(mtls[0], CultureInfo.InvariantCulture),
             RM          = mtls.Length > 1 ? mtls[1] : null,
             Page        = dref
           });
@@ -129,7 +130,8 @@ namespace Dradetor {
           // The field order here must match the PageRef constructor arguments that GetFor parses:
           // material, thickness, desc, id.
           object[] args = [ child.Page.Material, child.Page.Thickness, child.Page.Desc, child.Page.ID ];
-          object thk = child.RM is null ? child.Thickness : $"{child.Thickness},{child.RM}";
+          var thkText = child.Thickness.ToString(CultureInfo.InvariantCulture);
+          object thk = child.RM is null ? thkText : $"{thkText},{child.RM}";
           lines.Add($" {thk}={args.ToCSV(",", "\"")}");
         }
       }
@@ -137,9 +139,11 @@ namespace Dradetor {
       var stm = PX.OpenWrite("home:" + ufile);
       if (stm is not null) {
         stm.WriteAllLines(lines);
+        var path = stm.GetFilename();
+        stm.Dispose();
         // Keeps the in-memory stamp equal to the written file's time, so the next GetFor returns
         // this instance instead of re-reading.
-        TStamp = PX.GetFileTime(stm.GetFilename()).GetValueOrDefault();
+        TStamp = PX.GetFileTime(path).GetValueOrDefault();
       }
       Config.Save(ufile);
       lock (sMapping) {
