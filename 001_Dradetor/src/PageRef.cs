@@ -52,11 +52,14 @@ public struct PageRef
         
         foreach (var p in stream.ReadAllLines())
         {
-            // Each line is split on whitespace into material id, thickness, a quoted description
-            // and page ID, so a description that contains spaces would shift the fields and break
-            // the parse.
+            // Each line holds material id, thickness, a quoted description and page ID; the
+            // description is taken between its quotes, so it may contain spaces.
             var x = p.Split();
-            pages.Add(new (int.Parse(x[0]), float.Parse(x[1]), x[2].Trim('"'), int.Parse(x[3])));
+            var q0 = p.IndexOf('"');
+            var q1 = p.LastIndexOf('"');
+            var desc = q1 > q0 ? p.Substring(q0 + 1, q1 - q0 - 1) : x[2].Trim('"');
+            var id = q1 > q0 ? p.Substring(q1 + 1).Trim() : x[3];
+            pages.Add(new (int.Parse(x[0]), float.Parse(x[1]), desc, int.Parse(id)));
         }
         PageCache.Set(idMC, rv, pages);
         return pages;
