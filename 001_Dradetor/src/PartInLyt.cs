@@ -129,7 +129,7 @@ namespace Dradetor
                                 .ToList();
                 // Each tooling's estimated time is multiplied by its part's quantity and the
                 // results summed; a tooling that is not a CutTooling adds nothing.
-                var total = toolings.Sum(x => x.Part.Qty * ((CutTooling)x.Item)?.EstimatedTime);
+                var total = toolings.Sum(x => x.Part.Qty * (x.Item as CutTooling)?.EstimatedTime);
                 var lytSize = parts.Sum(x => x.Qty * x.Item.Size2D.X * x.Item.Size2D.Y);
                 var sheetArea = Lyt.Item.Width * Lyt.Item.Height;
                 var wt = parts.Sum(x => x.Qty * x.Item.Weight);
@@ -151,7 +151,7 @@ namespace Dradetor
                     // The layout run time is shared out by each part's share of estimated time.
                     // Example: a part with 2 × 30 s out of a 120 s total on a 600 s run gets 300
                     // s.
-                    part.mEstimatedTime = total == null ? 1f : part.Qty * tooling.EstimatedTime * Lyt.Item.RunTime / total.GetValueOrDefault();
+                    part.mEstimatedTime = total.GetValueOrDefault() == 0f ? 1f : part.Qty * tooling.EstimatedTime * Lyt.Item.RunTime / total.GetValueOrDefault();
                     if (weighed)
                     {
                         // Example: a part of weight 10 × 2 when total weight is 80 gets a quarter
