@@ -135,11 +135,11 @@ namespace Dradetor
       // anything higher would overflow the long.
       if (mac == null || mac.StatusBit > 31)
         return;
-      // Positive statuses are OR-ed in, masked to this machine's two bits. For example, status 2
-      // with StatusBit 3 gives 2 << 6 = 0x80. Zero or negative clears the field.
+      // Positive statuses replace this machine's two bits. For example, status 2 with
+      // StatusBit 3 gives 2 << 6 = 0x80. Zero or negative clears the field.
       long macflag = (long)status;
       if (macflag > 0)
-        part.ToolingStatus |= ((macflag << (mac.StatusBit << 1)) & mac.StatusMask);
+        part.ToolingStatus = (part.ToolingStatus & ~mac.StatusMask) | ((macflag << (mac.StatusBit << 1)) & mac.StatusMask);
       else
         part.ToolingStatus &= ~mac.StatusMask;
     }
