@@ -10,15 +10,18 @@ public static class Queries
 
 	static readonly object _sync = new(); 
 
+	static volatile bool _loaded;
+
 	// Lazily load the gxt, treat errors as fatal.
 	public static string Get(string name)
 	{
 
 		// Loads the file once on first use; a missing file or a duplicate section name throws.
-		if (All == null)
+		if (!_loaded)
 		{
 			lock (_sync)
 			{
+				if (_loaded) return All[name];
 				All = [];
 				using var stream = PX.OpenRead(@"wad:core\queries.txt");
 				using var reader = new StreamReader(stream);
@@ -47,6 +50,7 @@ public static class Queries
 					l = reader.ReadLine();
 				}
 				Add(ref key, ref strings);
+				_loaded = true;
 			}
 		}
 
