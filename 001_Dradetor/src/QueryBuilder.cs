@@ -268,10 +268,10 @@ public partial class QueryBuilder
 		}
 		public void Dispose()
 		{
-			if (Wheres.Count > 0)
-				mQuery.Wheres.Add("(" + string.Join(OP, Wheres) + ")");
 			// Blocks must be disposed innermost first, since Dispose removes the last open block.
 			mQuery.mOps.RemoveLast();
+			if (Wheres.Count > 0)
+				mQuery.AppendWhere("(" + string.Join(OP, Wheres) + ")");
 		}
 	 }
 
@@ -461,7 +461,7 @@ public partial class QueryBuilder
 		}
 		else
 		{
-			if (Wheres.Count > 0)
+			if (!IsSelection && Wheres.Count > 0)
 				sql += " WHERE " + string.Join(" AND ", Wheres);
 			Cmds.Add(new(sql, mParams.ToList()));
 			Wheres.Clear();
