@@ -215,6 +215,8 @@ public class RectPlacer
                   value >>= 1;
                 else if (UpdateShift(x + shift + 1))
                   break;
+                else
+                  value >>= 1;
               }
             }
           }
