@@ -24,7 +24,7 @@ namespace Dradetor
             {
                 if (mDisplayQty >= 0)
                     return mDisplayQty;
-                else return Item.Qty;
+                else return Item?.Qty ?? 0;
             }
             set
             {
