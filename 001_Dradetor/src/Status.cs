@@ -68,9 +68,9 @@ public partial class JobStatus : ItemStatus
 
 	static void Aggregate(JobStatus status, IEnumerable<ItemStatus> items)
 	{
-		// Only public instance fields are summed; every one must be an int or the cast throws, and
+		// Only public int instance fields are summed; other fields such as ID are skipped, and
 		// properties such as Nested are not included.
-		var fields = typeof(ItemStatus).GetFields(BindingFlags.Public | BindingFlags.Instance);
+		var fields = typeof(ItemStatus).GetFields(BindingFlags.Public | BindingFlags.Instance).Where(f => f.FieldType == typeof(int)).ToArray();
 		foreach (var x in items)
 			foreach (var field in fields)
 			{
