@@ -44,7 +44,7 @@ namespace Dradetor
             {
                 try
                 {
-                    mStgs.Last().OpenStorage(substg[iss], null, STGM.SHARE_EXCLUSIVE, IntPtr.Zero, 0, out lpStg);
+                    mStgs.Last().OpenStorage(substg[iss], null, iRead ? STGM.SHARE_EXCLUSIVE : STGM.READWRITE | STGM.SHARE_EXCLUSIVE, IntPtr.Zero, 0, out lpStg);
                     mStgs.Add(lpStg);
                 }
                 catch (Exception ex)
@@ -135,9 +135,9 @@ namespace Dradetor
         {
             get
             {
-                // The size is read once and cached; later writes or SetLength do not update the
-                // cached value.
-                if (mnLength == -1)
+                // In read-only mode the size is read once and cached; a writable stream reads it
+                // each time.
+                if (mnLength == -1 || !miReadOnly)
                 {
                     mpStm.Stat(out var p, STATFLAG.NONAME);
                     mnLength = p.cbSize;
