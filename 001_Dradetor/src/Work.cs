@@ -148,6 +148,7 @@ namespace Dradetor {
     [Column( ECol.Descendant, Link = typeof( Settings ), LinkType = ERelation.OneOne )]
     public Settings Settings
     {
+      get => mSettings;
       set
       {
         if( value == null && mSettings != null )
