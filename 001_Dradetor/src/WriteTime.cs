@@ -27,9 +27,9 @@ namespace Dradetor
 			// assumed still valid without reading the time.
 			if ((tsnow - TSLast).TotalSeconds < 1) { return true; }     // less than a second - not checking
 
-			// With a settings config loaded, a false SyncLocal is taken as no change and the
-			// timestamp comparison is skipped.
-			if (Fennoza.LastInstallationOK && Cfg != null && !Cfg.SyncLocal()) return true;
+			// For the settings URL with a settings config loaded, a false SyncLocal is taken as
+			// no change and the timestamp comparison is skipped.
+			if (Fennoza.LastInstallationOK && Cfg != null && SettingsUrl.EqualsIC(Url) && !Cfg.SyncLocal()) return true;
 
 			if (!Url.IsBlank())
 			{
