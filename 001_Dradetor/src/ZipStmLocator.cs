@@ -19,6 +19,7 @@ namespace Dradetor {
 
     public DateTime? GetTime(string name) {
       if (!name.StartsWith(mPrefix, StringComparison.OrdinalIgnoreCase)) return null;
+      name = name.Substring(mPrefix.Length).Replace('\\', '/').TrimStart('/');
       // mArchive must already be open; exact lookup first, then a case-insensitive search with a
       // one-time warning.
       var entry = mArchive.GetEntry(name);
