@@ -179,6 +179,10 @@ namespace Dradetor
 				{
 					return fn();
 				}
+				catch (PXSecurityException) // do not trap these exceptions...
+				{
+					throw;
+				}
 				catch (Exception e)
 				{
 					if (trial < TRIALS - 1)
