@@ -455,7 +455,7 @@ public class DradetorEnvironment {
     /// </summary>
     public static string GetLocalFile(string file) {
         static string? GetLocation(Assembly? asm) {
-            if (asm == null) {
+            if (asm == null || string.IsNullOrEmpty(asm.Location)) {
                 return null;
             }
 
