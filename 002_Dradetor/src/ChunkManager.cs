@@ -143,9 +143,7 @@ namespace Dradetor
                 {
                     stmSrc.CopyTo(stmtmp);
                     stmtmp.Position = 0;
-                    stmSrc = stmtmp;
-
-                    string tgt = MoveFile(WriteTmp(stmSrc), docid, revision, url);
+                    string tgt = MoveFile(WriteTmp(stmtmp), docid, revision, url);
                     int len = (int)stmtmp.Length;
 
                     if (mCB.UsingSQLBackup)
