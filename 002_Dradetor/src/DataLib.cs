@@ -123,8 +123,8 @@ public static class DataLib
 
 	public static byte[] ToB(this Enum n)
 	{
-		// Convert.ToInt64 throws for a ulong enum value above long.MaxValue.
-		return BitConverter.GetBytes(Convert.ToInt64(n));
+		// A ulong enum value keeps its bits, so values above long.MaxValue are stored as well.
+		return BitConverter.GetBytes(Convert.GetTypeCode(n) == TypeCode.UInt64 ? unchecked((long)Convert.ToUInt64(n)) : Convert.ToInt64(n));
 	}
 
 	public static byte[] ToB(this short s)
@@ -160,9 +160,8 @@ public static class DataLib
 			case TypeCode.Char: return reader.ReadChar();
 			// DateTime is stored as ticks only, so Kind is lost and comes back as Unspecified.
 			case TypeCode.DateTime: return new DateTime(reader.ReadInt64());
-			// DBNull is read back from no bytes, but Write puts one byte, so reads and writes of
-			// DBNull do not line up.
-			case TypeCode.DBNull: return DBNull.Value;
+			// DBNull consumes the one placeholder byte that Write puts.
+			case TypeCode.DBNull: reader.ReadByte(); return DBNull.Value;
 			case TypeCode.Decimal: return reader.ReadDecimal();
 			case TypeCode.Double: return reader.ReadDouble();
 			case TypeCode.Int16: return reader.ReadInt16();
