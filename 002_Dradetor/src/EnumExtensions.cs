@@ -62,12 +62,12 @@ public static partial class EnumExtensions // There are many more, plus System.E
 		// For example Dradetor.UI.X.Y becomes X.Y, and Dradetor.Net.X.Y becomes X.Y.
 		string s = $"{e.GetType().FullName}.{e.ToString()}";
 		if (s.StartsWith("Dradetor.UI.")) {
-			// The number of characters removed here does not match the length of the prefix that
-			// was checked.
-			s = s.Substring(8);
+			// The number of characters removed here matches the length of the prefix that was
+			// checked.
+			s = s.Substring(12);
 		}
 		else if (s.StartsWith("Dradetor.")) {
-			s = s.Substring(5);
+			s = s.Substring(9);
 			if (s.StartsWith("Net.")) {
 				s = s.Substring(4);
 			}
