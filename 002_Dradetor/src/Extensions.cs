@@ -130,7 +130,7 @@ namespace Dradetor
 
 		public static byte[] ReadAllBytes(this Stream stm) {
             if (stm.CanSeek) {
-				byte[] bytes = new byte[stm.Length];
+				byte[] bytes = new byte[stm.Length - stm.Position];
                 stm.Read(bytes, 0, bytes.Length);
 				return bytes;
             }
