@@ -54,7 +54,7 @@ public class INI {
     }
 
     public Dictionary<string, string> GetSection(string section) {
-        nint data = Marshal.AllocCoTaskMem((Int32)BufLen);
+        nint data = Marshal.AllocCoTaskMem((Int32)BufLen * 2);
         try {
             Dictionary<string, string> output = new Dictionary<string, string>();
             uint bytesread = SafeNativeMethods.GetPrivateProfileSection(
