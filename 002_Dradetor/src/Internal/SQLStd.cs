@@ -107,7 +107,7 @@ namespace Dradetor.Internal
             {
                 Console.Write(".");
                 System.Threading.Thread.Sleep(1000);
-                if (IsOK) break;
+                if (IsOK) return true;
             }
             return false;
 
