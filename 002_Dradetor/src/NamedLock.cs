@@ -42,6 +42,16 @@ namespace Dradetor
 				if (lck.IsReadLockHeld || lck.IsWriteLockHeld) {
 					return;
 				}
+				if (lck.WaitingReadCount > 0 || lck.WaitingWriteCount > 0 || lck.WaitingUpgradeCount > 0 || !lck.TryEnterWriteLock ( 0 )) {
+					return;
+				}
+				try {
+					ReaderWriterLockSlim removed;
+					mLocks.TryRemove ( name, out removed );
+				} finally {
+					lck.ExitWriteLock ();
+				}
+				return;
 			}
 			mLocks.TryRemove ( name, out lck );
 		}
