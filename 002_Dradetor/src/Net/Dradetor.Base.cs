@@ -517,7 +517,7 @@ namespace Dradetor.Net {
 						mChannel.WaitForPipeDrain();
 						mChannel.Disconnect();
 					}
-				} catch (IOException e) {
+				} catch (Exception e) when (e is IOException || mChannel != null) {
 					Console.WriteLine(e);
 					mChannel?.Dispose();
 					mChannel = null;
