@@ -165,7 +165,7 @@ internal class PServer : Server
 					if (IsStd)
 					{
 						cmd.CommandText += "; SELECT SCOPE_IDENTITY();";
-						id = (int)(decimal)cmd.ExecuteScalar();
+						id = cmd.ExecuteScalar() is decimal d ? (int) d : 0;
 					} else if( 0 < cmd.ExecuteNonQuery() )
 					{
 						cmd.CommandText = "SELECT @@IDENTITY";
@@ -314,7 +314,7 @@ internal class PServer : Server
 
 			if (!hash.IsBlank())
 			{
-				if (isnew)
+				if (isnew || C.Query<Id>( "SELECT ID FROM ContentHashes WHERE ID={0}", id ).IsNil())
 					C.Exec( "INSERT INTO ContentHashes (ID, Hash) VALUES ({0}, {1})", id, hash );
 				else
 					C.Exec( "UPDATE ContentHashes SET Hash={1} WHERE ID={0}", id, hash );
@@ -326,7 +326,7 @@ internal class PServer : Server
 				// for empty blobs in the same way.
 				if( data.Length != 0 )
 					data = data.Compressed();
-				if( isnew )
+				if( isnew || C.Query<Id>( "SELECT ID FROM Blobs WHERE ID={0}", id ).IsNil() )
 					C.Exec( "INSERT INTO Blobs (ID, Data) VALUES ({0}, {1})", id, data );
 				else
 					C.Exec( "UPDATE Blobs SET Data={1} WHERE ID={0}", id, data );
@@ -373,7 +373,7 @@ internal class PServer : Server
 				// Only version 2 and later blobs are compressed. Version 2 rows for "_.pxt" stored
 				// Bytes 22 less than the length written in the stream, so 22 is added back before
 				// comparing.
-				if( data.Length != 0 && 2 <= ver )
+				if( data != null && data.Length != 0 && 2 <= ver )
 				{
 					if( ver == 2 && url == "_.pxt" )
 						bytes += 22;
