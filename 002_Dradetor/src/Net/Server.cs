@@ -197,11 +197,10 @@ public class Server
                 instanceName = sqlInstanceName.Substring(i + 1);
         } else
         {
-            serverName = "localhost";
-            instanceName = sqlInstanceName;
+            serverName = sqlInstanceName;
         }
 
-        var serviceName = $@"MSSQL${instanceName}";
+        var serviceName = instanceName.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase) ? "MSSQLSERVER" : $@"MSSQL${instanceName}";
         void Warn(string code, object[] args) => OutXlated(EOut.Warning, code, args);
         void Info(string code, object[] args) => OutXlated(EOut.Info, code, args);
         void Err(string msg) => OutXlated(EOut.Error, msg, []);
@@ -369,8 +368,17 @@ public class Server
         }
         finally
         {
-            if (PServer.IsStd) ExecSql("ALTER DATABASE " + db.DBName + " SET MULTI_USER");
-            Start();
+            try
+            {
+                if (PServer.IsStd) ExecSql("ALTER DATABASE " + db.DBName + " SET MULTI_USER");
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                Start();
+            }
         }
 
         bool Restore(string bakfile, int replace = 0, bool silent = false)
