@@ -57,7 +57,7 @@ namespace Dradetor.Net
         Task<System.IO.Stream> LoadAsync(object id, short revision, string url);
 
         [OperationContract(Action = "IMM/IPXserver/LoadBatch", ReplyAction = "IMM/IPXserver/Out/LoadBatch")]
-        System.IO.Stream LoadBatchAsync(System.Collections.Generic.List<ContentRefMsg> docrefs);
+        Task<System.IO.Stream> LoadBatchAsync(System.Collections.Generic.List<ContentRefMsg> docrefs);
 
         [OperationContract(Action = "IMM/IPXserver/GetThumbnail", ReplyAction = "IMM/IPXserver/Out/GetThumbnail")]
         Task<System.Tuple<short, byte[]>> GetThumbnailAsync(object id, short revision);
