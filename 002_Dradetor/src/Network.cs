@@ -66,9 +66,10 @@ namespace Dradetor
 						var str = set.Trim ();
 						if (! String.IsNullOrEmpty (str)) {
 							if (str.EqualsIC ( "MSSQLSERVER" )) {
-								str = Environment.MachineName;
+								Add ( Environment.MachineName );
+							} else {
+								Add ( ".\\" + str );
 							}
-							Add ( ".\\" + str );
 						}
 					}
 				}
