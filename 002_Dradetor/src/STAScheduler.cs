@@ -59,10 +59,19 @@ namespace Dradetor
 				try {
 					if (Stopped) {		break;		}
 					task.RunSynchronously ();
+					task = null;
 					if (Stopped) {		break;		}
 				} catch (Exception e) {
 					e.LogToFile ();
 				}
+			}
+			while (task != null || mTasks.TryTake ( out task )) {
+				try {
+					task.RunSynchronously ();
+				} catch (Exception e) {
+					e.LogToFile ();
+				}
+				task = null;
 			}
 		}
 
