@@ -47,7 +47,8 @@ public static partial class ZipArchiveExtensions
 				// Length is the uncompressed size of the entry. A single Read may return fewer
 				// bytes than that.
 				var data = new byte[stm.Length];
-				stm.Read(data, 0, data.Length);
+				int got = 0, n;
+				while (got < data.Length && (n = stm.Read(data, got, data.Length - got)) > 0) { got += n; }
 				return data;
 			}
 		}
