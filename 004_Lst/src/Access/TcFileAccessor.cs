@@ -26,7 +26,7 @@ namespace Lst.Access {
 		/// </summary>
 		/// <param name="name">name of the wanted table.</param>
 		/// <returns>the accessor of the wanted table.</returns>
-		public TcTableAccessor this[string name] => Tables[name];
+		public TcTableAccessor this[string name] => Tables[name.ToUpper()];
 
 		/// <summary>
 		/// All tables of this accessors.
@@ -40,9 +40,9 @@ namespace Lst.Access {
 		/// <returns>the accessor of the wanted table or null.</returns>
 		public TcTableAccessor TryGetTable(string name) {
 			TcTableAccessor tableAccessor;
-			// Unlike the indexer this returns null for an unknown name, but the lookup is still
-			// case-sensitive against the upper-cased keys.
-			Tables.TryGetValue(name, out tableAccessor);
+			// Unlike the indexer this returns null for an unknown name; the name is upper-cased
+			// to match the keys.
+			Tables.TryGetValue(name.ToUpper(), out tableAccessor);
 			return tableAccessor;
 		}
 
