@@ -29,7 +29,7 @@ namespace Lst.Persistency {
 				stream.Write(lineEnd, 0, lineEnd.Length);
 			}
 			stream.Seek(0, SeekOrigin.Begin);
-			mStreamReader = new StreamReader(stream);
+			mStreamReader = new StreamReader(stream, encoding);
 			mChar = 0;
 			mLineNumber = 1;
 			// Primes the first character; every reader method expects Char to already hold the
