@@ -299,7 +299,7 @@ namespace Locking
 
          // Either removes a key that exists when value is null, or inserts a key that was not
          // there. An existing key was already replaced in the loop.
-         if ((value == null) != (nKeyLine >= 0))
+         if ((value == null) == (nKeyLine >= 0))
          {
             if (value == null)
                mLines.RemoveAt(nKeyLine);
