@@ -339,8 +339,8 @@ namespace Locking
                { //If we open or create the registry file, we save it protected for this machine
                   // Encrypted with the machine key, so any account on the machine can decrypt it,
                   // but copying the file to another machine makes it unreadable.
-                  data = ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine);
-                  fs.Write(data, 0, data.Length);
+                  var protectedData = ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine);
+                  fs.Write(protectedData, 0, protectedData.Length);
                }
                return true;
             }
