@@ -136,11 +136,11 @@ class Mesh
             }
             else if (s.StartsWith("color Color {"))
             {
-                while (!text[n].StartsWith("}")) n++; // skip colors, we don't want them
+                while (!text[n].Trim().StartsWith("}")) n++; // skip colors, we don't want them
             }
             else if (s.StartsWith("colorIndex ["))
             {
-                while (!text[n].StartsWith("]")) n++; // skip colors, we don't want them
+                while (!text[n].Trim().StartsWith("]")) n++; // skip colors, we don't want them
             }
             else
             {
