@@ -629,7 +629,7 @@ namespace XMigrate
                     sw.Write(sIndent + "  ");
                     nSoFar = sIndent.Length;
                 }
-                sw.Write(" {0}=\"{1}\"", attr.Name, attr.Value);
+                sw.Write(" {0}=\"{1}\"", attr.Name, System.Security.SecurityElement.Escape(attr.Value));
             }
             XElement[] elems = elem.Elements().ToArray();
             if (elems.Length > 0)
