@@ -15,6 +15,7 @@ namespace SolroVia {
             string ripX;
             for (int i = CODELIST.Count - 1; i > -1; i--)
             {
+                if (CODELIST[i].Length < 8) continue;
                 if (CODELIST[i].Substring(8).Trim().StartsWith("G18"))
                 {
                     cutTo = CODELIST[i].Split('X').GetValue(1).ToString();
