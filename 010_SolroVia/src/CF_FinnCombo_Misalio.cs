@@ -158,7 +158,7 @@ namespace SolroVia
                 {
                     // From the first closing SUB tag onward, main lines go to the tail list, so
                     // the subprograms are placed between the body and this tail.
-                    if (CODELIST[i].Substring(9).StartsWith("</SUB>")) bHasObjectsLeft = false;
+                    if (CODELIST[i].Length >= 9 && CODELIST[i].Substring(9).StartsWith("</SUB>")) bHasObjectsLeft = false;
                     if (bHasObjectsLeft)
                     {
                         if (!CODELIST[i].Contains("($ChuteInfo$)"))
