@@ -59,7 +59,7 @@ namespace SolroVia
 		            string[] csvValues = validRows[i].Split(',');
 		            if (csvValues.Count() >= 6) {
                         try {
-                            // The condition reads field index 6, so a six-field row throws and is
+                            // Field index 6 is optional; a row the condition cannot build throws and is
                             // logged, not written.
                             sb.AppendLine(GenerateCondition(csvValues));
                         } catch (Exception ex) {
@@ -85,7 +85,7 @@ namespace SolroVia
         {
             // When field 6 is "1", a copy line with the LowerLimit value from field 5 is added;
             // the thickness bounds are strict, so the exact end values do not match.
-            string UpperLimitCopy = (param[6].Trim() == "1" ? "  \">>COPY (TOOLINFO) <LowerLimit value=\\\"" + param[5] + "\\\"/>\"" : "");
+            string UpperLimitCopy = (param.Length > 6 && param[6].Trim() == "1" ? "  \">>COPY (TOOLINFO) <LowerLimit value=\\\"" + param[5] + "\\\"/>\"" : "");
             return "\r\n" +
                 " if MachineName = \"" + param[0] + "\" & ToolName = \"" + param[1] + "\" & Material = \"" + param[2] + "\" & SheetThickness > " + param[3] + " & SheetThickness < " + param[4] + " \r\n" +
                 "  ToolBottomStroke=" + param[5] + " \r\n" +
