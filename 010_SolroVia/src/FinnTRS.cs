@@ -20,17 +20,17 @@ namespace SolroVia
         /// </summary>
         public void FinnTRS_ShearDoorCheck()
         {
-            // The last line is never tested as G194 and is always written at the end.
+            // The last line is never tested as G194 and is written at the end unless it closes a removed pair.
             int codeEnd = CODELIST.Count() - 1;
+            bool lastSkipped = false;
             for(int i=0;i<codeEnd;i++)
             {
-                // Skipping by 2 also drops the line after the G195; the +1 in the loop then writes
-                // the line after that.
-                if(CODELIST[i].Substring(8).Trim().StartsWith("G194") && CODELIST[i+1].Substring(8).Trim().StartsWith("G195")) { i += 2; }
+                // Skipping by 1 here plus the +1 in the loop drops both the G194 and the G195.
+                if(CODELIST[i].Substring(8).Trim().StartsWith("G194") && CODELIST[i+1].Substring(8).Trim().StartsWith("G195")) { i += 1; lastSkipped = (i == codeEnd); continue; }
                 CODE_OUT_LIST.Add(CODELIST[i]);
             }
             // Add the last line of the program.
-            CODE_OUT_LIST.Add(CODELIST[codeEnd]);
+            if (!lastSkipped) CODE_OUT_LIST.Add(CODELIST[codeEnd]);
             System.IO.File.WriteAllLines(CFOUT, CODE_OUT_LIST.ToArray());
         }
 
