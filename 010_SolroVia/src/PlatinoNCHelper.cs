@@ -40,7 +40,7 @@ namespace SolroVia
 
             // The line must end in CRLF for the match; the three fields after the first bar set
             // joint gap, monitor distance and size-analysis flag.
-            var mcPat = @"\(&CLSettings[0-9.\|]+CLSettings&\)\r\n";
+            var mcPat = @"\(&CLSettings[0-9.\| ]+CLSettings&\)\r\n";
             var markFnd = Regex.Match(CLEANCODE, mcPat);
 
             if(markFnd.Success)
@@ -83,7 +83,7 @@ namespace SolroVia
 
             //Part Specific Sub Program in Main Program
             //(&PartSub |1000|TF_2VS_258x260.PRT|1000|PartSub&)
-            var partFnd = @".*PartSub\|.*\n";
+            var partFnd = @".*PartSub *\|.*\n";
             MatchCollection mcMat = Regex.Matches(CLEANCODE, partFnd);
 
             foreach (Match mat in mcMat)
@@ -126,7 +126,7 @@ namespace SolroVia
             //If no CommonLine Sub same is returned
             if(CommonLine_Subs.Count == 0)
             {
-                var pat = new string[]{@".*PreLoad\|.*\n", @".*&CLSettings\|.*\n", @".*PartSub\|.*\n"};
+                var pat = new string[]{@".*PreLoad\|.*\n", @".*&CLSettings *\|.*\n", @".*PartSub *\|.*\n"};
 
                 var fData = File.ReadAllText(ncPath);
 
@@ -221,7 +221,7 @@ namespace SolroVia
         {
             // A sub runs from its header to the next "M02"; the character class excludes lowercase
             // through IgnoreCase being on.
-            var subSectionPat = @"\(\* Subroutine [0-9]*\)[A-Z0-9"" =.$\(\)-_\r\n ]+" + "M02";
+            var subSectionPat = @"\(\* Subroutine [0-9]*\)[A-Z0-9"" =.$\(\)-_\r\n ]+?" + "M02";
 
             MatchCollection mcMat = Regex.Matches(CLEANCODE, subSectionPat, RegexOptions.IgnoreCase);
 
