@@ -30,17 +30,25 @@ namespace SolroVia
                     // Only the header text gathered before the first part is stored, with key 0;
                     // later blocks are stored when their closing marker line is reached.
                     if (dxVal == 0.00)
+                    {
                         stringData.Add(new Tuple<double, string>(dxVal, s.ToString()));
+                        s = new StringBuilder();
+                    }
 
-                    s = new StringBuilder();
                     dxVal = double.Parse(CODELIST[i + 1].Substring(9).Trim());
                 }
 
                 s.AppendLine(CODELIST[i]);
 
                 if (CODELIST[i].Contains("-Bus Brake"))
-                    stringData.Add(new Tuple<double, string>(dxVal, s.ToString()));                
+                {
+                    stringData.Add(new Tuple<double, string>(dxVal, s.ToString()));
+                    if (dxVal != 0.00)
+                        s = new StringBuilder();
+                }
             }
+
+            var footer = dxVal != 0.00 ? s.ToString() : "";
 
             // Sorting descending places the header (key 0) last, given positive part sizes; it is
             // written first and then skipped in the loop, e.g. keys 0, 12.5, 30 output as header,
@@ -55,6 +63,8 @@ namespace SolroVia
                 if(dat.Item1 != 0.00)
                     s.Append(dat.Item2);
             }
+
+            s.Append(footer);
 
             OutputCode(s);
         }
