@@ -201,9 +201,8 @@ namespace SolroVia
                     if (ArcIntPointCt == 2) repeat = 2;
                     do
                     {
-                        // (0,0) is the "no crossing" value, and any point with X or Y equal to 0
-                        // is treated the same way.
-                        if ((a.X != 0 && a.Y != 0))
+                        // (0,0) is the "no crossing" value.
+                        if ((a.X != 0 || a.Y != 0))
                         {
                             // Counts the crossings per block, keyed by 0-based line index.
                             if (!BreakPointAddress.ContainsKey(Seg.LNo-1))
@@ -247,16 +246,17 @@ namespace SolroVia
                 {
                     int Counter = 1;
                     double KeepX1 = 0, KeepY1 = 0;
-                    // More than three crossings on one block need more inserted blocks than the
-                    // N-number gap allows, so the whole output is renumbered.
-                    if (BreakPointAddress[i] > 3) RecordCode = true;
+                    // More than three crossings (two with laser correction) on one block need more
+                    // inserted blocks than the N-number gap allows, so the whole output is renumbered.
+                    if (BreakPointAddress[i] > (IsLaserCorr ? 2 : 3)) RecordCode = true;
                     foreach (BreakPointData data in MasterSegInfo)
                     {
                         BreakPointData BPD = data;
                         // Inserted blocks take N numbers counting up to the original block's N:
                         // the first crossing starts at N-19 and steps by one, and each later
-                        // crossing starts six later, e.g. N100 gives 81,82,... then 87,...
-                        var NCNUM = 19 - (6 * (Counter - 1));
+                        // crossing starts six later (seven with laser correction), e.g. N100
+                        // gives 81,82,... then 87,...
+                        var NCNUM = 19 - ((IsLaserCorr ? 7 : 6) * (Counter - 1));
                         if (BPD.Seg.LNo - 1 == i)
                         {
 
@@ -519,7 +519,7 @@ namespace SolroVia
                     {
                         if (EAng >= 0)
                         {
-                            if (IAng <= SAng && IAng >= EAng)
+                            if ((SAng >= EAng) ? (IAng <= SAng && IAng >= EAng) : (IAng <= SAng || IAng >= EAng))
                             {
                                 return true;
                             }
@@ -536,7 +536,7 @@ namespace SolroVia
                     {
                         if (EAng <= 0)
                         {
-                            if (IAng <= SAng && IAng >= EAng)
+                            if ((SAng >= EAng) ? (IAng <= SAng && IAng >= EAng) : (IAng <= SAng || IAng >= EAng))
                             {
                                 return true;
                             }
@@ -557,7 +557,7 @@ namespace SolroVia
                     {
                         if (EAng >= 0)
                         {
-                            if (IAng >= SAng && IAng <= EAng)
+                            if ((SAng <= EAng) ? (IAng >= SAng && IAng <= EAng) : (IAng >= SAng || IAng <= EAng))
                             {
                                 return true;
                             }
@@ -574,7 +574,7 @@ namespace SolroVia
                     {
                         if (EAng <= 0)
                         {
-                            if (IAng >= SAng && IAng <= EAng)
+                            if ((SAng <= EAng) ? (IAng >= SAng && IAng <= EAng) : (IAng >= SAng || IAng <= EAng))
                             {
                                 return true;
                             }
@@ -662,13 +662,12 @@ namespace SolroVia
                     {
                         if (alpha_active == true && num_active == true)
                         {
-                            // Only the first value of a repeated letter is kept; on a duplicate
-                            // the letters are not reset, so they run into the next word's name.
+                            // Only the first value of a repeated letter is kept.
                             if (!NCData.Contains(alpha))
                             {
                                 NCData.Add(alpha, num);
-                                alpha = "";
                             }
+                            alpha = "";
                         }
                         alpha += ch;
                         num = "";
