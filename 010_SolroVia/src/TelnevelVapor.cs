@@ -37,6 +37,7 @@ namespace SolroVia
         }
         public void ProcessMainProgram() {
             int L;
+            int LShift = Subs.Count > 0 ? Subs.Keys.Max() : 0;
             // Matches a G52 subprogram call at line start in CLEANCODE, where the nine-character
             // prefix is already stripped.
             string RegExCode = "^N[0-9]+G52[XY0-9LC.-]+";
@@ -49,8 +50,8 @@ namespace SolroVia
                 if (int.TryParse(l.Substring(1),out L))
                 {
                     // Each call is copied with its L number moved past the existing subprograms;
-                    // with 3 matches, L2 becomes L5, so the copies call the vapor versions.
-                    NewG52.Add("00000000 "+Mat.Value.Replace(l, "L" + (L + Matches1.Count)));
+                    // with a highest subprogram L5, L2 becomes L7, so the copies call the vapor versions.
+                    NewG52.Add("00000000 "+Mat.Value.Replace(l, "L" + (L + LShift)));
                 }
             }
             for (int i = 0; i < CODELIST.Count; i++)
@@ -87,7 +88,7 @@ namespace SolroVia
                 L = Subs.ElementAt(i).Key;
                 // Renumbers only the header line so it matches the shifted L used by the copied
                 // calls.
-                tmpL[0] = tmpL[0].Replace("L" + L.ToString(), "L" + (L + Matches1.Count));
+                tmpL[0] = tmpL[0].Replace("L" + L.ToString(), "L" + (L + LShift));
                 // Inserted before the last line, which keeps the final program line at the end.
                 CODELIST.InsertRange(CODELIST.Count - 1, tmpL);
             }
