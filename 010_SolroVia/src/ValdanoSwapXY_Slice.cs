@@ -123,8 +123,11 @@ namespace SolroVia
                     // The move right after laser-off is the first part of the microjoint. Up to
                     // eight lines from the laser-off, counting the laser-off line itself, are
                     // searched for the lead-in that follows.
-                    ZeroUJCode.Add(SelectCODELIST[i + 1]);
-                    for (int j = i; j < i + 8; j++)
+                    if (i + 1 < SelectCODELIST.Count())
+                    {
+                        ZeroUJCode.Add(SelectCODELIST[i + 1]);
+                    }
+                    for (int j = i; j < i + 8 && j < SelectCODELIST.Count(); j++)
                     {
                         if (SelectCODELIST[j].Contains(";LEAD-IN"))
                         {
@@ -150,6 +153,7 @@ namespace SolroVia
             }
             CODE_OUT_LIST.AddRange(SelectCODELIST);
             File.WriteAllLines(CFOUT, CODE_OUT_LIST.ToArray());
+            ActiveLSTCode = CFOUT;
         }
         /// <summary>
         /// True when the X values of all snippet lines add up to zero and so do the Y values, after
