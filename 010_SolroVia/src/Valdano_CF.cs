@@ -27,7 +27,7 @@ namespace SolroVia
             foreach (string code in CODELIST)
             {
                 // The end markers are tested before the section bodies and the begin markers after
-                // them, so neither marker line is handled as content.
+                // them; the unload end marker still runs the merge below.
                 if (code.Substring(8).Trim().StartsWith("ENDE_MACHINE_UNLOAD_DATA"))
                 {
                     SearchSprt_M = false;
@@ -37,7 +37,7 @@ namespace SolroVia
                     SearchPrt_M = false;
                 }
 
-                if (SearchSprt_M)
+                if (SearchSprt_M || code.Substring(8).Trim().StartsWith("ENDE_MACHINE_UNLOAD_DATA"))
                 {
                     //SM6 DA parameter
                     if (code.Substring(8).Trim().StartsWith("DA,'MUNL-") || code.Substring(8).Trim().StartsWith("*"))
@@ -150,7 +150,7 @@ namespace SolroVia
                 {
                     SearchSprt_P = false;
                 }
-                if (SearchSprt_P)
+                if (SearchSprt_P || code.Substring(8).Trim().StartsWith("ENDE_MACHINE_UNLOAD_DATA"))
                 {
                     InduceChange = true;
                     if (code.Substring(8).Trim().StartsWith("ZA,DA,"))
@@ -213,6 +213,7 @@ namespace SolroVia
                                         str_buf[0] = "00000000 *";
                                     }
                                 }
+                                SortingTable.Clear();
                             }
                         }
                         catch (Exception)
@@ -251,7 +252,7 @@ namespace SolroVia
                 {
                     if (i + 1 != SeqTmpC)
                     {
-                        bufCode = bufCode.Replace(SeqNum[i], "'MUNL-" + (i + 1));
+                        bufCode = bufCode.Replace(SeqNum[i], "'MUNL-" + (i + 1) + "'");
                     }
                 }
             }
