@@ -135,8 +135,8 @@ namespace SolroVia
                 SB.AppendLine(string.Format("00000000 SpecialDelta {0} {1}", mergedData.SFDelta[0], mergedData.SFDelta[1]));
 
             }
-            // Inserted only if a Rest line was found past index 0 and a block was built.
-            if ((posLoc > 0) && (SB.Length > 0)) CODELIST.Insert(posLoc, SB.ToString().Trim());
+            // Inserted only if a block was built; without a Rest line it goes at the end of the program.
+            if (SB.Length > 0) CODELIST.Insert(Math.Max(posLoc, 0), SB.ToString().Trim());
 
             // Runs while the list is still reversed; the order of removed lines does not matter.
             CleanUpBendInfoData();
