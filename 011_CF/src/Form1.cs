@@ -306,7 +306,7 @@ namespace CF
                         }
                     }
                     Svl = SkvrRead.ReadLine();
-                } while (!(SkvrRead.EndOfStream));
+                } while (!(Svl == null));
 
                 if ((CF_Arr != null))
                     Array.Sort(CF_Arr, CF_KeySel);
@@ -863,6 +863,7 @@ namespace CF
                                     // name on a later line matches the next sorted entry instead
                                     // of this one.
                                     arrPartSort[i].Name = " ";
+                                    break;
                                 }
                             }
                         }
@@ -877,6 +878,7 @@ namespace CF
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
                 Close();
                 Microsoft.VisualBasic.CompilerServices.ProjectData.ClearProjectError();
             }
@@ -1690,7 +1692,7 @@ namespace CF
                                             else
                                                 U = "Y";
                                             rdytxt = sArr[Ex].Substring(sArr[Ex].IndexOf("Y") + 1, sArr[Ex].IndexOf(U) - sArr[Ex].IndexOf("Y") - 1);
-                                            CrXtra = new decimal(Convert.ToDouble(rdytxt) + Wdt + SzS);
+                                            CrXtra = new decimal(Convert.ToDouble(rdytxt) + Hgt + SzS);
                                             sArr[Ex] = sArr[Ex].Replace("Y" + rdytxt, "Y" + Convert.ToString(CrXtra));
                                         }
                                         else
@@ -1896,7 +1898,7 @@ namespace CF
                 Part[Id] = CfTxt[Id].Remove(8);
                 CfTxt[Id] = CfTxt[Id].Remove(0, 8);
             }
-            System.IO.File.WriteAllLines("C:\\WTF.NC", CfTxt);
+            System.IO.File.WriteAllLines(fp + "\\WTF.NC", CfTxt);
             for (Id = 0; Id < Information.UBound(CfTxt, 1); Id++)
             {
                 if (Strings.InStr(CfTxt[Id], "(CUT #", Microsoft.VisualBasic.Constants.vbBinaryCompare) != 0)
@@ -2400,6 +2402,7 @@ namespace CF
                         In_Line = rrRead.ReadLine();
                     }
                 } while (!(In_Line == null));
+                TmpLn = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)TmpLn, new string[TmCt]);
                 ShearCount = (short)(ShearCount + 1);
                 FicepShearLoc = (double[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)FicepShearLoc, new double[ShearCount + 1]);
                 // The bar length is added as the last shear location, closing the final segment.
@@ -2539,6 +2542,7 @@ namespace CF
             }
             catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -2610,7 +2614,7 @@ namespace CF
                     break;
                 }
                 txtread = eof.ReadLine();
-            } while (!(eof.EndOfStream));
+            } while (!(txtread == null));
 
             if (aqSp != null)
             {
@@ -2779,7 +2783,7 @@ namespace CF
                     // Combinations within a group set distinct bits, so summing powers of 2 is the
                     // same as OR. For example, group 0 with the value 7 (1+2+4) gives bits 0, 1
                     // and 2, which is hex 7.
-                    total = (ulong)Math.Round(total + Math.Pow(2, HexSr));
+                    total = total + (1UL << HexSr);
                     if (Flag == 1)
                     {
                         if (!(tmpStr == null))
