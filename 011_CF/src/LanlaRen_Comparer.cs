@@ -14,8 +14,8 @@ namespace CF
             }
             else
             {
-                // -1 when mp1.Xval is smaller, else 0; no positive result occurs.
-                return -(mp1.Xval < mp2.Xval ? 1 : 0);
+                // -1 when mp1.Xval is smaller, else 1.
+                return -(mp1.Xval < mp2.Xval ? 1 : -1);
             }
         }
     }
