@@ -173,8 +173,8 @@ namespace CF
         {
             string[] NW = null;
             string[] UA = null;
-            // Set before the loop so a row that fails to parse leaves IsPlane true, and the caller
-            // still truncates.
+            // Set before the loop; a row that fails to parse clears it, so the caller does not
+            // truncate.
             IsPlane = true;
             try
             {
@@ -188,7 +188,7 @@ namespace CF
                     if (ANW.Contains("A"))
                     {
                         // IndexOf returns -1 when a letter is missing, so T or R becomes 0 and the
-                        // Substring calls below read the wrong span or throw.
+                        // row is treated as not being on a plane.
                         T = ArcData[k].IndexOf("C", 9) + 1;
                         R = ArcData[k].IndexOf("A", 9) + 1;
                     }
@@ -196,6 +196,11 @@ namespace CF
                     {
                         R = ArcData[k].IndexOf("U", 9) + 1;
                         T = ArcData[k].IndexOf("W", 9) + 1;
+                    }
+                    if (T == 0 || R == 0)
+                    {
+                        IsPlane = false;
+                        break;
                     }
                     NW = (string[])Utils.CopyArray(NW, new string[k + 1]);
                     UA = (string[])Utils.CopyArray(UA, new string[k + 1]);
@@ -222,7 +227,8 @@ namespace CF
                 ProjectData.SetProjectError(ex);
                 Exception Ex = ex;
                 // The message is shown and the exception is swallowed, so the caller carries on
-                // with IsPlane as it stood.
+                // with IsPlane cleared.
+                IsPlane = false;
                 MessageBox.Show(Ex.Message);
 
                 ProjectData.ClearProjectError();
