@@ -16,8 +16,8 @@ namespace CF
             }
             else
             {
-                // Different names give -1 when mp1's name sorts first, else 0.
-                return -(Operators.CompareString(mp1.Name, mp2.Name, false) < 0 ? 1 : 0);
+                // Different names give -1 when mp1's name sorts first, else 1.
+                return Operators.CompareString(mp1.Name, mp2.Name, false) < 0 ? -1 : 1;
             }
         }
     }
