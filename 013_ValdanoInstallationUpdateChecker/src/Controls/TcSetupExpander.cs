@@ -73,13 +73,13 @@ namespace Valdano.Installation.UpdateChecker.Controls
         }
 
         /// <summary>
-        /// A null default for a bool property fails metadata validation when the type is
-        /// initialized, so this registration throws.
+        /// The default is false, since a bool property cannot take a null default under metadata
+        /// validation.
         /// </summary>
         public static readonly DependencyProperty IsErrorVisibleProperty =
             DependencyProperty.Register("IsErrorVisible",
                 typeof(bool), typeof(TcSetupExpander),
-                new UIPropertyMetadata(null));
+                new UIPropertyMetadata(false));
 
         public bool IsErrorVisible
         {
