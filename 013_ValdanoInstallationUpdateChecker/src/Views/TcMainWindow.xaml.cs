@@ -32,7 +32,8 @@ namespace Valdano.Installation.UpdateChecker.Views
         public override void OnApplyTemplate()
         {
             var hwndSource = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
-            hwndSource.AddHook(WindowProc);
+            if (hwndSource != null)
+                hwndSource.AddHook(WindowProc);
         }
 
         /// <summary>
@@ -56,7 +57,7 @@ namespace Valdano.Installation.UpdateChecker.Views
                     var wp = (TsWindowpos) Marshal.PtrToStructure(lParam, typeof (TsWindowpos));
 
                     // A pure move carries no new size, so there is nothing to clamp.
-                    if ((wp.flags & (int) TeSwp.Nomove) != 0)
+                    if ((wp.flags & (int) TeSwp.Nosize) != 0)
                         return IntPtr.Zero;
                     var source = HwndSource.FromHwnd(hwnd);
                     if ((Window) source.RootVisual == null)
