@@ -27,7 +27,7 @@ namespace Dradetor
          // Without errors the first option both discards and checks in; with errors a plain
          // check-in is preselected and a second option is added to force saving despite them.
          AddOption(op, com ? ECheckinOption.CheckinChanges : ECheckinOption.DiscardChanges_CheckinChanges).IsChecked = true;
-         if (com) AddOption(op, ECheckinOption.CheckinChangesWithErrors, true);
+         if (com) AddOption(op, ECheckinOption.CheckinChangesWithErrors);
          AddOption(op, ECheckinOption.DiscardChanges);
          AddOption(op, ECheckinOption.ContinueEditing);
 
