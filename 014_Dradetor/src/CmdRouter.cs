@@ -36,7 +36,7 @@ namespace Dradetor
         public void CmdAction(string tag, Action action)
         {
             // Action-registered tags win over every attribute sink, but only as handlers;
-            // CanExecute treats them as always enabled since no predicate is looked up here.
+            // CanExecute treats them as enabled unless a predicate sink exists, since no predicate is registered here.
             mAnonymous[tag] = new Tuple<object, MethodInfo>(action.Target, action.Method);
         }
         bool CanExecute(RoutedCommand rc)
@@ -106,7 +106,8 @@ namespace Dradetor
         {
             // The walk starts at mFocus, so the innermost element with a matching sink wins over
             // its ancestors.
-            if (mAnonymous.TryGetValue(tag, out mptr))
+            mptr = null;
+            if (ftype == FuncType.Handler && mAnonymous.TryGetValue(tag, out mptr))
                 return true;
             for (DependencyObject obj = mFocus; obj != null; obj = LogicalTreeHelper.GetParent(obj))
                 foreach (var mi in obj.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy))
