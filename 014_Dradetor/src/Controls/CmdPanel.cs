@@ -257,7 +257,7 @@ namespace Dradetor.Controls
                 if (key == mKeys[i])
                 {
                     ECmd cmd = mKeyCmd[i];
-                    if (mCmds != null && mCmds.Contains(cmd))
+                    if (mCmds != null && mCmds.Contains(cmd) && !mDisabled.Contains(cmd))
                     {
                         // The command is posted rather than issued here, so the key handler
                         // returns before the command runs.
