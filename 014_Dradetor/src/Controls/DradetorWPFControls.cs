@@ -25,6 +25,7 @@ namespace Dradetor.Controls
 		private double								mStep;
 		private int									mDecimals;
 		private double								mScale;
+		private bool								mInTextUpdate;
 		private static System.Windows.Media.Imaging.BitmapSource	sBmpUp;
 		private static System.Windows.Media.Imaging.BitmapSource	sBmpDown;
 
@@ -86,7 +87,10 @@ namespace Dradetor.Controls
 			mTBox.GotKeyboardFocus			+= (s, e) => mTBox.SelectAll();
 			mTBox.LostKeyboardFocus			+= (s,e) => UpdateValue();
 			if (instantUpdate) {
-				mTBox.TextChanged				+= (s, e) => UpdateValue();
+				mTBox.TextChanged				+= (s, e) => {
+					mInTextUpdate = true;
+					try { UpdateValue(); } finally { mInTextUpdate = false; }
+				};
 			}
 			DockPanel b = new DockPanel().Add(maskPanel, Dock.Right).Add(mTBox, Dock.Left);
 
@@ -128,7 +132,9 @@ namespace Dradetor.Controls
 				}
 				if (value.IsNaN()) {
 					if (NanOK) {
-						mTBox.Text	= "";
+						if (!mInTextUpdate) {
+							mTBox.Text	= "";
+						}
 						mValue		= double.NaN;
 						if (!InDataToScreen && ValueChanged != null) {
 							ValueChanged(this, EventArgs.Empty);
@@ -137,7 +143,9 @@ namespace Dradetor.Controls
 					return;
 				}
 				mValue = value.Clamp(mMin, mMax);
-				mTBox.Text  = (mValue * mScale).ToS(mDecimals);
+				if (!mInTextUpdate) {
+					mTBox.Text  = (mValue * mScale).ToS(mDecimals);
+				}
 				if (ValueChanged != null && !InDataToScreen) {
 					ValueChanged(this, new EventArgs());
 				}
