@@ -93,7 +93,7 @@ namespace Dradetor.Controls
         {
             var picker = new PXDatePicker(){Date=dt};
             PX.RunDialog(picker);
-            return picker.Date;
+            return picker.Cancelled ? dt : picker.Date;
         }
 
         /// <summary>
