@@ -59,8 +59,8 @@ namespace Dradetor.Controls
 
             mImage=sClosedImg.ToImage();
 
-            // A click anywhere on the control toggles it, content included.
-            MouseDown+=(s,e)=>ToggleOpen();
+            // A click on the header toggles it.
+            headerStack.MouseDown+=(s,e)=>ToggleOpen();
             headerStack.Add(mImage.SetMargin(4,0,4,0)).Add(header);
 
             Header=headerStack;
