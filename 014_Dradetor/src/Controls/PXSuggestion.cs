@@ -126,6 +126,10 @@ namespace Dradetor.Controls
                 if (Target == null)
                     return;
 
+                // When focus has already moved to another control, the close leaves focus there.
+                if (!Target.IsKeyboardFocusWithin && !List.IsKeyboardFocusWithin)
+                    return;
+
                 var result = List.SelectedItem.ToString();
                 Target.Text = result;
                 // Focus is handed back to the TextBox; the flag makes the next GotFocus skip the
@@ -300,10 +304,10 @@ namespace Dradetor.Controls
                 // Cancel selection from list
                 if (e.Key == Key.Escape)
                 {
-                    IsOpen = false;
-                    // The selection is cleared after closing, so the Closed handler has already
-                    // run with the item still selected and copied it into the text.
+                    // The selection is cleared before closing, so the typed text is restored and
+                    // the Closed handler sees no selection.
                     List.SelectedItem = null;
+                    IsOpen = false;
                     e.Handled = true;
                 }
 
