@@ -112,9 +112,9 @@ namespace Dradetor.Controls
                 if (iVirtual) mStates |= ES.Lazy;
                 mParent = parent;
 
-                // A root node starts enabled; a child copies its parent's enabled value at
-                // construction.
-                IsEnabled = parent == null ? true : parent.IsEnabled;
+                // A node starts with its own enabled flag set; its effective state still follows
+                // its ancestors through the getter.
+                IsEnabled = true;
                 // whatever happens, we need a collection of some sort
                 mChildren = new ObservableCollection<ITreeNode>();
                 // optimistic lazy load because we don't know
