@@ -27,6 +27,7 @@ public class PXWizardPanel : UserControl  {
     // Runs after the index has moved; the host callback is notified with true and its result
     // ignored. On the last step the Next button turns into Restart or Close.
     P.StepChanged+=async(from,to) => {
+      try {
       UpdateTips();
       P.RestartAgain=false;
       _ = await mCB(from,to,true);
@@ -51,6 +52,7 @@ public class PXWizardPanel : UserControl  {
           PrevBtn.ToolTip=null;
         }
       }
+      } finally { P.EndBusy(); }
     };
     dp.Add(NextBtn,Dock.Right).Add(PrevBtn,Dock.Right).Add(P,Dock.Left);
     Content=dp;   
@@ -232,16 +234,21 @@ private class StepProgress : Border {
     }
   }
   private void FireStepChanged(EGTag from,EGTag to) {
+    // Holds the hourglass and marks the panel busy for the whole handler; the handler clears it
+    // through EndBusy when it completes, and commands are requeried.
+    mBusy=Hourglass.Here;
     try {
-      // Holds the hourglass and marks the panel busy for the whole handler; it is always cleared
-      // and commands requeried.
-      mBusy=Hourglass.Here;
       StepChanged?.Invoke(from,to);
-    } finally {
-      mBusy.Dispose();
-      mBusy=null;
-      CommandManager.InvalidateRequerySuggested();
+    } catch {
+      EndBusy();
+      throw;
     }
+    if (StepChanged==null) EndBusy();
+  }
+  internal void EndBusy() {
+    mBusy?.Dispose();
+    mBusy=null;
+    CommandManager.InvalidateRequerySuggested();
   }
   /// <summary>
   /// Busy while a StepChanged handler runs, or while an in-step progress bar has started but not
