@@ -299,6 +299,7 @@ namespace Dradetor.Controls {
                PartOrder = String.Empty,
                AssyData = assy
                };
+            lst.Add( info );
 
             var bomParts = DB.Fetch<Part>( DB.QueryCol<Id>("SELECT ItemID FROM BOMItems WHERE ParentID={0}", assy.ID) );
             var boms = DB.Fetch<BOMItem>("ParentID={0}", assy.ID).ToList();
