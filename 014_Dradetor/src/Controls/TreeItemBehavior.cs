@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
+using System.Windows.Media;
 
 namespace Dradetor.Controls
 {
@@ -63,7 +64,7 @@ namespace Dradetor.Controls
         private static void OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             var ctl = sender as Control;
-            if (ctl != null)
+            if (ctl != null && IsNearestCommandHolder(ctl, e.OriginalSource))
             {
                 // The command is read at click time, so replacing it with another non-null command
                 // takes effect without resubscribing.
@@ -74,6 +75,20 @@ namespace Dradetor.Controls
                     command.Execute(null);
                 }
             }
+        }
+
+        /// <summary>
+        /// True when no control between the source and ctl carries a double click command.
+        /// </summary>
+        private static bool IsNearestCommandHolder(Control ctl, object source)
+        {
+            var d = source as DependencyObject;
+            while (d != null && d != ctl)
+            {
+                if (d is Control && d.GetValue(DoubleClickCommandProperty) != null) { return false; }
+                d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d);
+            }
+            return true;
         }
 
         /// <summary>
