@@ -87,7 +87,7 @@ namespace Dradetor
   /// </summary>
   public class StrToVisibilityConverter : UIConverter
   {
-    public static readonly InvertBooleanConverter It = new InvertBooleanConverter();
+    public static readonly StrToVisibilityConverter It = new StrToVisibilityConverter();
 
 
     public override object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
