@@ -531,13 +531,16 @@ namespace Dradetor
 				// steps carry mptAt forward by ref.
 				if (mnStep == 0)
 					mptAt = Geo.ToPt(punch.Pt);
+				else if (pair.Item2 != null)
+					mptAt = pair.Item2.Inverse.Transform(mptAt);
 				var path = new StreamGeometry {FillRule = FillRule.Nonzero};
 				path.Transform = null; 
                 using (var sgc = path.Open())
 				{
 					PTool tool = PTool.Get(mTools[punch.Tool]);
-					SimDwg.Draw(punch, sgc, tool, ref mptAt, mnStep);
-					if (tool.IsFormingTool) StepLyr = ELayer.Special;
+					if (tool != null)
+						SimDwg.Draw(punch, sgc, tool, ref mptAt, mnStep);
+					if (tool?.IsFormingTool == true) StepLyr = ELayer.Special;
 				}
 				if (pair.Item2 != null)
 				{
@@ -708,7 +711,7 @@ namespace Dradetor
 
 				var path = new StreamGeometry { FillRule = FillRule.Nonzero };
 				using (var sgc = path.Open())
-				foreach (var pair in list)
+				foreach (var pair in mContours)
 					SimDwg.Draw(pair.Item1, sgc, pair.Item2);
 				mBounds = path.Bounds;
 				path.Freeze();
