@@ -63,8 +63,8 @@ namespace Dradetor.D2D
                // first; List.Sort is not stable, so the order of entities within one base layer is
                // not guaranteed to survive.
                mEnts.Sort(static (x, y) => { return x.Lyr.BaseLyr.CompareTo(y.Lyr.BaseLyr); });
-               // Cleared only here and never reset elsewhere in this class, so entities added
-               // after the first read of Ents are not re-sorted.
+               // Set here and reset by Add, so entities added after a read of Ents are
+               // re-sorted on the next read.
                mLyrSorted = true;
             }
             return mEnts;
@@ -91,6 +91,7 @@ namespace Dradetor.D2D
             mEnts.Where(ent => ent.WG == g).ForEach(ent => ent.IsSelected = true);
             return;
          }
+         mLyrSorted = false;
          var ms = T == null ? Matrix.Identity : T.Value;
 
          // A geometry seen before reuses its cached D2D path and is wrapped in a transformed
