@@ -76,14 +76,17 @@ namespace Dradetor.D2D
 
       public void Render(Drawing dwg)
       {
-         Drawing = dwg;
-         if (dwg.ImgSrc is null)
+         lock (_sync)
          {
-            // The first render creates the bitmap; later renders refill the existing one.
-            dwg.ImgSrc = base.RenderImage();
+            Drawing = dwg;
+            if (dwg.ImgSrc is null)
+            {
+               // The first render creates the bitmap; later renders refill the existing one.
+               dwg.ImgSrc = base.RenderImage();
+            }
+            else
+               base.Render(dwg.ImgSrc);
          }
-         else
-            base.Render(dwg.ImgSrc);
       }
 
       public async Task RenderAsync(Drawing dwg)
@@ -517,6 +520,7 @@ namespace Dradetor.D2D
             pData += rowDelta;
             pMem += stride;
          }
+         tex.Unmap(0);
       }
 
       /// <summary>
