@@ -171,7 +171,7 @@ public class DBConnectionDlg : PXWindow
 					}
 					mUseLogin.IsChecked = true;
 					mLogin.Text = user;
-					mPassword.Password = pass;
+					mPassword.Password = mPassword2.Password = pass;
 					SaveDBInfo();
 					cdc = Server.CheckDatabaseConnection();
 				}
