@@ -19,7 +19,7 @@ namespace Dradetor
     public override bool IsHighlighted
     {
       get { return mHighlighted > 0; }
-      set { Highlight(this.GetParts()); }
+      set { Highlight(value ? this.GetParts() : null); }
     }
     public string? LytFile { private get; set; } //if no layout
     /// <summary>
