@@ -11,11 +11,11 @@ namespace Dradetor
   {
     public void Highlight(IEnumerable<Guid> items, IChoiceContext ctx)
     {
-      this.mPanel.Highlight(items,ctx);
+      this.mPanel?.Highlight(items,ctx);
     }
     public bool Plug(Document doc, Machine mac)
     {
-      return this.mPanel.Plug(doc, mac);
+      return this.mPanel?.Plug(doc, mac) ?? false;
     }
     public void Plug(ITechItem tech)
     {
