@@ -163,9 +163,9 @@ namespace Dradetor {
 					list.SelectedItem = List.ElementAtOrDefault((ix + List.Count - 1) % List.Count);
 			};
 			btnAdd.Click += delegate {
-				// HasChanged takes the result of AddFiles, so an add that returns false clears the
-				// changed state.
-				BtnSave.IsEnabled = HasChanged = AddFiles();
+				// HasChanged is set when AddFiles returns true; an add that returns false keeps the
+				// earlier changed state.
+				BtnSave.IsEnabled = HasChanged = AddFiles() || HasChanged;
 				list.SelectedItem = List.LastOrDefault();
 			};
 			btnOK.Click += delegate {
