@@ -258,6 +258,8 @@ internal class EditTurretDlg : EditFilesDlg
       protected override void OnMouseWheel( System.Windows.Input.MouseWheelEventArgs e )
       {
          base.OnMouseWheel( e );
+         if( mTools.Count == 0 )
+            return;
          var sgn = e.Delta > 0 ? 1 : -1;
          mn += sgn;
          // Wraps the front index within the tool count, so scrolling before the first tool goes to
