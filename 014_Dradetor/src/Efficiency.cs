@@ -182,6 +182,7 @@ namespace Dradetor
                 // lParam points to the proposed window rectangle in screen pixels. Writing it back
                 // changes where the move lands.
                 RECT r = (RECT)Marshal.PtrToStructure(lp, typeof(RECT));
+                int w = r.Right - r.Left, h = r.Bottom - r.Top;
                 float xDPIScale = PX.DPIScale;
                 // Owner coordinates are device-independent, so they are scaled to pixels before
                 // comparing with RECT.
@@ -192,24 +193,24 @@ namespace Dradetor
                 if (r.Left < l)
                 {
                     r.Left = (int)l;
-                    r.Right = r.Left + (int)mWin.Width;
+                    r.Right = r.Left + w;
                 }
                 if (r.Top < t)
                 {
                     r.Top = (int)t;
-                    r.Bottom = r.Top + (int)mWin.Height;
+                    r.Bottom = r.Top + h;
                 }
                 double l2 = (mOwner.Left + mOwner.ActualWidth) * xDPIScale;
                 double t2 = (mOwner.Top + mOwner.ActualHeight) * xDPIScale;
                 if (r.Right > l2)
                 {
                     r.Right = (int)l2;
-                    r.Left = r.Right - (int)mWin.Width;
+                    r.Left = r.Right - w;
                 }
                 if (r.Bottom > t2)
                 {
                     r.Bottom = (int)t2;
-                    r.Top = r.Bottom - (int)mWin.Height;
+                    r.Top = r.Bottom - h;
                 }
                 Marshal.StructureToPtr(r, lp, true);
             }
