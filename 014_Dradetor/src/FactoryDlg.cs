@@ -378,7 +378,7 @@ namespace Dradetor {
             // Real sheets sort ahead of raw-material-only entries, then by thickness and
             // raw-material name. A sheet and a raw material that share thickness and name
             // therefore collapse into the sheet's node below.
-            var sheets = matlGroup.OrderByDescending(o => o.isSheet).ThenBy(o => o.material.Name).ThenBy(o => o.mtlThickness).ThenBy(x => x.rmName).ToList();
+            var sheets = matlGroup.OrderByDescending(o => o.isSheet).ThenBy(o => o.material?.Name).ThenBy(o => o.mtlThickness).ThenBy(x => x.rmName).ToList();
 
 
             iTreeKnt += sheets.Count;
@@ -680,7 +680,7 @@ namespace Dradetor {
       /// ....................................
       protected override bool KeyWatch(Key key) {
          if (key == Key.Escape && UI.KillInspectors()) return true;
-         if (key == Key.F && UI.CtrlPressed) {
+         if (key == Key.F && UI.CtrlPressed && mSearchBox != null) {
             mSearchBox.TextBox.Focus();
             Keyboard.Focus(mSearchBox.TextBox);
          }
