@@ -31,7 +31,7 @@ namespace Dradetor
         ;Important! Fennoza manages all the data of this directory. 
         DataDir={3}
         ;Database name.
-        DBName={5}
+        DBName={6}
 
         ;<Optional> SQL server path (For SQL express, use: DBServer=.\SQLEXPRESS)
         ;DBServer=(LocalDB)\MSSQLLocalDB
