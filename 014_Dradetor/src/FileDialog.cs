@@ -375,9 +375,8 @@ namespace Dradetor
 
       public static void SetSaveAsFilenameHint( string suggestedFilename, string desiredExtension )
       {
-         // Despite the comment on the file, the extension is appended only when the hint already
-         // contains a dot.
-         if ( suggestedFilename.Contains('.') )
+         // The extension is appended only when the hint contains no dot.
+         if ( !suggestedFilename.Contains('.') )
             suggestedFilename += desiredExtension;
          SaveAsFilenameHint = suggestedFilename;
       }
