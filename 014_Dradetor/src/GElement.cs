@@ -294,7 +294,7 @@ class GToolingButton : GButton
     };
     public bool UserEdited => mVM.UserEdited;
 
-    void Fire() => mIAction?.Invoke((ToolingVM)Args);
+    void Fire() => mIAction?.Invoke(mVM);
 }
 
 
