@@ -505,7 +505,7 @@ namespace Dradetor
             // The sweep is measured from the current point to the end about the center and made
             // positive in the arc's own direction before the large-arc test.
             double dAngle = Vector.AngleBetween(ptAt - cen, v);
-            if (!pte.CCW) dAngle = -dAngle;
+            if (pte.CCW) dAngle = -dAngle;
             dAngle = Geo.NormalizeAngle(dAngle);
             bool iLarge = dAngle > 180;
             ctx.ArcTo(ptEnd, radii, dAngle, iLarge, pte.GetDir(), true, true);
