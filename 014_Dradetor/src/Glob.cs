@@ -78,7 +78,8 @@ public abstract class Glob
 	{
 		// Adds a handler type for an object type without duplicates.
 		if (!sGlobTypes.TryGetValue(objType, out List<Type> types))
-			sGlobTypes[objType] = types = new();
+			sGlobTypes[objType] = types = AllGlobTypes.Where(g => g.GetConstructor([objType]) != null
+				|| g.GetMethod("Make", [objType]) != null).ToList();
 		if (!types.Contains(globType))
 			types.Add(globType);
 	}//Register
@@ -409,7 +410,7 @@ public abstract class Glob
 				case 1:
 					g2 = globs[0];
 					break;
-				case 2:
+				default:
 					g2 = new ConcatGlob(globs);
 					break;
 				}
