@@ -24,10 +24,12 @@ namespace Dradetor
         if (sHost != null)
         {
           sHost.Visibility = Visibility.Hidden;
+          var old_host = sHost;
           // Dropping sHost here means the next glob builds a fresh host and places it at the
           // mouse.
           sHost = null;
           PX.TopWindow.Focus();
+          old_host.Close();
         }
       }
       else
@@ -42,7 +44,7 @@ namespace Dradetor
         } else {
           // A visible host is kept in place unless the mouse has wandered more than 16 pixels
           // outside it, in which case it follows the mouse again.
-          var mp = UI.GetMousePos();
+          var mp = UI.GetMousePos() - new Vector(sHost.Left, sHost.Top);
           if (mp.X < -16 || mp.X > sHost.Width+16 ||
               mp.Y < -16 || mp.Y > sHost.Height+16)
             view_at_mouse = true;          
@@ -145,7 +147,7 @@ namespace Dradetor
       BorderBrush = FBrush.DlgBorder;
       AllowsTransparency = true;
       Focusable = true;
-      PreviewMouseDown += OnPreviewMouseDown;
+      MouseDown += OnPreviewMouseDown;
       LocationChanged += OnLocationChanged;
       PX.After(10, () => Focus());
       PreviewKeyDown += OnPreviewKeyDown;
