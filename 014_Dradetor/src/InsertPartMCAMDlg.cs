@@ -106,6 +106,10 @@ namespace Dradetor
             // ticks return early in WatchMCAMLayoutPane.
             if (lytObj == null)
             {
+                if (mTimer != null)
+                {
+                    mTimer.Stop();
+                }
                 mTimer = null;
                 base.Close();
                 return;
@@ -219,6 +223,10 @@ namespace Dradetor
         protected override void OnDlgUnloaded()
         {
             base.OnDlgUnloaded();
+            if (mTimer != null)
+            {
+                mTimer.Stop();
+            }
             mTimer = null;
             IsOpen = false;
         }
