@@ -328,7 +328,7 @@ namespace Dradetor
                 var vm = mParts.First();
 
                 // Quantities are reset to what remains nestable according to the job item status.
-                mParts.ForEach(x => x.Qty = x.JobItemStatus.NestableQty);
+                mParts.ForEach(x => { if (x.JobItemStatus != null) x.Qty = x.JobItemStatus.NestableQty; });
 
                 var bom = vm as BOMPart;
 
