@@ -263,7 +263,7 @@ namespace Dradetor
          PX.IssueCmd (ECmd.RemoveSearchGuide, sel.GetSearchField(), itemType);
 
          // Mirrors the extra material and thickness guides added for parts without a raw material.
-         if (partVM != null  &&  partVM.Item.RM.IsNull())
+         if (sel == ESelect.PartMaterial  &&  partVM != null  &&  partVM.Item.RM.IsNull())
             {
             PX.IssueCmd (ECmd.RemoveSearchGuide, sPartMaterial, itemType);
             PX.IssueCmd (ECmd.RemoveSearchGuide, sPartThickness, itemType);
