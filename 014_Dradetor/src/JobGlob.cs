@@ -19,7 +19,7 @@ internal class JobGlob(JobVM vm) : DocGlob<JobVM>(vm)
 
     void OpenParts()
     {
-        mVM.Selection = mVM.Lyts.FirstOrDefault();
+        mVM.Selection = mVM.Parts.FirstOrDefault();
         mVM.GoTo(0);
     }
 
