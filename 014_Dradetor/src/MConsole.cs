@@ -29,7 +29,10 @@ namespace Dradetor {
     /// </summary>
     public static void Print (EOut eo, string fmt, params object [] args) {
       if (sIt == null)
-        sIt = new MConsole ();
+        UI.UIExec (() => {
+          if (sIt == null)
+            sIt = new MConsole ();
+        });
       if (eo == EOut.Dev && !BA.DeveloperMC)
         return;
       UI.UIExec (() => {
