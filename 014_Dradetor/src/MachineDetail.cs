@@ -60,6 +60,7 @@ namespace Dradetor
       }
 
       private static readonly Dictionary<Id, ItemStatus> sStatus = [];
+      private static readonly HashSet<string> sLoadedProcesses = [];
 
       public readonly Machine Mac;
       public readonly IEnumerable<Plannable> All;
@@ -203,9 +204,9 @@ namespace Dradetor
 
          const int t = 8 * 60 * 60;
 
-         // The cache is filled once for the whole process of the first machine asked; later calls
-         // never requery, so machines of another process fall through to the default below.
-         if (sStatus.IsBlank())
+         // The cache is filled once per process, the first time a machine of that process is
+         // asked; machines without queued rows fall through to the default below.
+         if (sLoadedProcesses.Add($"{mac.Process}"))
          {
             var q = Queries.Get($"{mac.Process}WorkLoad.RunTime");
             var qr = DB.Query(q, Machine.Available.Where(x => x.Process == mac.Process).Select(x => x.ID));
@@ -308,7 +309,12 @@ namespace Dradetor
          }
 
          if (e.PropertyName == "WorkStatus" && VM != null)
-            mJobQ?.SetStatus(VM.WorkStatus);
+         {
+            if (mJobQ == null)
+               Draw();
+            else
+               mJobQ.SetStatus(VM.WorkStatus);
+         }
 
          if (e.PropertyName == "Runtime" && VM != null)
             UpdateMacQ();
