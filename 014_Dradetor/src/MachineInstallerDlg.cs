@@ -55,7 +55,7 @@ namespace Dradetor {
 				return false;
 			var picked = dlg.mRoot?.All?.Values?.Where(x => x.IsPicked).ToList();
 			var used = Machine.All.OfType<NCMachine>();
-			byte highest = used.Max(x => x.StatusBit);
+			byte highest = used.Select(x => x.StatusBit).DefaultIfEmpty().Max();
 			var list = new List<NCMachine>();
 			foreach (var node in picked) {
 				var mac = used.FirstOrDefault(x => x.MachineID == node.ID);
