@@ -67,7 +67,7 @@ namespace Dradetor
 				mPanel.Children.Add(
 				mKVPair = new Grid());
 				// Key in column 0, gridline in column 1, value in column 2.
-				mKVPair.AddColumn().AddColumn().AddColumn(new GridLength(12));
+				mKVPair.AddColumn().AddColumn(new GridLength(12)).AddColumn();
 			}
 
 			int		iRow = mKVPair.AddRow();
