@@ -168,7 +168,7 @@ public class MaterialEditorDlg : PXWindow
                     // alias already present, or one equal to the target's own name or file name,
                     // is skipped.
                     if ( !maps.TryGetValue(cell1, out node) )                       continue;
-                    if ( node.Aliases.IndexOf(cell0)>=0 )                           continue;
+                    if ( node.Aliases.Split('\n', '\r').Contains(cell0) )           continue;
                     string? item = cell0;
                     if ( item.EqualsIC(node.Material.Name) || item.EqualsIC(node.Material.FName) )
                                                                                     continue;
