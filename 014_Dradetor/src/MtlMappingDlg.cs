@@ -190,9 +190,9 @@ namespace Dradetor
 					progress.IsOpen = true;
 					if(progress.IsCancelled())
 					{
-						// A cancelled import drops the dirty flag, yet any assignments the task
-						// already made stay in memory.
-						IsDirty = false;
+						// A cancelled import waits for the task to end and keeps the dirty flag
+						// it set for any assignments already made.
+						tsk.ContinueWith(t => { }).Wait();
 						return false;
 					}
 				}
@@ -238,7 +238,7 @@ namespace Dradetor
 						// exported. Thickness is written in display units and converted back to
 						// millimetres on import.
 						if(map.Parent.IsNull()) continue;
-						sb.Append($"{byMac.Key},{byMtl.Key},{map.Thickness.ToUnit(PX.Env.Unit)},{map.RM},{map.Page?.Material},{map.Page?.Thickness.ToUnit(PX.Env.Unit)},{map.Page?.Desc}").AppendLine();
+						sb.Append($"\"{byMac.Key}\",\"{byMtl.Key}\",\"{map.Thickness.ToUnit(PX.Env.Unit)}\",\"{map.RM}\",\"{map.Page?.Material}\",\"{map.Page?.Thickness.ToUnit(PX.Env.Unit)}\",\"{map.Page?.Desc}\"").AppendLine();
 					}
 				}
 			}
@@ -262,7 +262,7 @@ namespace Dradetor
 					var mtl = Material.MCAM[byMtl.Key - 1];
 					foreach(var page in byMtl)
 					{
-						sb.Append($"{cut.Name},{mtl},{page.Thickness.ToUnit(PX.Env.Unit)},{page.Desc}").AppendLine();
+						sb.Append($"\"{cut.Name}\",\"{mtl}\",\"{page.Thickness.ToUnit(PX.Env.Unit)}\",\"{page.Desc}\"").AppendLine();
 					}
 				}
 			}
@@ -488,7 +488,7 @@ namespace Dradetor
 
 			if(!exec)
 			{
-				// A raw-material page fits only a heading and a thickness page fits only a child;
+				// A raw-material page fits only a thickness row and any other page only a heading;
 				// mixing kinds is refused.
 				if((src.Kind == PageNode.EKind.RawMaterial) != (map.Thickness > 0)) return false;
 				if(map.Page == mPageTree.SelectedItem) return false;
