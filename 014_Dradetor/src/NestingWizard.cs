@@ -462,9 +462,9 @@ namespace Dradetor
                 var p = mPartsTodo.FirstOrDefault(y => y.JobItemID == x.Item1);
                 if (p is not null)
                 {
-                    // This subtracts the full nested quantity, without the InCutQ adjustment that
+                    // This subtracts the nested quantity with the same InCutQ adjustment that
                     // is applied when results are added.
-                    p.QtyNested -= x.Item2;
+                    p.QtyNested -= x.Item2 - (p.JobItemStatus?.InCutQ ?? 0);
                     p.Refresh();
                 }
             });
