@@ -114,12 +114,12 @@ namespace Dradetor
         if (!vm.Item.RM.IsBlank()) return vm.Item.RM;
         return $"{vm.Item.Material}, {vm.Item.Thickness.ToUnit((int)PX.Env.UIDecimals)}";
       case F.Size:      return vm.Item.Size2D.ToUnitS();
-      case F.Priority:  return vm.JobItem.Priority;
-      case F.Due:       return vm.JobItem.DueDate;
-      case F.Errors:    return vm.JobItem._Errors.All( x => x==EJobReq.None ) ? null :
+      case F.Priority:  return vm.JobItem?.Priority;
+      case F.Due:       return vm.JobItem?.DueDate;
+      case F.Errors:    return (vm.JobItem?._Errors?.All( x => x==EJobReq.None ) ?? true) ? null :
                                vm.JobItem._Errors.Where( x => x != 0).Select( x => XLator.XL(x)).ToCSV(",", "\"") ;
-      case F.Customer:  return !vm.JobItem.Customer.IsBlank() ? vm.JobItem.Customer : vm.Item.Customer;
-      case F.PONumber:  return vm.JobItem.PONumber;
+      case F.Customer:  return !(vm.JobItem?.Customer).IsBlank() ? vm.JobItem.Customer : vm.Item.Customer;
+      case F.PONumber:  return vm.JobItem?.PONumber;
       case F.Status:    if (vm.Job.IsNull()) return null;
         var stat = JobStatus.Get(vm.Job.ID, false, true, vm.JobItemID, vm.JobItem.Qty);
         return new PXWorkQ(PXWorkQ.EFlag.None){Width = 80, Height = 18, HorizontalAlignment = System.Windows.HorizontalAlignment.Center}
@@ -135,7 +135,7 @@ namespace Dradetor
                         }
                         vm.JobItem.SetRotation((int)vm.Rotation);
                         return vm.Rotation;
-      case F.Mark:      return vm.JobItem.Settings.ApplyTextMarking.ToS(ESemantics.Toggle);
+      case F.Mark:      return vm.JobItem?.Settings.ApplyTextMarking.ToS(ESemantics.Toggle);
     }
     return "";
   }
@@ -253,7 +253,7 @@ namespace Dradetor
     // warning depending on whether blank parts may be created.
     if (ShowErrorDesc && col == -1)
     {
-      if (!errors.Contains(EJobReq.NoRMBlank))
+      if (errors == null || !errors.Contains(EJobReq.NoRMBlank))
         return (St.OK, EJobReq.None);
       if (!(PX.Settings.Job?.CreateBlankPart ?? false))
         return (St.Error, EJobReq.NoRMBlank);
