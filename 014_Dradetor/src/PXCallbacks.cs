@@ -472,7 +472,7 @@ namespace Dradetor {
 						if ( lrc ) {
 							// When there are fewer view models than items, the parts are fetched
 							// from the database instead.
-							var parts = args.VMs.Count <= i ? DB.Fetch<Part>( job.Items.Select( x => x.PartID ).Distinct() )
+							var parts = jobvms.Count <= i ? DB.Fetch<Part>( ajob.Items.Select( x => x.PartID ).Distinct() )
 															: jobvms[ i ].Parts.Select( x => x.Item );
 							// A job counts as complete only if it has parts and every part state
 							// is OK.
