@@ -42,7 +42,7 @@ public class PXTable : UserControl
     public bool AllRowsPicked
     {
         get => mAllRows.IsPicked ;
-        set => mAllRows.IsPicked=!mAllRows.IsPicked ;
+        set => mAllRows.IsPicked = value ;
     }
     // private/internal classes
     private class AllRowsState : Notifiable
@@ -430,6 +430,7 @@ public class PXTable : UserControl
              .Select(x => x.Child as StackPanel)
              .Where(x => !x.IsNull())
              .Select(y => y.Children[0] as Controls.PXCheckBox)
+             .Where(x => !x.IsNull())
              .ToList()
              .ForEach(x => x.IsChecked = (check?true:false));
         // will update the rest
@@ -802,7 +803,7 @@ public class PXTable : UserControl
                 // Float stores get a float so the boxed type matches the original field.
                 return PushData(mERow, mECol,
                                 store is float
-                                    ? (float) number
+                                    ? (object)(float) number
                                     : number
                                     );
             }
