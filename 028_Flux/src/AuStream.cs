@@ -47,6 +47,7 @@ public sealed class AuReader : AuStream
 	readonly Dictionary<Type,AuType> mAuTypes = new ();
 	readonly List<object> mObjList = new ();
 	readonly List<AuType> mTypes = new ();
+	readonly HashSet<AuType> mPartial = new ();
 
 	public AuReader( ByteStm stm )
 	{	mStm = stm;
@@ -185,7 +186,8 @@ public sealed class AuReader : AuStream
 
 	void ReadFieldList( AuType au )
 	{	int nFields = mStm.ReadIntV();
-		if( nFields==-1 ) return;
+		if( nFields==-1 ) { mPartial.Add( au ); return; }
+		mPartial.Remove( au );
 		au.Fields.Clear();
 
 		//  We need to know what fields in this AuType are properties, but
@@ -220,7 +222,7 @@ public sealed class AuReader : AuStream
 			{	// Objects might have null pointers to other objects
 				var token = ReadToken();
 				// Nominal type, read all
-				if( token==AuStream.EToken.NominalType ) {}
+				if( token==AuStream.EToken.NominalType ) { if( mPartial.Remove( nominal ) ) ReadFieldList( nominal ); }
 				else
 				if( token==AuStream.EToken.Null ) return null;
 				// Always check for backward reference

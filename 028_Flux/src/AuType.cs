@@ -595,7 +595,7 @@ public class AuType {
                 // The expand flags record whether the underlying and the element type fit in 4
                 // bytes; when they differ the read value is converted to the other width.
                 bExpand = Marshal.SizeOf(type) <= 4;
-                if (mElemType!=null) {
+                if (mElemType!=null && mElemType.Length>0) {
                     type = mElemType[0].Type;
                     fExpand = Marshal.SizeOf(type) <= 4;
                     }

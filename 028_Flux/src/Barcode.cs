@@ -74,7 +74,7 @@ namespace Flux
         }
         if (lastCodeType != codeType && idx > 0)
         {
-          shift = length == 1 && !char.IsLetterOrDigit(str[0]);
+          shift = lastCodeType != EBarType.Code128C && length == 1 && !char.IsLetterOrDigit(str[0]);
           int val =SwitchCode(lastCodeType, codeType, shift);
           vals.Add(val);
           Dump(codeType, mDump, shift, val);
@@ -109,11 +109,11 @@ namespace Flux
             {
               string lastCh = list[idx][(length - 1)..];
               list[idx] =  list[idx].Remove(length - 1);
-              if (idx + 1 < count)
+              if (idx + 1 < count && !list[idx + 1].All(char.IsControl))
                 list[idx + 1] = list[idx + 1].Insert(0, lastCh);
               else
               {
-                list.Add(lastCh);
+                list.Insert(idx + 1, lastCh);
                 count++;
               }
             }

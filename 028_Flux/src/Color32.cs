@@ -142,7 +142,7 @@ namespace Flux
 
 			if (sMap2.TryGetValue(Value, out var s)) return s;
 
-			s = "#" + Value.ToString("X");
+			s = "#" + Value.ToString("X8");
 			if (s.Length == 9 && s.StartsWith("#FF")) s = "#" + s.Substring(3, s.Length-3);
 			return s;
 		}

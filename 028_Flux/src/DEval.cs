@@ -197,7 +197,7 @@ namespace Flux
             }
 
             // keep regular expressions static so they don't have to be recompiled every time.
-            private static string sDecimal = @"(\d+(\.\d+)?)|(\.(\d+)?)";
+            private static string sDecimal = @"((\d+(\.\d+)?)|(\.(\d+)?))";
             private static Regex sNumber = new Regex(@"(\+|-)?" + sDecimal + "([eE](\\+|-)?\\d+)?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
             private static Regex sIdentifier = new Regex(@"[_a-zA-Z][_a-zA-Z0-9]*", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
