@@ -260,15 +260,16 @@ namespace Flux
         int k = 0;
         var src = Data;
         for(int j=0;j<y;++j) {
+          k = j*stride;
           // Rows are written from the bottom up because mono lines are stored bottom to top.
           unsafe {  uint* dst = (uint*)IntPtr.Add(bmp.BackBuffer,
                       (y-j-1)*bmp.BackBufferStride)
                       .ToPointer();
-            // Only whole bytes are read, so trailing columns when the width is not a multiple of 8
-            // stay transparent, and each source row is assumed to be exactly width/8 bytes.
-            for(int i=0;i<x/8;++i) { 
+            // The last byte of a row may be partly used when the width is not a multiple of 8;
+            // each source row starts Stride bytes after the previous one.
+            for(int i=0;i<(x+7)/8;++i) { 
               int b = src[k++];
-              for(int l=7; l>=0; --l) 
+              for(int l=7; l>=0 && i*8+7-l<x; --l) 
                 { if ((b&(1<<l))!=0) *dst = 0xff000000; 
                   dst++; }
             }

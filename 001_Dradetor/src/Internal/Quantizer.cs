@@ -88,9 +88,9 @@ namespace Dradetor.Internal
             {
                 // Mono lines are stored bottom to top, 8 pixels a byte, set bits black.
                 var mono = new Bitmap(fig.Width, fig.Height, PixelFormat.Format32bppArgb);
-                int rowBytes = fig.Width / 8;
+                int rowBytes = fig.Stride;
                 for (int j = 0; j < fig.Height; j++)
-                    for (int i = 0; i < rowBytes * 8; i++)
+                    for (int i = 0; i < fig.Width; i++)
                         if ((fig.Data[j * rowBytes + i / 8] & (0x80 >> (i % 8))) != 0)
                             mono.SetPixel(i, fig.Height - j - 1, Color.Black);
                 return mono;
