@@ -48,7 +48,7 @@ namespace Atom
 			{
 				try
 				{
-					mStgs.Last().OpenStorage(arr[i], null, STGM.SHARE_EXCLUSIVE, IntPtr.Zero, 0, out pstg);
+					mStgs.Last().OpenStorage(arr[i], null, miReadOnly ? STGM.SHARE_EXCLUSIVE : STGM.READWRITE | STGM.SHARE_EXCLUSIVE, IntPtr.Zero, 0, out pstg);
 					mStgs.Add(pstg);
 				}
 				catch ( Exception e )
@@ -141,7 +141,7 @@ namespace Atom
 		{
 			get
 			{
-				if (mnLength == -1)
+				if (mnLength == -1 || !miReadOnly)
 				{
 					System.Runtime.InteropServices.ComTypes.STATSTG ss;
 					mpStm.Stat(out ss, STATFLAG.NONAME);

@@ -55,7 +55,7 @@ public sealed class StorageStream : Stream
                 mStgs.Last().OpenStorage(
                     path[i],
                     null,
-                    STGM.SHARE_EXCLUSIVE,
+                    iRead ? STGM.SHARE_EXCLUSIVE : STGM.READWRITE | STGM.SHARE_EXCLUSIVE,
                     IntPtr.Zero,
                     0,
                     out pStg
@@ -145,7 +145,7 @@ public sealed class StorageStream : Stream
     }
 
     /// <summary>
-    /// The size is fetched once and cached. Later writes or SetLength do not refresh it.
+    /// In read-only mode the size is fetched once and cached; a writable stream fetches it each time.
     /// </summary>
     long mnLength = -1;
 
@@ -153,7 +153,7 @@ public sealed class StorageStream : Stream
     {
         get
         {
-            if (mnLength == -1)
+            if (mnLength == -1 || !miReadOnly)
             {
                 mpStm.Stat(out var st, STATFLAG.NONAME);
                 mnLength = st.cbSize;
