@@ -289,6 +289,7 @@ namespace Flux
     public DateTime? GetTime(string name)
     {
       if (!name.StartsWithIC(mPrefix)) return null;
+      name = mZPrefix + name.Substring(mPrefix.Length).Replace("\\", "/");
       // mArchive is not opened here, so GetTime needs an earlier call to have loaded it.
       var entry = mArchive.GetEntry(name);
       if (entry == null)
