@@ -68,7 +68,7 @@ namespace Flux
         rect *= mXfm; 
         width *= mXfm;
       }
-      Out($"<div class=\"avoid-break\" style=\"{GetRelativePos(rect, true)}");
+      Out($"<div class=\"avoid-break\" style=\"{GetRelativePos(rect, !width.IsZero() && !mStroke.IsNil)}");
       if (!width.IsZero() && !mStroke.IsNil)
         Out($" border-width:{width}pt; border-color:{Encode(mStroke)};");
       if (mFill != Color32.White && !mFill.IsNil)
