@@ -26,10 +26,11 @@ public static class BZipArchiveExtensions
     {
         using (Stream s = zar.Open(name)) {
             if (s != null) {
-                // Uses the entry length from ZipReadStream. A single Read is assumed to fill the
-                // whole buffer.
+                // Uses the entry length from ZipReadStream. A single Read may return fewer bytes,
+                // so reading goes on until the buffer is full.
                 byte[] bytes = new byte[(int)s.Length];
-                s.Read(bytes, 0, bytes.Length);
+                int got = 0, n;
+                while (got < bytes.Length && (n = s.Read(bytes, got, bytes.Length - got)) > 0) { got += n; }
                 return bytes;
             }
         }

@@ -108,7 +108,7 @@ public static class StreamExtensions
 
     public static byte[] ReadAllBytes(this Stream stm)
     {
-        return stm.ReadBytes((int)stm.Length);
+        return stm.ReadBytes((int)(stm.Length - stm.Position));
     }
 
     public static byte[] ReadBytes(this Stream stm, int length)
