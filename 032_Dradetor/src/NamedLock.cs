@@ -19,6 +19,17 @@ namespace Dradetor
 			{
 				if (l.IsReadLockHeld || l.IsWriteLockHeld)
 					return;
+				if (l.WaitingReadCount > 0 || l.WaitingWriteCount > 0 || l.WaitingUpgradeCount > 0 || !l.TryEnterWriteLock(0))
+					return;
+				try
+				{
+					mLocks.TryRemove(name, out var gone);
+				}
+				finally
+				{
+					l.ExitWriteLock();
+				}
+				return;
 			}
 			mLocks.TryRemove(name, out var removed);
 		}

@@ -46,8 +46,8 @@ namespace Dradetor
 					foreach (string sqlnm in s) {
 						string val = sqlnm.Trim();
 						if (val.IsBlank()) continue;
-						if (val.EqualsIC("MSSQLSERVER")) val = Environment.MachineName; // default instance
-						Add(@".\" + val); } } }
+						if (val.EqualsIC("MSSQLSERVER")) Add(Environment.MachineName); // default instance
+						else Add(@".\" + val); } } }
 			catch { }
 			(await SMO.GetLocalDBInstances(CT)).ForEach(Add);
 			var names = await SMO.EnumerateSQLInstances(CT);

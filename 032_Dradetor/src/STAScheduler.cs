@@ -30,11 +30,12 @@ namespace Dradetor
 		// Must Dispose this scheduler once its no longer needed
 		public void Run()
 		{
+			Task tsk = null;
 			while (true)
 			{
 				// Blocks indefinitely
 				// Will throw if mTasks is disposed
-				if (!mTasks.TryTake(out var tsk, Timeout.Infinite))
+				if (!mTasks.TryTake(out tsk, Timeout.Infinite))
 					break;
 				// If a bad thread aborts it, that thread is still done. He's gone.
 				// We need to keep serving for next client
@@ -43,9 +44,16 @@ namespace Dradetor
 					// Check for quit conditions
 					if (Stopped) break;
 					tsk.RunSynchronously();
+					tsk = null;
 					if (Stopped) break; // in case its stopped during processing or inside the task call it
 				}
 				catch (Exception x) { x.LogToFile(); }
+			}
+			while (tsk != null || mTasks.TryTake(out tsk))
+			{
+				try { tsk.RunSynchronously(); }
+				catch (Exception x) { x.LogToFile(); }
+				tsk = null;
 			}
 		}
 		public void Stop()

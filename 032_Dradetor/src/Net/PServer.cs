@@ -751,7 +751,7 @@ namespace Dradetor.Net
                         if (IsStd)
                         {
                             cmd.CommandText += "; SELECT SCOPE_IDENTITY();";
-                            ret = (int)(decimal)cmd.ExecuteScalar();
+                            ret = cmd.ExecuteScalar() is decimal d ? (int)d : 0;
                         }
                         else if (cmd.ExecuteNonQuery() > 0)
                         {
@@ -867,7 +867,7 @@ namespace Dradetor.Net
 
                 if (!hash.IsBlank())
                 {
-                    if (neo)
+                    if (neo || C.Query<Id>("SELECT ID FROM ContentHashes WHERE ID={0}", id).IsNil())
                         C.Exec("INSERT INTO ContentHashes (ID, Hash) VALUES ({0}, {1})", id, hash);
                     else
                         C.Exec("UPDATE ContentHashes SET Hash={1} WHERE ID={0}", id, hash);
@@ -877,7 +877,7 @@ namespace Dradetor.Net
                 {
                     if (data.Length != 0)
                         data = data.Compressed();
-                    if (neo)
+                    if (neo || C.Query<Id>("SELECT ID FROM Blobs WHERE ID={0}", id).IsNil())
                         C.Exec("INSERT INTO Blobs (ID, Data) VALUES ({0}, {1})", id, data);
                     else
                         C.Exec("UPDATE Blobs SET Data={1} WHERE ID={0}", id, data);
@@ -915,7 +915,7 @@ namespace Dradetor.Net
                     int bytes = (int)data[2];
                     byte[] cont = conn.Query<byte[]>("SELECT Data from Blobs WHERE ID={0}", data[0]);
                     var cver = (short)data[1];
-                    if ((cont.Length != 0) && (cver >= 2))
+                    if ((cont != null) && (cont.Length != 0) && (cver >= 2))
                     {
                         if (cver == 2 && url == "_.pxt") bytes += 22; // PXT Footer Appended to the content (old version)
                         cont = Decompressed(cont, bytes);

@@ -34,12 +34,8 @@ namespace Dradetor.Net {
 		/// </summary>
 		[OperationContract(Action = "IMM/IPXserver/Load", ReplyAction = "IMM/IPXserver/Out/Load")]
 		Task<Stream> LoadAsync(object id, short revision, string url);
-		/// <summary>
-		/// Shares the LoadBatch action but returns the Stream directly, so this call blocks rather
-		/// than awaiting.
-		/// </summary>
 		[OperationContract(Action = "IMM/IPXserver/LoadBatch", ReplyAction = "IMM/IPXserver/Out/LoadBatch")]
-		Stream LoadBatchAsync(List<ContentRefMsg> docrefs);
+		Task<Stream> LoadBatchAsync(List<ContentRefMsg> docrefs);
 		[OperationContract(Action = "IMM/IPXserver/GetThumbnail", ReplyAction = "IMM/IPXserver/Out/GetThumbnail")]
 
 		Task<Tuple<short, byte[]>> GetThumbnailAsync(object id, short revision);

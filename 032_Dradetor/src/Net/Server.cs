@@ -236,8 +236,14 @@ namespace Dradetor.Net
 					}
 					finally
 					{
-						if (PServer.IsStd)
-							SqlExec("ALTER DATABASE " + b.db.DBName + " SET MULTI_USER", ref b);
+						try
+						{
+							if (PServer.IsStd)
+								SqlExec("ALTER DATABASE " + b.db.DBName + " SET MULTI_USER", ref b);
+						}
+						catch (Exception)
+						{
+						}
 						Start();
 					}
 				}
@@ -306,21 +312,16 @@ namespace Dradetor.Net
 			string hostName = sqlInstanceName;
 			string instanceName = "MSSQLSERVER";
 
-			// "HOST\INST" gives host HOST and service MSSQL$INST. A name without a backslash is
-			// treated as a local instance name.
+			// "HOST\INST" gives host HOST and service MSSQL$INST. A name without a backslash names
+			// the host of a default instance.
 			if (hostName.Contains(@"\"))
 			{
 				var p = hostName.IndexOf(@"\");
 				hostName = hostName.Substring(0, p);
 				instanceName = sqlInstanceName.Substring(p + 1);
 			}
-			else
-			{
-				hostName = "localhost";
-				instanceName = sqlInstanceName;
-			}
 
-			string serviceName = @"MSSQL$" + instanceName;
+			string serviceName = instanceName.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase) ? "MSSQLSERVER" : @"MSSQL$" + instanceName;
 			try
 			{
 				if (hostName.IsBlank())
