@@ -297,7 +297,7 @@ public sealed class INI
 		/// <returns>Dictionary of all entries in section</returns>
 		public Dictionary<string, string> GetSection(string section)
 		{
-			nint pStr = Marshal.AllocCoTaskMem((int)BufLen);
+			nint pStr = Marshal.AllocCoTaskMem((int)BufLen * 2);
 			try {
 				Dictionary<string, string> oReturn = [];
 				// The section comes back as null-terminated "key=value" strings; nLen counts

@@ -193,7 +193,7 @@ namespace Dradetor.API
             /// </summary>
             public Dictionary<string, string> GetSection(string section)
             {
-                IntPtr num1 = Marshal.AllocCoTaskMem(1048576);
+                IntPtr num1 = Marshal.AllocCoTaskMem(1048576 * 2);
                 try
                 {
                     Dictionary<string, string> section1 = new Dictionary<string, string>();

@@ -164,7 +164,7 @@ namespace Dradetor.API
 				const uint BufLen = 1048576;
 
 				//ask for a buffer that might be big enough
-				IntPtr buffer = Marshal.AllocCoTaskMem((int)BufLen);
+				IntPtr buffer = Marshal.AllocCoTaskMem((int)BufLen * 2);
 
 				try
 				{

@@ -168,7 +168,7 @@ namespace Dradetor.API
 
          public Dictionary<string, string> GetSection( string section )
          {
-            var pAlloc = Marshal.AllocCoTaskMem( ( int )BufLen );
+            var pAlloc = Marshal.AllocCoTaskMem( ( int )BufLen * 2 );
             try
             {
                var dict = new Dictionary<string, string>();

@@ -65,7 +65,7 @@ namespace Dradetor.API
 
             public Dictionary<string, string> GetSection(string section)
             {
-                var buf = Marshal.AllocCoTaskMem((int)BufLen);
+                var buf = Marshal.AllocCoTaskMem((int)BufLen * 2);
                 try
                 {
                     var dict = new Dictionary<string, string>();
