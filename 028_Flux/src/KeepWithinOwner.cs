@@ -44,6 +44,7 @@ namespace Flux
 			if (msg == 0x216) // WM_MOVING
 			{
 				var rc = (RECT)Marshal.PtrToStructure(lp,typeof(RECT));
+				int w = rc.Right-rc.Left, h = rc.Bottom-rc.Top;
 				var dpiScale = BA.DPIScale;
 				// Owner bounds are in device-independent units. They are scaled to pixels to match
 				// the RECT; Left 100 at scale 1.5 becomes 150.
@@ -53,24 +54,24 @@ namespace Flux
 				if (rc.Left < ownerLeft)
 				{
 					rc.Left = (int)(ownerLeft);
-					rc.Right = rc.Left+(int)mWin.Width;
+					rc.Right = rc.Left+w;
 				}
 				if (rc.Top < ownerTop)
 				{
 					rc.Top = (int)(ownerTop);
-					rc.Bottom = rc.Top+(int)mWin.Height;
+					rc.Bottom = rc.Top+h;
 				}
 				// The right and bottom checks run after left and top. A window larger than its
 				// owner therefore ends up aligned to the right and bottom edges.
 				if (rc.Right > ownerRight)
 				{
 					rc.Right = (int)(ownerRight);
-					rc.Left = rc.Right - (int)mWin.Width;
+					rc.Left = rc.Right - w;
 				}
 				if (rc.Bottom > ownerBottom)
 				{
 					rc.Bottom = (int)(ownerBottom);
-					rc.Top = rc.Bottom - (int)mWin.Height;
+					rc.Top = rc.Bottom - h;
 				}
 				// Writing the struct back makes Windows use the adjusted rectangle. Returning zero
 				// with handled left false lets default processing go on.
