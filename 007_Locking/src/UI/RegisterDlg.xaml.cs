@@ -584,9 +584,9 @@ namespace Locking.UI
 
         public static void SetSaveAsFilenameHint(string suggestedFilename, string desiredExtension)
         {
-            // The extension is appended only when the name already contains a dot; "a.b" plus
-            // ".lic" gives "a.b.lic".
-            if (suggestedFilename.Contains('.'))
+            // The extension is appended only when the name contains no dot; "a" plus ".lic"
+            // gives "a.lic".
+            if (!suggestedFilename.Contains('.'))
                 suggestedFilename += desiredExtension;
             SaveAsFilenameHint = suggestedFilename;
         }
