@@ -57,6 +57,30 @@ namespace Dradetor.Tests
 			finally { Directory.Delete(dir, true); }
 		}
 
+		// Interactive nesting: nest jobs saved into a chosen folder stay there once the nesting is disposed.
+		[Fact]
+		public void Nesting_SavedJobsFolderOutlivesTheNesting()
+		{
+			var dir = Path.Combine(Path.GetTempPath(), "camjob-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			var kept = Path.Combine(dir, "earlier.ndf");
+			File.WriteAllText(kept, "[Job]\n");
+			try
+			{
+				using (var nesting = new SavingNesting())
+					Assert.Empty(nesting.SaveNestJobs(dir));
+				Assert.True(File.Exists(kept));
+			}
+			finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+		}
+
+		class SavingNesting : NestActivity
+		{
+			public SavingNesting() : base(null) { }
+			public override bool Do(ENestFlag flags = ENestFlag.None) => true;
+			public override System.Threading.Tasks.Task<bool> DoAsync(ENestFlag flags = ENestFlag.None) => System.Threading.Tasks.Task.FromResult(true);
+		}
+
 		static string Line(double x1, double y1, double x2, double y2)
 			=> $"0\nLINE\n8\n0\n10\n{x1}\n20\n{y1}\n30\n0\n11\n{x2}\n21\n{y2}\n31\n0\n";
 	}

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Dradetor;
 using Xunit;
 
@@ -42,18 +43,23 @@ namespace Dradetor.Tests
 			Assert.Equal("2", props["pxThickness"]);
 		}
 
-		/// <summary>Notifications: a message goes over SMTP to the mail server named in the settings.</summary>
+		/// <summary>Notifications: a message goes over SMTP to the mail server named in the settings, with its inline images whatever their order.</summary>
 		[Fact]
 		public void Email_SendsToTheSmtpServer()
 		{
 			var dir = NewDir();
 			using var smtp = new SmtpStandIn.SmtpServer(0, dir);
 			var set = new NotificationSettings(new Site()) { SMTPServer = "127.0.0.1", PortNumber = smtp.Port };
-			Net.Email.Send("Job 1001 completed", "<p>All parts cut.</p>", new[] { "planner@example.com" }, html: true, set: set);
+			var gif = Convert.ToBase64String(new byte[] { 71, 73, 70 });
+			var png = Convert.ToBase64String(new byte[] { 137, 80, 78 });
+			var body = $"<p>All parts cut.</p><img src=\"data:image/gif;base64,{gif}\" /><img src=\"data:image/png;base64,{png}\" />";
+			Net.Email.Send("Job 1001 completed", body, new[] { "planner@example.com" }, html: true, set: set);
 			var eml = Directory.GetFiles(dir).Single();
 			var text = File.ReadAllText(eml);
 			Assert.Contains("Job 1001 completed", text);
 			Assert.Contains("planner@example.com", text);
+			Assert.Contains("image/gif", text);
+			Assert.Contains("image/png", text);
 		}
 
 		/// <summary>Reports: a QR code has its three finder patterns inside the quiet zone.</summary>
@@ -87,6 +93,49 @@ namespace Dradetor.Tests
 			Assert.Equal(20, pts.Max(p => p.Y) - pts.Min(p => p.Y), 3);
 		}
 
+		/// <summary>Labels: every Code 128 symbol is 11 modules wide, values 66 ("b") and 78 ("n") included.</summary>
+		[Fact]
+		public void Report_Barcode128SymbolsAreElevenModulesWide()
+		{
+			foreach (var text in new[] { "b", "n" })
+			{
+				var pts = Barcode.Encode(text, 20).Data.SelectMany(b => b.Segs.Select(s => s.A)).ToList();
+				// A quiet zone of 10, then 3 * 11 + 13 modules.
+				Assert.Equal(56, pts.Max(p => p.X), 3);
+			}
+		}
+
+		/// <summary>Labels: digits, one symbol, then digits switch to set B and back to set C.</summary>
+		[Fact]
+		public void Report_Barcode128SwitchesBackToSetC()
+		{
+			var pts = Barcode.Encode("1234-5678", 20).Data.SelectMany(b => b.Segs.Select(s => s.A)).ToList();
+			// Start C, 12, 34, Code B, "-", Code C, 56, 78, checksum: 9 * 11 + 13 after the quiet zone.
+			Assert.Equal(122, pts.Max(p => p.X), 3);
+		}
+
+		/// <summary>Expressions: a number in exponent notation is read whole.</summary>
+		[Fact]
+		public void Eval_ReadsExponentNotation()
+		{
+			Assert.Equal(DEval.EStatus.OK, new DEval().Evaluate("2e3+1", out var val));
+			Assert.Equal(2001, val, 6);
+		}
+
+		/// <summary>Routing: a direct edge from start to end is a route, and an earlier search hides no route.</summary>
+		[Fact]
+		public void Graph_FindRoutesIncludesTheDirectEdge()
+		{
+			var g = new Graph();
+			g.AddEdge(1, 2);
+			g.AddEdge(1, 3);
+			g.AddEdge(3, 2);
+			g.AddEdge(3, 5);
+			g.AddEdge(5, 4);
+			Assert.Equal(2, g.FindRoutes(1, 2).Count);
+			Assert.Single(g.FindRoutes(1, 4));
+		}
+
 		/// <summary>Animations: with a fixed palette every pixel of a GIF frame takes the nearest palette colour.</summary>
 		[Fact]
 		public void Gif_FramesUseThePalette()
@@ -111,6 +160,59 @@ namespace Dradetor.Tests
 		{
 			Assert.ThrowsAny<Exception>(() => Lic.Valid);
 			Assert.Equal(Net.ERes.NotConnected, Lic.Status);
+		}
+
+		/// <summary>Queries: an AND block inside an OR block stays inside that OR group.</summary>
+		[Fact]
+		public void Query_NestedBlockJoinsItsEnclosingBlock()
+		{
+			var qb = new QueryBuilder();
+			using (qb.OrBlock())
+			{
+				qb.AppendWhere("A=1");
+				using (qb.AndBlock())
+				{
+					qb.AppendWhere("B=2");
+					qb.AppendWhere("C=3");
+				}
+			}
+			Assert.Equal("(A=1 OR (B=2 AND C=3))", qb.CONDITIONS);
+		}
+
+		/// <summary>Localisation: an enum's table key is its type and value name, without the namespace.</summary>
+		[Fact]
+		public void XLKey_IsTypeAndValueName()
+		{
+			Assert.Equal("EPermit.EditSite", EPermit.EditSite.XLKey());
+			Assert.Equal("EWork.Custom", Net.EWork.Custom.XLKey());
+		}
+
+		/// <summary>Binary values: a permission mask and a DBNull in a sequence read back as written.</summary>
+		[Fact]
+		public void DataLib_ValuesReadBackAsWritten()
+		{
+			Assert.Equal(EPermit.ALL, EPermit.ALL.ToB().ToEnum<EPermit>());
+			var ms = new MemoryStream();
+			var w = new BinaryWriter(ms);
+			DataLib.Write(w, TypeCode.DBNull, DBNull.Value);
+			DataLib.Write(w, TypeCode.Int32, 7);
+			ms.Position = 0;
+			var r = new BinaryReader(ms);
+			Assert.Equal(DBNull.Value, DataLib.Read(r, TypeCode.DBNull));
+			Assert.Equal(7, DataLib.Read(r, TypeCode.Int32));
+		}
+
+		/// <summary>Engine scheduler: a task queued before the stop still runs, so its waiting caller gets the result.</summary>
+		[Fact]
+		public void Scheduler_RunsTasksQueuedBeforeTheStop()
+		{
+			using var s = new STAScheduler();
+			var t = new Task<int>(() => 42);
+			s.Stop();
+			s.Exec((Task)t);
+			s.Run();
+			Assert.True(t.Wait(1000));
+			Assert.Equal(42, t.Result);
 		}
 
 		class Site : ISheafSite

@@ -21,5 +21,19 @@ namespace Locking.Tests
 			Assert.Equal(ELockError.LicenseLeaseExpired, DataLib.Cast(read["LastSerialState"], ELockError.OK));
 			Assert.Equal(123456, DataLib.Cast(read["LeaseExpiryKey"], 0));
 		}
+
+		[Fact]
+		public void IniSetAddsAMissingKeyAndNullRemovesIt()
+		{
+			var ini = new IniFile(new[] { "[Options]", "Port=8080" }, "Options");
+
+			ini.Set("Host", "server1");
+			Assert.Equal("server1", ini.GetS("Host"));
+			Assert.Equal("8080", ini.GetS("Port"));
+
+			ini.Set("Port", null);
+			ini.Set("Missing", null);
+			Assert.Equal("[Options]\r\nHost=server1\r\n", System.Text.Encoding.UTF8.GetString(ini.ToRawData()));
+		}
 	}
 }

@@ -46,6 +46,26 @@ namespace SolroViaTests
 		}
 
 		[Fact]
+		public void BusBar_KeepsLinesAfterTheLastPartAtTheEnd()
+		{
+			string output = RunFinisher(
+				"00000001 %",
+				"00000002 .PRT PART-A",
+				"00000003 12.5",
+				"00000004 G00 X1 Y1",
+				"00000005 (-Bus Brake)",
+				"00000006 .PRT PART-B",
+				"00000007 30",
+				"00000008 G00 X2 Y2",
+				"00000009 (-Bus Brake)",
+				"00000010 M30");
+			string[] lines = output.Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+			Assert.Equal(new[] { "%", ".PRT PART-B", "30", "G00 X2 Y2", "(-Bus Brake)",
+				".PRT PART-A", "12.5", "G00 X1 Y1", "(-Bus Brake)", "M30" },
+				Array.ConvertAll(lines, l => l.Substring(9)));
+		}
+
+		[Fact]
 		public void BusBar_WritesNothingWithoutBusBrakeMarker()
 		{
 			Assert.Null(RunFinisher("00000001 %", "00000002 .PRT PART-A", "00000003 12.5", "00000004 M30"));

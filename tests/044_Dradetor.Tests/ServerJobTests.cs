@@ -130,6 +130,11 @@ namespace Dradetor.Server.Tests
 			((Internal.IVFSCallback)svc).SetContent((Id)5, 1, "_.pdg", data.Length, "h1", data);
 			Assert.Equal(data, ((Internal.IVFSCallback)svc).GetContent((Id)5, 1, "_.pdg"));
 			Assert.Null(((Internal.IVFSCallback)svc).GetContent((Id)5, 2, "_.pdg"));
+			// A document first saved without data or hash keeps both once it is saved again with them.
+			((Internal.IVFSCallback)svc).SetContent((Id)6, 1, "_.pdg", 0, "", null);
+			var (id, _) = ((Internal.IVFSCallback)svc).SetContent((Id)6, 1, "_.pdg", data.Length, "h2", data);
+			Assert.Equal(data, ((Internal.IVFSCallback)svc).GetContent((Id)6, 1, "_.pdg"));
+			Assert.Equal("h2", svc.QueryOne(new QueryData("SELECT Hash FROM ContentHashes WHERE ID=@i", new() { new("i", (int)id) })));
 		}
 
 		[Fact]
