@@ -105,6 +105,7 @@ namespace Dradetor
         // Only M11 scales the border width, which assumes uniform scaling without rotation.
         width=(float)(width*mXfm.M11);
         }
+      var border=!FloatExtensions.IsZero(width) && !mStroke.IsNil;
 
       if(mWritingDetails)
         {
@@ -112,9 +113,9 @@ namespace Dradetor
         Out("<div class=\"avoid-break\" style=\"{0}",GetAbsolutePos(rectD));
         }
       else
-        Out("<div class=\"avoid-break\" style=\"{0}",GetRelativePos(rect,withBorder:!FloatExtensions.IsZero(width) && !mStroke.IsNil));
+        Out("<div class=\"avoid-break\" style=\"{0}",GetRelativePos(rect,withBorder:border));
 
-      if(!FloatExtensions.IsZero(width) && !mStroke.IsNil)
+      if(border)
         Out(" border-width:{0}pt; border-color:{1};",width,Encode(mStroke));
 
 

@@ -53,16 +53,15 @@ namespace Dradetor
 			int? prog = DB.Ints[name];
 			if( prog == null ) DB.Ints[name] = prog = 1;
 			int delta = Math.Max( 1, part.BendTech.NCCount );
-			int? id = prog; if( !id.Value.Between( (int) rng.Min, (int) rng.Max ) ) id = (int) rng.Min;
 			for( int i = 0; i < 1000; i++ )
 			{
+				int? id = prog ?? (int) rng.Min; if( !id.Value.Between( (int) rng.Min, (int) rng.Max ) ) id = (int) rng.Min;
 				if( DB.Ints.SetFrom( name, prog, id + delta ) )
 				{
 					tooling.ProgNo = part.Info.ProgNo = delta = id.Value;
 					return;
 				}
 				prog = DB.Ints[name];
-				id = prog ?? (int) rng.Min; if( !id.Value.Between( (int) rng.Min, (int) rng.Max ) ) id = (int) rng.Min;
 			}
 		}
 

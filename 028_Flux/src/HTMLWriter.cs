@@ -68,8 +68,9 @@ namespace Flux
         rect *= mXfm; 
         width *= mXfm;
       }
-      Out($"<div class=\"avoid-break\" style=\"{GetRelativePos(rect, !width.IsZero() && !mStroke.IsNil)}");
-      if (!width.IsZero() && !mStroke.IsNil)
+      var border = !width.IsZero() && !mStroke.IsNil;
+      Out($"<div class=\"avoid-break\" style=\"{GetRelativePos(rect, border)}");
+      if (border)
         Out($" border-width:{width}pt; border-color:{Encode(mStroke)};");
       if (mFill != Color32.White && !mFill.IsNil)
         Out($" background:{Encode(mFill)};");

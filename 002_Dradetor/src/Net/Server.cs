@@ -375,10 +375,7 @@ public class Server
             catch (Exception)
             {
             }
-            finally
-            {
-                Start();
-            }
+            Start();
         }
 
         bool Restore(string bakfile, int replace = 0, bool silent = false)
