@@ -324,8 +324,8 @@ namespace Flux{
 			mData = null;
 			mMaps = null;
 			_spPixMaps?.Clear();
-			_pixMapIters.Clear();
-			mRotatedBound.Clear();
+			lock (_locker) _pixMapIters.Clear();
+			lock (mRotatedBound) mRotatedBound.Clear();
 			_bbOffsets?.Clear();
 		}
 
@@ -414,7 +414,7 @@ namespace Flux{
 				return rv;
 			}
 		}
-		internal void FlushPixMapIters() => _pixMapIters.Clear();
+		internal void FlushPixMapIters() { lock (_locker) _pixMapIters.Clear(); }
 
 		internal Bound2 GetRotatedBound(double angle){
 			// This key is in hundredths of a degree, unlike the radian keys used by the pixel map
