@@ -54,24 +54,13 @@ namespace Dradetor
 		/// </summary>
 		public void Run ()
 		{
-			Task task;
-			while (mTasks.TryTake ( out task, -1 )) {
-				try {
-					if (Stopped) {		break;		}
-					task.RunSynchronously ();
-					task = null;
-					if (Stopped) {		break;		}
-				} catch (Exception e) {
-					e.LogToFile ();
-				}
-			}
-			while (task != null || mTasks.TryTake ( out task )) {
+			// Waits for tasks until stopped; the tasks still queued then run without waiting for more.
+			while (mTasks.TryTake ( out var task, Stopped ? 0 : -1 )) {
 				try {
 					task.RunSynchronously ();
 				} catch (Exception e) {
 					e.LogToFile ();
 				}
-				task = null;
 			}
 		}
 

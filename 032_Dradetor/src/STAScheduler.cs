@@ -30,30 +30,19 @@ namespace Dradetor
 		// Must Dispose this scheduler once its no longer needed
 		public void Run()
 		{
-			Task tsk = null;
 			while (true)
 			{
-				// Blocks indefinitely
+				// Blocks until stopped; the tasks still queued then run without waiting for more
 				// Will throw if mTasks is disposed
-				if (!mTasks.TryTake(out tsk, Timeout.Infinite))
+				if (!mTasks.TryTake(out var tsk, Stopped ? 0 : Timeout.Infinite))
 					break;
 				// If a bad thread aborts it, that thread is still done. He's gone.
 				// We need to keep serving for next client
 				try
 				{
-					// Check for quit conditions
-					if (Stopped) break;
 					tsk.RunSynchronously();
-					tsk = null;
-					if (Stopped) break; // in case its stopped during processing or inside the task call it
 				}
 				catch (Exception x) { x.LogToFile(); }
-			}
-			while (tsk != null || mTasks.TryTake(out tsk))
-			{
-				try { tsk.RunSynchronously(); }
-				catch (Exception x) { x.LogToFile(); }
-				tsk = null;
 			}
 		}
 		public void Stop()
