@@ -45,11 +45,8 @@ public static partial class ZipArchiveExtensions
 		using (var stm = zar.Open(name)) {
 			if (stm != null) {
 				// Length is the uncompressed size of the entry. A single Read may return fewer
-				// bytes than that.
-				var data = new byte[stm.Length];
-				int got = 0, n;
-				while (got < data.Length && (n = stm.Read(data, got, data.Length - got)) > 0) { got += n; }
-				return data;
+				// bytes than that, so ReadBytes reads until the array is full.
+				return stm.ReadBytes((int)stm.Length);
 			}
 		}
 		return null;

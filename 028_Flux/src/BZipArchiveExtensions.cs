@@ -27,11 +27,8 @@ public static class BZipArchiveExtensions
         using (Stream s = zar.Open(name)) {
             if (s != null) {
                 // Uses the entry length from ZipReadStream. A single Read may return fewer bytes,
-                // so reading goes on until the buffer is full.
-                byte[] bytes = new byte[(int)s.Length];
-                int got = 0, n;
-                while (got < bytes.Length && (n = s.Read(bytes, got, bytes.Length - got)) > 0) { got += n; }
-                return bytes;
+                // so ReadBytes reads until the buffer is full.
+                return s.ReadBytes((int)s.Length);
             }
         }
         return null;
