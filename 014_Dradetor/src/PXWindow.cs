@@ -433,6 +433,7 @@ namespace Dradetor
 			{
 				KeyNotify.StopListening(KeyWatch);
 				KeyDown -= OnKeyDown;
+				base.OnClosed(e);
 
 				// Gives focus back to the top window after closing, so keyboard input keeps
 				// working there.
