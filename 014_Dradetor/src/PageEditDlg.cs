@@ -160,10 +160,10 @@ class PageEditDlg : PXWindow
 		var lst = db.CopyTo(dlg.mPage.PageRef, (mac.ID, mtl, thk, desc), cmd == EGTag.EditPage);
 		if (!lst.IsBlank())
 		{
-			// An edit that keeps the material only relabels the node in place; otherwise the new
-			// pages are added under the target machine and an edited node is removed from its old
-			// place.
-			if(cmd == EGTag.EditPage && thk > 0 && lst.First().Material == node.MaterialID)
+			// An edit that keeps the machine and material only relabels the node in place; otherwise
+			// the new pages are added under the target machine and an edited node is removed from
+			// its old place.
+			if(cmd == EGTag.EditPage && thk > 0 && mac.ID == node.Machine.ID && lst.First().Material == node.MaterialID)
 				node.Update(lst.FirstOrDefault());
 			else
 			{
