@@ -57,9 +57,9 @@ class PageNode : Node
 		else
 		{
 			AllNodes.ForEach(x => x.IsVisible = false);
-			// Only leaf nodes are matched against the text; a parent becomes visible through
-			// IsVisible when one of its children is shown.
-			AllNodes.Where(x => x.Children.IsBlank()).ForEach(x => x.IsVisible = x.Label.ContainsIC(t));
+			// Only page nodes are matched against the text; a material node becomes visible
+			// through IsVisible when one of its pages is shown.
+			AllNodes.Where(x => x.Kind == EKind.RawMaterial).ForEach(x => x.IsVisible = x.Label.ContainsIC(t));
 		}
 		Children.ForEach(x => ((PageNode)x).Changed(nameof(Label)));
 		if(Children.Any(x => ((PageNode)x).IsVisible))
