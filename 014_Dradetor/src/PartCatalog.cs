@@ -447,10 +447,10 @@ namespace Dradetor
 					jitem.JobID = job.ID;
 					jitem.Qty = p.Qty;
 					// An existing order item keeps its PO number; a blank one gets the next
-					// sequence without advancing the counter.
+					// sequence and advances the counter.
 					if (jitem.PONumber.IsBlank())
 					{
-						jitem.PONumber = PX.NewPONumber(jobnum, count + 1);
+						jitem.PONumber = PX.NewPONumber(jobnum, ++count);
 					}
 
 					PartVM tmp = new(p.PrtData)
