@@ -61,10 +61,9 @@ namespace Dradetor {
 			}
 
 			try {
-				// The handler is detached for the whole draw so property changes raised while
-				// building the tile do not re-enter Draw; the finally block always reattaches it,
+				// The handler stays attached during the draw, so property changes raised while
+				// building the tile only mark it dirty; the finally block keeps a single attachment,
 				// even when DrawTile throws.
-				mVM.PropertyChanged -= OnItemUpdated;
 				mDoc = mP = mVM.Item;
 				await DrawTile();
         // The first DrawTile clears mViewDirty, so this second pass runs only when an update
@@ -73,6 +72,7 @@ namespace Dradetor {
       }
 			finally {
 				mDrawing = false;
+				mVM.PropertyChanged -= OnItemUpdated;
 				mVM.PropertyChanged += OnItemUpdated;
 			}
 		}
@@ -100,6 +100,8 @@ namespace Dradetor {
 			// Both flags are cleared before any await below, so an update that arrives during the
 			// build sets them again and causes the repeat pass in Draw.
 			mJobItemStatusDirty = mViewDirty = false;
+			foreach (var unsub in mToolingUnsubs) unsub();
+			mToolingUnsubs.Clear();
 			Children.Clear();
 
 			double x = 140;
@@ -380,7 +382,7 @@ namespace Dradetor {
 				border.Tag = TGrp;
 				if (TGrp.Toolings.Any(x => x.UserEdited)) border.Background = FBrush.ManuallyFixedBrush;
 
-				TGrp.PropertyChanged += (x, y) => {
+				System.ComponentModel.PropertyChangedEventHandler onGrpChanged = (x, y) => {
 					var T = (ToolingGrpVM)x;
 					img.Source = T.Tech.GetBitmap(T.Status);
 					border.BorderBrush = T.IsSelected ? FBrush.SelectionBrush : Brushes.Transparent;
@@ -395,6 +397,8 @@ namespace Dradetor {
 						}
 					}
 				};
+				TGrp.PropertyChanged += onGrpChanged;
+				mToolingUnsubs.Add(() => TGrp.PropertyChanged -= onGrpChanged);
 
 				border.MouseLeftButtonUp += (x, y) => {
 					if (!(x is Border b && b.Tag is ToolingGrpVM T)) return;
@@ -411,11 +415,13 @@ namespace Dradetor {
 				border.Tag = T;
 				if (T.UserEdited) border.Background = FBrush.ManuallyFixedBrush;
 
-				T.PropertyChanged += (x, y) => {
+				System.ComponentModel.PropertyChangedEventHandler onTChanged = (x, y) => {
 					var T = (ToolingVM)x;
 					img.Source = mac.Tech.GetBitmap(T.Status);
 					border.BorderBrush = T.IsSelected ? FBrush.SelectionBrush : Brushes.Transparent;
 				};
+				T.PropertyChanged += onTChanged;
+				mToolingUnsubs.Add(() => T.PropertyChanged -= onTChanged);
 
 				border.MouseLeftButtonUp += (x, y) => {
 					if (!(x is Border b && b.Tag is ToolingVM T)) return;
@@ -454,6 +460,7 @@ namespace Dradetor {
 		private FrameworkElement mUnloadedThumbnail;
 		private bool mJobItemStatusDirty = false;
 		PXWorkQ mWorkQ;
+		private readonly List<Action> mToolingUnsubs = new();
 
 		private void Thumb_Unloaded(object sender, RoutedEventArgs e) {
 			var fe = (FrameworkElement)sender;
