@@ -289,7 +289,7 @@ namespace Dradetor {
 
             int date = PXDatePicker.Pick(j.DueDate);
             // A negative result means the picker was cancelled.
-            if (date < 0 || date == j.DueDate) {
+            if (date < 0) {
                 return;
             }
 
