@@ -28,7 +28,7 @@ internal class SendLayoutDlg : PXWindow {
 
 		var lbl = new Label { Content = "" };
 		ldata.LayoutUpdated += (lytid,heatValid) => {
-			if (!mLayoutIDs.Contains(lytid))
+			if (heatValid && !mLayoutIDs.Contains(lytid))
 				mLayoutIDs.Add(lytid);
 			// The warning is cleared after five seconds; mClosed stops the delayed call from
 			// touching the label once the window is gone.
