@@ -165,7 +165,7 @@ public class SheafPanel : Border
    {
       var columns = new List<(PropertyInfo, SH, bool)>();
       PropertyInfo curGroup = null;
-      ISheafEditFilter filter = sheaf.Site as ISheafEditFilter;
+      ISheafEditFilter filter = mFilter;
 
       // Gather up all the items to add.
       foreach (var pi in sheaf.GetType().GetProperties())
