@@ -74,27 +74,32 @@ namespace Dradetor
 		}
 
 		/// <summary>
-		/// Does nothing for a stack that was never pushed. Otherwise the most recently pushed stack
-		/// is removed, and its root is popped from the new current stack followed by the five
+		/// Does nothing for a stack that was never pushed. Otherwise the given stack is removed
+		/// together with the stacks pushed after it, which lie nested inside it, the most recent
+		/// first; each root is popped from the new current stack followed by the five
 		/// placeholders.
 		/// </summary>
 		public static void PopStack(BladePanel stack)
 		{
-			if (!sViewStacks.Contains(stack))
+			int	idx = sViewStacks.IndexOf(stack);
+			if (idx < 0)
 				return;
 
-			BladePanel last = sViewStacks.RemoveLast();
-
-			FrameworkElement	vsroot = GetVSRoot(last);
-			
-			if (vsroot != null)
+			while (sViewStacks.Count > idx)
 			{
-				if (VS != null)
+				BladePanel last = sViewStacks.RemoveLast();
+
+				FrameworkElement	vsroot = GetVSRoot(last);
+			
+				if (vsroot != null)
 				{
-					VS.Pop(vsroot);
-					for (int i = 0; i < maxCacheBlades; i++)
-						VS.Pop();
-					SetVSRoot(last, null);
+					if (VS != null)
+					{
+						VS.Pop(vsroot);
+						for (int i = 0; i < maxCacheBlades; i++)
+							VS.Pop();
+						SetVSRoot(last, null);
+					}
 				}
 			}
 		}
@@ -1681,6 +1686,11 @@ namespace Dradetor
 							nonEmpty = sim.Next(frameSkip);
 							RenderOneFrame();
 						}
+					}
+					else if (skipToEnd)
+					{
+						sim.Next(int.MaxValue);
+						RenderOneFrame();
 					}
 
 					return Results();
