@@ -424,11 +424,10 @@ namespace Dradetor
                 if (nExit == 0)
                 {
                     // The first output line holds the version, which may be followed by other text
-                    // after a space; "311.2 x" yields major 311 and minor 2 only when the split
-                    // gives exactly two parts.
+                    // after a space; "311.2 x" yields major 311 and minor 2.
                     var vArr = o[0].Split([".", " "], StringSplitOptions.RemoveEmptyEntries);
                     int.TryParse(vArr[0], out mServerMajor);
-                    int.TryParse(vArr.Length == 2 ? vArr[1] : "0", out mServerMinor);
+                    int.TryParse(vArr.Length >= 2 ? vArr[1] : "0", out mServerMinor);
                     buildFileSizeBytes = 0L;
                     
                     var version = o[0];
@@ -501,7 +500,7 @@ namespace Dradetor
             {
                 try
                 {
-                    var args = $"download fennoza {(Lic.Demo ? "--latestRecommended" : "")} --outputPath {mDownloadPath}";
+                    var args = $"download fennoza {(Lic.Demo ? "--latestRecommended" : "")} --outputPath \"{mDownloadPath}\"";
                     var output = RunHiddenOrbiterApp(mOrbiterExePath, args, out var nExit, mProcessInfoFilePath, content, mOrbiterDir);
                     mDownloadInProgress = false;
                     // One last tick records the final progress; its body only runs while
@@ -585,7 +584,8 @@ namespace Dradetor
                         {
                             try
                             {
-                                if (mProcess != null || !mProcess.HasExited)
+                                if (mProcess != null && !mProcess.HasExited
+                                    && string.Equals(mProcess.MainModule?.FileName, mIni.GetS("ProcessPath"), StringComparison.OrdinalIgnoreCase))
                                 {
                                     mProcess.Kill();
                                     Thread.Sleep(100);
