@@ -30,7 +30,8 @@ namespace Dradetor
 			}
 			// The original background and tooltip are kept so they can be put back once the
 			// control is edited.
-			mData = new CtlData { BG = brBackground, Tooltip = ctl.ToolTip };
+			if(brBackground != FBrush.ErrorCell)
+				mData = new CtlData { BG = brBackground, Tooltip = ctl.ToolTip };
 
 			ctl.Background = FBrush.ErrorCell;
 			// Removing before adding keeps repeated flags on one control from stacking handlers.
