@@ -730,9 +730,8 @@ public static class WPFExtensions {
     /// loads too.
     /// </summary>
     public static void WatchFactoryData(this FrameworkElement elem, Action<EFactoryData, object, object> handler) {
-        if (!elem.IsLoaded)
-            elem.Loaded += (a, b) => PX.FactoryDataChanged += handler;
-        else
+        elem.Loaded += (a, b) => PX.FactoryDataChanged += handler;
+        if (elem.IsLoaded)
             PX.FactoryDataChanged += handler;
         elem.Unloaded += (a, b) => PX.FactoryDataChanged -= handler;
     }
@@ -747,7 +746,7 @@ public static class WPFExtensions {
     /// first match in visual order, and to nothing if there is none.
     /// </summary>
     public static void FocusOnFirstError(this DependencyObject elem) {
-        elem.FindVisualChildren<Control>(x => x.Background == FBrush.ErrorCell).FirstOrDefault()?.Focus();
+        elem.FindVisualChildren<Control>(x => x.Background == FBrush.ErrorCell, recurse: true).FirstOrDefault()?.Focus();
     }
 
     public static bool HasErrors(this DependencyObject obj) {
