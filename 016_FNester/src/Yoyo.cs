@@ -49,7 +49,8 @@ namespace FNester {
 				int n= (new BinaryReader(stm)).ReadInt32();
 				byte[] buf= new byte[n];
 				DeflateStream dstm= new DeflateStream(stm, CompressionMode.Decompress);
-				dstm.Read(buf, 0, n);
+				int r= 0, k;
+				while (r<n && (k= dstm.Read(buf, r, n-r))>0) r+= k;
 
 				Assembly assy= Assembly.Load(buf);
 				stm.Dispose();
@@ -196,7 +197,8 @@ namespace FNester {
 					int nBytes= (new BinaryReader(stm)).ReadInt32();
 					byte[] ab= new byte[nBytes];
 					DeflateStream dstm= new DeflateStream(stm, CompressionMode.Decompress);
-					dstm.Read(ab, 0, nBytes);
+					int r= 0, k;
+					while (r<nBytes && (k= dstm.Read(ab, r, nBytes-r))>0) r+= k;
 					return new MemoryStream(ab);
 				}
 			}
