@@ -620,6 +620,7 @@ namespace EvmeTec
                     // The copy is saved into this method's own temp folder, which is deleted after
                     // the upload in the finally block.
                     model.SaveAsSilent(part.FileName, true);
+                    PartThickness = part.PartThickness;
                     SavePPI(part);
 
                     Dradetor.API.Repo.AddParts(new[] { part.FileName });
@@ -750,6 +751,8 @@ namespace EvmeTec
 
             if (matlWithThickness != null)
             {
+                if (matlList[0] != "")
+                    matlList.Insert(0, "");
                 return (matlList, matlWithThicknessList.IndexOf(matlWithThickness));
             }
 
@@ -1246,7 +1249,7 @@ namespace EvmeTec
                 {
                     var prtDoc = aSmp.ModelDoc;
 
-                    var activeConfiguration = prtDoc.IGetActiveConfiguration().Name;
+                    var activeConfiguration = aSmp.ActiveConfiguration;
 
                     var smp = new SheetMetalPart(prtDoc)
                     {
