@@ -171,7 +171,9 @@ namespace EvmeTec
                         var configInfo = PartListView.SelectedValue as ConfigInfo;
                         if (configInfo == null)
                             return;
+                        var material = configInfo.Material;
                         DoConfigUpdation2(configInfo.Configuration, part, configInfo);
+                        configInfo.Material = material;
                     }
                 };
                 // Clicks from the header check box bubble up to the ListView as Button.ClickEvent,
@@ -300,7 +302,7 @@ namespace EvmeTec
                     dt.Columns.Add(col, typeof(string)).ReadOnly = true;
                 }
                 //=================
-                foreach (var prt in sheetMetalParts.Where(prt => prt.IsSheetMetalPart))
+                foreach (var prt in sheetMetalParts.Where(prt => prt.IsSheetMetalPart && prt.FileName != null))
                 {
                     // Every sheet-metal instance of a file appears in this loop, so the key is
                     // removed after its row is written; later instances of the same file find no
@@ -425,7 +427,7 @@ namespace EvmeTec
                 {
                     dt.Columns.Add(col, typeof(string)).ReadOnly = true;
                 }
-                foreach (var prt in sheetMetalParts.DistinctBy(x => x.FileName).Where(prt => prt.IsSheetMetalPart))
+                foreach (var prt in sheetMetalParts.DistinctBy(x => x.FileName).Where(prt => prt.IsSheetMetalPart && prt.FileName != null))
                 {
                     // The entry is removed once its row is added, so a file that appears again
                     // after DistinctBy still yields only one row.
@@ -464,10 +466,9 @@ namespace EvmeTec
                         var selectedRow = ((DataRowView)(s as DataGrid).SelectedItem).Row;
                         if (selectedRow == null)
                             return;
-                        // The part is found by the first file name that contains the row's part
-                        // name, so a name that is part of another file's name can match the wrong
-                        // part.
-                        SheetMetalPart prt = sheetMetalParts.DistinctBy(x => x.FileName).Where(x => x.FileName.Contains($"{selectedRow[0]}")).FirstOrDefault();
+                        // The part is found by the file whose name without extension equals the
+                        // row's part name.
+                        SheetMetalPart prt = sheetMetalParts.DistinctBy(x => x.FileName).Where(x => Path.GetFileNameWithoutExtension(x.FileName) == $"{selectedRow[0]}").FirstOrDefault();
                         prt.ModelDoc.SelectByName(0, Path.GetFileName(prt.FileName));
                         var component = (System.Collections.IEnumerable)assemblyDoc.GetComponents(false);
                         Component2 componentToSelect = null;
@@ -477,9 +478,9 @@ namespace EvmeTec
                             ((Component2)cmp).DeSelect();
                         foreach(Component2 cmp in component)
                         {
-                            // The first component whose Name2 contains the part's file name is
-                            // selected.
-                            if(cmp.Name2.Contains(Path.GetFileNameWithoutExtension(prt.FileName)))
+                            // The first component whose file path equals the part's document
+                            // is selected; the part's file name points at its saved copy.
+                            if(string.Equals(cmp.GetPathName(), prt.ModelDoc.GetPathName(), StringComparison.OrdinalIgnoreCase))
                             {
                                 componentToSelect = cmp;
                                 break;
@@ -519,7 +520,7 @@ namespace EvmeTec
                     new Action(() =>
                     {
                         int i = 0;
-                        foreach (var sheetmetal in SheetMetals.DistinctBy(x => x.FileName))
+                        foreach (var sheetmetal in SheetMetals.DistinctBy(x => x.FileName).Where(prt => prt.IsSheetMetalPart && prt.FileName != null))
                         {
                             // Selecting each row in turn runs the selection handler, which
                             // highlights that part in the model while it is checked.
