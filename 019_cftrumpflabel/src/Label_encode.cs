@@ -244,9 +244,9 @@ namespace cftrumpflabel {
                         // The decoded text is written as quoted Base64 of its UTF-8 bytes.
                         temp[6] = String.Format("'{0}'", Convert.ToBase64String(Encoding.UTF8.GetBytes(convString)));
                         if (int.Parse(temp[9]) == 3) {
-                            // The subtraction binds to the product. For example, 2.5 with 4 pieces
-                            // gives 2.5*4-1 = 9.
-                            temp[7] = String.Format("{0}", float.Parse(temp[7]) * strConv.Count() - 1);
+                            // The width scales by the character count. For example, 2.5 with 4 pieces
+                            // gives 2.5*(4-1) = 7.5.
+                            temp[7] = String.Format("{0}", float.Parse(temp[7]) * (strConv.Count() - 1));
                         }
                         CODELIST[i] = String.Join(",", temp.ToArray());
                     }

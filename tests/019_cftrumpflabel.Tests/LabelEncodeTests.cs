@@ -49,7 +49,7 @@ namespace cftrumpflabel.Tests
                 "00000000 ;ラベル",
                 "00000000 * '2',2,b,5,d",
                 "00000000 N10TC_LABEL(1)",
-                "00000000 DA,5,0,1,x,y,'SGk=',6.5,z,3",
+                "00000000 DA,5,0,1,x,y,'SGk=',5,z,3",
                 "00000000 TEXTCONT",
                 "00000000 ;COUNT 1" }, File.ReadAllLines(Path.Combine(dir, "cf_out.tmp"), ShiftJis));
         }
