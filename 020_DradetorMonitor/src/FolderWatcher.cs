@@ -85,6 +85,7 @@ namespace Dradetor.Monitor
                 }
 
                 FX.Init( PX.MainWin );
+                bool imported = false;
                 Act.Try( () =>
                 {
                     if( isjob )
@@ -108,6 +109,8 @@ namespace Dradetor.Monitor
 
                             if( res.OK )
                             {
+                                imported = true;
+
                                 // Each part's CADPath is resolved relative to the folder of the
                                 // sheet.
                                 string dir = System.IO.Path.GetDirectoryName( file );
@@ -145,9 +148,7 @@ namespace Dradetor.Monitor
                                     {
                                         MoveBadFiles( set, file, res.Result );
                                         // This leaves only the lambda; the move-or-delete step
-                                        // below still runs on the already-moved path. A failed
-                                        // sheet with no FailedTarget is also moved or deleted
-                                        // there.
+                                        // below is skipped because the import did not succeed.
                                         return;
                                     }
                                 }
@@ -155,12 +156,16 @@ namespace Dradetor.Monitor
                         }
                     }
                     else
+                    {
                         DB.AddParts( new[] { file } );
+                        imported = true;
+                    }
 
                 } );
 
-                // Runs whether or not the import reported success.
-                ImportFile( file );
+                // Runs only when the import reported success.
+                if( imported )
+                    ImportFile( file );
                 mPending.Remove( file );
             }
             catch( Exception x )
@@ -180,7 +185,7 @@ namespace Dradetor.Monitor
             }
 
             // With Move, the file is copied over any same-named file in MoveTarget. A failed copy
-            // is ignored and the source is still deleted. Any other setting just deletes.
+            // leaves the source in place. Any other setting just deletes.
             void ImportFile( string file )
             {
                 if( set.AfterImport == EAfterImport.Move )
@@ -196,6 +201,7 @@ namespace Dradetor.Monitor
                     }
                     catch
                     {
+                        return;
                     }
                 }
 
@@ -223,6 +229,7 @@ namespace Dradetor.Monitor
                 }
                 catch
                 {
+                    return;
                 }
 
                 file.DeletePath();
