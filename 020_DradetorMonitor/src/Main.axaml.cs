@@ -100,10 +100,10 @@ internal partial class MainWindow : Window
                 DB.Logout();
                 DB.Login(credential.Login, credential.Password);
                 // Login is called off the UI thread, so the menus are rebuilt through the
-                // dispatcher; a failed login is swallowed and leaves the menus as they were.
+                // dispatcher; a failed login is passed on to the caller and leaves the menus as they were.
                 It?.Dispatcher.BeginInvoke(It.FillMenus, []);
             }
-            catch { }
+            catch { throw; }
         }
     }
 
