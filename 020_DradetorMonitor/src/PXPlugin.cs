@@ -313,9 +313,8 @@ namespace Dradetor.Monitor {
             if(part==null) {
               part=Flux.API.Part.Wrap(obj);
             }
-            // Checks obj rather than part; when Wrap fails on a non-null object, part stays null
-            // and FoldTech is dereferenced below.
-            if(obj==null) {
+            // An object that cannot be wrapped as a part is skipped.
+            if(part==null) {
               result=0;
               return 0;
             }
@@ -353,9 +352,9 @@ namespace Dradetor.Monitor {
             sActive.Remove(name);
             if(mLytParts.IsBlank()==false) {
               var lpdatas=mLytParts.Where(x => x.LytUrl==name).ToList();
-              // Takes the first inserted part whose copy still exists, from any layout, and
+              // Takes the first inserted part of this layout whose copy still exists, and
               // deletes that layout's temp folder.
-              var first=mLytParts.FirstOrDefault(x => x.PartFile.IsFile());
+              var first=lpdatas.FirstOrDefault(x => x.PartFile.IsFile());
               if(mTmpDir!=null&&first!=null) {
                 mTmpDir.Combine(first.Lyt.Name).DeletePath();
               }
@@ -758,14 +757,14 @@ namespace Dradetor.Monitor {
           }
 
           bool dropOptimization=(bool)args[0];
-          BendOptimize(mPrograms.Values.Where(x => x.IsInQueue),(BendMachine)mMac,!dropOptimization);
+          BendOptimize(mPrograms.Values.Where(x => x.IsInQueue),(BendMachine)mMac,dropOptimization);
           break;
         case "SETCURRENTSETUP":
           if(args.Length<1) {
             break;
           }
 
-          var setup=Solutions.FirstOrDefault(x => x.Title==(string)args[0]).Solutions;
+          var setup=Solutions?.FirstOrDefault(x => x.Title==(string)args[0]).Solutions;
           mCurrentSolution=setup;
           break;
 
@@ -1061,7 +1060,7 @@ namespace Dradetor.Monitor {
               continue;
             }
 
-            if(mcid==mMac.ID) {
+            if(mMac!=null&&mcid==mMac.ID) {
               invalidate=true;
               mValidateSetupData=true;
               // Id 1 asks the host to re-enumerate files; QEvent keeps ids unique, so repeated
@@ -1443,6 +1442,7 @@ namespace Dradetor.Monitor {
               var finished=(int)args.Skip(1).FirstOrDefault();
               var rejected=(int)args.Skip(2).FirstOrDefault();
 
+              program.GetCached(mMac);
               PEngine.SheetsCompleted(((Document)program.Lyt).ID,finished,rejected);
               work=FetchWork(program);
               if(work.Todo==0) {
