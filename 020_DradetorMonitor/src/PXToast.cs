@@ -59,7 +59,7 @@ namespace Dradetor.Monitor
             StringBuilder sb = new StringBuilder();
             sb.Append( "<?xml version=\"1.0\"?>" );
             sb.Append( "<toast><visual><binding template=\"ToastImageAndText02\">" );
-            sb.Append( $"<image id=\"1\" src=\"file:///{imagefile}\" alt=\"{imagefile}\"/>" );
+            sb.Append( $"<image id=\"1\" src=\"file:///{SecurityElement.Escape( imagefile )}\" alt=\"{SecurityElement.Escape( imagefile )}\"/>" );
             // Title and message are escaped so that characters like < and & cannot break the toast
             // XML.
             sb.Append( "<text id=\"1\">" + SecurityElement.Escape( title ) + "</text><text id=\"2\">" + SecurityElement.Escape( message ) + "</text></binding></visual></toast>" );
