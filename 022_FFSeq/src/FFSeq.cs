@@ -94,6 +94,7 @@ namespace FFSeq {
 			}
 			catch(Exception x) {
 				MessageBox.Show(x.ToString());
+				return -1;
 			}
 			return 0;
 		}
@@ -144,7 +145,9 @@ namespace FFSeq {
 					// stream.
 					byte[] data = new byte[reader.ReadInt32()];
 					System.IO.Compression.DeflateStream ds = new System.IO.Compression.DeflateStream(res, System.IO.Compression.CompressionMode.Decompress);
-					ds.Read(data, 0, data.Length);
+					int got = 0, n;
+					while(got < data.Length && (n = ds.Read(data, got, data.Length-got)) > 0)
+						got += n;
 					return new MemoryStream(data);
 				}
 			}
@@ -173,7 +176,9 @@ namespace FFSeq {
 					int size = binres.ReadInt32();
 					byte[] data = new byte[size];
 					System.IO.Compression.DeflateStream ds = new System.IO.Compression.DeflateStream(res_stm, System.IO.Compression.CompressionMode.Decompress);
-					ds.Read(data, 0, data.Length);
+					int got = 0, n;
+					while(got < data.Length && (n = ds.Read(data, got, data.Length-got)) > 0)
+						got += n;
 					return Assembly.Load(data);
 				}
 			}

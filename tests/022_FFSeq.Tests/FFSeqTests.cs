@@ -38,8 +38,8 @@ namespace FFSeq.Tests
 
 			var (code, _, error) = ExeRunner.Run("FFSeq.exe", new[] { "-", dxf, outFile, "20" }, workDir: dir);
 
-			// No licence here: the engine's Permit refuses at FX.Init; Main shows the error and returns 0.
-			Assert.Equal(0, code);
+			// No licence here: the engine's Permit refuses at FX.Init; Main shows the error and fails.
+			Assert.NotEqual(0, code);
 			Assert.Contains("Flux.Permit", error);
 			Assert.False(File.Exists(outFile));
 		}
