@@ -453,6 +453,7 @@ namespace Flux
 				mChannels= mChannels?.ToArray(),
 			};
 			acb.mPoses.Clear();
+			acb.ResetLengths();
 			// Mirroring negates X for every coordinate kind. Park entries ignore X because pos0
 			// uses the park position.
 			acb.mPoses.AddRange(mPoses.Select(a => new LCBPos(-a.X, a.Phase, a.Which, a.Coord)));
