@@ -134,9 +134,9 @@ namespace Flux
 				for (int i=1; i<=t.FKeys.Length; i++)
 				{
 					FKey k = t.FKeys[i-1];
-					// Every foreign key set is written with the same index 1, as a one-key set.
-					w.WriteLine($"fkeys1:\t1\r\nfkeyname1_1:\t{k.Name}");
-					w.WriteLine($"fkeyowner1_1:\t{k.Owner}\r\nfkeyownername1_1:\t{k.NameInOwner}");
+					// Every foreign key set is written with its own index, as a one-key set.
+					w.WriteLine($"fkeys{i}:\t1\r\nfkeyname{i}_1:\t{k.Name}");
+					w.WriteLine($"fkeyowner{i}_1:\t{k.Owner}\r\nfkeyownername{i}_1:\t{k.NameInOwner}");
 				}
 				w.WriteLine($"attributes:\t{t.Fields.Length}");
 				for (int i = 1; i<=t.Fields.Length; i++)
