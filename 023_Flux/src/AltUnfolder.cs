@@ -61,8 +61,9 @@ namespace Flux
       GenerateOutputs();
 
       AdjustContour();
-      // The bound uses only the first contour of each plane, taken here as its outer loop.
-      Bound = new Bound2(Planes.Select(a => a[0]));
+      // The bound uses only the first contour of each plane, taken here as its outer loop. Shim
+      // planes keep their place in Planes with no contours and add nothing.
+      Bound = new Bound2(Planes.Where(a => a.Count > 0).Select(a => a[0]));
 
       if (Recenter)
       {
@@ -83,7 +84,7 @@ namespace Flux
         foreach (var pline in Planes.SelectMany(a => a))
           pline.Xform(xfm);
 
-        Bound = new Bound2(Planes.Select(a => a[0]));
+        Bound = new Bound2(Planes.Where(a => a.Count > 0).Select(a => a[0]));
       }
 
       return EResult.OK;
