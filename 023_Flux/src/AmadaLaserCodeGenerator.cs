@@ -49,7 +49,7 @@ namespace Flux
 
         public override void ChangeCuttingCondition(LaserCondition cc, ELaserOnFlags flags = ELaserOnFlags.Default, Sheaf.ELevel acceleration = Sheaf.ELevel.Normal)
         {
-            base.TurnLaserOn(null, cc, EKerfCorrection.None, flags, Sheaf.ELevel.Normal);
+            base.TurnLaserOn(null, cc, EKerfCorrection.None, flags, acceleration);
         }
 
         public override void Dwell(float time, bool cool)
@@ -333,16 +333,16 @@ namespace Flux
             if (matchingSubProg == null)
             {
                 mSubProgs.Add(mCurCodeBlock);
-                // A fresh block is started after each recording so the next part does not append
-                // to the stored one.
-                mCurCodeBlock = new ProgramBlock(mNextSubProgNo.ToString(), false, 0, mNCPrefs);
+                // Output returns to the main program after each recording so the next part does
+                // not append to the stored one.
+                mCurCodeBlock = mMainProg;
                 mMainProg.Append(mCallSub);
                 mMainProg.AppendLine("W" + mNextSubProgNo.ToString());
                 ++mNextSubProgNo;
             }
             else
             {
-                mCurCodeBlock = new ProgramBlock(mNextSubProgNo.ToString(), false, 0, mNCPrefs);
+                mCurCodeBlock = mMainProg;
                 mMainProg.Append(mCallSub);
                 mMainProg.AppendLine("W" + matchingSubProg.PartTypeIndex.ToString());
             }
