@@ -565,7 +565,7 @@ namespace Flux {
                 // Peek through library 1 for a tool with a matching name and return piece.WZGArt
                 var preds = BToolLibrary.Get( 1 ).Tools.Where( t => t.NameMatch( tool[ "Name" ].ToString() ) );
                 var found = preds.FirstOrDefault();
-                return found?.CatalogSet.Any( p => p.WZGArt == 19 ) == true ? ( short ) 19L : ( short ) 21L ;
+                return found?.CatalogSet?.Any( p => p.WZGArt == 19 ) == true ? ( short ) 19L : ( short ) 21L ;
             }
 
             return new BTool.Piece( (float)tool[ "Length" ].D, type, BTool.EFinish.None );
