@@ -112,6 +112,7 @@ public class BAPlacer
 	double mVolumeOfLifting;
 	readonly DRange mLeftRange, mRightRange;
 	readonly int mExtendTableGap;
+	readonly HashSet<int> mLiftCounted = new();
 
 	public BAPlacer(BendOp op)
 	{
@@ -340,9 +341,9 @@ public class BAPlacer
 					continue;
 				var xfm0 = plane.Xfm * xfm * Matrix3.Translation(new(-mXShift, 0));
 				var flatOutline = plane.Contours[0] * xfm0;
-				// Counts plane volume below Y = 0 in m³, before the band check. It adds up on
-				// every call.
-				if (flatOutline.Bound.YMin < 0) 
+				// Counts plane volume below Y = 0 in m³, before the band check. Each plane is
+				// counted once over all levels.
+				if (flatOutline.Bound.YMin < 0 && mLiftCounted.Add(i)) 
 					mVolumeOfLifting += plane.Thickness * flatOutline.Bound.Width * flatOutline.Bound.Height * 1E-9;
 				if (flatOutline.Bound.YMin > mBAYMax || flatOutline.Bound.YMax < mBAYMin)
 					continue;
@@ -492,7 +493,7 @@ public class BAPlacer
 	/// No hard limits, or one with more than half a width, or more than a full width.
 	/// </summary>
 	bool CanPlaceBA(Span span) => (!span.LowHardLimit && !span.HighHardLimit)
-									   || (span.LowHardLimit || span.HighHardLimit) && span.Length > mBAWidth / 2
+									   || (span.LowHardLimit ^ span.HighHardLimit) && span.Length > mBAWidth / 2
 									   || span.Length > mBAWidth;
 
 	int PlaceSingleBA(double zLevel, Span[] inputSpans, int leftIdx, int rightIdx, Span stroke)
@@ -727,6 +728,7 @@ public class BAPlacer
 		switch (barendCount)
 		{
 			case -1:
+				ParkBoth(1, 2, stroke);
 				ParkOnLeft(0);
 				ParkBoth(1, 2, GetLeftLimitSpan(0));
 				break;
@@ -757,7 +759,7 @@ public class BAPlacer
 				Span.Subtract(spanList, strokeSpan);
 				spans = spanList.ToArray();
 				var barendCount3 = Math.Min(2, GetBACntPossible(spans));
-				if (barendCount3 == 0)
+				if (barendCount3 <= 0)
 				{
 					ParkOnLeftThenRight(0, 2);
 				}
