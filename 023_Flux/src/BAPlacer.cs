@@ -123,6 +123,7 @@ public class BAPlacer
 	double mVolumeOfLifting;
 	readonly DRange mLeftRange, mRightRange;
 	readonly int mExtendTableGap;
+	readonly HashSet<int> mLiftCounted = new();
 
 	public BAPlacer(BendOp op)
 	{
@@ -379,9 +380,9 @@ public class BAPlacer
 				var flatOutline = plane.Contours[0] * xfm0;
 				// Material reaching below Y = 0 adds to the lifted volume. Thickness × bound width
 				// × bound height in mm³ times 1E-9 gives m³. This runs before the Y band check, so
-				// parts outside the band still add weight. It accumulates on every ComputeOutline
-				// call.
-				if (flatOutline.Bound.YMin < 0) 
+				// parts outside the band still add weight. Each plane is counted once over all
+				// levels.
+				if (flatOutline.Bound.YMin < 0 && mLiftCounted.Add(i)) 
 					mVolumeOfLifting += plane.Thickness * flatOutline.Bound.Width * flatOutline.Bound.Height * 1E-9;
 				if (flatOutline.Bound.YMin > mBAYMax || flatOutline.Bound.YMax < mBAYMin)
 					continue;
@@ -830,7 +831,7 @@ public class BAPlacer
 				Span.Subtract(spanList, strokeSpan);
 				spans = spanList.ToArray();
 				var barendCount3 = Math.Min(2, GetBACntPossible(spans));
-				if (barendCount3 == 0)
+				if (barendCount3 <= 0)
 				{
 					ParkOnLeftThenRight(0, 2);
 				}
