@@ -136,16 +136,16 @@ class BCFanucTech : BCellTech
                     proto.Name    = proto.Name + "_" + Tech.BMachine.Id;
                     proto.RootXfm = Matrix3.Translation(0, settings.RobotPosY, settings.RobotPosZ + 100);
                     _protoMech.Add(Tech.BMachine.Id, proto);
-                    // Payload is set only when a prototype is first loaded, so a later instance
-                    // for the same machine id keeps _payLoad at 0.
-                    _payLoad = settings.FanucSubType switch
-                    {
-                        EFanucType.LR10iA_10  => 10,
-                        EFanucType.M20iD_25   => 25,
-                        EFanucType.M710iD_50M => 50,
-                        _                     => throw new NotImplementedException()
-                    };
                 }
+
+                // Payload is set for every instance, whether or not the prototype was cached.
+                _payLoad = Settings.FanucSubType switch
+                {
+                    EFanucType.LR10iA_10  => 10,
+                    EFanucType.M20iD_25   => 25,
+                    EFanucType.M710iD_50M => 50,
+                    _                     => throw new NotImplementedException()
+                };
 
                 // Inverse of the robot base placement, used by InverseK to bring wrist frames into
                 // the solver's base frame.
