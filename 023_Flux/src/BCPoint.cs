@@ -67,9 +67,9 @@ namespace Flux
             // The TCP offset is expressed in the flange frame, so each component is scaled by the
             // matching FK axis; the fixed 100 is then taken off world Z.
             IWBPt = fk.Org + fk.VecX * cys.Pos.X + fk.VecY * cys.Pos.Y + fk.VecZ * cys.Pos.Z + Geo.V3(0, 0, -100);
-            // NBasis must be 1-based and non-zero here; 0 would index -1. The chain is followed
+            // NBasis is 1-based; 0 (basis operation) contributes no offset. The chain is followed
             // until Basis is 0, so a cycle in Basis links would never end.
-            Vector3 vBasis = GetBasisVec(coordSystems, NBasis);
+            Vector3 vBasis = NBasis == 0 ? Geo.V3(0, 0, 0) : GetBasisVec(coordSystems, NBasis);
             // TopsPt is moved back by the summed basis offsets, so it differs from IWBPt whenever
             // the basis chain has any offset.
             TopsPt = IWBPt - vBasis;
