@@ -418,7 +418,7 @@ namespace Flux
                         warnNearHole = warning;
                     }
                     else if (Cell.Gripper is BJawGrip jaw)
-                        (leak, warnNearHole, warnOnHole) = jaw.CheckMaterial(Cell.Tech.Ops[0], this, false);
+                        (leak, warnNearHole, warnOnHole) = jaw.CheckMaterial(Op, this, false);
 
                     Set(EBCStatus.CupLeaking, leak);
                     Set(EBCStatus.CupNearHole, warnNearHole);
@@ -613,7 +613,7 @@ namespace Flux
             get => AtClamping && Op.Routing.Bend == BRouting.EBend.NoSupport;
             set
             {
-                Op.Routing.Bend = value ? BRouting.EBend.DoubleDown : BRouting.EBend.Auto;
+                Op.Routing.Bend = value ? BRouting.EBend.NoSupport : BRouting.EBend.Auto;
                 Invalidate(EBInvalid.RPath);
             }
         }
@@ -963,10 +963,9 @@ namespace Flux
                     Point2 posS = station.GetArmPos(args, S);
                     if (posS.IsNil)
                         continue;
-                    // Cup X positions are offset by the station position of their side (W), so
-                    // mRegripStnPos must already be computed before this loop runs. Callers reach
-                    // here after RegripStnPos has been read.
-                    posS = posS.Move(mRegripStnPos[W], 0);
+                    // Cup X positions are offset by the station position of their side (W).
+                    // RegripStnPos computes the positions if they are not yet known.
+                    posS = posS.Move(RegripStnPos[W], 0);
                     var fpT = cup.FootprintP.Clone().Move(posS.X, posS.Y);
                     suckers.Add((posS, fpT, cup.Radius, W, S, false));
                 }
