@@ -925,6 +925,7 @@ namespace Flux
 			{
 				GripperBC.Item = value;
 				_jawCloseAngle = 0;
+				_gripperRadius = 0;
 				_gripperPts.Clear();
 			}
 		}
