@@ -14,7 +14,7 @@ namespace Flux
             var sim = mTech.SimStep;
             var lie = mTech.Frame.Lie;
 
-            // At least one regrip station is assumed to exist; UpdateRegripStns positions two.
+            // At least one regrip station is assumed to exist; UpdateRegripStns positions up to two.
             if (mCell.RegripStns.At(0) != null)
             {
                 UpdateRegripStns(sim.RegripStnPos(mTech.SimStage, lie));
@@ -85,7 +85,8 @@ namespace Flux
 
             // Only the X travel changes; Y and Z come from the first station's install point.
             rgsC[0].Xfm = Matrix3.Translation(rgs[0], pt.Y, pt.Z);
-            rgsC[1].Xfm = Matrix3.Translation(rgs[1], pt.Y, pt.Z);
+            if (rgsC.At(1) != null)
+                rgsC[1].Xfm = Matrix3.Translation(rgs[1], pt.Y, pt.Z);
         }
     }
 }
