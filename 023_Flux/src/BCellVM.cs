@@ -101,6 +101,9 @@ namespace Flux
 
         private void AddSepSheetVMs()
         {
+            if (mSepSheetsVM == null)
+                return;
+
             mSepSheetsVM.FlushChildren();
             // Separator sheets are drawn only if some component carries a separator sheet, and
             // they always belong to the last deposit.
@@ -139,6 +142,7 @@ namespace Flux
             // methods create and register fresh groups.
             if (mChildren.Count == 0)
             {
+                mPickupVMs = null;
                 mDepositVMs = null;
                 mSepSheetsVM = null;
 
