@@ -645,7 +645,7 @@ namespace Flux
                 if (state[ii] != 1)
                 {
                     for (int jj = 0; jj < CupGroup.Length; jj++)
-                        if (CupGroup[jj] == CupGroup[ii])
+                        if (CupGroup[jj] == CupGroup[ii] && state[jj] != 2)
                             state[jj] = 0;
                 }
             }
