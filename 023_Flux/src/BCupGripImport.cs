@@ -88,11 +88,14 @@ namespace Flux
         Part cup2D = FX.LoadPart(A, "Skizze3D");
         string fileName = CupFile(name, ".mesh");
         Directory.CreateDirectory(Path.GetDirectoryName(fileName));
-        MeshWriter.Save(cup2D.SurfaceModel, fileName);
+        if (cup2D != null)
+        {
+          MeshWriter.Save(cup2D.SurfaceModel, fileName);
 
-        byte[] data = A.GetAttachment(A.GetS("Skizze3D"));
-        fileName = CupFile(name, ".sat");
-        File.WriteAllBytes(fileName, data);
+          byte[] data = A.GetAttachment(A.GetS("Skizze3D"));
+          fileName = CupFile(name, ".sat");
+          File.WriteAllBytes(fileName, data);
+        }
       }
       else
       {
