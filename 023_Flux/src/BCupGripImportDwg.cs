@@ -133,7 +133,7 @@ namespace Flux
           5 => ($"{tokens[0]},{tokens[1]}", tokens[2].Trim(), tokens[3].ToFloat(0), tokens[4].ToInt()),
           _ => ($"{tokens[0]},{tokens[1]}", null, height, 1),
         };
-        result.Add(i + 1, tuple);
+        result.Add(result.Count + 1, tuple);
       }
       return result;
     }
