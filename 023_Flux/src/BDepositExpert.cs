@@ -279,6 +279,7 @@ namespace Flux
           c0       += new Vector3(0, wth, 0) ;
           c1       += new Vector3(wth, 0, 0) ;
         }
+        var c0b     = c0 ;
         if (alter)
         {
           c0       += (fp.Stagger + sp.Stagger).ToVector3() ;
@@ -290,7 +291,7 @@ namespace Flux
         if (alter)       c1x += (fp.Stagger + sp.Stagger).ToVector3();
         if (plan.IsAlternatingBatch) c1x += fp.TotalIntraStagger.ToVector3();
 
-        var d0x     = DropOnTop(c1, c1x, alter) ;
+        var d0x     = DropOnTop(c0b, c1x, alter) ;
         if (plan.IsAlternatingBatch) d0x = d0x.WithZ(d0x.Org.Z - fp.TotalIntraPitch) ;
         zero        = AdjustVec3(zero, d0x.Org, c1.Org) ;
       }
