@@ -132,9 +132,10 @@ namespace Flux
             {
                 // The Y-difference joint is gauge 1's Y minus gauge 0's Y, and gauge 3's Y minus
                 // gauge 2's Y for the second pair.
-                mBGYDiff[0].JValue = pos[1].Y - pos[0].Y;
+                if (mBGYDiff[0] != null)
+                    mBGYDiff[0].JValue = pos[1].Y - pos[0].Y;
 
-                if (mBGYDiff.Length == 2)
+                if (mBGYDiff.Length == 2 && mBGYDiff[1] != null)
                     mBGYDiff[1].JValue = pos[3].Y - pos[2].Y;
             }
         }
