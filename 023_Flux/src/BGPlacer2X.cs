@@ -54,10 +54,10 @@ internal class BGPlacer2X
         List<double> res = [];
         while (cLane > 0)
         {
-            // Lanes already served score -1, so the widest remaining lane by LWidth is picked
+            // Lanes already served score lowest, so the widest remaining lane by LWidth is picked
             // next. A lane whose LSpan is empty also scores -1, so it is only picked after the
             // wider lanes.
-            Data data = mData.MaxBy(a => lanesDone.Contains(a.Lane) ? -1 : a.LWidth);
+            Data data = mData.MaxBy(a => lanesDone.Contains(a.Lane) ? double.NegativeInfinity : a.LWidth);
             // Lanes still waiting for gauges are counted so that each of them keeps at least one
             // gauge. The last lane takes whatever is left.
             int benefit = cBGs > cLane ? 2 : 1;
