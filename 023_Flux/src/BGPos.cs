@@ -399,7 +399,7 @@ namespace Flux
             if ((mFlags & EFlags.VeryPoor) != 0)
                 poorness = 2;
 
-            Set(Vec + Geo.V3(0, dy, 0), mNSurface, Vector3.Zero, IsEngaged, IsTangent, poorness);
+            Set(Vec + Geo.V3(0, dy, 0), mNSurface, Vector3.Zero, IsEngaged, IsTangent, poorness, false, IsOnFlex);
 
             SetRetraction(prevRetract);
         }
