@@ -50,10 +50,10 @@ namespace Flux
                     {
                         try
                         {
-                            // Files that throw are logged and skipped, but a Load that returns
-                            // null is still added to the list.
+                            // Files that throw are logged and skipped, and a Load that returns
+                            // null is not added to the list.
                             var cfg = Load(file);
-                            list.Add(cfg);
+                            if (cfg != null) list.Add(cfg);
                         }
                         catch(Exception x)
                         {
