@@ -259,10 +259,11 @@ namespace Flux
             {
                 if ((i == 0 || !op.IsFirstOp) && GetSled(op2, args) || !op.IsLastOp && GetSled(op1, args))
                     break;
-                // op1 and op2 are always set from op itself, so passes after the second probe the
-                // same neighbours again.
-                op1 = op.NextOp;
-                op2 = op.PrevOp;
+                // op1 and op2 step one op further each pass and stop at the last and first ops.
+                if (!op1.IsLastOp)
+                    op1 = op1.NextOp;
+                if (!op2.IsFirstOp)
+                    op2 = op2.PrevOp;
                 continue;
 
                 bool GetSled(BendOp op1, double[] args1)
