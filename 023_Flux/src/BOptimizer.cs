@@ -20,7 +20,7 @@ public class BOptimizer {
    /// </summary>
    BOptimizer(IEnumerable<Part> parts) {
       mTechs = parts.Select(a => a.BendTech).ToList();
-      mTable = mTechs[0].BMachine.TableLength;
+      mTable = mTechs.Count > 0 ? mTechs[0].BMachine.TableLength : 0;
       }
    void Process() {
       MovePartsToOtherSetups();
