@@ -382,7 +382,8 @@ public class BRegripExpert
                     if (AssignGripperXfms (ops.Take (i).ToList(), gripper, force, false) &&
                         AssignGripperXfms (ops.Skip (i).ToList(), gripper, force))
                             return true;
-                return false;
+                if (!force)
+                    return false;
             }
 
             //  Can't split anymore, then try to force the gripper xfm as best as possible,
