@@ -617,7 +617,7 @@ namespace Flux
                 return poses.Count - 1;
             }
 
-            var phalf = p6.WristPt.Midpoint(p6.WristPt);
+            var phalf = p6.WristPt.Midpoint(p7.WristPt);
             var VMid = Math.Min(-200 - p7.GripperHeight, p7.WristPt.Y + GRadius * .5).Round(0);
             if (cross)
             {
@@ -766,7 +766,7 @@ namespace Flux
                 {
                     var z = l.ZMoved(101 - pl.ZMin);
                     clp(z, ref steps);
-                    var r = l.WithXAxis(R.SwivelXPos);
+                    var r = z.WithXAxis(R.SwivelXPos);
                     clp(r, ref steps);
                     l = r;
                 }
