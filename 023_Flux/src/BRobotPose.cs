@@ -139,9 +139,9 @@ namespace Flux
             var p = this;
 
             if (dict!=null && dict.TryGetValue(phase, out var wp)) {
-                // The clone is driven by axes if the waypoint has them, otherwise by its wrist
-                // frame; the other side is resolved at once.
-                p = Clone().WithWaypoint(wp);
+                // When the phase allows it, the clone is driven by axes if the waypoint has them,
+                // otherwise by its wrist frame; the other side is resolved at once.
+                p = Clone();
                 p.mSpeed = (short) wp.Speed;
                 p.mTolerance = (short) wp.Tolerance;
 
@@ -325,6 +325,7 @@ namespace Flux
                 mAxes[4] = lie.Along(a0, a1);
 
                 AxesValid = true;
+                this.mCell.CheckOvertravel(mAxes, this.mOvertravel);
                 this.mWristXfm = null;
                 if (Holding)
                     this.mPartXfm = null;
