@@ -180,6 +180,9 @@ namespace Flux {
 				case EOut.OutRight:
 					mOutXShift = float.NaN;
 					break;
+				case EOut.Normal:
+				case EOut.HugSlide:
+					break;
 				default:
 					throw new BadCaseException(mOut);
 			}
