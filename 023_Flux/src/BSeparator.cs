@@ -212,7 +212,7 @@ public class BSeparatorInfo : INotifyPropChanged
 		// turned so the sheet lines up with the floor.
 		if(ffBound.Size.X>ffBound.Size.Y!=sheet.Size.X>sheet.Size.Y) {
 			df = Vector3.YAxis;
-			dt = -Vector3.YAxis;
+			dt = -Vector3.XAxis;
 		}
 		// The drop starts on top of the first part's height at the stack shift.
 		mDropPos = new CoordSystem(new Point3(stackSh.X, stackSh.Y, part.UnitBound.Size.Z),
