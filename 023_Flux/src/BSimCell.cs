@@ -339,10 +339,9 @@ public class BSimCell(IBSimStage stage, ESRow key) : DorlaNiaCell
                         if (stage is BCDeposit deposit)
                         {
                             var pct = (100.0 * deposit.SeparatorWeight / payload).ToS(0);
-                            // For a deposit the whole text built so far is replaced, so earlier
-                            // lines of this tooltip are dropped and the result lacks the trailing
-                            // newline of other lines.
-                            s = "{icon:err}" + 4941.XL() + " (" + pct + "%)";
+                            // For a deposit the current line is replaced by the separator text;
+                            // earlier lines of this tooltip are kept.
+                            s = s[..(s.LastIndexOf('\n') + 1)] + (suppressed ? "{icon:mask}" : "{icon:err}") + 4941.XL() + " (" + pct + "%)";
                         }
                         else
                         {
