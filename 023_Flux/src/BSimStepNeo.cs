@@ -80,9 +80,8 @@ public class BSimStepNeo : IBSimStep
             _ => 1
         };
 
-        // The constructor dereferences pose here without a null check, even though WithWaypoint is
-        // called with ?. above.
-        if (pose.IsCell7000 && phase == EBPhase.DropApproach) mDuration = 3;
+        // A null pose keeps the default duration, matching the ?. call on WithWaypoint above.
+        if (pose?.IsCell7000 == true && phase == EBPhase.DropApproach) mDuration = 3;
     }
 
     /// <summary>
