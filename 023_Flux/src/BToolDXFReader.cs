@@ -125,6 +125,7 @@ namespace Flux
                         continue;
                     }
 
+                    angle = angle.R2D();
                     params_ = (2 * center.X).Round( 3);
                 }
                 else
@@ -260,9 +261,9 @@ namespace Flux
                 {
                     angle = 2 * ( Math.PI / 2 - a2);
                 }
-                else if( s.A.X.EQ( s.B.X))
+                else if( nSeg.A.X.EQ( nSeg.B.X))
                 {
-                    angle = 2 * ( Math.PI / 2 - a1);
+                    angle = 2 * ( a1 - Math.PI / 2);
                 }
                 else
                 {
