@@ -233,9 +233,9 @@ public class BToolLibrary {
 	{
 		BToolLibrary lib;
 			// Loading runs inside the lock, so concurrent callers get one instance. A failed load
-			// caches null so it is not retried until Unload.
+			// caches null so it is not retried until Unload, unless evenIfNotInstalled is set.
 			lock (sAll)
-			if (!sAll.TryGetValue(idTS, out lib))
+			if (!sAll.TryGetValue(idTS, out lib) || lib == null && evenIfNotInstalled)
 			{
 				try
 				{
