@@ -71,7 +71,7 @@ public static class BToolLists {
 			root = root.Substring(0, root.Length-2);
 		for (int i = 1; ; ++i) {
 			var name = $"{Dir}/{root}-{i}.btools";
-			if (!File.Exists(name)) {
+			if (!File.Exists(name) && Find($"{root}-{i}") == null) {
 				// Copy into new file
 				try {
 					AuCurl.Save(list, name);
