@@ -83,6 +83,7 @@ public class BWaypoint {
     [Used]
     public BWaypoint Clone() {
         return new BWaypoint() {
+            Phase = Phase,
             WCS = WCS,
             Kinematic = Kinematic,
             Speed = Speed,
