@@ -68,7 +68,7 @@ namespace Flux
 			if (Missing) return 0;
 
 			// We've already chosen a z-height in BendAidPlacer,
-			var fpt = BendAidDef.Table.MidPoint().MoveX(mX - mOp.MappingPt.X);
+			var fpt = BendAidDef.Table.MidPoint().MoveX(X - mOp.MappingPt.X);
 
 			// get the half size of the Table/support of the bend aid
 			var hw = Support.Width / 2;
