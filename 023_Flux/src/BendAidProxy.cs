@@ -48,6 +48,8 @@ namespace Flux
 								break;
 							}
 						}
+						else
+							break;
 					}
 				}
 				var oldX = Pos.X;
