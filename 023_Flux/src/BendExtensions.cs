@@ -77,7 +77,7 @@ public static bool IsValidOrder (this IList<BendOp> ops, int start = 0, int end 
 }
 public static string GetBGRetractStr (this BendOp op, int nbg, int nvec) {
 	var unit = op.Owner.Owner.Info.Unit;
-	var v = op.Gauges[nbg].Retract[nvec]*(1/(unit == EUnit.Inch ? 1.0 : 25.4));
+	var v = op.Gauges[nbg].Retract[nvec]*(1/(unit == EUnit.Inch ? 25.4 : 1.0));
 	// The displayed vector is (Y, Z, X) of the stored one, or (Y, Z) on a T2Axis system, where X
 	// is not shown. Inch shows 2 decimals, other units 3.
 	if (op.Owner.BMachine.BGSystem == BendMachine.EBGSystem.T2Axis) {
@@ -93,10 +93,10 @@ public static bool SetBGRetractStr (this BendOp op, int nbg, int nvec, string s)
 		var unit = op.Owner.Owner.Info.Unit;
 		Vector3 v;
 		if (op.Owner.BMachine.BGSystem == BendMachine.EBGSystem.T2Axis) {
-			var v2 = new Vector2(s)*(unit == EUnit.Inch ? 1.0 : 25.4);
+			var v2 = new Vector2(s)*(unit == EUnit.Inch ? 25.4 : 1.0);
 			v = (Vector3)v2;
 		} else {
-			v = new Vector3(s)*(unit == EUnit.Inch ? 1.0 : 25.4);
+			v = new Vector3(s)*(unit == EUnit.Inch ? 25.4 : 1.0);
 		}
 		// This undoes the display order: a typed (a, b, c) is stored as X=c, Y=a, Z=b. For T2Axis
 		// the Vector2 supplies Y and Z only.
