@@ -292,6 +292,7 @@ internal class BendGAPAdjust
 
       var dwg   = mPart.Dwg;
       var model = mPart.Model;
+      var blState = dwg?.Bendlines.ToDictionary(bl => bl, bl => (bl.BumpCount, bl.Radius, bl.KFactor));
 
       var id2FlexArray = new Dictionary<BendOp, E3Flex[]>();
 
@@ -310,6 +311,17 @@ internal class BendGAPAdjust
         // part as it was.
         mPart.Dwg   = dwg;
         mTech.Model = mPart.Model = model;
+
+        if (blState != null)
+          foreach (var kv in blState)
+          {
+            // BumpCount first, as it sets the allowed KFactor range; the deduction follows from
+            // radius and KFactor. An unchanged radius is not set, so a default radius stays default.
+            kv.Key.BumpCount = kv.Value.BumpCount;
+            if (kv.Key.Radius != kv.Value.Radius)
+              kv.Key.Radius = kv.Value.Radius;
+            kv.Key.KFactor = kv.Value.KFactor;
+          }
 
         foreach (var kv in id2FlexArray)
           kv.Key.Flexes = kv.Value;
