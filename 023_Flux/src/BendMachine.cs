@@ -1093,6 +1093,7 @@ namespace Flux
 				// them from the installed libraries.
 				bmc._toolSystems = null;
 				bmc._inventory = bmc._catalog = null;
+				bmc._needHolder.Clear();
 			}
 			foreach (var pt in Part.Active)
 				pt.BendTech?.RedoInventoryCheck();
