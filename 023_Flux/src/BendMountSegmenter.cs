@@ -42,8 +42,10 @@ internal class BendMountSegmenter
         {
             // Top sensors only accept a 35-long gauging piece; if nothing matches, mGauging stays
             // default with zero length and Compute returns null.
-            mGauging = mInven.FirstOrDefault(a =>
+            var found = mInven.FirstOrDefault(a =>
             a.WZGArt == wz && (!isTopSensor || a.Length.EQ(35f)));
+            if ((int)found.Length == 0) continue;
+            mGauging = found;
             // Art 16 is used only when no other art is found, since the loop keeps searching past
             // it.
             if (mGauging.WZGArt != 16) break;
@@ -294,10 +296,13 @@ internal class BendMountSegmenter
         for(int i = 0; i < locs.Count; i++)
         {
             var gl = locs[i];
+            if (gens.Length < 1) return false;
             var idx = PickBest(gens, gl.loc);
             // Each flat span must be built exactly from stock, else the die cannot be segmented.
             if (gens[idx].Length != gl.loc) return false;
             Expand(gens, idx, segment);
+            foreach (var a in segment) flat.Remove(a);
+            gens = BTool.GenerateLengths(flat, (int)bm.Length);
             locs[i] = (gl.index, gl.loc, [.. segment.Select(a => new BTool.Piece(a))]);
         }
         locs.Sort((a,b) => a.index - b.index);
