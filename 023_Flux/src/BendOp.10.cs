@@ -234,7 +234,7 @@ namespace Flux
                             // Starts at 0 and only moves toward negative Y, so the die face used
                             // is never in front of Y = 0.
                             double dieFaceY = 0;
-                            BCupGripConfig config = (BCupGripConfig)GripSource.GripConfig;
+                            BCupGripConfig config = (BCupGripConfig)GripSource?.GripConfig;
                             foreach (BendMount mount in DieMounts)
                             {
                                 Bound2 bound = new Bound2(mount.Tool.Shape);
