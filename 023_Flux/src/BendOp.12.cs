@@ -186,10 +186,10 @@ namespace Flux
 			get {
 				if (IsSkipped) return false;
 				if (!IsValid(EBStatus.BAPoor)) {
-					// Averages the best NOptimal support fractions, enabled or not, and counts
+					// Averages the best NOptimal support fractions of the enabled positions, and counts
 					// below 0.49 as poor. For example, 0.8, 0.3 and 0.2 with NOptimal 2 average
 					// 0.55, which is not poor. With nothing enabled the value defaults to 1.
-					double B = BAPos.Any(a => a.Enabled) ? BAPos.Select(a => a.GetSupportFraction()).OrderByDescending(a => a).Take(BAPlacer.NOptimal).Average() : 1;
+					double B = BAPos.Any(a => a.Enabled) ? BAPos.Where(a => a.Enabled).Select(a => a.GetSupportFraction()).OrderByDescending(a => a).Take(BAPlacer.NOptimal).Average() : 1;
 					Set(EBStatus.BAPoor, B < 0.49);
 				}
 				return (mStat & EBStatus.BAPoor) != 0;
