@@ -420,7 +420,7 @@ public sealed partial class BendOp : ISheafSite, IBSimStage, DorlaNiaStage, INot
                 // near the bend plane.
                 if (b.XMin > tsb.Min - 50 && b.XMax < tsb.Max - 50)
                 {
-                    _slimBound = b.XSpan;
+                    _slimBound = b.XSpan.Translated(-MappingPt.X);
                 }
                 else
                 {
@@ -543,7 +543,7 @@ public sealed partial class BendOp : ISheafSite, IBSimStage, DorlaNiaStage, INot
                     if (flex.PhaseCount <= 1)
                         _sequenceSign += flex.UID;
                     else
-                        _sequenceSign += $"{flex.UID}.{mPhases[i]}";
+                        _sequenceSign += $"{flex.UID}.{mPhases[Array.IndexOf(Flexes, flex)]}";
                 }
             }
 
