@@ -620,13 +620,13 @@ internal class BendOpStep : BendSimStep, IBSimStep
             if (diagonal)
             {
               //move radially toward the solo retract position then straight out again
-              if (lie < .5)
-                g += Geo.V3(0, r.Y * lie * 2, r.Z * lie * 2);
+              if (gLie < .5)
+                g += Geo.V3(0, r.Y * gLie * 2, r.Z * gLie * 2);
               else
-                g += Geo.V3(r.X * (lie * 2 - 1), r.Y, r.Z);
+                g += Geo.V3(r.X * (gLie * 2 - 1), r.Y, r.Z);
             }
             else
-              g += r * lie;
+              g += r * gLie;
             _gPos[i] = g;
           }
         }
