@@ -100,7 +100,7 @@ internal class BendOpStepComputer : BStepComputer
 		 * bending operation does.
 		 *****************************************/
 
-		if(!(mOp.NextOp.RegripPostBend ||
+		if(!((!mOp.IsLastOp&&mOp.NextOp.RegripPostBend) ||
 			mOp.RegripDuringBend ||
 			(mOp.NextStage is BCRegrip bg && bg.Flavor==BCRegrip.EFlavor.DepositPostBend)))
 			// Otherwise we carry out the appropriate "BendToFinish" steps
@@ -169,7 +169,7 @@ internal class BendOpStepComputer : BStepComputer
 		// Humanizing.  If we're making a "normal" out (not a bump)
 		// after a bump forward, then position the robot as if we're
 		// over the die.
-		BRouting.EOut prevOut0=mOp.PrevOp.Routing.Out;
+		BRouting.EOut? prevOut0=mOp.IsFirstOp?null:mOp.PrevOp.Routing.Out;
 
 		if(!mOp.IsFirstOp&&prevOut0==BRouting.EOut.BumpForward)
 		{
@@ -368,7 +368,7 @@ internal class BendOpStepComputer : BStepComputer
 				if(axisA1<0)axisA1+=360;
 				if(axisA2<0)axisA2+=360;
 
-				if(System.Math.Abs(axisA1-axisA2)>135)
+				if(System.Math.Min(System.Math.Abs(axisA1-axisA2),360-System.Math.Abs(axisA1-axisA2))>135)
 				{
 					Vector3 wVec1=insertPreviousRPose.WristVec;
 
@@ -430,7 +430,7 @@ internal class BendOpStepComputer : BStepComputer
 		 * the outside sensors, if this op is a normal out.
 		 *************************************/
 
-		bool preSafeValue=!mOp.RegripAtStn&&!mOp.PrevOp.Routing.IsBumping();
+		bool preSafeValue=!mOp.RegripAtStn&&(mOp.IsFirstOp||!mOp.PrevOp.Routing.IsBumping());
 
 		if(mOp.IsFirstOp&&sixOrSevenRobot)preSafeValue=false;
 
@@ -764,7 +764,7 @@ internal class BendOpStepComputer : BStepComputer
 		// Only names with L or R at positions 0 and 4 give offsets, read from the two characters
 		// after each. The Y nudge is half the larger offset plus 1, and never less than 10. For
 		// example, offsets 30 and 14 give 16.
-		if(pair!=null&&pair.Name.Length>=6)
+		if(pair!=null&&pair.Name.Length>=7)
 		{
 			string s=pair.Name;
 			bool partsOfName=("LR".Contains(s[0])&&"LR".Contains(s[4]));
@@ -921,7 +921,7 @@ internal class BendOpStepComputer : BStepComputer
 
 		// Account for the fact that the slide distance would
 		// consider the outward move in the further rotated state...
-		BRobotPose ee=XP2.Moved(XP2.WristVec*-mOp.Routing.OutLower);
+		BRobotPose ee=XP2.Moved(XP2.WristVec*-slide);
 		Add(EBPhase.OutSlide,ee);
 		AddSafety(ee);
 	}
@@ -1235,7 +1235,7 @@ internal class BendOpStepComputer : BStepComputer
 		// open stroke or the current routing opening is below the computed need.
 		if(mOp.OpenStroke<openMax||mOp.Routing.RamOpening<openMax)
 		{
-			mOp.Routing.RamOpening=openMax.RoundN();
+			mOp.Routing.RamOpening=System.Math.Max(mOp.Routing.RamOpening,openMax.RoundN());
 		}
 	}
 
@@ -1272,7 +1272,7 @@ internal class BendOpStepComputer : BStepComputer
 
 				// Decompress is left to the following regrip when the next op regrips after the
 				// bend.
-				if(!mOp.NextOp.RegripPostBend)
+				if(mOp.IsLastOp||!mOp.NextOp.RegripPostBend)
 				{
 					Add(EBPhase.Decompress,RPOne.Clone());
 				}
