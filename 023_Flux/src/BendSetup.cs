@@ -419,9 +419,12 @@ public class BendSetup : INotifyPropChanged
 						a.XSpan.Overlaps(mount.XSpan) &&
 						a.Tool.SplFlavor != BTool.ESplFlavor.HemBlock);
 					// The hem block's Y comes from the die it sits beside: that die's Y plus or
-					// minus its HemBlockMountPos. If no such die overlaps, hb is null here.
-					double hyp = hb.MountPt.Y + ((tool.SplParams[0].IsZero() ? -1 : 1) * ((BDie)hb.Tool).HemBlockMountPos);
-					newm.MountPt = Geo.P3(newm.MountPt.X, hyp, newm.MountPt.Z);
+					// minus its HemBlockMountPos. If no such die overlaps, the Y is kept.
+					if (hb != null)
+					{
+						double hyp = hb.MountPt.Y + ((tool.SplParams[0].IsZero() ? -1 : 1) * ((BDie)hb.Tool).HemBlockMountPos);
+						newm.MountPt = Geo.P3(newm.MountPt.X, hyp, newm.MountPt.Z);
+					}
 				}
 
 				newm.IsFlipped = mount.IsFlipped;
@@ -434,6 +437,8 @@ public class BendSetup : INotifyPropChanged
 					// The first holder in the chain is mounted here; any holders still left in
 					// prevCombination are stacked after the loop.
 					prevCombination = GetBestAdapterCombination(holders, tool);
+					if (prevCombination == null)
+						return;
 					var adapterFirst = prevCombination.Dequeue();
 					var newadapter = BendMount.Compose(adapterFirst, this, null, (int)(mount.Length + 0.5), EMountFlags.TryFullInventory);
 					newadapter.MountPt = Geo.P3(newm.MountPt.X, 0, mount.MountPt.Z);
@@ -581,8 +586,8 @@ public class BendSetup : INotifyPropChanged
 						if (!shifted.ContainsKey(bin))
 							shifted[bin] = bin.MountPt;
 						// Y of hemblock center is actual hemblock right edge
-						y += (bin.Tool.SplParams[0].IsZero() ? -1 : 1) * hb2;
-						bin.MountPt = Geo.P3(bin.MountPt.X, y, bin.MountPt.Z);
+						double binY = y + (bin.Tool.SplParams[0].IsZero() ? -1 : 1) * hb2;
+						bin.MountPt = Geo.P3(bin.MountPt.X, binY, bin.MountPt.Z);
 
 						// we're going to swap this person out for a new one, with adequate height.
 						var blocs = Owner.Inventory.Tools.Where(a => a.SplFlavor == BTool.ESplFlavor.HemBlock && a.Height.EQ(tool.Height, 5));
@@ -1549,7 +1554,7 @@ public class BendSetup : INotifyPropChanged
 
 				npos.Y = ((BDie)diem.Tool).HemBlockMountPos;
 
-				bm.CopyPiecesTo(diem);
+				diem.CopyPiecesTo(bm);
 				if (mountTool.SplParams[0] == 0)
 					npos.Y = -npos.Y;
 				bm.MountPt = npos;
@@ -2073,7 +2078,7 @@ public class BendSetup : INotifyPropChanged
 			List<BTool.Piece> invlist;
 			if (!lists.TryGetValue(mount.Tool, out invlist))
 			{
-				invlist = inv[mount.Tool].ToList();
+				invlist = inv[mount.Tool]?.ToList() ?? new List<BTool.Piece>();
 				lists[mount.Tool] = invlist;
 			}
 
@@ -2229,6 +2234,8 @@ public class BendSetup : INotifyPropChanged
 			var ops = mOwner.Ops.Where(a => a.NStation == i && a.Setup == this).ToList();
 			int ct = ops.Count(a => a.ErrToolNotClamped);
 			if (ct == 0) continue; // all mounts good, don't mess.
+			mpos = mMounts.Select(a => a.MountPt).ToList();
+			opos = mOwner.Ops.Select(a => a.MappingPt.X).ToList();
 			var cpos = ClampPos.Select(a => (double)a).ToList();
 			var punch = group.First(a => a.Tool is BPunch);
 			// Tries centring the punch on the clamp's mid-pitch first, then its left edge. If the
