@@ -344,6 +344,7 @@ public sealed partial class BendTech : Tech, ISheafEditFilter, DorlaNiaRoot, INo
                             }
                             group.Kind = group.Flexes.HasZCoining() ? EBendKind.ZBendCoining : EBendKind.ZBendAirBend;
                             group.IsZBendTagged = true;
+                            break;
                         }
                     }
                 }
