@@ -53,8 +53,8 @@ namespace Flux {
     List<(BendMountVM,BendMount)> mACBMounts;
 
     /// <summary>
-    /// Starts at -1 rather than NaN and is not reset by a forced Update, so it is only pushed again
-    /// when the value really changes.
+    /// Starts at -1 rather than NaN and is not reset by a forced Update; it is cleared when the
+    /// I-axis position changes so the hem table offset is pushed again.
     /// </summary>
     double            mHAxisPosition = -1;
     double            mIAxisPosition = double.NaN;
@@ -378,6 +378,7 @@ namespace Flux {
           // offset.
           if (mDiesVM != null)
             mDiesVM.Xfm = Matrix3.Translation(0, value, 0);
+          mHAxisPosition = double.NaN;
           mIAxisMech.JValue = value;
         }
       }
