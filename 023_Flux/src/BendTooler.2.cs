@@ -116,13 +116,13 @@ public partial class BendTooler
                 return true ;
             }
             // Only the first X whose crash is neither punch nor die (e.g. ram or bed only) is
-            // remembered, then the search stops.
+            // remembered, and the search goes on for a crash-free X.
             if (allowCollisions && !op.ErrPunchCrash && !op.ErrDieCrash)
             {
                 if (spacing > 99998)
                 {
                     spacing = x ;
-                    break ;
+                    continue ;
                 }
             }
         }
