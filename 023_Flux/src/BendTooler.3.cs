@@ -750,7 +750,7 @@ namespace Flux
 			if (mFlags.Has(EDoFlags.NoGAPAdjust))
 				mTech.Owner.Flags |= Part.EFlags.GAPNoAdjust;
 
-			mKeepSetups = mFlags.Has(EDoFlags.KeepSetups);
+			mKeepSetups = mFlags.Has(EDoFlags.KeepSetups) || mFlags.Has(EDoFlags.Incremental);
 			mIncremental = mFlags.Has(EDoFlags.Incremental);
 
 			if (mFlags.Has(EDoFlags.IgnoreOverbendCrash))
