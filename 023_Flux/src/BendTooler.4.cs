@@ -759,7 +759,7 @@ namespace Flux
 				// undo all the flips..
 				//
 				
-				punches.ForEach(a =>a.IsFlipped = !a.IsFlipped);
+				punches.Where(x => x.Tool.CanFlip(mTech.BMachine)).ForEach(a =>a.IsFlipped = !a.IsFlipped);
 				ops.PopState();
 				
 				return false;
