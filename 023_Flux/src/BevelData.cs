@@ -179,7 +179,7 @@ namespace Flux
     {
       // The sign follows the chamfer side, inverted by FlipBeamOffset; a half kerf of 0.1 at angle
       // 0.5 becomes about 0.114.
-      return (double) this.AngleTop > 1E-06 ^ this.FlipBeamOffset ? -kerfWidth / (2.0 * Math.Cos((double) this.OneBevelAngle)) : kerfWidth / (2.0 * Math.Cos((double) this.OneBevelAngle));
+      return ((double) this.AngleTop > 1E-06 && (double) this.HTop > 1E-06) ^ this.FlipBeamOffset ? -kerfWidth / (2.0 * Math.Cos((double) this.OneBevelAngle)) : kerfWidth / (2.0 * Math.Cos((double) this.OneBevelAngle));
     }
   }
 }
