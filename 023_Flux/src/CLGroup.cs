@@ -1175,6 +1175,10 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
         mOuters.Clear();
         mInnerCEs2.Clear();
         ResetRoutes();
+        _nodes = null;
+        _entombedPoints = null;
+        _onOuterPoints = null;
+        _junctionPoints = null;
         mDirty = true;
         PFire(EProp.Tooling);
     }
