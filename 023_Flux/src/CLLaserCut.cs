@@ -409,6 +409,7 @@ namespace Flux {
 		/// </summary>
 		public override void GenCode(ICodeGenerator cg) {
 			var s = Settings;
+			_ = Trace;
 			if (cg.InFullPathVaporizationMode) {
 				if (HasPierce && s.VaporizePtRadius > 0.001) {
 					cg.VaporizePoint(Trace.P1, s.VaporizePtRadius);
