@@ -23,10 +23,10 @@ public class CLOutline {
 				var cseg = seg;
 				Pline.Add(cseg.A);
 				if (!cseg.IsCurved) continue;
-				// Records the index of the segment that starts at the point about to be added, so
+				// Records the index of the segment that starts at the point just added, so
 				// MakeEdges gives arc segments no thin band and they can never take part in a
 				// common line.
-				mCurveEdges.Add(Pline.Count);
+				mCurveEdges.Add(Pline.Count - 1);
 				var radius = cseg.Radius;
 				var span = cseg.AngularSpan;
 				var steps = Geo.GetArcSteps(radius, span, partGapTolerate, 128, true, 0);
@@ -37,7 +37,7 @@ public class CLOutline {
 				for (int i = 1; i < steps; ++i) {
 					angle += stepAngle;
 					Pline.Add(cseg.Center.RadialMove(radius, angle));
-					mCurveEdges.Add(Pline.Count);
+					mCurveEdges.Add(Pline.Count - 1);
 				}
 			}
 			Pline.Close();
