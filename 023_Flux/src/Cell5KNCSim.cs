@@ -163,7 +163,7 @@ public class Cell5KNCSim {
 		var iStart = bncReader.Text.IndexOf(x => x.StartsWith("START_PROGRAM_ROBOTER"));
 		var iEnd = bncReader.Text.IndexOf(x => x.StartsWith("STOP_PROGRAM_ROBOTER"));
 
-		mCode = bncReader.Text.Skip(iStart).Take(iEnd - iStart - 1).ToArray();
+		mCode = bncReader.Text.Skip(iStart + 1).Take(iEnd - iStart - 1).ToArray();
 	}
 
 	public void SetTable(string tableGeo) {
