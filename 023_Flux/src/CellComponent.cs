@@ -79,11 +79,12 @@ public class CellComponent : INotifyPropChanged
 	public ImmutableArray<string> CupTypes {
 		get => mCupTypes;
 		set {
-			if (!mCupTypes.SequenceEqual (value)) {
+			if (mCupTypes.IsDefault || !mCupTypes.SequenceEqual (value)) {
 				var cups = mCupTypes;
 				// Captures the height of the previous first cup before replacing the list, so the
 				// cup that was removed can still be measured.
-				OldCupHeight = BSuctionCup.SafeGet (cups[0]).Height;
+				if (!cups.IsDefaultOrEmpty)
+					OldCupHeight = BSuctionCup.SafeGet (cups[0]).Height;
 				mCupTypes = value;
 				if (Item is BDispenser or BRegripStn)
 					PFire (EProp.Cup);
