@@ -7,6 +7,7 @@ namespace Flux
     public class CellComponentVM : VModel
     {
         private readonly Mechanism[] mMechs;
+        private readonly string[] mMechNames;
         private readonly CellComponent mComp;
 
         private Mechanism mMech;
@@ -56,7 +57,8 @@ namespace Flux
         private CellComponentVM(CellComponent comp, Color32 color, IEnumerable<string> mechs) : this(comp)
         {
             // Looks up mechanism children by name; the order must match the order of Comp.Args.
-            mMechs = mechs.Select(a => Mech.FindChild(a)).ToArray();
+            mMechNames = mechs.ToArray();
+            mMechs = mMechNames.Select(a => Mech.FindChild(a)).ToArray();
 
             OnArgsChanged();
         }
@@ -83,7 +85,7 @@ namespace Flux
                 mMech.IsSelected = mComp.IsSelected;
             }
 
-            if (prop == EProp.LeakyCupsChanged)
+            if (prop == EProp.LeakyCupsChanged && Mech != null)
             {
                 var lcups = Comp.LeakyCups;
                 // A default (uninitialized) array is turned into an empty one so that Length can
@@ -122,6 +124,8 @@ namespace Flux
             {
                 mMechVM.Removed(Id);
                 mMechVM = MechanismVM.Make(mMech = mComp.Mech);
+                if (mMechs != null && mMech != null)
+                    for (int n = 0; n < mMechs.Length; n++) mMechs[n] = mMech.FindChild(mMechNames[n]);
                 ChildAdded();
             }
         }
