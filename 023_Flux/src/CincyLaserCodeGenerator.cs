@@ -397,7 +397,7 @@ namespace Flux
 
             sb
                 .AppendLine($"(MATERIAL = {mPagename} )")
-                .AppendLine(Unit == EUnit.Inch ? "G21" : "G20")
+                .AppendLine(Unit == EUnit.Inch ? "G20" : "G21")
                 .AppendLine(
                     $"#120={LengthToS(Lay.SheetSize.Y, Unit)}(SHEET WIDTH FOR CUTOFFS)\r\n" +
                     $"#121={LengthToS(Lay.SheetSize.X, Unit)}(SHEET LENGTH FOR CUTOFFS)")
@@ -446,7 +446,7 @@ namespace Flux
                 mSubProgs.Add(mCurCodeBlock);
             }
 
-            mCurCodeBlock = new ProgramBlock(mNextSubProgNo.ToString(), false, 0);
+            mCurCodeBlock = mMainProg;
             mMainProg.NewLineSub("G53" + mCallSub);
             // Each placement rebases the work origin to the part's position, then calls the
             // subprogram. A reused part calls the existing name instead of the number that would
