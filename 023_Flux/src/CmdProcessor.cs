@@ -252,9 +252,12 @@ namespace Flux {
 				return Status("3, Error converting BNC file");
 			}
 
-			// Not guarded: an exception while dumping propagates to the caller instead of
-			// producing a numbered status.
-			reader.Dump(output, ini.GetB("TrimZeroes"));
+			// An exception while dumping is reported as a numbered status.
+			try {
+				reader.Dump(output, ini.GetB("TrimZeroes"));
+			} catch {
+				return Status("3, Error converting BNC file");
+			}
 
 			return Status("0, OK");
 		}
@@ -444,11 +447,10 @@ namespace Flux {
 				var iniOpSection = iniOut[$"Bend{s + 1}"];
 				iniOpSection.Set("Angle", op.EndTurnAngle.R2D().ToS(2));
 
-				// Written to the default section, so with several bends only the last bend's
-				// values remain.
-				iniOut.Set("Length", op.XFullSpan.Length.ToS(2));
+				// Written to the section of this bend, so each bend keeps its own values.
+				iniOpSection.Set("Length", op.XFullSpan.Length.ToS(2));
 				var isoLines = op.Flexes.Select(f => f.PairedBendline).NonNull().ToList();
-				iniOut.Set("LinesCount", isoLines.Count);
+				iniOpSection.Set("LinesCount", isoLines.Count);
 
 				for (var fi = 0; fi < isoLines.Count; ++ fi) {
 					var bendline = isoLines[fi];
@@ -458,7 +460,7 @@ namespace Flux {
 					// Taking the final point rather than Pts[1] gives the end point even when more
 					// points are present.
 					var pt1 = bendline.Pts.Final();
-					iniOut.Set($"Line{fi + 1}", $"({pt0.X},{pt0.Y}),({pt1.X},{pt1.Y})");
+					iniOpSection.Set($"Line{fi + 1}", $"({pt0.X},{pt0.Y}),({pt1.X},{pt1.Y})");
 
 					// Output index of original bendline in the containing drawing:
 					var index = allBendlines.IndexOf(bendline);
@@ -466,7 +468,7 @@ namespace Flux {
 					if (index != -1) {
 						// Index is 1-based; it is omitted when the bendline is not found in the
 						// drawing.
-						iniOut.Set($"Index{fi + 1}", (index + 1));
+						iniOpSection.Set($"Index{fi + 1}", (index + 1));
 					}
 				}
 			}
