@@ -781,7 +781,7 @@ namespace Flux
 
     /// <summary>Build the composed collider.</summary>
     public C Build()
-      => new C(mPts, mIndex);
+      => new C(mPts ?? new List<Point3f>(), mIndex ?? new List<Idx>());
 
     private Idx Init()
     {
