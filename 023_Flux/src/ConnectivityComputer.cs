@@ -239,7 +239,7 @@ namespace Flux
                     var curves = contour.Curves;
                     for (var k = curves.Count - 1; k >= 0; k--)
                     {
-                        if (curves[k] is Line3 curve)
+                        if (curves[k] is Curve3 curve && (curve is Line3 || curve is Arc3))
                         {
                             if (curve.EdgeId == 0)
                             {
