@@ -240,7 +240,7 @@ namespace Flux
     public bool IsSubtreeValid(string path) => Machine.IsSubtreeValid(path);
 
     public List<object> GetValues(SH sh)
-    { if (sh == SH.MicrojointType && LaserPage.ProcOptions.HasFlag(ELaserProcessOptions.NanoJoints))
+    { if (sh == SH.MicrojointType && LaserPage != null && LaserPage.ProcOptions.HasFlag(ELaserProcessOptions.NanoJoints))
         return null;
       return Machine.GetValues(sh); }
     #endregion
