@@ -447,10 +447,11 @@ namespace Flux
 			internal set
 			{
 				mXfm=value;
-				// Cached values that derive from the transform are cleared. The cached centroid,
-				// area and hull are not cleared here.
+				// Cached values that derive from the transform are cleared. The cached area and
+				// hull are not cleared here.
 				_inv = null;
 				_pline = null;
+				_centroid = Point2.Nil;
 			}
 		}
 		internal void AddImmediateInner(CutEntity inner)
