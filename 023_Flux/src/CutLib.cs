@@ -68,7 +68,7 @@ public static class CutLib
 
     var intermediate = (k5 * (area * density * 9.81) * b1 * b1 * a1) / (1000000 * E * L * thickness * thickness);
     var plateTilting = (k6 * (hd1 * area * density * 9.81) * kerfWidth * Math.Abs(cPt.X)) /
-            (1000000 * G * L * (L * L + thickness + thickness));
+            (1000000 * G * L * (L * L + thickness * thickness));
 
     // Torsionsdreieckerecke
     var k1 = config.TippingParams.GasForceFactor * (Math.PI / 4);
@@ -440,7 +440,8 @@ public static class CutLib
   public static List<int> ShearedLies(Pline outerPline, Margin2 sheetMargin)
   {
     var unshearedLies = UnShearedLies(outerPline, sheetMargin);
-    // With no border segments, the whole outline, from index 0 to Count, is one sheared range.
+    // With every segment on the border there is no unsheared range, so the whole outline, from
+    // index 0 to Count, is one sheared range.
     if (unshearedLies.IsBlank()) return new() { 0, outerPline.Count };
     if (unshearedLies.Count == 2 && unshearedLies[0] == 0 && unshearedLies[1] == outerPline.Count) return new();
     // Shifts the alternating start/end indices by one place, so the list starts with the end of a
