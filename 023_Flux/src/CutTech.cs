@@ -219,7 +219,7 @@ public class FlatTech : IStepCollection
     public void SaveSummary( TextWriter tw )
     {
         tw.WriteLine( "[Cutting]" );
-        tw.WriteLine("MCID={0}\nMCName{1}", Config.Machine.Id, Config.Machine.Name );
+        tw.WriteLine("MCID={0}\nMCName={1}", Config.Machine.Id, Config.Machine.Name );
     }
     #endregion
     #region maintenance
@@ -531,7 +531,7 @@ public sealed class ModFTech : IStepCollection
     {
         if( HasUserChanges )
             return base.CollectPlines( minHoleSize );
-        return Original.CollectPlines( 0 );
+        return Original.CollectPlines( minHoleSize );
     }
     public override bool Contains( Point2 pt ) => Original.Contains( pt );
 
