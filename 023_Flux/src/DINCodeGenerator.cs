@@ -171,8 +171,9 @@ namespace Flux
 			}
 
 			// If distance regulation is dynamically changed (switched on or off), we must add a hack line.
-			if (flags.HasFlag(ICodeGenerator.ELaserOnFlags.DistRegulationOff) != (mDRBit > 0))
+			if (flags.HasFlag(ICodeGenerator.ELaserOnFlags.DistRegulationOff) != (mDRBit == 3))
 			{
+				mDRBit = GetDRBit(flags);
 				if (flags.HasFlag(ICodeGenerator.ELaserOnFlags.DistRegulationOff))
 				{
 					mCurrentBlock.AppendLine("M1011");
