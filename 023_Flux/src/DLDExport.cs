@@ -163,7 +163,7 @@ namespace Flux {
             return pre + "." + tool.Name.SanitizeFilename() + ".dld";
         }
         /// <summary>
-        /// Returns true when the valency is not within the enum range from the first to the last
+        /// Returns true when the valency is within the enum range from the first to the last
         /// listed valency, so this relies on the declaration order of EBValency.
         /// </summary>
         bool CheckValency(BTool tool) {
@@ -180,7 +180,7 @@ namespace Flux {
                 maxIx= valencies.IndexOf(EBValency.STechnoStampValdanoINZL);
             }
             valencies= valencies.Skip(minIx).Take(maxIx- minIx+ 1).ToArray();
-            return !valencies.Contains(punch ? tool.TopValency : tool.BottomValency);
+            return valencies.Contains(punch ? tool.TopValency : tool.BottomValency);
         }
         string GetTemplate(BTool tool) {
             if (tool is BPunch) {
@@ -320,7 +320,7 @@ namespace Flux {
             Pop();
             return true;
             // Arc centres with the die radius are sorted by X, and only the highest ones are kept
-            // as front and back; at least two are required, otherwise indexing ptarr[1] throws.
+            // as front and back; at least two are required, otherwise the export is aborted.
             bool cvdef() {
                 // gemini cases may have 2 dies with a vwidth
                 // the den file should contain 2 characteristic features
@@ -331,6 +331,8 @@ namespace Flux {
                     return false;
                 var maxH= ptarr.Max(c => c.Y);
                 ptarr= ptarr.Where(c => c.Y.EQ(maxH, 0.001)).ToArray();
+                if (ptarr.Length < 2)
+                    return false;
                 Push("RadiusToolFeature");
                 AddNode("ToolRadius", EUnit.MilliMeter, die.Radius.ToS(3));
                 AddNode("ToolFeaturePosition", EUnit.Position, GetPoint(ptarr[0])+ " 0 0 0 1 0");
