@@ -697,9 +697,10 @@ public class DLDUnfolder
                     {
                         var el = planes[0];
                         var tmpFlex = el.Leeward as E3Flex;
-                        op = tech.Ops.FirstOrDefault(a => a.Flexes.Any(f => f.UID == tmpFlex?.UID));
+                        var nextOp = tech.Ops.FirstOrDefault(a => a.Flexes.Any(f => f.UID == tmpFlex?.UID));
+                        op = nextOp ?? op;
 
-                        if (op == null || op.Flexes.All(a => a.Leeward == op.Flexes[0].Leeward))
+                        if (nextOp == null || op.Flexes.All(a => a.Leeward == op.Flexes[0].Leeward))
                         {
                             break;
                         }
