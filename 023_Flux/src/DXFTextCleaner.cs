@@ -188,6 +188,7 @@ class DXFTextCleaner
                     }
                     // Unknown codes keep just the lowered letter.
                     mSB.Append(ch);
+                    mn++;
                     break;
             }
         }
