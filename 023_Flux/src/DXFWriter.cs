@@ -330,6 +330,7 @@ namespace Flux
 
             // Output Pline as POLYLINE entity ==================================
             Out("0|POLYLINE|8|{0}|66|1|10|0|20|0|70|{1}", layer, pl.IsClosed ? 1 : 0);
+            OutColor62(ep);
 
             for (int i = 0; i < pl.Count; i++)
             {
@@ -442,7 +443,7 @@ namespace Flux
 
             // Annotation text
             if (!string.IsNullOrEmpty(ed.Text))
-                Out("1|" + ed.Text);
+                Out("1|{0}", ed.Text);
 
             // Points for definition points and text
             Out("10|~{0}|20|~{1}|11|~{2}|21|~{3}", ed.PtDef.X, ed.PtDef.Y, ed.PtTxtMid.X, ed.PtTxtMid.Y);
@@ -487,7 +488,7 @@ namespace Flux
                     bool isRad = edr.RadKind == E2DimRad.EKind.Radius;
                     string cls = isRad ? "AcDbRadialDimension" : "AcDbDiametricDimension";
                     Out("70|{0}|100|{1}", isRad ? 3 : 4, cls);
-                    Out("15|{0}|25|{1}", edr.Pt.X, edr.Pt.Y);
+                    Out("15|~{0}|25|~{1}", edr.Pt.X, edr.Pt.Y);
                     Out("100|AcDbFluxDim");
                     Out("75|{0}", edr.CenterPoint ? 1 : 0);
                     break;
@@ -523,7 +524,10 @@ namespace Flux
             int halign = ((int)et.Alignment + 2) % 3;
             int valign = 4 - ((int)et.Alignment + 2) / 3;
             Out("0|TEXT|8|{0}|10|~{1}|20|~{2}|40|~{3}", et.Layer.Name, et.Pt.X, et.Pt.Y, et.Height);
-            Out("50|{0}|1|{1}|72|{2}|73|{3}", et.Angle.R2D().Round(6), et.Text, halign, valign);   // 50=rotation 1=text 72/73=alignment
+            Out("50|{0}", et.Angle.R2D().Round(6));   // 50=rotation 1=text 72/73=alignment
+            mStm.WriteLine(mTab + "1");
+            mStm.WriteLine(et.Text);
+            Out("72|{0}|73|{1}", halign, valign);
             Out("11|~{0}|21|~{1}|31|0", et.Pt.X, et.Pt.Y);
         }
 
