@@ -436,6 +436,7 @@ public partial class BDepositPlan
 			mDropCS = mRestCS = CoordSystem.Nil;
 			if (resetCanonicalToo) mCanonicalDropCS = CoordSystem.Nil;
 			mUnitBound = Bound3.Empty;
+			mIntraPitch = double.NaN;
 		}
 
 		// Private methods
