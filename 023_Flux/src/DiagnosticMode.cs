@@ -12,8 +12,8 @@ public static class DiagnosticMode
 {
     public static void ImportMC(string filename)
     {
-        var stm = File.OpenRead(filename);
-        var zip = new ZipArchive(stm);
+        using var stm = File.OpenRead(filename);
+        using var zip = new ZipArchive(stm);
 
         mTempFiles.Clear();
         var mcId = "";
@@ -66,7 +66,7 @@ public static class DiagnosticMode
             // mcId and machineId are set only once the Summary entry has been read, so this match
             // depends on Summary coming before the machine entries in archive order. Entries are
             // flattened to entry.Name in the machine folder.
-            if (entry.FullName.StartsWith("Diags/mc/" + mcId))
+            if (entry.FullName.StartsWith("Diags/mc/" + mcId + "/"))
             {
                 var target = $"{FX.DataDir}/Machine/{machineId}/{entry.Name}";
                 // The target's parent folder must be exactly the machine folder. Any entry name
