@@ -45,7 +45,7 @@ namespace Flux
          // Going through the property setters builds the fill mesh and triggers a redraw, which
          // the plain field assignment above would not do.
          FillInterior = View.DwgFillPart && !Debug.GetBool(EDbg.Skip6); 
-         ShowOpen = View.DwgShowOpenEnds;
+         ShowOpen = mShowOpen && View.DwgShowOpenEnds;
          ShowCenters = View.DwgShowCenterMarkers;
       }
 
@@ -65,6 +65,8 @@ namespace Flux
          var dmin = FX.PickBoxF;
          foreach (var a in mEnts)
          {
+            if (a == null)
+               continue;
             var e = (Entity2)a.Obj;
 
             if (!e.Layer.Visible)
@@ -93,7 +95,7 @@ namespace Flux
             if (mSkin == value)
                return;
             mSkin = value;
-            mEnts.ForEach(a => a.Skin = value);
+            mEnts.ForEach(a => { if (a != null) a.Skin = value; });
          }
       }
 
@@ -262,7 +264,7 @@ namespace Flux
                ChildAdded();
                break;
             case AListAction.Remove:
-               mEnts[e.Index].Removed(Id);
+               mEnts[e.Index]?.Removed(Id);
                mEnts.RemoveAt(e.Index);
                break;
          }
