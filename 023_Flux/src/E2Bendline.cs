@@ -41,7 +41,8 @@ namespace Flux {
       [Used]
       private E2Bendline() { }
 
-      public E2Bendline WithPts( IEnumerable<Point2> pts ) => new E2Bendline( pts, Angle, Thickness, Radius, Deduction ) { 
+      public E2Bendline WithPts( IEnumerable<Point2> pts ) => new E2Bendline( pts, Angle, Thickness, Radius, double.NaN ) { 
+         Kind = Kind, BumpCount = BumpCount, mKFactor = mKFactor, mRadius = mRadius, mAirgap = mAirgap, mLateralShift = mLateralShift, mVWidth = mVWidth, IsRadiusFixed = Get( E2Flags.RadiusLocked ),
          PunchName = PunchName, DieName = DieName, SeqNo = SeqNo, PrebendAngle = PrebendAngle, IsPostBent = IsPostBent, IsPreBent = IsPreBent, Moniker = Moniker, IsDoubleSheet = IsDoubleSheet, IsCoining = IsCoining, 
       };
 
