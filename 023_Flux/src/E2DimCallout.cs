@@ -59,7 +59,7 @@ namespace Flux
             txts.ForEach(e => e.Pt = e.Pt.Move(dx, dy));
 
             PtDef = mPtRef;
-            PtTxtMid = (Point2)bounds.Midpoint;
+            PtTxtMid = ((Point2)bounds.Midpoint).Move(dx, dy);
 
             ents.ForEach(e => e.Layer = Dwg.CurrentLayer);
             return new Block2("", Point2.Zero, ents);
