@@ -242,7 +242,7 @@ namespace Flux {
             bd = new Bound2(ets.Select(e => e.Bound));
             pTxt = Geo.P2(bd.XMin, bd.Midpoint.Y);
 
-            mTxt = Text = ets.Select(e => e.Text).Aggregate((a, b) => a + "~" + b);
+            Text = ets.Select(e => e.Text).Aggregate((a, b) => a + "~" + b);
             PtDef = Point2.Zero;
             PtTxtMid = (Point2)bd.Midpoint;
 
@@ -402,7 +402,7 @@ namespace Flux {
                 mTxt = "";
             }
             var ets = GetTextEnts(mTxt, (Math.Abs(pt1.X - pt2.X) * UnitScale).ToS(LinDecimals), pTxt, txtSz.Round(4), FontName, ETextAlign.Centered).ToArray();
-            mTxt = Text = ets.Select(e => e.Text).Aggregate((a, b) => $"{a}~{b}");
+            Text = ets.Select(e => e.Text).Aggregate((a, b) => $"{a}~{b}");
 
             var bdFirst = ets[0];
             var wTol = 0d;
