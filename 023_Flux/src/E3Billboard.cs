@@ -23,10 +23,10 @@ public class E3Billboard : Entity3 {
 	}
 
 	/// <summary>
-	/// The cached OuterPoints array is not cleared here, so it keeps the points from before the
-	/// transform.
+	/// The cached OuterPoints array is cleared here, so it is rebuilt from the transformed
+	/// points.
 	/// </summary>
-	protected override void XformImp(Matrix3 xfm) => xfm.Transform(mPts);
+	protected override void XformImp(Matrix3 xfm) { xfm.Transform(mPts); _OuterPoints = null; }
 
 	[Used]
 	E3Billboard() { }
