@@ -16,10 +16,10 @@ public class E3Curve : Entity3 {
 	public Curve3 Curve => mCurve;
 
 	/// <summary>
-	/// The curve is sampled with tolerance 1 once, and the result is not refreshed after a
+	/// The curve is sampled with tolerance 1 once, and the result is cached until the next
 	/// transform.
 	/// </summary>
 	public override Point3f[] OuterPoints => _outerPts ??= mCurve.Discretize(1).Select(a => (Point3f)a).ToArray();
 
-	protected override void XformImp(Matrix3 xfm) => mCurve.Xform(xfm);
+	protected override void XformImp(Matrix3 xfm) { mCurve.Xform(xfm); _outerPts = null; }
 }
