@@ -254,9 +254,9 @@ namespace Flux
                 // Only air-to-bump and bump-to-air conversions are supported; any other change
                 // throws, and mKind stays unchanged.
                 if (mKind == EKind.AirBend && value == EKind.BumpBend)
-                    mSpine = new BumpBendSpine(Thickness, mSpine.Angle * (mSpine.IsDownBend ? -1 : 1), mSpine.Radius, mSpine.KFactor) { HeadFirst = IsFlipped };
+                    Spine = new BumpBendSpine(Thickness, mSpine.Angle * (mSpine.IsDownBend ? -1 : 1), mSpine.Radius, mSpine.KFactor) { HeadFirst = IsFlipped };
                 else if (mKind == EKind.BumpBend && value == EKind.AirBend)
-                    mSpine = new AirBendSpine(Thickness, mSpine.Angle * (mSpine.IsDownBend ? -1 : 1), mSpine.Radius, mSpine.KFactor);
+                    Spine = new AirBendSpine(Thickness, mSpine.Angle * (mSpine.IsDownBend ? -1 : 1), mSpine.Radius, mSpine.KFactor);
                 else
                     throw new NotImplementedException();
                 mKind = value;
@@ -591,11 +591,13 @@ namespace Flux
                 mFlatLength = bound.YMax - bound.YMin;
 
                 _thickMesh      = _zeroMesh = _oneMesh = null;
-                _outerTrims     = null;
+                _outerTrims     = _innerTrims = null;
+                _minorSpans     = null;
                 _outerPoints    = null;
                 _trimTess       = null;
                 _tailCS0Valid  = _tailCS1Valid = false;
-                _collider       = null;
+                _collider       = _flatCollider = _prebendCollider = null;
+                _stlFaces0      = _stlFaces1 = null;
                 mFlags          &= ~E3Flags.DoubleSheet;
                 PFire(EProp.Trims);
             }
@@ -955,8 +957,8 @@ namespace Flux
             if (lie.EQ(1))
                 return Collider;
 
-            if (lie.EQ(_prebendColliderLie))
-                return _prebendCollider!;
+            if (lie.EQ(_prebendColliderLie) && _prebendCollider is not null)
+                return _prebendCollider;
 
             // A single slot caches the last intermediate lie; alternating between two lies
             // rebuilds the collider each time.
@@ -1699,7 +1701,8 @@ namespace Flux
             _thickMesh         = _zeroMesh = _oneMesh = null;
             _outerPoints       = null;
             _tailCS0Valid      = _tailCS1Valid = false;
-            _collider          = _flatCollider = null;
+            _collider          = _flatCollider = _prebendCollider = null;
+            _stlFaces0         = _stlFaces1 = null;
             // The double-sheet grouping is cleared on every mesh regeneration.
             mFlags             &= ~E3Flags.DoubleSheet;
 
