@@ -63,7 +63,7 @@ public class E3Insert : Entity3 {
 	/// <summary>
 	/// Transforming an insert only composes its matrix; the block entities stay unchanged.
 	/// </summary>
-	protected override void XformImp(Matrix3 mat) => mXfm *= mat;
+	protected override void XformImp(Matrix3 mat) { mXfm *= mat; _OuterPoints = null; }
 
 	[Used]
 		E3Insert() { }
