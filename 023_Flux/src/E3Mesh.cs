@@ -28,6 +28,7 @@ public class E3Mesh : Entity3 {
 	}
 
 	protected override void XformImp(Matrix3 xfm) {
+		_outerPoints = null;
 		if (mCMesh != null)
 			mCMesh *= xfm;
 		else if (xfm.IsPureTranslation)
