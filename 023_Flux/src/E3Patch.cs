@@ -172,7 +172,7 @@ public class E3Patch : E3Thick
     }
 
     /// <summary>
-    /// This is built once and then reused.
+    /// This is built once and then reused until the next transform.
     /// </summary>
     public override Point3f[] OuterPoints => _OuterPoints ??= mBottom.Concat(mTop).Select(a => (Point3f)a).ToArray();
 
@@ -182,6 +182,7 @@ public class E3Patch : E3Thick
         xfm.Transform(mTop);
         xfm.Transform(mRibNormal);
         _thickMesh = null;
+        _OuterPoints = null;
     }
 
     public override void UpdateThickness(double oldT, double newT, bool outer) { }
