@@ -667,7 +667,7 @@ namespace Flux
 						NEdge = j,
 						A = seg.A * mXfm + halfThick,
 						B = seg.B * mXfm + halfThick,
-						Mid = seg.IsCurved ? seg.Midpoint * mXfm : Point3.Nil,
+						Mid = seg.IsCurved ? seg.Midpoint * mXfm + halfThick : Point3.Nil,
 						InVec = Vector2.UnitVec(inAngle) * mXfm
 					};
 				}
@@ -1271,6 +1271,8 @@ namespace Flux
 			mFlags &= ~E3Flags.RemoveMirrored;
 			_wallCollider = null;
 			_outerArea = 0;
+			_area = 0;
+			_stlFaces = null;
 			PFire(EProp.Shape);
 			Redraw();
 		}
