@@ -254,9 +254,10 @@ namespace Flux
 		{
 			mProblem	= EProblem.Unknown;
 			// Every cached value built from the pose is cleared so the next read rebuilds it;
-			// mBladePos and mXSpan are not cleared.
+			// mXSpan is not cleared.
 			_pose		= null;
 			mBound		= Bound3.Empty;
+			mBladePos	= Point3.Nil;
 			mTrace		= null;
 			IsEnabled	= (Problem == EProblem.None);
 		}
