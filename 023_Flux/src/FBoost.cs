@@ -997,7 +997,7 @@ public class FBoost {
 			string respFile, resp;
 			if (mIni != null) {
 				resp = mIni.GetS("GeometryFile");
-				if (!resp.IsBlank()) { if (resp.ToUpper().EndsWith(".FX")) { string tmp = resp; resp = tmp[0..^2] + "-out"; } resp = Path.ChangeExtension(resp, ".fx"); resp = Path.Combine(mDir, Path.GetFileName(resp)); } //.fx & .out of Boost over Cloud need to have same name as GEOMETRYFILE-based resp
+				if (!resp.IsBlank()) { if (resp.ToUpper().EndsWith(".FX")) { string tmp = resp; resp = tmp[0..^3] + "-out"; } resp = Path.ChangeExtension(resp, ".fx"); resp = Path.Combine(mDir, Path.GetFileName(resp)); } //.fx & .out of Boost over Cloud need to have same name as GEOMETRYFILE-based resp
 				else resp = Path.Combine(mDir, Path.GetFileName(part.Info.FileName));
 			} else resp = Path.Combine(mDir, Path.GetFileName(part.Info.FileName));
 			if (!mTesting) part.SaveFX(resp);
@@ -1055,8 +1055,8 @@ public class FBoost {
 			if (!part.FoldTech.FMachine.IsNCAllowed) Error(E.NoMCLicense);
 		}
 		if (part.BendTech != null && part.BendTech.BMachine.NoCode) { //no NC code on this machine: the part file stands in as the code output
-			ProgOutput o = new ProgOutput(ProgOutput.EKind.BendCode); o.OutputFile = mTechOutputs.Where(o => o.Kind == ProgOutput.EKind.FXPart).FirstOrDefault().OutputFile;
-			mTechOutputs.Add(o);
+			ProgOutput fxOut = mTechOutputs.FirstOrDefault(x => x.Kind == ProgOutput.EKind.FXPart);
+			if (fxOut != null) mTechOutputs.Add(new ProgOutput(ProgOutput.EKind.BendCode) { OutputFile = fxOut.OutputFile });
 		}
 		mOut["Header"].Set("Completed", 1).Set("OutputCount", mTechOutputs.Count);
 		mOut.Set("UnfoldedPartChanged", (part.Flags & (Part.EFlags.GAPAdjusted)) != 0 ? 1 : 0); //This could have been part of setup plan, too (but it's already created)
@@ -1200,7 +1200,9 @@ public class FBoost {
 		string mf = mIni.GetS("MeshesFile");
 		if (!mf.IsBlank()) {
 			if (!mf.IsFile()) { Error(E.FileMissing, mf); return null; }
-			part.BoostMeshes = LoadBoostMeshes(mf, part.Thickness).Values.ToArray();
+			var boostMeshes = LoadBoostMeshes(mf, part.Thickness);
+			if (boostMeshes == null) { Error(E.CantLoadPart, mf); return null; }
+			part.BoostMeshes = boostMeshes.Values.ToArray();
 		}
 		string mat = mIni.GetS("Material"); if (!mat.IsBlank()) part.MatlName = mat;
 		float ten = mIni.GetF("TensileStrength"); if (ten > 0.01) { part.Info.Dict["TensileStrength"] = ten.ToS(); part.Info.Material.Tensile = ten; }
