@@ -223,7 +223,7 @@ namespace Flux
 								}
 							}
 
-							var bwMove = mGripR.X + mTech.ZBWCarriers[0].Position;
+							var bwMove = mGripR.X + mTech.ZBWCarriers[1].Position;
 							var avail = bwMove - blocker.Max;
 							if (avail > 0)
 							{
