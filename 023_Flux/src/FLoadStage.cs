@@ -471,8 +471,9 @@ public class FLoadStage : FSimStage
             if (FromKB40)
             {
                 if (AngleEQ(KB40StackTheta, th)) return ERotTiming.None;
-                // Repeats the test above, so AfterCenter is never returned from this branch.
-                if (AngleEQ(KB40StackTheta, th)) return ERotTiming.AfterCenter;
+                // Stacked at the first side but gauged at another side, so the rotation follows
+                // centering.
+                if (AngleEQ(KB40StackTheta, FirstSideTheta)) return ERotTiming.AfterCenter;
                 if (AngleEQ(th, FirstSideTheta)) return ERotTiming.BeforeCenter;
                 throw new NotImplementedException();
             }
