@@ -91,7 +91,7 @@ class FNTFont : VectorFont
         mWidths[' '] = name == "bold" ? 0.82 : 0.60795314;
         
         mYTop = (emu-mfd)/(emd - mfd);
-        mYBottom = -mfd / emu;
+        mYBottom = -mfd / (emd - mfd);
         mDYLine = emu / (emd - mfd);
     }
 
