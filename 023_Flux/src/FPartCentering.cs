@@ -355,8 +355,10 @@ public class FPartCentering {
 	public FoldTech.KB40Memo GetActiveStack() => FindStack(KB40StackTheta, KB40LoadMode, Owner.Loading.KB40Flipped);
 	public void UpdateKB40Stack() {
 		FoldTech.KB40Memo memo = GetActiveStack();
-		if (memo == null)
+		if (memo == null) {
 			memo = new FoldTech.KB40Memo(Owner);
+			mKB40Stacks.Add(memo);
+		}
 		memo.CopyFrom(this, Owner.QPalletPart);
 	}
 	public bool KB40GaugeErr {
