@@ -127,7 +127,7 @@ public class FPartResize {
             EnsureBendLinesTouchOuter(dwg4);
 
             // Set Name, KFactor, AllowBend
-            mPart.Dwg.UpdateBendAnnotations();
+            dwg4.UpdateBendAnnotations();
             
             var dwg0bls = mDwg.Bendlines.ToList();
             var dwg4bls = dwg4.Bendlines.ToList();
@@ -145,7 +145,7 @@ public class FPartResize {
                 // Sequence numbers are copied by list position, which assumes the bend lines keep
                 // the same order through the transforms. With differing counts nothing is copied
                 // and the existing sequencing state stays as it is.
-                if (bls0.Count == bls1.Count) {
+                if (mDwg.AreBendsSequenced && bls0.Count == bls1.Count) {
                     for (int i0 = 0; i0 < bls0.Count; i0++) 
                     {
                         bls1[i0].SeqNo = bls0[i0].SeqNo;
@@ -167,7 +167,7 @@ public class FPartResize {
 
             // The thickness isn't 3D, just the plines being inset appropriate by it.
             // But the flange lengths are 3D
-            ChangeThickness(output.Model!, mPart.Thickness, mThick);
+            stat = ChangeThickness(output.Model!, mPart.Thickness, mThick);     if (stat != EStatus.OK) return stat;
 
             var fmach = mPart.FoldTech.FMachine;
 
