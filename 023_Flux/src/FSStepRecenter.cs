@@ -57,7 +57,7 @@ namespace Flux
 			if( mDYGripper.IsNaN() ) {
 				var tech = mOp.Tech;
 				var pt = new Point3( 0, (double)mBound.YMax, 0 ) * mPrev.PartShiftEx( 1 );
-				var y = tech.StdAirGap + tech.FMachine.GaugeYOffset + tech.FMachine.BGNotchDepthX;
+				var y = tech.StdAirGap + tech.FMachine.GaugeYOffset + tech.FMachine.BGNotchDepthY;
 				mDYGripper = y - pt.Y;
 			}
 			return mGripperPos + Geo.V3( 0, mDYGripper * (lie * 1.5).Clamp(), 0 );
