@@ -36,8 +36,7 @@ namespace Flux
 				// direction of the original segment.
 				if (IsReversed)
 				{
-					min = 1 - min;
-					max = 1 - max;
+					(min, max) = (1 - max, 1 - min);
 				}
 				return new (min, max);
 			}
