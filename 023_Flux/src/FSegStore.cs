@@ -35,8 +35,8 @@ namespace Flux
 		public IEnumerable<FSegRange> OrientedSegs (Matrix2 xfm) => mSegs.Select( a => new FSegRange(a, xfm));
 
 		/// <summary>
-		/// Untangled segments get Int32.MinValue as id, so all of them share a single id.
+		/// Untangled segments get ids starting at 1, so each of them has its own id.
 		/// </summary>
-		public FSegStore Untangled() => new (UntangleSeg.Untangle(mSegs.Select( a => (a.A, a.B))).Select( a => new FSeg(a.Item1, a.Item2, Int32.MinValue)));
+		public FSegStore Untangled() => new (UntangleSeg.Untangle(mSegs.Select( a => (a.A, a.B))).Select( (a, i) => new FSeg(a.Item1, a.Item2, i + 1)));
 	}
 }
