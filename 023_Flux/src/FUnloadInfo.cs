@@ -459,7 +459,10 @@ public class FUnloadInfo
         unload1?.Dirty();
 
         if (Reset(EDirty.UnloadSize))
+        {
             _unloadSize = Size3.Zero;
+            mLane = FZCode.EUnloadLane.Unknown;
+        }
         if (Reset(EDirty.Sequence))
             mTheta = double.NaN;
         if (Reset(EDirty.AllHubs))
