@@ -143,9 +143,9 @@ namespace Flux {
             var ptA     = arc.Evaluate(Math.PI / 2);
             var ptB     = arc.Evaluate(3 * Math.PI / 2);
 
-            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Min, offsets.Mid), stanceA, stanceB, ptB,
+            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Min, offsets.Mid), stanceA, stanceB, ptA,
                                              center);
-            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Mid, offsets.Max), stanceB, stanceA, ptA,
+            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Mid, offsets.Max), stanceB, stanceA, ptB,
                                              center);
           }
           else {
