@@ -50,7 +50,7 @@ namespace Flux
                     cancel.ThrowIfCancellationRequested();
             }
             // Also add the end of the positional spectrum as the final sample.
-            samples.Add((mContinuum.Length, samples[0].hasIssue));
+            samples.Add((mContinuum.Length, mContinuum.HasIssue(mContinuum.Length)));
 
             // If no samples match the predicate, return empty
             var count = samples.Count(a => a.hasIssue);
