@@ -716,8 +716,8 @@ namespace Flux
 
 		/// <summary>
 		/// Moves the part by the gripper Y change between ops. With no previous op, it uses the
-		/// flange height plus twice the thickness. A move longer than DYBeforeENWInsert is split,
-		/// and the remainder is applied after engaging.
+		/// flange height plus twice the thickness. With a DYBeforeENWInsert, the part is first moved
+		/// by it, and the rest of the move is applied after engaging.
 		/// </summary>
 		void GenEngageENW(FoldOp op, bool preClose = true)
 		{
@@ -735,10 +735,10 @@ namespace Flux
 			}
 
 			ydy = ydy.Round(2);
-			if (op.DYBeforeENWInsert> -ydy) //above the part by remaining amount
+			if (op.DYBeforeENWInsert > 0.1) //above the part by remaining amount
 			{
-				// Example: ydy -30 and DYBeforeENWInsert 20 give a first move of -20, with
-				// postmove -10 + 20 = 10 and a final move of 10 + (-20) = -10.
+				// Example: ydy -30 and DYBeforeENWInsert 20 give a first move of -20 and a final
+				// move of -30 + 20 = -10; ydy -10 gives a first move of -20 and a final move of 10.
 				postmove = op.DYBeforeENWInsert + ydy;
 				ydy = -op.DYBeforeENWInsert;
 			}
@@ -763,9 +763,9 @@ namespace Flux
 				AddFZ(EFZ.AxisMove, 1, 6, 1, 1);
 			}
 
-			if (postmove > 0.0)
+			if (postmove != 0.0)
 			{
-				AddFZ(EFZ.AxisMove, op.GetFZ31AxisX(), (postmove + ydy).Round(3), 1, 0, 1);
+				AddFZ(EFZ.AxisMove, op.GetFZ31AxisX(), postmove.Round(3), 1, 0, 1);
 			}
 		}
 
@@ -1667,6 +1667,8 @@ namespace Flux
 					}
 					return null;
 				}
+				if (onlyChecking)
+					return null;
 				if (op.LeftGapIdx == op.PrevOp?.LeftGapIdx && op.RightGapIdx == op.PrevOp?.RightGapIdx)
 				{
 					GenExtraFZ12(op);
@@ -1937,7 +1939,7 @@ namespace Flux
 						}
 						numRightStdPieces = cnt;
 					}
-					gapRight = op.RightGapIdx < op.JawComposition.Count(a => a < 0) ? FZCode.ETMAction.OpenSplit : FZCode.ETMAction.Pack;
+					gapRight = op.RightGapIdx < op.JawComposition.Count(a => a > 0) ? FZCode.ETMAction.OpenSplit : FZCode.ETMAction.Pack;
 					rightGap = op.RightGap1;
 					if (op.RightGapIdx == op.PrevOp?.RightGapIdx && op.RightExtraGapChanges)
 					{
