@@ -34,10 +34,9 @@ public class FoldCodeGeometryGenerator : Object {
 
     if (plines.Count > 0) {
       // The outline must come first because AddPlines writes set[0] as OuterPath; with no pline
-      // marked outer, or more than one, the largest bounding area is used and SingleOrDefault
-      // throws.
+      // marked outer, or more than one, the largest bounding area is used.
       var outer = 
-        plines.SingleOrDefault(a => a.IsOuter) ??
+        (plines.Count(a => a.IsOuter) == 1 ? plines.First(a => a.IsOuter) : null) ??
         plines.MaxBy(a => a.Bound.Area);
       plines.Remove(outer);
       plines.Insert(0, outer);
