@@ -123,10 +123,11 @@ internal class FoldFGPlacer {
 
     if (theta.IsNaN()) {
       var theta0 = GetThetas(ignorePliers:false);
+      var ignore = theta0.Length > 0 && Compute(theta0[0], 0) == 0;
       if (theta0.Length is 0)
         theta0   = [mTech.FirstSide.Centering.Theta+System.Math.PI];
       foreach (var t in theta0 ) {
-        if ( 0 < Compute(t,index) ) {
+        if ( 0 < Compute(t,index,ignore) ) {
           loader.FrontGauge = new (loader, t, mLeft, mRight, mNotch);
           mTech.Centering.FGComputed();
           // A placement that still gives rotor slip on the first op is kept only until a later
@@ -135,9 +136,12 @@ internal class FoldFGPlacer {
             return;
         }
       }
-      // No candidate gave a result free of rotor slip. The first angle is forced through the theta
-      // branch, which always sets a FrontGauge, with a Missing placeholder if needed.
-      Apply(theta0[0], 0);
+      // No candidate gave a result free of rotor slip. The first angle is forced, through the theta
+      // branch when pliers are required, which always sets a FrontGauge, with a Missing placeholder if needed.
+      if (ignore && 0 < Compute(theta0[0], 0, true))
+        loader.FrontGauge = new (loader, theta0[0], mLeft, mRight, mNotch);
+      else
+        Apply(theta0[0], 0);
     }
     else {
       if (0 < Compute(theta,index))
