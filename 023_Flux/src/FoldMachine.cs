@@ -1125,7 +1125,7 @@ namespace Flux
 
 			public Pline Profile        { get { Load(); return _profile; } }
 			public float GripperYMax    { get { Load(); return _gripperYMax; } }
-			public float GripperRestrict=> _gripperRestrict;
+			public float GripperRestrict{ get { Load(); return _gripperRestrict; } }
 
 			void Load()
 			{
