@@ -427,6 +427,7 @@ namespace Flux
 		void MakeGrippers(bool firstBuild)
 		{	var g2m = new List<VModel>();
 			FGripper g1 = mTech.Sections.First().Gripper, g2 = g1;
+			if (firstBuild) mGripper = FindChild("Gripper");
 			var model1 = new MeshVM(g1.Meshes) { Color = RGBGripper, Proxy = new FoldGripperSelectProxy(mGripper, mTech) };
 			MeshVM model2 = model1;
 			if (mTech.HasTwoStations)
@@ -572,7 +573,7 @@ namespace Flux
 				// These properties are grouped so that one ZBW rebuild serves both.
 				case EProp.AreBladesFront:
 				case EProp.RotationAngle:		MakeZBWBlades(false); break; 
-				case EProp.ZBWItems:			MakeGrippers(false); break;
+				case EProp.ZBWItems:			MakeZBWBlades(false); break;
 				case EProp.HeelHem:				MakeRailsAndLowerJaw(false); break;
 				case EProp.SimBladeLen:
 				// Blades, rails and grippers are rebuilt only when the sim blade length really
