@@ -203,8 +203,8 @@ namespace Flux
                mFG1Y.JValue = y1;
             } else {
                // Without a usable second Y stroke, only mFG0Y is driven, and it takes the
-               // difference of the two Y positions.
-               mFG0Y.JValue = y0 - y1;
+               // first finger's Y position.
+               mFG0Y.JValue = y0;
             }
          }
       }
