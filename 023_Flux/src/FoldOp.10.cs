@@ -402,10 +402,10 @@ namespace Flux
 
                     // If the previous op already pulled the part back to disengage, no second
                     // pullback is made before the engage.
-                    bool notdisengage = (!IsSectionStart && PrevOp.PartRetractZBWDisengage);
+                    bool notdisengage = (!IsSectionStart && PrevOp != null && PrevOp.PartRetractZBWDisengage);
                     if (PartRetractZBWEngage && !notdisengage)
                     {
-                        if (PrevOp.FoldedBoundAboveBP.YMin < 0f)
+                        if (PrevOp != null && PrevOp.FoldedBoundAboveBP.YMin < 0f)
                             Add(new FSGripperIn(this, EFPhase.GripInToClearJaw));
                         Add(new FSPullback(this, EFPhase.BackForZBWEngage, ZBWAvoidEngage));
                         
