@@ -104,14 +104,15 @@ namespace Flux
                 // zero pose.
                 var islands = Flexes.Select(a => new FGroup(this, a, xfm)).OrderBy(a => a.Bound.XMin).ToList();
                 // Pairs are scanned from the right. A later island that is hard-bound to an
-                // earlier one is folded into it, but it is not removed from the list, so its
-                // flexes can appear in both.
+                // earlier one is folded into it and removed from the list.
                 for (int i = islands.Count - 1; i >= 1; i--)
                     for (int j = 0; j < i; j++)
                         if (islands[j].Flexes[0].IsHardBoundTo(islands[i].Flexes[0]))
                         {
                             islands[j].Bound.Union(islands[i].Bound);
                             islands[j].Flexes.AddRange(islands[i].Flexes);
+                            islands.RemoveAt(i);
+                            break;
                         }
                 // With no flexes or a single island, everything is returned as one set.
                 if (islands.Count <= 1)
@@ -396,7 +397,7 @@ namespace Flux
                                 ZBWRight = rSpan.Min - zero + 1;
                             break;
                     }
-                    if (value != 2)
+                    if (value != 2 && value != 0)
                         ZBWLeft = float.NaN;
                 }
 
