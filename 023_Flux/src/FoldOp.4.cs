@@ -22,9 +22,8 @@ public sealed partial class FoldOp : FSimStage, ISheafSite {
         var opos = oJaw.Where(a => a > 159).ToList();
         var npos = nJaw.Where(a => a > 159).ToList();
         if (oneg.EQ(noneg) && opos.EQ(npos)) {
-            // Entries equal to 0 or 159 are dropped from the middle here, since the filters are
-            // strict on both sides.
-            var nmiddle = nJaw.Where(a => a > 0 && a < 159).ToList();
+            // Entries equal to 0 or 159 belong to the middle part.
+            var nmiddle = nJaw.Where(a => a >= 0 && a <= 159).ToList();
             var rneg = mJawComposition.Where(a => a < 0).ToList();
             var rpos = mJawComposition.Where(a => a > 159).ToList();
             // Keeps the outer parts of the current composition and takes only the middle from the
@@ -208,12 +207,13 @@ public sealed partial class FoldOp : FSimStage, ISheafSite {
     }
 
     public void ApplyProcessCSAndMapping(PoseSheet sheet, double lie) {
-        // A skipped op first takes the frame of the last valid op but then falls through and has
-        // it overwritten below unless it is also a post-bend.
+        // A skipped op takes the frame of the last valid op unless it is also a post-bend.
         if (IsSkipped) {
             var valid = mTech.LastValidOp;
             sheet.ProcessCS = valid.OnePoseSheet.ProcessCS;
             sheet.MappingPt = valid.OnePoseSheet.MappingPt;
+            if (!IsPostBend)
+                return;
         }
         // A post-bend keeps the previous op's frame and mapping point, so both stay fixed across
         // the two steps.
