@@ -185,16 +185,6 @@ namespace Flux
 								return cp;
 						}
 					}
-					if ((cc & ECrashTest.ZBWFramePart) != 0) // test zbw crashes
-					{
-						if (ecs.Where(a => a.ForBG).Select(a => a.Coll).CollidesWith(BGColliders))
-						{
-							cc &= ~ECrashTest.ZBWFramePart;
-							mStat |= EFStatus.ZBWFrameCrash;
-							if (findFirstCrash)
-								return cp;
-						}
-					}
 					if ((cc & ECrashTest.HornPart) != 0) // test horn crashes
 					{
 						var hc = HornCollider;
