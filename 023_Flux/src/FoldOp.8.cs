@@ -499,7 +499,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
             if (b.YMin * b.YMax >= 0 && idx != -1) {
               _adjacentPlanes[idx] = true;
             }
-            if (hasOverhang) {
+            if (hasOverhang && idx != -1) {
               _overhang[idx] = true;
             }
           }
