@@ -157,6 +157,7 @@ namespace Flux
           ((System.Collections.Generic.IEnumerable<FoldOp.EntCollider>) this._flexColliders).ForEach<FoldOp.EntCollider>((System.Action<FoldOp.EntCollider>) (a => a.IsDirty = true));
         this._bladeCollider = (Collider) null;
         this._otherBladeCollider = (Collider) null;
+        this._otherZBWCollider = (Collider) null;
         this._zbwBladeColliders = (Collider[]) null;
         this._cframeCollider = (Collider) null;
         this._zbwFrameColliders = (Collider[]) null;
