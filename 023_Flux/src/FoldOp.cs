@@ -796,7 +796,7 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
   #region Data Members
   FACBMeasure mACB;
   Vector3f mBladeAvoidance;
-  Single mBladeLiftAfterBend;
+  Single mBladeLiftAfterBend = Single.NaN;
   Int32 mBumpStepCount;
   EntFlag[] mEntFlags;
   E3Flex[] _flexes;
