@@ -110,7 +110,7 @@ namespace Flux
 		float mExtraPushInAtEnd = 5;
 		Point3 mGripPosition = Point3.Nil;
 		Point3 mDefaultGripPosition = Point3.Nil;
-		float mGripperOutAfterGauging;
+		float mGripperOutAfterGauging = float.NaN;
 		float mGripRetractBeforeLift = 40;
 		double _sectionPushIn = double.NaN;
 		double mHeading;
