@@ -779,7 +779,7 @@ public sealed partial class FoldTech :
 			// Hems and skipped ops are ignored.
 			var r = new DRange(Thickness - 0.1, Thickness * 1.5 - 0.1);
 			return mOps
-				.Where(a => !a.IsSkipped && !a.IsHem && !r.Contains(a.Thickness))
+				.Where(a => !a.IsSkipped && !a.IsHem && !r.Contains(a.Radius))
 				.Select(a => a.SeqNo)
 				.ToList();
 		}
@@ -2424,8 +2424,8 @@ public sealed partial class FoldTech :
 
 		var op = new FoldOp(this, oneOp.Flexes)
 		{
-			UsesENWTool = UsesENWTool,
-			JawComposition = JawComposition,
+			UsesENWTool = oneOp.UsesENWTool,
+			JawComposition = oneOp.JawComposition,
 			Phases = oneOp.Flexes.Select(a => 0).ToArray(),
 		};
 		CopyProperties(op, oneOp);
