@@ -204,6 +204,9 @@ public void Merge(Forming other)
    // Both sides must have surfaces; the concatenation throws on null.
    Surfaces = Surfaces!.Concat(other.Surfaces!).ToArray();
    mFootprint = Footprint.Concat(other.Footprint).ToArray();
+   mZSpan = DRange.Empty;
+   mSemantics = null;
+   mFlags &= ~EFlags.BuiltDescriptor;
    // Reading Bound right after the merge recalculates the bounds from the combined surfaces.
    _ = Bound;
 }
