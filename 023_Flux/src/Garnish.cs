@@ -41,8 +41,8 @@ public abstract class Garnish
 	}
 	protected static Garnish Load(string file) {using (var fs = File.OpenRead(file)) using (var zip = new ZipArchive(fs, ZipArchiveMode.Read)) {var g = (Garnish)zip.GetObject("Data"); g.mFilename = file; return g;}}
 	protected void Save(string file)
-	{	mFilename = file; if (!IsIdentified) mGuid = Guid.NewGuid();
-		var surfs = mSurfaces;
+	{	var surfs = mFilename.IsBlank() ? mSurfaces : Surfaces;// Load lazily from the current file before it is replaced
+		mFilename = file; if (!IsIdentified) mGuid = Guid.NewGuid();
 		// Nulling the field keeps the surfaces out of the "Data" entry; finally restores it even
 		// if writing fails.
 		mSurfaces = null;// Surfaces are written to their own entry
