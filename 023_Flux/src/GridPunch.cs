@@ -55,9 +55,9 @@ namespace Flux {
 			mcBSteps = bSteps;
 
 			// End is derived only from mcBSteps being odd, ignoring LAA.
-			mptEnd = mptStart+(mptB-mptStart)*mcBSteps;
-			if((mcBSteps&1)==1)
-				mptEnd += (mptA-mptStart)*mcASteps;
+			mptEnd = mcBSteps>1 ? mptB : mptStart;
+			if((mcBSteps&1)==1 && mcASteps>1)
+				mptEnd += mptA-mptStart;
 		}
 
 		public override int HitCount => mcASteps*mcBSteps;
