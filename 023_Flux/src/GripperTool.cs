@@ -292,10 +292,10 @@ public class GripperTool
             // copy setup plan pdf  // ZIP to bgrippers directory
             string pdir = FX.DataDir + "/BGrippers/BuildPlan/";
             if (!Directory.Exists(pdir)) Directory.CreateDirectory(pdir);
-            if (obj.SetupPlanLocation.ToString() != null)
+            if (!string.IsNullOrEmpty((string)obj.SetupPlanLocation.ToString()))
                 System.IO.File.Copy(obj.SetupPlanLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".pdf"), true);
 
-            if (obj.GripperPackageLocation.ToString() != null)
+            if (!string.IsNullOrEmpty((string)obj.GripperPackageLocation.ToString()))
                 File.Copy(obj.GripperPackageLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".zip"), true);
 
             importer.Save();
