@@ -781,8 +781,9 @@ namespace Flux
           return MakeFlatSurface(MakeContours(curv, ECSpace.WCS), ((IGSPlane)surf).Normal);
         case IGS.RuledSurface:
           var rs = (IGSRuledSurface)surf;
-          var c1 = MakeCurve(rs.Curve1, ECSpace.WCS).Wrap();
-          var c2 = MakeCurve(rs.Curve2, ECSpace.WCS).Wrap();
+          var c1 = MakeCurve(rs.Curve1, ECSpace.WCS)?.Wrap();
+          var c2 = MakeCurve(rs.Curve2, ECSpace.WCS)?.Wrap();
+          if (c1 is null || c2 is null) return null;
           var strl = new Point3[] { c1.Start, c1.End, c2.End, c2.Start };
           if (c1.IsLine && c2.IsLine && Geo.ArePlanar(strl, PlanarTol))
           {
