@@ -310,7 +310,7 @@ namespace Flux
                     // an error.
                     if ((ulong)warnings == 0)
                         return EQStatus.OK;
-                    if ((ulong)warnings > uint.MaxValue)
+                    if (((ulong)warnings & uint.MaxValue) == 0)
                         return EQStatus.Warning;
                     return EQStatus.Error;
                 }
