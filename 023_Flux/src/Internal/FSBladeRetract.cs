@@ -67,9 +67,9 @@ internal class FSBladeRetract : FoldStep
 			break;
 
 		case EFPhase.BladeHome:
-			// This needs a next op unless the op uses ZBW, since NextOp is read in the second
-			// test.
-			if ((mOp.UsesZBWTool && mOp.NextOp == null) || mOp.NextOp.ZBWCode != mOp.ZBWCode) final = GetZBWBladePos();
+			// The last op has no next op, so NextOp is checked for null before the second
+			// test reads it.
+			if ((mOp.UsesZBWTool && mOp.NextOp == null) || (mOp.NextOp != null && mOp.NextOp.ZBWCode != mOp.ZBWCode)) final = GetZBWBladePos();
 			else
 			{
 				final = mBladePos;
