@@ -40,6 +40,7 @@ internal class FSExternalBend : FoldStep
 		var last = mOp.Tech.Ops.Last(a => !a.IsSkipped);
 		var z = last.Steps.LastOrDefault(a=>a is FSGripperOut);
 		z ??= last.Steps.LastOrDefault(a=>a is FSManualExtract);
+		z ??= last.Steps[^1];
 		var z0 = z.PartShift(1);
 
 		// This excludes the shift that is already applied, so only the rest is moved.
