@@ -536,6 +536,8 @@ namespace Flux.Internal {
                 // The cached result is cleared, and the read that follows recomputes the grip,
                 // including mGripPt, for the new last op.
                 mErrGripping = null;
+                mGripType = FZCode.EGrip.Std;
+                mMagnetGrip = false;
                 var x1 = ErrGripping;
             }
             if (new Bound2(op1.MovingSliceAt1).YMin < -1) {
