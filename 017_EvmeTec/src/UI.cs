@@ -554,7 +554,7 @@ namespace EvmeTec
                 {
                     dt1.Columns.Add(col, typeof(string)).ReadOnly = true;
                 }
-                foreach (var prt in SheetMetals.DistinctBy(x => x.FileName).Where(prt => prt.IsSheetMetalPart))
+                foreach (var prt in SheetMetals.DistinctBy(x => x.FileName).Where(prt => prt.IsSheetMetalPart && prt.FileName != null))
                 {
                     var row = dt1.NewRow();
                     string partName = Path.GetFileNameWithoutExtension(prt.FileName);
