@@ -546,7 +546,7 @@ public class BAPlacer
 	/// and for any span longer than a full width.
 	/// </summary>
 	bool CanPlaceBA(Span span) => (!span.LowHardLimit && !span.HighHardLimit)
-									   || (span.LowHardLimit || span.HighHardLimit) && span.Length > mBAWidth / 2
+									   || (span.LowHardLimit ^ span.HighHardLimit) && span.Length > mBAWidth / 2
 									   || span.Length > mBAWidth;
 
 	int PlaceSingleBA(double zLevel, Span[] inputSpans, int leftIdx, int rightIdx, Span stroke)
