@@ -800,6 +800,7 @@ public class BAPlacer
 		switch (barendCount)
 		{
 			case -1:
+				ParkBoth(1, 2, stroke);
 				ParkOnLeft(0);
 				ParkBoth(1, 2, GetLeftLimitSpan(0));
 				break;
