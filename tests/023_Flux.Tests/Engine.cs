@@ -106,6 +106,27 @@ namespace Flux.Tests
 			return file;
 		}
 
+		/// <summary>A tool drawn for the tool library: a closed profile through the points, each with the bulge of the
+		/// segment it starts, the origin point and the labels given.</summary>
+		public static string ToolDxf(string dir, (double X, double Y, double Bulge)[] profile, params string[] labels)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			G(0, "LWPOLYLINE"); G(8, "0"); G(90, profile.Length); G(70, 1);
+			foreach (var (x, y, bulge) in profile) { G(10, x); G(20, y); if (bulge != 0) G(42, bulge); }
+			G(0, "POINT"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0);
+			var ty = -30;
+			foreach (var label in labels)
+			{
+				G(0, "TEXT"); G(8, "0"); G(10, 0); G(20, ty -= 5); G(30, 0); G(40, 2); G(1, label);
+			}
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(dir, "tool.dxf");
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
 		/// <summary>
 		/// An L bracket in IGES as a manifold solid B-rep (186): 2 thick, 60 wide (y), base 100 and flange 40 outside,
 		/// bent 90° with an inner radius of 2 about x = 96, z = 4. Ten faces: six plane strips, the R4 and R2 bend

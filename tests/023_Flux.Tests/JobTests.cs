@@ -218,6 +218,26 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void ToolLibrary_DxfImport_PunchWithOneVerticalFlank_TakesTwiceTheOtherFlanksAngleOnEitherSide()
+		{
+			// A punch 100 high with an R1 tip: one flank 45 degrees off vertical, the other vertical; then the same punch
+			// mirrored. Neither drawing labels the angle.
+			var b = Math.Tan(Math.PI * 3 / 16);
+			var c = Math.Sqrt(0.5);
+			var rightVertical = new (double X, double Y, double Bulge)[] { (-45, 0, 0), (15, 0, 0), (15, -60, 0), (1, -60, 0), (1, -99, -b), (-c, -99 - c, 0), (-39 - 2 * c, -60, 0), (-45, -60, 0) };
+			var leftVertical = rightVertical.Select(p => (-p.X, p.Y, -p.Bulge)).ToArray();
+
+			foreach (var profile in new[] { rightVertical, leftVertical })
+			{
+				var (tool, error) = new BToolDXFReader(Engine.ToolDxf(Engine.Dir, profile, "ISUPPERTOOL=1")).Import();
+
+				Assert.Null(error);
+				var punch = Assert.IsType<BPunch>(tool);
+				Assert.Equal((1f, 90f, 100f), ((float)punch.Radius, (float)punch.Angle, (float)punch.Height));
+			}
+		}
+
+		[Fact]
 		public void MeshImport_StlBecomesTheSurfaceModel()
 		{
 			// A binary STL of a tetrahedron with corners at the origin and on the three axes (10 mm).
