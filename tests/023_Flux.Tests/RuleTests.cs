@@ -60,6 +60,30 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void BackGaugePath_FromTheColdZoneIntoTheHotZone_RaisesTheRulersBeforeEnteringAndEndsAtTheTarget()
+		{
+			// Warm edge at Y 100, cold edge at Y 200, safety height Z 150: two rulers go from Y 300 to Y 50 at a new X,
+			// both at Z 50.
+			var data = new BGPathData(100, 200, 150, 10);
+			var from = new[] { Geo.P3(500, 300, 50), Geo.P3(900, 300, 50) };
+			var to = new[] { Geo.P3(400, 50, 50), Geo.P3(800, 50, 50) };
+
+			var path = data.GetPath(from, to).Take(20).ToList();
+
+			var steps = string.Join(" | ", path.Select(s => string.Join("; ", s)));
+			Assert.True(path.Count < 20 && path.Last().EQ(to), steps);
+			// A ruler crosses into the hot zone (Y 100 or less) only at the safety height.
+			var prev = from;
+			foreach (var step in path)
+			{
+				for (int i = 0; i < step.Length; i++)
+					if (prev[i].Y > 100 && step[i].Y <= 100)
+						Assert.True(prev[i].Z == 150 && step[i].Z == 150, steps);
+				prev = step;
+			}
+		}
+
+		[Fact]
 		public void Analytics_WithoutCredentials_SendsNothing()
 		{
 			HttpListener listener = null;
