@@ -238,6 +238,20 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void ToolLibrary_DxfImport_ZBendDieWithoutAngleLabel_TakesTheAngleInDegrees()
+		{
+			// A Z-bend die 100 high whose top is an R5 arc over 90 degrees centred at x = 10.
+			var c = 5 * Math.Sqrt(0.5);
+			var profile = new (double X, double Y, double Bulge)[] { (-30, 0, 0), (30, 0, 0), (30, 80, 0), (10 + c, 95 + c, Math.Tan(Math.PI / 8)), (10 - c, 95 + c, 0), (-30, 80, 0) };
+
+			var (tool, error) = new BToolDXFReader(Engine.ToolDxf(Engine.Dir, profile, "ISUPPERTOOL=0", "FLAVOR=ZBENDDIE")).Import();
+
+			Assert.Null(error);
+			var die = Assert.IsType<BDie>(tool);
+			Assert.Equal((5f, 90f, 100f), ((float)die.Radius, (float)die.Angle, (float)die.Height));
+		}
+
+		[Fact]
 		public void MeshImport_StlBecomesTheSurfaceModel()
 		{
 			// A binary STL of a tetrahedron with corners at the origin and on the three axes (10 mm).
