@@ -46,6 +46,29 @@ namespace Flux.Tests
 			}
 		}
 
+		// A library folder without its marker is not installed: got plainly it is null, which stays cached; the tools
+		// dialog then gets it with evenIfNotInstalled.
+		[Fact]
+		public void ToolLibrary_NotInstalled_IsGotWhenAskedEvenIfNotInstalled()
+		{
+			Engine.PressBrake();
+			var folder = Path.Combine(FX.DataDir, "BendTools", "9");
+			Directory.CreateDirectory(folder);
+			using (var src = BA.OpenRead("btool:1/bendtools.curl"))
+			using (var dst = File.Create(Path.Combine(folder, "bendtools.curl")))
+				src.CopyTo(dst);
+			try
+			{
+				Assert.Null(BToolLibrary.Get(9));
+				Assert.NotNull(BToolLibrary.Get(9, true));
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+				BToolLibrary.Unload(9);
+			}
+		}
+
 		[Fact]
 		public void MachineLibrary_BendMachine_StaysBehindTheLicence()
 		{
