@@ -69,6 +69,23 @@ namespace Flux.Tests
 			}
 		}
 
+		// Two clones of one list made one after the other, neither saved yet, as the tools dialog makes them.
+		[Fact]
+		public void ToolList_ClonedTwice_GivesTwoNames()
+		{
+			var list = new BToolList { Name = "Shop" };
+			try
+			{
+				var first = BToolLists.Clone(list);
+				var second = BToolLists.Clone(list);
+				Assert.NotEqual(first, second);
+			}
+			finally
+			{
+				BToolLists.Flush();
+			}
+		}
+
 		[Fact]
 		public void MachineLibrary_BendMachine_StaysBehindTheLicence()
 		{
