@@ -108,6 +108,22 @@ namespace Flux.Tests
 			Assert.False(CmdProcessor.Process(file, out _, out _));
 			Assert.Contains("Status=1, Input file not found", File.ReadAllText(file));
 		}
+
+		// A bend program that reads, translated to a file in a folder that does not exist: the command answers with
+		// its numbered status instead of throwing.
+		[Fact]
+		public void CommandFile_BncTranslate_ReportsAnOutputThatCannotBeWritten()
+		{
+			var dir = Engine.Dir;
+			var bnc = Path.Combine(dir, "plate.bnc");
+			File.WriteAllLines(bnc, new[] { "BD", "ED" });
+			var file = Path.Combine(dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "Count=0", "[Command]", "Type=BNCTRANSLATE",
+				"Input=" + bnc, "Output=" + Path.Combine(dir, "missing", "out.txt") });
+
+			Assert.False(CmdProcessor.Process(file, out _, out _));
+			Assert.Contains("Status=3, Error converting BNC file", File.ReadAllText(file));
+		}
 	
 		[Fact]
 		public void GeoImport_ReadsWhatTheGeoWriterWrote()
