@@ -137,7 +137,7 @@ namespace Flux
             }
             var txts = GetTextEnts(mTxt, ((enda - sa).R2D()).ToS(AngDecimals) + "°", Point2.Zero, mTextHeight.Round(4),
                 FontName, ETextAlign.MiddleCenter).ToArray();
-            mTxt = Text = txts.Select(e => e.Text).Aggregate((a, b) => a + "~" + b);
+            Text = txts.Select(e => e.Text).Aggregate((a, b) => a + "~" + b);
             if (txts.Length > 1)
             {
                 var wTol = txts.Skip(1).MaxOrDefault(e => e.Width);

@@ -99,9 +99,9 @@ namespace Flux
             var isD = mKind == EKind.Diameter;
             var newText = (isD ? "D" : "R") + (mRadius * (isD ? 2 : 1) * UnitScale).ToS(LinDecimals);
             var txts = GetTextEnts(mTxt, newText, Point2.Zero, mTextHeight.Round(3), FontName, ETextAlign.MiddleCenter).ToArray();
-            // The text parts are joined with "~" and stored back, so the next rebuild splits the
-            // same parts.
-            mTxt = Text = txts.Select(e => e.Text).Aggregate((a, b) => (a + "~" + b));
+            // The text parts are joined with "~"; mTxt keeps the template, so the next rebuild
+            // measures again.
+            Text = txts.Select(e => e.Text).Aggregate((a, b) => (a + "~" + b));
             var txtsBound = new Bound2(txts.Select(e => e.Bound));
             var txtUW = txtsBound.Width;
             var awMax = 0.0;
