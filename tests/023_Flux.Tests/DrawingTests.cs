@@ -84,5 +84,22 @@ namespace Flux.Tests
 
 			Assert.Equal(src.Entities.Select(Look), copy.Entities.Select(Look));
 		}
+
+		// A linear dimension without its own text shows what it measures: scaled with the drawing, it shows the new length.
+		[Fact]
+		public void ScaledDrawing_LinearDimensionWithoutText_ShowsTheNewLength()
+		{
+			var dwg = new Drawing2();
+			var dim = new E2Dim2P(new Point2(0, 0), new Point2(100, 0), new Point2(50, -12), 0, "");
+			dwg.Entities.Add(dim);
+			dim.TxtSize = 3;
+			Assert.NotEmpty(dim.GetOuterPoints());
+			Assert.Equal(100, double.Parse(dim.Text, CultureInfo.InvariantCulture));
+
+			dwg.XForm(Matrix2.Scaling(Point2.Zero, 2, 2));
+
+			Assert.NotEmpty(dim.GetOuterPoints());
+			Assert.Equal(200, double.Parse(dim.Text, CultureInfo.InvariantCulture));
+		}
 	}
 }
