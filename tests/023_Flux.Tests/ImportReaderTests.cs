@@ -150,5 +150,18 @@ namespace Flux.Tests
 			Assert.Equal("1", lines[lines.IndexOf("62", layer) + 1]);
 			Assert.Equal(Color32.Red, FX.LoadPart(saved).Dwg.Layers.Single(l => l.Name == "CUT").Color);
 		}
+
+		// A TEXT whose string holds a '|' is written as one value, so the saved file reads back with the text whole.
+		[Fact]
+		public void DxfSave_TextWithAPipe_ReadsBackWhole()
+		{
+			var dwg = new Drawing2();
+			dwg.Entities.Add(new E2Pline(Pline.MakeCircle(Geo.P2(0, 0), 5)));
+			dwg.Entities.Add(new E2Text("A|B", Geo.P2(10, 20), 5, "simplex"));
+			var saved = Path.Combine(Engine.Dir, "pipe.dxf");
+			DXFWriter.Save(dwg, saved, EUnit.MM);
+
+			Assert.Equal("A|B", Assert.Single(FX.LoadPart(saved).Dwg.Entities.OfType<E2Text>()).Text);
+		}
 	}
 }
