@@ -124,6 +124,33 @@ namespace Flux.Tests
 			Assert.False(CmdProcessor.Process(file, out _, out _));
 			Assert.Contains("Status=3, Error converting BNC file", File.ReadAllText(file));
 		}
+
+		[Fact]
+		public void CommandFile_Model2DPath_TakesTheLargestOfTwoOutlinesAsOuter()
+		{
+			var dir = Engine.Dir;
+			var sb = new System.Text.StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			foreach (var pts in new[] { new[] { (0, 0), (300, 0), (300, 200), (0, 200) }, new[] { (400, 0), (450, 0), (450, 50), (400, 50) } })
+			{
+				G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
+				foreach (var (x, y) in pts) { G(10, x); G(20, y); }
+			}
+			G(0, "ENDSEC"); G(0, "EOF");
+			var dxf = Path.Combine(dir, "two.dxf");
+			File.WriteAllText(dxf, sb.ToString());
+			var output = Path.Combine(dir, "two.xml");
+			var file = Path.Combine(dir, "job.fxcmd");
+			File.WriteAllLines(file, new[] { "[Header]", "Type=FLUXCOMMANDFILE", "Count=0", "[Command]", "Type=DXFTOMODEL2DPATH",
+				"Input=" + dxf, "Output=" + output });
+
+			Assert.True(CmdProcessor.Process(file, out _, out _));
+
+			var path = System.Xml.Linq.XDocument.Load(output).Root.Element("Model2DPath");
+			Assert.Contains("300", (string)path.Element("OuterPath"));
+			Assert.Contains("450", (string)Assert.Single(path.Element("InnerPaths").Elements()));
+		}
 	
 		[Fact]
 		public void GeoImport_ReadsWhatTheGeoWriterWrote()
