@@ -83,6 +83,21 @@ namespace Flux.Tests
 			});
 		}
 
+		// A narrower left jaw gap on the first fold is sent once, as the absolute split of that fold; the side's
+		// referencing only looks at the jaw and writes nothing.
+		[Fact]
+		public void Folding_CustomJawGapOfTheFirstFoldIsSentOnce()
+		{
+			var dir = Engine.Dir;
+			var part = FoldedBox(dir, out _);
+			var op0 = part.FoldTech.Ops[0];
+			op0.LeftGap -= 10;
+			Assert.True(op0.HasCustomJawGap);
+
+			var sides = XDocument.Load(ProgOutput.GenFoldCode(part, dir, null).OutputFile).Root;
+			Assert.Single(sides.Descendants("FZ"), a => (int)a.Element("NumeroFz") == 12);
+		}
+
 		// Saved as .fx and opened again: the folded model comes back, and the folding names its machine, which the
 		// licence refuses here. Read from the file as Part.LoadFX reads it, and given the machine as a licensed caller
 		// gets it, the folding keeps each fold step (side, order, direction, flexes) and writes the same program.
