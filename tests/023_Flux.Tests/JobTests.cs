@@ -348,6 +348,32 @@ namespace Flux.Tests
 			Assert.Equal((60.0, 136.4), (Math.Round(Math.Min(b.Width, b.Height), 1), Math.Round(Math.Max(b.Width, b.Height), 1)));
 		}
 
+		// The components dialog renames a library entry, read back from its file, and saves it (FormsDlg).
+		[Fact]
+		public void ComponentLibrary_RenamedEntrySaved_KeepsItsSurfaces()
+		{
+			var part = FX.LoadPart(Engine.LBracketIges(Engine.Dir));
+			var comp = new Component(part.SurfaceModel) { Name = "Bracket-" + Guid.NewGuid().ToString("N") };
+			var count = comp.Surfaces.Length;
+			Assert.True(count > 0);
+			Component.Add(comp);
+			try
+			{
+				Component.Flush();
+				var entry = Component.All.Single(a => a.Filename == comp.Filename);
+				entry.Name += "-renamed";
+				entry.Save();
+
+				Component.Flush();
+				Assert.Equal(count, Component.All.Single(a => a.Filename == comp.Filename).Surfaces.Length);
+			}
+			finally
+			{
+				Component.Delete(comp);
+				Component.Flush();
+			}
+		}
+
 		[Fact]
 		public void CamJobs_StayBehindTheLicence()
 		{
