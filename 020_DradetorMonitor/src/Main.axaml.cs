@@ -95,15 +95,11 @@ internal partial class MainWindow : Window
     {
         public void Login(UserCredential credential)
         {
-            try
-            {
-                DB.Logout();
-                DB.Login(credential.Login, credential.Password);
-                // Login is called off the UI thread, so the menus are rebuilt through the
-                // dispatcher; a failed login is passed on to the caller and leaves the menus as they were.
-                It?.Dispatcher.BeginInvoke(It.FillMenus, []);
-            }
-            catch { throw; }
+            DB.Logout();
+            DB.Login(credential.Login, credential.Password);
+            // Login is called off the UI thread, so the menus are rebuilt through the
+            // dispatcher; a failed login is passed on to the caller and leaves the menus as they were.
+            It?.Dispatcher.BeginInvoke(It.FillMenus, []);
         }
     }
 

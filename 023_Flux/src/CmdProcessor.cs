@@ -248,12 +248,7 @@ namespace Flux {
 
 			try {
 				reader = new BNCReader(input);
-			} catch {
-				return Status("3, Error converting BNC file");
-			}
-
-			// An exception while dumping is reported as a numbered status.
-			try {
+				// An exception while dumping is reported with the same numbered status.
 				reader.Dump(output, ini.GetB("TrimZeroes"));
 			} catch {
 				return Status("3, Error converting BNC file");

@@ -335,7 +335,6 @@ namespace Flux
          foreach (var entry in poseSheet.Entries)
          {
             var bound = entry.Bound;
-            mFullBound.Union (bound);
             switch (entry.Ent)
             {
                case E3Plane p:
