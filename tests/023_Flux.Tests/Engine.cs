@@ -87,24 +87,8 @@ namespace Flux.Tests
 		}
 
 		/// <summary>A punch drawn for the tool library: its profile, the origin point and the labels given.</summary>
-		public static string PunchDxf(string dir, params string[] labels)
-		{
-			var sb = new StringBuilder();
-			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
-			G(0, "SECTION"); G(2, "ENTITIES");
-			G(0, "LWPOLYLINE"); G(8, "0"); G(90, 5); G(70, 1);
-			foreach (var (x, y) in new[] { (-15, 0), (15, 0), (15, -60), (1, -100), (-1, -100) }) { G(10, x); G(20, y); }
-			G(0, "POINT"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0);
-			var ty = -30;
-			foreach (var label in labels)
-			{
-				G(0, "TEXT"); G(8, "0"); G(10, 0); G(20, ty -= 5); G(30, 0); G(40, 2); G(1, label);
-			}
-			G(0, "ENDSEC"); G(0, "EOF");
-			var file = Path.Combine(dir, "punch.dxf");
-			File.WriteAllText(file, sb.ToString());
-			return file;
-		}
+		public static string PunchDxf(string dir, params string[] labels) =>
+			ToolDxf(dir, new (double, double, double)[] { (-15, 0, 0), (15, 0, 0), (15, -60, 0), (1, -100, 0), (-1, -100, 0) }, labels);
 
 		/// <summary>A tool drawn for the tool library: a closed profile through the points, each with the bulge of the
 		/// segment it starts, the origin point and the labels given.</summary>
