@@ -597,7 +597,7 @@ namespace Dradetor
                     }
                     mProcess.EnableRaisingEvents = true;
                     mProcess.Exited += ExitedEventHandler;
-                    return mProcess != null || !mProcess.HasExited;
+                    return mProcess != null && !mProcess.HasExited;
                 }
                 catch { return false; }
             }
