@@ -164,7 +164,7 @@ internal class FTSolution
             B = best?.Item1 ?? op.AirGap;
             bool favorError = op.AirGap != B;
             op.AirGap = B;
-            while (op.ErrBladeOverload && favorError) op.AirGap += 0.1;
+            while (op.ErrBladeOverload && favorError && op.AirGap < mTech.FMachine.MaxAirGap) op.AirGap += 0.1;
         }
     }
 
@@ -1234,9 +1234,10 @@ internal class FTSolution
             var states = sec.Ops.Select(a => a.State & EFStatus.AllErrors).ToArray();
             while (true)
             {
+                var curJaw = newJaw;
                 newJaw = ReducedJaw(newJaw);
                 if  (newJaw == null) break;
-                sec.Ops.ForEach(a => a.ChangeJawComposition(oldJaw, newJaw));
+                sec.Ops.ForEach(a => a.ChangeJawComposition(curJaw, newJaw));
                 if  (!sec.TryAdjustCenterX()) sec.TryAdjustCenterX(true);
                 if  (op.ErrRotorSlip) continue;
                 var newStates = sec.Ops.Select(a => a.State & EFStatus.AllErrors).ToArray();
@@ -1764,9 +1765,9 @@ internal class FTSolution
             {
                 done.Add(sec.Clone(sec.IsFlipped, LastDone()));
             }
-        }
 
-        variants.Insert(0,new FTSolution(mTooler, Base, done, mStrongOrdering, ManualSeq));
+            variants.Insert(0,new FTSolution(mTooler, Base, done, mStrongOrdering, ManualSeq));
+        }
         
         return true;
 
