@@ -247,7 +247,7 @@ namespace Flux.Internal
         {
           if (BumpSequence(startIx, ix - 1)) return;
           startIx = ix;
-          netAngle = AngleD(op);
+          netAngle = 0;
         }
         if (op.EndTurnAngle.R2D() > 89.9)
         {
