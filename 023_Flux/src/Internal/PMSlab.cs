@@ -131,7 +131,7 @@ internal abstract class PMSlab : PatternMaker
         mRects ??= new List<PRect>();
         mRects.Clear();
         bool allHaveTools = true;
-        // anyHaveTools is never cleared, so one rect without tools does not stop the gathering.
+        // anyHaveTools stays set during the loop, so one rect without tools does not stop the gathering.
         bool anyHaveTools = true;
         foreach ((Bound2d rect, PunchSlabSlicer.EFree free) in psl.Rects)
         {
@@ -145,6 +145,7 @@ internal abstract class PMSlab : PatternMaker
             mRects.Add(pr);
         }
 
+        anyHaveTools = mRects.Any(r => r.Tools != null);
         if (!anyHaveTools && !allHaveTools)
             return false;
         return true;
