@@ -67,7 +67,7 @@ namespace Flux {
             // part's top with the stations' top, or with the pallet centre when
             // KB40PartAtPalletCenter is set.
             d.Pos += Geo.V2(bbound.XMin - abound.XMin,
-               (FX.Settings.Fold.KB40PartAtPalletCenter ? bbound.YSpan.Mid + d.Bound.Midpoint.Y : bbound.YMax) - abound.YMax);
+               (FX.Settings.Fold.KB40PartAtPalletCenter ? bbound.YSpan.Mid + abound.Height / 2 : bbound.YMax) - abound.YMax);
 
             var hbound = HBound.Translated(d.Pos.X + d.HeadPos.X, d.Pos.Y + d.HeadPos.Y);
             if(!PFrame.Contains(hbound)) {
@@ -374,7 +374,7 @@ namespace Flux {
             if(d.CenteringMode == ECenterMode.FrontCentering && d.Bound.Height < 249.9) d.State |= EState.TooShort;
             // With KB44 the height limit is 1560 mm, or 1500 mm for a flipped part because of the
             // TX1 stroke offset.
-            if(mMC.Settings.UsingKB44 && d.Bound.Height > MaxPartHeightWithKB44 - (d.IsFlipped ? OffsetTX1Stroke : 0))
+            if(mMC != null && mMC.Settings.UsingKB44 && d.Bound.Height > MaxPartHeightWithKB44 - (d.IsFlipped ? OffsetTX1Stroke : 0))
                d.State |= EState.TooLongForTX1Centering;
 
             if(d.Stripper) {
@@ -444,7 +444,7 @@ namespace Flux {
                // Probes leftward from 10 mm above the head. The nearest edge hit must be within 68
                // mm; with no hit, the head itself must be within 68 mm of the part's left side.
                var dsPt = d.HeadPos.Move(0, 10);
-               var hit = d.Outer.GetIntersections(dsPt, dsPt.Move(-1000, 10), false).OrderBy(a => a.Item1.X).FirstOrDefault();
+               var hit = d.Outer.GetIntersections(dsPt, dsPt.Move(-1000, 10), false).OrderByDescending(a => a.Item1.X).FirstOrDefault();
                if(hit != null && hit.Item1.DistTo(d.HeadPos) > 68) d.State |= EState.DSFrameCrash;
                if(hit == null && d.HeadPos.X > d.Bound.XMin + 68) d.State |= EState.DSFrameCrash;
             }
