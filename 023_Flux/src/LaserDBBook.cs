@@ -234,15 +234,14 @@ namespace Flux
 			// ToDictionary throws if the reference book has two pages with the same PageName.
 			var referenceDictionary = reference.Pages.ToDictionary(page => page.PageName);
 			var nowPages = new List<LaserDBPage>();
-			int highestIdSoFar = 0;
+			int highestIdSoFar = reference.Pages.Select(p => p.Id).DefaultIfEmpty(0).Max();
 			foreach (var page in Pages)
 			{
 				if (referenceDictionary.TryGetValue(page.PageName, out var referencePage))
 				{
 					page.Id = referencePage.Id;
-					// Only matched ids feed highestIdSoFar, so unmatched pages are numbered from
-					// just above the highest matched id. They can collide with reference ids that
-					// no page here matched.
+					// highestIdSoFar starts at the highest reference id, so unmatched pages are
+					// numbered above every id in the reference book.
 					highestIdSoFar = Math.Max(highestIdSoFar, page.Id);
 				}
 				else
