@@ -493,8 +493,8 @@ namespace Flux
 		/// </summary>
 		public LaserDBPage WithOptions(int id, LaserDBBook owner, string pageName, Material mat, float thickness, Sheaf.ETreatment treatment, Sheaf.EFilm film, EGasTypes gasType, ELaserProcessTypes procType, float flen, string lense, ELaserProcessOptions procOptions)
 		{
-			// The clone also carries over Conds, STAMMData and the cached values, such as the
-			// nozzle diameter and the active cut conditions, from this page.
+			// The clone also carries over Conds and STAMMData from this page. Cached values, such as
+			// the nozzle diameter and the active cut conditions, are worked out again.
 			var newPage = (LaserDBPage)this.SafeClone();
 			newPage.Id = id;
 			newPage.PageName = pageName;
