@@ -283,7 +283,7 @@ public sealed class Layout : FlatArranger
 		using( var stm= BA.OpenRead( file ) )
 		{
 			var lay= Layout.Load( stm, silent );
-			if( BHub.Repo.IsFile( file ) )
+			if( lay != null && BHub.Repo?.IsFile( file ) == true )
 				lay.Filename= file;
 			return lay;
 		}
@@ -597,7 +597,7 @@ public sealed class Layout : FlatArranger
 						foreach( var NI in pattern.Elements )
 						{
 							foreach( var pt in NI.Pts )
-								Children.Add( new Placement( NI.Part.Part.CutTech, (Point2)pt, NI.Angle ) );
+								Children.Add( new Placement( NI.Part.Part.CutTech, (Point2)pt, NI.Angle, NI.Mirrored ) );
 						}
 						nestSucceeded= true;
 					}
@@ -1052,7 +1052,7 @@ public sealed class Layout : FlatArranger
 				var r= new Bound2d()
 				{
 					XMin=  mSheetMargin.Left - mSheetMargin.Left / 2,
-					YMin= mSheetMargin.Bottom - mSheetMargin.Top / 2,
+					YMin= mSheetMargin.Bottom - mSheetMargin.Bottom / 2,
 					XMax= mSheetSize.X - mSheetMargin.Right + mSheetMargin.Right / 2,
 					YMax= mSheetSize.Y - mSheetMargin.Top + mSheetMargin.Top / 2,
 				};
