@@ -462,7 +462,10 @@ namespace Flux
                     // it intersects with - taking the closest of all and compacting until that is zero.
                     var limit = double.MaxValue;
                     foreach (var blk in block)
-                        limit = Math.Min(limit, blk.Position.X - blk.GP.GetScootLimit(wall, blk.Position.Y) - 1.0);
+                    {
+                        var sl = blk.GP.GetScootLimit(wall, blk.Position.Y);
+                        limit = Math.Min(limit, sl == int.MinValue ? 0.0 : blk.Position.X - sl - 1.0);
+                    }
 
                     if (limit > 0 && limit != double.MaxValue)
                     {
@@ -511,7 +514,10 @@ namespace Flux
                     // it intersects with - taking the closest of all and compacting until that is zero.
                     var limit = double.MaxValue;
                     foreach (var blk in block)
-                        limit = Math.Min(limit, blk.Position.Y - blk.GP.GetDescentLimit(ground, blk.Position.X) - 1.0);
+                    {
+                        var dl = blk.GP.GetDescentLimit(ground, blk.Position.X);
+                        limit = Math.Min(limit, dl == int.MinValue ? 0.0 : blk.Position.Y - dl - 1.0);
+                    }
 
                     if (limit > 0 && limit != double.MaxValue)
                     {
