@@ -470,7 +470,7 @@ namespace Flux {
 					else {
 						SegTimer st = new SegTimer();
 						InitSegTimer(st, i, dyn);
-						d += st.ComputePartialDist(time);
+						d += st.ComputePartialDist(time) * 1000.0;
 						break;
 					}
 				}
@@ -723,7 +723,7 @@ namespace Flux {
 				if (time <= 0)
 					return v;
 				d0 = Math.Min(time, T6);
-				v -= j0 * d0 + J * d0 * d0 / 2;
+				v -= j0 * d0 - J * d0 * d0 / 2;
 				return v;
 			}
 
