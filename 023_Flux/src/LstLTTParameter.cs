@@ -40,8 +40,8 @@ namespace Flux
 			StringBuilder sb = new StringBuilder(1024);
 			sb.AppendLine("BEGIN_LTT_STAMM").AppendLine("C");
 			var parameters = Parameters;
-			// The row count is the parameters plus the table-identifier row.
-			sb.AppendLine("ZA,MM," + (parameters.Length + 1));
+			// The row count is the written parameters plus the table-identifier row.
+			sb.AppendLine("ZA,MM," + (Math.Min(parameters.Length, page.STAMMData.Length) + 1));
 			sb.AppendLine("MM,AT,1,  10,1,1,,'Tabellenidentifikator'                 ,,'',T"); // HAC-23016: Type "T"
 
 			var vals = new StringBuilder(128);
@@ -123,9 +123,13 @@ namespace Flux
 
 		public static void Update(List<LstLTTParameter> newParameterList)
 		{
-			// Replaces the in-memory list sorted by column id, which shifts the indexes that are
+			// Replaces the in-memory list sorted by column id and clears the indexes that are
 			// already cached in sParamsIndex.
-			_parameters = newParameterList.OrderBy(a => a.LstColumnId).ToArray();
+			lock (sParamsIndex)
+			{
+				_parameters = newParameterList.OrderBy(a => a.LstColumnId).ToArray();
+				sParamsIndex.Clear();
+			}
 			using (var fStream = BA.OpenWrite("wad:core/laser/STAMM.bin"))
 			{
 				// The fields are written in the order that Load reads them for version 2.
