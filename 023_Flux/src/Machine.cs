@@ -234,7 +234,7 @@ namespace Flux {
         });
 		static Dictionary<int, int> sObsoleteMap;
 
-		public static Machine GetByName(string name) => sAll.Values.FirstOrDefault(a => a.Name == name);
+		public static Machine GetByName(string name) => sAll.Values.FirstOrDefault(a => a?.Name == name);
 
 		public void SaveSettings() {
 			if (!FX.Diagnostic) {
@@ -364,7 +364,7 @@ namespace Flux {
 		}
 		public virtual void LoadOptions() { }
 		public static void UnloadAll() {
-			sAll.Clear();
+			lock (sAll) sAll.Clear();
 			ResetDefaults();
 			BendMachine.sMechanisms.Clear();
 			Mechanism.ResetCaches();
@@ -374,7 +374,7 @@ namespace Flux {
 		/// reloaded machine.
 		/// </summary>
 		public static void Reload(string idMC) {
-			sAll.Remove(idMC);
+			lock (sAll) sAll.Remove(idMC);
 			ResetDefaults();
 			BendMachine.sMechanisms.Remove(idMC.ToInt());
 			BM5000Tech.Reload(idMC);
@@ -387,7 +387,7 @@ namespace Flux {
 			FoldMachine.Default = null;
 		}
 		public static void UnloadNull() {
-			foreach (var k in sAll.Keys.ToList()) {
+			lock (sAll) foreach (var k in sAll.Keys.ToList()) {
 				if (sAll[k] == null) {
 					sAll.Remove(k);
 				}
