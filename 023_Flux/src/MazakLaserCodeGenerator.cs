@@ -125,7 +125,8 @@ namespace Flux
         {
             // Any held move is flushed here, prefixed by G09 for an exact stop. The flag is
             // cleared so the move is not written a second time.
-            mCurCodeBlock.AppendLine("G09" + mMovecode);
+            if (mNeedMoveCode)
+                mCurCodeBlock.AppendLine("G09" + mMovecode);
             mNeedMoveCode = false;
         }
 
