@@ -43,7 +43,7 @@ public class CMeshVM: VModel
 		var prev = (L.Color, L.Layer, L.Shading);
 		Set(Color, Layer, Shading);
 		mMeshes.ForEach(L.DrawMesh);
-		Set(prev.Color, prev.Layer, prev.Shading);
+		L.Color = prev.Color; L.Layer = prev.Layer; L.Shading = prev.Shading;
 	}
 }
 
