@@ -66,7 +66,7 @@ namespace Flux
 
         public override void Dwell(float time, bool cool)
         {
-            mCurCodeBlock.NewLine($"G4X{time}");
+            mCurCodeBlock.NewLine($"G4X{time.ToString(BA.InvariantFormat)}");
         }
 
         public override void LinearMoveTo(Point2 pt, ESegmentPurpose purpose, ESegmentFlags flags = ESegmentFlags.None)
@@ -93,6 +93,7 @@ namespace Flux
                 if (!string.IsNullOrEmpty(mTraverseMove))
                 {
                     mCurCodeBlock.NewLine("G0" + mTraverseMove);
+                    mTraverseMove = null;
                 }
 
                 var v = pt - mCurSubOriginPoint;
@@ -483,7 +484,7 @@ namespace Flux
             {
                 sb.AppendLine($"#{2000 + i}={this.LengthToS(cutKerfWidth, this.Unit)}(D{i:D2})");
             }
-            sb.AppendLine($"#2010={markKerfWidth}");
+            sb.AppendLine($"#2010={this.LengthToS(markKerfWidth, this.Unit)}");
             // These take N0001 to N0004, or N0005 when M200 is written. That is why the main
             // ProgramBlock starts at 5 or 6.
             sb.AppendLine($"N{iLine++:D4} (MATERIAL-SELECT)\r\n" +
