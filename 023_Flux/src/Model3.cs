@@ -283,6 +283,9 @@ public sealed class Model3
 
             mBaseplane = value;
             _handleCS  = null;
+            _fromHandleCS = null;
+            _toHandleCS   = null;
+            _massProps    = null;
         }
 
     }
@@ -385,7 +388,7 @@ public sealed class Model3
 
                 var bigFlxs = Entities.OfType<E3Flex>().Where(a => a.Radius > a.Thickness*5).ToList();
 
-                for (var n1 = 1; n1 < planes.Count; ++n1)
+                for (var n1 = 0; n1 < planes.Count; ++n1)
                 {
                     var a = planes[n1];
                     var ainv = a.InvXfm;
