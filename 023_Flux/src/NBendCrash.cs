@@ -675,7 +675,7 @@ namespace Flux
         public (EBPhase Phase, double Percent) GetCrashPhase(IBSimStage stage, EBStatus crash, EBCStatus ccrash = EBCStatus.OK)
         {
             var (_, _, ph, lie) = TestStageImp(stage, crash, ccrash, true);
-            if (ph == EBPhase.Last)
+            if (ph != EBPhase.Last)
             {
                 // A stroke overrun at a deposit may be avoided by another corner drop position.
                 // Each corner plan entry for this deposit is tried in turn, and the first one
@@ -684,6 +684,7 @@ namespace Flux
                 {
                     int dpIx = mCell.Deposits.IndexOf(deposit);
                     int simIndex = deposit.SimIndex;
+                    var (ph0, lie0) = (ph, lie);
                     bool ok = false;
                     foreach (var i in mCell.DPlan.Enum())
                     {
@@ -691,7 +692,7 @@ namespace Flux
                         {
                             deposit.SimIndex = i.NSpecific;
                             (_, _, ph, lie) = TestStageImp(stage, crash, ccrash, true);
-                            if (ph != EBPhase.Last)
+                            if (ph == EBPhase.Last)
                             {
                                 ok = true;
                                 break;
@@ -702,6 +703,7 @@ namespace Flux
                     if (!ok)
                     {
                         deposit.SimIndex = simIndex;
+                        (ph, lie) = (ph0, lie0);
                     }
                 }
             }
@@ -2592,8 +2594,8 @@ namespace Flux
                 {
                     return;
                 }
-                mDispArgs[0] = value[0];
                 Copy(mDispArgs, value, EInput.DispenserCfg);
+                mDispArgs[0] = value[0];
             }
         }
         private BendOp Op
@@ -2762,6 +2764,8 @@ namespace Flux
                 }
                 mWidePunch = mWideDie = false;
                 mPunchBias = mDieBias = 0;
+                mPunchesBiased.Clear();
+                mDiesBiased.Clear();
             }
         }
         private BendSetup Setup
