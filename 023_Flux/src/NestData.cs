@@ -844,7 +844,7 @@ namespace Flux
                     return true;
                 if (min == -1 && max == 0)
                     return false;
-                if (min == 0 && max == 1)
+                if (min >= 0 && max == 1)
                 {
                     cells.RemoveAt(a);
                     ret = true;
