@@ -840,8 +840,8 @@ public partial class NestJob {
 		{
 			NestJob nestJob = null;
 
-			// The zip container is tried first; any failure, including a bad archive, falls
-			// through to the older stream format below.
+			// The zip container is tried first; a failure before the job is read, including a bad
+			// archive, falls through to the older stream format below. A later failure is passed on.
 			try {
 				using Stream stream = BA.OpenRead(file);
 				ZipArchive zipArchive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen: false);
@@ -872,7 +872,7 @@ public partial class NestJob {
 					zipArchive.Dispose();
 				}
 			}
-			catch (Exception) {
+			catch (Exception) when (nestJob == null) {
 			}
 
 			if (nestJob == null) {
@@ -1517,8 +1517,8 @@ public partial class NestJob {
 		XElement xElement = new XElement("NestJob", new XAttribute("Bridge", Bridge), new XAttribute("StartCorner", StartCorner), new XElement("Sheet", new XAttribute("Width", nestSheet.Size.X), new XAttribute("Height", nestSheet.Size.Y), new XAttribute("MarginLeft", nestSheet.Margin.Left), new XAttribute("MarginRight", nestSheet.Margin.Right), new XAttribute("MarginBottom", nestSheet.Margin.Bottom), new XAttribute("MarginTop", nestSheet.Margin.Top), new XAttribute("Quantity", nestSheet.Qty), new XAttribute("Grain", nestSheet.Grain)));
 		foreach (NestPart mPart in mParts)
 		{
-			// The Name attribute is written from the job name, not from the part.
-			XElement xElement2 = new XElement("Part", new XAttribute("Name", mName), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
+			// The Name attribute is written from the part.
+			XElement xElement2 = new XElement("Part", new XAttribute("Name", mPart.Part.Info.Name), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
 			foreach (Pline item in from a in mPart.Part.GetNestOutline(0, 0, false, true).Contours
 				select a.Pline)
 			{
@@ -1656,7 +1656,7 @@ public partial class NestJob {
 		if (xElement.Descendants("double").Where((XElement a) => a.Attribute("name")?.Value == "Angle").All(delegate(XElement a)
 		{
 			double num2 = BStringExtensions.ToDouble(a.Attribute("value").Value);
-			return num2 == Math.Round(num2 / 90.0, 3) * 90.0;
+			return Math.Round(num2, 3) == Math.Round(num2 / 90.0) * 90.0;
 		}))
 		{
 			foreach (NestPart mPart in nestJob.mParts)
