@@ -431,6 +431,8 @@ namespace Flux
                         anyRemoved = true;
                     }
                 }
+                if (anyRemoved)
+                    PartsChanged(true);
             }
             else
             {
