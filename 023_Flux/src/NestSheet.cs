@@ -60,8 +60,8 @@ namespace Flux
                 // Holes only in the margins, with a 0.001 tolerance, do not count.
                 var nestRegion = new Bound2(mMargin.Left,
                                             mMargin.Bottom,
-                                            mSize.X - mMargin.Left - mMargin.Right,
-                                            mSize.Y - mMargin.Bottom - mMargin.Top).InflatedL(.001);
+                                            mSize.X - mMargin.Right,
+                                            mSize.Y - mMargin.Top).InflatedL(.001);
                 return !mSheetContours.Any(a => nestRegion.Intersects(a.Bound));
             }
         }
