@@ -180,7 +180,7 @@ public class OnePartNester {
 		int b, cols = 0;
 		for (int maxy = 1; maxy <= mARows; maxy++) {
 			var yn1 = maxy * myButt - 0.001;
-			var anx = (int)((mySheet - yn1 + myButt - myBound) / mxButt);
+			var anx = (int)((mySheet - yn1 + mxButt - mxBound) / mxButt);
 			b = maxy * mACols + anx * mBCols;
 			if (b > max) {
 				bestRows = maxy;
