@@ -306,7 +306,7 @@ public class PTool : IComparable<PTool> {
     var c = a.CompareTo(b);
     if (c != 0)
       return c;
-    if (this.Params != null) {
+    if (this.Params != null && other.Params != null) {
     for (int i = 0; i < Min(this.Params.Length, other.Params.Length); i++) {
       c = this.Params[i].CompareTo(other.Params[i]);
       if (c != 0)
