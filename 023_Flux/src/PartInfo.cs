@@ -82,8 +82,8 @@ public class PartInfo
             // skip it.
             if (entry == null) { a.Link = true; continue; } // missing attachment
             a.Data = new byte[entry.Length];
-            // A single Read call is expected to fill the buffer of entry.Length bytes.
-            entry.Read(a.Data, 0, a.Data.Length);
+            // Read calls are repeated until the buffer of entry.Length bytes is filled.
+            for (int read = 0, n; read < a.Data.Length && (n = entry.Read(a.Data, read, a.Data.Length - read)) > 0; read += n) { }
          }
    }
    /// <summary>Save all the Attachment's to the provided ZipArchive</summary>
