@@ -514,8 +514,11 @@ namespace Flux
                 var best = nis.MinBy(a => a.Product);
 
                 // The best right-angle candidate is preferred unless its XMin lies more than 10%
-                // of the overall best's width past the overall best's XMin.
-                if (best90 == null || best90.Bound.XMin > best.Bound.XMin + best.Bound.Width * 0.1)
+                // of the overall best's width past the overall best's XMin, or, from a right
+                // corner, its XMax lies that far left of the overall best's XMax.
+                if (best90 == null || (corner.OnLeftEdge()
+                        ? best90.Bound.XMin > best.Bound.XMin + best.Bound.Width * 0.1
+                        : best90.Bound.XMax < best.Bound.XMax - best.Bound.Width * 0.1))
                     return best;
 
                 return best90;
