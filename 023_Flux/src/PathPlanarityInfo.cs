@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Media3D;
@@ -76,9 +77,10 @@ class PathPlanarityInfo {
       return AreCoplanar(a.PathPlane.Value, b.PathPlane.Value);
     }
     if (a.PathLine != null && b.PathLine != null) {       // Both are defined by lines, test if they are coplanar
-      // The angle test is on axis directions, so a pair of lines pointing in opposite directions
-      // gives about pi and falls through to the plane test instead.
-      if (a.PathLine.Value.axis.AngleTo(b.PathLine.Value.axis) < PathLineCollinearityAngularThreshold) {    // Parallel lines are always coplanar
+      // The angle test accepts axes near 0 or near pi, so lines pointing in opposite directions
+      // also count as parallel.
+      double lineAngle = a.PathLine.Value.axis.AngleTo(b.PathLine.Value.axis);
+      if (lineAngle < PathLineCollinearityAngularThreshold || lineAngle > Math.PI - PathLineCollinearityAngularThreshold) {    // Parallel lines are always coplanar
         return true;
       }
       // The cross product of the two axes is the normal of the plane through line a that is
@@ -95,7 +97,8 @@ class PathPlanarityInfo {
   }
 
   private static bool AreParallel(PlaneDef a, PlaneDef b) {
-    return a.Normal.AngleTo(b.Normal) < PathPlanarityParallelityAngularThreshold;
+    double angle = a.Normal.AngleTo(b.Normal);
+    return angle < PathPlanarityParallelityAngularThreshold || angle > Math.PI - PathPlanarityParallelityAngularThreshold;
   }
   private static bool AreCoplanar(PlaneDef a, PlaneDef b) {
     if (!AreParallel(a, b))
