@@ -283,11 +283,11 @@ namespace Flux
 				}
 			}
 			bool flag5 = false;
-			if (vector.Y > 0.5 && flag4)
+			if (vector.Y > 0.5 && flag3)
 			{
 				flag5 = true;
 			}
-			if (vector.Y < -0.5 && flag3)
+			if (vector.Y < -0.5 && flag4)
 			{
 				flag5 = true;
 			}
@@ -560,7 +560,7 @@ namespace Flux
 			// Order matters: the blank needs the shelf, the gripper needs the blank pose, and
 			// images and backlight need both.
 			PlaceBlankOnPallet();
-			PlaceGripperOnBlank(subGripper);
+			PlaceGripperOnBlank(flag ? subGripper : null);
 			AddPickupImages();
 			if (lightTable)
 			{
