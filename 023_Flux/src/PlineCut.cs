@@ -494,9 +494,9 @@ namespace Flux
                 return;
             }
             // The joint is stored as a host lie, segment index plus fraction. Toggling compares
-            // with EQ, but Remove needs an exact float match.
+            // with EQ, and the matching stored lie is the one removed.
             var len = iseg + (float)host[iseg].GetLie(pt);
-            BevelJointLies = BevelJointLies.Any(f => len.EQ(f)) ? BevelJointLies.Remove(len) 
+            BevelJointLies = BevelJointLies.Any(f => len.EQ(f)) ? BevelJointLies.Remove(BevelJointLies.First(f => len.EQ(f))) 
                 : BevelJointLies.Add(len);
         }
 
@@ -2446,7 +2446,7 @@ namespace Flux
                 {
                     var trimmedLead = resApp;
                     var escLead = resEsc;
-                    bool isZeroLength = trimmedLead.P1.EQ(trimmedLead.P2);
+                    bool isZeroLength = trimmedLead == null || trimmedLead.P1.EQ(trimmedLead.P2);
                     foreach (var bf in faces) {
                         Pline faceApp = GetHostBevelPath(bf, out var _);
                         Pline app = trimmedLead;
@@ -3044,6 +3044,7 @@ namespace Flux
             if (Settings.BackCutOpenPlines) {
                 slice = slice.Reverse();
                 ReverseCornerData(cds, slice);
+                ReverseBevelNodes(bns, slice);
             }
             return slice;
         }
