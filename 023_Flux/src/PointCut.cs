@@ -30,7 +30,7 @@ namespace Flux
     }
 
     /// <summary>
-    /// Null when the pierce setting is None; callers such as IsMarking then dereference null.
+    /// Null when the pierce setting is None; IsMarking then reports false.
     /// </summary>
     public LaserCondition PierceCondition
     {
@@ -82,7 +82,7 @@ namespace Flux
       return new Bound2(pt, pt);
     }
 
-    public override bool IsMarking => this.PierceCondition.IsMarking;
+    public override bool IsMarking => this.PierceCondition != null && this.PierceCondition.IsMarking;
 
     public override Point2 Start => this.mpt;
 
