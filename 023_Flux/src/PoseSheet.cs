@@ -71,12 +71,12 @@ public class PoseSheet
       /// </summary>
       public Collider GetCollider(Matrix3 suffix, bool okForFlex = false)
       {
-         if (mCollider == null)
+         if (mCollider == null || (okForFlex && mEnt is E3Flex && ReferenceEquals(mCollider, Collider.Empty)))
          {
             if (mEnt is E3Plane planeEnt && !mEnt.IsShimPlane)
                mCollider = planeEnt.Collider;
 
-            if (okForFlex && mCollider == null && mEnt is E3Flex flex)
+            if (okForFlex && (mCollider == null || ReferenceEquals(mCollider, Collider.Empty)) && mEnt is E3Flex flex)
                mCollider = flex.GetColliderAt(FlexLie);
             
             // Collider.Empty marks "already tried", so entities without a shape don't retry on
@@ -473,7 +473,7 @@ public class PoseSheet
                {
                   // The result replaces the overlap only when it differs from the original in
                   // bounds (0.2) or area (1.0).
-                  if (!plines[0].Bound.EQ(overlap.Bound, 0.2) || !plines[0].Area.EQ(p_outer.Area, 1.0))
+                  if (!plines[0].Bound.EQ(overlap.Bound, 0.2) || !plines[0].Area.EQ(overlap.Area, 1.0))
                   {
                      overlaps[q] = overlap = plines[0];
                      ol_bound = overlap.Bound.InflatedL(0.2);
