@@ -429,7 +429,7 @@ namespace Flux
             // any post-processor specific renaming.
             string completeFilename = part.Info.Dict["CodeFileName"];
             // Some post processors deviate from our numbering scheme and override the NC file names
-            if (ncCount > 1)
+            if (!bm.UseProgramNo && ncCount > 1)
             {
                 // With several NCs, the file name the caller gets back is taken before these
                 // post-processor overrides, so only the dictionary entry carries the override.
