@@ -129,7 +129,7 @@ public class PunchCAMSettings : Sheaf
     var rad = R + (iInner ? -tR : tR);
     // Clamping keeps Asin in its domain and stops a tiny pitch from giving a huge count.
     var delta = (nibPitch / 2 / rad).Clamp(0.01, 0.99);
-    var deltaAng = Geo.Asin(delta);
+    var deltaAng = 2 * Geo.Asin(delta);
 
     int count = (int)Math.Ceiling(angSpan / deltaAng);
     // At least two punches, even for a very short arc.
@@ -227,7 +227,7 @@ public class PunchCAMSettings : Sheaf
     double maxOl = m.MaxPunchOverlap;
 
     var count = (int)Math.Ceiling((slotLen + minOverhang - minOl) / (toolLen - minOl));
-    var ol = (slotLen + minOl - toolLen) / (count - 1);
+    var ol = (slotLen + minOverhang - toolLen) / (count - 1);
     // The step is never smaller than the largest overlap allows, which can push the total punched
     // length beyond the slot.
     ol = Math.Max(ol, (1.0 - maxOl) * toolLen);
