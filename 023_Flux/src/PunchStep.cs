@@ -54,8 +54,8 @@ public abstract class PunchStep : CutStep {
   public List<Pline> Outline {
     get {
       if (mOutline == null) {
-        // Rotates the tool geometry by ToolAngle, then moves it to the step's start point.
-        var xfm	= Matrix2.Rotation(ToolAngle) * Matrix2.Translation(Start.X, Start.Y);
+        // Rotates the tool geometry by ToolAngle (no rotation when the angle is NaN), then moves it to the step's start point.
+        var xfm	= Matrix2.Rotation(double.IsNaN(ToolAngle) ? 0 : ToolAngle) * Matrix2.Translation(Start.X, Start.Y);
         mOutline	= Tool.Geometry.Select(a => a.Clone().Xform(xfm)).ToList();
         // Subclasses may add shapes to the outline, for example the swept band of an arc punch.
         RecomputeShape();

@@ -27,7 +27,7 @@ namespace Flux {
 			foreach(var ht in mPunch.RawHits) {
 				Point2 ptC = ht.Pos;
 				foreach(var pl in geometry) {
-					var p = pl.Clone().Rotate(mPunch.ToolAngle).Move(ptC.X, ptC.Y);
+					var p = pl.Clone().Rotate(double.IsNaN(mPunch.ToolAngle) ? 0 : mPunch.ToolAngle).Move(ptC.X, ptC.Y);
 					Lux.DrawPline(p);
 					// Adds one entry per tool polyline, so a hit can appear more than once.
 					ptsStack.Add(ptC);
