@@ -33,9 +33,9 @@ namespace Flux {
 					ptsStack.Add(ptC);
 				}
 			}
-			// Drops the first hit because it is drawn separately on the Stitch1 layer. This throws
-			// if there are no hits.
-			ptsStack.RemoveAt(0);
+			// Drops the first hit because it is drawn separately on the Stitch1 layer. Nothing is
+			// dropped if there are no hits.
+			if(ptsStack.Count > 0) ptsStack.RemoveAt(0);
 			Lux.Layer = ELayer.ToolHits;
 			Lux.Draw(EDraw.Default, ptsStack);
 
