@@ -286,7 +286,7 @@ namespace Flux
 						int i3 = i2 - 1;
 
 						// Skip a trailing space, then find the last space in the substring
-						if(txt[i0 + i3] == ' ')
+						if(i3 > 0 && txt[i0 + i3] == ' ')
 							{
 							--i3;
 							}
@@ -331,10 +331,10 @@ namespace Flux
 					i0 += i2;
 					}
 
-				// The tail shorter than a chunk becomes the last line.
+				// The tail shorter than a chunk is wrapped the same way to form the last lines.
 				if(i0 < txt.Length)
 					{
-					result.Add(txt[i0..]);
+					result.AddRange(SplitText(txt[i0..], wMax, tf, fontSz));
 					}
 
 				return result.ToArray();
