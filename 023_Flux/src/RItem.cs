@@ -194,6 +194,7 @@ namespace Flux
 				RepAttribute rat = member.GetCustomAttribute<RepAttribute>();
 				ESemantics semantics = rat?.Semantics ?? ESemantics.None;
 				double multiplier = 1;
+				double offset = 0;
 
 				switch(semantics)
 					{
@@ -208,10 +209,11 @@ namespace Flux
 						multiplier = isInch ? 1 / 25.4 : 1;
 						break;
 					case ESemantics.Acceleration:
-						multiplier = isInch ? 1 / (25.4 * 25.4) : 1;
+						multiplier = isInch ? 1 / 25.4 : 1;
 						break;
 					case ESemantics.Temperature:
-						multiplier = isInch ? 2.2 : 1;
+						multiplier = isInch ? 1.8 : 1;
+						offset = isInch ? 32 : 0;
 						break;
 					case ESemantics.Force:
 					case ESemantics.Stress:
@@ -223,12 +225,12 @@ namespace Flux
 				// back boxed as a double.
 				if(data is double doubleData)
 					{
-					return doubleData * multiplier;
+					return doubleData * multiplier + offset;
 					}
 				else
 					if(data is float floatData)
 					{
-					return floatData * multiplier;
+					return floatData * multiplier + offset;
 					}
 
 				// Other types are scaled only if they define a public static op_Multiply;
