@@ -35,7 +35,7 @@ public class RItemSettings : Sheaf
   public bool Underline { get => GetB(SH.Underline); set => Set(SH.Underline, value); }
 
   [GroupNom(34)]
-  public Color32 HeaderTextColor { get => GetClr(SH.TextColor); set => Set(SH.TextColor, value); }
+  public Color32 HeaderTextColor { get => GetClr(SH.HeaderTextColor); set => Set(SH.HeaderTextColor, value); }
 
   public string HeaderFontFamily { get => GetS(SH.HeaderFontFamily); set => Set(SH.HeaderFontFamily, value); }
   /// <summary>

@@ -559,4 +559,5 @@ public enum SH : ushort
 	BToolSetup_Holder,
 	BLegacy_Type,
 	NestSetABW,
+	HeaderTextColor,
 }
