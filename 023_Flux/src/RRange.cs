@@ -103,6 +103,8 @@ namespace Flux
         static void Subtract(List<RRange> spans, RRange sub)
         {
             var rollingLength = sub.RollingLength;
+            if (sub.End > rollingLength + RRange.Tolerance)
+                Subtract(spans, new RRange(0, sub.End - rollingLength, rollingLength));
             for (int i = spans.Count - 1; i >= 0; i--) // keep track if delete/replace-item is later
             {
                 RRange curSpan = spans[i];
