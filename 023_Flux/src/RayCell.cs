@@ -49,7 +49,7 @@ namespace Flux
         [Used]
         public bool IsSelected
         {
-            get { return Tech.SimMechanism.FindChild("ACBLaserF").IsSelected; }
+            get { return Tech.SimMechanism.FindChild("ACBLaserF")?.IsSelected ?? false; }
             set
             {
                 var mech = Tech.SimMechanism.FindChild("ACBLaserF");
