@@ -16,8 +16,7 @@ class SHPFont : VectorFont
     private Point2 mpt;
 
     /// <summary>
-    /// Any missing or unreadable file falls back to simplex; a simplex that cannot load keeps
-    /// recursing.
+    /// Any missing or unreadable file falls back to simplex; a simplex that cannot load throws.
     /// </summary>
     public static SHPFont LoadImp(string name)
     {
@@ -27,6 +26,7 @@ class SHPFont : VectorFont
 
             if (strm == null)
             {
+                if (name == "simplex") throw new FileNotFoundException(name);
                 if (!BA.Testing) FX.Out(EOut.Warning, 1036, name); // 找不到SHP文件，用 Simplex 字体代替
                 return LoadImp("simplex");
             }
@@ -36,6 +36,7 @@ class SHPFont : VectorFont
         }
         catch (Exception)
         {
+            if (name == "simplex") throw;
             FX.Out(EOut.Error, 1055, name); // 加载 SHP 文件出错，用 Simplex 字体代替
             return LoadImp("simplex");
         }
@@ -304,7 +305,18 @@ class SHPFont : VectorFont
                     isSubShape = true; //双向
                     break;
                 default:
-                    throw new NotImplementedException($"Shape code {t} not implemented");
+                    if (t < 16)
+                    {
+                        throw new NotImplementedException($"Shape code {t} not implemented");
+                    }
+                    if (!isSubShape)
+                    {
+                        int len = (t >> 4) & 0xf, dir = t & 0xf;
+                        double[] vx = [1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5, 0, 0.5, 1, 1];
+                        double[] vy = [0, 0.5, 1, 1, 1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5];
+                        LineTo(mpt.Move(vx[dir] * len, vy[dir] * len));
+                    }
+                    break;
             }
             // The skip flag from code 14 lasts for exactly one following command.
             if (t != 14)
