@@ -54,8 +54,11 @@ public class STLModel
 		var r = new Model3();
 
 		// Body ids start at 1, and only bodies kept by IsBodyNonEmpty are emitted.
-		for(int nBody = 1; nBody <= mBodies; nBody++)
+		var maxBody = mFaces.Count == 0 ? 0 : mFaces.Max(a => a.Body);
+		for(int nBody = 1; nBody <= maxBody; nBody++)
 		{
+			if(!IsBodyNonEmpty(nBody))
+				continue;
 			var mb = new CMesh.Builder();
 
 			foreach(var face in mFaces.Where( a => a.Body == nBody ))
@@ -186,7 +189,7 @@ public class STLModel
 					continue;
 				var pf = mEdgeToFace[e.CoEdge];
 				if(done.Add(pf)) 
-					qt.Add(pf);
+					qt.Enqueue(pf);
 			}
 		}
 	}
