@@ -82,9 +82,10 @@ namespace Flux
                   pt: CorePts[i],
                   lie: (i == 0) ? 0 : (localOffset / localLen)
                );
-                // The last pass reads an index past the final segment, since there is one fewer
+                // The last pass has no following segment, since there is one fewer
                 // length than points.
-                localOffset += RangeBlockSearch.RangeLengths[i];
+                if (i < CorePts.Count - 1)
+                    localOffset += RangeBlockSearch.RangeLengths[i];
             }
         }
 
