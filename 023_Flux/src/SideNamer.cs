@@ -57,7 +57,7 @@ namespace Flux
                 if (Math.Abs(basez - tmpBasePlaneZ) > 0.001)
                     baseplaneztrue = basez;
 
-                var fxfm = flex.Socket * chkpose[flex.Leeward].XfmToMC; // defaults to end of flex closest to dir
+                var fxfm = flex.Socket * chkpose[flex].XfmToMC; // defaults to end of flex closest to dir
                 var fxfm2 = fxfm;
                 var norm = (Vector2)fxfm.VecY;
                 // choose an end to measure to.
