@@ -90,7 +90,11 @@ namespace Flux
 		public EPierce Pierce
 		{
 			get => Settings.Pierce;
-			set => Settings.Pierce = value;
+			set
+			{
+				Settings.Pierce = value;
+				_PC = null;
+			}
 		}
 
 		public LaserCondition PierceCondition
@@ -231,6 +235,7 @@ namespace Flux
 		{
 			mPoints = null;
 			mLaserPath = null;
+			_PC = null;
 			PFire(EProp.CutLength);
 			PFire(EProp.PierceCount);
 		}
@@ -302,7 +307,7 @@ namespace Flux
 		{
 			// Vaporizing happens only when the cut starts with a regulated pierce, which is always
 			// mPoints[0] in that case.
-			if (mPoints[0].Action == EAction.TurnLaserOnWithDistRegulation)
+			if (Points[0].Action == EAction.TurnLaserOnWithDistRegulation)
 			{
 				// vaporize point upon request
 				var s = Settings;
@@ -442,6 +447,7 @@ namespace Flux
 			{
 				case SH.Pierce:
 					// make recompute expensive laser data
+					_PC = null;
 					PFire(EProp.PierceCount);
 				    PFire(EProp.PierceCondition);
 					break;
