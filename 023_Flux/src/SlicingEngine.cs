@@ -61,8 +61,10 @@ namespace Flux
 			mesh = mesh.Oriented(q);
 			
 			var slicer = new SimpleAlignedSlicer (mesh.Meshes);
-			var xfm = Matrix3.Rotation(q);
-			// The centre is rotated by q only, without the centre translation; its X is used as
+			var c = mesh.Center;
+			var cpos = new Vector3(c.X, c.Y, c.Z);
+			var xfm = Matrix3.Translation(-cpos)*Matrix3.Rotation(q)*Matrix3.Translation(cpos);
+			// The centre is rotated by q about itself, as the meshes were; its X is used as
 			// the slice ordinate.
 			var pt = new [] { mesh.Center };
 			xfm.Transform(pt);
