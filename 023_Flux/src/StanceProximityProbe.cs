@@ -161,13 +161,14 @@ namespace Flux
         protected override IEnumerable<(Collider collider, Vector3 normal)> GetDirectionProbeColliders()
         {
             var direction = Vector3.XAxis;
-            // Eight slices 45 degrees apart; the direction is rotated before each yield, so the
-            // first slice gets 45 degrees, not the X axis.
+            // Eight slices 45 degrees apart; the direction is rotated after each yield, so the
+            // first slice gets the X axis.
             var rotStep = Matrix3.Rotation(EAxis.Z, 2 * Math.PI / 8);
             foreach (var pieMesh in SorMeshBuilder.CreatePiesliceMeshes(Tech, TiltProximity, 8, 4))
             {
                 var collider = new Collider(pieMesh);
-                var innerDirection = direction = (direction * rotStep);
+                var innerDirection = direction;
+                direction = (direction * rotStep);
                 yield return (collider, innerDirection);
             }
         }
