@@ -122,11 +122,12 @@ internal class StitchCutter {
       bool palettenRequired = false;
       // A cut that crosses another group's holes forces the two groups into one bunch; after that
       // the groups must be rebuilt.
-      for (int i = 0; i < cutGrps.Length - 1; i++) {
+      for (int i = 0; i < cutGrps.Length; i++) {
          var plines = cutGrps[i].Select(a => a.Trace).ToList();
          Bound2 bound = plines.GetBound();
 
-         for (int j = i + 1; j < cutGrps.Length; j++) {
+         for (int j = 0; j < cutGrps.Length; j++) {
+            if (j == i) continue;
             var plines2 = cutGrps[j].SelectMany(a => a.Ents).Distinct().Select(a => a.Pline).ToList();
             Bound2 bound2 = plines2.GetBound();
             if (bound.Intersects(bound2)) {
