@@ -494,7 +494,7 @@ public class SurfacesInfo
                 // repeated edge, which becomes the new seed.
                 if (i != list.Count - 1)
                 {
-                    list = list.Take(i).ToList();
+                    list = list.Take(i + 1).ToList();
                     seedEdge = step2;
                 }
             }
