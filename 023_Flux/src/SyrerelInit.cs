@@ -114,8 +114,8 @@ namespace Flux
             }
 
             // A direct name match wins over the attribute matching; the first model whose name
-            // contains the code is taken, and an empty code matches every name.
-            MCIndex selectMC = Machine.Available.Where(m => m.Name.Contains(syrerelMachineCode)).FirstOrDefault();
+            // contains the code is taken, and an empty code skips the name match.
+            MCIndex selectMC = syrerelMachineCode.IsBlank() ? null : Machine.Available.Where(m => m.Name.Contains(syrerelMachineCode)).FirstOrDefault();
             int syrerelID = selectMC?.Id?.ToInt() ?? 0;
 
             // Match (tonnage, open height, backgauge type)
