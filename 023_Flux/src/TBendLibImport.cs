@@ -398,7 +398,7 @@ public class TBendLibImport
                 // mx.Flanges is null.
                 var mx = pairs.Where(a => a.Name == pair.Name).MaxBy(a => a.Flanges?.Length ?? 0);
 
-                if (mx != null)
+                if (mx?.Flanges != null)
                     pair.Flanges = mx.Flanges.ToArray();
             }
 
