@@ -271,8 +271,8 @@ namespace Flux {
 				for (int n = 0; n < Setups.Length; n++) {
 					var setup = Setups [n];
 					f [$"Setup {n + 1}"].Set ("Report", $"{folder0}\\setup{n + 1}.html");
-					// The setup ID is set on the top-level output, not on the setup section.
-					f.Set ("SetupID", $"TSOSetup{setup.OptimizeID}");
+					// The setup ID is set on the setup section.
+					f [$"Setup {n + 1}"].Set ("SetupID", $"TSOSetup{setup.OptimizeID}");
 				}
 				f.Flush ();
 				Boost.CallMediator ();
