@@ -36,7 +36,7 @@ namespace Flux
       if (!File.Exists(str))
         return;
       int result;
-      FX.RunHiddenCommandLineApp(str, "-e \"" + ncCode, out result);
+      FX.RunHiddenCommandLineApp(str, "-e \"" + ncCode + "\"", out result);
     }
 
     /// <summary>
