@@ -225,7 +225,7 @@ namespace Flux
 
 			// Sheet-slice cuts without a pierce wait for the M04 added in LinearMoveTo on their
 			// first slice-cut move.
-			mNeedLaserOnMCodes = !CurrentAtom.Entity.IsSheetSliceCut || pierceCond != null;
+			mNeedLaserOnMCodes = true;
 		}
 
 		#region PRIVATE_FUNCTIONALITY
