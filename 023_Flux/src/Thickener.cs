@@ -509,7 +509,7 @@ public sealed class Thickener( Model3 model ) {
       var start = (pt - axPt).Normalized();
       // For the smaller-radius face of a pair, the normal is flipped so that both faces report the
       // same outward side.
-      if( data.Pair != null && data.Pair.Cylinder.Radius < data.Cylinder.Radius ) start = -start;
+      if( data.Pair != null && data.Pair.Cylinder.Radius > data.Cylinder.Radius ) start = -start;
       return start;
    }
 
@@ -733,11 +733,11 @@ public sealed class Thickener( Model3 model ) {
                // A NURBS surface with two rows or two columns is ruled, so its control-point edge
                // gives its direction.
                if( ns.Rows == 2 ) {
-                  var tAx = ns.Ctrl[1] - ns.Ctrl[0];
+                  var tAx = (ns.Ctrl[1] - ns.Ctrl[0]).Normalized();
                   if( Parallel(norm1, tAx) ) wall.IsSideWall = true;
                }
                if( ns.Cols == 2 ) {
-                  var tAx = ns.Ctrl[ns.Rows] - ns.Ctrl[0];
+                  var tAx = (ns.Ctrl[ns.Rows] - ns.Ctrl[0]).Normalized();
                   if( Parallel(norm1, tAx) ) wall.IsSideWall = true;
                }
             } else if( wall.IsSweptSurface ) {
