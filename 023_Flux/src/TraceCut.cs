@@ -1241,7 +1241,7 @@ namespace Flux
             RecomputeProfile();
          }
          // Check once whether the kerf offset causes geometry issues
-         if (!mFlags.HasFlag(ESFlags.OffsetIssuesChecked))
+         if (!mFlags.HasFlag(ESFlags.OffsetIssuesChecked) && CC != null)
          {
             if (CheckHasBeamOffsetIssues())
                mFlags |= ESFlags.OffsetIssues;
@@ -1257,14 +1257,18 @@ namespace Flux
          get
          {
             // Only an open contour or a counter-clockwise closed contour is computed here, and the
-            // open result is not written to AlongOwner, although AlongOwnerComputed is already
-            // set.
+            // result is written to AlongOwner along with AlongOwnerComputed.
             if ((mFlags & ESFlags.AlongOwnerComputed) == 0)
             {
                mFlags |= ESFlags.AlongOwnerComputed;
                if (EntityPline.Pline.IsOpen)
                {     // Open: AlongOwner equals (not BackCutOpenPlines)
-                  return !Settings.BackCutOpenPlines;
+                  bool along = !Settings.BackCutOpenPlines;
+                  if (along)
+                     mFlags |= ESFlags.AlongOwner;
+                  else
+                     mFlags &= ~ESFlags.AlongOwner;
+                  return along;
                }
                else
                {     // Closed: set AlongOwner unless cutting clockwise
