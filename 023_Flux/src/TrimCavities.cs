@@ -240,6 +240,10 @@ namespace Flux
                 contour.Nodes.Add(new() { Contour = contour, NodeNo = nodeNo, Pt = pt, P = perimeter, RightTurn = pline.GetTurnAngle(nodeNo++) < 1e-6 });
                 prev = pt;
             }
+            if (contour.Nodes.Count > 0)
+            {
+                perimeter += (float)prev.DistTo(contour.Nodes[0].Pt);
+            }
             contour.Perimeter = perimeter;
             // On a convex outline every node is on the hull, so there are no pockets and no
             // candidates.
