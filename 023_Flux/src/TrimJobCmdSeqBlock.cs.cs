@@ -135,6 +135,8 @@ namespace Flux
 				cancel.ThrowIfCancellationRequested();
 			}
 
+			mTrimPresenters.RemoveRange(mTrimBlocks.Count, mTrimPresenters.Count - mTrimBlocks.Count);
+
 			//
 			// sequence infill traversals and build presenters
 			// 
@@ -180,10 +182,11 @@ namespace Flux
 
 			// The final traversal sits at index trim count. Its presenter is appended only if an
 			// earlier rebuild did not already create one.
-			if(mTraversalBlocks.Count != mTraversalPresenters.Count) {
+			if(mTraversalBlocks.Count > mTraversalPresenters.Count) {
 				mTraversalPresenters.Add(new TraversalCmdSeqPresenter(mTraversalBlocks.Last()));
 			} else {
-				mTraversalPresenters[^1].SetCmdSeq(mTraversalBlocks.Last());
+				mTraversalPresenters[mTraversalBlocks.Count - 1].SetCmdSeq(mTraversalBlocks.Last());
+				mTraversalPresenters.RemoveRange(mTraversalBlocks.Count, mTraversalPresenters.Count - mTraversalBlocks.Count);
 			}
 		}
 
