@@ -49,9 +49,9 @@ namespace Flux
             {
                 var loopA = loops[i];
 
-                // Starting at j = i lets a loop be tested against itself; a match removes it from
-                // the list.
-                for (var j = i; j < loops.Count; j++)
+                // Starting at j = i + 1 keeps a loop from being tested against itself; a match
+                // removes the partner from the list.
+                for (var j = i + 1; j < loops.Count; j++)
                 {
                     var loopB = loops[j];
 
