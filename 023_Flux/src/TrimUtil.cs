@@ -222,8 +222,9 @@ namespace Flux {
 			var lElement = pts2[longestDistI1];
 			pts2.RemoveAt(longestDistI1);
 			pts2.Insert(0, lElement);
-			// longestDistI2 is an index into the original order, but it is used here after the
-			// remove and insert above have shifted the list.
+			// longestDistI2 is an index into the original order, so it is shifted by one when it
+			// lies below longestDistI1, to follow the remove and insert above.
+			if (longestDistI2 < longestDistI1) longestDistI2++;
 			lElement = pts2[longestDistI2]; pts2.RemoveAt(longestDistI2); pts2.Add(lElement);
 			return Geo.AreLinear(pts2, tolerance);
 		}
@@ -301,9 +302,9 @@ namespace Flux {
 			var y = Math.Abs(v.Y);
 			var z = Math.Abs(v.Z);
 			// Crossing with the axis along which v has its smallest component keeps the result
-			// well away from zero length. Ties fall through to the Z axis.
-			if (x < y && x < z) return v * Vector3.XAxis;
-			if (y < x && y < z) return v * Vector3.YAxis;
+			// well away from zero length. Ties go to the X axis, then to the Y axis.
+			if (x <= y && x <= z) return v * Vector3.XAxis;
+			if (y <= x && y <= z) return v * Vector3.YAxis;
 			return v * Vector3.ZAxis;
 		}
 
