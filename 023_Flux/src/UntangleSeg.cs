@@ -195,6 +195,7 @@ namespace Flux
 
             public IEnumerable<(Point2 p0, Point2 p1)> EmitUntangledSegs()
             {
+                mSplits?.Sort();
                 foreach (var x in Split(A, B, mSplits))
                     yield return x;
                 // Splits are cleared after one pass, so emitting twice gives the bare segment the
@@ -318,7 +319,7 @@ namespace Flux
             private static IEnumerable<(Point2 p0, Point2 p1)> EmitUntangledSegs(UEdge refEdge, IEnumerable<CollinearEdge> cedges)
             {
                 var start = cedges.First().Range.Min;
-                var end = cedges.Last().Range.Max;
+                var end = cedges.Max(a => a.Range.Max);
                 var start_ = Point2.Along(refEdge.A, refEdge.B, start);
                 var end_ = Point2.Along(refEdge.A, refEdge.B, end);
                 // Split lies are re-expressed relative to the merged span's own start and end,
