@@ -9,7 +9,7 @@ namespace Dradetor.Tools {
         }
 
         public static bool AppNotAvailable(this CmdCode cmd) {
-            return cmd > CmdCode.AppNotInstalled && cmd <= CmdCode.UnsupportedVersion;
+            return cmd >= CmdCode.AppNotInstalled && cmd <= CmdCode.UnsupportedVersion;
         }
 
         public static int ToInt(this CmdCode code) {
