@@ -409,8 +409,8 @@ public class DradetorToolWindow : PXWindow
 
         mSaveBtn.Click += (a, b) =>
         {
-            // Grid selection handling is detached while saving; SaveConfig reattaches it when it
-            // refuses an incomplete map.
+            // Grid selection handling is detached while saving; SaveConfig reattaches it whenever
+            // it returns with the dialog still open.
             mImportedFileViewDG.SelectedCellsChanged -= GridSelectedCellsChanged;
             SaveConfig();
         };
@@ -752,6 +752,7 @@ public class DradetorToolWindow : PXWindow
         if (!Program.ConfigReadMode && isNameDuplicated)
         {
             MsgBox.Show(XLator.XL("Str.Warning"), string.Format(XLator.XL("Warn.ConfigExists"), newMapName), this);
+            mImportedFileViewDG.SelectedCellsChanged += GridSelectedCellsChanged;
             return;
         }
 
@@ -819,6 +820,7 @@ public class DradetorToolWindow : PXWindow
             {
                 string warningMsg = $"{XLator.XL("Err.ConfigUpdateFailure")}\n{Program.Config.Roaming}\\mapping.json";
                 MsgBox.Show(XLator.XL("Str.Warning"), warningMsg, this);
+                mImportedFileViewDG.SelectedCellsChanged += GridSelectedCellsChanged;
                 return;
             }
 
