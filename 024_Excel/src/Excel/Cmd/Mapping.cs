@@ -179,6 +179,9 @@ namespace Excel.Cmd {
 
             // Success is judged only by whether the output file exists, so a cancelled mapping
             // window counts as a failure.
+            if(File.Exists(csvPath)) {
+                File.Delete(csvPath);
+            }
             DoMapping(dt);
 
             return File.Exists(csvPath);
@@ -293,13 +296,13 @@ namespace Excel.Cmd {
             var result = GetOrderedResult();
             data.SetColumnsOrder(result.Item2.ToArray());
 
-            // After reordering, the mapped columns come first, so Take keeps only them. Values are
-            // joined with no quoting, so a comma inside a cell shifts the columns that follow it.
+            // After reordering, the mapped columns come first, so Take keeps only them. Values
+            // containing a comma, quote or line break are quoted.
             var outputData = data.Rows.Cast<DataRow>().Select(x => x.ItemArray.Take(result.Item2.Count)).ToList();
             StringBuilder builder = new StringBuilder();
             builder.AppendLine(result.Item1);
             foreach(var row in outputData) {
-                builder.AppendLine(string.Join(",", row));
+                builder.AppendLine(string.Join(",", row.Select(v => CsvField(v))));
             }
 
             if(File.Exists(csvPath)) {
@@ -307,6 +310,14 @@ namespace Excel.Cmd {
             }
 
             File.WriteAllText(csvPath, builder.ToString());
+        }
+
+        private static string CsvField(object value) {
+            var s = Convert.ToString(value) ?? string.Empty;
+            if(s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) == -1) {
+                return s;
+            }
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         static void LaunchNewMappingUI(DataTable data, JobSpreadSheetMap map = null) {
