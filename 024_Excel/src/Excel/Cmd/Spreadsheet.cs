@@ -30,6 +30,7 @@ namespace Excel.Cmd {
 
         internal static void CloseConnection() {
             sDB.Dispose();
+            sDBInitialized = false;
         }
 
         static ExcelDB GetDB(string file) {
@@ -77,7 +78,14 @@ namespace Excel.Cmd {
                     ConnectionString = $"Provider = Microsoft.ACE.OLEDB.12.0; Data Source = {file}; Extended Properties = '{dataSource}; HDR=YES;IMEX=1;FMT=Delimited'"
                 };
 
-                sOleDBConn.Open();
+                try {
+                    sOleDBConn.Open();
+                }
+                catch {
+                    sOleDBConn.Dispose();
+                    sOleDBConn = null;
+                    throw;
+                }
 
                 return sOleDBConn;
             }
