@@ -292,8 +292,8 @@ namespace Flux.API
                         Elem("independent", axes > 1 ? 1 : 0);
 
                         Elems(
-                            "min_difference", mMC.Extra.SafeGet("YMinDifference").ToDouble(),
-                            "max_difference", mMC.Extra.SafeGet("YMaxDifference").ToDouble());
+                            "min_difference", ToUnit(mMC.Extra.SafeGet("YMinDifference").ToDouble()),
+                            "max_difference", ToUnit(mMC.Extra.SafeGet("YMaxDifference").ToDouble()));
 
                         for (int i = 0; i < 2; i++)
                         {
