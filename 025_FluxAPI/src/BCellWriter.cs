@@ -127,10 +127,9 @@ namespace Flux.BNC
                 {
                     int nstn = mCell.RegripStnId + i;
 
-                    // Configured regrip stations override the default ids. The code assumes that
-                    // when any are configured there are at least two, because both index 0 and
-                    // index 1 are read.
-                    if (mCell.RegripStns.Length > 0)
+                    // Configured regrip stations override the default ids. A side with no
+                    // configured station keeps its default id.
+                    if (i < mCell.RegripStns.Length)
                         nstn = mCell.RegripStns[i].Item.Id;
                     BRegripStn rss = BRegripStn.SafeGet(nstn);
                     IReadOnlyList<double> args = i < mCell.RegripStns.Length ? mCell.RegripStns[i].Args : rss.DefaultArgs;
