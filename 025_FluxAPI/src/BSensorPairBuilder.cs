@@ -27,9 +27,9 @@ public class BSensorPairBuilder
       WzgArt = WzgArt,
       Ranges = Ranges?.Select(a => a.Q).ToArray(),
     };
-    // Flanges is dereferenced without a check, so a builder with Flanges left null fails here.
+    // Flanges may be null.
     // Ranges may be null.
-    Flanges!.ForEach(a => p.AddFlangeLen(a.Q));
+    Flanges?.ForEach(a => p.AddFlangeLen(a.Q));
     return BSensorPair.Wrap(p)!;
   }
 }
