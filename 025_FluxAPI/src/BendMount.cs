@@ -174,6 +174,7 @@ namespace Flux.API
         Q.Setup.Mounts.Remove(Q);
         Q.Setup.Mounts.Add(q);
         Q = q;
+        mTool = tool;
       }
       else
       {
@@ -192,6 +193,8 @@ namespace Flux.API
       // code as needing regeneration.
       Q.Setup.AdjustLockedMount(Q);
       Q.Setup.Owner.CodeDirty = true;
+      mPieces = null;
+      UpdateYSpan();
     }
 
     [Rep(EGTag.MountPt)]
@@ -288,7 +291,7 @@ namespace Flux.API
     public bool IsFlipped
     {
       get => Q.IsFlipped;
-      set{ Q.IsFlipped = value; }
+      set{ Q.IsFlipped = value; UpdateYSpan(); }
     }
 
     /// <summary>
@@ -301,7 +304,7 @@ namespace Flux.API
       set{ Q.IsSelected = value; }
     }
 
-    public void DoFlip() => Q.DoFlip();
+    public void DoFlip() { Q.DoFlip(); UpdateYSpan(); }
 
     /// <summary>
     /// Remove this mount from its setup.
@@ -313,8 +316,8 @@ namespace Flux.API
     {
       get
       {
-        // The piece wrappers are built once and cached, so later changes to Q.Pieces are not
-        // reflected here.
+        // The piece wrappers are built once and cached, so later changes to Q.Pieces made
+        // elsewhere are not reflected here.
         if (mPieces == null)
         {
           mPieces = new List<BMPiece>();
@@ -458,6 +461,12 @@ namespace Flux.API
 
     [Rep(EGTag.YMax)]
     internal double YMax => mYSpan.Max;
+
+    private void UpdateYSpan()
+    {
+      var r2 = new Bound2(from a in Q.Tool.Shape select new Bound2(a.Bound));
+      mYSpan = Q.IsFlipped ? new DRange(-r2.XMax, -r2.XMin) : new DRange(r2.XMin, r2.XMax);
+    }
 
     internal double InsertLength
     {
@@ -611,7 +620,7 @@ namespace Flux.API
     private string mUsedBy;
     public bool IsSecondV;
 
-    readonly DRange mYSpan;
+    DRange mYSpan;
     static readonly object _locker = new();
   }
 }
