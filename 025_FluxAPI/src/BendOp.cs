@@ -585,6 +585,7 @@ namespace Flux.API {
 			var (surfaces, models) = GetModelSurfacesAndModels(tech, pose);
 			var m = new Flux.Model3();
 			surfaces.ForEach(s => m.Add(s));
+			models.ForEach(a => m.Entities.Add(new Flux.E3Mesh(a.Q)));
 			return m.ExportOBJ(); }
 		private static Tuple<List<Surface>, List<Mesh3>> GetModelSurfacesAndModels(Flux.BendTech tech, PoseSheet pose) {
 			var surfaces = new List<Surface>();
