@@ -42,6 +42,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 			}
 			bendTech = new BendTech(q);
 			q.APIObj = bendTech;
+			return bendTech;
 		}
 		// Unreachable when a cached or new wrapper was returned above; reached for NCIndex values
 		// other than -1.
@@ -570,8 +571,8 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 		set.ShowBFloor = view.HasFlag(EView.Floor);
 		set.ShowBendBG = (view.HasFlag(EView.NoBG) ? EShading.Off : EShading.Solid);
 		set.ShowBPunch = (view.HasFlag(EView.NoPunch) ? EShading.Off : EShading.Solid);
-		// Assigned from the NoDie flag as is, not negated like the neighbouring settings.
-		set.ShowBDie = view.HasFlag(EView.NoDie);
+		// Assigned from the NoDie flag negated, like the neighbouring settings.
+		set.ShowBDie = !view.HasFlag(EView.NoDie);
 		set.ShowBWorkpiece = (view.HasFlag(EView.NoPart) ? EShading.Off : EShading.Solid);
 		// Robot flag drives both robot and its rail.
 		set.ShowBRobot = (set.ShowBRobotRail = Get(EView.Robot));
