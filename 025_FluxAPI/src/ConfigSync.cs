@@ -139,7 +139,7 @@ namespace Flux.API
 			Del1("BGrippers/BuildPlan", "*.zip");
 			Del1("BendTools/Lists", "*.btools");
 
-			foreach ( var dir in Directory.GetDirectories(root+"/Machine") )
+			foreach ( var dir in Directory.Exists(root+"/Machine") ? Directory.GetDirectories(root+"/Machine") : Array.Empty<string>() )
 			{
 				var id = Path.GetFileName(dir);
 
@@ -164,7 +164,7 @@ namespace Flux.API
 				}
 			}
 
-			foreach ( var dir in Directory.GetDirectories(root+"/BendTools") )
+			foreach ( var dir in Directory.Exists(root+"/BendTools") ? Directory.GetDirectories(root+"/BendTools") : Array.Empty<string>() )
 			{
 				var id = Path.GetFileName(dir).ToInt();
 				
