@@ -187,7 +187,7 @@ namespace Flux.API {
 
           // Both backgauges must share one surface so their offsets and BGFace name agree; a
           // mismatch falls back to surface 0.
-          if (s1 != s2) s1 = 0; // avoid adjust mismatch
+          if (s1 != s2) s1 = s2 = 0; // avoid adjust mismatch
           if (s1 < 0) s1 = 0; // base bg is invalid? default back surface
           if (s2 < 0) s2 = 0; // FlatBG only supported on front/back
 
