@@ -154,7 +154,7 @@ public partial class EINWriter
          BGripConfig gripConfig = mCell.Pickup.GripConfig;
          if (!gripConfig.Name.IsBlank())
             name = gripConfig.Name.Trim(21);
-         BCupGripConfig cupGrip = (BCupGripConfig)gripConfig;
+         BCupGripConfig cupGrip = gripConfig as BCupGripConfig;
          for (var i = 0; i < item.NCups; i++) {
             var num = 1;
             // Without a grip config, cup types repeat the last defined type when there are more
