@@ -87,7 +87,7 @@ namespace Flux;
         CellCrashes = CellCell|CellFrame|CellTable|CellRail|CellDeposit|CellPart|RobotCell|GripperCell|GripperDepositSim,
         RegripCrashes = RobotRegrip|GripperRegrip|PartRegrip|RegripRegrip,
         ACBCrashes = RobotACBLaser|GripperACBLaser,
-        AllCrashes = CellCrashes|RobotCrashes|GripperCrashes|RegripCrashes|BGSwivelUnit,
+        AllCrashes = CellCrashes|RobotCrashes|GripperCrashes|RegripCrashes|BGSwivelUnit|DepositCrash,
         AllErrors = AllCrashes|GripperWeak|CupLeaking|RobotStroke|RobotOverload|D180Rotate
             |ACBDiskOverload|SensorMissed|ImpossibleIK|RGStnLeaking|GripperSelf,
         /// <summary>
