@@ -429,7 +429,8 @@ namespace Flux.API
 				throw new APIException(EResult.FileNotFound) { File = filename };
 
 			// The loaded metadata is used only to check validity and is not returned.
-			var meta = LoadMetadata(BA.OpenRead(filename));
+			using var fs = BA.OpenRead(filename);
+			var meta = LoadMetadata(fs);
 
 			if ( meta is null )
 				throw new APIException(EResult.InvalidFile) { File = filename };
