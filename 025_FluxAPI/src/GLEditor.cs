@@ -157,7 +157,7 @@ namespace Flux.API
 		{
 			// Clears the UI scene only if this editor's scene is still the one plugged in;
 			// afterwards Scene builds a fresh scene on its next read.
-			if (Flux.Lux.UIScene == mScene.Q)
+			if (mScene != null && Flux.Lux.UIScene == mScene.Q)
 			{
 				Lux.UIScene = (mScene = null);
 			}
