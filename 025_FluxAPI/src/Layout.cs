@@ -83,7 +83,7 @@ namespace Flux.API
 		[Rep(EGTag.Picture)]
         LayPicture Picture => mPicture ?? (mPicture = new LayPicture(Lay));
 
-        public System.Collections.Generic.IEnumerable<Pline> RemnantParts => Lay.RemnantParts.Select(a => new Pline(a));
+        public System.Collections.Generic.IEnumerable<Pline> RemnantParts => Lay.RemnantParts?.Select(a => new Pline(a)) ?? Enumerable.Empty<Pline>();
 
         [Rep(EGTag.RemnantSize)]
         public Size2 RemnantSize
