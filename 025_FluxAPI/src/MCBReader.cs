@@ -130,7 +130,7 @@ internal class MCBReader
                         // Type 2 is lifted so its lowest point sits two thicknesses up, and type 3
                         // lowered so its top sits one thickness down, leaving the sheet between
                         // them.
-                        case 2: pl.Move(-6.5, -pl.Bound.YMin + 2 * thick); break;
+                        case 2: pl.Move(0, -pl.Bound.YMin + 2 * thick); break;
                         case 3: pl.Move(0, -pl.Bound.YMax - thick); break;
                     }
 
