@@ -161,9 +161,8 @@ namespace Flux.API
     /// <returns></returns>
     public static Material Find(String name)
       {
-      // Wraps directly without a null check, so a name that is not found gives a wrapper around
-      // null rather than null.
-      return new Material(Flux.Material.Find(name, false));
+      // A name that is not found gives null.
+      return Wrap(Flux.Material.Find(name, false));
       }
     #endregion
     }
