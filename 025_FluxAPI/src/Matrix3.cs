@@ -88,10 +88,14 @@ namespace Flux.API
         public static Matrix3           To(Point3 org, Vector3 vx, Vector3 vy) => Wrap(Flux.Matrix3.To(org.Q, vx.Q, vy.Q));
         public CoordSystem ToCS() => new CoordSystem(Q.ToCS());
         /// <summary>
-        /// The kernel receives a newly built list of the inner vectors, not the caller's list, so
-        /// the caller sees no change of order or count in vecs.
+        /// The kernel transforms a newly built list of the inner vectors, and the results are
+        /// written back into vecs, so the caller sees no change of order or count in vecs.
         /// </summary>
-        public void Transform(IList<Vector3f> vecs) => Q.Transform(vecs.Select(a => a.Q).ToList());
+        public void Transform(IList<Vector3f> vecs) {
+            var list = vecs.Select(a => a.Q).ToList();
+            Q.Transform(list);
+            for (int i = 0; i < vecs.Count; i++) vecs[i] = new Vector3f(list[i]);
+        }
         public static Matrix3 Translation(double dx, double dy, double dz) => Wrap(Flux.Matrix3.Translation(dx, dy, dz));
         public static Matrix3 Translation(Vector3 vec) => Wrap(Flux.Matrix3.Translation(vec.Q));
         public Matrix3 WithoutScaling() => Wrap(Q.WithoutScaling());
