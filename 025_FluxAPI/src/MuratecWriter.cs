@@ -207,9 +207,9 @@ class MuratecWriter
 
         using (new Flux.Hex.XBlock(D, "Stopper"))
         {
-            // mSolo marks which backgauge indices get a Forward value; it has two slots, so at
-            // most two indices can be listed.
-            var mSolo = new int[2];
+            // mSolo marks which backgauge indices get a Forward value; it has a slot per
+            // backgauge, and at least two slots.
+            var mSolo = new int[Math.Max(2, mBGCount)];
             for (int i = 0; i < mBGCount; i++)
             {
                 mSolo.Clear();
