@@ -414,7 +414,7 @@ public class Part
 	public void LoadCutTech(Stream stm)
 	{
 		FlatTech flatTech = (FlatTech)stm.LoadFXObject(Q);
-		if (CutTech != null)
+		if (flatTech != null)
 		{
 			flatTech.RelinkDwg(Q.Dwg);
 			Q.CutTech = flatTech;
