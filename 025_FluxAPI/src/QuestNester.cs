@@ -40,7 +40,7 @@ namespace Flux.API
 				// Start.
 				if (mAR.TimeSinceLateStageComputingCommenced > timeToRun)
 				{
-					mTimer.Stop();
+					((Timer)a).Stop();
 					await mAR.StopAsync();
 				}
 			};
