@@ -178,7 +178,7 @@ namespace Flux.API
                                     "BendMode",
                                     "IsMaxForceManualOverridden",
                                     "PEPCorrectionY1",
-                                    "MCPCorrectionY2",
+                                    "PEPCorrectionY2",
                                     "DeltaY",
                                     "MCPCorrectionY1",
                                     "MCPCorrectionY2",
@@ -277,6 +277,9 @@ namespace Flux.API
         {
             foreach (var setup in mTech.Setups)
             {
+                // The project-wide names come from the main setup; each set names its own tools.
+                bool isMainSetup = setup.Q == mTech.Setup?.Q;
+                string setPunchName = null, setDieName = null;
                 using (new XBlock(D, "PressBrakeToolSet"))
                 {
                     bool isComposite = false;
@@ -290,9 +293,9 @@ namespace Flux.API
 
                         using (new XBlock(D, isExtensions ? "ToolExtensions" : "Tools"))
                         {
-                            // Iterates mTech.Setup.Mounts, not the current setup, so every
-                            // PressBrakeToolSet repeats the same mounts.
-                            foreach (var mount in mTech.Setup.Mounts)
+                            // Iterates the mounts of the current setup, so each
+                            // PressBrakeToolSet writes its own mounts.
+                            foreach (var mount in setup.Mounts)
                             {
                                 if (     mount.IsUpper == isUpper
                                     // only extension entries when extension
@@ -316,22 +319,24 @@ namespace Flux.API
                                                 // must run before it. The extension names stay null
                                                 // when there are no extensions and are written as
                                                 // empty strings.
-                                                mPunchExtName = list[0];
+                                                if (isMainSetup) mPunchExtName = list[0];
                                             }
                                             else
                                             {
-                                                mDieExtName = list[0];
+                                                if (isMainSetup) mDieExtName = list[0];
                                             }
                                         }
                                         else
                                         {
                                             if (isUpper)
                                             {
-                                                mPunchName = list[0];
+                                                setPunchName = list[0];
+                                                if (isMainSetup) mPunchName = list[0];
                                             }
                                             else
                                             {
-                                                mDieName = list[0];
+                                                setDieName = list[0];
+                                                if (isMainSetup) mDieName = list[0];
                                             }
                                         }
 
@@ -382,7 +387,7 @@ namespace Flux.API
                             toolSetType = isComposite ? "Composite" : "General";
                             if (toolSetType == "General")
                             {
-                                Elem("ToolTypeName", isUpper ? mPunchName : mDieName);
+                                Elem("ToolTypeName", isUpper ? setPunchName : setDieName);
                             }
                         }
                         else
