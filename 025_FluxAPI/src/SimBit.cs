@@ -142,8 +142,8 @@ namespace Flux {
                     var setup = BendTech.SimOp.Setup;
                     for(int i = 0;i<setup.Mounts.Count;i++) {
                         var mount = setup.Mounts[i];
-                        if(mount.IsUpper) nj(E.Punch,mount,i);
-                        else nj(E.Die,mount,i);
+                        if(mount.IsUpper) { if(mKind==E.Beam) nj(E.Punch,mount,i); }
+                        else if(mKind==E.DieRail) nj(E.Die,mount,i);
                     }
                     break;
                 case E.Frame:
