@@ -215,10 +215,10 @@ namespace Flux.API {
                         if (name.IsBlank()) return;
                         using (new XBlock(D, name[0] + "Axis")) {
                             Text("AxisName", name);
-                            // The second Y axis is written as Relative when Y1 sits near Y2,
+                            // The last Y axis is written as Relative when Y1 sits near Y2,
                             // because its value is then the offset from Y1.
                             if (axisname[0] == 'Y')
-                                Enum("Positioning", mMC.BGY1NearY2 && axisname.EndsWith("2")
+                                Enum("Positioning", mMC.BGY1NearY2 && axisname == (mMC.Extra.SafeGet("BGAxis") == "9" ? "Y3" : "Y2")
                                     ? "Relative" : "Absolute");
                             MM("LinearAxisPosition", value);
                             if (!relative.IsNaN()) MM("RelativeAxisPosition", relative);
@@ -444,7 +444,7 @@ namespace Flux.API {
                     double tablen = mTech.Machine.TableLength;
                     if (end > tablen) end = tablen;
                     len0 = end - pos0;
-                    if (len0 <= 1e-6) continue;
+                    if (len0 <= 1e-6) { pos += piece.Length; continue; }
                 }
                 using (new XBlock(D, "ToolTree")) {
                     MM("ToolPosition", pos0);
