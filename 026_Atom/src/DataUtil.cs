@@ -232,13 +232,15 @@ namespace Atom {
 				dict = GetPropStorage(type);
 
 			IProperty prop = null;
-			if( dict.TryGetValue(property, out prop) )
-				return prop;
+			lock( dict ) {
+				if( dict.TryGetValue(property, out prop) )
+					return prop;
 
-			PropertyInfo pi = type.GetProperty(property, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-			if( pi != null )
-				prop = new Property(pi);
-			dict[property] = prop;
+				PropertyInfo pi = type.GetProperty(property, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+				if( pi != null )
+					prop = new Property(pi);
+				dict[property] = prop;
+			}
 
 			return prop;
 		}
@@ -249,8 +251,8 @@ namespace Atom {
 
 		internal static Dictionary<string, IProperty> GetPropStorage(this Type type) {
 			Dictionary<string, IProperty> dict = null;
-			// Only creation of the per-type dictionary is locked; the returned dictionary is later
-			// written without a lock.
+			// Only creation of the per-type dictionary is locked here; the returned dictionary is
+			// locked on itself when it is written.
 			lock( sPropStorage ) {
 				if( !sPropStorage.TryGetValue(type, out dict) )
 					sPropStorage[type] = dict = new Dictionary<string, IProperty>();
