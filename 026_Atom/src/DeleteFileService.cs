@@ -191,7 +191,7 @@ namespace Atom
                 }
                 catch (AbandonedMutexException)
                 {
-                    release = false;
+                    act();
                 }
                 catch (WaitHandleCannotBeOpenedException)
                 {
