@@ -462,13 +462,13 @@ namespace Atom
 					break;
 				case teOperator.eAsin:
 					// Out-of-domain arguments give eMathError, and the expression stops with no
-					// result.
-					if (Math.Abs(a) > 1.0)
+					// result, except while a tree is being built.
+					if (Math.Abs(a) > 1.0 && this.ExpressionOperands == null)
 						return teResult.eMathError;
 					fRes = (180.0 / Math.PI) * Math.Asin(a);
 					break;
 				case teOperator.eAcos:
-					if (Math.Abs(a) > 1.0)
+					if (Math.Abs(a) > 1.0 && this.ExpressionOperands == null)
 						return teResult.eMathError;
 					fRes = (180.0 / Math.PI) * Math.Acos(a);
 					break;
@@ -476,12 +476,12 @@ namespace Atom
 					fRes = (180.0 / Math.PI) * Math.Atan(a);
 					break;
 				case teOperator.eLog:
-					if (a <= 0.0)
+					if (a <= 0.0 && this.ExpressionOperands == null)
 						return teResult.eMathError;
 					fRes = Math.Log10(a);
 					break;
 				case teOperator.eLn:
-					if (a <= 0.0)
+					if (a <= 0.0 && this.ExpressionOperands == null)
 						return teResult.eMathError;
 					fRes = Math.Log(a);
 					break;
