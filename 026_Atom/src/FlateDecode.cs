@@ -53,10 +53,14 @@ namespace Atom {
 			// Each row starts with a filter type byte; only type 2 (Up) is handled, adding the
 			// byte above modulo 256.
 			if( mcRead == 0 ) {
+				if( data == -1 )
+					return -1;
 				if( data != 2 )
 					throw new IOException("Unsupported predictor");
 				data = mDeflate.ReadByte();
 			}
+			if( data == -1 )
+				return -1;
 
 			data = (byte)(data + mPrev[mcRead]);
 			mPrev[mcRead] = (byte)data;
