@@ -86,8 +86,11 @@ namespace Atom
 						{
 							try
 							{
-								var v = (string)Dict[String.Format( "/{0}", tok )];
-								Parse( v, null );
+								var v = Dict[String.Format( "/{0}", tok )];
+								if( v is string )
+									Parse( (string)v, null );
+								else
+									Stack.Push( v );
 							}
 							catch
 							{
@@ -144,11 +147,11 @@ namespace Atom
 					else throw new Exception( "Improper use of operator neg" );
 					break;
 				case "get":
-					stack.Push( Dict[stack.Pop().ToString().Substring( 1 )] );
+					stack.Push( Dict[stack.Pop().ToString()] );
 					break;
 				case "def":
 					// Dict.Add throws when the key is already defined. Keys keep their leading
-					// '/', which is why lookups add or strip it.
+					// '/', which is why lookups must include it.
 					Dict.Add( (string)stack.Peek( 1 ), stack.Peek( 0 ) );
 					stack.Trim( 2 );
 					break;
