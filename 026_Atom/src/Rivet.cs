@@ -621,12 +621,12 @@ namespace Atom
 					break;
 
 				case '<':
-					// Operands are popped in reverse, so ">=" on (rhs, lhs) tests lhs < rhs.
-					mStack.Push( new Token( TOS.Number >= TOS.Number ? 1.0 : 0.0) );
+					// Operands are popped in reverse, so ">" on (rhs, lhs) tests lhs < rhs.
+					mStack.Push( new Token( TOS.Number > TOS.Number ? 1.0 : 0.0) );
 					break;
 
 				case '>':
-					mStack.Push( new Token( TOS.Number <= TOS.Number ? 1.0 : 0.0) );
+					mStack.Push( new Token( TOS.Number < TOS.Number ? 1.0 : 0.0) );
 					break;
 
 				case '^':
@@ -642,6 +642,13 @@ namespace Atom
 					var lhs = TOS;
 					if( lhs.Kind != TKind.Identifier )
 						throw new Exception( "Expecting identifer before =" );
+					Token chk = rhs;
+					while( chk != null && chk.Kind == TKind.Identifier )
+					{
+						if( chk.Identifier == lhs.Identifier )
+							throw new Exception( String.Format( "Circular assignment to {0}", lhs.Identifier ) );
+						mLookup.TryGetValue( chk.Identifier, out chk );
+					}
 					// Stores the token as is, so an identifier on the right side is resolved
 					// lazily through the lookup.
 					mLookup[lhs.Identifier] = rhs;
