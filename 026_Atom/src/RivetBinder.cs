@@ -58,8 +58,10 @@ namespace Atom
 		{
 			object obj;
 
-			// A null value throws here, and CanChangeType reports that as no match.
-			if( value.GetType() == type )
+			// A null value stays null for a reference type; otherwise it throws here, and CanChangeType reports that as no match.
+			if( value == null && ! type.IsValueType )
+				obj = null;
+			else if( value.GetType() == type )
 				obj = value;
 			else
 			{
