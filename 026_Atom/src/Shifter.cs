@@ -542,8 +542,8 @@ namespace Atom
         Shift(ref token);
 
         if ( !mTokenType.TryGetValue(token,out typeerror) )
-        {
           typeerror = FindType(token);
+        {
           if ( typeerror != null && typeerror.ContainsGenericParameters )
           {
             int count = Stm.ReadInt();
@@ -565,7 +565,7 @@ namespace Atom
         mIDType.Add(typeerror);
         mTypeVersion.Add(typeerror,version);
 
-        if ( iPickConstructor )
+        if ( iPickConstructor && !typeerror.IsArray )
         {
           ConstructorInfo ci = null;
           BindingFlags f = BindingFlags.Public | BindingFlags.NonPublic
@@ -662,14 +662,18 @@ namespace Atom
           break;
         case 253: // IList
           {
-            Type type;
-            IList list = (IList)MakeObjectFromTypeID(Stm.ReadInt(),out type);
+            int id = Stm.ReadInt();
+            Type type = GetTypeFromID(id,true);
+            IList list = type.IsArray ? null : (IList)MakeObjectFromTypeID(id,out type);
             int count = Stm.ReadInt();
+            if ( list == null )
+              list = Array.CreateInstance(type.GetElementType(),count);
             for ( int i = 0 ; i < count ; ++i )
             {
               object o = null;
               ShiftRaw(ref o);
-              list.Add(o);
+              if ( type.IsArray ) list[i] = o;
+              else list.Add(o);
             }
             obj    = list;
           }
@@ -774,7 +778,7 @@ namespace Atom
         {
           mStm.WriteByte(251);
           WriteTypeID(type);
-          mStm.Write((int)obj);
+          mStm.Write(Convert.ToInt32(obj));
         }
         else if ( mCallbacks.ContainsKey(type) )
         {
