@@ -800,6 +800,7 @@ namespace Atom
 
 			uint sig = 0x6154654d;
 			mStm.Write(sig);
+			mnVersion = 3;
 			mStm.Write(mnVersion);
 
 			var ot = obj.GetType();
@@ -813,9 +814,10 @@ namespace Atom
 
 		void WriteObject(object obj, TypeDesc td)
 		{
+			var tdDeclared = td;
 			if (td != null)
 			{
-				if (td.mPreSave != null)
+				if (td.mPreSave != null && obj != null)
 					td.mPreSave.Invoke(obj, null);
 				if (td.mKind == TypeKind.Primitive)
 				{
@@ -851,6 +853,8 @@ namespace Atom
 				}
 
 				td = WriteTypeDesc(type, false);
+				if (td.mPreSave != null && (tdDeclared == null || tdDeclared.mPreSave == null))
+					td.mPreSave.Invoke(obj, null);
 
 				switch (td.mKind)
 				{
