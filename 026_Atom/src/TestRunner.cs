@@ -205,7 +205,7 @@ public class TestRunner
 							if (passed && expectationTags.Count > 0) {
 								// When tags are given, the exception must carry a "TestTag" entry
 								// in its Data.
-								var testTag = mLastException.Data [ "TestTag" ].ToString ();
+								var testTag = Convert.ToString (mLastException.Data [ "TestTag" ]);
 								passed = expectationTags.Contains (testTag);
 								}
 							if (passed) {
@@ -215,6 +215,10 @@ public class TestRunner
 								}}
 						// This flag means an outcome was already reported, including a pass by an
 						// expected exception.
+						testFailed = true;
+					} catch (TargetException ex) {
+						mLastException = ex;
+						if (!DoMonitor (Phase.TestCrash, miName, id)) return;
 						testFailed = true;
 						}
 				if (!testFailed) {
