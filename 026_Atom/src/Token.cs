@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -12,7 +13,7 @@ namespace Atom
 	{
 		public TKind Kind;
 		object mValue;
-		byte mPrecedence;
+		int mPrecedence;
 		Rivet mRivet;
 		/// <summary>
 		/// Static pushback slot, shared by every Rivet instance and every thread, holding one token
@@ -106,9 +107,8 @@ namespace Atom
 		public int Precedence
 		{
 			get { return mPrecedence; }
-			// Stored as a byte, so above 255 it wraps. That happens at three nesting levels, where
-			// 300 + 10 becomes 54.
-			set { mPrecedence = (byte)value; }
+			// Stored as an int, so deep nesting keeps inner operators above outer ones.
+			set { mPrecedence = value; }
 		}
 
 		public Token( double value )
@@ -225,7 +225,7 @@ namespace Atom
 					// Digits and dots are gathered freely, so "1.2.3" fails in Double.Parse.
 					// Leading signs come from the unary operator.
 					var sb = GatherChars( stm, a => Char.IsDigit( a ) || a == '.' );
-					return new Token( Double.Parse( sb.ToString() ) );
+					return new Token( Double.Parse( sb.ToString(), CultureInfo.InvariantCulture ) );
 				}
 				// quoted string
 				if( c == '"' )
