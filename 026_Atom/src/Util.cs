@@ -163,7 +163,7 @@ namespace Atom {
             Uri bUri = new Uri(basePath);
             Uri fUri = new Uri(fileToSave);
             if (bUri.IsAbsoluteUri && fUri.IsAbsoluteUri)
-                return bUri.MakeRelativeUri(fUri).ToString().Replace('/', '\\');
+                return Uri.UnescapeDataString(bUri.MakeRelativeUri(fUri).ToString()).Replace('/', '\\');
             throw new Exception("Absolute path expected");
         }
 
