@@ -97,7 +97,7 @@ namespace Flux
 			return oRV;
 		}
 
-		public bool Contains(T item) => Array.IndexOf(_, item, 0, mcUsed) >= 0;
+		public bool Contains(T item) => _ != null && Array.IndexOf(_, item, 0, mcUsed) >= 0;
 
 		public void CopyTo(T[] array, int arrayIndex)
 		{
@@ -127,7 +127,7 @@ namespace Flux
 			for (int i = 0; i < mcUsed; i++) yield return _[i];
 		}
 
-		public int IndexOf(T item) => Array.IndexOf(_, item, 0, mcUsed);
+		public int IndexOf(T item) => _ == null ? -1 : Array.IndexOf(_, item, 0, mcUsed);
 
 		public void Insert(int index, T item)
 		{
