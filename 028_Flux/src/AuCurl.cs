@@ -206,12 +206,14 @@ public static class AuCurl
 			AuType subau = au.ElemType[0];
 
 			// For elements
+			L.Fields.Push( null );
 			for( ;; )
 			{	token = L.Next();
 				if( token.Kind==AuToken.EKind.CloseSquare ) break;
 				L.Unget( token );
 				list.Add( Load(L,subau) );
 			}
+			L.Fields.Pop();
 
 			// Convert to List<> or just array
 			if( au.Type.BaseType==typeof(Array) )
@@ -226,7 +228,7 @@ public static class AuCurl
 			}
 
 			IList dummy = null;
-			if( L.Objects.Count>0 ) dummy = (IList)L.Fields.Peek().GetValue( L.Objects.Last() );
+			if( L.Objects.Count>0 ) dummy = (IList)L.Fields.Peek()?.GetValue( L.Objects.Last() );
 			if( dummy==null ) dummy = (IList) Activator.CreateInstance( au.Type );
 			else dummy.Clear();
 			foreach( object el in list ) dummy.Add( el );
@@ -245,7 +247,7 @@ public static class AuCurl
 		//
 		case ETypeKind.Dict:
 		{	IDictionary dict = null;
-			if( L.Objects.Count>0 ) dict = (IDictionary)L.Fields.Peek().GetValue( L.Objects.Last() );
+			if( L.Objects.Count>0 ) dict = (IDictionary)L.Fields.Peek()?.GetValue( L.Objects.Last() );
 			if( dict==null ) dict = (IDictionary) Activator.CreateInstance( au.Type );
 			else dict.Clear();
 
@@ -255,6 +257,7 @@ public static class AuCurl
 			AuType keyau = au.ElemType[0], valau = au.ElemType[1];
 
 			// Elements
+			L.Fields.Push( null );
 			for( ;; )
 			{	token = L.Next();
 				if( token.Kind==AuToken.EKind.CloseAngle ) break;
@@ -273,6 +276,7 @@ public static class AuCurl
 
 				dict[key] = val;
 			}
+			L.Fields.Pop();
 			return dict;
 		}
 
