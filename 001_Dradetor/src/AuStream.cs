@@ -370,10 +370,15 @@ public sealed class AuReader : AuStream
 public sealed class AuWriter : AuStream
 	{
 	object mObj;
-	Dictionary<object, int> mObjId = new();
+	Dictionary<object, int> mObjId = new(new RefEq());
 	Dictionary<AuType, int> mTypeId = new();
 	ByteStm mStm;
 	HashSet<AuType> mPartial = new();
+	sealed class RefEq : IEqualityComparer<object>
+		{
+		public new bool Equals(object a, object b) => ReferenceEquals(a, b);
+		public int GetHashCode(object o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
+		}
 	public AuWriter(object obj)
 		{
 		mObj = obj;

@@ -11,9 +11,15 @@ namespace Flux
     {
         private ByteStm mStm;
         private readonly object mObj;
-        private readonly Dictionary<object, int> mObjId     = new Dictionary<object, int>();
+        private readonly Dictionary<object, int> mObjId     = new Dictionary<object, int>(new RefEq());
         private readonly Dictionary<AuType, int> mTypeId    = new Dictionary<AuType, int>();
         private readonly HashSet<AuType>         mPartial   = new HashSet<AuType>();
+
+        private sealed class RefEq : IEqualityComparer<object>
+        {
+            public new bool Equals(object a, object b) { return ReferenceEquals(a, b); }
+            public int GetHashCode(object o) { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o); }
+        }
 
         public AuWriter(object obj)
         { mObj = obj; }
