@@ -582,7 +582,7 @@ namespace Flux
 					if (!(o is IDictionary dict))
 						return null;
 					o = dict[sub];
-					string remainder = name.Substring(end + 1, name.Length - end - 1);
+					string remainder = end + 2 <= name.Length ? name.Substring(end + 2, name.Length - end - 2) : "";
 					return remainder.IsBlank() ? o : GetField(o, remainder);
 				}
 			}
