@@ -26,6 +26,7 @@ public class BandSorter
     int mBandsUsed;
     char mDirUsed;
     Point2f[] mPts;
+    Point2f[] mPtsOrig;
     Func<int,int,double> mFnGetDistance;
     Item[] mItems; 
     Point2 mptCorner;
@@ -48,6 +49,7 @@ public class BandSorter
         // Coordinates are rounded to three decimals on a private copy, so the caller's list is
         // never mirrored or biased by Sort.
         mPts = pts.Select(a => new Point2f(a.X.Round(3), a.Y.Round(3))).ToArray();
+        mPtsOrig = (Point2f[])mPts.Clone();
 
         mFnGetDistance = fnGetDistBetween;
     }
@@ -91,14 +93,15 @@ public class BandSorter
         // Mirror points to get the corner we need
         float fx = 1, fy = 1;
         // Mirroring makes every corner look like BottomLeft, so the rest of the sorter only
-        // handles one case. Each call mirrors mPts again, so a second Sort on the same instance
-        // starts from already mirrored points.
+        // handles one case. Each call mirrors a fresh copy of the original points, so an earlier
+        // Sort on the same instance does not carry over.
         switch (corner)
         {
             case ECorner.BottomRight: fx = -1; break;
             case ECorner.TopLeft: fy = -1; break;
             case ECorner.TopRight: fx = fy = -1; break;
         }
+        mPts = (Point2f[])mPtsOrig.Clone();
         for (int i = mPts.Length-1; i >=0; i--)
         {
             mPts[i] = new Point2f(mPts[i].X * fx, mPts[i].Y * fy);
@@ -109,6 +112,7 @@ public class BandSorter
         mptCorner = bounds.GetCorner(ECorner.BottomLeft);
 
         // Optional second corner target
+        mptSecondCorner = null;
         if (secondCorner != null)
         {
             var sec = secondCorner!.Value;
@@ -182,6 +186,8 @@ public class BandSorter
 
                 // Mirror the corner point
                 mptCorner = new Point2(mptCorner.Y, mptCorner.X);
+                if (mptSecondCorner != null)
+                    mptSecondCorner = new Point2(mptSecondCorner.Value.Y, mptSecondCorner.Value.X);
             }
 
 
@@ -199,6 +205,8 @@ public class BandSorter
 
             // Bias the corner point as well
             mptCorner = mptCorner.WithY(mptCorner.Y * mBias);
+            if (mptSecondCorner != null)
+                mptSecondCorner = mptSecondCorner.Value.WithY(mptSecondCorner.Value.Y * mBias);
 
             // Sort the Y values
             Array.Sort(ysplit);
@@ -310,6 +318,8 @@ public class BandSorter
                 }
 
                 mptCorner = mptCorner.WithY(mptCorner.Y / mBias);
+                if (mptSecondCorner != null)
+                    mptSecondCorner = mptSecondCorner.Value.WithY(mptSecondCorner.Value.Y / mBias);
             }
         }
 
