@@ -229,7 +229,7 @@ namespace Dradetor
 			if (IsZero)
 				return "0";
 			else if (!IsEmpty)
-				return "{0},{1}:{2},{3}".Fmt(XMin, YMin, XMax, YMax);
+				return FormattableString.Invariant($"{XMin},{YMin}:{XMax},{YMax}");
 			return "";
 		}
 		public readonly Bound2 Translated(double dx, double dy)

@@ -122,7 +122,7 @@ public struct Bound2
 		: this(0, 0, size.X, size.Y) { }
 
 	public Bound2(Bound2d b)
-		: this(b.XMin, b.YMin, b.XMax, b.YMax) { }
+		: this(b.XMin, b.YMin, b.XMax, b.YMax, true) { }
 
 	public readonly Point2f Center => new((XMin + XMax) / 2, (YMin + YMax) / 2);
 
@@ -326,7 +326,7 @@ public struct Bound2
 		if (IsZero)
 			return "0";
 		if (!IsEmpty)
-			return $"{XMin},{YMin}:{XMax},{YMax}";
+			return FormattableString.Invariant($"{XMin},{YMin}:{XMax},{YMax}");
 		return "";
 	}
 
