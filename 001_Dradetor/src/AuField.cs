@@ -308,6 +308,7 @@ namespace Dradetor
                 case EFieldTag.ByName:
                 case EFieldTag.ById:
                 case EFieldTag.ByGuid:
+                case EFieldTag.Rung:
                     // Reference fields hold only a name, id or guid key, so sharing the value is
                     // enough.
                     mClone = ECloneTactic.ShallowCopy;

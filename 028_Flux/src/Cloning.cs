@@ -263,6 +263,7 @@ public class AuField {
             case EFieldTag.ById:
             case EFieldTag.ByGuid:
             case EFieldTag.BySId:
+            case EFieldTag.Rung:
                                         return mClone = ECloneTactic.ShallowCopy;
             case EFieldTag.Computed:
             case EFieldTag.SkipForNow:
