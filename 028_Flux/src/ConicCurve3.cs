@@ -71,6 +71,14 @@ namespace Flux
 					mT1 = Geo.Asin(mB * f / (mA * g));
 					mT2 = Geo.Asin(mB * h / (mA * i));
 				}
+				// When the end angle is below the start, the sign of the tangent axis and both
+				// limits are flipped, so mT1 stays at or below mT2.
+				if (mT1 > mT2)
+				{
+					if (mCase == 0) mB = -mB; else mA = -mA;
+					mT1 *= -1;
+					mT2 *= -1;
+				}
 				break;
 
 			case 3:
@@ -124,8 +132,8 @@ namespace Flux
 				break;
 
 			case 2:
-				// Hyperbola domains may run downward; t is negated to match the angle side used
-				// when the limits were built.
+				// Hyperbola limits are flipped upward when built; t is negated only for a domain
+				// that still runs downward.
 				if (mT1 > mT2) t *= -1;
 				if (mCase == 0)
 					pt = new Point3(mA / t.Cos(), mB * t.Tan(), mZ);
