@@ -43,7 +43,7 @@ namespace Flux
             {
             try
                {
-               return mConv.ConvertToString(v);
+               return mConv.ConvertToString(null, BA.InvariantCulture, v);
                }
             catch (Exception)
                {
