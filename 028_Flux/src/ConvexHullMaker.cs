@@ -29,7 +29,8 @@ public class ConvexHullMaker
         }
 
         var plane1 = new PlaneDef(mPts[0], mPts[1], mPts[2]);
-        for (int i = 4; i < n; i++) {
+        for (int i = 3; i < n; i++) {
+            (mPts[3], mPts[i]) = (mPts[i], mPts[3]);
             var dist = plane1.SignedDist(mPts[3]);
             if (!dist.IsZero()) {
                 // Swapping two points flips the base plane so the fourth point lies on its
@@ -38,7 +39,6 @@ public class ConvexHullMaker
                     (mPts[1], mPts[2]) = (mPts[2], mPts[1]);
                 break;
             }
-            (mPts[3], mPts[i]) = (mPts[i], mPts[3]);
         }
     }
     public ConvexHullMaker(IEnumerable<Point3f> pts) : this(pts.Select(a => (Point3)a))
