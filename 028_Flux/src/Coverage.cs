@@ -94,9 +94,9 @@ public class Coverage {
 	void Compact() {
 		// Sorting by Start lets each fragment be merged only with the one before it.
 		mFrags.Sort();
-		// Walking backwards keeps the indices of unvisited entries valid while RemoveAt shrinks
-		// the list.
-		for (int i = mFrags.Count - 1; i >= 1; i--) {
+		// Walking forwards, a merged entry is compared again with the next one after RemoveAt
+		// shrinks the list.
+		for (int i = 1; i < mFrags.Count; i++) {
 			// Merge two frags?
 			Frag end = mFrags[i], last = mFrags[i - 1];
 			// Fragments that overlap or come within 1e-6 are joined. For 0:1.5 and 1.5:2, the
@@ -105,6 +105,7 @@ public class Coverage {
 				last.End = Math.Max(last.End, end.End);
 				mFrags[i - 1] = last;
 				mFrags.RemoveAt(i);
+				i--;
 			}
 		}
 		mDirty = false;
