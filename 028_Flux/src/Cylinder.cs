@@ -110,6 +110,7 @@ namespace Flux
 			xdir      = Vector2.UnitVec( xdir1 ) * to;
 			ydir      = Vector2.UnitVec( xdir1 + Math.PI/2 ) * to;
 			Init( new CoordSystem( ctr, xdir, ydir ), svec.DistTo( gen.ToPoint2() ) );
+			Domain = new UVDomain( 0, 0, ang1 - ang0, z1 - z0 );
 			mTrims = trims.ToList();
 		}
 
@@ -218,8 +219,8 @@ namespace Flux
 			var steps = Geo.GetArcSteps( mRadius, Domain.USpan, fTolerance );
 			var deltaU = Domain.USpan / steps;
 			var curU = Domain.U0;
-			var startV = Domain.V0;
-			var endV = Domain.V1;
+			var startV = Domain.V0 * mHScale;
+			var endV = Domain.V1 * mHScale;
 
 			var mesh = new Mesh3();
 
