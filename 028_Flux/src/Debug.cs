@@ -11,10 +11,9 @@ namespace Flux;
 public static class Debug {
     private static readonly HashSet<string> sWarned = [];
     /// <summary>
-    /// Zero length, so Bump, GetCounter and the Counters loop see no slots until the array is
-    /// sized.
+    /// One slot for each ECounter value, from zero up to the largest value.
     /// </summary>
-    private static readonly long[] sCounters = new long[0];
+    private static readonly long[] sCounters = new long[Enum.GetValues(typeof(ECounter)).Cast<ECounter>().Select(a => (int)a).DefaultIfEmpty(-1).Max() + 1];
     static Dictionary<string, int> sDebugInts;
     static int[] sDebugInt;
     static Dictionary<string, string> sDebugStrs;
