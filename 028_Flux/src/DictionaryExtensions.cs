@@ -12,9 +12,9 @@ namespace Flux
             // A null source gives null back rather than an empty dictionary.
             if (dict == null) return null;
 
-            // The clone uses the default key comparer, so a source built with a custom comparer
-            // may hold keys that collide in the copy; later ones then overwrite earlier ones.
-            var clone = new Dictionary<T, U>();
+            // The clone uses the source's key comparer, so keys are matched the same way as in
+            // the source.
+            var clone = new Dictionary<T, U>(dict.Comparer);
             foreach (var kvp in dict)
             {
                 // Values are copied by reference, so a mutable value stays shared between the
