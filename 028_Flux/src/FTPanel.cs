@@ -394,10 +394,10 @@ public class FTPanel:UserControl,INotifyPropChanged
 				Command(ECmd.Up);
 			break;
 		case ECmd.PageDown:
-			mCaret.Column						=	GetXGutter(mLines[mCaret.Line],XSpring);
 			// Clamped to the last line. The column is taken from the spring on the line the caret
-			// was on before the jump.
+			// lands on.
 			mCaret.Line							=	mCaret.Line+(page-2)>=mLines.Count?mLines.Count-1:mCaret.Line+(page-2);
+			mCaret.Column						=	GetXGutter(mLines[mCaret.Line],XSpring);
 			Moved(iKeepSpring:true);
 			break;
 
@@ -510,7 +510,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 			var Startpos					=	fromSearchText.IndexOf(mIncrementalText,Math.Min(prev.Column,fromSearchText.Length-2),StringComparison.OrdinalIgnoreCase);
 			if (Startpos != -1)
 			{														// Found on same line.
-				mCaret.Column				=	prev.Column+Startpos;
+				mCaret.Column				=	Startpos;
 				Moved(false);
 				return;
 			}
@@ -524,8 +524,8 @@ public class FTPanel:UserControl,INotifyPropChanged
 			if (nPos==-1)					continue;
 											// Match found.
 			mCaret.Line						=	nline;
-			// Here the caret goes after the match, while the same-line path puts it at an offset
-			// from the origin column.
+			// Here the caret goes after the match, while the same-line path puts it at the match
+			// start.
 			mCaret.Column					=	nPos+mIncrementalText.Length;
 			Moved(false);
 			return;
@@ -558,7 +558,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 				var lines					=	new List<FTLine>();
 				for(int ii = mSelStart.Line;ii<=mSelEnd.Line;++ii)
 					lines.Add(mLines[ii]);
-				SetClipboardText(string.Join("\r\n",lines.Select(x=>x.FullText)));
+				SetClipboardText(string.Join("\r\n",lines.Select((x,i)=>i==0?x.FullText.Substring(mSelStart.Column):i==lines.Count-1?x.FullText.Substring(0,mSelEnd.Column):x.FullText)));
 			}
 		}
 	}
@@ -583,8 +583,8 @@ public class FTPanel:UserControl,INotifyPropChanged
 				var lines			=	new List<FTLine>();
 				for(int ii=mSelStart.Line;ii<=mSelEnd.Line;ii++)
 					lines.Add(mLines[ii]);
-				if(SetClipboardText(string.Join("\r\n",lines.Select(x=>x.FullText))))
-				   lines.ForEach(x=>mLines.Remove(x));
+				if(SetClipboardText(string.Join("\r\n",lines.Select((x,i)=>i==0?x.FullText.Substring(mSelStart.Column):i==lines.Count-1?x.FullText.Substring(0,mSelEnd.Column):x.FullText))))
+				   DeleteSelection();
 			}
 			// The document must always keep one line, since the caret and rendering index line 0.
 			if(mLines.Count==0)	mLines.Add(new FTLine());
@@ -815,7 +815,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 		if(nLine<0 || nLine>mLines.Count)			return;
 		// The line after the last one is reached by placing the caret two lines above the target
 		// and moving down one line. Other lines are reached by moving up from the line below.
-		if(nLine==mLines.Count)		{mCaret.Line=nLine-2;Command(ECmd.Down);return;}
+		if(nLine==mLines.Count)		{mCaret.Line=Math.Max(0,nLine-2);Command(ECmd.Down);return;}
 		mCaret.Line									=	nLine;
 		Command(ECmd.Up);
 	}
@@ -875,7 +875,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 			// On a blank line the caret steps back by the indent before the first pasted line is
 			// inserted.
 			if (string.IsNullOrWhiteSpace(line.FullText))
-				mCaret.Column -= line.LeadingSpaceCount;
+				mCaret.Column = Math.Max(0,mCaret.Column-line.LeadingSpaceCount);
 			line.Insert(mCaret.Column,mInsert);
 			mCaret.Column						+=	mInsert.Length;
 			}
@@ -888,7 +888,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 				}
 			OnLineChanged(mCaret.Line);
 			}
-		mCaret.Column							=	mSelEnd.Column;
+		mCaret.Column							=	mLines[mCaret.Line].FullTextLength;
 		Moved(false);
 		IsDirty									=	true;
     	}
@@ -987,8 +987,8 @@ public class FTPanel:UserControl,INotifyPropChanged
 		{
 		case Key.I:			if(ctrl)		ecmd=ECmd.StartIncrementalSearch;						break;
 		case Key.Escape:	if(miIncremental)	ecmd=ECmd.EndIncrementalSearch;					break;
-		case Key.Left: 		ecmd			=	ctrl?ECmd.SelectStartOfWord:ECmd.Left;				break;
-		case Key.Right: 	ecmd			=	ctrl?ECmd.SelectEndOfWord:ECmd.Right;				break;
+		case Key.Left: 		ecmd			=	ctrl?ECmd.StartOfWord:ECmd.Left;				break;
+		case Key.Right: 	ecmd			=	ctrl?ECmd.EndOfWord:ECmd.Right;				break;
 		case Key.Up: 		ecmd			=	ECmd.Up;		  									break;
 		case Key.Down:		ecmd			=	ECmd.Down;		  									break;
 		case Key.PageUp:	ecmd			=	ctrl?ECmd.StartOfPage:ECmd.PageUp;					break;
@@ -1106,6 +1106,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 	}
 	protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
 	{
+		base.OnPropertyChanged(e);
 		switch(e.Property.Name)
 		{
 		// The glyph cache and faces depend on size and family, so both are rebuilt on change.
