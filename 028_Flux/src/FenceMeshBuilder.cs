@@ -67,11 +67,8 @@ internal class FenceMeshBuilder
             }
             // The first post uses the first panel's normal. The inner posts use the average of the
             // normals of their two neighbouring panels, so the shading is smooth across the joins.
-            if (i == 1) {
+            if (i == 2) {
                 var n1 = (Vector3h)normal;
-                mMesh.Normal.Add(n1);
-                mMesh.Normal.Add(n1);
-                n1 = (Vector3h)((lastNormal + normal) * 0.5);
                 mMesh.Normal.Add(n1);
                 mMesh.Normal.Add(n1);
             }
