@@ -132,7 +132,7 @@ namespace Flux
       if (!name.StartsWith(mPrefix) || access != FileAccess.Read) return null;
       // Path separators become '.' to match manifest names. Each resource holds a 4-byte original
       // length followed by deflate data.
-      string orgname = "Flux.Res." + name.Substring(mPrefix.Length).Replace('\\', '.') + ".z";
+      string orgname = "Flux.Res." + name.Substring(mPrefix.Length).Replace('\\', '.').Replace('/', '.') + ".z";
       using (Stream strm = mAssy.GetManifestResourceStream(orgname))
       {
         if (strm == null) return null;
@@ -235,7 +235,7 @@ namespace Flux
           {
             if (!entry.FullName.StartsWith(mZPrefix)) continue;
           }
-          else if (!entry.FullName.StartsWith(mZPrefix) || !entry.FullName.StartsWith(subdir) || entry.FullName == subdir) continue;
+          else if (!entry.FullName.StartsWith(mZPrefix) || !entry.FullName.StartsWith(mZPrefix + subdir) || entry.FullName == mZPrefix + subdir) continue;
           // Entries that still contain '/' after the prefix are in deeper folders and are skipped.
           int p = entry.FullName.IndexOf('/', pfx);
           if (p == -1)
