@@ -161,8 +161,8 @@ public static class GLMouse
 		if (e.Button == MouseButtons.Middle)
 		{
 			Event = EMouse.MDblClick;
+			Fire();
 		}
-		Fire();
 	}
 	private static void OnMouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
 	{
@@ -228,6 +228,7 @@ public static class GLMouse
 		if (Pos.DistTo(DownPos) > 25d && mTimer.IsEnabled)
 		{
 			mTimer.Stop();
+			Event = 0;
 			if (!IsDragging)
 			{
 				Event = mDragEvent;
