@@ -26,7 +26,7 @@ namespace Flux
             foreach(var i in ts) { cmb.AddNode(pts[i],f.Normal); }
             // Only the polygon's outline edges become lines, not the internal tessellation
             // diagonals.
-            ts.ForEachPairCircular((a,b)=> cmb.AddLine(pts[a],pts[b]));
+            for(int j=0; j<pts.Count; j++) cmb.AddLine(pts[j],pts[(j+1)%pts.Count]);
          }
          return cmb.Build();
       }
@@ -579,9 +579,9 @@ namespace Flux
          mXX=(float)(den*(a[5]+a[6]-a[0]*(mCM.Y*mCM.Y+mCM.Z*mCM.Z)));
          mYY=(float)(den*(a[4]+a[6]-a[0]*(mCM.Z*mCM.Z+mCM.X*mCM.X)));
          mZZ=(float)(den*(a[4]+a[5]-a[0]*(mCM.X*mCM.X+mCM.Y*mCM.Y)));
-         mXY=(float)(den*(-a[7]-a[0]*mCM.X*mCM.Y));
-         mYZ=(float)(den*(-a[8]-a[0]*mCM.Y*mCM.Z));
-         mXZ=(float)(den*(-a[9]-a[0]*mCM.Z*mCM.X));
+         mXY=(float)(den*(-a[7]+a[0]*mCM.X*mCM.Y));
+         mYZ=(float)(den*(-a[8]+a[0]*mCM.Y*mCM.Z));
+         mXZ=(float)(den*(-a[9]+a[0]*mCM.Z*mCM.X));
 
          if(mMass<0 && !BA.Testing)
          {
@@ -602,9 +602,9 @@ namespace Flux
          res.mXX=(float)(mXX+mMass*(v.Y*v.Y+v.Z*v.Z));
          res.mYY=(float)(mYY+mMass*(v.X*v.X+v.Z*v.Z));
          res.mZZ=(float)(mZZ+mMass*(v.X*v.X+v.Y*v.Y));
-         res.mXY=(float)(mXY+mMass*(v.X*v.Y));
-         res.mYZ=(float)(mYZ+mMass*(v.Y*v.Z));
-         res.mXZ=(float)(mXZ+mMass*(v.X*v.Z));
+         res.mXY=(float)(mXY-mMass*(v.X*v.Y));
+         res.mYZ=(float)(mYZ-mMass*(v.Y*v.Z));
+         res.mXZ=(float)(mXZ-mMass*(v.X*v.Z));
          return res;
       }
 
