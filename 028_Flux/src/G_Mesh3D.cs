@@ -54,8 +54,8 @@ namespace Flux
                   {
                      case 'v':
                      case 'V':
-                        // Any line starting with v matches here, so vn and vt lines are also
-                        // parsed as positions.
+                        // Only plain v lines are positions; vn, vt and similar records are skipped.
+                        if(s[1]!=' ' && s[1]!='\t') break;
                         var ss=s[1..].Split(chars,StringSplitOptions.RemoveEmptyEntries);
                         var pos=Geo.P3(mScale*BA.ParseD(ss[0]),mScale*BA.ParseD(ss[1]),mScale*BA.ParseD(ss[2]));
                         if(AutoSmooth) sb.AddPt(pos);
@@ -64,27 +64,29 @@ namespace Flux
                      case 'f':
                      case 'F':
                         ss=s[1..].Split(chars,StringSplitOptions.RemoveEmptyEntries);
-                        // Only the first three corners of a face are read, so polygons with more
-                        // corners are cut to one triangle. OBJ indices start at 1 and are shifted
-                        // to 0.
-                        for(int i=0; i<3; i++)
+                        // Polygons with more than three corners are split into a fan of
+                        // triangles. OBJ indices start at 1 and are shifted to 0.
+                        for(int t=2; t<Math.Max(ss.Length,3); t++)
                         {
-                           var nns=ss[i].Split('/');
-                           arr[i]=int.Parse(nns[0])-1; // Ignore texture & normal indices
-                        }
-                        if(AutoSmooth) sb.AddIdx(arr);
-                        else
-                        {
-                           // In flat mode the face's corners must already be defined, since
-                           // positions are looked up as they are read.
-                           var nfl=(Vector3f)Geo.GetNormal((Point3)mMesh.Position[arr[0]],(Point3)mMesh.Position[arr[1]],(Point3)mMesh.Position[arr[2]]);
-                           var nid=mMesh.AddNormal(nfl);
-                           mMesh.AddVertex(mMesh.AddPIdx(arr[0]));
-                           mMesh.AddNIdx(nid);
-                           mMesh.AddVertex(mMesh.AddPIdx(arr[1]));
-                           mMesh.AddNIdx(nid);
-                           mMesh.AddVertex(mMesh.AddPIdx(arr[2]));
-                           mMesh.AddNIdx(nid);
+                           for(int i=0; i<3; i++)
+                           {
+                              var nns=ss[i==0 ? 0 : t-2+i].Split('/');
+                              arr[i]=int.Parse(nns[0])-1; // Ignore texture & normal indices
+                           }
+                           if(AutoSmooth) sb.AddIdx(arr);
+                           else
+                           {
+                              // In flat mode the face's corners must already be defined, since
+                              // positions are looked up as they are read.
+                              var nfl=(Vector3f)Geo.GetNormal((Point3)mMesh.Position[arr[0]],(Point3)mMesh.Position[arr[1]],(Point3)mMesh.Position[arr[2]]);
+                              var nid=mMesh.AddNormal(nfl);
+                              mMesh.AddVertex(mMesh.AddPIdx(arr[0]));
+                              mMesh.AddNIdx(nid);
+                              mMesh.AddVertex(mMesh.AddPIdx(arr[1]));
+                              mMesh.AddNIdx(nid);
+                              mMesh.AddVertex(mMesh.AddPIdx(arr[2]));
+                              mMesh.AddNIdx(nid);
+                           }
                         }
                         break;
                   }

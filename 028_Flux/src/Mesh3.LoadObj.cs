@@ -5,8 +5,8 @@ namespace Flux;
 public partial class Mesh3
 {
     /// <summary>
-    /// Reads only v and f records; faces use the first three corners and take only the position
-    /// index before any slash, 1-based.
+    /// Reads only v and f records; faces with more corners are split into triangles and take
+    /// only the position index before any slash, 1-based.
     /// </summary>
     public static Mesh3  LoadObj( System.IO.TextReader sr, double scale= 1, bool stencil= false, string filename= "" )
     {
@@ -33,17 +33,21 @@ public partial class Mesh3
                 case 'F':
                     sa= s[1..].Split( new char[]{' ', '\t'}, StringSplitOptions.RemoveEmptyEntries );
                     int[] idx= new int[3];
-                    for ( int i= 0;  i < 3;  i++ )
+                    // Polygons with more than three corners are split into a fan of triangles.
+                    for ( int t= 2;  t < Math.Max( sa.Length, 3 );  t++ )
                     {
-                        var sb= sa[i].Split( '/' );
-                        idx[i]= int.Parse( sb[0] )-1;
+                        for ( int i= 0;  i < 3;  i++ )
+                        {
+                            var sb= sa[ i == 0 ? 0 : t-2+i ].Split( '/' );
+                            idx[i]= int.Parse( sb[0] )-1;
+                        }
+                        // Each face gets its own flat normal, so shading is faceted.
+                        var normal= (Vector3f)Geo.GetNormal( m.Position[ idx[0] ], m.Position[ idx[1] ], m.Position[ idx[2] ] ).Normalized();
+                        int nid= m.AddNormal( normal );
+                        m.AddVertex( m.AddPIdx( idx[0] ) );  m.AddNIdx( nid );
+                        m.AddVertex( m.AddPIdx( idx[1] ) );  m.AddNIdx( nid );
+                        m.AddVertex( m.AddPIdx( idx[2] ) );  m.AddNIdx( nid );
                     }
-                    // Each face gets its own flat normal, so shading is faceted.
-                    var normal= (Vector3f)Geo.GetNormal( m.Position[ idx[0] ], m.Position[ idx[1] ], m.Position[ idx[2] ] ).Normalized();
-                    int nid= m.AddNormal( normal );
-                    m.AddVertex( m.AddPIdx( idx[0] ) );  m.AddNIdx( nid );
-                    m.AddVertex( m.AddPIdx( idx[1] ) );  m.AddNIdx( nid );
-                    m.AddVertex( m.AddPIdx( idx[2] ) );  m.AddNIdx( nid );
                     break;
                 default:
                     break;
