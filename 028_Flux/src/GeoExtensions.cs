@@ -27,6 +27,8 @@ namespace Flux
                     span1 += span2;
                     spans[i - 1] = span1;
                     spans.RemoveAt(i);
+                    // Re-check the grown span against the next one before moving on.
+                    if (i < spans.Count) ++i;
                 }
             }
             return spans;
