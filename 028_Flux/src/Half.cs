@@ -63,8 +63,8 @@ namespace Flux
 				n32 = 0;															// remove carry
 				exp++;																// increment exponent 
 			}
-			// Overflow is clamped to the largest finite exponent, not made infinity.
-			if (exp > 30) exp = 30;													// clamp overflow
+			// Overflow is clamped to the largest finite value, not made infinity.
+			if (exp > 30) { exp = 30; n32 = 0x007FE000; }							// clamp overflow
 			return (ushort) (sign | exp << 10 | n32 >> 13);							// return value
 		}
 
@@ -121,7 +121,7 @@ namespace Flux
 			short blb = (short) this.mBits;
 			if (alb < 0) alb = (short)(0x8000 - alb);
 			if (blb < 0) blb = (short)(0x8000 - blb);
-			var  sDist = Math.Abs((short) (alb - blb));
+			var  sDist = Math.Abs(alb - blb);
 			return sDist <= 1;
 		}
 
