@@ -330,13 +330,13 @@ namespace Flux
       public void LoadAddr(string name)
          {
          if (mLocals.TryGetValue(name, out LocalBuilder b))
-            G.Emit(OpCodes.Ldloca_S, b.LocalIndex);
+            G.Emit(OpCodes.Ldloca, b);
          else
             {
             int i = Array.IndexOf(mArgs, name);
             if (i == -1)
                throw new ArgumentException("Unknown variable {0}", name);
-            G.Emit(OpCodes.Ldarga_S, i);
+            G.Emit(OpCodes.Ldarga, (short)i);
             }
          if (mTxt)
             {
