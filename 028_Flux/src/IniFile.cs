@@ -189,9 +189,9 @@ namespace Flux
                     var line = mLines[i].Trim();
                     if (line.StartsWith("["))
                     {
-                        // End is set one line before the next header and RemoveRange removes end -
-                        // start lines, so the line just above that header is kept.
-                        end = i - 1;
+                        // End is set at the next header and RemoveRange removes end - start
+                        // lines, so every line up to that header is removed.
+                        end = i;
                         break;
                     }
                 }
