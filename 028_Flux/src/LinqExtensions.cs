@@ -1145,7 +1145,7 @@ namespace Flux
         public static IEnumerable<T> Rolled<T>(this IList<T> list, int n)
         {
             for (int i = 0, c = list.Count; i < c; i++)
-                yield return list[(i + n) % c];
+                yield return list[((i + n) % c + c) % c];
         }
 
         // List.ToArray() but for IList non-generic (which can contain nulls)
