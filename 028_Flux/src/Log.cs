@@ -50,9 +50,12 @@ public static class Log {
             // Starts the viewer only if its mutex is missing; if the connect times out it starts
             // it again and waits once more.
             if (!Mutex.TryOpenExisting("FluxLogMutex", out _)) Process.Start(startInfo);
-            sStm = new NamedPipeClientStream(".", "FluxLogPipe", PipeDirection.InOut);
-            try { sStm.Connect(500); }
-            catch (TimeoutException) { Process.Start(startInfo); Thread.Sleep(250); sStm.Connect(250); }
+            var stm = new NamedPipeClientStream(".", "FluxLogPipe", PipeDirection.InOut);
+            try {
+                try { stm.Connect(500); }
+                catch (TimeoutException) { Process.Start(startInfo); Thread.Sleep(250); stm.Connect(250); }
+            } catch { stm.Dispose(); throw; }
+            sStm = stm;
             // A separator marks each new connection in the viewer.
             OutL("----------------------------");
         }
