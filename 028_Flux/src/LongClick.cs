@@ -86,10 +86,17 @@ namespace Flux
 		}
 		private void OnUnloaded(object sender, RoutedEventArgs e)
 		{
-			// All handlers are detached here, and Loaded is never re-hooked.
+			// All handlers are detached here, and Loaded re-attaches them.
 			StopTimer();
 			mOwner.MouseLeftButtonDown -= OnMouseDown;
 			mOwner.Unloaded -= OnUnloaded;
+			mOwner.Loaded += OnLoaded;
+		}
+		private void OnLoaded(object sender, RoutedEventArgs e)
+		{
+			mOwner.Loaded -= OnLoaded;
+			mOwner.MouseLeftButtonDown += OnMouseDown;
+			mOwner.Unloaded += OnUnloaded;
 		}
 	}
 }
