@@ -327,10 +327,10 @@ namespace Flux {
                 dh=dw/dRatio;
             else
                 dw=dh*dRatio;
-            // The same aspect fitting as PixelToWorld, run in reverse; the Max with 1 stops a
-            // zero-size bound from dividing by zero.
-            double xScale=viewport.X/Math.Max(2.0*dw,1);
-            double yScale=viewport.Y/Math.Max(2.0*dh,1);
+            // The same aspect fitting as PixelToWorld, run in reverse; a zero-size bound gets a
+            // zero scale instead of dividing by zero.
+            double xScale=dw>0 ? viewport.X/(2.0*dw) : 0;
+            double yScale=dh>0 ? viewport.Y/(2.0*dh) : 0;
             return new Point2((pt.X-ptMid.X+dw)*xScale,(dh-(pt.Y-ptMid.Y))*yScale);
         }
 
@@ -958,7 +958,7 @@ namespace Flux {
 
         public static void FillMesh(Mesh2 mesh,bool pickable=false) {
             GLArray gla;
-            BeginDraw(gla=GetDrawBlock(pickable ? ShaderLib.FlatFill2D : ShaderLib.FlatFill2DPickable));
+            BeginDraw(gla=GetDrawBlock(pickable ? ShaderLib.FlatFill2DPickable : ShaderLib.FlatFill2D));
             uint uOff=(uint)gla.VertexCount;
             foreach(var pt in mesh.Pts)
                 gla.AddPos(pt,false);
