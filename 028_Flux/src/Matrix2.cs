@@ -160,7 +160,7 @@ namespace Flux
 				-this.M21 * determinant,
 				this.M11 * determinant,
 				(this.M21 * this.DY - this.M22 * this.DX) * determinant,
-				(this.M12 * this.DX - this.M11 * this.DY) * determinant);
+				(this.M12 * this.DX - this.M11 * this.DY) * determinant) { mFlag = this.mFlag & EFlag.Mirror };
 		}
 
 		public void Transform(IList<Point2> pts)
