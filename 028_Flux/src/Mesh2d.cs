@@ -113,7 +113,8 @@ namespace Flux
                 var c = inp[i + 2];
 
                 // The strict < 0 means a vertex lying exactly on y crosses nothing. If only one
-                // edge is flagged, the triangle is left whole. Because a crossed edge always has
+                // edge is flagged, the opposite vertex lies on y and the triangle is split in two
+                // through it. Because a crossed edge always has
                 // distinct Y values at its ends, the divisions below never divide by zero.
                 int mask = 0;
                 if ((y - a.P.Y) * (y - b.P.Y) < 0)
@@ -218,6 +219,42 @@ namespace Flux
                                 outp.Add(new PEdge(cap, false));
                                 outp.Add(new PEdge(abp, a.E));
                             }
+                        }
+                        break;
+                    // Only ab is crossed, so c lies on the line.
+                    case 1:
+                        {
+                            var abp = MiscExtensions1.Along((y - a.P.Y) / (b.P.Y - a.P.Y), a.P, b.P);
+                            outp.Add(a);
+                            outp.Add(new PEdge(abp, false));
+                            outp.Add(c);
+                            outp.Add(new PEdge(abp, a.E));
+                            outp.Add(b);
+                            outp.Add(new PEdge(c.P, false));
+                        }
+                        break;
+                    // Only bc is crossed, so a lies on the line.
+                    case 2:
+                        {
+                            var bcp = MiscExtensions1.Along((y - b.P.Y) / (c.P.Y - b.P.Y), b.P, c.P);
+                            outp.Add(a);
+                            outp.Add(b);
+                            outp.Add(new PEdge(bcp, false));
+                            outp.Add(new PEdge(a.P, false));
+                            outp.Add(new PEdge(bcp, b.E));
+                            outp.Add(c);
+                        }
+                        break;
+                    // Only ca is crossed, so b lies on the line.
+                    case 4:
+                        {
+                            var cap = MiscExtensions1.Along((y - c.P.Y) / (a.P.Y - c.P.Y), c.P, a.P);
+                            outp.Add(a);
+                            outp.Add(new PEdge(b.P, false));
+                            outp.Add(new PEdge(cap, c.E));
+                            outp.Add(b);
+                            outp.Add(c);
+                            outp.Add(new PEdge(cap, false));
                         }
                         break;
                     // This covers a triangle that does not reach the line, or that only touches it
