@@ -26,6 +26,7 @@ public partial class Mesh3
                 {
                 case 'v':
                 case 'V':
+                    if ( !char.IsWhiteSpace( s[1] ) )  break;
                     var sa= s[1..].Split( new char[]{' ', '\t'}, StringSplitOptions.RemoveEmptyEntries );
                     m.AddPos( new Point3f( BA.ParseF( sa[0] )*scale, BA.ParseF( sa[1] )*scale, BA.ParseF( sa[2] )*scale ) );
                     break;
