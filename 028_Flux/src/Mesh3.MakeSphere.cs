@@ -79,8 +79,8 @@ public partial class Mesh3
             var v2 = ((Vector3)p2).Normalized();
             var e1 = p1 + v1 * diskWidth;
             var e2 = p2 + v2 * diskWidth;
-            smb.AddVertex( e1, Vector3.ZAxis, false );  smb.AddVertex( p1, Vector3.ZAxis, false );  smb.AddVertex( p2, Vector3.ZAxis, false );
-            smb.AddVertex( p2, Vector3.ZAxis, false );  smb.AddVertex( e2, Vector3.ZAxis, false );  smb.AddVertex( e1, Vector3.ZAxis, false );
+            smb.AddVertex( p2, Vector3.ZAxis, false );  smb.AddVertex( p1, Vector3.ZAxis, false );  smb.AddVertex( e1, Vector3.ZAxis, false );
+            smb.AddVertex( e1, Vector3.ZAxis, false );  smb.AddVertex( e2, Vector3.ZAxis, false );  smb.AddVertex( p2, Vector3.ZAxis, false );
         } );
 
         return result;
