@@ -20,18 +20,21 @@ namespace Flux {
         /// _Final_ marks that no layer was replaced, so Dispose leaves the layer alone.
         /// </summary>
         ELayer mLayer = ELayer._Final_;
+        bool mNoHLR;
         public LuxNoHLR() {
+            mNoHLR = Lux.NoHLR;
             Lux.NoHLR = true;
         }
         public LuxNoHLR(ELayer layer) {
+            mNoHLR = Lux.NoHLR;
             Lux.NoHLR = true;
             mLayer = Lux.Layer;
             Lux.Layer = layer;
         }
         public void Dispose() {
-            // Dispose always clears NoHLR rather than restoring a prior value, so nested scopes
-            // end hidden-line suppression early.
-            Lux.NoHLR = false;
+            // Dispose restores the prior NoHLR value, so nested scopes leave hidden-line
+            // suppression as the outer scope set it.
+            Lux.NoHLR = mNoHLR;
             if (mLayer != ELayer._Final_)
                 Lux.Layer = mLayer;
         }
