@@ -256,7 +256,7 @@ namespace Flux
 				mFlags   |= EFlags.VLinear;
 			}
 			// See if we can turn this thing into a plane by checking the control points
-			var isPlanar = mCtrl.Length == 4;
+			var isPlanar = false;
 			if ( !isPlanar )
 			{
 				var corners = GetCorners( true );
