@@ -232,6 +232,7 @@ namespace Flux.OpenGL {
       // Only the cached flag is cleared here, so the next DepthTest = true issues the enable call
       // again.
       mDepthTest = false;
+      mRestartIdx = 0;
       GLProgram.Reset();
     }
 
@@ -239,8 +240,9 @@ namespace Flux.OpenGL {
       // Nulling the flag makes the next VSync set probe again for wglSwapIntervalEXT, as needed
       // after the context changes.
       miVSyncAvailable = null;
+      giPrimitiveRestartLoaded = false;
       foreach (var a in typeof(GL).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
-        if (a.Name.StartsWith("gl"))
+        if (a.Name.StartsWith("p"))
           a.SetValue(null, null);
     }
 
@@ -598,9 +600,9 @@ namespace Flux.OpenGL {
     public static void BufferData<T>(EBufferTarget target, int cBytes, [In] T[] data, EBufferUsageHint usage) where T:struct {
       pBufferData ??= (glBufferData?)Load<glBufferData>();
       // The array is pinned only for the duration of the call and freed even if the call throws.
-      var hdl = GCHandle.Alloc(data, GCHandleType.Pinned);
       if (cBytes == 0)
-        cBytes = Marshal.SizeOf(data);
+        cBytes = data.Length * Marshal.SizeOf<T>();
+      var hdl = GCHandle.Alloc(data, GCHandleType.Pinned);
       try {
         pBufferData!((uint)target, cBytes, hdl.AddrOfPinnedObject(), (uint)usage);
       } finally {
