@@ -227,6 +227,7 @@ namespace Flux.OpenGL
 
             // The new VAO is bound first so the attribute and element buffer bindings below are
             // recorded into it.
+            mVertexSrc?.PushToGPU();
             GL.VAO = midVAO = GL.GenVertexArray();
             int cbVertex = mcbVertexSize;
 
@@ -234,9 +235,8 @@ namespace Flux.OpenGL
             // -->1 If using vertex src, set it up as the buffer src.
             if (mVertexSrc != null)
             {
-                // A shared vertex source is uploaded first so its first buffer exists; this array
-                // then owns only its index buffer.
-                mVertexSrc.PushToGPU();
+                // The shared vertex source was uploaded above, before this VAO was bound, so its
+                // first buffer exists; this array then owns only its index buffer.
                 GL.BindBuffer(EBufferTarget.ArrayBuffer, mVertexSrc.maBuffers[0]);
                 // Offsets come from this array's attributes, while the stride comes from the
                 // source, so both must share one layout.
