@@ -39,7 +39,7 @@ namespace Flux.OpenGL
             // By batch color. This theoretically means plenty of opportunities to group, since batches tend to be monochrome,
             // but VModels separated into different batches by the gpu Color variable
             // (in case per-vertex color is not used).
-            i = (int)(x.Color - y.Color);
+            i = x.Color.CompareTo(y.Color);
             if (i != 0) return i;
 
             // By line type.
