@@ -90,9 +90,9 @@ namespace Flux
                     // The 1e-6 slack also joins ranges that only touch end to start.
                     if (prev.bNSegs > curr.aNSegs - 1e-6)
                     {
-                        // This overwrites rather than taking the max, so a range fully inside its
-                        // predecessor shrinks that predecessor's end.
-                        prev.bNSegs = curr.bNSegs;
+                        // Takes the max, so a range fully inside its predecessor keeps that
+                        // predecessor's end.
+                        prev.bNSegs = Math.Max(prev.bNSegs, curr.bNSegs);
                         overlaps[i - 1] = prev;
                         overlaps.RemoveAt(i);
                     }
