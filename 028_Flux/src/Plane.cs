@@ -161,10 +161,10 @@ public sealed class Plane : CSSurf
             var dom = Domain;
             // An untrimmed plane is meshed as its domain rectangle, transformed into world space
             // and given as one loop of four points.
-            pts.AddRange (Geo.P3( dom.U0, dom.V0, 0,
-                                dom.U1, dom.V0, 0,
-                                dom.U1, dom.V1, 0,
-                                dom.U0, dom.V1, 0 ) );
+            pts.AddRange (Geo.P3( dom.U0 * mScale, dom.V0 * mScale, 0,
+                                dom.U1 * mScale, dom.V0 * mScale, 0,
+                                dom.U1 * mScale, dom.V1 * mScale, 0,
+                                dom.U0 * mScale, dom.V1 * mScale, 0 ) );
             mTo.Transform( pts );
             off.Add( 4 );
         }
