@@ -148,8 +148,7 @@ public static class PlineExtensions
 
     /// <summary>
     /// The result packs 8 pixels per byte with the leftmost pixel in the high bit, and rows are
-    /// cx/8 bytes wide. If cx is not a multiple of 8, the trailing pixels of each row are dropped,
-    /// which shifts later rows.
+    /// cx/8 bytes wide. If cx is not a multiple of 8, the trailing pixels of each row are dropped.
     /// </summary>
     public static Byte[] ToMonoBitmap(this DrawingVisual dv, Int32 cx, Int32 cy, bool alpha = true)
     {
@@ -180,6 +179,7 @@ public static class PlineExtensions
                     }
                     mono[y * cbs + xs] = (Byte)bits;
                 }
+                ip += cx % 8;
             }
         }
         else // 1 --> white in memoryDC
@@ -198,6 +198,7 @@ public static class PlineExtensions
                     }
                     mono[y * cbs + xs] = (Byte)bits;
                 }
+                ip += cx % 8;
             }
         }
         return mono;
