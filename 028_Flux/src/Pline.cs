@@ -390,11 +390,11 @@ public class Pline
 	public double AdjustLie(double lie, double dist)
 	{
 		// A double lie packs the segment index into the integer part. A result sitting exactly at
-		// 1 is normalised to the start of the next segment, wrapping modulo Count. For example,
-		// 2.9 moved to the end gives 3.0, not 2 + 1.
+		// 1 is normalised to the start of the next segment, wrapping modulo Count on a closed
+		// pline. For example, 2.9 moved to the end gives 3.0, not 2 + 1.
 		var newLie = AdjustLie(new Tuple<int, double>((int)lie, lie - (int)lie), dist);
 		return newLie.Item2.EQ(1)
-			? (newLie.Item1 + 1) % Count
+			? (newLie.Item1 + 1) % (IsOpen ? Count + 1 : Count)
 			: newLie.Item1 + newLie.Item2;
 	}
 
@@ -1003,7 +1003,9 @@ public class Pline
 
 			// The rebuilt pline replaces this one's fields through CopyTo, so the same object is
 			// reversed in place.
+			var keep = mFlags & (EFlags.Outside | EFlags.ConMarking | EFlags.ConForming | EFlags.OnBackFace);
 			pline.CopyTo(this);
+			mFlags |= keep;
 		}
 
 		Modified();
@@ -1693,6 +1695,8 @@ public class Pline
 			{
 				rem = Slice(sLie, s);
 			}
+			else
+				rem = null;
 
 			sLie = e;
 			if (rem is { Count: > 0 })
@@ -2115,7 +2119,7 @@ public class Pline
 		var prevExtreme = Math.Abs(GetTurnAngle(0)) > 1.0 * MathUtil.D2R;
 		for (var i = nSegs - 1; i >= 0; --i)
 		{
-			var localExtreme = GetTurnAngle(i) > 1.0 * MathUtil.D2R;
+			var localExtreme = Math.Abs(GetTurnAngle(i)) > 1.0 * MathUtil.D2R;
 			if (localExtreme && prevExtreme)
 			{
 
