@@ -203,7 +203,7 @@ namespace Flux
                 foreach (var p in plines)
                     yield return p;
             }
-            else if (miIntersected || miHiddenEdges)
+            else
             {
                 // Stitched pieces are cleaned and closed; outlines that clean down to nothing are
                 // dropped.
