@@ -154,8 +154,8 @@ namespace Flux
         bool StitchNodes(int start, int end)
         {
             bool bDone = false;
-            // Duplicate checks need at least three nodes in a run.
-            if ((end - start) >= 2)
+            // Duplicate checks need at least two nodes in a run.
+            if ((end - start) >= 1)
             {
                 // We have a set, check if they really are "nails" not just edge circles
                 for (int i = start; i < end; ++i)
@@ -170,6 +170,7 @@ namespace Flux
                         {
                             // The later copy is dropped, the earlier kept.
                             datj.Locked = true;
+                            bDone = true;
                         }
                     }
                 }
