@@ -63,6 +63,7 @@ namespace Flux
             mLength = len;
             mRadius = radius;
             mBumpSteps = bumpSteps;
+            mDimStyle = dimStyle;
             mChordalDeviation = chorDev;
             mAngle = angle;
         }
