@@ -180,5 +180,19 @@ namespace Flux.Tests
 			Assert.Equal(Bend(bl), Bend(Assert.Single(FX.LoadPart(fx).Dwg.Bendlines)));
 			Assert.Equal(Bend(bl), Bend(BA.Clone(bl)));
 		}
+
+		// A 50 long slot punched with a 20 long tool, a minimum overhang of 1 and overlaps of at least 2: three hits
+		// spread so that together they reach the slot plus the minimum overhang.
+		[Fact]
+		public void PunchSlot_OfSeveralHits_ReachesTheSlotPlusTheMinimumOverhang()
+		{
+			var config = new CutConfig("1.0038", 1.5, new CutMachine(), Sheaf.EFilm.None, Sheaf.ETreatment.None);
+			new PunchMetrics(config) { MinOverhang = 1, MinPunchOverlap = 2, MaxPunchOverlap = 0.9f };
+
+			var count = config.SettingsPunchCAM.GetSlotPunchCount(50, 20, 5, out double punchLen);
+
+			Assert.Equal(3, count);
+			Assert.Equal(51, punchLen, 2);
+		}
 	}
 }

@@ -578,5 +578,16 @@ namespace Flux.Tests
 			Assert.False(CmdProcessor.Process(file, out _, out _));
 			Assert.Contains("Status=1, No bmachine.ini found in input folder", File.ReadAllText(file));
 		}
+
+		[Fact]
+		public void NestSheet_HoleInsideTheMarginsNearTheRightEdge_IsTakenFromTheArea()
+		{
+			// 400 x 300 with margins of 10: the usable area runs to x 390, and the hole lies at x 382 to 388.
+			var sheet = new NestSheet { Size = new Size2(400, 300), Margin = new Margin2("10,10,10,10") };
+			sheet.SheetContours = System.Collections.Immutable.ImmutableArray.Create(Pline.MakeRectangle(382, 100, 388, 110));
+
+			Assert.False(sheet.IsSimpleRectangle);
+			Assert.Equal(400 * 300 - 6 * 10, sheet.Area, 6);
+		}
 	}
 }

@@ -149,6 +149,17 @@ namespace Flux.Tests
 				Assert.Contains("PM=30.000", new Layout(part, true).GenerateCode(Path.Combine(Engine.Dir, "plate.DIN")).Split('\n').Select(a => a.Trim()));
 		}
 
+		// With its pierce set to None the point has no pierce condition, and so is not marked.
+		[Fact]
+		public void DrawingPoint_WithPierceNone_IsNotMarking()
+		{
+			var point = Assert.Single(Tooled(PlateDxf(Engine.Dir), Config("97")).CutTech.AllSteps.OfType<PointCut>());
+
+			point.Pierce = EPierce.None;
+
+			Assert.False(point.IsMarking);
+		}
+
 		// The layout's machining time, Leto's estimate within the table's axis dynamics: three pierces of 0.5 s, the cut
 		// (lengths in µm, times in ms) at the page's 3 m/min (50 µm/ms) slowed only by the axes' ramps, the traverses
 		// and the point's mark; the DIN header gives it in minutes.

@@ -27,6 +27,23 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void Nesting_ArrayNester_PartWithUnequalGaps_KeepsEveryBlockOnTheSheet()
+		{
+			// 1000 x 1000 sheet, part bound 300 x 100, pitch 300 x 200: a row of turned parts takes 300 of height.
+			var nester = new OnePartNester(1000, 1000, 300, 100, 300, 200);
+
+			var blocks = nester.DoNesting();
+
+			Assert.Equal(18, blocks.Sum(b => b.Cols * b.Rows));
+			foreach (var b in blocks)
+			{
+				var (w, h) = b.Rotate ? (200.0, 300.0) : (300.0, 200.0);
+				var (gw, gh) = b.Rotate ? (100.0, 0.0) : (0.0, 100.0);
+				Assert.True(b.Pt.X + b.Cols * w - gw <= 1000 + 1e-6 && b.Pt.Y + b.Rows * h - gh <= 1000 + 1e-6);
+			}
+		}
+
+		[Fact]
 		public void BendDeduction_StandardCalc_PicksDieWidthForThickness()
 		{
 			StdBendCalc.It.GetDieVRange(2.0, out var min, out var max);
