@@ -324,6 +324,57 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void StlModel_WithASmallFirstBodyAndALargeSecond_EmitsTheLargeBody()
+		{
+			// A 1 mm triangle on its own, then a 10 x 10 square of two triangles sharing an edge.
+			var tris = new[] {
+				new[] { (0f, 0f), (1f, 0f), (0f, 1f) },
+				new[] { (20f, 0f), (30f, 0f), (30f, 10f) },
+				new[] { (20f, 0f), (30f, 10f), (20f, 10f) },
+			};
+			var ms = new MemoryStream();
+			using (var w = new BinaryWriter(ms))
+			{
+				w.Write(new byte[80]);
+				w.Write(tris.Length);
+				foreach (var tri in tris)
+				{
+					w.Write(new byte[12]);
+					foreach (var (x, y) in tri) { w.Write(x); w.Write(y); w.Write(0f); }
+					w.Write((short)0);
+				}
+			}
+
+			var model = new STLModel(ms.ToArray()).ToModel();
+
+			var mesh = Assert.Single(model.Entities.OfType<E3Mesh>()).CMesh;
+			Assert.Equal(6, mesh.GetTriangles().indices.Length);
+		}
+
+		[Fact]
+		public void Untangle_AnEdgeHoldingAShorterCollinearOne_KeepsTheLongEdgesFullLength()
+		{
+			var segs = UntangleSeg.Untangle(new[] { (Geo.P2(0, 0), Geo.P2(10, 0)), (Geo.P2(2, 0), Geo.P2(5, 0)) }).ToList();
+
+			Assert.Equal(10, segs.Sum(s => s.a.DistTo(s.b)), 6);
+		}
+
+		[Fact]
+		public void Untangle_AnEdgeCrossedTwiceAgainstItsDirection_IsCutIntoPiecesThatAddUpToItsLength()
+		{
+			// The edge runs from x = 10 back to x = 0 and is crossed at x = 2 and x = 8.
+			var segs = UntangleSeg.Untangle(new[] {
+				(Geo.P2(10, 0), Geo.P2(0, 0)),
+				(Geo.P2(2, -5), Geo.P2(2, 5)),
+				(Geo.P2(8, -5), Geo.P2(8, 5)),
+			}).ToList();
+
+			var onEdge = segs.Where(s => s.a.Y == 0 && s.b.Y == 0).ToList();
+			Assert.Equal(3, onEdge.Count);
+			Assert.Equal(10, onEdge.Sum(s => s.a.DistTo(s.b)), 6);
+		}
+
+		[Fact]
 		public void CadImport_Step_NeedsTheHoopsLicence()
 		{
 			var step = Path.Combine(Engine.Dir, "part.stp");
