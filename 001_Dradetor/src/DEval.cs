@@ -48,6 +48,7 @@ namespace Dradetor
 		public EStatus Evaluate(IEnumerable<Token> toks, out double returnValue)
 		{
 			returnValue = 0;
+			MathError = false;
 			mOperands.Clear();
 			mOperators.Clear();
 			mnBasePrecedence = 0;
@@ -74,8 +75,9 @@ namespace Dradetor
 						op = EOp.UnaryMinus;
 					var curop = new Operator(op, mnBasePrecedence);
 					// Using <= gives left associativity among equal precedences, so 8-3-2
-					// evaluates as (8-3)-2 = 3.
-					while (mOperators.Count > 0 && curop.Precedence <= mOperators.Peek().Precedence) {
+					// evaluates as (8-3)-2 = 3. Prefix operators (unary minus and functions) have
+					// no operand yet, so they reduce nothing.
+					while (op < EOp.UnaryMinus && mOperators.Count > 0 && curop.Precedence <= mOperators.Peek().Precedence) {
 						EStatus err = ApplyOperator(mOperators.Pop());
 						if (err != EStatus.OK)
 							return err;

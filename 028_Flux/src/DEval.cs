@@ -154,6 +154,18 @@ namespace Flux
                         case '*': return new Token(EOp.Multiply);
                         case '/': return new Token(EOp.Divide);
                         case '^': return new Token(EOp.Power);
+                        case '<': return new Token(EOp.Lesser);
+                        case '>': return new Token(EOp.Greater);
+                        case '=': return new Token(EOp.Equal);
+                        case '!':
+                            if (mn < mMax && mText[mn] == '=') { mn++; return new Token(EOp.Inequal); }
+                            break;
+                        case '|':
+                            if (mn < mMax && mText[mn] == '|') { mn++; return new Token(EOp.Or); }
+                            break;
+                        case '&':
+                            if (mn < mMax && mText[mn] == '&') { mn++; return new Token(EOp.And); }
+                            break;
                         case '(': return new Token(EToken.OpenParen);
                         case ')': return new Token(EToken.CloseParen);
                         default:
@@ -236,6 +248,7 @@ namespace Flux
         public EStatus Evaluate(IEnumerable<Token> toks, out double returnValue)
         {
             returnValue = 0;
+            MathError = false;
             mOperands.Clear();
             mOperators.Clear();
             mnBasePrecedence = 0;       // Keep track of brace-nesting of precedence
@@ -267,8 +280,9 @@ namespace Flux
                         Operator thisOp = new Operator(op, mnBasePrecedence);
                         // Using <= makes equal precedences reduce first, which gives left
                         // associativity: "8-3-2" applies 8-3 before pushing the second minus,
-                        // giving 3. This also applies to Power and to stacked unary minus.
-                        while (mOperators.Count > 0 && thisOp.Precedence <= mOperators.Peek().Precedence)
+                        // giving 3. This also applies to Power. Prefix operators (unary minus and
+                        // functions) have no operand yet, so they reduce nothing.
+                        while (op < EOp.UnaryMinus && mOperators.Count > 0 && thisOp.Precedence <= mOperators.Peek().Precedence)
                         {
                             EStatus status = ApplyOperator(mOperators.Pop());
                             if (status != EStatus.OK)
@@ -355,8 +369,8 @@ namespace Flux
                     // clamped to -1 or 1, so asin(2) still returns a value. The status stays OK.
                     if (Math.Abs(op2) > 1)
                     {
-                        // MathError is never reset by Evaluate, so once set it stays true for
-                        // every later call on this instance.
+                        // MathError is reset at the start of each Evaluate call, so it reflects
+                        // only the current evaluation.
                         MathError = true;
                         op2 = op2 < 0 ? -1 : 1;
                     }
