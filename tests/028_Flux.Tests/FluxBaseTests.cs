@@ -34,6 +34,11 @@ namespace Flux.Tests
 		public bool On;
 	}
 
+	public class CurlGrid
+	{
+		public List<List<int>> Rows = new List<List<int>>();
+	}
+
 	public class GeometryTests
 	{
 		[Fact]
@@ -151,6 +156,21 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void CurlLoad_KeepsEveryInnerListOfAListOfLists()
+		{
+			AuType.MakeForTest(typeof(CurlGrid));
+			var obj = new CurlGrid();
+			obj.Rows.Add(new List<int> { 1, 2 });
+			obj.Rows.Add(new List<int> { 3 });
+			var sw = new StringWriter();
+			AuCurl.Save(obj, sw);
+			var back = (CurlGrid)AuCurl.Load(new StringReader(sw.ToString()));
+			Assert.Equal(2, back.Rows.Count);
+			Assert.Equal(new[] { 1, 2 }, back.Rows[0]);
+			Assert.Equal(new[] { 3 }, back.Rows[1]);
+		}
+
+		[Fact]
 		public void BinaryRoundTrip()
 		{
 			AuType.MakeForTest(typeof(CurlSample));
@@ -230,6 +250,37 @@ namespace Flux.Tests
 			Assert.Equal(text, back);
 			var bad = new MemoryStream(new byte[16]);
 			Assert.Throws<IOException>(() => new LegoDecode(bad));
+		}
+	}
+
+	public class CalcTests
+	{
+		[Fact]
+		public void ConvexHull_OfFourPoints_BuildsATetrahedronInEitherHandedness()
+		{
+			foreach (double z in new[] { 5.0, -5.0 })
+			{
+				var pts = new[] { new Point3(0, 0, 0), new Point3(5, 0, 0), new Point3(0, 5, 0), new Point3(0, 0, z) };
+				var hull = new ConvexHullMaker(pts).Process();
+				Assert.Equal(4, hull.Faces.Count(f => f != null));
+			}
+		}
+
+		[Fact]
+		public void Coverage_ThirdFragmentOverlappingOnlyTheLongOne_IsMergedToFullCoverage()
+		{
+			var cov = new Coverage(Pline.MakeRectangle(0, 0, 10, 10));
+			cov.AddFrag(0, 3);
+			cov.AddFrag(1, 2);
+			cov.AddFrag(2.5, 4);
+			Assert.True(cov.IsComplete, cov.ToString());
+		}
+
+		[Fact]
+		public void Evaluate_UnaryMinusBeforeAFunction_ReturnsTheNegatedValue()
+		{
+			Assert.Equal(DEval.EStatus.OK, new DEval().Evaluate("-abs(2)", out var val));
+			Assert.Equal(-2, val, 6);
 		}
 	}
 
