@@ -62,6 +62,27 @@ namespace Flux.Tests
 			Assert.Equal(0, bound.XMin, 6);
 			Assert.Equal(15, bound.XMax, 6);
 		}
+
+		[Fact]
+		public void MassProps_OfABoxAwayFromTheOrigin_HasNoProductsOfInertia()
+		{
+			// A 2x3x4 box at (10,20,30), two outward triangles a face; about its centre of mass
+			// an axis-aligned box has no products of inertia.
+			var c = new[] { 0, 0, 0, 1, 0, 0, 1, 1, 0, 0, 1, 0, 0, 0, 1, 1, 0, 1, 1, 1, 1, 0, 1, 1 };
+			var tris = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
+			var pts = tris.Select(i => new Point3f(10 + 2 * c[3 * i], 20 + 3 * c[3 * i + 1], 30 + 4 * c[3 * i + 2]));
+			var mp = new MassProps(pts, 1e12);
+			Assert.Equal(21.5, mp.CM.Y, 3);
+			Assert.Equal(0, mp.XY, 3);
+			Assert.Equal(0, mp.YZ, 3);
+			Assert.Equal(0, mp.XZ, 3);
+		}
+
+		[Fact]
+		public void HalfEquals_OfTwoAndMinusTwo_ReturnsFalse()
+		{
+			Assert.False(((Half)2f).Equals((Half)(-2f)));
+		}
 	}
 
 	public class TransformTests
@@ -231,6 +252,14 @@ namespace Flux.Tests
 			var mesh = Mesh3.LoadObj(new StringReader(obj));
 			Assert.Equal(12, mesh.Indices.Count());
 		}
+
+		[Fact]
+		public void ObjReader_QuadFace_KeepsBothTriangles()
+		{
+			var obj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n";
+			var mesh = new OBJReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(obj))).Load();
+			Assert.Equal(6, mesh.Indices.Count());
+		}
 	}
 
 	public class StreamTests
@@ -302,6 +331,20 @@ namespace Flux.Tests
 					Assert.Equal(12.5, ini.GetD("Speed"));
 					Assert.Equal("Press 1", ini.GetS("Name"));
 				}
+			}
+			finally { File.Delete(file); }
+		}
+
+		[Fact]
+		public void DeleteSection_BeforeAnotherSection_RemovesItsLastKey()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "flux-ini-" + Guid.NewGuid().ToString("N") + ".ini");
+			try
+			{
+				File.WriteAllLines(file, new[] { "[A]", "a=1", "b=2", "[B]", "c=3" });
+				using (var ini = new IniFile(file))
+					ini.DeleteSection("A");
+				Assert.Equal(new[] { "[B]", "c=3" }, File.ReadAllLines(file));
 			}
 			finally { File.Delete(file); }
 		}
