@@ -83,6 +83,27 @@ namespace Flux.Tests
 		{
 			Assert.False(((Half)2f).Equals((Half)(-2f)));
 		}
+
+		[Fact]
+		public void Union_OfTwoSeparateOutlines_ReturnsBoth()
+		{
+			BA.InitB();
+			var a = new Pline(new[] { new Point2(0, 0), new Point2(10, 0), new Point2(5, 10) }).Close();
+			var b = new Pline(new[] { new Point2(0, 100), new Point2(10, 100), new Point2(5, 110) }).Close();
+			var union = PlineBoolean.DoOperation(PlineBoolean.EOp.Union, new[] { a, b }).ToList();
+			Assert.Equal(2, union.Count);
+			Assert.Equal(100, union.Sum(p => Math.Abs(p.Area)), 6);
+		}
+
+		[Fact]
+		public void RemoveSlices_WithASliceStartingWhereThePreviousEnded_YieldsEachPieceOnce()
+		{
+			BA.InitB();
+			var pl = new Pline(new[] { new Point2(0, 0), new Point2(1, 1), new Point2(2, 0), new Point2(3, 1), new Point2(4, 0) });
+			var pieces = pl.RemoveSlices(new List<(double, double)> { (1, 2), (2, 3) }).ToList();
+			Assert.Equal(2, pieces.Count);
+			Assert.Equal(2, pieces.Sum(p => p.Count));
+		}
 	}
 
 	public class TransformTests
@@ -259,6 +280,28 @@ namespace Flux.Tests
 			var obj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nf 1 2 3 4\n";
 			var mesh = new OBJReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(obj))).Load();
 			Assert.Equal(6, mesh.Indices.Count());
+		}
+
+		[Fact]
+		public void LoadObj_WithTextureAndNormalRecords_ReadsOnlyThePositions()
+		{
+			var obj = "v 0 0 0\nv 1 0 0\nv 0 1 0\nvt 0.5 0.5\nvn 0 0 1\nf 1/1/1 2/1/1 3/1/1\n";
+			var mesh = Mesh3.LoadObj(new StringReader(obj));
+			Assert.Equal(3, mesh.Position.Count);
+			Assert.Equal(3, mesh.Indices.Count());
+		}
+
+		[Fact]
+		public void YSlice_AtTheHeightOfOneVertexBetweenTheOthers_SplitsTheTriangleThere()
+		{
+			var mesh = new Mesh2d(new[] { new Point2(0, 0), new Point2(1, 2), new Point2(2, 1) }, new[] { 0, 1, 2 });
+			var sliced = mesh.YSlice(new[] { 1.0 });
+			Assert.Equal(6, sliced.Indices.Count);
+			for (int i = 0; i < sliced.Indices.Count; i += 3)
+			{
+				var ys = Enumerable.Range(i, 3).Select(k => sliced.Pts[sliced.Indices[k] & Mesh2d.INDEX].Y).ToList();
+				Assert.True(ys.Max() <= 1 + 1e-9 || ys.Min() >= 1 - 1e-9, string.Join(",", ys));
+			}
 		}
 	}
 
