@@ -88,6 +88,27 @@ namespace Excel.Cmd.Tests {
 		}
 
 		[Fact]
+		public void PreImport_QuotesAValueThatHoldsAComma() {
+			var dir = NewDir();
+			var cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = dir;
+			try {
+				var config = Dradetor.API.Config.Get("ExcelCmd");
+				ProgramType.GetField("Config").SetValue(null, config);
+				File.WriteAllText(Path.Combine(config.Roaming, "mapping.json"),
+					"{\"FileVersion\":1,\"Maps\":[{\"Name\":\"Shop\",\"ImportType\":1,\"SchemaFlag\":1,\"KVPairs\":{\"PartName\":\"Part\",\"Qty\":\"Count\",\"Material\":\"Metal\",\"Customer\":\"Client\"}}]}");
+				var src = Path.Combine(dir, "order.csv");
+				File.WriteAllText(src, "Client,Part,Count,Metal\n\"ACME, Inc\",A1,5,S235-2\n");
+				var outCsv = Path.Combine(dir, "order.job.csv");
+				Assert.True(DoMapping(src, outCsv, "false", "false"));
+				Assert.Equal("A1,5,S235-2,\"ACME, Inc\"", File.ReadAllLines(outCsv)[1]);
+			}
+			finally {
+				Environment.CurrentDirectory = cwd;
+			}
+		}
+
+		[Fact]
 		public void SourceWithoutRowsIsInvalidData() {
 			var dir = NewDir();
 			var src = Path.Combine(dir, "empty.csv");
@@ -167,6 +188,21 @@ namespace Excel.Cmd.Tests {
 			File.WriteAllText(file, "not a workbook");
 			try {
 				Assert.False(Spreadsheet.IsDriverInstalled(file));
+			}
+			finally {
+				typeof(Spreadsheet).GetMethod("CloseConnection", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+			}
+		}
+
+		[Fact]
+		public void IsDriverInstalled_AfterADamagedWorkbook_OpensAGoodWorkbook() {
+			var dir = NewDir();
+			var broken = Path.Combine(dir, "broken.xlsx");
+			File.WriteAllText(broken, "not a workbook");
+			var file = MakeXlsx(dir, ("Parts", new[] { new object[] { "Part", "Qty" }, new object[] { "A1", 5 } }));
+			try {
+				Assert.False(Spreadsheet.IsDriverInstalled(broken));
+				Assert.True(Spreadsheet.IsDriverInstalled(file));
 			}
 			finally {
 				typeof(Spreadsheet).GetMethod("CloseConnection", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);

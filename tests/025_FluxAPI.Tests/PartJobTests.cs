@@ -86,6 +86,15 @@ public class PartJobTests
 		Assert.Null(Flux.Hub.GenerateNC(q, "no-such-post"));
 	}
 
+	// Transforming a list of vectors changes the caller's vectors: scaling by 2 doubles each.
+	[Fact]
+	public void Transform_ScalesTheCallersVectors()
+	{
+		var vecs = new List<Vector3f> { new Vector3f("1,2,3") };
+		Matrix3.Scaling(2).Transform(vecs);
+		Assert.Equal("2,4,6", vecs[0].ToString());
+	}
+
 	// Without the desktop application nothing holds its mutex.
 	[Fact]
 	public void DesktopAppIsNotRunning()

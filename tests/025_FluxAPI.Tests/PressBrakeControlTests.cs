@@ -39,6 +39,19 @@ public class PressBrakeControlTests
 		Assert.Contains(die, text);
 	}
 
+	// Safan PBP copies the Y-axis correction keys from the template once per bend step: each key twice for the two bends.
+	[Fact]
+	public void NC_SafanPbp_WritesEachCorrectionKeyOncePerBend()
+	{
+		var part = PressBrakeJobTests.Tooled(out var dir, "400002");
+		part.BendTech.NCIndex = 0;
+
+		var text = Text(Flux.Hub.GenerateNC(part, "safanpbp"), dir);
+
+		Assert.Equal(2, Regex.Matches(text, "<MCPCorrectionY1>").Count);
+		Assert.Equal(2, Regex.Matches(text, "<MCPCorrectionY2>").Count);
+	}
+
 	// The DLD controls write each gauge axis's speed as its share (percent) of the machine's own speed for the axis, the
 	// shipped one (500 mm/s): the part's X speed set to 250 writes 50 for both X axes (which the DLD names Z), each other
 	// axis 100, in both bends.
