@@ -153,6 +153,43 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void Shifter_ShiftRaw_RoundTripsAnArray()
+		{
+			var ms = new MemoryStream();
+			object o = new[] { 3, 1, 4 };
+			new Shifter(ms, ShiftMode.Write, "Test", 1).ShiftRaw(ref o);
+			ms.Position = 0;
+			object r = null;
+			new Shifter(ms, ShiftMode.Read, "Test", 1).ShiftRaw(ref r);
+			Assert.Equal(new[] { 3, 1, 4 }, r);
+		}
+
+		[Fact]
+		public void Rivet_LessThanOfEqualNumbers_IsFalse()
+		{
+			Assert.Equal(0.0, Convert.ToDouble(new Rivet().Eval("2<2")));
+		}
+
+		[Fact]
+		public void Rivet_ThreeNestedParentheses_EvaluateInnermostFirst()
+		{
+			Assert.Equal(12.0, Convert.ToDouble(new Rivet().Eval("((4*(1+2)))")));
+		}
+
+		[Fact]
+		public void FlateDecode_WithColumns_ReadsToTheEndOfTheStream()
+		{
+			var ms = new MemoryStream();
+			ms.WriteByte(0x78); ms.WriteByte(0x9C); // zlib header
+			// two rows of two columns, each row with the Up filter byte 2
+			using (var def = new DeflateStream(ms, CompressionMode.Compress, true))
+				def.Write(new byte[] { 2, 1, 2, 2, 1, 1 }, 0, 6);
+			ms.Position = 0;
+			var fd = new FlateDecode(ms, new Dictionary<string, object> { { "Columns", 2 } });
+			Assert.Equal(new byte[] { 1, 2, 2, 3 }, fd.ReadAll());
+		}
+
+		[Fact]
 		public void LegoDecode_ReadsCompressedStream()
 		{
 			byte[] text = Encoding.ASCII.GetBytes("Lego stream payload, Lego stream payload.");
