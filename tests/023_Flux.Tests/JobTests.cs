@@ -601,6 +601,35 @@ namespace Flux.Tests
 			Assert.Equal(Placements(job), Placements(back));
 		}
 
+		// A job of two parts exported to XML: each Part element is named after its part.
+		[Fact]
+		public void SaveXML_NamesEachPartElementAfterItsPart()
+		{
+			var dir = Engine.Dir;
+			var job = new NestJob("plates", SteelConfig(false));
+			job.Sheets.Add(new NestSheet { Size = new Size2(300, 200), Margin = new Margin2("5,5,5,5"), Qty = 1 });
+			job.CheckAndAddPart(Engine.OutlineDxf(dir, "rect", new[] { (0, 0), (200, 0), (200, 100), (0, 100) }), false);
+			job.CheckAndAddPart(Engine.OutlineDxf(dir, "square", new[] { (0, 0), (50, 0), (50, 50), (0, 50) }), false);
+
+			Assert.Equal(new[] { "rect", "square" }, job.SaveXML().Elements("Part").Select(a => (string)a.Attribute("Name")));
+		}
+
+		// A Valdano .job whose placements are turned by 45 degrees, imported as Flux opens one: its part keeps free rotation.
+		[Fact]
+		public void ValdanoJobImport_WithPlacementsAt45Degrees_KeepsThePartsFreeToTurn()
+		{
+			var file = Path.Combine(Engine.Dir, "plates.job");
+			File.WriteAllText(file, "<job><refcol name=\"NestingPartList\"><class>" +
+				"<UnicodeString name=\"FilePath\" value=\"plate.geo\" /><UnicodeString name=\"Name\" value=\"plate.geo\" />" +
+				"<long name=\"TotalNumberOfPartsMin\" value=\"1\" /><long name=\"TotalNumberOfPartsMax\" value=\"1\" /></class></refcol>" +
+				"<ref name=\"NestingParameter\"><double name=\"WebX\" value=\"5\" /><double name=\"WebY\" value=\"5\" /></ref>" +
+				"<double name=\"Angle\" value=\"45\" /></job>");
+
+			var job = NestJob.LoadFX(file);
+
+			Assert.Equal(NestPart.ERotationConstraints.Free, Assert.Single(job.Parts).Rotate);
+		}
+
 		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
 		[Fact]
 		public void QuickNest_WithFactorySettings_PlacesThePartWithinTheSheetMargin()

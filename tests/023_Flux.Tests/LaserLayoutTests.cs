@@ -176,6 +176,28 @@ namespace Flux.Tests
 			Assert.Equal(lay.MachiningTime / 60, double.Parse(header.Substring(16), CultureInfo.InvariantCulture), 3);
 		}
 
+		/// <summary>The page given as another page of the book given, with that id and name.</summary>
+		static LaserDBPage Page(LaserDBPage page, LaserDBBook book, int id, string name) =>
+			page.WithOptions(id, book, name, Material.Find(page.Material), page.Thickness, page.SurfaceTreatment, page.Film,
+				page.GasType, page.ProcType, page.FocalLength, page.Lense, page.ProcOptions);
+
+		// A book synched with a reference book of pages 1 to 3 that holds only the first of its pages: its new page is
+		// numbered above every id of the reference, so it takes no other page's settings.
+		[Fact]
+		public void SynchIds_WithAPageTheReferenceLacks_NumbersItAboveEveryReferenceId()
+		{
+			var page = Config("130001").LaserPage;
+			var reference = new LaserDBBook("130001", null, null, null);
+			reference.Pages.AddRange(new[] { "A", "B", "C" }.Select((name, i) => Page(page, reference, i + 1, name)));
+			var book = new LaserDBBook("130001", null, null, null);
+			book.Pages.Add(Page(page, book, 7, "A"));
+			book.Pages.Add(Page(page, book, 8, "New"));
+
+			book.SynchIds(reference);
+
+			Assert.Equal(new[] { 1, 4 }, book.Pages.Select(a => a.Id));
+		}
+
 		// Renest nests the layout's tooled part anew: its lead-ins (normal ones, 6 mm, longer than the part gap) are
 		// widened by the part gap (with the PresentationCore stand-in under Mono) into the part's nest outline, and the
 		// placement keeps the part's cuts.
