@@ -71,19 +71,20 @@ public class PoseSheet
       /// </summary>
       public Collider GetCollider(Matrix3 suffix, bool okForFlex = false)
       {
-         if (mCollider == null || (okForFlex && mEnt is E3Flex && ReferenceEquals(mCollider, Collider.Empty)))
+         if (mCollider == null)
          {
             if (mEnt is E3Plane planeEnt && !mEnt.IsShimPlane)
                mCollider = planeEnt.Collider;
 
-            if (okForFlex && (mCollider == null || ReferenceEquals(mCollider, Collider.Empty)) && mEnt is E3Flex flex)
+            if (okForFlex && mCollider == null && mEnt is E3Flex flex)
                mCollider = flex.GetColliderAt(FlexLie);
             
             // Collider.Empty marks "already tried", so entities without a shape don't retry on
-            // every call.
-            mCollider ??= Collider.Empty;
+            // every call. A bend asked for without okForFlex has not been tried yet.
+            if (okForFlex || mEnt is not E3Flex)
+               mCollider ??= Collider.Empty;
          }
-         return new(mCollider, Xfm * suffix);
+         return new(mCollider ?? Collider.Empty, Xfm * suffix);
       }
       public Mesh3 Mesh
       {
