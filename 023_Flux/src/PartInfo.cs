@@ -81,9 +81,7 @@ public class PartInfo
             // An entry missing from the archive is turned into a link, so later loads and saves
             // skip it.
             if (entry == null) { a.Link = true; continue; } // missing attachment
-            a.Data = new byte[entry.Length];
-            // Read calls are repeated until the buffer of entry.Length bytes is filled.
-            for (int read = 0, n; read < a.Data.Length && (n = entry.Read(a.Data, read, a.Data.Length - read)) > 0; read += n) { }
+            a.Data = entry.ReadBytes((int)entry.Length);
          }
    }
    /// <summary>Save all the Attachment's to the provided ZipArchive</summary>

@@ -544,6 +544,9 @@ public class FTPanel:UserControl,INotifyPropChanged
 		}
 		mdyLine							=	0;
 	}
+	// The first line is taken from the selection start and the last up to the selection end.
+	string SelectedLinesText(List<FTLine> lines)
+		=>	string.Join("\r\n",lines.Select((x,i)=>i==0?x.FullText.Substring(mSelStart.Column):i==lines.Count-1?x.FullText.Substring(0,mSelEnd.Column):x.FullText));
 	protected virtual void CopySelection()
 	{
 		if(IsReadOnly)						return;
@@ -558,7 +561,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 				var lines					=	new List<FTLine>();
 				for(int ii = mSelStart.Line;ii<=mSelEnd.Line;++ii)
 					lines.Add(mLines[ii]);
-				SetClipboardText(string.Join("\r\n",lines.Select((x,i)=>i==0?x.FullText.Substring(mSelStart.Column):i==lines.Count-1?x.FullText.Substring(0,mSelEnd.Column):x.FullText)));
+				SetClipboardText(SelectedLinesText(lines));
 			}
 		}
 	}
@@ -583,7 +586,7 @@ public class FTPanel:UserControl,INotifyPropChanged
 				var lines			=	new List<FTLine>();
 				for(int ii=mSelStart.Line;ii<=mSelEnd.Line;ii++)
 					lines.Add(mLines[ii]);
-				if(SetClipboardText(string.Join("\r\n",lines.Select((x,i)=>i==0?x.FullText.Substring(mSelStart.Column):i==lines.Count-1?x.FullText.Substring(0,mSelEnd.Column):x.FullText))))
+				if(SetClipboardText(SelectedLinesText(lines)))
 				   DeleteSelection();
 			}
 			// The document must always keep one line, since the caret and rendering index line 0.
