@@ -111,6 +111,10 @@ class SHPFont : VectorFont
     }
 
     static void Damaged() => throw new Exception("Damaged SHP file");
+    // Unit steps of the 16 vector directions, counter-clockwise from +X, for the length and
+    // direction shape codes.
+    static readonly double[] sDirX = [1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5, 0, 0.5, 1, 1];
+    static readonly double[] sDirY = [0, 0.5, 1, 1, 1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5];
     
 
     #region "ParseShape"
@@ -312,9 +316,7 @@ class SHPFont : VectorFont
                     if (!isSubShape)
                     {
                         int len = (t >> 4) & 0xf, dir = t & 0xf;
-                        double[] vx = [1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5, 0, 0.5, 1, 1];
-                        double[] vy = [0, 0.5, 1, 1, 1, 1, 1, 0.5, 0, -0.5, -1, -1, -1, -1, -1, -0.5];
-                        LineTo(mpt.Move(vx[dir] * len, vy[dir] * len));
+                        LineTo(mpt.Move(sDirX[dir] * len, sDirY[dir] * len));
                     }
                     break;
             }

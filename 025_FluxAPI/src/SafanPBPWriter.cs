@@ -275,10 +275,11 @@ namespace Flux.API
         /// <param name="isUpper"></param>
         void GenerateToolInfo(Boolean isUpper)
         {
+            // The project-wide names come from the main setup; each set names its own tools.
+            var mainSetup = mTech.Setup?.Q;
             foreach (var setup in mTech.Setups)
             {
-                // The project-wide names come from the main setup; each set names its own tools.
-                bool isMainSetup = setup.Q == mTech.Setup?.Q;
+                bool isMainSetup = setup.Q == mainSetup;
                 string setPunchName = null, setDieName = null;
                 using (new XBlock(D, "PressBrakeToolSet"))
                 {
