@@ -308,9 +308,9 @@ namespace Flux
             // Geometry is freed at once even when the view model is already queued, so the next
             // gather draws it again from nothing.
             FreeGeometry(vm);
-            if (vm.State.HasFlag(EVMState.VertexDirty))
+            if (vm.State.HasFlag(EVMState.NeedProject))
                 return;
-            vm.State |= EVMState.VertexDirty;
+            vm.State |= EVMState.NeedProject;
             mGatherGeometryQ.Enqueue(vm);
             mNeedGatherGeometry = true;
             Redraw();
