@@ -356,7 +356,11 @@ public struct Segment
     public Segment Reversed()
     {
         if (IsCurved)
-            return new Segment(B,Center,A,!IsCCW);
+        {
+            var s = new Segment(B,Center,A,!IsCCW);
+            s.SetCircle(IsCircle); // The circle flag is not derived from the ends, so copy it.
+            return s;
+        }
         return new Segment(B,A);
     }
 
@@ -858,13 +862,13 @@ public struct Segment
                     ipts.AddRange(xpts.Select(GetLie));
             }
         }
-        // One cut on a full circle cannot bound a piece, so it is treated as no cut.
-        if (IsCircle && ipts.Count == 1)
-            ipts.Clear();
         ipts.Sort();
         for (int i = ipts.Count-1; i >= 1; i--) // Remove consecutive duplicates
             if (ipts[i].EQ(ipts[i-1]))
                 ipts.RemoveAt(i);
+        // One cut on a full circle cannot bound a piece, so it is treated as no cut.
+        if (IsCircle && ipts.Count == 1)
+            ipts.Clear();
         // No cuts means the whole segment is the single trim piece.
         if (ipts.Count==0)
             ipts.AddM(0.0, 1.0); // Add in the start and end points for max 1 trim component per segment
