@@ -301,6 +301,7 @@ namespace Flux
                     if (R.EQ(D))
                     {
                         s.Id = ShapeId.Circle;
+                        s.Args = new[] { W };
                         return Make(s);
                     }
                     if (R < Config.FEPS || D < Config.FEPS)
@@ -328,11 +329,15 @@ namespace Flux
                     if (R.EQ(D))
                     {
                         s.Id = ShapeId.Circle;
+                        s.Args = new[] { W };
                         return Make(s);
                     }
 
-                    // Flats at plus and minus D2. Equal R and D is caught earlier as a circle, but
-                    // D larger than R still reaches the Sqrt of a negative number.
+                    // Flats at plus and minus D2. Equal R and D is caught earlier as a circle, and
+                    // D larger than R is rejected so the Sqrt never sees a negative number.
+                    if (D > R)
+                        return null;
+
                     H1 = Sqrt(W * W - d * d);
                     p.Add(-H1, -d).Add(H1, -d, 0, 0, true).Add(H1, d).Add(-H1, d, 0, 0, true);
                     break;
@@ -597,6 +602,7 @@ namespace Flux
                     if (R.EQ(D))
                     {
                         s.Id = ShapeId.Circle;
+                        s.Args = new[] { W };
                         return Make(s);
                     }
 
@@ -700,9 +706,13 @@ namespace Flux
                     {
                         p.IsClosed = true;
                         // Only the two side corners get fillets. A null result from
-                        // GetFilletBetween would make the deconstruction throw.
-                        var (arc0, cen0) = GetFilletBetween(p[1], p[2], args[2]);
-                        var (arc2, cen2) = GetFilletBetween(p[3], p[0], args[2]);
+                        // GetFilletBetween means the fillet does not fit, so no shape is returned.
+                        var fillet0 = GetFilletBetween(p[1], p[2], args[2]);
+                        var fillet2 = GetFilletBetween(p[3], p[0], args[2]);
+                        if (fillet0 == null || fillet2 == null)
+                            return null;
+                        var (arc0, cen0) = fillet0;
+                        var (arc2, cen2) = fillet2;
                         p = p.Detoured(arc0, cen0);
                         p = p.Detoured(arc2, cen2);
                     }
@@ -806,6 +816,8 @@ namespace Flux
                         return null;
 
                     p = MakeForm29OrForm37(W, D2, args[2], args[3], args[4], s.Id == ShapeId.Form29);
+                    if (p == null)
+                        return null;
                     break;
 
                 case ShapeId.Form31:
@@ -941,7 +953,7 @@ namespace Flux
                     for (int i = 0; i < n; i++)
                     {
                         var p2 = BA.Clone(p);
-                        var p0 = s.Cen.RadialMove(i * slen, angle);
+                        var p0 = Point2.Zero.RadialMove(i * slen, angle);
                         p2.Xform(Matrix2.Translation(p0.X, p0.Y));
                         lr.Add(p2);
                     }
@@ -963,7 +975,7 @@ namespace Flux
                         {
                             var p2 = BA.Clone(p);
                             // Columns run along the angle and rows at 90 degrees to it.
-                            var PN = s.Cen.RadialMove(i0 * lX, angle).RadialMove(j0 * lY, angle + PI / 2);
+                            var PN = Point2.Zero.RadialMove(i0 * lX, angle).RadialMove(j0 * lY, angle + PI / 2);
                             p2.Xform(Matrix2.Translation(PN.X, PN.Y));
                             lr.Add(p2);
                         }
