@@ -57,8 +57,9 @@ namespace Flux
 		public override Point2 GetUV(Point3 pt)
 		{
 			pt *= mFrom;
-			// Atan2 yields u in (-pi, pi], which can fall below the domain's 0 start.
+			// Atan2 yields u in (-pi, pi]; a negative u is lifted by 2pi into the domain's [0, 2pi].
 			double u = System.Math.Atan2(pt.Y, pt.X);
+			if (u < 0) u += 2 * System.Math.PI;
 			pt = pt.Rotate(EAxis.Z, -u);
 			// After rotating by -u the point has y near 0 and x >= 0, so v lands in [-pi/2, pi/2].
 			double v = System.Math.Atan2(pt.Z, pt.X); // rotating gives y=0, and consequently no info;
