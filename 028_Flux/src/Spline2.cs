@@ -456,7 +456,9 @@ namespace Flux {
 					else
 						w1 = p1 / (p1 + p2);
 				} else {
-					var angleDiff = 180 * (periT1.Slope - periT2.Slope) / Math.PI;
+					var angleDiff = 180 * Math.Abs(periT1.Slope - periT2.Slope) / Math.PI;
+					if (angleDiff > 180)
+						angleDiff = 360 - angleDiff;
 					if (angleDiff > 30) {
 						xt[i] = Vector2.Zero;
 						continue;
