@@ -171,7 +171,9 @@ public static class StreamExtensions
 
     private static unsafe void Read(Stream stm, void* p, int n)
     {
-        stm.Read(mBuffer, 0, n);
+        for (int total = 0, read; total < n; total += read)
+            if ((read = stm.Read(mBuffer, total, n - total)) == 0)
+                throw new IOException("Unexpected end of stream");
         byte* b = (byte*)p;
         for (int i = 0; i < n; ++i)
             b[i] = mBuffer[i];
