@@ -21,8 +21,8 @@ namespace Flux
 			if (count < 0) Except.Argument(nameof(count));
 			Except.NullCheck(original, nameof(original));
 
-			// start must lie inside the list, so an empty list throws even when count is 0.
-			if (start < 0 || start >= mData.Count || start + count > mData.Count) Except.Argument(nameof(start));
+			// start may equal the list's length only when count is 0, so an empty window is allowed.
+			if (start < 0 || start > mData.Count || start + count > mData.Count) Except.Argument(nameof(start));
 		}
 
 		public SubList(IList<T> original) : this(original, 0, original.Count)
