@@ -102,6 +102,7 @@ namespace Flux
 			{
 				double fTmp = 0;
 				bool bValidRoute = true;
+				this.mTSP.Visited(route[0]);
 				for (int i = 1, j = route.Count; i < j; i++)
 				{
 					if (!this.mTSP.CanGoTo(route[i]))
