@@ -62,7 +62,7 @@ public class U3DWriter
         var list = new List<uint[]>
         {
             CreatePriorityUpdateBlock(0),
-            CreateModifierChainBlock("Box3D", nodeChainType, CreateGroupNodeBlock("TopGroup", ""))
+            CreateModifierChainBlock("Box3D", 0, CreateGroupNodeBlock("TopGroup", ""))
         };
 
         list.AddRange(mMeshData.Select(a => a.ModelNode));
@@ -105,8 +105,6 @@ public class U3DWriter
     private const int modelMeshChainIndex = nodeChainIndex;
 
     private const int nodeChainIndex = actualChainType;
-
-    private const int nodeChainType = actualChainType;
 
     static void WriteIdentityMatrix(U3DBitStream w)
     {
