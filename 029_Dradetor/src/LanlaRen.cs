@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 using MetaCAMLib;
 using Dradetor.API;
 using Dradetor.Tools;
@@ -48,9 +49,8 @@ internal class LanlaRen
 		// A settings file in the MetaCAM tools folder overrides the embedded default.
 		Ini = File.Exists(iniPath) ? new INI(iniPath) : INI.FromResource("LanlaRen.Cmd.AT.Res.LanlaRen.ini");
 		// TryGet leaves the default in val but returns false when the key is absent, so these
-		// fields stay unset then; DefaultBendTool is null and IsBendOnly false.
-		if (args != null && args.TryGet("DefaultBendTool", out string? defaultBendTool, "50"))
-			this.DefaultBendTool = defaultBendTool;
+		// fields stay unset then, and IsBendOnly is false; DefaultBendTool takes the default.
+		args.TryGet("DefaultBendTool", out this.DefaultBendTool, "50");
 		if (args != null && args.TryGet("IsBendOnly", out bool isBendOnly, true))
 			this.IsBendOnly = isBendOnly;
 		if (args != null && args.TryGet("InputPath", out string? inputPath, Path.GetTempPath()))
@@ -108,7 +108,7 @@ internal class LanlaRen
 		var matThickness = Thickness.GetValueOrDefault(1) * Factor;
 		// Table keys use three decimals, for example 0.125 becomes "0.125", and 0.1 becomes
 		// "0.100".
-		var matThicknessAsString = Math.Round(matThickness, 3).ToString("0.000");
+		var matThicknessAsString = Math.Round(matThickness, 3).ToString("0.000", CultureInfo.InvariantCulture);
 		var toolnameToPlace = Ini.SetSection(Material).GetS(matThicknessAsString, DefaultBendTool);
 		try
 		{
