@@ -66,12 +66,12 @@ namespace Valdano.Analytics.AnalyticsSettings
 
                 return _settings;
             }
-            // The setter assumes the getter has already loaded _settings, since Equals is called
-            // on it. A value is written and reported only when Enabled actually changes, and the
+            // The setter loads _settings through the getter first, since the value is compared
+            // with it. A value is written and reported only when Enabled actually changes, and the
             // setter blocks until the self diagnosis send finishes.
             set
             {
-                if (!_settings.Equals(value))
+                if (!Settings.Equals(value))
                 {
                     _settings = value;
                     File.WriteAllText(SettingsPath, JsonConvert.SerializeObject(value, Formatting.Indented));
