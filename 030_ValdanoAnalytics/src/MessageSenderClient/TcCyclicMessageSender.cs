@@ -35,6 +35,7 @@ namespace Valdano.Analytics.MessageSenderClient
         /// </summary>
         private Timer mCyclicSendTimer;
         private Task mMessageSenderTask;
+        private readonly object mSendCycleLock = new object();
 
         public event EventHandler<string> StopRequestedFromSender;
 
@@ -75,9 +76,9 @@ namespace Valdano.Analytics.MessageSenderClient
         {
             this.mCyclicSendTimer?.Stop();
             this.mCyclicSendTimer?.Dispose();
-            // Waits at most one second for an in-flight send. A send still running after that
-            // continues after disposal.
-            this.mMessageSenderTask?.Wait(1000);
+            // Waits at most one second for an in-flight send; a failed send is not rethrown here. A
+            // send still running after that continues after disposal.
+            this.mMessageSenderTask?.ContinueWith(t => { }).Wait(1000);
         }
 
         /// <summary>
@@ -290,15 +291,18 @@ namespace Valdano.Analytics.MessageSenderClient
 
         private void CyclicSendTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            // Overlap guard: a cycle is skipped while the previous task is Running. An async task
-            // waiting on I/O usually reports WaitingForActivation rather than Running.
-            if (this.mMessageSenderTask != null && this.mMessageSenderTask.Status == TaskStatus.Running)
+            // Overlap guard: a cycle is skipped while the previous task has not completed. An async
+            // task waiting on I/O reports WaitingForActivation, so completion is checked instead.
+            lock (this.mSendCycleLock)
             {
-                mLogger.Warn("Aborted sending cycle because sender is still busy from previous sending cycle.");
-                return;
-            }
+                if (this.mMessageSenderTask != null && !this.mMessageSenderTask.IsCompleted)
+                {
+                    mLogger.Warn("Aborted sending cycle because sender is still busy from previous sending cycle.");
+                    return;
+                }
 
-            this.SendAnalysisMessages();
+                this.SendAnalysisMessages();
+            }
         }
 
         /// <summary>
