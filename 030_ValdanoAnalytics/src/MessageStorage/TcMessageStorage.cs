@@ -39,14 +39,17 @@ namespace Valdano.Analytics.MessageStorage
             mStorageFilePath = storageFilePath;
             mBsonMapper = GetBsonMapper();
 
-            // Check and add are not atomic and the dictionary is not locked, so concurrent first
-            // construction for a new path can throw on the duplicate key.
-            if (!mLockDictionary.ContainsKey(storageFilePath))
+            // Check and add run under a lock on the dictionary, so concurrent first construction for
+            // a new path yields one shared lock object.
+            lock (mLockDictionary)
             {
-                mLockDictionary.Add(storageFilePath, new Object());
-            }
+                if (!mLockDictionary.ContainsKey(storageFilePath))
+                {
+                    mLockDictionary.Add(storageFilePath, new Object());
+                }
 
-            mLock = mLockDictionary[storageFilePath];
+                mLock = mLockDictionary[storageFilePath];
+            }
         }
 
         public void AddMessage(TcAnalyticsMessage message)
