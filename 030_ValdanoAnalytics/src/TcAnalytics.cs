@@ -66,7 +66,7 @@ namespace Valdano.Analytics
             mSenderInstance.InitCyclicSendTimer();
             // The handler is subscribed after the timer starts, so a stop request raised before
             // this line reaches no handler.
-            mSenderInstance.StopRequestedFromSender += StopRequested;
+            mSenderInstance.StopRequestedFromSender += (sender, reason) => StopRequested?.Invoke(sender, reason);
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             // Start blocks until the heartbeat send finishes.
@@ -81,10 +81,11 @@ namespace Valdano.Analytics
         }
 
         /// <summary>
-        /// Only the endpoints and housekeeping are disposed here.
+        /// The endpoints, housekeeping and the cyclic sender are disposed here.
         /// </summary>
         public void Stop()
         {
+            mSenderInstance?.Dispose();
             mReveiverEndpoint?.Dispose();
             mSettingsEndpoint?.Dispose();
             mHousekeeping?.Dispose();
