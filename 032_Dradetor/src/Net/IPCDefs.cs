@@ -54,6 +54,8 @@ namespace Dradetor.Net
 		{
 			get
 			{
+				bool restored = false;
+				IPXChannel? channel;
 				lock (_sync)
 				{
 					if (sProxy != null && sProxy.State == CommunicationState.Opened)
@@ -80,13 +82,16 @@ namespace Dradetor.Net
 						{
 							IsConnResetClosed = false;
 							if (sProxy != null)
-								Hook.ConnectionRestored?.Invoke();
+								restored = true;
 						}
 						Act.Cancel(Ping);
 						Act.Delay(Ping, PingDelay, int.MaxValue, false);
 					}
-					return sProxy?.Channel;
+					channel = sProxy?.Channel;
 				}
+				if (restored)
+					Hook.ConnectionRestored?.Invoke();
+				return channel;
 			}
 		}
 		internal static void DoShutdown()
