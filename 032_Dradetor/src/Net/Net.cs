@@ -285,7 +285,7 @@ namespace Dradetor.Net {
 						rv.Rows.Add(row);
 					}
 				}
-			} catch { }
+			} catch { throw; }
 			return rv;
 		}
 	}
