@@ -250,6 +250,8 @@ namespace Dradetor.Net
                     }
                 case EDo.RestoreTestBackup: // for testing only
                     {
+                        if (!Aegis.OK(Session) || Session.UserID == 0)
+                            return (ERes.AuthorizationError, BA.NoBytes);
                         string bkFile = data.ToS();
                         if (!bkFile.IsFile())
                             return (ERes.Fail, DataLib.ToB("Backup file doesn't exist"));
@@ -280,6 +282,8 @@ namespace Dradetor.Net
         }
         public string GetINIValue(string section, string key)
         {
+            if (section.EqualsIC("Database") && key.EqualsIC("Password"))
+                return null;
             return BA.Ini[section].GetS(key, null);
         }
 
@@ -628,7 +632,7 @@ namespace Dradetor.Net
                     return (ERes.False, null);
                 }
                 else
-                    return (err, session.UserID.ToB());
+                    return (err, lockkey.User.ToB());
             }
         }
         private static void FreeLocks(Session session)
