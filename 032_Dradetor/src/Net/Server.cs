@@ -359,10 +359,12 @@ namespace Dradetor.Net
 					Warn(nameof(Str.RetryingDatabaseRestart));
 					try
 					{
-						// A nonzero exit code logs a failure, but the method still reports
-						// success.
+						// A nonzero exit code logs a failure and the method reports failure.
 						if (BA.RunAsAdmin("PServer.exe", "-RestartSQLInstance " + sqlInstanceName) != 0)
+						{
 							Err(nameof(Str.DatabaseRestartFailed));
+							return false;
+						}
 						Info(nameof(Str.DatabaseRestarted), serviceName);
 						return true;
 					}
