@@ -671,8 +671,13 @@ namespace Valdano.Installation.DependencyResolver.SatSolver
 						return true;
 					}
 
-				case LearntClause _:
-					return false;
+				case LearntClause learnt:
+					{
+						var value1 = GetValue(learnt.x1);
+						var value2 = GetValue(learnt.x2);
+						return (value1.IsNothing || value1.IsPreInstalled || value1.IsAutoInstalled) &&
+								(value2.IsNothing || value2.IsPreInstalled || value2.IsAutoInstalled);
+					}
 
 				default:
 					throw new InvalidOperationException("Clause type " + clause.GetType().FullName + " is unsupported");
