@@ -557,7 +557,7 @@ namespace Creo.Cmd
                     if (!Directory.Exists(dirLocaction)) { Directory.CreateDirectory(dirLocaction); }
                     File.WriteAllText(Path.Combine(dirLocaction, $"{sModel.InstanceName}.csv"), sCsvSB.ToString());
                 }
-                else if (creoFile.ToLower().Contains(".prt."))
+                else
                 {
                     pVersion = sModel.Origin.EndsWith(".prt", StringComparison.OrdinalIgnoreCase) ? "" : (Path.GetExtension(sModel.Origin).ToLower());
                     // The generic model is saved as "<name>_px" in the working folder.
@@ -571,7 +571,7 @@ namespace Creo.Cmd
                         while (pfcFamEnumerator.MoveNext())
                         {
                             pfcls.IpfcModel pInstance = (pfcFamEnumerator.Current as pfcls.IpfcFamilyTableRow).CreateInstance();
-                            sTempModelName = pInstance.InstanceName.Split(new string[] { sModel.InstanceName + "_" }, 1, StringSplitOptions.RemoveEmptyEntries)[0]; //Example- part_N_1_0018. Remove prefix part_N_
+                            sTempModelName = pInstance.InstanceName.Split(new string[] { sModel.InstanceName + "_" }, 2, StringSplitOptions.RemoveEmptyEntries)[0]; //Example- part_N_1_0018. Remove prefix part_N_
                             Console.Write($"+ Copying model instance as {sTempModelName}...");
                             sTempModelName = sTempModelName + sFamilyPartSuffix;
                             bool isSameName = string.Equals(sTempModelName, pInstance.InstanceName);
