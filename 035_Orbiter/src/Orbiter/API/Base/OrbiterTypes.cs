@@ -26,8 +26,8 @@ public class Build
     /// <summary>
     /// Timestamps default to creation time in the 12-hour format that ValidateInput accepts.
     /// </summary>
-    public string BuildUpdatedAt { get; set; } = DateTime.Now.ToString(DateTimeFormat);
-    public string LastUpdatedAt { get; set; } = DateTime.Now.ToString(DateTimeFormat);
+    public string BuildUpdatedAt { get; set; } = DateTime.Now.ToString(DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+    public string LastUpdatedAt { get; set; } = DateTime.Now.ToString(DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
     public string LastUpdatedByUser { get; set; } = string.Empty;
     public bool IsInternal { get; set; }
 
