@@ -641,12 +641,17 @@ public class OrbiterClient : IOrbiterClient
         var orbiterWinExe = Path.Combine(OrbiterEndpoints.TempPath, OrbiterEndpoints.WinExeName) ?? "";
         var orbiterLiteExe = Path.Combine(OrbiterEndpoints.TempPath, OrbiterEndpoints.LiteExeName) ?? "";
 
-        await DownloadFileAsync(latestVersion.PrerequisiteList[0].DownloadLink,
-                                orbiterLiteExe, showDownloadSpeed: false);
+        if (!await DownloadFileAsync(latestVersion.PrerequisiteList[0].DownloadLink, orbiterLiteExe, showDownloadSpeed: false))
+        {
+            return false;
+        }
 
         if (obt == OrbiterBuildType.WINEXE)
         {
-            await DownloadFileAsync(latestVersion.ProductBuild.DownloadLink, orbiterWinExe, showDownloadSpeed: false);
+            if (!await DownloadFileAsync(latestVersion.ProductBuild.DownloadLink, orbiterWinExe, showDownloadSpeed: false))
+            {
+                return false;
+            }
         }
 
         return true;
