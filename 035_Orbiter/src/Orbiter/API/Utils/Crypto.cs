@@ -11,12 +11,13 @@ internal class Crypto
         var encKey = Encoding.UTF8.GetBytes(key);
 
         // Convert the plaintext string to bytes
-        var dataBytes = new byte[plainData.Length];
+        var plainBytes = Encoding.UTF8.GetBytes(plainData);
+        var dataBytes = new byte[plainBytes.Length];
 
         // Perform XOR encryption
-        for (var i = 0; i < plainData.Length; i++)
+        for (var i = 0; i < plainBytes.Length; i++)
         {
-            dataBytes[i] = (byte)(plainData[i] ^ encKey[i % encKey.Length]);
+            dataBytes[i] = (byte)(plainBytes[i] ^ encKey[i % encKey.Length]);
         }
 
         // Convert the encrypted bytes to base64 string
