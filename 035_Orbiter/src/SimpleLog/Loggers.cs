@@ -44,7 +44,7 @@ namespace SimpleLog
         public ConsoleLogger(string customDateTimeFormat = "", LogLevel minLogLevel = LogLevel.Debug)
         {
             _minLogLevel = minLogLevel;
-            DateTimeFormat = string.IsNullOrEmpty(customDateTimeFormat) ? $"[{(DateTime.Now):yyyy-MM-dd HH:mm:ss}]" : customDateTimeFormat;
+            DateTimeFormat = string.IsNullOrEmpty(customDateTimeFormat) ? "[yyyy-MM-dd HH:mm:ss]" : customDateTimeFormat;
         }
 
         public void Log(string message, LogLevel level)
@@ -53,7 +53,7 @@ namespace SimpleLog
             // through.
             if (level >= _minLogLevel)
             {
-                PrintMessage(level, DateTimeFormat, message);
+                PrintMessage(level, DateTime.Now.ToString(DateTimeFormat), message);
             }
         }
 
@@ -76,7 +76,7 @@ namespace SimpleLog
         public FileLogger(string logFilePath, string customDateTimeFormat = "", LogLevel minLogLevel = LogLevel.Debug)
         {
             _minLogLevel = minLogLevel;
-            DateTimeFormat = string.IsNullOrEmpty(customDateTimeFormat) ? $"[{(DateTime.Now):yyyy-MM-dd HH:mm:ss}]" : customDateTimeFormat;
+            DateTimeFormat = string.IsNullOrEmpty(customDateTimeFormat) ? "[yyyy-MM-dd HH:mm:ss]" : customDateTimeFormat;
 
             // The date suffix is fixed when the logger is constructed and is not recomputed for
             // later writes.
@@ -127,7 +127,7 @@ namespace SimpleLog
             if (level >= _minLogLevel)
             {
                 // Passing NoPrint as true formats the line without echoing it to the console.
-                LogToFile(PrintMessage(level, DateTimeFormat, message, true));
+                LogToFile(PrintMessage(level, DateTime.Now.ToString(DateTimeFormat), message, true));
             }
         }
 
