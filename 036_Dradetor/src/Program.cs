@@ -193,7 +193,7 @@ internal class Program
                     }
                 }
 
-                if (mcs != null && mcs.Count != 0)
+                if (file1.IsFile() && mcs.Count != 0)
                 {
                     string fluxBendMat = job.GetS("BendMaterial");
                     foreach (MachineConfiguration machineConfig in mcs)
