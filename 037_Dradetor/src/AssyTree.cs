@@ -356,7 +356,7 @@ namespace Dradetor
             // mapped onto this assembly's parts or toolings.
             if (before == after)
             { 
-                if (GlobHost.IsOpen && Hub.Selection is not AssyVM)
+                if (GlobHost.IsOpen && Hub.Selection is not AssyVM && SelectedAssembly != null)
                 {
                     mOwner.ReloadParts();
 
