@@ -306,7 +306,7 @@ namespace Dradetor
                 JobNumber = num,
                 Name = num.ToString() + ".job",
                 JobRef = $"Job-{num}",
-                Customer = customers[BA.Random(customers.Count)].Name
+                Customer = customers.Count > 0 ? customers[BA.Random(customers.Count)].Name : ""
             };
             DateTime due = DateTime.Today.AddDays(BA.Random(0, 30));
             for (int i = 0; i < items; i++)
