@@ -230,6 +230,10 @@ internal class JobIcon : Canvas
 			}
 			break;
 		}
+		if (array == null)
+		{
+			return PartTile.MissingImage;
+		}
 		return UI.LoadBitmapFromStream(new MemoryStream(array), false);
 	}
 
