@@ -14,6 +14,7 @@ internal class JobsPage : ItemsPanel {
     PartDetails?      mPartDetails;
      LytDetails?       mLytDetails;
      Jobs?             mJobs;
+     Layouts?          mLyts;
      List<Filter.Choice?>? mFilterSuggestions = null;
     IEnumerable<DocVM?>? mFetched    = null;
     IList?            mItemSrc    = null;
@@ -104,8 +105,8 @@ internal class JobsPage : ItemsPanel {
     void ShowDetails(JobVM? job) {
         // Opening job details closes an open simulation first, so the two never sit on the stack
         // together.
-        if (mSimPanel != null) ToggleSim();
         if (job == null) return;
+        if (mSimPanel != null) ToggleSim();
         mJobDetails ??= new JobDetails(this);
         VS.Push(mJobDetails);
         job.Refresh();
@@ -229,7 +230,8 @@ internal class JobsPage : ItemsPanel {
             }
             ApplyFilters(builder);
             if (UseBatchLoad) builder.FetchItemsCB = ItemsPanel.LoadItems<Layout>;
-            var lyts = new Layouts(builder) {
+            mLyts?.Unwatch(this);
+            var lyts = mLyts = new Layouts(builder) {
                 LoadLayoutParts = PX.Env.ShowLayoutPriorityAndDue
             };
             mFetched = lyts.Fetched;
@@ -284,7 +286,7 @@ internal class JobsPage : ItemsPanel {
             if (UseBatchLoad) builder.FetchItemsCB = ItemsPanel.LoadItems<Job>;
             // The previous job list stops watching before it is replaced, so only the current list
             // reacts to changes.
-            mJobs?.Unwatch();
+            mJobs?.Unwatch(this);
             var jobs = mJobs = new Jobs(builder);
             mFetched = jobs.Fetched;
             jobs.ItemsLoaded += list => {
@@ -311,9 +313,9 @@ internal class JobsPage : ItemsPanel {
             else SetItemsSource((Str)174, jobs);
 
             jobs.Watch(this);
-            // Calls Refresh from inside a load. mLoadPending is still set, so if Refresh leads
-            // back here, the guard returns at once instead of loading again.
-            Refresh();
+            // Calls Refresh from inside a normal load. mLoadPending is still set, so if Refresh
+            // leads back here, the guard returns at once instead of loading again.
+            if (!forSuggestion) Refresh();
         }
         finally {
             mLoadPending = false;
@@ -419,7 +421,7 @@ internal class JobsPage : ItemsPanel {
             });
         }
         if (Filter!.Column == sLytPartsColumn) {
-            var parts = Filter.AllChoices.Where(x => x.IsOn || x.IsHighlighted).SelectMany(x => x.ExObj as IEnumerable<PartVM?>).NonNull().Select(x => x.DwgTag).ToList();
+            var parts = Filter.AllChoices.Where(x => x.ExObj != null && (x.IsOn || x.IsHighlighted)).SelectMany(x => x.ExObj as IEnumerable<PartVM?>).NonNull().Select(x => x.DwgTag).ToList();
             mFetched!.OfType<LytVM>().ForEach(lyt => lyt.Highlight(parts!));
         }
         if (Filter!.Column == sLytPriorityColumn) {
