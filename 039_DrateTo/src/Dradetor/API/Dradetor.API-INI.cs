@@ -69,14 +69,14 @@ namespace Dradetor.API
 
 		public double GetD(string key, double def)
 		{
-			return double.TryParse(GetS(key), out var result) ? result : def;
+			return double.TryParse(GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result) ? result : def;
 		}
 
 		public double GetD(string key) => GetD(key, 0.0);
 
 		public float GetF(string key, float def)
 		{
-			return float.TryParse(GetS(key), out var result) ? result : def;
+			return float.TryParse(GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var result) ? result : def;
 		}
 
 		public float GetF(string key) => GetF(key, 0f);
@@ -115,7 +115,7 @@ namespace Dradetor.API
 		private sealed class FileIni : INI.Ini
 		{
 			/// <summary>
-			/// A buffer of 1 MiB (1048576 bytes) caps how much of a section can be read at once.
+			/// 1,048,576 UTF-16 chars for a whole section.
 			/// </summary>
 			const uint BufLen = 1048576;
 
@@ -187,9 +187,8 @@ namespace Dradetor.API
 					{
 						//dref the memory
 						string memStr = Marshal.PtrToStringUni(buffer + index) ?? string.Empty;
-						string[] args = memStr.Split('=');
-						// Entries whose value itself contains '=' split into more than two parts
-						// and are dropped.
+						string[] args = memStr.Split('=', 2);
+						// Splits at the first '=' only, so a value may itself contain '='.
 						if (args.Length == 2)
 							result[args[0]] = args[1];
 
