@@ -26,6 +26,7 @@ namespace Solnetix
 				//Create a stream to write to the filename mention in the dest
 				ZipStream = new ZipOutputStream(File.Create(dest + ".zip"));
 				ZipCurrent(ZipStream, source, "");
+				ZipStream.Close();
 			}
 			finally
 			{
@@ -123,6 +124,7 @@ namespace Solnetix
 			try
 			{
 				WriteFileData(ZipStream, FS, Entry);
+				ZipStream.Close();
 		    
 			}
 			finally
