@@ -418,7 +418,8 @@ namespace Solnetix {
                 }
                 for (k = 1; k <= PartCnt; k++) {
                     PartNo = "Part" + Conversion.Str(k);
-                    Setting.WriteINI2(PartNo, "Bridge Width", BridgeSetVal, gszInput);
+                    if (!String.IsNullOrEmpty(BridgeSetVal))
+                        Setting.WriteINI2(PartNo, "Bridge Width", BridgeSetVal, gszInput);
                 }
             }
         }
@@ -668,6 +669,7 @@ namespace Solnetix {
             }
             catch (System.Exception ex) {
                 MessageBox.Show("DoProcess Exception:" + ex.Message);
+                throw;
             }
         }
 
