@@ -217,6 +217,7 @@ namespace Dradetor
                         break;
                     case "CHECKIN":
                         IWorkItem wi1 = null;
+                        nRes = 0;
                         try
                         {
                             var tup2 = Local.UrlToDoc(vsArgs.LastOrDefault() ?? "");
