@@ -15,6 +15,7 @@ class Program
     /// </summary>
     static int mCmdIndex = 0;
     static ILogger _logger;
+    static Mutex _instanceMutex;
 
     static void Main(string[] args)
     {
@@ -26,8 +27,7 @@ class Program
         }
         catch (Exception ex)
         {
-            _logger.WriteLine($"Error: Creating directory at '{SharedData.It.LogFilename}'. {ex.Message}");
-            _logger.Log($"Error: Creating directory at '{SharedData.It.LogFilename}'. {ex.Message}");
+            Console.WriteLine($"Error: Creating directory at '{SharedData.It.LogFilename}'. {ex.Message}");
             Environment.Exit(10);
         }
         List<string> argList;
@@ -176,7 +176,7 @@ class Program
         bool createdNew;
         // Named after the assembly, so a second copy of this tool sees createdNew as false while
         // the first still holds the mutex.
-        new Mutex(true, appName, out createdNew);
+        _instanceMutex = new Mutex(true, appName, out createdNew);
 
         // Kill and self update are allowed to run beside another copy, because each exists to act
         // on that other copy.
@@ -232,6 +232,7 @@ class Program
             else
             {
                 _logger.WriteLine($"Unauthorized: Email/ApiKey is invalid!");
+                Environment.Exit(4);
             }
         }
         else if (operation == OrbiterOperations.AuthPing)
@@ -344,8 +345,8 @@ class Program
             var isRecommended = (mCmdIndex + 1) < args.Count && args[mCmdIndex + 1].Equals("--latestrecommended");
             var internalBuild = (mCmdIndex + 1) < args.Count && args[mCmdIndex + 1].Equals("--internal");
             Build? build = null;
-            // Runs once, so the delay never applies. If the lookup throws, build stays null and
-            // every download below is skipped by the null checks.
+            // Runs once, so the delay never applies. If the lookup throws, the error is logged
+            // and the process exits with 10.
             for (int i = 0; i < 1; i++)
             {
                 if (i > 0)
@@ -360,9 +361,10 @@ class Program
                     }
                     break;
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    _logger.Log($"Error: Getting build. {ex.Message}");
+                    Environment.Exit(10);
                 }
             }
 
@@ -412,20 +414,24 @@ class Program
                 {
                     // Files are fetched in a fixed order: release note, prerequisites, then the
                     // product build. The first failure stops the rest and exits with 10.
-                    await orbiterClient.DownloadFileAsync(build.ReleaseNote.DownloadLink, GetDownloadFilePath(downloadPath, build.ReleaseNote.Filename), showSpeed);
+                    if (!await orbiterClient.DownloadFileAsync(build.ReleaseNote.DownloadLink, GetDownloadFilePath(downloadPath, build.ReleaseNote.Filename), showSpeed))
+                        throw new IOException($"'{build.ReleaseNote.Filename}' could not be downloaded.");
                 }
                 // Only the first two prerequisites are downloaded, while check lists all of them.
                 if (build?.PrerequisiteList?.Count > 0 && !string.IsNullOrEmpty(build.PrerequisiteList[0].Filename))
                 {
-                    await orbiterClient.DownloadFileAsync(build.PrerequisiteList[0].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[0].Filename), showSpeed);
+                    if (!await orbiterClient.DownloadFileAsync(build.PrerequisiteList[0].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[0].Filename), showSpeed))
+                        throw new IOException($"'{build.PrerequisiteList[0].Filename}' could not be downloaded.");
                 }
                 if (build?.PrerequisiteList?.Count > 1 && !string.IsNullOrEmpty(build.PrerequisiteList[1].Filename))
                 {
-                    await orbiterClient.DownloadFileAsync(build.PrerequisiteList[1].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[1].Filename), showSpeed);
+                    if (!await orbiterClient.DownloadFileAsync(build.PrerequisiteList[1].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[1].Filename), showSpeed))
+                        throw new IOException($"'{build.PrerequisiteList[1].Filename}' could not be downloaded.");
                 }
                 if (!string.IsNullOrEmpty(build?.ProductBuild?.Filename))
                 {
-                    await orbiterClient.DownloadFileAsync(build.ProductBuild.DownloadLink, GetDownloadFilePath(downloadPath, build.ProductBuild.Filename), showSpeed);
+                    if (!await orbiterClient.DownloadFileAsync(build.ProductBuild.DownloadLink, GetDownloadFilePath(downloadPath, build.ProductBuild.Filename), showSpeed))
+                        throw new IOException($"'{build.ProductBuild.Filename}' could not be downloaded.");
                 }
             }
             catch (Exception ex)
