@@ -84,13 +84,14 @@ namespace VSeriesCF.Cmd
                     var g72Index = parts.IndexOf("G72");
 
                     // With no G72 token, "G72" and the first head go after the token that follows
-                    // G27; if G27 is absent the insert lands at index 1.
+                    // G27, or at the end when G27 is last; with no G27 it lands at index 1.
                     if (g72Index == -1)
                     {
-                        parts.Insert(g27Index + 2, "G72");
-                        parts.Insert(g27Index + 3, "H" + heads[0]);
+                        var insertAt = Math.Min(g27Index + 2, parts.Count);
+                        parts.Insert(insertAt, "G72");
+                        parts.Insert(insertAt + 1, "H" + heads[0]);
                     }
-                    else if (!parts[g72Index + 1].StartsWith("H"))
+                    else if (g72Index + 1 >= parts.Count || !parts[g72Index + 1].StartsWith("H"))
                     {
                         parts.Insert(g72Index + 1, "H" + heads[0]);
                     }
