@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 
 namespace Geom
 {
@@ -88,9 +89,6 @@ namespace Geom
                         break;
                     case 42:
                         bulge = mfValue;
-                        break;
-                    case 70:
-                        flags = mnValue;
                         break;
                 }
                 if (bSeqEnd)
@@ -194,7 +192,7 @@ namespace Geom
             if (mstrValue == null)
                 return false;
             int.TryParse(str, out mnGroup);
-            double.TryParse(mstrValue, out mfValue);
+            double.TryParse(mstrValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out mfValue);
             if (mfValue >= Int32.MaxValue || mfValue < Int32.MinValue)
                 mnValue = 0;
             else
