@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Globalization;
 
 namespace Geom
 {
@@ -37,13 +38,13 @@ namespace Geom
                 for (int i = 0; i < count; i++ )
                 {
                     Edge e = pl.GetEdge(i);
-                    mFile.WriteLine(" 0{0}VERTEX{0} 8{0}{3}{0} 10{0}{1}{0} 20{0}{2}", ln, e.A.X, e.A.Y, layer);
+                    mFile.WriteLine(string.Format(CultureInfo.InvariantCulture, " 0{0}VERTEX{0} 8{0}{3}{0} 10{0}{1}{0} 20{0}{2}", ln, e.A.X, e.A.Y, layer));
                     if (e.Curved)
                     {
                         double startAngle = e.StartAng, endAngle = e.EndAng;
                         // The bulge is tan of a quarter of the swept angle, negative for clockwise
                         // arcs, which matches the way DXFReader reads it back.
-                        mFile.WriteLine(" 42{0}{1}", ln, Math.Tan((endAngle - startAngle) / 4));
+                        mFile.WriteLine(string.Format(CultureInfo.InvariantCulture, " 42{0}{1}", ln, Math.Tan((endAngle - startAngle) / 4)));
                     }
                 }
                 mFile.WriteLine(" 0{0}SEQEND{0} 8{0}{1}", ln, layer);
