@@ -102,7 +102,7 @@ namespace Geom
             else
                 closest = pt.SnapToLine(A, B);
             fLie = GetLie(closest);
-            if (fLie < 0)
+            if (fLie < 0 || (fLie > 1 && Curved && closest.DistTo(A) < closest.DistTo(B)))
             {
                 fLie = 0;
                 return A;
@@ -237,7 +237,7 @@ namespace Geom
             double sin = Math.Sin(fAng), cos = Math.Cos(fAng);
             Point a = A.Rotate(sin, cos), b = B.Rotate(sin, cos);
             if (Curved)
-                return new Edge(a, b, Cen.Rotate(sin, cos), CCW, Reversed) { Tag = Tag };
+                return new Edge(a, b, Cen.Rotate(sin, cos), CCW, Reversed) { Tag = Tag, Flags = Flags };
             return new Edge(a, b, Reversed) { Tag = Tag };
         }
         public double Length
