@@ -279,9 +279,9 @@ namespace Geom
             other.mnCCW = mnCCW;
             other.Tag = Tag;
             other.Reversed = Reversed;
-            // The Seg objects are shared with the source rather than cloned; changing one Seg in
-            // place, as Shift does, affects both polylines.
-            other.mSegs.AddRange(mSegs);
+            // Each Seg is cloned, so changing one Seg in place, as Shift does, affects only that
+            // polyline.
+            other.mSegs.AddRange(mSegs.Select(s => s.Clone()));
             return other;
         }
 
@@ -569,7 +569,7 @@ namespace Geom
                 return;
 
             // Eliminate dup point
-            if (P2.CloseTo(other.P1))
+            if (lastThis >= 0 && P2.CloseTo(other.P1))
                 mSegs.RemoveAt(lastThis);
 
             foreach (Seg seg in other.mSegs)
@@ -885,7 +885,7 @@ namespace Geom
             while (edgeA <= edgeB)
             {
                 // The modulo handles a b that was unrolled past Count.
-                edge = GetEdge(edgeA % Count);
+                edge = GetEdge(Open ? edgeA : edgeA % Count);
 
                 other.AddSeg(edge.A, edge.Cen, edge.Curved, edge.CCW);
 
