@@ -50,16 +50,8 @@ namespace Geom
 
         public void LoadDXF(string file)
         {
-            try
-            {            
-                // Any load error is swallowed, so a failed read leaves a partly filled or
-                // unchanged set with no signal.
-                using (DXFReader reader = new DXFReader(file, mPlines))
-                    reader.Read();
-            }
-            catch (Exception)
-            {
-            }            
+            using (DXFReader reader = new DXFReader(file, mPlines))
+                reader.Read();
         }
 
         public void SaveDXF(string file)
@@ -74,14 +66,8 @@ namespace Geom
             return;
             }
 
-            try
-            {
-                using (DXFWriter wtr = new DXFWriter(file))
-                    wtr.Write(mPlines);
-            }
-            catch (Exception)
-            {
-            }                    
+            using (DXFWriter wtr = new DXFWriter(file))
+                wtr.Write(mPlines);
         }
 
         internal void RemoveNulls()
