@@ -153,6 +153,10 @@ internal static class Program
       }
       else
       {
+        if (ExitCode == 0 && !EntryApp.IsBlank())
+        {
+          _ = Process.Start(EntryApp, EntryAppArgs);
+        }
         Environment.Exit(ExitCode);
       }
     }
