@@ -101,7 +101,9 @@ namespace JalnoVel.Cmd.CF {
             // The metadata is built only when something is attached; with nothing attached, the
             // package is copied unchanged.
             CreateJsonFile(sb, list);
-            AddFiletoZip(infile, list, sb);
+            if (AddFiletoZip(infile, list, sb) < 0) {
+               return CmdCode.FailedWithUnknownError;
+            }
          }
          
          // Runs after the package has been updated in place, so the output copy carries the new
