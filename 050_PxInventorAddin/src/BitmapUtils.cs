@@ -17,8 +17,8 @@ public static class BitmapUtils
         {
             using Stream stream = assembly.GetManifestResourceStream(resourceName)
                                     ?? throw new System.IO.FileNotFoundException();
-            Bitmap bitmap = new Bitmap(stream);
-            return bitmap;
+            using Bitmap source = new Bitmap(stream);
+            return new Bitmap(source);
         }
         catch (Exception ex)
         {
