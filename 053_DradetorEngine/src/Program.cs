@@ -22,7 +22,7 @@ static class Program {
 
    static readonly List<(Event, List<Status>)> sNotEvents = [];
    static List<Event> sEvents = [];
-   static Task[] sTasks = new Task[1];
+   static Task[] sTasks = [Task.CompletedTask];
    internal static Agent[] sAgents = new Agent[1];
    static Int32 ChunkSize = 10;
    
