@@ -225,7 +225,7 @@ namespace Valdano.Installation.Component.Actions
                 string path = rootKey.GetValue("ImagePath").ToString();
                 // Cuts everything after the last ".exe" and strips quotes. Example:
                 // "\"C:\\S\\svc.exe\" -k x" becomes "C:\\S\\svc.exe".
-                path = path.Substring(0, path.LastIndexOf(".exe", StringComparison.Ordinal) + 4).Trim().Replace("\"", "");
+                path = path.Substring(0, path.LastIndexOf(".exe", StringComparison.OrdinalIgnoreCase) + 4).Trim().Replace("\"", "");
                 return path;
             }
             finally
