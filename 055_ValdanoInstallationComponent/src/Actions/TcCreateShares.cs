@@ -277,9 +277,10 @@ namespace Valdano.Installation.Component.Actions
             if (Path.IsPathRooted(path) && !path.StartsWith(@"\"))
             {
                 char separator = Path.DirectorySeparatorChar;
-                return string.Join(separator.ToString(),
+                string normalized = string.Join(separator.ToString(),
                                    path.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
                                               StringSplitOptions.RemoveEmptyEntries));
+                return normalized.EndsWith(Path.VolumeSeparatorChar.ToString()) ? normalized + separator : normalized;
             }
             return path;
         }
