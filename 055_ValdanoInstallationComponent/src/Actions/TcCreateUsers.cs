@@ -88,9 +88,9 @@ namespace Valdano.Installation.Component.Actions
         {
             Logger.Info("Creating user {0}", name);
 
-            // Names are not trimmed, so "Users, Administrators" passes " Administrators" with its
+            // Names are trimmed, so "Users, Administrators" passes "Administrators" without its
             // leading space.
-            string[] groupNames = group?.Split(',');
+            string[] groupNames = group == null ? null : Array.ConvertAll(group.Split(','), g => g.Trim());
 
             UserPrincipal userPrincipal = null;
             try
