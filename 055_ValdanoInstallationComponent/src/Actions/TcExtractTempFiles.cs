@@ -162,7 +162,7 @@ namespace Valdano.Installation.Component.Actions
 				.Reverse()
 				.Aggregate(string.Empty, MyPathCombine);
 
-			return Path.Combine(path, item.RequiredAttribute("Name").Value);
+			return MyPathCombine(path, item.RequiredAttribute("Name").Value);
 		}
 
 		private static string MyPathCombine(string path1, string path2)
