@@ -373,6 +373,7 @@ namespace Valdano.Installation.Component.Actions
             Logger.Debug($"RestoreFile: '{path}'");
 
             string backup = null;
+            var backupAttribute = "FixBackup";
             if (restoreForFixPackage)
             {
                 backup = item.Attribute("FixBackup").AsString();
@@ -381,6 +382,7 @@ namespace Valdano.Installation.Component.Actions
             // regular Backup.
             if (string.IsNullOrEmpty(backup))
             {
+                backupAttribute = "Backup";
                 backup = item.Attribute("Backup").AsString();
             }
 
@@ -396,9 +398,9 @@ namespace Valdano.Installation.Component.Actions
                 retryService.TryAgainOrThrow(
                     () => fileWrap.Copy(backupFilePath, path, true),
                     TeUserInteractionChoices.AbortRetryIgnore);
-                // The Backup attribute is cleared once the file is copied back, even if deleting
-                // the backup file then fails, so the same backup is not restored twice.
-                item.SetAttributeValue("Backup", null);
+                // The backup attribute that was used is cleared once the file is copied back, even
+                // if deleting the backup file then fails, so the same backup is not restored twice.
+                item.SetAttributeValue(backupAttribute, null);
                 try
                 {
                     Try(() => fileWrap.Delete(backupFilePath), TeIgnoreErrors.NoException);
@@ -742,7 +744,10 @@ namespace Valdano.Installation.Component.Actions
                 {
                     if (string.Equals(directory.Attribute("Id").AsString(), "TEMP_FILES", StringComparison.OrdinalIgnoreCase))
                     {
-                        directory.Remove();
+                        if (!previousDirectories.Remove(directory))
+                        {
+                            directory.Remove();
+                        }
                         removed = true;
                         break;
                     }
@@ -840,7 +845,7 @@ namespace Valdano.Installation.Component.Actions
         {
             // The full path is built from every enclosing Directory name, outermost first, and
             // then this item's name.
-            return Path.Combine(
+            return MyPathCombine(
                 item.Ancestors("Directory").Attributes("Name").Select(a => a.Value).Reverse().Aggregate(string.Empty, MyPathCombine),
                 item.RequiredAttribute("Name").Value);
         }
