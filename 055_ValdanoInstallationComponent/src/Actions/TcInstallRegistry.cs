@@ -152,7 +152,7 @@ namespace Valdano.Installation.Component.Actions
                 {
                     item.SetAttributeValue("OldOldType", oldTypeAttr);
                 }
-                var currentValue = parent.GetValue(name);
+                var currentValue = FormatRegistryValue(parent.GetValue(name));
                 RegistryValueKind? currentType = null;
                 if (currentValue != null)
                 {
@@ -211,7 +211,7 @@ namespace Valdano.Installation.Component.Actions
                     Logger.Debug("RestoreValue: {0} = {1} {2}", name, type, value);
 
                     retryService.TryAgainOrThrow(() => subKey.DeleteValue(name, false));
-                    retryService.TryAgainOrThrow(() => subKey.SetValue(name, value, type));
+                    retryService.TryAgainOrThrow(() => subKey.SetValue(name, ParseRegistryValue(value, type), type));
 
                     // Clearing both attributes after a restore makes a second restore of the same
                     // level do nothing.
@@ -704,6 +704,26 @@ namespace Valdano.Installation.Component.Actions
             Install = 1,
             Uninstall = 2,
             Rollback = 3
+        }
+
+        private static object FormatRegistryValue(object value)
+        {
+            var strings = value as string[];
+            if (strings != null)
+                return string.Join(@"\0", strings);
+            var bytes = value as byte[];
+            if (bytes != null)
+                return string.Join(",", bytes.Select(b => b.ToString("X2", CultureInfo.InvariantCulture)));
+            return value;
+        }
+
+        private static object ParseRegistryValue(string value, RegistryValueKind kind)
+        {
+            if (kind == RegistryValueKind.MultiString)
+                return value.Replace(@"\0", "\0").Split('\0');
+            if (kind == RegistryValueKind.Binary)
+                return value.Length == 0 ? new byte[0] : value.Split(',').Select(x => Convert.ToByte(x, 16)).ToArray();
+            return value;
         }
 
         private string GetExpandedItemName(XElement item)
