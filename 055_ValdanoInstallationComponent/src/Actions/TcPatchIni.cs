@@ -22,7 +22,7 @@ namespace Valdano.Installation.Component.Actions
         /// Returns 0 on failure. SetLastError lets ApplyWrite report the Win32 error.
         /// </summary>
         [DllImport("kernel32", SetLastError = true)]
-        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
 
         private readonly TiSystemProperties systemProperties;
         private readonly TiUserDialogMediator userDialogMediator;
