@@ -42,11 +42,12 @@ namespace Valdano.Installation.Component.Actions
             // characters including the terminator.
             var value = new StringBuilder(512);
             Try(() => {
-                // A missing file, section or key yields the default "". The error is taken from
-                // the last Win32 error, because the return value gives only the copied length.
+                // A missing file, section or key yields the default "" and sets
+                // ERROR_FILE_NOT_FOUND (2). Other errors are taken from the last Win32 error,
+                // because the return value gives only the copied length.
                 GetPrivateProfileString(section, key, "", value, value.Capacity, source);
                 int error = Marshal.GetLastWin32Error();
-                if (error != 0)
+                if (error != 0 && error != 2)
                 {
                     throw new Win32Exception(error);
                 }
