@@ -51,11 +51,11 @@ namespace Valdano.Installation.Component.Configuration
         private void HandleApplyElements(XContainer node)
         {
             // ToArray snapshots the list because ReplaceWith changes the tree during the loop.
-            foreach (var applyElement in node.Descendants("Apply").ToArray())
+            foreach (var applyElement in node.Descendants("Apply").Reverse().ToArray())
             {
-                // Nested Apply children are left out, so they and their contents are dropped when
-                // the outer Apply is replaced.
-                var children = applyElement.Elements().Where(e => e.Name.LocalName != "Apply").ToArray();
+                // Innermost Apply elements are handled first, so nested Apply children have already
+                // been replaced by their contents when the outer Apply is reached.
+                var children = applyElement.Elements().ToArray();
                 foreach (var attribute in applyElement.Attributes())
                 {
                     foreach (var copiedElement in children)
