@@ -25,13 +25,18 @@ namespace Valdano.Installation.Component.Services
       private readonly Dictionary<string, TiIsAbortPossibleCallback> isAbortPossibleCallbacks =
          new Dictionary<string, TiIsAbortPossibleCallback>();
 
+      private readonly object syncRoot = new object();
+
       #endregion
 
       #region Methods
 
       public void Subscribe(string clientId, TiInstallationAbortCallback callback)
       {
-         installationAbortCallbacks[clientId] = callback;
+         lock (syncRoot)
+         {
+            installationAbortCallbacks[clientId] = callback;
+         }
          // Every new abort subscriber makes abort possible, so listeners are told true without
          // checking the map.
          Publish(isAbortPossibleCallbacks, c => c.ReceiveIsAbortPossible(true));
@@ -39,17 +44,25 @@ namespace Valdano.Installation.Component.Services
 
       public void Subscribe(string clientId, TiIsAbortPossibleCallback callback)
       {
-         isAbortPossibleCallbacks[clientId] = callback;
+         lock (syncRoot)
+         {
+            isAbortPossibleCallbacks[clientId] = callback;
+         }
       }
 
       public void Unsubscribe(string clientId)
       {
-         installationAbortCallbacks.Remove(clientId);
-         isAbortPossibleCallbacks.Remove(clientId);
+         bool isAbortPossible;
+         lock (syncRoot)
+         {
+            installationAbortCallbacks.Remove(clientId);
+            isAbortPossibleCallbacks.Remove(clientId);
+            isAbortPossible = installationAbortCallbacks.Any();
+         }
          // Runs after both removals so listeners get false once the last abort subscriber is gone.
          Publish(
             isAbortPossibleCallbacks,
-            c => c.ReceiveIsAbortPossible(installationAbortCallbacks.Any()));
+            c => c.ReceiveIsAbortPossible(isAbortPossible));
       }
 
       public void PublishInterrupt()
@@ -69,13 +82,19 @@ namespace Valdano.Installation.Component.Services
 
       private void Publish<T>(Dictionary<string, T> callbacks, Action<T> receiveCall)
       {
-         // Enumerates the live dictionary on a pool thread, so a Subscribe or Unsubscribe during
-         // delivery can make the foreach throw; that exception ends in PublishFinished.
+         // Takes a copy of the subscribers before delivery, so a Subscribe or Unsubscribe during
+         // delivery on the pool thread does not affect the round in progress.
+         List<T> snapshot;
+         lock (syncRoot)
+         {
+            snapshot = callbacks.Values.ToList();
+         }
+
          Action publisher = () =>
             {
-               foreach (var pair in callbacks)
+               foreach (var callback in snapshot)
                {
-                  receiveCall(pair.Value);
+                  receiveCall(callback);
                }
             };
 
