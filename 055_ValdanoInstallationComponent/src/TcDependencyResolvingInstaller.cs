@@ -197,7 +197,7 @@ namespace Valdano.Installation.Component
                     // violations.
                     if (_userDialogMediator.MessageBox(Resources.TcWindowMain_Title, Resources.TcDependency_DependencyViolation,
                         details, TeUserInteractionChoices.Ignore | TeUserInteractionChoices.Abort, TeMessageBoxIcons.Warning) !=
-                        TeUserInteractionResult.Ok || checkDependenciesOnly)
+                        TeUserInteractionResult.Ignore || checkDependenciesOnly)
                     {
                         return TeExitCode.DependenciesNotFulfilled;
                     }
@@ -274,22 +274,25 @@ namespace Valdano.Installation.Component
                     // plan; GetPlanItem dropping an item for a missing source would shift the
                     // indexes.
                     planItemCode = rebootInfos.RebootPlanItems[current].ExitCode & ~TeExitCode.Rebooting & ~TeExitCode.Suspended;
+                    planItemCodeTaken = true;
                     // The installer is only re-initialised with the folders saved before the
                     // reboot, not run, so Rollback or Commit later finds its files where the first
                     // run left them.
-                    InitializePlanItemAfterReboot(planItem, current, total, rebootInfos.RebootPlanItems[current]);
-                    planItemCodeTaken = true;
+                    if (planItem.Installer != null)
+                    {
+                        InitializePlanItemAfterReboot(planItem, current, total, rebootInfos.RebootPlanItems[current]);
 
-                    // The saved folders are copied into the fresh backup plan so that a second
-                    // reboot persists them again; without this a later resume would lose them.
-                    // First throws if the item is absent, which cannot happen because the backup
-                    // plan is built from the same plan.
-                    var planItemToUpdate = backupInstallPlan.First(items => items.Item.EqualsId(planItem.Item.Id, true));
-                    planItemToUpdate.CustomActionsFolder = planItem.Installer.Properties.Get<string>("CustomActionsFolder");
-                    planItemToUpdate.InstallerFolder = planItem.Installer.Properties.Get<string>("InstallerFolder");
-                    planItemToUpdate.RollbackFolder = planItem.Installer.Properties.Get<string>("RollbackFolder");
-                    planItemToUpdate.PackageRoot = planItem.Installer.Properties.Get<string>("PackageRoot");
-                    planItemToUpdate.TemporaryFolder = planItem.Installer.Properties.Get<string>("TemporaryFolder");
+                        // The saved folders are copied into the fresh backup plan so that a second
+                        // reboot persists them again; without this a later resume would lose them.
+                        // First throws if the item is absent, which cannot happen because the
+                        // backup plan is built from the same plan.
+                        var planItemToUpdate = backupInstallPlan.First(items => items.Item.EqualsId(planItem.Item.Id, true));
+                        planItemToUpdate.CustomActionsFolder = planItem.Installer.Properties.Get<string>("CustomActionsFolder");
+                        planItemToUpdate.InstallerFolder = planItem.Installer.Properties.Get<string>("InstallerFolder");
+                        planItemToUpdate.RollbackFolder = planItem.Installer.Properties.Get<string>("RollbackFolder");
+                        planItemToUpdate.PackageRoot = planItem.Installer.Properties.Get<string>("PackageRoot");
+                        planItemToUpdate.TemporaryFolder = planItem.Installer.Properties.Get<string>("TemporaryFolder");
+                    }
                 }
 
                 if (!planItemCodeTaken)
