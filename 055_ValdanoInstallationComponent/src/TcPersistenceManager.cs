@@ -57,8 +57,8 @@ namespace Valdano.Installation.Component {
     }
 
     /// <summary>
-    /// After Load, complex values come back as JObject and are converted to T here; values put in
-    /// during this run are cast directly. A missing key or a null value gives default(T).
+    /// After Load, complex values come back as JSON tokens and are converted to T here; values
+    /// put in during this run are cast directly. A missing key or a null value gives default(T).
     /// </summary>
     public T GetData<T>(string key) {
       object objectToFind;
@@ -68,9 +68,9 @@ namespace Valdano.Installation.Component {
         return default(T);
       }
 
-      JObject jObject = objectToFind as JObject;
+      JToken jToken = objectToFind as JToken;
 
-      if (jObject != null) {
+      if (jToken != null) {
         JsonSerializerSettings settings = new JsonSerializerSettings();
 
         // The inventory item converter is needed only for reading, because persisted items are
@@ -79,12 +79,15 @@ namespace Valdano.Installation.Component {
         settings.Converters.Add(new TcLocalizedStringConverter());
         settings.Converters.Add(new TcXElementConverter());
 
-        return jObject.ToObject<T>(JsonSerializer.Create(settings));
+        return jToken.ToObject<T>(JsonSerializer.Create(settings));
       }
 
       // A value loaded from JSON may be a primitive of a different type, for example a long for an
-      // int, so this cast can throw for such a T.
-      return (T) objectToFind;
+      // int, so such a value is converted through a JSON token instead of cast.
+      if (objectToFind is T) {
+        return (T) objectToFind;
+      }
+      return JToken.FromObject(objectToFind).ToObject<T>();
     }
 
     public void Persist() {
