@@ -6,6 +6,7 @@ using Dradetor.API;
 using Dradetor.Tools;
 using Flux.API;
 using System;
+using System.Globalization;
 
 // ReSharper disable InconsistentNaming
 #nullable enable
@@ -224,7 +225,10 @@ class EasyType
       {
          var temp = Ini.GetS( i.ToString() ).Split( '|' );
          // Hit lines must be "tool|dx|dy|angle"; lines that do not parse are skipped silently.
-         if( 4 == temp.Length && double.TryParse( temp[ 1 ], out var hx ) && double.TryParse( temp[ 2 ], out var hy ) && double.TryParse( temp[ 3 ], out var ang ) )
+         if( 4 == temp.Length
+             && double.TryParse( temp[ 1 ], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var hx )
+             && double.TryParse( temp[ 2 ], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var hy )
+             && double.TryParse( temp[ 3 ], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var ang ) )
             gCharDtata.HitCollection.Add( new() { ToolName = temp[ 0 ], DX = hx, DY = hy, Ang = ang } );
       }
 
