@@ -22,10 +22,9 @@ namespace Dradetor.API
         private sealed class FileIni : Ini
         {
             /// <summary>
-            /// GetSection reads at most this many bytes, which is 524288 UTF-16 chars including
-            /// terminators.
+            /// GetSection reads at most this many UTF-16 chars, including terminators.
             /// </summary>
-            private const uint BufLen = 1048576u; //1MB max size of ini
+            private const uint BufLen = 1048576u;
             private const String KERNEL32 = "kernel32.dll";
 
             [DllImport(KERNEL32, CharSet=CharSet.Unicode)]
@@ -78,9 +77,8 @@ namespace Dradetor.API
 			        do
 			        {
                         var s = Marshal.PtrToStringUni(buf + pos) ?? string.Empty;
-                        var kvp = s.Split("=");
-				        // Entries whose value contains '=' are skipped, since they split into more
-				        // than two parts.
+                        var kvp = s.Split('=', 2);
+				        // Splits at the first '=' only, so a value may itself contain '='.
 				        if(kvp.Length == 2) dict[kvp[0]] = kvp[1];
 				        // Moves past the string and its terminator in bytes, so "a=1" advances 8
 				        // bytes.
@@ -341,9 +339,7 @@ namespace Dradetor.API
         public double GetD(string key, double def)
         {
             var val = GetS(key);
-            // Parsed with the current culture, so "1.5" may fail where the decimal separator is
-            // ','.
-            if(double.TryParse(val, out double n))
+            if(double.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double n))
                 return n;
 
             return def;
@@ -355,7 +351,7 @@ namespace Dradetor.API
         public float GetF(string key, float def)
         {
             var val = GetS(key);
-            if(float.TryParse(val, out float f))
+            if(float.TryParse(val, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float f))
                 return f;
             return def;
         }
