@@ -18,6 +18,7 @@ namespace Flux.App
 		float mHeight;									// The height of the model bounding box.
 		float mRadius;									// The radius of the footprint.
 		Model3 mModel;                                  // The model for the currently drag&dropped file
+		bool mLoaded;									// True once the model is loaded and extracted.
 
 		// Drag&dropping a geometry file containing a CUP model.
 		public BCupImportDlg(string file)
@@ -29,7 +30,7 @@ namespace Flux.App
 			cCancel.Click += (s,e) => {Close();};
 			cAdd.Click += (s,e) => SaveCup();
 			cName.TextChanged += (s,e) => CheckName();
-			cPayload.TextChanged += (s,e) => CheckPayload();
+			cPayload.TextChanged += (s,e) => CheckName();
 
 			// Translate & init the window.
 			ALib.InitWindow(this,FXWindow.EFlag.EditDlgWith3DView);
@@ -55,11 +56,11 @@ namespace Flux.App
 			BA.RunDialog(new BCupImportDlg(file));
 		}
 
-		// Set the error and returns true if 'cName' contains a valid name.
+		// Once loaded, set the error and returns true if 'cName' contains a valid name and the payload is valid.
 		private bool CheckName() =>
-			!(BSuctionCup.Get(cName.Text)?.Standard ?? false)
-				? SetError(0)
-				: SetError(4710/*Use a different name*/);
+			mLoaded && (!(BSuctionCup.Get(cName.Text)?.Standard ?? false)
+				? CheckPayload()
+				: SetError(4710/*Use a different name*/));
 
 		// Set the error and returns true if 'cPayload' contains a valid value.
 		private bool CheckPayload()
@@ -114,7 +115,7 @@ namespace Flux.App
 			// Setup the result.
 			mHeight = bound.ZMax;
 			cHeight.Text = mHeight.ToS(2);
-			// Filling the text boxes fires CheckPayload and CheckName through TextChanged.
+			// Filling the text boxes fires CheckName through TextChanged; it does nothing until mLoaded is set.
 			cPayload.Text = mPayload.ToS(2);
 			// The file name is the proposed cup name; CheckName rejects it if it matches a
 			// standard cup.
@@ -157,6 +158,7 @@ namespace Flux.App
 				// Runs after LoadModel because it reads mModel and mFile.
 				if(!ExtractModel())
 					return SetError(4712/*The file doesn't contain a suction cup model.*/);
+				mLoaded = true;
 
 				// Use a non-occupied name.
 				if(!CheckName())	// Error message is set there.
