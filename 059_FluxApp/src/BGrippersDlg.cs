@@ -101,7 +101,7 @@ public partial class BGrippersDlg : Window
 		}
 
 		// Index 3 (BBOX_Area) sorts by footprint X and 4 (BBOX_Length) by Y; index 5 (Capacity)
-		// sorts by cup type, then cup count. Names 7 and 8 in SortBys fall to sorting by name.
+		// sorts by cup type, then cup count. Name 7 in SortBys falls to sorting by name.
 		list = sSortBy switch
 		{
 			1       => list.OrderBy(a => FootprintOf(a).Area).ThenBy(a => a.Name).ToList(),
@@ -109,7 +109,8 @@ public partial class BGrippersDlg : Window
 			3       => list.OrderBy(a => FootprintOf(a).X  ).ThenBy(a => a.Name).ToList(),
 			4       => list.OrderBy(a => FootprintOf(a).Y  ).ThenBy(a => a.Name).ToList(),
 			5       => list.OrderBy(CupTypeOf).ThenBy(CupCount).ThenBy(a => a.Name).ToList(),
-			6       => list.OrderBy(a => a.GetPayload(FX.Settings.Bend.Cell)).ThenBy(a => a.Name).ToList(),
+			6       => list.OrderBy(CupCount).ThenBy(a => a.Name).ToList(),
+			8       => list.OrderBy(a => a.GetPayload(FX.Settings.Bend.Cell)).ThenBy(a => a.Name).ToList(),
 			_       => list.OrderBy(a => a.Name).ToList(),
 		};
 
