@@ -15,7 +15,7 @@ namespace Flux.App
 	{
 		List<BAdapter>						mAdapters = new List<BAdapter>();
 		List<BToolPanel.Item>				mAllItems = new List<BToolPanel.Item>();
-		bool								mOldDirty, mLocked;
+		bool								mOldDirty, mLocked, mCommitted;
 		BToolList							mInventory;
 		int									mnKind;
 
@@ -143,17 +143,7 @@ namespace Flux.App
 		}
 		void			Close(bool iCommit)
 		{
-			//..................old state
-			if(!iCommit && mMadeMounts != null)
-			{
-				mSetup.Mounts.Clear();
-				mSetup.Mounts.AddRange(mSnapshot);
-				foreach(var a in mShifted)
-					a.Key.MountPt = a.Value;
-				UpdateTech(iCommit);
-			}
-			if(!iCommit)
-				BA.After(1, () => mTech.CodeDirty = mOldDirty);
+			mCommitted = iCommit;
 			mTech.IsToolPreviewing = false;
 				
 			if(iCommit && mMadeMounts != null)
@@ -225,6 +215,17 @@ namespace Flux.App
 		}
 		protected override void OnClosed(EventArgs e)
 		{
+			//..................old state, on every close but a commit
+			if(!mCommitted && mMadeMounts != null)
+			{
+				mSetup.Mounts.Clear();
+				mSetup.Mounts.AddRange(mSnapshot);
+				foreach(var a in mShifted)
+					a.Key.MountPt = a.Value;
+				UpdateTech(false);
+			}
+			if(!mCommitted)
+				BA.After(1, () => mTech.CodeDirty = mOldDirty);
 			mTech.IsToolPreviewing = false;
 			mTimer.Tick -= DoRefresh;
 			mTimer.IsEnabled = false;
