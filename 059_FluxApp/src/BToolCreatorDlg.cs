@@ -86,21 +86,24 @@ public partial class BToolCreatorDlg : Window
         mDrawingParamsHeader.Children.Clear();
         mDrawingDp.Children.Clear();
 
-        var lblToolType = new Label() { Content = 8502.XL(), FontWeight = FontWeights.Bold };
-        Grid.SetColumn(lblToolType, 0);
-        mToolType = new ComboBox() { Margin = new Thickness(0, 0, 0, 3) };
-        // Combo items are translated template names, in the dictionary's insertion order.
-        mToolType.ItemsSource = mTemplates.Keys.Select(k => k.XL()).ToList();
-        mToolType.SelectionChanged += (o, e) => OnTemplateChange(o, e);
-        Grid.SetColumn(mToolType, 1);
-        var toolTypeGrid = new Grid();
-        toolTypeGrid.ColumnDefinitions.Add(new ColumnDefinition());
-        toolTypeGrid.ColumnDefinitions.Add(new ColumnDefinition());
-        DockPanel.SetDock(toolTypeGrid, Dock.Top);
-        toolTypeGrid.Children.Add(lblToolType);
-        toolTypeGrid.Children.Add(mToolType);
-        mToolDataHeader.Children.Add(toolTypeGrid);
-        mToolDataHeader.Add(new Border());
+        if (mToolType == null)
+        {
+            var lblToolType = new Label() { Content = 8502.XL(), FontWeight = FontWeights.Bold };
+            Grid.SetColumn(lblToolType, 0);
+            mToolType = new ComboBox() { Margin = new Thickness(0, 0, 0, 3) };
+            // Combo items are translated template names, in the dictionary's insertion order.
+            mToolType.ItemsSource = mTemplates.Keys.Select(k => k.XL()).ToList();
+            mToolType.SelectionChanged += (o, e) => OnTemplateChange(o, e);
+            Grid.SetColumn(mToolType, 1);
+            var toolTypeGrid = new Grid();
+            toolTypeGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            toolTypeGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            DockPanel.SetDock(toolTypeGrid, Dock.Top);
+            toolTypeGrid.Children.Add(lblToolType);
+            toolTypeGrid.Children.Add(mToolType);
+            mToolDataHeader.Children.Add(toolTypeGrid);
+            mToolDataHeader.Add(new Border());
+        }
 
         var lblDrType = new Label() { Content = 8503.XL(), FontWeight = FontWeights.Bold };
         Grid.SetColumn(lblDrType, 0);
@@ -166,7 +169,14 @@ public partial class BToolCreatorDlg : Window
         // die "radius" goes to Q2.Radius and never reaches the shared fields.
         void Set(string key, string value)
         {
-            float[] SplitToFloats() => Array.ConvertAll(value.SplitCSV(), float.Parse);
+            float[]? SplitToFloats()
+            {
+                var parts = value.SplitCSV();
+                var result = new float[parts.Length];
+                for (int i = 0; i < parts.Length; i++)
+                    if (!float.TryParse(parts[i], out result[i])) return null;
+                return result;
+            }
             if (iDie != null)
                 switch (key)
                 {
@@ -189,7 +199,7 @@ public partial class BToolCreatorDlg : Window
                 case "tonnage": mTool.Q.MaxLoad = value.ToFloat(); return;
                 case "upper": mTool.Q.TopValency = Enum.Parse<EBValency>(value); return;
                 case "lower": mTool.Q.BottomValency = Enum.Parse<EBValency>(value); return;
-                case "params": mTool.Q.SplParams = SplitToFloats(); return;
+                case "params": mTool.Q.SplParams = SplitToFloats() ?? mTool.Q.SplParams; return;
                 case "height": mTool.Q.Height = value.ToFloat(); return;
                 case "alttoolgroup": mTool.Q.AltToolGroup = value; return;
                 case "toolgroup": mTool.Q.ToolGroup = value; return;
@@ -333,7 +343,6 @@ public partial class BToolCreatorDlg : Window
         var i = 1;
         for (; i <= turtles; i++)
             AddLine(new Grid[] { GetPara(0) });
-        UpdateParametricDrawingHelp();
         // Passing false overwrites every edit with the defaults of the newly chosen drawing type,
         // so nothing carries over from the previous type.
         SetDefaultMetrics(false);
@@ -341,6 +350,7 @@ public partial class BToolCreatorDlg : Window
         // Builds the preview right away from the defaults just set, so the user sees a shape
         // before touching any edit.
         MetricChanged(null, null);
+        UpdateParametricDrawingHelp();
         // Tag and label share the same text, so GetFromEdit and SetFromEdit can find the edit by
         // its "Ln" name.
         Grid GetPara(int d) => MakeDrawingParameter(MakeLabel($"L{i + d}"), MakeNumericEdit($"L{i + d}"));
@@ -423,6 +433,7 @@ public partial class BToolCreatorDlg : Window
         SetFromEdit("L12"); SetFromEdit("L13");
         mSideView = mTool.Q.ParametricInfo.Build();
         UpdateTool(true, false);
+        Validate();
     }
 
     void UpdateTool(bool iYMirror = true, bool iXMirror = false)
@@ -645,6 +656,7 @@ public partial class BToolCreatorDlg : Window
     {
         var label = new Label() { Content = lblContent };
         var ctrl = new CheckBox() { Name = "tbName", Tag = tag, VerticalAlignment = VerticalAlignment.Center, IsChecked = isChecked };
+        ctrl.Click += OnKeyChanged;
         var grid = new Grid() { Tag = tag };
         grid.AddCells(2, 0).Add(label, 0, 0).Add(ctrl, 0, 1);
         mToolParamsDp.Add(grid, Dock.Top);
@@ -779,6 +791,7 @@ public partial class BToolCreatorDlg : Window
         mTemplate = mTemplates.FirstOrDefault(a => a.Key.XL() == (sender as ComboBox).SelectedItem.ToString());
 
         mToolParamsDp.Children.Clear();
+        mToolParams.Clear();
         mToolHelpImage.Children.Clear();
         mToolHelpContent.Children.Clear();
         // The whole "FLAVOR=..." entry is stored, prefix included, under the key "FLAVOR".
@@ -794,7 +807,7 @@ public partial class BToolCreatorDlg : Window
         }
         mToolParamsDp.Children.Add(new Border());
 
-        MetricChanged(null, null);
+        OnKeyChanged(null, null);
         // With no parametric drawing active, MetricChanged returns early, so a bare tool of the
         // template's kind is made here and given the current side view, which may be null.
         if (!DrawingEnabled)
@@ -832,6 +845,7 @@ public partial class BToolCreatorDlg : Window
         // The tool is saved to a temporary file for the archive dialog. If that dialog is
         // cancelled the method returns early and the file is not deleted.
         string path = System.IO.Path.GetTempPath() + "\\tool.curl";
+        SetMTool();
         mTool.Save(path);
         if (!BToolArvDlg.Run(new string[] { path }))
             return;
@@ -912,6 +926,7 @@ public partial class BToolCreatorDlg : Window
         // UpdateTool scales the shape.
         UpdateLayout();
         UpdateTool();
+        Validate();
     }
 }
 }
