@@ -509,6 +509,7 @@ public partial class BToolsDlg : Window
             // Setting null first forces the panel to reload even when the same tool is set again.
             mInvPanel.SetTool(null, IsToolList);
             mInvPanel.SetTool(mOldTool, IsToolList);
+            mOldTool = null;
         }
         // The preload applies once only; later refills must not jump back to it.
         mPreloadTool = null;
@@ -546,6 +547,7 @@ public partial class BToolsDlg : Window
         // Committing with an invalid name leaves the edit open.
         if(commit && !mFilenameValid) return;
         if(commit) Collection.Name = txtRename.Text;
+        else txtRename.Text = Collection.Name;
         txtRename.Hide();
         imgOK.Hide();
         imgCancel.Hide();
@@ -791,8 +793,8 @@ public partial class BToolsDlg : Window
 
     private void Dirty(bool dirty=true)
     {
-        // Save is offered only for dirty collections that hold at least one tool.
-        btnSave.Show(dirty && Collection.ToolCount > 0);
+        // Save is offered only for dirty collections.
+        btnSave.Show(dirty);
         if(!IsToolList)
             btnSave.ToolTip = $"{1147.XL()} {mCatalog.Name} {1148.XL()}"; //"Save adjustments for catalog " + _bt.Filename + " ..."
         else
