@@ -329,8 +329,8 @@ public sealed partial class BulkWorkflowDlg : Window
 		{
 			var cell = mCells[i];
 
-			// Parts with Done are closeable
-			if (cell.Part.QStatus == EQStatus.Done)
+			// Parts with Done or Warning are closeable
+			if (cell.Part.QStatus == EQStatus.Done || cell.Part.QStatus == EQStatus.Warning)
 			{
 				close.Add(cell.Editor);
 				mImages.Children.Remove(cell.Elem);
