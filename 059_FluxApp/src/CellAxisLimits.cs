@@ -46,9 +46,9 @@ public partial class CellAxisLimits : Window {
 		// Save stays enabled exactly while valid unsaved edits exist.
 		if (Save.IsEnabled) // then changes have been made, but not saved!
 			switch (MsgBox.Display(MsgBox.EStyle.YesNoCancel, MiscExtensions.XL(4476), MiscExtensions.XL(4477), this)) {
-				// Yes discards the edits and closes.
-				case MsgBox.EResult.Yes: break;
-				case MsgBox.EResult.Save: OnSave(null, null); break;
+				// Yes saves the edits; No discards them and closes.
+				case MsgBox.EResult.Yes: OnSave(null, null); break;
+				case MsgBox.EResult.No: break;
 				default: e.Cancel = true; break;
 				}
 		}
