@@ -133,7 +133,7 @@ public sealed class BulkWorkflow : INotifyPropChanged
                     {
                         // Flags are taken from the reference part so the switch uses its folding
                         // type; the part's own flags are added after a successful switch.
-                        part.FoldTech = null; SetDoFlags(mPart);
+                        part.FoldTech = null; mDoFlags = 0; SetDoFlags(mPart);
                         if (part.DoSwitchToFolding(mDoFlags | EDoFlags.DoKeepDwg | EDoFlags.EEAsk1, mPart.FoldTech.FMachine) == EResult.OK)
                         {
                             var qs = EQStatus.OK; pv = EPartView.Fold; SetDoFlags(part);
