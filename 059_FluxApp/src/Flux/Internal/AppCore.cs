@@ -208,12 +208,13 @@ namespace Flux.Internal
 			using ( new Hourglass() )
 			{
 				FX.CmdLineArgs = args;
+				string prev = null;
 				foreach ( string arg in args )
 				{
 					// Anything that is not an option, or is an existing file even if it starts
-					// with "-", is opened as a document; opening is posted so it runs after the
-					// current UI work.
-					if ( !arg.StartsWith( "-" ) || arg.IsFile() )
+					// with "-", is opened as a document unless it is the path after "-script";
+					// opening is posted so it runs after the current UI work.
+					if ( ( !arg.StartsWith( "-" ) || arg.IsFile() ) && prev != "-script" )
 					{
 						BA.UIPost( () => ALib.OpenForEditing( arg, arg.IsFile() ) );
 					}
@@ -245,6 +246,7 @@ namespace Flux.Internal
 							engine.RunSubmission( sc );
 						}
 					}
+					prev = arg;
 				}
 			}
 
