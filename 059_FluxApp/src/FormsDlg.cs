@@ -135,7 +135,7 @@ public partial class FormsDlg : Window
 
 	///
 	void StartEditing(Garnish g)
-	{	StopEditing();
+	{	StopEditing(g);
 		cName.Text = mOldName = (mItem=g).Name;
 		cIdentifier.Text = g.ID;
 		if (mItem is Forming form)
@@ -163,14 +163,17 @@ public partial class FormsDlg : Window
 	}
 
 	///
-	void StopEditing()
+	void StopEditing(Garnish next=null)
 	{	if (mItem is null || !mDirty)
 			return;
-		// A rename changes sorting and grouping of names, so the list is rebuilt only then.
+		// A rename changes sorting and grouping of names, so the list is rebuilt only then; the
+		// refill then selects the item about to be edited.
 		mEdited.Add(mItem);
-		if (!mItem.Name.EqualsIC(mOldName))
+		mDirty = false;
+		bool renamed = !mItem.Name.EqualsIC(mOldName);
+		mItem = next;
+		if (renamed)
 			RefillList();
-		mItem = null;
 	}
 
 	///
