@@ -144,7 +144,7 @@ namespace Flux.App
 					return;
 				}
 				SetError(tb, false);
-				mNicknames[mIDSel].Text = text;
+				if (mNicknames.TryGetValue(mIDSel, out var nick)) nick.Text = text;
 				mOptions["Name"] = text;
 				MCIndex.Flush();
 				break;
