@@ -112,9 +112,9 @@ public class MainWinChrome : StackPanel
 
     public void SetButton()
     {
-        // This sets the flag to true when the window is maximized, the opposite of the meaning
-        // used in ToggleFullScreen.
-        mRestored = MainWindow.It.WindowState == WindowState.Maximized;
+        // This sets the flag to true when the window is not maximized, the same meaning used in
+        // ToggleFullScreen.
+        mRestored = MainWindow.It.WindowState != WindowState.Maximized;
         mIRestore!.Source = UI.GetUIIcon(mRestored ? "maximize" : "restore");
     }
 }
