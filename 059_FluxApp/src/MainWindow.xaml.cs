@@ -1555,7 +1555,7 @@ namespace Flux.App
 					part.SaveFX(stm, ESaveFX.TestData);			// Need subset to load setup only.
 
 				using (var writer = new StreamWriter(Path.ChangeExtension(name, ".txt")))
-					part.BendTech.Dump(writer);
+					part.BendTech?.Dump(writer);
 			}
 			FX.Out(EOut.Normal, 1097, name);
 
@@ -1644,7 +1644,7 @@ namespace Flux.App
 				return true;
 
 			int n = tech.NCCount;
-			for (int i = 0; i < n; i++)
+			for (int i = 0; i < Math.Max(n, 1); i++)
 			{
 				var fmt = Path.GetExtension(fd.FileName).EqualsIC(".PDF") ? Sheaf.ERepFormat.PDF : Sheaf.ERepFormat.HTML;
 				// With one NC program or none, -1 is passed to produce a single report; otherwise
