@@ -233,7 +233,7 @@ namespace Flux.App {
 			// starting with "1" that has six characters before its first '.' shows it for both new
 			// and edited jobs.
 			if (mJob == null && CurrentMachine == "97" ||
-				CurrentMachine.StartsWith("1") && CurrentMachine.TakeWhile(a => a != '.').Count() == 6) {
+				CurrentMachine?.StartsWith("1") == true && CurrentMachine.TakeWhile(a => a != '.').Count() == 6) {
 				cJobNo.Visibility = Visibility.Visible;
 				cJobNo.Text = ValdanoLaserCodeGenerator.ToProgramNo(cName.Text);
 			}
