@@ -126,14 +126,14 @@ class UserBendDatum : IComparable<UserBendDatum> {
           var ma = Material.Find(d.Matl, true);// if standard, export that name
           if (ma != null && ma.Standard) mat = ma.TechName.ToLower();
 
-          // Numbers are written with the current culture; import is told ',' separates fields and
+          // Numbers are written with the invariant culture; import is told ',' separates fields and
           // '.' is the decimal point.
-          wer.Write($"{mat},{d.Thickness},{d.PRadius},{d.VWidth},{d.DRadius},{d.DAngle},");
+          wer.Write(FormattableString.Invariant($"{mat},{d.Thickness},{d.PRadius},{d.VWidth},{d.DRadius},{d.DAngle},"));
           switch (e) {
 
-            case EKind.Fold: wer.WriteLine($"{d.DeductionES},{d.IRadius},{method}"); break;
-            case EKind.Coin: wer.WriteLine($"{d.DeductionTS},{d.DeductionES},{d.IRadius}"); break;
-            default: wer.WriteLine($"{d.BAngle},{d.DeductionTS},{d.DeductionES},{d.IRadius}"); break;
+            case EKind.Fold: wer.WriteLine(FormattableString.Invariant($"{d.DeductionES},{d.IRadius},{method}")); break;
+            case EKind.Coin: wer.WriteLine(FormattableString.Invariant($"{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
+            default: wer.WriteLine(FormattableString.Invariant($"{d.BAngle},{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
           }
           rows = true;
         }
