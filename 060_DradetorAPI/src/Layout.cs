@@ -77,8 +77,9 @@ namespace Dradetor.API
 			lyt.Refresh();
 			lyt.NCFile = ncFile;
 
-         // The original LTT page is saved so the finally block can restore it after the override.
+         // The original LTT page and machine are saved so the finally block can restore them after the override.
          string page = Q.LTTPage;
+         int mac = Q.MachineID;
 
          if (!lttPage.IsNull ())
 			   lyt.Item.LTTPage = lttPage;
@@ -93,7 +94,7 @@ namespace Dradetor.API
          {
 			   var rm = Hub.GetReportMakers(Q).FirstOrDefault();
 			   // When there is no report maker, nothing is written, and the finally block still
-			   // restores the page.
+			   // restores the page and machine.
 			   if (rm.IsNull())
 				   return;
 
@@ -123,6 +124,8 @@ namespace Dradetor.API
          {
             if (!lttPage.IsNull ())
                Q.LTTPage = page;
+            if (macId>0)
+               Q.MachineID = mac;
          }
       }
       #endregion
