@@ -43,7 +43,7 @@ namespace Dradetor.API
 					() =>
 					{
 						var pRMs = new Dictionary<string,Dradetor.RawMaterial>();	
-						foreach(var kvp in partsRMs)
+						foreach(var kvp in partsRMs ?? new Dictionary<string,string>())
 						{
 							Dradetor.RawMaterial rm = Dradetor.RawMaterial.Find(kvp.Value);
 							// A duplicate part name throws and makes the whole call return null.
