@@ -39,8 +39,8 @@ public Job PlanOneJob() {
           if(!sp.IsBlank()) { pls = sp; macid = job_mac.ID; doadv = false; }
         }
         if(Planning.PlanCut(pls, macid) != 0) {
-          // Records the machine the loop was on, even when the cut went to the remembered machine.
-          mJobMachine[job.ID] = mac;
+          // Records the machine that got the cut, which may be the remembered machine.
+          mJobMachine[job.ID] = doadv ? mac : job_mac;
           if(doadv) NextMachine = (NextMachine + 1) % macs.Count;
           return new Job(job);
         }
