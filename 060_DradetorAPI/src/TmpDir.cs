@@ -18,7 +18,7 @@ public static TmpDir New() => new();
 public string Path { get => mPath ?? (mPath = Q.FullPath); }
 
 /// <summary>Path of the temporary directory</summary>
-public override string ToString() => mPath ?? "";
+public override string ToString() => Q is null ? mPath ?? "" : Path;
 
 /// <summary>Disposing the temporary directory results in the directory getting removed</summary>
 public void Dispose() {
