@@ -123,7 +123,7 @@ namespace Dradetor.API.WPF
 			PartFeasbileText.ToolTip = ets;
 			// Feasible shows a tick. Otherwise a cross is shown when there is no error code, and
 			// the translated error text when there is one.
-			PartFeasbileText.Text = $"{(part.Feasible ? '✔' : ec == E.None ? '✘' : ets)}";
+			PartFeasbileText.Text = $"{(part.Feasible ? "✔" : ec == E.None ? "✘" : ets)}";
 			PartFeasbileText.Foreground = part.Feasible ? Brushes.Green : Brushes.Red;
 			// Material is filled only once, and only when the CAD file gave none. RM takes
 			// precedence over the thickness suffix.
