@@ -106,9 +106,11 @@ public sealed class StorageStream : Stream
             return;
 
         // Commits pending writes before release, while the COM objects are still live.
-        Flush();
+        if (mpStm != null)
+            Flush();
 
-        Marshal.ReleaseComObject(mpStm);
+        if (mpStm != null)
+            Marshal.ReleaseComObject(mpStm);
 
         mDisposed = true;
 
