@@ -221,7 +221,9 @@ namespace Dradetor
 		/// </summary>
 		private unsafe static void Read(Stream stm, void* p, int n) {
 			byte[] buffer = Buffer;
-			stm.Read(buffer, 0, n);
+			for (int total = 0, read; total < n; total += read)
+				if ((read = stm.Read(buffer, total, n - total)) == 0)
+					throw new IOException("Unexpected end of stream");
 
 			byte* q = (byte*)p;
 			for (int i = 0; i < n; i++)
