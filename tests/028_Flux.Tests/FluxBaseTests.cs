@@ -104,6 +104,14 @@ namespace Flux.Tests
 			Assert.Equal(2, pieces.Count);
 			Assert.Equal(2, pieces.Sum(p => p.Count));
 		}
+
+		[Fact]
+		public void Reversed_OfAFullCircle_KeepsItsLength()
+		{
+			BA.InitB();
+			var circle = Pline.MakeCircle(Point2.Zero, 5)[0];
+			Assert.Equal(10 * Math.PI, circle.Reversed().Length, 6);
+		}
 	}
 
 	public class TransformTests
