@@ -142,6 +142,30 @@ namespace Flux.Tests
 			Assert.Equal(ShapeId.RoundRectangle, desc.Id);
 			Assert.Equal(new[] { 20.0, 10, 2 }, desc.Args.Select(a => Math.Round(a, 6)));
 		}
+
+		[Fact]
+		public void SingleD_WithItsFlatOnTheRim_IsACircleOfTheGivenDiameter()
+		{
+			BA.InitB();
+			var pl = ShapeMaker.Make(ShapeId.SingleD, 10, 10);
+			Assert.Equal(25 * Math.PI, Math.Abs(pl.Area), 6);
+		}
+
+		[Fact]
+		public void Form17_WithAFilletTooLargeForItsCorners_ReturnsNull()
+		{
+			BA.InitB();
+			Assert.Null(ShapeMaker.Make(ShapeId.Form17, 10, 60, 100));
+		}
+
+		[Fact]
+		public void LinearPattern_OfAnOffCentreShape_StartsAtItsCentre()
+		{
+			BA.InitB();
+			var desc = new StdShapeDesc(ShapeId.Square, new Point2(100, 50), 0, 10);
+			var copies = ShapeMaker.MakePattern(desc, EPattern.LAA, 20, 3, 0).ToList();
+			Assert.Equal(new[] { 100.0, 120, 140 }, copies.Select(p => Math.Round((double)p.Bound.Midpoint.X, 3)));
+		}
 	}
 
 	public class LoopTests
