@@ -355,6 +355,13 @@ namespace Flux.Tests
 			var bad = new MemoryStream(new byte[16]);
 			Assert.Throws<IOException>(() => new LegoDecode(bad));
 		}
+
+		[Fact]
+		public void ReadInt32_PastTheEndOfTheStream_ThrowsIOException()
+		{
+			var stm = new MemoryStream(new byte[] { 1, 2 });
+			Assert.Throws<IOException>(() => stm.ReadInt32());
+		}
 	}
 
 	public class CalcTests
