@@ -147,4 +147,25 @@ public class ComponentInstallTests
 			Assert.Null(Environment.GetEnvironmentVariable("VIEWER_HOME"));
 		}
 	}
+
+	[Fact]
+	public void FilesInsideANestedApplyAreInstalled()
+	{
+		using (var m = new Machine())
+		{
+			var package = m.Package("apply", Machine.Component("Apply", "1.0.0",
+				new XElement("Properties", Property("TARGET", m.Target)),
+				new XElement("Directories",
+					new XElement("Directory", new XAttribute("Name", "[TARGET]"),
+						new XElement("Apply", new XAttribute("Overwrite", "True"),
+							new XElement("File", new XAttribute("Name", "a.txt"), new XAttribute("Source", "a.txt")),
+							new XElement("Apply", new XAttribute("Condition", "True"),
+								new XElement("File", new XAttribute("Name", "b.txt"), new XAttribute("Source", "b.txt")))))),
+				new XElement("Execute", new XElement("InstallFiles"))),
+				("a.txt", "a"), ("b.txt", "b"));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+			Assert.Equal("b", File.ReadAllText(Path.Combine(m.Target, "b.txt")));
+		}
+	}
 }
