@@ -168,4 +168,24 @@ public class ComponentInstallTests
 			Assert.Equal("b", File.ReadAllText(Path.Combine(m.Target, "b.txt")));
 		}
 	}
+
+	[Fact]
+	public void MultiStringValueReplacedByAFailedInstallationIsRestored()
+	{
+		using (var m = new Machine())
+		{
+			using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Drawings"))
+				key.SetValue("Folders", new[] { "a", "b" }, RegistryValueKind.MultiString);
+			var package = m.Package("reg", Machine.Component("Reg", "1.0.0",
+				new XElement("Registry", new XElement("Root", new XAttribute("Hive", "HKLM"),
+					new XElement("Key", new XAttribute("Path", "SOFTWARE"), new XElement("Key", new XAttribute("Path", "Drawings"),
+						new XElement("Value", new XAttribute("Name", "Folders"), new XAttribute("Type", "MultiString"), new XAttribute("Value", "c")))))),
+				new XElement("Execute", new XElement("InstallRegistry"), new XElement("Error", new XElement("Message", "stop")))));
+
+			Assert.NotEqual(TeExitCode.Success, m.Install(package));
+
+			using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Drawings"))
+				Assert.Equal(new[] { "a", "b" }, key.GetValue("Folders"));
+		}
+	}
 }
