@@ -190,4 +190,25 @@ public class PlanTests
 			Environment.SetEnvironmentVariable("Feature_RebootSupport", null);
 		}
 	}
+
+	[Fact]
+	public void ReadIniOfAMissingKeyGivesAnEmptyValue()
+	{
+		using (var m = new Machine())
+		{
+			var config = Path.Combine(m.Target, "settings.ini");
+			File.WriteAllText(config, "[Main]\r\nPort=80\r\n");
+			var text = Path.Combine(m.Target, "host.txt");
+			File.WriteAllText(text, "host=X;");
+			var package = m.Package("ini", Machine.Component("Ini", "1.0.0",
+				new XElement("Prepare",
+					new XElement("ReadIni", new XAttribute("Property", "HOST"), new XAttribute("Source", config),
+						new XAttribute("Section", "Main"), new XAttribute("Key", "Host"))),
+				new XElement("Execute",
+					new XElement("ReplaceString", new XAttribute("Destination", text), new XElement("Replace", new XAttribute("PlaceHolder", "X"), "[HOST]")))));
+
+			Assert.True(m.Install(package) == TeExitCode.Success, m.Log);
+			Assert.Equal("host=;", File.ReadAllText(text));
+		}
+	}
 }
