@@ -211,4 +211,29 @@ public class PlanTests
 			Assert.Equal("host=;", File.ReadAllText(text));
 		}
 	}
+
+	[Fact]
+	public void MissingDependencyIgnoredByTheUserIsInstalledAnyway()
+	{
+		using (var m = new Machine())
+		{
+			m.Container.Get<TiUserDialogMediator>().RegisterMessageBoxHandler(new Answer(TeUserInteractionResult.Ignore));
+			var app = m.Package("app", Machine.Component("App", "1.0.0", new XElement("Execute")));
+			var appItem = m.ItemOf(app);
+			appItem.Dependencies.Add(new TcDependency(TeDependencyKind.Requires, "Missing", "", null));
+
+			var result = m.Installer.Execute(new[] { new TcInventoryPlanItem(TeInventoryAction.Install, appItem) },
+				TeDependencyHandling.AutoSolve, false);
+
+			Assert.True(result == TeExitCode.Success, m.Log);
+			Assert.NotNull(m.Inventory.GetInstalledVersion("App"));
+		}
+	}
+
+	private class Answer : TiMessageBoxHandler
+	{
+		private readonly TeUserInteractionResult result;
+		public Answer(TeUserInteractionResult result) => this.result = result;
+		public TeUserInteractionResult MessageBox(string title, string message, string details, TeUserInteractionChoices choices, TeMessageBoxIcons icon) => result;
+	}
 }
