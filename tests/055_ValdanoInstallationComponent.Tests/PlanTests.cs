@@ -236,4 +236,38 @@ public class PlanTests
 		public Answer(TeUserInteractionResult result) => this.result = result;
 		public TeUserInteractionResult MessageBox(string title, string message, string details, TeUserInteractionChoices choices, TeMessageBoxIcons icon) => result;
 	}
+
+	[Fact]
+	public void PlanWithAnItemWithoutActionResumesAfterAReboot()
+	{
+		Environment.SetEnvironmentVariable("Feature_RebootSupport", "true");
+		try
+		{
+			using (var m = new Machine())
+			{
+				var tool = m.Package("tool", Machine.Component("Tool", "1.0.0", new XElement("Execute")));
+				var driver = m.Package("driver", Machine.Component("Driver", "1.0.0", new XElement("Execute", new XElement("Reboot"))));
+				var app = m.Package("app", Machine.Component("App", "1.0.0",
+					new XElement("Properties", Property("TARGET", m.Target)), Files("[TARGET]", "app.txt"),
+					new XElement("Execute", new XElement("InstallFiles"))), ("app.txt", "app"));
+				var plan = new[]
+				{
+					new TcInventoryPlanItem(TeInventoryAction.Nothing, m.ItemOf(tool)),
+					new TcInventoryPlanItem(TeInventoryAction.Install, m.ItemOf(driver)),
+					new TcInventoryPlanItem(TeInventoryAction.Install, m.ItemOf(app)),
+				};
+
+				Assert.True(m.Installer.Execute(plan, TeDependencyHandling.Ignore, false).HasFlag(TeExitCode.Rebooting), m.Log);
+				m.Container.Get<TiPersistenceManager>().Persist();
+				m.Start();
+
+				Assert.True(m.Installer.ResumeExecute() == TeExitCode.Success, m.Log);
+				Assert.Equal("app", File.ReadAllText(Path.Combine(m.Target, "app.txt")));
+			}
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("Feature_RebootSupport", null);
+		}
+	}
 }
