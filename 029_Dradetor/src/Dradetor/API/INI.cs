@@ -194,7 +194,7 @@ public sealed class INI
 	sealed class FileIni: Ini
 	{
 		/// <summary>
-		/// 1,048,576 bytes, which is 524,288 UTF-16 chars for a whole section.
+		/// 1,048,576 UTF-16 chars for a whole section.
 		/// </summary>
 		private const uint BufLen = 1048576;
 		private const string KERNEL32 = "kernel32.dll";
@@ -307,9 +307,8 @@ public sealed class INI
 					int pos = 0;
 					do {
 						var s = Marshal.PtrToStringUni(pStr + pos) ?? string.Empty;
-						// Entries whose value holds a further '=' split into more than two parts
-						// and are skipped.
-						var pair = s.Split('=');
+						// Splits at the first '=' only, so a value may itself contain '='.
+						var pair = s.Split('=', 2);
 						if (pair.Length == 2)
 							oReturn[pair[0]] = pair[1];
 						// 2 bytes per UTF-16 char, hence multiply by 2
@@ -474,7 +473,7 @@ public sealed class INI
 	/// <param name="def">Default value</param>
 	/// <returns>Value associated with key, def if key absent</returns>
 	public double GetD(string key, double def)
-		=> double.TryParse(GetS(key), out double dVal) ? dVal : def;
+		=> double.TryParse(GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double dVal) ? dVal : def;
 	/// <summary>
 	/// Fetch setting, double values
 	/// </summary>
@@ -488,7 +487,7 @@ public sealed class INI
 	/// <param name="def">Default value</param>
 	/// <returns>Value associated with key, def if key absent</returns>
 	public float GetF(string key, float def)
-		=> float.TryParse(GetS(key), out float fVal) ? fVal : def;
+		=> float.TryParse(GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float fVal) ? fVal : def;
 	/// <summary>
 	/// Fetch setting, float values
 	/// </summary>
