@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,9 +87,7 @@ namespace Dradetor.API
         public double GetD(string key, double def)
         {
             double result;
-            // Parses with the current culture, so a decimal separator that differs from the
-            // machine locale gives def.
-            return double.TryParse(this.GetS(key), out result) ? result : def;
+            return double.TryParse(this.GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) ? result : def;
         }
 
         public double GetD(string key) => this.GetD(key, 0.0);
@@ -96,7 +95,7 @@ namespace Dradetor.API
         public float GetF(string key, float def)
         {
             float result;
-            return float.TryParse(this.GetS(key), out result) ? result : def;
+            return float.TryParse(this.GetS(key), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result) ? result : def;
         }
 
         public float GetF(string key) => this.GetF(key, 0.0f);
@@ -197,7 +196,7 @@ namespace Dradetor.API
                 try
                 {
                     Dictionary<string, string> section1 = new Dictionary<string, string>();
-                    // A section larger than the 1 MiB buffer comes back truncated.
+                    // A section longer than 1,048,576 chars comes back truncated.
                     uint num2 = INI.FileIni.GetPrivateProfileSection(section, num1, 1048576U, this.Filename);
                     if (num2 == 0U)
                         return section1;
@@ -205,9 +204,8 @@ namespace Dradetor.API
                     do
                     {
                         string str1 = Marshal.PtrToStringUni(num1 + (int)num3) ?? string.Empty;
-                        string[] strArray = str1.Split('=');
-                        // Lines with no '=' or with more than one '=' are dropped, so a value
-                        // containing '=' is lost.
+                        string[] strArray = str1.Split('=', 2);
+                        // Lines with no '=' are dropped; a value may itself contain '='.
                         if (strArray.Length == 2)
                             section1[strArray[0]] = strArray[1];
                         // Moves past the string plus its terminator at 2 bytes per char; "a=b"
