@@ -90,13 +90,13 @@ namespace Dradetor.API
 
       public double GetD( string key, double def )
       {
-         return double.TryParse( GetS( key ), out var val ) ? val : def;
+         return double.TryParse( GetS( key ), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val ) ? val : def;
       }
       public double GetD( string key ) => GetD( key, 0 );
 
       public float GetF( string key, float def )
       {
-         return float.TryParse( GetS( key ), out var val ) ? val : def;
+         return float.TryParse( GetS( key ), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var val ) ? val : def;
       }
 
       public float GetF( string key ) => GetF( key, 0 );
@@ -185,9 +185,9 @@ namespace Dradetor.API
                do
                {
                   var str = Marshal.PtrToStringUni( pAlloc + offset ) ?? string.Empty;
-                  var split = str.Split( '=' );
+                  var split = str.Split( '=', 2 );
 
-                  // Entries with no '=' or with more than one '=' are dropped.
+                  // Entries with no '=' are dropped; a value may itself contain '='.
                   if( 2 == split.Length )
                      dict[ split[ 0 ] ] = split[ 1 ];
 
