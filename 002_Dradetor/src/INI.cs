@@ -73,8 +73,8 @@ public class INI {
                 // its terminator, so "A=1" advances 8. The character count is doubled for the same
                 // reason.
                 string str = Marshal.PtrToStringUni(data + i)!;
-                string[] kv = str.Split(new[] { '=' });
-                // Entries whose value itself contains '=' are skipped.
+                string[] kv = str.Split(new[] { '=' }, 2);
+                // Splits at the first '=' only, so a value may itself contain '='.
                 if (kv.Length == 2) {
                     output[kv[0]] = kv[1];
                 }
