@@ -126,9 +126,8 @@ namespace Atom
                     // Reading as UTF-16 assumes the Auto charset resolved to the Unicode entry
                     // point.
                     string entry = System.Runtime.InteropServices.Marshal.PtrToStringUni(buffer + ptr);
-                    string[] tokens = entry.Split('=');
-                    // An entry whose value contains '=' splits into more than two tokens and is
-                    // dropped.
+                    string[] tokens = entry.Split(new[] { '=' }, 2);
+                    // Splits at the first '=' only, so a value may itself contain '='.
                     if (tokens.Length == 2)
                         iniValues[tokens[0]] = tokens[1];
                     // Skip the string plus its terminating null, counted in bytes; for example
