@@ -65,6 +65,19 @@ namespace TS247PoC.Tests
 			}
 		}
 
+		// A program folder with no layout: its strategies get no NC, and the send goes on.
+		[Fact]
+		public void CodeSend_ProgramWithoutLayout_Succeeds()
+		{
+			var dir = TempDir();
+			var ini = WriteJob(dir);
+			File.Delete(Path.Combine(dir, "src", "P1", "P1.fxlyt"));
+
+			Assert.Equal(0, ExeRunner.Run(Exe, new[] { "CodeSend", "-Testing", ini }).ExitCode);
+
+			Assert.False(File.Exists(Path.Combine(dir, "out", "Pkg_1", "TruLaser 3030", "Fast", "P1.lst")));
+		}
+
 		[Fact]
 		public void CodeSend_OutputPathOptionReplacesOutputDir()
 		{
