@@ -42,5 +42,15 @@ namespace Dradetor.Engine.Tests
 			Program.UsingAgents = false;
 			Program.sAgents = new Dradetor.Net.Agent[1];
 		}
+
+		/// <summary>agents=N outside 1 to 15: agent mode keeps its one slot, free from the start.</summary>
+		[Fact]
+		public void AgentsOutOfRange_LeaveTheOneSlotFreeForWork()
+		{
+			typeof(Program).TypeInitializer.Invoke(null, null); // the statics as a new start has them
+			Call("ParseArgs", (object)new[] { "agents=20" });
+			Assert.True((bool)typeof(Program).GetProperty("CanPullMoreWork", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+			Program.UsingAgents = false;
+		}
 	}
 }
