@@ -263,5 +263,49 @@ namespace Valdano.Analytics.Tests
 				}
 			}
 		}
+
+		[Fact]
+		public void StoppedClientSendsNoStoredMessages()
+		{
+			var collectorUrl = FreeUrl();
+			var storagePath = Path.Combine(mDir, "queue.db");
+			using (var collector = new CollectorServer(collectorUrl, Path.Combine(mDir, "collector")))
+			{
+				var analytics = new TcAnalytics();
+				analytics.Start(new TcDesktopMessageFactory(), FreeUrl(), collectorUrl, Route, storagePath);
+				analytics.Stop();
+				new TcMessageStorage(storagePath).AddMessage(new TcDesktopMessageFactory().GetAnalyticsMessage(ProductMessage().ToObject<Valdano.Analytics.MessageReceiverEndpoint.Models.TcProductMessage>()));
+				Thread.Sleep(1000);
+				Assert.Contains(new TcMessageStorage(storagePath).GetMessages(), m => m.MessageType == "test");
+				Assert.DoesNotContain(Received(collector), line => line.Contains("\"test\""));
+			}
+		}
+
+		[Fact]
+		public void NoNewSendCycleStartsWhileTheLastSendAwaitsItsAnswer()
+		{
+			var storagePath = Path.Combine(mDir, "queue.db");
+			new TcMessageStorage(storagePath).AddMessage(new TcDesktopMessageFactory().GetAnalyticsMessage(ProductMessage().ToObject<Valdano.Analytics.MessageReceiverEndpoint.Models.TcProductMessage>()));
+			// A collector that takes the connections but never answers.
+			var collector = new TcpListener(IPAddress.Loopback, 0);
+			collector.Start();
+			var sender = new TcCyclicMessageSender($"http://127.0.0.1:{((IPEndPoint)collector.LocalEndpoint).Port}/", Route, storagePath);
+			try
+			{
+				sender.InitCyclicSendTimer();
+				Thread.Sleep(1500);
+				var connections = 0;
+				for (; collector.Pending(); connections++)
+				{
+					collector.AcceptTcpClient();
+				}
+				Assert.Equal(1, connections);
+			}
+			finally
+			{
+				sender.Dispose();
+				collector.Stop();
+			}
+		}
 	}
 }
