@@ -80,6 +80,21 @@ public class DependencyResolverTests : IDisposable
 	}
 
 	[Fact]
+	public void InstalledPackageThatBlocksTheInstallAndCannotBeUpgradedIsRemoved()
+	{
+		var inventory = new TcInventoryService();
+		inventory.Add(Package("Lib", "1.0.0", TeInventoryItemStatus.None));
+		inventory.Add(Package("Tool", "2.0.0", TeInventoryItemStatus.None, new TcDependency(TeDependencyKind.Conflicts, "Lib", "<2.0", null)));
+		inventory.Add(Package("Old", "1.0.0", TeInventoryItemStatus.Uninstallable));
+		inventory.Add(Package("Old", "2.0.0", TeInventoryItemStatus.None, Requires("Tool", ">=2.0"), Requires("Lib", "<2.0")));
+		var app = Package("App", "1.0.0", TeInventoryItemStatus.None, new TcDependency(TeDependencyKind.Conflicts, "Old", "<2.0", null));
+
+		var plan = new TcDependencyResolver(inventory).GetPlanFor(new[] { new TcInventoryPlanItem(TeInventoryAction.Install, app) });
+
+		Assert.Equal("Uninstall Old 1.0.0; Install App 1.0.0", Show(plan));
+	}
+
+	[Fact]
 	public void InstalledPackageIsNotDowngradedForADependency()
 	{
 		var inventory = new TcInventoryService();
