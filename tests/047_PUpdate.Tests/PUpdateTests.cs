@@ -61,6 +61,25 @@ namespace PUpdate.Tests {
 		}
 
 		[Fact]
+		public void SilentApplyUpdatesStartsTheEntryApp() {
+			var root = NewDir();
+			var bin = NewInstall(root);
+			var entryApp = Path.Combine(bin, "Fennoza.exe");
+			File.WriteAllText(entryApp, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/entry-args.txt\"\n");
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+				Process.Start("chmod", "+x \"" + entryApp + "\"").WaitForExit();
+			var zip = Path.Combine(root, "upd.zip");
+			using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+				archive.CreateEntry(@"{app}\Bin\new.txt");
+			var (code, output) = PUpdate(root, bin, "-ApplyUpdates", zip, "-Silent", "-EntryApp=" + entryApp);
+			Assert.True(code == 0, output);
+			var started = Path.Combine(bin, "entry-args.txt");
+			for (var i = 0; i < 100 && !File.Exists(started); i++)
+				System.Threading.Thread.Sleep(100);
+			Assert.True(File.Exists(started), output);
+		}
+
+		[Fact]
 		public void CreatePackingListReadsFilesSectionByModule() {
 			var dir = NewDir();
 			Directory.CreateDirectory(Path.Combine(dir, "src"));
