@@ -120,6 +120,14 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void ApiKeyLogin_WithWrongKey_Exits4()
+        {
+            if (OnWindows) return;
+            var (code, output) = RunOnTerminal("apikey_login", ("Email:", Email), ("API KEY:", "wrong-key"));
+            Assert.True(code == 4, output);
+        }
+
+        [Fact]
         public void ApiKeyLogin_AsksOnConsole_ThenAuthPingPasses()
         {
             if (OnWindows) return; // the console is given here by a pseudo-terminal (script)
