@@ -120,6 +120,14 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void Download_FileThatCannotBeFetched_Exits10()
+        {
+            PostBuild(_server, "flux", NewBuild("3.2", new Product { Filename = "Flux-Setup.exe", DownloadLink = DeadLink() }));
+
+            Assert.Equal(10, Run("download", "flux", "--outputPath", "dl").code);
+        }
+
+        [Fact]
         public void ApiKeyLogin_WithWrongKey_Exits4()
         {
             if (OnWindows) return;
@@ -301,6 +309,16 @@ namespace OrbiterLite.Tests
             var server = new Server(port, dataDir);
             server.Start();
             return server;
+        }
+
+        /// <summary>A link to a local port where nothing listens.</summary>
+        static string DeadLink()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return $"http://127.0.0.1:{port}/file.bin";
         }
 
         static HttpClient Client()
