@@ -288,6 +288,17 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void NewerToolThatCannotBeFetched_CommandStillRuns()
+        {
+            var dead = new Product { Filename = "Orbiter.Lite.exe", DownloadLink = DeadLink() };
+            PostBuild(_server, "orbiter", NewBuild("1.0", dead, prerequisites: new[] { dead }));
+
+            var (code, output) = Run("ping");
+            Assert.True(code == 0, output);
+            Assert.Contains("Ping successful!", output);
+        }
+
+        [Fact]
         public void UsageErrors_HaveTheirExitCodes()
         {
             Assert.Equal(4, Run().code);
