@@ -136,6 +136,13 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void StoredCredentials_WithAccentedEmail_AreReadBackUnchanged()
+        {
+            OrbiterClient.SetCredentials("j\u00fcrgen.m\u00fcller@example.com", ApiKey, new Cookie("OrbiterSession", "none"));
+            Assert.Equal("j\u00fcrgen.m\u00fcller@example.com", OrbiterClient.GetCredentials().Email);
+        }
+
+        [Fact]
         public void ApiKeyLogin_AsksOnConsole_ThenAuthPingPasses()
         {
             if (OnWindows) return; // the console is given here by a pseudo-terminal (script)
