@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -140,6 +141,15 @@ namespace OrbiterLite.Tests
         {
             OrbiterClient.SetCredentials("j\u00fcrgen.m\u00fcller@example.com", ApiKey, new Cookie("OrbiterSession", "none"));
             Assert.Equal("j\u00fcrgen.m\u00fcller@example.com", OrbiterClient.GetCredentials().Email);
+        }
+
+        [Fact]
+        public void Build_MadeUnderJapaneseLocale_IsAcceptedByTheServer()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ja-JP");
+            try { PostBuild(_server, "flux", NewBuild("3.3", Upload(_server, "flux", "Flux.exe", new byte[] { 1 }))); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
