@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Xunit;
 using static Geom.Tests.Shapes;
 
@@ -61,6 +63,53 @@ namespace Geom.Tests
 			Assert.True(seg.Curved);
 			Assert.Equal(5, seg.XC, 6);
 			Assert.Equal(0, seg.YC, 6);
+		}
+
+		[Fact]
+		public void LoadDxf_KeepsAPolylineClosedWhenItsVerticesCarryFlags()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "geom-" + Guid.NewGuid().ToString("N") + ".dxf");
+			File.WriteAllLines(file, new[] {
+				"0", "SECTION", "2", "ENTITIES",
+				"0", "POLYLINE", "8", "0", "66", "1", "70", "1",
+				"0", "VERTEX", "8", "0", "10", "0", "20", "0", "70", "0",
+				"0", "VERTEX", "8", "0", "10", "10", "20", "0", "70", "0",
+				"0", "VERTEX", "8", "0", "10", "10", "20", "10", "70", "0",
+				"0", "SEQEND", "8", "0",
+				"0", "ENDSEC", "0", "EOF" });
+
+			var set = new PlineSet();
+			set.LoadDXF(file);
+
+			Assert.False(set.GetPline(0).Open);
+		}
+
+		[Fact]
+		public void SaveAndLoadDxf_UseDecimalPointsUnderACommaCulture()
+		{
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				var file = Path.Combine(Path.GetTempPath(), "geom-" + Guid.NewGuid().ToString("N") + ".dxf");
+				Set(Rect(0, 0, 10.5, 10)).SaveDXF(file);
+				var loaded = new PlineSet();
+				loaded.LoadDXF(file);
+
+				Assert.Contains("10.5", File.ReadAllLines(file));
+				Assert.Equal(10.5, loaded.GetPline(0).GetSeg(0).X2, 6);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
+		}
+
+		[Fact]
+		public void LoadDxf_OfAMissingFile_Throws()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "geom-" + Guid.NewGuid().ToString("N") + ".dxf");
+			Assert.Throws<FileNotFoundException>(() => new PlineSet().LoadDXF(file));
 		}
 	}
 }
