@@ -103,6 +103,15 @@ namespace Solnetix.Tests
         }
 
         [Fact]
+        public void AutoBridgeWidth_KeepsThePartsWidthWhenNoRangeHoldsTheThickness()
+        {
+            string input = Input("Nest", 1, "Geometry=" + Part("p", 100, 50) + "|Max Quantity=1|Bridge Width=5");
+            Run(input, "[Options]\nAlgorithm=1\nBridgeWidthAuto=1\n[BridgeWidth]\nBridgeSettingCount=1\nBridge 1=5,10,3\n");
+
+            Assert.Contains("Bridge Width=5", File.ReadAllLines(input));
+        }
+
+        [Fact]
         public void BusBar_ChainsPartProgramsShiftedAlongTheBar()
         {
             string bar = Part("bar", 200, 40);
