@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace Dradetor
@@ -23,16 +24,15 @@ namespace Dradetor
 					return;
 				try
 				{
-					mLocks.TryRemove(name, out var gone);
+					((ICollection<KeyValuePair<string, ReaderWriterLockSlim>>)mLocks).Remove(new KeyValuePair<string, ReaderWriterLockSlim>(name, l));
 				}
 				finally
 				{
 					l.ExitWriteLock();
 				}
-				return;
 			}
-			mLocks.TryRemove(name, out var removed);
 		}
+		bool IsCurrent(string name, ReaderWriterLockSlim l) => mLocks.TryGetValue(name, out var cur) && cur == l;
 		public void SafeRead(Action act, string name)
 		{
 			using (AcquireRead(name))
@@ -62,8 +62,14 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				L = owner.Get(name);
-				L.EnterReadLock();
+				while (true)
+				{
+					L = owner.Get(name);
+					L.EnterReadLock();
+					if (owner.IsCurrent(name, L))
+						break;
+					L.ExitReadLock();
+				}
 			}
 			public void Dispose()
 			{
@@ -83,8 +89,14 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				L = owner.Get(name);
-				L.EnterWriteLock();
+				while (true)
+				{
+					L = owner.Get(name);
+					L.EnterWriteLock();
+					if (owner.IsCurrent(name, L))
+						break;
+					L.ExitWriteLock();
+				}
 			}
 			public void Dispose()
 			{
