@@ -46,14 +46,16 @@ namespace Dradetor
 					return;
 				}
 				try {
-					ReaderWriterLockSlim removed;
-					mLocks.TryRemove ( name, out removed );
+					((ICollection<KeyValuePair<string, ReaderWriterLockSlim>>)mLocks).Remove ( new KeyValuePair<string, ReaderWriterLockSlim> ( name, lck ) );
 				} finally {
 					lck.ExitWriteLock ();
 				}
-				return;
 			}
-			mLocks.TryRemove ( name, out lck );
+		}
+
+		bool IsCurrent (string name, ReaderWriterLockSlim lck)
+		{
+			return mLocks.TryGetValue ( name, out var cur ) && cur == lck;
 		}
 
 		public void SafeRead (Action act, string name)
@@ -91,8 +93,14 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				L = owner.Get ( name );
-				L.EnterReadLock ();
+				while (true) {
+					L = owner.Get ( name );
+					L.EnterReadLock ();
+					if (owner.IsCurrent ( name, L )) {
+						break;
+					}
+					L.ExitReadLock ();
+				}
 			}
 			
 			public void Dispose ()
@@ -115,8 +123,14 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				L = owner.Get ( name );
-				L.EnterWriteLock ();
+				while (true) {
+					L = owner.Get ( name );
+					L.EnterWriteLock ();
+					if (owner.IsCurrent ( name, L )) {
+						break;
+					}
+					L.ExitWriteLock ();
+				}
 			}
 
 			public void Dispose ()
