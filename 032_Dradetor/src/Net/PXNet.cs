@@ -264,7 +264,7 @@ namespace Dradetor.Net {
 		[EnumMember]
 		StateExited = 2,
 		[EnumMember]
-		InfoMsg = 2,
+		InfoMsg = 1,
 		[EnumMember]
 		WarningMsg = 2,
 		[EnumMember]
