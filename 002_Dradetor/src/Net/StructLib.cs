@@ -422,7 +422,7 @@ namespace Dradetor.Net
         [EnumMember] StateExited = 1 << 1,
 
         // server msg events
-        [EnumMember] InfoMsg = 1 << 1,
+        [EnumMember] InfoMsg = 1 << 0,
         [EnumMember] WarningMsg = 1 << 1,
         [EnumMember] ErrorMsg = 1 << 0 | 1 << 1,
         [EnumMember] DBChanged = 1 << 0 | 1 << 1,
