@@ -22,7 +22,11 @@ namespace Dradetor
 			// This would cause the standard wait->readresult->exit deadlock, which would require the 
 			// run() loop to handle the exit scenario that it's in right now
 			// Hence calling .Result is dangerous, and it's better to always add task to the same scheduler, and let the exec deal with it
-			mTasks.Add(task);
+			// On the scheduler's own thread the task runs at once: queued, it would wait for the thread that waits for it
+			if (Thread.CurrentThread == mThread)
+				task.RunSynchronously();
+			else
+				mTasks.Add(task);
 			return task.Result;
 		}
 		public void Exec(Action act) => Exec(new Task(act));
