@@ -37,7 +37,11 @@ namespace Dradetor
 		}
 		public TResult Exec <TResult> (Task <TResult> task)
 		{
-			mTasks.Add ( task );
+			if (Thread.CurrentThread == mThread) {
+				task.RunSynchronously ();
+			} else {
+				mTasks.Add ( task );
+			}
 			return task.Result;
 		}
 		public void Exec (Action act)
