@@ -951,7 +951,7 @@ namespace Dradetor.Net {
 					}
 				}
 			} catch (Exception) {
-				// ignore
+				throw;
 			}
 			return dt;
 		}
