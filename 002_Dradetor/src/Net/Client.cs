@@ -30,38 +30,46 @@ namespace Dradetor.Net
 		static object _sync = new object ();
 		public static IPXChannel Proxy
 		{
-			get { lock (_sync) {
-				if (sProxy != null && sProxy.State == CommunicationState.Opened) {
-					return sProxy.Channel;
-				}
-
-				ResetIfFaulted ();
-
-				if (sProxy == null) {
-					var addr = IPC.ToEndPoint ( IPC.GetAddress () );
-					var bind =IPC.GetBinding ();
-					sProxy = new Client ( new InstanceContext ( IPC.GetCallback () ), bind, addr );
-					try {
-						int time = sProxy.Channel.Do ( EDo.GetTimestamp, BA.NoBytes ).Item2.ToN ();
-						int now  = BA.TSNow;
-						if (time > 0 && Math.Abs ( time - now ) > 1) {
-							BA.SetCorrection ( time - now );
-						}
-					} catch {
-						sProxy = null;
-						throw;
+			get {
+				bool restored = false;
+				IPXChannel channel;
+				lock (_sync) {
+					if (sProxy != null && sProxy.State == CommunicationState.Opened) {
+						return sProxy.Channel;
 					}
-					if (IsConnResetClosed) {
-						IsConnResetClosed = false;
-						if (sProxy != null) {
-							Hook.ConnectionRestored ?.Invoke ();
+
+					ResetIfFaulted ();
+
+					if (sProxy == null) {
+						var addr = IPC.ToEndPoint ( IPC.GetAddress () );
+						var bind =IPC.GetBinding ();
+						sProxy = new Client ( new InstanceContext ( IPC.GetCallback () ), bind, addr );
+						try {
+							int time = sProxy.Channel.Do ( EDo.GetTimestamp, BA.NoBytes ).Item2.ToN ();
+							int now  = BA.TSNow;
+							if (time > 0 && Math.Abs ( time - now ) > 1) {
+								BA.SetCorrection ( time - now );
+							}
+						} catch {
+							sProxy = null;
+							throw;
 						}
+						if (IsConnResetClosed) {
+							IsConnResetClosed = false;
+							if (sProxy != null) {
+								restored = true;
+							}
+						}
+						Act.Cancel ( Ping );
+						Act.Delay ( Ping, PingDelay, Int32.MaxValue );
 					}
-					Act.Cancel ( Ping );
-					Act.Delay ( Ping, PingDelay, Int32.MaxValue );
+					channel = sProxy ?.Channel;
 				}
-				return sProxy ?.Channel;
-			}}
+				if (restored) {
+					Hook.ConnectionRestored ?.Invoke ();
+				}
+				return channel;
+			}
 		}
 
 		internal static void DoShutdown () {
