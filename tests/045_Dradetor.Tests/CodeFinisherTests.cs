@@ -36,6 +36,18 @@ namespace VSeriesCF.Tests
 		}
 
 		[Fact]
+		public void CodeFinish_G27OrG72AsLastToken_GetsTheHead()
+		{
+			var dir = TempDir();
+			var inFile = Path.Combine(dir, "p.nc");
+			var outFile = Path.Combine(dir, "p.nc.out");
+			File.WriteAllLines(inFile, new[] { "N1 X10 G27", "N2 Y2 G72" });
+
+			Assert.Equal(0, Run(out _, "CodeFinish", "-IAxis=2:0:1", inFile, outFile));
+			Assert.Equal(new[] { "N1 X10 G27 G72 H2", "N2 Y2 G72 H2" }, File.ReadAllLines(outFile));
+		}
+
+		[Fact]
 		public void CodeFinish_WithoutIAxisCopiesUnchanged()
 		{
 			var dir = TempDir();
