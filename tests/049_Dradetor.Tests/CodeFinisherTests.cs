@@ -81,6 +81,14 @@ namespace JalnoVel.Cmd.CF.Tests
 		}
 
 		[Fact]
+		public void CodeFinish_PackageThatCannotBeUpdated_ExitsWithUnknownErrorAndNoOutput()
+		{
+			File.WriteAllText(package, "not a zip");
+			Assert.Equal(4, Run(out _, "CodeFinish", "-BeldavexAttachment=" + att, "-DoAttachNCReport=false", "-PDFReportDir=" + rep, package, outFile));
+			Assert.False(File.Exists(outFile));
+		}
+
+		[Fact]
 		public void CodeFinish_MissingOptionExitsWithUnknownError()
 		{
 			Assert.Equal(4, Run(out var output, "CodeFinish", "-BeldavexAttachment=" + att, package, outFile));
