@@ -159,7 +159,7 @@ namespace Dradetor.Server.Tests
 		}
 
 		[Fact]
-		public void Service_RestoreTestBackup()
+		public void Service_RestoreTestBackupNeedsASession()
 		{
 			var svc = Svc();
 			svc.Exec(new QueryData("INSERT INTO Vars (Name, StrVal) VALUES ('Kept', 'yes')"));
@@ -169,9 +169,19 @@ namespace Dradetor.Server.Tests
 			using (var a = ZipFile.OpenRead(zip)) a.GetEntry("DradetorDB.sdf").ExtractToFile(sdf);
 			svc.Exec(new QueryData("DELETE FROM Vars WHERE Name='Kept'"));
 			BA.Testing = true;
-			try { Assert.Equal(ERes.OK, svc.Do(EDo.RestoreTestBackup, sdf.ToB()).Item1); }
+			try { Assert.Equal(ERes.AuthorizationError, svc.Do(EDo.RestoreTestBackup, sdf.ToB()).Item1); }
 			finally { BA.Testing = false; }
-			Assert.Equal("yes", svc.QueryOne(new QueryData("SELECT StrVal FROM Vars WHERE Name='Kept'")));
+			Assert.Null(svc.QueryOne(new QueryData("SELECT StrVal FROM Vars WHERE Name='Kept'")));
+		}
+
+		[Fact]
+		public void Service_IniValueKeepsTheDatabasePasswordBack()
+		{
+			var svc = Svc();
+			var db = new INI(Ini, "Database");
+			db.Set("Password", "secret");
+			try { Assert.Null(svc.GetINIValue("Database", "Password")); }
+			finally { db.Set("Password", null); }
 		}
 
 		[Fact]
