@@ -215,6 +215,35 @@ namespace Dradetor.Tests
 			Assert.Equal(42, t.Result);
 		}
 
+		/// <summary>Engine scheduler: a task on the scheduler's thread that asks it for a result gets it.</summary>
+		[Fact]
+		public void Scheduler_ExecForAResultFromItsOwnTask_Returns()
+		{
+			int got = 0;
+			var t = new System.Threading.Thread(() =>
+			{
+				using var s = new STAScheduler();
+				s.Exec(() => { got = s.Exec(() => 42); s.Stop(); });
+				s.Run();
+			}) { IsBackground = true };
+			t.Start();
+			Assert.True(t.Join(5000));
+			Assert.Equal(42, got);
+		}
+
+		/// <summary>Query results: a body cut short is an error, not a shorter table.</summary>
+		[Fact]
+		public void QueryResult_CutShort_IsAnError()
+		{
+			var dt = new System.Data.DataTable("Data");
+			dt.Columns.Add("Name", typeof(string));
+			dt.Rows.Add("Bracket");
+			dt.Rows.Add("Hinge");
+			var msg = new Dradetor.Net.PXTableData(dt);
+			msg.Data.SetLength(msg.Data.Length - 3);
+			Assert.Throws<EndOfStreamException>(() => msg.Deserialize());
+		}
+
 		class Site : ISheafSite
 		{
 			public string SHName => "Test";
