@@ -70,11 +70,13 @@ namespace Flux
 		{
 			pt *= mFrom;
 			double u = System.Math.Atan2(pt.Y, pt.X);
+			if (u < 0) u += 2 * System.Math.PI;
 			pt = pt.Rotate(EAxis.Z, -u);
-			// Moving the origin onto the tube center lets Atan2 return the tube angle. Both u and
-			// v land in (-pi, pi].
+			// Moving the origin onto the tube center lets Atan2 return the tube angle. Atan2 yields
+			// u and v in (-pi, pi]; a negative one is lifted by 2pi into the domain's [0, 2pi].
 			pt.X -= mRMajor;
 			double v = System.Math.Atan2(pt.Z, pt.X); // rotating gives y=0, and consequently no info;
+			if (v < 0) v += 2 * System.Math.PI;
 			return new Point2(u, v);
 		}
 
