@@ -86,7 +86,7 @@ namespace Dradetor.Server
                                 Console.WriteLine(" Example: PServer -RestartSQLInstance .\\SQLEXPRESS");
                                 break;
                             }
-                            Dradetor.Net.Server.RestartSQLService(sqlInstanceArg);
+                            Environment.Exit(Dradetor.Net.Server.RestartSQLService(sqlInstanceArg) ? 0 : 1);
                             break;
                         case "-CheckInstalledSchemaSame":
                             // The schema check's result becomes the process exit code, so scripts
