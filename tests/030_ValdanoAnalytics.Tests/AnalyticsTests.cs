@@ -282,6 +282,17 @@ namespace Valdano.Analytics.Tests
 		}
 
 		[Fact]
+		public void StopAfterASendToAnUnreachableCollectorDoesNotThrow()
+		{
+			var storagePath = Path.Combine(mDir, "queue.db");
+			new TcMessageStorage(storagePath).AddMessage(new TcDesktopMessageFactory().GetAnalyticsMessage(ProductMessage().ToObject<Valdano.Analytics.MessageReceiverEndpoint.Models.TcProductMessage>()));
+			var analytics = new TcAnalytics();
+			analytics.Start(new TcDesktopMessageFactory(), FreeUrl(), FreeUrl(), Route, storagePath);
+			Thread.Sleep(1000);
+			analytics.Stop();
+		}
+
+		[Fact]
 		public void NoNewSendCycleStartsWhileTheLastSendAwaitsItsAnswer()
 		{
 			var storagePath = Path.Combine(mDir, "queue.db");
