@@ -92,6 +92,14 @@ public class Documents<U, V> : VCollection<V>, IObservableItems where U : Docume
       mWired             =  false;
     }
   }
+  public void    Unwatch(UIElement view)
+  {
+    Unwatch();
+    if (view is FrameworkElement fv)
+      fv.Unloaded -= OnUnloaded;
+    if (view != null)
+      view.IsVisibleChanged -= OnVisibilityChanged;
+  }
   protected void WatchItem(V item)
   {
     if (item != null)
