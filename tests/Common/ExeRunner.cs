@@ -15,9 +15,21 @@ namespace Tests.Common
 		/// <paramref name="stdin"/>, when given, is written to the program's input, which is then closed.
 		/// <paramref name="display"/> runs it under xvfb-run off Windows (WinForms programs need a display).
 		/// A program still running after <paramref name="timeoutMs"/> is killed and a TimeoutException thrown.
+		/// Mono now and then cannot open the display xvfb-run made, so such a run is started again, at most twice.
 		/// </summary>
 		public static (int ExitCode, string Output, string Error) Run(string exe, string[] args = null, string workDir = null,
 			IDictionary<string, string> env = null, string stdin = null, int timeoutMs = 30000, bool display = false)
+		{
+			for (int tries = 1; ; tries++)
+			{
+				var r = RunOnce(exe, args, workDir, env, stdin, timeoutMs, display);
+				if (!display || r.ExitCode == 0 || tries == 3 || !r.Error.Contains("Could not open display"))
+					return r;
+			}
+		}
+
+		private static (int ExitCode, string Output, string Error) RunOnce(string exe, string[] args, string workDir,
+			IDictionary<string, string> env, string stdin, int timeoutMs, bool display)
 		{
 			exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
 			var line = string.Join(" ", Array.ConvertAll(args ?? new string[0], a => "\"" + a + "\""));
