@@ -53,9 +53,17 @@ namespace Dradetor
 			}
 		}
 
-		bool IsCurrent (string name, ReaderWriterLockSlim lck)
+		// Enters the lock held under the name, again if it was removed and replaced meanwhile.
+		ReaderWriterLockSlim Enter (string name, bool write)
 		{
-			return mLocks.TryGetValue ( name, out var cur ) && cur == lck;
+			while (true) {
+				var lck = Get ( name );
+				if (write) lck.EnterWriteLock (); else lck.EnterReadLock ();
+				if (mLocks.TryGetValue ( name, out var cur ) && cur == lck) {
+					return lck;
+				}
+				if (write) lck.ExitWriteLock (); else lck.ExitReadLock ();
+			}
 		}
 
 		public void SafeRead (Action act, string name)
@@ -93,14 +101,7 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				while (true) {
-					L = owner.Get ( name );
-					L.EnterReadLock ();
-					if (owner.IsCurrent ( name, L )) {
-						break;
-					}
-					L.ExitReadLock ();
-				}
+				L = owner.Enter ( name, false );
 			}
 			
 			public void Dispose ()
@@ -123,14 +124,7 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				while (true) {
-					L = owner.Get ( name );
-					L.EnterWriteLock ();
-					if (owner.IsCurrent ( name, L )) {
-						break;
-					}
-					L.ExitWriteLock ();
-				}
+				L = owner.Enter ( name, true );
 			}
 
 			public void Dispose ()

@@ -32,7 +32,18 @@ namespace Dradetor
 				}
 			}
 		}
-		bool IsCurrent(string name, ReaderWriterLockSlim l) => mLocks.TryGetValue(name, out var cur) && cur == l;
+		// Enters the lock held under the name, again if it was removed and replaced meanwhile.
+		ReaderWriterLockSlim Enter(string name, bool write)
+		{
+			while (true)
+			{
+				var l = Get(name);
+				if (write) l.EnterWriteLock(); else l.EnterReadLock();
+				if (mLocks.TryGetValue(name, out var cur) && cur == l)
+					return l;
+				if (write) l.ExitWriteLock(); else l.ExitReadLock();
+			}
+		}
 		public void SafeRead(Action act, string name)
 		{
 			using (AcquireRead(name))
@@ -62,14 +73,7 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				while (true)
-				{
-					L = owner.Get(name);
-					L.EnterReadLock();
-					if (owner.IsCurrent(name, L))
-						break;
-					L.ExitReadLock();
-				}
+				L = owner.Enter(name, false);
 			}
 			public void Dispose()
 			{
@@ -89,14 +93,7 @@ namespace Dradetor
 			{
 				mKey = name;
 				mOwner = owner;
-				while (true)
-				{
-					L = owner.Get(name);
-					L.EnterWriteLock();
-					if (owner.IsCurrent(name, L))
-						break;
-					L.ExitWriteLock();
-				}
+				L = owner.Enter(name, true);
 			}
 			public void Dispose()
 			{
