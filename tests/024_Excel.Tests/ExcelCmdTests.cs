@@ -183,19 +183,7 @@ namespace Excel.Cmd.Tests {
 		}
 
 		[Fact]
-		public void DamagedWorkbookFailsTheDriverConnection() {
-			var file = Path.Combine(NewDir(), "broken.xlsx");
-			File.WriteAllText(file, "not a workbook");
-			try {
-				Assert.False(Spreadsheet.IsDriverInstalled(file));
-			}
-			finally {
-				typeof(Spreadsheet).GetMethod("CloseConnection", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-			}
-		}
-
-		[Fact]
-		public void IsDriverInstalled_AfterADamagedWorkbook_OpensAGoodWorkbook() {
+		public void DamagedWorkbookFailsTheDriverConnectionAndAGoodOneOpensAfterIt() {
 			var dir = NewDir();
 			var broken = Path.Combine(dir, "broken.xlsx");
 			File.WriteAllText(broken, "not a workbook");

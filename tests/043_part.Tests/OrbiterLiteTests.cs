@@ -330,23 +330,21 @@ namespace OrbiterLite.Tests
         {
             Directory.CreateDirectory(dataDir);
             File.WriteAllText(Path.Combine(dataDir, Server.ApiKeysFile), $"{Email} {ApiKey}\n");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new Server(port, dataDir);
+            var server = new Server(FreePort(), dataDir);
             server.Start();
             return server;
         }
 
         /// <summary>A link to a local port where nothing listens.</summary>
-        static string DeadLink()
+        static string DeadLink() => $"http://127.0.0.1:{FreePort()}/file.bin";
+
+        static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return $"http://127.0.0.1:{port}/file.bin";
+            return port;
         }
 
         static HttpClient Client()

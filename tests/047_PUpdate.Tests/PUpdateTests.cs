@@ -23,11 +23,15 @@ namespace PUpdate.Tests {
 			Directory.CreateDirectory(bin);
 			File.WriteAllText(Path.Combine(bin, "Dradetor.exe"), "dradetor");
 			File.WriteAllText(Path.Combine(bin, "PUpdate.exe"), "pupdate");
-			var server = Path.Combine(bin, "PServer.exe");
-			File.WriteAllText(server, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/server-args.txt\"\n");
-			if (Environment.OSVersion.Platform == PlatformID.Unix)
-				Process.Start("chmod", "+x \"" + server + "\"").WaitForExit();
+			Recorder(Path.Combine(bin, "PServer.exe"), "server");
 			return bin;
+		}
+
+		// A script that records its arguments in <name>-args.txt beside it.
+		static void Recorder(string exe, string name) {
+			File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/" + name + "-args.txt\"\n");
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+				Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
 		}
 
 		// The Dradetor app hands its location over in the environment, as 002's App.UpdateApp does.
@@ -65,9 +69,7 @@ namespace PUpdate.Tests {
 			var root = NewDir();
 			var bin = NewInstall(root);
 			var entryApp = Path.Combine(bin, "Fennoza.exe");
-			File.WriteAllText(entryApp, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/entry-args.txt\"\n");
-			if (Environment.OSVersion.Platform == PlatformID.Unix)
-				Process.Start("chmod", "+x \"" + entryApp + "\"").WaitForExit();
+			Recorder(entryApp, "entry");
 			var zip = Path.Combine(root, "upd.zip");
 			using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
 				archive.CreateEntry(@"{app}\Bin\new.txt");
