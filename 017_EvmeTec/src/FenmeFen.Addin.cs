@@ -745,23 +745,21 @@ namespace EvmeTec
                 matlList.AddRange(Dradetor.API.Material.AllRawMaterials);
             }
 
+            // A blank is added only if the list does not already start with one, so the ++idx
+            // adjustment in callers stays consistent on every return path.
+            if (matlList[0] != "")
+                matlList.Insert(0, "");
+
             // PartMaterial is a static set elsewhere, not the prtMaterial argument, so this
             // exact-name lookup depends on the last part that was read.
             var matlWithThickness = matlWithThicknessList.FirstOrDefault(x => x.Item1.EqualsIC(PartMaterial));
 
             if (matlWithThickness != null)
             {
-                if (matlList[0] != "")
-                    matlList.Insert(0, "");
                 return (matlList, matlWithThicknessList.IndexOf(matlWithThickness));
             }
 
             var indx = CheckClosestThickness(matlWithThicknessList);
-
-            // A blank is added only if the list does not already start with one, so the ++idx
-            // adjustment in callers stays consistent on every return path.
-            if (matlList[0] != "")
-                matlList.Insert(0, "");
 
             return (matlList, indx);
         }

@@ -152,17 +152,18 @@ namespace Flux
                     break;
                 }
 
+                if (IsTargetXReached(lastPos, to) && IsTargetYReached(lastPos, to))
+                {
+                    yield return [.. to];
+                    break;
+                }
+
                 // Tricky case - somewhere between cold to warm, warm to hot, hot to warm
                 if (transition.Any(IsHotInvolved) && !transition.Any(IsUnSafeHotInvolved))
                 {
                     // Do not care about the position moment, just need to represent to and from two stations through Y axis value
                     if (IsTargetXReached(lastPos, to)) // They reach the same X so we can move all three stations concurrently
                     {
-                        if (IsTargetYReached(lastPos, to))
-                        {
-                            yield return [.. to];
-                            break;
-                        }
                         // Move Y to cold edge
                         yield return lastPos = MoveYToColdEdge(lastPos, transition, mColdEdge);
                         // Once X is in place, Y moves stop at the cold edge before crossing it,
@@ -187,10 +188,6 @@ namespace Flux
                     yield return lastPos = MoveXProgressive(lastPos, transition);
 
                     continue;
-                } else if (IsTargetXReached(lastPos, to) && IsTargetYReached(lastPos, to))
-                {
-                    yield return [.. to];
-                        break;
                 }
 
                 // All in cold or warm, some more moves

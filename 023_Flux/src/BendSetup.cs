@@ -2224,8 +2224,6 @@ public class BendSetup : INotifyPropChanged
 
 		var groups = StationGroups;
 		var ranges = groups.Select(a => new DRange(a.Select(b => b.XSpan))).ToList();
-		var mpos = mMounts.Select(a => a.MountPt).ToList();
-		var opos = mOwner.Ops.Select(a => a.MappingPt.X).ToList();
 
 		for (int i = 0; i < groups.Count; i++)
 		{
@@ -2234,8 +2232,8 @@ public class BendSetup : INotifyPropChanged
 			var ops = mOwner.Ops.Where(a => a.NStation == i && a.Setup == this).ToList();
 			int ct = ops.Count(a => a.ErrToolNotClamped);
 			if (ct == 0) continue; // all mounts good, don't mess.
-			mpos = mMounts.Select(a => a.MountPt).ToList();
-			opos = mOwner.Ops.Select(a => a.MappingPt.X).ToList();
+			var mpos = mMounts.Select(a => a.MountPt).ToList();
+			var opos = mOwner.Ops.Select(a => a.MappingPt.X).ToList();
 			var cpos = ClampPos.Select(a => (double)a).ToList();
 			var punch = group.First(a => a.Tool is BPunch);
 			// Tries centring the punch on the clamp's mid-pitch first, then its left edge. If the
