@@ -97,7 +97,7 @@ namespace Flux
 			return oRV;
 		}
 
-		public bool Contains(T item) => _ != null && Array.IndexOf(_, item, 0, mcUsed) >= 0;
+		public bool Contains(T item) => IndexOf(item) >= 0;
 
 		public void CopyTo(T[] array, int arrayIndex)
 		{

@@ -48,8 +48,7 @@ public class BandSorter
     {
         // Coordinates are rounded to three decimals on a private copy, so the caller's list is
         // never mirrored or biased by Sort.
-        mPts = pts.Select(a => new Point2f(a.X.Round(3), a.Y.Round(3))).ToArray();
-        mPtsOrig = (Point2f[])mPts.Clone();
+        mPtsOrig = pts.Select(a => new Point2f(a.X.Round(3), a.Y.Round(3))).ToArray();
 
         mFnGetDistance = fnGetDistBetween;
     }

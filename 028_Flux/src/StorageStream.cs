@@ -107,10 +107,10 @@ public sealed class StorageStream : Stream
 
         // Commits pending writes before release, while the COM objects are still live.
         if (mpStm != null)
+        {
             Flush();
-
-        if (mpStm != null)
             Marshal.ReleaseComObject(mpStm);
+        }
 
         mDisposed = true;
 

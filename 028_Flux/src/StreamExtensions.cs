@@ -113,8 +113,14 @@ public static class StreamExtensions
 
     public static byte[] ReadBytes(this Stream stm, int length)
     {
-        int total = 0;
         byte[] buffer = new byte[length];
+        ReadFull(stm, buffer, length);
+        return buffer;
+    }
+
+    private static void ReadFull(Stream stm, byte[] buffer, int length)
+    {
+        int total = 0;
         // This loops until length bytes have arrived, because Read may return fewer. Hitting the
         // end of the stream first throws.
         while (total < length)
@@ -124,7 +130,6 @@ public static class StreamExtensions
                 throw new IOException("Unexpected end of stream");
             total += read;
         }
-        return buffer;
     }
 
     /// <summary>
@@ -171,9 +176,7 @@ public static class StreamExtensions
 
     private static unsafe void Read(Stream stm, void* p, int n)
     {
-        for (int total = 0, read; total < n; total += read)
-            if ((read = stm.Read(mBuffer, total, n - total)) == 0)
-                throw new IOException("Unexpected end of stream");
+        ReadFull(stm, mBuffer, n);
         byte* b = (byte*)p;
         for (int i = 0; i < n; ++i)
             b[i] = mBuffer[i];
