@@ -407,6 +407,11 @@ class Program
             // Recognised only as the token right after the output path, or after the product or
             // flag when no path is given.
             var showSpeed = (mCmdIndex + 1) < args.Count && args[mCmdIndex + 1].EqualsLCI("--downloadSpeed");
+            async Task Fetch(Product file)
+            {
+                if (!await orbiterClient.DownloadFileAsync(file.DownloadLink, GetDownloadFilePath(downloadPath, file.Filename), showSpeed))
+                    throw new IOException($"'{file.Filename}' could not be downloaded.");
+            }
 
             try
             {
@@ -414,24 +419,20 @@ class Program
                 {
                     // Files are fetched in a fixed order: release note, prerequisites, then the
                     // product build. The first failure stops the rest and exits with 10.
-                    if (!await orbiterClient.DownloadFileAsync(build.ReleaseNote.DownloadLink, GetDownloadFilePath(downloadPath, build.ReleaseNote.Filename), showSpeed))
-                        throw new IOException($"'{build.ReleaseNote.Filename}' could not be downloaded.");
+                    await Fetch(build.ReleaseNote);
                 }
                 // Only the first two prerequisites are downloaded, while check lists all of them.
                 if (build?.PrerequisiteList?.Count > 0 && !string.IsNullOrEmpty(build.PrerequisiteList[0].Filename))
                 {
-                    if (!await orbiterClient.DownloadFileAsync(build.PrerequisiteList[0].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[0].Filename), showSpeed))
-                        throw new IOException($"'{build.PrerequisiteList[0].Filename}' could not be downloaded.");
+                    await Fetch(build.PrerequisiteList[0]);
                 }
                 if (build?.PrerequisiteList?.Count > 1 && !string.IsNullOrEmpty(build.PrerequisiteList[1].Filename))
                 {
-                    if (!await orbiterClient.DownloadFileAsync(build.PrerequisiteList[1].DownloadLink, GetDownloadFilePath(downloadPath, build.PrerequisiteList[1].Filename), showSpeed))
-                        throw new IOException($"'{build.PrerequisiteList[1].Filename}' could not be downloaded.");
+                    await Fetch(build.PrerequisiteList[1]);
                 }
                 if (!string.IsNullOrEmpty(build?.ProductBuild?.Filename))
                 {
-                    if (!await orbiterClient.DownloadFileAsync(build.ProductBuild.DownloadLink, GetDownloadFilePath(downloadPath, build.ProductBuild.Filename), showSpeed))
-                        throw new IOException($"'{build.ProductBuild.Filename}' could not be downloaded.");
+                    await Fetch(build.ProductBuild);
                 }
             }
             catch (Exception ex)
