@@ -850,7 +850,7 @@ namespace Valdano.Installation.Component.Actions
                 item.RequiredAttribute("Name").Value);
         }
 
-        private static string MyPathCombine(string path1, string path2)
+        internal static string MyPathCombine(string path1, string path2)
         {
             // A bare drive such as "C:" gets a backslash, because Path.Combine("C:", "x") gives
             // the drive-relative "C:x" instead of "C:\x".

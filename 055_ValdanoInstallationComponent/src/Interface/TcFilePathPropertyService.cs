@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Valdano.Annotations;
+using Valdano.Installation.Component.Actions;
 using Valdano.Installation.Interfaces.Services;
 using Valdano.Installation.Interfaces.XmlHelpers;
 
@@ -146,19 +147,12 @@ namespace Valdano.Installation.Component.Interface
             // This aggregate uses the overload with explicit seed, because the overload without seed
             // throws InvalidOperationException for an empty sequence.
             var directoryStructure = item.Ancestors("Directory").Attributes("Name").Select(a => a.Value)
-                .Reverse().Aggregate(string.Empty, CombineWithDrive);
+                .Reverse().Aggregate(string.Empty, TcInstallFiles.MyPathCombine);
             // Throws when the item has no Name, because RequiredAttribute is used.
             var fileName = item.RequiredAttribute("Name").Value;
-            var absolutePath = CombineWithDrive(directoryStructure, fileName);
+            var absolutePath = TcInstallFiles.MyPathCombine(directoryStructure, fileName);
             var expanded = stringExpander.ExpandString(absolutePath, this);
             return expanded;
-        }
-
-        private static string CombineWithDrive(string path1, string path2)
-        {
-            // A bare drive such as "C:" gets a backslash, as in InstallFiles, because
-            // Path.Combine("C:", "x") gives the drive-relative "C:x".
-            return Path.Combine(path1.Length == 2 && path1[1] == ':' ? path1 + @"\" : path1, path2);
         }
     }
 }
