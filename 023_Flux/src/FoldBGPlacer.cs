@@ -328,9 +328,7 @@ namespace Flux
       {
          var poseSheet = thetaSide.Ops[0].ZeroPoseSheet.WithLies (opState.ZeroPoseSheet.Lies);
          var stch = new SegStitcher() { Tolerance = 0.01, NoReverse = true };
-         mFullBound = Bound3.Empty;
-         foreach (var e in poseSheet.Entries)
-            mFullBound.Union (e.Bound);
+         mFullBound = poseSheet.Bound;
          double zMaxPlane = double.MinValue;
          foreach (var entry in poseSheet.Entries)
          {

@@ -90,11 +90,7 @@ namespace Flux
 		public EPierce Pierce
 		{
 			get => Settings.Pierce;
-			set
-			{
-				Settings.Pierce = value;
-				_PC = null;
-			}
+			set => Settings.Pierce = value;
 		}
 
 		public LaserCondition PierceCondition

@@ -1263,12 +1263,7 @@ namespace Flux
                mFlags |= ESFlags.AlongOwnerComputed;
                if (EntityPline.Pline.IsOpen)
                {     // Open: AlongOwner equals (not BackCutOpenPlines)
-                  bool along = !Settings.BackCutOpenPlines;
-                  if (along)
-                     mFlags |= ESFlags.AlongOwner;
-                  else
-                     mFlags &= ~ESFlags.AlongOwner;
-                  return along;
+                  return IsAlongOwner = !Settings.BackCutOpenPlines;
                }
                else
                {     // Closed: set AlongOwner unless cutting clockwise

@@ -596,10 +596,7 @@ namespace Flux.API
 
       // The Y span is the tool shape's X extent, mirrored to the negative side when the mount is
       // flipped.
-      var r2 = new Bound2(from a in b.Tool.Shape select new Bound2(a.Bound));
-      mYSpan = new DRange(r2.XMin, r2.XMax);
-      if (b.IsFlipped)
-        mYSpan = new DRange(-r2.XMax, -r2.XMin);
+      UpdateYSpan();
     }
     /// <summary>
     /// Index 0 is stored directly and never looked up in the setup.
