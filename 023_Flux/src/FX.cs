@@ -1036,8 +1036,8 @@ namespace Flux {
 				int n = ini.GetN("Count");
 				for (int i = 1; i <= n; i++) {
 					if (ini[$"Metal {i}"].GetN("Type") < 10000) { // Exclude boost mats imported in config.dat
-						string name = ini[$"Metal {i}"].GetS("Name").Trim().ToUpper();
-						int id = ini[$"Metal {i}"].GetN("ID");
+						string name = ini.GetS("Name").Trim().ToUpper();
+						int id = ini.GetN("ID");
 						metals[id] = name;
 					}
 				}

@@ -234,16 +234,12 @@ namespace Flux
 			// ToDictionary throws if the reference book has two pages with the same PageName.
 			var referenceDictionary = reference.Pages.ToDictionary(page => page.PageName);
 			var nowPages = new List<LaserDBPage>();
+			// Unmatched pages are numbered above every id in the reference book.
 			int highestIdSoFar = reference.Pages.Select(p => p.Id).DefaultIfEmpty(0).Max();
 			foreach (var page in Pages)
 			{
 				if (referenceDictionary.TryGetValue(page.PageName, out var referencePage))
-				{
 					page.Id = referencePage.Id;
-					// highestIdSoFar starts at the highest reference id, so unmatched pages are
-					// numbered above every id in the reference book.
-					highestIdSoFar = Math.Max(highestIdSoFar, page.Id);
-				}
 				else
 					nowPages.Add(page);
 			}

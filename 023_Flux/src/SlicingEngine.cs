@@ -61,14 +61,9 @@ namespace Flux
 			mesh = mesh.Oriented(q);
 			
 			var slicer = new SimpleAlignedSlicer (mesh.Meshes);
-			var c = mesh.Center;
-			var cpos = new Vector3(c.X, c.Y, c.Z);
-			var xfm = Matrix3.Translation(-cpos)*Matrix3.Rotation(q)*Matrix3.Translation(cpos);
-			// The centre is rotated by q about itself, as the meshes were; its X is used as
-			// the slice ordinate.
-			var pt = new [] { mesh.Center };
-			xfm.Transform(pt);
-			return slicer.GetSection(pt[0].X, true, null);
+			// The meshes were rotated about the centre, which stays in place; its X is used as the
+			// slice ordinate.
+			return slicer.GetSection(mesh.Center.X, true, null);
 		}
 		private static Quaternion4 ComputePlaneOrientation(PlaneDef plane)
 		{
