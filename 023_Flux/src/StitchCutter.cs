@@ -122,14 +122,16 @@ internal class StitchCutter {
       bool palettenRequired = false;
       // A cut that crosses another group's holes forces the two groups into one bunch; after that
       // the groups must be rebuilt.
+      var holes = cutGrps.Select(g => g.SelectMany(a => a.Ents).Distinct().Select(a => a.Pline).ToList()).ToArray();
+      var holeBounds = holes.Select(a => a.GetBound()).ToArray();
       for (int i = 0; i < cutGrps.Length; i++) {
          var plines = cutGrps[i].Select(a => a.Trace).ToList();
          Bound2 bound = plines.GetBound();
 
          for (int j = 0; j < cutGrps.Length; j++) {
             if (j == i) continue;
-            var plines2 = cutGrps[j].SelectMany(a => a.Ents).Distinct().Select(a => a.Pline).ToList();
-            Bound2 bound2 = plines2.GetBound();
+            var plines2 = holes[j];
+            Bound2 bound2 = holeBounds[j];
             if (bound.Intersects(bound2)) {
                if (PlineIntersecter.GetCollisions([plines, plines2], 0).Any()) {
                   mBuncher.Bunch(cutGrps[i][0].Run.NPline, cutGrps[j][0].Run.NPline);
