@@ -18,8 +18,7 @@ namespace Valdano.Analytics.MessageModel
             var dataBytes = Encoding.Default.GetBytes(input);
             var hashedDataBytes = hashAlgorithm.ComputeHash(dataBytes);
 
-            var hashedInput = Convert.ToBase64String(hashedDataBytes);
-            return hashedInput;
+            return Convert.ToBase64String(hashedDataBytes);
         }
     }
 }

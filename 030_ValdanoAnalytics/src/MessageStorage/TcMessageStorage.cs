@@ -89,8 +89,7 @@ namespace Valdano.Analytics.MessageStorage
                 using (var database = new LiteDatabase(mStorageFilePath, mBsonMapper))
                 {
                     var collection = database.GetCollection<TcAnalyticsMessage>(DB_COLLECTION);
-                    var x = collection.DeleteMany(predicate);
-                    return x;
+                    return collection.DeleteMany(predicate);
                 }
             }
         }
@@ -106,8 +105,7 @@ namespace Valdano.Analytics.MessageStorage
                 using (var database = new LiteDatabase(mStorageFilePath, mBsonMapper))
                 {
                     var collection = database.GetCollection<TcAnalyticsMessage>(DB_COLLECTION);
-                    var deletedCount = collection.DeleteMany(Query.In(DB_FIELD_ID, ids));
-                    return deletedCount;
+                    return collection.DeleteMany(Query.In(DB_FIELD_ID, ids));
                 }
             }
         }
