@@ -704,7 +704,7 @@ namespace Valdano.Installation.Component.Actions
 
                 // The original expression is kept while Condition holds the evaluated True or
                 // False, and later passes skip values that are already literal.
-                item.SetAttributeValue("OriginalCondition", (string)condition);
+                item.SetAttributeValue("OriginalCondition", condition);
                 item.SetAttributeValue("Condition", StringExpander.ExpandBool(condition, Properties).ToString(CultureInfo.InvariantCulture));
             }
         }

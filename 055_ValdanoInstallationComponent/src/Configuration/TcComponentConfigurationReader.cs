@@ -30,8 +30,7 @@ namespace Valdano.Installation.Component.Configuration
             {
                 var xDocument = System.Xml.Linq.XDocument.Load(metadataReader, LoadOptions.SetLineInfo);
                 HandleApplyElements(xDocument);
-                var configuration = (TcConfiguration) this.configurationFactory.CreateConfiguration(xDocument.Root);
-                return configuration;
+                return this.configurationFactory.CreateConfiguration(xDocument.Root);
             }
         }
 
@@ -39,8 +38,7 @@ namespace Valdano.Installation.Component.Configuration
         {
             logger.Info("Loading configuration from XDocument");
             HandleApplyElements(document);
-            var configuration = (TcConfiguration) this.configurationFactory.CreateConfiguration(document.Root);
-            return configuration;
+            return this.configurationFactory.CreateConfiguration(document.Root);
         }
 
         /// <summary>

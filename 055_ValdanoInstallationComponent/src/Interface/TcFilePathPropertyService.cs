@@ -151,8 +151,7 @@ namespace Valdano.Installation.Component.Interface
             // Throws when the item has no Name, because RequiredAttribute is used.
             var fileName = item.RequiredAttribute("Name").Value;
             var absolutePath = TcInstallFiles.MyPathCombine(directoryStructure, fileName);
-            var expanded = stringExpander.ExpandString(absolutePath, this);
-            return expanded;
+            return stringExpander.ExpandString(absolutePath, this);
         }
     }
 }
