@@ -199,10 +199,10 @@ namespace Valdano.Installation.SoftwareManagement.Module.ViewModels {
         private void LoadInstalledPackagesFinished(System.IAsyncResult iar) {
             // The Action passed to BeginInvoke is recovered from the remoting AsyncResult, so that
             // EndInvoke can rethrow any exception thrown during the load.
-            System.Action f = ((System.Action)(((System.Runtime.Remoting.Messaging.AsyncResult)(iar)).AsyncDelegate));
+            System.Action loadAction = ((System.Action)(((System.Runtime.Remoting.Messaging.AsyncResult)(iar)).AsyncDelegate));
             System.Windows.Application application = System.Windows.Application.Current;
             try {
-                f.EndInvoke(iar);
+                loadAction.EndInvoke(iar);
             }
             catch (System.Exception e) {
                 this.logger.Error(e, "Could not retrieve installed packages");
@@ -273,9 +273,9 @@ namespace Valdano.Installation.SoftwareManagement.Module.ViewModels {
         }
         
         private void UninstallFinished(System.IAsyncResult iar) {
-            System.Action d = ((System.Action)(((System.Runtime.Remoting.Messaging.AsyncResult)(iar)).AsyncDelegate));
+            System.Action uninstallAction = ((System.Action)(((System.Runtime.Remoting.Messaging.AsyncResult)(iar)).AsyncDelegate));
             try {
-                d.EndInvoke(iar);
+                uninstallAction.EndInvoke(iar);
             }
             catch (System.Exception e) {
                 this.logger.Error(e, "Uninstallation failed");
