@@ -38,17 +38,17 @@ namespace Local {
             }
         }
         public double[] GetDs(string key, int nums) {
-            var ss = GetS(key).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            var rr = new double[nums];
+            var items = GetS(key).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var values = new double[nums];
             for (int i = 0; i < nums; i++) {
                 // Missing trailing items repeat the last one: "1,2" with nums 3 gives 1, 2, 2; an
                 // item that will not parse becomes 0.
-                if (ss.Length == 0)
-                    rr[i] = 0;
+                if (items.Length == 0)
+                    values[i] = 0;
                 else
-                    double.TryParse(ss[Math.Min(ss.Length - 1, i)], out rr[i]);
+                    double.TryParse(items[Math.Min(items.Length - 1, i)], out values[i]);
             }
-            return rr;
+            return values;
         }
         public string Section {
             get { return mSection; }
@@ -88,7 +88,7 @@ namespace Local {
         }
         public Dictionary<string, string> GetSection(string section) {
             var ret = new Dictionary<string, string>();
-            string mem_section = Section;
+            string activeSection = Section;
             try {
                 Section = section;
                 // With no such section mnSecStart is -1, so the scan starts at line 0 and stops at
@@ -100,10 +100,10 @@ namespace Local {
                     }
                     if (ln.StartsWith(";"))
                         continue;
-                    int q = ln.IndexOf('=');
-                    if (q == -1) continue;
-                    var key = ln.Substring(0, q);
-                    var value = ln.Length >= q + 1 ? ln.Substring(q + 1) : "";
+                    int split = ln.IndexOf('=');
+                    if (split == -1) continue;
+                    var key = ln.Substring(0, split);
+                    var value = ln.Length >= split + 1 ? ln.Substring(split + 1) : "";
                     value = value.Trim();
                     if (value.StartsWith("\"") && value.EndsWith("\"") && value.Length >= 2)
                         value = value.Substring(1, value.Length - 2).Trim();
@@ -112,7 +112,7 @@ namespace Local {
             }
             finally {
                 // Restores the caller's section even when reading throws.
-                Section = mem_section;
+                Section = activeSection;
             }
             return ret;
         }
@@ -151,7 +151,7 @@ namespace Local {
                 mnSecStart = mLines.Count;
                 mLines.Add("[" + mSection + "]");
             }
-            int vl = -1;
+            int keyLine = -1;
             bool changed = false;
             string ukey = key.ToUpper() + "=";
             string keyvalue = key + "=" + (value != null ? value : "");
@@ -160,16 +160,16 @@ namespace Local {
                 if (ln.StartsWith("[")) { break; }
                 if (ln.StartsWith(ukey)) {
                     mLines[i] = keyvalue;
-                    vl = i;
+                    keyLine = i;
                     changed = true;
                     break;
                 }
             }
             // Adds the key when it is absent and a value is given, or removes it when present and
             // value is null.
-            if ((value == null) == (vl >= 0)) {
+            if ((value == null) == (keyLine >= 0)) {
                 if (value == null)
-                    mLines.RemoveAt(vl);
+                    mLines.RemoveAt(keyLine);
                 else
                     mLines.Insert(mnSecStart + 1, keyvalue);
                 changed = true;

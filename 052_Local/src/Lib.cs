@@ -5,11 +5,11 @@ using System.IO;
 namespace Local {
     static class Lib {
         public static string GetLocalFile(string file) {
-            var a = System.Reflection.Assembly.GetEntryAssembly();
-            if (a == null)
-                a = System.Reflection.Assembly.GetCallingAssembly();
+            var assembly = System.Reflection.Assembly.GetEntryAssembly();
+            if (assembly == null)
+                assembly = System.Reflection.Assembly.GetCallingAssembly();
             // Relative to the program's directory, not the working directory.
-            var appDir = Path.GetDirectoryName(a.Location);
+            var appDir = Path.GetDirectoryName(assembly.Location);
             return Path.GetFullPath(Path.Combine(appDir, file));
         }
         public static void ForEach<T>(this IEnumerable<T> collection, Action<T> pred) {
