@@ -274,10 +274,10 @@ namespace Valdano.Installation.Component.Actions
                     continue;
                 }
 
-                var s = serviceController.GetService( serviceName );
+                var serviceControl = serviceController.GetService( serviceName );
 
                 // A disabled service is handled like a missing one and is never started.
-                if( s == null || IsServiceDisabled(serviceName) )
+                if( serviceControl == null || IsServiceDisabled(serviceName) )
                 {
                     // Throws only when neither ignoreMissing nor the OnlyMissingServices flag
                     // allows skipping.
@@ -289,7 +289,7 @@ namespace Valdano.Installation.Component.Actions
                     continue;
                 }
 
-                var state = s.Status;
+                var state = serviceControl.Status;
                 if( state == ServiceControllerStatus.StartPending || state == ServiceControllerStatus.Running )
                 {
                     Logger.Info( "Service {0} is already {1}", serviceName, state );
@@ -305,7 +305,7 @@ namespace Valdano.Installation.Component.Actions
                     service.SetAttributeValue( "Started", "True" );
                     try
                     {
-                        s.Start();
+                        serviceControl.Start();
                     }
                     catch( Exception )
                     {
@@ -322,7 +322,7 @@ namespace Valdano.Installation.Component.Actions
                 try
                 {
                     Logger.Info( string.Format( "Waiting {0} seconds for service {1} to be started...", timeout.TotalSeconds, serviceName ) );
-                    s.WaitForStatus( ServiceControllerStatus.Running, timeout );
+                    serviceControl.WaitForStatus( ServiceControllerStatus.Running, timeout );
                     Logger.Info( "Service {0} is running.", serviceName );
                 }
                 catch( TimeoutException )
@@ -359,16 +359,16 @@ namespace Valdano.Installation.Component.Actions
                     continue;
                 }
 
-                var s = serviceController.GetService( serviceName );
+                var serviceControl = serviceController.GetService( serviceName );
 
                 // A missing service is always skipped on stop, regardless of IgnoreErrors.
-                if( s == null )
+                if( serviceControl == null )
                 {
                     Logger.Info( "Service {0} not found, will not try to stop it.", serviceName );
                     continue;
                 }
 
-                var state = s.Status;
+                var state = serviceControl.Status;
                 try
                 {
                     if( state == ServiceControllerStatus.Stopped || state == ServiceControllerStatus.StopPending )
@@ -382,7 +382,7 @@ namespace Valdano.Installation.Component.Actions
                     {
                         Logger.Info( "Stopping service {0} (current status: {1})", serviceName, state );
                         service.SetAttributeValue( "Stopped", "True" );
-                        s.Stop();
+                        serviceControl.Stop();
                     }
                 }
                 catch( System.ComponentModel.Win32Exception x )
@@ -398,7 +398,7 @@ namespace Valdano.Installation.Component.Actions
                 try
                 {
                     Logger.Info( string.Format( "Waiting {0} seconds for service {1} to stop...", timeout.TotalSeconds, serviceName ) );
-                    s.WaitForStatus( ServiceControllerStatus.Stopped, timeout );
+                    serviceControl.WaitForStatus( ServiceControllerStatus.Stopped, timeout );
                     Logger.Info( "Service " + serviceName + " is stopped." );
                 }
                 catch( TimeoutException )
