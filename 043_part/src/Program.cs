@@ -54,8 +54,8 @@ class Program
         var tmpExePath = Path.Combine(OrbiterEndpoints.TempPath, OrbiterEndpoints.LiteExeName);
 
         var currentExe = Process.GetCurrentProcess();
-        var _destPath = System.Reflection.Assembly.GetEntryAssembly().Location;
-        var args = $"SELF_UPDATE {currentExe.Id} \"{_destPath}\"";
+        var destPath = System.Reflection.Assembly.GetEntryAssembly().Location;
+        var args = $"SELF_UPDATE {currentExe.Id} \"{destPath}\"";
 
         Process.Start(tmpExePath, args);
         // Exits so the executable file is released and the updater can overwrite it.
@@ -470,14 +470,14 @@ class Program
                     var googleCred = OrbiterClient.GetCredentials();
                     // The version is optional. If it is missing, or the server returns a different
                     // version, an empty Build is used instead.
-                    var product_version = mCmdIndex + 1 < args.Count ? args[mCmdIndex + 1] : "";
+                    var productVersion = mCmdIndex + 1 < args.Count ? args[mCmdIndex + 1] : "";
                     Build? build = null;
-                    if (!String.IsNullOrEmpty(product_version))
+                    if (!String.IsNullOrEmpty(productVersion))
                     {
                         mCmdIndex++;
-                        build = await orbiterClient.GetProductVersionAsync(productName, product_version);
+                        build = await orbiterClient.GetProductVersionAsync(productName, productVersion);
                     }
-                    if (build is null || build.Version != product_version)
+                    if (build is null || build.Version != productVersion)
                     {
                         build = new Build();
                     }
