@@ -752,15 +752,15 @@ internal static class Program
         var ver = Assembly.LoadFrom(filePath).GetName().Version!;
         return $"{ver.Build}.{ver.Revision}"; // Versions not following major.minor.revision.build
       }
-      bool istrex = src.EndsWith("trek.exe", StringComparison.OrdinalIgnoreCase);
-      string version = Exec(src, args, show: false, runas: false, noout: istrex).FirstOrDefault()!;
+      bool isTrek = src.EndsWith("trek.exe", StringComparison.OrdinalIgnoreCase);
+      string version = Exec(src, args, show: false, runas: false, noout: isTrek).FirstOrDefault()!;
       if (!version.IsBlank())
       {
         return version;
       }
       // For trek.exe an empty output with an exit code above 2 uses the exit code itself as the
       // version.
-      if (istrex && ExitCode > 2)
+      if (isTrek && ExitCode > 2)
       {
         return ExitCode.ToString(); // error numbers 0,1,2
       }

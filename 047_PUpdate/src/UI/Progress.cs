@@ -76,7 +76,7 @@ namespace UI
             }
 
         public void
-        Step(string msg,double value,bool iError) {
+        Step(string msg,double value,bool isError) {
             try {
                 if (!string.IsNullOrEmpty(msg)) {
                     txtMsg.Visibility = Visibility.Visible;
@@ -85,7 +85,7 @@ namespace UI
                 // Value is added, not set; WPF clamps it to Maximum, which line 102 relies on to
                 // switch the button to Close.
                 progress.Value += value;
-                if (iError) {
+                if (isError) {
                     txtErrors.Visibility = Visibility.Visible;
                     mfError += value;
                     double v = mfError;
