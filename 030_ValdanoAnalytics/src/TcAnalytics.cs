@@ -21,7 +21,7 @@ namespace Valdano.Analytics
     public class TcAnalytics
     {
         private static readonly ILog mLogger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-        internal IDisposable mReveiverEndpoint;
+        internal IDisposable mReceiverEndpoint;
         internal IDisposable mSettingsEndpoint;
         internal TcCyclicMessageSender mSenderInstance;
         internal TcMessageHousekeeping mHousekeeping;
@@ -59,7 +59,7 @@ namespace Valdano.Analytics
             mHousekeeping.DropOldMessages();
             mHousekeeping.InitCyclicHousekeeping();
 
-            mReveiverEndpoint = TcMessageReceiverStartup.StartEndpoint(messageFactory, messageReceiverEndpointUrl,
+            mReceiverEndpoint = TcMessageReceiverStartup.StartEndpoint(messageFactory, messageReceiverEndpointUrl,
                                                                        storageFilePath);
 
             mSenderInstance = new TcCyclicMessageSender(messageSenderEndpointUrl, messageSenderRoute, storageFilePath);
@@ -86,7 +86,7 @@ namespace Valdano.Analytics
         public void Stop()
         {
             mSenderInstance?.Dispose();
-            mReveiverEndpoint?.Dispose();
+            mReceiverEndpoint?.Dispose();
             mSettingsEndpoint?.Dispose();
             mHousekeeping?.Dispose();
 
