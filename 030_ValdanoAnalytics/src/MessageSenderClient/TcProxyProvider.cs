@@ -265,11 +265,11 @@ namespace Valdano.Analytics.MessageSenderClient
             {
                 // The key argument is not used by the parser; the line must contain exactly one
                 // ';' to count as found.
-                addressFound = TryGetValueFromShittyConfig(proxyAddressKey, proxyAddressLine, out address);
+                addressFound = TryGetValueAfterSemicolon(proxyAddressKey, proxyAddressLine, out address);
             }
             if (proxyPortLine != null)
             {
-                portFound = TryGetValueFromShittyConfig(proxyPortKey, proxyPortLine, out port);
+                portFound = TryGetValueAfterSemicolon(proxyPortKey, proxyPortLine, out port);
             }
 
             if (addressFound)
@@ -296,7 +296,7 @@ namespace Valdano.Analytics.MessageSenderClient
             return null;
         }
 
-        private static bool TryGetValueFromShittyConfig(string key, string line, out string value)
+        private static bool TryGetValueAfterSemicolon(string key, string line, out string value)
         {
             var splitted = line.Split(';');
 
