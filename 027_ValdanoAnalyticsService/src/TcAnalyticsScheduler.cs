@@ -13,7 +13,7 @@ namespace Valdano.Analytics.Service
         {
             InitializeComponent();
             mAnalytics = new TcAnalyticsDesktop();
-            ((TcAnalytics)mAnalytics).StopRequested += AnalyticsOnStopRequested;
+            mAnalytics.StopRequested += AnalyticsOnStopRequested;
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Valdano.Analytics.Service
 
         protected override void OnStop()
         {
-            ((TcAnalytics)mAnalytics).Stop();
+            mAnalytics.Stop();
         }
 
         /// <summary>
