@@ -94,8 +94,7 @@ namespace Valdano.Analytics.MessageSenderClient
             {
                 mLogger.Debug("Reporting proxy configuration via self diagnosis.");
 
-                var tsk = TcSelfDiagnosis.SendMessage(new TcProxyConfigurationSelfDiagnosisMessage(proxies));
-                tsk.Wait();
+                TcSelfDiagnosis.SendMessage(new TcProxyConfigurationSelfDiagnosisMessage(proxies)).Wait();
 
                 ProxyConfigAlreadySent = true;
             }
