@@ -357,12 +357,12 @@ namespace Valdano.Installation.SignTool.Console
 
             // Only certificates valid at the current local time are offered; false turns off chain
             // validation in the search.
-            var truCertificate = certStore.Certificates.Find(
+            var validCertificates = certStore.Certificates.Find(
                 X509FindType.FindByTimeValid,
                 DateTime.Now,
                 false);
 
-            var collection = X509Certificate2UI.SelectFromCollection(truCertificate,
+            var collection = X509Certificate2UI.SelectFromCollection(validCertificates,
                 "Select a Certificate."
                 , "Select a Certificate from the following list to get information on that certificate",
                 X509SelectionFlag.SingleSelection);
