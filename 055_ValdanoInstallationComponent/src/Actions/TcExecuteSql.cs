@@ -169,7 +169,7 @@ namespace Valdano.Installation.Component.Actions
             // USE line, by the first GO or by the end of the file.
             var database = this.StringExpander.ExpandString(item.Attribute("Database").AsString(), this.Properties);
 
-            var isConerted = this.StringExpander.ExpandBool(item.Attribute("IgnoreUseStatements").AsString(), this.Properties);
+            var ignoreUseStatements = this.StringExpander.ExpandBool(item.Attribute("IgnoreUseStatements").AsString(), this.Properties);
 
             var sb = new StringBuilder();
 
@@ -181,7 +181,7 @@ namespace Valdano.Installation.Component.Actions
                 {
                     if (TcExecuteSql.useRegex.IsMatch(line))
                     {
-                        if (isConerted == false)
+                        if (ignoreUseStatements == false)
                         {
                             database = TcExecuteSql.useRegex.Match(line).Groups["database"].Value;
                         }
