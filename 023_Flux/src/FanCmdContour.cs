@@ -1,394 +1,318 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.Threading;
 
-namespace Flux {
-  internal class CmdIntentContour {
-    public CmdIntentContour(TrimContourCAM contour, Matrix3 assemblyXfm) {
-      Contour       = contour;
-      mAssemblyXfm      = assemblyXfm;
-      // Order matters because the coplanar runs are found from the raw intents, and
-      // GetNormalizedCmdIntents reads mCoplanarIntentSeqs. Both fields must be set before line 16.
-      var fanCmdIntents = GetFanCmdIntents(this, contour.SurfacePath).ToList();
-      mCoplanarIntentSeqs = CoplanarFanCmdIntentSeq.GetCoplanarFanCmdIntents(fanCmdIntents).ToList();
-      mFanCmdIntents      = GetNormalizedCmdIntents(this, fanCmdIntents).ToList();
-    }
+namespace Flux
+{
+	// ReSharper disable InconsistentNaming
+	// ReSharper disable PossibleMultipleEnumeration
 
-    public TrimTech Tech => Contour.Tech;
-    public TrimContourCAM Contour { get; }
+	// NOTE: FanCmdContour supports swivel rotation (360 degree) only (and hence not dedicated to just triaxial
+	internal class FanCmdContour
+	{
+		//======================================================================================
+		// Flag non-triangle intention span capable of producing attitude instability and/or reorientation issues
+		public static readonly double VerticalAttitudePlaneThreshold = 0.08726646259971647;
+		public static readonly double HorizontalAttitudePlaneThreshold = 0.08726646259971647;
 
-    public IEnumerable<FanCmdIntentBase> RecreateCmdIntents(Matrix3 mountXfm, double attitudeTilt) {
-      var xfm = mAssemblyXfm * mountXfm;
+		private readonly CmdIntentContour mIntent;
+		private readonly Matrix3 mMountXfm;
+		private readonly double mAttitudeTilt;
+		private readonly Dictionary<int, WristPose> mPoseIntentMap;
+		private readonly bool mUsingAltSwivel;
 
-      // A tilt at or below 1e-6 counts as zero, and the pre-normalized intents are only
-      // transformed.
-      if (attitudeTilt > 1e-6) {
-        var cmdIntents = PlanarFanSeqCurvature.PlanarCurvatureResolved(mFanCmdIntents, mCoplanarIntentSeqs, attitudeTilt)
-                                              .ToList();
-        cmdIntents = cmdIntents.Select(a => a.Transformed(xfm)).ToList();
+		// Worker
+		readonly List<FanCmd> mFanCmds;
 
-        // One map collects replacements from every coplanar run, and intents outside all runs are
-        // looked up in it below. Add throws if two runs both yield the same intent.
-        var replacementMap = new Dictionary<FanCmdIntentBase, FanCmdIntentBase>();
-        foreach (var seq in mCoplanarIntentSeqs.Select(a => a.Transformed(xfm))) {
-          var isFirst = false;
-          // isFirst flips after the first intent, so only that intent's start attitude is tested
-          // for snapping to +Z.
-          foreach (var intent in seq.GetRangedCmdIntents(cmdIntents)) {
-            var plane = Verticalized(seq.PathPlane);
-            var newIntent = intent.AttitudeFanSnapped(plane);
-            if (!isFirst) {
-              if (newIntent.GetLieStance(0).Attitude.AngleTo(Vector3.ZAxis).EQ(0, PolarAttitudeSnapAngularThreshold))
-                newIntent = newIntent.StartAttitudeUpdated(Vector3.ZAxis);
-              isFirst = true;
-            }
-            replacementMap.Add(intent, newIntent);
-          }
+		public FanCmdContour(TrimTech tech, CmdIntentContour intent,
+							 Matrix3 mountXfm,
+							 double attitudeTilt, Dictionary<int, WristPose> poseIntentMap,
+							 bool useAltSwivel = false)
+		{
+			Tech = tech;
+			mIntent = intent;
+			mMountXfm = mountXfm;
+			mAttitudeTilt = attitudeTilt;
+			mPoseIntentMap = poseIntentMap;
+			mUsingAltSwivel = useAltSwivel;
 
-          // Last() reads the most recently added entry, which is this run's final intent only
-          // while the map keeps insertion order. With no removals, Dictionary preserves that
-          // order. An empty run would leave the map empty here and Last() throws.
-          if (replacementMap.Last().Value.GetLieStance(1).Attitude.AngleTo(Vector3.ZAxis).EQ(0, PolarAttitudeSnapAngularThreshold)) {
-            var endIntent = replacementMap.Last().Value.EndAttitudeUpdated(Vector3.ZAxis);
-            replacementMap[replacementMap.Last().Key] = endIntent;
-          }
-        }
+			if (useAltSwivel)
+				throw new NotImplementedException("AltSwivel hint not yet supported");
 
-        // Intents outside every coplanar run snap each end to +Z on their own. Run members are
-        // left alone here because the map already holds their final form.
-        for (var c = 0; c < cmdIntents.Count; ++c) {
-          var cmdIntent = cmdIntents[c];
-          if (!replacementMap.ContainsKey(cmdIntent)) {
-            if (cmdIntent.GetLieStance(0).Attitude.AngleTo(Vector3.ZAxis).EQ(0, PolarAttitudeSnapAngularThreshold))
-              cmdIntent = cmdIntent.StartAttitudeUpdated(Vector3.ZAxis);
-            if (cmdIntent.GetLieStance(1).Attitude.AngleTo(Vector3.ZAxis).EQ(0, PolarAttitudeSnapAngularThreshold))
-              cmdIntent = cmdIntent.EndAttitudeUpdated(Vector3.ZAxis);
-            cmdIntents[c] = cmdIntent;
-          }
-        }
+			// Commands are rebuilt in the mounted frame with the given tilt before any pose
+			// overrides are applied.
+			var mountedFanCmdIntentSeq = intent.RecreateCmdIntents(mountXfm, attitudeTilt).ToList();
+			if (poseIntentMap != null)
+				foreach (var (sliceIdx, pose) in poseIntentMap)
+				{
+					Vector3 att = Tech.TrimMachine.OffsetWristXform.ReconstructAttitude(pose);
 
-        if (replacementMap.Any()) {
-          cmdIntents = cmdIntents.Select(a => replacementMap.ContainsKey(a) ? replacementMap[a] : a).ToList();
-          // Replaced intents are passed as exclusions, so at a join between a snapped run and a
-          // free neighbour the free side is the one that gets adjusted.
-          return FixSegEndAttitudes(cmdIntents, replacementMap.Values.ToList());
-        }
+					// A pose override at slice i pins the end of command i-1 and the start of
+					// command i, so the joint stays shared; index 0 wraps to the last command
+					// because the contour is closed.
+					var prev = (sliceIdx - 1 + mountedFanCmdIntentSeq.Count) % mountedFanCmdIntentSeq.Count;
+					mountedFanCmdIntentSeq[prev] = mountedFanCmdIntentSeq[prev].EndAttitudeUpdated(att);
+					mountedFanCmdIntentSeq[sliceIdx] = mountedFanCmdIntentSeq[sliceIdx].StartAttitudeUpdated(att);
+				}
 
-        return FixSegEndAttitudes(cmdIntents);
-      }
+			mFanCmds = mountedFanCmdIntentSeq.Select(a => new FanCmd(tech, a, null)).ToList();
 
-      return FixSegEndAttitudes(mFanCmdIntents.Select(a => a.Transformed(xfm)));
+			mVerticalPlanarCmdRanges = intent.GetCoplanarInfo(mountXfm)
+											 .Where(a => a.angle == 0)
+											 .Select(a => a.offsets)
+											 .ToList();
+			// Re-infer poses (with two neighborhood knowledge)
+			{
+				// One pose per joint: the start of every command plus the end of the last one, so
+				// there is one more pose than commands.
+				var poseEndPoints = mFanCmds.Select(a => a.PoseRange.Start).ToList();
+				poseEndPoints.Add(mFanCmds.Last().PoseRange.End);
 
-      PlaneDef Verticalized(PlaneDef pd) {
-        var pdNormalV = pd.Normal;
-        var angle     = pdNormalV.AngleTo(Vector3.ZAxis);
+				var adjustedPoses = new List<WristPose> { poseEndPoints.First() };   // Keep the first (start) one
+				// Each pose is replaced by the variant nearest to the one before it, chained from
+				// the first, so neighbouring commands never jump between equivalent pose
+				// descriptions.
+				adjustedPoses.AddRange(poseEndPoints.Skip(1).Select(a => a.GetNearestPoseDescVariant(adjustedPoses.Last())));
 
-        // A plane normal within 10° of horizontal has its Z dropped, so the plane becomes exactly
-        // vertical and its fan attitudes are level. For example, a normal of (0.98, 0, 0.17)
-        // becomes (1, 0, 0).
-        if (angle.EQ(Math.PI / 2, PolarAttitudePlaneSnapAngularThreshold)) {
-          pdNormalV = Geo.V3(pdNormalV.X, pdNormalV.Y, 0).Normalized();
-          return new PlaneDef(Point3.Zero, pdNormalV);
-        }
+				// It should be noted that mFanCmds[].Pose.End is not part of the 'basic' parsed data
+				for (var i = 0; i < mFanCmds.Count; i++)
+				{
+					var from = adjustedPoses[i];
+					var to = adjustedPoses[i + 1];
+					// Command i runs from joint pose i to joint pose i+1, which keeps the end of
+					// one command equal to the start of the next.
+					mFanCmds[i] = mFanCmds[i].EndPoseUpdated(to).StartPoseUpdated(from);
+				}
 
-        return pd;
-      }
-    }
+				// Normalization runs last, after the joints are continuous, and also handles the
+				// near-vertical stretches found above.
+				mFanCmds = SubPoseRun.PoseNormalized(mFanCmds, mVerticalPlanarCmdRanges).ToList();
+			}
+		}
 
-    public IEnumerable<(DRange offsets, double angle)> GetCoplanarInfo(Matrix3 mountXfm) {
-      var xfm = mAssemblyXfm * mountXfm;
-      foreach (var seq in mCoplanarIntentSeqs) {
-        // This is the tilt of the path plane away from vertical: 0 means the plane's normal is
-        // horizontal. Values within 10° report as exactly 0, matching the snap used when intents
-        // are recreated.
-        var angle = Math.Abs(Vector3.ZAxis.AngleTo(seq.PathPlane.Normal * xfm) - Math.PI / 2);
+		public FanCmdContour Updated(TrimTech tech, CmdIntentContour intent,
+									 Matrix3 mountXfm, double attitudeTilt, Dictionary<int, WristPose> poseIntentMap,
+									 bool useAltSwivel = false)
+		{
+			return new FanCmdContour(tech, intent, mountXfm, attitudeTilt, poseIntentMap, useAltSwivel);
+		}
 
-        yield return (seq.Offsets, angle.EQ(0, PolarAttitudeSnapAngularThreshold) ? 0 : angle);
-      }
-    }
 
-    private readonly Matrix3                         mAssemblyXfm;
-    private readonly List<FanCmdIntentBase>          mFanCmdIntents;
-    private readonly List<CoplanarFanCmdIntentSeq>   mCoplanarIntentSeqs;
+		public TrimTech Tech { get; }
 
-    #region Static Methods
+		//===========================================================================
+		public List<DRange> SwingIssueRanges { get; private set; }
+		public List<DRange> NonSwingIssueRanges { get; private set; }
 
-    private static IEnumerable<FanCmdIntentBase> GetNormalizedCmdIntents(CmdIntentContour ownerIntentContour,
-                                                                         IReadOnlyList<FanCmdIntentBase> rawCmdIntents) {
-      var replacementMap = new Dictionary<FanCmdIntentBase, FanCmdIntentBase>();
-      foreach (var seq in ownerIntentContour.mCoplanarIntentSeqs) {
-        foreach (var intent in seq.GetRangedCmdIntents(rawCmdIntents))
-          replacementMap.Add(intent, intent.AttitudeFanSnapped(seq.PathPlane));
-      }
+		//===========================================================================
+		public FanCmdContour GetAltSwivelVersion()
+		{
+			return new FanCmdContour(Tech, mIntent, mMountXfm, mAttitudeTilt, mPoseIntentMap, !mUsingAltSwivel);
+		}
 
-      if (replacementMap.Any())
-        rawCmdIntents = rawCmdIntents.Select(a => replacementMap.ContainsKey(a) ? replacementMap[a] : a).ToList();
+		//===========================================================================
+		public IEnumerable<FanCmd> GetFanCmds() => mFanCmds;
+		//===========================================================================
+		// Generate (or rather compose) approach intents as TrimHead cmd stream
+		internal IEnumerable<FanCmdIntentBase> ComposeApproachIntentSeq(double offset,
+																		(double tiltAngle, double sScale, double zLength) approachParams)
+		{
+			var (startStance, endStance) = GetSimpleApproachEndStances(offset, approachParams);
+			// An approach shorter than one unit is dropped, so the sequence can be empty.
+			if (startStance.Position.DistTo(endStance.Position) < 1.0)
+				yield break;
 
-      return FixSegEndAttitudes(rawCmdIntents);
-    }
+			yield return new FanLineCmdIntent(null, new DRange(0, approachParams.zLength),
+											  startStance, endStance);
+		}
 
-    private static IEnumerable<FanCmdIntentBase> GetFanCmdIntents(CmdIntentContour ownerIntentContour, SurfacePath surfPath) {
-      foreach (var (curve, offsets, segIndex) in surfPath.SegInfos) {
-        if (curve.IsArc && !curve.IsLine) {
-          var arc    = (Arc3)curve.GetSimplified(1e-6);
-          var center = arc.Center * surfPath.AssemblyXfm;
+		//===========================================================================
+		internal Stance GetApproachStartStance(double offset,
+											   (double tiltAngle, double sScale, double zLength) approachInfo)
+		{
+			var (startStance, _) = GetSimpleApproachEndStances(offset, approachInfo);
+			return startStance;
+		}
 
-          // A closed arc has equal start and end, so it cannot carry one start/end stance pair. It
-          // is split at the offset midpoint into two half arcs, each given a through point at a
-          // quarter turn.
-          if (arc.Start.EQ(arc.End)) {
-            var normal  = Vector3.ZAxis * arc.Xfm;
-            var stanceA = new Stance(arc.Start, normal);
-            var stanceB = new Stance(arc.Midpoint, normal);
-            var ptA     = arc.Evaluate(Math.PI / 2);
-            var ptB     = arc.Evaluate(3 * Math.PI / 2);
+		internal Point3 GetContourEntryPosition(double offset)
+		{
+			(var cmdIdx, var startOffset) = GetCmdSafeSliceInfo(mFanCmds, offset);
+			var cmd = mFanCmds[cmdIdx];
 
-            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Min, offsets.Mid), stanceA, stanceB, ptA,
-                                             center);
-            yield return new FanArcCmdIntent(ownerIntentContour, new DRange(offsets.Mid, offsets.Max), stanceB, stanceA, ptB,
-                                             center);
-          }
-          else {
-            var (stanceA, stanceB) = surfPath.GetSegEndStances(segIndex, Matrix3.Identity);
-            yield return new FanArcCmdIntent(ownerIntentContour, offsets, stanceA, stanceB, arc.Midpoint, center);
-          }
-        }
-        else if (curve.IsLine) {
-          var (stanceA, stanceB) = surfPath.GetSegEndStances(segIndex, Matrix3.Identity);
-          yield return new FanLineCmdIntent(ownerIntentContour, offsets, stanceA, stanceB);
-        }
-        else {
-          // A curve that is neither line nor arc becomes a polyline sampled at tolerance 1e-6.
-          // Only the first and last sample attitudes are kept, and positions define the path.
-          var stances = surfPath.GetSegStanceSamples(segIndex, 1e-6, Matrix3.Identity).Select(a => a.Item1).ToList();
-          yield return new FanPwlCmdIntent(ownerIntentContour, offsets, stances.First().Attitude, stances.Last().Attitude,
-                                           new SamplablePwl3(stances.Select(a => a.Position)));
-        }
-      }
-    }
+			var posture = cmd.GetOffsetPosture(startOffset);
 
-    /// <summary>
-    /// Makes each command's start attitude equal the previous command's end attitude, wrapping from
-    /// last to first, so the contour is treated as closed. A single command is compared with
-    /// itself. An empty list returns empty.
-    /// </summary>
-    private static List<FanCmdIntentBase> FixSegEndAttitudes(IEnumerable<FanCmdIntentBase> cmdIntents,
-                                                             IList<FanCmdIntentBase> excludeCmdIntents = null) {
-      var cmds = cmdIntents.ToList();
+			return posture.Position;
+		}
 
-      for (var cx = 0; cx < cmds.Count; ++cx) {
-        var fromCmdIntent = cmds[cx];
-        var toCmdIntent   = cmds[(cx + 1) % cmds.Count];
-        var fromStance    = fromCmdIntent.GetLieStance(1);
-        var toStance      = toCmdIntent.GetLieStance(0);
-        var fromHasAttExc = false;
-        var toHasAttExc   = false;
+		internal Stance GetEscapeEndStance(double offset)
+		{
+			(var cmdIdx, var startOffset) = GetCmdSafeSliceInfo(mFanCmds, offset);
+			var cmd = mFanCmds[cmdIdx];
 
-        if (excludeCmdIntents != null) {
-          // A command counts as excluded when its offset midpoint falls inside an excluded
-          // command's offsets. This matches by offsets rather than by reference, because the list
-          // entries were rebuilt.
-          fromHasAttExc = excludeCmdIntents.Any(a => a.Offsets.Contains(fromCmdIntent.Offsets.Mid));
-          toHasAttExc   = excludeCmdIntents.Any(a => a.Offsets.Contains(toCmdIntent.Offsets.Mid));
-        }
+			var posture = cmd.GetOffsetPosture(startOffset);
 
-        // Only when the target is excluded and the source is not does the source's end give way.
-        // Otherwise the target's start follows the source.
-        if ((fromHasAttExc && toHasAttExc) || (!fromHasAttExc && !toHasAttExc)) {
-          toCmdIntent = toCmdIntent.StartAttitudeUpdated(fromStance.Attitude);
-        }
-        else if (fromHasAttExc) {
-          toCmdIntent = toCmdIntent.StartAttitudeUpdated(fromStance.Attitude);
-        }
-        else if (toHasAttExc) {
-          fromCmdIntent = fromCmdIntent.EndAttitudeUpdated(toStance.Attitude);
-        }
+			return posture.ReconstuctStance(Tech.TrimMachine.OffsetWristXform);
+		}
 
-        cmds[cx]                    = fromCmdIntent;
-        cmds[(cx + 1) % cmds.Count] = toCmdIntent;
-      }
 
-      return cmds;
-    }
+		/// <summary>
+		/// Maps a contour offset to a command index and a local offset. The result never lands
+		/// within 5 units of either end of a command, so slicing never produces a sliver. Commands
+		/// of 10 units or less are never cut: the result snaps to the start of that command or of
+		/// the next one.
+		/// </summary>
+		static (int cmdIdx, double startOffset) GetCmdSafeSliceInfo(IList<FanCmd> contourFanCmds, double contourOffset)
+		{
+			var cmdIdx = -1; // unassigned
 
-    #endregion
+			var chk = contourOffset;
+			// Remaining offset over command lengths
+			var totLen = 0.0;
+			for (var i = 0; i < contourFanCmds.Count; i++)
+			{
+				var cmd = contourFanCmds[i];
+				totLen += cmd.Length;
 
-    private static readonly double PolarAttitudePlaneSnapAngularThreshold = (10).D2R();
-    private static readonly double PolarAttitudeSnapAngularThreshold      = (10).D2R();
-  }
+				if (chk < cmd.Length)
+				{
+					cmdIdx = i;
+					// Commands over 10 units can take an interior offset; shorter ones are handled
+					// by the fall-through below.
+					if (cmd.Length >= 10.000001)
+						break;
+					// Fall through bad Command but reset offset
+					if (chk < 5)
+						return (cmdIdx, 0);
+					return ((cmdIdx + 1) % contourFanCmds.Count, 0);
+				}
 
-  /// <summary>
-  /// Undispatchable FanCmd definition. Represents a generically defined machine Fan command neural of
-  /// any technology or process.
-  /// </summary>
-  internal class FanCmd {
-    public FanCmd(TrimTech tech, FanCmdIntentBase cmdIntent, WristPoseRange poseRangeOverride = null) {
-      Tech           = tech;
-      mCmdIntent    = cmdIntent;
-      mPoseRangeOverride = poseRangeOverride;
-      // An override replaces the computed pose range. The Updated methods use it to build a new
-      // command that keeps the intent but changes the poses.
-      PoseRange      = poseRangeOverride ?? cmdIntent.ComputePoseRange(tech.TrimMachine.OffsetWristXform);
-      mPoseIntr      = new WristPoseIntr(tech.TrimMachine.OffsetWristXform, PoseRange);
-    }
+				chk -= cmd.Length;
+			}
 
-    public TrimTech          Tech      { get; }
-    public WristPoseRange    PoseRange { get; }
-    public DRange            Offsets   => mCmdIntent.Offsets;
-    public double            Length    => mCmdIntent.Length;
+			// Offsets at or beyond the total length fall back to the start of the first command.
+			if (cmdIdx == -1)
+				return (0, 0);
 
-    /// <summary>
-    /// Polylines give null: they are neither a single line nor an arc.
-    /// </summary>
-    public bool? IsPathLinear {
-      get {
-        switch (mCmdIntent) {
-          case FanLineCmdIntent:
-            return true;
-          case FanArcCmdIntent:
-            return false;
-          case FanPwlCmdIntent:
-            return null;
-          default:
-            throw new NotSupportedException();
-        }
-      }
-    }
+			Debug.Assert(contourFanCmds[cmdIdx].Length > 9.999999,
+						 "Dev check: GetCmdSafeSliceInfo");
 
-    public IEnumerable<Stance> GetFencePegs() {
-      var wfm = Tech.TrimMachine.OffsetWristXform;
+			// Near the start, offsets snap to 0 below 2.5, otherwise to 5. Near the end, they snap
+			// to Length-5, or from 2.5 onward to the start of the next command. Example: Length 20
+			// with offset 18 gives 15; with offset 18.6 it gives the next command at 0.
+			if (chk < 5)
+				chk = chk < 2.5 ? 0 : 5;
+			else if (chk > contourFanCmds[cmdIdx].Length - 5)
+			{
+				if (chk < contourFanCmds[cmdIdx].Length - 2.5)
+					chk = contourFanCmds[cmdIdx].Length - 5;
+				else
+				{
+					cmdIdx = (cmdIdx + 1) % contourFanCmds.Count;
+					chk = 0;
+				}
+			}
 
-      // The stride is adjusted from 1 to fit Length evenly. The loop runs strideCount + 1 times so
-      // both ends get a peg.
-      var (actualStride, strideCount) = TrimUtil.ComputeActualStride(Length, 1);
-      var offset                      = 0.0;
-      for (var ix = 0; ix <= strideCount; ++ix) {
-        var posture = GetOffsetPosture(offset);
-        yield return posture.ReconstuctStance(wfm);
-        offset += actualStride;
-      }
-    }
+			return (cmdIdx, chk);
+		}
 
-    public IEnumerable<Stance> GetCmdExtentPegs(bool deepPwl = false) {
-      if (deepPwl) {
-        if (mCmdIntent is FanPwlCmdIntent pwl) {
-          foreach (var peg in pwl.GetFencePegs())
-            yield return peg;
+		//===========================================================================
+		internal IEnumerable<FanCmd> GetOffsetFanCmds(double contourOffset)
+		{
+			(var cmdIdx, var startOffset) = GetCmdSafeSliceInfo(mFanCmds, contourOffset);
+			if (DoubleExtensions.IsZero(startOffset))
+			{
+				// A cut on a command boundary needs no slicing; the sequence is only rotated so it
+				// starts at cmdIdx.
+				return mFanCmds.Rolled(cmdIdx);
+			}
 
-          yield break;
-        }
-      }
+			var offsetTransformer = Tech.TrimMachine.OffsetWristXform;
+			// The command is split at the offset. The tail opens the new sequence and the head
+			// closes it, so the loop is still covered exactly once.
+			var (head, tail) = mFanCmds[cmdIdx].Sliced(startOffset, offsetTransformer);
 
-      yield return mCmdIntent.GetLieStance(0);
-      yield return mCmdIntent.GetLieStance(1);
-    }
+			var offsetCmdSeq = new List<FanCmd> { tail };
 
-    internal WristPosture GetOffsetPosture(double offset) {
-      // Offset is mapped to the lie fraction 0..1. A zero Length makes this divide by zero.
-      var lie = offset / mCmdIntent.Length;
-      return new WristPosture(mCmdIntent.GetLieStance(lie).Position, mPoseIntr.GetLiePose(lie));
-    }
+			offsetCmdSeq.AddRange(mFanCmds.Rolled((cmdIdx + 1) % mFanCmds.Count));
+			// Rolling from cmdIdx+1 wraps around to the cut command as the last item. That item is
+			// removed because it is replaced by the head.
+			offsetCmdSeq.RemoveLast();
 
-    internal IEnumerable<WristPosture> GetNcPostures(Vector3 ncAdjVector) {
-      switch (mCmdIntent) {
-        case FanLineCmdIntent:
-          yield return GetOffsetPosture(0).Translated(ncAdjVector);
-          yield return GetOffsetPosture(Length).Translated(ncAdjVector);
-          break;
-        case FanArcCmdIntent:
-          foreach (var offset in TrimUtil.ComputeStrideOffsets(Length, 1))
-            yield return GetOffsetPosture(offset).Translated(ncAdjVector);
-          break;
-        default:
-          foreach (var offset in TrimUtil.ComputeStrideOffsets(Length, 1))
-            yield return GetOffsetPosture(offset).Translated(ncAdjVector);
-          break;
-      }
-    }
+			offsetCmdSeq.Add(head);
 
-    internal (Vector3 pos, Vector3 nrm) GetSurfaceInfo(double lie) => mCmdIntent.GetSurfaceInfo(lie);
+			return offsetCmdSeq;
+		}
 
-    public FanCmd EndPoseUpdated(WristPose endPose) => new(Tech, mCmdIntent, PoseRange.EndPoseUpdated(endPose));
+		//======================================================================================
+		internal IEnumerable<FanCmd> GetRangedFanCmds(DRange range)
+		{
+			// A command belongs to the range when its mid offset falls inside it, so a command
+			// straddling a bound is either kept whole or dropped whole.
+			return mFanCmds.Where(a => range.Contains((double)a.Offsets.Mid));
+		}
 
-    public FanCmd StartPoseUpdated(WristPose startPose) => new(Tech, mCmdIntent, PoseRange.StartPoseUpdated(startPose));
+		readonly List<DRange> mVerticalPlanarCmdRanges;
+		// Refers to this.mFanCmds containers.
+		public IEnumerable<DRange> GetVerticalPlanarCmdRanges() => mVerticalPlanarCmdRanges;
 
-    public FanCmd PoseRangeUpated(WristPoseRange poseRange) => new(Tech, mCmdIntent, poseRange);
+		//========================================================
+		public void UpdateSwingProximityStatusTask(StanceProximityProbe proximityProbe, CancellationToken cancel)
+		{
+			SwingIssueRanges = ContinuumIssueRanger.ComputeSwingIssueRangesTask(new FanCmdSeqPostureIntr(Tech, mFanCmds),
+																				proximityProbe, cancel).ToList();
+			if (SwingIssueRanges.Any())
+			{
+				// Non-issue ranges are the full contour length minus every swing-issue range.
+				var nonRanges = new List<DRange> { new DRange(0, mIntent.Contour.Length) };
+				SwingIssueRanges.ForEach(a => DRange.Subtract(nonRanges, a));
+				NonSwingIssueRanges = nonRanges;
+			}
+			else
+			{
+				// With no issues the whole contour counts, ending just short of its length so that
+				// offset still lies within it.
+				NonSwingIssueRanges = new List<DRange> { new DRange(0, mIntent.Contour.Length - 1e-6) };
+			}
+		}
 
-    internal (FanCmd firstCmd, FanCmd secondCmd) Sliced(double sliceOffset, OffsetWristXform wfm) {
-      var (c1, c2)    = mCmdIntent.Sliced(sliceOffset);
-      // The pose range is split at the same fraction as the intent, so both halves stay continuous
-      // at the cut.
-      var (pr1,  pr2) = PoseRange.LieSliced(sliceOffset / Length, wfm);
-      return (new FanCmd(Tech, c1, pr1), new FanCmd(Tech, c2, pr2));
-    }
+		//========================================================
+		public void UpdateSwivelProximityStatusTask(PostureProximityProbe proximityProbe, CancellationToken cancel)
+		{
+		}
 
-    public IEnumerable<(Point3 pt, double offset)> GetContourSamples(double stride) => mCmdIntent.GetStridePointSamples(stride);
+		//========================================================
+		public void UpdateOvertravelStatusTask(CancellationToken cancel)
+		{
+		}
 
-    public Point3 GetStartPosition() => mCmdIntent.GetLieStance(0).Position;
-    public Point3 GetEndPosition()   => mCmdIntent.GetLieStance(1).Position;
+		//======================================================================
+		private (Stance startStance, Stance endStance) GetSimpleApproachEndStances(double contourOffset,
+																				   (double tiltAngle, double sScale, double zLength) approachParams
+			)
+		{
+			(var cmdIdx, var startCmdOffset) = GetCmdSafeSliceInfo(mFanCmds, contourOffset);
+			var cmd = mFanCmds[cmdIdx];
 
-    public static IEnumerable<Point3> GetCmdExtentPegLines(IEnumerable<FanCmd> fanCmds, double startHeight, double height) {
-      var stances = GetCmdExtentPegs(fanCmds);
+			var endPosture = cmd.GetOffsetPosture(startCmdOffset);
+			var endStance = endPosture.ReconstuctStance(Tech.TrimMachine.OffsetWristXform);
 
-      return ToLines(stances, startHeight, height);
-    }
+			var (surfaceNorm, surfaceTangentDir) = cmd.GetSurfaceInfo(startCmdOffset / cmd.Length); // unit vectors.
+			// The cross product of tangent and normal gives the in-surface direction across the
+			// contour; the approach side flag flips it.
+			var normToContour = surfaceTangentDir * surfaceNorm;
+			if (Tech.OtherApproachSide)
+				normToContour = -normToContour;
 
-    public static (Mesh3 meshLines, Mesh3 meshArcs, Mesh3 meshPwl) CreateCmdSweepMeshes(IEnumerable<FanCmd> fanCmds, double startHeight, double height) {
-      var cmdLinePegs = fanCmds
-             .Where(a => a.mCmdIntent is FanLineCmdIntent);
-      var cmdArcPegs = fanCmds
-             .Where(a => a.mCmdIntent is FanArcCmdIntent);
-      var cmdPwlPegs = fanCmds
-                       .Where(a => a.mCmdIntent is FanPwlCmdIntent);
-      // Lines, arcs and polylines go into separate meshes so each kind can be drawn on its own.
-      return (Mesh3.MakeFenceWall(cmdLinePegs.Select(a => GetFencePegLines(a, startHeight, height).ToList())),
-              Mesh3.MakeFenceWall(cmdArcPegs.Select(a => GetFencePegLines(a, startHeight, height).ToList())),
-              Mesh3.MakeFenceWall(cmdPwlPegs.Select(a => GetFencePegLines(a, startHeight, height).ToList())));
-    }
+			// A tilt of pi/2 leaves the direction unrotated. The offset from pi/2 turns it about
+			// the surface normal, and the sign is mirrored on the other approach side.
+			double tiltRad = approachParams.tiltAngle - Math.PI / 2;
+			if (Tech.OtherApproachSide)
+				tiltRad = -tiltRad;
+			Matrix3 rot = Matrix3.Rotation(surfaceNorm, tiltRad);
+			normToContour *= rot;
+			var approachRadius = approachParams.zLength;
+			// The approach starts zLength away from the entry point along that direction.
+			var startStance = new Stance(endPosture.Position + normToContour * approachRadius, surfaceNorm);
 
-    public static Mesh3 CreateCmdSweepMesh(IEnumerable<FanCmd> fanCmds, double startHeight, double height) {
-      var points = fanCmds.Select(a => ToLines(a.GetFencePegs(), startHeight, height).ToList());
-      var mesh = Mesh3.MakeFenceWall(points);
-      return mesh;
-    }
-
-    public static Mesh3 CreateCmdSweepMesh(FanCmd fanCmd, double height)
-    {
-      var points = ToLines(fanCmd.GetFencePegs(), 0, height).ToList();
-      var mesh   = Mesh3.MakeFenceWall(points);
-      return mesh;
-    }
-
-    public static IEnumerable<Point3> GetCmdPathLines(IEnumerable<FanCmd> fanCmds) {
-      var stances = GetFencePegStances(fanCmds);
-      return stances.Select(a => a.Position);
-    }
-
-    private static IEnumerable<Stance> GetFencePegStances(IEnumerable<FanCmd> _fanCmds) {
-      return _fanCmds.SelectMany(a => a.GetFencePegs());
-    }
-
-    private static IEnumerable<Stance> GetCmdExtentPegs(IEnumerable<FanCmd> fanCmds, bool deepPwl = false) {
-      return fanCmds.SelectMany(a => a.GetCmdExtentPegs(deepPwl));
-    }
-
-    public static IEnumerable<Point3> ToLines(IEnumerable<Stance> stances, double startHeight, double height) {
-      // After this, height is the absolute top along the attitude, and each stance yields a bottom
-      // and top point pair. For example, startHeight 2 with height 5 gives points at 2 and 7.
-      height += startHeight;
-      foreach (var s in stances) {
-        yield return s.Position + s.Attitude * startHeight;
-        yield return s.Position + s.Attitude * height;
-      }
-    }
-
-    private static IEnumerable<Point3> GetFencePegLines(FanCmd fanCmd, double startHeight, double height) {
-      var stances = fanCmd.GetFencePegs();
-      return ToLines(stances, startHeight, height);
-    }
-
-    private readonly FanCmdIntentBase mCmdIntent;
-    private readonly WristPoseIntr    mPoseIntr;
-    private readonly WristPoseRange   mPoseRangeOverride;
-  }
+			return (startStance, endStance);
+		}
+	} // end of class
 }
