@@ -166,59 +166,59 @@ namespace Flux
                 return EBATIssue.BendRadiusFixed;
             }
 
-            double num = Owner.Thickness;
+            double thickness = Owner.Thickness;
             // Bend angle in degrees, measured from a flat sheet. For example, an EndTurnAngle of
             // pi/2 gives 90.
-            double num2 = DoubleExtensions.R2D(3.141592653589793 - EndTurnAngle);
-            double num3 = Math.Max(Radius, Owner.Thickness);
+            double bendAngle = DoubleExtensions.R2D(Math.PI - EndTurnAngle);
+            double effectiveRadius = Math.Max(Radius, Owner.Thickness);
             if (IsCoining) {
-                if (!MiscExtensions1.EQ(num2, (double)die.Angle, 1.0)) {
+                if (!MiscExtensions1.EQ(bendAngle, (double)die.Angle, 1.0)) {
                     eBATIssue |= EBATIssue.DieAngle;
                 }
             } else if (IsAirBend && !IsBumping) {
                 // The bend angle is mapped from 30..90 onto 0..1 and clamped, then turned into a
                 // tolerance from +0.1 down to -1.9. A 90° bend therefore needs a die angle of at
                 // most 88.1, while 30° allows up to 30.1.
-                double a = DoubleExtensions.Clamp(DoubleExtensions.LieOn(num2, 30.0, 90.0));
-                double num4 = DoubleExtensions.Along(a, 0.1, -1.9);
+                double a = DoubleExtensions.Clamp(DoubleExtensions.LieOn(bendAngle, 30.0, 90.0));
+                double angleTolerance = DoubleExtensions.Along(a, 0.1, -1.9);
                 // Coining tools chosen interactively only get the +0.1 allowance.
                 if (interactive && die.IsCoining) {
-                    num4 = 0.1;
+                    angleTolerance = 0.1;
                 }
 
-                if (die.Angle > num2 + num4) {
+                if (die.Angle > bendAngle + angleTolerance) {
                     eBATIssue |= EBATIssue.DieAngle;
                 }
             }
 
             if (IsAirBend) {
-                bool flag = false;
+                bool vWidthFits = false;
                 if (IsLargeR && !IsBumping) {
                     for (int i = 0; i < 2; i++) {
                         // For large radii the V width must be 2 to 3 times the effective radius.
                         // The check is made twice, the second time with the radius divided by the
                         // bend-radius factor, and either pass is enough.
-                        if (die.VWidth >= 1.99 * num3 && die.VWidth <= 3.01 * num3) {
-                            flag = true;
+                        if (die.VWidth >= 1.99 * effectiveRadius && die.VWidth <= 3.01 * effectiveRadius) {
+                            vWidthFits = true;
                         }
 
-                        num3 /= Owner.BendCalc.GetBendRadiusFactor(num, IntAngle);
+                        effectiveRadius /= Owner.BendCalc.GetBendRadiusFactor(thickness, IntAngle);
                     }
                 } else {
-                    Owner.BendCalc.GetDieVRange(num, out var num5, out var num6);
+                    Owner.BendCalc.GetDieVRange(thickness, out var minVWidth, out var maxVWidth);
                     if (IsBumping) {
                         // When bumping, the upper V limit becomes 1.5 times the lower one,
                         // truncated to an integer.
-                        num6 = (int)(num5 * 1.5);
+                        maxVWidth = (int)(minVWidth * 1.5);
                     }
 
                     // A die whose name matches the suggested die is accepted whatever its V width.
-                    if (FloatExtensions.Between(die.VWidth, num5 - 0.1, num6 + 0.1) || die.NameMatch(SuggestedDie)) {
-                        flag = true;
+                    if (FloatExtensions.Between(die.VWidth, minVWidth - 0.1, maxVWidth + 0.1) || die.NameMatch(SuggestedDie)) {
+                        vWidthFits = true;
                     }
                 }
 
-                if (!flag) {
+                if (!vWidthFits) {
                     eBATIssue |= EBATIssue.DieVWidth;
                 }
             }
@@ -306,28 +306,28 @@ namespace Flux
                 return EBATIssue.PunchRadius;
             }
 
-            double num = Radius;
-            double num2 = DoubleExtensions.R2D(3.141592653589793 - EndTurnAngle);
+            double bendRadius = Radius;
+            double bendAngle = DoubleExtensions.R2D(Math.PI - EndTurnAngle);
             if (IsLargeR && !IsBumping) {
                 // A large-radius punch must be within 65% to 100% (+0.5) of the bend radius. From
                 // 135° upward any smaller radius is accepted.
-                bool flag = (punch.Radius >= num * 0.65 && punch.Radius <= num + 0.5);
-                if (num2 >= 135.0 && punch.Radius <= num + 0.5) {
-                    flag = true;
+                bool radiusFits = (punch.Radius >= bendRadius * 0.65 && punch.Radius <= bendRadius + 0.5);
+                if (bendAngle >= 135.0 && punch.Radius <= bendRadius + 0.5) {
+                    radiusFits = true;
                 }
 
-                if (!flag) {
+                if (!radiusFits) {
                     eBATIssue |= EBATIssue.PunchRadius;
                 }
             } else if (IsAirBend) {
                 // The radius limit for a hem prebend is 2.5 times the bend radius, but at least 1.
                 // For other air bends it is the largest of the bend radius, the thickness and the
                 // minimum punch radius. Bumping uses a fixed 5.
-                double num3 = IsHemPrebend ? Math.Max(num * 2.5, 1.0) : Math.Max(Math.Max(num, (double)Owner.Thickness), Owner.MinPunchRadius);
+                double radiusLimit = IsHemPrebend ? Math.Max(bendRadius * 2.5, 1.0) : Math.Max(Math.Max(bendRadius, (double)Owner.Thickness), Owner.MinPunchRadius);
                 if (IsBumping) {
-                    num3 = 5;
+                    radiusLimit = 5;
                 }
-                if (punch.Radius > num3 + 0.1) {
+                if (punch.Radius > radiusLimit + 0.1) {
                     // Punches up to 1.1 radius are tolerated above the limit when PreferDiskACB is
                     // set.
                     if (punch.Radius > 1.1 || !Owner.PreferDiskACB) {
@@ -337,17 +337,17 @@ namespace Flux
             }
 
             if (IsCoining) {
-                if (!MiscExtensions1.EQ(num2, (double)punch.Angle, 1.0)) {
+                if (!MiscExtensions1.EQ(bendAngle, (double)punch.Angle, 1.0)) {
                     eBATIssue |= EBATIssue.PunchAngle;
                 }
             } else if (IsAirBend && !IsBumping) {
-                double num4 = DoubleExtensions.Clamp(DoubleExtensions.LieOn(num2, 30.0, 90.0));
-                double num5 = DoubleExtensions.Along(num4, 0.1, -1.9);
+                double angleFraction = DoubleExtensions.Clamp(DoubleExtensions.LieOn(bendAngle, 30.0, 90.0));
+                double angleTolerance = DoubleExtensions.Along(angleFraction, 0.1, -1.9);
                 if (interactive && punch.IsCoining) {
-                    num5 = 0.1;
+                    angleTolerance = 0.1;
                 }
 
-                if (punch.Angle > num2 + num5) {
+                if (punch.Angle > bendAngle + angleTolerance) {
                     eBATIssue |= EBATIssue.PunchAngle;
                 }
             }
@@ -470,46 +470,46 @@ namespace Flux
         public IList<double> GetPossibleMappingXValues(IList<BendMount> punches, IList<BendMount> dies, bool iForceFit = false)
         {
             double overhang = this.Settings.BendToolShorterBy;
-            List<DRange> list = punches.Select(a => a.XSpan).ToList();
-            list.AddRange(dies.Select(a => a.XSpan));
-            List<DRange> list2 = null;
-            List<Tuple<double, int>> list3 = new List<Tuple<double, int>>();
+            List<DRange> mountSpans = punches.Select(a => a.XSpan).ToList();
+            mountSpans.AddRange(dies.Select(a => a.XSpan));
+            List<DRange> bendSpans = null;
+            List<Tuple<double, int>> shifts = new List<Tuple<double, int>>();
             // Pass 0 treats every XSpan as one merged range from the first Min to the last Max and
             // is skipped when there is only one span. Pass 1 uses the individual spans, and those
-            // are what list2 holds for the fit check below.
+            // are what bendSpans holds for the fit check below.
             for (int k = 0; k < 2; k++) {
-                list2 = this.XSpans.ToList<DRange>();
+                bendSpans = this.XSpans.ToList<DRange>();
                 if (k == 0) {
-                    if (list2.Count == 1)
+                    if (bendSpans.Count == 1)
                         continue;
-                    DRange item = new DRange(list2[0].Min, list2.Final<DRange>().Max);
-                    list2.Clear();
-                    list2.Add(item);
+                    DRange mergedSpan = new DRange(bendSpans[0].Min, bendSpans.Final<DRange>().Max);
+                    bendSpans.Clear();
+                    bendSpans.Add(mergedSpan);
                 }
 
-                foreach (DRange drange in list2) {
-                    foreach (DRange drange2 in list) {
+                foreach (DRange span in bendSpans) {
+                    foreach (DRange mountSpan in mountSpans) {
                         // A mount is only a candidate if it is at most 2 * overhang shorter than
                         // the span. For example, with span 100 and overhang 5 the mount must be at
                         // least 90 long, less a 0.001 tolerance.
-                        if (!iForceFit && drange2.Length < drange.Length - 2.0 * overhang - 0.001) {
+                        if (!iForceFit && mountSpan.Length < span.Length - 2.0 * overhang - 0.001) {
                             continue;
                         }
                         // Shift that centres the mount on the span. For example, mount mid 250 and
                         // span mid 200 give 50.0.
-                        double item2 = Math.Round((double)(drange2.Mid - drange.Mid), 1);
-                        list3.Add(Tuple.Create(item2, (k == 0) ? -1 : 0));
+                        double candidate = Math.Round((double)(mountSpan.Mid - span.Mid), 1);
+                        shifts.Add(Tuple.Create(candidate, (k == 0) ? -1 : 0));
                         // Edge-aligned shifts leave the mount overhang - 1 inside each span end,
                         // so with overhang 5 the tool edge sits 4 in from the bend edge.
-                        item2 = Math.Round(drange2.Min - drange.Min - (overhang - 1.0), 1);
-                        list3.Add(Tuple.Create(item2, 1));
-                        item2 = Math.Round(drange2.Max - drange.Max + (overhang - 1.0), 1);
-                        list3.Add(Tuple.Create(item2, 1));
+                        candidate = Math.Round(mountSpan.Min - span.Min - (overhang - 1.0), 1);
+                        shifts.Add(Tuple.Create(candidate, 1));
+                        candidate = Math.Round(mountSpan.Max - span.Max + (overhang - 1.0), 1);
+                        shifts.Add(Tuple.Create(candidate, 1));
                         // Mounts 9 to 19 longer than the span also get plain edge-flush shifts,
                         // rounded to whole units.
-                        if (drange2.Length.Between((double)(drange.Length + 9f), (double)(drange.Length + 19f))) {
-                            list3.Add(Tuple.Create(Math.Round((double)(drange2.Min - drange.Min)), 1));
-                            list3.Add(Tuple.Create(Math.Round((double)(drange2.Max - drange.Max)), 1));
+                        if (mountSpan.Length.Between((double)(span.Length + 9f), (double)(span.Length + 19f))) {
+                            shifts.Add(Tuple.Create(Math.Round((double)(mountSpan.Min - span.Min)), 1));
+                            shifts.Add(Tuple.Create(Math.Round((double)(mountSpan.Max - span.Max)), 1));
                         }
                     }
                 }
@@ -517,24 +517,24 @@ namespace Flux
             // Sorting by value and then by priority puts near-equal shifts next to each other, so
             // the backward pass below can drop duplicates within 0.1. The first entry of each run
             // is kept.
-            list3 = list3.OrderBy((Tuple<double, int> a) => a.Item1).ThenBy(a => a.Item2).ToList<Tuple<double, int>>();
-            for (int num3 = list3.Count - 1; num3 > 0; num3--) {
-                if (MiscExtensions1.EQ(list3[num3].Item1, list3[num3 - 1].Item1, 0.1)) {
-                    list3.RemoveAt(num3);
+            shifts = shifts.OrderBy((Tuple<double, int> a) => a.Item1).ThenBy(a => a.Item2).ToList<Tuple<double, int>>();
+            for (int i = shifts.Count - 1; i > 0; i--) {
+                if (MiscExtensions1.EQ(shifts[i].Item1, shifts[i - 1].Item1, 0.1)) {
+                    shifts.RemoveAt(i);
                 }
             }
             // OrderBy is stable, so the order becomes priority -1 (mid-aligned on the merged
             // span), then 0 (mid-aligned per span), then 1 (edge-aligned), with values ascending
             // inside each group.
-            list3 = list3.OrderBy(a => a.Item2).ToList<Tuple<double, int>>();
+            shifts = shifts.OrderBy(a => a.Item2).ToList<Tuple<double, int>>();
             if (!iForceFit) {
                 // Iterating backwards keeps indexes valid while RemoveAt drops shifts for which
                 // some span lacks a covering punch or die.
-                for (int num4 = list3.Count - 1; num4 >= 0; num4--) {
-                    double shift = list3[num4].Item1;
+                for (int i = shifts.Count - 1; i >= 0; i--) {
+                    double shift = shifts[i].Item1;
                     bool fits = true;
 
-                    foreach (DRange xp in list2) {
+                    foreach (DRange xp in bendSpans) {
                         if (!punches.Any(a => MountCoversSpan(a, xp, shift, overhang)) ||
                             !dies.Any(a => MountCoversSpan(a, xp, shift, overhang))) {
                             fits = false;
@@ -543,11 +543,11 @@ namespace Flux
                     }
 
                     if (!fits) {
-                        list3.RemoveAt(num4);
+                        shifts.RemoveAt(i);
                     }
                 }
             }
-            return list3.Select((Tuple<double, int> a) => a.Item1).ToList<double>();
+            return shifts.Select((Tuple<double, int> a) => a.Item1).ToList<double>();
         }
 
         #endregion
@@ -610,16 +610,15 @@ namespace Flux
 
         public Vector3 GetSimPartShift(EBPhase Phase, double lie, double zModelSink)
         {
-            Vector3 zero = Vector3.Zero;
-            double num = 1.0 - lie;
+            Vector3 shift = Vector3.Zero;
+            double lieLeft = 1.0 - lie;
             // Hems get no spring-hem sink here. Other bends subtract SpringHemDZ in the pressing
             // phases below.
-            double num2 = IsHem ? 0f : SpringHemDZ;
+            double springHemSink = IsHem ? 0f : SpringHemDZ;
 
             if (IsSkipped) {
                 // Skipped ops park the part at a fixed offset whatever the phase.
-                var skipShift = new Vector3(0, -300, 25);
-                return skipShift;
+                return new Vector3(0, -300, 25);
             }
 
             switch (Phase)
@@ -629,38 +628,38 @@ namespace Flux
             case EBPhase.PreBendSafe:
             case EBPhase.FrontOfStation:
             case EBPhase.GripperSlide:
-                bool flag = PrevOp.PartFlip == EHandlingFlip.Bump;
+                bool prevBumpFlip = PrevOp.PartFlip == EHandlingFlip.Bump;
                 // The insert Y offset is computed once and cached. A bump flip in the previous op
                 // inserts with no Y offset, otherwise the part is inserted from 50 beyond
                 // Bound.YMax.
                 if (DoubleExtensions.IsNaN(_yInsert))
                 {
-                    _yInsert = (flag ? 0f : (- (Bound.YMax + 50f)));
+                    _yInsert = (prevBumpFlip ? 0f : (- (Bound.YMax + 50f)));
                 }
 
-                zero.Y = num * _yInsert;
-                double num3 = 25.0;
-                double num4 = 0.0;
-                if (flag)
+                shift.Y = lieLeft * _yInsert;
+                double lift = 25.0;
+                double downZ = 0.0;
+                if (prevBumpFlip)
                 {
-                    num3 = 5.0;
+                    lift = 5.0;
                 }
 
                 if (IsHem && !SpringHemDZ.IsZero())
                 {
-                    num3 = 0.0;
+                    lift = 0.0;
                 }
 
                 if (IsFlatBend)
                 {
-                    num3 = 5.0;
-                    num4 = zModelSink;
+                    lift = 5.0;
+                    downZ = zModelSink;
                 }
 
-                // Cubic ease: at lie 0 the part is lifted by the full num3, and at lie 1 it is
-                // down at num4. For example, lie 0.5 with num3 25 gives 0.875 * 25 = 21.875 above
-                // num4.
-                zero.Z = num4 + (1.0 - lie * lie * lie) * num3;
+                // Cubic ease: at lie 0 the part is lifted by the full lift, and at lie 1 it is
+                // down at downZ. For example, lie 0.5 with lift 25 gives 0.875 * 25 = 21.875 above
+                // downZ.
+                shift.Z = downZ + (1.0 - lie * lie * lie) * lift;
                 break;
             case EBPhase.PartExtract:
             case EBPhase.PartRotate:
@@ -669,29 +668,29 @@ namespace Flux
                 // PartRotate and RegripStnMove are handled separately: they are moved as if fully extracted
                 if (Phase == EBPhase.PartRotate || Phase == EBPhase.RegripStnMove)
                 {
-                    // Forcing lie to 1 and num to 0 makes these phases use the fully extracted
+                    // Forcing lie to 1 and lieLeft to 0 makes these phases use the fully extracted
                     // offset.
                     lie = 1.0;
-                    num = 0.0;
+                    lieLeft = 0.0;
                 }
                
-                bool flag2;
-                flag2 = PartFlip == EHandlingFlip.Bump;
-                zero.Y = (flag2 ? 0.0 : (lie * -(Bound.YMax + 50f)));
+                bool bumpFlip;
+                bumpFlip = PartFlip == EHandlingFlip.Bump;
+                shift.Y = (bumpFlip ? 0.0 : (lie * -(Bound.YMax + 50f)));
                 // When extracting the part, shift along Y more.
-                zero.Y = lie * -(Bound.YMax + 250f); // When extracting the part, shift along Y more
-                // num is 1 - lie, so the lift follows a cubic ease. It is 0 at lie 0 and reaches
+                shift.Y = lie * -(Bound.YMax + 250f); // When extracting the part, shift along Y more
+                // lieLeft is 1 - lie, so the lift follows a cubic ease. It is 0 at lie 0 and reaches
                 // the full 5 (bump flip) or 25 at lie 1.
-                zero.Z = (1.0 - num * num * num) * (flag2 ? 5 : 25);
+                shift.Z = (1.0 - lieLeft * lieLeft * lieLeft) * (bumpFlip ? 5 : 25);
 
                 if (IsHem)
                 {
-                    zero.Y -= 50.0;
+                    shift.Y -= 50.0;
                 }
 
                 if (IsFlatBend)
                 {
-                    zero.Z += Owner.Thickness;
+                    shift.Z += Owner.Thickness;
                 }
 
                 break;
@@ -703,7 +702,7 @@ namespace Flux
             case EBPhase.RegripRetract:
             case EBPhase.RegripSwivel1:
             case EBPhase.RegripSwivel2:
-                zero.Z = zModelSink;
+                shift.Z = zModelSink;
                 break;
             case EBPhase.Bending:
             case EBPhase.PressHold:
@@ -718,35 +717,35 @@ namespace Flux
             case EBPhase.RegripSwivel7:
             case EBPhase.RegripSwivel8:
             case EBPhase.RegripSwivel9:
-                zero.Z = zModelSink - num2;
+                shift.Z = zModelSink - springHemSink;
                 break;
             case EBPhase.SpringDown:
-                zero.Z = zModelSink - num2 * lie;
+                shift.Z = zModelSink - springHemSink * lie;
                 break;
             case EBPhase.UpRelease:
-                zero.Z = zModelSink * (1.0 - lie) - num2 * (1.0 - lie);
+                shift.Z = zModelSink * (1.0 - lie) - springHemSink * (1.0 - lie);
 
                 if (IsHem) {
-                    zero.Y -= 50.0 * lie;
+                    shift.Y -= 50.0 * lie;
                 }
 
                 if (IsFlatBend) {
-                    zero.Z = Owner.Thickness;
+                    shift.Z = Owner.Thickness;
                 }
                 break;
             case EBPhase.UpOpen:
             case EBPhase.BAReturn:
             case EBPhase.BATilt:
                 if (IsHem) {
-                    zero.Y -= 50.0;
+                    shift.Y -= 50.0;
                 }
 
                 if (Owner.Robotic) {
-                    zero.Z = DoubleExtensions.Along(lie, zModelSink, (double)Routing.OutLift);
+                    shift.Z = DoubleExtensions.Along(lie, zModelSink, (double)Routing.OutLift);
                 }
 
                 if (IsFlatBend) {
-                    zero.Z += Owner.Thickness;
+                    shift.Z += Owner.Thickness;
                 }
 
                 break;
@@ -761,15 +760,15 @@ namespace Flux
             case EBPhase.SideSlide:
             case EBPhase.PostBendSafe3:
                 if (IsFlatBend) {
-                    zero.Z += Owner.Thickness;
+                    shift.Z += Owner.Thickness;
                 }
 
-                return zero;
+                return shift;
             default:
                 throw new BadCaseException(Phase);
             }
 
-            return zero;
+            return shift;
         }
 
         public PoseSheet GetPoseSheet(double lie)
