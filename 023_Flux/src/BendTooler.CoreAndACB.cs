@@ -25,29 +25,27 @@ namespace Flux
 				return false;
 			}
 
-			List<BTool.Piece> list = pm.Pieces.ToList();
-			var list2 = pm.Resensored(count, out var dictionary, null, false);
-			if (list2 == null)
+			List<BTool.Piece> oldPieces = pm.Pieces.ToList();
+			var resensored = pm.Resensored(count, out var otherMountPieces, null, false);
+			if (resensored == null)
 			{
 				return false;
 			}
 
-			pm.Pieces = list2;
+			pm.Pieces = resensored;
 			pm.SensorPair = pm.GetPossibleSensorPairs(true, count)[0];
-			List<BendOp> list3 = mTech.Ops.Where(delegate(BendOp a)
+			List<BendOp> setupOps = mTech.Ops.Where(delegate(BendOp a)
 			{
-				var setup = a.Setup;
-				BendSetup setup2 = pm.Setup;
-				return setup == setup2;
+				return a.Setup == pm.Setup;
 			}).ToList();
 			// ReSharper disable once ConvertClosureToMethodGroup
-			list3.ForEach(delegate(BendOp a) { a.ComputeACBMode(); });
+			setupOps.ForEach(delegate(BendOp a) { a.ComputeACBMode(); });
 			// With exactly one sensor and no other mounts changed, the gauging piece is also
 			// shifted by up to nine positions. The order tried is 0, -1, +1, -2, +2 and so on. In
 			// every other case only the unshifted layout (i == 0) is tested.
 			for (var i = 0; i < 10; i++)
 			{
-				if ((count != 1 || dictionary.Count > 0) && i > 0)
+				if ((count != 1 || otherMountPieces.Count > 0) && i > 0)
 				{
 					continue;
 				}
@@ -59,31 +57,31 @@ namespace Flux
 						continue;
 					}
 
-					var num = i * sign;
-					if (num != 0)
+					var offset = i * sign;
+					if (offset != 0)
 					{
-						var shift = list2.ToList();
-						var idx = shift.IndexOf((BTool.Piece a) => a.Kind == BTool.EPiece.Gauging);
-						var move = idx + num;
+						var shifted = resensored.ToList();
+						var idx = shifted.IndexOf((BTool.Piece a) => a.Kind == BTool.EPiece.Gauging);
+						var move = idx + offset;
 						// Moves that would put the gauging piece at the first or last slot are
 						// skipped, so it always keeps a piece on each side.
-						if (move < 1 || move >= shift.Count - 1)
+						if (move < 1 || move >= shifted.Count - 1)
 						{
 							continue;
 						}
 
-						shift.ShiftItem(idx, num);
-						pm.Pieces = shift;
+						shifted.ShiftItem(idx, offset);
+						pm.Pieces = shifted;
 					}
 
-					if (!list3.Any(delegate(BendOp a) { return a.ErrACBHole; }))
+					if (!setupOps.Any(delegate(BendOp a) { return a.ErrACBHole; }))
 					{
-						var flag = false;
+						var anyOpInRange = false;
 						foreach (var op in ops)
 						{
 							if ((op.RawACBState & (EBStatus.ACBFlange | EBStatus.ACBOffRange)) == 0)
 							{
-								flag = true;
+								anyOpInRange = true;
 								break;
 							}
 						}
@@ -91,9 +89,9 @@ namespace Flux
 						// Success needs no ACB hole on this setup's ops and at least one given op
 						// with neither ACBFlange nor ACBOffRange set. Only then are the resensored
 						// pieces for the other mounts committed.
-						if (flag)
+						if (anyOpInRange)
 						{
-							foreach (var kvp in dictionary)
+							foreach (var kvp in otherMountPieces)
 							{
 								kvp.Key.Pieces = kvp.Value;
 							}
@@ -105,7 +103,7 @@ namespace Flux
 			}
 
 			// Nothing worked, so the pieces and sensor pair from before the attempt are restored.
-			pm.Pieces = list;
+			pm.Pieces = oldPieces;
 			pm.SensorPair = null;
 			return false;
 		}
@@ -167,48 +165,48 @@ namespace Flux
 			}
 
 			var xspan = pm.XSpan;
-			var num = EBStatus.PunchCrash | EBStatus.PunchSpan | EBStatus.DieCrash | EBStatus.DieSpan | EBStatus.BGStroke | EBStatus.ACBHole;
+			var errorMask = EBStatus.PunchCrash | EBStatus.PunchSpan | EBStatus.DieCrash | EBStatus.DieSpan | EBStatus.BGStroke | EBStatus.ACBHole;
 			foreach (var op in ops)
 			{
-				var drange = op.XFullSpan.Translated(op.MappingPt.X);
+				var opSpan = op.XFullSpan.Translated(op.MappingPt.X);
 				// Only ops at least 25 from both mount ends with ACB off are moved. The four
 				// candidate offsets are tried in turn and the first one that turns ACB on without
 				// a crash or span error is kept.
-				if (!(drange.Min < xspan.Min + 25f) && !(drange.Max > xspan.Max - 25f) && op.ACBMode == EACBMode.Off)
+				if (!(opSpan.Min < xspan.Min + 25f) && !(opSpan.Max > xspan.Max - 25f) && op.ACBMode == EACBMode.Off)
 				{
 					var mappingPt = op.MappingPt;
-					var array = new float[4];
-					array[0] = xspan.Min - drange.Min + 5f;
-					array[1] = xspan.Max - drange.Max - 5f;
+					var offsets = new float[4];
+					offsets[0] = xspan.Min - opSpan.Min + 5f;
+					offsets[1] = xspan.Max - opSpan.Max - 5f;
 					var pieces = pm.Pieces;
 					var idx = pieces.IndexOf((BTool.Piece a) => a.Kind == BTool.EPiece.Gauging);
-					var num2 = pieces.Take(idx).Sum((BTool.Piece a) => a.Length) + pieces[idx].Length / 2f;
-					var drange2 = op.UnmergedXSpans.MaxBy((DRange a) => a.Length).Translated(op.MappingPt.X);
-					array[2] = xspan.Min + num2 - drange2.Mid;
+					var gaugeOffset = pieces.Take(idx).Sum((BTool.Piece a) => a.Length) + pieces[idx].Length / 2f;
+					var longestSpan = op.UnmergedXSpans.MaxBy((DRange a) => a.Length).Translated(op.MappingPt.X);
+					offsets[2] = xspan.Min + gaugeOffset - longestSpan.Mid;
 					idx = pieces.LastIndexOf((BTool.Piece a) => a.Kind == BTool.EPiece.Gauging);
-					num2 = pieces.Skip(idx + 1).Sum((BTool.Piece a) => a.Length) + pieces[idx].Length / 2f;
-					array[3] = xspan.Max - num2 - drange2.Mid;
+					gaugeOffset = pieces.Skip(idx + 1).Sum((BTool.Piece a) => a.Length) + pieces[idx].Length / 2f;
+					offsets[3] = xspan.Max - gaugeOffset - longestSpan.Mid;
 					// For a mount whose middle is left of -5, each pair of candidates is tried in
 					// swapped order.
 					if (xspan.Mid < -5f)
 					{
-						BA.Swap(ref array[0], ref array[1]);
-						BA.Swap(ref array[2], ref array[3]);
+						BA.Swap(ref offsets[0], ref offsets[1]);
+						BA.Swap(ref offsets[2], ref offsets[3]);
 					}
 
-					var flag = false;
-					for (var num3 = 0; num3 < 4; num3++)
+					var improved = false;
+					for (var i = 0; i < 4; i++)
 					{
-						op.MappingPt = mappingPt.Move(array[num3], 0.0, 0.0);
-						if ((op.State & num) == 0L && op.ACBMode != EACBMode.Off)
+						op.MappingPt = mappingPt.Move(offsets[i], 0.0, 0.0);
+						if ((op.State & errorMask) == 0L && op.ACBMode != EACBMode.Off)
 						{
-							flag = true;
+							improved = true;
 							break;
 						}
 					}
 
 					// The mapping is reset when no offset helped, or when ACB ended up learned.
-					if (!flag || op.ACBMode == EACBMode.Learned)
+					if (!improved || op.ACBMode == EACBMode.Learned)
 					{
 						op.MappingPt = mappingPt;
 					}
@@ -218,7 +216,7 @@ namespace Flux
 
 		private void TryDiskACB()
 		{
-			var list = new List<BendMount>();
+			var sensoredMounts = new List<BendMount>();
 			var op_MappingPt = new Dictionary<BendOp, double>();
 			foreach (var op in Ops)
 			{
@@ -239,7 +237,7 @@ namespace Flux
 						 where a.Kind != BTool.EPiece.LeftEar && a.Kind != BTool.EPiece.RightEar
 						 select a).Sum(delegate(BTool.Piece a) { return a.Length; }) < 25f))
 					{
-						var list2 = new List<BendOp>();
+						var overlappingOps = new List<BendOp>();
 						foreach (var op2 in mTech.Ops)
 						{
 							if (op2.Setup == pm.Setup && op2.CanUseACB)
@@ -247,19 +245,19 @@ namespace Flux
 								if ((op2.ACB == null || op2.ACB.System != EACBSystem.Laser) &&
 								    (from a in op2.XSpans select a.Translated(op2.MappingPt.X)).Any(delegate(DRange s) { return s.Overlaps(pm.XSpan); }))
 								{
-									list2.Add(op2);
+									overlappingOps.Add(op2);
 								}
 							}
 						}
 
-						if (list2.Count != 0 && ApplyACBSensor(pm, list2))
+						if (overlappingOps.Count != 0 && ApplyACBSensor(pm, overlappingOps))
 						{
 							if (pm.Tool.TopValency != EBValency.PValdano)
 							{
-								list.Add(pm);
+								sensoredMounts.Add(pm);
 							}
 
-							AlignNarrowPartInWideMount(pm, list2);
+							AlignNarrowPartInWideMount(pm, overlappingOps);
 						}
 					}
 				}
@@ -289,7 +287,7 @@ namespace Flux
 			}
 
 			source.ForEach(delegate(BendOp a) { a.Dirty(EBStatus.ACBHole | EBStatus.ACBCrash); });
-			foreach (var pm3 in list)
+			foreach (var pm3 in sensoredMounts)
 			{
 				pm3.Setup.AdjustLockedMount(pm3);
 			}
@@ -309,95 +307,95 @@ namespace Flux
 		private void DoToolerCore()
 		{
 			var ops = Ops.ToList();
-			var @int = Debug.GetInt(EDbg.ToolerMaxOps);
-			for (var num = Ops.Count - 1; num >= 0; num--)
+			var maxOps = Debug.GetInt(EDbg.ToolerMaxOps);
+			for (var slot = Ops.Count - 1; slot >= 0; slot--)
 			{
-				if (@int != 0 && num < Ops.Count - @int)
+				if (maxOps != 0 && slot < Ops.Count - maxOps)
 				{
 					continue;
 				}
 
 				var code = ECode.Failed;
-				var num2 = int.MaxValue;
-				var eppenalty = EPenalty.Priority1;
-				BendOp bendOp = null;
-				// Fills the sequence from the back. Each op at or before slot num is tried in slot
-				// num, and orders that are not valid are skipped.
-				for (var num3 = num; num3 >= 0; num3--)
+				var bestCost = int.MaxValue;
+				var bestPenalty = EPenalty.Priority1;
+				BendOp bestOp = null;
+				// Fills the sequence from the back. Each op at or before the slot is tried in that
+				// slot, and orders that are not valid are skipped.
+				for (var candidateSlot = slot; candidateSlot >= 0; candidateSlot--)
 				{
-					var bendOp2 = Ops[num3];
-					if (num != num3)
+					var candidate = Ops[candidateSlot];
+					if (slot != candidateSlot)
 					{
-						var list = Ops.ToList();
-						list.RemoveAt(num3);
-						list.Insert(num, bendOp2);
-						if (!BendExtensions.IsValidOrder(list, num3, num))
+						var reordered = Ops.ToList();
+						reordered.RemoveAt(candidateSlot);
+						reordered.Insert(slot, candidate);
+						if (!BendExtensions.IsValidOrder(reordered, candidateSlot, slot))
 						{
 							continue;
 						}
 
-						mTech.SetSequence(list);
+						mTech.SetSequence(reordered);
 					}
 
-					var eppenalty2 = Process(bendOp2, num2);
+					var penalty = Process(candidate, bestCost);
 					// Conflicts between punch and die are not counted for the last slot.
-					if (num == Ops.Count - 1 && (eppenalty2 & EPenalty.PunchDieError) != 0)
+					if (slot == Ops.Count - 1 && (penalty & EPenalty.PunchDieError) != 0)
 					{
-						eppenalty2 &= ~EPenalty.PunchDieError;
+						penalty &= ~EPenalty.PunchDieError;
 					}
 
-					var cost = GetCost(eppenalty2);
+					var cost = GetCost(penalty);
 					// A zero-cost candidate, or a sequence that must be kept, is taken at once.
 					// Otherwise the cheapest candidate so far is remembered.
 					if (cost == 0 || KeepSequence)
 					{
 						code = ECode.Good;
-						if (bendOp?.Prebend != null && bendOp.IsHem)
+						if (bestOp?.Prebend != null && bestOp.IsHem)
 						{
-							bendOp.Prebend.Setup = null;
+							bestOp.Prebend.Setup = null;
 						}
 
-						eppenalty = eppenalty2;
-						bendOp = bendOp2;
+						bestPenalty = penalty;
+						bestOp = candidate;
 						break;
 					}
 
-					if (cost < num2)
+					if (cost < bestCost)
 					{
-						if (bendOp?.Prebend != null && bendOp.IsHem)
+						if (bestOp?.Prebend != null && bestOp.IsHem)
 						{
-							bendOp.Prebend.Setup = null;
+							bestOp.Prebend.Setup = null;
 						}
 
-						num2 = cost;
-						eppenalty = eppenalty2;
-						bendOp = bendOp2;
+						bestCost = cost;
+						bestPenalty = penalty;
+						bestOp = candidate;
 					}
 
-					bendOp2.Hint.CollisionOKDuringRetry = !bendOp2.IsWellTooled || bendOp2.ErrRamCrash || bendOp2.ErrBedCrash;
-					bendOp2.Setup = null;
+					candidate.Hint.CollisionOKDuringRetry = !candidate.IsWellTooled || candidate.ErrRamCrash || candidate.ErrBedCrash;
+					candidate.Setup = null;
 					mTech.SetSequence(ops);
 					// A prebend is considered only while the best penalty found still has a
 					// tool-related cost. It also requires a Z-bend with the previous op in slot 1,
 					// or right after a leaf hem.
-					if (GetCost(eppenalty & EPenalty.ToolRelated) <= 0)
+					if (GetCost(bestPenalty & EPenalty.ToolRelated) <= 0)
 					{
 						continue;
 					}
 
-					var flag = num == 1;
-					if (num >= 2 && Ops[num - 2].IsLeafHem)
+					var prebendSlot = slot == 1;
+					if (slot >= 2 && Ops[slot - 2].IsLeafHem)
 					{
-						flag = true;
+						prebendSlot = true;
 					}
 
-					if (!flag)
+					if (!prebendSlot)
 					{
 						continue;
 					}
 
-					var op = Ops[num - 1];
-					var op2 = Ops[num];
+					var op = Ops[slot - 1];
+					var op2 = Ops[slot];
 					if (op.SequenceSign.Contains('.') || !op2.MakesZBendWith(op, 100.0, 1.3, false))
 					{
 						continue;
@@ -405,7 +403,7 @@ namespace Flux
 
 					if (op2.TwigLeaf < op.TwigLeaf)
 					{
-						ops.ShiftItem(num, -1);
+						ops.ShiftItem(slot, -1);
 						mTech.SetSequence(ops);
 						mTech.AddPreBend(op2);
 					}
@@ -423,41 +421,41 @@ namespace Flux
 				{
 					// After a prebend is added the sequence is longer. The loop decrement makes
 					// the search restart from the new last slot.
-					num = Ops.Count;
+					slot = Ops.Count;
 				}
 
 				if (code == ECode.Failed)
 				{
-					if (bendOp != null)
+					if (bestOp != null)
 					{
-						var list2 = Ops.ToList();
-						list2.Remove(bendOp);
-						list2.Insert(num, bendOp);
-						mTech.SetSequence(list2);
+						var reordered = Ops.ToList();
+						reordered.Remove(bestOp);
+						reordered.Insert(slot, bestOp);
+						mTech.SetSequence(reordered);
 						// A best candidate with a serious penalty is processed again in retry
 						// mode, where a collision may be allowed.
-						var cost2 = GetCost(eppenalty & EPenalty.Serious);
-						if (cost2 != 0)
+						var seriousCost = GetCost(bestPenalty & EPenalty.Serious);
+						if (seriousCost != 0)
 						{
-							Process(bendOp, int.MaxValue, true);
+							Process(bestOp, int.MaxValue, true);
 						}
 						else
 						{
-							Process(bendOp, int.MaxValue);
+							Process(bestOp, int.MaxValue);
 						}
 
-						ops = list2;
+						ops = reordered;
 					}
 				}
 
-				if (bendOp == null)
+				if (bestOp == null)
 				{
-					bendOp = Ops[num];
+					bestOp = Ops[slot];
 				}
 
-				if ((eppenalty & EPenalty.ToolRelated) == 0 && bendOp.Hint.PunchSetUsed != null)
+				if ((bestPenalty & EPenalty.ToolRelated) == 0 && bestOp.Hint.PunchSetUsed != null)
 				{
-					mPreferedPunch = bendOp.Hint.PunchSetUsed;
+					mPreferedPunch = bestOp.Hint.PunchSetUsed;
 				}
 			}
 		}
@@ -481,8 +479,8 @@ namespace Flux
 				Process(op.Prebend, int.MaxValue, retrying);
 			}
 
-			var eppenalty = EPenalty.Priority1;
-			var num = mMinToolPenalty;
+			var penalty = EPenalty.Priority1;
+			var toolPenalty = mMinToolPenalty;
 			if (!mIncremental && op.IsTippingBack)
 			{
 				op.DoFlip(false);
@@ -506,7 +504,7 @@ namespace Flux
 					{
 						if (!op.IsHem || !mRobotic)
 						{
-							eppenalty |= EPenalty.MadeNewSetup;
+							penalty |= EPenalty.MadeNewSetup;
 						}
 
 						// A new setup costs at least mCostNewSetup, so it cannot beat a candidate
@@ -529,10 +527,10 @@ namespace Flux
 
 						if (AssignPunchAndDie(op))
 						{
-							var flag = !op.Hint.PunchCollided && !op.Hint.DieCollided;
-							if (!flag && !op.ErrPunchCrash && !op.ErrDieCrash)
+							var toolsClear = !op.Hint.PunchCollided && !op.Hint.DieCollided;
+							if (!toolsClear && !op.ErrPunchCrash && !op.ErrDieCrash)
 							{
-								flag = true;
+								toolsClear = true;
 							}
 
 							if (op.SuggestedPunch != null && op.PunchMounts.Length != 0)
@@ -540,17 +538,17 @@ namespace Flux
 								BTool tool = op.PunchMounts[0].Tool;
 								if (!tool.NameMatch(op.SuggestedPunch))
 								{
-									eppenalty |= EPenalty.IgnoredToolHint;
+									penalty |= EPenalty.IgnoredToolHint;
 								}
 							}
 
-							if (flag)
+							if (toolsClear)
 							{
 								// ReSharper disable once ConvertClosureToMethodGroup
-								num = op.Setup.Mounts.MaxOrDefault(delegate(BendMount a) { return a.Tool.NPenalty; });
+								toolPenalty = op.Setup.Mounts.MaxOrDefault(delegate(BendMount a) { return a.Tool.NPenalty; });
 								if (TrySwitchingToThisSetup(op.Setup))
 								{
-									eppenalty &= ~(EPenalty.Priority6 | EPenalty.MadeNewSetup);
+									penalty &= ~(EPenalty.Priority6 | EPenalty.MadeNewSetup);
 								}
 							}
 						}
@@ -578,47 +576,47 @@ namespace Flux
 			// Punch sets taller than 350 raise the tool penalty to at least 3.
 			if (op.Hint.PunchSetUsed != null && op.Hint.PunchSetUsed.TotalHeight > 350f)
 			{
-				num = Math.Max(num, 3);
+				toolPenalty = Math.Max(toolPenalty, 3);
 			}
 
 			if (!op.IsBGWellPlaced)
 			{
-				eppenalty |= EPenalty.BGError;
+				penalty |= EPenalty.BGError;
 			}
 
 			if (op.ErrBedCrash || op.ErrRamCrash || op.ErrFloorCrash)
 			{
-				eppenalty |= EPenalty.BedRamError;
+				penalty |= EPenalty.BedRamError;
 			}
 
 			if (!op.IsWellTooled)
 			{
-				eppenalty |= EPenalty.PunchDieError;
+				penalty |= EPenalty.PunchDieError;
 			}
 
 			if (op.ErrOverbendCrash)
 			{
-				eppenalty |= EPenalty.OverbendCrash;
+				penalty |= EPenalty.OverbendCrash;
 			}
 
 			if (op.ErrSelfCrash)
 			{
-				eppenalty |= EPenalty.SelfCrash;
+				penalty |= EPenalty.SelfCrash;
 			}
 
 			if (op.WarnUnstableBG)
 			{
-				eppenalty |= EPenalty.UnstableBG;
+				penalty |= EPenalty.UnstableBG;
 			}
 
 			if (op.ErrUnstableBG)
 			{
-				eppenalty |= EPenalty.VeryUnstableBG;
+				penalty |= EPenalty.VeryUnstableBG;
 			}
 
 			if (!op.Hint.BumpSequence && op.WarnTippingBack)
 			{
-				eppenalty |= EPenalty.TippingBack;
+				penalty |= EPenalty.TippingBack;
 			}
 
 			if (!op.IsZBend)
@@ -629,92 +627,92 @@ namespace Flux
 					case EHandlingFlip.TiltAndSlideRight:
 					case EHandlingFlip.TiltAndSlideLeft:
 					case EHandlingFlip.TiltRight:
-						eppenalty |= EPenalty.PartRotate;
+						penalty |= EPenalty.PartRotate;
 						break;
 					case EHandlingFlip.Flip:
-						eppenalty |= EPenalty.PartFlip;
+						penalty |= EPenalty.PartFlip;
 						break;
 				}
 			}
 
 			// The tool penalty is relative to the minimum and fits the low three bits. For
-			// example, num 5 with a minimum of 2 gives 3.
-			eppenalty |= (EPenalty)Math.Clamp(num - mMinToolPenalty, 0, 7);
-			return eppenalty;
+			// example, toolPenalty 5 with a minimum of 2 gives 3.
+			penalty |= (EPenalty)Math.Clamp(toolPenalty - mMinToolPenalty, 0, 7);
+			return penalty;
 		}
 
 		private int GetCost(EPenalty penalty)
 		{
-			var num = 0;
+			var cost = 0;
 			if ((penalty & EPenalty.BGError) != 0)
 			{
-				num |= mCostBGErr;
+				cost |= mCostBGErr;
 			}
 
 			if ((penalty & EPenalty.BedRamError) != 0)
 			{
-				num |= mCostBedRamErr;
+				cost |= mCostBedRamErr;
 			}
 
 			if ((penalty & EPenalty.PunchDieError) != 0)
 			{
-				num |= mCostPunchDieErr;
+				cost |= mCostPunchDieErr;
 			}
 
 			if ((penalty & EPenalty.Fail) != 0)
 			{
-				num |= mCostFail;
+				cost |= mCostFail;
 			}
 
 			if ((penalty & EPenalty.SelfCrash) != 0)
 			{
-				num |= mCostSelfCrash;
+				cost |= mCostSelfCrash;
 			}
 
 			// Any serious error returns early, so the lesser handling costs below are ignored.
-			if (num > 0)
+			if (cost > 0)
 			{
-				return num;
+				return cost;
 			}
 
 			if ((penalty & EPenalty.VeryUnstableBG) != 0)
 			{
-				num |= mCostBGStable;
+				cost |= mCostBGStable;
 			}
 
 			if ((penalty & EPenalty.IgnoredToolHint) != 0)
 			{
-				num |= mCostIgnoreToolHint;
+				cost |= mCostIgnoreToolHint;
 			}
 
 			if ((penalty & EPenalty.MadeNewSetup) != 0)
 			{
-				num |= mCostNewSetup;
+				cost |= mCostNewSetup;
 			}
 
 			// The low three penalty bits scale mCostToolPenalty, giving 0 to 7 times that cost.
-			num |= mCostToolPenalty * ((int)penalty & 7);
+			cost |= mCostToolPenalty * ((int)penalty & 7);
 			if ((penalty & EPenalty.OverbendCrash) != 0)
 			{
-				num |= mCostOverbend;
+				cost |= mCostOverbend;
 			}
 
 			if ((penalty & EPenalty.TippingBack) != 0)
 			{
-				num |= mCostTipBack;
+				cost |= mCostTipBack;
 			}
 
 			if ((penalty & EPenalty.PartFlip) != 0)
 			{
-				num |= mCostPartFlip;
+				cost |= mCostPartFlip;
 			}
 
 			if ((penalty & EPenalty.PartRotate) != 0)
 			{
-				num |= mCostPartRotate;
+				cost |= mCostPartRotate;
 			}
 
-			return num;
+			return cost;
 		}
 
 		private void AddEarsToPunches()
@@ -730,13 +728,13 @@ namespace Flux
 							(int)(pm.Length + 0.5), EMountFlags.ForceLeftEar | EMountFlags.ForceRightEar);
 						if (bendMount != null)
 						{
-							var list = pm.Pieces.ToList();
+							var oldPieces = pm.Pieces.ToList();
 							pm.Pieces = bendMount.Pieces;
 							// The eared layout is kept only if it clears the punch crash.
 							// Otherwise the old pieces return.
 							if (bendOp.ErrPunchCrash)
 							{
-								pm.Pieces = list;
+								pm.Pieces = oldPieces;
 							}
 						}
 					}
@@ -813,11 +811,11 @@ namespace Flux
 						if (!(xspan.Length < tableLength / 4.0))
 						{
 							var penaltyPunchDieBGStatus = op.PenaltyPunchDieBGStatus;
-							var num = op.MappingPt.X;
+							var oldMappingX = op.MappingPt.X;
 							op.SetMappingX(xspan.Min - op.XFullSpan.Min);
 							if (op.PenaltyPunchDieBGStatus > penaltyPunchDieBGStatus)
 							{
-								op.SetMappingX(num);
+								op.SetMappingX(oldMappingX);
 							}
 
 							op.Dirty(EBDirty.LaserACBReset);
@@ -917,45 +915,45 @@ namespace Flux
 				var acb = op.ACB;
 				void TryAdjusting(int idx, int[] adjusts)
 				{
-					var eelcbphase = (ELCBPhase)(1 + (idx - 1));
+					var phase = (ELCBPhase)(1 + (idx - 1));
 					var tracePenalty = acb.GetTracePenalty(idx);
 					// Shifts are accepted only while the front position stays inside the range
 					// produced by InflatedL(-24.0). The shift with the lowest trace penalty wins.
-					var drange = op.XFullSpan.InflatedL(-24.0);
+					var frontRange = op.XFullSpan.InflatedL(-24.0);
 					if (tracePenalty <= 0)
 					{
 						return;
 					}
 
-					double num = double.NaN;
-					var num2 = acb.GetPosition(eelcbphase, ELCBWhich.Front) - op.MappingPt.X;
-					var num3 = acb.GetPosition(eelcbphase, ELCBWhich.Rear2) - op.MappingPt.X;
-					foreach (var num4 in adjusts)
+					double bestAdjust = double.NaN;
+					var frontPos = acb.GetPosition(phase, ELCBWhich.Front) - op.MappingPt.X;
+					var rearPos = acb.GetPosition(phase, ELCBWhich.Rear2) - op.MappingPt.X;
+					foreach (var adjust in adjusts)
 					{
-						if (!drange.Contains(num2 + num4))
+						if (!frontRange.Contains(frontPos + adjust))
 						{
 							continue;
 						}
 
-						acb.SetPosition(eelcbphase, ELCBWhich.Both, num2 + num4, LCBPos.ECoord.Relative);
+						acb.SetPosition(phase, ELCBWhich.Both, frontPos + adjust, LCBPos.ECoord.Relative);
 						var tracePenalty2 = acb.GetTracePenalty(idx);
 						if (tracePenalty2 < tracePenalty)
 						{
 							tracePenalty = tracePenalty2;
-							num = num4;
+							bestAdjust = adjust;
 						}
 					}
 
 					// When no shift lowered the penalty, the front and rear positions are restored
 					// separately.
-					if (num.IsNaN())
+					if (bestAdjust.IsNaN())
 					{
-						acb.SetPosition(eelcbphase, ELCBWhich.Front, num2, LCBPos.ECoord.Relative);
-						acb.SetPosition(eelcbphase, ELCBWhich.Rear, num3, LCBPos.ECoord.Relative);
+						acb.SetPosition(phase, ELCBWhich.Front, frontPos, LCBPos.ECoord.Relative);
+						acb.SetPosition(phase, ELCBWhich.Rear, rearPos, LCBPos.ECoord.Relative);
 						return;
 					}
 
-					acb.SetPosition(eelcbphase, ELCBWhich.Both, num2 + num, LCBPos.ECoord.Relative);
+					acb.SetPosition(phase, ELCBWhich.Both, frontPos + bestAdjust, LCBPos.ECoord.Relative);
 				}
 
 				if (op.ACBSystem != EACBSystem.Laser || !acb.IsLaserActive || acb.GetTracePenalty(-1) == 0)
