@@ -20,15 +20,15 @@ namespace Flux
         // This array is rebuilt on every read. Resetting both slots first keeps a frame from an
         // earlier phase from surviving when a gauge X is NaN.
         this._zbwFrameColliders[0] = this._zbwFrameColliders[1] = Collider.Empty;
-        Point3 point3 = step.BladePos(this._cPhase.Lie);
-        int num = step.ZBWVisible(this._cPhase.Lie);
+        Point3 bladePos = step.BladePos(this._cPhase.Lie);
+        int zbwVisible = step.ZBWVisible(this._cPhase.Lie);
         for (int index = 0; index < 2; ++index)
         {
-          Vector3 vector3 = Geo.V3(po[index].X, point3.Y, point3.Z);
+          Vector3 gaugeBladePos = Geo.V3(po[index].X, bladePos.Y, bladePos.Z);
           // On a rotary machine the frames count only while ZBWVisible is nonzero. On other
           // machines they count whenever the X is defined.
-          if (!vector3.X.IsNaN() && (!this.mTech.Rotary || num != 0))
-            this._zbwFrameColliders[index] = this.mTech.FMachine.ZBWFrameColliders[index].Xformed(vector3);
+          if (!gaugeBladePos.X.IsNaN() && (!this.mTech.Rotary || zbwVisible != 0))
+            this._zbwFrameColliders[index] = this.mTech.FMachine.ZBWFrameColliders[index].Xformed(gaugeBladePos);
         }
         return this._zbwFrameColliders;
       }
@@ -44,24 +44,24 @@ namespace Flux
           if (!this.UsesZBWTool)
             return this._otherZBWCollider = Collider.Empty;
           Flux.Internal.FoldStep step = this._cPhase.Step;
-          Point3 point3 = step.BladePos(this._cPhase.Lie);
+          Point3 bladePos = step.BladePos(this._cPhase.Lie);
           Point2[] po = step.BGaugePos(this._cPhase.Lie);
           if (!this.ZBWLeft.IsNaN() && po != null)
           {
-            Vector3 vector3 = Geo.V3(po[0].X, point3.Y, point3.Z);
+            Vector3 gaugeBladePos = Geo.V3(po[0].X, bladePos.Y, bladePos.Z);
             // Down folds use blade colliders 0 and 1 for left and right. Other folds use 2 and 3.
             if (this.IsDownFold)
-              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[0].Xformed(vector3));
+              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[0].Xformed(gaugeBladePos));
             else
-              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[2].Xformed(vector3));
+              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[2].Xformed(gaugeBladePos));
           }
           if (!this.ZBWRight.IsNaN() && po != null)
           {
-            Vector3 vector3 = Geo.V3(po[1].X, point3.Y, point3.Z);
+            Vector3 gaugeBladePos = Geo.V3(po[1].X, bladePos.Y, bladePos.Z);
             if (this.IsDownFold)
-              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[1].Xformed(vector3));
+              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[1].Xformed(gaugeBladePos));
             else
-              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[3].Xformed(vector3));
+              Collider.Concat(ref this._otherZBWCollider, this.mTech.ZBWBladeColliders[3].Xformed(gaugeBladePos));
           }
         }
         return this._otherZBWCollider;
@@ -74,26 +74,26 @@ namespace Flux
       {
         if (this._baseForms == null)
         {
-          System.Collections.Generic.List<FoldOp.FormCollider> formColliderList = (System.Collections.Generic.List<FoldOp.FormCollider>) null;
+          System.Collections.Generic.List<FoldOp.FormCollider> formColliderList = null;
           PoseSheet zeroPoseSheet = this.ZeroPoseSheet;
-          for (int index1 = 0; index1 < zeroPoseSheet.Entries.Count; ++index1)
+          for (int entryIndex = 0; entryIndex < zeroPoseSheet.Entries.Count; ++entryIndex)
           {
-            PoseSheet.Entry entry1 = zeroPoseSheet.Entries[index1];
-            if (entry1.Ent is E3Plane ent1 && !ent1.FormingCollider.IsEmpty && !this.IsMoving(index1))
+            PoseSheet.Entry entry = zeroPoseSheet.Entries[entryIndex];
+            if (entry.Ent is E3Plane plane && !plane.FormingCollider.IsEmpty && !this.IsMoving(entryIndex))
             {
-              Vector3 vector1 = ent1.ThickVector.Normalized() * entry1.XfmToMC;
+              Vector3 thickDir = plane.ThickVector.Normalized() * entry.XfmToMC;
               // This keeps only planes whose thickness direction is within about 0.08 degrees of
               // Z, since the cosine threshold is 0.999999.
-              if (!(Math.Abs(vector1.Z) < 0.999999))
+              if (!(Math.Abs(thickDir.Z) < 0.999999))
               {
-                Point3 point3 = ent1.CenterPoint * entry1.XfmToMC;
+                Point3 center = plane.CenterPoint * entry.XfmToMC;
                 // The plane centre must lie within the sheet thickness band, with a tolerance of
                 // 0.001 on each side.
-                if (point3.Z.Between(-0.001, this.Thickness + 0.001))
+                if (center.Z.Between(-0.001, this.Thickness + 0.001))
                 {
                   if (formColliderList == null)
                     formColliderList = new System.Collections.Generic.List<FoldOp.FormCollider>();
-                  FoldOp.FormCollider formCollider = new FoldOp.FormCollider(new Collider(ent1.FormingCollider, entry1.XfmToMC), index1);
+                  FoldOp.FormCollider formCollider = new FoldOp.FormCollider(new Collider(plane.FormingCollider, entry.XfmToMC), entryIndex);
                   formColliderList.Add(formCollider);
                 }
               }
@@ -127,9 +127,9 @@ namespace Flux
           checkMechanism.BG1.JValue = po[1].X + bgxslack;
           checkMechanism.BG0Y.JValue = po[0].Y;
           checkMechanism.BG1Y.JValue = po[1].Y;
-          Point3 point3 = step.BladePos(this._cPhase.Lie);
-          checkMechanism.BladeY.JValue = point3.Y + this.YShiftForCrash;
-          checkMechanism.BladeZ.JValue = point3.Z;
+          Point3 bladePos = step.BladePos(this._cPhase.Lie);
+          checkMechanism.BladeY.JValue = bladePos.Y + this.YShiftForCrash;
+          checkMechanism.BladeZ.JValue = bladePos.Z;
           this._bgColliders[0] = this._bgColliders[1] = Collider.Empty;
           // A NaN X marks an unused gauge, and its slot stays Collider.Empty.
           if (!po[0].X.IsNaN())
@@ -295,14 +295,14 @@ namespace Flux
             {
               if (this[phase] != null)
               {
-                foreach (double num in FoldOp.sLiftLie)
+                foreach (double lie in FoldOp.sLiftLie)
                 {
                   FoldOp.ECrashTest tests9 = FoldOp.ECrashTest.UJawPart | FoldOp.ECrashTest.ENWPart;
                   // The horn is tested only at the mid lift position, and only while the blade
                   // stays fixed.
-                  if (num.EQ(0.5) && phase == EFPhase.JawOpenBladeFixed)
+                  if (lie.EQ(0.5) && phase == EFPhase.JawOpenBladeFixed)
                     tests9 |= FoldOp.ECrashTest.HornPart;
-                  this._cPhases.Add(new FoldOp.CrashPhase(this, phase, num, tests9));
+                  this._cPhases.Add(new FoldOp.CrashPhase(this, phase, lie, tests9));
                 }
               }
             }
@@ -395,9 +395,9 @@ namespace Flux
           {
             // The tool sits below the jaw by the tool height plus the plate height, offset by the
             // ENW position Z.
-            double num = this._cPhase.Step.JawPos(this._cPhase.Lie) - enwTool.Height - this.mTech.FMachine.ENWPlateHeight;
-            Point3 point3 = this._cPhase.Step.ENWPos(this._cPhase.Lie);
-            this._enwToolCollider = this.mTech.ENWCollider.Xformed(Geo.V3(0.0, point3.Y, num + point3.Z));
+            double enwZ = this._cPhase.Step.JawPos(this._cPhase.Lie) - enwTool.Height - this.mTech.FMachine.ENWPlateHeight;
+            Point3 enwPos = this._cPhase.Step.ENWPos(this._cPhase.Lie);
+            this._enwToolCollider = this.mTech.ENWCollider.Xformed(Geo.V3(0.0, enwPos.Y, enwZ + enwPos.Z));
           }
         }
         return this._enwToolCollider;
@@ -413,9 +413,9 @@ namespace Flux
           this._enwPlateCollider = Collider.Empty;
           if (this.UsesENWTool)
           {
-            double num = this._cPhase.Step.JawPos(this._cPhase.Lie);
+            double jawZ = this._cPhase.Step.JawPos(this._cPhase.Lie);
             // The plate is placed 0.1 above the jaw position.
-            this._enwPlateCollider = this.mTech.FMachine.ENWPlateCollider.Xformed(Geo.V3(0.0, 0.0, num + 0.1));
+            this._enwPlateCollider = this.mTech.FMachine.ENWPlateCollider.Xformed(Geo.V3(0.0, 0.0, jawZ + 0.1));
           }
         }
         return this._enwPlateCollider;
@@ -465,7 +465,7 @@ namespace Flux
         bool[] adjacentPlanes = this.AdjacentPlanes;
         bool holdWithRotor = this.HoldWithRotor;
         EFPhase phase = this._cPhase.Phase;
-        int num1;
+        int rotorPhase;
         switch (phase)
         {
           case EFPhase.Insert:
@@ -473,15 +473,15 @@ namespace Flux
           case EFPhase.ZBWBladeSlideEngage:
           case EFPhase.PartRotate:
           case EFPhase.ErgoCentering:
-            num1 = 1;
+            rotorPhase = 1;
             break;
           default:
-            num1 = 0;
+            rotorPhase = 0;
             break;
         }
         // These phases and post-bends place the part by the rotor hub rather than by the part
         // shift.
-        if (num1 != 0 || this.IsPostBend)
+        if (rotorPhase != 0 || this.IsPostBend)
           holdWithRotor = true;
         Matrix3 xfm;
         if (holdWithRotor)
@@ -506,14 +506,14 @@ namespace Flux
             bool hemBody = true;
             bool hemLeeward = false;
             Collider collider = Collider.Empty;
-            if (entry.Ent is E3Plane ent1)
+            if (entry.Ent is E3Plane plane)
             {
               hemBody = false;
-              if (ent1.Windward.None<E3Thick>() && ent1.Leeward is E3Flex leeward && leeward.IsHem)
+              if (plane.Windward.None<E3Thick>() && plane.Leeward is E3Flex leeward && leeward.IsHem)
                 hemLeeward = true;
               collider = this._simPoseSheet.Entries[index].GetCollider(xfm, false);
             }
-            else if (entry.Ent is E3Flex ent2 && entry.FlexLie.EQ(1.0) && !((System.Collections.Generic.IEnumerable<E3Flex>) this._flexes).Contains<E3Flex>(ent2))
+            else if (entry.Ent is E3Flex flex && entry.FlexLie.EQ(1.0) && !((System.Collections.Generic.IEnumerable<E3Flex>) this._flexes).Contains<E3Flex>(flex))
               collider = this._simPoseSheet.Entries[index].GetCollider(xfm, true);
             this._entColliders[index] = new FoldOp.EntCollider(this, collider, this.IsMoving(index), adjacentPlanes[index], this.IsDeforming(index), index, hemBody, this._overhang[index] && this.IsMoving(index), hemLeeward);
           }
