@@ -504,10 +504,10 @@ namespace Flux
             {
                 overrun = false;
                 phases = sGrpPhase2;
-                foreach (EFPhase key2 in phases)
+                foreach (EFPhase key in phases)
                 {
-                    FoldStep foldStep2 = this[key2];
-                    if (foldStep2 == null)
+                    FoldStep foldStep = this[key];
+                    if (foldStep == null)
                     {
                         continue;
                     }
@@ -517,12 +517,12 @@ namespace Flux
                     {
                         if (!overrun)
                         {
-                            Point3 point2 = foldStep2.GripperPosEx(s);
-                            if (point2.Y > grip.YStroke.Max + frontY + 0.1)
+                            Point3 point = foldStep.GripperPosEx(s);
+                            if (point.Y > grip.YStroke.Max + frontY + 0.1)
                             {
                                 overrun = true;
                             }
-                            if (point2.Z - grip.Height < -0.01 && point2.Y > ljMin + 1.0)
+                            if (point.Z - grip.Height < -0.01 && point.Y > ljMin + 1.0)
                             {
                                 overrun = true;
                             }
