@@ -714,14 +714,14 @@ namespace Flux
         private bool CrashTestSelfIntersect()
         {
             var sx = SelfCrashGrid;
-            var num = Owner.Ents.Length;
+            var entCount = Owner.Ents.Length;
             foreach (var lie in sSelfTestLies)
             {
                 var ps = GetPoseSheet(lie);
                 var mask = 2;
                 if (lie.EQ(0.0, 1e-4)) mask = 1;
                 else if (lie.EQ(1.0, 1e-4)) mask = 4;
-                for (int i = 1; i < num; i++)
+                for (int i = 1; i < entCount; i++)
                 {
                     for (int j = 0; j < i; j++)
                     {
@@ -745,10 +745,10 @@ namespace Flux
         private bool CrashTestOverbend(double lie, bool[] modelColors = null)
         {
             var sx = SelfCrashGrid;
-            var num = Owner.Ents.Length;
+            var entCount = Owner.Ents.Length;
             var ps = GetPoseSheet(lie);
             bool crash = false;
-            for (int i = 1; i < num; i++)
+            for (int i = 1; i < entCount; i++)
             {
                 for (int j = 0; j < i; j++)
                 {
