@@ -170,7 +170,7 @@ internal class BCComputer {
 		pickup.Images = a.ToArray();
 	}
 	private void AssignGripperHoldXfm(List<BendOp> affected) {
-		var list2 = new List<BendOp>();
+		var run = new List<BendOp>();
 		if (affected.Count == 0) return;
 		var xfm = mCell.Pickup.GripperHoldXfm;
 		var gp = mCell.Pickup.GripperPlane;
@@ -195,19 +195,19 @@ internal class BCComputer {
 			// on the whole queue. If none of them take it, the queue joins the current run.
 			// Otherwise their old holds are restored and a new run starts at this op.
 			if (!op.CheckOrAdjustGripper()) {
-				list2.Add(op);
+				run.Add(op);
 				continue;
 			}
 			xfm = op.GripperHoldXfm;
 			gp = op.GripperPlane;
-			var saveflags = list2.Select(a => (a.GripperHoldXfm, a.GripperPlane)).ToList();
-			list2.ForEach(a => a.SetGripperHoldXfm(xfm, gp));
-			if (list2.None(a => a.CheckOrAdjustGripper(true)))
-				list2.Add(op);
+			var savedHolds = run.Select(a => (a.GripperHoldXfm, a.GripperPlane)).ToList();
+			run.ForEach(a => a.SetGripperHoldXfm(xfm, gp));
+			if (run.None(a => a.CheckOrAdjustGripper(true)))
+				run.Add(op);
 			else {
-				list2.Mash(saveflags, (a, b) => a.SetGripperHoldXfm(b.Item1, b.Item2));
-				list2.Clear();
-				list2.Add(op);
+				run.Mash(savedHolds, (a, b) => a.SetGripperHoldXfm(b.Item1, b.Item2));
+				run.Clear();
+				run.Add(op);
 			}
 		}
 		if (mCell.UsingJawGripper) {
