@@ -184,7 +184,7 @@ public sealed partial class BendOp : ISheafSite, IBSimStage, DorlaNiaStage, INot
                 {
                     var t = Owner.Thickness;
                     // lo is the angle left after the turn, pi minus EndTurnAngle.
-                    var lo = 3.141592653589793 - EndTurnAngle;
+                    var lo = Math.PI - EndTurnAngle;
                     var k = Owner.BendCalc.GetBendRadiusFactor(t, lo);
                     var rfix = Flexes[0].Spine.Radius / k;
 
@@ -624,13 +624,13 @@ public sealed partial class BendOp : ISheafSite, IBSimStage, DorlaNiaStage, INot
                 switch (index)
                 {
                     case 0:
-                        angle = 3.141592653589793 - IntAngle / 2;
+                        angle = Math.PI - IntAngle / 2;
                         break;
                     case 1:
                         angle = 0;
                         break;
                     default:
-                        angle = 3.141592653589793 + IntAngle / 2;
+                        angle = Math.PI + IntAngle / 2;
                         break;
                 }
 
