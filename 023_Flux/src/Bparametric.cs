@@ -373,11 +373,11 @@ namespace Flux
            // top face meets the shoulder fillet.
            var p11 = new Point2(vw / 2+vr* Math.Tan(vd), vh);
            var p12 = new Point2(p11.X, p11.Y - vr);
-           var p13 = p12.RadialMove(vr, 1.5707963267948966 + 2 * vd);
+           var p13 = p12.RadialMove(vr, Geo.HalfPI + 2 * vd);
 
            var p14 = new Point2(-vw / 2 - vr * Math.Tan(vd), vh);
            var p15 = new Point2(p14.X, p14.Y - vr);
-           var p16 = p15.RadialMove(vr, 1.5707963267948966 - 2 * vd);
+           var p16 = p15.RadialMove(vr, Geo.HalfPI - 2 * vd);
            
            // The V depth is taken from L7. A value that is NaN, below 0.1, or more than Height
            // minus 5 falls back to Height minus 5.
@@ -394,10 +394,10 @@ namespace Flux
            }
            var vPoint2 = new Point2(vw / 2, vh);
            // Moving along the flank by depth / cos(vra) lands exactly vch below the top of the V.
-           var p17 = vPoint2.RadialMove((vch/Math.Cos(vra)), -1.5707963267948966 - vra);
+           var p17 = vPoint2.RadialMove((vch/Math.Cos(vra)), -Geo.HalfPI - vra);
 
            var p20 = new Point2(-vw / 2,vh);
-           var p21 = p20.RadialMove((vch / Math.Cos(vra)), -1.5707963267948966 + vra);
+           var p21 = p20.RadialMove((vch / Math.Cos(vra)), -Geo.HalfPI + vra);
 
            var pp = new Pline();
            pp.AddM(p10, p9, p7, p1);
@@ -628,11 +628,11 @@ namespace Flux
            double vd = (Math.PI / 2d - vra) / 2d;
            var p11 = new Point2(vw / 2 + vr * Math.Tan(vd), vh);
            var p12 = new Point2(p11.X, p11.Y - vr);
-           var p13 = p12.RadialMove(vr, 1.5707963267948966 + 2 * vd);
+           var p13 = p12.RadialMove(vr, Geo.HalfPI + 2 * vd);
 
            var p14 = new Point2(-vw / 2 - vr * Math.Tan(vd), vh);
            var p15 = new Point2(p14.X, p14.Y - vr);
-           var p16 = p15.RadialMove(vr, 1.5707963267948966 - 2 * vd);
+           var p16 = p15.RadialMove(vr, Geo.HalfPI - 2 * vd);
 
            // These V depth limits match MakeDie: the depth is clamped to Height minus 5 and to the
            // point where the flanks meet.
@@ -646,10 +646,10 @@ namespace Flux
                vch = vw / 2 / Math.Tan(vra);
            }
            var vPoint2 = new Point2(vw / 2, vh);
-           var p17 = vPoint2.RadialMove((vch / Math.Cos(vra)), -1.5707963267948966 - vra);
+           var p17 = vPoint2.RadialMove((vch / Math.Cos(vra)), -Geo.HalfPI - vra);
 
            var p20 = new Point2(-vw / 2, vh);
-           var p21 = p20.RadialMove((vch / Math.Cos(vra)), -1.5707963267948966 + vra);
+           var p21 = p20.RadialMove((vch / Math.Cos(vra)), -Geo.HalfPI + vra);
 
           
            var pp1 = new Pline();
