@@ -72,9 +72,9 @@ namespace Flux
 						// -Height, matching punch coordinates.
 						shape.Move(-bound.XMin, -Height - bound.YMin);
 						bound = shape.ExactBound;
-						var bound2 = new Bound2(Shape);
+						var bodyBound = new Bound2(Shape);
 						// The ear is clipped so it never rises above the top of the punch body.
-						bound.YMax = Math.Min(bound.YMax, bound2.YMax);
+						bound.YMax = Math.Min(bound.YMax, bodyBound.YMax);
 
 						earPline = new();
 						// The outline starts at the outer bottom corner, at x = piece length, y =
@@ -88,8 +88,8 @@ namespace Flux
                             // as they are.
                             if (!seg1.IsCurved)
                                 seg1 = new Segment(
-									Geo.P2(seg1.A.X, Math.Min(seg1.A.Y, bound2.YMax)),
-									Geo.P2(seg1.B.X, Math.Min(seg1.B.Y, bound2.YMax)));
+									Geo.P2(seg1.A.X, Math.Min(seg1.A.Y, bodyBound.YMax)),
+									Geo.P2(seg1.B.X, Math.Min(seg1.B.Y, bodyBound.YMax)));
 
 							earPline.Add(seg1);
 							// Stops once the walk reaches the clipped top, so only the outer flank
@@ -98,9 +98,9 @@ namespace Flux
 								break;
 						}
 						// Closes the flank up to the body top when the walk ended below it.
-						if (earPline.P2.Y < bound2.YMax)
-							earPline.Add(new Point2(earPline.P2.X, bound2.YMax));
-						earPline.Add(Geo.P2(piece.Length, bound2.YMax));
+						if (earPline.P2.Y < bodyBound.YMax)
+							earPline.Add(new Point2(earPline.P2.X, bodyBound.YMax));
+						earPline.Add(Geo.P2(piece.Length, bodyBound.YMax));
 						earPline.Cleanup(true, 0);
 						// Reversed so the returned outline runs from the top back down to the
 						// bottom corner.

@@ -364,19 +364,19 @@ namespace Flux
             BendMachine machine = this.Owner.BMachine;
             Bound3 stroke = machine.Gauges[nbg].Stroke;
 
-            Point3 point3;
+            Point3 neighbourPos;
             // The gauge's X stroke is narrowed so it keeps GapToNext from the neighbouring gauges.
             // Each neighbour's position is its vector from MappingPt, clamped to that gauge's own
             // stroke.
             if (nbg > 0) {
                 Point3 vec = this.MappingPt + this.Gauges[nbg - 1].Vec;
-                point3 = vec.Clamp(this.Owner.BMachine.Gauges[nbg - 1].Stroke);
-                stroke.XMin = Math.Max(stroke.XMin, (float)(point3.X + this.Owner.BMachine.Gauges[nbg - 1].GapToNext));
+                neighbourPos = vec.Clamp(this.Owner.BMachine.Gauges[nbg - 1].Stroke);
+                stroke.XMin = Math.Max(stroke.XMin, (float)(neighbourPos.X + this.Owner.BMachine.Gauges[nbg - 1].GapToNext));
             }
             if (nbg < this.Owner.BMachine.Gauges.Length - 1) {
                 Point3 vec = this.MappingPt + this.Gauges[nbg + 1].Vec;
-                point3 = vec.Clamp(this.Owner.BMachine.Gauges[nbg + 1].Stroke);
-                stroke.XMax = Math.Min(stroke.XMax, (float)(point3.X - this.Owner.BMachine.Gauges[nbg].GapToNext));
+                neighbourPos = vec.Clamp(this.Owner.BMachine.Gauges[nbg + 1].Stroke);
+                stroke.XMax = Math.Min(stroke.XMax, (float)(neighbourPos.X - this.Owner.BMachine.Gauges[nbg].GapToNext));
             }
 
             // The stroke is returned relative to MappingPt rather than in absolute machine space.
