@@ -218,7 +218,7 @@ namespace Flux
             base.Redraw();
         }
 
-        void cvd() // ChangingVectorFont
+        void ChangingVectorFont()
         {
             _font = null;
             Redraw();
