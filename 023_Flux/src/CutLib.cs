@@ -453,8 +453,8 @@ public static class CutLib
   public static List<int> UnShearedLies(Pline outerPline, Margin2 sheetMargin)
   {
     var sheetBound = outerPline.ExactBound.AddMargin(sheetMargin);
-    bool ish(Segment a) => isi(a);
-    bool isi(Segment segm) => !segm.IsCurved && (segm.Horizontal || segm.Vertical) &&
+    bool IsOnSheetBorder(Segment a) => OnSheetBorder(a);
+    bool OnSheetBorder(Segment segm) => !segm.IsCurved && (segm.Horizontal || segm.Vertical) &&
       sheetBound.OnEdge(segm.A, 0.001) && sheetBound.OnEdge(segm.B, 0.001);
 
     var fileSegs = outerPline.Segs.ToList();
@@ -462,7 +462,7 @@ public static class CutLib
 
     // Segments that are straight, axis-parallel and have both ends within 0.001 of the sheet bound
     // count as lying on the border.
-    int i0 = fileSegs.IndexOf(ish); // Erst mal gucken, ob am Ende ein Segment bereits ungeschert ist
+    int i0 = fileSegs.IndexOf(IsOnSheetBorder); // Erst mal gucken, ob am Ende ein Segment bereits ungeschert ist
     // {0, 0} means no segment lies on the border.
     if (i0 < 0) return new() { 0, 0 };
 
@@ -472,7 +472,7 @@ public static class CutLib
     // segment lies on the border.
     for (int i = 1; i < lies; i++)
     { // found unsheared Segment
-      if (!isi(fileSegs[(i0 + i) % lies])) { foundUnsheared = true; i0 = (i0 + i) % lies; break; }
+      if (!OnSheetBorder(fileSegs[(i0 + i) % lies])) { foundUnsheared = true; i0 = (i0 + i) % lies; break; }
     }
     var ret = new List<int>();
     if (!foundUnsheared) return ret;
@@ -485,11 +485,11 @@ public static class CutLib
       // Even count: the next off-border segment is added.
       if (ret.Count % 2 == 1)
       {
-        if (isi(curr)) ret.Add((i0 + i) % lies);
+        if (OnSheetBorder(curr)) ret.Add((i0 + i) % lies);
       }
       else
       {
-        if (!isi(curr)) ret.Add((i0 + i) % lies);
+        if (!OnSheetBorder(curr)) ret.Add((i0 + i) % lies);
       }
     }
     return ret;
