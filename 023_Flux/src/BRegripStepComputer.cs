@@ -739,16 +739,16 @@ namespace Flux
 
             //to guard against releases between jaws
             if (inverted)
-                clp(P001, ref steps);
+                AddWristCS(P001, ref steps);
 
-            clp(l, ref steps);
+            AddWristCS(l, ref steps);
             // A profile gripper changing its first argument is moved 10 mm toward -Y before that
             // change.
             if (squeeze)//prevent into-the-wall squeeze
             {
                 l = l.Moved(0, -10, 0);
                 l.GripperArgs = P009.GripperArgs;
-                clp(l, ref steps);
+                AddWristCS(l, ref steps);
             }
             if (R.SwivelSide == BCRegrip.ESwivel.Front)
             {
@@ -765,9 +765,9 @@ namespace Flux
                 if (pl.ZMin < 101)
                 {
                     var z = l.ZMoved(101 - pl.ZMin);
-                    clp(z, ref steps);
+                    AddWristCS(z, ref steps);
                     var r = z.WithXAxis(R.SwivelXPos);
-                    clp(r, ref steps);
+                    AddWristCS(r, ref steps);
                     l = r;
                 }
 
@@ -783,7 +783,7 @@ namespace Flux
                     var deltaZ = PartBound.ZMin - 50 - rp.TipPt.Z;
                     if (deltaZ < 0) rp = rp.ZMoved(deltaZ);
                     preShift = SwivelDown(l, rp, R.SwivelXPos, limit, false, steps);
-                    clp(rp, ref steps);
+                    AddWristCS(rp, ref steps);
                 }
                 else
                     preShift = SwivelDown(l, p2, R.SwivelXPos, limit, false, steps);
@@ -791,11 +791,11 @@ namespace Flux
             // With squeeze the split index is fixed after the release poses.
             if (squeeze)
                 preShift = inverted ? 2 : 1;
-            clp(p2, ref steps);
-            clp(p1, ref steps);
-            clp(p3, ref steps);
+            AddWristCS(p2, ref steps);
+            AddWristCS(p1, ref steps);
+            AddWristCS(p3, ref steps);
             if (!inverted)
-                clp(P009, ref steps);
+                AddWristCS(P009, ref steps);
 
             return steps;
         }
@@ -912,7 +912,7 @@ namespace Flux
         }
 
         /// <summary>Add a pose to a list, if applicable</summary>
-        private static void clp(BRobotPose pose, ref RouteCS steps)
+        private static void AddWristCS(BRobotPose pose, ref RouteCS steps)
         {
             if (pose != null)
             {
