@@ -554,7 +554,7 @@ public class BSimStepNeo : IBSimStep
             _ => 0,
         };
         var angle = xlie * maxAng;
-        var tilt = ckt(Op, Phase, xlie);
+        var tilt = ComputeTilt(Op, Phase, xlie);
         for (int i = 0; i < _baPos.Length; i++)
         {
             var g = op.BAPos[i];
@@ -1086,7 +1086,7 @@ public class BSimStepNeo : IBSimStep
         return default;
     }
 
-    internal static double ckt(BendOp op, EBPhase phase, double lie)
+    internal static double ComputeTilt(BendOp op, EBPhase phase, double lie)
     {
         if (lie.IsZero()) return 0;
         if (op.Settings.BAMethod == Sheaf.EBAMethod.StaticAngle) return 0;
