@@ -368,7 +368,7 @@ public class BToolList {
 	public void AddHoldersAsNeeded(BendMachine bmc) {
 		// Whether the holder fits the tool: punch adapters by CanHold, any other pairing by the
 		// valencies of the facing sides, upper tools by their top.
-		static bool cql(BTool tool, BTool holder) {
+		static bool HolderFits(BTool tool, BTool holder) {
 			if (tool is BPunch p && holder is BAdapter ap)
 				return ap.CanHold(p, true); // don't want to add sensor/punch adapters
 			if (!tool.IsUpper)
@@ -382,7 +382,7 @@ public class BToolList {
 		// Tools the machine cannot use directly but that an adapter already in the list can hold
 		// need nothing more.
 		var oldHolders = _data.Keys.OfType<BAdapter>().Where(h => bmc.CanUse(h)).ToList();
-		needs.RemoveIf(t => oldHolders.Any(h => cql(t, h)));
+		needs.RemoveIf(t => oldHolders.Any(h => HolderFits(t, h)));
 
 		if (needs.Count == 0)
 			return; // fine
@@ -393,7 +393,7 @@ public class BToolList {
 		// Include them in our collection
 		foreach (var need in needs)
 			foreach (var holder in holders)
-				if (cql(need, holder))
+				if (HolderFits(need, holder))
 					Add(holder);
 	}
 
