@@ -882,19 +882,19 @@ namespace Flux
 						continue;
 					}
 
-					var list = t2.Gauges.Select((BGPos a) => a.Pullback).ToList();
+					var pullbacks = t2.Gauges.Select((BGPos a) => a.Pullback).ToList();
 					// Pullback Y is raised to at least 100. The original gauges are restored if
 					// the trace length problem remains.
-					csg(list.Select((Vector3f a) => new Vector3f((double)a.X, (double)Math.Max(a.Y, 100f), (double)a.Z)).ToList(), ref t2);
+					SetPullbacks(pullbacks.Select((Vector3f a) => new Vector3f((double)a.X, (double)Math.Max(a.Y, 100f), (double)a.Z)).ToList(), ref t2);
 					if (t2.ErrACBTraceLength || t2.WarnACBTraceLength)
 					{
-						csg(list, ref t2);
+						SetPullbacks(pullbacks, ref t2);
 					}
 				}
 			}
 
 			// Sets each gauge's pullback from the list, in gauge order.
-			static void csg(List<Vector3f> pulls, ref BendOp op)
+			static void SetPullbacks(List<Vector3f> pulls, ref BendOp op)
 			{
 				for (int i = 0; i < pulls.Count; i++)
 					op.Gauges[i].SetPullback(pulls[i]);
