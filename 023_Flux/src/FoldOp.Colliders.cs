@@ -199,15 +199,15 @@ namespace Flux
             }
           }
           if (this.IsSmallZBend2)
-            tests1 &= ~(FoldOp.ECrashTest) 8L;
+            tests1 &= ~FoldOp.ECrashTest.BladePart;
           if (this.UsesZBWTool)
             tests1 |= FoldOp.ECrashTest.ZBWFramePart;
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 1.0, tests1));
           FoldOp.ECrashTest tests2 = FoldOp.ECrashTest.UJawPart | FoldOp.ECrashTest.LJawPart | FoldOp.ECrashTest.ENWPart | FoldOp.ECrashTest.ENWPlatePart | FoldOp.ECrashTest.BladePart | FoldOp.ECrashTest.CFramePart | FoldOp.ECrashTest.ZBWPart | FoldOp.ECrashTest.TablePart | FoldOp.ECrashTest.ZBWFramePart | FoldOp.ECrashTest.GripperPart | FoldOp.ECrashTest.GripLJ | FoldOp.ECrashTest.GripENW2 | FoldOp.ECrashTest.RotorPart | FoldOp.ECrashTest.RFramePart;
           if (this.IsRadiusBend)
-            tests2 &= ~(FoldOp.ECrashTest) 6L;
+            tests2 &= ~(FoldOp.ECrashTest.UJawPart | FoldOp.ECrashTest.LJawPart);
           if (this.IsSmallZBend2)
-            tests2 &= ~(FoldOp.ECrashTest) 8L;
+            tests2 &= ~FoldOp.ECrashTest.BladePart;
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 0.0, tests2));
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 0.5, tests2));
           if (this.IsRadiusBend)
@@ -229,9 +229,9 @@ namespace Flux
             this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.GripperGrip, 0.5, FoldOp.ECrashTest.GripENW2));
             this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.GripperGrip, 0.666, FoldOp.ECrashTest.GripENW2));
           }
-          FoldOp.ECrashTest tests3 = this.IsRadiusBend ? (FoldOp.ECrashTest) 8L : (FoldOp.ECrashTest) 0L;
-          FoldOp.ECrashTest tests4 = this.UsesZBWTool && !this.IsDownFold ? (FoldOp.ECrashTest) 8388608L : (FoldOp.ECrashTest) 0L;
-          FoldOp.ECrashTest tests5 = this.IsDownFold ? (this.UsesENWTool ? (FoldOp.ECrashTest) 32L : (FoldOp.ECrashTest) 2L) : (FoldOp.ECrashTest) 4L;
+          FoldOp.ECrashTest tests3 = this.IsRadiusBend ? FoldOp.ECrashTest.BladePart : FoldOp.ECrashTest.None;
+          FoldOp.ECrashTest tests4 = this.UsesZBWTool && !this.IsDownFold ? FoldOp.ECrashTest.ZBWFramePart : FoldOp.ECrashTest.None;
+          FoldOp.ECrashTest tests5 = this.IsDownFold ? (this.UsesENWTool ? FoldOp.ECrashTest.ENWPart : FoldOp.ECrashTest.UJawPart) : FoldOp.ECrashTest.LJawPart;
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 0.95, FoldOp.ECrashTest.PartPart | tests4));
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 0.9, FoldOp.ECrashTest.PartPart | tests4));
           this._cPhases.Add(new FoldOp.CrashPhase(this, EFPhase.Fold, 0.8, FoldOp.ECrashTest.PartPart | tests3 | tests4));
@@ -253,7 +253,7 @@ namespace Flux
           {
             FoldOp.ECrashTest tests7 = FoldOp.ECrashTest.BladePart | FoldOp.ECrashTest.ZBWPart | FoldOp.ECrashTest.ZBWFramePart;
             if (this.IsSmallZBend2)
-              tests7 &= ~(FoldOp.ECrashTest) 8L;
+              tests7 &= ~FoldOp.ECrashTest.BladePart;
             // This samples 0.70, 0.72, … 0.94, which is 13 positions. The strict bound of 0.95
             // leaves that position to the dedicated PartPart phase.
             for (double lie = 0.7; lie < 0.95; lie += 0.02)
@@ -264,8 +264,8 @@ namespace Flux
             if (this.IsDownFold && this.UsesZBWTool)
               AddX(EFPhase.BladeLiftAfterBend, FoldOp.ECrashTest.ZBWFramePart, "25,50,75");
           }
-          FoldOp.ECrashTest tests8 = (FoldOp.ECrashTest) (this.UsesENWTool ? 96L : 2L);
-          AddX(EFPhase.JawUngrip, (FoldOp.ECrashTest) (this.UsesENWTool ? 32L : 2L), "100");
+          FoldOp.ECrashTest tests8 = this.UsesENWTool ? FoldOp.ECrashTest.ENWPart | FoldOp.ECrashTest.ENWPlatePart : FoldOp.ECrashTest.UJawPart;
+          AddX(EFPhase.JawUngrip, this.UsesENWTool ? FoldOp.ECrashTest.ENWPart : FoldOp.ECrashTest.UJawPart, "100");
           // This covers every phase value from Extricate up to 57 inclusive.
           for (EFPhase ph = EFPhase.Extricate; (int) ph <= 57; ++ph)
             AddX(ph, tests8, "2,5,10,15,20,35,50,75,100");
@@ -358,7 +358,7 @@ namespace Flux
           }
           if (this.IsHem)
           {
-            FoldOp.ECrashTest tests12 = (FoldOp.ECrashTest) ((!this.IsDownFold ? 34359738368L : 2L) | 2L);
+            FoldOp.ECrashTest tests12 = (!this.IsDownFold ? FoldOp.ECrashTest.HornPart : FoldOp.ECrashTest.UJawPart) | FoldOp.ECrashTest.UJawPart;
             AddX(EFPhase.JawToHemOpen, tests12, "5,10,15,20,25,50,75,100");
             AddX(EFPhase.JawToHemClose, FoldOp.ECrashTest.UJawPart, "25,50,75,100");
           }
