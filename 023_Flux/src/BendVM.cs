@@ -63,7 +63,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
         using var shading = new LuxShading(mShading);
 
 
-        Lux.Layer = (ELayer)15;
+        Lux.Layer = ELayer.BendMount;
         // The wing, mounting-hole and excess-marker layouts map the tool profile from its 2D plane
         // into 3D by a Y rotation (sign flipped for flipped mounts) followed by an X rotation.
         var mat = Matrix3.Rotation(EAxis.Y, mMount.IsFlipped ? -Math.PI/2 : Math.PI / 2);
@@ -101,7 +101,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
 
         if (mShading != EShading.Solid)
         {
-            Lux.Layer = (ELayer)3;
+            Lux.Layer = ELayer.BendToolSegments;
             // Split lines repeat the tool outline at each X offset along the mount to show where
             // pieces join.
             foreach (var dx in mMount.SplitLines)
@@ -110,7 +110,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
                 pts.ForEach(pts =>
                             Lux.Draw(EDraw.Lines, pts.Select(a => a + vx).ToList()));
             }
-            Lux.Layer = (ELayer)0;
+            Lux.Layer = ELayer.Generic;
 
             //Shadow lines
             if (!mdxShadow.IsZero())
@@ -440,7 +440,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
             {
                 var mvm = new MeshVM(mDisks[i].Mesh)
                 {
-                    Layer = (ELayer)15, Proxy = new SensorDiskProxy(mMount), Shading = mShading
+                    Layer = ELayer.BendMount, Proxy = new SensorDiskProxy(mMount), Shading = mShading
                 };
                 children.Add(new XfmVModel("Disk" + i, mat * Matrix3.Translation(vec), mvm));
                 vec.X += 1;
@@ -465,7 +465,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
         var holder = Mesh3.MakeXTube(new Pline[] { shape }, mMount.Length, true);
         var mvm = new MeshVM(holder)
         {
-            Layer = (ELayer)15, Proxy = this, Shading = mShading
+            Layer = ELayer.BendMount, Proxy = this, Shading = mShading
         };
         var xfmVM = new XfmVModel("Spring", Matrix3.Identity, mvm);
         mSpringHemVM = new GroupVModel("Spring", new[] { xfmVM });
@@ -487,7 +487,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
         var holder = Mesh3.MakeXTube(new Pline[] { shape }, mMount.Length, true);
         var mvm = new MeshVM(holder)
         {
-            Layer = (ELayer)15, Proxy = this, Shading = mShading
+            Layer = ELayer.BendMount, Proxy = this, Shading = mShading
         };
         var xfmVM = new XfmVModel("PneumaticHem", Matrix3.Identity, mvm);
         mPneumaticHemVM = new GroupVModel("PneumaticHem", new[] { xfmVM });
@@ -515,7 +515,7 @@ public partial class BendMountVM : VModel, INotifyPropChanged
             wingM.Xform(mat);
             var mvm = new MeshVM(wingM)
             {
-                Layer = (ELayer)15, Proxy = this, Shading = mShading
+                Layer = ELayer.BendMount, Proxy = this, Shading = mShading
             };
             children.Add(new XfmVModel("Wing" + i, Matrix3.Identity, mvm));
         }
@@ -725,14 +725,14 @@ internal class BendNoVM : VModel
     }
     static void DrawText(Point3 pt, string text, Color32 color)
     {
-        Lux.Layer = (ELayer)23;
+        Lux.Layer = ELayer.BillboardBgrd;
         Lux.Color = color;
         // Two-character labels such as "3+" get a smaller ellipse; longer labels get a larger one.
         Lux.DrawBillboardEllipse(pt, text.Length == 2 ? 19 : 23);
 
-        Lux.Layer = (ELayer)24;
+        Lux.Layer = ELayer.BillboardText;
         Lux.DrawBillboardText(text, pt, 16);
-        Lux.Layer = (ELayer)0;
+        Lux.Layer = ELayer.Generic;
     }
     #region Private data
     int mnIndex;
