@@ -96,7 +96,7 @@ public abstract class BCStage {
         if (bit.Has(EBInvalid.GripCrash))
             mCValid &= ~EBCStatus.GBCrash;
         if (bit.Has(EBInvalid.GripShape))
-            mCValid &= ~(EBCStatus)(1UL << 51);
+            mCValid &= ~EBCStatus.GripperSelf;
 
         mCell.Tech.CodeDirty = true;
     }
@@ -209,7 +209,7 @@ public abstract class BCStage {
         _ = ErrD180Rotate;
 
         if (mCState.Has(EBCStatus.RobotTable))
-            mCState &= ~(EBCStatus)(1UL << 52);
+            mCState &= ~EBCStatus.RobotNearTable;
     }
 
     /// <summary>
