@@ -59,17 +59,17 @@ namespace Flux
                     return false;
                 }
 
-                var num = OnePoseSheet.Centroid.Y;
+                var centroidY = OnePoseSheet.Centroid.Y;
                 // A centroid within 10.1 of Y = 0 is too close to decide by sign, so the side is
                 // taken from whether the baseplane is fixed compared with IsFlipped.
-                if (Math.Abs(num) < 10.1)
+                if (Math.Abs(centroidY) < 10.1)
                 {
                     var theModel = this.Tech.Model;
                     var baseplane = theModel.Baseplane;
                     return this.IsFixed((E3Thick)baseplane) == this.IsFlipped;
                 }
 
-                return num > 0;
+                return centroidY > 0;
             }
         }
 
@@ -457,11 +457,11 @@ namespace Flux
             foreach (Point3f outerPoint in zeroPoseSheet.GetOuterPoints(false))
             {
                 Point2 point = new Point2(outerPoint.X, outerPoint.Y);
-                double num = point.DistToLine(pa, pb);
+                double dist = point.DistToLine(pa, pb);
                 if (point.LeftOf(pa, pb)) {
-                    left = Math.Max(left, num);
+                    left = Math.Max(left, dist);
                 } else {
-                    right = Math.Max(right, num);
+                    right = Math.Max(right, dist);
                 }
             }
         }
@@ -601,9 +601,9 @@ namespace Flux
                 // Triangular weight that is 0 at lie 0 and 1, peaking at 1 when lie is 0.5, so a
                 // prebend-to-hem transfer moves out by up to 100 in Y and up by 50 in Z mid-way
                 // and lands back on the straight path at both ends.
-                double num = 1.0 - 2.0 * Math.Abs(0.5 - lie);
-                a.Y -= num * 100.0;
-                a.Z += num * 50.0;
+                double weight = 1.0 - 2.0 * Math.Abs(0.5 - lie);
+                a.Y -= weight * 100.0;
+                a.Z += weight * 50.0;
             }
             return m3 * Matrix3.Translation(a);
         }
@@ -787,18 +787,17 @@ namespace Flux
                 // Rounds lie to hundredths as a cache index. For example, lie 0.37 uses slot 37.
                 // Values that are not within tolerance of a hundredth are built fresh and are not
                 // cached.
-                int num = (int)(lie * 100.0 + 0.5);
-                if (MiscExtensions1.EQ(lie, (double)num / 100.0) && num >= 0 && num <= 100)
+                int slot = (int)(lie * 100.0 + 0.5);
+                if (MiscExtensions1.EQ(lie, (double)slot / 100.0) && slot >= 0 && slot <= 100)
                 {
-                    PoseSheet poseSheet2 = _centPoses[num];
-                    if (poseSheet2 == null)
+                    PoseSheet cached = _centPoses[slot];
+                    if (cached == null)
                     {
-                        PoseSheet[] centPoses = _centPoses;
-                        poseSheet = (centPoses[num] = Owner.CreatePoseSheet(SeqNo, lie, false));
+                        poseSheet = (_centPoses[slot] = Owner.CreatePoseSheet(SeqNo, lie, false));
                     }
                     else
                     {
-                        poseSheet = poseSheet2;
+                        poseSheet = cached;
                     }
                 }
                 else

@@ -48,17 +48,17 @@ namespace Flux
 		/// </summary>
 		internal static Vector3 PickClosestAxis(Matrix3 prefix, Matrix3 xfm, Matrix3 suffix, Vector3 target) {
 			Point3 p0 = Point3.Zero * (prefix * xfm * suffix);
-			double num = -2;
-			Vector3 xAxis = Vector3.XAxis;
+			double bestCosine = -2;
+			Vector3 bestAxis = Vector3.XAxis;
 			foreach (Vector3 vector in sVecs) {
 				Point3 p1 = Point3.Zero * (prefix * (xfm * Matrix3.Translation(vector)) * suffix);
-				double num2 = target.CosineTo(p1 - p0);
-				if (num2 > num) {
-					num = num2;
-					xAxis = vector;
+				double cosine = target.CosineTo(p1 - p0);
+				if (cosine > bestCosine) {
+					bestCosine = cosine;
+					bestAxis = vector;
 				}
 			}
-			return xAxis;
+			return bestAxis;
 		}
 		(E3Flex?, E3Flex?) FindAdjacentFlexes() {
 			foreach (E3Flex flex in Flexes) {
