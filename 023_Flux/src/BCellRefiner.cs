@@ -1221,8 +1221,8 @@ internal class BCellRefiner
         if (mCell.Pickup.GripperPlane != baseplane)
             return;
 
-        int num = m5.Entities.Count(a => a is E3Flex);
-        int num2 = 0;
+        int flexCount = m5.Entities.Count(a => a is E3Flex);
+        int baseFlexCount = 0;
         foreach (E3Flex flex in baseplane.Flexes)
         {
             //Take any Z bend fed out from the baseplane
@@ -1237,7 +1237,7 @@ internal class BCellRefiner
             // so quadrant 3; 350 + 45 = 395 gives 4, % 4 wraps to 0.
             int item = ((d + 45) / 90 % 4);
             hashSet.Add(item);
-            num2++;
+            baseFlexCount++;
         }
         bool isMachXml = mCell.Tech.Owner.Info.Dict.ContainsKey("BoxNestStacking");
         if (!isMachXml)
@@ -1245,7 +1245,7 @@ internal class BCellRefiner
             if (hashSet.Count >= 4)
                 return;
 
-            if (dplan.Stable && (num > num2 || hashSet.Count == 1))
+            if (dplan.Stable && (flexCount > baseFlexCount || hashSet.Count == 1))
                 return;
         }
 
