@@ -125,9 +125,9 @@ namespace Flux
                 var plan = mCell.DPlan;
                 // Sheets go between layers, so there is one fewer than the parts (ByPart) or
                 // layers; for a height of 5 that gives 4 deposit sheets.
-                int num = (deposit.SeparatorInfo.Mode == BSeparatorInfo.EMode.ByPart) ? plan.CParts(deposit.NDeposit) - 1 : plan.Qty.Z - 1;
+                int sheetCount = (deposit.SeparatorInfo.Mode == BSeparatorInfo.EMode.ByPart) ? plan.CParts(deposit.NDeposit) - 1 : plan.Qty.Z - 1;
 
-                for (int n = 0; n < num; n++)
+                for (int n = 0; n < sheetCount; n++)
                 {
                     Add(BSeparatorInfo.EKind.Deposit, n);
                 }
