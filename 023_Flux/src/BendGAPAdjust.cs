@@ -70,8 +70,8 @@ internal class BendGAPAdjust
   {
     if (data is double)
     {
-      var num = (double) data;
-      data = num.ToString("F3");
+      var value = (double) data;
+      data = value.ToString("F3");
     }
 
     var border = new Border {BorderBrush = mBrush,
