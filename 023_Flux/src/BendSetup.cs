@@ -1694,7 +1694,7 @@ public class BendSetup : INotifyPropChanged
 			return;
 		_acbNumbered = true;
 
-		int num = 1;
+		int nextChannel = 1;
 		foreach (var bm in mMounts.Where(a => a.Tool.Kind == BTool.EKind.Punch).OrderBy(a => a.MountPt.X))
 		{
 			if (bm.SensorPair == null)
@@ -1706,8 +1706,8 @@ public class BendSetup : INotifyPropChanged
 			if (ng <= 0)
 				continue;
 
-			bm.ACBChannel0 = num;
-			num += ng;
+			bm.ACBChannel0 = nextChannel;
+			nextChannel += ng;
 		}
 	}
 
