@@ -103,9 +103,9 @@ public static bool SetBGRetractStr (this BendOp op, int nbg, int nvec, string s)
 		var v3f = new Vector3f(v.Z, v.X, v.Y);
 		// The retraction list is copied, one entry is replaced and the whole array is written back
 		// through SetRetraction.
-		var array = op.Gauges[nbg].Retract.ToArray();
-		array[nvec] = v3f;
-		op.Gauges[nbg].SetRetraction(array, false);
+		var retract = op.Gauges[nbg].Retract.ToArray();
+		retract[nvec] = v3f;
+		op.Gauges[nbg].SetRetraction(retract, false);
 		return true;
 	} catch {
 		return false;
