@@ -173,37 +173,37 @@ class Program
 						// When the drawing bound already starts at 0,0 the points are used as they
 						// are; otherwise they are shifted by the bound minimum, e.g. a point at
 						// (105,40) with XMin 5 and YMin 10 becomes (100,30).
-						var flag = Math.Abs(bound.XMin) < EpsilonF && Math.Abs(bound.YMin) < EpsilonF;
+						var boundAtOrigin = Math.Abs(bound.XMin) < EpsilonF && Math.Abs(bound.YMin) < EpsilonF;
 
 						// open the part for editing
 						IaPart part = (IaPart)sEngine.OpenPart(pdg);
 
 						// retrieve and store standard data items
-						double w  = part.GetNumericProp((int)EPartProp.PART_OAL);
-						string name2 = part.GetStringProp((int)EPartProp.PART_CUST_PART_NUM);
+						double partLength = part.GetNumericProp((int)EPartProp.PART_OAL);
+						string partNumber = part.GetStringProp((int)EPartProp.PART_CUST_PART_NUM);
 
 						foreach (var point in heatNoPts)
 						{
 							var x = point.Pt.X;
 							var y = point.Pt.Y;
 
-							if (flag is false)
+							if (boundAtOrigin is false)
 							{
 								x -= bound.XMin;
 								y -= bound.YMin;
 							}
 
 							// sit the mark on the part
-							int num = part.EngraveText(hnr, GetTextSize(w), "", x, y, 0.0, 0, 0);
+							int status = part.EngraveText(hnr, GetTextSize(partLength), "", x, y, 0.0, 0, 0);
 							// Any non-zero status is recorded as a warning; unknown codes get a
 							// generic message.
-							if (num != 0)
+							if (status != 0)
 							{
-								string str;
-								if (!sEngraveStatusCodes.TryGetValue(num, out str))
-									str = "Review heat number etch";
+								string message;
+								if (!sEngraveStatusCodes.TryGetValue(status, out message))
+									message = "Review heat number etch";
 
-								sWarnings.Add($"Layout: {name}, Part: {name2} - {str}");
+								sWarnings.Add($"Layout: {name}, Part: {partNumber} - {message}");
 							}
 						}
 							
@@ -261,9 +261,9 @@ class Program
 	/// Copies, rather than moves, the top-level files, overwriting existing ones and skipping the
 	/// excluded extensions; while any warning exists the NC program file is also held back.
 	/// </summary>
-	static void MoveFiles(string soruce, string dest)
+	static void MoveFiles(string source, string dest)
 	{
-		foreach (var file in Directory.GetFiles(soruce))
+		foreach (var file in Directory.GetFiles(source))
 		{
 			var lowerCase = Path.GetExtension(file).ToLower();
 			if (sUnsupportedExtns.Contains(lowerCase))
@@ -304,15 +304,15 @@ class Program
 	/// Text height steps with the part length: up to 150 gives 3, up to 400 gives 5, up to 700
 	/// gives 8, above that 12.
 	/// </summary>
-	static double GetTextSize(double w)
+	static double GetTextSize(double partLength)
 	{
-		if (w <= 150.0)
+		if (partLength <= 150.0)
 			return 3.0;
 
-		if (w <= 400.0)
+		if (partLength <= 400.0)
 			return 5.0;
 
-		return w <= 700.0 ? 8.0 : 12.0;
+		return partLength <= 700.0 ? 8.0 : 12.0;
 	}
 
 	/// <summary>
