@@ -489,27 +489,26 @@ namespace XMigrate
                         // The first line is "key=count". Each of the next count lines is
                         // comma-separated, with the name after '=' in the first field. A line
                         // whose fourth field is "10000" is skipped.
-                        string[] mall = File.ReadAllLines("metal.in");
-                        string[] strArr = mall[0].Split('=');
-                        int num = Convert.ToInt32(strArr[1]);
+                        string[] metalLines = File.ReadAllLines("metal.in");
+                        string[] headerFields = metalLines[0].Split('=');
+                        int materialCount = Convert.ToInt32(headerFields[1]);
                         int mid = ini.GetN("ID");
                         XDocument doc = Load(mid);
                         // Removes Materials elements at any depth before adding one fresh list at
                         // the root.
                         doc.Descendants().Where(a => a.Name == "Materials").Remove();
-                        XElement z = new XElement("Materials");
-                        for (int j = 1; j <= num; j++)
+                        XElement materials = new XElement("Materials");
+                        for (int j = 1; j <= materialCount; j++)
                         {
-                            string str2 = mall[j];
-                            string[] m = str2.Split(',');
-                            if (m[3] != "10000")
+                            string[] fields = metalLines[j].Split(',');
+                            if (fields[3] != "10000")
                             {
                                 XElement e = new XElement("Material");
-                                AddAttr(e, "Name", m[0].Split('=')[1]);
-                                z.Add(e);
+                                AddAttr(e, "Name", fields[0].Split('=')[1]);
+                                materials.Add(e);
                             }
                         }
-                        doc.Root.Add(z);	
+                        doc.Root.Add(materials);	
                         Save(doc, mid);
                     }
                 }
@@ -541,7 +540,7 @@ namespace XMigrate
                     string clampsize = ini.GetS("ClampSize"); 
                     int deadzonenum = ini.GetN("DeadZonesCount");
 
-                    string[] strArr = clampsize.Split(',');
+                    string[] clampSizeFields = clampsize.Split(',');
 
                     // Reset clampinfo
                     XDocument doc = Load(mid);
@@ -573,35 +572,35 @@ namespace XMigrate
                     {
                         // ClampSize "width,depth" is centred on the width. "200,50" gives
                         // "-100,100,0,50" for B/T and "0,50,-100,100" for R/L.
-                        AddAttr(clamps, "Size", string.Format("-{0},{1},{2},{3}", Convert.ToDouble(strArr[0]) / 2, Convert.ToDouble(strArr[0]) / 2, "0", strArr[1]));
+                        AddAttr(clamps, "Size", string.Format("-{0},{1},{2},{3}", Convert.ToDouble(clampSizeFields[0]) / 2, Convert.ToDouble(clampSizeFields[0]) / 2, "0", clampSizeFields[1]));
                     }
                     else  // X-axis aligned clamp
                     {
-                        AddAttr(clamps, "Size", string.Format("{2},{3},-{0},{1}", Convert.ToDouble(strArr[0]) / 2, Convert.ToDouble(strArr[0]) / 2, "0", strArr[1]));
+                        AddAttr(clamps, "Size", string.Format("{2},{3},-{0},{1}", Convert.ToDouble(clampSizeFields[0]) / 2, Convert.ToDouble(clampSizeFields[0]) / 2, "0", clampSizeFields[1]));
                     }
                     AddAttr(clamps, "Side", strClampSide);
 
                     XElement deadzones = new XElement("Deadzones");
                     for (int j = 1; j <= deadzonenum; j++)
                     {
-                        XElement clamp = new XElement("Deadzone");
+                        XElement deadzone = new XElement("Deadzone");
                         string strDeadzone = ini.GetS("DeadZone" + j);
                         // Translate to per-L3D CirclePoint, CircleSize
-                        string[] strArr2 = strDeadzone.Split(',');
+                        string[] deadzoneFields = strDeadzone.Split(',');
                         // First entry is diameter, second entry is height
 
                         if (strClampSide == "B" || strClampSide == "T") // Y-axis aligned clamp
                         {
                             // DeadZone "diameter,height" with both values halved. "40,10" gives
                             // "-20,20,0,5", swapped to "0,5,-20,20" for R/L.
-                            AddAttr(clamp, "Size", string.Format("-{0},{1},{2},{3}", Convert.ToDouble(strArr2[0]) / 2, Convert.ToDouble(strArr2[0]) / 2, 0, Convert.ToDouble(strArr2[1]) / 2));
+                            AddAttr(deadzone, "Size", string.Format("-{0},{1},{2},{3}", Convert.ToDouble(deadzoneFields[0]) / 2, Convert.ToDouble(deadzoneFields[0]) / 2, 0, Convert.ToDouble(deadzoneFields[1]) / 2));
                         }
                         else  // X-axis aligned clamp
                         {
-                            AddAttr(clamp, "Size", string.Format("{2},{3},-{0},{1}", Convert.ToDouble(strArr2[0]) / 2, Convert.ToDouble(strArr2[0]) / 2, 0, Convert.ToDouble(strArr2[1]) / 2));
+                            AddAttr(deadzone, "Size", string.Format("{2},{3},-{0},{1}", Convert.ToDouble(deadzoneFields[0]) / 2, Convert.ToDouble(deadzoneFields[0]) / 2, 0, Convert.ToDouble(deadzoneFields[1]) / 2));
                         }
 
-                        deadzones.Add(clamp);
+                        deadzones.Add(deadzone);
                     }
                     clamps.Add(deadzones);
                     XElement cc = new XElement("Clamp");     // For new format...
