@@ -105,10 +105,6 @@ namespace cftrumpl_clr
         [STAThread]
         public static void Main()
         {
-            string path;
-
-            string inPath = My.MyProject.Application.Info.DirectoryPath + "\\cf_out.tmp";
-            path = My.MyProject.Application.Info.DirectoryPath + "\\cf_in.tmp";
             // cf_in_bak.tmp is a copy of the input as it was before ChkAOC_Marl could overwrite
             // cf_in.tmp.
             File.Copy(My.MyProject.Application.Info.DirectoryPath + "\\cf_in.tmp", My.MyProject.Application.Info.DirectoryPath + "\\cf_in_bak.tmp", true);
@@ -677,7 +673,7 @@ namespace cftrumpl_clr
         private static void AddTmp(string buf)
         {
             TmpLineMax++;
-            TmpLine = (string[])Utils.CopyArray((Array)TmpLine, new string[TmpLineMax + 1]);
+            TmpLine = (string[])Utils.CopyArray(TmpLine, new string[TmpLineMax + 1]);
             TmpLine[TmpLineMax] = buf;
         }
 
@@ -909,8 +905,7 @@ namespace cftrumpl_clr
                     }
                 }
             }
-            int[] tmp_fp = { fp };
-            FileSystem.FileClose(tmp_fp);
+            FileSystem.FileClose(fp);
         }
 
         /// <summary>
@@ -932,8 +927,7 @@ namespace cftrumpl_clr
                 FileSystem.PrintLine(fpw, st);
             }
 
-            int[] tmp_fp = new int[] { fpw };
-            FileSystem.FileClose(tmp_fp);
+            FileSystem.FileClose(fpw);
         }
 
         /// <summary>
@@ -1146,8 +1140,7 @@ namespace cftrumpl_clr
         {
             short i;
             short n = (short)(Information.UBound(Ret, 1) - 1);
-            int UB_3114 = n;
-            for (i = 0; i <= UB_3114; i++)
+            for (i = 0; i <= n; i++)
             {
                 Ret[i] = (short)(Value % 2);
                 Value = (short)(Value / 2);
@@ -1195,8 +1188,7 @@ namespace cftrumpl_clr
                     break;
                 }
             }
-            int[] tmp_fpR = { fpR };
-            FileSystem.FileClose(tmp_fpR);
+            FileSystem.FileClose(fpR);
             if (!Rflag)
                 return;
             st = My.MyProject.Application.Info.DirectoryPath + "\\CfAoc.exe";
@@ -1283,8 +1275,7 @@ namespace cftrumpl_clr
             FileSystem.FileOpen(fd, outBuf, OpenMode.Output, OpenAccess.Default, OpenShare.Default, -1);
             outBuf = Strings.Format(Nx, "0.00") + "," + Strings.Format(Ny, "0.00");
             FileSystem.PrintLine(fd, outBuf);
-            int[] tmp = { fd };
-            FileSystem.FileClose(tmp);
+            FileSystem.FileClose(fd);
         }
         private static void ChgLiftMasterCompact()
         {
