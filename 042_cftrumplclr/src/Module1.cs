@@ -1106,30 +1106,30 @@ namespace cftrumpl_clr
         /// </summary>
         private static void Dec2Bit(string IVals, ref short[] BitsData)
         {
-            short[] Tmp1, Tmp2, Tmp3, Tmp4;
-            Tmp1 = new short[4];
-            Tmp2 = new short[4];
-            Tmp3 = new short[4];
-            Tmp4 = new short[4];
+            short[] thousandsBits, hundredsBits, tensBits, onesBits;
+            thousandsBits = new short[4];
+            hundredsBits = new short[4];
+            tensBits = new short[4];
+            onesBits = new short[4];
 
             // The division happens in double and then goes into a short, so 1234/1000 = 1.234
             // rounds to 1. 1500 or more would round up to 2.
-            short Jusen1 = (short)(Math.Round(Conversions.ToDouble(IVals)) / 1000d);
-            short Jusen2 = (short)Math.Round(Conversions.ToDouble(IVals) % 1000d);
-            Jusen2 = (short)(Jusen2 / 100);
-            short Jusen3 = (short)Math.Round(Conversions.ToDouble(IVals) % 100d);
-            Jusen3 = (short)(Jusen3 / 10);
-            short Jusen4 = (short)Math.Round(Conversions.ToDouble(IVals) % 10d);
-            Convert2Bit(Jusen1, ref Tmp1);
-            Convert2Bit(Jusen2, ref Tmp2);
-            Convert2Bit(Jusen3, ref Tmp3);
-            Convert2Bit(Jusen4, ref Tmp4);
+            short thousands = (short)(Math.Round(Conversions.ToDouble(IVals)) / 1000d);
+            short hundreds = (short)Math.Round(Conversions.ToDouble(IVals) % 1000d);
+            hundreds = (short)(hundreds / 100);
+            short tens = (short)Math.Round(Conversions.ToDouble(IVals) % 100d);
+            tens = (short)(tens / 10);
+            short ones = (short)Math.Round(Conversions.ToDouble(IVals) % 10d);
+            Convert2Bit(thousands, ref thousandsBits);
+            Convert2Bit(hundreds, ref hundredsBits);
+            Convert2Bit(tens, ref tensBits);
+            Convert2Bit(ones, ref onesBits);
             for (short i = 0; i <= 2; i++)
             {
-                BitsData[i] = Tmp4[i];
-                BitsData[3 + i] = Tmp3[i];
-                BitsData[6 + i] = Tmp2[i];
-                BitsData[9 + i] = Tmp1[i];
+                BitsData[i] = onesBits[i];
+                BitsData[3 + i] = tensBits[i];
+                BitsData[6 + i] = hundredsBits[i];
+                BitsData[9 + i] = thousandsBits[i];
             }
         }
         /// <summary>
