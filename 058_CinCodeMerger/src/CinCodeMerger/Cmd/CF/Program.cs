@@ -234,14 +234,14 @@ namespace CinCodeMerger.Cmd.CF
 
                     foreach (var machine in machines)
                     {
-                        machine.CSArgs.TryGetValue("NCPath", out var s);
-                        var cspncp = (s == null) ? null : s.ToString();
+                        machine.CSArgs.TryGetValue("NCPath", out var ncPathArg);
+                        var machineNCPath = (ncPathArg == null) ? null : ncPathArg.ToString();
 
-                        machine.CSArgs.TryGetValue("ReportPath", out var g);
-                        var cspp = (g == null) ? null : g.ToString();
+                        machine.CSArgs.TryGetValue("ReportPath", out var reportPathArg);
+                        var machineReportPath = (reportPathArg == null) ? null : reportPathArg.ToString();
 
-                        machine.CSArgs.TryGetValue("CSVPath", out var h);
-                        var cscp = (h == null) ? null : h.ToString();
+                        machine.CSArgs.TryGetValue("CSVPath", out var csvPathArg);
+                        var machineCSVPath = (csvPathArg == null) ? null : csvPathArg.ToString();
 
                         for (int i = 1; i <= iPgrms; i++)
                         {
@@ -251,27 +251,27 @@ namespace CinCodeMerger.Cmd.CF
                             // the group are removed from that machine's folders.
                             if (progsection.GetN("Machine") != machine.ID)
                             {
-                                if (cspncp.IsBlank() == false)
+                                if (machineNCPath.IsBlank() == false)
                                 {
-                                    var fpn = Path.Combine(cspncp!, pname + "." + ncext);
+                                    var fpn = Path.Combine(machineNCPath!, pname + "." + ncext);
                                     if (fpn.IsFile())
                                     {
                                         File.Delete(fpn);
                                     }
                                 }
 
-                                if (cspp.IsBlank() == false)
+                                if (machineReportPath.IsBlank() == false)
                                 {
-                                    var fpr = Path.Combine(cspp!, pname + "." + reportext);
+                                    var fpr = Path.Combine(machineReportPath!, pname + "." + reportext);
                                     if (fpr.IsFile())
                                     {
                                         File.Delete(fpr);
                                     }
                                 }
 
-                                if (cscp.IsBlank() == false)
+                                if (machineCSVPath.IsBlank() == false)
                                 {
-                                    var fpr = Path.Combine(cscp!, pname + ".csv");
+                                    var fpr = Path.Combine(machineCSVPath!, pname + ".csv");
                                     if (fpr.IsFile())
                                     {
                                         File.Delete(fpr);
@@ -280,9 +280,9 @@ namespace CinCodeMerger.Cmd.CF
                             }
                         }
 
-                        if (pkgname.IsBlank() == false && cspncp.IsBlank() == false)
+                        if (pkgname.IsBlank() == false && machineNCPath.IsBlank() == false)
                         {
-                            var fpp = Path.Combine(cspncp!, pkgname + "_pkg" + "." + ncext);
+                            var fpp = Path.Combine(machineNCPath!, pkgname + "_pkg" + "." + ncext);
                             if (fpp.IsFile())
                             {
                                 File.Delete(fpp);
@@ -378,25 +378,25 @@ namespace CinCodeMerger.Cmd.CF
 
                     foreach (var machine in machines)
                     {
-                        machine.CSArgs.TryGetValue("NCPath", out var s);
-                        var cspncp = (s == null) ? null : s.ToString();
-                        if (string.IsNullOrEmpty(cspncp) == false && !Directory.Exists(cspncp))
+                        machine.CSArgs.TryGetValue("NCPath", out var ncPathArg);
+                        var machineNCPath = (ncPathArg == null) ? null : ncPathArg.ToString();
+                        if (string.IsNullOrEmpty(machineNCPath) == false && !Directory.Exists(machineNCPath))
                         {
-                            Directory.CreateDirectory(cspncp);
+                            Directory.CreateDirectory(machineNCPath);
                         }
 
-                        machine.CSArgs.TryGetValue("ReportPath", out var g);
-                        var cspp = (g == null) ? null : g.ToString();
-                        if (string.IsNullOrEmpty(cspp) == false && !Directory.Exists(cspp))
+                        machine.CSArgs.TryGetValue("ReportPath", out var reportPathArg);
+                        var machineReportPath = (reportPathArg == null) ? null : reportPathArg.ToString();
+                        if (string.IsNullOrEmpty(machineReportPath) == false && !Directory.Exists(machineReportPath))
                         {
-                            Directory.CreateDirectory(cspp);
+                            Directory.CreateDirectory(machineReportPath);
                         }
 
-                        machine.CSArgs.TryGetValue("CSVPath", out var h);
-                        var cscp = (h == null) ? null : h.ToString();
-                        if (string.IsNullOrEmpty(cscp) == false && !Directory.Exists(cscp))
+                        machine.CSArgs.TryGetValue("CSVPath", out var csvPathArg);
+                        var machineCSVPath = (csvPathArg == null) ? null : csvPathArg.ToString();
+                        if (string.IsNullOrEmpty(machineCSVPath) == false && !Directory.Exists(machineCSVPath))
                         {
-                            Directory.CreateDirectory(cscp);
+                            Directory.CreateDirectory(machineCSVPath);
                         }
 
                         machine.CSArgs.TryGetValue("CreatePkg", out var pc);
@@ -414,7 +414,7 @@ namespace CinCodeMerger.Cmd.CF
                         {
                             // TryGetValue leaves v at its default when the key is missing, so both
                             // tuple parts are filled before storing.
-                            v.Item1 = cspncp;
+                            v.Item1 = machineNCPath;
                             v.Item2 = new();
                             sGroupMachinesPrograms[machine.Name] = v;
                         }
@@ -471,7 +471,7 @@ namespace CinCodeMerger.Cmd.CF
                                             if (System.IO.File.Exists(fpn))
                                             {
                                                 var fileName = Path.GetFileName(fpn);
-                                                string destFile = Path.Combine(cspncp!, fileName);
+                                                string destFile = Path.Combine(machineNCPath!, fileName);
                                                 File.Copy(fpn, destFile, true);
 
                                                 // The layout is copied next to the output first so
@@ -482,14 +482,14 @@ namespace CinCodeMerger.Cmd.CF
                                                 trg.Config.Machine = fmch;
                                                 trg.Config.LaserPage = ltp;
                                                 trg.Save();
-                                                var genfn = Path.Combine(cspncp!, Path.GetFileName(Path.ChangeExtension(destFile, ncext)));
+                                                var genfn = Path.Combine(machineNCPath!, Path.GetFileName(Path.ChangeExtension(destFile, ncext)));
                                                 string gencode = trg.GenerateCode(genfn);
                                                 File.WriteAllText(genfn, gencode);
 
                                                 var joName = ini.GetS("JobNumber");
                                                 var shelf = ini.GetS("Shelf");
 
-                                                lay!.GenerateReport(genfn, machine.ID, newLTT, cspp!, cscp!);
+                                                lay!.GenerateReport(genfn, machine.ID, newLTT, machineReportPath!, machineCSVPath!);
                                                 if (bpkg)
                                                 {
                                                     var ss = GetShtSize(ref ini);
