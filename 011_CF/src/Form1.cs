@@ -2243,18 +2243,18 @@ namespace CF
         /// </summary>
         public object Pedd_ToolStatus(string NCCode)
         {
-            double RetString;
+            double mCode;
             string[] RkSt;
             short ToolSts = 0;
             RkSt = NCCode.Split('*');
-            RetString = Convert.ToDouble(RkSt[1].Trim('M'));
-            if (RetString >= 51 & RetString <= 67)
+            mCode = Convert.ToDouble(RkSt[1].Trim('M'));
+            if (mCode >= 51 & mCode <= 67)
                 ToolSts = 1;
-            else if (RetString == 38)
+            else if (mCode == 38)
                 ToolSts = 2;
-            else if (RetString == 25)
+            else if (mCode == 25)
                 ToolSts = 3;
-            else if (RetString >= 20 & RetString <= 24)
+            else if (mCode >= 20 & mCode <= 24)
                 ToolSts = 4;
             return ToolSts;
         }
