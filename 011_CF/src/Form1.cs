@@ -277,7 +277,7 @@ namespace CF
                                 // The array grows by one slot for each StartX, and the slot index
                                 // CF_FDX only moves on at VWidth. A StartX without a following
                                 // VWidth is therefore overwritten by the next bend's StartX.
-                                CF_Arr = (BndValues[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)CF_Arr, new BndValues[CF_FDX + 1]);
+                                CF_Arr = (BndValues[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(CF_Arr, new BndValues[CF_FDX + 1]);
                                 CF_Arr[CF_FDX].Xval = Convert.ToDouble(RetStrips[1]) - Offset[0];
                                 break;
                             case "InnerRadius":
@@ -600,7 +600,7 @@ namespace CF
                             do
                             {
 
-                                XMLImgTab[0].PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)XMLImgTab[0].PartInfo, new string[k + 1]);
+                                XMLImgTab[0].PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(XMLImgTab[0].PartInfo, new string[k + 1]);
                                 XMLImgTab[0].PartInfo[k] = tmpImg;
                                 k = k + 1;
                                 if (tmpImg.Contains("</Part>"))
@@ -614,7 +614,7 @@ namespace CF
                             XMLSort t_XMLImgTab = default(XMLSort);
                             do
                             {
-                                t_XMLImgTab.PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)t_XMLImgTab.PartInfo, new string[k + 1]);
+                                t_XMLImgTab.PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(t_XMLImgTab.PartInfo, new string[k + 1]);
                                 t_XMLImgTab.PartInfo[k] = tmpImg;
                                 k = k + 1;
                                 if (tmpImg.Contains("</Part>"))
@@ -635,7 +635,7 @@ namespace CF
                                     // nowhere else on that line.
                                     XMLImgTab[i].PartInfo[2] = XMLImgTab[i].PartInfo[2].Replace(@">" + Convert.ToString(XMLImgTab[i].FlowCount - 1) + @"<", @">" + Convert.ToString(XMLImgTab[i].FlowCount) + @"<");
                                     Ct = Ct + 1;
-                                    RepTab = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)RepTab, new int[Ct + 1]);
+                                    RepTab = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(RepTab, new int[Ct + 1]);
                                     RepTab[Ct] = XMLImgTab[i].PrtFlowID;
                                     Chk = false;
                                     break;
@@ -644,8 +644,8 @@ namespace CF
                             if (Chk)
                             {
                                 ImgCt = ImgCt + 1;
-                                XMLImgTab = (XMLSort[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)XMLImgTab, new XMLSort[ImgCt + 1]);
-                                XMLImgTab[ImgCt].PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)XMLImgTab[ImgCt].PartInfo, new string[k - 1 + 1]);
+                                XMLImgTab = (XMLSort[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(XMLImgTab, new XMLSort[ImgCt + 1]);
+                                XMLImgTab[ImgCt].PartInfo = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(XMLImgTab[ImgCt].PartInfo, new string[k - 1 + 1]);
                                 // The whole struct is overwritten here, so the PartInfo array
                                 // allocated just above is discarded in favour of the lines
                                 // collected in t_XMLImgTab.
@@ -661,7 +661,7 @@ namespace CF
                                 XMLImgTab[ImgCt].DX = Convert.ToDouble(XMLImgTab[ImgCt].PartInfo[18].Substring(28).Replace("</PartXDim>", "").Trim());
                                 XMLImgTab[ImgCt].DY = Convert.ToDouble(XMLImgTab[ImgCt].PartInfo[19].Substring(19).Replace("</PartYDim>", "").Trim());
                                 Ct = Ct + 1;
-                                RepTab = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)RepTab, new int[Ct + 1]);
+                                RepTab = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(RepTab, new int[Ct + 1]);
                                 RepTab[Ct] = ImgCt + 1;
                             }
 
@@ -719,7 +719,7 @@ namespace CF
                                     St = tmpImg.Substring(tmpImg.IndexOf("X"));
                                     string[] tmpCor;
                                     tmpCor = St.Split(Convert.ToChar(34));
-                                    CorVal = (XYLimits[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)CorVal, new XYLimits[J + 1]);
+                                    CorVal = (XYLimits[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(CorVal, new XYLimits[J + 1]);
                                     CorVal[J].Xmin = Convert.ToDouble(tmpCor[1]);
                                     // The rectangle runs from the flow's X to X+DX and from Y-DY
                                     // to Y, so the flow's Y is taken as the part's top edge.
@@ -826,7 +826,7 @@ namespace CF
                     {
                         if (St.Contains("(Part$$"))
                         {
-                            arrPartSort = (MetaPart[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrPartSort, new MetaPart[P + 1]);
+                            arrPartSort = (MetaPart[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrPartSort, new MetaPart[P + 1]);
                             arrPartSort[P].Name = St.Substring(16);
                             St = Kr.ReadLine();
                             // The line after each "(Part$$" line must carry an integer starting at
@@ -974,7 +974,7 @@ namespace CF
                     CNCInp = tmp;
                     if (CNCInp.Contains("[TOOLA"))
                     {
-                        arrTool = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrTool, new string[FDX + 1]);
+                        arrTool = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrTool, new string[FDX + 1]);
                         arrTool[FDX] = "00000000 " + CNCInp.Substring(CNCInp.IndexOf("]") + 1);
                         // ToolOfst ends up as one more than the index of the last [TOOLA line, so
                         // it counts the tool lines and points at the first line after them.
@@ -1123,7 +1123,7 @@ namespace CF
                         q = 0;
                         do
                         {
-                            arrPAU = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrPAU, new string[FDX + 1]);
+                            arrPAU = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrPAU, new string[FDX + 1]);
                             arrPAU[FDX] = CharHit;
                             FDX = FDX + 1;
                             // Exactly four lines go into each group: the <CHUTE> line and the
@@ -1143,18 +1143,18 @@ namespace CF
                     if (i == 0)
                     {
                         MrkCt = MrkCt + 1;
-                        arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrUnload, new string[ICut + 1]);
+                        arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrUnload, new string[ICut + 1]);
                         arrUnload[ICut] = arrPAU[i].Replace("<CHUTE>", "");
                         arrUnload[ICut] = arrUnload[ICut].Replace("PAU-0", "PAU-" + Convert.ToString(MrkCt));
                         int j = 1;
                         do
                         {
                             ICut = ICut + 1;
-                            arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrUnload, new string[ICut + 1]);
+                            arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrUnload, new string[ICut + 1]);
                             arrUnload[ICut] = arrPAU[i + j];
                             j = j + 1;
                         } while (!(j > 3));
-                        arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrCut, new int[PCt + 1]);
+                        arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrCut, new int[PCt + 1]);
                         arrCut[PCt] = MrkCt;
                         ICut = ICut + 1;
                         PCt = PCt + 1;
@@ -1169,7 +1169,7 @@ namespace CF
                             // PAU number is reused.
                             if ((string.Compare(arrPAU[i], arrPAU[k]) == 0 & string.Compare(arrPAU[i + 1], arrPAU[k + 1]) == 0))
                             {
-                                arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrCut, new int[PCt + 1]);
+                                arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrCut, new int[PCt + 1]);
                                 arrCut[PCt] = arrCut[(int)Math.Round(k / 4.0d)];
                                 PCt = PCt + 1;
                                 SrtFnd = false;
@@ -1185,12 +1185,12 @@ namespace CF
                             MrkCt = MrkCt + 1;
                             for (int m = 0; m <= 3; m++)
                             {
-                                arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrUnload, new string[ICut + 1]);
+                                arrUnload = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrUnload, new string[ICut + 1]);
                                 arrUnload[ICut] = arrPAU[i + m].Replace("<CHUTE>", "");
                                 arrUnload[ICut] = arrUnload[ICut].Replace("PAU-0", "PAU-" + Convert.ToString(MrkCt));
                                 ICut = ICut + 1;
                             }
-                            arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)arrCut, new int[PCt + 1]);
+                            arrCut = (int[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(arrCut, new int[PCt + 1]);
                             arrCut[PCt] = MrkCt;
                             PCt = PCt + 1;
                             SrtFnd = false;
@@ -1634,7 +1634,7 @@ namespace CF
                             default:
                                 {
                                     ExCt = ExCt + 1;
-                                    sArr = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)sArr, new string[ExCt + 1]);
+                                    sArr = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(sArr, new string[ExCt + 1]);
                                     sArr[ExCt] = txt;
                                 }
                                 break;
@@ -1889,7 +1889,7 @@ namespace CF
             CfTxt = System.IO.File.ReadAllLines(SFile);
             short Typ = 0;
             BufferMemory = "";
-            CfTxt = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)CfTxt, new string[Information.UBound(CfTxt, 1) + 1]);
+            CfTxt = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(CfTxt, new string[Information.UBound(CfTxt, 1) + 1]);
             string[] Part = new string[Information.UBound(CfTxt, 1) + 1];
             // The loop runs to UBound - 1, so the last line is never processed; Part for it stays
             // null, and the line is written without its prefix.
@@ -2075,7 +2075,7 @@ namespace CF
                     // order.
                     if (Imgtxt.Contains("*M"))
                     {
-                        CutTxt = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)CutTxt, new string[RetInt + 1]);
+                        CutTxt = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(CutTxt, new string[RetInt + 1]);
                         CutTxt[RetInt] = Imgtxt;
                         RetInt = RetInt + 1;
                         FlgFind = true;
@@ -2362,7 +2362,7 @@ namespace CF
                 {
                     if (In_Line.Contains("MK0 X"))
                     {
-                        ML_Data = (MarkLocation[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)ML_Data, new MarkLocation[RdCt + 1]);
+                        ML_Data = (MarkLocation[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(ML_Data, new MarkLocation[RdCt + 1]);
                         ML_Data[RdCt].TextData = In_Line;
                         ML_Data[RdCt].XVal = Convert.ToDouble(GetXValue(In_Line));
                         RdCt = RdCt + 1;
@@ -2383,7 +2383,7 @@ namespace CF
                             }
                         }
                         Flg = true;
-                        TmpLn = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)TmpLn, new string[TmCt + 1]);
+                        TmpLn = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(TmpLn, new string[TmCt + 1]);
                         // A line identical to an earlier one is not kept, but a slot is still
                         // added for it, so TmpLn can end with null entries.
                         for (short IN_STR = 0, loopTo = (short)Information.UBound(TmpLn, 1); IN_STR <= loopTo; IN_STR++)
@@ -2402,9 +2402,9 @@ namespace CF
                         In_Line = rrRead.ReadLine();
                     }
                 } while (!(In_Line == null));
-                TmpLn = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)TmpLn, new string[TmCt]);
+                TmpLn = (string[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(TmpLn, new string[TmCt]);
                 ShearCount = (short)(ShearCount + 1);
-                FicepShearLoc = (double[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)FicepShearLoc, new double[ShearCount + 1]);
+                FicepShearLoc = (double[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(FicepShearLoc, new double[ShearCount + 1]);
                 // The bar length is added as the last shear location, closing the final segment.
                 FicepShearLoc[ShearCount] = BarLength;
 
@@ -2559,7 +2559,7 @@ namespace CF
             if (St.Contains("T801"))
             {
                 ShearCount = (short)(ShearCount + 1);
-                FicepShearLoc = (double[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray((Array)FicepShearLoc, new double[ShearCount + 1]);
+                FicepShearLoc = (double[])Microsoft.VisualBasic.CompilerServices.Utils.CopyArray(FicepShearLoc, new double[ShearCount + 1]);
                 FicepShearLoc[ShearCount] = CurLocX_F;
                 FicepShearLoc[0] = 0;
             }
