@@ -41,7 +41,7 @@ namespace cftrumpflabel {
         }
 
         public void Add_Valdano_Label() {
-            List<string> temp1 = new List<string>();//テンポラリ－１
+            List<string> withoutDotMatrixIds = new List<string>();
             foreach (string item in CODELIST) {
                 // Each pass removes the lines it parses, so later passes and the output never see
                 // them. A repeated key throws from Dictionary.Add.
@@ -53,14 +53,14 @@ namespace cftrumpflabel {
                     continue;
                 }
                 else {
-                    temp1.Add(item);
+                    withoutDotMatrixIds.Add(item);
                     continue;
                 }
             }
-            CODELIST = temp1;
+            CODELIST = withoutDotMatrixIds;
 
             // *Base64_2~で始まるデータを特定する
-            var temp2 = new List<string>();
+            var withoutPartNames = new List<string>();
             foreach (string item in CODELIST) {
                 // The name group keeps its trailing '*', so these values compare equal to the keys
                 // of _dotMatrixDic.
@@ -69,53 +69,53 @@ namespace cftrumpflabel {
                     _partNameNumberDic.Add(int.Parse(re.Groups["partId"].Value), re.Groups["partNameNumber"].Value);
                 }
                 else {
-                    temp2.Add(item);
+                    withoutPartNames.Add(item);
                     continue;
                 }
             }
-            CODELIST = temp2;
+            CODELIST = withoutPartNames;
 
             // *Base64_3~で始まるデータを特定する
-            var temp3 = new List<string>();
+            var withoutIdMatching = new List<string>();
             foreach (string item in CODELIST) {
                 var re = Regex.Match(item, @"^.*? LabelData\*Base64_3~(?<stringForPartIdMatching>.*),(?<partId>[0-9]*)$");
                 if (re.Success) {
                     _partIdMatchingDic.Add(re.Groups["stringForPartIdMatching"].Value, int.Parse(re.Groups["partId"].Value));
                 }
                 else {
-                    temp3.Add(item);
+                    withoutIdMatching.Add(item);
                     continue;
                 }
             }
-            CODELIST = temp3;
+            CODELIST = withoutIdMatching;
 
             // *Base64_4~で始まるデータを特定する
-            var temp4 = new List<string>();
+            var withoutPdgPaths = new List<string>();
             foreach (string item in CODELIST) {
                 var re = Regex.Match(item, @"^.*? LabelData\*Base64_4~,(?<pdgFilePath>.*),(?<partId>[0-9]*)$");
                 if (re.Success) {
                     _pdgFilePathDic.Add(int.Parse(re.Groups["partId"].Value), re.Groups["pdgFilePath"].Value);
                 }
                 else {
-                    temp4.Add(item);
+                    withoutPdgPaths.Add(item);
                     continue;
                 }
             }
-            CODELIST = temp4;
+            CODELIST = withoutPdgPaths;
 
             // PartTypeIndexデータを特定する
-            var temp5 = new List<string>();
+            var withoutPartTypeIndexes = new List<string>();
             foreach (string item in CODELIST) {
                 var re = Regex.Match(item, @"^.*? Data\*PartTypeIndex~,(?<pdgFilePath>.*),(?<partTypeIndex>[0-9]*)$");
                 if (re.Success) {
                     _partTypeIndexDic.Add(re.Groups["pdgFilePath"].Value, int.Parse(re.Groups["partTypeIndex"].Value));
                 }
                 else {
-                    temp5.Add(item);
+                    withoutPartTypeIndexes.Add(item);
                     continue;
                 }
             }
-            CODELIST = temp5;
+            CODELIST = withoutPartTypeIndexes;
 
             // Base64_3のデータに（part nameに対するpdgファイルのpath）をセットする
             // 1. _dotMatrixDicから、*Base64_1データのkey（partNameNumber）をキーにして_partNameNumberDicのindex（partId）を獲得する
@@ -170,10 +170,10 @@ namespace cftrumpflabel {
                     // <4> OriginalPartId
                     newString[4] = valdanoDotmatrixData[4];
                     
-                    var temp = Regex.Match(item.line, @"^.*?(?= )");
+                    var head = Regex.Match(item.line, @"^.*?(?= )");
                     // The text before the first space is kept, and the rest is replaced by the
                     // five new fields.
-                    CODELIST[item.index] = temp + " * " + String.Join(",",newString);                    
+                    CODELIST[item.index] = head + " * " + String.Join(",",newString);                    
                 }
             }
 
@@ -188,8 +188,8 @@ namespace cftrumpflabel {
                     var partNameNumberValue = _partNameNumberDic[int.Parse(re.Groups["PartId"].Value)];
                     DotmatrixIdData dotMatrixIdValue;
                     if (_dotMatrixDic.TryGetValue(partNameNumberValue, out dotMatrixIdValue)) {
-                        var temp = Regex.Match(item.line, @"^.*(?= )");
-                        CODELIST[item.index] = temp + " " +
+                        var head = Regex.Match(item.line, @"^.*(?= )");
+                        CODELIST[item.index] = head + " " +
                             re.Groups["headerHexId"] + re.Groups["lineNumber"]
                             + "TC_LABEL(" + re.Groups["PartId"] + ")";                        
                     }
@@ -220,35 +220,35 @@ namespace cftrumpflabel {
                 }
                 else {
                     // *Base64Conv*
-                    List<string> temp;
+                    List<string> fields;
                     string convString = "";
                     if (CODELIST[i].Contains(@"*Base64Conv*")) {
                         // index : 6 (Data, ValdanoDotmatrixId,0/1,1/0,StringBaseX_Y_*Base64~S*) *Base64Convを削除
-                        temp = new List<string>(CODELIST[i].Split(','));
+                        fields = new List<string>(CODELIST[i].Split(','));
                         // ドットマトリックスIDが一致しないならばスキップ
-                        string dotmatrixFilePath = _dotMatrixDic.Values.First(item => item.Id == int.Parse(temp[1])).FilePath;
+                        string dotmatrixFilePath = _dotMatrixDic.Values.First(item => item.Id == int.Parse(fields[1])).FilePath;
                         // Only the part holding the smallest ID in its file group is converted and
                         // counted. The others are skipped and never copied to the output.
-                        if (_dotMatrixDic.Values.Where(item => item.FilePath == dotmatrixFilePath).Min(item => item.Id) != int.Parse(temp[1])) continue;
+                        if (_dotMatrixDic.Values.Where(item => item.FilePath == dotmatrixFilePath).Min(item => item.Id) != int.Parse(fields[1])) continue;
                         Base64_counter += 1;
                         List<string> strConv = new List<string>();
                         convString = "";
                         // The first 12 characters of field 6 are dropped before splitting.
-                        temp[6] = temp[6].Remove(0, 12);
+                        fields[6] = fields[6].Remove(0, 12);
                         // The text before the first I, J or K is ignored. Each later piece is a
                         // decimal character code.
-                        strConv = temp[6].Split(new string[] { "I", "J", "K" }, StringSplitOptions.None).ToList();
+                        strConv = fields[6].Split(new string[] { "I", "J", "K" }, StringSplitOptions.None).ToList();
                         for (int j = 1; j < strConv.Count(); j++) {
                             convString += ((char)Convert.ToInt16(strConv[j])).ToString();
                         }
                         // The decoded text is written as quoted Base64 of its UTF-8 bytes.
-                        temp[6] = String.Format("'{0}'", Convert.ToBase64String(Encoding.UTF8.GetBytes(convString)));
-                        if (int.Parse(temp[9]) == 3) {
+                        fields[6] = String.Format("'{0}'", Convert.ToBase64String(Encoding.UTF8.GetBytes(convString)));
+                        if (int.Parse(fields[9]) == 3) {
                             // The width scales by the character count. For example, 2.5 with 4 pieces
                             // gives 2.5*(4-1) = 7.5.
-                            temp[7] = String.Format("{0}", float.Parse(temp[7]) * (strConv.Count() - 1));
+                            fields[7] = String.Format("{0}", float.Parse(fields[7]) * (strConv.Count() - 1));
                         }
-                        CODELIST[i] = String.Join(",", temp.ToArray());
+                        CODELIST[i] = String.Join(",", fields.ToArray());
                     }
                 }
                 // 集計結果をCODE_OUT_LISTへ格納
