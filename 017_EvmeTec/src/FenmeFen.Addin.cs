@@ -220,11 +220,11 @@ namespace EvmeTec
             }
 
             PXAddin.UnRegisterStuff(t.GUID.ToString());
-            var rk = Registry.LocalMachine;
-            var rk1 = Registry.CurrentUser;
+            var hklm = Registry.LocalMachine;
+            var hkcu = Registry.CurrentUser;
 
             string keyname = "SOFTWARE\\SolidWorks\\Addins\\{" + t.GUID.ToString() + "}";
-            RegistryKey addinkey = rk.CreateSubKey(keyname);
+            RegistryKey addinkey = hklm.CreateSubKey(keyname);
             // The default value 0 and the description values are written under the machine hive;
             // the startup flag goes under the current user.
             addinkey.SetValue(null, 0);
@@ -233,21 +233,21 @@ namespace EvmeTec
             addinkey.SetValue("Title", SWattr.Title);
 
             keyname = "Software\\SolidWorks\\AddInsStartup\\{" + t.GUID.ToString() + "}";
-            addinkey = rk1.CreateSubKey(keyname);
+            addinkey = hkcu.CreateSubKey(keyname);
             addinkey.SetValue(null, Convert.ToInt32(SWattr.LoadAtStartup), RegistryValueKind.DWord);
         }
 
         [ComUnregisterFunction]
         public static void UnregisterFunction(Type t)
         {
-            var rk = Registry.LocalMachine;
-            var rk1 = Registry.CurrentUser;
+            var hklm = Registry.LocalMachine;
+            var hkcu = Registry.CurrentUser;
 
             string keyname = "SOFTWARE\\SolidWorks\\Addins\\{" + t.GUID.ToString() + "}";
-            rk.DeleteSubKey(keyname, false);
+            hklm.DeleteSubKey(keyname, false);
 
             keyname = "Software\\SolidWorks\\AddInsStartup\\{" + t.GUID.ToString() + "}";
-            rk1.DeleteSubKey(keyname, false);
+            hkcu.DeleteSubKey(keyname, false);
 
             PXAddin.UnRegisterStuff(t.GUID.ToString());
         }
