@@ -438,12 +438,12 @@ public class DradetorToolWindow : PXWindow
         // The Tag holds {field name, spreadsheet column} once a field is mapped; unmapped items
         // keep their plain tooltip.
         if (itm.Tag is not string[] strs) return;
-        string s1 = XLator.XL(strs[0]);
-        string s2 = strs[1];
+        string fieldName = XLator.XL(strs[0]);
+        string columnName = strs[1];
 
         var tip = new TextBlock();
 
-        var mainLine = new Run($"{s1} {'⭢'} {s2}")
+        var mainLine = new Run($"{fieldName} {'⭢'} {columnName}")
         {
             FontWeight = FontWeights.SemiBold
         };
@@ -456,7 +456,7 @@ public class DradetorToolWindow : PXWindow
         };
         tip.Inlines.Add(italicLine);
 
-        if (s1 == "Thickness")
+        if (fieldName == "Thickness")
         {
             var thicknessLine = new Run("\n" + XLator.XL("ToolTip.IgnoreThickness"));
             tip.Inlines.Add(thicknessLine);
@@ -583,20 +583,20 @@ public class DradetorToolWindow : PXWindow
     /// <param name="e"></param>
     private void GridSelectedCellsChanged(object sender, EventArgs e)
     {
-        object htr = new();
+        object columnHeader = new();
 
         switch (e)
         {
             // Selecting a cell maps the chosen field to that cell's column header.
             case SelectedCellsChangedEventArgs:
                 if (mImportedFileViewDG.SelectedCells.Count == 0) { return; }
-                htr = mImportedFileViewDG.SelectedCells[0].Column.Header;
+                columnHeader = mImportedFileViewDG.SelectedCells[0].Column.Header;
                 break;
             // Clicking a column header selects one cell of that column; the handler is detached
             // meanwhile so the selection change does not run this method again.
             case RoutedEventArgs:
                 DataGridColumnHeader button = (DataGridColumnHeader)sender;
-                htr = button.Content;
+                columnHeader = button.Content;
                 mImportedFileViewDG.SelectedCellsChanged -= GridSelectedCellsChanged;
                 mImportedFileViewDG.SelectedCells.Clear();
                 foreach (var row in mImportedFileViewDG.Items)
@@ -617,30 +617,30 @@ public class DradetorToolWindow : PXWindow
                 var selectedItem = (ListBoxItem)lbFennozaFlds.SelectedItem;
                 string key = selectedItem.Name;
 
-                if (htr != null)
+                if (columnHeader != null)
                 {
                     // A spreadsheet column can feed only one field; reselecting it for the field
                     // that already has it is a no-op.
-                    if (mCombiPair.Values.Contains(htr.ToString()!))
+                    if (mCombiPair.Values.Contains(columnHeader.ToString()!))
                     {
-                        string cvlt = mCombiPair
-                            .Where(x => x.Value == htr.ToString())
+                        string mappedField = mCombiPair
+                            .Where(x => x.Value == columnHeader.ToString())
                             .FirstOrDefault().Key;
-                        if (cvlt == key) { return; }
+                        if (mappedField == key) { return; }
 
                         string warningMsg =
-                            string.Format(XLator.XL("Warn.MultipleMapping"), htr, XLator.XL(cvlt));
+                            string.Format(XLator.XL("Warn.MultipleMapping"), columnHeader, XLator.XL(mappedField));
                         MsgBox.Show(XLator.XL("Str.Warning"), warningMsg, this);
                         return;
                     }
 
                     if (mCombiPair.ContainsKey(key))
                     {
-                        mCombiPair[key] = htr.ToString()!;
+                        mCombiPair[key] = columnHeader.ToString()!;
                     }
                     else
                     {
-                        mCombiPair.Add(key, htr.ToString()!);
+                        mCombiPair.Add(key, columnHeader.ToString()!);
 
                         // Preview columns for Thickness and custom fields are added only when
                         // first mapped, not when a mapping is replaced.
@@ -650,7 +650,7 @@ public class DradetorToolWindow : PXWindow
                         }
                     }
 
-                    selectedItem.Tag = new string[] { selectedItem.Name, htr.ToString()! };
+                    selectedItem.Tag = new string[] { selectedItem.Name, columnHeader.ToString()! };
                 }
 
                 int maxIndex;
@@ -678,11 +678,11 @@ public class DradetorToolWindow : PXWindow
                         var value = mImportedData.Rows[i][item.Value];
                     }
 
-                    var value2 = mImportedData.Rows[i][htr.ToString()];
+                    var cellValue = mImportedData.Rows[i][columnHeader.ToString()];
 
                     prxKey = XLator.XL(key);
 
-                    row[prxKey] = value2;
+                    row[prxKey] = cellValue;
                 }
 
                 selectedItem.Opacity = 0.6;
