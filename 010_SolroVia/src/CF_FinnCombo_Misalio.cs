@@ -102,7 +102,7 @@ namespace SolroVia
         {
             bool bIsSubs = false, bHasObjectsLeft = true;
             int subCount = 0, currentSubCount = -1;
-            string tmP, currentSub = " ";
+            string assignedName, currentSub = " ";
 
             for (int i = 0; i < CODELIST.Count(); i++)
             {
@@ -119,7 +119,7 @@ namespace SolroVia
                     int tmpSubCount = subCount;
                     bIsSubs = false;
                     CODELIST.RemoveAt(i);
-                    tmP = SubNameList(currentSub);
+                    assignedName = SubNameList(currentSub);
 
                     for (int j = 0; j < subCount; j++)
                     {
@@ -130,25 +130,25 @@ namespace SolroVia
                         {
                             subCount--;
                             currentSubCount = subCount;
-                            SubName.Remove(tmP);
+                            SubName.Remove(assignedName);
                             // Relies on SubName keys staying in the same order as the SUBS slots.
-                            tmP = SubName.Keys.ElementAt(j);
+                            assignedName = SubName.Keys.ElementAt(j);
                             break;
                         }
                     }
                     // New header for merged subs 
                     if (SUBS[tmpSubCount][0].Contains("<SUB_PART SubName"))
                     {
-                        string[] tm0 = SUBS[tmpSubCount][0].Split('"');
-                        SUBS[tmpSubCount][0] = tm0[0] + tmP + tm0[2];
+                        string[] quoteParts = SUBS[tmpSubCount][0].Split('"');
+                        SUBS[tmpSubCount][0] = quoteParts[0] + assignedName + quoteParts[2];
                     }
                     // Only the last four output lines are checked for the call to rename.
                     for (int j = CODE_OUT_LIST.Count() - 1; j > CODE_OUT_LIST.Count() - 5; j--)
                     {
                         if (CODE_OUT_LIST[j].Contains("<SUB_CALL SubName="))
                         {
-                            string[] tm0 = CODE_OUT_LIST[j].Split('"');
-                            CODE_OUT_LIST[j] = tm0[0] + tmP + tm0[2];
+                            string[] quoteParts = CODE_OUT_LIST[j].Split('"');
+                            CODE_OUT_LIST[j] = quoteParts[0] + assignedName + quoteParts[2];
 
                         }
                     }

@@ -137,21 +137,21 @@ namespace SolroVia
             // Joints are counted only when the segment is just under twice a part side or more.
             if (SegmentLength > (size.Width * 1.98) || SegmentLength > (size.Height * 1.98))
             {
-                var res = Math.Round(SegmentLength / size.Width, 1);
-                var res1 = Math.Round(SegmentLength / size.Height, 1);
+                var widthRatio = Math.Round(SegmentLength / size.Width, 1);
+                var heightRatio = Math.Round(SegmentLength / size.Height, 1);
 
-                var decRes = res - (int)res;
-                var decRes1 = res1 - (int)res1;
+                var widthFraction = widthRatio - (int)widthRatio;
+                var heightFraction = heightRatio - (int)heightRatio;
 
                 // When the ratio to width rounds to a whole number, the count is that ratio; a
                 // whole ratio to height overrides it; otherwise the average side is used.
-                if (decRes == 0)
+                if (widthFraction == 0)
                     Cnt = (int)(SegmentLength / size.Width);
 
-                if (decRes1 == 0)
+                if (heightFraction == 0)
                     Cnt = (int)(SegmentLength / size.Height);
 
-                if (decRes != 0 && decRes1 != 0)
+                if (widthFraction != 0 && heightFraction != 0)
                     Cnt = (int)(SegmentLength / ((size.Width + size.Height) / 2));
                 
             }

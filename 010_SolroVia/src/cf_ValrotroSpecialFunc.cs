@@ -94,8 +94,8 @@ namespace SolroVia
                     // now parse the positions
                     for (i = 5; i < NCLines.Count(); i++)
                     {
-                        double[] tmpDouble2 = StringToDoublePair(NCLines[i]);
-                        theData.SFXYHitsList.Add(new Tuple<double,double>(tmpDouble2[0], tmpDouble2[1]));
+                        double[] hit = StringToDoublePair(NCLines[i]);
+                        theData.SFXYHitsList.Add(new Tuple<double,double>(hit[0], hit[1]));
                     }
                     SFDataList.Add(theData);
                     // k-- keeps the index on the line that moved up after the removal.
