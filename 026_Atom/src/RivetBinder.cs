@@ -35,15 +35,15 @@ namespace Atom
 					if( pi.Length != args.Length )
 						continue;
 
-					bool match2 = true;
+					bool argsConvert = true;
 					for( int i = 0; i < pi.Length; i++ )
 						if( ! CanChangeType( args[i], pi[i].ParameterType, culture ) )
 						{
-							match2 = false;
+							argsConvert = false;
 							break;
 						}
 
-					if( match2 )
+					if( argsConvert )
 					{
 						state = null;
 						return minfo;

@@ -172,9 +172,9 @@ namespace Atom
 				mpStm.Read(buffer, (uint)count, out n);
 			else
 			{
-				byte[] mmm = new byte[count];
-				mpStm.Read(mmm, (uint)count, out n);
-				Array.Copy(mmm, 0, buffer, offset, (int)n);
+				byte[] chunk = new byte[count];
+				mpStm.Read(chunk, (uint)count, out n);
+				Array.Copy(chunk, 0, buffer, offset, (int)n);
 			}
 			return (int)n;
 		}

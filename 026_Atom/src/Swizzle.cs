@@ -661,8 +661,8 @@ namespace Atom
 					return null;
 				else if (typeid == XREF)
 				{
-					uint obj1 = mStm.ReadUInt();
-					return mIDObj[obj1];
+					uint objectId = mStm.ReadUInt();
+					return mIDObj[objectId];
 				}
 				else
 					td = GetTypeDesc(typeid, null);
