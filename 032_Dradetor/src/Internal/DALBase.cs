@@ -57,11 +57,11 @@ internal abstract class DALBase : IDAL
    /// </summary>
    public DBException ConvertError(Exception ex)
    {
-      var code = GetErrorCode(ex, out int num);
+      var code = GetErrorCode(ex, out int number);
 
       var msg = ex.Message;
 
-      return new DBException(code, num, msg);
+      return new DBException(code, number, msg);
    }
 
    public abstract bool DropDatabase();
