@@ -59,9 +59,7 @@ internal abstract class DALBase : IDAL
    {
       var code = GetErrorCode(ex, out int number);
 
-      var msg = ex.Message;
-
-      return new DBException(code, number, msg);
+      return new DBException(code, number, ex.Message);
    }
 
    public abstract bool DropDatabase();
