@@ -567,7 +567,7 @@ namespace CinCodeMerger.Cmd.CF
                     {
                         if (line1.StartsWith("(MATERIAL", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            materialVal = line1.Split('=')[1].ToString().TrimEnd(')').Trim();
+                            materialVal = line1.Split('=')[1].TrimEnd(')').Trim();
                         }
                     }
 
