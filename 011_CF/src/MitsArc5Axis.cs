@@ -225,11 +225,10 @@ namespace CF
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception Ex = ex;
                 // The message is shown and the exception is swallowed, so the caller carries on
                 // with IsPlane cleared.
                 IsPlane = false;
-                MessageBox.Show(Ex.Message);
+                MessageBox.Show(ex.Message);
 
                 ProjectData.ClearProjectError();
             }
