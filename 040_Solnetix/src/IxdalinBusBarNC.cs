@@ -21,10 +21,10 @@ namespace Solnetix
 		
 		public void MakeIxdalinBusCode(ref object bMCAM, ref object bLayout)
 		{
-			int j, NumberOfPart, i;
+			int copyCount, NumberOfPart, i;
 			double dYOffset = 0, dY = 0;
 			
-			string fn, fn1;
+			string fn, line;
 			System.IO.StreamReader sr;
 			
 			System.IO.StreamWriter sw = new StreamWriter(NCPath + "\\1.txt");
@@ -41,7 +41,7 @@ namespace Solnetix
 				if (copyBack[0])
 					i = (int)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(args[0]), typeof(int));
 				
-				j = Conversions.ToInteger(result);
+				copyCount = Conversions.ToInteger(result);
 				
 				args = new object[] {i, 2};
 				copyBack = new bool[] {true, false};
@@ -51,26 +51,26 @@ namespace Solnetix
 				
 				fn = System.IO.Path.ChangeExtension(Conversions.ToString(result), "txt");
 				sr = new StreamReader(fn);
-				for (int k = 1; k <= j; k++)
+				for (int k = 1; k <= copyCount; k++)
 				{
 					
-					fn1 = sr.ReadLine();
+					line = sr.ReadLine();
 					
 					// One copy ends at the first empty line or end of file; a first line that is
 					// null throws.
 					do {
-						if (fn1.Contains("X"))
+						if (line.Contains("X"))
 						{
-							int xx = fn1.IndexOf("X") + 1;
+							int xStart = line.IndexOf("X") + 1;
 							// Assumes "Y" follows "X" on the line; otherwise Substring gets a
 							// negative length and throws.
-							var X_Coord = fn1.Substring(xx, fn1.IndexOf("Y") - xx);
+							var X_Coord = line.Substring(xStart, line.IndexOf("Y") - xStart);
 							dY = Conversions.ToDouble(X_Coord) + dYOffset;
-							fn1 = fn1.Replace("X" + X_Coord, "X" + Conversions.ToString(dY));
+							line = line.Replace("X" + X_Coord, "X" + Conversions.ToString(dY));
 						}
-						sw.WriteLine(fn1);
-						fn1 = sr.ReadLine();
-					} while (!string.IsNullOrEmpty(fn1));
+						sw.WriteLine(line);
+						line = sr.ReadLine();
+					} while (!string.IsNullOrEmpty(line));
 					// Next copy starts at the last X written plus HalfShearWidth, e.g. 120.5 +
 					// 2.25 gives 122.75.
 					dYOffset = Math.Round(dY + HalfShearWidth, 3);
