@@ -27,7 +27,7 @@ namespace MultiCF
                     }
                 }
             }
-            catch (Exception e1) { LogError(e1.Message); }
+            catch (Exception ex) { LogError(ex.Message); }
 
         }
         static void RunCodeFinisher(string CFPath)
@@ -36,21 +36,21 @@ namespace MultiCF
             {
                 try
                 {
-                    ProcessStartInfo proc = new ProcessStartInfo();
-                    proc.CreateNoWindow = true;
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.CreateNoWindow = true;
                     // Removing the previous output first means a helper that fails or times out
                     // leaves no cf_out.tmp, so the copy step below is skipped and cf_in.tmp stays
                     // unchanged.
                     File.Delete(ActivePath + "\\cf_out.tmp");
-                    proc.FileName = CFPath;
-                    proc.Arguments = "\"" + ActivePath + "\\cf_in.tmp\" \"" + ActivePath + "\\cf_out.tmp\"";
+                    startInfo.FileName = CFPath;
+                    startInfo.Arguments = "\"" + ActivePath + "\\cf_in.tmp\" \"" + ActivePath + "\\cf_out.tmp\"";
                     // The wait is capped at 180000 ms (3 minutes); a helper still running then is
                     // not stopped, and the chain moves on with whatever output exists.
-                    Process.Start(proc).WaitForExit(180000);
+                    Process.Start(startInfo).WaitForExit(180000);
                 }
-                catch (Exception er1) {
+                catch (Exception ex) {
 
-                    LogError(CFPath + Environment.NewLine + er1.Message);
+                    LogError(CFPath + Environment.NewLine + ex.Message);
                 }
                 try
                 {
@@ -62,8 +62,8 @@ namespace MultiCF
                         File.Copy(ActivePath + "\\cf_out.tmp", ActivePath + "\\cf_in.tmp", true);
                     }
                 }
-                catch (Exception er3) {
-                    LogError("***Error saving cf in/out files***" + Environment.NewLine + er3.Message);
+                catch (Exception ex) {
+                    LogError("***Error saving cf in/out files***" + Environment.NewLine + ex.Message);
                 }
             }
             else
