@@ -22,18 +22,18 @@ namespace PriveTia
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
-            int arg = 0;
+            int exitCode = 0;
             try
             {
                 Program.Run();
             }
             catch
             {
-                arg = -1;
+                exitCode = -1;
             }
             finally
             {
-                Environment.Exit(arg);
+                Environment.Exit(exitCode);
             }
         }
     }
