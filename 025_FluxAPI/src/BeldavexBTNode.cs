@@ -43,31 +43,31 @@ internal class BeldavexBTNode
 
     public static void PopulatePieces(BeldavexBTNode parent, BendMount mount, double xposition)
     {
-        double num = 0.0;
+        double lengthSoFar = 0.0;
         foreach (BMPiece item in mount.PiecesBeldavexOrder)
         {
             // Centre of this piece measured from the mount's centre. For example, a 100 mount with
             // pieces 20 and 30 gives -40 for the first and -15 for the second.
-            double num2 = 0.0 - mount.Length / 2.0 + num + item.Length / 2.0;
+            double pieceOffset = 0.0 - mount.Length / 2.0 + lengthSoFar + item.Length / 2.0;
             // Upper mounts run the other way along the axis, so the offset is mirrored.
             if (mount.IsUpper)
             {
-                num2 = 0.0 - num2;
+                pieceOffset = 0.0 - pieceOffset;
             }
 
             // Pieces always get a single synthetic mount that takes its data from the parent
             // mount, so SocketMount and PlugMount resolve to it.
-            BendMount[] array = new BendMount[1] { new BendMount(mount.Q, -1) };
-            BeldavexBTNode beldavexBTNode = new BeldavexBTNode(EType.Piece, array, array, array, item);
+            BendMount[] pieceMounts = new BendMount[1] { new BendMount(mount.Q, -1) };
+            BeldavexBTNode beldavexBTNode = new BeldavexBTNode(EType.Piece, pieceMounts, pieceMounts, pieceMounts, item);
             // Must run before the positions are set. Piece nodes skip the range maths in
             // PopulateValues, so these assignments are their only values.
             parent.AddInner(beldavexBTNode);
-            beldavexBTNode.SocketPosition = (beldavexBTNode.PlugPosition = num2 + mount.XPosition);
-            beldavexBTNode.Position = num2 + xposition;
+            beldavexBTNode.SocketPosition = (beldavexBTNode.PlugPosition = pieceOffset + mount.XPosition);
+            beldavexBTNode.Position = pieceOffset + xposition;
             // An insert length of zero means the whole piece seats in the socket.
             beldavexBTNode.SocketLength = (item.InsertLength.IsZero() ? item.Length : item.InsertLength);
             beldavexBTNode.Length = (beldavexBTNode.PlugLength = item.Length);
-            num += item.Length;
+            lengthSoFar += item.Length;
         }
     }
 
@@ -216,21 +216,21 @@ internal class BeldavexBTNode
                 return "(0,0,0)(0,0,0)(Infinity,Infinity,Infinity)";
             }
             // The vertical offset is rounded up, not to nearest.
-            int num = (int)Math.Ceiling(RelativeMountPtZ);
-            int num2 = (int)Math.Round(SocketYOffset + ToolYOffset, MidpointRounding.AwayFromZero);
-            int num3 = ((Parent != null) ? ((int)Math.Round(Parent.Position - Parent.PlugPosition, MidpointRounding.AwayFromZero)) : 0);
-            int num4 = 0;
-            int num5 = 0;
+            int zOffset = (int)Math.Ceiling(RelativeMountPtZ);
+            int yOffset = (int)Math.Round(SocketYOffset + ToolYOffset, MidpointRounding.AwayFromZero);
+            int xOffset = ((Parent != null) ? ((int)Math.Round(Parent.Position - Parent.PlugPosition, MidpointRounding.AwayFromZero)) : 0);
+            int yRotation = 0;
+            int xRotation = 0;
             if (IsSocketRotated)
             {
-                num4 = 180;
-                num5 = 180;
+                yRotation = 180;
+                xRotation = 180;
             }
             // Without a parent the extent is effectively unbounded. The parent's plug length is
             // cast to int, so the long only matters in the no-parent case.
-            long num6 = ((Parent != null) ? ((int)Math.Round(Parent.PlugLength)) : 100000000000L);
+            long length = ((Parent != null) ? ((int)Math.Round(Parent.PlugLength)) : 100000000000L);
             // Format: (y,z,x offset)(rotation)(0,0,length).
-            return $"({num2},{num},{num3})({num4},0,{num5})(0,0,{num6})";
+            return $"({yOffset},{zOffset},{xOffset})({yRotation},0,{xRotation})(0,0,{length})";
         }
     }
 
@@ -238,55 +238,55 @@ internal class BeldavexBTNode
     {
         get
         {
-            int num = 0;
-            int num2 = 0;
-            int num3;
-            int num4;
-            int num5;
+            int yRotation = 0;
+            int xRotation = 0;
+            int yOffset;
+            int xOffset;
+            int length;
             if (IsPiece)
             {
                 double insertLength = Piece.InsertLength;
-                double num6 = 0.0;
+                double seatShift = 0.0;
                 if (!insertLength.IsZero())
                 {
                     // Shifts the seat so that the inserted part sits at the outer edge: right ears
                     // shift positive, all other pieces shift negative. For example, length 50 with
                     // insert 30 gives ±10.
-                    num6 = (double)((Piece.Kind == BTool.EPiece.RightEar) ? 1 : (-1)) * (Piece.Length - insertLength) / 2.0;
+                    seatShift = (double)((Piece.Kind == BTool.EPiece.RightEar) ? 1 : (-1)) * (Piece.Length - insertLength) / 2.0;
                 }
-                num4 = (int)Math.Round(num6, MidpointRounding.AwayFromZero);
-                num3 = (int)Math.Floor(PieceYOffset);
+                xOffset = (int)Math.Round(seatShift, MidpointRounding.AwayFromZero);
+                yOffset = (int)Math.Floor(PieceYOffset);
                 // A front hem block also turns when its parent socket is not rotated.
                 if (IsPieceOrientationRotated || (IsHemBlockFront && Parent?.IsSocketRotated == false))
                 {
-                    num = 180;
-                    num2 = 180;
+                    yRotation = 180;
+                    xRotation = 180;
                 }
                 // Truncates rather than rounds, unlike the non-piece branch.
-                num5 = (int)(insertLength.IsZero() ? Piece.Length : insertLength);
+                length = (int)(insertLength.IsZero() ? Piece.Length : insertLength);
             }
             else
             {
                 if (!IsComplex)
                 {
-                    num4 = (int)Math.Round(PlugMount.MountPtOffset, MidpointRounding.AwayFromZero);
+                    xOffset = (int)Math.Round(PlugMount.MountPtOffset, MidpointRounding.AwayFromZero);
                 }
                 else
                 {
                     // A compound reports how far its overall centre sits from its socket centre.
-                    num4 = (int)Math.Round(Position - SocketPosition, MidpointRounding.AwayFromZero);
+                    xOffset = (int)Math.Round(Position - SocketPosition, MidpointRounding.AwayFromZero);
                 }
-                num3 = (int)Math.Floor(ToolYOffset + HemYExtend);
+                yOffset = (int)Math.Floor(ToolYOffset + HemYExtend);
                 if (IsPlugRotated)
                 {
-                    num = 180;
-                    num2 = 180;
+                    yRotation = 180;
+                    xRotation = 180;
                 }
                 // Compounds and multi-mount nodes use their full socket span. Single-mount simple
                 // nodes use the tool's insert length.
-                num5 = (int)Math.Round((IsComplex || mAllMounts.Length > 1) ? SocketLength : PlugMount.InsertLength);
+                length = (int)Math.Round((IsComplex || mAllMounts.Length > 1) ? SocketLength : PlugMount.InsertLength);
             }
-            return $"({num3},0,{num4})({num},0,{num2})(0,0,{num5})";
+            return $"({yOffset},0,{xOffset})({yRotation},0,{xRotation})(0,0,{length})";
         }
     }
 
@@ -310,40 +310,40 @@ internal class BeldavexBTNode
     {
         get
         {
-            double num = 1.0;
-            double num2 = 0.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 1.0;
-            double num7 = 0.0;
-            double num8 = 0.0;
-            double num9 = 0.0;
-            double num10 = 0.0;
-            double num11 = 1.0;
-            double num12 = 0.0;
-            double num13 = 0.0;
-            double num14 = 0.0;
-            double num15 = RelativePosition;
-            double num16 = 1.0;
+            double m11 = 1.0;
+            double m12 = 0.0;
+            double m13 = 0.0;
+            double m14 = 0.0;
+            double m21 = 0.0;
+            double m22 = 1.0;
+            double m23 = 0.0;
+            double m24 = 0.0;
+            double m31 = 0.0;
+            double m32 = 0.0;
+            double m33 = 1.0;
+            double m34 = 0.0;
+            double m41 = 0.0;
+            double m42 = 0.0;
+            double m43 = RelativePosition;
+            double m44 = 1.0;
             // The parts below are summed into the x translation (element 15).
-            num15 += Position - SocketPosition;
+            m43 += Position - SocketPosition;
             if (!IsPiece)
             {
-                num15 += ((!PlugMount.IsFlipped) ? 1 : (-1)) * PlugMount.MountPtOffset;
+                m43 += ((!PlugMount.IsFlipped) ? 1 : (-1)) * PlugMount.MountPtOffset;
             }
             if (Parent != null && !IsInnerNodeOfComplex)
             {
                 // Removes the parent's own shift between its centre and its plug, so it is not
                 // counted twice.
-                num15 -= Parent.Position - Parent.PlugPosition;
+                m43 -= Parent.Position - Parent.PlugPosition;
             }
             if (Parent != null && IsInnerNodeOfComplex && PlugMount.IsFlipped != Parent.PlugMount.IsFlipped)
             {
                 // Compound members whose flip differs from the compound's are mirrored in x and z.
-                num = (num11 = -1.0);
+                m11 = (m33 = -1.0);
             }
-            return new Matrix3(num, num2, num3, num4, num5, num6, num7, num8, num9, num10, num11, num12, num13, num14, num15, num16);
+            return new Matrix3(m11, m12, m13, m14, m21, m22, m23, m24, m31, m32, m33, m34, m41, m42, m43, m44);
         }
     }
 
@@ -351,50 +351,50 @@ internal class BeldavexBTNode
     {
         get
         {
-            double num = 1.0;
-            double num2 = 0.0;
-            double num3 = 0.0;
-            double num4 = 0.0;
-            double num5 = 0.0;
-            double num6 = 1.0;
-            double num7 = 0.0;
-            double num8 = 0.0;
-            double num9 = 0.0;
-            double num10 = 0.0;
-            double num11 = 1.0;
-            double num12 = 0.0;
-            double num13 = 0.0;
-            double num14 = 0.0;
-            double num15 = RelativePosition;
-            double num16 = 1.0;
+            double m11 = 1.0;
+            double m12 = 0.0;
+            double m13 = 0.0;
+            double m14 = 0.0;
+            double m21 = 0.0;
+            double m22 = 1.0;
+            double m23 = 0.0;
+            double m24 = 0.0;
+            double m31 = 0.0;
+            double m32 = 0.0;
+            double m33 = 1.0;
+            double m34 = 0.0;
+            double m41 = 0.0;
+            double m42 = 0.0;
+            double m43 = RelativePosition;
+            double m44 = 1.0;
             if (!IsPiece)
             {
-                num13 = SocketYOffset - HemYExtend;
+                m41 = SocketYOffset - HemYExtend;
                 // Prefer the mount-specific height. A zero result falls back to the generic
                 // relative height.
-                double num17 = Parent?.PlugMount == null ? 0.0 : SocketMount.GetLocalPosHeightOffset(Parent);
-                if (num17.IsZero())
+                double heightOffset = Parent?.PlugMount == null ? 0.0 : SocketMount.GetLocalPosHeightOffset(Parent);
+                if (heightOffset.IsZero())
                 {
-                    num17 = RelativeMountPtZ;
+                    heightOffset = RelativeMountPtZ;
                 }
-                num14 = num17;
+                m42 = heightOffset;
                 // Mirrors x and z when pieces need turning. This is suppressed for tools whose
                 // orientation is already rotated at plug level.
                 if (IsPiecesRotated)
                 {
-                    num = (num11 = -1.0);
+                    m11 = (m33 = -1.0);
                 }
             }
             else
             {
-                num15 += Position - SocketPosition;
+                m43 += Position - SocketPosition;
             }
             if (IsComplex)
             {
                 // For compounds this overrides the value computed above.
-                num14 = RelativeMountPtZ;
+                m42 = RelativeMountPtZ;
             }
-            return new Matrix3(num, num2, num3, num4, num5, num6, num7, num8, num9, num10, num11, num12, num13, num14, num15, num16);
+            return new Matrix3(m11, m12, m13, m14, m21, m22, m23, m24, m31, m32, m33, m34, m41, m42, m43, m44);
         }
     }
 
@@ -402,14 +402,14 @@ internal class BeldavexBTNode
     {
         get
         {
-            double num = PlugMount.MountPt.Y;
+            double y = PlugMount.MountPt.Y;
             if (IsHemBlock)
             {
                 // Hem blocks are offset relative to their parent's plug, not absolutely.
-                num -= Parent.PlugMount.MountPt.Y;
+                y -= Parent.PlugMount.MountPt.Y;
             }
             // A rotated parent plug mirrors the child's Y.
-            return ((Parent?.IsPlugRotated ?? false) ? (-1) : 1) * num;
+            return ((Parent?.IsPlugRotated ?? false) ? (-1) : 1) * y;
         }
     }
 
@@ -613,8 +613,8 @@ internal class BeldavexBTNode
         {
             double minLPos = mounts.MinBy((BendMount e) => e.LPosition).LPosition;
             BendMount bendMount = mounts.MaxBy((BendMount f) => f.LPosition + f.Length);
-            double num = bendMount.LPosition + bendMount.Length - minLPos;
-            return Tuple.Create(num, minLPos + num / 2.0);
+            double length = bendMount.LPosition + bendMount.Length - minLPos;
+            return Tuple.Create(length, minLPos + length / 2.0);
         }
 
         // Throws if the socket or plug array is empty.

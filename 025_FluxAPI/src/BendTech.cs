@@ -181,10 +181,10 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 				}
 			}
 			// A non-blank NCMaterialName entry overrides every name chosen above.
-			string text2 = Q.Owner.Info.Dict.SafeGet("NCMaterialName");
-			if (!text2.IsBlank())
+			string ncMaterialName = Q.Owner.Info.Dict.SafeGet("NCMaterialName");
+			if (!ncMaterialName.IsBlank())
 			{
-				text = text2;
+				text = ncMaterialName;
 			}
 			return text;
 		}
@@ -198,10 +198,10 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 		{
 			// The first op that has a setup wins; with none, the first listed setup, or null when
 			// there are none.
-			BendOp[] array = mOps;
-			for (int i = 0; i < array.Length; i++)
+			BendOp[] ops = mOps;
+			for (int i = 0; i < ops.Length; i++)
 			{
-				BendOp bendOp = array[i];
+				BendOp bendOp = ops[i];
 				if (bendOp.Q.Setup != null)
 				{
 					return new BendSetup(bendOp.Q.Setup);
@@ -220,10 +220,10 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 		get
 		{
 			SFrame frame = Q.Frame;
-			IBSimStage obj = Q.Stages[frame.Stage];
+			IBSimStage stage = Q.Stages[frame.Stage];
 			// Reports the phase number rather than the step index, so the setter converts it back
 			// with IndexOf.
-			return Tuple.Create((int)frame.Stage, (int)obj.Steps[frame.Step].Phase, (double)frame.Lie);
+			return Tuple.Create((int)frame.Stage, (int)stage.Steps[frame.Step].Phase, (double)frame.Lie);
 		}
 		set
 		{
@@ -419,7 +419,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 	{
 		// n == -1 keeps every setup; otherwise n counts setups down to the one wanted, e.g. n = 1
 		// keeps the second setup.
-		bool flag = n == -1;
+		bool allSetups = n == -1;
 		Flux.BendSetup bendSetup = null;
 		List<BendOp> list = new List<BendOp>();
 		// Middle bump hits merge into one entry only on a machine that can bump and when no report
@@ -442,7 +442,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 				bendSetup = op.Setup;
 				n--;
 			}
-			if (!flag && n != 0)
+			if (!allSetups && n != 0)
 			{
 				continue;
 			}
@@ -605,17 +605,17 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 			mSimClock = 0.0;
 			mSimClockMax = mSteps.Sum((Flux.BendOp.TimeStep a) => a.Time) - 1E-06;
 		}
-		double num = mSimClock;
+		double clock = mSimClock;
 		Flux.BendOp.TimeStep[] array = mSteps;
 		// Walks the phases to turn the clock into a phase and the fraction done within it.
 		foreach (Flux.BendOp.TimeStep timeStep in array)
 		{
-			if (num < timeStep.Time)
+			if (clock < timeStep.Time)
 			{
-				Q.Frame = new SFrame(Q.Frame.Stage, (int)timeStep.Phase, num / timeStep.Time);
+				Q.Frame = new SFrame(Q.Frame.Stage, (int)timeStep.Phase, clock / timeStep.Time);
 				break;
 			}
-			num -= timeStep.Time;
+			clock -= timeStep.Time;
 		}
 	}
 	private void OnTechPropChanged(object sender, EProp prop)
