@@ -1072,19 +1072,19 @@ namespace Flux.API
                     bool ok = false;
                     if (nums.Count > 0)
                     {
-                        double num0 = nums.Max(a => a.Tool.Height);
-                        double num1 = 5;
+                        double tallest = nums.Max(a => a.Tool.Height);
+                        double margin = 5;
                         if (upper)
                         {
-                            num0 = -num0;
-                            num1 = -num1;
+                            tallest = -tallest;
+                            margin = -margin;
                         }
                         // A groupable level joins the pending mixed stack only if its height lies
                         // between e + tallest pending tool - 5 and e + 5, with signs flipped for
                         // upper tools. For example, with e = 0, a tallest pending tool of 40 and a
                         // lower tool, the window is 5 to 35.
-                        double a1 = e + num0 - num1;
-                        double a2 = e + num1;
+                        double a1 = e + tallest - margin;
+                        double a2 = e + margin;
                         ok = item.Key.Between(a1, a2);
                     }
                     if (ok)

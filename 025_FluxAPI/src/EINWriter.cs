@@ -102,39 +102,39 @@ public partial class EINWriter
       BendOp[] ops = mTech.Ops;
       foreach (BMStation s in source) {
          List<BendMount> mounts = (from a in s.Mounts select mSetup.Mounts[a]).ToList();
-         List<int> list = (from a in ops where a.Mounts.Intersects(mounts)
+         List<int> bendNumbers = (from a in ops where a.Mounts.Intersects(mounts)
             select a.SeqNo + 1).ToList();
-         List<string> list2 = new();
+         List<string> bendCells = new();
          // Bend numbers are packed two per cell so they fit the 7-wide column. Example: bends
          // 1,3,4 become "1,3," and "4".
-         for (var i = 0; i < list.Count; i++) {
+         for (var i = 0; i < bendNumbers.Count; i++) {
             if (i % 2 == 0) {
-               list2.Add("");
+               bendCells.Add("");
             }
-            var num = list2.Count - 1;
-            list2[num] += list[i];
-            if (i < list.Count - 1) {
-               list2[num] += ",";
+            var last = bendCells.Count - 1;
+            bendCells[last] += bendNumbers[i];
+            if (i < bendNumbers.Count - 1) {
+               bendCells[last] += ",";
             }
          }
          // Station numbers count within the upper or lower list separately, starting at 1.
-         var num2 = source.IndexOf(s) + 1;
+         var stationNo = source.IndexOf(s) + 1;
          foreach (BendMount item in mounts) {
             for (var i = 0; i < item.Pieces.Count; i++) {
                var text = "|";
-               BMPiece item2 = item.Pieces[i];
-               var str = item.ToolName.Trim(24);
+               BMPiece piece = item.Pieces[i];
+               var toolName = item.ToolName.Trim(24);
                if (i == 0) {
-                  text += $"{num2,2} | {str,-24} | {item.LPosition.RoundN(),4} | {(item.IsFlipped ? "Yes" : "No ")}  |";
+                  text += $"{stationNo,2} | {toolName,-24} | {item.LPosition.RoundN(),4} | {(item.IsFlipped ? "Yes" : "No ")}  |";
                }
                else {
                   text += "   |                          |      |      |";
                }
-               text += $" {item2.Length.RoundN(),5} | {item2.Kind.XL(),-13} | {item2.OrderNo,7} | ";
+               text += $" {piece.Length.RoundN(),5} | {piece.Kind.XL(),-13} | {piece.OrderNo,7} | ";
                // Each packed pair goes beside the piece with the same index; pairs beyond the
                // mount's piece count are not printed.
-               var str2 = i >= list2.Count ? "" : list2[i];
-               text += $"{str2,-7} |";
+               var bendCell = i >= bendCells.Count ? "" : bendCells[i];
+               text += $"{bendCell,-7} |";
                items.Add(text);
             }
             items.Add("|   |                          |      |      | ----- |               |         |         |");
@@ -156,19 +156,19 @@ public partial class EINWriter
             name = gripConfig.Name.Trim(21);
          BCupGripConfig cupGrip = gripConfig as BCupGripConfig;
          for (var i = 0; i < item.NCups; i++) {
-            var num = 1;
+            var active = 1;
             // Without a grip config, cup types repeat the last defined type when there are more
             // cups than types.
-            var text2 = item.CupType[Math.Min(i, item.CupType.Length - 1)];
+            var cupType = item.CupType[Math.Min(i, item.CupType.Length - 1)];
             if (cupGrip is not null) {
-               text2 = cupGrip.CupType[i];
+               cupType = cupGrip.CupType[i];
                // A cup is marked active (1) only when its state is exactly 1.
                if (cupGrip.CupState[i] != 1)
-                  num = 0;
+                  active = 0;
             }
             string pattern = "| {0,-21} | {1,-7} | {2,-11} |   {3} | {4,7:F2} {5,7:F2} {6,7:F2}   0.00 |";
             var cupPos = item.CupPos[i];
-            list.Add(string.Format(pattern, i == 0 ? name : (object)"", (i == 0) ? text : (object)"", text2, num, cupPos.X, cupPos.Y, item.DZCup));
+            list.Add(string.Format(pattern, i == 0 ? name : (object)"", (i == 0) ? text : (object)"", cupType, active, cupPos.X, cupPos.Y, item.DZCup));
         }
       } else {
          string pattern2 = "| {0,-21} | {1,-7} |             |     |                                |";

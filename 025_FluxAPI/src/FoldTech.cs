@@ -136,10 +136,10 @@ public class FoldTech
 	public void SimTransport(ESimTransport type, double speedFactor, Action stopNotify)
 	{
 		// True while a playback is running; a second Play or PlayOne is ignored until Stop.
-		bool flag = mTransport != ESimTransport.Stop;
+		bool playing = mTransport != ESimTransport.Stop;
 		if (type == ESimTransport.Play || type == ESimTransport.PlayOne)
 		{
-			if (flag)
+			if (playing)
 			{
 				return;
 			}
@@ -176,7 +176,7 @@ public class FoldTech
 			Lux.StartContinuousRender(NextFrame);
 		}
 		// Stop does nothing unless playback is running.
-		if (type == ESimTransport.Stop && flag)
+		if (type == ESimTransport.Stop && playing)
 		{
 			mStopNotify = null;
 			Lux.StopContinuousRender(NextFrame);
@@ -198,28 +198,28 @@ public class FoldTech
 				SimFinished();
 				return;
 			}
-			int num = Q.Stages.IndexOf(Q.SimStage);
-			if (num >= Q.Stages.Length - 1)
+			int stageIndex = Q.Stages.IndexOf(Q.SimStage);
+			if (stageIndex >= Q.Stages.Length - 1)
 			{
 				SimFinished();
 				return;
 			}
-			FSimStage fSimStage = Q.Stages[num + 1];
+			FSimStage fSimStage = Q.Stages[stageIndex + 1];
 			Q.SimFrame = new FSimFrame(fSimStage.Steps.First(), 0.0);
 			mSimClock = 0.0;
 			mSimClockMax = fSimStage.Steps.Sum((Flux.Internal.FoldStep a) => a.Duration) - 1E-06;
 		}
-		double num2 = mSimClock;
+		double clock = mSimClock;
 		// Finds the step that holds the clock and sets the frame with the progress inside it as a
 		// fraction from 0 to 1.
-		foreach (Flux.Internal.FoldStep step3 in Q.SimFrame.Stage.Steps)
+		foreach (Flux.Internal.FoldStep step in Q.SimFrame.Stage.Steps)
 		{
-			if (num2 < step3.Duration)
+			if (clock < step.Duration)
 			{
-				Q.SimFrame = new FSimFrame(step3, num2 / (double)step3.Duration);
+				Q.SimFrame = new FSimFrame(step, clock / (double)step.Duration);
 				break;
 			}
-			num2 -= (double)step3.Duration;
+			clock -= (double)step.Duration;
 		}
 	}
 

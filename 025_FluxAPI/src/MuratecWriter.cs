@@ -119,16 +119,16 @@ class MuratecWriter
         {
             int stationID = 0;
 
-            foreach (var obj in mTech.Setup.Clusters)
+            foreach (var cluster in mTech.Setup.Clusters)
             {
                 stationID++;
 
                 // Each role starts as the first mount, so a role with no match keeps a tool of
                 // another kind; the Kind checks below tell a real match apart.
                 BendMount
-                    punch = obj[0], die = obj[0], holder = obj[0];
+                    punch = cluster[0], die = cluster[0], holder = cluster[0];
 
-                foreach (var item in obj)
+                foreach (var item in cluster)
                 {
                     switch (item.Tool.Kind)
                     {

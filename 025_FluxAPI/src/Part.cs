@@ -327,17 +327,17 @@ public class Part
 		get
 		{
 			Flux.Part q = Q;
-			IDictionary<string, object> obj = q.MiscData;
-			if (obj == null)
+			IDictionary<string, object> miscData = q.MiscData;
+			if (miscData == null)
 			{
 				Dictionary<string, object> dictionary2;
 				// Creates the dictionary on first access and stores it on the part, so later calls
 				// see the same instance.
 				Dictionary<string, object> dictionary = (dictionary2 = new Dictionary<string, object>());
 				q.MiscData = dictionary2;
-				obj = dictionary;
+				miscData = dictionary;
 			}
-			return (Dictionary<string, object>)obj;
+			return (Dictionary<string, object>)miscData;
 		}
 	}
 

@@ -321,36 +321,36 @@ public class PartInfo
 			}
 			// The thumbnail is rendered at double size (460x150 doubled to 460x300), then scaled
 			// down to 230x150.
-			int num = 230;
+			int cx = 230;
 			int cy = 150;
-			Flux.Figure figure = P.MakeThumbnail(Flux.Geo.P2N(2 * num, 2 * cy), Flux.Color32.White, dwgView: false);
-			byte[] array = figure.Bitmap.Resize(num, cy).ToBMP();
-			StringBuilder stringBuilder = new StringBuilder(array.Length * 2);
-			byte[] array2 = array;
+			Flux.Figure figure = P.MakeThumbnail(Flux.Geo.P2N(2 * cx, 2 * cy), Flux.Color32.White, dwgView: false);
+			byte[] bitmap = figure.Bitmap.Resize(cx, cy).ToBMP();
+			StringBuilder stringBuilder = new StringBuilder(bitmap.Length * 2);
+			byte[] array2 = bitmap;
 			foreach (byte b in array2)
 			{
 				// Writes each byte as two uppercase hex digits, high nibble first. For example,
 				// 0xAF becomes "AF": 10+55 gives 'A' and 15+55 gives 'F'.
-				int num2 = b >> 4;
-				int num3 = b & 0xF;
-				if (num2 < 10)
+				int high = b >> 4;
+				int low = b & 0xF;
+				if (high < 10)
 				{
-					num2 += 48;
+					high += 48;
 				}
 				else
 				{
-					num2 += 55;
+					high += 55;
 				}
-				stringBuilder.Append((char)num2);
-				if (num3 < 10)
+				stringBuilder.Append((char)high);
+				if (low < 10)
 				{
-					num3 += 48;
+					low += 48;
 				}
 				else
 				{
-					num3 += 55;
+					low += 55;
 				}
-				stringBuilder.Append((char)num3);
+				stringBuilder.Append((char)low);
 			}
 			return stringBuilder.ToString();
 		}
@@ -440,10 +440,10 @@ public class PartInfo
 		{
 			// A nonzero TensileStrength entry overrides the material value. A missing or zero
 			// entry falls back to the material.
-			double num = Q.Dict.SafeGet("TensileStrength", "").ToDouble();
-			if (num != 0.0)
+			double tensile = Q.Dict.SafeGet("TensileStrength", "").ToDouble();
+			if (tensile != 0.0)
 			{
-				return num;
+				return tensile;
 			}
 			return Q.Material.Tensile;
 		}

@@ -200,11 +200,11 @@ public class Sys
 	public static string GetWibu(int machineID) => Permit.GetWibu(machineID);
 
 	public static void SetBoostMaterials(IEnumerable<string> materials)
-	{	string[] array = materials.ToArray();
+	{	string[] materialNames = materials.ToArray();
 		// An empty sequence leaves the existing file untouched instead of clearing it.
-		if(array.Length != 0)
+		if(materialNames.Length != 0)
 		{	Directory.CreateDirectory(FX.DataDir + "/Recent");
-			File.WriteAllLines(FX.DataDir + "/Recent/boost-materials.txt",array);
+			File.WriteAllLines(FX.DataDir + "/Recent/boost-materials.txt",materialNames);
 		}
 	}
 

@@ -328,33 +328,33 @@ namespace Flux.API
 				return ms.ToArray();
 			}
 
-			var obj = new Part((Flux.Part)part);
+			var apiPart = new Part((Flux.Part)part);
 
 			// Controller names are matched case-insensitively. An unknown name returns null rather
 			// than throwing. "cell5k" and "trumpfb23" share one writer.
 			return post.ToLower() switch
 			{
-				"accurpress" => new AccurpressWriter(obj.Q).Generate(),
-				"telnevel" => new Telnevel(obj).Generate(),
-				"cell5k" => new BNCWriter(obj).Generate(),
-				"cincinnati" => new CincinnatiWriter(obj).Generate(),
-				"cybelec" => new CybelecWriter(obj).Generate(),
-				"esa" => new ESAWriter(obj).Generate(),
-				"beldavex" => new BeldavexWriter(obj).Generate(),
-				"komatsu" => new MCBWriter(obj).Generate(),
-				"rallerix" => new RALLERIXWriter(obj).Generate(),
-				"muratec" => new MuratecWriter(obj).Generate(),
-				"safan" => new SafanWriter(obj).Generate(),
-				"safanpbp" => new SafanPBPWriter(obj).Generate(),
-				"trumpfb23" => new BNCWriter(obj).Generate(),
-				"trumpfdlc" => new DLCWriter(obj).Generate(),
-				"trumpfdld" => new ValdanoDLD(obj).Generate(),
-				"delemdld" => new NonValdanoDLD(obj).Generate(),
-				"gecco" => new GeccoWriter(obj).Generate(),
-				"euromac" => new Euromac(obj).Generate(),
-				"external" => External(obj),
-				"lua" => new PlatformBendWriter(obj).Generate(),
-				"bncx" => new BNCXWriter(obj).Generate(),
+				"accurpress" => new AccurpressWriter(apiPart.Q).Generate(),
+				"telnevel" => new Telnevel(apiPart).Generate(),
+				"cell5k" => new BNCWriter(apiPart).Generate(),
+				"cincinnati" => new CincinnatiWriter(apiPart).Generate(),
+				"cybelec" => new CybelecWriter(apiPart).Generate(),
+				"esa" => new ESAWriter(apiPart).Generate(),
+				"beldavex" => new BeldavexWriter(apiPart).Generate(),
+				"komatsu" => new MCBWriter(apiPart).Generate(),
+				"rallerix" => new RALLERIXWriter(apiPart).Generate(),
+				"muratec" => new MuratecWriter(apiPart).Generate(),
+				"safan" => new SafanWriter(apiPart).Generate(),
+				"safanpbp" => new SafanPBPWriter(apiPart).Generate(),
+				"trumpfb23" => new BNCWriter(apiPart).Generate(),
+				"trumpfdlc" => new DLCWriter(apiPart).Generate(),
+				"trumpfdld" => new ValdanoDLD(apiPart).Generate(),
+				"delemdld" => new NonValdanoDLD(apiPart).Generate(),
+				"gecco" => new GeccoWriter(apiPart).Generate(),
+				"euromac" => new Euromac(apiPart).Generate(),
+				"external" => External(apiPart),
+				"lua" => new PlatformBendWriter(apiPart).Generate(),
+				"bncx" => new BNCXWriter(apiPart).Generate(),
 				_ => null,
 			};
 		}
