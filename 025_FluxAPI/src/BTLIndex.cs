@@ -245,8 +245,7 @@ namespace Flux.API
 
       // The size is scaled to device pixels, so at 150% DPI a size of 100 gives a 150-pixel image.
       size= (Int32)(size*BA.DPIScale);
-      var fig= new Figure(Flux.Lux.RenderToFigure(g1, new NPoint2(size, size), false));
-      return fig;
+      return new Figure(Flux.Lux.RenderToFigure(g1, new NPoint2(size, size), false));
       }
 
 

@@ -1016,8 +1016,7 @@ namespace Flux.API
                         break;
                     xs = t;
                 }
-                var res = mounts.Where(a => a.XSpan.Overlaps(xs)).ToArray();
-                return res;
+                return mounts.Where(a => a.XSpan.Overlaps(xs)).ToArray();
             }
 
             // Mounts beside a hem block that overlap it in X are dropped as cluster seeds. A seed

@@ -523,8 +523,7 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 				// Speed is floored at 0.1.
 				mSpeedFactor = Math.Max(speedFactor, 0.1);
 				mSteps = Q.SimOp.TimeStudy.ToArray();
-				Flux.BendOp.TimeStep[] array = mSteps;
-				foreach (Flux.BendOp.TimeStep timeStep in array)
+				foreach (Flux.BendOp.TimeStep timeStep in mSteps)
 				{
 					// Starts the clock at the current frame: whole time of earlier phases plus the
 					// done part of the current one.
@@ -606,9 +605,8 @@ public class BendTech : INotifyPropertyChanged, IModifySink
 			mSimClockMax = mSteps.Sum((Flux.BendOp.TimeStep a) => a.Time) - 1E-06;
 		}
 		double clock = mSimClock;
-		Flux.BendOp.TimeStep[] array = mSteps;
 		// Walks the phases to turn the clock into a phase and the fraction done within it.
-		foreach (Flux.BendOp.TimeStep timeStep in array)
+		foreach (Flux.BendOp.TimeStep timeStep in mSteps)
 		{
 			if (clock < timeStep.Time)
 			{

@@ -65,8 +65,7 @@ public class FoldTech
 	[Rep(4533)]
 	public string Grippers => Q.UnskippedSections.Select(delegate(FoldSection a)
 	{
-		string xL = a.Gripper.Kind.XL();
-		return xL;
+		return a.Gripper.Kind.XL();
 	}).Distinct().ToCSV<string>(",", "'");
 
 	[Rep(649)]
@@ -77,8 +76,7 @@ public class FoldTech
 
 	public FoldOp[] Ops => Q.Ops.Select(delegate(Flux.FoldOp a)
 	{
-		FoldOp foldOp = new FoldOp(a);
-		return foldOp;
+		return new FoldOp(a);
 	}).ToArray();
 
 	public EFStatus[] OpState => Q.Ops.Select((Flux.FoldOp a) => (EFStatus)a.State).ToArray();

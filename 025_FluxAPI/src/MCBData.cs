@@ -488,8 +488,7 @@ namespace Flux
 
 		  public override string ToString()
 		  {
-			string s = $"{NPlane}:{NContour}  Lines:{CLines}  Bends:{CBends}  Holes:{CHoles}  Class:{Class}";
-			return s;
+			return $"{NPlane}:{NContour}  Lines:{CLines}  Bends:{CBends}  Holes:{CHoles}  Class:{Class}";
 		  }
 		}
 

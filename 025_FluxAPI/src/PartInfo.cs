@@ -326,8 +326,7 @@ public class PartInfo
 			Flux.Figure figure = P.MakeThumbnail(Flux.Geo.P2N(2 * cx, 2 * cy), Flux.Color32.White, dwgView: false);
 			byte[] bitmap = figure.Bitmap.Resize(cx, cy).ToBMP();
 			StringBuilder stringBuilder = new StringBuilder(bitmap.Length * 2);
-			byte[] array2 = bitmap;
-			foreach (byte b in array2)
+			foreach (byte b in bitmap)
 			{
 				// Writes each byte as two uppercase hex digits, high nibble first. For example,
 				// 0xAF becomes "AF": 10+55 gives 'A' and 15+55 gives 'F'.

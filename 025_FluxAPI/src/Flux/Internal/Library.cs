@@ -444,8 +444,7 @@ namespace Flux.API
 		{
 			try
 			{
-				var meta = AuCurl.Load(stream);
-				return meta;
+				return AuCurl.Load(stream);
 			}
 			catch ( Exception e )
 			{
