@@ -455,7 +455,7 @@ public class BendBoost {
         
         if (this.Density > 0.01) {
             part.Info.Dict["Density"] = this.Density.ToS();
-            part.Info.Material.Density = (float)this.Density;
+            part.Info.Material.Density = this.Density;
         }
 
         // The alias is cleared first, so an earlier run's alias does not survive. It is set again

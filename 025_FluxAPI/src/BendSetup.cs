@@ -207,7 +207,7 @@ namespace Flux.API
                                 // A mount found in no station gives -1, which the clamp turns into
                                 // station 0.
                                 var SID=LSta2.IndexOf(a=>a.Contains(M0)).Clamp(0,99999);
-                                LSta.Add(new BMStation(U,H.Round(2),M0.Length,M0.MountPt.X+Q.BMachine.NCXCenter,LMounts,(int)SID));
+                                LSta.Add(new BMStation(U,H.Round(2),M0.Length,M0.MountPt.X+Q.BMachine.NCXCenter,LMounts,SID));
                             }
                         }
                     }

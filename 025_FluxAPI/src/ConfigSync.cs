@@ -288,7 +288,7 @@ namespace Flux.API
 					}
 				}
 
-				var stor = (uint) BA.GetFileTS(root+"/"+name);
+				var stor = BA.GetFileTS(root+"/"+name);
 
 				// Without a forced overwrite, a file is written only when its revision is newer
 				// than the local timestamp.

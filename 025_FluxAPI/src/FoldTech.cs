@@ -153,7 +153,7 @@ public class FoldTech
 			{
 				if (item.Phase == simFrame.Step.Phase)
 				{
-					mSimClock += (double)simFrame.Lie * (double)item.Duration;
+					mSimClock += simFrame.Lie * (double)item.Duration;
 					break;
 				}
 				mSimClock += item.Duration;

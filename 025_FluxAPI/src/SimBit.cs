@@ -290,8 +290,7 @@ namespace Flux {
 
         public void UpdateXfm() {
             var tc = BendTech;
-            var step = tc.SimStep;
-            var sim = (IBSimStep)step;
+            var sim = tc.SimStep;
             var lie = tc.Frame.Lie;
             switch(mKind) {
                 case E.Plane:

@@ -21,7 +21,7 @@ namespace Flux.API.Bend {
 
         public static Point3[] GetBackgaugePositionValdano(this BSimStep step) {
             var tech = step.Stage.Tech;
-            var sfep = (IBSimStep)step.Q;
+            var sfep = step.Q;
             // Except at the mute point the gauge shows where the next step needs it, so it moves
             // ahead before the ram opens.
             if(tech.Q.GetNextStep(step.Stage.Q0,step.Q) is not null&&step.Phase!=EBPhase.DownMute)
