@@ -98,9 +98,9 @@ namespace Flux.App
 
 			//..................sort
 			var sort = MiscExtensions.XLSplit(1142);
-			var list2 = new List<Tuple<string, BToolPanel.ESort>>();
+			var sortChoices = new List<Tuple<string, BToolPanel.ESort>>();
 			foreach(var a in Enum.GetValues(typeof(BToolPanel.ESort)))
-				list2.Add(new Tuple<string, BToolPanel.ESort>(sort[(int)a], (BToolPanel.ESort)a));
+				sortChoices.Add(new Tuple<string, BToolPanel.ESort>(sort[(int)a], (BToolPanel.ESort)a));
 
 			var skips = new List<BToolPanel.ESort>();
 			switch(mMounts[0].Tool.Kind)
@@ -111,7 +111,7 @@ namespace Flux.App
 			case BTool.EKind.SpringHem:		skips.AddM(BToolPanel.ESort.Height, BToolPanel.ESort.Radius, BToolPanel.ESort.Angle);	break;
 			}
 
-			cSort.ItemsSource = list2.Where(a => !skips.Contains(a.Item2));
+			cSort.ItemsSource = sortChoices.Where(a => !skips.Contains(a.Item2));
 			cSort.DisplayMemberPath = "Item1";
 			// The sort choice is remembered per tool kind. Skipped sort entries shift the
 			// positions, so the same index can mean a different order for another kind.

@@ -224,8 +224,8 @@ public partial class FormsDlg : Window
 		// free.
 		if (i>3 && int.TryParse(s[(i+1)..], out int _))
 			 s = s[..(i+0)];
-		for (int num=1;; num++)
-		{	string tmp = $"{s}~{num}";
+		for (int suffix=1;; suffix++)
+		{	string tmp = $"{s}~{suffix}";
 			if (!mAll.Any(a=>a.Name.EqualsIC(tmp)))
 			{	mItem.Name = tmp;
 				break;

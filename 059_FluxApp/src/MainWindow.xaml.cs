@@ -1289,9 +1289,9 @@ namespace Flux.App
                                 timer.Stop();
                                 FX.Out(EOut.Normal, 625, parts.Count, timer.Elapsed.TotalSeconds.ToString("F1"));
 
-                                var num = fd.FileNames.Count - parts.Count;
-                                if (num > 0)
-                                    FX.Out(EOut.Diag, 1088.XL(num));
+                                var notLoaded = fd.FileNames.Count - parts.Count;
+                                if (notLoaded > 0)
+                                    FX.Out(EOut.Diag, 1088.XL(notLoaded));
                             }
                             else foreach (string str in fd.FileNames)
                                 {

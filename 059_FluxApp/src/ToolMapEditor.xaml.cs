@@ -34,7 +34,7 @@ namespace Flux.App {
     private void OnOK(object sender, RoutedEventArgs e) {
       // LineCount counts the text box's visual lines; wrapping is off, so each one is a typed
       // line.
-      int num = cText.LineCount;
+      int lineCount = cText.LineCount;
       // Pairs are gathered apart from mDict so a bad line leaves the caller's map untouched.
       var tmp= new Dictionary<string, string>();
       string? AddLine(string s) {
@@ -49,7 +49,7 @@ namespace Flux.App {
         tmp[key]= val;
         return null;
       }
-      for(int i=0; i<num; i++){
+      for(int i=0; i<lineCount; i++){
         var s= cText.GetLineText(i);
         string? err= AddLine(s);
         if(err != null) {
