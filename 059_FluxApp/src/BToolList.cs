@@ -141,8 +141,7 @@ class BToolListFilter(BToolList btl) : Flux.Controls.FilterComposer {
 	protected override object GetDomain(EGTag tag) {
 		switch (tag) {
 			case EGTag.Machines:
-				var a = (from mc in MCIndex.Installed where mc.Type == "Bend" select mc.Name).ToArray();
-				return a;
+				return (from mc in MCIndex.Installed where mc.Type == "Bend" select mc.Name).ToArray();
 			case EGTag.Material: return FBoost.MatlNames;
 			case EGTag.Surface:  return FX.GetEnumNames(typeof(ESurface));
 			case EGTag.Films:    return FX.GetEnumNames(typeof(EFilm));

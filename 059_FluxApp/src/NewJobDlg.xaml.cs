@@ -170,8 +170,7 @@ namespace Flux.App {
 				text = text[..^1];
 				mscale = 25.4;
 			}
-			var thk = text.ToDouble() * mscale;
-			return thk;
+			return text.ToDouble() * mscale;
 		}
 		void SetFilmCombo() {
 			// Checked only when editing a job whose film is set; CurrentFilm maps checked to

@@ -220,10 +220,9 @@ namespace Flux.Internal
 					}
 					else if ( arg.StartsWith( "-monitor=" ) )
 					{
-						string num = arg;
 						// 9 is the length of "-monitor="; "-monitor=1" yields index 1, and a
 						// non-numeric value is ignored.
-						if ( int.TryParse( num.Substring( 9, (num.Length - 9) ), out int index ) )
+						if ( int.TryParse( arg.Substring( 9, (arg.Length - 9) ), out int index ) )
 						{
 							MainWindow.It.SetScreen( index );
 						}
