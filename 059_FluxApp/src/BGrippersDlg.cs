@@ -429,7 +429,7 @@ class BGrippersPanel : ScrollViewer
 			// A click on the left half of the badge lowers the priority and one on the right half
 			// raises it, matching the "-  n  +" label; the result is clamped to 1..5.
 			var left = e.GetPosition(ui).X < (ui.ActualWidth / 2);
-			grip.Priority = (int)(grip.Priority + (left ? -1 : 1)).Clamp(1,5);
+			grip.Priority = (grip.Priority + (left ? -1 : 1)).Clamp(1,5);
 		}
 		item.UpdatePriorityUI();
 		SelectedGripper = item.Gripper;
