@@ -42,17 +42,17 @@ public class OptionsButton : Button
     /// </summary>
     protected override void ButtonDefinition_OnExecute(NameValueMap context)
     {
-        var app1 = SharedData.It.InventorData.AddinApplication;
-        var mm = app1.ActiveMaterialLibrary;
+        var app = SharedData.It.InventorData.AddinApplication;
+        var materialLibrary = app.ActiveMaterialLibrary;
 
         var materialNames = new List<string>();
         // Collects the display name of every material asset, in library order.
-        foreach (MaterialAsset x in mm.MaterialAssets)
+        foreach (MaterialAsset x in materialLibrary.MaterialAssets)
         {
             materialNames.Add(x.DisplayName);
         }
         
-        var props = app1.ActiveDocument.GetProps();
+        var props = app.ActiveDocument.GetProps();
 
         AddinOptionsDlg.Run(Dradetor.API.CAD.Addin.AppName, materialNames, props);
     }

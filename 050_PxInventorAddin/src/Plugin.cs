@@ -64,34 +64,34 @@ public class Plugin : Dradetor.API.CAD.Addin, ApplicationAddInServer
             var partRibbonPanel = "Fennoza_Part_";
             var assmRibbonPanel = "Fennoza_Assembly_";
 
-            var rP = "Part";
-            CreateRibbonPanel([partRibbonTab], rP);
+            var panelSuffix = "Part";
+            CreateRibbonPanel([partRibbonTab], panelSuffix);
             var savePartBtn = mButtonsDict["SavePartBtn"];
-            mRibbonPanelsDict[partRibbonPanel + rP].CommandControls.AddButton(savePartBtn);
+            mRibbonPanelsDict[partRibbonPanel + panelSuffix].CommandControls.AddButton(savePartBtn);
 
-            rP = "Assembly";
-            CreateRibbonPanel([assmRibbonTab], rP);
+            panelSuffix = "Assembly";
+            CreateRibbonPanel([assmRibbonTab], panelSuffix);
             var saveAssemblyBtn = mButtonsDict["SaveAssemblyBtn"];
-            mRibbonPanelsDict[assmRibbonPanel + rP].CommandControls.AddButton(saveAssemblyBtn);
+            mRibbonPanelsDict[assmRibbonPanel + panelSuffix].CommandControls.AddButton(saveAssemblyBtn);
 
-            rP = "Misc";
-            CreateRibbonPanel([zeroDocRibbonTab, partRibbonTab, assmRibbonTab], rP);
+            panelSuffix = "Misc";
+            CreateRibbonPanel([zeroDocRibbonTab, partRibbonTab, assmRibbonTab], panelSuffix);
             var optionsBtn = mButtonsDict["OptionsBtn"];
             // Options goes only on the Part and Assembly tabs, although the Misc panel exists on
             // all three.
-            mRibbonPanelsDict[partRibbonPanel + rP].CommandControls.AddButton(optionsBtn);
-            mRibbonPanelsDict[assmRibbonPanel + rP].CommandControls.AddButton(optionsBtn);
+            mRibbonPanelsDict[partRibbonPanel + panelSuffix].CommandControls.AddButton(optionsBtn);
+            mRibbonPanelsDict[assmRibbonPanel + panelSuffix].CommandControls.AddButton(optionsBtn);
 
             var settingsBtn = mButtonsDict["FactorySettingsBtn"];
-            mRibbonPanelsDict[zeroDocRibbonPanel + rP].CommandControls.AddButton(settingsBtn);
-            mRibbonPanelsDict[partRibbonPanel + rP].CommandControls.AddButton(settingsBtn);
-            mRibbonPanelsDict[assmRibbonPanel + rP].CommandControls.AddButton(settingsBtn);
+            mRibbonPanelsDict[zeroDocRibbonPanel + panelSuffix].CommandControls.AddButton(settingsBtn);
+            mRibbonPanelsDict[partRibbonPanel + panelSuffix].CommandControls.AddButton(settingsBtn);
+            mRibbonPanelsDict[assmRibbonPanel + panelSuffix].CommandControls.AddButton(settingsBtn);
 
-            rP = "Help";
-            CreateRibbonPanel([zeroDocRibbonTab, partRibbonTab, assmRibbonTab], rP);
-            mRibbonPanelsDict[zeroDocRibbonPanel + rP].CommandControls.AddButton(helpBtn);
-            mRibbonPanelsDict[partRibbonPanel + rP].CommandControls.AddButton(helpBtn);
-            mRibbonPanelsDict[assmRibbonPanel + rP].CommandControls.AddButton(helpBtn);
+            panelSuffix = "Help";
+            CreateRibbonPanel([zeroDocRibbonTab, partRibbonTab, assmRibbonTab], panelSuffix);
+            mRibbonPanelsDict[zeroDocRibbonPanel + panelSuffix].CommandControls.AddButton(helpBtn);
+            mRibbonPanelsDict[partRibbonPanel + panelSuffix].CommandControls.AddButton(helpBtn);
+            mRibbonPanelsDict[assmRibbonPanel + panelSuffix].CommandControls.AddButton(helpBtn);
 
             var shr = SharedData.It;
             // The main frame handle is stored before Lib.Init and is later passed to dialogs.
