@@ -47,12 +47,12 @@ namespace Valdano.DradaRio.Cut.Iris
         private static void AddToJsonObject(TcTableValues table, JObject json)
         {
             // Tables sharing a name, or matched by several selectors, are merged into one array.
-            var ta = GetOrCreateArrayField(json, table.Name);
+            var tableArray = GetOrCreateArrayField(json, table.Name);
 
             foreach (var dataSet in table.DataSets)
             {
                 var dsJson = ToJson(dataSet);
-                ta.Add(dsJson);
+                tableArray.Add(dsJson);
             }
         }
 
