@@ -914,9 +914,9 @@ public partial class BToolCreatorDlg : Window
         mTool.Q.Shape = mSideView = plines;
         // Text entities of the form KEY=VALUE fill the data control whose Tag equals KEY. Text
         // without '=' or with an unknown key is ignored.
-        foreach (var e1 in mDwg.Entities.OfType<E2Text>())
+        foreach (var textEntity in mDwg.Entities.OfType<E2Text>())
         {
-            var content = e1.Text.Split("=");
+            var content = textEntity.Text.Split("=");
             var w = mToolParams.FirstOrDefault(u => u.GetType().GetProperty("Tag").GetValue(u).ToString() == content[0]);
             if (w != null && content.Length > 1)
                 SetDataParameter(w, content[1]);

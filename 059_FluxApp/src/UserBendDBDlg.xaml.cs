@@ -525,11 +525,11 @@ namespace Flux.App
         {
             if(FX.GetOpenFilename(this, FileDialog.EPath.Bends, out var fileName))
             {
-                int e2 = TBSBendCalc.ImportCustom(fileName);
+                int errorCode = TBSBendCalc.ImportCustom(fileName);
 
-                if(e2 != 0)
+                if(errorCode != 0)
                 {
-                    FX.Out(EOut.iText, 990, Path.GetFileName(fileName), e2);
+                    FX.Out(EOut.iText, 990, Path.GetFileName(fileName), errorCode);
                 }
                 else
                 {
@@ -560,11 +560,11 @@ namespace Flux.App
 
             if (file.Run(this))
             {
-                int e2 = 0;
+                int errorCode = 0;
 
                 if (matl == null)
                 {                    
-                    e2 = TBSBendCalc.ExportCustom(file.FileName);
+                    errorCode = TBSBendCalc.ExportCustom(file.FileName);
                 }
                 else
                 {
@@ -578,12 +578,12 @@ namespace Flux.App
                         matl = mat.TechName.ToLower();
                     }
 
-                    e2 = TBSBendCalc.ExportMatlCustom(matl, file.FileName);
+                    errorCode = TBSBendCalc.ExportMatlCustom(matl, file.FileName);
                 }
 
-                if (e2 != 0)
+                if (errorCode != 0)
                 {
-                    FX.Out(EOut.iWarning, "Error: {0}", e2);
+                    FX.Out(EOut.iWarning, "Error: {0}", errorCode);
                 }
             }
         }
