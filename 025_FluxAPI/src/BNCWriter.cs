@@ -10,10 +10,10 @@ namespace Flux.API
 {
 	internal  class BNCWriter
 	{
-		private readonly List<object> mD=new ();
+		private readonly List<object> mRowValues=new ();
 		private readonly Dictionary<int, int> mGroupToSg=new ();
 		private readonly Dictionary<string, int> mToolNo=new ();
-		private readonly StringBuilder mS=new ();
+		private readonly StringBuilder mLine=new ();
 		private readonly List<string> mText=new ();
 		private readonly BCellWriter? mBNCSource;
 		
@@ -1275,29 +1275,29 @@ namespace Flux.API
 			// Each GEPA row is named after the row just flushed (mItemName plus mRows), so it must
 			// follow the E.ROW that closed its DA row; it returns that row number for callers that
 			// index groups.
-			mS.Append($"GE,PA,'{mItemName}{mRows:000}'");
+			mLine.Append($"GE,PA,'{mItemName}{mRows:000}'");
 			var ct=0;
 			foreach (var arg in args)
 			{
-				mS.Append(',');
+				mLine.Append(',');
 				// After every tenth reference the line is emitted and continued on a "*  " line;
 				// the separating comma stays at the end of the broken line.
 				if (++ct>=10)
 				{
-					mText.Add(mS.ToString());
-					mS.Clear();
-					mS.Append("*  ");
+					mText.Add(mLine.ToString());
+					mLine.Clear();
+					mLine.Append("*  ");
 					ct=0;
 				}
-				mS.Append($"'{subname}{arg:000}'");
+				mLine.Append($"'{subname}{arg:000}'");
 			}
-			mText.Add(mS.ToString());
-			mS.Clear();
+			mText.Add(mLine.ToString());
+			mLine.Clear();
 			return mRows;
 		}
 		
 		/// <summary>
-		/// Values collect in mD until an E.ROW marker flushes them as one DA row; other E markers
+		/// Values collect in mRowValues until an E.ROW marker flushes them as one DA row; other E markers
 		/// are kept in order and interpreted by FlushRow.
 		/// </summary>
 		void Add(params object[] objs)
@@ -1313,7 +1313,7 @@ namespace Flux.API
 					}
 				}
 
-				mD.Add(obj);
+				mRowValues.Add(obj);
 			}
 			
 			
@@ -1339,14 +1339,14 @@ namespace Flux.API
 			var type=E.G;
 			var prefix=",";
 			
-			if (mD.Count>0)
+			if (mRowValues.Count>0)
 			{
-				mS.Append("DA");
+				mLine.Append("DA");
 				mRows++;
 				if (!mItemName.IsBlank())
-					mS.Append($",'{mItemName}{mRows:000}'");
+					mLine.Append($",'{mItemName}{mRows:000}'");
 
-				foreach (var o in mD)
+				foreach (var o in mRowValues)
 				{
 					if (o is E e)
 					{
@@ -1370,10 +1370,10 @@ namespace Flux.API
 							// E.NL splits a logical row over several text lines: the line ends
 							// with a comma and the next begins with "*  " and no leading comma.
 							case E.NL:
-								mS.Append(',');
-								mText.Add(mS.ToString());
-								mS.Clear();
-								mS.Append("*  ");						
+								mLine.Append(',');
+								mText.Add(mLine.ToString());
+								mLine.Clear();
+								mLine.Append("*  ");						
 								prefix="";
 								break;
 						}
@@ -1381,7 +1381,7 @@ namespace Flux.API
 						continue;
 					}
 
-					mS.Append(prefix);
+					mLine.Append(prefix);
 					prefix=",";
 
 					// A null value writes as an empty field; floats are widened so they use the
@@ -1404,55 +1404,55 @@ namespace Flux.API
 					switch (a)
 					{
 						case Guid or string:
-							mS.Append($"'{a}'");
+							mLine.Append($"'{a}'");
 							break;
 						
 						case DateTime dt:
 							// Dates use day.month.year with 24-hour time, e.g. '05.03.2024
 							// 14:07:09' style.
-							mS.Append($"'{dt:dd.MM.yyyy HH:mm:ss}'");
+							mLine.Append($"'{dt:dd.MM.yyyy HH:mm:ss}'");
 							break;
 
 						case double d:
 							switch (type)
 							{
 								case E.F1:
-									mS.Append(d.ToString("F1").Unminus());
+									mLine.Append(d.ToString("F1").Unminus());
 									break;
 								
 								case E.F2:
-									mS.Append(d.ToString("F2").Unminus());
+									mLine.Append(d.ToString("F2").Unminus());
 									break;
 
 								case E.F3:
-									mS.Append(d.ToString("F3").Unminus());
+									mLine.Append(d.ToString("F3").Unminus());
 									break;
 
 								case E.F9:
-									mS.Append(d.ToS(6));
+									mLine.Append(d.ToS(6));
 									break;
 
 								case E.F0:
-									mS.Append(d.ToString("F0").Unminus());
+									mLine.Append(d.ToString("F0").Unminus());
 									break;
 								
 								default:
-									mS.Append(d.ToS(4));
+									mLine.Append(d.ToS(4));
 									break;
 							}
 							break;
 					
 						default:
-							mS.Append(a);
+							mLine.Append(a);
 							break;
 					}
 				}
 		
-				mText.Add(mS.ToString());
+				mText.Add(mLine.ToString());
 			}
 
-			mD.Clear();
-			mS.Clear();
+			mRowValues.Clear();
+			mLine.Clear();
 		}
 
 		void StartTable(string name, string itemname)
