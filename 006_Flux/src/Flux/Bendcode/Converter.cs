@@ -58,7 +58,7 @@ namespace Flux.Bendcode
 			mSyrerelBends = xdArchive3D.Descendants("Bend").ToList();
 			// Bends are sorted by their numeric Sequence so groups and bend steps follow press
 			// order; a text sort would put "10" before "2".
-			mSyrerelBends = mSyrerelBends.OrderBy(x => System.Convert.ToInt32((string)x.Attribute("Sequence").Value)).ToList();
+			mSyrerelBends = mSyrerelBends.OrderBy(x => System.Convert.ToInt32(x.Attribute("Sequence").Value)).ToList();
 			var visited = new List<XElement>();
 			foreach (var bend in mSyrerelBends) {
 				if (visited.Contains(bend))
@@ -68,7 +68,7 @@ namespace Flux.Bendcode
 					continue;
 				// Bends flagged as a group share one Sequence value, so all of them form a single
 				// press stroke.
-				var grouped = mSyrerelBends.Where(x => (string)(x.Attribute("Sequence").Value) == (string)(bend.Attribute("Sequence").Value)).ToList();
+				var grouped = mSyrerelBends.Where(x => x.Attribute("Sequence").Value == bend.Attribute("Sequence").Value).ToList();
 				var sComp = grouped.First().Element("LeftStaticComponent").Attribute("Name").Value;
 				var sComp2 = grouped.First().Element("RightStaticComponent").Attribute("Name").Value;
 				var bOk1 = grouped.All(g => g.Element("LeftStaticComponent").Attribute("Name").Value == sComp);
@@ -147,7 +147,7 @@ namespace Flux.Bendcode
 				var szGroup = bend.Attribute("IsGroup").Value;
 				var grouped = new List<XElement>();
 				if (szGroup == "yes") {
-					grouped = mSyrerelBends.Where(x => (string)(x.Attribute("Sequence").Value) == (string)(bend.Attribute("Sequence").Value)).ToList();
+					grouped = mSyrerelBends.Where(x => x.Attribute("Sequence").Value == bend.Attribute("Sequence").Value).ToList();
 					visited.AddRange(grouped);
 				} else
 					visited.Add(bend);
