@@ -386,11 +386,11 @@ namespace Flux.Bendcode
 			mZALSAZO.Section = "Bend" + n;
 			// An interior angle under 0.1 degrees marks the flattening step of a hem. It maps to
 			// the previous Sequence, which holds the hem bend, and uses its Def01 deformation.
-			var iHem = mZALSAZO.GetF("IntAngle") < 0.1;
+			var isFlattening = mZALSAZO.GetF("IntAngle") < 0.1;
 			XElement bend = null;
 			try {
 				// First throws when no bend has that Sequence; the step is then skipped.
-				bend = mSyrerelBends.Where(x => x.Attribute("Sequence").Value == (iHem ? n-1 : n).ToString()).First();
+				bend = mSyrerelBends.Where(x => x.Attribute("Sequence").Value == (isFlattening ? n-1 : n).ToString()).First();
 			} catch (Exception) {
 				// Hem bend maybe skipped due to small interior angle, stop looking!
 			}
@@ -404,7 +404,7 @@ namespace Flux.Bendcode
 			xnBendStep.AddEnum("CorrespondWithDrawing", "Yes");
 			xnBendStep.AddEnum("ConfirmationBendAccuracyLevel", "Medium");
 			var bendDef = bend.Element("BendDeformation").Attribute("Name").Value;
-			if (iHem) {
+			if (isFlattening) {
 				bendDef = bend.Element("BendDeformation").Attribute("Name").Value.Replace("Def00", "Def01");
 			}
 			xnBendStep.AddT("Deformation", bendDef);
@@ -418,15 +418,15 @@ namespace Flux.Bendcode
 			// once in the sequence.
 			if (mcSetups > 1)
 				AddBendSetup(xnBendStep, mZALSAZO.GetN("SetupNo"));
-			var szBendLength = mZALSAZO.GetF("DeformingLength");
+			var deformingLength = mZALSAZO.GetF("DeformingLength");
 			var dss = new XElement("DeformableSystemState");
 			xnBendStep.Add(dss);
 			dss.AddDeg("BendAngle", mZALSAZO.GetF("IntAngle"));
 			dss.AddMM("BendDepth", 0).AddMM("BenddepthMean", 0);
-			dss.AddMM("BenddepthRight", 0).AddMM("BendLength", szBendLength);
-			dss.AddEnum("BendMethod", iHem ? "Flattening" : "AirBend");
+			dss.AddMM("BenddepthRight", 0).AddMM("BendLength", deformingLength);
+			dss.AddEnum("BendMethod", isFlattening ? "Flattening" : "AirBend");
 			// For example, 1000 mm length and 2 mm thickness give 1000*2*2*60/1000 = 240 kN.
-			dss.AddAttr("DeformingForce", "KiloNewton", szBendLength * mThickness * mThickness * 60 / 1000);
+			dss.AddAttr("DeformingForce", "KiloNewton", deformingLength * mThickness * mThickness * 60 / 1000);
 			dss.AddAttr("HoldTime", "Seconds", mZALSAZO.GetF("PressTime"));
 			var xax = new XElement("CrowningAxis");
 			dss.Add(xax);
