@@ -595,8 +595,7 @@ namespace CodeSender.Cmd.CF
                                 { continue; }
                             }
 
-                            string newLTT = lNewLTT;
-                            var lTargetCutPage = lTargetMach.LaserDB.AllowedPages.Where(x => x.Name == newLTT).FirstOrDefault();
+                            var lTargetCutPage = lTargetMach.LaserDB.AllowedPages.Where(x => x.Name == lNewLTT).FirstOrDefault();
 
                             if (lTargetCutPage == null)
                             { continue; }
