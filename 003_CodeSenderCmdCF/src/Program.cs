@@ -496,11 +496,11 @@ namespace CodeSender.Cmd.CF
 
                     lMachine.CSArgs.TryGetValue("CreatePkg", out var lMachCreatePkg);
 
-                    lMachine.CSArgs.TryGetValue("SortPrgms", out var SortPrgms);
+                    lMachine.CSArgs.TryGetValue("SortPrgms", out var lMachSortPrgms);
 
                     // A SortPrgms value that is not a string gives 0, so no sorting. An unknown
                     // name gives -1, which also means no sorting.
-                    int lSortIdx = SortPrgms is string lSortStr ? sSortChoices.IndexOf(lSortStr) : 0;
+                    int lSortIdx = lMachSortPrgms is string lSortStr ? sSortChoices.IndexOf(lSortStr) : 0;
 
                     // The package flag counts only when the machine argument is stored as a bool
                     // true.
