@@ -67,14 +67,14 @@ namespace Lst.Persistency {
 		/// name, 9 the unit, 10 the value type.
 		/// </summary>
 		private void AddColumnSpecification() {
-			if ((mTableLineReader.Fields.Count != 11) || !IsColumDescriptionLine()) {
+			if ((mTableLineReader.Fields.Count != TcConstants.TcTable.TcColumnDescription.FIELD_COUNT) || !IsColumDescriptionLine()) {
 				throw TcReadException.CorruptTableDefinition(mParser);
 			} else {
 				var columnSpecification = new TcColumnDescription();
-				columnSpecification.ID = int.Parse(mTableLineReader.Fields[3]);
-				columnSpecification.Name = mTableLineReader.Fields[7];
-				columnSpecification.Unit = mTableLineReader.Fields[9];
-				var valueTypeString = mTableLineReader.Fields[10];
+				columnSpecification.ID = int.Parse(mTableLineReader.Fields[TcConstants.TcTable.TcColumnDescription.COLUMN_ID_INDEX]);
+				columnSpecification.Name = mTableLineReader.Fields[TcConstants.TcTable.TcColumnDescription.NAME_INDEX];
+				columnSpecification.Unit = mTableLineReader.Fields[TcConstants.TcTable.TcColumnDescription.UNIT_INDEX];
+				var valueTypeString = mTableLineReader.Fields[TcConstants.TcTable.TcColumnDescription.VALUE_TYPE_INDEX];
 				columnSpecification.ValueType = ToValueType(valueTypeString);
 				mTable.ColumDescriptions.Add(columnSpecification);
 			}
@@ -160,10 +160,10 @@ namespace Lst.Persistency {
 		/// The count is parsed but not compared to the number of lines actually read.
 		/// </summary>
 		private int ReadCountDataSet(string ID) {
-			if ((mTableLineReader.Fields.Count != 3) || (mTableLineReader.Fields[0] != "ZA") || (mTableLineReader.Fields[1] != ID)) {
+			if ((mTableLineReader.Fields.Count != TcConstants.TcTable.TcCount.FIELDS_COUNT) || (mTableLineReader.Fields[TcConstants.TcTable.TcCount.ID_INDEX] != "ZA") || (mTableLineReader.Fields[TcConstants.TcTable.TcCount.TARGET_ID_INDEX] != ID)) {
 				throw TcReadException.CorruptTableDefinition(mParser);
 			}
-			return int.Parse(mTableLineReader.Fields[2]);
+			return int.Parse(mTableLineReader.Fields[TcConstants.TcTable.TcCount.COUNT_INDEX]);
 		}
 
 		private bool IsColumDescriptionLine() {
