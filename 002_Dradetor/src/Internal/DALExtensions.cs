@@ -149,7 +149,7 @@ namespace Dradetor.Internal
                     {
                         object val = reader[i];
                         if (val == DBNull.Value)
-                            val = (object)null;
+                            val = null;
                         list.Add(val);
                     }
                     // In row mode only the first row is read. Otherwise the first column of every
@@ -163,7 +163,7 @@ namespace Dradetor.Internal
                 {
                     object val = reader[0];
                     if (val == DBNull.Value)
-                        val = (object)null;
+                        val = null;
                     list.Add(val);
                 }
             }
