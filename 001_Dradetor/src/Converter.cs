@@ -182,7 +182,7 @@ public static class Converter
         {
             try
             {
-                return mConv.ConvertToString( (object)v );
+                return mConv.ConvertToString( v );
             } catch( Exception )
             {
                 return v.ToString();
