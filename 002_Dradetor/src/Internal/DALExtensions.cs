@@ -136,7 +136,7 @@ namespace Dradetor.Internal
         internal static DbCommand CreateCommand(this DbConnection C, string s, params object[] args)
         {
             if (args != null)
-                return dd(C, s, args);
+                return CreateCommandWithArgs(C, s, args);
             return CreateCommand(C, s);
         }
         internal static void ReadList(this IDataReader reader, List<object> list, bool row)
@@ -184,7 +184,7 @@ namespace Dradetor.Internal
             }
         }
 
-        internal static DbCommand dd(DbConnection C, string s, System.Collections.IList args)
+        internal static DbCommand CreateCommandWithArgs(DbConnection C, string s, System.Collections.IList args)
         {
             var rc = C.CreateCommand();
             if (args != null)
