@@ -295,7 +295,7 @@ namespace Dradetor
                 part.SaveFX(msInput, ESaveFX.Geometry);
 
                 using MemoryStream msInput2 = new MemoryStream(msInput.ToArray());
-                (Stream? entities, Stream? attributes, Stream? toolpaths) = msInput2.abs();
+                (Stream? entities, Stream? attributes, Stream? toolpaths) = msInput2.SplitGeometryStreams();
 
                 // Returns null only when all three streams are absent; if one or two are absent,
                 // ComputeHash is still called on the null stream.
