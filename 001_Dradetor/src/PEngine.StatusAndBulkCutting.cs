@@ -239,15 +239,15 @@ namespace Dradetor
 				string resp = ini.Filename.ChangePathExtn( "fxresp" );
 				if( resp.IsFile() )
 				{
-					var dd = new IniFile( resp, "Header" );
-					int cnt = dd.GetN( "OutputCount", 0 );
+					var respIni = new IniFile( resp, "Header" );
+					int cnt = respIni.GetN( "OutputCount", 0 );
 					for( int i = 0; i < cnt; i++ )
 					{
-						dd.Section = "Output " + ( i + 1 );
-						var type = dd.GetS( "Type" );
+						respIni.Section = "Output " + ( i + 1 );
+						var type = respIni.GetS( "Type" );
 						if( type == "NCCode" || type == "SetupSheet" )
 						{
-							var output = dd.GetS( "File" );
+							var output = respIni.GetS( "File" );
 							if( output.IsFile() )
 							{
 								var name = System.IO.Path.GetFileName( output );
@@ -337,7 +337,7 @@ namespace Dradetor
 			var cStg = PX.Settings.Cut;
 			var env = PX.Env;
 			var stg = PX.Settings.Job;
-			int num = 0;
+			int actionNo = 0;
 			int rcnt = 9999;
 			var unit = (int) PX.Settings.Env.Unit;
 			int dxfunit = (int) PX.Settings.Import.DXFUnit;
@@ -358,7 +358,7 @@ namespace Dradetor
 			var trekUsed = false;
 
 			var db = new DBSet( false );
-			var rrr = new List<CutResult>();
+			var cutResults = new List<CutResult>();
 			string respfile;
 			using( var sw = new StreamWriter( $@"{tmpDir}\command.ini", false, System.Text.Encoding.Unicode ) )
 			{
@@ -385,10 +385,10 @@ namespace Dradetor
 					}
 					bool pdf = cStg.UseCADDXFInMetaCAM && P.CADPath.EndsWithIC( ".dxf" );
 
-					var rr1 = new WorkResult { In = P.ID, Out = P.ID };
-					results.All.Add( rr1 );
-					if( ntStg.EnableEmailNotification ) rr1.Status = new List<Status>();
-					sw.WriteLine( $"[Action {( ++num )}]" );
+					var workResult = new WorkResult { In = P.ID, Out = P.ID };
+					results.All.Add( workResult );
+					if( ntStg.EnableEmailNotification ) workResult.Status = new List<Status>();
+					sw.WriteLine( $"[Action {( ++actionNo )}]" );
 
 					string dxf = pdf ? Local.GetCADFile( P ) : Local.GetDXF( P );
 					if( !dxf.IsFile() )
@@ -402,7 +402,7 @@ namespace Dradetor
 						var grain = P.Grain == Flux.EGrain.Horizontal ? "H" : "V";
 						sw.WriteLine( $"\nGrain={grain}" );
 					}
-					var pdg = $"{tmpDir}\\{num}.pdg"; sw.WriteLine( $"Output={pdg}\nNoDelete=0\n" );
+					var pdg = $"{tmpDir}\\{actionNo}.pdg"; sw.WriteLine( $"Output={pdg}\nNoDelete=0\n" );
 
 					var e0 = E.Success;
 					if( P.GetFlag( EFlag.IgnoreErrors ) )
@@ -416,7 +416,7 @@ namespace Dradetor
 						e0 = E.SpiralInsert;
 					}
 
-					rrr.Add( new CutResult( num, P, null, P.Material, P.Thickness, rr1,
+					cutResults.Add( new CutResult( actionNo, P, null, P.Material, P.Thickness, workResult,
 						EFilm.None, ETreatment.None )
 					{
 						Settings = cStg,
@@ -463,7 +463,7 @@ namespace Dradetor
 									var rawmtrl = RawMaterial.Find( P.RM );
 									var film = rawmtrl.Film; var treat = rawmtrl.Treatment;
 									string TECNO = mc.IsMCAM ? "pdg" : "fx";
-									rrr.Add( new CutResult( ++rcnt, P, mc, mtrl, thk, rr1, film, treat )
+									cutResults.Add( new CutResult( ++rcnt, P, mc, mtrl, thk, workResult, film, treat )
 									{
 										MCFile = $"{tmpDir}\\{rcnt}.{TECNO}",
 										Settings = cStg,
@@ -475,7 +475,7 @@ namespace Dradetor
 								else if( mc.IsMCAM ) // G Code
 								{
 									trekUsed = true;
-									sw.WriteLine( $"[Action {( ++num )}]" );
+									sw.WriteLine( $"[Action {( ++actionNo )}]" );
 									sw.WriteLine( $"Command=ToolupPDG\nInput={pdg}\nMachine={mc.ID}\nMaterial={mtrl}\nThickness={thk}\nPageName={rm}" );
 									if( !mc.CAMProp.IsBlank() ) sw.WriteLine( $"CAMProp={mc.CAMProp}" );
 									if( !mc.Turret.IsBlank() )
@@ -488,10 +488,10 @@ namespace Dradetor
 											sw.WriteLine( $"Turret={paramFile}" );
 										}
 									}
-									var rr = new CutResult( num, P, mc, mtrl, thk, rr1, EFilm.None, ETreatment.None )
+									var rr = new CutResult( actionNo, P, mc, mtrl, thk, workResult, EFilm.None, ETreatment.None )
 									{
-										MCFile = $"{tmpDir}\\{num}.pdg",
-										ICFile = $"{tmpDir}\\{num}.ic",
+										MCFile = $"{tmpDir}\\{actionNo}.pdg",
+										ICFile = $"{tmpDir}\\{actionNo}.ic",
 										Settings = cStg,
 										Env = env,
 										LTTPage = rm
@@ -503,27 +503,27 @@ namespace Dradetor
 										rr.NCFile = rr.ICFile.ChangePathExtn( ext );
 										sw.WriteLine( $"NCCode={rr.NCFile}" );
 									}
-									rrr.Add( rr );
+									cutResults.Add( rr );
 								}
 								else
 								{
 									var rawmtrl = RawMaterial.Find( rm );
 									var film = rawmtrl.Film; var treat = rawmtrl.Treatment;
-									var rr = new CutResult( num, P, mc, mtrl, thk, rr1, film, treat )
+									var rr = new CutResult( actionNo, P, mc, mtrl, thk, workResult, film, treat )
 									{
-										MCFile = $"{tmpDir}\\{num}_{mc.ID}.fx",
+										MCFile = $"{tmpDir}\\{actionNo}_{mc.ID}.fx",
 										Settings = cStg,
 										Env = env,
 									};
 									DoFluxCutting( rr );
-									rrr.Add( rr );
+									cutResults.Add( rr );
 								}
 							}
 						}
 						P.StateID = S.PickingSheets;
 					}
 				}
-				sw.WriteLine( $"[Header]\nCount={num}\nResults={respfile = $@"{tmpDir}\results.ini"}\nUnit={unit}" );
+				sw.WriteLine( $"[Header]\nCount={actionNo}\nResults={respfile = $@"{tmpDir}\results.ini"}\nUnit={unit}" );
 			}
 			if( trekUsed )
 			{
@@ -532,7 +532,7 @@ namespace Dradetor
 
 			var flaggedParts = new HashSet<Id>();
 
-			foreach( var rr in rrr.Where( x => x.Machine?.IsMCAM == true ) )
+			foreach( var rr in cutResults.Where( x => x.Machine?.IsMCAM == true ) )
 			{
 				InvokeExternalAutoTooler( rr, tmpDir );
 				if( !rr.Machine.RunCutFinisher )
@@ -546,7 +546,7 @@ namespace Dradetor
 				}
 			}
 			var ini = new INI( respfile );
-			foreach( var lp in rrr.GroupBy( x => x.Part ) )
+			foreach( var lp in cutResults.GroupBy( x => x.Part ) )
 			{
 				var part = lp.Key; var r = lp.First(); S status;
 				if( trekUsed )
