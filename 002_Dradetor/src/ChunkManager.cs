@@ -125,8 +125,7 @@ namespace Dradetor
                     SetContentRV(tgt, rv);
                     return (id, rv);
                 }
-                var rc = mCB.SetContent(docid, revision, "_.pxt", len, null, null);
-                return rc;
+                return mCB.SetContent(docid, revision, "_.pxt", len, null, null);
             }
         }
 
