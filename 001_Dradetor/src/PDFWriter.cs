@@ -730,9 +730,9 @@ public sealed class PDFWriter : IPageDevice
 
 	int ReserveObj()
 	{
-		int num = mXRefs.Count;
+		int objNumber = mXRefs.Count;
 		mXRefs.Add(new());
-		return num;
+		return objNumber;
 	}
 
 	void WriteEpilogue()
