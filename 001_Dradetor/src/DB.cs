@@ -543,7 +543,7 @@ namespace Dradetor
                 return BA.NoPairs;
 
             var pairs = new List<KeyValuePair<string, object>>();
-            int num = 0;
+            int paramCount = 0;
             StringBuilder names = null;
             for (int i = 0; i < args.Length; ++i)
             {
@@ -558,7 +558,7 @@ namespace Dradetor
                     {
                         // seed offsets the numbering so several parameterized fragments can share
                         // one command without name clashes.
-                        var name = "@p" + (seed + num++);
+                        var name = "@p" + (seed + paramCount++);
                         pairs.Add(Pair(name, val));
                         names.Append(name + ",");
                     }
@@ -572,7 +572,7 @@ namespace Dradetor
                 }
                 else
                 {
-                    var name = "@p" + (seed + num++);
+                    var name = "@p" + (seed + paramCount++);
                     pairs.Add(Pair(name, arg));
                     args[i] = name;
                 }

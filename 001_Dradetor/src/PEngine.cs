@@ -418,16 +418,16 @@ public static partial class PEngine
 							if (s[j] == 'H') break;
 							++j;
 						}
-						int.TryParse(s.Substring(nidx, j - nidx), out var num);
+						int.TryParse(s.Substring(nidx, j - nidx), out var charCount);
 						if (++j >= s.Length)  break;
 						// If the string runs past the joined text, one more line is appended. On
 						// the last line, the count is cut to the characters that remain.
-						if (j + num > s.Length)
+						if (j + charCount > s.Length)
 						{
 							if (i < lines.Length - 1) s += lines[++i].Substring(0, 64).Trim();
-							else num = s.Length - j;
+							else charCount = s.Length - j;
 						}
-						var k = s.Substring(j, num).Trim();
+						var k = s.Substring(j, charCount).Trim();
 						strings.Add(k);
 					}
 				}
