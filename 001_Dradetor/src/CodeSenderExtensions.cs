@@ -171,19 +171,19 @@ public static class CodeSenderExtensions {
                 dict["ProgramCount"] = pkglyts.Count().ToString()!;
                 foreach(var (key, value) in dict) inicp.Set(key, value);
                 SetLytData(inicp, pkglyts.GroupBy(x => x.MachineID).FirstOrDefault(), false, db);
-                var cccs = Applets.ByName(cutmac.CodeSender + ".Cmd.CS.exe")?.Exe;
+                var senderExe = Applets.ByName(cutmac.CodeSender + ".Cmd.CS.exe")?.Exe;
                 // A missing sender executable stops all remaining packages, not only this one.
-                if(!cccs.IsFile()) return;
+                if(!senderExe.IsFile()) return;
                 List<object> fNames = [];
-                if(cutmac.CSArgs.TryGetValue(ESemantics.NCOut.ToString() ?? "", out var val)) fNames.Add(val);
+                if(cutmac.CSArgs.TryGetValue(ESemantics.NCOut.ToString() ?? "", out var ncOut)) fNames.Add(ncOut);
                 var cmd = $"{Tools.CmdOp.CodeSend} " + string.Join(" ", cutmac.CSArgs.Select(x => {
-                    string ssig = x.Value?.ToString() ?? "";
+                    string argValue = x.Value?.ToString() ?? "";
                     // Only the argument whose key equals the NCOut value is quoted; keys are
                     // compared to values here.
-                    if(fNames.Contains(x.Key)) ssig = ssig.Quoted('"');
-                    return " -" + x.Key + "=" + ssig;
+                    if(fNames.Contains(x.Key)) argValue = argValue.Quoted('"');
+                    return " -" + x.Key + "=" + argValue;
                 })) + " \"" + inicp.Filename + "\"";
-                var res = BA.RunHiddenCommandLineApp(cccs, cmd, out var ec);
+                var res = BA.RunHiddenCommandLineApp(senderExe, cmd, out var ec);
                 if(ec != 0) res.ForEach(x => BA.Out(EOut.Log, x));
             }
         }
@@ -215,21 +215,21 @@ public static class CodeSenderExtensions {
             inic.Set("PkgName", doDelete ? "" : "Pkg_" + DB.TSNow.TSToDT().ToString("ddMMyyyy-HHmmss"));
             inic.Set("Unit", (int)PX.Env.Unit);
             SetLytData(inic, lyts, doDelete, db);
-            var cccs = Applets.ByName(cutmac.CodeSender + ".Cmd.CS.exe")?.Exe;
-            if(!cccs.IsFile()) return;
+            var senderExe = Applets.ByName(cutmac.CodeSender + ".Cmd.CS.exe")?.Exe;
+            if(!senderExe.IsFile()) return;
             var cop = doDelete ? Tools.CmdOp.DeleteOutputs : Tools.CmdOp.CodeSend;
             List<object> fNames = [];
-            if(cutmac.CSArgs.TryGetValue(ESemantics.NCOut.ToString() ?? "", out var val)) fNames.Add(val);
-            if(cutmac.CSArgs.TryGetValue(ESemantics.RepOut.ToString() ?? "", out var val1)) fNames.Add(val1);
-            if(cutmac.CSArgs.TryGetValue(ESemantics.CSVOut.ToString() ?? "", out var val2)) fNames.Add(val2);
+            if(cutmac.CSArgs.TryGetValue(ESemantics.NCOut.ToString() ?? "", out var ncOut)) fNames.Add(ncOut);
+            if(cutmac.CSArgs.TryGetValue(ESemantics.RepOut.ToString() ?? "", out var repOut)) fNames.Add(repOut);
+            if(cutmac.CSArgs.TryGetValue(ESemantics.CSVOut.ToString() ?? "", out var csvOut)) fNames.Add(csvOut);
             // Each argument becomes " -key=value"; with the Join separator, arguments end up
             // separated by two spaces.
             var cmd = cop + " " + string.Join(" ", cutmac.CSArgs.Select(x => {
-                var ssig = x.Value?.ToString() ?? "";
-                if(fNames.Contains(x.Key)) ssig = ssig.Quoted('"');
-                return " -" + x.Key + "=" + ssig;
+                var argValue = x.Value?.ToString() ?? "";
+                if(fNames.Contains(x.Key)) argValue = argValue.Quoted('"');
+                return " -" + x.Key + "=" + argValue;
             })) + " \"" + inic.Filename + "\"";
-            var res = BA.RunHiddenCommandLineApp(cccs, cmd, out var ec);
+            var res = BA.RunHiddenCommandLineApp(senderExe, cmd, out var ec);
             // Sender output is logged only when the exit code is non-zero.
             if(ec != 0) res.ForEach(x => BA.Out(EOut.Log, x));
             if(doDelete) RegenPkg(lyts, cutmac, inic);
