@@ -119,11 +119,11 @@ public static partial class PEngine
 	{
 		//interable version of layout completed 
 		var jids = new List<Id>();
-		var btrgs = new HashSet<Bag>();	
+		var touchedBendTasks = new HashSet<Bag>();	
 		foreach(var grp in cutTasks.GroupBy(x => x.GetID("JobItem"))) {
 			jids.Add(grp.Key);
-			var bgb = bendTasks.Where(x => grp.Key == x.GetID("JobItem"));
-			if (bgb.IsBlank()) {
+			var groupBendTasks = bendTasks.Where(x => grp.Key == x.GetID("JobItem"));
+			if (groupBendTasks.IsBlank()) {
 				//write it off if no bend subtask
 				query.AppendQuery($"UPDATE JobItems SET QtyDone=(QtyDone+{{1}}) WHERE ID={{0}}", 
 					grp.Key, grp.Sum(x => x.GetN("Todo")) );
@@ -131,7 +131,7 @@ public static partial class PEngine
 				//for each cut task, create bend tasks according to the todo in cut task
 				foreach (var cc in grp) {
 					var todo = cc.GetN("Todo");
-					foreach(var b in bgb) {
+					foreach(var b in groupBendTasks) {
 						if (todo <= 0) break;
 						var btodo = b.GetN("Todo");
 						var btotal = b.GetN("Total");
@@ -145,7 +145,7 @@ public static partial class PEngine
 									todo -= cnt;
 									btodo += cnt;
 									b.Set("Todo", btodo);
-									btrgs.Add(b);
+									touchedBendTasks.Add(b);
 									macs.Add(b.GetN("MachineID"));
 								}
 							break;
@@ -163,7 +163,7 @@ public static partial class PEngine
 			}
 		}
 		//reconcile todos -> totals
-		foreach(var bt in btrgs) {
+		foreach(var bt in touchedBendTasks) {
 			var todo = bt.GetN("Todo");
 			var total = bt.GetN("Total");
 			var id = bt.GetID("ID");
