@@ -73,11 +73,11 @@ namespace Dradetor
                         // keys are grouped by type.
                         if (type != sType)
                             aT = GetType(sType = type);
-                        var fld2 = aT != null ? aT.GetField(fld, sBindFlags) : null;
+                        var fieldInfo = aT != null ? aT.GetField(fld, sBindFlags) : null;
                         try
                         {
-                            if (fld2 != null)
-                                fld2.SetValue(null, aK.Value);
+                            if (fieldInfo != null)
+                                fieldInfo.SetValue(null, aK.Value);
                         }
                         catch (Exception)
                         {
