@@ -238,8 +238,8 @@ public class MCAMConfigMaker
                 int bits = ini.GetN("Bits");
                 // Any machine with this flag bit set is left out of every export and of the
                 // install.
-                var is_exfour = (flag & FIVEX) > 0;
-                if (is_exfour)
+                var isFiveAxis = (flag & FIVEX) > 0;
+                if (isFiveAxis)
                 {
                     Console.WriteLine("5-axis. Skipping.");
                     continue;
