@@ -1436,9 +1436,9 @@ namespace Dradetor
                         var elmTyp = field.MType.GetVectorElementType();
                         if (elmTyp != null && iface.IsAssignableFrom(elmTyp))
                         {
-                            var desAut = AuType.Get(elmTyp);
-                            if (desAut != null)
-                                mDecendents.Add(new ItemCache(desAut, this));
+                            var descendantType = AuType.Get(elmTyp);
+                            if (descendantType != null)
+                                mDecendents.Add(new ItemCache(descendantType, this));
                         }
                     }
                 }

@@ -400,10 +400,10 @@ namespace Dradetor
                             html.EndSummary();
                             bound = bound.InflatedL(PreviewScale);
 
-                            var sz5 = bound.Size;
+                            var previewSize = bound.Size;
                             html.StartDetail(bound);
-                            var images = Hub.RenderAnimationFigures(L, Pt2Px(sz5), Machine.Get(L.MachineID), false);
-                            DrawImage(images.ToGIF(true), sz5, "gif");
+                            var images = Hub.RenderAnimationFigures(L, Pt2Px(previewSize), Machine.Get(L.MachineID), false);
+                            DrawImage(images.ToGIF(true), previewSize, "gif");
                             html.EndDetail();
                         }
                         else

@@ -657,17 +657,17 @@ namespace Dradetor
 
     private static bool ScanProps(this CutTooling cut, string pdgfile)
     {
-      using (var ppp = new DocSummaryInfo(pdgfile, false))
+      using (var summaryInfo = new DocSummaryInfo(pdgfile, false))
       {
-        if (!ppp.OK) return false;
+        if (!summaryInfo.OK) return false;
 
         // Document summary property ids are used as they stand; they must match the ids that the
         // pdg writer uses.
-        cut.EstimatedTime = ppp.GetValue<float>(1000024);
-        cut.CutLength = ppp.GetValue<float>(1000027);
-        cut.HitCount = ppp.GetValue<int>(1000034);
-        cut.WJInner = ppp.GetValue<int>(1000054);
-        cut.WJOuter = ppp.GetValue<int>(1000055);
+        cut.EstimatedTime = summaryInfo.GetValue<float>(1000024);
+        cut.CutLength = summaryInfo.GetValue<float>(1000027);
+        cut.HitCount = summaryInfo.GetValue<int>(1000034);
+        cut.WJInner = summaryInfo.GetValue<int>(1000054);
+        cut.WJOuter = summaryInfo.GetValue<int>(1000055);
 
         return true;
       }

@@ -604,14 +604,14 @@ public static partial class PEngine
         if (bmc.CodeFinisher.IsBlank()) return;
         var cfapp = BA.GetLocalFile($@"Apps\{bmc.CodeFinisher}.Cmd.CF.exe");
         if (!cfapp.IsFile()) return;
-        var opay = $"{Tools.CmdOp.CodeFinish} " + string.Join(" ", bmc.CFArgs.Select(x => "-" + x.Key + "=" + x.Value));
+        var finishArgs = $"{Tools.CmdOp.CodeFinish} " + string.Join(" ", bmc.CFArgs.Select(x => "-" + x.Key + "=" + x.Value));
         foreach (var file in Directory.GetFiles(indir))
         {
             var name = Path.GetFileName(file);
             if (name.EndsWithIC(bmc.NCExtension))
             {
                 var ofile = file + ".out";
-                var args = opay + $" \"{file}\" \"{file}.out\"";
+                var args = finishArgs + $" \"{file}\" \"{file}.out\"";
                 BA.RunHiddenCommandLineApp(cfapp, args, out _);
                 // If the finisher produced no .out file, the unprocessed file is copied instead.
                 if (!ofile.IsFile()) ofile = file;

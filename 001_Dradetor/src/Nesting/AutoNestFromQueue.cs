@@ -207,38 +207,38 @@ class AutoNestFromQueue : NestActivity
       var oldlyt = DataUtil.GetID(batch.First().Item1, "JobID"); // Comes from the first item
       var ms = NestSet.MixPartsFromMultipleJobs ? "" : "AND JobItems.JobID={2}";
       ms += NestSet.SuppressAutoRelease ? " AND (Layouts.Packing * 100) < {3}" : "";
-      var rpcan = DataUtil.ToBags(DB.Query(StringExtensions.Fmt(Queries.Get("RepackCandidates"), ms), mac.ID, key.Item3, oldlyt, NestSet.AutoReleasePackingCutoff));
-      if (!rpcan.IsBlank())
+      var repackCandidates = DataUtil.ToBags(DB.Query(StringExtensions.Fmt(Queries.Get("RepackCandidates"), ms), mac.ID, key.Item3, oldlyt, NestSet.AutoReleasePackingCutoff));
+      if (!repackCandidates.IsBlank())
          {
          // Layouts that failed before for this signature are removed. Remaining candidates whose
          // layout key matches a failed one are removed too, since they would repack the same way.
          if (SkipRepack.TryGetValue(partSign, out var skip))
             {
-            var remov = rpcan.Where(x => skip.Contains(DataUtil.GetID(x, "LayoutID"))).ToList();
-            rpcan.RemoveRange(remov);
+            var remov = repackCandidates.Where(x => skip.Contains(DataUtil.GetID(x, "LayoutID"))).ToList();
+            repackCandidates.RemoveRange(remov);
 
-            if (rpcan.Count > 0)
+            if (repackCandidates.Count > 0)
                {
                // Many times we find that repacking a smaller layout allows more parts to be added. Those should not
                // be in the skip list, because they have not been tried.
                var sign1 = GetLayoutKeys(skip);
-               var curr = rpcan.Select(x => DataUtil.GetID(x, "LayoutID")).Distinct();
+               var curr = repackCandidates.Select(x => DataUtil.GetID(x, "LayoutID")).Distinct();
                var sign2 = GetLayoutKeys(curr);
                var toSkip = sign2.Where(x => sign1.Any(y => y.s == x.s)).Select(x => x.id).ToList();
 
-               remov = rpcan.Where(x => toSkip.Contains(DataUtil.GetID(x, "LayoutID"))).ToList();
-               rpcan.RemoveRange(remov);
+               remov = repackCandidates.Where(x => toSkip.Contains(DataUtil.GetID(x, "LayoutID"))).ToList();
+               repackCandidates.RemoveRange(remov);
                }
             }
-         run.Jobs.AddRange(from i in rpcan select DataUtil.GetID(i, "JobID"));
+         run.Jobs.AddRange(from i in repackCandidates select DataUtil.GetID(i, "JobID"));
          }
 
       run.AddWIParts(batch.Select(x => x.Item1));
-      if (!rpcan.IsBlank())
+      if (!repackCandidates.IsBlank())
          {
-         run.AddLayoutsToRepack(rpcan);
+         run.AddLayoutsToRepack(repackCandidates);
          resnests.Clear();
-         resnests.AddRange(rpcan.Select(x => DataUtil.GetID(x, "LayoutID")).Distinct());
+         resnests.AddRange(repackCandidates.Select(x => DataUtil.GetID(x, "LayoutID")).Distinct());
          // Before nesting, all repack candidates are recorded; on failure this list is narrowed to
          // the layouts that actually failed.
          SkipRepack[partSign] = resnests;
