@@ -252,10 +252,10 @@ namespace Dradetor
 
 		public void Union(Bound2 b)
 		{
-			XMin = (float)Math.Min(XMin, b.XMin);
-			XMax = (float)Math.Max(XMax, b.XMax);
-			YMin = (float)Math.Min(YMin, b.YMin);
-			YMax = (float)Math.Max(YMax, b.YMax);
+			XMin = Math.Min(XMin, b.XMin);
+			XMax = Math.Max(XMax, b.XMax);
+			YMin = Math.Min(YMin, b.YMin);
+			YMax = Math.Max(YMax, b.YMax);
 		}
 
 		unsafe static byte[] GetBytes(Bound2 r)

@@ -323,7 +323,7 @@ namespace Dradetor
                         }
                     }
                     if (mManifest == null || mManifest.TSModified == 0)
-                        mManifest = DBSet.Documents[(string)(mBaseDir + "/Manifest")];    //reload if needed
+                        mManifest = DBSet.Documents[mBaseDir + "/Manifest"];    //reload if needed
                     return mManifest;
                 }
             }

@@ -178,7 +178,7 @@ namespace Dradetor
             switch (tool.Shape)
             {
                 case PTool.EShape.CI:
-                    DrawCircle(ctx, (Point)pt, tool.Radius, iFill);
+                    DrawCircle(ctx, pt, tool.Radius, iFill);
                     break;
                 case PTool.EShape.OB:
                     DrawObround(ctx, pt, tool.Width, tool.Height, iFill, ang);
@@ -190,7 +190,7 @@ namespace Dradetor
                     DrawRectangle(ctx, pt, tool.Width, tool.Width, ang, iFill);
                     break;
                 case PTool.EShape.RRE:
-                    DrawRoundedRectangle(ctx, (Point)pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
+                    DrawRoundedRectangle(ctx, pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
                     break;
                 case PTool.EShape.SP:
                     {
@@ -200,80 +200,80 @@ namespace Dradetor
                         if (G != null)
                             DrawPath(ctx, G, pt, ang, iFill, true);
                         else
-                            DrawCircle(ctx, (Point)pt, 2.5, iFill);
+                            DrawCircle(ctx, pt, 2.5, iFill);
 
                         // The marker radius is a third of the outline's smaller bound side, never
                         // below 0.5. For bounds of 6 by 3 it is max(0.5, 3/3) = 1. With no outline
                         // it is 0.5.
                         double r = G == null ? 0.5  // For RC types
                             : Math.Max(0.5, Math.Min(G.Bounds.Width, G.Bounds.Height) / 3);
-                        DrawSymbol(ctx, (Point)pt, ang, r, true);
+                        DrawSymbol(ctx, pt, ang, r, true);
                     }
                     break;
                 case PTool.EShape.DJ:
-                    DrawDiajoint(ctx, (Point)pt, tool.Width, tool.Height, tool.Params[2], ang, iFill);
+                    DrawDiajoint(ctx, pt, tool.Width, tool.Height, tool.Params[2], ang, iFill);
                     break;
                 case PTool.EShape.ROS:
-                    DrawCountersink(ctx, (Point)pt, tool.Params[0], tool.Params[1], iFill);
+                    DrawCountersink(ctx, pt, tool.Params[0], tool.Params[1], iFill);
                     break;
                 case PTool.EShape.DD:
-                    DrawDoubleD(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill);
+                    DrawDoubleD(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill);
                     break;
                 case PTool.EShape.SD:
-                    DrawSingleD(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill);
+                    DrawSingleD(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill);
                     break;
                 case PTool.EShape.LOU:
-                    DrawLouver(ctx, (Point)pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
+                    DrawLouver(ctx, pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
                     break;
                 case PTool.EShape.CRE:
-                    DrawChamferRectangle(ctx, (Point)pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
+                    DrawChamferRectangle(ctx, pt, tool.Params[0], tool.Params[1], tool.Params[2], ang, iFill);
                     break;
                 case PTool.EShape.CPU:
-                    DrawCenterPunch(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawCenterPunch(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.CPD:
-                    DrawCenterPunch(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawCenterPunch(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.EMD:
-                    DrawEmboss(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill, tool.Shape);
+                    DrawEmboss(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.EMU:
-                    DrawEmboss(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill, tool.Shape);
+                    DrawEmboss(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.TPD:
-                    DrawTapping(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawTapping(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.TPU:
-                    DrawTapping(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawTapping(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.BRD:
-                    DrawBarring(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawBarring(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.BRU:
-                    DrawBarring(ctx, (Point)pt, tool.Params[0], ang, iFill, tool.Shape);
+                    DrawBarring(ctx, pt, tool.Params[0], ang, iFill, tool.Shape);
                     break;
                 case PTool.EShape.RTR:
-                    DrawRightTriangle(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill);
+                    DrawRightTriangle(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill);
                     break;
                 case PTool.EShape.CRD:
                     DrawCornerRadius(ctx, pt, tool.Params[0], tool.Params[1], tool.Params[2], tool.Params[3], ang,
                         iFill);
                     break;
                 case PTool.EShape.TR:
-                    DrawTriangle(ctx, (Point)pt, tool.Params[0], tool.Params[1], ang, iFill);
+                    DrawTriangle(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill);
                     break;
                 case PTool.EShape.FR:
-                    DrawFourRadius(ctx, (Point)pt, tool.Params[0], tool.Params[1], tool.Params[2], tool.Params[3],
+                    DrawFourRadius(ctx, pt, tool.Params[0], tool.Params[1], tool.Params[2], tool.Params[3],
                         tool.Params[4], ang, iFill);
                     break;
                 case PTool.EShape.FW:
-                    DrawFourWay(ctx, (Point) pt, tool.Params[0], tool.Params[1], ang, iFill);
+                    DrawFourWay(ctx, pt, tool.Params[0], tool.Params[1], ang, iFill);
                     break;
                 case PTool.EShape.HSD:
-                    DrawHalfShear(ctx, (Point) pt, tool.Params[0], ang, tool.Shape, iFill);
+                    DrawHalfShear(ctx, pt, tool.Params[0], ang, tool.Shape, iFill);
                     break;
                 case PTool.EShape.HSU:
-                    DrawHalfShear(ctx, (Point) pt, tool.Params[0], ang, tool.Shape, iFill);
+                    DrawHalfShear(ctx, pt, tool.Params[0], ang, tool.Shape, iFill);
                     break;
             }
         }

@@ -523,7 +523,7 @@ namespace Dradetor
 
 				using (var stm = PX.OpenRead("wad:core/install.sql"))
 				{
-					DB.Exec(string.Join("\n", ((Stream)stm).ReadAllLines()));
+					DB.Exec(string.Join("\n", stm.ReadAllLines()));
 				}
 
 				var dc = new

@@ -479,11 +479,11 @@ namespace Dradetor {
 					var expr = new Expression(filter);
 					double v1 = -1.00, v2 = -1.00;
 					string op = ">=";
-					switch ((EChoice)choice.Tag) {
+					switch (choice.Tag) {
 						case EChoice.Zero: v1 = 0; op = "="; break;
 						case EChoice.NonZero: v1 = 0; op = ">"; break;
 						default:
-							if (ranges.TryGetValue((EChoice)choice.Tag, out var vr)) {
+							if (ranges.TryGetValue(choice.Tag, out var vr)) {
 								v1 = vr.Min; v2 = vr.Max;
 								// The top choice has an infinite Max, so it becomes a single ">
 								// Min" comparison with no upper bound.

@@ -182,7 +182,7 @@ namespace Dradetor
                         KV(Str.Qty, ji.Qty.ToString());
                         if (settings.LabelInBarcode != ECodeLabel.None)
                         {
-                            var cpx = (float)settings.LabelSize.X * 1;
+                            var cpx = settings.LabelSize.X * 1;
                             DrawBarcode(TextToCode(settings.LabelInBarcode), (5, Y + 1), cpx, 20);
                         }
                     }
@@ -330,7 +330,7 @@ namespace Dradetor
                     {
                         KV(Str.Metric, $"{PX.Unit}");
                         KV(Str.Material, L.Material);
-                        KV(Str.Thickness, ((float)L.Thickness).ToSThk());
+                        KV(Str.Thickness, L.Thickness.ToSThk());
                         AppendArea(Str.SheetArea, L.Width * L.Height);
                         AppendArea(Str.PartsArea, L.PartsArea);
                         AppendArea(Str.SlugsArea, L.SlugsArea);
@@ -750,7 +750,7 @@ namespace Dradetor
 
                                 // One scale for all thumbnails, taken from the widest sheet, so
                                 // the layouts are drawn in proportion to each other.
-                                float scale = (float)Geo.Clamp(sz * .25, 250).X / sz.X;
+                                float scale = Geo.Clamp(sz * .25, 250).X / sz.X;
                                 foreach (var vm in allLyts)
                                 {
                                     var lyt = vm.Item;
@@ -1044,8 +1044,8 @@ namespace Dradetor
         /// </summary>
         protected IDisposable NewSection(Size2 labelSize)
         {
-            X = (float)labelSize.X;
-            Y = (float)labelSize.Y;
+            X = labelSize.X;
+            Y = labelSize.Y;
             if (X != Left)
                 X += 5;
             Y += 10;

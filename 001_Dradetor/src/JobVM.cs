@@ -87,7 +87,7 @@ namespace Dradetor {
 			// Empty job: returns an empty list and zero totals without touching the sheet lookups.
 			if (Lyts.IsBlank()) { return (summaries, 0, 0); }
 
-			var digit = (short)Env.UIDecimals;
+			var digit = Env.UIDecimals;
 			// Groups are keyed by a display string, so two sheets of equal size that differ only
 			// in remnant state land in separate groups, the remnant one marked with a trailing
 			// star.
