@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using MetaCAMLib;
 using Dradetor.Nesting;
 using Dradetor.Net;
-using TrueForward = Flux.API.CutTech;
 
 namespace Dradetor
 {
@@ -363,7 +362,7 @@ namespace Dradetor
           }
         }
 
-        TrueForward tf = part?.CutTech;
+        Flux.API.CutTech tf = part?.CutTech;
       
         tech.Solution = tf;
         tech.LTTPage  = tf?.Config?.LaserPage?.Name;
