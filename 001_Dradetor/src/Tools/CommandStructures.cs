@@ -10,7 +10,7 @@ static class CmdExtensions {
 	/// <summary>
 	/// Codes 8 through 12 inclusive all mean the application is unavailable.
 	/// </summary>
-	public static bool AppNotAvailable(this CmdCode cmd) => (int)cmd is >= 8 and <= 12;
+	public static bool AppNotAvailable(this CmdCode cmd) => cmd is >= CmdCode.ApplicationNotInstalled and <= CmdCode.DriverConnectionFailure;
 	public static int ToInt(this CmdCode code) => (int)code;
 	public static Dictionary<string, string> ParseArgs(this List<string> args) {
 		Dictionary<string, string> ret = [];
