@@ -1,4 +1,3 @@
-using Tool = Dradetor.Tools.CmdOp;
 namespace Dradetor.Tools;
 class CmdException : Exception {
 	public CmdException(CmdCode code) { Code = code; }
