@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using PX = Dradetor.PX;
-using IO = System.IO.File;
 
 namespace Dradetor
 {
@@ -239,7 +238,7 @@ namespace Dradetor
 				lines.Add(row.ToCSV());
 			}
 
-			IO.WriteAllLines(file, lines);
+			File.WriteAllLines(file, lines);
 			return true;
 
 			object u(float? f)
@@ -251,7 +250,7 @@ namespace Dradetor
 
 		public static bool Import(string file)
 		{
-			var lines = IO.ReadAllLines(file);
+			var lines = File.ReadAllLines(file);
 			var schema = CADRouteSchema;
 			// Column indices stay -1 until the header row, the first row holding "Material", is
 			// found. Rows before it are only checked for "Unit=".

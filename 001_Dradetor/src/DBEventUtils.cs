@@ -1,5 +1,4 @@
 using Net = Dradetor.Net;
-using IDAM = Dradetor.ItemType;
 
 namespace Dradetor;
 
@@ -18,5 +17,5 @@ public static class DBEventUtils
 	/// <summary>
 	/// Document item types occupy the half-open range First up to, but not including, Last.
 	/// </summary>
-	public static bool IsDocumentEvent(this Net.EventData ev) => ev.ItemType >= IDAM.First && ev.ItemType < IDAM.Last;
+	public static bool IsDocumentEvent(this Net.EventData ev) => ev.ItemType >= ItemType.First && ev.ItemType < ItemType.Last;
 }
