@@ -236,7 +236,7 @@ namespace Dradetor
 		/// Hue is in sixths and is wrapped once into [0...6); ramp up on [0,1), hold n2 on [1,3),
 		/// ramp down on [3,4), else n1.
 		/// </summary>
-		internal static double aap(double n1, double n2, double hue)
+		internal static double HueToRgb(double n1, double n2, double hue)
 		{
 			if (hue < 0.0)
 				hue += 6.0;
