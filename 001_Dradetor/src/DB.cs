@@ -1857,11 +1857,11 @@ namespace Dradetor
             public Dictionary<string,string> PPI;
         }
 
-        internal static void acl(IEnumerable<Id> lytids)
+        internal static void DeleteLayoutOutputs(IEnumerable<Id> lytids)
         {
-            var gi = new DBSet(true);
-            gi.Lyts.Load(lytids);
-            gi.Lyts.ForEach(x => PEngine.DeleteOutputs(x));
+            var dbSet = new DBSet(true);
+            dbSet.Lyts.Load(lytids);
+            dbSet.Lyts.ForEach(x => PEngine.DeleteOutputs(x));
         }
     }
 }
