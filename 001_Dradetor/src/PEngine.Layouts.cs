@@ -151,10 +151,10 @@ public static partial class PEngine
 				if (fxlay.Config.LaserPage.Name == pageRef.Desc) continue;
 				
 				// A page name the machine does not allow is skipped without notice.
-				var lay2 = Flux.API.CutMachine.Get(cutmac.MachineID).LaserDB.AllowedPages.FirstOrDefault(x => x.Name == pageRef.Desc);
-				if (lay2 != null)
+				var laserPage = Flux.API.CutMachine.Get(cutmac.MachineID).LaserDB.AllowedPages.FirstOrDefault(x => x.Name == pageRef.Desc);
+				if (laserPage != null)
 				{			
-					fxlay.Config.LaserPage = lay2;
+					fxlay.Config.LaserPage = laserPage;
 					UpdateLayout(l, fxlay);
 				}
 			}
