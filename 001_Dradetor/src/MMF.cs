@@ -445,7 +445,7 @@ namespace Dradetor {
           var n = 0;
           foreach (var remnant in L.RemnantParts) {
             // Remnants are named _Remnant-1, _Remnant-2 and so on, in order.
-            dwgs.Add(Tuple.Create($"_Remnant-{++n}", (Geometry)Dwg.GetGeometry(new RemnantData(remnant), 1)));
+            dwgs.Add(Tuple.Create($"_Remnant-{++n}", Dwg.GetGeometry(new RemnantData(remnant), 1)));
           }
         }
       } catch (Exception) {
