@@ -15,8 +15,8 @@ public static partial class PEngine
 	/// <summary>
 	/// A settings change clears the cached prefix, so the next read takes the new setting.
 	/// </summary>
-	static void OnFactoryDataChanged(EFactoryData arg1, object arg2, object arg3) {
-		if (arg1 == EFactoryData.Settings) {
+	static void OnFactoryDataChanged(EFactoryData data, object arg2, object arg3) {
+		if (data == EFactoryData.Settings) {
 			lock (_sLytSync) {
 				sLytPrefix = null;
 			}
