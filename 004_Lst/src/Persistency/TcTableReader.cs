@@ -118,7 +118,7 @@ namespace Lst.Persistency {
 			} else {
 				var dataSet = new TcDataSet();
 				dataSet.Values = mTableLineReader.Fields;
-				dataSet.Values.RemoveAt(0);
+				dataSet.Values.RemoveAt(TcConstants.TcTable.TcData.ID_INDEX);
 				// dataAttachment included in line
 				if (mParser.IsOk && (mParser.Token == "START_TEXT")) {
 					dataSet.Attachment = ReadAttachment();
@@ -168,7 +168,7 @@ namespace Lst.Persistency {
 
 		private bool IsColumDescriptionLine() {
 			var fields = mTableLineReader.Fields;
-			return (fields.Count > 1) && string.Equals(fields[0], "MM", StringComparison.InvariantCultureIgnoreCase);
+			return (fields.Count > 1) && string.Equals(fields[TcConstants.TcTable.TcColumnDescription.ID_INDEX], "MM", StringComparison.InvariantCultureIgnoreCase);
 		}
 
 		private bool IsDataSetLine() {
