@@ -67,33 +67,33 @@ internal class JobIcon : Canvas
 		{
 			x.PropertyChanged -= OnPartUpdate;
 		});
-		double num = 25.0;
-		double num2 = 25.0;
-		int num3 = Math.Min(12, mParts.Count);
-		if (num3 != 0)
+		double stepX = 25.0;
+		double stepY = 25.0;
+		int layers = Math.Min(12, mParts.Count);
+		if (layers != 0)
 		{
-			int num4 = mParts.Count + num3 - 1;
+			int backIndexBase = mParts.Count + layers - 1;
 			// Step size in pixels is integer division: 50 / 12 = 4, 50 / 5 = 10.
-			num = (num2 = 50 / num3);
+			stepX = (stepY = 50 / layers);
 			// Only the last three layers get a thumbnail and label; deeper cards are drawn as
 			// plain rectangles.
-			int num5 = num3 - 3;
-			int num6 = num3 - 1;
+			int lastPlainLayer = layers - 3;
+			int frontLayer = layers - 1;
 			BitmapSource bitmapSource = null;
 			Transform transform = null;
-			for (int i = 0; i < num3; i++)
+			for (int i = 0; i < layers; i++)
 			{
 				// Offsets grow with the square of the layer index, so the back cards bunch
 				// together and the front cards spread apart. With 4 parts, layer 3 sits 9*0.5/4 =
 				// 1.125 steps in.
-				double num7 = (double)i * (double)i * 0.5 / num3;
-				Rect rect = new Rect(num7 * num, num7 * num2, 120.0 + num7 * num, 120.0 + num7 * num2);
-				num7 = (double)(i + mnAnimate) * (double)(i + mnAnimate) * 0.5 / num3;
-				Rect rect2 = new Rect(num7 * num, num7 * num2, 120.0 + num7 * num, 120.0 + num7 * num2);
+				double depth = (double)i * (double)i * 0.5 / layers;
+				Rect rect = new Rect(depth * stepX, depth * stepY, 120.0 + depth * stepX, 120.0 + depth * stepY);
+				depth = (double)(i + mnAnimate) * (double)(i + mnAnimate) * 0.5 / layers;
+				Rect rect2 = new Rect(depth * stepX, depth * stepY, 120.0 + depth * stepX, 120.0 + depth * stepY);
 				// Index of the part drawn at layer i, counted from the back so the front layer
-				// shows part (Count - mn) % Count; adding num3 - 1 keeps the value non-negative.
+				// shows part (Count - mn) % Count; adding layers - 1 keeps the value non-negative.
 				// With 5 parts and mn 0, the front layer (i 4) gives (8 - 4) % 5 = 4.
-				int num8 = (num4 - (i + mn)) % mParts.Count;
+				int partIndex = (backIndexBase - (i + mn)) % mParts.Count;
 				transform = null;
 				if (i > 0 && mnAnimate != 0)
 				{
@@ -109,33 +109,33 @@ internal class JobIcon : Canvas
 				// When scrolling forward, the front card is not drawn in place but grows out of
 				// the bottom edge. The render returns early, so mnAnimate and mLastImg are not
 				// reset on this path.
-				if (i > 0 && i == num6 && mnAnimate == 1)
+				if (i > 0 && i == frontLayer && mnAnimate == 1)
 				{
 					dc.Pop();
-					AnimateLastPart(dc, rect, num8, sAnimationDuration);
+					AnimateLastPart(dc, rect, partIndex, sAnimationDuration);
 					return;
 				}
 				dc.DrawRectangle(mBrush, mPen, rect);
-				if (i > num5)
+				if (i > lastPlainLayer)
 				{
-					bitmapSource = GetImage(mParts[num8].PartID, mParts[num8].PartRevision);
+					bitmapSource = GetImage(mParts[partIndex].PartID, mParts[partIndex].PartRevision);
 					if (bitmapSource != null)
 					{
 						Rect imageRect = GetImageRect(bitmapSource, rect);
 						dc.DrawImage(bitmapSource, imageRect);
 					}
-					DrawPartNumber(dc, rect, num8);
+					DrawPartNumber(dc, rect, partIndex);
 				}
 				if (transform != null)
 				{
 					dc.Pop();
 				}
-				if (i == num6)
+				if (i == frontLayer)
 				{
 					mTopRect = rect;
 					if (i > 0 && mnAnimate < 0)
 					{
-						AnimateLastPart(dc, rect, num8, sAnimationDuration);
+						AnimateLastPart(dc, rect, partIndex, sAnimationDuration);
 					}
 				}
 			}
@@ -256,11 +256,11 @@ internal class JobIcon : Canvas
 		{
 			return;
 		}
-		int num = ((e.Delta > 0) ? 1 : (-1));
-		mn += num;
+		int step = ((e.Delta > 0) ? 1 : (-1));
+		mn += step;
 		// Keeps mn in 0..Count-1 when the wheel moves it below zero.
 		mn = (mn + mParts.Count) % mParts.Count;
-		mnAnimate = num;
+		mnAnimate = step;
 		InvalidateVisual();
 		e.Handled = true;
 		PX.After(Notify);
@@ -272,19 +272,19 @@ internal class JobIcon : Canvas
 		{
 			return;
 		}
-		int num = mParts.IndexOf((JobItem x) => x.ID.Equals(pv.JobItemID));
-		if (num >= 0)
+		int index = mParts.IndexOf((JobItem x) => x.ID.Equals(pv.JobItemID));
+		if (index >= 0)
 		{
 			// Turns the selected part index back into the mn value that brings it to the front:
 			// index 2 of 5 gives mn 3.
-			int num2 = (mParts.Count - num) % mParts.Count;
-			if (mn != num2)
+			int targetMn = (mParts.Count - index) % mParts.Count;
+			if (mn != targetMn)
 			{
-				int num3 = (mParts.Count - mn) % mParts.Count;
+				int frontIndex = (mParts.Count - mn) % mParts.Count;
 				// The scroll direction depends on whether the selected part comes after the part
 				// now in front.
-				mnAnimate = ((num > num3) ? (-1) : 1);
-				mn = num2;
+				mnAnimate = ((index > frontIndex) ? (-1) : 1);
+				mn = targetMn;
 				InvalidateVisual();
 			}
 		}
@@ -296,8 +296,8 @@ internal class JobIcon : Canvas
 		{
 			return;
 		}
-		int num = (mParts.Count - mn) % mParts.Count;
-		PartVM pv = mJob.Parts[num];
+		int frontIndex = (mParts.Count - mn) % mParts.Count;
+		PartVM pv = mJob.Parts[frontIndex];
 		mJob.Highlight(pv);
 		((Canvas)this).Children.Clear();
 		WPFExtensions.Add((Canvas)this, (UIElement)UI.MakeStatusQ(pv), mTopRect.Left + 3.0, mTopRect.Top + 2.0);
