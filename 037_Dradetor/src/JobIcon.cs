@@ -87,9 +87,9 @@ internal class JobIcon : Canvas
 				// together and the front cards spread apart. With 4 parts, layer 3 sits 9*0.5/4 =
 				// 1.125 steps in.
 				double depth = (double)i * (double)i * 0.5 / layers;
-				Rect rect = new Rect(depth * stepX, depth * stepY, 120.0 + depth * stepX, 120.0 + depth * stepY);
+				Rect rect = new Rect(depth * stepX, depth * stepY, RectWidth + depth * stepX, RectHeight + depth * stepY);
 				depth = (double)(i + mnAnimate) * (double)(i + mnAnimate) * 0.5 / layers;
-				Rect rect2 = new Rect(depth * stepX, depth * stepY, 120.0 + depth * stepX, 120.0 + depth * stepY);
+				Rect rect2 = new Rect(depth * stepX, depth * stepY, RectWidth + depth * stepX, RectHeight + depth * stepY);
 				// Index of the part drawn at layer i, counted from the back so the front layer
 				// shows part (Count - mn) % Count; adding layers - 1 keeps the value non-negative.
 				// With 5 parts and mn 0, the front layer (i 4) gives (8 - 4) % 5 = 4.
@@ -150,7 +150,7 @@ internal class JobIcon : Canvas
 		Size2 size = new Size2(img.PixelWidth, img.PixelHeight);
 		size = Geo.Clamp(size, rc.Width - 10.0, true);
 		Point point = DwgUtils.Center(rc);
-		return new Rect((double)point.X - (double)size.X / 2.0, (double)point.Y - (double)size.Y / 2.0, size.X, size.Y);
+		return new Rect(point.X - (double)size.X / 2.0, point.Y - (double)size.Y / 2.0, size.X, size.Y);
 	}
 
 	private void AnimateLastPart(DrawingContext dc, Rect rc, int idx, Duration tm)
@@ -188,7 +188,7 @@ internal class JobIcon : Canvas
 		JobItem jobItem = mParts[n];
 		FormattedText formattedText = UI.MakeFormattedText(jobItem.PartName + " : " + jobItem.Qty.ToString(), Theme.EFont.Small, null, 0.0);
 		// A label wider than the 120 px card is rebuilt with the name cut to 16 characters.
-		if (formattedText.Width > 120.0)
+		if (formattedText.Width > RectWidth)
 		{
 			formattedText = UI.MakeFormattedText(jobItem.PartName.Limit(16, true) + "... : " + jobItem.Qty.ToString(), Theme.EFont.Small, null, 0.0);
 		}
