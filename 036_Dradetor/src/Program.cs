@@ -106,11 +106,11 @@ internal class Program
         if (current.IsBlank())
             current = "C:/ProgramData/Lanmetec/Fennoza";
 
-        string str1 = Path.Combine(current, "Apps", "TS247PoC", "Local");
-        if (!Directory.Exists(str1))
-            Directory.CreateDirectory(str1);
+        string localDir = Path.Combine(current, "Apps", "TS247PoC", "Local");
+        if (!Directory.Exists(localDir))
+            Directory.CreateDirectory(localDir);
 
-        string seed = Path.Combine(str1, "mappings.ini");
+        string seed = Path.Combine(localDir, "mappings.ini");
 
         if (outputDir.IsBlank())
             outputDir = iniFile.GetS("OutputDir");
@@ -122,7 +122,7 @@ internal class Program
 
         // Retrieve data from ini
         string NCExt = iniFile.GetS("NCExt");
-        string path1 = iniFile.GetS("Path");
+        string programsDir = iniFile.GetS("Path");
         string reportExt = iniFile.GetS("ReportExt");
         string itemName = iniFile.GetS("PkgName");
 
@@ -132,8 +132,8 @@ internal class Program
 
         outputDir = Path.Combine(outputDir, itemName);
         Directory.CreateDirectory(outputDir);
-        string path = Path.Combine(outputDir, "Nests");
-        Directory.CreateDirectory(path);
+        string nestsDir = Path.Combine(outputDir, "Nests");
+        Directory.CreateDirectory(nestsDir);
 
         ImmutableArray<MCIndex> installed = Machine.Installed;
         List<CutMachine> truMachines = new List<CutMachine>();
@@ -160,60 +160,60 @@ internal class Program
 
         // Chooses a machine and a laser page once, then reuses them on later runs because the
         // choice is saved in mappings.ini.
-        INI mappeingsIni = new INI(seed)["Machines"];
+        INI mappingsIni = new INI(seed)["Machines"];
         if (outDirExists)
         {
-            for (int index1 = 1; index1 <= programCount; ++index1)
+            for (int programIndex = 1; programIndex <= programCount; ++programIndex)
             {
-                var programName = "Program" + index1.ToString();
+                var programName = "Program" + programIndex.ToString();
                 var job = iniFile.SetSection(programName);
                 string name = job.GetS("Name");
                 int jobNum = job.GetN("JobNumber");
                 // Takes the first .fxlyt file in the program folder; file enumeration order is not
                 // guaranteed.
-                string file1 = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(path1, name), "*.fxlyt")).FirstOrDefault<string>();
-                if (file1.IsFile())
-                    File.Copy(file1, Path.Combine(path, name + ".fxlyt"), true);
+                string layoutFile = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(programsDir, name), "*.fxlyt")).FirstOrDefault<string>();
+                if (layoutFile.IsFile())
+                    File.Copy(layoutFile, Path.Combine(nestsDir, name + ".fxlyt"), true);
 
-                string file2 = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(path1, name), "*." + reportExt)).FirstOrDefault<string>();
-                if (file2.IsFile())
-                    File.Copy(file2, Path.Combine(outputDir, name + "." + reportExt), true);
+                string reportFile = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(programsDir, name), "*." + reportExt)).FirstOrDefault<string>();
+                if (reportFile.IsFile())
+                    File.Copy(reportFile, Path.Combine(outputDir, name + "." + reportExt), true);
 
                 List<MachineConfiguration> mcs = new List<MachineConfiguration>();
 
                 var jobCount = job.GetN("JobCount");
                 for (int jobIndex = 0; jobIndex < jobCount; ++jobIndex)
                 {
-                    string path2 = job.GetS(string.Format("Job{0}Src", (object)(jobIndex + 1)));
-                    if (!Extension.IsBlank(path2))
+                    string jobSrc = job.GetS(string.Format("Job{0}Src", (object)(jobIndex + 1)));
+                    if (!Extension.IsBlank(jobSrc))
                     {
-                        NestRequest nestRequest = File.ReadAllText(path2).ParseJson<NestRequest>();
+                        NestRequest nestRequest = File.ReadAllText(jobSrc).ParseJson<NestRequest>();
                         if (nestRequest?.Machines?.MachineConfigurations != null)
                             mcs.AddRange((IEnumerable<MachineConfiguration>)nestRequest.Machines.MachineConfigurations);
                     }
                 }
 
-                if (file1.IsFile() && mcs.Count != 0)
+                if (layoutFile.IsFile() && mcs.Count != 0)
                 {
                     string fluxBendMat = job.GetS("BendMaterial");
                     foreach (MachineConfiguration machineConfig in mcs)
                     {
-                        string folderName1 = machineConfig.Machine;
+                        string machineName = machineConfig.Machine;
                         double tsThick = machineConfig.Thickness;
-                        string src = Path.Combine(new string[1]
+                        string machineDir = Path.Combine(new string[1]
                         {
-                            Path.Combine(outputDir, folderName1)
+                            Path.Combine(outputDir, machineName)
                         });
-                        Directory.CreateDirectory(src);
-                        foreach (string partitionStrategy1 in machineConfig.Strategies)
+                        Directory.CreateDirectory(machineDir);
+                        foreach (string rawStrategy in machineConfig.Strategies)
                         {
-                            var partitionStrategy = partitionStrategy1.Replace("/", " ");
-                            string path3 = Path.Combine(src, partitionStrategy);
-                            Directory.CreateDirectory(path3);
+                            var partitionStrategy = rawStrategy.Replace("/", " ");
+                            string strategyDir = Path.Combine(machineDir, partitionStrategy);
+                            Directory.CreateDirectory(strategyDir);
                             // Resets the section, because the indexer below leaves the shared
                             // object on the machine-id section.
-                            mappeingsIni.SetSection("Machines");
-                            string mcid = mappeingsIni.GetS(folderName1);
+                            mappingsIni.SetSection("Machines");
+                            string mcid = mappingsIni.GetS(machineName);
 
                             CutMachine cutMachine = truMachines.Where<CutMachine>((Func<CutMachine, bool>)(x => x.Id == mcid)).FirstOrDefault<CutMachine>();
                             if (cutMachine == null)
@@ -221,7 +221,7 @@ internal class Program
                                 // An unmapped machine name goes to the first installed TruLaser
                                 // and is saved for later runs.
                                 cutMachine = truMachines.FirstOrDefault<CutMachine>();
-                                mappeingsIni.Set(folderName1, (object)cutMachine.Id);
+                                mappingsIni.Set(machineName, (object)cutMachine.Id);
                                 mcid = cutMachine.Id;
                             }
 
@@ -235,8 +235,8 @@ internal class Program
                                 {
                                     // Key per material, thickness and raw strategy, e.g.
                                     // "St37,2,Fast" under the section named by the machine id.
-                                    var matrlMapping = $"{fluxBendMat},{tsThick},{partitionStrategy1}";
-                                    string pagename = mappeingsIni[mcid].GetS(matrlMapping);
+                                    var matrlMapping = $"{fluxBendMat},{tsThick},{rawStrategy}";
+                                    string pagename = mappingsIni[mcid].GetS(matrlMapping);
                                     if (!Extension.IsBlank(pagename))
                                     {
                                         laserDbPage = matrlPages.FirstOrDefault<LaserDBPage>((Func<LaserDBPage, bool>)(x => x.Name == pagename));
@@ -248,11 +248,11 @@ internal class Program
                                     {
                                         // A random pick that is then persisted, so later runs stay
                                         // consistent.
-                                        int index2 = Random.Shared.Next(matrlPages.Count<LaserDBPage>());
-                                        laserDbPage = matrlPages.ElementAt<LaserDBPage>(index2);
+                                        int pageIndex = Random.Shared.Next(matrlPages.Count<LaserDBPage>());
+                                        laserDbPage = matrlPages.ElementAt<LaserDBPage>(pageIndex);
                                         // Writes to the mcid section that the indexer just
                                         // selected.
-                                        mappeingsIni.Set(matrlMapping, (object)laserDbPage.Name);
+                                        mappingsIni.Set(matrlMapping, (object)laserDbPage.Name);
                                     }
                                 }
 
@@ -273,15 +273,15 @@ internal class Program
 
                             // The layout is copied into each strategy folder and edited there, so
                             // the package copy in Nests stays untouched.
-                            string filename = Path.GetFileName(file1);
-                            string filepath = Path.Combine(path3, filename);
-                            File.Copy(file1, filepath, true);
+                            string filename = Path.GetFileName(layoutFile);
+                            string filepath = Path.Combine(strategyDir, filename);
+                            File.Copy(layoutFile, filepath, true);
                             Layout layout = Layout.Load(filepath);
                             ((IStepCollection)layout).Config.Machine = cutMachine;
                             ((IStepCollection)layout).Config.LaserPage = laserDbPage;
                             layout.Save();
-                            string str2 = layout.GenerateCode("");
-                            File.WriteAllText(Path.Combine(path3, name + "." + NCExt), str2);
+                            string code = layout.GenerateCode("");
+                            File.WriteAllText(Path.Combine(strategyDir, name + "." + NCExt), code);
                         }
 
                     }
