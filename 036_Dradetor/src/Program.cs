@@ -44,7 +44,7 @@ internal class Program
                 if (args[1].StartsWith("-OutputPath"))
                     outputDir = args[1].Split('=')[1];
 
-                string inifile = ((IEnumerable<string>)args).LastOrDefault();
+                string inifile = args.LastOrDefault();
                 if (!File.Exists(inifile))
                     return CmdCode.FileDoesNotExist.ToInt();
 
@@ -171,11 +171,11 @@ internal class Program
                 int jobNum = job.GetN("JobNumber");
                 // Takes the first .fxlyt file in the program folder; file enumeration order is not
                 // guaranteed.
-                string layoutFile = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(programsDir, name), "*.fxlyt")).FirstOrDefault<string>();
+                string layoutFile = Directory.GetFiles(Path.Combine(programsDir, name), "*.fxlyt").FirstOrDefault<string>();
                 if (layoutFile.IsFile())
                     File.Copy(layoutFile, Path.Combine(nestsDir, name + ".fxlyt"), true);
 
-                string reportFile = ((IEnumerable<string>)Directory.GetFiles(Path.Combine(programsDir, name), "*." + reportExt)).FirstOrDefault<string>();
+                string reportFile = Directory.GetFiles(Path.Combine(programsDir, name), "*." + reportExt).FirstOrDefault<string>();
                 if (reportFile.IsFile())
                     File.Copy(reportFile, Path.Combine(outputDir, name + "." + reportExt), true);
 
@@ -184,12 +184,12 @@ internal class Program
                 var jobCount = job.GetN("JobCount");
                 for (int jobIndex = 0; jobIndex < jobCount; ++jobIndex)
                 {
-                    string jobSrc = job.GetS(string.Format("Job{0}Src", (object)(jobIndex + 1)));
+                    string jobSrc = job.GetS(string.Format("Job{0}Src", jobIndex + 1));
                     if (!Extension.IsBlank(jobSrc))
                     {
                         NestRequest nestRequest = File.ReadAllText(jobSrc).ParseJson<NestRequest>();
                         if (nestRequest?.Machines?.MachineConfigurations != null)
-                            mcs.AddRange((IEnumerable<MachineConfiguration>)nestRequest.Machines.MachineConfigurations);
+                            mcs.AddRange(nestRequest.Machines.MachineConfigurations);
                     }
                 }
 
@@ -215,22 +215,22 @@ internal class Program
                             mappingsIni.SetSection("Machines");
                             string mcid = mappingsIni.GetS(machineName);
 
-                            CutMachine cutMachine = truMachines.Where<CutMachine>((Func<CutMachine, bool>)(x => x.Id == mcid)).FirstOrDefault<CutMachine>();
+                            CutMachine cutMachine = truMachines.Where<CutMachine>(x => x.Id == mcid).FirstOrDefault<CutMachine>();
                             if (cutMachine == null)
                             {
                                 // An unmapped machine name goes to the first installed TruLaser
                                 // and is saved for later runs.
                                 cutMachine = truMachines.FirstOrDefault<CutMachine>();
-                                mappingsIni.Set(machineName, (object)cutMachine.Id);
+                                mappingsIni.Set(machineName, cutMachine.Id);
                                 mcid = cutMachine.Id;
                             }
 
-                            LaserDBPage laserDbPage = (LaserDBPage)null;
+                            LaserDBPage laserDbPage = null;
                             try
                             {
                                 IEnumerable<LaserDBPage> pages = cutMachine.LaserDB.AllowedPages;
-                                var matrlPages = pages.Where<LaserDBPage>((Func<LaserDBPage, bool>)(x =>
-                                    x.MatrlName == fluxBendMat && Math.Abs(tsThick - x.Thickness) <= (double)Program.Epsilon));
+                                var matrlPages = pages.Where<LaserDBPage>(x =>
+                                    x.MatrlName == fluxBendMat && Math.Abs(tsThick - x.Thickness) <= (double)Program.Epsilon);
                                 if (matrlPages.Any<LaserDBPage>())
                                 {
                                     // Key per material, thickness and raw strategy, e.g.
@@ -239,7 +239,7 @@ internal class Program
                                     string pagename = mappingsIni[mcid].GetS(matrlMapping);
                                     if (!Extension.IsBlank(pagename))
                                     {
-                                        laserDbPage = matrlPages.FirstOrDefault<LaserDBPage>((Func<LaserDBPage, bool>)(x => x.Name == pagename));
+                                        laserDbPage = matrlPages.FirstOrDefault<LaserDBPage>(x => x.Name == pagename);
                                         if (laserDbPage == null)
                                             pagename = null;
                                     }
@@ -252,7 +252,7 @@ internal class Program
                                         laserDbPage = matrlPages.ElementAt<LaserDBPage>(pageIndex);
                                         // Writes to the mcid section that the indexer just
                                         // selected.
-                                        mappingsIni.Set(matrlMapping, (object)laserDbPage.Name);
+                                        mappingsIni.Set(matrlMapping, laserDbPage.Name);
                                     }
                                 }
 
@@ -261,7 +261,7 @@ internal class Program
                                     // When nothing matches the thickness, this falls back to any
                                     // page of the same material without saving it. Having no page
                                     // at all skips the strategy.
-                                    laserDbPage = pages.FirstOrDefault<LaserDBPage>((Func<LaserDBPage, bool>)(x => x.MatrlName == fluxBendMat));
+                                    laserDbPage = pages.FirstOrDefault<LaserDBPage>(x => x.MatrlName == fluxBendMat);
                                     if (laserDbPage == null)
                                         continue;
                                 }
