@@ -88,12 +88,12 @@ public class MiscFieldPickerDlg : PXWindow
 		box.Add(panList, Dock.Bottom);
 
 		// the field list
-		var list0 = new ListBox
+		var fieldList = new ListBox
 		{
 			Background = FBrush.CtrlBgrd,
 			ItemsSource = List,
 		}.SetBorder(0).SetMargin(4);
-		box.Add(list0, Dock.Top);
+		box.Add(fieldList, Dock.Top);
 
 		rightPanel.Loaded += (a, b) => btnBrowse.Focus();
 
@@ -104,11 +104,11 @@ public class MiscFieldPickerDlg : PXWindow
 
 		// handlers
 
-		list0.SelectionChanged += (a, b) =>
+		fieldList.SelectionChanged += (a, b) =>
 		{
 			// Each list item is a rendered element whose Tag holds the raw key, so the key is read
 			// from Tag rather than from the display text.
-			FieldName = (list0.SelectedItem as FrameworkElement)?.Tag?.ToString() ?? "";
+			FieldName = (fieldList.SelectedItem as FrameworkElement)?.Tag?.ToString() ?? "";
 		};
 
 		textFile.TextChanged += (a,b) =>

@@ -179,7 +179,7 @@ public static class WPFExtensions {
     /// </summary>
     public static IEnumerable<T> FindVisualChildren<T>(this DependencyObject parent, Predicate<T> pred = null, bool recurse = false) where T : DependencyObject {
 
-        bool abc(DependencyObject obj) {
+        bool Matches(DependencyObject obj) {
             var elem = obj as T;
             return elem != null && (pred?.Invoke(elem) ?? true);
         }
@@ -189,7 +189,7 @@ public static class WPFExtensions {
 
         // The parent itself is included when it matches, so the result can contain the starting
         // element.
-        if (abc(parent))
+        if (Matches(parent))
             yield return (T) parent;
 
         int count = VisualTreeHelper.GetChildrenCount(parent);
@@ -199,7 +199,7 @@ public static class WPFExtensions {
                 foreach ( T elem in child.FindVisualChildren(pred, recurse: true))
                     yield return elem;
             }
-            else if (abc(child))
+            else if (Matches(child))
                 yield return (T) child;
         }
     }
