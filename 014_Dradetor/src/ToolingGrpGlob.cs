@@ -54,11 +54,10 @@ internal class ToolingGrpGlob(ToolingGrpVM vm) : Glob(vm)
         List<TArgs> mArgs = [];
         foreach (var tol in mVM.Toolings)
         {
-            var obj = tol;
             // Toolings without a loaded item offer no transitions.
-            if (obj == null || obj.Item.IsNull()) continue;
-            var item = obj.Item;
-            var args = PX.Workflow.GetTransitions(item).Select(t => new TArgs(t, item, obj)).Where(x => x.Transition.CanApply(x));
+            if (tol == null || tol.Item.IsNull()) continue;
+            var item = tol.Item;
+            var args = PX.Workflow.GetTransitions(item).Select(t => new TArgs(t, item, tol)).Where(x => x.Transition.CanApply(x));
             mArgs.AddRange(args.Where(arg => !arg.Transition.Flags.HasFlag(TFlag.NoActionInMultiMode)));
         }
         var total = mVM.Toolings.Count;
