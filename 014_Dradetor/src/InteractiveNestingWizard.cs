@@ -183,7 +183,7 @@ namespace Dradetor
               // A blank Customer or MiscFields is filled from the freshly loaded job's matching
               // item; if the job or item is not found, the value stays null.
               if (vm.JobItem.Customer.IsBlank())
-                // hack to workaround 16353765-setup nest job and order now fail with dbnull indexoutofrange exception
+                // works around setting up a nest job and ordering now failing with a DBNull index-out-of-range exception
                 vm.JobItem.Customer = dbSet.Jobs[vm.Job.ID]?.Items.Where(x => x.ID == vm.JobItemID).FirstOrDefault()?.Customer;
               if (vm.JobItem.MiscFields.IsBlank())
                 vm.JobItem.MiscFields = dbSet.Jobs[vm.Job.ID]?.Items.Where(x => x.ID == vm.JobItemID).FirstOrDefault()?.MiscFields;
