@@ -297,15 +297,15 @@ namespace Dradetor
             // Between 2 and 30 draws; duplicates are skipped, so the job may hold fewer items.
             int items = BA.Random(2, 31);
             var used = new HashSet<Id>();
-            int num = PX.GetNextJobNumber();
+            int jobNumber = PX.GetNextJobNumber();
             List<Customer> customers = Customer.All.ToList();
             var job = new Job
             {
                 FolderID = DB.Root.ID,
                 StateID = S.Paused,
-                JobNumber = num,
-                Name = num.ToString() + ".job",
-                JobRef = $"Job-{num}",
+                JobNumber = jobNumber,
+                Name = jobNumber.ToString() + ".job",
+                JobRef = $"Job-{jobNumber}",
                 Customer = customers.Count > 0 ? customers[BA.Random(customers.Count)].Name : ""
             };
             DateTime due = DateTime.Today.AddDays(BA.Random(0, 30));
