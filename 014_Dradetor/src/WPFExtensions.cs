@@ -700,8 +700,7 @@ public static class WPFExtensions {
             scale = 96 / bi.DpiX;
         if (width != 0)
             scale = width / (double)(bmp.PixelWidth);
-        var img = new Image() { MaxWidth = bmp.PixelWidth * scale, MaxHeight = bmp.PixelHeight * scale, Stretch = Stretch.UniformToFill, Source = bmp };
-        return img;
+        return new Image() { MaxWidth = bmp.PixelWidth * scale, MaxHeight = bmp.PixelHeight * scale, Stretch = Stretch.UniformToFill, Source = bmp };
     }
 
     public static FrameworkElement ToIcon(this BitmapSource bmp, int width = 0) {
