@@ -175,7 +175,7 @@ namespace Dradetor.Controls
                         Amain(x11, x12);
                     }
                     else 
-                        AMarker(q, n, x1 + 9);
+                        AMarker(q, n, x1 + R);
                     xx += w; 
                     if (passes == 1) xx += 18;
                 }
@@ -199,7 +199,7 @@ namespace Dradetor.Controls
                 double y = R;
                 if (iscolumn) BA.Swap(ref x, ref y);
                 var p = new Point(x, y);
-                dc.DrawEllipse(brush, q == EQueue.Wrn ? Red : Dark, p, 9, 9);
+                dc.DrawEllipse(brush, q == EQueue.Wrn ? Red : Dark, p, R, R);
                 // A null brightness result counts as dark, so the text is drawn white.
                 var txtcolor = brush.IsBright() == true ? "Black" : "White";
                 if (q == EQueue.Wrn) txtcolor = "Red";
