@@ -172,16 +172,16 @@ namespace Dradetor.Controls
                             if (x11 > 0) x11 -= x0;
                             if (x12 < W - 1e-6) x12 += x0;
                         }
-                        Amain(x11, x12);
+                        DrawBar(x11, x12);
                     }
                     else 
-                        AMarker(q, n, x1 + R);
+                        DrawMarker(q, n, x1 + R);
                     xx += w; 
                     if (passes == 1) xx += 18;
                 }
             }
 
-            void Amain(double x0, double x1)
+            void DrawBar(double x0, double x1)
             {
                 if (onlylabel) return;
                 var a0 = y0 - dy;
@@ -194,7 +194,7 @@ namespace Dradetor.Controls
                 }
                 dc.DrawRectangle(brush, stroke, new System.Windows.Rect(new System.Windows.Point(x0, a0), new System.Windows.Point(x1, a1)));
             }
-            void AMarker(EQueue q, int value, double x)
+            void DrawMarker(EQueue q, int value, double x)
             {
                 double y = R;
                 if (iscolumn) BA.Swap(ref x, ref y);
