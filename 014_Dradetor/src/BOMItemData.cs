@@ -16,11 +16,11 @@ class BOMItemData : NewJobData
 		// A null read mode still lets rows be picked.
 		CanPickRows = mReadMode != true;
 
-		adn(Str.Note);
-		adn(Str.Part);
-		adn(Str.Length);
-		adn(Str.Mass);
-		adn(Str.Profile);
+		DropColumn(Str.Note);
+		DropColumn(Str.Part);
+		DropColumn(Str.Length);
+		DropColumn(Str.Mass);
+		DropColumn(Str.Profile);
 
 		if (importing)
 			mColumns.Add(Str.ErrorDesc);
@@ -108,7 +108,7 @@ class BOMItemData : NewJobData
 	/// <summary>
 	/// Drops a column and its editable flag; removing one that is absent has no effect.
 	/// </summary>
-	void adn(Str col)
+	void DropColumn(Str col)
 	{
 		mColumns.Remove(col);
 		mEditable.Remove(col);

@@ -31,10 +31,10 @@ internal class MCAMFolderPickerDlg : EditFilesDlg
 
       // make sure we are in MCAM, then add relative to MCAM
       //
-      rc.ForEach( x => Rel( x ) );
+      rc.ForEach( x => AddRelative( x ) );
       return true;
 
-      void Rel( string path )
+      void AddRelative( string path )
       {
          // The length test keeps Substring at line 45 from running past the end; paths outside the
          // install folder are skipped without error.

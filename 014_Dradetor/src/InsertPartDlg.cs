@@ -216,12 +216,12 @@ namespace Dradetor
 		/// <summary>
 		/// Shows an area value together with its percentage of the whole sheet area.
 		/// </summary>
-		private void zh(Str name, float value, ref fo a)
+		private void AddArea(Str name, float value, ref AreaContext a)
 		{
-			zi(name, value, a.L.Width * a.L.Height, ESemantics.Area, ref a);
+			AddAreaValue(name, value, a.L.Width * a.L.Height, ESemantics.Area, ref a);
 		}
 
-		private struct fo
+		private struct AreaContext
 		{
 			public Layout L;
 			public InsertPartDlg aws;
@@ -231,7 +231,7 @@ namespace Dradetor
 		/// A percentage is added only when the value is positive and not equal to the total; for
 		/// example 500 of 2000 shows "(25%)", and the total itself shows none.
 		/// </summary>
-		private void zi(Str name, float value, float total, ESemantics sem, ref fo a)
+		private void AddAreaValue(Str name, float value, float total, ESemantics sem, ref AreaContext a)
 		{
 			string s = UI.GetConverter(sem).Convert(value)?.ToString() ?? "";
 
@@ -423,13 +423,13 @@ namespace Dradetor
 			if (!o.Clamps.IsNull())
 				mKVP.Add(StockStr.Clamps, UI.GetConverter(ESemantics.Points)?.Convert(o.Clamps));
 
-			fo fo;
-			fo.aws = this;
-			fo.L = o;
-			zh(StockStr.TotalArea, o.Width * o.Height, ref fo);
-			zh(StockStr.PartsArea, o.PartsArea, ref fo);
-			zh(StockStr.SlugsArea, o.SlugsArea, ref fo);
-			zh(StockStr.SkeletonArea, o.SkeletonArea, ref fo);
+			AreaContext area;
+			area.aws = this;
+			area.L = o;
+			AddArea(StockStr.TotalArea, o.Width * o.Height, ref area);
+			AddArea(StockStr.PartsArea, o.PartsArea, ref area);
+			AddArea(StockStr.SlugsArea, o.SlugsArea, ref area);
+			AddArea(StockStr.SkeletonArea, o.SkeletonArea, ref area);
 
 			//packing Density
 			float d = o.RectPacking;
