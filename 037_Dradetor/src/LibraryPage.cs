@@ -480,7 +480,7 @@ namespace Dradetor {
             ct.macids = null; ct.errors = null; ct.states = null;
             var csvrep = Reports[SelectedRep];
             // Machine, error and state filters are read only for the tooling report filtered by
-            // machine; otherwise all stay null and Gu lets every tooling through.
+            // machine; otherwise all stay null and PassesFilters lets every tooling through.
             if (csvrep == ECSVReport.ToolingCSV && Filter.Column.FName == _.MachineID) {
                 ct.states = Filter.Choices.Where(x => x.Tag != EChoice.Zero).Select(x => (St)(short)x.Obj).ToList();
                 var filters = Filter.Choices.Select(x => x.Obj).ToList();
@@ -499,7 +499,7 @@ namespace Dradetor {
                     using var tlngs = entity.Toolings.GetEnumerator();
                     while (tlngs.MoveNext()) {
                         var tool = tlngs.Current;
-                        if (Gu(tool.Item)) {
+                        if (PassesFilters(tool.Item)) {
                             yield return tool;
                         }
                     }
@@ -508,7 +508,7 @@ namespace Dradetor {
                 }
             }
             //local functions
-            bool Gu(Tooling t) {
+            bool PassesFilters(Tooling t) {
                 if (t == null) return false;
                 // A tooling must pass all three filters; an empty filter passes everything.
                 if (ct.macids.IsBlank() || ct.macids.Contains(t.MachineID))
