@@ -83,17 +83,17 @@ namespace Dradetor
 			Background = Brushes.Transparent;
 			// The scene only exists after the drawing has loaded. Binding it and zooming must wait
 			// for Load, either done directly or through the Loaded event.
-			void D() { sim.SetScene(mDwg.Scene); ZoomExtents(buffermode); }
+			void BindSceneAndZoom() { sim.SetScene(mDwg.Scene); ZoomExtents(buffermode); }
 			if (buffermode)
 			{
 				mDwg.Load();
-				D();
+				BindSceneAndZoom();
 				// In buffer mode the scene gets a wrapper that holds geometry until Redraw or
 				// render. The simulation then draws into the wrapper.
 				Scene = new SceneBuffer(Scene);
 				sim.SetScene(Scene);
 			}
-			else mDwg.Loaded += (a, b) => D();
+			else mDwg.Loaded += (a, b) => BindSceneAndZoom();
 		}
 		internal IDwgScene Scene
 		{
