@@ -23,7 +23,7 @@ internal class JobIcon : Canvas
 
 	private BitmapSource mLastImg;
 
-	private int mn;
+	private int mnScroll;
 
 	private readonly JobVM mJob;
 
@@ -91,9 +91,9 @@ internal class JobIcon : Canvas
 				depth = (double)(i + mnAnimate) * (double)(i + mnAnimate) * 0.5 / layers;
 				Rect rect2 = new Rect(depth * stepX, depth * stepY, RectWidth + depth * stepX, RectHeight + depth * stepY);
 				// Index of the part drawn at layer i, counted from the back so the front layer
-				// shows part (Count - mn) % Count; adding layers - 1 keeps the value non-negative.
-				// With 5 parts and mn 0, the front layer (i 4) gives (8 - 4) % 5 = 4.
-				int partIndex = (backIndexBase - (i + mn)) % mParts.Count;
+				// shows part (Count - mnScroll) % Count; adding layers - 1 keeps the value non-negative.
+				// With 5 parts and mnScroll 0, the front layer (i 4) gives (8 - 4) % 5 = 4.
+				int partIndex = (backIndexBase - (i + mnScroll)) % mParts.Count;
 				transform = null;
 				if (i > 0 && mnAnimate != 0)
 				{
@@ -257,9 +257,9 @@ internal class JobIcon : Canvas
 			return;
 		}
 		int step = ((e.Delta > 0) ? 1 : (-1));
-		mn += step;
-		// Keeps mn in 0..Count-1 when the wheel moves it below zero.
-		mn = (mn + mParts.Count) % mParts.Count;
+		mnScroll += step;
+		// Keeps mnScroll in 0..Count-1 when the wheel moves it below zero.
+		mnScroll = (mnScroll + mParts.Count) % mParts.Count;
 		mnAnimate = step;
 		InvalidateVisual();
 		e.Handled = true;
@@ -275,16 +275,16 @@ internal class JobIcon : Canvas
 		int index = mParts.IndexOf((JobItem x) => x.ID.Equals(pv.JobItemID));
 		if (index >= 0)
 		{
-			// Turns the selected part index back into the mn value that brings it to the front:
-			// index 2 of 5 gives mn 3.
-			int targetMn = (mParts.Count - index) % mParts.Count;
-			if (mn != targetMn)
+			// Turns the selected part index back into the mnScroll value that brings it to the front:
+			// index 2 of 5 gives mnScroll 3.
+			int targetScroll = (mParts.Count - index) % mParts.Count;
+			if (mnScroll != targetScroll)
 			{
-				int frontIndex = (mParts.Count - mn) % mParts.Count;
+				int frontIndex = (mParts.Count - mnScroll) % mParts.Count;
 				// The scroll direction depends on whether the selected part comes after the part
 				// now in front.
 				mnAnimate = ((index > frontIndex) ? (-1) : 1);
-				mn = targetMn;
+				mnScroll = targetScroll;
 				InvalidateVisual();
 			}
 		}
@@ -296,7 +296,7 @@ internal class JobIcon : Canvas
 		{
 			return;
 		}
-		int frontIndex = (mParts.Count - mn) % mParts.Count;
+		int frontIndex = (mParts.Count - mnScroll) % mParts.Count;
 		PartVM pv = mJob.Parts[frontIndex];
 		mJob.Highlight(pv);
 		((Canvas)this).Children.Clear();
