@@ -45,22 +45,22 @@ public partial class NestJob {
 		public JobPreview(NestJob job, double size)
 			: base(null)
 		{
-			List<DrawingVM> list = job.GoodParts.Take(16).Select((NestPart a) => DrawingVM.Make(a.Part.Dwg, EPartView.DrawingThumbnail)).ToList();
+			List<DrawingVM> thumbnails = job.GoodParts.Take(16).Select((NestPart a) => DrawingVM.Make(a.Part.Dwg, EPartView.DrawingThumbnail)).ToList();
 			Bound2 iView = new Bound2(0.0, 0.0, size, size);
-			int num = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(list.Count)));
-			mChildren = new List<XfmVModel>(list.Count);
-			double num2 = iView.Width / (double)num;
-			double num3 = iView.Height / (double)num;
-			for (int i = 0; i < list.Count; i++)
+			int perRow = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(thumbnails.Count)));
+			mChildren = new List<XfmVModel>(thumbnails.Count);
+			double cellWidth = iView.Width / (double)perRow;
+			double cellHeight = iView.Height / (double)perRow;
+			for (int i = 0; i < thumbnails.Count; i++)
 			{
-				int num4 = i % num;
-				int num5 = num - i / num - 1;
-				Point2 point = new Point2(((double)num4 + 0.5) * num2 + iView.XMin, ((double)num5 + 0.5) * num3 + iView.YMin);
-				Bound2 bound = list[i].Dwg.Bound;
-				double num6 = Math.Min(iView.Width / (bound.Width * (double)num), iView.Height / (bound.Height * (double)num)) * 0.95;
-				Matrix2 mToStd = Matrix2.Translation(point - (Point2)bound.Midpoint) * Matrix2.Scaling(point, num6, num6);
-				mChildren.Add(new XfmVModel("", mToStd.ToMatrix3(), list[i]));
-				list[i].FillColor = Theme.GetAPastelColor((uint)i);
+				int col = i % perRow;
+				int row = perRow - i / perRow - 1;
+				Point2 point = new Point2(((double)col + 0.5) * cellWidth + iView.XMin, ((double)row + 0.5) * cellHeight + iView.YMin);
+				Bound2 bound = thumbnails[i].Dwg.Bound;
+				double scale = Math.Min(iView.Width / (bound.Width * (double)perRow), iView.Height / (bound.Height * (double)perRow)) * 0.95;
+				Matrix2 mToStd = Matrix2.Translation(point - (Point2)bound.Midpoint) * Matrix2.Scaling(point, scale, scale);
+				mChildren.Add(new XfmVModel("", mToStd.ToMatrix3(), thumbnails[i]));
+				thumbnails[i].FillColor = Theme.GetAPastelColor((uint)i);
 			}
 		}
 
@@ -306,22 +306,22 @@ public partial class NestJob {
 			}
 			else
 			{
-				int num = BestSolution.Sum((NestPattern a) => a.Qty);
-				int num2 = mPatternStack.Sum((NestPattern a) => a.Qty);
+				int bestSheets = BestSolution.Sum((NestPattern a) => a.Qty);
+				int stackSheets = mPatternStack.Sum((NestPattern a) => a.Qty);
 				// Fewer sheets in total always wins, whatever the completeness.
-				if (num2 < num)
+				if (stackSheets < bestSheets)
 				{
 					BestSolution = mPatternStack.ToImmutableArray();
 				}
-				else if (num2 == num)
+				else if (stackSheets == bestSheets)
 				{
 					immutableArray = BestSolution;
 					NestPattern nestPattern = immutableArray[0];
 					NestPattern nestPattern2 = mPatternStack.Peek();
 					bool packedCompletely;
 					NestPattern nestPattern3;
-					bool num3 = Job.Parts.All((NestPart p) => p.Quantity.Complete);
-					packedCompletely = num3;
+					bool allPartsComplete = Job.Parts.All((NestPart p) => p.Quantity.Complete);
+					packedCompletely = allPartsComplete;
 					nestPattern3 = nestPattern;
 					// While the best solution is still incomplete, a tie is broken by how many
 					// parts the first pattern holds.
@@ -334,7 +334,7 @@ public partial class NestJob {
 							BestSolution = immutableArray;
 						}
 					}
-					else if (num3 && nestPattern2.Payload < nestPattern3.Payload - 0.001)
+					else if (allPartsComplete && nestPattern2.Payload < nestPattern3.Payload - 0.001)
 					{
 						BestSolution = mPatternStack.ToImmutableArray();
 					}
@@ -999,23 +999,23 @@ public partial class NestJob {
 
 			// Every insert of this block becomes a placement; blocks with no insert are skipped.
 			IEnumerable<E2Insert> source = enumerable.Where((E2Insert a) => a.BlockName.EqualsIC(block.Name));
-			int num = source.Count();
-			if (num == 0)
+			int insertCount = source.Count();
+			if (insertCount == 0)
 			{
 				continue;
 			}
 
 			E2Insert e2Insert = source.First();
-			double num2 = Math.Abs(e2Insert.XScale);
-			double num3 = Math.Abs(e2Insert.YScale);
+			double xScale = Math.Abs(e2Insert.XScale);
+			double yScale = Math.Abs(e2Insert.YScale);
 			// Only the first insert's scale is applied to the part drawing, so all inserts of a
 			// block are taken to share one scale.
-			if (num2 != 1.0 || num3 != 1.0)
+			if (xScale != 1.0 || yScale != 1.0)
 			{
-				part.Dwg.XForm(Matrix2.Scaling(num2, num3));
+				part.Dwg.XForm(Matrix2.Scaling(xScale, yScale));
 			}
 
-			var (nPart, iDuplicate) = CheckAndAddPart(part, num);
+			var (nPart, iDuplicate) = CheckAndAddPart(part, insertCount);
 			if (!iDuplicate)
 			{
 				part.Info.NestID = nPart.UID;
@@ -1025,12 +1025,12 @@ public partial class NestJob {
 			source.ForEach(delegate(E2Insert a)
 			{
 				Point2 iPt = a.Pt;
-				double num4 = a.Angle;
+				double angle = a.Angle;
 				// A negative product of the scales means the insert is mirrored; the point is then
 				// moved, using the difference between the part and block bounds, so the placement
 				// lines up with the mirrored block.
-				bool num5 = a.XScale * a.YScale < 0.0;
-				if (num5)
+				bool mirrored = a.XScale * a.YScale < 0.0;
+				if (mirrored)
 				{
 					Bound2 bound = nPart.Part.CutTech.Bound;
 					Bound2 bound2 = a.Block.Bound;
@@ -1047,11 +1047,11 @@ public partial class NestJob {
 					{
 						// Mirroring in X is expressed as a half-turn added to the mirrored
 						// placement.
-						num4 += Math.PI;
+						angle += Math.PI;
 					}
 				}
 
-				nestPattern.Elements.Add(new NestInsert(nPart, iPt, num4, NestInsert.EKind.Single, num5));
+				nestPattern.Elements.Add(new NestInsert(nPart, iPt, angle, NestInsert.EKind.Single, mirrored));
 			});
 		}
 
@@ -1102,14 +1102,14 @@ public partial class NestJob {
 
 	public void GenAllOutputs()
 	{
-		bool flag = false;
+		bool anyEmptySequence = false;
 		if (mName.IsBlank())
 		{
 			Name = "NONAME";
 		}
 
 		UpdatePartIndex();
-		List<(Layout, ProgOutput)> list = new List<(Layout, ProgOutput)>();
+		List<(Layout, ProgOutput)> codeOutputs = new List<(Layout, ProgOutput)>();
 		foreach (NestPattern pattern in Patterns)
 		{
 			Layout layout = pattern.Layout;
@@ -1118,30 +1118,30 @@ public partial class NestJob {
 			// after the loop.
 			if (layout.Sequence.Length == 0)
 			{
-				flag = true;
+				anyEmptySequence = true;
 				continue;
 			}
 
 			ProgOutput progOutput = layout.Outputs.FirstOrDefault((ProgOutput a) => a.Kind == ProgOutput.EKind.LayoutCode);
 			if (progOutput != null && progOutput.Status == ProgOutput.EStatus.OK)
 			{
-				list.Add((layout, progOutput));
+				codeOutputs.Add((layout, progOutput));
 			}
 		}
 
-		if (flag)
+		if (anyEmptySequence)
 		{
 			FX.Out(EOut.Warning, 17500);
 		}
 
 		LayoutOutputSettings outputs = Config.Settings.Outputs;
-		if (list.Count > 0)
+		if (codeOutputs.Count > 0)
 		{
 			// The package list is written next to the first layout's program file.
-			string directoryName = Path.GetDirectoryName(list[0].Item2.OutputFile);
+			string directoryName = Path.GetDirectoryName(codeOutputs[0].Item2.OutputFile);
 			string text = Name.ToFilename('-');
 			text = Path.Combine(directoryName, text + "_pkg.lst");
-			File.WriteAllText(text, ValdanoLaserCodeGenerator.GenerateProductionPackage(list, Name));
+			File.WriteAllText(text, ValdanoLaserCodeGenerator.GenerateProductionPackage(codeOutputs, Name));
 			FX.Out(EOut.Info, 6262, text);
 			NCFilePath = text;
 			// This ProgOutput is created and set but not kept.
@@ -1166,16 +1166,16 @@ public partial class NestJob {
 
 	public double GetWastageRatio()
 	{
-		double num = 0.0;
-		double num2 = 0.0;
+		double partArea = 0.0;
+		double sheetArea = 0.0;
 		foreach (NestPattern pattern in mPatterns)
 		{
-			num += pattern.PartArea;
-			num2 += pattern.Sheet.Size.Area;
+			partArea += pattern.PartArea;
+			sheetArea += pattern.Sheet.Size.Area;
 		}
 
 		// Gives NaN when there are no patterns, since both sums stay zero.
-		return 1.0 - num / num2;
+		return 1.0 - partArea / sheetArea;
 	}
 
 	public void DoNesting(bool iDoPartTooling = false, Func<EProgress, double, bool> progressCallback = null)
@@ -1185,7 +1185,7 @@ public partial class NestJob {
 		{
 			// Progress runs 0 to 0.1 for part preparation, 0.1 to 0.7 for nesting in proportion to
 			// payload placed, and the last 0.3 for finishing.
-			double num = 0.1;
+			double nestingStart = 0.1;
 			double finishing = 0.3;
 			if (progressCallback != null)
 			{
@@ -1196,7 +1196,7 @@ public partial class NestJob {
 			int patternsAdded = 0;
 			// The callback returns true to cancel; cancelling skips finishing, but the finally
 			// block still runs.
-			if (progressCallback != null && progressCallback(EProgress.Nesting, num))
+			if (progressCallback != null && progressCallback(EProgress.Nesting, nestingStart))
 			{
 				return;
 			}
@@ -1204,7 +1204,7 @@ public partial class NestJob {
 			double taken = 0.0;
 			// Total payload still required, used as the denominator of nesting progress; it can be
 			// zero, which makes the progress value non-finite.
-			double num2 = mSorted.Where((NestPart a) => !a.Quantity.Complete).Sum((NestPart a) => a.Payload * (double)a.Quantity.Required);
+			double payloadRequired = mSorted.Where((NestPart a) => !a.Quantity.Complete).Sum((NestPart a) => a.Payload * (double)a.Quantity.Required);
 			PrepareForNesting();
 			while (true)
 			{
@@ -1240,7 +1240,7 @@ public partial class NestJob {
 				mPatterns.Add(nestPattern);
 				patternsAdded++;
 				taken += nestPattern.Elements.Sum((NestInsert a) => a.Part.Payload * (double)a.Qty) * (double)nestPattern.Qty;
-				if (progressCallback != null && progressCallback(EProgress.Nesting, num + taken / num2 * (1.0 - finishing - num)))
+				if (progressCallback != null && progressCallback(EProgress.Nesting, nestingStart + taken / payloadRequired * (1.0 - finishing - nestingStart)))
 				{
 					return;
 				}
@@ -1272,14 +1272,14 @@ public partial class NestJob {
 			return;
 		}
 
-		double num = 1.0 - finishing;
+		double progress = 1.0 - finishing;
 		float minRemnantSheetWidth = mConfig.Settings.Layout.Skeleton.MinRemnantSheetWidth;
 		bool spreadOutPartsOnLayout = mConfig.SettingsNest.SpreadOutPartsOnLayout;
 		// The loop starts at 1 so the last pattern is left for the dedicated steps below.
 		for (int i = 1; i < patternsAdded; i++)
 		{
 			NestPattern np = mPatterns[mPatterns.Count - 1 - i];
-			if (progressCallback != null && progressCallback(EProgress.SpreadingOut, num))
+			if (progressCallback != null && progressCallback(EProgress.SpreadingOut, progress))
 			{
 				return;
 			}
@@ -1297,7 +1297,7 @@ public partial class NestJob {
 					layoutSpacer.SpaceOutParts(true, true);
 				}
 
-				num += finishing / (double)patternsAdded;
+				progress += finishing / (double)patternsAdded;
 			}
 		}
 		// Nest data is rebuilt for the parts on the last sheet because the steps above may have
@@ -1306,13 +1306,13 @@ public partial class NestJob {
 		// float.MaxValue means remnant handling is off, so the last sheet is not compacted.
 		if (minRemnantSheetWidth < float.MaxValue)
 		{
-			if (progressCallback != null && progressCallback(EProgress.CompactingLastLayout, num))
+			if (progressCallback != null && progressCallback(EProgress.CompactingLastLayout, progress))
 			{
 				return;
 			}
 
 			RepackLastSheet();
-			num += (1.0 - num) * 0.5;
+			progress += (1.0 - progress) * 0.5;
 		}
 		if (!mConfig.SettingsNest.SpreadOutLastLayout)
 		{
@@ -1323,7 +1323,7 @@ public partial class NestJob {
 		// Spreading is done only when the leftover strip is too narrow to be kept as a remnant.
 		if (Math.Max(nestPattern.Sheet.Size.X, nestPattern.Sheet.Size.Y) - nestPattern.LengthUsed < (double)minRemnantSheetWidth)
 		{
-			if (progressCallback != null && progressCallback(EProgress.SpreadingOutOnLastLayout, num))
+			if (progressCallback != null && progressCallback(EProgress.SpreadingOutOnLastLayout, progress))
 			{
 				return;
 			}
@@ -1338,8 +1338,8 @@ public partial class NestJob {
 	/// </summary>
 	public void DoNesting(NestPattern pattern, bool fillOnlyInPackedArea = false)
 	{
-		int num = mPatterns.IndexOf(pattern);
-		if (num < 0)
+		int index = mPatterns.IndexOf(pattern);
+		if (index < 0)
 		{
 			return;
 		}
@@ -1349,7 +1349,7 @@ public partial class NestJob {
 		PrepareForNext();
 		if (pattern.Elements.Any())
 		{
-			List<NestInsert> list = pattern.Elements.ToList();
+			List<NestInsert> earlier = pattern.Elements.ToList();
 			pattern.Notes = new WorkNotes(pattern.Sheet.PackingRect(Bridge, Config), mParts.Select((NestPart a) => a.Quantity).ToList());
 			PackFiller(pattern, lastSheet: false, 0, checkOct: true, fillOnlyInPackedArea, null, iIsFirstPack: false);
 			// Nested counts are adjusted by the difference: everything now on the pattern is added
@@ -1359,7 +1359,7 @@ public partial class NestJob {
 				element.Part.Quantity.Nested += element.Qty * pattern.Qty;
 			}
 
-			foreach (NestInsert item in list)
+			foreach (NestInsert item in earlier)
 			{
 				item.Part.Quantity.Nested -= item.Qty * pattern.Qty;
 			}
@@ -1404,17 +1404,17 @@ public partial class NestJob {
 		// payload; the comparer never returns 0, not even for equal payloads.
 		mSorted.Sort((NestPart a, NestPart b) => (a.EffectivePriority == b.EffectivePriority) ? ((a.Quantity.Complete == b.Quantity.Complete) ? ((a.Data.FuzzyPayload > b.Data.FuzzyPayload) ? (-1) : 1) : (a.Quantity.Complete ? 1 : (-1))) : (a.EffectivePriority - b.EffectivePriority));
 		MarkPotentialFillers();
-		double num = double.MaxValue;
-		double num2 = num;
+		double minWidth = double.MaxValue;
+		double minHeight = minWidth;
 		IEnumerable<NestPart> iParts = GoodParts;
 		// The smallest cell width and height over parts that can still be placed; this sets the
 		// narrowest remnant worth keeping and stays at double.MaxValue when nothing is left.
 		foreach (NestCell item in iParts.Where((NestPart a) => a.Quantity.Allowed > 0).SelectMany((NestPart a) => a.Data.Cells))
 		{
-			num = Math.Min(num, item.XBound);
-			num2 = Math.Min(num2, item.YBound);
+			minWidth = Math.Min(minWidth, item.XBound);
+			minHeight = Math.Min(minHeight, item.YBound);
 		}
-		_smallest = new Size2(num, num2);
+		_smallest = new Size2(minWidth, minHeight);
 	}
 
 	public Figure MakeThumbnail(NPoint2 size)
@@ -1601,26 +1601,26 @@ public partial class NestJob {
 		XElement xElement2 = xElement.Descendants("refcol").Where((XElement a) => a.Attribute("name").Value == "NestingPartList").First();
 		foreach (XElement item in xElement2.Elements("class"))
 		{
-			string text = null;
-			string text2 = null;
+			string path = null;
+			string name = null;
 			foreach (XElement item2 in item.Descendants("UnicodeString"))
 			{
 				if (item2.Attribute("name").Value == "FilePath")
 				{
 					// Part files are looked up in a "parts" folder, by file name only.
-					text = Path.Combine("parts", Path.GetFileName(item2.Attribute("value").Value));
+					path = Path.Combine("parts", Path.GetFileName(item2.Attribute("value").Value));
 				}
 				else if (item2.Attribute("name").Value == "Name")
 				{
-					text2 = item2.Attribute("value").Value;
+					name = item2.Attribute("value").Value;
 				}
 			}
 
-			int num = int.Parse(item.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMin").Attribute("value")
+			int min = int.Parse(item.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMin").Attribute("value")
 				.Value);
 			int max = int.Parse(item.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMax").Attribute("value")
 				.Value);
-			nestJob.mParts.Add(new NestPart(Path.GetFileNameWithoutExtension(text2), Path.Combine(text, text2), num, max));
+			nestJob.mParts.Add(new NestPart(Path.GetFileNameWithoutExtension(name), Path.Combine(path, name), min, max));
 		}
 
 		XElement xElement3 = xElement.Descendants("ref").Where((XElement a) => a.Attribute("name").Value == "NestingParameter").First();
@@ -1655,8 +1655,8 @@ public partial class NestJob {
 		// with no angles at all, All is true.
 		if (xElement.Descendants("double").Where((XElement a) => a.Attribute("name")?.Value == "Angle").All(delegate(XElement a)
 		{
-			double num2 = BStringExtensions.ToDouble(a.Attribute("value").Value);
-			return Math.Round(num2, 3) == Math.Round(num2 / 90.0) * 90.0;
+			double angle = BStringExtensions.ToDouble(a.Attribute("value").Value);
+			return Math.Round(angle, 3) == Math.Round(angle / 90.0) * 90.0;
 		}))
 		{
 			foreach (NestPart mPart in nestJob.mParts)
@@ -2000,29 +2000,29 @@ public partial class NestJob {
 			return insert.Map.Size.X * insert.Map.Size.Y;
 		}
 
-		int num = insert.Pt.X / 8;
-		int num2 = insert.Pt.Y / 8;
+		int x = insert.Pt.X / 8;
+		int y = insert.Pt.Y / 8;
 		// Only spots where the reference shape could overlap the insert are checked, clamped to
 		// the sheet.
-		int num3 = Math.Max(num - octMini.Size.X + 1, 0);
-		int num4 = Math.Min(num + mini.Size.X, sheetMini.Size.X - octMini.Size.X);
-		int num5 = Math.Max(num2 - octMini.Size.Y + 1, 0);
-		int num6 = Math.Min(num2 + mini.Size.Y, sheetMini.Size.Y - octMini.Size.Y);
-		int num7 = 0;
+		int xFrom = Math.Max(x - octMini.Size.X + 1, 0);
+		int xTo = Math.Min(x + mini.Size.X, sheetMini.Size.X - octMini.Size.X);
+		int yFrom = Math.Max(y - octMini.Size.Y + 1, 0);
+		int yTo = Math.Min(y + mini.Size.Y, sheetMini.Size.Y - octMini.Size.Y);
+		int count = 0;
 		PixelMap pixelMap = sheetMini.Clone();
-		pixelMap.Merge(mini, num, num2);
-		for (int i = num5; i < num6; i++)
+		pixelMap.Merge(mini, x, y);
+		for (int i = yFrom; i < yTo; i++)
 		{
-			for (int j = num3; j < num4; j++)
+			for (int j = xFrom; j < xTo; j++)
 			{
 				if (sheetMini.IsClear(octMini, j, i) && !pixelMap.IsClear(octMini, j, i))
 				{
-					num7 += 64;
+					count += 64;
 				}
 			}
 		}
 
-		return num7;
+		return count;
 	}
 
 	private static void LoadNestingHook()
@@ -2074,44 +2074,44 @@ public partial class NestJob {
 	/// </summary>
 	private double GuessPayload(Size2 area, NestCell cell, NestCell.ColsRows ccr, double guessFactor)
 	{
-		int num = ccr.Cols * ccr.Rows * cell.UnitCount;
+		int units = ccr.Cols * ccr.Rows * cell.UnitCount;
 		if ((ccr.Mask & 1) != 0)
 		{
-			num += ccr.Rows;
+			units += ccr.Rows;
 		}
 
 		if ((ccr.Mask & 2) != 0)
 		{
-			num += ccr.Cols;
+			units += ccr.Cols;
 		}
 
-		double num2 = (double)num * cell.Owner.BiasedPayload;
+		double payload = (double)units * cell.Owner.BiasedPayload;
 		Size2 size = cell.GetSize(ccr);
 		Size2 smallest = Smallest;
-		double num3 = area.X - size.X;
-		double num4 = area.Y - size.Y;
-		if (num3 > smallest.X && num4 > smallest.Y)
+		double spareX = area.X - size.X;
+		double spareY = area.Y - size.Y;
+		if (spareX > smallest.X && spareY > smallest.Y)
 		{
-			num2 += num3 * num4 * guessFactor;
+			payload += spareX * spareY * guessFactor;
 		}
 
-		if (num3 > smallest.X)
+		if (spareX > smallest.X)
 		{
-			num2 += num3 * size.Y * guessFactor;
+			payload += spareX * size.Y * guessFactor;
 		}
 
-		if (num4 > smallest.Y)
+		if (spareY > smallest.Y)
 		{
-			num2 += num4 * size.X * guessFactor;
+			payload += spareY * size.X * guessFactor;
 		}
 
 		if (cell.Owner.PenalizeForThisAngle(cell.Units[0].Angle, SlatsAlongX))
 		{
 			// Angles the part is penalized for, relative to the slats, have their score halved.
-			num2 *= 0.5;
+			payload *= 0.5;
 		}
 
-		return num2;
+		return payload;
 	}
 
 	public void LoadParts(bool doTooling = false)
@@ -2295,36 +2295,36 @@ public partial class NestJob {
 
 			options.Add(newPattern);
 		}
-		double val = 0.0;
+		double maxFillGain = 0.0;
 		if (algo.HasFlag(ENestAlgos.Array))
 		{
-			int num = remain.Count((PartQty a) => a.Required > 0);
-			List<int> list = new List<int> { 1 };
+			int typesRequired = remain.Count((PartQty a) => a.Required > 0);
+			List<int> repeatCounts = new List<int> { 1 };
 			// Repeat counts to try: always 1, and for non-last sheets 2 to 5 plus every factor of
 			// each required quantity, so patterns can divide demand evenly.
 			if (!lastSheet && (LessNestPatterns || provideOptions))
 			{
-				list.AddM(2, 3, 4, 5);
-				list.AddM(remain.Where((PartQty a) => a.Required > 1).SelectMany((PartQty a) => a.Required.Factors()));
+				repeatCounts.AddM(2, 3, 4, 5);
+				repeatCounts.AddM(remain.Where((PartQty a) => a.Required > 1).SelectMany((PartQty a) => a.Required.Factors()));
 			}
 
-			int num2 = 0;
+			int pass = 0;
 			// A second pass with progressive filling runs only when the first pass found filler
 			// placements and more than one part type exists.
-			for (int num3 = ((!PackingLastSheet && mParts.Count >= 2) ? 2 : 1); num2 < num3; num2++)
+			for (int passes = ((!PackingLastSheet && mParts.Count >= 2) ? 2 : 1); pass < passes; pass++)
 			{
-				List<NestPattern> list2 = new List<NestPattern>();
-				double num4 = 0.0;
-				foreach (int item in (from a in list.Distinct()
+				List<NestPattern> candidates = new List<NestPattern>();
+				double firstPayload = 0.0;
+				foreach (int item in (from a in repeatCounts.Distinct()
 					orderby a
 					select a).ToList())
 				{
 					List<NestPattern> nps2 = new List<NestPattern>();
-					double num6 = ((num2 == 0) ? 0.2 : 0.5);
+					double packingGuess = ((pass == 0) ? 0.2 : 0.5);
 					// The first pass tries packing guesses 0.2 to 0.7; the second uses only 0.5.
-					while (num6 <= ((num2 == 0) ? 0.71 : 0.51))
+					while (packingGuess <= ((pass == 0) ? 0.71 : 0.51))
 					{
-						for (int j = 0; j < num && j < 2; j++)
+						for (int j = 0; j < typesRequired && j < 2; j++)
 						{
 							int i;
 							for (i = 0; i < 4; i++)
@@ -2341,21 +2341,21 @@ public partial class NestJob {
 									continue;
 								}
 
-								if (i > num)
+								if (i > typesRequired)
 								{
 									break;
 								}
 
 								for (int k = 0; k < 2; k++)
 								{
-									int num7 = ((i == 3) ? num : i);
+									int biggestFirst = ((i == 3) ? typesRequired : i);
 									WorkNotes data = new WorkNotes(bound, remain, item)
 									{
-										PackingGuess = num6,
-										NBiggestFirst = num7,
+										PackingGuess = packingGuess,
+										NBiggestFirst = biggestFirst,
 										NBigToSkip = j,
 										ChooseRemnantRectSmart = (k == 1),
-										ProgressiveFilling = (num2 == 1)
+										ProgressiveFilling = (pass == 1)
 									};
 									NestPattern item2 = new NestPattern(this, sheet, data);
 									nps2.Add(item2);
@@ -2363,7 +2363,7 @@ public partial class NestJob {
 							}
 						}
 
-						num6 += 0.1;
+						packingGuess += 0.1;
 					}
 
 					if (nps2.Count <= 0)
@@ -2386,49 +2386,49 @@ public partial class NestJob {
 						});
 					}
 
-					list2.AddRange(nps2);
-					double num5 = nps2.Select((NestPattern a) => a.Payload).Max();
-					if (num4 == 0.0)
+					candidates.AddRange(nps2);
+					double bestPayload = nps2.Select((NestPattern a) => a.Payload).Max();
+					if (firstPayload == 0.0)
 					{
-						num4 = num5;
+						firstPayload = bestPayload;
 					}
-					else if (num5 < num4 * 0.8)
+					else if (bestPayload < firstPayload * 0.8)
 					{
 						break;
 					}
 				}
 
-				if (list2.Count == 0)
+				if (candidates.Count == 0)
 				{
 					return null;
 				}
 
 				// Non-last sheets keep the best by biased and by ultra-biased payload; a search
 				// wanting options keeps the top 3 distinct biased payloads instead.
-				NestPattern[] array = (lastSheet ? new NestPattern[1]
+				NestPattern[] chosen = (lastSheet ? new NestPattern[1]
 				{
-					list2.MaxBy((NestPattern a) => a.BiasedPayload)
+					candidates.MaxBy((NestPattern a) => a.BiasedPayload)
 				} : new NestPattern[2]
 				{
-					list2.MaxBy((NestPattern a) => a.BiasedPayload),
-					list2.MaxBy((NestPattern a) => a.UltraBiasedPayload)
+					candidates.MaxBy((NestPattern a) => a.BiasedPayload),
+					candidates.MaxBy((NestPattern a) => a.UltraBiasedPayload)
 				});
 				if (!lastSheet && provideOptions)
 				{
-					List<NestPattern> list3 = new List<NestPattern>();
-					foreach (NestPattern np in list2)
+					List<NestPattern> distinct = new List<NestPattern>();
+					foreach (NestPattern np in candidates)
 					{
-						if (!list3.Any((NestPattern a) => a.BiasedPayload.EQ(np.BiasedPayload)))
+						if (!distinct.Any((NestPattern a) => a.BiasedPayload.EQ(np.BiasedPayload)))
 						{
-							list3.Add(np);
+							distinct.Add(np);
 						}
 					}
 
-					array = list3.OrderByDescending((NestPattern a) => a.BiasedPayload).Take(3).ToArray();
+					chosen = distinct.OrderByDescending((NestPattern a) => a.BiasedPayload).Take(3).ToArray();
 				}
 
-				bool? flag = null;
-				NestPattern[] array2 = array;
+				bool? filled = null;
+				NestPattern[] array2 = chosen;
 				foreach (NestPattern nestPattern in array2.Distinct())
 				{
 					if (nestPattern.Elements.Count == 0)
@@ -2439,9 +2439,9 @@ public partial class NestJob {
 					double payload = nestPattern.Payload;
 					// The filler is skipped for very large single-part patterns (1000 or more
 					// parts).
-					if (!skipFilling && (nestPattern.PartsOnSheet < 1000 || mParts.Count > 1) && PackFiller(nestPattern, lastSheet, 0, checkOct: true, fillOnlyInPackedArea: false, null, !flag.HasValue && num2 == 0 && !lastSheet))
+					if (!skipFilling && (nestPattern.PartsOnSheet < 1000 || mParts.Count > 1) && PackFiller(nestPattern, lastSheet, 0, checkOct: true, fillOnlyInPackedArea: false, null, !filled.HasValue && pass == 0 && !lastSheet))
 					{
-						flag = true;
+						filled = true;
 					}
 
 					if (Bridge >= 1f && StartCorner == ECorner.BottomLeft && !nestPattern.HasBevelContours)
@@ -2449,9 +2449,9 @@ public partial class NestJob {
 						new LayoutCompactor(nestPattern).Do(mSorted);
 					}
 
-					// Val is the largest gain from filling, e.g. 1.3 when filling raised payload
+					// maxFillGain is the largest gain from filling, e.g. 1.3 when filling raised payload
 					// by 30%; gains above 1.2 also call for a pure pixel attempt below.
-					val = Math.Max(val, nestPattern.Payload / payload);
+					maxFillGain = Math.Max(maxFillGain, nestPattern.Payload / payload);
 					AddOption(nestPattern);
 				}
 
@@ -2460,7 +2460,7 @@ public partial class NestJob {
 					return null;
 				}
 
-				if (!flag.GetValueOrDefault())
+				if (!filled.GetValueOrDefault())
 				{
 					break;
 				}
@@ -2470,7 +2470,7 @@ public partial class NestJob {
 		NestPattern nestPattern2 = ((options.Count > 0) ? options[0] : null);
 		// The pure pixel filler also runs when the array result is small, varied, has many holes,
 		// or the hook is on.
-		if (algo.HasFlag(ENestAlgos.PurePixel) && !skipFilling && (algo == ENestAlgos.PurePixel || val > 1.2 || (nestPattern2?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required)) < 20 || (nestPattern2?.PartVariety ?? 0) > 5 || (nestPattern2 != null && nestPattern2.HolesArea / nestPattern2.Payload > 0.2) || Experimental.NestingHook))
+		if (algo.HasFlag(ENestAlgos.PurePixel) && !skipFilling && (algo == ENestAlgos.PurePixel || maxFillGain > 1.2 || (nestPattern2?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required)) < 20 || (nestPattern2?.PartVariety ?? 0) > 5 || (nestPattern2 != null && nestPattern2.HolesArea / nestPattern2.Payload > 0.2) || Experimental.NestingHook))
 		{
 			NestPattern nestPattern3 = new NestPattern(this, sheet, new WorkNotes(bound, remain)
 			{
@@ -2526,43 +2526,43 @@ public partial class NestJob {
 		NestSheet sheet = nestPattern.Sheet;
 		int partsOnSheet = nestPattern.PartsOnSheet;
 		bool hasBevelContours = nestPattern.HasBevelContours;
-		double num = nestPattern.PartArea - 0.001;
+		double areaToBeat = nestPattern.PartArea - 0.001;
 		Bound2 packingRect = sheet.PackingRect(Bridge, Config);
 		NestPattern nestPattern2 = null;
 		NestPattern nestPattern3 = null;
 		// A sheet wider than tall is first shrunk in X, with more steps.
-		bool flag = packingRect.Width > packingRect.Height - 1E-06;
+		bool wide = packingRect.Width > packingRect.Height - 1E-06;
 		try
 		{
 			PackingLastSheet = true;
-			double num2 = packingRect.XMax;
+			double xHigh = packingRect.XMax;
 			// The lower bound can't be narrower than the smallest part, nor than the placed area
 			// divided by the height.
-			double num3 = Math.Max(packingRect.XMin + Smallest.X, (double)nestPattern.PartArea / packingRect.Height);
-			int num4 = ((!flag) ? 5 : 12);
-			if (flag)
+			double xLow = Math.Max(packingRect.XMin + Smallest.X, (double)nestPattern.PartArea / packingRect.Height);
+			int steps = ((!wide) ? 5 : 12);
+			if (wide)
 			{
 				NestPattern nestPattern4 = ((partsOnSheet < 1000) ? NestInRect(sheet, packingRect, lastSheet: true, ENestAlgos.PurePixel) : null);
 				// A candidate is kept only if it holds at least as many parts and as much area as
 				// the original.
-				if (nestPattern4 != null && nestPattern4.PartsOnSheet >= partsOnSheet && nestPattern4.PartArea > num)
+				if (nestPattern4 != null && nestPattern4.PartsOnSheet >= partsOnSheet && nestPattern4.PartArea > areaToBeat)
 				{
 					if (nestPattern4.PayloadBound.XMax < nestPattern.PayloadBound.XMax - 0.001)
 					{
 						nestPattern2 = nestPattern4;
 					}
 
-					num2 = nestPattern4.PayloadBound.XMax;
-					num3 = Math.Max(num3, num2 * 0.8);
-					num4 = 5;
+					xHigh = nestPattern4.PayloadBound.XMax;
+					xLow = Math.Max(xLow, xHigh * 0.8);
+					steps = 5;
 				}
 			}
 
 			// Binary search on the width of the used strip.
-			for (int i = 0; i < num4; i++)
+			for (int i = 0; i < steps; i++)
 			{
-				double num5 = (num2 + num3) / 2.0;
-				Bound2 bnd = new Bound2(packingRect.XMin, packingRect.YMin, num5, packingRect.YMax);
+				double xMid = (xHigh + xLow) / 2.0;
+				Bound2 bnd = new Bound2(packingRect.XMin, packingRect.YMin, xMid, packingRect.YMax);
 				if (!StartCorner.OnLeftEdge() && !hasBevelContours)
 				{
 					// For right-side start corners the strip is aligned to the right edge.
@@ -2570,46 +2570,46 @@ public partial class NestJob {
 				}
 
 				NestPattern nestPattern5 = NestInRect(sheet, bnd, lastSheet: true, ENestAlgos.Array);
-				if (nestPattern5 != null && nestPattern5.PartsOnSheet >= partsOnSheet && nestPattern5.PartArea > num)
+				if (nestPattern5 != null && nestPattern5.PartsOnSheet >= partsOnSheet && nestPattern5.PartArea > areaToBeat)
 				{
 					nestPattern2 = nestPattern5;
-					num2 = ((!StartCorner.OnLeftEdge() && !hasBevelContours) ? (packingRect.XMax - nestPattern5.PayloadBound.XMin) : nestPattern5.PayloadBound.XMax);
+					xHigh = ((!StartCorner.OnLeftEdge() && !hasBevelContours) ? (packingRect.XMax - nestPattern5.PayloadBound.XMin) : nestPattern5.PayloadBound.XMax);
 					// When a candidate turns out much shorter than the search bound, the bound is
 					// widened and more steps are added.
-					if (num2 < num3)
+					if (xHigh < xLow)
 					{
-						num3 = num2 * 0.5;
-						num4 += 2;
+						xLow = xHigh * 0.5;
+						steps += 2;
 					}
 				}
 				else
 				{
-					num3 = num5;
+					xLow = xMid;
 				}
 			}
 
 			// The same binary search on the height.
-			double num6 = packingRect.YMax;
-			double num7 = packingRect.YMin + Smallest.Y;
-			num4 = ((!flag) ? 12 : 5);
-			for (int j = 0; j < num4; j++)
+			double yHigh = packingRect.YMax;
+			double yLow = packingRect.YMin + Smallest.Y;
+			steps = ((!wide) ? 12 : 5);
+			for (int j = 0; j < steps; j++)
 			{
-				double num8 = (num6 + num7) / 2.0;
-				Bound2 bnd2 = new Bound2(packingRect.XMin, packingRect.YMin, packingRect.XMax, num8);
+				double yMid = (yHigh + yLow) / 2.0;
+				Bound2 bnd2 = new Bound2(packingRect.XMin, packingRect.YMin, packingRect.XMax, yMid);
 				if (!StartCorner.OnBottomEdge() && !hasBevelContours)
 				{
 					bnd2 = bnd2.Translated(0.0, packingRect.Height - bnd2.Height);
 				}
 
 				NestPattern nestPattern6 = NestInRect(sheet, bnd2, lastSheet: true);
-				if (nestPattern6 != null && nestPattern6.PartsOnSheet >= partsOnSheet && nestPattern6.PartArea > num)
+				if (nestPattern6 != null && nestPattern6.PartsOnSheet >= partsOnSheet && nestPattern6.PartArea > areaToBeat)
 				{
 					nestPattern3 = nestPattern6;
-					num6 = num8;
+					yHigh = yMid;
 				}
 				else
 				{
-					num7 = num8;
+					yLow = yMid;
 				}
 			}
 		}
@@ -2622,52 +2622,50 @@ public partial class NestJob {
 		// direction; strips narrower than remW are not worth keeping.
 		void PickBetterOf(NestPattern p1, bool p1AlongX, NestPattern p2, bool p2AlongX, bool iBothNew)
 		{
-			float num9 = ((!p1AlongX) ? (packingRect.Height - p1.PayloadBound.Height) : (packingRect.Width - p1.PayloadBound.Width));
-			float num10 = ((!p2AlongX) ? (packingRect.Height - p2.PayloadBound.Height) : (packingRect.Width - p2.PayloadBound.Width));
-			float num11 = num10;
-			float num12 = num9;
+			float remnant1 = ((!p1AlongX) ? (packingRect.Height - p1.PayloadBound.Height) : (packingRect.Width - p1.PayloadBound.Width));
+			float remnant2 = ((!p2AlongX) ? (packingRect.Height - p2.PayloadBound.Height) : (packingRect.Width - p2.PayloadBound.Width));
 			if (!iBothNew && p1.PayloadBound.EQ(p2.PayloadBound))
 			{
 				mPatterns.Add(p1);
 			}
-			else if (num12 < remW - 1E-06 && num11 < remW - 1E-06)
+			else if (remnant1 < remW - 1E-06 && remnant2 < remW - 1E-06)
 			{
-				mPatterns.Add(iBothNew ? (flag ? p1 : p2) : p1);
+				mPatterns.Add(iBothNew ? (wide ? p1 : p2) : p1);
 			}
-			else if (Config.Settings.Layout.Skeleton.PreferRemSheetAlongLongDim & (num12.EQ(num11) || (num12 > remW - 1E-06 && num11 > remW - 1E-06)))
+			else if (Config.Settings.Layout.Skeleton.PreferRemSheetAlongLongDim & (remnant1.EQ(remnant2) || (remnant1 > remW - 1E-06 && remnant2 > remW - 1E-06)))
 			{
-				if (flag)
+				if (wide)
 				{
 					if (p1AlongX & p2AlongX)
 					{
-						mPatterns.Add(((double)num12 > (double)num11 - 1E-06) ? p1 : p2);
+						mPatterns.Add(((double)remnant1 > (double)remnant2 - 1E-06) ? p1 : p2);
 					}
 					else if (p1AlongX)
 					{
 						// A 1.5 ratio in remnant area is needed to switch direction.
-						mPatterns.Add((packingRect.Width * (double)num11 > 1.5 * packingRect.Height * (double)num12) ? p2 : p1);
+						mPatterns.Add((packingRect.Width * (double)remnant2 > 1.5 * packingRect.Height * (double)remnant1) ? p2 : p1);
 					}
 					else
 					{
-						mPatterns.Add((packingRect.Width * (double)num12 > 1.5 * packingRect.Height * (double)num11) ? p1 : p2);
+						mPatterns.Add((packingRect.Width * (double)remnant1 > 1.5 * packingRect.Height * (double)remnant2) ? p1 : p2);
 					}
 				}
 				else if (!p1AlongX && !p2AlongX)
 				{
-					mPatterns.Add(((double)num12 > (double)num11 - 1E-06) ? p1 : p2);
+					mPatterns.Add(((double)remnant1 > (double)remnant2 - 1E-06) ? p1 : p2);
 				}
 				else if (!p1AlongX)
 				{
-					mPatterns.Add((packingRect.Height * num11 > 1.5 * packingRect.Width * num12) ? p2 : p1);
+					mPatterns.Add((packingRect.Height * remnant2 > 1.5 * packingRect.Width * remnant1) ? p2 : p1);
 				}
 				else
 				{
-					mPatterns.Add((packingRect.Height * num12 > 1.5 * packingRect.Width * num11) ? p1 : p2);
+					mPatterns.Add((packingRect.Height * remnant1 > 1.5 * packingRect.Width * remnant2) ? p1 : p2);
 				}
 			}
 			else
 			{
-				mPatterns.Add(((num12.EQ(num11) || (num12 > remW - 1E-06 && num11 > remW - 1E-06)) ? (((p1AlongX ? packingRect.Height : packingRect.Width) * (double)num12 < (double)((p2AlongX ? packingRect.Height : packingRect.Width) * (float)num11) - 1E-06) ? p2 : p1) : (num12 > num11 ? p1 : p2)));
+				mPatterns.Add(((remnant1.EQ(remnant2) || (remnant1 > remW - 1E-06 && remnant2 > remW - 1E-06)) ? (((p1AlongX ? packingRect.Height : packingRect.Width) * (double)remnant1 < (double)((p2AlongX ? packingRect.Height : packingRect.Width) * remnant2) - 1E-06) ? p2 : p1) : (remnant1 > remnant2 ? p1 : p2)));
 			}
 		}
 		if (nestPattern2 == null && nestPattern3 == null)
@@ -2676,24 +2674,24 @@ public partial class NestJob {
 		}
 		else if (nestPattern3 == null)
 		{
-			if (flag)
+			if (wide)
 			{
 				mPatterns.Add(nestPattern2);
 			}
 			else
 			{
-				PickBetterOf(nestPattern, flag, nestPattern2, p2AlongX: true, iBothNew: false);
+				PickBetterOf(nestPattern, wide, nestPattern2, p2AlongX: true, iBothNew: false);
 			}
 		}
 		else if (nestPattern2 == null)
 		{
-			if (!flag)
+			if (!wide)
 			{
 				mPatterns.Add(nestPattern3);
 			}
 			else
 			{
-				PickBetterOf(nestPattern, flag, nestPattern3, p2AlongX: false, iBothNew: false);
+				PickBetterOf(nestPattern, wide, nestPattern3, p2AlongX: false, iBothNew: false);
 			}
 		}
 		else
@@ -2722,7 +2720,7 @@ public partial class NestJob {
 		List<NestPart> oldSorted = mSorted;
 		Bound2 packingRect = sheet.PackingRect(Bridge, Config);
 		NestPattern nestPattern2 = null;
-		float num2 = Bridge;
+		float bridge = Bridge;
 		NestPart.ERotationConstraints[] oldRots = npOnSheet.Select((NestPart a) => a.Rotate).ToArray();
 		try
 		{
@@ -2730,21 +2728,21 @@ public partial class NestJob {
 			PackingLastSheet = true;
 			// The extra gap doubles: 1, 2, 4 ... 64, until a packing loses parts or area; the last
 			// one that fitted is kept.
-			for (int num3 = 1; num3 < 65; num3 += num3)
+			for (int extraGap = 1; extraGap < 65; extraGap += extraGap)
 			{
-				TempBridge = num2 + (float)num3;
+				TempBridge = bridge + (float)extraGap;
 				foreach (NestPart item in npOnSheet)
 				{
 					// From the 4 step on, freely rotating parts are limited to 90° so spreading
 					// stays orderly.
-					if (num3 == 4 && item.Rotate == NestPart.ERotationConstraints.Free)
+					if (extraGap == 4 && item.Rotate == NestPart.ERotationConstraints.Free)
 					{
 						item.Rotate = NestPart.ERotationConstraints.D90;
 					}
 				}
 
 				PrecomputeNestData(npOnSheet);
-				NestPattern nestPattern3 = NestInRect(sheet, packingRect, lastSheet: false, (num3 > 4) ? ENestAlgos.Array : ENestAlgos.Both);
+				NestPattern nestPattern3 = NestInRect(sheet, packingRect, lastSheet: false, (extraGap > 4) ? ENestAlgos.Array : ENestAlgos.Both);
 				if (nestPattern3 == null || nestPattern3.PartsOnSheet < partsOnSheet || !(nestPattern3.PartArea >= partArea - 1E-06))
 				{
 					break;
@@ -2799,10 +2797,10 @@ public partial class NestJob {
 			size.Y += Math.Abs(bound.YMin - rect.YMin);
 		}
 
-		double num = rect.Width - size.X;
-		double num2 = rect.Height - size.Y;
+		double spareX = rect.Width - size.X;
+		double spareY = rect.Height - size.Y;
 		WorkNotes notes = pattern.Notes;
-		if (num > num2)
+		if (spareX > spareY)
 		{
 			Bound2 remRight = new Bound2((double)rect.XMin + size.X, rect.YMin, rect.XMax, rect.YMax);
 			Bound2 remTop = new Bound2(rect.XMin, (double)rect.YMin + size.Y, (double)rect.XMin + size.X, rect.YMax);
@@ -2811,12 +2809,12 @@ public partial class NestJob {
 				AdjustingForStartCorner(nis, ref remRight, ref remTop);
 			}
 
-			if (num2 > minRemWidth)
+			if (spareY > minRemWidth)
 			{
 				notes.Rects.Add(remTop);
 			}
 
-			if (num > minRemWidth)
+			if (spareX > minRemWidth)
 			{
 				notes.Rects.Add(remRight);
 			}
@@ -2831,12 +2829,12 @@ public partial class NestJob {
 			AdjustingForStartCorner(nis, ref remRight2, ref remTop2);
 		}
 
-		if (num > minRemWidth)
+		if (spareX > minRemWidth)
 		{
 			notes.Rects.Add(remRight2);
 		}
 
-		if (num2 > minRemWidth)
+		if (spareY > minRemWidth)
 		{
 			notes.Rects.Add(remTop2);
 		}
@@ -2867,30 +2865,30 @@ public partial class NestJob {
 			size.Y += Math.Abs(bound.YMin - rect.YMin);
 		}
 
-		double num = rect.Width - size.X;
-		double num2 = rect.Height - size.Y;
+		double spareX = rect.Width - size.X;
+		double spareY = rect.Height - size.Y;
 		WorkNotes notes = pattern.Notes;
 		Bound2 remRight = new Bound2((double)rect.XMin + size.X, rect.YMin, rect.XMax, rect.YMax);
 		Bound2 remTop = new Bound2(rect.XMin, (double)rect.YMin + size.Y, (double)rect.XMin + size.X, rect.YMax);
 		double bPayload = 0.0;
-		if (num > minRemWidth)
+		if (spareX > minRemWidth)
 		{
 			PackRectangleWithAnyParts(pattern, remRight, out bPayload, out var _);
 		}
 		double bPayload2 = 0.0;
-		if (num2 > minRemWidth)
+		if (spareY > minRemWidth)
 		{
 			PackRectangleWithAnyParts(pattern, remTop, out bPayload2, out var _);
 		}
 		Bound2 remRight2 = new Bound2(rect.XMin, (double)rect.YMin + size.Y, rect.XMax, rect.YMax);
 		Bound2 remTop2 = new Bound2((double)rect.XMin + size.X, rect.YMin, rect.XMax, (double)rect.YMin + size.Y);
 		double bPayload3 = 0.0;
-		if (num2 > minRemWidth)
+		if (spareY > minRemWidth)
 		{
 			PackRectangleWithAnyParts(pattern, remRight2, out bPayload3, out var _);
 		}
 		double bPayload4 = 0.0;
-		if (num > minRemWidth)
+		if (spareX > minRemWidth)
 		{
 			PackRectangleWithAnyParts(pattern, remTop2, out bPayload4, out var _);
 		}
@@ -2936,70 +2934,70 @@ public partial class NestJob {
 	/// </summary>
 	private void AdjustingForStartCorner(NestInsert[] nis, ref Bound2 remRight, ref Bound2 remTop)
 	{
-		float num = 0f;
-		float num2 = 0f;
+		float shiftX = 0f;
+		float shiftY = 0f;
 		if (!StartCorner.OnLeftEdge())
 		{
-			num = remRight.Width;
+			shiftX = remRight.Width;
 		}
 
 		if (!StartCorner.OnBottomEdge())
 		{
-			num2 = remTop.Height;
+			shiftY = remTop.Height;
 		}
 
-		if (!(num > 0f) && !(num2 > 0f))
+		if (!(shiftX > 0f) && !(shiftY > 0f))
 		{
 			return;
 		}
 
 		foreach (NestInsert nestInsert in nis)
 		{
-			nestInsert.Shift(num, num2);
+			nestInsert.Shift(shiftX, shiftY);
 		}
-		if (num > 0f)
+		if (shiftX > 0f)
 		{
-			float num3 = remTop.XMin - remRight.XMin;
+			float rightShiftX = remTop.XMin - remRight.XMin;
 			if (remTop.XMax.EQ(remRight.XMin))
 			{
-				remTop.XMin += num;
-				remTop.XMax += num;
+				remTop.XMin += shiftX;
+				remTop.XMax += shiftX;
 			}
-			remRight.XMin += num3;
-			remRight.XMax += num3;
+			remRight.XMin += rightShiftX;
+			remRight.XMax += rightShiftX;
 		}
-		if (!(num2 > 0f))
+		if (!(shiftY > 0f))
 		{
 			return;
 		}
 
-		float num4 = remRight.YMin - remTop.YMin;
+		float topShiftY = remRight.YMin - remTop.YMin;
 		if (remRight.YMax.EQ(remTop.YMin))
 		{
-			remRight.YMin += num2;
-			remRight.YMax += num2;
+			remRight.YMin += shiftY;
+			remRight.YMax += shiftY;
 		}
-		remTop.YMin += num4;
-		remTop.YMax += num4;
+		remTop.YMin += topShiftY;
+		remTop.YMax += topShiftY;
 	}
 
 	internal void PackBiggestNFirst(NestPattern pattern)
 	{
 		WorkNotes data = pattern.Notes;
-		List<NestPart> list = mSorted.Where((NestPart a) => a.Quantity.Required > 0).ToList();
+		List<NestPart> required = mSorted.Where((NestPart a) => a.Quantity.Required > 0).ToList();
 		CutMachine machine = Config.Machine;
 		Size2 size = pattern.Sheet.Size;
-		int val = data.NBiggestFirst;
+		int biggestFirst = data.NBiggestFirst;
 		// Bevel parts are confined to the machining bound when the sheet does not fit in it.
-		pattern.SecBound = (list.Any((NestPart a) => a.HasBevelContours) ? (machine.WillSheetFitInMachiningBound(size) ? Bound2.Empty : machine.GetSheetMachiningBounds(size).Item2) : Bound2.Empty);
-		int num = ((list.Count > 0) ? list[0].EffectivePriority : int.MaxValue);
+		pattern.SecBound = (required.Any((NestPart a) => a.HasBevelContours) ? (machine.WillSheetFitInMachiningBound(size) ? Bound2.Empty : machine.GetSheetMachiningBounds(size).Item2) : Bound2.Empty);
+		int topPriority = ((required.Count > 0) ? required[0].EffectivePriority : int.MaxValue);
 		for (int i = 0; i < 2; i++)
 		{
-			bool val2 = false;
-			for (int j = data.NBigToSkip; j < val && j < list.Count; j++)
+			bool anyPlaced = false;
+			for (int j = data.NBigToSkip; j < biggestFirst && j < required.Count; j++)
 			{
-				NestPart nestPart = list[j];
-				if (nestPart.EffectivePriority > num)
+				NestPart nestPart = required[j];
+				if (nestPart.EffectivePriority > topPriority)
 				{
 					break;
 				}
@@ -3015,23 +3013,23 @@ public partial class NestJob {
 						bnd = bound3 * pattern.SecBound;
 					}
 
-					NestInsert[] array = PackRectangleWithThisPart(pattern, bnd, nestPart, targetMaxQty: false, out var iBPayload, out var iBCL);
-					if (array == null)
+					NestInsert[] inserts = PackRectangleWithThisPart(pattern, bnd, nestPart, targetMaxQty: false, out var iBPayload, out var iBCL);
+					if (inserts == null)
 					{
 						// The rectangle goes back to the front when this part can't fill it.
 						data.Rects.Insert(0, bound3);
 						continue;
 					}
 
-					val2 = true;
-					pattern.AddParts(array);
+					anyPlaced = true;
+					pattern.AddParts(inserts);
 					if (data.ChooseRemnantRectSmart)
 					{
-						AddRemnantRectanglesSmart(pattern, array, bound3, iBCL);
+						AddRemnantRectanglesSmart(pattern, inserts, bound3, iBCL);
 					}
 					else
 					{
-						AddRemnantRectangles(pattern, array, bound3, iBCL);
+						AddRemnantRectangles(pattern, inserts, bound3, iBCL);
 					}
 
 					if (pattern.Notes.ProgressiveFilling && data.Rects.Count > 0)
@@ -3046,7 +3044,7 @@ public partial class NestJob {
 				}
 			}
 
-			if (val2)
+			if (anyPlaced)
 			{
 				break;
 			}
@@ -3057,17 +3055,17 @@ public partial class NestJob {
 			Bound2 bound4 = data.Rects.RemoveFirst();
 			double iBPayload2;
 			bool iBCL2;
-			NestInsert[] array2 = PackRectangleWithAnyParts(pattern, bound4, out iBPayload2, out iBCL2);
-			if (array2 != null)
+			NestInsert[] fillerInserts = PackRectangleWithAnyParts(pattern, bound4, out iBPayload2, out iBCL2);
+			if (fillerInserts != null)
 			{
-				pattern.AddParts(array2);
+				pattern.AddParts(fillerInserts);
 				if (data.ChooseRemnantRectSmart)
 				{
-					AddRemnantRectanglesSmart(pattern, array2, bound4, iBCL2);
+					AddRemnantRectanglesSmart(pattern, fillerInserts, bound4, iBCL2);
 				}
 				else
 				{
-					AddRemnantRectangles(pattern, array2, bound4, iBCL2);
+					AddRemnantRectangles(pattern, fillerInserts, bound4, iBCL2);
 				}
 
 				if (pattern.Notes.ProgressiveFilling && data.Rects.Count > 0)
@@ -3080,18 +3078,18 @@ public partial class NestJob {
 
 	private NestInsert[] PackRectangleWithAnyParts(NestPattern np, Bound2 rect, out double bPayload, out bool cl)
 	{
-		NestInsert[] array = null;
+		NestInsert[] best = null;
 		bPayload = 0.0;
 		cl = false;
 		WorkNotes data = np.Notes;
-		int num = 0;
-		List<NestPart> list = mSorted.Where((NestPart a) => data.Remain[a.Index].Required > 0).ToList();
-		int num2 = ((list.Count > 0) ? list[0].EffectivePriority : int.MaxValue);
+		int unfinished = 0;
+		List<NestPart> required = mSorted.Where((NestPart a) => data.Remain[a.Index].Required > 0).ToList();
+		int topPriority = ((required.Count > 0) ? required[0].EffectivePriority : int.MaxValue);
 		// Pass 0 skips fillers and complete parts, pass 1 allows fillers, pass 2 complete parts up
 		// to their max; the highest guessed payload in a pass wins.
 		for (int i = 0; i < 3; i++)
 		{
-			bool flag = false;
+			bool found = false;
 			foreach (NestPart nestPart in mSorted)
 			{
 				PartQty partQty = data.Remain[nestPart.Index];
@@ -3102,7 +3100,7 @@ public partial class NestJob {
 
 				if (i == 0)
 				{
-					num++;
+					unfinished++;
 				}
 
 				if (nestPart.PotentialFiller && i < 1)
@@ -3115,7 +3113,7 @@ public partial class NestJob {
 					continue;
 				}
 
-				if (nestPart.EffectivePriority > num2)
+				if (nestPart.EffectivePriority > topPriority)
 				{
 					break;
 				}
@@ -3131,14 +3129,14 @@ public partial class NestJob {
 					bnd = rect * np.SecBound;
 				}
 
-				NestInsert[] array2 = PackRectangleWithThisPart(np, bnd, nestPart, i == 2 || (num == 1 && i == 1), out var iBPayload, out var iBCL);
-				if (array2 != null)
+				NestInsert[] inserts = PackRectangleWithThisPart(np, bnd, nestPart, i == 2 || (unfinished == 1 && i == 1), out var iBPayload, out var iBCL);
+				if (inserts != null)
 				{
-					flag = true;
+					found = true;
 					if (iBPayload > bPayload)
 					{
 						bPayload = iBPayload;
-						array = array2;
+						best = inserts;
 						cl = iBCL;
 					}
 
@@ -3149,13 +3147,13 @@ public partial class NestJob {
 				}
 			}
 
-			if (flag)
+			if (found)
 			{
 				break;
 			}
 		}
 
-		return array;
+		return best;
 	}
 
 	private NestInsert[] PackRectangleWithThisPart(NestPattern np, Bound2 rect, NestPart part, bool targetMaxQty, out double bPayload, out bool cl)
@@ -3168,7 +3166,7 @@ public partial class NestJob {
 		NestCell.ColsRows optimalColsAndRows = default(NestCell.ColsRows);
 		WorkNotes notes = np.Notes;
 		// targetMaxQty aims at the allowed maximum rather than the still-required count.
-		int num = (targetMaxQty ? notes.Remain[part.Index].Allowed : notes.Remain[part.Index].Required);
+		int target = (targetMaxQty ? notes.Remain[part.Index].Allowed : notes.Remain[part.Index].Required);
 		foreach (NestCell cell in part.Data.Cells)
 		{
 			// With grain on both, a part along the grain must sit at 0° or 180°, across it at
@@ -3195,77 +3193,77 @@ public partial class NestJob {
 
 			// Tries cutting columns, then rows, down to the count needed, then adding the extra
 			// row or column flagged in the mask.
-			for (int num2 = 0; num2 < 3; num2++)
+			for (int attempt = 0; attempt < 3; attempt++)
 			{
-				bool flag = true;
+				bool usable = true;
 				NestCell.ColsRows ccr = iColsRows;
-				int num3 = ccr.Rows * ccr.Cols * cell.UnitCount;
+				int units = ccr.Rows * ccr.Cols * cell.UnitCount;
 				ccr.Mask = 0;
-				switch (num2)
+				switch (attempt)
 				{
 					case 0:
-						if (num3 > num && ccr.Cols > 1)
+						if (units > target && ccr.Cols > 1)
 						{
-							ccr.Cols = (short)(num / (cell.UnitCount * ccr.Rows));
+							ccr.Cols = (short)(target / (cell.UnitCount * ccr.Rows));
 							if (ccr.Cols == 0)
 							{
 								ccr.Cols = 1;
-								ccr.Rows = (short)Math.Min(num / cell.UnitCount, ccr.Rows);
+								ccr.Rows = (short)Math.Min(target / cell.UnitCount, ccr.Rows);
 							}
 						}
 						else
 						{
-							flag = false;
+							usable = false;
 						}
 
 						break;
 					case 1:
-						if (num3 > num && ccr.Rows > 1)
+						if (units > target && ccr.Rows > 1)
 						{
-							ccr.Rows = (short)(num / (cell.UnitCount * ccr.Cols));
+							ccr.Rows = (short)(target / (cell.UnitCount * ccr.Cols));
 							if (ccr.Rows == 0)
 							{
 								ccr.Rows = 1;
-								ccr.Cols = (short)Math.Min(num / cell.UnitCount, ccr.Cols);
+								ccr.Cols = (short)Math.Min(target / cell.UnitCount, ccr.Cols);
 							}
 						}
 						else
 						{
-							flag = false;
+							usable = false;
 						}
 
 						break;
 					case 2:
-						if (num3 <= num)
+						if (units <= target)
 						{
-							if ((iColsRows.Mask & 1) != 0 && num3 + ccr.Rows <= num)
+							if ((iColsRows.Mask & 1) != 0 && units + ccr.Rows <= target)
 							{
 								ccr.Mask |= 1;
 							}
 
-							if ((iColsRows.Mask & 2) != 0 && num3 + ccr.Cols <= num)
+							if ((iColsRows.Mask & 2) != 0 && units + ccr.Cols <= target)
 							{
 								ccr.Mask |= 2;
 							}
 						}
 						else
 						{
-							flag = false;
+							usable = false;
 						}
 
 						break;
 				}
 
-				if (!flag || ccr.Cols < 1 || ccr.Rows < 1)
+				if (!usable || ccr.Cols < 1 || ccr.Rows < 1)
 				{
 					continue;
 				}
 
-				double num4 = GuessPayload(area, cell, ccr, notes.PackingGuess);
+				double guess = GuessPayload(area, cell, ccr, notes.PackingGuess);
 				// Within 0.001 of the best payload, the cell with longer commonline wins.
-				if (num4 > bPayload + 0.001 || (num4 > bPayload - 0.001 && cell.CommonlineLength > nestCell.CommonlineLength + 1f))
+				if (guess > bPayload + 0.001 || (guess > bPayload - 0.001 && cell.CommonlineLength > nestCell.CommonlineLength + 1f))
 				{
-					bPayload = num4;
+					bPayload = guess;
 					nestCell = cell;
 					nestPart = part;
 					optimalColsAndRows = ccr;
@@ -3274,10 +3272,10 @@ public partial class NestJob {
 				if ((ccr.Mask & 3) != 0)
 				{
 					ccr.Mask = 0;
-					num4 = GuessPayload(area, cell, ccr, notes.PackingGuess);
-					if (num4 > bPayload)
+					guess = GuessPayload(area, cell, ccr, notes.PackingGuess);
+					if (guess > bPayload)
 					{
-						bPayload = num4;
+						bPayload = guess;
 						nestCell = cell;
 						nestPart = part;
 						optimalColsAndRows = ccr;
@@ -3285,7 +3283,7 @@ public partial class NestJob {
 				}
 
 				// On an empty pattern with too few parts, one column or row fewer is also tried.
-				if (np.Elements.Any() || num3 >= num)
+				if (np.Elements.Any() || units >= target)
 				{
 					continue;
 				}
@@ -3293,10 +3291,10 @@ public partial class NestJob {
 				if (ccr.Cols > 1 && (ccr.Mask & 1) == 0)
 				{
 					ccr.Cols--;
-					num4 = GuessPayload(area, cell, ccr, notes.PackingGuess);
-					if (num4 > bPayload)
+					guess = GuessPayload(area, cell, ccr, notes.PackingGuess);
+					if (guess > bPayload)
 					{
-						bPayload = num4;
+						bPayload = guess;
 						nestCell = cell;
 						nestPart = part;
 						optimalColsAndRows = ccr;
@@ -3311,10 +3309,10 @@ public partial class NestJob {
 				}
 
 				ccr.Rows--;
-				num4 = GuessPayload(area, cell, ccr, notes.PackingGuess);
-				if (num4 > bPayload)
+				guess = GuessPayload(area, cell, ccr, notes.PackingGuess);
+				if (guess > bPayload)
 				{
-					bPayload = num4;
+					bPayload = guess;
 					nestCell = cell;
 					nestPart = part;
 					optimalColsAndRows = ccr;
@@ -3329,8 +3327,8 @@ public partial class NestJob {
 			return null;
 		}
 
-		NestInsert[] array = new NestInsert[nestCell.Units.Length];
-		for (int j = 0; j < array.Length; j++)
+		NestInsert[] inserts = new NestInsert[nestCell.Units.Length];
+		for (int j = 0; j < inserts.Length; j++)
 		{
 			NestCell.Unit unit = nestCell.Units[j];
 			Point2 iPt = Geo.P2(rect.XMin + unit.Shift.X, rect.YMin + unit.Shift.Y);
@@ -3354,10 +3352,10 @@ public partial class NestJob {
 				}
 			}
 
-			array[j] = new NestInsert(nestPart, iPt, unit.Angle, iCols, nestCell.XButt, iRows, nestCell.YButt, (array.Length <= 1) ? NestInsert.EKind.Single : NestInsert.EKind.RectArray, nestCell.KW ? nestCell.CommonlineLength : 0f);
+			inserts[j] = new NestInsert(nestPart, iPt, unit.Angle, iCols, nestCell.XButt, iRows, nestCell.YButt, (inserts.Length <= 1) ? NestInsert.EKind.Single : NestInsert.EKind.RectArray, nestCell.KW ? nestCell.CommonlineLength : 0f);
 		}
 
 		cl = nestCell.KW;
-		return array;
+		return inserts;
 	}
 }
