@@ -308,8 +308,7 @@ public class FPartCentering {
 				return true;
 
 			double gaugerTheta = Owner.Loading.AtFront ? GaugingTheta : BackGaugingTheta;
-			var v = BA.AngleEQ(Owner.FirstSide.Centering.Theta, gaugerTheta);
-			return v;
+			return BA.AngleEQ(Owner.FirstSide.Centering.Theta, gaugerTheta);
 		});
 	public bool UseRearPliers => Owner.Loading.UseRearPliers();
 	/// <summary>

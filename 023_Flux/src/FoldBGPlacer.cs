@@ -164,8 +164,7 @@ namespace Flux
       {
          // If no section matches the loading gauge angle, the first side is used.
          FoldSection side = mTech.FindSection (load.BackGauge.Theta) ?? mTech.FirstSide;
-         bool ok = Place (side, index, forLoad: true);
-         return ok;
+         return Place (side, index, forLoad: true);
       }
 
       /// <summary>

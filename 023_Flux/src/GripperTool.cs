@@ -106,8 +106,7 @@ public class GripperTool
                 req.Method     = HttpMethod.Get;
                 req.RequestUri = new Uri(address);
                 var response = client.SendAsync(req).Result;
-                var package  = response.Content.ReadAsByteArrayAsync().Result;
-                return package;
+                return response.Content.ReadAsByteArrayAsync().Result;
             }
 
             void DownloadPackageTo(string address, string output)

@@ -2428,8 +2428,7 @@ public partial class NestJob {
 				}
 
 				bool? filled = null;
-				NestPattern[] array2 = chosen;
-				foreach (NestPattern nestPattern in array2.Distinct())
+				foreach (NestPattern nestPattern in chosen.Distinct())
 				{
 					if (nestPattern.Elements.Count == 0)
 					{

@@ -25,8 +25,7 @@ namespace Flux
 			// This needs exactly one more pose than commands. Create emits every joint pose once,
 			// and each run is aligned without adding or dropping poses.
 			var fancmds = cmdSeq.Select((a, cmdIdx) => a.PoseRangeUpated(new WristPoseRange(poses[cmdIdx], poses[cmdIdx + 1])));
-			var outCmds = fancmds.ToList();
-			return outCmds;
+			return fancmds.ToList();
 		}
 
 		static IEnumerable<SubPoseRun> Create(IEnumerable<FanCmd> cmdSeq, IList<DRange> verticalPlanarCmdRanges)

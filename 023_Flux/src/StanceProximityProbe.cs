@@ -131,8 +131,7 @@ namespace Flux
         {
             // Normalized sum of the blocked directions, e.g. two blocked slices 45 degrees apart
             // give their bisector.
-            var ret = collisionVectors.Aggregate(Vector3.Zero, (acc, v) => acc + v).Normalized();
-            return ret;
+            return collisionVectors.Aggregate(Vector3.Zero, (acc, v) => acc + v).Normalized();
         }
 
         private static Stance ComputeTiltedStance(Stance s, double tilt, Vector3 tiltAxis)

@@ -368,8 +368,7 @@ public sealed class Thickener( Model3 model ) {
       // Set forming part as host and consume *their* holes, final product is only pierced by the new plane
       set.Select(a => a.E3Thick).NonNull().ForEach(a => a.IsForming = true);
       List<Surface> profile = set.Select(a => a.Ent).OfType<E3Surface>().Select(a => a.Surface).ToList();
-      Forming enty = new(ep, profile, trims, mSrcFilename, CoordSystem.World * ep.Xfm, ep.Thickness);
-      return enty;
+      return new Forming(ep, profile, trims, mSrcFilename, CoordSystem.World * ep.Xfm, ep.Thickness);
    }
 
    void BuildPlane( THData tempP1, THData tempP2, bool secondPass = false ) {

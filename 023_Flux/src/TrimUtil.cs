@@ -452,8 +452,7 @@ namespace Flux {
 			try {
 				// Any failure to read the file returns defValue.
 				using (var ini = new IniFile(BA.GetLocalFile("Flux5X.ini"), "Options")) {
-					var val = ini.GetN(key, defValue);
-					return val;
+					return ini.GetN(key, defValue);
 				}
 			} catch {
 				return defValue;

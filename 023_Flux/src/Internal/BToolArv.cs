@@ -85,8 +85,7 @@ namespace Flux.Internal
 				// Centre offset is the negated YShift from die or punch; 0 when the tool is
 				// neither.
 				float? d1 = -D?.YShift ?? -P?.YShift;
-				double d3 = d1 ?? 0.0;
-				return d3;
+				return d1 ?? 0.0;
 			case "BohrungMoeglich":
 				// Codes 4 and 5 act as a yes/no pair here and in the other flag fields, with 5
 				// meaning off.

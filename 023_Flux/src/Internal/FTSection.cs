@@ -83,8 +83,7 @@ namespace Flux.Internal {
         public E3Flex FinalFlex => LastOp.Flexes[0];
         public DRange FoldSpan {
             get {
-                var result = new DRange(ValidOps.Select(a => a.FoldSpan));
-                return result;
+                return new DRange(ValidOps.Select(a => a.FoldSpan));
             }
         }
         public DRange FlexSpan => new DRange(ValidOps.Select(a => a.FlexSpan));
@@ -599,8 +598,7 @@ namespace Flux.Internal {
         }
         public FTSection Clone(bool flip, FTSection prev, FTSolution solution = null) {
             var ops = Ops.Select(a => a.Clone(flip)).ToArray();
-            var result = new FTSection(mTooler, Grip, Dir, ZeroAngle, ops, IsFlipped ^ flip, prev, solution);
-            return result;
+            return new FTSection(mTooler, Grip, Dir, ZeroAngle, ops, IsFlipped ^ flip, prev, solution);
         }
 
         /// <summary>
