@@ -14,7 +14,7 @@ namespace Flux
     private LaserCondition _CC;
 
     public LaserPathCut(E2Pline e2P, CutConfig config)
-      : base((Entity2) e2P, config)
+      : base(e2P, config)
     {
     }
 
@@ -55,7 +55,7 @@ namespace Flux
           LaserCondition forLayer;
           // A Normal condition whose layer matches the entity layer, ignoring case, wins over the
           // size and use rules below.
-          if (closedOrByLayer && !string.IsNullOrWhiteSpace(e2p.Layer.Name) && (forLayer = Enumerable.FirstOrDefault<LaserCondition>(this.Config.LaserPage.Conds, (Func<LaserCondition, bool>) (a => a.Kind == LaserCondition.EKind.Path && BStringExtensions.EqualsIC(a.Layer, e2p.Layer.Name)))) != null)
+          if (closedOrByLayer && !string.IsNullOrWhiteSpace(e2p.Layer.Name) && (forLayer = Enumerable.FirstOrDefault<LaserCondition>(this.Config.LaserPage.Conds, a => a.Kind == LaserCondition.EKind.Path && BStringExtensions.EqualsIC(a.Layer, e2p.Layer.Name))) != null)
           {
             this.mCCId = forLayer.Id;
             return this.mCCId;
@@ -98,13 +98,13 @@ namespace Flux
       set
       {
         this.mCCId = value;
-        this._CC = (LaserCondition) null;
+        this._CC = null;
         if (this.mCCId != -1 && this.EntityPline.Pline.IsOpen)
         {
-          ISheafSite site = (ISheafSite) this;
+          ISheafSite site = this;
           if (site.SHDict == null)
             site.SHDict = new Dictionary<SH, object>();
-          site.SHDict[SH.OpenPlineProcess] = (object) (this.Config.LaserPage.GetCC(this.mCCId).IsMarking ? Sheaf.EOpenPlineProcess.Mark : Sheaf.EOpenPlineProcess.Cut);
+          site.SHDict[SH.OpenPlineProcess] = this.Config.LaserPage.GetCC(this.mCCId).IsMarking ? Sheaf.EOpenPlineProcess.Mark : Sheaf.EOpenPlineProcess.Cut;
         }
         this.mFlags &= ~ESFlags.OffsetIssuesChecked;
         this.Dirty();
@@ -131,7 +131,7 @@ namespace Flux
     {
       get
       {
-        ISheafSite site = (ISheafSite) this;
+        ISheafSite site = this;
         object obj;
         return site.SHDict != null && site.SHDict.TryGetValue(SH.OpenPlineProcess, out obj) ? (Sheaf.EOpenPlineProcess) obj : this.Config.SettingsLaserCAM.OpenPlineProcess;
       }
@@ -155,9 +155,9 @@ namespace Flux
       // A new laser page invalidates the chosen condition, and bevel data is dropped if that page
       // no longer allows bevel cuts.
       this.CCId = -1;
-      if (this.BD == null || this.Config.LaserPage.ProcOptions.HasFlag((Enum) ELaserProcessOptions.BevelCut))
+      if (this.BD == null || this.Config.LaserPage.ProcOptions.HasFlag(ELaserProcessOptions.BevelCut))
         return;
-      this.BD = (BevelData) null;
+      this.BD = null;
     }
 
     public override void OnSheafModified(SH name)
@@ -171,7 +171,7 @@ namespace Flux
 
     public override ISheafSite SHParent
     {
-      get => (ISheafSite) new SheafHolder("Laser Condition", this.CC.SHDict, (ISheafSite) this.Config);
+      get => new SheafHolder("Laser Condition", this.CC.SHDict, this.Config);
     }
   }
 }

@@ -39,7 +39,7 @@ namespace Flux
       // A clone is positioned at the new point entity, so the clone must be made from an E2Point.
       laserText.mPosition = (ent as E2Point).Pt;
       laserText.Dirty();
-      return (CutStep) laserText;
+      return laserText;
     }
 
     public double Angle
@@ -114,7 +114,7 @@ namespace Flux
         if (!(this.mText != value))
           return;
         this.mText = value;
-        this._cleanedText = (string) null;
+        this._cleanedText = null;
         this.Dirty();
       }
     }
@@ -135,8 +135,8 @@ namespace Flux
       {
         Point2 start = this.Position;
         Point2 end = this.Position;
-        Point2 corner = end.RadialMove((double) this.Size.X, this.Angle);
-        return new Bound2(start, corner.RadialMove((double) this.Size.Y, this.Angle + Math.PI / 2.0));
+        Point2 corner = end.RadialMove(this.Size.X, this.Angle);
+        return new Bound2(start, corner.RadialMove(this.Size.Y, this.Angle + Math.PI / 2.0));
       }
     }
 
@@ -148,8 +148,8 @@ namespace Flux
     {
       Point2 start = this.Position * xfm;
       Point2 end = this.Position;
-      Point2 corner = end.RadialMove((double) this.Size.X, this.Angle);
-      return new Bound2(start, corner.RadialMove((double) this.Size.Y, this.Angle + Math.PI / 2.0) * xfm);
+      Point2 corner = end.RadialMove(this.Size.X, this.Angle);
+      return new Bound2(start, corner.RadialMove(this.Size.Y, this.Angle + Math.PI / 2.0) * xfm);
     }
 
     public override bool IsMarking => true;
@@ -159,7 +159,7 @@ namespace Flux
     /// </summary>
     public override Point2 Start => this.Position.RadialMove(this.FontDescent, this.Angle + Math.PI / 2.0);
 
-    public override Point2 End => this.Start.RadialMove((double) this.Size.X, this.Angle);
+    public override Point2 End => this.Start.RadialMove(this.Size.X, this.Angle);
 
     /// <summary>
     /// Clears the cached size; the cleaned text is cleared only by the Text setter.
@@ -180,7 +180,7 @@ namespace Flux
     public override void Dump(TextWriter tw, int flags)
     {
       base.Dump(tw, flags);
-      tw.Write("  Text:{0}  Height:{1}  Angle:{2}", (object) (this.mText ?? ""), (object) this.mFontHeight.ToS(2), (object) this.mAngle.ToS(3));
+      tw.Write("  Text:{0}  Height:{1}  Angle:{2}", this.mText ?? "", this.mFontHeight.ToS(2), this.mAngle.ToS(3));
     }
 
     public override void GenCode(ICodeGenerator cg)
@@ -216,9 +216,9 @@ namespace Flux
       Pline pline = new Pline();
       Point2 corner = Point2.Zero;
       pline.Add(corner);
-      corner = corner.RadialMove((double) size.X, this.Angle);
+      corner = corner.RadialMove(size.X, this.Angle);
       pline.Add(corner);
-      corner = corner.RadialMove((double) size.Y, this.Angle + Math.PI / 2.0);
+      corner = corner.RadialMove(size.Y, this.Angle + Math.PI / 2.0);
       pline.Add(corner);
       corner = corner.RadialMove((double) -size.X, this.Angle);
       return pline.Add(corner).Close();
@@ -227,12 +227,12 @@ namespace Flux
     /// <summary>
     /// With height 10 the descent is 3.17, so the box height becomes 13.17.
     /// </summary>
-    private double FontDescent => (double) this.mFontHeight * 0.317;
+    private double FontDescent => this.mFontHeight * 0.317;
 
     private string CleanText(string text)
     {
       if (text == null)
-        return (string) null;
+        return null;
       StringBuilder sb = new StringBuilder();
       foreach (char ch in text)
       {
@@ -250,7 +250,7 @@ namespace Flux
     /// </summary>
     private Size2 ComputeTextSize()
     {
-      double num = (double) this.mFontHeight + this.FontDescent;
+      double num = this.mFontHeight + this.FontDescent;
       if (this.mText.IsBlank())
         return new Size2(0.001, num);
       double x = 0.0;

@@ -14,13 +14,13 @@ namespace Flux
     private Point2 mpt;
 
     public PointCut(E2Point ep, CutConfig config)
-      : base((Entity2) ep, config)
+      : base(ep, config)
     {
       this.mpt = ep.Pt;
     }
 
     public PointCut(E2Pline e2p, CutConfig config)
-      : base((Entity2) e2p, config)
+      : base(e2p, config)
     {
       this.mpt = (Point2) e2p.Bound.Center;
     }
@@ -40,7 +40,7 @@ namespace Flux
         {
           EPierce pierce = this.Settings.Pierce;
           if (pierce == EPierce.None)
-            return (LaserCondition) null;
+            return null;
           this._PC = this.Config.LaserPage.GetPC(pierce);
         }
         return this._PC;
@@ -73,7 +73,7 @@ namespace Flux
 
     public override bool Crossing(Bound2 b, Matrix2 xfm = null)
     {
-      return b.Contains(xfm == (Matrix2) null ? this.mpt : this.mpt * xfm);
+      return b.Contains(xfm == null ? this.mpt : this.mpt * xfm);
     }
 
     public override Bound2 GetBound(Matrix2 xfm)
@@ -88,7 +88,7 @@ namespace Flux
 
     public override Point2 End => this.mpt;
 
-    public override ISheafSite SHParent => (ISheafSite) this.Config;
+    public override ISheafSite SHParent => this.Config;
 
     /// <summary>
     /// Empty because the only cache, the pierce condition, is cleared through OnSheafModified and
@@ -103,7 +103,7 @@ namespace Flux
     public override void Dump(TextWriter tw, int flags)
     {
       base.Dump(tw, flags);
-      tw.Write("  S:{0}  P:{1}", (object) this.mpt.ToS(3), (object) this.Settings.Pierce);
+      tw.Write("  S:{0}  P:{1}", this.mpt.ToS(3), this.Settings.Pierce);
     }
 
     public override void GenCode(ICodeGenerator cg)
@@ -116,10 +116,10 @@ namespace Flux
         if (pierce != EPierce.None && pierce != EPierce.Tool && (this.Settings.VaporizeMarking || this.Pierce != EPierce.Mark))
           cg.VaporizePoint(this.mpt, this.Settings.VaporizePtRadius);
       }
-      cg.TurnLaserOn(this.PierceCondition, (LaserCondition) null, ICodeGenerator.EKerfCorrection.None, ICodeGenerator.ELaserOnFlags.Default, Sheaf.ELevel.Normal);
+      cg.TurnLaserOn(this.PierceCondition, null, ICodeGenerator.EKerfCorrection.None, ICodeGenerator.ELaserOnFlags.Default, Sheaf.ELevel.Normal);
     }
 
-    public override void LaserPageChanged() => this._PC = (LaserCondition) null;
+    public override void LaserPageChanged() => this._PC = null;
 
     public override void OnSheafModified(SH name)
     {
@@ -127,7 +127,7 @@ namespace Flux
       // Only a pierce change invalidates the cached condition and geometry.
       if (name != SH.Pierce)
         return;
-      this._PC = (LaserCondition) null;
+      this._PC = null;
       this.PFire(EProp.Geom);
     }
   }
