@@ -22,24 +22,24 @@ namespace Flux
 
 		public IBPallet[] GetPallets(bool filter = true)
 		{
-			BCellItem.EFlags flag = mCell.CIFlags;
+			BCellItem.EFlags cellFlags = mCell.CIFlags;
 			List<BCellItem> source = BStorage.All.OfType<BCellItem>().Concat(BEquipment.All.OfType<BCellItem>()).ToList();
-			IBPallet[] array = (from p in source.OfType<IBPallet>()
-				where (((BCellItem)p).Flags & flag) != 0 && p.CouldPickup && (!((BCellItem)p).IsImmovable || mCell.Components.Any((BCComponent a) => a.Item == (BCellItem)p && !a.ForDeposit))
+			IBPallet[] pallets = (from p in source.OfType<IBPallet>()
+				where (((BCellItem)p).Flags & cellFlags) != 0 && p.CouldPickup && (!((BCellItem)p).IsImmovable || mCell.Components.Any((BCComponent a) => a.Item == (BCellItem)p && !a.ForDeposit))
 				orderby p.Floor.Area
 				select p).ToArray();
-			IBPallet[] array2 = array.Where((IBPallet a) => FitsOnFloor(a.Floor, mComputer.FlatSize)).ToArray();
+			IBPallet[] fitting = pallets.Where((IBPallet a) => FitsOnFloor(a.Floor, mComputer.FlatSize)).ToArray();
 			// With no big-enough pallet the full list is returned even when filtering was asked
 			// for, so callers never get an empty list while candidates exist.
-			if (!array2.IsBlank())
+			if (!fitting.IsBlank())
 			{
 				if (filter)
 				{
-					return array2;
+					return fitting;
 				}
-				return array;
+				return pallets;
 			}
-			return array;
+			return pallets;
 		}
 
 		public BCComponent AddPallet(bool palletRotate, IBPallet force = null)
@@ -135,14 +135,14 @@ namespace Flux
 			Bound2 floor = iBPallet.Floor;
 			Bound3 bound = mModel.FlatMesh.Bound;
 			Point3 point = (Point3)bound.Midpoint;
-			bool flag = floor.YMax - floor.YMin > floor.XMax - floor.XMin;
+			bool floorTall = floor.YMax - floor.YMin > floor.XMax - floor.XMin;
 			// The 5% margin keeps a nearly square blank from counting as tall; a 100 x 104 blank
 			// is treated as wide and is not rotated to match a tall floor.
-			bool flag2 = bound.YMax - bound.YMin > (bound.XMax - bound.XMin) * 1.05;
+			bool blankTall = bound.YMax - bound.YMin > (bound.XMax - bound.XMin) * 1.05;
 			// Rotate only when the long sides of floor and blank point different ways.
-			bool flag3 = !(flag == flag2);
-			bool flag4 = BlankFlipped ^ pickup.PartFlipped;
-			if (flag3)
+			bool rotate = !(floorTall == blankTall);
+			bool mirror = BlankFlipped ^ pickup.PartFlipped;
+			if (rotate)
 			{
 				// Swapping X and Y and then negating the new X is the midpoint seen through the
 				// same 90° turn applied to the axes below, so the offset from the floor centre
@@ -152,12 +152,12 @@ namespace Flux
 			}
 			Vector3 xAxis = Vector3.XAxis;
 			Vector3 yAxis = Vector3.YAxis;
-			if (flag3)
+			if (rotate)
 			{
 				xAxis = Vector3.YAxis;
 				yAxis = -Vector3.XAxis;
 			}
-			if (flag4)
+			if (mirror)
 			{
 				xAxis = -xAxis;
 				// Mirroring the X axis also mirrors the midpoint, so the blank stays centred after
@@ -191,8 +191,8 @@ namespace Flux
 				// The blank is pushed against the table's right or left edge and its lower Y edge
 				// before the tilt about the hinge is applied, so the order of translate then
 				// rotate matters.
-				double num = (iTiltTable.AlignRight ? ((double)floor.XMax - bound2.XMax) : ((double)floor.XMin - bound2.XMin));
-				coordSystem += Geo.V3(num, (double)floor.YMin - bound2.YMin, 0.0);
+				double alignX = (iTiltTable.AlignRight ? ((double)floor.XMax - bound2.XMax) : ((double)floor.XMin - bound2.XMin));
+				coordSystem += Geo.V3(alignX, (double)floor.YMin - bound2.YMin, 0.0);
 				coordSystem *= Matrix3.Rotation((Point3)iTiltTable.TableHinge, (Point3)iTiltTable.TableHinge + Vector3.XAxis, (double)iTiltTable.TiltAngle.D2R());
 				pickup.PartRestXfm = (pickup.PartXferXfm = Matrix3.To(ref coordSystem));
 				if (shelf.Item is BFlipConveyor)
@@ -223,12 +223,12 @@ namespace Flux
 				PoseSheet poseSheet = firstOp.ZeroPoseSheet;
 				// The blank counts as flipped when the handle normal points up in the first bend's
 				// zero pose; a baseplane that swings down inverts that.
-				bool flag = (mModel.HandleCS.VecZ * poseSheet[mModel.Baseplane].XfmToMC).Z > 0.0;
+				bool flipped = (mModel.HandleCS.VecZ * poseSheet[mModel.Baseplane].XfmToMC).Z > 0.0;
 				if (firstOp.DoesBaseplaneSwingDown)
 				{
-					flag = !flag;
+					flipped = !flipped;
 				}
-				return flag;
+				return flipped;
 			}
 		}
 
@@ -254,56 +254,56 @@ namespace Flux
 			// gripper is only turned when that side has no flange rising toward it.
 			Vector2 vector = (Vector2)(new Vector3(0.0 - bCupGrip.Midpoint.X, 0.0 - bCupGrip.Midpoint.Y, 0.0) * pickup.GripperHoldXfm);
 			vector = vector.Normalized();
-			bool flag = true;
-			bool flag2 = true;
-			bool flag3 = true;
-			bool flag4 = true;
+			bool clearPosX = true;
+			bool clearNegX = true;
+			bool clearPosY = true;
+			bool clearNegY = true;
 			foreach (E3Flex item in mModel.Baseplane.Windward.OfType<E3Flex>())
 			{
 				CoordSystem coordSystem = item.Socket * fromHandleCS;
 				Point2 point = (Point2)coordSystem.Org;
-				Vector2 vector2 = (Vector2)coordSystem.VecY;
+				Vector2 flangeY = (Vector2)coordSystem.VecY;
 				// A flange clears a direction flag when its socket lies on that side and its Y
 				// axis points the same way.
-				if (point.Y > 1.0 && vector2.Y > 0.5)
+				if (point.Y > 1.0 && flangeY.Y > 0.5)
 				{
-					flag3 = false;
+					clearPosY = false;
 				}
-				if (point.Y < -1.0 && vector2.Y < -0.5)
+				if (point.Y < -1.0 && flangeY.Y < -0.5)
 				{
-					flag4 = false;
+					clearNegY = false;
 				}
-				if (point.X > 1.0 && vector2.X > 0.5)
+				if (point.X > 1.0 && flangeY.X > 0.5)
 				{
-					flag = false;
+					clearPosX = false;
 				}
-				if (point.X < -1.0 && vector2.X < -0.5)
+				if (point.X < -1.0 && flangeY.X < -0.5)
 				{
-					flag2 = false;
+					clearNegX = false;
 				}
 			}
-			bool flag5 = false;
-			if (vector.Y > 0.5 && flag3)
+			bool rotate = false;
+			if (vector.Y > 0.5 && clearPosY)
 			{
-				flag5 = true;
+				rotate = true;
 			}
-			if (vector.Y < -0.5 && flag4)
+			if (vector.Y < -0.5 && clearNegY)
 			{
-				flag5 = true;
+				rotate = true;
 			}
-			if (vector.X > 0.5 && flag)
+			if (vector.X > 0.5 && clearPosX)
 			{
-				flag5 = true;
+				rotate = true;
 			}
-			if (vector.X < -0.5 && flag2)
+			if (vector.X < -0.5 && clearNegX)
 			{
-				flag5 = true;
+				rotate = true;
 			}
-			if (flag5)
+			if (rotate)
 			{
 				pickup.GripperHoldXfm *= Matrix3.Rotation(EAxis.Z, Math.PI);
 			}
-			return flag5;
+			return rotate;
 		}
 
 		public void PlaceGripperOnBlank(BCupGripConfig subg = null)
@@ -318,15 +318,15 @@ namespace Flux
 				return;
 			}
 			BCPickup pickup = mCell.Pickup;
-			bool flag = BlankFlipped;
+			bool flipped = BlankFlipped;
 			StdShapeDesc baseRect = mComputer.BaseRect;
-			Point3 org = Geo.P3(baseRect.Cen.X, baseRect.Cen.Y, flag ? 0.0 : mTech.Thickness);
-			CoordSystem coordSystem = new CoordSystem(org, flag ? (-Vector3.XAxis) : Vector3.XAxis, -Vector3.YAxis);
-			double num = baseRect.Angle;
+			Point3 org = Geo.P3(baseRect.Cen.X, baseRect.Cen.Y, flipped ? 0.0 : mTech.Thickness);
+			CoordSystem coordSystem = new CoordSystem(org, flipped ? (-Vector3.XAxis) : Vector3.XAxis, -Vector3.YAxis);
+			double angle = baseRect.Angle;
 			var bCupGrip = (BCupGrip)mCell.Gripper;
 			if (mCell.Gripper is BGripperS)
 			{
-				num += 135.D2R();
+				angle += 135.D2R();
 				BGripperS.Configure(mCell);
 			}
 			else
@@ -336,10 +336,10 @@ namespace Flux
 				// long side follows the base rectangle.
 				if (size.Y > size.X + 1f)
 				{
-					num += Math.PI / 2.0;
+					angle += Math.PI / 2.0;
 				}
 			}
-			coordSystem *= Matrix3.ZRotation(coordSystem.Org, num);
+			coordSystem *= Matrix3.ZRotation(coordSystem.Org, angle);
 			pickup.GripperPlane = mCell.Computer.GripPlane;
 			pickup.GripperHoldXfm = Matrix3.To(ref coordSystem);
 			// A half turn is tried before leak checks, because it moves the cups over a different
@@ -359,7 +359,7 @@ namespace Flux
 
 		private bool PlaceGripperFromIni()
 		{
-			bool flag = BlankFlipped;
+			bool flipped = BlankFlipped;
 			if (!(mCell.Gripper is BCupGrip bCupFull))
 			{
 				return false;
@@ -367,17 +367,17 @@ namespace Flux
 			Dictionary<string, string> dict = mTech.Owner.Info.Dict;
 			// Key ends in R for a flipped blank and F otherwise; the value must be three numbers
 			// x,y,angle in degrees.
-			string text = dict.SafeGet($"GRIPPERPOS{(flag ? 'R' : 'F')}");
-			if (text.IsBlank())
+			string gripperPos = dict.SafeGet($"GRIPPERPOS{(flipped ? 'R' : 'F')}");
+			if (gripperPos.IsBlank())
 			{
 				return false;
 			}
-			List<double> list = text.SplitCSV(',').Select((string a) => a.ToDouble()).ToList();
-			if (list.Count != 3)
+			List<double> xyAngle = gripperPos.SplitCSV(',').Select((string a) => a.ToDouble()).ToList();
+			if (xyAngle.Count != 3)
 			{
 				return false;
 			}
-			list[2] = list[2].D2R();
+			xyAngle[2] = xyAngle[2].D2R();
 			CoordSystem handleCS = mModel.HandleCS;
 			PoseSheet poseSheet = new PoseSheet(mModel)
 			{
@@ -386,7 +386,7 @@ namespace Flux
 			Bound3 bound = poseSheet.Bound;
 			// Footprint coordinates are measured from the lower corner of the flattened bound.
 			poseSheet.XfmToMC *= Matrix3.Translation(-(Vector3)bound.Min);
-			E3Plane e3Plane = poseSheet.ProjectInFootprint(new Point2(list[0], list[1]));
+			E3Plane e3Plane = poseSheet.ProjectInFootprint(new Point2(xyAngle[0], xyAngle[1]));
 			if (e3Plane == null)
 			{
 				return false;
@@ -395,12 +395,12 @@ namespace Flux
 			Point2f midpoint = bCupFull.FPBound.Midpoint;
 			CoordSystem coordSystem = e3Plane.HandleCS * poseSheet[e3Plane].XfmToMC;
 			Point3 org = coordSystem.Org;
-			CoordSystem cs = new CoordSystem(Geo.P3(0.0 - org.X, 0.0 - org.Y, flag ? 0.0 : mTech.Thickness), coordSystem.VecX, coordSystem.VecY * (double)(flag ? 1 : (-1)));
-			cs *= Matrix3.Rotation(cs.Org, Vector3.ZAxis, list[2]);
-			Vector3 vector = Geo.V3((double)midpoint.X * (double)(flag ? 1 : (-1)), (double)midpoint.Y * (double)(flag ? 1 : (-1)), 0.0);
-			Vector3 vector2 = vector.Rotate(EAxis.Z, list[2] * (double)(flag ? 1 : 1));
+			CoordSystem cs = new CoordSystem(Geo.P3(0.0 - org.X, 0.0 - org.Y, flipped ? 0.0 : mTech.Thickness), coordSystem.VecX, coordSystem.VecY * (double)(flipped ? 1 : (-1)));
+			cs *= Matrix3.Rotation(cs.Org, Vector3.ZAxis, xyAngle[2]);
+			Vector3 vector = Geo.V3((double)midpoint.X * (double)(flipped ? 1 : (-1)), (double)midpoint.Y * (double)(flipped ? 1 : (-1)), 0.0);
+			Vector3 vector2 = vector.Rotate(EAxis.Z, xyAngle[2] * (double)(flipped ? 1 : 1));
 			cs *= Matrix3.Translation(vector2.X, vector2.Y, 0.0);
-			cs *= Matrix3.Translation(list[0], list[1], 0.0);
+			cs *= Matrix3.Translation(xyAngle[0], xyAngle[1], 0.0);
 			bCPickup.GripperPlane = e3Plane;
 			bCPickup.GripperHoldXfm = Matrix3.To(ref cs);
 			// Locks the grip transform so it is not recomputed later.
