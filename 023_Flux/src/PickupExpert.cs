@@ -131,7 +131,7 @@ namespace Flux
 		{
 			BCPickup pickup = mCell.Pickup;
 			BCComponent shelf = pickup.Shelf;
-			IBPallet iBPallet = (IBPallet)(object)shelf.Item;
+			IBPallet iBPallet = (IBPallet)shelf.Item;
 			Bound2 floor = iBPallet.Floor;
 			Bound3 bound = mModel.FlatMesh.Bound;
 			Point3 point = (Point3)bound.Midpoint;
