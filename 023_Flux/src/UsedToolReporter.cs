@@ -58,33 +58,33 @@ namespace Flux
 
         private List<ToolData> GatherTools()
         {
-            List<ToolData> list = new List<ToolData>();
+            List<ToolData> tools = new List<ToolData>();
             Part[] array = mParts;
             foreach (BendSetup item in array.SelectMany((Part a) => a.BendTech.Setups))
             {
                 // Counts are first gathered per setup, so that the max merge below compares whole
                 // setups and not single mounts.
-                List<ToolData> list2 = new List<ToolData>();
+                List<ToolData> setupTools = new List<ToolData>();
                 foreach (BendMount mount in item.Mounts)
                 {
-                    ToolData toolData = list2.FirstOrDefault((ToolData a) => a.Tool == mount.Tool);
+                    ToolData toolData = setupTools.FirstOrDefault((ToolData a) => a.Tool == mount.Tool);
                     if (toolData == null)
                     {
                         toolData = new ToolData
                         {
                             Tool = mount.Tool
                         };
-                        list2.Add(toolData);
+                        setupTools.Add(toolData);
                     }
 
                     foreach (BTool.Piece p in mount.Pieces)
                     {
                         // Pieces are matched with EQ, so pieces that EQ treats as equal share one
                         // entry and one count.
-                        int num = toolData.Pieces.IndexOf((BTool.CatalogPiece a) => p.EQ(a));
-                        if (num == -1)
+                        int index = toolData.Pieces.IndexOf((BTool.CatalogPiece a) => p.EQ(a));
+                        if (index == -1)
                         {
-                            num = toolData.Pieces.Count;
+                            index = toolData.Pieces.Count;
                             BTool.CatalogPiece item2 = new BTool.CatalogPiece
                             {
                                 Kind = p.Kind,
@@ -99,53 +99,53 @@ namespace Flux
                         // CatalogPiece is written back after the increment, so it is a value type:
                         // changing the copy from the indexer alone would leave the list entry
                         // unchanged.
-                        BTool.CatalogPiece item3 = toolData.Pieces[num];
+                        BTool.CatalogPiece item3 = toolData.Pieces[index];
                         item3.Qty++;
-                        toolData.Pieces[num] = item3;
+                        toolData.Pieces[index] = item3;
                     }
                 }
 
-                foreach (ToolData item4 in list2)
+                foreach (ToolData setupTool in setupTools)
                 {
-                    ToolData toolData2 = list.FirstOrDefault((ToolData a) => a.Tool == item4.Tool);
-                    if (toolData2 == null)
+                    ToolData merged = tools.FirstOrDefault((ToolData a) => a.Tool == setupTool.Tool);
+                    if (merged == null)
                     {
-                        list.Add(item4);
+                        tools.Add(setupTool);
                         continue;
                     }
 
-                    foreach (BTool.CatalogPiece cp in item4.Pieces)
+                    foreach (BTool.CatalogPiece cp in setupTool.Pieces)
                     {
-                        int num2 = toolData2.Pieces.IndexOf((BTool.CatalogPiece a) => a.EQ(cp));
-                        if (num2 == -1)
+                        int pieceIndex = merged.Pieces.IndexOf((BTool.CatalogPiece a) => a.EQ(cp));
+                        if (pieceIndex == -1)
                         {
-                            toolData2.Pieces.Add(cp);
+                            merged.Pieces.Add(cp);
                             continue;
                         }
 
-                        BTool.CatalogPiece item5 = toolData2.Pieces[num2];
+                        BTool.CatalogPiece item5 = merged.Pieces[pieceIndex];
                         // Piece counts are merged across setups by taking the maximum rather than
                         // the sum, because setups run one after another and can reuse the same
                         // pieces. Example: 3 of a piece in one setup and 2 in another gives 3.
                         item5.Qty = Math.Max(cp.Qty, item5.Qty);
-                        toolData2.Pieces[num2] = item5;
+                        merged.Pieces[pieceIndex] = item5;
                     }
                 }
             }
 
             // Tools are sorted by kind and then by name, and pieces by length from longest to
             // shortest and then by WZGArt. SaveTools numbers tools and pieces in this order.
-            list = (from a in list
+            tools = (from a in tools
                     orderby a.Tool.Kind, a.Tool.Name
                     select a).ToList();
-            foreach (ToolData item6 in list)
+            foreach (ToolData item6 in tools)
             {
                 item6.Pieces = (from a in item6.Pieces
                                 orderby a.Length descending, a.WZGArt
                                 select a).ToList();
             }
 
-            return list;
+            return tools;
         }
 
         private void SaveFXFiles()
@@ -227,8 +227,8 @@ namespace Flux
 
         private void SaveTools(List<ToolData> tools)
         {
-            string text = System.IO.Path.Combine(mDir, "tool");
-            Directory.CreateDirectory(text);
+            string toolDir = System.IO.Path.Combine(mDir, "tool");
+            Directory.CreateDirectory(toolDir);
             Hex.XDoc xDoc = Hex.XDoc.Make().Push("Tools");
             for (int i = 0; i < tools.Count; i++)
             {
@@ -254,7 +254,7 @@ namespace Flux
                 xDoc.Pop().Pop();
                 // The image file is named after the tool order number, so tools that share an
                 // order number write to the same file.
-                string path = System.IO.Path.Combine(text, tool.OrderNo + ".png");
+                string path = System.IO.Path.Combine(toolDir, tool.OrderNo + ".png");
                 Drawing2 dwg = new Drawing2();
                 tool.Shape.ForEach(delegate (Pline s)
                 {
@@ -264,7 +264,7 @@ namespace Flux
             }
 
             xDoc.Pop();
-            File.WriteAllText(System.IO.Path.Combine(text, "tools.xml"), xDoc.ToString());
+            File.WriteAllText(System.IO.Path.Combine(toolDir, "tools.xml"), xDoc.ToString());
         }
     }
 }
