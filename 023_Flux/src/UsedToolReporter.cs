@@ -59,8 +59,7 @@ namespace Flux
         private List<ToolData> GatherTools()
         {
             List<ToolData> tools = new List<ToolData>();
-            Part[] array = mParts;
-            foreach (BendSetup item in array.SelectMany((Part a) => a.BendTech.Setups))
+            foreach (BendSetup item in mParts.SelectMany((Part a) => a.BendTech.Setups))
             {
                 // Counts are first gathered per setup, so that the max merge below compares whole
                 // setups and not single mounts.
@@ -152,8 +151,7 @@ namespace Flux
         {
             string path = System.IO.Path.Combine(mDir, "fx");
             Directory.CreateDirectory(path);
-            Part[] array = mParts;
-            foreach (Part part in array)
+            foreach (Part part in mParts)
             {
                 // Files are named after DisplayName, so parts with the same display name overwrite
                 // each other's fx and png files.
@@ -166,8 +164,7 @@ namespace Flux
             Hex.XDoc xDoc = Hex.XDoc.Make().Push("Parts");
             string path = System.IO.Path.Combine(mDir, "part");
             Directory.CreateDirectory(path);
-            Part[] array = mParts;
-            foreach (Part part in array)
+            foreach (Part part in mParts)
             {
                 string path2 = System.IO.Path.Combine(path, part.DisplayName + ".png");
                 part.Model.GetThumbnail(Color32.Transparent, 256, 256, -60, 45).Save(path2);
