@@ -13,19 +13,19 @@ namespace Flux
         private BendTech mTech;
 
         public int Compare(BDie x, BDie y) {
-			double num = x.SplParams[0] - y.SplParams[0];
+			double diff = x.SplParams[0] - y.SplParams[0];
 			// IsZero treats nearly equal positions as a tie, so those punches fall through to the
 			// half-width test.
-			if (!num.IsZero()) { // descending order
-                int sgn = Math.Sign(num);
+			if (!diff.IsZero()) { // descending order
+                int sgn = Math.Sign(diff);
                 // With Rear hem position the sign is flipped, which reverses the position order.
                 int result = mTech.Settings.HemPosition == Sheaf.EHemPosition.Rear ? -sgn : sgn;
 				
 				return result;
 			}
-			num = x.SafetyHalfWidth - y.SafetyHalfWidth;
-			if (!num.IsZero()) {
-				return Math.Sign(num);
+			diff = x.SafetyHalfWidth - y.SafetyHalfWidth;
+			if (!diff.IsZero()) {
+				return Math.Sign(diff);
 			}
 			// Names are the final tie-breaker, and x.Name must not be null.
 			return x.Name.CompareTo(y.Name);

@@ -250,19 +250,19 @@ namespace Flux
     /// </summary>
     private Size2 ComputeTextSize()
     {
-      double num = this.mFontHeight + this.FontDescent;
+      double height = this.mFontHeight + this.FontDescent;
       if (this.mText.IsBlank())
-        return new Size2(0.001, num);
+        return new Size2(0.001, height);
       double x = 0.0;
       foreach (char ch in this.mText)
       {
-        float num1;
-        if (this.CharWidths.TryGetValue(ch, out num1))
-          x += (double) (this.mFontHeight * num1);
+        float factor;
+        if (this.CharWidths.TryGetValue(ch, out factor))
+          x += (double) (this.mFontHeight * factor);
         else
           x += (double) (this.mFontHeight * this.CharWidths['_']);
       }
-      return new Size2(x, num);
+      return new Size2(x, height);
     }
 
     private Dictionary<char, float> CharWidths
@@ -276,11 +276,11 @@ namespace Flux
           // factor; rows with a non-positive factor or bad code are skipped.
           foreach (string str in BA.OpenRead("wad:core/laser/TCWriteCharacters.csv").ReadAllLines().Skip<string>(1))
           {
-            string[] strArray = str.SplitCSV(',');
-            float num1 = strArray[2].ToFloat(0.0f);
-            int result;
-            if ((double) num1 > 0.0 && int.TryParse(strArray[1], out result))
-              dictionary[(char) result] = num1;
+            string[] fields = str.SplitCSV(',');
+            float factor = fields[2].ToFloat(0.0f);
+            int charCode;
+            if ((double) factor > 0.0 && int.TryParse(fields[1], out charCode))
+              dictionary[(char) charCode] = factor;
           }
           return dictionary;
         }

@@ -1203,13 +1203,13 @@ public sealed class Model3
                 plist.Add(p);
             }
 
-            var num = plist.Count(a => Collider.Crash(cur.Collider, a.Collider, false));
-            if (num == 0) continue;
+            var crashes = plist.Count(a => Collider.Crash(cur.Collider, a.Collider, false));
+            if (crashes == 0) continue;
 
             cur.DontSkipHoles = true;
-            var num2 = plist.Count(a => Collider.Crash(cur.Collider, a.Collider, false));
+            var crashesWithHoles = plist.Count(a => Collider.Crash(cur.Collider, a.Collider, false));
 
-            if (num2 >= num)
+            if (crashesWithHoles >= crashes)
                 cur.DontSkipHoles = false;
         }
     }
@@ -1314,10 +1314,10 @@ public sealed class Model3
         foreach (var flex in mEntities.OfType<E3Flex>())
             if (flex.Windward.Any())
             {
-                var num2 = dict[flex.Leeward];
-                var num3 = dict[flex.Windward.First()];
+                var leewardOrder = dict[flex.Leeward];
+                var windwardOrder = dict[flex.Windward.First()];
 
-                if (num2 > num3)
+                if (leewardOrder > windwardOrder)
                 {
                     var ep0 = flex.Windward.MinBy(ep => dict[ep]);
                     var others = flex.Windward.Concat(flex.Leeward).Except(ep0).ToArray();

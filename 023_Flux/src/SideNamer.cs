@@ -207,7 +207,7 @@ namespace Flux
         // Apply the names to the split sections.
         void SetSideNames()
         {
-            int num1 = 1, num2 = 1;
+            int nextL = 1, nextC = 1;
             var siz = mTech.PartSize;
             foreach (var sec in mTech.UnskippedSections)
             {
@@ -215,9 +215,9 @@ namespace Flux
                 // Before the rotary renaming, sides bending along the longer part dimension get L
                 // numbers and the rest get C numbers; the 0.01 tolerance puts square parts on the
                 // X side.
-                if (card == -1) sec.Name = "C" + num2++;
-                else if (card.IsOdd() == siz.X > siz.Y - 0.01) sec.Name = "L" + num1++;
-                else sec.Name = "C" + num2++;
+                if (card == -1) sec.Name = "C" + nextC++;
+                else if (card.IsOdd() == siz.X > siz.Y - 0.01) sec.Name = "L" + nextL++;
+                else sec.Name = "C" + nextC++;
             }
 
             if (mTech.Rotary)
@@ -272,8 +272,8 @@ namespace Flux
                 }
 
                 // number the sections that need changing.
-                num1 = 3; // 2 is a reserved number
-                num2 = 3; // 2 is a reserved number
+                nextL = 3; // 2 is a reserved number
+                nextC = 3; // 2 is a reserved number
                 for (int i = 0; i < secs.Count; i++)
                 {
                     var s = secs[i];
@@ -282,7 +282,7 @@ namespace Flux
                     if (secs.Take(i).Any(a => a.Name == s.Name))
                         s.Name = s.Name.Substring(0, 1);
                     if (s.Name.Length == 1)
-                        s.Name = s.Name[0] == 'L' ? "L" + num1++ : "C" + num2++;
+                        s.Name = s.Name[0] == 'L' ? "L" + nextL++ : "C" + nextC++;
                 }
 
                 // special cases where we use different wording for single angle parts.
