@@ -64,8 +64,7 @@ namespace Flux
         return;
       Estimates est = eacc.Est;
       EST index = pierceCondition.IsMarking ? EST.MarkPierceCount : EST.PierceCount;
-      int num = est[index];
-      est[index] = num + 1;
+      est[index]++;
       eacc.Est.AccumulateTime(pierceCondition.IsMarking ? EST.MarkTime : EST.CutTime, pierceCondition.PierceTime);
     }
 

@@ -713,14 +713,13 @@ namespace Flux
 
         internal static BendAidDef.EKind ToBendAidKind(string s)
         {
-            var num = s switch
+            return s switch
             {
                 "1.0" => BendAidDef.EKind.TB8000_1000_B36,
                 "2.0" => BendAidDef.EKind.TB8000_2000N_B36,
                 "3.0" => BendAidDef.EKind.TB8000_3000N_B36,
                 _ => BendAidDef.EKind.NIL
             };
-            return num;
         }
     }
 }
