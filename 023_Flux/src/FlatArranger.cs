@@ -444,9 +444,9 @@ public partial class FlatArranger : FlatTech, ICompositeFlatTech
         // back into the original gather order so callers see the same sequence each time.
         if (_entityMap.TryGetValue(tech, out var list))
         {
-            var list2 = list.Select(a => new CutEntity(a, retainRouting: false)).ToList();
+            var copies = list.Select(a => new CutEntity(a, retainRouting: false)).ToList();
 
-            foreach (var ent in list2.SelectMany(a => a.AllInners).Concat(list2).OrderBy(a => a._gatherIndex))
+            foreach (var ent in copies.SelectMany(a => a.AllInners).Concat(copies).OrderBy(a => a._gatherIndex))
                 yield return ent;
 
             yield break;

@@ -301,13 +301,13 @@ namespace Flux {
 				else if (Math.Abs(ya) > 1.0e-9)
 					vy = -yb / ya;
 
-				int num = 0;
+				int pass = 0;
 				double feedrateMaximizer = v;
 				// The feedrate is rescaled by sqrt(target/dm) on each pass until the per-cycle
 				// direction change matches JTrans·Tipo within 0.001, capped at 64 passes. The
 				// scaling assumes dm grows roughly with v², which holds once the curvature term
 				// dominates.
-				while (++num <= 64 && Math.Abs(dm - dyn.JTrans * dyn.Tipo) > 0.001) {
+				while (++pass <= 64 && Math.Abs(dm - dyn.JTrans * dyn.Tipo) > 0.001) {
 					feedrateMaximizer = Sqrt((dyn.JTrans * dyn.Tipo) / dm) * feedrateMaximizer;
 					d = (n - c) * (feedrateMaximizer / dyn.Tipo) + vc * feedrateMaximizer * feedrateMaximizer;
 					dm = d.Length;

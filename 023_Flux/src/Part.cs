@@ -503,9 +503,9 @@ namespace Flux
 				{
 					// The radius is shown in inches with 3 decimals, for example 2.0 mm becomes
 					// 0.079, and in millimetres with 2 decimals.
-					string str1 = Info.Unit == EUnit.Inch ? (radius / 25.4).ToS(3) : radius.ToS(2);
+					string radiusText = Info.Unit == EUnit.Inch ? (radius / 25.4).ToS(3) : radius.ToS(2);
 					string title = 342.XL();
-					string text1 = 343.XL(str1, kfactor.ToS(2));
+					string message = 343.XL(radiusText, kfactor.ToS(2));
 					List<string> list = new List<string>();
 					// Message ids 336 to 341 are the six choice texts. Choice indices 0 to 2 map
 					// to keep flat, keep 3D and no adjust; any other choice cancels.
@@ -520,7 +520,7 @@ namespace Flux
 						default: result = -1; break;
 					}
 					if (result == -1)
-						result = Hub.BigChooser(title, text1, list, Info.IsSrc3D ? 1 : 0, false, null);
+						result = Hub.BigChooser(title, message, list, Info.IsSrc3D ? 1 : 0, false, null);
 					switch (result)
 					{
 						case 0: flags |= EDoFlags.HonorFlatSize; break;

@@ -1941,10 +1941,10 @@ public class TBendLibImport
 
         if (idx != -1)
         {
-            int num = pair.Name[idx..].ToInt();
+            int number = pair.Name[idx..].ToInt();
 
-            if (num > 200000)
-                mdl = num;
+            if (number > 200000)
+                mdl = number;
 
             // Clean up name
             pair.Name = BTool.TrimOrderNo(pair.Name);

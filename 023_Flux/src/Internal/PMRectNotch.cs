@@ -135,9 +135,9 @@ internal abstract class PMRectNotch : PatternMaker
 
     private static int DatumCompare(Data d1, Data d2)
     {
-        int num = (d1.Cols * d1.Rows).CompareTo(d2.Cols * d2.Rows);
-        if (num != 0)
-            return num;
+        int byCount = (d1.Cols * d1.Rows).CompareTo(d2.Cols * d2.Rows);
+        if (byCount != 0)
+            return byCount;
         if (d1.TUse.Used != d2.TUse.Used)
             return d1.TUse.Used ? -1 : 1;
         d1.TUse.Tool.GetLenAndWid(out double a, out double a2);
