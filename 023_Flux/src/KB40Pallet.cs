@@ -857,21 +857,21 @@ namespace Flux {
                      var intPts = new List<Point2>();
                      var parallelAndNoInter = z3Lines.Any(a => SlashesOverlaps(a.Segs.First(), s));
                      var crossing = parallelAndNoInter || OuterUnflipped
-                        .GetFastIntersections(s.A, Math.PI / 2, intPts) && Anyy(intPts, z3Lines);
+                        .GetFastIntersections(s.A, Math.PI / 2, intPts) && AnyPointOnZ3Line(intPts, z3Lines);
                      if(crossing) {
                         // An inner edge is skipped when the Z3 lines, widened 94 mm to the left,
                         // would overlap the part.
-                        if(!s.A.X.EQ(partBound.XMin) && Anyyy(xAdjLines.Select(a => a.Xformed(localZ3YFM)))) continue;
+                        if(!s.A.X.EQ(partBound.XMin) && AnyPaddedZ3LineOverlapsPart(xAdjLines.Select(a => a.Xformed(localZ3YFM)))) continue;
                         mXAdjust = ((s.A.X - partBound.XMin).Round(2));
                         break;
                      }
                   }
                }
 
-               bool Anyy(List<Point2> intPts, IEnumerable<Pline> z3Lines) =>
+               bool AnyPointOnZ3Line(List<Point2> intPts, IEnumerable<Pline> z3Lines) =>
                   z3Lines.Any(z => intPts.Any(p => p.LieOn(z.P1, z.P2).Between(0, 1)));
 
-               bool Anyyy(IEnumerable<Pline> z3Lines) =>
+               bool AnyPaddedZ3LineOverlapsPart(IEnumerable<Pline> z3Lines) =>
                   z3Lines.Any(a => PlineBoolean.DoOperation(PlineBoolean.EOp.Intersection,
                      new[] { PadZeds(a), OuterUnflipped }).Any());
 
