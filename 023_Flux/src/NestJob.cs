@@ -1221,12 +1221,12 @@ public partial class NestJob {
 						break;
 					}
 
-					NestPattern nestPattern2 = NestOnSheet(item);
+					NestPattern candidate = NestOnSheet(item);
 					// Among sheets of the same priority, the pattern that Compare ranks first
 					// wins.
-					if (nestPattern2 != null && (nestPattern == null || nestPattern2.Compare(nestPattern) < 0))
+					if (candidate != null && (nestPattern == null || candidate.Compare(nestPattern) < 0))
 					{
-						nestPattern = nestPattern2;
+						nestPattern = candidate;
 					}
 				}
 
@@ -2527,8 +2527,8 @@ public partial class NestJob {
 		bool hasBevelContours = nestPattern.HasBevelContours;
 		double areaToBeat = nestPattern.PartArea - 0.001;
 		Bound2 packingRect = sheet.PackingRect(Bridge, Config);
-		NestPattern nestPattern2 = null;
-		NestPattern nestPattern3 = null;
+		NestPattern shrunkInX = null;
+		NestPattern shrunkInY = null;
 		// A sheet wider than tall is first shrunk in X, with more steps.
 		bool wide = packingRect.Width > packingRect.Height - 1E-06;
 		try
@@ -2541,17 +2541,17 @@ public partial class NestJob {
 			int steps = ((!wide) ? 5 : 12);
 			if (wide)
 			{
-				NestPattern nestPattern4 = ((partsOnSheet < 1000) ? NestInRect(sheet, packingRect, lastSheet: true, ENestAlgos.PurePixel) : null);
+				NestPattern pixelTry = ((partsOnSheet < 1000) ? NestInRect(sheet, packingRect, lastSheet: true, ENestAlgos.PurePixel) : null);
 				// A candidate is kept only if it holds at least as many parts and as much area as
 				// the original.
-				if (nestPattern4 != null && nestPattern4.PartsOnSheet >= partsOnSheet && nestPattern4.PartArea > areaToBeat)
+				if (pixelTry != null && pixelTry.PartsOnSheet >= partsOnSheet && pixelTry.PartArea > areaToBeat)
 				{
-					if (nestPattern4.PayloadBound.XMax < nestPattern.PayloadBound.XMax - 0.001)
+					if (pixelTry.PayloadBound.XMax < nestPattern.PayloadBound.XMax - 0.001)
 					{
-						nestPattern2 = nestPattern4;
+						shrunkInX = pixelTry;
 					}
 
-					xHigh = nestPattern4.PayloadBound.XMax;
+					xHigh = pixelTry.PayloadBound.XMax;
 					xLow = Math.Max(xLow, xHigh * 0.8);
 					steps = 5;
 				}
@@ -2568,11 +2568,11 @@ public partial class NestJob {
 					bnd = bnd.Translated(packingRect.Width - bnd.Width, 0.0);
 				}
 
-				NestPattern nestPattern5 = NestInRect(sheet, bnd, lastSheet: true, ENestAlgos.Array);
-				if (nestPattern5 != null && nestPattern5.PartsOnSheet >= partsOnSheet && nestPattern5.PartArea > areaToBeat)
+				NestPattern xTry = NestInRect(sheet, bnd, lastSheet: true, ENestAlgos.Array);
+				if (xTry != null && xTry.PartsOnSheet >= partsOnSheet && xTry.PartArea > areaToBeat)
 				{
-					nestPattern2 = nestPattern5;
-					xHigh = ((!StartCorner.OnLeftEdge() && !hasBevelContours) ? (packingRect.XMax - nestPattern5.PayloadBound.XMin) : nestPattern5.PayloadBound.XMax);
+					shrunkInX = xTry;
+					xHigh = ((!StartCorner.OnLeftEdge() && !hasBevelContours) ? (packingRect.XMax - xTry.PayloadBound.XMin) : xTry.PayloadBound.XMax);
 					// When a candidate turns out much shorter than the search bound, the bound is
 					// widened and more steps are added.
 					if (xHigh < xLow)
@@ -2600,10 +2600,10 @@ public partial class NestJob {
 					bnd2 = bnd2.Translated(0.0, packingRect.Height - bnd2.Height);
 				}
 
-				NestPattern nestPattern6 = NestInRect(sheet, bnd2, lastSheet: true);
-				if (nestPattern6 != null && nestPattern6.PartsOnSheet >= partsOnSheet && nestPattern6.PartArea > areaToBeat)
+				NestPattern yTry = NestInRect(sheet, bnd2, lastSheet: true);
+				if (yTry != null && yTry.PartsOnSheet >= partsOnSheet && yTry.PartArea > areaToBeat)
 				{
-					nestPattern3 = nestPattern6;
+					shrunkInY = yTry;
 					yHigh = yMid;
 				}
 				else
@@ -2667,35 +2667,35 @@ public partial class NestJob {
 				mPatterns.Add(((remnant1.EQ(remnant2) || (remnant1 > remW - 1E-06 && remnant2 > remW - 1E-06)) ? (((p1AlongX ? packingRect.Height : packingRect.Width) * (double)remnant1 < (double)((p2AlongX ? packingRect.Height : packingRect.Width) * remnant2) - 1E-06) ? p2 : p1) : (remnant1 > remnant2 ? p1 : p2)));
 			}
 		}
-		if (nestPattern2 == null && nestPattern3 == null)
+		if (shrunkInX == null && shrunkInY == null)
 		{
 			mPatterns.Add(nestPattern);
 		}
-		else if (nestPattern3 == null)
+		else if (shrunkInY == null)
 		{
 			if (wide)
 			{
-				mPatterns.Add(nestPattern2);
+				mPatterns.Add(shrunkInX);
 			}
 			else
 			{
-				PickBetterOf(nestPattern, wide, nestPattern2, p2AlongX: true, iBothNew: false);
+				PickBetterOf(nestPattern, wide, shrunkInX, p2AlongX: true, iBothNew: false);
 			}
 		}
-		else if (nestPattern2 == null)
+		else if (shrunkInX == null)
 		{
 			if (!wide)
 			{
-				mPatterns.Add(nestPattern3);
+				mPatterns.Add(shrunkInY);
 			}
 			else
 			{
-				PickBetterOf(nestPattern, wide, nestPattern3, p2AlongX: false, iBothNew: false);
+				PickBetterOf(nestPattern, wide, shrunkInY, p2AlongX: false, iBothNew: false);
 			}
 		}
 		else
 		{
-			PickBetterOf(nestPattern2, p1AlongX: true, nestPattern3, p2AlongX: false, iBothNew: true);
+			PickBetterOf(shrunkInX, p1AlongX: true, shrunkInY, p2AlongX: false, iBothNew: true);
 		}
 	}
 
@@ -2718,7 +2718,7 @@ public partial class NestJob {
 		List<NestPart> npOnSheet = nestPattern.PartsPlaced.ToList();
 		List<NestPart> oldSorted = mSorted;
 		Bound2 packingRect = sheet.PackingRect(Bridge, Config);
-		NestPattern nestPattern2 = null;
+		NestPattern spread = null;
 		float bridge = Bridge;
 		NestPart.ERotationConstraints[] oldRots = npOnSheet.Select((NestPart a) => a.Rotate).ToArray();
 		try
@@ -2741,13 +2741,13 @@ public partial class NestJob {
 				}
 
 				PrecomputeNestData(npOnSheet);
-				NestPattern nestPattern3 = NestInRect(sheet, packingRect, lastSheet: false, (extraGap > 4) ? ENestAlgos.Array : ENestAlgos.Both);
-				if (nestPattern3 == null || nestPattern3.PartsOnSheet < partsOnSheet || !(nestPattern3.PartArea >= partArea - 1E-06))
+				NestPattern candidate = NestInRect(sheet, packingRect, lastSheet: false, (extraGap > 4) ? ENestAlgos.Array : ENestAlgos.Both);
+				if (candidate == null || candidate.PartsOnSheet < partsOnSheet || !(candidate.PartArea >= partArea - 1E-06))
 				{
 					break;
 				}
 
-				nestPattern2 = nestPattern3;
+				spread = candidate;
 			}
 		}
 		finally
@@ -2763,7 +2763,7 @@ public partial class NestJob {
 			mSorted = oldSorted;
 		}
 
-		mPatterns.Add(nestPattern2 ?? nestPattern);
+		mPatterns.Add(spread ?? nestPattern);
 	}
 
 	public double Small => _small;
