@@ -849,14 +849,14 @@ namespace Flux {
 			cDXF++;
 			var sDir = Path.Combine(Path.GetTempPath(), "DwgToDxf" + cDXF.ToString());
 			var sDir2 = Path.Combine(sDir, "Op");
-			var str2 = Path.GetFileNameWithoutExtension(file);
-			var str4 = Path.GetDirectoryName(file) + @"\" + str2 + "_tmpdxf.dxf";
+			var name = Path.GetFileNameWithoutExtension(file);
+			var dxfFile = Path.GetDirectoryName(file) + @"\" + name + "_tmpdxf.dxf";
 			Directory.CreateDirectory(sDir);
 			Directory.CreateDirectory(sDir2);
-			var str6 = sDir + @"\" + str2 + ".dwg";
-			File.Copy(file, str6, true);
+			var dwgCopy = sDir + @"\" + name + ".dwg";
+			File.Copy(file, dwgCopy, true);
 			try {
-				new FileInfo(str6).IsReadOnly = false;
+				new FileInfo(dwgCopy).IsReadOnly = false;
 			} catch {
 			}
 			var start = new ProcessStartInfo(IO.TeighaPath, sDir + " " + sDir2 + " ACAD2013 DXF 0 1") {
@@ -864,12 +864,12 @@ namespace Flux {
 				UseShellExecute = true
 			};
 			Process.Start(start).WaitForExit();
-			var str7 = sDir2 + @"\" + str2 + ".dxf";
-			if (!str7.IsFile())
-				throw new IOException(string.Format(3518.XL(), IO.TeighaPath, str2));
-			File.Copy(str7, str4, true);
+			var converted = sDir2 + @"\" + name + ".dxf";
+			if (!converted.IsFile())
+				throw new IOException(string.Format(3518.XL(), IO.TeighaPath, name));
+			File.Copy(converted, dxfFile, true);
 			DeleteDirectory(sDir);
-			return str4;
+			return dxfFile;
 		}
 
 		public static void EditDoc(string file) {
