@@ -274,7 +274,7 @@ namespace Flux
 		private DRange GetOutlineTopSpan()
 		{
 			var res = DRange.Empty;
-			var ymax = (float) Outline.Bound.YMax;
+			var ymax = Outline.Bound.YMax;
 			foreach (var seg in Outline.Segs)
 			{
 				if (seg.A.Y.EQ(ymax, 0.1))

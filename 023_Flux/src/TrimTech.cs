@@ -528,7 +528,7 @@ namespace Flux
             {
                 // With no snap points, the origin goes to the bound's XMax, YMin, ZMin corner.
                 var bound3 = ComputeJobBound();
-                return new Point3((float)bound3.XMax, (float)bound3.YMin, (float)bound3.ZMin);
+                return new Point3(bound3.XMax, bound3.YMin, bound3.ZMin);
             }
 
             return rval.Value;
