@@ -1919,7 +1919,7 @@ internal class FTSolution
             var rel = refinery[i];
             var n = rel.Item2 - maxOps;
             for(;n<0;n+=360);
-            refinery[i] = Tuple.Create(rel.Item1, (int)n, rel.Item3);
+            refinery[i] = Tuple.Create(rel.Item1, n, rel.Item3);
         }
 
         refinery = refinery.OrderBy(a => a.Item2).ToList();
