@@ -143,10 +143,10 @@ public class GripperTool
                 }
             }
             
-            Response obj;
+            Response reply;
             try
             {
-                obj = System.Text.Json.JsonSerializer.Deserialize<Response>(task.Result, mOptions);
+                reply = System.Text.Json.JsonSerializer.Deserialize<Response>(task.Result, mOptions);
             }
             catch
             {
@@ -155,12 +155,12 @@ public class GripperTool
             }
             // GripperFound is stored before the message check, so Ok already reflects the service
             // verdict even when the method returns early.
-            mOk = obj.GripperFound;
+            mOk = reply.GripperFound;
             try
             {
                 if (!mOk)
                 {
-                    FX.Out(EOut.Error, obj.Message);
+                    FX.Out(EOut.Error, reply.Message);
                     return;
                 }
             }
@@ -170,21 +170,21 @@ public class GripperTool
                 return;
             }
             
-            if (BA.Testing) File.WriteAllText(FX.TmpJSONFile    , System.Text.Json.JsonSerializer.Serialize(obj, mOptions));
+            if (BA.Testing) File.WriteAllText(FX.TmpJSONFile    , System.Text.Json.JsonSerializer.Serialize(reply, mOptions));
 
             // Only a profile design gives a model to import. Any other design only supplies cup
             // positions and a cup name.
             if (mRequest.GripperData.GripperDesign == EBGripperType.Profile)
             {
                 // take name from gripper
-                string? name = Path.GetFileName(obj.Gripper.GripperName);
+                string? name = Path.GetFileName(reply.Gripper.GripperName);
                 // A blank name falls back to "GripperTool". GetTempPath ends with a separator, so
                 // plain concatenation gives a valid path.
                 if (name.IsBlank()) name = "GripperTool";
                 string path = Path.GetTempPath() + name + ".geo";
                 try
                 {
-                    DownloadPackageTo(obj.GripperModelAddress, path);
+                    DownloadPackageTo(reply.GripperModelAddress, path);
                    
                     var importer = new BGripperImporter { Encoding = Encoding.UTF8 };
                     importer.Load(new[] { path });
@@ -203,10 +203,10 @@ public class GripperTool
                     // copy setup plan pdf  // ZIP to bgrippers directory
                     string pdir = FX.DataDir + "/BGrippers/BuildPlan/";
                     if (!Directory.Exists(pdir)) Directory.CreateDirectory(pdir);
-                    if (obj.ReportFileAddress is not null)
-                        DownloadPackageTo(obj.ReportFileAddress     , pdir + "/" + Path.GetFileName(Gripper.Name) + ".pdf");
-                    if (obj.GripperPackageAddress is not null)
-                        DownloadPackageTo(obj.GripperPackageAddress , pdir + "/"  + Path.GetFileName(Gripper.Name) + ".zip");
+                    if (reply.ReportFileAddress is not null)
+                        DownloadPackageTo(reply.ReportFileAddress     , pdir + "/" + Path.GetFileName(Gripper.Name) + ".pdf");
+                    if (reply.GripperPackageAddress is not null)
+                        DownloadPackageTo(reply.GripperPackageAddress , pdir + "/"  + Path.GetFileName(Gripper.Name) + ".zip");
                     
                     // The library is saved only after the downloads, so a failed download throws
                     // before the gripper is stored.
@@ -221,12 +221,12 @@ public class GripperTool
             else
             {
                 // MultiCup
-                MultiPos = obj.Gripper.Position;
-                CupName  = obj.Gripper.CupName;
+                MultiPos = reply.Gripper.Position;
+                CupName  = reply.Gripper.CupName;
             }
 
             // Positions are stored front first, then rear.
-            GripperPos = new List<Response.GTPosition> { obj.GripperPosition.GripperPosF, obj.GripperPosition.GripperPosR };
+            GripperPos = new List<Response.GTPosition> { reply.GripperPosition.GripperPosF, reply.GripperPosition.GripperPosR };
     }
 
     private void GetFromGripperDesigner()
@@ -264,10 +264,10 @@ public class GripperTool
             // The values of an ExpandoObject built by System.Text.Json are JsonElement instances,
             // which is why every member is read through ToString(). An empty GripperModelLocation
             // is how the designer signals that no gripper was found.
-            dynamic obj = System.Text.Json.JsonSerializer.Deserialize<ExpandoObject>(task.Result, mOptions)!;
-            if (obj.GripperModelLocation.ToString() == "")
+            dynamic reply = System.Text.Json.JsonSerializer.Deserialize<ExpandoObject>(task.Result, mOptions)!;
+            if (reply.GripperModelLocation.ToString() == "")
             {
-                FX.Out(EOut.Error, obj.ErrorMessage.ToString());
+                FX.Out(EOut.Error, reply.ErrorMessage.ToString());
                 return;
             }
 
@@ -277,7 +277,7 @@ public class GripperTool
             var importer = new BGripperImporter { Encoding = Encoding.UTF8 };
             // Here the importer reads the model straight from the location the designer reported,
             // with no copy.
-            importer.Load(new string[] { (string)obj.GripperModelLocation.ToString() });
+            importer.Load(new string[] { (string)reply.GripperModelLocation.ToString() });
             if (importer.Failed.Count > 0)
             {
                 FX.Out(EOut.Warning, 8562);
@@ -291,11 +291,11 @@ public class GripperTool
             // copy setup plan pdf  // ZIP to bgrippers directory
             string pdir = FX.DataDir + "/BGrippers/BuildPlan/";
             if (!Directory.Exists(pdir)) Directory.CreateDirectory(pdir);
-            if (!string.IsNullOrEmpty((string)obj.SetupPlanLocation.ToString()))
-                System.IO.File.Copy(obj.SetupPlanLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".pdf"), true);
+            if (!string.IsNullOrEmpty((string)reply.SetupPlanLocation.ToString()))
+                System.IO.File.Copy(reply.SetupPlanLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".pdf"), true);
 
-            if (!string.IsNullOrEmpty((string)obj.GripperPackageLocation.ToString()))
-                File.Copy(obj.GripperPackageLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".zip"), true);
+            if (!string.IsNullOrEmpty((string)reply.GripperPackageLocation.ToString()))
+                File.Copy(reply.GripperPackageLocation.ToString(), Path.Combine(pdir, Path.GetFileName(Gripper.Name) + ".zip"), true);
 
             importer.Save();
       }
