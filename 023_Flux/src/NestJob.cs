@@ -1032,10 +1032,10 @@ public partial class NestJob {
 				bool mirrored = a.XScale * a.YScale < 0.0;
 				if (mirrored)
 				{
-					Bound2 bound = nPart.Part.CutTech.Bound;
-					Bound2 bound2 = a.Block.Bound;
-					float val = bound2.YMin - bound.YMin + (bound2.YMax - bound.YMax);
-					iPt = new Point2(0.0, bound2.Height - val);
+					Bound2 partBound = nPart.Part.CutTech.Bound;
+					Bound2 blockBound = a.Block.Bound;
+					float val = blockBound.YMin - partBound.YMin + (blockBound.YMax - partBound.YMax);
+					iPt = new Point2(0.0, blockBound.Height - val);
 					if (a.YScale < 0.0)
 					{
 						iPt = iPt.WithY(0.0 - iPt.Y);
@@ -1514,21 +1514,21 @@ public partial class NestJob {
 	{
 		// Only the first sheet is exported; First throws when there are no sheets.
 		NestSheet nestSheet = Sheets.First();
-		XElement xElement = new XElement("NestJob", new XAttribute("Bridge", Bridge), new XAttribute("StartCorner", StartCorner), new XElement("Sheet", new XAttribute("Width", nestSheet.Size.X), new XAttribute("Height", nestSheet.Size.Y), new XAttribute("MarginLeft", nestSheet.Margin.Left), new XAttribute("MarginRight", nestSheet.Margin.Right), new XAttribute("MarginBottom", nestSheet.Margin.Bottom), new XAttribute("MarginTop", nestSheet.Margin.Top), new XAttribute("Quantity", nestSheet.Qty), new XAttribute("Grain", nestSheet.Grain)));
+		XElement root = new XElement("NestJob", new XAttribute("Bridge", Bridge), new XAttribute("StartCorner", StartCorner), new XElement("Sheet", new XAttribute("Width", nestSheet.Size.X), new XAttribute("Height", nestSheet.Size.Y), new XAttribute("MarginLeft", nestSheet.Margin.Left), new XAttribute("MarginRight", nestSheet.Margin.Right), new XAttribute("MarginBottom", nestSheet.Margin.Bottom), new XAttribute("MarginTop", nestSheet.Margin.Top), new XAttribute("Quantity", nestSheet.Qty), new XAttribute("Grain", nestSheet.Grain)));
 		foreach (NestPart mPart in mParts)
 		{
 			// The Name attribute is written from the part.
-			XElement xElement2 = new XElement("Part", new XAttribute("Name", mPart.Part.Info.Name), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
+			XElement partElement = new XElement("Part", new XAttribute("Name", mPart.Part.Info.Name), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
 			foreach (Pline item in from a in mPart.Part.GetNestOutline(0, 0, false, true).Contours
 				select a.Pline)
 			{
-				xElement2.Add(new XElement("Contour", new XAttribute("Data", item.ToString(6)), new XAttribute("IsOuter", (item.IsOuter != false) ? 1 : 0)));
+				partElement.Add(new XElement("Contour", new XAttribute("Data", item.ToString(6)), new XAttribute("IsOuter", (item.IsOuter != false) ? 1 : 0)));
 			}
 
-			xElement.Add(xElement2);
+			root.Add(partElement);
 		}
 
-		return xElement;
+		return root;
 	}
 
 	public void ExportNestedDXFs(string fileName)
@@ -1595,11 +1595,11 @@ public partial class NestJob {
 	private static NestJob CreateFromValdanoJob(string file, CutConfig config)
 	{
 		NestJob nestJob = new NestJob(Path.GetFileNameWithoutExtension(file), config);
-		XElement xElement = XElement.Load(file);
+		XElement root = XElement.Load(file);
 		// First throws when the expected node is missing; LoadFX does not catch errors for .job
 		// files.
-		XElement xElement2 = xElement.Descendants("refcol").Where((XElement a) => a.Attribute("name").Value == "NestingPartList").First();
-		foreach (XElement item in xElement2.Elements("class"))
+		XElement partList = root.Descendants("refcol").Where((XElement a) => a.Attribute("name").Value == "NestingPartList").First();
+		foreach (XElement item in partList.Elements("class"))
 		{
 			string path = null;
 			string name = null;
@@ -1623,13 +1623,13 @@ public partial class NestJob {
 			nestJob.mParts.Add(new NestPart(Path.GetFileNameWithoutExtension(name), Path.Combine(path, name), min, max));
 		}
 
-		XElement xElement3 = xElement.Descendants("ref").Where((XElement a) => a.Attribute("name").Value == "NestingParameter").First();
+		XElement parameters = root.Descendants("ref").Where((XElement a) => a.Attribute("name").Value == "NestingParameter").First();
 		// The bridge is the smaller of the two web widths; this goes through the Bridge setter, so
 		// it is ignored when the config has no machine.
-		nestJob.Bridge = (float)Math.Min(BStringExtensions.ToDouble(xElement3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebY").Attribute("value")
-			.Value), BStringExtensions.ToDouble(xElement3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebX").Attribute("value")
+		nestJob.Bridge = (float)Math.Min(BStringExtensions.ToDouble(parameters.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebY").Attribute("value")
+			.Value), BStringExtensions.ToDouble(parameters.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebX").Attribute("value")
 			.Value));
-		foreach (XElement item3 in xElement.Descendants("class").Where((XElement a) => a.Attribute("type")?.Value == "RawSheet"))
+		foreach (XElement item3 in root.Descendants("class").Where((XElement a) => a.Attribute("type")?.Value == "RawSheet"))
 		{
 			double x = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "DimensionX").Attribute("value")
 				.Value);
@@ -1653,7 +1653,7 @@ public partial class NestJob {
 
 		// When every angle is a multiple of 90 to 3 decimals, the parts are limited to 90° steps;
 		// with no angles at all, All is true.
-		if (xElement.Descendants("double").Where((XElement a) => a.Attribute("name")?.Value == "Angle").All(delegate(XElement a)
+		if (root.Descendants("double").Where((XElement a) => a.Attribute("name")?.Value == "Angle").All(delegate(XElement a)
 		{
 			double angle = BStringExtensions.ToDouble(a.Attribute("value").Value);
 			return Math.Round(angle, 3) == Math.Round(angle / 90.0) * 90.0;
@@ -1866,13 +1866,13 @@ public partial class NestJob {
 	public void Dump(NestPattern np, string path)
 	{
 		List<Pline> list = np.Sheet.GetPlinesForFillerAlgo(np.Notes.StartRect, Bridge, Config);
-		double val = Math.Min(Smallest.X, Smallest.Y);
+		double minSize = Math.Min(Smallest.X, Smallest.Y);
 		foreach (NestInsert element in np.Elements)
 		{
-			List<Pline> list2 = element.Part.GetRotatedPlines(element.Angle, iTooling: true, NestInHoles, val).ToList();
+			List<Pline> plines = element.Part.GetRotatedPlines(element.Angle, iTooling: true, NestInHoles, minSize).ToList();
 			foreach (Vector2 pt in element.Pts)
 			{
-				list.AddRange(list2.Select((Pline a) => a.Clone().Move(pt)));
+				list.AddRange(plines.Select((Pline a) => a.Clone().Move(pt)));
 			}
 		}
 
@@ -2466,26 +2466,26 @@ public partial class NestJob {
 			}
 		}
 
-		NestPattern nestPattern2 = ((options.Count > 0) ? options[0] : null);
+		NestPattern best = ((options.Count > 0) ? options[0] : null);
 		// The pure pixel filler also runs when the array result is small, varied, has many holes,
 		// or the hook is on.
-		if (algo.HasFlag(ENestAlgos.PurePixel) && !skipFilling && (algo == ENestAlgos.PurePixel || maxFillGain > 1.2 || (nestPattern2?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required)) < 20 || (nestPattern2?.PartVariety ?? 0) > 5 || (nestPattern2 != null && nestPattern2.HolesArea / nestPattern2.Payload > 0.2) || Experimental.NestingHook))
+		if (algo.HasFlag(ENestAlgos.PurePixel) && !skipFilling && (algo == ENestAlgos.PurePixel || maxFillGain > 1.2 || (best?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required)) < 20 || (best?.PartVariety ?? 0) > 5 || (best != null && best.HolesArea / best.Payload > 0.2) || Experimental.NestingHook))
 		{
-			NestPattern nestPattern3 = new NestPattern(this, sheet, new WorkNotes(bound, remain)
+			NestPattern pixelPattern = new NestPattern(this, sheet, new WorkNotes(bound, remain)
 			{
 				PureFiller = true
 			});
-			PackFiller(nestPattern3, lastSheet, nestPattern2?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required), checkOct: true, fillOnlyInPackedArea: false, null, iIsFirstPack: false);
-			if (nestPattern3.Elements.Any())
+			PackFiller(pixelPattern, lastSheet, best?.PartsOnSheet ?? remain.Where((PartQty a) => a.Required > 0).Sum((PartQty a) => a.Required), checkOct: true, fillOnlyInPackedArea: false, null, iIsFirstPack: false);
+			if (pixelPattern.Elements.Any())
 			{
 				if (Experimental.NestingHook)
 				{
 					options.Clear();
-					options.Add(nestPattern3);
+					options.Add(pixelPattern);
 				}
 				else
 				{
-					AddOption(nestPattern3);
+					AddOption(pixelPattern);
 				}
 			}
 		}
@@ -3005,18 +3005,18 @@ public partial class NestJob {
 				// priority that fits is placed per pass.
 				if (pattern.CanInsert(nestPart) && (i == 1) == nestPart.PotentialFiller)
 				{
-					Bound2 bound3 = data.Rects.RemoveFirst();
-					Bound2 bnd = bound3;
+					Bound2 rect = data.Rects.RemoveFirst();
+					Bound2 bnd = rect;
 					if (!pattern.SecBound.IsEmpty && nestPart.HasBevelContours)
 					{
-						bnd = bound3 * pattern.SecBound;
+						bnd = rect * pattern.SecBound;
 					}
 
 					NestInsert[] inserts = PackRectangleWithThisPart(pattern, bnd, nestPart, targetMaxQty: false, out var iBPayload, out var iBCL);
 					if (inserts == null)
 					{
 						// The rectangle goes back to the front when this part can't fill it.
-						data.Rects.Insert(0, bound3);
+						data.Rects.Insert(0, rect);
 						continue;
 					}
 
@@ -3024,11 +3024,11 @@ public partial class NestJob {
 					pattern.AddParts(inserts);
 					if (data.ChooseRemnantRectSmart)
 					{
-						AddRemnantRectanglesSmart(pattern, inserts, bound3, iBCL);
+						AddRemnantRectanglesSmart(pattern, inserts, rect, iBCL);
 					}
 					else
 					{
-						AddRemnantRectangles(pattern, inserts, bound3, iBCL);
+						AddRemnantRectangles(pattern, inserts, rect, iBCL);
 					}
 
 					if (pattern.Notes.ProgressiveFilling && data.Rects.Count > 0)
@@ -3051,20 +3051,20 @@ public partial class NestJob {
 
 		while (data.Rects.Count > 0)
 		{
-			Bound2 bound4 = data.Rects.RemoveFirst();
+			Bound2 rect = data.Rects.RemoveFirst();
 			double iBPayload2;
 			bool iBCL2;
-			NestInsert[] fillerInserts = PackRectangleWithAnyParts(pattern, bound4, out iBPayload2, out iBCL2);
+			NestInsert[] fillerInserts = PackRectangleWithAnyParts(pattern, rect, out iBPayload2, out iBCL2);
 			if (fillerInserts != null)
 			{
 				pattern.AddParts(fillerInserts);
 				if (data.ChooseRemnantRectSmart)
 				{
-					AddRemnantRectanglesSmart(pattern, fillerInserts, bound4, iBCL2);
+					AddRemnantRectanglesSmart(pattern, fillerInserts, rect, iBCL2);
 				}
 				else
 				{
-					AddRemnantRectangles(pattern, fillerInserts, bound4, iBCL2);
+					AddRemnantRectangles(pattern, fillerInserts, rect, iBCL2);
 				}
 
 				if (pattern.Notes.ProgressiveFilling && data.Rects.Count > 0)
