@@ -43,7 +43,7 @@ internal class PMUNotchB : PatternMaker
                 }
                 // Flavor values from one upward map to quarter turns, giving the direction that
                 // points into the notch.
-                double tangAngle = (double)((byte)data.Flavor[index] - 1) * 1.5707963267948966;
+                double tangAngle = (double)((byte)data.Flavor[index] - 1) * Angles.HalfPI;
                 // The line starts at the notch mouth, pulled back outward by the minimum overhang
                 // so the first hit clears the edge.
                 Point2 p = segs[index].A.Midpoint(segs[endIndex].B).RadialMove(0.0 - minOverhang, tangAngle);
