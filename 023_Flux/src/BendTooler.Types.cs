@@ -8,7 +8,7 @@ namespace Flux
         private sealed class SetupAssigner
         {
             public int i;
-            public BendTooler.aac parent;
+            public BendTooler.SetupList parent;
             public Action<BendOp> action;
             public SetupAssigner()
             {
@@ -26,7 +26,7 @@ namespace Flux
         private sealed class OuterSetupAssigner
         {
             public int i;
-            public BendTooler.aac parent;
+            public BendTooler.SetupList parent;
             public Action<BendOp> action;
             public OuterSetupAssigner()
             {

@@ -5,9 +5,9 @@ namespace Flux
 	public partial class BendTooler
 	{
 		/// <summary>
-		/// The setups list that the setup assigners (BendTooler.7.cs) index into.
+		/// The setups list that the setup assigners (BendTooler.Types.cs) index into.
 		/// </summary>
-		private sealed class aac
+		private sealed class SetupList
 		{
 			public List<BendSetup> setups;
 		}
