@@ -288,7 +288,6 @@ namespace Flux {
         Segment segment = mPline[num1];
         // The angle is taken perpendicular to the direction from the centre to the arc's midpoint.
         double n = Geo.NormalizeAngle(segment.Center.AngleTo(mPline.GetPointAt(num1 + 0.5)) + PI / 2.0);
-        ref StdShapeDesc local = ref mSD;
         ShapeId shapeId = ShapeId.Form6;
         segment = mPline[num1];
         Point2 center = segment.Center;
@@ -301,7 +300,7 @@ namespace Flux {
         int index2 = 1;
         double n3 = num2;
         propAry[index2] = n3;
-        return local.Set(shapeId, center, angle, propAry);
+        return mSD.Set(shapeId, center, angle, propAry);
       }
     }
 
@@ -342,7 +341,6 @@ namespace Flux {
           // example, for parallel sides of 10 and 6 with height 4, the offset is 2 and the angle
           // is atan2(2, 4), about 26.57 degrees.
           double num2 = (Length(Base) - Length(Base + 2)) / 2.0;
-          ref StdShapeDesc local1 = ref mSD;
           ShapeId shapeId = ShapeId.IsoscelesTrapezoid;
           Point2 midpoint = segment1.Midpoint;
           Point2 other = midpoint.Midpoint(segment2.Midpoint);
@@ -350,7 +348,7 @@ namespace Flux {
           double num4 = Length(Base);
           double num5 = num1;
           double method2 = Atan2(num2, num1).R2D();
-          return local1.Set(shapeId, other, num3, num4, num5, method2);
+          return mSD.Set(shapeId, other, num3, num4, num5, method2);
         }
         Segment segment3 = mPline[(Base + 1) % mC];
         Segment segment4 = mPline[(Base + 3) % mC];
@@ -358,7 +356,6 @@ namespace Flux {
           return false;
         double current1 = Length(Base + 1);
         double n3 = Length(Base + 3);
-        ref StdShapeDesc local2 = ref mSD;
         ShapeId shapeId1 = ShapeId.IsoscelesTrapezoid;
         Point2 midpoint1 = segment3.Midpoint;
         Point2 other1 = midpoint1.Midpoint(segment4.Midpoint);
@@ -370,7 +367,7 @@ namespace Flux {
         midpoint1 = segment3.Midpoint;
         double n4 = midpoint1.DistTo(segment4.Midpoint);
         double method3 = Atan2(num8, n4).R2D();
-        return local2.Set(shapeId1, other1, num6, propA, n4, method3);
+        return mSD.Set(shapeId1, other1, num6, propA, n4, method3);
       }
     }
 
@@ -391,7 +388,6 @@ namespace Flux {
           return false;
         if (!Length(index + 2).EQ(num2))
           return false;
-        ref StdShapeDesc local = ref mSD;
         ShapeId shapeId = ShapeId.Form43;
         Point2 midpoint = arc.Midpoint;
         Point2 other = midpoint.Midpoint(mPline[(index + 2) % mC].Midpoint);
@@ -400,7 +396,7 @@ namespace Flux {
         // The length runs from the flat to the far end of the arc.
         double propA = num1 + num2 / 2.0;
         double propC = num2;
-        return local.Set(shapeId, other, num3, propA, propC);
+        return mSD.Set(shapeId, other, num3, propA, propC);
       }
     }
 
@@ -465,7 +461,6 @@ namespace Flux {
         // rectangle is rejected by IsChamferedRect.
         if (!(AllStraight && AlternateSegsEqual && AnglesEqual && Abs(Angle[0]).EQ(PI / 4.0)))
           return false;
-        ref StdShapeDesc local = ref mSD;
         ShapeId shapeId = ShapeId.Form50;
         Point2 midpoint = Node(Base).Midpoint(Node(Base + 4));
         double method2 = Symm90(BaseAngle);
@@ -473,7 +468,7 @@ namespace Flux {
         // The properties are the distances between opposite flats on both axes.
         propAry[0] = mPline[Base].Midpoint.DistTo(mPline[(Base + 4) % mC].Midpoint);
         propAry[1] = mPline[(Base + 1) % mC].Midpoint.DistTo(mPline[(Base + 5) % mC].Midpoint);
-        return local.Set(shapeId, midpoint, method2, propAry);
+        return mSD.Set(shapeId, midpoint, method2, propAry);
       }
     }
 
@@ -490,14 +485,13 @@ namespace Flux {
         Point2 p4 = Node(Base + 3);
         double num1 = p1.DistTo(p3);
         double num2 = p2.DistTo(p4);
-        ref StdShapeDesc local = ref mSD;
         ShapeId shapeId = ShapeId.Diamond;
         Point2 other = p1.Midpoint(p3);
         double method2 = Symm180(p1.AngleTo(p3));
         double propA = num1;
         // The vertex angle at the long diagonal is 2·atan(short/long), in degrees.
         double num3 = (2.0 * Atan2(num2, num1)).R2D();
-        return local.Set(shapeId, other, method2, propA, num3);
+        return mSD.Set(shapeId, other, method2, propA, num3);
       }
     }
 
@@ -534,7 +528,6 @@ namespace Flux {
           int index2 = (Base + 4) % mC;
           if (!Angle[index1].EQ(Angle[index2]))
             return false;
-          ref StdShapeDesc local = ref mSD;
           ShapeId shapeId = ShapeId.Diamagraph;
           Point2 midpoint1 = mPline[(Base + 2) % mC].Midpoint;
           Point2 midpoint2 = mPline[(Base + 5) % mC].Midpoint;
@@ -556,7 +549,7 @@ namespace Flux {
           double cos = Cos(PI - Angle[Base]);
           double n3 = length2 * cos;
           numArray2[index4] = n3;
-          return local.Set(shapeId, other, method2, propAry);
+          return mSD.Set(shapeId, other, method2, propAry);
         }
         if (!Angle[Base].EQ(Angle[(Base + 1) % mC]) || !Angle[(Base + 3) % mC].EQ(Angle[(Base + 4) % mC]))
           return false;
@@ -564,7 +557,6 @@ namespace Flux {
         int index6 = (Base + 5) % mC;
         if (!Angle[index5].EQ(Angle[index6]))
           return false;
-        ref StdShapeDesc local1 = ref mSD;
         ShapeId shapeId1 = ShapeId.Diamagraph;
         Point2 midpoint3 = mPline[Base].Midpoint;
         Point2 midpoint4 = mPline[(Base + 3) % mC].Midpoint;
@@ -585,7 +577,7 @@ namespace Flux {
         double cos1 = Cos(PI - Angle[Base]);
         double n6 = num3 * cos1;
         numArray4[index8] = n6;
-        return local1.Set(shapeId1, other1, method3, propAry1);
+        return mSD.Set(shapeId1, other1, method3, propAry1);
       }
     }
 
@@ -635,7 +627,6 @@ namespace Flux {
             if (midpoint1.DistToSq(midpoint3).EQ(4.0 * radius * radius * Length(Base) * Length(Base)))
               return false;
           }
-          ref StdShapeDesc local = ref mSD;
           ShapeId shapeId = ShapeId.Erehwon;
           Point2 midpoint4 = mPline[(Base + 6) % mC].Midpoint;
           segment1 = mPline[Base];
@@ -659,7 +650,7 @@ namespace Flux {
           int index2 = 2;
           double n4 = radius;
           numArray2[index2] = n4;
-          return local.Set(shapeId, other, angle, propAry);
+          return mSD.Set(shapeId, other, angle, propAry);
         }
         Segment segment3 = mPline[(Base + 2) % mC];
         if (!segment3.IsCurved || !IsHalfCircle(segment3))
@@ -689,7 +680,6 @@ namespace Flux {
           if (midpoint6.DistToSq(midpoint8).EQ(4.0 * radius1 * radius1 * Length(Base + 3) * Length(Base + 3)))
             return false;
         }
-        ref StdShapeDesc local1 = ref mSD;
         ShapeId shapeId1 = ShapeId.Erehwon;
         Point2 midpoint9 = mPline[(Base + 3) % mC].Midpoint;
         segment4 = mPline[(Base + 9) % mC];
@@ -713,7 +703,7 @@ namespace Flux {
         int index4 = 2;
         double n8 = radius1;
         numArray4[index4] = n8;
-        return local1.Set(shapeId1, other1, method2, propAry1);
+        return mSD.Set(shapeId1, other1, method2, propAry1);
       }
     }
 
@@ -751,7 +741,6 @@ namespace Flux {
         return false;
       if (!iKey && n > num2)
         return false;
-      ref StdShapeDesc local = ref mSD;
       ShapeId shapeId = iKey ? ShapeId.Form1 : ShapeId.Form3;
       Point2 center = segment.Center;
       double angle = midpoint.AngleTo(segment.Center);
@@ -765,7 +754,7 @@ namespace Flux {
       int index3 = 2;
       double num5 = num2;
       propAry[index3] = num5;
-      return local.Set(shapeId, center, angle, propAry);
+      return mSD.Set(shapeId, center, angle, propAry);
     }
 
     private bool IsForm2 {
@@ -1308,7 +1297,6 @@ namespace Flux {
             return false;
           if (!AreParallel(Slope(n1 + 1), Slope(n1 + 4)))
             return false;
-          ref StdShapeDesc local = ref mSD;
           ShapeId shapeId = ShapeId.Form51;
           Point2 midpoint1 = segment.A.Midpoint(segment1.B);
           double angle = Symm180(Slope(n1 + 1));
@@ -1336,7 +1324,7 @@ namespace Flux {
           int index4 = 4;
           double n5 = radius;
           numArray4[index4] = n5;
-          return local.Set(shapeId, midpoint1, angle, propAry);
+          return mSD.Set(shapeId, midpoint1, angle, propAry);
         }
         if (!segment2.Radius.EQ(radius) || !Length(n1).EQ(Length(n1 + 4)))
           return false;
@@ -1347,7 +1335,6 @@ namespace Flux {
           return false;
         if (!AreParallel(Slope(n1 + 2), Slope(n1 + 5)))
           return false;
-        ref StdShapeDesc local1 = ref mSD;
         ShapeId shapeId1 = ShapeId.Form51;
         Point2 midpoint4 = segment.B.Midpoint(segment2.A);
         double method2 = Symm180(Slope(n1 + 5));
@@ -1375,7 +1362,7 @@ namespace Flux {
         int index7 = 4;
         double n9 = radius;
         numArray8[index7] = n9;
-        return local1.Set(shapeId1, midpoint4, method2, propAry1);
+        return mSD.Set(shapeId1, midpoint4, method2, propAry1);
       }
     }
 
