@@ -115,7 +115,7 @@ namespace Flux {
         double n = Length(Base + 1);
         // A chamfer of length n adds n/√2 to each end of a side, so n·√2 in total. For example, a
         // side of 10 with n = √2 gives an overall width of 12.
-        double num = n * Sqrt(2.0);
+        double chamferSpan = n * Sqrt(2.0);
         for (int n1 = 1; n1 <= 7; n1 += 2) {
           if (!Length(Base + n1).EQ(n))
             return false;
@@ -128,7 +128,7 @@ namespace Flux {
         if (Length(Base).EQ(Length(Base + 2)))
           return false;
         // The last value is the chamfer leg, n/√2.
-        return mSD.Set(ShapeId.ChamferedRectangle, Node(Base).Midpoint(Node(Base + 4)), Symm180(BaseAngle), Length(Base) + num, Length(Base + 2) + num, n / Sqrt(2.0));
+        return mSD.Set(ShapeId.ChamferedRectangle, Node(Base).Midpoint(Node(Base + 4)), Symm180(BaseAngle), Length(Base) + chamferSpan, Length(Base + 2) + chamferSpan, n / Sqrt(2.0));
       }
     }
 
@@ -235,18 +235,18 @@ namespace Flux {
         // p2 is the midpoint of an edge, so the size reported is the apothem: the distance from
         // the centre to the middle of an edge.
         Point2 p2 = Node(Base).Midpoint(Node(Base + 1));
-        double num1 = -1.0;
-        double num2 = 0.0;
+        double maxSine = -1.0;
+        double angle = 0.0;
         for (int index = 0; index < mC; ++index) {
           // The angle chosen points at the middle of the edge whose slope has the largest sine, so
           // the result does not depend on where the trace starts.
-          double num3 = Sin(Slope(index));
-          if (num3 > num1) {
-            num2 = p1.AngleTo(Node(index).Midpoint(Node(index + 1)));
-            num1 = num3;
+          double sine = Sin(Slope(index));
+          if (sine > maxSine) {
+            angle = p1.AngleTo(Node(index).Midpoint(Node(index + 1)));
+            maxSine = sine;
           }
         }
-        return mSD.Set(ShapeId.Polygon, p1, num2, mC, p1.DistTo(p2));
+        return mSD.Set(ShapeId.Polygon, p1, angle, mC, p1.DistTo(p2));
       }
     }
 
@@ -263,12 +263,12 @@ namespace Flux {
             if (seg1.IsCCW != seg2.IsCCW && seg1.Center.EQ(seg2.Center)) {
               // The slot width is the difference of the radii, and the centreline radius is their
               // mean.
-              double num1 = Abs(seg1.Radius - seg2.Radius);
-              double num2 = (seg1.Radius + seg2.Radius) / 2.0;
+              double width = Abs(seg1.Radius - seg2.Radius);
+              double midRadius = (seg1.Radius + seg2.Radius) / 2.0;
               // The sweep comes from arc length divided by radius and is reported in degrees.
-              double num3 = seg1.Length / seg1.Radius;
+              double sweep = seg1.Length / seg1.Radius;
               Point2 midpoint = seg1.Midpoint;
-              return mSD.Set(ShapeId.ArcSlot, seg1.Center, seg1.Center.AngleTo(midpoint), num2, num3.R2D(), num1);
+              return mSD.Set(ShapeId.ArcSlot, seg1.Center, seg1.Center.AngleTo(midpoint), midRadius, sweep.R2D(), width);
             }
           }
         }
@@ -280,25 +280,25 @@ namespace Flux {
       get {
         if (!AlternateArcs)
           return false;
-        // Base is 0 with only one straight segment, so num1 is the arc.
-        int num1 = (Base + 1) % mC;
+        // Base is 0 with only one straight segment, so arcIdx is the arc.
+        int arcIdx = (Base + 1) % mC;
         // GetPointAt(k + 0.5) is taken as the midpoint of segment k, so this is the distance
         // between the midpoints of the flat and the arc.
-        double num2 = mPline.GetPointAt(0.5).DistTo(mPline.GetPointAt(1.5));
-        Segment segment = mPline[num1];
+        double height = mPline.GetPointAt(0.5).DistTo(mPline.GetPointAt(1.5));
+        Segment segment = mPline[arcIdx];
         // The angle is taken perpendicular to the direction from the centre to the arc's midpoint.
-        double n = Geo.NormalizeAngle(segment.Center.AngleTo(mPline.GetPointAt(num1 + 0.5)) + PI / 2.0);
+        double n = Geo.NormalizeAngle(segment.Center.AngleTo(mPline.GetPointAt(arcIdx + 0.5)) + PI / 2.0);
         ShapeId shapeId = ShapeId.Form6;
-        segment = mPline[num1];
+        segment = mPline[arcIdx];
         Point2 center = segment.Center;
         double angle = n;
         double[] propAry = new double[2];
         int index1 = 0;
-        segment = mPline[num1];
-        double num3 = segment.Radius * 2.0;
-        propAry[index1] = num3;
+        segment = mPline[arcIdx];
+        double diameter = segment.Radius * 2.0;
+        propAry[index1] = diameter;
         int index2 = 1;
-        double n3 = num2;
+        double n3 = height;
         propAry[index2] = n3;
         return mSD.Set(shapeId, center, angle, propAry);
       }
@@ -315,13 +315,13 @@ namespace Flux {
         if (segment1.IsCCW == segment2.IsCCW || !segment1.Center.EQ(segment2.Center))
           return false;
         double n = Abs(segment1.Radius - segment2.Radius);
-        double num1 = (segment1.Radius + segment2.Radius) / 2.0;
+        double midRadius = (segment1.Radius + segment2.Radius) / 2.0;
         // Both straight ends must equal the slot width.
         if (!Length(Base).EQ(n) || !Length(Base + 2).EQ(n))
           return false;
         double n2 = segment1.Length / segment1.Radius;
         Point2 midpoint = segment1.Midpoint;
-        return mSD.Set(ShapeId.SquareArcSlot, segment1.Center, segment1.Center.AngleTo(midpoint), num1, n2.R2D(), n);
+        return mSD.Set(ShapeId.SquareArcSlot, segment1.Center, segment1.Center.AngleTo(midpoint), midRadius, n2.R2D(), n);
       }
     }
 
@@ -336,19 +336,18 @@ namespace Flux {
           // The legs must be equal and not parallel, otherwise the shape would be a parallelogram.
           if (!Length(Base + 1).EQ(Length(Base + 3)) || AreParallel(Slope(Base + 1), Slope(Base + 3)))
             return false;
-          double num1 = segment1.Midpoint.DistTo(segment2.Midpoint);
+          double height = segment1.Midpoint.DistTo(segment2.Midpoint);
           // Half the difference between the parallel sides gives the leg's horizontal offset. For
           // example, for parallel sides of 10 and 6 with height 4, the offset is 2 and the angle
           // is atan2(2, 4), about 26.57 degrees.
-          double num2 = (Length(Base) - Length(Base + 2)) / 2.0;
+          double legOffset = (Length(Base) - Length(Base + 2)) / 2.0;
           ShapeId shapeId = ShapeId.IsoscelesTrapezoid;
           Point2 midpoint = segment1.Midpoint;
           Point2 other = midpoint.Midpoint(segment2.Midpoint);
-          double num3 = Symm180(Slope(Base));
-          double num4 = Length(Base);
-          double num5 = num1;
-          double method2 = Atan2(num2, num1).R2D();
-          return mSD.Set(shapeId, other, num3, num4, num5, method2);
+          double angle = Symm180(Slope(Base));
+          double length = Length(Base);
+          double method2 = Atan2(legOffset, height).R2D();
+          return mSD.Set(shapeId, other, angle, length, height, method2);
         }
         Segment segment3 = mPline[(Base + 1) % mC];
         Segment segment4 = mPline[(Base + 3) % mC];
@@ -360,14 +359,14 @@ namespace Flux {
         Point2 midpoint1 = segment3.Midpoint;
         Point2 other1 = midpoint1.Midpoint(segment4.Midpoint);
         // The orientation follows the longer parallel side.
-        double num6 = Symm180(current1 > n3 ? Slope(Base + 1) : Slope(Base + 3));
+        double longerAngle = Symm180(current1 > n3 ? Slope(Base + 1) : Slope(Base + 3));
         double propA = Max(current1, n3);
-        double num7 = current1 - n3;
-        double num8 = Abs(num7) / 2.0;
+        double sideDiff = current1 - n3;
+        double legShift = Abs(sideDiff) / 2.0;
         midpoint1 = segment3.Midpoint;
         double n4 = midpoint1.DistTo(segment4.Midpoint);
-        double method3 = Atan2(num8, n4).R2D();
-        return mSD.Set(shapeId1, other1, num6, propA, n4, method3);
+        double method3 = Atan2(legShift, n4).R2D();
+        return mSD.Set(shapeId1, other1, longerAngle, propA, n4, method3);
       }
     }
 
@@ -382,21 +381,21 @@ namespace Flux {
         // diameter.
         if (!IsHalfCircle(arc))
           return false;
-        double num1 = Length(index + 1);
-        double num2 = 2.0 * arc.Radius;
-        if (!num1.EQ(Length(index + 3)) || !FormsARectCup(index + 1))
+        double sideLength = Length(index + 1);
+        double diameter = 2.0 * arc.Radius;
+        if (!sideLength.EQ(Length(index + 3)) || !FormsARectCup(index + 1))
           return false;
-        if (!Length(index + 2).EQ(num2))
+        if (!Length(index + 2).EQ(diameter))
           return false;
         ShapeId shapeId = ShapeId.Form43;
         Point2 midpoint = arc.Midpoint;
         Point2 other = midpoint.Midpoint(mPline[(index + 2) % mC].Midpoint);
         double slope = mPline[(index + 1) % mC].Slope;
-        double num3 = Symm180(slope);
+        double angle = Symm180(slope);
         // The length runs from the flat to the far end of the arc.
-        double propA = num1 + num2 / 2.0;
-        double propC = num2;
-        return mSD.Set(shapeId, other, num3, propA, propC);
+        double propA = sideLength + diameter / 2.0;
+        double propC = diameter;
+        return mSD.Set(shapeId, other, angle, propA, propC);
       }
     }
 
