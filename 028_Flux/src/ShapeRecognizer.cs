@@ -482,15 +482,15 @@ namespace Flux {
         Point2 p2 = Node(Base + 1);
         Point2 p3 = Node(Base + 2);
         Point2 p4 = Node(Base + 3);
-        double num1 = p1.DistTo(p3);
-        double num2 = p2.DistTo(p4);
+        double diagonal1 = p1.DistTo(p3);
+        double diagonal2 = p2.DistTo(p4);
         ShapeId shapeId = ShapeId.Diamond;
         Point2 other = p1.Midpoint(p3);
         double method2 = Symm180(p1.AngleTo(p3));
-        double propA = num1;
+        double propA = diagonal1;
         // The vertex angle at the long diagonal is 2·atan(short/long), in degrees.
-        double num3 = (2.0 * Atan2(num2, num1)).R2D();
-        return mSD.Set(shapeId, other, method2, propA, num3);
+        double vertexAngle = (2.0 * Atan2(diagonal2, diagonal1)).R2D();
+        return mSD.Set(shapeId, other, method2, propA, vertexAngle);
       }
     }
 
@@ -722,23 +722,23 @@ namespace Flux {
       if (ArcsCount != 1)
         return false;
       Tuple<Segment, int> firstArc = FirstArc;
-      int num1 = firstArc.Item2;
+      int arcIdx = firstArc.Item2;
       Segment segment = firstArc.Item1;
       double radius = segment.Radius;
       // The arc must be longer than a half circle, and the three segments after it must form a key
       // slot square to the centre.
-      if (segment.Length - PI * radius < 1E-06 || !FormsAKey((num1 + 1) % mC, segment.Center))
+      if (segment.Length - PI * radius < 1E-06 || !FormsAKey((arcIdx + 1) % mC, segment.Center))
         return false;
-      Point2 midpoint = mPline[(num1 + 2) % mC].Midpoint;
+      Point2 midpoint = mPline[(arcIdx + 2) % mC].Midpoint;
       // The depth runs from the key flat to the far side of the circle.
       double n = midpoint.DistTo(segment.Center) + radius;
-      double current = Length(num1 + 2);
-      double num2 = 2.0 * radius;
+      double current = Length(arcIdx + 2);
+      double diameter = 2.0 * radius;
       // Form1 needs an overall depth of at least the diameter, and Form3 needs it at most the
       // diameter.
-      if (iKey && n < num2)
+      if (iKey && n < diameter)
         return false;
-      if (!iKey && n > num2)
+      if (!iKey && n > diameter)
         return false;
       ShapeId shapeId = iKey ? ShapeId.Form1 : ShapeId.Form3;
       Point2 center = segment.Center;
@@ -751,7 +751,7 @@ namespace Flux {
       double num4 = current;
       propAry[index2] = num4;
       int index3 = 2;
-      double num5 = num2;
+      double num5 = diameter;
       propAry[index3] = num5;
       return mSD.Set(shapeId, center, angle, propAry);
     }
@@ -761,20 +761,20 @@ namespace Flux {
         if (ArcsCount != 2)
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
-        int num1 = firstArc.Item2;
-        int n1 = (num1 + 4) % mC;
+        int arcIdx = firstArc.Item2;
+        int n1 = (arcIdx + 4) % mC;
         Segment segment1 = firstArc.Item1;
         Segment segment2 = mPline[n1];
         if (!segment2.IsCurved)
           return false;
         double radius1 = segment1.Radius;
         double radius2 = segment2.Radius;
-        if (!CurvesSimilar(num1, radius1, num1 + 4, radius2))
+        if (!CurvesSimilar(arcIdx, radius1, arcIdx + 4, radius2))
           return false;
         Point2 center = segment1.Center;
-        int n2 = (num1 + 1) % mC;
-        int n3 = (num1 + 2) % mC;
-        int n4 = (num1 + 3) % mC;
+        int n2 = (arcIdx + 1) % mC;
+        int n3 = (arcIdx + 2) % mC;
+        int n4 = (arcIdx + 3) % mC;
         int n5 = (n1 + 1) % mC;
         int n6 = (n1 + 2) % mC;
         int n7 = (n1 + 3) % mC;
@@ -804,22 +804,22 @@ namespace Flux {
         if (ArcsCount != 4)
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         Segment segment1 = firstArc.Item1;
-        Segment segment2 = mPline[(num + 4) % mC];
+        Segment segment2 = mPline[(arcIdx + 4) % mC];
         if (!segment2.IsCurved)
           return false;
-        Segment segment3 = mPline[(num + 8) % mC];
+        Segment segment3 = mPline[(arcIdx + 8) % mC];
         if (!segment3.IsCurved)
           return false;
-        Segment segment4 = mPline[(num + 12) % mC];
+        Segment segment4 = mPline[(arcIdx + 12) % mC];
         if (!segment4.IsCurved)
           return false;
         double radius1 = segment1.Radius;
         double radius2 = segment2.Radius;
         double radius3 = segment3.Radius;
         double radius4 = segment4.Radius;
-        if (!CurvesSimilar(num, radius1, num + 4, radius2) || !CurvesSimilar(num, radius1, num + 8, radius3) || !CurvesSimilar(num, radius1, num + 12, radius4))
+        if (!CurvesSimilar(arcIdx, radius1, arcIdx + 4, radius2) || !CurvesSimilar(arcIdx, radius1, arcIdx + 8, radius3) || !CurvesSimilar(arcIdx, radius1, arcIdx + 12, radius4))
           return false;
         Point2 center = segment1.Center;
         // Collects the 12 straight indices that follow the first arc, skipping every fourth
@@ -829,7 +829,7 @@ namespace Flux {
         int index2 = 1;
         while (index1 < 12) {
           if (index2 % 4 != 0)
-            numArray[index1++] = (num + index2) % mC;
+            numArray[index1++] = (arcIdx + index2) % mC;
           ++index2;
         }
         // Offsets 0, 3, 6 and 9 are the first segments of each of the four keys.
@@ -961,34 +961,34 @@ namespace Flux {
       get {
         if (!AlternateArcs)
           return false;
-        double num1 = Length(Base);
+        double sideLength = Length(Base);
         for (int n = 2; n < 7; n += 2) {
-          if (!this.Length(this.Base + n).EQ(num1))
+          if (!this.Length(this.Base + n).EQ(sideLength))
             return false;
         }
-        int num2 = (Base + 1) % mC;
-        int num3 = (Base + 3) % mC;
-        int num4 = (Base + 5) % mC;
-        int num5 = (Base + 7) % mC;
-        if (!Length(num2).EQ(Length(num4)) || !Length(num3).EQ(Length(num5)))
+        int arcIdx1 = (Base + 1) % mC;
+        int arcIdx2 = (Base + 3) % mC;
+        int arcIdx3 = (Base + 5) % mC;
+        int arcIdx4 = (Base + 7) % mC;
+        if (!Length(arcIdx1).EQ(Length(arcIdx3)) || !Length(arcIdx2).EQ(Length(arcIdx4)))
           return false;
-        Segment segment1 = mPline[num2];
-        Segment segment2 = mPline[num3];
-        Segment segment3 = mPline[num4];
-        Segment segment4 = mPline[num5];
+        Segment segment1 = mPline[arcIdx1];
+        Segment segment2 = mPline[arcIdx2];
+        Segment segment3 = mPline[arcIdx3];
+        Segment segment4 = mPline[arcIdx4];
         double radius1 = segment1.Radius;
         double radius2 = segment2.Radius;
         double radius3 = segment3.Radius;
         double radius4 = segment4.Radius;
-        // flag means the odd arcs that start first are the small pair. The large pair must share a
-        // centre.
-        bool flag = radius1 < radius2;
-        if (flag) {
-          if (!CurvesSimilar(num3, radius2, num5, radius4) || !CurvesSimilar(num2, radius1, num4, radius3, false))
+        // smallFirst means the odd arcs that start first are the small pair. The large pair must
+        // share a centre.
+        bool smallFirst = radius1 < radius2;
+        if (smallFirst) {
+          if (!CurvesSimilar(arcIdx2, radius2, arcIdx4, radius4) || !CurvesSimilar(arcIdx1, radius1, arcIdx3, radius3, false))
             return false;
         }
-        if (!flag) {
-          if (!CurvesSimilar(num2, radius1, num4, radius3) || !CurvesSimilar(num3, radius2, num5, radius4, false))
+        if (!smallFirst) {
+          if (!CurvesSimilar(arcIdx1, radius1, arcIdx3, radius3) || !CurvesSimilar(arcIdx2, radius2, arcIdx4, radius4, false))
             return false;
         }
         Point2 midpoint1 = segment1.Midpoint;
@@ -1001,18 +1001,18 @@ namespace Flux {
         Segment seg2 = new Segment(midpoint2, midpoint4);
         if (!ArePerpendicular(seg1.Slope, seg2.Slope))
           return false;
-        Segment seg3 = flag ? seg1 : seg2;
+        Segment seg3 = smallFirst ? seg1 : seg2;
         double slope = seg3.Slope;
         // Every straight segment runs along the axis of the small arcs.
         for (int n = 0; n < 7; n += 2) {
           if (!AreParallel(Slope((Base + n) % mC), slope))
             return false;
         }
-        if (flag && !IsHalfCircle(segment1))
+        if (smallFirst && !IsHalfCircle(segment1))
           return false;
-        if (!flag && !IsHalfCircle(segment2))
+        if (!smallFirst && !IsHalfCircle(segment2))
           return false;
-        return mSD.Set(ShapeId.Form8, midpoint1.Midpoint(midpoint3), Symm180(seg3.Slope), seg3.Length, flag ? 2.0 * segment1.Radius : 2.0 * segment2.Radius, flag ? 2.0 * segment2.Radius : 2.0 * segment1.Radius);
+        return mSD.Set(ShapeId.Form8, midpoint1.Midpoint(midpoint3), Symm180(seg3.Slope), seg3.Length, smallFirst ? 2.0 * segment1.Radius : 2.0 * segment2.Radius, smallFirst ? 2.0 * segment2.Radius : 2.0 * segment1.Radius);
       }
     }
 
@@ -1020,11 +1020,11 @@ namespace Flux {
       get {
         if (!(AlternateArcs && AlternateSegsEqual))
           return false;
-        double num1 = Length(Base);
+        double chord = Length(Base);
         double radius = mPline[(Base + 1) % mC].Radius;
         // The flats sit a chord of length L inside a circle of radius r, so the width across the
         // flats is 2√(r² - L²/4). For example, r = 5 and L = 6 give 8.
-        return mSD.Set(ShapeId.Form11, Node(Base).Midpoint(Node(Base + 4)), Symm90(BaseAngle), 2.0 * Sqrt(radius * radius - num1 * num1 / 4.0), 2.0 * radius);
+        return mSD.Set(ShapeId.Form11, Node(Base).Midpoint(Node(Base + 4)), Symm90(BaseAngle), 2.0 * Sqrt(radius * radius - chord * chord / 4.0), 2.0 * radius);
       }
     }
 
@@ -1059,21 +1059,21 @@ namespace Flux {
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
         Segment segment = firstArc.Item1;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         double radius = segment.Radius;
         // There are two layouts: 5 segments with a quarter arc, or 7 segments with two cups.
         if (mC == 5) {
-          if (!IsQuarterCircle(num, radius))
+          if (!IsQuarterCircle(arcIdx, radius))
             return false;
-          if (!FormsARectCup(num + 1) || !FormsARectCup(num + 2))
+          if (!FormsARectCup(arcIdx + 1) || !FormsARectCup(arcIdx + 2))
             return false;
-          return mSD.Set(ShapeId.Form15, Node(num + 2).Midpoint(Node(num + 4)), Symm180(Slope(num + 4)), Length(num + 2), Length(num + 1), radius);
+          return mSD.Set(ShapeId.Form15, Node(arcIdx + 2).Midpoint(Node(arcIdx + 4)), Symm180(Slope(arcIdx + 4)), Length(arcIdx + 2), Length(arcIdx + 1), radius);
         }
         for (int n = 1; n < 5; ++n) {
-          if (!FormsARectCup(num + n))
+          if (!FormsARectCup(arcIdx + n))
             return false;
         }
-        return mSD.Set(ShapeId.Form15, Node(num + 3).Midpoint(Node(num + 5)), Symm180(Slope(num + 5)), Length(num + 3), Length(num + 2), radius);
+        return mSD.Set(ShapeId.Form15, Node(arcIdx + 3).Midpoint(Node(arcIdx + 5)), Symm180(Slope(arcIdx + 5)), Length(arcIdx + 3), Length(arcIdx + 2), radius);
       }
     }
 
@@ -1083,18 +1083,18 @@ namespace Flux {
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
         Segment segment1 = firstArc.Item1;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         // The two arcs must be opposite each other with equal lengths, and the other four sides
         // equal.
-        if (!mPline[(num + 3) % mC].IsCurved || !Length(num).EQ(Length(num + 3)))
+        if (!mPline[(arcIdx + 3) % mC].IsCurved || !Length(arcIdx).EQ(Length(arcIdx + 3)))
           return false;
-        double current1 = Length(num + 1);
-        if (!Length(num + 2).EQ(current1) || !Length(num + 4).EQ(current1) || !Length(num + 5).EQ(current1))
+        double current1 = Length(arcIdx + 1);
+        if (!Length(arcIdx + 2).EQ(current1) || !Length(arcIdx + 4).EQ(current1) || !Length(arcIdx + 5).EQ(current1))
           return false;
-        Segment segment2 = mPline[(num + 1) % mC];
-        Segment segment3 = mPline[(num + 2) % mC];
-        Segment segment4 = mPline[(num + 4) % mC];
-        Segment segment5 = mPline[(num + 5) % mC];
+        Segment segment2 = mPline[(arcIdx + 1) % mC];
+        Segment segment3 = mPline[(arcIdx + 2) % mC];
+        Segment segment4 = mPline[(arcIdx + 4) % mC];
+        Segment segment5 = mPline[(arcIdx + 5) % mC];
         if (!AreParallel(segment2.Slope, segment4.Slope) || !AreParallel(segment3.Slope, segment5.Slope))
           return false;
         // The first intersection point is used for each pair, which assumes the lines cross.
@@ -1166,16 +1166,16 @@ namespace Flux {
       get {
         if (!AllStraight)
           return false;
-        bool flag1 = Length(Base + 1).EQ(Length(Base + 2));
-        bool flag2 = (Length(Base + 2).EQ(Length(Base)));
-        bool flag3 = (Length(Base).EQ(Length(Base + 1)));
+        bool equal1And2 = Length(Base + 1).EQ(Length(Base + 2));
+        bool equal2And0 = (Length(Base + 2).EQ(Length(Base)));
+        bool equal0And1 = (Length(Base).EQ(Length(Base + 1)));
         // The single equal pair picks the base. When all three are equal, the shape is
-        // equilateral, so the first flag wins.
-        if (!(flag1 | flag2 | flag3))
+        // equilateral, so equal1And2 wins.
+        if (!(equal1And2 | equal2And0 | equal0And1))
           return false;
-        Segment segment = flag1 ? mPline[Base] : (flag2 ? mPline[(Base + 1) % mC] : mPline[(Base + 2) % mC]);
+        Segment segment = equal1And2 ? mPline[Base] : (equal2And0 ? mPline[(Base + 1) % mC] : mPline[(Base + 2) % mC]);
         Point2 midpoint = segment.Midpoint;
-        Point2 p1 = flag1 ? Node(Base + 2) : (flag2 ? Node(Base) : Node(Base + 1));
+        Point2 p1 = equal1And2 ? Node(Base + 2) : (equal2And0 ? Node(Base) : Node(Base + 1));
         double n = midpoint.DistTo(p1);
         // The centroid is one third of the way from the apex to the base midpoint.
         return mSD.Set(ShapeId.Form20, (1.0 / 3.0).Along(p1, midpoint), Symm180(segment.Slope - PI / 2.0), n, (2.0 * Atan2(segment.Length / 2.0, n)).R2D());
