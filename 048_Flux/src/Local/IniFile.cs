@@ -195,14 +195,14 @@ namespace Local {
             int nTagLine = -1;
             var save = false;
             var tag = key.ToUpper() + "=";
-            var str2 = key + "=" + (value != null ? value : "");
+            var entry = key + "=" + (value != null ? value : "");
             for (int i = mnSecStart + 1; i < mLines.Count; ++i) {
                 var str = mLines[i].ToUpper();
                 if (str.StartsWith("[")) {
                     break;
                 }
                 if (str.StartsWith(tag)) {
-                    mLines[i] = str2;
+                    mLines[i] = entry;
                     nTagLine = i;
                     save = true;
                     break;
@@ -216,7 +216,7 @@ namespace Local {
             else if (value != null && nTagLine == -1) {
                 // New keys go straight after the section header, so they end up in reverse order
                 // of insertion.
-                mLines.Insert(mnSecStart + 1, str2);
+                mLines.Insert(mnSecStart + 1, entry);
                 save = true;
             }
             if (save) {
