@@ -102,29 +102,29 @@ namespace FNester {
 				});
 			}
 
-			bool blink= false;
+			bool checkForDuplicates= false;
 			for (int i= 1; i<=np; i++) {
 				ini.Section= "Part"+i;
-				NestPart np2= job.CheckAndAddPart(ini.GetS("Filename"), blink).part;
-				np2.FromMetaCAM=    true;
-				np2.Rotate=         GetRotate(ini.GetN("Rotate"));
-				np2.Name=           ini.GetS("Name");
-				np2.Priority= 		ini.GetN("Priority", 0);
-				np2.Group=          ini.GetN("Group", 0);
+				NestPart nestPart= job.CheckAndAddPart(ini.GetS("Filename"), checkForDuplicates).part;
+				nestPart.FromMetaCAM=    true;
+				nestPart.Rotate=         GetRotate(ini.GetN("Rotate"));
+				nestPart.Name=           ini.GetS("Name");
+				nestPart.Priority= 		ini.GetN("Priority", 0);
+				nestPart.Group=          ini.GetN("Group", 0);
 				// A priority of 0 or an absent priority means no priority, so it is pushed to the
 				// largest value.
-				if (np2.Priority==0) np2.Priority= int.MaxValue;
-				np2.Commonline=     ini.GetN("Commonline", 0)==1;
-				np2.FFNestKerfWidth=ini.GetF("KerfWidth");
+				if (nestPart.Priority==0) nestPart.Priority= int.MaxValue;
+				nestPart.Commonline=     ini.GetN("Commonline", 0)==1;
+				nestPart.FFNestKerfWidth=ini.GetF("KerfWidth");
 				int nqty=			ini.GetN("Quantity");
 				// A filler part has no required minimum; otherwise exactly the requested quantity
 				// is needed, e.g. Quantity=5 gives Min=5 and Max=5.
-				np2.Quantity.Min=	ini.GetN("Filler")==0 ? nqty : 0;
-				np2.Quantity.Max=	nqty;
-				np2.Grain=          (EGrain)ini.GetN("Grain", 0);
+				nestPart.Quantity.Min=	ini.GetN("Filler")==0 ? nqty : 0;
+				nestPart.Quantity.Max=	nqty;
+				nestPart.Grain=          (EGrain)ini.GetN("Grain", 0);
 
 				//hide any tooling layers - essentially as chain or line use only...
-				foreach (Layer2 lay in np2.Part.Dwg.Layers) {
+				foreach (Layer2 lay in nestPart.Part.Dwg.Layers) {
 					if (lay.Name=="Tooling") lay.Use= Layer2.EUse.Tooling;
 				}
 
