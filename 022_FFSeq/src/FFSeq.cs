@@ -4,7 +4,7 @@ using System.Linq;
 using System.Globalization;
 using System.Windows;
 using Flux;
-using Ene = System.Threading.Thread;
+using System.Threading;
 using System.IO;
 using System.Reflection;
 
@@ -77,7 +77,7 @@ namespace FFSeq {
 				}
 				// Invariant culture keeps the decimal separator a dot, so the commas in the output
 				// fields stay unambiguous.
-				Ene.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+				Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 				// Registered before Init so the library can be loaded from the embedded resource
 				// when Flux first needs it.
 				AppDomain.CurrentDomain.AssemblyResolve += InnerInit.TLibResolve;
