@@ -48,12 +48,12 @@ namespace FFSeq {
 					writer.WriteLine(trace.Count+1);
 					bool draw = true;
 					foreach(Segment seg in trace.Segs) {
-						string smt;
+						string line;
 						if(seg.IsCurved)
-							smt = string.Format("C,{0},{1},{2},{3},{4} {5}",seg.A.X, seg.A.Y, seg.Center.X, seg.Center.Y, seg.IsCCW?1:0, draw?"*":"");
+							line = string.Format("C,{0},{1},{2},{3},{4} {5}",seg.A.X, seg.A.Y, seg.Center.X, seg.Center.Y, seg.IsCCW?1:0, draw?"*":"");
 						else  
-							smt = string.Format("L,{0},{1} {2}",seg.A.X, seg.A.Y, draw?"*":"");
-						writer.WriteLine(smt);
+							line = string.Format("L,{0},{1} {2}",seg.A.X, seg.A.Y, draw?"*":"");
+						writer.WriteLine(line);
 						// Segments alternate cut and skip, starting with a cut; "*" marks the cut
 						// ones.
 						draw = !draw;
@@ -137,8 +137,8 @@ namespace FFSeq {
 				return null;
 			else if(filename.EndsWith(".curl") || filename.EndsWith(".txt")) {
 				// The directory part is dropped, so the lookup uses the file name alone.
-				string smt = "FFSeq.Res."+Path.GetFileName(filename);
-				Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream(smt);
+				string resName = "FFSeq.Res."+Path.GetFileName(filename);
+				Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName);
 				if(res != null) {
 					BinaryReader reader = new BinaryReader(res);
 					// Resource layout is an Int32 uncompressed length followed by the deflate
@@ -163,10 +163,10 @@ namespace FFSeq {
 		}
 
 		internal static Assembly TLibResolve(Object sender, ResolveEventArgs args) {
-			string bn = args.Name.ToLower();
+			string asmName = args.Name.ToLower();
 			string res=null;
 
-			if(bn.StartsWith("flux.core"))
+			if(asmName.StartsWith("flux.core"))
 				res = "C";
 
 			if(res != null) {
