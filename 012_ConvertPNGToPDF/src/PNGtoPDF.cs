@@ -87,7 +87,7 @@ namespace ConvertPNGToPDF
                 Image png = Image.GetInstance(pngFile);
                 // 595 by 842 points is A4 portrait; ScaleToFit keeps the aspect ratio, so a
                 // 1190x842 image becomes 595x421.
-                png.ScaleToFit(new Rectangle(0, 0, 595, 842));
+                png.ScaleToFit(PageSize.A4);
 
                 document.Add(png);
             }
