@@ -66,8 +66,8 @@ namespace Geom
             double fDistMin = Double.MaxValue;
 
             // parameter values for at which we want to attach the bridge
-            double mfPar1 = 0;
-            double mfPar2 = 0;
+            double fPar1 = 0;
+            double fPar2 = 0;
             for (int i = 0; i < p1.Count; ++i)
             {
                 var seg1 = p1.GetEdge(i);
@@ -98,9 +98,9 @@ namespace Geom
                     if (Util.Equal(fParam2, p2.Count))
                         fParam2 -= Const.EPSILON;
 
-                    int iDummy = (int)fParam2;
-                    var seg2 = p2.GetEdge(iDummy);
-                    fParam2 -= (double)iDummy;
+                    int iEdge2 = (int)fParam2;
+                    var seg2 = p2.GetEdge(iEdge2);
+                    fParam2 -= (double)iEdge2;
                     if (seg2.Length < 2 * mfCorner)
                         continue;
 
@@ -115,8 +115,8 @@ namespace Geom
 
                     fDistMin = dist;
 
-                    mfPar1 = (double)i + f1;
-                    mfPar2 = (double)iDummy + fParam2;
+                    fPar1 = (double)i + f1;
+                    fPar2 = (double)iEdge2 + fParam2;
                 }
             }
 
@@ -126,20 +126,20 @@ namespace Geom
                 return null;
             
             // cut contour at these two points
-            var seg11 = p1.GetEdge((int)mfPar1);
+            var seg11 = p1.GetEdge((int)fPar1);
             // Converts half the bridge width into edge-parameter units: a 2-wide bridge on a
             // 40-long edge gives 1/40 = 0.025 on each side of the attach point.
             double fHalfBridgeSegParam = mfWidth / (2.0 * seg11.Length);
-            double d1 = mfPar1 + fHalfBridgeSegParam;
+            double d1 = fPar1 + fHalfBridgeSegParam;
             // Adding Count wraps the end parameter past the start, so the slice goes the long way
             // round the closed outline and leaves out only the gap for the bridge.
-            double d2 = mfPar1 - fHalfBridgeSegParam + p1.Count;
+            double d2 = fPar1 - fHalfBridgeSegParam + p1.Count;
             var q1 = p1.Slice(d1, d2);
 
-            var seg22 = p2.GetEdge((int)mfPar2);
+            var seg22 = p2.GetEdge((int)fPar2);
             fHalfBridgeSegParam = mfWidth / (2.0 * seg22.Length);
-            d1 = mfPar2 + fHalfBridgeSegParam;
-            d2 = mfPar2 - fHalfBridgeSegParam + p2.Count;
+            d1 = fPar2 + fHalfBridgeSegParam;
+            d2 = fPar2 - fHalfBridgeSegParam + p2.Count;
             var q2 = p2.Slice(d1, d2);
 
             // Joining the two open slices end to end yields one outline whose two bridge strips
