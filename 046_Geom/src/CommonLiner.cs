@@ -866,12 +866,12 @@ namespace Geom {
             List<Edge> group = new List<Edge>();
 
             List<Pline> apps = new List<Pline>();
-            for (int xx = 0; xx < mHasCommon.Count(); xx++) {
+            for (int iPart = 0; iPart < mHasCommon.Count(); iPart++) {
                 group.Clear();
-                List<Edge> wx = mUnsharedSegs.Where(a => a.Tag == xx)
+                List<Edge> wx = mUnsharedSegs.Where(a => a.Tag == iPart)
                     .ToList();
 
-                group.AddRange(mSharedSegs.Where(a => a.Tag == xx));
+                group.AddRange(mSharedSegs.Where(a => a.Tag == iPart));
                 group.AddRange(wx);
                 if (group.Count == 0)
                     continue;
@@ -901,7 +901,7 @@ namespace Geom {
                         // STARTINNER is 4, so this shifts the part index into the tag above bits
                         // 0-3, with 3 in the low bits. Part indices above 15 overlap the flag bits
                         // that start at 1 << 4.
-                        nx.Tag = (xx << STARTINNER) + 3;
+                        nx.Tag = (iPart << STARTINNER) + 3;
                         nx.Tag |= GHOSTAPPROACH;
                         apps.Add(nx);
                     }
@@ -920,23 +920,23 @@ namespace Geom {
                     Pline nx = nr[nn];
                     if (nx.Reversed == OuterCCW)
                         nx.Flip();
-                    nx.Tag = (xx << STARTINNER) + 3;
+                    nx.Tag = (iPart << STARTINNER) + 3;
                     if (nn == 0)
                         nx.Tag |= LASTINPART;
                     foreach (Pline ap in apps) {
                         Pline ax = ap;
-                        double appier = ax.GetLie(nx.P1);
+                        double apLie = ax.GetLie(nx.P1);
                         // GetLie returns -1 when the point is not on the pline. The first earlier
                         // path that passes through this pline's start supplies a CLCOverlap
                         // lead-in.
-                        if (!Util.Equal(appier, -1)) {
+                        if (!Util.Equal(apLie, -1)) {
                             if (ax.P2.CloseTo(nx.P1)) {
-                                Pline sz = ax.Slice(ax.AdjustLie(appier, -CLCOverlap), appier);
+                                Pline sz = ax.Slice(ax.AdjustLie(apLie, -CLCOverlap), apLie);
                                 sz.Append(nx);
                                 sz.Tag = nx.Tag;
                                 nx = sz;
                             } else {
-                                Pline sz = ax.Slice(appier, ax.AdjustLie(appier, CLCOverlap));
+                                Pline sz = ax.Slice(apLie, ax.AdjustLie(apLie, CLCOverlap));
                                 sz.Flip();
                                 sz.Append(nx);
                                 sz.Tag = nx.Tag;
@@ -949,13 +949,13 @@ namespace Geom {
                     if (!Util.IsZero(EscapeLength)) {
                         foreach (Pline ap in apps) {
                             Pline ax = ap;
-                            double appier = ax.GetLie(nx.P2);
-                            if (!Util.Equal(appier, -1)) {
+                            double apLie = ax.GetLie(nx.P2);
+                            if (!Util.Equal(apLie, -1)) {
                                 if (ax.P1.CloseTo(ax.P2)) {
-                                    Pline sz = ax.Slice(appier, ax.AdjustLie(appier, CLCOverlap));
+                                    Pline sz = ax.Slice(apLie, ax.AdjustLie(apLie, CLCOverlap));
                                     nx.Append(sz);
                                 } else {
-                                    Pline sz = ax.Slice(ax.AdjustLie(appier, -CLCOverlap), appier);
+                                    Pline sz = ax.Slice(ax.AdjustLie(apLie, -CLCOverlap), apLie);
                                     sz.Flip();
                                     nx.Append(sz);
                                 }
