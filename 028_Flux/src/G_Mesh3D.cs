@@ -33,7 +33,7 @@ namespace Flux
          // With AutoSmooth the builder collects points and indices and computes normals in Build.
          // Otherwise each face gets its own flat normal.
          var sb=AutoSmooth ? new SmoothMeshBuilder(mMesh,Matrix3.Identity) : null;
-         int num=0;
+         int nLine=0;
          using(StreamReader rdr=new(mStm))
          {
             try
@@ -43,10 +43,10 @@ namespace Flux
                while(true)
                {
                   string s=rdr.ReadLine();
-                  num++;
+                  nLine++;
                   if(s==null) break;
                   // Cancellation is polled only every 100 lines to keep the check cheap.
-                  if(num%100==0) CheckCancel();
+                  if(nLine%100==0) CheckCancel();
                   s=s.Trim();
                   // Lines shorter than two characters cannot hold a record.
                   if(s.Length<2) continue;
@@ -98,7 +98,7 @@ namespace Flux
             } catch(Exception e)
             {
                // Parse errors are rethrown with the line number.
-               throw new FileParseException(rdr.GetFilename(),num,0,e.Message);
+               throw new FileParseException(rdr.GetFilename(),nLine,0,e.Message);
             }
          }
          if(AutoSmooth) sb.Build(mCancel);
