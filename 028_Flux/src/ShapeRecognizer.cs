@@ -1204,10 +1204,10 @@ namespace Flux {
       get {
         if (!(AlternateArcs && NoCorners))
           return false;
-        bool flag1 = Length(Base + 2).EQ(Length(Base + 4));
-        bool flag2 = (Length(Base + 4).EQ(Length(Base)));
-        bool flag3 = (Length(Base).EQ(Length(Base + 2)));
-        if (!(flag1 | flag2 | flag3))
+        bool equal2And4 = Length(Base + 2).EQ(Length(Base + 4));
+        bool equal4And0 = (Length(Base + 4).EQ(Length(Base)));
+        bool equal0And2 = (Length(Base).EQ(Length(Base + 2)));
+        if (!(equal2And4 | equal4And0 | equal0And2))
           return false;
         double radius = mPline[(Base + 1) % mC].Radius;
         if (!mPline[(Base + 3) % mC].Radius.EQ(radius) || !mPline[(Base + 5) % mC].Radius.EQ(radius))
@@ -1223,9 +1223,9 @@ namespace Flux {
         Point2 point2_1 = intersections1.First<Point2>();
         Point2 point2_2 = intersections2.First<Point2>();
         Point2 point2_3 = intersections3.First<Point2>();
-        Segment seg = flag1 ? segment1 : (flag2 ? segment2 : segment3);
+        Segment seg = equal2And4 ? segment1 : (equal4And0 ? segment2 : segment3);
         Point2 midpoint = seg.Midpoint;
-        Point2 p1 = flag1 ? point2_2 : (flag2 ? point2_3 : point2_1);
+        Point2 p1 = equal2And4 ? point2_2 : (equal4And0 ? point2_3 : point2_1);
         double n = midpoint.DistTo(p1);
         // This uses the same triangle rule as Form20, with the sides extended to their corners.
         return mSD.Set(ShapeId.Form22, (1.0 / 3.0).Along(p1, midpoint), Symm180(seg.Slope - PI / 2.0), n, (2.0 * Atan2(seg.Length / 2.0, n)).R2D(), radius);
@@ -1371,24 +1371,24 @@ namespace Flux {
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
         Segment segment1 = firstArc.Item1;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         double radius = segment1.Radius;
-        Segment segment2 = mPline[(num + 4) % mC];
-        if (!segment2.IsCurved || !segment2.Radius.EQ(radius) || !Length(num).EQ(Length(num + 4)))
+        Segment segment2 = mPline[(arcIdx + 4) % mC];
+        if (!segment2.IsCurved || !segment2.Radius.EQ(radius) || !Length(arcIdx).EQ(Length(arcIdx + 4)))
           return false;
-        if (!FormsARectCup(num + 1) || !FormsARectCup(num + 5) || !AreParallel(Slope(num + 2), Slope(num + 6)))
+        if (!FormsARectCup(arcIdx + 1) || !FormsARectCup(arcIdx + 5) || !AreParallel(Slope(arcIdx + 2), Slope(arcIdx + 6)))
           return false;
         // Both sets of lengths must match in pairs.
-        double current1 = Length(num + 2);
-        double current2 = Length(num + 1);
-        if (!Length(num + 6).EQ(current1) || !Length(num + 3).EQ(current2) || !Length(num + 5).EQ(current2) || !Length(num + 7).EQ(current2))
+        double current1 = Length(arcIdx + 2);
+        double current2 = Length(arcIdx + 1);
+        if (!Length(arcIdx + 6).EQ(current1) || !Length(arcIdx + 3).EQ(current2) || !Length(arcIdx + 5).EQ(current2) || !Length(arcIdx + 7).EQ(current2))
           return false;
         Point2 midpoint1 = segment1.Center.Midpoint(segment2.Center);
-        Point2 midpoint2 = mPline[(num + 2) % mC].Midpoint;
-        Point2 midpoint3 = mPline[(num + 6) % mC].Midpoint;
+        Point2 midpoint2 = mPline[(arcIdx + 2) % mC].Midpoint;
+        Point2 midpoint3 = mPline[(arcIdx + 6) % mC].Midpoint;
         if (!midpoint2.Midpoint(midpoint3).EQ(midpoint1))
           return false;
-        return mSD.Set(ShapeId.Form31, midpoint1, Symm180(Slope(num + 2)), current1, midpoint2.DistTo(midpoint3), segment1.Midpoint.DistTo(segment2.Midpoint), radius);
+        return mSD.Set(ShapeId.Form31, midpoint1, Symm180(Slope(arcIdx + 2)), current1, midpoint2.DistTo(midpoint3), segment1.Midpoint.DistTo(segment2.Midpoint), radius);
       }
     }
 
@@ -1426,10 +1426,10 @@ namespace Flux {
       }
       Point2 midpoint1 = segment1.Midpoint;
       Point2 midpoint2 = segment2.Midpoint;
-      double num = midpoint1.AngleTo(midpoint2);
-      if (!ArePerpendicular(num, segment3.Center.AngleTo(segment4.Center)))
+      double axisAngle = midpoint1.AngleTo(midpoint2);
+      if (!ArePerpendicular(axisAngle, segment3.Center.AngleTo(segment4.Center)))
         return false;
-      return mSD.Set(iForm29 ? ShapeId.Form29 : ShapeId.Form37, midpoint1.Midpoint(midpoint2), Symm180(num), midpoint1.DistTo(midpoint2), segment3.Midpoint.DistTo(segment4.Midpoint), segment3.Radius, segment4.Radius, radius1);
+      return mSD.Set(iForm29 ? ShapeId.Form29 : ShapeId.Form37, midpoint1.Midpoint(midpoint2), Symm180(axisAngle), midpoint1.DistTo(midpoint2), segment3.Midpoint.DistTo(segment4.Midpoint), segment3.Radius, segment4.Radius, radius1);
     }
 
     private bool IsForm35 {
@@ -1438,22 +1438,22 @@ namespace Flux {
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
         Segment segment1 = firstArc.Item1;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         double radius = segment1.Radius;
         // The side lengths are fixed at 5 and radius + 5. This detector does not scale.
         double current1 = radius + 5.0;
-        if (!IsQuarterCircle(num, radius))
+        if (!IsQuarterCircle(arcIdx, radius))
           return false;
-        if (!Length(num + 1).EQ(5.0) || !Length(num + 2).EQ(current1) || ((!Length(num + 3).EQ(current1))) || !Length(num + 4).EQ(5.0))
+        if (!Length(arcIdx + 1).EQ(5.0) || !Length(arcIdx + 2).EQ(current1) || ((!Length(arcIdx + 3).EQ(current1))) || !Length(arcIdx + 4).EQ(5.0))
           return false;
-        if (!FormsARectCup(num + 1) || !FormsARectCup(num + 2))
+        if (!FormsARectCup(arcIdx + 1) || !FormsARectCup(arcIdx + 2))
           return false;
-        Point2 p1 = mPline[(num + 2) % mC].GetPointAt(radius / current1);
-        Point2 p2 = mPline[(num + 3) % mC].GetPointAt(5.0 / current1);
+        Point2 p1 = mPline[(arcIdx + 2) % mC].GetPointAt(radius / current1);
+        Point2 p2 = mPline[(arcIdx + 3) % mC].GetPointAt(5.0 / current1);
         Point2 iX;
         // The centre is where the two construction lines cross.
         Geo.LineXLine(segment1.A, p1, segment1.B, p2, out iX);
-        return mSD.Set(ShapeId.Form35, iX, Symm180(Slope(num + 4)), radius);
+        return mSD.Set(ShapeId.Form35, iX, Symm180(Slope(arcIdx + 4)), radius);
       }
     }
 
@@ -1491,16 +1491,16 @@ namespace Flux {
           return false;
         double radius1 = segment3.Radius;
         double radius2 = segment4.Radius;
-        bool flag = radius1 > radius2;
-        if (flag && !IsHalfCircle(segment3))
+        bool firstLarger = radius1 > radius2;
+        if (firstLarger && !IsHalfCircle(segment3))
           return false;
-        if (!flag && !IsHalfCircle(segment4))
+        if (!firstLarger && !IsHalfCircle(segment4))
           return false;
         Point2[] intersections = segment1.GetIntersections(segment2, true, true, true);
         if (intersections == null)
           return false;
         Point2 point2 = intersections.First<Point2>();
-        Point2 other = flag ? segment3.Midpoint : segment4.Midpoint;
+        Point2 other = firstLarger ? segment3.Midpoint : segment4.Midpoint;
         return mSD.Set(ShapeId.Form39, point2.Midpoint(other), Symm180(point2.AngleTo(other)), point2.DistTo(other), 2.0 * Max(radius1, radius2), Min(radius1, radius2));
       }
     }
@@ -1511,27 +1511,27 @@ namespace Flux {
           return false;
         Tuple<Segment, int> firstArc = FirstArc;
         Segment segment = firstArc.Item1;
-        int num = firstArc.Item2;
+        int arcIdx = firstArc.Item2;
         double radius1 = segment.Radius;
-        Segment segment1 = mPline[(num + 4) % mC];
-        Segment segment2 = mPline[(num + 8) % mC];
-        Segment segment3 = mPline[(num + 12) % mC];
+        Segment segment1 = mPline[(arcIdx + 4) % mC];
+        Segment segment2 = mPline[(arcIdx + 8) % mC];
+        Segment segment3 = mPline[(arcIdx + 12) % mC];
         if (!segment1.IsCurved || !segment2.IsCurved || !segment3.IsCurved)
           return false;
         double radius2 = segment1.Radius;
         double radius3 = segment2.Radius;
         double radius4 = segment3.Radius;
-        if (!IsQuarterCircle(num, radius1) || !IsQuarterCircle(num + 4, radius2) || (!IsQuarterCircle(num + 8, radius3) || !IsQuarterCircle(num + 12, radius4)))
+        if (!IsQuarterCircle(arcIdx, radius1) || !IsQuarterCircle(arcIdx + 4, radius2) || (!IsQuarterCircle(arcIdx + 8, radius3) || !IsQuarterCircle(arcIdx + 12, radius4)))
           return false;
         // The loop visits each cup after an arc, four steps apart.
-        for (int index = num + 1; index <= num + 13; index += 4) {
+        for (int index = arcIdx + 1; index <= arcIdx + 13; index += 4) {
           if (!FormsARectCup(index) || !Length((index - 2 + mC) % mC).EQ(Length(index)) || !Length(index + 1).EQ(Length(index + 5)))
             return false;
         }
-        Point2 midpoint1 = mPline[(num + 2) % mC].Midpoint;
-        Point2 midpoint2 = mPline[(num + 6) % mC].Midpoint;
-        Point2 midpoint3 = mPline[(num + 10) % mC].Midpoint;
-        Point2 midpoint4 = mPline[(num + 14) % mC].Midpoint;
+        Point2 midpoint1 = mPline[(arcIdx + 2) % mC].Midpoint;
+        Point2 midpoint2 = mPline[(arcIdx + 6) % mC].Midpoint;
+        Point2 midpoint3 = mPline[(arcIdx + 10) % mC].Midpoint;
+        Point2 midpoint4 = mPline[(arcIdx + 14) % mC].Midpoint;
         Point2 midpoint5 = segment.Midpoint;
         Point2 midpoint6 = segment1.Midpoint;
         Point2 midpoint7 = segment2.Midpoint;
@@ -1542,7 +1542,7 @@ namespace Flux {
           return false;
         if (!ArePerpendicular(midpoint1.AngleTo(midpoint3), midpoint2.AngleTo(midpoint4)) || !ArePerpendicular(midpoint5.AngleTo(midpoint7), midpoint6.AngleTo(midpoint8)))
           return false;
-        return mSD.Set(ShapeId.Form40, midpoint9, Symm180(Slope(num + 2)), midpoint1.DistTo(midpoint3), Length(num + 2), radius1, radius2, radius3, radius4);
+        return mSD.Set(ShapeId.Form40, midpoint9, Symm180(Slope(arcIdx + 2)), midpoint1.DistTo(midpoint3), Length(arcIdx + 2), radius1, radius2, radius3, radius4);
       }
     }
 
@@ -1831,8 +1831,8 @@ namespace Flux {
     /// </summary>
     private bool FormsARectCup(int idx) {
       // The modulo keeps idx+1 and idx+2 in range, since Angle is a raw array.
-      double num = Angle[(idx + 1) % mC];
-      return Abs(num).EQ(PI / 2.0) && num.EQ(Angle[(idx + 2) % mC]);
+      double turn = Angle[(idx + 1) % mC];
+      return Abs(turn).EQ(PI / 2.0) && turn.EQ(Angle[(idx + 2) % mC]);
     }
   }
 }
