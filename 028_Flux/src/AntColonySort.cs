@@ -35,7 +35,7 @@ public class AntColonySort(int cItems, ITSProblem manager)
                 double antMod = ((double)iant / 60);
 
                 // Create a candidate sequence
-                List<int> seq = Enumerable.Range(0, (int)mcItems).ToList();
+                List<int> seq = Enumerable.Range(0, mcItems).ToList();
                 for (int i = 1; i < mcItems; i++)
                 {
                     int best_j = i;

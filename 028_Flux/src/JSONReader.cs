@@ -232,7 +232,7 @@ public class JSONReader {
 			// A repeated key overwrites the earlier value, so the last one wins.
 			string key = (string)token.Data;
 			var val = Read();
-			dict[key] = (JSObject)val;
+			dict[key] = val;
 
 			// A trailing comma before '}' is fatal, because the next token must then be a string
 			// key.
@@ -256,7 +256,7 @@ public class JSONReader {
 			// which is enough because Read consumes it at once.
 			UngetToken(token);
 			var valObj = Read();
-			list.Add((JSObject)valObj);
+			list.Add(valObj);
 
 			token = GetToken();
 			if ( token.Kind == EToken.EndList ) break;

@@ -1735,7 +1735,7 @@ public class Pline
 				var mj = seg.IsMajorArc ? 1 : 0;
 				var ccw = seg.IsCCW ? 1 : 0;
 				var cw =
-					(MMF.E)(MMF.E.ArcPtRadCWNear + ccw + (mj * 2)); // 8 + ccw + mj * 2
+					MMF.E.ArcPtRadCWNear + ccw + (mj * 2); // 8 + ccw + mj * 2
 				f.OutF(cw, pt1).OutF(seg.Radius);
 			}
 			else

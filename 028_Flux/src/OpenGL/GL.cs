@@ -697,12 +697,12 @@ namespace Flux.OpenGL {
 
     public static void FrameBufferTexture(EFrameBufferTarget target, EFrameBufferAttachment attachment, int texture, int level) {
       pFramebufferTexture ??= (glFramebufferTexture?)Load<glFramebufferTexture>();
-      pFramebufferTexture!((uint)target, (uint)attachment, (uint)texture, (int)level);
+      pFramebufferTexture!((uint)target, (uint)attachment, (uint)texture, level);
     }
 
     public static void FrameBufferTexture2D(EFrameBufferTarget target, EFrameBufferAttachment attachment, ETexTarget textarget, int texture, int level) {
       pFramebufferTexture2D ??= (glFramebufferTexture2D?)Load<glFramebufferTexture2D>();
-      pFramebufferTexture2D!((uint)target, (uint)attachment, (uint)textarget, (uint)texture, (int)level);
+      pFramebufferTexture2D!((uint)target, (uint)attachment, (uint)textarget, (uint)texture, level);
     }
 
     public static void FrameBufferRenderBuffer(EFrameBufferTarget ftarget, EFrameBufferAttachment attachment, ERenderBufferTarget target, int rbo) {
