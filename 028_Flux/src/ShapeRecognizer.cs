@@ -462,12 +462,12 @@ namespace Flux {
           return false;
         ShapeId shapeId = ShapeId.Form50;
         Point2 midpoint = Node(Base).Midpoint(Node(Base + 4));
-        double method2 = Symm90(BaseAngle);
+        double angle = Symm90(BaseAngle);
         double[] propAry = new double[2];
         // The properties are the distances between opposite flats on both axes.
         propAry[0] = mPline[Base].Midpoint.DistTo(mPline[(Base + 4) % mC].Midpoint);
         propAry[1] = mPline[(Base + 1) % mC].Midpoint.DistTo(mPline[(Base + 5) % mC].Midpoint);
-        return mSD.Set(shapeId, midpoint, method2, propAry);
+        return mSD.Set(shapeId, midpoint, angle, propAry);
       }
     }
 
@@ -486,11 +486,11 @@ namespace Flux {
         double diagonal2 = p2.DistTo(p4);
         ShapeId shapeId = ShapeId.Diamond;
         Point2 other = p1.Midpoint(p3);
-        double method2 = Symm180(p1.AngleTo(p3));
+        double angle = Symm180(p1.AngleTo(p3));
         double propA = diagonal1;
         // The vertex angle at the long diagonal is 2·atan(short/long), in degrees.
         double vertexAngle = (2.0 * Atan2(diagonal2, diagonal1)).R2D();
-        return mSD.Set(shapeId, other, method2, propA, vertexAngle);
+        return mSD.Set(shapeId, other, angle, propA, vertexAngle);
       }
     }
 
