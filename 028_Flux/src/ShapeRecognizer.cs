@@ -293,13 +293,9 @@ namespace Flux {
         Point2 center = segment.Center;
         double angle = n;
         double[] propAry = new double[2];
-        int index1 = 0;
         segment = mPline[arcIdx];
-        double diameter = segment.Radius * 2.0;
-        propAry[index1] = diameter;
-        int index2 = 1;
-        double n3 = height;
-        propAry[index2] = n3;
+        propAry[0] = segment.Radius * 2.0;
+        propAry[1] = height;
         return mSD.Set(shapeId, center, angle, propAry);
       }
     }
@@ -532,22 +528,13 @@ namespace Flux {
           Point2 midpoint2 = mPline[(Base + 5) % mC].Midpoint;
           Point2 other = midpoint1.Midpoint(midpoint2);
           double method2 = Symm180(Slope(Base + 2));
-          int num = 3;
-          double[] propAry = new double[num];
-          int n1 = 0;
-          double length1 = Length(Base + 2);
-          propAry[n1] = length1;
-          double[] numArray1 = propAry;
-          int index3 = 1;
-          double n2 = mPline[(Base + 2) % mC].DistTo(mPline[(Base + 5) % mC].A, true);
-          numArray1[index3] = n2;
-          double[] numArray2 = propAry;
-          int index4 = 2;
+          double[] propAry = new double[3];
+          propAry[0] = Length(Base + 2);
+          propAry[1] = mPline[(Base + 2) % mC].DistTo(mPline[(Base + 5) % mC].A, true);
           double length2 = Length(Base + 1);
           // The offset is the projection of the slanted side, side·cos(PI - turn).
           double cos = Cos(PI - Angle[Base]);
-          double n3 = length2 * cos;
-          numArray2[index4] = n3;
+          propAry[2] = length2 * cos;
           return mSD.Set(shapeId, other, method2, propAry);
         }
         if (!Angle[Base].EQ(Angle[(Base + 1) % mC]) || !Angle[(Base + 3) % mC].EQ(Angle[(Base + 4) % mC]))
@@ -561,21 +548,12 @@ namespace Flux {
         Point2 midpoint4 = mPline[(Base + 3) % mC].Midpoint;
         Point2 other1 = midpoint3.Midpoint(midpoint4);
         double method3 = Symm180(BaseAngle);
-        int num1 = 3;
-        double[] propAry1 = new double[num1];
-        int n4 = 0;
-        double num2 = Length(Base);
-        propAry1[n4] = num2;
-        double[] numArray3 = propAry1;
-        int index7 = 1;
-        double n5 = mPline[Base % mC].DistTo(mPline[(Base + 3) % mC].A, true);
-        numArray3[index7] = n5;
-        double[] numArray4 = propAry1;
-        int index8 = 2;
-        double num3 = Length(Base + 1);
+        double[] propAry1 = new double[3];
+        propAry1[0] = Length(Base);
+        propAry1[1] = mPline[Base % mC].DistTo(mPline[(Base + 3) % mC].A, true);
+        double length4 = Length(Base + 1);
         double cos1 = Cos(PI - Angle[Base]);
-        double n6 = num3 * cos1;
-        numArray4[index8] = n6;
+        propAry1[2] = length4 * cos1;
         return mSD.Set(shapeId1, other1, method3, propAry1);
       }
     }
@@ -634,21 +612,9 @@ namespace Flux {
           // Offsetting by PI/2 reports the angle across the bar.
           double angle = Symm180(Slope(Base) - PI / 2.0);
           double[] propAry = new double[3];
-          int n1 = 0;
-          double length1 = Length(Base + 3);
-          double num1 = 4.0 * radius;
-          double n2 = length1 + num1;
-          propAry[n1] = n2;
-          double[] numArray1 = propAry;
-          int index1 = 1;
-          double length2 = Length(Base);
-          double num2 = 2.0 * radius;
-          double n3 = length2 + num2;
-          numArray1[index1] = n3;
-          double[] numArray2 = propAry;
-          int index2 = 2;
-          double n4 = radius;
-          numArray2[index2] = n4;
+          propAry[0] = Length(Base + 3) + 4.0 * radius;
+          propAry[1] = Length(Base) + 2.0 * radius;
+          propAry[2] = radius;
           return mSD.Set(shapeId, other, angle, propAry);
         }
         Segment segment3 = mPline[(Base + 2) % mC];
@@ -685,23 +651,10 @@ namespace Flux {
         Point2 midpoint10 = segment4.Midpoint;
         Point2 other1 = midpoint9.Midpoint(midpoint10);
         double method2 = Symm180(Slope(Base));
-        int num3 = 3;
-        double[] propAry1 = new double[num3];
-        int n5 = 0;
-        double length3 = Length(Base);
-        double num4 = 4.0 * radius1;
-        double n6 = length3 + num4;
-        propAry1[n5] = n6;
-        double[] numArray3 = propAry1;
-        int index3 = 1;
-        double length4 = Length(Base + 3);
-        double num5 = 2.0 * radius1;
-        double n7 = length4 + num5;
-        numArray3[index3] = n7;
-        double[] numArray4 = propAry1;
-        int index4 = 2;
-        double n8 = radius1;
-        numArray4[index4] = n8;
+        double[] propAry1 = new double[3];
+        propAry1[0] = Length(Base) + 4.0 * radius1;
+        propAry1[1] = Length(Base + 3) + 2.0 * radius1;
+        propAry1[2] = radius1;
         return mSD.Set(shapeId1, other1, method2, propAry1);
       }
     }
@@ -744,15 +697,9 @@ namespace Flux {
       Point2 center = segment.Center;
       double angle = midpoint.AngleTo(segment.Center);
       double[] propAry = new double[3];
-      int index1 = 0;
-      double num3 = n;
-      propAry[index1] = num3;
-      int index2 = 1;
-      double num4 = current;
-      propAry[index2] = num4;
-      int index3 = 2;
-      double num5 = diameter;
-      propAry[index3] = num5;
+      propAry[0] = n;
+      propAry[1] = current;
+      propAry[2] = diameter;
       return mSD.Set(shapeId, center, angle, propAry);
     }
 
@@ -1300,29 +1247,11 @@ namespace Flux {
           Point2 midpoint1 = segment.A.Midpoint(segment1.B);
           double angle = Symm180(Slope(n1 + 1));
           double[] propAry = new double[5];
-          int n2 = 0;
-          double length1 = Length(n1 + 4);
-          propAry[n2] = length1;
-          double[] numArray1 = propAry;
-          int index1 = 1;
-          double n3 = current;
-          numArray1[index1] = n3;
-          double[] numArray2 = propAry;
-          int index2 = 2;
-          double length2 = Length(n1 + 1);
-          numArray2[index2] = length2;
-          double[] numArray3 = propAry;
-          int index3 = 3;
-          Segment segment3 = mPline[(n1 + 4) % mC];
-          Point2 midpoint2 = segment3.Midpoint;
-          Segment segment4 = mPline[(n1 + 1) % mC];
-          Point2 midpoint3 = segment4.Midpoint;
-          double n4 = midpoint2.DistTo(midpoint3);
-          numArray3[index3] = n4;
-          double[] numArray4 = propAry;
-          int index4 = 4;
-          double n5 = radius;
-          numArray4[index4] = n5;
+          propAry[0] = Length(n1 + 4);
+          propAry[1] = current;
+          propAry[2] = Length(n1 + 1);
+          propAry[3] = mPline[(n1 + 4) % mC].Midpoint.DistTo(mPline[(n1 + 1) % mC].Midpoint);
+          propAry[4] = radius;
           return mSD.Set(shapeId, midpoint1, angle, propAry);
         }
         if (!segment2.Radius.EQ(radius) || !Length(n1).EQ(Length(n1 + 4)))
@@ -1338,29 +1267,11 @@ namespace Flux {
         Point2 midpoint4 = segment.B.Midpoint(segment2.A);
         double method2 = Symm180(Slope(n1 + 5));
         double[] propAry1 = new double[5];
-        int n6 = 0;
-        double num1 = Length(n1 + 2);
-        propAry1[n6] = num1;
-        double[] numArray5 = propAry1;
-        int index8 = 1;
-        double n7 = length3;
-        numArray5[index8] = n7;
-        double[] numArray6 = propAry1;
-        int index5 = 2;
-        double length4 = Length(n1 + 5);
-        numArray6[index5] = length4;
-        double[] numArray7 = propAry1;
-        int index6 = 3;
-        Segment segment5 = mPline[(n1 + 2) % mC];
-        Point2 midpoint5 = segment5.Midpoint;
-        Segment segment6 = mPline[(n1 + 5) % mC];
-        Point2 midpoint6 = segment6.Midpoint;
-        double n8 = midpoint5.DistTo(midpoint6);
-        numArray7[index6] = n8;
-        double[] numArray8 = propAry1;
-        int index7 = 4;
-        double n9 = radius;
-        numArray8[index7] = n9;
+        propAry1[0] = Length(n1 + 2);
+        propAry1[1] = length3;
+        propAry1[2] = Length(n1 + 5);
+        propAry1[3] = mPline[(n1 + 2) % mC].Midpoint.DistTo(mPline[(n1 + 5) % mC].Midpoint);
+        propAry1[4] = radius;
         return mSD.Set(shapeId1, midpoint4, method2, propAry1);
       }
     }
