@@ -287,11 +287,10 @@ namespace Flux {
         double height = mPline.GetPointAt(0.5).DistTo(mPline.GetPointAt(1.5));
         Segment segment = mPline[arcIdx];
         // The angle is taken perpendicular to the direction from the centre to the arc's midpoint.
-        double n = Geo.NormalizeAngle(segment.Center.AngleTo(mPline.GetPointAt(arcIdx + 0.5)) + PI / 2.0);
+        double angle = Geo.NormalizeAngle(segment.Center.AngleTo(mPline.GetPointAt(arcIdx + 0.5)) + PI / 2.0);
         ShapeId shapeId = ShapeId.Form6;
         segment = mPline[arcIdx];
         Point2 center = segment.Center;
-        double angle = n;
         double[] propAry = new double[2];
         segment = mPline[arcIdx];
         propAry[0] = segment.Radius * 2.0;
@@ -310,14 +309,14 @@ namespace Flux {
         // walls.
         if (segment1.IsCCW == segment2.IsCCW || !segment1.Center.EQ(segment2.Center))
           return false;
-        double n = Abs(segment1.Radius - segment2.Radius);
+        double width = Abs(segment1.Radius - segment2.Radius);
         double midRadius = (segment1.Radius + segment2.Radius) / 2.0;
         // Both straight ends must equal the slot width.
-        if (!Length(Base).EQ(n) || !Length(Base + 2).EQ(n))
+        if (!Length(Base).EQ(width) || !Length(Base + 2).EQ(width))
           return false;
-        double n2 = segment1.Length / segment1.Radius;
+        double sweep = segment1.Length / segment1.Radius;
         Point2 midpoint = segment1.Midpoint;
-        return mSD.Set(ShapeId.SquareArcSlot, segment1.Center, segment1.Center.AngleTo(midpoint), midRadius, n2.R2D(), n);
+        return mSD.Set(ShapeId.SquareArcSlot, segment1.Center, segment1.Center.AngleTo(midpoint), midRadius, sweep.R2D(), width);
       }
     }
 
@@ -405,25 +404,25 @@ namespace Flux {
         Point2 node1 = Node(mC / 2);
         Point2 node2 = Node(3 * mC / 4);
         Point2 p3 = p1.Midpoint(node1);
-        double n1 = p3.AngleTo(p1);
+        double axisAngle = p3.AngleTo(p1);
         // The two diagonals through opposite nodes must share a midpoint, which becomes the
         // centre.
         if (!p2.Midpoint(node2).EQ(p3))
           return false;
-        double n2 = p1.DistTo(node1) / 2.0;
-        double n3 = p2.DistTo(node2) / 2.0;
-        double n4 = PI / 12.0;
+        double semiAxis1 = p1.DistTo(node1) / 2.0;
+        double semiAxis2 = p2.DistTo(node2) / 2.0;
+        double step = PI / 12.0;
         // Each arc's end nodes are checked against the parametric ellipse points. When the nodes
         // do not match, the mirror image is tried, which covers outlines traced in the opposite
         // direction.
         for (int index = 0; index < mC; ++index) {
-          double n5 = index * n4;
-          double n6 = (index + 1) * n4;
-          Point2 p4 = Geo.P2(n2 * Cos(n5), n3 * Sin(n5));
-          Point2 p5 = p4.Rotate(n1);
+          double t0 = index * step;
+          double t1 = (index + 1) * step;
+          Point2 p4 = Geo.P2(semiAxis1 * Cos(t0), semiAxis2 * Sin(t0));
+          Point2 p5 = p4.Rotate(axisAngle);
           Point2 p6 = p5.Move(p3.X, p3.Y);
-          p4 = Geo.P2(n2 * Cos(n6), n3 * Sin(n6));
-          Point2 p7 = p4.Rotate(n1);
+          p4 = Geo.P2(semiAxis1 * Cos(t1), semiAxis2 * Sin(t1));
+          Point2 p7 = p4.Rotate(axisAngle);
           Point2 p8 = p7.Move(p3.X, p3.Y);
           Point2 node3 = Node(index);
           Point2 node4 = Node(index + 1);
@@ -435,7 +434,7 @@ namespace Flux {
           }
         }
         // The major axis is reported first, whichever diagonal it lies on.
-        return mSD.Set(ShapeId.Ellipse, p3, Symm180(n1), Max(n2, n3), Min(n2, n3));
+        return mSD.Set(ShapeId.Ellipse, p3, Symm180(axisAngle), Max(semiAxis1, semiAxis2), Min(semiAxis1, semiAxis2));
       }
     }
 
@@ -684,21 +683,21 @@ namespace Flux {
         return false;
       Point2 midpoint = mPline[(arcIdx + 2) % mC].Midpoint;
       // The depth runs from the key flat to the far side of the circle.
-      double n = midpoint.DistTo(segment.Center) + radius;
-      double current = Length(arcIdx + 2);
+      double depth = midpoint.DistTo(segment.Center) + radius;
+      double keyWidth = Length(arcIdx + 2);
       double diameter = 2.0 * radius;
       // Form1 needs an overall depth of at least the diameter, and Form3 needs it at most the
       // diameter.
-      if (iKey && n < diameter)
+      if (iKey && depth < diameter)
         return false;
-      if (!iKey && n > diameter)
+      if (!iKey && depth > diameter)
         return false;
       ShapeId shapeId = iKey ? ShapeId.Form1 : ShapeId.Form3;
       Point2 center = segment.Center;
       double angle = midpoint.AngleTo(segment.Center);
       double[] propAry = new double[3];
-      propAry[0] = n;
-      propAry[1] = current;
+      propAry[0] = depth;
+      propAry[1] = keyWidth;
       propAry[2] = diameter;
       return mSD.Set(shapeId, center, angle, propAry);
     }
