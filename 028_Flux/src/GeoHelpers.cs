@@ -61,7 +61,7 @@ namespace Flux {
             fAng %= TwoPI;
             if (fAng > PI)
                 fAng -= TwoPI;
-            if (fAng < -3.141592653589793 + fDelta)
+            if (fAng < -PI + fDelta)
                 fAng += TwoPI;
             return fAng;
         }

@@ -267,9 +267,9 @@ public struct Segment
                 // the nearer end (lie below 0 or above 1) rather than wrapping.
                 var ang1X = (ang1+ang2)/2+Math.PI;
                 if (ang0 < ang1)
-                    ang0 += 6.283185307179586;
+                    ang0 += Geo.TwoPI;
                 if (ang0 > ang1X)
-                    ang0 -= 6.283185307179586; // Can't be less than start
+                    ang0 -= Geo.TwoPI; // Can't be less than start
             }
             else
             {
@@ -277,9 +277,9 @@ public struct Segment
                 // it falls beyond the point opposite the arc's middle.
                 var ang1X = (ang1+ang2)/2-Math.PI;
                 if (ang0 > ang1) // (ang1 goes cw, so will ang0)
-                    ang0 -= 6.283185307179586;
+                    ang0 -= Geo.TwoPI;
                 if (ang0 < ang1X) // ang0 can't go < ang1
-                    ang0 += 6.283185307179586;
+                    ang0 += Geo.TwoPI;
             }
             // Lie is the fraction of the sweep from A; for a CCW quarter arc from 0 to pi/2, a
             // point at pi/4 gives 0.5.
@@ -342,9 +342,9 @@ public struct Segment
             // direction of travel.
             var ang = ang1*(1.0-lie)+(ang2*lie);
             if (IsCCW)
-                ang += 1.5707963267948966;
+                ang += Geo.HalfPI;
             else
-                ang -= 1.5707963267948966;
+                ang -= Geo.HalfPI;
             return ang.NormalizeAngle();
         }
         return A.AngleTo(B);
