@@ -21,7 +21,7 @@ namespace ConvertPNGToPDF
 
         private void Form1_Load(object sender, EventArgs e)
         {
-            IsMetaCAMActive();
+            CheckMetaCAMRunning();
             var args = Environment.GetCommandLineArgs();
 
             // More than two arguments means at least one image path after the output path.
@@ -48,7 +48,7 @@ namespace ConvertPNGToPDF
             Application.Exit();
         }
 
-        private void IsMetaCAMActive()
+        private void CheckMetaCAMRunning()
         {
             // ProcessName has no extension, and this comparison is case-sensitive.
             var metaCAMProcess = (Process.GetProcesses().FirstOrDefault(x => x.ProcessName == "metacam"));
