@@ -1048,11 +1048,11 @@ namespace Flux {
         Point2[] intersections2 = segment3.GetIntersections(segment4, true, true, true);
         if (intersections1 == null || intersections2 == null)
           return false;
-        Point2 point2_1 = intersections1.First<Point2>();
-        Point2 point2_2 = intersections2.First<Point2>();
-        double n1 = point2_1.DistTo(point2_2);
+        Point2 corner1 = intersections1.First<Point2>();
+        Point2 corner2 = intersections2.First<Point2>();
+        double n1 = corner1.DistTo(corner2);
         // The angle is 2·atan(span / side), in degrees.
-        return mSD.Set(ShapeId.Form17, point2_1.Midpoint(point2_2), Symm180(point2_1.AngleTo(point2_2)), n1, (2.0 * Atan2(n1, current1)).R2D(), segment1.Radius);
+        return mSD.Set(ShapeId.Form17, corner1.Midpoint(corner2), Symm180(corner1.AngleTo(corner2)), n1, (2.0 * Atan2(n1, current1)).R2D(), segment1.Radius);
       }
     }
 
@@ -1079,12 +1079,12 @@ namespace Flux {
           Point2[] intersections2 = segment2.GetIntersections(segment3, true, true, true);
           if (intersections1 == null || intersections2 == null)
             return false;
-          Point2 point2_1 = intersections1.First<Point2>();
-          Point2 point2_2 = intersections2.First<Point2>();
+          Point2 corner1 = intersections1.First<Point2>();
+          Point2 corner2 = intersections2.First<Point2>();
           Point2 midpoint1 = segment1.Midpoint;
           Point2 midpoint2 = segment2.Midpoint;
-          double d1 = point2_1.DistTo(midpoint1);
-          double d2 = point2_2.DistTo(midpoint2);
+          double d1 = corner1.DistTo(midpoint1);
+          double d2 = corner2.DistTo(midpoint2);
           double n1 = midpoint1.DistTo(midpoint2);
           // The angle is atan2((d1 - d2), height), in degrees.
           return mSD.Set(ShapeId.FilletedTrapezoid, midpoint1.Midpoint(midpoint2), Symm180(Slope(Base)), 2.0 * d1, n1, (Atan2(d1 - d2, n1)).R2D(), radius);
@@ -1097,14 +1097,14 @@ namespace Flux {
         Point2[] intersections4 = segment2.GetIntersections(segment5, true, true, true);
         if (intersections3 == null || intersections4 == null)
           return false;
-        Point2 point2_3 = intersections3.First<Point2>();
-        Point2 point2_4 = intersections4.First<Point2>();
+        Point2 corner3 = intersections3.First<Point2>();
+        Point2 corner4 = intersections4.First<Point2>();
         Point2 midpoint3 = segment4.Midpoint;
         Point2 midpoint4 = segment5.Midpoint;
-        double d3 = point2_3.DistTo(midpoint3);
-        double d4 = point2_4.DistTo(midpoint4);
-        double n2 = point2_3.DistTo(point2_4);
-        return mSD.Set(ShapeId.FilletedTrapezoid, point2_3.Midpoint(point2_4), Symm180((d3 > d4 ? Slope(Base + 2) : Slope(Base + 6))), 2.0 * Max(d3, d4), n2, (Atan2(Abs(d3 - d4), n2)).R2D(), radius);
+        double d3 = corner3.DistTo(midpoint3);
+        double d4 = corner4.DistTo(midpoint4);
+        double n2 = corner3.DistTo(corner4);
+        return mSD.Set(ShapeId.FilletedTrapezoid, corner3.Midpoint(corner4), Symm180((d3 > d4 ? Slope(Base + 2) : Slope(Base + 6))), 2.0 * Max(d3, d4), n2, (Atan2(Abs(d3 - d4), n2)).R2D(), radius);
       }
     }
 
@@ -1166,12 +1166,12 @@ namespace Flux {
         Point2[] intersections3 = segment3.GetIntersections(segment1, true, true, true);
         if (intersections1 == null || intersections2 == null || intersections3 == null)
           return false;
-        Point2 point2_1 = intersections1.First<Point2>();
-        Point2 point2_2 = intersections2.First<Point2>();
-        Point2 point2_3 = intersections3.First<Point2>();
+        Point2 corner1 = intersections1.First<Point2>();
+        Point2 corner2 = intersections2.First<Point2>();
+        Point2 corner3 = intersections3.First<Point2>();
         Segment seg = equal2And4 ? segment1 : (equal4And0 ? segment2 : segment3);
         Point2 midpoint = seg.Midpoint;
-        Point2 p1 = equal2And4 ? point2_2 : (equal4And0 ? point2_3 : point2_1);
+        Point2 p1 = equal2And4 ? corner2 : (equal4And0 ? corner3 : corner1);
         double n = midpoint.DistTo(p1);
         // This uses the same triangle rule as Form20, with the sides extended to their corners.
         return mSD.Set(ShapeId.Form22, (1.0 / 3.0).Along(p1, midpoint), Symm180(seg.Slope - PI / 2.0), n, (2.0 * Atan2(seg.Length / 2.0, n)).R2D(), radius);
