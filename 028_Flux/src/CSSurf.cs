@@ -74,8 +74,7 @@ namespace Flux
       // mHScale holds accumulated scaling, so a stored v maps to the actual height v * mHScale.
       v *= mHScale;
       var r = mRadius + v * mHalfAngleTan;
-      var pt = (new Point3(r * Math.Cos(u), r * Math.Sin(u), v)) * mTo;
-      return pt;
+      return (new Point3(r * Math.Cos(u), r * Math.Sin(u), v)) * mTo;
     }
     public override Vector3 EvalNormal(double u, double v)
     {

@@ -143,8 +143,7 @@ namespace Flux
 			{
 				return null;
 			}
-			var rv  = new Cylinder( a1, a2 );
-			return rv;
+			return new Cylinder( a1, a2 );
 		}
 
 		void Init( CoordSystem cs, double radius )

@@ -74,9 +74,7 @@ namespace Flux
             dist=d;
             best=f;
          }
-         var def1=best.Def;
-         var s=def1.Snap(cg);
-         return s;
+         return best.Def.Snap(cg);
       }
 
       List<Point3> mPts=new();

@@ -479,8 +479,7 @@ public class Pline
 		if (!Bound.Contains(pt))
 			return false;
 
-		var c = Contains(pt) >= 0;
-		return c;
+		return Contains(pt) >= 0;
 	}
 
 	/// <summary>
@@ -887,8 +886,7 @@ public class Pline
 	{
 		var pts = Discretize(fDiscretize).ToList();
 		var retA = Geo.GetConvexHull(pts);
-		Pline ret = new Pline(retA) { IsClosed = true };
-		return ret;
+		return new Pline(retA) { IsClosed = true };
 	}
 
 	/// <summary>

@@ -245,8 +245,7 @@ public class PlineIntersecter : Scanner<PlineIntersecter.IEdge> {
 
     protected override IEdge MakeEdge(Segment sd)
     {
-        IEdge e = new IEdge(sd, mCurrentGroupIndex, mCurrentPlineIndex);
-        return e;
+        return new IEdge(sd, mCurrentGroupIndex, mCurrentPlineIndex);
     }
 
     bool Intersects(IEdge a, IEdge b) // we just check for change in the bool table

@@ -69,8 +69,7 @@ public struct Vector3 : IEquatable<Vector3>
 	public readonly double CosineToAlreadyNormalized(Vector3 v2)
 	{
 		// This requires pre normalized vectors
-		var dot = (X * v2.X + Y * v2.Y + Z * v2.Z);
-		return dot;
+		return (X * v2.X + Y * v2.Y + Z * v2.Z);
 	}
 
 	public void GetXYFromZ(out Vector3 x, out Vector3 y)

@@ -37,8 +37,7 @@ namespace Flux.Internal {
          get {
             // 0x25 combines draw to window, support OpenGL and double buffer. The colour and depth
             // buffers get 32 bits each.
-            var pfd=new PixelFormatDescriptor() { nSize=40, nVersion=1, dwFlags=0x25, cColorBits=32, cDepthBits=32 };
-            return pfd;
+            return new PixelFormatDescriptor() { nSize=40, nVersion=1, dwFlags=0x25, cColorBits=32, cDepthBits=32 };
             }
          }
       }//struct

@@ -801,8 +801,7 @@ namespace Flux.OpenGL {
 
     public static int GetUniformLocation(int program, string name) {
       pGetUniformLocation ??= (glGetUniformLocation?)Load<glGetUniformLocation>();
-      var r = pGetUniformLocation!((uint)program, name);
-      return r; }
+      return pGetUniformLocation!((uint)program, name); }
 
     private static bool IsBuffer(int n) {
       pIsBuffer ??= (glIsBuffer?)Load<glIsBuffer>();
