@@ -85,13 +85,13 @@ namespace FNester {
 		//-------------------------------------
 		static  void ProcessMCAMNest(string infile) {
 			IniFile ini= new IniFile(infile, "Header");
-			int ns= ini.GetN("Sheets");
-			int np= ini.GetN("Parts");
-			ECorner sc= (ECorner)ini.GetN("StartCorner", 0);
+			int nSheets= ini.GetN("Sheets");
+			int nParts= ini.GetN("Parts");
+			ECorner startCorner= (ECorner)ini.GetN("StartCorner", 0);
 			CutConfig cut= new CutConfig("1.0038", 1.5, new CutMachine(), Sheaf.EFilm.None, Sheaf.ETreatment.None);
-			NestJob job= new NestJob("", cut) {Filename= infile, StartCorner= sc };
+			NestJob job= new NestJob("", cut) {Filename= infile, StartCorner= startCorner };
 
-			for (int i= 1; i<=ns; i++) {
+			for (int i= 1; i<=nSheets; i++) {
 				ini.Section= "Sheet"+i;
 				job.Sheets.Add(new NestSheet() {
 					Size=       new Size2(ini.GetS("Size")), 
@@ -103,7 +103,7 @@ namespace FNester {
 			}
 
 			bool checkForDuplicates= false;
-			for (int i= 1; i<=np; i++) {
+			for (int i= 1; i<=nParts; i++) {
 				ini.Section= "Part"+i;
 				NestPart nestPart= job.CheckAndAddPart(ini.GetS("Filename"), checkForDuplicates).part;
 				nestPart.FromMetaCAM=    true;
