@@ -229,19 +229,19 @@ public class ILWriter
         // counter does not advance, so listings keep stable names.
         if( !BA.Testing )
         {
-            gn++;
+            sMethodCount++;
         } else {
             iMakeTxt = true;        // always dump IL code for unit tests
         }
         // The final true skips visibility checks, so the generated code can call non-public
         // members such as ToCurl.
-        mDynMethod = new DynamicMethod( "IL"+gn, returnType, argTypes, true );
+        mDynMethod = new DynamicMethod( "IL"+sMethodCount, returnType, argTypes, true );
         mArgs = argNames;
         mTxt = iMakeTxt;
         G = mDynMethod.GetILGenerator();
         if( mTxt )
         {
-            ATxt( "{0} IL{1} (", XLator.NiceName( returnType ), gn );
+            ATxt( "{0} IL{1} (", XLator.NiceName( returnType ), sMethodCount );
             for( int i = 0; i < argTypes.Length; i++ )
             {
                 if( i>0 ) ATxt( ", " );
@@ -259,7 +259,7 @@ public class ILWriter
     /// generation.
     /// </summary>
     List<string> mStack = new List<string>();
-    static int gn;
+    static int sMethodCount;
     bool mTxt;
     bool mIndent;
     StringBuilder S = new StringBuilder();
