@@ -39,7 +39,7 @@ namespace Flux
       /// A shared counter that names each dynamic method. It is not advanced under BA.Testing, so
       /// listings made in tests all read IL0 and stay stable. It is not thread-safe.
       /// </summary>
-      static int gn;
+      static int sMethodCount;
 
       /// <summary>Lookup table for loading function arguments</summary>
       static OpCode[] sLoadArg = new OpCode[] { OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Ldarg_2, OpCodes.Ldarg_3 };
@@ -65,12 +65,12 @@ namespace Flux
          {
          // Under testing the listing is always produced, whatever the caller passed.
          if (!BA.Testing)
-            gn++;
+            sMethodCount++;
          else
             iMakeTxt = true;
          // The final true skips JIT visibility checks, so the method can call non-public members
          // such as a private ToCurl.
-         mDynMethod = new DynamicMethod("IL" + gn, returnType, argTypes, true);
+         mDynMethod = new DynamicMethod("IL" + sMethodCount, returnType, argTypes, true);
          mArgs = argNames;
          mTxt = iMakeTxt;
 
@@ -79,7 +79,7 @@ namespace Flux
          // Write a suitable function comment
          if (mTxt)
             {
-            ATxt("{0} IL{1} (", returnType.NiceName(), gn);
+            ATxt("{0} IL{1} (", returnType.NiceName(), sMethodCount);
             for (int i = 0; i < argTypes.Length; ++i)
                {
                if (i > 0)
