@@ -312,19 +312,19 @@ namespace Flux
 			if (which == ELCBWhich.Rear2 && !tandem)
 				which = ELCBWhich.Rear;
 
-			float pos0(LCBPos pos1)
+			float ResolveX(LCBPos pos)
 			{
-				return pos1.Coord switch 
+				return pos.Coord switch 
 				{
-					LCBPos.ECoord.Absolute => pos1.X,
-					LCBPos.ECoord.Relative => (float)(pos1.X + mOp.MappingPt.X),
+					LCBPos.ECoord.Absolute => pos.X,
+					LCBPos.ECoord.Relative => (float)(pos.X + mOp.MappingPt.X),
 					_ => GetParkPosition(which),
 				};
 			}
 			
 			int idx = mPoses.FindIndex(a => a.Phase == phase && a.Which == which);
 			if (idx != -1)
-				return pos0(mPoses[idx]);
+				return ResolveX(mPoses[idx]);
 				
 			// The cast assumes Measure1..Measure3 have enum values 1..3. With 3 measurements this
 			// gives phase value 3.
@@ -421,15 +421,15 @@ namespace Flux
 
 				LCBPos Park() => new LCBPos(0d, phase, which, LCBPos.ECoord.Park);
 			}
-			var pos1 = expected();
+			var pos = expected();
 			//Adjust phase and which
-			pos1 = pos1.With(phase, which);
+			pos = pos.With(phase, which);
 			
 			// Computed defaults are cached into mPoses, so later calls return the same entry until
 			// a reset removes it.
-			mPoses.Add(pos1);
+			mPoses.Add(pos);
 			if (mPoses.Count > 24) Debug.Suspicious(51);
-			return pos0(pos1);
+			return ResolveX(pos);
 
 			//----------------------------------------
 			LCBPos GetExpectedPos(ACBSettings settings, ELCBPhase phase1)
@@ -454,7 +454,7 @@ namespace Flux
 			};
 			acb.mPoses.Clear();
 			acb.ResetLengths();
-			// Mirroring negates X for every coordinate kind. Park entries ignore X because pos0
+			// Mirroring negates X for every coordinate kind. Park entries ignore X because ResolveX
 			// uses the park position.
 			acb.mPoses.AddRange(mPoses.Select(a => new LCBPos(-a.X, a.Phase, a.Which, a.Coord)));
 			return acb;
