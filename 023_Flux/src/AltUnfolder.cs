@@ -312,16 +312,16 @@ namespace Flux
                 {
                   // this is a workaround to the flex crease DDx...
                   var swap = false;
-                  var near = ddx(plane1);
+                  var near = FindNearMultiSpanFlex(plane1);
                   if (near == null)
                   {
                     swap = true;
-                    near = ddx(plane2);
+                    near = FindNearMultiSpanFlex(plane2);
                   }
                   if (near != null)
                   {
                     overlap.Flex = near;
-                    // ddx matched from plane2's side, so the two sides are swapped to keep Plane1
+                    // The flex was found from plane2's side, so the two sides are swapped to keep Plane1
                     // on the side the crease was found from.
                     if (swap)
                     {
@@ -381,7 +381,7 @@ namespace Flux
     /// Detect flex crease overlaps of the form 
     /// flex ... |A| |B| ... flex
     /// </summary>
-    internal static E3Flex ddx(RPline plane)
+    internal static E3Flex FindNearMultiSpanFlex(RPline plane)
     {
       // Applies only when the plane hangs leeward of a flex that has more than one span.
       if (plane.Ent.Leeward is not E3Flex fl || fl.XSpans.Count <= 1)
