@@ -1055,7 +1055,7 @@ public class BSimStepNeo : IBSimStep
 
     /// <summary>
     /// Regrip station positions for this step: the next op's while the station moves, the
-    /// clamp-station choice of ckl while a regrip at a clamp station is under way, else the stage's.
+    /// clamp-station choice of ClampStationRegripPos during a clamp-station regrip, else the stage's.
     /// </summary>
     public ImmutableArray<float> RegripStnPos
     {
@@ -1067,7 +1067,7 @@ public class BSimStepNeo : IBSimStep
                     return op.RegripStnNextPos;
                 if (op.RegripAtClamp && op.PrevStage is BCRegrip regrip && regrip.Flavor is BCRegrip.EFlavor.ClampStation or BCRegrip.EFlavor.PickupClampStation)
                 {
-                    var pos = ckl(op, regrip, Phase);
+                    var pos = ClampStationRegripPos(op, regrip, Phase);
                     if (!pos.IsDefault)
                         return pos;
                 }
@@ -1077,7 +1077,7 @@ public class BSimStepNeo : IBSimStep
         }
     }
 
-	internal static ImmutableArray<float> ckl(BendOp op, BCRegrip regrip, EBPhase phase)
+	internal static ImmutableArray<float> ClampStationRegripPos(BendOp op, BCRegrip regrip, EBPhase phase)
     {
         if (phase.BeforePartInsert(op)) return op.PrevOp.RegripStnPos;
         if (phase == EBPhase.RegripStnIn) return regrip.RegripStnPos;
