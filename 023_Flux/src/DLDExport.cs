@@ -308,7 +308,7 @@ namespace Flux {
         }
         bool OutDieDefinition(BDie die) {
             var ids= new[] { -1, -1 };
-            if (!cvdef())
+            if (!OutRadiusFeatures())
                 return false;
             Push("DieAirBendToolFeatureGroup");
             AddNode("ToolFeatureGroupPosition", EUnit.Position, $"0 {die.Height} 0 0 0 1 0");
@@ -321,7 +321,7 @@ namespace Flux {
             return true;
             // Arc centres with the die radius are sorted by X, and only the highest ones are kept
             // as front and back; at least two are required, otherwise the export is aborted.
-            bool cvdef() {
+            bool OutRadiusFeatures() {
                 // gemini cases may have 2 dies with a vwidth
                 // the den file should contain 2 characteristic features
                 var ptarr= die.Shape[0].Segs
