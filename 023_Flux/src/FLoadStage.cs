@@ -155,19 +155,19 @@ public class FLoadStage : FSimStage
         {
             var ergoCenter = mTech.ErgoCentering.Enabled;
             var ins = new FSInsertEx(this);
-            cvp(ins);
-            if (ergoCenter) cvp(new FSErgoCentering(this, ins));
-            cvp(new FSBGRetract(this, null, EFPhase.BGRetract));
+            AddStep(ins);
+            if (ergoCenter) AddStep(new FSErgoCentering(this, ins));
+            AddStep(new FSBGRetract(this, null, EFPhase.BGRetract));
             // A rotation is added only when the back gauge angle differs from the first side
             // angle.
             if (!AngleEQ(FirstSideTheta, BackGauge.Theta))
             {
-                cvp(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
-                cvp(new FSRotateEx(this));
+                AddStep(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
+                AddStep(new FSRotateEx(this));
             }
             if (mTech.FirstSide.GripType.NonStd())
             {
-                cvp(new FSRegripEx(this));
+                AddStep(new FSRegripEx(this));
             }
             return;
         }
@@ -184,14 +184,14 @@ public class FLoadStage : FSimStage
 
         if (ctr.KB40LoadMode is FPartCentering.ELoadMode.KB40Front or FPartCentering.ELoadMode.KB40Back)
         {
-            cvp(new FSInsertKB40(this, kb40Section));
+            AddStep(new FSInsertKB40(this, kb40Section));
         }
 
         // Part stacked at a different angle than it is gauged at must turn before the first side.
         if (kb40BackCase && !AngleEQ(ctr.KB40StackTheta, ctr.BackGaugingTheta))
         {
-            cvp(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
-            cvp(new FSRotateEx(this));
+            AddStep(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
+            AddStep(new FSRotateEx(this));
         }
 
         if (ctr.KB40LoadMode == FPartCentering.ELoadMode.KB40Back)
@@ -204,48 +204,48 @@ public class FLoadStage : FSimStage
                 // still needs one beforehand.
                 if (AngleEQ(ctr.KB40StackTheta, ctr.BackGaugingTheta))
                 {
-                    cvp(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
-                    cvp(new FSRotateEx(this));
+                    AddStep(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
+                    AddStep(new FSRotateEx(this));
                 }
 
-                cvp(new FSRegripEx(this));
+                AddStep(new FSRegripEx(this));
             }
 
-            cvp(new FSRecenter7K(this, secK));
-            cvp(new FSBGRetract(this, secK, EFPhase.BGRetract));
+            AddStep(new FSRecenter7K(this, secK));
+            AddStep(new FSBGRetract(this, secK, EFPhase.BGRetract));
             // Gauged at another side, so the part rotates to the first side only after
             // recentering.
             if (!kb40BackCase)
             {
-                cvp(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
-                cvp(new FSRotateEx(this));
+                AddStep(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
+                AddStep(new FSRotateEx(this));
                 if (secK.GripType.NonStd())
                 {
-                    cvp(new FSRegripEx(this));
+                    AddStep(new FSRegripEx(this));
                 }
             }
         }
         else
         {
-            cvp(new FSInsertEx(this));
+            AddStep(new FSInsertEx(this));
             if (!ctr.SkipInitialRegrip)
             {
                 // Rear pliers hold the part while the rotor moves, then release before rotation.
                 if (UseRearPliers())
                 {
-                    cvp(new FSRearPlierGrip(this));
-                    cvp(new FSPreRotateEx(this, EFPhase.RearPlierMove));
-                    cvp(new FSRearPlierUngrip(this));
+                    AddStep(new FSRearPlierGrip(this));
+                    AddStep(new FSPreRotateEx(this, EFPhase.RearPlierMove));
+                    AddStep(new FSRearPlierUngrip(this));
                 }
                 else
                 {
-                    cvp(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
+                    AddStep(new FSPreRotateEx(this, EFPhase.PrepareForRotate));
                 }
 
-                cvp(new FSRotateEx(this));
+                AddStep(new FSRotateEx(this));
                 if (mTech.FirstSide.GripType.NonStd())
                 {
-                    cvp(new FSRegripEx(this));
+                    AddStep(new FSRegripEx(this));
                 }
             }
         }
@@ -547,5 +547,5 @@ public class FLoadStage : FSimStage
         return true;
     }
 
-    private void cvp(FoldStep step) => _steps.Add(step);
+    private void AddStep(FoldStep step) => _steps.Add(step);
 }
