@@ -41,7 +41,7 @@ class FNTFont : VectorFont
                 }
                 pline = null;
             }
-            void addp() 
+            void addPoint() 
             {
                 if (pline == null) pline = new();
                 var p = line.Split([]);
@@ -60,8 +60,8 @@ class FNTFont : VectorFont
                     line = text[n++];
                     switch (line[0])
                     {
-                        case 'D': addp(); break;
-                        case 'M': saveas(); addp(); break;
+                        case 'D': addPoint(); break;
+                        case 'M': saveas(); addPoint(); break;
                         default: ERR(); break;
                     }
                 }
