@@ -172,7 +172,7 @@ namespace Flux
             var ideas = new List<CoordSystem>();
             // Each candidate sits on the bottom plane's lowest Z. It is then moved along its own Y
             // by 7.5 plus twice the thickness; for example, 3 mm sheet gives 13.5.
-            void qua(double x,double y,Vector3 xaxis,Vector3 yaxis)
+            void AddIdea(double x,double y,Vector3 xaxis,Vector3 yaxis)
             {
                 var cs=new CoordSystem(new Point3(x,y,b.ZMin),xaxis,yaxis);
                 cs+=cs.VecY*(7.5+2*mOp.Tech.Thickness);
@@ -181,15 +181,15 @@ namespace Flux
 
             // Candidates are tried in order: the middle of the YMin edge, then the quarter points,
             // then the XMax and XMin sides. The first valid one wins.
-            qua(b.Midpoint.X,b.YMin,Vector3.XAxis,Vector3.YAxis);
-            qua(0.25.Along(b.XMin,b.XMax),b.YMin,Vector3.XAxis,Vector3.YAxis);
-            qua(0.75.Along(b.XMin,b.XMax),b.YMin,Vector3.XAxis,Vector3.YAxis);
+            AddIdea(b.Midpoint.X,b.YMin,Vector3.XAxis,Vector3.YAxis);
+            AddIdea(0.25.Along(b.XMin,b.XMax),b.YMin,Vector3.XAxis,Vector3.YAxis);
+            AddIdea(0.75.Along(b.XMin,b.XMax),b.YMin,Vector3.XAxis,Vector3.YAxis);
 
-            qua(b.XMax,b.YMin * 0.5,Vector3.YAxis,-Vector3.XAxis);
-            qua(b.XMax,b.YMin * 0.75,Vector3.YAxis,-Vector3.XAxis);
+            AddIdea(b.XMax,b.YMin * 0.5,Vector3.YAxis,-Vector3.XAxis);
+            AddIdea(b.XMax,b.YMin * 0.75,Vector3.YAxis,-Vector3.XAxis);
 
-            qua(b.XMin,b.YMin * 0.5,-Vector3.YAxis,Vector3.XAxis);
-            qua(b.XMin,b.YMin * 0.75,-Vector3.YAxis,Vector3.XAxis);
+            AddIdea(b.XMin,b.YMin * 0.5,-Vector3.YAxis,Vector3.XAxis);
+            AddIdea(b.XMin,b.YMin * 0.75,-Vector3.YAxis,Vector3.XAxis);
 
             foreach(var idea in ideas)
                 if(Valid(idea))
