@@ -391,15 +391,15 @@ namespace Flux
 		}
 
 		void MakeGauges()
-		{	mBG0 = cwr("BG0", "LeftBGHolder", false, 0);
+		{	mBG0 = SetupGauge("BG0", "LeftBGHolder", false, 0);
 			mBG0.Shading = EShading.Outline;
 			var bshift = Matrix3.Identity;
 			// On these two machines the right holder mesh is shifted by -171 in x.
 			if (mMC.IdN == 91 || mMC.IdN == 112004) bshift = Matrix3.Translation(-171, 0, 0);
-			mBG1 = cwr("BG1", "RightBGHolder", false, 1, bshift);
+			mBG1 = SetupGauge("BG1", "RightBGHolder", false, 1, bshift);
 			mBG1.Shading = EShading.Outline;
-			mBG0Finger = cwr("BG0Y", "LeftBG", false, 0);
-			mBG1Finger = cwr("BG1Y", "RightBG", false, 1);
+			mBG0Finger = SetupGauge("BG0Y", "LeftBG", false, 0);
+			mBG1Finger = SetupGauge("BG1Y", "RightBG", false, 1);
 			mACB = FindChild("ACB");
 			mACB.Meshes = FX.LoadCMeshes(mFolder + "ACB.mesh");
 			if (mMC.Rotary)
@@ -409,8 +409,8 @@ namespace Flux
 				// A Dummy stands in for a missing child so that later assignments need no null
 				// checks.
 				mFG1Y = FindChild("FG1Y") ?? Dummy;
-				mFG0Finger = cwr("FG0", mMC.HasFrontGauge ? "LeftFG" : null, true, 0);
-				mFG1Finger = cwr("FG1", mMC.HasFrontGauge ? "RightFG" : null, true, 1);
+				mFG0Finger = SetupGauge("FG0", mMC.HasFrontGauge ? "LeftFG" : null, true, 0);
+				mFG1Finger = SetupGauge("FG1", mMC.HasFrontGauge ? "RightFG" : null, true, 1);
 				var mc = (FoldMachine7K)mMC;
 				// Front gauge fingers are moved forward to the machine's front-gauge Y position.
 				var xfm = Matrix3.Translation(0, mc.FrontG.PosY, 0);
@@ -589,7 +589,7 @@ namespace Flux
 		/// small collide bias whose sign depends on left or right and front or back. It adds a
 		/// gauge selection proxy whenever a mesh name is given.
 		/// </summary>
-		Mechanism cwr(string name,string mesh,bool front,int nbg,Matrix3 xfm = null)
+		Mechanism SetupGauge(string name,string mesh,bool front,int nbg,Matrix3 xfm = null)
 		{	Mechanism mc = FindChild(name);
 			if (mesh != null)
 			{	if (mc.Geometry == null)
