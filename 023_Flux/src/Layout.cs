@@ -829,15 +829,15 @@ public sealed class Layout : FlatArranger
 			{
 				if( pt.Tech is ICompositeFlatTech pt2 )
 				{
-					if( pt2.PartPlacements.Any( a => !dco( mSheetGrain, a ) ) )
+					if( pt2.PartPlacements.Any( a => !GrainFits( mSheetGrain, a ) ) )
 						pt.GrainMismatch= true;
 				}
-				else if( !dco( mSheetGrain, pt ) )
+				else if( !GrainFits( mSheetGrain, pt ) )
 					pt.GrainMismatch= true;
 			}
 		}
 	}
-	internal static bool dco( EGrain sheetGrain, Placement P )
+	internal static bool GrainFits( EGrain sheetGrain, Placement P )
 	{
 		var part= P.Tech.Dwg.Owner;
 		if( part != null )
