@@ -204,7 +204,7 @@ public List<BToolTuple> Dies { get {
 			double zref = 0;
 			if (die.IsZBendDie)
 				zref = die.SplParams[0];
-			score |= csl(delta, zref, zbendThreshold) * SZBendGap;
+			score |= DieCloseness(delta, zref, zbendThreshold) * SZBendGap;
 
 			if (Op.IntAngle.R2D().EQ(die.Angle, 10))
 				score |= SZDieAngle;
@@ -228,14 +228,14 @@ public List<BToolTuple> Dies { get {
 		else
 		{
 			if (!die.IsWingDie)
-				score |= csl(hdieVwidth, die.VWidth, vWidthThreshold) * SVWidth;
+				score |= DieCloseness(hdieVwidth, die.VWidth, vWidthThreshold) * SVWidth;
 			if (!hdieAngle.IsZero() && hdieAngle.EQ(die.Angle, 1))
 				score |= SDieAngle | SDieAngle << 3;	//fairly high weight on this one
 			else if (die.Angle < 40)
 				score |= SDieAngle << 3;
 
 			if (!hdieRadius.IsZero())
-				score |= csl(hdieRadius, die.Radius, axisRadiusThreshold) * SDieRadius;
+				score |= DieCloseness(hdieRadius, die.Radius, axisRadiusThreshold) * SDieRadius;
 		}
 
 		//heavy sacrifice to prevent tonnage overload
@@ -249,7 +249,7 @@ public List<BToolTuple> Dies { get {
 		}
 
 		//component favors- at BTool level
-		score |= csl(radius, die.Height, heightThreshold);
+		score |= DieCloseness(radius, die.Height, heightThreshold);
 
 		// At a non-center hem position, an I0 hem die is zeroed unless it was explicitly named, so
 		// it sorts last.
@@ -470,7 +470,7 @@ public List<BToolTuple> Punches { get {
 			double zref = 0;
 			if (punch.IsZBendPunch)
 				zref = punch.SplParams[0];
-			score |= csm(delta, zref, zbendThreshold) * SZBendGap;
+			score |= PunchCloseness(delta, zref, zbendThreshold) * SZBendGap;
 		}
 		else if (!hpunchRadius.IsZero() && punch.Radius < punchRadius - 0.1)
 		{
@@ -483,7 +483,7 @@ public List<BToolTuple> Punches { get {
 				score |= leverage * SPunchRadius;
 			}
 			else
-				score |= csm(hpunchRadius, punch.Radius, punchThreshold) * SPunchRadius;
+				score |= PunchCloseness(hpunchRadius, punch.Radius, punchThreshold) * SPunchRadius;
 		}
 
 		//component favors- at BTool level
@@ -495,8 +495,8 @@ public List<BToolTuple> Punches { get {
 		score += SSamePunchH * sameHeightCount;
 
 		if (!hpunchAngle.IsZero())
-			score |= csm(hpunchAngle, punch.Angle, punchAngleTresh) * SPunchAngle;
-		score |= csm(hpunchHeight, punch.Height, heightThreshold);
+			score |= PunchCloseness(hpunchAngle, punch.Angle, punchAngleTresh) * SPunchAngle;
+		score |= PunchCloseness(hpunchHeight, punch.Height, heightThreshold);
 
 		//heavy sacrifice to prevent tonnage overload
 		if (Op.Kind == EBendKind.AirBend && penalize && Dies.Count > 0)
@@ -763,7 +763,7 @@ static Regex sPunchPattern = new Regex(@"R(\d+(\.\d+)?)/(\d+(\.\d+)?)\s*H(\d+(\.
 /// them. The 0.001 bias makes an exact boundary count as inside. For example, vref 12 and vactual
 /// 12.5 with thresholds {0.1, 1, ...} give a difference of 0.499, so the result is 8.
 /// </summary>
-internal static uint csl(double vref, double vactual, double[] threshold)
+internal static uint DieCloseness(double vref, double vactual, double[] threshold)
 {
 	var diff = Math.Abs(vref - vactual) - 0.001;
 	for (int i = 0; i < threshold.Length; i++)
@@ -774,7 +774,7 @@ internal static uint csl(double vref, double vactual, double[] threshold)
 	return 0;
 }
 
-internal static uint csm(double vref, double vactual, double[] threshold)
+internal static uint PunchCloseness(double vref, double vactual, double[] threshold)
 {
 	var diff = Math.Abs(vref - vactual) - 0.001;
 	for (int i = 0; i < threshold.Length; i++)
