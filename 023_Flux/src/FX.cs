@@ -697,7 +697,7 @@ namespace Flux {
 						sVersion += $".{ver.Revision}";
 
 					// Apply build script overrides if we can
-					if (czs(@"..\version.dat", out var versionFile) || czs(@"..\vrshf.prd", out versionFile)) {
+					if (LocalFileExists(@"..\version.dat", out var versionFile) || LocalFileExists(@"..\vrshf.prd", out versionFile)) {
 						try {
 							var line = ReadAllLines(versionFile) [0];
 							if (line.Length.Between(2, 64))
@@ -2219,7 +2219,7 @@ namespace Flux {
 			[FileDialog.EPath.FSetup] =  new[] { "Fold setup files|*.fsetup" },
 		};
 
-		internal static bool czs(string relativePath, out string fullPath) {
+		internal static bool LocalFileExists(string relativePath, out string fullPath) {
 			fullPath = GetLocalFile(relativePath);
 			return File.Exists(fullPath);
 		}
