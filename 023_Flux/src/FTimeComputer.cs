@@ -23,7 +23,7 @@ public class FTimeComputer {
     var core = false;
     var rotary = tech.Rotary;
 
-    var chceC = tech.FMachine.HasCTypeRotor;
+    var hasCRotor = tech.FMachine.HasCTypeRotor;
 
     void add0(EFTime key) => add(key, ref index, res);
     void add1(EFTime key, int n) => add(key, ref index, res, n);
@@ -42,7 +42,7 @@ public class FTimeComputer {
 
       if (rotary) {
         if (start && !startSplit) {
-          if (chceC) {                         
+          if (hasCRotor) {                         
             if (tech.ErgoCentering.Enabled) {
               add0(EFTime.ErgoCenter);
             } else
@@ -62,7 +62,7 @@ public class FTimeComputer {
 
       if (!start) {
         if (rotary) {
-          if (!startSplit | chceC) {
+          if (!startSplit | hasCRotor) {
             if (sect.UseInterCenter) {
               add0(EFTime.Rotor3Stage);
             } else if (sect.NeedsTwoRotations) {
@@ -71,7 +71,7 @@ public class FTimeComputer {
               add0(EFTime.RotorRotate);
             }
           }
-          if (chceC) {
+          if (hasCRotor) {
             if (tech.Centering.Outline0.Bound.Diagonal >= 1500 || sect.RotCenterDifferent || !sect.HoldWithRotor)
               add0(EFTime.RotorX3Regrip);
           }
@@ -151,7 +151,7 @@ public class FTimeComputer {
         }
 
         foreach (var step in op.Steps) { 
-          if (step is FSSplitPack && !chceC) {
+          if (step is FSSplitPack && !hasCRotor) {
             add0(EFTime.SplitPack);
           } else if (step is FSHornMove) {
             add0(EFTime.HornExpand);
