@@ -537,10 +537,10 @@ namespace Flux
                 double y = mTech.Ops.Any(a => isReRiseOp(a, config) || isNoRiseOp(a, config))
                     ? config.YStroke.Max
                     : config.YStroke.Min;
-                mTech.Ops.ForEach(a => { sub(a, config, y); });
+                mTech.Ops.ForEach(a => { ApplyTableY(a, config, y); });
                 return;
 
-                static void sub(BendOp op, BendMachine.SSTableConfig config, double y)
+                static void ApplyTableY(BendOp op, BendMachine.SSTableConfig config, double y)
                 {
                     double gap = op.GetSSTableZ(y);
                     op.SSTablePos = Geo.P3(0, y, gap);
