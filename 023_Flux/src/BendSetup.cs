@@ -596,11 +596,11 @@ public class BendSetup : INotifyPropChanged
 							newHemTool = blocs.FirstOrDefault();
 						if (newHemTool != null)
 						{
-							var moo = BendMount.Compose(newHemTool, this, bin, (int)(bin.Length + 0.5));
-							if (moo != null)
+							var hemMount = BendMount.Compose(newHemTool, this, bin, (int)(bin.Length + 0.5));
+							if (hemMount != null)
 							{
 								removeMounts.Add(bin);
-								newBins.Add(moo);
+								newBins.Add(hemMount);
 							}
 						}
 					}
@@ -1248,9 +1248,9 @@ public class BendSetup : INotifyPropChanged
 		var mach = new DRange(-halfY, halfY);
 		double mpx = m.MountPt.X + xShift;
 		double lh = m.Length / 2;
-		var moo = new DRange(mpx - lh, mpx + lh);
+		var mountSpan = new DRange(mpx - lh, mpx + lh);
 
-		return mach.Contains(moo);
+		return mach.Contains(mountSpan);
 	}
 
 	private void MountsChanged(object sender, AListEventArgs e)
@@ -1475,11 +1475,11 @@ public class BendSetup : INotifyPropChanged
 						// with more room, with a 25 gap. For example, span -1000..400 and holder
 						// 300: move (1400+300+50)/2 = 875 from mid -300 gives 575, so the left
 						// edge is at 425.
-						double movvv = ((span.Length + holder2.Length + 50) / 2);
+						double shift = ((span.Length + holder2.Length + 50) / 2);
 						if (-span.Min > span.Max - 1)
-							holder2.MountPt = mountpt.Move(movvv, 0, 0);
+							holder2.MountPt = mountpt.Move(shift, 0, 0);
 						else
-							holder2.MountPt = mountpt.Move(-movvv, 0, 0);
+							holder2.MountPt = mountpt.Move(-shift, 0, 0);
 					}
 
 					var max = Mounts.FirstOrDefault(a => a.Tool == adapt && a.MountPt.Z.EQ(mountpt.Z));
