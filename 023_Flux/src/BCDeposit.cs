@@ -345,17 +345,17 @@ namespace Flux {
 			get {
 				if (!Valid(EBCStatus.CupLeaking)) {
 					bool		leak	= false;
-					bool		neah	= false;
+					bool		nearHole	= false;
 
 					if (UsingSeparator && Cell.Gripper is BCupGrip cg) {
 						(bool[] cups, bool hole) = cg.GetLeakyCups(SeparatorInfo, this.GetGripSource());
 						mLeakyCups	= cups.ToIArray();
 						leak		= mLeakyCups.AnyTrue();
-						neah		= hole;
+						nearHole		= hole;
 					}
 					
 					Set(EBCStatus.CupLeaking, leak);
-					Set(EBCStatus.CupNearHole, neah);
+					Set(EBCStatus.CupNearHole, nearHole);
 				}
 
 				return Get(EBCStatus.CupLeaking);
