@@ -318,11 +318,11 @@ namespace Flux
 
       result *= xfmR;
 
-      var     bdqq  = mHull.GetBound(ref result) ;
-      var     diff  = new Vector2(-bdqq.Midpoint.X, -bdqq.Midpoint.Y);
+      var     hullBound  = mHull.GetBound(ref result) ;
+      var     diff  = new Vector2(-hullBound.Midpoint.X, -hullBound.Midpoint.Y);
       // The result is centered in X and Y and its lowest hull point is set at Z 0; the X/Y shift
       // is returned so later steps can apply it to the collider.
-      result      += Geo.V3(diff.X, diff.Y, -bdqq.ZMin) ;
+      result      += Geo.V3(diff.X, diff.Y, -hullBound.ZMin) ;
 
       return (result, diff) ;
     }
@@ -341,21 +341,21 @@ namespace Flux
       xfm          *= step ;
       dropCS       += step;
 
-      var     poro  = Matrix3.Rotation(EAxis.X, shelf.FloorTilt.D2R() * (this.Shelf.IsSouth ? 1 : -1));
+      var     floorTilt  = Matrix3.Rotation(EAxis.X, shelf.FloorTilt.D2R() * (this.Shelf.IsSouth ? 1 : -1));
       var     temp  = shelf.Floor.Height / 2f ;
-      var     misa  = new Collider(mColl, xfm).GetBound() ;
+      var     partBound  = new Collider(mColl, xfm).GetBound() ;
       // The second step slides the part along the tilted floor until it is 1 unit from the wall
       // edge on the side the shelf faces.
-      var     diff  = this.Shelf.IsSouth ? -temp - misa.YMin + 1 : temp - misa.YMax - 1;
-      var     step2 = new Vector3(0, diff, 0) * poro;
+      var     diff  = this.Shelf.IsSouth ? -temp - partBound.YMin + 1 : temp - partBound.YMax - 1;
+      var     step2 = new Vector3(0, diff, 0) * floorTilt;
       xfm          *= step2 ;
       dropCS       += step2 ;
 
       // With a tilted back wall, a third search pushes the part toward the wall until contact.
       if (shelf.BackWallTilt > 0)
       {
-        var     dir     = (this.Shelf.IsSouth ? -Vector3.YAxis : Vector3.YAxis) * poro;
-        var     step3   = Collider.BinarySearch(comp, mColl, xfm, dir, misa.Size.Y, 0.05, 0.2) ;
+        var     dir     = (this.Shelf.IsSouth ? -Vector3.YAxis : Vector3.YAxis) * floorTilt;
+        var     step3   = Collider.BinarySearch(comp, mColl, xfm, dir, partBound.Size.Y, 0.05, 0.2) ;
         dropCS          += step3 ;
       }
       return dropCS ;
