@@ -51,7 +51,7 @@ namespace Flux
 
             // Tilt about X is taken from the tool Z axis; subtracting 90 makes a tool Z pointing
             // along +Y read as 0, and the result is kept in -270..90.
-            double rx = ((double)Math.Atan2(fk.VecZ.Z, fk.VecZ.Y)).R2D() - 90;
+            double rx = Math.Atan2(fk.VecZ.Z, fk.VecZ.Y).R2D() - 90;
             if (rx < -269.9999) rx += 360;
             if (rx > 90.0001) rx -= 360;
 

@@ -926,7 +926,7 @@ namespace Flux
                     // The first point is repeated so the wall closes. The top ring starts at index
                     // n and mirrors the bottom one.
                     bpt.Add(bpt[0]);
-                    var n = (int)bpt.Count;
+                    var n = bpt.Count;
                     var vec = ThickVector;
                     for (int i = 0; i < n; ++i)
                         bpt.Add((Point3f)((Point3)bpt[i] + vec));

@@ -413,7 +413,7 @@ namespace Flux
 				{
 					PoseSheet ps0 = mOps[0].ZeroPoseSheet;
 					Point3 center = GripPlane.CenterPoint * ps0[GripPlane].XfmToMC;
-					_dyCenterToGaugeRef = (float)((double)(mOps[0].FlatBoundNearMC.YMax - center.Y));
+					_dyCenterToGaugeRef = (float)(mOps[0].FlatBoundNearMC.YMax - center.Y);
 				}
 
 				return _dyCenterToGaugeRef;
