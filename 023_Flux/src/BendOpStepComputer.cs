@@ -282,13 +282,13 @@ internal class BendOpStepComputer : BStepComputer
 
 			// Axes 0 and 4 come from the laterally shifted lift pose, and the rest come from the
 			// previous stage's final pose. The result is solved by inverse kinematics.
-			double[] array=so.Axes.ToArray();
-			array[4]=RPCBLift0.Axes[4];
-			array[0]=RPCBLift0.Axes[0];
+			double[] axes=so.Axes.ToArray();
+			axes[4]=RPCBLift0.Axes[4];
+			axes[0]=RPCBLift0.Axes[0];
 
 			RPCBInsert=new BRobotPose(mOp,EGripStage.Insert,0)
 			{
-				Axes=array,
+				Axes=axes,
 				Kinematic=EKinematic.Inverse
 			};
 

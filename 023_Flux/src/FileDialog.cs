@@ -266,8 +266,8 @@ namespace Flux
       {
         var open = ((IFileOpenDialog)mNative);
         open.GetResults(out IShellItemArray psia);
-        psia.GetCount(out uint num);
-        for (uint i = 0; i < num; i++)
+        psia.GetCount(out uint count);
+        for (uint i = 0; i < count; i++)
         {
           psia.GetItemAt(i, out psi);
           retc.Add(GetFileName(psi));

@@ -132,8 +132,8 @@ namespace Flux
       get
       {
         ISheafSite site = this;
-        object obj;
-        return site.SHDict != null && site.SHDict.TryGetValue(SH.OpenPlineProcess, out obj) ? (Sheaf.EOpenPlineProcess) obj : this.Config.SettingsLaserCAM.OpenPlineProcess;
+        object value;
+        return site.SHDict != null && site.SHDict.TryGetValue(SH.OpenPlineProcess, out value) ? (Sheaf.EOpenPlineProcess) value : this.Config.SettingsLaserCAM.OpenPlineProcess;
       }
     }
 

@@ -271,18 +271,18 @@ namespace Flux
       {
         Dictionary<char, float> LoadCharFactors()
         {
-          Dictionary<char, float> dictionary = new Dictionary<char, float>();
+          Dictionary<char, float> factors = new Dictionary<char, float>();
           // The first line is a header; column 1 is the character code and column 2 its width
           // factor; rows with a non-positive factor or bad code are skipped.
-          foreach (string str in BA.OpenRead("wad:core/laser/TCWriteCharacters.csv").ReadAllLines().Skip<string>(1))
+          foreach (string line in BA.OpenRead("wad:core/laser/TCWriteCharacters.csv").ReadAllLines().Skip<string>(1))
           {
-            string[] fields = str.SplitCSV(',');
+            string[] fields = line.SplitCSV(',');
             float factor = fields[2].ToFloat(0.0f);
             int charCode;
             if ((double) factor > 0.0 && int.TryParse(fields[1], out charCode))
-              dictionary[(char) charCode] = factor;
+              factors[(char) charCode] = factor;
           }
-          return dictionary;
+          return factors;
         }
         if (this._charFactors == null)
           this._charFactors = LoadCharFactors();
