@@ -380,8 +380,7 @@ public class HoopsReader
    private Surface LoadCone(IntPtr pCone)
       {
       var cone = H.GetCone(pCone);
-      var obj = new Cone(LoadCS(ref cone.Xfm), cone.Radius, cone.SemiAngle);
-      return Parametrized(obj, ref cone.Param);
+      return Parametrized(new Cone(LoadCS(ref cone.Xfm), cone.Radius, cone.SemiAngle), ref cone.Param);
       }
 
 
