@@ -180,7 +180,7 @@ public class BRegripExpert
 
                 //  Try to fit the cups footprint against each bend, view from above.
                 //  Keep track of any valid fences that we make.
-                foreach (var (v0, v1, num, needsHoldFromTop) in bd)
+                foreach (var (v0, v1, bendNo, needsHoldFromTop) in bd)
                 {
                     // The fence is offset from the bend by the larger of the wrist-reach and
                     // tooling-clearance requirements. Die clearance applies to normal bends, punch
@@ -429,14 +429,14 @@ public class BRegripExpert
         foreach (var p in nfp)
             b.Add (p.Clone().Open());
 
-        foreach (var (v0, v1, num, reg) in bends)
+        foreach (var (v0, v1, bendNo, reg) in bends)
         {
             var angle = v0.AngleTo (v1) - Math.PI / 2;
             b.Add (Pline.MakeLine (v0, v1), Color32.Blue, ELType.ByLayer);
             var mid = v0.Midpoint (v1);
             var ml = mid.RadialMove (-30, angle);
             b.Add (Pline.MakeLine (mid, ml), Color32.Blue);
-            b.AddText (ml, $"{num}", 10, Color32.Blue, ETextAlign.CenterMiddle, 0);
+            b.AddText (ml, $"{bendNo}", 10, Color32.Blue, ETextAlign.CenterMiddle, 0);
         }
         foreach (var (v0, v1) in fences)
         {
