@@ -319,7 +319,7 @@ namespace Flux
 			// the marker point at zero marks that corner.
 			Vector2 move = Geo.V2(-b.XMin, -b.YMin);
 			foreach (Pline pl in pc.Shapes) dwg.Add(pl.Clone().Move(move+shift));
-		    // add marker to each 2D dwg, #4484
+		    // add marker to each 2D dwg
 			dwg.Entities.Add(new E2Point(Point2.Zero));
 			return GEOWriter.SaveToByteArray(dwg);
 		}

@@ -238,11 +238,9 @@ namespace Flux
             if (fvs < 388 && mCell.Gripper is BCupGrip cupGrip && !cupGrip.HasCupGroups)
                 mGripConfig = mCell.Pickup.GripConfig;
 
-            // BCR 20238
             if (fvs < 413)
                 mCValid &= ~EBCStatus.HoleUnderJaw;
 
-            // BCR 20239
             if (fvs < 551)
                 mCValid &= ~(EBCStatus.GripperWeak | EBCStatus.SensorMissed);
 
@@ -311,7 +309,6 @@ namespace Flux
             if (mGripConfig is BCupGripConfig cguc)
                 cguc.Gripper = mCell.Gripper as BCupGrip;
 
-            // BCR #20891
             if (fvs < 556)
             {
                 if (mGripConfig is BCupGripConfig ccfg && mCell.Gripper is BCupGrip cg)
@@ -870,7 +867,7 @@ namespace Flux
                             bool left = mCell.Settings.RegripSwivelSide == Sheaf.ERegripSwivelSide.Left;
                             if (AtClamping || DuringBend)
                             {
-                                // BCR #20877: swivel away from the machine slightly to improve material flow
+                                // swivel away from the machine slightly to improve material flow
                                 if (!wp.X.IsZero(300))
                                     left = wp.X > 0;
                             }
@@ -1246,7 +1243,6 @@ namespace Flux
             if (h - dx - r1 < 0)
                 oneStation = false;   // Don't regrip if in YZ station plane
 
-            // BCR #20829
             if (oneStation && mCell.Gripper is BCupGrip bcg && !OtherSide)
             {
                 double dist = Point2.Zero.DistTo(bcg.FPBound.Midpoint);

@@ -407,8 +407,8 @@ namespace Flux
       {
         if (DieMounts.SafeGet(0)?.Tool is BDie d && (d.IsI0HemDie || d.IsSelfHemDie || d.IsSpringHemDie))
         {
-          if (d.IsI0HemDie || d.IsSpringHemDie) pt.Y -= d.SplParams[0]; else pt.Y -= 2; // #626
-          if (d.IsSpringHemDie) pt.Y -= 2; // #656
+          if (d.IsI0HemDie || d.IsSpringHemDie) pt.Y -= d.SplParams[0]; else pt.Y -= 2;
+          if (d.IsSpringHemDie) pt.Y -= 2;
           pt.Z -= d.Height - d.SplParams[1];
         }
         else if ((UsingSwivelHem || IsHemAndUsingFlatDie) && UsedDie is not null)
@@ -563,7 +563,7 @@ namespace Flux
           IsFlipped = !IsFlipped;
           // A tooling crash after flipping triggers a forced reassignment to the same setup and
           // station.
-          if (ErrToolingCrash) // #686
+          if (ErrToolingCrash)
           {
             var index = Owner.Setups.IndexOf(Setup);
             DoAssignSetup(Owner.Setups[index], NStation, true);
@@ -699,7 +699,6 @@ namespace Flux
         plane = EmbedRegrip.GripperPlane;
       }
       var rp = new BRobotPose(this, EGripStage.Bending, lie){Holding = true, GripperHoldXfm = xfmg,GripperPlane = plane, PartXfm = xfm, GripperArgs=args};
-      // #607.
       if (adjustArgs && Tech.Cell.Gripper is BJawGrip g)
       {
         var aa = rp.GripperArgs.ToArray();
