@@ -403,8 +403,7 @@ namespace Flux
 				{
 					if (acb.IsLaserActive)
 					{
-						var p = acb.RmvStrategy is ERmvStrategy.Keep ? GetExpectedPos(acb, lastMeasure) : Park();
-						return p;
+						return acb.RmvStrategy is ERmvStrategy.Keep ? GetExpectedPos(acb, lastMeasure) : Park();
 					}
 					if (acb.IsOnlyPrepPossible)
 						return GetExpectedPos(acb, ELCBPhase.PreMeasure);

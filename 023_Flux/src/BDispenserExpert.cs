@@ -487,8 +487,7 @@ namespace Flux
 			if (cans.Count == 0)
 				cans.Add((Point2.Zero, 1));
 
-			var result = cans.MaxBy(a => a.Item2).Item1;
-			return result;
+			return cans.MaxBy(a => a.Item2).Item1;
 		}
 
 		public void RetractTwoPins()

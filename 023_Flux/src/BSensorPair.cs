@@ -262,8 +262,7 @@ public class BSensorPair : IComparable<BSensorPair>
 			return Range.Empty;
 		// minby -> first
 		// This picks the range with the matching tensil str closest to what is required 
-		var range = Ranges.MinBy(a => Math.Abs(a.Tensile-material.Tensile));
-		return range;
+		return Ranges.MinBy(a => Math.Abs(a.Tensile-material.Tensile));
 	}
 	/// <summary>
 	/// Flanges must be sorted by angle and non-empty. Between two entries the length is

@@ -145,8 +145,7 @@ namespace Flux
 			// Mirroring swaps left and right indices: 0 and 1 on a single machine, 0 to 3 and 1 to
 			// 2 on a tandem.
 			var i = mOp.Tech.BMachine.IsTandem ? 3 - mN : 1 - mN;
-			var result = new BendAidPos(mOp, i) { mEnabled = mEnabled, mX = -mX, mZ = mZ };
-			return result;
+			return new BendAidPos(mOp, i) { mEnabled = mEnabled, mX = -mX, mZ = mZ };
 		}
 
 		public Point2 Centroid => (Point2)Support.Midpoint;

@@ -15,8 +15,7 @@ namespace Flux
 		/// </summary>
 		internal static int SpanSides(BendOp op) {
 			DRange xSpan = op.XFullSpan.Translated(op.MappingPt.X);
-			int x = (xSpan.Min < 0 ? 1 : 0) | (xSpan.Max > 0 ? 2 : 0);
-			return x;
+			return (xSpan.Min < 0 ? 1 : 0) | (xSpan.Max > 0 ? 2 : 0);
 		}
 		bool IsRefBendCandidate(BendOp a) => a.CanUseAsRefBendFor(this,false);
 		DRange ToMachineSpan(DRange a) => a.Translated(MappingPt.X);

@@ -348,15 +348,13 @@ namespace Flux {
 
     public static Mesh3 CreateCmdSweepMesh(IEnumerable<FanCmd> fanCmds, double startHeight, double height) {
       var points = fanCmds.Select(a => ToLines(a.GetFencePegs(), startHeight, height).ToList());
-      var mesh = Mesh3.MakeFenceWall(points);
-      return mesh;
+      return Mesh3.MakeFenceWall(points);
     }
 
     public static Mesh3 CreateCmdSweepMesh(FanCmd fanCmd, double height)
     {
       var points = ToLines(fanCmd.GetFencePegs(), 0, height).ToList();
-      var mesh   = Mesh3.MakeFenceWall(points);
-      return mesh;
+      return Mesh3.MakeFenceWall(points);
     }
 
     public static IEnumerable<Point3> GetCmdPathLines(IEnumerable<FanCmd> fanCmds) {

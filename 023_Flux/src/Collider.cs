@@ -409,8 +409,7 @@ namespace Flux
       if (a == null || b == null)
         return false;
 
-      var m = a.CollidesWith(b, iCapture);
-      return m;
+      return a.CollidesWith(b, iCapture);
     }
     // ==============================
 

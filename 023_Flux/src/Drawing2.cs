@@ -1280,8 +1280,7 @@ namespace Flux
       public Figure RenderThumbnail(Color32 bgrd, int cx = 256, int cy = 256)
       {
          var scene = new Scene( new DrawingVM( this ) { Skin = EPartView.DrawingThumbnail }, Bound.InflatedF( 1.05 ) ) { BgrdColor = bgrd};
-         var figu  = Lux.RenderToFigure( scene, new NPoint2( cx, cy ) );
-         return figu;
+         return Lux.RenderToFigure( scene, new NPoint2( cx, cy ) );
       }
 
       public void RotateHorizontal( bool afterImport = false)
