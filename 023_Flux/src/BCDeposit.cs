@@ -666,7 +666,7 @@ namespace Flux {
 			BendOp		op				= mCell.Tech.Ops.Final();
 			bool		south			= Shelf.IsSouth;
 
-			void SDA(EBPhase phase, BRobotPose pose, int speed = 5, int tolerance = 25, ECoordSys basis = ECoordSys.Stack, int offset = 0) {
+			void AddStep(EBPhase phase, BRobotPose pose, int speed = 5, int tolerance = 25, ECoordSys basis = ECoordSys.Stack, int offset = 0) {
 				pose.Speed		= speed;
 				pose.Tolerance	= tolerance;
 
@@ -681,11 +681,11 @@ namespace Flux {
 			BRobotPose	piC			= piH.ZMoved(50);			piC.SepHolding = true;
 			BRobotPose	piCH		= piC.AtHome(south);		piCH.SepHolding = true;
 
-			SDA(EBPhase.SepSecure1,		piHH,	5,	tolerance: 25,	basis: ECoordSys.Area,	offset: 4);
-			SDA(EBPhase.SepApproach,	piHA,	3,	tolerance: 25,	basis: ECoordSys.Stack,	offset: 4);
-			SDA(EBPhase.SepContact,		piH,	3,	tolerance: 21,	basis: ECoordSys.Stack,	offset: 4);
-			SDA(EBPhase.SepLift,		piC,	1,	tolerance: 23,	basis: ECoordSys.Stack,	offset: 4);
-			SDA(EBPhase.SepSecure2,		piCH,	3,	tolerance: 25,	basis: ECoordSys.Area,	offset: 4);
+			AddStep(EBPhase.SepSecure1,		piHH,	5,	tolerance: 25,	basis: ECoordSys.Area,	offset: 4);
+			AddStep(EBPhase.SepApproach,	piHA,	3,	tolerance: 25,	basis: ECoordSys.Stack,	offset: 4);
+			AddStep(EBPhase.SepContact,		piH,	3,	tolerance: 21,	basis: ECoordSys.Stack,	offset: 4);
+			AddStep(EBPhase.SepLift,		piC,	1,	tolerance: 23,	basis: ECoordSys.Stack,	offset: 4);
+			AddStep(EBPhase.SepSecure2,		piCH,	3,	tolerance: 25,	basis: ECoordSys.Area,	offset: 4);
 			#endregion
 			#region 6800
 			BRobotPose	dr			= piH.Clone();	dr.TipCS = tipDrop;
@@ -696,11 +696,11 @@ namespace Flux {
 			BRobotPose	drAH		= drH1.AtHome(south);		drAH.SepHolding = false;
 			BRobotPose	drH			= dr;					drH.SepHolding = true;
 			
-			SDA(EBPhase.SepSecure3,	drHH,	3,	tolerance: 25,	basis: ECoordSys.Area);
-			SDA(EBPhase.SepOverPart,drH1,	3,	tolerance: 25,	basis: ECoordSys.Stack);
-			SDA(EBPhase.SepTouchPart,drH,	1,	tolerance: 0,	basis: ECoordSys.Stack);
-			SDA(EBPhase.SepAfterPart, drA,	5,	tolerance: 25,	basis: ECoordSys.Stack);
-			SDA(EBPhase.SepHome,	drAH,	5,	tolerance: 25,	basis: ECoordSys.Area);
+			AddStep(EBPhase.SepSecure3,	drHH,	3,	tolerance: 25,	basis: ECoordSys.Area);
+			AddStep(EBPhase.SepOverPart,drH1,	3,	tolerance: 25,	basis: ECoordSys.Stack);
+			AddStep(EBPhase.SepTouchPart,drH,	1,	tolerance: 0,	basis: ECoordSys.Stack);
+			AddStep(EBPhase.SepAfterPart, drA,	5,	tolerance: 25,	basis: ECoordSys.Stack);
+			AddStep(EBPhase.SepHome,	drAH,	5,	tolerance: 25,	basis: ECoordSys.Area);
 			#endregion
 		}
 
@@ -798,7 +798,7 @@ namespace Flux {
 			aloftF.Kinematic	= EKinematic.Inverse;
 			aloftF.GripperArgs	= (IReadOnlyList<double>)gripArgs;
 
-			void SDA(EBPhase phase, BRobotPose pose, ECoordSys basis = ECoordSys.Stack, int speed = 5, int tolerance = 25) {
+			void AddStep(EBPhase phase, BRobotPose pose, ECoordSys basis = ECoordSys.Stack, int speed = 5, int tolerance = 25) {
 				pose.CGBend		= op.SeqNo + 1;
 				pose.Speed		= speed;
 				pose.Tolerance	= tolerance;
@@ -808,19 +808,19 @@ namespace Flux {
 
 			if (less) {
 				rpd.XSeed = rpd.WristCS.Org.X + 300;
-				SDA(EBPhase.DropApproach,	rpd,	ECoordSys.Stack,	5,	tolerance: 25);		//drop 
+				AddStep(EBPhase.DropApproach,	rpd,	ECoordSys.Stack,	5,	tolerance: 25);		//drop 
 				drs.XSeed = drs.WristCS.Org.X + 300;
-				SDA(EBPhase.DropRetreat,	drs,	ECoordSys.Stack,	5,	tolerance: 25);		//up & over to retreat
+				AddStep(EBPhase.DropRetreat,	drs,	ECoordSys.Stack,	5,	tolerance: 25);		//up & over to retreat
 				BRobotPose dr2 = drs.Clone();
 				dr2.WristCS = new CoordSystem(new Point3(-800, -600, 250), Vector3.XAxis, -Vector3.YAxis); 
-				SDA(EBPhase.DropRetreat2,	dr2,	ECoordSys.Stack,	5,	tolerance: 25);		//up & over to retreat
+				AddStep(EBPhase.DropRetreat2,	dr2,	ECoordSys.Stack,	5,	tolerance: 25);		//up & over to retreat
 			} else {
-				SDA(EBPhase.DropAloftFore,	aloftF,	ECoordSys.BendTool,	5,	tolerance: 25);	//based on layer (and spill section?)
-				SDA(EBPhase.DropAloftAft,	aloftA,	ECoordSys.Area,		5,	tolerance: 25);	//when aload, ready for free travel below stroke really?
-				SDA(EBPhase.DropSafe,		drs,	ECoordSys.Stack,	5,	tolerance: 25);	//center up above deposit column
-				SDA(EBPhase.DropApproach,	drl,	ECoordSys.Stack,	3,	tolerance: 25);	//above deposit pallets
-				SDA(EBPhase.DropRelease,	rpd,	ECoordSys.Stack,	1,	tolerance: 0);	//drop 
-				SDA(EBPhase.DropRetreat,	drs,	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
+				AddStep(EBPhase.DropAloftFore,	aloftF,	ECoordSys.BendTool,	5,	tolerance: 25);	//based on layer (and spill section?)
+				AddStep(EBPhase.DropAloftAft,	aloftA,	ECoordSys.Area,		5,	tolerance: 25);	//when aload, ready for free travel below stroke really?
+				AddStep(EBPhase.DropSafe,		drs,	ECoordSys.Stack,	5,	tolerance: 25);	//center up above deposit column
+				AddStep(EBPhase.DropApproach,	drl,	ECoordSys.Stack,	3,	tolerance: 25);	//above deposit pallets
+				AddStep(EBPhase.DropRelease,	rpd,	ECoordSys.Stack,	1,	tolerance: 0);	//drop 
+				AddStep(EBPhase.DropRetreat,	drs,	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
 
 				if (frontalWall) {		//inclined pallet with >0 wall height we go up additional distance
 					var	db0 = drs.GetGripperBound();
@@ -828,20 +828,20 @@ namespace Flux {
 					// The extra rise clears the front wall, measured from the gripper's lowest
 					// point relative to the part's lowest point, plus 50.
 					float diff = db0.ZMin - db1.ZMin;
-					SDA(EBPhase.DropRetreat2,	drs.ZMoved(fwh - diff + 50),	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
+					AddStep(EBPhase.DropRetreat2,	drs.ZMoved(fwh - diff + 50),	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
 				}
 
 				if (-drs.WristVec.Z < 0.5 && !mCell.UsingJawGripper && !plan.IsInclined) {	//wrist down like jaw or not a dep under => down a little
 					var	db0 = drs.GetGripperBound();
 					var	db1 = drs.GetPartBound(op.OnePoseSheet);
-					SDA(EBPhase.DropRetreat2,	drs.ZMoved((db1.ZMax - db0.ZMin + 25).RoundN()),	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
+					AddStep(EBPhase.DropRetreat2,	drs.ZMoved((db1.ZMax - db0.ZMin + 25).RoundN()),	ECoordSys.Stack,	5,	tolerance: 25);	//up & over to retreat
 				} else if (mCell.UsingJawGripper && !plan.IsBasket)
-					SDA(EBPhase.DropRetreat2,	drs.ZMoved(50),	ECoordSys.Stack,	5,	tolerance: 25);		//upo & over to retreat
+					AddStep(EBPhase.DropRetreat2,	drs.ZMoved(50),	ECoordSys.Stack,	5,	tolerance: 25);		//upo & over to retreat
 
 				if (!Shelf.IsSouth)
-					SDA(EBPhase.DropRetreat2,	drop.AtHome(false),	ECoordSys.Stack,	5,	tolerance: 25);	//recalibrate on way
+					AddStep(EBPhase.DropRetreat2,	drop.AtHome(false),	ECoordSys.Stack,	5,	tolerance: 25);	//recalibrate on way
 				
-				SDA(EBPhase.DropHome,		drop,	ECoordSys.Area,		5,	tolerance: 25);	//normal home
+				AddStep(EBPhase.DropHome,		drop,	ECoordSys.Area,		5,	tolerance: 25);	//normal home
 
 				bool needSepSteps = false;
 				if (plan.Parts[dn].Separator) {
