@@ -107,7 +107,7 @@ public static class BCellUtil
 
         // If two existing points fall in quadrant 1, quadrant 4 is also marked used. If two fall
         // in quadrant 2, quadrant 3 is marked used.
-        IList<int> Qs()
+        IList<int> UsedQuadrants()
         {
             var qs = existing.Select(a => QField(a)).ToList();
             var b1 = qs.Count(a => a == 1) > 1;
@@ -129,7 +129,7 @@ public static class BCellUtil
             return qs;
         }
 
-        var usedQs = Qs();
+        var usedQs = UsedQuadrants();
         // The second pass runs with every quadrant free, so a point is still returned when all
         // four were used.
         for (var pass = 0; pass < 2; pass++)
