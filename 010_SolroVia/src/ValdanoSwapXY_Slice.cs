@@ -169,20 +169,20 @@ namespace SolroVia
             foreach (string NCLine in NcSnippet)
             {
                 Match measure = Regex.Match(NCLine.Substring(9),XPattern);
-                double num;
+                double move;
                 if (measure.Success)
                 {
-                    if(double.TryParse(measure.Value.Trim('X'), out num))
+                    if(double.TryParse(measure.Value.Trim('X'), out move))
                     {
-                        XWidth += num;
+                        XWidth += move;
                     }
                 }
                 measure = Regex.Match(NCLine.Substring(9), YPattern);
                 if (measure.Success)
                 {
-                    if (double.TryParse(measure.Value.Trim('Y'), out num))
+                    if (double.TryParse(measure.Value.Trim('Y'), out move))
                     {
-                        YWidth += num;
+                        YWidth += move;
                     }
                 }
             }

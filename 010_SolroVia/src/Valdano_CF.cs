@@ -63,12 +63,12 @@ namespace SolroVia
                             if (SortingTable.Count() > 0)
                             {
                                 Tuple<string, string> ResortMUNL = new Tuple<string, string>("", "");
-                                string str;
-                                string str2;
+                                string seqNo;
+                                string duplicateSeqNo;
                                 for (int i = 0; i < SortingTable.Count(); i++)
                                 {
-                                    str = SortingTable.ElementAt(i).Value.Split(',').GetValue(1).ToString();
-                                    SeqNum.Add(str);
+                                    seqNo = SortingTable.ElementAt(i).Value.Split(',').GetValue(1).ToString();
+                                    SeqNum.Add(seqNo);
                                     for (int j = i + 1; j < SortingTable.Count(); j++)
                                     {
 
@@ -77,8 +77,8 @@ namespace SolroVia
                                         //as call only can make j to delete -1 design, we need to backstep 1 level here to avoid miss a item design
                                         if (IsDAParameterEqual(SortingTable.ElementAt(i).Value, SortingTable.ElementAt(j).Value))
                                         {
-                                            str2 = SortingTable.ElementAt(j).Value.Split(',').GetValue(1).ToString();
-                                            SortedDA.Add(new Tuple<string, string>(str, str2));
+                                            duplicateSeqNo = SortingTable.ElementAt(j).Value.Split(',').GetValue(1).ToString();
+                                            SortedDA.Add(new Tuple<string, string>(seqNo, duplicateSeqNo));
                                             SortingTable.Remove(SortingTable.ElementAt(j).Key);
                                             j--;
                                         }
@@ -179,12 +179,12 @@ namespace SolroVia
                             if (SortingTable.Count() > 0 & InduceChange)
                             {
                                 Tuple<string, string> ResortMUNL = new Tuple<string, string>("", "");
-                                string str;
-                                string str2;
+                                string seqNo;
+                                string duplicateSeqNo;
                                 for (int i = 0; i < SortingTable.Count(); i++)
                                 {
-                                    str = SortingTable.ElementAt(i).Value.Split(',').GetValue(1).ToString();
-                                    SeqNum.Add(str);
+                                    seqNo = SortingTable.ElementAt(i).Value.Split(',').GetValue(1).ToString();
+                                    SeqNum.Add(seqNo);
                                     for (int j = i + 1; j < SortingTable.Count(); j++)
                                     {
                                         //find all identical MM AT
@@ -192,8 +192,8 @@ namespace SolroVia
                                         //as call only can make j to delete -1 design, we need to backstep 1 level here to avoid miss a item design
                                         if (IsDAParameterEqual(SortingTable.ElementAt(i).Value, SortingTable.ElementAt(j).Value))
                                         {
-                                            str2 = SortingTable.ElementAt(j).Value.Split(',').GetValue(1).ToString();
-                                            SortedDA.Add(new Tuple<string, string>(str, str2));
+                                            duplicateSeqNo = SortingTable.ElementAt(j).Value.Split(',').GetValue(1).ToString();
+                                            SortedDA.Add(new Tuple<string, string>(seqNo, duplicateSeqNo));
                                             SortingTable.Remove(SortingTable.ElementAt(j).Key);
                                             j--;
                                         }
