@@ -1410,7 +1410,7 @@ namespace CF
         /// </summary>
         public void cfFinnACC()
         {
-            bool flag;
+            bool leadingAccelerateDue;
             int CfLn;
             string cfInp;
             StreamReader Kr;
@@ -1442,7 +1442,7 @@ namespace CF
                 CfLn = CfLn + 1;
             } while (!(SrtLn == null));
             Kr.Close();
-            flag = true;
+            leadingAccelerateDue = true;
             var Sv = File.CreateText(Application.StartupPath + "\\cf_out.tmp");
             Kr = File.OpenText(cfInp);
             CfLn = 1;
@@ -1452,10 +1452,10 @@ namespace CF
             {
                 // CfLn starts at 1, so a first SORTING on line 11 or earlier never matches AccFact
                 // - 10 and gets no leading ACCELERATE (8).
-                if ((CfLn == AccFact - 10 & flag & AccFact > 0))
+                if ((CfLn == AccFact - 10 & leadingAccelerateDue & AccFact > 0))
                 {
                     Sv.WriteLine("2505AA6D ACCELERATE (8)");
-                    flag = false;
+                    leadingAccelerateDue = false;
                 }
                 Sv.WriteLine(SrtLn);
                 if ((SrtLn.Contains("SORTING") & Strings.InStr(SrtLn, ",") == 0))
@@ -1492,11 +1492,11 @@ namespace CF
             double Wdt = default(double);
 
             var flag = true;
-            bool LFlg;
+            bool consecutivePorts;
             bool bSt = false;
             string[] RetStrips = new string[6];
             short IdxString = 0;
-            LFlg = false;
+            consecutivePorts = false;
 
             string txt;
             File.Copy(Application.StartupPath + "\\cf_in.tmp", Application.StartupPath + "\\cf_in2.tmp", true);
@@ -1537,20 +1537,20 @@ namespace CF
             // The program must contain exactly two G98X lines, or it is left without any output.
             if (IdxString != 2)
                 return;
-            LFlg = false;
+            consecutivePorts = false;
             string tt1;
             string ts1;
             tt1 = RetStrips[0].Substring(RetStrips[0].IndexOf("P") + 1, RetStrips[0].IndexOf("K") - RetStrips[0].IndexOf("P") - 1);
             ts1 = RetStrips[1].Substring(RetStrips[1].IndexOf("P") + 1, RetStrips[1].IndexOf("K") - RetStrips[1].IndexOf("P") - 1);
             if (Microsoft.VisualBasic.Information.IsNumeric(tt1) & Microsoft.VisualBasic.Information.IsNumeric(ts1))
             {
-                // For example, P1 and P2 are consecutive ports, which sets LFlg; ports such as P1
+                // For example, P1 and P2 are consecutive ports, which sets consecutivePorts; ports such as P1
                 // and P3 fall through to the K-size shift.
                 if (Convert.ToDouble(ts1) == Convert.ToDouble(tt1) + 1) //Port picker will work if RetStrips[0] = 1 and RetStrips[1] = 2
-                    LFlg = true;
+                    consecutivePorts = true;
                 else
                 {
-                    LFlg = false;
+                    consecutivePorts = false;
                     // Nibbeling is done with differnt ports, eg: Rhomboid             
                 }
             }
@@ -1560,7 +1560,7 @@ namespace CF
                 return;
             }
             string Sn = RetStrips[0];
-            switch (LFlg)
+            switch (consecutivePorts)
             {
                 case true:
                     H = RetStrips[0].Substring(RetStrips[0].IndexOf("P") + 1, RetStrips[0].IndexOf("K") - RetStrips[0].IndexOf("P") - 1);
@@ -1652,7 +1652,7 @@ namespace CF
                             {
                                 if (sArr[Ex].Contains("G72"))
                                 {
-                                    flag = LFlg;
+                                    flag = consecutivePorts;
                                     if (!flag)
                                     {
                                         rdytxt = sArr[Ex].Substring(sArr[Ex].IndexOf("Y") + 1);
@@ -1681,7 +1681,7 @@ namespace CF
                                 else if ((sArr[Ex].Contains("X") & sArr[Ex].Contains("Y") & Strings.InStr(sArr[Ex], "G66") == 0))
                                 {
                                     {
-                                        flag = LFlg;
+                                        flag = consecutivePorts;
                                         if (!flag)
                                         {
                                             string U;
