@@ -104,7 +104,7 @@ public class OrbiterClient : IOrbiterClient
                 {
                     totalBytesRead = 0L,
                     stopwatch = Stopwatch.StartNew(),
-                    mb = (double)(1024 * 1024),
+                    mb = 1024 * 1024,
                 };
                 var contentLength = response.Content.Headers.ContentLength ?? -1;
                 var downloadMessage = "";
