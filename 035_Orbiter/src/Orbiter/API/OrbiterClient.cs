@@ -55,13 +55,13 @@ public class OrbiterClient : IOrbiterClient
     private struct AssemblyData
     {
         public long totalBytesRead;
-        public double mb;
+        public double bytesPerMB;
         public Stopwatch? stopwatch;
     };
 
     private static string GetDownloadMessage(ref AssemblyData assemblyData)
     {
-        var rate = assemblyData.totalBytesRead / assemblyData.mb / assemblyData.stopwatch!.Elapsed.TotalSeconds;
+        var rate = assemblyData.totalBytesRead / assemblyData.bytesPerMB / assemblyData.stopwatch!.Elapsed.TotalSeconds;
         return $" [Elapsed Time: {assemblyData.stopwatch!.Elapsed:mm\\:ss} (Avg Speed: {rate:F2} MB/s)]   ";
     }
 
@@ -104,7 +104,7 @@ public class OrbiterClient : IOrbiterClient
                 {
                     totalBytesRead = 0L,
                     stopwatch = Stopwatch.StartNew(),
-                    mb = 1024 * 1024,
+                    bytesPerMB = 1024 * 1024,
                 };
                 var contentLength = response.Content.Headers.ContentLength ?? -1;
                 var downloadMessage = "";
