@@ -961,14 +961,12 @@ namespace EvmeTec
                 // UpdateConfigandSave.
                 if (DoSaveAllConfig)
                 {
-                    var ret = UpdateConfigandSave(part.PartConfigurations);
-                    return ret;
+                    return UpdateConfigandSave(part.PartConfigurations);
                 }
 
                 if (ConfigMaterialKVPair.Count > 0)
                 {
-                    var ret = UpdateConfigandSave(ConfigMaterialKVPair.Select(x => x.cfg).ToList());
-                    return ret;
+                    return UpdateConfigandSave(ConfigMaterialKVPair.Select(x => x.cfg).ToList());
                 }
 
                 Do(part.ActiveConfiguration);
