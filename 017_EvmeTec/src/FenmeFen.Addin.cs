@@ -929,7 +929,7 @@ namespace EvmeTec
                         // found by lookup.
                         part.MaterialName = cfgMatl ?? matlList[++idx];
 
-                        Do(cfgName);
+                        SaveConfiguration(cfgName);
                     }
                     return true;
                 }
@@ -937,7 +937,7 @@ namespace EvmeTec
                 // The part's file names are temporarily switched to the configuration-specific
                 // name for writing and uploading, then switched back, so each configuration in the
                 // loop starts from the base name.
-                void Do(string cfg)
+                void SaveConfiguration(string cfg)
                 {
                     var newpart = GetDefinedPartName(partName, cfg);
                     var pdfName = Path.ChangeExtension(Path.GetFileName(part.FileName), ".ppi");
@@ -969,7 +969,7 @@ namespace EvmeTec
                     return UpdateConfigandSave(ConfigMaterialKVPair.Select(x => x.cfg).ToList());
                 }
 
-                Do(part.ActiveConfiguration);
+                SaveConfiguration(part.ActiveConfiguration);
             }
             finally
             {
