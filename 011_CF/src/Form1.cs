@@ -2685,8 +2685,8 @@ namespace CF
                     rrRead = null;
                     // Adjust X, Y final hit values.
                     rrRead = File.OpenText(cfPath);
-                    int sctr = 0;
-                    string rdt;
+                    int pickIndex = 0;
+                    string hexValue;
                     while (true)
                     {
                         Hex = rrRead.ReadLine();
@@ -2705,7 +2705,7 @@ namespace CF
                             }
                             if ((PkSt[0] != ""))
                             {
-                                rdt = Convert.ToString(CalculateHexValue(PkSt[0]));
+                                hexValue = Convert.ToString(CalculateHexValue(PkSt[0]));
                                 PkSt[1] = RkSt[1] + RkSt[2];
                                 PkSt[2] = "PickUpPosX" + RkSt[2];
                                 PkSt[3] = "PickUpPosY" + RkSt[2];
@@ -2724,10 +2724,10 @@ namespace CF
                                 }
                                 // The n-th suction-cup line with cups uses the n-th FinalHitXY, so
                                 // both must appear in the same order and number.
-                                RkSt[3] = Convert.ToString(XCols[sctr] - Convert.ToDouble(RkSt[3]));
-                                RkSt[4] = Convert.ToString(YCols[sctr] + Convert.ToDouble(RkSt[4]));
-                                sctr = sctr + 1;
-                                St = St.Replace(RkSt[1] + RkSt[2] + "-$-", rdt);
+                                RkSt[3] = Convert.ToString(XCols[pickIndex] - Convert.ToDouble(RkSt[3]));
+                                RkSt[4] = Convert.ToString(YCols[pickIndex] + Convert.ToDouble(RkSt[4]));
+                                pickIndex = pickIndex + 1;
+                                St = St.Replace(RkSt[1] + RkSt[2] + "-$-", hexValue);
                                 St = St.Replace("PickUpPosX" + RkSt[2] + "-$-", RkSt[3]);
                                 St = St.Replace("PickUpPosY" + RkSt[2] + "-$-", RkSt[4]);
                             }
@@ -2816,10 +2816,10 @@ namespace CF
             string[] RetStrip;
             string[] mulCalc = new string[6];
             int j;
-            int n1vu1;
-            string[] mos;
-            short n1v;
-            int n1vu;
+            int lastCodeIdx;
+            string[] mCodes;
+            short codeIdx;
+            int prevCode;
             try
             {
                 InitializeCF_Settings();
@@ -2847,33 +2847,33 @@ namespace CF
                             if ((mulCalc[0] != ""))
                             {
                                 txt = Convert.ToString(CalculateHexValue(mulCalc[0],1));
-                                mos = txt.Split('|');
-                                n1vu1 = mos.GetUpperBound(0);
-                                mulCalc[1] = "M" + mos[0];
-                                n1vu = Convert.ToInt32(mos[0]);
-                                for (n1v = 1; n1v <= mos.GetUpperBound(0); n1v++)
+                                mCodes = txt.Split('|');
+                                lastCodeIdx = mCodes.GetUpperBound(0);
+                                mulCalc[1] = "M" + mCodes[0];
+                                prevCode = Convert.ToInt32(mCodes[0]);
+                                for (codeIdx = 1; codeIdx <= mCodes.GetUpperBound(0); codeIdx++)
                                 {
                                     // A break in the sequence, or the last element, closes the
                                     // current run by writing the previous code (when it is not
                                     // already written) and the new one.
-                                    if ((Convert.ToDouble(mos[n1v]) != (n1vu + 1)) | n1v == n1vu1)
+                                    if ((Convert.ToDouble(mCodes[codeIdx]) != (prevCode + 1)) | codeIdx == lastCodeIdx)
                                     {
                                         i = 0;
                                         mulCalc[1] = mulCalc[1] + "\r\n00000000 ";
-                                        if ((n1v != n1vu1) | ((Convert.ToDouble(mos[n1v]) != (n1vu + 1)) & n1v == n1vu1))
+                                        if ((codeIdx != lastCodeIdx) | ((Convert.ToDouble(mCodes[codeIdx]) != (prevCode + 1)) & codeIdx == lastCodeIdx))
                                         {
-                                            mulCalc[1] = mulCalc[1] + "M" + Convert.ToString(n1vu) + "\r\n00000000 ";
-                                            i = n1vu;
+                                            mulCalc[1] = mulCalc[1] + "M" + Convert.ToString(prevCode) + "\r\n00000000 ";
+                                            i = prevCode;
                                         }
-                                        mulCalc[1] = mulCalc[1] + "M" + mos[n1v];
+                                        mulCalc[1] = mulCalc[1] + "M" + mCodes[codeIdx];
                                     }
-                                    n1vu = Convert.ToInt32(mos[n1v]);
+                                    prevCode = Convert.ToInt32(mCodes[codeIdx]);
                                 }
                                 if ((i != 0))
                                 {
                                     {
-                                        if ((i != n1vu))
-                                            mulCalc[1] = mulCalc[1] + "\r\n00000000 M" + Convert.ToString(n1vu);
+                                        if ((i != prevCode))
+                                            mulCalc[1] = mulCalc[1] + "\r\n00000000 M" + Convert.ToString(prevCode);
                                     }
                                 }
 
