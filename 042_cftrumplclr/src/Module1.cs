@@ -1279,15 +1279,15 @@ namespace cftrumpl_clr
         }
         private static void ChgLiftMasterCompact()
         {
-            string bcd0;
+            string suctionHex;
             int i;
 
-            bcd0 = RemakeSuctionBuf(pLiftMasterCompactBuf);
+            suctionHex = RemakeSuctionBuf(pLiftMasterCompactBuf);
             for (i = 1; i <= MainLineMax; i++)
             {
                 if (Strings.InStr(MainLine[i], "@@@LiftMaster@@@", CompareMethod.Binary) > 0)
                 {
-                    MainLine[i] = Strings.Replace(MainLine[i], "@@@LiftMaster@@@", bcd0, 1, -1, CompareMethod.Binary);
+                    MainLine[i] = Strings.Replace(MainLine[i], "@@@LiftMaster@@@", suctionHex, 1, -1, CompareMethod.Binary);
                     return;
                 }
             }
