@@ -1538,15 +1538,15 @@ namespace CF
             if (IdxString != 2)
                 return;
             consecutivePorts = false;
-            string tt1;
-            string ts1;
-            tt1 = RetStrips[0].Substring(RetStrips[0].IndexOf("P") + 1, RetStrips[0].IndexOf("K") - RetStrips[0].IndexOf("P") - 1);
-            ts1 = RetStrips[1].Substring(RetStrips[1].IndexOf("P") + 1, RetStrips[1].IndexOf("K") - RetStrips[1].IndexOf("P") - 1);
-            if (Microsoft.VisualBasic.Information.IsNumeric(tt1) & Microsoft.VisualBasic.Information.IsNumeric(ts1))
+            string firstPort;
+            string secondPort;
+            firstPort = RetStrips[0].Substring(RetStrips[0].IndexOf("P") + 1, RetStrips[0].IndexOf("K") - RetStrips[0].IndexOf("P") - 1);
+            secondPort = RetStrips[1].Substring(RetStrips[1].IndexOf("P") + 1, RetStrips[1].IndexOf("K") - RetStrips[1].IndexOf("P") - 1);
+            if (Microsoft.VisualBasic.Information.IsNumeric(firstPort) & Microsoft.VisualBasic.Information.IsNumeric(secondPort))
             {
                 // For example, P1 and P2 are consecutive ports, which sets consecutivePorts; ports such as P1
                 // and P3 fall through to the K-size shift.
-                if (Convert.ToDouble(ts1) == Convert.ToDouble(tt1) + 1) //Port picker will work if RetStrips[0] = 1 and RetStrips[1] = 2
+                if (Convert.ToDouble(secondPort) == Convert.ToDouble(firstPort) + 1) //Port picker will work if RetStrips[0] = 1 and RetStrips[1] = 2
                     consecutivePorts = true;
                 else
                 {
