@@ -84,21 +84,21 @@ namespace SolroVia
             // Add the subprograms back in before the last line of the program
             for (int i = 0; i < Subs.Count; i++)
             {
-                List<string> tmpL = Subs.ElementAt(i).Value;
+                List<string> subLines = Subs.ElementAt(i).Value;
                 L = Subs.ElementAt(i).Key;
                 // Renumbers only the header line so it matches the shifted L used by the copied
                 // calls.
-                tmpL[0] = tmpL[0].Replace("L" + L.ToString(), "L" + (L + LShift));
+                subLines[0] = subLines[0].Replace("L" + L.ToString(), "L" + (L + LShift));
                 // Inserted before the last line, which keeps the final program line at the end.
-                CODELIST.InsertRange(CODELIST.Count - 1, tmpL);
+                CODELIST.InsertRange(CODELIST.Count - 1, subLines);
             }
         }
         private void PrefixSubs() {
             for (int i=0;i<Subs.Count;i++) {
-                List<string> tmP = Subs.ElementAt(i).Value;
+                List<string> subLines = Subs.ElementAt(i).Value;
                 // Puts back the nine-character prefix removed in CLEANCODE so these lines match
                 // the rest of CODELIST.
-                Subs[Subs.ElementAt(i).Key] = tmP.Select(x => x = "00000000 " + x).ToList();
+                Subs[Subs.ElementAt(i).Key] = subLines.Select(x => x = "00000000 " + x).ToList();
             }
         }
 
@@ -106,10 +106,10 @@ namespace SolroVia
         {
             for (int i = 0; i < Subs.Count; i++)
             {
-                List<string> tmP = Subs.ElementAt(i).Value;
+                List<string> subLines = Subs.ElementAt(i).Value;
                 // Drops lines containing any Filters entry; the vapor pass keeps no compensation
                 // or G10S lines.
-                Subs[Subs.ElementAt(i).Key] = tmP.Where(x => IsValidVaporCommand(x)).ToList();
+                Subs[Subs.ElementAt(i).Key] = subLines.Where(x => IsValidVaporCommand(x)).ToList();
                 Subs[Subs.ElementAt(i).Key] = Subs.ElementAt(i).Value.Select(NcLine => {
                     if (NcLine.Contains("M04"))
                     {
@@ -140,7 +140,7 @@ namespace SolroVia
 
         public void GetSubs(string CodeTxt)
         {
-            List<string> tmpL = new List<string>();
+            List<string> subLines = new List<string>();
             try
             {
                 // One match spans a G28 header through the next G98, across line breaks; the
@@ -150,11 +150,11 @@ namespace SolroVia
                 string RegExLID = "L[0-9]+";
                 foreach (Match m3 in matches3)
                 {
-                    tmpL = m3.Value.Split(new string[] { "\r\n" }, StringSplitOptions.None).ToList();
-                    string TMPL = Regex.Match(tmpL[0],RegExLID).Value.Substring(1);
+                    subLines = m3.Value.Split(new string[] { "\r\n" }, StringSplitOptions.None).ToList();
+                    string subNumber = Regex.Match(subLines[0],RegExLID).Value.Substring(1);
                     // A repeated L number makes Add throw; the catch below logs it, and later
                     // subprograms are not read.
-                    Subs.Add(int.Parse(TMPL), tmpL);
+                    Subs.Add(int.Parse(subNumber), subLines);
                 }
             }
             catch (Exception e)
