@@ -159,11 +159,11 @@ class Mesh
     /// </summary>
     public void MakeStencil()
     {
-        // Holds the first averaged normal seen for each edge. s1 gets edges met more than once,
-        // and s2 gets shared edges whose faces meet at a sharp angle.
-        Dictionary<long, Point3> p1 = new Dictionary<long, Point3>();
-        HashSet<long> s1 = new HashSet<long>();
-        HashSet<long> s2 = new HashSet<long>();
+        // Holds the first averaged normal seen for each edge. sharedEdges gets edges met more than
+        // once, and creaseEdges gets shared edges whose faces meet at a sharp angle.
+        Dictionary<long, Point3> edgeNormals = new Dictionary<long, Point3>();
+        HashSet<long> sharedEdges = new HashSet<long>();
+        HashSet<long> creaseEdges = new HashSet<long>();
         for (int i = 0; i < PIdx.Count; i += 3)
             for (int j = 0; j < 3; j++)
             {
@@ -178,7 +178,7 @@ class Mesh
                 // Packs an undirected edge into one key: the smaller point index in the high 32
                 // bits, the larger in the low bits, so a-b and b-a match. Example: points 3 and 7
                 // give (3 << 32) + 7.
-                long n3 = ((long)n1 << 32) + n2;
+                long edgeKey = ((long)n1 << 32) + n2;
                 int v1 = VIdx[i + j];
                 int v2 = VIdx[i + (j + 1) % 3];
                 Point3 p2 = Vecs[v1], p3 = Vecs[v2];
@@ -189,15 +189,15 @@ class Mesh
                     z = (p2.z + p3.z) / 2,
                 };
                 Point3 x;
-                if (p1.TryGetValue(n3, out x))
+                if (edgeNormals.TryGetValue(edgeKey, out x))
                 {
-                    s1.Add(n3);
+                    sharedEdges.Add(edgeKey);
                     double w = Math.Abs(mp.CosineBetween(x));
                     // A cosine below 0.75 (about 41 degrees or more) marks a crease. Abs makes
                     // opposite-facing normals count as smooth.
-                    if (w < 0.75) s2.Add(n3);
+                    if (w < 0.75) creaseEdges.Add(edgeKey);
                 }
-                else p1.Add(n3, mp);
+                else edgeNormals.Add(edgeKey, mp);
             }
         for (int i = 0; i < PIdx.Count; i += 3)
             for (int j = 0; j < 3; j++)
@@ -210,13 +210,13 @@ class Mesh
                     n1 = n2;
                     n2 = v;
                 }
-                long n3 = ((long)n1 << 32) + n2;
+                long edgeKey = ((long)n1 << 32) + n2;
                 // An edge is an outline edge when only one triangle uses it, or when it is a
                 // crease. Shared edges go into SIdx once for each triangle that uses them.
-                if (!s1.Contains(n3) || s2.Contains(n3))
+                if (!sharedEdges.Contains(edgeKey) || creaseEdges.Contains(edgeKey))
                 {
-                    SIdx.Add((int)(n3 >> 32));
-                    SIdx.Add((int)(n3 & 0xffffffff));
+                    SIdx.Add((int)(edgeKey >> 32));
+                    SIdx.Add((int)(edgeKey & 0xffffffff));
                 }
             }
     }
