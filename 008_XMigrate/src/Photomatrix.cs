@@ -303,13 +303,13 @@ class Mesh
             string s = text[n].Trim();
             if (s.StartsWith("]")) return;
             var ss = s.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            int[] dd = ss.Select(a => int.Parse(a)).ToArray();
-            for (int i = 0; i < dd.Length; i++)
+            int[] lineIndices = ss.Select(a => int.Parse(a)).ToArray();
+            for (int i = 0; i < lineIndices.Length; i++)
             {
-                if (dd[i] == -1) count = 0;
+                if (lineIndices[i] == -1) count = 0;
                 else
                 {
-                    idx.Add(dd[i]);
+                    idx.Add(lineIndices[i]);
                     if (++count > 3)
                         throw new Exception("Only triangles are supported now");
                 }
