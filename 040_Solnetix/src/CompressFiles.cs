@@ -29,7 +29,7 @@ namespace Solnetix
                 Directory.CreateDirectory(Application.UserAppDataPath);
         }
 
-        public bool Write1()
+        public bool WriteRoundTrips()
         {
             CheckDir();
             // WriteLine is expected to append "\r\n", so an exact ordinal match is required after
@@ -48,7 +48,7 @@ namespace Solnetix
             return String.CompareOrdinal(result, expected) == 0;
         }
 
-        public bool ReadLine1()
+        public bool ReadLinesRoundTrip()
         {
             bool ok = true;
             CheckDir();
@@ -84,7 +84,7 @@ namespace Solnetix
             return ok;
         }
             
-        public bool Zip2(string folderpath ,string ZipOutPath)
+        public bool ZipFolderTo(string folderpath ,string ZipOutPath)
         {
             FileZipWrapper fzw = new FileZipWrapper();
             // The folder path is made absolute because ZipCurrent cuts relative entry names out of
