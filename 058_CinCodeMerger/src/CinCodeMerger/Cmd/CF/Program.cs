@@ -399,14 +399,14 @@ namespace CinCodeMerger.Cmd.CF
                             Directory.CreateDirectory(machineCSVPath);
                         }
 
-                        machine.CSArgs.TryGetValue("CreatePkg", out var pc);
-                        machine.CSArgs.TryGetValue("SortPrgms", out var sid);
+                        machine.CSArgs.TryGetValue("CreatePkg", out var createPkgArg);
+                        machine.CSArgs.TryGetValue("SortPrgms", out var sortArg);
                         int sortid = 0;
-                        if (sid is string selection)
+                        if (sortArg is string selection)
                         {
                             sortid = sSortChoices.IndexOf(selection);
                         }
-                        bool bpkg = (pc is bool bl && bl);
+                        bool bpkg = (createPkgArg is bool bl && bl);
 
                         // A package entry is created once per machine name and reuses this
                         // machine's NC path as the package output directory.
@@ -503,9 +503,9 @@ namespace CinCodeMerger.Cmd.CF
                             }
                         }
 
-                        if (bpkg && sGroupMachinesPrograms.TryGetValue(machine.Name, out var g1) && g1.Item2.Count > 0)
+                        if (bpkg && sGroupMachinesPrograms.TryGetValue(machine.Name, out var machinePkg) && machinePkg.Item2.Count > 0)
                         {
-                            GeneratePkg(file, g1.Item1, SortPrograms(g1.Item2, sortid));
+                            GeneratePkg(file, machinePkg.Item1, SortPrograms(machinePkg.Item2, sortid));
                         }
                     }
                 }
