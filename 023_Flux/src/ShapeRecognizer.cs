@@ -89,7 +89,7 @@ namespace Flux
             // Non-arc curves are simplified and cast to arcs; the cast throws if simplifying does
             // not give an arc.
             var arcCurves = mEdges.Select(a => a is Arc3? a : a.GetSimplified(1)).Cast<Arc3>().ToList();
-            return deh(arcCurves, ref mSD);
+            return ArcsFormCircle(arcCurves, ref mSD);
         }
         private bool IsRectangle()
         {
@@ -200,7 +200,7 @@ namespace Flux
         /// Arcs form a circle when they chain end to start and share centre and radius within 5% of
         /// the mean radius, and the chain closes.
         /// </summary>
-        internal static bool deh(IReadOnlyList<Arc3> arcs, ref StdShapeDesc3 ssd)
+        internal static bool ArcsFormCircle(IReadOnlyList<Arc3> arcs, ref StdShapeDesc3 ssd)
         {
             // Compute Average Center Point & Radius
             double rad = arcs.Average(a => a.Radius);

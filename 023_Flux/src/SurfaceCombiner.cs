@@ -142,10 +142,10 @@ internal class SurfaceCombiner
         }
         // Falls back to fitting one plane's outer contour into an inner contour of the other,
         // trying both ways.
-        return deg(pA, pB) ?? deg(pB, pA);
+        return StitchIntoInnerContour(pA, pB) ?? StitchIntoInnerContour(pB, pA);
     }
 
-    internal static Plane deg(Plane big, Plane small)
+    internal static Plane StitchIntoInnerContour(Plane big, Plane small)
     {
         // Use the outer contour of small
         Contour3 ctSmOc = small.OuterContour;
