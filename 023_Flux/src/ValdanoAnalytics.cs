@@ -366,12 +366,12 @@ namespace Flux
                 {
                     J.PushDict(name.ToString().PascalToCamelCase());
                     var setting = FindSetting(name, false);
-                    cum("used", setting.Item1, name, ref J);
+                    WriteSetting("used", setting.Item1, name, ref J);
                     J.Set("source", setting.Item2);
                     if (factorySettings != null)
-                        cum("factory", FindSetting(name, true).Item1, name, ref J);
+                        WriteSetting("factory", FindSetting(name, true).Item1, name, ref J);
                     else
-                        cum("factory", setting.Item1, name, ref J);
+                        WriteSetting("factory", setting.Item1, name, ref J);
                     J.Pop();
                 }
 
@@ -409,7 +409,7 @@ namespace Flux
 
             // FinishRules arrays are written as a list of objects. Any other value is set as it
             // is.
-            static void cum(string key, object value, SH sh, ref JDoc J)
+            static void WriteSetting(string key, object value, SH sh, ref JDoc J)
             {
                 if (sh == SH.FinishRules && value is FinishRule[] frs)
                 {
