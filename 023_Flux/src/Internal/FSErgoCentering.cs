@@ -77,55 +77,55 @@ internal sealed class FSErgoCentering: FoldStep
       var ltgt=Math.Min(Math.Min(-50.0, L.Y-fallBuffer), R.Y-fallBuffer);
 
       // Starting position.
-      dhc();
+      AddHalfCycle();
 
       // Each branch adds exactly three entries so that later phase indices line up with EPhase.
       if (mErgo.Regrip)
       {
         if (ergo.Plier==FErgoCentering.EPlier.Right) L=L.WithY(ltgt);
         if (ergo.Plier==FErgoCentering.EPlier.Left) R=R.WithY(ltgt);
-        dhc();
+        AddHalfCycle();
 
         // Move to inserted gripping area.
         if (ergo.Plier==FErgoCentering.EPlier.Right) L=L.WithX(ergo.PCenterX+ergo.GripL.X);
         if (ergo.Plier==FErgoCentering.EPlier.Left) R=R.WithX(ergo.PCenterX+ergo.GripR.X);
-        dhc();
+        AddHalfCycle();
 
         // Change height a bit to match regrip location.
         var dy=BG1[0].Y-mSect.BGLeft.Y;
         if (ergo.Plier==FErgoCentering.EPlier.Right) L=L.WithY(ergo.GripL.Y+dy);
         if (ergo.Plier==FErgoCentering.EPlier.Left) R=R.WithY(ergo.GripR.Y+dy);
-        dhc();
+        AddHalfCycle();
       }
       else
       {
         // Nothing at all to do, since this is its current position.
-        dhc();
-        dhc();
-        dhc();
+        AddHalfCycle();
+        AddHalfCycle();
+        AddHalfCycle();
       }
 
       // Pull the gauges forward, actually holding the part.
       L=L.MoveX(-ergo.DXPart);
       R=R.MoveX(-ergo.DXPart);
-      dhc();
+      AddHalfCycle();
 
       // Return to low, except the plier side when there's no regrip.
       if (ergo.Plier!=FErgoCentering.EPlier.Right||ergo.Regrip) L=L.WithY(ltgt);
       if (ergo.Plier!=FErgoCentering.EPlier.Left||ergo.Regrip) R=R.WithY(ltgt);
-      dhc();
+      AddHalfCycle();
 
       L=L.WithX(BG1[0].X);
       R=R.WithX(BG1[1].X);
-      dhc();
+      AddHalfCycle();
 
       L=BG1[0];
       R=BG1[1];
-      dhc();
+      AddHalfCycle();
       // The duplicate entry makes the Pause phase interpolate between equal positions.
-      dhc(); // Extra at the end, because we want pause at the end.
+      AddHalfCycle(); // Extra at the end, because we want pause at the end.
 
-      void dhc() // i.e. Do Half Cycle
+      void AddHalfCycle()
       => mBG.Add((L, R));
     }
 

@@ -652,13 +652,13 @@ namespace Flux.Internal {
             if (l1.Count != l2.Count)
                 return false;
             for (int i = 0; i < l1.Count; i++) {
-                var test = l2.All(a => !ps(a, l1[i]));
+                var test = l2.All(a => !SameShape(a, l1[i]));
                 if (test)
                     return false;
             }
             return true;
 
-            static bool ps(Pline p1, Pline p2) {
+            static bool SameShape(Pline p1, Pline p2) {
                 if (p1.Count != p2.Count)
                     return false;
                 var npf = 0.1;
@@ -701,8 +701,8 @@ namespace Flux.Internal {
                 var d = new FTSection[2];
                 d[0] = new FTSection(mTooler, Grip, Dir, ZeroAngle, lists[0].ToArray(), IsFlipped, prev);
                 d[1] = new FTSection(mTooler, Grip, Dir, ZeroAngle, lists[1].ToArray(), IsFlipped, d[0]);
-                var xs1 = sr(d[0]);
-                var xs2 = sr(d[1]);
+                var xs1 = TrimRange(d[0]);
+                var xs2 = TrimRange(d[1]);
                 if (xs1.Min < (xs2.Min - 10) || xs1.Max > (xs2.Max + 10))
                     return d;
                 return null;
@@ -711,7 +711,7 @@ namespace Flux.Internal {
 
             // Trim extents are rotated so the first two points lie on the X axis. This relies on
             // at least one flex with a trim.
-            DRange sr(FTSection sec) {
+            DRange TrimRange(FTSection sec) {
                 var points = new List<Point2>();
                 var ps = new PoseSheet(mTech.Model, PoseSheet.ETech.Model, true);
                 foreach (var flex in sec.Ops.SelectMany(a => a.Flexes)) {
