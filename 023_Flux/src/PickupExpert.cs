@@ -397,9 +397,9 @@ namespace Flux
 			Point3 org = coordSystem.Org;
 			CoordSystem cs = new CoordSystem(Geo.P3(0.0 - org.X, 0.0 - org.Y, flipped ? 0.0 : mTech.Thickness), coordSystem.VecX, coordSystem.VecY * (double)(flipped ? 1 : (-1)));
 			cs *= Matrix3.Rotation(cs.Org, Vector3.ZAxis, xyAngle[2]);
-			Vector3 vector = Geo.V3((double)midpoint.X * (double)(flipped ? 1 : (-1)), (double)midpoint.Y * (double)(flipped ? 1 : (-1)), 0.0);
-			Vector3 vector2 = vector.Rotate(EAxis.Z, xyAngle[2] * (double)(flipped ? 1 : 1));
-			cs *= Matrix3.Translation(vector2.X, vector2.Y, 0.0);
+			Vector3 offset = Geo.V3((double)midpoint.X * (double)(flipped ? 1 : (-1)), (double)midpoint.Y * (double)(flipped ? 1 : (-1)), 0.0);
+			Vector3 rotatedOffset = offset.Rotate(EAxis.Z, xyAngle[2] * (double)(flipped ? 1 : 1));
+			cs *= Matrix3.Translation(rotatedOffset.X, rotatedOffset.Y, 0.0);
 			cs *= Matrix3.Translation(xyAngle[0], xyAngle[1], 0.0);
 			bCPickup.GripperPlane = e3Plane;
 			bCPickup.GripperHoldXfm = Matrix3.To(ref cs);
@@ -411,12 +411,12 @@ namespace Flux
 		private void PlaceSubgripperOnBlank(BCupGripConfig subg)
 		{
 			BCPickup pickup = mCell.Pickup;
-			bool flag = BlankFlipped;
+			bool flipped = BlankFlipped;
 			StdShapeDesc baseRect = mComputer.BaseRect;
 			BCComponent gripperBC = mCell.GripperBC;
-			Point3 org = Geo.P3(baseRect.Cen.X, baseRect.Cen.Y, flag ? 0.0 : mTech.Thickness);
-			CoordSystem coordSystem = new CoordSystem(org, flag ? (-Vector3.XAxis) : Vector3.XAxis, -Vector3.YAxis);
-			double num = baseRect.Angle;
+			Point3 org = Geo.P3(baseRect.Cen.X, baseRect.Cen.Y, flipped ? 0.0 : mTech.Thickness);
+			CoordSystem coordSystem = new CoordSystem(org, flipped ? (-Vector3.XAxis) : Vector3.XAxis, -Vector3.YAxis);
+			double angle = baseRect.Angle;
 			var bCupGrip = (BCupGrip)mCell.Gripper;
 			Size2 gripperBound = bCupGrip.FPSize;
 			if (subg != null)
@@ -425,24 +425,24 @@ namespace Flux
 			}
 			if (gripperBound.Y > gripperBound.X + 1f)
 			{
-				num += Math.PI / 2.0;
+				angle += Math.PI / 2.0;
 			}
-			coordSystem *= Matrix3.ZRotation(coordSystem.Org, num);
+			coordSystem *= Matrix3.ZRotation(coordSystem.Org, angle);
 			Vector2 vector = subg.Gripper.FPBound.Midpoint - subg.FPBound.Midpoint;
 			coordSystem *= Matrix3.Translation(vector * Matrix3.To(ref coordSystem));
 			Matrix3 inverse = bCupGrip.WristToTip(gripperBC, gripperBC.Args).GetInverse();
 			double yMaxWrist = mCell.WristMaxY;
 			Matrix3[] gripXfm = new Matrix3[4];
 			// Candidate turns are tried in this order, so ties favour 0 and 180 over 90 and 270.
-			int[] array = new int[4] { 0, 180, 90, 270 };
+			int[] turnDegrees = new int[4] { 0, 180, 90, 270 };
 			for (int i = 0; i < 4; i++)
 			{
 				CoordSystem coordSystem2 = coordSystem * Matrix3.Translation(-(vector * Matrix3.To(ref coordSystem)));
-				coordSystem2 *= Matrix3.ZRotation(coordSystem2.Org, array[i].D2R());
+				coordSystem2 *= Matrix3.ZRotation(coordSystem2.Org, turnDegrees[i].D2R());
 				coordSystem2 *= Matrix3.Translation(vector * Matrix3.To(ref coordSystem2));
 				gripXfm[i] = Matrix3.To(ref coordSystem2);
 			}
-			int num2 = (from n in 4.Generate().OrderByDescending(delegate(int n)
+			int bestTurn = (from n in 4.Generate().OrderByDescending(delegate(int n)
 				{
 					// A quarter turn is rejected outright when the sub-gripper's longest side
 					// exceeds the base width.
@@ -470,7 +470,7 @@ namespace Flux
 				})
 				select n).First();
 			pickup.GripperPlane = mCell.Computer.GripPlane;
-			pickup.GripperHoldXfm = gripXfm[num2];
+			pickup.GripperHoldXfm = gripXfm[bestTurn];
 			pickup.GripConfig = subg;
 		}
 
@@ -546,7 +546,7 @@ namespace Flux
 
 		public void Recompute(bool palletRotate, bool lightTable)
 		{
-			bool flag = false;
+			bool useSubGripper = false;
 			BCComponent shelf = AddPallet(palletRotate);
 			mCell.Pickup = new BCPickup(mCell, shelf);
 			BCupGripConfig subGripper = mCell.Computer.SubGripper;
@@ -555,18 +555,18 @@ namespace Flux
 			if (subGripper?.Gripper == (BCellItem)mCell.Gripper)
 			{
 				mCell.Pickup.GripConfig = subGripper;
-				flag = true;
+				useSubGripper = true;
 			}
 			// Order matters: the blank needs the shelf, the gripper needs the blank pose, and
 			// images and backlight need both.
 			PlaceBlankOnPallet();
-			PlaceGripperOnBlank(flag ? subGripper : null);
+			PlaceGripperOnBlank(useSubGripper ? subGripper : null);
 			AddPickupImages();
 			if (lightTable)
 			{
 				SetupLightTable();
 			}
-			if (!flag)
+			if (!useSubGripper)
 			{
 				OptimizeGripper();
 			}
@@ -574,10 +574,10 @@ namespace Flux
 
 		internal static bool FitsOnFloor(Bound2 floor, Size2 part)
 		{
-			(double item, double item2) = part;
-			BA.Sort(ref item, ref item2);
-			(double item3, double item4) = floor.Size;
-			BA.Sort(ref item3, ref item4);
+			(double partShort, double partLong) = part;
+			BA.Sort(ref partShort, ref partLong);
+			(double floorShort, double floorLong) = floor.Size;
+			BA.Sort(ref floorShort, ref floorLong);
 			// A floor of exactly this area is always accepted, whatever the part size.
 			if (floor.Area.EQ(2880000.0))
 			{
@@ -585,7 +585,7 @@ namespace Flux
 			}
 			// Both sides are sorted, so the part may lie either way round; 1 mm of tolerance is
 			// allowed on each side.
-			return item <= item3 + 1.0 && item2 <= item4 + 1.0;
+			return partShort <= floorShort + 1.0 && partLong <= floorLong + 1.0;
 		}
 	}
 }
