@@ -1599,26 +1599,26 @@ public partial class NestJob {
 		// First throws when the expected node is missing; LoadFX does not catch errors for .job
 		// files.
 		XElement partList = root.Descendants("refcol").Where((XElement a) => a.Attribute("name").Value == "NestingPartList").First();
-		foreach (XElement item in partList.Elements("class"))
+		foreach (XElement partElement in partList.Elements("class"))
 		{
 			string path = null;
 			string name = null;
-			foreach (XElement item2 in item.Descendants("UnicodeString"))
+			foreach (XElement stringElement in partElement.Descendants("UnicodeString"))
 			{
-				if (item2.Attribute("name").Value == "FilePath")
+				if (stringElement.Attribute("name").Value == "FilePath")
 				{
 					// Part files are looked up in a "parts" folder, by file name only.
-					path = Path.Combine("parts", Path.GetFileName(item2.Attribute("value").Value));
+					path = Path.Combine("parts", Path.GetFileName(stringElement.Attribute("value").Value));
 				}
-				else if (item2.Attribute("name").Value == "Name")
+				else if (stringElement.Attribute("name").Value == "Name")
 				{
-					name = item2.Attribute("value").Value;
+					name = stringElement.Attribute("value").Value;
 				}
 			}
 
-			int min = int.Parse(item.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMin").Attribute("value")
+			int min = int.Parse(partElement.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMin").Attribute("value")
 				.Value);
-			int max = int.Parse(item.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMax").Attribute("value")
+			int max = int.Parse(partElement.Descendants("long").First((XElement x) => x.Attribute("name").Value == "TotalNumberOfPartsMax").Attribute("value")
 				.Value);
 			nestJob.mParts.Add(new NestPart(Path.GetFileNameWithoutExtension(name), Path.Combine(path, name), min, max));
 		}
@@ -1629,19 +1629,19 @@ public partial class NestJob {
 		nestJob.Bridge = (float)Math.Min(BStringExtensions.ToDouble(parameters.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebY").Attribute("value")
 			.Value), BStringExtensions.ToDouble(parameters.Descendants("double").First((XElement a) => a.Attribute("name").Value == "WebX").Attribute("value")
 			.Value));
-		foreach (XElement item3 in root.Descendants("class").Where((XElement a) => a.Attribute("type")?.Value == "RawSheet"))
+		foreach (XElement sheetElement in root.Descendants("class").Where((XElement a) => a.Attribute("type")?.Value == "RawSheet"))
 		{
-			double x = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "DimensionX").Attribute("value")
+			double x = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "DimensionX").Attribute("value")
 				.Value);
-			double y = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "DimensionY").Attribute("value")
+			double y = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "DimensionY").Attribute("value")
 				.Value);
-			double left = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginLeft").Attribute("value")
+			double left = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginLeft").Attribute("value")
 				.Value);
-			double bottom = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginBottom").Attribute("value")
+			double bottom = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginBottom").Attribute("value")
 				.Value);
-			double right = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginRight").Attribute("value")
+			double right = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginRight").Attribute("value")
 				.Value);
-			double top = BStringExtensions.ToDouble(item3.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginTop").Attribute("value")
+			double top = BStringExtensions.ToDouble(sheetElement.Descendants("double").First((XElement a) => a.Attribute("name").Value == "MarginTop").Attribute("value")
 				.Value);
 			nestJob.Sheets.Add(new NestSheet
 			{
@@ -2319,7 +2319,7 @@ public partial class NestJob {
 					orderby a
 					select a).ToList())
 				{
-					List<NestPattern> nps2 = new List<NestPattern>();
+					List<NestPattern> trialPatterns = new List<NestPattern>();
 					double packingGuess = ((pass == 0) ? 0.2 : 0.5);
 					// The first pass tries packing guesses 0.2 to 0.7; the second uses only 0.5.
 					while (packingGuess <= ((pass == 0) ? 0.71 : 0.51))
@@ -2357,8 +2357,8 @@ public partial class NestJob {
 										ChooseRemnantRectSmart = (k == 1),
 										ProgressiveFilling = (pass == 1)
 									};
-									NestPattern item2 = new NestPattern(this, sheet, data);
-									nps2.Add(item2);
+									NestPattern pattern = new NestPattern(this, sheet, data);
+									trialPatterns.Add(pattern);
 								}
 							}
 						}
@@ -2366,28 +2366,28 @@ public partial class NestJob {
 						packingGuess += 0.1;
 					}
 
-					if (nps2.Count <= 0)
+					if (trialPatterns.Count <= 0)
 					{
 						continue;
 					}
 
 					if (FX.UseSingleThreadInNesting)
 					{
-						nps2.ForEach(delegate(NestPattern p)
+						trialPatterns.ForEach(delegate(NestPattern p)
 						{
 							p.DoPack();
 						});
 					}
 					else
 					{
-						Parallel.For(0, nps2.Count, delegate(int n)
+						Parallel.For(0, trialPatterns.Count, delegate(int n)
 						{
-							nps2[n].DoPack();
+							trialPatterns[n].DoPack();
 						});
 					}
 
-					candidates.AddRange(nps2);
-					double bestPayload = nps2.Select((NestPattern a) => a.Payload).Max();
+					candidates.AddRange(trialPatterns);
+					double bestPayload = trialPatterns.Select((NestPattern a) => a.Payload).Max();
 					if (firstPayload == 0.0)
 					{
 						firstPayload = bestPayload;
