@@ -13,7 +13,7 @@ public class M3DReader : MReader
 	private readonly List<Tuple<int, int, bool>> mPPOvers = new();
 	private readonly List<Tuple<E3Plane, E3Flex, bool>> mConnect = new();
 	private readonly CancellationToken mCancel;
-	private static int cn;
+	private static int sTempFileCount;
 	private Part mPart;
 	private Model3 mModel;
 	private readonly long mSize;
@@ -533,7 +533,7 @@ public class M3DReader : MReader
 		if (Path.GetExtension(file).ToUpper() is ".3D")
 		{
 			// A running counter keeps temp names distinct within one process.
-			tempFile = Path.GetTempPath() + (++cn) + ".3dfx";
+			tempFile = Path.GetTempPath() + (++sTempFileCount) + ".3dfx";
 			FX.RunTrek("3DtoFX", file, tempFile);
 			if (cancel.IsCancellationRequested) return null;
 			if (!tempFile.IsFile())

@@ -13,7 +13,7 @@ namespace Flux
 		/// <summary>
 		/// Counter that gives each converted temporary file a distinct name within the process.
 		/// </summary>
-		static int cn = 0;
+		static int sTempFileCount = 0;
 
 		Part mPart;
 		Drawing2 mDwg;
@@ -293,7 +293,7 @@ namespace Flux
 			// extension is read directly.
 			if( Path.GetExtension(file).ToUpper() == ".PDG" )
 			{
-				tmpFile = Path.GetTempPath() + ++cn + ".pdgfx";
+				tmpFile = Path.GetTempPath() + ++sTempFileCount + ".pdgfx";
 				FX.RunTrek("PDGtoFX", file, tmpFile); // call Trek tool to do job
 
 				if(!tmpFile.IsFile()) Throw("MetaCAM could not save PDGFX file");
