@@ -1355,8 +1355,8 @@ internal class FTSolution
 
         var blades = mach.ZBWBlades;
         var done = new HashSet<ZBWMount.EKind>();
-        var cached = ops.Any(a => a.ZBWCode == FZCode.EZBW.BotBoth);
-        var cacht = ops.Any(a => a.ZBWCode == FZCode.EZBW.TopBoth);
+        var botBoth = ops.Any(a => a.ZBWCode == FZCode.EZBW.BotBoth);
+        var topBoth = ops.Any(a => a.ZBWCode == FZCode.EZBW.TopBoth);
 
         foreach (var mount in mTech.ZBWMounts)
         {
@@ -1365,16 +1365,16 @@ internal class FTSolution
             switch (mount.Kind)
             {
                 case ZBWMount.EKind.BotLeft:
-                    if (cached) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.BotRight));
+                    if (botBoth) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.BotRight));
                     break;
                 case ZBWMount.EKind.BotRight:
-                    if (cached) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.BotLeft));
+                    if (botBoth) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.BotLeft));
                     break;
                 case ZBWMount.EKind.TopLeft:
-                    if (cacht) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.TopRight));
+                    if (topBoth) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.TopRight));
                     break;
                 case ZBWMount.EKind.TopRight:
-                    if (cacht) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.TopLeft));
+                    if (topBoth) todo.AddRange(mounts.Where(a => a.Kind == ZBWMount.EKind.TopLeft));
                     break;
             }
 
@@ -2302,9 +2302,9 @@ internal class FTSolution
             foreach (var sec in mSections)
             {
                 if(sec.IsSkipped) continue;
-                var bah = (sec.ManualExtraction || sec.MovingBoundAt1.ZMin < -mTech.FMachine.Grip.ZMax) 
+                var cantLift = (sec.ManualExtraction || sec.MovingBoundAt1.ZMin < -mTech.FMachine.Grip.ZMax) 
                           && sec.Ops.Length == 1 && mSections.Last() != sec;
-                if (bah) sec.Ops.ForEach(a =>
+                if (cantLift) sec.Ops.ForEach(a =>
                 {
                     a.IsSkipped = true; 
                     a.SkipReason = FoldOp.ESkipReason.CantLift;
@@ -3114,7 +3114,7 @@ internal class FTSolution
     List<FTSection> MakeSections()
     {
         var done = mTooler.SkipFlexes.ToHashSet();
-        var slez = new List<FTSection>();
+        var sections = new List<FTSection>();
         var bigNose = new List<Tuple<E3Flex, double>>();
         var flexes = mTech.Model.Flexes.ToList();
         done.AddRange(flexes.Where(a => a.IsPreOrPostBent));
@@ -3168,19 +3168,19 @@ internal class FTSolution
 
             bigNose.Sort(ACompare);
 
-            var oink = false;
+            var flipped = false;
             var matched = new List<FTOp>();
             foreach (var allOrNone in bigNose.Split((a, b) => a.Item2.EQ(b.Item2, 0.05) && a.Item1.CanGroupWith(b.Item1, mTech.FlatPose)))
             {
-                matched.Add(new FTOp(mTech, mTooler, Base, allOrNone.Select(a => a.Item1).ToArray(), oink));
+                matched.Add(new FTOp(mTech, mTooler, Base, allOrNone.Select(a => a.Item1).ToArray(), flipped));
             }
 
-            var newSec = new FTSection(mTooler, Base, (Vector2)outDir, bigAngle, matched.ToArray(), oink, fsec) {Owner = this};
-            slez.Add(newSec);
+            var newSec = new FTSection(mTooler, Base, (Vector2)outDir, bigAngle, matched.ToArray(), flipped, fsec) {Owner = this};
+            sections.Add(newSec);
             fsec = newSec;
         }
 
-        return slez;
+        return sections;
     }
 
     void RearrangeValid(List<FTSection> sides, bool gripperIsBase)
@@ -3408,43 +3408,43 @@ internal class FTSolution
     {
         get
         {
-            var slez = new List<ZBWRequest>();
+            var requests = new List<ZBWRequest>();
             foreach (var op in mSections.SelectMany(a => a.Ops))
             {
-                var wreck = op.ZBWRequest;
-                if  (wreck != null) slez.AddRange(wreck);
+                var opRequests = op.ZBWRequest;
+                if  (opRequests != null) requests.AddRange(opRequests);
             }
 
             var mach = mTech.FMachine;
-            slez = slez.OrderByDescending(a => a.Op.Index).ThenBy(a => a.Spans[0].Min).ToList();
+            requests = requests.OrderByDescending(a => a.Op.Index).ThenBy(a => a.Spans[0].Min).ToList();
             var carriers = mTech.ZBWCarriers;
-            for (int i = 1; i < slez.Count; i++)
+            for (int i = 1; i < requests.Count; i++)
             {
-                var prev = slez[i - 1];
-                var herp = slez[i];
+                var prev = requests[i - 1];
+                var next = requests[i];
 
-                if (prev.Op != herp.Op) continue;
+                if (prev.Op != next.Op) continue;
                 if (!prev.LeftLimit || !prev.RightLimit) continue;
-                if  (!herp.LeftLimit | !herp.RightLimit) continue;
+                if  (!next.LeftLimit | !next.RightLimit) continue;
 
-                var sumoSpan = new DRange(prev.Spans.Concat(herp.Spans));
+                var sumoSpan = new DRange(prev.Spans.Concat(next.Spans));
                 var kind = prev.Op.IsUpBend ? 0 : 2;
                 var maxBolt = Math.Max(carriers[kind].Length, carriers[kind + 1].Length);
                 if (sumoSpan.Length > maxBolt) continue;
 
                 if (carriers[kind].Installed && carriers[kind + 1].Installed)
                 {
-                    var done = slez.Any(a => a.Op != prev.Op && a.Op.IsUpBend == prev.Op.IsUpBend);
+                    var done = requests.Any(a => a.Op != prev.Op && a.Op.IsUpBend == prev.Op.IsUpBend);
                     if (!done) continue;
                 }
 
-                slez[i - 1] = new ZBWRequest(prev.Op, prev.LeftLimit, herp.RightLimit,
-                    prev.Spans.Concat(herp.Spans));
-                slez.RemoveAt(i);
+                requests[i - 1] = new ZBWRequest(prev.Op, prev.LeftLimit, next.RightLimit,
+                    prev.Spans.Concat(next.Spans));
+                requests.RemoveAt(i);
             }
 
-            slez = slez.OrderByDescending(a => new DRange(a.Spans).Length).ToList();
-            return slez;
+            requests = requests.OrderByDescending(a => new DRange(a.Spans).Length).ToList();
+            return requests;
         }
     }
 }
