@@ -34,11 +34,11 @@ namespace Flux {
     public TrimEdgeChain AttemptSelfJoin() {
       var jointEdge = GetConnectingEdge(this, this);
       if(jointEdge != null){
-        var newsy = mEdges.ToList();
-        newsy.Add(jointEdge);
+        var edges = mEdges.ToList();
+        edges.Add(jointEdge);
         // The chain closes itself only when exactly one edge connects its end back to its start;
         // the result is marked closed.
-        return new TrimEdgeChain(newsy, true, mInfo);
+        return new TrimEdgeChain(edges, true, mInfo);
       }
       return null;
     }
@@ -46,10 +46,10 @@ namespace Flux {
     public TrimEdgeChain AttemptJoin(TrimEdgeChain o) {
       var jointEdge = GetConnectingEdge(this, o);
       if (jointEdge != null) {
-        var newsy = mEdges.ToList();
-        newsy.Add(jointEdge);
-        newsy.AddRange(o.Edges);
-        return new TrimEdgeChain(newsy, mInfo);
+        var edges = mEdges.ToList();
+        edges.Add(jointEdge);
+        edges.AddRange(o.Edges);
+        return new TrimEdgeChain(edges, mInfo);
       }
       return null;
     }
