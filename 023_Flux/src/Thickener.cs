@@ -659,9 +659,9 @@ public sealed class Thickener( Model3 model ) {
                if (dist < mThickness * 0.5 || dist > mThickness * 1.5) continue;
                if (pass == 1) // check for distance to self
                {
-                  double yea = ProjectionError(pl1, pl2, double.MaxValue);
-                  if (yea < mThickness * 1.5) inWallCandidates.Add(pl2);
-                  else if (yea < mThickness * 6) fallback = pl2; // potentially wide backup
+                  double error = ProjectionError(pl1, pl2, double.MaxValue);
+                  if (error < mThickness * 1.5) inWallCandidates.Add(pl2);
+                  else if (error < mThickness * 6) fallback = pl2; // potentially wide backup
                }
                else inWallCandidates.Add(pl2);
             }
@@ -785,9 +785,9 @@ public sealed class Thickener( Model3 model ) {
             if( Abs((pln.Normal * invXfm).Z).EQ(1) ) {
                double tPtZ = (pln.PtOnFace * invXfm).Z;
                if( tPtZ.EQ(0) || tPtZ.EQ(frm.Thickness) || tPtZ.EQ(-frm.Thickness) ) {
-                  var oter = pln.OuterContour;
-                  if( oter != null ) {
-                     Pline pl = oter.ToPline(frm.Owner.InvXfm);
+                  var outer = pln.OuterContour;
+                  if( outer != null ) {
+                     Pline pl = outer.ToPline(frm.Owner.InvXfm);
                      pl.IsOnBackFace = frm.Footprint[0].IsOnBackFace;
                      frm.Footprint = [.. frm.Footprint, pl];
                   }
