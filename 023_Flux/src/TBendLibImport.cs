@@ -738,10 +738,10 @@ public class TBendLibImport
                     if (new[] { BTool.EPiece.LeftEar, BTool.EPiece.RightEar }.Contains(pc.Kind))
                     {
                         // Kind and length match, find max counter
-                        var eqco = t2.CatalogSet.Where(a => a.Kind == pc.Kind && a.Length.EQ(pc.Length));
+                        var sameEars = t2.CatalogSet.Where(a => a.Kind == pc.Kind && a.Length.EQ(pc.Length));
 
-                        if (eqco.Any())
-                            pc.CustomCounter = eqco.Max(p => p.CustomCounter) + 1;
+                        if (sameEars.Any())
+                            pc.CustomCounter = sameEars.Max(p => p.CustomCounter) + 1;
                     }
 
                     eq.Add(pc);
@@ -1435,11 +1435,11 @@ public class TBendLibImport
         if (new[] { BTool.EPiece.LeftEar, BTool.EPiece.RightEar }.Contains(cp.Kind))
         {
             // Determine auto-index number (np)
-            var	eqco = list
+            var	sameEars = list
                 .Where( a => a.Kind == cp.Kind && a.Length.EQ(cp.Length));
 
-            if (eqco.Any())
-                cp.CustomCounter = eqco.Max(p => p.CustomCounter) + 1;
+            if (sameEars.Any())
+                cp.CustomCounter = sameEars.Max(p => p.CustomCounter) + 1;
         }
 
         list.Add(cp);
@@ -2006,18 +2006,18 @@ public class TBendLibImport
 
         // 0.01% of std die misses. Seems too hard to crack
         float dd = -mArv.GetF("VersatzBgOben");
-        float werk = mArv.GetF("VersatzBgUnten");
-        float die1 = mArv.GetF("WinkelOben");
-        float die2 = mArv.GetF("WinkelUnten");
+        float lowerOffset = mArv.GetF("VersatzBgUnten");
+        float upperAngle = mArv.GetF("WinkelOben");
+        float lowerAngle = mArv.GetF("WinkelUnten");
         // lsa is the remaining angle 180 − end position − upper angle, rounded to 0.01. The punch
         // version below subtracts the lower angle instead.
-        float lsa = (float)(180 - mArv.GetF("WinkelEndlage") - die1).Round(2);
+        float lsa = (float)(180 - mArv.GetF("WinkelEndlage") - upperAngle).Round(2);
         float dr = mArv.GetF("RadiusMatrize");
         float h = mArv.GetF("ZHoehe");
 
         // Parameter order is a fixed contract for the Z-bend tools: offset sum, lower offset,
         // upper angle, lower angle, lsa, die radius, Z height.
-        zbd.SplParams = new[] { dd + werk, werk, die1, die2, lsa, dr, h };
+        zbd.SplParams = new[] { dd + lowerOffset, lowerOffset, upperAngle, lowerAngle, lsa, dr, h };
 
         // HZB don't have center overlap protrusion
         // May not have equal height surplus on sensor column depending on upper OW
@@ -2055,14 +2055,14 @@ public class TBendLibImport
         };
 
         float dd = -mArv.GetF("VersatzBgOben");
-        float werk = mArv.GetF("VersatzBgUnten");
-        float die1 = mArv.GetF("WinkelOben");
-        float die2 = mArv.GetF("WinkelUnten");
-        float lsa = (float)(180 - mArv.GetF("WinkelEndlage") - die2).Round(2);
+        float lowerOffset = mArv.GetF("VersatzBgUnten");
+        float upperAngle = mArv.GetF("WinkelOben");
+        float lowerAngle = mArv.GetF("WinkelUnten");
+        float lsa = (float)(180 - mArv.GetF("WinkelEndlage") - lowerAngle).Round(2);
         float dr = mArv.GetF("RadiusMatrize");
         float h = mArv.GetF("ZHoehe");
 
-        zp.SplParams = new[] { dd + werk, werk, die1, die2, lsa, dr, h };
+        zp.SplParams = new[] { dd + lowerOffset, lowerOffset, upperAngle, lowerAngle, lsa, dr, h };
         if (Holder == "OW/K 90 (ZB)")
         {
             zp.TopValency = EBValency.HZB;
