@@ -828,13 +828,13 @@ namespace Flux.Internal {
             var toolIndicies = mTech.FMachine.ENWTools;
             var bestOption = 1;
             var maxCount = 0;
-            var ltlm = ValidOps.ToList();
+            var validOps = ValidOps.ToList();
             for (int i = NENW; i <= toolIndicies.Count; i++) {
-                var n = ltlm.Count(a => a.IsJawOK(i, false));
+                var n = validOps.Count(a => a.IsJawOK(i, false));
                 if (n > maxCount) {
                     maxCount = n;
                     bestOption = i;
-                    if (maxCount == ltlm.Count)
+                    if (maxCount == validOps.Count)
                         break;
                 }
             }

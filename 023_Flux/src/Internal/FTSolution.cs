@@ -838,8 +838,8 @@ internal class FTSolution
             if (mount.IsLeft) deltas=new[]{span.Max-2.5, span.Max-5, span.Min+2.5+mount.Length, span.Min+5+mount.Length};
             else deltas=new[]{span.Min+2.5, span.Min+5, span.Max-2.5-mount.Length, span.Max-5-mount.Length};
 
-            var todo = op.ZBWLeft;
-            var tods = op.ZBWRight;
+            var oldLeft = op.ZBWLeft;
+            var oldRight = op.ZBWRight;
             foreach (var amount in deltas)
             {
                 if (mount.IsLeft) op.ZBWLeft = (float)amount;
@@ -850,8 +850,8 @@ internal class FTSolution
             // Only a crash that remains restores the position. A leftover too-short error keeps
             // the last try.
             if  (!op.ErrZBWCrash) continue;
-            op.ZBWLeft = todo;
-            op.ZBWRight = tods;
+            op.ZBWLeft = oldLeft;
+            op.ZBWRight = oldRight;
         }
     }
 
