@@ -1153,9 +1153,9 @@ public sealed class Model3
     {
         var masks = ResetBeforeThumbnail();
 
-        var dei = new ModelVM(this, false);
-        var sce = new Scene(dei, Bound)  {BgrdColor = color, Viewpoint = new (xrot, zrot)};
-        var fig = Lux.RenderToFigure(sce, Geo.P2N(cx,cy), true);
+        var modelVM = new ModelVM(this, false);
+        var scene = new Scene(modelVM, Bound)  {BgrdColor = color, Viewpoint = new (xrot, zrot)};
+        var fig = Lux.RenderToFigure(scene, Geo.P2N(cx,cy), true);
 
         RestoreAfterThumbnail(masks);
 
