@@ -1691,7 +1691,7 @@ public partial class NestJob {
 		// tolerance; otherwise a default sheet is added.
 		List<NestSheet> list = Sheets.Where((NestSheet a) => a.Remain > 0).OrderBy((NestSheet a) => a.Area).ToList();
 		NestSheet nestSheet = (from a in list
-			where a.Size.X - a.Margin.Left - a.Margin.Right > (double)bnd.Width - 0.001 && a.Size.Y - a.Margin.Bottom - a.Margin.Top > (double)bnd.Height - 0.001
+			where a.Size.X - a.Margin.Left - a.Margin.Right > bnd.Width - 0.001 && a.Size.Y - a.Margin.Bottom - a.Margin.Top > bnd.Height - 0.001
 			select a).FirstOrDefault();
 		if (nestSheet == null)
 		{
