@@ -1550,8 +1550,7 @@ namespace Flux
                     if (!detour.HasValue) {
                         continue;
                     }
-                    var cd = new CornerData(nHostNode, c) { Param = (float)len };
-                    return cd;
+                    return new CornerData(nHostNode, c) { Param = (float)len };
                 } else {
                     // hasLooping is set by any non-looping treatment. A looping treatment that
                     // comes later in the sorted list then uses the lower 30° threshold.
@@ -1578,8 +1577,7 @@ namespace Flux
                     double arcLen = GetBevelPathRadius(bf, Math.Abs(bevelAngle), inner, len, c);
                     detour = CornerData.GetCornerArc(pred, post, arcLen, tAngle, sinea, tana, false);
                     if (detour.HasValue) {
-                        var cd = new CornerData(nHostNode, c) { Param = (float)len };
-                        return cd;
+                        return new CornerData(nHostNode, c) { Param = (float)len };
                     }
                 }
             }
@@ -1587,8 +1585,7 @@ namespace Flux
             // This is the fallback when no detour fits: a closed contour with dwell enabled gets a
             // Cool stop instead of a detour.
             if (settings.CornerDwell && host.IsClosed) {
-                var cd = new CornerData(nHostNode, ECornerTreatment.Cool) { Param = settings.CornerDwellTime };
-                return cd;
+                return new CornerData(nHostNode, ECornerTreatment.Cool) { Param = settings.CornerDwellTime };
             }
             return CornerData.DoNothing(nHostNode);
         }
