@@ -56,7 +56,7 @@ namespace Flux
 
 
 
-        private static string X(string s)
+        private static string SnakeToCamel(string s)
         {
             StringBuilder _sb = new StringBuilder();
             bool _up = false;
@@ -97,9 +97,9 @@ namespace Flux
             foreach (var _lttId in _lttIdList)
             {
                 var _ltt = GetLTT(_lttId);
-                var _rule = GetLTTRule(_ltt[X("lt" + _ltt["ltRegelStandard"].S.Substring(7))].S);
+                var _rule = GetLTTRule(_ltt[SnakeToCamel("lt" + _ltt["ltRegelStandard"].S.Substring(7))].S);
 
-                bool _isRound = _rule[X("PA_FLAG_RUND_VOR_LOOP")].N != 1;
+                bool _isRound = _rule[SnakeToCamel("PA_FLAG_RUND_VOR_LOOP")].N != 1;
 
                 var _matName = _ltt["ltAllMaterial"].S.Split('-')[0];
 
@@ -182,7 +182,7 @@ namespace Flux
                         Lense = _ltt["ltAllDuesentyp"].S,
                         GasType = _gasType,
                         ProcType = _procType,
-                        ProcOptions = ((int)_ltt[X("LT2_PROCESSING_TECHNOLOGY_2")].D) switch
+                        ProcOptions = ((int)_ltt[SnakeToCamel("LT2_PROCESSING_TECHNOLOGY_2")].D) switch
                         {
                             2 => ELaserProcessOptions.FlyLine,
                             3 => ELaserProcessOptions.CoolLine,
@@ -195,13 +195,13 @@ namespace Flux
                     {
                         _pg.ProcOptions |= ELaserProcessOptions.NanoJoints;
                     }
-                    _pg.Film = _ltt[X("LT2_FOIL_TYPE")].N switch
+                    _pg.Film = _ltt[SnakeToCamel("LT2_FOIL_TYPE")].N switch
                     {
                         1 => Sheaf.EFilm.OneSide,
                         2 => Sheaf.EFilm.TwoSides,
                         _ => Sheaf.EFilm.None
                     };
-                    _pg.SurfaceTreatment = _ltt[X("LT2_SUITABLE_FOR_COATING")].N switch
+                    _pg.SurfaceTreatment = _ltt[SnakeToCamel("LT2_SUITABLE_FOR_COATING")].N switch
                     {
                         1 => Sheaf.ETreatment.ElectroGalv,
                         2 => Sheaf.ETreatment.HotDipGalv,
@@ -210,7 +210,7 @@ namespace Flux
                         _ => Sheaf.ETreatment.None
                     };
 
-                    _pg.AccelerationLimit = _ltt[X("LT_SCH_BESCHL")].F;
+                    _pg.AccelerationLimit = _ltt[SnakeToCamel("LT_SCH_BESCHL")].F;
 
 
                     //- Adding the STAMM data colums to the LaserDBPage.STAMMData field storage
@@ -252,54 +252,54 @@ namespace Flux
 
                             _c.Val[0] = thickness;   //- MatThicknessCategory
                             _c.Val[1] = filmCountAs1or2;   //- PlateFilmCount
-                            _c.Val[2] = (float)_ltt[X("LT_SCH_" + _sci + "_SPALT")].D;
-                            _c.Val[3] = (float)_ltt[X($"LT_SCH_{_sci}_{_shFilmX}_LSTG")].D;
-                            _c.Val[4] = (float)_ltt[X($"LT_SCH_{_sci}_{_shFilmX}_TASTFR")].D;
-                            _c.Val[5] = (float)_ltt[X($"LT_SCH_{_sci}_{_shFilmX}_GESCHW")].D;
-                            _c.Val[6] = (float)_ltt[X($"LT_SCH_{_sci}_{_shFilmX}_DUESENABST")].D;
-                            _c.Val[7] = (float)_ltt[X($"LT_SCH_{_sci}_{_shFilmX}_GASDRUCK")].D;
+                            _c.Val[2] = (float)_ltt[SnakeToCamel("LT_SCH_" + _sci + "_SPALT")].D;
+                            _c.Val[3] = (float)_ltt[SnakeToCamel($"LT_SCH_{_sci}_{_shFilmX}_LSTG")].D;
+                            _c.Val[4] = (float)_ltt[SnakeToCamel($"LT_SCH_{_sci}_{_shFilmX}_TASTFR")].D;
+                            _c.Val[5] = (float)_ltt[SnakeToCamel($"LT_SCH_{_sci}_{_shFilmX}_GESCHW")].D;
+                            _c.Val[6] = (float)_ltt[SnakeToCamel($"LT_SCH_{_sci}_{_shFilmX}_DUESENABST")].D;
+                            _c.Val[7] = (float)_ltt[SnakeToCamel($"LT_SCH_{_sci}_{_shFilmX}_GASDRUCK")].D;
 
                             _c.GeomSize = thickness switch
                             {
-                                0 => (float)_rule[X("PA_DEF_KONTUR_GROSS_MIN")].D,
-                                1 => (float)_rule[X("PA_DEF_KONTUR_MITTEL_MIN")].D,
-                                _ => (float)_rule[X("PA_DEF_KONTUR_KLEIN_MIN")].D
+                                0 => (float)_rule[SnakeToCamel("PA_DEF_KONTUR_GROSS_MIN")].D,
+                                1 => (float)_rule[SnakeToCamel("PA_DEF_KONTUR_MITTEL_MIN")].D,
+                                _ => (float)_rule[SnakeToCamel("PA_DEF_KONTUR_KLEIN_MIN")].D
                             };
                             _pg.Conds.Add(_c);
                             _c.SHDict = new Dictionary<SH, object>();
 
-                            var _r1 = _rule[X("PA_ANFA_ARC_RADIUS_MIN_" + _sci)].D;
-                            var _r2 = _rule[X("PA_WEGF_ARC_RAD_MAX_" + _sci)].D;
+                            var _r1 = _rule[SnakeToCamel("PA_ANFA_ARC_RADIUS_MIN_" + _sci)].D;
+                            var _r2 = _rule[SnakeToCamel("PA_WEGF_ARC_RAD_MAX_" + _sci)].D;
 
                             //- PA_ANFA_ARC_RADIUS_MIN
                             _c.SHDict[SH.AnfARadius] = (float)_r1;
                             //- PA_ANFA_LINE_LEN_MAX
-                            _c.SHDict[SH.AnfLTan] = (float)Math.Round((double)(_r1 + _rule[X("PA_ANFA_LINE_LEN_MAX_" + _sci)].D), 2);
+                            _c.SHDict[SH.AnfLTan] = (float)Math.Round((double)(_r1 + _rule[SnakeToCamel("PA_ANFA_LINE_LEN_MAX_" + _sci)].D), 2);
 
                             //- PA_WEGF_ALFA
-                            _c.SHDict[SH.ArupAng] = 90f - (float)_rule[X("PA_WEGF_ALFA_" + _sci)].D;
+                            _c.SHDict[SH.ArupAng] = 90f - (float)_rule[SnakeToCamel("PA_WEGF_ALFA_" + _sci)].D;
                             //- PA_WEGF_ARC_RAD_MAX
                             _c.SHDict[SH.ArupARadius] = (float)_r2;
                             //- PA_WEGF_LINE_LEN_MAX
-                            _c.SHDict[SH.ArupLTan] = (float)Math.Round((double)(_r2 + _rule[X("PA_WEGF_LINE_LEN_MAX_" + _sci)].D), 2);
+                            _c.SHDict[SH.ArupLTan] = (float)Math.Round((double)(_r2 + _rule[SnakeToCamel("PA_WEGF_LINE_LEN_MAX_" + _sci)].D), 2);
 
                             //- PA_ANFA_RED_LINE_PROZ
-                            _c.SHDict[SH.AnfAva] = (float)(_rule[X("PA_ANFA_RED_NOR_" + _sci)].N == 2 ? (_rule[X("PA_ANFA_RED_LINE_PROZ_" + _sci)].D / 100.0).Clamp(0, 1) : 0f);
+                            _c.SHDict[SH.AnfAva] = (float)(_rule[SnakeToCamel("PA_ANFA_RED_NOR_" + _sci)].N == 2 ? (_rule[SnakeToCamel("PA_ANFA_RED_LINE_PROZ_" + _sci)].D / 100.0).Clamp(0, 1) : 0f);
 
                             //- PA_EINS_ART
-                            _c.SHDict[SH.PierceKind] = _rule[X("PA_EINS_ART_" + _sci)].N == 1 ? EPierce.Gentle : EPierce.Normal;
+                            _c.SHDict[SH.PierceKind] = _rule[SnakeToCamel("PA_EINS_ART_" + _sci)].N == 1 ? EPierce.Gentle : EPierce.Normal;
                             //- PA_EINS_RADIUS
-                            _c.SHDict[SH.PierceRadius] = (float)_rule[X("PA_EINS_RADIUS_" + _sci)].F;
+                            _c.SHDict[SH.PierceRadius] = (float)_rule[SnakeToCamel("PA_EINS_RADIUS_" + _sci)].F;
 
                             //- PA_ANFA_ECKE_LEN_N_MIN
-                            _c.SHDict[SH.AnfPiLenMin] = (float)_rule[X("PA_ANFA_ECKE_LEN_N_MIN_" + _sci)].F;
-                            _c.SHDict[SH.ApproachTypes] = _approachTypesArray[_rule[X("PA_ANFA_RECHEN_FORM_" + _sci)].N - 1];
-                            _c.SHDict[SH.AnfPlnuct] = _rule[X($"PA1{2 - thickness}1_ANFA_KUEHL_{_sci}")].B;
+                            _c.SHDict[SH.AnfPiLenMin] = (float)_rule[SnakeToCamel("PA_ANFA_ECKE_LEN_N_MIN_" + _sci)].F;
+                            _c.SHDict[SH.ApproachTypes] = _approachTypesArray[_rule[SnakeToCamel("PA_ANFA_RECHEN_FORM_" + _sci)].N - 1];
+                            _c.SHDict[SH.AnfPlnuct] = _rule[SnakeToCamel($"PA1{2 - thickness}1_ANFA_KUEHL_{_sci}")].B;
 
-                            _c.SHDict[SH.MarkPrelen] = _rule[X("PA_ANF_VORSCHNITT_" + _sci)].N == 1 ? (float)_rule[X("")].F : (float)0;
+                            _c.SHDict[SH.MarkPrelen] = _rule[SnakeToCamel("PA_ANF_VORSCHNITT_" + _sci)].N == 1 ? (float)_rule[SnakeToCamel("")].F : (float)0;
 
-                            var _ro = _rule[X("PA_RUND_ON_OFF_" + _sci)].N == 1;
-                            var _lo = _rule[X("PA_LOOP_ON_OFF_" + _sci)].N == 1;
+                            var _ro = _rule[SnakeToCamel("PA_RUND_ON_OFF_" + _sci)].N == 1;
+                            var _lo = _rule[SnakeToCamel("PA_LOOP_ON_OFF_" + _sci)].N == 1;
 
                             if (_ro || _lo)
                             {
@@ -316,13 +316,13 @@ namespace Flux
                             else
                                 _c.SHDict[SH.CornerFilter] = Sheaf.ECornerDetours.None;
 
-                            _c.SHDict[SH.MightyRadius] = new DRange(_rule[X("PA_RUND_RADIUS_MIN_" + _sci)].D, _rule[X("PA_RUND_RADIUS_MAX_" + _sci)].D);
+                            _c.SHDict[SH.MightyRadius] = new DRange(_rule[SnakeToCamel("PA_RUND_RADIUS_MIN_" + _sci)].D, _rule[SnakeToCamel("PA_RUND_RADIUS_MAX_" + _sci)].D);
 
-                            var _lrMin = _rule[X("PA_LOOP_RADIUS_MIN_" + _sci)].D;
-                            var _lAngMin = _rule[X("PA_LOOP_ECKE_WINK_MIN_" + _sci)].D;
-                            var _lrMax = _rule[X("PA_LOOP_RADIUS_MAX_" + _sci)].D;
-                            var _lAngMax = _rule[X("PA_LOOP_ECKE_WINK_MAX_" + _sci)].D;
-                            var _rAngMax = _rule[X("PA_RUND_ECKE_WINK_MAX_" + _sci)].D;
+                            var _lrMin = _rule[SnakeToCamel("PA_LOOP_RADIUS_MIN_" + _sci)].D;
+                            var _lAngMin = _rule[SnakeToCamel("PA_LOOP_ECKE_WINK_MIN_" + _sci)].D;
+                            var _lrMax = _rule[SnakeToCamel("PA_LOOP_RADIUS_MAX_" + _sci)].D;
+                            var _lAngMax = _rule[SnakeToCamel("PA_LOOP_ECKE_WINK_MAX_" + _sci)].D;
+                            var _rAngMax = _rule[SnakeToCamel("PA_RUND_ECKE_WINK_MAX_" + _sci)].D;
 
                             //- PA_LOOP_RADIUS_MIN
                             _c.SHDict[SH.LoopRadius] = new DRange(_lrMin, _lrMin * 2);
@@ -346,14 +346,14 @@ namespace Flux
                         _c.Val[1] = 0;
                         _c.Val[2] = (float)0;
 
-                        _c.Val[3] = (float)_ltt[X("LT_" + _folge + "_LSTG")].D;
+                        _c.Val[3] = (float)_ltt[SnakeToCamel("LT_" + _folge + "_LSTG")].D;
                         if (i == 0 && _c.Val[3] == -1)
                             continue;   //- Don't even create the engrave for 'kein Strahlversatz'
 
-                        _c.Val[4] = (float)_ltt[X("LT_" + _folge + "_TASTFR")].D;
-                        _c.Val[5] = (float)_ltt[X("LT_" + _folge + "_GESCHW")].D;
-                        _c.Val[6] = (float)_ltt[X("LT_" + _folge + "_DUESENABST")].D;
-                        _c.Val[7] = (float)_ltt[X("LT_" + _folge + "_GASDRUCK")].D;
+                        _c.Val[4] = (float)_ltt[SnakeToCamel("LT_" + _folge + "_TASTFR")].D;
+                        _c.Val[5] = (float)_ltt[SnakeToCamel("LT_" + _folge + "_GESCHW")].D;
+                        _c.Val[6] = (float)_ltt[SnakeToCamel("LT_" + _folge + "_DUESENABST")].D;
+                        _c.Val[7] = (float)_ltt[SnakeToCamel("LT_" + _folge + "_GASDRUCK")].D;
 
                         _pg.Conds.Add(_c);
                     }
@@ -377,14 +377,14 @@ namespace Flux
                                 _prefix = "LT2_EINST_" + _sh + "_";
                             }
 
-                            _c.Val[0] = (float)_ltt[X(_prefix + "DUESENABST" + _postfix)].D;
-                            _c.Val[1] = (float)_ltt[X(_prefix + "GASDRUCK" + _postfix)].D;
+                            _c.Val[0] = (float)_ltt[SnakeToCamel(_prefix + "DUESENABST" + _postfix)].D;
+                            _c.Val[1] = (float)_ltt[SnakeToCamel(_prefix + "GASDRUCK" + _postfix)].D;
                             _c.Val[2] = _fast;
                             _c.Val[3] = _gentle;
-                            _c.Val[4] = (float)_ltt[X(_prefix + "ZEIT" + _postfix)].D;
-                            _c.Val[5] = (float)_ltt[X(_prefix + "AUSBLASZEIT" + _postfix)].D;
-                            _c.Val[6] = (float)_ltt[X(_prefix + "OEL_SPRUEH" + _postfix)].D;
-                            _c.Val[7] = (float)_ltt[X(_prefix + "GASART" + _postfix)].D;
+                            _c.Val[4] = (float)_ltt[SnakeToCamel(_prefix + "ZEIT" + _postfix)].D;
+                            _c.Val[5] = (float)_ltt[SnakeToCamel(_prefix + "AUSBLASZEIT" + _postfix)].D;
+                            _c.Val[6] = (float)_ltt[SnakeToCamel(_prefix + "OEL_SPRUEH" + _postfix)].D;
+                            _c.Val[7] = (float)_ltt[SnakeToCamel(_prefix + "GASART" + _postfix)].D;
                         }
 
                     //- Add the MarkPt3D technology condition
@@ -392,14 +392,14 @@ namespace Flux
                         var _c = new LaserCondition { Kind = LaserCondition.EKind.Point, LaserOp = 5, Owner = _pg, GeomSize = 0f, Layer = "", Name = "MarkPt", Val = new float[_db.PCField.Length], Id = 1000 + (_id++) };
                         _pg.Conds.Add(_c);
 
-                        _c.Val[0] = (float)_ltt[X("LT_KOE_PUN_DUESENABST")].D;
-                        _c.Val[1] = (float)_ltt[X("LT_KOE_PUN_GASDRUCK")].D;
+                        _c.Val[0] = (float)_ltt[SnakeToCamel("LT_KOE_PUN_DUESENABST")].D;
+                        _c.Val[1] = (float)_ltt[SnakeToCamel("LT_KOE_PUN_GASDRUCK")].D;
                         _c.Val[2] = (float)0;
                         _c.Val[3] = (float)0;
-                        _c.Val[4] = (float)_ltt[X("LT_KOE_PUN_EINST_ZEIT")].D;
+                        _c.Val[4] = (float)_ltt[SnakeToCamel("LT_KOE_PUN_EINST_ZEIT")].D;
                         _c.Val[5] = (float)0;
                         _c.Val[6] = (float)0;
-                        _c.Val[7] = (float)_ltt[X("LT_KOE_PUN_GASART")].D;
+                        _c.Val[7] = (float)_ltt[SnakeToCamel("LT_KOE_PUN_GASART")].D;
                     }
                     _db.Pages.Add(_pg);
                     _pageIds.Add(_name);
@@ -408,14 +408,14 @@ namespace Flux
                     _pg.SHDict = new Dictionary<SH, object>
                     {
                         //- LT_KOE_UMLAUFSINN
-                        [SH.DirectionIn] = _rule[X("PA_DEF_UMLAUFSINN_IN")].D == 1,
-                        [SH.DirectionOut] = _rule[X("PA_DEF_UMLAUFSINN_OUT")].D == 1,
+                        [SH.DirectionIn] = _rule[SnakeToCamel("PA_DEF_UMLAUFSINN_IN")].D == 1,
+                        [SH.DirectionOut] = _rule[SnakeToCamel("PA_DEF_UMLAUFSINN_OUT")].D == 1,
 
                         //- LT_KOE_PIERCE_OPEN
-                        [SH.OpenPiercing] = _rule[X("PA_DEF_KONTUR_OPEN_EINSTART")].N == 1 ? EPierce.Gentle : EPierce.Normal
+                        [SH.OpenPiercing] = _rule[SnakeToCamel("PA_DEF_KONTUR_OPEN_EINSTART")].N == 1 ? EPierce.Gentle : EPierce.Normal
                     };
                     //- LT_SCH_ECKENK_ZEIT
-                    var _cornerDwell = (float)_ltt[X("LT_SCH_ECKENK_ZEIT")].D;
+                    var _cornerDwell = (float)_ltt[SnakeToCamel("LT_SCH_ECKENK_ZEIT")].D;
                     if (_cornerDwell > 0.001)
                     {
                         _pg.SHDict[SH.OnCornerDwell] = true;
@@ -425,12 +425,12 @@ namespace Flux
 
                     //---------------------------------------------
                     //- PA_MJ_LEN_AK_GR - may come as a string or as a number
-                    if (_rule[X("PA_MJ_LEN_AK_GR")].Kind == EKind.String)
+                    if (_rule[SnakeToCamel("PA_MJ_LEN_AK_GR")].Kind == EKind.String)
                     {
-                        _pg.SHDict[SH.ToolLength] = (float)double.Parse(_rule[X("PA_MJ_LEN_AK_GR")].S);
+                        _pg.SHDict[SH.ToolLength] = (float)double.Parse(_rule[SnakeToCamel("PA_MJ_LEN_AK_GR")].S);
                     }
                     else
-                        _pg.SHDict[SH.ToolLength] = (float)_rule[X("PA_MJ_LEN_AK_GR")].D;
+                        _pg.SHDict[SH.ToolLength] = (float)_rule[SnakeToCamel("PA_MJ_LEN_AK_GR")].D;
                     //-------------------------------------------------------
 
                     CascadeUpSettings(_pg);
