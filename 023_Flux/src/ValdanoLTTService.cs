@@ -178,7 +178,7 @@ namespace Flux
                 {
                     var _pg = new LaserDBPage(_db.Pages.Count + 1, _db, _mat, (float)_ltt["ltAllMatDicke"].D, _name)
                     {
-                        FocalLength = (float)_ltt["ltAllLinsenbrennw"].F,
+                        FocalLength = _ltt["ltAllLinsenbrennw"].F,
                         Lense = _ltt["ltAllDuesentyp"].S,
                         GasType = _gasType,
                         ProcType = _procType,
@@ -274,14 +274,14 @@ namespace Flux
                             //- PA_ANFA_ARC_RADIUS_MIN
                             _c.SHDict[SH.AnfARadius] = (float)_r1;
                             //- PA_ANFA_LINE_LEN_MAX
-                            _c.SHDict[SH.AnfLTan] = (float)Math.Round((double)(_r1 + _rule[SnakeToCamel("PA_ANFA_LINE_LEN_MAX_" + _sci)].D), 2);
+                            _c.SHDict[SH.AnfLTan] = (float)Math.Round(_r1 + _rule[SnakeToCamel("PA_ANFA_LINE_LEN_MAX_" + _sci)].D, 2);
 
                             //- PA_WEGF_ALFA
                             _c.SHDict[SH.ArupAng] = 90f - (float)_rule[SnakeToCamel("PA_WEGF_ALFA_" + _sci)].D;
                             //- PA_WEGF_ARC_RAD_MAX
                             _c.SHDict[SH.ArupARadius] = (float)_r2;
                             //- PA_WEGF_LINE_LEN_MAX
-                            _c.SHDict[SH.ArupLTan] = (float)Math.Round((double)(_r2 + _rule[SnakeToCamel("PA_WEGF_LINE_LEN_MAX_" + _sci)].D), 2);
+                            _c.SHDict[SH.ArupLTan] = (float)Math.Round(_r2 + _rule[SnakeToCamel("PA_WEGF_LINE_LEN_MAX_" + _sci)].D, 2);
 
                             //- PA_ANFA_RED_LINE_PROZ
                             _c.SHDict[SH.AnfAva] = (float)(_rule[SnakeToCamel("PA_ANFA_RED_NOR_" + _sci)].N == 2 ? (_rule[SnakeToCamel("PA_ANFA_RED_LINE_PROZ_" + _sci)].D / 100.0).Clamp(0, 1) : 0f);
@@ -289,14 +289,14 @@ namespace Flux
                             //- PA_EINS_ART
                             _c.SHDict[SH.PierceKind] = _rule[SnakeToCamel("PA_EINS_ART_" + _sci)].N == 1 ? EPierce.Gentle : EPierce.Normal;
                             //- PA_EINS_RADIUS
-                            _c.SHDict[SH.PierceRadius] = (float)_rule[SnakeToCamel("PA_EINS_RADIUS_" + _sci)].F;
+                            _c.SHDict[SH.PierceRadius] = _rule[SnakeToCamel("PA_EINS_RADIUS_" + _sci)].F;
 
                             //- PA_ANFA_ECKE_LEN_N_MIN
-                            _c.SHDict[SH.AnfPiLenMin] = (float)_rule[SnakeToCamel("PA_ANFA_ECKE_LEN_N_MIN_" + _sci)].F;
+                            _c.SHDict[SH.AnfPiLenMin] = _rule[SnakeToCamel("PA_ANFA_ECKE_LEN_N_MIN_" + _sci)].F;
                             _c.SHDict[SH.ApproachTypes] = _approachTypesArray[_rule[SnakeToCamel("PA_ANFA_RECHEN_FORM_" + _sci)].N - 1];
                             _c.SHDict[SH.AnfPlnuct] = _rule[SnakeToCamel($"PA1{2 - thickness}1_ANFA_KUEHL_{_sci}")].B;
 
-                            _c.SHDict[SH.MarkPrelen] = _rule[SnakeToCamel("PA_ANF_VORSCHNITT_" + _sci)].N == 1 ? (float)_rule[SnakeToCamel("")].F : (float)0;
+                            _c.SHDict[SH.MarkPrelen] = _rule[SnakeToCamel("PA_ANF_VORSCHNITT_" + _sci)].N == 1 ? _rule[SnakeToCamel("")].F : (float)0;
 
                             var _ro = _rule[SnakeToCamel("PA_RUND_ON_OFF_" + _sci)].N == 1;
                             var _lo = _rule[SnakeToCamel("PA_LOOP_ON_OFF_" + _sci)].N == 1;
