@@ -1092,8 +1092,8 @@ namespace Flux
                     case ETest.GripperRegrips:
                     {
                         var gripper1 = gripper ?? (gripper = Gripper);
-                        var rgs = regrips ?? (regrips = Regrips);
-                        Test(gripper1, rgs, ref c.Gripper, c.Regrips);
+                        var regrips1 = regrips ?? (regrips = Regrips);
+                        Test(gripper1, regrips1, ref c.Gripper, c.Regrips);
                         break;
                     }
                     case ETest.GripperTable:
@@ -1233,8 +1233,8 @@ namespace Flux
                     case ETest.ModelRegrips:
                     {
                         var ents1 = ents ?? (ents = Ents);
-                        var rgs = regrips ?? (regrips = Regrips);
-                        Test(ents1, rgs, c.Model, c.Regrips);
+                        var regrips1 = regrips ?? (regrips = Regrips);
+                        Test(ents1, regrips1, c.Model, c.Regrips);
                         break;
                     }
                     case ETest.ModelRobot:
@@ -1260,8 +1260,8 @@ namespace Flux
                     }
                     case ETest.RegripRegrip:
                     {
-                        var rgs = regrips ?? (regrips = Regrips);
-                        Test(rgs, c.Regrips);
+                        var regrips1 = regrips ?? (regrips = Regrips);
+                        Test(regrips1, c.Regrips);
                         break;
                     }
                     case ETest.RobotDie:
@@ -1319,8 +1319,8 @@ namespace Flux
                     case ETest.RobotRegrips:
                     {
                         var robotTip1 = robotTip ?? (robotTip = RobotTip);
-                        var rgs = regrips ?? (regrips = Regrips);
-                        Test(robotTip1, rgs, c.Robot, c.Regrips);
+                        var regrips1 = regrips ?? (regrips = Regrips);
+                        Test(robotTip1, regrips1, c.Robot, c.Regrips);
                         break;
                     }
                     // Overtravel is per axis, so each axis flag is set from the pose directly

@@ -595,7 +595,7 @@ namespace Flux
                 // sizing and column sizing; without kerf only one is tried.
                 for (var mixIdx = 0; mixIdx < (kw ? 3 : 1); mixIdx++)
                 {
-                    var ptsts = mixIdx < 2 ? ptsAll : kwPtsAll;
+                    var ptsForColumns = mixIdx < 2 ? ptsAll : kwPtsAll;
                     var ptsToUse = mixIdx == 0 || mixIdx == 2 ? ptsAll : kwPtsAll;
                     foreach (var it in GetPointsOn(ptsToUse, Point2.Zero, Ang, Math.Max(5, mCellDiscriminate), double.MaxValue))
                     {
@@ -610,7 +610,7 @@ namespace Flux
 
                         var lb = Geo.GetAlignedBound(ptsToTry, rowAngle);
                         tmpPts.Clear();
-                        if (ptsts.GetFastIntersections(Point2.Zero, colAngle, tmpPts))
+                        if (ptsForColumns.GetFastIntersections(Point2.Zero, colAngle, tmpPts))
                         {
                             //Find the size of our direction vector
                             var colLen = shift.Length;
@@ -626,7 +626,7 @@ namespace Flux
                                 {
                                     var altRefPt = Point2.Zero.RadialMove(colLen * tries * xDirection, rowAngle);
                                     tmpPts.Clear();
-                                    if (!ptsts.GetFastIntersections(altRefPt, colAngle, tmpPts))
+                                    if (!ptsForColumns.GetFastIntersections(altRefPt, colAngle, tmpPts))
                                         break;
                                     var localStepLength = tmpPts.Max(a => a.DistTo(altRefPt));
                                     newStep = Math.Max(newStep, localStepLength);

@@ -52,10 +52,10 @@ public class RPathPlanner {
         // Shifts the start so the part's Y max sits 20 below YFront.
         var dy = YFront - pose0.GetPartBound(sheet).YMax - 20;
         pose0 = pose0.Moved(0, dy, 0);
-        var b0b = GetBound(pose0, pose1, sheet);
+        var sweepBound = GetBound(pose0, pose1, sheet);
         // The bound covers the whole interpolated sweep, so the shift applies to both ends and
         // keeps the swept part behind YFront.
-        var shd = YFront - b0b.YMax;
+        var shd = YFront - sweepBound.YMax;
         if (shd < 0) {  //may exceed YFront
             pose0 = pose0.Moved(0, shd, 0);
             pose1 = pose1.Moved(0, shd, 0);

@@ -1857,13 +1857,13 @@ public class TBendLibImport
             var shp = new List<Pline>();
             for (int v = 0; v < 3; ++v)
             {
-                var kys = new[]
+                var sketchKeys = new[]
                 {
                     "Skizzedetail",
                     "SkizzeDetailBackeLinks",
                     "SkizzeDetailBackeRechts"
                 };
-                shp.Add(LoadPlines(mArv.GetS(kys[v]))[0].Move(0, bd.Height));
+                shp.Add(LoadPlines(mArv.GetS(sketchKeys[v]))[0].Move(0, bd.Height));
 
                 // After the third shape loads, mPtRef2 holds that drawing's secondary reference.
                 // It is stored as the pivot, raised by the die height like the shapes.
