@@ -1977,21 +1977,20 @@ internal class FTSolution
         if (cardinal.Count(a => a != null) != mSections.Count) return false;
         
         var method = -1;
-        var obstreperous = false;
-        // Despite the names, these flags are true when the order is wrong.
-        var stringOK = WrongOrder(cardinal, GripperIsBase, 0, 1, 2, 1, 0, 3, 2, 3);
-        var byAngleOK = WrongOrder(cardinal, GripperIsBase, 1, 0, 1, 2, 3, 0, 3, 2);
-        if (stringOK && byAngleOK) return MakeTJointVariants(variants) || MakeTJointSplitVariants(variants);
-        if (stringOK && !byAngleOK)
+        var pairOrderFixed = false;
+        var stringWrong = WrongOrder(cardinal, GripperIsBase, 0, 1, 2, 1, 0, 3, 2, 3);
+        var byAngleWrong = WrongOrder(cardinal, GripperIsBase, 1, 0, 1, 2, 3, 0, 3, 2);
+        if (stringWrong && byAngleWrong) return MakeTJointVariants(variants) || MakeTJointSplitVariants(variants);
+        if (stringWrong && !byAngleWrong)
         {
             method = 0;
-            obstreperous = true;
+            pairOrderFixed = true;
         }
 
-        if (!stringOK && byAngleOK)
+        if (!stringWrong && byAngleWrong)
         {
             method = 1;
-            obstreperous = true;
+            pairOrderFixed = true;
         }
 
         if (method == -1)
@@ -2083,7 +2082,7 @@ internal class FTSolution
             }
         }
         int simple = 0;
-        if (!obstreperous) simple |= 0b100;
+        if (!pairOrderFixed) simple |= 0b100;
         if (cardinal[0] != null && cardinal[1] != null && !cardinal[0].IsSimilarTo(cardinal[1])) simple |= 0b10;
         if (cardinal[2] != null && cardinal[3] != null && !cardinal[2].IsSimilarTo(cardinal[3])) simple |= 0b01;
 
@@ -2108,7 +2107,7 @@ internal class FTSolution
             variants.Add(new FTSolution(mTooler, Base, rearranged, mStrongOrdering, ManualSeq));
         }
 
-        if (stringOK != byAngleOK) MakeTJointVariants(variants);
+        if (stringWrong != byAngleWrong) MakeTJointVariants(variants);
 
         return true;
     }
