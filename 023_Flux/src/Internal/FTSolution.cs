@@ -1316,18 +1316,18 @@ internal class FTSolution
             var startErrors = mTech.ErrorCount;
             var request = new FoldSeqRequest(mTech);
             
-            var testMe = request.Sides.SelectMany(a => a.Ops).FirstOrDefault(a => a.Flexes.Contains(flex));
-            if (testMe != null && testMe.Skipped)
+            var flexOp = request.Sides.SelectMany(a => a.Ops).FirstOrDefault(a => a.Flexes.Contains(flex));
+            if (flexOp != null && flexOp.Skipped)
             {
-                testMe.Skipped = false;
+                flexOp.Skipped = false;
                 request.UseThisSolution = mTech.SolutionName;
                 FTooler.Retool(mTech, request);
             }
 
             if  (mTech.ErrorCount > startErrors)
             {
-                testMe.Skipped = true;
-                testMe.SkipReason = FoldOp.ESkipReason.BladeCrash;
+                flexOp.Skipped = true;
+                flexOp.SkipReason = FoldOp.ESkipReason.BladeCrash;
                 FTooler.Retool(mTech, request);
             }
 
@@ -3114,7 +3114,7 @@ internal class FTSolution
     {
         var done = mTooler.SkipFlexes.ToHashSet();
         var sections = new List<FTSection>();
-        var bigNose = new List<Tuple<E3Flex, double>>();
+        var sameDirFlexes = new List<Tuple<E3Flex, double>>();
         var flexes = mTech.Model.Flexes.ToList();
         done.AddRange(flexes.Where(a => a.IsPreOrPostBent));
 
@@ -3149,8 +3149,8 @@ internal class FTSolution
             var outDir = dirAndOrg.outDir;
             var orgAlongVecY = dirAndOrg.orgAlongVecY;
             if (!outDir.Z.IsZero(0.001)) Debug.Suspicious(22);
-            bigNose.Clear();
-            bigNose.Add(Tuple.Create(flex, orgAlongVecY));
+            sameDirFlexes.Clear();
+            sameDirFlexes.Add(Tuple.Create(flex, orgAlongVecY));
 
             foreach (var flex2 in flexes)
             {
@@ -3160,16 +3160,16 @@ internal class FTSolution
                     var op2 = (Vector3)dirAndOrg2.outDir;
                     var reach2 = dirAndOrg2.orgAlongVecY;
                     if (outDir.CosineTo(op2) < 0.99999847) continue;
-                    bigNose.Add(Tuple.Create(flex2, reach2));
+                    sameDirFlexes.Add(Tuple.Create(flex2, reach2));
                     done.Add(flex2);
                 }
             }
 
-            bigNose.Sort(ACompare);
+            sameDirFlexes.Sort(ACompare);
 
             var flipped = false;
             var matched = new List<FTOp>();
-            foreach (var allOrNone in bigNose.Split((a, b) => a.Item2.EQ(b.Item2, 0.05) && a.Item1.CanGroupWith(b.Item1, mTech.FlatPose)))
+            foreach (var allOrNone in sameDirFlexes.Split((a, b) => a.Item2.EQ(b.Item2, 0.05) && a.Item1.CanGroupWith(b.Item1, mTech.FlatPose)))
             {
                 matched.Add(new FTOp(mTech, mTooler, Base, allOrNone.Select(a => a.Item1).ToArray(), flipped));
             }
@@ -3426,10 +3426,10 @@ internal class FTSolution
                 if (!prev.LeftLimit || !prev.RightLimit) continue;
                 if  (!next.LeftLimit | !next.RightLimit) continue;
 
-                var sumoSpan = new DRange(prev.Spans.Concat(next.Spans));
+                var mergedSpan = new DRange(prev.Spans.Concat(next.Spans));
                 var kind = prev.Op.IsUpBend ? 0 : 2;
-                var maxBolt = Math.Max(carriers[kind].Length, carriers[kind + 1].Length);
-                if (sumoSpan.Length > maxBolt) continue;
+                var maxCarrierLen = Math.Max(carriers[kind].Length, carriers[kind + 1].Length);
+                if (mergedSpan.Length > maxCarrierLen) continue;
 
                 if (carriers[kind].Installed && carriers[kind + 1].Installed)
                 {
