@@ -9,16 +9,16 @@ namespace Flux {
 		}
 
 		public override void Draw() {
-			var plexos = mPunch.Outline;
+			var outlines = mPunch.Outline;
 			// Runs in reverse so that the first outline is drawn last, on the outer and cut
 			// layers.
-			for(int ii = plexos.Count-1; ii>=0; --ii) {
-				bool innr = ii==0;
-				Lux.Layer = innr ? ELayer.PunchOuter : ELayer.PunchInner;
-				Lux.FillPline(plexos[ii]);
+			for(int ii = outlines.Count-1; ii>=0; --ii) {
+				bool isOuter = ii==0;
+				Lux.Layer = isOuter ? ELayer.PunchOuter : ELayer.PunchInner;
+				Lux.FillPline(outlines[ii]);
 
-				Lux.Layer = innr ? ELayer.Cut : ELayer.Mark;
-				Lux.DrawPline(plexos[ii]);
+				Lux.Layer = isOuter ? ELayer.Cut : ELayer.Mark;
+				Lux.DrawPline(outlines[ii]);
 			}
 
 			Lux.Layer = ELayer.ToolInner;
