@@ -94,8 +94,8 @@ namespace Flux {
     }
 
     IEnumerable<Stance> GetTerminalWaystancesTo(Point3? fromPt, Stance toStance){
-      var roofee = GetNearestTerminalPosition(toStance.Position);
-      yield return new Stance(roofee, Vector3.ZAxis);
+      var terminalPos = GetNearestTerminalPosition(toStance.Position);
+      yield return new Stance(terminalPos, Vector3.ZAxis);
       toStance = toStance.Retracted(TrimTech.HeadRetract);
       yield return new Stance(Geo.P3(toStance.Position.X, toStance.Position.Y, mPaddedMountBound.ZMax), Vector3.ZAxis);
       yield return toStance;
