@@ -138,7 +138,7 @@ public class NestCell : IComparable<NestCell> {
 		return ccr.Cols > 0 && ccr.Rows > 0;
 	}
 	internal Size2 GetSize(ColsRows ccr) {
-		var size = new Size2(XBound + (ccr.Cols - 1) * (double)XButt, YBound + (ccr.Rows - 1) * (double)YButt);
+		var size = new Size2(XBound + (ccr.Cols - 1) * XButt, YBound + (ccr.Rows - 1) * YButt);
 		if ((ccr.Mask & 1) != 0)
 			size.X += (float)DXHalfCell;
 		if ((ccr.Mask & 2) != 0)

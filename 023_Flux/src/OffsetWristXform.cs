@@ -117,7 +117,7 @@ public class OffsetWristXform
    static void CheckSwivelRange(double swivel) {
       // A 1e-12 tolerance lets values rounded just past the bounds through.
       if (swivel <= -PI - 1e-12 || swivel > PI + 1e-12)
-         FX.Out(EOut.Error, $"Condition fail: Swivel angA out of range ({((double)swivel).R2D().ToS(6)})");
+         FX.Out(EOut.Error, $"Condition fail: Swivel angA out of range ({swivel.R2D().ToS(6)})");
    }
 
    internal static WristPose FlipSwivel((double angA, double angB) angs) {
