@@ -173,9 +173,9 @@ namespace Flux
 				coordSystem.Org.Z -= mTech.Thickness;
 			}
 			PoseSheet poseSheet = mTech.Ops[0].ZeroPoseSheet;
-			CoordSystem coordSystem2 = mModel.HandleCS * poseSheet[mModel.Baseplane].XfmToMC;
+			CoordSystem gripCS = mModel.HandleCS * poseSheet[mModel.Baseplane].XfmToMC;
 			CoordSystem cs = coordSystem * shelf.Xfm * Matrix3.ZRotation(Math.PI);
-			Quaternion4 quaternion = Matrix3.Between(cs, coordSystem2).ToQuaternion();
+			Quaternion4 quaternion = Matrix3.Between(cs, gripCS).ToQuaternion();
 			// A quaternion X component above 0.866 means a large turn about X between the blank
 			// frame on the shelf and the first-bend grip frame (cos 30° ≈ 0.866), so the blank is
 			// spun 180° about its own vertical to bring the two closer.
@@ -360,7 +360,7 @@ namespace Flux
 		private bool PlaceGripperFromIni()
 		{
 			bool flipped = BlankFlipped;
-			if (!(mCell.Gripper is BCupGrip bCupFull))
+			if (!(mCell.Gripper is BCupGrip cupGrip))
 			{
 				return false;
 			}
@@ -391,8 +391,8 @@ namespace Flux
 			{
 				return false;
 			}
-			BCPickup bCPickup = mCell.Pickup;
-			Point2f midpoint = bCupFull.FPBound.Midpoint;
+			BCPickup pickup = mCell.Pickup;
+			Point2f midpoint = cupGrip.FPBound.Midpoint;
 			CoordSystem coordSystem = e3Plane.HandleCS * poseSheet[e3Plane].XfmToMC;
 			Point3 org = coordSystem.Org;
 			CoordSystem cs = new CoordSystem(Geo.P3(0.0 - org.X, 0.0 - org.Y, flipped ? 0.0 : mTech.Thickness), coordSystem.VecX, coordSystem.VecY * (double)(flipped ? 1 : (-1)));
@@ -401,8 +401,8 @@ namespace Flux
 			Vector3 rotatedOffset = offset.Rotate(EAxis.Z, xyAngle[2] * (double)(flipped ? 1 : 1));
 			cs *= Matrix3.Translation(rotatedOffset.X, rotatedOffset.Y, 0.0);
 			cs *= Matrix3.Translation(xyAngle[0], xyAngle[1], 0.0);
-			bCPickup.GripperPlane = e3Plane;
-			bCPickup.GripperHoldXfm = Matrix3.To(ref cs);
+			pickup.GripperPlane = e3Plane;
+			pickup.GripperHoldXfm = Matrix3.To(ref cs);
 			// Locks the grip transform so it is not recomputed later.
 			mCell.Computer.GripXfmLocked = true;
 			return true;
@@ -428,8 +428,8 @@ namespace Flux
 				angle += Math.PI / 2.0;
 			}
 			coordSystem *= Matrix3.ZRotation(coordSystem.Org, angle);
-			Vector2 vector = subg.Gripper.FPBound.Midpoint - subg.FPBound.Midpoint;
-			coordSystem *= Matrix3.Translation(vector * Matrix3.To(ref coordSystem));
+			Vector2 subOffset = subg.Gripper.FPBound.Midpoint - subg.FPBound.Midpoint;
+			coordSystem *= Matrix3.Translation(subOffset * Matrix3.To(ref coordSystem));
 			Matrix3 inverse = bCupGrip.WristToTip(gripperBC, gripperBC.Args).GetInverse();
 			double yMaxWrist = mCell.WristMaxY;
 			Matrix3[] gripXfm = new Matrix3[4];
@@ -437,10 +437,10 @@ namespace Flux
 			int[] turnDegrees = new int[4] { 0, 180, 90, 270 };
 			for (int i = 0; i < 4; i++)
 			{
-				CoordSystem coordSystem2 = coordSystem * Matrix3.Translation(-(vector * Matrix3.To(ref coordSystem)));
-				coordSystem2 *= Matrix3.ZRotation(coordSystem2.Org, turnDegrees[i].D2R());
-				coordSystem2 *= Matrix3.Translation(vector * Matrix3.To(ref coordSystem2));
-				gripXfm[i] = Matrix3.To(ref coordSystem2);
+				CoordSystem turnedCS = coordSystem * Matrix3.Translation(-(subOffset * Matrix3.To(ref coordSystem)));
+				turnedCS *= Matrix3.ZRotation(turnedCS.Org, turnDegrees[i].D2R());
+				turnedCS *= Matrix3.Translation(subOffset * Matrix3.To(ref turnedCS));
+				gripXfm[i] = Matrix3.To(ref turnedCS);
 			}
 			int bestTurn = (from n in 4.Generate().OrderByDescending(delegate(int n)
 				{
@@ -465,8 +465,8 @@ namespace Flux
 				})
 				.ThenBy(delegate(int n)
 				{
-					BendOp bendOp2 = mTech.Ops[0];
-					return (Point3.Zero * (inverse * gripXfm[n] * mModel.ToHandleCS * bendOp2.ZeroPoseSheet.XfmToMC)).Y;
+					BendOp firstOp = mTech.Ops[0];
+					return (Point3.Zero * (inverse * gripXfm[n] * mModel.ToHandleCS * firstOp.ZeroPoseSheet.XfmToMC)).Y;
 				})
 				select n).First();
 			pickup.GripperPlane = mCell.Computer.GripPlane;
