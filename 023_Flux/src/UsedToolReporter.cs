@@ -84,7 +84,7 @@ namespace Flux
                         if (index == -1)
                         {
                             index = toolData.Pieces.Count;
-                            BTool.CatalogPiece item2 = new BTool.CatalogPiece
+                            BTool.CatalogPiece newPiece = new BTool.CatalogPiece
                             {
                                 Kind = p.Kind,
                                 WZGArt = p.WZGArt,
@@ -92,15 +92,15 @@ namespace Flux
                                 Finish = p.Finish,
                                 OrderNo = mount.Tool.CatalogSet.FirstOrDefault((BTool.CatalogPiece a) => p.EQ(a)).OrderNo
                             };
-                            toolData.Pieces.Add(item2);
+                            toolData.Pieces.Add(newPiece);
                         }
 
                         // CatalogPiece is written back after the increment, so it is a value type:
                         // changing the copy from the indexer alone would leave the list entry
                         // unchanged.
-                        BTool.CatalogPiece item3 = toolData.Pieces[index];
-                        item3.Qty++;
-                        toolData.Pieces[index] = item3;
+                        BTool.CatalogPiece entry = toolData.Pieces[index];
+                        entry.Qty++;
+                        toolData.Pieces[index] = entry;
                     }
                 }
 
