@@ -316,25 +316,23 @@ public partial class NestJob {
 				else if (stackSheets == bestSheets)
 				{
 					immutableArray = BestSolution;
-					NestPattern nestPattern = immutableArray[0];
-					NestPattern nestPattern2 = mPatternStack.Peek();
+					NestPattern bestFirst = immutableArray[0];
+					NestPattern stackTop = mPatternStack.Peek();
 					bool packedCompletely;
-					NestPattern nestPattern3;
 					bool allPartsComplete = Job.Parts.All((NestPart p) => p.Quantity.Complete);
 					packedCompletely = allPartsComplete;
-					nestPattern3 = nestPattern;
 					// While the best solution is still incomplete, a tie is broken by how many
 					// parts the first pattern holds.
 					if (!miPartsPackedCompletely)
 					{
-						if (nestPattern3.PartsOnSheet < nestPattern2.PartsOnSheet)
+						if (bestFirst.PartsOnSheet < stackTop.PartsOnSheet)
 						{
 							immutableArray = mPatternStack.ToImmutableArray();
 							miPartsPackedCompletely = packedCompletely;
 							BestSolution = immutableArray;
 						}
 					}
-					else if (allPartsComplete && nestPattern2.Payload < nestPattern3.Payload - 0.001)
+					else if (allPartsComplete && stackTop.Payload < bestFirst.Payload - 0.001)
 					{
 						BestSolution = mPatternStack.ToImmutableArray();
 					}
@@ -908,30 +906,30 @@ public partial class NestJob {
 
 		if (text == ".ftjob")
 		{
-			NestJob nestJob2 = AuCurl.Load(file) as NestJob;
-			if (nestJob2 != null)
+			NestJob job = AuCurl.Load(file) as NestJob;
+			if (job != null)
 			{
-				nestJob2.Filename = file;
+				job.Filename = file;
 				// Jobs in this format may carry no config, so a default one is supplied.
-				if (nestJob2.Config == null) {
-					nestJob2.mConfig = new CutConfig("1.0038", 1.5, CutMachine.Get(97), Sheaf.EFilm.None, Sheaf.ETreatment.None);
+				if (job.Config == null) {
+					job.mConfig = new CutConfig("1.0038", 1.5, CutMachine.Get(97), Sheaf.EFilm.None, Sheaf.ETreatment.None);
 				}
 			}
 
-			return nestJob2;
+			return job;
 		}
 
 		if (text == ".job")
 		{
-			NestJob nestJob3 = CreateFromValdanoJob(file, new CutConfig("1.0038", 1.5, CutMachine.Get(97), Sheaf.EFilm.None, Sheaf.ETreatment.None));
-			if (nestJob3 != null)
+			NestJob job = CreateFromValdanoJob(file, new CutConfig("1.0038", 1.5, CutMachine.Get(97), Sheaf.EFilm.None, Sheaf.ETreatment.None));
+			if (job != null)
 			{
 				// The new name gets the .ftjob extension so saving does not overwrite the imported
 				// .job file.
-				nestJob3.Filename = Path.ChangeExtension(file, "ftjob");
+				job.Filename = Path.ChangeExtension(file, "ftjob");
 			}
 
-			return nestJob3;
+			return job;
 		}
 
 		return null;
@@ -1079,9 +1077,9 @@ public partial class NestJob {
 			}
 		}
 
-		NestPart nestPart2 = new NestPart(Path.GetFileNameWithoutExtension(file), file, 1, 1);
-		mParts.Add(nestPart2);
-		return (part: nestPart2, iDuplicate: false);
+		NestPart newPart = new NestPart(Path.GetFileNameWithoutExtension(file), file, 1, 1);
+		mParts.Add(newPart);
+		return (part: newPart, iDuplicate: false);
 	}
 
 	public (NestPart part, bool iDuplicate) CheckAndAddPart(Part part, bool checkForDuplicates)
@@ -1095,9 +1093,9 @@ public partial class NestJob {
 			}
 		}
 
-		NestPart nestPart2 = new NestPart(part);
-		mParts.Add(nestPart2);
-		return (part: nestPart2, iDuplicate: false);
+		NestPart newPart = new NestPart(part);
+		mParts.Add(newPart);
+		return (part: newPart, iDuplicate: false);
 	}
 
 	public void GenAllOutputs()
