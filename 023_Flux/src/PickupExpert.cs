@@ -114,10 +114,10 @@ namespace Flux
 			// removed unless it came from configuration.
 			BCComponent Replace(BCComponent comp)
 			{
-				BCComponent bCComponent2 = mCell.Components.FirstOrDefault((BCComponent a) => a.ForPickup);
-				if (bCComponent2 != null && bCComponent2 != comp && !bCComponent2.IsFromConfig)
+				BCComponent oldPickup = mCell.Components.FirstOrDefault((BCComponent a) => a.ForPickup);
+				if (oldPickup != null && oldPickup != comp && !oldPickup.IsFromConfig)
 				{
-					mCell.Components.Remove(bCComponent2);
+					mCell.Components.Remove(oldPickup);
 				}
 				mCell.Components.ForEach(delegate(BCComponent a)
 				{
