@@ -832,9 +832,9 @@ public partial class NestJob {
 			return null;
 		}
 
-		string text = Path.GetExtension(file).ToLower();
+		string ext = Path.GetExtension(file).ToLower();
 		// StartsWith also accepts extensions that only begin with ".fxjob".
-		if (text.StartsWith(".fxjob"))
+		if (ext.StartsWith(".fxjob"))
 		{
 			NestJob nestJob = null;
 
@@ -904,7 +904,7 @@ public partial class NestJob {
 			return nestJob;
 		}
 
-		if (text == ".ftjob")
+		if (ext == ".ftjob")
 		{
 			NestJob job = AuCurl.Load(file) as NestJob;
 			if (job != null)
@@ -919,7 +919,7 @@ public partial class NestJob {
 			return job;
 		}
 
-		if (text == ".job")
+		if (ext == ".job")
 		{
 			NestJob job = CreateFromValdanoJob(file, new CutConfig("1.0038", 1.5, CutMachine.Get(97), Sheaf.EFilm.None, Sheaf.ETreatment.None));
 			if (job != null)
@@ -1137,15 +1137,15 @@ public partial class NestJob {
 		{
 			// The package list is written next to the first layout's program file.
 			string directoryName = Path.GetDirectoryName(codeOutputs[0].Item2.OutputFile);
-			string text = Name.ToFilename('-');
-			text = Path.Combine(directoryName, text + "_pkg.lst");
-			File.WriteAllText(text, ValdanoLaserCodeGenerator.GenerateProductionPackage(codeOutputs, Name));
-			FX.Out(EOut.Info, 6262, text);
-			NCFilePath = text;
+			string packagePath = Name.ToFilename('-');
+			packagePath = Path.Combine(directoryName, packagePath + "_pkg.lst");
+			File.WriteAllText(packagePath, ValdanoLaserCodeGenerator.GenerateProductionPackage(codeOutputs, Name));
+			FX.Out(EOut.Info, 6262, packagePath);
+			NCFilePath = packagePath;
 			// This ProgOutput is created and set but not kept.
 			new ProgOutput(ProgOutput.EKind.LayoutCode)
 			{
-				OutputFile = text
+				OutputFile = packagePath
 			};
 		}
 
