@@ -1531,22 +1531,22 @@ public partial class NestJob {
 
 	public void ExportNestedDXFs(string fileName)
 	{
-		string text = Path.ChangeExtension(fileName, null);
+		string basePath = Path.ChangeExtension(fileName, null);
 		for (int i = 0; i < mPatterns.Count; i++)
 		{
-			mPatterns[i].Layout.ToNestedDXF($"{text}-{i + 1}.dxf");
+			mPatterns[i].Layout.ToNestedDXF($"{basePath}-{i + 1}.dxf");
 		}
 	}
 
 	public void SaveAllLayouts(string layFileName, ESaveFX flags)
 	{
 		string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(layFileName);
-		string text = Path.Combine(Path.GetDirectoryName(layFileName), fileNameWithoutExtension);
+		string basePath = Path.Combine(Path.GetDirectoryName(layFileName), fileNameWithoutExtension);
 		for (int i = 0; i < mPatterns.Count; i++)
 		{
 			Layout layout = mPatterns[i].Layout;
 			layout.Name = fileNameWithoutExtension + "-" + (i + 1);
-			layout.Filename = text + "-" + (i + 1) + (flags.HasFlag(ESaveFX.Diagnostic) ? ".fxlytdiag" : ".fxlyt");
+			layout.Filename = basePath + "-" + (i + 1) + (flags.HasFlag(ESaveFX.Diagnostic) ? ".fxlytdiag" : ".fxlyt");
 			layout.SaveFX(flags);
 		}
 	}
@@ -1669,17 +1669,17 @@ public partial class NestJob {
 	private void GenReleasedPartsCSV()
 	{
 		string cSVPathOfReleasedParts = mConfig.Settings.Outputs.CSVPathOfReleasedParts;
-		string text = Path.Combine(ProgOutput.ExpandPath(cSVPathOfReleasedParts, this, Config.Machine.Id), Name.ToFilename('_') + ".csv");
+		string csvPath = Path.Combine(ProgOutput.ExpandPath(cSVPathOfReleasedParts, this, Config.Machine.Id), Name.ToFilename('_') + ".csv");
 		System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 		stringBuilder.AppendLine("File path,Quantity,Priority,Rotation,Grain,Group,Twinline,Order name,CSV file path");
-		foreach (NestPart mPart in mParts)
+		foreach (NestPart part in mParts)
 		{
-			stringBuilder.AppendLine($"{mPart.Filename},{mPart.Quantity.Nested},{mPart.Priority},{mPart.Rotate},{mPart.Grain},{mPart.Group},{Convert.ToInt32(mPart.Commonline)},{mPart.OrderName},{mPart.CSVPath}");
+			stringBuilder.AppendLine($"{part.Filename},{part.Quantity.Nested},{part.Priority},{part.Rotate},{part.Grain},{part.Group},{Convert.ToInt32(part.Commonline)},{part.OrderName},{part.CSVPath}");
 		}
 
-		Directory.CreateDirectory(Path.GetDirectoryName(text));
-		File.WriteAllText(text, stringBuilder.ToString());
-		FX.Out(EOut.Info, 9033, text);
+		Directory.CreateDirectory(Path.GetDirectoryName(csvPath));
+		File.WriteAllText(csvPath, stringBuilder.ToString());
+		FX.Out(EOut.Info, 9033, csvPath);
 	}
 
 	private NestSheet GetNestSheet(Bound2 bnd)
@@ -2132,10 +2132,10 @@ public partial class NestJob {
 					// A missing relative file is looked for next to the job file.
 					if (!Path.IsPathRooted(nestPart.Filename) && !mFilename.IsBlank())
 					{
-						string text = Path.Combine(Path.GetDirectoryName(mFilename), Path.GetFileName(nestPart.Filename));
-						if (text.IsFile())
+						string besideJob = Path.Combine(Path.GetDirectoryName(mFilename), Path.GetFileName(nestPart.Filename));
+						if (besideJob.IsFile())
 						{
-							nestPart.Filename = text;
+							nestPart.Filename = besideJob;
 							nestPart.ReevaluateState();
 						}
 					}
