@@ -89,10 +89,10 @@ namespace Flux
 			Point3 point = Geo.P3((double)(-100f - bCellItem.Size.X), (double)(mCell.RailDY.Min - bCellItem.Size.Y - 200f), (double)mCell.ZFloor);
 			Vector3 xAxis = Vector3.XAxis;
 			Vector3 yAxis = Vector3.YAxis;
-			string text = mTech.Owner.Info.Dict.SafeGet("PICKPALLETPOS");
-			if (!text.IsBlank())
+			string palletPos = mTech.Owner.Info.Dict.SafeGet("PICKPALLETPOS");
+			if (!palletPos.IsBlank())
 			{
-				point = new Point2(text).ToPoint3((double)mCell.ZFloor);
+				point = new Point2(palletPos).ToPoint3((double)mCell.ZFloor);
 			}
 			if (palletRotate)
 			{
