@@ -818,10 +818,10 @@ public partial class NestJob {
 		mParts.Changed += OnPartsChanged;
 		mConfig.PWatch(OnConfigChanged);
 		UpdatePartIndex();
-		foreach (NestPart mPart in mParts)
+		foreach (NestPart part in mParts)
 		{
-			mPart.Part?.CutTech?.PostLoadCleanup();
-			mPart.Postload();
+			part.Part?.CutTech?.PostLoadCleanup();
+			part.Postload();
 		}
 	}
 
@@ -1248,9 +1248,9 @@ public partial class NestJob {
 		finally
 		{
 			// Work notes and pixel iterators are released even on cancel or error.
-			foreach (NestPattern mPattern in mPatterns)
+			foreach (NestPattern pattern in mPatterns)
 			{
-				mPattern.DropNotes();
+				pattern.DropNotes();
 			}
 			FlushPartsPixMapIters();
 			sw.Stop();
@@ -1431,9 +1431,9 @@ public partial class NestJob {
 		});
 		Summary.NestTime = 0.0;
 		mFilename = null;
-		foreach (NestPattern mPattern in mPatterns)
+		foreach (NestPattern pattern in mPatterns)
 		{
-			foreach (NestInsert element in mPattern.Elements)
+			foreach (NestInsert element in pattern.Elements)
 			{
 				element.PrepToSaveTestResults();
 			}
@@ -1513,11 +1513,11 @@ public partial class NestJob {
 		// Only the first sheet is exported; First throws when there are no sheets.
 		NestSheet nestSheet = Sheets.First();
 		XElement root = new XElement("NestJob", new XAttribute("Bridge", Bridge), new XAttribute("StartCorner", StartCorner), new XElement("Sheet", new XAttribute("Width", nestSheet.Size.X), new XAttribute("Height", nestSheet.Size.Y), new XAttribute("MarginLeft", nestSheet.Margin.Left), new XAttribute("MarginRight", nestSheet.Margin.Right), new XAttribute("MarginBottom", nestSheet.Margin.Bottom), new XAttribute("MarginTop", nestSheet.Margin.Top), new XAttribute("Quantity", nestSheet.Qty), new XAttribute("Grain", nestSheet.Grain)));
-		foreach (NestPart mPart in mParts)
+		foreach (NestPart nestPart in mParts)
 		{
 			// The Name attribute is written from the part.
-			XElement partElement = new XElement("Part", new XAttribute("Name", mPart.Part.Info.Name), new XAttribute("Min", mPart.Quantity.Min), new XAttribute("Max", mPart.Quantity.Max), new XAttribute("Group", mPart.Group), new XAttribute("Grain", mPart.Grain), new XAttribute("Priority", mPart.Priority), new XAttribute("Rotation", mPart.Rotate));
-			foreach (Pline item in from a in mPart.Part.GetNestOutline(0, 0, false, true).Contours
+			XElement partElement = new XElement("Part", new XAttribute("Name", nestPart.Part.Info.Name), new XAttribute("Min", nestPart.Quantity.Min), new XAttribute("Max", nestPart.Quantity.Max), new XAttribute("Group", nestPart.Group), new XAttribute("Grain", nestPart.Grain), new XAttribute("Priority", nestPart.Priority), new XAttribute("Rotation", nestPart.Rotate));
+			foreach (Pline item in from a in nestPart.Part.GetNestOutline(0, 0, false, true).Contours
 				select a.Pline)
 			{
 				partElement.Add(new XElement("Contour", new XAttribute("Data", item.ToString(6)), new XAttribute("IsOuter", (item.IsOuter != false) ? 1 : 0)));
@@ -1657,9 +1657,9 @@ public partial class NestJob {
 			return Math.Round(angle, 3) == Math.Round(angle / 90.0) * 90.0;
 		}))
 		{
-			foreach (NestPart mPart in nestJob.mParts)
+			foreach (NestPart part in nestJob.mParts)
 			{
-				mPart.Rotate = NestPart.ERotationConstraints.D90;
+				part.Rotate = NestPart.ERotationConstraints.D90;
 			}
 		}
 
@@ -1751,9 +1751,9 @@ public partial class NestJob {
 
 	public void FlushPartNestData()
 	{
-		foreach (NestPart mPart in mParts)
+		foreach (NestPart part in mParts)
 		{
-			mPart.FlushNestData();
+			part.FlushNestData();
 		}
 	}
 
@@ -1815,9 +1815,9 @@ public partial class NestJob {
 		// drift does not carry over.
 		if (e.Action == AListAction.Remove && mPatterns.Count == 1)
 		{
-			foreach (NestPart mPart in mParts)
+			foreach (NestPart part in mParts)
 			{
-				mPart.Quantity.Nested = 0;
+				part.Quantity.Nested = 0;
 			}
 		}
 
@@ -2159,22 +2159,22 @@ public partial class NestJob {
 			}
 
 			PrecomputeNestData(mParts);
-			foreach (NestSheet mSheet in mSheets)
+			foreach (NestSheet sheet in mSheets)
 			{
-				mSheet.Used = 0;
+				sheet.Used = 0;
 			}
 
-			foreach (NestPattern mPattern in mPatterns)
+			foreach (NestPattern pattern in mPatterns)
 			{
-				mPattern.Sheet.Used += mPattern.Qty;
+				pattern.Sheet.Used += pattern.Qty;
 			}
 
 			mSorted = GoodParts.ToList();
-			foreach (NestSheet mSheet2 in mSheets)
+			foreach (NestSheet sheet in mSheets)
 			{
-				if (mSheet2.UID == 0)
+				if (sheet.UID == 0)
 				{
-					mSheet2.UID = ++mNextUID;
+					sheet.UID = ++mNextUID;
 				}
 			}
 		}
