@@ -586,21 +586,21 @@ namespace Flux
         /// </summary>
         public Model3 RenderDebugModel(SFrame frame)
         {
-            Model3 mModel = mRenderModel;
-            if (mModel == null)
+            Model3 model = mRenderModel;
+            if (model == null)
             {
-                mModel = mRenderModel = new Model3();
+                model = mRenderModel = new Model3();
             }
 
             void AddCollider(Collider coll)
             {
-                mModel.Add(coll);
+                model.Add(coll);
             }
             void AddColliders(IEnumerable<Collider> colls)
             {
                 foreach (Collider coll in colls)
                 {
-                    mModel.Add(coll);
+                    model.Add(coll);
                 }
             }
 
@@ -609,7 +609,7 @@ namespace Flux
             {
                 // The model is reused between calls, so old entities are cleared before adding the
                 // current ones.
-                mModel.Entities.Clear();
+                model.Entities.Clear();
                 if (mRobotic)
                 {
                     AddColliders(Robot);
@@ -665,7 +665,7 @@ namespace Flux
                 AddColliders(Ents);
                 AddColliders(Furniture);
             }
-            return mModel;
+            return model;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace Flux
 
 		static IEnumerable<SubPoseRun> Create(IEnumerable<FanCmd> cmdSeq, IList<DRange> verticalPlanarCmdRanges)
 		{
-			var mPoses = new List<(WristPose, int)>();
+			var indexedPoses = new List<(WristPose, int)>();
 			var lastNx = -1;
 
 			foreach (var cmd in cmdSeq)
@@ -55,18 +55,18 @@ namespace Flux
 				else if (lastNx != -1)
 					effPosNx = lastNx;
 
-				mPoses.Add((cmd.PoseRange.Start, effPosNx));
+				indexedPoses.Add((cmd.PoseRange.Start, effPosNx));
 
 				lastNx = planarNx;
 			}
 
 			// The closing end pose joins the group of the last command.
-			mPoses.Add((cmdSeq.Last().PoseRange.End, lastNx));
+			indexedPoses.Add((cmdSeq.Last().PoseRange.End, lastNx));
 
-			var curNx = mPoses.First().Item2;
+			var curNx = indexedPoses.First().Item2;
 
 			var poses = new List<WristPose>();
-			foreach (var (pose, nx) in mPoses)
+			foreach (var (pose, nx) in indexedPoses)
 			{
 				if (curNx != nx)
 				{
