@@ -58,8 +58,8 @@ public partial class NestJob {
 				Point2 point = new Point2(((double)col + 0.5) * cellWidth + iView.XMin, ((double)row + 0.5) * cellHeight + iView.YMin);
 				Bound2 bound = thumbnails[i].Dwg.Bound;
 				double scale = Math.Min(iView.Width / (bound.Width * (double)perRow), iView.Height / (bound.Height * (double)perRow)) * 0.95;
-				Matrix2 mToStd = Matrix2.Translation(point - (Point2)bound.Midpoint) * Matrix2.Scaling(point, scale, scale);
-				mChildren.Add(new XfmVModel("", mToStd.ToMatrix3(), thumbnails[i]));
+				Matrix2 toStd = Matrix2.Translation(point - (Point2)bound.Midpoint) * Matrix2.Scaling(point, scale, scale);
+				mChildren.Add(new XfmVModel("", toStd.ToMatrix3(), thumbnails[i]));
 				thumbnails[i].FillColor = Theme.GetAPastelColor((uint)i);
 			}
 		}

@@ -242,16 +242,16 @@ namespace Flux {
 
 		//.....................................................
 		Pline GetOffsetConvexHull(Pline pline, bool tipping) {
-			var mCH	= tipping ? mConvexHullsTipping : mConvexHulls;
+			var hulls	= tipping ? mConvexHullsTipping : mConvexHulls;
 
-			if (!mCH.TryGetValue(pline, out Pline offsetCH)) {
+			if (!hulls.TryGetValue(pline, out Pline offsetCH)) {
 				// IMPORTANT this IF is so that when inflating the gouache pen, algorithm doesnt mind being inside its own shape
 				if (pline.IsCircle) {
 					// Circles are grown exactly by radius then discretized, rather than hulled, so
 					// a point on a circle's own outline still lies inside its inflated shape.
-					mCH[pline] = offsetCH = Pline.MakeCircle(pline[0].Center, pline[0].Radius + (tipping ? mAllowanceTipping : mAllowance)).DiscretizeP(Math.Max(0.1, (tipping ? mAllowanceTipping : mAllowance) / 10)).Freeze();
+					hulls[pline] = offsetCH = Pline.MakeCircle(pline[0].Center, pline[0].Radius + (tipping ? mAllowanceTipping : mAllowance)).DiscretizeP(Math.Max(0.1, (tipping ? mAllowanceTipping : mAllowance) / 10)).Freeze();
 				} else {
-					mCH[pline] = offsetCH	= OffsetHull(pline.GetConvexHull(Math.Max(0.1, (tipping ? mAllowanceTipping : mAllowance) / 10)), tipping).Freeze();
+					hulls[pline] = offsetCH	= OffsetHull(pline.GetConvexHull(Math.Max(0.1, (tipping ? mAllowanceTipping : mAllowance) / 10)), tipping).Freeze();
 				}
 			}
 			return offsetCH;

@@ -36,8 +36,8 @@ public sealed class RepAttribute : Attribute
             {
                 mSem=ESemantics.None;
                 if(Tag is Enum) {
-                    var mInfo = Tag.GetType().GetMember(Tag.ToString());
-                    var attr = mInfo[0].GetCustomAttribute<SemanticsAttribute>();
+                    var members = Tag.GetType().GetMember(Tag.ToString());
+                    var attr = members[0].GetCustomAttribute<SemanticsAttribute>();
                     if (attr != null)
                         mSem = attr.Value;
                 }
