@@ -110,13 +110,13 @@ namespace Flux.API
         // When the sensor pair supplies no WZGArt, the piece's own WZGArt is preferred but not
         // required.
         if (p.Kind == Flux.BTool.EPiece.MachLck && nWZGArt == 0 && p.WZGArt != 0)
-          ok = ln(p.Length, p.Kind, p.Finish, p.WZGArt, true);
+          ok = FindCatalogPiece(p.Length, p.Kind, p.Finish, p.WZGArt, true);
         else
-          ok = ln(p.Length, p.Kind, p.Finish, nWZGArt);
+          ok = FindCatalogPiece(p.Length, p.Kind, p.Finish, nWZGArt);
 
         //Try again, this time mirrored.        
         if (bm.IsFlipped && p.Kind.IsEar())
-          ok = ln(p.Length, p.Kind.Mirror(), p.Finish, 0);
+          ok = FindCatalogPiece(p.Length, p.Kind.Mirror(), p.Finish, 0);
 
         // An order number and insert length are taken only when the lengths match; a default match
         // of length 0 leaves both unset.
@@ -129,7 +129,7 @@ namespace Flux.API
 
       return;
 
-      Flux.BTool.CatalogPiece ln(float length, Flux.BTool.EPiece kind, Flux.BTool.EFinish finish, int nWZGArt, bool onlyPreferWZGArt = false)
+      Flux.BTool.CatalogPiece FindCatalogPiece(float length, Flux.BTool.EPiece kind, Flux.BTool.EFinish finish, int nWZGArt, bool onlyPreferWZGArt = false)
       {
         Flux.BTool.CatalogPiece match = default;
         foreach (var act in catalog)

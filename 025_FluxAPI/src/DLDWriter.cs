@@ -115,7 +115,7 @@ namespace Flux.API
             HashSet<long> done = new HashSet<long>();
             foreach (var flex in dur.Flexes)
             {
-                if (done.Add(mm(flex.UID, flex.Step)))
+                if (done.Add(FlexKey(flex.UID, flex.Step)))
                 {
                     List<Flux.DLDUnfolder.DLDFlex> fs = new List<Flux.DLDUnfolder.DLDFlex>();
                     var op = mTech.Ops.First(a => a.Flexes.Any(f => f.UID == flex.UID));
@@ -126,7 +126,7 @@ namespace Flux.API
                         var dflexes = op.Flexes.Select(a => dur.Flexes.First(f => f.UID == a.UID)).ToArray();
                         if (dflexes.Length > 1 && dflexes.All(a => a.Leeward.Name == dflexes[0].Leeward.Name) && dflexes.All(a => a.Windward.Name == dflexes[0].Windward.Name))
                         {
-                            dflexes.Where(a => done.Add(mm(a.UID, a.Step))).ForEach(a => fs.Add(a));
+                            dflexes.Where(a => done.Add(FlexKey(a.UID, a.Step))).ForEach(a => fs.Add(a));
                         }
                     }
                     else
@@ -136,7 +136,7 @@ namespace Flux.API
                             var oth = dur.Flexes.Where(a => a.UID != flex.UID && !done.Contains(a.UID)).Where(a => a.Leeward.Name == flex.Leeward.Name && a.Windward.Name == flex.Windward.Name).ToList();
                             if (oth.Any())
                             {
-                                done.AddRange(oth.Select(a => mm(a.UID, a.Step)));
+                                done.AddRange(oth.Select(a => FlexKey(a.UID, a.Step)));
                                 fs.AddRange(oth);
                             }
                         }
@@ -152,7 +152,7 @@ namespace Flux.API
                                 {
                                     continue;
                                 }
-                                done.AddRange(maping.Select(a => mm(a.UID, a.Step)));
+                                done.AddRange(maping.Select(a => FlexKey(a.UID, a.Step)));
                                 fs.AddRange(maping);
                             }
                         }
@@ -461,7 +461,7 @@ namespace Flux.API
         /// stops a negative uid from sign-extending over the step bits. For example, uid 5 and step
         /// 2 give 0x0000000200000005.
         /// </summary>
-        internal static long mm(int uid, int stepNo) => (uint)uid | ((long)stepNo << 32);
+        internal static long FlexKey(int uid, int stepNo) => (uint)uid | ((long)stepNo << 32);
         private readonly Flux.BendTech mTech;
         private readonly BendTech mAPITech;
         private const int Digit = 4;

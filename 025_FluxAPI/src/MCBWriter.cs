@@ -33,7 +33,7 @@ internal class MCBWriter {
 		mBound = mAU.Bound;
 
 		mSetup =  mTech.Setups[mTech.NCIndex];
-		mOps = mTech.Ops.Where(mw).ToList();
+		mOps = mTech.Ops.Where(IsInSetup).ToList();
 	}
 
 	/// <summary>
@@ -699,5 +699,5 @@ internal class MCBWriter {
 		return pls.FirstOrDefault();
 	}
 
-	bool mw(BendOp a) => a.Setup==mSetup;
+	bool IsInSetup(BendOp a) => a.Setup==mSetup;
 }

@@ -75,54 +75,54 @@ namespace Flux {
         List<SimBit> GetChildren() {
             var set = new List<SimBit>();
             Mechanism mech;
-            void nj(E kind,object obj,int idx=0)
+            void AddChild(E kind,object obj,int idx=0)
                 => set.Add(new SimBit(kind,obj,this,idx));
-            // nk may only run after mech is assigned in the same case; the parts are looked up by
+            // AddMechPart may only run after mech is assigned in the same case; the parts are looked up by
             // name, so renaming a part in the mechanism breaks the lookup.
-            void nk(E kind,string name,int index=0) 
+            void AddMechPart(E kind,string name,int index=0) 
                 => set.Add(new SimBit(kind,mech.FindChild(name),this,index));
             switch(mKind) {
                 case E.BendTech:
                     var tech = (BendTech)Obj;
-                    nj(E.BendMachine,tech);
-                    nj(E.Part,tech.Model);
-                    if(tech.Robotic) nj(E.CellTech,tech.Cell);
+                    AddChild(E.BendMachine,tech);
+                    AddChild(E.Part,tech.Model);
+                    if(tech.Robotic) AddChild(E.CellTech,tech.Cell);
                     break;
                 case E.CellTech:
                     var BCell = (BCellTech)Obj;
                     mech = BCell.SimMech;
-                    nk(E.RobotRail,"Rail");
-                    nk(E.AxisX,"AxisX");
-                    nk(E.AxisA,"AxisA");
-                    nk(E.AxisB,"AxisB");
-                    nk(E.AxisC,"AxisC");
-                    nk(E.AxisD,"AxisD");
+                    AddMechPart(E.RobotRail,"Rail");
+                    AddMechPart(E.AxisX,"AxisX");
+                    AddMechPart(E.AxisA,"AxisA");
+                    AddMechPart(E.AxisB,"AxisB");
+                    AddMechPart(E.AxisC,"AxisC");
+                    AddMechPart(E.AxisD,"AxisD");
                     for(int i = 0;i<BCell.Components.Count;i++) {
                         var comp = BCell.Components[i];
-                        if(comp.Item is BPallet) nj(E.Pallet,comp,i); //no children
+                        if(comp.Item is BPallet) AddChild(E.Pallet,comp,i); //no children
                         // For regrip stations the index is the side (1 right, 0 left), not the
                         // component position; UpdateXfm uses it to pick from the regrip position
                         // array.
-                        if(comp.Item is BRegripStn stn) nj(E.Regrip,comp,stn.Right?1:0);
-                        if(comp.Item is BGripper) nj(E.Gripper,comp);
+                        if(comp.Item is BRegripStn stn) AddChild(E.Regrip,comp,stn.Right?1:0);
+                        if(comp.Item is BGripper) AddChild(E.Gripper,comp);
                     }
                     break;
                 case E.BendMachine:
                     var bt = (BendTech)Obj;
                     mech = ((BendTech)Obj).SimMechanism;
-                    nk(E.Frame,"Frame");
-                    nk(E.Table,"DieBed");
-                    nk(E.Beam,"Beam");
-                    nk(E.DieRail,"DieRail");
-                    nk(E.BG,"BG1");
+                    AddMechPart(E.Frame,"Frame");
+                    AddMechPart(E.Table,"DieBed");
+                    AddMechPart(E.Beam,"Beam");
+                    AddMechPart(E.DieRail,"DieRail");
+                    AddMechPart(E.BG,"BG1");
                     // The index selects this gauge's entry in GaugePos, so BG1 reads [0] and BG2
                     // reads [1].
-                    nk(E.BG,"BG2",1);
+                    AddMechPart(E.BG,"BG2",1);
                     // Bend aids are numbered by presence, so a machine with only a right aid gives
                     // it index 0, which is the entry BendAidPos is read at.
                     int ban = 0;
-                    if(bt.BMachine.HasBendAidLeft) nk(E.BendAid,"BendAid0",ban++);
-                    if(bt.BMachine.HasBendAidRight) nk(E.BendAid,"BendAid1",ban++);
+                    if(bt.BMachine.HasBendAidLeft) AddMechPart(E.BendAid,"BendAid0",ban++);
+                    if(bt.BMachine.HasBendAidRight) AddMechPart(E.BendAid,"BendAid1",ban++);
                     break;
                 case E.Part:
                     var model = ((Model3)Obj).Entities;
@@ -130,8 +130,8 @@ namespace Flux {
                         var ent = model[i];
                         // The entity index is kept so each plane or flex stays tied to its
                         // position in the model list.
-                        if(ent is E3Plane plane) nj(E.Plane,plane,i);
-                        else if(ent is E3Flex flex) nj(E.Flex,flex,i);
+                        if(ent is E3Plane plane) AddChild(E.Plane,plane,i);
+                        else if(ent is E3Flex flex) AddChild(E.Flex,flex,i);
                     }
                     break;
                 case E.Beam:
@@ -142,8 +142,8 @@ namespace Flux {
                     var setup = BendTech.SimOp.Setup;
                     for(int i = 0;i<setup.Mounts.Count;i++) {
                         var mount = setup.Mounts[i];
-                        if(mount.IsUpper) { if(mKind==E.Beam) nj(E.Punch,mount,i); }
-                        else if(mKind==E.DieRail) nj(E.Die,mount,i);
+                        if(mount.IsUpper) { if(mKind==E.Beam) AddChild(E.Punch,mount,i); }
+                        else if(mKind==E.DieRail) AddChild(E.Die,mount,i);
                     }
                     break;
                 case E.Frame:

@@ -171,8 +171,8 @@ public class Sys
 	{
 		// Only parts, layouts and nest jobs raise these events; any other editor sender maps to
 		// null and is dropped.
-		Hub.EditorClosed += (sender,e) => { if(lc(sender) is object o) EditorClosed?.Invoke(o,e); };
-		Hub.EditorActivated += (sender,e) => { if(lc(sender) is object o) EditorActivated?.Invoke(o,e); };
+		Hub.EditorClosed += (sender,e) => { if(WrapDocument(sender) is object o) EditorClosed?.Invoke(o,e); };
+		Hub.EditorActivated += (sender,e) => { if(WrapDocument(sender) is object o) EditorActivated?.Invoke(o,e); };
 	}
 
 	public static event EventHandler EditorClosed;
@@ -215,7 +215,7 @@ public class Sys
 	/// <summary>
 	/// Returns null for any type other than Part, Layout or NestJob.
 	/// </summary>
-	internal static object lc(object coreObj) => coreObj is Flux.Part prt ? Part.Wrap(prt) : coreObj is Flux.Layout lay ? Layout.Wrap(lay) : coreObj is Flux.NestJob job ? NestJob.Wrap(job) : null;
+	internal static object WrapDocument(object coreObj) => coreObj is Flux.Part prt ? Part.Wrap(prt) : coreObj is Flux.Layout lay ? Layout.Wrap(lay) : coreObj is Flux.NestJob job ? NestJob.Wrap(job) : null;
 
 	private static object Wrap(object raw)
 	{

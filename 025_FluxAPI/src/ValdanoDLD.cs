@@ -600,7 +600,7 @@ namespace Flux.API {
                 // Case 7579 16.06.16: "auto configure attached tool"
                 var bap = op.BAPos[idx];
                 if (bap.Enabled) { // VB 18.01.15
-                    nd(j == 0 ? "PST" : $"PST{j}");
+                    AddPartSupportAxis(j == 0 ? "PST" : $"PST{j}");
                 }
             }
             if (!IsNTBAKind) return;
@@ -613,7 +613,7 @@ namespace Flux.API {
                 BendAidPos bap = op.BAPos[k];
                 var name = "PST" + j2;
                 if (bap.Enabled) { // VB 18.01.15
-                    nd(name, bap.Z + op.DieHeight);
+                    AddPartSupportAxis(name, bap.Z + op.DieHeight);
                 }
             }
             AddGenericAxis("R", "RDummyPST-F", op.DieHeight);
@@ -652,7 +652,7 @@ namespace Flux.API {
                 Speed("AxisSpeed", 100);
             }
         }
-        void nd(string name, double pos = 0) {
+        void AddPartSupportAxis(string name, double pos = 0) {
             using (new XBlock(D, "PartSupportAxis")) {
                 Text("AxisName", name);
                 MM("LinearAxisPosition", pos);
