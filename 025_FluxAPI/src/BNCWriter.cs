@@ -906,14 +906,14 @@ namespace Flux.API
 		{
 			StartTable("ANSCHLAG_SETZEN", "Backgauge");
 
-			var fft=mMC.BGSystem=="T5Axis";
+			var isT5Axis=mMC.BGSystem=="T5Axis";
 			foreach (var op in mTech.Ops)
 			{
 				var s=op.Settings!;
-				var bgu=s.BGY2Speed;
+				var y2Speed=s.BGY2Speed;
 
-				if (fft)
-					bgu=bgu.Clamp(10, 200);
+				if (isT5Axis)
+					y2Speed=y2Speed.Clamp(10, 200);
 
 				Vector3 voff;
 				var g0=op.BGData[0];
@@ -987,14 +987,14 @@ namespace Flux.API
 					}
 
 
-					var wayz=0;
+					var retractAxis=0;
 
 					if (!voff.X.IsZero(0.01))
-						wayz=1;
+						retractAxis=1;
 
-					// Z retraction takes priority over X: when both are non-zero, wayz ends up 2.
+					// Z retraction takes priority over X: when both are non-zero, retractAxis ends up 2.
 					if (!voff.Z.IsZero(0.01))
-						wayz=2;
+						retractAxis=2;
 
 					// it's pretty important that all these are right or you get a bizarre alarm in SPS
 					//	E7524: "Faste Anschlaghöhe überfahren BG2X = 3171.0"
@@ -1004,13 +1004,13 @@ namespace Flux.API
 					var y1inc=op.BGYIncrement.Round(3);
 					// On the T5Axis system the second Y increment is written as zero and Y2 speed
 					// is clamped to 10–200.
-					var y2inc=fft? 0: y1inc;
+					var y2inc=isT5Axis? 0: y1inc;
 
 					Add(E.F2, l.X, l.Y, l.Z-op.DieHeight+op.SpringHemDZ, r.X, r.Y, r.Z-op.DieHeight+op.SpringHemDZ);
 					Add(0, 0, E.G, s.BGXSpeed, s.BGY1Speed, s.BGY1Speed, E.NL);
-					Add(s.BGZ1Speed, bgu, bgu, s.BGZ2Speed, s.BGTransitionDelay, E.F1, voff.Q.Length, flags);
+					Add(s.BGZ1Speed, y2Speed, y2Speed, s.BGZ2Speed, s.BGTransitionDelay, E.F1, voff.Q.Length, flags);
 					Add(surfL, surfR, j==1? (int)op.Settings.BGMovePath: 0, 0, E.G, y1inc, 0, 0, y2inc, 0);
-					Add(op.Settings.BGParallelRetract? 1: 0, wayz, E.ROW);
+					Add(op.Settings.BGParallelRetract? 1: 0, retractAxis, E.ROW);
 				}
 			}
 
@@ -1026,10 +1026,10 @@ namespace Flux.API
 				var s=op.Settings!;
 				var dt=op.IsDoubleSheet? mInfo.Thickness: 0;
 				var op1=mMC.OpenHeight-mInfo.Thickness-op.PunchHeight-op.DieHeight;
-				var zph=0.0;
+				var pinchZ=0.0;
 
 				if (op.IsFlatBend)
-					zph=op.PinchPoint-mInfo.Thickness;
+					pinchZ=op.PinchPoint-mInfo.Thickness;
 
 				// note that for curvature correction we subtract from applied
 				// go with the idea we don't fold the bend more at full tonnage
@@ -1037,7 +1037,7 @@ namespace Flux.API
 				// its better to do all the work by bending harder and less correction
 				
 				Add(E.F2, op.MutePosition+op.SpringHemDZ, op.HemMutePoint, E.F3, op1, op.IAxisPosition, s.RamPinchDelay);
-				Add(E.F1, s.RamVClosing, E.F3, dt, s.RamPinchCorrect-zph, E.F2, s.RamVPinch, 0);
+				Add(E.F1, s.RamVClosing, E.F3, dt, s.RamPinchCorrect-pinchZ, E.F2, s.RamVPinch, 0);
 				Add(E.NL, 0, op.BoxHeight, 0, 0, 0, 3, E.ROW);
 			}
 
