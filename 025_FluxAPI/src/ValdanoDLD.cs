@@ -434,7 +434,7 @@ namespace Flux.API {
                 // Child positions are relative to the start of their parent.
                 double pos0 = pos - xOrigin;
                 double len0 = isContainer ? m.Length : piece.Length;
-                // Case 20529: for R3 non-tandem tooling,
+                // For R3 non-tandem tooling,
                 //   clip off pieces that extend beyond table midpt.
                 double end = pos0 + len0;
                 // On half-tandem machines pieces are clipped to 0 through the table length, and
@@ -449,7 +449,7 @@ namespace Flux.API {
                 using (new XBlock(D, "ToolTree")) {
                     MM("ToolPosition", pos0);
                     bool flip = m.IsFlipped;
-                    // Case 12111: ignore IsFlipped for hem dyes, 15.05.21
+                    // Ignore IsFlipped for hem dyes, 15.05.21
                     if (parent != null) {
                         if (m.Tool.SplFlavor == BTool.ESplFlavor.HemBlock) {
                             flip = parent.Tool.CanFlip ? parent.IsFlipped : m.IsFlipped;
@@ -513,7 +513,7 @@ namespace Flux.API {
                     foreach (var c in children) GenToolNode(s, c, m, "", pos, level + 1);
                 }
                 pos += piece.Length;
-                // case 10330: export can have pieces that exceed tool units, clip by one
+                // Export can have pieces that exceed tool units, clip by one
                 if (isContainer) break;
             }
         }
@@ -597,7 +597,7 @@ namespace Flux.API {
                 // The counter advances only for configured aids, so the first configured aid is
                 // "PST" and later ones "PST1", "PST2".
                 if (BendAidsDef[idx].Kind != BendAidDef.EKind.NIL) j++;
-                // Case 7579 16.06.16: "auto configure attached tool"
+                // 16.06.16: "auto configure attached tool"
                 var bap = op.BAPos[idx];
                 if (bap.Enabled) { // VB 18.01.15
                     AddPartSupportAxis(j == 0 ? "PST" : $"PST{j}");
@@ -618,7 +618,6 @@ namespace Flux.API {
             }
             AddGenericAxis("R", "RDummyPST-F", op.DieHeight);
         }
-        // case 5788.
         void GenOtherAxes(BendOp op) {
             // Without left or right bend aids, or with NT aids, the block is written only when the
             // machine has an SS table.
@@ -673,7 +672,6 @@ namespace Flux.API {
                 }
             }
         }
-        // case 9663, 20.09.16
         double BlankLength {
             get {
                 // Only extruded parts get a blank length; others write 0. This unfolds the part as
