@@ -221,13 +221,13 @@ namespace Flux
 			}
 
 			var dt = MakeTimer(ms);
-			dt.Tick += tg;
+			dt.Tick += OnTick;
 			dt.IsEnabled = true;
 
 			// The timer is one-shot. It unhooks and disables itself before running the action.
-			void tg(object sender, EventArgs e)
+			void OnTick(object sender, EventArgs e)
 			{
-				dt.Tick -= tg;
+				dt.Tick -= OnTick;
 				dt.IsEnabled = false;
 				act();
 			}
@@ -821,7 +821,7 @@ namespace Flux
 			// The timer is created stopped, with due time and period both -1, and is armed only
 			// through Change.
 			if (sPostTimer == null)
-				sPostTimer = new Timer(te, null, -1, -1);
+				sPostTimer = new Timer(RunNextPosted, null, -1, -1);
 
 			lock (sPosted)
 			{
@@ -836,14 +836,14 @@ namespace Flux
 			// still left in the list. With neither, a one-shot 1 ms timer drains the list on a
 			// pool thread.
 			if (sc != null)
-				sc.Post(te, null);
+				sc.Post(RunNextPosted, null);
 			else if (MainWin != null)
 				MainWin.Dispatcher.BeginInvoke(action);
 			else
 				sPostTimer.Change(1, -1);
 
 			// execute on the next timer tick - one action at a time
-			void te(object obj)
+			void RunNextPosted(object obj)
 			{
 				Action act = null;
 				lock (sPosted)
@@ -858,7 +858,7 @@ namespace Flux
 				}
 				act();
 				if (sc != null)
-					sc.Post(te, null);
+					sc.Post(RunNextPosted, null);
 				else
 					sPostTimer.Change(1, -1);
 			}
