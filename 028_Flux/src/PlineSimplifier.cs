@@ -154,9 +154,9 @@ public class PlineSimplifier
 					continue;
 
 				var pred = pline[(i + n - 1) % n];
-				var kura = pline[(i + 1) % n];
+				var succ = pline[(i + 1) % n];
 
-				if ( !LineXLine(pred.A, pred.B, kura.A, kura.B, out var pt) || pt.DistToSq(seg.Center) >= 0.1 )
+				if ( !LineXLine(pred.A, pred.B, succ.A, succ.B, out var pt) || pt.DistToSq(seg.Center) >= 0.1 )
 					continue;
 				else
 				{
@@ -209,7 +209,7 @@ public class PlineSimplifier
 		// Squared limits: edges up to a tenth of the diagonal (at most 10), with the apex height
 		// at most a fiftieth of it (at most 2.1).
 		var sqd = Min(mBound.Diagonal * mBound.Diagonal / 100, 100);
-		var sqad = Min(mBound.Diagonal * mBound.Diagonal / 2500, 4.41);
+		var maxBulgeSq = Min(mBound.Diagonal * mBound.Diagonal / 2500, 4.41);
 
 		for ( int i = pts.Count - 1; i >= 0; i-- )
 		{
@@ -230,19 +230,19 @@ public class PlineSimplifier
 			if ( !next.LeftOf(prev, cur) )
 				continue;
 
-			var kur = pts[(n + 1) % count];
-			if ( !kur.LeftOf(cur, next) )
+			var afterNext = pts[(n + 1) % count];
+			if ( !afterNext.LeftOf(cur, next) )
 				continue;
 
 			// Both neighbours must be longer than about 1.41 times the cut edge.
-			if ( prev.DistToSq(cur) < distSq * 2 || next.DistToSq(kur) < distSq * 2 )
+			if ( prev.DistToSq(cur) < distSq * 2 || next.DistToSq(afterNext) < distSq * 2 )
 				continue;
 
-			if ( !LineXLine(prev, cur, next, kur, out var xs) )
+			if ( !LineXLine(prev, cur, next, afterNext, out var xs) )
 				continue;
 
 			var dist = xs.DistToLineSq(cur, next);
-			if ( dist > sqad )
+			if ( dist > maxBulgeSq )
 				continue;
 
 			//..but no opposites, would hinder "Perpify"
@@ -275,7 +275,7 @@ public class PlineSimplifier
 		var MAX_WIDTH_SQ = 5.1 * 5.1;
 		var MAX_DIST_SQ = 25.1 * 25.1;
 
-		var xx = false;
+		var changed = false;
 		for ( int i = pts.Count - 1; i >= 0; i-- )
 		{
 			var count = pts.Count;
@@ -293,15 +293,15 @@ public class PlineSimplifier
 			if ( !inOutAngle.EQ(PIHALF, 0.02) )
 				continue;
 
-			var kura = pts[(i + 2) % count];
-			var intoNext = next.AngleTo(kura);
+			var afterNext = pts[(i + 2) % count];
+			var intoNext = next.AngleTo(afterNext);
 
 			var outInAngle = NormalizeAngle(outOfCurr - intoNext);
 			if ( !outInAngle.EQ(PIHALF, 0.02) )
 				continue;
 
 			var prevDistSq = pred.DistToSq(curr);
-			var nextDistSq = kura.DistToSq(next);
+			var nextDistSq = afterNext.DistToSq(next);
 			var dSq = curr.DistToSq(next);
 
 			var j = false;
@@ -313,14 +313,14 @@ public class PlineSimplifier
 			if ( !j )
 				continue;
 
-			var beth = prevDistSq > nextDistSq ? kura.SnapToLine(pred, curr) : pred.SnapToLine(next, kura);
+			var snapped = prevDistSq > nextDistSq ? afterNext.SnapToLine(pred, curr) : pred.SnapToLine(next, afterNext);
 			// Both notch corners collapse onto the same snapped point, and Cleanup then removes
 			// the duplicate.
-			pts[(i + 1) % count] = pts[i] = beth;
-			xx = true;
+			pts[(i + 1) % count] = pts[i] = snapped;
+			changed = true;
 		}
 
-		if ( xx ) Cleanup(pts);
+		if ( changed ) Cleanup(pts);
 	}
 
 	/// <summary>
@@ -354,19 +354,19 @@ public class PlineSimplifier
 			if ( !tester.Contains(curr.SnapToLine(pred, next)) )
 				continue;
 
-			var evil = true;
+			var allInside = true;
 			// The chord is sampled at 0.1 … 0.9, which is nine points.
 			for ( var j = 0.1; j <= 0.91; j += 0.1 )
 			{
 				var rem = Along(j, pred, next);
 				if ( !tester.Contains(rem) )
 				{
-					evil = false;
+					allInside = false;
 					break;
 				}
 			}
 
-			if ( evil )
+			if ( allInside )
 			{
 				pts.RemoveAt(i);
 				any = true;
