@@ -1138,11 +1138,11 @@ namespace Flux {
           return false;
         Point2 p1 = (2.0 / 3.0).Along(Node(Base + 1), Node(Base + 2));
         Point2 p2 = (1.0 / 3.0).Along(Node(Base + 2), Node(Base));
-        double num = Length(Base + 2);
+        double baseLeg = Length(Base + 2);
         double n = Length(Base + 1);
         // The centroid combines x from one leg and y from the other, which only holds when the
         // legs lie along the axes.
-        return mSD.Set(ShapeId.RightTriangle, Geo.P2(p2.X, p1.Y), Symm180(mPline[(Base + 2) % mC].Slope), num, (Atan2(n, num)).R2D());
+        return mSD.Set(ShapeId.RightTriangle, Geo.P2(p2.X, p1.Y), Symm180(mPline[(Base + 2) % mC].Slope), baseLeg, (Atan2(n, baseLeg)).R2D());
       }
     }
 
@@ -1190,11 +1190,11 @@ namespace Flux {
         // Exactly one crossing is required.
         if (intersections == null || intersections.Length != 1)
           return false;
-        Point2 point2 = intersections[0];
+        Point2 apex = intersections[0];
         Segment segment = mPline[(n1 + 2) % mC];
         Point2 midpoint = segment.Midpoint;
-        double n2 = midpoint.DistTo(point2);
-        return mSD.Set(ShapeId.Form23, (1.0 / 3.0).Along(point2, midpoint), Symm180(segment.Slope - PI / 2.0), n2, (2.0 * Atan2(segment.Length / 2.0, n2)).R2D(), firstArc.Item1.Radius);
+        double n2 = midpoint.DistTo(apex);
+        return mSD.Set(ShapeId.Form23, (1.0 / 3.0).Along(apex, midpoint), Symm180(segment.Slope - PI / 2.0), n2, (2.0 * Atan2(segment.Length / 2.0, n2)).R2D(), firstArc.Item1.Radius);
       }
     }
 
@@ -1210,12 +1210,12 @@ namespace Flux {
         Point2[] intersections = mPline[(n1 + 1) % mC].GetIntersections(mPline[(n1 + 3) % mC], true, true, true);
         if (intersections == null || intersections.Length != 1)
           return false;
-        Point2 point2 = intersections[0];
+        Point2 apex = intersections[0];
         Point2 p1 = (2.0 / 3.0).Along(Node(n1 + 2), Node(n1 + 3));
-        Point2 p2 = (1.0 / 3.0).Along(Node(n1 + 3), point2);
-        double num1 = Node(n1 + 3).DistTo(point2);
+        Point2 p2 = (1.0 / 3.0).Along(Node(n1 + 3), apex);
+        double baseLeg = Node(n1 + 3).DistTo(apex);
         double current = Length(n1 + 2);
-        return mSD.Set(ShapeId.Form24, Geo.P2(p2.X, p1.Y), Symm180(mPline[(n1 + 3) % mC].Slope), num1, (Atan2(current, num1)).R2D(), firstArc.Item1.Radius);
+        return mSD.Set(ShapeId.Form24, Geo.P2(p2.X, p1.Y), Symm180(mPline[(n1 + 3) % mC].Slope), baseLeg, (Atan2(current, baseLeg)).R2D(), firstArc.Item1.Radius);
       }
     }
 
@@ -1409,9 +1409,9 @@ namespace Flux {
         Point2[] intersections = segment1.GetIntersections(segment2, true, true, true);
         if (intersections == null)
           return false;
-        Point2 point2 = intersections.First<Point2>();
+        Point2 apex = intersections.First<Point2>();
         Point2 other = firstLarger ? segment3.Midpoint : segment4.Midpoint;
-        return mSD.Set(ShapeId.Form39, point2.Midpoint(other), Symm180(point2.AngleTo(other)), point2.DistTo(other), 2.0 * Max(radius1, radius2), Min(radius1, radius2));
+        return mSD.Set(ShapeId.Form39, apex.Midpoint(other), Symm180(apex.AngleTo(other)), apex.DistTo(other), 2.0 * Max(radius1, radius2), Min(radius1, radius2));
       }
     }
 
