@@ -204,8 +204,8 @@ public sealed class AuReader : AuStream
 				Owner = au,
 			};
 			// If this type actually knows about itself, set IsProperty
-			var fff = dummy.GetField( af.AltName ?? af.Name );
-			if( fff!=null ) af.IsProperty = fff.IsProperty;
+			var knownField = dummy.GetField( af.AltName ?? af.Name );
+			if( knownField!=null ) af.IsProperty = knownField.IsProperty;
 			au.Fields.Add( af );
 		}
 	}

@@ -43,13 +43,11 @@ public class JSONReader {
 	}
 
 	public static JSObject Read( string file ) {
-		var ddd = new JSONReader(file);
-		return ddd.Read();
+		return new JSONReader(file).Read();
 	}
 
 	public static JSObject ReadString(string textBody) {
-		var ddd = new JSONReader(textBody, true);
-		return ddd.Read();
+		return new JSONReader(textBody, true).Read();
 	}
 
 	private void Fatal(string fmt, params object[] args) {
