@@ -28,13 +28,13 @@ class UserBendDatum : IComparable<UserBendDatum> {
   /// </summary>
   public static UserBendDatum Make(string[] header, EKind e, string csv) { // returns null if error
     var w = csv.Split(',');
-    string yn(string key) => w[header.IndexOf(key)];
+    string Field(string key) => w[header.IndexOf(key)];
     // Unparsable numbers become 0.
-    float ym(string key) => yn(key).ToFloat(0);
+    float Number(string key) => Field(key).ToFloat(0);
 
     var a = new UserBendDatum {
-      Matl = yn("material"), Thickness = ym("sheetThicknessMM"), PRadius = ym("punchRadiusMM"), VWidth = ym("dieWidthMM"), DRadius = ym("dieRadiusMM"),
-      DAngle = ym("dieAngleDEG") };
+      Matl = Field("material"), Thickness = Number("sheetThicknessMM"), PRadius = Number("punchRadiusMM"), VWidth = Number("dieWidthMM"), DRadius = Number("dieRadiusMM"),
+      DAngle = Number("dieAngleDEG") };
     // First maps the CSV name to a known material name; the Boost-name lookups below may overwrite
     // it.
     var ma = Material.Find(a.Matl, true);// match cnc name to boostmodel name
@@ -53,13 +53,13 @@ class UserBendDatum : IComparable<UserBendDatum> {
       case EKind.Bend:
         // File deductions are positive; they are stored negated, and DeductionTS/ES negate them
         // back on save.
-        a.BAngle = ym("angleDEG"); a.IRadius = ym("radiusMM"); a.DeductionT = -ym("bendDeductionTanMM"); a.DeductionE = -ym("bendDeductionEdgeMM"); break;
+        a.BAngle = Number("angleDEG"); a.IRadius = Number("radiusMM"); a.DeductionT = -Number("bendDeductionTanMM"); a.DeductionE = -Number("bendDeductionEdgeMM"); break;
       case EKind.Fold:
         // BAngle 0 is what makes Kind report Fold; DeductionT is left at its default.
-        a.BAngle = 0; a.IRadius = ym("radiusMM"); a.DeductionE = -ym("bendDeductionEdgeMM"); break;
+        a.BAngle = 0; a.IRadius = Number("radiusMM"); a.DeductionE = -Number("bendDeductionEdgeMM"); break;
       case EKind.Coin:
         // BAngle equal to DAngle plus Coining true marks a coin entry.
-        a.BAngle = a.DAngle = ym("dieAngleDEG"); a.IRadius = ym("radiusMM"); a.DeductionT = -ym("bendDeductionTanMM"); a.DeductionE = -ym("bendDeductionEdgeMM");
+        a.BAngle = a.DAngle = Number("dieAngleDEG"); a.IRadius = Number("radiusMM"); a.DeductionT = -Number("bendDeductionTanMM"); a.DeductionE = -Number("bendDeductionEdgeMM");
         a.Coining = true; break;
       default: throw new ArgumentOutOfRangeException(nameof(e));
     }
@@ -104,7 +104,7 @@ class UserBendDatum : IComparable<UserBendDatum> {
     // The file is created even when no rows are written; only files with rows are imported.
     bool WriteCSV(UserBendDatum.EKind e, string file) { // write a single bend kind to a csv file -- true if any rows written
       bool rows = false;
-      using (var wer = new StreamWriter(file)) {
+      using (var writer = new StreamWriter(file)) {
         string type, cols;
         switch (e) {
           case EKind.Fold: type = "folding"; cols = "bendDeductionEdgeMM,radiusMM,method"; break;
@@ -113,9 +113,9 @@ class UserBendDatum : IComparable<UserBendDatum> {
 
           default: type = "airbending"; cols = "angleDEG,bendDeductionTanMM,bendDeductionEdgeMM,radiusMM"; break;
         }
-        wer.WriteLine("technology,{0}", type);
-        wer.WriteLine("@data");
-        wer.WriteLine("material,sheetThicknessMM,punchRadiusMM,dieWidthMM,dieRadiusMM,dieAngleDEG" + ',' + cols);
+        writer.WriteLine("technology,{0}", type);
+        writer.WriteLine("@data");
+        writer.WriteLine("material,sheetThicknessMM,punchRadiusMM,dieWidthMM,dieRadiusMM,dieAngleDEG" + ',' + cols);
         foreach (var d in data) {
           if (d.Kind != e) continue;
           // Same 0.105 threshold as the Method property, so saved method and displayed method
@@ -128,12 +128,12 @@ class UserBendDatum : IComparable<UserBendDatum> {
 
           // Numbers are written with the invariant culture; import is told ',' separates fields and
           // '.' is the decimal point.
-          wer.Write(FormattableString.Invariant($"{mat},{d.Thickness},{d.PRadius},{d.VWidth},{d.DRadius},{d.DAngle},"));
+          writer.Write(FormattableString.Invariant($"{mat},{d.Thickness},{d.PRadius},{d.VWidth},{d.DRadius},{d.DAngle},"));
           switch (e) {
 
-            case EKind.Fold: wer.WriteLine(FormattableString.Invariant($"{d.DeductionES},{d.IRadius},{method}")); break;
-            case EKind.Coin: wer.WriteLine(FormattableString.Invariant($"{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
-            default: wer.WriteLine(FormattableString.Invariant($"{d.BAngle},{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
+            case EKind.Fold: writer.WriteLine(FormattableString.Invariant($"{d.DeductionES},{d.IRadius},{method}")); break;
+            case EKind.Coin: writer.WriteLine(FormattableString.Invariant($"{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
+            default: writer.WriteLine(FormattableString.Invariant($"{d.BAngle},{d.DeductionTS},{d.DeductionES},{d.IRadius}")); break;
           }
           rows = true;
         }
