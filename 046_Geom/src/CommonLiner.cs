@@ -626,11 +626,11 @@ namespace Geom {
                 }
 
             }
-            for (int mmx = 0; mmx < mHoles.Count; mmx++) {
-                Pline hole = mHoles[mmx];
+            for (int iHole = 0; iHole < mHoles.Count; iHole++) {
+                Pline hole = mHoles[iHole];
                 if (!hole.IsOuter())
                     continue;
-                work.Add(MakeApproachForHoleOrOuter(mmx));
+                work.Add(MakeApproachForHoleOrOuter(iHole));
             }
 
             for (int j = 0; j < mSlices.Count; j++) {
@@ -1112,20 +1112,20 @@ namespace Geom {
             }
             double bestsofar = double.MinValue;
             Point b = nn.Bound.Midpoint;
-            int bind = 0;
+            int iBest = 0;
             double ht = nn.IsOuter() ? OuterPierceAt : HolePierceAt;
             for (int i = 0; i < ss.Count; i++) {
                 double goodness = Math.Cos(b.AngleTo(ss[i]) - ht);
                 if (goodness > bestsofar) {
                     bestsofar = goodness;
-                    bind = i;
+                    iBest = i;
                 }
             }
-            Pline appl = nn.Roll(nn.GetLie(ss[bind]));
+            Pline appl = nn.Roll(nn.GetLie(ss[iBest]));
             nn.Tag |= DONTOUTPUT;
             appl.Open = true;
-            appl.Prepend(appcerns[bind]);
-            appl.AddLine(escerns[bind]);
+            appl.Prepend(appcerns[iBest]);
+            appl.AddLine(escerns[iBest]);
             appl.Tag |= GHOSTAPPROACH;
             if (normal)
                 appl.Tag |= NULLPIERCE;
