@@ -21,14 +21,14 @@ namespace Flux.API.Bend {
 
         public static Point3[] GetBackgaugePositionValdano(this BSimStep step) {
             var tech = step.Stage.Tech;
-            var sfep = step.Q;
+            var gaugeStep = step.Q;
             // Except at the mute point the gauge shows where the next step needs it, so it moves
             // ahead before the ram opens.
             if(tech.Q.GetNextStep(step.Stage.Q0,step.Q) is not null&&step.Phase!=EBPhase.DownMute)
-                sfep = tech.Q.GetNextStep(step.Stage.Q0,step.Q)!;
+                gaugeStep = tech.Q.GetNextStep(step.Stage.Q0,step.Q)!;
             // Axes are re-ordered to Y, Z, X and X is shifted by the machine centre.
-            var pb1 = new Point3(sfep.GaugePos(0)[0].Y,sfep.GaugePos(0)[0].Z,sfep.GaugePos(0)[0].X+tech.Machine.NCXCenter);
-            var pb2 = new Point3(sfep.GaugePos(0)[1].Y,sfep.GaugePos(0)[1].Z,sfep.GaugePos(0)[1].X+tech.Machine.NCXCenter);
+            var pb1 = new Point3(gaugeStep.GaugePos(0)[0].Y,gaugeStep.GaugePos(0)[0].Z,gaugeStep.GaugePos(0)[0].X+tech.Machine.NCXCenter);
+            var pb2 = new Point3(gaugeStep.GaugePos(0)[1].Y,gaugeStep.GaugePos(0)[1].Z,gaugeStep.GaugePos(0)[1].X+tech.Machine.NCXCenter);
             return new[] { pb1,pb2 };
         }
 
