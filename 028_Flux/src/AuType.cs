@@ -465,14 +465,14 @@ public class AuType {
             }
 
         public static void ComputeClosure() { // All types that are neccessary to emit and dump.
-            var tat = All.ToList();
+            var types = All.ToList();
             var lst2 = BA.FindType("Flux.Entity2").Assembly.GetTypes().ToList();
             lst2.AddRange(BA.FindType("Flux.Report").Assembly.GetTypes().ToList());
 
-            // tat grows while it is iterated, so the count is read each pass and newly added types
+            // types grows while it is iterated, so the count is read each pass and newly added types
             // are processed too, giving the transitive closure.
-            for (int i = 0; i < tat.Count; i++) {
-                AuType    at = tat[i];
+            for (int i = 0; i < types.Count; i++) {
+                AuType    at = types[i];
                 if (at.Fields != null) {
                     // Runs backwards so RemoveAt does not shift fields not yet visited.
                     for (int j = at.Fields.Count - 1; j >= 0; j--)
@@ -510,20 +510,20 @@ public class AuType {
                                 if (tt.Kind == ETypeKind.Class || tt.Kind == ETypeKind.Struct)
                                     Console.WriteLine("Adding type {0} (1)", f.MType.Name);
                                 }
-                            if (!tat.Contains(tt)) {
-                                tat.Add(tt);
+                            if (!types.Contains(tt)) {
+                                types.Add(tt);
                                 tt.Review = true;
                                 }
                             foreach (var mt in tt.ElemType) {
                                 tt = TryGet(mt.Type) ?? Get(mt.Type);
                                 // Element types from System namespaces and primitives are not
                                 // added; they need no description of their own.
-                                if (!tat.Contains(tt) && !mt.Type.FullName.StartsWith("System.")
+                                if (!types.Contains(tt) && !mt.Type.FullName.StartsWith("System.")
                                    && tt.Kind != ETypeKind.Primitive) {
                                     if (tt.Kind != ETypeKind.Enum && !tt.Type.IsArray)
                                         Console.WriteLine("Adding type {0} (2)", tt.Name);
                                     tt.Review = true;
-                                    tat.Add(tt);
+                                    types.Add(tt);
                                     }
                                 }
                             }
@@ -534,20 +534,20 @@ public class AuType {
                     if (t.HasAttribute<SkipAttribute>())
                         continue;
                     var at2 = TryGet(t) ?? Get(t);
-                    if (!tat.Contains(at2)) {
+                    if (!types.Contains(at2)) {
                         Console.WriteLine("Adding type {0} (3)", at2.Name);
                         at2.Review = true;
-                        tat.Add(at2);
+                        types.Add(at2);
                         }
                     }
                 if (at.Type.BaseType != null && !at.Type.BaseType.FullName.StartsWith("System.")) {
                     var at2 = TryGet(at.Type.BaseType) ?? Get(at.Type.BaseType);
                     // List kinds are not added as bases, so collection base classes stay out of
                     // the closure.
-                    if (!tat.Contains(at2) && at2.Kind!=ETypeKind.List) {
+                    if (!types.Contains(at2) && at2.Kind!=ETypeKind.List) {
                         Console.WriteLine("Adding type {0} (4 from {1})", at2.Name, at.Type.Name);
                         at2.Review = true;
-                        tat.Add(at2);
+                        types.Add(at2);
                         }
                     }
                 }

@@ -148,20 +148,20 @@ namespace Flux
          int nid=mPts.Count;
          mPts.Add(pt);
 
-         var niu=sorted.Select(a=>MakeTriangle(a,nid)).ToList();
+         var newTris=sorted.Select(a=>MakeTriangle(a,nid)).ToList();
 
          // Consecutive new triangles share the edge that runs to the new point, and the last one
          // wraps round to the first.
-         for(int i=0; i<niu.Count; i++)
+         for(int i=0; i<newTris.Count; i++)
          {
-            var f1=niu[i];
-            var f2=niu[(i+1)%niu.Count];
+            var f1=newTris[i];
+            var f2=newTris[(i+1)%newTris.Count];
             Connect(f1,f2);
          }
 
          // The new triangles can lie in the same plane as a kept neighbour and are merged until
          // nothing changes.
-         foreach(var f1 in niu)
+         foreach(var f1 in newTris)
          {
             while(MergeCoplanar(f1)) ;
          }

@@ -90,11 +90,11 @@ namespace Flux
                             cb = GetP();
                         var radius = GetD();
                         var big  = GetD() > .5;
-                        var swcc = GetD() > .5;
+                        var sweepCCW = GetD() > .5;
                         // 'Q' takes the two flags in the opposite order from 'A'; swapping them
                         // lets both share one path.
                         if (e == 'Q')
-                            (swcc, big) = (big, swcc);
+                            (sweepCCW, big) = (big, sweepCCW);
                         // The chord subtends twice asin(chord / (2 * radius)); chord 2 with radius
                         // 1 gives pi, a half circle with bulge 1.
                         var ang1 = Geo.Asin(cp.DistTo(cb) / (2 * radius)) * 2;
@@ -104,7 +104,7 @@ namespace Flux
                         var bulge = Math.Tan(ang1 / 4);
                         // A positive bulge is counter-clockwise, so a clockwise flag flips the
                         // sign.
-                        if (!swcc)
+                        if (!sweepCCW)
                             bulge = -bulge;
                         p.AddB(cp, cb, bulge);
                         cp = cb;
