@@ -697,48 +697,48 @@ public struct Segment
 
     public unsafe double[] GetInteriorQuadrantLies()
     {
-        var nxq = 0;
+        var nLies = 0;
         // The edge tolerance is 1e-6 in length, turned into a lie by dividing by the arc length.
         var lieFudge = 1.0e-6/Length;
-        var xqs = stackalloc double[4];
+        var lies = stackalloc double[4];
         GetStartAndEndAngles(out double a1,out double a2);
         var dif = a2-a1;
         // Checks the four axis angles -pi/2, 0, pi/2 and pi, each shifted by a full turn onto the
         // arc's side of a1.
         for (int qn = -1; qn < 3; qn++)
         {
-            var xqa = qn*Math.PI/2.0;
+            var axisAngle = qn*Math.PI/2.0;
             if (IsCCW)
             {
-                if (xqa < a1) xqa += Geo.TwoPI;
+                if (axisAngle < a1) axisAngle += Geo.TwoPI;
             }
             else
             {
-                if (xqa > a1) xqa -= Geo.TwoPI;
+                if (axisAngle > a1) axisAngle -= Geo.TwoPI;
             }
-            var lie = (xqa-a1)/dif;
+            var lie = (axisAngle-a1)/dif;
             if (lie > lieFudge && lie < 1.0-lieFudge)
-                xqs[nxq++] = lie;
+                lies[nLies++] = lie;
         }
         // An arc that crosses no axis inside returns the shared empty array.
-        if (nxq == 0)
+        if (nLies == 0)
             return BA.NoDoubles;
         // At most four entries, so a simple exchange sort is enough.
-        for (int i = 1; i < nxq; i++) // Inefficient but they're ALMOST in order anyway!
+        for (int i = 1; i < nLies; i++) // Inefficient but they're ALMOST in order anyway!
         {
             for (int j = 0; j < i; j++)
             {
-                if (xqs[j] > xqs[i])
+                if (lies[j] > lies[i])
                 {
-                    var dtmp = xqs[j];
-                    xqs[j] = xqs[i];
-                    xqs[i] = dtmp;
+                    var dtmp = lies[j];
+                    lies[j] = lies[i];
+                    lies[i] = dtmp;
                 }
             }
         }
-        var pts = new double[nxq];
-        for (int i = 0; i < nxq; i++)
-            pts[i] = xqs[i];
+        var pts = new double[nLies];
+        for (int i = 0; i < nLies; i++)
+            pts[i] = lies[i];
         return pts;
     }
 
