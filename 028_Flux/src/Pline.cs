@@ -1369,10 +1369,10 @@ public class Pline
 
 	public IList<Pline> Offset(double dist)
 	{
-		var rez = OffsetLoopy(dist, out _);
+		var offset = OffsetLoopy(dist, out _);
 		return IsCircle
-			? new[] { rez }
-			: rez.CleanupLoops().ToList();
+			? new[] { offset }
+			: offset.CleanupLoops().ToList();
 	}
 
 	/// <summary>
