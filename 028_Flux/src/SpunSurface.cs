@@ -43,14 +43,14 @@ namespace Flux
 			// Find the point that is maximally away from the center. We do that because
 			// this gives stability (otherwise, the vector we use is either ~(0,0,0), or
 			// complete crap due to floating inaccuracies
-			Point3[] shits = { curve.Start, curve.Midpoint, curve.End };
+			Point3[] samples = { curve.Start, curve.Midpoint, curve.End };
 			// Of start, middle and end, take the point farthest from the axis; its foot on the
 			// axis gives the radial direction.
-			Point3 fuck = shits.MaxBy(a => a.DistToLine(org, org + dir));
-			Point3 shit = fuck.SnapToLine(org,org+dir);
+			Point3 farthest = samples.MaxBy(a => a.DistToLine(org, org + dir));
+			Point3 foot = farthest.SnapToLine(org,org+dir);
 
 			// make the cs
-			Vector3 z = (fuck - shit).Normalized();
+			Vector3 z = (farthest - foot).Normalized();
 			// Crossing the axis direction with the radial direction gives the third frame
 			// direction, perpendicular to both.
 			Vector3 y = (dir * z).Normalized();

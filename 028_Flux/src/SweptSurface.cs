@@ -64,9 +64,9 @@ namespace Flux
         public override Surface GetSimplified(double tolerance)
         {
             // maybe the ruler can help
-            Surface shit = TryCommonSimplifications(tolerance);
+            Surface simplified = TryCommonSimplifications(tolerance);
             // The common simplifications take precedence over the arc test below.
-            if (shit != null) return shit;
+            if (simplified != null) return simplified;
 
             // maps to lathed surface?
             if (mGenetrix is Arc3 a && NoUVTrims)
