@@ -140,11 +140,11 @@ public class JSONReader {
 		mn += match.Length;
 		// Integers are preferred; a value too large for int, such as 3000000000, falls through and
 		// is kept as a double.
-		if ( int.TryParse(match.Value, out int nnn) )
-			return new Token(EToken.Integer, nnn);
+		if ( int.TryParse(match.Value, out int intValue) )
+			return new Token(EToken.Integer, intValue);
 
-		if ( BA.TryParse(match.Value, out double ddd) )
-			return new Token(EToken.Double, ddd);
+		if ( BA.TryParse(match.Value, out double doubleValue) )
+			return new Token(EToken.Double, doubleValue);
 
 		Fatal("Invalid number {0}", match.Value);
 		return null;

@@ -43,10 +43,10 @@ namespace Flux.OpenGL {
     public static bool AltBezierDraw {
       get {
         if (GetString(EStringName.Vendor).ToUpper() == "INTEL") {
-          string[] vvv = GetString(EStringName.Version).Split(' ').Last().Split('.');
-          if (vvv.Length < 3)
+          string[] versionParts = GetString(EStringName.Version).Split(' ').Last().Split('.');
+          if (versionParts.Length < 3)
             return false;
-          if (int.TryParse(vvv[2], out int X))
+          if (int.TryParse(versionParts[2], out int X))
             return X < 15;
         }
         return false; } }
