@@ -294,7 +294,7 @@ namespace Flux.App
 			var lines = MiscExtensions1.ReadAllLines(BA.OpenRead("mc:manifest.txt"));
 
 			var indie = MCIndex.Installed;
-			int cada = 0;
+			int nListed = 0;
 			foreach(string line in lines) {
 				// The number of leading whitespace characters in a manifest line sets its depth in
 				// the tree. Each depth keeps its last item in stack, which becomes the parent for
@@ -320,7 +320,7 @@ namespace Flux.App
 						if(ss.Length > 0 && ss.All(t => words.Take(3).Any(w => w.ContainsIC(t))) == false)
 							continue; // Skip unwanted machine text
 
-						++cada;
+						++nListed;
 						if (indie.Any(a=>a.Id==sidMC))
 							item.IsEnabled = false;
 						item.Header = MakeMCName(sidMC, epost, words[1]);
@@ -345,7 +345,7 @@ namespace Flux.App
 						if(ss.Length > 0 && ss.All(t => words.Take(3).Any(w => w.ContainsIC(t))) == false)
 							continue; // Skip unwanted machine text
 
-						++cada;
+						++nListed;
 						if(indie.Any(a=>a.Id == sidMC))
 							item.IsEnabled = false;
 						item.Header = MakeMCName(sidMC, epost, words[1]);
@@ -387,7 +387,7 @@ namespace Flux.App
 			}
 
 			// With fewer than 20 machines listed, the whole tree is expanded.
-			if (cada < 20)
+			if (nListed < 20)
 				cAvailable.EnumItems().ForEach(a => a.IsExpanded = true);
 
 			StackPanel MakeMCName(string id, EPost post, string name) => new StackPanel { Orientation = Orientation.Horizontal }.Add<StackPanel>(
