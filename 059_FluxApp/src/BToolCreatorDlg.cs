@@ -312,7 +312,7 @@ public partial class BToolCreatorDlg : Window
         mDrawingHelpImage.Children.Clear();
         mDrawingParams.Clear();
         UpdateToolType();
-        var turtles = 0;
+        var nExtraLines = 0;
         switch (mKind)
         {
             case BTool.EKind.Die:
@@ -320,7 +320,7 @@ public partial class BToolCreatorDlg : Window
                 AddLine(MakeDrawingParameter(MakeLabel("V"), MakeNumericEdit("V", min: 0, max: 200)));
                 AddLine(MakeDrawingParameter(MakeLabel("R"), MakeNumericEdit("R", min: 0, max: 200)));
                 AddLine(MakeDrawingParameter(MakeLabel("H"), MakeNumericEdit("H", min: 0, max: 500)));
-                turtles = 9;
+                nExtraLines = 9;
                 break;
             case BTool.EKind.Punch:
                 AddLine(MakeDrawingParameter(MakeLabel("Alpha"), MakeNumericEdit("Alpha", min: 0, max: 180)));
@@ -329,7 +329,7 @@ public partial class BToolCreatorDlg : Window
                 // Number of extra L edits below the fixed ones. Punch drawing type 3 needs L1 to
                 // L13, the other punch types L1 to L8, and the die L1 to L9. Holder kinds add only
                 // their fixed H, L1 and L2.
-                turtles = DrawingType == 3 ? 13 : 8;
+                nExtraLines = DrawingType == 3 ? 13 : 8;
                 break;
             case BTool.EKind.PushDown:
             case BTool.EKind.DownPush:
@@ -338,10 +338,10 @@ public partial class BToolCreatorDlg : Window
                 AddLine(MakeDrawingParameter(MakeLabel("L2"), MakeNumericEdit("L2")));
                 break;
         }
-        // i is declared outside the loop because the local GetPara captures it. With turtles = 9
+        // i is declared outside the loop because the local GetPara captures it. With nExtraLines = 9
         // the labels and tags run L1 to L9.
         var i = 1;
-        for (; i <= turtles; i++)
+        for (; i <= nExtraLines; i++)
             AddLine(new Grid[] { GetPara(0) });
         // Passing false overwrites every edit with the defaults of the newly chosen drawing type,
         // so nothing carries over from the previous type.

@@ -293,7 +293,7 @@ namespace Flux.App
 			var stack = new List<TreeViewItem>();
 			var lines = MiscExtensions1.ReadAllLines(BA.OpenRead("mc:manifest.txt"));
 
-			var indie = MCIndex.Installed;
+			var installed = MCIndex.Installed;
 			int nListed = 0;
 			foreach(string line in lines) {
 				// The number of leading whitespace characters in a manifest line sets its depth in
@@ -321,7 +321,7 @@ namespace Flux.App
 							continue; // Skip unwanted machine text
 
 						++nListed;
-						if (indie.Any(a=>a.Id==sidMC))
+						if (installed.Any(a=>a.Id==sidMC))
 							item.IsEnabled = false;
 						item.Header = MakeMCName(sidMC, epost, words[1]);
 						item.Tag = sidMC;
@@ -346,7 +346,7 @@ namespace Flux.App
 							continue; // Skip unwanted machine text
 
 						++nListed;
-						if(indie.Any(a=>a.Id == sidMC))
+						if(installed.Any(a=>a.Id == sidMC))
 							item.IsEnabled = false;
 						item.Header = MakeMCName(sidMC, epost, words[1]);
 						item.Tag = sidMC;

@@ -819,9 +819,9 @@ namespace Flux
 
             if (!layout.Outputs.Any() || layout.CodeDirty)
             {
-                var worry = layout.GetWarnings();
+                var cutStatus = layout.GetWarnings();
                 // A nominal layout generates at once; any warning asks the user first.
-                if (worry == ECutStatus.Nominal || MsgBox.Display(MsgBox.EStyle.YesNoWarn, MiscExtensions.XL(6291), MiscExtensions.XL(6292, worry.ToS()))==MsgBox.EResult.Yes)
+                if (cutStatus == ECutStatus.Nominal || MsgBox.Display(MsgBox.EStyle.YesNoWarn, MiscExtensions.XL(6291), MiscExtensions.XL(6292, cutStatus.ToS()))==MsgBox.EResult.Yes)
                 {
                     layout.GenAllOutputs(forceRegenerate: false);
                     Refresh();
