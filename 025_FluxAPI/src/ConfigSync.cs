@@ -265,7 +265,7 @@ namespace Flux.API
 			foreach ( var file in xml.Root.Elements("File") )
 			{
 				var name = file.AttributeS("Name");
-				var revi = uint.Parse(file.AttributeS("Revision"));
+				var revision = uint.Parse(file.AttributeS("Revision"));
 				var outn = root+"/"+name;
 				var overwrite = false;
 
@@ -288,11 +288,11 @@ namespace Flux.API
 					}
 				}
 
-				var stor = BA.GetFileTS(root+"/"+name);
+				var localTS = BA.GetFileTS(root+"/"+name);
 
 				// Without a forced overwrite, a file is written only when its revision is newer
 				// than the local timestamp.
-				if ( !overwrite && !fullReset && revi <= stor )
+				if ( !overwrite && !fullReset && revision <= localTS )
 					continue;
 
 				var data = zip.GetData(name);
@@ -303,7 +303,7 @@ namespace Flux.API
 
 					// The local timestamp is set to the revision, so a later import of the same
 					// archive skips the file.
-					WriteFile(outn, data, revi);
+					WriteFile(outn, data, revision);
 				}
 			}
 

@@ -325,10 +325,10 @@ namespace Flux.API
                 }
                 if (nextOp.IsZBend && mStaticName.TryGetValue(next, out var pr))
                 {
-                    var othf = nextOp.Flexes.First(a => !(a.UID == flex.UID));
+                    var otherFlex = nextOp.Flexes.First(a => !(a.UID == flex.UID));
                     // For a Z-bend the stored pair is merged. The side that connects to this
                     // flex's leeward plane is replaced by this component's name.
-                    mStaticName[next] = (othf.Windward.Any(a => a.UID == flex.Leeward.UID)) ? (pr.Item1, xname, first) : (name, pr.Item2, first);
+                    mStaticName[next] = (otherFlex.Windward.Any(a => a.UID == flex.Leeward.UID)) ? (pr.Item1, xname, first) : (name, pr.Item2, first);
                 }
                 else
                 {
