@@ -50,8 +50,8 @@ internal class BendDeductionGrapher : FXWindow {
     mXScale = f = 400 / b.Width;
     mYScale = g = 200 / b.Height;
     for (int e = 0; e < pts.Count; ++e) pts[e] = P2(pts[e].X * f, pts[e].Y * g);
-    var maing = FX.Gray(200);
-    var brg = maing.ToBrush();
+    var gridColor = FX.Gray(200);
+    var brg = gridColor.ToBrush();
     mYMax = d * g;
     for (int a = 0; a <= d; ++a) {
       // deduction axis at left
