@@ -192,32 +192,32 @@ namespace Dradetor.API
             /// </summary>
             public Dictionary<string, string> GetSection(string section)
             {
-                IntPtr num1 = Marshal.AllocCoTaskMem(1048576 * 2);
+                IntPtr pStr = Marshal.AllocCoTaskMem((int)BufLen * 2);
                 try
                 {
-                    Dictionary<string, string> section1 = new Dictionary<string, string>();
+                    Dictionary<string, string> values = new Dictionary<string, string>();
                     // A section longer than 1,048,576 chars comes back truncated.
-                    uint num2 = INI.FileIni.GetPrivateProfileSection(section, num1, 1048576U, this.Filename);
-                    if (num2 == 0U)
-                        return section1;
-                    long num3 = 0;
+                    uint nLen = INI.FileIni.GetPrivateProfileSection(section, pStr, BufLen, this.Filename);
+                    if (nLen == 0U)
+                        return values;
+                    long pos = 0;
                     do
                     {
-                        string str1 = Marshal.PtrToStringUni(num1 + (int)num3) ?? string.Empty;
-                        string[] strArray = str1.Split('=', 2);
+                        string s = Marshal.PtrToStringUni(pStr + (int)pos) ?? string.Empty;
+                        string[] pair = s.Split('=', 2);
                         // Lines with no '=' are dropped; a value may itself contain '='.
-                        if (strArray.Length == 2)
-                            section1[strArray[0]] = strArray[1];
+                        if (pair.Length == 2)
+                            values[pair[0]] = pair[1];
                         // Moves past the string plus its terminator at 2 bytes per char; "a=b"
                         // advances 8 bytes.
-                        num3 += (long)(2 * (str1.Length + 1));
+                        pos += 2 * (s.Length + 1);
                     }
-                    while (num3 < (long)(2U * num2));
-                    return section1;
+                    while (pos < 2U * nLen);
+                    return values;
                 }
                 finally
                 {
-                    Marshal.FreeCoTaskMem(num1);
+                    Marshal.FreeCoTaskMem(pStr);
                 }
             }
 
@@ -293,9 +293,9 @@ namespace Dradetor.API
                             string s = str[key.Length..^0];
                             // Anything after the first ';' is treated as a comment, including a
                             // ';' inside quotes.
-                            int num = s.IndexOf(';');
-                            if (num != -1)
-                                s = s.Substring(0, num);
+                            int nComment = s.IndexOf(';');
+                            if (nComment != -1)
+                                s = s.Substring(0, nComment);
                             return Unquote(s.Trim());
                         }
                     }
@@ -310,28 +310,28 @@ namespace Dradetor.API
             /// </summary>
             public Dictionary<string, string> GetSection(string section)
             {
-                Dictionary<string, string> section1 = new Dictionary<string, string>();
-                string section2 = this.Section;
+                Dictionary<string, string> values = new Dictionary<string, string>();
+                string savedSection = this.Section;
                 try
                 {
                     this.Section = section;
                     for (int index = this.mnSecStart + 1; index < this.mLines.Count; ++index)
                     {
-                        string str1 = this.mLines[index].Trim();
-                        if (!str1.StartsWith("["))
+                        string line = this.mLines[index].Trim();
+                        if (!line.StartsWith("["))
                         {
-                            if (!str1.StartsWith(";"))
+                            if (!line.StartsWith(";"))
                             {
-                                int length = str1.IndexOf('=');
+                                int length = line.IndexOf('=');
                                 if (length != -1)
                                 {
-                                    string str2 = str1.Substring(0, length);
-                                    string str3 = str1.Length >= length + 1 ? str1.Substring(length + 1) : "";
-                                    string val = str3.Trim();
+                                    string name = line.Substring(0, length);
+                                    string rest = line.Length >= length + 1 ? line.Substring(length + 1) : "";
+                                    string val = rest.Trim();
                                     if (val.StartsWith("\"") && val.EndsWith("\"") && val.Length >= 2)
                                         val = val.Substring(1, val.Length - 2).Trim();
 
-                                    section1[str2] = val;
+                                    values[name] = val;
                                 }
                             }
                         }
@@ -341,10 +341,10 @@ namespace Dradetor.API
                 }
                 finally
                 {
-                    this.Section = section2;
+                    this.Section = savedSection;
                 }
 
-                return section1;
+                return values;
             }
 
             public void Set(string key, object value)
@@ -354,11 +354,10 @@ namespace Dradetor.API
                     string s = value != null ? value.ToString() : null;
                     if (s == null)
                         s = "";
-                    string str = s;
-                    string b = this.GetS(key, "");
+                    string current = this.GetS(key, "");
                     // Writing a value equal to the current one is a no-op, so untouched text is
                     // not reordered.
-                    if (str != "" && str == b)
+                    if (s != "" && s == current)
                         return;
                 }
 
@@ -373,23 +372,23 @@ namespace Dradetor.API
                 }
 
                 int index = -1;
-                string str1 = key.ToUpper() + "=";
-                string str2 = key + "=" + (value ?? "").ToString();
-                int num = this.mnSecStart;
-                for (int mnSecStart = this.mnSecStart + 1; mnSecStart < this.mLines.Count; ++mnSecStart)
+                string keyEq = key.ToUpper() + "=";
+                string entry = key + "=" + (value ?? "").ToString();
+                int lastNonblank = this.mnSecStart;
+                for (int i = this.mnSecStart + 1; i < this.mLines.Count; ++i)
                 {
-                    string upper = this.mLines[mnSecStart].ToUpper();
+                    string upper = this.mLines[i].ToUpper();
                     if (upper.StartsWith("["))
                         break;
-                    if (upper.StartsWith(str1))
+                    if (upper.StartsWith(keyEq))
                     {
-                        this.mLines[mnSecStart] = str2;
-                        index = mnSecStart;
+                        this.mLines[i] = entry;
+                        index = i;
                         break;
                     }
 
                     if (!string.IsNullOrWhiteSpace(upper))
-                        num = mnSecStart;
+                        lastNonblank = i;
                 }
 
                 // Acts when it is a delete of an existing key, or an insert of a key not found; an
@@ -399,7 +398,7 @@ namespace Dradetor.API
                     if (value == null)
                         this.mLines.RemoveAt(index);
                     else
-                        this.mLines.Insert(num + 1, str2);
+                        this.mLines.Insert(lastNonblank + 1, entry);
                 }
             }
         }
