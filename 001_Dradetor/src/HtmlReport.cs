@@ -1508,7 +1508,7 @@ namespace Dradetor
             Dev.DrawShape(geos.First().geo, null);
             Dev.FillColor = Theme.PartBgrdColor;
             foreach (var (vm, dwgtag, geo) in geos.Skip(1))
-                Dev.DrawShape(geo, adf(vm, dwgtag));
+                Dev.DrawShape(geo, SetFillAndGetLabel(vm, dwgtag));
 
             Dev.PopMatrix();
             Dev.StrokeWidth = 0;
@@ -1599,7 +1599,7 @@ namespace Dradetor
         /// Sets the fill, and for remnants the stroke, for the shape about to be drawn and returns
         /// its label text; an empty string means no label.
         /// </summary>
-        string adf(PartVM p, string tag)
+        string SetFillAndGetLabel(PartVM p, string tag)
         {
             if (p == null)
             {
