@@ -222,11 +222,11 @@ class AgentMonitor : PXWindow
       StreamGeometry sg = new();
       using (StreamGeometryContext ctx = sg.Open())
       {
-        var pt = cm(pts[0],xMax,yMax);
+        var pt = ToGraphPoint(pts[0],xMax,yMax);
         ctx.BeginFigure(pt, false, false);
         for (int i = 1; i < pts.Count; i++)
         {
-          pt = cm(pts[i], xMax, yMax);
+          pt = ToGraphPoint(pts[i], xMax, yMax);
           // Points outside the graph width are skipped rather than drawn, so a sample stamped
           // slightly before the window start or after now cannot stretch the line past the edges.
           if (pt.X < 0.1 || pt.X > Width+0.1) continue;
@@ -296,7 +296,7 @@ class AgentMonitor : PXWindow
       UpdateTip();
     }
 
-    Point cm((int x, int y) pt, int xMax, int yMax)
+    Point ToGraphPoint((int x, int y) pt, int xMax, int yMax)
     {
       var x = pt.x * Width / xMax;
       double y = pt.y / (double)yMax;
