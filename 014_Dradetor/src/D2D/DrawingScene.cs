@@ -94,22 +94,22 @@ namespace Dradetor.D2D
          // Drawing and the copy to a staging texture run on a worker thread under the lock; the
          // bitmap update happens on the calling thread, since a WriteableBitmap belongs to its own
          // thread.
-         var gg = await Task.Run(tex);
-         if (gg == null || dwg == null) return;
-         var ib = dwg.ImgSrc;
+         var copy = await Task.Run(RenderToCopy);
+         if (copy == null || dwg == null) return;
+         var bitmap = dwg.ImgSrc;
          // Logical size is scaled to device pixels; e.g. 800 wide at 144 DPI gives 800 × 144 / 96
          // = 1200.
          var w = DoubleExtensions.RoundN(dwg.Width * Dpi.X / 96d);
          var h = DoubleExtensions.RoundN(dwg.Height * Dpi.Y / 96d);
          // The bitmap is rebuilt only when missing or when its pixel size no longer matches.
-         if (ib == null || ib.PixelWidth != w || ib.PixelHeight != h)
-            ib = dwg.ImgSrc = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgra32, null);
+         if (bitmap == null || bitmap.PixelWidth != w || bitmap.PixelHeight != h)
+            bitmap = dwg.ImgSrc = new WriteableBitmap(w, h, 96, 96, PixelFormats.Bgra32, null);
 
          // The staging copy is disposed once its pixels have been copied out.
-         using var ig = gg;
-         gg.GPUToMemory(ib);
+         using var ig = copy;
+         copy.GPUToMemory(bitmap);
 
-         Texture2D tex()
+         Texture2D RenderToCopy()
          {
             lock (_sync)
             {
