@@ -224,7 +224,7 @@ namespace Dradetor
 		private struct AreaContext
 		{
 			public Layout L;
-			public InsertPartDlg aws;
+			public InsertPartDlg Dlg;
 		}
 
 		/// <summary>
@@ -424,7 +424,7 @@ namespace Dradetor
 				mKVP.Add(StockStr.Clamps, UI.GetConverter(ESemantics.Points)?.Convert(o.Clamps));
 
 			AreaContext area;
-			area.aws = this;
+			area.Dlg = this;
 			area.L = o;
 			AddArea(StockStr.TotalArea, o.Width * o.Height, ref area);
 			AddArea(StockStr.PartsArea, o.PartsArea, ref area);
