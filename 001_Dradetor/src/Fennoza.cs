@@ -575,7 +575,7 @@ namespace Dradetor
 				return false;
 			}
 
-			var flag = false;
+			var added = false;
 			var path = FX.DataDir;
 			var hMCs = (List<(int ID, string, string Name, string Brand, float TableSize, ETech Tech, EProcess)>) null;
 
@@ -598,27 +598,27 @@ namespace Dradetor
 						{
 							var name = hMC.Name;
 							var brand = hMC.Brand;
-							var str = hMC.TableSize.ToString();
+							var tableSize = hMC.TableSize.ToString();
 							var tech = hMC.Tech;
 
-							var mc = MakeMachine(tech, mcid, name, brand, NextStatusBit(), str);
+							var mc = MakeMachine(tech, mcid, name, brand, NextStatusBit(), tableSize);
 
 							if (mc != null && !Machine.All.Contains(mc))
 							{
 								Machine.All.Add(mc);
-								flag = true;
+								added = true;
 							}
 						}
 					}
 				}
 			}
 
-			if (flag)
+			if (added)
 			{
 				FixMachineStrokes();
 			}
 
-			return flag;
+			return added;
 
 			//-----------------------------------------------------
 
