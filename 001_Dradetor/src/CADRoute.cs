@@ -299,23 +299,23 @@ namespace Dradetor
 					int offset = 0;
 					// The helpers read schema fields in order and advance offset even when a
 					// column is missing, so offset always matches the schema position.
-					float? cmm() => nullmm(ref offset);
-					string cs() => nulls(ref offset);
+					float? NextMM() => ReadMM(ref offset);
+					string NextText() => ReadText(ref offset);
 					// Rows whose material is not found are dropped without notice.
 					var mat = RawMaterial.Find(w[idx[offset++]]);
 					if (mat != null)
 					{
 						var route = new CADRoute { Matl = mat.Name };
-						var x = cmm();
-						var y = cmm();
+						var x = NextMM();
+						var y = NextMM();
 						if (x != null || y != null)
 							route.W = new DRange(x ?? 0, y ?? 0);
-						x = cmm();
-						y = cmm();
+						x = NextMM();
+						y = NextMM();
 						if (x != null || y != null)
 							route.H = new DRange(x ?? 0, y ?? 0);
-						route.SPTool = cs();
-						route.HasBend = cs() == "1" ? true : null;
+						route.SPTool = NextText();
+						route.HasBend = NextText() == "1" ? true : null;
 						// Any positive integer in a mapped column enables that machine or tag, and
 						// other text is ignored.
 						for (int j = 1; j < w.Length; j++)
@@ -330,7 +330,7 @@ namespace Dradetor
 						routes.Add(route);
 					}
 
-					float? nullmm(ref int n)
+					float? ReadMM(ref int n)
 					{
 						if (idx[n] < 0)
 						{
@@ -344,7 +344,7 @@ namespace Dradetor
 						return null;
 					}
 
-					string nulls(ref int n)
+					string ReadText(ref int n)
 					{
 						if (idx[n] < 0)
 						{
