@@ -19,7 +19,7 @@ namespace Dradetor
       static internal Assembly LibResolve (object sender, ResolveEventArgs args)
       {
          var       nm = args.Name.ToLower();
-         var       nn = default(string);
+         var       rname = default(string);
 
          // Satellite resource requests are declined at once so they never reach the embedded or
          // file lookups.
@@ -30,53 +30,53 @@ namespace Dradetor
 
          if (nm.StartsWith("flux.api,"))
          {
-            nn = "P";
+            rname = "P";
          }
 
          if (nm.StartsWith("flux.core,"))
          {
-            nn = "C";
+            rname = "C";
          }
 
          if (nm.StartsWith("flux.base,"))
          {
-            nn = "B";
+            rname = "B";
          }
 
          if (nm.StartsWith("flux.ui,"))
          {
-            nn = "U";
+            rname = "U";
          }
 
          if (nm.StartsWith("dradetor.base,"))
          {
-            nn = "PB";
+            rname = "PB";
          }
 
          if (nm.StartsWith("dradetor.core,"))
          {
-            nn = "PC";
+            rname = "PC";
          }
 
          if (nm.StartsWith("dradetor.ui,"))
          {
-            nn = "PU";
+            rname = "PU";
          }
 
          // Only the fixed list of library names maps to an embedded resource; any other name goes
          // to the file-based resolver.
-         if (nn.NotBlank())
+         if (rname.NotBlank())
          {
             // Each embedded assembly is loaded once and cached by its short key, so a second
             // request returns the same Assembly instead of loading a duplicate copy.
-            if (sAssy.ContainsKey(nn))
+            if (sAssy.ContainsKey(rname))
             {
-               return sAssy[nn];
+               return sAssy[rname];
             }
 
             // The resource is named after NameSpace plus ".Res." plus the short key, so NameSpace
             // must be set before the first request.
-            using (var fin = Assembly.GetExecutingAssembly().GetManifestResourceStream(NameSpace + ".Res." + nn))
+            using (var fin = Assembly.GetExecutingAssembly().GetManifestResourceStream(NameSpace + ".Res." + rname))
             {
                var       bin  = new BinaryReader(fin);
                // The resource starts with a 4-byte length; the deflated image follows, so the
@@ -93,7 +93,7 @@ namespace Dradetor
 
                   var dll = Assembly.Load(ms.ToArray());
 
-                  sAssy[nn] = dll;
+                  sAssy[rname] = dll;
 
                   return dll;
                }
