@@ -636,7 +636,7 @@ partial class MainWindow : IVElement // MainWin
 		Vault.AssertPermissions(EPermit.EditParts);
       try
       {
-         var nj = cmd == ECmd.Orders  ? ENewJob.NewOrder
+         var newJobKind = cmd == ECmd.Orders  ? ENewJob.NewOrder
                 : cmd == ECmd.ClipBrd ? ENewJob.NewClip 
                 : ENewJob.Default;
 
@@ -645,13 +645,13 @@ partial class MainWindow : IVElement // MainWin
 		   if (files.Any(PX.IsSupportedJobFile))
          {
             foreach(var file in files)
-				   NewJob.ImportJob(file, nj);
+				   NewJob.ImportJob(file, newJobKind);
          }
 			else
          {
 				using ProgressMeter cm = new ProgressMeter(files.Count);
                 SetProgress(cm);
-                var added = DB.AddParts(files, PX.Settings.Import, cm, nj).Item1;
+                var added = DB.AddParts(files, PX.Settings.Import, cm, newJobKind).Item1;
 				if(added > 0)
 				   BA.Out(EOut.Info, XLator.XL(560, @"{0} new/updated items", added));
 			}
