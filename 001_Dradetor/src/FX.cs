@@ -655,9 +655,9 @@ namespace Dradetor
 						{
 							var id = pcs[0].ToInt();
 							var nm = pcs[1];
-							var nn = pcs[2];
+							var nick = pcs[2];
 
-							answer[$"Machine {++count}"].Set("ID", id).Set("Name", nm).Set("Nickname", nn);
+							answer[$"Machine {++count}"].Set("ID", id).Set("Name", nm).Set("Nickname", nick);
 							if (!family.IsBlank())
 								answer.Set("Family", family);
 
@@ -666,7 +666,7 @@ namespace Dradetor
 							// marks a bend cell.
 							if (pcs.Length >= 15)
 							{   // id,name,A|M,wc,ws,len,depth,ton,version,code,cnc,60Series,params,OCX64,OCX32,context
-								var bendTech = nn.Contains("BM") ? "BendCell" : "Bend";
+								var bendTech = nick.Contains("BM") ? "BendCell" : "Bend";
 								answer.Set("Technology", bendTech);
 								answer.Set("TableLength", pcs[5]);
 							}
