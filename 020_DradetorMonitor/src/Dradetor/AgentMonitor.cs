@@ -381,11 +381,11 @@ class AgentMonitor : PXWindow
         for (var i = Data.Count - 1; i >= 0; i--) // reverse
         {
           var (st,n) = Data[i];
-          var xx = x - n * ActualWidth / Max;
+          var xLeft = x - n * ActualWidth / Max;
           var br = GetBrush(st);
           fill ??= br;
-          dc.DrawRectangle(br, null, new(new(x, -4), new Point(xx, 4)));
-          x = xx;
+          dc.DrawRectangle(br, null, new(new(x, -4), new Point(xLeft, 4)));
+          x = xLeft;
         }
         dc.DrawRectangle(null, Dark, new(new(ActualWidth - 4, -4), new Point(x, 4)));
       }
