@@ -647,8 +647,7 @@ namespace Dradetor {
 			var q = hint.IsBlank()
 				? DB.Query("SELECT DISTINCT TOP 100 ID, PKgName, Copies FROM Layouts ORDER BY Layouts.ID DESC")
 				: DB.Query("SELECT DISTINCT TOP 100 ID, PKgName, Copies FROM Layouts WHERE PkgName LIKE {0}", "%" + hint + "%");
-			var l = from x in q.ToBags() select (DataUtil.GetID(x, "ID"), DataUtil.GetS(x, "PkgName"), DataUtil.GetN(x, "Copies"));
-			return l;
+			return from x in q.ToBags() select (DataUtil.GetID(x, "ID"), DataUtil.GetS(x, "PkgName"), DataUtil.GetN(x, "Copies"));
 		}
 
 		bool MatchSearchText(Choice ch) { return ch.FName.ContainsIC(Text); }

@@ -317,8 +317,7 @@ namespace Dradetor
             byte[] ba = stm!.ComputeHash().ToByteArray();
             // Zeros are trimmed from both ends of the hex text, so the hash is not the full-length
             // digest string.
-            string? s = ba.ToS().Trim('0');
-            return s;
+            return ba.ToS().Trim('0');
         }
 
         public static void SetGrain(this Part P, EGrain grain)
