@@ -17,8 +17,7 @@ namespace Dradetor.Internal
         [Obsolete]
         public static async Task<List<string>> EnumerateSQLInstances(CancellationToken CT)
         {
-            var names = new List<string>();
-            return names;
+            return new List<string>();
         }
 
         /// <summary>
