@@ -103,14 +103,14 @@ public static class ItemExtensions
 	// Work items of the whole batch are fetched together on first access.
 	public static void FillWorksteps(this IEnumerable<PartVM> items)
 	{
-		PartVM[] array = items.Where(x => x.JobItem != null).ToArray();
-		if (array.Length == 0) return;
+		PartVM[] batch = items.Where(x => x.JobItem != null).ToArray();
+		if (batch.Length == 0) return;
 
-		for (int index = 0; index < array.Length; index++)
+		for (int index = 0; index < batch.Length; index++)
 		{
 			// Every part shares one batch array; enumerating any part's steps fills the steps of
 			// all of them with a single query.
-			array[index].WorkSteps = new BatchWorkstepLoader(array, index);
+			batch[index].WorkSteps = new BatchWorkstepLoader(batch, index);
 		}
 	}
 
