@@ -47,7 +47,7 @@ namespace Dradetor
         //
         public static (int, int) GetDateRange(this (int, int) pair, ESemantics sem)
         {
-            int X(int due)
+            int ConvertEnd(int due)
             {
                 var dt = due.DueToDT( );
                 // An unconvertible input maps to int.MinValue, which marks an unbounded end.
@@ -57,9 +57,9 @@ namespace Dradetor
                 return due;
             };
 
-            var min = X(pair.Item1);
+            var min = ConvertEnd(pair.Item1);
             // Equal ends are converted once and share one result.
-            var max = pair.Item1 == pair.Item2 ? min : X(pair.Item2);
+            var max = pair.Item1 == pair.Item2 ? min : ConvertEnd(pair.Item2);
             if (min == max && sem == ESemantics.TStamp && min != int.MinValue) {
                 // A single timestamp is widened to a one-day range, so exact-day matching covers
                 // the whole day.
