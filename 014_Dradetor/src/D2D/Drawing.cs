@@ -188,8 +188,7 @@ namespace Dradetor.D2D
          psnk.Close();
          // Unlike the cached branch, the transform is kept separately in Xform and applied at
          // render time.
-         var gg = new DwgEntity { G = pg, WG = g, Lyr = lyr, Xform = ms, Fill = fm };
-         mEnts.Add(gg);
+         mEnts.Add(new DwgEntity { G = pg, WG = g, Lyr = lyr, Xform = ms, Fill = fm });
       }
 
       /// <summary>
