@@ -121,11 +121,11 @@ namespace Dradetor;
 				var r = nestinfoGrid.RowDefinitions.Count - 1;
 				// Only the first row (the column titles) gets a bottom border, separating it from
 				// the data rows.
-				var bb = r == 0 ? 1 : 0;
+				var bottom = r == 0 ? 1 : 0;
 
 				var c = new Border {
 					BorderBrush = Brushes.Gray,
-					BorderThickness = left ? new(0, 0, 1, bb) : new(0, 0, 0, bb),
+					BorderThickness = left ? new(0, 0, 1, bottom) : new(0, 0, 0, bottom),
 
 					Child = UI.MakeTextBlock(txt).SetMargin(4)
 				}.SetMargin(-0.5);

@@ -160,12 +160,12 @@ namespace Dradetor {
 			var ji = mVM.JobItem;
 			if(ji is null)
 				return;
-			var dd = Controls.PXDatePicker.Pick(ji.DueDate);
+			var due = Controls.PXDatePicker.Pick(ji.DueDate);
 			// A negative result means the picker was cancelled, and an unchanged date is not saved
 			// again.
-			if(dd < 0 || dd == ji.DueDate)
+			if(due < 0 || due == ji.DueDate)
 				return;
-			ji.DueDate = dd;
+			ji.DueDate = due;
 			Save(ji);
 		}
 		void Save(JobItem? ji) {

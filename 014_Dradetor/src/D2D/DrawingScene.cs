@@ -178,7 +178,7 @@ namespace Dradetor.D2D
             var ent = ents[i];
             if (ent.G is null) 
                continue;
-            var ff = ent.G;
+            var geo = ent.G;
             Matrix m1 = ent.Xform;
 
             int iLyr = (int)(ent.Lyr.ID);
@@ -214,15 +214,15 @@ namespace Dradetor.D2D
            
             var psB = ld.Brush;
             if (psB != null)
-               RenderTarget.FillGeometry(ff, psB);
+               RenderTarget.FillGeometry(geo, psB);
             var psP = ld.Pen;
             if (psP != null)
             {
                var ss = ld.Dash;
                if (ss == null)
-                  RenderTarget.DrawGeometry(ff, psP, wd);
+                  RenderTarget.DrawGeometry(geo, psP, wd);
                else
-                  RenderTarget.DrawGeometry(ff, psP, wd, ss);
+                  RenderTarget.DrawGeometry(geo, psP, wd, ss);
             }
             // The base transform is put back after each change so later entities don't inherit
             // this one's matrix.
