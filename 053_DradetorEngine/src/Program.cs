@@ -446,9 +446,8 @@ static class Program {
          // items with 10 agents starts slots 0 to 2.
          var n = Math.Min(sAgents.Length, items.Count + 1);
          for (var i = 0; i < n; ++i) {
-            var ni = i;
             if (sAgents[i] == null)
-               sTasks[ni] = LaunchAgent(ni);
+               sTasks[i] = LaunchAgent(i);
          }
       }
       if (chunks < 0) chunks = ChunkSize;
