@@ -304,7 +304,7 @@ namespace Dradetor.Net
 			void Warn(string code, params object[] args) => OutXlate(EOut.Warning, code, args);
 			void Info(string code, params object[] args) => OutXlate(EOut.Info, code, args);
 			void Err(string msg) => OutXlate(EOut.Error, msg);
-			void Err2(Exception ex) => BA.Out(EOut.Error, ex.Message);
+			void OutException(Exception ex) => BA.Out(EOut.Error, ex.Message);
 
 			if (String.IsNullOrEmpty(sqlInstanceName))
 				return false;
@@ -341,7 +341,7 @@ namespace Dradetor.Net
 			{
 				if (!hostName.IsLocalComputer())
 				{
-					Err2(ex);
+					OutException(ex);
 					return false;
 				}
 
@@ -350,7 +350,7 @@ namespace Dradetor.Net
 				var svc = ServiceController.GetServices().Any(x => x.ServiceName == serviceName);
 				if (!svc)
 				{
-					Err2(ex);
+					OutException(ex);
 					return false;
 				}
 
@@ -368,10 +368,10 @@ namespace Dradetor.Net
 						Info(nameof(Str.DatabaseRestarted), serviceName);
 						return true;
 					}
-					catch (Exception ex2) { Err2(ex2); }
+					catch (Exception ex2) { OutException(ex2); }
 				}
 				else
-					Err2(ex);
+					OutException(ex);
 			}
 
 			return false;
