@@ -204,7 +204,7 @@ public class Server
         void Warn(string code, object[] args) => OutXlated(EOut.Warning, code, args);
         void Info(string code, object[] args) => OutXlated(EOut.Info, code, args);
         void Err(string msg) => OutXlated(EOut.Error, msg, []);
-        void Err2(Exception ex) => BA.Out(EOut.Error, ex.Message);
+        void OutException(Exception ex) => BA.Out(EOut.Error, ex.Message);
         try
         {
             if(serverName.IsBlank())
@@ -222,7 +222,7 @@ public class Server
         {
             if (!Network.IsLocalComputer(serverName))
             {
-                Err2(ex);
+                OutException(ex);
                 return false;
             }
 
@@ -234,7 +234,7 @@ public class Server
 
             if (!isSqlServer())
             {
-                Err2(ex);
+                OutException(ex);
                 return false;
             }
 
@@ -253,11 +253,11 @@ public class Server
                 }
                 catch (Exception ex2)
                 {
-                    Err2(ex2);
+                    OutException(ex2);
                 }
             }
             else
-                Err2(ex);
+                OutException(ex);
         }
         return false;
     }
