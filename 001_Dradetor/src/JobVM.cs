@@ -250,7 +250,7 @@ namespace Dradetor {
 			// update parts' highlight in layouts
 			mLyts?.ForEach(x => x.Highlight(partTags));
 			// Each highlight schedules a clear after 30 seconds, so highlights are temporary.
-			Act.Delay(ClearHighlights, 30000); // 30 secs
+			Act.Delay(ClearHighlights, Consts.AutoClearDelay); // 30 secs
 			return tempList;
 		}
 
