@@ -164,7 +164,7 @@ namespace Dradetor {
       // The clear is only scheduled when something was highlighted. A newer selection does not
       // cancel an earlier pending clear, which still runs 30 seconds after its own selection.
       if(DoHighlight(src, target) && AutoClear) {
-        Act.Delay(ClearHighlights, 30000);
+        Act.Delay(ClearHighlights, Consts.AutoClearDelay);
       }
     }
 
