@@ -212,7 +212,7 @@ namespace Dradetor.Controls {
       void LoadParts() {
          mPartList.Clear();
 
-         var docs = DB.QueryCol<Id>("SELECT ID FROM Documents WHERE ProfileID={0}", (P)1001);
+         var docs = DB.QueryCol<Id>("SELECT ID FROM Documents WHERE ProfileID={0}", P.Part);
          DBSet set = new DBSet(false);
          // Loading is skipped when the query returns no IDs, leaving an empty set.
          if( !docs.IsBlank() ) set.Documents.Load( docs );
