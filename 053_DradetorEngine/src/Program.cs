@@ -669,7 +669,7 @@ static class Program {
             html.TextColor = Color32.Nil;
             // The extra property rows are only written for documents with profile 1001, which are
             // read as Part.
-            if (doc.ProfileID == (P)1001) {
+            if (doc.ProfileID == P.Part) {
                var p = doc as Part;
                AddRow(Str.Material, p.Material);
                AddRow(Str.Thk, p.Thickness.ToSWithUnit());
