@@ -448,7 +448,7 @@ namespace Dradetor
 									// Without a thumbnail, for example when GL is unavailable,
 									// generation is queued for later against the document id.
 									if (thumb == null)
-										MiscQ.Append(doc.ID, MiscQ.EKind.MakeThumbnail, (P)1000);
+										MiscQ.Append(doc.ID, MiscQ.EKind.MakeThumbnail, P.Document);
 								}
 							}
 							catch (Exception) { }
@@ -494,7 +494,7 @@ namespace Dradetor
 					if (syms.Count > 0)
 						DB.Exec("UPDATE Documents SET StateID={0} WHERE Documents.ProfileID={1}" +
 							" AND StateID <> {0} AND Documents.ID IN (SELECT DISTINCT DocID FROM Garnishes" +
-							" WHERE GarnishID IN ({2}))", (S)1001, (P)1001, syms);
+							" WHERE GarnishID IN ({2}))", (S)1001, P.Part, syms);
 
 					// Bump our internal RV marker to the Mft rv:
 					if (mf != null)

@@ -5,7 +5,7 @@ namespace Dradetor
     [Internal.Table(EProfile.MiscQ, Unique = "ItemID,ItemType,Kind")]
     public class MiscQ : Bag, IWorkItem, IEntity
     {
-        public P ItemType = (P)1000;
+        public P ItemType = P.Document;
         #region IWorkItem
         private Id mID;
         [Internal.Column(ECol.ID)]
@@ -68,7 +68,7 @@ namespace Dradetor
             if (from == (S)(-1))
                 from = StateID;
 
-            if (!DB.SetStateFrom(ID, from, to, error, (P)1000))
+            if (!DB.SetStateFrom(ID, from, to, error, P.Document))
                 return false;
             // An error of -1 means none given and is stored as E.None.
             if (error == (E)(-1))
@@ -94,13 +94,13 @@ namespace Dradetor
         public virtual bool CanApplyTransition(TArgs args) => false;
         #endregion
 
-        public static MiscQ Get(Id item, EKind kind) => Get(item, (P)1000, kind);
+        public static MiscQ Get(Id item, EKind kind) => Get(item, P.Document, kind);
         public static MiscQ Get(Id item, P profile, EKind kind) => DB.FetchOne<MiscQ>("ItemID={0} AND ItemType={1} AND Kind={2}", item, profile, kind);
         /// <summary>
         /// Does nothing without the engine licence. An existing (item, type, kind) entry is saved
         /// again rather than duplicated, matching the unique key; it keeps its current state.
         /// </summary>
-        public static void Append(Id item, EKind kind, P itemtype = (P)1000)
+        public static void Append(Id item, EKind kind, P itemtype = P.Document)
         {
             if (!Lic.Engine)
                 return;
@@ -126,7 +126,7 @@ namespace Dradetor
     [Internal.Table(EProfile.FallbackQ, Unique = "ItemID,ItemType")]
     public class FallbackQ : Bag, IEntity
     {
-        public P ItemType = (P)1000;
+        public P ItemType = P.Document;
         #region interface
         private Id mID;
         [Internal.Column(ECol.ID)]
