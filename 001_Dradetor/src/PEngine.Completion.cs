@@ -302,7 +302,7 @@ public static partial class PEngine
 			w.Todo = 0;
 		}
 
-		var jjs = new HashSet<Id>();
+		var jobIds = new HashSet<Id>();
 		var save = new HashSet<IEntity>{w};
 		//Update the quantities for the job item directly
 		foreach(var lp in lyt.Parts)
@@ -321,7 +321,7 @@ public static partial class PEngine
 						if (jci.QtyDone >= jci.Qty) {
 							jci.QtyDone = jci.Qty;
 						}
-						jjs.Add(jci.JobID);
+						jobIds.Add(jci.JobID);
 						save.Add(jci);
 					}
 				} else {

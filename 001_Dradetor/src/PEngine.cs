@@ -214,8 +214,8 @@ public static partial class PEngine
 		// to mm from the DXF unit. The raw material is then looked up under that material.
 		if (oraw == null)
 		{
-			var thkk = set.GetThicknessKeysOrDefault();
-			if (!thkk.IsBlank() && TryGetMisc(ppi, thkk, P, out var thkstr) && float.TryParse(thkstr, out othk))
+			var thkKeys = set.GetThicknessKeysOrDefault();
+			if (!thkKeys.IsBlank() && TryGetMisc(ppi, thkKeys, P, out var thkstr) && float.TryParse(thkstr, out othk))
 			{
 				othk = othk.ToMM(PX.Settings.Import.DXFUnit);
 				if (othk > 0 && !mtl.IsBlank())

@@ -306,13 +306,13 @@ namespace Dradetor
             {
                 return false;
             }
-            bool hmm = ID == other.ID;
+            bool sameId = ID == other.ID;
             if (ID == default)
             {
                 return Name == other.Name;
             }
 
-            return hmm;
+            return sameId;
         }
 
         public override bool Equals(object obj)
