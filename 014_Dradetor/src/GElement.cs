@@ -34,10 +34,10 @@ public class GElement
         Name = XLator.XL(tag);
         Tag = tag; 
         if (tag == EGTag.None) NoGang = true; // no one should ever gang the empty glob
-        string ttsh = "EGTag." + tag + ".Tooltip";
-        ttsh = XLator.EnglishName(ttsh);
-        if (!ttsh.IsBlank())
-            ToolTip = ttsh;
+        string tip = "EGTag." + tag + ".Tooltip";
+        tip = XLator.EnglishName(tip);
+        if (!tip.IsBlank())
+            ToolTip = tip;
     }
     protected GElement(string name, EGTag tag = EGTag.None) : this(tag)
     {
