@@ -1039,7 +1039,7 @@ namespace Dradetor
 
 			Material.Reset();
 
-			foreach (IDictionary<string, object> setting in (List<object>) ((IDictionary<string, object>) jsmtls).Get("All"))
+			foreach (IDictionary<string, object> setting in (List<object>) jsmtls.Get("All"))
 			{
 				var mtl = Material.Find(setting.GetS("Name"));
 
