@@ -559,7 +559,7 @@ namespace Dradetor {
 			var files = new List<string>();
 			// JobRef is sanitised for use as a folder name; without one, the job number is used.
 			static string getJobPath( Job job ) {
-				return job.JobRef.IsBlank() ? (string)$"Job-{job.JobNumber}" : PX.SanitizeFilename( job.JobRef );
+				return job.JobRef.IsBlank() ? $"Job-{job.JobNumber}" : PX.SanitizeFilename( job.JobRef );
 			}
 			var folderDlg = new System.Windows.Forms.FolderBrowserDialog() { ShowNewFolderButton = true, SelectedPath = sLastJobFolder };
 			folderDlg.ShowNewFolderButton = true;

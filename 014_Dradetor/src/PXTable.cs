@@ -74,7 +74,7 @@ public class PXTable : UserControl
         c.Measure(false);
         // The row height is taken from a measured bold blank cell, so it follows the current font.
         // Every row in all three grids uses this height.
-        myRow = ((Size)c.DesiredSize).Height.Round(0) ;
+        myRow = c.DesiredSize.Height.Round(0) ;
 
         // Status columns hold composite content that needs two extra pixels of height.
         if (Enumerable.Range(0, mCB.Cols).Any(x => mCB.GetSemantics(null, x) == ESemantics.Status))
@@ -89,7 +89,7 @@ public class PXTable : UserControl
         if (mCB.CanPickRows)
         {
             cell00 = MakeCell(mAllRows,ESemantics.None,false,true,false,null,mCB.CanPickRows) ;
-            mAllRowsCheck = (cell00 as Border).Child as Controls.PXCheckBox ;
+            mAllRowsCheck = cell00.Child as Controls.PXCheckBox ;
             cell00.BorderThickness = Geo.Thk(0, 0) ;
         }
         else

@@ -167,7 +167,7 @@ class PageNode : Node
 		// An empty entry at index 0 makes the list line up with the one-based material IDs used by
 		// pages.
 		mcam.Insert(0, "");
-		var ordered = pages.OrderBy(x => (string)mcam[x.Material]).ThenBy(x => x.Thickness).ThenBy(x => x.Desc).ToList(); 
+		var ordered = pages.OrderBy(x => mcam[x.Material]).ThenBy(x => x.Thickness).ThenBy(x => x.Desc).ToList(); 
 		var result = new List<PageNode>();
 
 		var g = ordered.GroupBy(x => x.Material);
@@ -243,7 +243,7 @@ class PageNode : Node
 	{
 		if(Children.Count > 0)
 		{
-			var lst = Children.OfType<PageNode>().OrderBy(x => (string)mtls[x.MaterialID])
+			var lst = Children.OfType<PageNode>().OrderBy(x => mtls[x.MaterialID])
 				.ThenBy(x => x.Thickness).ThenBy(x => x.Desc).ToList();
 			Children.Clear();
 			Children.AddRange(lst);

@@ -1375,7 +1375,7 @@ namespace Dradetor
 
 			PX.RunDialog(outerPanel);
 								
-			return (EGTag)(object)outerPanel.Tag;
+			return (EGTag)outerPanel.Tag;
 		}
 
 		/// <summary>
