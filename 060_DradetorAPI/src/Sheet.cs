@@ -50,7 +50,7 @@ public string RM => Q.RM;
 
 public float Thickness => Q.Thickness;
 
-public EGrain Grain { get => Q.Grain; set => Q.Grain = (EGrain)value; }
+public EGrain Grain { get => Q.Grain; set => Q.Grain = value; }
 
 public float Width => Q.Width;
 
