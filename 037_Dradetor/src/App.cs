@@ -151,7 +151,7 @@ namespace Dradetor
                         return true;
                     }
                     if (item is PartVM partvm)
-                        return (editor = new DocEditor((Part)partvm.Item)).OpenPart(partvm.Machine);
+                        return (editor = new DocEditor(partvm.Item)).OpenPart(partvm.Machine);
 
                     if (item is ToolingVM tooling)
                         return (editor = new DocEditor(tooling.Part.Item)).OpenPart(tooling.Machine);

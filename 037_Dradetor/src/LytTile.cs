@@ -38,7 +38,7 @@ namespace Dradetor
 			VM.EditName = false;// show title
 			VM.Refresh();
 		}
-		void OnDeleteMouseUp(object a, MouseButtonEventArgs c) { ((Action<object>)VM.DeleteCB)(VM); }
+		void OnDeleteMouseUp(object a, MouseButtonEventArgs c) { VM.DeleteCB(VM); }
 
 		#region --- static data ---
 		static readonly BitmapSource ImgTrash = UI.GetUIIcon("trash");
@@ -200,7 +200,7 @@ namespace Dradetor
 					SetRight(bm, 6);
 					// The callback gets the VM, not the layout, so outside code can work with the
 					// bound object.
-					bm.MouseUp += (a, c) => ((Action<object>)VM.DeleteCB)(VM);// pass only vm to allow external binding
+					bm.MouseUp += (a, c) => VM.DeleteCB(VM);// pass only vm to allow external binding
 				}
 				UpdateTips();
 
