@@ -310,7 +310,7 @@ namespace Flux
 
                 if (overlap.Flex == null && plane1.Ent.Windward.None() && plane2.Ent.Windward.None())
                 {
-                  // this is a workaround to the flex crease DDx...
+                  // this is a workaround to the flex crease (see FindNearMultiSpanFlex)...
                   var swap = false;
                   var near = FindNearMultiSpanFlex(plane1);
                   if (near == null)

@@ -341,20 +341,20 @@ namespace Flux
       xfm          *= step ;
       dropCS       += step;
 
-      var     floorTilt  = Matrix3.Rotation(EAxis.X, shelf.FloorTilt.D2R() * (this.Shelf.IsSouth ? 1 : -1));
+      var     floorRotation  = Matrix3.Rotation(EAxis.X, shelf.FloorTilt.D2R() * (this.Shelf.IsSouth ? 1 : -1));
       var     temp  = shelf.Floor.Height / 2f ;
       var     partBound  = new Collider(mColl, xfm).GetBound() ;
       // The second step slides the part along the tilted floor until it is 1 unit from the wall
       // edge on the side the shelf faces.
       var     diff  = this.Shelf.IsSouth ? -temp - partBound.YMin + 1 : temp - partBound.YMax - 1;
-      var     step2 = new Vector3(0, diff, 0) * floorTilt;
+      var     step2 = new Vector3(0, diff, 0) * floorRotation;
       xfm          *= step2 ;
       dropCS       += step2 ;
 
       // With a tilted back wall, a third search pushes the part toward the wall until contact.
       if (shelf.BackWallTilt > 0)
       {
-        var     dir     = (this.Shelf.IsSouth ? -Vector3.YAxis : Vector3.YAxis) * floorTilt;
+        var     dir     = (this.Shelf.IsSouth ? -Vector3.YAxis : Vector3.YAxis) * floorRotation;
         var     step3   = Collider.BinarySearch(comp, mColl, xfm, dir, partBound.Size.Y, 0.05, 0.2) ;
         dropCS          += step3 ;
       }
