@@ -316,7 +316,7 @@ public partial class NestJob {
 				else if (stackSheets == bestSheets)
 				{
 					immutableArray = BestSolution;
-					NestPattern bestFirst = immutableArray[0];
+					NestPattern bestTop = immutableArray[0];
 					NestPattern stackTop = mPatternStack.Peek();
 					bool packedCompletely;
 					bool allPartsComplete = Job.Parts.All((NestPart p) => p.Quantity.Complete);
@@ -325,14 +325,14 @@ public partial class NestJob {
 					// parts the first pattern holds.
 					if (!miPartsPackedCompletely)
 					{
-						if (bestFirst.PartsOnSheet < stackTop.PartsOnSheet)
+						if (bestTop.PartsOnSheet < stackTop.PartsOnSheet)
 						{
 							immutableArray = mPatternStack.ToImmutableArray();
 							miPartsPackedCompletely = packedCompletely;
 							BestSolution = immutableArray;
 						}
 					}
-					else if (allPartsComplete && stackTop.Payload < bestFirst.Payload - 0.001)
+					else if (allPartsComplete && stackTop.Payload < bestTop.Payload - 0.001)
 					{
 						BestSolution = mPatternStack.ToImmutableArray();
 					}
