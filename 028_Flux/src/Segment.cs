@@ -468,7 +468,7 @@ public struct Segment
             pts.Add(B);
             return;
         }
-        const double PIOVER2 = 1.5707963267948966;
+        const double PIOVER2 = Geo.HalfPI;
         var span = AngularSpan;
         // One Bézier per quarter turn or less; the 1e-3 slack stops an exact quarter arc from
         // being split in two. A half circle gives n = 2.
@@ -525,7 +525,7 @@ public struct Segment
     public Bound2d ExactBound
     {
         get {
-            const double PIOVER2 = 1.5707963267948966;
+            const double PIOVER2 = Geo.HalfPI;
             // A straight or monotone piece reaches its extremes only at its ends.
             if (!IsCurved || IsMonotone)
                 return new Bound2d(A,B);
