@@ -2799,7 +2799,7 @@ namespace Flux
         {
             switch (prop)
             {
-                case (EProp)137:
+                case EProp.Xfm:
                     if (comp.Item is BDispenser)
                     {
                         Dirty(EInput.DispenserCfg);
@@ -2809,16 +2809,16 @@ namespace Flux
                         Dirty(EInput.Furniture);
                     }
                     break;
-                case (EProp)27:
-                case (EProp)28:
+                case EProp.ItemAdded:
+                case EProp.ItemRemoved:
                     if (comp.IsOnFloor)
                     {
                         Dirty(EInput.Furniture);
                     }
                     break;
-                case (EProp)24:
-                case (EProp)25:
-                case (EProp)29:
+                case EProp.Args:
+                case EProp.Item:
+                case EProp.CupTypes:
                     if (comp.IsOnFloor)
                     {
                         Dirty(EInput.Furniture);
@@ -2836,7 +2836,7 @@ namespace Flux
                             break;
                     }
                     break;
-                case (EProp)152:
+                case EProp.GripperConfig:
                     Dirty(EInput.GripperCfg);
                     break;
             }
@@ -2851,9 +2851,9 @@ namespace Flux
             BendMount mount = (BendMount)sender;
             switch (prop)
             {
-                case (EProp)17:
-                case (EProp)103:
-                case (EProp)126:
+                case EProp.MountPt:
+                case EProp.IsFlipped:
+                case EProp.Pieces:
                     // Upper mounts are punches and the rest are dies, so only that side's caches
                     // are dropped.
                     if (mount.IsUpper)
@@ -2865,21 +2865,21 @@ namespace Flux
                         Dirty(EInput.Die);
                     }
                     break;
-                case (EProp)127:
+                case EProp.SensorPair:
                     Dirty(EInput.SensorPair);
                     break;
             }
         }
         private void OnSetupPropChanged(object sender, EProp prop)
         {
-            if (prop == (EProp)128)
+            if (prop == EProp.ClampPos)
             {
                 Dirty(EInput.ClampPos);
             }
         }
         private void OnTechPropChanged(object sender, EProp prop)
         {
-            if (prop == (EProp)117)
+            if (prop == EProp.BGVariant)
             {
                 Dirty(EInput.BGPos);
             }
