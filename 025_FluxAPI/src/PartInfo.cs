@@ -120,7 +120,7 @@ public class PartInfo
 		}
 	}
 
-	[Rep((EGTag)605)]
+	[Rep(EGTag.Thickness)]
 	public double Thickness
 	{
 		get
@@ -133,7 +133,7 @@ public class PartInfo
 		}
 	}
 
-	[Rep((EGTag)608)]
+	[Rep(EGTag.Weight)]
 	public double Weight => Q.Weight;
 
 	public Attachment[] Attachments
