@@ -5,7 +5,7 @@ namespace Dradetor
     /// <summary>
     /// Content record holding raw bytes; the array is stored and returned as given, with no copy.
     /// </summary>
-    [Internal.Table((P)10001)]
+    [Internal.Table(P.Blob)]
     public class Blob : Content
     {
         public override P ProfileID => EProfile.Blob;
