@@ -1714,7 +1714,7 @@ namespace Dradetor
             if (!csvfile.IsFile())
                 return null;
 
-            var import = assembly ? ENewJob.Assembly : (ENewJob)0;
+            var import = assembly ? ENewJob.Assembly : ENewJob.Default;
             var docs = AddFiles(new[] { csvfile }, progress: progress, import: import, tmpDir: tmpDir);
             return docs.Item2.FirstOrDefault();
         }
