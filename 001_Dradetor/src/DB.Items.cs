@@ -51,7 +51,7 @@ namespace Dradetor
             var table = AuType.TryGet(profile)?.Table?.Root;
             if (table == null)
                 return false;
-            if (error == (E)(-1))
+            if (error == E.Undef)
                 error = E.Null;
             int n = Exec($"UPDATE [{table.Name}] SET StateID={{0}}, ErrorCode={{1}} WHERE ID={{2}} AND StateID={{3}}", (short)to, (short)error, (int)id, (short)from);
             if (n <= 0)

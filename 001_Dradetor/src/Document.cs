@@ -129,7 +129,7 @@ namespace Dradetor
         /// -1 is the marker for "not given": from defaults to the current state and error to
         /// E.Null.
         /// </summary>
-        public virtual bool SetState(S to, E error = (E)(-1), S from = (S)(-1))
+        public virtual bool SetState(S to, E error = E.Undef, S from = (S)(-1))
         {
 	        if (from == (S) (-1))
 		        from = StateID;
@@ -137,7 +137,7 @@ namespace Dradetor
 	        // fields change only after that succeeds.
 	        if (!DB.SetStateFrom(ID, from, to, error, P.Document))
 		        return false;
-	        if (error == (E) (-1))
+	        if (error == E.Undef)
 		        error = E.Null;
 	        ErrorCode = error;
 	        StateID = to;

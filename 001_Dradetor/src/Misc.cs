@@ -63,7 +63,7 @@ namespace Dradetor
         /// A from of -1 means "use the current state". The row only changes if the stored state
         /// still equals from; otherwise false is returned and this object is left as it was.
         /// </summary>
-        public virtual bool SetState(S to, E error = (E)(-1), S from = (S)(-1))
+        public virtual bool SetState(S to, E error = E.Undef, S from = (S)(-1))
         {
             if (from == (S)(-1))
                 from = StateID;
@@ -71,7 +71,7 @@ namespace Dradetor
             if (!DB.SetStateFrom(ID, from, to, error, P.Document))
                 return false;
             // An error of -1 means none given and is stored as E.None.
-            if (error == (E)(-1))
+            if (error == E.Undef)
                 error = E.None;
 
             ErrorCode = error;

@@ -183,7 +183,7 @@ namespace Dradetor
         /// Persists on success. A failed base transition restores ToolingStatus and Feasible so the
         /// record is left as it was.
         /// </summary>
-        public override bool SetState(S to, E error = (E)(-1), S from = (S)(-1))
+        public override bool SetState(S to, E error = E.Undef, S from = (S)(-1))
         {
             var oldstatus = ToolingStatus;
             var oldeng = Feasible;

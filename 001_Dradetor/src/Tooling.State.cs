@@ -6,13 +6,13 @@ namespace Dradetor
         /// Changes the state on the server when the stored state still equals from (the current
         /// state by default); the local fields change only after that succeeds.
         /// </summary>
-        public virtual bool SetState(S to, E error = (E)(-1), S from = (S)(-1))
+        public virtual bool SetState(S to, E error = E.Undef, S from = (S)(-1))
         {
             if (from == (S)(-1))
                 from = StateID;
             if (!DB.SetStateFrom(ID, from, to, error, P.Tooling))
                 return false;
-            if (error == (E)(-1))
+            if (error == E.Undef)
                 error = E.Null;
             ErrorCode = error;
             StateID = to;
