@@ -154,7 +154,7 @@ namespace Dradetor
         /// <summary>
         /// -1 means no error is set.
         /// </summary>
-        private E mErr = unchecked((E)(-1));
+        private E mErr = E.Undef;
 
 
         public E Error { get { return mErr; } set { mErr = value; } }
