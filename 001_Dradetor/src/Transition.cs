@@ -411,7 +411,7 @@ namespace Dradetor
             var val = ID == other.ID;
             // States with ID 25000 are told apart by Name. GetHashCode mixes in the name for that
             // ID as well, so the two stay consistent.
-            if (ID == (S)25000)
+            if (ID == S.Custom)
             {
                 return Name == other.Name;
             }
@@ -425,7 +425,7 @@ namespace Dradetor
         public override int GetHashCode()
         {
             int hash = ID.GetHashCode();
-            if (ID == (S)25000)
+            if (ID == S.Custom)
             {
                 hash = ((hash << 5) + hash) ^ Name.GetHashCode();
             }
