@@ -917,11 +917,11 @@ namespace Dradetor {
 						PEngine.ImportPart(part.ID);
 					} catch( APIException e ) {
 						Str errstr = e.Code switch { 
-						  (EResult)403 => (Str)654,
-						  (EResult)404 => (Str)655,
-						  (EResult)405 => (Str)656,
-						  (EResult)406 => (Str)657,
-						  (EResult)401 => (Str)653,
+						  EResult.PartTooThick => (Str)654,
+						  EResult.NoBendSurfacesFound => (Str)655,
+						  EResult.PartTooThin => (Str)656,
+						  EResult.PartTooSmall => (Str)657,
+						  EResult.NeedSurfaceModel => (Str)653,
 						  _ => (Str)10,
 						};
 						BA.Out( EOut.Alert, part?.Name + ": " + XLator.XL( errstr ) );
