@@ -708,7 +708,7 @@ static class Program {
          var machine = Machine.All.FirstOrDefault(x => x.Name == st.Name);
          if (machine != null) {
             var size = Geo.ToNPt(Geo.Clamp(part.Size2D, 250, true));
-            var flags = (ERender)20;
+            var flags = ERender.AnimationFigure;
             if (Settings.SendToolingAnimation)
                flags |= (ERender)64;
             else
