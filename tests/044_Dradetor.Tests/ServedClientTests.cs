@@ -99,6 +99,13 @@ namespace Dradetor.Server.Tests
 		}
 
 		[Fact]
+		public void ServiceBinding_SignsAndEncryptsWithTheCallersWindowsAccount()
+		{
+			// Server and clients both take this binding, so every call travels secured and authenticated.
+			Assert.Contains(IPC.GetBinding().CreateBindingElements(), e => e is System.ServiceModel.Channels.WindowsStreamSecurityBindingElement);
+		}
+
+		[Fact]
 		public void NCDelivery_RefusedAtTheCutLicence()
 		{
 			var nc = Path.Combine(Path.GetTempPath(), "PServerClient", Guid.NewGuid().ToString("N"));

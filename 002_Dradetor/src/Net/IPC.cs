@@ -153,7 +153,7 @@ namespace Dradetor.Net
 		internal static Binding GetTcpBinding ()
 		{
 			var res = new NetTcpBinding {
-				Security = { Mode = SecurityMode.None },
+				Security = { Mode = SecurityMode.Transport },
 				ReliableSession = { Enabled = false }
 			};
 			res.MaxBufferPoolSize = res.MaxReceivedMessageSize = res.MaxBufferSize = Int32.MaxValue;

@@ -456,7 +456,7 @@ namespace Dradetor.Net
 		{
 			var binding = new NetTcpBinding
 			{
-				Security = { Mode = SecurityMode.None },
+				Security = { Mode = SecurityMode.Transport },
 				MaxBufferSize = int.MaxValue,
 				MaxBufferPoolSize = int.MaxValue,
 				MaxReceivedMessageSize = int.MaxValue,
