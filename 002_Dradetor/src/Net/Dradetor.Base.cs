@@ -552,10 +552,10 @@ namespace Dradetor.Net {
 
 		internal static PipeSecurity CreatePipeSecurity() {
 			var security = new PipeSecurity();
-			var users = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-			// Read/write access is granted to any authenticated local user, so processes running
-			// as other accounts can also connect.
-			security.SetAccessRule(new PipeAccessRule(users, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+			var user = WindowsIdentity.GetCurrent().User;
+			// Read/write access is granted to this process's account only: the engine starts its
+			// agents, and the desktop its monitor, under the same account.
+			security.SetAccessRule(new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 			return security;
 		}
 	} //PipeServer
