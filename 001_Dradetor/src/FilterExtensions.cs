@@ -114,8 +114,7 @@ namespace Dradetor
                         }
                         else if (exp.Op[0] == '<')
                         {
-                            // "< 5" becomes [-99999999, 4) and "<= 5" becomes [-99999999, 5).
-                            max = max - 1;
+                            // "< 5" becomes [-99999999, 5) and "<= 5" becomes [-99999999, 6).
                             min = -99999999;
                             if (exp.Op.EndsWith('=')) max = max + 1;
                         }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Dradetor;
 using Xunit;
 
@@ -29,6 +30,15 @@ namespace Dradetor.Tests
 			Assert.Contains("Layouts.", sql);
 			Assert.Contains("Documents.Name", sql);
 			Assert.Contains("CAST (Documents.RV AS bigint) AS RV", sql);
+		}
+
+		/// <summary>Filters: a typed "&lt;5" on a date column keeps 4 in its half-open range, and "&lt;=5" keeps 5.</summary>
+		[Fact]
+		public void DateFilter_LessThanKeepsTheValuesBelowTheLimit()
+		{
+			var col = AuColumn.Get("JobItems.DueDate");
+			Assert.Equal((-99999999, 5), new Filter(col) { Text = "<5" }.GetDateRanges().Single());
+			Assert.Equal((-99999999, 6), new Filter(col) { Text = "<=5" }.GetDateRanges().Single());
 		}
 
 		/// <summary>Settings: the factory layer comes from the store, the installation layer over it.</summary>
