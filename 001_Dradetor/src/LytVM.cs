@@ -128,9 +128,9 @@ namespace Dradetor {
 			if (list.Count == 0) { return false; }
 
 			var index = list.IndexOf(Selection).Wrap(list.Count, delta);
-			// The selections are taken before the new selection is set and passed to the Hub.
-			var selections = Selections.OfType<DocVM>().ToList();
 			Selection = list[index] as DocVM;
+			// The selections are taken after the new selection is set and passed to the Hub.
+			var selections = Selections.OfType<DocVM>().ToList();
 
 			// b/c Hub's somewhat flaky with selections
 			Hub.SetSelection(selections);
