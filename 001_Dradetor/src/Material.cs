@@ -166,7 +166,7 @@ namespace Dradetor
         var a36 = new Material { Name = "STEEL", Density = 7.85f };
         a36.AddRawMaterial(new RawMaterial(a36, "St37-10", 1.0f));
         // The default STEEL entry is built but not stored; the returned list starts empty.
-        return (Cfg.DB.All = new List<Material>());
+        return new List<Material>();
       }
       //                                  endregion
       return Cfg.DB.All ?? (Cfg.DB.All = new List<Material>());
