@@ -107,9 +107,10 @@ namespace Dradetor
         /// </summary>
         public FrameworkElement Make()
         {
-            // Make runs again on every rebuild and refills this same list, so entries from the
-            // previous build must go first.
+            // Make runs again on every rebuild and refills this same list and map, so entries from
+            // the previous build must go first.
             mPieces.Clear();        // This list is being shared; need to clear it out
+            mUIMap.Clear();
 
             mG.GetUI(mPieces);
 
