@@ -53,7 +53,7 @@ public partial class BDepositPlan
 				if (mCanonicalDropCS.IsNil)
 				{
 					mCanonicalDropCS = AlignToOrigin(mPlan.mCell.DepositExpert.
-						ComputeDropCS(false, Deposit.Regrip));
+						ComputeDropCS(false, Deposit?.Regrip));
 
 					// Some legacy jawfluxen were not parallel to the ground plane
 					if (mPlan.Pattern == EBDeposit.Conveyor && mPlan.mCell.UsingJawGripper)
