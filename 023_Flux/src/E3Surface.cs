@@ -75,10 +75,13 @@ public class E3Surface : Entity3 {
 	}
 
 	/// <summary>
-	/// The cached outer points are left as they were, so they may still describe the previous
-	/// surface.
+	/// The cached outer points and bound are dropped, so they are rebuilt from the new surface.
 	/// </summary>
-	public void ReplaceSurface(Surface surf) => mSurf = surf;
+	public void ReplaceSurface(Surface surf) {
+		mSurf = surf;
+		_outerPoints = null;
+		mFlags &= ~E3Flags.BoundValid;
+	}
 
 	protected override void XformImp(Matrix3 xfm) {
 		mSurf.Xform(xfm);

@@ -352,6 +352,19 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void ReplacedSurface_IsBoundedByTheNewSurface()
+		{
+			Polygon3 Square(double s) => new(new[] { Geo.P3(0, 0, 0), Geo.P3(s, 0, 0), Geo.P3(s, s, 0), Geo.P3(0, s, 0) }, Vector3.ZAxis);
+			var es = new E3Surface(Square(10));
+			Assert.Equal(10, es.Bound.XMax, 6);
+
+			es.ReplaceSurface(Square(20));
+
+			Assert.Equal(20, es.Bound.XMax, 6);
+			Assert.Equal(20, es.OuterPoints.Max(p => p.Y), 6);
+		}
+
+		[Fact]
 		public void Untangle_AnEdgeHoldingAShorterCollinearOne_KeepsTheLongEdgesFullLength()
 		{
 			var segs = UntangleSeg.Untangle(new[] { (Geo.P2(0, 0), Geo.P2(10, 0)), (Geo.P2(2, 0), Geo.P2(5, 0)) }).ToList();
