@@ -28,16 +28,14 @@ namespace Flux
 
         // prerequisites for operations
         NeedModel = 101,            // primary CAD part needed
-        /// <summary>
-        /// NotSheetMetalModel and NeedBendTech share the value 102, so a switch cannot have a case
-        /// for each and a stored 102 reads back as whichever name the runtime picks first.
-        /// </summary>
         NotSheetMetalModel = 102,   // model is not a sheet metal model
 
         /// <summary>
-        /// Numbers are persisted or compared, so existing values must not be renumbered.
+        /// Numbers are persisted or compared, so existing values must not be renumbered. This one
+        /// has its own value, the first one free here and in Flux.API's EResult, so it is not
+        /// taken for NotSheetMetalModel.
         /// </summary>
-        NeedBendTech = 102,
+        NeedBendTech = 107,
         NeedCutTech = 103,          // no CutTech tech was supplied
         NeedDrawing = 104,          // drawing needed is absent
         IsAssembly = 105,           // model is an assembly

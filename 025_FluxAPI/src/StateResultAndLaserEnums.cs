@@ -252,10 +252,10 @@ namespace Flux.API {
         NeedModel						= 101,
         NotSheetMetalModel				= 102,
         /// <summary>
-        /// NeedBendTech has the same value as NotSheetMetalModel (102), so a cast or switch on 102
-        /// cannot tell the two apart, and ToString gives only one of the names.
+        /// NeedBendTech has its own value, the same as in the engine's EResult, so a cast or switch
+        /// tells it apart from NotSheetMetalModel (102).
         /// </summary>
-        NeedBendTech					= 102,
+        NeedBendTech					= 107,
         NeedCutTech						= 103,
         NeedDrawing						= 104,
         IsAssembly                      = 105,

@@ -60,6 +60,14 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void BendTooling_OfAPartWithoutBendData_IsShownAsNotSheetMetalModel()
+		{
+			var part = FX.LoadPart(Engine.Dxf(Engine.Dir));
+
+			Assert.Equal(nameof(EResult.NotSheetMetalModel), part.DoBendTooling().ToString());
+		}
+
+		[Fact]
 		public void CommandFile_WithoutFluxHeader_IsRejected()
 		{
 			var file = Path.Combine(Engine.Dir, "job.fxcmd");
