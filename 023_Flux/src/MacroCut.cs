@@ -44,20 +44,19 @@ namespace Flux
 			double appLimit = sd.Args[0] / 2;
 			switch (sd.Id)
 			{
-				case ShapeId.K_LINE:
+				case ShapeId.Round:
 					frac = 0.0;
 					appLimit *= 2;
 					break;
-				case ShapeId.K_TRIANGLE:
-				case ShapeId.K_STAR_PENT:
-				case ShapeId.K_STAR_HEX:
+				case ShapeId.Hexagon:
+				case ShapeId.HalfRound:
 					frac = 2.5;
 					break;
-				case ShapeId.K_RHOMBUS:
+				case ShapeId.CornerRoundSemi:
 					frac = 1.0;
 					appLimit = sd.Args[1] / 1.414;
 					break;
-				case ShapeId.K_CROSS:
+				case ShapeId.SquareRot:
 					frac = 3.0;
 					appLimit = sd.Args[1] / 1.414;
 					break;
@@ -67,7 +66,7 @@ namespace Flux
 
 			// Build the pline
 			var frac0 = frac - 1e-6;
-			// For a line the start is 0.0, so the end is placed just before 1.0 instead of just
+			// For a round shape the start is 0.0, so the end is placed just before 1.0 instead of just
 			// before 0.0.
 			if (frac == 0.0)
 				frac0 = 1.0 - 1e-6;
@@ -79,7 +78,7 @@ namespace Flux
 
 			// Compute the approach angle
 			var approachAngle = bits[0].GetSlopeAt(0.0) + HALF_PI;
-			if (sd.Id == ShapeId.K_RHOMBUS || sd.Id == ShapeId.K_CROSS)
+			if (sd.Id == ShapeId.CornerRoundSemi || sd.Id == ShapeId.SquareRot)
 			{
 				approachAngle = sd.Angle - QUARTER_PI;
 			}

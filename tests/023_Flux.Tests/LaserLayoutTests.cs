@@ -149,6 +149,21 @@ namespace Flux.Tests
 				Assert.Contains("PM=30.000", new Layout(part, true).GenerateCode(Path.Combine(Engine.Dir, "plate.DIN")).Split('\n').Select(a => a.Trim()));
 		}
 
+		// With laser macros for inner contours on a machine that takes circles, the holes are macro cuts that start
+		// on the circle's vertex, the entry the autotooler chose for round shapes.
+		[Fact]
+		public void CircleHoles_WithLaserMacros_AreMacroCutFromTheirVertex()
+		{
+			var config = Config("97");
+			config.Machine.Cut.SplShapeMask = ESplShapeMask.Circle;
+			config.SettingsLaserCAM.UseLaserMacros = Sheaf.ELaserMacro.Inner;
+
+			var cuts = Tooled(PlateDxf(Engine.Dir), config).CutTech.AllSteps.OfType<MacroCut>().ToArray();
+
+			Assert.Equal(2, cuts.Length);
+			Assert.All(cuts, a => Assert.Equal(a.EntityPline.Pline.P1, a.Start));
+		}
+
 		// With its pierce set to None the point has no pierce condition, and so is not marked.
 		[Fact]
 		public void DrawingPoint_WithPierceNone_IsNotMarking()
