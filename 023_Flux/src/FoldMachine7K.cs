@@ -94,8 +94,8 @@ public class FoldMachine7K : FoldMachine
     {
         // 0 = no plier span in, 1 = one plier side in, 2 = both plier sides in
         var spans = RearPlierSpans;
-        // Starts at the lowest Y and raises it to the highest edge crossing the plier span ends.
-        double py = pline.Bound.YMin;
+        // Starts below any Y and raises it to the highest edge crossing the plier span ends.
+        double py = double.MinValue;
         foreach (var x in spans.SelectMany(a => new[] { a.Min, a.Max }))
         {
             // Vertical probe from -100 to 100 at each span end.
@@ -103,7 +103,7 @@ public class FoldMachine7K : FoldMachine
             foreach (var (p, _) in list)
                 py = Math.Max(py, p.Y);
         }
-        // Below -9999 means the outline had no usable bound, so the top edge is used.
+        // Below -9999 means no edge crossed a span end, so the top edge is used.
         if (py < -9999) py = pline.Bound.YMax; // no edge at all
         // Offset 0.1 checks the pushed plier just above the found edge.
         if (PlinesCrasher.Crashing(pline.DiscretizeP(Geo.TessErr), Vector2.Zero, new[] { RearPlierPushedOutline }, new(0, py + 0.1)))
