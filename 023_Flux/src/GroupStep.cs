@@ -36,7 +36,7 @@ namespace Flux
 		}
 
 		public override double DistTo(Point2 pt) {
-			return Atoms.Select(a => a.Step.DistTo(pt)).Min();
+			return Atoms.Select(a => a.Step.DistTo(pt * a.InvXfm)).Min();
 		}
 
 		public override Point2 End {
