@@ -40,7 +40,7 @@ public class HoopsReader
    };
 
    private bool mAborted, mFinished;
-   private static bool gLoading;
+   private static int gLoading;
    private CancellationToken mCancel;
    private readonly Dictionary<string, object> mKeys;
    private readonly string mFile;
@@ -150,12 +150,11 @@ public class HoopsReader
    public Model3? Load()
       {
       // Only one load runs at a time across all readers; a later caller keeps pumping messages
-      // until the static flag clears.
-      while(gLoading)
+      // until it takes the static flag once the earlier load clears it.
+      while(Interlocked.CompareExchange(ref gLoading, 1, 0) != 0)
          Hub.MessagePump();
       try
          {
-         gLoading = true;
          string file = mFile;
          bool deleteFile = false;
          // A path that only the application's own file access can read is copied to a local file
@@ -221,7 +220,7 @@ public class HoopsReader
          }
       finally
          {
-         gLoading = false;
+         Interlocked.Exchange(ref gLoading, 0);
          }
 
       string? materialFirst = null;
