@@ -621,9 +621,9 @@ namespace Flux {
     public List<int> GetDatumRows(EBendKind kind) {
       var resultRows = new List<int>();
       bool anotherRow = true;
+      int kindRowId = 0;
 
       while (anotherRow) {
-        int kindRowId = 0;
         int error = (int)TBS.EError.SUCCESS;
         switch (kind) {
           case EBendKind.AirBend: {
