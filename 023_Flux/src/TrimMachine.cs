@@ -50,8 +50,8 @@ namespace Flux
       /// </summary>
       /// <remarks>Clones and fixes the mechanism, but reuses the mesh resources</remarks>
       internal Mechanism LoadMechanism() {
-         // The first load for an IdN is cached as the master and returned directly; later calls
-         // get clones. The caller of the first load therefore holds the cached instance itself.
+         // The first load for an IdN is returned directly and a clone of it is cached as the
+         // master; later calls get clones of that master, so no caller holds the cached instance.
          if (!sMechanisms.TryGetValue(IdN, out var mechanism)) {
             var mechDir = "mc:" + IdN + '/';
             using (var rss = BA.OpenRead($"{mechDir}mechanism.curl")) {
@@ -60,7 +60,7 @@ namespace Flux
                // reference.
                mechanism.EnumTree.ForEach(a => a.SelectionProxy = new object());
             }
-            sMechanisms.Add(IdN, mechanism);   // Add to cache
+            sMechanisms.Add(IdN, mechanism.Clone());   // Add to cache
          }
          else
             mechanism = mechanism.Clone();     // Return a clone
