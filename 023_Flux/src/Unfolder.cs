@@ -346,6 +346,11 @@ public class Unfolder
 		if (flags.Has(EDoFlags.UseModelCS))
 			mPose.ProcessCS = mModel.HandleCS;
 
+		// A later tolerance pass gathers these again, so the previous pass's are dropped first.
+		mFormings.Clear();
+		mFormHits.Clear();
+		mMarkings.Clear();
+		mBendFlexMap.Clear();
 		foreach (var e in mModel.Entities)
 		{
 			if (e is E3Plane ep)

@@ -226,6 +226,23 @@ namespace Flux.Tests
 			Assert.All(bl.Pts, pt => Assert.Equal(30, pt.Y, 3));
 		}
 
+		// A plate with a scribed mark whose outline is two open pieces 0.02 apart at both joins, so only the second,
+		// looser joining tolerance closes it: the flat carries the mark once.
+		[Fact]
+		public void Unfold_OutlineClosedAtTheSecondTolerance_KeepsOneCopyOfTheMark()
+		{
+			var mark = Pline.MakeCircle(new Point2(50, 30), 5);
+			mark.IsConMarking = true;
+			var outline = new[] { new Pline(Geo.P2(0, 0, 100, 0, 100, 60)), new Pline(Geo.P2(100, 60.02, 0, 60, 0, 0.02)) };
+			var model = new Model3();
+			model.Entities.Add(new E3Plane(outline.Append(mark), Matrix3.Identity) { Layer = new Layer3() });
+			var part = new Part { Model = model };
+
+			Assert.Equal(EResult.OK, part.DoUnfold());
+
+			Assert.Single(part.Dwg.E2Plines, e => e.Layer.Use == Layer2.EUse.Mark);
+		}
+
 		[Fact]
 		public void FlatExport_DxfFromSaveFlat_ImportsBack()
 		{
