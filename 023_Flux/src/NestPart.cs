@@ -228,8 +228,8 @@ namespace Flux{
 			set {
 				if (value.TryParseRange(out int start, out int end)){
 					Quantity.Min = start;
+					Quantity.Max = end;
 				}
-				Quantity.Max = end;
 			}
 		}
 		public Size2 PartSize => Part?.Dwg?.Bound.Size ?? new Size2();

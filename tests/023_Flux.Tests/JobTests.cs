@@ -668,6 +668,17 @@ namespace Flux.Tests
 			Assert.Equal(NestPart.ERotationConstraints.Free, Assert.Single(job.Parts).Rotate);
 		}
 
+		// A part's quantity typed as text that is neither a number nor a range leaves the part's quantities as they were.
+		[Fact]
+		public void NestPartQuantityText_NotANumber_KeepsMinimumAndMaximum()
+		{
+			var part = new NestPart("plate", "plate.dxf", 2, 5);
+
+			part.PartQtyDisplayTxt = "a few";
+
+			Assert.Equal("2-5", part.PartQtyDisplayTxt);
+		}
+
 		// The part's own layout, as Flux's workflow panel makes it, takes its sheet from the factory quick-nest settings.
 		[Fact]
 		public void QuickNest_WithFactorySettings_PlacesThePartWithinTheSheetMargin()
