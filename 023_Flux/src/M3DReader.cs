@@ -433,7 +433,9 @@ public class M3DReader : MReader
 			FX_MESHSURFACE => LoadMesh(layer),
 			FX_PATCH => LoadE3Patch(layer),
 			FX_NCYLINDER => LoadNCylinder(),
-			_ => null,
+			// NURB and surface-of-revolution records have no reader, so their data cannot be stepped
+			// over; the file is refused as an unknown record is.
+			_ => throw new IOException($"MetaIn error: Unsupported record {type}"),
 		};
 	}
 	private Part LoadModel()

@@ -82,6 +82,23 @@ namespace Flux.Tests
 			Assert.Equal("STAINLESS", part.Info.MatlName);
 		}
 
+		// A plate and a NURB surface record, which has no reader to step over its data: the file is refused as unreadable.
+		[Fact]
+		public void MetaCam3dfx_WithANurbSurface_IsRefusedAsUnreadable()
+		{
+			MetaCamMetals();
+			var file = FxFile(Engine.Dir, "nurb.3dfx", 7, w =>
+			{
+				Str(w, "");
+				w.Write(8); Str(w, "0"); w.Write(0xFF0000u); w.Write(0u); w.Write(7); w.Write(2.0);	// FX_LAYER3, metal 7
+				Plane(w, 1, (0, 0, 1), (0, 0, 0), (100, 0, 0), (100, 40, 0), (0, 40, 0));
+				w.Write(20); w.Write(0); w.Write(0u);	// FX_NURBSURFACE on layer 0, its colour
+				w.Write(2);								// FX_EOF
+			});
+
+			Assert.Throws<IOException>(() => FX.LoadPart(file));
+		}
+
 		[Fact]
 		public void MetaCamPdgfx_PlateLoadsWithItsOutlineAndBendLine()
 		{
