@@ -31,9 +31,9 @@ namespace Flux
         NotSheetMetalModel = 102,   // model is not a sheet metal model
 
         /// <summary>
-        /// Numbers are persisted or compared, so existing values must not be renumbered. This one
-        /// has its own value, the first one free here and in Flux.API's EResult, so it is not
-        /// taken for NotSheetMetalModel.
+        /// Numbers are persisted or compared, so the results that are returned keep their values.
+        /// This one, which nothing returns, takes the first value free here and in Flux.API's
+        /// EResult, so it is not taken for NotSheetMetalModel.
         /// </summary>
         NeedBendTech = 107,
         NeedCutTech = 103,          // no CutTech tech was supplied
