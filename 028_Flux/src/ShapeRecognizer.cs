@@ -1123,8 +1123,8 @@ namespace Flux {
         Point2 midpoint = segment.Midpoint;
         Point2 p1 = equal1And2 ? Node(Base + 2) : (equal2And0 ? Node(Base) : Node(Base + 1));
         double n = midpoint.DistTo(p1);
-        // The centroid is one third of the way from the apex to the base midpoint.
-        return mSD.Set(ShapeId.Form20, (1.0 / 3.0).Along(p1, midpoint), Symm180(segment.Slope - PI / 2.0), n, (2.0 * Atan2(segment.Length / 2.0, n)).R2D());
+        // The centroid is two thirds of the way from the apex to the base midpoint.
+        return mSD.Set(ShapeId.Form20, (2.0 / 3.0).Along(p1, midpoint), Symm180(segment.Slope - PI / 2.0), n, (2.0 * Atan2(segment.Length / 2.0, n)).R2D());
       }
     }
 
@@ -1174,7 +1174,7 @@ namespace Flux {
         Point2 p1 = equal2And4 ? corner2 : (equal4And0 ? corner3 : corner1);
         double n = midpoint.DistTo(p1);
         // This uses the same triangle rule as Form20, with the sides extended to their corners.
-        return mSD.Set(ShapeId.Form22, (1.0 / 3.0).Along(p1, midpoint), Symm180(seg.Slope - PI / 2.0), n, (2.0 * Atan2(seg.Length / 2.0, n)).R2D(), radius);
+        return mSD.Set(ShapeId.Form22, (2.0 / 3.0).Along(p1, midpoint), Symm180(seg.Slope - PI / 2.0), n, (2.0 * Atan2(seg.Length / 2.0, n)).R2D(), radius);
       }
     }
 
@@ -1194,7 +1194,7 @@ namespace Flux {
         Segment segment = mPline[(n1 + 2) % mC];
         Point2 midpoint = segment.Midpoint;
         double n2 = midpoint.DistTo(apex);
-        return mSD.Set(ShapeId.Form23, (1.0 / 3.0).Along(apex, midpoint), Symm180(segment.Slope - PI / 2.0), n2, (2.0 * Atan2(segment.Length / 2.0, n2)).R2D(), firstArc.Item1.Radius);
+        return mSD.Set(ShapeId.Form23, (2.0 / 3.0).Along(apex, midpoint), Symm180(segment.Slope - PI / 2.0), n2, (2.0 * Atan2(segment.Length / 2.0, n2)).R2D(), firstArc.Item1.Radius);
       }
     }
 

@@ -144,6 +144,16 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void Form22_MadeAroundTheOrigin_IsRecognizedWithItsCentroidThere()
+		{
+			BA.InitB();
+			var desc = new ShapeRecognizer(ShapeMaker.Make(ShapeId.Form22, 30, 40, 2)).Recognize();
+			Assert.Equal(ShapeId.Form22, desc.Id);
+			Assert.Equal(0, desc.Cen.X, 6);
+			Assert.Equal(0, desc.Cen.Y, 6);
+		}
+
+		[Fact]
 		public void SingleD_WithItsFlatOnTheRim_IsACircleOfTheGivenDiameter()
 		{
 			BA.InitB();
