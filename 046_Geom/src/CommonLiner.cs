@@ -135,8 +135,9 @@ namespace Geom {
         public uint GetSharePair(int n) {
             // The scan runs lazily on the first call and the sorted list is cached, so later calls
             // with any n reuse it. It uses CheckQuick, which only marks pairs and builds no
-            // segments.
+            // segments; the edge starts it trims are put back, so MarkCommon can still follow.
             if (mSharedList == null) {
+                List<Point> starts = mEvents.Select(a => a.E.A).ToList();
                 foreach (Event upcoming in mEvents) {
                     if (upcoming.Enter) {
                         bool match = false;
@@ -148,6 +149,8 @@ namespace Geom {
                         mActive.Remove(upcoming.E);
                     }
                 }
+                for (int i = 0; i < mEvents.Count; i++)
+                    mEvents[i].E.A = starts[i];
                 mSharedList = mShared
                     .OrderBy(a=>a)
                     .ToList();

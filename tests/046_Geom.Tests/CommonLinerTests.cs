@@ -27,6 +27,19 @@ namespace Geom.Tests
 			Assert.Equal(0u, cl.GetSharePair(1));
 		}
 
+		[Fact]
+		public void GetSharePair_BeforeMarkCommon_LeavesTheCommonCutAsItWas()
+		{
+			var cl = new CommonLiner();
+			cl.SetInput(Set(Rect(0, 0, 100, 50), Rect(100, 0, 100, 50), Rect(300, 0, 50, 50)));
+			Assert.Equal((0u << 16) + 1, cl.GetSharePair(0));
+			cl.MarkCommon();
+
+			var paths = All(cl.PostProcess(0)).Select(Points).ToList();
+
+			Assert.Equal(All(Marked().PostProcess(0)).Select(Points), paths);
+		}
+
 		[Theory]
 		[InlineData(0)] // common cut
 		[InlineData(1)] // notch hole
