@@ -439,7 +439,7 @@ internal class MCBWriter {
 				// XOR of fixed and flipped: the flag is 1 when the two states agree and 0 when
 				// they differ.
 				head.Flip = op.IsFixed(plane) ^ op.IsFlipped ? 0 : 1;
-				head.FaceSense = ii<=0 ? 0 : op.PartFlip== EHandlingFlip.RotateR ? 1 : 0;
+				head.FaceSense = ii<0 ? 0 : op.PartFlip== EHandlingFlip.RotateR ? 1 : 0;
 			}
 
 			DRange fullSpan = op.XFullSpan.Translated(op.MappingPt.X);

@@ -72,6 +72,20 @@ public class PressBrakeControlTests
 		Assert.All(axes, a => Assert.Equal(a.Item1.StartsWith("Z") ? "50" : "100", a.Item2));
 	}
 
+	// Komatsu: the first bend's process block takes the right flip of its op as face sense 1; only the flat pose
+	// before it has none.
+	[Fact]
+	public void NC_Komatsu_FirstBendWithARightFlip_WritesFaceSenseOne()
+	{
+		var part = PressBrakeJobTests.Tooled(out var dir, "400002");
+		part.BendTech.NCIndex = 0;
+		part.BendTech.Ops[0].PartFlip = Flux.EHandlingFlip.RotateR;
+
+		var text = Text(Flux.Hub.GenerateNC(part, "komatsu"), dir);
+
+		Assert.Contains("FaceSense:1", Regex.Match(text, @"\$1 .*").Value);
+	}
+
 	// The program as text: Beldavex and Safan PBP programs are zips (their entries), Komatsu's is binary (as the
 	// engine's MCB dump shows it).
 	static string Text(object nc, string dir)
