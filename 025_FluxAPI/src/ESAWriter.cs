@@ -71,19 +71,19 @@ namespace Flux.API {
             }
             Out(dm.MountPt.X - ldiff);
             Out(pm.MountPt.X - pdiff);
-            // Pads the tool table to four stations, so nothing is padded once there are four or
-            // more punches.
-            for (var j = puns.Count; j < 4; j++) {
-               Out("", 2);
-               Out("0.000000", 4);
-            }
+         }
+         // Pads the tool table to four stations, so nothing is padded once there are four or
+         // more punches.
+         for (var j = puns.Count; j < 4; j++) {
+            Out("", 2);
+            Out("0.000000", 4);
+         }
 
-            Out(bendcount);
-            Out((double)mInfo.FlatSize.X);         // workpiece flat size
-            for (int j = 0; j < 7; j++) {
-               Out(0);
-               Out("0.000000");
-            }
+         Out(bendcount);
+         Out((double)mInfo.FlatSize.X);         // workpiece flat size
+         for (int j = 0; j < 7; j++) {
+            Out(0);
+            Out("0.000000");
          }
       }
 

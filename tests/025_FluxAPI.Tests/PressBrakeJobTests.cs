@@ -88,6 +88,22 @@ public class PressBrakeJobTests
 		Assert.Equal(new[] { "90", "90" }, lines.Skip(lines.IndexOf("0.400000", at) + 1).Take(2));
 	}
 
+	// ESA: the tool table has four stations whatever the punch count, so a second punch leaves the header's length
+	// (and the bend count and flat size after its stations) where one punch has them.
+	[Fact]
+	public void NC_Esa_TwoPunchMounts_KeepTheHeaderLength()
+	{
+		var part = Tooled(out _);
+		var setup = part.BendTech.Setups[0];
+		var punch = setup.Mounts.First(a => a.Tool is Flux.BPunch);
+		setup.Mounts.Add(new Flux.BendMount(setup, punch.Tool, punch.Pieces, Flux.Geo.P3(punch.MountPt.X + 400, punch.MountPt.Y, punch.MountPt.Z), false));
+
+		var lines = ((string)Flux.Hub.GenerateNC(part, "esa")).Split('\n').Select(a => a.TrimEnd('\r')).ToList();
+
+		Assert.Equal(50, lines.IndexOf("Piega"));
+		Assert.Equal("2", lines[34]);
+	}
+
 	// BNC: the part, tool and bend-step tables, with the material, thickness, tools and gauge of the part.
 	[Fact]
 	public void NC_Bnc_WritesPartToolsAndSteps()
