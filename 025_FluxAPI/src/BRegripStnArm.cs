@@ -36,10 +36,10 @@ class BRegripStnArm
   public string Arm => ((char)(65 + mArm)).ToString();
 
   /// <summary>
-  /// Every arm shows the component's first cup type. State 2 hides cup, angle and grid.
+  /// Each arm shows the cup type mounted on it. State 2 hides cup, angle and grid.
   /// </summary>
   [RepAttribute(4310, AutoInclude = true, Width = 10)]
-  public string Cup => mState == 2 ? "-" : mComp.CupTypes[0];
+  public string Cup => mState == 2 ? "-" : mComp.CupTypes[mArm];
 
   [RepAttribute(4311, AutoInclude = true, Width = 10)]
   public string Angle => mState == 2 ? "-" : mAngle.ToString();

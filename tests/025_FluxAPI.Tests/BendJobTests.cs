@@ -27,6 +27,19 @@ public class BendJobTests
 		Assert.Equal(file, msg.Args[0]);
 	}
 
+	// Bend-cell report: each arm of a regrip station shows the cup type mounted on it (cup i sits on arm i).
+	[Fact]
+	public void RegripStnArm_ReportsTheCupOfItsOwnArm()
+	{
+		var stn = new Flux.BRegripStn { YPins = new float[] { 0, 100 }, ArmStroke = new Flux.DRange(250, 350) };
+		var comp = new Flux.BCComponent(null, stn, Flux.Matrix3.Identity) { CupTypes = System.Collections.Immutable.ImmutableArray.Create("FSGA16", "SAXM50") };
+		var type = typeof(Library).Assembly.GetType("Flux.API.BRegripStnArm");
+
+		var arm = Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public, null, new object[] { comp, 1 }, null);
+
+		Assert.Equal("SAXM50", type.GetProperty("Cup").GetValue(arm));
+	}
+
 	// API mode stays behind the licence check.
 	[Fact]
 	public void ApiModeNeedsLicence()
