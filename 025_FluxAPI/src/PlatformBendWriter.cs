@@ -140,7 +140,7 @@ internal class PlatformBendWriter
 	/// </summary>
 	private string WriteBendingData()
 	{
-        string data = File.ReadAllText(ScDataTemplateFilepath.AbsolutePath);
+        string data = File.ReadAllText(ScDataTemplateFilepath.LocalPath);
         return data
             .Replace("$generateDateTime", DateTime.Now.ToString("O"))
             .Replace("$programName", Path.GetFileName(mPart.Q.Info.FileName))
