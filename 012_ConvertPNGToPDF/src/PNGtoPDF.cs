@@ -78,9 +78,9 @@ namespace ConvertPNGToPDF
 
             PdfWriter.GetInstance(document, new FileStream(fileToCreate, FileMode.Create));
 
-            document.Open();
-            // Margins set after Open apply from the next page onward.
+            // Margins set before Open apply to the first page too.
             document.SetMargins(0f, 0f, 0f, 0f);
+            document.Open();
 
             foreach (string pngFile in pngFiles)
             {

@@ -72,5 +72,18 @@ namespace ConvertPNGToPDF.Tests
             Assert.Equal(842f, size.Height);
             reader.Close();
         }
+
+        [Fact]
+        public void CreatePdf_FullPageImage_CoversTheFirstPageWithoutMargins()
+        {
+            string pdf = Path.Combine(dir, "full.pdf");
+            ITextPDFHelper.CreatePDF(pdf, new System.Collections.Generic.List<string> { Png("full.png", 595, 842) });
+
+            var reader = new PdfReader(pdf);
+            Assert.Equal(1, reader.NumberOfPages);
+            // the image is drawn 595 by 842 points from the page's lower left corner
+            Assert.Contains("595 0 0 842 0 0 cm", System.Text.Encoding.ASCII.GetString(reader.GetPageContent(1)));
+            reader.Close();
+        }
     }
 }
