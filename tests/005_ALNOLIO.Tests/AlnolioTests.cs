@@ -59,5 +59,12 @@ namespace ALNOLIO.Tests {
 			var version = Run("Version").Output.Split('\n');
 			Assert.Equal("PreImport=json", version[1].Trim());
 		}
+
+		[Fact]
+		public void PreImportOfMissingJson_ReturnsInvalidDataCode() {
+			var (code, output) = Run("PreImport", Path.Combine(NewDir(), "missing.json"), NewDir());
+			Assert.Equal(6, code);
+			Assert.Equal("", output.Trim());
+		}
 	}
 }

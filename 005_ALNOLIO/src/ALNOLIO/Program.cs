@@ -77,11 +77,10 @@ class Program
     // Create .csv and .dxf based on .json
     private static void JsonToCsv(string jsonfile, string csvpath, ref string csvfile)
     {
-        var content = File.ReadAllText(jsonfile);
         NestRequest? tRequest;
         try
         {
-            tRequest = content.ParseJson<NestRequest>();
+            tRequest = File.ReadAllText(jsonfile).ParseJson<NestRequest>();
         }
         catch
         {
@@ -147,11 +146,10 @@ class Program
         if(!File.Exists(file))
             return null;
         
-        var content = File.ReadAllText(file);
         NestRequest? tRequest;
         try
         {
-            tRequest = content.ParseJson<NestRequest>();
+            tRequest = File.ReadAllText(file).ParseJson<NestRequest>();
         }
         catch 
         {
