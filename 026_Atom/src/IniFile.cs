@@ -130,9 +130,9 @@ namespace Atom
 
         public string GetS(string key, string def)
         {
+            Sync();
             if (mnSecStart != -1)
             {
-                Sync();
                 // Keys match case-insensitively with no spaces allowed before '='. Values have
                 // surrounding quotes removed, so "k = \"x\"" yields x.
                 key = String.Concat(key.ToUpper(), "=");
@@ -259,6 +259,7 @@ namespace Atom
             if (IsReadonly)
                 throw new Exception("IniFile is readonly, since it was created from a StreamReader.");
 
+            Sync();
             // Skipping a write that changes nothing also avoids touching the file timestamp.
             if (value != null && GetS(key) == value.ToString())
                 return this;

@@ -72,6 +72,21 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void IniFile_ReloadsChangedFileBeforeReadingAddedSectionOrRemovingKey()
+		{
+			string file = Temp("c.ini");
+			File.WriteAllLines(file, new[] { "[S]", "K=1" });
+			var ini = new IniFile(file, "S");
+			var added = new IniFile(file, "T");
+			// another program adds a section and a key
+			File.WriteAllLines(file, new[] { "[T]", "J=3", "[S]", "K=1", "L=4" });
+			File.SetLastWriteTime(file, DateTime.Now.AddMinutes(1));
+			Assert.Equal("3", added.GetS("J"));
+			ini.Set("K", null);
+			Assert.Equal(new[] { "[T]", "J=3", "[S]", "L=4" }, File.ReadAllLines(file));
+		}
+
+		[Fact]
 		public void Shifter_RoundTripsObjectGraph()
 		{
 			var a = new Item { Name = "a", Count = 2, Values = { 1.5, -2 }, Map = { { "x", 1 } } };
