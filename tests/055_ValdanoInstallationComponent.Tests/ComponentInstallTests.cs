@@ -89,6 +89,26 @@ public class ComponentInstallTests
 	}
 
 	[Fact]
+	public void FileReplacedByAFailedCopyIsRestored()
+	{
+		using (var m = new Machine())
+		{
+			var dest = Path.Combine(m.Target, "app.cfg");
+			File.WriteAllText(dest, "mine");
+			var package = m.Package("copy", Machine.Component("Copy", "1.0.0",
+				new XElement("Properties", Property("DEST", dest)),
+				new XElement("Execute",
+					new XElement("Exec", new XAttribute("Type", "Install"), new XAttribute("Command", "/bin/sh"), new XAttribute("Arguments", "-c \"rm [PackageRoot]/app.cfg\"")),
+					new XElement("Copy", new XAttribute("Source", "[PackageRoot]/app.cfg"), new XAttribute("Destination", "[DEST]")))),
+				("app.cfg", "theirs"));
+
+			Assert.NotEqual(TeExitCode.Success, m.Install(package));
+			Assert.True(File.Exists(dest), m.Log);
+			Assert.Equal("mine", File.ReadAllText(dest));
+		}
+	}
+
+	[Fact]
 	public void ExecRunsACommandAndJudgesItsExitCode()
 	{
 		using (var m = new Machine())

@@ -382,14 +382,14 @@ namespace Valdano.Installation.Component.Actions {
                 this.Logger.Debug("Delete File: {0}", dest);
                 this.Try(() => this.fileWrap.SetAttributes(dest, FileAttributes.Normal), TeIgnoreErrors.IE_NONE);
                 this.Try(() => this.fileWrap.Delete(dest), TeIgnoreErrors.IE_NONE);
+            }
 
-                XAttribute backupAttribute = item.Attribute("Backup");
-                if (backupAttribute != null) {
-                    string backupFileName = backupAttribute.Value;
-                    string backupFilePath = Path.Combine(this.systemProperties.RollbackFolder, backupFileName);
-                    this.Logger.Debug("Rollback File: {0} => {1}", backupFilePath, dest);
-                    this.Try(() => this.fileWrap.Copy(backupFilePath, dest, true), TeIgnoreErrors.IE_NONE);
-                }
+            XAttribute backupAttribute = item.Attribute("Backup");
+            if (backupAttribute != null) {
+                string backupFileName = backupAttribute.Value;
+                string backupFilePath = Path.Combine(this.systemProperties.RollbackFolder, backupFileName);
+                this.Logger.Debug("Rollback File: {0} => {1}", backupFilePath, dest);
+                this.Try(() => this.fileWrap.Copy(backupFilePath, dest, true), TeIgnoreErrors.IE_NONE);
             }
 
             progressCallback(itemCost, dest);
