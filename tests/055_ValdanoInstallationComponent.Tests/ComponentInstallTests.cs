@@ -169,6 +169,30 @@ public class ComponentInstallTests
 	}
 
 	[Fact]
+	public void VariableNotReachedByAFailedInstallationIsLeftAlone()
+	{
+		using (var m = new Machine())
+		{
+			Environment.SetEnvironmentVariable("VIEWER_DRAWINGS", "mine");
+			try
+			{
+				var package = m.Package("env", Machine.Component("Env", "1.0.0",
+					new XElement("EnvironmentVariables",
+						new XElement("EnvironmentVariable", new XAttribute("Name", "windir"), new XAttribute("Value", "x"), new XAttribute("Target", "Process"), new XAttribute("Type", "Set")),
+						new XElement("EnvironmentVariable", new XAttribute("Name", "VIEWER_DRAWINGS"), new XAttribute("Value", "x"), new XAttribute("Target", "Process"), new XAttribute("Type", "Add"))),
+					new XElement("Execute", new XElement("InstallEnvironmentVariables"))));
+
+				Assert.NotEqual(TeExitCode.Success, m.Install(package));
+				Assert.Equal("mine", Environment.GetEnvironmentVariable("VIEWER_DRAWINGS"));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("VIEWER_DRAWINGS", null);
+			}
+		}
+	}
+
+	[Fact]
 	public void FilesInsideANestedApplyAreInstalled()
 	{
 		using (var m = new Machine())

@@ -247,9 +247,13 @@ namespace Valdano.Installation.Component.Actions
                 string variableName = environmentVariable.RequiredAttribute("Name").AsString();
                 EnvironmentVariableTarget target = environmentVariable.Attribute("Target").AsEnvironmentVariableTarget(EnvironmentVariableTarget.Machine);
                 string originalValue = environmentVariable.Attribute("OriginalValue").AsString();
+                // An entry with no OriginalValue that Execute did not mark Installed was left
+                // untouched; writing its null value back would delete the variable.
+                if (originalValue == null && !environmentVariable.Attribute("Installed").AsBoolean(false))
+                {
+                    continue;
+                }
                 Logger.Debug("Restore originalValue: {0} of EnvironmentVariable: {1}, ", originalValue, variableName);
-                // Every entry is written back, whether or not Execute reached it or marked it
-                // Installed.
                 retryService.TryAgainOrThrow(() =>
                 {
                     TcEnvironment.SetEnvironmentVariable(variableName, originalValue, target);
