@@ -59,5 +59,11 @@ namespace Dradetor.API.Tests
 			Assert.Equal("bracket", Util.GetPartnameAndExtn(Path.Combine(NewTmpDir(), "bracket.dxf")).Name);
 			Assert.Equal("bracket", Util.GetPartnameAndExtn(Path.Combine(NewTmpDir(), "bracket.prt.dxf")).Name);
 		}
+
+		[Fact]
+		public void AssyInfo_TotalPartsCountsTheRepeatedPartsOfEachAssembly()
+		{
+			Assert.Equal(15, new CAD.AssyInfo { UniqueParts = 2, PartsInAssembly = 5, AssemblyCount = 3 }.TotalParts);
+		}
 	}
 }

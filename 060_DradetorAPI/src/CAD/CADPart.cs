@@ -26,13 +26,13 @@ public class AssyInfo
   public int UniqueParts;
   public int PartsInAssembly;
   /// <summary>
-  /// Defaults to 1 so TotalParts equals UniqueParts unless set otherwise.
+  /// Defaults to 1 so TotalParts equals PartsInAssembly unless set otherwise.
   /// </summary>
   public int AssemblyCount         = 1;
   
   /// <summary>
-  /// Counts unique parts only; e.g. 5 unique parts with AssemblyCount 3 gives 15, whatever
-  /// PartsInAssembly holds.
+  /// Counts every part, repeats included; e.g. 5 parts in the assembly with AssemblyCount 3 gives
+  /// 15, whatever UniqueParts holds.
   /// </summary>
-  public int TotalParts => UniqueParts * AssemblyCount;
+  public int TotalParts => PartsInAssembly * AssemblyCount;
 }
