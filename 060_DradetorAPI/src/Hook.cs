@@ -109,10 +109,10 @@ internal static void SetRootWindow() {
 public static bool SuppressHoops { set => FX.SuppressHoops = value; }
 
 /// <summary>
-/// Trailing zeros and dots are trimmed together, e.g. "24.1.0" becomes "24.1", and "20.0" would
-/// become "2".
+/// Trailing all-zero components are trimmed, e.g. "24.1.0" becomes "24.1" and "20.0" becomes
+/// "20", while "130.10" stays.
 /// </summary>
-public static string FennozaBuild => BA.FennozaBuild.TrimEnd('0', '.');
+public static string FennozaBuild => System.Text.RegularExpressions.Regex.Replace(BA.FennozaBuild, @"(\.0+)+$", "");
 
 static void OnConnectionRestored() { }
 

@@ -65,5 +65,13 @@ namespace Dradetor.API.Tests
 		{
 			Assert.Equal(15, new CAD.AssyInfo { UniqueParts = 2, PartsInAssembly = 5, AssemblyCount = 3 }.TotalParts);
 		}
+
+		[Fact]
+		public void Lib_FennozaBuildKeepsTheBuildNumberOfAZeroRevision()
+		{
+			var v = typeof(Dradetor.BA).Assembly.GetName().Version;
+			Assert.Equal(0, v.Revision);
+			Assert.Equal(v.Build.ToString(), Lib.FennozaBuild);
+		}
 	}
 }
