@@ -370,7 +370,6 @@ namespace Flux.App
         void OnAddAirbend(object sender, RoutedEventArgs e)
         {
             var datum = mCurrentDatum != null ? mCurrentDatum.Clone() : TBSDatum.MakeDefault(Kind.Bend, mCurrentScenario.Id);
-            mCurrentDatum = datum;
             datum.Kind = Kind.Bend;
             datum.ClearRowId();
 
@@ -390,10 +389,8 @@ namespace Flux.App
                     datum.BAngle = (float)op.IntAngle.R2D();
                     
                     datum.IRadius = (float)op.Radius;
-                    // Both deductions take the simulated deduction. mCurrentDatum is the same
-                    // object as datum at this point, so writing DeductionT through it is the same
-                    // as writing datum.DeductionT.
-                    datum.DeductionE = mCurrentDatum.DeductionT = (float)op.Deduction; 
+                    // Both deductions take the simulated deduction.
+                    datum.DeductionE = datum.DeductionT = (float)op.Deduction; 
                 }
             }
 
