@@ -102,13 +102,18 @@ public sealed class AuReader : AuStream
 		return t;
 		}
 
-	AuType ReadTypeId()
+	AuType ReadTypeId(bool expanded = true)
 		{
 		int id = mStm.ReadIntV();
 		if (id == -1)
 			return null;
 		if (id < mTypes.Count)
+			{
+			// A partial type referenced again in expanded form is followed by its field list
+			if (expanded && mPartial.Contains(mTypes[id]))
+				ReadFieldList(mTypes[id]);
 			return mTypes[id];
+			}
 
 		if (id != mTypes.Count)
 			Except.IOException("Unexpected type ID");
@@ -190,7 +195,7 @@ public sealed class AuReader : AuStream
 				au.Type = PX.FindType(mStm.ReadString());
 				mAuTypes[au.Type] = au;
 				au.Version = mStm.ReadIntV();
-				au.Base = ReadTypeId();
+				au.Base = ReadTypeId(expanded);
 				ReadFieldList(au);
 				break;
 
@@ -214,16 +219,18 @@ public sealed class AuReader : AuStream
 		AuType native = AuType.Get(au.Type);
 		for (int i = 0; i<count; i++)
 			{
+			string name = mStm.ReadString(), altName = mStm.ReadString();
+			// The writer expands a field's type unless the field is kept by id, by guid or as ambient
+			AuField af = native.GetField(altName ?? name);
 			AuField f = new AuField()
 				{
-				Name = mStm.ReadString(),
-				AltName = mStm.ReadString(),
-				FieldAuType = ReadTypeId(),
+				Name = name,
+				AltName = altName,
+				FieldAuType = ReadTypeId(af?.StreamTactic is not (EStreamTactic.Ambient or EStreamTactic.ByGuid or EStreamTactic.ById)),
 				Tag = (EFieldTag)mStm.ReadIntV(),
 				Owner = au,
 				};
 
-			AuField af = native.GetField(f.AltName ?? f.Name);
 			if (af != null)
 				f.IsProperty = af.IsProperty;
 			au.Fields.Add(f);

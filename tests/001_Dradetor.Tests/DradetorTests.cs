@@ -202,6 +202,17 @@ namespace Dradetor.Tests
 			Assert.Equal(7, DataLib.Read(r, TypeCode.Int32));
 		}
 
+		/// <summary>Binary store: a class first written without fields for ambient fields reads its fields where it is streamed later.</summary>
+		[Fact]
+		public void AuStream_PartialTypeStreamedLater_ReadsItsFields()
+		{
+			AuType.MakeForTest(typeof(AuTarget));
+			AuType.MakeForTest(typeof(AuHolder)).Fields.Where(f => f.Name != "Item").ToList().ForEach(f => f.Tag = EFieldTag.Ambient);
+			var data = new AuWriter(new AuHolder { Item = new AuTarget { Label = "c" } }).Save().Data;
+			var back = (AuHolder)AuStream.Load(new MemoryStream(data));
+			Assert.Equal("c", back.Item.Label);
+		}
+
 		/// <summary>Engine scheduler: a task queued before the stop still runs, so its waiting caller gets the result.</summary>
 		[Fact]
 		public void Scheduler_RunsTasksQueuedBeforeTheStop()
@@ -243,6 +254,9 @@ namespace Dradetor.Tests
 			msg.Data.SetLength(msg.Data.Length - 3);
 			Assert.Throws<EndOfStreamException>(() => msg.Deserialize());
 		}
+
+		public class AuTarget { public string Label; }
+		public class AuHolder { public AuTarget Ctx, Ctx2, Item; }
 
 		class Site : ISheafSite
 		{
