@@ -130,10 +130,9 @@ namespace Dradetor
 	        var fold = DB.FetchOne<Folder>("Lineage={0}", lineage);
 	        if (!includesub)
 		        return fold == null ? null : new List<Folder>(){fold};
-            // The LIKE prefix also matches folders whose lineage merely begins with the same text,
-            // and it matches the folder itself, which can then appear twice once it is inserted at
-            // the front.
-            IList<Folder> ret = DB.FetchAll<Folder>(@"Lineage LIKE {0}", lineage + "%");
+            // The LIKE prefix also matches folders whose lineage merely begins with the same text;
+            // the folder itself is left out, as it is inserted at the front.
+            IList<Folder> ret = DB.FetchAll<Folder>(@"Lineage LIKE {0} AND Lineage<>{1}", lineage + "%", lineage);
             if (fold != null)
                 ret.Insert(0,fold);
             return ret;
