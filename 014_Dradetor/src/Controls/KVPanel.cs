@@ -268,7 +268,7 @@ namespace Dradetor.Controls
                 // mValWidth first takes the untrimmed width; maxwidth only truncates this row's
                 // display and cannot shrink the column.
                 var wid = tb2.Measure().Width;
-                mValWidth = Math.Max(mValWidth, wid);
+                max1 |= Max(wid, ref mValWidth);
                 if (maxwidth > 0 && wid > maxwidth)
                 {
                     wid = maxwidth;
