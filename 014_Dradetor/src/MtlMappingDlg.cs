@@ -354,6 +354,7 @@ namespace Dradetor
 			}
 
 			// first is set only when a copied page was found; if none was found, first stays null.
+			if(first == null) return false;
 			if(map == first.Parent)
 			{
 				mSelected.IsExpanded = mSelected.IsSelected = true;
