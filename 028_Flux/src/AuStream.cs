@@ -82,14 +82,18 @@ public sealed class AuReader : AuStream
 		return au;
 	}
 
-	AuType ReadTypeId()
+	AuType ReadTypeId( bool expanded=true )
 	{
 		// Check for null id
 		int index = mStm.ReadIntV();
 		if( index==-1 ) return null;
 
 		// Type in list already
-		if( index<mTypes.Count ) return mTypes[index];
+		if( index<mTypes.Count )
+		{	// A partial type referenced again in expanded form is followed by its field list
+			if( expanded && mPartial.Contains(mTypes[index]) ) ReadFieldList( mTypes[index] );
+			return mTypes[index];
+		}
 		if( index!=mTypes.Count ) Except.IOException( "Unexpected type ID" );
 
 		AuType au = null;
@@ -170,7 +174,7 @@ public sealed class AuReader : AuStream
 			au.Version = mStm.ReadIntV();
 
 			// Read and stash base-class, do not read into base.Fields
-			au.Base = ReadTypeId();
+			au.Base = ReadTypeId( expanded );
 
 			// Fields
 			ReadFieldList( au );
@@ -196,15 +200,17 @@ public sealed class AuReader : AuStream
 		AuType dummy = AuType.Get( au.Type );
 
 		for( int i=0; i<nFields; ++i )
-		{	var af = new AuField
-			{	Name = mStm.ReadString(),
-				AltName = mStm.ReadString(),
-				FieldAuType = ReadTypeId(),
+		{	string name = mStm.ReadString(), altName = mStm.ReadString();
+			// The writer expands a field's type unless the field is kept by id, by guid or as a rung
+			var knownField = dummy.GetField( altName ?? name );
+			var af = new AuField
+			{	Name = name,
+				AltName = altName,
+				FieldAuType = ReadTypeId( knownField?.StreamTactic is not (EStreamTactic.ById or EStreamTactic.BySId or EStreamTactic.ByGuid or EStreamTactic.Rung) ),
 				Tag = (EFieldTag)mStm.ReadIntV(),
 				Owner = au,
 			};
 			// If this type actually knows about itself, set IsProperty
-			var knownField = dummy.GetField( af.AltName ?? af.Name );
 			if( knownField!=null ) af.IsProperty = knownField.IsProperty;
 			au.Fields.Add( af );
 		}

@@ -39,6 +39,12 @@ namespace Flux.Tests
 		public List<List<int>> Rows = new List<List<int>>();
 	}
 
+	public class CurlLinks
+	{
+		public CurlChild Link, Item;
+		public int LinkId { get; set; }
+	}
+
 	public class GeometryTests
 	{
 		[Fact]
@@ -267,6 +273,16 @@ namespace Flux.Tests
 			Assert.Equal(3, back.Count);
 			Assert.Equal(new[] { 9 }, back.Ids);
 			Assert.Equal("c", back.Child.Label);
+		}
+
+		[Fact]
+		public void BinaryRoundTrip_TypeFirstWrittenForAnIdLink_ReadsItsFieldsWhereStreamed()
+		{
+			AuType.MakeForTest(typeof(CurlChild));
+			AuType.MakeForTest(typeof(CurlLinks)).Fields.First(f => f.Name == "Link").Tag = EFieldTag.ById;
+			var data = new AuWriter(new CurlLinks { Item = new CurlChild { Label = "c" } }).Save().Data;
+			var back = (CurlLinks)AuStream.Load(new MemoryStream(data));
+			Assert.Equal("c", back.Item.Label);
 		}
 	}
 
