@@ -961,7 +961,7 @@ namespace cftrumpl_clr
         /// <summary>
         /// Puts N plus a running number after column 9 on each line in a START_TEXT to STOP_TEXT
         /// block. The count restarts at 0 per block, so with step 10 the lines get N10, N20 and so
-        /// on. &gt;&gt;MSGBOX and &gt;&gt;ABORT lines are left unnumbered.
+        /// on. &gt;&gt;MSGBOX and &gt;&gt;ABORT lines and empty lines are left unnumbered.
         /// </summary>
         private static void ReNumber()
         {
@@ -987,6 +987,8 @@ namespace cftrumpl_clr
                     if (Strings.InStr(tmpLine, ">>MSGBOX ", CompareMethod.Binary) > 0)
                         i2 = 1;
                     if (Strings.InStr(tmpLine, ">>ABORT", CompareMethod.Binary) > 0)
+                        i2 = 1;
+                    if (Operators.CompareString(tmpLine, "", false) == 0)
                         i2 = 1;
 
                     if (i2 == 0)

@@ -77,6 +77,32 @@ namespace cftrumpl_clr.Tests
         }
 
         [Fact]
+        public void SheetGroup_BlankedSheetLoadLineInTextBlock_IsDroppedWithoutNumber()
+        {
+            string[] output = Finish(
+                "00000000 @@DORRIVEX",
+                "00000000 BEGIN_PROGRAMM",
+                "00000000 ZA,DA,1",
+                "00000000 DA,'MAIN','HP','',0",
+                "00000000 START_TEXT",
+                "00000000 <SheetLoad>",
+                "00000000 TC_LASER_OFF(1)",
+                "00000000 STOP_TEXT",
+                "00000000 ED",
+                "00000000 ENDE_PROGRAMM");
+
+            Assert.Equal(new[] {
+                "00000000 BEGIN_PROGRAMM",
+                "00000000 ZA,DA,1",
+                "00000000 DA,'MAIN','HP','',0",
+                "00000000 START_TEXT",
+                "00000000 N10TC_LASER_OFF(1)",
+                "00000000 STOP_TEXT",
+                "00000000 ED",
+                "00000000 ENDE_PROGRAMM" }, output);
+        }
+
+        [Fact]
         public void Sysalix_WritesSliceOffsetFromInaFile()
         {
             File.WriteAllLines(Path.Combine(dir, "job.ina"), new[] { "[Job]", "McJobSliceTate=1", "McJobSliceYoko=0" });
