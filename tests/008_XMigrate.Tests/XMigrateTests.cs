@@ -115,5 +115,19 @@ namespace XMigrateTests
 			Assert.False(File.Exists(Path.Combine(home, "12.t3")));
 			Assert.False(Directory.Exists(Path.Combine(home, "machines", "13")));	// type Q is skipped
 		}
+
+		[Fact]
+		public void Mxd_MultiaxisIniWithCantInterpolateWrist_WritesNCCodeAngleStep()
+		{
+			string home = MakeHome();
+			File.WriteAllLines(Path.Combine(home, "12.mxd"), new[] {
+				"type \"L\"", "axis_limits {", "<0, 3000>", "<0, 1500>", "<0, 400>", "}",
+				"type_specific {", "120.5", "-30", "15", "<-360, 360>", "<-120, 120>", "}",
+				"home_location {", "<10, 20, 30>", "}", "nc_origin {", "<0, 0, 5>", "}", "body_elements {", "}", "wrist_elements {", "}" });
+			File.WriteAllLines(Path.Combine(home, "etc", "multiaxis_12.ini"), new[] { "[Basic]", "CantInterpolateWrist=1", "NCCodeAngleStep=2" });
+			Assert.Equal(0, ExeRunner.Run("MetaCAMHost.exe", new[] { Path.Combine(home, "XMigrate.exe") }, home, new Dictionary<string, string> { ["MONO_IOMAP"] = "all" }).ExitCode);
+
+			Assert.Equal("2", (string)Machine(home, 12).Element("CAM3D").Attribute("NCCodeAngleStep"));
+		}
 	}
 }

@@ -363,7 +363,7 @@ namespace XMigrate
                 {
                     AddAttr(cam3d, "CantInterpolateWrist", 1);
                     AddAttr(cam3d, "NCCodeLengthStep", multi.GetF("NCCodeLengthStep", 5.0));
-                    AddAttr(cam3d, "NCCOdeAngleStep", multi.GetF("NCCodeAngleStep", 3.0));
+                    AddAttr(cam3d, "NCCodeAngleStep", multi.GetF("NCCodeAngleStep", 3.0));
                 }
             }
             // Saved before the conversion because MXD2T3 reads machine.xml from disk.
