@@ -176,8 +176,8 @@ internal class CincinnatiWriter
                     int leftSurf    = bgLeft.Surface;
                     int rightSurf   = bgRight.Surface;
                     // A negative surface index is clamped to 0 so it can index the gauge surface
-                    // tables below. The finger selection still receives these clamped values, so
-                    // its -1 tests never see a negative side.
+                    // tables below. The finger selection takes the surfaces as given, so an unused
+                    // side (-1) still counts as unused there.
                     if(leftSurf  < 0) leftSurf  = 0;
                     if(rightSurf < 0) rightSurf = 0;
                     int bgType      = mMC.BGSystem switch
@@ -186,7 +186,7 @@ internal class CincinnatiWriter
                                           "T6Axis" => 9,
                                           _        => 0
                                       };
-                    int fingSel     = GetFingerSelectVal(leftSurf, rightSurf, bgType);
+                    int fingSel     = GetFingerSelectVal(bgLeft.Surface, bgRight.Surface, bgType);
                     // With the T5Axis gauge system both sides go to the same surface, the higher
                     // of the two. This happens only after the finger selection was worked out from
                     // the separate left and right surfaces.

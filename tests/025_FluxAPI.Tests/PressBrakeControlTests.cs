@@ -86,6 +86,22 @@ public class PressBrakeControlTests
 		Assert.Contains("FaceSense:1", Regex.Match(text, @"\$1 .*").Value);
 	}
 
+	// Cincinnati: with the right gauge unused (surface -1) each bend is gauged on the left alone, which a 6-axis gauge
+	// system selects as finger code 6.
+	[Fact]
+	public void NC_Cincinnati_RightGaugeUnused_WritesLeftOnlyFingerSelect()
+	{
+		var part = PressBrakeJobTests.Tooled(out _, "400002");
+		part.BendTech.NCIndex = 0;
+		part.BendTech.BMachine.BGSystem = Flux.BendMachine.EBGSystem.T6Axis;
+		foreach (var g in part.BendTech.Ops.Select(a => a.Gauges[1]))
+			g.Set(g.Vec, -1, (Flux.Vector3)g.Pullback, false, false, 0);
+
+		var text = (string)Flux.Hub.GenerateNC(part, "cincinnati");
+
+		Assert.Equal(new[] { "6", "6" }, Regex.Matches(text, "FingerSel=\"(\\d+)\"").Cast<Match>().Select(a => a.Groups[1].Value));
+	}
+
 	// The program as text: Beldavex and Safan PBP programs are zips (their entries), Komatsu's is binary (as the
 	// engine's MCB dump shows it).
 	static string Text(object nc, string dir)
