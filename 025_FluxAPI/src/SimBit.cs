@@ -314,15 +314,15 @@ namespace Flux {
 				case E.AxisD: {
 					var mech = (Mechanism)Obj;
 					// Read for every axis kind; the robot pose is dereferenced only by the Axis
-					// arms.
+					// arms, which give NaN while there is no robot pose.
 					var rpos = sim.RobotPose(lie);
 					var u = mKind switch {
 						E.Beam => sim.RamPos(lie),
-						E.AxisX => rpos.Axes[0],
-                        E.AxisA => rpos.Axes[1],
-                        E.AxisB => rpos.Axes[2],
-                        E.AxisC => rpos.Axes[3],
-                        E.AxisD => rpos.Axes[4],
+						E.AxisX => rpos?.Axes[0] ?? double.NaN,
+                        E.AxisA => rpos?.Axes[1] ?? double.NaN,
+                        E.AxisB => rpos?.Axes[2] ?? double.NaN,
+                        E.AxisC => rpos?.Axes[3] ?? double.NaN,
+                        E.AxisD => rpos?.Axes[4] ?? double.NaN,
                         E.DieRail => sim.IAxisPos(lie),
                         E.RobotRail => 0,
 						_ => throw new NotImplementedException(),
@@ -375,7 +375,8 @@ namespace Flux {
                 }
 				case E.Gripper: {
 					var rpos = sim.RobotPose(lie);
-					Xfm = new(rpos.WristXfm);
+					// Without a robot pose the gripper stays where it was.
+					if(rpos is not null) Xfm = new(rpos.WristXfm);
 					break;
 				}
                 case E.BendTech:

@@ -161,6 +161,20 @@ public class PressBrakeJobTests
 		Assert.Equal(nc, (string)Flux.Hub.GenerateNC(back, "esa"));
 	}
 
+	// Simulation tree: a robot axis node posed on a step without a robot pose (no cell here) keeps its joint where it was.
+	[Fact]
+	public void SimBit_RobotAxisWithoutRobotPose_KeepsItsJoint()
+	{
+		var tech = Tooled(out _, "400002").BendTech;
+		var root = new Flux.SimBit(Flux.SimBit.E.BendTech, tech, null);
+		var mech = tech.SimMechanism.FindChild("Beam");
+		mech.JValue = 7;
+
+		new Flux.SimBit(Flux.SimBit.E.AxisX, mech, root).UpdateXfm();
+
+		Assert.Equal(7, mech.JValue);
+	}
+
 	// Bend report: GenBendReport renders the shipped template that the settings name to HTML beside the part.
 	[Fact]
 	public void Report_RendersTheShippedBendTemplate()
