@@ -214,6 +214,8 @@ public sealed class AuReader : AuStream
 			if( knownField!=null ) af.IsProperty = knownField.IsProperty;
 			au.Fields.Add( af );
 		}
+		// A base still partial is followed by its field list, as its field values come with ours
+		if( au.Base!=null && mPartial.Contains(au.Base) ) ReadFieldList( au.Base );
 	}
 
 ////////////////////////////////////////////////////////////////////////

@@ -303,6 +303,10 @@ namespace Flux
                 WriteTypeId(field.FieldAuType, !isId);
                 mStm.WriteIntV((int)field.Tag);
             }
+            // A base still described without fields gets its field list next, as its field values
+            // are written with those of this type.
+            if (type.Base != null && mPartial.Remove(type.Base))
+                WriteFieldList(type.Base);
         }
     }
 

@@ -45,6 +45,17 @@ namespace Flux.Tests
 		public int LinkId { get; set; }
 	}
 
+	public class CurlPlate : CurlChild
+	{
+		public int Holes;
+	}
+
+	public class CurlPlateLinks
+	{
+		public CurlPlate Link, Item;
+		public int LinkId { get; set; }
+	}
+
 	public class GeometryTests
 	{
 		[Fact]
@@ -283,6 +294,18 @@ namespace Flux.Tests
 			var data = new AuWriter(new CurlLinks { Item = new CurlChild { Label = "c" } }).Save().Data;
 			var back = (CurlLinks)AuStream.Load(new MemoryStream(data));
 			Assert.Equal("c", back.Item.Label);
+		}
+
+		[Fact]
+		public void BinaryRoundTrip_DerivedTypeFirstWrittenForAnIdLink_ReadsItsBaseFieldsToo()
+		{
+			AuType.MakeForTest(typeof(CurlChild));
+			AuType.MakeForTest(typeof(CurlPlate));
+			AuType.MakeForTest(typeof(CurlPlateLinks)).Fields.First(f => f.Name == "Link").Tag = EFieldTag.ById;
+			var data = new AuWriter(new CurlPlateLinks { Item = new CurlPlate { Label = "c", Holes = 4 } }).Save().Data;
+			var back = (CurlPlateLinks)AuStream.Load(new MemoryStream(data));
+			Assert.Equal("c", back.Item.Label);
+			Assert.Equal(4, back.Item.Holes);
 		}
 	}
 
