@@ -235,6 +235,9 @@ public sealed class AuReader : AuStream
 				f.IsProperty = af.IsProperty;
 			au.Fields.Add(f);
 			}
+		// A base still partial is followed by its field list, as its field values come with ours
+		if (au.Base != null && mPartial.Contains(au.Base))
+			ReadFieldList(au.Base);
 		}
 
 	object ReadObj(AuType nominal, object premade = null)
@@ -559,6 +562,10 @@ public sealed class AuWriter : AuStream
 			WriteTypeId(af.FieldAuType, !guidless);
 			mStm.WriteIntV((int)af.Tag);
 			}
+		// A base still described without fields gets its field list next, as its field values
+		// are written with those of this type
+		if (type.Base != null && mPartial.Remove(type.Base))
+			WriteFieldList(type.Base);
 		}
 
 	void WriteTypeId(AuType type, bool expanded)

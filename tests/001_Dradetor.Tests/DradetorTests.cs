@@ -213,6 +213,19 @@ namespace Dradetor.Tests
 			Assert.Equal("c", back.Item.Label);
 		}
 
+		/// <summary>Binary store: a derived class first written without fields for an ambient field reads its base fields too where it is streamed later.</summary>
+		[Fact]
+		public void AuStream_PartialDerivedTypeStreamedLater_ReadsItsBaseFields()
+		{
+			AuType.MakeForTest(typeof(AuTarget));
+			AuType.MakeForTest(typeof(AuPlate));
+			AuType.MakeForTest(typeof(AuPlateHolder)).Fields.First(f => f.Name == "Ctx").Tag = EFieldTag.Ambient;
+			var data = new AuWriter(new AuPlateHolder { Item = new AuPlate { Label = "c", Holes = 4 } }).Save().Data;
+			var back = (AuPlateHolder)AuStream.Load(new MemoryStream(data));
+			Assert.Equal("c", back.Item.Label);
+			Assert.Equal(4, back.Item.Holes);
+		}
+
 		/// <summary>Engine scheduler: a task queued before the stop still runs, so its waiting caller gets the result.</summary>
 		[Fact]
 		public void Scheduler_RunsTasksQueuedBeforeTheStop()
@@ -257,6 +270,8 @@ namespace Dradetor.Tests
 
 		public class AuTarget { public string Label; }
 		public class AuHolder { public AuTarget Ctx, Ctx2, Item; }
+		public class AuPlate : AuTarget { public int Holes; }
+		public class AuPlateHolder { public AuPlate Ctx, Item; }
 
 		class Site : ISheafSite
 		{
