@@ -125,13 +125,14 @@ public static class DoubleExtensions
             s = f.ToString(type + decimals.ToString());
         if (sign && f >= 0)
             s = "+" + s;
-        // Padding happens after any sign is added: "%+08.2f" on 3.5 gives "00+3.50".
+        // Padding happens after any sign is added, and zeros go after the sign: "%+08.2f" on 3.5
+        // gives "+0003.50".
         int pad = width - s.Length;
         if (pad > 0)
             if (lj)
                 s += new string(' ', pad);
             else
-                s = new string(zfill ? '0' : ' ', pad) + s;
+                s = zfill ? s.Insert(s[0] == '-' || s[0] == '+' ? 1 : 0, new string('0', pad)) : new string(' ', pad) + s;
         // Trimming runs after padding, so with "~" a left-justified field loses its padding
         // spaces.
         if (trim)

@@ -442,6 +442,12 @@ namespace Flux.Tests
 			Assert.Equal(DEval.EStatus.OK, new DEval().Evaluate("-abs(2)", out var val));
 			Assert.Equal(-2, val, 6);
 		}
+
+		[Fact]
+		public void Printf_ZeroFilledNegativeNumber_PutsTheZerosAfterTheSign()
+		{
+			Assert.Equal("-0003.50", (-3.5).Printf("%08.2f"));
+		}
 	}
 
 	public class IniTests
