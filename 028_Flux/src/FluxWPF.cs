@@ -226,11 +226,16 @@ namespace Flux {
 
       public static void AddClickHandler(this UIElement elem, RoutedEventHandler handler) {
          // A click is a press followed by a release within 750 ms; the release handler is detached
-         // again after that window, whether or not it fired.
+         // again after that window, whether or not it fired. A press within the window of an earlier
+         // one starts a new window instead of attaching the handler a second time.
+         int presses = 0;
          elem.MouseDown += async (s, e) => {
+            int press = ++presses;
+            elem.MouseUp -= MouseUp;
             elem.MouseUp += MouseUp;
             await Task.Delay(750);
-            elem.MouseUp -= MouseUp;
+            if (press == presses)
+               elem.MouseUp -= MouseUp;
          };
          void MouseUp(object s, System.Windows.Input.MouseButtonEventArgs e) {
             handler(s, e);
