@@ -238,11 +238,12 @@ public class DocVM<T> : DocVM, IEquatable<DocVM<T>>
          }
          IsDirty = false;
          var docid = this.ID;
-         // When the load fails mItem becomes null, so later ID reads give 0 and IsLoaded is left
-         // unchanged.
-         mItem = Act.Try(() => DB.Load<T>(docid));
-         if (mItem == null)
+         // When the load fails the document held so far is kept, so ID stays and a later reload
+         // can still find it; IsLoaded is left unchanged.
+         var item = Act.Try(() => DB.Load<T>(docid));
+         if (item == null)
             return;
+         mItem = item;
          IsLoaded = true;
          if (!silent)
             Changed(nameof(Item));

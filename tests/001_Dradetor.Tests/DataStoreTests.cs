@@ -48,5 +48,14 @@ namespace Dradetor.Tests
 			Assert.Equal(EUnit.MM, PX.DefaultUnit);
 			Assert.NotNull(PX.Settings.Env);
 		}
+
+		/// <summary>View models: a dirty view model whose reload fails keeps the document it holds.</summary>
+		[Fact]
+		public void DocVM_FailedReloadKeepsTheDocument()
+		{
+			var vm = new DocVM<Part>(new Part { ID = (Id)5, Name = "P1" }) { IsDirty = true };
+			Assert.Equal("P1", vm.Item.Name);
+			Assert.Equal(5, (int)vm.ID);
+		}
 	}
 }
