@@ -360,15 +360,16 @@ namespace Dradetor
             var fi = new FileInfo(file);
             if (!fi.Directory.Exists) fi.Directory.Create();
             using (stm)
-                Act.Try(() => {
+                if (!Act.Try(() => {
                     // FileShare.Read lets other readers open the file while it is written, but no
                     // second writer.
                     using (var fstm = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.Read)) //don't allow write, from GDI-ing on the file
                         stm.CopyTo(fstm);
                     file.RemoveRO();
-                });
-            // The RV is recorded even if the write inside Act.Try failed; Obsolete's timestamp
-            // check is then the only remaining guard.
+                }))
+                    return;
+            // The RV is recorded only when the write succeeded, so a file left partly written is
+            // not stamped as holding the server's content.
             VFS.SetContentRV(file, doc.GetContentRV(url));
         }
 
