@@ -130,9 +130,11 @@ namespace Dradetor
 	        var fold = DB.FetchOne<Folder>("Lineage={0}", lineage);
 	        if (!includesub)
 		        return fold == null ? null : new List<Folder>(){fold};
-            // The LIKE prefix also matches folders whose lineage merely begins with the same text;
-            // the folder itself is left out, as it is inserted at the front.
-            IList<Folder> ret = DB.FetchAll<Folder>(@"Lineage LIKE {0} AND Lineage<>{1}", lineage + "%", lineage);
+            // The LIKE prefix ends in the path separator and its wildcard characters are wrapped in
+            // brackets, so only folders below this one match, not siblings whose name begins with
+            // the same text; the folder itself is left out, as it is inserted at the front.
+            var prefix = lineage.TrimEnd('/').Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
+            IList<Folder> ret = DB.FetchAll<Folder>(@"Lineage LIKE {0} AND Lineage<>{1}", prefix + "/%", lineage);
             if (fold != null)
                 ret.Insert(0,fold);
             return ret;
