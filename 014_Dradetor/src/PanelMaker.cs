@@ -1193,8 +1193,8 @@ namespace Dradetor
             {
                 tb.Background = FBrush.CtrlBgrd;
                 tb.ToolTip = tb.Text;
-                // s is the text shown at build time. If the text is unchanged, nothing is
-                // validated or written back.
+                // s is the text last written back, at first the text shown at build time. If the
+                // text is unchanged, nothing is validated or written back.
                 if (s == tb.Text)
                     return; // A return allowed (buttons integration); A focus change but no change
 
@@ -1211,7 +1211,10 @@ namespace Dradetor
                     // Skipped when focus is lost during unload, so a closing panel does not write
                     // values back.
                     if (tb.IsLoaded)
+                    {
                         gt.Value = conv.ConvertBack(tb.Text, null, null);
+                        s = tb.Text;
+                    }
                 }
             };
             sp.Add(DropShadow(tb));
