@@ -209,8 +209,9 @@ namespace Dradetor.Controls
             {
                 sp.Children.Add(tb);
                 CurGroup?.Add(sp, null);       // may be first element so must go before we add it to self
-                // Throws if no key/value row has been added yet, because mRows is empty.
-                UpdateRow(mRows.Last());
+                // No column grew; the last key/value row, if any, keeps the current widths.
+                if (mRows.Count > 0)
+                    UpdateRow(mRows.Last());
             }
             Panel.Add(sp);
         }
