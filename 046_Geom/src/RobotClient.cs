@@ -51,10 +51,19 @@ namespace Geom
                     String s = enc.GetString(b.ToArray());
                     b.Clear();
                     // Skips an 8-character prefix, then each of 6 comma fields drops its first 3
-                    // characters before parsing. A short or malformed line throws on this thread.
-                    String[] toks = s.Substring(8).Split(new char[] { ',' });
-                    for (int i = 0; i < 6; i++)
-                        A[i] = double.Parse(toks[i].Substring(3));
+                    // characters before parsing. A short or malformed line is skipped whole, and
+                    // the last good values stay.
+                    try
+                    {
+                        String[] toks = s.Substring(8).Split(new char[] { ',' });
+                        double[] a = new double[6];
+                        for (int i = 0; i < 6; i++)
+                            a[i] = double.Parse(toks[i].Substring(3));
+                        A = a;
+                    }
+                    catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is OverflowException)
+                    {
+                    }
                 }
                 else
                     b.Add((byte)n);

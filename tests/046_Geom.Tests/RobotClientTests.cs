@@ -45,5 +45,41 @@ namespace Geom.Tests
 				listener.Stop();
 			}
 		}
+
+		[Fact]
+		public void Init_SkipsAShortLineAndReadsTheNextOne()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			try
+			{
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", "127.0.0.1");
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+				var robot = new RobotClient();
+				var accept = listener.AcceptTcpClientAsync();
+
+				robot.Init();
+
+				Assert.True(accept.Wait(5000));
+				using (var controller = accept.Result)
+				{
+					var stream = controller.GetStream();
+					var lines = Encoding.ASCII.GetBytes("\nAXISPOS:A1=1\nAXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n");
+					stream.Write(lines, 0, lines.Length);
+					var clock = Stopwatch.StartNew();
+					while (robot.Get(5) != -180 && clock.ElapsedMilliseconds < 5000)
+						Thread.Sleep(10);
+					stream.WriteByte(27); // ends the client's listener
+
+					Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) });
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", null);
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
+				listener.Stop();
+			}
+		}
 	}
 }
