@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -58,7 +59,7 @@ namespace Geom
                         String[] toks = s.Substring(8).Split(new char[] { ',' });
                         double[] a = new double[6];
                         for (int i = 0; i < 6; i++)
-                            a[i] = double.Parse(toks[i].Substring(3));
+                            a[i] = double.Parse(toks[i].Substring(3), CultureInfo.InvariantCulture);
                         A = a;
                     }
                     catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is OverflowException)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -76,6 +77,45 @@ namespace Geom.Tests
 			}
 			finally
 			{
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", null);
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void Init_ReadsDecimalPointsUnderACommaDecimalCulture()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // under Mono the listener thread takes it on
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", "127.0.0.1");
+				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+				var robot = new RobotClient();
+				var accept = listener.AcceptTcpClientAsync();
+
+				robot.Init();
+
+				Assert.True(accept.Wait(5000));
+				using (var controller = accept.Result)
+				{
+					var stream = controller.GetStream();
+					var line = Encoding.ASCII.GetBytes("AXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n");
+					stream.Write(line, 0, line.Length);
+					var clock = Stopwatch.StartNew();
+					while (robot.Get(5) != -180 && clock.ElapsedMilliseconds < 5000)
+						Thread.Sleep(10);
+					stream.WriteByte(27); // ends the client's listener
+
+					Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) });
+				}
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
 				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", null);
 				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
 				listener.Stop();
