@@ -165,7 +165,8 @@ public static partial class DoubleExtensions
 		int padding = min - s.Length;
 		if (padding > 0) {
 			if (left) { s = s + new string(' ', padding); }
-			else { s = new string(zeroes ? '0' : ' ', padding) + s; }
+			// Zeros go after a leading sign: "%08.2f" on -3.5 gives "-0003.50".
+			else { s = zeroes ? s.Insert(s[0] == '-' || s[0] == '+' ? 1 : 0, new string('0', padding)) : new string(' ', padding) + s; }
 		}
 
 		if (removeZeros) {

@@ -268,6 +268,12 @@ namespace Dradetor.Tests
 			Assert.Throws<EndOfStreamException>(() => msg.Deserialize());
 		}
 
+		[Fact]
+		public void Printf_ZeroFilledNegativeNumber_PutsTheZerosAfterTheSign()
+		{
+			Assert.Equal("-0003.50", (-3.5).Printf("%08.2f"));
+		}
+
 		public class AuTarget { public string Label; }
 		public class AuHolder { public AuTarget Ctx, Ctx2, Item; }
 		public class AuPlate : AuTarget { public int Holes; }
