@@ -254,15 +254,17 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 					// Colinear
 					var u1 = other.A.LieOn(A, B);
 					var u2 = other.B.LieOn(A, B);
+					// The other edge's ends are taken in the order of u, so each stays with its parameter.
+					var (oa, ob) = u1 > u2 ? (other.B, other.A) : (other.A, other.B);
 					if (u1 > u2) BA.Swap(ref u1, ref u2);
 					if (u1 > 1 - dl11) return false;
 					if (u2 < dl11) return false;  // This can't prevent the noisy behavior
 					// The overlap is clipped to this edge, and each end comes from whichever
 					// segment reaches less far.
 					if (u1 < -dl11) ptA = A;
-					else ptA = other.A;
+					else ptA = oa;
 					if (u2 > 1 + dl11) ptB = B;
-					else ptB = other.B;
+					else ptB = ob;
 					return true;
 				}
 			}
