@@ -190,14 +190,13 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 						var (arc, line) = seg1.IsCurved ? (seg1, seg2) : (seg2, seg1);
 						if (line.DistTo(arc.A, false) < 1e-3)
 						{
-							// The stored point is taken from seg1, which may be the line rather
-							// than the arc whose end matched.
-							mArcEnds.Add(seg1.A.Round(3));
+							// The stored point is the arc end that lies on the line.
+							mArcEnds.Add(arc.A.Round(3));
 							continue;
 						}
 						else if (line.DistTo(arc.B, false) < 1e-3)
 						{
-							mArcEnds.Add(seg1.B.Round(3));
+							mArcEnds.Add(arc.B.Round(3));
 							continue;
 						}
 					}

@@ -31,5 +31,27 @@ namespace Flux.Tests
 			Assert.Equal(Geo.P2(50, 0), (Point2)args[1]);
 			Assert.Equal(Geo.P2(100, 0), (Point2)args[2]);
 		}
+
+		// A 100 x 100 part whose bottom runs 10..50 and then rounds up (radius 50) to its right side, with its left side
+		// leaning out to 0 at the top; stacked 100 apart (and 150 apart across), each part's bottom shares 40 with the
+		// top of the one below, and its rounding starts on that top, at the common line's end. Kerf 0.2, part gap 2.
+		[Fact]
+		public void CommonlineLength_OfARoundingStartingOnTheCommonLine_CountsTheCommonLines()
+		{
+			var part = new Pline();
+			part.Add(Geo.P2(10, 0)).Add(Geo.P2(50, 0), Geo.P2(50, 50), true).Add(Geo.P2(100, 50)).Add(Geo.P2(100, 100)).Add(Geo.P2(0, 100));
+			part.IsClosed = true;
+			// The cell's owner only numbers it.
+			var cell = new NestCell((NestData)FormatterServices.GetUninitializedObject(typeof(NestData)), 100, 100, 150, 100, 1, NestCell.EKind.Array, true)
+			{
+				Units = new[] { new NestCell.Unit(0, Point2.Zero) }
+			};
+			var validator = Activator.CreateInstance(Validator, 0.2, 2.0);
+
+			var length = (double)Validator.GetMethod("GetCommonlineLength").Invoke(validator, new object[] { cell, new Outline(part) });
+
+			// Two common lines of 40 over the cell's four copies.
+			Assert.Equal(20, length, 6);
+		}
 	}
 }
