@@ -25,9 +25,9 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
 
     private List<CLNode> _nodes;
 
-    private HashSet<NPoint2> _entombedPoints;
-    private HashSet<NPoint2> _onOuterPoints;
-    private HashSet<NPoint2> _junctionPoints;
+    private HashSet<(long, long)> _entombedPoints;
+    private HashSet<(long, long)> _onOuterPoints;
+    private HashSet<(long, long)> _junctionPoints;
     private             bool                     _redoInnerCEs = false;
 
     private bool mMirrored;
@@ -1450,10 +1450,9 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
 
     internal bool IsEntombedNode(Point2 pt)
     {
-        // Points are keyed to 1e-6 units in integer form so that node lookups are exact. Values
-        // above about 2147 units in magnitude do not fit in int.
+        // Points are keyed to 1e-6 units in integer form so that node lookups are exact.
         _entombedPoints ??= Nodes.Where(a => a.IsEntombed)
-                                 .Select(a => new NPoint2((int)(a.Pt.X * 1e6), (int)(a.Pt.Y * 1e6)))
+                                 .Select(a => ((long)(a.Pt.X * 1e6), (long)(a.Pt.Y * 1e6)))
                                  .ToHashSet();
 
         // Nodes are stored in mirrored space when OuterCCW is off, so the query point has to be
@@ -1461,31 +1460,31 @@ public class CLGroup : IStepCollection, ICompositeFlatTech
         if (mMirrored)
             pt *= Matrix2.VMirror;
 
-        return _entombedPoints.Contains(new NPoint2((int)(pt.X * 1e6), (int)(pt.Y * 1e6)));
+        return _entombedPoints.Contains(((long)(pt.X * 1e6), (long)(pt.Y * 1e6)));
     }
 
     internal bool IsOuterNode(Point2 pt)
     {
         _onOuterPoints ??= Nodes.Where(a => a.OnOuter)
-                                 .Select(a => new NPoint2((int)(a.Pt.X * 1e6), (int)(a.Pt.Y * 1e6)))
+                                 .Select(a => ((long)(a.Pt.X * 1e6), (long)(a.Pt.Y * 1e6)))
                                  .ToHashSet();
 
         if (mMirrored)
             pt *= Matrix2.VMirror;
 
-        return _onOuterPoints.Contains(new NPoint2((int)(pt.X * 1e6), (int)(pt.Y * 1e6)));
+        return _onOuterPoints.Contains(((long)(pt.X * 1e6), (long)(pt.Y * 1e6)));
     }
 
     internal bool IsJunctionPoint(Point2 pt)
     {
         _junctionPoints ??= Nodes.Where(a => a.IsJunctionNode)
-                                 .Select(a => new NPoint2((int)(a.Pt.X * 1e6), (int)(a.Pt.Y * 1e6)))
+                                 .Select(a => ((long)(a.Pt.X * 1e6), (long)(a.Pt.Y * 1e6)))
                                  .ToHashSet();
 
         if (mMirrored)
             pt *= Matrix2.VMirror;
 
-        return _junctionPoints.Contains(new NPoint2((int)(pt.X * 1e6), (int)(pt.Y * 1e6)));
+        return _junctionPoints.Contains(((long)(pt.X * 1e6), (long)(pt.Y * 1e6)));
     }
     
     public bool IsTIO => AllTwinlineSteps.OfType<CLLaserCut>().Any(a => a.Type == CLLaserCut.EType.CommonLine);

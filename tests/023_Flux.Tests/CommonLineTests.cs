@@ -53,5 +53,33 @@ namespace Flux.Tests
 			// Two common lines of 40 over the cell's four copies.
 			Assert.Equal(20, length, 6);
 		}
+
+		// Two 2500 x 100 plates a kerf apart make a common-line group over 5000 wide: a point on the second plate's
+		// bottom, beside the junction where the common line meets it, is no junction.
+		[Fact]
+		public void JunctionPoint_OfAWideGroup_IsOnlyWhereTheCommonLineMeetsTheOuter()
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
+			foreach (var (x, y) in new[] { (0, 0), (2500, 0), (2500, 100), (0, 100) }) { G(10, x); G(20, y); }
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(Engine.Dir, "wide.dxf");
+			File.WriteAllText(file, sb.ToString());
+			var config = LaserLayoutTests.Config("97");
+			var lay = new Layout(LaserLayoutTests.Tooled(file, config), true);
+			var first = lay.Children.Single();
+			lay.Children.Add(new FlatArranger.Placement(first.Tech, new Point2(first.Pt.X + 2500 + config.LaserPage.StdKerfWidth, first.Pt.Y), 0));
+			Assert.NotEmpty(lay.Sequence);
+			var group = Assert.Single(lay.Children.Select(a => a.Tech).OfType<CLGroup>());
+			var isJunction = typeof(CLGroup).GetMethod("IsJunctionPoint", BindingFlags.NonPublic | BindingFlags.Instance);
+			bool IsJunction(Point2 pt) => (bool)isJunction.Invoke(group, new object[] { config.SettingsLaserCAM.OuterCCW ? pt : pt * Matrix2.VMirror });
+
+			var junction = group.Nodes.First(a => a.IsJunctionNode).Pt;
+
+			Assert.True(IsJunction(junction));
+			Assert.False(IsJunction(junction + new Vector2(100, 0)));
+		}
 	}
 }
