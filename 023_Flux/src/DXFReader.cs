@@ -931,8 +931,8 @@ namespace Flux
 										break;
 									var c  = endPts.RemoveFirst();
 									var r  = angle1.RemoveFirst();
-									var p1 = c.RadialMove(r, angle2.RemoveFirst());
-									var p2 = c.RadialMove(r, angle3.RemoveFirst());
+									var p1 = c.RadialMove(r, angle2.RemoveFirst().D2R());
+									var p2 = c.RadialMove(r, angle3.RemoveFirst().D2R());
 									AddEntity(new E2Pline(Pline.MakeArc(p1, c, p2, isCCW.RemoveFirst() == 1)));
 									break;
 								}
@@ -943,8 +943,8 @@ namespace Flux
 									var majend = ctlPts.RemoveFirst();
 									var endpt = majend.Move(cen.X, cen.Y);
 									var majwid = cen.DistTo(endpt);
-									var startAngle = angle2.RemoveFirst();
-									var endAngle = angle3.RemoveFirst();
+									var startAngle = angle2.RemoveFirst().D2R();
+									var endAngle = angle3.RemoveFirst().D2R();
 									var minwid = angle1.RemoveFirst() * majwid;
 									while( endAngle < startAngle )
 										endAngle += Math.PI;

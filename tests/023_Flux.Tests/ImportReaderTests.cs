@@ -180,5 +180,37 @@ namespace Flux.Tests
 
 			Assert.Equal("A|B", Assert.Single(FX.LoadPart(saved).Dwg.Entities.OfType<E2Text>()).Text);
 		}
+
+		/// <summary>A DXF file of one HATCH (elevation point at the origin) whose boundary loops are written by the action given.</summary>
+		static string HatchDxf(string name, int loops, Action<Action<int, object>> boundary)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			G(0, "HATCH"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0); G(2, "SOLID"); G(70, 1); G(71, 0); G(91, loops);
+			boundary(G);
+			G(75, 0); G(76, 1); G(98, 0);
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(Engine.Dir, name);
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
+		// A hatch edge arc of radius 10 about the origin from 0° to 90° (DXF angles are in degrees) ends on the Y axis.
+		[Fact]
+		public void DxfHatch_ArcEdge_ReadsItsAnglesInDegrees()
+		{
+			var file = HatchDxf("hatcharc.dxf", 1, G =>
+			{
+				G(92, 1); G(93, 1);
+				G(72, 2); G(10, 0); G(20, 0); G(40, 10); G(50, 0); G(51, 90); G(73, 1);
+				G(97, 0);
+			});
+
+			var arc = Assert.Single(DXFReader.Load(file).Entities.OfType<E2Pline>()).Pline;
+
+			Assert.Equal(Geo.P2(10, 0), arc.P1);
+			Assert.Equal(Geo.P2(0, 10), arc.P2);
+		}
 	}
 }
