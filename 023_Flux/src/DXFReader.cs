@@ -353,7 +353,15 @@ namespace Flux
 					case 91:
 					case 92:
 					case 93:
-						mDict[mnGroup] = mValue.ToInt();
+						// A hatch gives a boundary type (92) and a count (93) for each of its
+						// loops, so these are gathered into lists.
+						if( type == "HATCH" && mnGroup != 91 )
+						{	if( !Have(mnGroup) )
+								mDict[mnGroup] = new List<int>();
+							Get<List<int>>(mnGroup).Add(mValue.ToInt());
+						}
+						else
+							mDict[mnGroup] = mValue.ToInt();
 						break;
 
 					case 100:
@@ -884,27 +892,29 @@ namespace Flux
 
 			case "HATCH":
 			{	int nloops = Get<int>(91);
+				// The points are read once for all loops; each loop takes its own from the front.
+				List<Point2>	endPts = Get<List<double>>(10).Zip(Get<List<double>>(20),
+															(x, y) => new Point2(x, y))
+														.ToList();
+				List<Point2>	ctlPts = Have(11)
+									   ? Get<List<double>>(11).Zip(Get<List<double>>(21),
+													(x, y) => new Point2(x, y))
+																.ToList()
+									   : null;
+				// The first entry of group 10 is the hatch's elevation point, not a boundary
+				// vertex, so it is removed.
+				endPts.RemoveFirst();
 				for( int i = 0; i < nloops; i++ )
-				{	List<Point2>	endPts = Get<List<double>>(10).Zip(Get<List<double>>(20),
-																(x, y) => new Point2(x, y))
-															.ToList();
-					List<Point2>	ctlPts = Have(11)
-										   ? Get<List<double>>(11).Zip(Get<List<double>>(21),
-														(x, y) => new Point2(x, y))
-																	.ToList()
-										   : null;
-					// The first entry of group 10 is the hatch's elevation point, not a boundary
-					// vertex, so it is removed.
-					endPts.RemoveFirst();
-					var angle1 = Get<List<double>>(40, null);
+				{	var angle1 = Get<List<double>>(40, null);
 					var angle2 = Get<List<double>>(50, null);
 					var angle3 = Get<List<double>>(51, null);
 					var isCCW  = Get<List<int>>(73, null);
 					// Boundary type bit 2 marks a polyline loop. Otherwise the loop is a list of
 					// edges whose types come from group 72.
-					if( (Get<int>(92) & 2) != 0 )
-					{	var p = new Pline { IsClosed = isCCW.RemoveFirst() == 1 };
-						int k = Get<int>(93);
+					if( (Get<List<int>>(92)[i] & 2) != 0 )
+					{	Get<List<int>>(72).RemoveFirst();	// its has-bulge flag
+						var p = new Pline { IsClosed = isCCW.RemoveFirst() == 1 };
+						int k = Get<List<int>>(93)[i];
 						// A vertex count beyond the points that remain means the file is corrupt.
 						// It is rejected so Take and RemoveRange stay in range.
 						if( k < 0 || k > endPts.Count )
@@ -914,10 +924,10 @@ namespace Flux
 						AddPline(new E2Pline(p));
 					}
 					else
-					{	var datatypes = Get<List<int>>(72).ToList();
-						int datacount = Get<int>(93);
+					{	var datatypes = Get<List<int>>(72);
+						int datacount = Get<List<int>>(93)[i];
 						for( int datum = 0; datum < datacount; datum++ )
-						{	var datatype = datatypes[datum];
+						{	var datatype = datatypes.RemoveFirst();
 							switch( datatype )
 							{	case 1:	//line
 									if( !Have(11) )

@@ -212,5 +212,24 @@ namespace Flux.Tests
 			Assert.Equal(Geo.P2(10, 0), arc.P1);
 			Assert.Equal(Geo.P2(0, 10), arc.P2);
 		}
+
+		// A hatch of a 100 square with a triangle island 20 wide: each polyline loop takes its own vertices.
+		[Fact]
+		public void DxfHatch_TwoPolylineLoops_EachKeepsItsOwnPoints()
+		{
+			var file = HatchDxf("hatchloops.dxf", 2, G =>
+			{
+				foreach (var loop in new[] { new[] { (0, 0), (100, 0), (100, 100), (0, 100) }, new[] { (40, 40), (60, 40), (50, 60) } })
+				{
+					G(92, 2); G(72, 0); G(73, 1); G(93, loop.Length);
+					foreach (var (x, y) in loop) { G(10, x); G(20, y); }
+					G(97, 0);
+				}
+			});
+
+			var widths = DXFReader.Load(file).Entities.OfType<E2Pline>().Select(a => a.Pline.Bound.Width).OrderBy(a => a);
+
+			Assert.Equal(new float[] { 20, 100 }, widths);
+		}
 	}
 }
