@@ -347,12 +347,12 @@ public DRange ZSpan
    get
    {
       // Computed once from the outer points of every surface, brought into the owner plane's local
-      // frame so Z is depth across the sheet; requires an owner and surfaces, and is not reset by
-      // Xform.
+      // frame so Z is depth across the sheet (without an owner the surfaces' own Z is taken);
+      // requires surfaces, and is not reset by Xform.
       if(mZSpan.IsEmpty)
       {
          List<Point3f> surfpts = new();
-         var xfm = Owner!.Xfm.GetInverse();
+         var xfm = Owner?.Xfm.GetInverse() ?? Matrix3.Identity;
          foreach(var surface in Surfaces!)
          {
             surfpts.Clear();
