@@ -89,10 +89,12 @@ public static class BToolLists {
 	}
 
 	/// <summary>
-	/// Copies the file under BendTools/Lists
+	/// Copies the file under BendTools/Lists; null when the file holds no tool list
 	/// </summary>
 	public static BToolList Import(string file) {
 		var btl = BToolList.Load(file);
+		if (btl == null)
+			return null;
 		btl.Filename = Path.Combine(Dir, Path.GetFileName(file));
 		// An existing file of the same name is never overwritten; an Untitled name is used
 		// instead.
