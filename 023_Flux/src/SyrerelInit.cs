@@ -291,8 +291,9 @@ namespace Flux
         }
 
         /// <summary>
-        /// Order matters: Z2 means a 6-axis gauge even when X5 or Z7 are also present; with none of
-        /// them a 2-axis gauge is assumed.
+        /// Order matters: Z2 means a 6-axis gauge even when X5 or Z7 are also present, X5 a 5-axis
+        /// gauge even with Z7, and Z7 alone a 4-axis gauge; with none of them a 2-axis gauge is
+        /// assumed.
         /// </summary>
         private static int GetBackgaugeAxis(List<string> axis)
         {
@@ -303,7 +304,7 @@ namespace Flux
                 return 5;
 
             if (axis.Contains("Z7"))
-                return 5;
+                return 4;
 
             return 2;
         }
