@@ -1194,7 +1194,8 @@ public class DLDUnfolder
             }
         }
 
-        //if it is the flipped flex then switch the leeward and the windward
+        //if it is the flipped flex then switch the leeward and the windward, and reverse the bend
+        //lines so that their direction follows the new leeward side
         if (windwardPlane?.IsRootPlane ?? false)
         {
             foreach (var flex in tflexes)
@@ -1203,6 +1204,7 @@ public class DLDUnfolder
                 (flex.LeewardLines, flex.WindwardLines) = (flex.WindwardLines, flex.LeewardLines);
                 (flex.ActualLeewardLines, flex.ActualWindwardLines) =
                     (flex.ActualWindwardLines, flex.ActualLeewardLines);
+                flex.BendLines = flex.BendLines.Select(a => a.Reverse()).ToArray();
                 flex.Flip = true;
             }
         }
