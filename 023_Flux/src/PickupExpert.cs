@@ -78,8 +78,8 @@ namespace Flux
 				bigEnough = allPallets;
 			}
 			// Pallets with Id 2011 and anything named with AGV are skipped for a new placement; if
-			// nothing else is left this is null.
-			BCellItem bCellItem = bigEnough.Except((BCellItem a) => (a is BPallet && a.Id == 2011) || a.Name.Contains("AGV")).FirstOrDefault();
+			// nothing else is left the first candidate is taken.
+			BCellItem bCellItem = bigEnough.Except((BCellItem a) => (a is BPallet && a.Id == 2011) || a.Name.Contains("AGV")).FirstOrDefault() ?? bigEnough.FirstOrDefault();
 			if (force != null)
 			{
 				bCellItem = (BCellItem)force;
