@@ -1,8 +1,6 @@
 using Flux;
-using System.Globalization;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Text;
 using Xunit;
 
 namespace Flux.Tests
@@ -59,14 +57,7 @@ namespace Flux.Tests
 		[Fact]
 		public void JunctionPoint_OfAWideGroup_IsOnlyWhereTheCommonLineMeetsTheOuter()
 		{
-			var sb = new StringBuilder();
-			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
-			G(0, "SECTION"); G(2, "ENTITIES");
-			G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
-			foreach (var (x, y) in new[] { (0, 0), (2500, 0), (2500, 100), (0, 100) }) { G(10, x); G(20, y); }
-			G(0, "ENDSEC"); G(0, "EOF");
-			var file = Path.Combine(Engine.Dir, "wide.dxf");
-			File.WriteAllText(file, sb.ToString());
+			var file = Engine.OutlineDxf(Engine.Dir, "wide", new[] { (0, 0), (2500, 0), (2500, 100), (0, 100) });
 			var config = LaserLayoutTests.Config("97");
 			var lay = new Layout(LaserLayoutTests.Tooled(file, config), true);
 			var first = lay.Children.Single();

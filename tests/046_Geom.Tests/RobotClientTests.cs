@@ -11,8 +11,9 @@ namespace Geom.Tests
 {
 	public class RobotClientTests
 	{
-		[Fact]
-		public void Init_ReadsAxisValuesFromTheController()
+		// Connects a RobotClient to a controller on this machine that sends the given lines, and gives the
+		// six axis values once the last axis reads -180 (or after 5 s).
+		static double[] AxesAfterSending(string lines)
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -29,14 +30,14 @@ namespace Geom.Tests
 				using (var controller = accept.Result)
 				{
 					var stream = controller.GetStream();
-					var line = Encoding.ASCII.GetBytes("AXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n");
-					stream.Write(line, 0, line.Length);
+					var bytes = Encoding.ASCII.GetBytes(lines);
+					stream.Write(bytes, 0, bytes.Length);
 					var clock = Stopwatch.StartNew();
 					while (robot.Get(5) != -180 && clock.ElapsedMilliseconds < 5000)
 						Thread.Sleep(10);
 					stream.WriteByte(27); // ends the client's listener
 
-					Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) });
+					return new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) };
 				}
 			}
 			finally
@@ -45,80 +46,32 @@ namespace Geom.Tests
 				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
 				listener.Stop();
 			}
+		}
+
+		[Fact]
+		public void Init_ReadsAxisValuesFromTheController()
+		{
+			Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, AxesAfterSending("AXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n"));
 		}
 
 		[Fact]
 		public void Init_SkipsAShortLineAndReadsTheNextOne()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			try
-			{
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", "127.0.0.1");
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-				var robot = new RobotClient();
-				var accept = listener.AcceptTcpClientAsync();
-
-				robot.Init();
-
-				Assert.True(accept.Wait(5000));
-				using (var controller = accept.Result)
-				{
-					var stream = controller.GetStream();
-					var lines = Encoding.ASCII.GetBytes("\nAXISPOS:A1=1\nAXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n");
-					stream.Write(lines, 0, lines.Length);
-					var clock = Stopwatch.StartNew();
-					while (robot.Get(5) != -180 && clock.ElapsedMilliseconds < 5000)
-						Thread.Sleep(10);
-					stream.WriteByte(27); // ends the client's listener
-
-					Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) });
-				}
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", null);
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
-				listener.Stop();
-			}
+			Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, AxesAfterSending("\nAXISPOS:A1=1\nAXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n"));
 		}
 
 		[Fact]
 		public void Init_ReadsDecimalPointsUnderACommaDecimalCulture()
 		{
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
 			var culture = CultureInfo.CurrentCulture;
 			try
 			{
 				CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // under Mono the listener thread takes it on
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", "127.0.0.1");
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-				var robot = new RobotClient();
-				var accept = listener.AcceptTcpClientAsync();
-
-				robot.Init();
-
-				Assert.True(accept.Wait(5000));
-				using (var controller = accept.Result)
-				{
-					var stream = controller.GetStream();
-					var line = Encoding.ASCII.GetBytes("AXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n");
-					stream.Write(line, 0, line.Length);
-					var clock = Stopwatch.StartNew();
-					while (robot.Get(5) != -180 && clock.ElapsedMilliseconds < 5000)
-						Thread.Sleep(10);
-					stream.WriteByte(27); // ends the client's listener
-
-					Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, new[] { robot.Get(0), robot.Get(1), robot.Get(2), robot.Get(3), robot.Get(4), robot.Get(5) });
-				}
+				Assert.Equal(new[] { 10.5, -20, 30.25, 0, 90, -180 }, AxesAfterSending("AXISPOS:A1=10.5,A2=-20,A3=30.25,A4=0,A5=90,A6=-180\n"));
 			}
 			finally
 			{
 				CultureInfo.CurrentCulture = culture;
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_HOST", null);
-				Environment.SetEnvironmentVariable("GEOM_ROBOT_PORT", null);
-				listener.Stop();
 			}
 		}
 	}
