@@ -394,7 +394,8 @@ namespace SolroVia
         /// <summary>
         /// Splits an NC word string into key/value pairs. A key is a run of letters or symbols, the
         /// value is the text up to the next key, and ( ) _ and spaces are skipped. For example,
-        /// "N10G01X5.2" gives N=10, G=01, X=5.2. A key repeated on one line makes Add throw.
+        /// "N10G01X5.2" gives N=10, G=01, X=5.2. A key repeated on one line keeps its first place
+        /// and carries the later words too, so "G01G41X5" gives G=01G41, X=5.
         /// </summary>
         void GetCodeInfo(string NCLine)
         {
@@ -411,7 +412,7 @@ namespace SolroVia
                     {
                         if (bValueReady && bKeyReady)
                         {
-                            NCData.Add(Key, Value);
+                            NCData[Key] = NCData.Contains(Key) ? NCData[Key] + Key + Value : Value;
                             Key = "";
                         }
                         Key += C.ToString();
@@ -428,7 +429,7 @@ namespace SolroVia
             }
             if (bValueReady && bKeyReady)
             {
-                NCData.Add(Key, Value);
+                NCData[Key] = NCData.Contains(Key) ? NCData[Key] + Key + Value : Value;
             }
         }
 

@@ -66,6 +66,19 @@ namespace SolroViaTests
 		}
 
 		[Fact]
+		public void XYSwap_KeepsBothGWordsOfALine()
+		{
+			// The swap step is picked by a fixed finisher type in the program, so it is driven directly.
+			var type = typeof(SolroVia.Form1).Assembly.GetType("SolroVia.ValdanoSwapXY_Slice");
+			object swap = Activator.CreateInstance(type);
+			string cfout = Path.Combine(Path.GetTempPath(), "SolroViaTests_" + Guid.NewGuid().ToString("N") + ".txt");
+			type.GetField("CODELIST").SetValue(swap, new List<string> { "00000001 ;START_TEXT", "00000002 N10G01G41X5Y2", "00000003 ;STOP_TEXT" });
+			type.GetField("CFOUT").SetValue(swap, cfout);
+			type.GetMethod("StartXYSwap").Invoke(swap, null);
+			Assert.Equal("00000000 N10G01G41X-2Y5", File.ReadAllLines(cfout)[1]);
+		}
+
+		[Fact]
 		public void BusBar_WritesNothingWithoutBusBrakeMarker()
 		{
 			Assert.Null(RunFinisher("00000001 %", "00000002 .PRT PART-A", "00000003 12.5", "00000004 M30"));
