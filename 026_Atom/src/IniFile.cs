@@ -41,8 +41,7 @@ namespace Atom
                 mLines.Add(line);
                 line = reader.ReadLine();
             }
-            // The field starts as "", so this assignment does not run the lookup and mnSecStart
-            // stays -1.
+            // The field starts as null, so this assignment runs the lookup for a "[]" header.
             Section = String.Empty;
         }
 
@@ -90,7 +89,7 @@ namespace Atom
         #region Data
 
         readonly List<string> mLines;
-        string mSection = "";
+        string mSection = null;
 
         #endregion
 

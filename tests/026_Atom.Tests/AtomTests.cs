@@ -87,6 +87,17 @@ namespace AtomLibTests
 		}
 
 		[Fact]
+		public void IniFile_DefaultSection_ReadsAndSetsUnderExistingEmptyHeader()
+		{
+			string file = Temp("d.ini");
+			File.WriteAllLines(file, new[] { "[]", "K=1" });
+			var ini = new IniFile(file);
+			Assert.Equal("1", ini.GetS("K"));
+			ini.Set("K", 2);
+			Assert.Equal(new[] { "[]", "K=2" }, File.ReadAllLines(file));
+		}
+
+		[Fact]
 		public void Shifter_RoundTripsObjectGraph()
 		{
 			var a = new Item { Name = "a", Count = 2, Values = { 1.5, -2 }, Map = { { "x", 1 } } };
