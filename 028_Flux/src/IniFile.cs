@@ -340,9 +340,9 @@ namespace Flux
 
         public IniFile Set(string key, object value, object defValue)
         {
-            // Compares text forms, so a value equal to its default is not written, and an existing
-            // line is left as it is.
-            if (value.ToString() != defValue.ToString())
+            // Compares text forms, so a value equal to its default is not written, unless the key
+            // already has a line, which then takes the default.
+            if (value.ToString() != defValue.ToString() || GetS(key, null) != null)
                 Set(key, value);
             return this;
         }

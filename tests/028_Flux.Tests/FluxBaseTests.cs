@@ -473,6 +473,20 @@ namespace Flux.Tests
 		}
 
 		[Fact]
+		public void SetWithDefault_BackToDefault_ReadsTheDefault()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "flux-ini-" + Guid.NewGuid().ToString("N") + ".ini");
+			try
+			{
+				using (var ini = new IniFile(file, "Machine"))
+					ini.Set("Height", 120, 100).Set("Height", 100, 100);
+				using (var ini = new IniFile(file, "Machine"))
+					Assert.Equal(100, ini.GetD("Height", 100));
+			}
+			finally { File.Delete(file); }
+		}
+
+		[Fact]
 		public void DeleteSection_BeforeAnotherSection_RemovesItsLastKey()
 		{
 			var file = Path.Combine(Path.GetTempPath(), "flux-ini-" + Guid.NewGuid().ToString("N") + ".ini");
