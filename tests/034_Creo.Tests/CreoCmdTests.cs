@@ -35,6 +35,12 @@ namespace Creo.Cmd.Tests {
 		}
 
 		[Fact]
+		public void PreImport_MissingFile_ExitsWithFileDoesNotExist() {
+			var outDir = NewDir();
+			Assert.Equal(1, Run(false, "PreImport", Path.Combine(outDir, "missing.prt.1"), outDir).Code);
+		}
+
+		[Fact]
 		public void VersionPingAndUnknownCommand() {
 			var (code, output) = Run(false, "version");
 			Assert.Equal(0, code);

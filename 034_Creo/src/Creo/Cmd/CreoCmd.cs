@@ -363,10 +363,10 @@ namespace Creo.Cmd
         }
 
         /// <summary>
-        /// Ends the process. A non-empty message overrides exitCode. A license marker gives
-        /// NoAPILicense. A server-fault or toolkit-not-found marker kills the Creo processes and
-        /// reconnects, keeping exitCode. Any other text gives FailedWithUnknownError. A specific
-        /// code therefore survives only with an empty or marked message.
+        /// Ends the process. A license marker in the message gives NoAPILicense. A server-fault or
+        /// toolkit-not-found marker kills the Creo processes and reconnects, keeping exitCode. Any
+        /// other text keeps the code the caller chose, and turns Success into
+        /// FailedWithUnknownError.
         /// </summary>
         private static void ExitWithCode(CmdCode exitCode, string msg = "")
         {
@@ -384,7 +384,7 @@ namespace Creo.Cmd
                     // method.
                     Ping(true);
                 }
-                else
+                else if (exitCode == CmdCode.Success)
                 {
                     exitCode = CmdCode.FailedWithUnknownError;
                 }
