@@ -193,6 +193,33 @@ public class ComponentInstallTests
 	}
 
 	[Fact]
+	public void Uninstall_AfterAnUpgradeDroppedAnAddedEntry_KeepsTheRestOfTheList()
+	{
+		using (var m = new Machine())
+		{
+			Environment.SetEnvironmentVariable("VIEWER_PATHS", "mine");
+			try
+			{
+				var execute = new XElement("Execute", new XElement("InstallEnvironmentVariables"));
+				var v1 = m.Package("env1", Machine.Component("Env", "1.0.0",
+					new XElement("EnvironmentVariables", new XElement("EnvironmentVariable", new XAttribute("Name", "VIEWER_PATHS"),
+						new XAttribute("Value", "x"), new XAttribute("Target", "Process"), new XAttribute("Type", "Add"))), execute));
+				var v2 = m.Package("env2", Machine.Component("Env", "2.0.0", new XElement("EnvironmentVariables"), execute));
+
+				Assert.True(m.Install(v1) == TeExitCode.Success, m.Log);
+				Assert.Equal("mine;x", Environment.GetEnvironmentVariable("VIEWER_PATHS"));
+				Assert.True(m.Install(v2) == TeExitCode.Success, m.Log);
+				Assert.True(m.Uninstall("Env") == TeExitCode.Success, m.Log);
+				Assert.Equal("mine", Environment.GetEnvironmentVariable("VIEWER_PATHS")?.TrimEnd(';'));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("VIEWER_PATHS", null);
+			}
+		}
+	}
+
+	[Fact]
 	public void FilesInsideANestedApplyAreInstalled()
 	{
 		using (var m = new Machine())

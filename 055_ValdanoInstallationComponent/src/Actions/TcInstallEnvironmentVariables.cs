@@ -370,13 +370,13 @@ namespace Valdano.Installation.Component.Actions
 
         /// <summary>
         /// Removes only the first entry that matches case-insensitively, for example "A;B;A" minus
-        /// "a" gives "B;A". Returns null when either argument is null or empty.
+        /// "a" gives "B;A". Returns the list unchanged when either argument is null or empty.
         /// </summary>
         private static string RemoveFromList(string list, string value)
         {
             if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(list))
             {
-                return null;
+                return list;
             }
 
             List<string> values = list.Split(';').ToList();
