@@ -421,14 +421,13 @@ class Program
                     // product build. The first failure stops the rest and exits with 10.
                     await Fetch(build.ReleaseNote);
                 }
-                // Only the first two prerequisites are downloaded, while check lists all of them.
-                if (build?.PrerequisiteList?.Count > 0 && !string.IsNullOrEmpty(build.PrerequisiteList[0].Filename))
+                // Every prerequisite is downloaded, as check lists all of them.
+                foreach (var prerequisite in build?.PrerequisiteList ?? [])
                 {
-                    await Fetch(build.PrerequisiteList[0]);
-                }
-                if (build?.PrerequisiteList?.Count > 1 && !string.IsNullOrEmpty(build.PrerequisiteList[1].Filename))
-                {
-                    await Fetch(build.PrerequisiteList[1]);
+                    if (!string.IsNullOrEmpty(prerequisite.Filename))
+                    {
+                        await Fetch(prerequisite);
+                    }
                 }
                 if (!string.IsNullOrEmpty(build?.ProductBuild?.Filename))
                 {

@@ -111,6 +111,17 @@ namespace OrbiterLite.Tests
         }
 
         [Fact]
+        public void Download_BuildWithThreePrerequisites_WritesEachOne()
+        {
+            var setup = Upload(_server, "flux", "Flux-Setup.exe", new byte[] { 1 });
+            var prerequisites = new[] { "a.msi", "b.msi", "c.msi" }.Select(n => Upload(_server, "flux", n, Encoding.UTF8.GetBytes(n))).ToArray();
+            PostBuild(_server, "flux", NewBuild("3.4", setup, prerequisites: prerequisites));
+
+            Assert.Equal(0, Run("download", "flux", "--outputPath", "dl").code);
+            Assert.Equal("c.msi", File.ReadAllText(Path.Combine(_work, "dl", "c.msi")));
+        }
+
+        [Fact]
         public void Download_FileNameLeavingTheFolder_Exits10_AndWritesNothingOutside()
         {
             var link = Upload(_server, "flux", "payload.bin", new byte[] { 1, 2, 3 });
