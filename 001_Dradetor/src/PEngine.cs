@@ -592,7 +592,7 @@ public static partial class PEngine
                         if (bmc.CodeFinisher.IsNotBlank()) DoRunCodeFinisher(bmc, tpd, odir);
                     }
                 }
-                catch { }
+                catch { return false; }
                 finally { tpd?.Dispose(); }
             }
         }

@@ -279,7 +279,7 @@ namespace Dradetor.Tests
 		public class AuPlate : AuTarget { public int Holes; }
 		public class AuPlateHolder { public AuPlate Ctx, Item; }
 
-		class Site : ISheafSite
+		internal class Site : ISheafSite
 		{
 			public string SHName => "Test";
 			public System.Collections.Generic.Dictionary<SH, object> SHDict { get; set; }

@@ -173,6 +173,22 @@ namespace Dradetor.Tests
 			finally { Directory.Delete(dir, true); }
 		}
 
+		/// <summary>Bend outputs: an export whose output folder cannot be made reports that it failed.</summary>
+		[Fact]
+		public void ExportBendTooling_WhenTheOutputFolderCannotBeMade_ReturnsFalse()
+		{
+			var blocker = Path.Combine(Path.GetTempPath(), "bendout_" + Guid.NewGuid().ToString("N"));
+			File.WriteAllText(blocker, "");
+			try
+			{
+				var bmc = new BendMachine(7, "Press") { OutPath = Path.Combine(blocker, "bend") };
+				var tooling = new BendTooling { MachineID = 7, Status = St.OK };
+				var set = new BendSettings(new DradetorTests.Site()) { SaveBendFX = true };
+				Assert.False(new Part { Name = "Bracket" }.ExportBendTooling(new Flux.API.Part(), bmc, tooling, set));
+			}
+			finally { File.Delete(blocker); }
+		}
+
 		class Item : IWorkItem
 		{
 			public S StateID { get; set; }
