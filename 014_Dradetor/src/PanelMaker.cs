@@ -1407,8 +1407,24 @@ namespace Dradetor
                 var c = data as GChoices;
                 if (c != null)
                 {
-                    // A negative value leaves the selection as it is.
-                    if ((int)c.Value >= 0 && c.Choices != null)
+                    // Choice items select the item tagged with the value, pairs the index mapped to
+                    // it and strings the string itself. For other lists a negative value leaves the
+                    // selection as it is.
+                    if (c.Choices is IList<GChoiceItem>)
+                    {
+                        foreach (ComboBoxItem cbi in cb.Items)
+                            if (object.Equals(cbi.Tag, c.Value))
+                                cb.SelectedItem = cbi;
+                    }
+                    else if (cb.Tag is Dictionary<int, int> d)
+                    {
+                        foreach (var a in d)
+                            if (a.Value == (int)c.Value)
+                                cb.SelectedIndex = a.Key;
+                    }
+                    else if (c.Value is string)
+                        cb.SelectedItem = c.Value;
+                    else if ((int)c.Value >= 0 && c.Choices != null)
                         cb.SelectedItem = (c.Choices)[(int)c.Value];
                     return;
                 }
