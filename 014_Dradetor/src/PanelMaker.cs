@@ -94,9 +94,27 @@ namespace Dradetor
                     ComboBox cb = pair.Value as ComboBox;
                     if (ge != null && cb != null)
                     {
-                        cb.ItemsSource = ge.Choices;
-                        if (!ge.Varying && (int)ge.Value >= 0 && ge.Choices != null)
-                            cb.SelectedItem = (ge.Choices)[(int)ge.Value];
+                        // Choice items are held as the combo's own items, which bars ItemsSource,
+                        // so they are added again as when the combo was made.
+                        if (ge.Choices is IList<GChoiceItem> items)
+                        {
+                            cb.Items.Clear();
+                            foreach (var c in items)
+                            {
+                                var cbi = new ComboBoxItem {
+                                    Content = c.Text,
+                                    IsEnabled = c.Enabled,
+                                    ToolTip = Markdown.Render(c.Tooltip, Theme.EFont.Small),
+                                    Tag = c.Value,
+                                };
+                                ToolTipService.SetShowOnDisabled(cbi, true);
+                                cb.Items.Add(cbi);
+                            }
+                        }
+                        else
+                            cb.ItemsSource = ge.Choices;
+                        if (!ge.Varying)
+                            DataToScreen(ge, cb);
                     }
                 }
             }
@@ -598,8 +616,9 @@ namespace Dradetor
 
                     cb.SelectionChanged += (ss, ee) =>
 					{
-                        var cbi = (ComboBoxItem)cb.SelectedItem;
-                        gc.Value = cbi.Tag;
+                        // Nothing is selected while the items are being refilled.
+                        if (cb.SelectedItem is ComboBoxItem cbi)
+                            gc.Value = cbi.Tag;
                     };
                 }
                 else if (type.IsGenericType && type.GetGenericArguments()[0] == typeof(Tuple<string, int>))
