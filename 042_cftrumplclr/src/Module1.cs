@@ -1009,7 +1009,7 @@ namespace cftrumpl_clr
         }
 
         /// <summary>
-        /// Merges seven SuctionGroups lines into a single comment after the first SheetLoad or
+        /// Merges seven SuctionGroups lines into a single comment after each SheetLoad or
         /// SheetUnLoad. The SheetLoad and SheetUnLoad lines are blanked, and the seventh
         /// SuctionGroups line is replaced by the result.
         /// </summary>
@@ -1097,6 +1097,8 @@ namespace cftrumpl_clr
                         }
                         outBuf = outBuf + " ;(\"" + work1 + "\")";
                         MainLine[j] = outBuf;
+                        loadFlg = 0;
+                        unloadFlg = 0;
                     }
                 }
             }

@@ -103,6 +103,22 @@ namespace cftrumpl_clr.Tests
         }
 
         [Fact]
+        public void SheetGroup_SecondSheetLoad_GetsItsOwnSuctionGroupComment()
+        {
+            var input = new List<string> { "00000000 @@DORRIVEX" };
+            for (int load = 0; load < 2; load++)
+            {
+                input.Add("00000000 <SheetLoad>");
+                foreach (var v in new[] { "1234", "0567", "7654", "0001", "0010", "0100", "0007" })
+                    input.Add("00000000 <SuctionGroups(\"0000" + v + "\")");
+            }
+
+            string[] output = Finish(input.ToArray());
+
+            Assert.Equal(2, Array.FindAll(output, l => l == "00000000  ;(\"SHEETLOAD 34:145:135:140:172:3:0:4:0:10:34\")").Length);
+        }
+
+        [Fact]
         public void Sysalix_WritesSliceOffsetFromInaFile()
         {
             File.WriteAllLines(Path.Combine(dir, "job.ina"), new[] { "[Job]", "McJobSliceTate=1", "McJobSliceYoko=0" });
