@@ -97,6 +97,17 @@ Setups={setups}
 		}
 
 		[Fact]
+		public void Convert_NoSetupSections_WritesDefaultSetupFromHeaderTools()
+		{
+			var job = Job(1, 0, "PunchName=P88-R08\nDieName=D16-88\n" + Bend(0, 0, 90) + Bend(1, 0, 135));
+			var dat = Path.Combine(dir, "out.dat");
+
+			Run(job, dat);
+
+			Assert.Equal(new[] { "2", "job                 ", "3", "5" }, File.ReadAllLines(dat).Skip(1).Take(4));
+		}
+
+		[Fact]
 		public void Convert_SeveralSetupsWriteNumberedFilesPerSetup()
 		{
 			var second = Tools.Replace("Setup0", "Setup1").Replace("Mount0.", "Mount1.");

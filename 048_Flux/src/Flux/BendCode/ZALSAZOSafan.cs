@@ -68,9 +68,9 @@ namespace Flux.BendCode {
 
             MountInfo die = null;
             MountInfo punch = null; 
-            // Setups is read again from the header, so a job with no setup sections writes no file
-            // even though the base class built a default setup.
-            int nSetups = Ini.GetN("Setups");
+            // The setups are counted as the base class built them, so a job with no setup sections
+            // writes the default setup made from the header punch and die.
+            int nSetups = Setups.Count;
             for (var iSetup = 0; iSetup < nSetups; ++iSetup) {
                 var filename = Path.ChangeExtension(Outfile, ".dat");
 
