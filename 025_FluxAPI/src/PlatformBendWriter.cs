@@ -160,7 +160,8 @@ internal class PlatformBendWriter
 		BeginSection("");
 		AddLine($"id = {100}");
 		AddLine($"name = \"homing\"");
-		WriteRobotData(EBPhase.PickHome, mTech.CellTech.Q.Waypoints.First());
+		if (mTech.Robotic)
+			WriteRobotData(EBPhase.PickHome, mTech.CellTech.Q.Waypoints.First());
 		WriteBackgaugeData(mTech.Stages[0].Steps[0]);
 		WritePressbeamData(mTech.Ops[0].Steps[0]);
         EndSection();
@@ -344,7 +345,7 @@ internal class PlatformBendWriter
 			WriteRobotMoveCart(step.Phase, step.Q.BCPoint);
 			EndSection();
 		}
-		else if (step.Phase == EBPhase.Decompress)
+		else if (step.Phase == EBPhase.Decompress && mTech.Robotic)
 		{
             BeginSection("robotData");
             WriteRobotDataParams(step.Phase, step.Q.BCPoint);
@@ -523,9 +524,9 @@ internal class PlatformBendWriter
 		switch (step.Phase)
 		{
             default:
-                // No robot data is written in the main step for these phases; decompress gets its
-                // robot data in the pre-step.
-                if (step.Phase != EBPhase.Bending && step.Phase != EBPhase.OverBending && step.Phase != EBPhase.Decompress)
+                // Robot data is written only for a robotic tech, and not in the main step for these
+                // phases; decompress gets its robot data in the pre-step.
+                if (mTech.Robotic && step.Phase != EBPhase.Bending && step.Phase != EBPhase.OverBending && step.Phase != EBPhase.Decompress)
 					WriteRobotData(step.Phase, step.Q.BCPoint);
 				break;
 		}

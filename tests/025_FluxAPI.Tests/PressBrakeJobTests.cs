@@ -118,6 +118,27 @@ public class PressBrakeJobTests
 		Assert.Equal("20.00", gauge[3]);
 	}
 
+	// Lua sequence control on a press brake without a robot cell (400002, two gauge fingers): each bend stage is
+	// written with its bend data and no robot data. The machine's template is read from a data folder of the test's own.
+	[Fact]
+	public void NC_Lua_WithoutRobotCell_WritesStagesWithoutRobotData()
+	{
+		var part = Tooled(out var dir, "400002");
+		Directory.CreateDirectory(Path.Combine(dir, "Machine", "400002"));
+		File.WriteAllText(Path.Combine(dir, "Machine", "400002", "seqcontrol.template"), "$homingData\n$bendingData");
+		var dataDir = typeof(Flux.FX).GetField("mDataDir", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+		var shared = dataDir.GetValue(null);
+		dataDir.SetValue(null, dir);
+		try
+		{
+			var text = (string)Flux.Hub.GenerateNC(part, "lua");
+
+			Assert.Equal(2, text.Split('\n').Count(a => a.Trim() == "bendData = {"));
+			Assert.DoesNotContain("robotData", text);
+		}
+		finally { dataDir.SetValue(null, shared); }
+	}
+
 	// Cybelec: the program written beside the part's code file holds each bend's length, angle and gauge.
 	[Fact]
 	public void NC_Cybelec_WritesProgramFile()
