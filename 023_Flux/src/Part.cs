@@ -1674,15 +1674,16 @@ namespace Flux
 			return fd.FileName;
 		}
 		/// <summary>
-		/// A part with no file name goes through the Save As dialog. Otherwise this returns true
-		/// even if SaveFX reports failure, and NotifyPartSaved runs only on success.
+		/// A part with no file name goes through the Save As dialog. Otherwise this returns false
+		/// when SaveFX reports failure, and NotifyPartSaved runs only on success.
 		/// </summary>
 		public bool Save()
 		{
 			if (Info.FileName.IsBlank())
 				return SaveAs() != null;
-			if (SaveFX(Info.FileName))
-				Info.NotifyPartSaved(false, false);
+			if (!SaveFX(Info.FileName))
+				return false;
+			Info.NotifyPartSaved(false, false);
 			return true;
 		}
 		/// <summary>

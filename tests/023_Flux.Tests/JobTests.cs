@@ -205,6 +205,17 @@ namespace Flux.Tests
 			Assert.Equal(Math.PI / 2, Assert.Single(back.Dwg.Bendlines).Angle, 6);
 		}
 
+		// A part named for a file in a folder that does not exist cannot be written there.
+		[Fact]
+		public void Save_WhenWritingTheFileFails_ReturnsFalse()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(Engine.Dxf(dir));
+			part.Info.FileName = Path.Combine(dir, "missing", "plate.fx");
+
+			Assert.False(part.Save());
+		}
+
 		[Fact]
 		public void Unfold_OfTheFoldedPlate_GivesBackTheFlat()
 		{
