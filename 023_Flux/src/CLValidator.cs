@@ -295,11 +295,11 @@ internal class CLValidator : Scanner<CLValidator.PEdge>
 					if (u1 > u2) BA.Swap(ref u1, ref u2);
 					if (u1 > 1 + dl11)
 					{
-						return (Math.Min(d1, B.DistTo(other.A)), Point2.Nil);
+						return (Math.Min(B.DistTo(other.A), B.DistTo(other.B)), Point2.Nil);
 					}
 					else if (u2 < -dl11)
 					{
-						return (Math.Min(d1, A.DistTo(other.B)), Point2.Nil);
+						return (Math.Min(A.DistTo(other.A), A.DistTo(other.B)), Point2.Nil);
 					}
 					else if (u1 < dl11)
 					{

@@ -30,6 +30,17 @@ namespace Flux.Tests
 			Assert.Equal(Geo.P2(100, 0), (Point2)args[2]);
 		}
 
+		// Two level edges on one line with a gap of 10, 0..100 and 200 back to 110: they lie 10 apart.
+		[Fact]
+		public void Distance_OfCollinearEdgesWithAGap_IsTheGap()
+		{
+			var other = Edge(Geo.P2(200, 0), Geo.P2(110, 0));
+
+			var (dist, _) = ((double, Point2))Validator.GetNestedType("PEdge").GetMethod("GetDistance").Invoke(Edge(Geo.P2(0, 0), Geo.P2(100, 0)), new[] { other });
+
+			Assert.Equal(10, dist, 6);
+		}
+
 		// A 100 x 100 part whose bottom runs 10..50 and then rounds up (radius 50) to its right side, with its left side
 		// leaning out to 0 at the top; stacked 100 apart (and 150 apart across), each part's bottom shares 40 with the
 		// top of the one below, and its rounding starts on that top, at the common line's end. Kerf 0.2, part gap 2.
