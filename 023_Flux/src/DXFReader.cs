@@ -859,11 +859,11 @@ namespace Flux
 				var minrad = majlen * Get<double>(40);
 				bool flip = Get<double>(230).EQ(-1);
 
-				// End parameters below the start are raised by π until they pass the start. The
+				// End parameters below the start are raised by 2π until they pass the start. The
 				// step count is the span divided by 5 degrees, with at least 4: a span of π gives
 				// 36 steps.
 				while( startAngle < majrad )
-					startAngle += Math.PI;
+					startAngle += 2 * Math.PI;
 				int	steps = (int) Math.Max(4, (startAngle - majrad) / (Math.PI / 36));  //5 deg
 				double inc = (startAngle - majrad) / steps;
 				double ang = cen.AngleTo(endpt);

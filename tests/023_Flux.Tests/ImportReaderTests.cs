@@ -231,5 +231,33 @@ namespace Flux.Tests
 
 			Assert.Equal(new float[] { 20, 100 }, widths);
 		}
+
+		/// <summary>A DXF file of the entities the action writes.</summary>
+		static string EntitiesDxf(string name, Action<Action<int, object>> entities)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			entities(G);
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(Engine.Dir, name);
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
+		// The right half of an ellipse 20 x 10 about the origin: its parameters run from 3π/2 through 0 to π/2.
+		[Fact]
+		public void DxfEllipse_ArcThroughParameterZero_IsTheHalfBetweenItsEnds()
+		{
+			var file = EntitiesDxf("ellipse.dxf", G =>
+			{
+				G(0, "ELLIPSE"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0); G(11, 10); G(21, 0); G(31, 0);
+				G(40, 0.5); G(41, 1.5 * Math.PI); G(42, Math.PI / 2);
+			});
+
+			var bound = Assert.Single(DXFReader.Load(file).Entities.OfType<E2Pline>()).Pline.Bound;
+
+			Assert.Equal((10f, 10f), (bound.Width, bound.Height));
+		}
 	}
 }
