@@ -1086,9 +1086,11 @@ namespace Flux
 				if( (Get<int>(70) & 1) != 0 )
 					pline.IsClosed = true;
 
-				if( pline.IsLine )
-					AttachBendData(pline);
-				AddPline(new E2Pline(pline));
+				var bend = pline.IsLine ? AttachBendData(pline) : null;
+				if( bend == null )
+					AddPline(new E2Pline(pline));
+				else
+					AddEntity(bend);
 				break;
 			}
 
@@ -1164,9 +1166,11 @@ namespace Flux
 					PopDict();
 					if( (Get<int>(70) & 1) != 0 )
 						mPline.IsClosed = true;
-					if( mPline.IsLine )
-						AttachBendData(mPline);
-					AddPline(new E2Pline(mPline));
+					var bend = mPline.IsLine ? AttachBendData(mPline) : null;
+					if( bend == null )
+						AddPline(new E2Pline(mPline));
+					else
+						AddEntity(bend);
 				}
 				else
 					PopDict();

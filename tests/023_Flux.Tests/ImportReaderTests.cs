@@ -259,5 +259,21 @@ namespace Flux.Tests
 
 			Assert.Equal((10f, 10f), (bound.Width, bound.Height));
 		}
+
+		// A one-segment LWPOLYLINE across a plate at y = 30 whose extended data gives a 90° bend is read as a bend line.
+		[Fact]
+		public void DxfLwPolyline_OneSegmentWithBendData_IsABendLine()
+		{
+			var file = EntitiesDxf("lwbend.dxf", G =>
+			{
+				G(0, "LWPOLYLINE"); G(8, "0"); G(90, 2); G(70, 0); G(10, 0); G(20, 30); G(10, 100); G(20, 30);
+				G(1001, "BEND"); G(1000, "BEND_ANGLE:90");
+			});
+
+			var bend = Assert.Single(DXFReader.Load(file).Bendlines);
+
+			Assert.Equal(Math.PI / 2, bend.Angle, 6);
+			Assert.Equal(new[] { Geo.P2(0, 30), Geo.P2(100, 30) }, bend.Pts);
+		}
 	}
 }
