@@ -749,6 +749,8 @@ namespace Flux
             }
           }
           var rev = SpunSurface.Make(ln.Start, (ln.End - ln.Start).Normalized(), gn);
+          if (curv.Length == 0)
+            rev.Domain = new UVDomain(sg.StartAng, rev.Domain.V0, sg.EndAng, rev.Domain.V1);
           AddTrims(rev, curv);
           return rev;
         case RBSplineSurface:

@@ -275,5 +275,33 @@ namespace Flux.Tests
 			Assert.Equal(Math.PI / 2, bend.Angle, 6);
 			Assert.Equal(new[] { Geo.P2(0, 30), Geo.P2(100, 30) }, bend.Pts);
 		}
+
+		// An IGES surface of revolution (120) on its own: the line from (10, 0, 0) to (5, 0, 10) turned a quarter round
+		// the z axis, from 0 to π/2.
+		[Fact]
+		public void IgesSurfaceOfRevolution_Untrimmed_SpansItsSweepAngles()
+		{
+			var ents = new[] { "110,0,0,0,0,0,10;", "110,10,0,0,5,0,10;", "120,1,3,0," + (Math.PI / 2).ToString("R", CultureInfo.InvariantCulture) + ";" };
+			var lines = new List<string>();
+			void Line(string text, char section, int seq) => lines.Add(text.PadRight(72) + section + seq.ToString().PadLeft(7));
+			string F(object v) => v.ToString().PadLeft(8);
+			Line("cone", 'S', 1);
+			Line("1H,,1H;,1HC,5HC.igs,4HTest,3H1.0,32,38,6,308,15,1HC,1.0,2,2HMM;", 'G', 1);
+			for (int k = 0; k < ents.Length; k++)
+			{
+				var type = ents[k].Substring(0, 3);
+				Line(F(type) + F(k + 1) + F(0) + F(0) + F(0) + F(0) + F(0) + F(0) + (type == "120" ? "00000000" : "00010000"), 'D', 2 * k + 1);
+				Line(F(type) + F(0) + F(0) + F(1) + F(0) + F("") + F("") + F("") + F(0), 'D', 2 * k + 2);
+			}
+			for (int k = 0; k < ents.Length; k++)
+				Line(ents[k].PadRight(64) + F(2 * k + 1), 'P', k + 1);
+			Line($"S{1,7}G{1,7}D{2 * ents.Length,7}P{ents.Length,7}", 'T', 1);
+			var file = Path.Combine(Engine.Dir, "cone.igs");
+			File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
+
+			var surface = Assert.IsType<E3Surface>(Assert.Single(new IGESReader(file).Load().Entities)).Surface;
+
+			Assert.Equal((0, Math.PI / 2), (surface.Domain.U0, surface.Domain.U1));
+		}
 	}
 }
