@@ -33,11 +33,11 @@ public sealed partial class FoldOp : FSimStage, ISheafSite
 		GripUJ		 = (1ul << 27), // version of grip only intersecting Edge.Point
 		GripENW2	 = (1ul << 30), // version of grip only intersecting Edge.Shape_2 near headed edge
 		/// <summary>
-		/// BladeUJ and BladeLJ share bit 41 with RFramePart and bits 0 and 1 with PartPart and
-		/// UJawPart, so a test for any of those bits also matches these combinations.
+		/// BladeUJ and BladeLJ share bit 3 with BladePart and bits 1 and 2 with UJawPart and
+		/// LJawPart, so a test for any of those bits also matches these combinations.
 		/// </summary>
-		BladeUJ		 = (1ul << 41) | (1ul << 0), 
-		BladeLJ		 = (1ul << 41) | (1ul << 1), 
+		BladeUJ		 = (1ul << 3) | (1ul << 1), 
+		BladeLJ		 = (1ul << 3) | (1ul << 2), 
 		/// <summary>
 		/// ZBWOrFrame is the union of ZBWPart and ZBWFramePart, so HasFlag on it is true only when
 		/// both bits are set.
