@@ -142,10 +142,10 @@ namespace Flux
             }
 
             //--- for each seqno, each P and S part get identical bend location
-            for( int i=1; i<=bendseq; i++ )
+            var lastseq = bends.Select( a => a.SeqDisplay.SeqNo ).DefaultIfEmpty().Max();
+            for( int i=1; i<=lastseq; i++ )
             {
-                // Runs only up to the highest running count, so an op index above it never
-                // receives a suffix.
+                // Runs up to the highest sequence number, running count or op index plus one.
                 var bss = bends.Where( a => a.SeqDisplay.SeqNo == i ).OrderBy( a => bendpos[a] ).ToList();
                 for( int j=0; j<bss.Count; j++ )
                 {
