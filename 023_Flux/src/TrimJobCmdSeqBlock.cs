@@ -17,8 +17,8 @@ namespace Flux
 	{
 		/// <summary>
 		/// After a rebuild, traversal block i runs before trim block i, and one extra traversal
-		/// block follows the last trim. That makes the traversal count the trim count plus one, and
-		/// EnumCmdSeqBlocks and EnumAllCmds index by that rule.
+		/// block follows the last trim. That makes the traversal count the trim count plus one (none
+		/// when there is no trim), and EnumCmdSeqBlocks and EnumAllCmds index by that rule.
 		/// </summary>
 		private readonly List<TrimCmdSeqBlock> mTrimBlocks = new();
 		private readonly List<TraversalCmdSeqBlock> mTraversalBlocks = new();
@@ -73,7 +73,9 @@ namespace Flux
 				yield return mTrimBlocks[i];
 			}
 
-			yield return mTraversalBlocks.Last();
+			foreach(TraversalCmdSeqBlock block in mTraversalBlocks.TakeLast(1)) {
+				yield return block;
+			}
 		}
 
 		public FanCmdSeqPostureIntr GetSimPostureIntr() => new(Tech, EnumAllCmds());
@@ -171,6 +173,12 @@ namespace Flux
 			}
 
 
+			// With no cuts there is nothing to traverse, so no traversal block is left.
+			if(endPosture == null) {
+				mTraversalPresenters.Clear();
+				return;
+			}
+
 			// final reset traversal
 			WristPose resetCachedPose = WristPose.Vertical;
 			// The reset pose is the vertical pose with the 360-degree-equivalent swivel nearest
@@ -206,7 +214,7 @@ namespace Flux
 				}
 			}
 
-			foreach(FanCmd cmd in mTraversalBlocks.Last().FanCmds) {
+			foreach(FanCmd cmd in mTraversalBlocks.TakeLast(1).SelectMany(a => a.FanCmds)) {
 				yield return cmd;
 			}
 		}
@@ -215,12 +223,15 @@ namespace Flux
 		/// Orders cuts greedily, working backwards from the last cut of all contours. Each step
 		/// picks the remaining cut whose escape end lies nearest the approach starts of the last
 		/// one or two ordered cuts. For example, distances of 3 and 5 give a score of 8, and the
-		/// lowest score wins. At least one cut is needed for RemoveLast.
+		/// lowest score wins. With no cuts the sequence is empty.
 		/// </summary>
 		private static IEnumerable<TrimCutCAM> QuickSequenceCuts(TrimTech tech)
 		{
 			List<TrimCutCAM> everything =
 				[.. tech.QuickActiveContoursAll.SelectMany(a => a.Cuts)];
+			if(everything.Count == 0) {
+				return everything;
+			}
 
 			List<TrimCutCAM> ordered = [everything.RemoveLast()];
 

@@ -729,5 +729,25 @@ namespace Flux.Tests
 			Assert.False(sheet.IsSimpleRectangle);
 			Assert.Equal(400 * 300 - 6 * 10, sheet.Area, 6);
 		}
+
+		// A trim job with no part to cut (its CAM holds no subpart, as when its only model is the blank): the
+		// program is written with no moves.
+		[Fact]
+		public void TrimCode_OfAJobWithoutCuts_IsWrittenWithoutMoves()
+		{
+			var dir = Engine.Dir;
+			var part = FX.LoadPart(Engine.Dxf(dir));
+			Assert.Equal(EResult.OK, TrimTech.Make(part, new TrimMachine(), EDoFlags.Default));
+			const System.Reflection.BindingFlags inside = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+			var cam = Activator.CreateInstance(typeof(TrimJobCAM), inside, null, new object[] { part.TrimTech }, null);
+			typeof(TrimTech).GetField("_trimJobTech", inside).SetValue(part.TrimTech, cam);
+
+			var file = Path.Combine(dir, "plate.din");
+			part.TrimTech.GenNcToFile(file);
+
+			var lines = File.ReadAllLines(file);
+			Assert.Equal("M30", lines.Last());
+			Assert.DoesNotContain(lines, a => a.StartsWith("G01"));
+		}
 	}
 }
