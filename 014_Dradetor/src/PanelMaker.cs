@@ -100,16 +100,7 @@ namespace Dradetor
                         {
                             cb.Items.Clear();
                             foreach (var c in items)
-                            {
-                                var cbi = new ComboBoxItem {
-                                    Content = c.Text,
-                                    IsEnabled = c.Enabled,
-                                    ToolTip = Markdown.Render(c.Tooltip, Theme.EFont.Small),
-                                    Tag = c.Value,
-                                };
-                                ToolTipService.SetShowOnDisabled(cbi, true);
-                                cb.Items.Add(cbi);
-                            }
+                                cb.Items.Add(MakeChoiceItem(c));
                         }
                         else
                             cb.ItemsSource = ge.Choices;
@@ -602,15 +593,9 @@ namespace Dradetor
 				{
 					foreach (GChoiceItem c in (IList<GChoiceItem>)gc.Choices)
 					{
-                        var cbi = new ComboBoxItem {
-                            Content = c.Text,
-                            IsEnabled = c.Enabled,
-                            ToolTip = Markdown.Render(c.Tooltip, Theme.EFont.Small),
-                            Tag = c.Value,
-                        };
+                        var cbi = MakeChoiceItem(c);
                         if (object.Equals(c.Value, gc.Value))
                             cbi.IsSelected = true;
-                        ToolTipService.SetShowOnDisabled(cbi, true);
                         cb.Items.Add(cbi);
 					}
 
@@ -1313,6 +1298,17 @@ namespace Dradetor
             return elem;
         }
 
+        private static ComboBoxItem MakeChoiceItem(GChoiceItem c)
+        {
+            var cbi = new ComboBoxItem {
+                Content = c.Text,
+                IsEnabled = c.Enabled,
+                ToolTip = Markdown.Render(c.Tooltip, Theme.EFont.Small),
+                Tag = c.Value,
+            };
+            ToolTipService.SetShowOnDisabled(cbi, true);
+            return cbi;
+        }
         private static ComboBox MakeComboBox()
         {
             var c = new ComboBox
