@@ -86,6 +86,19 @@ namespace Flux.Tests
 			return file;
 		}
 
+		/// <summary>A DXF file of the entities the action writes.</summary>
+		public static string EntitiesDxf(string name, Action<Action<int, object>> entities)
+		{
+			var sb = new StringBuilder();
+			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
+			G(0, "SECTION"); G(2, "ENTITIES");
+			entities(G);
+			G(0, "ENDSEC"); G(0, "EOF");
+			var file = Path.Combine(Dir, name);
+			File.WriteAllText(file, sb.ToString());
+			return file;
+		}
+
 		/// <summary>A punch drawn for the tool library: its profile, the origin point and the labels given.</summary>
 		public static string PunchDxf(string dir, params string[] labels) =>
 			ToolDxf(dir, new (double, double, double)[] { (-15, 0, 0), (15, 0, 0), (15, -60, 0), (1, -100, 0), (-1, -100, 0) }, labels);
@@ -184,12 +197,19 @@ namespace Flux.Tests
 			}
 			var shell = Add(514, faces.Count + "," + string.Join(",", faces.Select(f => f + ",1")));
 			Add(186, shell + ",1,0");
+			return Iges(Path.Combine(dir, "bracket.igs"), ents);
+		}
 
-			// The sections: start, global (mm), directory (two lines an entity), parameters (64 columns and the
-			// entity's pointer), terminate.
+		/// <summary>
+		/// An IGES file of the entities given, each its type, transform and parameters; the last is the independent one
+		/// that uses the others. The sections: start, global (mm), directory (two lines an entity), parameters (64
+		/// columns and the entity's pointer), terminate.
+		/// </summary>
+		public static string Iges(string file, IList<(int Type, int Xfm, string Pars)> ents)
+		{
 			var lines = new List<string>();
 			void Line(string text, char section, int seq) => lines.Add(text.PadRight(72) + section + seq.ToString().PadLeft(7));
-			Line("L bracket", 'S', 1);
+			Line(Path.GetFileNameWithoutExtension(file), 'S', 1);
 			var global = "1H,,1H;,1HL,5HL.igs,4HTest,3H1.0,32,38,6,308,15,1HL,1.0,2,2HMM,1,0.1,15H20240101.000000,1E-06,1000.0,1HA,1HA,11,0,15H20240101.000000;";
 			var g = 0;
 			for (int k = 0; k < global.Length; k += 72)
@@ -201,7 +221,7 @@ namespace Flux.Tests
 			{
 				var de = d + 1;
 				var chunks = Enumerable.Range(0, (p.Length + 63) / 64).Select(k => p.Substring(k * 64, Math.Min(64, p.Length - k * 64))).ToList();
-				var status = type == 186 ? "00000000" : "00010000";
+				var status = de == 2 * ents.Count - 1 ? "00000000" : "00010000";
 				Line(F(type) + F(pars.Count + 1) + F(0) + F(0) + F(0) + F(0) + F(xfm) + F(0) + status, 'D', ++d);
 				Line(F(type) + F(0) + F(0) + F(chunks.Count) + F(0) + F("") + F("") + F("") + F(0), 'D', ++d);
 				foreach (var c in chunks)
@@ -210,7 +230,6 @@ namespace Flux.Tests
 			for (int k = 0; k < pars.Count; k++)
 				Line(pars[k], 'P', k + 1);
 			Line($"S{1,7}G{g,7}D{d,7}P{pars.Count,7}", 'T', 1);
-			var file = Path.Combine(dir, "bracket.igs");
 			File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
 			return file;
 		}

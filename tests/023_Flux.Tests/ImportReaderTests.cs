@@ -182,19 +182,12 @@ namespace Flux.Tests
 		}
 
 		/// <summary>A DXF file of one HATCH (elevation point at the origin) whose boundary loops are written by the action given.</summary>
-		static string HatchDxf(string name, int loops, Action<Action<int, object>> boundary)
+		static string HatchDxf(string name, int loops, Action<Action<int, object>> boundary) => Engine.EntitiesDxf(name, G =>
 		{
-			var sb = new StringBuilder();
-			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
-			G(0, "SECTION"); G(2, "ENTITIES");
 			G(0, "HATCH"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0); G(2, "SOLID"); G(70, 1); G(71, 0); G(91, loops);
 			boundary(G);
 			G(75, 0); G(76, 1); G(98, 0);
-			G(0, "ENDSEC"); G(0, "EOF");
-			var file = Path.Combine(Engine.Dir, name);
-			File.WriteAllText(file, sb.ToString());
-			return file;
-		}
+		});
 
 		// A hatch edge arc of radius 10 about the origin from 0° to 90° (DXF angles are in degrees) ends on the Y axis.
 		[Fact]
@@ -232,24 +225,11 @@ namespace Flux.Tests
 			Assert.Equal(new float[] { 20, 100 }, widths);
 		}
 
-		/// <summary>A DXF file of the entities the action writes.</summary>
-		static string EntitiesDxf(string name, Action<Action<int, object>> entities)
-		{
-			var sb = new StringBuilder();
-			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
-			G(0, "SECTION"); G(2, "ENTITIES");
-			entities(G);
-			G(0, "ENDSEC"); G(0, "EOF");
-			var file = Path.Combine(Engine.Dir, name);
-			File.WriteAllText(file, sb.ToString());
-			return file;
-		}
-
 		// The right half of an ellipse 20 x 10 about the origin: its parameters run from 3π/2 through 0 to π/2.
 		[Fact]
 		public void DxfEllipse_ArcThroughParameterZero_IsTheHalfBetweenItsEnds()
 		{
-			var file = EntitiesDxf("ellipse.dxf", G =>
+			var file = Engine.EntitiesDxf("ellipse.dxf", G =>
 			{
 				G(0, "ELLIPSE"); G(8, "0"); G(10, 0); G(20, 0); G(30, 0); G(11, 10); G(21, 0); G(31, 0);
 				G(40, 0.5); G(41, 1.5 * Math.PI); G(42, Math.PI / 2);
@@ -264,7 +244,7 @@ namespace Flux.Tests
 		[Fact]
 		public void DxfLwPolyline_OneSegmentWithBendData_IsABendLine()
 		{
-			var file = EntitiesDxf("lwbend.dxf", G =>
+			var file = Engine.EntitiesDxf("lwbend.dxf", G =>
 			{
 				G(0, "LWPOLYLINE"); G(8, "0"); G(90, 2); G(70, 0); G(10, 0); G(20, 30); G(10, 100); G(20, 30);
 				G(1001, "BEND"); G(1000, "BEND_ANGLE:90");
@@ -281,23 +261,8 @@ namespace Flux.Tests
 		[Fact]
 		public void IgesSurfaceOfRevolution_Untrimmed_SpansItsSweepAngles()
 		{
-			var ents = new[] { "110,0,0,0,0,0,10;", "110,10,0,0,5,0,10;", "120,1,3,0," + (Math.PI / 2).ToString("R", CultureInfo.InvariantCulture) + ";" };
-			var lines = new List<string>();
-			void Line(string text, char section, int seq) => lines.Add(text.PadRight(72) + section + seq.ToString().PadLeft(7));
-			string F(object v) => v.ToString().PadLeft(8);
-			Line("cone", 'S', 1);
-			Line("1H,,1H;,1HC,5HC.igs,4HTest,3H1.0,32,38,6,308,15,1HC,1.0,2,2HMM;", 'G', 1);
-			for (int k = 0; k < ents.Length; k++)
-			{
-				var type = ents[k].Substring(0, 3);
-				Line(F(type) + F(k + 1) + F(0) + F(0) + F(0) + F(0) + F(0) + F(0) + (type == "120" ? "00000000" : "00010000"), 'D', 2 * k + 1);
-				Line(F(type) + F(0) + F(0) + F(1) + F(0) + F("") + F("") + F("") + F(0), 'D', 2 * k + 2);
-			}
-			for (int k = 0; k < ents.Length; k++)
-				Line(ents[k].PadRight(64) + F(2 * k + 1), 'P', k + 1);
-			Line($"S{1,7}G{1,7}D{2 * ents.Length,7}P{ents.Length,7}", 'T', 1);
-			var file = Path.Combine(Engine.Dir, "cone.igs");
-			File.WriteAllText(file, string.Join("\r\n", lines) + "\r\n");
+			var file = Engine.Iges(Path.Combine(Engine.Dir, "cone.igs"), new[] { (110, 0, "110,0,0,0,0,0,10;"), (110, 0, "110,10,0,0,5,0,10;"),
+				(120, 0, "120,1,3,0," + (Math.PI / 2).ToString("R", CultureInfo.InvariantCulture) + ";") });
 
 			var surface = Assert.IsType<E3Surface>(Assert.Single(new IGESReader(file).Load().Entities)).Surface;
 

@@ -1,6 +1,4 @@
 using Flux;
-using System.Globalization;
-using System.Text;
 using Xunit;
 
 namespace Flux.Tests
@@ -10,11 +8,8 @@ namespace Flux.Tests
 		public StarmatikDXFTests() => Engine.Start();
 
 		/// <summary>A 100 x 100 plate with a hem (A180) across it at y = 30 and a 90° bend at y = 70.</summary>
-		static string HemAndBendDxf(string dir)
+		static string HemAndBendDxf() => Engine.EntitiesDxf("hem.dxf", G =>
 		{
-			var sb = new StringBuilder();
-			void G(int c, object v) => sb.Append(c).Append('\n').Append(Convert.ToString(v, CultureInfo.InvariantCulture)).Append('\n');
-			G(0, "SECTION"); G(2, "ENTITIES");
 			G(0, "LWPOLYLINE"); G(8, "0"); G(90, 4); G(70, 1);
 			foreach (var (x, y) in new[] { (0, 0), (100, 0), (100, 100), (0, 100) }) { G(10, x); G(20, y); }
 			foreach (var (y, label) in new[] { (30, "A180 R1 K0.5"), (70, "A90 R1 K0.5") })
@@ -22,18 +17,14 @@ namespace Flux.Tests
 				G(0, "LINE"); G(8, "0"); G(10, 0); G(20, y); G(30, 0); G(11, 100); G(21, y); G(31, 0);
 				G(0, "TEXT"); G(8, "0"); G(10, 50); G(20, y + 1); G(30, 0); G(40, 2); G(1, label);
 			}
-			G(0, "ENDSEC"); G(0, "EOF");
-			var file = Path.Combine(dir, "hem.dxf");
-			File.WriteAllText(file, sb.ToString());
-			return file;
-		}
+		});
 
 		// The hem takes two ops (prebend and flattening), so the 90° bend is op 3 of a drawing with two bend lines:
 		// its label still names it the first (P) part of sequence 3.
 		[Fact]
 		public void Convert_BendOfAnOpPastTheBendLineCount_IsLabelledWithItsPSuffix()
 		{
-			var part = FX.LoadPart(HemAndBendDxf(Engine.Dir));
+			var part = FX.LoadPart(HemAndBendDxf());
 			part.Info.MatlName = "Steel";
 			part.Info.Thickness = 2;
 			Assert.Equal(EResult.OK, part.DoSwitchTo3D());
